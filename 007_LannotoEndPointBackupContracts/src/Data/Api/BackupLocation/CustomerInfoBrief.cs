@@ -1,0 +1,12 @@
+namespace Lannoto.EndPointBackup.Contracts.Data.Api.BackupLocation
+{
+	/// <summary>
+	/// Customer ID and name.
+	/// </summary>
+	public class CustomerInfoBrief
+	{
+		public string Id { get; set; }
+
+		public string Name { get; set; }
+	}
+}

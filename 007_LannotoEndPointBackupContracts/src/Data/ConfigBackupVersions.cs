@@ -1,0 +1,10 @@
+namespace Lannoto.EndPointBackup.Contracts.Data
+{
+	public enum ConfigBackupVersions
+	{
+		/// <summary>
+		/// Starts at 1, unlike EndpointSettingsVersions.
+		/// </summary>
+		Version1 = 1
+	}
+}

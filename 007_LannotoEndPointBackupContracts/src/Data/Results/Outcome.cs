@@ -1,0 +1,12 @@
+namespace Lannoto.EndPointBackup.Contracts.Data.Results
+{
+    /// <summary>
+    /// Explicit values ascend with severity, so the worst outcome is the largest value.
+    /// </summary>
+    public enum Outcome
+    {
+        Successful = 0,
+        Warning = 1,
+        Failed = 2
+    }
+}

@@ -1,0 +1,15 @@
+namespace Lannoto.EndPointBackup.Contracts.Data
+{
+    public enum UnavailableReason
+    {
+        /// <summary>
+        /// Zero marks availability so a default value reads as available; every other member gives
+        /// a reason why not.
+        /// </summary>
+        Available = 0,
+        DeletedByRetention,
+        MissingRealmId,
+        EncryptionKeyChanged,
+        BackupLocationChanged,
+    }
+}

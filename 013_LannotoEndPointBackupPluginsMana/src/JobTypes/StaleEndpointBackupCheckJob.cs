@@ -1,0 +1,59 @@
+using Lannoto.Common.JobScheduler;
+using Lannoto.Common.Tracing.Sources;
+using Lannoto.EndPointBackup.Providers.Manager.Config;
+using Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService;
+using System;
+using System.Security.Cryptography.X509Certificates;
+
+namespace Lannoto.EndPointBackup.Plugins.Manager.Main.JobTypes
+{
+    public class StaleEndpointBackupCheckJob : Job
+    {
+        private readonly ITraceSource log;
+
+        /// <summary>
+        /// Runs every hour, with the first check one hour after scheduling.
+        /// </summary>
+        public StaleEndpointBackupCheckJob() : base(fireImmediately: false, interval: TimeSpan.FromHours(1))
+        {
+            log = Lannoto.EndPointBackup.Common.ServiceTracing.InitTraceSource("EndpointManagerEngine");
+        }
+
+        public override object DoWork()
+        {
+            log.Info("Checking for stale endpoint backups...");
+
+            object obj = false;
+
+            try
+            {
+                base.DoWork();
+
+                // The check result is also the job result. If starting the sync throws afterwards,
+                // Completed still receives true.
+                obj = ConfigProvider.GetInstance().IsAnyEndpointBackupStale();
+
+                if ((bool)obj)
+                {
+                    log.Info("Stale endpoint backups detected. Calling SyncData...");
+                    
+                    // The sync is started without waiting for it to finish, so this run ends
+                    // before the sync does.
+                    EndpointManagerService.SyncDataAsync();
+                }
+            }
+            catch (Exception ex)
+            {
+                log.Error("Stale endpoint backup check failed.", ex);
+            }
+
+            return obj;
+        }
+
+        public override void Completed(object resultObj)
+        {
+            log.Info("Stale endpoint backup check done.");
+            base.Completed(resultObj);
+        }
+    }
+}

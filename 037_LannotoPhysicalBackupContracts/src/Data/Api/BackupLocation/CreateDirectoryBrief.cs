@@ -1,0 +1,12 @@
+namespace Lannoto.PhysicalBackup.Contracts.Data.Api.BackupLocation
+{
+    /// <summary>
+    /// Parent path and name of a folder to create.
+    /// </summary>
+    public class CreateDirectoryBrief
+    {
+        public string Path { get; set; }
+
+        public string FolderName { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+namespace Lannoto.PhysicalBackup.Contracts.Data.Api
+{
+    /// <summary>
+    /// Members after Unknown are numbered 1 to 5 in declaration order.
+    /// </summary>
+    public enum JobStatus
+    {
+        Unknown = 0,
+        Queued,
+        InProgress,
+        Success,
+        Failed,
+        Aborted
+    }
+}

@@ -1,0 +1,7 @@
+namespace Lannoto.PhysicalBackup.Contracts.Data.Cloud.Api
+{
+    public interface IBilling
+    {
+        void SendPendingSubscriptionUsageEntries();
+    }
+}

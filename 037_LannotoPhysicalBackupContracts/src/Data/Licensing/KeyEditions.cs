@@ -1,0 +1,13 @@
+namespace Lannoto.PhysicalBackup.Contracts.Data.Licensing
+{
+    /// <summary>
+    /// Members are implicitly numbered, so their order fixes the values.
+    /// </summary>
+    public enum KeyEditions
+    {
+        LANNOTO_PHYSICALBACKUP,
+        LANNOTO_PHYSICALBACKUP_MSP,
+        LANNOTO_PHYSICALBACKUP_UNKNOWN,
+        LANNOTO_PHYSICALBACKUP_TRIAL
+    }
+}

@@ -1,0 +1,26 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.PhysicalBackup.Contracts.Data.LocationManagement
+{
+    /// <summary>
+    /// Has an Unsupported member that BackupLocationAvailablityStatus lacks.
+    /// </summary>
+    [DataContract]
+    public enum AosConnectionStatus
+    {
+        [EnumMember]
+        Unknown = 0,
+
+        [EnumMember]
+        Connected,
+
+        [EnumMember]
+        NotConnected,
+
+        [EnumMember]
+        IncorrectCredentials,
+
+        [EnumMember]
+        Unsupported
+    }
+}

@@ -1,0 +1,12 @@
+namespace Lannoto.PhysicalBackup.Contracts.Data.Support
+{
+    /// <summary>
+    /// Available is the zero value.
+    /// </summary>
+    public enum LiveChatStatus
+    {
+        Available,
+        Unavailable,
+        NoInternetConnection
+    }
+}

@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+using WelleRix.Sdk.Contracts.Data.Settings;
+using WelleRix.Sdk.Contracts.Interfaces.Settings;
+
+namespace Lannoto.PhysicalBackup.Providers.CmcClient.Helpers
+{
+    public class CmcCommunicationSecuritySettings : ICmcSdkSettings
+    {
+        public string WorkingFolder
+        {
+            get { return Common.Paths.GetCloudSDKDir(); }
+        }
+
+        /// <summary>
+        /// A new list is built on each read, so changes a caller makes to it are not kept.
+        /// </summary>
+        public List<HostDomainWhitelisting> HostDomainWhitelistings => new List<HostDomainWhitelisting>
+        {
+            new HostDomainWhitelisting
+            {
+                HostDomain = "lannoto.example",
+                WhitelistedIssuedTo = new List<string>
+                {
+                    "lannoto.example"
+                }
+            }
+        };
+
+        public List<string> SecureSocketsWhitelistedIssuedTo => new List<string> { "lannoto.example" };
+    }
+}

@@ -1,0 +1,12 @@
+namespace Lannoto.PhysicalBackup.Providers.ResultStore.Interfaces
+{
+    using Common.Database.Contract.Interface;
+
+    /// <summary>
+    /// Exposes the result-store context without letting callers replace it.
+    /// </summary>
+    public interface IResultsProvider
+    {
+        IBaseContext<IResultStoreUow> DbContext { get;  }
+    }
+}

@@ -1,0 +1,28 @@
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+using Lannoto.Contracts.Data.Config;
+
+
+namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Operations
+{
+  /// <summary>
+  /// Overall outcome of a data verification run against one backup location, with the realms where
+  /// affected VMs were found.
+  /// </summary>
+  [DataContract]
+  public class DataVerificationResults
+  {
+    [DataMember]
+    public BackupLocation BackupLocation { get; set; }
+
+    [DataMember]
+    public float Percentage { get; set; }
+
+    [DataMember]
+    public bool FullScanComplete { get; set; }
+
+    [DataMember]
+    public List<DataVerificationRealmResult> AffectedRealms { get; set; }
+  }
+}

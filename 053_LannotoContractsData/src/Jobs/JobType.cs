@@ -1,0 +1,68 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace Lannoto.Contracts.Data.Jobs
+{
+	/// <summary>
+	/// <see cref="JobOperationType"/> and <see cref="JobSubOperationType"/> make up a sum
+	/// of information that is required to determine kind of job that is running.
+	/// </summary>
+	[DataContract]
+	public class JobType : IComparable<JobType>
+	{
+		#region Serialized Properties
+
+		[DataMember]
+		public JobOperationType OperationType
+		{
+			get; set;
+		}
+
+		[DataMember]
+		public JobSubOperationType SubOperationType
+		{
+			get; set;
+		}
+
+		[DataMember]
+		public bool Remote
+		{
+			get; set;
+		}
+
+		#endregion
+
+		/// <summary>
+		/// Remote keeps its default of false.
+		/// </summary>
+		public JobType()
+		{
+			OperationType = JobOperationType.Unknown;
+			SubOperationType = JobSubOperationType.None;
+		}
+
+		public JobType Clone()
+		{
+			return new JobType()
+			{
+				OperationType = this.OperationType,
+				SubOperationType = this.SubOperationType,
+				Remote = this.Remote
+			};
+		}
+
+		/// <summary>
+		/// Equality check only: matching operation and sub-operation give 1, else -1; Remote is
+		/// ignored.
+		/// </summary>
+		public int CompareTo(JobType other)
+		{
+			if (OperationType == other.OperationType && SubOperationType == other.SubOperationType)
+			{
+				return 1;
+			}
+
+			return -1;
+		}
+	}
+}

@@ -1,0 +1,260 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Lannoto.Base.Drives;
+using Lannoto.Base.IO;
+using Lannoto.Contracts.Data.Config;
+using Lannoto.Contracts.Data.Jobs;
+using Lannoto.Contracts.Data.Jobs.OperationParameters;
+using Lannoto.Contracts.Data.Jobs.OperationResults;
+using Lannoto.Contracts.Interfaces;
+using Lannoto.Contracts.Interfaces.Logging;
+using Lannoto.Contracts.OffsiteServer.Interfaces.Config;
+using Lannoto.Providers.Controllers.CdpLocalControllers;
+using Lannoto.Providers.Deduplication.Providers;
+using Lannoto.Providers.PathBuilders;
+using Lannoto.Tools.OptimizeStorageTool.Util;
+using Path = System.IO.Path;
+
+namespace Lannoto.Tools.OptimizeStorageTool
+{
+	class OptimizeAosClass
+	{
+		private readonly ManualResetEvent _controllerReady = new ManualResetEvent(false);
+		private readonly IProviderFactory _providerFactory;
+		private readonly List<string> _backupLocationPathList;
+		private RdfOptimizationOperationResults _controllerResult;
+		private ILogProvider _logger;
+		private ILogProviderFactory _logProviderFactory;
+		public object Error;
+		private LocationType _locationType;
+		private AosProviderFactory _aosProviderFactory;
+		private readonly string _specificRealm;
+		private readonly int _specificOperationTimeout;
+
+		public OptimizeAosClass(List<string> backupLocationList, ILogProvider logger, string specificRealm,
+			int specificOperationTimeout)
+		{
+			_backupLocationPathList = backupLocationList;
+			_logger = logger;
+			_specificRealm = specificRealm;
+			_specificOperationTimeout = specificOperationTimeout;
+			// One log file per UTC day, named after the assembly, e.g. "Tool_2024-01-31.log" for
+			// an assembly named Tool.
+			_logProviderFactory =
+				new OptStorageLogProviderFactory(string.Format("{0}_{1:yyyy'-'MM'-'dd}.log",
+					Assembly.GetExecutingAssembly().GetName().Name, DateTime.UtcNow));
+			_providerFactory = new OptimizeStorageToolProviderFactory();
+			_aosProviderFactory = new AosProviderFactory(_providerFactory.ProductVersion);
+		}
+
+		public void Runner()
+		{
+			try
+			{
+				// Locations run one after another; an exception on any of them ends the loop and
+				// the remaining paths are not processed.
+				foreach (string backupLocationPath in _backupLocationPathList)
+				{
+					if (FolderOp.Exists(backupLocationPath))
+					{
+						Console.WriteLine("Starting storage optimization on backup location " + backupLocationPath);
+						// Sets the location type read by GetBackupLocation, so it must run before
+						// the job is built.
+						InitializeParameters(backupLocationPath);
+						StartRdfController(backupLocationPath);
+					}
+					else
+					{
+						Console.WriteLine("Backup location path " + backupLocationPath + " does not exists.");
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				_logger.Trace(MethodBase.GetCurrentMethod().Name, ex);
+				// Kept for the caller to inspect; the exception is not rethrown.
+				Error = ex;
+			}
+		}
+
+		private void InitializeParameters(string backupLocationPath)
+		{
+			try
+			{
+				// A path starting with a backslash, such as a UNC share, is treated as network;
+				// drive-letter paths are local.
+				if (backupLocationPath.StartsWith(@"\"))
+				{
+					_locationType = LocationType.Network;
+					_logger.Trace(MethodBase.GetCurrentMethod().Name,
+						$"Network backup location detected {backupLocationPath}");
+				}
+				else
+				{
+					_locationType = LocationType.Local;
+					_logger.Trace(MethodBase.GetCurrentMethod().Name,
+						$"Local backup location detected {backupLocationPath}");
+				}
+			}
+			catch (Exception ex)
+			{
+				_logger.Trace(MethodBase.GetCurrentMethod().Name, ex);
+				Error = ex;
+			}
+		}
+
+		private void StartRdfController(string backupLocationPath)
+		{
+			var job = GetJobDetails(backupLocationPath);
+			_logger.Trace(MethodBase.GetCurrentMethod().Name, $"Starting RDF Optimization controller for Job id {job.ID}");
+			var dedupClient = new DedupServiceAdminClient(Properties.Settings.Default.DedupServiceAddress,
+				Properties.Settings.Default.DedupServicePort, _providerFactory.DefaultLogger);
+			dedupClient.Start();
+
+			// The job's own ID and token are registered with the service before the controller
+			// starts, and paired again on removal.
+			dedupClient.AddAuthToken(job.ID, job.DedupServiceAuthenticationToken);
+			try
+			{
+				var rdfOptimizationOperationResults = StartControllerAndGetResult(job);
+				Console.WriteLine(
+					$"Total Freed Space {rdfOptimizationOperationResults.RdfOptimizationResults.TotalFreed} bytes for backup location {backupLocationPath}");
+			}
+			finally
+			{
+				// Runs even when the optimization throws, so the token is removed and the service
+				// session stopped before the exception reaches Runner.
+				dedupClient.RemoveAuthToken(job.ID, job.DedupServiceAuthenticationToken);
+				dedupClient.Stop();
+			}
+		}
+
+		private Job GetJobDetails(string backupLocationPath)
+		{
+			var backupLocation = GetBackupLocation(backupLocationPath);
+
+			return new Job
+			{
+				ID = Guid.NewGuid().ToString(),
+				DedupServiceAuthenticationToken = Guid.NewGuid().ToString(),
+				JobType = new JobType
+				{
+					OperationType = JobOperationType.RdfOptimization,
+					SubOperationType = JobSubOperationType.None,
+					Remote = false
+				},
+				OperationParameters = new RdfOptimizationParameters
+				{
+					Remote = false,
+					RootFolderName = Resources.Strings.FileAndFolderNames.V7SBasePath,
+					RdfOptimizationSelector = new Contracts.Data.DataTransfer.Dedup.Operations.RdfOptimizationSelector
+					{
+						BackupLocation = backupLocation
+					}
+				},
+				PreloadedConfig = GetBackupLocationPool(backupLocation)
+			};
+		}
+
+		private RdfOptimizationOperationResults StartControllerAndGetResult(Job job)
+		{
+			var rdfOptimizationController = new CdpRdfOptimizationController(job, _providerFactory,
+				new ControllerLoggerPathBuilder(_providerFactory.PathTimestampProvider, _providerFactory.ProfileFolderProvider),
+				_logProviderFactory, _logger, true, _specificRealm, _specificOperationTimeout);
+			// Reset before subscribing and starting, so a signal left from the previous backup
+			// location cannot release the wait early and return the old result.
+			_controllerReady.Reset();
+			rdfOptimizationController.RawRdfOptimizationProgress += (sender, args) => { Console.WriteLine(args.ProgressString); };
+			rdfOptimizationController.ReadyEvent.Triggered.Subscribe(OnReadyTrigger);
+			rdfOptimizationController.Start();
+			return WaitForControllerResult();
+		}
+
+		private Contracts.Data.Jobs.PreloadedConfig.RdfOptimizationPreloadedConfig GetBackupLocationPool(
+			BackupLocation backupLocation)
+		{
+			// The pool holds only the location being optimized.
+			var backupLocationPool = new BackupLocationPool { BackupLocations = new List<BackupLocation> { backupLocation } };
+			return new Contracts.Data.Jobs.PreloadedConfig.RdfOptimizationPreloadedConfig
+			{
+				DedupServiceDetails = _providerFactory.DedupProvider.GetDedupServiceDetails(
+					_providerFactory.ProfileFolderProvider, _logger),
+				BackupLocationPool = backupLocationPool
+			};
+		}
+
+		private BackupLocation GetBackupLocation(string backupLocationPath)
+		{
+			BackupLocation backupLocation;
+			if (_locationType == LocationType.Local)
+			{
+				var drive = Path.GetPathRoot(backupLocationPath);
+				// For "D:\Backups" the root is "D:\" and the subfolder is "Backups".
+				var subFolderPath = backupLocationPath.Substring(drive?.Length ?? 0);
+				var volumeSerialNumber = LocalDrives.GetSingleDrive(drive, false).VolumeSerialNumber;
+				backupLocation = new LocalBackupLocation
+				{
+					Description = backupLocationPath,
+					Directory = subFolderPath,
+					VolumeSerialNumber = volumeSerialNumber
+				};
+			}
+			else
+			{
+				using (var dbContext = _aosProviderFactory.ConfigProvider.DbContext)
+				{
+					using (IConfigUow configUow = dbContext.CreateUnitOfWork(true))
+					{
+						// Network locations are looked up among configured ones by UNC path,
+						// ignoring case; with no match the result is null.
+						backupLocation = configUow.BackupLocations.Get()
+							.Where(x => x.LocationType == _locationType)
+							.ToList()
+							.Cast<NetworkBackupLocation>()
+							.FirstOrDefault(x => Paths.Compare(x.UncPath.ToLowerInvariant(), backupLocationPath.ToLowerInvariant()));
+						_logger.Trace(MethodBase.GetCurrentMethod().Name, "The backup location ID: " + backupLocation?.ID);
+						_providerFactory.DriveProvider.VerifyNetworkPath((NetworkBackupLocation) backupLocation);
+					}
+				}
+			}
+
+			return backupLocation;
+		}
+
+		private void ControllerOnReadyEvent(object sender, JobEventArgs jobEventArgs)
+		{
+			_controllerResult = jobEventArgs.Job.OperationResult as RdfOptimizationOperationResults;
+			_controllerReady.Set();
+		}
+
+		private void OnStartTrigger(Contracts.Interfaces.EventHandling.IEventTrigger eventTrigger)
+		{
+			var jobTrigger = (Contracts.Data.EventHandling.JobEventTrigger) eventTrigger;
+		}
+
+		private void OnReadyTrigger(Contracts.Interfaces.EventHandling.IEventTrigger eventTrigger)
+		{
+			var result = (Contracts.Data.EventHandling.JobEventTrigger) eventTrigger;
+			// Runs on the controller's thread; the result is stored before Set so the waiting
+			// thread reads it after release.
+			_controllerResult = (RdfOptimizationOperationResults) result.Job.OperationResult;
+			_controllerReady.Set();
+		}
+
+		private void OnMessageTrigger(Contracts.Interfaces.EventHandling.IEventTrigger eventTrigger)
+		{
+			var messageTrigger = (Contracts.Data.EventHandling.MessageEventTrigger) eventTrigger;
+		}
+
+		private RdfOptimizationOperationResults WaitForControllerResult()
+		{
+			// Blocks with no timeout until the ready trigger fires; if the controller never raises
+			// it, the tool hangs here.
+			_controllerReady.WaitOne();
+			return _controllerResult;
+		}
+	}
+}

@@ -1,0 +1,6 @@
+namespace Lannoto.WindowsAgent.Contracts.Data.Controllers
+{
+	public class ControllerParameters
+	{
+	}
+}

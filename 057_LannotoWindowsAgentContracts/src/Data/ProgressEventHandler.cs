@@ -1,0 +1,4 @@
+namespace Lannoto.WindowsAgent.Contracts.Data
+{
+	public delegate void ProgressEventHandler(object sender, ProgressEventArgs e);
+}

@@ -1,0 +1,9 @@
+namespace Lannoto.WindowsAgent.Contracts.Data
+{
+	public enum SkippedFilesUploadResult
+	{
+		Failed = 0,
+		Success = 1,
+		ChecksumMismatch = 2
+	}
+}

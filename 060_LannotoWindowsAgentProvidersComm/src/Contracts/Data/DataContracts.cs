@@ -1,0 +1,51 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.WindowsAgent.Providers.Common.Contracts.Data
+{
+    [DataContract]
+    public enum OffsiteCopy
+    {
+        [EnumMember]
+        None,
+        [EnumMember]
+        AOS
+    }
+
+    /// <summary>
+    /// Marked as a data contract so its members can be sent in serialized messages. Renaming a
+    /// member changes what is written on the wire.
+    /// </summary>
+    [DataContract]
+    public enum RestoreTypes
+    {
+        [EnumMember]
+        RestoreDisks,
+        [EnumMember]
+        RestoreVm,
+        [EnumMember]
+        RestoreFileGranular,
+        [EnumMember]
+        RestoreFileFull,
+    }
+
+    /// <summary>
+    /// Values start at 1 and are set explicitly because they are serialized and also stored in the
+    /// result INT column. Renumbering them would change the meaning of rows already saved.
+    /// </summary>
+    [DataContract]
+    public enum ResultType
+    {
+        [EnumMember]
+        Success = 1,
+        [EnumMember]
+        Failed = 2,
+        [EnumMember]
+        Aborted = 3,
+        [EnumMember]
+        InProgress = 4,
+        [EnumMember]
+        SuccessWithWarnings = 5,
+        [EnumMember]
+        Skipped = 6,
+    }  
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Lannoto.Store.Services.Server.Clocks
+{
+    public interface IClock
+    {
+        DateTimeOffset Now { get; }
+    }
+}

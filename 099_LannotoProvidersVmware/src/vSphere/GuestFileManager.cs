@@ -1,0 +1,30 @@
+using System;
+
+
+namespace Lannoto.Providers.Vmware.vSphere
+{
+    /// <summary>
+    /// Managed wrapper object to the server side <see cref="GuestFileManager"/> object.
+    /// </summary>
+    public class GuestFileManager : ManagedObject
+    {
+        /// <summary>
+        /// The version is checked before the type, so old sessions fail with NotSupportedException.
+        /// </summary>
+        public GuestFileManager(Vim25Api.ManagedObjectReference mor, VmwareSession session)
+            : base(mor, session)
+        {
+            // The session must report API 5.0 or later.
+            if (!session.CheckVersion("5.0"))
+            {
+                throw new NotSupportedException(
+                    String.Format("GuestFileManager is only supported for version >= 5.0. Session has version {0}.{1}",
+                        session.apiMajor,
+                        session.apiMinor));
+            }
+            // This accepts only the exact "GuestFileManager" type.
+            if (mor.type != "GuestFileManager")
+                throw new InvalidCastException("GuestFileManager");
+        }
+    }
+}

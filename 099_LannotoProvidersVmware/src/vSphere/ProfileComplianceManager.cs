@@ -1,0 +1,24 @@
+namespace Lannoto.Providers.Vmware.vSphere
+{
+    using System;
+    using Vim25Api;
+
+    public class ProfileComplianceManager : ManagedObject
+    {
+        public ProfileComplianceManager(ManagedObjectReference mor, VmwareSession session) : base(mor, session)
+        {
+            // This wrapper requires API version 4.0 or later; older sessions throw
+            // NotSupportedException.
+            if (!session.CheckVersion("4.0"))
+            {
+                throw new NotSupportedException(String.Format("ProfileComplianceManager is only supported for version >= 4.0. Session has version {0}.{1}",
+                    session.apiMajor, session.apiMinor));
+            }
+            // Only the exact type constant is accepted here.
+            if (mor.type != VimClient.TYPE_PROFILE_COMPLIANCE_MANAGER)
+            {
+                throw new InvalidCastException("ProfileComplianceManager");
+            }
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Vmb.SharedContracts.Data.Cdp
+{
+    /// <summary>
+    /// DeleteOldBackups is value 0 and therefore the default when nothing is set.
+    /// </summary>
+    [DataContract]
+    public enum GfsArchivalPolicy
+    {
+        [EnumMember]
+        DeleteOldBackups,
+        [EnumMember]
+        ArchiveOldBackups
+    }
+}

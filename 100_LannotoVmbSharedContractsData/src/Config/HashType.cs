@@ -1,0 +1,16 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Vmb.SharedContracts.Data.Config
+{
+    /// <summary>
+    /// NoHash is value 0, so a default-initialised setting means no hash.
+    /// </summary>
+    [DataContract]
+    public enum HashType
+    {
+        [EnumMember]
+        NoHash,
+        [EnumMember]
+        Sha384Managed
+    }
+}

@@ -1,0 +1,22 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Vmb.SharedContracts.Data.Config
+{
+    /// <summary>
+    /// Unknown is value 0; Proxmox was placed last so earlier values keep their numbers.
+    /// </summary>
+    [DataContract]
+    public enum HostType
+    {
+        [EnumMember]
+        Unknown,
+        [EnumMember]
+        HyperV,
+        [EnumMember]
+        VmWare,
+        [EnumMember]
+        PhysicalServer,
+        [EnumMember]
+        Proxmox
+    }
+}

@@ -1,0 +1,24 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Vmb.SharedContracts.Data.Controllers
+{
+    /// <summary>
+    /// Unknown is value 0, so an unset result reads as neither success nor failure.
+    /// </summary>
+    [DataContract]
+    public enum BaseResult
+    {
+        [EnumMember]
+        Unknown,
+        [EnumMember]
+        Success,
+        [EnumMember]
+        Failed,
+        [EnumMember]
+        Aborted,
+        [EnumMember]
+        InProgress,
+        [EnumMember]
+        Postponed
+    }
+}

@@ -1,0 +1,25 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Vmb.SharedContracts.Data.DataTransfer
+{
+    /// <summary>
+    /// Values skip 3 and 5, so casting those numbers gives no named reason; keep existing numbers
+    /// fixed.
+    /// </summary>
+    [DataContract]
+    public enum FullBackupReason
+    {
+        [EnumMember]
+        None = 0,
+        [EnumMember]
+        First = 1,
+        [EnumMember]
+        DeltaRollOver = 2,
+        [EnumMember]
+        SizeDecrease = 4,
+        [EnumMember]
+        CompSettingsChange = 6,
+        [EnumMember]
+        UpgradeForced = 7
+    }
+}

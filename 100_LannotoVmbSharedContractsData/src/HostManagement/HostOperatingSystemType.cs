@@ -1,0 +1,57 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Vmb.SharedContracts.Data.HostManagement
+{
+    /// <summary>
+    /// Numbers are grouped with gaps: Windows 10 to 16, vSphere from 50 by major and minor version
+    /// (VSphere67 is 67), and Proxmox83 is 10803.
+    /// </summary>
+    [DataContract]
+    public enum HostOperatingSystemType
+    {
+        [EnumMember]
+        Unknown = 0,
+        [EnumMember]
+        Unknown1 = 1,
+        [EnumMember]
+        Unknown2 = 2,
+        [EnumMember]
+        WindowsClient = 10,
+        [EnumMember]
+        UnsupportedWindowsServer = 11,
+        [EnumMember]
+        WindowsServer2008R2 = 12,
+        [EnumMember]
+        WindowsServer2012 = 13,
+        [EnumMember]
+        WindowsServer2012R2 = 14,
+        [EnumMember]
+        WindowsServer2016 = 15,
+        [EnumMember]
+        WindowsServerBuild1709 = 16,
+        [EnumMember]
+        VSphere50 = 50,
+        [EnumMember]
+        VSphere51 = 51,
+        [EnumMember]
+        VSphere55 = 55,
+        [EnumMember]
+        VSphere60 = 60,
+        [EnumMember]
+        VSphere65 = 65,
+        [EnumMember]
+        VSphere67 = 67,
+        [EnumMember]
+        VSphere70 = 70,
+        [EnumMember]
+        VSphere80 = 80,
+        [EnumMember]
+        VSphere90 = 90,
+        /// <summary>
+        /// This value falls far outside the vSphere range, so no range check meant for vSphere
+        /// numbers matches it.
+        /// </summary>
+        [EnumMember]
+        Proxmox83 = 10803
+    }
+}

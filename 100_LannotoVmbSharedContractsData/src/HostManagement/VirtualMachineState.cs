@@ -1,0 +1,29 @@
+namespace Lannoto.Vmb.SharedContracts.Data.HostManagement
+{
+    /// <summary>
+    /// Virtual machine state
+    /// </summary>
+    public enum VirtualMachineState
+    {
+        /// <summary>
+        /// Saved
+        /// </summary>
+        Saved,
+        /// <summary>
+        /// Turned off
+        /// </summary>
+        TurnedOff,
+        /// <summary>
+        /// Turned on
+        /// </summary>
+        Running,
+        /// <summary>
+        /// Error state
+        /// </summary>
+        ErrorState,
+        /// <summary>
+        /// Starting
+        /// </summary>
+        Starting
+    }
+}

@@ -1,0 +1,58 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Vmb.SharedContracts.Data.Jobs
+{
+    /// <summary>
+    /// The members are not in numeric order (SimulateBackup is 6) and 4 and 13 are unused; compare
+    /// and store by number, never by position.
+    /// </summary>
+    [DataContract]
+    public enum JobOperationType
+    {
+        [EnumMember]
+        Unknown = 0,
+        [EnumMember]
+        Backup = 1,
+        /// <summary>
+        /// Listed out of numeric order, so keep its explicit value when reordering.
+        /// </summary>
+        [EnumMember]
+        SimulateBackup = 6,
+        [EnumMember]
+        SeedToDisk = 2,
+        [EnumMember]
+        Restore = 3,
+        [EnumMember]
+        Migrate = 5,
+        [EnumMember]
+        OffsiteBackup = 7,
+        [EnumMember]
+        SecondaryRemoteRestore = 8,
+        [EnumMember]
+        Verification = 9,
+        [EnumMember]
+        DedupRebuild = 10,
+        [EnumMember]
+        InstantBoot = 11,
+        [EnumMember]
+        SeedImport = 12,
+        [EnumMember]
+        BackupLocationOptimization = 14,
+        [EnumMember]
+        DiskRestore = 15,
+        [EnumMember]
+        RetentionCleanup = 16,
+        [EnumMember]
+        HostDisconnected = 17,
+        [EnumMember]
+        ConfigBackup = 18,
+        [EnumMember]
+        Replication = 19,
+        [EnumMember]
+        ReplicationImport = 20,
+        [EnumMember]
+        AOSConfigBackup = 21,
+        [EnumMember]
+        FreeSpaceWizard = 22
+    }
+}

@@ -1,0 +1,29 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Vmb.SharedContracts.Data.Jobs
+{
+    /// <summary>
+    /// None is 0, so a plain operation has no sub-type.
+    /// </summary>
+    [DataContract]
+    public enum JobSubOperationType
+    {
+        [EnumMember]
+        None = 0,
+
+        [EnumMember]
+        SandboxRestore = 1,
+
+        [EnumMember]
+        ReverseSeed = 2,
+
+        [EnumMember]
+        ReplicationAdd = 3,
+
+        [EnumMember]
+        ReplicationAttach = 4,
+
+        [EnumMember]
+        CrossPlatform = 5,
+    }
+}

@@ -1,0 +1,12 @@
+namespace Lannoto.Vmb.SharedContracts.Data.Jobs.OperationRetrospective
+{
+    /// <summary>
+    /// Holds no data; it exists as a known subtype of the base retrospective.
+    /// </summary>
+    public class DataVerificationRetrospective : BaseOperationRetrospective
+    {
+        public DataVerificationRetrospective() : base()
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Lannoto.Vmb.SharedContracts.Data.Licensing
+{
+    /// <summary>
+    /// Not a data contract; Unknown is 0.
+    /// </summary>
+    public enum EndUserSubscriptionType
+    {
+        Unknown = 0,
+        Rentevan = 1
+    }
+}

@@ -1,0 +1,18 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Vmb.SharedContracts.Data.Licensing
+{
+    /// <summary>
+    /// Values start at 1, so 0 matches no action.
+    /// </summary>
+    [DataContract]
+    public enum ProductPollingActionType
+    {
+        [EnumMember]
+        Install = 1,
+        [EnumMember]
+        Activation = 2,
+        [EnumMember]
+        Reactivate = 3
+    }
+}

@@ -1,0 +1,15 @@
+namespace Lannoto.Vmb.SharedContracts.Data.Licensing
+{
+    /// <summary>
+    /// Not a data contract; Unknown is 0.
+    /// </summary>
+    public enum SubscriptionStatus
+    {
+        Unknown = 0,
+        Active = 1,
+        Expired = 2,
+        OversubscribedWarning = 3,
+        OversubscribedError = 4,
+        Blacklisted = 5
+    }
+}

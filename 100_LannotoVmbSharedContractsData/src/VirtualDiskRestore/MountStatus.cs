@@ -1,0 +1,12 @@
+namespace Lannoto.Vmb.SharedContracts.Data.VirtualDiskRestore
+{
+    /// <summary>
+    /// Not a data contract; Mounting is 0 and the default.
+    /// </summary>
+    public enum MountStatus
+    {
+        Mounting,
+        Mounted,
+        Failed
+    }
+}

@@ -1,0 +1,20 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Store.Contracts
+{
+    /// <summary>
+    /// Unknown (0) is the default for an unset value.
+    /// </summary>
+    [DataContract]
+    public enum CdpBackupType
+    { 
+        [EnumMember]
+        Unknown = 0,
+
+        [EnumMember]
+        Milestone = 1,
+
+        [EnumMember]
+        Interim = 2,
+    }
+}

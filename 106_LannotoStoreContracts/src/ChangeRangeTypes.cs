@@ -1,0 +1,12 @@
+namespace Lannoto.Store.Contracts
+{
+    /// <summary>
+    /// Origin of the change ranges; None means no ranges are used.
+    /// </summary>
+    public enum ChangeRangeTypes
+    {
+        None = 0,
+        Cbt = 1,
+        ActiveAreas = 2,
+    }
+}

@@ -1,0 +1,14 @@
+namespace Lannoto.Store.Contracts
+{
+    /// <summary>
+    /// The values are implicit, so new members should be added at the end.
+    /// </summary>
+    public enum GroundLayerOperationStatus
+    {
+        InProgress,
+        Success,
+        Fail,
+        Warning,
+        Postponed
+    }
+}

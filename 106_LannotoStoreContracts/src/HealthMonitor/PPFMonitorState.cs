@@ -1,0 +1,12 @@
+namespace Lannoto.Store.Contracts.HealthMonitor
+{
+    /// <summary>
+    /// Scan state a PPF is in for the health monitor.
+    /// </summary>
+    public enum PPFMonitorState
+    {
+        Default,
+        AwaitingFullScan,
+        AwaitingScan
+    }
+}

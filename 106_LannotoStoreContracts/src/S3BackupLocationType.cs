@@ -1,0 +1,22 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Store.Contracts
+{
+    /// <summary>
+    /// Explicit values are serialized; keep them stable when adding providers.
+    /// </summary>
+    [DataContract]
+    public enum S3BackupLocationType
+    {
+        [EnumMember]
+        AWS = 0,
+        [EnumMember]
+        Wasabi = 1,
+        [EnumMember]
+        MinIO = 2,
+        [EnumMember]
+        BackBlaze = 3,
+        [EnumMember]
+        ImpossibleCloud = 4
+    }
+}

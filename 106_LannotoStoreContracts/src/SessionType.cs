@@ -1,0 +1,15 @@
+namespace Lannoto.Store.Contracts
+{
+	/// <summary>
+	/// The kind of session; used to pick concurrency settings.
+	/// </summary>
+	public enum SessionType 
+	{
+		Backup,
+		Restore,
+		Maintenance,
+		RealmManagement,
+		BackupLocationManagement,
+		DeleteEntity
+	}
+}

@@ -1,0 +1,104 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.Serialization;
+using Lannoto.Common.Tracing.Formatters;
+
+namespace Lannoto.Contracts.Data.Messages
+{
+    /// <summary>
+    /// One message line: a resource key or raw text plus its format parameters.
+    /// </summary>
+    [DataContract]
+    public class ErrorMessageItem : IRenderableAsProperties
+    {
+        #region properties
+
+        [DataMember]
+        public bool SystemError { get; set; }
+
+        [DataMember]
+        public string ErrorCode { get; set; }
+
+        [DataMember]
+        public List<string> ErrorParameters { get; set; }
+
+        [DataMember]
+        public bool TopLevelItem { get; set; }
+
+        [DataMember]
+        public string ErrorInfoType { get; set; }
+
+        #endregion properties
+
+        #region methods
+
+        /// <summary>
+        /// A null parameter list becomes empty so Clone and renderers can enumerate it without
+        /// checks.
+        /// </summary>
+        public ErrorMessageItem(string errorCode, bool systemError = false, List<string> errorParameters = null, string errorInfoType = null)
+        {
+            ErrorCode = errorCode;
+            SystemError = systemError;
+            ErrorParameters = errorParameters ?? new List<string>();
+            TopLevelItem = false;
+            ErrorInfoType = errorInfoType;
+        }
+
+        public ErrorMessageItem Clone()
+        {
+            // ToList copies the parameters so the clone does not share the list.
+            return new ErrorMessageItem(ErrorCode, SystemError, ErrorParameters.ToList(), ErrorInfoType)
+            {
+                TopLevelItem = TopLevelItem,
+            };
+        }
+
+        public void RenderTo(IDictionary<string, object> props)
+        {
+            props["SystemError"] = SystemError;
+            props["ErrorCode"] = ErrorCode;
+            props["ErrorParameters"] = ErrorParameters;
+            props["TopLevelItem"] = TopLevelItem;
+            props["ErrorInfoType"] = ErrorInfoType;
+        }
+
+        #endregion methods
+    }
+
+    #region enums
+    /// <summary>
+    /// Values are serialized as numbers; the gap before 50 keeps later types apart, and existing
+    /// values must not be renumbered.
+    /// </summary>
+    public enum ErrorMessageOperationType
+    {
+        Default = 0,
+        BackupError,
+        RestoreError,
+        OffsiteCopyError,
+        OffsiteRestoreError,
+        RetentionError,
+        RollbackError,
+        VerificationError,
+        RemoteExecutorError,
+        WcfCommunicationError,
+        DedupRebuildError,
+        InstantBootError,
+        ReverseSeedError,
+        SeedImportError,
+        DataVerificationError,
+        RdfOptimizationError,
+        DiskRestoreError,
+        HostDisconnectedError,
+        ConfigBackupError,
+        ReplicationError,
+        ReplicationImportError,
+        AOSConfigBackupError,
+        ReplicationBootError = 50,
+        ReplicationMakeLiveError = 51,
+        ReplicationSwitchOffError = 52,
+    }
+    #endregion enums
+
+}

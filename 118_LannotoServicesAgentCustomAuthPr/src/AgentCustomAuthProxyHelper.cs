@@ -1,0 +1,126 @@
+using Lannoto.Contracts.Interfaces.CredentialManagement;
+using Lannoto.Contracts.Interfaces.Logging;
+using Lannoto.Contracts.Interfaces.Managers;
+using Lannoto.Contracts.Interfaces.Proxy;
+using System;
+using System.Reflection;
+using System.Security.Authentication;
+using System.ServiceModel;
+using System.ServiceModel.Security;
+using Lannoto.Contracts.Data.Services;
+
+namespace Lannoto.Services.Agent.CustomAuth.Proxy
+{
+    public class AgentCustomAuthProxyHelper<T> : IProxyHelper<T>
+    {
+        private readonly IServiceClientManager clientManager;
+        private readonly IServiceCredentialManagement serviceCredentialManagement;
+        private readonly IConnectionManager connectionManager;
+        private readonly ILogProvider logProvider;
+
+        public AgentCustomAuthProxyHelper(IServiceCredentialManagement serviceCredentialManagement, IConnectionManager connectionManager, ILogProvider logProvider = null)
+        {
+            if (serviceCredentialManagement == null)
+            {
+                throw new ArgumentNullException("serviceCredentialManagement");
+            }
+            if (connectionManager == null)
+            {
+                throw new ArgumentNullException("connectionManager");
+            }
+            this.serviceCredentialManagement = serviceCredentialManagement;
+            this.connectionManager = connectionManager;
+            this.logProvider = logProvider;
+            this.clientManager = new AgentCustomAuthClientManager(logProvider);
+        }
+
+        public void OpenConnection(IServiceConnectionDetails connectionDetails, OpenConnectionDelegate<T> doWork, string channelFactoryGuid = null, ServiceTimeoutType timeoutType = ServiceTimeoutType.Medium, bool skipErrorLogging = false)
+        {
+            IClientChannel proxy = null;
+            ChannelFactory<T> channelFactory = null;
+
+            try
+            {
+                if (connectionDetails == null)
+                {
+                    return;
+                }
+
+                channelFactory = this.clientManager.GetChannelFactory<T>(connectionDetails, timeoutType);
+
+                proxy = (IClientChannel)channelFactory.CreateChannel();
+
+                proxy.Open();
+                doWork.Invoke((T)proxy);
+                proxy.Close();
+            }
+            catch (CommunicationException ce)
+            {
+                if (proxy != null)
+                {
+                    proxy.Abort();
+                }
+
+                this.logProvider?.Trace(this.logProvider?.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), ce);
+
+                var faultException = ce.InnerException as FaultException;
+                if (faultException != null)
+                {
+                    var fex = faultException;
+                    if (fex.Message.Equals("Incorrect Vellarel Username or Password", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        try
+                        {
+                            this.logProvider?.Trace(this.logProvider?.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), "Incorrect Agent Username and Password. Deleting Backup Agent Two Way Session Data");
+                            serviceCredentialManagement.DeleteBackupAgentTwoWaySessionData();
+
+                            this.logProvider?.Trace(this.logProvider?.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), "Incorrect Agent Username and Password. Removing the in memory Connection Details");
+                            connectionManager.Load();
+                        }
+                        catch (Exception e)
+                        {
+                            this.logProvider?.Trace(this.logProvider?.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), "Incorrect Agent Username and Password.", e);
+                        }
+
+                        throw new AuthenticationException("ALTERR_BACKUPAGENTPROXY_001", ce);
+                    }
+
+                    if (fex.Code.SubCode.Name.Equals("InvalidSecurity", StringComparison.OrdinalIgnoreCase))
+                    {
+                        throw new MessageSecurityException("ALTERR_BACKUPAGENTPROXY_002", ce);
+                    }
+
+                    throw;
+                }
+
+                throw;
+            }
+            catch (TimeoutException ex)
+            {
+                if (proxy != null)
+                {
+                    proxy.Abort();
+                }
+
+                this.logProvider?.Trace(this.logProvider?.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), ex);
+
+                throw;
+            }
+            catch (Exception e)
+            {
+                if (proxy != null)
+                {
+                    proxy.Abort();
+                }
+
+                this.logProvider?.Trace(this.logProvider?.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), e);
+
+                throw;
+            }
+            finally
+            {
+                clientManager.SafelyDisposeChannelFactory(channelFactory, proxy, out var disposedProperly);
+            }
+        }
+    }
+}

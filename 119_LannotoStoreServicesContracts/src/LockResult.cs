@@ -1,0 +1,27 @@
+using Lannoto.Common.Error;
+using System.Runtime.Serialization;
+
+namespace Lannoto.Store.Services.Contracts
+{
+    [DataContract]
+    public class LockResult
+    {
+        [DataMember]
+        public ErrorInfo ErrorInfo;
+
+        bool _success;
+        [DataMember]
+        public bool Success
+        {
+            // Reports success only when the stored flag is set and no ErrorInfo is attached, so an
+            // error always overrides the flag.
+            get { return _success && ErrorInfo ==null; }
+            set { _success = value; }
+        }
+
+        public static implicit operator bool(LockResult result)
+        {
+            return result.Success;
+        }
+    }
+}

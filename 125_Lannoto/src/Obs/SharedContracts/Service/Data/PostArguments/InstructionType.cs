@@ -1,0 +1,63 @@
+using System;
+using System.Runtime.Serialization;
+
+#pragma warning disable 1591
+namespace Lannoto.Obs.SharedContracts.Service.Data.PostArguments
+{
+	/// <summary>
+	/// Values cross the wire, so existing numbers must not change; 5 is not used.
+	/// </summary>
+	[DataContract]
+	[Serializable]
+	public enum InstructionType
+	{
+		[EnumMember]
+		Default = 0,
+
+		[EnumMember]
+		GetRestoreData = 1,
+
+		[EnumMember]
+		AsyncResponse = 2,
+
+		[EnumMember]
+		FailedOperation = 3,
+
+		[EnumMember]
+		KeepAlive = 4,
+
+		[EnumMember]
+		UpdateResult = 6,
+
+		[EnumMember]
+		Abort = 7,
+
+		[EnumMember]
+		IsV7MigrateRequired = 8,
+
+		[EnumMember]
+		SendKey = 9,
+
+		[EnumMember]
+		V7MigrationProgressRequest = 10,
+
+		[EnumMember]
+		IsBackupInitialisedState = 11,
+
+		[EnumMember]
+		RebuildProgress = 12,
+
+		[EnumMember]
+		OperationProgress = 13,
+
+		[EnumMember]
+		StartDataVerification = 14,
+
+		[EnumMember]
+		GetAllConfigIds = 15,
+
+		[EnumMember]
+		GetConfig = 16,
+	}
+}
+#pragma warning restore 1591

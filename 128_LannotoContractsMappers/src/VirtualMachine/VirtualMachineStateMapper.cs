@@ -1,0 +1,100 @@
+using System;
+using Lannoto.Vmb.SharedContracts.Data.Cdp;
+
+namespace Lannoto.Contracts.Mappers.VirtualMachine
+{
+    /// <summary>
+    /// Maps continuous-backup frequency and app-consistency settings to minutes, text and time
+    /// spans.
+    /// </summary>
+    public static class VirtualMachineStateMapper
+    {
+
+        /// <summary>
+        /// Returns minutes, for example FourHours gives 240. An unknown value falls back to 15, the
+        /// same as FifteenMinutes.
+        /// </summary>
+        public static int ToCdpFrequency(this CdpMaxFrequency cdpMaxFrequency)
+        {
+            switch (cdpMaxFrequency)
+            {
+                case CdpMaxFrequency.FiveMinutes:
+                    return 5;
+                case CdpMaxFrequency.FifteenMinutes:
+                    return 15;
+                case CdpMaxFrequency.ThirtyMinutes:
+                    return 30;
+                case CdpMaxFrequency.OneHour:
+                    return 60;
+                case CdpMaxFrequency.FourHours:
+                    return 240;
+                case CdpMaxFrequency.EightHours:
+                    return 480;
+                case CdpMaxFrequency.TwelveHours:
+                    return 720;
+                default:
+                    return 15;
+            }
+        }
+
+        /// <summary>
+        /// The text for an unknown value matches FifteenMinutes, so it stays in step with the
+        /// default of ToCdpFrequency.
+        /// </summary>
+        public static string ToCdpVerboseString(this CdpMaxFrequency cdpMaxFrequency)
+        {
+            switch (cdpMaxFrequency)
+            {
+                case CdpMaxFrequency.FiveMinutes:
+                    return "Backup Every Five Minutes";
+                case CdpMaxFrequency.FifteenMinutes:
+                    return "Backup Every Fifteen Minutes";
+                case CdpMaxFrequency.ThirtyMinutes:
+                    return "Backup Every Thirty Minutes";
+                case CdpMaxFrequency.OneHour:
+                    return "Backup Every Hour";
+                case CdpMaxFrequency.FourHours:
+                    return "Backup Every Four Hours";
+                case CdpMaxFrequency.EightHours:
+                    return "Every Eight Hours";
+                case CdpMaxFrequency.TwelveHours:
+                    return "Every Twelve Hours";
+                default:
+                    return "Backup Every Fifteen Minutes";
+            }
+        }
+
+        /// <summary>
+        /// Returns minutes, for example Daily gives 1440 (24 x 60). None and unknown values give
+        /// 60.
+        /// </summary>
+        public static int ToMilestoneFreqencyInMinutes(this CdpAppConsistency cdpAppConsistency)
+        {
+            switch (cdpAppConsistency)
+            {
+                case CdpAppConsistency.FifteenMinutes:
+                    return 15;
+                case CdpAppConsistency.Hourly:
+                    return 60;
+                case CdpAppConsistency.FourHourly:
+                    return 240;
+                case CdpAppConsistency.Daily:
+                    return 1440;
+                default:
+                    return 60;
+            }
+        }
+
+        /// <summary>
+        /// None is checked before conversion because ToMilestoneFreqencyInMinutes would turn it
+        /// into 60. Here it becomes TimeSpan.MaxValue, so no milestone interval is ever reached.
+        /// </summary>
+        public static TimeSpan ToTimeSpanMilestoneFreqency(this CdpAppConsistency cdpAppConsistency)
+        {
+            return cdpAppConsistency == CdpAppConsistency.None
+                ? TimeSpan.MaxValue
+                : TimeSpan.FromMinutes(cdpAppConsistency.ToMilestoneFreqencyInMinutes());
+        }
+
+    }
+}

@@ -1,0 +1,133 @@
+using Lannoto.Common.Castle.Facilities.TypedFactory;
+using Lannoto.Store.Contracts;
+using Lannoto.Store.Contracts.Interfaces;
+using Lannoto.Store.Contracts.OptionSupport;
+using Lannoto.Store.Foundation.Contracts;
+using Lannoto.Store.Foundation.Contracts.Factories;
+using Lannoto.Store.Foundation.Contracts.HealthMonitor;
+using Lannoto.Store.Kernel;
+using Castle.Facilities.TypedFactory;
+using Castle.MicroKernel;
+using Castle.MicroKernel.Registration;
+using Castle.MicroKernel.SubSystems.Configuration;
+using Castle.Windsor;
+
+namespace Lannoto.Store.Foundation.Providers.IOC
+{
+	/// <summary>
+	/// Registers folder-medium storage components; the StorageMedium.Folder property lets the typed
+	/// factories choose these over other media.
+	/// </summary>
+	public class FactoryInstaller : IWindsorInstaller
+	{
+		public void Install(IWindsorContainer container, IConfigurationStore store)
+		{
+			// The factory picks a store from the storage medium of the BackupLocation it is given.
+			container.Register(Component.For<IStoreFactory>()
+				.AsFactory(x => x.SelectedWith(IOCUtils.ForBackupLocationMedium()))
+				.LifestyleSingleton(),
+
+			// IStore provider
+				Component
+					.For<IStore>()
+					.ImplementedBy<FolderStore>()
+					.LifestyleScoped()
+					.DynamicParameters((IKernel kernel, Arguments args) =>
+					{
+						// The basket is resolved only to read the session context, and the
+						// returned delegate releases it when the store is released.
+						var basket = kernel.Resolve<IBasket>();
+						var sessionContext = basket.GetItem<SessionContext>();
+						// This cast assumes the session descriptor is realm-scoped; any other
+						// descriptor throws.
+						var descriptor = (RealmSessionOperationDescriptor)sessionContext.SessionDescriptor;
+						args[typeof(RealmSessionOperationDescriptor)] = descriptor;
+						args.AddNamed("storageMedium", descriptor.Location.BackupLocationType.GetStorageMedium());
+						return k => k.ReleaseComponent(basket);
+					})
+					.ExtendedProperties(Property.ForKey(typeof(StorageMedium)).Is(StorageMedium.Folder)),
+
+				// ILocalFolderProvider
+				Component
+					.For<ILocalFolderProvider>()
+					.ImplementedBy<LocalFolderProvider>()
+					.LifestyleScoped()
+					.DynamicParameters((IKernel kernel, Arguments args) =>
+						{
+							var basket = kernel.Resolve<IBasket>();
+							var sessionContext = basket.GetItem<SessionContext>();
+							var descriptor = (RealmSessionOperationDescriptor)sessionContext.SessionDescriptor;
+							args.AddNamed("realmId", descriptor.RealmId);
+							return k => k.ReleaseComponent(basket);
+						}),
+				Component
+					.For<ILocalFolderProvider>()
+					.ImplementedBy<LocalFolderProvider>()
+					.LifestyleScoped()
+					.DynamicParameters((IKernel kernel, Arguments args) =>
+						{
+							var basket = kernel.Resolve<IBasket>();
+							var sessionContext = basket.GetItem<SessionContext>();
+							var descriptor = (RealmSessionOperationDescriptor)sessionContext.SessionDescriptor;
+							args.AddNamed("realmId", descriptor.RealmId);
+							return k => k.ReleaseComponent(basket);
+						})
+					.Named("HealthMonitorLocalFolder"),
+
+			// ILocalFolderManager
+				Component
+					.For<ILocalFolderManager, ILocalFolderCache>()
+					.LifestyleScoped()
+					.ImplementedBy<LocalFolderManager>()
+					.DynamicParameters((IKernel kernel, Arguments args) =>
+					{
+						// Both resolved components are released in finally, so they are freed even
+						// when the descriptor cast throws.
+						var backupOptions = kernel.Resolve<IBackupOptions>();
+						var basket = kernel.Resolve<IBasket>();
+						try
+						{
+							args.AddNamed("mergeInterimsSuppressCheckValidBoundaries", backupOptions.MergeInterimsSuppressCheckValidBoundaries);
+
+							var sessionContext = basket.GetItem<SessionContext>();
+							// This manager needs an entity-scoped session descriptor, unlike the
+							// realm-scoped stores.
+							var descriptor = (EntitySessionOperationDescriptor)sessionContext.SessionDescriptor;
+
+							args[typeof(SessionContext)] = sessionContext;
+							args[typeof(EntityIdentifier)] = descriptor.Entity;
+						}
+						finally
+						{
+							kernel.ReleaseComponent(basket);
+							kernel.ReleaseComponent(backupOptions);
+						}
+					})
+					.Named("LocalFolderManager"),
+
+			// IBlockManager
+				Component
+				.For<IBlockManager>()
+				.LifestyleScoped()
+				.ImplementedBy<FolderBlockManager>()
+				.DependsOn(Dependency.OnComponent(typeof(ILockProvider), "LockProvider"))
+				.ExtendedProperties(Property.ForKey(typeof(StorageMedium)).Is(StorageMedium.Folder)),
+
+			// IDataVerificationManager
+				Component
+					.For<IDataVerificationManager>()
+					.LifestyleScoped()
+					.ImplementedBy<FolderDataVerificationManager>()
+					.ExtendedProperties(Property.ForKey(typeof(StorageMedium)).Is(StorageMedium.Folder)),
+
+				Component
+					.For<IHealthMonitor>()
+					.LifestyleScoped()
+					.ImplementedBy<FolderDataVerificationManager>()
+					.ExtendedProperties(Property.ForKey(typeof(StorageMedium)).Is(StorageMedium.Folder))
+					.DependsOn(Dependency.OnComponent(typeof(ILocalFolderProvider), "HealthMonitorLocalFolder"))
+					.Named(string.Format("HealthMonitor-{0}", StorageMedium.Folder))
+				);
+		}
+	}
+}

@@ -1,0 +1,23 @@
+using Lannoto.Store.Contracts.Locations;
+using Lannoto.Store.Foundation.Contracts;
+using System;
+
+namespace Lannoto.Store.Foundation.Providers
+{
+    internal class LocalBackupLocationProvider : IBackupLocationProvider
+    {
+        readonly DriveBackupLocation backupLocation;
+
+        public LocalBackupLocationProvider(DriveBackupLocation backupLocation)
+        {
+            this.backupLocation = backupLocation;
+        }
+        public long GetFreeSpace(out long totalSpace)
+        {
+            // Reports unlimited total and free space, so a free-space check never blocks a local
+            // location.
+            totalSpace = Int64.MaxValue;
+            return Int64.MaxValue;
+        }
+    }
+}

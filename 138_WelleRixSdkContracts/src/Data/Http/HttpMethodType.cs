@@ -1,0 +1,13 @@
+namespace WelleRix.Sdk.Contracts.Data.Http
+{
+    public enum HttpMethodType
+    {
+        Get,
+
+        Post,
+
+        Put,
+
+        Delete,
+    }
+}

@@ -1,0 +1,12 @@
+namespace WelleRix.Sdk.Contracts.Enums.Results
+{
+    /// <summary>
+    /// Order matters: Info, then Warning, then Critical, with values 0, 1 and 2.
+    /// </summary>
+    public enum ErrorSeverity
+    {
+        Info,
+        Warning,
+        Critical
+    }
+}

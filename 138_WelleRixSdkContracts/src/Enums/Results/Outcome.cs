@@ -1,0 +1,11 @@
+namespace WelleRix.Sdk.Contracts.Enums.Results
+{
+    public enum Outcome
+    {
+        Successful,
+
+        Warning,
+
+        Failed
+    }
+}

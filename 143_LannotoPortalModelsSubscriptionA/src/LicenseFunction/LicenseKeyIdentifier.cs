@@ -1,0 +1,12 @@
+namespace Lannoto.PortalModels.SubscriptionApi.LicenseFunction
+{
+    public class LicenseKeyIdentifier
+    {
+        public string UniqueID { get; set; }
+
+        /// <summary>
+        /// Edition is a string here, not the RentevanEditions enum.
+        /// </summary>
+        public string LicenseEdition { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Lannoto.PortalModels.SubscriptionApi.TypeClasses
+{
+    /// <summary>
+    /// Unk is 0, so an unset field reads as Unk.
+    /// </summary>
+    public enum EnumCustomerEntityType
+    {
+        Unk = 0,
+        Alt = 1,
+        Hor = 2
+    }
+}

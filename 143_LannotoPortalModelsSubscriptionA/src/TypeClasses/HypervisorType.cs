@@ -1,0 +1,14 @@
+namespace Lannoto.PortalModels.SubscriptionApi.TypeClasses
+{
+    /// <summary>
+    /// Unset fields read as Unknown (0); new members need a fresh number.
+    /// </summary>
+    public enum HypervisorType
+    {
+        Unknown = 0,
+        HyperV = 1,
+        VMWare = 2,
+        Mixed = 3,
+        Proxmox = 4
+    }
+}

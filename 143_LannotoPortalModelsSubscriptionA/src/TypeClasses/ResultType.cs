@@ -1,0 +1,9 @@
+namespace Lannoto.PortalModels.SubscriptionApi.TypeClasses
+{
+    /// <summary>
+    /// Declares no members, so an instance carries no data.
+    /// </summary>
+    public class ResultType
+    {
+    }
+}

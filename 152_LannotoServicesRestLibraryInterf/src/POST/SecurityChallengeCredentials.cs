@@ -1,0 +1,14 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Services.Rest.Library.Interface.POST
+{
+	/// <summary>
+	/// Adds a decryption key to the login fields of the base class.
+	/// </summary>
+	[DataContract]
+	public class SecurityChallengeCredentials : UserLoginCredentials
+	{
+		[DataMember]
+		public string DecryptionKey { get; set; }
+	}
+}

@@ -1,0 +1,28 @@
+using System;
+
+using Lannoto.Contracts.Interfaces.Proxy;
+
+namespace Lannoto.Services.BackupAgent.Proxy
+{
+    public class BackupAgentConnectionTimeouts : IServiceConnectionTimeouts
+    {
+        public BackupAgentConnectionTimeouts(TimeSpan open, TimeSpan close, TimeSpan send, TimeSpan receive, TimeSpan inactivity)
+        {
+            OpenTimeout = open;
+            CloseTimeout = close;
+            SendTimeout = send;
+            ReceiveTimeout = receive;
+            InactivityTimeout = inactivity;
+        }
+
+        public TimeSpan OpenTimeout { get; set; }
+
+        public TimeSpan CloseTimeout { get; set; }
+
+        public TimeSpan SendTimeout { get; set; }
+
+        public TimeSpan ReceiveTimeout { get; set; }
+
+        public TimeSpan InactivityTimeout { get; set; }
+    }
+}

@@ -1,0 +1,87 @@
+using System;
+using System.Reflection;
+using System.Security.Authentication;
+using System.ServiceModel;
+using System.ServiceModel.Security;
+
+using Lannoto.Contracts.Data.Services;
+using Lannoto.Contracts.Interfaces.Logging;
+using Lannoto.Contracts.Interfaces.Proxy;
+
+namespace Lannoto.Services.BackupAgent.Proxy
+{
+    public class BackupAgentProxyHelper<T> : IProxyHelper<T>
+    {
+        private readonly IServiceClientManager clientManager;
+        private readonly ILogProvider logProvider;
+
+        public BackupAgentProxyHelper(ILogProvider logProvider = null)
+        {
+            this.logProvider = logProvider;
+            clientManager = new BackupAgentClientManager(logProvider);
+        }
+
+        public void OpenConnection(IServiceConnectionDetails connectionDetails, OpenConnectionDelegate<T> doWork, string channelFactoryGuid = null, ServiceTimeoutType timeoutType = ServiceTimeoutType.MEDIUM, bool skipErrorLogging = false)
+        {  
+            IClientChannel channelProxy = null;
+            ChannelFactory<T> channelFactory = null;
+
+            try
+            {
+                channelFactory = clientManager.GetChannelFactory<T>(connectionDetails, timeoutType);
+                channelProxy = (IClientChannel)channelFactory.CreateChannel();
+
+                if (channelProxy == null)
+                {
+                    return;
+                }
+
+                channelProxy.Open();
+
+                doWork((T)channelProxy);
+
+                channelProxy.Close();
+            }
+            catch (CommunicationException ex)
+            {
+                channelProxy?.Abort();
+                logProvider?.Trace(
+                    logProvider?.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), ex);
+                FaultException faultException = ex.InnerException as FaultException;
+                if (faultException != null)
+                {
+                    FaultException fe = faultException;
+
+                    if (faultException.Message.Equals(ProxyException.IncorrectLannotoUsernameOrPassword))
+                    {
+                        throw new AuthenticationException("VELVOLOR_BACKUPAGENTPROXY_001", ex);
+                    }
+
+                    if (fe.Code.SubCode.Name.Equals("InvalidSecurity", StringComparison.OrdinalIgnoreCase))
+                    {
+                        throw new MessageSecurityException("VELVOLOR_BACKUPAGENTPROXY_002", ex);
+                    }
+                }
+                throw;
+            }
+            catch (TimeoutException ex)
+            {
+                channelProxy?.Abort();
+                logProvider?.Trace(
+                    logProvider?.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), ex);
+                throw;
+            }
+            catch (Exception ex)
+            {
+                channelProxy?.Abort();
+                logProvider?.Trace(
+                    logProvider?.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), ex);
+                throw;
+            }
+            finally
+            {
+                clientManager.SafelyDisposeChannelFactory(channelFactory, channelProxy, out _);
+            }
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Lannoto.Store.Foundation.Providers.Common
+{
+    /// <summary>
+    /// Selects how a location is healed; the member order fixes the underlying values.
+    /// </summary>
+    public enum HealingMode
+    {
+        SeparateLifetime,
+        ContinuedLifetime,
+    }
+}

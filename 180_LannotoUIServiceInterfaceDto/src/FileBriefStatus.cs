@@ -1,0 +1,17 @@
+using System.Runtime.Serialization;
+
+// ReSharper disable once CheckNamespace
+namespace Lannoto.UI.Service.Interface.Dto
+{
+	/// <summary>
+	/// Outcome recorded for a single file in a backup.
+	/// </summary>
+	[DataContract]
+	public enum FileBriefStatus {
+
+        Successful,
+        Skipped,
+        Error
+    }
+
+}

@@ -1,0 +1,73 @@
+namespace Lannoto.Providers.FileLevelRestore.AsyncOperations
+{
+    using System;
+    using System.Reflection;
+
+    using Lannoto.Contracts.Data.Messages;
+    using Lannoto.Contracts.Interfaces.Logging;
+
+    /// <summary>
+    /// Lists directories in the specified filesystem.
+    /// </summary>
+    internal class ListDirectoriesOperation : Operation
+    {
+        /// <summary>
+        /// Path to directories.
+        /// </summary>
+        private readonly string path;
+
+        /// <summary>
+        /// Initializes a new instance of the ListDirectoriesOperation class.
+        /// </summary>
+        /// <param name="logger">Logger to trace back any error.</param>
+        /// <param name="fileSystem">Source filesystem.</param>
+        /// <param name="path">Path to directories.</param>
+        public ListDirectoriesOperation(ILogProvider logger, FileLevelRestoreFileSystem fileSystem, string path) : base(logger, fileSystem)
+        {
+            this.path = path;
+        }
+
+        /// <summary>
+        /// This is where the work is being done
+        /// </summary>
+        public override void Run()
+        {
+            Action action = () =>
+            {
+                try
+                {
+                    // Listing runs outside the lock; only adding results and marking completion
+                    // are guarded.
+                    string[] dirs = this.FileSystem.ListDirectories(this.path);
+
+                    lock (this.StatusLock)
+                    {
+                        foreach (string dir in dirs)
+                        {
+                            this.Results.AddLast(dir);
+                        }
+
+                        // A listing has no measurable steps, so progress jumps straight from -1/-1
+                        // to 1/1.
+                        this.CurrentProgress = 1;
+                        this.MaxProgress = 1;
+                        // Set after the results are added, in the same lock, so a poller that sees
+                        // completion also sees every entry.
+                        this.IsComplete = true;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    this.Logger.Trace(MethodBase.GetCurrentMethod().Name, "An exception occured while asyncronously the directories in: " + this.path, ex);
+                    // On failure the flags are set without the lock; Results stay empty and
+                    // ErrorMessage carries the exception.
+                    this.IsComplete = true;
+                    this.ErrorMessage = new ErrorMessage();
+                    this.ErrorMessage.BuildFromException(DateTime.Now, ex);
+                }
+            };
+
+            action.BeginInvoke(action.EndInvoke, null);
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace Lannoto.Providers.OffsiteServer.Client.ProxyHelpers
+{
+    public delegate void UiOpenConnectionDelegate<T>(T proxy);
+}

@@ -1,0 +1,12 @@
+namespace Lannoto.Services.Agent.Worker.Helpers
+{
+    /// <summary>
+    /// How the UI reacts to an error, from an in-page alert up to logging out.
+    /// </summary>
+    public enum ErrorDisplayType
+    {
+        PageAlert,
+        AttemptReconnect,
+        LogOut
+    }
+}

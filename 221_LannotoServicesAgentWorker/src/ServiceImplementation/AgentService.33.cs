@@ -1,0 +1,1085 @@
+using Lannoto.Common.Triggers.Logic.Data;
+using Lannoto.Contracts.Data.BackupAgents;
+using Lannoto.Contracts.Data.Enums;
+using Lannoto.Contracts.Data.Enums.Extensions;
+using Lannoto.Contracts.Data.FileLevelRestore;
+using Lannoto.Contracts.Data.HostManagement;
+using Lannoto.Contracts.Data.Installers;
+using Lannoto.Contracts.Data.Jobs;
+using Lannoto.Contracts.Data.Licensing;
+using Lannoto.Contracts.Data.LocalDrive;
+using Lannoto.Contracts.Data.Reports;
+using Lannoto.Contracts.Data.Services;
+using Lannoto.Contracts.Data.Updater;
+using Lannoto.Contracts.Data.VSS;
+using Lannoto.Contracts.Data.Webhooks;
+using Lannoto.Contracts.Instructions.InstructionResponse.MspClient;
+using Lannoto.Contracts.Interfaces.Logging;
+using Lannoto.Contracts.Mappers;
+using Lannoto.Contracts.MspClient.Instructions.Data;
+using Lannoto.MspClient.Proxy;
+using Lannoto.Providers.TracingLogProvider;
+using Lannoto.Resources.Strings;
+using Lannoto.Services.Agent.Interface;
+using Lannoto.Services.Agent.Interface.Exceptions;
+using Lannoto.Services.Agent.Worker.CrossCutting;
+using Lannoto.Services.Agent.Worker.CrossCutting.Crypto;
+using Lannoto.Services.Agent.Worker.CrossCutting.Interface;
+using Microsoft.Storage.SblConsumerProxies;
+using Lannoto.Common.Tracing.Services.Trace.Constants;
+using Lannoto.Providers.Config;
+using Lannoto.Providers.Config.Overrides;
+using Lannoto.Providers.MspClient.Helpers;
+using Lannoto.Services.Agent.Interface.Data;
+using Lannoto.Vmb.Contracts.Licensing;
+using Lannoto.Vmb.SharedContracts.Data.Config;
+using Lannoto.Vmb.SharedContracts.Data.Jobs;
+using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
+using Lannoto.Vmb.SharedContracts.Data.Licensing;
+using Lannoto.Services.Agent.Interface.Exceptions.Webhook;
+using Lannoto.Services.BackupAgent.Interface;
+using Lannoto.Services.BackupAgent.Interface.Exceptions;
+using Microsoft.Owin.Cors;
+using Microsoft.Owin.Hosting;
+using Newtonsoft.Json;
+using Owin;
+using System;
+using System.Collections.Generic;
+using System.Collections.Concurrent;
+using System.Configuration;
+using System.ServiceModel;
+using System.Text;
+using System.Net.Http;
+using System.Net.Http.Formatting;
+using System.Web.Http;
+using Lannoto.Services.Agent.Interface.Exceptions.AgentUpdate;
+using Lannoto.Services.Agent.Interface.Exceptions.BackupAgentUpdate;
+using Lannoto.VMB.Contracts.Exceptions.BackupAgentUpdate;
+using ConfigurationManager = Lannoto.Providers.Config.ConfigurationManager;
+using System.Security.Cryptography.X509Certificates;
+using Lannoto.Contracts.Data.Exceptions.Agent;
+using Lannoto.Contracts.Data.Exceptions.Authentication;
+using Lannoto.Constants.Extensions;
+using Lannoto.Contracts.Data.Notifications;
+using Lannoto.Contracts.Data.Overrides;
+using Lannoto.Contracts.Data.SystemMessages;
+using Lannoto.Contracts.Data.VMBExchangeManagement;
+using Lannoto.Contracts.Data.VssPoisons;
+using Lannoto.Providers.Encryption.Extensions;
+using Lannoto.Providers.ErrorReport.Client;
+using Lannoto.Providers.ErrorReport.Data;
+using Lannoto.Providers.Exchange;
+using Lannoto.Providers.History;
+using Lannoto.Providers.Models.LocalDrive;
+using Lannoto.Providers.Models.Licensing;
+using Lannoto.Providers.OffsiteServer;
+using Lannoto.Providers.OffsiteServer.Client;
+using Lannoto.Providers.OffsiteServer.Data;
+using Lannoto.Providers.ProfileMigration;
+using Lannoto.Providers.Proxmox;
+using Lannoto.Providers.Proxmox.Exceptions;
+using Lannoto.Providers.Proxmox.Installers;
+using Lannoto.Providers.Proxmox.PluginMigration;
+using Lannoto.Providers.HyperV;
+using Lannoto.Providers.SblClient;
+using Lannoto.Providers.SblStore;
+using Lannoto.Providers.Ssh.Exceptions;
+using Lannoto.Providers.Support;
+using Lannoto.Resources.Strings.Exceptions;
+using Lannoto.Services.Agent.Interface.Data.FileLevelRestoreIdentifier;
+using Lannoto.Services.BackupAgent.Interface.Results;
+using Lannoto.Store.Operation.Genesis;
+using Lannoto.Store.Operations.Genesis;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using Microsoft.Storage.SblConsumerProxies.Common.Exceptions.SblDriverExceptions;
+using Microsoft.Storage.SblConsumerProxies.Ports;
+using Microsoft.Storage.SblConsumerProxies.Common.Interfaces;
+using Microsoft.Storage.SblConsumerProxies.Common.Constants;
+using Microsoft.Storage.SblConsumerProxies.DataStructures;
+using Microsoft.Storage.SblConsumerProxies.Common.Exceptions;
+using System.Web;
+using WelleRix.Contracts.Dto.Instructions;
+using WelleRix.Contracts.Dto.InstructionType.Restores;
+using WelleRix.Contracts.Dto.InstructionResponses;
+using WelleRix.Contracts.Dto.InstructionClientRequirements;
+using WelleRix.Contracts.Dto;
+using WelleRix.Contracts.Dto.Data;
+using ClusterConfigurationManager = Lannoto.Providers.Config.ClusterConfigurationManager;
+
+namespace Lannoto.Services.Agent.Worker.ServiceImplementation
+{
+    /// <summary>
+    /// Represents the Backup Agent service interface. This is the entry point for a Backup Agent.
+    /// </summary>
+    public partial class AgentService : IAgentService, IAgentConnectivity, IAgentConfiguration, IAgentInstallers, IAgentCharts, IAgentCallbacks, IAgentLicensing, IAgentVirtualMachineSummary, IAgentHostEnvironment, IAgentErrorHistory, IAgentErrorReport, IAgentHistory, IAgentDriveManagement, IAgentExchangeItemLevelRestore, IAgentReports, IAgentInstantBoot, IAgentNotifications, IAgentMspLink, IAgentJobManagement, IAgentItemLevelRestore, IAgentFileSystem, IAgentActivity, IAgentRestoreOperations, IAgentMaintenance, IAgentCentralMonitoringConsole, IAgentDataVerification, IAgentReplication, IAgentProxySettings, IAgentProfileMigration
+    {
+        #region Item Level Restore
+
+        public ServiceReturn<Tuple<string, FileTimePair, bool, bool, VdInfo>> ItemLevelRestoreListVirtualDisks(string sessionToken, string restoreFromBackupLocation, string restoreAdditionalInformation, string path, DateTime timestamp, string password, bool encrypted)
+        {
+            // Callers that do not pass a host type get HyperV.
+            return ItemLevelRestoreListVirtualDisks(sessionToken, restoreFromBackupLocation, restoreAdditionalInformation, path, timestamp, password, encrypted, HostType.HyperV);
+        }
+
+        public ServiceReturn<Tuple<string, FileTimePair, bool, bool, VdInfo>> ItemLevelRestoreListVirtualDisks(string sessionToken, string restoreFromBackupLocation, string restoreAdditionalInformation, string path, DateTime timestamp, string password, bool encrypted, HostType hostType)
+        {
+            // The location string is converted with AsEnum before the V7 call; customer, cluster
+            // and VM system ids are passed as null.
+            return ItemLevelRestoreListVirtualDisksV7(sessionToken, restoreFromBackupLocation.AsEnum<Vmb.SharedContracts.Data.Config.BackupLocation>(), restoreAdditionalInformation, path, timestamp, password, encrypted, hostType, null, null, null);
+        }
+
+        /// <summary>
+        /// Lists the virtual disks of a backup through the backup agent. The agent's status is
+        /// returned as is, and the disk list from the out parameter is not copied into the result.
+        /// </summary>
+        public ServiceReturn<Tuple<string, FileTimePair, bool, bool, VdInfo>> ItemLevelRestoreListVirtualDisksV7(string sessionToken, BackupLocation restoreFromLocation, string restoreAdditionalInformation, string path, DateTime timestamp, string password, bool encrypted, HostType hostType, string customerId, string clusterId, string vmSystemId)
+        {
+            try
+            {
+                ServiceReturn res = default;
+                List<VirtualDiskInfo> backupAgentVirtualDisks = default;
+                // The lambda captures res so the agent's ServiceReturn can leave the proxy
+                // callback; the string names the operation for CallSubAgentService.
+                CallSubAgentService<IBackupAgentItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+	                res = serviceProxy.ItemLevelRestoreListVirtualDisksV7(sessionToken, restoreFromLocation, restoreAdditionalInformation, path, timestamp, password, encrypted, out backupAgentVirtualDisks, hostType, customerId, clusterId, vmSystemId);
+                }, "ItemLevelRestoreListVirtualDisks");
+                return res;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                // A transport failure reaching the backup agent is reported as the agent being
+                // unavailable, naming the machine from the backup agent endpoint configuration,
+                // rather than as a failed listing.
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+                string str = _MachineStrings.GetString("STR_ERROR_LIST_VIRTUAL_DISKS_FULL");
+                string resourceName = "STR_ERROR_LIST_VIRTUAL_DISKS_FULL";
+                // Contract faults are rethrown unchanged so the caller keeps the original fault;
+                // only other exceptions go through the service-exception path below.
+                if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+                {
+                    throw;
+                }
+                ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+                // RethrowServiceException receives an error ServiceReturn built from the exception
+                // message; the bare throw after it rethrows the original exception if that call
+                // returns.
+                RethrowServiceException(ex2, serviceReturn);
+                throw;
+            }
+        }
+
+        public ServiceReturn<string> ItemLevelRestoreOpenVirtualDisk(string sessionToken, BackupLocation restoreFromLocation, string restoreAdditionalInformation, string path, DateTime timestamp, string password, string directory, bool encrypted, HostType hostType)
+        {
+            // Forwards with null customer, cluster and VM system ids.
+            return ItemLevelRestoreOpenVirtualDiskV7(sessionToken, restoreFromLocation, restoreAdditionalInformation, path, timestamp, password, directory, encrypted, hostType, null, null, null);
+        }
+
+        /// <summary>
+        /// Opens a backed-up virtual disk on the agent and returns the id the agent assigns. That
+        /// id is what the partition, listing, close and end calls take as virtualDiskId.
+        /// </summary>
+        public ServiceReturn<string> ItemLevelRestoreOpenVirtualDiskV7(string sessionToken, BackupLocation restoreFromLocation, string restoreAdditionalInformation, string path, DateTime timestamp, string password, string directory, bool encrypted, HostType hostType, string customerId, string clusterId, string vmSystemId)
+        {
+            try
+            {
+                ServiceReturn res = default;
+                string backupAgentOpenedVirtualDiskId = default;
+                CallSubAgentService<IBackupAgentItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+	                res = serviceProxy.ItemLevelRestoreOpenVirtualDiskV7(sessionToken, restoreFromLocation, restoreAdditionalInformation, path, timestamp, password, directory, encrypted, out backupAgentOpenedVirtualDiskId, hostType, customerId, clusterId, vmSystemId);
+                }, "ItemLevelRestoreOpenVirtualDisk");
+                ServiceReturn<string> serviceReturn2 = default(ServiceReturn<string>);
+                // SetError copies the agent's status and error details into the typed result.
+                serviceReturn2.SetError(res);
+                // The disk id is attached only on success, so an error result never carries a disk
+                // id.
+                if (serviceReturn2.ReturnStatus == ReturnStatus.Success)
+                {
+                    serviceReturn2.ReturnedValue = backupAgentOpenedVirtualDiskId;
+                }
+                return serviceReturn2;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_RESTORE_OPEN_VHD_FULL");
+	            string resourceName = "STR_ERROR_RESTORE_OPEN_VHD_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn);
+	            throw;
+            }
+        }
+
+        /// <summary>
+        /// Closes a disk opened by ItemLevelRestoreOpenVirtualDiskV7; virtualDiskId is the id that
+        /// call returned.
+        /// </summary>
+        public ServiceReturn ItemLevelRestoreCloseVirtualDisk(string sessionToken, string virtualDiskId)
+        {
+            try
+            {
+                ServiceReturn res = default;
+                bool backupAgentIsClosed = default;
+                CallSubAgentService<IBackupAgentItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+	                res = serviceProxy.ItemLevelRestoreCloseVirtualDisk(sessionToken, virtualDiskId, out backupAgentIsClosed);
+                }, "ItemLevelRestoreCloseVirtualDisk");
+                return res;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_RESTORE_CLOSE_VHD_FULL");
+	            string resourceName = "STR_ERROR_RESTORE_CLOSE_VHD_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn);
+	            throw;
+            }
+        }
+
+        /// <summary>
+        /// Lists the partitions the agent reports as valid on an opened disk; only the agent's
+        /// status is returned.
+        /// </summary>
+        public ServiceReturn<List<PartitionInfo>> ItemLevelRestoreListValidPartitions(string sessionToken, string virtualDiskId)
+        {
+            try
+            {
+                ServiceReturn res = default;
+                List<PartitionInfo> backupAgentPartitions = default;
+                CallSubAgentService<IBackupAgentItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+	                res = serviceProxy.ItemLevelRestoreListValidPartitions(sessionToken, virtualDiskId, out backupAgentPartitions);
+                }, "ItemLevelRestoreListValidPartitions");
+                return res;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_RESTORE_LIST_PARTITIONS_FULL");
+	            string resourceName = "STR_ERROR_RESTORE_LIST_PARTITIONS_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn);
+	            throw;
+            }
+        }
+
+        /// <summary>
+        /// Opens one partition of an opened disk; partitionNumber is expected to come from
+        /// ItemLevelRestoreListValidPartitions.
+        /// </summary>
+        public ServiceReturn<FileLevelRestoreOpenPartitionResult> ItemLevelRestoreOpenPartition(string sessionToken, string virtualDiskId, int partitionNumber)
+        {
+            try
+            {
+                ServiceReturn res = default;
+                FileLevelRestoreOpenPartitionResult backupAgentIsOpened = default;
+                CallSubAgentService<IBackupAgentItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+	                res = serviceProxy.ItemLevelRestoreOpenPartition(sessionToken, virtualDiskId, partitionNumber, out backupAgentIsOpened);
+                }, "ItemLevelRestoreOpenPartition");
+                return res;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_RESTORE_OPEN_PARTITIONS_FULL");
+	            string resourceName = "STR_ERROR_RESTORE_OPEN_PARTITIONS_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn);
+	            throw;
+            }
+        }
+
+        /// <summary>
+        /// Closes a partition opened by ItemLevelRestoreOpenPartition for the same disk id and
+        /// number.
+        /// </summary>
+        public ServiceReturn ItemLevelRestoreClosePartition(string sessionToken, string virtualDiskId, int partitionNumber)
+        {
+            try
+            {
+                ServiceReturn res = default;
+                bool backupAgentIsClosed = default;
+                CallSubAgentService<IBackupAgentItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+	                res = serviceProxy.ItemLevelRestoreClosePartition(sessionToken, virtualDiskId, partitionNumber, out backupAgentIsClosed);
+                }, "ItemLevelRestoreClosePartition");
+                return res;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_RESTORE_CLOSE_PARTITIONS_FULL");
+	            string resourceName = "STR_ERROR_RESTORE_CLOSE_PARTITIONS_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn);
+	            throw;
+            }
+        }
+
+        /// <summary>
+        /// Asks the agent to list the files of a directory; as the name says, the listing runs on
+        /// the agent side, and this returns only the status of the request.
+        /// </summary>
+        public ServiceReturn ItemLevelRestoreListFilesAsync(string sessionToken, string virtualDiskId, string directoryPath)
+        {
+            try
+            {
+                ServiceReturn res = default;
+                bool backupAgentSuccess = default;
+                CallSubAgentService<IBackupAgentItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+	                res = serviceProxy.ItemLevelRestoreListFilesAsync(sessionToken, virtualDiskId, directoryPath, out backupAgentSuccess);
+                }, "ItemLevelRestoreListFilesAsync");
+                ServiceReturn<FileLevelRestoreDirectoryResult> serviceReturn2 = default(ServiceReturn<FileLevelRestoreDirectoryResult>);
+                // Only the status and error details are copied; the typed wrapper carries no
+                // directory result.
+                serviceReturn2.SetError(res);
+                return serviceReturn2;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_RESTORE_LIST_FILES_FULL");
+	            string resourceName = "STR_ERROR_RESTORE_LIST_FILES_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn);
+	            throw;
+            }
+        }
+
+        /// <summary>
+        /// Same as ItemLevelRestoreListFilesAsync, but for subdirectories of directoryPath.
+        /// </summary>
+        public ServiceReturn ItemLevelRestoreListDirectoriesAsync(string sessionToken, string virtualDiskId, string directoryPath)
+        {
+            try
+            {
+                ServiceReturn res = default;
+                bool backupAgentSuccess = default;
+                CallSubAgentService<IBackupAgentItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+	                res = serviceProxy.ItemLevelRestoreListDirectoriesAsync(sessionToken, virtualDiskId, directoryPath, out backupAgentSuccess);
+                }, "ItemLevelRestoreListDirectoriesAsync");
+                ServiceReturn<FileLevelRestoreDirectoryResult> serviceReturn2 = default(ServiceReturn<FileLevelRestoreDirectoryResult>);
+                serviceReturn2.SetError(res);
+                return serviceReturn2;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_RESTORE_LIST_DIRS_FULL");
+	            string resourceName = "STR_ERROR_RESTORE_LIST_DIRS_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn);
+	            throw;
+            }
+        }
+
+        /// <summary>
+        /// Ends the restore operation on the agent for an opened disk.
+        /// </summary>
+        public ServiceReturn ItemLevelRestoreEndOperation(string sessionToken, string virtualDiskId)
+        {
+            try
+            {
+                ServiceReturn res = default;
+                bool backupAgentSuccess = default;
+                CallSubAgentService<IBackupAgentItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+	                res = serviceProxy.ItemLevelRestoreEndOperation(sessionToken, virtualDiskId, out backupAgentSuccess);
+                }, "ItemLevelRestoreEndOperation");
+                return res;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_RESTORE_END_OPERATION_FULL");
+	            string resourceName = "STR_ERROR_RESTORE_END_OPERATION_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn);
+	            throw;
+            }
+        }
+
+        /// <summary>
+        /// Fetches the agent's results for the disk's restore operation; only the status is
+        /// returned.
+        /// </summary>
+        public ServiceReturn ItemLevelRestoreGetResults(string sessionToken, string virtualDiskId)
+        {
+            try
+            {
+                ServiceReturn res = default;
+                FileLevelRestoreResult backupAgentIlrRes = default;
+                CallSubAgentService<IBackupAgentItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+	                res = serviceProxy.ItemLevelRestoreGetResults(sessionToken, virtualDiskId, out backupAgentIlrRes);
+                }, "ItemLevelRestoreGetResults");
+                return res;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_RESTORE_GET_ILR_RESULTS_FULL");
+	            string resourceName = "STR_ERROR_RESTORE_GET_ILR_RESULTS_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn);
+	            throw;
+            }
+        }
+
+        /// <summary>
+        /// Extracts files chosen by the ruleset to dest; the unc domain, user name and password are
+        /// passed to the agent for that destination. This call takes no session token.
+        /// </summary>
+        public ServiceReturn ItemLevelRestoreExtractRuleset(string virtualDiskId, SortedList<string, bool> ruleset, string dest, string uncDomain, string uncUsername, string uncPassword)
+        {
+            try
+            {
+                ServiceReturn res = default;
+                bool backupAgentSuccess = default;
+                CallSubAgentService<IBackupAgentItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+	                res = serviceProxy.ItemLevelRestoreExtractRuleset(virtualDiskId, ruleset, dest, uncDomain, uncUsername, uncPassword, out backupAgentSuccess);
+                }, "ItemLevelRestoreExtractRuleset");
+                return res;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            // Unlike the other item-level calls, this message comes from the return strings
+	            // rather than the machine strings.
+	            string str = _ReturnStrings.GetString("STR_ERROR_RESTORE_EXTRACT_RULESET_FAILED");
+	            string resourceName = "STR_ERROR_RESTORE_EXTRACT_RULESET_FAILED";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn);
+	            throw;
+            }
+        }
+        #endregion
+
+        #region Exchange level restore (EXRESTO_01)
+
+        /// <summary>
+        /// Mail-item calls below relay to the backup agent's Exchange item-level restore interface,
+        /// keyed by the Exchange session token from ExchangeItemLevelRestoreInitializeStreamV7.
+        /// </summary>
+        public ServiceReturn<List<BackupAgentInfo>> ExchangeItemLevelRestoreRequestPreviewItems(string sessionToken, string n, Guid exchangeSessionToken)
+        {
+            try
+            {
+                ServiceReturn serviceReturn = default(ServiceReturn);
+                // The local result starts as success and is replaced by whatever the agent
+                // returns.
+                serviceReturn = serviceReturn.SetOperationSuccess();
+                bool subAgentSuccess = default(bool);
+                CallSubAgentService<IBackupAgentExchangeItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+                    serviceReturn = serviceProxy.ExchangeItemLevelRestoreRequestPreviewItems(sessionToken, n, out subAgentSuccess, exchangeSessionToken);
+                });
+                ServiceReturn<List<BackupAgentInfo>> serviceReturn2 = default(ServiceReturn<List<BackupAgentInfo>>);
+                // The agent's status and error details are copied into the typed result; the value
+                // starts as null for error results.
+                serviceReturn2.SetError(serviceReturn);
+                serviceReturn2.ReturnedValue = null;
+                // On success the returned value is a new, empty list.
+                if (serviceReturn2.ReturnStatus == ReturnStatus.Success)
+                {
+                    List<BackupAgentInfo> list = new List<BackupAgentInfo>();
+                    List<BackupAgentInfo> list2 = list;
+                    serviceReturn2.ReturnedValue = list2;
+                }
+                return serviceReturn2;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_REQUEST_PREVIEW_ITEMS_FULL");
+	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_REQUEST_PREVIEW_ITEMS_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn3);
+	            throw;
+            }
+        }
+
+        /// <summary>
+        /// Requests the child nodes of nodeId from the agent for the given Exchange session.
+        /// </summary>
+        public ServiceReturn<List<BackupAgentInfo>> ExchangeItemLevelRestoreRequestTreeSubNodes(string sessionToken, string nodeId, Guid exchangeSessionToken)
+        {
+            try
+            {
+                ServiceReturn serviceReturn = default(ServiceReturn);
+                serviceReturn = serviceReturn.SetOperationSuccess();
+                bool subAgentSuccess = default(bool);
+                CallSubAgentService<IBackupAgentExchangeItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+                    serviceReturn = serviceProxy.ExchangeItemLevelRestoreRequestTreeSubNodes(sessionToken, nodeId, out subAgentSuccess, exchangeSessionToken);
+                });
+                ServiceReturn<List<BackupAgentInfo>> serviceReturn2 = default(ServiceReturn<List<BackupAgentInfo>>);
+                serviceReturn2.SetError(serviceReturn);
+                serviceReturn2.ReturnedValue = null;
+                if (serviceReturn2.ReturnStatus == ReturnStatus.Success)
+                {
+                    List<BackupAgentInfo> list = new List<BackupAgentInfo>();
+                    List<BackupAgentInfo> list2 = list;
+                    serviceReturn2.ReturnedValue = list2;
+                }
+                return serviceReturn2;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_REQUEST_TREE_SUBNODES_FULL");
+	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_REQUEST_TREE_SUBNODES_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn3);
+	            throw;
+            }
+        }
+
+        /// <summary>
+        /// Fetches up to max tree nodes after lastAcknowledgement from the agent.
+        /// </summary>
+        public ServiceReturn<List<BackupAgentInfo>> ExchangeItemLevelRestoreRetrieveTreeNodes(string sessionToken, int max, long lastAcknowledgement, Guid exchangeSessionToken)
+        {
+            try
+            {
+                ServiceReturn serviceReturn = default(ServiceReturn);
+                serviceReturn = serviceReturn.SetOperationSuccess();
+                long subAgentNewAcknowledgement = default(long);
+                List<ExchangeTreeNode> subAgentExchangeTreeNodeList = default(List<ExchangeTreeNode>);
+                CallSubAgentService<IBackupAgentExchangeItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+                    serviceReturn = serviceProxy.ExchangeItemLevelRestoreRetrieveTreeNodes(sessionToken, max, lastAcknowledgement, out subAgentNewAcknowledgement, out subAgentExchangeTreeNodeList, exchangeSessionToken);
+                });
+                ServiceReturn<List<BackupAgentInfo>> serviceReturn2 = default(ServiceReturn<List<BackupAgentInfo>>);
+                serviceReturn2.SetError(serviceReturn);
+                serviceReturn2.ReturnedValue = null;
+                if (serviceReturn2.ReturnStatus == ReturnStatus.Success)
+                {
+                    List<BackupAgentInfo> list = new List<BackupAgentInfo>();
+                    List<BackupAgentInfo> list2 = list;
+                    serviceReturn2.ReturnedValue = list2;
+                }
+                return serviceReturn2;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_RETRIEVE_TREE_NODES_FULL");
+	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_RETRIEVE_TREE_NODES_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn3);
+	            throw;
+            }
+        }
+
+        /// <summary>
+        /// Asks the agent to extract the item at path; the returned value is always null.
+        /// </summary>
+        public ServiceReturn<BackupAgentInfo> ExchangeItemLevelRestoreExtract(string sessionToken, string path, Guid exchangeSessionToken)
+        {
+            try
+            {
+                ServiceReturn serviceReturn = default(ServiceReturn);
+                serviceReturn = serviceReturn.SetOperationSuccess();
+                bool subAgentSuccess = default(bool);
+                CallSubAgentService<IBackupAgentExchangeItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+                    serviceReturn = serviceProxy.ExchangeItemLevelRestoreExtract(sessionToken, path, out subAgentSuccess, exchangeSessionToken);
+                });
+                ServiceReturn<BackupAgentInfo> serviceReturn2 = default(ServiceReturn<BackupAgentInfo>);
+                serviceReturn2.SetError(serviceReturn);
+                serviceReturn2.ReturnedValue = null;
+                return serviceReturn2;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_EXTRACT_FULL");
+	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_EXTRACT_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn3);
+	            throw;
+            }
+        }
+
+        /// <summary>
+        /// Requests the full mail item identified by e; the returned value is always null.
+        /// </summary>
+        public ServiceReturn<BackupAgentInfo> ExchangeItemLevelRestoreGetFullEmail(string sessionToken, ExchangeItemID e, Guid exchangeSessionToken)
+        {
+            try
+            {
+                ServiceReturn serviceReturn = default(ServiceReturn);
+                serviceReturn = serviceReturn.SetOperationSuccess();
+                ExchangeEmail subAgentExchangeEmail = default(ExchangeEmail);
+                CallSubAgentService<IBackupAgentExchangeItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+                    serviceReturn = serviceProxy.ExchangeItemLevelRestoreGetFullEmail(sessionToken, e, out subAgentExchangeEmail, exchangeSessionToken);
+                });
+                ServiceReturn<BackupAgentInfo> serviceReturn2 = default(ServiceReturn<BackupAgentInfo>);
+                serviceReturn2.SetError(serviceReturn);
+                serviceReturn2.ReturnedValue = null;
+                return serviceReturn2;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_FULL_EMAIL_FULL");
+	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_FULL_EMAIL_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn3);
+	            throw;
+            }
+        }
+
+        /// <summary>
+        /// Queries extraction progress; only the status and error details reach the caller.
+        /// </summary>
+        public ServiceReturn<BackupAgentInfo> ExchangeItemLevelRestoreGetExtractionProgress(string sessionToken, Guid exchangeSessionToken)
+        {
+            try
+            {
+                ServiceReturn serviceReturn = default(ServiceReturn);
+                serviceReturn = serviceReturn.SetOperationSuccess();
+                ExchangeExtractionProgress subAgentExchangeExtractionProgress = default(ExchangeExtractionProgress);
+                CallSubAgentService<IBackupAgentExchangeItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+                    serviceReturn = serviceProxy.ExchangeItemLevelRestoreGetExtractionProgress(sessionToken, out subAgentExchangeExtractionProgress, exchangeSessionToken);
+                });
+                ServiceReturn<BackupAgentInfo> serviceReturn2 = default(ServiceReturn<BackupAgentInfo>);
+                serviceReturn2.SetError(serviceReturn);
+                serviceReturn2.ReturnedValue = null;
+                return serviceReturn2;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_GET_EXTRACTION_PROGRESS_FULL");
+	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_GET_EXTRACTION_PROGRESS_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn3);
+	            throw;
+            }
+        }
+
+        /// <summary>
+        /// Cancels a running extraction for the Exchange session.
+        /// </summary>
+        public ServiceReturn<BackupAgentInfo> ExchangeItemLevelRestoreCancelExtraction(string sessionToken, Guid exchangeSessionToken)
+        {
+            try
+            {
+                ServiceReturn serviceReturn = default(ServiceReturn);
+                serviceReturn = serviceReturn.SetOperationSuccess();
+                bool subAgentSuccess = default(bool);
+                CallSubAgentService<IBackupAgentExchangeItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+                    serviceReturn = serviceProxy.ExchangeItemLevelRestoreCancelExtraction(sessionToken, out subAgentSuccess, exchangeSessionToken);
+                });
+                ServiceReturn<BackupAgentInfo> serviceReturn2 = default(ServiceReturn<BackupAgentInfo>);
+                serviceReturn2.SetError(serviceReturn);
+                serviceReturn2.ReturnedValue = null;
+                return serviceReturn2;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_CANCEL_EXTRACTION_FULL");
+	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_CANCEL_EXTRACTION_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn3);
+	            throw;
+            }
+        }
+
+        /// <summary>
+        /// Callers without a location get BackupLocation.RealLocation.
+        /// </summary>
+        public ServiceReturn<BackupAgentInfo> ExchangeItemLevelRestoreInitializeStream(string sessionToken, string restoreAdditionalInformation, string vmSystemGuid, string backupDrivePath, DateTime timestamp, string edbLocation, bool encrypted, string password, HostType hostType, string customerId, string clusterId)
+        {
+            return ExchangeItemLevelRestoreInitializeStreamV7(sessionToken, restoreAdditionalInformation, vmSystemGuid, backupDrivePath, timestamp, edbLocation, encrypted, password, hostType, BackupLocation.RealLocation, customerId, clusterId);
+        }
+
+        /// <summary>
+        /// Opens a mail database stream on the agent and hands back the Exchange session token the
+        /// other mail calls need.
+        /// </summary>
+        public ServiceReturn<BackupAgentInfo> ExchangeItemLevelRestoreInitializeStreamV7(string sessionToken, string restoreAdditionalInformation, string vmSystemGuid, string backupDrivePath, DateTime timestamp, string edbLocation, bool encrypted, string password, HostType hostType, BackupLocation backupLocation, string customerId, string clusterId)
+        {
+            try
+            {
+                // The token starts as Guid.Empty and keeps that value unless the agent call sets
+                // it.
+                Guid token = default(Guid);
+                ServiceReturn serviceReturn = default(ServiceReturn);
+                serviceReturn = serviceReturn.SetOperationSuccess();
+                CallSubAgentService<IBackupAgentExchangeItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+                    serviceReturn = serviceProxy.ExchangeItemLevelRestoreInitializeStreamV7(sessionToken, restoreAdditionalInformation, vmSystemGuid, backupDrivePath, timestamp, edbLocation, encrypted, password, hostType, backupLocation, customerId, clusterId, out token);
+                });
+                ServiceReturn<BackupAgentInfo> serviceReturn2 = default(ServiceReturn<BackupAgentInfo>);
+                serviceReturn2.SetError(serviceReturn);
+                ServiceReturn<BackupAgentInfo> serviceReturn3 = serviceReturn2;
+                // The token is copied onto the result whatever the status, so on failure callers
+                // can see Guid.Empty.
+                serviceReturn3.ExchangeBackupToken = token;
+                serviceReturn3.ReturnedValue = null;
+                return serviceReturn3;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_INITIALIZE_STREAM_FULL");
+	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_INITIALIZE_STREAM_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn4 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn4);
+	            throw;
+            }
+        }
+
+        /// <summary>
+        /// Resets the agent's Exchange restore state for the session token; no Exchange session
+        /// token is passed.
+        /// </summary>
+        public ServiceReturn<BackupAgentInfo> ExchangeItemLevelRestoreReset(string sessionToken)
+        {
+            try
+            {
+                ServiceReturn serviceReturn = default(ServiceReturn);
+                serviceReturn = serviceReturn.SetOperationSuccess();
+                bool subAgentSuccess = default(bool);
+                CallSubAgentService<IBackupAgentExchangeItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+                    serviceReturn = serviceProxy.ExchangeItemLevelRestoreReset(sessionToken, out subAgentSuccess);
+                });
+                ServiceReturn<BackupAgentInfo> serviceReturn2 = default(ServiceReturn<BackupAgentInfo>);
+                serviceReturn2.SetError(serviceReturn);
+                serviceReturn2.ReturnedValue = null;
+                return serviceReturn2;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_RESET_FULL");
+	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_RESET_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn3);
+	            throw;
+            }
+        }
+
+        /// <summary>
+        /// Disposes the agent's Exchange restore state for the session token.
+        /// </summary>
+        public ServiceReturn<BackupAgentInfo> ExchangeItemLevelRestoreDispose(string sessionToken)
+        {
+            try
+            {
+                ServiceReturn serviceReturn = default(ServiceReturn);
+                serviceReturn = serviceReturn.SetOperationSuccess();
+                bool subAgentSuccess = default(bool);
+                CallSubAgentService<IBackupAgentExchangeItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+                    serviceReturn = serviceProxy.ExchangeItemLevelRestoreDispose(sessionToken, out subAgentSuccess);
+                });
+                ServiceReturn<BackupAgentInfo> serviceReturn2 = default(ServiceReturn<BackupAgentInfo>);
+                serviceReturn2.SetError(serviceReturn);
+                serviceReturn2.ReturnedValue = null;
+                return serviceReturn2;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_DISPOSE_FULL");
+	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_DISPOSE_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn3);
+	            throw;
+            }
+        }
+
+        /// <summary>
+        /// Requests the subfolders of nodeId; the returned value is always null.
+        /// </summary>
+        public ServiceReturn<BackupAgentInfo> GetExchangeSubfolders(string sessionToken, string nodeId, Guid exchangeSessionToken)
+        {
+            try
+            {
+                List<ExchangeTreeNode> subAgentExchangeTreeNodeList = default(List<ExchangeTreeNode>);
+                ServiceReturn serviceReturn = default(ServiceReturn);
+                serviceReturn = serviceReturn.SetOperationSuccess();
+                CallSubAgentService<IBackupAgentExchangeItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+                    serviceReturn = serviceProxy.GetExchangeSubfolders(sessionToken, nodeId, exchangeSessionToken, out subAgentExchangeTreeNodeList);
+                });
+                ServiceReturn<BackupAgentInfo> serviceReturn2 = default(ServiceReturn<BackupAgentInfo>);
+                serviceReturn2.SetError(serviceReturn);
+                serviceReturn2.ReturnedValue = null;
+                return serviceReturn2;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_GET_CHILDREN_FOR_NODE_FULL");
+	            string resourceName = "STR_ERROR_GET_CHILDREN_FOR_NODE_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn3);
+	            throw;
+            }
+        }
+
+        /// <summary>
+        /// Only the agent's status is copied here; error details and the count are not passed on.
+        /// </summary>
+        public ServiceReturn<BackupAgentInfo> ExchangeGetCurrentMailboxCount(string sessionToken, Guid exchangeSessionToken)
+        {
+            try
+            {
+                ServiceReturn serviceReturn = default(ServiceReturn);
+                serviceReturn = serviceReturn.SetOperationSuccess();
+                int subAgentCurrentMailboxCount = default(int);
+                CallSubAgentService<IBackupAgentExchangeItemLevelRestore>(delegate (IBackupAgentService serviceProxy)
+                {
+                    serviceReturn = serviceProxy.ExchangeItemLevelRestoreGetCurrentMailboxCount(sessionToken, exchangeSessionToken, out subAgentCurrentMailboxCount);
+                });
+                return new ServiceReturn<BackupAgentInfo> { ReturnStatus = serviceReturn.ReturnStatus };
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+                throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex2)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_GET_CURRENT_MAILBOX_COUNT_FULL");
+	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_GET_CURRENT_MAILBOX_COUNT_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn2 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex2, serviceReturn2);
+	            throw;
+            }
+        }
+        #endregion
+
+        #region Connection
+
+        /// <summary>
+        /// Tests the connection to the backup agent and, on success, stores the agent's
+        /// authentication token in the configuration.
+        /// </summary>
+        public ServiceReturn<BackupAgentTestConnectionResult> TestConnection()
+        {
+            try
+            {
+	            ServiceReturn<BackupAgentTestConnectionResult> serviceReturn = default(ServiceReturn<BackupAgentTestConnectionResult>);
+	            serviceReturn = serviceReturn.SetOperationSuccess();
+	            // The backup agent configuration is read before the call so the token can be
+	            // written back to it.
+	            Contracts.Data.Config.BackupAgent backupAgent = ConfigurationManager.Configuration.BackupAgent;
+	            ServiceReturn<BackupAgentTestConnectionResult> serviceReturn2 = default(ServiceReturn<BackupAgentTestConnectionResult>);
+	            CallSubAgentService<IBackupAgentConnectivity>(delegate (IBackupAgentService proxy)
+	            {
+		            serviceReturn2 = proxy.TestConnection();
+	            }, "TestConnection");
+	            if (serviceReturn2.ReturnStatus == ReturnStatus.Success)
+	            {
+		            // A non-zero result stores the returned token; a null value or a zero result
+		            // clears it to an empty string.
+		            if (serviceReturn2.ReturnedValue != null && serviceReturn2.ReturnedValue.BackupAgentTestConnectionResult != 0)
+		            {
+			            backupAgent.AuthenticationToken = serviceReturn2.ReturnedValue.AuthenticationToken;
+		            }
+		            else
+		            {
+			            backupAgent.AuthenticationToken = "";
+		            }
+		            // Assigning the section back to the configuration is what stores the changed
+		            // token.
+		            ConfigurationManager.Configuration.BackupAgent = backupAgent;
+		            return serviceReturn2;
+	            }
+	            return serviceReturn;
+            }
+            catch (AgentVersionMismatchException)
+            {
+	            throw;
+            }
+            catch (ProxyCommunicationFailureException)
+            {
+	            // A transport failure is reported as the backup agent being unavailable.
+	            throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
+            }
+            catch (Exception ex)
+            {
+	            string str = _MachineStrings.GetString("STR_ERROR_BACKUP_AGNET_TEST_CONNECTION_FULL");
+	            string resourceName = "STR_ERROR_BACKUP_AGNET_TEST_CONNECTION_FULL";
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, str, resourceName))
+	            {
+		            throw;
+	            }
+	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, serviceReturn3);
+	            throw;
+            }
+        }
+        #endregion
+    }
+}

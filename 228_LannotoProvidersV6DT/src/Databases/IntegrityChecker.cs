@@ -1,0 +1,38 @@
+using Lannoto.Contracts.Interfaces.Logging;
+using System.Data.SQLite;
+
+namespace Lannoto.Providers.V6DT.Databases
+{
+    internal class IntegrityChecker
+    {
+        ILogProvider logger;
+        readonly string databasePath;
+
+        public IntegrityChecker(string databasePath, ILogProvider logProvider = null)
+        {
+            this.databasePath = databasePath;
+            this.logger = logProvider ?? new BlankLogProvider();
+        }
+
+        /// <summary>
+        /// Uses its own connection to the file, separate from any Delta instance.
+        /// </summary>
+        public void SqliteVerification()
+        {
+            string connectionString = string.Format(@"Data Source={0};Version=3;", databasePath);
+
+            using (SQLiteConnection dbConn = new SQLiteConnection(connectionString))
+            {
+                dbConn.ParseViaFramework = true;
+                dbConn.Open();
+                using (SQLiteCommand cmd = new SQLiteCommand(dbConn))
+                {
+                    cmd.CommandText = "PRAGMA integrity_check";
+                    // The result rows of the check are not read. Only an exception from opening
+                    // the file or running the statement reaches the caller.
+                    cmd.ExecuteNonQuery();
+                }
+            }
+        }
+    }
+}

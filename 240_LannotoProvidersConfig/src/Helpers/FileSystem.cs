@@ -1,0 +1,6 @@
+namespace Lannoto.Providers.Config.Helpers
+{
+    public static class FileSystem
+    {
+    }
+}

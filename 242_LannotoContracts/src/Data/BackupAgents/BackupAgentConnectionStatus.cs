@@ -1,0 +1,26 @@
+namespace Lannoto.Contracts.Data.BackupAgents
+{
+    /// <summary>
+    /// There is no data contract, and the values are numbered by position. Unknown = 0 is also the
+    /// default for an unset field, so keep it first.
+    /// </summary>
+    public enum BackupAgentConnectionStatus
+    {
+        Unknown,
+        
+        // Agent is managed and everything is fine
+        Success,
+
+        // No Port Data On Resolver / Timeout
+        FailedInbound,
+
+        // Unknown failure
+        Failed,
+
+        // Operator certificate not trusted, and the cert key doesnt match
+        FailedAuthentication,
+
+        // Operator certificate not trusted, but the cert key is right. Basically we know this agent
+        AlreadyManaged,
+    }
+}

@@ -1,0 +1,72 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Contracts.Data.Callbacks
+{
+    /// <summary>
+    /// This type tells the receiver which callback payload to expect. Values are matched by name,
+    /// so rename a member only together with every listener.
+    /// </summary>
+    [DataContract]
+    public enum CallbackArgumentType
+    {
+        [EnumMember]
+        ErrorMessageCallback,
+        [EnumMember]
+        DriveConnectedCallback,
+        [EnumMember]
+        DriveDisconnectedCallback,
+        [EnumMember]
+        EmailSentEventCallback,
+        [EnumMember]
+        AgentInstallProgressChangedCallback,
+        [EnumMember]
+        AgentInstalledCallback,
+        [EnumMember]
+        AgentUninstalledCallback,
+        [EnumMember]
+        BackupFolderDeleteCompletedCallback,
+        [EnumMember]
+        ResetParameters,
+        [EnumMember]
+        JobReadyCallback,
+        [EnumMember]
+        UpdateAvailable,
+        [EnumMember]
+        SplaLicenseReconnected,
+        [EnumMember]
+        ErrorReportUploadComplete,
+        [EnumMember]
+        ErrorReportCompleteCallback,
+
+        [EnumMember]
+        VssAgentInstalledCallback,
+        [EnumMember]
+        MspAgentConflict,
+        [EnumMember]
+        InstantBootCallReadyCallback,
+        [EnumMember]
+        InstantBootStatusesReadyCallback,
+        [EnumMember]
+        InstantBootShutdownCallback,
+        [EnumMember]
+        DataVerificationCorruptionDetectedCallback,
+        [EnumMember]
+        ConfigurationSyncIssueCallback,
+        /// <summary>
+        /// The payload for this value is the BackupAgentConnectionStatusCallback class of the same
+        /// name.
+        /// </summary>
+        [EnumMember]
+        BackupAgentConnectionStatusCallback,
+        [EnumMember]
+        FileConsistentByDefaultNotification,
+        [EnumMember]
+        ReplicationVmsBootStatusCallback,
+        [EnumMember]
+        ReplicationCompleteCallback,
+        [EnumMember]
+        SmaStatusCallback,
+        [EnumMember]
+        ReplicationHostConnectionStatusChanged
+    }
+}

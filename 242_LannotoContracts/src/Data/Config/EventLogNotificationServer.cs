@@ -1,0 +1,29 @@
+using Lannoto.Vmb.SharedContracts.Data.Config;
+using System.Runtime.Serialization;
+
+namespace Lannoto.Contracts.Data.Config
+{
+    /// <summary>
+    /// Event log notification target on a host.
+    /// </summary>
+    [DataContract]
+    public class EventLogNotificationServer : NotificationServer
+    {
+        [DataMember]
+        public string HostAddress { get; set; }
+
+        [DataMember]
+        public NetworkCredential HostCredential { get; set; }
+
+        public EventLogNotificationServer()
+        {
+            // Fixes the type discriminator to EventLog.
+            NotificationServerType = NotificationServerType.EventLog;
+        }
+
+        public override string ToString()
+        {
+            return HostAddress;
+        }
+    }
+}

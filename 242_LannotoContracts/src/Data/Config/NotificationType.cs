@@ -1,0 +1,17 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Contracts.Data.Config
+{
+    /// <summary>
+    /// The names match NotificationServerType member for member.
+    /// </summary>
+    [DataContract]
+    public enum NotificationType
+    {
+        [EnumMember]
+        Email,
+
+        [EnumMember]
+        EventLog,
+    }
+}

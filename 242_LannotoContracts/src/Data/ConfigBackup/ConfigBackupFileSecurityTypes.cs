@@ -1,0 +1,19 @@
+using System.Runtime.Serialization;
+using System.Xml.Serialization;
+
+namespace Lannoto.Contracts.Data.ConfigBackup
+{
+    /// <summary>
+    /// Values are sent by name, so the spelling of the last member must stay exactly as it is.
+    /// </summary>
+    [DataContract]
+    public enum ConfigBackupFileSecurityTypes
+    {
+        [EnumMember]
+        Default,
+        [EnumMember]
+        CloudSdk,
+        [EnumMember]
+        Unkown
+    }
+}

@@ -1,0 +1,24 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Contracts.Data.Controllers
+{
+    /// <summary>
+    /// Unknown (0) is the default, used for LatestBackupResult before any backup result exists.
+    /// </summary>
+    [DataContract]
+    public enum BaseResult
+    {
+        [EnumMember]
+        Unknown,
+        [EnumMember]
+        Success,
+        [EnumMember]
+        Failed,
+        [EnumMember]
+        Aborted,
+        [EnumMember]
+        InProgress,
+        [EnumMember]
+        Postponed
+    }
+}

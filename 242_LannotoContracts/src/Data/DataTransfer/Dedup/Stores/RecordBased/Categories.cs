@@ -1,0 +1,37 @@
+// ReSharper disable InconsistentNaming
+
+namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased
+{
+    /// <summary>
+    /// Category byte stored with each record; values are not in numeric order and must stay fixed
+    /// once written.
+    /// </summary>
+    public enum Categories : byte
+    {
+        /// <summary>
+        /// 0xff is the highest byte value and lies outside the assigned range 0–20.
+        /// </summary>
+        Invalid = 0xff,
+        FreeSpaceDb = 0,
+        LifetimeDb = 1,
+        MappingDb = 2,
+        VersionInfo = 3,
+        VmConfig = 4,
+        BackupData = 5,
+        RawDataFile = 6,
+        BlackBlockListDb = 7,
+        PartialMappingDb = 8,
+        InterimMappingDb = 9,
+        PartialInterimMappingDb = 16,
+        CustomFile = 18,
+        BlockSizes = 20,
+        LastSuccessfulBackup = 10,
+        LinkMaster = 11,
+        Lifespan = 12,
+        LinkMerging = 13,
+        LinkSolo = 14,
+        IntegrityCheck = 15,
+        LinkMerged = 17,
+        UnlinkAllEntityBlocks = 19
+    }
+}

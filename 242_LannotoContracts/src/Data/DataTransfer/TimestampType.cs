@@ -1,0 +1,11 @@
+namespace Lannoto.Contracts.Data.DataTransfer
+{
+    /// <summary>
+    /// This selects which of the two RestoreHistory timestamps to use.
+    /// </summary>
+    public enum TimestampType
+    {
+        OperationTimestamp,
+        VersionTimestamp
+    }
+}

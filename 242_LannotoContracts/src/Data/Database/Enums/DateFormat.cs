@@ -1,0 +1,10 @@
+namespace Lannoto.Contracts.Data.Database.Enums
+{
+    /// <summary>
+    /// This format has only one member.
+    /// </summary>
+    public enum DateFormat
+    {
+        DayMonthYearDigits
+    }
+}

@@ -1,0 +1,31 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Contracts.Data.HostManagement
+{
+    /// <summary>
+    /// Unknown (0) is distinct from None (1). Only None means no failure, so a default value does
+    /// not signal success.
+    /// </summary>
+    [DataContract]
+    public enum FailedHostConnectionReason
+    {
+        [EnumMember]
+        Unknown,
+        [EnumMember]
+        None,
+        [EnumMember]
+        NoResponse,
+        [EnumMember]
+        Error,
+        [EnumMember]
+        FailedAuthentication,
+        [EnumMember]
+        IncompatibleVersion,
+        [EnumMember]
+        FreeEsxiNotSupported,
+        [EnumMember]
+        BackupAgentDisconnected,
+        [EnumMember]
+        AlreadyManaged
+    }
+}

@@ -1,0 +1,24 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Contracts.Data.HostManagement
+{
+    /// <summary>
+    /// SubAgentNotRunning means the host can be reached but its agent service is not running.
+    /// </summary>
+    [DataContract]
+    public enum InfrastructureStatus
+    {
+        [EnumMember]
+        Unknown,
+        [EnumMember]
+        Online,
+        [EnumMember]
+        Offline,
+        [EnumMember]
+        Limited,
+        [EnumMember]
+        Busy,
+        [EnumMember]
+        SubAgentNotRunning
+    }
+}

@@ -1,0 +1,11 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Contracts.Data.HostManagement
+{
+  [DataContract]
+  public class LastOperationInfo
+  {
+    [DataMember]
+    public string JobId { get; set; }
+  }
+}

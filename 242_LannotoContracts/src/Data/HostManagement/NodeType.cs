@@ -1,0 +1,32 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Contracts.Data.HostManagement
+{
+    
+    /// <summary>
+    /// The members represent tree levels from Root down to VirtualMachine. Unknown = 0 is the unset
+    /// value.
+    /// </summary>
+    [DataContract]
+    public enum NodeType
+    {
+        [EnumMember]
+        Unknown,
+        [EnumMember]
+        VCenter,
+        [EnumMember]
+        Folder,
+        [EnumMember]
+        Datacenter,
+        [EnumMember]
+        Cluster,
+        [EnumMember]
+        Host,
+        [EnumMember]
+        VirtualMachine,
+        [EnumMember]
+        Infrastructure,
+        [EnumMember]
+        Root
+    }
+}

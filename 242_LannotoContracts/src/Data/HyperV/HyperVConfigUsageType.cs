@@ -1,0 +1,10 @@
+namespace Lannoto.Contracts.Data.HyperV
+{
+    /// <summary>
+    /// This type has a single usage value.
+    /// </summary>
+    public enum HyperVConfigUsageType
+    {
+        FileLevelRestore
+    }
+}

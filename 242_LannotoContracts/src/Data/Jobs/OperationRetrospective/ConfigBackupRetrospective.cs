@@ -1,0 +1,8 @@
+namespace Lannoto.Contracts.Data.Jobs.OperationRetrospective {
+    /// <summary>
+    /// Empty marker type, registered so it can be sent as a retrospective.
+    /// </summary>
+    public class ConfigBackupRetrospective : BaseOperationRetrospective {
+
+    }
+}

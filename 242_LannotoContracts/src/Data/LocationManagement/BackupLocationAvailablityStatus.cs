@@ -1,0 +1,78 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Contracts.Data.LocationManagement
+{
+    /// <summary>
+    /// Every value has an explicit number. Add new statuses at the end and never renumber or reuse
+    /// an existing number. Some statuses come in a generic form and a provider-specific form (Aws,
+    /// Wasabi, Azure, S3), and these are separate values, so code that checks for one form does not
+    /// match the other.
+    /// </summary>
+    [DataContract]
+    public enum BackupLocationAvailablityStatus
+    {
+        /// <summary>
+        /// Zero is the default, so a status that was never set reads as Unknown, not Connected.
+        /// </summary>
+        [EnumMember]
+        Unknown = 0, //empty value
+        [EnumMember]
+        Connected = 1,
+        [EnumMember]
+        NotConnected = 2,
+        [EnumMember]
+        IncorrectCredentials = 3,
+        [EnumMember]
+        IncorrectCredentialsAzure = 4,
+        [EnumMember]
+        IncompatibleVersion = 5,
+        [EnumMember]
+        ParentHostIsNotResponding = 6,
+        [EnumMember]
+        IncorrectCredentialsForParentHost = 7,
+        [EnumMember]
+        BucketNotFound = 8,
+        [EnumMember]
+        BucketNotFoundAws = 9,
+        [EnumMember]
+        BucketNotFoundWasabi = 10,
+        [EnumMember]
+        IncorrectBucketRegion = 11,
+        [EnumMember]
+        IncorrectBucketRegionAws = 12,
+        [EnumMember]
+        IncorrectBucketRegionWasabi = 13,
+        [EnumMember]
+        BucketVersioningEnabled = 14,
+        [EnumMember]
+        BucketVersioningEnabledAws = 15,
+        [EnumMember]
+        BucketVersioningEnabledWasabi = 16,
+        [EnumMember]
+        VersioningEnabledAzure = 17,
+        [EnumMember]
+        TimeBasedRetentionPolicyEnabledAzure = 18,
+        [EnumMember]
+        BucketVersioningEnabledButNotNeeded = 19,
+        [EnumMember]
+        CloudServerTimeDiscrepancy = 20,
+        [EnumMember]
+        IncorrectContainerName = 21,
+        [EnumMember]
+        ImmutabilitySupportDisabledAzure = 22,
+        [EnumMember]
+        MFADeleteEnabledS3 = 23,
+        [EnumMember]
+        ObjectLockingDisabledS3 = 24,
+        [EnumMember]
+        TestConnectionDeleteError = 25,
+        [EnumMember]
+        BucketLifecycleNotDefault = 26,
+        [EnumMember]
+        BucketLifecycleNotLastVersionOnly = 27,
+        [EnumMember]
+        BackblazeConnectionError = 28,
+        [EnumMember]
+        BackblazeObjectlockingEnabled = 29
+    }
+}

@@ -1,0 +1,18 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Contracts.Data.MspClient
+{
+    /// <summary>
+    /// Unknown is 0, so an unset status reads as Unknown rather than Disconnected.
+    /// </summary>
+    [DataContract]
+    public enum MspConnectionStatus
+    {
+        [EnumMember]
+        Unknown,
+        [EnumMember]
+        Disconnected,
+        [EnumMember]
+        Connected
+    }
+}

@@ -1,0 +1,18 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Contracts.Data.Vmware
+{
+    /// <summary>
+    /// HypervisorOnly is 0, so a default selection tests only the hypervisor.
+    /// </summary>
+    [DataContract]
+    public enum ConnectionsToTest
+    {
+        [EnumMember]
+        HypervisorOnly,
+        [EnumMember]
+        ManagementConsoleOnly,
+        [EnumMember]
+        ManagementConsoleAndHypervisor
+    }
+}

@@ -1,0 +1,10 @@
+namespace Lannoto.Contracts.Interfaces.FreeSpace
+{
+    /// <summary>
+    /// Reports free space for one fixed target chosen by the implementation.
+    /// </summary>
+    public interface IFreeSpaceProvider
+    {
+        long GetFreeSpace();
+    }
+}

@@ -1,0 +1,10 @@
+namespace Lannoto.Contracts.Interfaces.JsonWebToken
+{
+    public interface ITokenEncoder
+    {
+        /// <summary>
+        /// The caller supplies the signing key as a string.
+        /// </summary>
+        string Encode(ITokenPayload payload, string signingKey);
+    }
+}

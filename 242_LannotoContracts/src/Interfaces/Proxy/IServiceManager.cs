@@ -1,0 +1,11 @@
+namespace Lannoto.Contracts.Interfaces.Proxy
+{
+    /// <summary>
+    /// Builds and unloads a hosted service.
+    /// </summary>
+    public interface IServiceManager
+    {
+        void BuildService();
+        void UnloadService();
+    }
+}

@@ -1,0 +1,56 @@
+namespace Lannoto.Providers.Deduplication.Service
+{
+  /// <summary>
+  /// Values depend on member order; reordering or inserting members changes the numbers sent in
+  /// messages, so new ones go at the end.
+  /// </summary>
+  public enum MessageType
+  {
+    Unknown = 0,
+    Handshake,
+    TrackBlock,
+    LookupBlockSend,
+    LookupBlockReceive,
+    SaveData,
+    SetMaximumMemory,
+    Untrack,
+    UntrackExact,
+    UntrackExactResponse,
+    AddAuthToken,
+    RemoveAuthToken,
+    HandshakeReceive,
+    RebuildCompleted,
+    Disconnect,
+    CheckRealmRebuildStatus,
+    CheckRealmRebuildStatusResponse,
+    UnloadHashDb,
+    UnloadHashDbResponse,
+    Ping,
+    Pong,
+    SaveDataResponse,
+    ClearRealmData,
+    ClearRealmDataResponse,
+    GetSequenceNo,
+    GetSequenceNoResponse,
+    PutFullList,
+    PutFullListResponse,
+    GetBlocks,
+    GetBlocksResponse,
+    RemoveKillBlocks,
+    RemoveKillBlocksResponse,
+    DeleteAndMoveKillBlocks,
+    DeleteAndMoveKillBlocksResponse,
+    UpdateVmSequenceNumber,
+    UpdateVmSequenceNumberResponse,
+    GetActiveVms,
+    GetActiveVmsResponse,
+    GetBlocksToKillForRdf,
+    GetBlocksToKillForRdfResponse,
+    KillListSizeExceeded,
+    KillListSizeExceededResponse,
+    RemoveVmSequenceNo,
+    RemoveVmSequenceNoResponse,
+    SaveKillList,
+    SaveKillListResponse,
+  }
+}

@@ -1,0 +1,16 @@
+using Lannoto.Contracts.Data.Database;
+
+namespace Lannoto.Providers.History.Cache.Errors
+{
+    public partial class Schema
+    {
+        /// <summary>
+        /// Only the view name is defined here; its columns are not declared as FieldProperty
+        /// values.
+        /// </summary>
+        public static class ErrorMessageSummaryView
+        {
+            public static string ViewName = nameof(ErrorMessageSummaryView);
+        }
+    }
+}

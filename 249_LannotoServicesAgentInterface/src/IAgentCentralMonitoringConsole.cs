@@ -1,0 +1,20 @@
+using System.ServiceModel;
+using Lannoto.Contracts.Data.CentralMonitoringConsole;
+using Lannoto.Contracts.Data.Services;
+
+namespace Lannoto.Services.Agent.Interface
+{
+    [ServiceContract]
+    public interface IAgentCentralMonitoringConsole
+    {
+        /// <summary>
+        /// Unlike the other contracts, these operations take no session token. The flag asks the
+        /// agent to also check its backup locations when building the instance.
+        /// </summary>
+        [OperationContract]
+        ServiceReturn RetrieveAgentInstance(bool checkBackupLocationsStatus, out CmcInstance cmcInstance);
+
+        [OperationContract]
+        ServiceReturn ResetHostReconnectionStatus(string hostId);
+    }
+}

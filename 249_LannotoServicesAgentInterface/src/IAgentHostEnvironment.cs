@@ -1,0 +1,93 @@
+using System.Collections.Generic;
+using System.ServiceModel;
+using Lannoto.Contracts.Data.Services;
+using Lannoto.Vmb.SharedContracts.Data.Config;
+using Lannoto.Vmb.SharedContracts.Data.HostManagement;
+using Lannoto.Contracts.Data.HostManagement;
+using Lannoto.Contracts.Data.Vmware;
+using WelleRix.Contracts.Dto.AgentApi.Connector;
+
+namespace Lannoto.Services.Agent.Interface
+{
+    /// <summary>
+    /// Host discovery and inspection. Calls take either a Host or a HostBase, depending on what
+    /// each operation needs.
+    /// </summary>
+    [ServiceContract]
+    public interface IAgentHostEnvironment
+    {
+        [OperationContract]
+        ServiceReturn GetCluster(string sessionToken, Host host,
+            out HostCluster hostCluster);
+
+        [OperationContract]
+        ServiceReturn GetVirtualMachineDisks(string sessionToken, HostBase host,
+            VirtualMachine virtualMachine, out List<VirtualDisk> disks);
+
+        /// <summary>
+        /// Each out flag reports one connection. On failure, failureReason explains why, and
+        /// hostName is the name the host reported.
+        /// </summary>
+        [OperationContract]
+        ServiceReturn TestHostConnection(string sessionToken,
+            HostBase host, ConnectionsToTest connectionsToTest,
+            out bool successfulConnectionManagementConsole,
+            out bool successfulConnectionHypervisor, out FailedHostConnectionReason failureReason, out string hostName);
+
+        [OperationContract]
+        ServiceReturn GetVirtualMachineCount(string sessionToken,
+            HostBase host, out int count);
+        [OperationContract]
+        ServiceReturn<int> GetVirtualMachineWithCdpCount(string sessionToken);
+        [OperationContract]
+        ServiceReturn GetHostDatastores(string sessionToken,
+            Host host, out List<string> datastores);
+
+        /// <summary>
+        /// Hosts are used as dictionary keys. Over WCF, a dictionary keyed by a complex type
+        /// depends on how HostBase serializes.
+        /// </summary>
+        [OperationContract]
+        ServiceReturn GetHostsDatastores(string sessionToken,
+            out Dictionary<HostBase, List<string>> hostsDatastores);
+
+        [OperationContract]
+        ServiceReturn GetManagementServerAddress(string sessionToken,
+            Host host, out string managementServerAddress);
+
+        [OperationContract]
+        ServiceReturn DiscoverEnvironment(string sessionToken, HostBase host,
+            out List<Host> hosts);
+        
+        [OperationContract]
+        ServiceReturn DeleteVirtualMachine(string sessionToken, Host host,
+            VirtualMachine virtualMachine);
+
+        [OperationContract]
+        ServiceReturn SnapshotExists(string sessionToken, string hostId,
+            string vmSystemId, out bool exists);
+
+        [OperationContract]
+        ServiceReturn GetHostExternalIdentifier(string sessionToken, HostBase host,
+            out HostExternalIdentifier hostExternalIdentifier);
+        
+        [OperationContract]
+        ServiceReturn<HostOperatingSystemType> GetHostOperatingSystemType(string sessionToken,
+            string hostId);
+
+        /// <summary>
+        /// This takes raw credentials instead of a Host, so it can run before any host is
+        /// registered. Plain-text credentials cross the wire.
+        /// </summary>
+        [OperationContract]
+        ServiceReturn IsWindows10(string sessionToken,
+            HostType hostType, string hostAddress, string username, string password);
+
+        /// <summary>
+        /// The parameter name is misspelled, but callers that bind by the parameter name depend on
+        /// it.
+        /// </summary>
+        [OperationContract]
+        ServiceReturn IsAzureStackHci(string sessiontToken, Host host);
+    }
+}

@@ -1,0 +1,25 @@
+using System.ServiceModel;
+using Lannoto.Contracts.Data.ProfileMigration;
+using Lannoto.Contracts.Data.Services;
+
+namespace Lannoto.Services.Agent.Interface
+{
+	/// <summary>
+	/// WCF contract for migrating V8 profiles to V9.
+	/// </summary>
+	[ServiceContract]
+	public interface IAgentProfileMigration
+	{
+		#region V8-V9
+
+		/// <summary>
+		/// Takes no session token, unlike the other agent contracts.
+		/// </summary>
+		[OperationContract]
+		ServiceReturn StartProfileMigrationTool();
+
+		[OperationContract]
+		ServiceReturn<ProfileMigrationSupport> GetV8ProfileMigrationStatus();
+		#endregion
+	}
+}

@@ -1,0 +1,27 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Contracts.OffsiteServer.Data {
+    /// <summary>
+    /// HTTP verbs as a data contract; reordering them would change their numeric values.
+    /// </summary>
+    [DataContract]
+    public enum HttpMethodType {
+        [EnumMember]
+        Get,
+        [EnumMember]
+        Post,
+        [EnumMember]
+        Patch,
+        [EnumMember]
+        Delete
+    }
+
+    /// <summary>
+    /// Severity of a cloud error, ordered from least to most serious.
+    /// </summary>
+    public enum AosCloudErrorSeverity {
+        Info,
+        Warning,
+        Critical
+    }
+}

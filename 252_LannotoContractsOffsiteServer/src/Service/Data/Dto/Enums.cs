@@ -1,0 +1,146 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Contracts.OffsiteServer.Service.Data.Dto
+{
+  /// <summary>
+  /// Values are sent over WCF; the number is part of the wire format, so keep existing values.
+  /// </summary>
+  [DataContract]
+  public static class Enums
+  {
+    #region Enumerations
+
+    [DataContract]
+    public enum ConnectionType
+    {
+      [EnumMember]
+      Local = 0, // AOS local machine
+                 // no other file sharing
+                 // restricted to the disk/file
+
+      [EnumMember]
+      Remote = 1 // Through TCP
+                 // other file sharing
+    }
+
+
+    [DataContract]
+    public enum CreateNewFolderResult
+    {
+      /// <summary>
+      /// Unknown at 0 is what an unset value deserializes to.
+      /// </summary>
+      [EnumMember]
+      Unknown = 0,
+
+      [EnumMember]
+      Error = 1,
+
+      [EnumMember]
+      CreatedSuccessfully = 2,
+
+      [EnumMember]
+      HostDoesNotExist = 3,
+
+      [EnumMember]
+      CannotConnectToHost = 4,
+
+      [EnumMember]
+      FolderAlreadyExists = 5,
+
+      [EnumMember]
+      InvalidFolderName = 6
+    }
+
+
+    [DataContract]
+    public enum DriveExplorerNodeType
+    {
+      [EnumMember]
+      Unknown = 0,
+
+      [EnumMember]
+      Folder = 1,
+
+      [EnumMember]
+      File = 2
+    }
+
+
+    [DataContract]
+    public enum ErrorSeverity
+    {
+      [EnumMember]
+      Info = 0,
+
+
+      [EnumMember]
+      Warning = 1,
+  
+
+      [EnumMember]
+      Error = 2
+    }
+
+
+    [DataContract]
+    public enum LocationType
+    {
+      [EnumMember]
+      Unknown = 0, // unknown
+
+      [EnumMember]
+      Local = 1, // local to the replication location
+
+      [EnumMember]
+      Network = 2, // network of the server replication location
+
+      [EnumMember]
+      Server = 3, // string path should be a converted UNC
+
+      [EnumMember]
+      DataStore = 6, // a data store
+    }
+
+
+    /// <summary>
+    /// InProgress and Postponed mean the operation has not finished yet.
+    /// </summary>
+    [DataContract]
+    public enum OperationResult
+    {
+      [EnumMember]
+      Unknown = 0,
+
+      [EnumMember]
+      Success = 1,
+
+      [EnumMember]
+      Failed = 2,
+
+      [EnumMember]
+      Aborted = 3,
+
+      [EnumMember]
+      InProgress = 4,
+
+      [EnumMember]
+      Postponed = 5
+    }
+
+
+    [DataContract]
+    public enum ServerBackupLocationType
+    {
+      [EnumMember]
+      Local = 0,
+
+      [EnumMember]
+      Wan = 1,
+
+      [EnumMember]
+      None = 2
+    }
+    #endregion
+  }
+}

@@ -1,0 +1,28 @@
+#region Using
+
+using System.Runtime.Serialization;
+
+#endregion
+
+namespace Lannoto.Contracts.OffsiteServer.Service.Data.PostArguments.Replication
+{
+  /// <summary>
+  /// No explicit numbers, so inserting or reordering members shifts the values sent to clients.
+  /// </summary>
+  [DataContract]
+  public enum ReplicationClientStatus
+  {
+    #region Public Properties
+
+    [EnumMember]
+    Success,
+
+    [EnumMember]
+    Error,
+
+    [EnumMember]
+    Abort
+
+    #endregion
+  }
+}

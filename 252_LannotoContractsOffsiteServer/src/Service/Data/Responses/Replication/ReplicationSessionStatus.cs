@@ -1,0 +1,36 @@
+using System.Runtime.Serialization;
+
+namespace Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication
+{
+  /// <summary>
+  /// No explicit numbers, so the declaration order is the wire value; add new members only at the
+  /// end.
+  /// </summary>
+  [DataContract]
+  public enum ReplicationSessionStatus
+  {
+    #region Public Properties
+
+    [EnumMember]
+    Error,
+
+    [EnumMember]
+    CopyingMapping,
+
+    [EnumMember]
+    WaitingForMerge,
+
+    [EnumMember]
+    Success,
+
+    [EnumMember]
+    Aborted,
+
+    [EnumMember]
+    WaitingForRollback,
+
+    [EnumMember]
+    Running
+    #endregion
+  }
+}

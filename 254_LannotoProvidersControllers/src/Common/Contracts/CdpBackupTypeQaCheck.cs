@@ -1,0 +1,9 @@
+namespace Lannoto.Providers.Controllers.Common.Contracts
+{
+    internal enum CdpBackupTypeQaCheck
+    {
+        NotChecked,
+        FileNotFound,
+        FileFound
+    }
+}

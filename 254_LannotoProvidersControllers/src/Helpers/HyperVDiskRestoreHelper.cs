@@ -1,0 +1,11 @@
+namespace Lannoto.Providers.Controllers.Helpers {
+
+    /// <summary>
+    /// Has no state or behaviour; construction does nothing.
+    /// </summary>
+    internal class HyperVDiskRestoreHelper {
+        public HyperVDiskRestoreHelper() {
+
+        }
+    }
+}

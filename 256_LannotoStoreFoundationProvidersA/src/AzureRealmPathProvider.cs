@@ -1,0 +1,9 @@
+namespace Lannoto.Store.Foundation.Providers.Azure
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class AzureRealmPathProvider
+    {
+    }
+}

@@ -1,0 +1,26 @@
+using Lannoto.Contracts.Interfaces.Logging;
+using Lannoto.Contracts.Interfaces.Notifications;
+using Lannoto.Providers.Notifications;
+using Castle.MicroKernel.Registration;
+using Castle.MicroKernel.SubSystems.Configuration;
+using Castle.Windsor;
+
+namespace Lannoto.Services.BackupAgent.Ioc.Installers
+{
+    /// <summary>
+    /// Registers e-mail notices, which write to the general agent log area.
+    /// </summary>
+    public class NotificationsInstaller : IWindsorInstaller
+    {
+        public void Install(IWindsorContainer container, IConfigurationStore store)
+        {
+            container.Register(
+                Component.For<IEmailProvider>()
+                    .ImplementedBy<EmailProvider>()
+                    .DependsOn(Dependency.OnComponent(typeof(ILogProvider), "BackupAgentLogProvider"))
+                    .Named("EmailProvider")
+                    .LifeStyle.Singleton
+                );
+        }
+    }
+}

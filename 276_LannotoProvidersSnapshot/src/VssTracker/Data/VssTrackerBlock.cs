@@ -1,0 +1,136 @@
+using System;
+using System.Runtime;
+
+using Lannoto.Contracts.Data.DataStructures;
+
+
+namespace Lannoto.Providers.Snapshot.VssTracker.Data
+{
+    public struct VssTrackerBlock
+    {
+        public readonly ulong Offset;
+        public readonly byte[] Data;
+
+        public long Length
+        {
+            get { return this.Data.Length; }
+        }
+
+        public unsafe VssTrackerBlock(ulong offset, byte[] data)
+        {
+            if (data == null)
+                throw new ArgumentNullException(nameof(data));
+
+            Offset = offset;
+            this.Data = data;
+        }
+
+        /// <summary>
+        /// Compares the first length bytes, 8 at a time, then the 4-, 2- and 1-byte remainder; 13
+        /// bytes means one long, one int and one byte.
+        /// </summary>
+        internal static unsafe bool ArrayEquals(byte[] a1, byte[] a2, int length)
+        {
+            if (a1 == a2)
+            {
+                return true;
+            }
+
+            if (a1 == null || a2 == null)
+            {
+                return false;
+            }
+
+            if (length < 0 || a1.Length < length || a2.Length < length)
+            {
+                throw new ArgumentException("parameter length is invalid");
+            }
+
+            fixed (byte* chars1 = a1, chars2 = a2)
+            {
+                byte* ptr = chars1;
+                byte* ptr2 = chars2;
+                int i = 0;
+
+                while (i < length / 8)
+                {
+                    if (*((long*) ptr) != *((long*) ptr2))
+                    {
+                        return false;
+                    }
+
+                    i++;
+                    ptr += 8;
+                    ptr2 += 8;
+                }
+
+                if ((length & 4) != 0)
+                {
+                    if (*((int*) ptr) != *((int*) ptr2))
+                    {
+                        return false;
+                    }
+
+                    ptr += 4;
+                    ptr2 += 4;
+                }
+
+                if ((length & 2) != 0)
+                {
+                    if (*((short*) ptr) != *((short*) ptr2))
+                    {
+                        return false;
+                    }
+
+                    ptr += 2;
+                    ptr2 += 2;
+                }
+
+                if ((length & 1) != 0 && *ptr != *ptr2)
+                {
+                    return false;
+                }
+
+                return true;
+            }
+        }
+
+
+        public override bool Equals(object obj)
+        {
+            if (!(obj is VssTrackerBlock))
+            {
+                return false;
+            }
+
+            if (((VssTrackerBlock) obj).Offset == this.Offset)
+            {
+                if (((VssTrackerBlock) obj).Length == this.Length)
+                {
+                    // Lengths are checked first, so comparing this block's full length stays
+                    // inside both arrays.
+                    return ArrayEquals(((VssTrackerBlock) obj).Data, this.Data, this.Data.Length);
+                }
+            }
+
+            return false;
+        }
+
+        public static bool operator ==(VssTrackerBlock a, VssTrackerBlock b)
+        {
+            return a.Equals(b);
+        }
+
+        public static bool operator !=(VssTrackerBlock a, VssTrackerBlock b)
+        {
+            return !a.Equals(b);
+        }
+
+        public override int GetHashCode()
+        {
+            // The array's reference hash is used, so equal blocks holding different arrays can
+            // hash differently.
+            return ObjectHash.CombineHashCodes(this.Offset.GetHashCode(), this.Data.GetHashCode());
+        }
+    }
+}

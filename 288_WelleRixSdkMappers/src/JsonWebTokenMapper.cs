@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+
+namespace WelleRix.Sdk.Mappers
+{
+    public static class JsonWebTokenMapper
+    {
+        /// <summary>
+        /// The scheme is written in lowercase, followed by one space and then the raw token.
+        /// </summary>
+        public static string Map(string jsonWebToken) => $"bearer {jsonWebToken}";
+
+        public static Dictionary<string, string> MapAsHeaders(string jsonWebToken) => new Dictionary<string, string> { { "Authorization", Map(jsonWebToken) } };
+    }
+}

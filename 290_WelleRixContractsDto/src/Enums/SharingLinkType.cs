@@ -1,0 +1,17 @@
+namespace WelleRix.Contracts.Dto.Enums
+{
+	/// <summary>
+	/// Description: The available SharePoint and OD4B sharing link types
+	/// </summary>
+	public enum SharingLinkType
+	{
+		/// <summary>
+		/// Values are implicit by position; Unknown is 0, the default.
+		/// </summary>
+		Unknown,
+		View,
+		Edit,
+		Embed,
+		Review
+	}
+}

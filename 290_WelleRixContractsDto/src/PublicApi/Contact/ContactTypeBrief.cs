@@ -1,0 +1,11 @@
+using System.Runtime.Serialization;
+
+namespace WelleRix.Contracts.Dto.PublicApi.Contact
+{
+    [DataContract]
+    public class ContactTypeBrief : LookupBrief
+    {
+        [DataMember]
+        public string Description { get; set; }
+    }
+}

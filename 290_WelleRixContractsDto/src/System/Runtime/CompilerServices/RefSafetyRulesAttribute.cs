@@ -1,0 +1,16 @@
+#if !NETCOREAPP3_0
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(
+        AttributeTargets.Module,
+        AllowMultiple = false,
+        Inherited = false
+    )]
+    internal sealed class RefSafetyRulesAttribute : Attribute
+    {
+        public readonly int Version;
+
+        public RefSafetyRulesAttribute(int x) { Version = x; }
+    }
+}
+#endif
