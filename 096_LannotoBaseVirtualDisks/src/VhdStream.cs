@@ -593,8 +593,7 @@ namespace Lannoto.Base.VirtualDisks
             {
                 if (MyMethods.FlushFileBuffers(this.diskHandle) == 0)
                 {
-                    throw new FormattedWin32Exception((Int32)MyMethods.GetLastError(),
-                                                      "Failed to flush file buffers");
+                    throw new FormattedWin32Exception((Int32)MyMethods.GetLastError());
                 }
             }
         }
@@ -684,10 +683,6 @@ namespace Lannoto.Base.VirtualDisks
                 {
                     return (Int64)this.size;
                 }
-            }
-            set
-            {
-                this.SetLength(value);
             }
         }
 

@@ -4,7 +4,7 @@ namespace Lannoto.Common.Encryption
 {
     public class EncryptionKeyAes256 : EncryptionKey
     {
-        public const string AlgorithmName = "AesCryptoServiceProvider";
+        public const string AlgorithmName = "System.Security.Cryptography.AesCryptoServiceProvider";
 
         private static readonly byte[] kcvBlock = new byte[] { 0x17, 0x10, 0x5E, 3, 0x39, 0x2C, 2, 0x2C, 0x1B, 0x70, 0x81, 0xF3, 0x19, 0xF4, 1, 0xDB };
 

@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace Lannoto.Store.Kernel
+namespace Lannoto.Common.Core.BetterThreading
 {
     /// <summary>
     /// BetterMonitor is safer for use in loops than Monitor. BetterMonitor is intended for single-
@@ -105,6 +105,20 @@ namespace Lannoto.Store.Kernel
         /// 
         /// This function must NOT be called within a lock.
         /// </summary>
+        /// <summary>
+        /// Waits until pulsed, cancelled or past the deadline; false when cancelled or timed out.
+        /// </summary>
+        public bool Wait(Deadline deadline, CancellationToken token)
+        {
+            if (token.IsCancellationRequested || deadline.Expired)
+                return false;
+
+            using (token.Register(() => PulseAllOnSeparateTask(this), useSynchronizationContext: false))
+            {
+                return Monitor.Wait(this, deadline.RemainingNonNegative) && !token.IsCancellationRequested;
+            }
+        }
+
         public void PulseAll()
         {
             // Waiters hold this lock except while inside Monitor.Wait, so this blocks until they
