@@ -99,7 +99,7 @@ namespace Lannoto.Common.Tracing.Observers
         {
             // Source errors go to the meta-trace, not to this writer, and the observer remains
             // subscribed-capable.
-            DefaultSources.MetaTrace.Error("TraceWriter error", error, instance: this);
+            DefaultSources.MetaTrace.Error("TraceWriter error", error, caller: this);
         }
 
         /// <summary>
