@@ -132,7 +132,7 @@ namespace Lannoto.Common.Castle
 			catch (Exception exc)
 			{
 
-				Tracer.Fatal($"Cannot select handler for {service}", handlers.Select(handler => handler.ComponentModel.Name), exception: exc, caller: this);
+				Tracer.Fatal($"Cannot select handler for {service}", handlers.Select(handler => handler.ComponentModel.Name), error: exc, caller: this);
 
 				throw;
 			}

@@ -83,6 +83,10 @@ namespace Lannoto.Common.Core
             return true;
         }
 
+        public static implicit operator TimeSpan(Deadline deadline) => deadline.RemainingNonNegative;
+
+        public static implicit operator Deadline(TimeSpan timeout) => new Deadline(timeout);
+
         public override string ToString()
         {
             return Value.ToString("o");

@@ -29,7 +29,7 @@ namespace Lannoto.Common.Tracing {
         /// Dispose the returned object to close the timed region; a using block keeps that tied to
         /// scope.
         /// </summary>
-        public static IDisposable Region(string message, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Region(message, caller, memberName);
+        public static IDisposable Region(string message, object caller = null, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Region(message, caller, memberName);
 
         /// <summary>
         /// Check this before building costly messages so that work is skipped when the level is
@@ -54,27 +54,27 @@ namespace Lannoto.Common.Tracing {
         /// <summary>
         /// Each level helper below is shorthand for Trace with that fixed level.
         /// </summary>
-        public static void Fatal(string message, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Fatal, message, null, null, caller, memberName);
+        public static void Fatal(string message, object caller = null, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Fatal, message, null, null, caller, memberName);
         public static void Fatal(string message, object detail, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Fatal, message, detail, null, caller, memberName);
         public static void Fatal(string message, Exception error, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Fatal, message, null, error, caller, memberName);
         public static void Fatal(string message, object detail, Exception error, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Fatal, message, detail, error, caller, memberName);
 
-        public static void Error(string message, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Error, message, null, null, caller, memberName);
+        public static void Error(string message, object caller = null, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Error, message, null, null, caller, memberName);
         public static void Error(string message, object detail, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Error, message, detail, null, caller, memberName);
         public static void Error(string message, Exception error, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Error, message, null, error, caller, memberName);
         public static void Error(string message, object detail, Exception error, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Error, message, detail, error, caller, memberName);
 
-        public static void Warn(string message, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Warn, message, null, null, caller, memberName);
+        public static void Warn(string message, object caller = null, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Warn, message, null, null, caller, memberName);
         public static void Warn(string message, object detail, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Warn, message, detail, null, caller, memberName);
         public static void Warn(string message, Exception error, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Warn, message, null, error, caller, memberName);
         public static void Warn(string message, object detail, Exception error, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Warn, message, detail, error, caller, memberName);
 
-        public static void Info(string message, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Info, message, null, null, caller, memberName);
+        public static void Info(string message, object caller = null, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Info, message, null, null, caller, memberName);
         public static void Info(string message, object detail, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Info, message, detail, null, caller, memberName);
         public static void Info(string message, Exception error, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Info, message, null, error, caller, memberName);
         public static void Info(string message, object detail, Exception error, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Info, message, detail, error, caller, memberName);
 
-        public static void Debug(string message, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Debug, message, null, null, caller, memberName);
+        public static void Debug(string message, object caller = null, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Debug, message, null, null, caller, memberName);
         public static void Debug(string message, object detail, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Debug, message, detail, null, caller, memberName);
         public static void Debug(string message, Exception error, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Debug, message, null, error, caller, memberName);
         public static void Debug(string message, object detail, Exception error, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Debug, message, detail, error, caller, memberName);
@@ -83,12 +83,12 @@ namespace Lannoto.Common.Tracing {
         /// These take no level and always use TraceLevel.Trace, unlike the Trace overloads above
         /// that take one.
         /// </summary>
-        public static void Trace(string message, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Trace, message, null, null, caller, memberName);
+        public static void Trace(string message, object caller = null, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Trace, message, null, null, caller, memberName);
         public static void Trace(string message, object detail, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Trace, message, detail, null, caller, memberName);
         public static void Trace(string message, Exception error, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Trace, message, null, error, caller, memberName);
         public static void Trace(string message, object detail, Exception error, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Trace, message, detail, error, caller, memberName);
 
-        public static void Verbose(string message, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Verbose, message, null, null, caller, memberName);
+        public static void Verbose(string message, object caller = null, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Verbose, message, null, null, caller, memberName);
         public static void Verbose(string message, object detail, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Verbose, message, detail, null, caller, memberName);
         public static void Verbose(string message, Exception error, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Verbose, message, null, error, caller, memberName);
         public static void Verbose(string message, object detail, Exception error, object caller, [CallerMemberName] string memberName = null) => TraceContext.Current.Source.Trace(TraceLevel.Verbose, message, detail, error, caller, memberName);

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Text;
+using Lannoto.Common.Tracing.Sources;
 
 namespace Lannoto.Common.Utils.Progressing
 {
