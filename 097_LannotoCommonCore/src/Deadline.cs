@@ -87,6 +87,8 @@ namespace Lannoto.Common.Core
 
         public static implicit operator Deadline(TimeSpan timeout) => new Deadline(timeout);
 
+        public static implicit operator Deadline(int timeoutMillis) => new Deadline(timeoutMillis);
+
         public override string ToString()
         {
             return Value.ToString("o");

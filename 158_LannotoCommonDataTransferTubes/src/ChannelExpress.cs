@@ -245,9 +245,9 @@ namespace Lannoto.Common.DataTransfer.Tubes
                     throw new DataTransferException("ExpressReadFooterMismatch");
             }
 
-            for (int i = 0; i < ChannelExpress.FixedMarker.Length; ++i)
+            for (int i = 0; i < 8; ++i)
             {
-                // The marker is 9 UTF-8 bytes, at offsets 12 to 20.
+                // The footer holds the marker's first 8 bytes, at offsets 12 to 19, as written.
                 if (ChannelExpress.FixedMarker[i] != footer[12 + i])
                     throw new DataTransferException("ExpressReadFooterMismatch");
             }

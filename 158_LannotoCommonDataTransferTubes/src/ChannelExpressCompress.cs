@@ -28,7 +28,7 @@ namespace Lannoto.Common.DataTransfer.Tubes
                 destinationStream = new WriteBufferedStream(destinationStream, DataTransferConstants.DedupBufferSize);
 
             Tube tube = new TubeStreamReader(sourceStream, filename: filename, telemetry: telemetry,
-                preferredBlockSize: DataTransferConstants.DedupBufferSize, leaveStreamOpen: leaveSourceStreamOpen);
+                blockSize: DataTransferConstants.DedupBufferSize, leaveOpen: leaveSourceStreamOpen);
 
             // Hashed before the parallel stage, while blocks are still in source order.
             plaintextTubeChecksum = new TubeExpressChecksum(tube);

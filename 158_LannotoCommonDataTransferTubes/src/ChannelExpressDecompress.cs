@@ -20,7 +20,7 @@ namespace Lannoto.Common.DataTransfer.Tubes
             if (compression != Compression.CompressionAlgorithm.None)
                 throw new System.NotSupportedException($"Compression not supported: {compression}");
 
-            var tube1 = new TubeExpressStreamReader(sourceStream, filename: filename, telemetry: telemetry, leaveStreamOpen: leaveSourceStreamOpen);
+            var tube1 = new TubeExpressStreamReader(sourceStream, filename: filename, telemetry: telemetry, leaveOpen: leaveSourceStreamOpen);
             var tube1a = tube1 as TubeExpressStreamReader;
             // Stored data is hashed before the parallel stage while still in file order; the
             // writer checks it against the footer.

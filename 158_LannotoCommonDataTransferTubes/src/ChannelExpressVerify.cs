@@ -28,7 +28,7 @@ namespace Lannoto.Common.DataTransfer.Tubes
             if (!(sourceStream is ReadBufferedStream))
                 sourceStream = new ReadBufferedStream(sourceStream, DataTransferConstants.DedupBufferSize);
                 
-            this.readerTube = new TubeExpressStreamReader(sourceStream, filename: filename, telemetry: telemetry, leaveStreamOpen: leaveSourceStreamOpen);
+            this.readerTube = new TubeExpressStreamReader(sourceStream, filename: filename, telemetry: telemetry, leaveOpen: leaveSourceStreamOpen);
             Tube tube = this.readerTube;
             tube = new BridgeReadAhead(tube, readAheadCount: 4);
             this.checksumTube = new TubeExpressChecksum(tube);
