@@ -30,7 +30,7 @@ namespace Lannoto.Store.Bus {
 		public Byte[] PullBytes() {
 			RxFrame f = Pull();
 			try {
-				if(f.Stream.ReadUInt64() == 0)
+				if(Compact.ReadUInt64(f.Stream) == 0)
 					return null;
 				Byte[] bytes = new Byte[f.Stream.Length - f.Stream.Position];
 				f.Stream.Read(bytes, 0, bytes.Length);

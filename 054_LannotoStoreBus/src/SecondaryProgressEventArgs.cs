@@ -166,20 +166,20 @@ namespace Lannoto.Store.Bus
       switch (args.Operation) {
         case OperationType.BlockTransfer:
           if (args.IsOperationComplete) {
-            progress.OperationState = ProgressState.SbdMirrorVerifyIntegrityFlush;
+            progress.OperationState = ProgressState.BlockTransferComplete;
             progress.Total = 0;
             progress.Current = 0;
           }
           else {
-            progress.OperationState = ProgressState.SbdSendNewBlocks;
+            progress.OperationState = ProgressState.TransferringData;
           }
           break;
         case OperationType.CheckingChanges:
-          progress.OperationState = ProgressState.SbdGetChangedBlocks;
+          progress.OperationState = ProgressState.CheckingChangeData;
           break;
         case OperationType.SanityCheck:
           //signals start of sanitycheck, set the default values
-          progress.OperationState = ProgressState.GeneralCompleteBackup;
+          progress.OperationState = ProgressState.Completing;
           progress.Total = 0;
           progress.Current = 0;
           break;
@@ -187,10 +187,10 @@ namespace Lannoto.Store.Bus
           //if progress is complete, the overall process is complete
           //else a sanity check is starting
           if (args.IsOperationComplete) {
-            progress.OperationState = ProgressState.GeneralCompleteUpdateCatalog;
+            progress.OperationState = ProgressState.OperationComplete;
           }
           else {
-            progress.OperationState = ProgressState.GeneralCompleteBackup;
+            progress.OperationState = ProgressState.Completing;
           }
           progress.Total = 0;
           progress.Current = 0;

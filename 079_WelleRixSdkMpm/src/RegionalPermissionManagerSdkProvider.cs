@@ -101,7 +101,7 @@ namespace WelleRix.Sdk.Mpm
                 // Only checked on a cache miss, so a region that disappears remotely keeps its
                 // cached instance.
                 var regionsResult = platformRegions.GetRegions();
-                if (regionsResult.Outcome != Contracts.Enums.Results.Outcome.Success)
+                if (regionsResult.Outcome != Contracts.Enums.Results.Outcome.Successful)
                 {
                     var ex = new Exception("Failed to retrieve regions remotely");
                     logProvider.Error(ex, methodFullName, nameof(ForRegion));

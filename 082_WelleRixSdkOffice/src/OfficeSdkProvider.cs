@@ -35,7 +35,7 @@ namespace WelleRix.Sdk.Office
         {
         }
 
-        private ConsumerType ConsumerType => ConsumerType.Office;
+        private ConsumerType ConsumerType => ConsumerType.Office365;
         public IPlatformRegions PlatformRegions { get; }
         public IMail Mail { get; }
         public ISharePoint SharePoint { get; }
@@ -44,6 +44,10 @@ namespace WelleRix.Sdk.Office
         public IPlanner Planner { get; }
         public IOneNote OneNote { get; }
         public IInPlaceArchiveMailbox InPlaceArchiveMailbox { get; }
+        /// <summary>
+        /// Never set: the portal routes (OfficeApiCallIdentifier) have no Entra calls, so there is no client for it.
+        /// </summary>
+        public IEntra Entra { get; }
 
         public OfficeSdkProvider(ICmcSdkSettings cmcSdkSettings, string regionId)
         {
@@ -119,12 +123,12 @@ namespace WelleRix.Sdk.Office
 
             // No region is given here, so this log sits outside any region's own folder.
             fileFolderManagerProvider =
-                new FileFolderManagerProvider(cmcSdkSettings.WorkingFolder, ConsumerType.Office, null);
+                new FileFolderManagerProvider(cmcSdkSettings.WorkingFolder, ConsumerType.Office365, null);
 
             logProvider =
                 new Provider.Logging.LogProvider(fileFolderManagerProvider.OfficeLogFile);
             platformRegions =
-                new Base.Platform.PlatformRegions(logProvider, cmcSdkSettings, ConsumerType.Office);
+                new Base.Platform.PlatformRegions(logProvider, cmcSdkSettings, ConsumerType.Office365);
         }
 
         /// <summary>
@@ -173,7 +177,7 @@ namespace WelleRix.Sdk.Office
 
                 var result = platformRegions.GetRegions();
 
-                if (result.Outcome != Outcome.Success)
+                if (result.Outcome != Outcome.Successful)
                 {
                     var ex = new Exception("Failed to retrieve regions remotely");
                     logProvider.Error(ex, methodName, nameof(ForRegion));

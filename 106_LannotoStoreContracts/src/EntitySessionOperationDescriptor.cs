@@ -1,3 +1,6 @@
+using Lannoto.Common.Encryption;
+using Lannoto.Store.Contracts.Locations;
+using System;
 using System.Collections.Generic;
 
 namespace Lannoto.Store.Contracts
@@ -8,6 +11,24 @@ namespace Lannoto.Store.Contracts
     public class EntitySessionOperationDescriptor : RealmSessionOperationDescriptor
     {
         public readonly EntityIdentifier Entity;
+
+        public EntitySessionOperationDescriptor(Guid jobId,
+            string serviceAuthToken,
+            DateTime operationStartTimeUtc,
+            BackupLocation location,
+            Guid realmId,
+            EntityIdentifier entity,
+            string rootFolderName,
+            SessionType sessionType,
+            EncryptionKey encryptionKey,
+            bool allowSignatureVerificationBypass,
+            bool disconnectedOperation = false,
+            string storeServiceIpOverride = null)
+            : base(jobId, serviceAuthToken, operationStartTimeUtc, sessionType, location, realmId, entity.EntityType,
+                rootFolderName, encryptionKey, allowSignatureVerificationBypass, disconnectedOperation, storeServiceIpOverride)
+        {
+            Entity = entity;
+        }
 
         public override void RenderTo(IDictionary<string, object> props)
         {

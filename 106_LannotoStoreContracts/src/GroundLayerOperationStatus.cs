@@ -9,6 +9,10 @@ namespace Lannoto.Store.Contracts
         Success,
         Fail,
         Warning,
-        Postponed
+        Postponed,
+        OperationError,
+        Cancelled,
+        BackupTargetBusy,
+        ScheduledOperationTimeOver
     }
 }

@@ -242,7 +242,7 @@ namespace Lannoto.Store.Contracts
                 // on any architecture; the enums are truncated to 16 bits.
                 byte[] compressionAsArray = BitConverter.GetBytes((ushort)this.Compression);
                 md5CryptoServiceProvider.TransformBlock(
-                    BitConverter.IsLittleEndian ? compressionAsArray : compressionAsArray.Reverse().ToArray(),
+                    BitConverter.IsLittleEndian ? compressionAsArray : Enumerable.Reverse(compressionAsArray).ToArray(),
                     0,
                     compressionAsArray.Length,
                     null,
@@ -253,7 +253,7 @@ namespace Lannoto.Store.Contracts
                 md5CryptoServiceProvider.TransformBlock(
                     BitConverter.IsLittleEndian ? 
                     encryptionAlgoAsArray : 
-                    encryptionAlgoAsArray.Reverse().ToArray(),
+                    Enumerable.Reverse(encryptionAlgoAsArray).ToArray(),
                     0,
                     encryptionAlgoAsArray.Length,
                     null,
@@ -261,7 +261,7 @@ namespace Lannoto.Store.Contracts
 
                 byte[] entityTypeAsArray = BitConverter.GetBytes((ushort)this.EntityType);
                 md5CryptoServiceProvider.TransformBlock(
-                    BitConverter.IsLittleEndian ? entityTypeAsArray : entityTypeAsArray.Reverse().ToArray(),
+                    BitConverter.IsLittleEndian ? entityTypeAsArray : Enumerable.Reverse(entityTypeAsArray).ToArray(),
                     0,
                     entityTypeAsArray.Length,
                     null,
@@ -269,7 +269,7 @@ namespace Lannoto.Store.Contracts
 
                 byte[] kcvAsArray = BitConverter.GetBytes(this.KeyCheckValue);
                 md5CryptoServiceProvider.TransformBlock(
-                    BitConverter.IsLittleEndian ? kcvAsArray : kcvAsArray.Reverse().ToArray(),
+                    BitConverter.IsLittleEndian ? kcvAsArray : Enumerable.Reverse(kcvAsArray).ToArray(),
                     0,
                     kcvAsArray.Length,
                     null,
@@ -277,7 +277,7 @@ namespace Lannoto.Store.Contracts
 
                 byte[] minBlockSizeAsArray = BitConverter.GetBytes(this.MinBlockSize);
                 md5CryptoServiceProvider.TransformBlock(
-                    BitConverter.IsLittleEndian ? minBlockSizeAsArray : minBlockSizeAsArray.Reverse().ToArray(),
+                    BitConverter.IsLittleEndian ? minBlockSizeAsArray : Enumerable.Reverse(minBlockSizeAsArray).ToArray(),
                     0,
                     minBlockSizeAsArray.Length,
                     null,
@@ -285,7 +285,7 @@ namespace Lannoto.Store.Contracts
 
                 byte[] maxBlockSizeAsArray = BitConverter.GetBytes(this.MaxBlockSize);
                 md5CryptoServiceProvider.TransformBlock(
-                    BitConverter.IsLittleEndian ? maxBlockSizeAsArray : maxBlockSizeAsArray.Reverse().ToArray(),
+                    BitConverter.IsLittleEndian ? maxBlockSizeAsArray : Enumerable.Reverse(maxBlockSizeAsArray).ToArray(),
                     0,
                     maxBlockSizeAsArray.Length,
                     null,

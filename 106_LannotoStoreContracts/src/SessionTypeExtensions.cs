@@ -5,7 +5,7 @@ namespace Lannoto.Store.Contracts
         public static bool IsEntitySession(this SessionType sessionType)
         {
             // Sessions that act on a single entity.
-            return sessionType == SessionType.BackupEntity ||
+            return sessionType == SessionType.Backup ||
                    sessionType == SessionType.Restore ||
                    sessionType == SessionType.DeleteEntity;
         }

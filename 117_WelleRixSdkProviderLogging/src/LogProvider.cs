@@ -91,6 +91,16 @@ namespace WelleRix.Sdk.Provider.Logging
             catch {}
         }
 
+        public void Trace(string methodName, string message)
+        {
+            try
+            {
+                _traceSource.TraceEvent(TraceEventType.Verbose, 0, $"{GetMessageHeading()} {methodName}: {message}");
+                _traceSource.Close();
+            }
+            catch {}
+        }
+
         /// <summary>
         /// Errors that will prevent the running process.
         /// </summary>

@@ -10,6 +10,7 @@ using Lannoto.Common.Error;
 using Lannoto.Common.Tracing.Formatters;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.Blocks;
+using BlockDedup = Lannoto.Store.Contracts.Blocks.BlockDedup;
 using Lannoto.Store.Contracts.Intervals;
 using Lannoto.Store.Contracts.OptionSupport;
 using Lannoto.Store.Contracts.TraitDefinitions;

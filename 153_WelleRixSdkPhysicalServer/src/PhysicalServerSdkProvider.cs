@@ -69,7 +69,7 @@ namespace WelleRix.Sdk.PhysicalServer
         private readonly IActivityProvider<List<ActivityContainer>> activityProvider;
         private readonly IProtected @protected;
 
-        private readonly ConsumerType consumerType = ConsumerType.PhysicalServer;
+        private readonly ConsumerType consumerType = ConsumerType.LannotoPhysicalServerBackup;
 
         public IAccess Access { get; }
 

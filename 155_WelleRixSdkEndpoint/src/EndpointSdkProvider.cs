@@ -51,7 +51,7 @@ namespace WelleRix.Sdk.Endpoint {
         private Timer heartbeatTimer;
 
         private readonly string protocolVersion;
-        private readonly ConsumerType consumerType = ConsumerType.Endpoint;
+        private readonly ConsumerType consumerType = ConsumerType.LannotoEndpointBackup;
 
         private readonly IFileFolderManagerProvider fileFolderManagerProvider;
         private readonly ILogProvider logProvider;
@@ -91,7 +91,7 @@ namespace WelleRix.Sdk.Endpoint {
 
             fileFolderManagerProvider = new FileFolderManagerProvider(cmcSdkSettings.WorkingFolder, consumerType);
             logProvider = new LogProvider(fileFolderManagerProvider.EndpointLogFile);
-            loggingRetentionProvider = new LoggingRetentionProvider(logProvider, fileFolderManagerProvider.EndpointLogFile);
+            loggingRetentionProvider = new LoggingRetentionProvider(logProvider, fileFolderManagerProvider.EndpointLogFile, 86400000, 50000000, 4);
 
             communicationSecurityProvider = new CommunicationSecurityProvider(cmcSdkSettings, logProvider);
             // Applied before any client is built, so every later connection uses these TLS and

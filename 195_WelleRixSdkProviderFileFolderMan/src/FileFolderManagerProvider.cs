@@ -24,13 +24,13 @@ namespace WelleRix.Sdk.Provider.FileFolderManager
 
             switch (consumerType)
             {
-                case ConsumerType.Backup:
+                case ConsumerType.LannotoVmBackup:
                     // Strips the resource value from the enum name, so with "Lannoto" a member
                     // named LannotoBackup would give a folder named Backup. With the case shown, a
                     // name without that text stays as it is.
                     consumerTypeName = consumerTypeName.Replace(FilesAndFolders.Lannoto, "");
                     break;
-                case ConsumerType.OffsiteBackupServer:
+                case ConsumerType.LannotoOffsiteServer:
                     // Uses the resource folder name rather than the enum name, so renaming this
                     // enum member does not move the folder.
                     consumerTypeName =FilesAndFolders.OffsiteBackupServerConsumerFolder;

@@ -6,6 +6,7 @@ using Lannoto.Common.Cryptography.Contracts.Interfaces;
 using Lannoto.Common.Cryptography.Helpers;
 using Lannoto.Common.Cryptography.Machine;
 using Newtonsoft.Json;
+using ISecurityProvider = WelleRix.Sdk.Contracts.Interfaces.Security.ISecurityProvider;
 
 namespace WelleRix.Sdk.Provider.Security
 {

@@ -18,7 +18,7 @@ namespace WelleRix.Sdk.Provider.Data
     /// Keeps the last known set of offsite backup accounts and turns differences against a new set
     /// into batched add, update and delete instructions.
     /// </summary>
-    internal class BaasDeltaProvider : DeltaProvider<BaasInfrastructure>, IBaasDeltaProvider, IDeltaProvider
+    internal class BaasDeltaProvider : DeltaProvider<BaasInfrastructure>, IBaasDeltaProvider, IDeltaProvider<BaasInfrastructure>
     {
         private readonly ICacheProvider cacheProvider;
 

@@ -85,8 +85,8 @@ namespace WelleRix.Sdk.Mappers
         {
             // These defaults describe a plain success. Each matching range below overwrites all
             // three together.
-            var errorSeverity = ErrorSeverity.Information;
-            var outcome = Outcome.Success;
+            var errorSeverity = ErrorSeverity.Info;
+            var outcome = Outcome.Successful;
             ErrorDetails error = null;
 
             // A code outside the ranges below keeps Outcome.Success with a null error. For
@@ -96,8 +96,8 @@ namespace WelleRix.Sdk.Mappers
             // Informational
             if (intCode > 99 && intCode < 199)
             {
-                errorSeverity = ErrorSeverity.Information;
-                outcome = Outcome.SuccessWithError;
+                errorSeverity = ErrorSeverity.Info;
+                outcome = Outcome.Warning;
                 // The caller's errorCode takes precedence for both fields. With it, the message
                 // comes from the Errors resources. Without it, the code is the numeric status and
                 // the message comes from the HttpResponses resources.
@@ -109,7 +109,7 @@ namespace WelleRix.Sdk.Mappers
             if (intCode > 299 && intCode < 399)
             {
                 errorSeverity = ErrorSeverity.Warning;
-                outcome = Outcome.SuccessWithError;
+                outcome = Outcome.Warning;
                 error = new ErrorDetails(errorCode ?? intCode.ToString(),
                     errorCode != null ? MapErrorCode(errorCode) : MapHttpResponseString(httpResponse), errorSeverity);
             }
@@ -117,8 +117,8 @@ namespace WelleRix.Sdk.Mappers
             // Failure
             if (intCode > 399)
             {
-                errorSeverity = ErrorSeverity.Error;
-                outcome = Outcome.Failure;
+                errorSeverity = ErrorSeverity.Critical;
+                outcome = Outcome.Failed;
                 error = new ErrorDetails(errorCode ?? intCode.ToString(),
                     errorCode != null ? MapErrorCode(errorCode) : MapHttpResponseString(httpResponse), errorSeverity);
             }
@@ -140,8 +140,8 @@ namespace WelleRix.Sdk.Mappers
         public static CloudReturnResult<T> ToCloudReturnResult<T>(this HttpResponse httpResponse, T data,
             string errorCode = null)
         {
-            var errorSeverity = ErrorSeverity.Information;
-            var outcome = Outcome.Success;
+            var errorSeverity = ErrorSeverity.Info;
+            var outcome = Outcome.Successful;
             ErrorDetails error = null;
 
             // Same range rules as the non-generic overload. The data is passed through unchanged
@@ -150,8 +150,8 @@ namespace WelleRix.Sdk.Mappers
             
             if (intCode > 99 && intCode < 199)
             {
-                errorSeverity = ErrorSeverity.Information;
-                outcome = Outcome.SuccessWithError;
+                errorSeverity = ErrorSeverity.Info;
+                outcome = Outcome.Warning;
                 error = new ErrorDetails(errorCode ?? intCode.ToString(),
                     errorCode != null ? MapErrorCode(errorCode) : MapHttpResponseString(httpResponse), errorSeverity);
             }
@@ -160,7 +160,7 @@ namespace WelleRix.Sdk.Mappers
             if (intCode > 299 && intCode < 399)
             {
                 errorSeverity = ErrorSeverity.Warning;
-                outcome = Outcome.SuccessWithError;
+                outcome = Outcome.Warning;
                 error = new ErrorDetails(errorCode ?? intCode.ToString(),
                     errorCode != null ? MapErrorCode(errorCode) : MapHttpResponseString(httpResponse), errorSeverity);
             }
@@ -168,8 +168,8 @@ namespace WelleRix.Sdk.Mappers
             // Failure
             if (intCode > 399)
             {
-                errorSeverity = ErrorSeverity.Error;
-                outcome = Outcome.Failure;
+                errorSeverity = ErrorSeverity.Critical;
+                outcome = Outcome.Failed;
                 error = new ErrorDetails(errorCode ?? intCode.ToString(),
                     errorCode != null ? MapErrorCode(errorCode) : MapHttpResponseString(httpResponse), errorSeverity);
             }
@@ -191,10 +191,10 @@ namespace WelleRix.Sdk.Mappers
             // The exception message serves as both the error code and the resource key. A
             // localized entry can therefore replace a known message, while an unknown message is
             // shown as it stands. A null exception throws here when the Message property is read.
-            var error = new ErrorDetails(exception.Message, MapExceptionString(exception), ErrorSeverity.Error);
+            var error = new ErrorDetails(exception.Message, MapExceptionString(exception), ErrorSeverity.Critical);
             // An exception carries no HTTP status, so BadRequest is always reported alongside the
             // Failure outcome.
-            return new CloudReturnResult(HttpStatusCode.BadRequest, Outcome.Failure, error);
+            return new CloudReturnResult(HttpStatusCode.BadRequest, Outcome.Failed, error);
         }
 
         /// <summary>
@@ -211,11 +211,11 @@ namespace WelleRix.Sdk.Mappers
         ///     A <see cref="CloudReturnResult{T}" /> containing information on the exception that occurred along with the data
         ///     returned from the cloud service.  This will always be deemed a Failure outcome.
         /// </returns>
-        public static CloudReturnResult<T> ToCloudReturnResult<T>(this Exception exception, T data)
+        public static CloudReturnResult<T> ToCloudReturnResult<T>(this Exception exception, T data = default)
         {
             // The data is kept even on failure, so any partial result stays with the error.
-            var error = new ErrorDetails(exception.Message, MapExceptionString(exception), ErrorSeverity.Error);
-            return new CloudReturnResult<T>(HttpStatusCode.BadRequest, Outcome.Failure, data, error);
+            var error = new ErrorDetails(exception.Message, MapExceptionString(exception), ErrorSeverity.Critical);
+            return new CloudReturnResult<T>(HttpStatusCode.BadRequest, Outcome.Failed, data, error);
         }
         #endregion
     }

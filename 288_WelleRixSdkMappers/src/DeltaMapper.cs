@@ -26,7 +26,7 @@ namespace WelleRix.Sdk.Mappers
             // account columns at once.
             var addDatabaseInstruction = new DatabaseInstruction()
             {
-                ActionType = ActionType.Add,
+                ActionType = ActionType.Create,
                 Table = "baas_account",
                 PrimaryKeys = new List<string>
                 {
@@ -56,7 +56,7 @@ namespace WelleRix.Sdk.Mappers
             // row key.
             var addDatabaseInstruction = new DatabaseInstruction()
             {
-                ActionType = ActionType.Add,
+                ActionType = ActionType.Create,
                 Table = "virtual_machine",
                 Values = new List<KeyValuePair<string,string>>
                 {
@@ -130,7 +130,7 @@ namespace WelleRix.Sdk.Mappers
         {
             var addDatabaseInstruction = new DatabaseInstruction()
             {
-                ActionType = ActionType.Add,
+                ActionType = ActionType.Create,
                 Table = "endpoint_agent",
                 PrimaryKeys = new List<string>
                 {

@@ -40,7 +40,7 @@ namespace WelleRix.Sdk.Mappers
                 RespondToInstructionType = instructionContext.RespondToInstructionType,
                 TargetClientId = instructionContext.TargetClientId,
                 TargetClientType = instructionContext.TargetClientType,
-                ResponseResult = ResponseResult.Error
+                ResponseResult = ResponseResult.Failed
             };
         }
 

@@ -7,8 +7,8 @@ namespace WelleRix.Sdk.Mappers
         /// <summary>
         /// The scheme is written in lowercase, followed by one space and then the raw token.
         /// </summary>
-        public static string Map(string jsonWebToken) => $"bearer {jsonWebToken}";
+        public static string Map(this string jsonWebToken) => $"bearer {jsonWebToken}";
 
-        public static Dictionary<string, string> MapAsHeaders(string jsonWebToken) => new Dictionary<string, string> { { "Authorization", Map(jsonWebToken) } };
+        public static Dictionary<string, string> MapAsHeaders(this string jsonWebToken) => new Dictionary<string, string> { { "Authorization", Map(jsonWebToken) } };
     }
 }

@@ -20,22 +20,22 @@ namespace WelleRix.Sdk.Mappers
         {
             switch (platformServiceType)
             {
-                case PlatformServiceType.ApiGatewayAccountManagement:
-                    return ApiIdentifier.Http;
-                case PlatformServiceType.ApiGatewayAttachmentTransfer:
-                    return ApiIdentifier.Scout;
-                case PlatformServiceType.ApiGatewayDiscovery:
-                    return ApiIdentifier.Container;
-                case PlatformServiceType.ApiGatewayInstructions:
-                    return ApiIdentifier.Provider;
-                case PlatformServiceType.ApiGatewayMessageBroker:
-                    return ApiIdentifier.Job;
-                case PlatformServiceType.ApiGatewayObjectMirror:
-                    return ApiIdentifier.Signaling;
-                case PlatformServiceType.ApiGatewayPublicData:
-                    return ApiIdentifier.LicenseManagement;
-                case PlatformServiceType.PlatformApiGatewayPlatformData:
-                    return ApiIdentifier.Sdk;
+                case PlatformServiceType.Authentication:
+                    return ApiIdentifier.Authentication;
+                case PlatformServiceType.VmBackup:
+                    return ApiIdentifier.Agent;
+                case PlatformServiceType.OffsiteBackupServer:
+                    return ApiIdentifier.BaaS;
+                case PlatformServiceType.PhysicalServerBackup:
+                    return ApiIdentifier.PhysicalServer;
+                case PlatformServiceType.EndpointBackup:
+                    return ApiIdentifier.Endpoint;
+                case PlatformServiceType.TotalBackup:
+                    return ApiIdentifier.Office;
+                case PlatformServiceType.PermissionManager:
+                    return ApiIdentifier.Mpm;
+                case PlatformServiceType.SignalerTcp:
+                    return ApiIdentifier.Signaler;
                 default:
                     return null;
             }
@@ -49,18 +49,18 @@ namespace WelleRix.Sdk.Mappers
         {
             switch (consumerType)
             {
-                case ConsumerType.LicenseManagement:
-                    return ApiIdentifier.LicenseManagement;
-                case ConsumerType.Container:
-                    return ApiIdentifier.Container;
-                case ConsumerType.Scout:
-                    return ApiIdentifier.Scout;
-                case ConsumerType.Provider:
-                    return ApiIdentifier.Provider;
-                case ConsumerType.Job:
-                    return ApiIdentifier.Job;
-                case ConsumerType.Signaling:
-                    return ApiIdentifier.Signaling;
+                case ConsumerType.LannotoVmBackup:
+                    return ApiIdentifier.Agent;
+                case ConsumerType.LannotoOffsiteServer:
+                    return ApiIdentifier.BaaS;
+                case ConsumerType.LannotoPhysicalServerBackup:
+                    return ApiIdentifier.PhysicalServer;
+                case ConsumerType.LannotoEndpointBackup:
+                    return ApiIdentifier.Endpoint;
+                case ConsumerType.Office365:
+                    return ApiIdentifier.Office;
+                case ConsumerType.Mpm:
+                    return ApiIdentifier.Mpm;
                 default:
                     throw new NotSupportedException();
             }
@@ -114,7 +114,7 @@ namespace WelleRix.Sdk.Mappers
                     ApiKeys = new Dictionary<ApiIdentifier, ApiKeyPair>
                     {
                         {
-                            ApiIdentifier.Http,
+                            ApiIdentifier.Authentication,
                             new ApiKeyPair
                             {
                                 HeaderKey = "X-Api-Key",

@@ -10,9 +10,9 @@ namespace WelleRix.Sdk.Mappers
         /// <summary>
         /// A client counts as registered only when both ids hold non-whitespace text.
         /// </summary>
-        public static bool IsClientRegistered(string clientId, string entityId) => !string.IsNullOrWhiteSpace(clientId) && !string.IsNullOrWhiteSpace(entityId);
+        public static bool IsClientRegistered(this string clientId, string entityId) => !string.IsNullOrWhiteSpace(clientId) && !string.IsNullOrWhiteSpace(entityId);
 
-        public static CloudReturnResult Ok() => new CloudReturnResult(HttpStatusCode.OK, Outcome.Success);
+        public static CloudReturnResult Ok() => new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful);
 
         /// <summary>
         /// The failure is carried as an error code in the exception message, and the exception is
@@ -23,10 +23,10 @@ namespace WelleRix.Sdk.Mappers
         /// <summary>
         /// Same as above, with the data passed through in the result.
         /// </summary>
-        public static CloudReturnResult<T> NotRegistered<T>(T data) => new Exception("INTERR_SDK_API_ACCESS_003").ToCloudReturnResult<T>(data);
+        public static CloudReturnResult<T> NotRegistered<T>(T data = default) => new Exception("INTERR_SDK_API_ACCESS_003").ToCloudReturnResult<T>(data);
 
         public static CloudReturnResult AlreadyRegistered() => new Exception("INTERR_SDK_API_ACCESS_001").ToCloudReturnResult();
 
-        public static CloudReturnResult<T> AlreadyRegistered<T>(T data) => new Exception("INTERR_SDK_API_ACCESS_001").ToCloudReturnResult<T>(data);
+        public static CloudReturnResult<T> AlreadyRegistered<T>(T data = default) => new Exception("INTERR_SDK_API_ACCESS_001").ToCloudReturnResult<T>(data);
     }
 }

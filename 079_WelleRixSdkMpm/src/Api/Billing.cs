@@ -41,7 +41,7 @@ namespace WelleRix.Sdk.Mpm.Api
                     MethodBase.GetCurrentMethod().Name);
                 logProvider.Trace(label, "Processing UpdateBillingUsage request");
                 // forcedUpdate defaults to true and is passed straight to the base client.
-                var httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, MpmApiCallIdentifier.UpdateBillingUsage, mpmUsageReport, null, forcedUpdate);
+                var httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, MpmApiCallIdentifier.UpdateSubscriptionUsage, mpmUsageReport, null, forcedUpdate);
                 var report = new List<string>();
                 // Any status other than OK returns an empty list, not null; the mapper carries the
                 // HTTP status.

@@ -44,7 +44,7 @@ namespace WelleRix.Sdk.Mpm.Api
                         .ToString(), MethodBase.GetCurrentMethod().Name), "Processing GetInactiveTenants request");
                 // The GET uses the identifier SetInactiveTenants, which maps to the
                 // tenants/inactive path.
-                var httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Get, MpmApiCallIdentifier.SetInactiveTenants, null, null);
+                var httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Get, MpmApiCallIdentifier.GetInactiveTenants, null, null);
                 var report = new List<string>();
                 // A non-OK response gives an empty list, not null.
                 if (httpResponse.StatusCode == HttpStatusCode.OK)
@@ -83,7 +83,7 @@ namespace WelleRix.Sdk.Mpm.Api
                         .ToString(), MethodBase.GetCurrentMethod().Name), "Processing PurgeTenants request");
                 // A DELETE with a request body; the response content is not read, and only the
                 // status is mapped.
-                var httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Delete, MpmApiCallIdentifier.PurgeTenants, purgeTenantsRequest, null);
+                var httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Delete, MpmApiCallIdentifier.PurgeInactiveTenants, purgeTenantsRequest, null);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(httpResponse,
                     null);

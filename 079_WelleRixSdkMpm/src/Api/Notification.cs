@@ -43,7 +43,7 @@ namespace WelleRix.Sdk.Mpm.Api
                 // Posts the discovery result under the discovery status update call identifier;
                 // the payload is passed through unchanged.
                 var result = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, 
-                    MpmApiCallIdentifier.DiscoveryStatusUpdate, discoveryResult);
+                    MpmApiCallIdentifier.DiscoveryComplete, discoveryResult);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(result);
             }
@@ -73,7 +73,7 @@ namespace WelleRix.Sdk.Mpm.Api
 
                 // Job notifications post to the job notification update call identifier.
                 var result = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, 
-                    MpmApiCallIdentifier.JobNotificationUpdate, jobNotification);
+                    MpmApiCallIdentifier.JobNotification, jobNotification);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(result);
             }
@@ -98,7 +98,7 @@ namespace WelleRix.Sdk.Mpm.Api
                 this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), "Processing performed actions update request");
 
                 // Posts to the performed action update call identifier.
-                var result = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, MpmApiCallIdentifier.PerformedActionUpdateAdd, performedActionsUpdate);
+                var result = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, MpmApiCallIdentifier.PerformedActionsUpdate, performedActionsUpdate);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(result);
             }

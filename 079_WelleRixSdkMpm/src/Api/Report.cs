@@ -67,7 +67,7 @@ namespace WelleRix.Sdk.Mpm.Api
                 // Posts the daily digest under the daily summary digest report complete call
                 // identifier.
                 var result = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post,
-                    MpmApiCallIdentifier.DailySummaryReportDigestReportComplete, dailyDigestSummaryReport);
+                    MpmApiCallIdentifier.DailySummaryReportComplete, dailyDigestSummaryReport);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(result);
             }
@@ -99,7 +99,7 @@ namespace WelleRix.Sdk.Mpm.Api
 
                 // Detected violations post to the violation detection report call identifier.
                 var result = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post,
-                    MpmApiCallIdentifier.ViolationDetectionReport, detectedViolationsReport);
+                    MpmApiCallIdentifier.DetectedViolationsReportComplete, detectedViolationsReport);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(result);
             }
@@ -125,7 +125,7 @@ namespace WelleRix.Sdk.Mpm.Api
 
                 // Posts to the full audit required report call identifier.
                 var result = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post,
-                                    MpmApiCallIdentifier.FullAuditRequiredReport, auditRequiredReport);
+                                    MpmApiCallIdentifier.FullAuditRequired, auditRequiredReport);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(result);
             }
@@ -155,7 +155,7 @@ namespace WelleRix.Sdk.Mpm.Api
 
                 // Sent under the CISO notification call identifier.
                 var result = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post,
-                    MpmApiCallIdentifier.NotifyCisoOfNonCompliantStateChanges, stateChangesReport);
+                    MpmApiCallIdentifier.CISOStateChangedToNonCompliantReport, stateChangesReport);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(result);
             }
@@ -184,7 +184,7 @@ namespace WelleRix.Sdk.Mpm.Api
 
                 // Sent under the admin notification call identifier.
                 var result = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post,
-                    MpmApiCallIdentifier.NotifyAdminsOfNonCompliantStateChanges, stateChangesReport);
+                    MpmApiCallIdentifier.AdminStateChangedToNonCompliantReport, stateChangesReport);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(result);
             }
@@ -213,7 +213,7 @@ namespace WelleRix.Sdk.Mpm.Api
                     "Processing Mpm notify Site Owner state changes report complete request");
 
                 var result = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post,
-                    MpmApiCallIdentifier.NotifySiteOwnersOfNonCompliantStateChanges, stateChangesReport);
+                    MpmApiCallIdentifier.SiteOwnerStateChangedToNonCompliantReport, stateChangesReport);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(result);
             }
@@ -243,7 +243,7 @@ namespace WelleRix.Sdk.Mpm.Api
 
                 // The incident response action call identifier is the one used here.
                 var result = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post,
-                    MpmApiCallIdentifier.IncidentResponseActionReport, userAdded);
+                    MpmApiCallIdentifier.UserAddedDetection, userAdded);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(result);
             }
@@ -272,7 +272,7 @@ namespace WelleRix.Sdk.Mpm.Api
 
                 // Posts to the no default policy sites report call identifier.
                 var result = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post,
-                    MpmApiCallIdentifier.NoDefaultPolicySitesReport, noDefaultPolicySites);
+                    MpmApiCallIdentifier.DetectNoDefaultPolicySites, noDefaultPolicySites);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(result);
             }
@@ -299,7 +299,7 @@ namespace WelleRix.Sdk.Mpm.Api
                 // New violations post to the violations update report call identifier, which
                 // differs from the one used for DetectedViolationsReportComplete.
                 var result = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post,
-                    MpmApiCallIdentifier.ViolationsUpdateReport, newViolationsDetectedReport);
+                    MpmApiCallIdentifier.NewViolationsDetectedReport, newViolationsDetectedReport);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(result);
             }
@@ -325,7 +325,7 @@ namespace WelleRix.Sdk.Mpm.Api
 
                 // Sharing activity posts to the sharing activity report call identifier.
                 var result = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post,
-                    MpmApiCallIdentifier.SharingActivityReport, sharingActivityDetectedReport);
+                    MpmApiCallIdentifier.SharingActivityDetectedReport, sharingActivityDetectedReport);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(result);
             }

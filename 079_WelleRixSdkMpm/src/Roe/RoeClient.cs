@@ -116,22 +116,22 @@ namespace WelleRix.Sdk.Mpm.Roe
 
             var rules = new Dictionary<MpmApiCallIdentifier, WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule>
             {
-                {MpmApiCallIdentifier.DiscoveryComplete, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/notification/discoveryComplete", ApiType.Task, ApiIdentifier.Mpm)},
-                {MpmApiCallIdentifier.JobNotification, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/notification/jobNotification", ApiType.Task, ApiIdentifier.Mpm)},
-                {MpmApiCallIdentifier.IndividualReport, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/report/individual", ApiType.Task, ApiIdentifier.Mpm)},
-                {MpmApiCallIdentifier.DailyReport, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/report/daily", ApiType.Task, ApiIdentifier.Mpm)},
-                {MpmApiCallIdentifier.SetInactiveTenants, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/mpm/tenants/inactive", ApiType.Task, ApiIdentifier.Mpm)},
-                {MpmApiCallIdentifier.PurgeTenants, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/mpm/tenants/purge", ApiType.Task, ApiIdentifier.Mpm)},
-                {MpmApiCallIdentifier.FullAuditReportAlert, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/report/full-audit", ApiType.Task, ApiIdentifier.Mpm)},
-                {MpmApiCallIdentifier.SiteOwnerNonCompliantSitesAlert, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/report/site-owner-non-compliant-sites", ApiType.Task, ApiIdentifier.Mpm)},
-                {MpmApiCallIdentifier.AdminNonCompliantSitesAlert, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/report/admin-non-compliant-sites", ApiType.Task, ApiIdentifier.Mpm)},
-                {MpmApiCallIdentifier.UserAddedAlert, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/report/user-added", ApiType.Task, ApiIdentifier.Mpm)},
-                {MpmApiCallIdentifier.NoDefaultPolicySitesAlert, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/report/no-default-policy-sites", ApiType.Task, ApiIdentifier.Mpm)},
-                {MpmApiCallIdentifier.UpdateBillingUsage, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/billing/usage/{1}", ApiType.Task, ApiIdentifier.Mpm)},
-                {MpmApiCallIdentifier.NewViolationDetectedAlert, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/report/new-violations-detected", ApiType.Task, ApiIdentifier.Mpm)},
-                {MpmApiCallIdentifier.SharingActivityDetectedAlert, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/report/sharing-activity-detected", ApiType.Task, ApiIdentifier.Mpm)},
-                {MpmApiCallIdentifier.AutomaticFixAlert, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/report/automatic-fix", ApiType.Task, ApiIdentifier.Mpm)},
-                {MpmApiCallIdentifier.PerformedActionsUpdate, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/notification/performedActionsUpdate", ApiType.Task, ApiIdentifier.Mpm)}
+                {MpmApiCallIdentifier.DiscoveryComplete, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/notification/discoveryComplete", ApiType.Http, ApiIdentifier.Mpm)},
+                {MpmApiCallIdentifier.JobNotification, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/notification/jobNotification", ApiType.Http, ApiIdentifier.Mpm)},
+                {MpmApiCallIdentifier.ReportComplete, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/report/individual", ApiType.Http, ApiIdentifier.Mpm)},
+                {MpmApiCallIdentifier.DailySummaryReportComplete, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/report/daily", ApiType.Http, ApiIdentifier.Mpm)},
+                {MpmApiCallIdentifier.GetInactiveTenants, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/mpm/tenants/inactive", ApiType.Http, ApiIdentifier.Mpm)},
+                {MpmApiCallIdentifier.PurgeInactiveTenants, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/mpm/tenants/purge", ApiType.Http, ApiIdentifier.Mpm)},
+                {MpmApiCallIdentifier.FullAuditRequired, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/report/full-audit", ApiType.Http, ApiIdentifier.Mpm)},
+                {MpmApiCallIdentifier.SiteOwnerStateChangedToNonCompliantReport, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/report/site-owner-non-compliant-sites", ApiType.Http, ApiIdentifier.Mpm)},
+                {MpmApiCallIdentifier.AdminStateChangedToNonCompliantReport, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/report/admin-non-compliant-sites", ApiType.Http, ApiIdentifier.Mpm)},
+                {MpmApiCallIdentifier.UserAddedDetection, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/report/user-added", ApiType.Http, ApiIdentifier.Mpm)},
+                {MpmApiCallIdentifier.DetectNoDefaultPolicySites, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/report/no-default-policy-sites", ApiType.Http, ApiIdentifier.Mpm)},
+                {MpmApiCallIdentifier.UpdateSubscriptionUsage, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/billing/usage/{1}", ApiType.Http, ApiIdentifier.Mpm)},
+                {MpmApiCallIdentifier.NewViolationsDetectedReport, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/report/new-violations-detected", ApiType.Http, ApiIdentifier.Mpm)},
+                {MpmApiCallIdentifier.SharingActivityDetectedReport, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/report/sharing-activity-detected", ApiType.Http, ApiIdentifier.Mpm)},
+                {MpmApiCallIdentifier.AutomaticFixReport, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/report/automatic-fix", ApiType.Http, ApiIdentifier.Mpm)},
+                {MpmApiCallIdentifier.PerformedActionsUpdate, new WelleRix.Contracts.Dto.RulesOfEngagement.SdkRule("{0}/api/sid1/notification/performedActionsUpdate", ApiType.Http, ApiIdentifier.Mpm)}
             };
 
             // A duplicate RegionId from the mapper makes Add throw, which aborts the creation of

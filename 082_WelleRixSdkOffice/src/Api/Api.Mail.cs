@@ -66,7 +66,7 @@ namespace WelleRix.Sdk.Office.Api
 
                 // The tenant ID and the activity flag are passed as trailing request arguments,
                 // and the empty header dictionary adds no headers.
-                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.HttpGet, OfficeApiCallIdentifier.RoeOfficeFlagForActivity, null, new Dictionary<string, string>(), tenantId, hasActivity);
+                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Get, OfficeApiCallIdentifier.FlagForActivity, null, new Dictionary<string, string>(), tenantId, hasActivity);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(webResult);
             }
@@ -108,7 +108,7 @@ namespace WelleRix.Sdk.Office.Api
                 // empty list makes no request and reports success with 200 OK.
                 if (mailboxRestoreResult.Any() == false)
                 {
-                    return new CloudReturnResult(HttpStatusCode.OK, Outcome.Success, null);
+                    return new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful, null);
                 }
 
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), $@"Processing ReportMailboxRestoreResult request");
@@ -138,13 +138,13 @@ namespace WelleRix.Sdk.Office.Api
                 // is always sent first.
                 if (toFileRestoreResult.Any())
                 {
-                    toFileWebResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.HttpPost, OfficeApiCallIdentifier.ReportToFileRestoreResult, toFileRestoreResult, new Dictionary<string, string>());
+                    toFileWebResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, OfficeApiCallIdentifier.ReportMailboxRestoreToZipResult, toFileRestoreResult, new Dictionary<string, string>());
                 }
 
                 HttpResponse toMailboxWebResult = null;
                 if (toMailboxRestoreResult.Any())
                 {
-                    toMailboxWebResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.HttpPost, OfficeApiCallIdentifier.ReportToMailboxRestoreResult, toMailboxRestoreResult, new Dictionary<string, string>());
+                    toMailboxWebResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, OfficeApiCallIdentifier.ReportMailboxRestoreResult, toMailboxRestoreResult, new Dictionary<string, string>());
                 }
 
                 // When both kinds of result were sent, only the file-destination response decides
@@ -188,11 +188,11 @@ namespace WelleRix.Sdk.Office.Api
                 if (mailboxResultAlertBrief.Any(a => a.OperationType == MailboxOperationType.Restore))
                 {
                     logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), $@"RaiseMailboxAlert has non backup operations");
-                    return new CloudReturnResult(HttpStatusCode.BadRequest, Outcome.Failure, new ErrorDetails("Invalid_Operation", "Has Restore Operations", ErrorSeverity.Failure));
+                    return new CloudReturnResult(HttpStatusCode.BadRequest, Outcome.Failed, new ErrorDetails("Invalid_Operation", "Has Restore Operations", ErrorSeverity.Critical));
                 }
 
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), $@"Processing RaiseMailboxAlert request");
-                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.HttpPost, OfficeApiCallIdentifier.ReportMailboxAlert, mailboxResultAlertBrief, new Dictionary<string, string>());
+                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, OfficeApiCallIdentifier.RaiseMailboxAlert, mailboxResultAlertBrief, new Dictionary<string, string>());
 
                 return CloudReturnResultMapper.ToCloudReturnResult(webResult);
             }
@@ -228,7 +228,7 @@ namespace WelleRix.Sdk.Office.Api
                 // request is made, and is returned through the exception mapping with no value.
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), $@"Processing UpdateBillingUsage request Tenant: {tenantUsage.TenantId}");
 
-                var result = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.HttpPost, OfficeApiCallIdentifier.UpdateBillingUsage, tenantUsage, null, forcedUpdate);
+                var result = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, OfficeApiCallIdentifier.UpdateBillingDatabaseWithEveryBackup, tenantUsage, null, forcedUpdate);
                 var returnValue = new List<string>();
                 // The body is read as a list of updated IDs only on 200 OK. Any other status keeps
                 // the empty list, so callers receive an empty list and never null for a non-OK
@@ -273,11 +273,11 @@ namespace WelleRix.Sdk.Office.Api
                 // server, rather than failing on the EntityId lookup in the log message below.
                 if (entity == null)
                 {
-                    return new CloudReturnResult(HttpStatusCode.BadRequest, Outcome.Failure, new ErrorDetails("Invalid_Operation", "No item to report", ErrorSeverity.Failure));
+                    return new CloudReturnResult(HttpStatusCode.BadRequest, Outcome.Failed, new ErrorDetails("Invalid_Operation", "No item to report", ErrorSeverity.Critical));
                 }
 
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), $@"Processing ReportUserLicenseAbuse request for {entity.EntityId}");
-                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.HttpPost, OfficeApiCallIdentifier.ReportUserLicenseAbuse, entity, new Dictionary<string, string>());
+                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, OfficeApiCallIdentifier.ReportUserLicenseAbuse, entity, new Dictionary<string, string>());
 
                 return CloudReturnResultMapper.ToCloudReturnResult(webResult);
             }
@@ -309,7 +309,7 @@ namespace WelleRix.Sdk.Office.Api
             try
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), $@"Processing GetInactiveTenants request");
-                var result = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.HttpGet, OfficeApiCallIdentifier.GetInactiveTenants, null, null);
+                var result = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Get, OfficeApiCallIdentifier.GetInactiveTenants, null, null);
                 var returnValue = new List<string>();
                 // Only a 200 OK body is deserialized. On any other status the result carries an
                 // empty list, while an exception during the call carries a null list instead.
@@ -348,7 +348,7 @@ namespace WelleRix.Sdk.Office.Api
             try
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), $@"Processing PurgeTenants request");
-                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.HttpPut, OfficeApiCallIdentifier.PurgeTenants, purgeTenantsRequest);
+                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Put, OfficeApiCallIdentifier.PurgeTenants, purgeTenantsRequest);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(webResult);
             }
@@ -382,7 +382,7 @@ namespace WelleRix.Sdk.Office.Api
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), $@"Processing Office365DiscoveryReport request");
                 // Unlike the other calls, this one addresses the service by route URL and API
                 // identifier rather than by a call identifier.
-                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.HttpPost, OfficeApiRouteUrl.Office365Discovery, ApiIdentifier.RoeOfficeApi, office365DiscoveryParameters);
+                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, OfficeApiRouteUrl.Office365Discovery, ApiIdentifier.Office, office365DiscoveryParameters);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(webResult);
             }
@@ -458,7 +458,7 @@ namespace WelleRix.Sdk.Office.Api
             try
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), $@"Processing SubscriptionLimitExceeded request");
-                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.HttpPost, OfficeApiCallIdentifier.SubScriptionLimitExceeded, entityId);
+                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, OfficeApiCallIdentifier.SubscriptionLimitExceeded, entityId);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(webResult);
             }
@@ -490,7 +490,7 @@ namespace WelleRix.Sdk.Office.Api
             try
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), $@"Processing ReloadActiveUserInterface request");
-                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.HttpPost, OfficeApiCallIdentifier.ReloadActiveUserInterface, entityId);
+                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, OfficeApiCallIdentifier.ReloadActiveUserInterface, entityId);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(webResult);
             }
@@ -524,7 +524,7 @@ namespace WelleRix.Sdk.Office.Api
             {
                 // No trace is written before this request, unlike most calls in this class. Only
                 // exceptions are logged.
-                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.HttpPost, OfficeApiCallIdentifier.ReportDiscoveryResult, discoveryResults, new Dictionary<string, string>(), tenantId);
+                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, OfficeApiCallIdentifier.DiscoveryResult, discoveryResults, new Dictionary<string, string>(), tenantId);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(webResult);
             }
@@ -572,7 +572,7 @@ namespace WelleRix.Sdk.Office.Api
             {
                 // The user ID is passed as a trailing request argument, and the list is posted as
                 // the request body.
-                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.HttpPost, OfficeApiCallIdentifier.RoeViewSkippedItemsResult, viewSkippedItemsResult, null, userId);
+                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, OfficeApiCallIdentifier.ViewSkippedItemsResult, viewSkippedItemsResult, null, userId);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(webResult);
             }
@@ -595,7 +595,7 @@ namespace WelleRix.Sdk.Office.Api
             {
                 // Migration state is changed through a GET request, with the entity, the mode flag
                 // and the target region passed as trailing request arguments.
-                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.HttpGet, OfficeApiCallIdentifier.RoeSetEntityMigrationStatus, null, null, entityId, putInMigrationMode, targetRegion);
+                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Get, OfficeApiCallIdentifier.SetEntityMigrationStatus, null, null, entityId, putInMigrationMode, targetRegion);
                 return CloudReturnResultMapper.ToCloudReturnResult(webResult);
             }
             catch (Exception e)
@@ -631,7 +631,7 @@ namespace WelleRix.Sdk.Office.Api
             var returnValue = new List<TenantMigrationDetails>();
             try
             {
-                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.HttpGet, OfficeApiCallIdentifier.RoeGetTenantAndCmcEntityToMigrate, null, null, entityId);
+                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Get, OfficeApiCallIdentifier.GetTenantAndCmcEntityToMigrate, null, null, entityId);
                 if (webResult.StatusCode == HttpStatusCode.OK)
                 {
                     returnValue = JsonConvert.DeserializeObject<List<TenantMigrationDetails>>(webResult.ResponseData);
@@ -666,7 +666,7 @@ namespace WelleRix.Sdk.Office.Api
         {
             try
             {
-                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.HttpGet, OfficeApiCallIdentifier.RoeSetTenantAsMigrated, null, null, tenantId);
+                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Get, OfficeApiCallIdentifier.SetTenantAsMigrated, null, null, tenantId);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(webResult);
             }
@@ -694,7 +694,7 @@ namespace WelleRix.Sdk.Office.Api
         {
             try
             {
-                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.HttpPost, OfficeApiCallIdentifier.RoeReportAutoDisableBackups, report);
+                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, OfficeApiCallIdentifier.ReportAutoDisabledBackups, report);
 
                 return CloudReturnResultMapper.ToCloudReturnResult(webResult);
             }
@@ -725,7 +725,7 @@ namespace WelleRix.Sdk.Office.Api
             var returnValue = new List<string>();
             try
             {
-                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.HttpPost, OfficeApiCallIdentifier.RetentionPolicyPurgeAzureTenants, purgeAzureTenantsBrief);
+                var webResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, OfficeApiCallIdentifier.PurgeAzureTenants, purgeAzureTenantsBrief);
                 // Only a 200 OK body is read as the IDs of tenants deleted from Azure. Any other
                 // status reports an empty list.
                 if (webResult.StatusCode == HttpStatusCode.OK)

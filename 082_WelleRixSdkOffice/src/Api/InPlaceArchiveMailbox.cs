@@ -46,7 +46,7 @@ namespace WelleRix.Sdk.Office.Api
                 // list throws here and is returned as a failure result by the catch below.
                 if (!inPlaceArchiveMailboxRestoreResult.Any())
                 {
-                    return new CloudReturnResult(System.Net.HttpStatusCode.OK, Contracts.Enums.Results.Outcome.Success);
+                    return new CloudReturnResult(System.Net.HttpStatusCode.OK, Contracts.Enums.Results.Outcome.Successful);
                 }
                 this._logProvider.Trace(this._logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), "Processing ReportMailboxRestoreResult request");
                 var restoreToFile = new List<ArchiveRestoreResult>();
@@ -75,13 +75,13 @@ namespace WelleRix.Sdk.Office.Api
                     // The zip request is sent first; if it throws, the in-place request is never
                     // sent and the exception becomes the returned result.
                     zipResponse = this._roeClient.GetBaseRoeClient()
-                                                 .ProcessRequest(Contracts.Data.Http.HttpMethodType.POST, OfficeApiCallIdentifier.PostMailInPlaceArchiveRestoreZipResult, restoreToFile, new Dictionary<string, string>());
+                                                 .ProcessRequest(Contracts.Data.Http.HttpMethodType.Post, OfficeApiCallIdentifier.ReportInPlaceArchiveMailboxRestoreToZipResult, restoreToFile, new Dictionary<string, string>());
                 }
                 Contracts.Data.Http.HttpResponse restoreResultResponse = null;
                 if (restoreInPlace.Any())
                 {
                     restoreResultResponse = this._roeClient.GetBaseRoeClient()
-                                                .ProcessRequest(Contracts.Data.Http.HttpMethodType.POST, OfficeApiCallIdentifier.PostMailInPlaceArchiveRestoreResult, restoreInPlace, new Dictionary<string, string>());
+                                                .ProcessRequest(Contracts.Data.Http.HttpMethodType.Post, OfficeApiCallIdentifier.ReportInPlaceArchiveMailboxRestoreResult, restoreInPlace, new Dictionary<string, string>());
                 }
 
                 // When both kinds were sent, only the zip response is returned, so a failed

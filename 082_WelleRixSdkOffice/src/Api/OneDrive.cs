@@ -50,7 +50,7 @@ namespace WelleRix.Sdk.Office.Api
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), "Processing AccountDiscovered request");
                 return roeClient
                     .GetBaseRoeClient()
-                    .ProcessRequest(RoeHttpMethodType.Patch, OfficeApiCallIdentifier.AccountDiscovered, tenants)
+                    .ProcessRequest(RoeHttpMethodType.Patch, OfficeApiCallIdentifier.OneDriveAccountDiscovered, tenants)
                     .ToCloudReturnResult();
             }
             catch (Exception ex)
@@ -84,7 +84,7 @@ namespace WelleRix.Sdk.Office.Api
                 if (resultAlerts.Any(a => a.OperationType == SharePointObjectOperationType.Restore))
                 {
                     logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"{nameof(RaiseAccountAlert)} has non backup operations");
-                    return new CloudReturnResult(HttpStatusCode.BadRequest, Outcome.Failure, new ErrorDetails("Invalid_Operation", "Has Restore Operations", ErrorSeverity.Error));
+                    return new CloudReturnResult(HttpStatusCode.BadRequest, Outcome.Failed, new ErrorDetails("Invalid_Operation", "Has Restore Operations", ErrorSeverity.Critical));
                 }
 
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Processing RaiseAccountAlert request");
@@ -93,7 +93,7 @@ namespace WelleRix.Sdk.Office.Api
                 // and restore-result calls. The discovery call above passes nothing there.
                 return roeClient
                     .GetBaseRoeClient()
-                    .ProcessRequest(RoeHttpMethodType.Patch, OfficeApiCallIdentifier.RaiseAccountAlert, resultAlerts, new Dictionary<string, string>())
+                    .ProcessRequest(RoeHttpMethodType.Patch, OfficeApiCallIdentifier.OneDriveAccountRaiseAlert, resultAlerts, new Dictionary<string, string>())
                     .ToCloudReturnResult();
             }
             catch (Exception e)
@@ -125,12 +125,12 @@ namespace WelleRix.Sdk.Office.Api
                 // here and is returned as an error result.
                 if (!restoreResults.Any())
                 {
-                    return new CloudReturnResult(HttpStatusCode.OK, Outcome.Success);
+                    return new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful);
                 }
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Processing ReportAccountRestoreResult request");
                 return roeClient
                     .GetBaseRoeClient()
-                    .ProcessRequest(RoeHttpMethodType.Patch, OfficeApiCallIdentifier.ReportAccountRestoreResult, restoreResults, new Dictionary<string, string>())
+                    .ProcessRequest(RoeHttpMethodType.Patch, OfficeApiCallIdentifier.ReportOneDriveAccountRestoreResult, restoreResults, new Dictionary<string, string>())
                     .ToCloudReturnResult();
             }
             catch (Exception ex)

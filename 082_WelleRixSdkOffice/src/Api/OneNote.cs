@@ -45,11 +45,11 @@ namespace WelleRix.Sdk.Office.Api
                 // is returned through the catch block as an error result.
                 if (!restoreResults.Any())
                 {
-                    return new CloudReturnResult(HttpStatusCode.OK, Contracts.Enums.Results.Outcome.Success);
+                    return new CloudReturnResult(HttpStatusCode.OK, Contracts.Enums.Results.Outcome.Successful);
                 }
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Processing ReportSiteRestoreResult request");
                 return roeClient.GetBaseRoeClient()
-                    .ProcessRequest(RoeHttpMethodType.Patch, OfficeApiCallIdentifier.ReportOneNoteRestoreResult, restoreResults, new Dictionary<string, string>())
+                    .ProcessRequest(RoeHttpMethodType.Patch, OfficeApiCallIdentifier.ReportOneNoteResult, restoreResults, new Dictionary<string, string>())
                     .ToCloudReturnResult();
             }
             catch (Exception ex)

@@ -48,7 +48,7 @@ namespace WelleRix.Sdk.Office.Api
                 if (plannerResultAlertBriefs.Any(a => a.OperationType == PlannerOperationType.Restore))
                 {
                     logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), $"{nameof(RaisePlannerAlertAsync)} has non backup operations");
-                    return new CloudReturnResult(HttpStatusCode.BadRequest, Outcome.Failure, new ErrorDetails("Invalid_Operation", "Has Restore Operations", ErrorSeverity.Error));
+                    return new CloudReturnResult(HttpStatusCode.BadRequest, Outcome.Failed, new ErrorDetails("Invalid_Operation", "Has Restore Operations", ErrorSeverity.Critical));
                 }
 
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), "Processing RaisePlannerAlert request");
@@ -85,11 +85,11 @@ namespace WelleRix.Sdk.Office.Api
                 // an error result by the catch block.
                 if (!plannerRestoreResults.Any())
                 {
-                    return new CloudReturnResult(HttpStatusCode.OK, Outcome.Success);
+                    return new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful);
                 }
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Processing ReportPlannerGroupRestoreResult request");
                 return roeClient.GetBaseRoeClient()
-                    .ProcessRequest(RoeHttpMethodType.Patch, OfficeApiCallIdentifier.ReportPlannerGroupRestoreResult, plannerRestoreResults, new Dictionary<string, string>())
+                    .ProcessRequest(RoeHttpMethodType.Patch, OfficeApiCallIdentifier.ReportPlannerRestoreToGroupResult, plannerRestoreResults, new Dictionary<string, string>())
                     .ToCloudReturnResult();
             }
             catch (Exception ex)

@@ -45,7 +45,7 @@ namespace WelleRix.Sdk.Office.Api
                 if (resultAlerts.Any(a => a.OperationType == SharePointObjectOperationType.Restore))
                 {
                     logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"{nameof(RaiseSiteAlert)} has non backup operations");
-                    return new CloudReturnResult(HttpStatusCode.BadRequest, Outcome.Failure, new ErrorDetails("Invalid_Operation", "Has Restore Operations", ErrorSeverity.Error));
+                    return new CloudReturnResult(HttpStatusCode.BadRequest, Outcome.Failed, new ErrorDetails("Invalid_Operation", "Has Restore Operations", ErrorSeverity.Critical));
                 }
 
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Processing RaiseSiteAlert request");
@@ -54,7 +54,7 @@ namespace WelleRix.Sdk.Office.Api
                 // the restore-result call does.
                 return roeClient
                     .GetBaseRoeClient()
-                    .ProcessRequest(RoeHttpMethodType.Patch, OfficeApiCallIdentifier.RaiseSiteAlert, resultAlerts, new Dictionary<string, string>())
+                    .ProcessRequest(RoeHttpMethodType.Patch, OfficeApiCallIdentifier.SharePointSiteRaiseAlert, resultAlerts, new Dictionary<string, string>())
                     .ToCloudReturnResult();
             }
             catch (Exception e)
@@ -84,12 +84,12 @@ namespace WelleRix.Sdk.Office.Api
                 // throws and is returned as an error result.
                 if (!restoreResults.Any())
                 {
-                    return new CloudReturnResult(HttpStatusCode.OK, Outcome.Success);
+                    return new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful);
                 }
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Processing ReportSiteRestoreResult request");
                 return roeClient
                     .GetBaseRoeClient()
-                    .ProcessRequest(RoeHttpMethodType.Patch, OfficeApiCallIdentifier.ReportSiteRestoreResult, restoreResults, new Dictionary<string, string>())
+                    .ProcessRequest(RoeHttpMethodType.Patch, OfficeApiCallIdentifier.ReportSharePointSiteRestoreResult, restoreResults, new Dictionary<string, string>())
                     .ToCloudReturnResult();
             }
             catch (Exception ex)
@@ -122,7 +122,7 @@ namespace WelleRix.Sdk.Office.Api
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Processing SiteDiscovered request");
                 return roeClient
                     .GetBaseRoeClient()
-                    .ProcessRequest(RoeHttpMethodType.Patch, OfficeApiCallIdentifier.SiteDiscovered, tenants)
+                    .ProcessRequest(RoeHttpMethodType.Patch, OfficeApiCallIdentifier.SharePointSiteDiscovered, tenants)
                     .ToCloudReturnResult();
             }
             catch (Exception ex)

@@ -43,14 +43,14 @@ namespace WelleRix.Sdk.Office.Api
             {
                 // The whole batch is refused if any entry is a restore operation; nothing is sent,
                 // and a BadRequest failure with a warning is returned instead of throwing.
-                if (teamworkResultAlertBrief.Any(a => a.OperationType == TeamworkOperationType.RestoreOperation))
+                if (teamworkResultAlertBrief.Any(a => a.OperationType == TeamworkOperationType.Restore))
                 {
                     logProvider.Trace(
                         logProvider.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name),
                         "RaiseTeamworkAlertAsync has non backup operations");
                     return new CloudReturnResult(
                         HttpStatusCode.BadRequest,
-                        Outcome.Failure,
+                        Outcome.Failed,
                         new ErrorDetails("Invalid_Operation", "Has Restore Operations", ErrorSeverity.Warning));
                 }
                 logProvider.Trace(
@@ -94,7 +94,7 @@ namespace WelleRix.Sdk.Office.Api
                 // turned into a failure result by the catch below.
                 if (!teamworkRestoreResults.Any())
                 {
-                    return new CloudReturnResult(HttpStatusCode.OK);
+                    return new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful);
                 }
                 logProvider.Trace(
                         logProvider.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name),
@@ -128,7 +128,7 @@ namespace WelleRix.Sdk.Office.Api
                     return
                         roeClient
                         .GetBaseRoeClient()
-                        .ProcessRequest(HttpMethodType.Post, OfficeApiCallIdentifier.ReportTeamworkToHtmlRestoreResult, RstsToExport)
+                        .ProcessRequest(HttpMethodType.Post, OfficeApiCallIdentifier.ReportTeamworkRestoreToZipResult, RstsToExport)
                         .ToCloudReturnResult();
 
                 }
@@ -138,12 +138,12 @@ namespace WelleRix.Sdk.Office.Api
                     return
                         roeClient
                         .GetBaseRoeClient()
-                        .ProcessRequest(HttpMethodType.Post, OfficeApiCallIdentifier.ReportTeamworkToTeamworkRestoreResult, RstsToTeamwork)
+                        .ProcessRequest(HttpMethodType.Post, OfficeApiCallIdentifier.ReportTeamworkRestoreToTeamResult, RstsToTeamwork)
                         .ToCloudReturnResult();
                 }
 
                 // Reached only when no result had a recognised destination type.
-                return new CloudReturnResult(HttpStatusCode.OK);
+                return new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful);
             }
             catch (Exception ex)
             {

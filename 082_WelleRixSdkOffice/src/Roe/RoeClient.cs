@@ -1,4 +1,5 @@
 using WelleRix.Sdk.Base.Roe;
+using WelleRix.Sdk.Contracts.Data.Results;
 using WelleRix.Sdk.Contracts.Interfaces.Cache;
 using WelleRix.Sdk.Contracts.Interfaces.Logging;
 using WelleRix.Sdk.Contracts.Interfaces.Platform;
@@ -189,130 +190,130 @@ namespace WelleRix.Sdk.Office.Roe
             // pass for that call.
             var apiCallRules = new Dictionary<OfficeApiCallIdentifier, SdkRule>
             {{
-                    OfficeApiCallIdentifier.PostMailFlagActivity,
+                    OfficeApiCallIdentifier.FlagForActivity,
                     new SdkRule("{0}/api/sid1/mail/flag/activity/{1}/{2}")},
                 {
-                    OfficeApiCallIdentifier.PostMailBillingUsage,
+                    OfficeApiCallIdentifier.UpdateBillingDatabaseWithEveryBackup,
                     new SdkRule("{0}/api/sid1/billing/usage/{1}")
                 }, {
-                    OfficeApiCallIdentifier.PostMailRestoreResult,
+                    OfficeApiCallIdentifier.ReportMailboxRestoreResult,
                     new SdkRule("{0}/api/sid1/mail/restore/result")
                 },
                 {
-                    OfficeApiCallIdentifier.PostMailAlert,
+                    OfficeApiCallIdentifier.RaiseMailboxAlert,
                     new SdkRule("{0}/api/sid1/mail/raise/alert")
                 },
                 {
-                    OfficeApiCallIdentifier.PostTeamworkAlert,
+                    OfficeApiCallIdentifier.RaiseTeamworkAlert,
                     new SdkRule("{0}/api/sid1/teamwork/raise/alert")
                 },
                 {
-                    OfficeApiCallIdentifier.PostMailRestoreZipResult,
+                    OfficeApiCallIdentifier.ReportMailboxRestoreToZipResult,
                     new SdkRule("{0}/api/sid1/mail/restoreToZip/result")
                 }, {
-                    OfficeApiCallIdentifier.PostMailInactiveTenants,
+                    OfficeApiCallIdentifier.GetInactiveTenants,
                     new SdkRule("{0}/api/sid1/mail/tenants/inactive")
                 },
                 {
-                    OfficeApiCallIdentifier.PostMailPurgeTenants,
+                    OfficeApiCallIdentifier.PurgeTenants,
                     new SdkRule("{0}/api/sid1/mail/tenants/purge")
                 }, {
-                    OfficeApiCallIdentifier.PostMailMailboxDiscovery,
+                    OfficeApiCallIdentifier.MailboxDiscovered,
                     new SdkRule("{0}/api/sid1/mail/mailbox/discovered")
                 },
                 {
-                    OfficeApiCallIdentifier.PostMailSubscriptionExceeded,
+                    OfficeApiCallIdentifier.SubscriptionLimitExceeded,
                     new SdkRule("{0}/api/sid1/mail/subscription/exceeded")
                 },
                 {
-                    OfficeApiCallIdentifier.PostMailReloadActive,
+                    OfficeApiCallIdentifier.ReloadActiveUserInterface,
                     new SdkRule("{0}/api/sid1/mail/reload-active/user-interface")
                 },
                 {
-                    OfficeApiCallIdentifier.PostSharepointAccountDiscovery,
+                    OfficeApiCallIdentifier.OneDriveAccountDiscovered,
                     new SdkRule("{0}/api/sid1/share/point/accounts/discovered")
                 },
                 {
-                    OfficeApiCallIdentifier.PostSharepointSiteDiscovery,
+                    OfficeApiCallIdentifier.SharePointSiteDiscovered,
                     new SdkRule("{0}/api/sid1/share/point/site/discovered")
                 },
                 {
-                    OfficeApiCallIdentifier.PostSharepointSitesAlert,
+                    OfficeApiCallIdentifier.SharePointSiteRaiseAlert,
                     new SdkRule("{0}/api/sid1/share/point/raise/sites/alert")
                 },
                 {
-                    OfficeApiCallIdentifier.PostSharepointAccountsAlert,
+                    OfficeApiCallIdentifier.OneDriveAccountRaiseAlert,
                     new SdkRule("{0}/api/sid1/share/point/raise/accounts/alert")
                 },
                 {
-                    OfficeApiCallIdentifier.PostSharepointSiteRestoreResult,
+                    OfficeApiCallIdentifier.ReportSharePointSiteRestoreResult,
                     new SdkRule("{0}/api/sid1/share/point/restore/site/result")
                 },
                 {
-                    OfficeApiCallIdentifier.PostSharepointAccountRestoreResult,
+                    OfficeApiCallIdentifier.ReportOneDriveAccountRestoreResult,
                     new SdkRule("{0}/api/sid1/share/point/restore/account/result")
                 },
                 {
-                    OfficeApiCallIdentifier.DiscoveryReport,
+                    OfficeApiCallIdentifier.DiscoveryResult,
                     new SdkRule("{0}/api/sid1/mail/report/discovery/result/{1}")
                 },
                 {
-                    OfficeApiCallIdentifier.SkippedReport,
+                    OfficeApiCallIdentifier.ViewSkippedItemsResult,
                     new SdkRule("{0}/api/sid1/mail/skipped/report/{1}")
                 },
                 {
-                    OfficeApiCallIdentifier.PostTeamworkRestoreZipResult,
+                    OfficeApiCallIdentifier.ReportTeamworkRestoreToZipResult,
                     new SdkRule("{0}/api/sid1/teamwork/restoreToZip/result")
                 },
                 {
-                    OfficeApiCallIdentifier.PostTeamworkRestoreToTeamResult,
+                    OfficeApiCallIdentifier.ReportTeamworkRestoreToTeamResult,
                     new SdkRule("{0}/api/sid1/teamwork/restoreToTeam/result")
                 }, {
-                    OfficeApiCallIdentifier.PostLicenseAbuse,
+                    OfficeApiCallIdentifier.ReportUserLicenseAbuse,
                     new SdkRule("{0}/api/sid1/billing/license/abuse")
                 }, {
-                    OfficeApiCallIdentifier.PostEntityForMigration,
+                    OfficeApiCallIdentifier.SetEntityMigrationStatus,
                     new SdkRule("{0}/api/sid1/migration/entity/{1}/{2}/{3}")
                 }, {
-                    OfficeApiCallIdentifier.PostEntitiesToMigrate,
+                    OfficeApiCallIdentifier.GetTenantAndCmcEntityToMigrate,
                     new SdkRule("{0}/api/sid1/migration/tenants/to-migrate/entity/{1}")
                 }, {
-                    OfficeApiCallIdentifier.PostEntityMigrated,
+                    OfficeApiCallIdentifier.SetTenantAsMigrated,
                     new SdkRule("{0}/api/sid1/migration/set/tenant/migrated/{1}")
                 }, {
-                    OfficeApiCallIdentifier.PostDisableAutoBackups,
+                    OfficeApiCallIdentifier.ReportAutoDisabledBackups,
                     new SdkRule("{0}/api/sid1/mail/report/auto/disable/backups")
                 },
                 {
-                    OfficeApiCallIdentifier.AzureRetentionPolicyPurge,
+                    OfficeApiCallIdentifier.PurgeAzureTenants,
                     new SdkRule("{0}/api/sid1/retention-policy/purge-azure-tenants")
                 },
                 {
-                    OfficeApiCallIdentifier.PostPlannerRestoreZipResult,
+                    OfficeApiCallIdentifier.ReportPlannerRestoreToZipResult,
                     new SdkRule("{0}/api/sid1/planner/restoreToZip/result")
                 },
                 {
-                    OfficeApiCallIdentifier.PostPlannerRestoreResult,
+                    OfficeApiCallIdentifier.ReportPlannerRestoreToGroupResult,
                     new SdkRule("{0}/api/sid1/planner/restore/result")
                 },
                 {
-                    OfficeApiCallIdentifier.PostPlannerAlert,
+                    OfficeApiCallIdentifier.RaisePlannerAlert,
                     new SdkRule("{0}/api/sid1/planner/raise/alert")
                 },
                 {
-                    OfficeApiCallIdentifier.PostOneNoteRestoreOneNoteResult,
+                    OfficeApiCallIdentifier.ReportOneNoteResult,
                     new SdkRule("{0}/api/sid1/onenote/restore/onenote/result")
                 },
                 {
-                    OfficeApiCallIdentifier.PostMailInPlaceArchiveRestoreResult,
+                    OfficeApiCallIdentifier.ReportInPlaceArchiveMailboxRestoreResult,
                     new SdkRule("{0}/api/sid1/in-place-archive-mailbox/restore/result")
                 },
                 {
-                    OfficeApiCallIdentifier.PostMailInPlaceArchiveRestoreZipResult,
+                    OfficeApiCallIdentifier.ReportInPlaceArchiveMailboxRestoreToZipResult,
                     new SdkRule("{0}/api/sid1/in-place-archive-mailbox/restoreToZip/result")
                 },
                 {
-                    OfficeApiCallIdentifier.PostMailCheckO365CustomerRoles,
+                    OfficeApiCallIdentifier.Office365Discovered,
                     new SdkRule("{0}/api/sid1/mail/office/discovery")
                 },
             };

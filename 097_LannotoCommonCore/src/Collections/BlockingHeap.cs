@@ -8,7 +8,7 @@ namespace Lannoto.Common.Core.Collections
     /// Bounded min-heap between threads. Closing wakes every waiter: adders then throw the close
     /// exception, and removers drain what is left, then get false.
     /// </summary>
-    public class BlockingHeap<T>
+    public class BlockingHeap<T> : IDisposable
     {
         private static readonly Exception DefaultClosedException = new ObjectDisposedException(typeof(BlockingHeap<T>).Name, "Heap is closed");
         private readonly T[] data;
@@ -38,14 +38,17 @@ namespace Lannoto.Common.Core.Collections
         /// <summary>
         /// Waits for room until the deadline, then throws TimeoutException. When the heap is full,
         /// a node smaller than the first one takes the place of the last slot, and the node put
-        /// out that way waits for room instead; so the smallest node always gets in.
+        /// out that way waits for room instead; so the smallest node always gets in. A cancelled
+        /// token ends the wait with OperationCanceledException.
         /// </summary>
-        public void AddWithPriority(T node, Deadline deadline)
+        public void AddWithPriority(T node, Deadline deadline, CancellationToken cancellationToken = default)
         {
+            using (cancellationToken.Register(PulseAll))
             lock (data)
             {
                 while (true)
                 {
+                    cancellationToken.ThrowIfCancellationRequested();
                     if (Closed)
                     {
                         throw closedException;
@@ -105,6 +108,58 @@ namespace Lannoto.Common.Core.Collections
         }
 
         /// <summary>
+        /// Takes the first node if it passes the predicate (none: any node), without waiting.
+        /// </summary>
+        public bool TryRemove(out T node, Func<T, bool> predicate = null)
+        {
+            lock (data)
+            {
+                if (count > 0 && (predicate == null || predicate(data[0])))
+                {
+                    node = data[0];
+                    RemoveFirst();
+                    Monitor.PulseAll(data);
+                    return true;
+                }
+                node = default(T);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Waits like Remove, but gives false at the deadline as well as when closed and drained,
+        /// leaving node as it was; a cancelled token throws OperationCanceledException.
+        /// </summary>
+        public bool Remove(ref T node, Deadline deadline, CancellationToken cancellationToken, Func<T, bool> predicate = null)
+        {
+            using (cancellationToken.Register(PulseAll))
+            lock (data)
+            {
+                while (true)
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    if (TryRemove(out T first, predicate))
+                    {
+                        node = first;
+                        return true;
+                    }
+                    if (Closed || !Monitor.Wait(data, deadline.RemainingNonNegative))
+                    {
+                        return false;
+                    }
+                }
+            }
+        }
+
+        private void PulseAll()
+        {
+            lock (data)
+            {
+                Monitor.PulseAll(data);
+            }
+        }
+
+        /// <summary>
         /// Closes with the exception, or with none; false when already closed.
         /// </summary>
         public bool Close(Exception exception = null)
@@ -133,6 +188,11 @@ namespace Lannoto.Common.Core.Collections
                 return Close(exception);
             }
         }
+
+        /// <summary>
+        /// Same as ClearAndClose without an exception.
+        /// </summary>
+        public void Dispose() => ClearAndClose();
 
         private void Insert(T node)
         {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Lannoto.Common.Core.Thread;
 using Lannoto.Common.Tracing.Formatters;
 using System.Runtime.Serialization;
 

@@ -7,6 +7,12 @@ namespace Lannoto.Store.Contracts.HealthMonitor
     {
         Default,
         AwaitingFullScan,
-        AwaitingScan
+        AwaitingScan,
+        RebuildTriggered,
+        DataVerificationScanTriggered,
+        VerifyAllBlocks,
+        DirtyShutdown,
+        OK,
+        Error
     }
 }

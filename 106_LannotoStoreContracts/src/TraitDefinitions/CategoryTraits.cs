@@ -1,5 +1,4 @@
 using Lannoto.Common.Tracing;
-using Lannoto.Common.Tracing.Formatting;
 using Lannoto.Common.Utils;
 using Lannoto.Store.Contracts.Tracing;
 

@@ -1,7 +1,6 @@
 using System;
 using Lannoto.Common.DataTransfer.Core;
 using Lannoto.Common.Tracing;
-using Lannoto.Common.Tracing.Formatting;
 using Lannoto.Common.Utils;
 using Lannoto.Store.Contracts.Tracing;
 

@@ -1,5 +1,4 @@
 using Lannoto.Common.Tracing;
-using Lannoto.Common.Tracing.Formatting;
 
 namespace Lannoto.Store.Contracts.TraitDefinitions
 {
@@ -13,6 +12,10 @@ namespace Lannoto.Store.Contracts.TraitDefinitions
 		Fail,
 		Warning,
         Postponed,
-        Disconnected
+        Disconnected,
+        OperationError,
+        Canceled,
+        LockingError,
+        BackupWindowReached
 	}
 }

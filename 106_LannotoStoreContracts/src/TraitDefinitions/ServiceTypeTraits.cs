@@ -1,5 +1,4 @@
 using Lannoto.Common.Tracing;
-using Lannoto.Common.Tracing.Formatting;
 
 namespace Lannoto.Store.Contracts.TraitDefinitions
 {

@@ -1,6 +1,5 @@
 namespace Lannoto.Base.IO {
     using Lannoto.Base.Errors;
-    using Paths;
     using System;
     using System.ComponentModel;
     using System.Security.AccessControl;

@@ -1,5 +1,4 @@
 namespace Lannoto.Base.IO {
-    using Paths;
     using System.IO;
 
     /// <summary>

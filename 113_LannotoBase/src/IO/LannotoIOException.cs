@@ -21,12 +21,13 @@ namespace Lannoto.Base.IO {
         public LannotoIOException(Codes code, Exception innerException) : this(code, innerException, null) {
         }
 
-        public LannotoIOException(Codes code) : this(code, null, null) {
+        public LannotoIOException(Codes code) : this(code, (Exception)null, null) {
         }
 
         [LannotoException.ErrorCodes]
         public enum Codes {
             LockFileTimeout = 1,
+            OperationTimeout = 2,
         }
 
         public new const string ComponentName = "BASE_IO";

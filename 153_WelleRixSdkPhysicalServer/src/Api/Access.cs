@@ -75,7 +75,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
                 // client for that region.
                 cacheProvider.SaveRegionId(regionResponse.Data.Id);
 
-                HttpResponse httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.POST,
+                HttpResponse httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post,
                     WelleRix.Contracts.Dto.Enums.Common.PhysicalServerApiCallIdentifier.GetMspDetails, physicalServerAuthenticationDetails);
 
                 // Stays null on a non-OK status; the mapper then carries the HTTP status with no
@@ -124,7 +124,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
                 cacheProvider.ClearAuthenticationCache();
                 physicalServerDeltaProvider.ResetDeltaProvider();
 
-                HttpResponse httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.POST,
+                HttpResponse httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post,
                     WelleRix.Contracts.Dto.Enums.Common.PhysicalServerApiCallIdentifier.Register, physicalServerInformation,
                     null,
                     physicalServerInformation.CustomerEntityId);
@@ -140,7 +140,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
 
                 // Reads the id back from the cache, so on failure this is whatever the cache holds
                 // after the clear above, not the generated id.
-                return CloudReturnResultMapper.ToCloudReturnResult(httpResponse, cacheProvider.GetClientId());
+                return CloudReturnResultMapper.ToCloudReturnResult<string>(httpResponse, cacheProvider.GetClientId());
             }
             catch (Exception e)
             {
@@ -172,7 +172,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
 
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), System.Reflection.MethodBase.GetCurrentMethod().Name), "Processing SetPublicKey Request");
 
-                HttpResponse httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.PUT,
+                HttpResponse httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Put,
                     WelleRix.Contracts.Dto.Enums.Common.PhysicalServerApiCallIdentifier.SetPublicKey, publicKey,
                     JsonWebTokenMapper.MapAsHeaders(jsonWebToken),
                     entityId);
@@ -211,7 +211,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
 
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), System.Reflection.MethodBase.GetCurrentMethod().Name), "Processing SetTimeZone Request");
 
-                HttpResponse httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.PUT,
+                HttpResponse httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Put,
                     WelleRix.Contracts.Dto.Enums.Common.PhysicalServerApiCallIdentifier.SetTimeZone, physicalServerTimeZone,
                     JsonWebTokenMapper.MapAsHeaders(jsonWebToken),
                     entityId);
@@ -248,7 +248,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
 
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), System.Reflection.MethodBase.GetCurrentMethod().Name), "Processing Unregister Request");
 
-                HttpResponse httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.DELETE,
+                HttpResponse httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Delete,
                     WelleRix.Contracts.Dto.Enums.Common.PhysicalServerApiCallIdentifier.Unregister, null,
                     JsonWebTokenMapper.MapAsHeaders(jsonWebToken),
                     entityId);

@@ -40,8 +40,8 @@ namespace WelleRix.Sdk.PhysicalServer.Api
 
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), System.Reflection.MethodBase.GetCurrentMethod().Name), "Processing Authenticate request");
 
-                HttpResponse httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.POST,
-                    WelleRix.Contracts.Dto.Enums.Common.PhysicalServerApiCallIdentifier.GetAuthenticationToken, credentialsBrief);
+                HttpResponse httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post,
+                    WelleRix.Contracts.Dto.Enums.Common.PhysicalServerApiCallIdentifier.Authenticate, credentialsBrief);
 
                 if (httpResponse.StatusCode == System.Net.HttpStatusCode.OK)
                 {

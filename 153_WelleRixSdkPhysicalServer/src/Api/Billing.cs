@@ -46,7 +46,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
 
                 // The whole list goes in one PUT; an empty or null list is passed through without
                 // a check here.
-                HttpResponse httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.PUT,
+                HttpResponse httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Put,
                     WelleRix.Contracts.Dto.Enums.Common.PhysicalServerApiCallIdentifier.UpdateSubscriptionUsage, physicalServerSubscriptionUsageStatistics,
                     JsonWebTokenMapper.MapAsHeaders(jsonWebToken),
                     entityId);

@@ -93,7 +93,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
                 // arguments, with no request body.
                 var response = roeClient.GetBaseRoeClient().ProcessRequest(
                     HttpMethodType.Get,
-                    PhysicalServerApiCallIdentifier.PutUpdateInstallationStatus, null,
+                    PhysicalServerApiCallIdentifier.UpdateInstallationStatus, null,
                     JsonWebTokenMapper.MapAsHeaders(jsonWebToken), entityId, (int) installationStatus);
 
                 if (response.StatusCode == HttpStatusCode.OK)
@@ -144,7 +144,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
 
                 var response = roeClient.GetBaseRoeClient().ProcessRequest(
                     HttpMethodType.Post,
-                    PhysicalServerApiCallIdentifier.PostUpdateInstallationDetails, physicalServerInstallationDetails,
+                    PhysicalServerApiCallIdentifier.UpdateInstallationDetails, physicalServerInstallationDetails,
                     JsonWebTokenMapper.MapAsHeaders(jsonWebToken), entityId);
 
                 if (response.StatusCode == HttpStatusCode.OK)
@@ -210,7 +210,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
 
                 response = roeClient.GetBaseRoeClient().ProcessRequest(
                     HttpMethodType.Post,
-                    PhysicalServerApiCallIdentifier.PostSyncDatabaseInfrastructureSummary, deltaBatches[i],
+                    PhysicalServerApiCallIdentifier.SyncData, deltaBatches[i],
                     JsonWebTokenMapper.MapAsHeaders(jsonWebToken), entityId, lastBatch);
 
                 // The first non-OK batch stops the loop, so later batches are never sent. The
@@ -231,7 +231,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
             // If we didn't send anything to the CMC server, we are already in sync
             if (response == null)
             {
-                return new CloudReturnResult(HttpStatusCode.OK, Outcome.Success, null);
+                return new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful, null);
             }
 
             return response.ToCloudReturnResult();
@@ -253,7 +253,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
                     {
                         logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(),
                             MethodBase.GetCurrentMethod()?.Name), "SyncData is already in progress, rejecting request");
-                        return new CloudReturnResult(HttpStatusCode.Conflict, Outcome.OperationInProgress, null);
+                        return new CloudReturnResult(HttpStatusCode.Conflict, Outcome.Failed, null);
                     }
 
                     if (!RequestGuard.IsClientRegistered(cacheProvider.GetClientId(), cacheProvider.GetEntityId()))
@@ -272,7 +272,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
                     var physicalServerInfrastructure = physicalServerDeltaProvider.GetInfrastructure(physicalServerSummary);
                     var deltaBatches = new List<DatabaseInstructionCollection>();
                     // This default result is overwritten on every path that sends batches.
-                    var retVal = new CloudReturnResult(HttpStatusCode.OK, Outcome.Success, null);
+                    var retVal = new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful, null);
 
                     // Full requested sync
                     if (resyncAll)
@@ -289,7 +289,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
                                 "ResyncAll flag set, but batches are empty, exiting");
 
                             // Inf. has no database instructions
-                            return new CloudReturnResult(HttpStatusCode.OK, Outcome.Success, null);
+                            return new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful, null);
                         }
 
                         logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(),
@@ -332,7 +332,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
                         logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(),
                             MethodBase.GetCurrentMethod()?.Name), "SyncData finished");
 
-                        return new CloudReturnResult(HttpStatusCode.OK, Outcome.Success, null);
+                        return new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful, null);
                     }
 
                     logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(),

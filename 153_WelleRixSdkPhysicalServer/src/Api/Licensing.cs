@@ -73,7 +73,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
 
                 var response = roeClient.GetBaseRoeClient().ProcessRequest(
                     HttpMethodType.Get,
-                    PhysicalServerApiCallIdentifier.GetRetrieveLatestSubscriptionBasedLicenseKey, null,
+                    PhysicalServerApiCallIdentifier.GetLatestSubscriptionBasedLicenseKey, null,
                     JsonWebTokenMapper.MapAsHeaders(jsonWebToken), entityId);
 
                 // The licence stays null unless the call returns OK, so a non-OK result carries no

@@ -63,7 +63,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
                 // re-check the infrastructure.
                 var response = roeClient.GetBaseRoeClient().ProcessRequest(
                     HttpMethodType.Get,
-                    PhysicalServerApiCallIdentifier.GetUpdateLastInfrastructureUpdate, null,
+                    PhysicalServerApiCallIdentifier.UpdateLastInfrastructureUpdate, null,
                     JsonWebTokenMapper.MapAsHeaders(jsonWebToken), entityId, infrastructureFailure);
 
                 if (response.StatusCode == HttpStatusCode.OK)

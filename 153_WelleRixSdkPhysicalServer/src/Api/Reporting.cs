@@ -125,7 +125,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
                     "Processing UpdateStorageUsage request");
 
                 HttpResponse response = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post,
-                    PhysicalServerApiCallIdentifier.UpdateStorage,
+                    PhysicalServerApiCallIdentifier.UpdateStorageUsage,
                     physicalServerStorageStatistics,
                     JsonWebTokenMapper.MapAsHeaders(jsonWebToken),
                     entityId);
@@ -245,7 +245,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
                             if (percentage <= 5 &&
                                 (lastSentPhysicalServerFreeSpaceAlert == null || lastPercentage > 5))
                             {
-                                currentPhysicalServerFreeSpaceAlert.AlertState = AlertState.Critical;
+                                currentPhysicalServerFreeSpaceAlert.AlertState = AlertState.Fail;
                                 freeSpaceAlerts.Add(currentPhysicalServerFreeSpaceAlert);
                             }
                             else if (percentage <= 10 && (lastSentPhysicalServerFreeSpaceAlert == null || lastPercentage > 10) ||
@@ -253,7 +253,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
                                     (lastSentPhysicalServerFreeSpaceAlert == null ||
                                      lastSentPhysicalServerFreeSpaceAlert.FreeDriveSpace > 5368709120)))
                             {
-                                currentPhysicalServerFreeSpaceAlert.AlertState = AlertState.Warning;
+                                currentPhysicalServerFreeSpaceAlert.AlertState = AlertState.Warn;
                                 freeSpaceAlerts.Add(currentPhysicalServerFreeSpaceAlert);
                             }
                             else if (lastSentPhysicalServerFreeSpaceAlert != null &&
@@ -261,7 +261,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
                                       (lastSentPhysicalServerFreeSpaceAlert.FreeDriveSpace < 5368709120 &&
                                        physicalServerFreeSpaceAlert.FreeDriveSpace > 5368709120)))
                             {
-                                currentPhysicalServerFreeSpaceAlert.AlertState = AlertState.Resolved;
+                                currentPhysicalServerFreeSpaceAlert.AlertState = AlertState.Ok;
                                 freeSpaceAlerts.Add(currentPhysicalServerFreeSpaceAlert);
                             }
 
@@ -293,7 +293,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
                         logProvider.Trace(
                             logProvider.GetTypeMethodLabel(GetType().ToString(), MethodInfo.GetCurrentMethod().Name),
                             "Skipping SendFreeSpaceAlert");
-                        return new CloudReturnResult(HttpStatusCode.OK, Outcome.Success);
+                        return new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful);
                     }
 
                     string jsonWebToken = cacheProvider.GetJsonWebToken();
@@ -307,7 +307,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
                     // The buffered state is merged and written to disk only after the service
                     // accepts the alerts. After a failed send the old state stays, and the same
                     // crossings are detected and resent on the next call.
-                    if (result.Outcome == Outcome.Success)
+                    if (result.Outcome == Outcome.Successful)
                     {
                         logProvider.Trace(
                             logProvider.GetTypeMethodLabel(GetType().ToString(), MethodInfo.GetCurrentMethod().Name),

@@ -157,35 +157,35 @@ namespace WelleRix.Sdk.PhysicalServer.Roe
             Dictionary<PhysicalServerApiCallIdentifier, SdkRule> defaultMasterRuleMap = new Dictionary<PhysicalServerApiCallIdentifier, SdkRule>()
             {
                 // Download rules
-                {PhysicalServerApiCallIdentifier.DownloadRule, new SdkRule("{0}/api/rule/v2/download/{1}/{2}/{3}/{4}", ApiType.WebService, ApiIdentifier.CMC_PUBLIC)},
+                {PhysicalServerApiCallIdentifier.RulesOfEngagement, new SdkRule("{0}/api/rule/v2/download/{1}/{2}/{3}/{4}", ApiType.Http, ApiIdentifier.Rules)},
                 
                 // Access
-                {PhysicalServerApiCallIdentifier.PublicKey, new SdkRule("{0}/api/{1}/access/instruction-public-key", ApiType.WebService, ApiIdentifier.COMMUNICATION)},
-                {PhysicalServerApiCallIdentifier.Respond, new SdkRule("{0}/api/{1}/comms/respond", ApiType.WebService, ApiIdentifier.COMMUNICATION)},
-                {PhysicalServerApiCallIdentifier.DoesAccountExist, new SdkRule("{0}/api/SID1/access/account-exists", ApiType.WebService, ApiIdentifier.COMMUNICATION)},
-                {PhysicalServerApiCallIdentifier.MspDetails, new SdkRule("{0}/api/SID1/access/msp-details", ApiType.WebService, ApiIdentifier.COMMUNICATION)},
-                {PhysicalServerApiCallIdentifier.Register, new SdkRule("{0}/api/SID1/access/register", ApiType.WebService, ApiIdentifier.COMMUNICATION)},
-                {PhysicalServerApiCallIdentifier.Authenticate, new SdkRule("{0}/api/authentication/authenticate", ApiType.WebService, ApiIdentifier.AUTH)},
-                {PhysicalServerApiCallIdentifier.AuthPublicKey, new SdkRule("{0}/api/{1}/access/public-key", ApiType.WebService, ApiIdentifier.COMMUNICATION)},
-                {PhysicalServerApiCallIdentifier.VerifyTimeZone, new SdkRule("{0}/api/{1}/access/timezone", ApiType.WebService, ApiIdentifier.COMMUNICATION)},
-                {PhysicalServerApiCallIdentifier.Unregister, new SdkRule("{0}/api/{1}/access/unregister", ApiType.WebService, ApiIdentifier.COMMUNICATION)},
+                {PhysicalServerApiCallIdentifier.GetInstructionPublicKey, new SdkRule("{0}/api/{1}/access/instruction-public-key", ApiType.Http, ApiIdentifier.PhysicalServer)},
+                {PhysicalServerApiCallIdentifier.Respond, new SdkRule("{0}/api/{1}/comms/respond", ApiType.Http, ApiIdentifier.PhysicalServer)},
+                {PhysicalServerApiCallIdentifier.AccountIsOnServer, new SdkRule("{0}/api/SID1/access/account-exists", ApiType.Http, ApiIdentifier.PhysicalServer)},
+                {PhysicalServerApiCallIdentifier.GetMspDetails, new SdkRule("{0}/api/SID1/access/msp-details", ApiType.Http, ApiIdentifier.PhysicalServer)},
+                {PhysicalServerApiCallIdentifier.Register, new SdkRule("{0}/api/SID1/access/register", ApiType.Http, ApiIdentifier.PhysicalServer)},
+                {PhysicalServerApiCallIdentifier.Authenticate, new SdkRule("{0}/api/authentication/authenticate", ApiType.Http, ApiIdentifier.Authentication)},
+                {PhysicalServerApiCallIdentifier.SetPublicKey, new SdkRule("{0}/api/{1}/access/public-key", ApiType.Http, ApiIdentifier.PhysicalServer)},
+                {PhysicalServerApiCallIdentifier.SetTimeZone, new SdkRule("{0}/api/{1}/access/timezone", ApiType.Http, ApiIdentifier.PhysicalServer)},
+                {PhysicalServerApiCallIdentifier.Unregister, new SdkRule("{0}/api/{1}/access/unregister", ApiType.Http, ApiIdentifier.PhysicalServer)},
 
                 // Billing
-                {PhysicalServerApiCallIdentifier.BillingUsage, new SdkRule("{0}/api/{1}/billing/subscription-usage", ApiType.WebService, ApiIdentifier.COMMUNICATION)},
+                {PhysicalServerApiCallIdentifier.UpdateSubscriptionUsage, new SdkRule("{0}/api/{1}/billing/subscription-usage", ApiType.Http, ApiIdentifier.PhysicalServer)},
 
                 // Infra
-                {PhysicalServerApiCallIdentifier.SyncData, new SdkRule("{0}/api/{1}/infrastructure/sync-data/{2}", ApiType.WebService, ApiIdentifier.COMMUNICATION)},
-                {PhysicalServerApiCallIdentifier.UpdateStatus, new SdkRule("{0}/api/{1}/infrastructure/installation-status/{2}", ApiType.WebService, ApiIdentifier.COMMUNICATION)},
-                {PhysicalServerApiCallIdentifier.GetInstallationInfos, new SdkRule("{0}/api/{1}/infrastructure/installation-details", ApiType.WebService, ApiIdentifier.COMMUNICATION)},
-                {PhysicalServerApiCallIdentifier.DownloadCredentials, new SdkRule("{0}/api/{1}/infrastructure/infrastructure-update/{2}", ApiType.WebService, ApiIdentifier.COMMUNICATION)},
+                {PhysicalServerApiCallIdentifier.SyncData, new SdkRule("{0}/api/{1}/infrastructure/sync-data/{2}", ApiType.Http, ApiIdentifier.PhysicalServer)},
+                {PhysicalServerApiCallIdentifier.UpdateInstallationStatus, new SdkRule("{0}/api/{1}/infrastructure/installation-status/{2}", ApiType.Http, ApiIdentifier.PhysicalServer)},
+                {PhysicalServerApiCallIdentifier.UpdateInstallationDetails, new SdkRule("{0}/api/{1}/infrastructure/installation-details", ApiType.Http, ApiIdentifier.PhysicalServer)},
+                {PhysicalServerApiCallIdentifier.UpdateLastInfrastructureUpdate, new SdkRule("{0}/api/{1}/infrastructure/infrastructure-update/{2}", ApiType.Http, ApiIdentifier.PhysicalServer)},
 
                 // Licensing
-                {PhysicalServerApiCallIdentifier.LicenseKey, new SdkRule("{0}/api/{1}/licensing/license-key", ApiType.WebService, ApiIdentifier.COMMUNICATION)},
+                {PhysicalServerApiCallIdentifier.GetLatestSubscriptionBasedLicenseKey, new SdkRule("{0}/api/{1}/licensing/license-key", ApiType.Http, ApiIdentifier.PhysicalServer)},
 
                 // Reporting
-                {PhysicalServerApiCallIdentifier.OperationHistory, new SdkRule("{0}/api/{1}/reporting/operation-history", ApiType.WebService, ApiIdentifier.COMMUNICATION)},
-                {PhysicalServerApiCallIdentifier.StorageUsage, new SdkRule("{0}/api/{1}/reporting/storage-usage", ApiType.WebService, ApiIdentifier.COMMUNICATION)},
-                {PhysicalServerApiCallIdentifier.FreeSpaceAlert, new SdkRule("{0}/api/{1}/reporting/alert/free-space", ApiType.WebService, ApiIdentifier.COMMUNICATION)},
+                {PhysicalServerApiCallIdentifier.SendOperationHistory, new SdkRule("{0}/api/{1}/reporting/operation-history", ApiType.Http, ApiIdentifier.PhysicalServer)},
+                {PhysicalServerApiCallIdentifier.UpdateStorageUsage, new SdkRule("{0}/api/{1}/reporting/storage-usage", ApiType.Http, ApiIdentifier.PhysicalServer)},
+                {PhysicalServerApiCallIdentifier.SendFreeSpaceAlert, new SdkRule("{0}/api/{1}/reporting/alert/free-space", ApiType.Http, ApiIdentifier.PhysicalServer)},
             };
 
             foreach (var group in this.GetRegionServices<PhysicalServerApiCallIdentifier>())

@@ -12,7 +12,6 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
     using WelleRix.Contracts.Dto.PhysicalServerApi;
     using WelleRix.Contracts.Dto.PhysicalServerSdk;
     using WelleRix.Contracts.Dto.PublicApi.Instructions;
-    using Enums.Common;
     using Mappers;
     using Newtonsoft.Json;
     using Provider.Security;
@@ -30,8 +29,6 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
     using Contracts.Interfaces.Settings;
     using Contracts.Interfaces.Socket;
     using PhysicalServer.Roe;
-    using Signaler;
-    using Signaler.Client;
 
     internal partial class SocketClient : IPhysicalServerSocketClient
     {
@@ -110,7 +107,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
                 // The request sends no body and no query. Its only argument is the cached entity
                 // id.
                 HttpResponse rorEngagementResponse = this.roeClient.GetBaseRoeClient().ProcessRequest(
-                    HttpMethodType.GET,
+                    HttpMethodType.Get,
                     PhysicalServerApiCallIdentifier.GetInstructionPublicKey,
                     null,
                     null,
@@ -129,7 +126,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
                         "Instruction Public Key for Instruction Verification retrieved Successfully");
                 }
 
-                return CloudReturnResultMapper.ToCloudReturnResult(rorEngagementResponse, instructionPublicKey);
+                return CloudReturnResultMapper.ToCloudReturnResult<string>(rorEngagementResponse, instructionPublicKey);
             }
             catch (Exception e)
             {
@@ -165,7 +162,6 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
             {
                 Host = this.roeClient.GetBaseRoeClient().RulesOfEngagement[regionId].BaseUrl[ApiIdentifier.Signaler],
                 Port = this.cmcSdkSettings.SignalerPortOverride ?? this.roeClient.GetBaseRoeClient().RulesOfEngagement[regionId].SignalerPort,
-                AcceptAllCertificates = this.cmcSdkSettings.AcceptAllCertificates
             };
         }
 
@@ -196,7 +192,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
                 // A successful call that returns an empty or whitespace key counts as a failure
                 // too. Instructions could not be verified without a key, so the connection is
                 // never tried.
-                if (instructionPublicKeyResult.Outcome != Outcome.Success || string.IsNullOrWhiteSpace(instructionPublicKeyResult.Data) )
+                if (instructionPublicKeyResult.Outcome != Outcome.Successful || string.IsNullOrWhiteSpace(instructionPublicKeyResult.Data) )
                 {
                     this.logProvider.Trace(
                         MethodBase.GetCurrentMethod().Name,
@@ -209,7 +205,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
                 
                 // The handshake reads the token, entity id and client id from the cache at connect
                 // time. Values changed later are not sent until the next Connect.
-                HandshakeTransmissionDetails socketHandshake = new HandshakeTransmissionDetails(ConsumerType.PhysicalServer)
+                HandshakeTransmissionDetails socketHandshake = new HandshakeTransmissionDetails(ConsumerType.LannotoPhysicalServerBackup)
                 {
                     AuthToken = this.cacheProvider.GetJsonWebToken(),
                     EntityId = this.cacheProvider.GetEntityId(),
@@ -250,7 +246,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
             try
             {
                 this.GetBaseSocketClient().Disconnect();
-                return new CloudReturnResult(HttpStatusCode.OK, Outcome.Success, null);
+                return new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful, null);
             }
             catch (Exception e)
             {
@@ -276,10 +272,10 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
                 // nothing was sent.
                 if (!this.activeMode)
                 {
-                    return new CloudReturnResult(HttpStatusCode.Accepted, Outcome.Success, null);
+                    return new CloudReturnResult(HttpStatusCode.Accepted, Outcome.Successful, null);
                 }
                 
-                ActivityTransmissionDetails activity = new ActivityTransmissionDetails(ConsumerType.PhysicalServer)
+                ActivityTransmissionDetails activity = new ActivityTransmissionDetails(ConsumerType.LannotoPhysicalServerBackup)
                 {
                     ClientId = this.cacheProvider.GetClientId(),
                     EntityId = this.cacheProvider.GetEntityId()
@@ -299,7 +295,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
                     activity,
                     this.activityProvider);
                 
-                return new CloudReturnResult(HttpStatusCode.OK, Outcome.Success, null);
+                return new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful, null);
             }
             catch (Exception e)
             {
@@ -388,7 +384,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
 
                     // The interval is passed on as a raw number of seconds. Nothing here checks
                     // its range.
-                    case InstructionType.IntervalUpdate:
+                    case InstructionType.AgentMspIntervalsOverride:
                         AgentMspIntervalsInstruction agentMspIntervalsInstruction =
                             JsonConvert.DeserializeObject<List<AgentMspIntervalsInstruction>>(instructionBrief.Payload).FirstOrDefault();
 
@@ -398,13 +394,13 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
                             agentMspIntervalsInstruction.SignalerTimerSeconds);
                         break;
 
-                    case InstructionType.PhysicalServerRetrieveVolumes:
+                    case InstructionType.RetrieveVolumes:
 
                         this.OnRetrieveVolumes?.Invoke(
                             InstructionMapper.ToInstructionContext(instructionBrief, baseInstruction.InstructionType));
                         break;
 
-                    case InstructionType.PhysicalServerSetProtectedVolumes:
+                    case InstructionType.SetProtectedVolumes:
                         PhysicalServerSetProtectedVolumesInstruction physicalServerSetProtectedVolumesInstruction =
                             JsonConvert.DeserializeObject<List<PhysicalServerSetProtectedVolumesInstruction>>(instructionBrief.Payload).FirstOrDefault();
 
@@ -414,13 +410,13 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
                         break;
 
                     // UnlinkFromAccount raises OnUnlinkFromCmc with the context only.
-                    case InstructionType.UnlinkFromAccount:
+                    case InstructionType.UnlinkFromCmc:
 
                         this.OnUnlinkFromCmc?.Invoke(
                             InstructionMapper.ToInstructionContext(instructionBrief, baseInstruction.InstructionType));
                         break;
 
-                    case InstructionType.PhysicalServerRetrieveBackupSettings:
+                    case InstructionType.RetrieveBackupSettings:
 
                         this.OnRetrieveBackupSettings?.Invoke(
                             InstructionMapper.ToInstructionContext(instructionBrief, baseInstruction.InstructionType));
@@ -428,7 +424,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
 
                     // The three TransferAuxiliarFile types are the directory browsing commands:
                     // create a directory, list drives and list a directory.
-                    case InstructionType.TransferAuxiliarFileCreateDirectory:
+                    case InstructionType.CreateNewFolder:
                         PhysicalServerCreateDirectoryInstruction physicalServerCreateDirectoryInstruction =
                             JsonConvert.DeserializeObject<List<PhysicalServerCreateDirectoryInstruction>>(instructionBrief.Payload).FirstOrDefault();
 
@@ -437,13 +433,13 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
             physicalServerCreateDirectoryInstruction.CreateDirectoryDetails);
                         break;
 
-                    case InstructionType.TransferAuxiliarFileRetrieveDriveList:
+                    case InstructionType.GetDriveList:
 
                         OnRetrieveDriveList?.Invoke(
                             InstructionMapper.ToInstructionContext(instructionBrief, baseInstruction.InstructionType));
                         break;
 
-                    case InstructionType.TransferAuxiliarFileRetrieveDirectoryList:
+                    case InstructionType.DirectoryList:
                         PhysicalServerRetrieveDirectoryListInstruction physicalServerRetrieveDirectoryListInstruction =
                             JsonConvert.DeserializeObject<List<PhysicalServerRetrieveDirectoryListInstruction>>(instructionBrief.Payload).FirstOrDefault();
 
@@ -453,7 +449,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
                         break;
 
                     // InitiateUpdate raises OnStartInstallation with the details from the payload.
-                    case InstructionType.InitiateUpdate:
+                    case InstructionType.PushUpdate:
                         PhysicalServerPushUpdateInstruction physicalServerPushUpdateInstruction =
                             JsonConvert.DeserializeObject<List<PhysicalServerPushUpdateInstruction>>(instructionBrief.Payload).FirstOrDefault();
 
@@ -464,7 +460,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
 
                     // The key is forwarded exactly as received, as the encrypted string. Nothing
                     // here decrypts it.
-                    case InstructionType.PhysicalServerSetMasterEncryptionKey:
+                    case InstructionType.SetMasterEncryptionKey:
                         PhysicalServerSetMasterEncryptionKeyInstruction physicalServerSetMasterEncryptionKeyInstruction =
                             JsonConvert.DeserializeObject<List<PhysicalServerSetMasterEncryptionKeyInstruction>>(instructionBrief.Payload).FirstOrDefault();
 
@@ -473,7 +469,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
                             physicalServerSetMasterEncryptionKeyInstruction.EncryptedBackupEncryptionKey);
                         break;
 
-                    case InstructionType.PhysicalServerRetrieveMachineDetails:
+                    case InstructionType.RetrieveMachineDetails:
 
                         this.OnRetrieveMachineDetails?.Invoke(
                             InstructionMapper.ToInstructionContext(instructionBrief, baseInstruction.InstructionType));
@@ -481,7 +477,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
 
                     // TestVaultConnection raises OnTestBackupLocationConnectivity with the backup
                     // location from the payload.
-                    case InstructionType.TestVaultConnection:
+                    case InstructionType.TestConnectionBackupLocation:
                         PhysicalServerTestBackupLocationConnectionInstruction physicalServerTestBackupLocationConnectionInstruction =
                             JsonConvert.DeserializeObject<List<PhysicalServerTestBackupLocationConnectionInstruction>>(instructionBrief.Payload).FirstOrDefault();
 
@@ -490,7 +486,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
                             physicalServerTestBackupLocationConnectionInstruction.BackupLocation);
                         break;
 
-                    case InstructionType.PhysicalServerTestAosConnection:
+                    case InstructionType.TestAosConnection:
                         PhysicalServerTestAosConnectionInstruction physicalServerTestAosConnectionInstruction =
                             JsonConvert.DeserializeObject<List<PhysicalServerTestAosConnectionInstruction>>(instructionBrief.Payload).FirstOrDefault();
 
@@ -499,13 +495,13 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
                             physicalServerTestAosConnectionInstruction.OffsiteSettings);
                         break;
 
-                    case InstructionType.PhysicalServerIsBackupEncryptionKeySet:
+                    case InstructionType.IsBackupEncryptionKeySet:
 
                         this.OnIsBackupEncryptionKeySet?.Invoke(
                             InstructionMapper.ToInstructionContext(instructionBrief, baseInstruction.InstructionType));
                         break;
 
-                    case InstructionType.PhysicalServerSetBackupSettings:
+                    case InstructionType.SetBackupSettings:
                         PhysicalServerSetBackupSettingsInstruction physicalServerSetBackupSettingsInstruction =
                             JsonConvert.DeserializeObject<List<PhysicalServerSetBackupSettingsInstruction>>(instructionBrief.Payload).FirstOrDefault();
 
@@ -523,7 +519,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
                             physicalServerAbortJobInstruction.JobId);
                         break;
 
-                    case InstructionType.PhysicalServerJobErrorMessage:
+                    case InstructionType.JobErrorMessage:
                         PhysicalServerJobErrorMessageInstruction physicalServerJobErrorMessageInstruction =
                             JsonConvert.DeserializeObject<List<PhysicalServerJobErrorMessageInstruction>>(instructionBrief.Payload).FirstOrDefault();
 
@@ -534,7 +530,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
 
                     // Error history and operation history use the same filter type but raise
                     // separate events.
-                    case InstructionType.PhysicalServerErrorHistory:
+                    case InstructionType.ErrorHistory:
                         PhysicalServerErrorHistoryInstruction errorHistoryInstruction =
                             JsonConvert.DeserializeObject<List<PhysicalServerErrorHistoryInstruction>>(instructionBrief.Payload).FirstOrDefault();
 
@@ -543,7 +539,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
                             errorHistoryInstruction.OperationHistoryFilter);
                         break;
 
-                    case InstructionType.PhysicalServerOperationHistory:
+                    case InstructionType.OperationHistory:
                         PhysicalServerOperationHistoryInstruction physicalServerOperationHistoryInstruction =
                             JsonConvert.DeserializeObject<List<PhysicalServerOperationHistoryInstruction>>(instructionBrief.Payload).FirstOrDefault();
 
@@ -554,7 +550,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
 
                     // VaultBackup and OffsiteCopy have no payload data. Only the context reaches
                     // subscribers.
-                    case InstructionType.VaultBackup:
+                    case InstructionType.Backup:
 
                         this.OnStartBackup?.Invoke(
                             InstructionMapper.ToInstructionContext(instructionBrief, baseInstruction.InstructionType));
@@ -568,7 +564,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
 
                     // VaultRestore raises OnStartRestore with the restore details from the
                     // payload.
-                    case InstructionType.VaultRestore:
+                    case InstructionType.Restore:
                         PhysicalServerRestoreInstruction physicalServerRestoreInstruction =
                             JsonConvert.DeserializeObject<List<PhysicalServerRestoreInstruction>>(instructionBrief.Payload).FirstOrDefault();
 
@@ -577,7 +573,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
                             physicalServerRestoreInstruction.PhysicalServerRestoreDetails);
                         break;
 
-                    case InstructionType.PhysicalServerRetrieveRestorableServers:
+                    case InstructionType.RetrieveRestorableServers:
                         PhysicalServerRetrieveRestorableServersInstruction physicalServerRetrieveRestorableServersInstruction =
                             JsonConvert.DeserializeObject<List<PhysicalServerRetrieveRestorableServersInstruction>>(instructionBrief.Payload).FirstOrDefault();
 
@@ -586,7 +582,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
                             physicalServerRetrieveRestorableServersInstruction.PhysicalServerBackupLocation);
                         break;
 
-                    case InstructionType.PhysicalServerRetrieveRestorableVersions:
+                    case InstructionType.RetrieveRestorableVersions:
                         PhysicalServerRetrieveRestorableVersionsInstruction physicalServerRetrieveRestorableVersionsInstruction =
                             JsonConvert.DeserializeObject<List<PhysicalServerRetrieveRestorableVersionsInstruction>>(instructionBrief.Payload).FirstOrDefault();
 
@@ -597,7 +593,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
 
                     // This type raises OnVerifyBackupEncryptionKeyForRestore. The event name and
                     // the instruction type differ, so search by the case label when tracing it.
-                    case InstructionType.PullAuxiliarFileRetrieveFile:
+                    case InstructionType.VerifyDecryptionKey:
                         PhysicalServerVerifyBackupEncryptionKeyForRestoreInstruction physicalServerVerifyBackupEncryptionKeyForRestoreInstruction =
                             JsonConvert.DeserializeObject<List<PhysicalServerVerifyBackupEncryptionKeyForRestoreInstruction>>(instructionBrief.Payload).FirstOrDefault();
 
@@ -606,7 +602,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
                             physicalServerVerifyBackupEncryptionKeyForRestoreInstruction.VerifyBackupEncryptionKeyDetails);
                         break;
 
-                    case InstructionType.PhysicalServerRetrieveBackedUpVolumes:
+                    case InstructionType.RetrieveBackedUpVolumes:
                         PhysicalServerRetrieveBackedUpVolumesInstruction physicalServerRetrieveBackedUpVolumesInstruction =
                             JsonConvert.DeserializeObject<List<PhysicalServerRetrieveBackedUpVolumesInstruction>>(instructionBrief.Payload).FirstOrDefault();
 
@@ -615,7 +611,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
                             physicalServerRetrieveBackedUpVolumesInstruction.BackedUpVolumeDetails);
                         break;
 
-                    case InstructionType.PhysicalServerTestHypervisorConnection:
+                    case InstructionType.TestHypervisorConnection:
                         PhysicalServerTestHypervisorConnectionInstruction physicalServerTestHypervisorConnectionInstruction =
                             JsonConvert.DeserializeObject<List<PhysicalServerTestHypervisorConnectionInstruction>>(instructionBrief.Payload).FirstOrDefault();
 
@@ -624,7 +620,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
                             physicalServerTestHypervisorConnectionInstruction.HostDetails);
                         break;
 
-                    case InstructionType.PhysicalServerSetLicenseKey:
+                    case InstructionType.SetLicenseKey:
                         PhysicalServerSetLicenseKeyInstruction physicalServerSetLicenseKeyInstruction =
                             JsonConvert.DeserializeObject<List<PhysicalServerSetLicenseKeyInstruction>>(instructionBrief.Payload).FirstOrDefault();
 
@@ -633,7 +629,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket
                             physicalServerSetLicenseKeyInstruction.PhysicalServerLicense);
                         break;
 
-                    case InstructionType.PhysicalServerRetrieveStorageUsage:
+                    case InstructionType.SendStorageReports:
 
                         this.OnRequestStorageUsageUpdate?.Invoke(
                             InstructionMapper.ToInstructionContext(instructionBrief, baseInstruction.InstructionType));

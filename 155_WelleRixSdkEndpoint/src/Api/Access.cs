@@ -200,7 +200,7 @@ namespace WelleRix.Sdk.Endpoint.Api
 
                 // The consumer entity id is passed so the routing rule can use it. The SID1 route
                 // for registration does not need it.
-                var httpResponse = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, EndpointApiCallIdentifier.EndpointManagerRegistration, endpointManagerInformation, null, endpointManagerInformation.ConsumerEntityId);
+                var httpResponse = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, EndpointApiCallIdentifier.Register, endpointManagerInformation, null, endpointManagerInformation.ConsumerEntityId);
                 if (httpResponse.StatusCode == HttpStatusCode.OK)
                 {
                     this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(this.GetType().ToString(), System.Reflection.MethodBase.GetCurrentMethod().Name), "HTTP Call Successful - Caching EntityId and ClientId");
@@ -214,7 +214,7 @@ namespace WelleRix.Sdk.Endpoint.Api
 
                 // On failure this returns whatever client id was cached before, not the new id
                 // created for this attempt.
-                return httpResponse.ToCloudReturnResult(this.cacheProvider.GetClientId());
+                return httpResponse.ToCloudReturnResult<string>(this.cacheProvider.GetClientId());
             }
             catch (Exception ex)
             {
@@ -264,7 +264,7 @@ namespace WelleRix.Sdk.Endpoint.Api
 
                 // The key is sent with PUT, so sending it again replaces the stored value instead
                 // of adding another.
-                var httpResponse = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Put, EndpointApiCallIdentifier.SetAgentPublicKey, publicKey, JsonWebTokenMapper.MapAsHeaders(jwt), entityId);
+                var httpResponse = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Put, EndpointApiCallIdentifier.SetPublicKey, publicKey, JsonWebTokenMapper.MapAsHeaders(jwt), entityId);
                 if (httpResponse.StatusCode == HttpStatusCode.OK)
                 {
                     this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(this.GetType().ToString(), System.Reflection.MethodBase.GetCurrentMethod().Name), "HTTP Call Successful");
@@ -317,7 +317,7 @@ namespace WelleRix.Sdk.Endpoint.Api
 
                 this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(this.GetType().ToString(), System.Reflection.MethodBase.GetCurrentMethod().Name), "Processing SetTimeZone Request");
 
-                var httpResponse = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Put, EndpointApiCallIdentifier.SendTimeZone, endpointManagerTimeZone, JsonWebTokenMapper.MapAsHeaders(jwt), entityId);
+                var httpResponse = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Put, EndpointApiCallIdentifier.SetTimeZone, endpointManagerTimeZone, JsonWebTokenMapper.MapAsHeaders(jwt), entityId);
                 if (httpResponse.StatusCode == HttpStatusCode.OK)
                 {
                     this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(this.GetType().ToString(), System.Reflection.MethodBase.GetCurrentMethod().Name), "HTTP Call Successful");
@@ -362,7 +362,7 @@ namespace WelleRix.Sdk.Endpoint.Api
 
                 this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(this.GetType().ToString(), System.Reflection.MethodBase.GetCurrentMethod().Name), "Processing Unregister Request");
 
-                var httpResponse = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Delete, EndpointApiCallIdentifier.EndpointManagerUnregistration, null, JsonWebTokenMapper.MapAsHeaders(jwt), entityId);
+                var httpResponse = this.roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Delete, EndpointApiCallIdentifier.Unregister, null, JsonWebTokenMapper.MapAsHeaders(jwt), entityId);
                 if (httpResponse.StatusCode == HttpStatusCode.OK)
                 {
                     this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(this.GetType().ToString(), System.Reflection.MethodBase.GetCurrentMethod().Name), "HTTP Call Successful");

@@ -3,7 +3,6 @@ using System.Reflection;
 using WelleRix.Sdk.Contracts.Data.Http;
 using WelleRix.Sdk.Contracts.Data.Results;
 using WelleRix.Sdk.Contracts.Enums.Results;
-using WelleRix.Sdk.Contracts.Exceptions.Request;
 using WelleRix.Sdk.Contracts.Interfaces.Api.Authentication;
 using WelleRix.Sdk.Contracts.Interfaces.Cache;
 using WelleRix.Sdk.Contracts.Interfaces.Logging;

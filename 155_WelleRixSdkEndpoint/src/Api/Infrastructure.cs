@@ -7,7 +7,6 @@ using WelleRix.Sdk.Contracts.Data.Delta;
 using WelleRix.Sdk.Contracts.Data.Http;
 using WelleRix.Sdk.Contracts.Data.Results;
 using WelleRix.Sdk.Contracts.Enums.Results;
-using WelleRix.Sdk.Contracts.Exceptions.Request;
 using WelleRix.Sdk.Contracts.Interfaces.Api.Endpoint;
 using WelleRix.Sdk.Contracts.Interfaces.Cache;
 using WelleRix.Sdk.Contracts.Interfaces.Delta;
@@ -227,7 +226,7 @@ namespace WelleRix.Sdk.Endpoint.Api
 
       // An empty list sends nothing and counts as success.
       if (lastResponse == null)
-        return new CloudReturnResult(HttpStatusCode.OK, Outcome.Success, null);
+        return new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful, null);
 
       return lastResponse.ToCloudReturnResult();
     }
@@ -249,7 +248,7 @@ namespace WelleRix.Sdk.Endpoint.Api
             logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), "SyncData is already in progress, rejecting request");
             // Conflict tells the caller a sync was already running, not that the server refused
             // the request.
-            return new CloudReturnResult(HttpStatusCode.Conflict, Outcome.Unsuccessful, null);
+            return new CloudReturnResult(HttpStatusCode.Conflict, Outcome.Failed, null);
           }
 
           // Check the Username, and EntityId to see if we are an authenticated Endpoint
@@ -262,7 +261,7 @@ namespace WelleRix.Sdk.Endpoint.Api
           logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), "SyncData started");
           var endpointInfrastructure = endpointDeltaProvider.GetInfrastructure(endpointAgentSummaries);
           List<DatabaseInstructionCollection> deltaBatches = new List<DatabaseInstructionCollection>();
-          var cloudReturnResult = new CloudReturnResult(HttpStatusCode.OK, Outcome.Success, null);
+          var cloudReturnResult = new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful, null);
 
           if (resyncAll)
           {

@@ -53,7 +53,7 @@ namespace WelleRix.Sdk.Endpoint.Api
                 // Only GET is sent with no body; the token goes as headers and the entity id
                 // identifies this console to the service.
                 var response = roeClient.GetBaseRoeClient().ProcessRequest
-                (HttpMethodType.Get, EndpointApiCallIdentifier.RetrieveSubscriptionBasedLicenseKey, null,
+                (HttpMethodType.Get, EndpointApiCallIdentifier.GetLatestSubscriptionBasedLicenseKey, null,
                     JsonWebTokenMapper.MapAsHeaders(jsonWebToken), entityId);
 
                 // The licence stays null unless the status is OK, so a failed call yields a result

@@ -46,7 +46,7 @@ namespace WelleRix.Sdk.Endpoint.Api
                 // The failure flag is passed to the request as an extra argument after the entity
                 // id, not as a body.
                 var response = roeClient.GetBaseRoeClient().ProcessRequest(
-                    HttpMethodType.Get, EndpointApiCallIdentifier.UpdateLastInfrastructureUpdateDate, null
+                    HttpMethodType.Get, EndpointApiCallIdentifier.UpdateLastInfrastructureUpdate, null
                     , JsonWebTokenMapper.MapAsHeaders(jsonWebToken), entityId, infrastructureFailure);
 
                 if (response.StatusCode == HttpStatusCode.OK)

@@ -274,26 +274,26 @@ namespace WelleRix.Sdk.Endpoint.Roe
             // entity id. The higher placeholders take per-call values.
             var rules = new Dictionary<EndpointApiCallIdentifier, SdkRule>()
             {
-                { EndpointApiCallIdentifier.CheckForUpdates, new SdkRule("{0}/api/rule/v2/download/{1}/{2}/{3}/{4}", ApiType.Local, ApiIdentifier.GeneralClientRegistration) },
-                { EndpointApiCallIdentifier.CheckAccountExists, new SdkRule("{0}/api/SID1/access/account-exists/", ApiType.Local, ApiIdentifier.EndpointManagerRegistration) },
-                { EndpointApiCallIdentifier.GetMspDetails, new SdkRule("{0}/api/SID1/access/msp-details", ApiType.Local, ApiIdentifier.EndpointManagerRegistration) },
-                { EndpointApiCallIdentifier.EndpointManagerRegistration, new SdkRule("{0}/api/SID1/access/register", ApiType.Local, ApiIdentifier.EndpointManagerRegistration) },
-                { EndpointApiCallIdentifier.RetrieveAccessToken, new SdkRule("{0}/api/authentication/authenticate", ApiType.Local, ApiIdentifier.JsonWebToken) },
-                { EndpointApiCallIdentifier.SetAgentPublicKey, new SdkRule("{0}/api/{1}/access/public-key", ApiType.Local, ApiIdentifier.EndpointManagerRegistration) },
-                { EndpointApiCallIdentifier.SendTimeZone, new SdkRule("{0}/api/{1}/access/timezone", ApiType.Local, ApiIdentifier.EndpointManagerRegistration) },
-                { EndpointApiCallIdentifier.SetAgentInstructionPublicKey, new SdkRule("{0}/api/{1}/access/instruction-public-key", ApiType.Local, ApiIdentifier.EndpointManagerRegistration) },
-                { EndpointApiCallIdentifier.SetMessageResponse, new SdkRule("{0}/api/{1}/comms/respond", ApiType.Local, ApiIdentifier.EndpointManagerRegistration) },
-                { EndpointApiCallIdentifier.SetLicenseKey, new SdkRule("{0}/api/{1}/licensing/license-key", ApiType.Local, ApiIdentifier.EndpointManagerRegistration) },
-                { EndpointApiCallIdentifier.SetInstallationDetails, new SdkRule("{0}/api/{1}/infrastructure/installation-details", ApiType.Local, ApiIdentifier.EndpointManagerRegistration) },
-                { EndpointApiCallIdentifier.GetInstallationStatus, new SdkRule("{0}/api/{1}/infrastructure/installation-status/{2}", ApiType.Local, ApiIdentifier.EndpointManagerRegistration) },
-                { EndpointApiCallIdentifier.GetConfigBackupStatus, new SdkRule("{0}/api/{1}/infrastructure/config-backup-status", ApiType.Local, ApiIdentifier.EndpointManagerRegistration) },
-                { EndpointApiCallIdentifier.SyncData, new SdkRule("{0}/api/{1}/infrastructure/sync-data/{2}", ApiType.Local, ApiIdentifier.EndpointManagerRegistration) },
-                { EndpointApiCallIdentifier.GetSubscriptionUsage, new SdkRule("{0}/api/{1}/billing/subscription-usage", ApiType.Local, ApiIdentifier.EndpointManagerRegistration) },
-                { EndpointApiCallIdentifier.GetStorageUsage, new SdkRule("{0}/api/{1}/reporting/storage-usage", ApiType.Local, ApiIdentifier.EndpointManagerRegistration) },
-                { EndpointApiCallIdentifier.GetOperationHistoryFilterOptions, new SdkRule("{0}/api/{1}/reporting/operation-history", ApiType.Local, ApiIdentifier.EndpointManagerRegistration) },
-                { EndpointApiCallIdentifier.EndpointManagerUnregistration, new SdkRule("{0}/api/{1}/access/unregister", ApiType.Local, ApiIdentifier.EndpointManagerRegistration) },
-                { EndpointApiCallIdentifier.SetInfrastructureUpdate, new SdkRule("{0}/api/{1}/infrastructure/infrastructure-update", ApiType.Local, ApiIdentifier.EndpointManagerRegistration) },
-                { EndpointApiCallIdentifier.EndpointAgentRegistration, new SdkRule("{0}/api/{1}/infrastructure/endpoint-agent/register", ApiType.Local, ApiIdentifier.EndpointManagerRegistration) }
+                { EndpointApiCallIdentifier.RulesOfEngagement, new SdkRule("{0}/api/rule/v2/download/{1}/{2}/{3}/{4}", ApiType.Http, ApiIdentifier.Rules) },
+                { EndpointApiCallIdentifier.AccountIsOnServer, new SdkRule("{0}/api/SID1/access/account-exists/", ApiType.Http, ApiIdentifier.Endpoint) },
+                { EndpointApiCallIdentifier.GetMspDetails, new SdkRule("{0}/api/SID1/access/msp-details", ApiType.Http, ApiIdentifier.Endpoint) },
+                { EndpointApiCallIdentifier.Register, new SdkRule("{0}/api/SID1/access/register", ApiType.Http, ApiIdentifier.Endpoint) },
+                { EndpointApiCallIdentifier.Authenticate, new SdkRule("{0}/api/authentication/authenticate", ApiType.Http, ApiIdentifier.Authentication) },
+                { EndpointApiCallIdentifier.SetPublicKey, new SdkRule("{0}/api/{1}/access/public-key", ApiType.Http, ApiIdentifier.Endpoint) },
+                { EndpointApiCallIdentifier.SetTimeZone, new SdkRule("{0}/api/{1}/access/timezone", ApiType.Http, ApiIdentifier.Endpoint) },
+                { EndpointApiCallIdentifier.GetInstructionPublicKey, new SdkRule("{0}/api/{1}/access/instruction-public-key", ApiType.Http, ApiIdentifier.Endpoint) },
+                { EndpointApiCallIdentifier.Respond, new SdkRule("{0}/api/{1}/comms/respond", ApiType.Http, ApiIdentifier.Endpoint) },
+                { EndpointApiCallIdentifier.GetLatestSubscriptionBasedLicenseKey, new SdkRule("{0}/api/{1}/licensing/license-key", ApiType.Http, ApiIdentifier.Endpoint) },
+                { EndpointApiCallIdentifier.UpdateInstallationDetails, new SdkRule("{0}/api/{1}/infrastructure/installation-details", ApiType.Http, ApiIdentifier.Endpoint) },
+                { EndpointApiCallIdentifier.UpdateInstallationStatus, new SdkRule("{0}/api/{1}/infrastructure/installation-status/{2}", ApiType.Http, ApiIdentifier.Endpoint) },
+                { EndpointApiCallIdentifier.UpdateConfigBackupStatus, new SdkRule("{0}/api/{1}/infrastructure/config-backup-status", ApiType.Http, ApiIdentifier.Endpoint) },
+                { EndpointApiCallIdentifier.SyncData, new SdkRule("{0}/api/{1}/infrastructure/sync-data/{2}", ApiType.Http, ApiIdentifier.Endpoint) },
+                { EndpointApiCallIdentifier.UpdateSubscriptionUsage, new SdkRule("{0}/api/{1}/billing/subscription-usage", ApiType.Http, ApiIdentifier.Endpoint) },
+                { EndpointApiCallIdentifier.UpdateStorageUsage, new SdkRule("{0}/api/{1}/reporting/storage-usage", ApiType.Http, ApiIdentifier.Endpoint) },
+                { EndpointApiCallIdentifier.SendOperationHistory, new SdkRule("{0}/api/{1}/reporting/operation-history", ApiType.Http, ApiIdentifier.Endpoint) },
+                { EndpointApiCallIdentifier.Unregister, new SdkRule("{0}/api/{1}/access/unregister", ApiType.Http, ApiIdentifier.Endpoint) },
+                { EndpointApiCallIdentifier.UpdateLastInfrastructureUpdate, new SdkRule("{0}/api/{1}/infrastructure/infrastructure-update", ApiType.Http, ApiIdentifier.Endpoint) },
+                { EndpointApiCallIdentifier.RegisterEndpointAgent, new SdkRule("{0}/api/{1}/infrastructure/endpoint-agent/register", ApiType.Http, ApiIdentifier.Endpoint) }
             };
 
             var regionalServices = this.GetRegionServices<EndpointApiCallIdentifier>();

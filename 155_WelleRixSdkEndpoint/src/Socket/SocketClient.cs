@@ -22,7 +22,6 @@ using WelleRix.Contracts.Dto.Instructions;
 using WelleRix.Contracts.Dto.Instructions.Endpoint;
 using WelleRix.Contracts.Dto.PublicApi.Instructions;
 using WelleRix.Sdk.Endpoint.Roe;
-using WelleRix.Sdk.Endpoint.Socket.Instructions.EventArg;
 using WelleRix.Sdk.Provider.Security;
 
 // ReSharper disable once CheckNamespace
@@ -149,8 +148,7 @@ namespace WelleRix.Sdk.Endpoint.Socket
 
             SocketConnectionDetails socketConnectionDetails = new SocketConnectionDetails
             {
-                AcceptAllCertificates = cmcSdkSettings.AcceptAllCertificates,
-                Host = roeClient.GetBaseRoeClient().RulesOfEngagement[regionId].BaseUrl[ApiIdentifier.EndpointSockets],
+                Host = roeClient.GetBaseRoeClient().RulesOfEngagement[regionId].BaseUrl[ApiIdentifier.Signaler],
                 Port = cmcSdkSettings.SignalerPortOverride ?? roeClient.GetBaseRoeClient().RulesOfEngagement[regionId].SignalerPort
             };
 
@@ -179,7 +177,7 @@ namespace WelleRix.Sdk.Endpoint.Socket
                 // instructions with the key the service returns at that moment, not one kept from
                 // an earlier connection.
                 CloudReturnResult<string> instructionVerificationKeyResponse = GetInstructionPublicKey();
-                if (instructionVerificationKeyResponse.Outcome != Outcome.Success || string.IsNullOrWhiteSpace(instructionVerificationKeyResponse.Data))
+                if (instructionVerificationKeyResponse.Outcome != Outcome.Successful || string.IsNullOrWhiteSpace(instructionVerificationKeyResponse.Data))
                 {
                     logProvider.Trace(nameof(Connect),
                         "Failed to assign Instruction Public Key for Instruction Verification. Closing Socket");
@@ -192,7 +190,7 @@ namespace WelleRix.Sdk.Endpoint.Socket
                 // The handshake carries the cached token, entity id and client id, read at connect
                 // time, so values changed after Connect are not resent until the next connection.
                 HandshakeTransmissionDetails handshakeTransmissionDetails =
-                    new HandshakeTransmissionDetails(ConsumerType.Endpoint)
+                    new HandshakeTransmissionDetails(ConsumerType.LannotoEndpointBackup)
                     {
                         AuthToken = cacheProvider.GetJsonWebToken(),
                         EntityId = cacheProvider.GetEntityId(),
@@ -226,7 +224,7 @@ namespace WelleRix.Sdk.Endpoint.Socket
             try
             {
                 GetBaseSocketClient().Disconnect();
-                return new CloudReturnResult(HttpStatusCode.OK, Outcome.Success, null);
+                return new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful, null);
             }
             catch (Exception ex)
             {
@@ -248,11 +246,11 @@ namespace WelleRix.Sdk.Endpoint.Socket
                 // from a sent one.
                 if (!activeMode)
                 {
-                    return new CloudReturnResult(HttpStatusCode.Accepted, Outcome.Success, null);
+                    return new CloudReturnResult(HttpStatusCode.Accepted, Outcome.Successful, null);
                 }
 
                 ActivityTransmissionDetails activityTransmissionDetails =
-                    new ActivityTransmissionDetails(ConsumerType.Endpoint)
+                    new ActivityTransmissionDetails(ConsumerType.LannotoEndpointBackup)
                     {
                         ClientId = cacheProvider.GetClientId(),
                         EntityId =  cacheProvider.GetEntityId()
@@ -263,7 +261,7 @@ namespace WelleRix.Sdk.Endpoint.Socket
                 GetBaseSocketClient().BroadcastActivity(activity, activityTransmissionDetails,
                     activityProvider);
 
-                return new CloudReturnResult(HttpStatusCode.OK, Outcome.Success, null);
+                return new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful, null);
             }
             catch (Exception ex)
             {
@@ -306,33 +304,33 @@ namespace WelleRix.Sdk.Endpoint.Socket
                         // BroadcastActivity checks.
                         OnActiveModeUpdate?.Invoke(instructionContext, activeModeUpdateInstruction.Active);
                         break;
-                    case InstructionType.UpdateRulesOfEngagementTimeout:
+                    case InstructionType.AgentMspIntervalsOverride:
                         var agentMspIntervalsInstruction =
                             InstructionMapper.ToInstruction<AgentMspIntervalsInstruction>(instructionBrief);
                         // Only the seconds value is passed on, without the instruction context, so
                         // subscribers get no way to answer this instruction.
                         OnConnectionIntervalOverride?.Invoke(agentMspIntervalsInstruction.SignalerTimerSeconds);
                         break;
-                    case InstructionType.EndpointManagerAbortJob:
+                    case InstructionType.AbortJob:
                         EndpointManagerAbortJobInstruction endpointManagerAbortJobInstruction =
                             InstructionMapper.ToInstruction<EndpointManagerAbortJobInstruction>(instructionBrief);
                         OnAbortJob?.Invoke(instructionContext,
                             endpointManagerAbortJobInstruction.AbortJobDetails);
                         break;
-                    case InstructionType.EndpointManagerApproveEndpoints:
+                    case InstructionType.ApproveEndpoints:
                         EndpointManagerApproveEndpointsInstruction endpointManagerApproveEndpointsInstruction =
                             InstructionMapper.ToInstruction<EndpointManagerApproveEndpointsInstruction>(instructionBrief);
                         OnApproveEndpoints?.Invoke(instructionContext,
                             endpointManagerApproveEndpointsInstruction.ApproveEndpointDetails);
                         break;
-                    case InstructionType.EndpointManagerAssignBackupPolicies:
+                    case InstructionType.AssignBackupPolicies:
                         EndpointManagerAssignBackupPoliciesInstruction endpointManagerAssignBackupPoliciesInstruction =
                             InstructionMapper.ToInstruction<EndpointManagerAssignBackupPoliciesInstruction>(
                                 instructionBrief);
                         OnAssignBackupPolicies?.Invoke(instructionContext,
                             endpointManagerAssignBackupPoliciesInstruction.AssignBackupPolicyDetails);
                         break;
-                    case InstructionType.EndpointManagerChangeDefaultBackupPolicies:
+                    case InstructionType.ChangeDefaultBackupPolicies:
                         EndpointManagerChangeDefaultBackupPoliciesInstruction
                             endpointManagerChangeDefaultBackupPoliciesInstruction =
                                 InstructionMapper
@@ -342,42 +340,42 @@ namespace WelleRix.Sdk.Endpoint.Socket
                             endpointManagerChangeDefaultBackupPoliciesInstruction
                                 .ChangeDefaultBackupPolicyDetails);
                         break;
-                    case InstructionType.EndpointManagerSkipFiles:
+                    case InstructionType.SkipFiles:
                         EndpointManagerSkipFilesInstruction endpointManagerSkipFilesInstruction =
                             InstructionMapper
                                 .ToInstruction<EndpointManagerSkipFilesInstruction>(instructionBrief);
                         OnSkipFiles?.Invoke(instructionContext,
                             endpointManagerSkipFilesInstruction.SkipFilesDetails);
                         break;
-                    case InstructionType.EndpointManagerUpdateDisabledEndpoint:
+                    case InstructionType.UpdateDisabledEndpoint:
                         EndpointManagerUpdateDisabledEndpointInstruction endpointManagerUpdateDisabledEndpointInstruction =
                             InstructionMapper
                                 .ToInstruction<EndpointManagerUpdateDisabledEndpointInstruction>(instructionBrief);
                         OnUpdateDisabledEndpoint?.Invoke(instructionContext,
                             endpointManagerUpdateDisabledEndpointInstruction.UpdateDisabledEndpointDetails);
                         break;
-                    case InstructionType.EndpointManagerCreateDirectory:
+                    case InstructionType.CreateNewFolder:
                         EndpointManagerCreateDirectoryInstruction endpointManagerCreateDirectoryInstruction =
                             InstructionMapper.ToInstruction<EndpointManagerCreateDirectoryInstruction>(
                                 instructionBrief);
                         OnCreateDirectory?.Invoke(instructionContext,
                             endpointManagerCreateDirectoryInstruction.CreateDirectoryDetails);
                         break;
-                    case InstructionType.EndpointManagerDeleteBackupData:
+                    case InstructionType.DeleteBackupData:
                         EndpointManagerDeleteBackupDataInstruction endpointManagerDeleteBackupDataInstruction =
                             InstructionMapper.ToInstruction<EndpointManagerDeleteBackupDataInstruction>(
                                 instructionBrief);
                         OnDeleteBackupData?.Invoke(instructionContext,
                             endpointManagerDeleteBackupDataInstruction.DeleteBackupDataDetails);
                         break;
-                    case InstructionType.EndpointManagerUnconfigureCustomer:
+                    case InstructionType.UnconfigureCustomer:
                         EndpointManagerUnconfigureCustomerInstruction endpointManagerUnconfigureCustomerInstruction =
                             InstructionMapper.ToInstruction<EndpointManagerUnconfigureCustomerInstruction>(
                                 instructionBrief);
                         OnUnconfigureCustomer?.Invoke(instructionContext,
                             endpointManagerUnconfigureCustomerInstruction.UnconfigureCustomerDetails);
                         break;
-                    case InstructionType.EndpointManagerDeleteBackupLocations:
+                    case InstructionType.DeleteBackupLocations:
                         EndpointManagerDeleteBackupLocationsInstruction
                             endpointManagerDeleteBackupLocationsInstruction =
                                 InstructionMapper.ToInstruction<EndpointManagerDeleteBackupLocationsInstruction>(
@@ -385,7 +383,7 @@ namespace WelleRix.Sdk.Endpoint.Socket
                         OnDeleteBackupLocations?.Invoke(instructionContext,
                             endpointManagerDeleteBackupLocationsInstruction.DeleteBackupLocationDetails);
                         break;
-                    case InstructionType.EndpointManagerDeleteBackupPolicies:
+                    case InstructionType.DeleteBackupPolicies:
                         EndpointManagerDeleteBackupPoliciesInstruction
                             endpointManagerDeleteBackupPoliciesInstruction =
                                 InstructionMapper.ToInstruction<EndpointManagerDeleteBackupPoliciesInstruction>(
@@ -393,21 +391,21 @@ namespace WelleRix.Sdk.Endpoint.Socket
                         OnDeleteBackupPolicies?.Invoke(instructionContext,
                             endpointManagerDeleteBackupPoliciesInstruction.DeleteBackupPolicyDetails);
                         break;
-                    case InstructionType.EndpointManagerDeleteEndpoints:
+                    case InstructionType.DeleteEndpoints:
                         EndpointManagerDeleteEndpointsInstruction endpointManagerDeleteEndpointsInstruction =
                             InstructionMapper.ToInstruction<EndpointManagerDeleteEndpointsInstruction>(
                                 instructionBrief);
                         OnDeleteEndpoints?.Invoke(instructionContext,
                             endpointManagerDeleteEndpointsInstruction.DeleteEndpointDetails);
                         break;
-                    case InstructionType.EndpointManagerDeleteGroupLabels:
+                    case InstructionType.DeleteGroupLabels:
                         EndpointManagerDeleteGroupLabelsInstruction endpointManagerDeleteGroupLabelsInstruction =
                             InstructionMapper.ToInstruction<EndpointManagerDeleteGroupLabelsInstruction>(
                                 instructionBrief);
                         OnDeleteGroupLabels?.Invoke(instructionContext,
                             endpointManagerDeleteGroupLabelsInstruction.DeleteGroupLabelDetails);
                         break;
-                    case InstructionType.EndpointManagerEndGranularRestoreSession:
+                    case InstructionType.EndGranularRestoreSession:
                         EndpointManagerEndGranularRestoreSessionInstruction
                             endpointManagerEndGranularRestoreSessionInstruction =
                                 InstructionMapper.ToInstruction<EndpointManagerEndGranularRestoreSessionInstruction
@@ -415,7 +413,7 @@ namespace WelleRix.Sdk.Endpoint.Socket
                         OnEndGranularRestoreSession?.Invoke(instructionContext,
                             endpointManagerEndGranularRestoreSessionInstruction.EndGranularRestoreSessionDetails);
                         break;
-                    case InstructionType.EndpointManagerGenerateAndSendErrorReports:
+                    case InstructionType.GenerateAndSendErrorReports:
                         EndpointManagerGenerateAndSendErrorReportsInstruction
                             endpointManagerGenerateAndSendErrorReportsInstruction =
                                 InstructionMapper
@@ -425,7 +423,7 @@ namespace WelleRix.Sdk.Endpoint.Socket
                             endpointManagerGenerateAndSendErrorReportsInstruction
                                 .GenerateAndSendErrorReportDetails);
                         break;
-                    case InstructionType.EndpointManagerFilterGranularRestoreFiles:
+                    case InstructionType.FilterGranularRestoreFiles:
                         EndpointManagerFilterGranularRestoreFilesInstruction
                             endpointManagerFilterGranularRestoreFilesInstruction =
                                 InstructionMapper.ToInstruction<EndpointManagerFilterGranularRestoreFilesInstruction
@@ -433,12 +431,12 @@ namespace WelleRix.Sdk.Endpoint.Socket
                         OnFilterGranularRestoreFiles?.Invoke(instructionContext,
                             endpointManagerFilterGranularRestoreFilesInstruction.FilterGranularRestoreFileDetails);
                         break;
-                    case InstructionType.GetStorageUsage:
+                    case InstructionType.SendStorageReports:
                         // Storage usage requests carry no details payload, so only the context
                         // goes to subscribers.
                         OnRequestStorageUsageUpdate?.Invoke(instructionContext);
                         break;
-                    case InstructionType.EndpointManagerRetrieveBackupLocations:
+                    case InstructionType.RetrieveBackupLocations:
                         EndpointManagerRetrieveBackupLocationsInstruction
                             endpointManagerRetrieveBackupLocationsInstruction =
                                 InstructionMapper.ToInstruction<EndpointManagerRetrieveBackupLocationsInstruction>(
@@ -446,7 +444,7 @@ namespace WelleRix.Sdk.Endpoint.Socket
                         OnRetrieveBackupLocations?.Invoke(instructionContext,
                             endpointManagerRetrieveBackupLocationsInstruction.RetrieveBackupLocationDetails);
                         break;
-                    case InstructionType.EndpointManagerRetrieveBackupPolicies:
+                    case InstructionType.RetrieveBackupPolicies:
                         EndpointManagerRetrieveBackupPoliciesInstruction
                             endpointManagerRetrieveBackupPoliciesInstruction =
                                 InstructionMapper.ToInstruction<EndpointManagerRetrieveBackupPoliciesInstruction>(
@@ -454,7 +452,7 @@ namespace WelleRix.Sdk.Endpoint.Socket
                         OnRetrieveBackupPolicies?.Invoke(instructionContext,
                             endpointManagerRetrieveBackupPoliciesInstruction.RetrieveBackupPolicyDetails);
                         break;
-                    case InstructionType.EndpointManagerRetrieveDirectoryList:
+                    case InstructionType.DirectoryList:
                         EndpointManagerRetrieveDirectoryListInstruction
                             endpointManagerRetrieveDirectoryListInstruction =
                                 InstructionMapper.ToInstruction<EndpointManagerRetrieveDirectoryListInstruction>(
@@ -462,14 +460,14 @@ namespace WelleRix.Sdk.Endpoint.Socket
                         OnRetrieveDirectoryList?.Invoke(instructionContext,
                             endpointManagerRetrieveDirectoryListInstruction.RetrieveDirectoryListDetails);
                         break;
-                    case InstructionType.EndpointManagerRetrieveDriveList:
+                    case InstructionType.GetDriveList:
                         EndpointManagerRetrieveDriveListInstruction endpointManagerRetrieveDriveListInstruction =
                             InstructionMapper.ToInstruction<EndpointManagerRetrieveDriveListInstruction>(
                                 instructionBrief);
                         OnRetrieveDriveList?.Invoke(instructionContext,
                             endpointManagerRetrieveDriveListInstruction.RetrieveDriveListDetails);
                         break;
-                    case InstructionType.EndpointManagerRetrieveGranularRestoreDirectories:
+                    case InstructionType.RetrieveGranularRestoreDirectories:
                         EndpointManagerRetrieveGranularRestoreDirectoriesInstruction
                             endpointManagerRetrieveGranularRestoreDirectoriesInstruction =
                                 InstructionMapper
@@ -479,11 +477,11 @@ namespace WelleRix.Sdk.Endpoint.Socket
                             endpointManagerRetrieveGranularRestoreDirectoriesInstruction
                                 .RetrieveGranularRestoreDirectoryDetails);
                         break;
-                    case InstructionType.EndpointManagerRetrieveInstallationDetails:
+                    case InstructionType.RetrieveInstallationDetails:
                         // Carries no details payload, only the context.
                         OnRetrieveInstallationDetails?.Invoke(instructionContext);
                         break;
-                    case InstructionType.EndpointManagerRetrieveJobErrorMessage:
+                    case InstructionType.JobErrorMessage:
                         EndpointManagerRetrieveJobErrorMessageInstruction
                             endpointManagerRetrieveJobErrorMessageInstruction =
                                 InstructionMapper.ToInstruction<EndpointManagerRetrieveJobErrorMessageInstruction>(
@@ -491,14 +489,14 @@ namespace WelleRix.Sdk.Endpoint.Socket
                         OnRetrieveJobErrorMessage?.Invoke(instructionContext,
                             endpointManagerRetrieveJobErrorMessageInstruction.RetrieveJobErrorMessageDetails);
                         break;
-                    case InstructionType.EndpointManagerViewSkippedFiles:
+                    case InstructionType.ViewSkippedFiles:
                         EndpointManagerViewSkippedFilesInstruction endpointManagerViewSkippedFilesInstruction =
                             InstructionMapper
                                 .ToInstruction<EndpointManagerViewSkippedFilesInstruction>(instructionBrief);
                         OnViewSkippedFiles?.Invoke(instructionContext,
                             endpointManagerViewSkippedFilesInstruction.ViewSkippedFilesDetails);
                         break;
-                    case InstructionType.EndpointManagerRetrieveRestorableEndpoints:
+                    case InstructionType.RetrieveRestorableEndpoints:
                         EndpointManagerRetrieveRestorableEndpointsInstruction
                             endpointManagerRetrieveRestorableEndpointsInstruction =
                                 InstructionMapper.ToInstruction<EndpointManagerRetrieveRestorableEndpointsInstruction>(
@@ -506,7 +504,7 @@ namespace WelleRix.Sdk.Endpoint.Socket
                         OnRetrieveRestorableEndpoints?.Invoke(instructionContext,
                             endpointManagerRetrieveRestorableEndpointsInstruction.RetrieveRestorableEndpointDetails);
                         break;
-                    case InstructionType.EndpointManagerRetrieveRestorableVersions:
+                    case InstructionType.RetrieveRestorableVersions:
                         EndpointManagerRetrieveRestorableVersionsInstruction
                             endpointManagerRetrieveRestorableVersionsInstruction =
                                 InstructionMapper.ToInstruction<EndpointManagerRetrieveRestorableVersionsInstruction>(
@@ -514,40 +512,40 @@ namespace WelleRix.Sdk.Endpoint.Socket
                         OnRetrieveRestorableVersions?.Invoke(instructionContext,
                             endpointManagerRetrieveRestorableVersionsInstruction.RetrieveRestorableVersionDetails);
                         break;
-                    case InstructionType.EndpointManagerSetBackupPolicies:
+                    case InstructionType.SetBackupPolicies:
                         EndpointManagerSetBackupPoliciesInstruction endpointManagerSetBackupPoliciesInstruction =
                             InstructionMapper.ToInstruction<EndpointManagerSetBackupPoliciesInstruction>(
                                 instructionBrief);
                         OnSetBackupPolicies?.Invoke(instructionContext,
                             endpointManagerSetBackupPoliciesInstruction.SetBackupPolicyDetails);
                         break;
-                    case InstructionType.EndpointManagerSetGroupLabels:
+                    case InstructionType.SetGroupLabels:
                         EndpointManagerSetGroupLabelsInstruction endpointManagerSetGroupLabelsInstruction =
                             InstructionMapper.ToInstruction<EndpointManagerSetGroupLabelsInstruction>(
                                 instructionBrief);
                         OnSetGroupLabels?.Invoke(instructionContext, endpointManagerSetGroupLabelsInstruction.SetGroupLabelDetails);
                         break;
-                    case InstructionType.EndpointManagerSetEndpointAgents:
+                    case InstructionType.SetEndpointAgents:
                         EndpointManagerSetEndpointAgentsInstruction endpointManagerSetEndpointAgentsInstruction =
                             InstructionMapper.ToInstruction<EndpointManagerSetEndpointAgentsInstruction>(
                                 instructionBrief);
                         OnSetEndpointAgents?.Invoke(instructionContext,
                             endpointManagerSetEndpointAgentsInstruction.SetEndpointAgentDetails);
                         break;
-                    case InstructionType.EndpointManagerSetLicenseKey:
+                    case InstructionType.SetLicenseKey:
                         EndpointManagerSetLicenseKeyInstruction endpointManagerSetLicenseKeyInstruction =
                             InstructionMapper.ToInstruction<EndpointManagerSetLicenseKeyInstruction>(
                                 instructionBrief);
                         OnSetLicenseKey?.Invoke(instructionContext,
                             endpointManagerSetLicenseKeyInstruction.SetLicenseKeyDetails);
                         break;
-                    case InstructionType.EndpointManagerStartBackups:
+                    case InstructionType.Backup:
                         EndpointManagerStartBackupsInstruction endpointManagerStartBackupsInstruction =
                             InstructionMapper.ToInstruction<EndpointManagerStartBackupsInstruction>(instructionBrief);
                         OnStartBackups?.Invoke(instructionContext,
                             endpointManagerStartBackupsInstruction.StartBackupDetails);
                         break;
-                    case InstructionType.EndpointManagerStartGranularRestoreSession:
+                    case InstructionType.StartGranularRestoreSession:
                         EndpointManagerStartGranularRestoreSessionInstruction
                             endpointManagerStartGranularRestoreSessionInstruction =
                                 InstructionMapper.ToInstruction<EndpointManagerStartGranularRestoreSessionInstruction
@@ -555,20 +553,20 @@ namespace WelleRix.Sdk.Endpoint.Socket
                         OnStartGranularRestoreSession?.Invoke(instructionContext,
                             endpointManagerStartGranularRestoreSessionInstruction.StartGranularRestoreSessionDetails);
                         break;
-                    case InstructionType.EndpointManagerStartInstallation:
+                    case InstructionType.PushUpdate:
                         EndpointManagerStartInstallationInstruction endpointManagerStartInstallationInstruction =
                             InstructionMapper.ToInstruction<EndpointManagerStartInstallationInstruction>(
                                 instructionBrief);
                         OnStartInstallation?.Invoke(instructionContext,
                             endpointManagerStartInstallationInstruction.StartInstallationDetails);
                         break;
-                    case InstructionType.EndpointManagerStartRestore:
+                    case InstructionType.Restore:
                         EndpointManagerStartRestoreInstruction endpointManagerStartRestoreInstruction =
                             InstructionMapper.ToInstruction<EndpointManagerStartRestoreInstruction>(instructionBrief);
                         OnStartRestore?.Invoke(instructionContext,
                             endpointManagerStartRestoreInstruction.StartRestoreDetails);
                         break;
-                    case InstructionType.EndpointManagerTestBackupLocationConnectivity:
+                    case InstructionType.TestConnectionBackupLocation:
                         EndpointManagerTestBackupLocationConnectivityInstruction
                             endpointManagerTestBackupLocationConnectivityInstruction =
                                 InstructionMapper
@@ -578,7 +576,7 @@ namespace WelleRix.Sdk.Endpoint.Socket
                             endpointManagerTestBackupLocationConnectivityInstruction
                                 .TestBackupLocationConnectivityDetails);
                         break;
-                    case InstructionType.EndpointManagerSetBackupLocation:
+                    case InstructionType.SetBackupLocation:
                         EndpointManagerSetBackupLocationInstruction
                             endpointManagerSetBackupLocationInstruction =
                                 InstructionMapper
@@ -587,7 +585,7 @@ namespace WelleRix.Sdk.Endpoint.Socket
                         OnSetBackupLocation?.Invoke(instructionContext,
                             endpointManagerSetBackupLocationInstruction.SetBackupLocationDetails);
                         break;
-                    case InstructionType.EndpointManagerConsentToStartFromScratch:
+                    case InstructionType.ConsentToStartFromScratch:
                         EndpointManagerConsentToStartFromScratchInstruction
                             endpointManagerConsentToStartFromScratchInstruction =
                                 InstructionMapper
@@ -597,12 +595,12 @@ namespace WelleRix.Sdk.Endpoint.Socket
                             endpointManagerConsentToStartFromScratchInstruction
                                 .ConsentToStartFromScratchDetails);
                         break;
-                    case InstructionType.GetEncryptionStatus:
+                    case InstructionType.RetrieveInstallationConfiguration:
                         // GetEncryptionStatus is sent to the installation-configuration event,
                         // with only the context.
                         OnRetrieveInstallationConfiguration?.Invoke(instructionContext);
                         break;
-                    case InstructionType.EndpointManagerConfigureInstallation:
+                    case InstructionType.ConfigureInstallation:
                         EndpointManagerConfigureInstallationInstruction
                             endpointManagerConfigureInstallationInstruction =
                                 InstructionMapper
@@ -622,7 +620,7 @@ namespace WelleRix.Sdk.Endpoint.Socket
                             endpointManagerConfigureCustomerEncryptionInstruction
                                 .ConfigureCustomerEncryptionDetails);
                         break;
-                    case InstructionType.VerifyCustomerEncryption:
+                    case InstructionType.VerifyDecryptionKey:
                         // Verification reuses the configure-encryption instruction type and its
                         // details property. It raises OnVerifyDecryptionKey rather than
                         // OnConfigureCustomerEncryption, so the two are told apart only by
@@ -636,7 +634,7 @@ namespace WelleRix.Sdk.Endpoint.Socket
                             endpointManagerVerifyCustomerDecryptionInstruction
                                 .ConfigureCustomerEncryptionDetails);
                         break;
-                    case InstructionType.SetCustomerEncryptionKey:
+                    case InstructionType.IsBackupEncryptionKeySet:
                         EndpointManagerCustomerEncryptionKeySetInstruction
                             endpointManagerCustomerEncryptionKeySetInstruction =
                                 InstructionMapper
@@ -646,7 +644,7 @@ namespace WelleRix.Sdk.Endpoint.Socket
                             endpointManagerCustomerEncryptionKeySetInstruction
                                 .CustomerEncryptionKeySetDetails);
                         break;
-                    case InstructionType.ModifyDestinationRestoreIpAddress:
+                    case InstructionType.ModifyIpAddress:
                         EndpointManagerModifyIpAddressInstruction
                             endpointManagerModifyIpAddressInstruction =
                                 InstructionMapper

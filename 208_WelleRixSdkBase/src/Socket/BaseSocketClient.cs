@@ -386,7 +386,7 @@ namespace WelleRix.Sdk.Base.Socket
 
                     _instructionVerificationProvider = instructionVerificationProvider;
 
-                    CloudReturnResult cloudReturnResult = new CloudReturnResult(HttpStatusCode.OK, Outcome.Success, null);
+                    CloudReturnResult cloudReturnResult = new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful, null);
 
                     // Check if already connected or connecting
                     if (_connecting || _socketOpened)
@@ -533,7 +533,7 @@ namespace WelleRix.Sdk.Base.Socket
 
                 var clientHeartbeat = new HeartbeatDetails(_handshakeTransmissionDetails.ConsumerType)
                 {
-                    MessageType = Sdk.Contracts.Enums.Socket.Transmission.MessageType.ClientHeartbeat,
+                    MessageType = Sdk.Contracts.Enums.Socket.Transmission.MessageType.Heartbeat,
                     ClientId = _handshakeTransmissionDetails.ClientId
                 };
 

@@ -9,8 +9,7 @@ namespace WelleRix.Contracts.Dto.Enums
     /// or sent between services. Never renumber or reuse a value, even when a member is removed or
     /// marked obsolete.
     /// </summary>
-    [Serializable, DataContract]
-    public class Common
+    namespace Common
     {
         /// <summary>
         /// Topic names exchanged over the messaging channel. Peers match on the string value, not

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.Serialization;
 using WelleRix.Contracts.Dto.Enums.Common;
-using WelleRix.Contracts.Dto.Extensions;
 
 namespace WelleRix.Contracts.Dto.History
 {

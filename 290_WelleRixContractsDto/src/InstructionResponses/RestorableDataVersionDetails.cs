@@ -1,6 +1,5 @@
 using System;
 using WelleRix.Contracts.Dto.Enums.Common;
-using WelleRix.Contracts.Dto.Extensions;
 using System.Runtime.Serialization;
 
 namespace WelleRix.Contracts.Dto.InstructionResponses

@@ -604,5 +604,12 @@ namespace WelleRix.Contracts.Dto.Instructions
         /// than reusing a gap, so integers already in use keep their meaning.
         /// </summary>
         [EnumMember] UpdateDisabledEndpoint = 140,
+
+        /// <summary>
+        /// Named by the instruction verification provider as the two types accepted without a
+        /// signature; their numbers are not known from the portal, so these take the next free ones.
+        /// </summary>
+        [EnumMember] RestoreFile = 141,
+        [EnumMember] ExportSystemState = 142,
     }
 }

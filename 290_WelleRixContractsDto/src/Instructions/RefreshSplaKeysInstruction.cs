@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using WelleRix.Contracts.Dto.Entities;
 using JetBrains.Annotations;
 
 namespace WelleRix.Contracts.Dto.Instructions

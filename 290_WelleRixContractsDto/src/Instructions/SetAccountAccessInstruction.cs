@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.Serialization;
 using WelleRix.Contracts.Dto.BaasApi;
-using WelleRix.Contracts.Dto.Entities;
 using JetBrains.Annotations;
 
 namespace WelleRix.Contracts.Dto.Instructions

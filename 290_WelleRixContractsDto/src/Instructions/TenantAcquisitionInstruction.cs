@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using WelleRix.Contracts.Dto.Entities;
 using WelleRix.Contracts.Dto.Enums;
 using JetBrains.Annotations;
 

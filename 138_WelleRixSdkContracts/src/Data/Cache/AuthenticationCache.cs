@@ -11,7 +11,7 @@ namespace WelleRix.Sdk.Contracts.Data.Cache
         public AuthenticationCache()
         {
             RegionId = "eu-central-1";
-            ApiInstance = ApiInstance.UsInstance;
+            ApiInstance = WelleRix.Contracts.Dto.Enums.Common.ApiInstance.Us;
         }
 
         public string JsonWebToken { get; set; }

@@ -9,5 +9,7 @@ namespace WelleRix.Sdk.Contracts.Data.Http
         Put,
 
         Delete,
+
+        Patch,
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 using WelleRix.Sdk.Contracts.Interfaces.Settings;
 
@@ -35,5 +36,9 @@ namespace WelleRix.Sdk.Contracts.Data.Settings
         public bool EnableMachineEncryption { get; private set; }
 
         public int? SignalerPortOverride { get; private set; }
+
+        public List<string> SecureSocketsWhitelistedIssuedTo { get; set; }
+
+        public List<HostDomainWhitelisting> HostDomainWhitelistings { get; set; }
     }
 }

@@ -18,6 +18,7 @@ namespace WelleRix.Sdk.Contracts.Interfaces.Logging
         /// Trace and Debug take the method name explicitly, since no caller attribute is applied to
         /// it.
         /// </summary>
+        void Trace(string methodName, string message);
         void Trace(System.Exception ex, string methodName, string message = null);
         void Debug(string methodName, string message);
         void Debug(System.Exception ex, string methodName, string message = null);

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using WelleRix.Sdk.Contracts.Data.Settings;
 
 namespace WelleRix.Sdk.Contracts.Interfaces.Settings
@@ -18,5 +19,7 @@ namespace WelleRix.Sdk.Contracts.Interfaces.Settings
         /// When null, the signaler port comes from elsewhere; a value overrides it.
         /// </summary>
         int? SignalerPortOverride { get; }
+        List<string> SecureSocketsWhitelistedIssuedTo { get; }
+        List<HostDomainWhitelisting> HostDomainWhitelistings { get; }
     }
 }

@@ -3,14 +3,12 @@ using WelleRix.Sdk.Contracts.Enums.Results;
 using WelleRix.Sdk.Contracts.Interfaces.Cache;
 using WelleRix.Sdk.Contracts.Interfaces.Logging;
 using WelleRix.Sdk.Contracts.Interfaces.SocketReplies.PhysicalServer;
-using WelleRix.Sdk.Contracts.Interfaces.SocketRequests.PhysicalServer;
 using WelleRix.Sdk.Mappers;
 using WelleRix.Sdk.PhysicalServer.Roe;
 using WelleRix.Contracts.Dto.History;
 using WelleRix.Contracts.Dto.InstructionResponses;
 using WelleRix.Contracts.Dto.PhysicalServerSdk;
 using WelleRix.Contracts.Dto.PublicApi.Errors;
-using WelleRix.Contracts.Dto.PublicApi.Sessions;
 using WelleRix.Contracts.Dto.Enums.Common;
 using System;
 using System.Collections.Generic;
@@ -825,7 +823,7 @@ namespace WelleRix.Sdk.PhysicalServer.Socket.Replies
                 {
                     // The result carries no payload, so callers can only tell this case apart from
                     // other failures by the BadRequest status and Failure outcome.
-                    return new CloudReturnResult(HttpStatusCode.BadRequest, Outcome.Failure, null);
+                    return new CloudReturnResult(HttpStatusCode.BadRequest, Outcome.Failed, null);
                 }
 
                 // Validation comes after the key check, so reordering these two blocks changes
@@ -979,8 +977,8 @@ namespace WelleRix.Sdk.PhysicalServer.Socket.Replies
                 // being answered. The Authorization header value is built from the cached token by
                 // JsonWebTokenMapper.
                 var socketResponse = roeClient.GetBaseRoeClient().ProcessRequest(
-                    HttpMethodType.POST,
-                    PhysicalServerApiCallIdentifier.SendInstructionResponse, instructionResponse,
+                    HttpMethodType.Post,
+                    PhysicalServerApiCallIdentifier.Respond, instructionResponse,
                     new Dictionary<string, string>() { { "Authorization", JsonWebTokenMapper.Map(jwtString) } }, entityId);
                 // The HTTP outcome of the post becomes the method's result, so a non-success
                 // status from the service reaches the caller as a result rather than as an
@@ -1030,8 +1028,8 @@ namespace WelleRix.Sdk.PhysicalServer.Socket.Replies
                 // so the service receives failures and successes through one call and tells them
                 // apart by content.
                 var socketResponse = roeClient.GetBaseRoeClient().ProcessRequest(
-                    HttpMethodType.POST,
-                    PhysicalServerApiCallIdentifier.SendInstructionResponse, instructionResponse,
+                    HttpMethodType.Post,
+                    PhysicalServerApiCallIdentifier.Respond, instructionResponse,
                     new Dictionary<string, string>() { { "Authorization", JsonWebTokenMapper.Map(token) } }, entityId);
                 // The post's HTTP status is returned as is. A failure reply that was delivered
                 // therefore yields the service's status, typically a success, not a failure

@@ -1385,7 +1385,7 @@ namespace WelleRix.Sdk.Endpoint.Socket.Replies
 
                 //Reply to instruction
                 var result = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post,
-                    EndpointApiCallIdentifier.SendCommandResponse, response, new Dictionary<string, string>
+                    EndpointApiCallIdentifier.Respond, response, new Dictionary<string, string>
                     {
                         {"Authorization", jwt.Map()}
                     }, entityId); //Supplying the Cloud Admin Authorization token here
@@ -1433,7 +1433,7 @@ namespace WelleRix.Sdk.Endpoint.Socket.Replies
 
                 //Reply to instruction
                 var result = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post,
-                    EndpointApiCallIdentifier.SendCommandResponse, response, new Dictionary<string, string>
+                    EndpointApiCallIdentifier.Respond, response, new Dictionary<string, string>
                     {
                         {"Authorization", jwt.Map()}
                     }, entityId); //Supplying the Cloud Admin Authorization token here

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using WelleRix.Contracts.Dto.PublicApi.Infrastructure.OffsiteCopyTask;
 using WelleRix.Contracts.Dto.Enums.Common;
 
 namespace WelleRix.Contracts.Dto.AgentApi.OperationHistory

@@ -1,5 +1,4 @@
 using WelleRix.Contracts.Dto.Enums;
-using WelleRix.Contracts.Dto.EntityDetail;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;

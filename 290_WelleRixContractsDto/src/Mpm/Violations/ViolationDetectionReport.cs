@@ -1,4 +1,3 @@
-using WelleRix.Contracts.Dto.EntityDetail;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;

@@ -1,4 +1,3 @@
-using WelleRix.Contracts.Dto.PublicApi.Agent;
 using WelleRix.Contracts.Dto.PublicApi.BackupLocation;
 using System.Runtime.Serialization;
 

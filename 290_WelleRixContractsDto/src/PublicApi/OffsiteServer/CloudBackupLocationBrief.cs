@@ -1,5 +1,4 @@
 using System.Runtime.Serialization;
-using WelleRix.Interfaces;
 
 namespace WelleRix.Contracts.Dto.PublicApi.OffsiteServer
 {

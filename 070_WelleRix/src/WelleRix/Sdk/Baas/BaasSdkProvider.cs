@@ -81,7 +81,7 @@ namespace WelleRix.Sdk.Baas
             fileFolderManagerProvider = new FileFolderManagerProvider(cmcSdkSettings.WorkingFolder, ConsumerType);
 
             logProvider = new LogProvider(fileFolderManagerProvider.BaasLogFile);
-            loggingRetentionProvider = new LoggingRetentionProvider(logProvider, fileFolderManagerProvider.BaasLogFile);
+            loggingRetentionProvider = new LoggingRetentionProvider(logProvider, fileFolderManagerProvider.BaasLogFile, 86400000, 50000000, 4);
 
             cryptographyProvider = new CryptographyProvider();
             securityProvider = new SecurityProvider(true);
@@ -158,7 +158,7 @@ namespace WelleRix.Sdk.Baas
             return FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
         }
 
-        private ConsumerType ConsumerType => ConsumerType.Msp;
+        private ConsumerType ConsumerType => ConsumerType.LannotoOffsiteServer;
 
         public IBaasSocketClient SocketClient { get; }
         public ISocketReplies SocketReplies { get; }

@@ -20,7 +20,7 @@ namespace Lannoto.Store.Kernel {
         long _nextActionId;
         ConcurrentDictionary<long, CallInfo> _calls = new ConcurrentDictionary<long, CallInfo>();
 
-        public Periodically(OptionSupport.IPeriodicOptions periodicOptions) {
+        public Periodically(Contracts.OptionSupport.IPeriodicOptions periodicOptions) {
             this.timer = new Timer(this.OnTimer, null, periodicOptions.FirstCheck, periodicOptions.CheckPeriod);
         }
 

@@ -1,7 +1,6 @@
 using System;
 using WelleRix.Contracts.Dto.Enums;
 using WelleRix.Contracts.Dto.Enums.Common;
-using WelleRix.Contracts.Dto.PublicApi.Infrastructure.Pagination;
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.Serialization;
 

@@ -3,7 +3,6 @@ using System.Net;
 using System.Reflection;
 using System.Threading.Tasks;
 using WelleRix.Sdk.Baas.Roe;
-using WelleRix.Sdk.Contracts.Constants.Logging;
 using WelleRix.Sdk.Contracts.Data.Results;
 using WelleRix.Sdk.Contracts.Interfaces.Api.Baas;
 using WelleRix.Sdk.Contracts.Interfaces.Cache;
@@ -63,7 +62,7 @@ namespace WelleRix.Sdk.Baas.Api
                 
                 this.cacheProvider.SaveRegionId(platformRegion.Data.Id);
 
-                var response = this.roeClient.GetBaseRoeClient().ProcessRequest(Contracts.Data.Http.HttpMethodType.Post, BaasApiCallIdentifier.MspDetail, authenticationDetails);
+                var response = this.roeClient.GetBaseRoeClient().ProcessRequest(Contracts.Data.Http.HttpMethodType.Post, BaasApiCallIdentifier.GetMspDetailUrl, authenticationDetails);
 
                 MspDetailsResponse deserialisedResponse = null;
 
@@ -117,7 +116,7 @@ namespace WelleRix.Sdk.Baas.Api
 
 
                 this.logProvider.Info("Processing Register request", "Register");
-                var response = this.roeClient.GetBaseRoeClient().ProcessRequest(Contracts.Data.Http.HttpMethodType.Post, BaasApiCallIdentifier.OffsiteServerRegister, offsiteServerInfo, null, entityId);
+                var response = this.roeClient.GetBaseRoeClient().ProcessRequest(Contracts.Data.Http.HttpMethodType.Post, BaasApiCallIdentifier.RegisterUrl, offsiteServerInfo, null, entityId);
 
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
@@ -126,7 +125,7 @@ namespace WelleRix.Sdk.Baas.Api
                 }
                 // Returns whatever is cached after the call, which is null if the registration was
                 // not accepted.
-                return CloudReturnResultMapper.ToCloudReturnResult(response, this.cacheProvider.GetClientId());
+                return CloudReturnResultMapper.ToCloudReturnResult<string>(response, this.cacheProvider.GetClientId());
             }
             catch (Exception exception)
             {
@@ -153,7 +152,7 @@ namespace WelleRix.Sdk.Baas.Api
                 string entityId = this.cacheProvider.GetEntityId();
                 this.logProvider.Info("Processing SavePublicKey request", "SavePublicKey");
                 var response = this.roeClient.GetBaseRoeClient().ProcessRequest(Contracts.Data.Http.HttpMethodType.Post,
-                                                                                BaasApiCallIdentifier.OffsiteServerSavePublicKey,
+                                                                                BaasApiCallIdentifier.SavePublicKeyUrl,
                                                                                 publicKey,
                                                                                 new System.Collections.Generic.Dictionary<string, string>
                                                                                 {
@@ -187,7 +186,7 @@ namespace WelleRix.Sdk.Baas.Api
                 string entityId = this.cacheProvider.GetEntityId();
                 this.logProvider.Info("Processing Unregister request", "Unregister");
                 var response = this.roeClient.GetBaseRoeClient().ProcessRequest(Contracts.Data.Http.HttpMethodType.Post,
-                                                                                BaasApiCallIdentifier.OffsiteServerUnregister,
+                                                                                BaasApiCallIdentifier.UnregisterUrl,
                                                                                 null,
                                                                                 new System.Collections.Generic.Dictionary<string, string>
                                                                                 {
@@ -227,7 +226,7 @@ namespace WelleRix.Sdk.Baas.Api
                 string entityId = this.cacheProvider.GetEntityId();
                 this.logProvider.Info("Processing SetTimezone request", "SetTimezone");
                 var response = this.roeClient.GetBaseRoeClient().ProcessRequest(Contracts.Data.Http.HttpMethodType.Post,
-                                                                                BaasApiCallIdentifier.SetOffsiteServerTimezone,
+                                                                                BaasApiCallIdentifier.SetTimezone,
                                                                                 timezone,
                                                                                 new System.Collections.Generic.Dictionary<string, string>
                                                                                 {
@@ -269,7 +268,7 @@ namespace WelleRix.Sdk.Baas.Api
                     return; // Nothing to do if no jwt or entity id
 
                 this.roeClient.GetBaseRoeClient().ProcessRequest(Contracts.Data.Http.HttpMethodType.Post,
-                    BaasApiCallIdentifier.GenerateHeartbeat,
+                    BaasApiCallIdentifier.ApiUpdateInfrastructureLastUpdateTime,
                     null,
                     new System.Collections.Generic.Dictionary<string, string>
                     {

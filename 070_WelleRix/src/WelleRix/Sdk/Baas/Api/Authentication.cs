@@ -48,7 +48,7 @@ namespace WelleRix.Sdk.Baas.Api
 
                 // The credentials go in the request body with no Authorization header, since no
                 // token exists yet.
-                var httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(Contracts.Data.Http.HttpMethodType.POST, BaasApiCallIdentifier.Authenticate, credentialsBrief);
+                var httpResponse = roeClient.GetBaseRoeClient().ProcessRequest(Contracts.Data.Http.HttpMethodType.Post, BaasApiCallIdentifier.AuthenticateUrl, credentialsBrief);
 
                 if (httpResponse.StatusCode == HttpStatusCode.OK)
                 {

@@ -69,7 +69,7 @@ namespace WelleRix.Sdk.Baas.Api
                 // With no cached token the request still goes out and the server response decides
                 // the outcome.
                 return CloudReturnResultMapper.ToCloudReturnResult(roeClient.GetBaseRoeClient()
-                    .ProcessRequest(Contracts.Data.Http.HttpMethodType.POST, BaasApiCallIdentifier.SendStorageUsageReport, offsiteLocationStorageInfo,
+                    .ProcessRequest(Contracts.Data.Http.HttpMethodType.Post, BaasApiCallIdentifier.SendStorageUsageReportUrl, offsiteLocationStorageInfo,
                         new Dictionary<string, string> { { "Authorization", JsonWebTokenMapper.Map(jsonWebToken) } }, clientId));
             }
             catch (Exception ex)
@@ -104,7 +104,7 @@ namespace WelleRix.Sdk.Baas.Api
                 logProvider.Info("Processing SendStorageUsageReportPerVm request");
 
                 return CloudReturnResultMapper.ToCloudReturnResult(roeClient.GetBaseRoeClient()
-                    .ProcessRequest(Contracts.Data.Http.HttpMethodType.POST, BaasApiCallIdentifier.SendStorageUsageReportPerVm, offsiteLocationStorageInfoPerVm,
+                    .ProcessRequest(Contracts.Data.Http.HttpMethodType.Post, BaasApiCallIdentifier.SendStorageUsageReportPerVm, offsiteLocationStorageInfoPerVm,
                         new Dictionary<string, string> { { "Authorization", JsonWebTokenMapper.Map(jsonWebToken) } }, clientId));
             }
             catch (Exception ex)
@@ -195,20 +195,20 @@ namespace WelleRix.Sdk.Baas.Api
                         if (currentStatePercent <= 5 && (lastState == null || lastStatePercent > 5))
                         {
                             //Send alert of value <= 5%, if it hasn't been reported yet.
-                            currentState.AlertState = AlertState.Error;
+                            currentState.AlertState = AlertState.Fail;
                             accountsFreeSpaceAlerts.Add(currentState);
                         }
                         else if ((currentStatePercent <= 10 && (lastState == null || lastStatePercent > 10)) || //Reporting less than 10%
                                  (alertBrief.FreeDriveSpace < 5368709120L && (lastState == null || lastState.FreeDriveSpace > 5368709120L))) //Reporting less than 5GB
                         {
-                            currentState.AlertState = AlertState.Warning;
+                            currentState.AlertState = AlertState.Warn;
                             accountsFreeSpaceAlerts.Add(currentState);
                         }
                         else if (lastState != null &&
                                  ((currentStatePercent > 10 && lastStatePercent <= 10) || //Reporting more than 10%
                                   (alertBrief.FreeDriveSpace > 5368709120L && lastState.FreeDriveSpace < 5368709120L))) //Reporting more than 5GB
                         {
-                            currentState.AlertState = AlertState.None;
+                            currentState.AlertState = AlertState.Ok;
                             accountsFreeSpaceAlerts.Add(currentState);
                         }
 
@@ -235,7 +235,7 @@ namespace WelleRix.Sdk.Baas.Api
 
                     // Reports success without contacting the server, so no sign-in is needed for
                     // this case.
-                    return new CloudReturnResult(System.Net.HttpStatusCode.OK, Outcome.Success, null);
+                    return new CloudReturnResult(System.Net.HttpStatusCode.OK, Outcome.Successful, null);
                 }
 
                 var jsonWebToken = cacheProvider.GetJsonWebToken();
@@ -244,12 +244,12 @@ namespace WelleRix.Sdk.Baas.Api
                 logProvider.Debug(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), "Processing AddFreeSpaceAlert request");
 
                 var returnResult = CloudReturnResultMapper.ToCloudReturnResult(roeClient.GetBaseRoeClient()
-                    .ProcessRequest(Contracts.Data.Http.HttpMethodType.POST, BaasApiCallIdentifier.SendFreeSpaceAlert, accountsFreeSpaceAlerts,
+                    .ProcessRequest(Contracts.Data.Http.HttpMethodType.Post, BaasApiCallIdentifier.AddFreeSpaceAlert, accountsFreeSpaceAlerts,
                         new Dictionary<string, string> { { "Authorization", JsonWebTokenMapper.Map(jsonWebToken) } }, clientId));
 
                 // States are committed and written to the file only after the server accepted the
                 // batch, keeping the stored state in line with what was actually reported.
-                if (returnResult.Outcome == Outcome.Success)
+                if (returnResult.Outcome == Outcome.Successful)
                 {
                     //Save the accountFreeSpaceAlertDelta
                     foreach (var update in accountFreeSpaceAlertDeltaUpdates)

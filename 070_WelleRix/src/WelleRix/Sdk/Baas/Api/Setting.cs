@@ -69,7 +69,7 @@ namespace WelleRix.Sdk.Baas.Api
 
             // httpResponse is null only when the list was empty; otherwise it holds the last
             // batch's OK response.
-            return httpResponse == null ? new CloudReturnResult(HttpStatusCode.OK, Outcome.Success, null) : CloudReturnResultMapper.ToCloudReturnResult(httpResponse);
+            return httpResponse == null ? new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful, null) : CloudReturnResultMapper.ToCloudReturnResult(httpResponse);
         }
 
         /// <summary>
@@ -92,7 +92,7 @@ namespace WelleRix.Sdk.Baas.Api
                 if (syncDataInProgress)
                 {
                     logProvider.Info("SyncData is already in progress, rejecting request", nameof(SyncData));
-                    return new CloudReturnResult(HttpStatusCode.Conflict, Outcome.Error, null);
+                    return new CloudReturnResult(HttpStatusCode.Conflict, Outcome.Failed, null);
                 }
 
                 syncDataInProgress = true;
@@ -100,7 +100,7 @@ namespace WelleRix.Sdk.Baas.Api
                 logProvider.Info("SyncData started", "SyncData");
                 BaasInfrastructure baasInfrastructure = baasDeltaProvider.GetInfrastructure(baasAccounts);
                 List<DatabaseInstructionCollection> deltaBatches = new List<DatabaseInstructionCollection>();
-                CloudReturnResult processSyncDataRequestBatchesResult = new CloudReturnResult(HttpStatusCode.OK, Outcome.Success, null);
+                CloudReturnResult processSyncDataRequestBatchesResult = new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful, null);
                 if (resyncAll)
                 {
                     deltaBatches = baasDeltaProvider.ComputeResyncDatabaseInstructionCollection(baasInfrastructure);
@@ -109,7 +109,7 @@ namespace WelleRix.Sdk.Baas.Api
                     if (!deltaBatches.Any())
                     {
                         logProvider.Info("ResyncAll flag set, but batches are empty, exiting", "SyncData");
-                        return new CloudReturnResult(HttpStatusCode.OK, Outcome.Success, null);
+                        return new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful, null);
                     }
                     logProvider.Info($"ResyncAll flag set, sending entire infrastructure in {deltaBatches.Count} batches to CMC", "SyncData");
                     processSyncDataRequestBatchesResult = ProcessSyncDataRequestBatches(deltaBatches);
@@ -132,7 +132,7 @@ namespace WelleRix.Sdk.Baas.Api
                 {
                     logProvider.Info("No changes detected", "SyncData");
                     logProvider.Info("SyncData finished", "SyncData");
-                    return new CloudReturnResult(HttpStatusCode.OK, Outcome.Success, null);
+                    return new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful, null);
                 }
 
                 logProvider.Info($"Changes detected, sending {deltaBatches.Count} batches to CMC", "SyncData");

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using WelleRix.Sdk.Base.Roe;
-using WelleRix.Sdk.Contracts.Constants.Logging;
 using WelleRix.Sdk.Contracts.Data.Results;
 using WelleRix.Sdk.Contracts.Interfaces.Cache;
 using WelleRix.Sdk.Contracts.Interfaces.Logging;
@@ -146,31 +145,31 @@ namespace WelleRix.Sdk.Baas.Roe
             Dictionary<BaasApiCallIdentifier, SdkRule> baseApiRoes = new
                 Dictionary<BaasApiCallIdentifier, SdkRule>
                 {
-                    { BaasApiCallIdentifier.Authenticate, new SdkRule("{0}/api/authentication/authenticate", ApiType.Rest, ApiIdentifier.Authentication) },
-                    { BaasApiCallIdentifier.MspDetail, new SdkRule("{0}/api/SID1/access/msp/details", ApiType.Rest, ApiIdentifier.SetupRegistration) },
-                    { BaasApiCallIdentifier.OffsiteServerRegister, new SdkRule("{0}/api/{1}/access/register", ApiType.Rest, ApiIdentifier.SetupRegistration) },
-                    { BaasApiCallIdentifier.OffsiteServerSavePublicKey, new SdkRule("{0}/api/{1}/access/publickey/save", ApiType.Rest, ApiIdentifier.SetupRegistration) },
-                    { BaasApiCallIdentifier.OffsiteServerUnregister, new SdkRule("{0}/api/{1}/access/unregister", ApiType.Rest, ApiIdentifier.SetupRegistration) },
-                    { BaasApiCallIdentifier.CheckEmailExists, new SdkRule("{0}/api/SID1/access/email/exists", ApiType.Rest, ApiIdentifier.SetupRegistration) },
-                    { BaasApiCallIdentifier.OffsiteUsageReport, new SdkRule("{0}/api/{1}/report/usage", ApiType.Rest, ApiIdentifier.SetupRegistration) },
-                    { BaasApiCallIdentifier.OffsiteUsageFromVMReport, new SdkRule("{0}/api/{1}/report/usage/vm", ApiType.Rest, ApiIdentifier.SetupRegistration) },
-                    { BaasApiCallIdentifier.SynchronizeData, new SdkRule("{0}/api/{1}/settings/data/sync/{2}", ApiType.Rest, ApiIdentifier.SetupRegistration) },
-                    { BaasApiCallIdentifier.SendLowFreeSpaceAlert, new SdkRule("{0}/api/{1}/report/add/freespace/alert", ApiType.Rest, ApiIdentifier.SetupRegistration) },
-                    { BaasApiCallIdentifier.SaveOffsiteServerDetails, new SdkRule("{0}/api/{1}/settings/offsiteserver/details/update", ApiType.Rest, ApiIdentifier.SetupRegistration) },
+                    { BaasApiCallIdentifier.AuthenticateUrl, new SdkRule("{0}/api/authentication/authenticate", ApiType.Http, ApiIdentifier.Authentication) },
+                    { BaasApiCallIdentifier.GetMspDetailUrl, new SdkRule("{0}/api/SID1/access/msp/details", ApiType.Http, ApiIdentifier.BaaS) },
+                    { BaasApiCallIdentifier.RegisterUrl, new SdkRule("{0}/api/{1}/access/register", ApiType.Http, ApiIdentifier.BaaS) },
+                    { BaasApiCallIdentifier.SavePublicKeyUrl, new SdkRule("{0}/api/{1}/access/publickey/save", ApiType.Http, ApiIdentifier.BaaS) },
+                    { BaasApiCallIdentifier.UnregisterUrl, new SdkRule("{0}/api/{1}/access/unregister", ApiType.Http, ApiIdentifier.BaaS) },
+                    { BaasApiCallIdentifier.AccountIsOnServer, new SdkRule("{0}/api/SID1/access/email/exists", ApiType.Http, ApiIdentifier.BaaS) },
+                    { BaasApiCallIdentifier.SendStorageUsageReportUrl, new SdkRule("{0}/api/{1}/report/usage", ApiType.Http, ApiIdentifier.BaaS) },
+                    { BaasApiCallIdentifier.SendStorageUsageReportPerVm, new SdkRule("{0}/api/{1}/report/usage/vm", ApiType.Http, ApiIdentifier.BaaS) },
+                    { BaasApiCallIdentifier.SyncData, new SdkRule("{0}/api/{1}/settings/data/sync/{2}", ApiType.Http, ApiIdentifier.BaaS) },
+                    { BaasApiCallIdentifier.AddFreeSpaceAlert, new SdkRule("{0}/api/{1}/report/add/freespace/alert", ApiType.Http, ApiIdentifier.BaaS) },
+                    { BaasApiCallIdentifier.UpdateOffsiteServerDetails, new SdkRule("{0}/api/{1}/settings/offsiteserver/details/update", ApiType.Http, ApiIdentifier.BaaS) },
                     
-                    { BaasApiCallIdentifier.AccountAdded, new SdkRule("{0}/api/{1}/settings/accounts/add", ApiType.Rest, ApiIdentifier.SetupRegistration) },
-                    { BaasApiCallIdentifier.AccountAddedResult, new SdkRule("{0}/api/{1}/settings/accounts/add/reply", ApiType.Rest, ApiIdentifier.SetupRegistration) },
-                    { BaasApiCallIdentifier.AccountDeleted, new SdkRule("{0}/api/{1}/settings/accounts/delete", ApiType.Rest, ApiIdentifier.SetupRegistration) },
-                    { BaasApiCallIdentifier.AccountDeletedResult, new SdkRule("{0}/api/{1}/settings/accounts/delete/reply", ApiType.Rest, ApiIdentifier.SetupRegistration) },
-                    { BaasApiCallIdentifier.AccountUpdated, new SdkRule("{0}/api/{1}/settings/accounts/update", ApiType.Rest, ApiIdentifier.SetupRegistration) },
-                    { BaasApiCallIdentifier.AccountUpdatedResult, new SdkRule("{0}/api/{1}/settings/accounts/update/reply", ApiType.Rest, ApiIdentifier.SetupRegistration) },
+                    { BaasApiCallIdentifier.AddAccounts, new SdkRule("{0}/api/{1}/settings/accounts/add", ApiType.Http, ApiIdentifier.BaaS) },
+                    { BaasApiCallIdentifier.ReplyToAddAccounts, new SdkRule("{0}/api/{1}/settings/accounts/add/reply", ApiType.Http, ApiIdentifier.BaaS) },
+                    { BaasApiCallIdentifier.DeleteAccounts, new SdkRule("{0}/api/{1}/settings/accounts/delete", ApiType.Http, ApiIdentifier.BaaS) },
+                    { BaasApiCallIdentifier.ReplyToDeleteAccounts, new SdkRule("{0}/api/{1}/settings/accounts/delete/reply", ApiType.Http, ApiIdentifier.BaaS) },
+                    { BaasApiCallIdentifier.UpdateAccounts, new SdkRule("{0}/api/{1}/settings/accounts/update", ApiType.Http, ApiIdentifier.BaaS) },
+                    { BaasApiCallIdentifier.ReplyToUpdateAccounts, new SdkRule("{0}/api/{1}/settings/accounts/update/reply", ApiType.Http, ApiIdentifier.BaaS) },
 
-                    { BaasApiCallIdentifier.CheckForInstruction, new SdkRule("{0}/api/{1}/comms/respond", ApiType.Rest, ApiIdentifier.SetupRegistration) },
-                    { BaasApiCallIdentifier.GetMetadataIndex, new SdkRule("{0}/api/rule/v2/download/{1}/{2}/{3}/{4}", ApiType.Rest, ApiIdentifier.Rule) },
-                    { BaasApiCallIdentifier.SetOffsiteServerTimezone, new SdkRule("{0}/api/{1}/access/timezone", ApiType.Rest, ApiIdentifier.SetupRegistration) },
-                    { BaasApiCallIdentifier.AccountAccessChangedResult, new SdkRule("{0}/api/{1}/settings/accounts/access/reply", ApiType.Rest, ApiIdentifier.SetupRegistration) },
-                    { BaasApiCallIdentifier.GenerateHeartbeat, new SdkRule("{0}/api/{1}/access/lastupdate", ApiType.Rest, ApiIdentifier.SetupRegistration) },
-                    { BaasApiCallIdentifier.GetInstructionPublicKey, new SdkRule("{0}/api/{1}/access/instruction-public-key", ApiType.Rest, ApiIdentifier.SetupRegistration) },
+                    { BaasApiCallIdentifier.RespondUrl, new SdkRule("{0}/api/{1}/comms/respond", ApiType.Http, ApiIdentifier.BaaS) },
+                    { BaasApiCallIdentifier.RoeUrl, new SdkRule("{0}/api/rule/v2/download/{1}/{2}/{3}/{4}", ApiType.Http, ApiIdentifier.Rules) },
+                    { BaasApiCallIdentifier.SetTimezone, new SdkRule("{0}/api/{1}/access/timezone", ApiType.Http, ApiIdentifier.BaaS) },
+                    { BaasApiCallIdentifier.ReplyToSetAccountAccess, new SdkRule("{0}/api/{1}/settings/accounts/access/reply", ApiType.Http, ApiIdentifier.BaaS) },
+                    { BaasApiCallIdentifier.ApiUpdateInfrastructureLastUpdateTime, new SdkRule("{0}/api/{1}/access/lastupdate", ApiType.Http, ApiIdentifier.BaaS) },
+                    { BaasApiCallIdentifier.GetInstructionPublicKey, new SdkRule("{0}/api/{1}/access/instruction-public-key", ApiType.Http, ApiIdentifier.BaaS) },
                 };
 
             foreach (SdkRulesOfEngagement<BaasApiCallIdentifier> regionRoe in GetRegionServices<BaasApiCallIdentifier>())

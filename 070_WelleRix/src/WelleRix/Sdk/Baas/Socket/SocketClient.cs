@@ -81,7 +81,7 @@ namespace WelleRix.Sdk.Baas.Socket
                         // The connection details are read from the cache and rules of engagement
                         // when the client is built. Connect reads them again so that a later
                         // region or port change is passed on each connect.
-                        var socketSettings = new SocketSettings(ConsumerType.CloudManagement, this.protocolVersion);
+                        var socketSettings = new SocketSettings(ConsumerType.LannotoOffsiteServer, this.protocolVersion);
                         var socketConDetails = GetSocketConnectionDetails();
 
                         baseSocketClient = new BaseSocketClient(this.logProvider, socketConDetails, socketSettings);
@@ -126,8 +126,8 @@ namespace WelleRix.Sdk.Baas.Socket
                 
                 // The entity id is the only route parameter. The two nulls are passed for the
                 // parameters not used by this call.
-                var returnResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.GET,
-                    BaasApiCallIdentifier.InstructionSigningPublicKey, null, null, new object[] 
+                var returnResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Get,
+                    BaasApiCallIdentifier.GetInstructionPublicKey, null, null, new object[] 
                     {
                         entityId
                     });
@@ -143,7 +143,7 @@ namespace WelleRix.Sdk.Baas.Socket
                     logProvider.Info("Instruction Public Key for Instruction Verification retrieved Successfully", nameof(GetInstructionPublicKey));
                 }
 
-                return CloudReturnResultMapper.ToCloudReturnResult(returnResult, result);
+                return CloudReturnResultMapper.ToCloudReturnResult<string>(returnResult, result);
             }
             catch (Exception e)
             {
@@ -165,7 +165,7 @@ namespace WelleRix.Sdk.Baas.Socket
             var regionId = cacheProvider.GetRegionId();
             var scDet = new SocketConnectionDetails()
             {
-                Host = roeClient.GetBaseRoeClient().RulesOfEngagement[regionId].BaseUrl[ApiIdentifier.Mqtt],
+                Host = roeClient.GetBaseRoeClient().RulesOfEngagement[regionId].BaseUrl[ApiIdentifier.Signaler],
                 Port = cmcSdkSettings.SignalerPortOverride ?? roeClient.GetBaseRoeClient().RulesOfEngagement[regionId].SignalerPort
             };
             return scDet;
@@ -215,7 +215,7 @@ namespace WelleRix.Sdk.Baas.Socket
                 // because instructions cannot be verified without a key. The thrown exception
                 // never leaves this method. The catch below traces it and maps it into the
                 // returned result.
-                if (publicKeyResult.Outcome != Outcome.Success || string.IsNullOrWhiteSpace(publicKeyResult.Data))
+                if (publicKeyResult.Outcome != Outcome.Successful || string.IsNullOrWhiteSpace(publicKeyResult.Data))
                 {
                     logProvider.Info("Failed to assign Instruction Public Key for Instruction Verification. Closing Socket", nameof(Connect));
                     throw  new Exception("INTERR_SOCKETCLIENT_001");
@@ -223,7 +223,7 @@ namespace WelleRix.Sdk.Baas.Socket
 
                 // The handshake carries the client id, token and entity id as they are cached at
                 // connect time. Values refreshed later reach the server only on the next connect.
-                var handshakeDetails = new HandshakeTransmissionDetails(consumerType: ConsumerType.CloudManagement)
+                var handshakeDetails = new HandshakeTransmissionDetails(consumerType: ConsumerType.LannotoOffsiteServer)
                 {
                     MessageType = MessageType.Handshake,
                     ClientId = cacheProvider.GetClientId(),
@@ -253,7 +253,7 @@ namespace WelleRix.Sdk.Baas.Socket
                 // The base client is created on demand even for a disconnect. If the cache cannot
                 // supply connection details, that surfaces as a failed result.
                 GetBaseSocketClient().Disconnect();
-                return new CloudReturnResult(HttpStatusCode.OK, Outcome.Success, null);
+                return new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful, null);
             }
             catch (Exception e)
             {
@@ -341,7 +341,7 @@ namespace WelleRix.Sdk.Baas.Socket
 
                 switch (baseInstruction.InstructionType)
                 {
-                    case InstructionType.AgentMspIntervals:
+                    case InstructionType.AgentMspIntervalsOverride:
                         // FirstOrDefault is used here, so an empty list is silently ignored rather
                         // than traced. The interval is passed on in seconds.
                         var aiIItem = JsonConvert.DeserializeObject<List<AgentMspIntervalsInstruction>>(obj.Payload).FirstOrDefault();
@@ -360,16 +360,16 @@ namespace WelleRix.Sdk.Baas.Socket
                         this.OnVerifyBackupLocation?.Invoke(obj.ToInstructionContext(baseInstruction.InstructionType),
                             vblItem.BackupLocation);
                         break;
-                    case InstructionType.AosDirectoryList:
+                    case InstructionType.DirectoryList:
                         var aadItem = JsonConvert.DeserializeObject<List<AosDirectoryListInstruction>>(obj.Payload)
                             .First();
                         this.OnGetDirectoryList?.Invoke(obj.ToInstructionContext(baseInstruction.InstructionType),
                             aadItem.ListDirectoryInfo);
                         break;
-                    case InstructionType.AosDriveList:
+                    case InstructionType.GetDriveList:
                         this.OnGetDriveList?.Invoke(obj.ToInstructionContext(baseInstruction.InstructionType));
                         break;
-                    case InstructionType.AosCreateNewFolder:
+                    case InstructionType.CreateNewFolder:
                         var acnFolderItem = JsonConvert
                             .DeserializeObject<List<AosCreateNewFolderInstruction>>(obj.Payload).First();
                         this.OnCreateNewFolder?.Invoke(obj.ToInstructionContext(baseInstruction.InstructionType),
@@ -405,13 +405,13 @@ namespace WelleRix.Sdk.Baas.Socket
                         this.OnDeleteAccount?.Invoke(obj.ToInstructionContext(baseInstruction.InstructionType),
                             deleteAccountItem.BaasAccountId);
                         break;
-                    case InstructionType.UpdateAccountAccess:
+                    case InstructionType.SetAccountAccess:
                         var setAccountAccessItem = JsonConvert
                             .DeserializeObject<List<SetAccountAccessInstruction>>(obj.Payload).First();
                         this.OnSetAccountAccess?.Invoke(obj.ToInstructionContext(baseInstruction.InstructionType),
                             setAccountAccessItem.AccountAccessInfo);
                         break;
-                    case InstructionType.RequestAccountPassword:
+                    case InstructionType.ForwardPassword:
                         var reqAccPasswdItem = JsonConvert
                             .DeserializeObject<List<RequestAccountPasswordInstruction>>(obj.Payload).First();
                         // Only the account id, agent id and public key are copied into the

@@ -7,7 +7,7 @@ namespace Lannoto.Store.Kernel.Concurrency
         /// Raises location to value only if value is larger; e.g. location 5 and value 9 gives 9,
         /// while value 3 leaves 5.
         /// </summary>
-        public static void ExchangeIfGreaterThan(ref int location, int value)
+        public static void ExchangeIfGreaterThan(this ref int location, int value)
         {
             for (var current = location; current < value;)
             {

@@ -5,7 +5,6 @@ using Castle.Facilities.TypedFactory;
 using Castle.MicroKernel.Registration;
 using Castle.MicroKernel.SubSystems.Configuration;
 using Castle.Windsor;
-using Lannoto.Common.Castle.Options;
 using Lannoto.Common.Castle;
 namespace Lannoto.Store.Kernel.IOC
 {

@@ -6,6 +6,7 @@ namespace Lannoto.Store.Kernel.Utilities
     public enum HashAlgorithmType
     {
         SHA256,
-        MD5
+        MD5,
+        SHA1
     }
 }

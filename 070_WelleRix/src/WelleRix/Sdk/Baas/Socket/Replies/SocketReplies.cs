@@ -1,6 +1,4 @@
-using WelleRix.Sdk.Baas.Providers;
 using WelleRix.Sdk.Baas.Roe;
-using WelleRix.Sdk.Baas.Socket.Handlers;
 using WelleRix.Sdk.Contracts.Data.Results;
 using WelleRix.Sdk.Contracts.Interfaces.Api.Baas;
 using WelleRix.Sdk.Contracts.Interfaces.Cache;
@@ -141,7 +139,7 @@ namespace WelleRix.Sdk.Baas.Socket.Replies
                 var backupServicerId = cacheProvider.GetEntityId();
                 var instructionResponse = InstructionMapper.ToInstructionReponse(instructionContext, errorNotificationBrief);
 
-                return CloudReturnResultMapper.ToCloudReturnResult(roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, BaasApiCallIdentifier.BaasReplyToGenericInstruction, instructionResponse, new System.Collections.Generic.Dictionary<string, string> { { "Authorization", JsonWebTokenMapper.Map(jsonWebToken) } }, backupServicerId));
+                return CloudReturnResultMapper.ToCloudReturnResult(roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, BaasApiCallIdentifier.RespondUrl, instructionResponse, new System.Collections.Generic.Dictionary<string, string> { { "Authorization", JsonWebTokenMapper.Map(jsonWebToken) } }, backupServicerId));
             }
             catch (Exception exc)
             {
@@ -263,7 +261,7 @@ namespace WelleRix.Sdk.Baas.Socket.Replies
                 // the server and the local records are given the same contents.
                 var @params = JsonConvert.SerializeObject(baasAccounts);
                 var instructionResponse = InstructionMapper.ToInstructionReponse(instructionContext, @params);
-                var roeResult =  roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, BaasApiCallIdentifier.CmcForwardInstructionToBaasApiAddAccounts, instructionResponse, new System.Collections.Generic.Dictionary<string, string> { { "Authorization", JsonWebTokenMapper.Map(jsonWebToken) } }, backupServicerId);
+                var roeResult =  roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, BaasApiCallIdentifier.ReplyToAddAccounts, instructionResponse, new System.Collections.Generic.Dictionary<string, string> { { "Authorization", JsonWebTokenMapper.Map(jsonWebToken) } }, backupServicerId);
 
                 // Only 200 counts as success here. Any other status, including other 2xx codes,
                 // leaves the local records untouched while the result still carries that status
@@ -307,7 +305,7 @@ namespace WelleRix.Sdk.Baas.Socket.Replies
                 var instructionResponse = InstructionMapper.ToInstructionReponse(instructionContext, @params);
                 // This goes to the update endpoint. The local records are updated under the same
                 // 200-only rule as an add.
-                var roeResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, BaasApiCallIdentifier.CmcForwardInstructionToBaasApiUpdateAccounts, instructionResponse, new System.Collections.Generic.Dictionary<string, string> { { "Authorization", JsonWebTokenMapper.Map(jsonWebToken) } }, backupServicerId);
+                var roeResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, BaasApiCallIdentifier.ReplyToUpdateAccounts, instructionResponse, new System.Collections.Generic.Dictionary<string, string> { { "Authorization", JsonWebTokenMapper.Map(jsonWebToken) } }, backupServicerId);
 
                 if (roeResult.StatusCode == HttpStatusCode.OK)
                 {
@@ -345,7 +343,7 @@ namespace WelleRix.Sdk.Baas.Socket.Replies
                 var instructionResponse = InstructionMapper.ToInstructionReponse(instructionContext, @params);
                 // Only the ids are sent. On a 200 the matching local records are removed, and
                 // other statuses keep them.
-                var roeResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, BaasApiCallIdentifier.CmcForwardInstructionToBaasApiDeleteAccounts, instructionResponse, new System.Collections.Generic.Dictionary<string, string> { { "Authorization", JsonWebTokenMapper.Map(jsonWebToken) } }, backupServicerId);
+                var roeResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, BaasApiCallIdentifier.ReplyToDeleteAccounts, instructionResponse, new System.Collections.Generic.Dictionary<string, string> { { "Authorization", JsonWebTokenMapper.Map(jsonWebToken) } }, backupServicerId);
 
                 if (roeResult.StatusCode == HttpStatusCode.OK)
                 {
@@ -459,7 +457,7 @@ namespace WelleRix.Sdk.Baas.Socket.Replies
                 var @params = JsonConvert.SerializeObject(accountAccessInfo);
                 var instructionResponse = InstructionMapper.ToInstructionReponse(instructionContext, @params);
 
-                return CloudReturnResultMapper.ToCloudReturnResult(roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, BaasApiCallIdentifier.CmcForwardInstructionToBaasApiSetAccess, instructionResponse, new System.Collections.Generic.Dictionary<string, string> { { "Authorization", JsonWebTokenMapper.Map(jsonWebToken) } }, backupServicerId));
+                return CloudReturnResultMapper.ToCloudReturnResult(roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, BaasApiCallIdentifier.ReplyToSetAccountAccess, instructionResponse, new System.Collections.Generic.Dictionary<string, string> { { "Authorization", JsonWebTokenMapper.Map(jsonWebToken) } }, backupServicerId));
             }
             catch (Exception exc)
             {
@@ -620,7 +618,7 @@ namespace WelleRix.Sdk.Baas.Socket.Replies
 
                 // The same generic endpoint is used for every success reply. Only the account add,
                 // update, delete and set-access handlers post elsewhere.
-                return CloudReturnResultMapper.ToCloudReturnResult(roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, BaasApiCallIdentifier.BaasReplyToGenericInstruction, instructionResponse, new System.Collections.Generic.Dictionary<string, string> { { "Authorization", JsonWebTokenMapper.Map(jsonWebToken) } }, backupServicerId));
+                return CloudReturnResultMapper.ToCloudReturnResult(roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, BaasApiCallIdentifier.RespondUrl, instructionResponse, new System.Collections.Generic.Dictionary<string, string> { { "Authorization", JsonWebTokenMapper.Map(jsonWebToken) } }, backupServicerId));
             }
             catch (Exception exc)
             {

@@ -6,11 +6,10 @@ using System.Reflection;
 using System.Resources;
 using Xunit;
 
-namespace Common.Tests
+namespace Resources.Tests
 {
     public class ResourceTests
     {
-        private static readonly string OutFolder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "out"));
 
         private static IEnumerable<Type> LoadableTypes(Assembly assembly)
         {
@@ -29,7 +28,7 @@ namespace Common.Tests
         {
             var missing = new List<string>();
             int classes = 0;
-            foreach (string file in Directory.GetFiles(OutFolder, "*.dll"))
+            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "Lannoto.*.dll").Concat(Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.Resources.dll")))
             {
                 Assembly assembly;
                 try
@@ -61,7 +60,7 @@ namespace Common.Tests
                 }
             }
 
-            Assert.True(classes > 10, "resource classes found: " + classes);
+            Assert.True(classes >= 32, "resource classes found: " + classes);
             Assert.Empty(missing);
         }
     }
