@@ -28,8 +28,13 @@ namespace Resources.Tests
         {
             var missing = new List<string>();
             int classes = 0;
-            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "Lannoto.*.dll").Concat(Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.Resources.dll")))
+            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
             {
+                if (Path.GetFileName(file).StartsWith("Microsoft.") || Path.GetFileName(file).StartsWith("xunit"))
+                {
+                    continue;
+                }
+
                 Assembly assembly;
                 try
                 {
