@@ -1,4 +1,5 @@
 using System;
+using System.Buffers;
 using System.Collections.Generic;
 using System.Linq;
 using Lannoto.Common.Core.BetterThreading;
@@ -10,7 +11,6 @@ using Lannoto.Store.Foundation.Contracts;
 using Lannoto.Store.Foundation.PPF.Exceptions;
 using Lannoto.Store.Foundation.PPF.Plumbing;
 using Lannoto.Store.Foundation.Providers.Common.Blocks;
-using Lannoto.Store.Foundation.Providers.Common.Blocks.Errors;
 using Lannoto.Store.Kernel;
 
 namespace Lannoto.Store.Foundation.PPF
@@ -52,7 +52,7 @@ namespace Lannoto.Store.Foundation.PPF
             this.failOnLogicErrors = failOnLogicErrors;
             this.memAllocator = memAllocator;
             monitor = new BetterMonitor();
-            pageGroupSet = new PageGroupSet<PageGroupBlockShared>(capacity, monitor, orderLoadedPageNumbers: false);
+            pageGroupSet = new PageGroupSet<PageGroupBlockShared>(capacity, monitor, allowDuplicates: false);
             deleterTask = new System.Threading.Tasks.Task(Deleter, abortableSessionContext.AnyCancellation, System.Threading.Tasks.TaskCreationOptions.LongRunning);
             deleterTask.Start();
         }
@@ -87,7 +87,7 @@ namespace Lannoto.Store.Foundation.PPF
             try
             {
                 Tracer.Debug("(Deleter) start", this);
-                recorder = operationSummary.StartRecording(pageStore.Id, MaintenanceMetricKey.DeleterTime);
+                recorder = operationSummary.StartRecording(pageStore.Id, MaintenanceMetricKey.PPFRemoveBlocks);
                 recorder.Pause();
                 while (pageGroupSet.TryRemoveNext(out var pageGroup, abortableSessionContext.AnyCancellation))
                 {
@@ -174,7 +174,7 @@ namespace Lannoto.Store.Foundation.PPF
                     recorder?.Dispose();
                     operationSummary.UpdatePPFMetrics(pageStore.Id, (m) => {
                         // The counter named for blocks receives the number of freed pages.
-                        m[LongQuantityKey.BlocksDeleted] = pagesDeleted;
+                        m[LongQuantityKey.PagesDeleted] = pagesDeleted;
                     });
                 }
                 catch

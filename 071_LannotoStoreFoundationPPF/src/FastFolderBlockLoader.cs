@@ -39,7 +39,7 @@ namespace Lannoto.Store.Foundation.PPF
             this.abortableSessionContext = abortableSessionContext;
             this.memAllocator = memAllocator;
             monitor = new BetterMonitor();
-            pageGroupSet = new PageGroupSet<PageGroupBlockInfo>(capacity, monitor, orderLoadedPageNumbers: true);
+            pageGroupSet = new PageGroupSet<PageGroupBlockInfo>(capacity, monitor, allowDuplicates: true);
             loaderTask = new System.Threading.Tasks.Task(Loader, abortableSessionContext.AnyCancellation, System.Threading.Tasks.TaskCreationOptions.LongRunning);
             loaderTask.Start();
         }

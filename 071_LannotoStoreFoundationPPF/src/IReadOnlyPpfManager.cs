@@ -1,5 +1,3 @@
-using Lannoto.Store.Contracts.SettingsOverrides;
-using Lannoto.Store.Contracts.StoreResources;
 using Lannoto.Store.Foundation.PPF.Contracts;
 using Lannoto.Store.Foundation.PPF.Plumbing;
 using System;

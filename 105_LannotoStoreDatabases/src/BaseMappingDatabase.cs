@@ -97,7 +97,7 @@ namespace Lannoto.Store.Databases
 			// not the zone where the version was made. Readers should treat them as display values
 			// only.
 			var versionLocalTime = version.ToLocalTime();
-			this[KeyVersionLocal] = versionLocalTime.ToString(DatabaseDateTimeFormat);
+			this[KeyVersionLocal] = versionLocalTime.ToString(InternalVersionFormat);
 
 			TimeZoneInfo currentTimeZone = TimeZoneInfo.Local;
 			// The zone name is the daylight or standard name depending on whether DST applied at

@@ -558,14 +558,14 @@ namespace Lannoto.Store.Databases
             return new[] {
                 new DatabaseSchemaItem (
                     name: "freespace",
-                    table: "freespace",
+                    tableName: "freespace",
                     type: DatabaseSchemaItemType.Table,
-                    sql: "CREATE TABLE freespace (offset integer primary key, length integer not null)"),
+                    createStatement: "CREATE TABLE freespace (offset integer primary key, length integer not null)"),
                 new DatabaseSchemaItem (
                     name: "index_length",
-                    table: "freespace",
+                    tableName: "freespace",
                     type: DatabaseSchemaItemType.Index,
-                    sql: "CREATE INDEX index_length on freespace (length DESC)"),
+                    createStatement: "CREATE INDEX index_length on freespace (length DESC)"),
             };
         }
 

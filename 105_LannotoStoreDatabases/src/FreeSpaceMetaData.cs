@@ -107,7 +107,7 @@ namespace Lannoto.Store.Databases
 
             // Old records start directly with the file size; only an exact match of the eight
             // header bytes selects the new layout.
-            if (Lannoto.Core.Collections.ByteArray.EqualityComparer.Equals(hdr, FreeSpaceMetaData.HeaderV1))
+            if (Lannoto.Common.Core.Collections.ByteArray.EqualityComparer.Equals(hdr, FreeSpaceMetaData.HeaderV1))
             {
                 long fileSize = ReadLong(stream, path);
                 long dataInUse = ReadLong(stream, path);

@@ -11,11 +11,10 @@ namespace Lannoto.Store.Databases
     using Lannoto.Common.ThinDB;
     using Lannoto.Common.Tracing;
     using Lannoto.Store.Contracts;
-    using Lannoto.Store.Databases.Annotations;
+    using JetBrains.Annotations;
     using Lannoto.Store.Utils;
 
     using Command = System.Data.SQLite.SQLiteCommand;
-    using Parameter = Lannoto.Common.ThinDB.Database.SqlParameter;
 
     /// <summary>
     /// The interim database does the maintenance of data about all block associations for each backup.
@@ -129,7 +128,7 @@ namespace Lannoto.Store.Databases
                 }
                 else
                 {
-                    checksum = block.SharedBlock.PlaintextChecksum.SplitChecksum();
+                    checksum = Converter.SplitChecksum(block.SharedBlock.PlaintextChecksum);
                     // Non-blank blocks must have a PPF location; any other location type fails the
                     // cast and surfaces as TrackingBlockInBackupDatabaseFailed.
                     var concreteLocation = (Lannoto.Store.Contracts.Blocks.PPFBlockLocation)block.SharedBlock.Location;
@@ -141,13 +140,13 @@ namespace Lannoto.Store.Databases
                     "INSERT INTO interimmap" + fileId + // IMPORTANT: No whitespace!
                     " (OffsetInSource, PlaintextLength, PlaintextChecksum1, PlaintextChecksum2, PPFId, BlockAddress, FirstUsed) " +
                     "VALUES (@O, @L, @P, @Q, @PI, @BA, @F)",
-                    new Parameter("@O", DbType.Int64, block.OffsetInSource),
-                    new Parameter("@L", DbType.Int64, block.PlaintextLength),
-                    new Parameter("@P", DbType.Int64, checksum.Item1),
-                    new Parameter("@Q", DbType.Int64, checksum.Item2),
-                    new Parameter("@PI", DbType.Int32, ppfId),
-                    new Parameter("@BA", DbType.Binary, Blocks.BlockAddressSerializer.Serialize(address)),
-                    new Parameter("@F", DbType.Int64, block.SharedBlock.FirstUsed));
+                    new SqlParameter("@O", DbType.Int64, block.OffsetInSource),
+                    new SqlParameter("@L", DbType.Int64, block.PlaintextLength),
+                    new SqlParameter("@P", DbType.Int64, checksum.Item1),
+                    new SqlParameter("@Q", DbType.Int64, checksum.Item2),
+                    new SqlParameter("@PI", DbType.Int32, ppfId),
+                    new SqlParameter("@BA", DbType.Binary, Blocks.BlockAddressSerializer.Serialize(address)),
+                    new SqlParameter("@F", DbType.Int64, block.SharedBlock.FirstUsed));
 
                 var result = sql.ExecuteNonQuery();
                 if (result != 1)
@@ -275,7 +274,7 @@ namespace Lannoto.Store.Databases
                     "SELECT OffsetInSource, PlaintextChecksum1, PlaintextChecksum2, PPFId, BlockAddress, PlaintextLength, FirstUsed " +
                     "FROM interimmap" + fileId + " " + // IMPORTANT: No whitespace!
                     "WHERE OffsetInSource=@O");
-                sql.Parameters.Add(new Parameter("@O", DbType.Int64, offsetInSource));
+                sql.Parameters.Add(new SqlParameter("@O", DbType.Int64, offsetInSource));
 
                 BlockInfo result = null;
                 using (var reader = sql.ExecuteReader())
@@ -496,7 +495,7 @@ namespace Lannoto.Store.Databases
         public bool BlockInLocationExists(BlockInfo block, IList<SourceFile> sortedSourceFiles)
         {
 
-            Tuple<long, long> wokingChecksum = block.SharedBlock.PlaintextChecksum.SplitChecksum();
+            Tuple<long, long> wokingChecksum = Converter.SplitChecksum(block.SharedBlock.PlaintextChecksum);
             // Only blocks with a PPF location can be checked; other location types fail this cast.
             Lannoto.Store.Contracts.Blocks.PPFBlockLocation kv = (Lannoto.Store.Contracts.Blocks.PPFBlockLocation)block.SharedBlock.Location;
             int ppfID = kv.PPFId;
@@ -510,10 +509,10 @@ namespace Lannoto.Store.Databases
                 " WHERE BlockAddress = @BA " +
                 " AND PlaintextChecksum1 = @P1 AND PlaintextChecksum2 = @P2 " +
                 " AND PPFId = @PPF LIMIT 1",
-                new Parameter("@P1", DbType.Int64, wokingChecksum.Item1),
-                new Parameter("@P2", DbType.Int64, wokingChecksum.Item2),
-                new Parameter("@PPF", DbType.Int64, ppfID),
-                new Parameter("@BA", System.Data.DbType.Binary, ba));
+                new SqlParameter("@P1", DbType.Int64, wokingChecksum.Item1),
+                new SqlParameter("@P2", DbType.Int64, wokingChecksum.Item2),
+                new SqlParameter("@PPF", DbType.Int64, ppfID),
+                new SqlParameter("@BA", System.Data.DbType.Binary, ba));
                 using (var reader = command.ExecuteReader())
                 {                    
                     if (reader.Read())

@@ -21,7 +21,6 @@ using Lannoto.Store.Databases.Blocks;
 using Lannoto.Store.Utils;
 using Lannoto.Common.Tracing.Contexts;
 using Lannoto.Common.Tracing.Sources;
-using Lannoto.Common.ThinDB.Database;
 
 namespace Lannoto.Store.Databases
 {
@@ -237,7 +236,7 @@ namespace Lannoto.Store.Databases
                 {
                     // The checksum is split into two 64-bit integers so it can be stored in two
                     // INTEGER columns and compared with plain equality.
-                    checksum = block.SharedBlock.PlaintextChecksum.SplitChecksum();
+                    checksum = Converter.SplitChecksum(block.SharedBlock.PlaintextChecksum);
                     // Non-blank blocks are expected to carry a PPFBlockLocation; any other
                     // location type fails the cast and is reported as a tracking failure.
                     PPFBlockLocation location = (PPFBlockLocation) block.SharedBlock.Location;
@@ -294,7 +293,7 @@ namespace Lannoto.Store.Databases
                     }
                     else
                     {
-                        checksum = block.SharedBlock.PlaintextChecksum.SplitChecksum();
+                        checksum = Converter.SplitChecksum(block.SharedBlock.PlaintextChecksum);
                         PPFBlockLocation location = (PPFBlockLocation)block.SharedBlock.Location;
                         ppfId = location.PPFId;
                         blockAddress = location.Address;
@@ -520,7 +519,7 @@ namespace Lannoto.Store.Databases
         /// </summary>
         public IEnumerable<BlockInfo> ReadAllByChecksum(byte[] plainChecksum)
         {
-            var checksum = plainChecksum.SplitChecksum();
+            var checksum = Converter.SplitChecksum(plainChecksum);
             foreach (SourceFile file in GetSourceFiles())
             {
                 SQLiteCommand command = PrepareSql(
@@ -554,7 +553,7 @@ namespace Lannoto.Store.Databases
         /// </summary>
         public bool ReadBlockByChecksum(BlockInfo block, IList<SourceFile> sortedSourceFiles)
         {
-            var checksum = block.SharedBlock.PlaintextChecksum.SplitChecksum();
+            var checksum = Converter.SplitChecksum(block.SharedBlock.PlaintextChecksum);
             foreach (var file in sortedSourceFiles)
             {
                 using (var freader = PrepareSql(
@@ -668,7 +667,7 @@ namespace Lannoto.Store.Databases
         {
             // Only non-blank blocks carry a PPFBlockLocation; a blank block fails this cast.
             PPFBlockLocation blockLocation = (PPFBlockLocation)block.SharedBlock.Location;
-            Tuple<long, long> checksum = block.SharedBlock.PlaintextChecksum.SplitChecksum();
+            Tuple<long, long> checksum = Converter.SplitChecksum(block.SharedBlock.PlaintextChecksum);
             // The address is compared as serialized bytes, so matching relies on the serializer
             // giving the same bytes for equal addresses.
             byte[] blockAddressSerialized = BlockAddressSerializer.Serialize(blockLocation.Address);

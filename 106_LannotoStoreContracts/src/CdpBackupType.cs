@@ -16,5 +16,7 @@ namespace Lannoto.Store.Contracts
 
         [EnumMember]
         Interim = 2,
+        [EnumMember] OneTime = 3,
+        [EnumMember] PinnedBackupVersion = 4,
     }
 }

@@ -13,6 +13,7 @@ namespace Lannoto.Store.Contracts
         [EnumMember]
         CheckBlockHeader,
         [EnumMember]
-        CheckBlockTreatedChecksum
+        CheckBlockTreatedChecksum,
+        [EnumMember] None,
     }
 }

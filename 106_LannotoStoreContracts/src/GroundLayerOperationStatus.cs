@@ -13,6 +13,9 @@ namespace Lannoto.Store.Contracts
         OperationError,
         Cancelled,
         BackupTargetBusy,
-        ScheduledOperationTimeOver
+        ScheduledOperationTimeOver,
+        PartialSucceed,
+        StorageFailure,
+        EntityNotFound,
     }
 }

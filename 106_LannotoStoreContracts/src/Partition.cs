@@ -43,7 +43,12 @@ namespace Lannoto.Store.Contracts
             /// <summary>
             /// The particular realm location. Supported by Backup-AsO.
             /// </summary>
-            TargetLocation = 7
+            TargetLocation = 7,
+
+            /// <summary>
+            /// The hash and salt of the partition.
+            /// </summary>
+            HashAndSalt = 2
         }
 
         /// <summary>

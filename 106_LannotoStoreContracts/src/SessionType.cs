@@ -10,6 +10,16 @@ namespace Lannoto.Store.Contracts
 		Maintenance,
 		RealmManagement,
 		BackupLocationManagement,
-		DeleteEntity
+		DeleteEntity,
+		Interim,
+		FatMilestone,
+		SlimMilestone,
+		Retention,
+		CentralService,
+		Remote,
+		CDP_CONTINUOUS_SESSION,
+		BaseDirManagement,
+		Patch,
+		CloudTransfer,
 	}
 }

@@ -18,10 +18,10 @@ namespace Lannoto.Store.Foundation.Contracts
         /// Returns the checksum of the uploaded data; the optional checksum is passed in when the
         /// caller already knows it.
         /// </summary>
-        byte[] UploadFile(Stream src, string path, bool fileSecured, byte[] checksum = null,
+        byte[] UploadFile(Stream src, string path, bool fileSecured = false, byte[] checksum = null,
             BackupLocationFileInfo fileInfo = null);
 
-        byte[] UploadUnprotectedFile(Stream src, string path, bool fileSecured, byte[] checksum = null,
+        byte[] UploadUnprotectedFile(Stream src, string path, bool fileSecured = false, byte[] checksum = null,
             BackupLocationFileInfo fileInfo = null);
 
         /// <summary>
@@ -30,7 +30,7 @@ namespace Lannoto.Store.Foundation.Contracts
         /// <param name="path">The relative realm file path</param>
         /// <param name="fileSecured">True if the file should be encrypted (and decrypted)</param>
         /// <returns>The unencrypted stream of the file after being downloaded or in runtime Lannoto store</returns>
-        Stream DownloadFile(string path, bool fileSecured);
+        Stream DownloadFile(string path, bool fileSecured = false);
 
         bool DeleteFile(string path);
         /// <summary>
@@ -49,7 +49,7 @@ namespace Lannoto.Store.Foundation.Contracts
         /// The secured flag must match how the file was written, since it changes how the file is
         /// looked up or read.
         /// </summary>
-        bool FileExists(string path, bool fileSecured);
+        bool FileExists(string path, bool fileSecured = false);
         bool FolderExists(string path);
         long GetFileSize(string path);
         /// <summary>
@@ -79,7 +79,7 @@ namespace Lannoto.Store.Foundation.Contracts
         /// Both listings default to the top level only, unlike ListObjectVersionsDesc, which
         /// defaults to recursive.
         /// </summary>
-        IEnumerable<string> ListFiles(string prefix = null, bool recursive = false);
-        IEnumerable<IObjectInfoGroup> ListObjectInfoGroups(string prefix = null, bool recursive = false);
+        IEnumerable<string> ListFiles(string prefix = null, bool listRecursively = false);
+        IEnumerable<IObjectInfoGroup> ListObjectInfoGroups(string prefix = null, bool listRecursively = false);
     }
 }

@@ -19,13 +19,13 @@ namespace Lannoto.Store.Foundation.Contracts
         /// </summary>
         public static bool EnsureConsolidateFile(
             this IBackupLocationManager backupLocationManager,
-            string path, bool fileSecured)
+            string path, bool fileSecured = false)
         {
             try
             {
                 return backupLocationManager.TryConsolidateFile(path, fileSecured);
             }
-            catch (ApiException x) when (x.Key == nameof(ErrorKeys.InvalidRetentionPeriodSetError)) 
+            catch (ApiException x) when (x.Key == nameof(ApiException.Keys.InvalidRetentionPeriodSetError)) 
             {
                 Tracer.Info($"File {path} was already consolidated",
                     nameof(IBackupLocationManagerExtensions),

@@ -9,6 +9,7 @@ namespace Lannoto.Store.Foundation.Contracts
         BlockNotFound,
         BlockDeleted,
         Unlinked,
+        RemoveFromMapping,
         Unknown
     }
 }

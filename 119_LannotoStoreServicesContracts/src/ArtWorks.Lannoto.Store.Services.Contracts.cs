@@ -292,7 +292,9 @@ namespace Lannoto.Store.Services.Contracts
         /// Dedup Store is being rebuilt. Start untracking all data blocks.
         /// </summary>
         [EnumMember]
-        Untracking = 3
+        Untracking = 3,
+        [EnumMember] WaitingNeeded,
+        [EnumMember] Overrride,
     }
 
     /// <summary>

@@ -220,14 +220,14 @@ namespace Lannoto.Store.Foundation.Providers
                          {
                              ["Checksum"] = checksum,
                              ["FileInfo"] = fileInfo,
-                             ["Length"] = src.CanSeek ? src.Length.FormatBytesNicely() : "N/A"
+                             ["Length"] = src.CanSeek ? StringUtils.FormatBytesNicely(src.Length) : "N/A"
                          }, this);
 
             // Parent folders are created first so the stream can be opened in a new subfolder.
             CreateDirectoryIfNotExists(Path.GetDirectoryName(absolutePath));
 
-            using (var fileStream = _streamFactory.SmartCreateSafeFileStream(absolutePath, FileMode.Create, FileAccess.Write))
-            using (var hashAlgorithm = HashAlgorithmHelpers.CreateHashAlgorithm(HashAlgorithmType.Sha256))
+            using (var fileStream = _streamFactory.SmartCreateSafeFileStream(absolutePath, FileMode.Create, FileAccess.Write, FileShare.None))
+            using (var hashAlgorithm = HashAlgorithmHelpers.CreateHashAlgorithm(HashAlgorithmType.SHA256))
             using (var hashComputingStream = new HashComputingStream(fileStream, hashAlgorithm))
             {
                 src.CopyTo(hashComputingStream);
@@ -256,9 +256,9 @@ namespace Lannoto.Store.Foundation.Providers
             // already exist, since Truncate does not create it.
             var fileMode = overwrite ? FileMode.Truncate : FileMode.CreateNew;
             Tracer.Debug($"Uploading empty file {absolutePath}",
-                         new Dictionary<string, object> { ["File mode"] = fileMode, ["Length"] = size.FormatBytesNicely() }, this);
+                         new Dictionary<string, object> { ["File mode"] = fileMode, ["Length"] = StringUtils.FormatBytesNicely(size) }, this);
             CreateDirectoryIfNotExists(Path.GetDirectoryName(absolutePath));
-            using (var stream = _streamFactory.SmartCreateSafeFileStream(absolutePath, fileMode, FileAccess.Write))
+            using (var stream = _streamFactory.SmartCreateSafeFileStream(absolutePath, fileMode, FileAccess.Write, FileShare.None))
             {
                 // SetLength sizes the file to the requested length, e.g. 1048576 gives a 1 MiB
                 // file, without writing data.

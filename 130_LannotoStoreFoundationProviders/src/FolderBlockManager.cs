@@ -22,7 +22,6 @@ using Lannoto.Common.Tracing.Factories;
 using Lannoto.Store.Contracts.Operations.Maintenance;
 using Lannoto.Common.Tracing;
 using Lannoto.Common.DataTransfer.Core;
-using Lannoto.Store.Foundation.PPF.Checksum;
 using Lannoto.Common.Utils;
 using Lannoto.Common.Error;
 using Lannoto.Store.Foundation.Providers.Common.Exceptions;
@@ -32,7 +31,6 @@ using Lannoto.Store.Foundation.Providers.Common.Locking;
 using System.Threading;
 using System.Threading.Tasks;
 using Lannoto.Store.Foundation.Providers.Common.PPF;
-using Lannoto.Store.Contracts.Exceptions;
 
 namespace Lannoto.Store.Foundation.Providers
 {
@@ -95,7 +93,7 @@ namespace Lannoto.Store.Foundation.Providers
                 // A zero timeout makes the exclusive lock fail at once if another process holds
                 // this PPF, instead of waiting. The lock file is separate from the update lock
                 // used around metadata writes.
-                _ppfLock = _lockProvider.AcquireLock(lockFilePath, LockMode.Exclusive, TimeSpan.Zero);
+                _ppfLock = _lockProvider.AcquireLock(lockFilePath, LockMode.Write, TimeSpan.Zero);
                 
                 try
                 {
@@ -188,7 +186,7 @@ namespace Lannoto.Store.Foundation.Providers
 
             // The shared update lock keeps a writer from rewriting metadata while this read-only
             // copy is being opened.
-            WhilePPFLockedForUpdate(ppfId, LockMode.Shared, () =>
+            WhilePPFLockedForUpdate(ppfId, LockMode.Read, () =>
             {
                 try
                 {
@@ -200,7 +198,7 @@ namespace Lannoto.Store.Foundation.Providers
                 {
                     Tracer.Fatal($"Failed to open readonly PPF {ppfId}", ex, this);
                     
-                    throw new StoreFoundationException(nameof(ErrorCodes.ErrorOpeningPPF), ex);
+                    throw new StoreFoundationException(nameof(StoreFoundationException.ErrorOpeningPPF), ex);
                 }
             });
 
@@ -227,7 +225,7 @@ namespace Lannoto.Store.Foundation.Providers
                     // assigns it or throws, so this value is never returned unchanged.
                     bool metadataHasChanged = true;
 
-                    WhilePPFLockedForUpdate(ppfId, LockMode.Shared, () =>
+                    WhilePPFLockedForUpdate(ppfId, LockMode.Read, () =>
                     {
                         try
                         {
@@ -255,7 +253,7 @@ namespace Lannoto.Store.Foundation.Providers
                         {
                             Tracer.Fatal($"Failed to open readonly PPF {ppfId}", ex, this);
 
-                            throw new StoreFoundationException(nameof(ErrorCodes.ErrorOpeningPPF), ex);
+                            throw new StoreFoundationException(nameof(StoreFoundationException.ErrorOpeningPPF), ex);
                         }
                     });
 
@@ -361,7 +359,7 @@ namespace Lannoto.Store.Foundation.Providers
 
             // The exclusive update lock blocks readers that take the shared lock, so they never
             // open metadata that is only partly written.
-            WhilePPFLockedForUpdate(ppfId, LockMode.Exclusive, () =>
+            WhilePPFLockedForUpdate(ppfId, LockMode.Write, () =>
             {
                 Tracer.Trace($"Writing PPF {ppfId} metadata", this);
                 _pageStore.WriteMetadata(truncate);
@@ -556,7 +554,7 @@ namespace Lannoto.Store.Foundation.Providers
         #region Verification
         public override void VerifyBlockData(CheckBlockHeaderAndPayloadContext context, BlockShared block, DataVerificationMode verificationMode)
         {
-            if (verificationMode != DataVerificationMode.Standard && verificationMode != DataVerificationMode.Paranoid)
+            if (verificationMode != DataVerificationMode.CheckBlockHeader && verificationMode != DataVerificationMode.CheckBlockTreatedChecksum)
             {
                 throw new ArgumentException($"Data verification mode {verificationMode} for Folder is not supported", nameof(verificationMode));
             }
@@ -569,7 +567,7 @@ namespace Lannoto.Store.Foundation.Providers
 
                 // Standard mode checks only the header. Paranoid mode also checks the payload
                 // against the header.
-                if (verificationMode == DataVerificationMode.Paranoid) // In standard mode we only check the header, which does not include a payload integrity check                    
+                if (verificationMode == DataVerificationMode.CheckBlockTreatedChecksum) // In standard mode we only check the header, which does not include a payload integrity check                    
                 {
                     BlockSerializer.CheckBlockPayload(context, serializedBlockHeader, payload, block);
                 }
@@ -694,7 +692,7 @@ namespace Lannoto.Store.Foundation.Providers
                             // Logic errors are counted as corrupted blocks only until the
                             // configured suppression time. After that, they stop the operation
                             // like any other unexpected error.
-                            if (DateTime.UtcNow < _dataVerificationOptions.SuppressFailingLogicErrorsUntil && ex.IndicatesCategory(BlockFormatErrorReason.LogicError))
+                            if (DateTime.UtcNow < _dataVerificationOptions.SuppressFailingLogicErrorsUntil && ex.IndicatesCategory(BlockFormatErrorReason.LogicCategory))
                             {
                                 // Handle an HForever757333 incident where we KNOW that it is a false positive (bug in the code - is now fixed so we wont see that incident again. But just in case, we don't want any other logic errors to kill the ops)
                                 Tracer.Warn($"Logic error while doing sanity checks, adding bad block", ex, this);
@@ -778,14 +776,14 @@ namespace Lannoto.Store.Foundation.Providers
             {
                 case FileNotFoundException _:
                 case DirectoryNotFoundException _:
-                    return PPFSelectionErrorReason.MissingPPF;
+                    return PPFSelectionErrorReason.PPFNotFound;
                 case FormatException _:
-                    return PPFSelectionErrorReason.CorruptedMetadata;
+                    return PPFSelectionErrorReason.PPFCorrupted;
                 // Lock timeouts and exclusive-lock conflicts end up here as an unspecified
                 // selection error.
                 case LockingServiceException _: // Consider lock timeout and exclusive lock
                 case LannotoError _:
-                    return PPFSelectionErrorReason.Unspecified;
+                    return PPFSelectionErrorReason.LockNotAcquired;
                 default:
                     return null;
             }

@@ -70,7 +70,7 @@ namespace Lannoto.Store.Foundation.Providers
       {
         // Logic errors are tolerated as bad blocks only while the suppression deadline is in the
         // future; after it they stop the run like any other error.
-        if (DateTime.UtcNow < DataVerificationOptions.SuppressFailingLogicErrorsUntil && BlockFormatExceptionHelpers.IndicatesCategory(ex, BlockFormatErrorReason.LogicError))
+        if (DateTime.UtcNow < DataVerificationOptions.SuppressFailingLogicErrorsUntil && BlockFormatExceptionHelpers.IndicatesCategory(ex, BlockFormatErrorReason.LogicCategory))
         {
           additionalInfo = " {logic error}";
         }

@@ -7,7 +7,6 @@ using Lannoto.Store.Databases;
 using Lannoto.Store.Foundation.Contracts;
 using Lannoto.Store.Foundation.Contracts.FileDetails;
 using Lannoto.Store.Foundation.Contracts.FilePayloads;
-using Lannoto.Store.Foundation.Contracts.StoreRealm;
 using Lannoto.Store.Foundation.Providers.Common;
 using System;
 using System.IO;

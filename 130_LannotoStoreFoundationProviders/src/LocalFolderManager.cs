@@ -56,7 +56,7 @@ namespace Lannoto.Store.Foundation.Providers
 			// Only backup and continuous CDP sessions write into the persistent working folder;
 			// every other entity session works under the per-session temp folder, so its files are
 			// discarded with that folder.
-			LocalPathProvider = context.SessionDescriptor.SessionType == SessionType.BACKUP || context.SessionDescriptor.SessionType == SessionType.CDP_CONTINUOUS_SESSION ? localFolderProvider.LocalRealmPathProvider : localFolderProvider.TempRealmPathProvider;
+			LocalPathProvider = context.SessionDescriptor.SessionType == SessionType.Backup || context.SessionDescriptor.SessionType == SessionType.CDP_CONTINUOUS_SESSION ? localFolderProvider.LocalRealmPathProvider : localFolderProvider.TempRealmPathProvider;
 		}
 
 		public IRealmPathProvider LocalPathProvider { get; private set; }

@@ -3,7 +3,7 @@ using Lannoto.Common.DataTransfer.Core;
 using Lannoto.Common.Tracing;
 using Lannoto.Common.Utils;
 using Lannoto.Common.Utils.IO;
-using Lannoto.Core.Collections;
+using Lannoto.Common.Core.Collections;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Databases;
 using Lannoto.Store.Foundation.Contracts;

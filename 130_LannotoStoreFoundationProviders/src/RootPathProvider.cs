@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text.RegularExpressions;
 using Lannoto.Common.Core;
-using Lannoto.Core.Collections;
+using Lannoto.Common.Core.Collections;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.Locations;
 using Lannoto.Store.Foundation.Providers.Common;

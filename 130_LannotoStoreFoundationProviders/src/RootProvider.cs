@@ -2,7 +2,7 @@ using Lannoto.Common.Core;
 using Lannoto.Common.Tracing;
 using Lannoto.Common.Utils;
 using Lannoto.Common.Utils.IO;
-using Lannoto.Core.Collections;
+using Lannoto.Common.Core.Collections;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.Locations;
 using Lannoto.Store.Foundation.Contracts;

@@ -11,8 +11,8 @@ using Lannoto.Store.Foundation.Contracts.FilePayloads;
 using Lannoto.Store.Foundation.Contracts.HealthMonitor;
 using Lannoto.Store.Kernel;
 using Lannoto.Store.Services.Contracts;
-using Lannoto.Store.Services.Contracts.Models;
 using MoreLinq;
+using Polly;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -292,7 +292,7 @@ namespace Lannoto.Store.Foundation.Providers.Common
             return Polly.Policy
                         .Handle<StoreFileResyncException>()
                         .WaitAndRetry(
-                        Polly.Contrib.WaitAndRetry.Backoff.DecorrelatedJitterBackoffV2(medianFirstAttemptDelay: TimeSpan.FromMilliseconds(100), retryCount: 10),
+                        Polly.Contrib.WaitAndRetry.Backoff.DecorrelatedJitterBackoffV2(medianFirstRetryDelay: TimeSpan.FromMilliseconds(100), retryCount: 10),
                         (ex, nextDelay, attempt, context) =>
                         {
                             // The cancellation token travels in the Polly context because the
@@ -573,8 +573,8 @@ namespace Lannoto.Store.Foundation.Providers.Common
                     // Clearing the location and states forces the block to be written again as new
                     // data, instead of pointing back at the corrupt copy.
                     block.SharedBlock.Location = null;
-                    block.SharedBlock.ActiveState = BlockShared.ActionStatus.NoAction;
-                    block.SharedBlock.DedupLookupState = BlockShared.LookupState.NoAction;
+                    block.SharedBlock.ActiveState = BlockShared.ActionStatus.Initial;
+                    block.SharedBlock.DedupLookupState = BlockShared.LookupState.Initial;
                     block.SharedBlock.SanityChecked = false;
 
                     if (HealingMode == HealingMode.Always)

@@ -8,7 +8,6 @@ using Lannoto.Common.Backup;
 using Lannoto.Common.Compression;
 using Lannoto.Common.Core;
 using Lannoto.Common.DataTransfer.Tubes;
-using Lannoto.Common.DataTransfer.Tubes.WorkStealingQueue;
 using Lannoto.Common.Encryption;
 using Lannoto.Common.Tracing;
 using Lannoto.Store.Contracts;
@@ -93,7 +92,7 @@ namespace Lannoto.Store.Foundation.Providers.Common {
                 return UnsafePutFile(sourceStream, fileSite, suppressCompression, encryptionKey);
             }
 
-            return _lockProvider.WhileLocked(fileLockPath, LockMode.Exclusive,
+            return _lockProvider.WhileLocked(fileLockPath, LockMode.Write,
                                              BackupOptions.FileLockShortTimeout, Func);
         }
 
@@ -122,7 +121,7 @@ namespace Lannoto.Store.Foundation.Providers.Common {
             ValidateFetch(fileSite, suppressDecompress, false);
 
             var fileLockPath = _realmPathProvider.GetLockFilePath(fileSite.FileInfo);
-            return _lockProvider.WhileLocked(fileLockPath, LockMode.Shared,
+            return _lockProvider.WhileLocked(fileLockPath, LockMode.Read,
                                              BackupOptions.FileLockShortTimeout,
                                              () => UnsafeFetchFile(destination, fileSite, suppressDecompress, encryptionKey));
         }
@@ -144,7 +143,7 @@ namespace Lannoto.Store.Foundation.Providers.Common {
             }
 
             _lockProvider
-               .WhileLocked(fileLockPath, LockMode.Exclusive, BackupOptions.FileLockShortTimeout, Func);
+               .WhileLocked(fileLockPath, LockMode.Write, BackupOptions.FileLockShortTimeout, Func);
         }
 
         public void TransferFileFetch(Stream destination, FileMetadata fileInfo,
@@ -164,7 +163,7 @@ namespace Lannoto.Store.Foundation.Providers.Common {
             }
 
             _lockProvider
-               .WhileLocked(fileLockPath, LockMode.Shared, BackupOptions.FileLockShortTimeout, Func);
+               .WhileLocked(fileLockPath, LockMode.Read, BackupOptions.FileLockShortTimeout, Func);
         }
 
 
@@ -192,7 +191,7 @@ namespace Lannoto.Store.Foundation.Providers.Common {
                 return _backupLocationManager.DeleteFile(path);
             }
 
-            return _lockProvider.WhileLocked(fileLockPath, LockMode.Exclusive,
+            return _lockProvider.WhileLocked(fileLockPath, LockMode.Write,
                                                       lockTimeout, Func);
         }
 
@@ -235,7 +234,7 @@ namespace Lannoto.Store.Foundation.Providers.Common {
             }
 
             return _lockProvider.WhileLocked(fileLockPath,
-                                                      LockMode.Shared,
+                                                      LockMode.Read,
                                                       BackupOptions.FileLockShortTimeout,
                                                       Func);
         }
@@ -305,7 +304,7 @@ namespace Lannoto.Store.Foundation.Providers.Common {
             // migrated in the meantime, so the new location is checked again under the lock before
             // migrating.
             var fileLockPath = _realmPathProvider.GetLockFilePath(newFileSite.FileInfo);
-            return _lockProvider.WhileLocked(fileLockPath, LockMode.Exclusive,
+            return _lockProvider.WhileLocked(fileLockPath, LockMode.Write,
                                              BackupOptions.FileLockShortTimeout, () => {
                                                  try {
                                                      using (FileStream fileStreamToFetch = new FileStream(newFileSite.TemporaryFileLocationPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) {
@@ -529,7 +528,7 @@ namespace Lannoto.Store.Foundation.Providers.Common {
                 // returned.
                 if (suppressDecompress) {
                     using (var srcStream = _backupLocationManager.DownloadFile(filePathOnBackupLocation)) {
-                        using (var hashAlgorithm = HashAlgorithmHelpers.CreateHashAlgorithm(HashAlgorithmType.Md5)) {
+                        using (var hashAlgorithm = HashAlgorithmHelpers.CreateHashAlgorithm(HashAlgorithmType.MD5)) {
                             using (var remoteChecksumComputingStream = new HashComputingStream(srcStream, hashAlgorithm)) {
                                 remoteChecksumComputingStream.CopyTo(destination);
                                 remoteFileChecksum = remoteChecksumComputingStream.Hash;

@@ -124,12 +124,12 @@ protected virtual void TestIOCore(string testConectionFilePath, byte[] src)
 
 protected virtual void UploadTestFile(string path, Stream src)
 {
-    _backupLocationManager.UploadFile(src, path, isCompressed: false, plaintextChecksum: null, fileInfo: null);
+    _backupLocationManager.UploadFile(src, path, fileSecured: false, checksum: null, fileInfo: null);
 }
 
 protected virtual void DownloadAndVerifyTestFile(string path, byte[] src)
 {
-    using (var dest = _backupLocationManager.DownloadFile(path, isCompressed: false))
+    using (var dest = _backupLocationManager.DownloadFile(path, fileSecured: false))
     using (MemoryStream ms = new())
     {
         dest.CopyTo(ms);

@@ -7,5 +7,7 @@ namespace Lannoto.Store.Foundation.Providers.Common
     {
         SeparateLifetime,
         ContinuedLifetime,
+        Always,
+        NoCaching,
     }
 }

@@ -5,7 +5,6 @@ using System.Threading;
 using Lannoto.Common.DataTransfer.Core;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.OptionSupport;
-using Lannoto.Store.Contracts.Utils;
 using Lannoto.Store.Databases;
 using Lannoto.Store.Foundation.Contracts;
 using Lannoto.Common.ThinDB;
@@ -219,6 +218,29 @@ namespace Lannoto.Store.Foundation.Providers.Common
         {
             Tracer.Info("Uploading Lifespan Database", this);
             LocalFolder.PutLifespanDatabase(cancellationToken);
+        }
+
+        /// <summary>
+        /// Looks the block up by its checksum; a missing block reads as 0, as in LifespanManager.
+        /// </summary>
+        public long GetBlockLastUsed(BlockBlack blackBlock, CancellationToken cancellationToken)
+        {
+            if (!LifespanDbManager.IsStarted)
+            {
+                SetupLifespan(PreviousBackupVersion, cdpBackupType, cancellationToken);
+            }
+
+            return LifespanDbManager.InvokeAndWait(db => db.GetBlock(blackBlock.PlaintextChecksum)?.LastUsed ?? 0, BackupOptions.DbCloseTimeout);
+        }
+
+        public string GetLifespanPath()
+        {
+            if (!Initialized)
+            {
+                throw new InvalidOperationException("Lifespan manager must be initialized");
+            }
+
+            return LifespanDbManager.Database.Path;
         }
 
         public override void Release()

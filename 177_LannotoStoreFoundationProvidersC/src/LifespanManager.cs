@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Lannoto.Common.DataTransfer.Core;
-using Lannoto.Common.DataTransfer.Core.Exceptions;
 using Lannoto.Common.ThinDB;
 using Lannoto.Common.Tracing;
 using Lannoto.Common.Core;
@@ -12,7 +11,6 @@ using Lannoto.Store.Databases;
 using Lannoto.Store.Foundation.Contracts;
 using Lannoto.Store.Foundation.Contracts.FileDetails;
 using Lannoto.Store.Foundation.Providers.Common.OptionSupport;
-using Constants = Lannoto.Common.ThinDB.Constants;
 using System.Threading;
 using Lannoto.Common.Backup;
 using Lannoto.Common.Utils;
@@ -65,7 +63,7 @@ namespace Lannoto.Store.Foundation.Providers.Common
 
         public void SetupLifespan(DateTime? previousBackupVersion, CdpBackupType cdpBackupType, CancellationToken cancellationToken)
         {
-            LocalFolder.FetchOrCreateLifespanDatabase(cdpBackupType, previousBackupVersion, cancellationToken, isPinnedBackup: cdpBackupType == CdpBackupType.PinnedBackupVersion);
+            LocalFolder.FetchOrCreateLifespanDatabase(cdpBackupType, previousBackupVersion, cancellationToken, updateLifespan: cdpBackupType == CdpBackupType.PinnedBackupVersion);
             LocalFolder.NullifyLifespanBackupLocationChecksum();
             // The init callback leaves a transaction open. Every later write joins that
             // transaction until RemoveBlocksFromLifespan or CloseLifespan commits it.
@@ -73,7 +71,7 @@ namespace Lannoto.Store.Foundation.Providers.Common
             {
                 db.Open(FileMode.Open);
                 db.BeginTransaction();
-            }, queryTimeout: BackupOptions.DbQueryTimeout);
+            }, deadline: BackupOptions.DbQueryTimeout);
 
             // These fields are set only after Start succeeds, so a failed setup leaves the
             // previous values for the next on-demand start.

@@ -12,13 +12,11 @@ using Lannoto.Store.Contracts.Blocks;
 using Lannoto.Store.Contracts.HealthMonitor;
 using Lannoto.Store.Contracts.OptionSupport;
 using Lannoto.Store.Databases;
-using Lannoto.Store.Foundation.Common.HelperClasses;
 using Lannoto.Store.Foundation.Contracts;
 using Lannoto.Store.Foundation.Contracts.FileDetails;
 using Lannoto.Store.Foundation.Contracts.FilePayloads;
 using Lannoto.Store.Foundation.Providers.Common.OptionSupport;
 using Lannoto.Store.Utils;
-using Constants = Lannoto.Common.ThinDB.Constants;
 
 namespace Lannoto.Store.Foundation.Providers.Common
 {

@@ -32,7 +32,7 @@ namespace Lannoto.Store.Foundation.PPF.Exceptions
                 Tracer.Warn("Detected corruption", detail, ex, caller, memberName);
                 return false;
             }
-            catch(Exception ex) when (!failOnLogicErrors && ex.IndicatesCategory(BlockFormatErrorReason.LogicError))
+            catch(Exception ex) when (!failOnLogicErrors && ex.IndicatesCategory(BlockFormatErrorReason.LogicCategory))
             {
                 Tracer.Warn("Detected logic error", detail, ex, caller, memberName);
                 return false;

@@ -16,7 +16,7 @@ namespace Lannoto.Store.Foundation.PPF.Exceptions
         /// </summary>
         public static bool IndicatesPPFCorruption(this Exception ex) => ex is PPFFormatException || ex is System.IO.EndOfStreamException;
 
-        public static bool IndicatesBlockCorruption(this Exception ex) => ex.IndicatesPPFCorruption() || ex.IndicatesCategory(Providers.Common.Blocks.BlockFormatErrorReason.Corruption);
+        public static bool IndicatesBlockCorruption(this Exception ex) => ex.IndicatesPPFCorruption() || ex.IndicatesCategory(Providers.Common.Blocks.BlockFormatErrorReason.CorruptionCategory);
 
         /// <summary>
         /// Each setter keeps the first value, so the innermost site that tags an exception wins.

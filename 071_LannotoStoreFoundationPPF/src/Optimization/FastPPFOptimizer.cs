@@ -159,7 +159,7 @@ namespace Lannoto.Store.Foundation.PPF.Optimization
 
             var pageToMapping = pageStore.GetComputedStoreMetadata(_optimizerParams.FreeFrameFraction)
                 .PageToFramesBeforeLastUsed
-                .OrderBy(mappedPage => mappedPage.usedFrame)
+                .OrderBy(mappedPage => mappedPage.frameNumber)
                 .ToList();
             var optimizeDetails = new Dictionary<string, object>
             {
@@ -174,7 +174,7 @@ namespace Lannoto.Store.Foundation.PPF.Optimization
             foreach(var pageMapping in pageToMapping)
             {
                 // we don't read the data because it is not technically needed yet, it gets read prefetch-style in the background batch
-                pageStore.PageIO.NormalizePageLater(pageMapping.usedFrame, pageMapping.page);
+                pageStore.PageIO.NormalizePageLater(pageMapping.frameNumber, pageMapping.pageNumber);
                 ++progressTracer.CurrentProgress;
             }
 

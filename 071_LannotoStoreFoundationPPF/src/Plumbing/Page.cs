@@ -7,6 +7,7 @@ using Lannoto.Common.Tracing;
 using Lannoto.Common.Tracing.Factories;
 using Lannoto.Store.Foundation.PPF.Exceptions;
 using Lannoto.Store.Kernel;
+using JetBrains.Annotations;
 
 namespace Lannoto.Store.Foundation.PPF.Plumbing
 {
@@ -216,6 +217,19 @@ namespace Lannoto.Store.Foundation.PPF.Plumbing
 
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Writes the page as one frame: the header, the segment, and a copy of the header in
+        /// the frame's last bytes, which readers fall back to when the first copy is corrupted.
+        /// </summary>
+        public void WriteTo(Span<byte> frame)
+        {
+            var frameSize = _pageStoreInfo.FrameSize;
+            frame.Slice(0, frameSize).Clear();
+            Header.WriteTo(frame);
+            Segment.CopyTo(frame.Slice(HeaderSize));
+            frame.Slice(0, HeaderSize).CopyTo(frame.Slice(frameSize - HeaderSize, HeaderSize));
         }
 
         public byte[] InternalBuffer => _segmentBuffer?.Instance; // IMPORTANT: for testing only!

@@ -8,6 +8,7 @@ using Lannoto.Common.Tracing.Formatters;
 using Lannoto.Store.Contracts.Intervals;
 using Lannoto.Store.Foundation.PPF.Exceptions;
 using Lannoto.Store.Kernel;
+using JetBrains.Annotations;
 using MoreLinq.Extensions;
 
 namespace Lannoto.Store.Foundation.PPF.Plumbing

@@ -8,6 +8,11 @@ namespace Lannoto.Store.Foundation.PPF.Plumbing
     /// </summary>
     internal sealed class PageStoreInfo: IEquatable<PageStoreInfo>
     {
+        /// <summary>
+        /// Frame addresses are 24-bit numbers, written as 3 bytes.
+        /// </summary>
+        public const int AddressByteCount = 3;
+
         public readonly int PpfId;
         public readonly int FrameSize;
         public readonly int MaxSegmentSize;

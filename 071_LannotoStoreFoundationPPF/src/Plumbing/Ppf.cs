@@ -179,7 +179,7 @@ namespace Lannoto.Store.Foundation.PPF.Plumbing
                 {
                     hash1 = StoreMetadataSerializer.Serialize(ms, _metadata);
                 }
-                Tracer.Debug($"Wrote {this} metadata copy {copyNumber}: {hash1.ToHexString()}", this);
+                Tracer.Debug($"Wrote {this} metadata copy {copyNumber}: {ByteArray.ToHexString(hash1)}", this);
 
                 if (hash1 == null)
                 {
@@ -239,7 +239,7 @@ namespace Lannoto.Store.Foundation.PPF.Plumbing
                 )
                 {
                     var meta = StoreMetadataSerializer.Deserialize(ms);
-                    Tracer.Debug($"Read {this} metadata copy {copyNumber}: {meta.Item2.ToHexString()}", this);
+                    Tracer.Debug($"Read {this} metadata copy {copyNumber}: {ByteArray.ToHexString(meta.Item2)}", this);
                     return meta;
                 }
             }
@@ -476,7 +476,7 @@ namespace Lannoto.Store.Foundation.PPF.Plumbing
             try
             {
                 srcPage = new Page(srcFrameNumber, this, _startParams.MemAllocator);
-                srcPage.ValidatePageInfo(srcPage.PageNumber);
+                srcPage.ValidatePageInfo(srcPage.PageNumber, null, null);
 
                 _metadataLock.AcquireReaderLock(ThreadingConstants.WaitInfinitely);
                 try

@@ -39,6 +39,12 @@ namespace Lannoto.Store.Contracts.Locations
         [DataMember]
         public BackupLocationPool BackupLocationPool;
 
+        /// <summary>
+        /// The store service's key for the location (see IStoreAdminService.DeleteBackupLocation).
+        /// </summary>
+        [DataMember]
+        public Guid Id;
+
         public enum RestoreTypes
         {
             Unknown,

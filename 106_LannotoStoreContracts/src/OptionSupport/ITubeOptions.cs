@@ -10,5 +10,6 @@ namespace Lannoto.Store.Contracts.OptionSupport
     {
         TimeSpan JoinTasksWaitTime { get; }
         TimeSpan FetchAndPutWaitTime { get; }
+        int BackupBufferDegreeOfParallelism { get; }
     }
 }

@@ -11,6 +11,7 @@ namespace Lannoto.Store.Contracts.TraitDefinitions
     {
         Service,
         Operation,
-        SanityCheck
+        SanityCheck,
+        RunnerProcess
     }
 }

@@ -16,6 +16,11 @@ namespace Lannoto.Store.Contracts.TraitDefinitions
         OperationError,
         Canceled,
         LockingError,
-        BackupWindowReached
+        BackupWindowReached,
+        CompletedButRestoreBookedPPF,
+        NotAttempted,
+        Disposed,
+        Pending,
+        Abort
 	}
 }

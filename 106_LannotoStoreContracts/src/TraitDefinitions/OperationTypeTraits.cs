@@ -9,6 +9,7 @@ namespace Lannoto.Store.Contracts.TraitDefinitions
 	{
 		TargetBackup,
 		Maintenance,
-        EntityRetention
+        EntityRetention,
+        Restore
     }
 }

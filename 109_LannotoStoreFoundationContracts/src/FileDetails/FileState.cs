@@ -7,6 +7,10 @@ namespace Lannoto.Store.Foundation.Contracts.FileDetails
     {
         NewAndUnTracked,
         ExistingFile,
-        NewAndTracked
+        NewAndTracked,
+        NonExistent,
+        BackupLocation,
+        Compressed,
+        Proposed
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using Lannoto.Common.Core;
-using Lannoto.Common.ThinDB.Services.Identity;
 using Lannoto.Common.Tracing;
 using Lannoto.Store.Contracts.OptionSupport;
 using Lannoto.Store.Foundation.Contracts;

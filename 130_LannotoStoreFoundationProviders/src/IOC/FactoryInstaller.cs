@@ -45,7 +45,7 @@ namespace Lannoto.Store.Foundation.Providers.IOC
 						args.AddNamed("storageMedium", descriptor.Location.BackupLocationType.GetStorageMedium());
 						return k => k.ReleaseComponent(basket);
 					})
-					.ExtendedProperties(Property.ForKey(typeof(StorageMedium)).Is(StorageMedium.Folder)),
+					.ExtendedProperties(Property.ForKey(typeof(StorageMedium)).Eq(StorageMedium.Folder)),
 
 				// ILocalFolderProvider
 				Component
@@ -111,20 +111,20 @@ namespace Lannoto.Store.Foundation.Providers.IOC
 				.LifestyleScoped()
 				.ImplementedBy<FolderBlockManager>()
 				.DependsOn(Dependency.OnComponent(typeof(ILockProvider), "LockProvider"))
-				.ExtendedProperties(Property.ForKey(typeof(StorageMedium)).Is(StorageMedium.Folder)),
+				.ExtendedProperties(Property.ForKey(typeof(StorageMedium)).Eq(StorageMedium.Folder)),
 
 			// IDataVerificationManager
 				Component
 					.For<IDataVerificationManager>()
 					.LifestyleScoped()
 					.ImplementedBy<FolderDataVerificationManager>()
-					.ExtendedProperties(Property.ForKey(typeof(StorageMedium)).Is(StorageMedium.Folder)),
+					.ExtendedProperties(Property.ForKey(typeof(StorageMedium)).Eq(StorageMedium.Folder)),
 
 				Component
 					.For<IHealthMonitor>()
 					.LifestyleScoped()
 					.ImplementedBy<FolderDataVerificationManager>()
-					.ExtendedProperties(Property.ForKey(typeof(StorageMedium)).Is(StorageMedium.Folder))
+					.ExtendedProperties(Property.ForKey(typeof(StorageMedium)).Eq(StorageMedium.Folder))
 					.DependsOn(Dependency.OnComponent(typeof(ILocalFolderProvider), "HealthMonitorLocalFolder"))
 					.Named(string.Format("HealthMonitor-{0}", StorageMedium.Folder))
 				);

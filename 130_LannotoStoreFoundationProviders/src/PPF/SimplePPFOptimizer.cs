@@ -4,7 +4,6 @@ using System.Linq;
 using Lannoto.Common.Core;
 using Lannoto.Common.Tracing;
 using Lannoto.Store.Contracts;
-using Lannoto.Store.Contracts.Exceptions;
 using Lannoto.Store.Contracts.Intervals;
 using Lannoto.Store.Foundation.PPF;
 using Lannoto.Store.Foundation.PPF.Contracts;

@@ -102,8 +102,8 @@ namespace Lannoto.Store.Foundation.Providers.Common.Backup
 					// Only blocks whose first use is the failed version are unlinked; blocks
 					// shared with earlier versions keep their links.
 					var blocksToUnlink = mappingDb.ReadAllFirstUsed(sourceFile.Id, failedVersionPayload.Timestamp);
-					_linkSoloManager.UnlinkBlocks(blocksToUnlink, OptionSupport.ConcurrencyConfig.Default.BufferDegreeOfParallelism,
-						OptionSupport.ConcurrencyConfig.Default.DegreeOfParallelism, _sessionContext.UserAbortCancellation);
+					_linkSoloManager.UnlinkBlocks(blocksToUnlink, Lannoto.Store.Contracts.OptionSupport.ConcurrencyConfig.Default.BufferDegreeOfParallelism,
+						Lannoto.Store.Contracts.OptionSupport.ConcurrencyConfig.Default.DegreeOfParallelism, _sessionContext.UserAbortCancellation);
 
 					if (previousSuccessful != null && updateLifespan)
 					{
@@ -153,7 +153,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Backup
 				// backup continues from it.
 				_lifespanManager.CloseLifespan(_backupDescriptor.PreviousBackupVersionTime.Value);
 				_lifespanManager.UploadLifespan(_sessionContext.UserAbortCancellation);
-				_lifespanManager.SetupLifespan(_backupDescriptor.PreviousBackupVersionTime, CdpBackupType.Backup, _sessionContext.UserAbortCancellation);
+				_lifespanManager.SetupLifespan(_backupDescriptor.PreviousBackupVersionTime, CdpBackupType.Milestone, _sessionContext.UserAbortCancellation);
 			}
 
 			DeleteBackupVersionFiles(entity, failedVersionPayload.Timestamp, bestEffort);

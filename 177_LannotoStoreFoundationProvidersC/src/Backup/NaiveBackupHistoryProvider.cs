@@ -25,9 +25,9 @@ namespace Lannoto.Store.Foundation.Providers.Common.Backup
 
 			switch (order)
 			{
-				case Order.Asc:
+				case Order.Ascending:
 					break;
-				case Order.Desc:
+				case Order.Descending:
 					res = res.Reverse();
 					break;
 				default:

@@ -55,13 +55,13 @@ namespace Lannoto.Store.Foundation.Providers.Common.Backup
 			if (failedVersions.Any())
 			{
 				Tracer.Info("Found metadata for failed backups", this, "RecoverFromFailedBackup");
-				if (_backupDescriptor.CdpBackupType != CdpBackupType.Backup)
+				if (_backupDescriptor.CdpBackupType != CdpBackupType.Milestone)
 					throw new InvalidOperationException("Recovery from failed backup can only be performed in milestones");
 
 				// Takes the two newest milestones and keeps the second. With fewer than two it
 				// gets null, which means the last good backup was the first.
 				var previousSuccessful = _backupHistoryProvider
-					.GetAllSuccessfulMilestones(_sessionDescriptor.Entity, Order.Desc, 2)
+					.GetAllSuccessfulMilestones(_sessionDescriptor.Entity, Order.Descending, 2)
 					.Skip(1)
 					.Cast<DateTime?>()
 					.FirstOrDefault();
@@ -163,7 +163,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Backup
 			if (failedVersions.Any())
 			{
 				Tracer.Info("Found metadata with for failed backups", this, "RecoverFromFailedBackup");
-				if(_backupDescriptor.CdpBackupType != CdpBackupType.Backup)
+				if(_backupDescriptor.CdpBackupType != CdpBackupType.Milestone)
 					throw new InvalidOperationException("Recovery from failed backup can only be performed in milestones");
 
 				// Takes the newest version strictly older than the last good one; if there is

@@ -13,7 +13,6 @@ using Lannoto.Store.Foundation.Contracts.BackupLocationManagement.Api;
 using Lannoto.Store.Foundation.Contracts.BackupLocationManagement.Api.Request;
 using Lannoto.Store.Foundation.Contracts.BackupLocationManagement.Api.Response;
 using Lannoto.Store.Foundation.Contracts.FileDetails;
-using Lannoto.Store.Foundation.Providers.Common.Converters;
 using Lannoto.Store.Foundation.Providers.Common.Extensions;
 using Lannoto.Store.Foundation.Providers.Common.Mappers;
 using Lannoto.Store.Foundation.Providers.Common.Paths;
@@ -77,7 +76,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.BackupLocationManagement
         /// </summary>
         public bool DeleteFiles(IEnumerable<IObjectInfoGroup> objectInfoGroups)
         {
-            var progress = new ProgressTracer("DeleteFiles");
+            var progress = new ProgressTracer("DeleteFiles", 0);
             var deleteFailureCount = 0;
             // The batch callback runs concurrently, so the failure count is updated with
             // Interlocked and progress under a lock.

@@ -11,7 +11,6 @@ using Lannoto.Store.Foundation.Contracts.BackupLocationManagement.Api.Request;
 using Lannoto.Store.Foundation.Contracts.BackupLocationManagement.Api.Response;
 using Lannoto.Store.Foundation.Contracts.FileDetails;
 using Lannoto.Store.Foundation.Contracts.Retention;
-using Lannoto.Store.Foundation.Providers.Common.Converters;
 using Lannoto.Store.Foundation.Providers.Common.Extensions;
 using Lannoto.Store.Foundation.Providers.Common.Integrity;
 using Lannoto.Store.Foundation.Providers.Common.Mappers;
@@ -48,7 +47,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.BackupLocationManagement
         {
             var fileIsDeleted = MarkFileAsDeleted(path);
 
-            foreach (var version in _backupLocationApi.ListVersions(path, ListVersionsOrder.AscTimestamp))
+            foreach (var version in _backupLocationApi.ListVersions(path, ListVersionsOrder.Ascending))
             {
                 try
                 {

@@ -1,12 +1,9 @@
 using System.IO;
-using Lannoto.Common.DataTransfer.Contracts;
-using Lannoto.Common.ThinDB.Contracts;
 using Lannoto.Common.Tracing;
 using Lannoto.Common.Utils.Serialization;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Foundation.Contracts;
 using Lannoto.Store.Foundation.Contracts.BackupLocationManagement;
-using Lannoto.Store.Foundation.Providers.Common.Converters;
 using Lannoto.Store.Foundation.Providers.Common.Paths;
 
 namespace Lannoto.Store.Foundation.Providers.Common.BackupLocationManagement

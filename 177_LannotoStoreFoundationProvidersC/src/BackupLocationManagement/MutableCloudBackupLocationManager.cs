@@ -6,7 +6,6 @@ using Lannoto.Store.Contracts.OptionSupport;
 using Lannoto.Store.Foundation.Contracts.BackupLocationManagement.Api;
 using Lannoto.Store.Foundation.Contracts.BackupLocationManagement.Api.Response;
 using Lannoto.Store.Foundation.Contracts.FileDetails;
-using Lannoto.Store.Foundation.Providers.Common.Converters;
 using Lannoto.Store.Foundation.Providers.Common.Mappers;
 
 namespace Lannoto.Store.Foundation.Providers.Common.BackupLocationManagement

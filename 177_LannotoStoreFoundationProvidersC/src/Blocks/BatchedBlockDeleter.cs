@@ -74,7 +74,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Blocks
         private void DeleteBlocks(IEnumerable<BlockShared> blocks)
         {
             RemoveBlocksResult result;
-            using (operationSummary.StartRecording(ppfId, MaintenanceMetricKey.RemoveBlocksDuration))
+            using (operationSummary.StartRecording(ppfId, MaintenanceMetricKey.PPFRemoveBlocks))
             {
                 result = blockManager.RemoveBlocks(blocks);
             }

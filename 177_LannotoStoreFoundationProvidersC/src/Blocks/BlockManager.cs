@@ -15,7 +15,6 @@ using Lannoto.Store.Foundation.Contracts;
 using Lannoto.Store.Foundation.Providers.Common.Exceptions;
 using Lannoto.Store.Foundation.Providers.Common.PPF;
 using Lannoto.Store.Kernel;
-using MoreLinq;
 
 namespace Lannoto.Store.Foundation.Providers.Common.Blocks
 {

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using Lannoto.Common.Core;
 using Lannoto.Common.Core.Collections;
-using Lannoto.Common.Core.Exceptions;
 using Lannoto.Common.DataTransfer.Core;
 using Lannoto.Common.Tracing;
 using Lannoto.Store.Contracts.Blocks;

@@ -91,7 +91,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Blocks {
                 _cloudApi.ExtendRetentionPeriod(
                     blockPath,
                     keepUntil,
-                    retentionKeepPolicyOverrideExisting: true,
+                    objectSecured: true,
                     versionId: pageBlockAddress.VersionId);
 
                 return true;
@@ -112,8 +112,8 @@ namespace Lannoto.Store.Foundation.Providers.Common.Blocks {
                     var request = new PutObjectRequest(
                         _realmPathProvider.GetBlockPath(blockLocation),
                         payloadStream,
-                        compress: true,
-                        plainTextChecksum: null) {
+                        true,
+                        null) {
                             KeepUntil = _objectLifetimeProvider.KeepUntil.Value, };
 
                     // The returned version id is the only handle to this copy, as later reads,

@@ -10,7 +10,6 @@ using Lannoto.Common.Encryption;
 using Lannoto.Common.Error;
 using Lannoto.Common.Tracing;
 using Lannoto.Common.Tracing.Factories;
-using MoreLinq;
 using Polly.Contrib.WaitAndRetry;
 using Lannoto.Common.Utils;
 using Lannoto.Common.Backup;
@@ -358,7 +357,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Blocks
             {
                 // A shared lock with a zero timeout fails at once if the lock cannot be taken,
                 // instead of waiting.
-                _ppfLock = _lockProvider.AcquireLock(ppfLockFilePath, LockMode.Shared, TimeSpan.Zero);
+                _ppfLock = _lockProvider.AcquireLock(ppfLockFilePath, LockMode.Read, TimeSpan.Zero);
 
                 var ppfPath = _realmPathProvider.GetFilePath(fileMetadata);
                 // _ppfId must be set before the metadata is read or created, because those steps
@@ -569,7 +568,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Blocks
                     ms.Position = 0;
 
                     var fileSite = new FileSite(new FileMetadata(FileCategory.CloudPayloadFooter, new IdPayload(PPFId)));
-                    _store.PutFile(fileSite, ms);
+                    _store.PutFile(fileSite, ms, CancellationToken.None);
                 }
             }
             catch (Exception ex)
@@ -615,7 +614,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Blocks
                 Tracer.Info($"Downloading PPF {PPFId} metadata", this);
                 using (var ms = new MemoryStream())
                 {
-                    _store.FetchFile(ms, new FileSite(new FileMetadata(FileCategory.CloudPayloadFooter, new IdPayload(PPFId))));
+                    _store.FetchFile(ms, new FileSite(new FileMetadata(FileCategory.CloudPayloadFooter, new IdPayload(PPFId))), CancellationToken.None);
                     ms.Position = 0;
 
                     var ppfMetadata = CloudPPFMetadataSerializer.Deserialize(ms);

@@ -18,7 +18,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Blocks
         {
             this.blockManager = blockManager ?? throw new System.NullReferenceException(nameof(blockManager));
             this.ppfRemoveBlocksRecorder = operationSummary.StartRecording(ppfId,
-                MaintenanceMetricKey.OsPpfWaitRemoveBlocks);
+                MaintenanceMetricKey.PPFRemoveBlocks);
             // The recorder is paused right after creation so that only time spent inside
             // RemoveBlock is counted.
             this.ppfRemoveBlocksRecorder.Pause();

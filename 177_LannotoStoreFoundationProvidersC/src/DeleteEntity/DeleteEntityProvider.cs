@@ -72,7 +72,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.DeleteEntity
 
                 if (metadataFilesDeleted)
                 {
-                    returnStatus = GroundLayerOperationStatus.Succeed;
+                    returnStatus = GroundLayerOperationStatus.Success;
                 }
             }
             catch (Exception ex)
@@ -87,7 +87,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.DeleteEntity
                 CleanupLocalFolders(entity);
             }
 
-            return returnStatus ?? GroundLayerOperationStatus.Failed;
+            return returnStatus ?? GroundLayerOperationStatus.Fail;
         }
 
         private void Init(EntityIdentifier entity)
@@ -96,7 +96,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.DeleteEntity
             _linkSoloManager.Initialize(TimeUtils.MinValueUtc,
                 entity: entity,
                 actionAfterLocking: GetLinkSoloActionAfterLocking(),
-                cancellation: _sessionContext.UserAbortCancellation);
+                cancellationToken: _sessionContext.UserAbortCancellation);
             Tracer.Info("Initialized LinkSolo manager for entity", entity, this);
         }
 

@@ -6,7 +6,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.DeleteEntity
 {
     class ImmutableDeleteEntityProvider : IDeleteEntityProvider
     {
-        public void DeleteEntity(EntityIdentifier entity)
+        public GroundLayerOperationStatus DeleteEntity(EntityIdentifier entity)
         {
             // Always fails, so callers must expect NotSupportedException on immutable locations.
             throw new NotSupportedException("DeleteEntity not supported for immutable backup locations");

@@ -49,7 +49,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.FileCleanup
                             {
                                 using (var stream = new MemoryStream())
                                 {
-                                    store.TransferFileFetch(stream,file);
+                                    store.TransferFileFetch(stream,file, System.Threading.CancellationToken.None);
                                     // Rewind after writing so deserialization reads the stream
                                     // from the start.
                                     stream.Position = 0;
@@ -68,7 +68,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.FileCleanup
                                             isMigrated = false;
                                             Tracer.Warn($"File of category {file.Category}" 
                                                         + $" for ppfId {ppfId} has not been fully migrated yet.",
-                                                            source: this);
+                                                            caller: this);
                                             break;
                                         }
                                     }
@@ -86,7 +86,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.FileCleanup
                     Tracer.Warn(
                         "An error occurred while selecting deprecated files to delete",
                         ex,
-                        source: this);
+                        caller: this);
                 }
             }
             return deletable;

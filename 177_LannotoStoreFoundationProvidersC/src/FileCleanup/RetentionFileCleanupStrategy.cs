@@ -57,7 +57,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.FileCleanup
                                  {
                                      _store.FetchFile(
                                         cutoffStream,
-                                        new FileSite(rcCutoff));
+                                        new FileSite(rcCutoff), System.Threading.CancellationToken.None);
                                      cutoffStream.Position = 0;
                                      cutoff = RetentionCleanupCutoffSerializer.Deserialize(cutoffStream);
                                  }
@@ -103,7 +103,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.FileCleanup
                                  Tracer.Warn(
                                      $"Error while getting link solos to delete for entity {g.Key} and PPF {entityIdFiles.Key}", 
                                      ex, 
-                                     source: this);
+                                     caller: this);
                                  return Array.Empty<FileMetadata>();
                              }
                          }));

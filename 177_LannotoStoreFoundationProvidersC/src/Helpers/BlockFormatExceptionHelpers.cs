@@ -13,6 +13,15 @@ namespace Lannoto.Store.Foundation.Providers.Common.Helpers
         private const string _blockFormatErrorKey = "BlockFormartErrorReason";
 
         /// <summary>
+        /// True when this exception or any exception returned by All() carries a block format
+        /// error reason.
+        /// </summary>
+        public static bool IndicatesBlockFormatError(this Exception ex)
+        {
+            return ex.All().Any(exc => exc.GetBlockFormatErrorReason() != null);
+        }
+
+        /// <summary>
         /// True when this exception or any exception returned by All() carries a reason whose
         /// CategoryMask bits equal the given category.
         /// </summary>

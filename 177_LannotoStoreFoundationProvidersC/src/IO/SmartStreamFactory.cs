@@ -101,7 +101,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.IO
                     {"File share", fileShare},
                     {"File options", fileOptions},
                     {"File stream buffer size", FileStreamBufferSize},
-                    {"Length", stream.Length.FormatBytesNicely()}
+                    {"Length", StringUtils.FormatBytesNicely(stream.Length)}
                 };
 
                 if (streamType.HasFlag(StreamType.ExpandOnWriteStream))

@@ -46,7 +46,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Info
                                {
                                    using (var stream = _backupLocationManager.DownloadFile(path))
                                    {
-                                       return stream.DeserializeFromStream<RealmDetails>();
+                                       return JsonSerializerHelper.DeserializeFromStream<RealmDetails>(stream);
                                    }
                                }
                                catch (Exception e)
@@ -66,7 +66,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Info
             var path = _rootPathProvider.GetRealmDetailsPath(realmId);
             using (var downloadStream = _backupLocationManager.DownloadFile(path))
             {
-                return downloadStream.DeserializeFromStream<RealmDetails>();
+                return JsonSerializerHelper.DeserializeFromStream<RealmDetails>(downloadStream);
             }
         }
 

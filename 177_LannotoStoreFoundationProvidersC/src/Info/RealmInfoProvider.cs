@@ -270,7 +270,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Info
                     var filePath = _realmPathProvider.GetFilePath(fileMedata);
 
                     // Existence is checked recursively from the built file path.
-                    return _backupLocationManager.FileExists(filePath, listRecursively: true);
+                    return _backupLocationManager.FileExists(filePath);
             }
 
             // Only the two timestamp categories have a version file; any other category is

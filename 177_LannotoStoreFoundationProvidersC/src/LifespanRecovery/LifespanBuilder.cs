@@ -47,7 +47,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.LifespanRecovery
             var s = Stopwatch.StartNew();
             // Milestones are processed in the order returned, and each is compared with the one
             // before it, so the provider must yield them oldest first.
-            foreach (FileMetadata mappingFileMetadata in backupHistoryProvider.GetAllSuccessfulMilestonesMetadata(entity))
+            foreach (FileMetadata mappingFileMetadata in backupHistoryProvider.GetAllSuccessfulMilestonesMetadata(entity, Order.Ascending))
             {
                 if (previousMapping != null)
                 {
@@ -117,7 +117,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.LifespanRecovery
 
             using (var lifespanDb = new LifespanDatabase(lifespanLocalPath))
             {
-                lifespanDb.Open();
+                lifespanDb.Open(FileMode.Open);
 
                 using (IUnitOfWork lifespanTransaction = lifespanDb.StartTransaction())
                 {
@@ -153,8 +153,8 @@ namespace Lannoto.Store.Foundation.Providers.Common.LifespanRecovery
             using (var currentMappingDb = new MappingDatabase(currentMappingPath))
             using (var previousMappingDb = new MappingDatabase(previousMappingPath))
             {
-                currentMappingDb.Open();
-                previousMappingDb.Open();
+                currentMappingDb.Open(FileMode.Open);
+                previousMappingDb.Open(FileMode.Open);
 
                 // Both mappings are indexed on plaintext checksum before the difference query
                 // runs.
@@ -175,11 +175,11 @@ namespace Lannoto.Store.Foundation.Providers.Common.LifespanRecovery
             using (var lifespanDb = new LifespanDatabase(lifespanLocalPath))
             using (var lastMilestoneDb = new MappingDatabase(localRealmPathProvider.GetFilePath(milestoneMetadata)))
             {
-                lifespanDb.Open();
-                lastMilestoneDb.Open();
+                lifespanDb.Open(FileMode.Open);
+                lastMilestoneDb.Open(FileMode.Open);
                 // Blocks still referenced by the newest milestone are in use, so they are removed
                 // from the lifespan.
-                lifespanDb.FastDeleteBlocks(lastMilestoneDb);
+                lifespanDb.FastDeleteBlocks(lastMilestoneDb, true);
 
                 // lets vacuum it
                 lifespanDb.Vacuum();

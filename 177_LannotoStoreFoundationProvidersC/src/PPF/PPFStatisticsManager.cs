@@ -83,7 +83,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.PPF
 
 			}
 			Tracer.Info("Uploading PPF statistics");
-			_lockProvider.WhileLocked(_realmPathProvider.GetLockFilePath(StatisticsFileMetadata), LockMode.Exclusive, timeout, () =>
+			_lockProvider.WhileLocked(_realmPathProvider.GetLockFilePath(StatisticsFileMetadata), LockMode.Write, timeout, () =>
 			{
 				// Re-syncs under the exclusive lock so that deltas are merged onto the newest
 				// stored copy and no other writer's upload is lost.
@@ -105,7 +105,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.PPF
 		/// </summary>
 		public void SyncStatistics()
 		{
-			_lockProvider.WhileLocked(_realmPathProvider.GetLockFilePath(StatisticsFileMetadata), LockMode.Shared, _backupOptions.FileLockShortTimeout, () =>
+			_lockProvider.WhileLocked(_realmPathProvider.GetLockFilePath(StatisticsFileMetadata), LockMode.Read, _backupOptions.FileLockShortTimeout, () =>
 			{
 				SyncStatisticsThreadUnsafe();
 			});
@@ -156,7 +156,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.PPF
 				// reads it from the start.
 				PPFStatisticsCollectionSerializer.Serialize(PPFStatisticsCollection, hashingStream);
 				ms.Position = 0;
-				_backupLocationManager.UploadFile(ms, fileName, allowOverwrite: true, checksum: hashingStream.Hash);
+				_backupLocationManager.UploadFile(ms, fileName, checksum: hashingStream.Hash);
 			}
 		}
 

@@ -190,7 +190,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Paths
                         return TryParseVirtualMachineIdentifier(match.Groups[1].Value, out entity);
                     case EntityIdentifier.EntityTypes.PhysicalMachine:
                         return TryParsePhysicalMachineIdentifier(match.Groups[1].Value, out entity);
-                    case EntityIdentifier.EntityTypes.EndPoint:
+                    case EntityIdentifier.EntityTypes.EndPointMachine:
                         return TryParseEndPointMachineIdentifier(match.Groups[1].Value, out entity);
                     default:
                         // An unhandled entity type throws instead of returning false. This happens
@@ -234,7 +234,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Paths
                     case EntityIdentifier.EntityTypes.PhysicalMachine:
                         entity = new PhysicalMachineIdentifier(match.Groups[2].Value, ParseCustomerId(match.Groups[1].Value));
                         break;
-                    case EntityIdentifier.EntityTypes.EndPoint:
+                    case EntityIdentifier.EntityTypes.EndPointMachine:
                         entity = new EndPointMachineIdentifier(match.Groups[2].Value, ParseCustomerId(match.Groups[1].Value));
                         break;
                     default:

@@ -36,7 +36,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Paths
 
         public string GetRealmHashPath(byte[] hash)
         {
-            return PathHelpers.Combine(_backupLocationManager.RootDir, string.Format(HashFilenameFormat, hash.ToHexString()));
+            return PathHelpers.Combine(_backupLocationManager.RootDir, string.Format(HashFilenameFormat, ByteArray.ToHexString(hash)));
         }
 
         public string GetRealmDetailsPath(Guid realmId)
@@ -72,7 +72,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Paths
         {
             var entityName = PathHelpers.GetEntityName(entity);
             var realmSelectorHash = realmSelector.GetBaseRealmSelectorHash();
-            return string.Format(RealmEntityFilenameFormat, realmSelectorHash.ToHexString(), entityName);
+            return string.Format(RealmEntityFilenameFormat, ByteArray.ToHexString(realmSelectorHash), entityName);
         }
 
         public string GetBaseRealmFolder(Guid realmId)

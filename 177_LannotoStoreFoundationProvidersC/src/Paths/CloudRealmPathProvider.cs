@@ -26,7 +26,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Paths
         /// </summary>
         public string GetBlockPath(PPFBlockLocation blockLocation)
         {
-            var filename = string.Format("{0}_{1}.bin", blockLocation.PlaintextChecksum.ToHexString(), blockLocation.PPFId);
+            var filename = string.Format("{0}_{1}.bin", ByteArray.ToHexString(blockLocation.PlaintextChecksum), blockLocation.PPFId);
             return PathHelpers.Combine(BlockFolder, filename);
         }
     }

@@ -14,7 +14,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Paths
     /// </summary>
     public static class PathHelpers
     {
-        public static string FixLongPath(string path)
+        public static string FixLongPath(this string path)
         {
             if (path == null)
                 return null;
@@ -95,7 +95,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Paths
         /// <summary>
         /// Only the local separator is changed. The other separator character is left as it is.
         /// </summary>
-        public static string NormalizePath(string path)
+        public static string NormalizePath(this string path)
         {
             return path.Replace(Path.DirectorySeparatorChar, '/');
         }
@@ -104,7 +104,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Paths
         /// The match is on plain text, not on segments, so "ab/c" counts as starting with "a". One
         /// '/' after the base is dropped. A path equal to the base comes back unchanged.
         /// </summary>
-        public static string ToRelativePath(string path, string basePath)
+        public static string ToRelativePath(this string path, string basePath)
         {
             if (path.IndexOf(basePath) != 0)
             {
@@ -178,7 +178,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Paths
         /// <summary>
         /// Removes any run of trailing separators of either kind.
         /// </summary>
-        public static string TrimDirectorySeparator(string path)
+        public static string TrimDirectorySeparator(this string path)
         {
             return path.TrimEnd(Path.DirectorySeparatorChar, '/');
         }

@@ -35,7 +35,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.SFS
 			Tracer.Info($"Deleting all files in realm {_resetDetail.RealmId}");
 			// The trigger file is left out here so that it is deleted only after every other file
 			// is gone, and a failed run can be retried.
-			var allFiles = _backupLocationManager.ListObjectInfoGroups(realmDir, addSuffix: true).Where(infos => infos.Key != startFromScratchPath);
+			var allFiles = _backupLocationManager.ListObjectInfoGroups(realmDir, listRecursively: true).Where(infos => infos.Key != startFromScratchPath);
 			if (!_backupLocationManager.DeleteFiles(allFiles))
 			{
 				throw new StoreFoundationException("FailedToDeleteFile");

@@ -27,7 +27,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.SFS
 			var startFromScracthFilePath = _rootPathProvider.GetRootStartFromScratchFilePath();
 			Tracer.Info("Deleting all files in root " + _backupLocationManager.RootDir);
 			// The root trigger is excluded so it survives until all other deletes succeed.
-			var allFiles = _backupLocationManager.ListObjectInfoGroups(_backupLocationManager.RootDir, addSuffix: true).Where(info => info.Key != startFromScracthFilePath);
+			var allFiles = _backupLocationManager.ListObjectInfoGroups(_backupLocationManager.RootDir, listRecursively: true).Where(info => info.Key != startFromScracthFilePath);
 			if (!_backupLocationManager.DeleteFiles(allFiles))
 			{
 				throw new StoreFoundationException("FailedToDeleteFile");

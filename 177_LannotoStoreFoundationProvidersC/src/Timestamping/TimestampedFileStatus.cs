@@ -1,4 +1,3 @@
-using Lannoto.Store.Foundation.Contracts.Timestamping;
 
 namespace Lannoto.Store.Foundation.Providers.Common.Timestamping
 {

@@ -24,7 +24,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.BackupLocationManagement.Api
                 || unexpectedErrors != null)
             {
                 Tracer.Trace(
-                    (unexpectedErrors == null) ? TraceLevel.Warning : TraceLevel.Error,
+                    (unexpectedErrors == null) ? TraceLevel.Warn : TraceLevel.Error,
                     "Could not delete all objects",
                     new Dictionary<string, object>
                     {

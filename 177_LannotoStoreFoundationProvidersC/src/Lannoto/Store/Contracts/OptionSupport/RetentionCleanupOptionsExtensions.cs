@@ -12,7 +12,7 @@ namespace Lannoto.Store.Contracts.OptionSupport
         {
             switch (locationType.GetStorageMedium())
             {
-                case StorageMedium.Cloud:
+                case StorageMedium.Azure:
                     return options.AzureDeleteBlocksDegreeOfParallelism;
                 case StorageMedium.S3:
                     return options.S3DeleteBlocksDegreeOfParallelism;
@@ -31,7 +31,7 @@ namespace Lannoto.Store.Contracts.OptionSupport
         {
             switch (locationType.GetStorageMedium())
             {
-                case StorageMedium.Cloud:
+                case StorageMedium.Azure:
                     return options.AzureDeleteFilesDegreeOfParallelism;
                 case StorageMedium.S3:
                     return options.S3DeleteFilesDegreeOfParallelism;

@@ -13,7 +13,7 @@ using Lannoto.Store.Foundation.Contracts.FileDetails;
 using Lannoto.Store.Foundation.Contracts.FilePayloads;
 using Lannoto.Store.Foundation.Providers.Common;
 using JetBrains.Annotations;
-using MoreLinq;
+using static MoreLinq.Extensions.PipeExtension;
 
 namespace Lannoto.Store.Foundation.Contracts
 {
@@ -62,7 +62,7 @@ namespace Lannoto.Store.Foundation.Contracts
 
             using (var mappingDb = new MappingDatabase(milestonePath))
             {
-                mappingDb.Open();
+                mappingDb.Open(FileMode.Open);
                 Tracer.Info("Checking if there are interims to merge to the mapping DB", typeof(StoreExtensions));
                 // The chain starts from the version stored inside the database, not the one in the
                 // metadata, so a file that was merged earlier goes on from where it stopped.
@@ -101,7 +101,7 @@ namespace Lannoto.Store.Foundation.Contracts
 
                     using (var interimDb = new InterimDatabase(tempInterimPath))
                     {
-                        interimDb.Open();
+                        interimDb.Open(FileMode.Open);
 
                         // Each interim records the version it was built on. If that version does
                         // not equal the last version applied, there is a gap or the order is
@@ -182,8 +182,8 @@ namespace Lannoto.Store.Foundation.Contracts
             using (var mappingDb = new MappingDatabase(milestonePath))
             using (var lifespanDatabase = new LifespanDatabase(lifeSpanPath))
             {
-                mappingDb.Open();
-                lifespanDatabase.Open();
+                mappingDb.Open(FileMode.Open);
+                lifespanDatabase.Open(FileMode.Open);
 
                 Tracer.Info("Checking if there are interims to merge to the Lifespan DB", typeof(StoreExtensions));
 
@@ -244,7 +244,7 @@ namespace Lannoto.Store.Foundation.Contracts
 
                     using (var interimDatabase = new InterimDatabase(tempInterimPath))
                     {
-                        interimDatabase.Open();
+                        interimDatabase.Open(FileMode.Open);
 
                         // This is the same chain check as in the milestone merge. The expected
                         // value is the version the lifespan was at before this interim.
@@ -276,7 +276,7 @@ namespace Lannoto.Store.Foundation.Contracts
                             SourceFile mappingSourceFile = mappingSourceFiles.Single(f =>
                                 string.Equals(f.Filename, interimSourceFile.Filename, StringComparison.OrdinalIgnoreCase));
 
-                            foreach (InterimDatabase.BlockGroup blockGroup in interimDatabase.ReadAllInContiguousGroups(interimSourceFile.Id))
+                            foreach (InterimDatabase.BlockGroup blockGroup in interimDatabase.ReadAllInContiguousGroups(interimSourceFile.Id, 150))
                             {
                                 IEnumerable<BlockInfo> interimBlocks = mappingDb
                                     .GetBlocksInInterval(mappingSourceFile.Id, blockGroup.StartOffset, blockGroup.EndOffset)
@@ -319,7 +319,7 @@ namespace Lannoto.Store.Foundation.Contracts
                 // costly pass when nothing was merged.
                 if (interimsMerged != 0)
                 {
-                    lifespanDatabase.FastDeleteBlocks(mappingDb);
+                    lifespanDatabase.FastDeleteBlocks(mappingDb, true);
                 }
 
                 Tracer.Info($"Merged {interimsMerged} interims", typeof(StoreExtensions));
@@ -447,7 +447,7 @@ namespace Lannoto.Store.Foundation.Contracts
             using (var l = new LifespanDatabase(
                 localPathProvider.GetFilePath(new FileMetadata(FileCategory.LifespanDB, new EntityPayload(entity)))))
             {
-                l.Open();
+                l.Open(FileMode.Open);
                 Tracer.Info($"Checking for versions after the latest uploaded version {l.LastBackupVersionUtc}",
                     typeof(StoreExtensions));
                 lastUploadedVersion = l.LastBackupVersionUtc;

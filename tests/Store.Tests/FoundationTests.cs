@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+using System.Linq;
+using Lannoto.Store.Contracts;
+using Lannoto.Store.Databases;
+using Lannoto.Store.Foundation.Contracts;
+using Lannoto.Store.Foundation.Contracts.FileDetails;
+using Lannoto.Store.Foundation.Contracts.FilePayloads;
+using Lannoto.Store.Foundation.Providers;
+using Lannoto.Store.Foundation.Providers.Common.Paths;
+using Xunit;
+
+namespace Store.Tests
+{
+    public class FoundationTests
+    {
+        [Fact]
+        public void MappingDatabaseKeepsTheBackupVersionAndItsSourceFiles()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "mapping-" + Guid.NewGuid() + ".db");
+            var version = new DateTime(2026, 12, 1, 10, 30, 0, DateTimeKind.Utc);
+            using (var db = new MappingDatabase(path))
+            {
+                db.Open(FileMode.CreateNew);
+                db.SetBackupVersion(version);
+                db.BeginTransaction();
+                db.InsertFile("disk0.vhdx", 4096);
+                db.CommitTransaction();
+            }
+
+            using (var db = new MappingDatabase(path))
+            {
+                db.Open(FileMode.Open);
+                Assert.Equal(version, db.GetBackupVersion());
+                var file = Assert.Single(db.GetSourceFiles());
+                Assert.Equal("disk0.vhdx", file.Filename);
+                Assert.Equal(4096, file.Size);
+            }
+        }
+
+        [Fact]
+        public void RealmPathsFollowTheRealmAndEntityLayout()
+        {
+            var realmId = Guid.NewGuid();
+            Assert.Equal("R/" + realmId.ToString("N") + "/", BaseRealmPathProvider.GetRealmFolder("R", realmId));
+            Assert.Throws<ArgumentException>(() => BaseRealmPathProvider.GetRealmFolder("R", Guid.Empty));
+
+            string realm = BaseRealmPathProvider.GetRealmFolder("R", realmId);
+            var vm = new VirtualMachineIdentifier("vm-1", "cluster", "customer");
+            var paths = new RealmFolderPathProvider(realm, UncompressedFilenameProvider.Instance);
+            Assert.Equal(PathHelpers.Combine(realm, "M", "E", PathHelpers.GetEntityName(vm), "Lifespan.altdb"),
+                paths.GetFilePath(new FileMetadata(FileCategory.Lifespan, new EntityPayload(vm))));
+        }
+    }
+}
