@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Lannoto.Common.Utils.IO;
 using Lannoto.Contracts.Interfaces.Logging;
 
 namespace Lannoto.Base.Streams

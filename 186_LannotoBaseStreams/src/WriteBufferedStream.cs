@@ -3,6 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using Lannoto.Common.Utils.IO;
 using Lannoto.Contracts.Interfaces.Logging;
 
 namespace Lannoto.Base.Streams

@@ -76,6 +76,12 @@ namespace Lannoto.Resources.Strings {
             }
         }
         
+        public static string BackupDataDbFileName {
+            get {
+                return ResourceManager.GetString("BackupDataDbFileName", resourceCulture);
+            }
+        }
+        
         public static string LannotoRmmOverride {
             get {
                 return ResourceManager.GetString("LannotoRmmOverride", resourceCulture);
@@ -646,9 +652,21 @@ namespace Lannoto.Resources.Strings {
             }
         }
         
+        public static string ProfileFolderDedupFolderDedupServiceConnectionDetailsPath {
+            get {
+                return ResourceManager.GetString("ProfileFolderDedupFolderDedupServiceConnectionDetailsPath", resourceCulture);
+            }
+        }
+        
         public static string ProfileFolderDedupFolderDedupServiceKillListFolder {
             get {
                 return ResourceManager.GetString("ProfileFolderDedupFolderDedupServiceKillListFolder", resourceCulture);
+            }
+        }
+        
+        public static string ProfileFolderDedupFolderDedupServiceRealmsMappingPath {
+            get {
+                return ResourceManager.GetString("ProfileFolderDedupFolderDedupServiceRealmsMappingPath", resourceCulture);
             }
         }
         

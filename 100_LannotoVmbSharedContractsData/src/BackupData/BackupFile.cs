@@ -2,7 +2,7 @@ using System;
 using System.Runtime.Serialization;
 using Lannoto.Common.Tracing.Formatters;
 using Lannoto.Vmb.SharedContracts.Data.DataTransfer;
-using Lannoto.Vmb.SharedContracts.Data.DataTransfer.Treatment;
+using static Lannoto.Vmb.SharedContracts.Data.DataTransfer.Treatment;
 using Lannoto.Vmb.SharedContracts.DataBehaviors;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using Lannoto.Common.Backup.ConfigData;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.DataBehaviors;
 using System;

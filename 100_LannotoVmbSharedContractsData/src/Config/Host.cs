@@ -3,7 +3,6 @@ using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using HypervisorType = Lannoto.Store.Contracts.HypervisorType;
 
 namespace Lannoto.Vmb.SharedContracts.Data.Config
 {

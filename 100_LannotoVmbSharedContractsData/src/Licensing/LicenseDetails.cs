@@ -1,4 +1,3 @@
-using Lannoto.Vmb.SharedContracts.ManagedObject.Licensing;
 using System;
 using System.Linq;
 using System.Runtime.Serialization;

@@ -3,7 +3,6 @@ namespace Lannoto.Contracts.Dto
   using System.Collections.Generic;
   using System.Runtime.Serialization;
   using Lannoto.Common.Core;
-  using Lannoto.Vmb.SharedContracts.Data.Backup;
 
   /// <summary>
   /// One backup version as shown to and chosen by the consoles. Members serialize by name.

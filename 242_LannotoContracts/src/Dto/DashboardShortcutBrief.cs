@@ -1,7 +1,6 @@
 namespace Lannoto.Contracts.Dto
 {
   using System.Runtime.Serialization;
-  using Lannoto.Contracts.Dto.UI;
 
   /// <summary>
   /// One dashboard shortcut entry. Step and Status are plain ints.

@@ -1,19 +1,8 @@
 using Lannoto.Common.Encryption;
-using Lannoto.Contracts.Data.Activities;
-using Lannoto.Contracts.Data.BackupSets;
 using Lannoto.Contracts.Data.Config;
-using Lannoto.Contracts.Data.Hosts;
-using Lannoto.Contracts.Data.HypervAgent;
 using Lannoto.Contracts.Data.Jobs;
-using Lannoto.Contracts.Data.Preferences;
-using Lannoto.Contracts.Data.Transfer;
-using Lannoto.Contracts.Interfaces.Configuration;
-using Lannoto.Contracts.Interfaces.Preferences;
-using Lannoto.Contracts.Interfaces.Transfer;
-using Lannoto.PortalModels.Money.StoreSubscription;
 using System;
 using System.Collections.Generic;
-using Lannoto.Common.Core.Network;
 
 namespace Lannoto.Contracts.Dto
 {

@@ -1,5 +1,4 @@
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
-using Lannoto.Vmb.SharedContracts.Data.Instructions;
 using Lannoto.Vmb.SharedContracts.Data.InstantBoot;
 using System.Collections.Generic;
 using System.Runtime.Serialization;

@@ -1,5 +1,4 @@
 using System.Runtime.Serialization;
-using Lannoto.Vmb.SharedContracts.SystemSettings;
 
 namespace Lannoto.Contracts.Dto
 {

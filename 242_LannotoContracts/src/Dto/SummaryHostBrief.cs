@@ -1,4 +1,3 @@
-using Lannoto.Vmb.SharedContracts.Configuration;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 

@@ -1,5 +1,4 @@
 using Lannoto.Contracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Configuration;
 using System.Collections.Generic;
 
 namespace Lannoto.Contracts.Dto

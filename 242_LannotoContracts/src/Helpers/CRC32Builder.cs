@@ -31,7 +31,7 @@ namespace Lannoto.Contracts.Helpers
         {
             // Feeds the four CRC bytes in little-endian order on every platform, so the result
             // does not depend on machine endianness.
-            var writeBackBytes = BitConverter.IsLittleEndian ? BitConverter.GetBytes(crc) : BitConverter.GetBytes(crc).Reverse().ToArray();
+            var writeBackBytes = BitConverter.IsLittleEndian ? BitConverter.GetBytes(crc) : Enumerable.Reverse(BitConverter.GetBytes(crc)).ToArray();
             var crc32ChecksumCurrent = ComputeChecksum(writeBackBytes, 0, 4, current);
 
             return crc32ChecksumCurrent;

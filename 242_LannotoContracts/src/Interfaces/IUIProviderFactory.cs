@@ -1,5 +1,4 @@
 using Lannoto.Contracts.Data.ErrorReport;
-using Lannoto.Contracts.Data.Records;
 using Lannoto.Contracts.Interfaces.Branding;
 using Lannoto.Contracts.Interfaces.Callbacks;
 using Lannoto.Contracts.Interfaces.Database;
@@ -9,7 +8,6 @@ using Lannoto.Contracts.Interfaces.Licensing;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Contracts.Interfaces.Security;
 using Lannoto.Contracts.Interfaces.Support;
-using Lannoto.Vmb.SharedContracts.Enums;
 
 namespace Lannoto.Contracts.Interfaces
 {

@@ -1,5 +1,4 @@
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Data.DataRotation;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 

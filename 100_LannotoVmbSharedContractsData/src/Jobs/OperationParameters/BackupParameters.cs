@@ -1,8 +1,6 @@
-using Lannoto.Common.GuardClauses;
 using Lannoto.Vmb.SharedContracts.Data.Cdp;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
-using Lannoto.Vmb.SharedContracts.Data.DataRotation;
 using Lannoto.Contracts.Data.Messages;
 using System;
 using System.Collections.Generic;

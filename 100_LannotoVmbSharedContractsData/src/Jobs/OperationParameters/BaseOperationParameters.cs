@@ -1,8 +1,5 @@
-using Lannoto.Common.CoarseTypes;
-using Lannoto.Vmb.SharedContracts.Data.AsyncOperations;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.DataTransfer.Dedup.Operations;
-using Lannoto.Vmb.SharedContracts.Data.FreeSpaceWizard;
 using Lannoto.Vmb.SharedContracts.Data.VirtualDiskRestore;
 using System;
 using System.Collections.Generic;
@@ -11,7 +8,6 @@ using Lannoto.Common.Tracing.Formatters;
 using Lannoto.Common.Utils.Serialization;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
-using Lannoto.Vmb.SharedContracts.Data.DataRotation;
 using Lannoto.Vmb.SharedContracts.Data.History;
 using Lannoto.Vmb.SharedContracts.Data.InstantBoot;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationResults;

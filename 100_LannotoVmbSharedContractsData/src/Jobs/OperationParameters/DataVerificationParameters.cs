@@ -1,7 +1,5 @@
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Data.DataRotation;
 using Lannoto.Vmb.SharedContracts.Data.DataTransfer.Dedup.Operations;
-using Lannoto.Vmb.SharedContracts.Data.FreeSpaceWizard;
 using System.Runtime.Serialization;
 using Lannoto.Store.Contracts;
 

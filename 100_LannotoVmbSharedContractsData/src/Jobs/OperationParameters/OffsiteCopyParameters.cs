@@ -3,14 +3,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters
     using System;
     using System.Collections.Generic;
     using System.Runtime.Serialization;
-    using Lannoto.Common.CoarseTypes;
     using Lannoto.Store.Contracts;
     using Lannoto.Vmb.SharedContracts.Data.BackupData;
     using Lannoto.Vmb.SharedContracts.Data.Config;
-    using Lannoto.Vmb.SharedContracts.Data.DataRotation;
     using Lannoto.Vmb.SharedContracts.Data.DataTransfer.Dedup.Operations;
-    using Lannoto.Vmb.SharedContracts.Data.DataTransfer.Seeding;
-    using Lannoto.Vmb.SharedContracts.Data.Members;
     using Lannoto.Common.Backup;
 
     /// <summary>

@@ -1,8 +1,6 @@
-using Lannoto.Vmb.SharedContracts.Data.AsyncOperations;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.DataTransfer.Dedup.Operations;
-using Lannoto.Vmb.SharedContracts.Data.FreeSpaceWizard;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;

@@ -1,7 +1,6 @@
 namespace Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters
 {
     using Lannoto.Vmb.SharedContracts.Data.Config;
-    using Lannoto.Vmb.SharedContracts.Data.DataRotation;
     using Lannoto.Vmb.SharedContracts.Data.DataTransfer.Dedup.Operations;
     using System.Collections.Generic;
     using System.Runtime.Serialization;

@@ -1,6 +1,5 @@
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Data.DataRotation;
 using System;
 using System.Runtime.Serialization;
 using Lannoto.Store.Contracts;

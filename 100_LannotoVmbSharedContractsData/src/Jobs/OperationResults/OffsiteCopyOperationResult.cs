@@ -1,6 +1,5 @@
 namespace Lannoto.Vmb.SharedContracts.Data.Jobs.OperationResults
 {
-    using Lannoto.Common.CoarseTypes;
     using Lannoto.Store.Contracts;
     using Lannoto.Vmb.SharedContracts.Data.BackupData;
     using Lannoto.Vmb.SharedContracts.Data.Config;
@@ -31,7 +30,7 @@ namespace Lannoto.Vmb.SharedContracts.Data.Jobs.OperationResults
             this.UpdatedResetFlags = new List<ResetFlag>();
             this.RetentionResults = new List<RetentionResults>();
             // Regular is the starting CDP backup type until the engine records another one.
-            this.BackupType = CdpBackupType.Regular;
+            this.BackupType = CdpBackupType.Unknown;
             // Null means no object-lock expiry was set for the copied data.
             ImmutableExpiryDate = null;
             AffectedEntities = new List<AffectedEntity>();

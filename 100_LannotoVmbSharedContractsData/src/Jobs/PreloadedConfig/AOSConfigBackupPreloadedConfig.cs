@@ -1,7 +1,6 @@
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
-using Lannoto.Vmb.SharedContracts.Data.Encryption;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using System.Runtime.Serialization;
 

@@ -64,7 +64,7 @@ namespace Lannoto.Contracts.Data.BackupData
         /// This has no DataMember, so it is left out of the data contract and arrives null after
         /// deserialization.
         /// </summary>
-        public IEnumerable<BackupFile> Files { get; set; }
+        public IEnumerable<Vmb.SharedContracts.Data.BackupData.BackupFile> Files { get; set; }
 
         /// <summary>
         /// There is no parameterless constructor, so code creating a record must supply both

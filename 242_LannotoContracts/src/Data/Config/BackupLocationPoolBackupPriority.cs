@@ -1,6 +1,4 @@
 using System.Runtime.Serialization;
-using Lannoto.Contracts.Data.Enums;
-using Lannoto.Vmb.SharedContracts.Data.StorageManagement;
 
 namespace Lannoto.Contracts.Data.Config
 {

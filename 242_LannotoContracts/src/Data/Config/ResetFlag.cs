@@ -1,6 +1,5 @@
 using Lannoto.Contracts.Data.Reset;
 using System.Runtime.Serialization;
-using Lannoto.Common.Core.Validation;
 using Lannoto.Contracts.Data.BackupData;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
 
@@ -108,7 +107,7 @@ namespace Lannoto.Contracts.Data.Config
                 {
                     // Clearing only touches a VM entity; a null value never creates an entity and
                     // never changes a physical one.
-                    if (Entity != null && Entity.EntityType == EntityType.Vm)
+                    if (Entity != null && Entity.EntityType == EntityIdentifier.EntityTypes.VirtualMachine)
                     {
                         ((VirtualMachineIdentifier)Entity).ClusterId = null;
                     }
@@ -149,7 +148,7 @@ namespace Lannoto.Contracts.Data.Config
                 {
                     // The EntityType check guards the cast so that clearing is a no-op for non-VM
                     // entities.
-                    if (Entity != null && Entity.EntityType == EntityType.Vm)
+                    if (Entity != null && Entity.EntityType == EntityIdentifier.EntityTypes.VirtualMachine)
                     {
                         ((VirtualMachineIdentifier)Entity).VmId = null;
                     }

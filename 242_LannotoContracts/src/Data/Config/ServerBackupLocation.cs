@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.Serialization;
 using Lannoto.Common.Backup;
-using Lannoto.Common.Core.Validation;
 
 namespace Lannoto.Contracts.Data.Config
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using Lannoto.Common.Core.Extensions;
 using Lannoto.Contracts.DataBehaviors;
 
 namespace Lannoto.Contracts.Data.Config

@@ -6,6 +6,8 @@ using Lannoto.Contracts.Data.BackupData;
 using Lannoto.Contracts.Data.Cdp;
 using Lannoto.Contracts.DataBehaviors;
 using WelleRix.Contracts.Dto.Enums.Common;
+using CdpAppConsistency = Lannoto.Contracts.Data.Cdp.CdpAppConsistency;
+using CdpMaxFrequency = Lannoto.Contracts.Data.Cdp.CdpMaxFrequency;
 
 namespace Lannoto.Contracts.Data.Config
 {
@@ -216,9 +218,9 @@ namespace Lannoto.Contracts.Data.Config
             CdpAppConsistency = CdpAppConsistency.OnceEveryFourHours;
             GfsArchivalPolicy = GfsArchivalPolicy.DeleteOldBackups;
             // GFS windows come from the shared retention policies instead of local constants.
-            GfsArchiveWeekly = Retention.RetentionPolicies.ArchiveWeekly;
-            GfsArchiveMonthly = Retention.RetentionPolicies.ArchiveMonthly;
-            GfsArchiveYearly = Retention.RetentionPolicies.ArchiveYearly;
+            GfsArchiveWeekly = Constants.Retention.RetentionPolicies.ArchiveWeekly;
+            GfsArchiveMonthly = Constants.Retention.RetentionPolicies.ArchiveMonthly;
+            GfsArchiveYearly = Constants.Retention.RetentionPolicies.ArchiveYearly;
             ReplicationEnabled = false;
             ReplicationActive = false;
         }

@@ -4,6 +4,7 @@ using System.Runtime.Serialization;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Vmb.SharedContracts.Data.Config;
+using VmwareGuestCredential = Lannoto.Vmb.SharedContracts.Data.Config.VmwareGuestCredential;
 
 namespace Lannoto.Contracts.Data.ConfigCache
 {
@@ -28,7 +29,7 @@ namespace Lannoto.Contracts.Data.ConfigCache
             BackupSchedule = new List<BackupSchedule>();
             License = new List<License>();
             Globals = new List<Global>();
-            ResetFlag = new List<ResetFlag>();
+            ResetFlag = new List<Vmb.SharedContracts.Data.Config.ResetFlag>();
             StoreService = null;
             VmwareGuestCredential = new List<VmwareGuestCredential>();
             // False by default, meaning the payload is treated as a full configuration unless a
@@ -72,7 +73,7 @@ namespace Lannoto.Contracts.Data.ConfigCache
         public List<Global> Globals { get; set; }
 
         [DataMember]
-        public List<ResetFlag> ResetFlag { get; set; }
+        public List<Vmb.SharedContracts.Data.Config.ResetFlag> ResetFlag { get; set; }
 
         [DataMember]
         public StoreServiceConfig StoreService { get; set; }

@@ -16,7 +16,7 @@ namespace Lannoto.Contracts.Data.Controllers
         {
             // The default status is NotFound, so a new container reports nothing found until it is
             // filled in.
-            Status = OperationControllerStatus.NotFound;
+            Status = OperationControllerStatus.Pending;
             HideFromUi = false;
         }
 

@@ -1,6 +1,5 @@
 using System.Runtime.Serialization;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
-using Lannoto.Vmb.SharedContracts.Data.Vm;
 
 namespace Lannoto.Contracts.Data.CredentialManagement
 {

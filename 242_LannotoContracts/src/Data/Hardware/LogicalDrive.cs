@@ -131,11 +131,11 @@ namespace Lannoto.Contracts.Data.Hardware
 				{
 					return "Local Disk";
 				}
-				if (driveType == Lannoto.Vmb.SharedContracts.Data.Hardware.DriveType.NETWORK_DISK)
+				if (driveType == Lannoto.Vmb.SharedContracts.Data.Hardware.DriveType.NETWORK_DRIVE)
 				{
 					return "Network Drive";
 				}
-				if (driveType == Lannoto.Vmb.SharedContracts.Data.Hardware.DriveType.OPTICAL_DISK)
+				if (driveType == Lannoto.Vmb.SharedContracts.Data.Hardware.DriveType.CD_ROM)
 				{
 					return "Optical Drive";
 				}

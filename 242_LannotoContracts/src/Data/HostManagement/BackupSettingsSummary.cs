@@ -5,6 +5,9 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using WelleRix.Contracts.Dto.Enums.Common;
+using CdpAppConsistency = Lannoto.Vmb.SharedContracts.Data.Cdp.CdpAppConsistency;
+using CdpMaxFrequency = Lannoto.Vmb.SharedContracts.Data.Cdp.CdpMaxFrequency;
+using TemplateAppliedStatus = WelleRix.Contracts.Dto.Enums.Common.TemplateAppliedStatus;
 
 namespace Lannoto.Contracts.Data.HostManagement
 {

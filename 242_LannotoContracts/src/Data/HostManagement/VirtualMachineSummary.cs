@@ -320,7 +320,7 @@ namespace Lannoto.Contracts.Data.HostManagement
         {
             // Defaults to Hyper-V on Windows; a sender that never sets HostType still produces
             // this value rather than the enum's zero value.
-            HostType = HostType.Windows_Hyper_V;
+            HostType = HostType.HyperV;
 
             // A fresh settings object supplies the product defaults, so a summary built here
             // reports the same defaults as a newly configured machine. If a default changes in
@@ -378,25 +378,24 @@ namespace Lannoto.Contracts.Data.HostManagement
         {
             switch (templateAppliedStatus)
             {
-                case Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus.NoTemplateApplied:
-                    return TemplateAppliedStatus.NoTemplateApplied;
-                case Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus.TemplateClassMissing:
-                    return TemplateAppliedStatus.TemplateClassMissing;
-                case Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus.NewestTemplateApplied:
-                    return TemplateAppliedStatus.NewestTemplateApplied;
-                case Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus.NewerTemplateAvailable:
-                    return TemplateAppliedStatus.NewerTemplateAvailable;
-                case Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus.NewestTemplateAppliedModified:
-                    return TemplateAppliedStatus.NewestTemplateAppliedModified;
-                // The only renamed value: AllSourceVmsDeleted becomes SourceVmsDeleted.
-                case Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus.AllSourceVmsDeleted:
-                    return TemplateAppliedStatus.SourceVmsDeleted;
-                case Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus.VmBackupSettingsChanged:
-                    return TemplateAppliedStatus.VmBackupSettingsChanged;
-                case Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus.TemplateDeletedFromCmc:
-                    return TemplateAppliedStatus.TemplateDeletedFromCmc;
-                case Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus.SameAsParent:
-                    return TemplateAppliedStatus.SameAsParent;
+                case Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus.Unknown:
+                    return TemplateAppliedStatus.Unknown;
+                case Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus.Applied:
+                    return TemplateAppliedStatus.Applied;
+                case Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus.OverriddenByManualProductChanges:
+                    return TemplateAppliedStatus.OverriddenByManualProductChanges;
+                case Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus.ErrorApplying:
+                    return TemplateAppliedStatus.ErrorApplying;
+                case Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus.CannotApplyDueToStartFromScratch:
+                    return TemplateAppliedStatus.CannotApplyDueToStartFromScratch;
+                case Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus.EncryptionRequired:
+                    return TemplateAppliedStatus.EncryptionRequired;
+                case Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus.LicenseIssue:
+                    return TemplateAppliedStatus.LicenseIssue;
+                case Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus.OperationInProgress:
+                    return TemplateAppliedStatus.OperationInProgress;
+                case Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus.CdpNotSupported:
+                    return TemplateAppliedStatus.CdpNotSupported;
                 default:
                     // Unmapped values throw instead of falling back, so the constructor above
                     // fails if the default settings ever carry an unmapped status.

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using Lannoto.Store.Contracts.EntityIdentifier;
+using static Lannoto.Store.Contracts.EntityIdentifier;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
@@ -9,7 +9,6 @@ using Lannoto.Vmb.SharedContracts.Data.CBT;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Lannoto.Vmb.SharedContracts.Data.Replication;
-using Lannoto.Vmb.SharedContracts.Data.RetentionPolicy;
 using Lannoto.Vmb.SharedContracts.DataBehaviors;
 
 namespace Lannoto.Contracts.Data.Jobs
@@ -228,8 +227,8 @@ namespace Lannoto.Contracts.Data.Jobs
 		/// </summary>
 		public ArchivedJob()
 		{
-			SourceBackupLocationType = LocationType.NotDefined;
-			SourceHostType = HostType.NotDefined;
+			SourceBackupLocationType = LocationType.Unknown;
+			SourceHostType = HostType.Unknown;
 		}
 	}
 }

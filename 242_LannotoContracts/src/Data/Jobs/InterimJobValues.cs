@@ -1,17 +1,12 @@
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
-using Lannoto.Vmb.SharedContracts.Data.Jobs.Mssql;
-using Lannoto.Vmb.SharedContracts.Data.Controllers.MsSql;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Contracts.Data.Jobs;
 using System;
 using System.Runtime.Serialization;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
-using Lannoto.Vmb.SharedContracts.Data.VirtualMachines;
 using Lannoto.Vmb.SharedContracts.Data.Replication;
 using Lannoto.Vmb.SharedContracts.DataBehaviors;
-using Lannoto.Vmb.SharedContracts.Data.Hosts;
-using Lannoto.Vmb.SharedContracts.Data.Encryption;
 namespace Lannoto.Contracts.Data.Jobs
 {
     /// <summary>
@@ -121,7 +116,7 @@ namespace Lannoto.Contracts.Data.Jobs
             InterimJobValues replicationJob = Clone();
             // Must follow Clone, which copied the source JobId.
             replicationJob.JobId = Guid.NewGuid().ToString();
-            replicationJob.OperationType = JobOperationType.ReplicationJob;
+            replicationJob.OperationType = JobOperationType.Replication;
             replicationJob.JobSubOperationType = JobSubOperationType.None;
             // Assigned after Clone, so this reads the copied ReplicationResult, which is the same
             // instance as the source's.

@@ -6,7 +6,6 @@ using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.DataBehaviors;
 using System.Runtime.Serialization;
-using Lannoto.Vmb.SharedContracts.Data.VirtualMachines;
 using System.Collections.Generic;
 namespace Lannoto.Contracts.Data.Jobs
 {

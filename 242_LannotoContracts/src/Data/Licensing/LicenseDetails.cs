@@ -1,5 +1,4 @@
 using System;
-using Lannoto.Basics.Utilities.StaticTypeUtils.StringUtils;
 using System.Runtime.Serialization;
 using Lannoto.Resources.Strings;
 

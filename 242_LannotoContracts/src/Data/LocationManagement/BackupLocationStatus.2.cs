@@ -1,4 +1,3 @@
-using Lannoto.Basics.Utilities.StaticTypeUtils.StringUtils;
 using Lannoto.Contracts.Data.Jobs;
 using Lannoto.Contracts.Data.Reset;
 using System.Linq;

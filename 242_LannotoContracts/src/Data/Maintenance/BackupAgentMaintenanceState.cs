@@ -12,7 +12,7 @@ namespace Lannoto.Contracts.Data.Maintenance
 	{
 		public BackupAgentMaintenanceState()
 		{
-			MaintenanceJobType = JobOperationType.NotDefined;
+			MaintenanceJobType = JobOperationType.Unknown;
 			// An empty list means no operation is listed as allowed. Deserialized instances skip
 			// this constructor, so these lists can be null.
 			AllowedOperations = new List<JobOperationType>();

@@ -13,7 +13,7 @@ namespace Lannoto.Contracts.Data.Maintenance
 		public MaintenanceModeState()
 		{
 			MaintenanceStatus = MaintenanceStatus.Idle;
-			JobOperationType = JobOperationType.NotDefined;
+			JobOperationType = JobOperationType.Unknown;
 			// Deserialized instances skip this constructor. Check both lists for null before
 			// reading them.
 			AllowedOperations = new List<JobOperationType>();

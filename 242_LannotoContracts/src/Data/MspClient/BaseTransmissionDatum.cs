@@ -16,7 +16,7 @@ namespace Lannoto.Contracts.Data.MspClient
         public BaseTransmissionDatum()
         {
             // Every datum declares itself as coming from the agent unless a caller overrides this.
-            ConsumerType = ConsumerType.Agent;
+            ConsumerType = ConsumerType.LannotoVmBackup;
         }
 
         [DataMember]

@@ -85,8 +85,8 @@ namespace Lannoto.Contracts.Data.Notifications
             {
                 return LastReplicationResult == ReplicationSummaryStatus.Error
                        || LastReplicationResult == ReplicationSummaryStatus.VmAttached
-                       || LastBackupResult == BaseResult.Error
-                       || LastOffsiteCopyResult == BaseResult.Error;
+                       || LastBackupResult == BaseResult.Failed
+                       || LastOffsiteCopyResult == BaseResult.Failed;
             }
         }
 
@@ -100,16 +100,16 @@ namespace Lannoto.Contracts.Data.Notifications
         public Int32 NotificationSorting(DateTime oldBackup)
         {
             if ((LastReplicationResult == ReplicationSummaryStatus.Error || LastReplicationResult == ReplicationSummaryStatus.VmAttached)
-                && LastBackupResult == BaseResult.Error
-                && LastOffsiteCopyResult == BaseResult.Error)
+                && LastBackupResult == BaseResult.Failed
+                && LastOffsiteCopyResult == BaseResult.Failed)
             {
                 return 1;
             }
 
             if (LastReplicationResult == ReplicationSummaryStatus.Error
                 || LastReplicationResult == ReplicationSummaryStatus.VmAttached
-                || LastBackupResult == BaseResult.Error
-                || LastOffsiteCopyResult == BaseResult.Error)
+                || LastBackupResult == BaseResult.Failed
+                || LastOffsiteCopyResult == BaseResult.Failed)
             {
                 return 2;
             }

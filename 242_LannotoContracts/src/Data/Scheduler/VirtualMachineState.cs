@@ -12,7 +12,7 @@ namespace Lannoto.Contracts.Data.Scheduler
         public VirtualMachineState()
         {
             // A new state starts as not postponed.
-            PostponedReason = PostponedReason.NotPostponed;
+            PostponedReason = PostponedReason.None;
         }
 
         [DataMember]
@@ -70,7 +70,7 @@ namespace Lannoto.Contracts.Data.Scheduler
             // The SubOperationType is appended only when it is set, giving for example
             // "VMState:[id Backup/Sub]".
             sb.Append(ClusterVmIdentifier).Append(' ').Append(JobType.OperationType);
-            if (JobType.SubOperationType != JobSubOperationType.NotSet)
+            if (JobType.SubOperationType != JobSubOperationType.None)
             {
                 sb.Append('/').Append(JobType.SubOperationType);
             }

@@ -1,7 +1,6 @@
 using System.Runtime.Serialization;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
-using Lannoto.Vmb.SharedContracts.Data.RecoveryPoints;
 
 namespace Lannoto.Contracts.Data.VSS
 {

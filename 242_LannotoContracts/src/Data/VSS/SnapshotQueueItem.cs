@@ -4,7 +4,6 @@ using System.Runtime.Serialization;
 using Lannoto.Contracts.Data.VSS.Repo;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
-using Lannoto.Vmb.SharedContracts.Data.RecoveryPoints;
 using Lannoto.Vmb.SharedContracts.Data.Vss;
 
 namespace Lannoto.Contracts.Data.VSS

@@ -7,7 +7,8 @@ using Lannoto.Vmb.SharedContracts.Data.Cdp;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Contracts.Data.Database.Enums;
 using Lannoto.Store.Contracts;
-using Lannoto.Vmb.SharedContracts.Enums;
+using BackupFile = Lannoto.Vmb.SharedContracts.Data.BackupData.BackupFile;
+using BackupHistory = Lannoto.Vmb.SharedContracts.Data.BackupData.BackupHistory;
 
 namespace Lannoto.Contracts.Interfaces.BackupData
 {

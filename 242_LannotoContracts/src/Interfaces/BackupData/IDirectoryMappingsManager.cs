@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Lannoto.Contracts.Data.BackupData;
-using Lannoto.Contracts.Data.Controllers.Restore;
 using Lannoto.Contracts.Interfaces.Logging;
 
 namespace Lannoto.Contracts.Interfaces.BackupData;

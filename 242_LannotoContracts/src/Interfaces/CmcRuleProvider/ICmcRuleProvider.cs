@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using WelleRix.Contracts.Dto.Enums.Common;
 using WelleRix.Contracts.Dto.RulesOfEngagement;
-using WelleRix.Contracts.Dto.Support.SparsReport;
 
 namespace Lannoto.Contracts.Interfaces.CmcRuleProvider
 {

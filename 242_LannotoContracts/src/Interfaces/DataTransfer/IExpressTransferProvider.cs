@@ -1,6 +1,6 @@
 using System;
 using Lannoto.Contracts.Data.DataTransfer;
-using Lannoto.Contracts.Data.DataTransfer.Treatment;
+using static Lannoto.Contracts.Data.DataTransfer.Treatment;
 using Lannoto.Contracts.Interfaces.Logging;
 
 namespace Lannoto.Contracts.Interfaces.DataTransfer;

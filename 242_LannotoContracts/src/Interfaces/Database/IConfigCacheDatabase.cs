@@ -2,6 +2,12 @@ using System;
 using System.Collections.Generic;
 using Lannoto.Contracts.Data.ConfigCache;
 using Lannoto.Contracts.Data.Config;
+using BackupLocationPool = Lannoto.Contracts.Data.ConfigCache.BackupLocationPool;
+using BackupSchedule = Lannoto.Contracts.Data.ConfigCache.BackupSchedule;
+using Global = Lannoto.Contracts.Data.ConfigCache.Global;
+using Host = Lannoto.Contracts.Data.ConfigCache.Host;
+using MasterEncryptionKey = Lannoto.Contracts.Data.ConfigCache.MasterEncryptionKey;
+using VirtualMachine = Lannoto.Contracts.Data.ConfigCache.VirtualMachine;
 
 namespace Lannoto.Contracts.Interfaces.Database
 {

@@ -1,5 +1,7 @@
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Config;
+using Credential = Lannoto.Vmb.SharedContracts.Data.Config.Credential;
+using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
 
 namespace Lannoto.Contracts.Interfaces.DriveManagement
 {

@@ -2,6 +2,10 @@ using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.DriveSharing;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using LocalBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupLocation;
+using NetworkCredential = Lannoto.Vmb.SharedContracts.Data.Config.NetworkCredential;
 
 namespace Lannoto.Contracts.Interfaces.DriveSharing
 {

@@ -6,6 +6,8 @@ using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 using System.ServiceProcess;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
 
 namespace Lannoto.Contracts.Interfaces.FileLevelRestore
 {

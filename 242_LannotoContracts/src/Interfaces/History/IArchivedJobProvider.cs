@@ -7,6 +7,9 @@ using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using System;
 using System.Collections.Generic;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationRetrospective;
+using Job = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
+using JobSubOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobSubOperationType;
 
 namespace Lannoto.Contracts.Interfaces.History
 {

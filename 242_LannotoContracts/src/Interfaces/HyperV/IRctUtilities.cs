@@ -1,4 +1,4 @@
-using Lannoto.Contracts.Data.HyperV.Checkpoints;
+using static Lannoto.Contracts.Data.HyperV.Checkpoints;
 using System.Collections.Generic;
 using System;
 

@@ -2,6 +2,9 @@ using Lannoto.Contracts.Data.Licensing;
 using System.Collections.Generic;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using Lannoto.Contracts.Data.Updates;
+using CannotUseLicenseKeyReason = Lannoto.Vmb.SharedContracts.Data.Licensing.CannotUseLicenseKeyReason;
+using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails;
+using ProductPollingActionType = Lannoto.Vmb.SharedContracts.Data.Licensing.ProductPollingActionType;
 
 namespace Lannoto.Contracts.Interfaces.Licensing {
     

@@ -13,7 +13,7 @@ namespace Lannoto.Contracts.Interfaces.Managers {
         /// <summary>
         /// Defaults to the Windows host type.
         /// </summary>
-        IServiceConnectionDetails GetDefaultConnectionDetails(HostOperatingSystemType hostOperatingSystemType = HostOperatingSystemType.Windows);
+        IServiceConnectionDetails GetDefaultConnectionDetails(HostOperatingSystemType hostOperatingSystemType = HostOperatingSystemType.Unknown);
         IServiceConnectionDetails GetConnectionDetailsForLocalAuthentication();
         /// <summary>
         /// The id parameter defaults to null.

@@ -1,6 +1,5 @@
 using Lannoto.Contracts.Data.BackupData;
 using Lannoto.Contracts.Data.Config;
-using Lannoto.Contracts.Data.Controllers.Helpers;
 using Lannoto.Contracts.Data.Jobs;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Interfaces.Branding;

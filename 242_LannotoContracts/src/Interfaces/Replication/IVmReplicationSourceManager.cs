@@ -7,10 +7,9 @@ using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Store.Contracts;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Contracts.Data.Messages;
-using Lannoto.Store.Contracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
-using Lannoto.Store.Contracts.Data.Statistics;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
+using RealmSelector = Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.RealmSelector;
 
 namespace Lannoto.Contracts.Interfaces.Replication
 {

@@ -7,6 +7,7 @@ using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using System.Collections.Generic;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
+using SlimJob = Lannoto.Vmb.SharedContracts.Data.Jobs.SlimJob;
 
 namespace Lannoto.Contracts.Interfaces.ReplicationSummary
 {

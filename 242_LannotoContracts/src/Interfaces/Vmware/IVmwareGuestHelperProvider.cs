@@ -1,5 +1,5 @@
 using System;
-using Lannoto.Contracts.Data.Vmware.GuestHelper;
+using static Lannoto.Contracts.Data.Vmware.GuestHelper;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 
 namespace Lannoto.Contracts.Interfaces.Vmware

@@ -31,7 +31,7 @@ namespace Lannoto.Contracts.Data.Config.DatabaseMappings
         public IEnumerable<int> HostPorts { get; set; }
 
         [DataMember]
-        public HostType HostType { get; set; }
+        public Vmb.SharedContracts.Data.Config.HostType HostType { get; set; }
 
         [DataMember]
         public HostOperatingSystemType HostOperatingSystem { get; set; }

@@ -4,6 +4,9 @@ using WelleRix.Contracts.Dto.Enums.Common;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Cdp;
 using Lannoto.Vmb.SharedContracts.Data.Config;
+using CdpAppConsistency = Lannoto.Vmb.SharedContracts.Data.Cdp.CdpAppConsistency;
+using CdpMaxFrequency = Lannoto.Vmb.SharedContracts.Data.Cdp.CdpMaxFrequency;
+using TemplateAppliedStatus = Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus;
 
 namespace Lannoto.Contracts.Data.Config.DatabaseMappings
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Text;
-using Lannoto.Base.Utilities.String;
+using Lannoto.Common.Core;
 using Lannoto.Contracts.Interfaces.Logging;
 
 namespace Lannoto.Contracts.Data.Replication.Statistics

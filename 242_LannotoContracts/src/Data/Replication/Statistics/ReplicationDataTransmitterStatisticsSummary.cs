@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Lannoto.Base.Utilities;
-using Lannoto.Base.Utilities.String;
+using Lannoto.Common.Core;
 using Lannoto.Common.Tracing.Formatters;
 using Lannoto.Contracts.Interfaces.Logging;
 
@@ -58,7 +58,7 @@ namespace Lannoto.Contracts.Data.Replication.Statistics
 
       foreach (var datum in allThreadsStatistics)
       {
-        sendingStatistic.AddValue(value: datum.ThreadSendingTime.Ticks);
+        sendingStatistic.AddValue(datum.ThreadSendingTime.Ticks);
       }
 
       // Example: sending times of 2 s and 4 s give a mean of 3 s and a population deviation of 1
@@ -84,7 +84,7 @@ namespace Lannoto.Contracts.Data.Replication.Statistics
 
       foreach (var datum in allThreadsStatistics)
       {
-        waitingStatistic.AddValue(value: datum.ThreadWaitingTime.Ticks);
+        waitingStatistic.AddValue(datum.ThreadWaitingTime.Ticks);
       }
 
       this.StdDeviationThreadWaitingTime = TimeSpan.FromTicks(

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Data.RecoveryPoints;
-using Lannoto.Vmb.SharedContracts.Data.ProtectionGroups;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Vss;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;

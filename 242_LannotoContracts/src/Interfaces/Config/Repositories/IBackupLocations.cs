@@ -2,6 +2,8 @@ using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using System.Collections.Generic;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
+using LocalBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupLocation;
 
 namespace Lannoto.Contracts.Interfaces.Config.Repositories
 {

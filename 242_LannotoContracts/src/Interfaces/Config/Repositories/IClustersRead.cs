@@ -13,12 +13,12 @@ namespace Lannoto.Contracts.Interfaces.Config.Repositories
 		/// </summary>
 		HostCluster Get(string clusterId, bool getHosts = true);
 
-		IEnumerable<HostCluster> Get(ClusterType clusterType = ClusterType.All);
+		IEnumerable<HostCluster> Get(ClusterType clusterType = ClusterType.Unknown);
 
 		/// <summary>
 		/// Returns cluster details without the member hosts.
 		/// </summary>
-		IEnumerable<HostCluster> GetDetailsOnly(ClusterType clusterType = ClusterType.All);
+		IEnumerable<HostCluster> GetDetailsOnly(ClusterType clusterType = ClusterType.Unknown);
 
 		IEnumerable<HostClusterBase> Get(List<string> hostNames);
 	}

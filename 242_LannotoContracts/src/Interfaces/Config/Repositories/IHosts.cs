@@ -24,7 +24,7 @@ namespace Lannoto.Contracts.Interfaces.Config.Repositories
 		List<HostBase> GetBase(bool includeRemoved = false, bool includeRestoreHost = true);
 		List<HostBase> GetBase(IEnumerable<string> hostIds, bool includeRemoved = false, bool includeRestoreHost = true);
 		IEnumerable<HostBase> GetBaseByNames(List<string> hostNames, bool includeRemoved = false, bool includeRestoreHost = false);
-		IEnumerable<Host> GetHostOnly(HostType hostType = HostType.All, bool includeRemoved = false, bool includeRestoreHost = false);
+		IEnumerable<Host> GetHostOnly(HostType hostType = HostType.Unknown, bool includeRemoved = false, bool includeRestoreHost = false);
 
 		/// <summary>
 		/// Will return all levels of the host and its associated backups and pools deep.

@@ -24,12 +24,12 @@ namespace Lannoto.Contracts.Interfaces.Config.Repositories
 		HostOperatingSystemType GetHostOperatingSystemType(string hostId);
 		List<HostOperatingSystemType> GetHostOperatingSystemType();
 
-		IEnumerable<Host> GetWithVirtualMachineBasicDetails(HostType hostType = HostType.All, bool includeRemoved = false, bool includeRestoreHost = false);
-		IEnumerable<HostBase> GetHostDetailsOnly(HostType hostType = HostType.All, bool includeRemoved = false, bool includeRestoreHost = false);
-		IEnumerable<string> GetHostIdsOnly(HostType hostType = HostType.All, bool includeRemoved = false, bool includeRestoreHost = false);
+		IEnumerable<Host> GetWithVirtualMachineBasicDetails(HostType hostType = HostType.Unknown, bool includeRemoved = false, bool includeRestoreHost = false);
+		IEnumerable<HostBase> GetHostDetailsOnly(HostType hostType = HostType.Unknown, bool includeRemoved = false, bool includeRestoreHost = false);
+		IEnumerable<string> GetHostIdsOnly(HostType hostType = HostType.Unknown, bool includeRemoved = false, bool includeRestoreHost = false);
 
 		[Obsolete("This is a heavy call and unless really needed use GetBase Method")]
-		IEnumerable<Host> Get(HostType hostType = HostType.All, bool includeRemoved = false, bool includeRestoreHost = false);
+		IEnumerable<Host> Get(HostType hostType = HostType.Unknown, bool includeRemoved = false, bool includeRestoreHost = false);
 
 		IEnumerable<Host> GetByNames(List<string> hostNames, bool includeRemoved = false, bool includeRestoreHost = false);
 		IEnumerable<Host> GetByBackupLocationPoolId(string backupLocationPoolId, bool includeRemoved = false);

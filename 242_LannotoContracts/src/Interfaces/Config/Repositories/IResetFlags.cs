@@ -1,6 +1,8 @@
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using System.Collections.Generic;
+using ClusterVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterVmIdentifier;
+using ResetFlag = Lannoto.Vmb.SharedContracts.Data.Config.ResetFlag;
 
 namespace Lannoto.Contracts.Interfaces.Config.Repositories
 {

@@ -5,6 +5,12 @@ using Lannoto.Vmb.SharedContracts.Data.Cdp;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using System.Collections.Generic;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
+using ClusterVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterVmIdentifier;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using HostVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.HostVmIdentifier;
+using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
+using VssAgentStatus = Lannoto.Vmb.SharedContracts.Data.Config.VssAgentStatus;
 
 namespace Lannoto.Contracts.Interfaces.Config.Repositories
 {

@@ -1,6 +1,9 @@
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using System.Collections.Generic;
+using ClusterVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterVmIdentifier;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
 
 namespace Lannoto.Contracts.Interfaces.Config.Repositories
 {

@@ -4,7 +4,7 @@ using Lannoto.Contracts.Interfaces.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Cdp;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
-using Lannoto.Vmb.SharedContracts.Data.DataTransfer.Treatment;
+using static Lannoto.Vmb.SharedContracts.Data.DataTransfer.Treatment;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
@@ -32,7 +32,7 @@ namespace Lannoto.Contracts.Interfaces.Controllers.Helpers
             Job currentJob, System.DateTime versionTime, SnapshotResult snapshotResult, string snapshotMetadata,
             string encPassword, string hostName, HostOperatingSystemType hostOperatingSystem, string productVersion,
             string virtualMachineHardwareVersion, string timezoneId, int timezoneOffset, VirtualMachineState? machineState = null,
-            CdpBackupHistoryType cdpBackupType = CdpBackupHistoryType.None, BackupHistoryConsistencyType vssConsistencyType = BackupHistoryConsistencyType.None,
+            CdpBackupHistoryType cdpBackupType = CdpBackupHistoryType.Unknown, BackupHistoryConsistencyType vssConsistencyType = BackupHistoryConsistencyType.Unknown,
             string hypervisorConfigVersion = null);
 
         bool IsBackupFileExcluded(BackupFile backupFile, bool isHyperV);

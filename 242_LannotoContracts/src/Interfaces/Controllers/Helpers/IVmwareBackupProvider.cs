@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using Lannoto.Contracts.Data.HostManagement.Vss;
+using static Lannoto.Contracts.Data.HostManagement.Vss;
 using Lannoto.Contracts.Data.Vmware;
-using Lannoto.Contracts.Data.Vmware.GuestHelper;
+using static Lannoto.Contracts.Data.Vmware.GuestHelper;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 

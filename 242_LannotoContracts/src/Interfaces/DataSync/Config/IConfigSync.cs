@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Vmb.SharedContracts.Data.Config;
+using ResetFlag = Lannoto.Vmb.SharedContracts.Data.Config.ResetFlag;
 
 namespace Lannoto.Contracts.Interfaces.DataSync.Config
 {

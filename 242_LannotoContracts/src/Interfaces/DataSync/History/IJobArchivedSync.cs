@@ -4,6 +4,7 @@ using Lannoto.Contracts.Data.Jobs;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
+using Job = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
 
 namespace Lannoto.Contracts.Interfaces.DataSync.History
 {

@@ -186,7 +186,7 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Operations
                     {
                         throw new ArgumentException(nameof(value), "Invalid enum " + key.ToString());
                     }
-                    else if (enumValue == EntityIdentifier.EntityTypes.None)
+                    else if (enumValue == EntityIdentifier.EntityTypes.VirtualMachine)
                     {
                         components.Remove(key);
                         return;

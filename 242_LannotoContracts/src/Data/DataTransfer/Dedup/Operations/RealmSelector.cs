@@ -52,7 +52,7 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Operations
         }
         public EntityIdentifier.EntityTypes EntityType
         {
-            get { return Partition?.EntityType ?? EntityIdentifier.EntityTypes.None; }
+            get { return Partition?.EntityType ?? EntityIdentifier.EntityTypes.VirtualMachine; }
             set { var partition = this.Partition; partition.EntityType = value; this.Partition = partition; }
         }
         public string VmId
@@ -171,7 +171,7 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Operations
             var partition = Partition.Decode(EncodedPartition);
             partition.AosBackup = true;
             partition.EntityType = entityType;
-            if (entityType != EntityIdentifier.EntityTypes.None) partition.CustomerId = customerId;
+            if (entityType != EntityIdentifier.EntityTypes.VirtualMachine) partition.CustomerId = customerId;
             EncodedPartition = partition.Encode();
         }
 
@@ -211,15 +211,15 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Operations
                 var compressionBytes = BitConverter.GetBytes((ushort)Compression);
                 // Numbers are hashed as little-endian on every platform, so the hash does not
                 // depend on the machine.
-                hashFunction.TransformBlock(BitConverter.IsLittleEndian ? compressionBytes : compressionBytes.Reverse().ToArray(), 0, compressionBytes.Length, null, 0);
+                hashFunction.TransformBlock(BitConverter.IsLittleEndian ? compressionBytes : Enumerable.Reverse(compressionBytes).ToArray(), 0, compressionBytes.Length, null, 0);
 
                 // First convert this to bytes and flip some bytes as needed
                 var encryptionBytes = BitConverter.GetBytes((ushort)EncryptionAlgo);
-                hashFunction.TransformBlock(BitConverter.IsLittleEndian ? encryptionBytes : encryptionBytes.Reverse().ToArray(), 0, encryptionBytes.Length, null, 0);
+                hashFunction.TransformBlock(BitConverter.IsLittleEndian ? encryptionBytes : Enumerable.Reverse(encryptionBytes).ToArray(), 0, encryptionBytes.Length, null, 0);
 
                 // First convert this to bytes and flip some bytes as needed
                 var keyCheckValueBytes = BitConverter.GetBytes(KeyCheckValue);
-                hashFunction.TransformBlock(BitConverter.IsLittleEndian ? keyCheckValueBytes : keyCheckValueBytes.Reverse().ToArray(), 0, keyCheckValueBytes.Length, null, 0);
+                hashFunction.TransformBlock(BitConverter.IsLittleEndian ? keyCheckValueBytes : Enumerable.Reverse(keyCheckValueBytes).ToArray(), 0, keyCheckValueBytes.Length, null, 0);
 
                 var encodedPartitionBytes = Encoding.UTF32.GetBytes(EncodedPartition ?? "");
                 hashFunction.TransformFinalBlock(encodedPartitionBytes, 0, encodedPartitionBytes.Length);

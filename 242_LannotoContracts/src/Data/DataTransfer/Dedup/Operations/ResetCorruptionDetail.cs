@@ -102,7 +102,7 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Operations
                 // untouched.
                 if (value == null)
                 {
-                    if (Entity?.EntityType == EntityType.VirtualMachine)
+                    if (Entity?.EntityType == EntityIdentifier.EntityTypes.VirtualMachine)
                     {
                         ((VirtualMachineIdentifier)Entity).CustomerId = null;
                     }
@@ -125,7 +125,7 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Operations
             {
                 if (value == null)
                 {
-                    if (Entity?.EntityType == EntityType.VirtualMachine)
+                    if (Entity?.EntityType == EntityIdentifier.EntityTypes.VirtualMachine)
                     {
                         ((VirtualMachineIdentifier)Entity).ClusterId = null;
                     }
@@ -146,7 +146,7 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Operations
             {
                 if (value == null)
                 {
-                    if (Entity?.EntityType == EntityType.VirtualMachine)
+                    if (Entity?.EntityType == EntityIdentifier.EntityTypes.VirtualMachine)
                     {
                         ((VirtualMachineIdentifier)Entity).VmId = null;
                     }

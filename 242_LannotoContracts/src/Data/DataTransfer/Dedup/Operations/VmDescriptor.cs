@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using Lannoto.Contracts.Data.Config;
-using Lannoto.Contracts.Data.Backup;
 using Lannoto.Contracts.Interfaces.Logging;
 
 namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Operations

@@ -14,7 +14,7 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Stores
         string SourcePath { get; }
 
         string DestinationPath { get; }
-        Common.Tracing.Factories.ILease<Stream> OpenRestoreStream();
+        Lannoto.Common.Tracing.Factories.ILease<Stream> OpenRestoreStream();
     }
     public interface IDedupDatabase
     {

@@ -1,0 +1,7 @@
+namespace Lannoto.Common.Database.Contract.Enums
+{
+    public enum JoinType
+    {
+        Inner
+    }
+}

@@ -1,0 +1,8 @@
+namespace Lannoto.Common.Database.Contract.Enums
+{
+    public enum Sorting
+    {
+        Ascending,
+        Descending
+    }
+}

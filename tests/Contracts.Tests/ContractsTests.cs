@@ -1,0 +1,56 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using Lannoto.Common.Database.SqliteManagement;
+using Lannoto.Contracts.Data.Database;
+using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
+using Xunit;
+
+namespace Contracts.Tests
+{
+    public class ContractsTests
+    {
+        [Fact]
+        public void SqliteContextCreatesATableAndReadsBackOnlyCommittedRows()
+        {
+            var details = new ConnectionStringDetails { DataSource = Path.Combine(Path.GetTempPath(), "sqlite-" + Guid.NewGuid() + ".db") };
+            var provider = new SqliteProvider();
+            var id = new FieldProperty { Name = "Id", FieldType = DataType.Integer, PrimaryKey = true, AutoIncrement = true, NotNull = true };
+            var name = new FieldProperty { Name = "Name", FieldType = DataType.Text };
+
+            using (var context = (SqliteDatabaseContext)provider.GetContext(details, readOnly: false))
+            {
+                context.CreateTable("Agents", new[] { id, name });
+                context.ExecuteParameterizedNonQuery("INSERT INTO Agents (Name) VALUES (?)", "alice");
+                context.Commit();
+            }
+
+            using (var context = (SqliteDatabaseContext)provider.GetContext(details, readOnly: false))
+            {
+                context.ExecuteParameterizedNonQuery("INSERT INTO Agents (Name) VALUES (?)", "bob");
+            }
+
+            using (var context = new SqliteDatabaseContext(details))
+            {
+                var rows = context.ExecuteQuery("SELECT Id, Name FROM Agents").Rows.Cast<DataRow>().ToList();
+                var row = Assert.Single(rows);
+                Assert.Equal("alice", provider.ParseDataRowMember<string>(row, "Name"));
+                Assert.True(context.TableExists("Agents"));
+            }
+        }
+
+        [Fact]
+        public void PartitionEncodingRoundTripsAndOmitsDefaultBlockSizes()
+        {
+            var partition = new Partition { ClusterId = "c1", VmId = "v\"1" };
+            partition.BlockSizes = new BlockSizeParameters { MinBlockSize = 131072, MeanBlockSize = 65536, MaxBlockSize = 262144 };
+            Assert.Equal(partition.Encode(), Partition.Decode(partition.Encode()).Encode());
+
+            partition.BlockSizes = BlockSizeParameters.DefaultSizes;
+            Assert.Equal("{0:\"c1\",1:\"v\\\"1\"}", partition.Encode());
+            Assert.Equal(BlockSizeParameters.DefaultSizes, BlockSizeParameters.Decode(BlockSizeParameters.DefaultSizes.ByteEncoding));
+            Assert.Equal(BlockSizeParameters.DefaultSizes, BlockSizeParameters.Decode((string)null));
+        }
+    }
+}
