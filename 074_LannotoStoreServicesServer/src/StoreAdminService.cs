@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.ServiceModel;
 using System.Text;
 using Lannoto.Common.Tracing.Contexts;
 using Lannoto.Common.Tracing.Sources;

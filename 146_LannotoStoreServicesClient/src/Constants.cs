@@ -4,15 +4,10 @@ namespace Lannoto.Store.Services.Client
     using Lannoto.Common.Tracing.Formatters;
     using Lannoto.Store.Contracts.OptionSupport;
     using Lannoto.Store.Kernel;
-    using Lannoto.Store.Kernel.ComponentSupport;
     using Lannoto.Store.Services.Contracts;
     using Lannoto.Store.Services.Contracts.OptionSupport;
-    using Lannoto.Store.Utilities;
 
-    using Castle.Facilities.Logging;
-    using Castle.Facilities.WcfIntegration;
     using Castle.MicroKernel;
-    using Castle.Services.Logging.SerilogIntegration;
     using Castle.Windsor;
 
     using Polly;

@@ -6,7 +6,6 @@ namespace Lannoto.Store.Services.Client
 
     using Polly;
 
-    using static Lannoto.Common.Core.FormattableStringUtils;
 
     /// <summary>
     /// Polly extensions for <see cref="Context"/>.

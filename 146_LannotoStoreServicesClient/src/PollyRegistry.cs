@@ -10,11 +10,9 @@ namespace Lannoto.Store.Services.Client
     using Lannoto.Common.Core;
     using Lannoto.Common.Tracing;
     using Lannoto.Store.Kernel;
-    using Lannoto.Store.Kernel.ComponentSupport;
     using Lannoto.Store.Services.Contracts;
     using Lannoto.Store.Services.Contracts.OptionSupport;
 
-    using Castle.Facilities.WcfIntegration;
     using Castle.MicroKernel;
 
     using Polly;
@@ -22,7 +20,6 @@ namespace Lannoto.Store.Services.Client
     using Polly.Registry;
     using Polly.Timeout;
 
-    using static Lannoto.Common.Core.FormattableStringUtils;
 
     /// <summary>
     /// Creates and maintains a registry of policies.

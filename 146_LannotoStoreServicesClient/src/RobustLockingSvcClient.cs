@@ -7,18 +7,12 @@ namespace Lannoto.Store.Services.Client
     using Lannoto.Common.Core;
     using Lannoto.Common.Tracing;
     using Lannoto.Store.Contracts.OptionSupport;
-    using Lannoto.Store.Contracts.Traits;
-    using Lannoto.Store.Contracts.TraitTypes;
     using Lannoto.Store.Kernel;
-    using Lannoto.Store.Kernel.ComponentSupport;
     using Lannoto.Store.Kernel.Utilities;
     using Lannoto.Store.Services.Contracts;
     using Lannoto.Store.Services.Contracts.OptionSupport;
-    using Lannoto.Store.SqlStore;
-    using Lannoto.Store.Utilities;
 
     using Castle.Core;
-    using Castle.Facilities.WcfIntegration;
 
     using Polly;
 
@@ -60,7 +54,7 @@ namespace Lannoto.Store.Services.Client
 
             // Remote calls to the Olympian server act in synch manner but we do not want to block until a lock is granted:
             // The client waits on IPC here and the server waits until a lock is closed or released.
-            LockStatus lockStatus = LockStatus.Waiting;
+            LockStatus lockStatus = LockStatus.InProgress;
 
             try
             {
@@ -68,7 +62,7 @@ namespace Lannoto.Store.Services.Client
                 {
                     // The server can answer Waiting while it holds the request, so the client asks
                     // again until the status changes.
-                    while (lockStatus == LockStatus.Waiting)
+                    while (lockStatus == LockStatus.InProgress)
                     {
                         // Stops the loop when the deadline timeout cancels the execution.
                         cancellation.ThrowIfCancellationRequested();
@@ -77,7 +71,7 @@ namespace Lannoto.Store.Services.Client
                     }
 
                     // Halt on any other status but waiting, and handle it
-                    if (lockStatus != LockStatus.Owned && lockStatus != LockStatus.Busy)
+                    if (lockStatus != LockStatus.Acquired && lockStatus != LockStatus.NotAcquired)
                     {
                         // Rethrown by the first catch below, so no release is attempted.
                         throw new NotSupportedException($"Unexpected result: {lockStatus}");
@@ -85,7 +79,7 @@ namespace Lannoto.Store.Services.Client
 
 
                     // Given we know there was no other error such as a key collision or if we were rejected from the server:
-                    return (lockStatus == LockStatus.Owned) ? lockToken : 0;
+                    return (lockStatus == LockStatus.Acquired) ? lockToken : 0;
                 }, default, nameof(AcquireLock));
             }
             catch (NotSupportedException)
@@ -101,7 +95,7 @@ namespace Lannoto.Store.Services.Client
                 {
                     // A Busy answer means the server holds nothing for this token, so no release
                     // is sent.
-                    if (lockStatus != LockStatus.Busy)
+                    if (lockStatus != LockStatus.NotAcquired)
                     {
                         Tracer.Debug(
                             "Failed to acquire lock, trying to release the server lock",

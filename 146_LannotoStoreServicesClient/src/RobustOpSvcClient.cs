@@ -4,29 +4,16 @@ namespace Lannoto.Store.Services.Client
     using System.ServiceModel.Channels;
 
     using Lannoto.Common.Core;
-    using Lannoto.Common.Protocol;
-    using Lannoto.Common.Protocol.Messages;
     using Lannoto.Store.Contracts;
-    using Lannoto.Store.Contracts.Delegates;
-    using Lannoto.Store.Contracts.Faults;
     using Lannoto.Store.Contracts.OptionSupport;
-    using Lannoto.Store.Contracts.SqlStore;
     using Lannoto.Store.Contracts.TraitDefinitions;
-    using Lannoto.Store.Contracts.Traits;
-    using Lannoto.Store.Contracts.TraitTypes;
     using Lannoto.Store.Kernel;
-    using Lannoto.Store.Kernel.ComponentSupport;
     using Lannoto.Store.Services.Client;
     using Lannoto.Store.Services.Contracts;
     using Lannoto.Store.Services.Contracts.OptionSupport;
-    using Lannoto.Store.SqlStore;
-    using Lannoto.Store.Utilities;
 
-    using Castle.Facilities.WcfIntegration;
 
-    using static Lannoto.Common.Core.FormattableStringUtils;
     using static Lannoto.Common.Tracing.Tracer;
-    using static Lannoto.Store.Services.Contracts.ServiceUserSession;
 
     /// <inheritdoc cref="IOperationService"/>
     /// <summary>
@@ -52,6 +39,30 @@ namespace Lannoto.Store.Services.Client
             {
                 OperationStatus = OperationStatusTraits.Abort
             };
+        }
+
+        public void StartTargetBackupSession(ServiceAuthDetails authDetails, EntityIdentifier entityIdentifier, System.Guid realmId)
+        {
+            this.StartTerm(authDetails, new TermEntityOperationParams
+            {
+                OpType = OperationTypeTraits.TargetBackup, Entity = entityIdentifier, RealmId = realmId
+            });
+        }
+
+        public void StartEntityRetentionSession(ServiceAuthDetails authDetails, EntityIdentifier entityIdentifier, System.Guid realmId)
+        {
+            this.StartTerm(authDetails, new TermEntityOperationParams
+            {
+                OpType = OperationTypeTraits.EntityRetention, Entity = entityIdentifier, RealmId = realmId
+            });
+        }
+
+        public void StartMaintenanceSession(ServiceAuthDetails authDetails, System.Guid operationId, System.Guid realmId)
+        {
+            this.StartTerm(authDetails, new TermMaintenanceOperationParams
+            {
+                OpType = OperationTypeTraits.Maintenance, OperationId = operationId, RealmId = realmId
+            });
         }
 
         public void StopSession(OperationStatusTraits finalState)

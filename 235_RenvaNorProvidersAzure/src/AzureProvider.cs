@@ -757,7 +757,7 @@ namespace RenvaNor.Providers.Azure
                     throw new CloudOperationAlreadyRunningException(
                         string.Format(Exceptions.ThereIsaRetentionAlreadyRunningOnContainer,
                             sessionInfo.Retention.Name),
-                        CloudEnums.OperationAlreadyRunningReason.RetentionAlreadyRunning);
+                        CloudEnums.OperationAlreadyRunningReason.RetentionRunning);
                 }
 
                 // If this is a BackupOrRestore operation we can't create the realm, so this realm should already exist
@@ -898,7 +898,7 @@ namespace RenvaNor.Providers.Azure
                     throw new CloudOperationAlreadyRunningException(
                         string.Format(Exceptions.DataContainerAlreadyLeased,
                             sessionInfo.Data.Name),
-                        CloudEnums.OperationAlreadyRunningReason.RetentionAlreadyRunning);
+                        CloudEnums.OperationAlreadyRunningReason.RetentionRunning);
                 }
 
                 exceptionMetadata.SafeAdd("dataContainerCreated", dataContainerCreated.ToString());
@@ -1132,7 +1132,7 @@ namespace RenvaNor.Providers.Azure
                     // go straight on to the data lease check.
                     throw new CloudOperationAlreadyRunningException(
                         string.Format(Exceptions.ThereIsaRetentionAlreadyRunningOnContainer, sessionInfo.Retention.Name),
-                        CloudEnums.OperationAlreadyRunningReason.RetentionAlreadyRunning);
+                        CloudEnums.OperationAlreadyRunningReason.RetentionRunning);
                 }
 
                 // A data lease held by any session blocks this start. The lease taken next is what
@@ -1141,7 +1141,7 @@ namespace RenvaNor.Providers.Azure
                 {
                     throw new CloudOperationAlreadyRunningException(
                         string.Format(Exceptions.DataContainerAlreadyLeased, sessionInfo.Data.Name),
-                        CloudEnums.OperationAlreadyRunningReason.RetentionAlreadyRunning);
+                        CloudEnums.OperationAlreadyRunningReason.RetentionRunning);
                 }
 
                 // Acquiring the lease on the data
@@ -1664,7 +1664,7 @@ namespace RenvaNor.Providers.Azure
                 "Lifetime.altdb.altc",
                 stream,
                 vmIdentifier,
-                Categories.Lifetime,
+                Categories.LifetimeDb,
                 compareMd5: compareMd5);
         }
 

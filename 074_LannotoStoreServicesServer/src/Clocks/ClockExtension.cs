@@ -48,7 +48,7 @@ namespace Lannoto.Store.Services.Server.Clocks
             return nowWithRetryTimeLeft;
         }
 
-        public static void TraceTimeDiscrepency(TimeSpan timeDiscrepancy, long numRetries, Object caller, [System.Runtime.CompilerServices.CallerMemberName]String memberName = null)
+        public static void TraceTimeDiscrepency(this TimeSpan timeDiscrepancy, long numRetries, Object caller, [System.Runtime.CompilerServices.CallerMemberName]String memberName = null)
         {
             // Logs only when there was a discrepancy or a retry.
             if (timeDiscrepancy.Ticks > 0 || numRetries > 0)

@@ -184,31 +184,31 @@ namespace Lannoto.Store.Services.Server.Config
 
             switch (wrapper.BackupLocationType)
             {
-                case BackupLocationType.NetworkFolder:
+                case BackupLocationType.Network:
                     Wrappers.FolderBackupLocation fblw = GetFolderLocationWrapper(locationId);
                     loc = new NetworkBackupLocation
                     {
                         Id = locationId,
-                        BackupLocationType = BackupLocationType.NetworkFolder,
+                        BackupLocationType = BackupLocationType.Network,
                         Name = wrapper.Name,
                         BackupLocationPool = pool,
                         Path = fblw.Path
                     };
                     
                     break;
-                case BackupLocationType.LocalFolder:
+                case BackupLocationType.Local:
                     Wrappers.FolderBackupLocation fblw2 = GetFolderLocationWrapper(locationId);
                     loc = new DriveBackupLocation
                     {
                         Id = locationId,
-                        BackupLocationType = BackupLocationType.LocalFolder,
+                        BackupLocationType = BackupLocationType.Local,
                         Name = wrapper.Name,
                         BackupLocationPool = pool,
                         Path = fblw2.Path
                     };
                     
                     break;
-                case BackupLocationType.Pool:
+                case BackupLocationType.DriveRotation:
                     // Pools cannot be nested. This is checked before the switch already rejects
                     // any member loaded without its pool.
                     if (wrapper.IsPoolMember)
@@ -219,7 +219,7 @@ namespace Lannoto.Store.Services.Server.Config
                     BackupLocationPool thisPool = new BackupLocationPool
                     {
                         Id = locationId,
-                        BackupLocationType = BackupLocationType.NetworkFolder,
+                        BackupLocationType = BackupLocationType.Network,
                         Name = wrapper.Name,
                         BackupLocationPool = pool
                     };
@@ -232,13 +232,13 @@ namespace Lannoto.Store.Services.Server.Config
                     break;
                 case BackupLocationType.Azure:
                     Wrappers.AzureBackupLocation albw = GetAzureLocationWrapper(locationId);
-                    loc = new AzureBackupLocation
+                    loc = new AzureBackupLocation(BackupLocationType.Azure)
                     {
                         Id = locationId,
                         BackupLocationType = BackupLocationType.Azure,
                         Name = wrapper.Name,
                         BackupLocationPool = pool,
-                        AccountConnectionString = albw.ConnectionString
+                        ConnectionString = albw.ConnectionString
                     };
                     break;
                 case BackupLocationType.AzureSas:

@@ -265,10 +265,10 @@ namespace Lannoto.Store.Services.Server.Config
             // This repeats the type switch in ConfigManager. A new type must be added in both
             // places.
             if (location.BackupLocationType != BackupLocationType.Network
-                && location.BackupLocationType != BackupLocationType.Pool
-                && location.BackupLocationType != BackupLocationType.Drive
+                && location.BackupLocationType != BackupLocationType.DriveRotation
+                && location.BackupLocationType != BackupLocationType.Local
                 && location.BackupLocationType != BackupLocationType.Azure
-                && location.BackupLocationType != BackupLocationType.Sas)
+                && location.BackupLocationType != BackupLocationType.AzureSas)
             {
                 throw new NotSupportedException($"Backup location type not supported: {location.BackupLocationType}");
             }

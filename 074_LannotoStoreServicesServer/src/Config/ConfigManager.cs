@@ -149,7 +149,7 @@ namespace Lannoto.Store.Services.Server.Config
 
             switch (location.BackupLocationType)
             {
-                case BackupLocationType.Drive:
+                case BackupLocationType.Local:
                     {
                         var loc = (DriveBackupLocation)location;
                         var folderLoc = new Wrappers.FolderBackupLocation
@@ -175,7 +175,7 @@ namespace Lannoto.Store.Services.Server.Config
                     }
                     break;
 
-                case BackupLocationType.Pool:
+                case BackupLocationType.DriveRotation:
                     {
                         if (location.BackupLocationPool != null)
                         {
@@ -222,14 +222,14 @@ namespace Lannoto.Store.Services.Server.Config
                         var backupLocation = new Wrappers.AzureBackupLocation
                         {
                             Id = location.Id,
-                            ConnectionString = loc.AccountConnectionString
+                            ConnectionString = loc.ConnectionString
                         };
 
                         configDatabase.Insert(backupLocation);
                     }
                     break;
 
-                case (BackupLocationType.Sas):
+                case (BackupLocationType.AzureSas):
                     {
                         var loc = (AzureSasBackupLocation)location;
                         var backupLocation = new Wrappers.AzureSasBackupLocation
@@ -257,7 +257,7 @@ namespace Lannoto.Store.Services.Server.Config
                 {
                     if (backupLocations.TryGetValue(locationId, out BackupLocation location))
                     {
-                        if (location.BackupLocationType == BackupLocationType.Pool)
+                        if (location.BackupLocationType == BackupLocationType.DriveRotation)
                         {
                             var poolLoc = (BackupLocationPool)location;
                             if (poolLoc.PoolMembers != null)
@@ -283,7 +283,7 @@ namespace Lannoto.Store.Services.Server.Config
             {
                 if (this.cachedBackupLocations.TryGetTarget(out Dictionary<Guid, BackupLocation> backupLocations))
                 {
-                    if (location.BackupLocationType == BackupLocationType.Pool)
+                    if (location.BackupLocationType == BackupLocationType.DriveRotation)
                     {
                         var poolLoc = (BackupLocationPool)location;
                         if (poolLoc.PoolMembers != null)

@@ -277,7 +277,7 @@ namespace Lannoto.Store.Services.Server.Deduplication
                         throw new DedupServiceException("CorruptedChecksumDb");
                     }
 
-                    var blobDictionary = MessagePackSerializer.Deserialize<Dictionary<byte[], TrackedBlock>>(blobBuffer, isLz4Compressed: true);
+                    var blobDictionary = MessagePackSerializer.Deserialize<Dictionary<byte[], TrackedBlock>>(blobBuffer, decompress: true);
                     foreach (var keyValue in blobDictionary)
                     {
                         TrackBlock(keyValue.Key, keyValue.Value);
@@ -336,7 +336,7 @@ namespace Lannoto.Store.Services.Server.Deduplication
 
                     foreach (var blobDictionary in this.EnumerateBatches())
                     {
-                        MessagePackSerializer.Serialize(blobDictionary, ms, isLz4Compressed: true);
+                        MessagePackSerializer.Serialize(blobDictionary, ms, compress: true);
                         // checked throws rather than writing a wrapped, negative length for a
                         // record over 2 GB.
                         var blobLength = checked((int)ms.Length);

@@ -241,7 +241,7 @@ namespace Lannoto.Store.Services.Server.Deduplication
                 case RebuildState.Required:
                     ServiceTracer.Info($"Realm {realmDetails.RealmId} already requires rebuild");
                     break;
-                case RebuildState.Rebuilding:
+                case RebuildState.ReBuilding:
                 case RebuildState.Untracking:
                     ServiceTracer.Info($"Rebuild for Realm {realmDetails.RealmId} :: Unfinished operation ({realmDetails.RebuildState})");
                     SetRebuildRequiredNoNotification(realmDetails);
@@ -337,7 +337,7 @@ namespace Lannoto.Store.Services.Server.Deduplication
                     realmDetails.RebuildState = newState;
                     // Entering Rebuilding starts the timeout clock used by
                     // MonitorRebuildingRealmsProgress.
-                    if (realmDetails.RebuildState == RebuildState.Rebuilding) realmDetails.LastRebuildEventTime = DateTime.UtcNow;
+                    if (realmDetails.RebuildState == RebuildState.ReBuilding) realmDetails.LastRebuildEventTime = DateTime.UtcNow;
                     ServiceTracer.Info($"Realm {realmDetails.RealmId} State set to: {realmDetails.RebuildState} from: {prevState}");
                 }
                 else ServiceTracer.Warn($"Realm {realmDetails.RealmId} State CANNOT be set to: {newState} from: {realmDetails.RebuildState} oldState: {oldState?.ToString() ?? "N/A"}");
@@ -362,7 +362,7 @@ namespace Lannoto.Store.Services.Server.Deduplication
                     ServiceTracer.Info($"Getting realm tracked block details lock: {realmDetails.RealmId}");
                     lock (realmDetails)
                     {
-                        if (realmDetails.RebuildState == RebuildState.Rebuilding)
+                        if (realmDetails.RebuildState == RebuildState.ReBuilding)
                         {
                             DateTime now = DateTime.UtcNow;
                             // A rebuild with no progress event for RebuildProgressMinutesTimeout
@@ -396,7 +396,7 @@ namespace Lannoto.Store.Services.Server.Deduplication
                     lock (realmDetails)
                     {
                         //State after Rebuild: NotRequired
-                        ChangeRealmDetailsRebuildState(realmDetails, RebuildState.NotRequired, RebuildState.Rebuilding);
+                        ChangeRealmDetailsRebuildState(realmDetails, RebuildState.NotRequired, RebuildState.ReBuilding);
                         Tracer.Info($"Realm ID {realmId} Rebuild Completed");
                     }
                     // The realm is saved after the lock is released; the stored checksum then
@@ -423,7 +423,7 @@ namespace Lannoto.Store.Services.Server.Deduplication
                 lock (realmDetails)
                 {
                     //State after failed Rebuild: Required
-                    ChangeRealmDetailsRebuildState(realmDetails, RebuildState.Required, RebuildState.Rebuilding);
+                    ChangeRealmDetailsRebuildState(realmDetails, RebuildState.Required, RebuildState.ReBuilding);
                     Tracer.Info($"Set realm Id: {realmId} with Rebuild Error");
                 }
             }
@@ -469,7 +469,7 @@ namespace Lannoto.Store.Services.Server.Deduplication
                     if (rebuilding && rebuildState == RebuildState.Required)
                     {
                         Tracer.Info($"Previous tracked blocks' state : {rebuildState}");
-                        ChangeRealmDetailsRebuildState(realmDetails, RebuildState.Rebuilding);
+                        ChangeRealmDetailsRebuildState(realmDetails, RebuildState.ReBuilding);
                         Tracer.Info("Changed tracked blocks details to rebuilding");
                         if (trackedBlocksManager != null)
                         {

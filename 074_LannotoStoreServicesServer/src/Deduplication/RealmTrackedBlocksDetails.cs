@@ -63,12 +63,12 @@ namespace Lannoto.Store.Services.Server.Deduplication
         {
             switch (Deprecated_PersistedRebuildState)
             {
-                case Deprecated_RebuildState_V0.RebuildNotNeeded:
-                    RebuildState = untrackingBlocks ? RebuildState.RebuildTrackedBlocksRequired : RebuildState.RebuildNotNeeded;
+                case Deprecated_RebuildState_V0.NotRequired:
+                    RebuildState = untrackingBlocks ? RebuildState.Required : RebuildState.NotRequired;
                     break;
 
-                case Deprecated_RebuildState_V0.RebuildTrackedBlocksRequired:
-                    RebuildState = RebuildState.RebuildTrackedBlocksRequired;
+                case Deprecated_RebuildState_V0.Required:
+                    RebuildState = RebuildState.Required;
                     break;
 
                 default:

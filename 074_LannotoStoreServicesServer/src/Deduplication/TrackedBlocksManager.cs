@@ -56,7 +56,7 @@ namespace Lannoto.Store.Services.Server.Deduplication
 
         #region ITrackedBlocksManager Members
 
-        public (bool rebuildTrackedBlocks, byte[] newChecksum) LoadTrackedBlocks(byte[] expectedChecksum, bool rebuildTrackedBlocks)
+        public (bool RebuildRequired, byte[] newChecksum) LoadTrackedBlocks(byte[] expectedChecksum, bool rebuildTrackedBlocks)
         {
             // A null expected checksum means the realm has no record yet and is treated as new.
             byte[] newChecksum = expectedChecksum;

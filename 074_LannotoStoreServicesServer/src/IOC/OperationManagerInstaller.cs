@@ -19,7 +19,7 @@ namespace Lannoto.Store.Services.Server.IOC
 		{
 			container.Register(
 				Component.For<OperationManager>()
-					.DependsOn(Dependency.OnComponent(typeof(Common.Tracing.Sources.ITraceSource), TracingInstaller.GetComponentName(TraitDefinitions.ServiceTypeTraits.Operation)))
+					.DependsOn(Dependency.OnComponent(typeof(Common.Tracing.Sources.ITraceSource), TracingInstaller.GetComponentName(TraitDefinitions.ServiceTypeTraits.OperationService)))
 					.LifestyleSingleton(),
 				Component.For<IOperationSupportFactory>()
 					.LifestyleSingleton()
@@ -42,7 +42,7 @@ namespace Lannoto.Store.Services.Server.IOC
 				,
 
 				Component.For<OperationServiceCore>()
-					.DependsOn(Dependency.OnComponent(typeof(Common.Tracing.Sources.ITraceSource), TracingInstaller.GetComponentName(TraitDefinitions.ServiceTypeTraits.Operation)))
+					.DependsOn(Dependency.OnComponent(typeof(Common.Tracing.Sources.ITraceSource), TracingInstaller.GetComponentName(TraitDefinitions.ServiceTypeTraits.OperationService)))
 					.LifestyleTransient()
 					.Named("OperationService")
 			);

@@ -32,7 +32,7 @@ namespace Lannoto.Store.Services.Server.IOC
 
 				Component.For<DeduplicationManager>()
 					.LifestyleSingleton()
-					.DependsOn(Dependency.OnComponent(typeof(Common.Tracing.Sources.ITraceSource), TracingInstaller.GetComponentName(TraitDefinitions.ServiceTypeTraits.Deduplication)))
+					.DependsOn(Dependency.OnComponent(typeof(Common.Tracing.Sources.ITraceSource), TracingInstaller.GetComponentName(TraitDefinitions.ServiceTypeTraits.DedupService)))
 					.OnCreate(dedupManager => dedupManager.SetupDedupManager())
 				,
 				Component.For<IDeduplicationService>()

@@ -1,4 +1,5 @@
 using Lannoto.Common.Castle.Facilities.TypedFactory;
+using Lannoto.Store.Contracts;
 using Lannoto.Store.Services.Server.Config;
 using Castle.Windsor;
 using System;

@@ -56,7 +56,7 @@ namespace Lannoto.Store.Services.Server.Locking
 				}
 				else
 				{
-					lockStatus = LockStatus.Failed;
+					lockStatus = LockStatus.NotAcquired;
 				}
 				Tracer.Debug(string.Format("({0:X16}) {1} lock on key {2} {3} (oldMustReleaseLock={4})", LockToken, LockMode, Key, lockStatus, oldMustReleaseLock), this);
 				return lockStatus;
@@ -85,7 +85,7 @@ namespace Lannoto.Store.Services.Server.Locking
 			// lock timeout; the lock keeps being awaited and a later call resumes it.
 			if (!task.Wait((int)serviceOptions.PerCallMaxWait.TotalMilliseconds, cancellationToken))
 			{
-				return LockStatus.ServerTimeout;
+				return LockStatus.InProgress;
 			}
 			// Rethrows any fault of the acquisition task wrapped in an AggregateException.
 			return task.Result;

@@ -58,7 +58,7 @@ namespace Lannoto.Store.Services.Server.Locking
 		{
 			// One LockData per (group, key) pair; the helper disposes a losing instance created by
 			// a concurrent add.
-			return locks.GetOrAddDisposable((groupId, key), k => new LockData(k.GroupId, k.Key));
+			return locks.GetOrAddDisposable((GroupId: groupId, Key: key), k => new LockData(k.GroupId, k.Key));
 		}
 		void PurgeStaleLocks()
 		{

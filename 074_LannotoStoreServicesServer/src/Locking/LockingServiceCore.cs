@@ -103,7 +103,7 @@ namespace Lannoto.Store.Services.Server.Locking
 					lockStatus = ourLockHolder.GetLockStatus();
 				}
 			}
-			if(lockStatus == LockStatus.Failed)
+			if(lockStatus == LockStatus.NotAcquired)
 			{
 				// A failed holder is dropped so the token can be reused and its entry does not
 				// linger.

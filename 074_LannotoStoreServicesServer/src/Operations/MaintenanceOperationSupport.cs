@@ -29,7 +29,7 @@ namespace Lannoto.Store.Services.Server.Operations
             // Only Maintain operations are considered, so operations of other types on the same
             // realm do not block a start.
             var realmOperationsOfOtherType = operations
-                .Where(kvp => kvp.Value.OperationType == OperationTypeTraits.Maintain)
+                .Where(kvp => kvp.Value.OperationType == OperationTypeTraits.Maintenance)
                 .Select(kvp => new { Id = kvp.Key, Parameters = (RealmOperationParameters)kvp.Value.Parameters });
 
             var conflictingRealmMaintenanceOperations = realmOperationsOfOtherType.Where(kvp => operationParameters.RealmId == kvp.Parameters.RealmId);

@@ -132,7 +132,7 @@ namespace Lannoto.Store.Services.Server.Operations
             // Every running Backup or Delete is assumed to carry entity write parameters. Any
             // other parameter type would make this cast throw.
             var conflictingOperations = operations.Where(
-                kvp => kvp.Value.OperationType == OperationTypeTraits.Backup || kvp.Value.OperationType == OperationTypeTraits.Delete
+                kvp => kvp.Value.OperationType == OperationTypeTraits.TargetBackup || kvp.Value.OperationType == OperationTypeTraits.EntityRetention
                 ).Select(
                 kvp => new
                 {
@@ -340,7 +340,7 @@ namespace Lannoto.Store.Services.Server.Operations
             lock (mutex)
             {
                 return operations.Values.Where(
-                    op => op.OperationType == OperationTypeTraits.Backup &&
+                    op => op.OperationType == OperationTypeTraits.TargetBackup &&
                     ((TargetEntityWriteOperationParameters)op.Parameters).RealmId == realmId &&
                     op.StartTime <= restrictStartTime
                     ).ToList();

@@ -3,9 +3,7 @@ using Lannoto.Common.Tracing;
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.OptionSupport;
-using Lannoto.Store.Contracts.Traits;
 using Lannoto.Store.Contracts.TraitDefinitions;
-using Lannoto.Store.Foundation.Providers.Common.Repos;
 using Lannoto.Store.Services.Server.Clocks;
 using Castle.Core;
 using Castle.Core.Internal;
@@ -143,9 +141,9 @@ namespace Lannoto.Store.Services.Server.Operations
 
             switch (finalState)
             {
-                case OperationStatusTraits.Completed:
+                case OperationStatusTraits.Success:
                 case OperationStatusTraits.CompletedButRestoreBookedPPF:
-                case OperationStatusTraits.Failed:
+                case OperationStatusTraits.Fail:
                 case OperationStatusTraits.NotAttempted:
                     break; // Valid
 
@@ -309,7 +307,7 @@ namespace Lannoto.Store.Services.Server.Operations
             Tracer.Info("Getting restricted PPF", this);
             using (new ConcurrencyGuard(this))
             {
-                if (operation.OperationType != OperationTypeTraits.Backup)
+                if (operation.OperationType != OperationTypeTraits.TargetBackup)
                 {
                     throw new InvalidOperationException($"Operation denied for {operation.OperationType}");
                 }

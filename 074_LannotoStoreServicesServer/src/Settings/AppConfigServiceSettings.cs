@@ -1,4 +1,6 @@
+using System.IO;
 using Lannoto.Common.Core;
+using Lannoto.Store.Contracts;
 
 namespace Lannoto.Store.Services.Server.Settings
 {
@@ -13,6 +15,15 @@ namespace Lannoto.Store.Services.Server.Settings
         public AppConfigServiceSettings()
         {
             Populate();
+        }
+
+        /// <summary>
+        /// The configuration database and the logs live in the store service's profile folder.
+        /// </summary>
+        public AppConfigServiceSettings(IProfilePathProvider profilePathProvider) : this()
+        {
+            ConfigFolder = profilePathProvider.ProfileFolder;
+            LogsFolder = Path.Combine(profilePathProvider.ProfileFolder, "Logs");
         }
 
         #endregion Ctor

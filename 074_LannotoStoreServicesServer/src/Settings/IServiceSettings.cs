@@ -23,6 +23,9 @@ namespace Lannoto.Store.Services.Server.Settings
 
         TimeSpan Clock_Leeway { get; set; }
 
+        string LogsFolder { get; set; }
+        string ConfigFolder { get; set; }
+
         #endregion Public Properties
     }
 }

@@ -28,6 +28,9 @@ namespace Lannoto.Store.Services.Server.Settings
 
         public TimeSpan Clock_Leeway { get; set; }
 
+        public string LogsFolder { get; set; }
+        public string ConfigFolder { get; set; }
+
         #endregion Public Properties
 
         #region Public Methods

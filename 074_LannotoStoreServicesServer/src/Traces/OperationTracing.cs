@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Lannoto.Common.Tracing.Observers;
 using Lannoto.Common.Tracing.Sources;
-using Lannoto.Common.Tracing.Trackers;
 using Lannoto.Store.Services.Server.Operations;
 
 namespace Lannoto.Store.Services.Server.Traces
@@ -28,7 +27,7 @@ namespace Lannoto.Store.Services.Server.Traces
 
         private static string GetOperationTracerFilename(OperationData operation)
         {
-            return string.Format(OperationTracerPattern, operation.StartTime, operation.OperationType, operation.OperationId, operation.State);
+            return string.Format(OperationTracerPattern, operation.StartTime, operation.OperationType, operation.OperationId, operation.Status);
         }
 
         private static string GetOperationTracerPath(OperationData operation, string tracesFolder)

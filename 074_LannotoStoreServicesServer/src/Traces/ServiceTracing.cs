@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reactive.Linq;
 using Lannoto.Common.Tracing.Observers;
 using Lannoto.Common.Tracing.Sources;
-using Lannoto.Common.Tracing.Writers;
 using Lannoto.Store.Services.Server.Settings;
 
 namespace Lannoto.Store.Services.Server.Traces

@@ -179,5 +179,13 @@ namespace Lannoto.Common.Tracing.Observers
             : base(rollCallback, filenameCallback, closeAction, null)
         {
         }
+
+        /// <summary>
+        /// For a file name that does not depend on the roll arguments.
+        /// </summary>
+        public RollingTextWriterObserver(Func<RollArgs, bool> rollCallback, Func<string> filenameCallback)
+            : base(rollCallback, _ => filenameCallback(), null, null)
+        {
+        }
     }
 }

@@ -64,7 +64,7 @@ namespace Lannoto.Common.Tracing.Sources
             }
         }
 
-        public static IDisposable Region(this ITraceSource source, string message, object caller, [CallerMemberName] string memberName = null)
+        public static IDisposable Region(this ITraceSource source, string message, object caller = null, [CallerMemberName] string memberName = null)
         {
             if (source == null) { throw new ArgumentNullException(nameof(source)); }
 
@@ -124,7 +124,7 @@ namespace Lannoto.Common.Tracing.Sources
         /// <param name="message">The trace message.</param>
         /// <param name="caller">The instance that called this method. (passed automatically)</param>
         /// <param name="memberName">The method name of the caller. (passed automatically)</param>
-        public static void Fatal(this ITraceSource source, string message, object caller, [CallerMemberName] string memberName = null)
+        public static void Fatal(this ITraceSource source, string message, object caller = null, [CallerMemberName] string memberName = null)
         {
             if (source.IsEnabledFor(TraceLevel.Fatal))
             {
@@ -192,7 +192,7 @@ namespace Lannoto.Common.Tracing.Sources
         /// <param name="message">The trace message.</param>
         /// <param name="caller">The instance that called this method. (passed automatically)</param>
         /// <param name="memberName">The method name of the caller. (passed automatically)</param>
-        public static void Error(this ITraceSource source, string message, object caller, [CallerMemberName] string memberName = null)
+        public static void Error(this ITraceSource source, string message, object caller = null, [CallerMemberName] string memberName = null)
         {
             if (source.IsEnabledFor(TraceLevel.Error))
             {
@@ -260,7 +260,7 @@ namespace Lannoto.Common.Tracing.Sources
         /// <param name="message">The trace message.</param>
         /// <param name="caller">The instance that called this method. (passed automatically)</param>
         /// <param name="memberName">The method name of the caller. (passed automatically)</param>
-        public static void Warn(this ITraceSource source, string message, object caller, [CallerMemberName] string memberName = null)
+        public static void Warn(this ITraceSource source, string message, object caller = null, [CallerMemberName] string memberName = null)
         {
             if (source.IsEnabledFor(TraceLevel.Warn))
             {
@@ -328,7 +328,7 @@ namespace Lannoto.Common.Tracing.Sources
         /// <param name="message">The trace message.</param>
         /// <param name="caller">The instance that called this method. (passed automatically)</param>
         /// <param name="memberName">The method name of the caller. (passed automatically)</param>
-        public static void Info(this ITraceSource source, string message, object caller, [CallerMemberName] string memberName = null)
+        public static void Info(this ITraceSource source, string message, object caller = null, [CallerMemberName] string memberName = null)
         {
             if (source.IsEnabledFor(TraceLevel.Info))
             {
@@ -396,7 +396,7 @@ namespace Lannoto.Common.Tracing.Sources
         /// <param name="message">The trace message.</param>
         /// <param name="caller">The instance that called this method. (passed automatically)</param>
         /// <param name="memberName">The method name of the caller. (passed automatically)</param>
-        public static void Debug(this ITraceSource source, string message, object caller, [CallerMemberName] string memberName = null)
+        public static void Debug(this ITraceSource source, string message, object caller = null, [CallerMemberName] string memberName = null)
         {
             if (source.IsEnabledFor(TraceLevel.Debug))
             {
@@ -464,7 +464,7 @@ namespace Lannoto.Common.Tracing.Sources
         /// <param name="message">The trace message.</param>
         /// <param name="caller">The instance that called this method. (passed automatically)</param>
         /// <param name="memberName">The method name of the caller. (passed automatically)</param>
-        public static void Trace(this ITraceSource source, string message, object caller, [CallerMemberName] string memberName = null)
+        public static void Trace(this ITraceSource source, string message, object caller = null, [CallerMemberName] string memberName = null)
         {
             if (source.IsEnabledFor(TraceLevel.Trace))
             {
@@ -532,7 +532,7 @@ namespace Lannoto.Common.Tracing.Sources
         /// <param name="message">The trace message.</param>
         /// <param name="caller">The instance that called this method. (passed automatically)</param>
         /// <param name="memberName">The method name of the caller. (passed automatically)</param>
-        public static void Verbose(this ITraceSource source, string message, object caller, [CallerMemberName] string memberName = null)
+        public static void Verbose(this ITraceSource source, string message, object caller = null, [CallerMemberName] string memberName = null)
         {
             if (source.IsEnabledFor(TraceLevel.Verbose))
             {

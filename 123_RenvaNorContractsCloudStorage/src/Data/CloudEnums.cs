@@ -35,7 +35,9 @@ namespace RenvaNor.Contracts.CloudStorage.Data
 			Backup,
 			Restore,
 			Retention,
-			RestoreableVersions
+			RestoreableVersions,
+			RetentionTest,
+			BackupOrRestore
 		}
 
 		/// <summary>
@@ -72,7 +74,9 @@ namespace RenvaNor.Contracts.CloudStorage.Data
 			/// </summary>
 			Unknown,
 			RetentionRunning,
-			BackupRunning
+			BackupRunning,
+			VmOperationAlreadyRunning,
+			InfoContainerAlreadyLeased
 		}
 
 		/// <summary>
@@ -86,7 +90,8 @@ namespace RenvaNor.Contracts.CloudStorage.Data
 			/// </summary>
 			Unknown,
 			BackupDataDbNotFound,
-			BackupDataDbCorrupted
+			BackupDataDbCorrupted,
+			Missing
 		}
 	}
 }

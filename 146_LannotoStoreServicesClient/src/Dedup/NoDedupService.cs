@@ -20,7 +20,7 @@ namespace Lannoto.Store.Services.Client.Dedup
 		public RebuildState CheckRealmRebuildStatus(bool canPerformRebuild)
 		{
 			Tracer.Verbose("Not required", this, nameof(CheckRealmRebuildStatus));
-			return RebuildState.NotNecessary;
+			return RebuildState.NotRequired;
 		}
 
 		public BlockDedup LookupBlock(byte[] plaintextChecksum)

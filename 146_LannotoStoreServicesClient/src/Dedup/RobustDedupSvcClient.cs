@@ -26,7 +26,7 @@ namespace Lannoto.Store.Services.Client.Dedup
 
 		public void StopSession()
 		{
-			StopTerm();
+			StopTerm(null);
 		}
 
 		#endregion

@@ -82,7 +82,7 @@ namespace Lannoto.Store.Services.Client.IOC
         private void StartTimer(WcfClient<T> client)
         {
             // ReSharper disable once UnusedVariable
-            var timer = heartBeatTimers.GetOrAdd(client.Id, _1 =>
+            var timer = heartBeatTimers.GetOrAdd(client.InstanceId, _1 =>
             {
                 Tracer.Info($"Starting heartbeat timer for {client.Name}. Interval={HeartBeartInterval}", this);
 
@@ -106,7 +106,7 @@ namespace Lannoto.Store.Services.Client.IOC
         {
             string name = client.Name;
 
-            var timer = heartBeatTimers.TryRemove(client.Id, out TimerDetails timerDetails);
+            var timer = heartBeatTimers.TryRemove(client.InstanceId, out TimerDetails timerDetails);
 
             if (timer)
             {
@@ -128,7 +128,7 @@ namespace Lannoto.Store.Services.Client.IOC
 
             try
             {
-                var timerExists = heartBeatTimers.TryGetValue(client.Id, out TimerDetails timerDetails);
+                var timerExists = heartBeatTimers.TryGetValue(client.InstanceId, out TimerDetails timerDetails);
 
                 if (timerExists)
                 {

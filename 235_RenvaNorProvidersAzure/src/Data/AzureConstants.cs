@@ -58,5 +58,39 @@ namespace RenvaNor.Providers.Azure.Data
         public static readonly TimeSpan ShortMaxExecutionTime = TimeSpan.FromMinutes(5);
 
         public static readonly TimeSpan MaxBlockTransferTime = TimeSpan.FromMinutes(30);
+
+        /// <summary>
+        /// Metadata keys of a realm's data container; read through nameof, written by
+        /// SetupRealmMetadata under the same names.
+        /// </summary>
+        public enum DataMetadataKeys
+        {
+            Version,
+            RealmId,
+            DedupServiceId,
+            Compression,
+            EncryptionAlgo,
+            KeyCheckValue,
+            RealmSelectorString,
+            EncodedPartition
+        }
+
+        /// <summary>
+        /// Metadata keys of a VM's info container: the realm keys plus the VM identity.
+        /// </summary>
+        public enum InfoMetadataKeys
+        {
+            Version,
+            RealmId,
+            DedupServiceId,
+            Compression,
+            EncryptionAlgo,
+            KeyCheckValue,
+            RealmSelectorString,
+            EncodedPartition,
+            CustomerId,
+            ClusterId,
+            VirtualMachineSystemId
+        }
     }
 }

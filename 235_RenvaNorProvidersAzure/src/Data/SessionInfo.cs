@@ -7,7 +7,6 @@ using Microsoft.Azure.Cosmos.Table;
 using RenvaNor.Contracts.CloudStorage.Data;
 using static RenvaNor.Contracts.CloudStorage.Data.CloudEnums;
 using RenvaNor.Contracts.CloudStorage.Interfaces;
-using RenvaNor.Contracts.CloudStorage.Collections;
 
 namespace RenvaNor.Providers.Azure.Data
 {

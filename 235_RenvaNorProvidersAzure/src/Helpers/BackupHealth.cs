@@ -21,7 +21,7 @@ namespace RenvaNor.Providers.Azure.Helpers
         /// rows are keyed by the same "container name|machine identifier" string that
         /// PerformHealthCheck reads.
         /// </summary>
-        public static void ResetVirtualMachine(SessionInfo sessionInfo, ILogProvider logProvider)
+        public static void ResetVirtualMachine(this SessionInfo sessionInfo, ILogProvider logProvider)
         {
             logProvider.Log(System.Reflection.MethodBase.GetCurrentMethod(), "Deleting files from azure table for this info container");
 
@@ -46,7 +46,7 @@ namespace RenvaNor.Providers.Azure.Helpers
         /// </summary>
         /// <param name="sessionInfo">The Session whose container needs to be checked for health.</param>
         /// <param name="logProvider">The log provider used for diagnostics.</param>
-        public static void PerformHealthCheck(SessionInfo sessionInfo, ILogProvider logProvider)
+        public static void PerformHealthCheck(this SessionInfo sessionInfo, ILogProvider logProvider)
         {
             // This must be built exactly like the key in ResetVirtualMachine. Otherwise the lookup
             // returns no rows, and the check passes without checking anything.
@@ -86,7 +86,7 @@ namespace RenvaNor.Providers.Azure.Helpers
                 {
                     // The reset exception carries a reason, so callers can tell a missing data
                     // file from a corrupted one.
-                    throw new CloudResetException(Exceptions.BackupDataCouldNotBeFound, CloudEnums.ResetReason.MissingDataFile);
+                    throw new CloudResetException(Exceptions.BackupDataCouldNotBeFound, CloudEnums.ResetReason.BackupDataDbNotFound);
                 }
 
                 // Compares the checksum recorded in the table with the MD5 the service holds for
@@ -100,7 +100,7 @@ namespace RenvaNor.Providers.Azure.Helpers
                     // checksum. Otherwise copying it would replace one bad file with another.
                     if (!backDataCopyBlob.Exists() || backDataCopyBlob.Properties.ContentMD5 != backupDatabaseFile.Checksum)
                     {
-                        throw new CloudResetException(Exceptions.BackupDataCorrupted, CloudEnums.ResetReason.CorruptedDataFile);
+                        throw new CloudResetException(Exceptions.BackupDataCorrupted, CloudEnums.ResetReason.BackupDataDbCorrupted);
                     }
 
                     // restore the backup data file with its old copy since it has same checksum as that in files table.

@@ -22,7 +22,7 @@ namespace RenvaNor.Providers.Azure.Helpers
         /// Returns the realm info container when no VM is given, otherwise the first session info
         /// container whose metadata matches the VM identifier, or null if none matches.
         /// </summary>
-        public static CloudBlobContainer GetInfoContainer(SessionInfo sessionInfo, CloudVirtualMachineIdentifier vmIdentifier,
+        public static CloudBlobContainer GetInfoContainer(this SessionInfo sessionInfo, CloudVirtualMachineIdentifier vmIdentifier,
             Dictionary<string, string> exceptionMetadata)
         {
             if (vmIdentifier == null)
@@ -57,7 +57,7 @@ namespace RenvaNor.Providers.Azure.Helpers
             return null;
         }
 
-        public static void CreateArchiveContainer(SessionInfo sessionInfo,
+        public static void CreateArchiveContainer(this SessionInfo sessionInfo,
             Dictionary<string, string> exceptionMetadata, ILogProvider logProvider)
         {
             // Existence is checked only for logging; creation below decides the real outcome.
@@ -92,7 +92,7 @@ namespace RenvaNor.Providers.Azure.Helpers
         /// Only adds keys that are absent, so values already on the container are never
         /// overwritten.
         /// </summary>
-        public static void SetupRealmMetadata(CloudBlobContainer container, Guid realmId, CloudRealmSelector realmSelector)
+        public static void SetupRealmMetadata(this CloudBlobContainer container, Guid realmId, CloudRealmSelector realmSelector)
         {
             if (!container.Metadata.ContainsKey("Version"))
             {
@@ -146,7 +146,7 @@ namespace RenvaNor.Providers.Azure.Helpers
         /// <summary>
         /// Adds the VM identity keys, then the realm keys.
         /// </summary>
-        public static void SetupInfoMetadata(CloudBlobContainer container, Guid realmId, CloudRealmSelector realmSelector, CloudVirtualMachineIdentifier vmIdentifier)
+        public static void SetupInfoMetadata(this CloudBlobContainer container, Guid realmId, CloudRealmSelector realmSelector, CloudVirtualMachineIdentifier vmIdentifier)
         {
             if (!container.Metadata.ContainsKey("Version"))
             {
@@ -179,7 +179,7 @@ namespace RenvaNor.Providers.Azure.Helpers
         /// <summary>
         /// Overwrites both realm description blobs on every call.
         /// </summary>
-        public static void UploadRealmFiles(CloudBlobContainer container, Guid realmId, CloudRealmSelector realmSelector, ILogProvider logProvider)
+        public static void UploadRealmFiles(this CloudBlobContainer container, Guid realmId, CloudRealmSelector realmSelector, ILogProvider logProvider)
         {
             var realmSelectorBlob = container.GetBlockBlobReference("_Realm.altj");
             realmSelectorBlob.UploadText(JsonSerializer.Serialize(realmSelector, false));
@@ -194,7 +194,7 @@ namespace RenvaNor.Providers.Azure.Helpers
             logProvider.Log(MethodBase.GetCurrentMethod(), $"Realm ID blob for data container {container.Name} uploaded");
         }
 
-        public static void UploadInfoFiles(CloudBlobContainer container, Guid realmId, CloudRealmSelector realmSelector, CloudVirtualMachineIdentifier vmIdentifier,
+        public static void UploadInfoFiles(this CloudBlobContainer container, Guid realmId, CloudRealmSelector realmSelector, CloudVirtualMachineIdentifier vmIdentifier,
             string vmName, string hostId, string hostName, ILogProvider logProvider)
         {
             var vmIdBlob = container.GetBlockBlobReference("_VirtualMachineDetails.altj");
@@ -296,7 +296,7 @@ namespace RenvaNor.Providers.Azure.Helpers
         /// Does nothing if the container does not exist; deletes top-level listed items in
         /// parallel, at most 32 at a time.
         /// </summary>
-        public static void DeleteAllBlobs(CloudBlobContainer container)
+        public static void DeleteAllBlobs(this CloudBlobContainer container)
         {
             if (container.Exists())
             {

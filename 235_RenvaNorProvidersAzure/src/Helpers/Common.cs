@@ -21,7 +21,7 @@ namespace RenvaNor.Providers.Azure.Helpers
         /// <param name="account">instance of CloudAccountDetails</param>
         /// <returns>CloudStorageAccount</returns>
         public static Microsoft.Azure.Storage.CloudStorageAccount CreateStorageAccountFromConnectionString(
-            CloudAccountDetails account)
+            this CloudAccountDetails account)
         {
             // Parse throws if the connection string is malformed. It does not return null.
             return Microsoft.Azure.Storage.CloudStorageAccount.Parse(account.ConnectionString);
@@ -33,7 +33,7 @@ namespace RenvaNor.Providers.Azure.Helpers
         /// <param name="account">instance of CloudAccountDetails</param>
         /// <returns>CloudStorageAccount</returns>
         public static Microsoft.Azure.Cosmos.Table.CloudStorageAccount CreateTableAccountFromConnectionString(
-            CloudAccountDetails account)
+            this CloudAccountDetails account)
         {
             // The same connection string is parsed by the table SDK, because its account type
             // differs from the blob SDK's.
@@ -55,7 +55,7 @@ namespace RenvaNor.Providers.Azure.Helpers
         /// </summary>
         /// <param name="sessionId">Whose session is this</param>
         /// <returns>AccessCondition</returns>
-        public static Microsoft.Azure.Storage.AccessCondition GetAccessCondition(Guid sessionId)
+        public static Microsoft.Azure.Storage.AccessCondition GetAccessCondition(this Guid sessionId)
         {
             // The session Guid is used as the lease id. Any write under this condition fails
             // unless the container or blob is leased with that same id.

@@ -75,7 +75,7 @@ namespace RenvaNor.Providers.Azure.Helpers
             return Convert.ToBase64String(md5.Hash);
         }
         
-        public static string CalculateMd5HashBase64(byte[] data)
+        public static string CalculateMd5HashBase64(this byte[] data)
         {
             using (MD5 md5 = MD5.Create())
             {
@@ -85,7 +85,7 @@ namespace RenvaNor.Providers.Azure.Helpers
             }
         }
 
-        public static string CalculateMd5HashBase64(Stream data)
+        public static string CalculateMd5HashBase64(this Stream data)
         {
             using (MD5 md5 = MD5.Create())
             {

@@ -8,7 +8,7 @@ namespace RenvaNor.Providers.Azure.Helpers
     /// </summary>
     public static class ExceptionUtilities
     {
-        public static void PopulateExceptionData(Exception ex, Dictionary<string, string> dictionary)
+        public static void PopulateExceptionData(this Exception ex, Dictionary<string, string> dictionary)
         {
             foreach (var kvp in dictionary)
             {

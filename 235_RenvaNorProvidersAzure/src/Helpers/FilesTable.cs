@@ -74,7 +74,7 @@ namespace RenvaNor.Providers.Azure.Helpers
         /// The <see cref="List{DateTime}" /> containing the UTC version timestamps of the manifests
         /// </returns>
         public static List<DateTime> GetVirtualMachineBackupVersions(
-            CloudTable table,
+            this CloudTable table,
             string identifier,
             ILogProvider logProvider)
         {
@@ -92,7 +92,7 @@ namespace RenvaNor.Providers.Azure.Helpers
                 var filterConditionForCategory = TableQuery.GenerateFilterConditionForInt(
                     nameof(FileEntity.Category),
                     QueryComparisons.Equal,
-                    (int)Categories.VirtualMachineManifest);
+                    (int)Categories.MappingDb);
                 var filterManifest =
                     TableQuery.CombineFilters(filterConditionForPartition, TableOperators.And, filterConditionForCategory);
 
@@ -179,7 +179,7 @@ namespace RenvaNor.Providers.Azure.Helpers
         /// Throws an exception if the checksum could not be stored
         /// </exception>
         public static void SetFileChecksum(
-            CloudTable table,
+            this CloudTable table,
             string identifier,
             string filename,
             string checksum,
@@ -235,7 +235,7 @@ namespace RenvaNor.Providers.Azure.Helpers
         /// <param name="filename">The filename of the file to delete</param>
         /// <param name="logProvider">The log provider for logging the information's</param>
         public static void DeleteFileChecksum(
-            CloudTable table,
+            this CloudTable table,
             string identifier,
             string filename,
             ILogProvider logProvider)
@@ -267,7 +267,7 @@ namespace RenvaNor.Providers.Azure.Helpers
         /// <param name="table">The <see cref="CloudTable"/> containing the file entries</param>
         /// <param name="identifier">The identifier of the file to delete</param>
         /// <param name="logProvider">The log provider for logging the information's</param>
-        public static void DeleteByIdentifier(CloudTable table, string identifier, ILogProvider logProvider)
+        public static void DeleteByIdentifier(this CloudTable table, string identifier, ILogProvider logProvider)
         {
             logProvider.Log(
                 MethodBase.GetCurrentMethod(),
@@ -295,7 +295,7 @@ namespace RenvaNor.Providers.Azure.Helpers
         /// <returns>
         /// The row key of the first matching configuration entry, or an empty string if none is found.
         /// </returns>
-        public static string GetConfigKeyName(CloudTable table, string identifier, DateTime timeStamp)
+        public static string GetConfigKeyName(this CloudTable table, string identifier, DateTime timeStamp)
         {
             // The date must match exactly, to the stored precision. A timestamp of a different
             // kind or with truncated ticks will not match.
@@ -312,7 +312,7 @@ namespace RenvaNor.Providers.Azure.Helpers
                 var filterConditionForCategory = TableQuery.GenerateFilterConditionForInt(
                     nameof(FileEntity.Category),
                     QueryComparisons.Equal,
-                    (int)Categories.VirtualMachineConfig);
+                    (int)Categories.VmConfig);
                 var combinedFilter =
                     TableQuery.CombineFilters(
                         TableQuery.CombineFilters(
