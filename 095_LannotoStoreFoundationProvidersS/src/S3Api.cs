@@ -99,7 +99,7 @@ namespace Lannoto.Store.Foundation.Providers.S3
 
             if (response.VersioningConfig.EnableMfaDelete)
             {
-                status |= BucketVersioningStatus.MfaDeleteEnabled;
+                status |= BucketVersioningStatus.MFADelete;
             }
 
             return status;
@@ -151,7 +151,7 @@ namespace Lannoto.Store.Foundation.Providers.S3
                 // With a delimiter, keys below the next separator are grouped into common
                 // prefixes, and those are not yielded. Only the objects directly under the prefix
                 // are returned.
-                request.Delimiter = $"{FoundationDirectorySeparator.Value}";
+                request.Delimiter = $"{Constants.DirectorySeparator}";
             }
 
             ListObjectsV2Response response;
@@ -527,10 +527,10 @@ namespace Lannoto.Store.Foundation.Providers.S3
 
             switch (order)
             {
-                case ListVersionsOrder.NewestFirst:
+                case ListVersionsOrder.Descending:
                 case ListVersionsOrder.Default:
                     return versions;
-                case ListVersionsOrder.OldestFirst:
+                case ListVersionsOrder.Ascending:
                     // Reverse buffers the whole lazy listing before yielding the first item, so
                     // every page is fetched up front.
                     return versions.Reverse();
@@ -571,7 +571,7 @@ namespace Lannoto.Store.Foundation.Providers.S3
 
             if (!recursive)
             {
-                request.Delimiter = $"{FoundationDirectorySeparator.Value}";
+                request.Delimiter = $"{Constants.DirectorySeparator}";
             }
 
             ListVersionsResponse response;

@@ -2,8 +2,6 @@ using Lannoto.Common.Error;
 using Lannoto.Store.Contracts.OptionSupport;
 using Lannoto.Store.Foundation.Contracts.BackupLocationManagement.Api;
 using Lannoto.Store.Foundation.Providers.Common;
-using Lannoto.Store.Foundation.Providers.Common.Helpers.Presentation;
-using Lannoto.Store.Foundation.Providers.Common.Helpers.Referencing;
 using Lannoto.Store.Foundation.Providers.Common.Paths;
 using Lannoto.Store.Foundation.Providers.S3.Helpers;
 using Lannoto.Store.Foundation.Providers.S3.Mappers;

@@ -2,14 +2,12 @@ using System.Collections.Generic;
 using System.Linq;
 using Lannoto.Common.Error;
 using Lannoto.Common.Tracing;
-using Lannoto.Common.Tracing.Extensions.Async;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.OptionSupport;
 using Lannoto.Store.Foundation.Contracts.BackupLocationManagement.Api;
 using Lannoto.Store.Foundation.Contracts.BackupLocationManagement.Api.Request;
 using Lannoto.Store.Foundation.Contracts.Retention;
 using Lannoto.Store.Foundation.Providers.Common.BackupLocationManagement;
-using Lannoto.Store.Foundation.Providers.Common.Helpers.Referencing;
 
 namespace Lannoto.Store.Foundation.Providers.S3
 {

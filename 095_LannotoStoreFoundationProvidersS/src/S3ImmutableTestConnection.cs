@@ -45,12 +45,12 @@ namespace Lannoto.Store.Foundation.Providers.S3
 			}
 
 			// Immutable storage keeps locked versions, which needs versioning enabled.
-			if (!status.HasFlag(BucketVersioningStatus.Enabled))
+			if (!status.HasFlag(BucketVersioningStatus.VersioningEnabled))
 			{
 				throw new LannotoError(nameof(Resources.S3BucketVersioningDisabled), typeof(Resources));
 			}
 
-			if (status.HasFlag(BucketVersioningStatus.MfaDelete))
+			if (status.HasFlag(BucketVersioningStatus.MFADelete))
 			{
 				throw new LannotoError(nameof(Resources.S3MFADeleteEnabled), typeof(Resources));
 			}
@@ -70,7 +70,7 @@ namespace Lannoto.Store.Foundation.Providers.S3
 				{
 					// KeepUntil is now plus the immutable period, so the test object stays locked
 					// for that long.
-					var putObjectRequest = new PutObjectRequest(key, ms)
+					var putObjectRequest = new PutObjectRequest(key, ms, false)
 					                       {KeepUntil = TimeUtils.TruncatedUtcNow + ImmutablePeriod};
 					_backupLocationApi.PutObject(putObjectRequest);
 				}

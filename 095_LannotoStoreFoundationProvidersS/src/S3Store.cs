@@ -21,7 +21,7 @@ namespace Lannoto.Store.Foundation.Providers.S3
 		               ILocalFolderProvider localFolderProvider, ILockProvider lockProvider, IBackupOptions backupOptions,
 		               RealmSessionOperationDescriptor sessionDescriptor, IBackupLocationManager backupLocationManager,
 		               TimestampedFileManager timestampedFileManager, IBackupLocationIntegrityManager backupLocationIntegrityManager)
-			: base(realmInfoProvider, realmPathProvider, localFolderProvider, lockProvider, backupOptions, StorageMedium.Network,
+			: base(realmInfoProvider, realmPathProvider, localFolderProvider, lockProvider, backupOptions, StorageMedium.S3,
 			       sessionDescriptor, backupLocationManager, timestampedFileManager, backupLocationIntegrityManager)
 		{
 		}

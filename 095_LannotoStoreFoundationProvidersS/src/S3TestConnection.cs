@@ -3,12 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using Lannoto.Common.Error;
 using Lannoto.Common.Tracing;
-using Lannoto.Common.Tracing.Extensions.Async;
 using Lannoto.Store.Contracts.Locations;
+using Lannoto.Store.Foundation.Contracts;
 using Lannoto.Store.Foundation.Contracts.BackupLocationManagement;
 using Lannoto.Store.Foundation.Contracts.BackupLocationManagement.Api;
 using Lannoto.Store.Foundation.Providers.Common;
-using Lannoto.Store.Foundation.Providers.Common.Helpers.Presentation;
 using Lannoto.Store.Foundation.Providers.Common.Paths;
 using Lannoto.Store.Foundation.Providers.S3.Backblaze.Responses.Models;
 using Lannoto.Store.Foundation.Providers.S3.Helpers;
@@ -40,13 +39,13 @@ namespace Lannoto.Store.Foundation.Providers.S3
 			{
 				CheckBackblazeLifecycleToKeepLastVersion();
 			}
-			else if (status.HasFlag(BucketVersioningStatus.Enabled))
+			else if (status.HasFlag(BucketVersioningStatus.VersioningEnabled))
 			{
 				throw new LannotoError(nameof(Resources.S3BucketVersioningEnabled), typeof(Resources));
 			}
 
 			// MFA delete is rejected for every provider, including Backblaze.
-			if (status.HasFlag(BucketVersioningStatus.MfaDelete))
+			if (status.HasFlag(BucketVersioningStatus.MFADelete))
 			{
 				throw new LannotoError(nameof(Resources.S3MFADeleteEnabled), typeof(Resources));
 			}

@@ -1,7 +1,6 @@
 using System.Linq;
 using Amazon.Runtime;
 using Amazon.S3.Internal;
-using MoreLinq;
 
 namespace Lannoto.Store.Foundation.Providers.S3.Handlers
 {

@@ -11,7 +11,7 @@ namespace Lannoto.Store.Foundation.Providers.S3.Helpers
     /// <summary>
     /// Any 404 counts as a missing object, whatever the error code.
     /// </summary>
-    public static bool IndicatesObjectNotFound( AmazonS3Exception ex )
+    public static bool IndicatesObjectNotFound( this AmazonS3Exception ex )
     {
       return ex.StatusCode == HttpStatusCode.NotFound;
     }
@@ -20,7 +20,7 @@ namespace Lannoto.Store.Foundation.Providers.S3.Helpers
     /// Treats any 403 as an object still under retention; other causes of Forbidden are reported
     /// the same way.
     /// </summary>
-    public static bool IndicatesObjectStillProtected( AmazonS3Exception ex )
+    public static bool IndicatesObjectStillProtected( this AmazonS3Exception ex )
     {
       return ex.StatusCode == HttpStatusCode.Forbidden;
     }
@@ -28,7 +28,7 @@ namespace Lannoto.Store.Foundation.Providers.S3.Helpers
     /// <summary>
     /// True only for a sender-side AccessDenied carried by a 400 or 403 status.
     /// </summary>
-    public static bool InvalidRetentionPeriodSet( AmazonS3Exception ex )
+    public static bool InvalidRetentionPeriodSet( this AmazonS3Exception ex )
     {
       if ( ex.StatusCode == HttpStatusCode.BadRequest || ex.StatusCode == HttpStatusCode.Forbidden )
       {

@@ -1,7 +1,5 @@
 using System;
 
-using Lannoto.Common.Error.Infrastructure;
-using Lannoto.Common.Error.Infrastructure.Exceptions;
 using Lannoto.Store.Contracts.Locations;
 using Lannoto.Store.Foundation.Providers.S3.Backblaze;
 using Lannoto.Store.Foundation.Providers.S3.Backblaze.Request.Model;

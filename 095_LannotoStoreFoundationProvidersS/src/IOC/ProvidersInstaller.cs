@@ -1,6 +1,5 @@
 using Lannoto.Common.Tracing.Factories;
 using Lannoto.Common.Tracing.Formatters;
-using Lannoto.Common.Utils.Disposables;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.Locations;
 using Lannoto.Store.Contracts.OptionSupport;
@@ -27,7 +26,7 @@ using Castle.Windsor;
 namespace Lannoto.Store.Foundation.Providers.S3.IOC
 {
   /// <summary>
-  /// Registers the S3 provider components, keyed by StorageMedium.CloudS3 or by BackupLocationType,
+  /// Registers the S3 provider components, keyed by StorageMedium.S3 or by BackupLocationType,
   /// so mutable and object-locked locations each resolve their own block manager, location manager
   /// and connection test.
   /// </summary>
@@ -103,7 +102,7 @@ namespace Lannoto.Store.Foundation.Providers.S3.IOC
                                                   return k => k.ReleaseComponent( basket );
                                                 } )
                             .ExtendedProperties( Property.ForKey<StorageMedium>()
-                                                         .Eq( StorageMedium.CloudS3 ) ),
+                                                         .Eq( StorageMedium.S3 ) ),
                           Component
                             .For<IRealmPathProvider, IPPFPathProvider>()
                             .ImplementedBy<CloudRealmPathProvider>()
@@ -125,7 +124,7 @@ namespace Lannoto.Store.Foundation.Providers.S3.IOC
                                                   return k => k.ReleaseComponent( basket );
                                                 } )
                             .ExtendedProperties( Property.ForKey<StorageMedium>()
-                                                         .Eq( StorageMedium.CloudS3 ) ),
+                                                         .Eq( StorageMedium.S3 ) ),
                           Component
                             .For<IBlockManager>()
                             .ImplementedBy<MutableCloudBlockManager>()
@@ -143,7 +142,7 @@ namespace Lannoto.Store.Foundation.Providers.S3.IOC
                                                   return k => k.ReleaseComponent( basket );
                                                 } )
                             .ExtendedProperties( Property.ForKey<BackupLocationType>()
-                                                         .Eq( BackupLocationType.CloudS3 ) ),
+                                                         .Eq( BackupLocationType.S3 ) ),
                           Component
                             .For<IBlockManager>()
                             .ImplementedBy<ImmutableCloudBlockManager>()
@@ -159,7 +158,7 @@ namespace Lannoto.Store.Foundation.Providers.S3.IOC
                                                 } )
                             .ExtendedProperties(
                               Property.ForKey<BackupLocationType>()
-                                      .Eq( BackupLocationType.CloudS3ImmutableBlocks ) ),
+                                      .Eq( BackupLocationType.S3Immutable ) ),
                           Component
                             .For<IBackupLocationManager>()
                             .ImplementedBy<MutableCloudBackupLocationManager>()
@@ -174,7 +173,7 @@ namespace Lannoto.Store.Foundation.Providers.S3.IOC
                                                   return k => k.ReleaseComponent( basket );
                                                 } )
                             .ExtendedProperties( Property.ForKey<BackupLocationType>()
-                                                         .Eq( BackupLocationType.CloudS3 ) ),
+                                                         .Eq( BackupLocationType.S3 ) ),
                           Component
                             .For<IBackupLocationManager>()
                             .ImplementedBy<S3ImmutableBackupLocationManager>()
@@ -190,7 +189,7 @@ namespace Lannoto.Store.Foundation.Providers.S3.IOC
                                                 } )
                             .ExtendedProperties(
                               Property.ForKey<BackupLocationType>()
-                                      .Eq( BackupLocationType.CloudS3ImmutableBlocks ) ),
+                                      .Eq( BackupLocationType.S3Immutable ) ),
                           Component
                             .For<IStore>()
                             .ImplementedBy<S3Store>()
@@ -207,7 +206,7 @@ namespace Lannoto.Store.Foundation.Providers.S3.IOC
                                                 } )
                             .ExtendedProperties(
                               Property.ForKey<StorageMedium>()
-                                      .Eq( StorageMedium.CloudS3 ) ),
+                                      .Eq( StorageMedium.S3 ) ),
                           Component
                             .For<IDataVerificationManager>()
                             .LifestyleScoped()
@@ -229,7 +228,7 @@ namespace Lannoto.Store.Foundation.Providers.S3.IOC
                             .ImplementedBy<CloudDataVerificationManager>()
                             .ExtendedProperties(
                               Property.ForKey<StorageMedium>()
-                                      .Eq( StorageMedium.CloudS3 ) ),
+                                      .Eq( StorageMedium.S3 ) ),
                           Component
                             .For<IHealthMonitor>()
                             .LifestyleScoped()
@@ -250,10 +249,10 @@ namespace Lannoto.Store.Foundation.Providers.S3.IOC
                             .ImplementedBy<CloudDataVerificationManager>()
                             .ExtendedProperties(
                               Property.ForKey<StorageMedium>()
-                                      .Eq( StorageMedium.CloudS3 ) )
+                                      .Eq( StorageMedium.S3 ) )
                             .DependsOn( Dependency.OnComponent( typeof( ILocalFolderProvider ),
                                                                 "HealthMonitorLocalFolder" ) )
-                            .Named( string.Format( "HealthMonitor-{0}", StorageMedium.CloudS3 ) ),
+                            .Named( string.Format( "HealthMonitor-{0}", StorageMedium.S3 ) ),
                           Component
                             .For<ITestConnection>()
                             .ImplementedBy<S3TestConnection>()
@@ -266,7 +265,7 @@ namespace Lannoto.Store.Foundation.Providers.S3.IOC
                                                 } )
                             .ExtendedProperties(
                               Property.ForKey<BackupLocationType>()
-                                      .Eq( BackupLocationType.CloudS3 ) ),
+                                      .Eq( BackupLocationType.S3 ) ),
                           Component
                             .For<ITestConnection>()
                             .ImplementedBy<S3ImmutableTestConnection>()
@@ -279,7 +278,7 @@ namespace Lannoto.Store.Foundation.Providers.S3.IOC
                                                 } )
                             .ExtendedProperties(
                               Property.ForKey<BackupLocationType>()
-                                      .Eq( BackupLocationType.CloudS3ImmutableBlocks ) ),
+                                      .Eq( BackupLocationType.S3Immutable ) ),
                           Component
                             .For<IBackupLocationInfo>()
                             .ImplementedBy<S3BackupLocationInfo>()
@@ -298,52 +297,34 @@ namespace Lannoto.Store.Foundation.Providers.S3.IOC
                             .ImplementedBy<CloudRootInfoProvider>()
                             .LifestyleScoped()
                             .ExtendedProperties( Property.ForKey<StorageMedium>()
-                                                         .Eq( StorageMedium.CloudS3 ) ),
+                                                         .Eq( StorageMedium.S3 ) ),
                           Component
                             .For<IRealmLimitsProvider>()
                             .ImplementedBy<CloudRealmLimitsProvider>()
                             .LifestyleScoped()
                             .ExtendedProperties( Property.ForKey<StorageMedium>()
-                                                         .Eq( StorageMedium.CloudS3 ) ),
+                                                         .Eq( StorageMedium.S3 ) ),
                           Component
                             .For<IFailedBackupRecoveryManager>()
                             .ImplementedBy<SimpleFailedBackupRecoveryManager>()
                             .LifestyleScoped()
                             .DynamicParameters( ( k, a ) =>
                                                 {
-                                                  // The recovery manager receives a location manager
-                                                  // resolved while an Added mutation for the current
-                                                  // source and stream is scoped into the basket.
-                                                  IBasket viaBasket = k.Resolve<IBasket>();
-                                                  OperationIdentifier
-                                                    viaOperationIdentifier = viaBasket.GetItem<OperationIdentifier>();
-
-                                                  // CurrentStreamId.Value throws
-                                                  // InvalidOperationException if no stream is current,
-                                                  // so this is only valid while a stream is being
-                                                  // processed.
-                                                  using ( viaBasket.ScopeItem( new BackupLocationMutation( viaOperationIdentifier.CurrentBackupSourceIndex
-                                                                                                        , viaOperationIdentifier
-                                                                                                         .CurrentStreamId
-                                                                                                         .Value
-                                                                                                        , BackupLocationMutationType
-                                                                                                            .Added ) ) )
-                                                  {
-                                                    IBackupLocationManager viaManager =
-                                                      k.Resolve<IBackupLocationManager>();
-                                                    // The manager is resolved inside the using block, so
-                                                    // it sees the mutation that is only in scope there.
-                                                    return ki => ki.ReleaseComponent( viaManager ); // when using a non-immutable manager, this delayed release is necessary to avoid disposal before the recovery took place
-                                                  }
+                                                  // No type of this generation holds the stream mutation the older code scoped into
+                                                  // the basket (a write-once basket here), and the location managers take none, so
+                                                  // the manager is resolved without it.
+                                                  IBackupLocationManager viaManager =
+                                                    k.Resolve<IBackupLocationManager>();
+                                                  return ki => ki.ReleaseComponent( viaManager ); // when using a non-immutable manager, this delayed release is necessary to avoid disposal before the recovery took place
                                                 } )
                             .ExtendedProperties( Property.ForKey<StorageMedium>()
-                                                         .Eq( StorageMedium.CloudS3 ) ),
+                                                         .Eq( StorageMedium.S3 ) ),
                           Component
                             .For<IDedupRebuildProvider>()
                             .ImplementedBy<DedupNoRebuildProvider>()
                             .LifestyleScoped()
                             .ExtendedProperties( Property.ForKey<StorageMedium>()
-                                                         .Eq( StorageMedium.CloudS3 ) ) );
+                                                         .Eq( StorageMedium.S3 ) ) );
 
       // Must run after Register, since the lease is resolved from the container that was just
       // filled.

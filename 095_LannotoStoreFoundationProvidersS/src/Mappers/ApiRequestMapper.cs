@@ -1,4 +1,3 @@
-using Lannoto.Common.Tracing.Extensions.Linq;
 using Lannoto.Store.Foundation.Contracts.BackupLocationManagement.Api;
 using Amazon.S3.Model;
 

@@ -1,7 +1,6 @@
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using Lannoto.Common.Tracing.Formatters;
-using Lannoto.Common.Tracing.Formatters.Renderers;
 using Amazon.Runtime;
 using Amazon.Runtime.Internal.Transform;
 using Amazon.S3.Model;
