@@ -17,7 +17,7 @@ namespace Lannoto.WindowsAgent.Common
             OSNeedsFixes = (((P == PlatformID.Win32S) || (P == PlatformID.Win32Windows)) || (P == PlatformID.Win32NT)) || (P == PlatformID.WinCE);
         }
 
-        public static string Fix(string path)
+        public static string Fix(this string path)
         {
             if (OSNeedsFixes && !path.StartsWith(@"\\?\"))
             {

@@ -173,7 +173,7 @@ namespace Lannoto.WindowsAgent.Common
 		/// </summary>
 		/// <param name="plainString">String to apply the mask</param>
 		/// <returns>Masked string</returns>
-		public static string MaskEveryTwoCharacters(string plainString)
+		public static string MaskEveryTwoCharacters(this string plainString)
 		{
 			// The output always starts with "***", even when nothing is masked afterwards.
 			var ret = "***";
@@ -383,7 +383,7 @@ namespace Lannoto.WindowsAgent.Common
 		/// </summary>
 		/// <param name="path">The path to mask</param>
 		/// <returns>The masked path</returns>
-		public static string MaskFilePaths(string path)
+		public static string MaskFilePaths(this string path)
 		{
 			try
 			{

@@ -108,6 +108,30 @@ namespace Lannoto.WindowsAgent.Providers.Cbt
 
         ~VssTracker() { this.Dispose(); }
 
+        /// <summary>
+        /// One bit per block of the volume, set where the block changed between the two snapshots.
+        /// The first call asks the tracker for the size, the second fills the buffer.
+        /// </summary>
+        public unsafe byte[] VolumeChangesBitmap()
+        {
+            ulong size = 0;
+            Ds.Cbt.VssTrackerErrorCode errorCode = NativeMethods.VssTrackerGetDiffBitmap(this.handle, null, ref size);
+            if (errorCode != Ds.Cbt.VssTrackerErrorCode.Ok && errorCode != Ds.Cbt.VssTrackerErrorCode.BufferIsNull && errorCode != Ds.Cbt.VssTrackerErrorCode.BufferTooSmall)
+                throw new Ds.Cbt.VssTrackerException(errorCode);
+
+            byte[] bitmap = new byte[size];
+            fixed (byte* data = bitmap)
+            {
+                errorCode = NativeMethods.VssTrackerGetDiffBitmap(this.handle, data, ref size);
+            }
+
+            if (errorCode != Ds.Cbt.VssTrackerErrorCode.Ok)
+                throw new Ds.Cbt.VssTrackerException(errorCode);
+
+            Array.Resize(ref bitmap, (int)size);
+            return bitmap;
+        }
+
         Ds.Cbt.VssTrackerErrorCode VolumeGetBlock(byte[] data, out ulong size, out ulong blockNumber, bool diffStrict)
         {
             // On input tmpSize is the buffer capacity; on return it is the number of bytes
@@ -136,7 +160,7 @@ namespace Lannoto.WindowsAgent.Providers.Cbt
                 Ds.Cbt.VssTrackerErrorCode errorCode = this.VolumeGetBlock(data, out size, out blockNumber, diffStrict);
 
                 // EndOfFile ends the sequence normally; any other nonzero code throws.
-                if (errorCode == Ds.Cbt.VssTrackerErrorCode.EndOfFile)
+                if (errorCode == Ds.Cbt.VssTrackerErrorCode.Eof)
                     yield break;
 
                 if (errorCode != 0)

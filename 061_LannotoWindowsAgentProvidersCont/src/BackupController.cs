@@ -19,7 +19,6 @@ namespace Lannoto.WindowsAgent.Providers.Controller
     using Lannoto.WindowsAgent.Contracts.Data;
     using Lannoto.WindowsAgent.Contracts.Data.Controllers;
     using Lannoto.WindowsAgent.Contracts.Data.Hardware;
-    using Lannoto.WindowsAgent.Contracts.Enums;
     using Lannoto.WindowsAgent.Contracts.Exceptions;
     using Lannoto.WindowsAgent.Contracts.Interfaces;
     using Lannoto.WindowsAgent.Contracts.Interfaces.Repository;
@@ -324,7 +323,7 @@ namespace Lannoto.WindowsAgent.Providers.Controller
             try
             {
                 this.Logger.Info("Preparing layout...", this);
-                this.UpdateProgress(JobCodes.PreparingLayout, immediate: true);
+                this.UpdateProgress(JobCodes.PreparingLayout);
                 machineLayout = this.diskContentsProvider.PrepareDiskLayout(disksToBackup, this.backupParameters.ExcludedVolumes);
                 this.CheckCancellationToken();
 
@@ -404,7 +403,7 @@ namespace Lannoto.WindowsAgent.Providers.Controller
                         if (!fullScanForChanges)
                         {
                             this.Logger.Info("Getting CBT changes...", this);
-                            this.UpdateProgress(JobCodes.GettingChangesBitmap, immediate: true);
+                            this.UpdateProgress(JobCodes.GettingChangesBitmap);
                             cbtChanges = this.GetCbtChanges(physicalDisk.Value, previousResult, this.backupParameters.ExcludedVolumes);
 
                             // Failed ranges are merged only into a non-empty change map. An empty
@@ -541,7 +540,7 @@ namespace Lannoto.WindowsAgent.Providers.Controller
 
                 this.numOfDisksToProcess = machineLayout.PhysicalDisks.Count;
 
-                this.UpdateProgress(JobCodes.BackupStarted, immediate: true);
+                this.UpdateProgress(JobCodes.BackupStarted);
                 this.CheckCancellationToken();
 
                 // Checked after the layout is built, because PrepareDiskLayout can leave no disks
@@ -803,7 +802,7 @@ namespace Lannoto.WindowsAgent.Providers.Controller
                 {
                     if (vssPrepared && machineLayout != null && !this.existingShadowCopyOverride)
                     {
-                        this.UpdateProgress(JobCodes.Cleanup, immediate: true);
+                        this.UpdateProgress(JobCodes.Cleanup);
                         this.CleanupShadowCopies(machineLayout);
                     }
                     else
@@ -829,7 +828,7 @@ namespace Lannoto.WindowsAgent.Providers.Controller
             // The event log is checked only for stores written through this machine's file system,
             // where write errors show up in the local log.
             if (storeLocation.BackupLocationType == BackupLocationType.Local ||
-                 storeLocation.BackupLocationType == BackupLocationType.RemoteShare)
+                 storeLocation.BackupLocationType == BackupLocationType.Network)
             {
                 uint delayedWriteFailedErrors = this.ScanEventLog(out long suspiciousErrorsCount);
 
@@ -863,7 +862,7 @@ namespace Lannoto.WindowsAgent.Providers.Controller
 
             try
             {
-                this.UpdateProgress(JobCodes.ResultsFileUploading, immediate: true);
+                this.UpdateProgress(JobCodes.ResultsFileUploading);
 
                 this.storeProvider.BackupResultsOperations?.WriteResult(this.backupResultEntry);
 

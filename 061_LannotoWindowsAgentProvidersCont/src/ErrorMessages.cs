@@ -5,6 +5,7 @@ using Lannoto.WindowsAgent.Resources.Strings;
 using System;
 using System.Linq;
 using System.Resources;
+using System.ServiceModel;
 using Lannoto.Common.Error;
 using Lannoto.Store.Services.Contracts;
 using Lannoto.Common.Tracing.Sources;

@@ -11,6 +11,7 @@ using Lannoto.Common.Encryption;
 using Lannoto.Common.Error;
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.Common.Utils.IO;
+using LongPaths = Lannoto.WindowsAgent.Common.LongPaths;
 using Lannoto.Store.Contracts.Locations;
 using Lannoto.WindowsAgent.Common;
 using Lannoto.WindowsAgent.Contracts;
@@ -24,7 +25,7 @@ using Lannoto.WindowsAgent.Providers.SkippedFiles;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Lannoto.WindowsAgent.Contracts.Data.Hardware;
-using Lannoto.WindowsAgent.Contracts.Data.Hardware.FileSystem;
+using static Lannoto.WindowsAgent.Contracts.Data.Hardware.FileSystem;
 using LocationType = Lannoto.WindowsAgent.Contracts.Data.LocationType;
 using Lannoto.WindowsAgent.Resources.Strings;
 
@@ -965,7 +966,7 @@ namespace Lannoto.WindowsAgent.Providers.Controller
             var backupLocation = storeProvider.GetBackupLocation();
             // Only network and external locations are checked. Delayed write failures turn on the
             // store's extra verification.
-            if (backupLocation.BackupLocationType == Store.Contracts.BackupLocationType.Network || backupLocation.BackupLocationType == Store.Contracts.BackupLocationType.External)
+            if (backupLocation.BackupLocationType == Store.Contracts.BackupLocationType.Network || backupLocation.BackupLocationType == Store.Contracts.BackupLocationType.DriveRotation)
             {
                 //Only scan event log is location is network share or external storage rather than internal drive, because internal disks probably won't have this as an issue
                 var ddwfSuspicious = ScanEventLog(out var suspiciousEvents);

@@ -3,6 +3,7 @@ namespace Lannoto.WindowsAgent.Providers.Controller
     using Lannoto.Common.Backup;
     using Lannoto.Common.Tracing.Sources;
     using Lannoto.Common.Utils.IO;
+    using LongPaths = Lannoto.WindowsAgent.Common.LongPaths;
     using Lannoto.WindowsAgent.Common;
     using Lannoto.WindowsAgent.Contracts;
     using Lannoto.WindowsAgent.Contracts.Data;

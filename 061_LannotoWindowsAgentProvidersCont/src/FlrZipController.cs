@@ -8,6 +8,7 @@ using Lannoto.WindowsAgent.Contracts.Interfaces;
 using Lannoto.WindowsAgent.Contracts.Interfaces.Repository;
 using Lannoto.WindowsAgent.Common;
 using Lannoto.Common.Utils.IO;
+using LongPaths = Lannoto.WindowsAgent.Common.LongPaths;
 
 namespace Lannoto.WindowsAgent.Providers.Controller
 {

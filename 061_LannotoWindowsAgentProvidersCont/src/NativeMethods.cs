@@ -1,5 +1,7 @@
+using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 namespace Lannoto.WindowsAgent.Providers.Controller
 {
@@ -28,6 +30,29 @@ namespace Lannoto.WindowsAgent.Providers.Controller
 
         [DllImport("kernel32.dll", SetLastError = true)]
         internal static extern int CloseHandle(IntPtr handle);
+
+        private static readonly UIntPtr HKEY_USERS = new UIntPtr(0x80000003u);
+
+        [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
+        private static extern int RegLoadKey(UIntPtr hKey, string lpSubKey, string lpFile);
+
+        /// <summary>
+        /// Makes a user's registry hive readable as HKEY_USERS\sid: true when it is loaded already
+        /// (the user is logged on) or loads now from the profile's NTUSER.dat, which needs the
+        /// backup and restore privileges the service account holds.
+        /// </summary>
+        public static bool LoadUserRegistryKey(string sid, string hivePath)
+        {
+            using (var key = Registry.Users.OpenSubKey(sid))
+            {
+                if (key != null)
+                {
+                    return true;
+                }
+            }
+
+            return File.Exists(hivePath) && RegLoadKey(HKEY_USERS, sid, hivePath) == 0;
+        }
 
         public static bool IsWindowsServer()
         {

@@ -3,6 +3,8 @@ using System.IO;
 using System.Threading;
 using Lannoto.Common.Error;
 using Lannoto.Common.Tracing.Sources;
+using Lannoto.Common.Utils.Serialization;
+using Lannoto.Store.Contracts;
 using Lannoto.Store.Operation.Essential.Contracts.Progress;
 using Lannoto.WindowsAgent.Contracts;
 using Lannoto.WindowsAgent.Contracts.Data;
@@ -71,6 +73,50 @@ namespace Lannoto.WindowsAgent.Providers.Controller
             }
 
             this.Logger.Info("Offsite copy prepared.", this, nameof(this.PreOperations));
+        }
+
+        /// <summary>
+        /// Copies the primary location's backups of this machine's realm to the offsite server.
+        /// The result entry takes the machine details of the latest primary backup, and the copy's
+        /// original size leaves out the disk areas that no backed-up volume covers.
+        /// </summary>
+        protected override void MainOperations()
+        {
+            this.Logger.Info("Taking offsite copy...", this, nameof(this.MainOperations));
+            this.UpdateProgress(JobCodes.OffsiteCopy);
+
+            this.realmId = this.storeProvider.FindRealmId(this.offsiteCopyParams.EncryptionKey, false);
+            this.resultEntry.RealmId = this.realmId;
+            this.storeProvider.BackupResultsOperations = this.storeProvider.InitResultFile(this.realmId, out _, this.cancellationToken);
+
+            var latestVersion = this.storeProvider.BackupResultsOperations.GetLatestVersion()
+                ?? throw new LannotoError(nameof(WindowsAgentStrings.FailedToGetPrimaryDiskInfo), typeof(WindowsAgentStrings));
+            var latestBackup = this.storeProvider.BackupResultsOperations.GetResult(latestVersion);
+            this.resultEntry.VersionTimestamp = latestBackup.VersionTimestamp;
+            this.resultEntry.MachineName = latestBackup.MachineName;
+            this.resultEntry.MachineRequiresUefi = latestBackup.MachineRequiresUefi;
+            long excludedVolumesSize = this.GetExcludedVolumesSize(latestBackup, this.cancellationToken);
+            this.CheckCancellationToken();
+
+            var resetCorruptionDetail = string.IsNullOrEmpty(this.offsiteCopyParams.ResetCorruptionDetail)
+                ? null
+                : JsonSerializerHelper.DeserializeFromString<ResetCorruptionDetail>(this.offsiteCopyParams.ResetCorruptionDetail);
+            var result = this.storeProvider.TakeOffsiteCopy(this.jobId, this.realmId, this.offsiteCopyParams.AosServerDetails,
+                this.offsiteCopyParams.IsPrimaryBackupEncrypted, this.offsiteCopyParams.EncryptionKey, this.resultEntry,
+                this.offsiteCopyParams.CanCreateRealm, this.offsiteCopyParams.ResetPermissionGranted, resetCorruptionDetail,
+                this, this.cancellationToken);
+
+            var offsiteCopyResultEntry = (OffsiteCopyResultEntry)this.resultEntry;
+            offsiteCopyResultEntry.OriginalSize = Math.Max(0, result.TotalOriginalSize - excludedVolumesSize);
+            offsiteCopyResultEntry.ChangedBytes = result.OriginalSizeProcessed;
+            offsiteCopyResultEntry.CompressedSize = result.TransferredSize;
+            offsiteCopyResultEntry.TotalTrackedSize = result.TotalTrackedSize;
+            if (!result.BackupTaken)
+            {
+                offsiteCopyResultEntry.Result = ResultType.Skipped;
+            }
+
+            this.Logger.Info("Offsite copy taken.", this, nameof(this.MainOperations));
         }
 
         /// <summary>

@@ -5,7 +5,6 @@ using System.Threading;
 using Lannoto.Common.Backup;
 using Lannoto.Common.Error;
 using Lannoto.Common.Tracing.Sources;
-using Lannoto.Common.Utils.Encryption;
 using Lannoto.Common.Utils.IO;
 using Lannoto.Common.Utils.Serialization;
 using Lannoto.WindowsAgent.Common;
@@ -13,12 +12,9 @@ using Lannoto.WindowsAgent.Contracts;
 using Lannoto.WindowsAgent.Contracts.Data;
 using Lannoto.WindowsAgent.Contracts.Data.Controllers;
 using Lannoto.WindowsAgent.Contracts.Data.Repository;
-using Lannoto.WindowsAgent.Contracts.Data.Restore;
 using Lannoto.WindowsAgent.Contracts.Interfaces;
 using Lannoto.WindowsAgent.Contracts.Interfaces.Repository;
 using Lannoto.WindowsAgent.Providers.Common.Contracts.Data;
-using Lannoto.Common.Utils.Shims.System;
-using Lannoto.Common.Utils.Shims.System.IO;
 using Lannoto.WindowsAgent.Resources.Strings;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Operation.Contracts.Restore;
@@ -246,8 +242,8 @@ namespace Lannoto.WindowsAgent.Providers.Controller
 
             // Update entry
             // We need to grab the statistics from inside the operation to properly deal with a possible immediate abort request.
-            resultEntry.OriginalSize = (ulong)stats.RestoredSize;
-            resultEntry.CompressedSize = (ulong)stats.TransmittedSize;
+            resultEntry.OriginalSize = stats.RestoredSize;
+            resultEntry.CompressedSize = stats.TransmittedSize;
         }
 
         /// <summary>

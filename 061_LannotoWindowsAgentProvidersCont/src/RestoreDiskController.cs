@@ -17,7 +17,6 @@ using Lannoto.WindowsAgent.Providers.Common.Contracts.Data;
 using Lannoto.WindowsAgent.Resources.Strings;
 using Microsoft.Win32.SafeHandles;
 using Lannoto.WindowsAgent.Contracts.Data.Controllers;
-using Lannoto.WindowsAgent.Contracts.Data.Configs;
 
 namespace Lannoto.WindowsAgent.Providers.Controller
 {

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Management.Automation;
 using System.Threading;
-using Lannoto.Base.IO.Paths;
 using Lannoto.Common.Error;
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.Common.Utils.IO;

@@ -9,7 +9,6 @@ using Lannoto.WindowsAgent.Contracts.Data;
 using Lannoto.Common.Backup;
 using Lannoto.WindowsAgent.Contracts.Exceptions;
 using System.Management.Automation.Runspaces;
-using Lannoto.WindowsAgent.Providers.Common.Base;
 
 namespace Lannoto.WindowsAgent.Providers.Controller
 {

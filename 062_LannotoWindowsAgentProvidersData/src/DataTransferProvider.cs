@@ -417,6 +417,43 @@ namespace Lannoto.WindowsAgent.Providers.DataTransfer
         }
         #endregion
 
+        #region RestoreTransferFile
+        /// <summary>
+        /// Copies one data stream of a file out of the restored disk. The runs come in file order,
+        /// as the parser lists them, and the last one is cut at the file size. A resident stream
+        /// has no runs: its bytes are read from its byte offset.
+        /// </summary>
+        public void RestoreTransferFile(ulong fileFrn, ulong dataStreamIndex, INtfsParser ntfsParser, Stream inputStream, Stream outputStream)
+        {
+            long remaining = (long)ntfsParser.GetFileSize(fileFrn, dataStreamIndex);
+            var ranges = ntfsParser.IsResident(fileFrn, dataStreamIndex)
+                ? new Dictionary<long, long> { { (long)ntfsParser.GetByteOffset(fileFrn, dataStreamIndex), remaining } }
+                : ntfsParser.GetDataStreamRanges(fileFrn, dataStreamIndex);
+            var buffer = new byte[Constants.ReadBufferSize];
+
+            foreach (var range in ranges)
+            {
+                if (remaining <= 0)
+                    break;
+
+                inputStream.Position = range.Key;
+                long toCopy = Math.Min(range.Value, remaining);
+                while (toCopy > 0)
+                {
+                    int read = inputStream.Read(buffer, 0, (int)Math.Min(buffer.Length, toCopy));
+                    if (read <= 0)
+                        throw new EndOfStreamException($"The disk ends before offset {range.Key + range.Value}.");
+
+                    outputStream.Write(buffer, 0, read);
+                    toCopy -= read;
+                    remaining -= read;
+                    this.bytesReadFromSource += read;
+                    this.actualBytesWritten += read;
+                }
+            }
+        }
+        #endregion
+
 
         #endregion Public Members
 

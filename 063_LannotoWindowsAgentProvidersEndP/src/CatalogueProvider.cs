@@ -33,7 +33,7 @@ namespace Lannoto.WindowsAgent.Providers.EndPointCatalogue
 
             // The schema is set up each time a provider is built, which happens whenever the store
             // switches to a new database path.
-            _ = DataDefinitionBuilder.SetupSchema(database, connectionStringDetails, typeof(Schema));
+            DataDefinitionBuilder.SetupSchema(database, connectionStringDetails, typeof(Schema));
         }
 
 

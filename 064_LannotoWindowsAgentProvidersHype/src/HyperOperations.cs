@@ -118,11 +118,11 @@ namespace Lannoto.WindowsAgent.Providers.Hyper
 
                 Directory.CreateDirectory(Paths.GetDirectoryName(filePath));
                 logger.Info("Creating VirtualDiskStream", this);
-                var stream = VhdStream.CreateDisk(filePath, null, VhdStream.DiskType.Dynamic,
-                    fixedDisk ? VhdStream.DiskSubType.Fixed : VhdStream.DiskSubType.FixedDynamic, Guid.NewGuid(),
+                var stream = VhdStream.CreateDisk(filePath, null, VhdStream.DiskType.Vhdx,
+                    fixedDisk ? VhdStream.DiskSubType.Fixed : VhdStream.DiskSubType.Dynamic, Guid.NewGuid(),
                     streamLength, 32 * 1024 * 1024, sectorSize, default(CancellationToken), null);
-                stream.Online = true;
-                return stream;
+                stream.Dispose();
+                return new VhdStream(true, filePath, false);
             }
             catch (Exception exception)
             {

@@ -252,21 +252,21 @@ namespace Lannoto.WindowsAgent.Providers.Hyper
                             // Network share devices don't currently have a device id so we are generating it ourselves.
                             if (drive.VolumeSerialNumber == null || drive.VolumeSerialNumber == "")
                             {
-                                if (drive.DriveTypeId == DriveTypes.Network)
+                                if (drive.DriveTypeId == DriveTypes.NetworkDrive)
                                 {
                                     drive.VolumeSerialNumber = "FFFFFFFF";
                                 }
                             }
                             if (drive.VolumeSerialNumber == null || drive.VolumeSerialNumber == "")
                             {
-                                if (drive.DriveTypeId == DriveTypes.Normal)
+                                if (drive.DriveTypeId == DriveTypes.LocalDisk)
                                 {
                                     drive.VolumeSerialNumber = "FFFFFFFE";
                                 }
                             }
                             if (drive.VolumeSerialNumber == null || drive.VolumeSerialNumber == "")
                             {
-                                if (drive.DriveTypeId == DriveTypes.Removable)
+                                if (drive.DriveTypeId == DriveTypes.RemovableDisk)
                                 {
                                     drive.VolumeSerialNumber = "FFFFFFFD";
                                 }
@@ -297,7 +297,7 @@ namespace Lannoto.WindowsAgent.Providers.Hyper
         /// <returns></returns>
         internal static HostOperatingSystemTypes GetRemoteHostOperatingSystemType(Host hostDetails)
         {
-            HostOperatingSystemTypes operatingSystemType = HostOperatingSystemTypes.NotDefined;
+            HostOperatingSystemTypes operatingSystemType = HostOperatingSystemTypes.Unknown;
             try
             {
                 ManagementScope managementScope = null;
@@ -319,27 +319,27 @@ namespace Lannoto.WindowsAgent.Providers.Hyper
                             // unmatched gives Undetermined.
                             if (version.StartsWith("6.1"))
                             {
-                                operatingSystemType = HostOperatingSystemTypes.Windows2008R2;
+                                operatingSystemType = HostOperatingSystemTypes.WindowsServer2008R2;
                             }
                             else if (version.StartsWith("6.2"))
                             {
-                                operatingSystemType = HostOperatingSystemTypes.Windows2012;
+                                operatingSystemType = HostOperatingSystemTypes.WindowsServer2012;
                             }
                             else if (version.StartsWith("6.3"))
                             {
-                                operatingSystemType = HostOperatingSystemTypes.Windows2012R2;
+                                operatingSystemType = HostOperatingSystemTypes.WindowsServer2012R2;
                             }
                             else if (version.StartsWith("10.0.16299"))
                             {
-                                operatingSystemType = HostOperatingSystemTypes.Windows2016V1709;
+                                operatingSystemType = HostOperatingSystemTypes.WindowsServerBuild1709;
                             }
                             else if (version.StartsWith("10.0"))
                             {
-                                operatingSystemType = HostOperatingSystemTypes.Windows2016;
+                                operatingSystemType = HostOperatingSystemTypes.WindowsServer2016;
                             }
                             else
                             {
-                                operatingSystemType = HostOperatingSystemTypes.Undetermined;
+                                operatingSystemType = HostOperatingSystemTypes.UnsupportedWindowsServer;
                             }
                         }
                     }

@@ -72,7 +72,7 @@ namespace Lannoto.WindowsAgent.Providers.NTFSParser
         /// <param name="filename">The filename of the file to be read</param>
         /// <param name="bufSize">Size of internal buffer in bytes</param>
         /// <returns>True if we could open it</returns>
-        public unsafe bool Open(string filename, uint bufSize)
+        public unsafe bool Open(string filename, uint bufSize = 1024 * 1024)
         {
             // Reopening releases the previous buffer and handle first.
             Close();

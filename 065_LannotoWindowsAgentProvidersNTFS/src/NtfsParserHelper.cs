@@ -65,7 +65,7 @@ namespace Lannoto.WindowsAgent.Providers.NTFSParser
         }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 1)]
-        internal struct Index // NTFS_INDEX
+        internal partial struct Index // NTFS_INDEX
         {
             public uint                                         Version;
             public uint                                         Type;

@@ -96,7 +96,7 @@ namespace Lannoto.WindowsAgent.Providers.NTFSParser
                 {
                     this.log.Info(log->GetMessageAsString(), this);
                 }
-                else if (log->Type == (uint)NtfsParserHelper.LogType.Warn)
+                else if (log->Type == (uint)NtfsParserHelper.LogType.Warning)
                 {
                     this.log.Warn(log->GetMessageAsString(), this);
                 }

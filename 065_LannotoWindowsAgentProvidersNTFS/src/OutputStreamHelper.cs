@@ -95,7 +95,7 @@ namespace Lannoto.WindowsAgent.Providers.NTFSParser
         /// <param name="attributes"> Attributes that set for output file </param>
         /// <param name="bufSize"> Buffer size that object is using </param>
         /// <returns> Creation status </returns>
-        public unsafe bool CreateFileStream(string filename, uint attributes, uint bufSize)
+        public unsafe bool CreateFileStream(string filename, uint attributes = 0x80, uint bufSize = 1024 * 1024)
         {
             // Flushes and releases any earlier file and buffer first, so one instance can be
             // reused for several files in turn.

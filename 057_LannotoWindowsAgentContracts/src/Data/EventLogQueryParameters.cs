@@ -49,7 +49,8 @@ namespace Lannoto.WindowsAgent.Contracts.Data
             Error,
             Warning,
             Information,
-            Verbose
+            Verbose,
+            LogAlways
         }
     }
 }

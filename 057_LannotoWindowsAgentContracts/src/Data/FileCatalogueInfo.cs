@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Lannoto.WindowsAgent.Contracts.Data.Controllers;
-using Lannoto.WindowsAgent.Contracts.Data.EntryModels.Restore.FLR;
 
 namespace Lannoto.WindowsAgent.Contracts.Data
 {

@@ -6,6 +6,9 @@ namespace Lannoto.WindowsAgent.Contracts.Data
 		Local = 1,
 		Network = 2,
 		Server = 3,
-		Cloud = 4
+		Cloud = 4,
+		NetworkShare = Network,
+		Share = Network,
+		Remote = Network
 	}
 }

@@ -4,6 +4,7 @@ namespace Lannoto.WindowsAgent.Contracts.Data
 	{
 		Failed = 0,
 		Success = 1,
-		ChecksumMismatch = 2
+		ChecksumMismatch = 2,
+		Skipped = 3
 	}
 }

@@ -6,9 +6,7 @@ namespace Lannoto.WindowsAgent.Providers.Common.Databases
     using System.Globalization;
 
     using Lannoto.Common.Backup;
-    using Lannoto.Common.Backup.Messages.VirtualMachineBackupRequest;
     using Lannoto.WindowsAgent.Providers.Common.Contracts.Data;
-    using Lannoto.WindowsAgent.Providers.Common.Contracts.VirtualMachines;
 
     /// <summary>
     /// The backup results database.

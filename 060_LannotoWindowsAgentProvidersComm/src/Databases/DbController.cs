@@ -213,7 +213,7 @@ namespace Lannoto.WindowsAgent.Providers.Common.Databases
         /// Delete-then-insert keeps at most one row per property. The two statements are atomic
         /// only inside a transaction opened by the caller.
         /// </summary>
-        public void AddDbMetadata(string property, string value, string misc)
+        public void AddDbMetadata(string property, string value, string misc = "")
         {
             using (var command = new SQLiteCommand(DbConnection))
             {

@@ -1,4 +1,5 @@
 using Lannoto.Common.Core;
+using Lannoto.Base.Utilities;
 using Lannoto.Common.DataTransfer.Core;
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.Store.Contracts;

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading;
+using Lannoto.Common.DataTransfer.Core;
 using Lannoto.Common.Error;
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.WindowsAgent.Contracts;

@@ -231,7 +231,7 @@ namespace Lannoto.WindowsAgent.Providers.DataTransfer.Components
 							byte[] cutPBuffer = new byte[chunkBufferCurrentSize];
 							Buffer.BlockCopy(chunkBuffer, 0, cutPBuffer, 0, chunkBufferCurrentSize);
 
-							BlockInfoEx cutPBlockInfoEx = new BlockInfoEx
+							BlockInfoEx lastCutPBlockInfoEx = new BlockInfoEx
 							{
 								Payload = cutPBuffer,
 								OffsetInSource = orphanedBlock.OffsetInSource + offsetInSourceSrc,
@@ -243,7 +243,7 @@ namespace Lannoto.WindowsAgent.Providers.DataTransfer.Components
 							log.Info("Last cutpoint in last block in file. Size = " + cutPBuffer.Length);
 							intermediateSizeBlocks++;
 							splitBlocks++;
-							if (!outputQueue.TryAdd(cutPBlockInfoEx, Constants.QueueTimeout, cancelToken))
+							if (!outputQueue.TryAdd(lastCutPBlockInfoEx, Constants.QueueTimeout, cancelToken))
 							{
 								// The writer should have received something before Constants.QueueTimeout expired.
 								throw new WindowsAgentTimeoutException("CannotReadFromSourceDrive", typeof(WindowsAgentStrings));

@@ -54,7 +54,7 @@ namespace Lannoto.WindowsAgent.Providers.DataTransfer.Components
 
                 //Make sure that we throttle only data that really gets transmitted over the wire, when using dedup
                 //we may have the block information without any payload (because the block was already transmitted earlier)
-                if (!(blockInfo.Payload == null) && !(blockInfo.Payload.Length == 0) && blockInfo.NeedsTreatment && blockInfo.SharedBlock.DedupLookupState == Lannoto.Common.DataTransfer.Core.BlockShared.LookupState.BlockAdded)
+                if (!(blockInfo.Payload == null) && !(blockInfo.Payload.Length == 0) && blockInfo.NeedsTreatment && blockInfo.SharedBlock.DedupLookupState == Lannoto.Common.DataTransfer.Core.BlockShared.LookupState.NewBlock)
                 {
                     processedBytes += blockInfo.Payload.Length + RawDataFileConstants.HeaderLength(int.MaxValue); //add the size of the block + header
                     // The integer division truncates to whole seconds. The sleep is the target

@@ -50,7 +50,7 @@ namespace Lannoto.WindowsAgent.Providers.DataTransfer.Components
 
             //Make sure that we account only data that really gets transmitted over the wire, when using dedup
             //we may have the block information without any payload (because the block was already transmitted earlier)
-            if (!(blockInfo.Payload == null) && !(blockInfo.Payload.Length == 0) && blockInfo.NeedsTreatment && blockInfo.SharedBlock.DedupLookupState == Lannoto.Common.DataTransfer.Core.BlockShared.LookupState.BlockAdded)
+            if (!(blockInfo.Payload == null) && !(blockInfo.Payload.Length == 0) && blockInfo.NeedsTreatment && blockInfo.SharedBlock.DedupLookupState == Lannoto.Common.DataTransfer.Core.BlockShared.LookupState.NewBlock)
             {
                 // Only blocks newly added by dedup are counted, so the total reflects bytes sent
                 // rather than logical size.

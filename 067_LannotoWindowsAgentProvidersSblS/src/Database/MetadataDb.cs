@@ -1,7 +1,7 @@
 using Lannoto.WindowsAgent.Contracts.Data;
 using Lannoto.WindowsAgent.Contracts.Data.Hardware;
 using Lannoto.WindowsAgent.Providers.Common.Databases;
-using Lannoto.WindowsAgent.Providers.Common.Databases.Descriptors;
+using static Lannoto.WindowsAgent.Providers.Common.Databases.Descriptors;
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
@@ -20,7 +20,7 @@ namespace Lannoto.WindowsAgent.Providers.SblStore.Database
 
         public void Open(bool append)
         {
-            base.OpenBase(append, DataBase.DataBaseType.MetadataDb);
+            base.OpenBase(append, DataBase.DataBaseType.Metadata);
         }
 
         public enum MetadataTypes
@@ -59,7 +59,7 @@ namespace Lannoto.WindowsAgent.Providers.SblStore.Database
                 // Parameters are positional, so the order of the Add calls must match the column
                 // list.
                 command.CommandText =
-                    "INSERT INTO [" + Table.TableType.Volumes +
+                    "INSERT INTO [" + Table.TableType.DiskAreas +
                     "] ([volumename], [filesystemtype], [drivetype], [startingoffset], " +
                     "[actualvolumecapacity], [driveletter], [blocksize], [issystemvolume], [freespace], [snapshotid], [raw], [isbackedup]) " +
                     "VALUES(?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)";
@@ -88,7 +88,7 @@ namespace Lannoto.WindowsAgent.Providers.SblStore.Database
         {
             using (var command = new SQLiteCommand(this.DbConnection))
             {
-                command.CommandText = string.Format("SELECT * FROM {0} WHERE issystemvolume = \"True\"", Table.TableType.Volumes);
+                command.CommandText = string.Format("SELECT * FROM {0} WHERE issystemvolume = \"True\"", Table.TableType.DiskAreas);
                 using (var reader = command.ExecuteReader())
                 {
                     while (reader.Read())
@@ -110,7 +110,7 @@ namespace Lannoto.WindowsAgent.Providers.SblStore.Database
             var volumes = new List<SavedVolumeDetails>();
             using (var command = new SQLiteCommand(this.DbConnection))
             {
-                command.CommandText = string.Format("SELECT * FROM {0}", Table.TableType.Volumes);
+                command.CommandText = string.Format("SELECT * FROM {0}", Table.TableType.DiskAreas);
                 string whereClausePart = "";
                 if (excludeUnnamedVolumes)
                     whereClausePart = "volumename IS NOT NULL";

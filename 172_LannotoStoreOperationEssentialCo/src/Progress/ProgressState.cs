@@ -19,6 +19,15 @@ namespace Lannoto.Store.Operation.Essential.Contracts.Progress
         /// Has no explicit value, so it takes 13, one past OperationComplete; a member inserted
         /// before it would shift its number.
         /// </summary>
-        Connecting2
+        Connecting2,
+        Uploading,
+        Synchronizing,
+        PreallocatingSpaceOffsite,
+        Received,
+        OffsiteVerificationAllocatingSpace,
+        OffsiteVerificationGeneratingVolumeProofs,
+        OffsiteVerificationVerifyingVolumeProofs,
+        GettingAvailableVersions,
+        DeletingOlderAosVersions
     }
 }

@@ -8,7 +8,10 @@ namespace Lannoto.Store.Operation.Essential.Contracts.Progress
         WaitingForRetention=0,
         WaitingForHealthMonitor = 1,
         WaitingForExclusiveOperation = 2,
-        TransferringData = 3
+        TransferringData = 3,
+        HandshakeInProgress = 4,
+        SwitchingToTelemetryProtocol = 5,
+        TransferInProgress = 6
     }
 
     public class SecondaryRestoreProgress : BaseProgress

@@ -11,6 +11,12 @@ namespace Lannoto.WindowsAgent.Contracts.Data.Cbt
 
 		DebugLogging = 0x40000000,
 
-		TraceLogging = 0x80000000
+		TraceLogging = 0x80000000,
+
+		Debug = DebugLogging,
+
+		DisableOptimizations = 2,
+
+		DebugAndDisableOptimizations = Debug | DisableOptimizations
 	}
 }

@@ -1,4 +1,3 @@
-using Lannoto.WindowsAgent.Contracts.Data.EntryModels.Restore.FLR;
 
 namespace Lannoto.WindowsAgent.Contracts.Data.Hardware
 {

@@ -19,7 +19,7 @@ namespace Lannoto.WindowsAgent.Contracts.Data.Locations
 
 		public override BackupLocation MapToSblLocation()
 		{
-			return new AzureBackupLocation { Id = Guid.NewGuid(), Name = this.GetLocationName(), AccountConnectionString = this.ConnectionString };
+			return new AzureBackupLocation(Lannoto.Store.Contracts.BackupLocationType.Azure) { Name = this.GetLocationName(), ConnectionString = this.ConnectionString };
 		}
 
 		public override string GetLocationName()

@@ -3,6 +3,7 @@ namespace Lannoto.WindowsAgent.Contracts.Data.Locations
 	using System.Collections.Generic;
 	using System.Linq;
 	using Lannoto.Store.Contracts;
+	using Lannoto.Store.Contracts.Locations;
 
 	public class AzureSasLocation : CloudLocationDetails
 	{
@@ -16,6 +17,11 @@ namespace Lannoto.WindowsAgent.Contracts.Data.Locations
 		public override string GetLocationName()
 		{
 			return this.CloudLocationType.ToString();
+		}
+
+		public override BackupLocation MapToSblLocation()
+		{
+			return new AzureSasBackupLocation { Name = this.GetLocationName(), SasTokens = this.Tokens };
 		}
 
 		public bool AreSasTokensEqual(IDictionary<RealmResource, string> otherSasTokens)

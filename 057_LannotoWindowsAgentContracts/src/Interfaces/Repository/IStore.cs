@@ -143,7 +143,8 @@ namespace Lannoto.WindowsAgent.Contracts.Interfaces.Repository
             string metadataFilePath,
             EncryptionKey encryptionKey,
             CancellationToken cancellationToken,
-            bool throwIfError = true);
+            bool throwIfError = true,
+            bool secondaryFile = false);
         bool DownloadFileCatalogue(string diskIdentifier,
             string catalogueFilePath,
             EncryptionKey encryptionKey);

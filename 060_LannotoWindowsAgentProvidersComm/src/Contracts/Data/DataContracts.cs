@@ -26,6 +26,12 @@ namespace Lannoto.WindowsAgent.Providers.Common.Contracts.Data
         RestoreFileGranular,
         [EnumMember]
         RestoreFileFull,
+        Full = RestoreFileFull,
+        Selective = RestoreFileGranular,
+        VmRestore = RestoreVm,
+        VirtualMachine = RestoreVm,
+        PhysicalDisk = RestoreDisks,
+        PhysicalMachine = RestoreDisks,
     }
 
     /// <summary>
@@ -35,6 +41,8 @@ namespace Lannoto.WindowsAgent.Providers.Common.Contracts.Data
     [DataContract]
     public enum ResultType
     {
+        [EnumMember]
+        Unknown = 0,
         [EnumMember]
         Success = 1,
         [EnumMember]
@@ -47,5 +55,18 @@ namespace Lannoto.WindowsAgent.Providers.Common.Contracts.Data
         SuccessWithWarnings = 5,
         [EnumMember]
         Skipped = 6,
+        [EnumMember]
+        BackupFailureRetry = 7,
+        Successful = Success,
+        Error = Failed,
+        Failure = Failed,
+        Processing = InProgress,
+        Running = InProgress,
+        RestoreInProgress = InProgress,
+        Warning = SuccessWithWarnings,
+        InternalWarning = SuccessWithWarnings,
+        SuccessfulWithWarnings = SuccessWithWarnings,
+        Success_WithWarnings = SuccessWithWarnings,
+        RestoredWithWarnings = SuccessWithWarnings,
     }  
 }

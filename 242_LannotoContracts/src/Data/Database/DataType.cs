@@ -18,5 +18,9 @@ namespace Lannoto.Contracts.Data.Database
         Text,
         [EnumMember]
         Blob,
+        [EnumMember]
+        Number,
+        [EnumMember]
+        Date,
     }
 }
