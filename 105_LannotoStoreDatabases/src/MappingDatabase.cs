@@ -27,7 +27,7 @@ namespace Lannoto.Store.Databases
     /// <summary>
     /// Backup-specific database class, constructed of many dynamically created tables (for each related source file) to keep track of the processed blocks and their locations in the PPFs.
     /// </summary>
-    public class MappingDatabase : BaseMappingDatabase, IMappingDatabaseConnection
+    public class MappingDatabase : BaseMappingDatabase, IMappingDatabaseConnection, IMappingDatabase
     {
         /// <summary>
         /// Upper bound on the number of interim blocks passed to ReadAllInContiguousGroups per

@@ -14,5 +14,7 @@ namespace Lannoto.Store.Contracts
         /// </summary>
         [EnumMember]
         Manually = 1,
+        [EnumMember]
+        Detected,
     }
 }

@@ -9,6 +9,8 @@ namespace Lannoto.Store.Contracts
     public enum S3BackupLocationType
     {
         [EnumMember]
+        NotDefined = -1,
+        [EnumMember]
         AWS = 0,
         [EnumMember]
         Wasabi = 1,

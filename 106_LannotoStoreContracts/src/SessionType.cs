@@ -21,5 +21,6 @@ namespace Lannoto.Store.Contracts
 		BaseDirManagement,
 		Patch,
 		CloudTransfer,
+		Write,
 	}
 }

@@ -17,6 +17,7 @@ namespace Lannoto.Common.Tracing
         Fatal = 110000,
         Error = 70000,
         Warn = 60000,
+        Transition = 50000,
         Info = 40000,
         Debug = 30000,
         Trace = 20000,

@@ -39,7 +39,7 @@ namespace Lannoto.Store.Ground.Providers
 				{
 					// The temp folder is purged only after a successful operation, so files from a
 					// failed run stay on disk.
-					if (_sessionContext.OperationStatus == GroundLayerOperationStatus.Successful)
+					if (_sessionContext.OperationStatus == GroundLayerOperationStatus.Success)
 					{
 						_localFolderProvider.PurgeTempFolder();
 					}

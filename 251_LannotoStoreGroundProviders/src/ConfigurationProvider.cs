@@ -47,6 +47,7 @@ namespace Lannoto.Store.Ground.Providers
 
         public int MaxNumberOfTimestampedFilesToKeep { get; set; }
         public int MaximumCorruptedBlocks { get; set; }
+        public long FreeSpaceMinHoleSize { get; set; }
         #region Validate & Resolve
 
         /// <summary>
@@ -62,7 +63,7 @@ namespace Lannoto.Store.Ground.Providers
         /// <summary>
         /// Zero means unset and takes the default; negative or positive values are kept as given.
         /// </summary>
-        public static void PopulateDegreeofParallelismIfRequired(IConfigurationProvider configProvider)
+        public static void PopulateDegreeofParallelismIfRequired(ConfigurationProvider configProvider)
         {
 
             if (configProvider.BufferDegreeOfParallelism == 0)

@@ -207,7 +207,7 @@ namespace Lannoto.Store.Ground.Providers
 			);
 
 			var linkMasterFilePath = localPathProvider.GetFilePath(linkMasterMetadata);
-			var localLinkMaster = new FileSite(linkMasterMetadata, null, linkMasterFilePath);
+			var localLinkMaster = new FileSite(linkMasterMetadata) { TemporaryFileLocationPath = linkMasterFilePath };
 
 			try
 			{
@@ -266,7 +266,7 @@ namespace Lannoto.Store.Ground.Providers
 					};
 
 					store.FetchFile(cutoffFileSite, cancelToken);
-					cutoff = RetentionCleanupCutoffSerializer.Deserialize(localCutoff).LinkSoloCutoff;
+					cutoff = RetentionCleanupCutoffSerializer.Deserialize(new MemoryStream(File.ReadAllBytes(localCutoff))).LinkSoloCutoff;
 				}
 
 				Tracer.Debug($"Entity LinkSolos {entityLinkSolos.Key}",

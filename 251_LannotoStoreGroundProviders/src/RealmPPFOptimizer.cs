@@ -1,7 +1,6 @@
 using Lannoto.Common.Tracing;
 using Lannoto.Store.Contracts.Operations.Maintenance;
 using Lannoto.Store.Contracts.OptionSupport;
-using Lannoto.Store.Contracts.OptionSupport.Maintenance;
 using Lannoto.Store.Foundation.Contracts;
 using Lannoto.Store.Ground.Providers.Retention.Statistics;
 using Lannoto.Store.Services.Contracts;
@@ -46,7 +45,7 @@ namespace Lannoto.Store.Ground.Providers
             _sessionContext = sessionContext;
             _sessionDescriptor = sessionDescriptor;
             _operationSummary = new MaintenanceOperationSummary(_sessionDescriptor.RealmId);
-            _operationTimeRecorder = _operationSummary.StartRecording(MaintenanceMetricKey.WayPointRealmOperation);
+            _operationTimeRecorder = _operationSummary.StartRecording(MaintenanceMetricKey.Operation);
             _PPFOptions = ppfOptions;
         }
 
@@ -71,7 +70,7 @@ namespace Lannoto.Store.Ground.Providers
                         Tracer.Info($"Will retry restricting the PPF {ppf} again", this, "OptimizePPFs");
                     }
 
-                    using (_operationSummary.StartRecording(ppf, MaintenanceMetricKey.OptimizeSinglePPF))
+                    using (_operationSummary.StartRecording(ppf, MaintenanceMetricKey.PPFOptimization))
                     {
                         OptimizePPF(ppf);
                     }
@@ -102,15 +101,15 @@ namespace Lannoto.Store.Ground.Providers
                 _operationSummary.UpdatePPFMetrics(ppfId, stats =>
                 {
                     // A value of -1 marks metrics this optimizer does not compute.
-                    stats[LongQuantityKey.BlocksCopied] = -1;
+                    stats[LongQuantityKey.SpaceFreedInternally] = -1;
                     // The bytes reclaimable by truncation. For example, 1000 on disk with 700
                     // effective gives 300.
-                    stats[LongQuantityKey.BlocksOptimized] = ppfInfo.SizeOnDisk - ppfInfo.EffectiveSize;
-                    stats[LongQuantityKey.PPFEffectiveSize] = ppfInfo.EffectiveSize;
-                    stats[LongQuantityKey.PPFFreeSpace] = ppfInfo.FreeSpace;
-                    stats[LongQuantityKey.SingleInstanceBlockCount] = -1;
-                    stats[LongQuantityKey.UniqueBlockCount] = -1;
-                    stats[LongQuantityKey.PPFNumBlocks] = ppfInfo.NumBlocks;
+                    stats[LongQuantityKey.SpaceFreedOnDisk] = ppfInfo.SizeOnDisk - ppfInfo.EffectiveSize;
+                    stats[LongQuantityKey.TotalSpaceOnDisk] = ppfInfo.EffectiveSize;
+                    stats[LongQuantityKey.TotalFreeSpace] = ppfInfo.FreeSpace;
+                    stats[LongQuantityKey.Gen1BlocksDeleted] = -1;
+                    stats[LongQuantityKey.Gen2BlocksDeleted] = -1;
+                    stats[LongQuantityKey.TotalNumBlocks] = ppfInfo.NumBlocks;
                 });
                 // Truncation runs after the metrics are read, so they reflect the size on disk
                 // before truncation.

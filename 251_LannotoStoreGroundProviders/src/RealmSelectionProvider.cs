@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using Lannoto.Common.Core;
 using Lannoto.Common.Core.Collections;
-using Lannoto.Common.Core.Extensions;
 using Lannoto.Common.Tracing;
 using Lannoto.Common.Utils.Serialization;
 using Lannoto.Store.Contracts;
@@ -151,7 +150,7 @@ namespace Lannoto.Store.Ground.Providers
                 RealmDetails selectedRealmDetails = null;
                 // The 100 ms shared lock keeps the common case cheap. A lock timeout surfaces as
                 // an exception and is retried by the policy.
-                if (_lockProvider.WhileLocked(realmHashPath, LockMode.Shared, TimeSpan.FromMilliseconds(100), () =>
+                if (_lockProvider.WhileLocked(realmHashPath, LockMode.Read, TimeSpan.FromMilliseconds(100), () =>
                 {
                     return TryOpenRealm(realmHashPath, realmHash, isFirstBackup, out selectedRealmDetails);
                 }))
@@ -207,7 +206,7 @@ namespace Lannoto.Store.Ground.Providers
         /// </summary>
         private RealmDetails OpenOrCreateRealm(RealmSelector realmSelector, string realmHashPath, byte[] realmHash, bool isFirstBackup)
         {
-            var realmDetails = _lockProvider.WhileLocked(realmHashPath, LockMode.Exclusive, TimeSpan.FromSeconds(30), () =>
+            var realmDetails = _lockProvider.WhileLocked(realmHashPath, LockMode.Write, TimeSpan.FromSeconds(30), () =>
             {
                 // Installation details must exist before the realm is opened, because
                 // OnRealmOpened verifies them without creating them.
@@ -273,7 +272,7 @@ namespace Lannoto.Store.Ground.Providers
 
             // The lock stops two jobs from both finding the entity file missing and both uploading
             // it.
-            _lockProvider.WhileLocked(entityFilePath, LockMode.Exclusive, _backupOptions.FileLockShortTimeout, () =>
+            _lockProvider.WhileLocked(entityFilePath, LockMode.Write, _backupOptions.FileLockShortTimeout, () =>
             {
                 if (!EnsureConsolidateRealmEntityFile(realmDetails))
                 {
@@ -300,7 +299,7 @@ namespace Lannoto.Store.Ground.Providers
             _sfsStatusProvider.CheckStartFromScratch(
                 new StartFromScratchStatusParameters
                 {
-                    Reason = ResetBackupReason.Other,
+                    Reason = ResetBackupReason.Unknown,
                     RealmId = realmDetails.RealmId,
                     EntityType = realmDetails.EntityType,
                     InstallationId = realmDetails.InstallationId
@@ -346,7 +345,7 @@ namespace Lannoto.Store.Ground.Providers
             {
                 using (var stream = _backupLocationManager.DownloadFile(realmEntityPath))
                 {
-                    realmEntity = stream.DeserializeFromStream<RealmEntity>();
+                    realmEntity = JsonSerializerHelper.DeserializeFromStream<RealmEntity>(stream);
 
                     return true;
                 }
@@ -390,7 +389,7 @@ namespace Lannoto.Store.Ground.Providers
             RealmDetails realmDetails;
             using (var realmHashFileStream = _backupLocationManager.DownloadFile(realmHashPath))
             {
-                realmDetails = realmHashFileStream.DeserializeFromStream<RealmDetails>();
+                realmDetails = JsonSerializerHelper.DeserializeFromStream<RealmDetails>(realmHashFileStream);
             }
 
             // Validation and consolidation run on every open, not only on creation.
@@ -464,7 +463,7 @@ namespace Lannoto.Store.Ground.Providers
             var bloatedRealmFilePath = _rootPathProvider.GetBloatedRealmPath(realmDetails.RealmId);
 
             // Checked again under the lock, so concurrent jobs upload the marker once.
-            _lockProvider.WhileLocked(bloatedRealmFilePath, LockMode.Exclusive, _backupOptions.FileLockShortTimeout, () =>
+            _lockProvider.WhileLocked(bloatedRealmFilePath, LockMode.Write, _backupOptions.FileLockShortTimeout, () =>
             {
                 var bloatedRealmFileExists = _backupLocationManager.EnsureConsolidateFile(bloatedRealmFilePath);
                 if (!bloatedRealmFileExists)
@@ -487,7 +486,7 @@ namespace Lannoto.Store.Ground.Providers
 
             // The lock is keyed by the installation ID, so concurrent jobs for one installation do
             // not both create the details.
-            _lockProvider.WhileLocked(installationDetails.Id.ToString(), LockMode.Exclusive, _backupOptions.FileLockShortTimeout, () =>
+            _lockProvider.WhileLocked(installationDetails.Id.ToString(), LockMode.Write, _backupOptions.FileLockShortTimeout, () =>
             {
                 try
                 {
@@ -518,8 +517,8 @@ namespace Lannoto.Store.Ground.Providers
             // mismatch means the file does not belong to this selector.
             if (!ByteArray.EqualityComparer.Equals(realmHash, ((RealmSelector)realmDetails).GetRealmSelectorHash()))
             {
-                Tracer.Info($"Realm identifier hash: {realmHash.ToHexString()}", this);
-                Tracer.Info($"Realm details hash:    {((RealmSelector)realmDetails).GetRealmSelectorHash().ToHexString()}", this);
+                Tracer.Info($"Realm identifier hash: {ByteArray.ToHexString(realmHash)}", this);
+                Tracer.Info($"Realm details hash:    {ByteArray.ToHexString(((RealmSelector)realmDetails).GetRealmSelectorHash())}", this);
                 throw new RealmSelectionException("Realm hash mismatch");
             }
 
@@ -544,7 +543,7 @@ namespace Lannoto.Store.Ground.Providers
                 return;
             }
 
-            _lockProvider.WhileLocked(path, LockMode.Exclusive, _backupOptions.FileLockShortTimeout, () =>
+            _lockProvider.WhileLocked(path, LockMode.Write, _backupOptions.FileLockShortTimeout, () =>
             {
                 fileExists = _backupLocationManager.EnsureConsolidateFile(path);
                 if (fileExists)

@@ -25,15 +25,10 @@ using Lannoto.Store.Contracts.Resource;
 using Lannoto.Store.Databases;
 using Lannoto.Store.Foundation.Contracts;
 using Lannoto.Store.Foundation.Contracts.Backup;
-using Lannoto.Store.Foundation.Contracts.Backup.OptionSupport;
-using Lannoto.Store.Foundation.Contracts.Diagnostics;
-using Lannoto.Store.Foundation.Contracts.DiskTracking;
 using Lannoto.Store.Foundation.Contracts.FileDetails;
 using Lannoto.Store.Foundation.Contracts.FilePayloads;
 using Lannoto.Store.Foundation.Contracts.LifespanRecovery;
-using Lannoto.Store.Foundation.Contracts.Replication;
 using Lannoto.Store.Foundation.Contracts.Retention;
-using Lannoto.Store.Foundation.Contracts.Session;
 using Lannoto.Store.Foundation.Providers.Common;
 using Lannoto.Store.Foundation.Providers.Common.BRR;
 using Lannoto.Store.Foundation.Providers.Common.DedupRebuild;
@@ -245,7 +240,7 @@ namespace Lannoto.Store.Ground.Providers
 
             if (SessionDescriptor.Location.BackupLocationType.GetMutability() == BackupLocationMutability.Immutable)
             {
-                Tracer.Info("Backing up to an immutable location", source: this);
+                Tracer.Info("Backing up to an immutable location", caller: this);
             }
 
             Tracer.Info("Session descriptor", SessionDescriptor, this);
@@ -314,7 +309,7 @@ namespace Lannoto.Store.Ground.Providers
 
             var rebuildFromScratchRequired =
                 lifespanRebuildFromScratch.RebuildFromScratchRequired(SessionDescriptor.Entity, BackupDescriptor);
-            Tracer.Info($"Lifespan rebuild from scratch required: {rebuildFromScratchRequired}", source: this);
+            Tracer.Info($"Lifespan rebuild from scratch required: {rebuildFromScratchRequired}", caller: this);
             // A lifespan rebuild from scratch is allowed only in a Milestone.
             if (rebuildFromScratchRequired)
             {
@@ -370,7 +365,7 @@ namespace Lannoto.Store.Ground.Providers
 
             var brrActionRequired =
                 blockReferenceRecovery.CheckRecoveryActionRequired(SessionDescriptor.Entity, BackupDescriptor);
-            Tracer.Info($"Block reference recovery required: {brrActionRequired}", source: this);
+            Tracer.Info($"Block reference recovery required: {brrActionRequired}", caller: this);
             // Block reference recovery, like the lifespan rebuild, needs a Milestone.
             if (brrActionRequired)
             {
@@ -398,7 +393,7 @@ namespace Lannoto.Store.Ground.Providers
 
             this.paranoidCheckSupported = (backupOptions.SanityCheckMode == SanityCheckMode.Paranoid
                                            && blockManager.SanityAndParanoidChecksSupported);
-            Tracer.Info($"ParanoidCheckSupported = {paranoidCheckSupported}", source: this);
+            Tracer.Info($"ParanoidCheckSupported = {paranoidCheckSupported}", caller: this);
         }
 
         private void UploadEntityDetailsIfNotExists()
@@ -473,26 +468,26 @@ namespace Lannoto.Store.Ground.Providers
 		/// </summary>
 		public BackupOperationSummary FinishAllFilesBackup()
         {
-            Tracer.Info("Updating the Repository.", source: this);
+            Tracer.Info("Updating the Repository.", caller: this);
 
             mapOrInterimDbManager.InvokeAndWait(db =>
                 db.PerformPeriodicVacuum(Constants.DefaultVacuumInterval), backupOptions.DbQueryTimeout);
             StopMappingDbManager();
 
             blockManager.HandleCheckpoint(true);
-            linkSoloManager.CloseAll();
+            linkSoloManager.CloseAll(true);
 
             if (!BackupDescriptor.WriteDirectToMapping)
             {
                 MergeInterim();
             }
 
-            Tracer.Info("Checking blocks", source: this);
+            Tracer.Info("Checking blocks", caller: this);
             CheckAllBlocks(true);
 
             if (BackupDescriptor.IsFirstBackup)
             {
-                Tracer.Verbose("No previous backup version", source: this);
+                Tracer.Verbose("No previous backup version", caller: this);
             }
             else
             {
@@ -511,7 +506,7 @@ namespace Lannoto.Store.Ground.Providers
                 }
 
                 Tracer.Info(
-                    $"The previous version mapping file is no longer needed, removing: {PrevMappingDbPath}", source: this);
+                    $"The previous version mapping file is no longer needed, removing: {PrevMappingDbPath}", caller: this);
                 // The previous version's local mapping file is deleted only after the lifespan has
                 // been finalized from it.
                 File.Delete(PrevMappingDbPath);
@@ -521,7 +516,7 @@ namespace Lannoto.Store.Ground.Providers
             var lifespanPath = lifespanManager.GetLifespanPath();
             lifespanManager.CloseLifespan(BackupDescriptor.BackupVersionTime);
 
-            Tracer.Info("Tracking blocks to dedup service.", source: this);
+            Tracer.Info("Tracking blocks to dedup service.", caller: this);
             TrackBlocksToDedupServiceThreadUnsafe();
 
             CancellationToken.ThrowIfCancellationRequested();
@@ -551,10 +546,10 @@ namespace Lannoto.Store.Ground.Providers
             }
             catch (Exception ex)
             {
-                Tracer.Warn("Failed to update blacklist", ex, source: this);
+                Tracer.Warn("Failed to update blacklist", ex, caller: this);
             }
 
-            Tracer.Info("Finished updating repository", source: this);
+            Tracer.Info("Finished updating repository", caller: this);
 
             return backupOperationSummary;
         }
@@ -565,7 +560,7 @@ namespace Lannoto.Store.Ground.Providers
         /// </summary>
         public BackupOperationResult EndBackupSession(GroundLayerOperationStatus status)
         {
-            Tracer.Info($"Starting EndBackupSession, received status: {status}", source: this);
+            Tracer.Info($"Starting EndBackupSession, received status: {status}", caller: this);
 
             if (status == GroundLayerOperationStatus.InProgress)
             {
@@ -575,7 +570,7 @@ namespace Lannoto.Store.Ground.Providers
             localFolderManager.LogEntityFolder("End working folder file list");
 
             ShutdownAlways(status);
-            if (status == GroundLayerOperationStatus.Succeeded)
+            if (status == GroundLayerOperationStatus.Success)
             {
                 ShutdownSuccess();
             }
@@ -611,7 +606,7 @@ namespace Lannoto.Store.Ground.Providers
                 Tracer.Warn("Failed to obtain affected entities", e, this);
             }
 
-            Tracer.Info("Finished EndBackupSession", source: this);
+            Tracer.Info("Finished EndBackupSession", caller: this);
 
             return new BackupOperationResult(objectLifetimeProvider.KeepUntil, affectedEntities);
         }
@@ -624,16 +619,16 @@ namespace Lannoto.Store.Ground.Providers
 			fileStore?.LogEntityFolderFileList(SessionDescriptor.Entity);
 
 			linkSoloManager?.Release();
-            Tracer.Info("Released LinkSoloManager", source: this);
+            Tracer.Info("Released LinkSoloManager", caller: this);
 
             lifespanManager?.Release();
-            Tracer.Info("Released LifespanManager", source: this);
+            Tracer.Info("Released LifespanManager", caller: this);
 
             if (deduplicationSessionStarted)
             {
                 deduplicationService.StopSession();
                 deduplicationSessionStarted = false;
-                Tracer.Info("Stopped Deduplication Session", source: this);
+                Tracer.Info("Stopped Deduplication Session", caller: this);
             }
 
             sessionContext.OperationStatus = operationStatus;
@@ -641,7 +636,7 @@ namespace Lannoto.Store.Ground.Providers
 
         private void ShutdownSuccess()
         {
-            Tracer.Info("Updating Local Folders", source: this);
+            Tracer.Info("Updating Local Folders", caller: this);
             localFolderManager.EndWorkingFolderSuccessfulOperation(BackupDescriptor.BackupVersionTime,
                 BackupDescriptor.CdpBackupType == CdpBackupType.Milestone);
         }
@@ -700,7 +695,7 @@ namespace Lannoto.Store.Ground.Providers
             var tStopwatch = Stopwatch.StartNew();
             lifespanManager.RemoveBlocksFromLifespan(mappingDb, false, CancellationToken);
             finalizeLifespanRemoveBlocks = tStopwatch.Elapsed;
-            Tracer.Info($"Removed all lifespan blocks that are in mapping version {mappingDb.GetBackupVersion():yyyy'-'MM'-'dd'T'HH':'mm':'ssK}. Elapsed time: {finalizeLifespanRemoveBlocks.FormatTimeSpanAsHumanReadable()}", source: this);
+            Tracer.Info($"Removed all lifespan blocks that are in mapping version {mappingDb.GetBackupVersion():yyyy'-'MM'-'dd'T'HH':'mm':'ssK}. Elapsed time: {finalizeLifespanRemoveBlocks.FormatTimeSpanAsHumanReadable()}", caller: this);
         }
 
         private void AddBlocksNoLongerInUseToLifespan(MappingDatabase mapping)
@@ -714,7 +709,7 @@ namespace Lannoto.Store.Ground.Providers
                 finalizeLifespanInsertBlocks = tStopwatch.Elapsed;
                 prevMapping.Release();
             }
-            Tracer.Info($"Added blocks no longer in use to lifespan. Elapsed time: {finalizeLifespanInsertBlocks.FormatTimeSpanAsHumanReadable()}", source: this);
+            Tracer.Info($"Added blocks no longer in use to lifespan. Elapsed time: {finalizeLifespanInsertBlocks.FormatTimeSpanAsHumanReadable()}", caller: this);
         }
 
         /// <summary>
@@ -755,8 +750,8 @@ namespace Lannoto.Store.Ground.Providers
         /// </summary>
         public void EndFileBackup()
         {
-            Tracer.Info($"End File Backup for source file with id : {currentFileId} received", source: this);
-			Tracer.Info($"In memory block count={blocksEncountered.Count}", source: this);
+            Tracer.Info($"End File Backup for source file with id : {currentFileId} received", caller: this);
+			Tracer.Info($"In memory block count={blocksEncountered.Count}", caller: this);
 
 			mapOrInterimDbManager.InvokeLater(db =>
             {
@@ -766,9 +761,9 @@ namespace Lannoto.Store.Ground.Providers
 
             linkSoloManager.CommitAll();
 
-            Tracer.Info($"Finished backing up file with id : {currentFileId}", source: this);
+            Tracer.Info($"Finished backing up file with id : {currentFileId}", caller: this);
             Tracer.Info("Total time for backup of file : " + dataTransferTime.Elapsed.FormatTimeSpanAsHumanReadable(),
-                source: this);
+                caller: this);
 
             accumulatedDataTransferTime = accumulatedDataTransferTime.Add(dataTransferTime.Elapsed);
             dataTransferTime.Restart();
@@ -785,22 +780,22 @@ namespace Lannoto.Store.Ground.Providers
         {
             switch (block.SharedBlock.DedupLookupState)
             {
-                case BlockShared.LookupState.NotDeduplicated:
+                case BlockShared.LookupState.NewBlock:
                     block.NeedsTreatment = true;
-                    block.SharedBlock.ActiveState = BlockShared.ActionStatus.ConsolidateOrUploadNeeded;
+                    block.SharedBlock.ActiveState = BlockShared.ActionStatus.AwaitingTreatment;
                     break;
                 case BlockShared.LookupState.DeduplicatedInDedupService:
                     if (paranoid || !block.SharedBlock.SanityChecked)
                     {
                         block.NeedsTreatment = true;
-                        block.SharedBlock.ActiveState = BlockShared.ActionStatus.ForceCheckNeeded;
+                        block.SharedBlock.ActiveState = BlockShared.ActionStatus.AwaitingSanityCheck;
                         break;
                     }
 
-                    block.SharedBlock.ActiveState = BlockShared.ActionStatus.Completed;
+                    block.SharedBlock.ActiveState = BlockShared.ActionStatus.Ready;
                     break;
                 default:
-                    block.SharedBlock.ActiveState = BlockShared.ActionStatus.Completed;
+                    block.SharedBlock.ActiveState = BlockShared.ActionStatus.Ready;
                     break;
             }
         }
@@ -817,7 +812,7 @@ namespace Lannoto.Store.Ground.Providers
             if (block.IsBlank || block.SameAsPreviousVersion)
             {
                 block.SharedBlock.DedupLookupState = BlockShared.LookupState.NotApplicable;
-                block.SharedBlock.ActiveState = BlockShared.ActionStatus.Completed;
+                block.SharedBlock.ActiveState = BlockShared.ActionStatus.Ready;
                 return;
             }
 
@@ -849,7 +844,7 @@ namespace Lannoto.Store.Ground.Providers
                     if (deduplicated)
                     {
                         block.SharedBlock.DedupLookupState = BlockShared.LookupState.DeduplicatedInPrevious;
-                        block.SharedBlock.ActiveState = BlockShared.ActionStatus.Completed;
+                        block.SharedBlock.ActiveState = BlockShared.ActionStatus.Ready;
                         Interlocked.Increment(ref dedupToPrevCount);
                     }
                 }
@@ -875,7 +870,7 @@ namespace Lannoto.Store.Ground.Providers
                         if (restrictedPPFId > 0 && blockDedup.IsLocationInRestrictedPPF((uint) restrictedPPFId))
                         {
                             Interlocked.Increment(ref blocksInRestrictedRDFFromDedupService);
-                            block.SharedBlock.DedupLookupState = BlockShared.LookupState.NotDeduplicated;
+                            block.SharedBlock.DedupLookupState = BlockShared.LookupState.NewBlock;
                         }
                         else
                         {
@@ -887,7 +882,7 @@ namespace Lannoto.Store.Ground.Providers
                     }
                     else
                     {
-                        block.SharedBlock.DedupLookupState = BlockShared.LookupState.NotDeduplicated;
+                        block.SharedBlock.DedupLookupState = BlockShared.LookupState.NewBlock;
                     }
 
                     //We skip the detection of the* lookup action if deduplicated in the *previous* mapping, since the block would already be consolidated (Distinction only made for diagnostics detail level.)
@@ -899,9 +894,9 @@ namespace Lannoto.Store.Ground.Providers
 
         public void SetStage(BackupStages stage)
         {
-            Tracer.Debug($"Setting stage {stage}", source: this);
+            Tracer.Debug($"Setting stage {stage}", caller: this);
 
-            if (stage == BackupStages.Backup)
+            if (stage == BackupStages.SecondaryTransferBlocks)
             {
                 //Going into the heavy streaming backup stage - the corresponding threads could've been idle for a while doing the prep, hence the need to start from a fresh checkpoint time
                 nextShrinkTimeSecondary = DateTime.UtcNow + backupOptions.CheckpointInterval;
@@ -923,7 +918,7 @@ namespace Lannoto.Store.Ground.Providers
             }
 
             var fileId = block.SourceFileId != 0 ? block.SourceFileId : currentFileId;
-            Lannoto.Store.Contracts.Blocks.WriteBlockResult result = Lannoto.Store.Contracts.Blocks.WriteBlockResult.NotUploaded;
+            Lannoto.Store.Contracts.Blocks.WriteBlockResult result = Lannoto.Store.Contracts.Blocks.WriteBlockResult.Processed;
 
             if (block.IsBlank)
             {
@@ -957,16 +952,16 @@ namespace Lannoto.Store.Ground.Providers
                             {
                                 blockManager.WriteBlock(block);
                                 totalSavedPlaintextSize += (ulong) block.PlaintextLength;
-                                result = Lannoto.Store.Contracts.Blocks.WriteBlockResult.Uploaded;
+                                result = Lannoto.Store.Contracts.Blocks.WriteBlockResult.Written;
                             }
 
                             if (block.SharedBlock.ActiveState ==
-                                BlockShared.ActionStatus.ConsolidateOrUploadNeeded)
+                                BlockShared.ActionStatus.AwaitingTreatment)
                             {
                                 // ConsolidationInProgress marks the block for
                                 // TrackBlocksToDedupServiceThreadUnsafe, which later tracks it and
                                 // sets it to Completed.
-                                block.SharedBlock.ActiveState = BlockShared.ActionStatus.ConsolidationInProgress;
+                                block.SharedBlock.ActiveState = BlockShared.ActionStatus.AwaitingTracking;
                             }
                         }
 
@@ -1024,7 +1019,7 @@ namespace Lannoto.Store.Ground.Providers
             {
                 //For newly saved blocks unlink them from FirstPrevVersion
                 case BlockShared.LookupState.DeduplicatedInDedupService:
-                case BlockShared.LookupState.NotDeduplicated:
+                case BlockShared.LookupState.NewBlock:
                     if (block.SharedBlock.FirstUsed <= 0)
                     {
                         block.SharedBlock.FirstUsed = lifespanManager.GetFirstUsedIfExists(block, CancellationToken);
@@ -1089,7 +1084,7 @@ namespace Lannoto.Store.Ground.Providers
             if (block == null
                 || block.IsBlank
                 || !forceCheck &&
-                (block.AlreadyEncountered || block.SameAsPreviousVersion || block.SharedBlock.ActiveState != BlockShared.ActionStatus.Completed))
+                (block.AlreadyEncountered || block.SameAsPreviousVersion || block.SharedBlock.ActiveState != BlockShared.ActionStatus.Ready))
             {
                 return;
             }
@@ -1151,7 +1146,7 @@ namespace Lannoto.Store.Ground.Providers
                             // SingleOrDefault throws if two descriptors share the same
                             // OriginalPath.
                             var source = sourceDescriptors.SingleOrDefault(sd => sd.OriginalPath == prevSourceFile.Filename);
-                            if (source != null && source.ChangeRangeType == ChangeRangeTypes.IncludeInMemory)
+                            if (source != null && source.ChangeRangeType != ChangeRangeTypes.None)
                             {
                                 sourceMap.Add(prevSourceFile.Id, source);
                             }
@@ -1258,20 +1253,20 @@ namespace Lannoto.Store.Ground.Providers
         {
             var traceProgressThreshold = DateTime.UtcNow + TimeSpan.FromMinutes(1);
             var trackedBlocks = 0;
-            var relevantBlocks = blocksEncountered.Where(block => block.Value.ActiveState == BlockShared.ActionStatus.ConsolidationInProgress);
+            var relevantBlocks = blocksEncountered.Where(block => block.Value.ActiveState == BlockShared.ActionStatus.AwaitingTracking);
             var relevantBlockCount = relevantBlocks.Count();
 
-            Tracer.Info($"Tracking {relevantBlockCount} blocks out of {blocksEncountered.Count} encountered blocks", source: this);
+            Tracer.Info($"Tracking {relevantBlockCount} blocks out of {blocksEncountered.Count} encountered blocks", caller: this);
 
             var batch = new List<(BlockShared, TrackBlockInfo)>(100);
 
             void TrackBatch()
             {
-                deduplicationService.TrackBlocks(batch.Select(ex => ex.Item2), forceUpdate: false);
+                deduplicationService.TrackBlocks(batch.Select(ex => ex.Item2), rebuilding: false);
 
                 foreach (var stageBlock in batch)
                 {
-                    stageBlock.Item1.ActiveState = BlockShared.ActionStatus.Completed;
+                    stageBlock.Item1.ActiveState = BlockShared.ActionStatus.Ready;
                 }
 
                 trackedBlocks += batch.Count;
@@ -1291,7 +1286,7 @@ namespace Lannoto.Store.Ground.Providers
                     if (DateTime.UtcNow >= traceProgressThreshold)
                     {
                         // Progress is logged at most once a minute.
-                        Tracer.Info($"Progress: Tracked {trackedBlocks} blocks ({(double) trackedBlocks / relevantBlockCount:P0})", source: this);
+                        Tracer.Info($"Progress: Tracked {trackedBlocks} blocks ({(double) trackedBlocks / relevantBlockCount:P0})", caller: this);
                         traceProgressThreshold = DateTime.UtcNow + TimeSpan.FromMinutes(1);
                     }
                 }
@@ -1302,7 +1297,7 @@ namespace Lannoto.Store.Ground.Providers
                 TrackBatch();
             }
 
-            Tracer.Info($"Progress: Tracked {trackedBlocks} blocks ({(double)trackedBlocks / relevantBlockCount:P0})", source: this);
+            Tracer.Info($"Progress: Tracked {trackedBlocks} blocks ({(double)trackedBlocks / relevantBlockCount:P0})", caller: this);
 
             blocksTrackedToDedupService += trackedBlocks;
         }
@@ -1431,7 +1426,7 @@ namespace Lannoto.Store.Ground.Providers
                 BlockShared[] lump = new BlockShared[backupOptions.ShrinkLumpSize];
 
                 var pTraceSource = new ProgressTracer("ShrinkBlocks", blocksEncountered.Count - blocksEncounteredLowerbound);
-                var removed = ShrinkBlocksEncountered(lump, block => block.ActiveState == BlockShared.ActionStatus.Completed, pTraceSource);
+                var removed = ShrinkBlocksEncountered(lump, block => block.ActiveState == BlockShared.ActionStatus.Ready, pTraceSource);
 
                 var duration = (TimeSpan) pTraceSource.StopProgress();
                 Tracer.Debug($"Shrinking ready", new Dictionary<string, object>
@@ -1548,8 +1543,8 @@ namespace Lannoto.Store.Ground.Providers
                     // previous mapping.
                     var removed = ShrinkBlocksEncountered(lump,
                         block => block.SavedToDb &&
-                                 (block.ActiveState == BlockShared.ActionStatus.ConsolidateOrUploadNeeded ||
-                                  (block.ActiveState == BlockShared.ActionStatus.Completed &&
+                                 (block.ActiveState == BlockShared.ActionStatus.AwaitingTreatment ||
+                                  (block.ActiveState == BlockShared.ActionStatus.Ready &&
                                    block.DedupLookupState ==
                                    BlockShared.LookupState.DeduplicatedInPrevious)), pTraceSource);
 
@@ -1567,7 +1562,7 @@ namespace Lannoto.Store.Ground.Providers
                         removed += ShrinkBlocksEncountered(lump,
                             block => block.SavedToDb &&
                                      block.ActiveState ==
-                                     BlockShared.ActionStatus.Completed, pTraceSource);
+                                     BlockShared.ActionStatus.Ready, pTraceSource);
                     }
 
                     var duration = (TimeSpan)pTraceSource.StopProgress();
@@ -1668,7 +1663,7 @@ namespace Lannoto.Store.Ground.Providers
 
             var blocks = enableSupperParanoid
                 ? ReadAllMappingBlocks()
-                : blocksEncountered.Values.Where(block => block.ActiveState == BlockShared.ActionStatus.ForceCheckNeeded);
+                : blocksEncountered.Values.Where(block => block.ActiveState == BlockShared.ActionStatus.AwaitingSanityCheck);
 
             var totalCheckedBlockCount = CheckBlocks(blocks, out var blackBlocks);
 
@@ -1709,20 +1704,20 @@ namespace Lannoto.Store.Ground.Providers
             long totalChecked = 0;
             long corruptedBlockCount = 0;
             var blackList = new List<BlockBlack>();
-            var pTraceSource = new ProgressTracer("CheckBlocks");
+            var pTraceSource = new ProgressTracer("CheckBlocks", 0);
             bool started = false;
 
             try
             {
                 foreach (var checkedBlocks in blocks.Batch(512))
                 {
-                    totalChecked += blockManager.PerformSanityAndParanoidChecks(checkedBlocks, ref corruptedBlocks, CancellationToken,
+                    totalChecked += blockManager.PerformSanityAndParanoidChecks(checkedBlocks, out corruptedBlocks, CancellationToken,
                         checkedBlock => backupOperationSummary.AddSanityCheckedBlock(checkedBlock),
                         (corruptedBlock, ex) => (sanityCheckTraceSource ??=
                         GetSanityCheckTraceSource()).Error($"Corrupted {nameof(BlockShared)} {corruptedBlockCount++}:", corruptedBlock, ex, this));
                     #region If Block Is Corrupted: Delete It
 
-                    if (corruptedBlocks.AnyFast())
+                    if (corruptedBlocks.Count > 0)
                     {
                         if (!started)
                         {
@@ -1787,11 +1782,11 @@ namespace Lannoto.Store.Ground.Providers
             {
                 Tracer.Info(
                     $"Versions to keep contains the current backup version timestamp : {BackupDescriptor.BackupVersionTime}",
-                    source: this);
+                    caller: this);
 
                 foreach (var keep in keepVersionList)
                 {
-                    Tracer.Info(keep.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ssK ddd", CultureInfo.InvariantCulture), source: this);
+                    Tracer.Info(keep.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ssK ddd", CultureInfo.InvariantCulture), caller: this);
                 }
 
                 throw new InvalidOperationException(
@@ -1842,9 +1837,9 @@ namespace Lannoto.Store.Ground.Providers
 
             try
             {
-                Tracer.Info($"Untracking backup version blocks from dedup service", source: this);
+                Tracer.Info($"Untracking backup version blocks from dedup service", caller: this);
 
-                var pTracer = new ProgressTracer("Untrack");
+                var pTracer = new ProgressTracer("Untrack", 0);
 
                 foreach (var chunk in ReadAllMappingBlocks().Select(b =>
                 {
@@ -1860,7 +1855,7 @@ namespace Lannoto.Store.Ground.Providers
             }
             catch (Exception ex)
             {
-                Tracer.Error("Error while untracking blocks from dedup service", ex, source: this);
+                Tracer.Error("Error while untracking blocks from dedup service", ex, caller: this);
                 throw;
             }
             finally
@@ -1902,7 +1897,7 @@ namespace Lannoto.Store.Ground.Providers
             }
             catch (Exception ex)
             {
-                Tracer.Warn("Error while disposing store backup session", ex, source: this);
+                Tracer.Warn("Error while disposing store backup session", ex, caller: this);
             }
         }
 
@@ -1925,7 +1920,7 @@ namespace Lannoto.Store.Ground.Providers
             }
             catch (Exception ex)
             {
-                Tracer.Warn("Error while stopping mapping DB manager", ex, source: this);
+                Tracer.Warn("Error while stopping mapping DB manager", ex, caller: this);
             }
 
             if (deduplicationSessionStarted)
@@ -1936,7 +1931,7 @@ namespace Lannoto.Store.Ground.Providers
                 }
                 catch (Exception ex)
                 {
-                    Tracer.Warn("Failed to dispose deduplication service", ex, source: this);
+                    Tracer.Warn("Failed to dispose deduplication service", ex, caller: this);
                 }
                 finally
                 {
@@ -2016,8 +2011,8 @@ namespace Lannoto.Store.Ground.Providers
                             {
                                 blocksEncountered.Add(blockWithPayload.PlaintextChecksum, blockInfo.SharedBlock);
                                 encounteredBlock = blockInfo.SharedBlock;
-                                encounteredBlock.ActiveState = BlockShared.ActionStatus.ConsolidateOrUploadNeeded;
-                                encounteredBlock.DedupLookupState = BlockShared.LookupState.NotDeduplicated;
+                                encounteredBlock.ActiveState = BlockShared.ActionStatus.AwaitingTreatment;
+                                encounteredBlock.DedupLookupState = BlockShared.LookupState.NewBlock;
                                 // Counts blocks registered from an incomplete DB. It changes only
                                 // while the dictionary lock is held.
                                 blocksLoadedFromIncompleteDb++;
@@ -2027,8 +2022,8 @@ namespace Lannoto.Store.Ground.Providers
                                 encounteredBlock.PlaintextLength != blockInfo.PlaintextLength ||
                                 encounteredBlock.TreatedChecksum != null ||
                                 encounteredBlock.TreatedLength != 0 ||
-                                encounteredBlock.ActiveState != BlockShared.ActionStatus.ConsolidateOrUploadNeeded ||
-                                encounteredBlock.DedupLookupState != BlockShared.LookupState.NotDeduplicated)
+                                encounteredBlock.ActiveState != BlockShared.ActionStatus.AwaitingTreatment ||
+                                encounteredBlock.DedupLookupState != BlockShared.LookupState.NewBlock)
                             {
                                 throw new InvalidOperationException("Mismatch in block fields");
                             }

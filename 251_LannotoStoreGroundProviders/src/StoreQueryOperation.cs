@@ -10,7 +10,6 @@ namespace Lannoto.Store.Ground.Providers
     using Lannoto.Common.Tracing;
     using Lannoto.Common.Utils.Serialization;
     using Lannoto.Store.Contracts;
-    using Lannoto.Store.Contracts.Exceptions;
     using Lannoto.Store.Foundation.Contracts;
     using Lannoto.Store.Foundation.Contracts.FileDetails;
     using Lannoto.Store.Foundation.Contracts.FilePayloads;
@@ -181,7 +180,7 @@ namespace Lannoto.Store.Ground.Providers
                     // The fetch leaves the stream at its end; rewind before deserializing or
                     // nothing is read.
                     dataStream.Position = 0;
-                    var lastSuccessfulBackupInfo = dataStream.DeserializeFromStream<LastSuccessfulBackupInfo>();
+                    var lastSuccessfulBackupInfo = JsonSerializerHelper.DeserializeFromStream<LastSuccessfulBackupInfo>(dataStream);
                     Tracer.Info("Fetched", lastSuccessfulBackupInfo, this, nameof(GetLastSuccessfulBackupInfo));
                     // Only a UTC milestone is accepted; any other kind falls through to return
                     // null, the same as a missing file.

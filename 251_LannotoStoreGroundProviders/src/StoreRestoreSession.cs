@@ -11,9 +11,7 @@ namespace Lannoto.Store.Ground.Providers
     using Lannoto.Common.Tracing;
     using Lannoto.Common.Tracing.Factories;
     using Lannoto.Store.Contracts;
-    using Lannoto.Store.Contracts.Exceptions;
     using Lannoto.Store.Foundation.Contracts;
-    using Lannoto.Store.Foundation.Contracts.Exceptions;
     using Lannoto.Store.Foundation.Contracts.FileDetails;
     using Lannoto.Store.Foundation.Contracts.FilePayloads;
     using Lannoto.Store.Foundation.Providers.Common;
@@ -43,7 +41,7 @@ namespace Lannoto.Store.Ground.Providers
 
         private readonly IRealmInfoProvider realmInfoProvider;
 
-        private ProgressTracer progressTracer = new ProgressTracer("Restore");
+        private ProgressTracer progressTracer = new ProgressTracer("Restore", 0);
 
         private bool RestoreInProgress;
 
@@ -93,7 +91,7 @@ namespace Lannoto.Store.Ground.Providers
             // or release twice.
             if (this.RestoreInProgress)
             {
-                this.EndRestoreSession(GroundLayerOperationStatus.Abort);
+                this.EndRestoreSession(GroundLayerOperationStatus.Cancelled);
             }
         }
 

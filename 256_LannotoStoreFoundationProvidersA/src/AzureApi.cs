@@ -9,15 +9,12 @@ using Lannoto.Common.Tracing.Formatters;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.Interfaces;
 using Lannoto.Store.Foundation.Contracts.BackupLocationManagement.Api;
-using Lannoto.Store.Foundation.Contracts.BackupLocationManagement.Api.Exceptions;
 using Lannoto.Store.Foundation.Contracts.BackupLocationManagement.Api.Request;
 using Lannoto.Store.Foundation.Contracts.BackupLocationManagement.Api.Response;
 using Lannoto.Store.Foundation.Contracts.Integrity;
-using Lannoto.Store.Foundation.Providers.Azure.Binding;
 using Lannoto.Store.Foundation.Providers.Azure.Helpers;
 using Lannoto.Store.Foundation.Providers.Common;
 using Lannoto.Store.Foundation.Providers.Common.BackupLocationManagement.Api;
-using Lannoto.Store.Foundation.Providers.Common.BackupLocationManagement.Api.Request;
 using Lannoto.Store.Foundation.Providers.Common.Integrity;
 using Lannoto.Store.Kernel.Utilities;
 using Lannoto.Store.Utils;
@@ -479,7 +476,7 @@ namespace Lannoto.Store.Foundation.Providers.Azure
             IEnumerable<string> versions = ListVersionsAsc(key);
 
             return order switch {
-                ListVersionsOrder.Unspecified => versions,
+                ListVersionsOrder.Default => versions,
                 ListVersionsOrder.Ascending => versions,
                 ListVersionsOrder.Descending => versions.Reverse(),
                 _ => throw new NotSupportedException($"Order type {order} not supported")
@@ -602,10 +599,10 @@ namespace Lannoto.Store.Foundation.Providers.Azure
             );
             EnsureSuccessStatusCode(response.GetRawResponse(), HttpStatusCode.OK);
 
-            BucketVersioningStatus status = BucketVersioningStatus.Unknown;
+            BucketVersioningStatus status = BucketVersioningStatus.None;
 
             if (response.Value.HasImmutabilityPolicy == true) {
-                status |= BucketVersioningStatus.ImmutabilityEnabled;
+                status |= BucketVersioningStatus.ImmutabilitySupportEnabled;
             }
 
             if (response.Value.HasImmutableStorageWithVersioning) {
@@ -623,8 +620,8 @@ namespace Lannoto.Store.Foundation.Providers.Azure
             EnsureSuccessStatusCode(response.GetRawResponse(), HttpStatusCode.OK);
 
             return response.Value.DeleteRetentionPolicy?.Enabled == true
-                ? BucketVersioningStatus.SoftDeletionEnabled
-                : BucketVersioningStatus.Unknown;
+                ? BucketVersioningStatus.SoftDeleteEnabled
+                : BucketVersioningStatus.None;
         }
 
         /// <summary>

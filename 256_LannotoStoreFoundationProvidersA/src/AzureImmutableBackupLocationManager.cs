@@ -1,14 +1,10 @@
 using Lannoto.Common.Tracing;
 using Lannoto.Store.Contracts;
-using Lannoto.Store.Contracts.LocationOperation;
-using Lannoto.Store.Contracts.LocationSelection;
-using Lannoto.Store.Contracts.LowLevelServices.FileSystem;
 using Lannoto.Store.Contracts.OptionSupport;
 using Lannoto.Store.Foundation.Contracts;
 using Lannoto.Store.Foundation.Contracts.BackupLocationManagement.Api;
 using Lannoto.Store.Foundation.Contracts.BackupLocationManagement.Api.Request;
 using Lannoto.Store.Foundation.Providers.Common.BackupLocationManagement;
-using Lannoto.Store.Foundation.Providers.Common.LocationSelectors;
 using Lannoto.Store.Foundation.Providers.Resource.Properties;
 using System.Collections.Generic;
 using Lannoto.Store.Foundation.Contracts.Retention;
@@ -46,7 +42,7 @@ namespace Lannoto.Store.Foundation.Providers.Azure
                 _backupLocationApi.DeleteObject(path);
                 return true;
             }
-            catch (ApiException immutableDeleteFailure) when (immutableDeleteFailure.Key == nameof(Resources.ImmutabilityPolicyError))
+            catch (ApiException immutableDeleteFailure) when (immutableDeleteFailure.Key == ApiException.Keys.ImmutabilityPolicyError)
             {
                 Tracer.Warn($"Could not mark file {path} as deleted. It is still protected by its immutability policy", immutableDeleteFailure);
                 return false;

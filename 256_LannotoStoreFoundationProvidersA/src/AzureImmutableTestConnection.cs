@@ -29,7 +29,7 @@ namespace Lannoto.Store.Foundation.Providers.Azure
         {
             // Unlike the plain container check, retention must be on here; a container without
             // default object retention is rejected.
-            if (status.HasFlag(BucketVersioningStatus.DefaultObjectRetentionEnabled) == false)
+            if (status.HasFlag(BucketVersioningStatus.ImmutabilitySupportEnabled) == false)
             {
                 throw new LannotoError("AzureImmutabilitySupportDisabled", typeof(Resources));
             }
@@ -70,12 +70,12 @@ namespace Lannoto.Store.Foundation.Providers.Azure
             {
                 _backupLocationApi.DeleteObject(testConectionFilePath);
             }
-            catch (ApiException eDeleteImmutabilityError) when (eDeleteImmutabilityError.Key == nameof(Resources.ImmutabilityPolicyError))
+            catch (ApiException eDeleteImmutabilityError) when (eDeleteImmutabilityError.Key == ApiException.Keys.ImmutabilityPolicyError)
             { }
 
             // Single throws unless exactly one version is listed, and that version must be the
             // uploaded one, which shows the delete left the locked version in place.
-            string? delayedVersion = _backupLocationApi.ListVersions(testConectionFilePath, ListVersionsOrder.KeyNameAscVersionDesc).Single();
+            string? delayedVersion = _backupLocationApi.ListVersions(testConectionFilePath, ListVersionsOrder.Descending).Single();
             if (delayedVersion != uploadedObjectVersion)
             {
                 throw new InvalidOperationException("Version Id mismatch for object " + testConectionFilePath + ". Expected: " + uploadedObjectVersion + ", actual: " + delayedVersion);

@@ -12,7 +12,7 @@ namespace Lannoto.Store.Foundation.Providers.Azure
     {
         public static bool TestConnection(AzureBackupLocation backupLocation)
         {
-            var cloudStorageAccount = CloudStorageAccount.Parse(backupLocation.AccountConnectionString);
+            var cloudStorageAccount = CloudStorageAccount.Parse(backupLocation.ConnectionString);
             var blobClient = cloudStorageAccount.CreateCloudBlobClient();
             var channel = blobClient.GetContainerReference("lannoto-connection-testing");
             // The result is true only when this call created the container; if it already exists

@@ -1,7 +1,5 @@
 using Lannoto.Common.Error;
 using Lannoto.Store.Contracts;
-using Lannoto.Store.Contracts.LocationOperation;
-using Lannoto.Store.Contracts.LocationSelection;
 using Lannoto.Store.Foundation.Contracts;
 using Lannoto.Store.Foundation.Contracts.BackupLocationManagement.Api;
 using Lannoto.Store.Foundation.Contracts.BackupLocationManagement.Api.Request;
@@ -31,7 +29,7 @@ namespace Lannoto.Store.Foundation.Providers.Azure
         {
             // Plain containers must not carry a time-based retention policy; the immutable variant
             // demands retention instead.
-            if (status.HasFlag(BucketVersioningStatus.TimeBasedRetentionEnabled))
+            if (status.HasFlag(BucketVersioningStatus.TimeBasedRetentionPolicyEnabled))
             {
                 throw new LannotoError("AzureTimeBasedRetentionPolicyEnabled", typeof(Resources));
             }
@@ -65,7 +63,7 @@ namespace Lannoto.Store.Foundation.Providers.Azure
 
         protected override void UploadTestFile(string path, Stream src)
         {
-            PutObjectRequest request = new PutObjectRequest(path, src, overwrite: false, null);
+            PutObjectRequest request = new PutObjectRequest(path, src, objectSecured: false, null);
             // A returned version id means blob versioning is on, which a plain location does not
             // accept.
             if (_backupLocationApi.PutObject(request).VersionId != null)

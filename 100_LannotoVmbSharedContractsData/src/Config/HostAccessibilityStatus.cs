@@ -20,6 +20,12 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         UpdateRequired,
         [EnumMember]
-        InstallInProgress
+        InstallInProgress,
+        [EnumMember]
+        BackupAgentProtocolVersionMismatch,
+        [EnumMember]
+        PortNotOpen,
+        [EnumMember]
+        BackupAgentTokenIssue
     }
 }

@@ -19,6 +19,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Controllers
         [EnumMember]
         InProgress,
         [EnumMember]
-        Postponed
+        Postponed,
+        [EnumMember]
+        RanWithExceptionWarnings
     }
 }

@@ -154,6 +154,19 @@ namespace Lannoto.Common.Tracing.Observers
             }
         }
 
+        /// <summary>
+        /// Closes the open file when it is due to roll (or when forced), so the next line opens a
+        /// new one; without an open file there is nothing to roll.
+        /// </summary>
+        public void RollIfRequired(bool force)
+        {
+            lock (this)
+            {
+                if (_writer == null || !(force || _rollCallback(_rollArgs))) { return; }
+                DisposeWriter(suppressErrors: false, newFilePath: _filenameCallback(_rollArgs));
+            }
+        }
+
         public void Dispose()
         {
             DisposeWriter(suppressErrors: true, newFilePath: null);
@@ -186,6 +199,26 @@ namespace Lannoto.Common.Tracing.Observers
         public RollingTextWriterObserver(Func<RollArgs, bool> rollCallback, Func<string> filenameCallback)
             : base(rollCallback, _ => filenameCallback(), null, null)
         {
+        }
+
+        /// <summary>
+        /// closeAction gets the closed file's path and the next one's (null on Dispose).
+        /// </summary>
+        public RollingTextWriterObserver(Func<RollArgs, bool> rollCallback, Func<string> filenameCallback, Action<string, string> closeAction)
+            : base(rollCallback, _ => filenameCallback(), closeAction == null ? null : (Action<RollArgs, string, string>)((_, closed, next) => closeAction(closed, next)), null)
+        {
+        }
+
+        /// <summary>
+        /// Moves a closed log into the archive folder under its name plus a time stamp. Nothing is
+        /// moved when no file follows (the observer is being disposed, not rolled).
+        /// </summary>
+        public static void MoveFileToDirectory(string currentFilePath, string newFilePath, string directory)
+        {
+            if (newFilePath == null || !File.Exists(currentFilePath)) { return; }
+            Directory.CreateDirectory(directory);
+            string archivedName = Path.GetFileNameWithoutExtension(currentFilePath) + "_" + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss") + Path.GetExtension(currentFilePath);
+            File.Move(currentFilePath, Path.Combine(directory, archivedName));
         }
     }
 }

@@ -38,6 +38,16 @@ namespace Lannoto.Store.Ground.Providers.IOC
                     .LifestyleSingleton(),
 
                 Component
+                    .For<OperationServiceProvider>()
+                    .LifestyleScoped()
+                    .DynamicParameters((kernel, args) =>
+                    {
+                        var basket = kernel.Resolve<IBasket>();
+                        args[typeof(OperationSessionContext)] = (OperationSessionContext)basket.GetItem<SessionContext>();
+                        return ((k) => k.ReleaseComponent(basket));
+                    }),
+
+                Component
                     .For<IAbortableSessionContext>()
                     .ImplementedBy<AbortableSessionContext>()
                     .LifestyleScoped()
@@ -106,7 +116,7 @@ namespace Lannoto.Store.Ground.Providers.IOC
                         args[typeof(RealmSessionOperationDescriptor)] = sessionDescriptor;
                         return ((k) => k.ReleaseComponent(basket));
                     })
-                    .ExtendedProperties(new Property(typeof(SessionType), new SessionType[] { SessionType.RealmManage })),
+                    .ExtendedProperties(new Property(typeof(SessionType), new SessionType[] { SessionType.RealmManagement })),
 
                 Component
                     .For<ISession>()
@@ -136,7 +146,7 @@ namespace Lannoto.Store.Ground.Providers.IOC
                         args[typeof(LocationOperationDescriptor)] = sessionDescriptor;
                         return ((k) => k.ReleaseComponent(basket));
                     })
-                    .ExtendedProperties(new Property(typeof(SessionType), SessionType.LocationManage)),
+                    .ExtendedProperties(new Property(typeof(SessionType), SessionType.BackupLocationManagement)),
 
                 Component
                     .For<IRealmSelectionProvider>()
@@ -148,7 +158,7 @@ namespace Lannoto.Store.Ground.Providers.IOC
                         args[typeof(RealmSelectionDescriptor)] = basket.GetItem<RealmSelectionDescriptor>();
                         return ((k) => k.ReleaseComponent(basket));
                     })
-                   .ExtendedProperties(new Property(typeof(SessionType), SessionType.LocationManage)),
+                   .ExtendedProperties(new Property(typeof(SessionType), SessionType.BackupLocationManagement)),
 
                    Component
                     .For<IRealmEnumeratorProvider>()

@@ -66,7 +66,7 @@ public class BackupOptions : BaseOptions, IBackupOptions
     //This field exists to migrate away from the InMemoryBlocksThreshold option. We will check if it's present during deserialization and assign its value to
     //InMemoryBlockUpperbound, setting the InMemoryBlockLowerbound to 100 to imitate prior behavior (max 100 blocks in memory)
     //When this is deserialized as part of the options, the field InMemoryBlockUpperbound will be overridden by this one. (Since this is what the only place we manually set this attribute.)
-    [DataMember(Name = nameof(InMemoryBlocksThreshold), EmitDefaultValue = false)]
+    [DataMember(Name = "InMemoryBlocksThreshold", EmitDefaultValue = false)]
     public int? Deprecated_InMemoryBlocksThreshold
     {
         // Always null, so with EmitDefaultValue false the legacy name is never written out, only
@@ -87,7 +87,7 @@ public class BackupOptions : BaseOptions, IBackupOptions
     protected override void Initialize()
     {
         base.Initialize();
-        SanityCheckMode = SanityCheckMode.Best;
+        SanityCheckMode = SanityCheckMode.Normal;
         MergeInterimsSuppressCheckValidBoundaries = false;
         InMemoryBlockUpperbound = 10000000;
         InMemoryBlockLowerbound = 7000000;

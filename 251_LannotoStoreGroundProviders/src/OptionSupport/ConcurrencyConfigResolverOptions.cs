@@ -4,7 +4,7 @@ using Lannoto.Store.Contracts.Locations;
 using Lannoto.Store.Contracts.OptionSupport;
 using Lannoto.Store.Foundation.Providers.Common.OptionSupport;
 using Lannoto.Store.Kernel.OptionSupport;
-using Lannoto.Vmb.SharedContracts.Data.Config;
+using S3ServiceUrlHelper = Lannoto.Vmb.SharedContracts.Data.Config.S3ServiceUrlHelper;
 using System;
 using System.Linq;
 using System.Runtime.Serialization;
@@ -31,18 +31,18 @@ public class ConcurrencyConfigResolverOptions : BaseOptions, IConcurrencyOptions
     [
         new ConcurrencyConfig(
             // allow no more than 4 blocking operations (compression, code-signing, encryption) in parallel
-            concurrency: Math.Min(Environment.ProcessorCount, 4),
-            mediums: [StorageMedium.Disk, StorageMedium.Rds]
+            degreeOfParallelism: Math.Min(Environment.ProcessorCount, 4),
+            locations: [StorageMedium.Folder]
         ),
 
         new ConcurrencyConfig(
             // network-based upload benefit from high concurrency
-            concurrency: 16,
-            mediums: [StorageMedium.CloudStorage, StorageMedium.Network]),
+            degreeOfParallelism: 16,
+            locations: [StorageMedium.S3, StorageMedium.Azure]),
 
         new ConcurrencyConfig(
             // default config for all other cases
-            concurrency: Math.Min(Environment.ProcessorCount, 4))
+            degreeOfParallelism: Math.Min(Environment.ProcessorCount, 4))
     ];
 
     public IConcurrencyConfig Resolve(SessionType operationType, BackupLocation location)
@@ -61,7 +61,7 @@ public class ConcurrencyConfigResolverOptions : BaseOptions, IConcurrencyOptions
     {
         var medium = location.BackupLocationType.GetStorageMedium();
         var s3Type = S3BackupLocationType.NotDefined;
-        if (medium == StorageMedium.CloudStorage)
+        if (medium == StorageMedium.S3)
         {
             // The cast requires every CloudStorage location to be an S3BackupLocation, or it
             // throws InvalidCastException.

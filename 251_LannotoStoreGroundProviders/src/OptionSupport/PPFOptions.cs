@@ -58,7 +58,7 @@ namespace Lannoto.Store.Ground.Providers.OptionSupport
 			UsableSpaceThreshold = 524288000uL;
 			SpaceReclamationThreshold = 5368709120uL;
 			OptimizationFreeFrameFraction = 0.1;
-			WriteThrough = WriteThroughMode.Enabled;
+			WriteThrough = WriteThroughMode.Always;
 			OptimizationBatchSize = 128;
 			// Null means no frozen packed files are listed.
 			FrozenPPFs = null;

@@ -13,6 +13,9 @@ namespace Lannoto.Store.Ground.Providers.OptionSupport
 		[DataMember]
 		public TimeSpan FetchAndPutWaitTime { get; set; }
 
+		[DataMember]
+		public int BackupBufferDegreeOfParallelism { get; set; }
+
 		protected override void Initialize()
 		{
 			base.Initialize();
@@ -20,6 +23,7 @@ namespace Lannoto.Store.Ground.Providers.OptionSupport
 			// requires at least one second for each.
 			JoinTasksWaitTime = TimeSpan.FromHours(2.0);
 			FetchAndPutWaitTime = TimeSpan.FromHours(12.0);
+			BackupBufferDegreeOfParallelism = ConfigurationProvider.DefaultBufferDegreeOfParallelism;
 		}
 
 		protected override void Validate()

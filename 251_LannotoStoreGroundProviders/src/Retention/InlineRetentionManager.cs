@@ -14,6 +14,7 @@ using System.Text;
 using Lannoto.Store.Foundation.Contracts.FileDetails;
 using Lannoto.Store.Foundation.Contracts.FilePayloads;
 using Lannoto.Store.Foundation.Providers.Common.OptionSupport;
+using Lannoto.Store.Contracts.OptionSupport;
 using System.IO;
 
 namespace Lannoto.Store.Ground.Providers.Retention
@@ -149,11 +150,10 @@ namespace Lannoto.Store.Ground.Providers.Retention
                 // lifespan information about, since this info didn't get uploaded. So by specifying the last
                 // successful backup version as the checkpoint of the last version we do lifespan db pushing.
                 localFolderManager.FetchOrCreateLifespanDatabase(
-                    CdpBackupType.Inline,
+                    CdpBackupType.Unknown,
                     lastSuccessfulBackupVersion,
                     cancellationToken,
-                    currentBackupVersion,
-                    forceFetch: true);
+                    currentBackupVersion);
 
                 Tracer.Info("Deleting backup version files", this);
                 store.DeleteBackupVersionFiles(entity, retentionVersions.DeleteVersionList);

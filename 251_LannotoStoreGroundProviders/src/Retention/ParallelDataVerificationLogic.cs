@@ -88,7 +88,7 @@ namespace Lannoto.Store.Ground.Providers.Retention
                 var analyzePPFParameters = new AnalyzePpfParameters()
                 {
                     PPFMonitorInfo = currentPPFMonitorInfo,
-                    Mode = storageMedium != StorageMedium.Cloud ? DataVerificationMode.BackupLocationPreference : DataVerificationMode.AnyInstallationBlocks,
+                    Mode = storageMedium == StorageMedium.Folder ? DataVerificationMode.CheckBlockHeader : DataVerificationMode.None,
                     BlackBlockMax = dataVerificationOptions.DataVerificationMaxBlackBlocks,
                     CancellationToken = cancellationTokenSource.Token,
                 };

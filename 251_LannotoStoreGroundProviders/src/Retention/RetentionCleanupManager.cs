@@ -113,7 +113,7 @@ namespace Lannoto.Store.Ground.Providers.Retention
             Lannoto.Common.Tracing.Tracer.Info("Session descriptor", sessionContext.SessionDescriptor, this, ".ctor");
 
             // The overall timer runs from construction until Dispose.
-            _operationTimeRecorder = _operationSummary.StartRecording(MaintenanceMetricKey.Overall);
+            _operationTimeRecorder = _operationSummary.StartRecording(MaintenanceMetricKey.Operation);
             this._PPFOptions = ppfOptions;
         }
 
@@ -170,14 +170,14 @@ namespace Lannoto.Store.Ground.Providers.Retention
                     this,
                     nameof(PerformRetentionCleanup));
 
-                _sessionContext.OperationStatus = GroundLayerOperationStatus.Failure;
+                _sessionContext.OperationStatus = GroundLayerOperationStatus.Fail;
                 // The error is captured and returned in the result instead of being rethrown, so
                 // the finally steps always run and a result is always produced.
                 perfError = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(x);
             }
             finally
             {
-                using (_operationSummary.StartRecording(MaintenanceMetricKey.DataVerification))
+                using (_operationSummary.StartRecording(MaintenanceMetricKey.WaitForOngoingDataVerification))
                 {
                     var hasWarnings = _dataVerificationLogic.OnEndRetentionCleanup();
                     _operationSummary.HasWarnings |= hasWarnings;
@@ -224,7 +224,7 @@ namespace Lannoto.Store.Ground.Providers.Retention
                 // restriction failed.
                 UnrestrictPPF(ppfId);
 
-                using (_operationSummary.StartRecording(MaintenanceMetricKey.DataVerification))
+                using (_operationSummary.StartRecording(MaintenanceMetricKey.WaitForOngoingDataVerification))
                 {
                     // If merging never produced a monitor info, a default one for this PPF is
                     // still passed, so that verification always sees the end of each PPF.
@@ -235,7 +235,7 @@ namespace Lannoto.Store.Ground.Providers.Retention
 
         private bool TryRestrictPPF(int ppfId)
         {
-            using (_operationSummary.StartRecording(ppfId, MaintenanceMetricKey.RestrictPPF))
+            using (_operationSummary.StartRecording(ppfId, MaintenanceMetricKey.RestrictingPPF))
             {
                 var restrictDeadline = new Deadline(_retentionCleanupOptions.PPFRestrictTimeout);
                 Lannoto.Common.Tracing.Tracer.Info($"Trying to restrict PPF {ppfId}. Deadline: {restrictDeadline.Value.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ssK")}", this, nameof(TryRestrictPPF));
@@ -291,19 +291,19 @@ namespace Lannoto.Store.Ground.Providers.Retention
 
             Lannoto.Common.Tracing.Tracer.Info("Removing unreferenced blocks from LinkMaster at " + fileSite.TemporaryFileLocationPath, this, nameof(PerformCleanupAfterRestriction));
 
-            using (_operationSummary.StartRecording(restrictedPpfId, MaintenanceMetricKey.BlockPurge))
+            using (_operationSummary.StartRecording(restrictedPpfId, MaintenanceMetricKey.PurgeBlocks))
             {
                 PurgeBlocks(blacklistDatabasePath, fileSite.TemporaryFileLocationPath);
             }
 
-            using (_operationSummary.StartRecording(restrictedPpfId, MaintenanceMetricKey.UploadLinkMaster))
+            using (_operationSummary.StartRecording(restrictedPpfId, MaintenanceMetricKey.UploadMetadataFiles))
             {
                 Lannoto.Common.Tracing.Tracer.Info("Uploading LinkMaster.", this, nameof(PerformCleanupAfterRestriction));
                 // The LinkMaster is uploaded only after unreferenced blocks were purged from the
                 // local copy.
                 using (var linkMasterStream = new FileStream(fileSite.TemporaryFileLocationPath, FileMode.Open))
                 {
-                    _store.PutFile(fileSite, linkMasterStream, _abortableSessionContext.AnyCancellation, forceOverwrite: false, () => this._operationService.HeartBeat());
+                    _store.PutFile(fileSite, linkMasterStream, _abortableSessionContext.AnyCancellation, suppressCompression: false, () => this._operationService.HeartBeat());
                 }
 
                 ppfMonitorInfo = ppfMonitorInfo ?? new PPFMonitorInfo(restrictedPpfId, PPFMonitorState.OK);
@@ -334,18 +334,18 @@ namespace Lannoto.Store.Ground.Providers.Retention
                             var cutoffFileSite = new FileSite(new FileMetadata(FileCategory.RetentionCleanupCutoff,
                                 new EntityIdPayload(kvp.Key, restrictedPpfId)));
                             _store.PutFile(cutoffFileSite, memoryStream, _abortableSessionContext.AnyCancellation,
-                                forceOverwrite: false, () => this._operationService.HeartBeat());
+                                suppressCompression: false, () => this._operationService.HeartBeat());
                         }
                     }
                 }
             }
 
-            using (_operationSummary.StartRecording(restrictedPpfId, MaintenanceMetricKey.OptimizePPF))
+            using (_operationSummary.StartRecording(restrictedPpfId, MaintenanceMetricKey.PPFOptimization))
             {
                 using (_blockManager.CreateOptimizationContext())
                 {
                     var ppfInfoBeforeOptimization = _blockManager.GetPPFInfo(restrictedPpfId);
-                    _blockManager.OptimizePPF(restrictedPpfId, reclaimEmptyPages: true);
+                    _blockManager.OptimizePPF(restrictedPpfId, flushAndTruncateBeforeOptimize: true);
                     var ppfInfoAfterOptimization = _blockManager.GetPPFInfo(restrictedPpfId);
 
                     _operationSummary.UpdatePPFMetrics(restrictedPpfId, stats =>
@@ -356,16 +356,16 @@ namespace Lannoto.Store.Ground.Providers.Retention
                         // SizeDifference is 200.
                         if (ppfInfoBeforeOptimization.SizeOnDisk == -1)
                         {
-                            stats[LongQuantityKey.BytesFreed] = -1;
-                            stats[LongQuantityKey.SizeDifference] = -1;
+                            stats[LongQuantityKey.SpaceFreedInternally] = -1;
+                            stats[LongQuantityKey.SpaceFreedOnDisk] = -1;
                         }
                         else
                         {
-                            stats[LongQuantityKey.SizeDifference] = ppfInfoBeforeOptimization.SizeOnDisk - ppfInfoAfterOptimization.EffectiveSize;
+                            stats[LongQuantityKey.SpaceFreedOnDisk] = ppfInfoBeforeOptimization.SizeOnDisk - ppfInfoAfterOptimization.EffectiveSize;
                         }
-                        stats[LongQuantityKey.FinalEffectiveSize] = ppfInfoAfterOptimization.EffectiveSize;
-                        stats[LongQuantityKey.FinalFreeSpace] = ppfInfoAfterOptimization.FreeSpace;
-                        stats[LongQuantityKey.PPFDataBlocksCount] = ppfInfoAfterOptimization.NumBlocks;
+                        stats[LongQuantityKey.TotalSpaceOnDisk] = ppfInfoAfterOptimization.EffectiveSize;
+                        stats[LongQuantityKey.TotalFreeSpace] = ppfInfoAfterOptimization.FreeSpace;
+                        stats[LongQuantityKey.TotalNumBlocks] = ppfInfoAfterOptimization.NumBlocks;
                     });
 
                     // The PPF is closed and truncated inside the optimization context, after the
@@ -429,7 +429,7 @@ namespace Lannoto.Store.Ground.Providers.Retention
                         {
                             lm.Open(FileMode.Open);
 
-                            using (var timer = _operationSummary.StartRecording(restrictedPpfId, MaintenanceMetricKey.BlockPurgePopulateRemovalQueue))
+                            using (var timer = _operationSummary.StartRecording(restrictedPpfId, MaintenanceMetricKey.PopulateUnrefBlocks))
                             {
                                 foreach (IEnumerable<BlockShared> untrackedBlockBatch in lm.RemoveUnreferencedBlocks(blDbPath).Batch(UntrackedBlockBatchSize))
                                 {
@@ -455,7 +455,7 @@ namespace Lannoto.Store.Ground.Providers.Retention
                             Lannoto.Common.Tracing.Tracer.Debug($"({nameof(PopulateUnrefBlocks)}) Populated {inserted} unreferenced blocks from {nameof(LinkMaster)}. Re-inserting blocks that were not removed", this, nameof(PurgeBlocks));
 
                             inserted = 0;
-                            using (var timer = _operationSummary.StartRecording(restrictedPpfId, MaintenanceMetricKey.BlockPurgePopulateInsertQueue))
+                            using (var timer = _operationSummary.StartRecording(restrictedPpfId, MaintenanceMetricKey.ReinsertUnrefBlocks))
                             {
                                 // This stage waits for FastRemoveBlocks to send back blocks it
                                 // could not delete, so the timer starts paused. It only runs while
@@ -512,13 +512,13 @@ namespace Lannoto.Store.Ground.Providers.Retention
                     {
                         Lannoto.Common.Tracing.Tracer.Debug($"({nameof(UntrackBlocks)}) start", this, nameof(PurgeBlocks));
 
-                        using (_operationSummary.StartRecording(restrictedPpfId, MaintenanceMetricKey.StartDedupUntrack))
+                        using (_operationSummary.StartRecording(restrictedPpfId, MaintenanceMetricKey.StartUntracking))
                         {
                             _deduplicationService.StartUntracking();
                             stopUntrackingNeeded = true;
                         }
 
-                        untrackTimer = _operationSummary.StartRecording(restrictedPpfId, MaintenanceMetricKey.BlockPurgeCallDedup);
+                        untrackTimer = _operationSummary.StartRecording(restrictedPpfId, MaintenanceMetricKey.UntrackBlocks);
 
                         long untrackedBlockCount = 0;
                         foreach (IEnumerable<BlockShared> blocksToUntrackBatch in blocksToUntrackQueue.GetConsumingEnumerable(_abortableSessionContext.AnyCancellation))
@@ -565,7 +565,7 @@ namespace Lannoto.Store.Ground.Providers.Retention
                         {
                             try
                             {
-                                using (_operationSummary.StartRecording(restrictedPpfId, MaintenanceMetricKey.StopDedupUntrack))
+                                using (_operationSummary.StartRecording(restrictedPpfId, MaintenanceMetricKey.StopUntracking))
                                 {
                                     _deduplicationService.StopUntracking();
                                 }
@@ -696,9 +696,9 @@ namespace Lannoto.Store.Ground.Providers.Retention
                         {
                             // Slot 0 is generation 1, reported as small blocks, and slot 1 is
                             // generation 2, reported as large blocks.
-                            stats[LongQuantityKey.SmallBlocksBlacklisted] += deletedBlockCount[0];
-                            stats[LongQuantityKey.LargeBlocksBlacklisted] += deletedBlockCount[1];
-                            stats[LongQuantityKey.BytesFreed] += spaceFreedInternally;
+                            stats[LongQuantityKey.Gen1BlocksDeleted] += deletedBlockCount[0];
+                            stats[LongQuantityKey.Gen2BlocksDeleted] += deletedBlockCount[1];
+                            stats[LongQuantityKey.SpaceFreedInternally] += spaceFreedInternally;
                         });
 
                         long totalBlocksDeleted = deletedBlockCount.Sum();
@@ -730,7 +730,7 @@ namespace Lannoto.Store.Ground.Providers.Retention
             // as unreferenced.
             long PopulateUnreferencedBlocks()
             {
-                using (_operationSummary.StartRecording(restrictedPpfId, MaintenanceMetricKey.CountBlocksInBlacklist))
+                using (_operationSummary.StartRecording(restrictedPpfId, MaintenanceMetricKey.CountUnrefBlocks))
                 {
                     using (var lm = new LinkMaster(linkMasterPath))
                     {

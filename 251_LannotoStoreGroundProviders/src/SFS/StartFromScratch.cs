@@ -3,6 +3,7 @@ using Lannoto.Common.Tracing;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Foundation.Contracts;
 using Lannoto.Store.Foundation.Contracts.SFS;
+using IStartFromScratchStatusProvider = Lannoto.Store.Contracts.IStartFromScratchStatusProvider;
 using Lannoto.Store.Contracts.OptionSupport;
 using Lannoto.Store.Foundation.Providers.Common.Locking;
 using Lannoto.Store.Services.Contracts;
@@ -50,7 +51,7 @@ namespace Lannoto.Store.Ground.Providers.SFS
             // shows up to the next as "no longer applies" and is not repeated.
             _lockProvider.WhileLocked(
                 _sfsLock,
-                LockMode.Exclusive,
+                LockMode.Write,
                 _backupOptions.FileLockShortTimeout,
                 () =>
                 {
@@ -88,7 +89,7 @@ namespace Lannoto.Store.Ground.Providers.SFS
             // Go into descending order, this means we do two things:
             // 1. First start from scratch folder at root, then realm, then entity
             // 2. We will not check for entity SFS if the reason is realm SFS, etc.
-            foreach (var reason in new[] { ResetBackupReason.Root, ResetBackupReason.Realm, ResetBackupReason.Entity })
+            foreach (var reason in new[] { ResetBackupReason.DeleteRoot, ResetBackupReason.DeleteRealm, ResetBackupReason.DeleteEntity })
             {
                 // Relies on Root < Realm < Entity in the enum. A realm reset checks Root and Realm
                 // only; an entity reset checks all three.

@@ -37,15 +37,15 @@ namespace Lannoto.Store.Ground.Providers.SFS
             // checks them in order.
             switch (sfsParams.Reason)
             {
-                case ResetBackupReason.Root:
+                case ResetBackupReason.DeleteRoot:
                     CheckRootSFS(sfsParams);
                     break;
 
-                case ResetBackupReason.Realm:
+                case ResetBackupReason.DeleteRealm:
                     CheckRealmSFS(sfsParams);
                     break;
 
-                case ResetBackupReason.Entity:
+                case ResetBackupReason.DeleteEntity:
                     CheckEntitySFS(sfsParams);
                     break;
 

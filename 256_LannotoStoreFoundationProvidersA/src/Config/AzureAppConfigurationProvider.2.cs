@@ -1,7 +1,7 @@
 namespace Lannoto.Store.Foundation.Providers.Azure.Config
 {
   /// <summary>The azure app configuration provider.</summary>
-  internal class AzureAppConfigurationProvider : AzureConfigurationProvider
+  partial class AzureAppConfigurationProvider : AzureConfigurationProvider
   {
     /// <summary>The populate.</summary>
     protected override void Populate()

@@ -7,7 +7,7 @@ namespace Lannoto.Store.Foundation.Providers.Azure.Config {
 
     using Castle.Core.Logging;
 
-    public class AzureAppConfigurationProvider : IAzureConfigurationProvider {
+    public partial class AzureAppConfigurationProvider : IAzureConfigurationProvider {
 
         #region Fields
 

@@ -9,7 +9,7 @@ namespace Lannoto.Store.Foundation.Providers.Azure.Helpers
     /// <summary>The indicates object not found.</summary>
     /// <param name="ex">The ex.</param>
     /// <returns>The System.Boolean.</returns>
-    public static bool IndicatesObjectNotFound(RequestFailedException ex)
+    public static bool IndicatesObjectNotFound(this RequestFailedException ex)
     {
       // Any 404 counts, whether the blob or its container is missing; use
       // IndicatesContainerNotFound to tell the container case apart.
@@ -19,14 +19,14 @@ namespace Lannoto.Store.Foundation.Providers.Azure.Helpers
     /// <summary>The indicates object still protected.</summary>
     /// <param name="ex">The ex.</param>
     /// <returns>The System.Boolean.</returns>
-    public static bool IndicatesObjectStillProtected(RequestFailedException ex)
+    public static bool IndicatesObjectStillProtected(this RequestFailedException ex)
       => IndicatesObjectStillProtected(ex.Status, ex.ErrorCode);
 
     /// <summary>
     /// Reads the error code from the response header, for cases where a Response is inspected
     /// without an exception being thrown.
     /// </summary>
-    public static bool IndicatesObjectStillProtected(Response response)
+    public static bool IndicatesObjectStillProtected(this Response response)
       => IndicatesObjectStillProtected(response.Status, response.GetErrorCode());
 
     /// <summary>
@@ -57,7 +57,7 @@ namespace Lannoto.Store.Foundation.Providers.Azure.Helpers
     /// Specified policy might be wrong.
     /// Try to remove and set new policy with a valid value.
     /// </summary>
-    public static bool InvalidRetentionPeriodSet(RequestFailedException ex)
+    public static bool InvalidRetentionPeriodSet(this RequestFailedException ex)
       => ex.Status == 400 && ex.ErrorCode == AzureApiErrorCodes.ImmutabilityPolicyReduceOnLockedPolicy;
 
     /// <summary>
@@ -65,14 +65,14 @@ namespace Lannoto.Store.Foundation.Providers.Azure.Helpers
     /// If a user changes the policy later, this exception will still occur.
     /// You can't disable immutability once the policy has been set.
     /// </summary>
-    public static bool IndicatesImmutabilityDisabled(RequestFailedException ex)
+    public static bool IndicatesImmutabilityDisabled(this RequestFailedException ex)
      => ex.Status == 400 && ex.ErrorCode == AzureApiErrorCodes.ImmutableStorageWithVersioningIsNotEnabled;
 
     /// <summary>
     /// Thrown when deleting a locked immutability policy; a locked policy cannot be removed, so
     /// retrying does not help.
     /// </summary>
-    public static bool IndicatesDeleteOnLockedImmutabilityPolicy(RequestFailedException ex)
+    public static bool IndicatesDeleteOnLockedImmutabilityPolicy(this RequestFailedException ex)
      => ex.Status == 400 && ex.ErrorCode == AzureApiErrorCodes.ImmutabilityPolicyDeleteOnLockedPolicy;
 
     /// <summary>
@@ -84,7 +84,7 @@ namespace Lannoto.Store.Foundation.Providers.Azure.Helpers
     /// <summary>
     /// True when the status matches either code, for example 404 or 409.
     /// </summary>
-    public static bool HasStatusCode(Response response, HttpStatusCode statusCode1, HttpStatusCode statusCode2)
+    public static bool HasStatusCode(this Response response, HttpStatusCode statusCode1, HttpStatusCode statusCode2)
       => HasStatusCode(response, statusCode1) || HasStatusCode(response, statusCode2);
   }
 }

@@ -7,6 +7,7 @@ using Lannoto.Common.Error;
 using Lannoto.Common.Tracing;
 using Lannoto.Store.Foundation.Providers.Azure.Config;
 using Microsoft.Azure.Storage;
+using RetryDelayCalculator = RenvaNor.Providers.Azure.Helpers.RetryDelayCalculator;
 
 namespace Lannoto.Store.Foundation.Providers.Azure.Helpers
 {

@@ -107,8 +107,8 @@ namespace Lannoto.Store.Foundation.Providers.Azure.IOC {
 
                         return k => k.ReleaseComponent(basket);
                     })
-                    .Named($"{nameof(MutableCloudBlockManager)}-{BackupLocationType.CloudLocalOffline}")
-                    .ExtendedProperties(Property.ForKey<BackupLocationType>().Eq(BackupLocationType.CloudLocalOffline)),
+                    .Named($"{nameof(MutableCloudBlockManager)}-{BackupLocationType.Azure}")
+                    .ExtendedProperties(Property.ForKey<BackupLocationType>().Eq(BackupLocationType.Azure)),
                 Component.For<IBlockManager>()
                     .ImplementedBy<ImmutableCloudBlockManager>()
                     .LifestyleScoped()
@@ -118,8 +118,8 @@ namespace Lannoto.Store.Foundation.Providers.Azure.IOC {
 
                         return k => k.ReleaseComponent(basket);
                     })
-                    .Named($"{nameof(ImmutableCloudBlockManager)}-{BackupLocationType.ImmutableCloud}")
-                    .ExtendedProperties(Property.ForKey<BackupLocationType>().Eq(BackupLocationType.ImmutableCloud)),
+                    .Named($"{nameof(ImmutableCloudBlockManager)}-{BackupLocationType.AzureImmutable}")
+                    .ExtendedProperties(Property.ForKey<BackupLocationType>().Eq(BackupLocationType.AzureImmutable)),
 
                 //backup location manager
                 Component.For<IBackupLocationManager>()
@@ -131,8 +131,8 @@ namespace Lannoto.Store.Foundation.Providers.Azure.IOC {
 
                         return k => k.ReleaseComponent(basket);
                     })
-                    .Named($"{nameof(Lannoto.Store.Foundation.Providers.Common.BackupLocationManagement.MutableCloudBackupLocationManager)}-{BackupLocationType.CloudLocalOffline}")
-                    .ExtendedProperties(Property.ForKey<BackupLocationType>().Eq(BackupLocationType.CloudLocalOffline)),
+                    .Named($"{nameof(Lannoto.Store.Foundation.Providers.Common.BackupLocationManagement.MutableCloudBackupLocationManager)}-{BackupLocationType.Azure}")
+                    .ExtendedProperties(Property.ForKey<BackupLocationType>().Eq(BackupLocationType.Azure)),
                 Component.For<IBackupLocationManager>()
                     .ImplementedBy<AzureImmutableBackupLocationManager>()
                     .LifestyleScoped()
@@ -142,7 +142,7 @@ namespace Lannoto.Store.Foundation.Providers.Azure.IOC {
 
                         return k => k.ReleaseComponent(basket);
                     })
-                    .ExtendedProperties(Property.ForKey<BackupLocationType>().Eq(BackupLocationType.ImmutableCloud)),
+                    .ExtendedProperties(Property.ForKey<BackupLocationType>().Eq(BackupLocationType.AzureImmutable)),
 
                 //store
                 Component.For<IStore>()
@@ -197,7 +197,7 @@ namespace Lannoto.Store.Foundation.Providers.Azure.IOC {
                         args[typeof(Lannoto.Store.Contracts.Locations.BackupLocation)] = basket.GetItem<Lannoto.Store.Contracts.Locations.BackupLocation>();
                         return k => k.ReleaseComponent(basket);
                     })
-                    .ExtendedProperties(Property.ForKey<BackupLocationType>().Eq(BackupLocationType.CloudLocalOffline)),
+                    .ExtendedProperties(Property.ForKey<BackupLocationType>().Eq(BackupLocationType.Azure)),
                 Component.For<ITestConnection>()
                     .ImplementedBy<AzureImmutableTestConnection>()
                     .LifestyleScoped()
@@ -206,7 +206,7 @@ namespace Lannoto.Store.Foundation.Providers.Azure.IOC {
                         args[typeof(Lannoto.Store.Contracts.Locations.BackupLocation)] = basket.GetItem<Lannoto.Store.Contracts.Locations.BackupLocation>();
                         return k => k.ReleaseComponent(basket);
                     })
-                    .ExtendedProperties(Property.ForKey<BackupLocationType>().Eq(BackupLocationType.ImmutableCloud)),
+                    .ExtendedProperties(Property.ForKey<BackupLocationType>().Eq(BackupLocationType.AzureImmutable)),
                 Component.For<Lannoto.Store.Foundation.Contracts.IRootInfoProvider>()
                     .ImplementedBy<Lannoto.Store.Foundation.Providers.Common.Info.CloudRootInfoProvider>()
                     .LifestyleScoped()

@@ -33,12 +33,12 @@ namespace Lannoto.Store.Ground.Providers.Retention.Statistics
 		/// OperationDuration holds the whole operation's time; the other timing keys are parts of
 		/// it.
 		/// </summary>
-		public TimeSpan TotalDuration => OperationTimings.TryGetValue(MaintenanceMetricKey.OperationDuration, out var totalDuration) ? totalDuration : TimeSpan.Zero;
+		public TimeSpan TotalDuration => OperationTimings.TryGetValue(MaintenanceMetricKey.Operation, out var totalDuration) ? totalDuration : TimeSpan.Zero;
 
 	    /// <summary>
 	    /// Sums the freed space across all per-file entries; zero when there are none.
 	    /// </summary>
-	    public long TotalSpaceFreed => PPFStatistics.Sum(stats => stats.Value[LongQuantityKey.FileSpaceFreed]);
+	    public long TotalSpaceFreed => PPFStatistics.Sum(stats => stats.Value[LongQuantityKey.SpaceFreedOnDisk]);
 
 	    public void UpdatePPFMetrics(int ppfId, Action<IPPFMaintenanceMetrics> updateAction)
 	    {
@@ -66,7 +66,7 @@ namespace Lannoto.Store.Ground.Providers.Retention.Statistics
 	    /// <summary>
 	    /// OperationDuration is left out so the whole is not counted together with its parts.
 	    /// </summary>
-	    public TimeSpan OperationTimingsCumulativeDuration => OperationTimings.Where(kvp => kvp.Key != MaintenanceMetricKey.OperationDuration).Aggregate(TimeSpan.Zero, (sum, kvp) => sum + kvp.Value);
+	    public TimeSpan OperationTimingsCumulativeDuration => OperationTimings.Where(kvp => kvp.Key != MaintenanceMetricKey.Operation).Aggregate(TimeSpan.Zero, (sum, kvp) => sum + kvp.Value);
 
 	    /// <summary>
 	    /// Null when there are no per-file entries; callers have to handle that.
@@ -117,7 +117,7 @@ namespace Lannoto.Store.Ground.Providers.Retention.Statistics
 			{
 				["Statistic"] = new ReadableStatisticStringBuilder().Append("Value").Append("Readable value").Append("Percent of all").ToString()
 			};
-			statisticToResult = statisticToResult.Concat(OperationTimings.Where((KeyValuePair<MaintenanceMetricKey, TimeSpan> kvp) => kvp.Key != MaintenanceMetricKey.OperationDuration)
+			statisticToResult = statisticToResult.Concat(OperationTimings.Where((KeyValuePair<MaintenanceMetricKey, TimeSpan> kvp) => kvp.Key != MaintenanceMetricKey.Operation)
 				.Select((KeyValuePair<MaintenanceMetricKey, TimeSpan> kvp) => new KeyValuePair<string, object>(kvp.Key.ToString(), new ReadableStatisticStringBuilder().Append(kvp.Value).AppendReadable(kvp.Value).AppendFraction(kvp.Value, totalDuration).ToString())));
 			var ppfProcessingDuration = ppfTotals?.TotalDuration ?? TimeSpan.Zero;
 		    // Without a total duration, the fractions and the remaining time cannot be computed,

@@ -26,6 +26,16 @@ namespace Lannoto.Store.Kernel.Tracing {
             return Register(new TraceSource($"StoreOperation.{operation.OperationType}.{operation.OperationId:N}", false), operation, operation);
         }
 
+        /// <summary>
+        /// A source of its own for one backup job, carrying the job's backup descriptor.
+        /// </summary>
+        public static ITraceSource CreateSource(System.Guid jobId, Lannoto.Store.Contracts.BackupOperationDescriptor descriptor) {
+            var source = new TraceSource($"StoreJob.{jobId:N}", false);
+            source.Properties["BackupDescriptor"] = descriptor;
+            TraceSourceManager.Instance.RegisterSource(source);
+            return source;
+        }
+
         private static ITraceSource Register(TraceSource source, ITraits traits, IOperationTraits operation) {
             source.Properties[TraitsKey] = traits;
             if (operation != null) {

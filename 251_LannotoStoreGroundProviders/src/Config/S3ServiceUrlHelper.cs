@@ -20,12 +20,12 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
 		{
 			switch (backupLocation.S3Type)
 			{
-				case S3BackupLocationType.Backblaze:
+				case S3BackupLocationType.BackBlaze:
 					return BackblazeHelper.GetEndPointUrl(backupLocation.Credential.AccessKey, backupLocation.Credential.SecretAccessKey);
 
 				case S3BackupLocationType.AWS:
 				case S3BackupLocationType.Wasabi:
-				case S3BackupLocationType.Ionos:
+				case S3BackupLocationType.ImpossibleCloud:
 					{
 						BasicAWSCredentials creds = new BasicAWSCredentials(
 							backupLocation.Credential.AccessKey,
@@ -107,15 +107,15 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
 			}
 			else if (serviceUrl.Contains(".backblazeb2.com"))
 			{
-				return S3BackupLocationType.Backblaze;
+				return S3BackupLocationType.BackBlaze;
 			}
 			else if (serviceUrl.Contains(".storage.impossibleapi.net"))
 			{
-				return S3BackupLocationType.Ionos;
+				return S3BackupLocationType.ImpossibleCloud;
 			}
 			else
 			{
-				return S3BackupLocationType.Other;
+				return S3BackupLocationType.MinIO;
 			}
 		}
 
@@ -132,9 +132,9 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
 					return ".amazonaws.com";
 				case S3BackupLocationType.Wasabi:
 					return ".wasabisys.com";
-				case S3BackupLocationType.Ionos:
+				case S3BackupLocationType.ImpossibleCloud:
 					return ".storage.impossibleapi.net";
-				case S3BackupLocationType.Backblaze:
+				case S3BackupLocationType.BackBlaze:
 					// Doesn't look like you can build the URL for backblaze like you can with AWS and Wasabi so they are given in the auth call
 					throw BackblazeInvalidOperationException();
 				default:
@@ -150,9 +150,9 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
 				case S3BackupLocationType.Wasabi:
 					// AWS and Wasabi service URLs have an s3. prefix to indicate it's an S3 service
 					return $"https://s3.";
-				case S3BackupLocationType.Ionos:
+				case S3BackupLocationType.ImpossibleCloud:
 					return "https://";
-				case S3BackupLocationType.Backblaze:
+				case S3BackupLocationType.BackBlaze:
 					// Doesn't look like you can build the URL for backblaze like you can with AWS and Wasabi so they are given in the auth call
 					throw BackblazeInvalidOperationException();
 				default:
@@ -170,7 +170,7 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
 			{
 				S3BackupLocationType.AWS => "https://s3.amazonaws.com",
 				S3BackupLocationType.Wasabi => "https://s3.wasabisys.com",
-				S3BackupLocationType.Ionos => "https://eu-central-2.storage.impossibleapi.net",
+				S3BackupLocationType.ImpossibleCloud => "https://eu-central-2.storage.impossibleapi.net",
 				_ => throw new NotSupportedException("Only AWS and Wasabi locations support a global Service URL"),
 			};
 		}
