@@ -1,13 +1,11 @@
 using Lannoto.PhysicalBackup.Contracts.Data;
 using Lannoto.PhysicalBackup.Contracts.Data.Cloud;
-using Lannoto.PhysicalBackup.Contracts.Data.History;
 using Lannoto.PhysicalBackup.Contracts.Data.Licensing;
 using Lannoto.PhysicalBackup.Contracts.Data.LocationManagement;
 using Lannoto.PhysicalBackup.Contracts.Data.Results;
 using Lannoto.PhysicalBackup.Contracts.Data.Support;
 using Lannoto.PhysicalBackup.Contracts.Data.Updates;
 using Lannoto.PhysicalBackup.Contracts.Interfaces;
-using Lannoto.PhysicalBackup.Providers.AgentService.Contracts;
 using Lannoto.WindowsAgent.Contracts.Data;
 using Lannoto.WindowsAgent.Providers.Common.Contracts.Data;
 using System;

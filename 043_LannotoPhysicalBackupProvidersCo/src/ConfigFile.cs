@@ -98,14 +98,14 @@ namespace Lannoto.PhysicalBackup.Providers.Config
 		{
 			if (string.IsNullOrEmpty(backupSettings.BackupLocationDetails.VolumeId))
 			{
-				if (backupSettings.BackupLocationDetails.LocationType == LocationType.LOCAL_OR_ANY_NETWORK_SHARE)
+				if (backupSettings.BackupLocationDetails.LocationType == LocationType.Local)
 				{
 					GetVolumeIdAndDirectoryFromFullPath(backupSettings.BackupLocationDetails.Path, out var volumeId, out var directory);
 					backupSettings.BackupLocationDetails.VolumeId = volumeId;
 					backupSettings.BackupLocationDetails.Directory = directory;
 				}
 			}
-			if (backupSettings.BackupLocationDetails.LocationType == LocationType.LOCAL_OR_ANY_NETWORK_SHARE && !string.IsNullOrEmpty(backupSettings.BackupLocationDetails.Path) && !string.IsNullOrEmpty(backupSettings.BackupLocationDetails.VolumeId))
+			if (backupSettings.BackupLocationDetails.LocationType == LocationType.Local && !string.IsNullOrEmpty(backupSettings.BackupLocationDetails.Path) && !string.IsNullOrEmpty(backupSettings.BackupLocationDetails.VolumeId))
 			{
 				// Only when the volume is found is Path rewritten; otherwise the stored Path is
 				// returned unchanged.
@@ -167,7 +167,7 @@ namespace Lannoto.PhysicalBackup.Providers.Config
 		{
 			// Read before the field is replaced, because the incoming RetentionTime is discarded.
 			string retentionTime = this.backupSettings.RetentionTime;
-			if (backupSettings.BackupLocationDetails.LocationType == LocationType.LOCAL_OR_ANY_NETWORK_SHARE)
+			if (backupSettings.BackupLocationDetails.LocationType == LocationType.Local)
 			{
 				GetVolumeIdAndDirectoryFromFullPath(backupSettings.BackupLocationDetails.Path, out var volumeId, out var directory);
 				// An empty volume id means the path's root matched no known drive, and a local or

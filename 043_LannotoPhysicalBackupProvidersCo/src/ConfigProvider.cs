@@ -5,6 +5,7 @@ using Lannoto.PhysicalBackup.Common;
 using Lannoto.PhysicalBackup.Common.JsonSettings;
 using Lannoto.PhysicalBackup.Contracts.Data;
 using Lannoto.PhysicalBackup.Contracts.Interfaces;
+using Lannoto.WindowsAgent.Common;
 using Newtonsoft.Json;
 
 namespace Lannoto.PhysicalBackup.Providers.Config

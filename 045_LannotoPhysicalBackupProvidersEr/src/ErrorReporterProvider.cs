@@ -211,7 +211,7 @@ namespace Lannoto.PhysicalBackup.Providers.ErrorReporter
                 // for null, so that case goes to the not-found branch.
                 if (File.Exists(ZipFilePath))
                 {
-                    long zipFileSize = Lannoto.Base.IO.FileOp.GetFileSize(ZipFilePath, isFile: true);
+                    long zipFileSize = Lannoto.Base.IO.FileOp.GetFileSize(ZipFilePath);
                     long zipChuckStreamLength = 0;
                     int uploadProgress = 0;
                     bool uploadSuccessful = false;

@@ -1,7 +1,6 @@
 using Lannoto.PhysicalBackup.Common;
 using Lannoto.PhysicalBackup.Contracts.Data;
 using Lannoto.WindowsAgent.Contracts;
-using Lannoto.WindowsAgent.Contracts.Extensions;
 using Lannoto.WindowsAgent.Providers.Common.Contracts.Data;
 using System;
 

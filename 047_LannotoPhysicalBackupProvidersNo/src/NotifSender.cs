@@ -66,13 +66,13 @@ namespace Lannoto.PhysicalBackup.Providers.Notifications
             else message.Subject = "Physical Server Backup Notification - " + processedNotif.ServerName + " - " + Constants.OperationResultToEmailSubejct(processedNotif.OperationResult) + " " + Constants.OperationTypeToEmailSubject(processedNotif.OperationType);
 
             // from address (our server, no one will reply to us!)            
-            message.From.Add(new MailboxAddress(mailboxSettings.SenderAddr));           
+            message.From.Add(MailboxAddress.Parse(mailboxSettings.SenderAddr));           
 
             // the addresses given in the config file (can contain commas)
             // to - top address
             foreach (string recipient in mailboxSettings.RecipientAddr.Split(new[] { ',', ';' }))
             {
-                message.To.Add(new MailboxAddress(recipient));
+                message.To.Add(MailboxAddress.Parse(recipient));
             }
 
             // the HTML body of the email            

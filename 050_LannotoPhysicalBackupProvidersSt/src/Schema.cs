@@ -28,7 +28,7 @@ namespace Lannoto.PhysicalBackup.Providers.StorageHistory
             /// </summary>
             public static FieldProperty Timestamp = new FieldProperty
             {
-                FieldType = DataType.Long,
+                FieldType = DataType.Integer,
                 Name = "Timestamp",
                 FullName = $"{TableName}.Timestamp",
                 PrimaryKey = true,
@@ -52,7 +52,7 @@ namespace Lannoto.PhysicalBackup.Providers.StorageHistory
             /// </summary>
             public static FieldProperty ActualSize = new FieldProperty
             {
-                FieldType = DataType.Long,
+                FieldType = DataType.Integer,
                 Name = "ActualSize",
                 FullName = $"{TableName}.ActualSize",
                 PrimaryKey = false,
@@ -64,7 +64,7 @@ namespace Lannoto.PhysicalBackup.Providers.StorageHistory
             /// </summary>
             public static FieldProperty OriginalSize = new FieldProperty
             {
-                FieldType = DataType.Long,
+                FieldType = DataType.Integer,
                 Name = "OriginalSize",
                 FullName = $"{TableName}.OriginalSize",
                 NotNull = true
@@ -125,7 +125,7 @@ namespace Lannoto.PhysicalBackup.Providers.StorageHistory
             /// </summary>
             public static FieldProperty Type = new FieldProperty
             {
-                FieldType = DataType.Long,
+                FieldType = DataType.Integer,
                 Name = "Type",
                 FullName = $"{TableName}.Type",
                 NotNull = true

@@ -104,7 +104,7 @@ namespace Lannoto.PhysicalBackup.Providers.Support
                 // check that it has an Internet connection
                 if (!HasInternetConnection())
                 {
-                    liveChatInformation.Status = LiveChatStatus.NoInternet;
+                    liveChatInformation.Status = LiveChatStatus.NoInternetConnection;
                     responseSupportInfo = new SupportInfoResponse()
                     {
                         Data = RetrieveLocalSupportInformation()

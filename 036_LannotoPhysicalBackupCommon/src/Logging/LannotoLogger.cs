@@ -17,7 +17,7 @@ namespace Lannoto.PhysicalBackup.Common.Logging
     /// Wraps one log4net logger per component that writes to a size-rolled file and to the console;
     /// Dispose closes the file appender.
     /// </summary>
-    public class LannotoLogger : ILogger
+    public class LannotoLogger : Contracts.Interfaces.ILogger
     {
         private ILog log;
         private string fileName;

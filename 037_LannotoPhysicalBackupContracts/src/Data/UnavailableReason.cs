@@ -9,6 +9,16 @@ namespace Lannoto.PhysicalBackup.Contracts.Data
         DeletedByRetention,
         MissingRealmId,
         EncrpytionKeyChanged,
-        BackupLocationChanged
+        BackupLocationChanged,
+        // Names the result store uses for the same reasons.
+        NotUnavailable = Available,
+        NoReason = Available,
+        Missing = DeletedByRetention,
+        MissingDueToRealmChange = MissingRealmId,
+        MissingDueToEncryptionChange = EncrpytionKeyChanged,
+        MissingDueToBackUpLocationChange = BackupLocationChanged,
+        BackupRealmIdUnavailable = MissingRealmId,
+        BackupEncryptionUnavailable = EncrpytionKeyChanged,
+        BackupLocationUnavailable = BackupLocationChanged
     }
 }

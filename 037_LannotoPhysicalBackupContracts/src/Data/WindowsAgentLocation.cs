@@ -1,5 +1,6 @@
 using Lannoto.WindowsAgent.Common;
 using Lannoto.WindowsAgent.Contracts.Data;
+using Lannoto.WindowsAgent.Contracts.Data.Locations;
 using Lannoto.WindowsAgent.Contracts.Interfaces;
 
 namespace Lannoto.PhysicalBackup.Contracts.Data
@@ -61,5 +62,7 @@ namespace Lannoto.PhysicalBackup.Contracts.Data
             get => (string)NetworkCredentials.Password;
             set => NetworkCredentials.Password = (LannotoEncryptedString)value;
         }
+        // ILocationDetails asks for it; a physical server backs up to local and network paths only.
+        public CloudLocationDetails CloudLocationDetails { get; set; }
     }
 }

@@ -12,13 +12,13 @@ namespace Lannoto.PhysicalBackup.Contracts.Mappers
         {
             switch (locationType)
             {
-                case LocationType.WelleRix:
+                case LocationType.Cloud:
                     return BackupLocationTypeBrief.Cloud;
                 case LocationType.Local:
                     return BackupLocationTypeBrief.Local;
                 case LocationType.Network:
                     return BackupLocationTypeBrief.Network;
-                case LocationType.AosServer:
+                case LocationType.Server:
                     return BackupLocationTypeBrief.Server;
             }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Lannoto.PhysicalBackup.Common;
 using Lannoto.WindowsAgent.Contracts;
-using Lannoto.WindowsAgent.Contracts.Extensions;
 using Lannoto.WindowsAgent.Providers.Common.Contracts.Data;
 
 namespace Lannoto.PhysicalBackup.Providers.Notifications.Templates

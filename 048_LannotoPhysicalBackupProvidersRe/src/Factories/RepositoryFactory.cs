@@ -2,7 +2,7 @@ namespace Lannoto.PhysicalBackup.Providers.ResultStore.Factories
 {
     using System;
     using System.Collections.Generic;
-    using Common.Database.Contract.Interface;
+    using Lannoto.Common.Database.Contract.Interface;
     using Interfaces;
     using Repositories;
 

@@ -1,5 +1,5 @@
 namespace Lannoto.PhysicalBackup.Providers.ResultStore.Interfaces {
-	using Common.Database.Contract.Interface;
+	using Lannoto.Common.Database.Contract.Interface;
 
 	/// <summary>
 	/// Unit of work for the result store, giving access to its one repository.

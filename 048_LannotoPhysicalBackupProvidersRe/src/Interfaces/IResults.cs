@@ -41,7 +41,7 @@ namespace Lannoto.PhysicalBackup.Providers.ResultStore.Interfaces
         /// Returns the raw ResultData text with its operation type, so stored payloads can be read
         /// again.
         /// </summary>
-        List<(bool isBackup, string resultData, JobOperationTypes operationType)> GetFromResultData();
+        List<(bool scheduled, string resultData, JobOperationTypes operationType)> GetFromResultData();
         /// <summary>
         /// The returned bool reports whether the update went through.
         /// </summary>

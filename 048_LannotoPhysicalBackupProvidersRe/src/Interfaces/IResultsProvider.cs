@@ -1,6 +1,6 @@
 namespace Lannoto.PhysicalBackup.Providers.ResultStore.Interfaces
 {
-    using Common.Database.Contract.Interface;
+    using Lannoto.Common.Database.Contract.Interface;
 
     /// <summary>
     /// Exposes the result-store context without letting callers replace it.

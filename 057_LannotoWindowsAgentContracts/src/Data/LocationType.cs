@@ -9,6 +9,15 @@ namespace Lannoto.WindowsAgent.Contracts.Data
 		Cloud = 4,
 		NetworkShare = Network,
 		Share = Network,
-		Remote = Network
+		Remote = Network,
+		UNC = Network,
+		LocalOrRemovable = Local,
+		LannotoSecureOffsiteData = Cloud,
+		CloudSDK = Cloud,
+		Physical = Local,
+		Offsite = Server,
+		USB = 5,
+		NAS = 6,
+		MemoryDevice = 7
 	}
 }

@@ -10,6 +10,12 @@ namespace Lannoto.PhysicalBackup.Contracts.Data.Api
         InProgress,
         Success,
         Failed,
-        Aborted
+        Aborted,
+        // Names the console mappers and the callback queue use for the same states.
+        Waiting = Queued,
+        Running = InProgress,
+        Completed = Success,
+        Cancelled = Aborted,
+        Error = Failed
     }
 }

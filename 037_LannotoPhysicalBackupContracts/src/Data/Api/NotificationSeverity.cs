@@ -8,6 +8,9 @@ namespace Lannoto.PhysicalBackup.Contracts.Data.Api
         Info = 0,
         Success,
         Warning,
-        Danger
+        Danger,
+        // Names the error reporter uses.
+        Information = Info,
+        Error = Danger
     }
 }

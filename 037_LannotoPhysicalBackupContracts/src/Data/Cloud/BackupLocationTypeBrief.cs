@@ -10,6 +10,9 @@ namespace Lannoto.PhysicalBackup.Contracts.Data.Cloud
         Network = 2,
         Server = 3,
         DriveRotation = 4,
-        Cloud = 5
+        Cloud = 5,
+        // Local disks as storage history names them: internal and external drives.
+        Internal = Local,
+        External = Local
     }
 }

@@ -1,4 +1,3 @@
-using Lannoto.WindowsAgent.Contracts.Cmc;
 using System;
 
 namespace Lannoto.PhysicalBackup.Contracts.Data.Cloud

@@ -7,6 +7,7 @@ namespace Lannoto.PhysicalBackup.Contracts.Data.ErrorReporter
         Successful,
         Incomplete,
         Failed,
-        Aborted
+        Aborted,
+        FailedToRun
     }
 }

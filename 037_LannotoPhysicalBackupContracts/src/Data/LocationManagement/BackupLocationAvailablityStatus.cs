@@ -21,6 +21,9 @@ namespace Lannoto.PhysicalBackup.Contracts.Data.LocationManagement
         IncorrectCredentials,
 
         [EnumMember]
-        NoWriteAccess
+        NoWriteAccess,
+
+        [EnumMember]
+        SomeException
     }
 }

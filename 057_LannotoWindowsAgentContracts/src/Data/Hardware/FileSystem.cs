@@ -7,7 +7,8 @@ namespace Lannoto.WindowsAgent.Contracts.Data.Hardware
             NTFS,
             FAT32,
             ReFS,
-            Other
+            Other,
+            Unknown = Other
         }
 
         /// <summary>

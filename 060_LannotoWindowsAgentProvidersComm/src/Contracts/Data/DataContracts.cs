@@ -32,6 +32,11 @@ namespace Lannoto.WindowsAgent.Providers.Common.Contracts.Data
         VirtualMachine = RestoreVm,
         PhysicalDisk = RestoreDisks,
         PhysicalMachine = RestoreDisks,
+        VolumeLevel = RestoreDisks,
+        FileLevel = RestoreFileGranular,
+        Flr = RestoreFileGranular,
+        RestoreVolumeAsVirtualDisk = RestoreDisks,
+        FileRestore = RestoreFileFull
     }
 
     /// <summary>
@@ -68,5 +73,13 @@ namespace Lannoto.WindowsAgent.Providers.Common.Contracts.Data
         SuccessfulWithWarnings = SuccessWithWarnings,
         Success_WithWarnings = SuccessWithWarnings,
         RestoredWithWarnings = SuccessWithWarnings,
+        Abort = Aborted,
+        Fail = Failed,
+        [EnumMember]
+        Empty = 8,
+        SuccessWarning = SuccessWithWarnings,
+        Cancelled = Aborted,
+        CompletedWithErrors = SuccessWithWarnings,
+        Stopped = Aborted
     }  
 }

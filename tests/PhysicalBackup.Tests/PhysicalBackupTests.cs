@@ -1,0 +1,39 @@
+using System;
+using System.IO;
+using System.Linq;
+using Lannoto.PhysicalBackup.Contracts.Data.Cloud;
+using Lannoto.PhysicalBackup.JsonWebToken;
+using Lannoto.PhysicalBackup.Providers.Security;
+using Lannoto.PhysicalBackup.Providers.StorageHistory;
+using Xunit;
+
+namespace PhysicalBackup.Tests
+{
+    public class PhysicalBackupTests
+    {
+        [Fact]
+        public void WebTokenDecodesOnlyWhenItsSignatureIsIntact()
+        {
+            var tokens = new TokenProvider(new CryptographyProvider(), "enc-key", "sign-key");
+            string token = tokens.EncodeJsonWebToken("user1", out var payload);
+
+            Assert.Equal("user1", tokens.DecodeJsonWebToken(token).Item2.Subject);
+
+            string tampered = token.Substring(0, token.LastIndexOf('.') + 1) + "AAAA" + token.Substring(token.LastIndexOf('.') + 5);
+            Assert.Equal("INTERR_TOKENPROVIDER_002", Assert.ThrowsAny<Exception>(() => tokens.DecodeJsonWebToken(tampered)).Message);
+            Assert.ThrowsAny<Exception>(() => tokens.DecodeJsonWebToken(string.Join(".", token.Split('.').Take(2))));
+        }
+
+        [Fact]
+        public void StorageHistoryKeepsOneIdPerLocation()
+        {
+            var history = new StorageHistoryProvider { DatabasePath = Path.Combine(Path.GetTempPath(), "storage-" + Guid.NewGuid() + ".db") };
+            history.InsertStorageEntry(DateTime.UtcNow, @"C:\b", BackupLocationTypeBrief.Local, 10, 20);
+            Guid id = history.GetBackupLocationId(@"C:\b", BackupLocationTypeBrief.Local);
+            history.InsertStorageEntry(DateTime.UtcNow, @"C:\b", BackupLocationTypeBrief.Local, 11, 21);
+
+            Assert.Equal(id, history.GetBackupLocationId(@"C:\b", BackupLocationTypeBrief.Local));
+            Assert.NotEmpty(history.GetLatestStorageEntries());
+        }
+    }
+}
