@@ -191,7 +191,7 @@ namespace Lannoto.Store.Buses
                     {
                         // Once the transfer is complete, the counters are zeroed and the state
                         // changes from TransferringData to DataTransfer.
-                        progress.OperationState = Store.Operation.Essential.Contracts.Progress.ProgressState.DataTransfer;
+                        progress.OperationState = Store.Operation.Essential.Contracts.Progress.ProgressState.BlockTransferComplete;
                         progress.Total = 0;
                         progress.Current = 0;
                     }
@@ -204,12 +204,12 @@ namespace Lannoto.Store.Buses
                 }
                 case OperationType.CheckingChanges:
                 {
-                    progress.OperationState = Store.Operation.Essential.Contracts.Progress.ProgressState.CheckingChanges;
+                    progress.OperationState = Store.Operation.Essential.Contracts.Progress.ProgressState.CheckingChangeData;
                     break;
                 }
                 case OperationType.SanityCheck:
                 {
-                    progress.OperationState = Store.Operation.Essential.Contracts.Progress.ProgressState.Cleanup;
+                    progress.OperationState = Store.Operation.Essential.Contracts.Progress.ProgressState.Completing;
                     progress.Total = 0;
                     progress.Current = 0;
                     break;
@@ -219,11 +219,11 @@ namespace Lannoto.Store.Buses
                     // Without an available total, OperationComplete is reported as Cleanup.
                     if (args.IsOperationComplete)
                     {
-                        progress.OperationState = Store.Operation.Essential.Contracts.Progress.ProgressState.Complete;
+                        progress.OperationState = Store.Operation.Essential.Contracts.Progress.ProgressState.OperationComplete;
                     }
                     else
                     {
-                        progress.OperationState = Store.Operation.Essential.Contracts.Progress.ProgressState.Cleanup;
+                        progress.OperationState = Store.Operation.Essential.Contracts.Progress.ProgressState.Completing;
                     }
 
                     progress.Total = 0;

@@ -54,3 +54,30 @@ namespace Contracts.Tests
         }
     }
 }
+
+namespace Contracts.Tests
+{
+    using Lannoto.Contracts.Mappers.ResetFlag;
+    using Lannoto.Contracts.Mappers.VirtualMachine;
+    using Lannoto.Vmb.SharedContracts.Data.Cdp;
+
+    public class MapperTests
+    {
+        [Fact]
+        public void CdpFrequencyMapsToMinutesWithAFallback()
+        {
+            Assert.Equal(240, CdpMaxFrequency.EveryFourHours.ToCdpFrequency());
+            Assert.Equal(15, ((CdpMaxFrequency)99).ToCdpFrequency());
+        }
+
+        [Fact]
+        public void ResetFlagReasonMapsByNameAcrossContracts()
+        {
+            var flag = new Lannoto.Contracts.Data.ConfigCache.ResetFlag { ResetRequiredReason = Lannoto.Store.Contracts.ResetBackupReason.BlockSizeMismatch };
+            Assert.Equal(Lannoto.Contracts.Data.Reset.ResetBackupReason.BlockSizeMismatch, flag.ToResetFlag().ResetRequiredReason);
+
+            flag.ResetRequiredReason = Lannoto.Store.Contracts.ResetBackupReason.DeleteRoot;
+            Assert.Equal(Lannoto.Contracts.Data.Reset.ResetBackupReason.Unknown, flag.ToResetFlag().ResetRequiredReason);
+        }
+    }
+}

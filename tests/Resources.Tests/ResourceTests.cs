@@ -65,7 +65,7 @@ namespace Resources.Tests
                 }
             }
 
-            Assert.True(classes >= 32, "resource classes found: " + classes);
+            Assert.True(classes >= 35, "resource classes found: " + classes);
             Assert.Empty(missing);
         }
     }

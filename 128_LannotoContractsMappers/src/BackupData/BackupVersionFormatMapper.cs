@@ -9,7 +9,7 @@ namespace Lannoto.Contracts.Mappers.BackupData
         /// data reads as latest.
         /// </summary>
         public static BackupVersionFormat LatestBackupVersionFormat =>
-            BackupVersionFormat.ChangeblockTrackingAvailablity;
+            BackupVersionFormat.Version9;
 
         public static bool IsLatestBackupVersionFormat(this BackupVersionFormat backupVersionFormat)
         {

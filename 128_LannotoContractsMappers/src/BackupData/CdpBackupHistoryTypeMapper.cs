@@ -15,24 +15,24 @@ namespace Lannoto.Contracts.Mappers.BackupData
         {
             switch (backupType)
             {
-                case ServerType.Local:
-                    return Vmb.SharedContracts.Data.Cdp.CdpBackupHistoryType.LocalCdpApi;
-                case ServerType.Cloud:
+                case ServerType.Interim:
+                    return Vmb.SharedContracts.Data.Cdp.CdpBackupHistoryType.CdpInterim;
+                case ServerType.Milestone:
                     switch (trigger)
                     {
-                        case CdpBackupTriggerType.BackupAfterVerify:
-                            return CdpBackupHistoryType.CloudBackupAfterVerify;
+                        case CdpBackupTriggerType.Cdp:
+                            return CdpBackupHistoryType.CdpMilestone;
                         case CdpBackupTriggerType.Scheduled:
-                            return CdpBackupHistoryType.CloudScheduled;
+                            return CdpBackupHistoryType.Scheduled;
                         case CdpBackupTriggerType.Manual:
-                            return CdpBackupHistoryType.CloudManual;
+                            return CdpBackupHistoryType.Manual;
                         default:
                             // Cloud backups whose trigger has no history type throw rather than
                             // fall back to a default.
                             throw new NotSupportedException("trigger: " + trigger);
                     }
-                case ServerType.Remote:
-                    return Vmb.SharedContracts.Data.Cdp.CdpBackupHistoryType.RemoteCdpApi;
+                case ServerType.OneTime:
+                    return Vmb.SharedContracts.Data.Cdp.CdpBackupHistoryType.Manual;
                 default:
                     throw new NotSupportedException("backupType: " + backupType);
             }

@@ -5,6 +5,8 @@ using Lannoto.Vmb.SharedContracts.Data.Config;
 
 namespace Lannoto.Contracts.Mappers.BackupLocation
 {
+    using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
+
     /// <summary>
     /// Maps backup locations and pools both ways between the config cache record and the shared
     /// contract types, one cache record shape serving every location type.
@@ -89,7 +91,7 @@ namespace Lannoto.Contracts.Mappers.BackupLocation
             {
                 BackupLocationPoolFk = poolId,
                 BackupLocationId = location.ID,
-                LocationType = LocationType.AzureCloud,
+                LocationType = LocationType.Cloud,
                 Description = location.Description,
                 Priority = location.Priority,
                 Credential = Credential.CredentialMapper.ToCredential(location.Credential),
@@ -111,7 +113,7 @@ namespace Lannoto.Contracts.Mappers.BackupLocation
             {
                 BackupLocationPoolFk = poolId,
                 BackupLocationId = location.ID,
-                LocationType = LocationType.AwsS3,
+                LocationType = LocationType.S3,
                 Description = location.Description,
                 Priority = location.Priority,
                 Credential = Credential.CredentialMapper.ToCredential(location.Credential),
@@ -257,9 +259,9 @@ namespace Lannoto.Contracts.Mappers.BackupLocation
                     return location.ToNetworkBackupLocation();
                 case LocationType.Server:
                     return location.ToServerBackupLocation();
-                case LocationType.AzureCloud:
+                case LocationType.Cloud:
                     return location.ToCloudBackupLocation();
-                case LocationType.AwsS3:
+                case LocationType.S3:
                     return location.ToS3BackupLocation();
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -375,9 +377,9 @@ namespace Lannoto.Contracts.Mappers.BackupLocation
                     return ((NetworkBackupLocation) backupLocation).ToBackupLocation(poolId);
                 case LocationType.Server:
                     return ((ServerBackupLocation) backupLocation).ToBackupLocation(poolId);
-                case LocationType.AzureCloud:
+                case LocationType.Cloud:
                     return ((CloudBackupLocation) backupLocation).ToBackupLocation(poolId);
-                case LocationType.AwsS3:
+                case LocationType.S3:
                     return ((S3BackupLocation) backupLocation).ToBackupLocation(poolId);
                 default:
                     throw new ArgumentOutOfRangeException();

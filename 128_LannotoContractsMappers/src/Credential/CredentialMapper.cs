@@ -85,7 +85,7 @@ namespace Lannoto.Contracts.Mappers.Credential
                     return credentials.ToUserAccountCredential();
                 case CredentialTypes.Network:
                     return credentials.ToNetworkCredential();
-                case CredentialTypes.S3:
+                case CredentialTypes.S3Account:
                     return credentials.ToS3AccountCredential();
                 default:
                     throw new NotSupportedException($"Credential type {credentials.CredentialType} not supported");
@@ -140,7 +140,7 @@ namespace Lannoto.Contracts.Mappers.Credential
                 return new Lannoto.Contracts.Data.ConfigCache.Credential
                 {
                     Id = credentials.ID,
-                    CredentialType = CredentialTypes.S3,
+                    CredentialType = CredentialTypes.S3Account,
                     Password = credentials.SecretAccessKey == null ? new System.Security.SecureString() : credentials.SecretAccessKey.ToSecureString(),
                     Username = credentials.AccessKey == null ? new System.Security.SecureString() : credentials.AccessKey.ToSecureString(),
                     HashType = credentials.HashType,
@@ -166,7 +166,7 @@ namespace Lannoto.Contracts.Mappers.Credential
                     return ((UserAccountCredential)credentials).ToCredential();
                 case CredentialTypes.Network:
                     return ((NetworkCredential)credentials).ToCredential();
-                case CredentialTypes.S3:
+                case CredentialTypes.S3Account:
                     return ((S3AccountCredential)credentials).ToCredential();
                 default:
                     throw new ArgumentOutOfRangeException();

@@ -29,11 +29,11 @@ namespace Lannoto.Contracts.Mappers.Errors
             return input;
         }
 
-        public static string MapSummaryLabel(ErrorMessageSeverity severity)
+        public static string MapSummaryLabel(this ErrorMessageSeverity severity)
         {
             switch (severity)
             {
-                    case ErrorMessageSeverity.Information:
+                    case ErrorMessageSeverity.Info:
                         return "Additional Information Reported";
                     case ErrorMessageSeverity.Warning:
                         return "A Warning occurred";
@@ -50,7 +50,7 @@ namespace Lannoto.Contracts.Mappers.Errors
         /// warnings give "1 Error and 3 Warnings". An empty list gives an empty string. Information
         /// is never counted in the text.
         /// </summary>
-        public static string MapSummaryLabel(List<ErrorMessage> errorMessages)
+        public static string MapSummaryLabel(this List<ErrorMessage> errorMessages)
         {
             var errorPart = string.Empty;
             var warningPart = string.Empty;
@@ -68,7 +68,7 @@ namespace Lannoto.Contracts.Mappers.Errors
                 warningPart = warningCount == 1 ? "1 Warning and " : string.Format("{0} Warnings and ", warningCount);
             }
 
-            var infoCount = errorMessages.Count((x) => x.Severity == ErrorMessageSeverity.Information);
+            var infoCount = errorMessages.Count((x) => x.Severity == ErrorMessageSeverity.Info);
             if (infoCount > 0)
             {
                 infoPart = "Additional Information";
@@ -78,11 +78,11 @@ namespace Lannoto.Contracts.Mappers.Errors
             return string.Format("{0}{1}{2}", errorPart,warningPart,infoPart).Trim().TrimEnd(" and");
         }
 
-        public static string MapGridIcon(ErrorMessageSeverity severity)
+        public static string MapGridIcon(this ErrorMessageSeverity severity)
         {
             switch (severity)
             {
-                    case ErrorMessageSeverity.Information:
+                    case ErrorMessageSeverity.Info:
                         return "fa-warning bg-primary";
                     case ErrorMessageSeverity.Warning:
                         return "fa-warning bg-warning";
@@ -93,11 +93,11 @@ namespace Lannoto.Contracts.Mappers.Errors
             }  
         }
 
-        public static string MapTextClass(ErrorMessageSeverity severity)
+        public static string MapTextClass(this ErrorMessageSeverity severity)
         {
             switch (severity)
             {
-                case ErrorMessageSeverity.Information:
+                case ErrorMessageSeverity.Info:
                     return "text-primary";
                 case ErrorMessageSeverity.Warning:
                     return "text-warning";
@@ -114,7 +114,7 @@ namespace Lannoto.Contracts.Mappers.Errors
         /// Colour follows the worst severity present: any error wins over warnings, warnings over
         /// information.
         /// </summary>
-        public static string MapTextClass(List<ErrorMessage> errorMessages)
+        public static string MapTextClass(this List<ErrorMessage> errorMessages)
         {
             var errorCount = errorMessages.Count((x) => x.Severity == ErrorMessageSeverity.Error);
             if (errorCount > 0)
@@ -128,7 +128,7 @@ namespace Lannoto.Contracts.Mappers.Errors
                 return "text-warning";
             }
 
-            var infoCount = errorMessages.Count((x) => x.Severity == ErrorMessageSeverity.Information);
+            var infoCount = errorMessages.Count((x) => x.Severity == ErrorMessageSeverity.Info);
             if (infoCount > 0)
             {
                 return "text-primary";

@@ -22,7 +22,7 @@ namespace Lannoto.Contracts.Mappers.Errors
         {
             switch (severity)
             {
-                case ErrorMessageSeverity.Information:
+                case ErrorMessageSeverity.Info:
                     return "fa-warning bg-primary";
                 case ErrorMessageSeverity.Warning:
                     return "fa-warning bg-warning";

@@ -16,6 +16,8 @@ using Exceptions = Lannoto.Resources.Strings.Exceptions;
 
 namespace Lannoto.Contracts.Mappers.Helpers
 {
+    using ScheduleType = Lannoto.Vmb.SharedContracts.Data.Config.ScheduleType;
+
     /// <summary>
     /// Static formatting helpers for dates, sizes, schedules, job types and localized error text;
     /// none of them keeps state except the shared culture field.
@@ -137,7 +139,7 @@ namespace Lannoto.Contracts.Mappers.Helpers
         /// Swaps the [%PRODUCTNAME%] token for productName, or for "VM Backup" when the name is
         /// blank; null or whitespace input comes back as it was.
         /// </summary>
-        public static string SanitizeProductName(string toBeSanitized, string productName)
+        public static string SanitizeProductName(this string toBeSanitized, string productName)
         {
             if (string.IsNullOrWhiteSpace(toBeSanitized))
             {
@@ -173,7 +175,7 @@ namespace Lannoto.Contracts.Mappers.Helpers
         /// Returns null for verification without a sandbox setting, for a sandbox type that is
         /// neither Sandbox nor Verification, and for any other operation type.
         /// </summary>
-        public static string GetBackupScheduleType(Vmb.SharedContracts.Data.Config.BackupSchedule schedule, SandboxRestoreSetting sandbox = null)
+        public static string GetBackupScheduleType(this Vmb.SharedContracts.Data.Config.BackupSchedule schedule, SandboxRestoreSetting sandbox = null)
         {
             if (schedule.PrimaryJobType.OperationType == JobOperationType.Backup)
             {
@@ -189,7 +191,7 @@ namespace Lannoto.Contracts.Mappers.Helpers
 
             if (schedule.PrimaryJobType.OperationType == JobOperationType.Verification && sandbox != null)
             {
-                if (sandbox.SandboxRestoreType == SandboxRestoreType.Sandbox)
+                if (sandbox.SandboxRestoreType == SandboxRestoreType.TestRestore)
                 {
                     return RestScheduleType.SandboxRestore.ToString();
                 }
@@ -207,7 +209,7 @@ namespace Lannoto.Contracts.Mappers.Helpers
         /// Plain-text version of FormatScheduleLabel with no HTML, which keeps the same wording;
         /// change both together so they stay in step.
         /// </summary>
-        public static string GetScheduleDescriptiveLabel(Vmb.SharedContracts.Data.Config.BackupSchedule schedule)
+        public static string GetScheduleDescriptiveLabel(this Vmb.SharedContracts.Data.Config.BackupSchedule schedule)
         {
             var scheduleLabel = "";
 
@@ -300,12 +302,12 @@ namespace Lannoto.Contracts.Mappers.Helpers
            
             // This is an if and not an else-if, so a Monthly or DayOfWeek type overwrites any
             // weekly label.
-            if (schedule.ScheduleType == ScheduleType.Monthly)
+            if (schedule.ScheduleType == ScheduleType.MonthlyDayOfMonth)
             {
                 var ofDayofMonth = AsOrdinal(schedule.DayOfMonth);
                 scheduleLabel = $"The {ofDayofMonth} of every month at {schedule.StartTime.Hours.ToString("00")}:{schedule.StartTime.Minutes.ToString("00")}";
             }
-            else if (schedule.ScheduleType == ScheduleType.DayOfWeek)
+            else if (schedule.ScheduleType == ScheduleType.MonthlyWeekOfMonth)
             {
                 string day;
                 // A value of 5 stands for the last occurrence in the month, so 5 gives "The Last
@@ -502,7 +504,7 @@ namespace Lannoto.Contracts.Mappers.Helpers
             {
                 case JobSubOperationType.None:
                     return "None";
-                case JobSubOperationType.VmSandboxRestore:
+                case JobSubOperationType.SandboxRestore:
                     return "Sandbox Restore";
                 case JobSubOperationType.ReplicationAdd:
                     return "Replication Add";
@@ -649,7 +651,7 @@ namespace Lannoto.Contracts.Mappers.Helpers
                 }
             }
 
-            if (scheduleType == ScheduleType.Monthly)
+            if (scheduleType == ScheduleType.MonthlyDayOfMonth)
             {
                 var ofDayofMonth = AsOrdinal(dayOfMonth);
                 scheduleLabel =
@@ -657,7 +659,7 @@ namespace Lannoto.Contracts.Mappers.Helpers
                 // Overwrites the weekly chip HTML, because at most one schedule type applies.
                 primaryLabel = $"{ofDayofMonth} of every Month";
             }
-            else if (scheduleType == ScheduleType.DayOfWeek)
+            else if (scheduleType == ScheduleType.MonthlyWeekOfMonth)
             {
                 string day;
                 if (dayOfMonth == 5)

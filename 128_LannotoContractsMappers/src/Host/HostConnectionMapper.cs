@@ -22,23 +22,23 @@ namespace Lannoto.Contracts.Mappers.Host
             switch (backupAgentConnectionStatus)
             {
                 case BackupAgentConnectionStatus.Success:
-                    return HostAccessibilityStatus.Ok;
+                    return HostAccessibilityStatus.Connected;
 
-                case BackupAgentConnectionStatus.UnknownHost:
+                case BackupAgentConnectionStatus.Failed:
                 case BackupAgentConnectionStatus.BackupAgentOffline:
-                    return HostAccessibilityStatus.HostNotReachable;
+                    return HostAccessibilityStatus.Disconnected;
 
-                case BackupAgentConnectionStatus.RemotePortDenied:
+                case BackupAgentConnectionStatus.FailedInbound:
                 case BackupAgentConnectionStatus.LocalPortDenied:
                     return HostAccessibilityStatus.PortNotOpen;
 
-                case BackupAgentConnectionStatus.TokenNotPresent:
+                case BackupAgentConnectionStatus.FailedAuthentication:
                     return HostAccessibilityStatus.BackupAgentTokenIssue;
 
                 // Statuses not listed above, including any added later, show as Ok rather than as
                 // an error.
                 default:
-                    return HostAccessibilityStatus.Ok;
+                    return HostAccessibilityStatus.Connected;
             }
         }
     }

@@ -99,7 +99,7 @@ namespace Lannoto.Contracts.Mappers.Host
         /// <param name="virtualMachines">The list of virtual machines belonging to the host</param>
         public static Lannoto.Vmb.SharedContracts.Data.Config.Host ToHost(
             this ConfigData.ConfigCache.Host host,
-            List<VirtualMachine> virtualMachines = null)
+            List<Vmb.SharedContracts.Data.Config.VirtualMachine> virtualMachines = null)
         {
             // A null cache entry maps to null, so callers may pass lookups that found nothing.
             if (host == null)
@@ -198,7 +198,7 @@ namespace Lannoto.Contracts.Mappers.Host
                               AutoBackupAllVms = host.AutoBackupAllVms,
                               HardwareId = host.HardwareId,
                               Version = host.Version,
-                              AccessibilityStatus = host.HostAccessibiltyStatus,
+                              AccessibilityStatus = (ConfigData.Config.HostAccessibilityStatus)host.HostAccessibiltyStatus,
                               Removed = host.Removed,
                               MaxConcurrency = host.MaxConcurrency,
                               MaxOffsiteConcurrency = host.MaxOffsiteConcurrency,

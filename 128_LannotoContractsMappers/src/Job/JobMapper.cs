@@ -6,6 +6,8 @@ using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationResults;
 
 namespace Lannoto.Contracts.Mappers.Job
 {
+	using JobOperationType = Lannoto.Contracts.Data.Jobs.JobOperationType;
+
 	/// <summary>
 	/// Extension methods that turn stored job records into job objects. Each method builds new
 	/// objects and fills them from its inputs.
@@ -27,7 +29,7 @@ namespace Lannoto.Contracts.Mappers.Job
 				JobId = job.ID,
 				HasWarnings = backupOperationResult.HasWarnings,
 				JobResult = backupOperationResult.JobResult,
-				OperationType = job.JobType?.OperationType ?? JobOperationType.Unknown,
+				OperationType = (JobOperationType)(job.JobType?.OperationType ?? Vmb.SharedContracts.Data.Jobs.JobOperationType.Unknown),
 				OriginalSizeProcessed = backupOperationResult.OriginalSizeProcessed,
 				TimeStarted = backupOperationResult.TimeStarted,
 				TotalDuration = backupOperationResult.TotalDuration,
@@ -36,14 +38,14 @@ namespace Lannoto.Contracts.Mappers.Job
 				TotalVmSourceSize = backupOperationResult.TotalVmSourceSize,
 				TreatedSizeProcessed = backupOperationResult.TreatedSizeProcessed,
 				VirtualMachineDbId = job.VirtualMachineDbId,
-				JobSubOperationType = job.JobType.SubOperationType,
+				JobSubOperationType = (Data.Jobs.JobSubOperationType)job.JobType.SubOperationType,
 				ReplicationResult = backupOperationResult.ReplicationResult,
 				ReplicationResponseFlags = backupOperationResult.ReplicationResponseFlags
 			};
 
 			// Only offsite copies carry a target pool id. For every other operation type
 			// BackupLocationPoolId keeps its default value.
-			if (interimJobValues.OperationType == JobOperationType.OffsiteBackupCopy)
+			if (interimJobValues.OperationType == JobOperationType.OffsiteBackup)
 			{
 				// This is a direct cast, so OperationParameters must be OffsiteCopyParameters for
 				// this operation type. Any other type throws InvalidCastException, and null makes
@@ -72,12 +74,12 @@ namespace Lannoto.Contracts.Mappers.Job
 				VirtualMachineDbId = archivedJob.SourceVirtualMachineDbId,
 				VirtualMachineSystemId = archivedJob.SourceVirtualMachineSystemId,
 				VmName = archivedJob.SourceVmName,
-				JobType = archivedJob.JobType,
-				TriggerType = archivedJob.TriggerType,
+				JobType = new Vmb.SharedContracts.Data.Jobs.JobType { OperationType = (Vmb.SharedContracts.Data.Jobs.JobOperationType)archivedJob.JobType.OperationType, SubOperationType = (Vmb.SharedContracts.Data.Jobs.JobSubOperationType)archivedJob.JobType.SubOperationType, Remote = archivedJob.JobType.Remote },
+				TriggerType = (Vmb.SharedContracts.Data.Jobs.TriggerType)archivedJob.TriggerType,
 				ScheduledTime = archivedJob.ScheduledTime,
 				OperationParameters = archivedJob.OperationParameters,
 				OperationResult = archivedJob.OperationResult,
-				JobFiles = archivedJob.JobFiles,
+				JobFiles = System.Linq.Enumerable.Select(archivedJob.JobFiles, f => new Vmb.SharedContracts.Data.Jobs.JobFile { ID = f.ID, SourceFilePath = f.SourceFilePath, DestinationFilePath = f.DestinationFilePath, ActionCode = (Vmb.SharedContracts.Data.Jobs.ActionCode)f.ActionCode }),
 				ClusterId = archivedJob.ClusterId,
 				HostType = archivedJob.SourceHostType
 			};
@@ -88,7 +90,6 @@ namespace Lannoto.Contracts.Mappers.Job
 				// Plain and continuous backups share one retrospective shape. The destination
 				// location and user describe where the backup was replicated to.
 				case JobOperationType.Backup:
-				case JobOperationType.CdpBackup:
 					job.OperationRetrospective =
 						new BackupRetrospective
 						{
@@ -227,7 +228,7 @@ namespace Lannoto.Contracts.Mappers.Job
 
 				// A copy moves backups between locations, so both location columns are used, while
 				// host and machine come only from the source side.
-				case JobOperationType.OffsiteBackupCopy:
+				case JobOperationType.OffsiteBackup:
 					job.OperationRetrospective =
 						new OffsiteCopyRetrospective
 						{
@@ -308,7 +309,7 @@ namespace Lannoto.Contracts.Mappers.Job
 
 				// Verification reads only source columns, because the check runs against the
 				// backup location the machine was backed up to.
-				case JobOperationType.Verify:
+				case JobOperationType.Verification:
 					var verifyRetrospective = new VerificationRetrospective()
 					{
 						VirtualMachine = new Vmb.SharedContracts.Data.Config.VirtualMachine

@@ -47,7 +47,7 @@ namespace Lannoto.Contracts.Mappers.Job
 			};
 		}
 
-		public static Vmb.SharedContracts.Data.Jobs.Job ToReplicationJob(this SlimJob slimJob, DateTime startTime, BackupLocation backupLocation = null)
+		public static Vmb.SharedContracts.Data.Jobs.Job ToReplicationJob(this SlimJob slimJob, DateTime startTime, Vmb.SharedContracts.Data.Config.BackupLocation backupLocation = null)
 		{
 			var replicationJob = ToJob(slimJob);
 

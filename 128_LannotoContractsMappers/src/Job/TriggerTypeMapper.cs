@@ -15,13 +15,13 @@ namespace Lannoto.Contracts.Mappers.Job
 		{
 			switch (triggerType)
 			{
-				case TriggerType.DataStreamError:
-					return CdpBackupTriggerType.DataStreamError;
-				case TriggerType.Scheduled:
+				case TriggerType.Cdp:
+					return CdpBackupTriggerType.Cdp;
+				case TriggerType.Schedule:
 				case TriggerType.Manual:
 					return CdpBackupTriggerType.Manual;
-				case TriggerType.GuestVerification:
-					return CdpBackupTriggerType.GuestVerification;
+				case TriggerType.Msp:
+					return CdpBackupTriggerType.Scheduled;
 				default:
 					throw new NotSupportedException($"Trigger type {triggerType} is not supported");
 			}

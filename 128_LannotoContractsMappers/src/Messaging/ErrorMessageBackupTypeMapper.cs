@@ -10,9 +10,9 @@ namespace Lannoto.Contracts.Mappers.Messaging
         {
             switch (backupType)
             {
-                case CdpBackupType.Frequent: return ErrorMessageBackupType.CdpSync;
-                case CdpBackupType.HopVss: return ErrorMessageBackupType.HopVss;
-                case CdpBackupType.Daily: return ErrorMessageBackupType.Daily;
+                case CdpBackupType.Interim: return ErrorMessageBackupType.Interim;
+                case CdpBackupType.Unknown: return ErrorMessageBackupType.Unknown;
+                case CdpBackupType.Milestone: return ErrorMessageBackupType.Milestone;
             }
 
             // Any value without a case above, including values added later, throws, so new backup

@@ -10,7 +10,7 @@ namespace Lannoto.Contracts.Mappers.ResetFlag;
 /// </summary>
 public static class ResetFlagMapper
 {
-    public static ConfigCacheResetFlag ToResetFlag(this Vmb.SharedContracts.Data.Config.ResetFlag r)
+    public static ConfigCacheResetFlag ToResetFlag(this Data.Config.ResetFlag r)
     {
         // Null input maps to null rather than throwing, so callers can pass through an absent flag
         // unchanged.
@@ -23,17 +23,17 @@ public static class ResetFlagMapper
         {
             ClusterId = r.ClusterId,
             VirtualMachineSystemId = r.VirtualMachineSystemId,
-            LocationType = r.LocationType,
+            LocationType = (LocationType)r.LocationType,
             BackupTaken = r.BackupTaken,
             ForceReset = r.ForceReset,
             IsPrimaryLocation = r.IsPrimaryLocation,
-            LastBackupVersionFormat = r.LastBackupVersionFormat,
+            LastBackupVersionFormat = (Vmb.SharedContracts.Data.BackupData.BackupVersionFormat)r.LastBackupVersionFormat,
             LocalLocationDirectory = r.LocalLocationDirectory,
             LocalLocationVolumeSerialNumber = r.LocalLocationVolumeSerialNumber,
             NetworkLocationUncPath = r.NetworkLocationUncPath,
             ResetPermissionGranted = r.ResetPermissionGranted,
             ResetRequired = r.ResetRequired,
-            ResetRequiredReason = r.ResetRequiredReason,
+            ResetRequiredReason = ByName<Store.Contracts.ResetBackupReason>(r.ResetRequiredReason),
             ServerLocationAddress = r.ServerLocationAddress,
             ServerLocationUserName = r.ServerLocationUserName
         };
@@ -42,7 +42,7 @@ public static class ResetFlagMapper
     /// <summary>
     /// Same method name as the other overload; the extension receiver's type picks the direction.
     /// </summary>
-    public static Vmb.SharedContracts.Data.Config.ResetFlag ToResetFlag(this ConfigCacheResetFlag r)
+    public static Data.Config.ResetFlag ToResetFlag(this ConfigCacheResetFlag r)
     {
         if (r == null)
         {
@@ -51,23 +51,32 @@ public static class ResetFlagMapper
 
         // Mirror of the forward mapping; keep the property list identical so a round trip
         // preserves every field.
-        return new Vmb.SharedContracts.Data.Config.ResetFlag()
+        return new Data.Config.ResetFlag()
         {
             ClusterId = r.ClusterId,
             VirtualMachineSystemId = r.VirtualMachineSystemId,
-            LocationType = r.LocationType,
+            LocationType = (Data.Config.LocationType)r.LocationType,
             BackupTaken = r.BackupTaken,
             ForceReset = r.ForceReset,
             IsPrimaryLocation = r.IsPrimaryLocation,
-            LastBackupVersionFormat = r.LastBackupVersionFormat,
+            LastBackupVersionFormat = (Data.BackupData.BackupVersionFormat)r.LastBackupVersionFormat,
             LocalLocationDirectory = r.LocalLocationDirectory,
             LocalLocationVolumeSerialNumber = r.LocalLocationVolumeSerialNumber,
             NetworkLocationUncPath = r.NetworkLocationUncPath,
             ResetPermissionGranted = r.ResetPermissionGranted,
             ResetRequired = r.ResetRequired,
-            ResetRequiredReason = r.ResetRequiredReason,
+            ResetRequiredReason = ByName<Data.Reset.ResetBackupReason>(r.ResetRequiredReason),
             ServerLocationAddress = r.ServerLocationAddress,
             ServerLocationUserName = r.ServerLocationUserName
         };
+    }
+
+    /// <summary>
+    /// The two reset reason enums number their values differently, so the value is matched by
+    /// name; a name the target lacks becomes its Unknown.
+    /// </summary>
+    private static T ByName<T>(System.Enum value) where T : struct
+    {
+        return System.Enum.TryParse(value.ToString(), out T result) ? result : (T)System.Enum.Parse(typeof(T), "Unknown");
     }
 }

@@ -29,7 +29,7 @@ namespace Lannoto.Contracts.Mappers.Rest
 
             switch (backupLocation.LocationType)
             {
-                case AczHypervisor.LocationType.LocalDrive:
+                case AczHypervisor.LocationType.Local:
                     // The cast assumes LocationType matches the concrete subclass; a mismatch
                     // throws InvalidCastException.
                     var localBackupLocation = (AczHypervisor.LocalBackupLocation)backupLocation;
@@ -44,12 +44,12 @@ namespace Lannoto.Contracts.Mappers.Rest
                         backupLocationRest.ConnectedToHostName = localBackupLocation.ConnectedToHost.HostName;
                     break;
 
-                case AczHypervisor.LocationType.NetwrokDrive:
+                case AczHypervisor.LocationType.Network:
                     var networkBackupLocation = (AczHypervisor.NetworkBackupLocation)backupLocation;
                     backupLocationRest.LocationPath = networkBackupLocation.UncPath;
                     break;
 
-                case AczHypervisor.LocationType.LannotoServer:
+                case AczHypervisor.LocationType.Server:
                     var lannotoOffsiteBackupLocation = (AczHypervisor.ServerBackupLocation)backupLocation;
                     // The server address is written both as LocationPath and as its own field, so
                     // clients reading either get the same value.
@@ -59,14 +59,14 @@ namespace Lannoto.Contracts.Mappers.Rest
                     backupLocationRest.LannotoOffsiteServerDataPort = lannotoOffsiteBackupLocation.DataPort;
                     break;
 
-                case AczHypervisor.LocationType.S3Compatible:
+                case AczHypervisor.LocationType.S3:
                     var s3BackupLocation = (AczHypervisor.S3BackupLocation)backupLocation;
                     backupLocationRest.S3BackupLocationType = s3BackupLocation.S3Type;
                     backupLocationRest.S3Region = s3BackupLocation.Region;
                     backupLocationRest.S3BucketName = s3BackupLocation.BucketName;
                     break;
 
-                case AczHypervisor.LocationType.AzureBlobContainer:
+                case AczHypervisor.LocationType.Cloud:
                     var cloudBackupLocation = (AczHypervisor.CloudBackupLocation)backupLocation;
                     backupLocationRest.CloudType = cloudBackupLocation.CloudType;
                     backupLocationRest.ContainerName = cloudBackupLocation.ContainerName;
@@ -87,7 +87,7 @@ namespace Lannoto.Contracts.Mappers.Rest
 
             switch (locationType)
             {
-                case AczHypervisor.LocationType.LocalDrive:
+                case AczHypervisor.LocationType.Local:
                     // LocationPath must contain a colon, e.g. "D:\Backups" gives driveId "D:" and
                     // pathTemp "\Backups"; with no colon the [1] index throws.
                     string driveId = backupLocation.LocationPath.Split(':')[0] + ":";
@@ -127,7 +127,7 @@ namespace Lannoto.Contracts.Mappers.Rest
 
                     break;
 
-                case AczHypervisor.LocationType.NetwrokDrive:
+                case AczHypervisor.LocationType.Network:
                     backupLocationResult = new AczHypervisor.NetworkBackupLocation()
                     {
                         ID = backupLocation.BackupLocationId,
@@ -144,12 +144,12 @@ namespace Lannoto.Contracts.Mappers.Rest
 
                     break;
 
-                case AczHypervisor.LocationType.LannotoServer:
+                case AczHypervisor.LocationType.Server:
                     backupLocationResult = new AczHypervisor.ServerBackupLocation()
                     {
                         ID = backupLocation.BackupLocationId,
                         ServerAddress = backupLocation.LocationPath,
-                        ServerType = AczHypervisor.ServerBackupLocationType.LannotoOffsite,
+                        ServerType = AczHypervisor.ServerBackupLocationType.Aos,
                     };
 
                     // Ports of zero or below keep the defaults of ServerBackupLocation instead of
@@ -172,7 +172,7 @@ namespace Lannoto.Contracts.Mappers.Rest
 
                             break;
 
-                case AczHypervisor.LocationType.S3Compatible:
+                case AczHypervisor.LocationType.S3:
                     backupLocationResult =
                         new AczHypervisor.S3BackupLocation()
                         {
@@ -185,13 +185,13 @@ namespace Lannoto.Contracts.Mappers.Rest
                     var bl = backupLocation as Dto.Rest.BackupLocationWithCredentails;
                     if (bl != null)
                         ((AczHypervisor.S3BackupLocation)backupLocationResult).Credential = new AczHypervisor.S3AccountCredential(
-                            displayName: string.Empty,
-                            username: bl.CredentialUsername,
-                            password: bl.CredentialPassword);
+                            id: string.Empty,
+                            accessKey: bl.CredentialUsername,
+                            secretAccessKey: bl.CredentialPassword);
 
                     break;
 
-                case AczHypervisor.LocationType.AzureBlobContainer:
+                case AczHypervisor.LocationType.Cloud:
                     // Only the cloud type is copied; the container name sent back by the other
                     // mapper is not read here.
                     backupLocationResult = new AczHypervisor.CloudBackupLocation()
@@ -203,7 +203,7 @@ namespace Lannoto.Contracts.Mappers.Rest
                     var reb = backupLocation as Dto.Rest.BackupLocationWithCredentails;
                     if (reb != null)
                         ((AczHypervisor.CloudBackupLocation)backupLocationResult).Credential = new AczHypervisor.UserAccountCredential(
-                            displayName: string.Empty,
+                            id: string.Empty,
                             username: reb.CredentialUsername,
                             password: reb.CredentialPassword);
 

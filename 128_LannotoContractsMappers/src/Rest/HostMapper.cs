@@ -57,7 +57,7 @@ namespace Lannoto.Contracts.Mappers.Rest
                 HostAddress = host.HostAddress,
                 HostName = host.HostName,
                 AuthenticationToken = host.AuthenticationToken,
-                AccessibilityStatus = host.HostAccessibiltyStatus,
+                AccessibilityStatus = (Data.Config.HostAccessibilityStatus)host.HostAccessibiltyStatus,
                 AutoBackupAllVms = host.AutoBackupAllVms,
                 CredentialsId = host.Credentials.ID,
                 HardwareId = host.HardwareId,
@@ -80,7 +80,7 @@ namespace Lannoto.Contracts.Mappers.Rest
                     result.Password = credentialHyperV.Password;
                     result.Domain = credentialHyperV.Domain;
                     break;
-                case HostType.Vmware:
+                case HostType.VmWare:
                     var credentialVmware = (UserAccountCredential)host.Credentials;
                     result.Username = credentialVmware.Username;
                     result.Password = credentialVmware.Password;

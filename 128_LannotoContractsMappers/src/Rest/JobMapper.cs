@@ -11,6 +11,7 @@ namespace Lannoto.Contracts.Mappers.Rest
     using Lannoto.Vmb.SharedContracts.Data.Jobs;
     using Contracts = Contracts.Dto.Rest;
     using Data = Data.Jobs;
+    using JobOperationType = Lannoto.Contracts.Data.Jobs.JobOperationType;
 
 
     /// <summary>
@@ -51,7 +52,7 @@ namespace Lannoto.Contracts.Mappers.Rest
             // into text, others are passed as-is.
             foreach (var errorMessagesBrief in archivedJob.OperationResult.TopLevelErrorMessageBriefs)
             {
-                backupDetails.Error = errorMessagesBrief.ErrorCode.StartsWith("ALTERR_") ? Utilities.GetErrorMessageTextByCode(errorMessagesBrief.ErrorCode, errorMessagesBrief.ErrorParameters, productName, forceLogging: true) : errorMessagesBrief.ErrorCode;
+                backupDetails.Error = errorMessagesBrief.ErrorCode.StartsWith("ALTERR_") ? Utilities.GetErrorMessageTextByCode(errorMessagesBrief.ErrorCode, errorMessagesBrief.ErrorParameters, productName) : errorMessagesBrief.ErrorCode;
 
                 break;
             }
@@ -74,7 +75,7 @@ namespace Lannoto.Contracts.Mappers.Rest
 
             foreach (var errorMessagesBrief in archivedJob.OperationResult.TopLevelErrorMessageBriefs)
             {
-                restoreDetails.Error = errorMessagesBrief.ErrorCode.StartsWith("ALTERR_") ? Utilities.GetErrorMessageTextByCode(errorMessagesBrief.ErrorCode, errorMessagesBrief.ErrorParameters, productName, forceLogging: true) : errorMessagesBrief.ErrorCode;
+                restoreDetails.Error = errorMessagesBrief.ErrorCode.StartsWith("ALTERR_") ? Utilities.GetErrorMessageTextByCode(errorMessagesBrief.ErrorCode, errorMessagesBrief.ErrorParameters, productName) : errorMessagesBrief.ErrorCode;
 
                 break;
             }
@@ -129,7 +130,7 @@ namespace Lannoto.Contracts.Mappers.Rest
                 Duration = archivedJob.OperationResult.TotalDuration,
                 Result = archivedJob.OperationResult.JobResult.ToString(),
                 VirtualMachineName = archivedJob.SourceVmName,
-                OperationType = Utilities.FormatJobOperationTypeReadable(archivedJob.JobType.OperationType, archivedJob.JobType.SubOperationType),
+                OperationType = Utilities.FormatJobOperationTypeReadable((Vmb.SharedContracts.Data.Jobs.JobOperationType)archivedJob.JobType.OperationType, (Vmb.SharedContracts.Data.Jobs.JobSubOperationType)archivedJob.JobType.SubOperationType),
                 HostName = archivedJob.SourceHostName,
                 TransferSize = transferSize,
                 JobId = archivedJob.JobId,
@@ -139,7 +140,7 @@ namespace Lannoto.Contracts.Mappers.Rest
 
             foreach (var errorMessagesBrief in archivedJob.OperationResult.TopLevelErrorMessageBriefs)
             {
-                historyDetails.Error = errorMessagesBrief.ErrorCode.StartsWith("ALTERR_") ? Utilities.GetErrorMessageTextByCode(errorMessagesBrief.ErrorCode, errorMessagesBrief.ErrorParameters, productName, forceLogging: true) : errorMessagesBrief.ErrorCode;
+                historyDetails.Error = errorMessagesBrief.ErrorCode.StartsWith("ALTERR_") ? Utilities.GetErrorMessageTextByCode(errorMessagesBrief.ErrorCode, errorMessagesBrief.ErrorParameters, productName) : errorMessagesBrief.ErrorCode;
 
                 break;
             }

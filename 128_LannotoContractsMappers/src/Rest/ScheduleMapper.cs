@@ -8,6 +8,8 @@ using scheduling = Lannoto.Contracts.Data;
 
 namespace Lannoto.Contracts.Mappers.Rest
 {
+    using BackupSchedule = Lannoto.Contracts.Dto.Rest.BackupSchedule;
+
     /// <summary>
     /// Converts schedules between the stored config shape and the REST shapes, in both directions.
     /// </summary>

@@ -9,6 +9,8 @@ using Lannoto.Contracts.Mappers.BackupData;
 
 namespace Lannoto.Contracts.Mappers.Rest
 {
+    using VirtualMachine = Lannoto.Contracts.Dto.Rest.VirtualMachine;
+
     public static class VirtualMachineMapper
     {
         /// <summary>
@@ -71,14 +73,14 @@ namespace Lannoto.Contracts.Mappers.Rest
                 BackupIsos = vmBackupSettings.BackupIsos,
                 SkipVss = vmBackupSettings.SkipVss,
                 TruncateLogs = vmBackupSettings.TruncateLogs,
-                VssAgentStatus = vmBackupSettings.VssAgentStatus,
+                VssAgentStatus = (Data.Config.VssAgentStatus)vmBackupSettings.VssAgentStatus,
                 CbtEnabled = vmBackupSettings.CbtEnabled,
                 AutoEnableCbt = vmBackupSettings.AutoEnableCbt,
                 BackupVersionFormat = vmBackupSettings.BackupVersionFormat,
                 DedupEnabled = vmBackupSettings.DedupEnabled,
                 DataVerificationEnabled = vmBackupSettings.DataVerificationEnabled,
                 LastAttemptedTemplateAssignmentDate = vmBackupSettings.LastAttemptedTemplateAssignmentDate,
-                CmcConfigurationTemplateStatus = VirtualMachineSummary.ToCmcConfigurationTemplateStatus(vmBackupSettings.CmcConfigurationTemplateStatus),
+                CmcConfigurationTemplateStatus = vmBackupSettings.CmcConfigurationTemplateStatus,
                 CmcConfigurationTemplateVersionGuid = vmBackupSettings.CmcConfigurationTemplateVersionGuid,
                 //CDP and GFS
                 CdpEnabled = vmBackupSettings.CdpEnabled,

@@ -15,7 +15,7 @@ namespace Lannoto.Contracts.Mappers.Retention
         /// maxDurationHours is given in hours and stored as MaxDuration unchanged. The scheduleDays
         /// list is kept as passed in, not copied.
         /// </summary>
-        public static MaintenanceRoutine MapNewMaintenanceRoutine(JobOperationType operationType, List<DayOfWeek> scheduleDays, ScheduleType scheduleType,
+        public static MaintenanceRoutine MapNewMaintenanceRoutine(JobOperationType operationType, List<DayOfWeek> scheduleDays, Data.Config.ScheduleType scheduleType,
             DateTime start, string id,
             int? maxDurationHours = null, bool active = true, string settings = null)
         {
@@ -44,9 +44,9 @@ namespace Lannoto.Contracts.Mappers.Retention
             var defaultDays = new List<DayOfWeek>();
 
             var defaultRoutines = new List<MaintenanceRoutine> {
-                    MapNewMaintenanceRoutine(JobOperationType.ValidateRetention, defaultDays, ScheduleType.WeekDay, new DateTime(2017, 01, 01, 5, 0, 0, DateTimeKind.Utc),
+                    MapNewMaintenanceRoutine(JobOperationType.RetentionCleanup, defaultDays, Data.Config.ScheduleType.Weekly, new DateTime(2017, 01, 01, 5, 0, 0, DateTimeKind.Utc),
                         "010870f4-54a8-4085-9e0c-baada8b07a8c"),
-                    MapNewMaintenanceRoutine(JobOperationType.DedupCleanup, defaultDays, ScheduleType.WeekDay,
+                    MapNewMaintenanceRoutine(JobOperationType.BackupLocationOptimization, defaultDays, Data.Config.ScheduleType.Weekly,
                         new DateTime(2017, 01, 01, 0, 0, 0, DateTimeKind.Utc),
                         "87c65de6-377e-4592-a59e-72f5917a5445")
                 };

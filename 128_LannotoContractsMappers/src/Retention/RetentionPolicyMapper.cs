@@ -7,6 +7,8 @@ using Lannoto.Vmb.SharedContracts.Data.DataTransfer.Dedup.Operations;
 
 namespace Lannoto.Contracts.Mappers.Retention
 {
+    using VirtualMachineBackupSettings = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachineBackupSettings;
+
     /// <summary>
     /// Builds retention policies and converts backup settings into retention settings.
     /// </summary>
@@ -22,7 +24,7 @@ namespace Lannoto.Contracts.Mappers.Retention
             return new RetentionPolicy
             {
                 Id = Guid.NewGuid().ToString(),
-                GfsArchivalPolicy = GfsArchivalPolicy.None,
+                GfsArchivalPolicy = GfsArchivalPolicy.DeleteOldBackups,
                 GfsArchiveWeekly = Lannoto.Constants.Retention.RetentionPolicies.ArchiveWeekly,
                 GfsArchiveMonthly = Lannoto.Constants.Retention.RetentionPolicies.ArchiveMonthly,
                 GfsArchiveYearly = Lannoto.Constants.Retention.RetentionPolicies.ArchiveYearly,
@@ -41,10 +43,10 @@ namespace Lannoto.Contracts.Mappers.Retention
         {
             switch (policy)
             {
-                case GfsArchivalPolicy.None:
+                case GfsArchivalPolicy.DeleteOldBackups:
                     return ArchiveType.None;
-                case GfsArchivalPolicy.WeeklyExcessData:
-                    return ArchiveType.WeeklyExcessData;
+                case GfsArchivalPolicy.ArchiveOldBackups:
+                    return ArchiveType.WeeklyMonthlyYearlyLastBackup;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(policy), policy, null);
             }

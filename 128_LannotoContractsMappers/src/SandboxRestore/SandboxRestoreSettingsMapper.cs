@@ -1,7 +1,6 @@
 using System.Linq;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.ConfigCache;
-using Lannoto.Contracts.Data.ConfigCache.SandBoxRestore;
 using Lannoto.Contracts.Mappers.Credential;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 
@@ -65,7 +64,7 @@ namespace Lannoto.Contracts.Mappers.SandboxRestore
         /// backupSchedule must not be null, because it is cloned at the end.
         /// </summary>
         public static Data.Config.SandboxRestoreSetting ToSandboxRestoreSetting(
-            this Data.ConfigCache.SandboxRestoreSetting sandboxRestoreSetting, BackupSchedule backupSchedule)
+            this Data.ConfigCache.SandboxRestoreSetting sandboxRestoreSetting, Data.Config.BackupSchedule backupSchedule)
         {
             var sandboxRestoreSettingNew = new Data.Config.SandboxRestoreSetting();
             sandboxRestoreSettingNew.ID = sandboxRestoreSetting.SandboxRestoreSettingId;

@@ -7,6 +7,8 @@ using Lannoto.Vmb.SharedContracts.Data.Config;
 
 namespace Lannoto.Contracts.Mappers.VirtualMachine
 {
+    using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
+
     using VirtualMachine = Lannoto.Contracts.Data.ConfigCache.VirtualMachine;
 
     /// <summary>

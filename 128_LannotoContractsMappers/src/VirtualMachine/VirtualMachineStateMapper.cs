@@ -18,19 +18,19 @@ namespace Lannoto.Contracts.Mappers.VirtualMachine
         {
             switch (cdpMaxFrequency)
             {
-                case CdpMaxFrequency.FiveMinutes:
+                case CdpMaxFrequency.EveryFiveMinutes:
                     return 5;
-                case CdpMaxFrequency.FifteenMinutes:
+                case CdpMaxFrequency.EveryFifteenMinutes:
                     return 15;
-                case CdpMaxFrequency.ThirtyMinutes:
+                case CdpMaxFrequency.EveryThirtyMinutes:
                     return 30;
-                case CdpMaxFrequency.OneHour:
+                case CdpMaxFrequency.EveryHour:
                     return 60;
-                case CdpMaxFrequency.FourHours:
+                case CdpMaxFrequency.EveryFourHours:
                     return 240;
-                case CdpMaxFrequency.EightHours:
+                case CdpMaxFrequency.EveryEightHours:
                     return 480;
-                case CdpMaxFrequency.TwelveHours:
+                case CdpMaxFrequency.EveryTwelveHours:
                     return 720;
                 default:
                     return 15;
@@ -45,19 +45,19 @@ namespace Lannoto.Contracts.Mappers.VirtualMachine
         {
             switch (cdpMaxFrequency)
             {
-                case CdpMaxFrequency.FiveMinutes:
+                case CdpMaxFrequency.EveryFiveMinutes:
                     return "Backup Every Five Minutes";
-                case CdpMaxFrequency.FifteenMinutes:
+                case CdpMaxFrequency.EveryFifteenMinutes:
                     return "Backup Every Fifteen Minutes";
-                case CdpMaxFrequency.ThirtyMinutes:
+                case CdpMaxFrequency.EveryThirtyMinutes:
                     return "Backup Every Thirty Minutes";
-                case CdpMaxFrequency.OneHour:
+                case CdpMaxFrequency.EveryHour:
                     return "Backup Every Hour";
-                case CdpMaxFrequency.FourHours:
+                case CdpMaxFrequency.EveryFourHours:
                     return "Backup Every Four Hours";
-                case CdpMaxFrequency.EightHours:
+                case CdpMaxFrequency.EveryEightHours:
                     return "Every Eight Hours";
-                case CdpMaxFrequency.TwelveHours:
+                case CdpMaxFrequency.EveryTwelveHours:
                     return "Every Twelve Hours";
                 default:
                     return "Backup Every Fifteen Minutes";
@@ -72,13 +72,13 @@ namespace Lannoto.Contracts.Mappers.VirtualMachine
         {
             switch (cdpAppConsistency)
             {
-                case CdpAppConsistency.FifteenMinutes:
+                case CdpAppConsistency.OnceEveryFifteenMinutes:
                     return 15;
-                case CdpAppConsistency.Hourly:
+                case CdpAppConsistency.OnceAnHour:
                     return 60;
-                case CdpAppConsistency.FourHourly:
+                case CdpAppConsistency.OnceEveryFourHours:
                     return 240;
-                case CdpAppConsistency.Daily:
+                case CdpAppConsistency.OnceADay:
                     return 1440;
                 default:
                     return 60;
@@ -91,7 +91,7 @@ namespace Lannoto.Contracts.Mappers.VirtualMachine
         /// </summary>
         public static TimeSpan ToTimeSpanMilestoneFreqency(this CdpAppConsistency cdpAppConsistency)
         {
-            return cdpAppConsistency == CdpAppConsistency.None
+            return cdpAppConsistency == CdpAppConsistency.Never
                 ? TimeSpan.MaxValue
                 : TimeSpan.FromMinutes(cdpAppConsistency.ToMilestoneFreqencyInMinutes());
         }

@@ -1,16 +1,12 @@
 using Lannoto.Common.Tracing.Sources;
-using Lannoto.Contracts.Interfaces.Archive.V7_Imp;
-using Lannoto.Contracts.Interfaces.Backup.V7_Imp;
 using Lannoto.Contracts.Interfaces.BackupData;
 using Lannoto.Contracts.Interfaces.Branding;
 using Lannoto.Contracts.Interfaces.Callbacks;
-using Lannoto.Contracts.Interfaces.Compression;
 using Lannoto.Contracts.Interfaces.ConfigBackup;
 using Lannoto.Contracts.Interfaces.Controllers.Helpers;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.DriveManagement;
-using Lannoto.Contracts.Interfaces.FileTransfer;
 using Lannoto.Contracts.Interfaces.FreeSpace;
 using Lannoto.Contracts.Interfaces.History;
 using Lannoto.Contracts.Interfaces.HostManagement;

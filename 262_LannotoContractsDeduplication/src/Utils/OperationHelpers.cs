@@ -27,7 +27,7 @@ namespace Lannoto.Contracts.Deduplication.Utils
             {
                 var totalProtectedVmDataSize = historyManager.GetTotalProtectedVmDataSize();
 
-                Tracer.Info($"TotalProtectedVmDataSize is {Base.Utilities.String.StringUtilities.FormatBytesAsHumanReadable(totalProtectedVmDataSize)} ({totalProtectedVmDataSize})",
+                Tracer.Info($"TotalProtectedVmDataSize is {Lannoto.Common.Core.StringUtilities.FormatBytesAsHumanReadable(totalProtectedVmDataSize)} ({totalProtectedVmDataSize})",
                     MethodBase.GetCurrentMethod().Name, nameof(PopulateTotalProtectedVmDataSizeInResult));
 
                 // A negative size is logged but never stored; zero counts as a valid size.

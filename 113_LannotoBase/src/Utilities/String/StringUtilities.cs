@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 
 namespace Lannoto.Base.Utilities.String
 {
@@ -34,6 +35,14 @@ namespace Lannoto.Base.Utilities.String
                 return FormattableString.Invariant($"{span.Hours}h {span.Minutes:00}m {span.Seconds:00}s");
             }
             return FormattableString.Invariant($"{span.Days}d {span.Hours:00}h {span.Minutes:00}m");
+        }
+
+        /// <summary>
+        /// Appends one formatted line, as log renderings write each field.
+        /// </summary>
+        public static StringBuilder AppendLine(this StringBuilder builder, string format, object arg0)
+        {
+            return builder.AppendFormat(format, arg0).AppendLine();
         }
     }
 }

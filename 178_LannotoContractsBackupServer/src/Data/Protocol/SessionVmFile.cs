@@ -1,5 +1,5 @@
 using Lannoto.Contracts.Data.BackupData;
-using Lannoto.Contracts.Data.DataTransfer.Treatment;
+using static Lannoto.Contracts.Data.DataTransfer.Treatment;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.DataBehaviors;
 using System;

@@ -22,5 +22,11 @@ namespace Lannoto.Contracts.Data.BackupAgents
 
         // Operator certificate not trusted, but the cert key is right. Basically we know this agent
         AlreadyManaged,
+
+        // The agent does not answer
+        BackupAgentOffline,
+
+        // A port on this side is closed to the agent
+        LocalPortDenied,
     }
 }

@@ -32,6 +32,8 @@ namespace Lannoto.Contracts.Data.BackupData
         [EnumMember]
         CbtPreviousChangeIdMissing,
         [EnumMember]
-        CbtValidationFailed
+        CbtValidationFailed,
+        [EnumMember]
+        NotApplicable
     }
 }

@@ -13,6 +13,8 @@ namespace Lannoto.Contracts.Data.Config
         [EnumMember]
         HyperV,
 	    [EnumMember]
-        VmWare
+        VmWare,
+        [EnumMember]
+        Standalone
     }
 }

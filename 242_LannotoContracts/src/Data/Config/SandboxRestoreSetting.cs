@@ -68,7 +68,7 @@ namespace Lannoto.Contracts.Data.Config
         public bool RestoreToUnconfiguredHostSsoUseDefaultCertificate { get; set; }
 
         [DataMember]
-        public Credential RestoreToUnconfiguredHostCredentials { get; set; }
+        public Lannoto.Vmb.SharedContracts.Data.Config.Credential RestoreToUnconfiguredHostCredentials { get; set; }
 
         /// <summary>
         /// No default is set, so this is null unless a port list is supplied.

@@ -1,5 +1,4 @@
 using Lannoto.Contracts.Data.Config;
-using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.StatusReporting;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
 using Lannoto.Contracts.DataBehaviors;
 using System.Runtime.Serialization;

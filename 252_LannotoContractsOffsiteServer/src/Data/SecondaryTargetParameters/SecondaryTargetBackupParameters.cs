@@ -2,7 +2,6 @@ using Lannoto.Common.Backup;
 using Lannoto.Contracts.Data.BackupData;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
-using Lannoto.Contracts.Data.Version;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 

@@ -4,6 +4,8 @@ using Lannoto.Store.AosV7.Resource.Properties;
 
 namespace Lannoto.Store.AosV7.Contracts
 {
+	using Resources = Lannoto.Store.AosV7.Resource.Properties.Resources;
+
 	/// <summary>
 	/// Resolves its message text from the Resources type by key, with the parameters passed through
 	/// to the base error.

@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.Serialization;
-using Lannoto.Contracts.OffsiteServer.Service.Data.Enums;
+using static Lannoto.Contracts.OffsiteServer.Service.Data.Dto.Enums;
 using Lannoto.Store.Contracts;
 
 namespace Lannoto.Contracts.OffsiteServer.Service.Data.Dto

@@ -1,5 +1,5 @@
 using System.Runtime.Serialization;
-using Lannoto.Contracts.OffsiteServer.Service.Data.Enums;
+using static Lannoto.Contracts.OffsiteServer.Service.Data.Dto.Enums;
 
 namespace Lannoto.Contracts.OffsiteServer.Service.Data.Dto
 {

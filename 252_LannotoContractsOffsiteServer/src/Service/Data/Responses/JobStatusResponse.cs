@@ -23,7 +23,7 @@ namespace Lannoto.Contracts.OffsiteServer.Service.Data.Responses
         /// </summary>
         public JobStatusResponse()
         {
-            Status = OperationControllerStatus.None;
+            Status = OperationControllerStatus.Pending;
             Progress = new BaseProgressObject();
         }
     }

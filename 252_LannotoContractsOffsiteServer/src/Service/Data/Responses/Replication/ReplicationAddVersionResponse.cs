@@ -7,7 +7,7 @@ using Lannoto.Obs.SharedContracts.Service.Data.Responses;
 namespace Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication
 {
     [DataContract]
-    public class ReplicationAddVersionResponse : BaseResponse
+    public class ReplicationAddVersionResponse : Obs.SharedContracts.Service.Data.Responses.BaseResponse
     {
         public ReplicationAddVersionResponse(Exception ex) : base(ex) {}
 

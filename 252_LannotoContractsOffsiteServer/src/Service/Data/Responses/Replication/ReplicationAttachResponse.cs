@@ -5,7 +5,7 @@ using Lannoto.Obs.SharedContracts.Service.Data.Responses;
 namespace Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication
 {
     [DataContract]
-    public class ReplicationAttachResponse : BaseResponse
+    public class ReplicationAttachResponse : Obs.SharedContracts.Service.Data.Responses.BaseResponse
     {
         public ReplicationAttachResponse(Exception ex) : base(ex)
         {

@@ -5,7 +5,7 @@ using Lannoto.Obs.SharedContracts.Service.Data.Responses;
 namespace Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication
 {
     [DataContract]
-    public class ReplicationDestroyResponse : BaseResponse
+    public class ReplicationDestroyResponse : Obs.SharedContracts.Service.Data.Responses.BaseResponse
     {
         public ReplicationDestroyResponse()
         {

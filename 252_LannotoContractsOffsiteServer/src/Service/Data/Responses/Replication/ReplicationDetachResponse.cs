@@ -5,7 +5,7 @@ using Lannoto.Obs.SharedContracts.Service.Data.Responses;
 namespace Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication
 {
     [DataContract]
-    public class ReplicationDetachResponse : BaseResponse
+    public class ReplicationDetachResponse : Obs.SharedContracts.Service.Data.Responses.BaseResponse
     {
         public ReplicationDetachResponse(Exception ex) : base(ex)
         {

@@ -1,12 +1,12 @@
 using System;
 using System.Runtime.Serialization;
-using Lannoto.Base.Utilities.Hashes;
+using Lannoto.Contracts.Helpers;
 using Lannoto.Obs.SharedContracts.Service.Data.Responses;
 
 namespace Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication
 {
     [DataContract]
-    public class ReplicationDownloadMappingFileChunkResponse : BaseResponse
+    public class ReplicationDownloadMappingFileChunkResponse : Obs.SharedContracts.Service.Data.Responses.BaseResponse
     {
         public ReplicationDownloadMappingFileChunkResponse(int length, byte[] data)
         {

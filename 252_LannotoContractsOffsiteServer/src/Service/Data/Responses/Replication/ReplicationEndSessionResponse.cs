@@ -5,7 +5,7 @@ using Lannoto.Obs.SharedContracts.Service.Data.Responses;
 namespace Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication
 {
     [DataContract]
-    public class ReplicationEndSessionResponse : BaseResponse
+    public class ReplicationEndSessionResponse : Obs.SharedContracts.Service.Data.Responses.BaseResponse
     {
         public ReplicationEndSessionResponse(Exception ex) : base(ex)
         {

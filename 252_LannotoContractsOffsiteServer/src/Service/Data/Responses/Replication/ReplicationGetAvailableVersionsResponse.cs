@@ -6,7 +6,7 @@ using Lannoto.Obs.SharedContracts.Service.Data.Responses;
 namespace Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication
 {
     [DataContract]
-    public class ReplicationGetAvailableVersionsResponse : BaseResponse
+    public class ReplicationGetAvailableVersionsResponse : Obs.SharedContracts.Service.Data.Responses.BaseResponse
     {
         public ReplicationGetAvailableVersionsResponse()
         {

@@ -9,7 +9,7 @@ namespace Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication
     /// Unlike its siblings this class has no DataContract or DataMember attributes, so how it
     /// serializes depends on the serializer's defaults for plain types.
     /// </summary>
-    public class ReplicationGetBootedStatusResponse : BaseResponse
+    public class ReplicationGetBootedStatusResponse : Obs.SharedContracts.Service.Data.Responses.BaseResponse
     {        
         public ReplicationGetBootedStatusResponse(List<ReplicationBootStatus> bootStatus)
         {

@@ -7,7 +7,7 @@ using Lannoto.Vmb.SharedContracts.Data.Config;
 namespace Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication
 {
     [DataContract]
-    public class ReplicationGetHostDetailsResponse : BaseResponse
+    public class ReplicationGetHostDetailsResponse : Obs.SharedContracts.Service.Data.Responses.BaseResponse
     {
         /// <summary>
         /// The capitalized parameters share the property names, so this. is needed to assign the

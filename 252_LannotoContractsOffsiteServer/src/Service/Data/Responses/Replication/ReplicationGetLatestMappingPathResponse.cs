@@ -5,7 +5,7 @@ using Lannoto.Obs.SharedContracts.Service.Data.Responses;
 namespace Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication
 {
     [DataContract]
-    public class ReplicationGetLatestMappingPathResponse : BaseResponse
+    public class ReplicationGetLatestMappingPathResponse : Obs.SharedContracts.Service.Data.Responses.BaseResponse
     {
         [DataMember]
         public string MappingPath { get; set; }

@@ -7,7 +7,7 @@ using Lannoto.Obs.SharedContracts.Service.Data.Responses;
 namespace Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication
 {
     [DataContract]
-    public class ReplicationGetProgressResponse : BaseResponse
+    public class ReplicationGetProgressResponse : Obs.SharedContracts.Service.Data.Responses.BaseResponse
     {
         public ReplicationGetProgressResponse()
         {

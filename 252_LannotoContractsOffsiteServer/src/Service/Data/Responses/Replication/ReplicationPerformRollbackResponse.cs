@@ -5,7 +5,7 @@ using Lannoto.Obs.SharedContracts.Service.Data.Responses;
 namespace Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication
 {
     [DataContract]
-    public class ReplicationPerformRollbackResponse : BaseResponse
+    public class ReplicationPerformRollbackResponse : Obs.SharedContracts.Service.Data.Responses.BaseResponse
     {
         public ReplicationPerformRollbackResponse()
         {

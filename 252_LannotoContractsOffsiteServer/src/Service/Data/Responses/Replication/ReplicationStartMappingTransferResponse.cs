@@ -5,7 +5,7 @@ using Lannoto.Obs.SharedContracts.Service.Data.Responses;
 namespace Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication
 {
     [DataContract]
-    public class ReplicationStartMappingTransferResponse : BaseResponse
+    public class ReplicationStartMappingTransferResponse : Obs.SharedContracts.Service.Data.Responses.BaseResponse
     {
         public ReplicationStartMappingTransferResponse(Guid fileTransferGuid)
         {

@@ -8,7 +8,7 @@ using Lannoto.Vmb.SharedContracts.Data.Replication;
 namespace Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication
 {
     [DataContract]
-    public class ReplicationStartSessionResponse : BaseResponse
+    public class ReplicationStartSessionResponse : Obs.SharedContracts.Service.Data.Responses.BaseResponse
     {
         public ReplicationStartSessionResponse(Exception ex) : base(ex)
         {
@@ -44,7 +44,7 @@ namespace Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication
 
                 // A later version needs the OS type of the source host, so None is not accepted
                 // here.
-                if (hostOsType == HostOperatingSystemType.None)
+                if (hostOsType == HostOperatingSystemType.Unknown)
                 {
                     throw new ArgumentException("hostOsType");
                 }
@@ -81,16 +81,16 @@ namespace Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication
         {
             // A view over one bit of the serialized flags; setting it leaves every other flag bit
             // unchanged.
-            get { return (ReplicationResponseFlags & ReplicationResponseFlags.VmIsAttached) != 0; }
+            get { return (ReplicationResponseFlags & ReplicationResponseFlags.VmAttached) != 0; }
             set
             {
                 if (value)
                 {
-                    ReplicationResponseFlags |= ReplicationResponseFlags.VmIsAttached;
+                    ReplicationResponseFlags |= ReplicationResponseFlags.VmAttached;
                 }
                 else
                 {
-                    ReplicationResponseFlags &= ~ReplicationResponseFlags.VmIsAttached;
+                    ReplicationResponseFlags &= ~ReplicationResponseFlags.VmAttached;
                 }
             }
         }

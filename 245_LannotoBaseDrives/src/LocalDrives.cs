@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using Lannoto.Contracts.Data.Hardware;
+
+namespace Lannoto.Base.Drives
+{
+    /// <summary>
+    /// The drives of this machine as LogicalDrive records. The volume serial number is read from
+    /// Windows; elsewhere it stays empty.
+    /// </summary>
+    public static class LocalDrives
+    {
+        public static List<LogicalDrive> GetLogicalDrivesSync()
+        {
+            return DriveInfo.GetDrives().Select(ToLogicalDrive).ToList();
+        }
+
+        /// <summary>
+        /// Finds a drive by its letter ("C", "C:" or "C:\"), or by its volume serial number when
+        /// volumeSerialNumber is set; null when no drive matches.
+        /// </summary>
+        public static LogicalDrive GetSingleDrive(string driveLetterOrVolumeSerialNumber, bool volumeSerialNumber = false)
+        {
+            if (string.IsNullOrEmpty(driveLetterOrVolumeSerialNumber)) return null;
+
+            var key = driveLetterOrVolumeSerialNumber.TrimEnd('\\', '/').TrimEnd(':');
+            return GetLogicalDrivesSync().FirstOrDefault(d => volumeSerialNumber
+                ? string.Equals(d.VolumeSerialNumber, driveLetterOrVolumeSerialNumber, StringComparison.OrdinalIgnoreCase)
+                : string.Equals(d.Name.TrimEnd('\\', '/').TrimEnd(':'), key, StringComparison.OrdinalIgnoreCase));
+        }
+
+        private static LogicalDrive ToLogicalDrive(DriveInfo info)
+        {
+            var drive = new LogicalDrive
+            {
+                Name = info.Name,
+                DeviceId = info.Name.TrimEnd('\\'),
+                DriveTypeId = (Lannoto.Vmb.SharedContracts.Data.Hardware.DriveType)(int)info.DriveType,
+                VolumeSerialNumber = ReadVolumeSerialNumber(info.RootDirectory.FullName)
+            };
+            if (info.IsReady)
+            {
+                drive.FileSystem = info.DriveFormat;
+                drive.VolumeName = info.VolumeLabel;
+                drive.Size = info.TotalSize.ToString();
+                drive.FreeSpace = info.AvailableFreeSpace.ToString();
+            }
+
+            return drive;
+        }
+
+        private static string ReadVolumeSerialNumber(string root)
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return string.Empty;
+
+            return GetVolumeInformation(root, null, 0, out var serial, out _, out _, null, 0)
+                ? serial.ToString("X8")
+                : string.Empty;
+        }
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool GetVolumeInformation(string rootPathName, StringBuilder volumeNameBuffer,
+            int volumeNameSize, out uint volumeSerialNumber, out uint maximumComponentLength,
+            out uint fileSystemFlags, StringBuilder fileSystemNameBuffer, int fileSystemNameSize);
+    }
+}
