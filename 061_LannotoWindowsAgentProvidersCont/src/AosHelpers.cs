@@ -29,7 +29,7 @@ namespace Lannoto.WindowsAgent.Providers.Controller
                 Password = password,
                 ControlPort = controlPort,
                 DataPort = dataPort,
-                AosVersion = ServerBackupLocation.AosVersions.SevenOrHigher
+                AosVersion = ServerBackupLocation.AosVersions.Version7
             };
             // Always targets the version seven or higher protocol.
             var connection = new AosWcfConnection();
@@ -38,7 +38,7 @@ namespace Lannoto.WindowsAgent.Providers.Controller
 
             try
             {
-                aosService.TestConnection();
+                aosService.TestConnection(Lannoto.Contracts.OffsiteServer.Service.ServiceVersions.Current.Vmb);
             }
             catch (Exception ex)
             {

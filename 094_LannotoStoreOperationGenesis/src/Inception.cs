@@ -2,7 +2,7 @@ using Lannoto.Common.Castle;
 using Lannoto.Common.Encryption;
 using Lannoto.Store.AosV7.Contracts;
 using Lannoto.Store.Contracts;
-using Lannoto.Store.Contracts.EntityIdentifier;
+using static Lannoto.Store.Contracts.EntityIdentifier;
 using Lannoto.Store.Contracts.Interfaces;
 using Lannoto.Store.Contracts.Locations;
 using Lannoto.Store.Contracts.OptionSupport;
@@ -231,9 +231,9 @@ namespace Lannoto.Store.Operation.Genesis
 		{
 			// The descriptor type alone does not fix the session type, so it is checked here
 			// before any scope is created.
-			if (operationDescriptor.SessionType != SessionType.MaintenanceSession)
+			if (operationDescriptor.SessionType != SessionType.Maintenance)
 			{
-				throw new ArgumentException($"Expected descriptor with session type: {SessionType.MaintenanceSession}, but received: {operationDescriptor.SessionType}", nameof(operationDescriptor));
+				throw new ArgumentException($"Expected descriptor with session type: {SessionType.Maintenance}, but received: {operationDescriptor.SessionType}", nameof(operationDescriptor));
 			}
 			var sessionContext = new OperationSessionContext(operationDescriptor, cancellationToken);
 			return new Kernel.IOC.ScopeComponentWrapper<ISession>(Container,
@@ -398,7 +398,7 @@ namespace Lannoto.Store.Operation.Genesis
 					basket.SetItem(sessionDescriptor.Location);
 					basket.SetItem(sessionContext);
 					basket.SetItem(resetDetail);
-					basket.SetItem<LockGroupOverride>(LockGroupOverride.None);
+					basket.SetItem<LockGroupOverride>(LockGroupOverride.StartFromScratch);
 				});
 		}
 
@@ -417,7 +417,7 @@ namespace Lannoto.Store.Operation.Genesis
 					// so this provider's scope tolerates items that are already present.
 					basket.TrySetItem(sessionDescriptor.Location);
 					basket.TrySetItem(sessionContext);
-					basket.TrySetItem<LockGroupOverride>(LockGroupOverride.None);
+					basket.TrySetItem<LockGroupOverride>(LockGroupOverride.StartFromScratch);
 				});
 		}
 
@@ -435,12 +435,12 @@ namespace Lannoto.Store.Operation.Genesis
 			// activity queries can identify the underlying session. Any other reason throws.
 			switch (resetDetail.Reason)
 			{
-			case ResetBackupReason.AlwaysStartFromScratch:
+			case ResetBackupReason.DeleteRoot:
 				return sessionDescriptor;
 
-			case ResetBackupReason.CorruptRealmDetected:
-			case ResetBackupReason.BackupLocationDormant:
-				return new RealmSessionOperationDescriptor(sessionDescriptor.JobId, sessionDescriptor.ServiceAuthToken, sessionDescriptor.OperationStartTimeUtc, SessionType.RealmReset, sessionDescriptor.Location, resetDetail.RealmId, resetDetail.EntityType, sessionDescriptor.RootFolderName, sessionDescriptor.EncryptionKey, sessionDescriptor.AllowSignatureVerificationBypass, sessionDescriptor.DisconnectedOperation, sessionDescriptor.StoreServiceIpOverride);
+			case ResetBackupReason.DeleteRealm:
+			case ResetBackupReason.DeleteEntity:
+				return new RealmSessionOperationDescriptor(sessionDescriptor.JobId, sessionDescriptor.ServiceAuthToken, sessionDescriptor.OperationStartTimeUtc, SessionType.RealmManagement, sessionDescriptor.Location, resetDetail.RealmId, resetDetail.EntityType, sessionDescriptor.RootFolderName, sessionDescriptor.EncryptionKey, sessionDescriptor.AllowSignatureVerificationBypass, sessionDescriptor.DisconnectedOperation, sessionDescriptor.StoreServiceIpOverride);
 
 			default:
 				throw new NotSupportedException($"Reset reason {resetDetail.Reason} not supported");

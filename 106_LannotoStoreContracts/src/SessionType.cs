@@ -22,5 +22,6 @@ namespace Lannoto.Store.Contracts
 		Patch,
 		CloudTransfer,
 		Write,
+		InsiderProtection,
 	}
 }

@@ -159,7 +159,7 @@ namespace Lannoto.Store.Operation.Contracts
                 case OperationStateType.LocalFailure:
                 case OperationStateType.ServerAbort:
                 case OperationStateType.ClientAbort:
-                    return GroundLayerOperationStatus.Failure;
+                    return GroundLayerOperationStatus.Fail;
 
                 default:
                     throw new NotSupportedException($"Operation State {operationState} is unknown");

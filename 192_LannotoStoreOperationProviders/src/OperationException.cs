@@ -9,11 +9,11 @@ namespace Lannoto.Store.Operation.Providers {
     /// </summary>
     public class OperationException : LannotoError {
         public OperationException(string key, Exception innerException, params string[] parameters)
-            : base(key, typeof(Resources), innerException, parameters) {
+            : base(key, typeof(Resource.Properties.Resources), innerException, parameters) {
         }
 
         public OperationException(string key, params string[] parameters)
-            : base(key, typeof(Resources), parameters) {
+            : base(key, typeof(Resource.Properties.Resources), parameters) {
         }
     }
 }

@@ -36,6 +36,7 @@ namespace Lannoto.Store.Operation.Providers
     {
         private readonly ITubeOptions tubeOptions;
         private readonly IBackupOptions backupOptions;
+        private readonly IConcurrencyConfig concurrencyConfig;
 
         private IStoreRestoreSession storeSession;
         private ISecondaryTargetBackupProvider secondaryBackupProvider;
@@ -59,12 +60,13 @@ namespace Lannoto.Store.Operation.Providers
         /// <param name="tubeOptions">Options for tube framework</param>
         /// <param name="backupOptions">Options that are affected by backups</param>
         /// <param name="secondaryBackupProvider">Supplies the provider that will absorb the backup blocks created</param>
-        public SecondaryBackup(ISecondaryTargetBackupProvider secondaryBackupProvider, IProgress<SecondaryBackupProgress> progress, ITubeOptions tubeOptions, IBackupOptions backupOptions)
+        public SecondaryBackup(ISecondaryTargetBackupProvider secondaryBackupProvider, IProgress<SecondaryBackupProgress> progress, ITubeOptions tubeOptions, IBackupOptions backupOptions, IConcurrencyConfig concurrencyConfig)
         {
             this.secondaryBackupProvider = secondaryBackupProvider;
             progressHandler = progress;
             this.tubeOptions = tubeOptions;
             this.backupOptions = backupOptions;
+            this.concurrencyConfig = concurrencyConfig;
         }
 
 
@@ -203,7 +205,7 @@ namespace Lannoto.Store.Operation.Providers
                             var plaintextChecksum = ChannelExpress.Compress(
                                 fullPath,
                                 compressedPath,
-                                Constants.ChannelExpressDegreeOfParallelism,
+                                Foundation.Providers.Common.Constants.ChannelExpressDegreeOfParallelism,
                                 CompressionAlgorithm.None,
                                 descriptor.TargetEncryptionKey,
                                 null);
@@ -312,7 +314,7 @@ namespace Lannoto.Store.Operation.Providers
                 secondaryBackupProvider.TransferredVmConfigEvent += OnTransferredVmConfigEvent;
 
                 // subscribe to progress updates from secondary provider and report them if we are not cancelled
-                var blockProgress = new SecondaryBackupProgress { OperationState = ProgressState.UnknownState, Current = 0, Total = 0 };
+                var blockProgress = new SecondaryBackupProgress { OperationState = ProgressState.Starting, Current = 0, Total = 0 };
                 progressHandler.Report(blockProgress);
 
                 Tracer.Info("Uploading config files", this, "CopyEntity");
@@ -326,7 +328,7 @@ namespace Lannoto.Store.Operation.Providers
 
                 // The session is created before the wait loop because the first block request
                 // (OnBlockRequestEvent) reads its state to start the channel.
-                session = new TubeSession(tubeOptions, backupState.CancellationToken, null);
+                session = new TubeSession(tubeOptions, concurrencyConfig, backupState.CancellationToken, null);
 
                 // Loop until both session and server complete
                 Tracer.Info("Waiting for server to finish", this, "CopyEntity");
@@ -372,7 +374,7 @@ namespace Lannoto.Store.Operation.Providers
             {
                 // SetError returns the exception to throw, and the target is aborted so it does
                 // not keep a partial version.
-                var ex = backupState.SetError(e, OperationStateType.Failed);
+                var ex = backupState.SetError(e, OperationStateType.LocalFailure);
                 secondaryBackupProvider.AbortBackup();
                 throw ex;
             }
@@ -403,7 +405,7 @@ namespace Lannoto.Store.Operation.Providers
         {
             try
             {
-                var parallelismConfig = tubeOptions.GetBackupLocationSpecificParallelism(this.descriptor.TargetBackupLocation.BackupLocationType);
+                var parallelismConfig = concurrencyConfig;
 
                 Tracer.Info($"Degree of parallelism config: {parallelismConfig}", this, "RunChannelThreadMethod");
 
@@ -412,11 +414,11 @@ namespace Lannoto.Store.Operation.Providers
                 {
                     // Source blocks that are already encrypted are passed through without a key so
                     // they are not encrypted twice.
-                    channel = new ChannelSecondarySourceBackup(session, storeSession, null, parallelismConfig.Compression, parallelismConfig.Encryption);
+                    channel = new ChannelSecondarySourceBackup(session, storeSession, null, parallelismConfig);
                 }
                 else
                 {
-                    channel = new ChannelSecondarySourceBackup(session, storeSession, descriptor.TargetEncryptionKey, parallelismConfig.Compression, parallelismConfig.Encryption);
+                    channel = new ChannelSecondarySourceBackup(session, storeSession, descriptor.TargetEncryptionKey, parallelismConfig);
                 }
                 Tracer.Info("Running channel...", this, "RunChannelThreadMethod");
                 // Each block that leaves the tube pipeline is sent to the secondary target
@@ -437,7 +439,7 @@ namespace Lannoto.Store.Operation.Providers
                 Tracer.Error("Channel error", e, this, "RunChannelThreadMethod");
                 // When the channel aborts signal this to the main
                 // thread so the backup execution can be aborted
-                backupState.SetError(e, OperationStateType.Failed);
+                backupState.SetError(e, OperationStateType.LocalFailure);
             }
             finally
             {
@@ -502,7 +504,7 @@ namespace Lannoto.Store.Operation.Providers
                 // Put is skipped if the channel thread has already finished and cleared channel.
                 channel?.Put(blockInfo);
             }
-            catch (Exception e) when ((backupState.Type == OperationStateType.Aborted || backupState.Type == OperationStateType.Aborting))
+            catch (Exception e) when ((backupState.IsAborted()))
             {
                 Tracer.Warn("Ignoring exception during abort: (" + e.GetType().FullName + ") " + e.Message, this, "OnBlockRequestEvent");
             }
@@ -530,17 +532,17 @@ namespace Lannoto.Store.Operation.Providers
                     // Tells the channel no more blocks will be requested so the tube pipeline can
                     // drain, then the event is reported like Ok.
                     channel?.CompletePut();
-                    goto case ProgressState.Ok;
+                    goto case ProgressState.TransferringData;
 
-                case ProgressState.Success:
+                case ProgressState.OperationComplete:
                     Tracer.Info("Signaling backup complete", this, "OnProgressEvent");
                     // Ends the wait loop in CopyEntity.
                     serverCompleted = true;
-                    goto case ProgressState.Ok;
+                    goto case ProgressState.TransferringData;
 
-                case ProgressState.Ok:
-                case ProgressState.Aborted:
-                case ProgressState.Aborting:
+                case ProgressState.TransferringData:
+                case ProgressState.CheckingChangeData:
+                case ProgressState.Completing:
                     bool shouldReport = true;
                     // Progress is not reported once the operation is aborted, so an abort is not
                     // followed by stale progress.

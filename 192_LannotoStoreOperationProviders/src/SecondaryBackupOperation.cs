@@ -20,6 +20,7 @@ namespace Lannoto.Store.Operation.Providers
         private readonly IBackupOptions backupOptions;
         private readonly IStoreRestoreSessionFactory restoreFactory;
         private readonly ISecondaryBackupConnection connectionProvider;
+        private readonly IConcurrencyOptionsResolver concurrencyOptionsResolver;
 
         /// <summary>
         /// Backing Secondary source backup provider
@@ -41,12 +42,14 @@ namespace Lannoto.Store.Operation.Providers
                                 ITubeOptions tubeOptions,
                                 IBackupOptions backupOptions,
                                 ISecondaryBackupConnection secondaryBackupConnection,
-                                IStoreRestoreSessionFactory storeRestoreFactory)
+                                IStoreRestoreSessionFactory storeRestoreFactory,
+                                IConcurrencyOptionsResolver concurrencyOptionsResolver)
         {
             this.tubeOptions = tubeOptions;
             this.backupOptions = backupOptions;
             connectionProvider = secondaryBackupConnection;
             restoreFactory = storeRestoreFactory;
+            this.concurrencyOptionsResolver = concurrencyOptionsResolver;
         }
 
         /// <summary>
@@ -94,7 +97,8 @@ namespace Lannoto.Store.Operation.Providers
                     secondaryTargetBackupProvider = connectionProvider.StartSession(backupDescriptor,realmDetails,progress, this.State);
 
                     // Create instance of backup class
-                    secondaryBackup = new SecondaryBackup(secondaryTargetBackupProvider, progress, tubeOptions, backupOptions);
+                    secondaryBackup = new SecondaryBackup(secondaryTargetBackupProvider, progress, tubeOptions, backupOptions,
+                        concurrencyOptionsResolver.Resolve(backupDescriptor.SessionType, backupDescriptor.TargetBackupLocation));
 
                     try
                     {
@@ -126,7 +130,7 @@ namespace Lannoto.Store.Operation.Providers
 
                         // The exception is recorded on State as well as rethrown, and the finally
                         // block throws it again from State.
-                        var ex = State.SetError(e, OperationStateType.Failed);
+                        var ex = State.SetError(e, OperationStateType.LocalFailure);
 
                         connectionProvider.SessionError(ex);
 
@@ -162,7 +166,7 @@ namespace Lannoto.Store.Operation.Providers
                         Tracer.Error("Failed to end job", e, this, "TakeBackup");
                         // Cleanup failures are recorded instead of thrown so that the recorded
                         // error is raised below; an earlier error is not replaced by this one.
-                        State.SetError(e,OperationStateType.Failed);
+                        State.SetError(e,OperationStateType.LocalFailure);
                     }
                     var originalException = State.Exception;
                     if (originalException != null)

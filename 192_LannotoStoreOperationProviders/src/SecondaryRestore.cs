@@ -74,7 +74,7 @@ namespace Lannoto.Store.Operation.Providers {
             var corrupted = Interlocked.Increment(ref corruptedBlockCount);
 
             if (corrupted == 1) {
-                var warning = new ErrorInfo("CorruptedBlocksInRestoreWarning", typeof(Resources));
+                var warning = new ErrorInfo("CorruptedBlocksInRestoreWarning", typeof(Resource.Properties.Resources));
                 operationState.AddWarning(warning);
             }
 
@@ -137,7 +137,7 @@ namespace Lannoto.Store.Operation.Providers {
 #pragma warning restore CS0728 // Possibly incorrect assignment to local which is the argument to a using or lock statement
 
                     using (var sourceStreamLease = streamFactory(sourceFile))
-                    using (var tubeSession = new TubeSession(tubeOptions, concurrencyConfig, operationState.CancellationToken, sourceTraceSource: null)) {
+                    using (var tubeSession = new TubeSession(tubeOptions, concurrencyConfig, operationState.CancellationToken, tracer: null)) {
                         var restore = new ChannelSecondaryRestore(
                             tubeSession,
                             restoreProvider,
@@ -162,7 +162,7 @@ namespace Lannoto.Store.Operation.Providers {
                             (sourceStreamLease as IConditionalLease<Stream>)?.SetSuccessful();
                         } catch (Exception ex) {
                             Tracer.Fatal("Failed to run channel", ex);
-                            operationState.SetError(ex);
+                            operationState.SetError(ex, OperationStateType.LocalFailure);
                         }
 
                         tubeSession.TraceStatistics();
@@ -224,7 +224,7 @@ namespace Lannoto.Store.Operation.Providers {
                 var newPending = new SecondaryRestoreProgress() {
                     Current = finishedSourceFilesProcessed + value.Current,
                     Total = totalAcrossSourceFiles,
-                    OperationState = RestoreProgressState.Restoring
+                    OperationState = RestoreProgressState.TransferringData
                 };
 
                 var report = false;

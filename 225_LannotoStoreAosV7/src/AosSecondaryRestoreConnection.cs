@@ -23,7 +23,6 @@ using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Timer = System.Timers.Timer;
 using SessionType = Lannoto.Obs.SharedContracts.Service.Data.PostArguments.SessionType;
 using Lannoto.Store.AosV7.Helpers;
-using Lannoto.Store.Operation.Contracts.Communicators;
 
 namespace Lannoto.Store.AosV7
 {
@@ -67,7 +66,7 @@ namespace Lannoto.Store.AosV7
             //initialize private members
             this.restoreDescriptor = restoreDesc;
             var serverLocation = (ServerBackupLocation)restoreDescriptor.RestoreLocation;
-            var sessionDetails = new SessionDetails(SessionType.SecondaryTargetRestore, serverLocation.Username, serverLocation.Password, this.restoreDescriptor.ProductProtocolVersion);
+            var sessionDetails = new SessionDetails(SessionType.RestoreSession, serverLocation.Username, serverLocation.Password, this.restoreDescriptor.ProductProtocolVersion);
 
             this.connectionDetails = new ControlConnectionDetails
             {
@@ -121,7 +120,7 @@ namespace Lannoto.Store.AosV7
 
             Tracer.Info("Session details for remote connection set", this, "StartSession");
 
-            var concurrencyConfig = this.concurrencyOptionsResolver.Resolve(Lannoto.Store.Contracts.SessionType.UnitTestConnectorSession, serverLocation);
+            var concurrencyConfig = this.concurrencyOptionsResolver.Resolve(Lannoto.Store.Contracts.SessionType.Restore, serverLocation);
             var encryptionKey = EncryptionKey.Create(EncryptionAlgorithm.Aes256, busDetailsResponse.SessionEncryptionKey, null);
             encryptionKey.ZeroIv();
             Bus = new OffsiteRestoreBus(this.EstablishDataConnection(), concurrencyConfig.BufferDegreeOfParallelism, encryptionKey, this.EstablishDataConnection, this.obsCommonOptions.BusMaxPayloadSize);
@@ -150,7 +149,7 @@ namespace Lannoto.Store.AosV7
             var job = new JobDetails();
             job.Id = this.restoreDescriptor.JobId.ToString();
 
-            job.JobType = new JobType { OperationType = JobOperationType.SecondaryTargetRestoreOperation };
+            job.JobType = new JobType { OperationType = JobOperationType.SecondaryRemoteRestore };
             job.StoreAuthToken = Guid.NewGuid().ToString();
 
             job.SecondaryTargetParameters = new SecondaryTargetRestoreParameters
@@ -209,7 +208,7 @@ namespace Lannoto.Store.AosV7
             {
                 result.JobResult = BaseResult.Aborted;
             }
-            else if (status == GroundLayerOperationStatus.Failed)
+            else if (status == GroundLayerOperationStatus.Fail)
             {
                 result.JobResult = BaseResult.Failed;
             }
@@ -238,13 +237,13 @@ namespace Lannoto.Store.AosV7
                     if (HeartbeatFailed)
                     {
                         var aosException = new AosV7Exception("FinalizeRestoreFailed");
-                        this.operationState.SetError(aosException);
+                        this.operationState.SetError(aosException, OperationStateType.ServerFailure);
                         Tracer.Fatal("Setting result to failed since heartbeat failed", this, "StopSession");
                     }
                     else
                     {
                         //send the job result
-                        var result_instruction = new Instruction(InstructionType.UpdateOperationResult,
+                        var result_instruction = new Instruction(InstructionType.UpdateResult,
                             JsonSerializerHelper.SerializeToString(result));
                         aosConnection.SendJobInstruction(result_instruction, this.sessionId);
                         Tracer.Info("Update instruction operation instruction sent to server to" +
@@ -268,7 +267,7 @@ namespace Lannoto.Store.AosV7
                     catch (Exception ex)
                     {
                         Tracer.Fatal("Session could not be closed, setting error", ex, this, "StopSession");
-                        this.operationState.SetError(ex);
+                        this.operationState.SetError(ex, OperationStateType.ServerFailure);
                     }
                 }
             }
@@ -276,13 +275,13 @@ namespace Lannoto.Store.AosV7
             {
                 Tracer.Fatal("Finalize offsite session failed", ex, this, "StopSession");
 
-                this.operationState.SetError(ex);
+                this.operationState.SetError(ex, OperationStateType.ServerFailure);
             }
         }
 
         public RestoreData GetRestoreData()
         {
-            var instruction = new Instruction(InstructionType.GetSecondaryTargetRestoreData, String.Empty);
+            var instruction = new Instruction(InstructionType.GetRestoreData, String.Empty);
             var response = this.aosConnection.SendJobInstruction(instruction, this.sessionId);
             response.ThrowIfError();
             return JsonSerializerHelper.DeserializeFromString<RestoreData>(response.InstructionResponseJsonPayload);
@@ -290,7 +289,7 @@ namespace Lannoto.Store.AosV7
 
         public IEnumerable<string> GetAllConfigIds()
         {
-            var instruction = new Instruction(InstructionType.GetConfigIds, String.Empty);
+            var instruction = new Instruction(InstructionType.GetAllConfigIds, String.Empty);
             var response = this.aosConnection.SendJobInstruction(instruction, this.sessionId);
             response.ThrowIfError();
             return JsonSerializerHelper.DeserializeFromString<IEnumerable<string>>(response.InstructionResponseJsonPayload);

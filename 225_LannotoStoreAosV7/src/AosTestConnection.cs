@@ -41,7 +41,7 @@ namespace Lannoto.Store.AosV7
                 PasswordHash = ""
             };
 
-            var details = new SessionDetails(SessionType.UnitTestConnectorSession, serverBackupLocation.Username,
+            var details = new SessionDetails(SessionType.TestSession, serverBackupLocation.Username,
                 serverBackupLocation.Password, productProtocolVersion);
 
             SessionResponse session = aosConnection.StartSession(controlConnectionDetails, details);

@@ -8,7 +8,7 @@ namespace Lannoto.Store.AosV7
     public class ErrorMessageHandler
     {        
         public static ErrorMessage BuildFromException(System.DateTime errorTime, System.Exception ex, string jobId = "",
-            ErrorMessageOperationType errorMessageOperationType = ErrorMessageOperationType.Unknown,
+            ErrorMessageOperationType errorMessageOperationType = ErrorMessageOperationType.Default,
             ErrorMessageSeverity severity = ErrorMessageSeverity.Error, bool hidePopup = false)
         {
             var errorMessage = new ErrorMessage();

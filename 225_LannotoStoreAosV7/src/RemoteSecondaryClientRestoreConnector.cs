@@ -12,7 +12,7 @@ using Lannoto.Store.Operation.Contracts;
 using Lannoto.Store.Operation.Contracts.Restore;
 using Lannoto.Store.Operation.Essential.Contracts.Progress;
 using Lannoto.Store.Operation.Providers;
-using Lannoto.Store.Operation.Providers.DataTransfer.MappingTransfer;
+using static Lannoto.Store.Operation.Providers.DataTransfer.MappingTransfer;
 using Lannoto.Store.Operation.Providers.Restore;
 
 namespace Lannoto.Store.AosV7
@@ -91,7 +91,7 @@ namespace Lannoto.Store.AosV7
         {
             if (connectorState == (int)ConnectorState.Connected)
             {
-                operationState.SetError(ex, OperationStateType.Error);
+                operationState.SetError(ex, OperationStateType.LocalFailure);
             }
         }
 
@@ -152,7 +152,7 @@ namespace Lannoto.Store.AosV7
                         {
                             var exception = ExceptionHelpers.ExtractAndLogServerException(args.Error);
 
-                            operationState.SetError(exception, OperationStateType.WarningFile);
+                            operationState.AddWarning((exception as Lannoto.Common.Error.LannotoError)?.ErrorInfo ?? new Lannoto.Common.Error.ErrorInfo(exception.Message, new Lannoto.Common.Error.FixedErrorInfo { Message = exception.Message }));
                         }
                     }
                 }
@@ -198,7 +198,7 @@ namespace Lannoto.Store.AosV7
         {
             try
             {
-                bus.SendControlCommand(RestoreControlCommands.RequestMapping);
+                bus.SendControlCommand(RestoreControlCommands.SendMapping);
 
                 return bus.MappingStream;
             }

@@ -18,6 +18,9 @@ namespace Lannoto.WindowsAgent.Contracts.Data
 		Offsite = Server,
 		USB = 5,
 		NAS = 6,
-		MemoryDevice = 7
+		MemoryDevice = 7,
+		Directory = Local,
+		LocalPeer = 8,
+		RemotePeer = 9
 	}
 }

@@ -86,7 +86,7 @@ namespace Lannoto.Store.Operation.Providers.DataTransfer
 
             // One transit control, with a limit of 2, is shared by the input and output queues.
             var queueTransitControl = session.SetupTransitControl(2);
-            var queue = new TubeRestoreQueue(session, state, queueTransitControl, metric: SecondaryRestoreMetrics.StartQueue);
+            var queue = new TubeRestoreQueue(session, state, queueTransitControl, key: SecondaryRestoreMetrics.StartQueue);
             this.initialSink = queue;
 
             // Each parallel pump lane shares the same input queue but has its own chain of stages.
@@ -110,7 +110,7 @@ namespace Lannoto.Store.Operation.Providers.DataTransfer
 
                 pumpInputs[i] = new TubeDecompressQuickLz(session, pumpInputs[i], onCorruptedBlock);
 
-                if (verificationChecksumMode.HasFlag(VerificationChecksumMode.PlaintextChecksum))
+                if (verificationChecksumMode.HasFlag(VerificationChecksumMode.PlainChecksum))
                 {
                     pumpInputs[i] = new TubeVerifyBlockChecksum(session, pumpInputs[i], TubeVerifyBlockChecksum.GetPlaintextChecksum, onCorruptedBlock, SecondaryRestoreMetrics.VerifyPlaintextChecksum);
                 }
@@ -123,7 +123,7 @@ namespace Lannoto.Store.Operation.Providers.DataTransfer
                 }
             }
 
-            var outputQueue = new TubeOrderedRestoreQueue(session, state, queueTransitControl, fetchOrderEnabled: orderedWriterFetch, metric: SecondaryRestoreMetrics.EndQueue);
+            var outputQueue = new TubeOrderedRestoreQueue(session, state, queueTransitControl, orderedFetch: orderedWriterFetch, key: SecondaryRestoreMetrics.EndQueue);
 
             ITubeSource<BlockInfo> storeSink =
                 new TubeRestoreWriter(session, outputQueue, targetStream, state, expandLimit);
@@ -154,7 +154,7 @@ namespace Lannoto.Store.Operation.Providers.DataTransfer
         {
             switch (args.NewState)
             {
-                case TubeSession.Status.Initializing:
+                case TubeSession.Status.Prepare:
                     nextBlockReceivedProgress = DateTime.UtcNow + progressTraceInterval;
 
                     // Subscribing and opening the database happen during Initializing, before the

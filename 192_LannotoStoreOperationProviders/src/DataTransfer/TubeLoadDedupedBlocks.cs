@@ -35,7 +35,7 @@ namespace Lannoto.Store.Operation.Providers.DataTransfer
         }
         private void OnStateChangedEvent(object sender, TubeSession.StateChangedEventArgs args)
         {
-            if (args.NewState == TubeSession.Status.Initializing)
+            if (args.NewState == TubeSession.Status.Prepare)
             {
                 blocksForTransferDb = new BlocksForTransferDatabase(blocksForTransferDbPath);
                 blocksForTransferDb.Open(FileMode.Open);

@@ -24,7 +24,7 @@ namespace Lannoto.Store.Operation.Providers.Restore {
                 var blockMap = this.PrepareSql(
                     $"CREATE TABLE blockmap{file} ("
                     + "OffsetInSource INTEGER NOT NULL, PlaintextLength INTEGER NOT NULL, PlaintextChecksum1 INTEGER NOT NULL, PlaintextChecksum2 INTEGER NOT NULL, PRIMARY KEY (OffsetInSource))",
-                    null);
+                    (SQLiteParameter[])null);
 
                 var rows = blockMap.ExecuteNonQuery();
 
@@ -38,7 +38,7 @@ namespace Lannoto.Store.Operation.Providers.Restore {
                 // Indexes the first checksum half to speed up the checksum lookup in
                 // ReadDeduplicatedBlocks.
                 var index = this.PrepareSql(
-                    $"CREATE INDEX blockmap{file}_PT1_IDX ON blockmap{file} (PlaintextChecksum1)", null);
+                    $"CREATE INDEX blockmap{file}_PT1_IDX ON blockmap{file} (PlaintextChecksum1)", (SQLiteParameter[])null);
 
                 index.ExecuteNonQuery();
 
@@ -82,7 +82,7 @@ namespace Lannoto.Store.Operation.Providers.Restore {
         public IEnumerable<BlockInfo> ReadAll(long fileId) {
             var query = this.PrepareSql("SELECT OffsetInSource, PlaintextChecksum1, PlaintextChecksum2, PlaintextLength" +
                 " FROM blockmap" + fileId.ToString(CultureInfo.InvariantCulture)
-                + " ORDER BY OffsetInSource", null);
+                + " ORDER BY OffsetInSource", (SQLiteParameter[])null);
 
             using var reader = query.ExecuteReader();
 
@@ -102,7 +102,7 @@ namespace Lannoto.Store.Operation.Providers.Restore {
                 "SELECT MIN(OffsetInSource) AS MinOffsetInSource"
                 + $" FROM blockmap{fileId}"
                 + " GROUP BY PlaintextChecksum1, PlaintextChecksum2 ORDER BY MinOffsetInSource",
-                null);
+                (SQLiteParameter[])null);
 
             using var reader = query.ExecuteReader();
             while (reader.Read()) {

@@ -102,7 +102,7 @@ namespace Lannoto.Store.Operation.Providers.Restore
             catch (Exception ex)
             {
                 Tracer.Fatal("Failed to restore entity", ex, this);
-                OperationState.SetError(ex, OperationStateType.AOSException);
+                OperationState.SetError(ex, OperationStateType.ServerFailure);
             }
 
             // This is read after the try block so that an error set elsewhere during the restore
@@ -132,7 +132,7 @@ namespace Lannoto.Store.Operation.Providers.Restore
             catch (Exception ex)
             {
                 Tracer.Fatal("Failed to get restore data", ex, this);
-                OperationState.SetError(ex, OperationStateType.AOSException);
+                OperationState.SetError(ex, OperationStateType.ServerFailure);
             }
 
             OperationState.ThrowIfError();
@@ -163,7 +163,7 @@ namespace Lannoto.Store.Operation.Providers.Restore
                     ChannelExpress.Decompress(
                         stream,
                         destination,
-                        Constants.ChannelExpressDegreeOfParallelism,
+                        Foundation.Providers.Common.Constants.ChannelExpressDegreeOfParallelism,
                         (string)null,
                         CompressionAlgorithm.QuickLZLevel1,
                         restoreDescriptor.EncryptionKey,
@@ -178,7 +178,7 @@ namespace Lannoto.Store.Operation.Providers.Restore
             catch (Exception ex)
             {
                 Tracer.Fatal("Download failed", ex, this);
-                OperationState.SetError(ex, OperationStateType.AOSException);
+                OperationState.SetError(ex, OperationStateType.ServerFailure);
             }
             OperationState.ThrowIfError();
         }
@@ -199,7 +199,7 @@ namespace Lannoto.Store.Operation.Providers.Restore
             catch (Exception ex)
             {
                 Tracer.Fatal("Failed to Get All ConfigFile Ids.", ex, this);
-                OperationState.SetError(ex, OperationStateType.AOSException);
+                OperationState.SetError(ex, OperationStateType.ServerFailure);
             }
 
             OperationState.ThrowIfError();
@@ -216,11 +216,11 @@ namespace Lannoto.Store.Operation.Providers.Restore
             if (OperationState.Exception != null && status == GroundLayerOperationStatus.Success)
             {
                 Tracer.Info("Operation state has exception but status was success, overwriting status", this);
-                status = GroundLayerOperationStatus.Failure;
+                status = GroundLayerOperationStatus.Fail;
             }
             else if (OperationState.Warnings.Any() && status == GroundLayerOperationStatus.Success)
             {
-                status = GroundLayerOperationStatus.SuccessWithWarning;
+                status = GroundLayerOperationStatus.Warning;
             }
 
             // restoreOperationResult stays null if RestoreEntity never completed.

@@ -11,7 +11,7 @@ namespace Lannoto.Store.AosV7.Helpers
                 ServerAddress = serverBackupLocation.ServerAddress,
                 ControlPort = serverBackupLocation.ControlPort,
                 DataPort = serverBackupLocation.DataPort,
-                Credential = new UserAccountCredential(string.Empty, serverBackupLocation.Username, serverBackupLocation.Password, HashType.None, 0, true)
+                Credential = new UserAccountCredential(string.Empty, serverBackupLocation.Username, serverBackupLocation.Password, HashType.NoHash, 0, true)
             };
         }
     }

@@ -8,7 +8,8 @@ namespace Lannoto.WindowsAgent.Contracts.Data.Hardware
             FAT32,
             ReFS,
             Other,
-            Unknown = Other
+            Unknown = Other,
+            Exfat = 4
         }
 
         /// <summary>

@@ -28,6 +28,9 @@ namespace Lannoto.Obs.SharedContracts.Service.Data.PostArguments
 		ReplicationSession,
 
 		[EnumMember]
-		FreeSpaceWizard
+		FreeSpaceWizard,
+
+		[EnumMember]
+		ClientMetadataSession
 	}
 }
