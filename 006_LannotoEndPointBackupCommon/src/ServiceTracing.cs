@@ -12,6 +12,7 @@ using Lannoto.WindowsAgent.Providers.Common.Contracts.Data;
 using System.IO;
 using System.Diagnostics;
 using System.Reflection;
+using TraceSource = Lannoto.Common.Tracing.Sources.TraceSource;
 
 namespace Lannoto.EndPointBackup.Common
 {
@@ -260,14 +261,14 @@ namespace Lannoto.EndPointBackup.Common
                 {"Assembly Details" , assemblyDetails }
             };
 
-            traceSource.TraceSystemInfo();
+            traceSource.TraceSystemInfo(caller);
             traceSource.Info("Additional Information", additionalInformation, caller, "LogSystemInfo");
 
             foreach (KeyValuePair<string, string> keyValue in mac_IpAddresses)
             {
                 // Only the dictionary keys are logged, and they are masked; the values are never
                 // written.
-                traceSource.Info($"IP: {Utilities.MaskIPAddress(keyValue.Key)}", caller: caller, callerMemberName: $"LogSystemInfo");
+                traceSource.Info($"IP: {Utilities.MaskIPAddress(keyValue.Key)}", caller: caller, memberName: $"LogSystemInfo");
             }
         }
 

@@ -18,6 +18,7 @@ using Lannoto.EndPointBackup.Contracts.Mappers;
 using Lannoto.EndPointBackup.Providers.Security;
 using Lannoto.EndPointBackup.Providers.StorageHistory;
 using Lannoto.WindowsAgent.Contracts.Data.Hardware;
+using DriveTypes = Lannoto.WindowsAgent.Contracts.Data.Hardware.DriveTypes;
 using Common = Lannoto.EndPointBackup.Common;
 using Paths = Lannoto.EndPointBackup.Common.Paths;
 using Lannoto.EndPointBackup.Resources.Strings;
@@ -26,6 +27,8 @@ using Lannoto.Store.Contracts;
 
 namespace Lannoto.EndPointBackup.Controllers
 {
+    using Constants = Lannoto.EndPointBackup.Providers.Security.Constants;
+
     /// <summary>
     /// Runs one backup job: PreOperations validates settings, MainOperations hands the work to a
     /// Windows agent controller, and FinaliseOperations stores the result and applies retention
@@ -167,7 +170,7 @@ namespace Lannoto.EndPointBackup.Controllers
 
                 var windowsAgentLocation = new WindowsAgentLocation(backupLocationDetails);
                 var remoteStore = winAgentProviderFactory.GetSblStoreProvider(windowsAgentLocation, log);
-                var controllerType = Lannoto.WindowsAgent.Factory.Providers.ControllerType.BackupAsData;
+                var controllerType = Lannoto.WindowsAgent.Factory.Providers.ControllerType.FileLevelBackup;
                 winAgentController = winAgentProviderFactory.GetController(jobId, controllerType, fileBackupParameters, remoteStore, log, cancellationToken);
                 // Subscribed before Run so agent progress goes through the same JobProgress path;
                 // FinaliseOperations unsubscribes.

@@ -48,11 +48,11 @@ namespace Lannoto.EndPointBackup.Controllers
                 encKeyCheckValue = new Crypto.CryptographyProvider().CreateEncryptionKey(this.fullEndpointSettings.EndpointSettings.EncryptionKey, Crypto.Constants.AgentPepper).GenerateKeyCheckValue().ToString();
             }
 
-            var progress = new ProgressEventArgs(JobCodes.BACKUP_PROCESS_START, "Dummy");
+            var progress = new ProgressEventArgs(JobCodes.BACKUP_PROCESS_START, "Dummy", 0, 0);
             ProgressUpdate(this, progress);
             AddDelay(2000);
 
-            progress = new ProgressEventArgs(JobCodes.JOB_IS_RUNNING, "Dummy");
+            progress = new ProgressEventArgs(JobCodes.JOB_IS_RUNNING, "Dummy", 0, 0);
             ProgressUpdate(this, progress);
             AddDelay(2000);
 
@@ -60,13 +60,13 @@ namespace Lannoto.EndPointBackup.Controllers
             // full dummy run can take close to two minutes.
             for (int i = 0; i < 100; i++)
             {
-                progress = new ProgressEventArgs(JobCodes.CALCULATING_DATA_TO_BE_BACKED_UP, "Dummy", i+1);
+                progress = new ProgressEventArgs(JobCodes.CALCULATING_DATA_TO_BE_BACKED_UP, "Dummy", i+1, 0);
                 ProgressUpdate(this, progress);
                 AddDelay(1000);
             }
             AddDelay(2000);
 
-            progress = new ProgressEventArgs(JobCodes.BACKING_UP, "Dummy");
+            progress = new ProgressEventArgs(JobCodes.BACKING_UP, "Dummy", 0, 0);
             ProgressUpdate(this, progress);
             								
             watch.Stop();

@@ -6,7 +6,6 @@ using Lannoto.EndPointBackup.Common;
 using Lannoto.EndPointBackup.Contracts.Data;
 using Lannoto.EndPointBackup.Contracts.Data.Api;
 using Lannoto.EndPointBackup.Contracts.Interfaces;
-using Lannoto.EndPointBackup.Contracts.Model;
 using Lannoto.EndPointBackup.Providers.Security;
 using Lannoto.WindowsAgent.Contracts;
 using Lannoto.WindowsAgent.Contracts.Data.Controllers;
@@ -19,6 +18,8 @@ using System.Threading;
 
 namespace Lannoto.EndPointBackup.Controllers
 {
+    using Constants = Lannoto.EndPointBackup.Providers.Security.Constants;
+
     /// <summary>
     /// Controller class that handles restore operations.
     /// </summary>
@@ -86,7 +87,7 @@ namespace Lannoto.EndPointBackup.Controllers
                 }
                 WindowsAgent.Contracts.Interfaces.Repository.IStore store = providerFactory.GetSblStoreProvider(backupLocation, log);
                 store.Init(restoreDetails.EndpointToRestore);
-                WindowsAgent.Factory.Providers.ControllerType controllerType = WindowsAgent.Factory.Providers.ControllerType.Flr;
+                WindowsAgent.Factory.Providers.ControllerType controllerType = WindowsAgent.Factory.Providers.ControllerType.FileLevelRestore;
                 FileRestoreParameters parameters = new FileRestoreParameters
                 {
                     VersionTimestamp = restoreVersion,
@@ -112,13 +113,13 @@ namespace Lannoto.EndPointBackup.Controllers
                 // are collected for it.
                 if (restoreDetails.RestoreToZip)
                 {
-                    controllerType = WindowsAgent.Factory.Providers.ControllerType.FlrZip;
+                    controllerType = WindowsAgent.Factory.Providers.ControllerType.FileLevelRestoreZip;
                 }
                 else
                 {
                     if (restoreDetails.RestoreType == RestoreType.FullOrVolumes)
                     {
-                        controllerType = WindowsAgent.Factory.Providers.ControllerType.FullRestore;
+                        controllerType = WindowsAgent.Factory.Providers.ControllerType.RestoreDisk;
                         // Only volumes stored for this realm and version are listed, and the key
                         // is passed in case the store is encrypted.
                         foreach (KeyValuePair<DiskResult, System.Collections.Generic.List<WindowsAgent.Contracts.Data.SavedVolumeDetails>> disk in store.GetVolumesAvailableForRestore(restoreDetails.RealmId, restoreDetails.RestoreVersion, encryptionKey))
@@ -132,7 +133,7 @@ namespace Lannoto.EndPointBackup.Controllers
                     }
                 }
 
-                this.winAgentController = providerFactory.GetController(jobId: jobId, controllerType: controllerType, parameters: parameters, store: store, logger: log, cancellationToken: cancellationToken);
+                this.winAgentController = providerFactory.GetController(jobId: jobId, controllerType: controllerType, controllerParameters: parameters, storeProvider: store, logger: log, cancellationToken: cancellationToken);
                 this.winAgentController.ProgressReport += this.ProgressUpdate;
 
                 // A cancellation that arrived before the controller existed could not reach it

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using WelleRix.Contracts.Dto.Enums.Common;
 using Lannoto.EndPointBackup.Contracts.Data;
 using Lannoto.EndPointBackup.Contracts.Interfaces;
-using Lannoto.EndPointBackup.Contracts.Data.Enums;
+using LocationManagement = Lannoto.EndPointBackup.Contracts.Data.LocationManagement;
 using DriveInfo = Lannoto.EndPointBackup.Contracts.Data.DriveInfo;
 
 namespace Lannoto.EndPointBackup.Plugins.Agent.Main

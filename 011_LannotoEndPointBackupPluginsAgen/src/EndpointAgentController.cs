@@ -4,7 +4,6 @@ using Lannoto.EndPointBackup.Common;
 using Lannoto.EndPointBackup.Contracts.Data;
 using Lannoto.EndPointBackup.Contracts.Data.Api;
 using Lannoto.EndPointBackup.Contracts.Data.Api.Epm;
-using Lannoto.EndPointBackup.Contracts.Data.Job;
 using Lannoto.EndPointBackup.Contracts.Data.Manager;
 using Lannoto.EndPointBackup.Contracts.Data.Results;
 using Lannoto.EndPointBackup.Contracts.Exceptions;
@@ -26,6 +25,8 @@ using System.Threading.Tasks;
 
 namespace Lannoto.EndPointBackup.Plugins.Agent.Main
 {
+    using Constants = Lannoto.EndPointBackup.Common.Constants;
+
     public class EndpointAgentController : IEndpointAgentController
     {
         private EndpointDetailsProvider endpointDetailsProvider;
@@ -230,10 +231,10 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.Main
 
                 if (!String.IsNullOrWhiteSpace(epmSettings.ServerAddress))
                 {
-                    endpointDetailsProvider.UpdateManagerFullAddress(epmSettings.ServerAddress, log: true);
+                    endpointDetailsProvider.UpdateManagerFullAddress(epmSettings.ServerAddress, saveToDisk: true);
                 }
-                endpointDetailsProvider.UpdateAccessKey(epmSettings.AccessKey, log: true);
-                endpointDetailsProvider.GenerateAgentPasswordIfNotSet(log: true);
+                endpointDetailsProvider.UpdateAccessKey(epmSettings.AccessKey, saveToDisk: true);
+                endpointDetailsProvider.GenerateAgentPasswordIfNotSet(saveToDisk: true);
                 return true;
             }
             catch (Exception e)
@@ -650,7 +651,7 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.Main
 
         public void SetEndpointManagerAddress(string endpointManagerAddress)
         {
-            endpointDetailsProvider.UpdateManagerFullAddress(endpointManagerAddress, log: true);
+            endpointDetailsProvider.UpdateManagerFullAddress(endpointManagerAddress, saveToDisk: true);
 
             Tracer.Info("Saving " + Utilities.MaskIPAddress(endpointManagerAddress) + " in endpoint details...", this);
             Tracer.Info("Updated endpoint settings.", this);
@@ -658,22 +659,22 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.Main
 
         public void SetGroupLabel(string groupLabel)
         {
-            endpointDetailsProvider.UpdateGroupLabel(groupLabel, log: true);
+            endpointDetailsProvider.UpdateGroupLabel(groupLabel, saveToDisk: true);
         }
 
         public void SetBackupPolicy(string backupPolicy)
         {
-            endpointDetailsProvider.UpdateBackupPolicy(backupPolicy, log: true);
+            endpointDetailsProvider.UpdateBackupPolicy(backupPolicy, saveToDisk: true);
         }
 
         public void ClearConfig()
         {
             Tracer.Warn("Clearing config", this);
-            endpointDetailsProvider.UpdateManagerFullAddress(string.Empty, log: true);
+            endpointDetailsProvider.UpdateManagerFullAddress(string.Empty, saveToDisk: true);
             Tracer.Info("Cleared manager address", this);
-            endpointDetailsProvider.UpdateAccessKey(string.Empty, log: true);
+            endpointDetailsProvider.UpdateAccessKey(string.Empty, saveToDisk: true);
             Tracer.Info("Cleared access key", this);
-            endpointDetailsProvider.UpdateAgentPassword(string.Empty, log: true);
+            endpointDetailsProvider.UpdateAgentPassword(string.Empty, saveToDisk: true);
             Tracer.Info("Cleared agent password", this);
 
             FullEndpointSettings endpointSettings = new FullEndpointSettings()
@@ -687,8 +688,8 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.Main
 
             Tracer.Info("Endpoint Id reset, saving empty settings", this);
             SaveFullEndpointSettings(endpointSettings);
-            endpointDetailsProvider.UpdateGroupLabel(string.Empty, log: true);
-            endpointDetailsProvider.UpdateBackupPolicy(string.Empty, log: true);
+            endpointDetailsProvider.UpdateGroupLabel(string.Empty, saveToDisk: true);
+            endpointDetailsProvider.UpdateBackupPolicy(string.Empty, saveToDisk: true);
             Tracer.Warn("Finished clearing config", this);
         }
 
@@ -719,7 +720,7 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.Main
             if (latestSuccessfulResult == null)
             {
                 Tracer.Info($"Did not find a successful backup for endpoint id {endpointSettings.Id}");
-                uiFunctionsProvider.StartBackup();
+                uiFunctionsProvider.StartBackup(false);
                 return;
             }
 
@@ -727,7 +728,7 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.Main
             if (endpointSettings.BackupSchedule != TimeSpan.Zero && DateTime.UtcNow - endpointSettings.BackupSchedule > latestSuccessfulResult.BackupVersion)
             {
                 Tracer.Info($"Endpoint has backup schedule {endpointSettings.BackupSchedule}, starting backup");
-                uiFunctionsProvider.StartBackup();
+                uiFunctionsProvider.StartBackup(false);
             }
             else
             {
@@ -755,19 +756,19 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.Main
             Tracer.Info($"Previous approved state: {previousApprovedState}", this);
             Tracer.Info($"Previous disabled state: {previousDisabledState}", this);
 
-            bool success = configProvider.UpdateSettings(endpointSettings.EndpointSettings, log: true);
+            bool success = configProvider.UpdateSettings(endpointSettings.EndpointSettings, saveToDisk: true);
             if (success &&
                 (!endpointSettings.EndpointSettings.IsApproved || endpointSettings.EndpointSettings.IsDisabled))
             {
                 Tracer.Info("Clearing endpoint SAS tokens...", this);
                 success &= endpointDetailsProvider.UpdateSasTokens(
                     new Dictionary<RealmResource, string>(),
-                    log: true);
+                    saveToDisk: true);
             }
             else if (success && endpointSettings.Tokens.Any())
             {
                 Tracer.Info("Updating Azure SAS tokens...", this);
-                success &= endpointDetailsProvider.UpdateSasTokens(endpointSettings.Tokens, log: true);
+                success &= endpointDetailsProvider.UpdateSasTokens(endpointSettings.Tokens, saveToDisk: true);
             }
 
             // If the endpoint is disabled, stop any running jobs before updating agent password
@@ -784,7 +785,7 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.Main
             if (success && endpointSettings.EndpointSettings.IsApproved)
             {
                 // Set the agent password last so that running jobs are not disrupted when the backup schedule is changed
-                success &= endpointDetailsProvider.UpdateAgentPassword(endpointDiscoveryInfo.AgentPassword, log: true);
+                success &= endpointDetailsProvider.UpdateAgentPassword(endpointDiscoveryInfo.AgentPassword, saveToDisk: true);
             }
 
             if (!uiFunctionsProvider.AreBackupsStopped())
@@ -806,7 +807,7 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.Main
             // notify EPM about settings loaded status
             try
             {
-                managerConnection.SettingsLoadedNotification(success, frontEndRequest: false);
+                managerConnection.SettingsLoadedNotification(success);
             }
             catch (Exception e)
             {
@@ -915,7 +916,7 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.Main
             Tracer.Info("Previous endpoint id " + endpointSettings.Id, this);
             endpointSettings.Id = null;
             endpointSettings.IsApproved = false;
-            bool success = configProvider.UpdateSettings(endpointSettings, log: true);
+            bool success = configProvider.UpdateSettings(endpointSettings, saveToDisk: true);
            
             if (success)
             {
@@ -926,7 +927,7 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.Main
             // notify EPM about settings loaded status
             try
             {
-                managerConnection.SettingsLoadedNotification(success, frontEndRequest: true);
+                managerConnection.SettingsLoadedNotification(success);
             }
             catch (Exception e)
             {
@@ -934,11 +935,11 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.Main
             }
 
             Tracer.Info("Clearing endpoint details", this);
-            endpointDetailsProvider.UpdateManagerFullAddress(string.Empty, log: true);
+            endpointDetailsProvider.UpdateManagerFullAddress(string.Empty, saveToDisk: true);
             Tracer.Info("Clearing manager address", this);
-            endpointDetailsProvider.UpdateAccessKey(string.Empty, log: true);
+            endpointDetailsProvider.UpdateAccessKey(string.Empty, saveToDisk: true);
             Tracer.Info("Cleared access key", this);
-            endpointDetailsProvider.UpdateAgentPassword(string.Empty, log: true);
+            endpointDetailsProvider.UpdateAgentPassword(string.Empty, saveToDisk: true);
             Tracer.Info("Cleared agent password", this);
         }
 

@@ -25,6 +25,8 @@ using Lannoto.Store.Contracts;
 
 namespace Lannoto.EndPointBackup.Plugins.Agent.Main
 {
+    using Constants = Lannoto.EndPointBackup.Common.Constants;
+
     /// <summary>
     /// Derives from MarshalByRefObject so the service host can call the plugin across an AppDomain
     /// boundary through a proxy instead of a copy.

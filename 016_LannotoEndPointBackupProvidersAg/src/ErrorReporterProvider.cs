@@ -1,4 +1,5 @@
 using Lannoto.EndPointBackup.Common;
+using JsonSettings = Lannoto.EndPointBackup.Common.JsonSettings;
 using Lannoto.EndPointBackup.Contracts.Data;
 using Lannoto.EndPointBackup.Contracts.Data.ErrorReporter;
 using Lannoto.EndPointBackup.Providers.Agent.Config;
@@ -21,6 +22,8 @@ using Lannoto.Common.Tracing.Sources;
 
 namespace Lannoto.EndPointBackup.Providers.Agent.ErrorReporter
 {
+    using Constants = Lannoto.EndPointBackup.Common.Constants;
+
     public class ErrorReporterProvider : BaseComponent
     {
         #region Private Fields

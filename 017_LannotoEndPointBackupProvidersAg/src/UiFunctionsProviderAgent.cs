@@ -16,7 +16,9 @@ namespace Lannoto.EndPointBackup.Providers.Agent.UIFunctions
     using Lannoto.EndPointBackup.Providers.Support;
     using Lannoto.WindowsAgent.Common;
     using Lannoto.WindowsAgent.Contracts.Data.Hardware;
-    using Lannoto.WindowsAgent.Contracts.Data.Hardware.FileSystem;
+    using static Lannoto.WindowsAgent.Contracts.Data.Hardware.FileSystem;
+    using Utilities = Lannoto.EndPointBackup.Common.Utilities;
+    using FileSystemType = Lannoto.WindowsAgent.Contracts.Data.Hardware.FileSystem.FileSystemType;
     using Lannoto.WindowsAgent.Contracts.Interfaces;
     using Lannoto.WindowsAgent.Contracts.Interfaces.Repository;
     using Lannoto.WindowsAgent.Factory;
@@ -540,6 +542,37 @@ namespace Lannoto.EndPointBackup.Providers.Agent.UIFunctions
             }
 
             return backupStore.GetVolumesAvailableForRestore(realmId, timeStamp, encryptionKey);
+        }
+
+        /// <summary>
+        /// The machines with backups at the location, one entry per machine name with all of its
+        /// realms; LatestVersion is the newest across them.
+        /// </summary>
+        public List<RestorableEndpointDetails> GetRestorableServers(LocationDetails locationDetails)
+        {
+            var backupStore = GetWindowsAgentProviderFactory().GetSblStoreProvider(new WindowsAgentLocation(locationDetails), this.log);
+            backupStore.Init(true, true, null);
+            var restorableEndpoints = new List<RestorableEndpointDetails>();
+            foreach (var storeRealmDetails in backupStore.GetServersAvailableForRestore())
+            {
+                var endpoint = restorableEndpoints.Find(e => e.EndpointName == storeRealmDetails.MachineName);
+                if (endpoint == null)
+                {
+                    endpoint = new RestorableEndpointDetails { EndpointName = storeRealmDetails.MachineName };
+                    restorableEndpoints.Add(endpoint);
+                }
+                if (endpoint.LatestVersion == null || endpoint.LatestVersion < storeRealmDetails.LatestVersion)
+                {
+                    endpoint.LatestVersion = storeRealmDetails.LatestVersion;
+                }
+                endpoint.RealmDetailsList.Add(new RestorableRealmDetails
+                {
+                    EntityDetails = storeRealmDetails.EntityDetails,
+                    IsEncrypted = storeRealmDetails.KeyCheckValue != 0,
+                    IsNewEncryptionKeyNeeded = storeRealmDetails.KeyCheckValue != 0
+                });
+            }
+            return restorableEndpoints;
         }
 
         /// <summary>

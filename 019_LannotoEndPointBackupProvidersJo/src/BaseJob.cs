@@ -4,7 +4,6 @@ using Lannoto.Common.JobScheduler;
 using Lannoto.Common.Tracing;
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.EndPointBackup.Common;
-using Lannoto.EndPointBackup.Common.Context;
 using Lannoto.EndPointBackup.Contracts.Data;
 using Lannoto.EndPointBackup.Contracts.Data.Api;
 using Lannoto.EndPointBackup.Contracts.Data.Overrides;
@@ -17,6 +16,8 @@ using Lannoto.Common.Utils.Archiving;
 
 namespace Lannoto.EndPointBackup.Providers.JobTypes
 {
+    using Constants = Lannoto.EndPointBackup.Common.Constants;
+
     /// <summary>
     /// Base for agent jobs that report progress. A heartbeat timer re-sends the latest progress
     /// while the job runs, and each job writes its own operation log keyed by JobId.

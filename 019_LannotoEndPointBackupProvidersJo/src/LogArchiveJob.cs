@@ -4,7 +4,6 @@ using Lannoto.Common.Tracing;
 using Lannoto.Common.Core;
 using Lannoto.Common.Utils.Archiving;
 using Lannoto.EndPointBackup.Common;
-using Lannoto.EndPointBackup.Common.Context;
 using Lannoto.EndPointBackup.Contracts.Data.Overrides;
 using System.IO;
 using System.Linq;

@@ -10,6 +10,8 @@ using System.Text;
 
 namespace Lannoto.EndPointBackup.JsonWebToken
 {
+    using Constants = Lannoto.EndPointBackup.Providers.Security.Constants;
+
     internal class TokenDecoder
     {
         private readonly EncryptionKey encryptionKey;

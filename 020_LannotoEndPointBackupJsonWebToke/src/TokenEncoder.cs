@@ -9,6 +9,8 @@ using System.Text;
 
 namespace Lannoto.EndPointBackup.JsonWebToken
 {
+    using Constants = Lannoto.EndPointBackup.Providers.Security.Constants;
+
     /// <summary>
     /// Builds tokens as AES-encrypted header and payload followed by an HMAC-SHA512 signature.
     /// </summary>

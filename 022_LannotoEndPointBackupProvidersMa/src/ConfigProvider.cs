@@ -9,7 +9,7 @@ using Lannoto.EndPointBackup.Contracts.Data;
 using Lannoto.EndPointBackup.Contracts.Data.Licensing;
 using Lannoto.EndPointBackup.Contracts.Exceptions;
 using Lannoto.EndPointBackup.Providers.Manager.Config.Interfaces;
-using Lannoto.PortalModels.CBLink;
+using EndPoint = Lannoto.PortalModels.CBLink.EndPoint;
 using System;
 using System.Collections.Generic;
 using System.Linq;

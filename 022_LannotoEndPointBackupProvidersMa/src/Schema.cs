@@ -68,7 +68,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "KCV",
                 FullName = TableName + ".KCV",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = false
             };
 
@@ -80,7 +80,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "Deleted",
                 FullName = TableName + ".Deleted",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = true,
             };
 
@@ -88,7 +88,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "LastFailedConfigBackupTime",
                 FullName = TableName + ".LastFailedConfigBackupTime",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = false,
             };
 
@@ -96,7 +96,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "LastFailedConfigBackupReason",
                 FullName = TableName + ".LastFailedConfigBackupReason",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = false,
             };
 
@@ -163,7 +163,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "KCV",
                 FullName = TableName + ".KCV",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = false
             };
 
@@ -186,14 +186,14 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "LastAccessPolicyExtended",
                 FullName = TableName + ".LastAccessPolicyExtended",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
             };
 
             public static FieldProperty Deleted = new FieldProperty {
                 Name = "Deleted",
                 FullName = TableName + ".Deleted",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = true,
             };
 
@@ -220,7 +220,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "RegenerateSasTokens",
                 FullName = TableName + ".RegenerateSasTokens",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = true,
             };
 
@@ -228,7 +228,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "LatestBackupTimestamp",
                 FullName = TableName + ".LatestBackupTimestamp",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = false,
             };
 
@@ -236,7 +236,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "IsLicensed",
                 FullName = TableName + ".IsLicensed",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = false,
             };
 
@@ -244,7 +244,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "LatestDisconnectTime",
                 FullName = TableName + ".LatestDisconnectTime",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = false,
             };
 
@@ -252,7 +252,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "IsDisabled",
                 FullName = TableName + ".IsDisabled",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = false,
             };
 
@@ -354,7 +354,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "BackupType",
                 FullName = TableName + ".BackupType",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = true,
             };
 
@@ -393,7 +393,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "BackupLimitTime",
                 FullName = TableName + ".BackupLimitTime",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = false,
             };
 
@@ -424,7 +424,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "BandwidthThrottle",
                 FullName = TableName + ".BandwidthThrottle",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = true,
             };
 
@@ -432,7 +432,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "BandwidthThrottleValue",
                 FullName = TableName + ".BandwidthThrottleValue",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = false,
             };
 
@@ -440,7 +440,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "RetentionPolicy",
                 FullName = TableName + ".RetentionPolicy",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = false,
             };
 
@@ -448,7 +448,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "RetentionPolicyValue",
                 FullName = TableName + ".RetentionPolicyValue",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = false,
             };
 
@@ -456,7 +456,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "WarnMissingDirectory",
                 FullName = TableName + ".WarnMissingDirectory",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = false
             };
 
@@ -464,7 +464,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "WarnSkippedSparseFiles",
                 FullName = TableName + ".WarnSkippedSparseFiles",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = false
             };
 
@@ -472,7 +472,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "WarnSkippedCompOrEnc",
                 FullName = TableName + ".WarnSkippedCompOrEnc",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = false
             };
 
@@ -480,7 +480,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "WarnOverdueBackup",
                 FullName = TableName + ".WarnOverdueBackup",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = false
             };
 
@@ -544,7 +544,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
                 Name = "Deleted",
                 FullName = TableName + ".Deleted",
                 PrimaryKey = false,
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = true,
             };
 

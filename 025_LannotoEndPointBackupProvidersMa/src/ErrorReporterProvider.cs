@@ -1,4 +1,5 @@
 using Lannoto.EndPointBackup.Contracts.Data;
+using Lannoto.Common.Tracing.Sources;
 using Lannoto.EndPointBackup.Providers.Manager.ErrorReporter.Helpers.FormUpload;
 using System;
 using System.Collections.Generic;
@@ -500,7 +501,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.ErrorReporter
                 }
 
                 //Backup locations
-                var backupLocations = configProvider.ListBackupLocations(backupLocationToken: null, azNameResolution: true, storageCapacity: false);
+                var backupLocations = configProvider.ListBackupLocations(entityId: null, withDeleted: false, includeConnectionStrings: false);
                 if (backupLocations != null)
                 {
                     Common.Utilities.SaveTextFile(Common.JsonSettings.LowercaseJsonSerializer.SerializeObject(backupLocations), IOPath.Combine(directory, "AzureBackupLocations.txt"));

@@ -1,4 +1,3 @@
-using Lannoto.Common.Database.Contract.Extensions;
 using Lannoto.Common.Database.Contract.Interface;
 using Lannoto.Common.Tracing;
 using Lannoto.Contracts.Data.Database;

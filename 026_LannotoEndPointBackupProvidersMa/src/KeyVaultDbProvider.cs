@@ -1,7 +1,7 @@
 using Lannoto.Common.Database.Contract.Interface;
 using Lannoto.Common.Database.SqliteManagement;
 using Lannoto.Common.Encryption;
-using Lannoto.Common.Tracing.Contract;
+using Lannoto.Common.Tracing.Sources;
 using Lannoto.Contracts.Data.Database;
 using Lannoto.EndPointBackup.Common;
 using Lannoto.EndPointBackup.Contracts.Data;
@@ -15,6 +15,8 @@ using System.Threading;
 
 namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault
 {
+    using Constants = Lannoto.EndPointBackup.Providers.Security.Constants;
+
     /// <summary>
     /// Process-wide access goes through GetInstance, and instanceLock guards the connection,
     /// database and keyVault fields. Row changes are not guarded by it; each public call opens its
@@ -23,7 +25,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault
     public class KeyVaultDbProvider : Lannoto.EndPointBackup.Common.BaseComponent, IDisposable
     {
         public string DatabasePath { get; set; }
-        internal Common.Database.Contract.Interface.IDatabase database;
+        internal Lannoto.Common.Database.Contract.Interface.IDatabase database;
 
         internal KeyVaultProvider keyVault;
         private ConnectionStringDetails connection;

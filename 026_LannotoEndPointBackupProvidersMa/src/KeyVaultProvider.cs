@@ -46,7 +46,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault
                 Name = "Key",
                 FullName = string.Concat(TableName, ".Key"),
                 PrimaryKey = true,
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
                 NotNull = true
             };
 
@@ -55,7 +55,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault
                 Name = "Data",
                 FullName = string.Concat(TableName, ".Data"),
                 PrimaryKey = false,
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
                 NotNull = false
             };
 
@@ -78,7 +78,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault
             {
                 Name = "EndPointId",
                 FullName = TableName + ".EndPointId",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
                 NotNull = true
             };
 
@@ -86,7 +86,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault
             {
                 Name = "RealmId",
                 FullName = TableName + ".RealmId",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
                 NotNull = true
             };
 
@@ -105,7 +105,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault
             {
                 Name = "BackupLocationId",
                 FullName = TableName + ".BackupLocationId",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
                 NotNull = true
             };
 
@@ -117,7 +117,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault
             {
                 Name = "RealmId",
                 FullName = TableName + ".RealmId",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
                 NotNull = true,
                 PrimaryKey = true
             };
@@ -127,7 +127,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault
                 Name = "CustomerId",
                 FullName = TableName + ".CustomerId",
                 PrimaryKey = false,
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
                 NotNull = true
             };
 
@@ -150,7 +150,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault
             {
                 Name = "KeyGroupId",
                 FullName = TableName + ".KeyGroupId",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
                 NotNull = true,
                 PrimaryKey = false
             };
@@ -160,7 +160,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault
                 Name = "RealmId",
                 FullName = TableName + ".RealmId",
                 PrimaryKey = false,
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
                 NotNull = true
             };
 
@@ -169,7 +169,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault
                 Name = "CustomerId",
                 FullName = TableName + ".CustomerId",
                 PrimaryKey = false,
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
                 NotNull = true
             };
 
@@ -188,7 +188,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault
             {
                 Name = nameof(KeyGroupId),
                 FullName = TableName + "." + nameof(KeyGroupId),
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
                 NotNull = true
             };
 
@@ -196,7 +196,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault
             {
                 Name = nameof(EncryptionKey),
                 FullName = TableName + "." + nameof(EncryptionKey),
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
                 NotNull = true
             };
 
@@ -207,7 +207,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault
             {
                 Name = nameof(KCV),
                 FullName = TableName + "." + nameof(KCV),
-                FieldType = DataType.Binary,
+                FieldType = DataType.Blob,
                 NotNull = true
             };
 

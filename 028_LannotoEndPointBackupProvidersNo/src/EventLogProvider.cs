@@ -5,6 +5,7 @@ using System.IO;
 using System;
 using Lannoto.EndPointBackup.Common;
 using Lannoto.Common.Tracing;
+using Lannoto.Common.Tracing.Sources;
 
 namespace Lannoto.EndPointBackup.Providers.Notifications
 {

@@ -2,7 +2,7 @@ namespace Lannoto.EndPointBackup.Providers.ResultStore
 {
     using System;
     using System.Data;
-    using Common.Database.Contract.Interface;
+    using Lannoto.Common.Database.Contract.Interface;
     using Interfaces;
 
     /// <summary>

@@ -27,7 +27,7 @@ namespace Lannoto.EndPointBackup.Providers.StorageHistory
                     Name = "Timestamp",
                     FullName = TableName + ".Timestamp",
                     PrimaryKey = true,
-                    FieldType = DataType.INT64,
+                    FieldType = DataType.Integer,
                     NotNull = true
                 };
 
@@ -40,7 +40,7 @@ namespace Lannoto.EndPointBackup.Providers.StorageHistory
                     Name = "LocationId",
                     FullName = TableName + ".LocationId",
                     PrimaryKey = false,
-                    FieldType = DataType.STRING,
+                    FieldType = DataType.Text,
                     NotNull = true
                 };
 
@@ -50,7 +50,7 @@ namespace Lannoto.EndPointBackup.Providers.StorageHistory
                     Name = "ActualSize",
                     FullName = TableName + ".ActualSize",
                     PrimaryKey = false,
-                    FieldType = DataType.INT64,
+                    FieldType = DataType.Integer,
                     NotNull = true
                 };
 
@@ -62,7 +62,7 @@ namespace Lannoto.EndPointBackup.Providers.StorageHistory
                 {
                     Name = "OriginalSize",
                     FullName = TableName + ".OriginalSize",
-                    FieldType = DataType.INT64, 
+                    FieldType = DataType.Integer, 
                     NotNull = true
                 };
 
@@ -92,7 +92,7 @@ namespace Lannoto.EndPointBackup.Providers.StorageHistory
                     Name = "LocationId",
                     FullName = TableName + ".LocationId",
                     PrimaryKey = true,
-                    FieldType = DataType.STRING,
+                    FieldType = DataType.Text,
                     NotNull = true
                 };
 
@@ -102,7 +102,7 @@ namespace Lannoto.EndPointBackup.Providers.StorageHistory
                     Name = "Description",
                     FullName = TableName + ".Description",
                     PrimaryKey = false,
-                    FieldType = DataType.STRING,
+                    FieldType = DataType.Text,
                     NotNull = true
                 };
 
@@ -114,7 +114,7 @@ namespace Lannoto.EndPointBackup.Providers.StorageHistory
                 {
                     Name = "Type",
                     FullName = TableName + ".Type",
-                    FieldType = DataType.INT64,
+                    FieldType = DataType.Integer,
                     NotNull = true
                 };
 

@@ -162,7 +162,8 @@ namespace Lannoto.EndPointBackup.Providers.Support
         public enum Tls12Support
         {
             Client = 1,
-            Server = 2
+            Server = 2,
+            Background = Client | Server
         }
 
         /// <summary>

@@ -1,7 +1,7 @@
 using Lannoto.Common.Encryption;
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.PhysicalBackup.Common;
-using Lannoto.PhysicalBackup.Common.Paths;
+using static Lannoto.PhysicalBackup.Common.Paths;
 using Lannoto.PhysicalBackup.Contracts.Data;
 using Lannoto.PhysicalBackup.Contracts.Data.Api;
 using Lannoto.PhysicalBackup.Contracts.Data.Cloud;
@@ -15,7 +15,7 @@ using Lannoto.WindowsAgent.Contracts;
 using Lannoto.WindowsAgent.Contracts.Data;
 using Lannoto.WindowsAgent.Contracts.Data.Controllers;
 using Lannoto.WindowsAgent.Contracts.Data.Hardware;
-using Lannoto.WindowsAgent.Contracts.Data.Hardware.FileSystem;
+using static Lannoto.WindowsAgent.Contracts.Data.Hardware.FileSystem;
 using Lannoto.WindowsAgent.Contracts.Exceptions;
 using Lannoto.WindowsAgent.Contracts.Interfaces;
 using Lannoto.WindowsAgent.Contracts.Interfaces.Repository;
@@ -30,8 +30,6 @@ using Lannoto.PhysicalBackup.Providers.CmcClient;
 using StartFromScratchEventHandler = System.EventHandler<Lannoto.PhysicalBackup.Contracts.Data.SfsEventArgs>;
 using Lannoto.PhysicalBackup.Resources.Strings;
 using Lannoto.Common.Error;
-using Lannoto.WindowsAgent.Providers.Common.Contracts.Data.Exceptions;
-using Lannoto.WindowsAgent.Contracts.Data.Exceptions.Bed;
 using System.IO;
 
 namespace Lannoto.PhysicalBackup.Controllers
@@ -113,7 +111,7 @@ namespace Lannoto.PhysicalBackup.Controllers
                 IsFirstBackup = systemSettings.IsFirstPrimaryBackup
             };
             IStore sblStore = providers.GetSblStoreProvider(backupLocation, log);
-            WindowsAgent.Factory.Providers.ControllerType controllerType = WindowsAgent.Factory.Providers.ControllerType.BackupController;
+            WindowsAgent.Factory.Providers.ControllerType controllerType = WindowsAgent.Factory.Providers.ControllerType.Backup;
             winAgentController = providers.GetController(jobId, controllerType, backupParameters, sblStore, log, cancellationToken);
 
             // The handler is removed again in FinaliseOperations, which runs even when Run throws.
@@ -140,8 +138,8 @@ namespace Lannoto.PhysicalBackup.Controllers
         {
             // Only Full and Incremental count as success; every other result, including the
             // default Failed, does not.
-            bool isSuccess = resultEntry.Result == ResultType.Full || resultEntry.Result == ResultType.Incremental;
-            UnavailableReason unavailableReason = UnavailableReason.None;
+            bool isSuccess = resultEntry.Result == ResultType.Success || resultEntry.Result == ResultType.SuccessWithWarnings;
+            UnavailableReason unavailableReason = UnavailableReason.Available;
 
             // Check if the any config was changed during backup
             ConfigProvider configInstance = ConfigProvider.GetInstance();
@@ -201,7 +199,7 @@ namespace Lannoto.PhysicalBackup.Controllers
             // recorded.
             if (LocationDetailsHelpers.IsChanged(backupLocationDetails, backupSettings.BackupLocationDetails))
             {
-                return UnavailableReason.LocationChanged;
+                return UnavailableReason.BackupLocationChanged;
             }
 
             // Once either the run's value or the current config has encryption on, this reason
@@ -210,10 +208,10 @@ namespace Lannoto.PhysicalBackup.Controllers
             currentEncryptPrimaryBackupsState |= backupSettings.EncryptPrimaryBackups;
             if (currentEncryptPrimaryBackupsState || (currentEncryptionKey != backupSettings.EncryptionKey))
             {
-                return UnavailableReason.EncryptionEnabled;
+                return UnavailableReason.EncrpytionKeyChanged;
             }
 
-            return UnavailableReason.None;
+            return UnavailableReason.Available;
         }
 
         private void FlagOldVersions()
@@ -364,7 +362,7 @@ namespace Lannoto.PhysicalBackup.Controllers
                     bool isVolumeFsTypeSupported = volume.FileSystemType == FileSystemType.NTFS ||
                         volume.FileSystemType == FileSystemType.ReFS;
                     bool isRemovableOrNetwork = null != volume.LogicalDrive &&
-                        volume.LogicalDrive.DriveTypeId != DriveTypes.FIXED;
+                        volume.LogicalDrive.DriveTypeId != WindowsAgent.Contracts.Data.Hardware.DriveTypes.LocalDisk;
 
                     if (!isVolumeFsTypeSupported)
                     {
@@ -386,7 +384,7 @@ namespace Lannoto.PhysicalBackup.Controllers
                     // The volume holding the backup location is excluded; the loop then stops, so
                     // volumes after it on the disk are not checked for spanning or drive type.
                     if (null != volume.LogicalDrive &&
-                        backupLocationDetailsConfig.LocationType == WindowsAgent.Contracts.Data.LocationType.Volume &&
+                        backupLocationDetailsConfig.LocationType == WindowsAgent.Contracts.Data.LocationType.Local &&
                         volume.LogicalDrive.VolumeSerialNumber == backupLocationDetailsConfig.VolumeId)
                     {
                         string fullVolumeName = volume.VolumeName;

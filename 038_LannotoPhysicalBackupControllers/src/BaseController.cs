@@ -1,11 +1,12 @@
 using Lannoto.Common.Error;
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.PhysicalBackup.Common;
-using Lannoto.PhysicalBackup.Common.Paths;
+using static Lannoto.PhysicalBackup.Common.Paths;
 using Lannoto.PhysicalBackup.Contracts.Data;
 using Lannoto.PhysicalBackup.Contracts.Data.Api;
 using Lannoto.PhysicalBackup.Contracts.Interfaces;
 using Lannoto.WindowsAgent.Common;
+using Lannoto.WindowsAgent.Contracts;
 using Lannoto.WindowsAgent.Factory;
 using Lannoto.WindowsAgent.Providers.Common.Contracts.Data;
 using System;
@@ -29,7 +30,7 @@ namespace Lannoto.PhysicalBackup.Controllers
         protected readonly CancellationToken cancellationToken;
         protected ResultEntry resultEntry;
 
-        private static TimeSpan heartbeatTimeout = Constants.ProgressHeartbeatTimeout;
+        private static TimeSpan heartbeatTimeout = Common.Constants.ProgressHeartbeatTimeout;
 
         protected delegate void ProgressEventHandler(object sender, JobProgress progress);
 
@@ -113,7 +114,7 @@ namespace Lannoto.PhysicalBackup.Controllers
 
         protected void SendCompleteProgress(bool isSuccess)
         {
-            JobStatus jobStatus = isSuccess ? JobStatus.Success : JobStatus.Failure;
+            JobStatus jobStatus = isSuccess ? JobStatus.Success : JobStatus.Failed;
 
             JobProgress progressToSend = CreateJobProgress(-1, "complete", "", jobStatus);
             OnProgressUpdate(progressToSend);
@@ -185,7 +186,7 @@ namespace Lannoto.PhysicalBackup.Controllers
             {
                 JobOperationType = jobOperationType,
                 Id = jobId.ToString(),
-                JobStatus = JobStatus.Ongoing,
+                JobStatus = JobStatus.InProgress,
                 Progress =
                 {
                     ShowMarquee = true,
@@ -196,7 +197,7 @@ namespace Lannoto.PhysicalBackup.Controllers
             return progressToSend;
         }
 
-        private JobProgress CreateJobProgress(int percentage, string jobCode, string message, JobStatus jobStatus = JobStatus.Ongoing, bool Abortable = true)
+        private JobProgress CreateJobProgress(int percentage, string jobCode, string message, JobStatus jobStatus = JobStatus.InProgress, bool Abortable = true)
         {
             JobProgress progress = new JobProgress()
             {
@@ -219,7 +220,7 @@ namespace Lannoto.PhysicalBackup.Controllers
 
         protected void ProgressUpdate(object sender, WindowsAgent.Contracts.Data.ProgressEventArgs args)
         {
-            JobProgress progress = CreateJobProgress(args.Percentage, args.JobCode, args.Message, JobStatus.Ongoing, args.Abortable);
+            JobProgress progress = CreateJobProgress(args.Percentage, args.JobCode, args.Message, JobStatus.InProgress, args.Abortable);
             OnProgressUpdate(progress);
         }
 

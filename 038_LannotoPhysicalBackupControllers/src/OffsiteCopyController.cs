@@ -11,7 +11,6 @@ using Lannoto.Common.Error;
 using Lannoto.PhysicalBackup.Providers.Config;
 using Lannoto.PhysicalBackup.Providers.Licensing;
 using Lannoto.PhysicalBackup.Contracts.Data;
-using Lannoto.PhysicalBackup.Contracts.Data.Configurations;
 using Lannoto.Common.Encryption;
 using Lannoto.WindowsAgent.Common;
 using Lannoto.WindowsAgent.Contracts;
@@ -200,8 +199,8 @@ namespace Lannoto.PhysicalBackup.Controllers
         {
             // PartialSuccess counts as success for the unavailability check, the first-backup flag
             // and the storage history entry.
-            bool success = resultEntry.Result == ResultType.Success || resultEntry.Result == ResultType.PartialSuccess;
-            UnavailableReason unavailableReason = UnavailableReason.None;
+            bool success = resultEntry.Result == ResultType.Success || resultEntry.Result == ResultType.SuccessWithWarnings;
+            UnavailableReason unavailableReason = UnavailableReason.Available;
             ConfigProvider configProvider = ConfigProvider.GetInstance();
             IConfigFile configFile = configProvider.GetCurrentConfig();
             BackupSettings backupSettings = configFile.GetBackupSettings();
@@ -214,7 +213,7 @@ namespace Lannoto.PhysicalBackup.Controllers
             }
 
             resultStore.Open();
-            resultStore.AddOffsiteEntry(resultEntry, isScheduled, JobOperationTypes.OffsiteCopy, OffsiteCopy.Completed,
+            resultStore.AddOffsiteEntry(resultEntry, isScheduled, JobOperationTypes.OffsiteCopy, OffsiteCopy.AOS,
                                         aosServerAddress, unavailableReason);
 
             // IsFirstSecondaryBackup is cleared only when the copy succeeded and both the
@@ -264,14 +263,14 @@ namespace Lannoto.PhysicalBackup.Controllers
             // recorded only as OffsiteDestinationChange.
             if (aosServerAddress != backupSettings.AosSettings.GetAosFullServerAddressAndUsername())
             {
-                return UnavailableReason.OffsiteDestinationChange;
+                return UnavailableReason.BackupLocationChanged;
             }
             if (currentEncryptionKey != backupSettings.EncryptionKey)
             {
-                return UnavailableReason.EncryptionChanged;
+                return UnavailableReason.EncrpytionKeyChanged;
             }
 
-            return UnavailableReason.None;
+            return UnavailableReason.Available;
         }
 
         /// <summary>

@@ -128,9 +128,9 @@ namespace Lannoto.PhysicalBackup.Controllers
 
             // A Hyper-V restore needs a host, its credentials and the VM name, memory and
             // location. Any other restore type writes to the drive location instead.
-            if (restoreDetails.RestoreType == RestoreType.ToHyperVIdentical)
+            if (restoreDetails.RestoreType == RestoreType.VirtualMachine)
             {
-                controllerType = WindowsAgent.Factory.Providers.ControllerType.OffsiteRestoreVm;
+                controllerType = WindowsAgent.Factory.Providers.ControllerType.OffsiteVmRestore;
 
                 HostDetails hostSettings = restoreDetails.HostDetails;
                 LoginCredentials hostCredentials = hostSettings.Credentials;
@@ -196,7 +196,7 @@ namespace Lannoto.PhysicalBackup.Controllers
             // Saved as an offsite entry keyed by the composed server address. If MainOperations
             // failed before building it, that address is null.
             resultStore.AddOffsiteEntry(resultEntry, false, JobOperationTypes.OffsiteRestore,
-                OffsiteCopy.Mirror, aosServerAddress, UnavailableReason.NotSaved);
+                OffsiteCopy.AOS, aosServerAddress, UnavailableReason.Available);
 
             // The controller is null if MainOperations failed before creating it. Detaching the
             // handler stops late progress events from reaching this finished job.

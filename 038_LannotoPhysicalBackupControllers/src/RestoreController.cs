@@ -107,10 +107,10 @@ namespace Lannoto.PhysicalBackup.Controllers
                 ExcludedVolumes = excludedVolumes
             };
 
-            var controllerType = WindowsAgent.Factory.Providers.ControllerType.Restore;
+            var controllerType = WindowsAgent.Factory.Providers.ControllerType.RestoreDisk;
             // Hyper-V restores build a new VM on the host. Other types restore to the drive
             // location, so RestoreDrives must be set for them.
-            if (restoreDetails.RestoreType == RestoreType.ToHyperVIdentical)
+            if (restoreDetails.RestoreType == RestoreType.VirtualMachine)
             {
                 controllerType = WindowsAgent.Factory.Providers.ControllerType.RestoreVm;
 
@@ -169,7 +169,7 @@ namespace Lannoto.PhysicalBackup.Controllers
             resultStore.Open();
             // The result is recorded against the backup location it was read from.
             resultStore.AddResultEntry(resultEntry, false, JobOperationTypes.Restore,
-                restoreDetails.BackupLocation, UnavailableReason.NotSaved);
+                restoreDetails.BackupLocation, UnavailableReason.Available);
 
             // Null when MainOperations failed early.
             if (winAgentController != null)

@@ -83,7 +83,7 @@ namespace Lannoto.PhysicalBackup.Controllers
             // The flagging step runs after deletion, so the result store matches what the store
             // actually removed.
             FlagOldVerions(versionsToDelete);
-            resultEntry.Result = ResultType.Sucessful;
+            resultEntry.Result = ResultType.Successful;
         }
 
         /// <summary>

@@ -16,7 +16,6 @@ using Lannoto.PhysicalBackup.Contracts.Data.Api;
 using Lannoto.PhysicalBackup.Contracts.Data.Cloud;
 using Lannoto.PhysicalBackup.Contracts.Data.Licensing;
 using Lannoto.PhysicalBackup.Contracts.Interfaces;
-using Lannoto.PhysicalBackup.Contracts.Interfaces.Cloud;
 using Lannoto.PhysicalBackup.Contracts.Interfaces.Security;
 using Lannoto.PhysicalBackup.Providers.CmcClient;
 using Lannoto.PhysicalBackup.Providers.CoreService;

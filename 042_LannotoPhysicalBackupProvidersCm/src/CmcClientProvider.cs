@@ -87,7 +87,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient
             this.SocketEvents = new SocketEvents(this.Logger, this.physicalServerSdkProvider);
             this.Infrastructure = new Infrastructure(this.Logger, this.physicalServerSdkProvider);
             this.Reporting = new Reporting(this.Logger, this.physicalServerSdkProvider);
-            this.Licensing = new Licensing(this.Logger, this.physicalServerSdkProvider);
+            this.Licensing = new Api.Licensing(this.Logger, this.physicalServerSdkProvider);
             this.Billing = new Billing(this.Logger, this.physicalServerSdkProvider);
         }
 
@@ -141,7 +141,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient
 
         public static bool IsRegistered()
         {
-            return LatestCmcConnectionStateUpdate.CmcConnectionStatus != CmcConnectionStatus.Unregistered;
+            return LatestCmcConnectionStateUpdate.CmcConnectionStatus != CmcConnectionStatus.NotRegistered;
         }
 
         public override void Init()

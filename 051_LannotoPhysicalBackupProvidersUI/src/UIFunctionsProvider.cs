@@ -11,7 +11,8 @@ using Lannoto.Common.JobScheduler;
 using Lannoto.Common.Tracing.Contexts;
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.PhysicalBackup.Common;
-using Lannoto.PhysicalBackup.Common.Paths;
+using Utilities = Lannoto.PhysicalBackup.Common.Utilities;
+using static Lannoto.PhysicalBackup.Common.Paths;
 using Lannoto.PhysicalBackup.Contracts.Data;
 using Lannoto.PhysicalBackup.Contracts.Data.Cloud;
 using Lannoto.PhysicalBackup.Contracts.Data.Licensing;
@@ -191,7 +192,7 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
                     ResultType.Success,
                     ResultType.Warning
                 };
-                return resultStore.GetOperationHistory(JobOperationTypes.OffsiteBackup, null, null, resultTypes, null, 1, 0).OperationHistoryList
+                return resultStore.GetOperationHistory(JobOperationTypes.OffsiteCopy, null, null, resultTypes, null, 1, 0).OperationHistoryList
                     .SingleOrDefault();
             }
             finally
@@ -386,7 +387,7 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
                 // reached through that store using the server details below.
                 var aosLocation = new WindowsAgentLocation(backupSettings.BackupLocationDetails);
                 var store = factory.GetSblStoreProvider(aosLocation, log);
-                store.Init(isReadOnly: false, isBackupOperation: true);
+                store.Init(false, true);
                 var server = new AosServerDetails
                 {
                     Username = backupSettings.AosSettings.AosLocationDetails.Username,
@@ -455,13 +456,13 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
 
                     // Only WrongKeys is passed on as is. Every other reason is recorded as
                     // NeverBackedUp.
-                    if (unavailableReason == UnavailableReason.WrongKeys)
+                    if (unavailableReason == UnavailableReason.EncrpytionKeyChanged)
                     {
-                        resultStore.SetBackupResultStartFromScratch(UnavailableReason.WrongKeys, keyCheckValue, newBackupSettings.BackupLocationDetails.GetCombinedFullPath(), realmId);
+                        resultStore.SetBackupResultStartFromScratch(UnavailableReason.EncrpytionKeyChanged, keyCheckValue, newBackupSettings.BackupLocationDetails.GetCombinedFullPath(), realmId);
                     }
                     else
                     {
-                        resultStore.SetBackupResultStartFromScratch(UnavailableReason.NeverBackedUp, keyCheckValue, newBackupSettings.BackupLocationDetails.GetCombinedFullPath(), realmId);
+                        resultStore.SetBackupResultStartFromScratch(UnavailableReason.BackupLocationChanged, keyCheckValue, newBackupSettings.BackupLocationDetails.GetCombinedFullPath(), realmId);
                     }
                 }
                 catch (Exception ex)
@@ -493,11 +494,11 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
                             }
                         }
 
-                        resultStore.SetAosResultStartFromScratch(UnavailableReason.NeverBackedUp, keyCheckValue, newBackupSettings.AosSettings.GetAosFullServerAddressAndUsername());
+                        resultStore.SetAosResultStartFromScratch(UnavailableReason.BackupLocationChanged, keyCheckValue, newBackupSettings.AosSettings.GetAosFullServerAddressAndUsername());
                     }
                     else
                     {
-                        resultStore.SetAosResultStartFromScratch(UnavailableReason.WrongKeys, keyCheckValue, newBackupSettings.AosSettings.GetAosFullServerAddressAndUsername());
+                        resultStore.SetAosResultStartFromScratch(UnavailableReason.EncrpytionKeyChanged, keyCheckValue, newBackupSettings.AosSettings.GetAosFullServerAddressAndUsername());
                     }
                 }
                 catch (Exception ex)
@@ -548,11 +549,11 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
                 if (isPrimary)
                 {
                     var realmId = GetCurrentRealmId(backupSettings);
-                    resultStore.SetBackupResultStartFromScratch(UnavailableReason.StartFromScratchDetected, keyCheckValue.ToString(), backupSettings.BackupLocationDetails.GetCombinedFullPath(), realmId);
+                    resultStore.SetBackupResultStartFromScratch(UnavailableReason.MissingRealmId, keyCheckValue.ToString(), backupSettings.BackupLocationDetails.GetCombinedFullPath(), realmId);
                 }
                 else
                 {
-                    resultStore.SetAosResultStartFromScratch(UnavailableReason.StartFromScratchDetected, keyCheckValue.ToString(), backupSettings.AosSettings.GetAosFullServerAddressAndUsername());
+                    resultStore.SetAosResultStartFromScratch(UnavailableReason.MissingRealmId, keyCheckValue.ToString(), backupSettings.AosSettings.GetAosFullServerAddressAndUsername());
                 }
             }
             catch (Exception e)
@@ -665,7 +666,7 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
                     var logicalDrive = partition.LogicalDrive;
                     // Only partitions with a drive letter and a file system other than NTFS are
                     // listed.
-                    if (logicalDrive != null && partition.FileSystemType != FileSystem.FileSystemType.Ntfs)
+                    if (logicalDrive != null && partition.FileSystemType != FileSystem.FileSystemType.NTFS)
                     {
                         var driveInfo = new Contracts.Data.DriveInfo
                         {
@@ -859,10 +860,10 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
             catch (Exception e)
             {
                 log.Warn("TestHyperVConnection failed with exception", e);
-                return Contracts.Data.ConnectionStatus.ConnectionStatus.UnableToConnect;
+                return Contracts.Data.ConnectionStatus.ConnectionStatus.Failed;
             }
 
-            return Contracts.Data.ConnectionStatus.ConnectionStatus.Ok;
+            return Contracts.Data.ConnectionStatus.ConnectionStatus.Success;
         }
 
         public BackupLocationAvailablityStatus VerifyNetworkBackupLocation(string uncPath, string domain, string username,
@@ -936,10 +937,10 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
                     // check if the volume is associated with a drive letter
                     if (logicalDrive != null)
                     {
-                        var isFixedDrive = logicalDrive.DriveTypeId == DriveTypes.LocaldiscLogical;
+                        var isFixedDrive = logicalDrive.DriveTypeId == WindowsAgent.Contracts.Data.Hardware.DriveTypes.LocalDisk;
                         var isNotSpanedVolume = !isSpannedVolume;
-                        var isNtfsOrRefs = partition.FileSystemType == FileSystem.FileSystemType.Ntfs ||
-                                           partition.FileSystemType == FileSystem.FileSystemType.Refs;
+                        var isNtfsOrRefs = partition.FileSystemType == FileSystem.FileSystemType.NTFS ||
+                                           partition.FileSystemType == FileSystem.FileSystemType.ReFS;
                         // Supported means a fixed local drive, not on a spanned disk, formatted
                         // NTFS or ReFS. Unsupported volumes are still listed, so the caller can
                         // show them.
@@ -997,7 +998,7 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
             var factory = GetWindowsAgentProviderFactory();
             var backupLocation = new WindowsAgentLocation(locationDetails);
             var store = factory.GetSblStoreProvider(backupLocation, log);
-            store.Init(isReadOnly: true, isBackupOperation: true);
+            store.Init(true, true);
 
             var backupSettings = ConfigProvider.GetInstance().GetCurrentConfig().GetBackupSettings();
             EncryptionKey encryptionKey = null;
@@ -1021,7 +1022,7 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
 
         public List<RestorableServerDetails> GetRestorableServers(LocationDetails locationDetails)
         {
-            if (locationDetails.LocationType == WindowsAgent.Contracts.Data.LocationType.Aos)
+            if (locationDetails.LocationType == WindowsAgent.Contracts.Data.LocationType.Server)
             {
                 return GetRestorableServersAos(locationDetails);
             }
@@ -1031,7 +1032,7 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
             var factory = GetWindowsAgentProviderFactory();
             var backupLocation = new WindowsAgentLocation(locationDetails);
             var store = factory.GetSblStoreProvider(backupLocation, log);
-            store.Init(isReadOnly: true, isBackupOperation: true);
+            store.Init(true, true);
             List<StoreRealmDetails> storeRealmDetailsList = store.GetServersAvailableForRestore();
 
             var restorableServerDetailsList = new List<RestorableServerDetails>();
@@ -1078,7 +1079,7 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
             var factory = GetWindowsAgentProviderFactory();
             var backupLocation = new WindowsAgentLocation(backupSettings.BackupLocationDetails);
             var store = factory.GetSblStoreProvider(backupLocation, log);
-            store.Init(isReadOnly: true, isBackupOperation: true);
+            store.Init(true, true);
             var server = new AosServerDetails
             {
                 DataPort = locationDetails.DataPort,
@@ -1128,7 +1129,7 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
             var backupLocation = new WindowsAgentLocation(backupSettings.BackupLocationDetails);
             var store = factory.GetSblStoreProvider(backupLocation, log);
 
-            store.Init(isReadOnly: true, isBackupOperation: true);
+            store.Init(true, true);
             var server = new AosServerDetails
             {
                 DataPort = locationDetails.DataPort,
@@ -1145,7 +1146,7 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
 
         public Dictionary<string, List<DateTime>> GetRestorableVersions(LocationDetails locationDetails, RestorableServerDetails restorableServerDetails)
         {
-            if (locationDetails.LocationType == WindowsAgent.Contracts.Data.LocationType.Aos)
+            if (locationDetails.LocationType == WindowsAgent.Contracts.Data.LocationType.Server)
             {
                 return GetRestorableVersionsAos(locationDetails, restorableServerDetails);
             }
@@ -1155,7 +1156,7 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
             var factory = GetWindowsAgentProviderFactory();
             var backupLocation = new WindowsAgentLocation(locationDetails);
             var store = factory.GetSblStoreProvider(backupLocation, log);
-            store.Init(isReadOnly: true, isBackupOperation: true);
+            store.Init(true, true);
             foreach (var restorableRealmDetails in restorableServerDetails.RealmDetailsList)
             {
                 var entityDetails = restorableRealmDetails.EntityDetails;
@@ -1184,7 +1185,7 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
             var store = factory.GetSblStoreProvider(backupLocation, log);
             // Unlike the other offsite lookups, the store here is opened writable and not as a
             // backup operation.
-            store.Init(isReadOnly: false, isBackupOperation: false);
+            store.Init(false, false);
             
             foreach (var restorableRealmDetails in restorableServerDetails.RealmDetailsList)
             {
@@ -1213,7 +1214,7 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
         /// </summary>
         public Dictionary<RestorableRealmDetails, List<DateTime>> GetRestorableVersionsAndRealmDetails(LocationDetails locationDetails, RestorableServerDetails restorableServerDetails)
         {
-            if (locationDetails.LocationType == WindowsAgent.Contracts.Data.LocationType.Aos)
+            if (locationDetails.LocationType == WindowsAgent.Contracts.Data.LocationType.Server)
             {
                 return GetRestorableVersionsAndRealmDetailsAos(locationDetails, restorableServerDetails);
             }
@@ -1223,7 +1224,7 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
             var factory = GetWindowsAgentProviderFactory();
             var backupLocation = new WindowsAgentLocation(locationDetails);
             var store = factory.GetSblStoreProvider(backupLocation, log);
-            store.Init(isReadOnly: true, isBackupOperation: true);
+            store.Init(true, true);
             foreach (var restorableRealmDetails in restorableServerDetails.RealmDetailsList)
             {
                 List<DateTime> dateTimeList = store.GetAllVersions(restorableRealmDetails.EntityDetails);
@@ -1249,7 +1250,7 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
             var factory = GetWindowsAgentProviderFactory();
             var backupLocation = new WindowsAgentLocation(locationDetails);
             var store = factory.GetSblStoreProvider(backupLocation, log);
-            store.Init(isReadOnly: true, isBackupOperation: true);
+            store.Init(true, true);
 
             foreach (var restorableRealmDetails in restorableServerDetails.RealmDetailsList)
             {
@@ -1339,7 +1340,7 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
                 Job restoreJob;
                 // Offsite locations need their own restore job type. All other location types use
                 // RestoreJob.
-                if (restoreDetails.BackupLocation.LocationType == WindowsAgent.Contracts.Data.LocationType.Aos)
+                if (restoreDetails.BackupLocation.LocationType == WindowsAgent.Contracts.Data.LocationType.Server)
                 {
                     restoreJob = new OffsiteRestoreJob(restoreDetails, updateProgressEvent);
                 }
@@ -1402,7 +1403,7 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
                 // Offsite keys are checked locally against the key check value in the entity JSON,
                 // without contacting the server. Primary keys are checked by the store against the
                 // realm, whose id is entityDetails.
-                if (locationDetails.LocationType == WindowsAgent.Contracts.Data.LocationType.Aos)
+                if (locationDetails.LocationType == WindowsAgent.Contracts.Data.LocationType.Server)
                 {
                     var restorableServerDetailsAos = Lannoto.Common.Utils.Serialization.JsonSerializerHelper.DeserializeFromString<RestorableServerDetailsAos>(entityDetails);
                     var knownKeyCheckValue = restorableServerDetailsAos.KeyCheckValue;
@@ -1414,7 +1415,7 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
                 var factory = GetWindowsAgentProviderFactory();
                 var backupLocation = new WindowsAgentLocation(locationDetails);
                 var store = factory.GetSblStoreProvider(backupLocation, log);
-                store.Init(isReadOnly: true, isBackupOperation: true);
+                store.Init(true, true);
                 return store.VerifyEncryptionKey(realmId, encryptionKey);
             }
         }
@@ -1439,12 +1440,12 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
                 }
 
                 AosHelpers.TestConnection(serverAddress, username, password, controlPort, dataPort, log);
-                return AosConnectionStatus.Success;
+                return AosConnectionStatus.Connected;
             }
             catch (MessageSecurityException ex)
             {
                 log.Error("Error in TestAosConnection. Invalid credentials.", ex);
-                return AosConnectionStatus.AuthenticationError;
+                return AosConnectionStatus.IncorrectCredentials;
             }
             catch (AosV7Exception ex)
             {
@@ -1452,16 +1453,16 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
                 // error counts as unable to connect and is not logged.
                 if (ex.Key == "ProductProtocolVersionMismatch")
                 {
-                    return AosConnectionStatus.ProductOrProtocolVersionMismatch;
+                    return AosConnectionStatus.Unsupported;
                 }
-                return AosConnectionStatus.UnableToConnect;
+                return AosConnectionStatus.NotConnected;
             }
             catch (Exception ex)
             {
                 log.Error("Error in TestAosConnection.", ex);
             }
 
-            return AosConnectionStatus.UnableToConnect;
+            return AosConnectionStatus.NotConnected;
         }
 
         public bool GenerateErrorReport(ErrorReportDetails errorReportDetails)
@@ -1561,7 +1562,7 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
             // Re-activating the key that is already active is a no-op.
             if (!string.IsNullOrEmpty(licenseInfo.LicenseKey) && licenseInfo.LicenseKey.Equals(signedLicense))
             {
-                return CannotUseLicenseKeyReason.NotApplicable;
+                return CannotUseLicenseKeyReason.None;
             }
 
             return LicensingProvider.GetInstance().ActivateKey(signedLicense, fromCMC);
@@ -1726,7 +1727,7 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
             var factory = GetWindowsAgentProviderFactory();
             var backupLocation = new WindowsAgentLocation(backupSettings.BackupLocationDetails);
             var store = factory.GetSblStoreProvider(backupLocation, log);
-            store.Init(isReadOnly: false, isBackupOperation: true);
+            store.Init(false, true);
 
             var realmId = Guid.Empty;
             try
@@ -1784,7 +1785,7 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
             var factory = GetWindowsAgentProviderFactory();
             var backupLocation = new WindowsAgentLocation(settings.BackupLocationDetails);
             var store = factory.GetSblStoreProvider(backupLocation, log);
-            store.Init(isReadOnly: false, isBackupOperation: true);
+            store.Init(false, true);
 
             EncryptionKey encryptionKey = null;
             if (settings.EncryptPrimaryBackups && !string.IsNullOrEmpty(settings.EncryptionKey))
@@ -1867,17 +1868,17 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
         {
             // This value is only meaningful when the method returns true; callers branch on it
             // only inside that case.
-            unavailableReason = UnavailableReason.NotAvailable;
+            unavailableReason = UnavailableReason.Available;
             if ((oldBackupSettings.EncryptPrimaryBackups != newBackupSettings.EncryptPrimaryBackups) ||
                 (oldBackupSettings.IsEncryptionKeyChanged(newBackupSettings)))
             {
-                unavailableReason = UnavailableReason.WrongKeys;
+                unavailableReason = UnavailableReason.EncrpytionKeyChanged;
                 return true;
             }
             
             if (BackupLocationChanged(oldBackupSettings.BackupLocationDetails, newBackupSettings.BackupLocationDetails))
             {
-                unavailableReason = UnavailableReason.NeverBackedUp;
+                unavailableReason = UnavailableReason.BackupLocationChanged;
                 return true;
             }
 
@@ -1920,7 +1921,7 @@ namespace Lannoto.PhysicalBackup.Providers.UIFunctions
             var factory = GetWindowsAgentProviderFactory();
             var backupLocation = new WindowsAgentLocation(backupSettings.BackupLocationDetails);
             var store = factory.GetSblStoreProvider(backupLocation, log);
-            store.Init(isReadOnly: false, isBackupOperation: true);
+            store.Init(false, true);
 
             // A key passed in by the caller takes precedence. One is only built here when primary
             // encryption is on, a key is configured and none was supplied; otherwise the realm is

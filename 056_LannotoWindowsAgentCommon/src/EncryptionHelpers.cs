@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using Lannoto.Common.Encryption;
 
 namespace Lannoto.WindowsAgent.Common
 {
@@ -8,6 +9,14 @@ namespace Lannoto.WindowsAgent.Common
     /// </summary>
     public static class EncryptionHelpers
     {
+        /// <summary>
+        /// The AES-256 key that a backup encryption password gives, with the agent's pepper.
+        /// </summary>
+        public static EncryptionKey CreateEncryptionKey(string password)
+        {
+            return EncryptionKey.Create(EncryptionAlgorithm.Aes256, password, Contracts.Constants.EncryptionPepper, Contracts.Constants.EncryptionPasswordIterations);
+        }
+
         /// <summary>
         /// MD5 of the UTF-8 text as 32 lowercase hex digits; only compared, never used for security.
         /// </summary>

@@ -31,5 +31,10 @@ namespace Lannoto.PortalModels.CBLink.EndPoint
 		/// reassigned.
 		/// </summary>
 		LANNOTO_FREE       = 2,
+		Unknown = LANNOTO_ENDPOINTBACKUP_UNKNOWN,
+		KeyEditionNas = 3,
+		KeyEditionAdvanced = 4,
+		Free = LANNOTO_FREE,
+		Trial = 5
 	}
 }

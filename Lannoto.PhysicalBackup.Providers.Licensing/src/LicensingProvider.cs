@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.PhysicalBackup.Common;
+using Lannoto.PhysicalBackup.Contracts.Data;
 using Lannoto.PhysicalBackup.Contracts.Data.Licensing;
 using Lannoto.PhysicalBackup.Contracts.Data.Overrides;
 using Lannoto.PhysicalBackup.Contracts.Data.Updates;
@@ -63,6 +64,17 @@ namespace Lannoto.PhysicalBackup.Providers.Licensing
             return license != null && !string.IsNullOrEmpty(license.LicenseKey)
                    && license.Edition != KeyEditions.LANNOTO_PHYSICALBACKUP_UNKNOWN && license.Edition != KeyEditions.Expired
                    && (!license.ExpiresOn.HasValue || license.ExpiresOn.Value.Date >= DateTime.UtcNow.Date);
+        }
+
+        /// <summary>
+        /// The free edition backs up and restores locally only: offsite operations are not open
+        /// to it.
+        /// </summary>
+        public bool IsLimitedByFreeware(JobOperationTypes jobOperationType)
+        {
+            var license = ConfigProvider.GetInstance().GetCurrentConfig().GetLicenseInformation();
+            return license?.Edition == KeyEditions.Free
+                   && (jobOperationType == JobOperationTypes.OffsiteCopy || jobOperationType == JobOperationTypes.OffsiteRestore);
         }
 
         /// <summary>

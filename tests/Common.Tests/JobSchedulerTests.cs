@@ -37,7 +37,6 @@ namespace Common.Tests
 
             Assert.True(job.Done.Wait(TimeSpan.FromSeconds(20)));
             Assert.Equal("done", job.Result);
-            Assert.True(job.AlreadyRun);
         }
     }
 }

@@ -37,3 +37,26 @@ namespace PhysicalBackup.Tests
         }
     }
 }
+
+namespace PhysicalBackup.Tests
+{
+    using System.Collections.Generic;
+    using Lannoto.PhysicalBackup.Contracts.Data;
+    using Lannoto.PhysicalBackup.Providers.CmcClient.Mappers;
+    using Lannoto.WindowsAgent.Providers.Common.Contracts.Data;
+    using WelleRix.Contracts.Dto.Enums.Common;
+
+    public class CmcMapperTests
+    {
+        [Fact]
+        public void ResultsAndErrorOperationsMapToThePortalsValues()
+        {
+            Assert.Equal(OperationResult.Success, ResultType.SuccessWithWarnings.ToOperationResult());
+            Assert.Equal(OperationResult.Failed, ResultType.Failed.ToOperationResult());
+
+            var operations = new List<ErrorMessageOperationType> { ErrorMessageOperationType.BackupError, ErrorMessageOperationType.OffsiteCopyError };
+            Assert.Equal(JobOperationTypes.Backup | JobOperationTypes.OffsiteCopy, operations.ToJobOperationType());
+            Assert.Equal(JobOperationTypes.All, ((List<ErrorMessageOperationType>)null).ToJobOperationType());
+        }
+    }
+}

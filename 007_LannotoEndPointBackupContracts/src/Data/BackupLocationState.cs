@@ -16,7 +16,11 @@ namespace Lannoto.EndPointBackup.Contracts.Data
 		/// <summary>
 		/// The location has been deleted or replaced by a new one in the global database.
 		/// </summary>
-		DoesNotExist = 2
+		DoesNotExist = 2,
+		Alive = Exists,
+		Deleted = ExistsDeleted,
+		New = DoesNotExist,
+		RemainedOnSameContainer = Exists
 	}
 
 	/// <summary>
@@ -27,7 +31,8 @@ namespace Lannoto.EndPointBackup.Contracts.Data
 		NotSet = 0,
 		Assigning = 1,
 		Assigned = 2,
-		FailedToAssign = 3
+		FailedToAssign = 3,
+		Unknown = NotSet
 	}
 
 	/// <summary>

@@ -9,5 +9,12 @@ namespace Lannoto.EndPointBackup.Contracts.Data
 		Disabled		= 1
 		,AccessPolicyNotRemoved	= 2
 		,AccessPolicyNotCreated = 3
+		,Unknown = Enabled
+		,NotDisabled = Enabled
+		,DisabledByCmc = 4
+		,DisabledByCustomer = 5
+		,DisabledByByEndpointManager = 6
+		,DeletionRequested = 7
+		,AccessPolicyExpired = 8
 	}
 }

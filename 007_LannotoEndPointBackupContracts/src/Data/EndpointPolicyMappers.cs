@@ -1,6 +1,4 @@
 using Lannoto.EndPointBackup.Contracts.Interfaces;
-using Lannoto.EndPointBackup.Contracts.Interfaces.Settings;
-using Lannoto.EndPointBackup.Contracts.Interfaces.Subscriptions;
 
 namespace Lannoto.EndPointBackup.Contracts.Data
 {

@@ -11,6 +11,7 @@ namespace Lannoto.EndPointBackup.Contracts.Data
 
 		InvalidAccessKey = 2,
 
-		ConnectionFailed = 3
+		ConnectionFailed = 3,
+		ConnTimeout = 4
 	}
 }

@@ -6,6 +6,7 @@ namespace Lannoto.EndPointBackup.Contracts.Data
 	public enum FailedConfigBackupReason
 	{
 		Unknown,
-		StorageException
+		StorageException,
+		TooLarge
 	}
 }

@@ -13,6 +13,15 @@ namespace Lannoto.EndPointBackup.Contracts.Data
 
 		AuthenticationError,
 
-		AccessKeyExpired
+		AccessKeyExpired,
+		IncorrectPrivateKey,
+		InvalidCredentials,
+		Unknown = GeneralError,
+		None = Success,
+		KeyRejected = AccessKeyInvalid,
+		WRONG_USERNAME_OR_PASSWORD = AuthenticationError,
+		NotRegistered,
+		InvalidAccessKey = AccessKeyInvalid,
+		ExpiredAccessKey = AccessKeyExpired
 	}
 }

@@ -24,5 +24,7 @@ namespace Lannoto.EndPointBackup.Contracts.Data
         /// Any new type must take the next power of two, which is 512.
         /// </summary>
         SubscriptionJob = 256,
+        Verify = 512,
+        backup = Backup
     }
 }

@@ -1,7 +1,6 @@
 using Lannoto.EndPointBackup.Contracts.Data;
 using Lannoto.WindowsAgent.Providers.Common.Contracts.Data;
 using Lannoto.Store.Contracts;
-using Lannoto.WindowsAgent.Contracts.Data.EPM;
 using System;
 using System.Collections.Generic;
 

@@ -1,5 +1,4 @@
 using Lannoto.Common.Tracing.Formatters;
-using Lannoto.EndPointBackup.Contracts.Interfaces.Data;
 using System;
 using System.Collections.Generic;
 

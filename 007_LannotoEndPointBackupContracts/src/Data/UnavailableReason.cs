@@ -11,5 +11,11 @@ namespace Lannoto.EndPointBackup.Contracts.Data
         MissingRealmId,
         EncryptionKeyChanged,
         BackupLocationChanged,
+        None = Available,
+        NONE = Available,
+        RealmMismatch = MissingRealmId,
+        NewPoliciyEncryptionKeyAssigned = EncryptionKeyChanged,
+        NewDestinationLocation = BackupLocationChanged,
+        NO_AOS = Available
     }
 }

@@ -4,17 +4,12 @@ namespace Lannoto.EndPointBackup.Contracts.Interfaces
    using System.Collections.Generic;
    using System.ServiceModel;
    using WelleRix.Contracts.Dto.Enums.Common;
-   using Api.Configuration;
-   using Api.Restore;
-   using Common.ErrorManagement;
    using Data;
    using Data.Api.Configuration;
    using Data.Api.Restore;
    using Data.Cloud;
-   using Data.Enums.LocationManagement;
    using Data.LocationManagement;
-   using Data.Reports;
-   using Data.Responses;
+   using Data.Licensing;
    using Data.Results;
    using WindowsAgent.Contracts.Data;
 

@@ -1,6 +1,5 @@
 namespace Lannoto.EndPointBackup.Contracts.Interfaces
 {
-   using Api.Epm;
    using Data;
    using Data.Api.Epm;
    using Data.Manager;

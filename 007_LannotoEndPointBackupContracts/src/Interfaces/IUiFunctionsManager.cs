@@ -21,7 +21,7 @@ namespace Lannoto.EndPointBackup.Contracts.Interfaces
     /// binding keep one service instance per client channel, while bindings without sessions still
     /// work.
     /// </summary>
-    [ServiceContract(SessionMode = SessionMode.Preferred)]
+    [ServiceContract(SessionMode = SessionMode.Allowed)]
     public interface IUiFunctionsManager
     {
         /// <summary>

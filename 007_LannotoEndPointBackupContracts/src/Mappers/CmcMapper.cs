@@ -1,10 +1,8 @@
-using WelleRix.Contracts.Dto.Activity.Cmc;
 using WelleRix.Contracts.Dto.Enums.Common;
 using WelleRix.Contracts.Dto.EndpointApi;
 using WelleRix.Contracts.Dto.EndpointSdk;
 using WelleRix.Contracts.Dto.EndpointSdk.InstructionDetails;
 using Lannoto.Common.Tracing;
-using Lannoto.EndPointBackup.Contracts.Api;
 using Lannoto.EndPointBackup.Contracts.Data;
 using Lannoto.EndPointBackup.Contracts.Data.Cloud;
 using Lannoto.Store.Contracts;
@@ -16,6 +14,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using LocationType = Lannoto.WindowsAgent.Contracts.Data.LocationType;
+using BackupLocationType = WelleRix.Contracts.Dto.Enums.Common.BackupLocationType;
 using LocationDetails = WelleRix.Contracts.Dto.EndpointApi.LocationDetails;
 using SkippedFileInfo = Lannoto.WindowsAgent.Contracts.Interfaces.SkippedFileInfo;
 using SkippedFileReason = WelleRix.Contracts.Dto.Enums.SkippedFileReason;

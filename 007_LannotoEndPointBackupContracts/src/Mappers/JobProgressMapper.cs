@@ -1,4 +1,3 @@
-using WelleRix.Contracts.Dto.Activity.Cmc;
 using WelleRix.Contracts.Dto.Activity.Endpoint;
 using Lannoto.EndPointBackup.Contracts.Data;
 using Lannoto.EndPointBackup.Contracts.Mappers;

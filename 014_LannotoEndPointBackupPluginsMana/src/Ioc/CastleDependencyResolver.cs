@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.Http.Dependencies;
+using IDependencyResolver = System.Web.Http.Dependencies.IDependencyResolver;
 
 namespace Lannoto.EndPointBackup.Plugins.Manager.Ioc
 {

@@ -82,7 +82,7 @@ namespace Lannoto.EndPointBackup.Providers.Agent.UIFunctions.JobTypes
 
 			var fullEndpointSettings = new FullEndpointSettings()
 			{
-				EndpointSettings = config,
+				EndpointSettings = (EndpointSettings)config,
 				Tokens = endpointDetails.SasTokens
 			};
 			// The dummy controller is used only in concurrent agent mode without the shadow copy

@@ -94,7 +94,7 @@ namespace Lannoto.EndPointBackup.Providers.CmcClient.Api
                     // The settings are cached right after a successful register, before the key
                     // and time zone steps. If a later step fails, the cached settings still hold
                     // the client id and password, even though null is returned.
-                    if (registerResult.Outcome == Cloud.Sdk.Contracts.Enums.Results.Outcome.Success)
+                    if (registerResult.Outcome == WelleRix.Sdk.Contracts.Enums.Results.Outcome.Success)
                     {
                         cmcSettings.AgentPassword = password;
                         cmcSettings.ClientId = registerResult.Data;
@@ -187,7 +187,7 @@ namespace Lannoto.EndPointBackup.Providers.CmcClient.Api
                 });
                 LogCMCResult(result);
 
-                if (result.Outcome == Cloud.Sdk.Contracts.Enums.Results.Outcome.Success)
+                if (result.Outcome == WelleRix.Sdk.Contracts.Enums.Results.Outcome.Success)
                 {
                     // The key pair is saved only after the service has accepted the public key. A
                     // rejected key is never cached, so a retry makes a new pair.
@@ -223,7 +223,7 @@ namespace Lannoto.EndPointBackup.Providers.CmcClient.Api
                 });
                 LogCMCResult(result);
 
-                if (result.Outcome == Cloud.Sdk.Contracts.Enums.Results.Outcome.Success)
+                if (result.Outcome == WelleRix.Sdk.Contracts.Enums.Results.Outcome.Success)
                 {
                     success = true;
                 }

@@ -38,7 +38,7 @@ namespace Lannoto.EndPointBackup.Providers.CmcClient.Api
             return InvokeSDKCall(() =>
             {
                 return endpointSdkProvider.Billing.UpdateSubscriptionUsage(endpointManagerSubscriptionUsageStatistics);
-            }).Outcome == Cloud.Sdk.Contracts.Enums.Results.Outcome.Success;
+            }).Outcome == WelleRix.Sdk.Contracts.Enums.Results.Outcome.Success;
         }
 
         /// <summary>
@@ -53,7 +53,7 @@ namespace Lannoto.EndPointBackup.Providers.CmcClient.Api
             // The endpoint list is used only to drop history of endpoints that no longer exist.
             // With null, no filtering is done.
             List<Contracts.Data.EndpointInfo> existingEndpoints =
-                Manager.Config.ConfigProvider.GetInstance().ListEndpoints(log_result: false);
+                Manager.Config.ConfigProvider.GetInstance().ListEndpoints();
 
             if (existingEndpoints == null)
             {

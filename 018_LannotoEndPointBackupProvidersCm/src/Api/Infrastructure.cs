@@ -14,7 +14,6 @@ using WelleRix.Sdk.Contracts.Data.Results;
 using static System.TimeZoneInfo;
 using Lannoto.EndPointBackup.Contracts.Data.Cloud;
 using System.Configuration;
-using Lannoto.EndPointBackup.Contracts.Utilities.Enums;
 using WelleRix.Contracts.Dto.Enums.Common;
 
 namespace Lannoto.EndPointBackup.Providers.CmcClient.Api

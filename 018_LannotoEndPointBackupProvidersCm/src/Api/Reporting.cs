@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using WelleRix.Sdk.Contracts.Enums.Results;
 using Lannoto.EndPointBackup.Contracts.Mappers;
 using Lannoto.Common.Tracing.Sources;
-using Lannoto.EndPointBackup.Contracts.Utilities.Enums;
 using Lannoto.EndPointBackup.Contracts.Data;
 using WelleRix.Sdk.Contracts.Data.Results;
 
@@ -59,7 +58,7 @@ namespace Lannoto.EndPointBackup.Providers.CmcClient.Api
             List<WelleRix.Contracts.Dto.EndpointApi.EndpointManagerOperationHistory> operationHistoryList =
                 CmcMapper.ToEndpointManagerOperationHistoryList(unsyncedResults, clientId);
 
-            Cloud.Sdk.Contracts.Data.Results.CloudReturnResult result = InvokeSDKCall(() =>
+            WelleRix.Sdk.Contracts.Data.Results.CloudReturnResult result = InvokeSDKCall(() =>
             {
                 return endpointSdkProvider.Reporting.SendOperationHistory(operationHistoryList);
             });

@@ -126,7 +126,7 @@ namespace Lannoto.EndPointBackup.Providers.CmcClient.Common
                     };
                     CloudReturnResult authenticateResponseResult = this.endpointSdkProvider.Authentication.Authenticate(CredentialsBrief);
                     LogCMCResult(authenticateResponseResult);
-                    if (authenticateResponseResult.Outcome == Cloud.Sdk.Contracts.Enums.Results.Outcome.Success)
+                    if (authenticateResponseResult.Outcome == WelleRix.Sdk.Contracts.Enums.Results.Outcome.Success)
                     {
                         logger.Info($"Authenticate successful", this);
                         lock (CmcClientProvider.AuthenticatedLock)
@@ -162,7 +162,7 @@ namespace Lannoto.EndPointBackup.Providers.CmcClient.Common
                 // inlining can change which name appears.
                 string callingMethodName = new StackTrace().GetFrame(1).GetMethod().Name;
                 logger.Info($"{callingMethodName}, Result {cloudReturnResult.Outcome}", this);
-                if (cloudReturnResult.Outcome != Cloud.Sdk.Contracts.Enums.Results.Outcome.Success)
+                if (cloudReturnResult.Outcome != WelleRix.Sdk.Contracts.Enums.Results.Outcome.Success)
                 {
                     // ErrorDetails may be null on a failure; the resulting exception is caught and
                     // logged as a warning.
@@ -182,7 +182,7 @@ namespace Lannoto.EndPointBackup.Providers.CmcClient.Common
             {
                 string callingMethodName = new StackTrace().GetFrame(1).GetMethod().Name;
                 logger.Info($"{callingMethodName}, Result {cloudReturnResult.Outcome}", this);
-                if (cloudReturnResult.Outcome != Cloud.Sdk.Contracts.Enums.Results.Outcome.Success)
+                if (cloudReturnResult.Outcome != WelleRix.Sdk.Contracts.Enums.Results.Outcome.Success)
                 {
                     logger.Info("Error code: " + cloudReturnResult.ErrorDetails.ErrorCode, this);
                     logger.Info("Error message: " + cloudReturnResult.ErrorDetails.Message, this);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Configuration;
 
 using Lannoto.EndPointBackup.Common;
 using WelleRix.Sdk.Contracts.Data.Settings;
@@ -42,5 +43,14 @@ namespace Lannoto.EndPointBackup.Providers.CmcClient.Helpers
                 return new List<string> { "lannoto.com" }; 
             }
         }
+
+        // Asked for by the console SDK: the platform's address and keys come from the service's settings.
+        public CmcApiKeys CmcApiKeys => new CmcApiKeys(ConfigurationManager.AppSettings["CmcPlatformApiKey"] ?? "", ConfigurationManager.AppSettings["CmcProductApiKey"] ?? "");
+
+        public string PlatformApiUrl => ConfigurationManager.AppSettings["CmcPlatformApiUrl"] ?? "https://platform.lannoto.example";
+
+        public bool EnableMachineEncryption => true;
+
+        public int? SignalerPortOverride => null;
     }
 }

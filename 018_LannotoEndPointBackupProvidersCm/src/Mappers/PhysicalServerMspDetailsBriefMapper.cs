@@ -1,7 +1,6 @@
 using WelleRix.Sdk.Contracts.Data.Results;
 using WelleRix.Contracts.Dto.Api;
 using WelleRix.Contracts.Dto.EndpointApi;
-using WelleRix.Contracts.Dto.Enums.Api;
 using WelleRix.Contracts.Dto.Enums.Common;
 using WelleRix.Sdk.Contracts.Enums.Results;
 using Lannoto.EndPointBackup.Contracts.Data.Cloud;

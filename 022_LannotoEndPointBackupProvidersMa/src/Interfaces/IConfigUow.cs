@@ -88,7 +88,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config.Interfaces
 
         void UpdateAgentPasswordHashData(string agentId, string passwordHashData);
 
-        void UpdateCmcSettings(CmcSettings cmcSettings, EncryptionKey encryptionKey);
+        void UpdateCmcSettings(CmcSettings cmcSettings, EncryptionKey encryptionKey = null);
 
         void UpdateEndpointPolicyAndRealm(string endpointId, string policyId, Guid realmId);
 
@@ -124,7 +124,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config.Interfaces
 
         void UpdateDatabaseVersion(ConfigDbVersions configDbVersion);
 
-        void UpdateMyMspId(string customerEntityId, EncryptionKey encryptionKey);
+        void UpdateMyMspId(string customerEntityId, EncryptionKey encryptionKey = null);
 
         void UpdateEndpointGroupLabel(string endpointId, string entityId, GroupLabel groupLabel);
 
@@ -132,7 +132,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config.Interfaces
 
         void UpdateEndpointLastBackupTimestamp(string endpointId, DateTime backupVersionTimestamp);
 
-        void UpdateLicenseInformation(LicenseInformation licenseInformation, EncryptionKey encryptionKey);
+        void UpdateLicenseInformation(LicenseInformation licenseInformation, EncryptionKey encryptionKey = null);
 
         bool IsAnyEndpointBackupStale();
 
@@ -167,7 +167,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config.Interfaces
 
         string GetDefaultPolicyId(string entityId);
 
-        string GetMyMspId(EncryptionKey encryptionKey);
+        string GetMyMspId(EncryptionKey encryptionKey = null);
 
         /// <summary>
         /// Although this method writes the policy, it returns a string to the caller.
@@ -188,13 +188,13 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config.Interfaces
 
         EndpointInfo GetEndpointInfo(string endpointId, bool includeDeleted);
 
-        CmcSettings GetCmcSettings(EncryptionKey encryptionKey);
+        CmcSettings GetCmcSettings(EncryptionKey encryptionKey = null);
 
         EndpointInfo GetRestorableEndpointInfo(string endpointId);
 
         EndpointPolicy GetPolicy(string entityId, string policyId);
 
-        LicenseInformation GetLicenseInformation(EncryptionKey encryptionKey);
+        LicenseInformation GetLicenseInformation(EncryptionKey encryptionKey = null);
 
         EncryptionKey GetCustomerEncryptionKey(string entityId);
 
@@ -222,7 +222,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config.Interfaces
         /// <summary>
         /// policyId and backupLocationId are optional filters that default to null.
         /// </summary>
-        List<EndpointPolicy> ListPolicies(string entityId, EncryptionKey encryptionKey, string policyId = null, string backupLocationId = null);
+        List<EndpointPolicy> ListPolicies(string entityId, EncryptionKey encryptionKey = null, string policyId = null, string backupLocationId = null);
 
         List<AzureBackupLocation> ListBackupLocations(string entityId, EncryptionKey encryptionKey, bool withDeleted);
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics.CodeAnalysis;
 using Lannoto.Common.Database.Builder.Extensions;
+using Lannoto.Common.Database.Contract;
 using Lannoto.Common.Database.Contract.Enums;
 using Lannoto.Common.Database.Contract.Interface;
 using Lannoto.Common.Encryption;
@@ -22,6 +23,8 @@ using System.Threading;
 
 namespace Lannoto.EndPointBackup.Providers.Manager.Config.Repositories
 {
+    using Constants = Lannoto.EndPointBackup.Providers.Security.Constants;
+
     [SuppressMessage("ReSharper", "InconsistentlySynchronizedField")]
     [SuppressMessage("ReSharper", "ArgumentsStyleLiteral")]
 
@@ -103,7 +106,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config.Repositories
                 {
                     // Any caller that still holds this key instance after this point holds a
                     // disposed object.
-                    customerEncryptionKeyCache[entityId].Dispose();
+                    ((IDisposable)customerEncryptionKeyCache[entityId]).Dispose();
                     customerEncryptionKeyCache.Remove(entityId);
                 }
             }

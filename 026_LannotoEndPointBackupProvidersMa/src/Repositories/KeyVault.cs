@@ -108,7 +108,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault.Repositories
         /// Only the first matching row is used. A realm with no row gives (null, null), so both
         /// values must be checked before use.
         /// </summary>
-        public (string customerId, string backupLocationId) GetRealmBackupLocationInfo(Guid realmId)
+        public (string backuplocationId, string customerId) GetRealmBackupLocationInfo(Guid realmId)
         {
             using (var command = context.CreateCommand())
             {
@@ -128,7 +128,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault.Repositories
                         var customerId = dataReader.ParseDataRowMember<string>(KeyVaultSchema.BackupLocationRealms.CustomerId.Name);
                         var backupLocationId = dataReader.ParseDataRowMember<string>(KeyVaultSchema.BackupLocationRealms.BackupLocationId.Name);
 
-                        return (customerId, backupLocationId);
+                        return (backupLocationId, customerId);
                     }
 
                     return (null, null);

@@ -17,6 +17,11 @@ namespace Lannoto.PhysicalBackup.Contracts.Data
         OffsiteCopy = 32,
         OffsiteRestore = 64,
         WeeklyReport = 128,
-        SubscriptionJob = 256
+        SubscriptionJob = 256,
+        SetJobScripts = 512,
+        ValidationScript = 1024,
+        NodeDiscovery = 2048,
+        FetchChainSizeEstimations = 4096,
+        All = ~None
     }
 }

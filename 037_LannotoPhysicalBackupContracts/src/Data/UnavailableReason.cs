@@ -10,6 +10,7 @@ namespace Lannoto.PhysicalBackup.Contracts.Data
         MissingRealmId,
         EncrpytionKeyChanged,
         BackupLocationChanged,
+        TimedOut = 5,
         // Names the result store uses for the same reasons.
         NotUnavailable = Available,
         NoReason = Available,

@@ -50,18 +50,18 @@ namespace Lannoto.PhysicalBackup.Controllers
             // Counts as configured only when backup settings exist and a destination type has been
             // chosen.
             bool isConfigured = backupSettings != null &&
-               backupSettings.BackupLocationDetails.LocationType != Contracts.Data.Destination.BackupDestinationTypes.Undefined;
+               backupSettings.BackupLocationDetails.LocationType != WindowsAgent.Contracts.Data.LocationType.Unknown;
 
             var licenseInfo = agentService.RetrieveLicenseInformation().Data;
 
             // Page size 1 and index 0 fetch just the newest entry; only whether any exists matters
             // here.
-            var b2bHistory = agentService.GetHistory(1, 0, Contracts.Data.JobOperationTypes.BackupToDisk)
+            var b2bHistory = agentService.GetHistory(1, 0, Contracts.Data.JobOperationTypes.Backup)
                 .Data;
 
-            var offsiteHistory = agentService.GetHistory(1, 0, Contracts.Data.JobOperationTypes.RestoreFromOffsite)
+            var offsiteHistory = agentService.GetHistory(1, 0, Contracts.Data.JobOperationTypes.OffsiteRestore)
                 .Data;
-            var localHistory = agentService.GetHistory(1, 0, Contracts.Data.JobOperationTypes.RestoreFromDisk)
+            var localHistory = agentService.GetHistory(1, 0, Contracts.Data.JobOperationTypes.Restore)
                 .Data;
 
             return new UserSessionBrief

@@ -39,7 +39,7 @@ namespace Lannoto.PhysicalBackup.Controllers
 
                 // Any setting other than None needs a server and a positive port before it can be
                 // saved.
-                if (notificationSettings.NotificationType != EmailNotificationsType.None)
+                if (notificationSettings.NotificationType != EmailNotificationsType.Unknown)
                 {
                     if(notificationSettings.MailboxSettings == null
                         || String.IsNullOrWhiteSpace(notificationSettings.MailboxSettings.SmtpServer)
@@ -51,7 +51,7 @@ namespace Lannoto.PhysicalBackup.Controllers
 
                 // MailboxSettings is known non-null here, because the check above already rejected
                 // a null one for the same condition.
-                if (notificationSettings.NotificationType != EmailNotificationsType.None)
+                if (notificationSettings.NotificationType != EmailNotificationsType.Unknown)
                 {
                     // Credentials are checked only when the mailbox asks for authentication;
                     // otherwise blank user and password are accepted.
@@ -69,7 +69,7 @@ namespace Lannoto.PhysicalBackup.Controllers
                 // or not.
                 var opResult = agentService.SaveEmailNotifcationSettings(EmailNotificationMapper.ToEmailNotifs(notificationSettings));
 
-                if (opResult.Outcome == Outcome.Success)
+                if (opResult.Outcome == Outcome.Successful)
                 {
                     return this.Ok();
                 }

@@ -44,11 +44,11 @@ namespace Lannoto.PhysicalBackup.Controllers
 
                 // With exactly one type selected and unavailable entries hidden, only retained
                 // backup versions are listed instead of the full history.
-                if (!reportFilter.ShowUnavailable && reportFilter.JobOperationTypes?.Count == 1 && reportFilter.JobOperationTypes.Contains(JobOperationTypes.BackupToDisk))
+                if (!reportFilter.ShowUnavailable && reportFilter.JobOperationTypes?.Count == 1 && reportFilter.JobOperationTypes.Contains(JobOperationTypes.Backup))
                 {
                     history = this.agentService.GetRetainedBackupVerisons(reportFilter.PageSize, reportFilter.PageIndex).Data;
                 }
-                else if (!reportFilter.ShowUnavailable && reportFilter.JobOperationTypes?.Count == 1 && reportFilter.JobOperationTypes.Contains(JobOperationTypes.BackupOffsite))
+                else if (!reportFilter.ShowUnavailable && reportFilter.JobOperationTypes?.Count == 1 && reportFilter.JobOperationTypes.Contains(JobOperationTypes.OffsiteCopy))
                 {
                     history = this.agentService.GetRetainedOffsiteVerisons(reportFilter.PageSize, reportFilter.PageIndex).Data;
                 }
@@ -92,9 +92,9 @@ namespace Lannoto.PhysicalBackup.Controllers
             try
             {
                 // Page size 1 at index 0 takes only the newest entry of each kind.
-                var latestbackupHistory = agentService.GetHistory(1, 0, JobOperationTypes.BackupToDisk).Data;
+                var latestbackupHistory = agentService.GetHistory(1, 0, JobOperationTypes.Backup).Data;
 
-                var latestOffsiteBackupHistory = agentService.GetHistory(1, 0, JobOperationTypes.BackupOffsite).Data;
+                var latestOffsiteBackupHistory = agentService.GetHistory(1, 0, JobOperationTypes.OffsiteCopy).Data;
 
                 var nextBackup = agentService.GetNextBackupTime().Data;
                 var nextOffsiteCopy = agentService.GetNextOffsiteCopyTime().Data;

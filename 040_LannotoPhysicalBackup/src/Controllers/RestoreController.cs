@@ -78,7 +78,7 @@ namespace Lannoto.PhysicalBackup.Controllers
                     var settings = agentService.GetBackupSettings().Data;
 
                     locationDetails = settings.BackupLocationDetails;
-                    if (location.LocationType == Contracts.Data.Api.LocationType.Aos)
+                    if (location.LocationType == Contracts.Data.Api.LocationType.Server)
                     {
                         locationDetails = RestoreMapper.ToLocationDetails(settings.AosSettings.AosLocationDetails);
                     }
@@ -134,7 +134,7 @@ namespace Lannoto.PhysicalBackup.Controllers
 
                 // Availability can only be checked on AOS, so every other location type is
                 // rejected before any settings are read.
-                if (location.LocationType != Contracts.Data.Api.LocationType.Aos)
+                if (location.LocationType != Contracts.Data.Api.LocationType.Server)
                 {
                     return BadRequest("AOS only supported");
                 }
@@ -147,7 +147,7 @@ namespace Lannoto.PhysicalBackup.Controllers
 
                     // Always true here, since non-AOS types were rejected above; a configured
                     // request therefore always uses the stored AOS location.
-                    if (location.LocationType == Contracts.Data.Api.LocationType.Aos)
+                    if (location.LocationType == Contracts.Data.Api.LocationType.Server)
                     {
                         locationDetails = RestoreMapper.ToLocationDetails(settings.AosSettings.AosLocationDetails);
                     }
@@ -194,7 +194,7 @@ namespace Lannoto.PhysicalBackup.Controllers
                     var settings = agentService.GetBackupSettings().Data;
                     locationDetails = settings.BackupLocationDetails;
 
-                    if (restoreDetails.BackupLocation.LocationType == Contracts.Data.Api.LocationType.Aos)
+                    if (restoreDetails.BackupLocation.LocationType == Contracts.Data.Api.LocationType.Server)
                     {
                         locationDetails = RestoreMapper.ToLocationDetails(settings.AosSettings.AosLocationDetails);
                     }
@@ -204,7 +204,7 @@ namespace Lannoto.PhysicalBackup.Controllers
 
                 var restorableVersions = agentService.GetRestorableVersions(locationDetails, restorebleServerDetails);
 
-                if (restorableVersions.Outcome != Contracts.Data.Results.Outcome.Success)
+                if (restorableVersions.Outcome != Contracts.Data.Results.Outcome.Successful)
                 {
                     logger.Error(restorableVersions.ErrorInfoJson.ToString());
                     return BadRequest("error_get_restorable_version");
@@ -261,7 +261,7 @@ namespace Lannoto.PhysicalBackup.Controllers
                 {
                     // Unlike the other actions, a configured NAS location keeps the client's own
                     // details, and AOS is not mapped to the stored AOS location here.
-                    if (restoreDetails.BackupLocation.LocationType != Contracts.Data.Api.LocationType.Nas)
+                    if (restoreDetails.BackupLocation.LocationType != Contracts.Data.Api.LocationType.Network)
                     {
                         locationDetails = agentService.GetBackupSettings().Data.BackupLocationDetails;
                     }
@@ -274,13 +274,13 @@ namespace Lannoto.PhysicalBackup.Controllers
 
                 // Only Faulted is a server error; any other non-success outcome falls through to
                 // the mapper with its Data.
-                if (restorableDrives.Outcome == Contracts.Data.Results.Outcome.Faulted)
+                if (restorableDrives.Outcome == Contracts.Data.Results.Outcome.Failed)
                 {
                     logger.Error(restorableDrives.ErrorInfoJson.ToString());
                     return InternalServerError();
                 }
 
-                if (restorableDrives.Outcome == Contracts.Data.Results.Outcome.Success)
+                if (restorableDrives.Outcome == Contracts.Data.Results.Outcome.Successful)
                 {
                     // A successful call that finds no drives answers 404 so the client can tell
                     // "nothing to restore" from a failure.
@@ -326,7 +326,7 @@ namespace Lannoto.PhysicalBackup.Controllers
 
                     locationDetails = settings.BackupLocationDetails;
 
-                    if (restoreDetails.BackupLocation.LocationType == Contracts.Data.Api.LocationType.Aos)
+                    if (restoreDetails.BackupLocation.LocationType == Contracts.Data.Api.LocationType.Server)
                     {
                         locationDetails = RestoreMapper.ToLocationDetails(settings.AosSettings.AosLocationDetails);
                     }
@@ -336,7 +336,7 @@ namespace Lannoto.PhysicalBackup.Controllers
 
                 // Both a failed call and a key that does not match answer 404, so the client
                 // cannot tell them apart.
-                if (testEncryptionResult.Outcome == Contracts.Data.Results.Outcome.Success && testEncryptionResult.Data)
+                if (testEncryptionResult.Outcome == Contracts.Data.Results.Outcome.Successful && testEncryptionResult.Data)
                 {
                     return Ok();
                 }
@@ -360,7 +360,7 @@ namespace Lannoto.PhysicalBackup.Controllers
                 var ramMachineSizeResult = agentService.GetCurrentMachineRamSize();
 
                 // A size of zero is treated as unknown and answered as 404.
-                if (ramMachineSizeResult.Outcome == Contracts.Data.Results.Outcome.Success && ramMachineSizeResult.Data != 0)
+                if (ramMachineSizeResult.Outcome == Contracts.Data.Results.Outcome.Successful && ramMachineSizeResult.Data != 0)
                 {
                     return Ok(ramMachineSizeResult.Data);
                 }
@@ -383,7 +383,7 @@ namespace Lannoto.PhysicalBackup.Controllers
             {
                 var isLocalAddressResult = agentService.IsLocalAddress(address);
 
-                if (isLocalAddressResult.Outcome == Contracts.Data.Results.Outcome.Success)
+                if (isLocalAddressResult.Outcome == Contracts.Data.Results.Outcome.Successful)
                 {
                     return Ok(isLocalAddressResult.Data);
                 }

@@ -54,7 +54,7 @@ namespace Lannoto.PhysicalBackup.Controllers
                 var serviceResult = agentService.CheckForUpdates(autoCheck);
 
                 // Only Faulted is an error; other outcomes go on to read Data.
-                if (serviceResult.Outcome == Outcome.Faulted)
+                if (serviceResult.Outcome == Outcome.Failed)
                 {
                     return InternalServerError();
                 }

@@ -85,7 +85,7 @@ namespace Lannoto.PhysicalBackup.Controllers
             try
             {
                 var result = agentService.GetDefaultObject(defaultObjectType);
-                if (result.Outcome != Outcome.Success)
+                if (result.Outcome != Outcome.Successful)
                 {
                     return BadRequest("NO_DEFAULT_OBJECT");
                 }

@@ -10,7 +10,7 @@ namespace Lannoto.PhysicalBackup.Ioc
     /// Adapts the Windsor kernel to Web API; per-request work goes through BeginScope, so this root
     /// resolver serves only resolutions made outside a request.
     /// </summary>
-    public sealed class CastleDependencyResolver : IDependencyResolver
+    public sealed class CastleDependencyResolver : System.Web.Http.Dependencies.IDependencyResolver
     {
         private readonly IKernel kernel;
 

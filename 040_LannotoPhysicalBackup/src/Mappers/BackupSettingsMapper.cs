@@ -163,7 +163,7 @@ namespace Lannoto.PhysicalBackup.Mappers
 
             backupSettings.AosSettings = offsiteSettings;
 
-            if (backupSettingsBrief.Location.LocationType == Contracts.Data.Api.LocationType.NetworkShare)
+            if (backupSettingsBrief.Location.LocationType == Contracts.Data.Api.LocationType.Network)
             {
                 // Writes into the credentials object the constructor created; no new object is
                 // assigned here.

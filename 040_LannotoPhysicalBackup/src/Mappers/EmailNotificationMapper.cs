@@ -88,27 +88,27 @@ namespace Lannoto.PhysicalBackup.Mappers
             var flags = (EmailNotificationsType) 0;
             if (emailNotifs.SendBackupSuccess)
             {
-                flags |= EmailNotificationsType.BackupSuccess;
+                flags |= EmailNotificationsType.SuccessfulBackup;
             }
             if (emailNotifs.SendBackupFailed)
             {
-                flags |= EmailNotificationsType.BackupFailed;
+                flags |= EmailNotificationsType.FailedBackup;
             }
             if (emailNotifs.SendRestoreSuccess)
             {
-                flags |= EmailNotificationsType.RestoreSuccess;
+                flags |= EmailNotificationsType.SuccessfulRestoreOperation;
             }
             if (emailNotifs.SendRestoreFailed)
             {
-                flags |= EmailNotificationsType.RestoreFailed;
+                flags |= EmailNotificationsType.FailedRestoreOperation;
             }
             if (emailNotifs.SendOffsiteSuccess)
             {
-                flags |= EmailNotificationsType.OffsiteSuccess;
+                flags |= EmailNotificationsType.SuccessfulOffsiteOperation;
             }
             if (emailNotifs.SendOffsiteFailed)
             {
-                flags |= EmailNotificationsType.OffsiteFailed;
+                flags |= EmailNotificationsType.FailedOffsiteOperation;
             }
 
             return new NotificationSettingsBrief<MailboxSettingsBrief>
@@ -130,12 +130,12 @@ namespace Lannoto.PhysicalBackup.Mappers
             }
             return new EmailNotifs
             {
-                SendBackupSuccess = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.BackupSuccess),
-                SendBackupFailed = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.BackupFailed),
-                SendRestoreSuccess = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.RestoreSuccess),
-                SendRestoreFailed = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.RestoreFailed),
-                SendOffsiteSuccess = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.OffsiteSuccess),
-                SendOffsiteFailed = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.OffsiteFailed),
+                SendBackupSuccess = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.SuccessfulBackup),
+                SendBackupFailed = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.FailedBackup),
+                SendRestoreSuccess = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.SuccessfulRestoreOperation),
+                SendRestoreFailed = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.FailedRestoreOperation),
+                SendOffsiteSuccess = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.SuccessfulOffsiteOperation),
+                SendOffsiteFailed = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.FailedOffsiteOperation),
                 MailboxSettings = notificationSettings.MailboxSettings.ToMailboxSettings()
             };
         }
@@ -152,12 +152,12 @@ namespace Lannoto.PhysicalBackup.Mappers
             }
             return new EmailNotifs
             {
-                SendBackupSuccess = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.BackupSuccess),
-                SendBackupFailed = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.BackupFailed),
-                SendRestoreSuccess = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.RestoreSuccess),
-                SendRestoreFailed = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.RestoreFailed),
-                SendOffsiteSuccess = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.OffsiteSuccess),
-                SendOffsiteFailed = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.OffsiteFailed),
+                SendBackupSuccess = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.SuccessfulBackup),
+                SendBackupFailed = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.FailedBackup),
+                SendRestoreSuccess = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.SuccessfulRestoreOperation),
+                SendRestoreFailed = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.FailedRestoreOperation),
+                SendOffsiteSuccess = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.SuccessfulOffsiteOperation),
+                SendOffsiteFailed = notificationSettings.NotificationType.HasFlag(EmailNotificationsType.FailedOffsiteOperation),
                 MailboxSettings = notificationSettings.MailboxSettings.ToMailboxSettings()
             };
         }

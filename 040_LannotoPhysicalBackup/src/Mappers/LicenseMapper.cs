@@ -1,5 +1,4 @@
 using Lannoto.PhysicalBackup.Contracts.Data.Api;
-using Lannoto.PhysicalBackup.Contracts.Data.Api.Encoders;
 using Lannoto.PhysicalBackup.Contracts.Data.Licensing;
 
 namespace Lannoto.PhysicalBackup.Mappers

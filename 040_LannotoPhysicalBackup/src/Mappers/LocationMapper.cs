@@ -105,7 +105,7 @@ namespace Lannoto.PhysicalBackup.Mappers
         /// </summary>
         public static LoginCredentials ToCredentails(this LocationBrief location)
         {
-            if (location == null || location.LocationType == LocationType.Local)
+            if (location == null || location.LocationType == LocationType.Physical)
             {
                 return null;
             }
@@ -127,11 +127,11 @@ namespace Lannoto.PhysicalBackup.Mappers
             switch (type)
             {
                 case WindowsAgent.Contracts.Data.LocationType.Local:
-                    return LocationType.Local;
+                    return LocationType.Physical;
                 case WindowsAgent.Contracts.Data.LocationType.NetworkShare:
-                    return LocationType.NetworkShare;
+                    return LocationType.Network;
                 case WindowsAgent.Contracts.Data.LocationType.Offsite:
-                    return LocationType.Offsite;
+                    return LocationType.Server;
                 default:
                     return LocationType.Unknown;
             }
@@ -141,11 +141,11 @@ namespace Lannoto.PhysicalBackup.Mappers
         {
             switch (type)
             {
-                case LocationType.Local:
+                case LocationType.Physical:
                     return WindowsAgent.Contracts.Data.LocationType.Local;
-                case LocationType.NetworkShare:
+                case LocationType.Network:
                     return WindowsAgent.Contracts.Data.LocationType.NetworkShare;
-                case LocationType.Offsite:
+                case LocationType.Server:
                     return WindowsAgent.Contracts.Data.LocationType.Offsite;
                 default:
                     return WindowsAgent.Contracts.Data.LocationType.Unknown;

@@ -35,7 +35,7 @@ namespace Lannoto.PhysicalBackup.Mappers
                 HasWarnings = backupResult.Result == WindowsAgent.Providers.Common.Contracts.Data.ResultType.Warning,
                 VersionTimeStamp = backupResult.VersionTimestamp.ToUniversalTime(),
                 DbErrorText = backupResult.DbErrorText,
-                JobOperationType = JobOperationTypes.DataProtection,
+                JobOperationType = JobOperationTypes.Backup,
                 CompressedBytes = backupResult.DiskResults == null ? 0 : backupResult.DiskResults.Sum(s => s.TransferredBytes),
                 OriginalSizeBytes = backupResult.DiskResults == null ? 0 : backupResult.DiskResults.Sum(s => s.OriginalSize),
                 ErrorDetails = errorDetail,
@@ -138,10 +138,6 @@ namespace Lannoto.PhysicalBackup.Mappers
                     {
                         return JobStatus.Failed;
                     }
-                case ResultType.CompletedWithErrors:
-                    {
-                        return JobStatus.CompletedWithErrors;
-                    }
                 case ResultType.Cancelled:
                     {
                         return JobStatus.Cancelled;
@@ -221,11 +217,11 @@ namespace Lannoto.PhysicalBackup.Mappers
 
             // For items on AOS converting the backup can take a little time so
             // we add this as extra property so we can handle providing user feedback
-            if (operationHistory.JobOperationType == JobOperationTypes.RetentionManagement)
+            if (operationHistory.JobOperationType == JobOperationTypes.Retention)
             {
                 // Only retention entries that are available or timed out get the supplied
                 // location. Other reasons keep the path from the history entry.
-                if (operationHistory.UnavailableReason == UnavailableReason.None || operationHistory.UnavailableReason == UnavailableReason.TimedOut)
+                if (operationHistory.UnavailableReason == UnavailableReason.Available || operationHistory.UnavailableReason == UnavailableReason.TimedOut)
                 {
                     operationResult.BackupLocationPath = aosBackupLocation;
                 }

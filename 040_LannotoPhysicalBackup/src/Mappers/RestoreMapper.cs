@@ -85,7 +85,7 @@ namespace Lannoto.PhysicalBackup.Mappers
             {
                 VolumeName = volumeDetails.VolumeName,
                 FileSystemType = volumeDetails.FileSystemType,
-                DriveType = volumeDetails.DriveType,
+                DriveType = (Contracts.Data.DriveTypes)volumeDetails.DriveType,
                 ActualVolumeCapacity = volumeDetails.ActualVolumeCapacity,
                 DriveLetter = volumeDetails.DriveLetter,
                 FreeSpace = volumeDetails.FreeSpace,
@@ -120,13 +120,13 @@ namespace Lannoto.PhysicalBackup.Mappers
             // and drive settings unset.
             switch (restore.RestoreType)
             {
-                case Contracts.Data.Api.RestoreType.HyperV:
+                case Contracts.Data.Api.RestoreType.VirtualMachine:
                     {
                         restoreDetails.HostDetails = HostMappers.ToHostDetails(restore.HostDetails);
                         restoreDetails.VirtualMachineSettings = restore.VirtualMachineSettings.ToVirtualMachineSettings();
                         break;
                     }
-                case Contracts.Data.Api.RestoreType.Files:
+                case Contracts.Data.Api.RestoreType.VHD:
                     {
                         restoreDetails.RestoreDrives = new RestoreDrive()
                         {
@@ -194,7 +194,7 @@ namespace Lannoto.PhysicalBackup.Mappers
                 OriginalSize = volumeDetails.ActualVolumeCapacity,
                 VolumeName = volumeDetails.VolumeName,
                 FileSystemType = volumeDetails.FileSystemType,
-                DriveType = volumeDetails.DriveType,
+                DriveType = (Contracts.Data.DriveTypes)volumeDetails.DriveType,
                 ActualVolumeCapacity = volumeDetails.ActualVolumeCapacity,
                 DriveLetter = volumeDetails.DriveLetter,
                 FreeSpace = volumeDetails.FreeSpace,
@@ -220,7 +220,7 @@ namespace Lannoto.PhysicalBackup.Mappers
                 Path = offsiteServerLocationDetails.ServerAddress,
                 DataPort = offsiteServerLocationDetails.TransmitPort,
                 ControlPort = offsiteServerLocationDetails.ControlPort,
-                LocationType = WindowsAgent.Contracts.Data.LocationType.AO,
+                LocationType = WindowsAgent.Contracts.Data.LocationType.Server,
                 NetworkCredentials = new LoginCredentials()
                 {
                     Password = offsiteServerLocationDetails.Password,

@@ -50,7 +50,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Api
             {
                 // Only successful or cancelled backups count as usage. Other results are skipped,
                 // and once the sync time moves past them they are not read again.
-                if (resultEntry.Result == ResultType.Success || resultEntry.Result == ResultType.Canceled)
+                if (resultEntry.Result == ResultType.Success || resultEntry.Result == ResultType.Cancelled)
                 {
                     // Each qualifying entry adds its own record with no merging, so three backups
                     // in one month send three identical Month/Year records.

@@ -7,7 +7,6 @@ using Lannoto.PhysicalBackup.Contracts.Data.Cloud.Api;
 using Lannoto.PhysicalBackup.Contracts.Data.Licensing;
 using Lannoto.PhysicalBackup.Providers.CmcClient.Common;
 using Lannoto.PhysicalBackup.Providers.CmcClient.Mappers;
-using Lannoto.PhysicalBackup.Providers.CmcClient.Params;
 using Lannoto.PhysicalBackup.Providers.Config;
 using Lannoto.PhysicalBackup.Providers.ResultStore;
 using WelleRix.Contracts.Dto.PhysicalServerApi;
@@ -50,6 +49,8 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Api
         /// <summary>
         /// The SDK result is not checked, so the caller gets no signal if this update fails.
         /// </summary>
+        public void UpdateInstallationStatus(WelleRix.Contracts.Dto.Enums.Common.InstallationStatus installationStatus) => InvokeSDKCall(() => physicalServerSdkProvider.Infrastructure.UpdateInstallationStatus(installationStatus));
+
         public void UpdateInstallationDetails()
         {
             PhysicalServerInstallationDetails installationDetails = new PhysicalServerInstallationDetails
@@ -116,7 +117,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Api
                 physicalServerSummary.LastBackupDuration = latestBackup.Duration;
                 physicalServerSummary.LastBackupResult = ResultTypeMapper.ToOperationResult(latestBackup.Result);
                 // True only for SucceedWithWarnings, so a failed run reports no warnings.
-                physicalServerSummary.LastBackupHasWarnings = latestBackup.Result == WindowsAgent.Providers.Common.Contracts.Data.ResultType.SucceedWithWarnings;
+                physicalServerSummary.LastBackupHasWarnings = latestBackup.Result == WindowsAgent.Providers.Common.Contracts.Data.ResultType.SuccessWithWarnings;
                 physicalServerSummary.LastBackupOriginalTransferSize = latestBackup.ChangedBytes;
                 physicalServerSummary.LastBackupProcessedTransferSize = latestBackup.CompressedSize;
                 physicalServerSummary.LastBackupTotalLatestSize = latestBackup.CompressedSize;
@@ -152,7 +153,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Api
             }
 
             // Get latest offsite copy
-            operationHistory = resultStore.GetLatestResultEntries(1, Contracts.Data.JobOperationTypes.AzureOperation);
+            operationHistory = resultStore.GetLatestResultEntries(1, Contracts.Data.JobOperationTypes.OffsiteCopy);
             // AzureOperation entries are what the console receives as offsite copies.
             if (operationHistory.Count > 0)
             {
@@ -162,7 +163,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Api
                 physicalServerSummary.LastOffsiteCopyJobId = latestOffsiteCopy.JobId.ToString();
                 physicalServerSummary.LastOffsiteCopyDuration = latestOffsiteCopy.Duration;
                 physicalServerSummary.LastOffsiteCopyResult = ResultTypeMapper.ToOperationResult(latestOffsiteCopy.Result);
-                physicalServerSummary.LastOffsiteCopyHasWarnings = latestOffsiteCopy.Result == WindowsAgent.Providers.Common.Contracts.Data.ResultType.SucceedWithWarnings;
+                physicalServerSummary.LastOffsiteCopyHasWarnings = latestOffsiteCopy.Result == WindowsAgent.Providers.Common.Contracts.Data.ResultType.SuccessWithWarnings;
                 physicalServerSummary.LastOffsiteCopyOriginalTransferSize = latestOffsiteCopy.ChangedBytes;
                 physicalServerSummary.LastOffsiteCopyProcessedTransferSize = latestOffsiteCopy.CompressedSize;
                 physicalServerSummary.LastOffsiteCopyTotalLatestSize = latestOffsiteCopy.CompressedSize;
@@ -218,7 +219,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Api
                         logger.Info($"Failed to sync data. ResyncAll: {resyncAll}", this);
                         // Set resync all in local settings file to true
                         systemSettings.ResyncAllNeeded = true;
-                        configProvider.UpdateSettings(config, forceSave: true);
+                        configProvider.UpdateSettings(config, saveToDisk: true);
 
                         return false;
                     }
@@ -229,7 +230,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Api
                 {
                     logger.Info("Resetting resync all flag...", this);
                     systemSettings.ResyncAllNeeded = false;
-                    configProvider.UpdateSettings(config, forceSave: true);
+                    configProvider.UpdateSettings(config, saveToDisk: true);
                 }
 
                 logger.Info("Sync data succeeded.", this);

@@ -7,7 +7,6 @@ using Lannoto.PhysicalBackup.Contracts.Data.Cloud;
 using Lannoto.PhysicalBackup.Contracts.Data.Cloud.Api;
 using Lannoto.PhysicalBackup.Providers.CmcClient.Common;
 using Lannoto.PhysicalBackup.Providers.CmcClient.Mappers;
-using Lannoto.PhysicalBackup.Providers.CmcClient.Params;
 using Lannoto.PhysicalBackup.Providers.ResultStore;
 using Lannoto.PhysicalBackup.Providers.StorageHistory;
 using WelleRix.Contracts.Dto.PhysicalServerApi;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Configuration;
 using WelleRix.Sdk.Contracts.Data.Settings;
 using WelleRix.Sdk.Contracts.Interfaces.Settings;
 
@@ -8,7 +9,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Helpers
     {
         public string WorkingFolder
         {
-            get { return Common.Paths.GetCloudSDKDir(); }
+            get { return PhysicalBackup.Common.Paths.GetCloudSDKDir(); }
         }
 
         /// <summary>
@@ -27,5 +28,14 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Helpers
         };
 
         public List<string> SecureSocketsWhitelistedIssuedTo => new List<string> { "lannoto.example" };
+
+        // Asked for by the console SDK: the platform's address and keys come from the service's settings.
+        public CmcApiKeys CmcApiKeys => new CmcApiKeys(ConfigurationManager.AppSettings["CmcPlatformApiKey"] ?? "", ConfigurationManager.AppSettings["CmcProductApiKey"] ?? "");
+
+        public string PlatformApiUrl => ConfigurationManager.AppSettings["CmcPlatformApiUrl"] ?? "https://platform.lannoto.example";
+
+        public bool EnableMachineEncryption => true;
+
+        public int? SignalerPortOverride => null;
     }
 }

@@ -46,7 +46,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Helpers
 
                     string startingDriveAndDir = Paths.GetDirectoryName( Assembly.GetExecutingAssembly().Location);
 
-                    var upgradeFileCopyPath = Lannoto.Base.IO.Paths.Combine(Common.Paths.GetInstallerDir(), "Lannoto.PhysicalBackup.Upgrade.exe");
+                    var upgradeFileCopyPath = Lannoto.Base.IO.Paths.Combine(PhysicalBackup.Common.Paths.GetInstallerDir(), "Lannoto.PhysicalBackup.Upgrade.exe");
 
                     // Running from a copy rather than the installed file lets the upgrade replace
                     // the installed file while the tool runs.
@@ -54,7 +54,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Helpers
                     {
                         var executingDir = Path.Combine(startingDriveAndDir, "Lannoto.PhysicalBackup.Upgrade.exe");
 
-                        if (Lannoto.Base.IO.FileOp.Exists(executingDir) && Lannoto.Base.IO.FolderOp.Exists(Common.Paths.GetInstallerDir()))
+                        if (Lannoto.Base.IO.FileOp.Exists(executingDir) && Lannoto.Base.IO.FolderOp.Exists(PhysicalBackup.Common.Paths.GetInstallerDir()))
                         {
                             Lannoto.Base.IO.FileOp.SafeCopy(executingDir, upgradeFileCopyPath,true);
                         }

@@ -14,16 +14,16 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
         {
             switch (locationType)
             {
-                case BackupLocationTypeBrief.CloudStorage:
-                    return BackupLocationType.CloudStorage;
-                case BackupLocationTypeBrief.CommonShare:
-                    return BackupLocationType.CommonShare;
-                case BackupLocationTypeBrief.ExternalExchangeHost:
-                    return BackupLocationType.ExternalExchangeHost;
+                case BackupLocationTypeBrief.Cloud:
+                    return BackupLocationType.Cloud;
+                case BackupLocationTypeBrief.Network:
+                    return BackupLocationType.Network;
+                case BackupLocationTypeBrief.Server:
+                    return BackupLocationType.Server;
                 case BackupLocationTypeBrief.Unknown:
                     return BackupLocationType.Unknown;
-                case BackupLocationTypeBrief.HyperVHost:
-                    return BackupLocationType.HyperVHost;
+                case BackupLocationTypeBrief.Local:
+                    return BackupLocationType.Local;
                 default:
                     return default(BackupLocationType);
             }
@@ -37,14 +37,14 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
         {
             switch (backupLocationType)
             {
-                case BackupLocationType.CommonShare:
+                case BackupLocationType.Network:
                     return LocationType.Network;
-                case BackupLocationType.CloudStorage:
+                case BackupLocationType.Cloud:
                     return LocationType.Cloud;
-                case BackupLocationType.HyperVHost:
+                case BackupLocationType.Local:
                     return LocationType.Local;
-                case BackupLocationType.ExternalExchangeHost:
-                    return LocationType.ExternalExchangehost;
+                case BackupLocationType.Server:
+                    return LocationType.Server;
                 // Unknown and every unlisted value become LocationType.Unknown.
                 default:
                     return LocationType.Unknown;
@@ -56,13 +56,13 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
             switch (locationType)
             {
                 case LocationType.Network:
-                    return BackupLocationType.CommonShare;
+                    return BackupLocationType.Network;
                 case LocationType.Cloud:
-                    return BackupLocationType.CloudStorage;
+                    return BackupLocationType.Cloud;
                 case LocationType.Local:
-                    return BackupLocationType.HyperVHost;
-                case LocationType.ExternalExchangehost:
-                    return BackupLocationType.ExternalExchangeHost;
+                    return BackupLocationType.Local;
+                case LocationType.Server:
+                    return BackupLocationType.Server;
                 // Unknown and unlisted console values become the default BackupLocationType rather
                 // than an explicit member.
                 default:

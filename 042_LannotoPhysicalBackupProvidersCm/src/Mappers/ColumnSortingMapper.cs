@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Lannoto.PhysicalBackup.Providers.ResultStore.Helpers.Schema;
+using static Lannoto.PhysicalBackup.Providers.ResultStore.Helpers.Schema;
 
 namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
 {

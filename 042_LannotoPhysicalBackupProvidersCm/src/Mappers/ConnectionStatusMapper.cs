@@ -16,11 +16,11 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
             switch (connectionStatus)
             {
                 // An authentication failure is reported to the console as a deleted access key.
-                case Contracts.Data.ConnectionStatus.ConnectionStatus.PhysicalServerSdkAuthenticationFailed:
-                    physicalServerHostConnectionStatusResponse.HostConnectionStatus = PhysicalServerHostConnectionStatus.PhysicalServerAccessKeyDeleted;
+                case Contracts.Data.ConnectionStatus.ConnectionStatus.FailedAuthentication:
+                    physicalServerHostConnectionStatusResponse.HostConnectionStatus = PhysicalServerHostConnectionStatus.FailedAuthentication;
                     break;
-                case Contracts.Data.ConnectionStatus.ConnectionStatus.BackupAgentConnectionFailed:
-                    physicalServerHostConnectionStatusResponse.HostConnectionStatus = PhysicalServerHostConnectionStatus.BackupAgentConnectionFailed;
+                case Contracts.Data.ConnectionStatus.ConnectionStatus.Failed:
+                    physicalServerHostConnectionStatusResponse.HostConnectionStatus = PhysicalServerHostConnectionStatus.Failed;
                     break;
                 case Contracts.Data.ConnectionStatus.ConnectionStatus.RestrictedModeOn:
                     physicalServerHostConnectionStatusResponse.HostConnectionStatus = PhysicalServerHostConnectionStatus.RestrictedModeOn;
@@ -28,8 +28,8 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
                 case Contracts.Data.ConnectionStatus.ConnectionStatus.LicenseUnlicensed:
                     physicalServerHostConnectionStatusResponse.HostConnectionStatus = PhysicalServerHostConnectionStatus.LicenseUnlicensed;
                     break;
-                case Contracts.Data.ConnectionStatus.ConnectionStatus.Connected:
-                    physicalServerHostConnectionStatusResponse.HostConnectionStatus = PhysicalServerHostConnectionStatus.Connected;
+                case Contracts.Data.ConnectionStatus.ConnectionStatus.Success:
+                    physicalServerHostConnectionStatusResponse.HostConnectionStatus = PhysicalServerHostConnectionStatus.Success;
                     break;
                 default:
                     physicalServerHostConnectionStatusResponse.HostConnectionStatus = PhysicalServerHostConnectionStatus.Unknown;

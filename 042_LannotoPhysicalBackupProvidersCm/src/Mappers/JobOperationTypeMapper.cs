@@ -16,7 +16,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
                 case JobOperationTypes.Backup:
                     return JobOperationType.Backup;
                 case JobOperationTypes.OffsiteCopy:
-                    return JobOperationType.OffsiteCopy;
+                    return JobOperationType.OffsiteBackup;
                 case JobOperationTypes.Restore:
                     return JobOperationType.Restore;
                 case JobOperationTypes.SetJobScripts:
@@ -24,7 +24,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
                 case JobOperationTypes.ValidationScript:
                     return JobOperationType.ValidationScript;
                 default:
-                    return JobOperationType.None;
+                    return JobOperationType.Unknown;
             }
         }
     }

@@ -18,7 +18,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
             {
                 case JobOperationType.Backup:
                     return JobOperationTypes.Backup;
-                case JobOperationType.OffsiteCopy:
+                case JobOperationType.OffsiteBackup:
                     return JobOperationTypes.OffsiteCopy;
                 default:
                     return JobOperationTypes.None;
@@ -49,7 +49,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
                     case JobOperationType.Backup:
                         jobOperationTypes |= JobOperationTypes.Backup;
                         break;
-                    case JobOperationType.OffsiteCopy:
+                    case JobOperationType.OffsiteBackup:
                         jobOperationTypes |= JobOperationTypes.OffsiteCopy;
                         break;
                     case JobOperationType.SetJobScripts:
@@ -81,10 +81,10 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
             {
                 switch (errorMessageOperationType)
                 {
-                    case ErrorMessageOperationType.Backup:
+                    case ErrorMessageOperationType.BackupError:
                         jobOperationTypes |= JobOperationTypes.Backup;
                         break;
-                    case ErrorMessageOperationType.OffsiteCopy:
+                    case ErrorMessageOperationType.OffsiteCopyError:
                         jobOperationTypes |= JobOperationTypes.OffsiteCopy;
                         break;
                     case ErrorMessageOperationType.SetJobScripts:
@@ -108,15 +108,15 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
             switch (jobOperationTypes)
             {
                 case JobOperationTypes.Backup:
-                    return ErrorMessageOperationType.Backup;
+                    return ErrorMessageOperationType.BackupError;
                 case JobOperationTypes.OffsiteCopy:
-                    return ErrorMessageOperationType.OffsiteCopy;
+                    return ErrorMessageOperationType.OffsiteCopyError;
                 case JobOperationTypes.SetJobScripts:
                     return ErrorMessageOperationType.SetJobScripts;
                 case JobOperationTypes.ValidationScript:
                     return ErrorMessageOperationType.ValidationScript;
                 default:
-                    return ErrorMessageOperationType.None;
+                    return ErrorMessageOperationType.Default;
             }
         }
     }

@@ -2,7 +2,7 @@ using Lannoto.PhysicalBackup.Contracts.Data;
 using WelleRix.Contracts.Dto.Activity;
 using WelleRix.Contracts.Dto.Enums.Common;
 using WelleRix.Contracts.Dto.History;
-using UIFunctions = CmcClientProvider.UIFunctions;
+using static Lannoto.PhysicalBackup.Providers.CmcClient.CmcClientProvider;
 
 namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
 {

@@ -15,16 +15,16 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
             switch (jobStatus)
             {
                 case JobStatus.Completed:
-                    return OperationResult.Succeeded;
+                    return OperationResult.Success;
                 case JobStatus.Cancelled:
-                    return OperationResult.Cancelled;
+                    return OperationResult.Aborted;
                 case JobStatus.Running:
                 case JobStatus.Waiting:
                     return OperationResult.Unknown;
                 case JobStatus.Failed:
                     return OperationResult.Failed;
                 default:
-                    return OperationResult.None;
+                    return OperationResult.Unknown;
             }
         }
 
@@ -36,9 +36,9 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
             switch (jobStatus)
             {
                 case JobStatus.Waiting:
-                    return OperationControllerStatus.Started;
+                    return OperationControllerStatus.Pending;
                 case JobStatus.Running:
-                    return OperationControllerStatus.Progress;
+                    return OperationControllerStatus.Processing;
                 default:
                     return OperationControllerStatus.Finished;
             }

@@ -8,7 +8,7 @@ using WelleRix.Contracts.Dto.History;
 using OperationHistory = WelleRix.Contracts.Dto.History.OperationHistory;
 using ResultType = Lannoto.WindowsAgent.Providers.Common.Contracts.Data.ResultType;
 using Lannoto.PhysicalBackup.Resources.Strings;
-using UIFunctions = CmcClientProvider.UIFunctions;
+using static Lannoto.PhysicalBackup.Providers.CmcClient.CmcClientProvider;
 
 namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
 {
@@ -23,8 +23,8 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
         {
             ErrorMessageSeverity errorMessageSeverity =
                 operationHistory.ResultType == ResultType.Warning
-                    ? ErrorMessageSeverity.Succeeded
-                    : ErrorMessageSeverity.Failed;
+                    ? ErrorMessageSeverity.Warning
+                    : ErrorMessageSeverity.Error;
             return new ErrorHistory
             {
                 Severity = errorMessageSeverity,

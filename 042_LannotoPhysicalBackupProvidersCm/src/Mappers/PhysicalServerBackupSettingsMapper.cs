@@ -80,7 +80,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
             // credentials object is taken from currentSettings. This depends on ToLocationDetails
             // always creating NetworkCredentials, and it fails if the cloud sends no
             // BackupLocation.
-            if (backupSettings.BackupLocationDetails.LocationType == WindowsAgent.Contracts.Data.LocationType.NetworkAddress &&
+            if (backupSettings.BackupLocationDetails.LocationType == WindowsAgent.Contracts.Data.LocationType.Network &&
                 backupSettings.BackupLocationDetails.NetworkCredentials.Username == null &&
                 backupSettings.BackupLocationDetails.NetworkCredentials.Password.IsNull()) 
             {

@@ -3,8 +3,6 @@ using Lannoto.PhysicalBackup.Contracts.Data;
 using WelleRix.Contracts.Dto.Enums.Common;
 using WelleRix.Contracts.Dto.PhysicalServerSdk;
 using PBLocationDetails = Lannoto.PhysicalBackup.Contracts.Data.LocationDetails;
-using BLocationType = WelleRix.Contracts.Dto.Enums.Common.LocationType;
-using WABackupLocationType = Lannoto.WindowsAgent.Contracts.Data.BackupLocationType;
 
 namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
 {

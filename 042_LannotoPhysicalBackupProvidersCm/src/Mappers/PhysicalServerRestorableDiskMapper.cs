@@ -5,6 +5,7 @@ using Lannoto.WindowsAgent.Contracts.Data;
 using WelleRix.Contracts.Dto.Enums.Common;
 using WelleRix.Contracts.Dto.PhysicalServerSdk;
 using FileSystemType = WelleRix.Contracts.Dto.Enums.Common.FileSystemType;
+using DriveTypes = WelleRix.Contracts.Dto.Enums.Common.DriveTypes;
 using WADriveTypes = Lannoto.WindowsAgent.Contracts.Data.Hardware.DriveTypes;
 using WAFileSystemType = Lannoto.WindowsAgent.Contracts.Data.Hardware.FileSystem.FileSystemType;
 using WAVolumeDetails = Lannoto.WindowsAgent.Contracts.Data.Hardware.VolumeDetails;
@@ -113,20 +114,20 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
         {
             switch (driveType)
             {
-                case WADriveTypes.CD_ROM:
+                case WADriveTypes.CdRom:
                     return DriveTypes.CdRom;
 
-                case WADriveTypes.Fixed:
-                    return DriveTypes.Fixed;
+                case WADriveTypes.LocalDisk:
+                    return DriveTypes.LocalDisk;
 
-                case WADriveTypes.RAM:
-                    return DriveTypes.Ram;
+                case WADriveTypes.RamDisk:
+                    return DriveTypes.RamDisk;
 
-                case WADriveTypes.Remote:
-                    return DriveTypes.Remote;
+                case WADriveTypes.NetworkDrive:
+                    return DriveTypes.NetworkDrive;
 
-                case WADriveTypes.Removable:
-                    return DriveTypes.Removable;
+                case WADriveTypes.RemovableDisk:
+                    return DriveTypes.RemovableDisk;
 
                 case WADriveTypes.Unknown:
                     return DriveTypes.Unknown;
@@ -146,10 +147,10 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
                 case WAFileSystemType.Exfat:
                     return FileSystemType.ExFAT;
 
-                case WAFileSystemType.Fat32:
+                case WAFileSystemType.FAT32:
                     return FileSystemType.FAT32;
 
-                case WAFileSystemType.Ntfs:
+                case WAFileSystemType.NTFS:
                     return FileSystemType.NTFS;
 
                 default:

@@ -50,7 +50,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
 
             // Disk restores drop the drive list that was built above; the drive list is kept only
             // for VM and All restores.
-            if (retVal.RestoreType == BRestoreType.Disk)
+            if (retVal.RestoreType == BRestoreType.VHD)
             {
                 retVal.RestoreDrives = null;
             }
@@ -119,14 +119,14 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
             // Any value other than Disk or VirtualMachine becomes All.
             switch (physicalServerRestoreType)
             {
-                case PhysicalServerRestoreType.Disk:
-                    return BRestoreType.Disk;
+                case PhysicalServerRestoreType.VHD:
+                    return BRestoreType.VHD;
 
                 case PhysicalServerRestoreType.VirtualMachine:
                     return BRestoreType.VirtualMachine;
 
                 default:
-                    return BRestoreType.All;
+                    return BRestoreType.Unknown;
             }
         }
 

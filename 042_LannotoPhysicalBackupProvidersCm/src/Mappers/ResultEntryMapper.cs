@@ -20,11 +20,11 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
                 return null;
             }
 
-            var operationType = ErrorMessageOperationType.Backup;
+            var operationType = ErrorMessageOperationType.BackupError;
             // Exact type match: a subclass of RestoreResultEntry would be reported as a backup.
             if (resultEntry.GetType() == typeof(RestoreResultEntry))
             {
-                operationType = ErrorMessageOperationType.Restore;
+                operationType = ErrorMessageOperationType.RestoreError;
             }
 
             return new ErrorHistory()
@@ -56,7 +56,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
             }
 
             var textClass = "text-danger";
-            if(resultEntry.Result == ResultType.Warning || resultEntry.Result == ResultType.CompletedWithWarnings)
+            if(resultEntry.Result == ResultType.Warning)
             {
                 textClass = "text-warning";
             }
@@ -66,7 +66,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
                 TextClass = textClass,
                 OperationType = (int)operationType,
                 JobId = resultEntry.JobId.ToString(),
-                AgentType = AgentType.PhysicalServer,
+                AgentType = AgentType.LannotoPhysicalServerBackup,
                 AgentName = CmcClientProvider.UIFunctions.GetMachineName(),
                 OperationLabel = Enum.GetName(typeof(JobOperationType), operationType)
             };
@@ -129,7 +129,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
             // Success also gets the danger text class, since only the two warning results change
             // it.
             var textClass = "text-danger";
-            if (resultEntry.Result == ResultType.Warning || resultEntry.Result == ResultType.CompletedWithWarnings)
+            if (resultEntry.Result == ResultType.Warning)
             {
                 textClass = "text-warning";
             }
@@ -139,7 +139,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
             {
                 severity = ErrorMessageSeverity.Information;
             }
-            else if(resultEntry.Result == ResultType.Warning || resultEntry.Result == ResultType.CompletedWithWarnings)
+            else if(resultEntry.Result == ResultType.Warning)
             {
                 severity = ErrorMessageSeverity.Warning;
             }

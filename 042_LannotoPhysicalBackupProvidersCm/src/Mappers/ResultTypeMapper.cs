@@ -15,13 +15,9 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
             {
                 case ResultType.Success:
                 case ResultType.Warning:
-                    return OperationResult.CompletedSuccessfully;
-                case ResultType.CompletedWithErrors:
-                    return OperationResult.CompletedWithErrors;
-                case ResultType.CompletedWithWarnings:
-                    return OperationResult.CompletedWithWarnings;
+                    return OperationResult.Success;
                 case ResultType.Failed:
-                    return OperationResult.Error;
+                    return OperationResult.Failed;
                 default:
                     return OperationResult.Unknown;
             }

@@ -12,14 +12,14 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
             // A status not listed leaves the response field at its default value.
             switch (aosConnectionStatus)
             {
-                case AosConnectionStatus.MatchedAccess:
-                    response.aosConnectionStatus = WelleRix.Contracts.Dto.Enums.Common.AosConnectionStatus.MatchedAccess;
+                case AosConnectionStatus.Connected:
+                    response.aosConnectionStatus = WelleRix.Contracts.Dto.Enums.Common.AosConnectionStatus.Connected;
                     break;
-                case AosConnectionStatus.InvalidCredentials:
-                    response.aosConnectionStatus = WelleRix.Contracts.Dto.Enums.Common.AosConnectionStatus.InvalidCredentials;
+                case AosConnectionStatus.IncorrectCredentials:
+                    response.aosConnectionStatus = WelleRix.Contracts.Dto.Enums.Common.AosConnectionStatus.IncorrectCredentials;
                     break;
-                case AosConnectionStatus.InvalidServerUri:
-                    response.aosConnectionStatus = WelleRix.Contracts.Dto.Enums.Common.AosConnectionStatus.InvalidServerUri;
+                case AosConnectionStatus.NotConnected:
+                    response.aosConnectionStatus = WelleRix.Contracts.Dto.Enums.Common.AosConnectionStatus.NotConnected;
                     break;
                 case AosConnectionStatus.StorageNotFound:
                     response.aosConnectionStatus = WelleRix.Contracts.Dto.Enums.Common.AosConnectionStatus.StorageNotFound;

@@ -92,7 +92,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Sockets
             }
             else
             {
-                CmcConnectedState.CmcConnectionStatus = CmcConnectionStatus.Unregistered;
+                CmcConnectedState.CmcConnectionStatus = CmcConnectionStatus.NotRegistered;
             }
 
             OnStateUpdate();
@@ -139,7 +139,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Sockets
 
             // Unregistered short-circuits before any network call. Connected returns true without
             // reconnecting.
-            if (CmcConnectedState.CmcConnectionStatus == CmcConnectionStatus.Unregistered)
+            if (CmcConnectedState.CmcConnectionStatus == CmcConnectionStatus.NotRegistered)
             {
                 this.logger.Info("Skipped connect call as not registered");
                 return false;                
@@ -294,7 +294,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Sockets
                 // A present but empty file is reported as Completed. Otherwise the file must hold
                 // the integer value of an InstallationStatus, or int.Parse throws and nothing is
                 // sent.
-                InstallationStatus status = InstallationStatus.Completed;
+                InstallationStatus status = InstallationStatus.Installed;
                 try
                 {
                     var content = Utilities.ReadFileContents(path);

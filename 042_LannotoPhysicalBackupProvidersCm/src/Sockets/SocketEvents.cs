@@ -8,10 +8,8 @@ using Lannoto.PhysicalBackup.Contracts.Data.Api;
 using Lannoto.PhysicalBackup.Contracts.Data.Cloud.Sockets;
 using Lannoto.PhysicalBackup.Contracts.Data.ConnectionStatus;
 using Lannoto.PhysicalBackup.Contracts.Data.LocationManagement;
-using Lannoto.PhysicalBackup.Contracts.Data.Restore;
 using Lannoto.PhysicalBackup.Contracts.Exceptions;
 using Lannoto.PhysicalBackup.Contracts.Interfaces;
-using Lannoto.PhysicalBackup.Contracts.Interfaces.Data.Ui.Logging;
 using Lannoto.PhysicalBackup.Providers.CmcClient.Common;
 using Lannoto.PhysicalBackup.Providers.CmcClient.Helpers;
 using Lannoto.PhysicalBackup.Providers.CmcClient.Mappers;
@@ -105,7 +103,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Sockets
                 // Stays CreateFolderInvalidNew unless creation succeeds or the folder already
                 // exists. Any other failure is still sent back as a normal reply carrying this
                 // result, not as a failure reply.
-                CreateNewFolderResult createDirectoryResult = CreateNewFolderResult.CreateFolderInvalidNew;
+                CreateNewFolderResult createDirectoryResult = CreateNewFolderResult.InvalidFolderName;
                 // Adds a trailing separator only when the parent has neither the primary nor the
                 // alternate separator at its end, so a path never gets a doubled separator. The
                 // parent is changed in place, and that changed value is what goes to
@@ -127,7 +125,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Sockets
                 }
                 catch (DirectoryAlreadyExistsException)
                 {
-                    createDirectoryResult = CreateNewFolderResult.CreateFolderAlreadyExists;
+                    createDirectoryResult = CreateNewFolderResult.FolderAlreadyExists;
                     // The path is masked before it is logged.
                     logger.Warn($"Directory {Utilities.MaskEveryTwoCharcters(directoryName)} already exists.", this);
                 }
@@ -203,7 +201,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Sockets
                 // When a network location comes without a username, the saved network credentials
                 // are used instead. The fallback applies only when Username is null, so an
                 // empty-string username is kept as sent.
-                if (physicalServerRetrieveBackedUpVolumesDetails.BackupLocation.Username == null && physicalServerRetrieveBackedUpVolumesDetails.BackupLocation.BackupLocationType == WelleRix.Contracts.Dto.Enums.Common.BackupLocationType.NetworkLocation)
+                if (physicalServerRetrieveBackedUpVolumesDetails.BackupLocation.Username == null && physicalServerRetrieveBackedUpVolumesDetails.BackupLocation.BackupLocationType == WelleRix.Contracts.Dto.Enums.Common.BackupLocationType.Network)
                 {
                     BackupSettings savedBackupSettings = ConfigProvider.GetInstance().GetCurrentConfig().GetBackupSettings();
                     physicalServerRetrieveBackedUpVolumesDetails.BackupLocation.Domain = savedBackupSettings.BackupLocationDetails.NetworkCredentials.Domain;
@@ -404,7 +402,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Sockets
                 // Fills in saved network credentials when the console sends a network location
                 // without a username. This check runs before the AOS check, and each applies to
                 // one location type only, so at most one of them changes the location.
-                if (physicalServerBackupLocation.Username == null && physicalServerBackupLocation.BackupLocationType == WelleRix.Contracts.Dto.Enums.Common.BackupLocationType.NetworkLocation)
+                if (physicalServerBackupLocation.Username == null && physicalServerBackupLocation.BackupLocationType == WelleRix.Contracts.Dto.Enums.Common.BackupLocationType.Network)
                 {
                     BackupSettings savedBackupSettings = ConfigProvider.GetInstance().GetCurrentConfig().GetBackupSettings();
                     physicalServerBackupLocation.Domain = savedBackupSettings.BackupLocationDetails.NetworkCredentials.Domain;
@@ -415,7 +413,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Sockets
                 // For an AOS location without a username, the address, credentials and both ports
                 // all come from the saved offsite settings. The path sent by the console is
                 // replaced by the saved server address.
-                if (physicalServerBackupLocation.Username == null && physicalServerBackupLocation.BackupLocationType == WelleRix.Contracts.Dto.Enums.Common.BackupLocationType.AosLocation)
+                if (physicalServerBackupLocation.Username == null && physicalServerBackupLocation.BackupLocationType == WelleRix.Contracts.Dto.Enums.Common.BackupLocationType.Server)
                 {
                     BackupSettings savedBackupSettings = ConfigProvider.GetInstance().GetCurrentConfig().GetBackupSettings();
                     physicalServerBackupLocation.Path = savedBackupSettings.AosSettings.AosLocationDetails.ServerAddress;
@@ -455,7 +453,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Sockets
 
                 // Same saved network credential fallback as for restorable servers. Only a null
                 // Username triggers it.
-                if (physicalServerRetrieveRestorableVersionsDetails.BackupLocation.Username == null && physicalServerRetrieveRestorableVersionsDetails.BackupLocation.BackupLocationType == WelleRix.Contracts.Dto.Enums.Common.BackupLocationType.NetworkLocation)
+                if (physicalServerRetrieveRestorableVersionsDetails.BackupLocation.Username == null && physicalServerRetrieveRestorableVersionsDetails.BackupLocation.BackupLocationType == WelleRix.Contracts.Dto.Enums.Common.BackupLocationType.Network)
                 {
                     BackupSettings savedBackupSettings = ConfigProvider.GetInstance().GetCurrentConfig().GetBackupSettings();
                     physicalServerRetrieveRestorableVersionsDetails.BackupLocation.Domain = savedBackupSettings.BackupLocationDetails.NetworkCredentials.Domain;
@@ -465,7 +463,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Sockets
 
                 // Same saved AOS location fallback as for restorable servers. It replaces the
                 // path, credentials and ports.
-                if (physicalServerRetrieveRestorableVersionsDetails.BackupLocation.Username == null && physicalServerRetrieveRestorableVersionsDetails.BackupLocation.BackupLocationType == WelleRix.Contracts.Dto.Enums.Common.BackupLocationType.AosLocation)
+                if (physicalServerRetrieveRestorableVersionsDetails.BackupLocation.Username == null && physicalServerRetrieveRestorableVersionsDetails.BackupLocation.BackupLocationType == WelleRix.Contracts.Dto.Enums.Common.BackupLocationType.Server)
                 {
                     BackupSettings savedBackupSettings = ConfigProvider.GetInstance().GetCurrentConfig().GetBackupSettings();
                     physicalServerRetrieveRestorableVersionsDetails.BackupLocation.Path = savedBackupSettings.AosSettings.AosLocationDetails.ServerAddress;
@@ -576,7 +574,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Sockets
                 // A network path change is refused when both username and password are missing.
                 // The same path with no credentials is allowed, because the credentials already
                 // saved for it still apply.
-                if (savedBackupSettings.BackupLocationDetails.LocationType == WindowsAgent.Contracts.Data.LocationType.NetworkLocation
+                if (savedBackupSettings.BackupLocationDetails.LocationType == WindowsAgent.Contracts.Data.LocationType.Network
                     && savedBackupSettings.BackupLocationDetails.NetworkCredentials.Username == null
                     && (savedBackupSettings.BackupLocationDetails.NetworkCredentials.Password.IsNull())
                     && savedBackupSettings.BackupLocationDetails.Path != savedBackupDetails.Path)
@@ -709,7 +707,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Sockets
                 // through UpdateInstallationStatus only.
                 if (upgradeHelper.UpgradeInstallation(physicalServerStartInstallationDetails.Version, physicalServerStartInstallationDetails.Checksum, physicalServerStartInstallationDetails.CertificateThumbprint))
                 {
-                    physicalServerSdkProvider.Infrastructure.UpdateInstallationStatus(WelleRix.Contracts.Dto.Enums.Common.InstallationStatus.WaitingForUpdateRestart);
+                    physicalServerSdkProvider.Infrastructure.UpdateInstallationStatus(WelleRix.Contracts.Dto.Enums.Common.InstallationStatus.Installing);
                 }
                 else
                 {
@@ -740,7 +738,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Sockets
 
                 // Only the source location falls back to saved credentials. The target location is
                 // always used as sent.
-                if (physicalServerRestoreDetails.SourceBackupLocation.Username == null && physicalServerRestoreDetails.SourceBackupLocation.BackupLocationType == WelleRix.Contracts.Dto.Enums.Common.BackupLocationType.NetworkLocation)
+                if (physicalServerRestoreDetails.SourceBackupLocation.Username == null && physicalServerRestoreDetails.SourceBackupLocation.BackupLocationType == WelleRix.Contracts.Dto.Enums.Common.BackupLocationType.Network)
                 {
                     BackupSettings savedBackupSettings = ConfigProvider.GetInstance().GetCurrentConfig().GetBackupSettings();
                     physicalServerRestoreDetails.SourceBackupLocation.Domain = savedBackupSettings.BackupLocationDetails.NetworkCredentials.Domain;
@@ -748,7 +746,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Sockets
                     physicalServerRestoreDetails.SourceBackupLocation.Password = (string)savedBackupSettings.BackupLocationDetails.NetworkCredentials.Password;
                 }
 
-                if (physicalServerRestoreDetails.SourceBackupLocation.Username == null && physicalServerRestoreDetails.SourceBackupLocation.BackupLocationType == WelleRix.Contracts.Dto.Enums.Common.BackupLocationType.AosLocation)
+                if (physicalServerRestoreDetails.SourceBackupLocation.Username == null && physicalServerRestoreDetails.SourceBackupLocation.BackupLocationType == WelleRix.Contracts.Dto.Enums.Common.BackupLocationType.Server)
                 {
                     BackupSettings savedBackupSettings = ConfigProvider.GetInstance().GetCurrentConfig().GetBackupSettings();
                     physicalServerRestoreDetails.SourceBackupLocation.Path = savedBackupSettings.AosSettings.AosLocationDetails.ServerAddress;
@@ -762,7 +760,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Sockets
                 RestoreDetails restoreDetails = PhysicalServerRestoreDetailsMapper.ToRestoreDetails(physicalServerRestoreDetails);
                 // For a Hyper-V host restore the host credentials are tested first. Any status
                 // other than Success refuses the restore before it starts.
-                if (restoreDetails.RestoreType == RestoreType.ToHyperVHost
+                if (restoreDetails.RestoreType == RestoreType.VirtualMachine
                     && CmcClientProvider.UIFunctions.TestHyperVConnection(restoreDetails.HostDetails.ServerAddress, restoreDetails.HostDetails.Credentials) !=
                                                                                                                                                     ConnectionStatus.Success)
                 {
@@ -792,7 +790,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Sockets
                 VerifyBackupLocationResponse backupLocationResponse = new VerifyBackupLocationResponse();
                 // A local or UNC folder is only checked for existence. Other location types are
                 // tested with their network credentials.
-                if (backupLocation.LocationType == WindowsAgent.Contracts.Data.LocationType.LocalOrUncFolder)
+                if (backupLocation.LocationType == WindowsAgent.Contracts.Data.LocationType.Local)
                 {
                     backupLocationResponse.LocalOrUncPathExists = Directory.Exists(backupLocation.Path);
                 }
@@ -804,8 +802,8 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Sockets
                     backupLocationResponse.BackupLocationAvailabilityStatus = (int)CmcClientProvider.UIFunctions.VerifyNetworkBackupLocation(backupLocation.Path, backupLocation.NetworkCredentials.Domain, backupLocation.NetworkCredentials.Username, decryptedPassword);
                     // The path counts as existing for every status except invalid path and no
                     // access. Under those two statuses LocalOrUncPathExists stays at its default.
-                    if (backupLocationResponse.BackupLocationAvailabilityStatus != (int)Contracts.Data.LocationManagement.AccessStatus.InvalidNetworkPath &&
-                        backupLocationResponse.BackupLocationAvailabilityStatus != (int)Contracts.Data.LocationManagement.AccessStatus.AccessNotAvailable)
+                    if (backupLocationResponse.BackupLocationAvailabilityStatus != (int)Contracts.Data.LocationManagement.BackupLocationAvailablityStatus.NotConnected &&
+                        backupLocationResponse.BackupLocationAvailabilityStatus != (int)Contracts.Data.LocationManagement.BackupLocationAvailablityStatus.SomeException)
                     {
                         backupLocationResponse.LocalOrUncPathExists = true;
                     }
@@ -827,7 +825,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Sockets
                 Contracts.Data.OffsiteServerLocationDetails offsiteServerLocationDetails = PhysicalServerOffsiteSettingsMapper.ToLocationDetails(physicalServerOffsiteSettings);
                 // The offsite password is decrypted after mapping, from the mapped details.
                 string decryptedPassword = CmcClientProvider.GetInstance().DecryptString((string)offsiteServerLocationDetails.Password);
-                AosConnectionStatus testConnectionResponse = CmcClientProvider.UIFunctions.TestAosConnection(offsiteServerLocationDetails.ServerAddress, offsiteServerLocationDetails.Username, decryptedPassword, offsiteServerLocationDetails.ControlPort, offsiteServerLocationDetails.TransmitPort);
+                Contracts.Data.LocationManagement.AosConnectionStatus testConnectionResponse = CmcClientProvider.UIFunctions.TestAosConnection(offsiteServerLocationDetails.ServerAddress, offsiteServerLocationDetails.Username, decryptedPassword, offsiteServerLocationDetails.ControlPort, offsiteServerLocationDetails.TransmitPort);
                 InvokeSDKCall(() => physicalServerSdkProvider.SocketReplies.ReplyToTestAosConnectivity(instructionContext, TestAosConnectionResponseMapper.ToTestAosConnectionResponse(testConnectionResponse)));
             }
             catch (Exception ex)

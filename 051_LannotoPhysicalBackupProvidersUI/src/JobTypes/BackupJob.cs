@@ -16,6 +16,8 @@ using Lannoto.PhysicalBackup.Common;
 using JobScheduler = Lannoto.Common.JobScheduler.JobScheduler;
 using Task = System.Threading.Tasks.Task;
 using Lannoto.PhysicalBackup.Providers.CmcClient.Mappers;
+using Utilities = Lannoto.PhysicalBackup.Common.Utilities;
+using Lannoto.Common.Tracing.Sources;
 
 namespace Lannoto.PhysicalBackup.Providers.UIFunctions.JobTypes
 {

@@ -17,7 +17,7 @@ namespace Lannoto.PhysicalBackup.Providers.UiFunctions.JobTypes
         protected ResultEntry resultEntry;
         protected JobOperationTypes operationType;
         private JobProgress latestProgressUpdate;
-        private static TimeSpan heartbeatTimeout = Constants.ProgressHeartbeatTimeout;
+        private static TimeSpan heartbeatTimeout = Common.Constants.ProgressHeartbeatTimeout;
         private readonly EventHandler<JobProgress> UpdateProgressEvent;
 
         protected string ComponentName;
@@ -39,11 +39,11 @@ namespace Lannoto.PhysicalBackup.Providers.UiFunctions.JobTypes
             this.UpdateProgressEvent = updateProgressEvent;
         }
 
-        public BaseJob(bool allowConcurrentJobs, CancellationToken? cancelToken, EventHandler<JobProgress> updateProgressEvent)
+        public BaseJob(bool allowConcurrentJobs, CancellationToken? cancelToken = null, EventHandler<JobProgress> cancelEventHandler = null)
             : base(allowConcurrentJobs, cancelToken)
         {
             SetupJobType();
-            this.UpdateProgressEvent = updateProgressEvent;
+            this.UpdateProgressEvent = cancelEventHandler;
         }
 
         /// <summary>
@@ -81,7 +81,7 @@ namespace Lannoto.PhysicalBackup.Providers.UiFunctions.JobTypes
                 {
                     // WARNING counts as success for the progress status, but the log rename still
                     // uses the exact result type.
-                    bool success = resultEntry.Result == ResultType.SUCCESS || resultEntry.Result == ResultType.WARNING;
+                    bool success = resultEntry.Result == ResultType.Success || resultEntry.Result == ResultType.Warning;
                     SendCompleteProgress(success);
                 }
 
@@ -100,7 +100,7 @@ namespace Lannoto.PhysicalBackup.Providers.UiFunctions.JobTypes
                     // as it is.
                     if (resultObj.GetType() == typeof(bool))
                     {
-                        ResultType type = (bool)resultObj ? ResultType.SUCCESS : ResultType.FAILED;
+                        ResultType type = (bool)resultObj ? ResultType.Success : ResultType.Failed;
                         ServiceTracing.RenameOperationLogFile(log, type);
 
                         // Remove from the log dictionary
@@ -125,18 +125,18 @@ namespace Lannoto.PhysicalBackup.Providers.UiFunctions.JobTypes
         /// </summary>
         public void SendQueuedProgress()
         {
-            JobProgress jobProgress = CreateJobProgress(-1, "queued", "", JobStatus.QUEUED);
+            JobProgress jobProgress = CreateJobProgress(-1, "queued", "", JobStatus.Queued);
             OnProgressUpdate(jobProgress);
         }
 
         private void SendCompleteProgress(bool isSuccess)
         {
-            JobStatus status = isSuccess ? JobStatus.SUCCESS : JobStatus.FAILED;
+            JobStatus status = isSuccess ? JobStatus.Success : JobStatus.Failed;
             JobProgress jobProgress = CreateJobProgress(-1, "complete", "", status);
             OnProgressUpdate(jobProgress);
         }
 
-        private JobProgress CreateJobProgress(int percentage, string jobCode, string message, JobStatus jobStatus = JobStatus.PROCESSING, bool Abortable = true)
+        private JobProgress CreateJobProgress(int percentage, string jobCode, string message, JobStatus jobStatus = JobStatus.InProgress, bool Abortable = true)
         {
             JobProgress jobProgress = new JobProgress
             {
@@ -201,7 +201,7 @@ namespace Lannoto.PhysicalBackup.Providers.UiFunctions.JobTypes
             if (log == null)
             {
                 // Every job gets it's own log file based off the component name.
-                string logfilename = BaseController.GetLogFileName(JobId, ComponentName, overwrite: true);
+                string logfilename = BaseController.GetLogFileName(JobId, ComponentName, appendInProgressSuffix: true);
                 log = ServiceTracing.InitTraceSource($@"{logfilename}", this, Paths.GetOpControllersDir(), true, JobId.ToString());
             }
         }
@@ -222,7 +222,7 @@ namespace Lannoto.PhysicalBackup.Providers.UiFunctions.JobTypes
             else if (jobType == typeof(Lannoto.PhysicalBackup.Providers.UIFunctions.JobTypes.WeeklyReportJob))
             {
                 ComponentName = "Reporting";
-                operationType = JobOperationTypes.Reporting;
+                operationType = JobOperationTypes.WeeklyReport;
             }
             else if (jobType == typeof(Lannoto.PhysicalBackup.Providers.UIFunctions.JobTypes.OffsiteCopyJob))
             {
@@ -247,7 +247,7 @@ namespace Lannoto.PhysicalBackup.Providers.UiFunctions.JobTypes
             else if (jobType == typeof(Lannoto.PhysicalBackup.Providers.UIFunctions.JobTypes.SubscriptionJob))
             {
                 ComponentName = "Subscription";
-                operationType = JobOperationTypes.Subscription;
+                operationType = JobOperationTypes.SubscriptionJob;
             }
         }
 

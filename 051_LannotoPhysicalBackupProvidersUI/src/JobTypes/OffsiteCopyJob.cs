@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using static Lannoto.PhysicalBackup.Contracts.Data.JobOperationTypes;
 using JobScheduler = Lannoto.Common.JobScheduler.JobScheduler;
+using Lannoto.Common.Tracing.Sources;
 
 namespace Lannoto.PhysicalBackup.Providers.UIFunctions.JobTypes
 {

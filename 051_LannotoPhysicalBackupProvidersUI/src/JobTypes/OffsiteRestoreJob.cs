@@ -10,13 +10,14 @@ using Lannoto.PhysicalBackup.Providers.ResultStore;
 using Lannoto.PhysicalBackup.Providers.Security;
 using Lannoto.PhysicalBackup.Providers.UiFunctions.JobTypes;
 using Lannoto.WindowsAgent.Common;
-using Lannoto.WindowsAgent.Common.JobUtils;
 using Lannoto.WindowsAgent.Providers.Common.Contracts.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using static Lannoto.PhysicalBackup.Contracts.Data.JobOperationTypes;
 using JobScheduler = Lannoto.Common.JobScheduler.JobScheduler;
+using Utilities = Lannoto.PhysicalBackup.Common.Utilities;
+using Lannoto.Common.Tracing.Sources;
 
 namespace Lannoto.PhysicalBackup.Providers.UIFunctions.JobTypes
 {

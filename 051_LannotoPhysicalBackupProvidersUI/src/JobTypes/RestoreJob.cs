@@ -10,13 +10,13 @@ using Lannoto.PhysicalBackup.Providers.ResultStore;
 using Lannoto.PhysicalBackup.Providers.Security;
 using Lannoto.PhysicalBackup.Providers.UiFunctions.JobTypes;
 using Lannoto.WindowsAgent.Common;
-using Lannoto.WindowsAgent.Common.JobUtils;
 using Lannoto.WindowsAgent.Providers.Common.Contracts.Data;
-using Task = Lannoto.PhysicalBackup.Providers.Support.Task;
 using System;
 using System.Threading.Tasks;
 using static Lannoto.PhysicalBackup.Contracts.Data.JobOperationTypes;
 using JobScheduler = Lannoto.Common.JobScheduler.JobScheduler;
+using Utilities = Lannoto.PhysicalBackup.Common.Utilities;
+using Lannoto.Common.Tracing.Sources;
 
 namespace Lannoto.PhysicalBackup.Providers.UIFunctions.JobTypes
 {

@@ -1,6 +1,7 @@
 using Lannoto.PhysicalBackup.Providers.Licensing;
 using Lannoto.PhysicalBackup.Providers.UiFunctions.JobTypes;
 using System;
+using Lannoto.Common.Tracing.Sources;
 
 namespace Lannoto.PhysicalBackup.Providers.UIFunctions.JobTypes
 {

@@ -3,8 +3,8 @@ using Lannoto.PhysicalBackup.Providers.Licensing;
 using Lannoto.PhysicalBackup.Providers.UiFunctions.JobTypes;
 using Lannoto.Common.Tracing;
 using Lannoto.WindowsAgent.Providers.Controller;
-using Lannoto.Common.Configuration.Encryption;
 using Lannoto.Common.Tracing.Contexts;
+using Lannoto.Common.Tracing.Sources;
 
 namespace Lannoto.PhysicalBackup.Providers.UIFunctions.JobTypes
 {

@@ -61,6 +61,10 @@ namespace Lannoto.WindowsAgent.Contracts.Data
 		ResultsFileUploading,
 		SendingChanges,
 		Transfered,
-		VerifyLocation
+		VerifyLocation,
+		BACKUP_PROCESS_START,
+		JOB_IS_RUNNING,
+		CALCULATING_DATA_TO_BE_BACKED_UP,
+		BACKING_UP
 	}
 }

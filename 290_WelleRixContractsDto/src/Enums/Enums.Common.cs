@@ -322,7 +322,8 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] Connected = 1,
             [EnumMember] NotConnected = 2,
             [EnumMember] IncorrectCredentials = 3,
-            [EnumMember] Unsupported = 4
+            [EnumMember] Unsupported = 4,
+            [EnumMember] StorageNotFound = 5
         }
 
         [Serializable, DataContract]
@@ -1040,14 +1041,25 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] Server = 3,
             [EnumMember] DriveRotation = 4,
             [EnumMember] Cloud = 5,
-            [EnumMember] S3 = 6
+            [EnumMember] S3 = 6,
+            [EnumMember] UncShare = 7,
+            [EnumMember] WelleRix = 8,
+            [EnumMember] LannotoAzureCloud = 9,
+            Azure = Cloud,
+            [EnumMember] Removed = 10,
+            [EnumMember] Usb = 11,
+            [EnumMember] Nas = 12,
+            [EnumMember] OffsiteLocal = 13,
+            [EnumMember] OffsiteVirtual = 14
         }
 
         [DataContract]
         public enum BackupPolicyBackupType
         {
             [EnumMember] FileFolder = 0,
-            [EnumMember] FullImage = 1
+            [EnumMember] FullImage = 1,
+            [EnumMember] DataVolume = 2,
+            [EnumMember] VssBackup = 3
         }
 
         [DataContract]
@@ -1153,7 +1165,10 @@ namespace WelleRix.Contracts.Dto.Enums
         {
             [EnumMember] Successful = 0,
             [EnumMember] Failing = 1,
-            [EnumMember] FailingStorageException = 2
+            [EnumMember] FailingStorageException = 2,
+            Complete = Successful,
+            Failed = Failing,
+            [EnumMember] FailedTooLarge = 3
         }
 
         [Serializable, DataContract]
@@ -1209,7 +1224,8 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] HostDoesNotExist = 3,
             [EnumMember] CannotConnectToHost = 4,
             [EnumMember] FolderAlreadyExists = 5,
-            [EnumMember] InvalidFolderName = 6
+            [EnumMember] InvalidFolderName = 6,
+            Success = CreatedSuccessfully
         }
 
         [DataContract]
@@ -1278,35 +1294,45 @@ namespace WelleRix.Contracts.Dto.Enums
         public enum DeleteBackupDataResult
         {
             [EnumMember] Failed = 0,
-            [EnumMember] Successful = 1
+            [EnumMember] Successful = 1,
+            Success = Successful,
+            Failure = Failed
         }
 
         [DataContract]
         public enum DeleteBackupLocationResult
         {
             [EnumMember] Failed = 0,
-            [EnumMember] Successful = 1
+            [EnumMember] Successful = 1,
+            Success = Successful,
+            Failure = Failed
         }
 
         [DataContract]
         public enum DeleteBackupPolicyResult
         {
             [EnumMember] Failed = 0,
-            [EnumMember] Successful = 1
+            [EnumMember] Successful = 1,
+            Success = Successful,
+            Failure = Failed
         }
 
         [DataContract]
         public enum DeleteEndpointResult
         {
             [EnumMember] Failed = 0,
-            [EnumMember] Successful = 1
+            [EnumMember] Successful = 1,
+            Success = Successful,
+            Failure = Failed
         }
 
         [DataContract]
         public enum DeleteGroupLabelResult
         {
             [EnumMember] Failed = 0,
-            [EnumMember] Successful = 1
+            [EnumMember] Successful = 1,
+            Success = Successful,
+            Failure = Failed
         }
 
         /// <summary>
@@ -1346,7 +1372,9 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] NotSet = 0,
             [EnumMember] Assigning = 1,
             [EnumMember] Assigned = 2,
-            [EnumMember] FailedToAssign = 3
+            [EnumMember] FailedToAssign = 3,
+            Unknown = NotSet,
+            Failed = FailedToAssign
         }
 
         [DataContract]
@@ -1428,7 +1456,9 @@ namespace WelleRix.Contracts.Dto.Enums
         public enum EndpointRegistrationMode
         {
             [EnumMember] SetUpAsNew = 0,
-            [EnumMember] Migrate = 1
+            [EnumMember] Migrate = 1,
+            RegularRegistration = SetUpAsNew,
+            [EnumMember] ReplaceExisting = 2
         }
 
         [Serializable, DataContract]
@@ -1436,7 +1466,10 @@ namespace WelleRix.Contracts.Dto.Enums
         {
             [EnumMember] Unknown = 0,
             [EnumMember] FullRestore = 1,
-            [EnumMember] GranularFileRestore = 2
+            [EnumMember] GranularFileRestore = 2,
+            Undefined = Unknown,
+            Full = FullRestore,
+            File = GranularFileRestore
         }
 
         /// <summary>
@@ -1507,7 +1540,9 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] ReplicationImportError = 20,
             [EnumMember] ReplicationBootError = 50,
             [EnumMember] ReplicationMakeLiveError = 51,
-            [EnumMember] ReplicationSwitchOffError = 52
+            [EnumMember] ReplicationSwitchOffError = 52,
+            [EnumMember] SetJobScripts = 21,
+            [EnumMember] ValidationScript = 22
         }
 
         [Serializable, DataContract]
@@ -1515,7 +1550,10 @@ namespace WelleRix.Contracts.Dto.Enums
         {
             [EnumMember] Info = 0,
             [EnumMember] Warning = 1,
-            [EnumMember] Error = 2
+            [EnumMember] Error = 2,
+            Information = Info,
+            Critical = Error,
+            [EnumMember] Ok = 3
         }
 
         [Serializable, DataContract]
@@ -1541,14 +1579,17 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] NTFS = 0,
             [EnumMember] FAT32 = 1,
             [EnumMember] ReFS = 2,
-            [EnumMember] Other = 3
+            [EnumMember] Other = 3,
+            [EnumMember] ExFAT = 4,
+            Unknown = Other
         }
 
         [DataContract]
         public enum GranularRestoreSessionStatus
         {
             [EnumMember] NotActive = 0,
-            [EnumMember] Active = 1
+            [EnumMember] Active = 1,
+            Success = Active
         }
 
         [Serializable, DataContract]
@@ -1603,7 +1644,10 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] Installing = 2,
             [EnumMember] Installed = 3,
             [EnumMember] Rolledback = 4,
-            [EnumMember] InstallationFailed = 5
+            [EnumMember] InstallationFailed = 5,
+            None = Unknown,
+            UpdatingApplication = Installing,
+            UpdateFailed = InstallationFailed
         }
 
         [Serializable, DataContract]
@@ -1650,7 +1694,9 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] HostDisconnected = 17,
             [EnumMember] ConfigBackup = 18,
             [EnumMember] Replication = 19,
-            [EnumMember] ReplicationImport = 20
+            [EnumMember] ReplicationImport = 20,
+            [EnumMember] SetJobScripts = 21,
+            [EnumMember] ValidationScript = 22
         }
 
         [Serializable, DataContract]
@@ -2004,7 +2050,10 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] Pending = 0,
             [EnumMember] Processing = 1,
             [EnumMember] Processed = 2,
-            [EnumMember] Paused = 3
+            [EnumMember] Paused = 3,
+            Queued = Pending,
+            InProgress = Processing,
+            Finished = Processed
         }
 
         [Serializable, DataContract]
@@ -2015,7 +2064,9 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] Failed = 2,
             [EnumMember] Aborted = 3,
             [EnumMember] InProgress = 4,
-            [EnumMember] Postponed = 5
+            [EnumMember] Postponed = 5,
+            [EnumMember] Empty = 6,
+            Failure = Failed
         }
 
         [Serializable, DataContract]
@@ -2066,7 +2117,9 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] Failed = 2,
             [EnumMember] FailedAuthentication = 3,
             [EnumMember] InvalidCredentials = 4,
-            [EnumMember] AlreadyManaged = 5
+            [EnumMember] AlreadyManaged = 5,
+            [EnumMember] RestrictedModeOn = 6,
+            [EnumMember] LicenseUnlicensed = 7
         }
 
         [Serializable, DataContract]
@@ -2222,21 +2275,28 @@ namespace WelleRix.Contracts.Dto.Enums
         {
             [EnumMember] Failed = 0,
             [EnumMember] Successful = 1,
-            [EnumMember] FailedDuplicate = 2
+            [EnumMember] FailedDuplicate = 2,
+            Success = Successful,
+            Failure = Failed,
+            AzureAccountExists = FailedDuplicate
         }
 
         [DataContract]
         public enum SetBackupPolicyResult
         {
             [EnumMember] Failed = 0,
-            [EnumMember] Successful = 1
+            [EnumMember] Successful = 1,
+            Success = Successful,
+            Failure = Failed
         }
 
         [DataContract]
         public enum SetGroupLabelResult
         {
             [EnumMember] Failed = 0,
-            [EnumMember] Successful = 1
+            [EnumMember] Successful = 1,
+            Success = Successful,
+            Failure = Failed
         }
 
         [Serializable, DataContract]
@@ -2384,7 +2444,9 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] Successful = 1,
             [EnumMember] FailedDuplicate = 2,
             [EnumMember] WarningInUseAsCustomerBackupLocation = 3,
-            [EnumMember] WarningInUseAsConfigBackupLocation = 4
+            [EnumMember] WarningInUseAsConfigBackupLocation = 4,
+            Success = Successful,
+            Failure = Failed
         }
 
         [DataContract]
@@ -2418,7 +2480,9 @@ namespace WelleRix.Contracts.Dto.Enums
         public enum UnconfigureCustomerResult
         {
             [EnumMember] Failed = 0,
-            [EnumMember] Successful = 1
+            [EnumMember] Successful = 1,
+            Success = Successful,
+            Failure = Failed
         }
 
         [Serializable, DataContract]
@@ -2433,7 +2497,9 @@ namespace WelleRix.Contracts.Dto.Enums
         public enum UpdateDisabledEndpointResult
         {
             [EnumMember] Failed = 0,
-            [EnumMember] Successful = 1
+            [EnumMember] Successful = 1,
+            Success = Successful,
+            Failure = Failed
         }
 
         [Serializable, DataContract]

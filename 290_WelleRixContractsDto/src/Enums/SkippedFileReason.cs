@@ -23,6 +23,10 @@ namespace WelleRix.Contracts.Dto.Enums
 		[EnumMember]
 		Encrypted = 3,
 		[EnumMember]
-		Corrupted = 4
+		Corrupted = 4,
+		Undefined = Unknown,
+		Corrupt = Corrupted,
+		[EnumMember] SizeChanged = 8,
+		CompressedOrEncrypted = Compressed | Encrypted
 	}
 }

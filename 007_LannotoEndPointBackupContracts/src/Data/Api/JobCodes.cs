@@ -8,6 +8,10 @@ namespace Lannoto.EndPointBackup.Contracts.Data.Api
     {
         queued,
         complete,
-        in_progress
+        in_progress,
+        Queued,
+        Done,
+        BACKUP_PROCESS_QUEUED,
+        ScheduleCancelled
     }
 }

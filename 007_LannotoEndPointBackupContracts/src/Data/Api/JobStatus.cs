@@ -10,7 +10,19 @@ namespace Lannoto.EndPointBackup.Contracts.Data.Api
         InProgress,
         Success,
         Failed,
-        Aborted
+        Aborted,
+        Running = InProgress,
+        Done = Success,
+        Processing = InProgress,
+        Completed = Success,
+        FinishedWithError = Failed,
+        Starting = Queued,
+        Failure = Failed,
+        Cancelled = Aborted,
+        SuccessRestarted = Success,
+        None = Unknown,
+        inProgress = InProgress,
+        queued = Queued
 
     }
 }

@@ -9,5 +9,9 @@ namespace Lannoto.EndPointBackup.Contracts.Data.Api
         Physical,
         Network,
         Server,
+        Directory,
+        LocalPeer,
+        RemotePeer,
+        NETWORK = Network
     }
 }

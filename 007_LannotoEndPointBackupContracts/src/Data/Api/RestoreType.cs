@@ -8,6 +8,7 @@ namespace Lannoto.EndPointBackup.Contracts.Data.Api
         Unknown,
         VirtualMachine,
         VHD,
-        FileLevelRestore
+        FileLevelRestore,
+        FullOrVolumes
     }
 }

@@ -18,5 +18,11 @@ namespace Lannoto.EndPointBackup.Contracts.Data.Api
         Notification,
         EpmConnectionState,
         EndpointCounts,
+        JobProgress,
+        SfsJob,
+        UserSession,
+        CmcConnectionStateChanged,
+        LicenseStateChanged,
+        SessionStateChanged
     }
 }

@@ -11,5 +11,12 @@ namespace Lannoto.EndPointBackup.Contracts.Data.Cloud
         Server,
         DriveRotation,
         Cloud,
+        FILE_SYSTEM = Local,
+        OPENSTACK_OBJECT = Cloud,
+        Removed = 6,
+        Usb = 7,
+        Nas = 8,
+        OffsiteLocal = 9,
+        OffsiteVirtual = 10
     }
 }

@@ -10,5 +10,7 @@ namespace Lannoto.EndPointBackup.Contracts.Data.Cloud
         Reconnecting,
         Disconnected,
         NotRegistered,
+        ReConnecting = Reconnecting,
+        Registered = Connected
     }
 }

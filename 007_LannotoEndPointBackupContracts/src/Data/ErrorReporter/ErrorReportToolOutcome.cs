@@ -10,6 +10,18 @@ namespace Lannoto.EndPointBackup.Contracts.Data.ErrorReporter
         Successful,
         Incomplete,
         Failed,
-        Aborted
+        Aborted,
+        ZippingFailed,
+        CouldNotGatherInformation,
+        CouldNotUploadReport,
+        AnotherInstanceRunning,
+        Success = Successful,
+        GeneratedSuccessfully = Successful,
+        FailedToCreateFolders = FailedToCreateReporterFolders,
+        DirectoryCreationFailed = FailedToCreateReporterFolders,
+        Failure = Failed,
+        Faulted = Failed,
+        GeneralError = Failed,
+        ReportGenerationAlreadyInProgress = AnotherInstanceRunning
     }
 }

@@ -38,5 +38,7 @@ namespace Lannoto.EndPointBackup.Contracts.Data.Licensing
         /// </summary>
         [EnumMember]
         Unknown = 8,
+        Invalid = InvalidKey,
+        ReadyToActivate = None
     }
 }

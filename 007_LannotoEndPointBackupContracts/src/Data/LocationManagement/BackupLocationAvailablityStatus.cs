@@ -23,7 +23,9 @@ namespace Lannoto.EndPointBackup.Contracts.Data.LocationManagement
         IncorrectCredentials,
 
         [EnumMember]
-        NoWriteAccess
+        NoWriteAccess,
+        [EnumMember] Available = Connected,
+        [EnumMember] Failed = NotConnected
     }
 
 }

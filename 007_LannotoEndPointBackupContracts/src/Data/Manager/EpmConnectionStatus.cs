@@ -10,5 +10,6 @@ namespace Lannoto.EndPointBackup.Contracts.Data.Manager
         Reconnecting,
         Connected,
         NotRegistered,
+        Connecting
     }
 }

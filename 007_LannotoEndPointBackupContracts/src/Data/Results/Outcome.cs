@@ -7,6 +7,11 @@ namespace Lannoto.EndPointBackup.Contracts.Data.Results
     {
         Successful = 0,
         Warning = 1,
-        Failed = 2
+        Failed = 2,
+        Success = Successful,
+        Failure = Failed,
+        SUCCESS = Successful,
+        Ok = Successful,
+        Error = Failed
     }
 }

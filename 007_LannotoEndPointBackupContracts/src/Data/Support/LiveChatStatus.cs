@@ -8,6 +8,8 @@ namespace Lannoto.EndPointBackup.Contracts.Data.Support
     {
         Available,
         Unavailable,
-        NoInternetConnection
+        NoInternetConnection,
+        NONE = Available,
+        OFFLINE = NoInternetConnection
     }
 }

@@ -45,7 +45,7 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.WebServer.Controllers
             {
                 // Only result.Data is used; the outcome of the drive list call is not checked
                 // here.
-                var result = this.coreServiceManager.GetDriveList();
+                var result = this.coreServiceManager.GetDriveList(null);
                 return Ok(LocationMapper.ToDriveListInfoBrief(result.Data));
             }
             catch (Exception e)

@@ -16,6 +16,7 @@ namespace Lannoto.PhysicalBackup.Contracts.Data.Api
         Running = InProgress,
         Completed = Success,
         Cancelled = Aborted,
-        Error = Failed
+        Error = Failed,
+        CompletedWithWarnings = 6
     }
 }

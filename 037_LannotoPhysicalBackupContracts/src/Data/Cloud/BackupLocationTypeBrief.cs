@@ -11,6 +11,7 @@ namespace Lannoto.PhysicalBackup.Contracts.Data.Cloud
         Server = 3,
         DriveRotation = 4,
         Cloud = 5,
+        BackupAgent = 6,
         // Local disks as storage history names them: internal and external drives.
         Internal = Local,
         External = Local

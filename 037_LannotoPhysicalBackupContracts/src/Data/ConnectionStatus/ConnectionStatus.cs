@@ -24,6 +24,12 @@ namespace Lannoto.PhysicalBackup.Contracts.Data.ConnectionStatus
         InvalidCredentials,
 
         [EnumMember]
-        AlreadyManaged
+        AlreadyManaged,
+
+        [EnumMember]
+        RestrictedModeOn,
+
+        [EnumMember]
+        LicenseUnlicensed
     }
 }

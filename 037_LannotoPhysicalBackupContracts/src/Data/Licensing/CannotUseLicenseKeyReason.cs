@@ -36,6 +36,9 @@ namespace Lannoto.PhysicalBackup.Contracts.Data.Licensing
         /// Unknown is the last member here, not the zero value.
         /// </summary>
         [EnumMember]
-        Unknown
+        Unknown,
+
+        [EnumMember]
+        ProductConnectedToCloud
     }
 }

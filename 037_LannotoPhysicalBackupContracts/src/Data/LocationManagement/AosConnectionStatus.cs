@@ -21,6 +21,9 @@ namespace Lannoto.PhysicalBackup.Contracts.Data.LocationManagement
         IncorrectCredentials,
 
         [EnumMember]
-        Unsupported
+        Unsupported,
+
+        [EnumMember]
+        StorageNotFound
     }
 }

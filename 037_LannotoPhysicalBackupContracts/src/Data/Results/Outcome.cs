@@ -7,6 +7,7 @@ namespace Lannoto.PhysicalBackup.Contracts.Data.Results
     {
         Successful = 0,
         Warning,
-        Failed
+        Failed,
+        TargetNotFound
     }
 }

@@ -68,7 +68,7 @@ namespace Lannoto.PhysicalBackup.Plugins.WebServer
                         JobStatus = job.JobStatus,
                         Progress = new ProgressBrief
                         {
-                            ShowMarquee = job.JobStatus == JobStatus.Processing || job.Progress.ShowMarquee,
+                            ShowMarquee = job.JobStatus == JobStatus.InProgress || job.Progress.ShowMarquee,
                             JobCode = job.Progress.JobCode,
                             Percentage = job.Progress.Percentage,
                             Message = job.Progress.Message
@@ -76,7 +76,7 @@ namespace Lannoto.PhysicalBackup.Plugins.WebServer
                     });
                 }
 
-                Broadcast(SocketEventType.Job, jobBriefObjects);
+                Broadcast(SocketEventType.Activity, jobBriefObjects);
             }
             catch (Exception ex)
             {
@@ -102,7 +102,7 @@ namespace Lannoto.PhysicalBackup.Plugins.WebServer
             {
                 // The licence is mapped to its brief form before sending, so only the brief's
                 // fields ever reach the browser.
-                Broadcast(SocketEventType.LicenseDetails, license.ToLicenseDetailsBrief());
+                Broadcast(SocketEventType.License, license.ToLicenseDetailsBrief());
             }
             catch (Exception ex)
             {
@@ -126,7 +126,7 @@ namespace Lannoto.PhysicalBackup.Plugins.WebServer
         {
             try
             {
-                Broadcast(SocketEventType.CmcConnectionStateDetails, cmcConnectionState);
+                Broadcast(SocketEventType.CmcConnectionState, cmcConnectionState);
             }
             catch (Exception ex)
             {

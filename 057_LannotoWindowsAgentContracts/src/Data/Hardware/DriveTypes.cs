@@ -8,6 +8,7 @@ namespace Lannoto.WindowsAgent.Contracts.Data.Hardware
 		LocalDisk = 3,
 		NetworkDrive = 4,
 		CdRom = 5,
-		RamDisk = 6
+		RamDisk = 6,
+		CD = CdRom
 	}
 }

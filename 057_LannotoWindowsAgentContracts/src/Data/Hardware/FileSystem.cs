@@ -9,7 +9,8 @@ namespace Lannoto.WindowsAgent.Contracts.Data.Hardware
             ReFS,
             Other,
             Unknown = Other,
-            Exfat = 4
+            Exfat = 4,
+            Unsupported = Other
         }
 
         /// <summary>

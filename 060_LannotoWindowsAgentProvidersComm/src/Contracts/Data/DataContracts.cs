@@ -36,7 +36,9 @@ namespace Lannoto.WindowsAgent.Providers.Common.Contracts.Data
         FileLevel = RestoreFileGranular,
         Flr = RestoreFileGranular,
         RestoreVolumeAsVirtualDisk = RestoreDisks,
-        FileRestore = RestoreFileFull
+        FileRestore = RestoreFileFull,
+        FullOrVolumes = RestoreFileFull,
+        FlrRecovery = RestoreFileGranular
     }
 
     /// <summary>
@@ -80,6 +82,17 @@ namespace Lannoto.WindowsAgent.Providers.Common.Contracts.Data
         SuccessWarning = SuccessWithWarnings,
         Cancelled = Aborted,
         CompletedWithErrors = SuccessWithWarnings,
-        Stopped = Aborted
+        Stopped = Aborted,
+        SkippedLocked = Skipped,
+        Canceled = Aborted,
+        [EnumMember]
+        SuccessRestarted = 9,
+        [EnumMember]
+        Queued = 10,
+        err_Error = Failed,
+        suc_Successful = Success,
+        SkippedTimeWindowExceeded = Skipped,
+        SuccessWithMessages = SuccessWithWarnings,
+        PartialSuccess = SuccessWithWarnings
     }  
 }

@@ -6,6 +6,9 @@ namespace WelleRix.Sdk.Contracts.Enums.Results
 
         Warning,
 
-        Failed
+        Failed,
+        ConfigBackupNeeded,
+        Success = Successful,
+        Failure = Failed
     }
 }

@@ -1,4 +1,3 @@
-using Lannoto.EndPointBackup.Contracts.Data.Api.Endpoints;
 using WelleRix.Contracts.Dto.Enums.Common;
 using System;
 

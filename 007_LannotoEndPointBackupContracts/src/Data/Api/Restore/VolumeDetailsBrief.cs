@@ -1,5 +1,5 @@
 using Lannoto.WindowsAgent.Contracts.Data.Hardware;
-using Lannoto.WindowsAgent.Contracts.Data.Hardware.FileSystem;
+using static Lannoto.WindowsAgent.Contracts.Data.Hardware.FileSystem;
 
 namespace Lannoto.EndPointBackup.Contracts.Data.Api.Restore
 {

@@ -91,7 +91,7 @@ namespace Lannoto.PhysicalBackup.Plugins.WebServer.Controllers
                     });
 
                     // The token is sent only as the JWT cookie, never in the response body.
-                    return GenerateResponse(HttpStatusCode.OK, headers: new List<System.Net.Http.Headers.CookieHeaderValue>
+                    return GenerateResponse(HttpStatusCode.OK, null, cookies: new List<System.Net.Http.Headers.CookieHeaderValue>
                     {
                         CookieHelper.CreateCookie("JWT", authToken, false, true, tokenExpiryForNextMonth)
                     });
@@ -117,7 +117,7 @@ namespace Lannoto.PhysicalBackup.Plugins.WebServer.Controllers
                 // request; the cookie is expired whether or not a session was found.
                 sessionProvider.Invalidate(publicRequestData.UserId);
 
-                return GenerateResponse(HttpStatusCode.OK, headers: new List<System.Net.Http.Headers.CookieHeaderValue>
+                return GenerateResponse(HttpStatusCode.OK, null, cookies: new List<System.Net.Http.Headers.CookieHeaderValue>
                 {
                     CookieHelper.ExpireCookie("JWT")
                 });

@@ -46,7 +46,7 @@ namespace Lannoto.PhysicalBackup.Plugins.WebServer.Controllers
                 // caller cannot tell a rejected login from a service fault.
                 var returnResult = this.agentService.GetMspDetails(authenticationDetails);
 
-                if (returnResult.Outcome == Contracts.Data.Results.Outcome.Success)
+                if (returnResult.Outcome == Contracts.Data.Results.Outcome.Successful)
                     return Ok(returnResult.Data);
 
                 return InternalServerError();
@@ -69,7 +69,7 @@ namespace Lannoto.PhysicalBackup.Plugins.WebServer.Controllers
                 // unchecked, so an empty or malformed id is left to the agent service to reject.
                 var returnResult = this.agentService.Register(customerEntityId);
 
-                if (returnResult.Outcome == Contracts.Data.Results.Outcome.Success)
+                if (returnResult.Outcome == Contracts.Data.Results.Outcome.Successful)
                     return Ok(returnResult.Data);
 
                 return InternalServerError();
@@ -92,7 +92,7 @@ namespace Lannoto.PhysicalBackup.Plugins.WebServer.Controllers
                 // the mapper to run, and either failure gives a 500.
                 var msp = this.agentService.GetCachedMspDetails();
                 var cmcConnState = this.agentService.GetCmcConnectionState();
-                if (msp.Outcome == Contracts.Data.Results.Outcome.Success && cmcConnState.Outcome == Contracts.Data.Results.Outcome.Success)
+                if (msp.Outcome == Contracts.Data.Results.Outcome.Successful && cmcConnState.Outcome == Contracts.Data.Results.Outcome.Successful)
                     return Ok(CmcMapper.ToCmcRegistrationStatus(msp.Data, cmcConnState.Data));
                 return InternalServerError();
             }
@@ -112,7 +112,7 @@ namespace Lannoto.PhysicalBackup.Plugins.WebServer.Controllers
             {
                 var returnResult = this.agentService.GetCachedMspDetails();
 
-                if (returnResult.Outcome == Contracts.Data.Results.Outcome.Success)
+                if (returnResult.Outcome == Contracts.Data.Results.Outcome.Successful)
                     return Ok(returnResult.Data);
 
                 return InternalServerError();
@@ -155,7 +155,7 @@ namespace Lannoto.PhysicalBackup.Plugins.WebServer.Controllers
                 // becomes a 500.
                 var returnResult = this.agentService.UnRegister();
 
-                if (returnResult.Outcome == Contracts.Data.Results.Outcome.Success)
+                if (returnResult.Outcome == Contracts.Data.Results.Outcome.Successful)
                     return Ok();
 
                 return InternalServerError();

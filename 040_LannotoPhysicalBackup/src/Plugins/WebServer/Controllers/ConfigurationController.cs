@@ -5,7 +5,6 @@ using Lannoto.PhysicalBackup.Attributes;
 using Lannoto.PhysicalBackup.Contracts.Data.Api;
 using Lannoto.PhysicalBackup.Contracts.Data.Api.BackupLocation;
 using Lannoto.PhysicalBackup.Contracts.Data.Api.Configuration;
-using Lannoto.PhysicalBackup.Contracts.Data.Api.SignalR;
 using Lannoto.PhysicalBackup.Contracts.Interfaces;
 using Lannoto.PhysicalBackup.Contracts.Interfaces.Session;
 using Lannoto.PhysicalBackup.Controllers;
@@ -119,7 +118,7 @@ namespace Lannoto.PhysicalBackup.Plugins.WebServer.Controllers
 
                 // A blank share password likewise keeps the stored network password, if the
                 // previous settings had credentials.
-                if (backupSettings.Location.LocationType == LocationType.ShareDrive && string.IsNullOrWhiteSpace(backupSettings.Location.Password))
+                if (backupSettings.Location.LocationType == LocationType.Network && string.IsNullOrWhiteSpace(backupSettings.Location.Password))
                 {
                     if (previousSettings.BackupLocationDetails.NetworkCredentials != null)
                         backupSettings.Location.Password = previousSettings.BackupLocationDetails.NetworkCredentials.Password;

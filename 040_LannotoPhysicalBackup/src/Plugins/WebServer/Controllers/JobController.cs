@@ -91,7 +91,7 @@ namespace Lannoto.PhysicalBackup.Plugins.WebServer.Controllers
                     var backupSettings = this.agentService.GetBackupSettings().Data;
                     // The offsite server location is converted to the general location type; any
                     // other type uses the primary backup location as stored.
-                    if (restoreDetailsBrief.BackupLocation.LocationType == Contracts.Data.Api.LocationType.AosServer)
+                    if (restoreDetailsBrief.BackupLocation.LocationType == Contracts.Data.Api.LocationType.Server)
                     {
                         var offsiteServerLocation = backupSettings.AosSettings.AosLocationDetails;
                         restoreDetails.BackupLocation = offsiteServerLocation.ToLocationDetails();
@@ -103,7 +103,7 @@ namespace Lannoto.PhysicalBackup.Plugins.WebServer.Controllers
                 var backupResult = this.agentService.StartRestore(restoreDetails);
                 // Both the outcome and a non-empty job id must hold for the restore to count as
                 // started.
-                if (backupResult.Outcome == Contracts.Data.Results.Outcome.Success && backupResult.Data != Guid.Empty)
+                if (backupResult.Outcome == Contracts.Data.Results.Outcome.Successful && backupResult.Data != Guid.Empty)
                     return Ok();
 
                 return BadRequest("Failed_to_Start");

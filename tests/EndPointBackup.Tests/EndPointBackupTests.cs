@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using System.Linq;
+using Lannoto.EndPointBackup.Contracts.Data;
+using Lannoto.EndPointBackup.Contracts.Data.Cloud;
+using Lannoto.EndPointBackup.JsonWebToken;
+using Lannoto.EndPointBackup.Providers.Security;
+using Lannoto.EndPointBackup.Providers.StorageHistory;
+using Xunit;
+
+namespace EndPointBackup.Tests
+{
+    public class EndPointBackupTests
+    {
+        [Fact]
+        public void WebTokenDecodesOnlyWithTheSigningKeyThatMadeIt()
+        {
+            var tokens = new TokenProvider(new CryptographyProvider(), "encryption-key-1", "signing-key-1");
+            string token = tokens.EncodeJsonWebToken("user-1", "agent", "xsrf-1", out _);
+
+            Assert.Equal("user-1", tokens.DecodeJsonWebToken(token).Item2.Subject);
+            Assert.ThrowsAny<Exception>(() => new TokenProvider(new CryptographyProvider(), "encryption-key-1", "signing-key-2").DecodeJsonWebToken(token));
+        }
+
+        [Fact]
+        public void StorageHistoryReportsTheLatestSizesOfALocation()
+        {
+            var history = new StorageHistoryProvider { DatabasePath = Path.Combine(Path.GetTempPath(), "ep-storage-" + Guid.NewGuid() + ".db") };
+            history.InsertStorageEntry(new DateTime(2024, 1, 1), @"D:\Backups", BackupLocationTypeBrief.Local, 100, 200);
+            Guid id = history.GetBackupLocationId(@"D:\Backups", BackupLocationTypeBrief.Local);
+            history.InsertStorageEntry(new DateTime(2024, 1, 2), @"D:\Backups", BackupLocationTypeBrief.Local, 150, 300);
+
+            Assert.Equal(id, history.GetBackupLocationId(@"D:\Backups", BackupLocationTypeBrief.Local));
+            Assert.Contains(history.GetLatestStorageEntries(), e => e.ActualSize == 150 && e.OriginalSize == 300);
+        }
+
+        [Fact]
+        public void PolicySettingsCarryTheDisabledStateAndKey()
+        {
+            Assert.Null(((EndpointPolicy)null).ToEndpointSettings(new EndpointInfo(), "key"));
+
+            var removed = new EndpointPolicy().ToEndpointSettings(new EndpointInfo { DisabledState = EndpointDisabledState.AccessPolicyNotRemoved }, "key");
+            Assert.True(removed.IsDisabled);
+
+            var enabled = new EndpointPolicy().ToEndpointSettings(new EndpointInfo { DisabledState = EndpointDisabledState.NotDisabled }, "key");
+            Assert.False(enabled.IsDisabled);
+            Assert.Equal("key", enabled.EncryptionKey);
+            Assert.True(new EndpointInfo { DisabledState = EndpointDisabledState.DisabledByCustomer }.IsEndpointDisabled());
+        }
+    }
+}
