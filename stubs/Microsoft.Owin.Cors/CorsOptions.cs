@@ -1,7 +1,8 @@
-// Stands in for Microsoft.Owin.Cors: answers cross-origin requests, here only with the allow-all policy.
+// Stands in for Microsoft.Owin.Cors: answers cross-origin requests with the policy its options resolve.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using System.Web.Cors;
 using Microsoft.Owin.Cors;
 
 namespace Microsoft.Owin.Cors
@@ -11,7 +12,23 @@ namespace Microsoft.Owin.Cors
         /// <summary>
         /// Any origin, method and header, with credentials.
         /// </summary>
-        public static CorsOptions AllowAll { get; } = new CorsOptions();
+        public static CorsOptions AllowAll { get; } = new CorsOptions
+        {
+            PolicyProvider = new CorsPolicyProvider
+            {
+                PolicyResolver = env => Task.FromResult(new CorsPolicy { AllowAnyHeader = true, AllowAnyMethod = true, AllowAnyOrigin = true, SupportsCredentials = true })
+            }
+        };
+
+        public CorsPolicyProvider PolicyProvider { get; set; }
+    }
+
+    public class CorsPolicyProvider
+    {
+        /// <summary>
+        /// Resolves the policy for a request, given its OWIN environment.
+        /// </summary>
+        public Func<IDictionary<string, object>, Task<CorsPolicy>> PolicyResolver { get; set; }
     }
 }
 
@@ -22,32 +39,40 @@ namespace Owin
     public static class CorsExtensions
     {
         /// <summary>
-        /// Adds the allow headers to a request that carries an Origin, and answers its preflight
-        /// (OPTIONS with Access-Control-Request-Method) itself.
+        /// Adds the allow headers the policy grants to a request that carries an Origin, and
+        /// answers its preflight (OPTIONS with Access-Control-Request-Method) itself.
         /// </summary>
         public static IAppBuilder UseCors(this IAppBuilder builder, CorsOptions options)
         {
-            return builder.Use(new Func<AppFunc, AppFunc>(next => env =>
+            return builder.Use(new Func<AppFunc, AppFunc>(next => async env =>
             {
                 var requestHeaders = (IDictionary<string, string[]>)env["owin.RequestHeaders"];
-                if (!requestHeaders.TryGetValue("Origin", out string[] origin))
+                CorsPolicy policy = options.PolicyProvider?.PolicyResolver == null ? null : await options.PolicyProvider.PolicyResolver(env);
+                if (policy == null || !policy.AllowAnyOrigin || !requestHeaders.TryGetValue("Origin", out string[] origin))
                 {
-                    return next(env);
+                    await next(env);
+                    return;
                 }
                 var headers = (IDictionary<string, string[]>)env["owin.ResponseHeaders"];
-                headers["Access-Control-Allow-Origin"] = origin;
-                headers["Access-Control-Allow-Credentials"] = new[] { "true" };
+                headers["Access-Control-Allow-Origin"] = policy.SupportsCredentials ? origin : new[] { "*" };
+                if (policy.SupportsCredentials)
+                {
+                    headers["Access-Control-Allow-Credentials"] = new[] { "true" };
+                }
                 if ((string)env["owin.RequestMethod"] == "OPTIONS" && requestHeaders.TryGetValue("Access-Control-Request-Method", out string[] method))
                 {
-                    headers["Access-Control-Allow-Methods"] = method;
-                    if (requestHeaders.TryGetValue("Access-Control-Request-Headers", out string[] requested))
+                    if (policy.AllowAnyMethod)
+                    {
+                        headers["Access-Control-Allow-Methods"] = method;
+                    }
+                    if (policy.AllowAnyHeader && requestHeaders.TryGetValue("Access-Control-Request-Headers", out string[] requested))
                     {
                         headers["Access-Control-Allow-Headers"] = requested;
                     }
                     env["owin.ResponseStatusCode"] = 200;
-                    return Task.FromResult(0);
+                    return;
                 }
-                return next(env);
+                await next(env);
             }));
         }
     }
