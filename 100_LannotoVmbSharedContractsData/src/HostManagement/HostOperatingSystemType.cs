@@ -52,6 +52,28 @@ namespace Lannoto.Vmb.SharedContracts.Data.HostManagement
         /// numbers matches it.
         /// </summary>
         [EnumMember]
-        Proxmox83 = 10803
+        Proxmox83 = 10803,
+        [EnumMember]
+        WindowsServer2008 = 17,
+        [EnumMember]
+        WindowsVista = 18,
+        [EnumMember]
+        WindowsServer2019 = 19,
+        [EnumMember]
+        WindowsServer2022 = 20,
+        [EnumMember]
+        WindowsServer2025 = 21,
+        [EnumMember]
+        WindowsServer2026 = 22,
+        [EnumMember]
+        Linux = 30,
+        [EnumMember]
+        LinuxWindowsControlledNas = 31,
+        [EnumMember]
+        LinuxDeviceControlledNas = 32,
+        [EnumMember]
+        NutanixHypervisor = 40,
+        [EnumMember]
+        VmwareVsan = 41
     }
 }

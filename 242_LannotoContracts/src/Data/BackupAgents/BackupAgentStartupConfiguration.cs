@@ -47,10 +47,18 @@ namespace Lannoto.Contracts.Data.BackupAgents
                 VddkMajor = 6, VddkMinor = 5,
                 SupportedOsTypes = new List<HostOperatingSystemType>
                 {
+                    HostOperatingSystemType.WindowsServer2008,
                     HostOperatingSystemType.WindowsServer2008R2,
+                    HostOperatingSystemType.WindowsVista,
                     HostOperatingSystemType.WindowsServer2012,
                     HostOperatingSystemType.WindowsServer2012R2,
                     HostOperatingSystemType.WindowsServer2016,
+                    HostOperatingSystemType.WindowsServer2019,
+                    HostOperatingSystemType.Linux,
+                    HostOperatingSystemType.LinuxWindowsControlledNas,
+                    HostOperatingSystemType.LinuxDeviceControlledNas,
+                    HostOperatingSystemType.NutanixHypervisor,
+                    HostOperatingSystemType.VmwareVsan,
                 },
             },
             new BackupAgentStartupConfiguration
@@ -62,6 +70,9 @@ namespace Lannoto.Contracts.Data.BackupAgents
                 VddkMajor = 8, VddkMinor = 0,
                 SupportedOsTypes = new List<HostOperatingSystemType>
                 {
+                    HostOperatingSystemType.WindowsServer2022,
+                    HostOperatingSystemType.WindowsServer2025,
+                    HostOperatingSystemType.WindowsServer2026,
                 }
             },
         };
