@@ -60,3 +60,30 @@ namespace PhysicalBackup.Tests
         }
     }
 }
+
+namespace PhysicalBackup.Tests
+{
+    using System;
+    using System.IO;
+    using System.Linq;
+    using Lannoto.PhysicalBackup.Contracts.Data;
+    using Lannoto.PhysicalBackup.Providers.ResultStore;
+    using Lannoto.WindowsAgent.Providers.Common.Contracts.Data;
+
+    public class ResultStoreTests
+    {
+        [Fact]
+        public void BackupResultsAreStoredAndOnlyUnderTheBackupOperation()
+        {
+            var store = new ResultStoreProvider { DatabasePath = Path.Combine(Path.GetTempPath(), "pb-results-" + Guid.NewGuid() + ".db") };
+            store.Open();
+            var jobId = Guid.NewGuid();
+            var version = new DateTime(2024, 5, 1, 8, 0, 0, DateTimeKind.Utc);
+            store.AddResultEntry(new BackupResultEntry { JobId = jobId, Result = ResultType.Success, OperationTimeStamp = version, VersionTimestamp = version }, false, JobOperationTypes.Backup, new LocationDetails());
+
+            var latest = store.GetLatestResultEntries(10, JobOperationTypes.Backup);
+            Assert.Equal(jobId, Assert.Single(latest).JobId);
+            Assert.Equal("Invalid operation type.", Assert.ThrowsAny<Exception>(() => store.AddResultEntry(new BackupResultEntry(), false, JobOperationTypes.Restore, new LocationDetails())).Message);
+        }
+    }
+}

@@ -1,0 +1,694 @@
+using Lannoto.Common.Castle;
+using Lannoto.Common.Core;
+using Lannoto.Common.DataTransfer.Core;
+using Lannoto.Common.Encryption;
+using Lannoto.Common.Error;
+using Lannoto.Common.Tracing.Sources;
+using Lannoto.Store.Contracts;
+using Lannoto.Store.Contracts.Locations;
+using Lannoto.Store.Operation.Backup.Contracts;
+using Lannoto.Store.Operation.Contracts.Restore;
+using Lannoto.Store.Operation.Essential.Contracts.Progress;
+using Lannoto.Store.Operation.Genesis;
+using Lannoto.WindowsAgent.Contracts.Data;
+using Lannoto.WindowsAgent.Contracts.Data.Controllers;
+using Lannoto.WindowsAgent.Contracts.Data.Repository;
+using Lannoto.WindowsAgent.Contracts.Interfaces;
+using Lannoto.WindowsAgent.Contracts.Interfaces.Repository;
+using Lannoto.WindowsAgent.Providers.Common.Contracts;
+using Lannoto.WindowsAgent.Providers.Common.Contracts.Data;
+using Lannoto.WindowsAgent.Providers.Common.Contracts.Interfaces;
+using Lannoto.WindowsAgent.Providers.Common.Databases;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+
+#pragma warning disable 1591
+
+namespace Lannoto.WindowsAgent.Providers.SblStore
+{
+    /// <summary>
+    /// The agent's store on top of the store library (Inception): one entity session per backup
+    /// or restore, disks as source files, metadata and catalogue files as the version's config
+    /// files and the results and skipped-files databases as the entity's custom files. Local
+    /// copies live under the database folder in StoreConstants.StoreRoot.
+    /// </summary>
+    public class SblStoreProvider : IStore, IProfilePathProvider
+    {
+        private const string NotOffsite = "Offsite (AOS) copies and restores are not driven by this provider.";
+
+        private readonly IFolderPaths folderPaths;
+        private readonly ITimeStamps timestamps;
+        private readonly ITraceSource logger;
+
+        private Inception inception;
+        private EntityIdentifier entity;
+        private bool isFirstBackup;
+        private Guid realmId;
+        private EncryptionKey encryptionKey;
+        private DateTime versionTimestamp;
+        private Dictionary<int, DiskBackupInfo> disksToBackup = new Dictionary<int, DiskBackupInfo>();
+        private IComponentWrapper<ISession> entitySession;
+        private IComponentWrapper<IStoreBackupSession> backupSession;
+        private IComponentWrapper<IStoreRestoreSession> restoreSession;
+
+        public SblStoreProvider(ILocationDetails repositoryDetails, IFolderPaths folderPaths, ITimeStamps timestamps, ITraceSource logger)
+        {
+            RepositoryDetails = repositoryDetails;
+            this.folderPaths = folderPaths;
+            this.timestamps = timestamps;
+            this.logger = logger;
+            MetadataOperations = new MetadataOperations(logger);
+        }
+
+        public ILocationDetails RepositoryDetails { get; }
+        public IMappingOperations MappingOperations { get; set; }
+        public IMetadataOperations MetadataOperations { get; set; }
+        public IBackupResultsOperations BackupResultsOperations { get; set; }
+
+        string IProfilePathProvider.ProfileFolder => folderPaths.ProfileFolder;
+        string IProfilePathProvider.OptionsFolder => folderPaths.OverrideFolder;
+
+        private string LocalRoot => Path.Combine(folderPaths.DatabaseFolder, StoreConstants.StoreRoot);
+
+        #region Setup and locations
+
+        public void Init(EntityIdentifier entity = null) => Init(false, true, entity);
+
+        public void Init(bool isFirstBackup, bool isPrimaryLocation = true, EntityIdentifier entity = null)
+        {
+            this.isFirstBackup = isFirstBackup;
+            this.entity = entity ?? new PhysicalMachineIdentifier(Environment.MachineName, "");
+            if (inception == null)
+            {
+                inception = new Inception(this);
+                inception.Setup();
+            }
+            Directory.CreateDirectory(LocalRoot);
+            logger.Info($"Store initialised for {this.entity} at {GetBackupLocation()}", this);
+        }
+
+        public BackupLocation GetBackupLocation()
+        {
+            switch (RepositoryDetails.LocationType)
+            {
+                case LocationType.Local:
+                    return new DriveBackupLocation { Path = RepositoryDetails.Path, Name = RepositoryDetails.Path };
+                case LocationType.Network:
+                    return new NetworkBackupLocation { Path = RepositoryDetails.Path, Name = RepositoryDetails.Path };
+                case LocationType.Server:
+                    return new ServerBackupLocation { ServerAddress = RepositoryDetails.Path, Name = RepositoryDetails.Path };
+                case LocationType.Cloud:
+                    return RepositoryDetails.CloudLocationDetails.MapToSblLocation();
+                default:
+                    throw new NotSupportedException($"Unknown location type {RepositoryDetails.LocationType}.");
+            }
+        }
+
+        public Dictionary<string, string> ListBackupLocations()
+        {
+            var location = GetBackupLocation();
+            return new Dictionary<string, string> { { location.Name ?? RepositoryDetails.Path, RepositoryDetails.Path } };
+        }
+
+        public void TestConnection()
+        {
+            using (StartLocationSession())
+            using (var test = inception.CreateTestConnection())
+            {
+                // No client protocol version: the agent talks to folder and cloud locations directly.
+                test.Component.TestConnection(null);
+            }
+        }
+
+        public long GetBackupLocationSize()
+        {
+            using (StartLocationSession())
+            using (var info = inception.CreateBackupLocationInfo())
+            {
+                return info.Component.GetBackupLocationUsedSize() ?? 0;
+            }
+        }
+
+        public void EnableSuperParanoidCheck() => inception.EnableSuperParanoid();
+
+        public Exception GetExceptionChangefRequired(Exception ex) => ex;
+
+        public void RemoveTempFiles()
+        {
+            var downloads = Path.Combine(LocalRoot, StoreConstants.DownloadsWorkingFolder);
+            if (Directory.Exists(downloads))
+            {
+                Directory.Delete(downloads, true);
+            }
+        }
+
+        #endregion
+
+        #region Realms
+
+        public Guid FindRealmId(EncryptionKey encryptionKey, bool canCreateRealm)
+        {
+            this.encryptionKey = encryptionKey;
+            var selector = new RealmSelector
+            {
+                EntityType = entity.EntityType,
+                EncryptionAlgo = encryptionKey?.AlgorithmId ?? EncryptionAlgorithm.None
+            };
+            if (encryptionKey != null)
+            {
+                selector.KeyCheckValue = encryptionKey.GenerateKeyCheckValue();
+            }
+            return SelectRealm(selector, canCreateRealm);
+        }
+
+        public Guid SelectRealm(RealmSelector realmSelector, bool canCreateRealm)
+        {
+            using (StartLocationSession())
+            using (var selection = inception.CreateRealmSelectionProvider(new RealmSelectionDescriptor(realmSelector, canCreateRealm, entity)))
+            {
+                realmId = selection.Component.SelectRealm(new Deadline(TimeSpan.FromMinutes(5)));
+                return realmId;
+            }
+        }
+
+        public bool VerifyEncryptionKey(Guid realmId, EncryptionKey encryptionKey)
+        {
+            var realm = GetRealms().FirstOrDefault(r => r.RealmId == realmId);
+            return realm != null && (encryptionKey == null
+                ? realm.EncryptionAlgo == EncryptionAlgorithm.None
+                : encryptionKey.GenerateKeyCheckValue() == realm.KeyCheckValue);
+        }
+
+        public List<StoreRealmDetails> GetServersAvailableForRestore()
+        {
+            var servers = new List<StoreRealmDetails>();
+            foreach (var realm in GetRealms())
+            {
+                using (var query = CreateQuery(realm.RealmId, CancellationToken.None))
+                {
+                    foreach (var found in query.Component.GetAllEntitesWithinRealm())
+                    {
+                        servers.Add(new StoreRealmDetails(found.ToString(), found.ToString(), realm.KeyCheckValue, null));
+                    }
+                }
+            }
+            return servers;
+        }
+
+        public void DeleteRealm(Guid realmId) =>
+            throw new NotSupportedException("No caller deletes a whole realm; entities are deleted one by one.");
+
+        private List<RealmDetails> GetRealms()
+        {
+            using (StartLocationSession())
+            using (var realms = inception.CreateRealmEnumerationProvider())
+            {
+                return realms.Component.GetRealmsDetails(null).ToList();
+            }
+        }
+
+        #endregion
+
+        #region Backup
+
+        public void StartBackupSession(Guid jobId, Guid realmId, DateTime currentVersionTimestamp, CancellationToken cancellationToken)
+        {
+            this.realmId = realmId;
+            versionTimestamp = currentVersionTimestamp;
+            entitySession = inception.StartEntitySession(EntityDescriptor(jobId, SessionType.Backup), cancellationToken);
+        }
+
+        public void SetupBackupSession(Guid jobId, Dictionary<int, DiskBackupInfo> disksToBackup, bool sfsGranted,
+            CancellationToken cancellationToken, DateTime? previousVersionTimestamp = default(DateTime?))
+        {
+            this.disksToBackup = disksToBackup;
+            var previous = isFirstBackup ? null : previousVersionTimestamp?.ToUniversalTime();
+            // Every agent backup is a milestone; the previous version only lets the store reuse its mapping.
+            backupSession = inception.CreateStoreBackupSession(new BackupOperationDescriptor(CdpBackupType.Milestone,
+                versionTimestamp.ToUniversalTime(), true, false, false, null, previous));
+            backupSession.Component.SetupBackupSession();
+            MappingOperations = new SblMappingOperations(backupSession.Component, null, timestamps, logger);
+        }
+
+        public void StartDiskBackup(string diskMetadata, string diskIdentifier)
+        {
+            var disk = disksToBackup.FirstOrDefault(d => $"Disk {d.Key}" == diskIdentifier || d.Value.DiskMetadata == diskMetadata);
+            backupSession.Component.StartFileBackup(new SourceDescriptor(diskIdentifier, disk.Value?.DiskSize ?? 0));
+        }
+
+        public void LookupBlock(BlockInfo blockInfo) => backupSession.Component.LookupBlock(blockInfo);
+
+        public void WriteBlock(BlockInfo dataBlock) => backupSession.Component.WriteBlock(dataBlock);
+
+        public void HandleCheckpoint() => backupSession.Component.HandleCheckpoint();
+
+        public void EndDiskBackup(Guid realmId, string diskMetadata, string diskIdentifier, EncryptionKey encryptionKey)
+        {
+            backupSession.Component.EndFileBackup();
+            SaveConfigFile(GetMetadataFilePath(realmId, diskIdentifier, versionTimestamp), encryptionKey);
+        }
+
+        public void FinishAllFilesBackup() => backupSession.Component.FinishAllFilesBackup();
+
+        public bool EndBackupSession(Guid jobId, Guid realmId, int retentionDays, bool isSuccess, EncryptionKey encryptionKey,
+            CancellationToken cancellationToken, out VersionsToDelete versionToDelete, bool uploadResultFile = true)
+        {
+            versionToDelete = new VersionsToDelete { RealmId = realmId, TimeStamps = new List<DateTime>() };
+            try
+            {
+                if (isSuccess && retentionDays > 0 && BackupResultsOperations != null)
+                {
+                    var oldest = versionTimestamp.AddDays(-retentionDays);
+                    versionToDelete.TimeStamps = BackupResultsOperations.GetAllVersions().Where(v => v < oldest).ToList();
+                    var keep = BackupResultsOperations.GetAllVersions().Where(v => v >= oldest).Append(versionTimestamp)
+                        .Select(v => v.ToUniversalTime()).Distinct().ToList();
+                    backupSession?.Component.DeleteBackupVersions(keep);
+                }
+
+                var result = backupSession?.Component.EndBackupSession(isSuccess ? GroundLayerOperationStatus.Success : GroundLayerOperationStatus.Fail);
+                if (uploadResultFile)
+                {
+                    UploadCustomFile(GetResultFilePath(realmId), StoreConstants.ResultsFileName, encryptionKey, cancellationToken);
+                }
+                logger.Info($"Backup session ended: {result}", this);
+                return true;
+            }
+            catch (Exception e)
+            {
+                logger.Error("Failed to end the backup session.", e, this);
+                return false;
+            }
+            finally
+            {
+                CloseSessions();
+            }
+        }
+
+        #endregion
+
+        #region Restore
+
+        public void StartRestoreSession(Guid jobId, Guid realmId, DateTime restoreVersionTimestamp, CancellationToken cancellationToken)
+        {
+            this.realmId = realmId;
+            versionTimestamp = restoreVersionTimestamp;
+            entitySession = inception.StartEntitySession(EntityDescriptor(jobId, SessionType.Restore), cancellationToken);
+            restoreSession = inception.CreateStoreRestoreSession(new RestoreOperationDescriptor(jobId, null, DateTime.UtcNow,
+                entity, restoreVersionTimestamp.ToUniversalTime()));
+            restoreSession.Component.StartRestoreSession();
+            MappingOperations = new SblMappingOperations(null, restoreSession.Component, timestamps, logger);
+        }
+
+        public void PopulateBlockData(BlockInfo blockInfo) => restoreSession.Component.PopulateBlockPayload(blockInfo);
+
+        public void EndRestoreSession(bool isSuccess)
+        {
+            try
+            {
+                restoreSession?.Component.EndRestoreSession(isSuccess ? GroundLayerOperationStatus.Success : GroundLayerOperationStatus.Fail);
+            }
+            finally
+            {
+                CloseSessions();
+            }
+        }
+
+        public List<DateTime> GetAllVersions(Guid realmId) => InitResultFile(realmId, out _, CancellationToken.None).GetAllVersions();
+
+        public List<DateTime> GetAllVersions(string realmId) => GetAllVersions(Guid.Parse(realmId));
+
+        public Dictionary<DiskResult, List<SavedVolumeDetails>> GetVolumesAvailableForRestore(Guid realmId, DateTime backupTimestamp, EncryptionKey encryptionKey)
+        {
+            var result = new Dictionary<DiskResult, List<SavedVolumeDetails>>();
+            var backup = InitResultFile(realmId, out _, CancellationToken.None).GetResult(backupTimestamp);
+            foreach (var disk in backup?.DiskResults ?? new List<DiskResult>())
+            {
+                var metadataPath = GetMetadataFilePath(realmId, disk.DiskIdentifier, backupTimestamp);
+                if (DownloadMetadataFile(disk.DiskIdentifier, realmId, backupTimestamp, metadataPath, encryptionKey, CancellationToken.None, false))
+                {
+                    result.Add(disk, MetadataOperations.GetVolumesAvailableForRestore(metadataPath, false));
+                }
+            }
+            return result;
+        }
+
+        #endregion
+
+        #region Local paths
+
+        public string GetCustomFileInfoPath() => Path.Combine(LocalRoot, "CustomFileInfo.altdb");
+
+        public string GetCatalogueFilePath(string diskIdentifier, DateTime versionTimeStamp) =>
+            Path.Combine(LocalRoot, realmId.ToString(), StoreConstants.MetadataFolder,
+                timestamps.GetDbFileWithTimestamp(versionTimeStamp, $"{StoreConstants.FileCataloguePrefix}-{diskIdentifier}"));
+
+        public string GetMetadataFilePath(Guid realmId, string diskIdentifier, DateTime versionTimeStamp) =>
+            EnsureFolder(Path.Combine(LocalRoot, realmId.ToString(), StoreConstants.MetadataFolder,
+                timestamps.GetDbFileWithTimestamp(versionTimeStamp, $"{StoreConstants.MetadataFilePrefix}-{diskIdentifier}")));
+
+        public string GetResultFilePath(Guid realmId) =>
+            EnsureFolder(Path.Combine(LocalRoot, realmId.ToString(), StoreConstants.ResultsFileName));
+
+        public string GetSkippedFilesDatabasePath(Guid realmId) =>
+            EnsureFolder(Path.Combine(LocalRoot, realmId.ToString(), StoreConstants.SkippedFilesDbName));
+
+        public string GetLatestSkippedFilesDatabasePath(Guid realmId) =>
+            EnsureFolder(Path.Combine(LocalRoot, realmId.ToString(), StoreConstants.SkippedFilesDbNameLatest));
+
+        private static string EnsureFolder(string path)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            return path;
+        }
+
+        #endregion
+
+        #region Files
+
+        public IBackupResultsOperations InitResultFile(Guid realmId, out bool previousFileAvailable, CancellationToken cancellationToken,
+            EntityIdentifier entityIdentifier = null) =>
+            InitBackupResultFile(realmId, out previousFileAvailable, out _, cancellationToken, entityIdentifier);
+
+        public IBackupResultsOperations InitBackupResultFile(Guid realmId, out bool previousFileAvailable, out Exception fileCorruptedException,
+            CancellationToken cancellationToken, EntityIdentifier entityIdentifier = null)
+        {
+            fileCorruptedException = null;
+            var path = GetResultFilePath(realmId);
+            previousFileAvailable = DownloadCustomFile(path, StoreConstants.ResultsFileName, encryptionKey, cancellationToken, entityIdentifier);
+            var results = new BackupResultsOperations(path);
+            try
+            {
+                if (!previousFileAvailable)
+                {
+                    results.Create();
+                }
+                results.GetLatestVersion();
+            }
+            catch (Exception e)
+            {
+                fileCorruptedException = e;
+            }
+            return results;
+        }
+
+        public string InitSkippedFilesDatabase(Guid realmId, out bool previousFileAvailable, out Exception fileCorruptedException,
+            EncryptionKey encryptionKey, CancellationToken cancellationToken, EntityIdentifier entityIdentifier = null)
+        {
+            fileCorruptedException = null;
+            var path = GetSkippedFilesDatabasePath(realmId);
+            previousFileAvailable = DownloadSkippedFilesDatabase(path, realmId, encryptionKey, cancellationToken, entityIdentifier, false);
+            return path;
+        }
+
+        public SkippedFilesUploadResult UploadSkippedFilesDatabase(Guid realmId, EncryptionKey encryptionKey, CancellationToken cancellationToken,
+            bool uploadMergedDatabse = false)
+        {
+            var path = uploadMergedDatabse ? GetSkippedFilesDatabasePath(realmId) : GetLatestSkippedFilesDatabasePath(realmId);
+            if (!File.Exists(path))
+            {
+                return SkippedFilesUploadResult.Skipped;
+            }
+            try
+            {
+                UploadCustomFile(path, StoreConstants.SkippedFilesDbName, encryptionKey, cancellationToken);
+                return SkippedFilesUploadResult.Success;
+            }
+            catch (Exception e)
+            {
+                logger.Error("Failed to upload the skipped files database.", e, this);
+                return SkippedFilesUploadResult.Failed;
+            }
+        }
+
+        public bool DownloadSkippedFilesDatabase(string downloadedFilePath, Guid realmId, EncryptionKey encryptionKey, CancellationToken cancellationToken,
+            EntityIdentifier entityIdentifier = null, bool useCahcedFileIfAvailable = true)
+        {
+            if (useCahcedFileIfAvailable && File.Exists(downloadedFilePath))
+            {
+                return true;
+            }
+            return DownloadCustomFile(downloadedFilePath, StoreConstants.SkippedFilesDbName, encryptionKey, cancellationToken, entityIdentifier);
+        }
+
+        public void UploadFile(string filePath, string fileId, EncryptionKey encryptionKey) =>
+            UploadCustomFile(filePath, fileId, encryptionKey, CancellationToken.None);
+
+        public bool DownloadFile(string fileId, string filePath, EncryptionKey encryptionKey) =>
+            DownloadCustomFile(filePath, fileId, encryptionKey, CancellationToken.None);
+
+        public bool DownloadFile(string filePath, string fileId, Guid realmId, DateTime version, EncryptionKey encryptionKey,
+            CancellationToken cancellationToken) =>
+            DownloadConfigFile(filePath, fileId, realmId, version, encryptionKey, cancellationToken);
+
+        public void UploadFileCatalogue(string diskIdentifier, EncryptionKey encryptionKey) =>
+            SaveConfigFile(GetCatalogueFilePath(diskIdentifier, versionTimestamp), encryptionKey);
+
+        public bool DownloadFileCatalogue(string diskIdentifier, string catalogueFilePath, EncryptionKey encryptionKey) =>
+            TransferConfigFile(catalogueFilePath, Path.GetFileName(GetCatalogueFilePath(diskIdentifier, versionTimestamp)), encryptionKey);
+
+        public bool DownloadFileCatalogue(string diskIdentifier, Guid realmId, DateTime version, string databaseFilePath,
+            EncryptionKey encryptionKey, CancellationToken cancellationToken) =>
+            DownloadConfigFile(databaseFilePath, Path.GetFileName(GetCatalogueFilePath(diskIdentifier, version)), realmId, version,
+                encryptionKey, cancellationToken);
+
+        public bool DownloadMetadataFile(string diskIdentifier, string metadataFilePath, EncryptionKey encryptionKey,
+            CancellationToken cancellationToken) =>
+            TransferConfigFile(metadataFilePath, Path.GetFileName(GetMetadataFilePath(realmId, diskIdentifier, versionTimestamp)), encryptionKey);
+
+        public bool DownloadMetadataFile(string diskIdentifier, Guid realmId, DateTime version, string metadataFilePath,
+            EncryptionKey encryptionKey, CancellationToken cancellationToken, bool throwIfError = true, bool secondaryFile = false)
+        {
+            try
+            {
+                return DownloadConfigFile(metadataFilePath, Path.GetFileName(GetMetadataFilePath(realmId, diskIdentifier, version)),
+                    realmId, version, encryptionKey, cancellationToken);
+            }
+            catch (Exception e) when (!throwIfError)
+            {
+                logger.Warn($"Metadata file for {diskIdentifier} not downloaded.", e, this);
+                return false;
+            }
+        }
+
+        private void SaveConfigFile(string path, EncryptionKey encryptionKey)
+        {
+            using (var stream = File.OpenRead(path))
+            {
+                backupSession.Component.SaveVmConfigFileToBackupLocation(stream, Path.GetFileName(path), false, encryptionKey);
+            }
+        }
+
+        private bool TransferConfigFile(string path, string cfgId, EncryptionKey encryptionKey)
+        {
+            using (var stream = File.Create(EnsureFolder(path)))
+            {
+                restoreSession.Component.TransferVmConfigFile(stream, cfgId, encryptionKey);
+            }
+            return true;
+        }
+
+        private bool DownloadConfigFile(string path, string cfgId, Guid realmId, DateTime version, EncryptionKey encryptionKey,
+            CancellationToken cancellationToken)
+        {
+            using (var query = CreateQuery(realmId, cancellationToken))
+            using (var stream = File.Create(EnsureFolder(path)))
+            {
+                query.Component.DownloadConfigFileFromBackupLocation(entity, stream, version.ToUniversalTime(), cfgId, cancellationToken, encryptionKey);
+            }
+            return true;
+        }
+
+        private void UploadCustomFile(string path, string fileName, EncryptionKey encryptionKey, CancellationToken cancellationToken)
+        {
+            using (var query = CreateQuery(realmId, cancellationToken))
+            using (var stream = File.OpenRead(path))
+            {
+                query.Component.SaveEntityCustomFileToBackupLocation(entity,
+                    new CustomFileDescriptor(fileName, stream, encryptionKey: encryptionKey), cancellationToken);
+            }
+        }
+
+        private bool DownloadCustomFile(string path, string fileName, EncryptionKey encryptionKey, CancellationToken cancellationToken,
+            EntityIdentifier entityIdentifier = null)
+        {
+            using (var query = CreateQuery(realmId, cancellationToken))
+            {
+                var descriptor = new CustomFileDescriptor(fileName, null, encryptionKey: encryptionKey);
+                if (!query.Component.EntityCustomFileExists(entityIdentifier ?? entity, descriptor))
+                {
+                    return false;
+                }
+                File.WriteAllBytes(EnsureFolder(path),
+                    query.Component.DownloadEntityCustomFileFromBackupLocation(entityIdentifier ?? entity, descriptor, cancellationToken));
+                return true;
+            }
+        }
+
+        #endregion
+
+        #region Maintenance
+
+        public void PerformStaleInlineRetention(Guid jobId, int retentionDays, CancellationToken cancellationToken,
+            out List<VersionsToDelete> listVersionsToDelete)
+        {
+            listVersionsToDelete = new List<VersionsToDelete>();
+            var versions = InitResultFile(realmId, out _, cancellationToken).GetAllVersions();
+            if (versions.Count == 0)
+            {
+                return;
+            }
+            var oldest = versions.Max().AddDays(-retentionDays);
+            var keep = versions.Where(v => v >= oldest).Select(v => v.ToUniversalTime()).ToList();
+            listVersionsToDelete.Add(new VersionsToDelete { RealmId = realmId, TimeStamps = versions.Where(v => v < oldest).ToList() });
+
+            using (inception.StartEntitySession(EntityDescriptor(jobId, SessionType.Retention), cancellationToken))
+            using (var retention = inception.CreateStoreStaleEntityInlineRetention())
+            {
+                retention.Component.SetupStaleEntityInlineRetentionSession();
+                var status = GroundLayerOperationStatus.Fail;
+                try
+                {
+                    retention.Component.PerformInlineRetentionOnEntity(keep, versions.Max().ToUniversalTime());
+                    status = GroundLayerOperationStatus.Success;
+                }
+                finally
+                {
+                    retention.Component.StopStaleEntityInlineRetentionSession(status);
+                }
+            }
+        }
+
+        public void Repair(Guid jobId, ResetCorruptionDetail resetDetail, CancellationToken cancellationToken)
+        {
+            using (var reset = inception.CreateStartFromScratch(LocationDescriptor(SessionType.BackupLocationManagement), resetDetail, cancellationToken))
+            {
+                reset.Component.PerformReset();
+            }
+        }
+
+        public void DeleteEntity(Guid jobId, EntityIdentifier entity, Guid realmId, CancellationToken cancellationToken)
+        {
+            this.realmId = realmId;
+            using (inception.StartEntitySession(new EntitySessionOperationDescriptor(jobId, null, DateTime.UtcNow, GetBackupLocation(), realmId,
+                       entity, StoreConstants.StoreRoot, SessionType.DeleteEntity, encryptionKey, false), cancellationToken))
+            using (var delete = inception.CreateDeleteEntity())
+            {
+                delete.Component.DeleteEntity();
+            }
+        }
+
+        #endregion
+
+        #region Not used by the agent
+
+        public void UploadCustomerFile(string customerId, string filePath, CancellationToken cancellationToken) =>
+            throw new NotSupportedException("Customer files belong to the endpoint manager's store, not the agent's.");
+
+        public void FetchCustomerFile(string customerId, string filePath, CancellationToken cancellationToken) =>
+            throw new NotSupportedException("Customer files belong to the endpoint manager's store, not the agent's.");
+
+        public List<OriginFileKey> ListCustomerFiles(string customerId) =>
+            throw new NotSupportedException("Customer files belong to the endpoint manager's store, not the agent's.");
+
+        public void DeleteAllCustomerFiles(string customerId) =>
+            throw new NotSupportedException("Customer files belong to the endpoint manager's store, not the agent's.");
+
+        public (RealmResource realmResource, string signature) GenerateEntitySasTokens(Guid realmId, EntityIdentifier entity,
+            string accessPolicyName, TimeSpan sasTokenTime, bool allowEntityCreation) =>
+            throw new NotSupportedException("SAS tokens are issued by the manager, not the agent.");
+
+        public IDictionary<RealmResource, string> GenerateSasTokens(Guid realmId, EntityIdentifier entity, string accessPolicyName,
+            TimeSpan sasTokenTime, bool allowEntityCreation) =>
+            throw new NotSupportedException("SAS tokens are issued by the manager, not the agent.");
+
+        public bool ExtendSasTokens(Guid realmId, EntityIdentifier entity, string accessPolicyName, TimeSpan sasTokenTime) =>
+            throw new NotSupportedException("SAS tokens are issued by the manager, not the agent.");
+
+        public bool DeleteSasTokens(Guid realmId, EntityIdentifier entity, string accessPolicyName) =>
+            throw new NotSupportedException("SAS tokens are issued by the manager, not the agent.");
+
+        public bool DeleteEntitySasTokens(Guid realmId, EntityIdentifier entity, string accessPolicyName) =>
+            throw new NotSupportedException("SAS tokens are issued by the manager, not the agent.");
+
+        #endregion
+
+        #region Offsite (AOS)
+
+        public List<AosVersionDetails> GetAllVersionsAos(AosServerDetails aosServerDetails, string entityDetails) =>
+            throw new NotSupportedException(NotOffsite);
+
+        public List<AosVersionDetails> GetAllVersionsAos(AosServerDetails aosServerDetails, Guid realmId, string keyCheckValue,
+            string machineName, bool machineRequiresUefi) => throw new NotSupportedException(NotOffsite);
+
+        public BackupOperationResult TakeOffsiteCopy(Guid jobId, Guid realmId, AosServerDetails aosServerDetails, bool isPrimaryBackupEncrypted,
+            EncryptionKey encryptionKey, ResultEntry resultEntry, bool canCreateRealm, bool resetPermissionGranted,
+            ResetCorruptionDetail resetCorruptionDetail, IProgress<SecondaryBackupProgress> offsiteCopyProgress,
+            CancellationToken cancellationToken) => throw new NotSupportedException(NotOffsite);
+
+        public void SetAosRetentionPolicy(AosServerDetails aosServerDetails, Guid realmId, int retentionDays) =>
+            throw new NotSupportedException(NotOffsite);
+
+        public List<StoreRealmDetails> GetServersAvailableForRestoreAos(AosServerDetails aosServerDetails) =>
+            throw new NotSupportedException(NotOffsite);
+
+        public void StartRestoreSessionAos(Guid jobId, AosServerDetails aosServerDetails, string entityDetails, DateTime versionTimestamp,
+            EncryptionKey encryptionKey, string restoreToHost, string restoreAsName, IProgress<SecondaryRestoreProgress> offsiteRestoreProgress,
+            CancellationToken cancellationToken) => throw new NotSupportedException(NotOffsite);
+
+        public RestoreOperationResult StartRestoreAos(Func<SourceFile, Stream> streamFactory) => throw new NotSupportedException(NotOffsite);
+
+        public List<ErrorInfo> GetOffsiteCopyWarnings() => throw new NotSupportedException(NotOffsite);
+
+        public List<ErrorInfo> GetOffsiteRestoreWarnings() => throw new NotSupportedException(NotOffsite);
+
+        public void EndBackupSessionAos() => throw new NotSupportedException(NotOffsite);
+
+        public void EndRestoreSessionAos(bool isSuccess) => throw new NotSupportedException(NotOffsite);
+
+        public IEnumerable<string> GetMetadataFileIdsAos() => throw new NotSupportedException(NotOffsite);
+
+        public bool DownloadMetadataFileAos(string metadataFileId, string metadataFilePath) => throw new NotSupportedException(NotOffsite);
+
+        public string GetAosInstallationId(AosServerDetails aosServerDetails) => throw new NotSupportedException(NotOffsite);
+
+        public Stream CreateOnePassStream(SourceFile sourceFile, EncryptionKey encryptionKey) => throw new NotSupportedException(NotOffsite);
+
+        #endregion
+
+        #region Sessions
+
+        private EntitySessionOperationDescriptor EntityDescriptor(Guid jobId, SessionType sessionType) =>
+            new EntitySessionOperationDescriptor(jobId, null, DateTime.UtcNow, GetBackupLocation(), realmId, entity,
+                StoreConstants.StoreRoot, sessionType, encryptionKey, false);
+
+        private LocationOperationDescriptor LocationDescriptor(SessionType sessionType) =>
+            new LocationOperationDescriptor(Guid.NewGuid(), null, DateTime.UtcNow, sessionType, GetBackupLocation(),
+                StoreConstants.StoreRoot, encryptionKey, false);
+
+        private IDisposable StartLocationSession() =>
+            inception.StartBackupLocationManagementSession(LocationDescriptor(SessionType.BackupLocationManagement), CancellationToken.None);
+
+        /// <summary>
+        /// A query that carries its own realm session, so it also works inside a backup or restore.
+        /// </summary>
+        private IComponentWrapper<IStoreQueryOperation> CreateQuery(Guid realmId, CancellationToken cancellationToken) =>
+            inception.CreateStoreQueryOperation(new RealmSessionOperationDescriptor(Guid.NewGuid(), null, DateTime.UtcNow,
+                SessionType.RealmManagement, GetBackupLocation(), realmId, entity.EntityType, StoreConstants.StoreRoot,
+                encryptionKey, false), cancellationToken);
+
+        private void CloseSessions()
+        {
+            backupSession?.Dispose();
+            restoreSession?.Dispose();
+            entitySession?.Dispose();
+            backupSession = null;
+            restoreSession = null;
+            entitySession = null;
+        }
+
+        #endregion
+    }
+}
