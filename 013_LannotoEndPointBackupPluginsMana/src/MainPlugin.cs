@@ -78,7 +78,7 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.Main
             // The handlers are wired before InitializeCmcClientProvider connects the socket, so
             // connection-state and progress events raised during startup are not lost.
             CmcClientProvider.MainUpdateProgressEvent = UpdateStatusEvent;
-            var traceSource = ServiceTracing.InitTraceSource("UiFunctions", displayName: null, setAsDefault: false);
+            var traceSource = ServiceTracing.InitTraceSource("UiFunctions");
             uiFunctionsProvider = new UiFunctionsProviderManager(ResultStoreProvider.GetInstance(), CmcClientProvider.GetInstance(), traceSource, RestartAgentService);
             EndpointManagerService.UiFunctionsProvider = uiFunctionsProvider;
 
@@ -193,7 +193,7 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.Main
             agentServiceHost = new ServiceHost(typeof(EndpointManagerService), baseAddress);
 
             Tracer.Info($"Checking SSL certificate...", this);
-            var userSslCertInfo = ConfigProvider.GetInstance().GetUserSslCertInfo();
+            var userSslCertInfo = ConfigProvider.GetInstance().GetUserSslCertInfo(true);
             // An empty user certificate path selects the self-signed certificate. forceRecreate is
             // only passed on this branch, so a forced recreate has no effect while a user
             // certificate is set.
@@ -312,10 +312,7 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.Main
         {
             var jobOperationType = jobProgress.JobOperationType;
 
-            if (jobOperationType == JobOperationTypes.Backup ||
-                jobOperationType == JobOperationTypes.WindowsSystemBackup ||
-                jobOperationType == JobOperationTypes.HyperVImportVm ||
-                jobOperationType == JobOperationTypes.VmwareExportVm) {
+            if (jobOperationType == JobOperationTypes.Backup) {
 				return true;
 			}
 
@@ -328,7 +325,7 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.Main
 	        try {
 		        CoreServiceProviderManager.CmcConnectionStateEvent(sender, cmcConnectionState);
 
-                if (cmcConnectionState.CmcConnectionStatus == CmcConnectionStatus.ApiInfoUpdated) {
+                if (cmcConnectionState.CmcConnectionStatus == CmcConnectionStatus.Connected) {
 			        EndpointManagerEngine.UpdateInstallationDetails();
 			        
                     // Pending history and usage entries are sent only after SyncData returns true,
@@ -531,9 +528,9 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.Main
                 if (maxAgentInactivityOverrideExists) {
                     // The file holds a TimeSpan string, for example "00:30:00" for 30 minutes. If
                     // it cannot be parsed, the error is logged and the previous value is kept.
-                    Constants.MaxAgentInactivityTime = TimeSpan.Parse(File.ReadAllText(maxAgentInactivityOverridePath));
+                    Common.Constants.MaxAgentInactivityTime = TimeSpan.Parse(File.ReadAllText(maxAgentInactivityOverridePath));
                     Tracer.Info(
-                        $"Max agent inactivity time override: {Constants.MaxAgentInactivityTime}",
+                        $"Max agent inactivity time override: {Common.Constants.MaxAgentInactivityTime}",
                         this);
                 }
             } catch (Exception ex) {
@@ -550,8 +547,8 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.Main
                 if (agentProtocolVersionOverrideExists) {
                     // The file holds a single integer. If parsing fails, the error is logged and
                     // the existing protocol version stays in use.
-                    Constants.AgentProtocolVersion = int.Parse(File.ReadAllText(agentProtocolVersionOverridePath));
-                    Tracer.Info($"Agent protocol version override: {Constants.AgentProtocolVersion}", this);
+                    Common.Constants.AgentProtocolVersion = int.Parse(File.ReadAllText(agentProtocolVersionOverridePath));
+                    Tracer.Info($"Agent protocol version override: {Common.Constants.AgentProtocolVersion}", this);
                 }
             } catch (Exception ex) {
                 Tracer.Error("Failed to check for an agent protocol version override.", ex, this);

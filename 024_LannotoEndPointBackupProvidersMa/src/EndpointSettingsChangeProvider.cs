@@ -88,17 +88,17 @@ namespace Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService
 
             var selector = new RealmSelector
             {
-                DedupServiceId = endpointManagerId.ToString(),
+                InstallationId = endpointManagerId,
                 Compression = Lannoto.Common.Compression.CompressionAlgorithm.None,
-                EncryptionAlgo = Lannoto.Common.Encryption.EncryptionAlgorithm.Aes256Cbc,
+                EncryptionAlgo = Lannoto.Common.Encryption.EncryptionAlgorithm.Aes256,
+                EntityType = EntityIdentifier.EntityTypes.EndPointMachine,
                 Partition = new Partition
                 {
                     KeyGroupId = keyGroupId,
-                    CustomerId = endpointInfo.EntityId,
-                    EntityType = EntityIdentifier.EntityTypes.Endpoint
+                    CustomerId = endpointInfo.EntityId
                 }
             };
-            endpointInfo.RealmId = store.SelectRealm(selector);
+            endpointInfo.RealmId = store.SelectRealm(selector, true);
             return keyGroupId;
         }
 
@@ -316,7 +316,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService
             if (!backupLocationsCache.TryGetValue(backupLocationId, out IStore store))
             {
                 store = providerFactory.GetSblStoreProvider(locationDetails, Logger);
-                store.Init(generateAccessPolicy: true, createDedupRepository: true);
+                store.Init(true, true);
 
                 backupLocationsCache.Add(backupLocationId, store);
                 Logger.Info("Cached backup location store");
@@ -361,7 +361,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService
             Logger.Info("Generating Endpoint settings for " + endpointInfo.Id +
                         " with disabled state " + endpointInfo.DisabledState.ToString("G"));
 
-            var endpointInfoFromMasterDb = configProvider.GetEndpointInfo(endpointInfo.Id);
+            var endpointInfoFromMasterDb = configProvider.GetEndpointInfo(endpointInfo.Id, false);
             if (endpointInfoFromMasterDb == null)
             {
                 Logger.Error("Endpoint with id " + endpointInfo.Id + " not found in config");
@@ -414,7 +414,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService
             }
             else if (generateEntityTokens && endpointInfo.DisabledState != EndpointDisabledState.DisabledByByEndpointManager && endpointInfo.DisabledState != EndpointDisabledState.DisabledByCmc)
             {
-                var (realmResource, sharedAccessSignature) = GetBackupLocationStore(policy.BackupLocationId, backupLocation).GenerateEntitySasTokens(endpointInfo.RealmId, entityId, endpointInfo.RealmId.ToString(), Constants.SasPolicyTime);
+                var (realmResource, sharedAccessSignature) = GetBackupLocationStore(policy.BackupLocationId, backupLocation).GenerateEntitySasTokens(endpointInfo.RealmId, entityId, endpointInfo.RealmId.ToString(), Constants.SasPolicyTime, true);
                 tokens.Add(realmResource, sharedAccessSignature);
             }
 
@@ -455,7 +455,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService
             if (generateSasTokens)
             {
                 accessPolicyTime = DateTime.UtcNow;
-                var tokensList = store.GenerateSasTokens(endpointInfo.RealmId, entityIdentifer, endpointInfo.RealmId.ToString(), Constants.SasPolicyTime);
+                var tokensList = store.GenerateSasTokens(endpointInfo.RealmId, entityIdentifer, endpointInfo.RealmId.ToString(), Constants.SasPolicyTime, true);
                 Logger.Info($"Generated access policy with SAS tokens for realm {endpointInfo.RealmId}");
 
                 foreach (var sasToken in tokensList)
@@ -617,7 +617,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService
             Logger.Info($"Will re-perform realm selection for entity");
             // The endpoint is read again from config so that the queued change carries current
             // state.
-            var endpoint = configProvider.GetEndpointInfo(endpointInfo.Id);
+            var endpoint = configProvider.GetEndpointInfo(endpointInfo.Id, false);
             if (endpoint != null)
             {
                 var generateSettingsWithNewRealm = new SettingsChange
@@ -681,7 +681,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService
             {
                 Logger.Info("Disabling endpoint " + settingsChange.EndpointInfo.Id);
                 var configProvider = ConfigProvider.GetInstance();
-                var endpointInfo = configProvider.GetEndpointInfo(settingsChange.EndpointInfo.Id);
+                var endpointInfo = configProvider.GetEndpointInfo(settingsChange.EndpointInfo.Id, false);
                 if (endpointInfo == null)
                 {
                     Logger.Warn("Could not find endpoint with Id " + settingsChange.EndpointInfo.Id + " in config");

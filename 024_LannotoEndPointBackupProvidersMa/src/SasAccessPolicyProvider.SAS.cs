@@ -141,7 +141,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService
                 ConfigProvider configProvider = ConfigProvider.GetInstance();
 
                 List<ConnectedAgentBrief> connectedAgents = EndpointManagerService.ListConnectedEndpoints();
-                IList<EndpointInfo> activeEndpoints = configProvider.ListExpiringEndpointSasPolicies();
+                IList<EndpointInfo> activeEndpoints = configProvider.ListExpiringEndpointSasPolicies(null);
 
                 // Only endpoints that are both connected and in the expiring list are considered.
                 // DateTime.MaxValue marks an endpoint that has never been approved, so it is
@@ -540,8 +540,8 @@ namespace Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService
                     if (!realmRestoreEndpoint.Endpoint.Equals(endpoint))
                     {
                         Tracer.Warn(
-                            "Endpoint supplied " + endpoint.Summary + " does match " +
-                            realmRestoreEndpoint.Endpoint.Summary, this);
+                            "Endpoint supplied " + endpoint + " does match " +
+                            realmRestoreEndpoint.Endpoint, this);
                         throw new InvalidOperationException("Incorrect endpoint details provided");
                     }
 
@@ -549,7 +549,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService
 
                     if (realmRestoreEndpoint.NumRestores == 0)
                     {
-                        Tracer.Info($"No restores left for endpoint {realmRestoreEndpoint.Endpoint.Summary}", this);
+                        Tracer.Info($"No restores left for endpoint {realmRestoreEndpoint.Endpoint}", this);
                         AzureBackupLocation backupLocation = EndpointManagerEngine.GetBackupLocation(customerId,
                             realmRestoreEndpoint.BackupLocationId, true);
                         // If the location cannot be found, the realm entry stays in the cache with
@@ -599,7 +599,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService
         {
             EndPointMachineIdentifier endpoint = new EndPointMachineIdentifier(endpointId, customerId);
 
-            Tracer.Info("Handling restore finished for endpoint with customer: " + endpoint.Summary, this);
+            Tracer.Info("Handling restore finished for endpoint with customer: " + endpoint, this);
             lock (restoreRealms)
             {
                 if (restoreRealms.Any())

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using WelleRix.Contracts.Dto.Enums.Common;
 using Lannoto.EndPointBackup.Common;
+using Utilities = Lannoto.EndPointBackup.Common.Utilities;
 using Lannoto.EndPointBackup.Contracts.Data;
 using Lannoto.EndPointBackup.Contracts.Data.Cloud;
 using Lannoto.EndPointBackup.Contracts.Data.Licensing;
@@ -24,7 +25,6 @@ using Lannoto.WindowsAgent.Contracts.Interfaces;
 using Lannoto.WindowsAgent.Factory;
 using Lannoto.WindowsAgent.Providers.Common.Contracts.Data;
 using Lannoto.WindowsAgent.Contracts.Data.Hardware;
-using Lannoto.WindowsAgent.Contracts.Data.Hardware.FileSystem;
 using Lannoto.WindowsAgent.Contracts.Interfaces.Repository;
 using static Lannoto.EndPointBackup.Common.Paths;
 using Lannoto.EndPointBackup.Providers.Licensing;
@@ -352,8 +352,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.UIFunctions
                         if (logDrive != null)
                         {
                             //hide system or hidden partitions, this is an unsupported endpoint for backup or restore.
-                            if (volumeDetails.FileSystemType != FileSystemType.system &&
-                                volumeDetails.FileSystemType != FileSystemType.hidden)
+                            if (!volumeDetails.IsSystemVolume)
                             {
                                 driveInfo = new EndPointBackup.Contracts.Data.DriveInfo()
                                 {
@@ -740,7 +739,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.UIFunctions
         /// </summary>
         public TestBackupLocationConnectivityResult TestAzureConnection(TestBackupLocationConnectivityType connectivityType, string entityId, string backupLocationId, string connectionString)
         {
-            TestBackupLocationConnectivityResult result = TestBackupLocationConnectivityResult.Failed_BadCredentials;
+            TestBackupLocationConnectivityResult result = TestBackupLocationConnectivityResult.Failed;
 
             try
             {
@@ -759,15 +758,15 @@ namespace Lannoto.EndPointBackup.Providers.Manager.UIFunctions
                     if (backupLocationId != detectedBackupLocationId)
                     {
                         log.Error("Azure test connection failed. Storage account mismatch.");
-                        return TestBackupLocationConnectivityResult.Failed_BadCredentials;
+                        return TestBackupLocationConnectivityResult.Failed;
                     }
                 }
 
                 // SAS URIs are accepted only for configuration backup locations.
-                if (connectivityType != TestBackupLocationConnectivityType.ConfigurationBackup && isSasUri)
+                if (connectivityType != TestBackupLocationConnectivityType.ConfigBackupLocation && isSasUri)
                 {
                     log.Error("SAS connection strings are only supported for config backup locations");
-                    return TestBackupLocationConnectivityResult.Failed_BadCredentials;
+                    return TestBackupLocationConnectivityResult.Failed;
                 }
 
                 ConfigProvider configProvider = ConfigProvider.GetInstance();
@@ -785,14 +784,14 @@ namespace Lannoto.EndPointBackup.Providers.Manager.UIFunctions
 
                 // A config backup account must not already be used as a vault location for any
                 // customer, or as any customer's backup location.
-                if (connectivityType == TestBackupLocationConnectivityType.ConfigurationBackup)
+                if (connectivityType == TestBackupLocationConnectivityType.ConfigBackupLocation)
                 {
                     log.Info("Checking if there is a backup location in config with same storage account name");
                     var onPremCustomers = EndpointManagerEngine.GetVaultBackupLocationCustomers(detectedBackupLocationId);
                     if (onPremCustomers.Any())
                     {
                         log.Info(string.Format("Found {0} using the backup location", onPremCustomers.Count));
-                        result = TestBackupLocationConnectivityResult.Failed_StorageAccountInUse;
+                        result = TestBackupLocationConnectivityResult.FailedDuplicate;
                     }
 
                     if (result == TestBackupLocationConnectivityResult.Success)
@@ -807,12 +806,12 @@ namespace Lannoto.EndPointBackup.Providers.Manager.UIFunctions
                             if (customerBackupLocation != null)
                             {
                                 log.Info("Storage account is in use by as a customer backup location.");
-                                result = TestBackupLocationConnectivityResult.Failed_StorageAccountInUse;
+                                result = TestBackupLocationConnectivityResult.FailedDuplicate;
                             }
                         }
                     }
                 }
-                else if (connectivityType == TestBackupLocationConnectivityType.BackupLocation)
+                else if (connectivityType == TestBackupLocationConnectivityType.CustomerBackupLocation)
                 {
                     log.Info("Checking if there is a backup location in config with same storage account name");
                     // The cross-customer check runs only when entityId is given. Other backup
@@ -829,7 +828,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.UIFunctions
                             if (customerBackupLocation != null)
                             {
                                 log.Info("Backup location is in use by another customer.");
-                                result = TestBackupLocationConnectivityResult.Failed_StorageAccountInUse;
+                                result = TestBackupLocationConnectivityResult.FailedDuplicate;
                             }
                         }
                     }
@@ -843,7 +842,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.UIFunctions
                         // also counts as a match.
                         if (configLocation != null && configLocation.Contains(detectedBackupLocationId))
                         {
-                            result = TestBackupLocationConnectivityResult.Failed_StorageAccountSameAsConfigBackupLocation;
+                            result = TestBackupLocationConnectivityResult.WarningInUseAsConfigBackupLocation;
                         }
                     }
                 }
@@ -934,11 +933,11 @@ namespace Lannoto.EndPointBackup.Providers.Manager.UIFunctions
         {
             // Only UNC locations get an availability check first. Local paths go straight to
             // reading the KCV file.
-            if (locationDetails.LocationType == LocationType.uncDirectory)
+            if (locationDetails.LocationType == LocationType.UNC)
             {
                 if (Utilities.CheckNetworkLocation(locationDetails.Path, locationDetails.NetworkCredentials.Domain, locationDetails.NetworkCredentials.Username, (string)locationDetails.NetworkCredentials.Password) != BackupLocationAvailablityStatus.Available)
                 {
-                    return TestImportPathReturn.NotAvailable;
+                    return TestImportPathReturn.NotFound;
                 }
             }
 
@@ -954,17 +953,17 @@ namespace Lannoto.EndPointBackup.Providers.Manager.UIFunctions
                 var cryptographyProvider = new CryptographyProvider();
                 // The key is derived from the password and the fixed config pepper. Its check
                 // value must equal the stored one for the password to count as correct.
-                var configCryptoKey = cryptographyProvider.CreateEncryptionKey(password, Constants.ConfigPepper);
+                var configCryptoKey = cryptographyProvider.CreateEncryptionKey(password, Security.Constants.ConfigPepper);
 
                 //failing its not the correct password.
-                return originalKcv != configCryptoKey.GenerateKeyCheckValue() ? TestImportPathReturn.IncorrectEncryptionKey : TestImportPathReturn.Success;
+                return originalKcv != configCryptoKey.GenerateKeyCheckValue() ? TestImportPathReturn.WrongKey : TestImportPathReturn.Success;
             }
             catch (Exception ex)
             {
                 log.Error("Failed to check configuration backup path.", ex);
             }
 
-            return TestImportPathReturn.NotAvailable;
+            return TestImportPathReturn.NotFound;
         }
 
         public BackupLocationAvailablityStatus VerifyNetworkBackupLocation(string uncPath, string domain, string username, string password)

@@ -49,3 +49,32 @@ namespace EndPointBackup.Tests
         }
     }
 }
+
+namespace EndPointBackup.Tests
+{
+    using System;
+    using System.IO;
+    using Lannoto.EndPointBackup.Contracts.Data;
+    using Lannoto.EndPointBackup.Providers.ResultStore;
+    using Lannoto.WindowsAgent.Providers.Common.Contracts.Data;
+    using Xunit;
+
+    public class ResultStoreTests
+    {
+        [Fact]
+        public void LatestSuccessfulBackupIsFoundAndRetentionDeletesVersions()
+        {
+            var store = new ResultStoreProvider { DatabasePath = Path.Combine(Path.GetTempPath(), "ep-results-" + Guid.NewGuid() + ".db") };
+            var realm = Guid.NewGuid();
+            var version = new DateTime(2024, 6, 1, 8, 0, 0, DateTimeKind.Utc);
+            var location = new LocationDetails { Path = @"\\server\share" };
+            var success = new BackupResultEntry { JobId = Guid.NewGuid(), RealmId = realm, Result = ResultType.Success, OperationTimeStamp = version, VersionTimestamp = version };
+            store.AddResultEntry(success, true, "endpoint-1", "customer-1", JobOperationTypes.Backup, location);
+            store.AddResultEntry(new BackupResultEntry { JobId = Guid.NewGuid(), RealmId = realm, Result = ResultType.Failed, OperationTimeStamp = version.AddHours(1), VersionTimestamp = version.AddHours(1) }, true, "endpoint-1", "customer-1", JobOperationTypes.Backup, location);
+
+            Assert.Equal(ResultType.Success, store.GetLatestSuccessfulResult("endpoint-1", JobOperationTypes.Backup).ResultType);
+            Assert.Equal(1, store.GetRetainedBackupVersions(-1, 0).TotalEntries);
+            Assert.True(store.IsPrimaryBackupAvailable(realm));
+        }
+    }
+}

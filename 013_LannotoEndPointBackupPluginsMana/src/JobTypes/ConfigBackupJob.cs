@@ -14,7 +14,7 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.Main.JobTypes
     {
         private readonly ITraceSource log;
 
-		public ConfigBackupJob() : base(fireImmediately: false, interval: TimeSpan.FromDays(1))
+		public ConfigBackupJob() : base(false, TimeSpan.FromDays(1))
         {
             log = Lannoto.EndPointBackup.Common.ServiceTracing.InitTraceSource("EndpointManagerEngine");
         }

@@ -14,7 +14,7 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.Main.JobTypes
         /// <summary>
         /// Runs every hour, with the first check one hour after scheduling.
         /// </summary>
-        public StaleEndpointBackupCheckJob() : base(fireImmediately: false, interval: TimeSpan.FromHours(1))
+        public StaleEndpointBackupCheckJob() : base(false, TimeSpan.FromHours(1))
         {
             log = Lannoto.EndPointBackup.Common.ServiceTracing.InitTraceSource("EndpointManagerEngine");
         }

@@ -46,8 +46,8 @@ namespace Lannoto.EndPointBackup.Providers.Manager.UIFunctions.JobTypes
              resultStore: this.resultStore,
              logger: this.log,
              updateProgressEvent: this.UpdateEpmRestoreJobProgress,
-             cancelToken: this.CancelToken,
-             isLicensed: this.isLicensed);
+             cancellationToken: this.CancelToken,
+             isLicenseValid: this.isLicensed);
         }
 
         public override object DoWork()
@@ -112,7 +112,14 @@ namespace Lannoto.EndPointBackup.Providers.Manager.UIFunctions.JobTypes
             var epmJobProgress = new EpmJobProgress();
             // The base progress fields are copied first, then the endpoint fields are set on top
             // of them.
-            epmJobProgress.CopyFrom(jobProgress);
+            epmJobProgress.Visible = jobProgress.Visible;
+            epmJobProgress.Cancelled = jobProgress.Cancelled;
+            epmJobProgress.AllowAbort = jobProgress.AllowAbort;
+            epmJobProgress.ForceUpdate = jobProgress.ForceUpdate;
+            epmJobProgress.Id = jobProgress.Id;
+            epmJobProgress.Progress = jobProgress.Progress;
+            epmJobProgress.JobStatus = jobProgress.JobStatus;
+            epmJobProgress.JobOperationType = jobProgress.JobOperationType;
 
             epmJobProgress.MachineName = this.restoreDetails.EndpointMachineName;
             epmJobProgress.EndpointId = this.restoreDetails.EndpointToRestore.MachineId;
