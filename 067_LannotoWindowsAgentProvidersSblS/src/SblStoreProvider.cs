@@ -1,15 +1,25 @@
+using Lannoto.Common.Backup;
 using Lannoto.Common.Castle;
 using Lannoto.Common.Core;
 using Lannoto.Common.DataTransfer.Core;
 using Lannoto.Common.Encryption;
 using Lannoto.Common.Error;
+using Lannoto.Common.Tracing.Factories;
 using Lannoto.Common.Tracing.Sources;
+using Lannoto.Common.Utils.Serialization;
+using Lannoto.Contracts.OffsiteServer.Service;
+using Lannoto.Obs.SharedContracts;
+using Lannoto.Store.AosV7;
+using Lannoto.Store.AosV7.Wcf;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.Locations;
+using Lannoto.Store.Foundation.Providers.Common.Paths;
 using Lannoto.Store.Operation.Backup.Contracts;
 using Lannoto.Store.Operation.Contracts.Restore;
 using Lannoto.Store.Operation.Essential.Contracts.Progress;
 using Lannoto.Store.Operation.Genesis;
+using Lannoto.Store.OnePass;
+using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.WindowsAgent.Contracts.Data;
 using Lannoto.WindowsAgent.Contracts.Data.Controllers;
 using Lannoto.WindowsAgent.Contracts.Data.Repository;
@@ -24,6 +34,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using RestoreDetailsRequest = Lannoto.Obs.SharedContracts.Service.Data.PostArguments.RestoreDetailsRequest;
 
 #pragma warning disable 1591
 
@@ -33,11 +44,13 @@ namespace Lannoto.WindowsAgent.Providers.SblStore
     /// The agent's store on top of the store library (Inception): one entity session per backup
     /// or restore, disks as source files, metadata and catalogue files as the version's config
     /// files and the results and skipped-files databases as the entity's custom files. Local
-    /// copies live under the database folder in StoreConstants.StoreRoot.
+    /// copies live under the database folder in StoreConstants.StoreRoot. Offsite (AOS) server
+    /// calls go through the library's AOS v7 operations over a WCF connection.
     /// </summary>
     public class SblStoreProvider : IStore, IProfilePathProvider
     {
-        private const string NotOffsite = "Offsite (AOS) copies and restores are not driven by this provider.";
+        private const string NoOffsiteCopy = "Offsite copies need the store library's AOS v7 backup connection " +
+            "(AosSecondaryBackupConnection in Lannoto.Store.AosV7), which is not built.";
 
         private readonly IFolderPaths folderPaths;
         private readonly ITimeStamps timestamps;
@@ -53,6 +66,7 @@ namespace Lannoto.WindowsAgent.Providers.SblStore
         private IComponentWrapper<ISession> entitySession;
         private IComponentWrapper<IStoreBackupSession> backupSession;
         private IComponentWrapper<IStoreRestoreSession> restoreSession;
+        private IComponentWrapper<ISecondaryRestoreOperation> offsiteRestore;
 
         public SblStoreProvider(ILocationDetails repositoryDetails, IFolderPaths folderPaths, ITimeStamps timestamps, ITraceSource logger)
         {
@@ -236,7 +250,7 @@ namespace Lannoto.WindowsAgent.Providers.SblStore
         public void StartDiskBackup(string diskMetadata, string diskIdentifier)
         {
             var disk = disksToBackup.FirstOrDefault(d => $"Disk {d.Key}" == diskIdentifier || d.Value.DiskMetadata == diskMetadata);
-            backupSession.Component.StartFileBackup(new SourceDescriptor(diskIdentifier, disk.Value?.DiskSize ?? 0));
+            backupSession.Component.StartFileBackup(new SourceDescriptor(diskMetadata, disk.Value?.DiskSize ?? 0));
         }
 
         public void LookupBlock(BlockInfo blockInfo) => backupSession.Component.LookupBlock(blockInfo);
@@ -617,44 +631,169 @@ namespace Lannoto.WindowsAgent.Providers.SblStore
 
         #region Offsite (AOS)
 
-        public List<AosVersionDetails> GetAllVersionsAos(AosServerDetails aosServerDetails, string entityDetails) =>
-            throw new NotSupportedException(NotOffsite);
+        public List<AosVersionDetails> GetAllVersionsAos(AosServerDetails aosServerDetails, string entityDetails)
+        {
+            var details = JsonSerializerHelper.DeserializeFromString<RestorableServerDetailsAos>(entityDetails);
+            return GetRestoreDetailsAos(aosServerDetails, new RestoreDetailsRequest(details.EntityIdentifier))
+                .SelectMany(d => d.CustomFileEntries ?? new List<ICustomFileEntry>())
+                .Select(v => new AosVersionDetails { KeyCheckValue = v.ECHash, VersionTimestamp = v.VersionTimestamp })
+                .ToList();
+        }
 
+        /// <summary>
+        /// The offsite copy lives in a realm of its own on the server, so the primary realmId does
+        /// not select it; the versions of this machine's entity are listed instead.
+        /// </summary>
         public List<AosVersionDetails> GetAllVersionsAos(AosServerDetails aosServerDetails, Guid realmId, string keyCheckValue,
-            string machineName, bool machineRequiresUefi) => throw new NotSupportedException(NotOffsite);
+            string machineName, bool machineRequiresUefi) =>
+            GetAllVersionsAos(aosServerDetails, JsonSerializerHelper.SerializeToString(new RestorableServerDetailsAos
+            {
+                EntityIdentifier = entity,
+                KeyCheckValue = keyCheckValue,
+                MachineName = machineName,
+                MachineRequiresUefi = machineRequiresUefi
+            }));
 
         public BackupOperationResult TakeOffsiteCopy(Guid jobId, Guid realmId, AosServerDetails aosServerDetails, bool isPrimaryBackupEncrypted,
             EncryptionKey encryptionKey, ResultEntry resultEntry, bool canCreateRealm, bool resetPermissionGranted,
             ResetCorruptionDetail resetCorruptionDetail, IProgress<SecondaryBackupProgress> offsiteCopyProgress,
-            CancellationToken cancellationToken) => throw new NotSupportedException(NotOffsite);
+            CancellationToken cancellationToken) =>
+            throw new NotSupportedException(NoOffsiteCopy);
 
-        public void SetAosRetentionPolicy(AosServerDetails aosServerDetails, Guid realmId, int retentionDays) =>
-            throw new NotSupportedException(NotOffsite);
+        public void SetAosRetentionPolicy(AosServerDetails aosServerDetails, Guid realmId, int retentionDays)
+        {
+            using (var connection = new AosWcfConnection(ServiceVersions.CheckObsVersion))
+            {
+                new AosOperationProvider(connection, ServiceVersions.Current.Vmb).UpsertEntityRetentionPolicies(ToServerLocation(aosServerDetails),
+                    new List<EntityRetentionPolicy> { new EntityRetentionPolicy { Entity = entity, RetentionDays = retentionDays } });
+            }
+        }
 
-        public List<StoreRealmDetails> GetServersAvailableForRestoreAos(AosServerDetails aosServerDetails) =>
-            throw new NotSupportedException(NotOffsite);
+        /// <summary>
+        /// One entry per entity and key: its entity details are the RestorableServerDetailsAos (as
+        /// JSON) that the offsite restore and version listing take back.
+        /// </summary>
+        public List<StoreRealmDetails> GetServersAvailableForRestoreAos(AosServerDetails aosServerDetails)
+        {
+            var servers = new List<StoreRealmDetails>();
+            foreach (var details in GetRestoreDetailsAos(aosServerDetails, new RestoreDetailsRequest(EntityIdentifier.EntityTypes.PhysicalMachine, null)))
+            {
+                var versions = (details.CustomFileEntries ?? new List<ICustomFileEntry>()).OfType<PhysicalMachineFileEntry>();
+                foreach (var byKey in versions.GroupBy(v => v.ECHash))
+                {
+                    var latest = byKey.OrderBy(v => v.VersionTimestamp).Last();
+                    long.TryParse(latest.ECHash, out var keyCheckValue);
+                    var entityDetails = JsonSerializerHelper.SerializeToString(new RestorableServerDetailsAos
+                    {
+                        EntityIdentifier = details.Entity,
+                        KeyCheckValue = latest.ECHash,
+                        MachineName = latest.MachineName,
+                        MachineRequiresUefi = latest.MachineRequiresUefi,
+                        RealmFolderPath = details.RealmFolderPath
+                    });
+                    servers.Add(new StoreRealmDetails(entityDetails, latest.MachineName, keyCheckValue, latest.VersionTimestamp));
+                }
+            }
+            return servers;
+        }
 
         public void StartRestoreSessionAos(Guid jobId, AosServerDetails aosServerDetails, string entityDetails, DateTime versionTimestamp,
             EncryptionKey encryptionKey, string restoreToHost, string restoreAsName, IProgress<SecondaryRestoreProgress> offsiteRestoreProgress,
-            CancellationToken cancellationToken) => throw new NotSupportedException(NotOffsite);
+            CancellationToken cancellationToken)
+        {
+            var details = JsonSerializerHelper.DeserializeFromString<RestorableServerDetailsAos>(entityDetails);
+            BackupLocationPathParser.TryParseRealmId(details.RealmFolderPath.NormalizePath(), out var aosRealmId);
+            var tempFolder = Path.Combine(LocalRoot, StoreConstants.DownloadsWorkingFolder, jobId.ToString());
+            Directory.CreateDirectory(tempFolder);
+            var descriptor = new SecondaryRestoreOpDescriptor(jobId, null, DateTime.UtcNow, details.EntityIdentifier,
+                versionTimestamp.ToUniversalTime(), ToServerLocation(aosServerDetails), encryptionKey, ServiceVersions.Current.Vmb, tempFolder,
+                aosRealmId, restoreToHost, restoreAsName, VerificationChecksumMode.Disabled);
+            offsiteRestore = inception.CreateSecondaryRestoreOperation(descriptor, new AosWcfConnection(ServiceVersions.CheckObsVersion));
+            offsiteRestore.Component.StartRestoreOperation(descriptor, offsiteRestoreProgress, cancellationToken);
+        }
 
-        public RestoreOperationResult StartRestoreAos(Func<SourceFile, Stream> streamFactory) => throw new NotSupportedException(NotOffsite);
+        /// <summary>
+        /// Blank blocks are not written: the agent's disk streams start out zeroed.
+        /// </summary>
+        public RestoreOperationResult StartRestoreAos(Func<SourceFile, Stream> streamFactory) =>
+            offsiteRestore.Component.RestoreEntity(sourceFile => new DisposableLease<Stream>(streamFactory(sourceFile)), false, false);
 
-        public List<ErrorInfo> GetOffsiteCopyWarnings() => throw new NotSupportedException(NotOffsite);
+        public List<ErrorInfo> GetOffsiteCopyWarnings() =>
+            throw new NotSupportedException(NoOffsiteCopy);
 
-        public List<ErrorInfo> GetOffsiteRestoreWarnings() => throw new NotSupportedException(NotOffsite);
+        public List<ErrorInfo> GetOffsiteRestoreWarnings() => offsiteRestore.Component.OperationState.Warnings.ToList();
 
-        public void EndBackupSessionAos() => throw new NotSupportedException(NotOffsite);
+        /// <summary>
+        /// The library's secondary backup ends its own sessions within the copy, so none is left
+        /// open here.
+        /// </summary>
+        public void EndBackupSessionAos()
+        {
+        }
 
-        public void EndRestoreSessionAos(bool isSuccess) => throw new NotSupportedException(NotOffsite);
+        /// <summary>
+        /// Errors met while ending (recorded by the library on the operation state) are thrown.
+        /// </summary>
+        public void EndRestoreSessionAos(bool isSuccess)
+        {
+            try
+            {
+                offsiteRestore?.Component.StopRestoreOperation(isSuccess ? GroundLayerOperationStatus.Success : GroundLayerOperationStatus.Fail);
+                offsiteRestore?.Component.OperationState?.ThrowIfError();
+            }
+            finally
+            {
+                offsiteRestore?.Dispose();
+                offsiteRestore = null;
+            }
+        }
 
-        public IEnumerable<string> GetMetadataFileIdsAos() => throw new NotSupportedException(NotOffsite);
+        /// <summary>
+        /// The version's config files that hold disk metadata (the rest are file catalogues).
+        /// </summary>
+        public IEnumerable<string> GetMetadataFileIdsAos() =>
+            offsiteRestore.Component.GetAllConfigFileIds().Where(id => id.StartsWith(StoreConstants.MetadataFilePrefix + "-")).ToList();
 
-        public bool DownloadMetadataFileAos(string metadataFileId, string metadataFilePath) => throw new NotSupportedException(NotOffsite);
+        public bool DownloadMetadataFileAos(string metadataFileId, string metadataFilePath)
+        {
+            using (var stream = File.Create(EnsureFolder(metadataFilePath)))
+            {
+                offsiteRestore.Component.DownloadConfigFile(stream, metadataFileId);
+            }
+            return true;
+        }
 
-        public string GetAosInstallationId(AosServerDetails aosServerDetails) => throw new NotSupportedException(NotOffsite);
+        public string GetAosInstallationId(AosServerDetails aosServerDetails)
+        {
+            using (var connection = new AosWcfConnection(ServiceVersions.CheckObsVersion))
+            {
+                return new AosOperationProvider(connection, ServiceVersions.Current.Vmb).GetInstallationId(ToServerLocation(aosServerDetails));
+            }
+        }
 
-        public Stream CreateOnePassStream(SourceFile sourceFile, EncryptionKey encryptionKey) => throw new NotSupportedException(NotOffsite);
+        /// <summary>
+        /// Reads one disk of the version that StartRestoreSession opened, for file-level restores.
+        /// </summary>
+        public Stream CreateOnePassStream(SourceFile sourceFile, EncryptionKey encryptionKey) =>
+            new OnePassStream(restoreSession.Component, sourceFile, encryptionKey);
+
+        private EntityRestoreDetails[] GetRestoreDetailsAos(AosServerDetails aosServerDetails, RestoreDetailsRequest request)
+        {
+            using (var connection = new AosWcfConnection(ServiceVersions.CheckObsVersion))
+            {
+                return new AosOperationProvider(connection, ServiceVersions.Current.Vmb)
+                    .GetRestoreDetails(ToServerLocation(aosServerDetails), request).RestoreDetails ?? new EntityRestoreDetails[0];
+            }
+        }
+
+        private static ServerBackupLocation ToServerLocation(AosServerDetails aosServerDetails) => new ServerBackupLocation
+        {
+            ServerAddress = aosServerDetails.ServerAddress,
+            Username = aosServerDetails.Username,
+            Password = aosServerDetails.Password,
+            ControlPort = aosServerDetails.ControlPort,
+            DataPort = aosServerDetails.DataPort
+        };
 
         #endregion
 

@@ -51,7 +51,7 @@ namespace Lannoto.SubAgent.Proxy
             logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"Authentication OK");
             return;
           }
-          case FailedHostConnectionReason.UsernameOrPasswordIncorrect:
+          case FailedHostConnectionReason.FailedAuthentication:
           {
             logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"Failed Authentication");
             throw new System.ServiceModel.FaultException(ExceptionMessage.IncorrectWindowsUsernameOrPassword);

@@ -70,7 +70,7 @@ namespace Lannoto.Providers.Logging
 
                 // The rule's name pattern is the exact logger name requested below, so only this
                 // provider's logger reaches this file and not other loggers in the process.
-                this.fileLoggingRule = new LoggingRule($"{loggerFilePath}-ASYNC", LogLevel.Trace, this.asyncTargetWrapper);
+                this.fileLoggingRule = new LoggingRule($"{loggerFilePath}-ASYNC", NLog.LogLevel.Trace, this.asyncTargetWrapper);
 
                 LogManager.Configuration.AddTarget($"{loggerFilePath}-ASYNC", this.asyncTargetWrapper);
                 LogManager.Configuration.LoggingRules.Add(this.fileLoggingRule);
@@ -88,7 +88,7 @@ namespace Lannoto.Providers.Logging
 
                     // The "*" pattern sends every logger in the process to the console, not only
                     // this provider's.
-                    var consoleLoggingRule = new LoggingRule("*", LogLevel.Trace, asyncConsoleTargetWrapper);
+                    var consoleLoggingRule = new LoggingRule("*", NLog.LogLevel.Trace, asyncConsoleTargetWrapper);
 
                     LogManager.Configuration.AddTarget("console", asyncConsoleTargetWrapper);
                     LogManager.Configuration.LoggingRules.Add(consoleLoggingRule);

@@ -19,6 +19,10 @@ namespace Lannoto.Store.Contracts
         [EnumMember]
         BackBlaze = 3,
         [EnumMember]
-        ImpossibleCloud = 4
+        ImpossibleCloud = 4,
+        [EnumMember]
+        S3Object,
+        [EnumMember]
+        S3Block
     }
 }

@@ -20,13 +20,13 @@ namespace Lannoto.Services.BackupAgent.Proxy
             this.logProvider = logProvider;
         }
 
-        public ChannelFactory<T> GetChannelFactory<T>(IServiceConnectionDetails connectionDetails, ServiceTimeoutType timeoutType = ServiceTimeoutType.SHORT)
+        public ChannelFactory<T> GetChannelFactory<T>(IServiceConnectionDetails connectionDetails, ServiceTimeoutType timeoutType = ServiceTimeoutType.Short)
         {
 
             var net = new NetTcpBinding();
             switch (timeoutType)
             {
-                case ServiceTimeoutType.SHORT:
+                case ServiceTimeoutType.Short:
                     net.OpenTimeout = connectionDetails.ShortTimeouts.OpenTimeout;
                     net.CloseTimeout = connectionDetails.ShortTimeouts.CloseTimeout;
                     net.SendTimeout = connectionDetails.ShortTimeouts.SendTimeout;
@@ -34,7 +34,7 @@ namespace Lannoto.Services.BackupAgent.Proxy
                     net.ReliableSession.InactivityTimeout = connectionDetails.ShortTimeouts.InactivityTimeout;
                     break;
 
-                case ServiceTimeoutType.MEDIUM:
+                case ServiceTimeoutType.Medium:
                     net.OpenTimeout = connectionDetails.MediumTimeouts.OpenTimeout;
                     net.CloseTimeout = connectionDetails.MediumTimeouts.CloseTimeout;
                     net.SendTimeout = connectionDetails.MediumTimeouts.SendTimeout;
@@ -42,7 +42,7 @@ namespace Lannoto.Services.BackupAgent.Proxy
                     net.ReliableSession.InactivityTimeout = connectionDetails.MediumTimeouts.InactivityTimeout;
                     break;
 
-                case ServiceTimeoutType.LONG:
+                case ServiceTimeoutType.Long:
                     net.OpenTimeout = connectionDetails.LongTimeouts.OpenTimeout;
                     net.CloseTimeout = connectionDetails.LongTimeouts.CloseTimeout;
                     net.SendTimeout = connectionDetails.LongTimeouts.SendTimeout;
@@ -50,7 +50,7 @@ namespace Lannoto.Services.BackupAgent.Proxy
                     net.ReliableSession.InactivityTimeout = connectionDetails.LongTimeouts.InactivityTimeout;
                     break;
 
-                case ServiceTimeoutType.INFINITE:
+                case ServiceTimeoutType.Infinite:
                     net.OpenTimeout = connectionDetails.InfiniteTimeouts.OpenTimeout;
                     net.CloseTimeout = connectionDetails.InfiniteTimeouts.CloseTimeout;
                     net.SendTimeout = connectionDetails.InfiniteTimeouts.SendTimeout;

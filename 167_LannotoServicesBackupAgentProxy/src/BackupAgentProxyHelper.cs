@@ -21,7 +21,7 @@ namespace Lannoto.Services.BackupAgent.Proxy
             clientManager = new BackupAgentClientManager(logProvider);
         }
 
-        public void OpenConnection(IServiceConnectionDetails connectionDetails, OpenConnectionDelegate<T> doWork, string channelFactoryGuid = null, ServiceTimeoutType timeoutType = ServiceTimeoutType.MEDIUM, bool skipErrorLogging = false)
+        public void OpenConnection(IServiceConnectionDetails connectionDetails, OpenConnectionDelegate<T> doWork, string channelFactoryGuid = null, ServiceTimeoutType timeoutType = ServiceTimeoutType.Medium, bool skipErrorLogging = false)
         {  
             IClientChannel channelProxy = null;
             ChannelFactory<T> channelFactory = null;

@@ -7,7 +7,6 @@ using System.ServiceModel.Security;
 using Lannoto.Base.Security;
 using System.IdentityModel.Selectors;
 
-using Lannoto.Contracts.Data.Security.Certificate;
 using Lannoto.Contracts.Interfaces.CredentialManagement;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.PathBuilders;

@@ -7,7 +7,7 @@ using Lannoto.Contracts.Data.CredentialManagement;
 using Lannoto.Contracts.Interfaces.CredentialManagement;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.PathBuilders;
-using Lannoto.Vmb.SharedContracts.Data.HostManagement;
+using Lannoto.Contracts.Data.HostManagement;
 using System.Linq;
 
 namespace Lannoto.Services.BackupAgent.Proxy
@@ -44,7 +44,7 @@ namespace Lannoto.Services.BackupAgent.Proxy
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Authenticating as a Windows User: " + userName);
 
                 string[]ArrUserName = userName.Split(new char[] {'\\'});
-                AuthenticationResult authenticationResult = serviceCredentialManagement.AuthenticateLocalAdminUsingWindowsCredentials(
+                HostConnectionResponse authenticationResult = serviceCredentialManagement.AuthenticateLocalAdminUsingWindowsCredentials(
                     (ArrUserName.Count()) == 2 ? ArrUserName[1] : ArrUserName[0],
                     password,
                     (ArrUserName.Count()) == 2 ? ArrUserName[0] : Environment.MachineName);
@@ -55,7 +55,7 @@ namespace Lannoto.Services.BackupAgent.Proxy
                         logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Authentication OK");
                         break;
 
-                    case FailedHostConnectionReason.AuthenticationFailed:
+                    case FailedHostConnectionReason.FailedAuthentication:
                         logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Failed Authentication");
                         throw new FaultException(ProxyException.IncorrectWindowsUsernameOrPassword);
                     default:

@@ -1,4 +1,4 @@
-using Lannoto.Common.Core.Constants;
+using Lannoto.Common.Core;
 using Lannoto.Common.Tracing;
 using Lannoto.Common.Utils.Progressing;
 

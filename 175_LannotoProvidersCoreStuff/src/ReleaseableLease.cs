@@ -4,7 +4,7 @@ using Lannoto.Common.Utils;
 
 namespace Lannoto.Providers.CoreStuff
 {
-	public sealed class ReleaseableLease<T> : Releasable, IReleaseableLease<T>
+	public sealed class ReleaseableLease<T> : Releasable, IReleasableLease<T>
 	{
 		private readonly T _instance;
 

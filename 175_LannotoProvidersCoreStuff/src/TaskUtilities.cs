@@ -9,7 +9,7 @@ namespace Lannoto.Providers.CoreStuff
 	/// </summary>
 	public static class TaskUtilities
 	{
-		public static Task<TResult> WaitAsync<TResult>(Task<TResult> task, int timeoutMillis,
+		public static Task<TResult> WaitAsync<TResult>(this Task<TResult> task, int timeoutMillis,
 			CancellationToken cancellationToken)
 		{
 			// Completion is checked first, so a finished task's result or fault wins even when the
@@ -37,13 +37,13 @@ namespace Lannoto.Providers.CoreStuff
 			return promise.Task;
 		}
 
-		public static Task<TResult> WaitAsync<TResult>(Task<TResult> task, TimeSpan timeout,
+		public static Task<TResult> WaitAsync<TResult>(this Task<TResult> task, TimeSpan timeout,
 			CancellationToken cancellationToken)
 		{
 			return WaitAsync(task, CoreUtil.TimeSpanToMilliseconds(timeout), cancellationToken);
 		}
 
-		public static Task WaitAsync(Task task, int timeoutMillis, CancellationToken cancellationToken)
+		public static Task WaitAsync(this Task task, int timeoutMillis, CancellationToken cancellationToken)
 		{
 			if (task.IsCompleted)
 			{
@@ -65,7 +65,7 @@ namespace Lannoto.Providers.CoreStuff
 			return promise.Task;
 		}
 
-		public static Task WaitAsync(Task task, TimeSpan timeout, CancellationToken cancellationToken)
+		public static Task WaitAsync(this Task task, TimeSpan timeout, CancellationToken cancellationToken)
 		{
 			return WaitAsync(task, CoreUtil.TimeSpanToMilliseconds(timeout), cancellationToken);
 		}

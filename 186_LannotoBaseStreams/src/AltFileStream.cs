@@ -1,5 +1,8 @@
+using System;
 using System.IO;
+using System.Runtime.InteropServices.ComTypes;
 using Lannoto.Base.IO;
+using Microsoft.Win32.SafeHandles;
 using Lannoto.Contracts.Data.DataTransfer;
 using Lannoto.Contracts.Interfaces.Logging;
 
@@ -29,8 +32,14 @@ namespace Lannoto.Base.Streams
       CreateAlways,
       CreateNewForWrite,
       OverwriteForWrite,
-      Append
+      Append,
+      CreateIfMissingAndPreserveExisting
     }
+
+    private readonly int bufferSize = DefaultBufferSize;
+    private bool writeRetries;
+    private bool resumeRequired;
+    private long bytesWritten;
 
     public AltFileStream(string path, OpenMode mode, ILogProvider logger = null, StreamOptions options = null)
       : this(path, ToFileMode(mode), ToAccess(mode), ToShare(mode), options, logger)
@@ -40,14 +49,113 @@ namespace Lannoto.Base.Streams
     private AltFileStream(string path, FileMode mode, FileAccess access, FileShare share, StreamOptions options, ILogProvider logger)
       : base(FileOp.Open(path, mode, access, share, options != null && options.WriteThrough ? FileOp.FileAttrib.WriteThrough : FileOp.FileAttrib.Normal), access, DefaultBufferSize)
     {
+      // With NetworkWriteRetries a failed write does not throw: it marks the stream as needing a
+      // resume (see ResumeRequired), and the writer replays from ResumeOffset after Resume.
+      writeRetries = options != null && options.NetworkWriteRetries;
       logger?.Trace(GetType().Name, $"Opened {path} [{mode}, {access}, share {share}]");
+    }
+
+    /// <summary>
+    /// Plain FileStream open, without options or write retries.
+    /// </summary>
+    public AltFileStream(string path, FileMode mode, FileAccess access, FileShare share, int bufferSize)
+      : base(FileOp.Open(path, mode, access, share, FileOp.FileAttrib.Normal), access, bufferSize)
+    {
+      this.bufferSize = bufferSize;
+    }
+
+    /// <summary>
+    /// Stream position after the last write that succeeded; it stays put once a write has failed,
+    /// until Resume.
+    /// </summary>
+    protected long FlushPosition { get; private set; }
+
+    public override void Write(byte[] array, int offset, int count)
+    {
+      // While a resume is pending, writes are dropped: they are replayed after Resume.
+      if (resumeRequired)
+      {
+        return;
+      }
+      try
+      {
+        base.Write(array, offset, count);
+        bytesWritten += count;
+        FlushPosition = Position;
+      }
+      catch (IOException) when (writeRetries)
+      {
+        resumeRequired = true;
+      }
+    }
+
+    /// <summary>
+    /// True after a write failed with write retries on; cleared by Resume.
+    /// </summary>
+    public bool ResumeRequired()
+    {
+      return resumeRequired;
+    }
+
+    /// <summary>
+    /// Offset from which the writer must replay its data after a failed write.
+    /// </summary>
+    public virtual long ResumeOffset()
+    {
+      return FlushPosition;
+    }
+
+    /// <summary>
+    /// Goes back to the end of the data written successfully, so writing can go on from there.
+    /// </summary>
+    public void Resume()
+    {
+      resumeRequired = false;
+      Seek(FlushPosition, SeekOrigin.Begin);
+    }
+
+    /// <summary>
+    /// From now on failed writes throw again; used once all data has arrived.
+    /// </summary>
+    public void DisableWriteRetries()
+    {
+      writeRetries = false;
+    }
+
+    public SafeFileHandle GetStreamHandle()
+    {
+      // Reading the handle flushes the stream's buffer first, so the handle sees all writes.
+      return SafeFileHandle;
+    }
+
+    public int GetBufferSize()
+    {
+      return bufferSize;
+    }
+
+    /// <summary>
+    /// Bytes written through this stream since it was opened.
+    /// </summary>
+    public long GetBytesWritten()
+    {
+      return bytesWritten;
+    }
+
+    /// <summary>
+    /// Sets the file's last write time; call it after the last write, which would change it again.
+    /// </summary>
+    public void SetWriteFileTime(FILETIME fileTime)
+    {
+      Flush();
+      File.SetLastWriteTime(Name, FileTime.FileTime2DateTime(fileTime));
     }
 
     private static FileMode ToFileMode(OpenMode mode)
     {
       switch (mode)
       {
-        case OpenMode.ReadWriteCreate: return FileMode.OpenOrCreate;
+        case OpenMode.ReadWriteCreate:
+        case OpenMode.CreateIfMissingAndPreserveExisting: return FileMode.OpenOrCreate;
         case OpenMode.Create:
         case OpenMode.CreateAlways:
         case OpenMode.OverwriteForWrite: return FileMode.Create;

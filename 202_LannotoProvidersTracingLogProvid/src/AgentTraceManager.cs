@@ -1,7 +1,6 @@
 using System.IO;
 using System.Runtime.CompilerServices;
 using Lannoto.Common.Tracing;
-using Lannoto.Common.Tracing.DotNetInternals;
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 

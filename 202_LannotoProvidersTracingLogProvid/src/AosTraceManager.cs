@@ -1,6 +1,5 @@
 using System.IO;
 using Lannoto.Common.Tracing;
-using Lannoto.Common.Tracing.DotNetInternals;
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.Contracts.OffsiteServer;
 
@@ -18,7 +17,7 @@ namespace Lannoto.Providers.TracingLogProvider
       Initialize();
     }
 
-    public AosTraceManager(string baseLogFolder) : this(AosTraceVariety.General, baseLogFolder)
+    public AosTraceManager(string baseLogFolder) : this(AosTraceVariety.Main, baseLogFolder)
     {
     }
 

@@ -1,6 +1,5 @@
 using System.IO;
 using Lannoto.Common.Tracing;
-using Lannoto.Common.Tracing.DotNetInternals;
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 

@@ -5,14 +5,12 @@ using System.Reactive.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Lannoto.Common.Tracing;
-using Lannoto.Common.Tracing.DotNetInternals;
 using Lannoto.Common.Tracing.Formatters;
 using Lannoto.Common.Tracing.Props;
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Interfaces.Controllers;
 using Lannoto.Contracts.Interfaces.PathBuilders;
-using Lannoto.Contracts.Interfaces.SharedObjects.Controllers;
 using Lannoto.Store.Operation.Genesis;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
@@ -120,13 +118,13 @@ namespace Lannoto.Providers.TracingLogProvider
         string? opResultOverride = null;
         if (tracerType == TracerTypes.Operation)
         {
-          if (job.OperationResult?.JobResult == BaseResult.SUCCESS_WITH_WARNINGS)
+          if (job.OperationResult?.JobResult == BaseResult.RanWithExceptionWarnings)
           {
             // The list comes from DisposeOperationControllerTraceSource, which must set it before
             // disposing.
             foreach (var err in (IList<ErrorMessage>) traceSource.Properties[ErrorMesssagesKey])
             {
-              if (err.Severity == ErrorMessageSeverity.WARNING)
+              if (err.Severity == ErrorMessageSeverity.Warning)
               {
                 opResultOverride = "Warning";
                 // A warning whose single item carries this code wins over any other warning and
@@ -224,7 +222,7 @@ namespace Lannoto.Providers.TracingLogProvider
     public static void TraceOperationInfo(ITraceSource tracer, Job job, object caller,
       [CallerMemberName] string? memberName = null)
     {
-      BannerTracer.Banner(tracer, job.JobType.OperationType.ToString(), caller, TraceLevel.Notice, memberName);
+      BannerTracer.Banner(tracer, job.JobType.OperationType.ToString(), caller, TraceLevel.Transition, memberName);
       tracer.TraceSystemInfo(caller, props =>
       {
         AddAssemblyDetails("Service", Assembly.GetEntryAssembly, props);

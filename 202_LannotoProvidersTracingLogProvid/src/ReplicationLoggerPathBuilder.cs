@@ -57,9 +57,9 @@ namespace Lannoto.Providers.TracingLogProvider
         var vmName = sessionInfo.VmName.Length > 24
           ? sessionInfo.VmName.Substring(0, 24)
           : sessionInfo.VmName;
-        // Linux hosts use the last 4 characters of the system id, while others use the first 4.
+        // Hyper-V hosts use the last 4 characters of the system id, while others use the first 4.
         // Ids shorter than 4 characters throw.
-        var vmId = sessionInfo.HostType == Lannoto.Vmb.SharedContracts.Data.Config.HostType.Linux
+        var vmId = sessionInfo.HostType == Lannoto.Vmb.SharedContracts.Data.Config.HostType.HyperV
           ? sessionInfo.VirtualMachineSystemId.Substring(sessionInfo.VirtualMachineSystemId.Length - 4) //take the last 4 characters
           : sessionInfo.VirtualMachineSystemId.Substring(0, 4); //take the first 4 characters
         timestampExtension += vmId + "_" + Paths.SanitizeVmNameForPath(vmName) + "_";
@@ -77,9 +77,9 @@ namespace Lannoto.Providers.TracingLogProvider
       // Unknown modes fall back to the plain "_Replication_" marker.
       return openMode switch
       {
-        ReplicationOpenMode.None => "_Replication_",
-        ReplicationOpenMode.Boot => "_ReplicationBoot_",
-        ReplicationOpenMode.RestoreVersions => "_ReplicationVersions_",
+        ReplicationOpenMode.Add => "_Replication_",
+        ReplicationOpenMode.Attach => "_ReplicationBoot_",
+        ReplicationOpenMode.QueryVersions => "_ReplicationVersions_",
         _ => "_Replication_"
       };
     }

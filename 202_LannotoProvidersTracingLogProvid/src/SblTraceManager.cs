@@ -31,7 +31,7 @@ namespace Lannoto.Providers.TracingLogProvider
         public static bool IsSblServiceTracer(ITraceSource tracer)
         {
             // Assumes "Traits" holds an ITraits; any other value makes the cast throw.
-            return IsSblTracer(tracer) && ((ITraits)tracer.Properties["Traits"]).Category == CategoryTraits.StoreService;
+            return IsSblTracer(tracer) && ((ITraits)tracer.Properties["Traits"]).Category == CategoryTraits.Service;
         }
 
         public SblTraceManager(IProfileFolderProvider profileFolderProvider)
@@ -54,7 +54,7 @@ namespace Lannoto.Providers.TracingLogProvider
             string fileName;
             switch (traits.Category)
             {
-                case CategoryTraits.StoreService:
+                case CategoryTraits.Service:
                     directory = Path.Combine(profileFolderProvider.LogFolderParent, "StoreService");
                     fileName = $"{((IServiceTraits)traits).ServiceType}.log";
                     break;
@@ -67,7 +67,7 @@ namespace Lannoto.Providers.TracingLogProvider
                     fileName = $"{opTraits.StartTime:yyyy'-'MM'-'dd' 'HH'-'mm'-'ss}_{opTraits.OperationType}_{opTraits.OperationId:N}_{opTraits.Status}.log";
                     break;
 
-                case CategoryTraits.VerificationSanityCheck:
+                case CategoryTraits.SanityCheck:
                     directory = profileFolderProvider.VerificationFolder;
                     ISanityCheckTraits scTraits = (ISanityCheckTraits)traits;
                     fileName = $"{scTraits.BackupDescriptor.BackupVersionTime:yyyy'-'MM'-'dd' 'HH'-'mm'-'ss}_Sanity_{scTraits.JobId:N}.txt";

@@ -53,9 +53,9 @@ namespace Lannoto.Providers.TracingLogProvider
             {
                 Guid sessionId = (Guid)traceSource.Properties[VssSessionKey];
                 DateTimeOffset startTime = (DateTimeOffset)traceSource.Properties[StartTimeKey];
-                // The file starts with the Running outcome and is renamed at unregistration once
+                // The file starts with the InProgress outcome and is renamed at unregistration once
                 // the real result is known.
-                string path = GetVssLogFilePath(startTime, sessionId, BaseResult.Running);
+                string path = GetVssLogFilePath(startTime, sessionId, BaseResult.InProgress);
                 AddTextWriterObserver(traceSource, path);
             }
             catch

@@ -46,6 +46,22 @@ namespace Lannoto.Providers.SqliteManagement
             return oConn;
         }
 
+        public T ParseDataRowMember<T>(DataRow row, string column, bool customEnum = false)
+        {
+            // A column the row does not have is an error, naming the column after the code.
+            if (!row.Table.Columns.Contains(column))
+            {
+                throw new Exception("ALTERR_SQLITEMANAGMENTPROVIDER_002|^|" + column);
+            }
+
+            if (row[column] is DBNull)
+            {
+                return default(T);
+            }
+
+            return ParseDataRowMember<T>(row[column], customEnum);
+        }
+
         public T ParseDataRowMember<T>(DataRow row, int columnIndex, bool customEnum = false)
         {
             // Database NULL in the row maps to default(T), for example 0 for int or null for

@@ -14,61 +14,87 @@ namespace Lannoto.Base.Errors
     /// </summary>
     public static class ErrorMessageHandler
     {
+        /// <summary>
+        /// Key of a failed step in the data transfer process logic and the separator that packs
+        /// its parameters after it; ErrorMessage.BuildFromException splits keys starting with
+        /// ALTERR_ at this separator.
+        /// </summary>
+        public const string ErrorParameterSeperator = "|^|";
+        public const string ERR_PROCESSLOGIC_EndFileBackupRetFail_224 = "ALTERR_PROCESSLOGIC_224";
+        public const string ERR_PROCESSLOGIC_PollServerReadyRetFail_225 = "ALTERR_PROCESSLOGIC_225";
+        public const string ERR_PROCESSLOGIC_ServerFail_226 = "ALTERR_PROCESSLOGIC_226";
+        public const string ERR_PROCESSLOGIC_StartFileBackupRetFail_227 = "ALTERR_PROCESSLOGIC_227";
+        public const string ERR_PROCESSLOGIC_FinalizeFileBackupRetFail_228 = "ALTERR_PROCESSLOGIC_228";
+        public const string ERR_PROCESSLOGIC_StartFileBackupRetFail_229 = "ALTERR_PROCESSLOGIC_229";
+        public const string ERR_PROCESSLOGIC_FinalizeFileBackupRetFail_230 = "ALTERR_PROCESSLOGIC_230";
+        public const string ERR_PROCESSLOGIC_StartFileBackupRetFail_231 = "ALTERR_PROCESSLOGIC_231";
+        public const string ERR_PROCESSLOGIC_FinalizeFileBackupRetFail_232 = "ALTERR_PROCESSLOGIC_232";
+        public const string ERR_PROCESSLOGIC_StartFileRestoreRetFail_233 = "ALTERR_PROCESSLOGIC_233";
+        public const string ERR_PROCESSLOGIC_EndFileRestoreRetFail_234 = "ALTERR_PROCESSLOGIC_234";
+
         public static ErrorMessageOperationType ConvertJobTypeToErrorType(JobType jobType)
         {
-            // A missing job type maps to None, the same as an unlisted operation.
+            // A missing job type maps to Default, the same as an unlisted operation.
             if (jobType == null)
             {
-                return ErrorMessageOperationType.None;
+                return ErrorMessageOperationType.Default;
             }
             switch (jobType.OperationType)
             {
                 case JobOperationType.Backup:
-                    return ErrorMessageOperationType.Backup;
+                case JobOperationType.SimulateBackup:
+                case JobOperationType.SeedToDisk:
+                    return ErrorMessageOperationType.BackupError;
 
-                case JobOperationType.Export:
-                    return ErrorMessageOperationType.Export;
-
-                case JobOperationType.Copy:
-                    return ErrorMessageOperationType.Copy;
-
-                case JobOperationType.Move:
-                    return ErrorMessageOperationType.Move;
-
-                case JobOperationType.Clone:
-                    return ErrorMessageOperationType.Clone;
-
-                case JobOperationType.BlueTape:
-                    return ErrorMessageOperationType.BlueTape;
-
-                // Both restore kinds report under the single Restore category.
+                // Both restore kinds report under the single restore category.
                 case JobOperationType.Restore:
-                case JobOperationType.DatastoreExtendedRestore:
-                    return ErrorMessageOperationType.Restore;
+                case JobOperationType.Migrate:
+                    return ErrorMessageOperationType.RestoreError;
 
-                case JobOperationType.Import:
-                    return ErrorMessageOperationType.Import;
+                case JobOperationType.OffsiteBackup:
+                    return ErrorMessageOperationType.OffsiteCopyError;
 
-                case JobOperationType.Scan:
-                    return ErrorMessageOperationType.Scan;
+                case JobOperationType.SecondaryRemoteRestore:
+                    return ErrorMessageOperationType.OffsiteRestoreError;
 
-                case JobOperationType.BlueTapeRestore:
-                    return ErrorMessageOperationType.BlueTapeRestore;
+                case JobOperationType.Verification:
+                    return ErrorMessageOperationType.VerificationError;
 
-                case JobOperationType.Datastore:
-                    return ErrorMessageOperationType.Datastore;
+                case JobOperationType.DedupRebuild:
+                    return ErrorMessageOperationType.DedupRebuildError;
 
-                case JobOperationType.OffSiteSynchronisation:
-                    return ErrorMessageOperationType.OffSiteSynchronisation;
+                case JobOperationType.InstantBoot:
+                    return ErrorMessageOperationType.InstantBootError;
 
-                case JobOperationType.Infrastructure:
-                    return ErrorMessageOperationType.Infrastructure;
+                case JobOperationType.SeedImport:
+                    return ErrorMessageOperationType.SeedImportError;
 
-                case JobOperationType.FileLevelRestore:
-                    return ErrorMessageOperationType.FileLevelRestore;
+                case JobOperationType.BackupLocationOptimization:
+                    return ErrorMessageOperationType.RdfOptimizationError;
+
+                case JobOperationType.DiskRestore:
+                    return ErrorMessageOperationType.DiskRestoreError;
+
+                case JobOperationType.RetentionCleanup:
+                    return ErrorMessageOperationType.RetentionError;
+
+                case JobOperationType.HostDisconnected:
+                    return ErrorMessageOperationType.HostDisconnectedError;
+
+                case JobOperationType.ConfigBackup:
+                    return ErrorMessageOperationType.ConfigBackupError;
+
+                case JobOperationType.Replication:
+                    return ErrorMessageOperationType.ReplicationError;
+
+                case JobOperationType.ReplicationImport:
+                    return ErrorMessageOperationType.ReplicationImportError;
+
+                case JobOperationType.AOSConfigBackup:
+                    return ErrorMessageOperationType.AOSConfigBackupError;
 
                 default:
-                    return ErrorMessageOperationType.None;
+                    return ErrorMessageOperationType.Default;
             }
         }
 
@@ -134,7 +160,7 @@ namespace Lannoto.Base.Errors
             DateTime errorTime,
             Exception ex,
             string jobId = "",
-            ErrorMessageOperationType errorMessageOperationType = ErrorMessageOperationType.None,
+            ErrorMessageOperationType errorMessageOperationType = ErrorMessageOperationType.Default,
             ErrorMessageSeverity severity = ErrorMessageSeverity.Error,
             bool hidePopup = false)
         {

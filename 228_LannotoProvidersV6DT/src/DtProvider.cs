@@ -9,8 +9,8 @@ using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Interfaces.DataTransfer;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.V6DT.Databases;
-using Lannoto.Providers.V6DT.Databases.Descriptors.Table;
-using Lannoto.Providers.V6DT.Filters.Treatment;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.Table;
+using static Lannoto.Providers.V6DT.Filters.Treatment;
 using Lannoto.Providers.V6DT.Paging;
 using Lannoto.Providers.V6DT.Pipes;
 using System;
@@ -71,7 +71,7 @@ namespace Lannoto.Providers.V6DT
             logProvider = dataTransferDescriptor.LogProvider ?? new BlankLogProvider();
 
             // Use "Starting" as the default response
-            processResult = BaseResult.Starting;
+            processResult = BaseResult.Unknown;
 
             clientAbandonOperation = false;
 
@@ -441,7 +441,7 @@ namespace Lannoto.Providers.V6DT
             var attempts = timeout;
             lock (ProcessDescriptor.Control.ExchangeDescriptorsLock)
             {
-                while (!ProcessDescriptor.Control.PipeRunning && processResult != BaseResult.Error)
+                while (!ProcessDescriptor.Control.PipeRunning && processResult != BaseResult.Failed)
                 {
                     Thread.Sleep(100);
                     if (attempts-- < 1)
@@ -475,7 +475,7 @@ namespace Lannoto.Providers.V6DT
                     Name = "DTProcess: " + sender
                 };
                 thread.Start();
-                processResult = BaseResult.Ready;
+                processResult = BaseResult.InProgress;
 
                 // Give thread some time to start
                 Thread.Sleep(100);
@@ -483,7 +483,7 @@ namespace Lannoto.Providers.V6DT
             catch (Exception ex)
             {
                 Log(MethodBase.GetCurrentMethod().Name, "DT Exception in Process File - could not start DoWork thread");
-                processResult = BaseResult.Error;
+                processResult = BaseResult.Failed;
                 processException = new Exception("ALTERR_DTPROVIDER_001", ex);
             }
         }
@@ -577,7 +577,7 @@ namespace Lannoto.Providers.V6DT
                 LogVerificationChecksums();
 
                 // Finish the process
-                processResult = BaseResult.Complete;
+                processResult = BaseResult.Success;
                 
             }
             catch (OperationCanceledException)
@@ -586,7 +586,7 @@ namespace Lannoto.Providers.V6DT
 
                 LogVerificationChecksums();
 
-                processResult = BaseResult.Cancelled;
+                processResult = BaseResult.Aborted;
                 processException = new OperationCanceledException("ABORTED");
             }
             catch (Exception ex)
@@ -595,7 +595,7 @@ namespace Lannoto.Providers.V6DT
 
                 LogVerificationChecksums();
 
-                processResult = BaseResult.Error;
+                processResult = BaseResult.Failed;
                 processException = new Exception("ALTERR_DTPROVIDER_003", ex);
             }
             finally
@@ -603,7 +603,7 @@ namespace Lannoto.Providers.V6DT
                 // There is an issue where some errors I throw in the DT driver are not getting back to the top layer
                 // and generally trigger a silent failure. Hence to put it back on the client, I will write and error message
                 // into a RAM file and have the client DT driver catch and pick this up.. 
-                if (processResult != BaseResult.Complete && !clientAbandonOperation)
+                if (processResult != BaseResult.Success && !clientAbandonOperation)
                 {
                     if (ProcessDescriptor.ProcessType == ProcessProperties.ProcessType.ServerSimpleRestore ||
                         ProcessDescriptor.ProcessType == ProcessProperties.ProcessType.ServerRdRestore)
@@ -612,7 +612,7 @@ namespace Lannoto.Providers.V6DT
                         {
                             Log(methodName, "DT Exception - this is a Server Restore - attempting to enqueue error message");
 
-                            var errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, processException, "", ErrorMessageOperationType.Restore, ErrorMessageSeverity.Fatal, false);
+                            var errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, processException, "", ErrorMessageOperationType.RestoreError, ErrorMessageSeverity.Error, false);
 
                             var serializedBase64Text = ErrorMessageHandler.ConvertToBase64String(new List<ErrorMessage>{errorMessage});
 
@@ -665,9 +665,9 @@ namespace Lannoto.Providers.V6DT
         public BaseResult GetResult()
         {
             // Make sure the thread is still running ok, otherwise set a default exception..
-            if (!thread.IsAlive && processResult == BaseResult.Ready)
+            if (!thread.IsAlive && processResult == BaseResult.InProgress)
             {
-                processResult = BaseResult.Error;
+                processResult = BaseResult.Failed;
                 processException = new Exception("ALTERR_DTPROVIDER_002");
                 return processResult;
             }

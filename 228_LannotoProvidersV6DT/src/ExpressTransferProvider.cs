@@ -2,7 +2,7 @@ namespace Lannoto.Providers.V6DT
 {
     using Contracts.Data.Controllers;
     using Contracts.Data.DataTransfer;
-    using Contracts.Data.DataTransfer.Treatment;
+    using static Contracts.Data.DataTransfer.Treatment;
     using Contracts.Interfaces.DataTransfer;
     using Contracts.Interfaces.Logging;
     using System;
@@ -23,7 +23,7 @@ namespace Lannoto.Providers.V6DT
 
         protected DataTransferProgress ProgressObject;
 
-        public void Copy(string sourceFile, string destinationFile, bool restore = false, TreatmentType treatment = TreatmentType.ZLibCompress, string password = "", ILogProvider logger = null)
+        public void Copy(string sourceFile, string destinationFile, bool restore = false, TreatmentType treatment = TreatmentType.CompFull, string password = "", ILogProvider logger = null)
         {
             // Cleared at the start so an Abort from a previous call does not cancel this one.
             this.aborted = false;
@@ -62,8 +62,8 @@ namespace Lannoto.Providers.V6DT
                 Treatments = new DataTransferProperties.Treatments()
                 {
                     PrimaryTreatment = treatment,
-                    OffsiteTreatment = TreatmentType.NullTreatment,
-                    RestoreTreatment = restore ? treatment : TreatmentType.NullTreatment,
+                    OffsiteTreatment = TreatmentType.None,
+                    RestoreTreatment = restore ? treatment : TreatmentType.None,
                     Password = password
                 },
                 WcfOptions = new DataTransferProperties.WcfOptions(),
@@ -84,7 +84,7 @@ namespace Lannoto.Providers.V6DT
             dtProvider.DataTransferProgressEvent += this.dtProvider_DataTransferProgressEvent;
             dtProvider.ProcessFile("ExpressPipe");
 
-            while (dtProvider.GetResult() == BaseResult.Running)
+            while (dtProvider.GetResult() == BaseResult.InProgress)
             {
                 if (this.aborted)
                 {
@@ -98,9 +98,9 @@ namespace Lannoto.Providers.V6DT
             // provider attached to the DtProvider.
             dtProvider.DataTransferProgressEvent -= this.dtProvider_DataTransferProgressEvent;
 
-            if (dtProvider.GetResult() != BaseResult.Done)
+            if (dtProvider.GetResult() != BaseResult.Success)
             {
-                // Any result other than Done, including an aborted run, surfaces as the
+                // Any result other than Success, including an aborted run, surfaces as the
                 // DtProvider's stored exception.
                 throw dtProvider.GetException();
             }

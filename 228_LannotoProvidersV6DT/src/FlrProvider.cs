@@ -3,8 +3,7 @@ namespace Lannoto.Providers.V6DT
     using Contracts.Data;
     using Contracts.Data.Controllers;
     using Contracts.Data.DataTransfer;
-    using Contracts.Data.DataTransfer.Treatment;
-    using Contracts.Data.DataTransfer.Verification;
+    using static Contracts.Data.DataTransfer.Treatment;
     using Contracts.Interfaces.DataTransfer;
     using Contracts.Interfaces.Logging;
     using Contracts.Interfaces.PathBuilders;
@@ -168,12 +167,12 @@ namespace Lannoto.Providers.V6DT
         }
 
         /// <summary>
-        /// Only valid while the process runs; once it has finished, Done and Failed each produce an
+        /// Only valid while the process runs; once it has finished, Success and Failed each produce an
         /// exception.
         /// </summary>
         public byte[] GetBlock(long origOffset)
         {
-            if (this.dtProvider.GetResult() == BaseResult.Running)
+            if (this.dtProvider.GetResult() == BaseResult.InProgress)
             {
                 byte[] block = this.dtProvider.GetBlockForFlr(origOffset);
                 if (block == null || this.dtProvider.GetResult() == BaseResult.Failed)
@@ -202,7 +201,7 @@ namespace Lannoto.Providers.V6DT
                 return block;
             }
 
-            if (this.dtProvider.GetResult() == BaseResult.Done)
+            if (this.dtProvider.GetResult() == BaseResult.Success)
             {
                 throw new Exception("ALTERR_DTPROVIDER_835");
             }
@@ -220,7 +219,7 @@ namespace Lannoto.Providers.V6DT
             // A request with offset -1 is sent to end the pipe; this graceful attempt waits up to
             // about 60 seconds.
             int timeout = 600;
-            while (this.dtProvider.GetResult() == BaseResult.Running)
+            while (this.dtProvider.GetResult() == BaseResult.InProgress)
             {
                 this.dtProvider.GetBlockForFlr(-1L);
                 Thread.Sleep(100);
@@ -237,7 +236,7 @@ namespace Lannoto.Providers.V6DT
                 // gives up with an exception.
                 timeout = 600;
 
-                while (this.dtProvider.GetResult() == BaseResult.Running)
+                while (this.dtProvider.GetResult() == BaseResult.InProgress)
                 {
                     this.dtProvider.ControlAbort();
                     this.dtProvider.GetBlockForFlr(-1L);
@@ -252,7 +251,7 @@ namespace Lannoto.Providers.V6DT
 
         public bool IsAlive()
         {
-            return this.dtProvider.GetResult() == BaseResult.Running;
+            return this.dtProvider.GetResult() == BaseResult.InProgress;
         }
     }
 }

@@ -2,21 +2,21 @@ using Lannoto.Base.IO;
 using Lannoto.Base.Streams;
 using Lannoto.Contracts.Data.DataTransfer;
 using Lannoto.Providers.V6DT.Filters;
-using Lannoto.Providers.V6DT.Filters.LocalChecksumCalculators;
-using Lannoto.Providers.V6DT.Filters.LocalRdReaders;
-using Lannoto.Providers.V6DT.Filters.LocalRdWriters;
-using Lannoto.Providers.V6DT.Filters.LocalSimpleReaders;
-using Lannoto.Providers.V6DT.Filters.LocalSimpleWriters;
-using Lannoto.Providers.V6DT.Filters.Treatment;
-using Lannoto.Providers.V6DT.Filters.WcfReceivers;
-using Lannoto.Providers.V6DT.Filters.WcfSenders;
+using static Lannoto.Providers.V6DT.Filters.LocalChecksumCalculators;
+using static Lannoto.Providers.V6DT.Filters.LocalRdReaders;
+using static Lannoto.Providers.V6DT.Filters.LocalRdWriters;
+using static Lannoto.Providers.V6DT.Filters.LocalSimpleReaders;
+using static Lannoto.Providers.V6DT.Filters.LocalSimpleWriters;
+using static Lannoto.Providers.V6DT.Filters.Treatment;
+using static Lannoto.Providers.V6DT.Filters.WcfReceivers;
+using static Lannoto.Providers.V6DT.Filters.WcfSenders;
 using Lannoto.Providers.V6DT.Paging;
-using Lannoto.Providers.V6DT.ProcessLogic.ClientLogic;
-using Lannoto.Providers.V6DT.ProcessLogic.LocalLogic;
-using Lannoto.Providers.V6DT.ProcessLogic.ServerLogic;
+using static Lannoto.Providers.V6DT.ProcessLogic.ClientLogic;
+using static Lannoto.Providers.V6DT.ProcessLogic.LocalLogic;
+using static Lannoto.Providers.V6DT.ProcessLogic.ServerLogic;
 using Lannoto.Resources.Strings;
 using System;
-using Lannoto.Providers.V6DT.Filters.LocalChecksumCalculators;
+using static Lannoto.Providers.V6DT.Filters.LocalChecksumCalculators;
 using Lannoto.Providers.V6DT.Pipes;
 
 
@@ -40,7 +40,7 @@ namespace Lannoto.Providers.V6DT
 
             if (processDescriptor.Options.Restore || processDescriptor.Options.Verification || processDescriptor.Options.Flr)
             {
-                if (!Treatment.IsPlaintext(processDescriptor.Treatments.RestoreTreatment))
+                if (!Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(processDescriptor.Treatments.RestoreTreatment))
                 {
                     filterTypes.Add(typeof(Splitter));
                     filterTypes.Add(typeof(Aggregator));
@@ -48,7 +48,7 @@ namespace Lannoto.Providers.V6DT
             }
             else if (!processDescriptor.Options.Offsite)
             {
-                if (!Treatment.IsPlaintext(processDescriptor.Treatments.PrimaryTreatment))
+                if (!Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(processDescriptor.Treatments.PrimaryTreatment))
                 {
                     filterTypes.Add(typeof(Splitter));
                     filterTypes.Add(typeof(Aggregator));
@@ -56,7 +56,7 @@ namespace Lannoto.Providers.V6DT
             }
             else
             {
-                if (!Treatment.IsPlaintext(processDescriptor.Treatments.OffsiteTreatment))
+                if (!Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(processDescriptor.Treatments.OffsiteTreatment))
                 {
                     filterTypes.Add(typeof(Splitter));
                     filterTypes.Add(typeof(Aggregator));
@@ -701,7 +701,7 @@ namespace Lannoto.Providers.V6DT
                     // Restore, file-level restore and verification judge plaintext by the restore
                     // treatment; backups use the primary treatment. With plaintext, the treated
                     // and plaintext sizes are the same file length.
-                    if ((processDescriptor.Options.Restore || processDescriptor.Options.Flr || processDescriptor.Options.Verification) ? Treatment.IsPlaintext(processDescriptor.Treatments.RestoreTreatment) : Treatment.IsPlaintext(processDescriptor.Treatments.PrimaryTreatment))
+                    if ((processDescriptor.Options.Restore || processDescriptor.Options.Flr || processDescriptor.Options.Verification) ? Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(processDescriptor.Treatments.RestoreTreatment) : Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(processDescriptor.Treatments.PrimaryTreatment))
                     {
                         processDescriptor.FileSizes.Primary.LatestSizeExistingPlaintext = processDescriptor.FileSizes.Primary.LatestSizeExistingTreated = FileOp.GetFileSize(primaryFile, true);
                     }
@@ -1223,14 +1223,14 @@ namespace Lannoto.Providers.V6DT
 
                         pipeDescriptor.FilterTypes.Add(typeof(LocalSimpleReadPlain));
                         AddTreatment(processDescriptor, pipeDescriptor.FilterTypes);
-                        // The writer choice compares against cttis12 directly, not through
+                        // The writer choice compares against None directly, not through
                         // IsPlaintext as other pipes do.
-                        pipeDescriptor.FilterTypes.Add(processDescriptor.Treatments.PrimaryTreatment == Treatment.TreatmentType.cttis12 ? typeof(LocalSimpleWritePlain) : typeof(LocalSimpleWriteTreated));
+                        pipeDescriptor.FilterTypes.Add(processDescriptor.Treatments.PrimaryTreatment == Lannoto.Contracts.Data.DataTransfer.Treatment.TreatmentType.None ? typeof(LocalSimpleWritePlain) : typeof(LocalSimpleWriteTreated));
                         break;
 
                     case PipeProperties.PipeType.LocalSimpleRestore:
 
-                        pipeDescriptor.FilterTypes.Add(processDescriptor.Treatments.PrimaryTreatment == Treatment.TreatmentType.cttis12 ? typeof(LocalSimpleReadPlain) : typeof(LocalSimpleReadTreated));
+                        pipeDescriptor.FilterTypes.Add(processDescriptor.Treatments.PrimaryTreatment == Lannoto.Contracts.Data.DataTransfer.Treatment.TreatmentType.None ? typeof(LocalSimpleReadPlain) : typeof(LocalSimpleReadTreated));
                         AddTreatment(processDescriptor, pipeDescriptor.FilterTypes);
                         pipeDescriptor.FilterTypes.Add(typeof(LocalSimpleRestore));
                         break;
@@ -1300,7 +1300,7 @@ namespace Lannoto.Providers.V6DT
                             pipeDescriptor.FilterTypes.Add(typeof(OnePassFilterSandbox));
                             // In sandbox mode the first checksum filter runs before AddTreatment's
                             // filters, so for treated data it sees treated bytes.
-                            pipeDescriptor.FilterTypes.Add(!Treatment.IsPlaintext(processDescriptor.Treatments.RestoreTreatment) ? typeof(LocalRdSandboxTreatedChecksums) : typeof(LocalRdSandboxPlainChecksums));
+                            pipeDescriptor.FilterTypes.Add(!Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(processDescriptor.Treatments.RestoreTreatment) ? typeof(LocalRdSandboxTreatedChecksums) : typeof(LocalRdSandboxPlainChecksums));
                         }
                         else
                         {
@@ -1312,7 +1312,7 @@ namespace Lannoto.Providers.V6DT
                         // A second, plaintext checksum is added after the treatment filters only
                         // for treated data, so both sides of the treatment are checksummed.
                         // Plaintext data already got the plain checksum above.
-                        if (processDescriptor.Options.SandboxVerification && !Treatment.IsPlaintext(processDescriptor.Treatments.RestoreTreatment))
+                        if (processDescriptor.Options.SandboxVerification && !Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(processDescriptor.Treatments.RestoreTreatment))
                         {
                             pipeDescriptor.FilterTypes.Add(typeof(LocalRdSandboxPlainChecksums));
                         }
@@ -1327,7 +1327,7 @@ namespace Lannoto.Providers.V6DT
                         // Plaintext checksums, and the treatment filters before them, are added
                         // only for treated data in debug verification. Otherwise only treated
                         // checksums run.
-                        if (!Treatment.IsPlaintext(processDescriptor.Treatments.RestoreTreatment) && processDescriptor.Details.DebugVerification)
+                        if (!Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(processDescriptor.Treatments.RestoreTreatment) && processDescriptor.Details.DebugVerification)
                         {
                             AddTreatment(processDescriptor, pipeDescriptor.FilterTypes);
                             pipeDescriptor.FilterTypes.Add(typeof(LocalRdHarnessFullPlaintextChecksums));
@@ -1338,7 +1338,7 @@ namespace Lannoto.Providers.V6DT
                         pipeDescriptor.FilterTypes.Add(typeof(LocalRdHarnessVerificationReadVersion));
                         pipeDescriptor.FilterTypes.Add(typeof(LocalRdHarnessVersionTreatedChecksums));
 
-                        if (!Treatment.IsPlaintext(processDescriptor.Treatments.RestoreTreatment) && processDescriptor.Details.DebugVerification)
+                        if (!Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(processDescriptor.Treatments.RestoreTreatment) && processDescriptor.Details.DebugVerification)
                         {
                             AddTreatment(processDescriptor, pipeDescriptor.FilterTypes);
                             pipeDescriptor.FilterTypes.Add(typeof(LocalRdHarnessVersionPlaintextChecksums));
@@ -1347,19 +1347,19 @@ namespace Lannoto.Providers.V6DT
 
                     case PipeProperties.PipeType.LocalRdReadOnlySandbox:
                         pipeDescriptor.FilterTypes.Add(typeof(OnePassFilterSandbox));
-                        pipeDescriptor.FilterTypes.Add(!Treatment.IsPlaintext(processDescriptor.Treatments.RestoreTreatment) ? typeof(LocalRdSandboxTreatedChecksums) : typeof(LocalRdSandboxPlainChecksums));
+                        pipeDescriptor.FilterTypes.Add(!Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(processDescriptor.Treatments.RestoreTreatment) ? typeof(LocalRdSandboxTreatedChecksums) : typeof(LocalRdSandboxPlainChecksums));
                         AddTreatment(processDescriptor, pipeDescriptor.FilterTypes);
 
                         // Debug verification of treated data adds a plaintext checksum after the
                         // treatment filters, as in sandboxed restore.
-                        if (processDescriptor.Details.DebugVerification && !Treatment.IsPlaintext(processDescriptor.Treatments.RestoreTreatment))
+                        if (processDescriptor.Details.DebugVerification && !Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(processDescriptor.Treatments.RestoreTreatment))
                         {
                             pipeDescriptor.FilterTypes.Add(typeof(LocalRdSandboxPlainChecksums));
                         }
                         break;
 
                     case PipeProperties.PipeType.ClientSimpleBackup:
-                        pipeDescriptor.FilterTypes.Add(Treatment.IsPlaintext(processDescriptor.Treatments.PrimaryTreatment) ? typeof(LocalSimpleReadPlain) : typeof(LocalSimpleReadTreated));
+                        pipeDescriptor.FilterTypes.Add(Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(processDescriptor.Treatments.PrimaryTreatment) ? typeof(LocalSimpleReadPlain) : typeof(LocalSimpleReadTreated));
                         AddTreatment(processDescriptor, pipeDescriptor.FilterTypes);
                         pipeDescriptor.FilterTypes.Add(typeof(ClientSimpleSend));
                         break;

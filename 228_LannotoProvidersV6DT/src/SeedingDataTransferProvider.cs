@@ -46,7 +46,7 @@ namespace Lannoto.Providers.V6DT
 
             using (Restore restore = new Restore(tempPath, timestampProvider))
             {
-                restore.Open();
+                restore.Open(true);
                 // If no row matches the timestamp, restoreFile is used below without a null check.
                 var restoreFile = restore.GetRestoreFile(timestampString);
                 var treatmentType = restore.GetTreatmentType(timestampString);
@@ -90,7 +90,7 @@ namespace Lannoto.Providers.V6DT
 
             using (Restore restore = new Restore(tempPath, timestampProvider))
             {
-                restore.Open();
+                restore.Open(true);
 
                 // Is the timestamp unique?
                 string debug_message = $"Restore File with Timestamp: {entry.TimeStamp} ";
@@ -143,7 +143,7 @@ namespace Lannoto.Providers.V6DT
         {
             var newArchivedName = currentDb +
                     BackupFileTypes.StandardExtension(timestampProvider.GetDateTimeExtension(previousDatetime));
-            Base.IO.FileOp.SafeMove(currentDb, newArchivedName, false, archiveRollbackFile: true);
+            Base.IO.FileOp.SafeMove(currentDb, newArchivedName, false);
             Transfer.ArchiveEntry(currentDb, newArchivedName, verificationDatabase, temporaryFolder);
         }
 
@@ -163,7 +163,7 @@ namespace Lannoto.Providers.V6DT
             Transfer.GetDatabase(pathToDb, tempFilePath, backupVerificationDatabase, temporaryFolder);
             using (var restore = new Restore(tempFilePath, timestampProvider))
             {
-                restore.Open();
+                restore.Open(true);
                 return restore.GetLatestTimestamp();
             }
         }

@@ -154,6 +154,14 @@ namespace Lannoto.Base.IO {
             }
         }
 
+        /// <summary>
+        /// Size of a file read through a volume shadow copy path; the shadow path is read like any
+        /// other path, and failures throw.
+        /// </summary>
+        public static long GetFileSizeVss(string path) {
+            return GetFileSize(path, true);
+        }
+
         public static long GetFileSize(SafeFileHandle handle) {
             // Not disposed: closing this wrapper would close the caller's handle.
             var stream = new FileStream(handle, FileAccess.Read);
@@ -170,6 +178,25 @@ namespace Lannoto.Base.IO {
 
         public static void Flush(FileStream stream) {
             stream.Flush(true);
+        }
+
+        /// <summary>
+        /// Flushes the file's data to disk through its handle.
+        /// </summary>
+        public static void Flush(SafeFileHandle handle) {
+            // Not disposed: closing this wrapper would close the caller's handle.
+            var stream = new FileStream(handle, FileAccess.ReadWrite, 1);
+            GC.SuppressFinalize(stream);
+            stream.Flush(true);
+        }
+
+        /// <summary>
+        /// Cuts or extends the file to the current position of the handle's file pointer.
+        /// </summary>
+        public static void SetEndOfFile(SafeFileHandle handle) {
+            var stream = new FileStream(handle, FileAccess.ReadWrite, 1);
+            GC.SuppressFinalize(stream);
+            stream.SetLength(stream.Position);
         }
 
         public static void Close(SafeHandle handle) {

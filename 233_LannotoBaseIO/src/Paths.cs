@@ -6,7 +6,7 @@ namespace Lannoto.Base.IO {
     /// <summary>
     /// Path helpers; MakeRelative and SafePath can also be called as extensions on a string.
     /// </summary>
-    public static class Paths {
+    public static partial class Paths {
         /// <summary>
         /// Windows limits plain paths to 259 characters; longer ones need the \\?\ prefix.
         /// </summary>
@@ -71,6 +71,23 @@ namespace Lannoto.Base.IO {
                 return path;
             }
             return path.StartsWith(@"\\", StringComparison.Ordinal) ? LongPathPrefix + @"UNC\" + path.Substring(2) : LongPathPrefix + path;
+        }
+
+        /// <summary>
+        /// A VM name made fit for a file name: each character that Windows forbids in a file name
+        /// (&lt;&gt;:"/\|?* and control characters) becomes '_'.
+        /// </summary>
+        public static string SanitizeVmNameForPath(string vmName) {
+            if (vmName == null) {
+                return null;
+            }
+            char[] chars = vmName.ToCharArray();
+            for (int i = 0; i < chars.Length; i++) {
+                if (chars[i] < ' ' || "<>:\"/\\|?*".IndexOf(chars[i]) >= 0) {
+                    chars[i] = '_';
+                }
+            }
+            return new string(chars);
         }
 
         private static string Trim(string path) {

@@ -147,7 +147,7 @@ namespace Lannoto.Providers.Ssh {
 
         public void TraceOutcome(ITraceSource tracer) {
             tracer ??= TraceContext.Current.Source;
-            var outcomeLevel = Classification == Classifications.Success ? TraceLevel.InfoSmall : TraceLevel.NoticeImportant;
+            var outcomeLevel = Classification == Classifications.Success ? TraceLevel.Info : TraceLevel.Transition;
             // Nothing is traced at all for the silent source, which also avoids running the
             // classifier just for tracing.
             if (tracer != DefaultSources.Silent) {

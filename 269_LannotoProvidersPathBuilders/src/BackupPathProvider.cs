@@ -22,8 +22,8 @@ namespace Lannoto.Providers.PathBuilders
         private readonly IProductBrandManager productBrandManager;
 
         public string BackupFolderIdentifierFileName => Resources.Strings.FileAndFolderNames.BackupFolderIdentifierFileName;
-        public string RootFolderName => productBrandManager.BackupFolderNameV6;
-        public string RootOffsiteFolderName => productBrandManager.OffsiteFolderNameV6;
+        public string RootFolderName => productBrandManager.BackupFolderName;
+        public string RootOffsiteFolderName => productBrandManager.OffsiteFolderName;
         public string BackupDataDbFileName => Resources.Strings.FileAndFolderNames.BackupDataDbFileName;
         public string DatabaseVerificationFileName => Resources.Strings.FileAndFolderNames.VerificationDatabase;
         public string FoldersDbFileName => Resources.Strings.FileAndFolderNames.FoldersDbFileName;

@@ -8,7 +8,6 @@ using Lannoto.Contracts.Interfaces.Branding;
 using Lannoto.Contracts.Interfaces.DriveManagement;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.PathBuilders;
-using Lannoto.Providers.PathBuilders.Properties;
 using Lannoto.Resources.Strings;
 
 using Lannoto.Vmb.SharedContracts.Data.Config;

@@ -42,7 +42,7 @@ namespace Lannoto.Providers.PathBuilders
 
             var backupOperation = job.OperationResult as BackupOperationResult;
             // Incremental CDP backups put "i" straight after the operation type, as in BACKUPi.
-            if(backupOperation != null && backupOperation.BackupType == CdpBackupType.Incremental){
+            if(backupOperation != null && backupOperation.BackupType == CdpBackupType.Interim){
                 continuousLogString = "i";//incremental continuous log
             }
             
@@ -54,17 +54,17 @@ namespace Lannoto.Providers.PathBuilders
 
                 // Non-VM jobs still get one underscore, so the fields stay separated.
                 var vmSystemIdPortion = "_";
-                if (job.Entity != null && job.Entity.EntityType == Store.Contracts.EntityIdentifier.EntityTypes.VM)
+                if (job.Entity != null && job.Entity.EntityType == Store.Contracts.EntityIdentifier.EntityTypes.VirtualMachine)
                 {
                     switch(job.HostType)
                     {
-                        case HostType.Esxi:
+                        case HostType.VmWare:
                             // ESXi keeps the first 4 characters of the system id and HyperV2016
                             // the last 4. Both need an id of at least 4 characters, or Substring
                             // throws.
                             vmSystemIdPortion = "_" + job.VirtualMachineSystemId.Substring(0, 4) + "_";
                             break;
-                        case HostType.HyperV2016:
+                        case HostType.HyperV:
                             vmSystemIdPortion = "_" + job.VirtualMachineSystemId.Substring(job.VirtualMachineSystemId.Length - 4) + "_";
                             break;
                         default:

@@ -1,7 +1,6 @@
 using System.Drawing;
 
 using Lannoto.Contracts.Interfaces.Branding;
-using Lannoto.Providers.PathBuilders.Properties;
 
 namespace Lannoto.Providers.PathBuilders
 {

@@ -166,6 +166,24 @@ namespace Lannoto.Providers.PathBuilders
         }
 
         /// <summary>
+        /// The dedup folder override from the same override file as TempFolderOverride, under the
+        /// same rules: "" when there is none or its folder does not exist.
+        /// </summary>
+        public string DedupServiceTempFolderOverride
+        {
+            get
+            {
+                var overridePath = Paths.Combine(OverrideFolderParent, FileAndFolderNames.OverrideTempFolder);
+                var paths = GetPathsOverride(overridePath);
+                if (paths != null && !string.IsNullOrEmpty(paths.DedupFolderPathOverride) && FolderOp.Exists(paths.DedupFolderPathOverride))
+                    return paths.DedupFolderPathOverride;
+                return "";
+            }
+        }
+
+        public string DedupServiceKillListFolder => Paths.Combine(DedupServiceFolderParent, FileAndFolderNames.ProfileFolderDedupFolderDedupServiceKillListFolder);
+
+        /// <summary>
         /// Returns null when the file does not exist or its text is empty. Content whose trimmed
         /// form starts with "{" is parsed as JSON. Any other non-empty content is used as one path
         /// for both the temp and dedup overrides.

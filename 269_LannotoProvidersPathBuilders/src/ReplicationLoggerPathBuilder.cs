@@ -46,7 +46,7 @@ namespace Lannoto.Providers.PathBuilders
                 string VM_truncated = (VmName.Length > 24) ? VmName.Substring(0, 24) : VmName;
                 // Hyper-V uses the last four characters of the system ID, other hosts the first
                 // four. Both throw if the ID is shorter than four characters.
-                string uids = (HostType == HostType.Hyper_V) ? VirtualMachineSystemId.Substring(VirtualMachineSystemId.Length - 4) : VirtualMachineSystemId.Substring(0, 4);
+                string uids = (HostType == HostType.HyperV) ? VirtualMachineSystemId.Substring(VirtualMachineSystemId.Length - 4) : VirtualMachineSystemId.Substring(0, 4);
                 // The first character of the timestamp extension is dropped.
                 string str = this.pathTimestampProvider.GetDateTimeExtension(timestamp).Substring(1);
                 // The result has the form timestamp, operation tag, four ID characters, "_", name,

@@ -8,6 +8,11 @@ using Lannoto.Contracts.Data.Services;
 using Lannoto.PortalModels.SubscriptionApi.HostManagementFunction;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
+// Both HostManagement namespaces hold these; the host environment providers (Lannoto.Contracts)
+// answer with the shared contracts' ones.
+using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
+using HostOperatingSystemType = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType;
+using VirtualMachineState = Lannoto.Vmb.SharedContracts.Data.HostManagement.VirtualMachineState;
 
 namespace Lannoto.Services.BackupAgent.Interface
 {

@@ -196,6 +196,18 @@ namespace Lannoto.Resources.Strings {
             }
         }
         
+        public static string OverrideWriteRetries {
+            get {
+                return ResourceManager.GetString("OverrideWriteRetries", resourceCulture);
+            }
+        }
+        
+        public static string OverrideWriteThrough {
+            get {
+                return ResourceManager.GetString("OverrideWriteThrough", resourceCulture);
+            }
+        }
+        
         public static string CbtTrackingFolder {
             get {
                 return ResourceManager.GetString("CbtTrackingFolder", resourceCulture);
@@ -1177,6 +1189,18 @@ namespace Lannoto.Resources.Strings {
         public static string WorkingFolderCachedConfig {
             get {
                 return ResourceManager.GetString("WorkingFolderCachedConfig", resourceCulture);
+            }
+        }
+        
+        public static string BackupAgentStartupLog {
+            get {
+                return ResourceManager.GetString("BackupAgentStartupLog", resourceCulture);
+            }
+        }
+        
+        public static string BackupDataDbLockedFileName {
+            get {
+                return ResourceManager.GetString("BackupDataDbLockedFileName", resourceCulture);
             }
         }
     }

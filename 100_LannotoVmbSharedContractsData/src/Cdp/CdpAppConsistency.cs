@@ -17,6 +17,12 @@ namespace Lannoto.Vmb.SharedContracts.Data.Cdp
         [EnumMember]
         OnceADay,
         [EnumMember]
-        Never
+        Never,
+        [EnumMember]
+        CrashConsistent,
+        [EnumMember]
+        PeriodicCrashConsistent,
+        [EnumMember]
+        PeriodicApplicationConsistent
     }
 }

@@ -11,6 +11,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         NoHash,
         [EnumMember]
-        Sha384Managed
+        Sha384Managed,
+        [EnumMember]
+        SignedMD5
     }
 }

@@ -17,6 +17,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         PhysicalServer,
         [EnumMember]
-        Proxmox
+        Proxmox,
+        [EnumMember]
+        LannotoDrive,
+        [EnumMember]
+        Offsite
     }
 }

@@ -21,6 +21,12 @@ namespace Lannoto.Vmb.SharedContracts.Data.Controllers
         [EnumMember]
         Postponed,
         [EnumMember]
-        RanWithExceptionWarnings
+        RanWithExceptionWarnings,
+        /// <summary>
+        /// A failed backup whose changes have been rolled back, so it no longer waits for a
+        /// rollback.
+        /// </summary>
+        [EnumMember]
+        RolledBack
     }
 }

@@ -17,6 +17,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.HostManagement
         [EnumMember]
         StandaloneHost,
         [EnumMember]
-        Proxmox
+        Proxmox,
+        [EnumMember]
+        Numi
     }
 }

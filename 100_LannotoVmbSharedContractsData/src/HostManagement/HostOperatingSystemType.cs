@@ -74,6 +74,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.HostManagement
         [EnumMember]
         NutanixHypervisor = 40,
         [EnumMember]
-        VmwareVsan = 41
+        VmwareVsan = 41,
+        [EnumMember]
+        WindowsGeneric
     }
 }

@@ -53,6 +53,20 @@ namespace Lannoto.Vmb.SharedContracts.Data.Jobs
         [EnumMember]
         AOSConfigBackup = 21,
         [EnumMember]
-        FreeSpaceWizard = 22
+        FreeSpaceWizard = 22,
+        [EnumMember]
+        BackupAndVerify = 23,
+        [EnumMember]
+        CopyBackups = 24,
+        [EnumMember]
+        VmRestore = 25,
+        [EnumMember]
+        VmFileRestore = 26,
+        [EnumMember]
+        FastReplicaRestore = 27,
+        [EnumMember]
+        Export = 28,
+        [EnumMember]
+        DeleteBackup = 29
     }
 }

@@ -6,6 +6,7 @@ namespace Lannoto.Vmb.SharedContracts.Data.Licensing
     public enum EndUserSubscriptionType
     {
         Unknown = 0,
-        Rentevan = 1
+        Rentevan = 1,
+        PerHost
     }
 }

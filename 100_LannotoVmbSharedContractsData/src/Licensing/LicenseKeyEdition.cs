@@ -21,6 +21,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Licensing
         [EnumMember]
         Unknown,
         [EnumMember]
-        UnlimitedPlus
+        UnlimitedPlus,
+        [EnumMember]
+        Advanced
     }
 }

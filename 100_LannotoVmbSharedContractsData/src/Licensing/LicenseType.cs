@@ -13,6 +13,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Licensing
         [EnumMember]
         Perpetual,
         [EnumMember]
-        Subscription
+        Subscription,
+        [EnumMember]
+        StandardTrial
     }
 }

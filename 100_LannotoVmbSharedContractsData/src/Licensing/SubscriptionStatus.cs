@@ -10,6 +10,7 @@ namespace Lannoto.Vmb.SharedContracts.Data.Licensing
         Expired = 2,
         OversubscribedWarning = 3,
         OversubscribedError = 4,
-        Blacklisted = 5
+        Blacklisted = 5,
+        InActive
     }
 }

@@ -64,7 +64,7 @@ namespace Lannoto.Contracts.Mappers.SandboxRestore
         /// backupSchedule must not be null, because it is cloned at the end.
         /// </summary>
         public static Data.Config.SandboxRestoreSetting ToSandboxRestoreSetting(
-            this Data.ConfigCache.SandboxRestoreSetting sandboxRestoreSetting, Data.Config.BackupSchedule backupSchedule)
+            this Data.ConfigCache.SandboxRestoreSetting sandboxRestoreSetting, Vmb.SharedContracts.Data.Config.BackupSchedule backupSchedule)
         {
             var sandboxRestoreSettingNew = new Data.Config.SandboxRestoreSetting();
             sandboxRestoreSettingNew.ID = sandboxRestoreSetting.SandboxRestoreSettingId;

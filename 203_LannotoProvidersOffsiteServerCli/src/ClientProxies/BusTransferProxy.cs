@@ -22,14 +22,14 @@ namespace Lannoto.Providers.OffsiteServer.Client.ClientProxies
         {
             StartBusTransferResponse response = null;
 
-            // The callback assigns response, so null is returned if it never runs; the Extended
+            // The callback assigns response, so null is returned if it never runs; the Long
             // timeout is chosen for this call.
             this.offsiteServerProxy.OpenConnection(connectionDetails, (serviceProxy) =>
             {
                 // The helper hands back the service as IOffsiteServerService; this call needs the
                 // REST interface, so the cast throws if the object does not implement it.
                 response = ((IOffsiteServerRestService)serviceProxy).StartBusTransfer(sessionId);
-            }, null, ServiceTimeoutType.Extended);
+            }, null, ServiceTimeoutType.Long);
 
             return response;
         }

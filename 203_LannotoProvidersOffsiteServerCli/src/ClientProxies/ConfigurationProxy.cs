@@ -25,7 +25,7 @@ namespace Lannoto.Providers.OffsiteServer.Client.ClientProxies
         {
             BaseResponse response = null;
 
-            // response stays null unless the callback runs; it uses the Extended timeout like the
+            // response stays null unless the callback runs; it uses the Long timeout like the
             // other control calls.
             this.offsiteServerProxy.OpenConnection(connectionDetails, (serviceProxy) =>
             {
@@ -33,7 +33,7 @@ namespace Lannoto.Providers.OffsiteServer.Client.ClientProxies
                 // UpdateRetentionPolicies is on that interface, not on the helper's type
                 // parameter.
                 response = ((IOffsiteServerRestService)serviceProxy).UpdateRetentionPolicies(sessionId, retentionPolicies);
-            }, null, ServiceTimeoutType.Extended);
+            }, null, ServiceTimeoutType.Long);
 
             return response;
         }

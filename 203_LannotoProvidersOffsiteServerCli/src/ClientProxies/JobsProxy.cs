@@ -33,7 +33,7 @@ namespace Lannoto.Providers.OffsiteServer.Client.ClientProxies
                 // Casts to the REST interface because the job calls live there; argument order is
                 // sessionId, async, jobDetails.
                 response = ((IOffsiteServerRestService)serviceProxy).StartJob(sessionId, async, jobDetails);
-            }, null, ServiceTimeoutType.Extended);
+            }, null, ServiceTimeoutType.Long);
 
             return response;
         }
@@ -48,7 +48,7 @@ namespace Lannoto.Providers.OffsiteServer.Client.ClientProxies
             this.offsiteServerProxy.OpenConnection(connectionDetails, (serviceProxy) =>
             {
                 response = ((IOffsiteServerRestService)serviceProxy).SendInstructionToJob(sessionId, async, instruction);
-            }, null, ServiceTimeoutType.Extended);
+            }, null, ServiceTimeoutType.Long);
 
             return response;
         }
@@ -63,13 +63,13 @@ namespace Lannoto.Providers.OffsiteServer.Client.ClientProxies
             this.offsiteServerProxy.OpenConnection(connectionDetails, (serviceProxy) =>
             {
                 response = ((IOffsiteServerRestService)serviceProxy).EndJob(sessionId, async);
-            }, null, ServiceTimeoutType.Extended);
+            }, null, ServiceTimeoutType.Long);
 
             return response;
         }
 
         /// <summary>
-        /// Reads the job status and takes no async flag; it still uses the Extended timeout.
+        /// Reads the job status and takes no async flag; it still uses the Long timeout.
         /// </summary>
         public JobStatusResponse GetJobStatus(ControlConnectionDetails connectionDetails, string sessionId)
         {
@@ -78,7 +78,7 @@ namespace Lannoto.Providers.OffsiteServer.Client.ClientProxies
             this.offsiteServerProxy.OpenConnection(connectionDetails, (serviceProxy) =>
             {
                 response = ((IOffsiteServerRestService)serviceProxy).GetJobStatus(sessionId);
-            }, null, ServiceTimeoutType.Extended);
+            }, null, ServiceTimeoutType.Long);
 
             return response;
         }

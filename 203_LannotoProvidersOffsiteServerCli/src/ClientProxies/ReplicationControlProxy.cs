@@ -15,7 +15,6 @@ using Lannoto.Obs.SharedContracts.Service.Data.Connection;
 using Lannoto.Obs.SharedContracts.Service.Data.Responses;
 using Lannoto.Providers.OffsiteServer.Client.ProxyHelpers;
 using Lannoto.Store.Contracts.Interfaces;
-using Lannoto.Store.Enums;
 using Lannoto.Store.Utils;
 
 namespace Lannoto.Providers.OffsiteServer.Client.ClientProxies

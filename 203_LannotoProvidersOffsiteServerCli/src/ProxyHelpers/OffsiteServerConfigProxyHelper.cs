@@ -8,6 +8,7 @@ using Lannoto.Obs.SharedContracts.Service.Data.PostArguments;
 using Lannoto.Obs.SharedContracts.Service.Data.Responses;
 using Lannoto.Providers.OffsiteServer.Client.ClientProxies;
 using Lannoto.Store.Contracts;
+using SessionType = Lannoto.Obs.SharedContracts.Service.Data.PostArguments.SessionType;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -21,7 +21,7 @@ namespace Lannoto.Providers.OffsiteServer.Client.ProxyHelpers
         }
 
         public void OpenConnection(ControlConnectionDetails connectionDetails, ControlOpenConnectionDelegate<T> doWork,
-            string channelFactoryGuid = null, ServiceTimeoutType timeoutType = ServiceTimeoutType.Default)
+            string channelFactoryGuid = null, ServiceTimeoutType timeoutType = ServiceTimeoutType.Short)
         {
             proxyRetry.Execute(() => OpenConnectionLogic(connectionDetails, doWork, channelFactoryGuid, timeoutType));
         }

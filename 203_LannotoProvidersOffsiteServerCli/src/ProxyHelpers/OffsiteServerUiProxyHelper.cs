@@ -1,6 +1,7 @@
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Obs.SharedContracts;
 using Lannoto.Obs.SharedContracts.Service.Data.Connection;
+using ServiceTimeoutType = Lannoto.Obs.SharedContracts.Service.Data.Connection.ServiceTimeoutType;
 using Lannoto.Contracts.OffsiteServer.Service.Data.Connection;
 using Lannoto.Providers.OffsiteServer.Client.ClientFactories;
 using System;
@@ -16,7 +17,7 @@ namespace Lannoto.Providers.OffsiteServer.Client.ProxyHelpers
     public class OffsiteServerUiProxyHelper<T>
     {
         public void OpenConnection(UiConnectionDetails connectionDetails, UiOpenConnectionDelegate<T> doWork,
-            string channelFactoryGuid = null, ServiceTimeoutType timeoutType = ServiceTimeoutType.Default)
+            string channelFactoryGuid = null, ServiceTimeoutType timeoutType = ServiceTimeoutType.Short)
         {
             IClientChannel channel = null;
             ChannelFactory<T> factory = null;

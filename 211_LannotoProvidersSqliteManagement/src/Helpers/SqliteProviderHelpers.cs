@@ -31,7 +31,7 @@ namespace Lannoto.Providers.SqliteManagement.Helpers
         /// Loads the whole result into a DataSet table named "Result", closes the reader and
         /// returns that table.
         /// </summary>
-        public static DataTable ReadIntoTable(SQLiteCommand command)
+        public static DataTable ReadIntoTable(this SQLiteCommand command)
         {
             IDataReader rd = command.ExecuteReader();
             var ds = new DataSet();
@@ -40,7 +40,7 @@ namespace Lannoto.Providers.SqliteManagement.Helpers
             return ds.Tables["Result"];
         }
 
-        public static SQLiteCommand InstantiateCommand(SQLiteConnection db, string sql)
+        public static SQLiteCommand InstantiateCommand(this SQLiteConnection db, string sql)
         {
             return new SQLiteCommand(db) { CommandText = sql };
         }
@@ -63,7 +63,7 @@ namespace Lannoto.Providers.SqliteManagement.Helpers
         /// </summary>
         /// <param name="command">Command on which to execute.</param>
         /// <param name="parameters">Parameters to assign, in order. Set to null if value needing the DBNull type is needed.</param>
-        public static int ExecuteWithParameters(SQLiteCommand command, params object[] parameters)
+        public static int ExecuteWithParameters(this SQLiteCommand command, params object[] parameters)
         {
             //Create parameter collection so we can then assign values.
             var usedParameters = new SQLiteParameter[parameters.Length];

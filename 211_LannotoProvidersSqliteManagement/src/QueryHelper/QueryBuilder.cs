@@ -283,8 +283,8 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper
         public WhereClause AddWhere(string field, 
             Comparison @operator, 
             object compareValue,
-            ComparisonMode caseSensitivity = ComparisonMode.CaseSensitive,
-            LogicOperator nextLogicOperator = LogicOperator.AndOperator)
+            ComparisonMode caseSensitivity = ComparisonMode.SqliteDefault,
+            LogicOperator nextLogicOperator = LogicOperator.And)
         {
             return AddWhere(field, @operator, compareValue, 1, caseSensitivity, nextLogicOperator);
         }
@@ -295,7 +295,7 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper
         public WhereClause AddWhere(FieldProperty field, 
             Comparison @operator, 
             object compareValue,
-            LogicOperator nextLogicOperator = LogicOperator.AndOperator)
+            LogicOperator nextLogicOperator = LogicOperator.And)
         {
             // Takes the name and the case mode from the same FieldProperty, so they cannot be
             // passed mismatched.
@@ -309,7 +309,7 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper
             Comparison @operator,
             string compareValue,
             ComparisonMode caseSensitivity,
-            LogicOperator nextLogicOperator = LogicOperator.AndOperator)
+            LogicOperator nextLogicOperator = LogicOperator.And)
         {
             // Wrapping the text in SqlLiteral keeps it as raw SQL instead of a string value, e.g.
             // "Files.Size" compares against that column, not the text.
@@ -344,7 +344,7 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper
             object compareValue,
             int level,
             ComparisonMode caseSensitivity,
-            LogicOperator nextLogicOperator = LogicOperator.AndOperator)
+            LogicOperator nextLogicOperator = LogicOperator.And)
         {
             var clause = new WhereClause(field, @operator, compareValue, caseSensitivity, nextLogicOperator, false);
             Where.Add(clause, level);
@@ -359,7 +359,7 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper
             Comparison @operator,
             ColumnProperty compareValue,
             ComparisonMode caseSensitivity,
-            LogicOperator nextLogicOperator = LogicOperator.AndOperator)
+            LogicOperator nextLogicOperator = LogicOperator.And)
         {
             // C# overload resolution picks this one over the object overload only when the
             // argument's static type is ColumnProperty.
@@ -392,7 +392,7 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper
             ColumnProperty compareValue,
             int level,
             ComparisonMode caseSensitivity,
-            LogicOperator nextLogicOperator = LogicOperator.AndOperator)
+            LogicOperator nextLogicOperator = LogicOperator.And)
         {
             var clause = new WhereClause(field, @operator, compareValue, caseSensitivity, nextLogicOperator, false);
             Where.Add(clause, level);
@@ -410,7 +410,7 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper
         /// <summary>
         /// Adds an Order By statement
         /// </summary>
-        public void AddOrderBy(Enum field, Sorting order, ComparisonMode comparisonMode = ComparisonMode.CaseSensitive)
+        public void AddOrderBy(Enum field, Sorting order, ComparisonMode comparisonMode = ComparisonMode.SqliteDefault)
         {
             // The enum member name is used as the column name.
             AddOrderBy(field.ToString(), order, comparisonMode);
@@ -418,7 +418,7 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper
         /// <summary>
         /// Adds an Order By statement
         /// </summary>
-        public void AddOrderBy(string field, Sorting order, ComparisonMode comparisonMode = ComparisonMode.CaseSensitive)
+        public void AddOrderBy(string field, Sorting order, ComparisonMode comparisonMode = ComparisonMode.SqliteDefault)
         {
             var clause = new OrderByClause(field, order, comparisonMode);
             _orderByStatement.Add(clause);
@@ -465,7 +465,7 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper
 
             // Only the day-month-year format is handled; every other DateFormat value throws
             // ALTERR_SQLITEMANAGEMENTQUERYBUILDER_005.
-            if (dateFormat == DateFormat.DD_MM_YYYY)
+            if (dateFormat == DateFormat.DayMonthYearDigits)
                 return string.Format("strftime('%d-%m-%Y', {0}) AS {1}", field, alias);
 
             throw new Exception("ALTERR_SQLITEMANAGEMENTQUERYBUILDER_005");
@@ -526,7 +526,7 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper
             Comparison @operator,
             object compareValue,
             ComparisonMode comparisonMode,
-            LogicOperator nextLogicOperator = LogicOperator.AndOperator)
+            LogicOperator nextLogicOperator = LogicOperator.And)
         {
             return AddHaving(field, @operator, compareValue, 1, comparisonMode, nextLogicOperator);
         }
@@ -550,7 +550,7 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper
             object compareValue,
             int level, 
             ComparisonMode comparisonMode,
-            LogicOperator nextLogicOperator = LogicOperator.AndOperator)
+            LogicOperator nextLogicOperator = LogicOperator.And)
         {
             var clause = new WhereClause(field, @operator, compareValue, comparisonMode, nextLogicOperator, false);
             Having.Add(clause, level);
@@ -562,18 +562,18 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper
         /// </summary>
         public string BuildQuery([CallerMemberName] string callerMemberName = "")
         {
-            // Insert and InsertIgnore share BuildInsert, which reads QueryType again to choose the
+            // Insert and InsertOrIgnore share BuildInsert, which reads QueryType again to choose the
             // verb.
             switch (QueryType)
             {
-                case QueryType.Read:
+                case QueryType.Select:
                     return BuildSelect();
                 case QueryType.Update:
                     return BuildUpdate();
                 case QueryType.Insert:
-                case QueryType.InsertIgnore:
+                case QueryType.InsertOrIgnore:
                     return BuildInsert();
-                case QueryType.InsertReplace:
+                case QueryType.InsertOrReplace:
                     return BuildInsertReplace();
                 case QueryType.Delete:
                     return BuildDelete();
@@ -629,21 +629,21 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper
                     var innerJoinString = "";
                     switch (join.JoinType)
                     {
-                        case JoinType.Inner:
+                        case JoinType.InnerJoin:
                             innerJoinString = "INNER JOIN";
                             break;
-                        case JoinType.Outter:
+                        case JoinType.OuterJoin:
                             innerJoinString = "OUTER JOIN";
                             break;
-                        case JoinType.Left:
+                        case JoinType.LeftJoin:
                             innerJoinString = "LEFT JOIN";
                             break;
-                        case JoinType.Right:
+                        case JoinType.RightJoin:
                             innerJoinString = "RIGHT JOIN";
                             break;
-                        // A TableOnly entry adds just its FromTable name with no ON condition, and
+                        // A Custom entry adds just its FromTable name with no ON condition, and
                         // continue skips building the condition.
-                        case JoinType.TableOnly:
+                        case JoinType.Custom:
                             query += " " + join.FromTable + " ";
                             continue;
                     }
@@ -665,13 +665,13 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper
 
                         switch (subJoin.LogicOperator)
                         {
-                            case LogicOperator.AndOperator:
+                            case LogicOperator.And:
                                 innerJoinString += " AND ";
                                 break;
-                            case LogicOperator.AndOperatorNot:
+                            case LogicOperator.AndNot:
                                 innerJoinString += " AND NOT ";
                                 break;
-                            case LogicOperator.OrOperator:
+                            case LogicOperator.Or:
                                 innerJoinString += " OR ";
                                 break;
                         }
@@ -706,7 +706,7 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper
                 query += " GROUP BY ";
                 // CUSTOMNOCASE is not built into SQLite; it must be registered on the connection,
                 // or SQLite fails with no such collation sequence.
-                query = _groupByClauses.Aggregate(query, (current, clause) => current + (clause.FieldName + (clause.ComparisonMode == ComparisonMode.CaseInsensitive ? " COLLATE CUSTOMNOCASE" : "") + ","));
+                query = _groupByClauses.Aggregate(query, (current, clause) => current + (clause.FieldName + (clause.ComparisonMode == ComparisonMode.OrdinalIgnoreCase ? " COLLATE CUSTOMNOCASE" : "") + ","));
                 query = query.TrimEnd(new[] { ',' });
                 query += " ";
             }
@@ -738,10 +738,10 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper
                         case Sorting.Ascending:
                             // The collation goes before ASC or DESC, as SQLite's ORDER BY grammar
                             // requires.
-                            orderBy = clause.FieldName + (clause.ComparisonMode == ComparisonMode.CaseInsensitive ? " COLLATE CUSTOMNOCASE" : "") + " ASC";
+                            orderBy = clause.FieldName + (clause.ComparisonMode == ComparisonMode.OrdinalIgnoreCase ? " COLLATE CUSTOMNOCASE" : "") + " ASC";
                             break;
                         case Sorting.Descending:
-                            orderBy = clause.FieldName + (clause.ComparisonMode == ComparisonMode.CaseInsensitive ? " COLLATE CUSTOMNOCASE" : "") + " DESC";
+                            orderBy = clause.FieldName + (clause.ComparisonMode == ComparisonMode.OrdinalIgnoreCase ? " COLLATE CUSTOMNOCASE" : "") + " DESC";
                             break;
                     }
 
@@ -791,16 +791,16 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper
                     var innerJoinString = "";
                     switch (join.JoinType)
                     {
-                        case JoinType.Inner:
+                        case JoinType.InnerJoin:
                             innerJoinString = "INNER JOIN";
                             break;
-                        case JoinType.Outter:
+                        case JoinType.OuterJoin:
                             innerJoinString = "OUTER JOIN";
                             break;
-                        case JoinType.Left:
+                        case JoinType.LeftJoin:
                             innerJoinString = "LEFT JOIN";
                             break;
-                        case JoinType.Right:
+                        case JoinType.RightJoin:
                             innerJoinString = "RIGHT JOIN";
                             break;
                     }
@@ -839,7 +839,7 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper
         {
             // With OR IGNORE, SQLite skips a row that would break a constraint instead of failing
             // the statement.
-            var query = QueryType == QueryType.InsertIgnore ? "INSERT OR IGNORE INTO " : "INSERT INTO ";
+            var query = QueryType == QueryType.InsertOrIgnore ? "INSERT OR IGNORE INTO " : "INSERT INTO ";
 
             if (_selectedTables.Count == 1)
                 query += " " + _selectedTables[0] + " ";
@@ -937,16 +937,16 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper
                     var innerJoinString = "";
                     switch (join.JoinType)
                     {
-                        case JoinType.Inner:
+                        case JoinType.InnerJoin:
                             innerJoinString = "INNER JOIN";
                             break;
-                        case JoinType.Outter:
+                        case JoinType.OuterJoin:
                             innerJoinString = "OUTER JOIN";
                             break;
-                        case JoinType.Left:
+                        case JoinType.LeftJoin:
                             innerJoinString = "LEFT JOIN";
                             break;
-                        case JoinType.Right:
+                        case JoinType.RightJoin:
                             innerJoinString = "RIGHT JOIN";
                             break;
                     }

@@ -1,11 +1,11 @@
-using Lannoto.Contracts.Descriptors;
 using Lannoto.Contracts.Interfaces.Logging;
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Reflection;
-using static Lannoto.Contracts.Descriptors.DataBase;
-using static Lannoto.Contracts.Descriptors.Table;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.DataBase;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.Table;
 
 namespace Lannoto.Providers.V6DT.Databases
 {
@@ -207,7 +207,7 @@ namespace Lannoto.Providers.V6DT.Databases
         /// enumeration ends or the enumerator is disposed. The query has no ORDER BY, so it fixes
         /// no order.
         /// </summary>
-        public IEnumerable LoopDelta()
+        public IEnumerable<DeltaEntry> LoopDelta()
         {
             string sqlText =
                 $"SELECT rowid, origOffset, treatedOffset, origLength, treatedLength " +
@@ -234,7 +234,7 @@ namespace Lannoto.Providers.V6DT.Databases
         /// Same rows as LoopDelta, but sorted by origOffset ascending so blocks come in their
         /// position in the original data.
         /// </summary>
-        public IEnumerable LoopDeltaReorder()
+        public IEnumerable<DeltaEntry> LoopDeltaReorder()
         {
             string sqlText =
                 $"SELECT rowid, origOffset, treatedOffset, origLength, treatedLength " +

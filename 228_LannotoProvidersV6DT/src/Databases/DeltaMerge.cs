@@ -35,7 +35,7 @@ namespace Lannoto.Providers.V6DT.Databases
                 // Each treated row overwrites the same rowid in the plain database. A rowid
                 // missing there throws, and the error is rethrown as ALTERR_DBCONT_003 with the
                 // cause kept as the inner exception.
-                foreach (Contracts.Descriptors.Table.DeltaEntry r in deltaDatabaseTreated.LoopDelta())
+                foreach (Descriptors.Table.DeltaEntry r in deltaDatabaseTreated.LoopDelta())
                     deltaDatabasePlain.Update(r);
             }
             catch (Exception ex)

@@ -4,12 +4,11 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using Lannoto.Contracts.Interfaces.Logging;
 using System.Reflection;
-using Lannoto.Contracts.Data.DataTransfer.Treatment;
+using static Lannoto.Contracts.Data.DataTransfer.Treatment;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 using System.Linq;
-using Lannoto.Providers.V6DT.Descriptors.DataBase;
-using Lannoto.Providers.V6DT.Descriptors.Table;
-using Lannoto.Contracts.Extensions;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.DataBase;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.Table;
 using System.Data.Common;
 using System.IO;
 
@@ -288,7 +287,7 @@ namespace Lannoto.Providers.V6DT.Databases {
 		/// This is lazy: the query only runs when enumeration starts, and the reader stays open
 		/// until enumeration ends or is disposed. Rows with a treated length of 0 are left out.
 		/// </summary>
-		public IEnumerable VerificationGetOffsetsForTimestamp(string timestamp) {
+		public IEnumerable<RestoreLookup> VerificationGetOffsetsForTimestamp(string timestamp) {
 			var cmdText =
 				$"SELECT origOffset, treatedOffset, origLength, " +
 				$"treatedLength, timestamp, plainHash, treatedHash FROM " +
@@ -802,22 +801,22 @@ namespace Lannoto.Providers.V6DT.Databases {
 					string treatmentTypeString = (string)reader["treatmentType"];
 
 
-					if (treatmentTypeString == TreatmentType.Encrypted.ToString()) {
-						return TreatmentType.Encrypted;
+					if (treatmentTypeString == TreatmentType.Encrypt.ToString()) {
+						return TreatmentType.Encrypt;
 					}
 
-					if (treatmentTypeString == TreatmentType.FullV6DTCompressionAndEncryption.ToString()) {
-						return TreatmentType.FullV6DTCompressionAndEncryption;
+					if (treatmentTypeString == TreatmentType.CompFullEncrypt.ToString()) {
+						return TreatmentType.CompFullEncrypt;
 					}
-					if (treatmentTypeString == TreatmentType.V6DTCompressionDeltaAndEncryption.ToString()) {
-						return TreatmentType.V6DTCompressionDeltaAndEncryption;
+					if (treatmentTypeString == TreatmentType.CompRleEncrypt.ToString()) {
+						return TreatmentType.CompRleEncrypt;
 					}
 
-					if (treatmentTypeString == TreatmentType.V6DTCompressionDeltaArcAndEncryption.ToString()) {
-						return TreatmentType.V6DTCompressionDeltaArcAndEncryption;
+					if (treatmentTypeString == TreatmentType.CompFull.ToString()) {
+						return TreatmentType.CompFull;
 					}
-					if (treatmentTypeString == TreatmentType.DeltaAndEncryption.ToString()) {
-						return TreatmentType.DeltaAndEncryption;
+					if (treatmentTypeString == TreatmentType.CompRle.ToString()) {
+						return TreatmentType.CompRle;
 					}
 					
 					// Any treatment type text not listed above also maps to None.

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Contracts.Data.DataTransfer.Treatment;
-using Descriptors.DataBase;
-using Descriptors.Table;
+using static Lannoto.Contracts.Data.DataTransfer.Treatment;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.DataBase;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.Table;
 
 namespace Lannoto.Providers.V6DT.Databases
 {

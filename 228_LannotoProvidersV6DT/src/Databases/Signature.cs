@@ -4,8 +4,8 @@ using System.Data.SQLite;
 using System.Reflection;
 using Lannoto.Base.Utilities.Hashes;
 using Lannoto.Contracts.Interfaces.Logging;
-using Descriptors.DataBase;
-using Descriptors.Table;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.DataBase;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.Table;
 
 namespace Lannoto.Providers.V6DT.Databases
 {
@@ -389,7 +389,7 @@ namespace Lannoto.Providers.V6DT.Databases
         /// field set to 0. (loop in the order the entries were inserted)
         /// Usage: foreach (HashEntryMd51 loop in signatureDB_instance.LoopAllHashes()) {...}
         /// </summary>
-        public System.Collections.IEnumerable LoopAllHashes()
+        public IEnumerable<HashEntryMd51> LoopAllHashes()
         {
             // The command and reader stay open while the caller iterates. They close when the
             // foreach ends or its enumerator is disposed. There is no ORDER BY, so rows come in
@@ -473,7 +473,7 @@ namespace Lannoto.Providers.V6DT.Databases
         /// <param name="buffer">Content buffer specifying the entire contents of a source partition or delta file, respectively.</param>
         /// <param name="plainText">States whether the checksum is to be written to the plain text row of the restore file database (null if verification)</param>
         /// <param name="inactiveBlock">Set to true for inactive block inclusion in verification hashing.</param>
-        public System.Collections.IEnumerable ProcessBlock(byte[] buffer, bool plainText, bool inactiveBlock)
+        public IEnumerable<HashEntryMd51> ProcessBlock(byte[] buffer, bool plainText, bool inactiveBlock)
         {
             //calculate md5 hash for the buffer passed, in blocks of 128kB
             int internalOffset = 0;

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using Lannoto.Base.IO;
 using Lannoto.Base.Utilities.Hashes;
 using Lannoto.Contracts.Interfaces.Logging;
-using Descriptors.DataBase;
-using Descriptors.Table;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.DataBase;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.Table;
 
 namespace Lannoto.Providers.V6DT.Databases
 {

@@ -1,6 +1,6 @@
 using System;
-using Descriptors.DataBase;
-using Descriptors.Table;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.DataBase;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.Table;
 
 namespace Lannoto.Providers.V6DT.Databases
 {

@@ -31,8 +31,8 @@ namespace Lannoto.Providers.V6DT.Databases
         /// </summary>
         public void Open()
         {
-            signatureVerification.Open();
-            signaturePlain.Open();
+            signatureVerification.Open(true);
+            signaturePlain.Open(true);
         }
 
         #endregion

@@ -4,9 +4,8 @@ using System.Threading;
 using Lannoto.Base.IO;
 using Lannoto.Contracts.BackupServer.Data.Protocol;
 using Lannoto.Contracts.Data.DataTransfer;
-using Lannoto.Contracts.Data.DataTransfer.DataTransferProperties;
-using Lannoto.Contracts.Data.DataTransfer.Operation;
-using Lannoto.Contracts.Data.DataTransfer.Treatment;
+using static Lannoto.Contracts.Data.DataTransfer.DataTransferProperties;
+using static Lannoto.Contracts.Data.DataTransfer.Treatment;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.V6DT.Providers.RemoteDataTransfer.RemoteFileTransfer;
 
@@ -47,7 +46,7 @@ namespace Lannoto.Providers.V6DT.Databases
                 logger.Trace(label, "Skipping verification...");
                 var processor = new ExpressTransferProvider();
                 //TREAT20! Back to Standard..
-                processor.Copy(temporaryDb, workingDb, true, initialTypeMask: TreatmentType.Standard, "", null);
+                processor.Copy(temporaryDb, workingDb, true, treatment: TreatmentType.CompFull, "", null);
                 logger.Trace(label, "Decompressed to: " + workingDb);
             }
             else
@@ -70,7 +69,7 @@ namespace Lannoto.Providers.V6DT.Databases
                         FileOp.SafeDelete(workingDb);
                     }
                     //TREAT20! Back to Standard..
-                    processor.Copy(temporaryDb, workingDb, true, initialTypeMask: TreatmentType.Standard, "", null);
+                    processor.Copy(temporaryDb, workingDb, true, treatment: TreatmentType.CompFull, "", null);
                     logger.Trace(label, "Decompressed to: " + workingDb);
                     //Verify the decompress step
                     processorHash.VerifyDb(backupDb, workingDb, false);
@@ -155,7 +154,7 @@ namespace Lannoto.Providers.V6DT.Databases
                     var processor = new ExpressTransferProvider();
                     logger.Trace(label, "Copying: " + workingDb + " to " + tempDb);
                     //TREAT20! Back to Standard..
-                    processor.Copy(workingDb, tempDb, false, initialTypeMask: TreatmentType.Standard, "", null);
+                    processor.Copy(workingDb, tempDb, false, treatment: TreatmentType.CompFull, "", null);
                     logger.Trace(label, "Done");
                     // Round-trips tempDb through a second un-treat and checks the result against
                     // the plain hash just recorded.
@@ -169,7 +168,7 @@ namespace Lannoto.Providers.V6DT.Databases
                         string tempDb2 = workingDb + Guid.NewGuid();
                         var processor2 = new ExpressTransferProvider();
                         //TREAT20! Back to Standard..
-                        processor2.Copy(tempDb, tempDb2, true, initialTypeMask: TreatmentType.Standard, "", null);
+                        processor2.Copy(tempDb, tempDb2, true, treatment: TreatmentType.CompFull, "", null);
                         processorHash.VerifyDb(backupDb, tempDb2, false);
                     }
 
@@ -316,7 +315,7 @@ namespace Lannoto.Providers.V6DT.Databases
             logger.Trace(label, "Decompressing to " + workingDb);
             var processor = new ExpressTransferProvider();
             //TREAT20! Back to Standard..
-            processor.Copy(intermediateLocalLocation, workingDb, true, initialTypeMask: TreatmentType.Standard, "", null);
+            processor.Copy(intermediateLocalLocation, workingDb, true, treatment: TreatmentType.CompFull, "", null);
             logger.Trace(label, "Done.");
 
             #region Verification
@@ -367,7 +366,7 @@ namespace Lannoto.Providers.V6DT.Databases
                 logger.Trace(label, "Compressing to: " + tempDb);
                 var processor = new ExpressTransferProvider();
                 //TREAT20! Hah! A real use of Compress
-                processor.Copy(workingDb, tempDb, false, initialTypeMask: TreatmentType.Compress | TreatmentType.ExtendedBlock, "", null);
+                processor.Copy(workingDb, tempDb, false, treatment: TreatmentType.CompFull, "", null);
                 logger.Trace(label, "Done.");
                 hashTreated = skipVerification ? "" : Verification.GetHashForFile(tempDb);
                 logger.Trace(label, "Calculated treated hash for: " + remotePath + " (" + tempDb + ") as " + hashTreated);

@@ -7,12 +7,11 @@ using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
 
-using Lannoto.Providers.V6DT.Action;
 using Lannoto.Providers.V6DT.Pipes;
 using Lannoto.Providers.V6DT.Filters;
 using Lannoto.Providers.V6DT.Databases;
 using Lannoto.Base.Utilities.Hashes;
-using Lannoto.Providers.V6DT.Databases.Descriptors.Table;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.Table;
 using Lannoto.Contracts.Data.DataTransfer;
 
 namespace Lannoto.Providers.V6DT.Filters
@@ -91,7 +90,7 @@ namespace Lannoto.Providers.V6DT.Filters
 
                 // This is computed once per run from the primary treatment. It decides whether
                 // DoWork splits the buffer into hash slices or forwards it whole.
-                Treated = !Treatment.IsPlaintext(ProcessDescriptor.Treatments.PrimaryTreatment);
+                Treated = !Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(ProcessDescriptor.Treatments.PrimaryTreatment);
 
                 FilterTrace(MethodBase.GetCurrentMethod().Name,
                     "Initialisation complete. Treated = " + Treated.ToString(),
@@ -284,7 +283,7 @@ namespace Lannoto.Providers.V6DT.Filters
                 }
 
                 //Check whether the buffer has any other encrypted blocks in it and then process it
-                compareController.ProcessBlock(WorkingBuffer, Treatment.IsPlaintext(ProcessDescriptor.Treatments.PrimaryTreatment));
+                compareController.ProcessBlock(WorkingBuffer, Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(ProcessDescriptor.Treatments.PrimaryTreatment));
 
                 return WorkingBuffer.Length;
             }
@@ -358,7 +357,7 @@ namespace Lannoto.Providers.V6DT.Filters
                 }
 
                 //Process the block into the signature database
-                signatureDatabase.ProcessSingleBlock(WorkingBuffer, !Treatment.IsPlaintext(ProcessDescriptor.Treatments.PrimaryTreatment), false, 0);
+                signatureDatabase.ProcessSingleBlock(WorkingBuffer, !Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(ProcessDescriptor.Treatments.PrimaryTreatment), false, 0);
 
                 OutQueue.Enqueue(WorkingBuffer);
 
@@ -560,7 +559,7 @@ namespace Lannoto.Providers.V6DT.Filters
                 FilterTrace(MethodBase.GetCurrentMethod().Name, "Initialising filter. Opening databases...", null);
                 // This is decided from the restore treatment, not the primary treatment the backup
                 // filters use.
-                treated = !Treatment.IsPlaintext(ProcessDescriptor.Treatments.RestoreTreatment);
+                treated = !Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(ProcessDescriptor.Treatments.RestoreTreatment);
                 signatureDatabase = new Signature(ProcessDescriptor.FileNames.Source.TempFolder.SignatureDbSeed, ProcessDescriptor.LogProvider);
                 signatureDatabase.Open(true);
 
@@ -711,7 +710,7 @@ namespace Lannoto.Providers.V6DT.Filters
             public override void Initialize()
             {
                 FilterTrace(MethodBase.GetCurrentMethod().Name, "Initialising filter. Opening databases...", null);
-                treated = !Treatment.IsPlaintext(ProcessDescriptor.Treatments.RestoreTreatment);
+                treated = !Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(ProcessDescriptor.Treatments.RestoreTreatment);
                 FilterTrace(MethodBase.GetCurrentMethod().Name, "Set treated = " + treated.ToString(), null);
                 string dbName = ProcessDescriptor.FileNames.Source.TempFolder.RestoreDb;
                 restoreDatabase = new Restore(dbName, ProcessDescriptor.TimestampProvider, ProcessDescriptor.LogProvider);

@@ -48,7 +48,7 @@ namespace Lannoto.Providers.V6DT.Filters
         }
         else
         {
-          plainText = DataTransfer.Treatment.IsPlaintext( ProcessDescriptor.Treatments.PrimaryTreatment );
+          plainText = Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext( ProcessDescriptor.Treatments.PrimaryTreatment );
         }
 
         FilterTrace( MethodBase.GetCurrentMethod().Name, "Plaintext set as: " + plainText );
@@ -293,7 +293,7 @@ namespace Lannoto.Providers.V6DT.Filters
 
         // Non-primary pipes always read the treated copy through paging; primary pipes do so only
         // when the primary treatment is not plaintext.
-        treated = ( !primaryBackup || !DataTransfer.Treatment.IsPlaintext( ProcessDescriptor.Treatments.PrimaryTreatment ) );
+        treated = ( !primaryBackup || !Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext( ProcessDescriptor.Treatments.PrimaryTreatment ) );
 
         FilterTrace( MethodBase.GetCurrentMethod().Name, "Treated set as: " + treated );
 
@@ -656,7 +656,7 @@ namespace Lannoto.Providers.V6DT.Filters
                       || ( PipeDescriptor.PipeType == Pipes.PipeProperties.PipeType.LocalRdBackupIncrementalAbsorbCbtFile );
 
         // On client side, when _not_ sending plaintext, however Treated can be up or down when the "primary-only" flag is off
-        treated = ( !primaryBackup && !DataTransfer.Treatment.IsPlaintext( ProcessDescriptor.Treatments.PrimaryTreatment ) );
+        treated = ( !primaryBackup && !Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext( ProcessDescriptor.Treatments.PrimaryTreatment ) );
 
         FilterTrace( MethodBase.GetCurrentMethod().Name, "Treated set as: " + treated );
 
@@ -1371,7 +1371,7 @@ namespace Lannoto.Providers.V6DT.Filters
       {
         FilterTrace( MethodBase.GetCurrentMethod().Name, "Initialising filter" );
 
-        plainText = DataTransfer.Treatment.IsPlaintext( ProcessDescriptor.Treatments.RestoreTreatment );
+        plainText = Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext( ProcessDescriptor.Treatments.RestoreTreatment );
 
         FilterTrace( MethodBase.GetCurrentMethod().Name, "Plaintext set as: " + plainText );
 

@@ -2,9 +2,9 @@ using System;
 using Lannoto.Base.Errors;
 using Lannoto.Base.Streams;
 using Lannoto.Contracts.Data.DataTransfer;
-using Lannoto.Contracts.Data.DataTransfer.DataTransferProperties;
+using static Lannoto.Contracts.Data.DataTransfer.DataTransferProperties;
 using Lannoto.Providers.V6DT.Databases;
-using Lannoto.Providers.V6DT.Databases.Descriptors.Table;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.Table;
 using Lannoto.Providers.V6DT.Paging;
 using Lannoto.Providers.V6DT.Pipes;
 using Lannoto.Base.IO;
@@ -62,7 +62,7 @@ namespace Lannoto.Providers.V6DT.Filters
                 // Server full backups are always written treated. Elsewhere, any primary treatment
                 // other than plaintext switches to the paging stream.
                 treated = PipeDescriptor.PipeType == PipeProperties.PipeType.ServerRdBackupFull ||
-                          !Treatment.IsPlaintext(ProcessDescriptor.Treatments.PrimaryTreatment);
+                          !Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(ProcessDescriptor.Treatments.PrimaryTreatment);
 
                 FilterTrace(System.Reflection.MethodBase.GetCurrentMethod().Name,
                     "Treated set as: " + treated.ToString(), null);
@@ -318,7 +318,7 @@ namespace Lannoto.Providers.V6DT.Filters
                     PipeDescriptor.FilesToOpen.Destination, null);
 
                 treated = PipeDescriptor.PipeType == PipeProperties.PipeType.ServerRdBackupIncrementalDelta ||
-                          !Treatment.IsPlaintext(ProcessDescriptor.Treatments.PrimaryTreatment);
+                          !Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(ProcessDescriptor.Treatments.PrimaryTreatment);
 
                 // A local incremental delta pipe uses the source temp folder's treated delta
                 // database. Every other pipe type uses the offsite one.
@@ -445,7 +445,7 @@ namespace Lannoto.Providers.V6DT.Filters
                 // plaintext. A plain copy must already exist, because it is opened
                 // ReadWriteExisting.
                 treated = PipeDescriptor.PipeType == PipeProperties.PipeType.ServerRdBackupIncrementalAbsorb ||
-                          !Treatment.IsPlaintext(ProcessDescriptor.Treatments.PrimaryTreatment);
+                          !Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(ProcessDescriptor.Treatments.PrimaryTreatment);
 
                 FilterTrace(System.Reflection.MethodBase.GetCurrentMethod().Name,
                     "Treated set as: " + treated.ToString(), null);

@@ -124,13 +124,13 @@ namespace Lannoto.Providers.V6DT.Filters
                 switch (PipeDescriptor.PipeType)
                 {
                     case PipeProperties.PipeType.LocalSimpleRestore:
-                        headerSize = Treatment.IsEncrypted(ProcessDescriptor.Treatments.PrimaryTreatment)
+                        headerSize = Lannoto.Contracts.Data.DataTransfer.Treatment.IsEncrypted(ProcessDescriptor.Treatments.PrimaryTreatment)
                             ? 12
                             : 8;
                         break;
 
                     case PipeProperties.PipeType.ClientSimpleBackup:
-                        headerSize = Treatment.IsEncrypted(ProcessDescriptor.Treatments.PrimaryTreatment)
+                        headerSize = Lannoto.Contracts.Data.DataTransfer.Treatment.IsEncrypted(ProcessDescriptor.Treatments.PrimaryTreatment)
                             ? 12
                             : 8;
                         break;

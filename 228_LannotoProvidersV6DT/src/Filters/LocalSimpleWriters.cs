@@ -262,7 +262,7 @@ namespace Lannoto.Providers.V6DT.Filters
                 }
 
                 // Returns the stream's GetBytesWritten value, not this call's fragment length.
-                return Stream.GetBytesWritten();
+                return (int)Stream.GetBytesWritten();
             }
         }
 

@@ -11,7 +11,7 @@ using Lannoto.Base.Utilities.Queues;
 using Lannoto.Base.IO;
 
 using Lannoto.Providers.V6DT.Databases;
-using Lannoto.Providers.V6DT.Databases.Descriptors.Table;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.Table;
 
 using Lannoto.Contracts.Data.DataTransfer;
 using Lannoto.Providers.V6DT.Paging;
@@ -88,10 +88,10 @@ namespace Lannoto.Providers.V6DT.Filters
             {
                 FilterTrace(MethodInfo.GetCurrentMethod().Name, $"Extents DB exists, opening {extentsDbPath}");
                 ActiveExtents = new Databases.ActiveExtents(
-                    dbPath: extentsDbPath,
+                    databasePath: extentsDbPath,
                     logProvider: ProcessDescriptor.LogProvider
                 );
-                ActiveExtents.Open(reportMissingProc: true);
+                ActiveExtents.Open(true);
             }
             else
             {
@@ -189,7 +189,7 @@ namespace Lannoto.Providers.V6DT.Filters
 
                 //2021-10-01 - This is client side, so it's plaintext
                 long latestPatchFileLength = Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(ProcessDescriptor.Treatments.RestoreTreatment) && !serverSide
-                    ? FileOp.GetFileSize(latestPatchFilePath, includePlayLog: true)
+                    ? FileOp.GetFileSize(latestPatchFilePath)
                     // So this is something encrypted and/or compressed, i.e. locally from a path (not WCF) or RD, so we use the paging stream wrapper
                     : PagingStream.GetOriginalFileLengthFromDataFile(latestPatchFilePath);
 
@@ -205,11 +205,11 @@ namespace Lannoto.Providers.V6DT.Filters
 
             // A treated size mismatch is only traced and never stops the restore, unlike the plain
             // size checks above.
-            if (FileOp.GetFileSize(latestPatchFilePath, includePlayLog: true) != latestRestoreFileEntry.SizeFullTreated)
+            if (FileOp.GetFileSize(latestPatchFilePath) != latestRestoreFileEntry.SizeFullTreated)
             {
                 FilterTrace(
                     methodString,
-                    $"Treated size in restore database and size of treated file don't match: Full plain size = {FileOp.GetFileSize(ProcessDescriptor.FileNames.Primary.Main.PrimaryTs, includePlayLog: true)}, DB size = {latestRestoreFileEntry.SizeFullTreated}"
+                    $"Treated size in restore database and size of treated file don't match: Full plain size = {FileOp.GetFileSize(ProcessDescriptor.FileNames.Primary.Main.PrimaryTs)}, DB size = {latestRestoreFileEntry.SizeFullTreated}"
                 );
             }
 
@@ -228,11 +228,11 @@ namespace Lannoto.Providers.V6DT.Filters
                     nextTimestampString = ProcessDescriptor.TimestampProvider.GetDateTimeExtension(nextLatestTimestamp).Substring(1);
                     var nextRestoreEntry = restoreDatabase.GetRestoreFile(nextTimestampString);
                     var patchFile = Contracts.Data.DataTransfer.BackupFileTypes.Delta_DataFile($"{backupFilesBase}{ProcessDescriptor.TimestampProvider.GetDateTimeExtension(currentTimestampString, "")}");
-                    if (nextRestoreEntry.SizeDeltaFileTreated != FileOp.GetFileSize(patchFile, includePlayLog: true))
+                    if (nextRestoreEntry.SizeDeltaFileTreated != FileOp.GetFileSize(patchFile))
                     {
                         FilterTrace(
                             methodString,
-                            $"SIZE OF DELTA FILE: {patchFile}\r\nDOES NOT MATCH SIZE IN RESTORE DB: size in db = {nextRestoreEntry.SizeDeltaFileTreated}, size of file = {FileOp.GetFileSize(patchFile, includePlayLog: true)}"
+                            $"SIZE OF DELTA FILE: {patchFile}\r\nDOES NOT MATCH SIZE IN RESTORE DB: size in db = {nextRestoreEntry.SizeDeltaFileTreated}, size of file = {FileOp.GetFileSize(patchFile)}"
                         );
                         throw new Exception("ALTERR_DATA_FILTER_414");
                     }
@@ -256,7 +256,7 @@ namespace Lannoto.Providers.V6DT.Filters
 
                 using (Databases.Restore restoreDb = new Databases.Restore(restoreDbPath, ProcessDescriptor.TimestampProvider))
                 {
-                    restoreDb.Open(reportMissingProc: true);
+                    restoreDb.Open(true);
                     // Without both timestamps the thread returns early; the finally block still
                     // closes the queue, so DoWork ends with nothing restored.
                     if (!ProcessDescriptor.Timestamps.VersionTimestamp.HasValue || !ProcessDescriptor.InternalTimestamps.RestoreLatestTimestamp.HasValue)

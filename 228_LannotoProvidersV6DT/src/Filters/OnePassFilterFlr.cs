@@ -5,7 +5,7 @@ using System.Text;
 using System.Reflection;
 
 using Lannoto.Providers.V6DT.Databases;
-using Lannoto.Providers.V6DT.Databases.Descriptors.Table;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.Table;
 
 using Lannoto.Contracts.Data.DataTransfer;
 
@@ -45,11 +45,11 @@ namespace Lannoto.Providers.V6DT.Filters
 
             string restoreDbPath = ProcessDescriptor.FileNames.Source.TempFolder.RestoreDb;
             restoreDb = new Restore(
-                dbPath: restoreDbPath,
-                tsProv: ProcessDescriptor.TimestampProvider,
+                databasePath: restoreDbPath,
+                timestampProvider: ProcessDescriptor.TimestampProvider,
                 logProvider: ProcessDescriptor.LogProvider
             );
-            restoreDb.Open(reportMissingProc: true);
+            restoreDb.Open(true);
             // Without both timestamps, maxOffset stays 0, so any later request for an offset above
             // 0 is rejected in DoWork.
             if (!ProcessDescriptor.Timestamps.VersionTimestamp.HasValue || !ProcessDescriptor.InternalTimestamps.RestoreLatestTimestamp.HasValue)

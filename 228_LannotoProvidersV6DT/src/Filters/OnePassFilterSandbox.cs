@@ -5,10 +5,9 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using Lannoto.Base.Security.Cryptography.Helpers;
 using Lannoto.Base.Utilities.Queues;
 using Lannoto.Providers.V6DT.Databases;
-using Lannoto.Providers.V6DT.Databases.Descriptors.Table;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.Table;
 using Lannoto.Providers.V6DT.Paging;
 
 namespace Lannoto.Providers.V6DT.Filters
@@ -71,10 +70,10 @@ namespace Lannoto.Providers.V6DT.Filters
                     ? ProcessDescriptor.FileNames.Source.TempFolder.SignatureDbSeed
                     : ProcessDescriptor.FileNames.Offsite.TempFolder.SignatureDbSeedForRestoreDb))
                 {
-                    signatureDb.Open(reportMissingProc: true);
+                    signatureDb.Open(true);
                     using (Databases.Restore restoreDb = new Databases.Restore(restoreDbPath, ProcessDescriptor.TimestampProvider))
                     {
-                        restoreDb.Open(reportMissingProc: true);
+                        restoreDb.Open(true);
                         if (!ProcessDescriptor.Timestamps.VersionTimestamp.HasValue || !ProcessDescriptor.InternalTimestamps.RestoreLatestTimestamp.HasValue)
                         {
                             return; //2022-03-25: No RAPAT?
@@ -90,7 +89,7 @@ namespace Lannoto.Providers.V6DT.Filters
 
                         CheckSizes(timestampString, latestTimestampString, restoreDb, signatureDb);
 
-                        foreach (object returnedObject in restoreDb.OnePassRestoreBlocks(timestampString, latestTimestampString, includeHashes: true))
+                        foreach (object returnedObject in restoreDb.OnePassRestoreBlocks(timestampString, latestTimestampString, getHashes: true))
                         {
                             RestoreLookup returnedEntry = returnedObject as RestoreLookup;
                             // Hashes are looked up in the signature database only when the restore

@@ -4,7 +4,7 @@ using Lannoto.Base.Errors;
 using Lannoto.Base.Streams;
 using Lannoto.Contracts.Data;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Providers.V6DT.Databases.Descriptors.Table;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.Table;
 using Lannoto.Providers.V6DT.Paging;
 
 namespace Lannoto.Providers.V6DT.Filters
@@ -52,7 +52,7 @@ namespace Lannoto.Providers.V6DT.Filters
             // fileName is only built when a version timestamp is set.
             if (processDescriptor.Timestamps.VersionTimestamp.HasValue)
             {
-                fileName = DataTransfer.BackupFileTypes.Delta_DataFile(fileToOpen +
+                fileName = Lannoto.Contracts.Data.DataTransfer.BackupFileTypes.Delta_DataFile(fileToOpen +
                                                                        processDescriptor.TimestampProvider
                                                                            .GetDateTimeExtension(
                                                                                timeStamp, ""));
@@ -68,7 +68,7 @@ namespace Lannoto.Providers.V6DT.Filters
                          timeStamp;
 
             // ServerRdRestore is always treated, whatever the restore treatment.
-            treated = !DataTransfer.Treatment.IsPlaintext(processDescriptor.Treatments.RestoreTreatment) ||
+            treated = !Lannoto.Contracts.Data.DataTransfer.Treatment.IsPlaintext(processDescriptor.Treatments.RestoreTreatment) ||
                       processDescriptor.ProcessType ==
                       ProcessProperties.ProcessType.ServerRdRestore;
 

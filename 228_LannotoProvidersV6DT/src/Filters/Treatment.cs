@@ -4,7 +4,6 @@ using Lannoto.Base.Utilities.Queues;
 using Lannoto.Contracts.Data.DataTransfer;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.V6DT.Databases;
-using Lannoto.Providers.V6DT.Files;
 using Lannoto.Providers.V6DT.Pipes;
 using Lannoto.Resources.Strings;
 using System;

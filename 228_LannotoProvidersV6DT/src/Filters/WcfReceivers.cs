@@ -255,7 +255,7 @@ namespace Lannoto.Providers.V6DT.Filters
                             }
                         }
                         break;
-                    case RemoteDataTransferDequeueResult.QueueClosed:
+                    case RemoteDataTransferDequeueResult.QueueCompleted:
                         // Close the plex down when no more data is incoming
                         queueClosed = true;
                         break;

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using Lannoto.Base.IO;
 using Lannoto.Base.Streams;
+using Lannoto.Contracts.Data.DataTransfer;
 using Lannoto.Contracts.Interfaces.Logging;
 
 namespace Lannoto.Providers.V6DT.Paging

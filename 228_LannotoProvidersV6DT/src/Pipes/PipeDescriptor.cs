@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Lannoto.Base.Streams;
+using Lannoto.Contracts.Data.DataTransfer;
 using Lannoto.Base.Utilities.Queues;
 
 #endregion

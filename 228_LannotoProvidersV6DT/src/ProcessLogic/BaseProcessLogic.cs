@@ -9,15 +9,13 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
     using Lannoto.Base.Errors;
     using Lannoto.Base.IO;
     using Lannoto.Contracts.BackupServer.Data.Protocol;
-    using Lannoto.Contracts.BackupServer.Interfaces.Data;
-    using Lannoto.Contracts.BackupServer.Wan.Data;
     using Lannoto.Contracts.Data.Common;
     using Lannoto.Contracts.Data.DataTransfer;
-    using Lannoto.Contracts.Data.DataTransfer.DataTransferProperties;
+    using static Lannoto.Contracts.Data.DataTransfer.DataTransferProperties;
     using Lannoto.Contracts.Data.Licensing;
     using Lannoto.Contracts.Interfaces.PathBuilders;
     using Lannoto.Providers.V6DT.Databases;
-    using Lannoto.Providers.V6DT.Databases.Descriptors.Table;
+    using static Lannoto.Providers.V6DT.Databases.Descriptors.Table;
     using FileNames = Lannoto.Contracts.Data.DataTransfer.DataTransferProperties.FileNames;
     using FileSizes = Lannoto.Contracts.Data.DataTransfer.DataTransferProperties.FileSizes;
 
@@ -216,7 +214,7 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
             // Add 1 GB buffer
             freeSpaceNeeded += 1024 * 1024 * 1024;
             ProcessTrace(currentMethod, "Space required = " + freeSpaceNeeded);
-            this.ProcessDescriptor.BackupProvider.CheckFreeSpace(freeSpaceNeeded);
+            this.ProcessDescriptor.BackupProvider.CheckFreeSpace(freeSpaceNeeded, null);
         }
 
         /// <summary>
@@ -1241,7 +1239,7 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
                 vmId,
                 fileId,
                 clientDescriptor,
-                ref this.ServerDataTransferDescriptor);
+                out this.ServerDataTransferDescriptor);
 
             // Anything other than Success stops the run, with the result and code carried in the
             // message.

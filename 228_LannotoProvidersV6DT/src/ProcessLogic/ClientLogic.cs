@@ -5,7 +5,6 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
     using System;
     using System.Reflection;
     using Lannoto.Base.Errors;
-    using Lannoto.Base.Exceptions;
     using Lannoto.Base.IO;
     using Lannoto.Base.Utilities.String;
     using Lannoto.Contracts.BackupServer.Data.Protocol;
@@ -13,12 +12,8 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
     using Lannoto.Contracts.Data.Messages;
     using Lannoto.Contracts.Interfaces.Logging;
     using Lannoto.Providers.V6DT.Databases;
-    using Lannoto.Providers.V6DT.Logging.ProcessLogging;
     using Lannoto.Providers.V6DT.Paging;
-    using Lannoto.Contracts.Data.WanClient;
     using System.Collections.Generic;
-    using Lannoto.Contracts.BackupServer.Data.WanClient;
-    using Lannoto.Contracts.BackupServer.Exceptions;
 
     #endregion /Namespaces
 
@@ -80,7 +75,7 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
                 // A failed EndFileBackup is only raised when the client itself succeeded.
                 // Otherwise it would hide the original client exception, which is already being
                 // rethrown.
-                if (ret.ReturnResult != RemoteReturnResult.BvdrrSuccess)
+                if (ret.ReturnResult != RemoteReturnResult.Success)
                 {
                     ProcessTrace(functionName, $"EndFileBackup call failed with return code: {ret.ReturnCode} and return result: {ret.ReturnResult}");
                     if (ClientException == null)
@@ -119,8 +114,8 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
                     // The abort flag is passed on every poll, so the server sees a client abort on
                     // the next cycle. The ref arguments are overwritten by the server each time
                     // round the loop.
-                    RemoteReturn ret = ProcessDescriptor.BackupServerProviderFactory.WanBackupOperationsProxy.PollServerSideFileReady(wcfOptions.WanConnectionDetails, wcfOptions.FileId,ProcessDescriptor.Control.Abort, ref serverFinished, ref serverFinishedPercent, ref serverCurrentProcess, ref serverFinishedErrors);
-                    if (ret.ReturnResult != RemoteReturnResult.BvdrrSuccess)
+                    RemoteReturn ret = ProcessDescriptor.BackupServerProviderFactory.WanBackupOperationsProxy.PollServerSideFileReady(wcfOptions.WanConnectionDetails, wcfOptions.FileId,ProcessDescriptor.Control.Abort, out serverFinished, out serverFinishedPercent, out serverCurrentProcess, out serverFinishedErrors, ProcessDescriptor.LogProvider);
+                    if (ret.ReturnResult != RemoteReturnResult.Success)
                     {
                         ProcessTrace(functionName, $"PollServerSideFileReady call failed with return code: {ret.ReturnCode} and return result: {ret.ReturnResult}");
                         throw new Exception(ErrorMessageHandler.ERR_PROCESSLOGIC_PollServerReadyRetFail_225 + ErrorMessageHandler.ErrorParameterSeperator + ret.ReturnResult.ToString() + ErrorMessageHandler.ErrorParameterSeperator + ret.ReturnCode);
@@ -222,7 +217,7 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
                     ProcessTrace(functionName, "Sending start file backup command...");
                     bool sessionAlreadyConfigured;
                     RemoteReturn ret = ProcessDescriptor.BackupServerProviderFactory.WanBackupOperationsProxy.StartFileBackup(wcfOptions.WanConnectionDetails, wcfOptions.SessionId, wcfOptions.VmId, wcfOptions.FileId, false, out sessionAlreadyConfigured);
-                    if (ret.ReturnResult != RemoteReturnResult.BvdrrSuccess)
+                    if (ret.ReturnResult != RemoteReturnResult.Success)
                     {
                         ProcessTrace(functionName, $"StartFileBackup call failed with return code: {ret.ReturnCode} and return result: {ret.ReturnResult}");
                         throw new Exception(ErrorMessageHandler.ERR_PROCESSLOGIC_StartFileBackupRetFail_227 + ErrorMessageHandler.ErrorParameterSeperator + ret.ReturnResult.ToString() + ErrorMessageHandler.ErrorParameterSeperator + ret.ReturnCode);
@@ -268,7 +263,7 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
                     // FinalizeFileBackup is always sent, even after StartFileBackup failed, so the
                     // server can release the file.
                     RemoteReturn ret = ProcessDescriptor.BackupServerProviderFactory.WanBackupOperationsProxy.FinalizeFileBackup(wcfOptions.WanConnectionDetails, wcfOptions.FileId);
-                    if (ret.ReturnResult != RemoteReturnResult.BvdrrSuccess)
+                    if (ret.ReturnResult != RemoteReturnResult.Success)
                     {
                         ProcessTrace(functionName, $"FinalizeFileBackup call failed with return code: {ret.ReturnCode} and return result: {ret.ReturnResult}");
                         if (allGoodUpToEndFileBackup)
@@ -324,7 +319,7 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
                     ProcessTrace(functionName, "Sending start file backup command");
                     bool sessionAlreadyConfigured;
                     RemoteReturn ret = ProcessDescriptor.BackupServerProviderFactory.WanBackupOperationsProxy.StartFileBackup(wcfOptions.WanConnectionDetails, wcfOptions.SessionId, wcfOptions.VmId, wcfOptions.FileId, false, out sessionAlreadyConfigured);
-                    if (ret.ReturnResult != RemoteReturnResult.BvdrrSuccess)
+                    if (ret.ReturnResult != RemoteReturnResult.Success)
                     {
                         ProcessTrace(functionName, $"StartFileBackup call failed with return code: {ret.ReturnCode} and return result: {ret.ReturnResult}");
                         throw new Exception(ErrorMessageHandler.ERR_PROCESSLOGIC_StartFileBackupRetFail_229 + ErrorMessageHandler.ErrorParameterSeperator + ret.ReturnResult.ToString() + ErrorMessageHandler.ErrorParameterSeperator + ret.ReturnCode);
@@ -408,7 +403,7 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
                     // Close up shop
                     ProcessTrace(functionName, "Sending finalise file backup command...");
                     RemoteReturn ret = ProcessDescriptor.BackupServerProviderFactory.WanBackupOperationsProxy.FinalizeFileBackup(wcfOptions.WanConnectionDetails, wcfOptions.FileId);
-                    if (ret.ReturnResult != RemoteReturnResult.BvdrrSuccess)
+                    if (ret.ReturnResult != RemoteReturnResult.Success)
                     {
                         ProcessTrace(functionName, $"FinalizeFileBackup call failed with return code: {ret.ReturnCode} and return result: {ret.ReturnResult}");
                         if (allGoodUpToEndFileBackup)
@@ -465,7 +460,7 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
                     ProcessTrace(functionName, "Sending start file backup command");
                     bool sessionAlreadyConfigured;
                     RemoteReturn ret = ProcessDescriptor.BackupServerProviderFactory.WanBackupOperationsProxy.StartFileBackup(wcfOptions.WanConnectionDetails, wcfOptions.SessionId, wcfOptions.VmId, wcfOptions.FileId, false, out sessionAlreadyConfigured);
-                    if (ret.ReturnResult != RemoteReturnResult.BvdrrSuccess)
+                    if (ret.ReturnResult != RemoteReturnResult.Success)
                     {
                         ProcessTrace(functionName, $"StartFileBackup call failed with return code: {ret.ReturnCode} and return result: {ret.ReturnResult}");
                         throw new Exception(ErrorMessageHandler.ERR_PROCESSLOGIC_StartFileBackupRetFail_231 + ErrorMessageHandler.ErrorParameterSeperator + ret.ReturnResult.ToString() + ErrorMessageHandler.ErrorParameterSeperator + ret.ReturnCode);
@@ -588,7 +583,7 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
                     // Close up shop
                     ProcessTrace(functionName, "Sending finalise file backup command");
                     RemoteReturn ret = ProcessDescriptor.BackupServerProviderFactory.WanBackupOperationsProxy.FinalizeFileBackup(wcfOptions.WanConnectionDetails, wcfOptions.FileId);
-                    if (ret.ReturnResult != RemoteReturnResult.BvdrrSuccess)
+                    if (ret.ReturnResult != RemoteReturnResult.Success)
                     {
                         ProcessTrace(functionName, $"FinalizeFileBackup call failed with return code: {ret.ReturnCode} and return result: {ret.ReturnResult}");
                         if (allGoodUpToEndFileBackup)
@@ -787,7 +782,7 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
                 // A StartFileRestore failure throws before the try block, so EndFileRestore is not
                 // sent in that case.
                 RemoteReturn ret = ProcessDescriptor.BackupServerProviderFactory.WanRestoreOperationsProxy.StartFileRestore(wcfOptions.WanConnectionDetails, wcfOptions.SessionId, wcfOptions.VmId, wcfOptions.FileId, false, out sessionAlreadyConfigured);
-                if (ret.ReturnResult != RemoteReturnResult.BvdrrSuccess)
+                if (ret.ReturnResult != RemoteReturnResult.Success)
                 {
                     ProcessTrace(functionName, $"StartFileRestore call failed with return code: {ret.ReturnCode} and return result: {ret.ReturnResult}");
                     throw new Exception(ErrorMessageHandler.ERR_PROCESSLOGIC_StartFileRestoreRetFail_233 + ErrorMessageHandler.ErrorParameterSeperator + ret.ReturnResult.ToString() + ErrorMessageHandler.ErrorParameterSeperator + ret.ReturnCode);
@@ -824,7 +819,7 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
                             // Make sure the datastore has room for the active data
                             if (ProcessDescriptor.Details.DatastoreFreeSpace > 0 && ProcessDescriptor.FileSizes.Source.RestoreVersionSizeActive > ProcessDescriptor.Details.DatastoreFreeSpace)
                             {
-                                throw new Exception("ALTERR_PROCESSLOGIC_534" + ErrorMessageHandler.ErrorParameterSeperator + StringUtilities.ConvertToSizeString(ProcessDescriptor.FileSizes.Source.RestoreVersionSizeActive) + ErrorMessageHandler.ErrorParameterSeperator + StringUtilities.ConvertToSizeString(ProcessDescriptor.Details.DatastoreFreeSpace));
+                                throw new Exception("ALTERR_PROCESSLOGIC_534" + ErrorMessageHandler.ErrorParameterSeperator + StringUtilities.FormatBytesAsHumanReadable(ProcessDescriptor.FileSizes.Source.RestoreVersionSizeActive) + ErrorMessageHandler.ErrorParameterSeperator + StringUtilities.FormatBytesAsHumanReadable(ProcessDescriptor.Details.DatastoreFreeSpace));
                             }
                         }
                     }
@@ -863,7 +858,7 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
                     ProcessTrace(functionName, "Sending end file restore command");
                     // The 0 argument is passed whether or not the restore succeeded.
                     ret = ProcessDescriptor.BackupServerProviderFactory.WanRestoreOperationsProxy.EndFileRestore(wcfOptions.WanConnectionDetails, wcfOptions.SessionId, wcfOptions.VmId, wcfOptions.FileId, 0, outerFail);
-                    if (ret.ReturnResult != RemoteReturnResult.BvdrrSuccess)
+                    if (ret.ReturnResult != RemoteReturnResult.Success)
                     {
                         ProcessTrace(functionName, $"EndFileRestore call failed with return code: {ret.ReturnCode} and return result: {ret.ReturnResult}");
                         // An EndFileRestore failure is only raised on success, so it never

@@ -9,7 +9,7 @@ using Lannoto.Base.Utilities.String;
 using Lannoto.Contracts.Data.DataTransfer;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Providers.V6DT.Databases;
-using Lannoto.Providers.V6DT.Databases.Descriptors.Table;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.Table;
 
 namespace Lannoto.Providers.V6DT.ProcessLogic
 {
@@ -353,7 +353,7 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
                 ProcessTrace(strMethodName, "Get signature DB");
                 GetSignatureDb(false, false);
 
-                ProgressObject.Phase = DataTransferPhase.SignatureScan;
+                ProgressObject.Phase = DataTransferPhase.Scanning;
 
                 ProcessTrace(strMethodName, "Starting scanning phase...");
                 RunPipe(0);
@@ -403,7 +403,7 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
                 ProcessTrace(strMethodName, "Renaming primary.inter to primary.updating");
                 FileOp.SafeMove(this.ProcessDescriptor.FileNames.Primary.Main.PrimaryInter, this.ProcessDescriptor.FileNames.Primary.Main.PrimaryUpdating, throwNonImpExceptions: true);
 
-                ProgressObject.Phase = DataTransferPhase.Rebuild;
+                ProgressObject.Phase = DataTransferPhase.Rebuilding;
 
                 ProcessTrace(strMethodName, "Starting rebuild...");
                 RunPipe(2);
@@ -616,7 +616,7 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
                 // Delta file created
                 this.ProcessTrace(strMethodName, "Done");
 
-                this.ProgressObject.Phase = DataTransferPhase.CbtRebuild;
+                this.ProgressObject.Phase = DataTransferPhase.RebuildingCbt;
 
                 RunPipe(pipePosition);   // Rebuild
 
@@ -689,7 +689,7 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
                                 this.ProcessDescriptor.FileSizes.Source.RestoreVersionSizeActive >
                                 this.ProcessDescriptor.Details.DatastoreFreeSpace)
                             {
-                                throw new Exception("ALTERR_PROCESSLOGIC_533|^|" + StringUtilities.ConvertToSizeString(this.ProcessDescriptor.FileSizes.Source.RestoreVersionSizeActive) + "|^|" + StringUtilities.ConvertToSizeString(this.ProcessDescriptor.Details.DatastoreFreeSpace));
+                                throw new Exception("ALTERR_PROCESSLOGIC_533|^|" + StringUtilities.FormatBytesAsHumanReadable(this.ProcessDescriptor.FileSizes.Source.RestoreVersionSizeActive) + "|^|" + StringUtilities.FormatBytesAsHumanReadable(this.ProcessDescriptor.Details.DatastoreFreeSpace));
                             }
                         }
                     }

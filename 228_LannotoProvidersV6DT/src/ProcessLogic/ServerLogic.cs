@@ -5,22 +5,17 @@ using System.Threading;
 using System.Reflection;
 using Lannoto.Base;
 using Lannoto.Base.IO;
-using Lannoto.Base.Settings;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.V6DT.Databases;
-using Lannoto.Providers.V6DT.Databases.Descriptors.Table;
-using Lannoto.Providers.V6DT.WindowsMachines.Common;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.Table;
 using Lannoto.Contracts.Data;
 using Lannoto.Contracts.Data.DataTransfer;
-using Lannoto.Contracts.Data.DataTransfer.Treatment;
-using Lannoto.Contracts.Messages.DataTransfer;
-using Lannoto.Contracts.Exceptions;
+using static Lannoto.Contracts.Data.DataTransfer.Treatment;
 using System.ServiceModel.Channels;
 using Lannoto.Base.Streams;
 using Lannoto.Base.Utilities.DebugTesting;
 using static Lannoto.Base.Utilities.DebugTesting.RollbackTest;
 using Lannoto.Resources.Strings;
-using Lannoto.Base.Security.TokenAccess;
 
 namespace Lannoto.Providers.V6DT.ProcessLogic
 {
@@ -193,7 +188,7 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
                                                         ProcessDescriptor.FileSizes.Offsite.DeltaFileSizePlaintext,
                                                         ProcessDescriptor.FileSizes.Offsite.DeltaFileSizeTreated,
                                                         0,
-                                                        TreatmentType.TreatmentType_Dump,
+                                                        ProcessDescriptor.Treatments.OffsiteTreatment,
                                                         true);
                     }
                 }
@@ -446,7 +441,7 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
                                                             ProcessDescriptor.FileSizes.Offsite.DeltaFileSizePlaintext,
                                                             ProcessDescriptor.FileSizes.Offsite.DeltaFileSizeTreated,
                                                             0,
-                                                            TreatmentType.TreatmentType_Dump,
+                                                            ProcessDescriptor.Treatments.OffsiteTreatment,
                                                             false);
 
                             // Delta data is keyed by the previous offsite timestamp and holds the

@@ -1,10 +1,11 @@
 using Lannoto.Base.IO;
 using Lannoto.Base.Streams;
+using Lannoto.Contracts.Data.DataTransfer;
 using Lannoto.Base.Utilities.Queues;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Providers.V6DT.Databases;
-using Lannoto.Providers.V6DT.Databases.Descriptors.Table;
+using static Lannoto.Providers.V6DT.Databases.Descriptors.Table;
 using Lannoto.Providers.V6DT.Paging;
 using System;
 using System.IO;
@@ -84,7 +85,7 @@ namespace Lannoto.Providers.V6DT.Rollback
 
                 using (Delta thisDb = new Delta(threadDbFile))
                 {
-                    thisDb.Open();                
+                    thisDb.Open(true);                
 
                     var tailEntry = thisDb.GetTailEntry();
                     var dStream = new AltFileStream(threadDeltaFile, AltFileStream.OpenMode.Read, logger, null);
@@ -341,7 +342,7 @@ namespace Lannoto.Providers.V6DT.Rollback
                     int transactionCount = 0;
                     using (var thisDb = new Delta(threadDbFile))
                     {
-                        thisDb.Open();
+                        thisDb.Open(true);
 
                         foreach (DeltaEntry deletionEntry in thisDb.LoopDelta())
                         {
@@ -430,7 +431,7 @@ namespace Lannoto.Providers.V6DT.Rollback
                 // Restore object is disposable so we need to wrap it in a using.
                 using (Restore dbRestore = new Restore(restoreDbFile, timestampProvider))
                 {
-                    dbRestore.Open();
+                    dbRestore.Open(true);
                     Log(messageBase, "Checking read maximum value");
                     readMaximum = dbRestore.GetOriginalFileSize(timeStampToRestore);
                     Log(messageBase, "Got read maximum value of " + readMaximum.ToString());

@@ -14,6 +14,11 @@ namespace Lannoto.Providers.V6DT.Rollback
 	using Contracts.Interfaces.Logging;
 	using Contracts.Interfaces.PathBuilders;
 	using Resources.Strings;
+	using BackupFile = Lannoto.Vmb.SharedContracts.Data.BackupData.BackupFile;
+	using BackupHistory = Lannoto.Vmb.SharedContracts.Data.BackupData.BackupHistory;
+	using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
+	using SourceFileTypes = Lannoto.Base.Utilities.SourceFileTypes.SourceFileTypes;
+	using CancellationToken = System.Threading.CancellationToken;
 
 	/// <summary>
 	/// Rolls a VM backup store back to the latest successful backup after a failed or interrupted
@@ -147,9 +152,9 @@ namespace Lannoto.Providers.V6DT.Rollback
 				// Process signature db file
 				string tempSignDb = Paths.Combine(this.temporaryFolderProvider.FolderPath, Paths.GetFileName(df.DbSign));
 				Log(methodName, "Restoring: " + df.DbSignArchived + " to " + tempSignDb);
-				Databases.Transfer.GetDatabase(df.DbSignArchived, tempSignDb, this.verificationDb, this.temporaryFolderProvider.FolderPath, decryptDb:true, logger: this.logger);
+				Databases.Transfer.GetDatabase(df.DbSignArchived, tempSignDb, this.verificationDb, this.temporaryFolderProvider.FolderPath, logger: this.logger);
 				Log(methodName, "Completed, transferring back to: " + df.DbSign);
-				Databases.Transfer.PutDatabase(tempSignDb, df.DbSign, this.verificationDb, this.temporaryFolderProvider.FolderPath, this.logger, deleteSourceFile:false);
+				Databases.Transfer.PutDatabase(tempSignDb, df.DbSign, this.verificationDb, this.temporaryFolderProvider.FolderPath, this.logger);
 			}
 			else
 			{
@@ -337,7 +342,7 @@ namespace Lannoto.Providers.V6DT.Rollback
 			if (FileOp.Exists(fileName))
 			{
 				Log(methodName, "Deleting: " + fileName);
-				FileOp.SafeDelete(fileName, isExternalLocation:true);
+				FileOp.SafeDelete(fileName);
 			}
 			else
 			{
@@ -405,7 +410,7 @@ namespace Lannoto.Providers.V6DT.Rollback
 				string prevTimestampExt = timestampProvider.GetDateTimeExtension(oldDateTime).Substring(1);
 				using (Databases.Restore restoreDBInst = new Databases.Restore(restoreDbPath,this.timestampProvider))
 				{
-					restoreDBInst.Open(write:true);
+					restoreDBInst.Open(true);
 					restoreDBInst.DeleteTimestamp(timestampExt, prevTimestampExt);
 					// A full-backup rollback skips this step, so the previous version is not
 					// flagged as having a full file available.
@@ -443,7 +448,7 @@ namespace Lannoto.Providers.V6DT.Rollback
 
 			try
 			{
-				backupHistoryManager.GetOrCreateBackupData();
+				backupHistoryManager.GetOrCreateBackupData(CancellationToken.None);
 				getOrCreateRequired = true;
 				
 				// Only one entry is read. An older failed entry hidden behind a newer result
@@ -455,7 +460,7 @@ namespace Lannoto.Providers.V6DT.Rollback
 				}
 				else
 				{
-					BackupHistory failedBackupEntry = latestBackupEntries.FirstOrDefault(backupHistoryEntry => backupHistoryEntry.BackupResult == BaseResult.ResultFailedNeedRollback);
+					BackupHistory failedBackupEntry = latestBackupEntries.FirstOrDefault(backupHistoryEntry => backupHistoryEntry.BackupResult == BaseResult.Failed);
 					if (failedBackupEntry != null)
 					{
 						Log(methodName, "ROLLBACK REQUIRED FOR TIMESTAMP " + timestampProvider.GetDateTimeExtension(failedBackupEntry.VersionTimestamp).Substring(1));
@@ -482,7 +487,7 @@ namespace Lannoto.Providers.V6DT.Rollback
 				// GetOrCreateBackupData leaves nothing to release.
 				if (getOrCreateRequired)
 				{
-					backupHistoryManager.SetBackupData(false);
+					backupHistoryManager.SetBackupData(CancellationToken.None);
 				}
 			}
 		}
@@ -502,9 +507,9 @@ namespace Lannoto.Providers.V6DT.Rollback
 			{
 				logger.DebugLogFileList(vmBackupFolder, "Pre-rollback file list");
 
-				this.backupHistoryManager.GetOrCreateBackupData();
+				this.backupHistoryManager.GetOrCreateBackupData(CancellationToken.None);
 				getOrCreateRequired = true;
-				failedBackupEntry   = this.backupHistoryManager.GetLatestHistoryEntries(1, true).ToList().FirstOrDefault(backupHistoryEntry => backupHistoryEntry.BackupResult == BaseResult.ResultFailedNeedRollback);
+				failedBackupEntry   = this.backupHistoryManager.GetLatestHistoryEntries(1, true).ToList().FirstOrDefault(backupHistoryEntry => backupHistoryEntry.BackupResult == BaseResult.Failed);
 
 				if (failedBackupEntry == null)
 				{
@@ -513,7 +518,7 @@ namespace Lannoto.Providers.V6DT.Rollback
 				}
 				List<BackupFile> failedBackupFileList = failedBackupEntry.Files.ToList();
 
-				BackupHistory latestSuccessBackupEntry = this.backupHistoryManager.GetLatestHistoryEntries(1, BaseResult.ResultSuccessFull, true).ToList().FirstOrDefault();
+				BackupHistory latestSuccessBackupEntry = this.backupHistoryManager.GetLatestHistoryEntries(1, BaseResult.Success, true).ToList().FirstOrDefault();
 				// With no successful backup to return to, the whole VM folder is deleted. The
 				// exception is files matching the backup data database name and the CBT reset
 				// flag, which are passed as filters.
@@ -528,9 +533,9 @@ namespace Lannoto.Providers.V6DT.Rollback
 					FolderOp.Delete(this.vmBackupFolder, matchFileFilters);
 					Log(methodName, "Folder deleted");
 					failedBackupEntry.BackupResult =
-						aborted ? BaseResult.ResultBackupAborted : 
-						postponed ? BaseResult.ResultFailedServerPostponed :
-						BaseResult.ResultFailedRolledBack;
+						aborted ? BaseResult.Aborted : 
+						postponed ? BaseResult.Postponed :
+						BaseResult.RolledBack;
 					this.backupHistoryManager.UpdateHistoryEntry(failedBackupEntry);
 					Log(methodName, "Updated history entry");
 				}
@@ -544,7 +549,7 @@ namespace Lannoto.Providers.V6DT.Rollback
 					}
 					RollbackFileList(lastBackupFileList, failedBackupFileList);
 
-					failedBackupEntry.BackupResult = aborted ? BaseResult.ResultBackupAborted : postponed ? BaseResult.ResultFailedServerPostponed : BaseResult.ResultFailedRolledBack;
+					failedBackupEntry.BackupResult = aborted ? BaseResult.Aborted : postponed ? BaseResult.Postponed : BaseResult.RolledBack;
 					this.backupHistoryManager.UpdateHistoryEntry(failedBackupEntry);
 				}
 
@@ -572,15 +577,10 @@ namespace Lannoto.Providers.V6DT.Rollback
 					{
 						try
 						{
-							this.backupHistoryManager.SetBackupData(
-								computerName: null,
-								computerToken: null,
-								clientBaseHutToken: null,
-								configOptions: null,
+							this.backupHistoryManager.SetBackupData(null, null, null, null, null, null,
+								CancellationToken.None,
 								operationTimestamp: failedBackupEntry.OperationTimestamp,
-								backupResult: failedBackupEntry.BackupResult,
-								releaseLock: true,
-								refreshLock: false);
+								result: failedBackupEntry.BackupResult);
 						}
 						catch (Exception ex)
 						{
@@ -592,7 +592,7 @@ namespace Lannoto.Providers.V6DT.Rollback
 					}
 					else
 					{
-						this.backupHistoryManager.SetBackupData(false);
+						this.backupHistoryManager.SetBackupData(CancellationToken.None);
 					}
 				}
 				logger.DebugLogFileList(vmBackupFolder, "Post-rollback file list");
@@ -640,7 +640,7 @@ namespace Lannoto.Providers.V6DT.Rollback
 							// A source path absent from the failed list keeps failedBackupModified
 							// false and is skipped. For that reason failedBackupTimestamp.Value is
 							// read only after it has been set.
-							failedBackupIsFull = failedBackupFile.FullBackupReason != FullReason.None;
+							failedBackupIsFull = failedBackupFile.FullBackupReason != Lannoto.Vmb.SharedContracts.Data.DataTransfer.FullBackupReason.None;
 							if (!failedBackupFile.Modified)
 							{
 								break;
@@ -725,13 +725,13 @@ namespace Lannoto.Providers.V6DT.Rollback
 						string deltaPath = FileOp.Exists(deltaFileNames.DeltaFilePrev) ? deltaFileNames.DeltaFilePrev : deltaFileNames.DeltaFileNormal;
 						ReabsorbDelta reabsorbDelta = new ReabsorbDelta(verificationDb, this.temporaryFolderProvider.FolderPath, this.timestampProvider, this.logger);
 						reabsorbDelta.Run(
-							backupPath:           deltaFileNames.FullFileUpdating,
-							deltaPath:            deltaPath,
-							deltaDbArchived:      GetArchivedDeltaDb(deltaFileNames.DbDeltaArchived),
-							pagingDb:             GetPagingDb(deltaFileNames.DbPaging),
-							restoreDb:            tempRestoreUnlockedDb,
-							origPagingDb:         deltaFileNames.DbPaging,
-							timestampExt:         timestampExt);
+							fullFileName:        deltaFileNames.FullFileUpdating,
+							deltaDataFile:       deltaPath,
+							deltaDbFile:         GetArchivedDeltaDb(deltaFileNames.DbDeltaArchived),
+							pagingFile:          GetPagingDb(deltaFileNames.DbPaging),
+							restoreDbFile:       tempRestoreUnlockedDb,
+							compPagingDb:        deltaFileNames.DbPaging,
+							timeStampToRestore:  timestampExt);
 
 						Log(methodName, "Moving: " + deltaFileNames.FullFileUpdating + " to " + deltaFileNames.FullFileRolledBack);
 						// The file goes through the RolledBack name before the old delta files are
@@ -754,13 +754,13 @@ namespace Lannoto.Providers.V6DT.Rollback
 						string deltaPath      = FileOp.Exists(deltaFileNames.DeltaFilePrev) ? deltaFileNames.DeltaFilePrev : deltaFileNames.DeltaFileNormal;
 						ReabsorbDelta reabsorbDelta = new ReabsorbDelta(verificationDb, this.temporaryFolderProvider.FolderPath, this.timestampProvider, this.logger);
 						reabsorbDelta.Run(
-							backupPath: deltaFileNames.FullFileNormal,
-							deltaPath: deltaPath,
-							deltaDbArchived: GetArchivedDeltaDb(deltaFileNames.DbDeltaArchived),
-							pagingDb: GetPagingDb(deltaFileNames.DbPaging),
-							restoreDb: tempRestoreUnlockedDb,
-							origPagingDb: deltaFileNames.DbPaging,
-							timestampExt: timestampExt);
+							fullFileName: deltaFileNames.FullFileNormal,
+							deltaDataFile: deltaPath,
+							deltaDbFile: GetArchivedDeltaDb(deltaFileNames.DbDeltaArchived),
+							pagingFile: GetPagingDb(deltaFileNames.DbPaging),
+							restoreDbFile: tempRestoreUnlockedDb,
+							compPagingDb: deltaFileNames.DbPaging,
+							timeStampToRestore: timestampExt);
 
 						Log(methodName, "Moving: " + deltaFileNames.FullFileNormal + " to " + deltaFileNames.FullFileRolledBack);
 						FileOp.SafeMove(deltaFileNames.FullFileNormal, deltaFileNames.FullFileRolledBack, overwrite:true, isExternalLocation:true);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 
 namespace Lannoto.Base.Utilities.String
@@ -8,6 +9,11 @@ namespace Lannoto.Base.Utilities.String
     /// </summary>
     public static class StringUtilities
     {
+        /// <summary>
+        /// Binary units with up to two decimals, for example 1536 gives "1.5 KiB".
+        /// </summary>
+        public static string FormatBytesAsHumanReadable(this long bytes) => Lannoto.Common.Core.StringUtilities.FormatBytesAsHumanReadable(bytes);
+
         /// <summary>
         /// Compact by size: "250 ms", "12.5 s", "3m 07s", "2h 05m 09s", "4d 03h 10m". Negative
         /// spans get a leading "-".
@@ -35,6 +41,14 @@ namespace Lannoto.Base.Utilities.String
                 return FormattableString.Invariant($"{span.Hours}h {span.Minutes:00}m {span.Seconds:00}s");
             }
             return FormattableString.Invariant($"{span.Days}d {span.Hours:00}h {span.Minutes:00}m");
+        }
+
+        /// <summary>
+        /// The values' own text joined by the separator, for example "a, b, c".
+        /// </summary>
+        public static string Join<T>(string separator, IEnumerable<T> values)
+        {
+            return string.Join(separator, values);
         }
 
         /// <summary>

@@ -37,7 +37,7 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper.Clauses
 			if (this.Count < level)
 			{
 				this.Add(new List<WhereClause>());
-				LevelOperators.Add(LogicOperator.OR);
+				LevelOperators.Add(LogicOperator.Or);
 			}
 		}
 
@@ -86,7 +86,7 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper.Clauses
 
         /// <exception cref="Exception">If level is unreachable.</exception>
 
-        public WhereClause Add(string field, Comparison @operator, object compareValue,int level, ComparisonMode comparisonMode, LogicOperator nextLogicOperator = LogicOperator.AND)
+        public WhereClause Add(string field, Comparison @operator, object compareValue,int level, ComparisonMode comparisonMode, LogicOperator nextLogicOperator = LogicOperator.And)
 		{
 			var c = new WhereClause(field, @operator, compareValue, comparisonMode, nextLogicOperator, false);
 			AddWhereClauseToLevel(c, level);
@@ -148,13 +148,13 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper.Clauses
                     {
                         switch (subClause.LogicOperator)
                         {
-                            case LogicOperator.AND:
+                            case LogicOperator.And:
                                 part1 += " AND ";
                                 break;
-                            case LogicOperator.AND_NOT:
+                            case LogicOperator.AndNot:
                                 part1 += " AND NOT ";
                                 break;
-                            case LogicOperator.OR:
+                            case LogicOperator.Or:
                                 part1 += " OR ";
                                 break;
                         }
@@ -183,7 +183,7 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper.Clauses
                     string itemLogicOperator = System.Enum.GetName(typeof(LogicOperator), item.LogicOperator);
                     if (itemLogicOperator != null)
                     {
-                        if (item.LogicOperator == LogicOperator.AND_NOT)
+                        if (item.LogicOperator == LogicOperator.AndNot)
                             levelItemString += " AND NOT ";
                         else
                             levelItemString += itemLogicOperator.ToUpper() + " ";
@@ -248,19 +248,19 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper.Clauses
 					case Comparison.NotEquals:
 						result = fieldName + (" <> ") + FormatSqlValue(value);
 						break;
-					case Comparison.NotIs:
+					case Comparison.IsNot:
                         result = fieldName + (" is not ") + FormatSqlValue(value);
                         break;
-					case Comparison.MoreThan:
+					case Comparison.GreaterThan:
 						result = fieldName + (" > ") + FormatSqlValue(value);
 						break;
-					case Comparison.MoreOrEqualThan:
+					case Comparison.GreaterOrEquals:
 						result = fieldName + (" >= ") + FormatSqlValue(value);
 						break;
 					case Comparison.LessThan:
 						result = fieldName + (" < ") + FormatSqlValue(value);
 						break;
-					case Comparison.LessOrEqualThan:
+					case Comparison.LessOrEquals:
 						result = fieldName + (" <= ") + FormatSqlValue(value);
 						break;
 					case Comparison.Like:
@@ -291,14 +291,14 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper.Clauses
 							result = fieldName + (" NOT IN ") + "(" + value + ")";
 						}
 						break;
-					case Comparison.InStringArray:
+					case Comparison.InCaseSensitivity:
 						var inarray = (string[])value;
 						// Case-sensitive arrays become a plain IN list. The case-insensitive
 						// branch writes one comparison per element, each with its own COLLATE. For
 						// example, {"a","b"} gives "((f = 'a' COLLATE CUSTOMNOCASE) OR (f = 'b'
 						// COLLATE CUSTOMNOCASE))". An empty array throws in that branch but not in
 						// the IN form.
-						if (caseSensitivity == ComparisonMode.CaseSensitive)
+						if (caseSensitivity == ComparisonMode.SqliteDefault)
 						{
 							result = fieldName + (" IN ") + "(";
 							for (int i = 0; i < inarray.Length; i++)
@@ -326,9 +326,9 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper.Clauses
 							if (inarray.Length > 1) { result += ")"; }
 						}
 						break;
-					case Comparison.NotInStringArray:
+					case Comparison.NotInCaseSensitivity:
 						var arr = (string[])value;
-						if (caseSensitivity == ComparisonMode.CaseSensitive)
+						if (caseSensitivity == ComparisonMode.SqliteDefault)
 						{
 							result = fieldName + (" NOT IN ") + "(";
 							for (int i = 0; i < arr.Length; i++)
@@ -362,7 +362,7 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper.Clauses
 
 				// String-array operators already carry a collation on each element and are skipped
 				// here. Every other clause gets one COLLATE at its end.
-				if (caseSensitivity == ComparisonMode.CaseInsensitive && comparisonOperator!= Comparison.InStringArray && comparisonOperator!= Comparison.NotInStringArray)
+				if (caseSensitivity == ComparisonMode.OrdinalIgnoreCase && comparisonOperator!= Comparison.InCaseSensitivity && comparisonOperator!= Comparison.NotInCaseSensitivity)
 				{
 					result += " COLLATE " + CUSTOM_NO_CASE_COLLATION_NAME;
 				}

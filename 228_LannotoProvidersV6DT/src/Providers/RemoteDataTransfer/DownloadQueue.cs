@@ -132,7 +132,7 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer
                 // for a queue that is not yet created or already removed.
                 if (!downloadQueues.ContainsKey(fileId))
                 {
-                    return RemoteDataTransferDequeueResult.QueueEntryDoesNotExist;
+                    return RemoteDataTransferDequeueResult.QueueDoesNotExist;
                 }
                 AdvancedBlockingQueue<byte[]> advancedBlockingQueue = downloadQueues[fileId];
                 int currentCount = advancedBlockingQueue.CurrentCount;
@@ -151,15 +151,15 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer
                 else if (closing)
                 {
                     // When both flags are set, closing wins over cancelling.
-                    return RemoteDataTransferDequeueResult.QueueClosing;
+                    return RemoteDataTransferDequeueResult.QueueCompleted;
                 }
                 else if (cancelling)
                 {
-                    return RemoteDataTransferDequeueResult.QueueCancelling;
+                    return RemoteDataTransferDequeueResult.QueueCancelled;
                 }
                 else
                 {
-                    return RemoteDataTransferDequeueResult.QueueEmpty;
+                    return RemoteDataTransferDequeueResult.QueueIsEmpty;
                 }
             }
         }

@@ -401,7 +401,7 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer
 									else
 										uploadResult = serviceProxy.UploadStream(outputStream);
 
-									if (uploadResult.ResultType != RemoteDataTransferResultType.Success)
+									if (uploadResult.ResultType != RemoteDataTransferResultType.Acknowledged)
 									{
 										logProvider.Trace(MethodBase.GetCurrentMethod().Name, (string.Format("StreamingUploadThread {0} - Attempt {1} - {2} {3}", token, retryCount, uploadResult.ResultType.ToString(), uploadResult.ErrorMessage)));
 
@@ -437,7 +437,7 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer
 							else
 								uploadResult = serviceProxy.UploadStream(inputStream);
 
-							if (uploadResult.ResultType != RemoteDataTransferResultType.Success)
+							if (uploadResult.ResultType != RemoteDataTransferResultType.Acknowledged)
 							{
 								logProvider.Trace(MethodBase.GetCurrentMethod().Name, (string.Format("StreamingUploadThread {0} - Attempt {1} - {2} {3}", token, retryCount, uploadResult.ResultType.ToString(), uploadResult.ErrorMessage)));
 
@@ -563,7 +563,7 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer
 				catch (Exception ex)
 				{
 					logProvider.Trace(MethodBase.GetCurrentMethod().Name, "StreamingDownloadThread FileId: " + fileId + " - Data download error - " + ex.Message);
-					return new StreamingDownloadThreadReturnType(token, fileId, null, RemoteDataTransferDequeueResult.Exception, ex.Message);
+					return new StreamingDownloadThreadReturnType(token, fileId, null, RemoteDataTransferDequeueResult.Error, ex.Message);
 				}
 			}
 
@@ -573,7 +573,7 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer
 				IRemoteDataTransferServer serviceProxy = null;
 				// An empty stream leaves this value, so the download reports NothingToDequeue with
 				// no data.
-				RemoteDataTransferDequeueResult result = RemoteDataTransferDequeueResult.NothingToDequeue;
+				RemoteDataTransferDequeueResult result = RemoteDataTransferDequeueResult.QueueIsEmpty;
 				data = null;
 				int retryCount = 0;
 				bool downloadSuccess = false;
@@ -624,11 +624,11 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer
 											// 0 and a 4-byte data array.
 											result = (RemoteDataTransferDequeueResult)slowOutputStream.ReadByte();
 										}
-										if (slowOutputStream.Length > 1 && result == RemoteDataTransferDequeueResult.ServerError)
+										if (slowOutputStream.Length > 1 && result == RemoteDataTransferDequeueResult.QueueCancelled)
 										{
 											slowOutputStream.Seek(1, SeekOrigin.Begin);
 											data = CopyStreamToBuffer(slowOutputStream, slowOutputStream.Length - 1);
-											// On ServerError the payload is UTF-8 error text. It
+											// On QueueCancelled the payload is UTF-8 error text. It
 											// is passed on after a fixed marker and the "|^|"
 											// separator. DoWork drops the data because the result
 											// is not Success.
@@ -656,7 +656,7 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer
 									outputStream.Seek(0, SeekOrigin.Begin);
 									result = (RemoteDataTransferDequeueResult)outputStream.ReadByte();
 								}
-								if (outputStream.Length > 1 && result == RemoteDataTransferDequeueResult.ServerError)
+								if (outputStream.Length > 1 && result == RemoteDataTransferDequeueResult.QueueCancelled)
 								{
 									outputStream.Seek(1, SeekOrigin.Begin);
 									data = CopyStreamToBuffer(outputStream, outputStream.Length - 1);
@@ -676,7 +676,7 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer
 						logProvider.Trace(MethodBase.GetCurrentMethod().Name, "StreamingDownloadThread Download Error - " + ex.Message);
 						// Any exception during an attempt is reported as CommunicationFailed,
 						// unless a later attempt overwrites it.
-						result = RemoteDataTransferDequeueResult.CommunicationFailed;
+						result = RemoteDataTransferDequeueResult.NetworkError;
 						error = ex.Message;
 						continue;
 					}

@@ -54,13 +54,13 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer
             try
             {
                 byte[] tempBuffer = new byte[0];
-                RemoteDataTransferDequeueResult result = RemoteDataTransferDequeueResult.Failed;
+                RemoteDataTransferDequeueResult result = RemoteDataTransferDequeueResult.Error;
                 // Polls up to 50 times at 100 ms, so a caller waits about 5 seconds at most before
-                // getting WaitingForData back.
+                // getting QueueIsEmpty back.
                 for (int triesCount = 0; triesCount < 50; triesCount++)
                 {
                     result = DownloadQueue.DequeueData(fileId, out tempBuffer);
-                    if (result != RemoteDataTransferDequeueResult.WaitingForData)
+                    if (result != RemoteDataTransferDequeueResult.QueueIsEmpty)
                     {
                         break;
                     }
@@ -69,7 +69,7 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer
 
                 switch (result)
                 {
-                    case RemoteDataTransferDequeueResult.DataAvailable:
+                    case RemoteDataTransferDequeueResult.Success:
 
                         // One extra byte of capacity makes room for the leading result byte, e.g.
                         // a 4096-byte block gives a 4097-byte stream.
@@ -81,7 +81,7 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer
 
                         return tempStream;
 
-                    case RemoteDataTransferDequeueResult.Canceled:
+                    case RemoteDataTransferDequeueResult.QueueCancelled:
                         logProvider.Trace(MethodBase.GetCurrentMethod().Name,
                             "IStreaming - DownloadStream Queue Canceled");
                         string stringError = DownloadQueue.GetErrorMessage(fileId);
@@ -101,11 +101,10 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer
                         }
                         return new MemoryStream(new byte[1] { (byte)result });
 
-                    case RemoteDataTransferDequeueResult.Failed:
-                    case RemoteDataTransferDequeueResult.NotFound:
-                    case RemoteDataTransferDequeueResult.NotInList:
-                    case RemoteDataTransferDequeueResult.TimedOut:
-                    case RemoteDataTransferDequeueResult.WaitingForData:
+                    case RemoteDataTransferDequeueResult.Error:
+                    case RemoteDataTransferDequeueResult.QueueDoesNotExist:
+                    case RemoteDataTransferDequeueResult.NetworkError:
+                    case RemoteDataTransferDequeueResult.QueueIsEmpty:
                     default:
                         logProvider.Trace(MethodBase.GetCurrentMethod().Name, "IStreaming - DownloadStream Queue: " + result.ToString());
                         return new MemoryStream(new byte[1] { (byte)result });
@@ -114,7 +113,7 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer
             catch (Exception ex)
             {
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, "IStreaming - DownloadStream Error", ex);
-                return new MemoryStream(new byte[1] { (byte)RemoteDataTransferDequeueResult.Failed });
+                return new MemoryStream(new byte[1] { (byte)RemoteDataTransferDequeueResult.Error });
             }
         }
 
@@ -140,7 +139,7 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer
             catch (Exception ex)
             {
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, "IStreaming - UploadStream Error", ex);
-                return new RemoteDataTransferResult(RemoteDataTransferResultType.Failed, ex.Message);
+                return new RemoteDataTransferResult(RemoteDataTransferResultType.Exception, ex.Message);
             }
         }
 
@@ -150,7 +149,7 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer
         public virtual RemoteDataTransferResult UploadVerifiableStream(Stream stream)
         {
             logProvider.Trace(MethodBase.GetCurrentMethod().Name, "IStreaming - UploadVerifiableStream Error - The Server does not support Block Verification.  Please disable this from the TransferSettings.");
-            return new RemoteDataTransferResult(RemoteDataTransferResultType.Failed, "The Server does not support Block Verification.  Please disable this from the TransferSettings.");
+            return new RemoteDataTransferResult(RemoteDataTransferResultType.Exception, "The Server does not support Block Verification.  Please disable this from the TransferSettings.");
         }
         private static void CopyStream(Stream input, Stream output)
         {

@@ -102,7 +102,7 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer
             // This runs as the client's download callback. Only a NotFound reply counts as a
             // working connection; any other result still ends the wait but reports failure.
             replyReceived = true;
-            connectionEstablished = (e.DownloadResult == RemoteDataTransferDequeueResult.NotFound);
+            connectionEstablished = (e.DownloadResult == RemoteDataTransferDequeueResult.QueueDoesNotExist);
 
             return true;
         }

@@ -25,7 +25,7 @@ namespace Lannoto.Contracts.Data.Config
         public bool SmtpEnableSsl { get; set; }
 
         [DataMember]
-        public UserAccountCredential SmtpCredential { get; set; }
+        public Lannoto.Vmb.SharedContracts.Data.Config.UserAccountCredential SmtpCredential { get; set; }
 
         /// <summary>
         /// Fixes the type discriminator to Email.

@@ -13,7 +13,7 @@ namespace Lannoto.Contracts.Data.Config
         public string HostAddress { get; set; }
 
         [DataMember]
-        public NetworkCredential HostCredential { get; set; }
+        public Lannoto.Vmb.SharedContracts.Data.Config.NetworkCredential HostCredential { get; set; }
 
         public EventLogNotificationServer()
         {

@@ -18,7 +18,7 @@ namespace Lannoto.Contracts.Data.Config
         public string HostIdOrLocalhost { get; set; }
 
         [DataMember]
-        public Credential Credentials { get; set; }
+        public Lannoto.Vmb.SharedContracts.Data.Config.Credential Credentials { get; set; }
 
         [DataMember]
         public DateTime LastUsed { get; set; }

@@ -8,7 +8,7 @@ namespace Lannoto.Contracts.Data.Config
     /// as the host type enum.
     /// </summary>
     [DataContract]
-    public class ResetFlagExtended : ResetFlag
+    public class ResetFlagExtended : Lannoto.Vmb.SharedContracts.Data.Config.ResetFlag
     {
         [DataMember] public string VirtualMachineDbId { get; set; }
         [DataMember] public string VirtualMachineName { get; set; }

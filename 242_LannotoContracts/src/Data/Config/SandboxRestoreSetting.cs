@@ -18,7 +18,7 @@ namespace Lannoto.Contracts.Data.Config
         public string ID { get; set; }
 
         [DataMember]
-        public BackupSchedule BackupSchedule { get; set; }
+        public Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule BackupSchedule { get; set; }
 
         [DataMember]
         public string RestoreToHostId { get; set; }

@@ -13,7 +13,7 @@ namespace Lannoto.Contracts.Data.Config
         public string VirtualMachineId { get; set; }
 
         [DataMember]
-        public VirtualMachineBackupSettings VirtualMachineBackupSettings { get; set; }
+        public Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachineBackupSettings VirtualMachineBackupSettings { get; set; }
 
         [DataMember]
         public string PrimaryBackupLocationPoolId { get; set; }
@@ -37,7 +37,7 @@ namespace Lannoto.Contracts.Data.Config
         /// </summary>
         public SummaryRequirements()
         {
-            VirtualMachineBackupSettings = new VirtualMachineBackupSettings();
+            VirtualMachineBackupSettings = new Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachineBackupSettings();
             BackupScheduleIds = new List<string>();
         }
     }

@@ -8,6 +8,9 @@ namespace Lannoto.Contracts.Data.OffsiteBackupLocation
         Unknown,
         Azure,
         Wasabi,
-        AmazonS3
+        AmazonS3,
+        WelleRix,
+        ObjectStorage,
+        S3Block
     }
 }

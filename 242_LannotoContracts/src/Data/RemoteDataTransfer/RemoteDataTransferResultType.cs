@@ -12,6 +12,11 @@ namespace Lannoto.Contracts.Data.RemoteDataTransfer
         Acknowledged,
         VerificationFailed,
         Exception,
-        None
+        None,
+        /// <summary>
+        /// The server cannot take the data at all (for example a setting it does not support), so
+        /// sending it again does not help.
+        /// </summary>
+        NonRetryableError
     }
 }

@@ -36,7 +36,7 @@ namespace Lannoto.Contracts.Interfaces.Database
 
         void AddJoin(JoinClause newJoin);
         void AddJoin(JoinType join, string toTableName, string toColumnName, Comparison @operator, string fromTableName,
-            string fromColumnName, ComparisonMode caseSensitivity);
+            string fromColumnName, ComparisonMode caseSensitivity = ComparisonMode.SqliteDefault);
         void AddWhere(WhereClause clause);
         /// <summary>
         /// The level groups clauses, so clauses on one level are joined together before the levels
@@ -75,7 +75,7 @@ namespace Lannoto.Contracts.Interfaces.Database
 
         void AddOrderBy(OrderByClause clause);
         void AddOrderBy(System.Enum field, Sorting order, ComparisonMode comparisonMode = ComparisonMode.SqliteDefault);
-        void AddOrderBy(string field, Sorting order, ComparisonMode comparisonMode = ComparisonMode.SqliteDefault);
+        void AddOrderBy(string field, Sorting order = Sorting.Ascending, ComparisonMode comparisonMode = ComparisonMode.SqliteDefault);
         void GroupBy(params GroupByClause[] columns);
 
         /// <summary>

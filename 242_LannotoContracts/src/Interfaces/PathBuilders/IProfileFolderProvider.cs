@@ -65,6 +65,12 @@ namespace Lannoto.Contracts.Interfaces.PathBuilders
         string TempFolderOverride { get; }
 
         /// <summary>
+        /// The dedup service's folder override ("" when none) and its kill list folder.
+        /// </summary>
+        string DedupServiceTempFolderOverride { get; }
+        string DedupServiceKillListFolder { get; }
+
+        /// <summary>
         /// Config data, SPLA reporting and instant boot locations.
         /// </summary>
         string ConfigDataFolder { get; }

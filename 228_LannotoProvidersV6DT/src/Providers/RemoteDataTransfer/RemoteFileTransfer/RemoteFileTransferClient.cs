@@ -1,7 +1,6 @@
 using Lannoto.Base;
 using Lannoto.Base.IO;
 using Lannoto.Base.Security;
-using Lannoto.Base.Storage;
 using Lannoto.Base.Streams;
 using Lannoto.Contracts.Data.RemoteDataTransfer;
 using Lannoto.Contracts.Interfaces.Logging;
@@ -496,7 +495,7 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer.RemoteFileTransfer
                     }
                     s.Release();
                     return false;
-                case RemoteDataTransferDequeueResult.NoResult:
+                case RemoteDataTransferDequeueResult.None:
                     lock (downloadCounterLock)
                     {
                         downloadCounter--;

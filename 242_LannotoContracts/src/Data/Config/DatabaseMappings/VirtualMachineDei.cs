@@ -28,7 +28,7 @@ namespace Lannoto.Contracts.Data.Config.DatabaseMappings
         public string VirtualMachineSystemId { get; set; }
 
         [DataMember]
-        public VirtualMachineType VirtualMachineType { get; set; }
+        public Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachineType VirtualMachineType { get; set; }
 
         [DataMember]
         public string LastKnowNodeCache { get; set; }

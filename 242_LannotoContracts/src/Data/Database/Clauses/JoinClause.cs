@@ -57,7 +57,7 @@ namespace Lannoto.Contracts.Data.Database.Clauses
         /// Builds a structured join. The "to" side comes before the "from" side in the parameter
         /// list but is stored in the matching fields, so argument order matters.
         /// </summary>
-        public JoinClause(JoinType join, string toTableName, string toColumnName, Comparison @operator, string fromTableName, string fromColumnName, ComparisonMode caseSensitivity)
+        public JoinClause(JoinType join, string toTableName, string toColumnName, Comparison @operator, string fromTableName, string fromColumnName, ComparisonMode caseSensitivity = ComparisonMode.SqliteDefault)
         {
             JoinType = join;
             FromTable = fromTableName;

@@ -58,7 +58,7 @@ namespace Lannoto.Contracts.Data.Database.Clauses
         /// LogicOperator defaults to And. JoinClause.AddWhereClause and
         /// SubJoinClause.AddWhereClause reject any clause that is not And.
         /// </summary>
-        public WhereClause(string field, Comparison firstCompareOperator, object firstCompareValue, ComparisonMode caseSensitivity, LogicOperator logicOperator = LogicOperator.And, bool startsWithNot = false)
+        public WhereClause(string field, Comparison firstCompareOperator, object firstCompareValue, ComparisonMode caseSensitivity = ComparisonMode.SqliteDefault, LogicOperator logicOperator = LogicOperator.And, bool startsWithNot = false)
         {
             mLogicOperator = logicOperator;
 
@@ -92,7 +92,7 @@ namespace Lannoto.Contracts.Data.Database.Clauses
         /// Appends to the shared list, so this takes effect even when called on a copy of the
         /// struct.
         /// </summary>
-        public void AddClause(LogicOperator logic, string fieldName, Comparison compareOperator, object compareValue, ComparisonMode caseSensitivity)
+        public void AddClause(LogicOperator logic, string fieldName, Comparison compareOperator, object compareValue, ComparisonMode caseSensitivity = ComparisonMode.SqliteDefault)
         {
             SubClause subclause = new SubClause(logic, fieldName, compareOperator, compareValue, caseSensitivity);
 

@@ -1,3 +1,6 @@
+using System;
+using System.Text;
+
 namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Stores
 {
     /// <summary>
@@ -12,7 +15,14 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Stores
         public enum Status
         {
             Null,
-            LookedUp
+            LookedUp,
+            Untracked,
+            Populated,
+            New,
+            Present,
+            NotPresent,
+            FoundInLifetimeDb,
+            MustUpload
         }
 
         /// <summary>
@@ -21,7 +31,17 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Stores
         public enum SanityCheckStatus
         {
             NotChecked,
-            Ok
+            Ok,
+            Null,
+            New,
+            NotStarted,
+            Completed,
+            Sane,
+            Insane,
+            SanityCheckNotAttempted,
+            SanityCheckResultNotAvailable,
+            BackupSanityCheckSucceeded,
+            AllSanityCheckFailed
         }
 
         public int RawDataFileId { get; set; }
@@ -30,8 +50,30 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Stores
 
         public byte[] PlaintextChecksum { get; set; }
 
+        public int PlaintextLength { get; set; }
+
         public Status State { get; set; }
 
         public SanityCheckStatus SanityCheckCount { get; set; }
+
+        /// <summary>
+        /// Marks a block whose stored copy has not been checked yet as checked.
+        /// </summary>
+        public void SetSanityCheckPerformed()
+        {
+            if (SanityCheckCount == SanityCheckStatus.NotChecked)
+            {
+                SanityCheckCount = SanityCheckStatus.Ok;
+            }
+        }
+
+        public virtual void LogTo(StringBuilder builder)
+        {
+            builder.AppendLine("\tPlaintext Checksum:      " + (PlaintextChecksum == null ? "null" : BitConverter.ToString(PlaintextChecksum)));
+            builder.AppendLine("\tPlaintext Length:        " + PlaintextLength);
+            builder.AppendLine("\tRaw Data File:           " + RawDataFileId + " @ " + RawDataFileOffset);
+            builder.AppendLine("\tState:                   " + State);
+            builder.AppendLine("\tSanity Check:            " + SanityCheckCount);
+        }
     }
 }

@@ -31,6 +31,12 @@ namespace Lannoto.Obs.SharedContracts.Service.Data.PostArguments
 		FreeSpaceWizard,
 
 		[EnumMember]
-		ClientMetadataSession
+		ClientMetadataSession,
+
+		/// <summary>
+		/// A plain control session with no job of its own, e.g. to push retention policies.
+		/// </summary>
+		[EnumMember]
+		Normal
 	}
 }
