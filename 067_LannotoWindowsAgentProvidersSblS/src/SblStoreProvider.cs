@@ -15,6 +15,7 @@ using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.Locations;
 using Lannoto.Store.Foundation.Providers.Common.Paths;
 using Lannoto.Store.Operation.Backup.Contracts;
+using Lannoto.Store.Operation.Contracts.Backup;
 using Lannoto.Store.Operation.Contracts.Restore;
 using Lannoto.Store.Operation.Essential.Contracts.Progress;
 using Lannoto.Store.Operation.Genesis;
@@ -49,9 +50,6 @@ namespace Lannoto.WindowsAgent.Providers.SblStore
     /// </summary>
     public class SblStoreProvider : IStore, IProfilePathProvider
     {
-        private const string NoOffsiteCopy = "Offsite copies need the store library's AOS v7 backup connection " +
-            "(AosSecondaryBackupConnection in Lannoto.Store.AosV7), which is not built.";
-
         private readonly IFolderPaths folderPaths;
         private readonly ITimeStamps timestamps;
         private readonly ITraceSource logger;
@@ -67,6 +65,7 @@ namespace Lannoto.WindowsAgent.Providers.SblStore
         private IComponentWrapper<IStoreBackupSession> backupSession;
         private IComponentWrapper<IStoreRestoreSession> restoreSession;
         private IComponentWrapper<ISecondaryRestoreOperation> offsiteRestore;
+        private IComponentWrapper<ISecondaryBackupOperation> offsiteCopy;
 
         public SblStoreProvider(ILocationDetails repositoryDetails, IFolderPaths folderPaths, ITimeStamps timestamps, ITraceSource logger)
         {
@@ -97,6 +96,10 @@ namespace Lannoto.WindowsAgent.Providers.SblStore
             this.entity = entity ?? new PhysicalMachineIdentifier(Environment.MachineName, "");
             if (inception == null)
             {
+                // The inception installs only assemblies already loaded, so the cloud providers it
+                // names are loaded first.
+                Lannoto.Store.Foundation.Providers.S3.IOC.Loader.Load();
+                Lannoto.Store.Foundation.Providers.Azure.IOC.Loader.Load();
                 inception = new Inception(this);
                 inception.Setup();
             }
@@ -596,36 +599,126 @@ namespace Lannoto.WindowsAgent.Providers.SblStore
 
         #endregion
 
-        #region Not used by the agent
+        #region Customer files and SAS tokens
 
+        /// <summary>
+        /// The product under which customer files are kept as origin files of the backup location.
+        /// </summary>
+        private const string CustomerFilesProduct = "customer";
+
+        private const string NoSasTokenProvider = "SAS tokens for Azure backup locations need the store library's SAS token " +
+            "provider (SasTokens/SasTokenProvider in Lannoto.Store.Foundation.Providers.Azure), which belongs to an older " +
+            "generation of the Azure store and is not built.";
+
+        /// <summary>
+        /// Customer files are origin files of the backup location, outside any realm: one set per
+        /// customer, each file under its own file name.
+        /// </summary>
         public void UploadCustomerFile(string customerId, string filePath, CancellationToken cancellationToken) =>
-            throw new NotSupportedException("Customer files belong to the endpoint manager's store, not the agent's.");
+            WithOriginLocation(cancellationToken, origin =>
+            {
+                using (var stream = File.OpenRead(filePath))
+                {
+                    origin.PutOriginFile(CustomerFileKey(customerId, Path.GetFileName(filePath)), stream, cancellationToken);
+                }
+                return true;
+            });
 
+        /// <summary>
+        /// Fetches the customer file named like filePath to filePath. When the customer has no such
+        /// file, nothing is left at filePath.
+        /// </summary>
         public void FetchCustomerFile(string customerId, string filePath, CancellationToken cancellationToken) =>
-            throw new NotSupportedException("Customer files belong to the endpoint manager's store, not the agent's.");
+            WithOriginLocation(cancellationToken, origin =>
+            {
+                var key = CustomerFileKey(customerId, Path.GetFileName(filePath));
+                if (!origin.EnumerateOriginFiles(key.Product, key.Key1).Any(file => file.Key2 == key.Key2))
+                {
+                    logger.Info($"Customer {customerId} has no file {key.Key2} at {GetBackupLocation()}", this);
+                    if (File.Exists(filePath))
+                    {
+                        File.Delete(filePath);
+                    }
+                    return false;
+                }
+                using (var stream = File.Create(EnsureFolder(filePath)))
+                {
+                    origin.FetchOriginFile(key, stream, cancellationToken);
+                }
+                return true;
+            });
 
         public List<OriginFileKey> ListCustomerFiles(string customerId) =>
-            throw new NotSupportedException("Customer files belong to the endpoint manager's store, not the agent's.");
+            WithOriginLocation(CancellationToken.None, origin =>
+            {
+                var key = CustomerFileKey(customerId, null);
+                return origin.EnumerateOriginFiles(key.Product, key.Key1).ToList();
+            });
 
         public void DeleteAllCustomerFiles(string customerId) =>
-            throw new NotSupportedException("Customer files belong to the endpoint manager's store, not the agent's.");
+            WithOriginLocation(CancellationToken.None, origin =>
+            {
+                var key = CustomerFileKey(customerId, null);
+                return origin.DeleteOriginFileSet(key.Product, key.Key1);
+            });
+
+        /// <summary>
+        /// A customer id that is not a Guid is turned into one by its MD5 hash, so that every call
+        /// for that customer finds the same set.
+        /// </summary>
+        private static OriginFileKey CustomerFileKey(string customerId, string fileName)
+        {
+            if (!Guid.TryParse(customerId, out var key1))
+            {
+                using (var md5 = System.Security.Cryptography.MD5.Create())
+                {
+                    key1 = new Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(customerId)));
+                }
+            }
+            return new OriginFileKey { Product = CustomerFilesProduct, Key1 = key1, Key2 = fileName };
+        }
+
+        private T WithOriginLocation<T>(CancellationToken cancellationToken, Func<IOriginLocationProvider, T> operation)
+        {
+            using (StartLocationSession())
+            {
+                var origin = inception.CreateOriginLocationProvider(GetBackupLocation());
+                try
+                {
+                    origin.SetCancellationToken(cancellationToken);
+                    return operation(origin);
+                }
+                finally
+                {
+                    inception.Release(origin);
+                }
+            }
+        }
 
         public (RealmResource realmResource, string signature) GenerateEntitySasTokens(Guid realmId, EntityIdentifier entity,
             string accessPolicyName, TimeSpan sasTokenTime, bool allowEntityCreation) =>
-            throw new NotSupportedException("SAS tokens are issued by the manager, not the agent.");
+            throw new NotSupportedException(IsAzureLocation ? NoSasTokenProvider : NoSasTokens);
 
         public IDictionary<RealmResource, string> GenerateSasTokens(Guid realmId, EntityIdentifier entity, string accessPolicyName,
             TimeSpan sasTokenTime, bool allowEntityCreation) =>
-            throw new NotSupportedException("SAS tokens are issued by the manager, not the agent.");
+            throw new NotSupportedException(IsAzureLocation ? NoSasTokenProvider : NoSasTokens);
 
+        /// <summary>
+        /// Only Azure locations hold access policies; elsewhere there is none to extend or delete,
+        /// so false is returned.
+        /// </summary>
         public bool ExtendSasTokens(Guid realmId, EntityIdentifier entity, string accessPolicyName, TimeSpan sasTokenTime) =>
-            throw new NotSupportedException("SAS tokens are issued by the manager, not the agent.");
+            IsAzureLocation ? throw new NotSupportedException(NoSasTokenProvider) : false;
 
         public bool DeleteSasTokens(Guid realmId, EntityIdentifier entity, string accessPolicyName) =>
-            throw new NotSupportedException("SAS tokens are issued by the manager, not the agent.");
+            IsAzureLocation ? throw new NotSupportedException(NoSasTokenProvider) : false;
 
         public bool DeleteEntitySasTokens(Guid realmId, EntityIdentifier entity, string accessPolicyName) =>
-            throw new NotSupportedException("SAS tokens are issued by the manager, not the agent.");
+            IsAzureLocation ? throw new NotSupportedException(NoSasTokenProvider) : false;
+
+        private bool IsAzureLocation => GetBackupLocation().BackupLocationType.GetStorageMedium() == StorageMedium.Azure;
+
+        private string NoSasTokens => $"SAS tokens exist only for Azure backup locations, not for {GetBackupLocation().BackupLocationType} ones.";
 
         #endregion
 
@@ -654,11 +747,28 @@ namespace Lannoto.WindowsAgent.Providers.SblStore
                 MachineRequiresUefi = machineRequiresUefi
             }));
 
+        /// <summary>
+        /// Copies the version in resultEntry from this realm to the offsite server, read within an
+        /// entity session on the primary location. canCreateRealm is not used: the server picks or
+        /// creates the copy's realm from the key.
+        /// </summary>
         public BackupOperationResult TakeOffsiteCopy(Guid jobId, Guid realmId, AosServerDetails aosServerDetails, bool isPrimaryBackupEncrypted,
             EncryptionKey encryptionKey, ResultEntry resultEntry, bool canCreateRealm, bool resetPermissionGranted,
             ResetCorruptionDetail resetCorruptionDetail, IProgress<SecondaryBackupProgress> offsiteCopyProgress,
-            CancellationToken cancellationToken) =>
-            throw new NotSupportedException(NoOffsiteCopy);
+            CancellationToken cancellationToken)
+        {
+            this.realmId = realmId;
+            var tempFolder = Path.Combine(LocalRoot, StoreConstants.OffsiteCopyWorkingFolder, jobId.ToString());
+            Directory.CreateDirectory(tempFolder);
+            var descriptor = new SecondaryBackupOpDescriptor(jobId, null, DateTime.UtcNow, entity, resultEntry, isPrimaryBackupEncrypted,
+                encryptionKey, ToServerLocation(aosServerDetails), tempFolder, null, realmId, GetBackupLocation(), ServiceVersions.Current.Vmb,
+                resetCorruptionDetail, resetPermissionGranted, false, resetCorruptionDetail != null);
+            using (inception.StartEntitySession(EntityDescriptor(jobId, SessionType.Restore), cancellationToken))
+            {
+                offsiteCopy = inception.CreateSecondaryBackupOperation(descriptor, new AosWcfConnection(ServiceVersions.CheckObsVersion));
+                return offsiteCopy.Component.TakeBackup(descriptor, offsiteCopyProgress, cancellationToken);
+            }
+        }
 
         public void SetAosRetentionPolicy(AosServerDetails aosServerDetails, Guid realmId, int retentionDays)
         {
@@ -718,17 +828,18 @@ namespace Lannoto.WindowsAgent.Providers.SblStore
         public RestoreOperationResult StartRestoreAos(Func<SourceFile, Stream> streamFactory) =>
             offsiteRestore.Component.RestoreEntity(sourceFile => new DisposableLease<Stream>(streamFactory(sourceFile)), false, false);
 
-        public List<ErrorInfo> GetOffsiteCopyWarnings() =>
-            throw new NotSupportedException(NoOffsiteCopy);
+        public List<ErrorInfo> GetOffsiteCopyWarnings() => offsiteCopy.Component.State.Warnings.ToList();
 
         public List<ErrorInfo> GetOffsiteRestoreWarnings() => offsiteRestore.Component.OperationState.Warnings.ToList();
 
         /// <summary>
-        /// The library's secondary backup ends its own sessions within the copy, so none is left
-        /// open here.
+        /// The library's secondary backup ends its own sessions within the copy; only the operation
+        /// (kept for its warnings) is released here.
         /// </summary>
         public void EndBackupSessionAos()
         {
+            offsiteCopy?.Dispose();
+            offsiteCopy = null;
         }
 
         /// <summary>

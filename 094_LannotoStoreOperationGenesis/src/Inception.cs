@@ -2,6 +2,7 @@ using Lannoto.Common.Castle;
 using Lannoto.Common.Encryption;
 using Lannoto.Store.AosV7.Contracts;
 using Lannoto.Store.Contracts;
+using Lannoto.Store.Contracts.Factories;
 using static Lannoto.Store.Contracts.EntityIdentifier;
 using Lannoto.Store.Contracts.Interfaces;
 using Lannoto.Store.Contracts.Locations;
@@ -92,7 +93,9 @@ namespace Lannoto.Store.Operation.Genesis
 			{
 				typeof(Lannoto.Store.Kernel.IOC.Loader),
 				typeof(Lannoto.Store.Foundation.Providers.Common.IOC.Loader),
-				typeof(Lannoto.Store.Foundation.Providers.IOC.Loader),
+				// The folder providers (Lannoto.Store.Foundation.Providers) are installed by the
+				// ground providers' FoundationProvidersInstaller; naming them here too would
+				// register every folder component twice.
 				typeof(Lannoto.Store.Foundation.PPF.IOC.Loader),
 				typeof(Lannoto.Store.Ground.Providers.IOC.Loader),
 				typeof(Lannoto.Store.Services.Client.IOC.Loader),
@@ -473,6 +476,23 @@ namespace Lannoto.Store.Operation.Genesis
 			}
 		}
 
+		/// <summary>
+		/// The origin location provider (origin files, realm listing and deletion) for a backup
+		/// location, chosen by its storage medium. It must be created within a session on that
+		/// location and handed back through Release.
+		/// </summary>
+		public IOriginLocationProvider CreateOriginLocationProvider(BackupLocation backupLocation)
+		{
+			return ResolveComponentRef(ref originLocationProviderFactory).GetOriginLocationProvider(backupLocation);
+		}
+
+		public void Release(IOriginLocationProvider originLocationProvider)
+		{
+			ReleaseComponentUsingFactory(originLocationProvider, originLocationProviderFactory);
+		}
+
+		private IOriginLocationProviderFactory originLocationProviderFactory;
+
 		public IComponentWrapper<IRealmEnumeratorProvider> CreateRealmEnumerationProvider()
 		{
 			return new ComponentWrapper<IRealmEnumeratorProvider>(ComponentContainer);
@@ -544,6 +564,14 @@ namespace Lannoto.Store.Operation.Genesis
 			// Both values are passed as typed arguments, so they reach only this resolution and
 			// are not shared through a basket.
 			return new ComponentWrapper<Lannoto.Store.Operation.Contracts.Restore.ISecondaryRestoreOperation>(ComponentContainer, arguments);
+		}
+
+		public IComponentWrapper<Lannoto.Store.Operation.Contracts.Backup.ISecondaryBackupOperation> CreateSecondaryBackupOperation(Lannoto.Store.Operation.Contracts.Backup.SecondaryBackupOpDescriptor descriptor, Lannoto.Store.AosV7.Contracts.IAosConnection aosConnection)
+		{
+			var arguments = new Castle.MicroKernel.Arguments();
+			arguments.AddTyped(descriptor);
+			arguments.AddTyped(aosConnection);
+			return new ComponentWrapper<Lannoto.Store.Operation.Contracts.Backup.ISecondaryBackupOperation>(ComponentContainer, arguments);
 		}
 
 		/////

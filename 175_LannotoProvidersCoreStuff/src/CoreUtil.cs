@@ -18,7 +18,7 @@ namespace Lannoto.Providers.CoreStuff
         /// Runs every non-null action even if earlier ones throw, then either traces the failures
         /// or rethrows them.
         /// </summary>
-        public static void PerformMandatoryActions(IEnumerable<Action> actions, bool swallow)
+        public static void PerformMandatoryActions(this IEnumerable<Action> actions, bool swallow = false)
         {
             if (actions != null)
             {

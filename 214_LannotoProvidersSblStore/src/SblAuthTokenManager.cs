@@ -72,17 +72,17 @@ namespace Lannoto.Providers.SblStore
             {
                 case JobOperationType.Backup:
                 case JobOperationType.BackupAndVerify:
-                case JobOperationType.BackupToReplica:
-                case JobOperationType.Migration:
+                case JobOperationType.Replication:
+                case JobOperationType.Migrate:
                 case JobOperationType.CopyBackups:
                 case JobOperationType.Restore:
                 case JobOperationType.VmRestore:
                 case JobOperationType.VmFileRestore:
-                case JobOperationType.InstantVmRecovery:
+                case JobOperationType.InstantBoot:
                 case JobOperationType.FastReplicaRestore:
                 case JobOperationType.Export:
                 case JobOperationType.DeleteBackup:
-                case JobOperationType.ScheduledVerification:
+                case JobOperationType.Verification:
                     return true;
                 default:
                     return false;

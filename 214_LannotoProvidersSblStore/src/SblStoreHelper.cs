@@ -49,12 +49,12 @@ namespace Lannoto.Providers.SblStore
                     var features = InceptionOptionalFeatures.None;
                     if (initS3)
                     {
-                        features |= InceptionOptionalFeatures.S3;
+                        features |= InceptionOptionalFeatures.S3Location;
                         Store.Foundation.Providers.S3.IOC.Loader.Load();
                     }
                     if (initAzure)
                     {
-                        features |= InceptionOptionalFeatures.Azure;
+                        features |= InceptionOptionalFeatures.AzureLocation;
                         Store.Foundation.Providers.Azure.IOC.Loader.Load();
                     }
                     _inception.OptionalFeatures = features;

@@ -23,13 +23,17 @@ using Lannoto.Store.Operation.Contracts.Backup;
 using Lannoto.Store.Operation.Essential.Contracts.Progress;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Timer = System.Timers.Timer;
+using SessionType = Lannoto.Obs.SharedContracts.Service.Data.PostArguments.SessionType;
 
 namespace Lannoto.Store.AosV7
 {
+    using Resources = Lannoto.Store.AosV7.Resource.Properties.Resources;
+
     public class AosSecondaryBackupConnection : ISecondaryBackupConnection, IDisposable
     {
         private readonly IOBSClientOptions obsClientOptions;
         private readonly IOBSCommonOptions obsCommonOptions;
+        private readonly IConcurrencyOptionsResolver concurrencyOptionsResolver;
 
         private readonly IAosConnection connection;
 
@@ -49,18 +53,19 @@ namespace Lannoto.Store.AosV7
 
         private CancellationToken CancellationToken => operationState.CancellationToken;
 
-        public AosSecondaryBackupConnection(IAosConnection aosConnection, IOBSClientOptions obsClientOptions, IOBSCommonOptions obsCommonOptions)
+        public AosSecondaryBackupConnection(IAosConnection aosConnection, IOBSClientOptions obsClientOptions, IOBSCommonOptions obsCommonOptions, IConcurrencyOptionsResolver concurrencyOptionsResolver)
         {
             connection = aosConnection;
             this.obsClientOptions = obsClientOptions;
             this.obsCommonOptions = obsCommonOptions;
+            this.concurrencyOptionsResolver = concurrencyOptionsResolver;
         }
 
         private void WaitForOffsiteInitialisation()
         {
             Tracer.Info("Starting wait for Offsite Initialisation", this);
 
-            var state = RemoteSecondaryBackupState.Idle;
+            var state = RemoteSecondaryBackupState.NotInitialised;
             RemoteSecondaryBackupStateReturn stateData = null;
 
             // Starting one second in the past makes the first pass log at once. After that, the
@@ -70,16 +75,16 @@ namespace Lannoto.Store.AosV7
             var deadline = (Deadline) obsClientOptions.SecondaryRemoteOffsiteInitTime;
 
 
-            // The loop keeps polling with no delay between calls while the remote state is Idle
-            // and the deadline has not expired. Any non-Idle state ends the wait.
-            while (state == RemoteSecondaryBackupState.Idle && !deadline.Expired)
+            // The loop keeps polling with no delay between calls while the remote state is NotInitialised
+            // and the deadline has not expired. Any other state ends the wait.
+            while (state == RemoteSecondaryBackupState.NotInitialised && !deadline.Expired)
             {
                 if (DateTime.UtcNow > lastreport)
                 {
                     Tracer.Info("Waiting for Offsite Initialisation", this);
                     lastreport = DateTime.UtcNow.AddMinutes(1);
                 }
-                var checkstate = new Instruction(InstructionType.CheckInitialisationState);
+                var checkstate = new Instruction(InstructionType.IsBackupInitialisedState, null);
                 var response = connection.SendJobInstruction(checkstate, sessionId);
                 response.ThrowIfError();
                 stateData = JsonSerializerHelper.DeserializeFromString<RemoteSecondaryBackupStateReturn>(
@@ -87,7 +92,7 @@ namespace Lannoto.Store.AosV7
                 state = stateData.State;
             }
             Tracer.Info("Finished waiting for initialisation", this);
-            if (state == RemoteSecondaryBackupState.Failed)
+            if (state == RemoteSecondaryBackupState.InitialiseError)
             {
                 // Without a translated message there is nothing to build a FixedErrorInfo from, so
                 // a bare error is thrown.
@@ -121,16 +126,16 @@ namespace Lannoto.Store.AosV7
                 throw ex;
             }
 
-            // The loop exits either on a state change or on deadline expiry. A still-Idle state at
-            // expiry means a timeout. Any other state except Ready, such as one other than Failed,
+            // The loop exits either on a state change or on deadline expiry. A still-NotInitialised state at
+            // expiry means a timeout. Any other state except InitialiseSuccess, such as one other than InitialiseError,
             // is treated as an initialise error.
-            if (state == RemoteSecondaryBackupState.Idle && deadline.Expired)
+            if (state == RemoteSecondaryBackupState.NotInitialised && deadline.Expired)
             {
                 var timeoutException = new TimeoutException();
                 timeoutException.Add(new ErrorInfo("InitialisationTimeout", typeof(Resources)));
                 throw timeoutException;
             }
-            else if (state != RemoteSecondaryBackupState.Ready)
+            else if (state != RemoteSecondaryBackupState.InitialiseSuccess)
             {
                 throw new AosV7Exception("InitialiseError");
             }
@@ -144,13 +149,13 @@ namespace Lannoto.Store.AosV7
             // The password is cleared on the descriptor's location object itself, not on a copy,
             // before it is converted into the job sent to the server.
             serverBackupLocation.ClearPassword();
-            var servBackupLocation = serverBackupLocation.ToAosV7ServerBackupLocation();
+            var servBackupLocation = Mappers.ToAosV7ServerBackupLocation(serverBackupLocation);
 
             // The target realm reuses the source partition but is identified by the target key's
             // check value. Normalise runs before the selector is embedded in the job.
             var partialTargetRealmSelector = new RealmSelector
             {
-                EncryptionAlgo = EncryptionAlgorithm.AES256,
+                EncryptionAlgo = EncryptionAlgorithm.Aes256,
                 KeyCheckValue = backupDescriptor.TargetEncryptionKey.GenerateKeyCheckValue(),
                 EncodedPartition = sourceRealm.EncodedPartition
             };
@@ -184,7 +189,7 @@ namespace Lannoto.Store.AosV7
                 StoreAuthToken = Guid.NewGuid().ToString(),
                 JobType = new Vmb.SharedContracts.Data.Jobs.JobType()
                 {
-                    OperationType = Vmb.SharedContracts.Data.Jobs.JobOperationType.SecondaryBackup
+                    OperationType = Vmb.SharedContracts.Data.Jobs.JobOperationType.OffsiteBackup
                 }
             };
             return jobDetails;
@@ -225,7 +230,7 @@ namespace Lannoto.Store.AosV7
             {
                 Tracer.Fatal("Reset corruption detected on server", this);
                 var resetException = new ResetException(serverBaseOperationResult.ResetCorruptionDetail);
-                operationState.SetResetException(resetException);
+                operationState.SetResetException(resetException, OperationStateType.ServerFailure);
                 throw resetException;
             }
             if (serverBaseOperationResult != null && serverBaseOperationResult.JobResult != BaseResult.Success)
@@ -233,7 +238,7 @@ namespace Lannoto.Store.AosV7
                 if (finalSuccess)
                 {
                     var exceptionToSet = new AosV7Exception("FailedToUpdateBackupInformation");
-                    operationState.SetError(exceptionToSet);
+                    operationState.SetError(exceptionToSet, OperationStateType.ServerFailure);
                 }
                 else
                 {
@@ -258,7 +263,7 @@ namespace Lannoto.Store.AosV7
         {
             try
             {
-                var instruction = new Instruction(InstructionType.KeepAlive);
+                var instruction = new Instruction(InstructionType.KeepAlive, null);
                 connection.SendJobInstruction(instruction, sessionId).ThrowIfError();
                 // Clearing the first-failure time means the deaf timeout counts only consecutive
                 // failures.
@@ -287,7 +292,7 @@ namespace Lannoto.Store.AosV7
 
                             sessionKeepAliveTimer?.Stop();
 
-                            operationState.SetError(ex, OperationStateType.Abort);
+                            operationState.SetError(ex, OperationStateType.ClientAbort);
 
                             Tracer.Info("Timer stopped", this);
                         }
@@ -368,7 +373,7 @@ namespace Lannoto.Store.AosV7
             var serverBackupLocation = (ServerBackupLocation) descriptor.TargetBackupLocation;
 
             var sessionDetails =
-                new SessionDetails(SessionType.Instruction, serverBackupLocation.Username,
+                new SessionDetails(SessionType.BackupSession, serverBackupLocation.Username,
                     serverBackupLocation.Password, descriptor.ProductProtocolVersion);
 
             connectionDetails = new ControlConnectionDetails()
@@ -384,7 +389,7 @@ namespace Lannoto.Store.AosV7
 
             var newProgress = new SecondaryBackupProgress()
             {
-                OperationState = ProgressState.Idle,
+                OperationState = ProgressState.Starting,
                 Current = 0,
                 Total = 0
             };
@@ -442,13 +447,14 @@ namespace Lannoto.Store.AosV7
                 Tracer.Info("Session details for remote connection set", this);
 
                 secondaryTargetBackupProvider =
-                    new RemoteSecondaryTargetClientBackupProvider(connectionDetails.ServerAddress, startBusTransferResponse, obsClientOptions, obsCommonOptions);
+                    new RemoteSecondaryTargetClientBackupProvider(connectionDetails.ServerAddress, startBusTransferResponse, obsClientOptions, obsCommonOptions,
+                        concurrencyOptionsResolver.Resolve(descriptor.SessionType, serverBackupLocation));
 
                 WaitForOffsiteInitialisation();
 
                 Tracer.Info("Remote Secondary Target Provider Initialised", this);
 
-                // finalSuccess stays false unless the remote side reached Ready. StopSession
+                // finalSuccess stays false unless the remote side reached InitialiseSuccess. StopSession
                 // passes it on so EndRemoteJob treats a server failure as a job error only when
                 // the client side succeeded.
                 finalSuccess = true;
@@ -460,7 +466,7 @@ namespace Lannoto.Store.AosV7
                 // The error is recorded as an abort and reported to the server via SessionError
                 // before rethrowing. The caller receives the exception returned by SetError, not
                 // the original.
-                var exception = operationState.SetError(e, OperationStateType.Abort);
+                var exception = operationState.SetError(e, OperationStateType.ClientAbort);
 
                 Tracer.Fatal("MAIN EXCEPTION IN AOS CONNECTION PROVIDER", e, this);
 
@@ -531,7 +537,7 @@ namespace Lannoto.Store.AosV7
             try
             {
                 var now = DateTime.Now;
-                var operationType = ErrorMessageOperationType.SecondaryBackup;
+                var operationType = ErrorMessageOperationType.OffsiteCopyError;
                 var severity = ErrorMessageSeverity.Error;
                 var errorMessage = ErrorMessageHandler.BuildFromException(now, ex, backupDesc.JobId.ToString(),
                     operationType, severity, false);
@@ -542,7 +548,7 @@ namespace Lannoto.Store.AosV7
                             errorMessage
                         });
 
-                var instruction = new Instruction(InstructionType.SendErrorMessage,
+                var instruction = new Instruction(InstructionType.FailedOperation,
                     base64ConvertedErrorMessage);
 
                 // The send result is not checked. Only exceptions thrown during the send are

@@ -16,7 +16,6 @@ using Lannoto.Store.Operation.Contracts.Backup;
 using Lannoto.Store.Operation.Essential.Contracts;
 using Lannoto.Store.Operation.Essential.Contracts.Backup;
 using Lannoto.Store.Operation.Essential.Contracts.Progress;
-using Lannoto.Store.Operation.Providers.DataTransfer.MappingTransfer;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -79,7 +78,8 @@ namespace Lannoto.Store.AosV7
             string serverAddress,
             StartBusTransferResponse startBusTransferResponse,
             IOBSClientOptions obsClientOptions,
-            IOBSCommonOptions obsCommonOptions
+            IOBSCommonOptions obsCommonOptions,
+            IConcurrencyConfig concurrencyConfig
         )
         {
             if (serverAddress == null)
@@ -96,14 +96,14 @@ namespace Lannoto.Store.AosV7
             this.obsClientOptions = obsClientOptions ?? throw new ArgumentNullException(nameof(obsClientOptions));
             this.obsCommonOptions = obsCommonOptions ?? throw new ArgumentNullException(nameof(obsCommonOptions));
 
-            encKeyBus = EncryptionKey.Create(EncryptionAlgorithm.AES256, startBusTransferResponse.SessionEncryptionKey);
+            encKeyBus = EncryptionKey.Create(EncryptionAlgorithm.Aes256, startBusTransferResponse.SessionEncryptionKey);
             encKeyBus.ZeroIv();
 
-            Tracer.Info(message: "Instantiating", source: this);
+            Tracer.Info(message: "Instantiating", caller: this);
 
-            this.bus = new OffsiteBus(EstablishDataConnection(), this.obsCommonOptions.BufferDegreeOfParallelism, this.encKeyBus, EstablishDataConnection, this.obsCommonOptions.BusMaxPayloadSize);
+            this.bus = new OffsiteBus(EstablishDataConnection(), concurrencyConfig.BufferDegreeOfParallelism, this.encKeyBus, EstablishDataConnection, this.obsCommonOptions.BusMaxPayloadSize);
 
-            Tracer.Info(message: "Offsite bus created", source: this);
+            Tracer.Info(message: "Offsite bus created", caller: this);
         }
 
         internal RemoteSecondaryTargetClientBackupProvider
@@ -125,10 +125,10 @@ namespace Lannoto.Store.AosV7
         {
             if (clientConnection != null)
             {
-                Tracer.Info(message: "Closing connection", source: this);
+                Tracer.Info(message: "Closing connection", caller: this);
                 clientConnection.Dispose();
                 clientConnection = null;
-                Tracer.Info(message: "Connection closed", source: this);
+                Tracer.Info(message: "Connection closed", caller: this);
             }
         }
 
@@ -138,9 +138,9 @@ namespace Lannoto.Store.AosV7
         /// <param name="ex">The exception to report.</param>
         private void KillClientOperation(Exception ex)
         {
-            Tracer.Info(message: $"Killing operation ({ex?.GetType().Name}: {ex?.Message})", source: this);
-            this.backupState.SetError(ex, OperationStateType.ClientError);
-            Tracer.Info(message: "Killed operation", source: this);
+            Tracer.Info(message: $"Killing operation ({ex?.GetType().Name}: {ex?.Message})", caller: this);
+            this.backupState.SetError(ex, OperationStateType.LocalFailure);
+            Tracer.Info(message: "Killed operation", caller: this);
         }
 
         /// <summary>
@@ -161,7 +161,7 @@ namespace Lannoto.Store.AosV7
             {
                 if (consecutiveAttempts > 0)
                 {
-                    Tracer.Info(message: "Waiting before attempting to reconnect", source: this);
+                    Tracer.Info(message: "Waiting before attempting to reconnect", caller: this);
                     Thread.Sleep(obsClientOptions.ConsecutiveFailedConnectionAttemptsDelay);
                     if (ending)
                     {
@@ -178,7 +178,7 @@ namespace Lannoto.Store.AosV7
                     // Ensure previous failed instance is closed.
                     DisposeConnection();
 
-                    Tracer.Info(message: $"Connecting to {serverAddress}:{startBusTransferResponse.TcpPort}" + $" (attempt {totalConnectionAttempts}, consecutive attempt {consecutiveAttempts})", source: this);
+                    Tracer.Info(message: $"Connecting to {serverAddress}:{startBusTransferResponse.TcpPort}" + $" (attempt {totalConnectionAttempts}, consecutive attempt {consecutiveAttempts})", caller: this);
 
                     // Open connection and send authentication token.
                     clientConnection = new TcpClient(serverAddress, startBusTransferResponse.TcpPort);
@@ -186,22 +186,22 @@ namespace Lannoto.Store.AosV7
 
                     byte[] authenticationToken = new TxFrame(Encoding.UTF8.GetBytes(startBusTransferResponse.AuthorisationToken), obsCommonOptions.BusMaxPayloadSize).RawData;
                     NetStream.Write(authenticationToken, 0, authenticationToken.Length);
-                    Tracer.Info(message: "Connected", source: this);
+                    Tracer.Info(message: "Connected", caller: this);
 
                     return NetStream;
                 }
                 catch (Exception x)
                 {
-                    Tracer.Error(message: "Connection failed", ex: x, source: this);
+                    Tracer.Error(message: "Connection failed", error: x, caller: this);
                     lastException = lastException ?? x;
                 }
             }
             if (ending)
             {
-                Tracer.Info(message: $"Operation is ending, cannot reconnect", source: this);
+                Tracer.Info(message: $"Operation is ending, cannot reconnect", caller: this);
                 return null;
             }
-            Tracer.Info(message: $"Too many failed connection attempts to {serverAddress}:{startBusTransferResponse.TcpPort}" + $" (attempt {totalConnectionAttempts}, consecutive attempt {consecutiveAttempts})", source: this);
+            Tracer.Info(message: $"Too many failed connection attempts to {serverAddress}:{startBusTransferResponse.TcpPort}" + $" (attempt {totalConnectionAttempts}, consecutive attempt {consecutiveAttempts})", caller: this);
             throw new AosV7Exception(firstAttempt ? "FailedToConnectToAos" : "FailedToReconnectToAos", lastException);
         }
 
@@ -210,18 +210,18 @@ namespace Lannoto.Store.AosV7
         /// </summary>
         private void ProgressThreadMethod()
         {
-            Tracer.Info(message: "Progress Thread started", source: this);
+            Tracer.Info(message: "Progress Thread started", caller: this);
             try
             {
                 while (RaiseProgressEvent()) ;
             }
             catch (Exception x)
             {
-                Tracer.Error(message: $"Progress Thread error: {x.GetType().FullName} - {x.Message}", source: this);
+                Tracer.Error(message: $"Progress Thread error: {x.GetType().FullName} - {x.Message}", caller: this);
             }
             finally
             {
-                Tracer.Info(message: "Progress Thread finished", source: this);
+                Tracer.Info(message: "Progress Thread finished", caller: this);
             }
 
         }
@@ -231,23 +231,23 @@ namespace Lannoto.Store.AosV7
         /// </summary>
         private void TransferredEntityConfigThreadMethod()
         {
-            Tracer.Info(message: "Transferred Entity Config Thread started", source: this);
+            Tracer.Info(message: "Transferred Entity Config Thread started", caller: this);
             try
             {
                 while (true)
                 {
-                    Tracer.Info(message: "Pulling Entity Config event", source: this);
+                    Tracer.Info(message: "Pulling Entity Config event", caller: this);
                     VmConfigDetailsEventArgs eventDetails = this.bus.ConfigEvents.PullEvent();
                     if (eventDetails == null)
                     {
-                        Tracer.Info(message: "No more Entity Config events", source: this);
+                        Tracer.Info(message: "No more Entity Config events", caller: this);
                         break;
                     }
                     try
                     {
-                        Tracer.Info(message: "Raising Entity Config event", source: this);
+                        Tracer.Info(message: "Raising Entity Config event", caller: this);
                         TransferredVmConfigEvent?.Invoke(this, eventDetails);
-                        Tracer.Info(message: "Entity Config event raised", source: this);
+                        Tracer.Info(message: "Entity Config event raised", caller: this);
                     }
                     catch (Exception x)
                     {
@@ -257,11 +257,11 @@ namespace Lannoto.Store.AosV7
             }
             catch (Exception x)
             {
-                Tracer.Error(message: $"Transferred Entity Config error: {x.GetType().FullName} - {x.Message}", source: this);
+                Tracer.Error(message: $"Transferred Entity Config error: {x.GetType().FullName} - {x.Message}", caller: this);
             }
             finally
             {
-                Tracer.Info(message: "Transferred Entity Config finished", source: this);
+                Tracer.Info(message: "Transferred Entity Config finished", caller: this);
             }
         }
 
@@ -270,7 +270,7 @@ namespace Lannoto.Store.AosV7
         /// </summary>
         private void BlockRequestThreadMethod()
         {
-            Tracer.Info(message: "Block Request Thread started", source: this);
+            Tracer.Info(message: "Block Request Thread started", caller: this);
             try
             {
                 for (; ; )
@@ -278,7 +278,7 @@ namespace Lannoto.Store.AosV7
                     BlockTransferBackupEventArgs eventArgs = this.bus.BlockTransferEvents.PullEvent();
                     if (eventArgs == null)
                     {
-                        Tracer.Info(message: "Block Request Thread received null event", source: this);
+                        Tracer.Info(message: "Block Request Thread received null event", caller: this);
                         break;
                     }
                     try
@@ -293,11 +293,11 @@ namespace Lannoto.Store.AosV7
             }
             catch (Exception x)
             {
-                Tracer.Info(message: $"Block Request Thread error: {x.GetType().FullName} - {x.Message}", source: this);
+                Tracer.Info(message: $"Block Request Thread error: {x.GetType().FullName} - {x.Message}", caller: this);
             }
             finally
             {
-                Tracer.Info(message: "Block Request Thread finished", source: this);
+                Tracer.Info(message: "Block Request Thread finished", caller: this);
             }
         }
 
@@ -306,7 +306,7 @@ namespace Lannoto.Store.AosV7
         /// </summary>
         private void BlockProcessorThreadMethod()
         {
-            Tracer.Info(message: "Block Processor Thread started", source: this);
+            Tracer.Info(message: "Block Processor Thread started", caller: this);
             try
             {
                 BlockTransferBackupEventArgs blockRequestEventDetails;
@@ -317,12 +317,12 @@ namespace Lannoto.Store.AosV7
             }
             catch (Exception x)
             {
-                Tracer.Error(message: $"Block Processor Thread error, ABORTING", ex: x, source: this);
+                Tracer.Error(message: $"Block Processor Thread error, ABORTING", error: x, caller: this);
                 this.KillClientOperation(x);
             }
             finally
             {
-                Tracer.Info(message: "Block Processor Thread finished", source: this);
+                Tracer.Info(message: "Block Processor Thread finished", caller: this);
             }
         }
 
@@ -337,31 +337,31 @@ namespace Lannoto.Store.AosV7
             bool traceThisEvent = this.traceBlockRequestDeadline.Expired;
             if (traceThisEvent)
             {
-                Tracer.Info(message: $"Received block request event #{this.blockRequestEventCount}", source: this);
+                Tracer.Info(message: $"Received block request event #{this.blockRequestEventCount}", caller: this);
                 this.traceBlockRequestDeadline = TimeSpan.FromMinutes(1);
             }
 
             if (eventDetails == null)
             {
-                Tracer.Info(message: $"Unexpected null block request event #{this.blockRequestEventCount}", source: this);
+                Tracer.Info(message: $"Unexpected null block request event #{this.blockRequestEventCount}", caller: this);
                 throw new InvalidOperationException("Unexpected null block request event");
             }
 
             if (traceThisEvent)
             {
-                Tracer.Info(message: "Raising block request event", source: this);
+                Tracer.Info(message: "Raising block request event", caller: this);
             }
             try
             {
                 BlockRequestEvent?.Invoke(this, eventDetails);
                 if (traceThisEvent)
                 {
-                    Tracer.Info(message: "Block request event raised", source: this);
+                    Tracer.Info(message: "Block request event raised", caller: this);
                 }
             }
             catch (Exception x)
             {
-                Tracer.Fatal(message: $"Error invoking BlockRequestEvent handler", ex: x, source: this);
+                Tracer.Fatal(message: $"Error invoking BlockRequestEvent handler", error: x, caller: this);
                 throw;
             }
         }
@@ -377,7 +377,7 @@ namespace Lannoto.Store.AosV7
             bool traceThisEvent = this.traceProgressDeadline.Expired;
             if (traceThisEvent)
             {
-                Tracer.Info(message: $"Pulling progress event #{this.progressEventCount}", source: this);
+                Tracer.Info(message: $"Pulling progress event #{this.progressEventCount}", caller: this);
                 this.traceProgressDeadline = TimeSpan.FromMinutes(1);
             }
 
@@ -386,13 +386,13 @@ namespace Lannoto.Store.AosV7
             // Check if the connection was closed by us.
             if (eventDetails == null)
             {
-                Tracer.Info(message: "No more progress events", source: this);
+                Tracer.Info(message: "No more progress events", caller: this);
                 return false;
             }
 
             if (traceThisEvent)
             {
-                Tracer.Info(message: "Raising progress event", source: this);
+                Tracer.Info(message: "Raising progress event", caller: this);
             }
 
             bool handleProgress = this.HandleErrorOrAbort(eventDetails);
@@ -404,7 +404,7 @@ namespace Lannoto.Store.AosV7
 
                 if (traceThisEvent)
                 {
-                    Tracer.Info(message: "Progress event raised", source: this);
+                    Tracer.Info(message: "Progress event raised", caller: this);
                 }
             }
             return true;
@@ -422,7 +422,7 @@ namespace Lannoto.Store.AosV7
 
             if (eventDetails.Error != null)
             {
-                Tracer.Error(message: "Received error from server", source: this);
+                Tracer.Error(message: "Received error from server", caller: this);
 
                 if (eventDetails.Error.Message.Equals(ServerAbortCode))
                 {
@@ -430,7 +430,7 @@ namespace Lannoto.Store.AosV7
                 }
                 else
                 {
-                    this.backupState.SetError(ExceptionHelpers.ExtractAndLogServerException(eventDetails.Error), OperationStateType.ServerError);
+                    this.backupState.SetError(ExceptionHelpers.ExtractAndLogServerException(eventDetails.Error), OperationStateType.ServerFailure);
                 }
                 result = true;
             }
@@ -446,34 +446,34 @@ namespace Lannoto.Store.AosV7
         {
             this.backupState = backupState;
 
-            Tracer.Info(message: "Starting target", source: this);
+            Tracer.Info(message: "Starting target", caller: this);
 
             OffsiteBus.ControlCommand command = this.bus.ReceiveControlCommand();
 
-            Tracer.Info(message: "Received control command: " + command.ToString(), source: this);
+            Tracer.Info(message: "Received control command: " + command.ToString(), caller: this);
 
-            if (command == OffsiteBus.ControlCommand.StartFail)
+            if (command == OffsiteBus.ControlCommand.StartBackupFailed)
             {
                 SecondaryProgressEventArgs progressArgs = this.bus.ProgressEvents.PullEvent();
                 Exception exception = progressArgs.Error != null ? ExceptionHelpers.ExtractAndLogServerException(progressArgs.Error) : new InvalidOperationException("Server failed to start");
-                Tracer.Error(message: "Throwing server exception", ex: exception, source: this);
+                Tracer.Error(message: "Throwing server exception", error: exception, caller: this);
                 throw exception;
             }
 
-            if (command != OffsiteBus.ControlCommand.StartSucceed)
+            if (command != OffsiteBus.ControlCommand.StartBackup)
             {
                 throw new InvalidOperationException("Received unexpected command: " + command.ToString());
             }
 
-            Tracer.Info(message: "Received start command", source: this);
+            Tracer.Info(message: "Received start command", caller: this);
 
             bool backupRequired = this.bus.ControlReader.ReadBoolean();
 
-            Tracer.Info(message: "Backup required = " + backupRequired.ToString(), source: this);
+            Tracer.Info(message: "Backup required = " + backupRequired.ToString(), caller: this);
 
             if (backupRequired)
             {
-                Tracer.Info(message: "Starting progress thread", source: this);
+                Tracer.Info(message: "Starting progress thread", caller: this);
 
                 tasks = new Task[4];
                 tasks[0] = new Task(this.ProgressThreadMethod);
@@ -488,10 +488,10 @@ namespace Lannoto.Store.AosV7
             }
             else
             {
-                Tracer.Info(message: "Backup already taken", source: this);
+                Tracer.Info(message: "Backup already taken", caller: this);
             }
 
-            Tracer.Info(message: "Exiting start", source: this);
+            Tracer.Info(message: "Exiting start", caller: this);
             return backupRequired;
         }
 
@@ -530,12 +530,12 @@ namespace Lannoto.Store.AosV7
             {
                 ulong nonBlankBlocks = this.EncodeMapping(mapping, tempFolder, out sourceStream, out writer);
                 this.BusTransferMapping(nonBlankBlocks, sourceStream);
-                Tracer.Info(message: "Completed upload successfully", source: this);
+                Tracer.Info(message: "Completed upload successfully", caller: this);
             }
             catch (Exception x)
             {
-                Tracer.Fatal(message: "Upload mapping database exception", ex: x, source: this);
-                throw this.backupState.SetError(x, OperationStateType.ClientError);
+                Tracer.Fatal(message: "Upload mapping database exception", error: x, caller: this);
+                throw this.backupState.SetError(x, OperationStateType.LocalFailure);
             }
             finally
             {
@@ -560,7 +560,7 @@ namespace Lannoto.Store.AosV7
             writer = new BinaryWriter(new WriteBufferedStream(uploadMappingDataStream, DefaultBufferSize, true), Encoding.UTF8);
             encoder.EncodeMapping(mapping, writer);
 
-            Tracer.Info(message: "Starting upload", source: this);
+            Tracer.Info(message: "Starting upload", caller: this);
             uploadMappingDataStream.Position = 0;
             return encoder.TotalNonBlankBlocks;
         }
@@ -573,7 +573,7 @@ namespace Lannoto.Store.AosV7
         private void BusTransferMapping(ulong nonBlankBlockCount, Stream sourceStream)
         {
             bus.SendControlCommand(
-                OffsiteBus.ControlCommand.TransferMapping, writer => writer.Write(Compact.GetBytes(nonBlankBlockCount)));
+                OffsiteBus.ControlCommand.TransferMappingDb, writer => writer.Write(Compact.GetBytes(nonBlankBlockCount)));
             using (sourceStream)
             {
                 sourceStream.CopyTo(bus.MappingStream);
@@ -606,17 +606,17 @@ namespace Lannoto.Store.AosV7
         /// </summary>
         public void AbortBackup()
         {
-            Tracer.Info(message: "Aborting", source: this);
+            Tracer.Info(message: "Aborting", caller: this);
             this.ending = true;
             try
             {
-                this.bus?.SendControlCommand(OffsiteBus.ControlCommand.TransferAbort);
+                this.bus?.SendControlCommand(OffsiteBus.ControlCommand.AbortBus);
             }
             catch (Exception x)
             {
-                Tracer.Warn(message: "Failed sending abort to server", ex: x, source: this);
+                Tracer.Warn(message: "Failed sending abort to server", error: x, caller: this);
             }
-            Tracer.Info(message: "Aborted", source: this);
+            Tracer.Info(message: "Aborted", caller: this);
         }
 
         /// <summary>
@@ -624,41 +624,41 @@ namespace Lannoto.Store.AosV7
         /// </summary>
         public void End()
         {
-            Tracer.Info(message: "Ending", source: this);
+            Tracer.Info(message: "Ending", caller: this);
             this.ending = true;
             this.blockRequestsQueue?.ClearAndClose();
-            Tracer.Info(message: "Closed queue", source: this);
+            Tracer.Info(message: "Closed queue", caller: this);
             try
             {
                 OffsiteBus busCopy = this.bus;
                 if (busCopy != null)
                 {
-                    Tracer.Info(message: "Sending end to server", source: this);
-                    busCopy.SendControlCommand(OffsiteBus.ControlCommand.EndSucceed);
+                    Tracer.Info(message: "Sending end to server", caller: this);
+                    busCopy.SendControlCommand(OffsiteBus.ControlCommand.End);
 
-                    Tracer.Info(message: "Waiting for end ACK", source: this);
+                    Tracer.Info(message: "Waiting for end ACK", caller: this);
                     using (PromiseInvokerThread invoker = new PromiseInvokerThread("WaitForAOSServerEnd"))
                     {
                         invoker.Start();
                         OffsiteBus.ControlCommand endResult = (OffsiteBus.ControlCommand)invoker.InvokeAndWait(new Promise(() => busCopy.ReceiveControlCommand()), this.obsClientOptions.EndSecondaryBackupTimeout);
-                        if (endResult != OffsiteBus.ControlCommand.EndSucceed)
+                        if (endResult != OffsiteBus.ControlCommand.End)
                         {
                             throw new InvalidOperationException("End ACK not received");
                         }
                     }
 
-                    Tracer.Info(message: "ACK Received", source: this);
+                    Tracer.Info(message: "ACK Received", caller: this);
                     Thread.Sleep(this.obsCommonOptions.EndWaitBeforeBusDispose);
                 }
             }
             catch (Exception x)
             {
-                Tracer.Warn(message: "Failed sending end to server", ex: x, source: this);
+                Tracer.Warn(message: "Failed sending end to server", error: x, caller: this);
             }
 
             this.bus?.Dispose();
 
-            Tracer.Info(message: "Waiting for tasks to finish", source: this);
+            Tracer.Info(message: "Waiting for tasks to finish", caller: this);
             if (this.tasks != null)
             {
                 try
@@ -667,7 +667,7 @@ namespace Lannoto.Store.AosV7
                 }
                 catch (Exception x)
                 {
-                    Tracer.Warn(message: "Failed to wait for all tasks to finish", ex: x, source: this);
+                    Tracer.Warn(message: "Failed to wait for all tasks to finish", error: x, caller: this);
                 }
             }
 
@@ -679,7 +679,7 @@ namespace Lannoto.Store.AosV7
                 encKeyBus = null;
             }
 
-            Tracer.Info(message: "Ended", source: this);
+            Tracer.Info(message: "Ended", caller: this);
         }
     }
 }

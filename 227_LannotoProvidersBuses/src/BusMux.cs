@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using Lannoto.Contracts.Interfaces.Logging;
+using Lannoto.Providers.Deduplication.Utils;
 using Lannoto.Base.Collections;
 using Lannoto.Base.Utilities;
 using Lannoto.Base.Utilities.Threading;

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Threading;
 using Lannoto.Base.Utilities.Threading;
 using Lannoto.Contracts.Interfaces.Logging;
+using Lannoto.Providers.Deduplication.Utils;
 
 namespace Lannoto.Providers.Buses
 {

@@ -9,6 +9,7 @@ using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using Lannoto.Providers.Config.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
 using Lannoto.Providers.Config.Repositories;
 
 namespace Lannoto.Providers.Config

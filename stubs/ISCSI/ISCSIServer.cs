@@ -13,6 +13,14 @@ namespace ISCSI.Server
         private readonly object sync = new object();
         private TcpListener listener;
 
+        public void AddTarget(ISCSITarget target)
+        {
+            lock (sync)
+            {
+                targets.Add(target);
+            }
+        }
+
         public void AddTargets(List<ISCSITarget> targetsToAdd)
         {
             lock (sync)

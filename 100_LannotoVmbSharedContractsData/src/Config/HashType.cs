@@ -13,6 +13,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         Sha384Managed,
         [EnumMember]
-        SignedMD5
+        SignedMD5,
+        [EnumMember]
+        Pbkdf2
     }
 }

@@ -21,6 +21,12 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         LannotoDrive,
         [EnumMember]
-        Offsite
+        Offsite,
+        [EnumMember]
+        AmsaHost,
+        [EnumMember]
+        BackupAgent,
+        [EnumMember]
+        File
     }
 }

@@ -23,6 +23,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         DataStore,
         [EnumMember]
-        S3
+        S3,
+        [EnumMember]
+        PrimaryReplication,
+        [EnumMember]
+        ReplicationMirror
     }
 }

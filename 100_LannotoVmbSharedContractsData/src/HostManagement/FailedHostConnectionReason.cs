@@ -29,6 +29,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.HostManagement
         [EnumMember]
         HostVersionIncompatible,
         [EnumMember]
-        InvalidFleecingStorage
+        InvalidFleecingStorage,
+        [EnumMember]
+        PluginNotInstalledOrInaccessible,
+        [EnumMember]
+        VmScreeningFailed
     }
 }

@@ -76,6 +76,23 @@ namespace Lannoto.Vmb.SharedContracts.Data.HostManagement
         [EnumMember]
         VmwareVsan = 41,
         [EnumMember]
-        WindowsGeneric
+        WindowsGeneric,
+        /// <summary>
+        /// A Windows agent host running Azure Stack HCI.
+        /// </summary>
+        [EnumMember]
+        AgentWindowsAzsHci = 23,
+        /// <summary>
+        /// A Windows Server 2016 Hyper-V host whose disks were backed up as flat images through
+        /// the Microsoft VHDX backup plugin.
+        /// </summary>
+        [EnumMember]
+        Server2016_MicrosoftVhdxBackupPlugin = 24,
+        /// <summary>
+        /// As Server2016_MicrosoftVhdxBackupPlugin, with changes tracked by Resilient Change
+        /// Tracking (RCT).
+        /// </summary>
+        [EnumMember]
+        Server2016_RCT_MicrosoftVhdxBackupPlugin = 25
     }
 }

@@ -15,6 +15,11 @@ namespace Lannoto.Vmb.SharedContracts.Data.Licensing
         [EnumMember]
         Subscription,
         [EnumMember]
-        StandardTrial
+        StandardTrial,
+        /// <summary>
+        /// A key bought for one VM; it stays with the VM when the VM moves to an unlicensed node.
+        /// </summary>
+        [EnumMember]
+        IndividualKey
     }
 }

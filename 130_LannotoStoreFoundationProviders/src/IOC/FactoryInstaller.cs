@@ -1,5 +1,6 @@
 using Lannoto.Common.Castle.Facilities.TypedFactory;
 using Lannoto.Store.Contracts;
+using Lannoto.Store.Contracts.Factories;
 using Lannoto.Store.Contracts.Interfaces;
 using Lannoto.Store.Contracts.OptionSupport;
 using Lannoto.Store.Foundation.Contracts;
@@ -46,6 +47,25 @@ namespace Lannoto.Store.Foundation.Providers.IOC
 						return k => k.ReleaseComponent(basket);
 					})
 					.ExtendedProperties(Property.ForKey(typeof(StorageMedium)).Eq(StorageMedium.Folder)),
+
+			// IOriginLocationProvider: the factory picks the provider by the storage medium of the
+			// BackupLocation it is given ("OriginLocationProvider-Folder"); it is resolved within a
+			// session, whose descriptor gives the root folder.
+				Component.For<IOriginLocationProviderFactory>()
+					.AsFactory(x => x.SelectedWith(IOCUtils.ForBackupLocationMedium()))
+					.LifestyleSingleton(),
+				Component
+					.For<IOriginLocationProvider>()
+					.ImplementedBy<FolderOriginLocationOperation>()
+					.LifestyleTransient()
+					.DynamicParameters((IKernel kernel, Arguments args) =>
+					{
+						var basket = kernel.Resolve<IBasket>();
+						var descriptor = (LocationOperationDescriptor)basket.GetItem<SessionContext>().SessionDescriptor;
+						args.AddNamed("rootFolderName", descriptor.RootFolderName);
+						return k => k.ReleaseComponent(basket);
+					})
+					.Named("OriginLocationProvider-" + StorageMedium.Folder),
 
 				// ILocalFolderProvider
 				Component

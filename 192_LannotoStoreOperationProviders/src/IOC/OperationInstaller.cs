@@ -4,6 +4,7 @@ using Castle.Core;
 using Castle.MicroKernel.Lifestyle;
 using Castle.MicroKernel.Registration;
 using Castle.Windsor;
+using Lannoto.Store.Operation.Contracts.Backup;
 using Lannoto.Store.Operation.Contracts.Restore;
 
 using Lannoto.Store.Operation.Providers.Restore;
@@ -41,6 +42,21 @@ namespace Lannoto.Store.Operation.Providers.IOC
                }
            )
            );
+
+            // The offsite copy operation gets its scope and basket the same way.
+            container.Register(Component.For<ISecondaryBackupOperation>().LifestyleTransient().ImplementedBy<SecondaryBackupOperation>()
+               .DynamicParameters((kernel, args) =>
+               {
+                   var scope = container.BeginScope();
+                   var basket = kernel.Resolve<IBasket>();
+                   basket.SetItem(args[typeof(IAosConnection)] as IAosConnection);
+
+                   return delegate
+                   {
+                       kernel.ReleaseComponent(basket);
+                       scope.Dispose();
+                   };
+               }));
         }
         #endregion
     }

@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Contracts.OffsiteServer.Interfaces.Config;
+using IBackupLocations = Lannoto.Contracts.OffsiteServer.Interfaces.Config.IBackupLocations;
+using IClusters = Lannoto.Contracts.OffsiteServer.Interfaces.Config.IClusters;
+using IDataVerificationSettings = Lannoto.Contracts.OffsiteServer.Interfaces.Config.IDataVerificationSettings;
+using IGlobals = Lannoto.Contracts.OffsiteServer.Interfaces.Config.IGlobals;
 
 namespace Lannoto.Providers.OffsiteServer.Config.Factories
 {

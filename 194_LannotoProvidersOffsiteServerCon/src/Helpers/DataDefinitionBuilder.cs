@@ -158,7 +158,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Helpers
         private void UpdateCurrentUsersToActive(IDatabaseContext dbContext, IDatabase database)
         {
             IQueryBuilder uaUpdateQueryBuilder = database.GetQueryBuilder();
-            uaUpdateQueryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.UPDATE;
+            uaUpdateQueryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Update;
             uaUpdateQueryBuilder.SelectFromTable(Schema.UserAccount.TableName);
             uaUpdateQueryBuilder.Updates = new Dictionary<string, object>
                                            {

@@ -20,9 +20,9 @@ namespace Lannoto.Providers.OffsiteServer.Config.Helpers
             public static FieldProperty UserAccountId = new FieldProperty() { Name = "UserAccountId", FullName = TableName + ".UserAccountId", PrimaryKey = true, FieldType = DataType.Text, NotNull = true };
             public static FieldProperty DisplayName = new FieldProperty() { Name = "DisplayName", FullName = TableName + ".DisplayName", FieldType = DataType.Text };
             public static FieldProperty CredentialId = new FieldProperty() { Name = "CredentialId", FullName = TableName + ".CredentialId", FieldType = DataType.Text };
-            public static FieldProperty StorageQuota = new FieldProperty() { Name = "StorageQuota", FullName = TableName + ".StorageQuota", FieldType = DataType.INTEGER };
+            public static FieldProperty StorageQuota = new FieldProperty() { Name = "StorageQuota", FullName = TableName + ".StorageQuota", FieldType = DataType.Integer };
             public static FieldProperty GrantedId = new FieldProperty() { Name = "GrantedId", FullName = TableName + ".GrantedId", FieldType = DataType.Text };
-            public static FieldProperty Active = new FieldProperty() { Name = "Active", FullName = TableName + ".Active", FieldType = DataType.INTEGER, NotNull = true };
+            public static FieldProperty Active = new FieldProperty() { Name = "Active", FullName = TableName + ".Active", FieldType = DataType.Integer, NotNull = true };
 
             /// <summary>
             /// This list holds the same instances as the named fields above. A new column must be
@@ -95,8 +95,8 @@ namespace Lannoto.Providers.OffsiteServer.Config.Helpers
             /// The hash settings are stored as integers next to Password, so the stored password
             /// value depends on these two columns to be read correctly.
             /// </summary>
-            public static FieldProperty HashType = new FieldProperty() { Name = "HashType", FullName = TableName + ".HashType", FieldType = DataType.INTEGER };
-            public static FieldProperty HashIterations = new FieldProperty() { Name = "HashIterations", FullName = TableName + ".HashIterations", FieldType = DataType.INTEGER };
+            public static FieldProperty HashType = new FieldProperty() { Name = "HashType", FullName = TableName + ".HashType", FieldType = DataType.Integer };
+            public static FieldProperty HashIterations = new FieldProperty() { Name = "HashIterations", FullName = TableName + ".HashIterations", FieldType = DataType.Integer };
 
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty>()
             {
@@ -130,13 +130,13 @@ namespace Lannoto.Providers.OffsiteServer.Config.Helpers
             /// </summary>
             public static FieldProperty FileSystem = new FieldProperty() { Name = "Filesystem", FullName = TableName + ".Filesystem", FieldType = DataType.Text };
             public static FieldProperty Directory = new FieldProperty() { Name = "Directory", FullName = TableName + ".Directory", FieldType = DataType.Text };
-            public static FieldProperty Size = new FieldProperty() { Name = "Size", FullName = TableName + ".Size", FieldType = DataType.INTEGER };
+            public static FieldProperty Size = new FieldProperty() { Name = "Size", FullName = TableName + ".Size", FieldType = DataType.Integer };
             public static FieldProperty LastUsedDeviceId = new FieldProperty() { Name = "LastUsedDeviceId", FullName = TableName + ".LastUsedDeviceId", FieldType = DataType.Text };
             public static FieldProperty UncPath = new FieldProperty() { Name = "UncPath", FullName = TableName + ".UncPath", FieldType = DataType.Text };
             public static FieldProperty ServerAddress = new FieldProperty() { Name = "ServerAddress", FullName = TableName + ".ServerAddress", FieldType = DataType.Text };
-            public static FieldProperty ControlPort = new FieldProperty() { Name = "ControlPort", FullName = TableName + ".ControlPort", FieldType = DataType.INTEGER };
-            public static FieldProperty DataPort = new FieldProperty() { Name = "DataPort", FullName = TableName + ".DataPort", FieldType = DataType.INTEGER };
-            public static FieldProperty SeedingThreshold = new FieldProperty() { Name = "SeedingThreshold", FullName = TableName + ".SeedingThreshold", FieldType = DataType.INTEGER };
+            public static FieldProperty ControlPort = new FieldProperty() { Name = "ControlPort", FullName = TableName + ".ControlPort", FieldType = DataType.Integer };
+            public static FieldProperty DataPort = new FieldProperty() { Name = "DataPort", FullName = TableName + ".DataPort", FieldType = DataType.Integer };
+            public static FieldProperty SeedingThreshold = new FieldProperty() { Name = "SeedingThreshold", FullName = TableName + ".SeedingThreshold", FieldType = DataType.Integer };
             public static FieldProperty ServerType = new FieldProperty() { Name = "ServerType", FullName = TableName + ".ServerType", FieldType = DataType.Text };
             /// <summary>
             /// This column holds the text CredentialId of a Credential row. The link is only a
@@ -175,7 +175,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Helpers
         {
             public static string TableName = "EntityRetentionPolicy";
             public static FieldProperty EntityRetentionPolicyId = new FieldProperty() { Name = "EntityRetentionPolicyId", FullName = TableName + ".EntityRetentionPolicyId", PrimaryKey = true, FieldType = DataType.Text, NotNull = true };
-            public static FieldProperty RetentionDays = new FieldProperty() { Name = "RetentionDays", FullName = TableName + ".RetentionDays", FieldType = DataType.INTEGER };
+            public static FieldProperty RetentionDays = new FieldProperty() { Name = "RetentionDays", FullName = TableName + ".RetentionDays", FieldType = DataType.Integer };
             public static FieldProperty Entity = new FieldProperty() { Name = "Entity", FullName = TableName + ".Entity", FieldType = DataType.Text };
 
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty>()
@@ -193,7 +193,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Helpers
             /// <summary>
             /// The flag is stored as a NOT NULL integer, so every row must carry an explicit value.
             /// </summary>
-            public static FieldProperty DataVerificationSettingEnabled = new FieldProperty() { Name = "DataVerificationSettingEnabled", FullName = TableName + ".DataVerificationSettingEnabled", FieldType = DataType.INTEGER, NotNull = true };
+            public static FieldProperty DataVerificationSettingEnabled = new FieldProperty() { Name = "DataVerificationSettingEnabled", FullName = TableName + ".DataVerificationSettingEnabled", FieldType = DataType.Integer, NotNull = true };
 
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty>()
             {
@@ -244,15 +244,15 @@ namespace Lannoto.Providers.OffsiteServer.Config.Helpers
             /// This column holds a Credential.CredentialId value as text.
             /// </summary>
             public static FieldProperty CredentialFk = new FieldProperty() { Name = "CredentialFk", FullName = TableName + ".CredentialFk", FieldType = DataType.Text };
-            public static FieldProperty UseManagementServerConnection = new FieldProperty() { Name = "UseManagementServerConnection", FullName = TableName + ".UseManagementServerConnection", FieldType = DataType.INTEGER };
+            public static FieldProperty UseManagementServerConnection = new FieldProperty() { Name = "UseManagementServerConnection", FullName = TableName + ".UseManagementServerConnection", FieldType = DataType.Integer };
             public static FieldProperty Version = new FieldProperty() { Name = "Version", FullName = TableName + ".Version", FieldType = DataType.Text };
-            public static FieldProperty AccessibilityStatus = new FieldProperty() { Name = "AccessibilityStatus", FullName = TableName + ".AccessibilityStatus", FieldType = DataType.INTEGER };
-            public static FieldProperty HostOperatingSystem = new FieldProperty() { Name = "HostOperatingSystem", FullName = TableName + ".HostOperatingSystem", FieldType = DataType.INTEGER };
+            public static FieldProperty AccessibilityStatus = new FieldProperty() { Name = "AccessibilityStatus", FullName = TableName + ".AccessibilityStatus", FieldType = DataType.Integer };
+            public static FieldProperty HostOperatingSystem = new FieldProperty() { Name = "HostOperatingSystem", FullName = TableName + ".HostOperatingSystem", FieldType = DataType.Integer };
             /// <summary>
             /// Removed is stored as an integer column on the row itself, so a host marked this way
             /// still keeps its HostId.
             /// </summary>
-            public static FieldProperty Removed = new FieldProperty() { Name = "Removed", FullName = TableName + ".Removed", FieldType = DataType.INTEGER };
+            public static FieldProperty Removed = new FieldProperty() { Name = "Removed", FullName = TableName + ".Removed", FieldType = DataType.Integer };
 
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty>()
             {
@@ -279,7 +279,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Helpers
             public static FieldProperty ClusterId = new FieldProperty() { Name = "ClusterId", FullName = TableName + ".ClusterId", PrimaryKey = true, FieldType = DataType.Text, NotNull = true };
             public static FieldProperty ClusterName = new FieldProperty() { Name = "ClusterName", FullName = TableName + ".ClusterName", FieldType = DataType.Text };
             public static FieldProperty ClusterAddress = new FieldProperty() { Name = "ClusterAddress", FullName = TableName + ".ClusterAddress", FieldType = DataType.Text };
-            public static FieldProperty ClusterType = new FieldProperty() { Name = "ClusterType", FullName = TableName + ".ClusterType", FieldType = DataType.INTEGER };
+            public static FieldProperty ClusterType = new FieldProperty() { Name = "ClusterType", FullName = TableName + ".ClusterType", FieldType = DataType.Integer };
             public static FieldProperty CredentialFk = new FieldProperty() { Name = "CredentialFk", FullName = TableName + ".CredentialFk", FieldType = DataType.Text };
             /// <summary>
             /// As with ReplicationHost.HostPorts, the ports are kept in one text column.
@@ -318,7 +318,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Helpers
             /// IsDefault is a nullable integer. Nothing in this schema limits how many links per
             /// account carry it.
             /// </summary>
-            public static FieldProperty IsDefault = new FieldProperty() { Name = "IsDefault", FullName = TableName + ".IsDefault", FieldType = DataType.INTEGER };
+            public static FieldProperty IsDefault = new FieldProperty() { Name = "IsDefault", FullName = TableName + ".IsDefault", FieldType = DataType.Integer };
 
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty>()
             {

@@ -177,27 +177,27 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 			List<AccountHostLinkEx> linksResult = new List<AccountHostLinkEx>();
 
 			IQueryBuilder builder = this.database.GetQueryBuilder();
-			builder.QueryType = QueryType.SimpleSelect;
+			builder.QueryType = QueryType.Select;
 			builder.SelectFromTable(AccountHostLink.TableName);
 			builder.SelectAllColumns();
 
 			// Inner joins keep only links whose backup location and host both exist; other links
 			// are silently left out.
-			builder.AddJoin(JoinType.Inner,
+			builder.AddJoin(JoinType.InnerJoin,
 				BackupLocation.TableName,
 				BackupLocation.BackupLocationId.Name,
 				Comparison.Equals,
 				AccountHostLink.TableName,
 				AccountHostLink.BackupLocationFk.Name,
-				ComparisonMode.Straight);
+				ComparisonMode.SqliteDefault);
 
-			builder.AddJoin(JoinType.Inner,
+			builder.AddJoin(JoinType.InnerJoin,
 				ReplicationHost.TableName,
 				ReplicationHost.HostId.Name,
 				Comparison.Equals,
 				AccountHostLink.TableName,
 				AccountHostLink.ReplicatonHostId.Name,
-				ComparisonMode.Straight);
+				ComparisonMode.SqliteDefault);
 
 			builder.AddWhere(AccountHostLink.AccountId.Name, Comparison.Equals, accountId);
 
@@ -251,25 +251,25 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 			List<AccountHostLinkEx> linksResult = new List<AccountHostLinkEx>();
 
 			IQueryBuilder builder = this.database.GetQueryBuilder();
-			builder.QueryType = QueryType.SimpleSelect;
+			builder.QueryType = QueryType.Select;
 			builder.SelectFromTable(AccountHostLink.TableName);
 			builder.SelectAllColumns();
 
-			builder.AddJoin(JoinType.Inner,
+			builder.AddJoin(JoinType.InnerJoin,
 				BackupLocation.TableName,
 				BackupLocation.BackupLocationId.Name,
 				Comparison.Equals,
 				AccountHostLink.TableName,
 				AccountHostLink.BackupLocationFk.Name,
-				ComparisonMode.Straight);
+				ComparisonMode.SqliteDefault);
 
-			builder.AddJoin(JoinType.Inner,
+			builder.AddJoin(JoinType.InnerJoin,
 				ReplicationHost.TableName,
 				ReplicationHost.HostId.Name,
 				Comparison.Equals,
 				AccountHostLink.TableName,
 				AccountHostLink.ReplicatonHostId.Name,
-				ComparisonMode.Straight);
+				ComparisonMode.SqliteDefault);
 
 			string query = builder.BuildQuery("Get");
 			using (IDbCommand command = this.Context.CreateCommand())
@@ -321,26 +321,26 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 				builder.BuildAggregation(AccountHostLink.ReplicatonHostId.Name, AggregationType.Count, null)
 			};
 
-			builder.QueryType = QueryType.SimpleSelect;
+			builder.QueryType = QueryType.Select;
 			builder.SelectColumns(columns);
 			builder.SelectFromTable(AccountHostLink.TableName);
 
 			// Right join keeps every host row, even with no matching link.
-			builder.AddJoin(JoinType.Right,
+			builder.AddJoin(JoinType.RightJoin,
 				ReplicationHost.TableName,
 				ReplicationHost.HostId.Name,
 				Comparison.Equals,
 				AccountHostLink.TableName,
 				AccountHostLink.ReplicatonHostId.Name,
-				ComparisonMode.FullMatch);
+				ComparisonMode.SqliteDefault);
 
 			// Filtering on the host table after a right join keeps unlinked hosts; removed hosts
 			// are excluded.
-			builder.AddWhere(ReplicationHost.Removed.Name, Comparison.Equals, false, ComparisonMode.FullMatch);
+			builder.AddWhere(ReplicationHost.Removed.Name, Comparison.Equals, false, ComparisonMode.SqliteDefault);
 
 			// Grouping by host id gives one row per host, so the Add below cannot hit a duplicate
 			// key.
-			builder.GroupBy(new GroupByClause(ReplicationHost.HostId.Name, ComparisonMode.FullMatch));
+			builder.GroupBy(new GroupByClause(ReplicationHost.HostId.Name, ComparisonMode.SqliteDefault));
 
 			using (IDbCommand command = this.Context.CreateCommand())
 			{

@@ -100,7 +100,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                 database.ParseDataRowMember<string>(record[Helpers.Schema.Credential.CredentialId.Name]),
                 database.ParseDataRowMember<string>(record[Helpers.Schema.Credential.Username.Name]),
                 password,
-                HashType.None,
+                HashType.NoHash,
                 0,
                 true
             );
@@ -116,21 +116,21 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Helpers.Schema.BackupLocation.TableName);
-            var join = new Contracts.Data.Database.Clauses.JoinClause(Contracts.Data.Database.Enums.JoinType.Inner, Helpers.Schema.UserAccountLocations.TableName, Helpers.Schema.UserAccountLocations.BackupLocationId.Name, Contracts.Data.Database.Enums.Comparison.Equals, Helpers.Schema.BackupLocation.TableName, Helpers.Schema.BackupLocation.BackupLocationId.Name);
+            var join = new Contracts.Data.Database.Clauses.JoinClause(Contracts.Data.Database.Enums.JoinType.InnerJoin, Helpers.Schema.UserAccountLocations.TableName, Helpers.Schema.UserAccountLocations.BackupLocationId.Name, Contracts.Data.Database.Enums.Comparison.Equals, Helpers.Schema.BackupLocation.TableName, Helpers.Schema.BackupLocation.BackupLocationId.Name);
             queryBuilder.AddJoin(join);
-            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.Inner, Helpers.Schema.UserAccount.TableName, Helpers.Schema.UserAccount.UserAccountId.Name, Contracts.Data.Database.Enums.Comparison.Equals, Helpers.Schema.UserAccountLocations.TableName, Helpers.Schema.UserAccountLocations.UserAccountId.Name);
+            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.InnerJoin, Helpers.Schema.UserAccount.TableName, Helpers.Schema.UserAccount.UserAccountId.Name, Contracts.Data.Database.Enums.Comparison.Equals, Helpers.Schema.UserAccountLocations.TableName, Helpers.Schema.UserAccountLocations.UserAccountId.Name);
             
-            queryBuilder.AddWhere(Helpers.Schema.BackupLocation.LocationType.Name, Contracts.Data.Database.Enums.Comparison.Equals, locationType.ToString(), Contracts.Data.Database.Enums.ComparisonMode.AddQuotes, Contracts.Data.Database.Enums.LogicOperator.And);
-            queryBuilder.AddWhere(Helpers.Schema.UserAccount.Active.Name, Contracts.Data.Database.Enums.Comparison.Equals, true, Contracts.Data.Database.Enums.ComparisonMode.AddQuotes, Contracts.Data.Database.Enums.LogicOperator.And);
+            queryBuilder.AddWhere(Helpers.Schema.BackupLocation.LocationType.Name, Contracts.Data.Database.Enums.Comparison.Equals, locationType.ToString(), Contracts.Data.Database.Enums.ComparisonMode.SqliteDefault, Contracts.Data.Database.Enums.LogicOperator.And);
+            queryBuilder.AddWhere(Helpers.Schema.UserAccount.Active.Name, Contracts.Data.Database.Enums.Comparison.Equals, true, Contracts.Data.Database.Enums.ComparisonMode.SqliteDefault, Contracts.Data.Database.Enums.LogicOperator.And);
 
             if (locationType == LocationType.Local)
             {
-                queryBuilder.AddWhere(Helpers.Schema.BackupLocation.Description.Name, Contracts.Data.Database.Enums.Comparison.Equals, description, Contracts.Data.Database.Enums.ComparisonMode.AddQuotes, Contracts.Data.Database.Enums.LogicOperator.And);
-                queryBuilder.AddWhere(Helpers.Schema.BackupLocation.Directory.Name, Contracts.Data.Database.Enums.Comparison.Equals, directory, Contracts.Data.Database.Enums.ComparisonMode.AddQuotes, Contracts.Data.Database.Enums.LogicOperator.And);
+                queryBuilder.AddWhere(Helpers.Schema.BackupLocation.Description.Name, Contracts.Data.Database.Enums.Comparison.Equals, description, Contracts.Data.Database.Enums.ComparisonMode.SqliteDefault, Contracts.Data.Database.Enums.LogicOperator.And);
+                queryBuilder.AddWhere(Helpers.Schema.BackupLocation.Directory.Name, Contracts.Data.Database.Enums.Comparison.Equals, directory, Contracts.Data.Database.Enums.ComparisonMode.SqliteDefault, Contracts.Data.Database.Enums.LogicOperator.And);
             }
             if (locationType == LocationType.Network)
             {
-                queryBuilder.AddWhere(Helpers.Schema.BackupLocation.UncPath.Name, Contracts.Data.Database.Enums.Comparison.Equals, uncPath, Contracts.Data.Database.Enums.ComparisonMode.AddQuotes, Contracts.Data.Database.Enums.LogicOperator.And);
+                queryBuilder.AddWhere(Helpers.Schema.BackupLocation.UncPath.Name, Contracts.Data.Database.Enums.Comparison.Equals, uncPath, Contracts.Data.Database.Enums.ComparisonMode.SqliteDefault, Contracts.Data.Database.Enums.LogicOperator.And);
             }
 
 
@@ -179,7 +179,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Helpers.Schema.BackupLocation.TableName);
-            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.LeftOuter, Helpers.Schema.Credential.TableName,
+            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.LeftJoin, Helpers.Schema.Credential.TableName,
                 Helpers.Schema.Credential.CredentialId.Name, Contracts.Data.Database.Enums.Comparison.Equals,
                 Helpers.Schema.BackupLocation.TableName, Helpers.Schema.BackupLocation.CredentialFk.Name);
             queryBuilder.AddWhere(Helpers.Schema.BackupLocation.BackupLocationId.Name, Contracts.Data.Database.Enums.Comparison.Equals, backupLocationId);
@@ -244,12 +244,12 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Helpers.Schema.BackupLocation.TableName);
-            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.LeftOuter, Helpers.Schema.Credential.TableName,
+            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.LeftJoin, Helpers.Schema.Credential.TableName,
                 Helpers.Schema.Credential.CredentialId.Name, Contracts.Data.Database.Enums.Comparison.Equals, Helpers.Schema.BackupLocation.TableName,
                 Helpers.Schema.BackupLocation.CredentialFk.Name);
             if (activeOnly)
             {
-                var join = new Contracts.Data.Database.Clauses.JoinClause(Contracts.Data.Database.Enums.JoinType.LeftOuter,
+                var join = new Contracts.Data.Database.Clauses.JoinClause(Contracts.Data.Database.Enums.JoinType.LeftJoin,
                     Helpers.Schema.UserAccountLocations.TableName, Helpers.Schema.UserAccountLocations.BackupLocationId.Name,
                     Contracts.Data.Database.Enums.Comparison.Equals, Helpers.Schema.BackupLocation.TableName,
                     Helpers.Schema.BackupLocation.BackupLocationId.Name);
@@ -258,10 +258,10 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                     Contracts.Data.Database.Enums.Comparison.Equals, Helpers.Schema.BackupLocation.TableName,
                     Helpers.Schema.BackupLocation.BackupLocationId.Name);
                 queryBuilder.AddJoin(join);
-                queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.LeftOuter, Helpers.Schema.UserAccount.TableName,
+                queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.LeftJoin, Helpers.Schema.UserAccount.TableName,
                     Helpers.Schema.UserAccount.UserAccountId.Name, Contracts.Data.Database.Enums.Comparison.Equals,
                     Helpers.Schema.UserAccountLocations.TableName, Helpers.Schema.UserAccountLocations.UserAccountId.Name);
-                queryBuilder.AddWhere(Helpers.Schema.UserAccount.Active.Name, Contracts.Data.Database.Enums.Comparison.Equals, true, Contracts.Data.Database.Enums.ComparisonMode.AddQuotes, Contracts.Data.Database.Enums.LogicOperator.And);
+                queryBuilder.AddWhere(Helpers.Schema.UserAccount.Active.Name, Contracts.Data.Database.Enums.Comparison.Equals, true, Contracts.Data.Database.Enums.ComparisonMode.SqliteDefault, Contracts.Data.Database.Enums.LogicOperator.And);
             }
 
             string query = queryBuilder.BuildQuery(MethodBase.GetCurrentMethod().Name);

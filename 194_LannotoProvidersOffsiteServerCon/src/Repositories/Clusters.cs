@@ -228,7 +228,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                 Schema.Cluster.ClusterId.Name,
                 Comparison.Equals,
                 hostCluster.ClusterId,
-                ComparisonMode.And);
+                ComparisonMode.SqliteDefault);
             queryBuilder.Updates = new Dictionary<string, object>
             {
                 { Schema.Cluster.ClusterAddress.Name, hostCluster.ClusterAddress },
@@ -260,18 +260,18 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             // A left outer join keeps clusters that have no credential. Their credential columns
             // come back empty, and that is how the loop below tells them apart.
             queryBuilder.AddJoin(
-                JoinType.LeftOuter,
+                JoinType.LeftJoin,
                 Schema.Credential.TableName,
                 Schema.Credential.CredentialId.Name,
                 Comparison.Equals,
                 Schema.Cluster.TableName,
                 Schema.Cluster.CredentialFk.Name,
-                ComparisonMode.And);
+                ComparisonMode.SqliteDefault);
             queryBuilder.AddWhere(
                 Schema.Cluster.ClusterAddress.Name,
                 Comparison.Equals,
                 clusterAddress,
-                ComparisonMode.And);
+                ComparisonMode.SqliteDefault);
             var query = queryBuilder.BuildQuery("GetByClusterAddress");
             using (var command = this.Context.CreateCommand())
             {
@@ -332,13 +332,13 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.Cluster.TableName);
             queryBuilder.AddJoin(
-                JoinType.LeftOuter,
+                JoinType.LeftJoin,
                 Schema.Credential.TableName,
                 Schema.Credential.CredentialId.Name,
                 Comparison.Equals,
                 Schema.Cluster.TableName,
                 Schema.Cluster.CredentialFk.Name,
-                ComparisonMode.And);
+                ComparisonMode.SqliteDefault);
             var query = queryBuilder.BuildQuery("Get");
             using (var command = this.Context.CreateCommand())
             {
@@ -392,18 +392,18 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.Cluster.TableName);
             queryBuilder.AddJoin(
-                JoinType.LeftOuter,
+                JoinType.LeftJoin,
                 Schema.Credential.TableName,
                 Schema.Credential.CredentialId.Name,
                 Comparison.Equals,
                 Schema.Cluster.TableName,
                 Schema.Cluster.CredentialFk.Name,
-                ComparisonMode.And);
+                ComparisonMode.SqliteDefault);
             queryBuilder.AddWhere(
                 Schema.Cluster.ClusterId.Name,
                 Comparison.Equals,
                 clusterId,
-                ComparisonMode.And);
+                ComparisonMode.SqliteDefault);
             var query = queryBuilder.BuildQuery("Get");
             using (var command = this.Context.CreateCommand())
             {
@@ -470,7 +470,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                 Schema.Cluster.ClusterId.Name,
                 Comparison.Equals,
                 foundCluster.ClusterId,
-                ComparisonMode.And);
+                ComparisonMode.SqliteDefault);
             var query = queryBuilder.BuildQuery("Delete");
             using (var command = this.Context.CreateCommand())
             {
@@ -499,7 +499,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                 Schema.Cluster.ClusterId.Name,
                 Comparison.Equals,
                 cluster.ClusterId,
-                ComparisonMode.And);
+                ComparisonMode.SqliteDefault);
             var query = queryBuilder.BuildQuery("Delete");
             using (var command = this.Context.CreateCommand())
             {

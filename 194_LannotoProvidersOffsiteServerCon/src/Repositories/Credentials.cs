@@ -10,6 +10,11 @@ using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Contracts.OffsiteServer.Interfaces.Config;
 using Lannoto.Vmb.SharedContracts.Data.Config;
+using CredentialTypes = Lannoto.Vmb.SharedContracts.Data.Config.CredentialTypes;
+using Credential = Lannoto.Vmb.SharedContracts.Data.Config.Credential;
+using UserAccountCredential = Lannoto.Vmb.SharedContracts.Data.Config.UserAccountCredential;
+using NetworkCredential = Lannoto.Vmb.SharedContracts.Data.Config.NetworkCredential;
+using HashType = Lannoto.Vmb.SharedContracts.Data.Config.HashType;
 using Schema = Lannoto.Providers.OffsiteServer.Config.Helpers.Schema;
 using Sources = Lannoto.Common.Tracing.Sources;
 
@@ -43,7 +48,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Credential.TableName);
-			queryBuilder.AddWhere(Schema.Credential.CredentialId.Name, Comparison.Equals, credentialId, ComparisonMode.Parameterised, LogicOperator.None);
+			queryBuilder.AddWhere(Schema.Credential.CredentialId.Name, Comparison.Equals, credentialId, ComparisonMode.SqliteDefault, LogicOperator.And);
 			string query = queryBuilder.BuildQuery("Get");
 
 			using (IDbCommand command = Context.CreateCommand())
@@ -59,7 +64,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 							IDataRecord x = reader;
 							switch ((CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(x[Schema.Credential.Type.Name]), true))
 							{
-								case CredentialTypes.Account:
+								case CredentialTypes.UserAccount:
 								{
 									credential = MapUserAccountCredential(database, reader);
 								}
@@ -105,14 +110,14 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 			switch (credential.CredentialType)
 			{
 
-				case CredentialTypes.Account:
+				case CredentialTypes.UserAccount:
 				{
 					Sources.TraceSourceExtensions.Debug(Context.Tracer, "Credential is of type UserAccount", this, "Create");
 
 					UserAccountCredential userAccountCredential = credential as UserAccountCredential;
 					if (userAccountCredential != null)
 					{
-						if (userAccountCredential.HashType == HashType.None)
+						if (userAccountCredential.HashType == HashType.NoHash)
 						{
 							protectedData = (new ProtectedData
 							{
@@ -195,7 +200,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 
 			switch (credential.CredentialType)
 			{
-				case CredentialTypes.Account:
+				case CredentialTypes.UserAccount:
 				{
 					Sources.TraceSourceExtensions.Debug(Context.Tracer, "Credential is of type UserAccount", this, "Update");
 
@@ -246,7 +251,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 			queryBuilder.SelectFromTable(Schema.Credential.TableName);
 			queryBuilder.Updates = MapCredentialValues(credential, protectedData);
 			queryBuilder.AddWhere(Schema.Credential.CredentialId.Name, Comparison.Equals,
-				credential.ID, ComparisonMode.Parameterised, LogicOperator.None);
+				credential.ID, ComparisonMode.SqliteDefault, LogicOperator.And);
 			string query = queryBuilder.BuildQuery("Update");
 
 			using (IDbCommand command = Context.CreateCommand())
@@ -288,7 +293,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 			queryBuilder.SelectFromTable(Schema.Credential.TableName);
 			queryBuilder.Updates = updateValues;
 			queryBuilder.AddWhere(Schema.Credential.CredentialId.Name, Comparison.Equals,
-				id, ComparisonMode.Parameterised, LogicOperator.None);
+				id, ComparisonMode.SqliteDefault, LogicOperator.And);
 			string query = queryBuilder.BuildQuery("UpdateHashType");
 
 			using (IDbCommand command = Context.CreateCommand())
@@ -315,7 +320,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 
 			switch (credential.CredentialType)
 			{
-				case CredentialTypes.Account:
+				case CredentialTypes.UserAccount:
 				{
 					Sources.TraceSourceExtensions.Debug(Context.Tracer, "Credential is of type UserAccount", this, "ChangePassword");
 
@@ -324,7 +329,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 
 					if (existingCredential != null && inputCredential != null)
 					{
-						if (inputCredential.HashType == HashType.None)
+						if (inputCredential.HashType == HashType.NoHash)
 						{
 							protectedData = new ProtectedData() { ID = existingCredential.Password, Value = inputCredential.Password };
 						}
@@ -373,7 +378,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 			queryBuilder.SelectFromTable(Schema.Credential.TableName);
 			queryBuilder.Updates = MapChangeUsernameValues(credential, grantedToEntityId);
 			queryBuilder.AddWhere(Schema.Credential.CredentialId.Name, Comparison.Equals,
-				credential.ID, ComparisonMode.Parameterised, LogicOperator.None);
+				credential.ID, ComparisonMode.SqliteDefault, LogicOperator.And);
 			string query = queryBuilder.BuildQuery("ChangeUsername");
 
 			bool success;
@@ -406,7 +411,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 			switch (credential.CredentialType)
 			{
 
-				case CredentialTypes.Account:
+				case CredentialTypes.UserAccount:
 				{
 					Sources.TraceSourceExtensions.Debug(Context.Tracer, "Credential is of type UserAccount", this, "Delete");
 
@@ -445,7 +450,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 
 			queryBuilder.QueryType = QueryType.Delete;
 			queryBuilder.SelectFromTable(Schema.Credential.TableName);
-			queryBuilder.AddWhere(Schema.Credential.CredentialId.Name, Comparison.Equals, credential.ID, ComparisonMode.Parameterised, LogicOperator.None);
+			queryBuilder.AddWhere(Schema.Credential.CredentialId.Name, Comparison.Equals, credential.ID, ComparisonMode.SqliteDefault, LogicOperator.And);
 			string query = queryBuilder.BuildQuery("Delete");
 
 			using (IDbCommand command = Context.CreateCommand())
@@ -477,7 +482,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 				switch (credential.CredentialType)
 				{
 
-					case CredentialTypes.Account:
+					case CredentialTypes.UserAccount:
 					{
 						UserAccountCredential userAccountCredential = credential as UserAccountCredential;
 						if (userAccountCredential != null)
@@ -516,7 +521,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 			queryBuilder.QueryType = QueryType.Delete;
 			queryBuilder.SelectFromTable(Schema.Credential.TableName);
 
-			queryBuilder.AddWhere(Schema.Credential.CredentialId.Name, Comparison.In, string.Join(",", ids.Select((s) => $"'{(s ?? string.Empty).Replace("'", "''")}'").ToArray()), ComparisonMode.Parameterised, LogicOperator.None);
+			queryBuilder.AddWhere(Schema.Credential.CredentialId.Name, Comparison.In, string.Join(",", ids.Select((s) => $"'{(s ?? string.Empty).Replace("'", "''")}'").ToArray()), ComparisonMode.SqliteDefault, LogicOperator.And);
 			string query = queryBuilder.BuildQuery("Delete");
 
 			using (IDbCommand command = Context.CreateCommand())
@@ -528,14 +533,14 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 
 		private static UserAccountCredential MapUserAccountCredential(IDatabase database, IDataRecord record)
 		{
-			HashType hashType = record[Schema.Credential.HashType.Name] == DBNull.Value ? HashType.None : (HashType)Enum.Parse(typeof(HashType), database.ParseDataRowMember<string>(record[Schema.Credential.HashType.Name]), true);
+			HashType hashType = record[Schema.Credential.HashType.Name] == DBNull.Value ? HashType.NoHash : (HashType)Enum.Parse(typeof(HashType), database.ParseDataRowMember<string>(record[Schema.Credential.HashType.Name]), true);
 			int hashIterations = (record[Schema.Credential.HashIterations.Name] == DBNull.Value ? 0 : database.ParseDataRowMember<int>(record[Schema.Credential.HashIterations.Name]));
 
 			return new UserAccountCredential(
 				database.ParseDataRowMember<string>(record[Schema.Credential.CredentialId.Name]),
 				database.ParseDataRowMember<string>(record[Schema.Credential.Username.Name]),
 				database.ParseDataRowMember<string>(record[Schema.Credential.Password.Name]),
-				hashType, hashIterations, hashType == HashType.None);
+				hashType, hashIterations, hashType == HashType.NoHash);
 		}
 
 		private static NetworkCredential MapNetworkCredential(IDatabase database, IDataRecord record)
@@ -554,7 +559,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 
 			switch (credential.CredentialType)
 			{
-				case CredentialTypes.Account:
+				case CredentialTypes.UserAccount:
 				{
 					UserAccountCredential account = (UserAccountCredential)credential;
 
@@ -590,13 +595,13 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 			Dictionary<string, object> result = new Dictionary<string, object>();
 			switch (credential.CredentialType)
 			{
-				case CredentialTypes.Account:
+				case CredentialTypes.UserAccount:
 				{
 					UserAccountCredential account = (UserAccountCredential)credential;
 					result.Add(Schema.Credential.Type.Name, Enum.GetName(typeof(CredentialTypes), credential.CredentialType));
 					result.Add(Schema.Credential.Username.Name, account.Username);
 					result.Add(Schema.Credential.Domain.Name, string.Empty);
-					result.Add(Schema.Credential.HashType.Name, string.IsNullOrEmpty(grantedToEntityId) ? HashType.Pbkdf2 : HashType.None);
+					result.Add(Schema.Credential.HashType.Name, string.IsNullOrEmpty(grantedToEntityId) ? HashType.Pbkdf2 : HashType.NoHash);
 					break;
 				}
 				case CredentialTypes.Network:
@@ -628,7 +633,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 			{
 				switch (hashtype)
 				{
-					case HashType.None:
+					case HashType.NoHash:
 						return passwordToHash;
 					case HashType.Pbkdf2:
 						HashTools passwordHasher = new HashTools();
@@ -648,7 +653,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Credential.TableName);
-			queryBuilder.AddWhere(Schema.Credential.CredentialId.Name, Comparison.Equals, credentialId, ComparisonMode.Parameterised, LogicOperator.None);
+			queryBuilder.AddWhere(Schema.Credential.CredentialId.Name, Comparison.Equals, credentialId, ComparisonMode.SqliteDefault, LogicOperator.And);
 			string query = queryBuilder.BuildQuery("Exists");
 
 			using (IDbCommand command = Context.CreateCommand())

@@ -8,7 +8,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
     using Lannoto.Contracts.Data.Database.Enums;
     using Lannoto.Contracts.Interfaces.Database;
     using Lannoto.Contracts.OffsiteServer.Interfaces.Config;
-    using Lannoto.Providers.OffsiteServer.Config.Helpers.Schema;
+    using static Lannoto.Providers.OffsiteServer.Config.Helpers.Schema;
 
     using DataVerificationSettingModel = Lannoto.Contracts.Data.Config.DataVerificationSetting;
 
@@ -148,9 +148,9 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                 queryBuilder.Updates = MapDataVerficiationSettingValues(dataVerificationSetting);
                 queryBuilder.AddWhere(
                     DataVerificationSetting.DataVerificationSettingId.Name,
-                    Comparison.Is,
+                    Comparison.Equals,
                     existingSetting.ID,
-                    ComparisonMode.ParenthesesWrap);
+                    ComparisonMode.SqliteDefault);
             }
             else
             {
@@ -200,9 +200,9 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.SelectFromTable(DataVerificationSetting.TableName);
             queryBuilder.AddWhere(
                 DataVerificationSetting.DataVerificationSettingId.Name,
-                Comparison.Is,
+                Comparison.Equals,
                 dataVerificationSettingId,
-                ComparisonMode.ParenthesesWrap);
+                ComparisonMode.SqliteDefault);
 
             var query = queryBuilder.BuildQuery("Delete");
             using (var command = this.Context.CreateCommand())

@@ -12,7 +12,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 	using Lannoto.Contracts.Data.Database.Enums;
 	using Lannoto.Contracts.Interfaces.Database;
 	using Lannoto.Contracts.OffsiteServer.Interfaces.Config;
-	using Lannoto.Providers.OffsiteServer.Config.Helpers.Schema;
+	using static Lannoto.Providers.OffsiteServer.Config.Helpers.Schema;
 	using Lannoto.Store.Contracts;
 
 	using EntityRetentionPolicyModel = Lannoto.Obs.SharedContracts.EntityRetentionPolicy;
@@ -94,9 +94,9 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 			// always give the same text for lookups to find existing rows.
 			queryBuilder.AddWhere(
 				EntityRetentionPolicy.Entity.Name,
-				Comparison.Is,
+				Comparison.Equals,
 				PropertyEncoder.Encode(entityIdentifier),
-				ComparisonMode.ParenthesesWrap);
+				ComparisonMode.SqliteDefault);
 
 			var query = queryBuilder.BuildQuery("Get");
 			using (var command = this.Context.CreateCommand())
@@ -150,9 +150,9 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 				queryBuilder.Updates = MapEntityRetentionPolicyValues(entityRetentionPolicy);
 				queryBuilder.AddWhere(
 					EntityRetentionPolicy.EntityRetentionPolicyId.Name,
-					Comparison.Is,
+					Comparison.Equals,
 					existingEntityRetentionPolicy.EntityDbId,
-					ComparisonMode.ParenthesesWrap);
+					ComparisonMode.SqliteDefault);
 			}
 			else
 			{
@@ -188,8 +188,8 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 			var queryBuilder = this.database.GetQueryBuilder();
 			queryBuilder.QueryType = QueryType.Delete;
 			queryBuilder.SelectFromTable(EntityRetentionPolicy.TableName);
-			queryBuilder.AddWhere(EntityRetentionPolicy.Entity.Name, Comparison.Like, "%\"VmId\"%", ComparisonMode.Pascal, LogicOperator.Or);
-			queryBuilder.AddWhere(EntityRetentionPolicy.Entity.Name, Comparison.Like, "%\"PmId\"%", ComparisonMode.Pascal);
+			queryBuilder.AddWhere(EntityRetentionPolicy.Entity.Name, Comparison.Like, "%\"VmId\"%", ComparisonMode.SqliteDefault, LogicOperator.Or);
+			queryBuilder.AddWhere(EntityRetentionPolicy.Entity.Name, Comparison.Like, "%\"PmId\"%", ComparisonMode.SqliteDefault);
 			using (var command = this.Context.CreateCommand())
 			{
 				command.CommandText = queryBuilder.BuildQuery("DeleteV8Entries");

@@ -9,7 +9,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
     using Lannoto.Contracts.Data.Database.Enums;
     using Lannoto.Contracts.Interfaces.Database;
     using Lannoto.Contracts.OffsiteServer.Interfaces.Config;
-    using Lannoto.Providers.OffsiteServer.Config.Helpers.Schema;
+    using static Lannoto.Providers.OffsiteServer.Config.Helpers.Schema;
 
     using GlobalModel = Lannoto.Contracts.Data.Config.Global;
 
@@ -59,9 +59,9 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.SelectFromTable(Global.TableName);
             queryBuilder.AddWhere(
                 Global.Key.Name,
-                Comparison.Is,
+                Comparison.Equals,
                 name,
-                ComparisonMode.ParenthesesWrap);
+                ComparisonMode.SqliteDefault);
 
             var query = queryBuilder.BuildQuery("Get");
             using (var command = this.Context.CreateCommand())
@@ -92,9 +92,9 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.SelectFromTable(Global.TableName);
             queryBuilder.AddWhere(
                 Global.Key.Name,
-                Comparison.Is,
+                Comparison.Equals,
                 name,
-                ComparisonMode.ParenthesesWrap);
+                ComparisonMode.SqliteDefault);
 
             var query = queryBuilder.BuildQuery("GetState");
             using (var command = this.Context.CreateCommand())
@@ -132,9 +132,9 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.SelectFromTable(Global.TableName);
             queryBuilder.AddWhere(
                 Global.Key.Name,
-                Comparison.Is,
+                Comparison.Equals,
                 name,
-                ComparisonMode.ParenthesesWrap);
+                ComparisonMode.SqliteDefault);
 
             var query = queryBuilder.BuildQuery("GetDate");
             using (var command = this.Context.CreateCommand())
@@ -188,9 +188,9 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                 queryBuilder.Updates = MapGlobalValues(value);
                 queryBuilder.AddWhere(
                     Global.Key.Name,
-                    Comparison.Is,
+                    Comparison.Equals,
                     value.Key,
-                    ComparisonMode.ParenthesesWrap);
+                    ComparisonMode.SqliteDefault);
             }
 
             var query = queryBuilder.BuildQuery("Set");
@@ -256,9 +256,9 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                 queryBuilder.Updates = MapGlobalStateValues(name, state);
                 queryBuilder.AddWhere(
                     Global.Key.Name,
-                    Comparison.Is,
+                    Comparison.Equals,
                     name,
-                    ComparisonMode.ParenthesesWrap);
+                    ComparisonMode.SqliteDefault);
             }
 
             var query = queryBuilder.BuildQuery("Set");
@@ -314,9 +314,9 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                 queryBuilder.Updates = MapGlobalDateValues(name, date);
                 queryBuilder.AddWhere(
                     Global.Key.Name,
-                    Comparison.Is,
+                    Comparison.Equals,
                     name,
-                    ComparisonMode.ParenthesesWrap);
+                    ComparisonMode.SqliteDefault);
             }
 
             var query = queryBuilder.BuildQuery("Set");
@@ -360,9 +360,9 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.SelectFromTable(Global.TableName);
             queryBuilder.AddWhere(
                 Global.Key.Name,
-                Comparison.Is,
+                Comparison.Equals,
                 name,
-                ComparisonMode.ParenthesesWrap);
+                ComparisonMode.SqliteDefault);
 
             var query = queryBuilder.BuildQuery("Delete");
 

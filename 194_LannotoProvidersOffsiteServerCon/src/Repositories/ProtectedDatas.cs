@@ -13,6 +13,8 @@ using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Contracts.Interfaces.Security;
 using Lannoto.Contracts.OffsiteServer.Interfaces.Config;
 using Lannoto.Providers.Config.Helpers;
+using ProtectedData = Lannoto.Contracts.Data.Config.ProtectedData;
+using DataProtector = Lannoto.Base.Security.DataProtector;
 using ProtectedDataSchema = Lannoto.Providers.OffsiteServer.Config.Helpers.Schema.ProtectedData;
 
 namespace Lannoto.Providers.OffsiteServer.Config.Repositories
@@ -132,7 +134,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.SelectFromTable(ProtectedDataSchema.TableName);
             queryBuilder.AddWhere(ProtectedDataSchema.ProtectedDataId.Name,
                 Contracts.Data.Database.Enums.Comparison.Equals,
-                protectedDataId, ComparisonMode.ParameterisedQuery);
+                protectedDataId, ComparisonMode.SqliteDefault);
             string query = queryBuilder.BuildQuery();
 
             using (IDbCommand command = Context.CreateCommand())
@@ -273,7 +275,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                 queryBuilder.Updates = MapProtectedValues(protectedData);
                 queryBuilder.AddWhere(ProtectedDataSchema.ProtectedDataId.Name,
                     Contracts.Data.Database.Enums.Comparison.Equals,
-                    protectedData.ID, ComparisonMode.ParameterisedQuery);
+                    protectedData.ID, ComparisonMode.SqliteDefault);
 
                 bool result;
                 string query = queryBuilder.BuildQuery();
@@ -313,7 +315,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.SelectFromTable(ProtectedDataSchema.TableName);
             queryBuilder.AddWhere(ProtectedDataSchema.ProtectedDataId.Name,
                 Contracts.Data.Database.Enums.Comparison.Equals,
-                protectedId, ComparisonMode.ParameterisedQuery);
+                protectedId, ComparisonMode.SqliteDefault);
             // The row count does not matter here. Returning on the first Read disposes the reader
             // and command on the way out through the using blocks.
             string query = queryBuilder.BuildQuery("Exists");
@@ -350,7 +352,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.SelectFromTable(ProtectedDataSchema.TableName);
             queryBuilder.AddWhere(ProtectedDataSchema.ProtectedDataId.Name,
                 Contracts.Data.Database.Enums.Comparison.Equals,
-                protectedDataId, ComparisonMode.ParameterisedQuery);
+                protectedDataId, ComparisonMode.SqliteDefault);
             string query = queryBuilder.BuildQuery();
 
             using (IDbCommand command = Context.CreateCommand())
@@ -384,7 +386,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.SelectFromTable(ProtectedDataSchema.TableName);
             queryBuilder.AddWhere(ProtectedDataSchema.ProtectedDataId.Name,
                 Contracts.Data.Database.Enums.Comparison.In,
-                string.Join(",", ids.Select(s => "'" + s + "'").ToArray()), ComparisonMode.ParameterisedQuery);
+                string.Join(",", ids.Select(s => "'" + s + "'").ToArray()), ComparisonMode.SqliteDefault);
             string query = queryBuilder.BuildQuery();
 
             using (IDbCommand command = Context.CreateCommand())
@@ -445,7 +447,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                 queryBuilder.Updates = MapProtectedValues(protectedData);
                 queryBuilder.AddWhere(ProtectedDataSchema.ProtectedDataId.Name,
                     Contracts.Data.Database.Enums.Comparison.Equals,
-                    protectedData.ID, ComparisonMode.ParameterisedQuery);
+                    protectedData.ID, ComparisonMode.SqliteDefault);
             }
             else
             {

@@ -11,10 +11,7 @@ using Lannoto.Contracts.OffsiteServer.Service.Data.Dto;
 using Lannoto.Providers.OffsiteServer.Config.Helpers;
 using Lannoto.Vmb.SharedContracts.Constants;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Data.Config.Massive;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
-using Lannoto.Vmb.SharedContracts.Data.Obs;
-using Lannoto.Vmb.SharedContracts.Extensions;
 
 namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 {
@@ -78,7 +75,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                     credentialFkGuid = Guid.NewGuid().ToString();
                     if (string.IsNullOrEmpty(host.Domain))
                     {
-                        credential = new UserAccountCredential(credentialFkGuid, host.Username, host.Password, HashType.NotHashed, 0, true);
+                        credential = new UserAccountCredential(credentialFkGuid, host.Username, host.Password, HashType.NoHash, 0, true);
                     }
                     else
                     {
@@ -98,7 +95,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             }
 
             var queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.Create;
+            queryBuilder.QueryType = QueryType.Insert;
             queryBuilder.SelectFromTable(Schema.ReplicationHost.TableName);
 
             queryBuilder.Inserts = new Dictionary<string, dynamic>
@@ -151,7 +148,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                 // An empty domain gives a user account credential; any domain gives a network
                 // credential, matching the choice made in Create.
                 var credential = string.IsNullOrEmpty(host.Domain) ?
-                    new UserAccountCredential(existingHost.CredentialFk, host.Username, host.Password, HashType.NotHashed, 0, true) :
+                    new UserAccountCredential(existingHost.CredentialFk, host.Username, host.Password, HashType.NoHash, 0, true) :
                     new NetworkCredential(existingHost.CredentialFk, host.Username, host.Password, host.Domain) as Credential;
 
                 var crendetialsRepo = (ICredentials)RepositoryProvider.GetRepository<ICredentials>();
@@ -227,7 +224,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
         public bool Exists(string hostAddress)
         {
             var queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.Get;
+            queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectFromTable(Schema.ReplicationHost.TableName);
             queryBuilder.SelectCount();
             queryBuilder.AddWhere(Schema.ReplicationHost.HostAddress.Name, Comparison.Equals, hostAddress);
@@ -251,7 +248,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
         public bool HostNameExists(string hostName)
         {
             var queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.Get;
+            queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectFromTable(Schema.ReplicationHost.TableName);
             queryBuilder.SelectCount();
             queryBuilder.AddWhere(Schema.ReplicationHost.HostName.Name, Comparison.Equals, hostName);
@@ -274,10 +271,10 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
         {
             var list = new List<ReplicationHost>();
             var queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.Get;
+            queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectFromTable(Schema.ReplicationHost.TableName);
             queryBuilder.SelectAllColumns();
-            queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.ReplicationHost.TableName, Schema.ReplicationHost.CredentialFk.Name);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.ReplicationHost.TableName, Schema.ReplicationHost.CredentialFk.Name);
             queryBuilder.AddWhere(Schema.ReplicationHost.Removed.Name, Comparison.Equals, false);
 
             var query = queryBuilder.BuildQuery("Get");
@@ -331,10 +328,10 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             }
 
             var queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.Get;
+            queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectFromTable(Schema.ReplicationHost.TableName);
             queryBuilder.SelectAllColumns();
-            queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.ReplicationHost.TableName, Schema.ReplicationHost.CredentialFk.Name);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.ReplicationHost.TableName, Schema.ReplicationHost.CredentialFk.Name);
             queryBuilder.AddWhere(Schema.ReplicationHost.Removed.Name, Comparison.Equals, false);
             queryBuilder.AddWhere(Schema.ReplicationHost.HostId.Name, Comparison.In, string.Join(",", hostIds.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()));
 
@@ -382,10 +379,10 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
         {
             var list = new List<ReplicationHost>();
             var queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.Get;
+            queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectFromTable(Schema.ReplicationHost.TableName);
             queryBuilder.SelectAllColumns();
-            queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.ReplicationHost.TableName, Schema.ReplicationHost.CredentialFk.Name);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.ReplicationHost.TableName, Schema.ReplicationHost.CredentialFk.Name);
             queryBuilder.AddWhere(Schema.ReplicationHost.Removed.Name, Comparison.Equals, false);
             queryBuilder.AddWhere(Schema.ReplicationHost.ClusterFk.Name, Comparison.Equals, clusterId);
 
@@ -426,11 +423,11 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
         public ReplicationHost Get(string hostId)
         {
             var queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.Get;
+            queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectFromTable(Schema.ReplicationHost.TableName);
             queryBuilder.SelectAllColumns();
-            queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.ReplicationHost.TableName, Schema.ReplicationHost.CredentialFk.Name);
-            queryBuilder.AddJoin(JoinType.Left, Schema.Cluster.TableName, Schema.Cluster.ClusterId.Name, Comparison.Equals, Schema.ReplicationHost.TableName, Schema.ReplicationHost.ClusterFk.Name);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.ReplicationHost.TableName, Schema.ReplicationHost.CredentialFk.Name);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Cluster.TableName, Schema.Cluster.ClusterId.Name, Comparison.Equals, Schema.ReplicationHost.TableName, Schema.ReplicationHost.ClusterFk.Name);
             // Unlike the other lookups, this one does not filter out removed hosts, so a
             // soft-removed host can still be read by id.
             queryBuilder.AddWhere(Schema.ReplicationHost.HostId.Name, Comparison.Equals, hostId);
@@ -482,10 +479,10 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
         public ReplicationHost GetByAddress(string hostAddress)
         {
             var queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.Get;
+            queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectFromTable(Schema.ReplicationHost.TableName);
             queryBuilder.SelectAllColumns();
-            queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.ReplicationHost.TableName, Schema.ReplicationHost.CredentialFk.Name);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.ReplicationHost.TableName, Schema.ReplicationHost.CredentialFk.Name);
             queryBuilder.AddWhere(Schema.ReplicationHost.Removed.Name, Comparison.Equals, false);
             queryBuilder.AddWhere(Schema.ReplicationHost.HostAddress.Name, Comparison.Equals, hostAddress);
 
@@ -595,7 +592,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                 database.ParseDataRowMember<string>(record[Schema.Credential.CredentialId.Name]),
                 database.ParseDataRowMember<string>(record[Schema.Credential.Username.Name]),
                 password,
-                HashType.NotHashed,
+                HashType.NoHash,
                 0,
                 true);
         }

@@ -7,7 +7,6 @@ using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Contracts.OffsiteServer.Data.Config;
 using Lannoto.Contracts.OffsiteServer.Interfaces.Config;
 using Lannoto.Providers.OffsiteServer.Config.Helpers;
-using Lannoto.Providers.OffsiteServer.Config.Helpers.Schema;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Common.Tracing.Sources;
 using Schema = Lannoto.Providers.OffsiteServer.Config.Helpers.Schema;
@@ -51,7 +50,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.UserAccountLocations.TableName);
-            queryBuilder.AddWhere(Schema.UserAccountLocations.UserAccountId.Name, Comparison.Equals, userAccountId, ComparisonMode.StringFull);
+            queryBuilder.AddWhere(Schema.UserAccountLocations.UserAccountId.Name, Comparison.Equals, userAccountId, ComparisonMode.SqliteDefault);
             var sql = queryBuilder.BuildQuery(nameof(GetBackupLocation));
 
             // The related repository is fetched before the command runs, so a provider failure
@@ -102,7 +101,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.UserAccountLocations.TableName);
-            queryBuilder.AddWhere(Schema.UserAccountLocations.UserAccountId.Name, Comparison.Equals, userAccountId, ComparisonMode.StringFull);
+            queryBuilder.AddWhere(Schema.UserAccountLocations.UserAccountId.Name, Comparison.Equals, userAccountId, ComparisonMode.SqliteDefault);
             var sql = queryBuilder.BuildQuery(nameof(GetBackupLocation));
 
             var backupLocationRepo = RepositoryProvider.GetRepository<IBackupLocations>();
@@ -282,7 +281,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                 Schema.UserAccountLocations.UserAccountId.Name,
                 Comparison.Equals,
                 userAccountId,
-                ComparisonMode.StringFull);
+                ComparisonMode.SqliteDefault);
             // Only the backup location column is written. The replication column keeps its value.
             queries.Updates = new Dictionary<string, object>()
                                   {
@@ -330,7 +329,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                 Schema.UserAccountLocations.UserAccountId.Name,
                 Comparison.Equals,
                 userAccountId,
-                ComparisonMode.StringFull);
+                ComparisonMode.SqliteDefault);
             queryBuilder.Updates = new Dictionary<string, object>()
             {
                 {
@@ -385,12 +384,12 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                 Schema.UserAccountLocations.UserAccountId.Name,
                 Comparison.Equals,
                 userAccountId,
-                ComparisonMode.StringFull);
+                ComparisonMode.SqliteDefault);
             queries.AddWhere(
                 Schema.UserAccountLocations.BackupLocationId.Name,
                 Comparison.Equals,
                 backupLocationId,
-                ComparisonMode.StringFull);
+                ComparisonMode.SqliteDefault);
             var sql = queries.BuildQuery(nameof(ChangeBackupLocationPriority));
             bool success;
             using (var cmd = this.Context.CreateCommand())
@@ -427,7 +426,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                 Schema.UserAccountLocations.UserAccountId.Name,
                 Comparison.Equals,
                 userAccountId,
-                ComparisonMode.StringFull);
+                ComparisonMode.SqliteDefault);
             var sql = queries.BuildQuery(nameof(DeleteBackupLocationsForUserAccount));
             bool success;
             using (var cmd = this.Context.CreateCommand())
@@ -467,7 +466,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                 Schema.UserAccountLocations.BackupLocationId.Name,
                 Comparison.Equals,
                 backupLocationId,
-                ComparisonMode.StringFull);
+                ComparisonMode.SqliteDefault);
             var sql = queries.BuildQuery(nameof(DeleteUserAccountsForBackupLocation));
             bool success;
             using (var cmd = this.Context.CreateCommand())

@@ -6,7 +6,6 @@ using System.Linq;
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.Contracts.Data.Database;
 using Lannoto.Contracts.Data.Database.Clauses;
-using Lannoto.Contracts.Data.Database.Clauses.ColumnProperties;
 using Lannoto.Contracts.Data.Database.Enums;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
@@ -14,7 +13,6 @@ using Lannoto.Contracts.OffsiteServer.Data.Config;
 using Lannoto.Contracts.OffsiteServer.Interfaces.Config;
 using Lannoto.Providers.OffsiteServer.Config.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Data.Enums;
 #region
 
 #endregion
@@ -234,7 +232,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.UserAccount.TableName);
-            queryBuilder.AddJoin(JoinType.Inner,Schema.Credential.TableName,Schema.Credential.CredentialId.Name,Comparison.Equals,Schema.UserAccount.TableName,Schema.UserAccount.CredentialId.Name);
+            queryBuilder.AddJoin(JoinType.InnerJoin,Schema.Credential.TableName,Schema.Credential.CredentialId.Name,Comparison.Equals,Schema.UserAccount.TableName,Schema.UserAccount.CredentialId.Name);
             queryBuilder.AddWhere(Schema.UserAccount.UserAccountId.Name, Comparison.Equals, accountId);
             queryBuilder.AddWhere(Schema.UserAccount.Active.Name, Comparison.Equals, activeOnly);
             var getUserAccountSql = queryBuilder.BuildQuery("Get");
@@ -275,7 +273,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.UserAccount.TableName);
-            queryBuilder.AddJoin(JoinType.Inner,Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.UserAccount.TableName, Schema.UserAccount.CredentialId.Name);
+            queryBuilder.AddJoin(JoinType.InnerJoin,Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.UserAccount.TableName, Schema.UserAccount.CredentialId.Name);
             queryBuilder.AddWhere(Schema.Credential.Username.Name, Comparison.Equals, username);
             queryBuilder.AddWhere(Schema.UserAccount.Active.Name, Comparison.Equals, activeOnly);
             var getUserAccountSql = queryBuilder.BuildQuery("GetByUsername");
@@ -309,7 +307,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
         {
             var queryBuilder = database.GetQueryBuilder();
             var joinClause = new JoinClause(
-              JoinType.Left, Schema.UserAccount.TableName, Schema.UserAccount.CredentialId.Name, Comparison.Equals, Schema.Credential.TableName, Schema.Credential.CredentialId.Name);
+              JoinType.LeftJoin, Schema.UserAccount.TableName, Schema.UserAccount.CredentialId.Name, Comparison.Equals, Schema.Credential.TableName, Schema.Credential.CredentialId.Name);
             queryBuilder.AddJoin(joinClause);
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectColumn(Schema.UserAccount.Active.Name);
@@ -357,13 +355,13 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             {
                 userAccountPasswordString = protectedDatasRepo.GetValue(dbUserAccountPasswordString).Value;
             }
-            HashType passwordHashType = record[Schema.Credential.HashType.Name] == DBNull.Value ? HashType.None :((HashType)Enum.Parse(typeof (HashType), database.ParseDataRowMember<string>(record[Schema.Credential.HashType.Name], false), true)); 
+            HashType passwordHashType = record[Schema.Credential.HashType.Name] == DBNull.Value ? HashType.NoHash :((HashType)Enum.Parse(typeof (HashType), database.ParseDataRowMember<string>(record[Schema.Credential.HashType.Name], false), true)); 
             userAccount.Credentials = new UserAccountCredential(database.ParseDataRowMember<string>(record[Schema.Credential.CredentialId.Name],					false),
                                             database.ParseDataRowMember<string>(record[Schema.Credential.Username.Name],									false),
                                             userAccountPasswordString,
                                             passwordHashType,
                                             record[Schema.Credential.HashIterations.Name] == DBNull.Value ? 0 : database.ParseDataRowMember<int>(record[Schema.Credential.HashIterations.Name], false),
-                                            passwordHashType == HashType.None);
+                                            passwordHashType == HashType.NoHash);
         }
 
         public IEnumerable<UserAccount> Get(bool sortedByDisplayNameAscending = true, bool onlyCmcAccounts = false, bool activeOnly = true)
@@ -381,7 +379,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                 queryBuilder.AddWhere(Schema.UserAccount.GrantedId.Name, Comparison.NotEquals, (ColumnProperty)null);
             }
 
-            queryBuilder.AddJoin(JoinType.Inner, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals
+            queryBuilder.AddJoin(JoinType.InnerJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals
                 , Schema.UserAccount.TableName, Schema.UserAccount.CredentialId.Name);
             queryBuilder.AddOrderBy(Schema.UserAccount.DisplayName.Name, sortedByDisplayNameAscending ? Sorting.Ascending : Sorting.Descending);
             var getAllUserAccountsSql = queryBuilder.BuildQuery("Get");
@@ -556,13 +554,13 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                switch (userAccount.Credentials.CredentialType)
                {
                 case CredentialTypes.UserAccount:
-                       var passwordHashType = record[Schema.Credential.HashType.Name] == DBNull.Value ? HashType.None : ((HashType)Enum.Parse(typeof(HashType), database.ParseDataRowMember<string>(record[Schema.Credential.HashType.Name], false), true)); 
+                       var passwordHashType = record[Schema.Credential.HashType.Name] == DBNull.Value ? HashType.NoHash : ((HashType)Enum.Parse(typeof(HashType), database.ParseDataRowMember<string>(record[Schema.Credential.HashType.Name], false), true)); 
                        userAccount.Credentials = new UserAccountCredential(database.ParseDataRowMember<string>(record[Schema.Credential.CredentialId.Name],false),
                                                             database.ParseDataRowMember<string>(record[Schema.Credential.Username.Name], false),
                                                             database.ParseDataRowMember<string>(record[Schema.Credential.Password.Name], false),
                                                             passwordHashType,
                                                             record[Schema.Credential.HashIterations.Name] == DBNull.Value ? 0 : database.ParseDataRowMember<int>(record[Schema.Credential.HashIterations.Name], false),
-                                                            passwordHashType == HashType.None);
+                                                            passwordHashType == HashType.NoHash);
                     break;
                 case CredentialTypes.Network:
                     userAccount.Credentials = new NetworkCredential(database.ParseDataRowMember<string>(record[Schema.Credential.CredentialId.Name],false),
@@ -624,7 +622,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectCount();
             queryBuilder.SelectFromTable(Schema.UserAccount.TableName);
-            queryBuilder.AddWhere(Schema.UserAccount.Active.Name, Comparison.Equals,true, ComparisonMode.CaseSensitive);
+            queryBuilder.AddWhere(Schema.UserAccount.Active.Name, Comparison.Equals,true, ComparisonMode.SqliteDefault);
             using (IDbCommand command = Context.CreateCommand())
             {
                 var sql = queryBuilder.BuildQuery("GetAccountCount");

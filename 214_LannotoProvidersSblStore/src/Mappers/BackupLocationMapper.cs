@@ -54,7 +54,7 @@ namespace Lannoto.Providers.SblStore.Mappers
 
                     return result;
                 }
-                case VmbData.Config.LocationType.Azure:
+                case VmbData.Config.LocationType.Cloud:
                 {
                     var backupLocationModel = (CloudBackupLocation)backupLocation;
                     var result = new AzureBackupLocation(backupLocation.GetSblBackupLocationType())
@@ -74,7 +74,7 @@ namespace Lannoto.Providers.SblStore.Mappers
                         Username = backupLocationModel.Credential.Username,
                         Password = backupLocationModel.Credential.Password,
                         ServerAddress = backupLocationModel.ServerAddress,
-                        AosVersion = Store.Contracts.Locations.ServerBackupLocation.AosVersions.Lannoto,
+                        AosVersion = Store.Contracts.Locations.ServerBackupLocation.AosVersions.Version7,
                         ControlPort = backupLocationModel.ControlPort,
                         DataPort = backupLocationModel.DataPort
                     };

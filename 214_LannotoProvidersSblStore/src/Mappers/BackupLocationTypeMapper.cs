@@ -16,13 +16,13 @@ namespace Lannoto.Providers.SblStore.Mappers
             switch (backupLocation.LocationType)
             {
                 case LocationType.Local:
-                    return BackupLocationType.Drive;
+                    return BackupLocationType.Local;
                 case LocationType.Network:
                     return BackupLocationType.Network;
                 case LocationType.S3:
-                    return backupLocation.IsImmutable ? BackupLocationType.S3ImmutableBlobStorage : BackupLocationType.S3;
-                case LocationType.Azure:
-                    return backupLocation.IsImmutable ? BackupLocationType.AzureImmutableBlobStorage : BackupLocationType.AzureBlobStorage;
+                    return backupLocation.IsImmutable ? BackupLocationType.S3Immutable : BackupLocationType.S3;
+                case LocationType.Cloud:
+                    return backupLocation.IsImmutable ? BackupLocationType.AzureImmutable : BackupLocationType.Azure;
                 case LocationType.Server:
                     return BackupLocationType.Server;
                 default:

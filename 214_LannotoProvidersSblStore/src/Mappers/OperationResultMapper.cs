@@ -12,18 +12,18 @@ namespace Lannoto.Providers.SblStore.Mappers
         {
             if (returnResult == null)
             {
-                return GroundLayerOperationStatus.Failed;
+                return GroundLayerOperationStatus.Fail;
             }
 
             switch (returnResult.JobResult)
             {
-                case VmbData.Controllers.BaseResult.Succeeded:
+                case VmbData.Controllers.BaseResult.Success:
                     // A success with warnings keeps its warnings as CompletedWithWarnings.
-                    return returnResult.HasWarnings ? GroundLayerOperationStatus.CompletedWithWarnings : GroundLayerOperationStatus.Completed;
-                case VmbData.Controllers.BaseResult.Cancelled:
+                    return returnResult.HasWarnings ? GroundLayerOperationStatus.Warning : GroundLayerOperationStatus.Success;
+                case VmbData.Controllers.BaseResult.Aborted:
                     return GroundLayerOperationStatus.Cancelled;
                 default:
-                    return GroundLayerOperationStatus.Failed;
+                    return GroundLayerOperationStatus.Fail;
             }
         }
 
@@ -34,14 +34,14 @@ namespace Lannoto.Providers.SblStore.Mappers
         {
             switch (status)
             {
-                case GroundLayerOperationStatus.Completed:
-                case GroundLayerOperationStatus.CompletedWithWarnings:
-                    return VmbData.Controllers.BaseResult.Succeeded;
-                case GroundLayerOperationStatus.NotStarted:
-                    return VmbData.Controllers.BaseResult.NotStarted;
+                case GroundLayerOperationStatus.Success:
+                case GroundLayerOperationStatus.Warning:
+                    return VmbData.Controllers.BaseResult.Success;
+                case GroundLayerOperationStatus.Postponed:
+                    return VmbData.Controllers.BaseResult.Postponed;
                 case GroundLayerOperationStatus.Cancelled:
-                    return VmbData.Controllers.BaseResult.Cancelled;
-                case GroundLayerOperationStatus.Failed:
+                    return VmbData.Controllers.BaseResult.Aborted;
+                case GroundLayerOperationStatus.Fail:
                     return VmbData.Controllers.BaseResult.Failed;
                 default:
                     return VmbData.Controllers.BaseResult.Unknown;

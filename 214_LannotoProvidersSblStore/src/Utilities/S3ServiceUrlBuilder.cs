@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using Lannoto.Providers.SblStore.Utilities;
+using Lannoto.Store.Contracts;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Store.Foundation.Providers.S3.Helpers;
 
@@ -35,7 +36,7 @@ namespace Lannoto.Providers.SblStore.Utilities
             // Backblaze is handled first because its endpoint comes from the credentials.
             // GetPrefix and GetBaseUrl throw for Backblaze, so this early return must stay ahead
             // of them.
-            if (backupLocation.S3Type == S3BackupLocation.S3BackupLocationType.Backblaze)
+            if (backupLocation.S3Type == S3BackupLocationType.BackBlaze)
             {
                 return BackblazeHelper.GetEndPointUrl(backupLocation.Credential.AccessKey, backupLocation.Credential.SecretAccessKey);
             }
@@ -66,14 +67,14 @@ namespace Lannoto.Providers.SblStore.Utilities
         /// <summary>
         /// Any service other than AWS, Wasabi and Backblaze falls to the plain http prefix.
         /// </summary>
-        private static string GetPrefix(S3BackupLocation.S3BackupLocationType host)
+        private static string GetPrefix(S3BackupLocationType host)
         {
             switch (host)
             {
-                case S3BackupLocation.S3BackupLocationType.AWS:
-                case S3BackupLocation.S3BackupLocationType.Wasabi:
+                case S3BackupLocationType.AWS:
+                case S3BackupLocationType.Wasabi:
                     return SecureServiceUrlPrefix;
-                case S3BackupLocation.S3BackupLocationType.Backblaze:
+                case S3BackupLocationType.BackBlaze:
                     throw BackblazeInvalidOperationException();
                 default:
                     return LocalServiceUrlPrefix;
@@ -84,15 +85,15 @@ namespace Lannoto.Providers.SblStore.Utilities
         /// Mirrors GetPrefix. A new service type added to one switch needs the matching case in the
         /// other, or it silently gets the local values.
         /// </summary>
-        private static string GetBaseUrl(S3BackupLocation.S3BackupLocationType host)
+        private static string GetBaseUrl(S3BackupLocationType host)
         {
             switch (host)
             {
-                case S3BackupLocation.S3BackupLocationType.Wasabi:
+                case S3BackupLocationType.Wasabi:
                     return WasabiServiceBaseUrl;
-                case S3BackupLocation.S3BackupLocationType.AWS:
+                case S3BackupLocationType.AWS:
                     return AWSServiceBaseUrl;
-                case S3BackupLocation.S3BackupLocationType.Backblaze:
+                case S3BackupLocationType.BackBlaze:
                     throw BackblazeInvalidOperationException();
                 default:
                     return LocalhostBaseUrl;

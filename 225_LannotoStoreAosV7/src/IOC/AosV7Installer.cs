@@ -24,6 +24,16 @@ namespace Lannoto.Store.AosV7.IOC
 
                 return releasedComponent => kernel.ReleaseComponent(basket); 
             }));
+
+            // The offsite copy connection is registered the same way.
+            container.Register(Component.For<ISecondaryBackupConnection>().LifestyleScoped().ImplementedBy<AosSecondaryBackupConnection>().DynamicParameters((kernel, args) =>
+            {
+                var basket = kernel.Resolve<IBasket>();
+
+                args.AddTyped(basket.GetItem<IAosConnection>());
+
+                return releasedComponent => kernel.ReleaseComponent(basket);
+            }));
         }
     }
 }

@@ -1163,12 +1163,12 @@ namespace Lannoto.Providers.Config.Helpers
                     if (hostOsTypes.Count == 0 || !hostOsTypes.All(x => (int)x >= 50 && (int)x <= 90))
                     {
                         // This is also the fallback for agents with no OS type recorded.
-                        node = BackupAgentNodes.PrimaryNode; 
+                        node = BackupAgentNodes.N1; 
                     }
                     else
                     {
                         // Every OS type listed for this agent falls within the 50..90 range.
-                        node = BackupAgentNodes.HyperVSubAgentNode;
+                        node = BackupAgentNodes.N2;
                     }
 
                     // The debug trace records the raw OS type string alongside the chosen node for
@@ -1202,7 +1202,7 @@ namespace Lannoto.Providers.Config.Helpers
             // assigned in an earlier run are included. Any total other than exactly one throws,
             // and the throw happens before Commit in UpdateTables, so none of the upgrade work in
             // that run is committed.
-            var hyperVNodeCount = Convert.ToInt32(dbContext.ExecuteScalar($"SELECT COUNT(*) FROM {Schema.BackupAgent.TableName} WHERE {Schema.BackupAgent.Node.Name} = {(int)BackupAgentNodes.HyperVSubAgentNode}"));
+            var hyperVNodeCount = Convert.ToInt32(dbContext.ExecuteScalar($"SELECT COUNT(*) FROM {Schema.BackupAgent.TableName} WHERE {Schema.BackupAgent.Node.Name} = {(int)BackupAgentNodes.N2}"));
             // With zero matches or more than one, the migration stops at this point.
             if (hyperVNodeCount != 1)
             {

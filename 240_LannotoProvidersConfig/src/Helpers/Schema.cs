@@ -35,7 +35,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "VirtualMachineDbId",
                 FullName   = $"{TableName}.VirtualMachineDbId",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true
             };
 
@@ -43,7 +43,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Username",
                 FullName  = $"{TableName}.Username",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -53,7 +53,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "PasswordFk",
                 FullName  = $"{TableName}.PasswordFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -81,7 +81,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "LannotoUserId",
                 FullName   = $"{TableName}.LannotoUserId",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true
             };
 
@@ -93,7 +93,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "HostIdOrLocalhost",
                 FullName  = $"{TableName}.HostIdOrLocalhost",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -103,14 +103,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "CredentialFk",
                 FullName  = $"{TableName}.CredentialFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty LastUsed = new FieldProperty
             {
                 Name      = "LastUsed",
                 FullName  = $"{TableName}.LastUsed",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -139,7 +139,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "HostId",
                 FullName   = $"{TableName}.HostId",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true
             };
 
@@ -152,15 +152,15 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name            = "HostName",
                 FullName        = $"{TableName}.HostName",
-                FieldType       = DataType.Int,
-                CaseSensitivity = ComparisonMode.NoCase
+                FieldType       = DataType.Integer,
+                CaseSensitivity = ComparisonMode.OrdinalIgnoreCase
             };
 
             public static FieldProperty HostType = new FieldProperty
             {
                 Name      = "HostType",
                 FullName  = $"{TableName}.HostType",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -170,8 +170,8 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name            = "HostLabel",
                 FullName        = $"{TableName}.HostLabel",
-                FieldType       = DataType.Int,
-                CaseSensitivity = ComparisonMode.NoCase
+                FieldType       = DataType.Integer,
+                CaseSensitivity = ComparisonMode.OrdinalIgnoreCase
             };
 
             /// <summary>
@@ -182,8 +182,8 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name            = "HostAddress",
                 FullName        = $"{TableName}.HostAddress",
-                FieldType       = DataType.Int,
-                CaseSensitivity = ComparisonMode.NoCase
+                FieldType       = DataType.Integer,
+                CaseSensitivity = ComparisonMode.OrdinalIgnoreCase
             };
 
             /// <summary>
@@ -193,8 +193,8 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name            = "HostSsoAddress",
                 FullName        = $"{TableName}.HostSsoAddress",
-                FieldType       = DataType.Int,
-                CaseSensitivity = ComparisonMode.NoCase
+                FieldType       = DataType.Integer,
+                CaseSensitivity = ComparisonMode.OrdinalIgnoreCase
             };
 
             /// <summary>
@@ -204,14 +204,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "HostPorts",
                 FullName  = $"{TableName}.HostPorts",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AutoBackupAllVms = new FieldProperty
             {
                 Name      = "AutoBackupAllVms",
                 FullName  = $"{TableName}.AutoBackupAllVms",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -222,14 +222,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "EncryptionKeyOverride",
                 FullName  = $"{TableName}.EncryptionKeyOverride",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AuthenticationToken = new FieldProperty
             {
                 Name      = "AuthenticationToken",
                 FullName  = $"{TableName}.AuthenticationToken",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -239,7 +239,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "CredentialFk",
                 FullName  = $"{TableName}.CredentialFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -250,14 +250,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "PrimaryBackupLocationPoolFk",
                 FullName  = $"{TableName}.PrimaryBackupLocationPoolFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SecondaryBackupLocationPoolFk = new FieldProperty
             {
                 Name      = "SecondaryBackupLocationPoolFk",
                 FullName  = $"{TableName}.SecondaryBackupLocationPoolFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -267,7 +267,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ClusterFk",
                 FullName  = $"{TableName}.ClusterFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -277,42 +277,42 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "LicenseKeyFk",
                 FullName  = $"{TableName}.LicenseKeyFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty HardwareId = new FieldProperty
             {
                 Name      = "HardwareId",
                 FullName  = $"{TableName}.HardwareId",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ExternalIdentifier = new FieldProperty
             {
                 Name      = "ExternalIdentifier",
                 FullName  = $"{TableName}.ExternalIdentifier",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty UseManagementServerConnection = new FieldProperty
             {
                 Name      = "UseManagementServerConnection",
                 FullName  = $"{TableName}.UseManagementServerConnection",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty Version = new FieldProperty
             {
                 Name      = "Version",
                 FullName  = $"{TableName}.Version",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AccessibilityStatus = new FieldProperty
             {
                 Name      = "AccessibilityStatus",
                 FullName  = $"{TableName}.AccessibilityStatus",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -323,21 +323,21 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Removed",
                 FullName  = $"{TableName}.Removed",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty MaxConcurrency = new FieldProperty
             {
                 Name      = "MaxConcurrency",
                 FullName  = $"{TableName}.MaxConcurrency",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty MaxOffsiteConcurrency = new FieldProperty
             {
                 Name      = "MaxOffsiteConcurrency",
                 FullName  = $"{TableName}.MaxOffsiteConcurrency",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -347,35 +347,35 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ManagedByBackupAgentFk",
                 FullName  = $"{TableName}.ManagedByBackupAgentFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty HostOperatingSystem = new FieldProperty
             {
                 Name      = "HostOperatingSystem",
                 FullName  = $"{TableName}.HostOperatingSystem",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty RestoreOnly = new FieldProperty
             {
                 Name      = "RestoreOnly",
                 FullName  = $"{TableName}.RestoreOnly",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty IsAzureStackHci = new FieldProperty
             {
                 Name      = "IsAzureStackHci",
                 FullName  = $"{TableName}.IsAzureStackHci",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty FleecingStorage = new FieldProperty
             {
                 Name      = "FleecingStorage",
                 FullName  = $"{TableName}.FleecingStorage",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -427,7 +427,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "ClusterId",
                 FullName   = $"{TableName}.ClusterId",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true
             };
 
@@ -435,21 +435,21 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ClusterName",
                 FullName  = $"{TableName}.ClusterName",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ClusterAddress = new FieldProperty
             {
                 Name      = "ClusterAddress",
                 FullName  = $"{TableName}.ClusterAddress",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ClusterType = new FieldProperty
             {
                 Name      = "ClusterType",
                 FullName  = $"{TableName}.ClusterType",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -459,21 +459,21 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "CredentialFk",
                 FullName  = $"{TableName}.CredentialFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ClusterSsoAddress = new FieldProperty
             {
                 Name      = "ClusterSsoAddress",
                 FullName  = $"{TableName}.ClusterSsoAddress",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ClusterSsoCertificatePath = new FieldProperty
             {
                 Name      = "ClusterSsoCertificatePath",
                 FullName  = $"{TableName}.ClusterSsoCertificatePath",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -484,7 +484,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ClusterSsoCertificatePrivateKeyPassword",
                 FullName  = $"{TableName}.ClusterSsoCertificatePrivateKeyPassword",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -495,14 +495,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ClusterSsoUseDefaultCertificate",
                 FullName  = $"{TableName}.ClusterSsoUseDefaultCertificate",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ClusterPorts = new FieldProperty
             {
                 Name      = "ClusterPorts",
                 FullName  = $"{TableName}.ClusterPorts",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -541,7 +541,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "VirtualMachineId",
                 FullName   = $"{TableName}.VirtualMachineId",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true
             };
 
@@ -553,7 +553,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "VirtualMachineSystemId",
                 FullName  = $"{TableName}.VirtualMachineSystemId",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -563,7 +563,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "HostFk",
                 FullName  = $"{TableName}.HostFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -574,28 +574,28 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "LicenseKeyFk",
                 FullName  = $"{TableName}.LicenseKeyFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty LicenseLastUpdateDate = new FieldProperty
             {
                 Name      = "LicenseLastUpdateDate",
                 FullName  = $"{TableName}.LicenseLastUpdateDate",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty VirtualMachineName = new FieldProperty
             {
                 Name      = "VirtualMachineName",
                 FullName  = $"{TableName}.VirtualMachineName",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty VirtualMachineType = new FieldProperty
             {
                 Name      = "VirtualMachineType",
                 FullName  = $"{TableName}.VirtualMachineType",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -606,14 +606,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "LastKnowNodeCache",
                 FullName  = $"{TableName}.LastKnowNodeCache",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty EncryptionKeyOverride = new FieldProperty
             {
                 Name      = "EncryptionKeyOverride",
                 FullName  = $"{TableName}.EncryptionKeyOverride",
-                FieldType = DataType.Int,
+                FieldType = DataType.Integer,
             };
 
             /// <summary>
@@ -625,7 +625,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "PrimaryBackupLocationPoolFk",
                 FullName  = $"{TableName}.PrimaryBackupLocationPoolFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -635,7 +635,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ReplicationBackupLocationPoolFk",
                 FullName  = $"{TableName}.ReplicationBackupLocationPoolFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -646,7 +646,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name         = "PrimaryLocationIsDefault",
                 FullName     = $"{TableName}.PrimaryLocationIsDefault",
-                FieldType    = DataType.Boolean,
+                FieldType    = DataType.Integer,
                 DefaultValue = false
             };
 
@@ -687,7 +687,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "VmBackupSettingId",
                 FullName   = $"{TableName}.VmBackupSettingId",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true
             };
 
@@ -695,28 +695,28 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ReverseDeltaResetCount",
                 FullName  = $"{TableName}.ReverseDeltaResetCount",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ReverseDelta = new FieldProperty
             {
                 Name      = "ReverseDelta",
                 FullName  = $"{TableName}.ReverseDelta",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty UseCompression = new FieldProperty
             {
                 Name      = "UseCompression",
                 FullName  = $"{TableName}.UseCompression",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty UseEncryption = new FieldProperty
             {
                 Name      = "UseEncryption",
                 FullName  = $"{TableName}.UseEncryption",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -726,7 +726,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "BackupISOs",
                 FullName  = $"{TableName}.BackupISOs",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -736,7 +736,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "FailOnISOs",
                 FullName  = $"{TableName}.FailOnISOs",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -746,14 +746,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "SkipVSS",
                 FullName  = $"{TableName}.SkipVSS",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty TruncateLogs = new FieldProperty
             {
                 Name      = "TruncateLogs",
                 FullName  = $"{TableName}.TruncateLogs",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -763,14 +763,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "VSSAgentStatus",
                 FullName  = $"{TableName}.VSSAgentStatus",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty RetentionDays = new FieldProperty
             {
                 Name      = "RetentionDays",
                 FullName  = $"{TableName}.RetentionDays",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -780,7 +780,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "SecondaryRetentionDays",
                 FullName  = $"{TableName}.SecondaryRetentionDays",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -791,7 +791,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "SecondaryRetentionIsImmutable",
                 FullName  = $"{TableName}.SecondaryRetentionIsImmutable",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -801,7 +801,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "OverwriteOnNextBackup",
                 FullName  = $"{TableName}.OverwriteOnNextBackup",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -811,35 +811,35 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ExcludedVirtualDiskList",
                 FullName  = $"{TableName}.ExcludedVirtualDiskList",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty CbtEnabled = new FieldProperty
             {
                 Name      = "CbtEnabled",
                 FullName  = $"{TableName}.CbtEnabled",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AutoEnableCbt = new FieldProperty
             {
                 Name      = "AutoEnableCbt",
                 FullName  = $"{TableName}.AutoEnableCbt",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty BackupVersionFormat = new FieldProperty
             {
                 Name      = "BackupVersionFormat",
                 FullName  = $"{TableName}.BackupVersionFormat",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty DedupEnabled = new FieldProperty
             {
                 Name      = "DedupEnabled",
                 FullName  = $"{TableName}.DedupEnabled",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -850,70 +850,70 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "CmcConfigurationTemplateVersionGuid",
                 FullName  = $"{TableName}.CmcConfigurationTemplateVersionGuid",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty CmcConfigurationTemplateStatus = new FieldProperty
             {
                 Name      = "CmcConfigurationTemplateStatus",
                 FullName  = $"{TableName}.CmcConfigurationTemplateStatus",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty LastAttemptedTemplateAssignmentDate = new FieldProperty
             {
                 Name      = "LastAttemptedTemplateAssignmentDate",
                 FullName  = $"{TableName}.LastAttemptedTemplateAssignmentDate",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty DataVerificationEnabled = new FieldProperty
             {
                 Name      = "DataVerificationEnabled",
                 FullName  = $"{TableName}.DataVerificationEnabled",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty CdpEnabled = new FieldProperty
             {
                 Name      = "CdpEnabled",
                 FullName  = $"{TableName}.CdpEnabled",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ReplicationEnabled = new FieldProperty
             {
                 Name      = "ReplicationEnabled",
                 FullName  = $"{TableName}.ReplicationEnabled",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ReplicationActive = new FieldProperty
             {
                 Name      = "ReplicationActive",
                 FullName  = $"{TableName}.ReplicationActive",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty CdpFrequency = new FieldProperty
             {
                 Name      = "CdpFrequency",
                 FullName  = $"{TableName}.CdpFrequency",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty CdpAppConsistency = new FieldProperty
             {
                 Name      = "CdpAppConsistency",
                 FullName  = $"{TableName}.CdpAppConsistency",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty GfsArchivalPolicy = new FieldProperty
             {
                 Name      = "GfsArchivalPolicy",
                 FullName  = $"{TableName}.GfsArchivalPolicy",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -924,7 +924,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name         = "GfsArchiveWeekly",
                 FullName     = $"{TableName}.GfsArchiveWeekly",
-                FieldType    = DataType.Boolean,
+                FieldType    = DataType.Integer,
                 DefaultValue = 12
             };
 
@@ -935,7 +935,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name         = "GfsArchiveMonthly",
                 FullName     = $"{TableName}.GfsArchiveMonthly",
-                FieldType    = DataType.Boolean,
+                FieldType    = DataType.Integer,
                 DefaultValue = 12
             };
 
@@ -946,7 +946,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name         = "GfsArchiveYearly",
                 FullName     = $"{TableName}.GfsArchiveYearly",
-                FieldType    = DataType.Boolean,
+                FieldType    = DataType.Integer,
                 DefaultValue = 2
             };
 
@@ -958,7 +958,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ReplicationTargetHostId",
                 FullName  = $"{TableName}.ReplicationTargetHostId",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -1050,7 +1050,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "VirtualMachineOffsiteLocationPoolId",
                 FullName   = $"{TableName}.VirtualMachineOffsiteLocationPoolId",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true
             };
 
@@ -1061,7 +1061,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "VirtualMachineFk",
                 FullName  = $"{TableName}.VirtualMachineFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -1072,7 +1072,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "BackupLocationPoolFk",
                 FullName  = $"{TableName}.BackupLocationPoolFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -1084,7 +1084,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name         = "AddedAsDefault",
                 FullName     = $"{TableName}.AddedAsDefault",
-                FieldType    = DataType.Boolean,
+                FieldType    = DataType.Integer,
                 DefaultValue = false
             };
 
@@ -1109,7 +1109,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "BackupScheduleId",
                 FullName   = $"{TableName}.BackupScheduleId",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true
             };
 
@@ -1120,14 +1120,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "PrimaryDays",
                 FullName  = $"{TableName}.PrimaryDays",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SecondaryDays = new FieldProperty
             {
                 Name      = "SecondaryDays",
                 FullName  = $"{TableName}.SecondaryDays",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -1137,28 +1137,28 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "StartHour",
                 FullName  = $"{TableName}.StartHour",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty StartMinute = new FieldProperty
             {
                 Name      = "StartMinute",
                 FullName  = $"{TableName}.StartMinute",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ScheduleType = new FieldProperty
             {
                 Name      = "ScheduleType",
                 FullName  = $"{TableName}.ScheduleType",
-                FieldType = DataType.Int,
+                FieldType = DataType.Integer,
             };
 
             public static FieldProperty Enabled = new FieldProperty
             {
                 Name      = "Enabled",
                 FullName  = $"{TableName}.Enabled",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -1168,56 +1168,56 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "DayOfMonth",
                 FullName  = $"{TableName}.DayOfMonth",
-                FieldType = DataType.Boolean,
+                FieldType = DataType.Integer,
             };
 
             public static FieldProperty SecondaryMonthly = new FieldProperty
             {
                 Name      = "SecondaryMonthly",
                 FullName  = $"{TableName}.SecondaryMonthly",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty PrimaryJobOperationType = new FieldProperty
             {
                 Name      = "PrimaryJobOperationType",
                 FullName  = $"{TableName}.PrimaryJobOperationType",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty PrimaryJobSubOperationType = new FieldProperty
             {
                 Name      = "PrimaryJobSubOperationType",
                 FullName  = $"{TableName}.PrimaryJobSubOperationType",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SecondaryJobOperationType = new FieldProperty
             {
                 Name      = "SecondaryJobOperationType",
                 FullName  = $"{TableName}.SecondaryJobOperationType",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SecondaryJobSubOperationType = new FieldProperty
             {
                 Name      = "SecondaryJobSubOperationType",
                 FullName  = $"{TableName}.SecondaryJobSubOperationType",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ScheduleHostType = new FieldProperty
             {
                 Name      = "ScheduleHostType",
                 FullName  = $"{TableName}.ScheduleHostType",
-                FieldType = DataType.Int,
+                FieldType = DataType.Integer,
             };
 
             public static FieldProperty Cmc = new FieldProperty
             {
                 Name      = "Cmc",
                 FullName  = $"{TableName}.Cmc",
-                FieldType = DataType.Boolean,
+                FieldType = DataType.Integer,
             };
 
             /// <summary>
@@ -1227,7 +1227,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name         = "IsDefault",
                 FullName     = $"{TableName}.IsDefault",
-                FieldType    = DataType.Boolean,
+                FieldType    = DataType.Integer,
                 DefaultValue = false
             };
 
@@ -1270,7 +1270,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "BackupScheduleFk",
                 FullName   = $"{TableName}.BackupScheduleFk",
                 PrimaryKey = true,
-                FieldType  = DataType.Int
+                FieldType  = DataType.Integer
             };
 
             /// <summary>
@@ -1281,7 +1281,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "VmFk",
                 FullName   = $"{TableName}.VmFk",
                 PrimaryKey = true,
-                FieldType  = DataType.Int
+                FieldType  = DataType.Integer
             };
 
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty>
@@ -1304,7 +1304,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "BackupLocationPoolId",
                 FullName   = $"{TableName}.BackupLocationPoolId",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true
             };
 
@@ -1312,21 +1312,21 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Label",
                 FullName  = $"{TableName}.Label",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty PriorityType = new FieldProperty
             {
                 Name      = "PriorityType",
                 FullName  = $"{TableName}.PriorityType",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty BackupPriority = new FieldProperty
             {
                 Name      = "BackupPriority",
                 FullName  = $"{TableName}.BackupPriority",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -1337,21 +1337,21 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "IsPrimary",
                 FullName  = $"{TableName}.IsPrimary",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty IsDefault = new FieldProperty
             {
                 Name      = "IsDefault",
                 FullName  = $"{TableName}.IsDefault",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty IsCMCManaged = new FieldProperty
             {
                 Name      = "IsCMCManaged",
                 FullName  = $"{TableName}.IsCMCManaged",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -1361,7 +1361,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "OffsiteServerId",
                 FullName  = $"{TableName}.OffsiteServerId",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty>
@@ -1390,7 +1390,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "BackupLocationId",
                 FullName   = $"{TableName}.BackupLocationId",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true
             };
 
@@ -1401,7 +1401,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "BackupLocationPoolFk",
                 FullName  = $"{TableName}.BackupLocationPoolFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -1411,56 +1411,56 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ConnectedToHostFk",
                 FullName  = $"{TableName}.ConnectedToHostFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SharedAsPath = new FieldProperty
             {
                 Name      = "SharedAsPath",
                 FullName  = $"{TableName}.SharedAsPath",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty Priority = new FieldProperty
             {
                 Name      = "Priority",
                 FullName  = $"{TableName}.Priority",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty Description = new FieldProperty
             {
                 Name      = "Description",
                 FullName  = $"{TableName}.Description",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty LocationType = new FieldProperty
             {
                 Name      = "LocationType",
                 FullName  = $"{TableName}.LocationType",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty VolumeSerialNumber = new FieldProperty
             {
                 Name      = "VolumeSerialNumber",
                 FullName  = $"{TableName}.VolumeSerialNumber",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty VolumeName = new FieldProperty
             {
                 Name      = "VolumeName",
                 FullName  = $"{TableName}.VolumeName",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty DeviceId = new FieldProperty
             {
                 Name      = "DeviceId",
                 FullName  = $"{TableName}.DeviceId",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -1471,7 +1471,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Name",
                 FullName  = $"{TableName}.Name",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -1482,56 +1482,56 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Filesystem",
                 FullName  = $"{TableName}.Filesystem",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty Directory = new FieldProperty
             {
                 Name      = "Directory",
                 FullName  = $"{TableName}.Directory",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty Size = new FieldProperty
             {
                 Name      = "Size",
                 FullName  = $"{TableName}.Size",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty LastUsedDeviceId = new FieldProperty
             {
                 Name      = "LastUsedDeviceId",
                 FullName  = $"{TableName}.LastUsedDeviceId",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty UncPath = new FieldProperty
             {
                 Name      = "UncPath",
                 FullName  = $"{TableName}.UncPath",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty DefaultRepositoryDisplayName = new FieldProperty
             {
                 Name      = "DefaultRepositoryDisplayName",
                 FullName  = $"{TableName}.DefaultRepositoryDisplayName",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty DefaultMultipleRepositoryDisplayNames = new FieldProperty
             {
                 Name      = "DefaultMultipleRepositoryDisplayNames",
                 FullName  = $"{TableName}.DefaultMultipleRepositoryDisplayNames",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ServerAddress = new FieldProperty
             {
                 Name      = "ServerAddress",
                 FullName  = $"{TableName}.ServerAddress",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -1541,7 +1541,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ControlPortV9",
                 FullName  = $"{TableName}.ControlPortV9",
-                FieldType = DataType.Boolean,
+                FieldType = DataType.Integer,
                 NotNull   = false
             };
 
@@ -1549,28 +1549,28 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "DataPortV9",
                 FullName  = $"{TableName}.DataPortV9",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ReplicationDataPort = new FieldProperty
             {
                 Name      = "ReplicationDataPort",
                 FullName  = $"{TableName}.ReplicationDataPort",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SeedingThreshold = new FieldProperty
             {
                 Name      = "SeedingThreshold",
                 FullName  = $"{TableName}.SeedingThreshold",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ServerType = new FieldProperty
             {
                 Name      = "ServerType",
                 FullName  = $"{TableName}.ServerType",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -1580,7 +1580,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "CredentialFk",
                 FullName  = $"{TableName}.CredentialFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -1590,7 +1590,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "IsImmutable",
                 FullName  = $"{TableName}.IsImmutable",
-                FieldType = DataType.Boolean,
+                FieldType = DataType.Integer,
                 NotNull   = true
             };
 
@@ -1601,7 +1601,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "RetentionPolicyId",
                 FullName  = $"{TableName}.RetentionPolicyId",
-                FieldType = DataType.Int,
+                FieldType = DataType.Integer,
                 NotNull   = false,
             };
 
@@ -1654,7 +1654,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "CredentialId",
                 FullName   = $"{TableName}.CredentialId",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true
             };
 
@@ -1662,28 +1662,28 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Type",
                 FullName  = $"{TableName}.Type",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty Username = new FieldProperty
             {
                 Name      = "Username",
                 FullName  = $"{TableName}.Username",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty Password = new FieldProperty
             {
                 Name      = "Password",
                 FullName  = $"{TableName}.Password",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty Domain = new FieldProperty
             {
                 Name      = "Domain",
                 FullName  = $"{TableName}.Domain",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty>
@@ -1708,7 +1708,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "ProtectedDataId",
                 FullName   = $"{TableName}.ProtectedDataId",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true
             };
 
@@ -1719,7 +1719,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Value",
                 FullName  = $"{TableName}.Value",
-                FieldType = DataType.Int,
+                FieldType = DataType.Integer,
                 NotNull   = true
             };
 
@@ -1742,7 +1742,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "ProtectedDataExportId",
                 FullName   = $"{TableName}.ProtectedDataExportId",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true
             };
 
@@ -1753,7 +1753,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Value",
                 FullName  = $"{TableName}.Value",
-                FieldType = DataType.Int,
+                FieldType = DataType.Integer,
                 NotNull   = true
             };
 
@@ -1776,7 +1776,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "MasterEncryptionKeyId",
                 FullName   = $"{TableName}.MasterEncryptionKeyId",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true
             };
 
@@ -1794,14 +1794,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "LastUsed",
                 FullName  = $"{TableName}.LastUsed",
-                FieldType = DataType.Boolean,
+                FieldType = DataType.Integer,
             };
 
             public static FieldProperty InsertedOn = new FieldProperty
             {
                 Name      = "InsertedOn",
                 FullName  = $"{TableName}.InsertedOn",
-                FieldType = DataType.Boolean,
+                FieldType = DataType.Integer,
             };
 
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty>
@@ -1831,7 +1831,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "Key",
                 FullName   = $"{TableName}.Key",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true
             };
 
@@ -1866,7 +1866,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "SandboxRestoreSettingId",
                 FullName   = $"{TableName}.SandboxRestoreSettingId",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true
             };
 
@@ -1877,7 +1877,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "BackupScheduleFk",
                 FullName  = $"{TableName}.BackupScheduleFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -1887,14 +1887,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "RestoreToHostId",
                 FullName  = $"{TableName}.RestoreToHostId",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty RestoreToDatastore = new FieldProperty
             {
                 Name      = "RestoreToDatastore",
                 FullName  = $"{TableName}.RestoreToDatastore",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -1905,40 +1905,40 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "RestoreToUnconfiguredHostAddress",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostAddress",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty RestoreToUnconfiguredHostName = new FieldProperty
             {
                 Name      = "RestoreToUnconfiguredHostName",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostName",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty RestoreToUnconfiguredHostLabel = new FieldProperty
             {
                 Name      = "RestoreToUnconfiguredHostLabel",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostLabel",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty RestoreToUnconfiguredHostAuthToken = new FieldProperty
             {
                 Name      = "RestoreToUnconfiguredHostAuthToken",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostAuthToken",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
             public static FieldProperty RestoreToUnconfiguredHostSsoAddress = new FieldProperty
             {
                 Name      = "RestoreToUnconfiguredHostSsoAddress",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostSsoAddress",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
             public static FieldProperty RestoreToUnconfiguredHostSsoCertificatePath = new FieldProperty
             {
                 Name      = "RestoreToUnconfiguredHostSsoCertificatePath",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostSsoCertificatePath",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
             /// <summary>
             /// Column name leaves out "Sso" that the member name has:
@@ -1948,13 +1948,13 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "RestoreToUnconfiguredHostCertificatePrivateKeyPassword",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostCertificatePrivateKeyPassword",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
             public static FieldProperty RestoreToUnconfiguredHostSsoUseDefaultCertificate = new FieldProperty
             {
                 Name      = "RestoreToUnconfiguredHostSsoUseDefaultCertificate",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostSsoUseDefaultCertificate",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
             /// <summary>
             /// Reference into Credential by CredentialId for the inline host.
@@ -1963,13 +1963,13 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "RestoreToUnconfiguredHostCredentialsFk",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostCredentialsFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
             public static FieldProperty RestoreToUnconfiguredHostPorts = new FieldProperty
             {
                 Name      = "RestoreToUnconfiguredHostPorts",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostPorts",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
 
@@ -1977,35 +1977,35 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Comments",
                 FullName  = $"{TableName}.Comments",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty RestoreToLocation = new FieldProperty
             {
                 Name      = "RestoreToLocation",
                 FullName  = $"{TableName}.RestoreToLocation",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SandboxRestoreType = new FieldProperty
             {
                 Name      = "SandboxRestoreType",
                 FullName  = $"{TableName}.SandboxRestoreType",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty TestRestoreVersion = new FieldProperty
             {
                 Name      = "TestRestoreVersion",
                 FullName  = $"{TableName}.TestRestoreVersion",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AutoDeleteDays = new FieldProperty
             {
                 Name      = "AutoDeleteDays",
                 FullName  = $"{TableName}.AutoDeleteDays",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -2053,7 +2053,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "SuccessfulSandboxRestoreId",
                 FullName   = $"{TableName}.SuccessfulSandboxRestoreId",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true
             };
 
@@ -2061,21 +2061,21 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "SandboxRestoreTime",
                 FullName  = $"{TableName}.SandboxRestoreTime",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty RestoredVirtualMachineName = new FieldProperty
             {
                 Name      = "RestoredVirtualMachineName",
                 FullName  = $"{TableName}.RestoredVirtualMachineName",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty RestoredVirtualMachineSystemId = new FieldProperty
             {
                 Name      = "RestoredVirtualMachineSystemId",
                 FullName  = $"{TableName}.RestoredVirtualMachineSystemId",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -2085,28 +2085,28 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "RestoreToHostId",
                 FullName  = $"{TableName}.RestoreToHostId",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty RestoreToUnconfiguredHostAddress = new FieldProperty
             {
                 Name      = "RestoreToUnconfiguredHostAddress",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostAddress",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty RestoreToUnconfiguredHostAuthToken = new FieldProperty
             {
                 Name      = "RestoreToUnconfiguredHostAuthToken",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostAuthToken",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty DeleteAt = new FieldProperty
             {
                 Name      = "DeleteAt",
                 FullName  = $"{TableName}.DeleteAt",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty>
@@ -2135,7 +2135,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "NotificationSettingId",
                 FullName   = $"{TableName}.NotificationSettingId",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true,
             };
 
@@ -2143,56 +2143,56 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "NotificationType",
                 FullName  = $"{TableName}.NotificationType",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty NotifySuccess = new FieldProperty
             {
                 Name      = "NotifySuccess",
                 FullName  = $"{TableName}.NotifySuccess",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty NotifyWarnings = new FieldProperty
             {
                 Name      = "NotifyWarnings",
                 FullName  = $"{TableName}.NotifyWarnings",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty NotifyFailure = new FieldProperty
             {
                 Name      = "NotifyFailure",
                 FullName  = $"{TableName}.NotifyFailure",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty NotifyRestoreSuccess = new FieldProperty
             {
                 Name      = "NotifyRestoreSuccess",
                 FullName  = $"{TableName}.NotifyRestoreSuccess",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty NotifyRestoreWarnings = new FieldProperty
             {
                 Name      = "NotifyRestoreWarnings",
                 FullName  = $"{TableName}.NotifyRestoreWarnings",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty NotifyRestoreFailure = new FieldProperty
             {
                 Name      = "NotifyRestoreFailure",
                 FullName  = $"{TableName}.NotifyRestoreFailure",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty NotifyErrorMessage = new FieldProperty
             {
                 Name      = "NotifyErrorMessage",
                 FullName  = $"{TableName}.NotifyErrorMessage",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -2203,35 +2203,35 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "SendAsDailyDigest",
                 FullName  = $"{TableName}.SendAsDailyDigest",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SendAsDailyDigestHour = new FieldProperty
             {
                 Name      = "SendAsDailyDigestHour",
                 FullName  = $"{TableName}.SendAsDailyDigestHour",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SendAsDailyDigestMinute = new FieldProperty
             {
                 Name      = "SendAsDailyDigestMinute",
                 FullName  = $"{TableName}.SendAsDailyDigestMinute",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AllowFromMsp = new FieldProperty
             {
                 Name      = "AllowFromMsp",
                 FullName  = $"{TableName}.AllowFromMsp",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SendStatusEmail = new FieldProperty
             {
                 Name      = "SendStatusEmail",
                 FullName  = $"{TableName}.SendStatusEmail",
-                FieldType = DataType.Boolean,
+                FieldType = DataType.Integer,
             };
 
             /// <summary>
@@ -2241,7 +2241,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "StatusEmailTriggerHour",
                 FullName  = $"{TableName}.StatusEmailTriggerHour",
-                FieldType = DataType.Boolean,
+                FieldType = DataType.Integer,
                 NotNull   = false
             };
 
@@ -2249,7 +2249,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "StatusEmailTriggerMinute",
                 FullName  = $"{TableName}.StatusEmailTriggerMinute",
-                FieldType = DataType.Boolean,
+                FieldType = DataType.Integer,
                 NotNull   = false
             };
 
@@ -2287,7 +2287,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "OffsiteCopySettingId",
                 FullName   = $"{TableName}.OffsiteCopySettingId",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true
             };
 
@@ -2299,14 +2299,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "MultipleLocationsEnabled",
                 FullName  = $"{TableName}.{"MultipleLocationsEnabled"}",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty MaximumLocationsAllowed = new FieldProperty()
             {
                 Name      = "MaximumLocationsAllowed",
                 FullName  = $"{TableName}.{"MaximumLocationsAllowed"}",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty>
@@ -2330,7 +2330,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "NotificationServerId",
                 FullName   = $"{TableName}.NotificationServerId",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true
             };
 
@@ -2338,56 +2338,56 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "NotificationServerType",
                 FullName  = $"{TableName}.NotificationServerType",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty Description = new FieldProperty
             {
                 Name      = "Description",
                 FullName  = $"{TableName}.Description",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SmtpServer = new FieldProperty
             {
                 Name      = "SmtpServer",
                 FullName  = $"{TableName}.SmtpServer",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SmtpPort = new FieldProperty
             {
                 Name      = "SmtpPort",
                 FullName  = $"{TableName}.SmtpPort",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SmtpFrom = new FieldProperty
             {
                 Name      = "SmtpFrom",
                 FullName  = $"{TableName}.SmtpFrom",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SmtpRecipients = new FieldProperty
             {
                 Name      = "SmtpRecipients",
                 FullName  = $"{TableName}.SmtpRecipients",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SmtpEnableSsl = new FieldProperty
             {
                 Name      = "SmtpEnableSsl",
                 FullName  = $"{TableName}.SmtpEnableSsl",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty HostAddress = new FieldProperty
             {
                 Name      = "HostAddress",
                 FullName  = $"{TableName}.HostAddress",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -2397,7 +2397,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "CredentialFk",
                 FullName  = $"{TableName}.CredentialFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -2407,7 +2407,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "NotificationSettingFk",
                 FullName  = $"{TableName}.NotificationSettingFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty>
@@ -2442,7 +2442,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name       = "ClusterId",
                 FullName   = $"{TableName}.ClusterId",
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true,
                 PrimaryKey = true
             };
@@ -2455,7 +2455,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name       = "VirtualMachineSystemId",
                 FullName   = $"{TableName}.VirtualMachineSystemId",
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true,
                 PrimaryKey = true
             };
@@ -2468,7 +2468,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name       = "BackupLocationId",
                 FullName   = $"{TableName}.BackupLocationId",
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 PrimaryKey = true
             };
 
@@ -2476,28 +2476,28 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "BackupTaken",
                 FullName  = $"{TableName}.BackupTaken",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ResetRequiredReason = new FieldProperty
             {
                 Name      = "ResetRequiredReason",
                 FullName  = $"{TableName}.ResetRequiredReason",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ResetPermissionGranted = new FieldProperty
             {
                 Name      = "ResetPermissionGranted",
                 FullName  = $"{TableName}.ResetPermissionGranted",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ForceReset = new FieldProperty
             {
                 Name      = "ForceReset",
                 FullName  = $"{TableName}.ForceReset",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -2507,7 +2507,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "RealmID",
                 FullName  = $"{TableName}.RealmID",
-                FieldType = DataType.Int,
+                FieldType = DataType.Integer,
                 NotNull   = false
             };
 
@@ -2536,7 +2536,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name       = "LicenseId",
                 FullName   = $"{TableName}.LicenseId",
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true,
                 PrimaryKey = true
             };
@@ -2545,28 +2545,28 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Edition",
                 FullName  = $"{TableName}.Edition",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty Type = new FieldProperty
             {
                 Name      = "Type",
                 FullName  = $"{TableName}.Type",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty LicenseKey = new FieldProperty
             {
                 Name      = "LicenseKey",
                 FullName  = $"{TableName}.LicenseKey",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SignedLicenseKey = new FieldProperty
             {
                 Name      = "SignedLicenseKey",
                 FullName  = $"{TableName}.SignedLicenseKey",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -2577,168 +2577,168 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "SponserText",
                 FullName  = $"{TableName}.SponserText",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SponserUrl = new FieldProperty
             {
                 Name      = "SponserUrl",
                 FullName  = $"{TableName}.SponserUrl",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SponsorLogo = new FieldProperty
             {
                 Name      = "SponsorLogo",
                 FullName  = $"{TableName}.SponsorLogo",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ValidTill = new FieldProperty
             {
                 Name      = "ValidTill",
                 FullName  = $"{TableName}.ValidTill",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ExpiryDate = new FieldProperty
             {
                 Name      = "ExpiryDate",
                 FullName  = $"{TableName}.ExpiryDate",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ResolvedSponsorLogoPath = new FieldProperty
             {
                 Name      = "ResolvedSponsorLogoPath",
                 FullName  = $"{TableName}.ResolvedSponsorLogoPath",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty TechnicalContact = new FieldProperty
             {
                 Name      = "TechnicalContact",
                 FullName  = $"{TableName}.TechnicalContact",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty DefaultLicense = new FieldProperty
             {
                 Name      = "DefaultLicense",
                 FullName  = $"{TableName}.DefaultLicense",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ActivationsAllowed = new FieldProperty
             {
                 Name      = "ActivationsAllowed",
                 FullName  = $"{TableName}.ActivationsAllowed",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AllowedHyperVGuests = new FieldProperty
             {
                 Name      = "AllowedHyperVGuests",
                 FullName  = $"{TableName}.AllowedHyperVGuests",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AllowedBackInTimeRestore = new FieldProperty
             {
                 Name      = "AllowedBackInTimeRestore",
                 FullName  = $"{TableName}.AllowedBackInTimeRestore",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AllowRestoreAs = new FieldProperty
             {
                 Name      = "AllowRestoreAs",
                 FullName  = $"{TableName}.AllowRestoreAs",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AllowRestoreImport = new FieldProperty
             {
                 Name      = "AllowRestoreImport",
                 FullName  = $"{TableName}.AllowRestoreImport",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AllowFileLevelRestore = new FieldProperty
             {
                 Name      = "AllowFileLevelRestore",
                 FullName  = $"{TableName}.AllowFileLevelRestore",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AllowClusterSupport = new FieldProperty
             {
                 Name      = "AllowClusterSupport",
                 FullName  = $"{TableName}.AllowClusterSupport",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AllowEncryption = new FieldProperty
             {
                 Name      = "AllowEncryption",
                 FullName  = $"{TableName}.AllowEncryption",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AllowExchangeRestore = new FieldProperty
             {
                 Name      = "AllowExchangeRestore",
                 FullName  = $"{TableName}.AllowExchangeRestore",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AllowOffsiteCopies = new FieldProperty
             {
                 Name      = "AllowOffsiteCopies",
                 FullName  = $"{TableName}.AllowOffsiteCopies",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AllowCentralManagementConsole = new FieldProperty
             {
                 Name      = "AllowCentralManagementConsole",
                 FullName  = $"{TableName}.AllowCentralManagementConsole",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AllowCloudManagementConsole = new FieldProperty
             {
                 Name      = "AllowCloudManagementConsole",
                 FullName  = $"{TableName}.AllowCloudManagementConsole",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AllowCloudBackup = new FieldProperty
             {
                 Name      = "AllowCloudBackup",
                 FullName  = $"{TableName}.AllowCloudBackup",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AllowDeduplication = new FieldProperty
             {
                 Name      = "AllowDeduplication",
                 FullName  = $"{TableName}.AllowDeduplication",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AllowInstantBoot = new FieldProperty
             {
                 Name      = "AllowInstantBoot",
                 FullName  = $"{TableName}.AllowInstantBoot",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty Version = new FieldProperty
             {
                 Name      = "Version",
                 FullName  = $"{TableName}.Version",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -2749,161 +2749,161 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Deleted",
                 FullName  = $"{TableName}.Deleted",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty Deactivated = new FieldProperty
             {
                 Name      = "Deactivated",
                 FullName  = $"{TableName}.Deactivated",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty DeactivationDate = new FieldProperty
             {
                 Name      = "DeactivationDate",
                 FullName  = $"{TableName}.DeactivationDate",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty Spla = new FieldProperty
             {
                 Name      = "Spla",
                 FullName  = $"{TableName}.Spla",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty Spla2 = new FieldProperty
             {
                 Name      = "Spla2",
                 FullName  = $"{TableName}.Spla2",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty OfflineMode = new FieldProperty
             {
                 Name      = "OfflineMode",
                 FullName  = $"{TableName}.OfflineMode",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty CustomField1 = new FieldProperty
             {
                 Name      = "CustomField1",
                 FullName  = $"{TableName}.CustomField1",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AllowCdp = new FieldProperty
             {
                 Name      = "AllowCdp",
                 FullName  = $"{TableName}.AllowCdp",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AllowGfs = new FieldProperty
             {
                 Name      = "AllowGfs",
                 FullName  = $"{TableName}.AllowGfs",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SmaExpiryDate = new FieldProperty
             {
                 Name      = "SmaExpiryDate",
                 FullName  = $"{TableName}.SmaExpiryDate",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty RefreshKeyExpiryDate = new FieldProperty
             {
                 Name      = "RefreshKeyExpiryDate",
                 FullName  = $"{TableName}.RefreshKeyExpiryDate",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ResetLicenseUsageAllowedAfter = new FieldProperty
             {
                 Name      = "ResetLicenseUsageAllowedAfter",
                 FullName  = $"{TableName}.ResetLicenseUsageAllowedAfter",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SubscriptionStartDate = new FieldProperty
             {
                 Name      = "SubscriptionStartDate",
                 FullName  = $"{TableName}.SubscriptionStartDate",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SubscriptionAssignedVms = new FieldProperty
             {
                 Name      = "SubscriptionAssignedVms",
                 FullName  = $"{TableName}.SubscriptionAssignedVms",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SmaActive = new FieldProperty
             {
                 Name      = "SmaActive",
                 FullName  = $"{TableName}.SmaActive",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SmaRenewalLink = new FieldProperty
             {
                 Name      = "SmaRenewalLink",
                 FullName  = $"{TableName}.SmaRenewalLink",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SubscriptionLimit = new FieldProperty
             {
                 Name      = "SubscriptionLimit",
                 FullName  = $"{TableName}.SubscriptionLimit",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AutoRenewOn = new FieldProperty
             {
                 Name      = "AutoRenewOn",
                 FullName  = $"{TableName}.AutoRenewOn",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ShowModal = new FieldProperty
             {
                 Name      = "ShowModal",
                 FullName  = $"{TableName}.ShowModal",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SubscriptionStatus = new FieldProperty
             {
                 Name      = "SubscriptionStatus",
                 FullName  = $"{TableName}.SubscriptionStatus",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty SubscriptionType = new FieldProperty
             {
                 Name      = "SubscriptionType",
                 FullName  = $"{TableName}.SubscriptionType",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ExpiringSubscriptionNotificationSent = new FieldProperty
             {
                 Name      = "ExpiringSubscriptionNotificationSent",
                 FullName  = $"{TableName}.ExpiringSubscriptionNotificationSent",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty CanAutoRenew = new FieldProperty
             {
                 Name      = "CanAutoRenew",
                 FullName  = $"{TableName}.CanAutoRenew",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -2988,7 +2988,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "BackupAgentId",
                 FullName   = $"{TableName}.BackupAgentId",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true
             };
 
@@ -3000,22 +3000,22 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name            = "Address",
                 FullName        = $"{TableName}.Address",
-                FieldType       = DataType.Int,
-                CaseSensitivity = ComparisonMode.NoCase
+                FieldType       = DataType.Integer,
+                CaseSensitivity = ComparisonMode.OrdinalIgnoreCase
             };
 
             public static FieldProperty Port = new FieldProperty
             {
                 Name      = "Port",
                 FullName  = $"{TableName}.Port",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty AuthenticationToken = new FieldProperty
             {
                 Name      = "AuthenticationToken",
                 FullName  = $"{TableName}.AuthenticationToken",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -3025,7 +3025,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "CredentialFk",
                 FullName  = $"{TableName}.CredentialFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -3035,28 +3035,28 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "RunsOnHostFk",
                 FullName  = $"{TableName}.RunsOnHostFk",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty HostOsType = new FieldProperty
             {
                 Name      = "HostOsType",
                 FullName  = $"{TableName}.HostOsType",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ConnectionStatus = new FieldProperty
             {
                 Name      = "ConnectionStatus",
                 FullName  = $"{TableName}.ConnectionStatus",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty Node = new FieldProperty
             {
                 Name      = "Node",
                 FullName  = $"{TableName}.Node",
-                FieldType = DataType.Boolean
+                FieldType = DataType.Integer
             };
 
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty>
@@ -3085,7 +3085,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name       = "Id",
                 FullName   = $"{TableName}.Id",
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true,
                 PrimaryKey = true
             };
@@ -3094,7 +3094,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "IsPrimary",
                 FullName  = $"{TableName}.IsPrimary",
-                FieldType = DataType.Boolean,
+                FieldType = DataType.Integer,
                 NotNull   = true
             };
 
@@ -3105,7 +3105,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "RetentionDays",
                 FullName  = $"{TableName}.RetentionDays",
-                FieldType = DataType.Boolean,
+                FieldType = DataType.Integer,
                 NotNull   = true
             };
 
@@ -3113,7 +3113,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "GfsArchivalPolicy",
                 FullName  = $"{TableName}.GfsArchivalPolicy",
-                FieldType = DataType.Boolean,
+                FieldType = DataType.Integer,
                 NotNull   = true
             };
 
@@ -3125,7 +3125,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name         = "GfsArchiveWeekly",
                 FullName     = $"{TableName}.GfsArchiveWeekly",
-                FieldType    = DataType.Boolean,
+                FieldType    = DataType.Integer,
                 DefaultValue = 12
             };
 
@@ -3133,7 +3133,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name         = "GfsArchiveMonthly",
                 FullName     = $"{TableName}.GfsArchiveMonthly",
-                FieldType    = DataType.Boolean,
+                FieldType    = DataType.Integer,
                 DefaultValue = 12
             };
 
@@ -3144,7 +3144,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name         = "GfsArchiveYearly",
                 FullName     = $"{TableName}.GfsArchiveYearly",
-                FieldType    = DataType.Boolean,
+                FieldType    = DataType.Integer,
                 NotNull      = true,
                 DefaultValue = 2
             };
@@ -3156,7 +3156,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "CanDelete",
                 FullName  = $"{TableName}.CanDelete",
-                FieldType = DataType.Boolean,
+                FieldType = DataType.Integer,
                 NotNull   = true
             };
 
@@ -3164,7 +3164,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "IsDefault",
                 FullName  = $"{TableName}.IsDefault",
-                FieldType = DataType.Boolean,
+                FieldType = DataType.Integer,
                 NotNull   = true
             };
 
@@ -3172,7 +3172,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "IsImmutable",
                 FullName  = $"{TableName}.IsImmutable",
-                FieldType = DataType.Boolean,
+                FieldType = DataType.Integer,
                 NotNull   = true,
             };
 
@@ -3185,7 +3185,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "BackupLocationIdFk",
                 FullName  = $"{TableName}.BackupLocationIdFk",
-                FieldType = DataType.Int,
+                FieldType = DataType.Integer,
                 NotNull   = false,
             };
 
@@ -3222,7 +3222,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "Id",
                 FullName   = $"{TableName}.{nameof(Id)}",
                 PrimaryKey = true,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true,
             };
 
@@ -3231,7 +3231,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "JobOperationType",
                 FullName   = $"{TableName}.{nameof(JobOperationType)}",
                 PrimaryKey = false,
-                FieldType  = DataType.Boolean,
+                FieldType  = DataType.Integer,
                 NotNull    = true,
             };
 
@@ -3240,7 +3240,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "Start",
                 FullName   = $"{TableName}.{nameof(Start)}",
                 PrimaryKey = false,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true,
             };
 
@@ -3252,7 +3252,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "MaxDuration",
                 FullName   = $"{TableName}.{nameof(MaxDuration)}",
                 PrimaryKey = false,
-                FieldType  = DataType.Boolean,
+                FieldType  = DataType.Integer,
                 NotNull    = false,
             };
 
@@ -3261,7 +3261,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "ScheduleType",
                 FullName   = $"{TableName}.{nameof(ScheduleType)}",
                 PrimaryKey = false,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true,
             };
 
@@ -3270,7 +3270,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "ScheduleDays",
                 FullName   = $"{TableName}.{nameof(ScheduleDays)}",
                 PrimaryKey = false,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = true,
             };
 
@@ -3279,7 +3279,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "Active",
                 FullName   = $"{TableName}.{nameof(Active)}",
                 PrimaryKey = false,
-                FieldType  = DataType.Boolean,
+                FieldType  = DataType.Integer,
                 NotNull    = true,
             };
 
@@ -3291,7 +3291,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "Settings",
                 FullName   = $"{TableName}.{nameof(Settings)}",
                 PrimaryKey = false,
-                FieldType  = DataType.Int,
+                FieldType  = DataType.Integer,
                 NotNull    = false,
             };
 

@@ -99,7 +99,7 @@ public class BackupAgents : Repository<BackupAgent>, IBackupAgents
             build.QueryType = QueryType.Select;
             build.SelectColumn(Schema.BackupAgent.AuthenticationToken.Name);
             build.SelectFromTable(Schema.BackupAgent.TableName);
-            build.AddWhere(Schema.BackupAgent.BackupAgentId.Name, Comparison.Equal, backupAgentId, ComparisonMode.CaseSensitive, LogicOperator.And);
+            build.AddWhere(Schema.BackupAgent.BackupAgentId.Name, Comparison.Equals, backupAgentId, ComparisonMode.SqliteDefault, LogicOperator.And);
             string query = build.BuildQuery("GetAuthenticationTokenProtected");
             string ret;
             using (IDbCommand command = this.Context.CreateCommand())
@@ -146,7 +146,7 @@ public class BackupAgents : Repository<BackupAgent>, IBackupAgents
             build.QueryType = QueryType.Select;
             build.SelectAllColumns();
             build.SelectFromTable(Schema.BackupAgent.TableName);
-            build.AddWhere(Schema.BackupAgent.RunsOnHostFk.Name, Comparison.Equal, hostId);
+            build.AddWhere(Schema.BackupAgent.RunsOnHostFk.Name, Comparison.Equals, hostId);
             string query = build.BuildQuery("GetByHost");
             using (IDbCommand command = this.Context.CreateCommand())
             {
@@ -174,7 +174,7 @@ public class BackupAgents : Repository<BackupAgent>, IBackupAgents
             build.QueryType = QueryType.Select;
             build.SelectAllColumns();
             build.SelectFromTable(Schema.BackupAgent.TableName);
-            build.AddWhere(Schema.BackupAgent.Address.Name, Comparison.Equal, address, ComparisonMode.CaseInsensitive, LogicOperator.And);
+            build.AddWhere(Schema.BackupAgent.Address.Name, Comparison.Equals, address, ComparisonMode.OrdinalIgnoreCase, LogicOperator.And);
             string query = build.BuildQuery("GetByAddress");
             using (IDbCommand command = this.Context.CreateCommand())
             {
@@ -204,7 +204,7 @@ public class BackupAgents : Repository<BackupAgent>, IBackupAgents
             build.QueryType = QueryType.Select;
             build.SelectAllColumns();
             build.SelectFromTable(Schema.BackupAgent.TableName);
-            build.AddWhere(Schema.BackupAgent.BackupAgentId.Name, Comparison.Equal, id);
+            build.AddWhere(Schema.BackupAgent.BackupAgentId.Name, Comparison.Equals, id);
             string query = build.BuildQuery("Get");
             using (IDbCommand command = this.Context.CreateCommand())
             {
@@ -263,7 +263,7 @@ public class BackupAgents : Repository<BackupAgent>, IBackupAgents
             build.QueryType = QueryType.Update;
             build.SelectFromTable(Schema.BackupAgent.TableName);
             build.Updates = MapBackupAgentValues(backupAgent);
-            build.AddWhere(Schema.BackupAgent.BackupAgentId.Name, Comparison.Equal, backupAgent.Id);
+            build.AddWhere(Schema.BackupAgent.BackupAgentId.Name, Comparison.Equals, backupAgent.Id);
             bool flag;
             string query = build.BuildQuery("Update");
             using (IDbCommand command = this.Context.CreateCommand())
@@ -305,7 +305,7 @@ public class BackupAgents : Repository<BackupAgent>, IBackupAgents
             IQueryBuilder build = this.database.GetQueryBuilder();
             build.QueryType = QueryType.Delete;
             build.SelectFromTable(Schema.BackupAgent.TableName);
-            build.AddWhere(Schema.BackupAgent.BackupAgentId.Name, Comparison.Equal, id);
+            build.AddWhere(Schema.BackupAgent.BackupAgentId.Name, Comparison.Equals, id);
             string query = build.BuildQuery("Delete");
             using (IDbCommand command = this.Context.CreateCommand())
             {
@@ -371,7 +371,7 @@ public class BackupAgents : Repository<BackupAgent>, IBackupAgents
             build.QueryType = QueryType.Update;
             build.SelectFromTable(Schema.BackupAgent.TableName);
             build.Updates = MapAuthenticationTokenValues(protectedData.ID);
-            build.AddWhere(Schema.BackupAgent.BackupAgentId.Name, Comparison.Equal, backupAgentId);
+            build.AddWhere(Schema.BackupAgent.BackupAgentId.Name, Comparison.Equals, backupAgentId);
             bool flag;
             string query = build.BuildQuery("SetAuthenticationToken");
             using (IDbCommand command = this.Context.CreateCommand())
@@ -408,7 +408,7 @@ public class BackupAgents : Repository<BackupAgent>, IBackupAgents
             build.QueryType = QueryType.Update;
             build.SelectFromTable(Schema.BackupAgent.TableName);
             build.Updates = new Dictionary<string, object>() { { Schema.BackupAgent.RunsOnHostFk.Name, hostId } };
-            build.AddWhere(Schema.BackupAgent.BackupAgentId.Name, Comparison.Equal, backupAgentId);
+            build.AddWhere(Schema.BackupAgent.BackupAgentId.Name, Comparison.Equals, backupAgentId);
             bool flag;
             string query = build.BuildQuery("SetRunsOnHostId");
             using (IDbCommand command = this.Context.CreateCommand())
@@ -439,7 +439,7 @@ public class BackupAgents : Repository<BackupAgent>, IBackupAgents
             build.QueryType = QueryType.Update;
             build.SelectFromTable(Schema.BackupAgent.TableName);
             build.Updates = new Dictionary<string, object>() { { Schema.BackupAgent.ConnectionStatus.Name, backupAgentConnectionStatus } };
-            build.AddWhere(Schema.BackupAgent.BackupAgentId.Name, Comparison.Equal, backupAgentId);
+            build.AddWhere(Schema.BackupAgent.BackupAgentId.Name, Comparison.Equals, backupAgentId);
             bool flag;
             string query = build.BuildQuery("SetConnectionStatus");
             using (IDbCommand command = this.Context.CreateCommand())

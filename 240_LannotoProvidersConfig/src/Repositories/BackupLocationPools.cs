@@ -10,8 +10,14 @@ using Lannoto.Contracts.Data.Database.Enums;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
-using Lannoto.Providers.Config.Helpers.Schema;
+using Lannoto.Providers.Config.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
+using LocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
+using LocalBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupLocation;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using BackupLocationPoolPriorityType = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPoolPriorityType;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
 
 using Convert = System.Convert;
 using DataTable = System.Data.DataTable;
@@ -186,7 +192,7 @@ namespace Lannoto.Providers.Config.Repositories
             builder.SelectFromTables(Schema.BackupLocationPool.TableName);
 
             string onColumn = Schema.VirtualMachine.PrimaryBackupLocationPoolFk.Name;
-            var joinClause = new JoinClause(JoinType.Inner,
+            var joinClause = new JoinClause(JoinType.InnerJoin,
                 Schema.VirtualMachine.TableName,
                 onColumn, Comparison.Equals,
                 Schema.BackupLocationPool.TableName,
@@ -220,10 +226,10 @@ namespace Lannoto.Providers.Config.Repositories
             var primaryPool = GetDefault(true);
             if (primaryPool != null)
             {
-                var localPrimaryPoolloc = primaryPool.BackupLocations.Where(x => x.LocationType == LocationType.LocalForPrimaryEvent);
+                var localPrimaryPoolloc = primaryPool.BackupLocations.Where(x => x.LocationType == LocationType.Local);
                 foreach (var localPrimaryLoc in localPrimaryPoolloc)
                 {
-                    // The cast assumes every location of type LocalForPrimaryEvent is a
+                    // The cast assumes every location of type Local is a
                     // LocalBackupLocation; any other runtime type throws InvalidCastException
                     // here.
                     var loc = (LocalBackupLocation)localPrimaryLoc;
@@ -235,7 +241,7 @@ namespace Lannoto.Providers.Config.Repositories
                         break;
                     }
                 }
-                // The default primary pool is withheld only when it holds a LocalForPrimaryEvent
+                // The default primary pool is withheld only when it holds a Local
                 // location tied to a host and this machine's host type is Offsite; without either
                 // condition the default is returned.
                 if ((hostLocalNodeFoundInDefaultPool) && (RepositoryProvider.GetRepository<IVirtualMachines>().GetHostType(virtualMachineDbId) == HostType.Offsite))
@@ -269,14 +275,14 @@ namespace Lannoto.Providers.Config.Repositories
 
             // The first join links VirtualMachine to its offsite assignment rows and the second
             // links those rows to the pool table, so one machine can yield several pools.
-            builder.AddJoin(new JoinClause(JoinType.Inner,
+            builder.AddJoin(new JoinClause(JoinType.InnerJoin,
                 Schema.VirtualMachine.TableName,
                 Schema.VirtualMachine.VirtualMachineDbId.Name, Comparison.Equals,
                 Schema.VirtualMachineOffsiteLocationPool.TableName,
                 Schema.VirtualMachineOffsiteLocationPool.VirtualMachineFk.Name)
             );
 
-            builder.AddJoin(new JoinClause(JoinType.Inner,
+            builder.AddJoin(new JoinClause(JoinType.InnerJoin,
                 Schema.VirtualMachineOffsiteLocationPool.TableName,
                 Schema.VirtualMachineOffsiteLocationPool.BackupLocationPoolFk.Name, Comparison.Equals,
                 Schema.BackupLocationPool.TableName,
@@ -317,9 +323,9 @@ namespace Lannoto.Providers.Config.Repositories
             }
 
             var anyLocalEventLocationExists = false;
-            // Despite the variable names this looks for LocalForPrimaryEvent locations inside the
+            // Despite the variable names this looks for Local locations inside the
             // default secondary pool, the same test the primary lookup applies.
-            var localSecondardPoolloc = defaultPool.BackupLocations.Where(x => x.LocationType == LocationType.LocalForPrimaryEvent);
+            var localSecondardPoolloc = defaultPool.BackupLocations.Where(x => x.LocationType == LocationType.Local);
             foreach (var localSecondardPool in localSecondardPoolloc)
             {
                 var loc = (LocalBackupLocation)localSecondardPool;
@@ -357,7 +363,7 @@ namespace Lannoto.Providers.Config.Repositories
             builder.SelectFromTables(Schema.BackupLocationPool.TableName);
 
             string onColumn = Schema.VirtualMachine.ReplicationBackupLocationPoolFk.Name;
-            var joinClause = new JoinClause(JoinType.Inner,
+            var joinClause = new JoinClause(JoinType.InnerJoin,
                 Schema.VirtualMachine.TableName,
                 onColumn, Comparison.Equals,
                 Schema.BackupLocationPool.TableName,
@@ -405,7 +411,7 @@ namespace Lannoto.Providers.Config.Repositories
             string onColumn = primary
                 ? Schema.Host.PrimaryBackupLocationPoolFk.Name
                 : Schema.Host.SecondaryBackupLocationPoolFk.Name;
-            var joinClause = new JoinClause(JoinType.Inner,
+            var joinClause = new JoinClause(JoinType.InnerJoin,
                 Schema.Host.TableName,
                 onColumn, Comparison.Equals,
                 Schema.BackupLocationPool.TableName,
@@ -420,7 +426,7 @@ namespace Lannoto.Providers.Config.Repositories
                 //In case the host has been deleted, but the vm being backedup was associated with the host, the host delete will not delete the reference from VirtualMachine, so when the last VM backed up is deleted (again) we have to do it here
                 //Also, in future we may have a restore where the VM's host as been removed (not just deleted) so we want to include removed ones if were using this in a restore.
                 var removedClause = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null);
-                removedClause.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEqualTo, 1);
+                removedClause.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1);
                 builder.AddWhere(removedClause); 
             }
 
@@ -647,7 +653,7 @@ namespace Lannoto.Providers.Config.Repositories
 
                 // Filtering on IsPrimary keeps the other type untouched: making a primary pool
                 // default never clears the secondary default.
-                builder.AddWhere(Schema.BackupLocationPool.BackupLocationPoolId.Name, Comparison.NotEqualTo, backupLocationPoolId);
+                builder.AddWhere(Schema.BackupLocationPool.BackupLocationPoolId.Name, Comparison.NotEquals, backupLocationPoolId);
                 builder.AddWhere(Schema.BackupLocationPool.IsPrimary.Name, Comparison.Equals, isPrimary);
                 string qry = builder.BuildQuery("ToggleDefault");
                 using (var cmd = Context.CreateCommand())
@@ -1003,7 +1009,7 @@ namespace Lannoto.Providers.Config.Repositories
 
             // The inner join keeps only virtual machines that have a backup setting row, so a pool
             // referenced only by machines without settings gives NULL from the aggregate.
-            builder.AddJoin(JoinType.Inner, Schema.VirtualMachineBackupSetting.TableName,
+            builder.AddJoin(JoinType.InnerJoin, Schema.VirtualMachineBackupSetting.TableName,
                 Schema.VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equals,
                 Schema.VirtualMachine.TableName, Schema.VirtualMachine.VirtualMachineDbId.Name
             );

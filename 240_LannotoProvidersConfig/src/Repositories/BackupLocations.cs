@@ -82,9 +82,9 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTables(BackupLocation.TableName);
-            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.Left, Credential.TableName, Credential.CredentialId.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, BackupLocation.TableName, BackupLocation.CredentialFk.Name, Contracts.Data.Database.Enums.ComparisonMode.NotQuoted);
-            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.Left, Schema.RetentionPolicy.TableName, Schema.RetentionPolicy.Id.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, BackupLocation.TableName, BackupLocation.RetentionPolicyId.Name, Contracts.Data.Database.Enums.ComparisonMode.NotQuoted);
-            queryBuilder.AddWhere(BackupLocation.BackupLocationId.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, backupLocationId);
+            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.LeftJoin, Credential.TableName, Credential.CredentialId.Name, Contracts.Data.Database.Enums.Comparison.Equals, BackupLocation.TableName, BackupLocation.CredentialFk.Name, Contracts.Data.Database.Enums.ComparisonMode.SqliteDefault);
+            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.LeftJoin, Schema.RetentionPolicy.TableName, Schema.RetentionPolicy.Id.Name, Contracts.Data.Database.Enums.Comparison.Equals, BackupLocation.TableName, BackupLocation.RetentionPolicyId.Name, Contracts.Data.Database.Enums.ComparisonMode.SqliteDefault);
+            queryBuilder.AddWhere(BackupLocation.BackupLocationId.Name, Contracts.Data.Database.Enums.Comparison.Equals, backupLocationId);
             string query = queryBuilder.BuildQuery("Get");
 
             using(IDbCommand command = Context.CreateCommand())
@@ -155,8 +155,8 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(BackupLocation.TableName);
-            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.Left, Credential.TableName, Credential.CredentialId.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, BackupLocation.TableName, BackupLocation.CredentialFk.Name, Contracts.Data.Database.Enums.ComparisonMode.NotQuoted);
-            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.Left, Schema.RetentionPolicy.TableName, Schema.RetentionPolicy.Id.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, BackupLocation.TableName, BackupLocation.RetentionPolicyId.Name, Contracts.Data.Database.Enums.ComparisonMode.NotQuoted);
+            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.LeftJoin, Credential.TableName, Credential.CredentialId.Name, Contracts.Data.Database.Enums.Comparison.Equals, BackupLocation.TableName, BackupLocation.CredentialFk.Name, Contracts.Data.Database.Enums.ComparisonMode.SqliteDefault);
+            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.LeftJoin, Schema.RetentionPolicy.TableName, Schema.RetentionPolicy.Id.Name, Contracts.Data.Database.Enums.Comparison.Equals, BackupLocation.TableName, BackupLocation.RetentionPolicyId.Name, Contracts.Data.Database.Enums.ComparisonMode.SqliteDefault);
             string query = queryBuilder.BuildQuery("Get");
 
             using (IDbCommand command = Context.CreateCommand())
@@ -223,12 +223,12 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(BackupLocation.TableName);
-            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.Left, Credential.TableName, Credential.CredentialId.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, BackupLocation.TableName, BackupLocation.CredentialFk.Name, Contracts.Data.Database.Enums.ComparisonMode.NotQuoted);
-            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.Left, Schema.RetentionPolicy.TableName, Schema.RetentionPolicy.Id.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, BackupLocation.TableName, BackupLocation.RetentionPolicyId.Name, Contracts.Data.Database.Enums.ComparisonMode.NotQuoted);
-            queryBuilder.AddWhere(BackupLocation.BackupLocationPoolFk.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, poolId);
+            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.LeftJoin, Credential.TableName, Credential.CredentialId.Name, Contracts.Data.Database.Enums.Comparison.Equals, BackupLocation.TableName, BackupLocation.CredentialFk.Name, Contracts.Data.Database.Enums.ComparisonMode.SqliteDefault);
+            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.LeftJoin, Schema.RetentionPolicy.TableName, Schema.RetentionPolicy.Id.Name, Contracts.Data.Database.Enums.Comparison.Equals, BackupLocation.TableName, BackupLocation.RetentionPolicyId.Name, Contracts.Data.Database.Enums.ComparisonMode.SqliteDefault);
+            queryBuilder.AddWhere(BackupLocation.BackupLocationPoolFk.Name, Contracts.Data.Database.Enums.Comparison.Equals, poolId);
             // The ascending Priority order is kept in the result, so the lowest priority value
             // comes first.
-            queryBuilder.AddOrderBy(BackupLocation.Priority.Name, Contracts.Data.Database.Enums.Sorting.Ascending, Contracts.Data.Database.Enums.ComparisonMode.NotQuoted);
+            queryBuilder.AddOrderBy(BackupLocation.Priority.Name, Contracts.Data.Database.Enums.Sorting.Ascending, Contracts.Data.Database.Enums.ComparisonMode.SqliteDefault);
             string query = queryBuilder.BuildQuery("GetByPoolId");
 
             using (IDbCommand command = Context.CreateCommand())
@@ -294,8 +294,8 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
             queryBuilder.SelectColumn(BackupLocation.ConnectedToHostFk.Name);
             queryBuilder.SelectFromTable(BackupLocation.TableName);
-            queryBuilder.AddWhere(BackupLocation.BackupLocationPoolFk.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, poolId);
-            queryBuilder.AddWhere(BackupLocation.ConnectedToHostFk.Name, Contracts.Data.Database.Enums.Comparison.IsNotNull);
+            queryBuilder.AddWhere(BackupLocation.BackupLocationPoolFk.Name, Contracts.Data.Database.Enums.Comparison.Equals, poolId);
+            queryBuilder.AddWhere(BackupLocation.ConnectedToHostFk.Name, Contracts.Data.Database.Enums.Comparison.NotEquals, null);
             string query = queryBuilder.BuildQuery("IsConnectedToHost");
 
             using (IDbCommand command = Context.CreateCommand())
@@ -321,13 +321,13 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(BackupLocation.TableName);
-            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.Left, Credential.TableName, Credential.CredentialId.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, BackupLocation.TableName, BackupLocation.CredentialFk.Name, Contracts.Data.Database.Enums.ComparisonMode.NotQuoted);
+            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.LeftJoin, Credential.TableName, Credential.CredentialId.Name, Contracts.Data.Database.Enums.Comparison.Equals, BackupLocation.TableName, BackupLocation.CredentialFk.Name, Contracts.Data.Database.Enums.ComparisonMode.SqliteDefault);
             // LIKE is used rather than equality. A % or _ inside sharedPath therefore acts as a
             // wildcard, and SQLite compares ASCII letters without regard to case.
-            queryBuilder.AddWhere(BackupLocation.SharedAsPath.Name, Contracts.Data.Database.Enums.Comparison.Like, sharedPath, Contracts.Data.Database.Enums.ComparisonMode.Quoted);
+            queryBuilder.AddWhere(BackupLocation.SharedAsPath.Name, Contracts.Data.Database.Enums.Comparison.Like, sharedPath, Contracts.Data.Database.Enums.ComparisonMode.SqliteDefault);
             // The filter limits results to Local rows, which is why every row is mapped straight
             // to LocalBackupLocation without checking its type.
-            queryBuilder.AddWhere(BackupLocation.LocationType.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, LocationType.Local.ToString());
+            queryBuilder.AddWhere(BackupLocation.LocationType.Name, Contracts.Data.Database.Enums.Comparison.Equals, LocationType.Local.ToString());
             string query = queryBuilder.BuildQuery("GetBySharedPath");
 
             using (IDbCommand command = Context.CreateCommand())
@@ -371,10 +371,10 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.SelectFromTable(BackupLocation.TableName);
             // Left joins keep a location even when its policy or pool rows are absent. The WHERE
             // on the VM ID column then drops rows that have no pool assignment.
-            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.Left, RetentionPolicy.TableName, RetentionPolicy.Id.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, BackupLocation.TableName, BackupLocation.RetentionPolicyId.Name, Contracts.Data.Database.Enums.ComparisonMode.NotQuoted);
-            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.Left, BackupLocationPool.TableName, BackupLocationPool.BackupLocationPoolId.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, BackupLocation.TableName, BackupLocation.BackupLocationPoolFk.Name, Contracts.Data.Database.Enums.ComparisonMode.NotQuoted);
-            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.Left, VirtualMachineOffsiteLocationPool.TableName, VirtualMachineOffsiteLocationPool.BackupLocationPoolFk.Name,
-                Contracts.Data.Database.Enums.Comparison.EqualTo, BackupLocationPool.TableName, BackupLocationPool.BackupLocationPoolId.Name, Contracts.Data.Database.Enums.ComparisonMode.NotQuoted);
+            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.LeftJoin, RetentionPolicy.TableName, RetentionPolicy.Id.Name, Contracts.Data.Database.Enums.Comparison.Equals, BackupLocation.TableName, BackupLocation.RetentionPolicyId.Name, Contracts.Data.Database.Enums.ComparisonMode.SqliteDefault);
+            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.LeftJoin, BackupLocationPool.TableName, BackupLocationPool.BackupLocationPoolId.Name, Contracts.Data.Database.Enums.Comparison.Equals, BackupLocation.TableName, BackupLocation.BackupLocationPoolFk.Name, Contracts.Data.Database.Enums.ComparisonMode.SqliteDefault);
+            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.LeftJoin, VirtualMachineOffsiteLocationPool.TableName, VirtualMachineOffsiteLocationPool.BackupLocationPoolFk.Name,
+                Contracts.Data.Database.Enums.Comparison.Equals, BackupLocationPool.TableName, BackupLocationPool.BackupLocationPoolId.Name, Contracts.Data.Database.Enums.ComparisonMode.SqliteDefault);
 
             // Each VM ID is wrapped in single quotes with embedded quotes doubled, because the
             // list is placed straight into the IN clause as SQL literals. A null ID becomes ''.
@@ -382,7 +382,7 @@ namespace Lannoto.Providers.Config.Repositories
             string vmIds = string.Join(",", vmsAtRisk.Select(s => "'" + (s.VirtualMachineId ?? string.Empty).Replace("'", "''") + "'" ));
             queryBuilder.AddWhere(VirtualMachineOffsiteLocationPool.VirtualMachineFk.FullName, Contracts.Data.Database.Enums.Comparison.In, vmIds);
             // The full column name is used because the joined tables may share column names.
-            queryBuilder.AddWhere(BackupLocation.IsImmutable.FullName, Contracts.Data.Database.Enums.Comparison.EqualTo, true);
+            queryBuilder.AddWhere(BackupLocation.IsImmutable.FullName, Contracts.Data.Database.Enums.Comparison.Equals, true);
             string query = queryBuilder.BuildQuery("GetImmutableBackupLocationsAtRisk");
 
             using (IDbCommand command = Context.CreateCommand())
@@ -542,8 +542,8 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Host.TableName);
-            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.Left, Credential.TableName, Credential.CredentialId.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, Host.TableName, Host.CredentialFk.Name, Contracts.Data.Database.Enums.ComparisonMode.NotQuoted);
-            queryBuilder.AddWhere(Host.HostId.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, hostId);
+            queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.LeftJoin, Credential.TableName, Credential.CredentialId.Name, Contracts.Data.Database.Enums.Comparison.Equals, Host.TableName, Host.CredentialFk.Name, Contracts.Data.Database.Enums.ComparisonMode.SqliteDefault);
+            queryBuilder.AddWhere(Host.HostId.Name, Contracts.Data.Database.Enums.Comparison.Equals, hostId);
             string query = queryBuilder.BuildQuery("GetConnectedToHostDetails");
 
             using (IDbCommand command = Context.CreateCommand())
@@ -844,7 +844,7 @@ namespace Lannoto.Providers.Config.Repositories
             // The update writes the full column set for the location's type, so every column is
             // overwritten from the object, not just changed fields.
             queryBuilder.Updates = MapBackupLocationValues(backupLocation);
-            queryBuilder.AddWhere(BackupLocation.BackupLocationId.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, backupLocation.ID);
+            queryBuilder.AddWhere(BackupLocation.BackupLocationId.Name, Contracts.Data.Database.Enums.Comparison.Equals, backupLocation.ID);
             string query = queryBuilder.BuildQuery("Update");
 
             using(IDbCommand command = Context.CreateCommand())
@@ -885,7 +885,7 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Update;
             queryBuilder.SelectFromTable(BackupLocation.TableName);
             queryBuilder.Updates = MapCredentialValues(backupLocationId, credentialId);
-            queryBuilder.AddWhere(BackupLocation.BackupLocationId.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, backupLocationId);
+            queryBuilder.AddWhere(BackupLocation.BackupLocationId.Name, Contracts.Data.Database.Enums.Comparison.Equals, backupLocationId);
             string query = queryBuilder.BuildQuery("SetCredentials");
 
             bool success;
@@ -914,7 +914,7 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Update;
             queryBuilder.SelectFromTable(BackupLocation.TableName);
             queryBuilder.Updates = MapPoolBackupLocationValues(poolId, backupLocationId);
-            queryBuilder.AddWhere(BackupLocation.BackupLocationId.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, backupLocationId);
+            queryBuilder.AddWhere(BackupLocation.BackupLocationId.Name, Contracts.Data.Database.Enums.Comparison.Equals, backupLocationId);
 
             
             string query = queryBuilder.BuildQuery("AssignPoolToBackupLocation");
@@ -965,7 +965,7 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Update;
             queryBuilder.SelectFromTable(BackupLocation.TableName);
             queryBuilder.Updates = MapSharingBackupLocationValues(localBackupLocation.ID, localBackupLocation.SharedAsPath, localBackupLocation.SharedAsCredentials.ID);
-            queryBuilder.AddWhere(BackupLocation.BackupLocationId.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, localBackupLocation.ID);
+            queryBuilder.AddWhere(BackupLocation.BackupLocationId.Name, Contracts.Data.Database.Enums.Comparison.Equals, localBackupLocation.ID);
             string query = queryBuilder.BuildQuery("SetSharingDetails");
 
             bool success;
@@ -996,7 +996,7 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Update;
             queryBuilder.SelectFromTable(BackupLocation.TableName);
             queryBuilder.Updates = MapSharingBackupLocationValues(localBackupLocation.ID, null, null);
-            queryBuilder.AddWhere(BackupLocation.BackupLocationId.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, localBackupLocation.ID);
+            queryBuilder.AddWhere(BackupLocation.BackupLocationId.Name, Contracts.Data.Database.Enums.Comparison.Equals, localBackupLocation.ID);
             string query = queryBuilder.BuildQuery("ResetSharingDetails");
 
             bool success;
@@ -1038,7 +1038,7 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Update;
             queryBuilder.SelectFromTable(BackupLocation.TableName);
             queryBuilder.Updates = MapPoolBackupLocationValues(string.Empty, backupLocationId);
-            queryBuilder.AddWhere(BackupLocation.BackupLocationId.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, backupLocationId);
+            queryBuilder.AddWhere(BackupLocation.BackupLocationId.Name, Contracts.Data.Database.Enums.Comparison.Equals, backupLocationId);
             string query = queryBuilder.BuildQuery("UnassignPoolFromBackupLocation");
 
             bool success;
@@ -1131,7 +1131,7 @@ namespace Lannoto.Providers.Config.Repositories
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Delete;
             queryBuilder.SelectFromTable(BackupLocation.TableName);
-            queryBuilder.AddWhere(BackupLocation.BackupLocationId.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, backupLocation.ID);
+            queryBuilder.AddWhere(BackupLocation.BackupLocationId.Name, Contracts.Data.Database.Enums.Comparison.Equals, backupLocation.ID);
             string query = queryBuilder.BuildQuery("Delete");
 
             using(IDbCommand command = Context.CreateCommand())
@@ -1244,7 +1244,7 @@ namespace Lannoto.Providers.Config.Repositories
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Delete;
             queryBuilder.SelectFromTable(BackupLocation.TableName);
-            queryBuilder.AddWhere(BackupLocation.BackupLocationPoolFk.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, poolId);
+            queryBuilder.AddWhere(BackupLocation.BackupLocationPoolFk.Name, Contracts.Data.Database.Enums.Comparison.Equals, poolId);
             string query = queryBuilder.BuildQuery("DeleteByPoolId");
             
             using (IDbCommand command = Context.CreateCommand())
@@ -1264,7 +1264,7 @@ namespace Lannoto.Providers.Config.Repositories
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Delete;
             queryBuilder.SelectFromTable(Schema.ResetFlag.TableName);
-            queryBuilder.AddWhere(Schema.ResetFlag.BackupLocationId.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, backupLocation.ID);
+            queryBuilder.AddWhere(Schema.ResetFlag.BackupLocationId.Name, Contracts.Data.Database.Enums.Comparison.Equals, backupLocation.ID);
 
             using (IDbCommand command = Context.CreateCommand())
             {
@@ -1540,7 +1540,7 @@ namespace Lannoto.Providers.Config.Repositories
                 { BackupLocation.DataPortV9.Name, dataPort },
                 { BackupLocation.ControlPortV9.Name, controlPort }
             };
-            queryBuilder.AddWhere(BackupLocation.BackupLocationPoolFk.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, poolId);
+            queryBuilder.AddWhere(BackupLocation.BackupLocationPoolFk.Name, Contracts.Data.Database.Enums.Comparison.Equals, poolId);
 
             var query = queryBuilder.BuildQuery("SetOffsiteServerIPandPorts");
 
@@ -1564,7 +1564,7 @@ namespace Lannoto.Providers.Config.Repositories
             {
                 { BackupLocation.BackupLocationPoolFk.Name, newPoolId }
             };
-            queryBuilder.AddWhere(BackupLocation.BackupLocationPoolFk.Name, Contracts.Data.Database.Enums.Comparison.EqualTo, currentPoolId);
+            queryBuilder.AddWhere(BackupLocation.BackupLocationPoolFk.Name, Contracts.Data.Database.Enums.Comparison.Equals, currentPoolId);
 
             var query = queryBuilder.BuildQuery("ChangePoolId");
 

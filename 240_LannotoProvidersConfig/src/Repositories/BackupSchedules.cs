@@ -9,7 +9,7 @@ using Lannoto.Contracts.Data.Exceptions;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
-using Lannoto.Providers.Config.Helpers.Schema;
+using Lannoto.Providers.Config.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using BackupSchedule = Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule;
@@ -126,11 +126,11 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(BackupScheduleSchema.TableName);
-            queryBuilder.AddJoin(JoinType.Left, ScheduleSubscriber.TableName, ScheduleSubscriber.BackupScheduleFk.Name,
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.ScheduleSubscriber.TableName, Schema.ScheduleSubscriber.BackupScheduleFk.Name,
                 Comparison.Equals, BackupScheduleSchema.TableName, BackupScheduleSchema.BackupScheduleId.Name,
-                ComparisonMode.StandardField);
+                ComparisonMode.SqliteDefault);
             queryBuilder.AddWhere(BackupScheduleSchema.BackupScheduleId.Name, Comparison.Equals, scheduleId,
-                ComparisonMode.StandardField, LogicOperator.And);
+                ComparisonMode.SqliteDefault, LogicOperator.And);
 
             var dbQuery = queryBuilder.BuildQuery("Get");
 
@@ -167,7 +167,7 @@ namespace Lannoto.Providers.Config.Repositories
             if (enabledOnly)
             {
                 // Enabled is stored as an integer flag, so 1 selects enabled schedules.
-                queryBuilder.AddWhere(BackupScheduleSchema.Enabled.Name, Comparison.Equals, 1, ComparisonMode.StandardField,
+                queryBuilder.AddWhere(BackupScheduleSchema.Enabled.Name, Comparison.Equals, 1, ComparisonMode.SqliteDefault,
                     LogicOperator.And);
             }
 
@@ -208,13 +208,13 @@ namespace Lannoto.Providers.Config.Repositories
 
             if (enabledOnly)
             {
-                queryBuilder.AddWhere(BackupScheduleSchema.Enabled.Name, Comparison.Equals, 1, ComparisonMode.StandardField,
+                queryBuilder.AddWhere(BackupScheduleSchema.Enabled.Name, Comparison.Equals, 1, ComparisonMode.SqliteDefault,
                     LogicOperator.And);
             }
 
             // Filters on the primary job type only. A schedule whose secondary job matches is not
             // returned.
-            queryBuilder.AddWhere(BackupScheduleSchema.PrimaryJobOperationType.Name, Comparison.Equals, (int)jobOperationType, ComparisonMode.StandardField,
+            queryBuilder.AddWhere(BackupScheduleSchema.PrimaryJobOperationType.Name, Comparison.Equals, (int)jobOperationType, ComparisonMode.SqliteDefault,
                     LogicOperator.And);
 
             var dbQuery = queryBuilder.BuildQuery("Get");
@@ -250,14 +250,14 @@ namespace Lannoto.Providers.Config.Repositories
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
-            queryBuilder.SelectFromTable(ScheduleSubscriber.TableName);
+            queryBuilder.SelectFromTable(Schema.ScheduleSubscriber.TableName);
             // The inner join drops subscriber rows whose schedule no longer exists. A VM with no
             // subscriptions returns an empty list.
-            queryBuilder.AddJoin(JoinType.Inner, BackupScheduleSchema.TableName, BackupScheduleSchema.BackupScheduleId.Name,
-                Comparison.Equals, ScheduleSubscriber.TableName, ScheduleSubscriber.BackupScheduleFk.Name,
-                ComparisonMode.StandardField);
-            queryBuilder.AddWhere(ScheduleSubscriber.VmFk.Name, Comparison.Equals, virtualMachineDbId,
-                ComparisonMode.StandardField, LogicOperator.And);
+            queryBuilder.AddJoin(JoinType.InnerJoin, BackupScheduleSchema.TableName, BackupScheduleSchema.BackupScheduleId.Name,
+                Comparison.Equals, Schema.ScheduleSubscriber.TableName, Schema.ScheduleSubscriber.BackupScheduleFk.Name,
+                ComparisonMode.SqliteDefault);
+            queryBuilder.AddWhere(Schema.ScheduleSubscriber.VmFk.Name, Comparison.Equals, virtualMachineDbId,
+                ComparisonMode.SqliteDefault, LogicOperator.And);
 
             string dbQuery = queryBuilder.BuildQuery("GetVirtualMachineSchedules");
 
@@ -312,14 +312,14 @@ namespace Lannoto.Providers.Config.Repositories
 
             var queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Select;
-            queryBuilder.SelectColumns(new[] { ScheduleSubscriber.BackupScheduleFk.Name, ScheduleSubscriber.VmFk.Name });
-            queryBuilder.SelectFromTable(ScheduleSubscriber.TableName);
+            queryBuilder.SelectColumns(new[] { Schema.ScheduleSubscriber.BackupScheduleFk.Name, Schema.ScheduleSubscriber.VmFk.Name });
+            queryBuilder.SelectFromTable(Schema.ScheduleSubscriber.TableName);
             // Builds one quoted, comma-separated list for the IN clause, doubling any single quote
             // inside an ID and sending a null ID as ''. Example: IDs a and b'c become 'a','b''c'.
             // An empty schedules list produces an empty string here, so the shape of the clause
             // for no IDs rests on the query builder.
-            queryBuilder.AddWhere(ScheduleSubscriber.BackupScheduleFk.Name, Comparison.In,
-                string.Join(",", scheduleIDs.Select(s => "'" + (s ?? string.Empty).Replace("'", "''") + "'").ToArray()), ComparisonMode.StandardField,
+            queryBuilder.AddWhere(Schema.ScheduleSubscriber.BackupScheduleFk.Name, Comparison.In,
+                string.Join(",", scheduleIDs.Select(s => "'" + (s ?? string.Empty).Replace("'", "''") + "'").ToArray()), ComparisonMode.SqliteDefault,
                 LogicOperator.And);
 
             string dbQuery = queryBuilder.BuildQuery("GetBackupScheduleSubscriptions");
@@ -332,8 +332,8 @@ namespace Lannoto.Providers.Config.Repositories
                 {
                     while (reader.Read())
                     {
-                        var out_backupScheduleId = database.ParseDataRowMember<string>(reader[ScheduleSubscriber.BackupScheduleFk.Name]);
-                        var out_virtualMachineId = database.ParseDataRowMember<string>(reader[ScheduleSubscriber.VmFk.Name]);
+                        var out_backupScheduleId = database.ParseDataRowMember<string>(reader[Schema.ScheduleSubscriber.BackupScheduleFk.Name]);
+                        var out_virtualMachineId = database.ParseDataRowMember<string>(reader[Schema.ScheduleSubscriber.VmFk.Name]);
 
                         var dictonaryItem =
                             new KeyValuePair<BackupSchedule, List<string>>(null, null);
@@ -385,9 +385,9 @@ namespace Lannoto.Providers.Config.Repositories
                 var queryBuilder = database.GetQueryBuilder();
                 queryBuilder.QueryType = QueryType.Select;
                 queryBuilder.SelectCount();
-                queryBuilder.SelectFromTable(ScheduleSubscriber.TableName);
-                queryBuilder.AddWhere(ScheduleSubscriber.BackupScheduleFk.Name, Comparison.Equals, scheduleId,
-                    ComparisonMode.StandardField, LogicOperator.And);
+                queryBuilder.SelectFromTable(Schema.ScheduleSubscriber.TableName);
+                queryBuilder.AddWhere(Schema.ScheduleSubscriber.BackupScheduleFk.Name, Comparison.Equals, scheduleId,
+                    ComparisonMode.SqliteDefault, LogicOperator.And);
 
                 var dbQuery = queryBuilder.BuildQuery("IsCmcWithNoSubscriptions");
 
@@ -473,10 +473,10 @@ namespace Lannoto.Providers.Config.Repositories
 
             var queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Select;
-            queryBuilder.SelectFromTable(ScheduleSubscriber.TableName);
-            queryBuilder.SelectColumns(new string[] { ScheduleSubscriber.VmFk.Name });
-            queryBuilder.AddWhere(ScheduleSubscriber.BackupScheduleFk.Name, Comparison.Equals, schedule.ID,
-                    ComparisonMode.StandardField, LogicOperator.And);
+            queryBuilder.SelectFromTable(Schema.ScheduleSubscriber.TableName);
+            queryBuilder.SelectColumns(new string[] { Schema.ScheduleSubscriber.VmFk.Name });
+            queryBuilder.AddWhere(Schema.ScheduleSubscriber.BackupScheduleFk.Name, Comparison.Equals, schedule.ID,
+                    ComparisonMode.SqliteDefault, LogicOperator.And);
             var dbQuery = queryBuilder.BuildQuery("Update");
 
             using (var command = Context.CreateCommand())
@@ -487,7 +487,7 @@ namespace Lannoto.Providers.Config.Repositories
                 {
                     while (reader.Read())
                     {
-                        subscriberIds.Add(database.ParseDataRowMember<string>(reader[ScheduleSubscriber.VmFk.Name]));
+                        subscriberIds.Add(database.ParseDataRowMember<string>(reader[Schema.ScheduleSubscriber.VmFk.Name]));
                         Context.Tracer.Debug(string.Format("Virtual Machine ID: {0} must be updated", subscriberIds.Last()), this, "Update");
                     }
                 }
@@ -501,7 +501,7 @@ namespace Lannoto.Providers.Config.Repositories
             // left as they are in the database.
             queryBuilder.Updates = MapBackupScheduleValues(schedule);
             queryBuilder.AddWhere(BackupScheduleSchema.BackupScheduleId.Name, Comparison.Equals, schedule.ID,
-                ComparisonMode.StandardField, LogicOperator.And);
+                ComparisonMode.SqliteDefault, LogicOperator.And);
             dbQuery = queryBuilder.BuildQuery("Update");
 
             int result;
@@ -547,9 +547,9 @@ namespace Lannoto.Providers.Config.Repositories
 
             var queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Select;
-            queryBuilder.SelectFromTable(ScheduleSubscriber.TableName);
-            queryBuilder.SelectColumns(new[] { ScheduleSubscriber.VmFk.Name });
-            queryBuilder.AddWhere(ScheduleSubscriber.BackupScheduleFk.Name, Comparison.Equals, scheduleId, ComparisonMode.StandardField, LogicOperator.And);
+            queryBuilder.SelectFromTable(Schema.ScheduleSubscriber.TableName);
+            queryBuilder.SelectColumns(new[] { Schema.ScheduleSubscriber.VmFk.Name });
+            queryBuilder.AddWhere(Schema.ScheduleSubscriber.BackupScheduleFk.Name, Comparison.Equals, scheduleId, ComparisonMode.SqliteDefault, LogicOperator.And);
 
             var dbQuery = queryBuilder.BuildQuery("Delete");
 
@@ -561,7 +561,7 @@ namespace Lannoto.Providers.Config.Repositories
                 {
                     while (reader.Read())
                     {
-                        subscriberIds.Add(database.ParseDataRowMember<string>(reader[ScheduleSubscriber.VmFk.Name]));
+                        subscriberIds.Add(database.ParseDataRowMember<string>(reader[Schema.ScheduleSubscriber.VmFk.Name]));
                     }
                 }
             }
@@ -572,7 +572,7 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Delete;
             queryBuilder.SelectFromTable(BackupScheduleSchema.TableName);
-            queryBuilder.AddWhere(BackupScheduleSchema.BackupScheduleId.Name, Comparison.Equals, scheduleId, ComparisonMode.StandardField, LogicOperator.And);
+            queryBuilder.AddWhere(BackupScheduleSchema.BackupScheduleId.Name, Comparison.Equals, scheduleId, ComparisonMode.SqliteDefault, LogicOperator.And);
             dbQuery = queryBuilder.BuildQuery("Delete");
 
             using (var command = Context.CreateCommand())
@@ -587,8 +587,8 @@ namespace Lannoto.Providers.Config.Repositories
             // here and in the step above, and does not raise an error.
             queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Delete;
-            queryBuilder.SelectFromTable(ScheduleSubscriber.TableName);
-            queryBuilder.AddWhere(ScheduleSubscriber.BackupScheduleFk.Name, Comparison.Equals, scheduleId, ComparisonMode.StandardField, LogicOperator.And);
+            queryBuilder.SelectFromTable(Schema.ScheduleSubscriber.TableName);
+            queryBuilder.AddWhere(Schema.ScheduleSubscriber.BackupScheduleFk.Name, Comparison.Equals, scheduleId, ComparisonMode.SqliteDefault, LogicOperator.And);
             dbQuery = queryBuilder.BuildQuery("Delete");
 
             using (var command = Context.CreateCommand())

@@ -9,7 +9,7 @@ using Lannoto.Contracts.Data.Database.Enums;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
-using Lannoto.Providers.Config.Helpers.Schema;
+using Lannoto.Providers.Config.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 
@@ -52,21 +52,21 @@ namespace Lannoto.Providers.Config.Repositories
         /// <param name="hostCluster">Mapped host cluster</param>        
         protected override void Map(IDataRecord record, HostClusterBase hostCluster)
         {
-            hostCluster.ID = database.ParseDataRowMember<string>(record[Cluster.ClusterId.Name]);
-            hostCluster.ClusterName = database.ParseDataRowMember<string>(record[Cluster.ClusterName.Name]);
-            hostCluster.ClusterAddress = database.ParseDataRowMember<string>(record[Cluster.ClusterAddress.Name]);
+            hostCluster.ID = database.ParseDataRowMember<string>(record[Schema.Cluster.ClusterId.Name]);
+            hostCluster.ClusterName = database.ParseDataRowMember<string>(record[Schema.Cluster.ClusterName.Name]);
+            hostCluster.ClusterAddress = database.ParseDataRowMember<string>(record[Schema.Cluster.ClusterAddress.Name]);
             // The stored value is parsed by name or number, ignoring case. A value that is not
             // defined in ClusterType throws an ArgumentException.
-            hostCluster.ClusterType = (ClusterType)Enum.Parse(typeof(ClusterType), database.ParseDataRowMember<string>(record[Cluster.ClusterType.Name]), true);
-            hostCluster.SsoAddress = database.ParseDataRowMember<string>(record[Cluster.ClusterSsoAddress.Name]);
-            hostCluster.SsoCertificatePath = database.ParseDataRowMember<string>(record[Cluster.ClusterSsoCertificatePath.Name]);
-            hostCluster.SsoCertificatePrivateKeyPassword = database.ParseDataRowMember<string>(record[Cluster.ClusterSsoCertificatePrivateKeyPassword.Name]);
-            hostCluster.SsoUseDefaultCertificate = database.ParseDataRowMember<bool>(record[Cluster.ClusterSsoUseDefaultCertificate.Name]);
+            hostCluster.ClusterType = (ClusterType)Enum.Parse(typeof(ClusterType), database.ParseDataRowMember<string>(record[Schema.Cluster.ClusterType.Name]), true);
+            hostCluster.SsoAddress = database.ParseDataRowMember<string>(record[Schema.Cluster.ClusterSsoAddress.Name]);
+            hostCluster.SsoCertificatePath = database.ParseDataRowMember<string>(record[Schema.Cluster.ClusterSsoCertificatePath.Name]);
+            hostCluster.SsoCertificatePrivateKeyPassword = database.ParseDataRowMember<string>(record[Schema.Cluster.ClusterSsoCertificatePrivateKeyPassword.Name]);
+            hostCluster.SsoUseDefaultCertificate = database.ParseDataRowMember<bool>(record[Schema.Cluster.ClusterSsoUseDefaultCertificate.Name]);
             // Ports are stored as one text column joined with '|', so "443|902" becomes [443,
             // 902]. A null or empty column gives a null list rather than an empty one. Any part
             // that is not an integer makes Convert.ToInt32 throw.
-            hostCluster.ClusterPorts = !string.IsNullOrEmpty(database.ParseDataRowMember<string>(record[Cluster.ClusterPorts.Name]))
-                ? database.ParseDataRowMember<string>(record[Cluster.ClusterPorts.Name]).Split('|').ToList().ConvertAll(Convert.ToInt32)
+            hostCluster.ClusterPorts = !string.IsNullOrEmpty(database.ParseDataRowMember<string>(record[Schema.Cluster.ClusterPorts.Name]))
+                ? database.ParseDataRowMember<string>(record[Schema.Cluster.ClusterPorts.Name]).Split('|').ToList().ConvertAll(Convert.ToInt32)
                 : null;
 
             // The caller signals which credential shape to build by setting Credentials to an
@@ -83,7 +83,7 @@ namespace Lannoto.Providers.Config.Repositories
 
             // Only the password column holds a key into the protected data repository, not the
             // password itself. The real value is resolved through IProtectedDatas.
-            var pwd = database.ParseDataRowMember<string>(record[Credential.Password.Name]);
+            var pwd = database.ParseDataRowMember<string>(record[Schema.Credential.Password.Name]);
 
             // A null or empty key leaves the password as an empty string instead of querying the
             // protected data repository.
@@ -99,8 +99,8 @@ namespace Lannoto.Providers.Config.Repositories
             {
                 case CredentialTypes.UserAccount:
                     hostCluster.Credentials = new UserAccountCredential(
-                        database.ParseDataRowMember<string>(record[Credential.CredentialId.Name]),
-                        database.ParseDataRowMember<string>(record[Credential.Username.Name]),
+                        database.ParseDataRowMember<string>(record[Schema.Credential.CredentialId.Name]),
+                        database.ParseDataRowMember<string>(record[Schema.Credential.Username.Name]),
                         password,
 						HashType.SignedMD5,
 						0,
@@ -108,10 +108,10 @@ namespace Lannoto.Providers.Config.Repositories
                     break;
                 case CredentialTypes.Network:
                     hostCluster.Credentials = new NetworkCredential(
-                        database.ParseDataRowMember<string>(record[Credential.CredentialId.Name]),
-                        database.ParseDataRowMember<string>(record[Credential.Username.Name]),
+                        database.ParseDataRowMember<string>(record[Schema.Credential.CredentialId.Name]),
+                        database.ParseDataRowMember<string>(record[Schema.Credential.Username.Name]),
                         password,
-						database.ParseDataRowMember<string>(record[Credential.Domain.Name]));
+						database.ParseDataRowMember<string>(record[Schema.Credential.Domain.Name]));
                     break;
             }
         }
@@ -130,13 +130,13 @@ namespace Lannoto.Providers.Config.Repositories
 
             // Build query
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.Get;
+            queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
-            queryBuilder.SelectFromTable(Cluster.TableName);
-            queryBuilder.AddJoin(JoinType.Left, Credential.TableName, Credential.CredentialId.Name, Comparison.Equals, Cluster.TableName, Cluster.CredentialFk.Name, ComparisonMode.Default);
+            queryBuilder.SelectFromTable(Schema.Cluster.TableName);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Cluster.TableName, Schema.Cluster.CredentialFk.Name, ComparisonMode.SqliteDefault);
             // The left join keeps clusters that have no credential row, and their credential
             // columns come back null.
-            queryBuilder.AddWhere(Cluster.ClusterId.Name, Comparison.Equals, clusterId, ComparisonMode.Default, LogicOperator.And);
+            queryBuilder.AddWhere(Schema.Cluster.ClusterId.Name, Comparison.Equals, clusterId, ComparisonMode.SqliteDefault, LogicOperator.And);
 
             var query = queryBuilder.BuildQuery("Get");
 
@@ -154,9 +154,9 @@ namespace Lannoto.Providers.Config.Repositories
                         // The credential type read from the joined row decides which empty
                         // credential to attach before mapping. Map depends on this to pick the
                         // credential constructor.
-                        if (!string.IsNullOrEmpty(database.ParseDataRowMember<string>(reader[Credential.Type.Name])))
+                        if (!string.IsNullOrEmpty(database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name])))
                         {
-                            var credentialType = (CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Credential.Type.Name]), true);
+                            var credentialType = (CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true);
 
                             // A credential type outside these two cases skips mapping altogether,
                             // and the cluster then comes back as null.
@@ -210,23 +210,23 @@ namespace Lannoto.Providers.Config.Repositories
         /// </summary>
         /// <param name="clusterType">Cluster Type</param>
         /// <returns>Enumerable clusters</returns>
-        public IEnumerable<HostCluster> Get(ClusterType clusterType = ClusterType.None)
+        public IEnumerable<HostCluster> Get(ClusterType clusterType = ClusterType.Unknown)
         {
             var list = new List<HostCluster>();
 
             // Build query
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.Get;
+            queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
-            queryBuilder.SelectFromTable(Cluster.TableName);
-            queryBuilder.AddJoin(JoinType.Left, Credential.TableName, Credential.CredentialId.Name, Comparison.Equals, Cluster.TableName, Cluster.CredentialFk.Name, ComparisonMode.Default);
+            queryBuilder.SelectFromTable(Schema.Cluster.TableName);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Cluster.TableName, Schema.Cluster.CredentialFk.Name, ComparisonMode.SqliteDefault);
 
             // Add filter
-            if (clusterType != ClusterType.None)
+            if (clusterType != ClusterType.Unknown)
             {
-                // The filter compares against the integer value of the enum. ClusterType.None
+                // The filter compares against the integer value of the enum. ClusterType.Unknown
                 // returns every cluster.
-                queryBuilder.AddWhere(Cluster.ClusterType.Name, Comparison.Equals, (int)clusterType, ComparisonMode.Default, LogicOperator.And);
+                queryBuilder.AddWhere(Schema.Cluster.ClusterType.Name, Comparison.Equals, (int)clusterType, ComparisonMode.SqliteDefault, LogicOperator.And);
             }
 
             var query = queryBuilder.BuildQuery("Get");
@@ -240,9 +240,9 @@ namespace Lannoto.Providers.Config.Repositories
                 {
                     while (reader.Read())
                     {
-                        if (!string.IsNullOrEmpty(database.ParseDataRowMember<string>(reader[Credential.Type.Name])))
+                        if (!string.IsNullOrEmpty(database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name])))
                         {
-                            var credentialType = (CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Credential.Type.Name]), true);
+                            var credentialType = (CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true);
 
                             // Rows whose credential type matches neither case are dropped from the
                             // result.
@@ -282,21 +282,21 @@ namespace Lannoto.Providers.Config.Repositories
         /// </summary>
         /// <param name="clusterType">Cluster Type</param>
         /// <returns>Enumerable clusters</returns>
-        public IEnumerable<HostCluster> GetDetailsOnly(ClusterType clusterType = ClusterType.None)
+        public IEnumerable<HostCluster> GetDetailsOnly(ClusterType clusterType = ClusterType.Unknown)
         {
             var list = new List<HostCluster>();
 
             // Build query
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.Get;
+            queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
-            queryBuilder.SelectFromTable(Cluster.TableName);
-            queryBuilder.AddJoin(JoinType.Left, Credential.TableName, Credential.CredentialId.Name, Comparison.Equals, Cluster.TableName, Cluster.CredentialFk.Name, ComparisonMode.Default);
+            queryBuilder.SelectFromTable(Schema.Cluster.TableName);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Cluster.TableName, Schema.Cluster.CredentialFk.Name, ComparisonMode.SqliteDefault);
 
             // Add filter
-            if (clusterType != ClusterType.None)
+            if (clusterType != ClusterType.Unknown)
             {
-                queryBuilder.AddWhere(Cluster.ClusterType.Name, Comparison.Equals, (int)clusterType, ComparisonMode.Default, LogicOperator.And);
+                queryBuilder.AddWhere(Schema.Cluster.ClusterType.Name, Comparison.Equals, (int)clusterType, ComparisonMode.SqliteDefault, LogicOperator.And);
             }
 
             var query = queryBuilder.BuildQuery("GetDetailsOnly");
@@ -310,9 +310,9 @@ namespace Lannoto.Providers.Config.Repositories
                 {
                     while (reader.Read())
                     {
-                        if (!string.IsNullOrEmpty(database.ParseDataRowMember<string>(reader[Credential.Type.Name])))
+                        if (!string.IsNullOrEmpty(database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name])))
                         {
-                            var credentialType = (CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Credential.Type.Name]), true);
+                            var credentialType = (CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true);
 
                             switch (credentialType)
                             {
@@ -354,17 +354,17 @@ namespace Lannoto.Providers.Config.Repositories
 
             // Build query
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.Get;
+            queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
-            queryBuilder.SelectFromTable(Cluster.TableName);
-            queryBuilder.AddJoin(JoinType.Left, Credential.TableName, Credential.CredentialId.Name, Comparison.Equals, Cluster.TableName, Cluster.CredentialFk.Name, ComparisonMode.Default);
+            queryBuilder.SelectFromTable(Schema.Cluster.TableName);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Cluster.TableName, Schema.Cluster.CredentialFk.Name, ComparisonMode.SqliteDefault);
             // The inner join on hosts returns one row per matching host, so a cluster with several
             // matching hosts appears several times in the list below.
-            queryBuilder.AddJoin(JoinType.Inner, Host.TableName, Host.ClusterFk.Name, Comparison.Equals, Cluster.TableName, Cluster.ClusterId.Name, ComparisonMode.Default);
+            queryBuilder.AddJoin(JoinType.InnerJoin, Schema.Host.TableName, Schema.Host.ClusterFk.Name, Comparison.Equals, Schema.Cluster.TableName, Schema.Cluster.ClusterId.Name, ComparisonMode.SqliteDefault);
             // WHERE Host.HostName IN ('<hostName1>','<hostName2>','etc') AND Cluster.ClusterType <> 3
-            queryBuilder.AddWhere(Host.HostName, Comparison.In, string.Join(",", hostNames.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()), LogicOperator.And);
+            queryBuilder.AddWhere(Schema.Host.HostName, Comparison.In, string.Join(",", hostNames.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()), LogicOperator.And);
             // Clusters of type Numi are excluded from this lookup.
-            queryBuilder.AddWhere(Cluster.ClusterType, Comparison.NotEquals, (int)ClusterType.Numi, LogicOperator.And);
+            queryBuilder.AddWhere(Schema.Cluster.ClusterType, Comparison.NotEquals, (int)ClusterType.Numi, LogicOperator.And);
 
             var query = queryBuilder.BuildQuery("Get");
 
@@ -377,9 +377,9 @@ namespace Lannoto.Providers.Config.Repositories
                 {
                     while (reader.Read())
                     {
-                        if (!string.IsNullOrEmpty(database.ParseDataRowMember<string>(reader[Credential.Type.Name])))
+                        if (!string.IsNullOrEmpty(database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name])))
                         {
-                            var credentialType = (CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Credential.Type.Name]), true);
+                            var credentialType = (CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true);
 
                             switch (credentialType)
                             {
@@ -475,8 +475,8 @@ namespace Lannoto.Providers.Config.Repositories
 
             // Build query
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.Create;
-            queryBuilder.SelectFromTable(Cluster.TableName);
+            queryBuilder.QueryType = QueryType.Insert;
+            queryBuilder.SelectFromTable(Schema.Cluster.TableName);
 
             queryBuilder.Inserts = MapClusterValues(hostCluster);
 
@@ -554,13 +554,13 @@ namespace Lannoto.Providers.Config.Repositories
             var queryBuilder = this.database.GetQueryBuilder();
 
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(Cluster.TableName);
+            queryBuilder.SelectFromTable(Schema.Cluster.TableName);
 
             // Every column is rewritten, including the credential link, which is set to null when
             // CredentialsId is empty.
             queryBuilder.Updates = MapClusterValues(hostCluster);
 
-            queryBuilder.AddWhere(Cluster.ClusterId, Comparison.Equals, hostCluster.Id, LogicOperator.And);
+            queryBuilder.AddWhere(Schema.Cluster.ClusterId, Comparison.Equals, hostCluster.Id, LogicOperator.And);
 
             var query = queryBuilder.BuildQuery("Update");
 
@@ -629,8 +629,8 @@ namespace Lannoto.Providers.Config.Repositories
             // Build query
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Delete;
-            queryBuilder.SelectFromTable(Cluster.TableName);
-            queryBuilder.AddWhere(Cluster.ClusterId.Name, Comparison.Equals, cluster.ID, ComparisonMode.Default, LogicOperator.And);
+            queryBuilder.SelectFromTable(Schema.Cluster.TableName);
+            queryBuilder.AddWhere(Schema.Cluster.ClusterId.Name, Comparison.Equals, cluster.ID, ComparisonMode.SqliteDefault, LogicOperator.And);
 
             var query = queryBuilder.BuildQuery("Delete");
 
@@ -689,16 +689,16 @@ namespace Lannoto.Providers.Config.Repositories
             // Build query
             IQueryBuilder queryBuilder = this.database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(Host.TableName);
+            queryBuilder.SelectFromTable(Schema.Host.TableName);
 
             queryBuilder.Updates = new Dictionary<string, object>
             {
-                { Host.ClusterFk.Name, clusterId }
+                { Schema.Host.ClusterFk.Name, clusterId }
             };				
 
             // Host IDs are quoted and their quotes doubled, the same way as the host names in
             // Get(List<string>). An empty list produces an empty IN value.
-            queryBuilder.AddWhere(Host.HostId.Name, Comparison.In, string.Join(",", hosts.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()), ComparisonMode.Default, LogicOperator.And);
+            queryBuilder.AddWhere(Schema.Host.HostId.Name, Comparison.In, string.Join(",", hosts.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()), ComparisonMode.SqliteDefault, LogicOperator.And);
 
             var query = queryBuilder.BuildQuery("Register");
 
@@ -749,17 +749,17 @@ namespace Lannoto.Providers.Config.Repositories
             // Build query
             IQueryBuilder queryBuilder = this.database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(Host.TableName);
+            queryBuilder.SelectFromTable(Schema.Host.TableName);
 
             queryBuilder.Updates = new Dictionary<string, object>
             {
-                { Host.ClusterFk.Name, string.Empty }
+                { Schema.Host.ClusterFk.Name, string.Empty }
             };				
 
             // Restricting the update to this cluster means hosts that belong to another cluster
             // are left untouched, even if their IDs are listed.
-            queryBuilder.AddWhere(Host.ClusterFk.Name, Comparison.Equals, clusterId, ComparisonMode.Default, LogicOperator.And);
-            queryBuilder.AddWhere(Host.HostId.Name, Comparison.In, string.Join(",", hosts.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()), ComparisonMode.Default, LogicOperator.And);
+            queryBuilder.AddWhere(Schema.Host.ClusterFk.Name, Comparison.Equals, clusterId, ComparisonMode.SqliteDefault, LogicOperator.And);
+            queryBuilder.AddWhere(Schema.Host.HostId.Name, Comparison.In, string.Join(",", hosts.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()), ComparisonMode.SqliteDefault, LogicOperator.And);
 
             var query = queryBuilder.BuildQuery("Unregister");
 
@@ -801,14 +801,14 @@ namespace Lannoto.Providers.Config.Repositories
             // Build query
             IQueryBuilder queryBuilder = this.database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(Host.TableName);
+            queryBuilder.SelectFromTable(Schema.Host.TableName);
 
             queryBuilder.Updates = new Dictionary<string, object>
             {
-                { Host.ClusterFk.Name, string.Empty }
+                { Schema.Host.ClusterFk.Name, string.Empty }
             };			
 
-            queryBuilder.AddWhere(Host.ClusterFk.Name, Comparison.Equals, clusterId, ComparisonMode.Default, LogicOperator.And);
+            queryBuilder.AddWhere(Schema.Host.ClusterFk.Name, Comparison.Equals, clusterId, ComparisonMode.SqliteDefault, LogicOperator.And);
 
             var query = queryBuilder.BuildQuery("UnregisterAllHosts");
 
@@ -842,16 +842,16 @@ namespace Lannoto.Providers.Config.Repositories
         {
             var link = new Dictionary<string, object>
             {
-                { Cluster.ClusterId.Name, cluster.Id },
-                { Cluster.ClusterName.Name, cluster.ClusterName },
-                { Cluster.ClusterAddress.Name, cluster.ClusterAddress },
-                { Cluster.ClusterSsoAddress.Name, cluster.SsoAddress },
-                { Cluster.ClusterPorts.Name, cluster.ClusterPorts != null ? string.Join("|", (cluster.ClusterPorts.Select(x => x.ToString(CultureInfo.InvariantCulture)).ToArray())) : null },
-                { Cluster.ClusterType.Name, (int) cluster.ClusterType },
-                { Cluster.CredentialFk.Name, !string.IsNullOrEmpty(cluster.CredentialsId) ? cluster.CredentialsId : null },
-                { Cluster.ClusterSsoCertificatePath.Name, cluster.SsoCertificatePath },
-                { Cluster.ClusterSsoCertificatePrivateKeyPassword.Name, cluster.SsoCertificatePrivatePassword },
-                { Cluster.ClusterSsoUseDefaultCertificate.Name, cluster.SsoUseDefaultCertificate},
+                { Schema.Cluster.ClusterId.Name, cluster.Id },
+                { Schema.Cluster.ClusterName.Name, cluster.ClusterName },
+                { Schema.Cluster.ClusterAddress.Name, cluster.ClusterAddress },
+                { Schema.Cluster.ClusterSsoAddress.Name, cluster.SsoAddress },
+                { Schema.Cluster.ClusterPorts.Name, cluster.ClusterPorts != null ? string.Join("|", (cluster.ClusterPorts.Select(x => x.ToString(CultureInfo.InvariantCulture)).ToArray())) : null },
+                { Schema.Cluster.ClusterType.Name, (int) cluster.ClusterType },
+                { Schema.Cluster.CredentialFk.Name, !string.IsNullOrEmpty(cluster.CredentialsId) ? cluster.CredentialsId : null },
+                { Schema.Cluster.ClusterSsoCertificatePath.Name, cluster.SsoCertificatePath },
+                { Schema.Cluster.ClusterSsoCertificatePrivateKeyPassword.Name, cluster.SsoCertificatePrivatePassword },
+                { Schema.Cluster.ClusterSsoUseDefaultCertificate.Name, cluster.SsoUseDefaultCertificate},
             };
 
             return link;

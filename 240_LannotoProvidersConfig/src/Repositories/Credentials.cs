@@ -11,6 +11,12 @@ using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Vmb.SharedContracts.Data.Config;
+using CredentialTypes = Lannoto.Vmb.SharedContracts.Data.Config.CredentialTypes;
+using S3AccountCredential = Lannoto.Vmb.SharedContracts.Data.Config.S3AccountCredential;
+using UserAccountCredential = Lannoto.Vmb.SharedContracts.Data.Config.UserAccountCredential;
+using NetworkCredential = Lannoto.Vmb.SharedContracts.Data.Config.NetworkCredential;
+using Credential = Lannoto.Vmb.SharedContracts.Data.Config.Credential;
+using HashType = Lannoto.Vmb.SharedContracts.Data.Config.HashType;
 
 namespace Lannoto.Providers.Config.Repositories
 {
@@ -51,8 +57,8 @@ namespace Lannoto.Providers.Config.Repositories
                 Schema.Credential.CredentialId.Name,
                 Comparison.Equals,
                 credentialId,
-                ComparisonMode.Automatic,
-                LogicOperator.None);
+                ComparisonMode.SqliteDefault,
+                LogicOperator.And);
 
             var query = queryBuilder.BuildQuery();
 
@@ -151,8 +157,8 @@ namespace Lannoto.Providers.Config.Repositories
                 Schema.Credential.CredentialId.Name,
                 Comparison.Equals,
                 credentialId,
-                ComparisonMode.Automatic,
-                LogicOperator.None);
+                ComparisonMode.SqliteDefault,
+                LogicOperator.And);
 
             var query = queryBuilder.BuildQuery();
 
@@ -357,7 +363,7 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = QueryType.Update;
             queryBuilder.SelectFromTable(Schema.Credential.TableName);
             queryBuilder.Updates = MapCredentialValues(credential, passwordProtectedData, secondaryProtectedData);
-            queryBuilder.AddWhere(Schema.Credential.CredentialId.Name, Comparison.Equals, credential.ID, ComparisonMode.Automatic, LogicOperator.None);
+            queryBuilder.AddWhere(Schema.Credential.CredentialId.Name, Comparison.Equals, credential.ID, ComparisonMode.SqliteDefault, LogicOperator.And);
 
             query = queryBuilder.BuildQuery();
 
@@ -431,7 +437,7 @@ namespace Lannoto.Providers.Config.Repositories
             var queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Delete;
             queryBuilder.SelectFromTable(Schema.Credential.TableName);
-            queryBuilder.AddWhere(Schema.Credential.CredentialId.Name, Comparison.Equals, credentialToDelete.ID, ComparisonMode.Automatic, LogicOperator.None);
+            queryBuilder.AddWhere(Schema.Credential.CredentialId.Name, Comparison.Equals, credentialToDelete.ID, ComparisonMode.SqliteDefault, LogicOperator.And);
 
             query = queryBuilder.BuildQuery();
 
@@ -494,7 +500,7 @@ namespace Lannoto.Providers.Config.Repositories
             // Each ID is quoted as an SQL literal with embedded single quotes doubled, so O'Brien
             // becomes 'O''Brien'. A null ID becomes ''. The joined list is passed as the AnyOf
             // value.
-            queryBuilder.AddWhere(Schema.Credential.CredentialId.Name, Comparison.AnyOf, string.Join(",", array.Select(s => "'" + (s ?? string.Empty).Replace("'", "''") + "'").ToArray()));
+            queryBuilder.AddWhere(Schema.Credential.CredentialId.Name, Comparison.In, string.Join(",", array.Select(s => "'" + (s ?? string.Empty).Replace("'", "''") + "'").ToArray()));
 
             var query = queryBuilder.BuildQuery();
 
@@ -503,6 +509,103 @@ namespace Lannoto.Providers.Config.Repositories
                 cmd.CommandText = query;
                 cmd.ExecuteNonQuery();
             }
+        }
+
+        /// <summary>
+        /// Fills the columns every credential type shares. The type-specific values are read by
+        /// the Map*Credential helpers, which build the matching subtype.
+        /// </summary>
+        protected override void Map(IDataRecord record, Credential entity)
+        {
+            entity.ID = database.ParseDataRowMember<string>(record[Schema.Credential.CredentialId.Name]);
+            entity.CredentialType = (CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(record[Schema.Credential.Type.Name]), true);
+        }
+
+        /// <summary>
+        /// This table has no hash columns: secrets are kept in the protected-data store and are
+        /// never hashed here (salt is not used), so there is nothing to record.
+        /// </summary>
+        public void UpdateHashType(string id, HashType hashType, int hashIterations)
+        {
+            throw new NotSupportedException("The config database keeps no password hash settings.");
+        }
+
+        /// <summary>
+        /// Writes only the new secret, under the protected-data ID already stored on the row; the
+        /// row itself is not touched. For S3 the secret access key is the password.
+        /// </summary>
+        public void ChangePassword(Credential credential, string salt = "")
+        {
+            var protectedDatas = RepositoryProvider.GetRepository<IProtectedDatas>();
+            ProtectedData protectedData;
+
+            switch (credential.CredentialType)
+            {
+                case CredentialTypes.UserAccount:
+                    var userCredential = credential as UserAccountCredential;
+                    var currentUserCredential = Get(credential.ID) as UserAccountCredential;
+                    if (currentUserCredential == null || userCredential == null)
+                        throw new Exception("ALTERR_CONFIGREPOS_036");
+                    protectedData = new ProtectedData { ID = currentUserCredential.Password, Value = userCredential.Password };
+                    break;
+                case CredentialTypes.Network:
+                    var networkCredential = credential as NetworkCredential;
+                    var currentNetworkCredential = Get(credential.ID) as NetworkCredential;
+                    if (currentNetworkCredential == null || networkCredential == null)
+                        throw new Exception("ALTERR_CONFIGREPOS_037");
+                    protectedData = new ProtectedData { ID = currentNetworkCredential.Password, Value = networkCredential.Password };
+                    break;
+                case CredentialTypes.S3Account:
+                    var s3AccountCredential = credential as S3AccountCredential;
+                    var currentS3Credential = Get(credential.ID) as S3AccountCredential;
+                    if (currentS3Credential == null || s3AccountCredential == null)
+                        throw new Exception("ALTERR_CONFIGREPOS_036");
+                    protectedData = new ProtectedData { ID = currentS3Credential.SecretAccessKey, Value = s3AccountCredential.SecretAccessKey };
+                    break;
+                default:
+                    throw new NotSupportedException(credential.CredentialType.ToString());
+            }
+
+            protectedDatas.Upsert(protectedData);
+            Context.Tracer.Debug(string.Format("Credential ID: {0} password has been changed", credential.ID), this);
+        }
+
+        /// <summary>
+        /// Rewrites the user name column of a user account or network credential. This table has
+        /// no owner column, so grantedToEntityId is not stored.
+        /// </summary>
+        public void ChangeUsername(Credential credential, string grantedToEntityId = null)
+        {
+            string username;
+            switch (credential)
+            {
+                case NetworkCredential networkCredential:
+                    username = networkCredential.Username;
+                    break;
+                case UserAccountCredential userCredential:
+                    username = userCredential.Username;
+                    break;
+                default:
+                    throw new NotSupportedException(credential.CredentialType.ToString());
+            }
+
+            var queryBuilder = database.GetQueryBuilder();
+            queryBuilder.QueryType = QueryType.Update;
+            queryBuilder.SelectFromTable(Schema.Credential.TableName);
+            queryBuilder.Updates = new Dictionary<string, object> { { Schema.Credential.Username.Name, username } };
+            queryBuilder.AddWhere(Schema.Credential.CredentialId.Name, Comparison.Equals, credential.ID);
+
+            using (var cmd = Context.CreateCommand())
+            {
+                cmd.CommandText = queryBuilder.BuildQuery();
+                if (cmd.ExecuteNonQuery() <= 0)
+                {
+                    Context.Tracer.Debug(string.Format("Credential ID: {0} could not be updated - Command Failed", credential.ID), this);
+                    throw new Exception("ALTERR_CONFIGREPOS_038");
+                }
+            }
+
+            Context.Tracer.Debug(string.Format("Credential ID: {0} user name has been changed", credential.ID), this);
         }
 
         /// <summary>
@@ -515,7 +618,7 @@ namespace Lannoto.Providers.Config.Repositories
                 database.ParseDataRowMember<string>(record[Schema.Credential.CredentialId.Name]),
                 database.ParseDataRowMember<string>(record[Schema.Credential.Username.Name]),
                 database.ParseDataRowMember<string>(record[Schema.Credential.Password.Name]),
-                HashType.None,
+                HashType.NoHash,
                 0,
                 true);
         }
@@ -541,7 +644,7 @@ namespace Lannoto.Providers.Config.Repositories
                 database.ParseDataRowMember<string>(record[Schema.Credential.CredentialId.Name]),
                 database.ParseDataRowMember<string>(record[Schema.Credential.Username.Name]),
                 database.ParseDataRowMember<string>(record[Schema.Credential.Password.Name]),
-                HashType.None,
+                HashType.NoHash,
                 0,
                 true);
         }

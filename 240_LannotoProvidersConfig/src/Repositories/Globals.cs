@@ -1,12 +1,8 @@
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.Contracts.Data.Database.Enums;
-using Lannoto.Contracts.Data.Database.Filters;
-using Lannoto.Contracts.Data.Database.Sorting;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
-using Lannoto.Contracts.Interfaces.Tracing;
-using Lannoto.Contracts.Interfaces.Tracing.Sources;
 using Lannoto.Providers.Config.Helpers;
 using System;
 using System.Collections.Generic;
@@ -46,7 +42,7 @@ namespace Lannoto.Providers.Config.Repositories
 			List<Contracts.Data.Config.Global> list = new List<Contracts.Data.Config.Global>();
 
 			var builder = this.database.GetQueryBuilder();
-			builder.QueryType = QueryType.SELECT;
+			builder.QueryType = QueryType.Select;
 			builder.SelectAllColumns();
 			builder.SelectFromTable(Schema.Global.TableName);
 			string query = builder.BuildQuery("Get");
@@ -74,10 +70,10 @@ namespace Lannoto.Providers.Config.Repositories
 			Contracts.Data.Config.Global global = new Contracts.Data.Config.Global();
 
 			var builder = this.database.GetQueryBuilder();
-			builder.QueryType = QueryType.SELECT;
+			builder.QueryType = QueryType.Select;
 			builder.SelectAllColumns();
 			builder.SelectFromTable(Schema.Global.TableName);
-			builder.AddWhere(Schema.Global.Key.Name, Comparison.EQUAL, name, ComparisonMode.AND);
+			builder.AddWhere(Schema.Global.Key.Name, Comparison.Equals, name, ComparisonMode.SqliteDefault);
 			string query = builder.BuildQuery("Get");
 			using (IDbCommand command = this.Context.CreateCommand())
 			{
@@ -109,10 +105,10 @@ namespace Lannoto.Providers.Config.Repositories
 			bool result = false;
 
 			var builder = this.database.GetQueryBuilder();
-			builder.QueryType = QueryType.SELECT;
+			builder.QueryType = QueryType.Select;
 			builder.SelectColumn(Schema.Global.Value.Name);
 			builder.SelectFromTable(Schema.Global.TableName);
-			builder.AddWhere(Schema.Global.Key.Name, Comparison.EQUAL, name, ComparisonMode.AND);
+			builder.AddWhere(Schema.Global.Key.Name, Comparison.Equals, name, ComparisonMode.SqliteDefault);
 			string query = builder.BuildQuery("GetState");
 			using (IDbCommand command = this.Context.CreateCommand())
 			{
@@ -144,10 +140,10 @@ namespace Lannoto.Providers.Config.Repositories
 		{
 			DateTime? result = null;
 			var builder = this.database.GetQueryBuilder();
-			builder.QueryType = QueryType.SELECT;
+			builder.QueryType = QueryType.Select;
 			builder.SelectColumn(Schema.Global.Value.Name);
 			builder.SelectFromTable(Schema.Global.TableName);
-			builder.AddWhere(Schema.Global.Key.Name, Comparison.EQUAL, name, ComparisonMode.AND);
+			builder.AddWhere(Schema.Global.Key.Name, Comparison.Equals, name, ComparisonMode.SqliteDefault);
 			string query = builder.BuildQuery("GetDate");
 			using (IDbCommand command = this.Context.CreateCommand())
 			{
@@ -182,7 +178,7 @@ namespace Lannoto.Providers.Config.Repositories
 			// that read and the write.
 			bool exists = this.Get(value.Key) != null;
 			var builder = this.database.GetQueryBuilder();
-			builder.QueryType = (exists ? QueryType.UPDATE : QueryType.INSERT);
+			builder.QueryType = (exists ? QueryType.Update : QueryType.Insert);
 			builder.SelectFromTable(Schema.Global.TableName);
 			if (!exists)
 			{
@@ -193,7 +189,7 @@ namespace Lannoto.Providers.Config.Repositories
 			{
 				this.Context.Tracer.Debug("Global value must be updated", this, "Set");
 				builder.Updates = MapGlobalValues(value);
-				builder.AddWhere(Schema.Global.Key.Name, Comparison.EQUAL, value.Key, ComparisonMode.AND);
+				builder.AddWhere(Schema.Global.Key.Name, Comparison.Equals, value.Key, ComparisonMode.SqliteDefault);
 			}
 			string query = builder.BuildQuery("Set");
 			bool num;
@@ -227,7 +223,7 @@ namespace Lannoto.Providers.Config.Repositories
 							   };
 			bool exists = this.Get(global.Key) != null;
 			var builder = this.database.GetQueryBuilder();
-			builder.QueryType = (exists ? QueryType.UPDATE : QueryType.INSERT);
+			builder.QueryType = (exists ? QueryType.Update : QueryType.Insert);
 			builder.SelectFromTable(Schema.Global.TableName);
 			if (!exists)
 			{
@@ -238,7 +234,7 @@ namespace Lannoto.Providers.Config.Repositories
 			{
 				this.Context.Tracer.Debug("Global state value must be updated", this, "Set");
 				builder.Updates = MapGlobalStateValues(name, state);
-				builder.AddWhere(Schema.Global.Key.Name, Comparison.EQUAL, name, ComparisonMode.AND);
+				builder.AddWhere(Schema.Global.Key.Name, Comparison.Equals, name, ComparisonMode.SqliteDefault);
 			}
 			string query = builder.BuildQuery("Set");
 			bool num;
@@ -268,7 +264,7 @@ namespace Lannoto.Providers.Config.Repositories
 							   };
 			bool exists = this.Get(global.Key) != null;
 			var builder = this.database.GetQueryBuilder();
-			builder.QueryType = (exists ? QueryType.UPDATE : QueryType.INSERT);
+			builder.QueryType = (exists ? QueryType.Update : QueryType.Insert);
 			builder.SelectFromTable(Schema.Global.TableName);
 			if (!exists)
 			{
@@ -279,7 +275,7 @@ namespace Lannoto.Providers.Config.Repositories
 			{
 				this.Context.Tracer.Debug("Global Date value must be updated", this, "Set");
 				builder.Updates = MapGlobalDateValues(name, date);
-				builder.AddWhere(Schema.Global.Key.Name, Comparison.EQUAL, name, ComparisonMode.AND);
+				builder.AddWhere(Schema.Global.Key.Name, Comparison.Equals, name, ComparisonMode.SqliteDefault);
 			}
 			string query = builder.BuildQuery("Set");
 			bool num;
@@ -305,9 +301,9 @@ namespace Lannoto.Providers.Config.Repositories
 			if (string.IsNullOrEmpty(name)) throw new ArgumentNullException("name");
 
 			var builder = this.database.GetQueryBuilder();
-			builder.QueryType = QueryType.DELETE;
+			builder.QueryType = QueryType.Delete;
 			builder.SelectFromTable(Schema.Global.TableName);
-			builder.AddWhere(Schema.Global.Key.Name, Comparison.EQUAL, name, ComparisonMode.AND);
+			builder.AddWhere(Schema.Global.Key.Name, Comparison.Equals, name, ComparisonMode.SqliteDefault);
 			string query = builder.BuildQuery("Delete");
 			bool num;
 			using (IDbCommand command = this.Context.CreateCommand())

@@ -4,7 +4,6 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using Lannoto.Common.Tracing.Sources;
-using Lannoto.Common.Utilities;
 using Lannoto.Contracts.Data.Config.DatabaseMappings;
 using Lannoto.Contracts.Data.Database.Clauses;
 using Lannoto.Contracts.Data.Database.Enums;
@@ -15,6 +14,7 @@ using Lannoto.Providers.Config.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using ClusterType = Lannoto.Vmb.SharedContracts.Data.HostManagement.ClusterType;
+using ProtectedData = Lannoto.Contracts.Data.Config.ProtectedData;
 
 namespace Lannoto.Providers.Config.Repositories
 {
@@ -141,7 +141,7 @@ namespace Lannoto.Providers.Config.Repositories
 		{
 			IVirtualMachines virtualMachineRepository = RepositoryProvider.GetRepository<IVirtualMachines>();
 
-			host.VirtualMachines = virtualMachineRepository.GetByHostId(host.ID, includeRemoved);
+			host.VirtualMachines = virtualMachineRepository.GetByHostId(host.ID, includeRemoved).ToList();
 		}
 
 		/// <summary>
@@ -151,7 +151,7 @@ namespace Lannoto.Providers.Config.Repositories
 		{
 			IVirtualMachines virtualMachineRepository = RepositoryProvider.GetRepository<IVirtualMachines>();
 
-			host.VirtualMachines = virtualMachineRepository.GetBasicDetailsOnlyByHostId(host.ID);
+			host.VirtualMachines = virtualMachineRepository.GetBasicDetailsOnlyByHostId(host.ID).ToList();
 		}
 
 		/// <summary>
@@ -183,7 +183,7 @@ namespace Lannoto.Providers.Config.Repositories
 				password = protectedDatasRepo.GetValue(virtualPath).Value;
 			}
 
-			host.Credentials = new UserAccountCredential(database.ParseDataRowMember<string>(record[Schema.Credential.CredentialId.Name]), database.ParseDataRowMember<string>(record[Schema.Credential.Username.Name]), password, HashType.None, 0, true);
+			host.Credentials = new UserAccountCredential(database.ParseDataRowMember<string>(record[Schema.Credential.CredentialId.Name]), database.ParseDataRowMember<string>(record[Schema.Credential.Username.Name]), password, HashType.NoHash, 0, true);
 		}
 
 		/// <summary>
@@ -278,7 +278,7 @@ namespace Lannoto.Providers.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
+			queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
 			queryBuilder.AddWhere(Schema.Host.HostId.Name, Comparison.Equals, hostId);
 
 			if (!includeRemoved)
@@ -308,10 +308,10 @@ namespace Lannoto.Providers.Config.Repositories
 						{
 							switch ((CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
 							{
-								case CredentialTypes.UserAccountCredentials:
+								case CredentialTypes.UserAccount:
 									this.MapUserAccountCredentials(reader, host);
 									break;
-								case CredentialTypes.NetworkCredential:
+								case CredentialTypes.Network:
 									this.MapNetworkCredential(reader, host);
 									break;
 							}
@@ -376,7 +376,7 @@ namespace Lannoto.Providers.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
+			queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
 			queryBuilder.AddWhere(Schema.Host.ClusterFk.Name, Comparison.In, string.Join(",", cluserIds.Select(s => "'" + s?.Replace("'", "''") + "'")));
 
 			if (!includeRemoved)
@@ -404,10 +404,10 @@ namespace Lannoto.Providers.Config.Repositories
 						{
 							switch ((CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
 							{
-								case CredentialTypes.UserAccountCredentials:
+								case CredentialTypes.UserAccount:
 									this.MapUserAccountCredentials(reader, host);
 									break;
-								case CredentialTypes.NetworkCredential:
+								case CredentialTypes.Network:
 									this.MapNetworkCredential(reader, host);
 									break;
 							}
@@ -440,7 +440,7 @@ namespace Lannoto.Providers.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
+			queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
 			queryBuilder.AddWhere(Schema.Host.HostId.Name, Comparison.In, string.Join(",", hostIds.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()));
 
 			if (!includeRemoved)
@@ -468,10 +468,10 @@ namespace Lannoto.Providers.Config.Repositories
 						{
 							switch ((CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
 							{
-								case CredentialTypes.UserAccountCredentials:
+								case CredentialTypes.UserAccount:
 									this.MapUserAccountCredentials(reader, host);
 									break;
-								case CredentialTypes.NetworkCredential:
+								case CredentialTypes.Network:
 									this.MapNetworkCredential(reader, host);
 									break;
 							}
@@ -498,7 +498,7 @@ namespace Lannoto.Providers.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
+			queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
 
 			// The removed flag is treated as "not removed" when it is NULL or anything other than
 			// 1, so rows from before the flag existed still count as active.
@@ -527,10 +527,10 @@ namespace Lannoto.Providers.Config.Repositories
 						{
 							switch ((CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
 							{
-								case CredentialTypes.UserAccountCredentials:
+								case CredentialTypes.UserAccount:
 									this.MapUserAccountCredentials(reader, host);
 									break;
-								case CredentialTypes.NetworkCredential:
+								case CredentialTypes.Network:
 									this.MapNetworkCredential(reader, host);
 									break;
 							}
@@ -584,7 +584,7 @@ namespace Lannoto.Providers.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
+			queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
 			queryBuilder.AddWhere(Schema.Host.HostId.Name, Comparison.Equals, hostId);
 
 			if (!includeRemoved)
@@ -616,10 +616,10 @@ namespace Lannoto.Providers.Config.Repositories
 						{
 							switch ((CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
 							{
-								case CredentialTypes.UserAccountCredentials:
+								case CredentialTypes.UserAccount:
 									this.MapUserAccountCredentials(reader, host);
 									break;
-								case CredentialTypes.NetworkCredential:
+								case CredentialTypes.Network:
 									this.MapNetworkCredential(reader, host);
 									break;
 							}
@@ -648,7 +648,7 @@ namespace Lannoto.Providers.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
+			queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
 			queryBuilder.AddWhere(Schema.Host.HostId.Name, Comparison.Equals, hostId);
 
 			if (!includeRemoved)
@@ -676,10 +676,10 @@ namespace Lannoto.Providers.Config.Repositories
 						{
 							switch ((CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
 							{
-								case CredentialTypes.UserAccountCredentials:
+								case CredentialTypes.UserAccount:
 									this.MapUserAccountCredentials(reader, host);
 									break;
-								case CredentialTypes.NetworkCredential:
+								case CredentialTypes.Network:
 									this.MapNetworkCredential(reader, host);
 									break;
 							}
@@ -708,7 +708,7 @@ namespace Lannoto.Providers.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
+			queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
 
 			if (!includeRestoreHost)
 			{
@@ -744,10 +744,10 @@ namespace Lannoto.Providers.Config.Repositories
 						{
 							switch ((CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
 							{
-								case CredentialTypes.UserAccountCredentials:
+								case CredentialTypes.UserAccount:
 									this.MapUserAccountCredentials(reader, host);
 									break;
-								case CredentialTypes.NetworkCredential:
+								case CredentialTypes.Network:
 									this.MapNetworkCredential(reader, host);
 									break;
 							}
@@ -774,7 +774,7 @@ namespace Lannoto.Providers.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
+			queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
 
 			if (!includeRestoreHost)
 			{
@@ -815,10 +815,10 @@ namespace Lannoto.Providers.Config.Repositories
 						{
 							switch ((CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
 							{
-								case CredentialTypes.UserAccountCredentials:
+								case CredentialTypes.UserAccount:
 									this.MapUserAccountCredentials(reader, host);
 									break;
-								case CredentialTypes.NetworkCredential:
+								case CredentialTypes.Network:
 									this.MapNetworkCredential(reader, host);
 									break;
 							}
@@ -906,7 +906,7 @@ namespace Lannoto.Providers.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
+			queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
 			if (hostType != HostType.Unknown)
 			{
 				queryBuilder.AddWhere(Schema.Host.HostType.Name, Comparison.Equals, (int)hostType);
@@ -953,10 +953,10 @@ namespace Lannoto.Providers.Config.Repositories
 						{
 							switch ((CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
 							{
-								case CredentialTypes.UserAccountCredentials:
+								case CredentialTypes.UserAccount:
 									this.MapUserAccountCredentials(reader, host);
 									break;
-								case CredentialTypes.NetworkCredential:
+								case CredentialTypes.Network:
 									this.MapNetworkCredential(reader, host);
 									break;
 							}
@@ -983,7 +983,7 @@ namespace Lannoto.Providers.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
+			queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
 			if (hostType != HostType.Unknown)
 			{
 				queryBuilder.AddWhere(Schema.Host.HostType.Name, Comparison.Equals, (int)hostType);
@@ -1026,10 +1026,10 @@ namespace Lannoto.Providers.Config.Repositories
 						{
 							switch ((CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
 							{
-								case CredentialTypes.UserAccountCredentials:
+								case CredentialTypes.UserAccount:
 									this.MapUserAccountCredentials(reader, host);
 									break;
-								case CredentialTypes.NetworkCredential:
+								case CredentialTypes.Network:
 									this.MapNetworkCredential(reader, host);
 									break;
 							}
@@ -1055,8 +1055,8 @@ namespace Lannoto.Providers.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
-			queryBuilder.AddWhere(Schema.Host.HostName, Comparison.Equals, hostname, LogicOperator.None);
+			queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
+			queryBuilder.AddWhere(Schema.Host.HostName, Comparison.Equals, hostname, LogicOperator.And);
 
 			if (!includeRemoved)
 			{
@@ -1103,10 +1103,10 @@ namespace Lannoto.Providers.Config.Repositories
 						{
 							switch ((CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
 							{
-								case CredentialTypes.UserAccountCredentials:
+								case CredentialTypes.UserAccount:
 									this.MapUserAccountCredentials(reader, host);
 									break;
-								case CredentialTypes.NetworkCredential:
+								case CredentialTypes.Network:
 									this.MapNetworkCredential(reader, host);
 									break;
 							}
@@ -1133,7 +1133,7 @@ namespace Lannoto.Providers.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectColumn(Schema.Host.HostName.FullName);
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddWhere(Schema.Host.HostName, Comparison.In, string.Join(",", hostnames.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()), LogicOperator.None);
+			queryBuilder.AddWhere(Schema.Host.HostName, Comparison.In, string.Join(",", hostnames.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()), LogicOperator.And);
 
 			var whereRemoved = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null);
 			whereRemoved.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1);
@@ -1166,8 +1166,8 @@ namespace Lannoto.Providers.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
-			queryBuilder.AddWhere(Schema.Host.HostAddress, Comparison.Equals, hostAddress, LogicOperator.None);
+			queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
+			queryBuilder.AddWhere(Schema.Host.HostAddress, Comparison.Equals, hostAddress, LogicOperator.And);
 
 			if (!includeRemoved)
 			{
@@ -1216,10 +1216,10 @@ namespace Lannoto.Providers.Config.Repositories
 						{
 							switch ((CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
 							{
-								case CredentialTypes.UserAccountCredentials:
+								case CredentialTypes.UserAccount:
 									this.MapUserAccountCredentials(reader, host);
 									break;
-								case CredentialTypes.NetworkCredential:
+								case CredentialTypes.Network:
 									this.MapNetworkCredential(reader, host);
 									break;
 							}
@@ -1246,7 +1246,7 @@ namespace Lannoto.Providers.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
+			queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
 			if (hostType != HostType.Unknown)
 			{
 				queryBuilder.AddWhere(Schema.Host.HostType.Name, Comparison.Equals, (int)hostType);
@@ -1288,10 +1288,10 @@ namespace Lannoto.Providers.Config.Repositories
 						{
 							switch ((CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
 							{
-								case CredentialTypes.UserAccountCredentials:
+								case CredentialTypes.UserAccount:
 									this.MapUserAccountCredentials(reader, host);
 									break;
-								case CredentialTypes.NetworkCredential:
+								case CredentialTypes.Network:
 									this.MapNetworkCredential(reader, host);
 									break;
 							}
@@ -1367,8 +1367,8 @@ namespace Lannoto.Providers.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
-			queryBuilder.AddWhere(Schema.Host.HostName, Comparison.In, string.Join(",", hostNames.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()), LogicOperator.None);
+			queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
+			queryBuilder.AddWhere(Schema.Host.HostName, Comparison.In, string.Join(",", hostNames.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()), LogicOperator.And);
 
 			if (!includeRemoved)
 			{
@@ -1409,10 +1409,10 @@ namespace Lannoto.Providers.Config.Repositories
 						{
 							switch ((CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
 							{
-								case CredentialTypes.UserAccountCredentials:
+								case CredentialTypes.UserAccount:
 									this.MapUserAccountCredentials(reader, host);
 									break;
-								case CredentialTypes.NetworkCredential:
+								case CredentialTypes.Network:
 									this.MapNetworkCredential(reader, host);
 									break;
 							}
@@ -1438,8 +1438,8 @@ namespace Lannoto.Providers.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
-			queryBuilder.AddWhere(Schema.Host.HostName, Comparison.In, string.Join(",", hostNames.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()), LogicOperator.None);
+			queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
+			queryBuilder.AddWhere(Schema.Host.HostName, Comparison.In, string.Join(",", hostNames.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()), LogicOperator.And);
 
 			if (!includeRemoved)
 			{
@@ -1478,13 +1478,13 @@ namespace Lannoto.Providers.Config.Repositories
 						{
 							switch ((CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
 							{
-								case CredentialTypes.UserAccountCredentials:
+								case CredentialTypes.UserAccount:
 									{
 										this.MapUserAccountCredentials(reader, host);
 										break;
 									}
 
-								case CredentialTypes.NetworkCredential:
+								case CredentialTypes.Network:
 									this.MapNetworkCredential(reader, host);
 									break;
 							}
@@ -1510,7 +1510,7 @@ namespace Lannoto.Providers.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
+			queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
 			// The Or joins this condition to the secondary-pool condition below, so both pool
 			// columns are searched.
 			queryBuilder.AddWhere(Schema.Host.PrimaryBackupLocationPoolFk.Name, Comparison.Equals, backupLocationPoolId, default(ComparisonMode), LogicOperator.Or);
@@ -1544,10 +1544,10 @@ namespace Lannoto.Providers.Config.Repositories
 						{
 							switch ((CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
 							{
-								case CredentialTypes.UserAccountCredentials:
+								case CredentialTypes.UserAccount:
 									this.MapUserAccountCredentials(reader, host);
 									break;
-								case CredentialTypes.NetworkCredential:
+								case CredentialTypes.Network:
 									this.MapNetworkCredential(reader, host);
 									break;
 							}
@@ -1573,7 +1573,7 @@ namespace Lannoto.Providers.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
+			queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
 			queryBuilder.AddWhere(Schema.Host.ClusterFk.Name, Comparison.Equals, clusterId);
 
 			if (!includeRemoved)
@@ -1601,10 +1601,10 @@ namespace Lannoto.Providers.Config.Repositories
 						{
 							switch ((CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
 							{
-								case CredentialTypes.UserAccountCredentials:
+								case CredentialTypes.UserAccount:
 									this.MapUserAccountCredentials(reader, host);
 									break;
-								case CredentialTypes.NetworkCredential:
+								case CredentialTypes.Network:
 									this.MapNetworkCredential(reader, host);
 									break;
 							}
@@ -1630,7 +1630,7 @@ namespace Lannoto.Providers.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
+			queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
 			queryBuilder.AddWhere(Schema.Host.ClusterFk.Name, Comparison.Equals, clusterId);
 
 			if (!includeRemoved)
@@ -1661,10 +1661,10 @@ namespace Lannoto.Providers.Config.Repositories
 						{
 							switch ((CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
 							{
-								case CredentialTypes.UserAccountCredentials:
+								case CredentialTypes.UserAccount:
 									this.MapUserAccountCredentials(reader, host);
 									break;
-								case CredentialTypes.NetworkCredential:
+								case CredentialTypes.Network:
 									this.MapNetworkCredential(reader, host);
 									break;
 							}
@@ -1774,7 +1774,7 @@ namespace Lannoto.Providers.Config.Repositories
 				if (!string.IsNullOrEmpty(host.Username))
 				{
 					userCredentialId = Guid.NewGuid().ToString();
-					userCredentials = string.IsNullOrEmpty(host.Domain) ? new UserAccountCredential(userCredentialId, host.Username, host.Password, HashType.None, 0, true) : new NetworkCredential(userCredentialId, host.Username, host.Password, host.Domain) as UserAccountCredential;
+					userCredentials = string.IsNullOrEmpty(host.Domain) ? new UserAccountCredential(userCredentialId, host.Username, host.Password, HashType.NoHash, 0, true) : new NetworkCredential(userCredentialId, host.Username, host.Password, host.Domain) as UserAccountCredential;
 				}
 
 				if (!string.IsNullOrEmpty(userCredentialId))
@@ -1788,7 +1788,7 @@ namespace Lannoto.Providers.Config.Repositories
 					host.FleecingStorage = "local-lvm";
 			}
 
-			if (host.HostType == HostType.Vmware)
+			if (host.HostType == HostType.VmWare)
 			{
 				Context.Tracer.Debug("HostType is VMware", this, "Create");
 				string userCredentialId = string.Empty;
@@ -1796,7 +1796,7 @@ namespace Lannoto.Providers.Config.Repositories
 				if (!string.IsNullOrEmpty(host.Username))
 				{
 					userCredentialId = Guid.NewGuid().ToString();
-					userCredentials = string.IsNullOrEmpty(host.Domain) ? new UserAccountCredential(userCredentialId, host.Username, host.Password, HashType.None, 0, true) : new NetworkCredential(userCredentialId, host.Username, host.Password, host.Domain) as UserAccountCredential;
+					userCredentials = string.IsNullOrEmpty(host.Domain) ? new UserAccountCredential(userCredentialId, host.Username, host.Password, HashType.NoHash, 0, true) : new NetworkCredential(userCredentialId, host.Username, host.Password, host.Domain) as UserAccountCredential;
 				}
 
 				if (!string.IsNullOrEmpty(userCredentialId))
@@ -1887,7 +1887,7 @@ namespace Lannoto.Providers.Config.Repositories
 				{
 					var hostCluster = new HostClusterDei()
 					{
-						ClusterType = ClusterType.Standalone
+						ClusterType = ClusterType.StandaloneHost
 					};
 
 					// Create the 'cluster' for the host
@@ -1912,7 +1912,7 @@ namespace Lannoto.Providers.Config.Repositories
 			IQueryBuilder queryBuilder = database.GetQueryBuilder();
 			queryBuilder.QueryType = QueryType.Update;
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddWhere(Schema.Host.LicenseKeyFk.Name, Comparison.Equals, oldLicenseKeyId, ComparisonMode.CaseInsensitive);
+			queryBuilder.AddWhere(Schema.Host.LicenseKeyFk.Name, Comparison.Equals, oldLicenseKeyId, ComparisonMode.OrdinalIgnoreCase);
 			queryBuilder.Updates = new Dictionary<string, object>()
 			{
 				{Schema.Host.LicenseKeyFk.Name, licenseKeyId }
@@ -1936,11 +1936,11 @@ namespace Lannoto.Providers.Config.Repositories
 		{
 			bool executed;
 
-			if (host.HostType == HostType.Vmware || host.HostType == HostType.Proxmox)
+			if (host.HostType == HostType.VmWare || host.HostType == HostType.Proxmox)
 			{
 				if (!host.UseManagementServerConnection)
 				{
-					var credentials = string.IsNullOrEmpty(host.Domain) ? new UserAccountCredential(host.CredentialsId, host.Username, host.Password, HashType.None, 0, true) : new NetworkCredential(host.CredentialsId, host.Username, host.Password, host.Domain) as Credential;
+					var credentials = string.IsNullOrEmpty(host.Domain) ? new UserAccountCredential(host.CredentialsId, host.Username, host.Password, HashType.NoHash, 0, true) : new NetworkCredential(host.CredentialsId, host.Username, host.Password, host.Domain) as Credential;
 
 					var credRepo = RepositoryProvider.GetRepository<ICredentials>();
 
@@ -2684,7 +2684,7 @@ namespace Lannoto.Providers.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
+			queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.CredentialFk.Name);
 			queryBuilder.AddWhere(Schema.Host.LicenseKeyFk.Name, Comparison.Equals, licenseKey);
 
 			if (!includeRemoved)
@@ -2713,10 +2713,10 @@ namespace Lannoto.Providers.Config.Repositories
 						{
 							switch ((CredentialTypes)Enum.Parse(typeof(CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
 							{
-								case CredentialTypes.UserAccountCredentials:
+								case CredentialTypes.UserAccount:
 									this.MapUserAccountCredentials(reader, host);
 									break;
-								case CredentialTypes.NetworkCredential:
+								case CredentialTypes.Network:
 									this.MapNetworkCredential(reader, host);
 									break;
 							}
@@ -2786,7 +2786,7 @@ namespace Lannoto.Providers.Config.Repositories
 			queryBuilder.QueryType = QueryType.Select;
 			queryBuilder.SelectAllColumns();
 			queryBuilder.SelectFromTable(Schema.Host.TableName);
-			queryBuilder.AddWhere(Schema.Host.HostAddress.Name, Comparison.Equals, hostAddress, ComparisonMode.CaseInsensitive);
+			queryBuilder.AddWhere(Schema.Host.HostAddress.Name, Comparison.Equals, hostAddress, ComparisonMode.OrdinalIgnoreCase);
 
 			if (!includeDeleted)
 			{

@@ -2,14 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using Lannoto.Common.Tracing.Sources;
 using Lannoto.Common.Tracing;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.Database.Enums;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
-using Lannoto.Providers.Config.Helpers.Schema;
+using Lannoto.Providers.Config.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
+using UserAccountCredential = Lannoto.Vmb.SharedContracts.Data.Config.UserAccountCredential;
+using NetworkCredential = Lannoto.Vmb.SharedContracts.Data.Config.NetworkCredential;
+using CredentialTypes = Lannoto.Vmb.SharedContracts.Data.Config.CredentialTypes;
 using LannotoUser = Lannoto.Providers.Config.Helpers.Schema.LannotoUser;
 using LannotoUserEntity = Lannoto.Contracts.Data.Config.LannotoUser;
 using Credential = Lannoto.Providers.Config.Helpers.Schema.Credential;
@@ -109,13 +113,13 @@ namespace Lannoto.Providers.Config.Repositories
 
             // The inner join drops users whose credential foreign key matches no Credential row,
             // so such users are never returned.
-            qb.AddJoin(JoinType.Inner,
+            qb.AddJoin(JoinType.InnerJoin,
                 Credential.TableName,
                 Credential.CredentialId.Name,
                 Comparison.Equals,
                 LannotoUser.TableName,
                 LannotoUser.CredentialFk.Name,
-                ComparisonMode.StringComparison);
+                ComparisonMode.SqliteDefault);
 
             qb.AddWhere(LannotoUser.LannotoUserId.Name, Comparison.Equals, id);
 
@@ -166,13 +170,13 @@ namespace Lannoto.Providers.Config.Repositories
             qb.QueryType = QueryType.Select;
             qb.SelectAllColumns();
             qb.SelectFromTable(LannotoUser.TableName);
-            qb.AddJoin(JoinType.Inner,
+            qb.AddJoin(JoinType.InnerJoin,
                 Credential.TableName,
                 Credential.CredentialId.Name,
                 Comparison.Equals,
                 LannotoUser.TableName,
                 LannotoUser.CredentialFk.Name,
-                ComparisonMode.StringComparison);
+                ComparisonMode.SqliteDefault);
 
             qb.AddOrderBy(Credential.Username.Name, descendingByName ? Sorting.Descending : Sorting.Ascending);
 
@@ -222,13 +226,13 @@ namespace Lannoto.Providers.Config.Repositories
             qb.QueryType = QueryType.Select;
             qb.SelectAllColumns();
             qb.SelectFromTable(LannotoUser.TableName);
-            qb.AddJoin(JoinType.Inner,
+            qb.AddJoin(JoinType.InnerJoin,
                 Credential.TableName,
                 Credential.CredentialId.Name,
                 Comparison.Equals,
                 LannotoUser.TableName,
                 LannotoUser.CredentialFk.Name,
-                ComparisonMode.StringComparison);
+                ComparisonMode.SqliteDefault);
 
             qb.AddWhere(LannotoUser.HostIdOrLocalhost.Name, Comparison.Equals, hostIdOrLocalhost);
             qb.AddOrderBy(LannotoUser.LastUsed.Name, latestAccessedFirst ? Sorting.Descending : Sorting.Ascending);
@@ -278,13 +282,13 @@ namespace Lannoto.Providers.Config.Repositories
             qb.QueryType = QueryType.Select;
             qb.SelectAllColumns();
             qb.SelectFromTable(LannotoUser.TableName);
-            qb.AddJoin(JoinType.Inner,
+            qb.AddJoin(JoinType.InnerJoin,
                 Credential.TableName,
                 Credential.CredentialId.Name,
                 Comparison.Equals,
                 LannotoUser.TableName,
                 LannotoUser.CredentialFk.Name,
-                ComparisonMode.StringComparison);
+                ComparisonMode.SqliteDefault);
 
 
             qb.AddWhere(LannotoUser.CredentialFk.Name, Comparison.Equals, credentialId);

@@ -7,7 +7,6 @@ using Lannoto.Contracts.Data.Database.Enums;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
-using Lannoto.Providers.Config.Helpers.Schema;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using Lannoto.Common.Tracing;
 using Lannoto.Common.Tracing.Sources;
@@ -200,13 +199,13 @@ namespace Lannoto.Providers.Config.Repositories
 		public LicenseDetails Get( string licenseKey, bool licenseIsMarkedAsDeleted = false )
 		{
 			var query = this.database.GetQueryBuilder();
-			query.QueryType = QueryType.Read;
+			query.QueryType = QueryType.Select;
 			query.SelectAllColumns();
-			query.SelectFromTable( License.TableName );
+			query.SelectFromTable( Schema.License.TableName );
 			// Only rows whose Deleted flag equals the argument are matched. By default a
 			// soft-deleted license is not found.
-			query.AddWhere( License.Deleted.Name, Comparison.Equals, licenseIsMarkedAsDeleted );
-			query.AddWhere( License.LicenseId.Name, Comparison.Equals, licenseKey );
+			query.AddWhere( Schema.License.Deleted.Name, Comparison.Equals, licenseIsMarkedAsDeleted );
+			query.AddWhere( Schema.License.LicenseId.Name, Comparison.Equals, licenseKey );
 
 			// Build the query
 			var sql = query.BuildQuery( "Get" );
@@ -232,14 +231,14 @@ namespace Lannoto.Providers.Config.Repositories
 		public LicenseDetails GetByHostId( string hostId )
 		{
 			var query = this.database.GetQueryBuilder();
-			query.QueryType = QueryType.Read;
+			query.QueryType = QueryType.Select;
 			query.SelectAllColumns();
-			query.SelectFromTable( License.TableName );
-			query.AddWhere( License.Deleted.Name, Comparison.Equals, false );
+			query.SelectFromTable( Schema.License.TableName );
+			query.AddWhere( Schema.License.Deleted.Name, Comparison.Equals, false );
 
 			// The Host table references a license through LicenseKeyFk, so only licenses assigned
 			// to this host match. Soft-deleted licenses are excluded.
-			query.AddJoin( JoinType.Inner, Schema.Host.TableName, Host.LicenseKeyFk.Name, Comparison.Equals, License.TableName, License.LicenseKey.Name );
+			query.AddJoin( JoinType.InnerJoin, Schema.Host.TableName, Schema.Host.LicenseKeyFk.Name, Comparison.Equals, Schema.License.TableName, Schema.License.LicenseKey.Name );
 			query.AddWhere( Schema.Host.HostId.Name, Comparison.Equals, hostId );
 
 			// Build the query
@@ -266,14 +265,14 @@ namespace Lannoto.Providers.Config.Repositories
 			var results = new List<LicenseDetails>();
 
 			var query = this.database.GetQueryBuilder();
-			query.QueryType = QueryType.Read;
+			query.QueryType = QueryType.Select;
 			query.SelectAllColumns();
-			query.SelectFromTable( License.TableName );
+			query.SelectFromTable( Schema.License.TableName );
 
 			// Deleted rows are returned only when requested.
 			if( includeDeleted == false )
 			{
-				query.AddWhere( License.Deleted.Name, Comparison.Equals, false );
+				query.AddWhere( Schema.License.Deleted.Name, Comparison.Equals, false );
 			}
 			// Build the query
 			var sql = query.BuildQuery( "Get" );
@@ -298,18 +297,18 @@ namespace Lannoto.Providers.Config.Repositories
 			var results = new List<LicenseDetails>();
 
 			var query = this.database.GetQueryBuilder();
-			query.QueryType = QueryType.Read;
+			query.QueryType = QueryType.Select;
 			query.SelectAllColumns();
-			query.SelectFromTable( License.TableName );
+			query.SelectFromTable( Schema.License.TableName );
 
 			//version
-			query.AddWhere( License.Version.Name, Comparison.Equals, version );
+			query.AddWhere( Schema.License.Version.Name, Comparison.Equals, version );
 			//type perpetual, there is only one type with value 1, we select it here just directly as an integer 1
-			query.AddWhere( License.Type.Name, Comparison.Equals, (Int32)LicenseType.Perpetual );
+			query.AddWhere( Schema.License.Type.Name, Comparison.Equals, (Int32)LicenseType.Perpetual );
 
 			if( includeDeleted == false )
 			{
-				query.AddWhere( License.Deleted.Name, Comparison.Equals, false );
+				query.AddWhere( Schema.License.Deleted.Name, Comparison.Equals, false );
 			}
 			// Build the query
 			var sql = query.BuildQuery( "GetPerpetualLicensesByVersion" );
@@ -336,16 +335,16 @@ namespace Lannoto.Providers.Config.Repositories
 			var results = new List<LicenseDetails>();
 
 			var query = this.database.GetQueryBuilder();
-			query.QueryType = QueryType.Read;
+			query.QueryType = QueryType.Select;
 			query.SelectAllColumns();
-			query.SelectFromTable( License.TableName );
+			query.SelectFromTable( Schema.License.TableName );
 			// Every row flagged as default is returned. Nothing here limits the result to a single
 			// default license.
-			query.AddWhere( License.DefaultLicense.Name, Comparison.Equals, true );
+			query.AddWhere( Schema.License.DefaultLicense.Name, Comparison.Equals, true );
 
 			if( includeDeleted == false )
 			{
-				query.AddWhere( License.Deleted.Name, Comparison.Equals, false );
+				query.AddWhere( Schema.License.Deleted.Name, Comparison.Equals, false );
 			}
 			// Build the query
 			var sql = query.BuildQuery( "GetDefault" );
@@ -416,8 +415,8 @@ namespace Lannoto.Providers.Config.Repositories
 			}
 
 			var query = this.database.GetQueryBuilder();
-			query.QueryType = QueryType.Create;
-			query.SelectFromTable( License.TableName );
+			query.QueryType = QueryType.Insert;
+			query.SelectFromTable( Schema.License.TableName );
 			// An insert always writes the default flag, the technical contact and the notification
 			// flag.
 			query.Inserts = this.MapLicenseValues( licenseDetails, true, true, true );
@@ -473,10 +472,10 @@ namespace Lannoto.Providers.Config.Repositories
 
 			var query = this.database.GetQueryBuilder();
 			query.QueryType = QueryType.Update;
-			query.SelectFromTable( License.TableName );
-			query.AddWhere( License.LicenseId.Name, Comparison.Equals, licenseDetails.LicenseKey );
+			query.SelectFromTable( Schema.License.TableName );
+			query.AddWhere( Schema.License.LicenseId.Name, Comparison.Equals, licenseDetails.LicenseKey );
 			// Soft-deleted rows are never updated through this method.
-			query.AddWhere( License.Deleted.Name, Comparison.Equals, false );
+			query.AddWhere( Schema.License.Deleted.Name, Comparison.Equals, false );
 			// The three flags decide which optional columns are written. A column left out keeps
 			// its current database value.
 			query.Updates = this.MapLicenseValues( licenseDetails, overwriteIsDefaultFlag, overwriteTechnicalContact, overwriteExpiringSubscriptionNotificationSent );
@@ -512,9 +511,9 @@ namespace Lannoto.Providers.Config.Repositories
 
 			var query = this.database.GetQueryBuilder();
 			query.QueryType = QueryType.Update;
-			query.SelectFromTable( License.TableName );
-			query.AddWhere( License.LicenseId.Name, Comparison.Equals, licenseId );
-			query.AddWhere( License.Deleted.Name, Comparison.Equals, false );
+			query.SelectFromTable( Schema.License.TableName );
+			query.AddWhere( Schema.License.LicenseId.Name, Comparison.Equals, licenseId );
+			query.AddWhere( Schema.License.Deleted.Name, Comparison.Equals, false );
 			// Only the SMA columns are written. All other license columns are left unchanged.
 			query.Updates = new Dictionary<String, object>()
 			{
@@ -539,9 +538,9 @@ namespace Lannoto.Providers.Config.Repositories
 
 			var query = this.database.GetQueryBuilder();
 			query.QueryType = QueryType.Delete;
-			query.SelectFromTable( License.TableName );
-			query.AddWhere( License.LicenseId.Name, Comparison.Equals, license.LicenseKey );
-			query.AddWhere( License.Deleted.Name, Comparison.Equals, licenseIsMarkedAsDeleted );
+			query.SelectFromTable( Schema.License.TableName );
+			query.AddWhere( Schema.License.LicenseId.Name, Comparison.Equals, license.LicenseKey );
+			query.AddWhere( Schema.License.Deleted.Name, Comparison.Equals, licenseIsMarkedAsDeleted );
 
 			var success = false;
 			var sql = query.BuildQuery( "Delete" );
@@ -599,69 +598,69 @@ namespace Lannoto.Providers.Config.Repositories
 			// LicenseId column using LicenseKey, so the two must stay equal.
 			Dictionary<String, object> updates = new Dictionary<String, object>()
 			{
-				{ License.LicenseId.Name, licenseDetails.LicenseKey},
-				{ License.Edition.Name, (int)licenseDetails.Edition },
-				{ License.Type.Name, (int)licenseDetails.Type },
-				{ License.CustomField1.Name, licenseDetails.TrialStartDateEncrypted},
-				{ License.LicenseKey.Name, licenseDetails.LicenseKey },
-				{ License.SignedLicenseKey.Name, licenseDetails.SignedLicenseKey },
-				{ License.SponserText.Name, licenseDetails.SponserText },
-				{ License.SponserUrl.Name, licenseDetails.SponserUrl },
-				{ License.SponsorLogo.Name, licenseDetails.SponsorLogo },
-				{ License.ValidTill.Name, licenseDetails.ValidTill },
-				{ License.ExpiryDate.Name, licenseDetails.ExpiryDate },
-				{ License.ResolvedSponsorLogoPath.Name, licenseDetails.ResolvedSponsorLogoPath },
-				{ License.ActivationsAllowed.Name, licenseDetails.ActivationsAllowed },
-				{ License.AllowedHyperVGuests.Name, licenseDetails.AllowedGuests },
-				{ License.AllowedBackInTimeRestore.Name, licenseDetails.AllowedBackInTimeRestore },
-				{ License.AllowRestoreAs.Name, licenseDetails.AllowRestoreAs },
-				{ License.AllowRestoreImport.Name, licenseDetails.AllowRestoreImport },
-				{ License.AllowFileLevelRestore.Name, licenseDetails.AllowFileLevelRestore },
-				{ License.AllowClusterSupport.Name, licenseDetails.AllowClusterSupport },
-				{ License.AllowEncryption.Name, licenseDetails.AllowEncryption },
-				{ License.AllowExchangeRestore.Name, licenseDetails.AllowExchangeRestore },
-				{ License.AllowOffsiteCopies.Name, licenseDetails.AllowOffsiteCopies },
-				{ License.AllowCentralManagementConsole.Name, licenseDetails.AllowCentralManagementConsole },
-				{ License.AllowDeduplication.Name, licenseDetails.AllowDeduplication },
-				{ License.AllowInstantBoot.Name, licenseDetails.AllowInstantBoot },
-				{ License.AllowCloudManagementConsole.Name, licenseDetails.AllowCloudManagementConsole },
-				{ License.AllowCloudBackup.Name, licenseDetails.AllowCloudBackup },
-				{ License.Version.Name, licenseDetails.Version.ToString() },
-				{ License.Deactivated.Name, licenseDetails.Deactivated },
-				{ License.DeactivationDate.Name, licenseDetails.DeactivationDate },
-				{ License.Spla.Name, licenseDetails.Spla },
-				{ License.Spla2.Name, licenseDetails.Spla2 },
-				{ License.OfflineMode.Name, licenseDetails.OfflineMode },
-				{ License.AllowCdp.Name, licenseDetails.AllowCdp },
-				{ License.AllowGfs.Name, licenseDetails.AllowGfs },
-				{ License.SubscriptionLimit.Name, licenseDetails.SubscriptionLimit },
-				{ License.SubscriptionAssignedVms.Name, licenseDetails.SubscriptionAssignedVms },
-				{ License.SubscriptionStartDate.Name, licenseDetails.SubscriptionStartDate },
-				{ License.AutoRenewOn.Name, licenseDetails.AutoRenewOn },
-				{ License.ShowModal.Name, licenseDetails.ShowModal },
-				{ License.Deleted.Name, licenseDetails.Deleted },
-				{ License.RefreshKeyExpiryDate.Name, licenseDetails.RefreshKeyExpiryDate },
-				{ License.ResetLicenseUsageAllowedAfter.Name, licenseDetails.ResetLicenseUsageAllowedAfter},
-				{ License.SubscriptionType.Name, (int)licenseDetails.SubscriptionType },
-				{ License.SubscriptionStatus.Name, (int)licenseDetails.SubscriptionStatus },
-				{ License.CanAutoRenew.Name, licenseDetails.CanAutoRenew }
+				{ Schema.License.LicenseId.Name, licenseDetails.LicenseKey},
+				{ Schema.License.Edition.Name, (int)licenseDetails.Edition },
+				{ Schema.License.Type.Name, (int)licenseDetails.Type },
+				{ Schema.License.CustomField1.Name, licenseDetails.TrialStartDateEncrypted},
+				{ Schema.License.LicenseKey.Name, licenseDetails.LicenseKey },
+				{ Schema.License.SignedLicenseKey.Name, licenseDetails.SignedLicenseKey },
+				{ Schema.License.SponserText.Name, licenseDetails.SponserText },
+				{ Schema.License.SponserUrl.Name, licenseDetails.SponserUrl },
+				{ Schema.License.SponsorLogo.Name, licenseDetails.SponsorLogo },
+				{ Schema.License.ValidTill.Name, licenseDetails.ValidTill },
+				{ Schema.License.ExpiryDate.Name, licenseDetails.ExpiryDate },
+				{ Schema.License.ResolvedSponsorLogoPath.Name, licenseDetails.ResolvedSponsorLogoPath },
+				{ Schema.License.ActivationsAllowed.Name, licenseDetails.ActivationsAllowed },
+				{ Schema.License.AllowedHyperVGuests.Name, licenseDetails.AllowedGuests },
+				{ Schema.License.AllowedBackInTimeRestore.Name, licenseDetails.AllowedBackInTimeRestore },
+				{ Schema.License.AllowRestoreAs.Name, licenseDetails.AllowRestoreAs },
+				{ Schema.License.AllowRestoreImport.Name, licenseDetails.AllowRestoreImport },
+				{ Schema.License.AllowFileLevelRestore.Name, licenseDetails.AllowFileLevelRestore },
+				{ Schema.License.AllowClusterSupport.Name, licenseDetails.AllowClusterSupport },
+				{ Schema.License.AllowEncryption.Name, licenseDetails.AllowEncryption },
+				{ Schema.License.AllowExchangeRestore.Name, licenseDetails.AllowExchangeRestore },
+				{ Schema.License.AllowOffsiteCopies.Name, licenseDetails.AllowOffsiteCopies },
+				{ Schema.License.AllowCentralManagementConsole.Name, licenseDetails.AllowCentralManagementConsole },
+				{ Schema.License.AllowDeduplication.Name, licenseDetails.AllowDeduplication },
+				{ Schema.License.AllowInstantBoot.Name, licenseDetails.AllowInstantBoot },
+				{ Schema.License.AllowCloudManagementConsole.Name, licenseDetails.AllowCloudManagementConsole },
+				{ Schema.License.AllowCloudBackup.Name, licenseDetails.AllowCloudBackup },
+				{ Schema.License.Version.Name, licenseDetails.Version.ToString() },
+				{ Schema.License.Deactivated.Name, licenseDetails.Deactivated },
+				{ Schema.License.DeactivationDate.Name, licenseDetails.DeactivationDate },
+				{ Schema.License.Spla.Name, licenseDetails.Spla },
+				{ Schema.License.Spla2.Name, licenseDetails.Spla2 },
+				{ Schema.License.OfflineMode.Name, licenseDetails.OfflineMode },
+				{ Schema.License.AllowCdp.Name, licenseDetails.AllowCdp },
+				{ Schema.License.AllowGfs.Name, licenseDetails.AllowGfs },
+				{ Schema.License.SubscriptionLimit.Name, licenseDetails.SubscriptionLimit },
+				{ Schema.License.SubscriptionAssignedVms.Name, licenseDetails.SubscriptionAssignedVms },
+				{ Schema.License.SubscriptionStartDate.Name, licenseDetails.SubscriptionStartDate },
+				{ Schema.License.AutoRenewOn.Name, licenseDetails.AutoRenewOn },
+				{ Schema.License.ShowModal.Name, licenseDetails.ShowModal },
+				{ Schema.License.Deleted.Name, licenseDetails.Deleted },
+				{ Schema.License.RefreshKeyExpiryDate.Name, licenseDetails.RefreshKeyExpiryDate },
+				{ Schema.License.ResetLicenseUsageAllowedAfter.Name, licenseDetails.ResetLicenseUsageAllowedAfter},
+				{ Schema.License.SubscriptionType.Name, (int)licenseDetails.SubscriptionType },
+				{ Schema.License.SubscriptionStatus.Name, (int)licenseDetails.SubscriptionStatus },
+				{ Schema.License.CanAutoRenew.Name, licenseDetails.CanAutoRenew }
 			};
 
 			// These columns are added only on request. An Update that omits them keeps the values
 			// stored in the row, and Create always includes them.
 			if( overwriteIsDefaultFlag )
 			{
-				updates.Add( License.DefaultLicense.Name, licenseDetails.DefaultLicense );
+				updates.Add( Schema.License.DefaultLicense.Name, licenseDetails.DefaultLicense );
 			}
 
 			if( overwriteTechnicalContact )
 			{
-				updates.Add( License.TechnicalContact.Name, licenseDetails.TechnicalContact );
+				updates.Add( Schema.License.TechnicalContact.Name, licenseDetails.TechnicalContact );
 			}
 
 			if( overwriteExpiringSubscriptionNotificationSent )
 			{
-				updates.Add( License.ExpiringSubscriptionNotificationSent.Name, licenseDetails.ExpiringSubscriptionNotificationSent );
+				updates.Add( Schema.License.ExpiringSubscriptionNotificationSent.Name, licenseDetails.ExpiringSubscriptionNotificationSent );
 			}
 
 			return updates;

@@ -6,9 +6,9 @@ using Lannoto.Contracts.Data.Database.Enums;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
-using Lannoto.Contracts.Interfaces.Services.Logging;
 using Lannoto.Contracts.Mappers.Config;
 using Lannoto.Vmb.SharedContracts.Data.Config;
+using ScheduleType = Lannoto.Contracts.Data.Config.ScheduleType;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 
 namespace Lannoto.Providers.Config.Repositories
@@ -75,7 +75,7 @@ namespace Lannoto.Providers.Config.Repositories
 
             var query = database.GetQueryBuilder();
 
-            query.QueryType = QueryType.Query;
+            query.QueryType = QueryType.Select;
             query.SelectAllColumns();
             query.SelectFromTable(global::Lannoto.Providers.Config.Helpers.Schema.MaintenanceRoutine.TableName);
 
@@ -108,12 +108,12 @@ namespace Lannoto.Providers.Config.Repositories
 
             var query = database.GetQueryBuilder();
 
-            query.QueryType = QueryType.Query;
+            query.QueryType = QueryType.Select;
             query.SelectAllColumns();
             query.SelectFromTable(global::Lannoto.Providers.Config.Helpers.Schema.MaintenanceRoutine.TableName);
             // Filters on the enum's integer value, the same form the insert and update maps store
             // for this column.
-            query.AddWhere(global::Lannoto.Providers.Config.Helpers.Schema.MaintenanceRoutine.JobOperationType.FullName, Comparison.Equal, (int)jobType);
+            query.AddWhere(global::Lannoto.Providers.Config.Helpers.Schema.MaintenanceRoutine.JobOperationType.FullName, Comparison.Equals, (int)jobType);
 
             string queryString = query.BuildQuery("Get");
 
@@ -254,7 +254,7 @@ namespace Lannoto.Providers.Config.Repositories
             query.QueryType = QueryType.Update;
             query.SelectFromTable(global::Lannoto.Providers.Config.Helpers.Schema.MaintenanceRoutine.TableName);
             query.Updates = MapUpdateMaintenanceRoutineValues(routine);
-            query.AddWhere(global::Lannoto.Providers.Config.Helpers.Schema.MaintenanceRoutine.Id.Name, Comparison.Equal, routine.Id);
+            query.AddWhere(global::Lannoto.Providers.Config.Helpers.Schema.MaintenanceRoutine.Id.Name, Comparison.Equals, routine.Id);
 
             bool success;
             string queryString = query.BuildQuery("Update");
@@ -284,7 +284,7 @@ namespace Lannoto.Providers.Config.Repositories
             query.QueryType = QueryType.Delete;
 
             query.SelectFromTable(global::Lannoto.Providers.Config.Helpers.Schema.MaintenanceRoutine.TableName);
-            query.AddWhere(global::Lannoto.Providers.Config.Helpers.Schema.MaintenanceRoutine.Id.Name, Comparison.Equal, id);
+            query.AddWhere(global::Lannoto.Providers.Config.Helpers.Schema.MaintenanceRoutine.Id.Name, Comparison.Equals, id);
 
             string queryString = query.BuildQuery("Delete");
 
@@ -312,7 +312,7 @@ namespace Lannoto.Providers.Config.Repositories
                             {
                                 { global::Lannoto.Providers.Config.Helpers.Schema.MaintenanceRoutine.Active.Name, false }
                             };
-            query.AddWhere(global::Lannoto.Providers.Config.Helpers.Schema.MaintenanceRoutine.JobOperationType.Name, Comparison.Equal, (int)jobType);
+            query.AddWhere(global::Lannoto.Providers.Config.Helpers.Schema.MaintenanceRoutine.JobOperationType.Name, Comparison.Equals, (int)jobType);
 
             string queryString = query.BuildQuery("DisablebyJobType");
 

@@ -90,7 +90,7 @@ namespace Lannoto.Providers.Config.Repositories
             // Timestamps are stored as UTC tick strings in invariant culture, so every writer must
             // use this same form for comparisons to stay consistent.
             query.Updates.Add(MasterEncryptionKey.LastUsed.Name, DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture));
-            query.AddWhere(MasterEncryptionKey.Key.Name, Comparison.Equal, id);
+            query.AddWhere(MasterEncryptionKey.Key.Name, Comparison.Equals, id);
 
             string queryString = query.BuildQuery("UpdateLastUsed");
             bool isUpdateSuccessful;
@@ -124,7 +124,7 @@ namespace Lannoto.Providers.Config.Repositories
         
             var query = database.GetQueryBuilder();
 
-            query.QueryType = QueryType.Query;
+            query.QueryType = QueryType.Select;
             query.SelectAllColumns();
             query.SelectFromTable(MasterEncryptionKey.TableName);
             // The newest InsertedOn counts as the current key. Upsert refreshes InsertedOn, so the
@@ -162,7 +162,7 @@ namespace Lannoto.Providers.Config.Repositories
 
             var query = database.GetQueryBuilder();
 
-            query.QueryType = QueryType.Query;
+            query.QueryType = QueryType.Select;
             query.SelectAllColumns();
             query.SelectFromTable(MasterEncryptionKey.TableName);
 
@@ -213,7 +213,7 @@ namespace Lannoto.Providers.Config.Repositories
             }
 
             // Query is only a marker for failure here, since no query of that type is run.
-            upsertResult = QueryType.Query;
+            upsertResult = QueryType.Select;
             return false;
         }
 
@@ -241,7 +241,7 @@ namespace Lannoto.Providers.Config.Repositories
             // Refreshing InsertedOn makes this key the newest, and therefore the one returned by
             // Get.
             query.Updates.Add(MasterEncryptionKey.InsertedOn.Name, now.Ticks.ToString(CultureInfo.InvariantCulture));
-            query.AddWhere(MasterEncryptionKey.Key.Name, Comparison.Equal, protectedKeyId);
+            query.AddWhere(MasterEncryptionKey.Key.Name, Comparison.Equals, protectedKeyId);
 
             var queryString = query.BuildQuery("TryUpdateLastUsedAndInsertedOn");
 
@@ -317,11 +317,11 @@ namespace Lannoto.Providers.Config.Repositories
 
             var query = database.GetQueryBuilder();
 
-            query.QueryType = QueryType.Query;
+            query.QueryType = QueryType.Select;
             query.SelectColumn(MasterEncryptionKey.MasterEncryptionKeyId.Name);
             query.SelectFromTable(MasterEncryptionKey.TableName);
             query.AddWhere(MasterEncryptionKey.LastUsed.Name, Comparison.LessThan, thresholdTimestamp);
-            query.AddWhere(MasterEncryptionKey.MasterEncryptionKeyId.Name, Comparison.NotEqual, currentMek.ID);
+            query.AddWhere(MasterEncryptionKey.MasterEncryptionKeyId.Name, Comparison.NotEquals, currentMek.ID);
 
             string queryString = query.BuildQuery("DeleteStaleKeys");
 
@@ -363,7 +363,7 @@ namespace Lannoto.Providers.Config.Repositories
 
             query.QueryType = QueryType.Delete;
             query.SelectFromTable(MasterEncryptionKey.TableName);
-            query.AddWhere(MasterEncryptionKey.MasterEncryptionKeyId.Name, Comparison.Equal, masterEncryptionKeyId);
+            query.AddWhere(MasterEncryptionKey.MasterEncryptionKeyId.Name, Comparison.Equals, masterEncryptionKeyId);
 
             string queryString = query.BuildQuery("Delete");
 
@@ -380,10 +380,10 @@ namespace Lannoto.Providers.Config.Repositories
         {
             var query = database.GetQueryBuilder();
 
-            query.QueryType = QueryType.Query;
+            query.QueryType = QueryType.Select;
             query.SelectColumn(MasterEncryptionKey.Key.Name);
             query.SelectFromTable(MasterEncryptionKey.TableName);
-            query.AddWhere(MasterEncryptionKey.MasterEncryptionKeyId.Name, Comparison.Equal, masterEncryptionKeyId);
+            query.AddWhere(MasterEncryptionKey.MasterEncryptionKeyId.Name, Comparison.Equals, masterEncryptionKeyId);
 
             string queryString = query.BuildQuery("GetEncryptionKeyProtected");
             string result;

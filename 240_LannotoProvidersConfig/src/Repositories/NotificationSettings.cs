@@ -11,6 +11,9 @@ using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Vmb.SharedContracts.Data.Config;
+using UserAccountCredential = Lannoto.Vmb.SharedContracts.Data.Config.UserAccountCredential;
+using NetworkCredential = Lannoto.Vmb.SharedContracts.Data.Config.NetworkCredential;
+using HashType = Lannoto.Vmb.SharedContracts.Data.Config.HashType;
 using Schema = Lannoto.Providers.Config.Helpers.Schema;
 
 namespace Lannoto.Providers.Config.Repositories
@@ -108,7 +111,7 @@ namespace Lannoto.Providers.Config.Repositories
                 Schema.NotificationSetting.NotificationSettingId.Name,
                 Comparison.Equals,
                 id,
-                ComparisonMode.Sensitive,
+                ComparisonMode.SqliteDefault,
                 LogicOperator.And);
             var query = queryBuilder.BuildQuery("Get");
 
@@ -248,7 +251,7 @@ namespace Lannoto.Providers.Config.Repositories
                 Schema.NotificationSetting.NotificationSettingId.Name,
                 Comparison.Equals,
                 notificationSetting.ID,
-                ComparisonMode.Sensitive,
+                ComparisonMode.SqliteDefault,
                 LogicOperator.And);
             var query = queryBuilder.BuildQuery("Update");
 
@@ -343,7 +346,7 @@ namespace Lannoto.Providers.Config.Repositories
                 Schema.Credential.CredentialId.Name,
                 Comparison.In,
                 credentialIds.Trim().Trim(','),
-                ComparisonMode.Sensitive,
+                ComparisonMode.SqliteDefault,
                 LogicOperator.And);
             var query = queryBuilder.BuildQuery("Delete");
 
@@ -363,7 +366,7 @@ namespace Lannoto.Providers.Config.Repositories
                 Schema.NotificationServer.NotificationSettingFk.Name,
                 Comparison.Equals,
                 notificationSetting.ID,
-                ComparisonMode.Sensitive,
+                ComparisonMode.SqliteDefault,
                 LogicOperator.And);
             var query1 = queryBuilder.BuildQuery("Delete");
 
@@ -383,7 +386,7 @@ namespace Lannoto.Providers.Config.Repositories
                 Schema.NotificationSetting.NotificationSettingId.Name,
                 Comparison.Equals,
                 notificationSetting.ID,
-                ComparisonMode.Sensitive,
+                ComparisonMode.SqliteDefault,
                 LogicOperator.And);
             var query2 = queryBuilder.BuildQuery("Delete");
 
@@ -492,7 +495,7 @@ namespace Lannoto.Providers.Config.Repositories
                 Schema.NotificationServer.NotificationServerId.Name,
                 Comparison.In,
                 serverIds.Trim().Trim(','),
-                ComparisonMode.Sensitive,
+                ComparisonMode.SqliteDefault,
                 LogicOperator.And);
             var query = queryBuilder.BuildQuery("RemoveNotificationServers");
 
@@ -536,12 +539,12 @@ namespace Lannoto.Providers.Config.Repositories
                 Comparison.Equals,
                 Schema.NotificationServer.TableName,
                 Schema.NotificationServer.CredentialFk.Name,
-                ComparisonMode.Sensitive);
+                ComparisonMode.SqliteDefault);
             queryBuilder.AddWhere(
                 Schema.NotificationServer.NotificationSettingFk.Name,
                 Comparison.Equals,
                 notificationSettingId,
-                ComparisonMode.Sensitive,
+                ComparisonMode.SqliteDefault,
                 LogicOperator.And);
             var query = queryBuilder.BuildQuery("GetNotificationServers");
 
@@ -721,7 +724,7 @@ namespace Lannoto.Providers.Config.Repositories
                 Schema.NotificationServer.NotificationServerId.Name,
                 Comparison.Equals,
                 notificationServer.ID,
-                ComparisonMode.Sensitive,
+                ComparisonMode.SqliteDefault,
                 LogicOperator.And);
             var query = queryBuilder.BuildQuery("UpdateNotificationServer");
 
@@ -966,7 +969,7 @@ namespace Lannoto.Providers.Config.Repositories
                 database.ParseDataRowMember<string>(record[Schema.Credential.CredentialId.Name], false),
                 database.ParseDataRowMember<string>(record[Schema.Credential.Username.Name], false),
                 protectedData,
-                HashType.None,
+                HashType.NoHash,
                 0,
                 true
                 );
@@ -1048,7 +1051,7 @@ namespace Lannoto.Providers.Config.Repositories
                 Schema.NotificationServer.CredentialFk.Name,
                 Comparison.Equals,
                 credentialsFk,
-                ComparisonMode.Sensitive,
+                ComparisonMode.SqliteDefault,
                 LogicOperator.And);
             var query = queryBuilder.BuildQuery("UpdateNotificationServerCredentialsFk");
 
@@ -1091,7 +1094,7 @@ namespace Lannoto.Providers.Config.Repositories
                 Schema.NotificationServer.NotificationServerType.Name,
                 Comparison.Equals,
                 notificationServerType.ToString(),
-                ComparisonMode.Insensitive,
+                ComparisonMode.OrdinalIgnoreCase,
                 LogicOperator.And);
 
             using (IDbCommand command = Context.CreateCommand())

@@ -47,7 +47,7 @@ namespace Lannoto.Providers.Config.Repositories
             List<ProtectedData> protectedDataExports = new List<ProtectedData>();
 
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.Get;
+            queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.ProtectedDataExport.TableName);
 
@@ -79,11 +79,11 @@ namespace Lannoto.Providers.Config.Repositories
             ProtectedData protectedDataExport = new ProtectedData();
 
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.Get;
+            queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.ProtectedDataExport.TableName);
 
-            queryBuilder.AddWhere(Schema.ProtectedDataExport.ProtectedDataExportId.Name, Comparison.Equal, protectedDataExportId);
+            queryBuilder.AddWhere(Schema.ProtectedDataExport.ProtectedDataExportId.Name, Comparison.Equals, protectedDataExportId);
 
             String query = queryBuilder.BuildQuery("GetValue");
 
@@ -109,7 +109,7 @@ namespace Lannoto.Providers.Config.Repositories
         public string Create(ProtectedData protectedDataExport)
         {
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.Create;
+            queryBuilder.QueryType = QueryType.Insert;
             queryBuilder.SelectFromTable(Schema.ProtectedDataExport.TableName);
             queryBuilder.Inserts = MapProtectedValues(protectedDataExport);
 
@@ -161,7 +161,7 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.SelectFromTable(Schema.ProtectedDataExport.TableName);
             queryBuilder.Updates = MapProtectedValues(protectedDataExport);
 
-            queryBuilder.AddWhere(Schema.ProtectedDataExport.ProtectedDataExportId.Name, Comparison.Equal, protectedDataExport.ID);
+            queryBuilder.AddWhere(Schema.ProtectedDataExport.ProtectedDataExportId.Name, Comparison.Equals, protectedDataExport.ID);
 
             IDbCommand cmd;
             string query;
@@ -215,7 +215,7 @@ namespace Lannoto.Providers.Config.Repositories
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Delete;
             queryBuilder.SelectFromTable(Schema.ProtectedDataExport.TableName);
-            queryBuilder.AddWhere(Schema.ProtectedDataExport.ProtectedDataExportId.Name, Comparison.Equal, protectedDataExportId);
+            queryBuilder.AddWhere(Schema.ProtectedDataExport.ProtectedDataExportId.Name, Comparison.Equals, protectedDataExportId);
 
             string query = queryBuilder.BuildQuery("Delete");
 

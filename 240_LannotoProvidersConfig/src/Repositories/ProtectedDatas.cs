@@ -58,7 +58,7 @@ namespace Lannoto.Providers.Config.Repositories
             List<ProtectedData> protectedDatas = new List<ProtectedData>();
 
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.Get;
+            queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.ProtectedData.TableName);
 
@@ -90,11 +90,11 @@ namespace Lannoto.Providers.Config.Repositories
             ProtectedData protectedData = new ProtectedData();
 
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.Get;
+            queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.ProtectedData.TableName);
 
-            queryBuilder.AddWhere(Schema.ProtectedData.ProtectedDataId.Name, Comparison.Equal, protectedDataId);
+            queryBuilder.AddWhere(Schema.ProtectedData.ProtectedDataId.Name, Comparison.Equals, protectedDataId);
 
             string query = queryBuilder.BuildQuery("GetValue");
 
@@ -120,11 +120,11 @@ namespace Lannoto.Providers.Config.Repositories
         public string GetId(string value)
         {
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.Get;
+            queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.ProtectedData.TableName);
             // Only protected-data rows whose id also appears as a master encryption key are read.
-            queryBuilder.AddJoin(JoinType.Natural, Schema.MasterEncryptionKey.TableName, Schema.MasterEncryptionKey.Key.Name, Comparison.Equal, Schema.ProtectedData.TableName, Schema.ProtectedData.ProtectedDataId.Name, ComparisonMode.Column);
+            queryBuilder.AddJoin(JoinType.InnerJoin, Schema.MasterEncryptionKey.TableName, Schema.MasterEncryptionKey.Key.Name, Comparison.Equals, Schema.ProtectedData.TableName, Schema.ProtectedData.ProtectedDataId.Name, ComparisonMode.SqliteDefault);
 
             string query = queryBuilder.BuildQuery("GetId");
 
@@ -168,7 +168,7 @@ namespace Lannoto.Providers.Config.Repositories
             }
 
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.Create;
+            queryBuilder.QueryType = QueryType.Insert;
             queryBuilder.SelectFromTable(Schema.ProtectedData.TableName);
             queryBuilder.Inserts = MapProtectedValues(protectedData);
 
@@ -203,7 +203,7 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = QueryType.Update;
             queryBuilder.SelectFromTable(Schema.ProtectedData.TableName);
             queryBuilder.Updates = MapProtectedValues(protectedData);
-            queryBuilder.AddWhere(Schema.ProtectedData.ProtectedDataId.Name, Comparison.Equal, protectedData.ID);
+            queryBuilder.AddWhere(Schema.ProtectedData.ProtectedDataId.Name, Comparison.Equals, protectedData.ID);
 
             bool conversion;
             string query = queryBuilder.BuildQuery("Update");
@@ -233,7 +233,7 @@ namespace Lannoto.Providers.Config.Repositories
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Delete;
             queryBuilder.SelectFromTable(Schema.ProtectedData.TableName);
-            queryBuilder.AddWhere(Schema.ProtectedData.ProtectedDataId.Name, Comparison.Equal, protectedDataId);
+            queryBuilder.AddWhere(Schema.ProtectedData.ProtectedDataId.Name, Comparison.Equals, protectedDataId);
 
             string query = queryBuilder.BuildQuery("Delete");
 

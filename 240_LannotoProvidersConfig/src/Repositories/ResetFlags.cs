@@ -1,11 +1,14 @@
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.Database.Clauses;
-using Lannoto.Contracts.Data.Database.Columns;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
-using Lannoto.Providers.Config.Helpers.Schema;
+using Lannoto.Providers.Config.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
+using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
+using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
+using ClusterVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterVmIdentifier;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
 using Lannoto.Contracts.Data.Database.Enums;
 using System;
 using System.Collections.Generic;
@@ -61,12 +64,12 @@ namespace Lannoto.Providers.Config.Repositories
             var resetFlagList = new List<ResetFlagModel>();
 
             var queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.SELECT;
+            queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(ResetFlag.TableName);
 
-            queryBuilder.AddWhere(ResetFlag.ClusterId.Name, Comparison.EQUAL_TO, clusterVmIdentifier.ClusterId);
-            queryBuilder.AddWhere(ResetFlag.VirtualMachineSystemId.Name, Comparison.EQUAL_TO, clusterVmIdentifier.VirtualMachineSystemId);
+            queryBuilder.AddWhere(ResetFlag.ClusterId.Name, Comparison.Equals, clusterVmIdentifier.ClusterId);
+            queryBuilder.AddWhere(ResetFlag.VirtualMachineSystemId.Name, Comparison.Equals, clusterVmIdentifier.VirtualMachineSystemId);
 
             var query = queryBuilder.BuildQuery("Get");
             using (var queryCommand = this.Context.CreateCommand())
@@ -93,13 +96,13 @@ namespace Lannoto.Providers.Config.Repositories
         public ResetFlagModel Get(ClusterVmIdentifier clusterVmIdentifier, BackupLocation backupLocation)
         {
             var queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.SELECT;
+            queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(ResetFlag.TableName);
 
-            queryBuilder.AddWhere(ResetFlag.ClusterId.Name, Comparison.EQUAL_TO, clusterVmIdentifier.ClusterId);
-            queryBuilder.AddWhere(ResetFlag.VirtualMachineSystemId.Name, Comparison.EQUAL_TO, clusterVmIdentifier.VirtualMachineSystemId);
-            queryBuilder.AddWhere(ResetFlag.BackupLocationId.Name, Comparison.EQUAL_TO, backupLocation.ID);
+            queryBuilder.AddWhere(ResetFlag.ClusterId.Name, Comparison.Equals, clusterVmIdentifier.ClusterId);
+            queryBuilder.AddWhere(ResetFlag.VirtualMachineSystemId.Name, Comparison.Equals, clusterVmIdentifier.VirtualMachineSystemId);
+            queryBuilder.AddWhere(ResetFlag.BackupLocationId.Name, Comparison.Equals, backupLocation.ID);
 
             var query = queryBuilder.BuildQuery("Get");
             using (var queryCommand = this.Context.CreateCommand())
@@ -127,13 +130,13 @@ namespace Lannoto.Providers.Config.Repositories
         public ResetFlagModel Get(string ClusterId,  string VirtualMachineSystemId, string backupLocationId)
         {
             var queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.SELECT;
+            queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(ResetFlag.TableName);
 
-            queryBuilder.AddWhere(ResetFlag.ClusterId.Name, Comparison.EQUAL_TO, ClusterId);
-            queryBuilder.AddWhere(ResetFlag.VirtualMachineSystemId.Name, Comparison.EQUAL_TO, VirtualMachineSystemId);
-            queryBuilder.AddWhere(ResetFlag.BackupLocationId.Name, Comparison.EQUAL_TO, backupLocationId);
+            queryBuilder.AddWhere(ResetFlag.ClusterId.Name, Comparison.Equals, ClusterId);
+            queryBuilder.AddWhere(ResetFlag.VirtualMachineSystemId.Name, Comparison.Equals, VirtualMachineSystemId);
+            queryBuilder.AddWhere(ResetFlag.BackupLocationId.Name, Comparison.Equals, backupLocationId);
 
             var query = queryBuilder.BuildQuery("Get");
             using (var queryCommand = Context.CreateCommand())
@@ -161,7 +164,7 @@ namespace Lannoto.Providers.Config.Repositories
             var resetFlagList = new List<ResetFlagModel>();
 
             var queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.SELECT;
+            queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(ResetFlag.TableName);
 
@@ -220,7 +223,7 @@ namespace Lannoto.Providers.Config.Repositories
             }
 
             var queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.INSERT;
+            queryBuilder.QueryType = QueryType.Insert;
             queryBuilder.Inserts = inserts;
             queryBuilder.SelectFromTable(ResetFlag.TableName);
 
@@ -259,13 +262,13 @@ namespace Lannoto.Providers.Config.Repositories
             }
 
             var queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.UPDATE;
+            queryBuilder.QueryType = QueryType.Update;
             queryBuilder.Updates = updates;
             queryBuilder.SelectFromTable(ResetFlag.TableName);
 
-            queryBuilder.AddWhere(ResetFlag.ClusterId.Name, Comparison.EQUAL_TO, clusterId);
-            queryBuilder.AddWhere(ResetFlag.VirtualMachineSystemId.Name, Comparison.EQUAL_TO, virtualMachineSystemId);
-            queryBuilder.AddWhere(ResetFlag.BackupLocationId.Name, Comparison.EQUAL_TO, backupLocationId);
+            queryBuilder.AddWhere(ResetFlag.ClusterId.Name, Comparison.Equals, clusterId);
+            queryBuilder.AddWhere(ResetFlag.VirtualMachineSystemId.Name, Comparison.Equals, virtualMachineSystemId);
+            queryBuilder.AddWhere(ResetFlag.BackupLocationId.Name, Comparison.Equals, backupLocationId);
 
             var query = queryBuilder.BuildQuery("Update");
 
@@ -288,11 +291,11 @@ namespace Lannoto.Providers.Config.Repositories
             };
 
             var queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.UPDATE;
+            queryBuilder.QueryType = QueryType.Update;
             queryBuilder.Updates = updates;
             queryBuilder.SelectFromTable(ResetFlag.TableName);
 
-            queryBuilder.AddWhere(ResetFlag.BackupLocationId.Name, Comparison.EQUAL_TO, backupLocationId);
+            queryBuilder.AddWhere(ResetFlag.BackupLocationId.Name, Comparison.Equals, backupLocationId);
 
             var query = queryBuilder.BuildQuery("UpdateResetRequiredByLocationId");
 
@@ -317,11 +320,11 @@ namespace Lannoto.Providers.Config.Repositories
             };
 
             var queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.UPDATE;
+            queryBuilder.QueryType = QueryType.Update;
             queryBuilder.Updates = updates;
             queryBuilder.SelectFromTable(ResetFlag.TableName);
 
-            queryBuilder.AddWhere(ResetFlag.RealmID.Name, Comparison.EQUAL_TO, realmId);
+            queryBuilder.AddWhere(ResetFlag.RealmID.Name, Comparison.Equals, realmId);
 
             string query = queryBuilder.BuildQuery("UpdateResetRequiredByRealmId");
 
@@ -340,12 +343,12 @@ namespace Lannoto.Providers.Config.Repositories
         public void Delete(ClusterVmIdentifier clusterHostVmIdentifier, string backupLocationId)
         {
             var queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.DELETE;
+            queryBuilder.QueryType = QueryType.Delete;
             queryBuilder.SelectFromTable(ResetFlag.TableName);
 
-            queryBuilder.AddWhere(ResetFlag.ClusterId.Name, Comparison.EQUAL_TO, clusterHostVmIdentifier.ClusterId);
-            queryBuilder.AddWhere(ResetFlag.VirtualMachineSystemId.Name, Comparison.EQUAL_TO, clusterHostVmIdentifier.VirtualMachineSystemId);
-            queryBuilder.AddWhere(ResetFlag.BackupLocationId.Name, Comparison.EQUAL_TO, backupLocationId);
+            queryBuilder.AddWhere(ResetFlag.ClusterId.Name, Comparison.Equals, clusterHostVmIdentifier.ClusterId);
+            queryBuilder.AddWhere(ResetFlag.VirtualMachineSystemId.Name, Comparison.Equals, clusterHostVmIdentifier.VirtualMachineSystemId);
+            queryBuilder.AddWhere(ResetFlag.BackupLocationId.Name, Comparison.Equals, backupLocationId);
 
             var query = queryBuilder.BuildQuery("Delete");
             using (var queryCommand = this.Context.CreateCommand())
@@ -361,10 +364,10 @@ namespace Lannoto.Providers.Config.Repositories
         public void Delete(string backupLocationId)
         {
             var queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.DELETE;
+            queryBuilder.QueryType = QueryType.Delete;
             queryBuilder.SelectFromTable(ResetFlag.TableName);
 
-            queryBuilder.AddWhere(ResetFlag.BackupLocationId.Name, Comparison.EQUAL_TO, backupLocationId);
+            queryBuilder.AddWhere(ResetFlag.BackupLocationId.Name, Comparison.Equals, backupLocationId);
             var query = queryBuilder.BuildQuery("Delete");
 
             using (var queryCommand = this.Context.CreateCommand())
@@ -383,32 +386,32 @@ namespace Lannoto.Providers.Config.Repositories
             var resetList = new List<ResetFlagExtended>();
 
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.SELECT;
+            queryBuilder.QueryType = QueryType.Select;
 
             // Fully qualified names are used for the ResetFlag columns because the joined
             // VirtualMachine table also has a VirtualMachineSystemId column.
             var selectColumns = ResetFlag.Fields.Select(s => s.FullName).ToList(); //Get column names from ResetFlag schema
 
-            selectColumns.Add(VirtualMachine.VirtualMachineName.Name);              //Get name and Id of parent VM
-            selectColumns.Add(VirtualMachine.VirtualMachineDbId.Name);
+            selectColumns.Add(Schema.VirtualMachine.VirtualMachineName.Name);              //Get name and Id of parent VM
+            selectColumns.Add(Schema.VirtualMachine.VirtualMachineDbId.Name);
 
-            selectColumns.Add(Host.HostName.Name);                                  //Get name and Id of parent Host
-            selectColumns.Add(Host.HostId.Name);
-            selectColumns.Add(Host.HostType.Name);
+            selectColumns.Add(Schema.Host.HostName.Name);                                  //Get name and Id of parent Host
+            selectColumns.Add(Schema.Host.HostId.Name);
+            selectColumns.Add(Schema.Host.HostType.Name);
 
             queryBuilder.SelectColumns(selectColumns.ToArray());
             queryBuilder.SelectFromTable(ResetFlag.TableName);
             // LEFT joins keep a flag row even when its VM or host is not found; the VM and host
             // fields then come back from unmatched columns.
-            queryBuilder.AddJoin(JoinType.LEFT, VirtualMachine.TableName, VirtualMachine.VirtualMachineSystemId.Name, Comparison.EQUAL_TO, ResetFlag.TableName, ResetFlag.VirtualMachineSystemId.Name);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.VirtualMachine.TableName, Schema.VirtualMachine.VirtualMachineSystemId.Name, Comparison.Equals, ResetFlag.TableName, ResetFlag.VirtualMachineSystemId.Name);
             // The host must match both the VM's host key and the flag's cluster id.
-            queryBuilder.AddJoin(new JoinClause(JoinType.LEFT, Host.TableName, Host.HostId.Name, Comparison.EQUAL_TO, VirtualMachine.TableName, VirtualMachine.HostFk.Name, default(ComparisonMode))
-                .AddSubJoinClause(Host.TableName, Host.ClusterFk.Name, Comparison.EQUAL_TO, ResetFlag.TableName, ResetFlag.ClusterId.Name, default(ComparisonMode), true));
-            queryBuilder.AddWhere(ResetFlag.BackupLocationId.Name, Comparison.EQUAL_TO, backupLocation);
-            queryBuilder.AddWhere(ResetFlag.ResetPermissionGranted.Name, Comparison.EQUAL_TO, false);
+            queryBuilder.AddJoin(new JoinClause(JoinType.LeftJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.HostFk.Name, default(ComparisonMode))
+                .AddSubJoinClause(Schema.Host.TableName, Schema.Host.ClusterFk.Name, Comparison.Equals, ResetFlag.TableName, ResetFlag.ClusterId.Name, default(ComparisonMode), true));
+            queryBuilder.AddWhere(ResetFlag.BackupLocationId.Name, Comparison.Equals, backupLocation);
+            queryBuilder.AddWhere(ResetFlag.ResetPermissionGranted.Name, Comparison.Equals, false);
             // Reason 0 is treated as "no reset needed"; only rows with a non-zero reason that have
             // not yet been granted permission are listed.
-            queryBuilder.AddWhere(ResetFlag.ResetRequiredReason.Name, Comparison.NOT_EQUAL_TO, 0);
+            queryBuilder.AddWhere(ResetFlag.ResetRequiredReason.Name, Comparison.NotEquals, 0);
 
             string query = queryBuilder.BuildQuery("GetResetRequiredVms");
             using (IDbCommand queryCommand = Context.CreateCommand())
@@ -420,11 +423,11 @@ namespace Lannoto.Providers.Config.Repositories
                     {
                         var resetFlag = new ResetFlagExtended();
                         Map(record, resetFlag);
-                        resetFlag.VirtualMachineName    = database.ParseDataRowMember<string>(record[VirtualMachine.VirtualMachineName.Name], false);
-                        resetFlag.VirtualMachineDbId    = database.ParseDataRowMember<string>(record[VirtualMachine.VirtualMachineDbId.Name], false);
-                        resetFlag.HostName              = database.ParseDataRowMember<string>(record[Host.HostName.Name], false);
-                        resetFlag.HostId                = database.ParseDataRowMember<string>(record[Host.HostId.Name], false);
-                        resetFlag.HostType              = database.ParseDataRowMember<int>(record[Host.HostType.Name], false);
+                        resetFlag.VirtualMachineName    = database.ParseDataRowMember<string>(record[Schema.VirtualMachine.VirtualMachineName.Name], false);
+                        resetFlag.VirtualMachineDbId    = database.ParseDataRowMember<string>(record[Schema.VirtualMachine.VirtualMachineDbId.Name], false);
+                        resetFlag.HostName              = database.ParseDataRowMember<string>(record[Schema.Host.HostName.Name], false);
+                        resetFlag.HostId                = database.ParseDataRowMember<string>(record[Schema.Host.HostId.Name], false);
+                        resetFlag.HostType              = database.ParseDataRowMember<int>(record[Schema.Host.HostType.Name], false);
 
                         resetList.Add(resetFlag);
                     }

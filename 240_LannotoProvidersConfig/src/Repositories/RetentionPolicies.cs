@@ -13,6 +13,7 @@ using System.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
 using Lannoto.Vmb.SharedContracts.Data.Config;
+using LocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
 using Schema = Lannoto.Providers.Config.Helpers.Schema;
 
 namespace Lannoto.Providers.Config.Repositories
@@ -119,7 +120,7 @@ namespace Lannoto.Providers.Config.Repositories
             qb.QueryType = QueryType.Select;
             qb.SelectCount();
             qb.SelectFromTable(Schema.RetentionPolicy.TableName);
-            qb.AddWhere(Schema.RetentionPolicy.Id.Name, Comparison.Equal, id);
+            qb.AddWhere(Schema.RetentionPolicy.Id.Name, Comparison.Equals, id);
             string query = qb.BuildQuery("PolicyExists");
             using (IDbCommand cmd = Context.CreateCommand())
             {
@@ -151,7 +152,7 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.SelectFromTable(Schema.RetentionPolicy.TableName);
             // A left join keeps policies that have no backup location; their location columns come
             // back null.
-            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.BackupLocation.TableName, Schema.BackupLocation.BackupLocationId.Name, Comparison.Equal
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.BackupLocation.TableName, Schema.BackupLocation.BackupLocationId.Name, Comparison.Equals
                 , Schema.RetentionPolicy.TableName, Schema.RetentionPolicy.BackupLocationIdFk.Name);
 
             var query = queryBuilder.BuildQuery("GetRetentionPolicies");
@@ -182,8 +183,8 @@ namespace Lannoto.Providers.Config.Repositories
             var columns = Schema.RetentionPolicy.Fields.Select(x => { return x.Name; }).ToList();
             queryBuilder.SelectColumns(columns.ToArray());
             // Keeps only secondary, non-immutable policies; booleans are compared with 0.
-            queryBuilder.AddWhere(Schema.RetentionPolicy.IsPrimary.Name, Comparison.Equal, 0);
-            queryBuilder.AddWhere(Schema.RetentionPolicy.IsImmutable.Name, Comparison.Equal, 0);
+            queryBuilder.AddWhere(Schema.RetentionPolicy.IsPrimary.Name, Comparison.Equals, 0);
+            queryBuilder.AddWhere(Schema.RetentionPolicy.IsImmutable.Name, Comparison.Equals, 0);
             var query = queryBuilder.BuildQuery("GetSecondaryMutableRetentionPolicies");
             using (var cmd = Context.CreateCommand())
             {
@@ -244,7 +245,7 @@ namespace Lannoto.Providers.Config.Repositories
                         InsertRetentionPolicy(new RetentionPolicy
                         {                            
                             CanDelete = true,
-                            GfsArchivalPolicy = Vmb.SharedContracts.Data.Cdp.GfsArchivalPolicy.None,
+                            GfsArchivalPolicy = Vmb.SharedContracts.Data.Cdp.GfsArchivalPolicy.DeleteOldBackups,
                             GfsArchiveMonthly = 0,
                             GfsArchiveWeekly = 0,
                             GfsArchiveYearly = 0,
@@ -269,7 +270,7 @@ namespace Lannoto.Providers.Config.Repositories
                         {
                          
                             CanDelete = true,
-                            GfsArchivalPolicy = Vmb.SharedContracts.Data.Cdp.GfsArchivalPolicy.None,
+                            GfsArchivalPolicy = Vmb.SharedContracts.Data.Cdp.GfsArchivalPolicy.DeleteOldBackups,
                             GfsArchiveMonthly = 0,
                             GfsArchiveWeekly = 0,
                             GfsArchiveYearly = 0,
@@ -299,7 +300,7 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.SelectFromTable(Schema.RetentionPolicy.TableName);
             queryBuilder.Updates = MapValues(retentionPolicy);
             // Rows are matched by Id only; an unknown Id updates nothing and is not reported.
-            queryBuilder.AddWhere(Schema.RetentionPolicy.Id.Name, Comparison.Equal, retentionPolicy.Id);
+            queryBuilder.AddWhere(Schema.RetentionPolicy.Id.Name, Comparison.Equals, retentionPolicy.Id);
 
             bool success;
             var query = queryBuilder.BuildQuery("UpdateRetentionPolicy");
@@ -380,7 +381,7 @@ namespace Lannoto.Providers.Config.Repositories
             var queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Delete;
             queryBuilder.SelectFromTable(Schema.RetentionPolicy.TableName);
-            queryBuilder.AddWhere(Schema.RetentionPolicy.Id.Name, Comparison.Equal, retentionPolicy.Id);
+            queryBuilder.AddWhere(Schema.RetentionPolicy.Id.Name, Comparison.Equals, retentionPolicy.Id);
 
             bool success;
             var query = queryBuilder.BuildQuery("DeleteRetentionPolicy");

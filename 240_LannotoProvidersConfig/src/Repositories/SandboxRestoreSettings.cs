@@ -3,15 +3,14 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Linq;
+using Lannoto.Common.Tracing.Sources;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.Database.Clauses;
 using Lannoto.Contracts.Data.Database.Enums;
-using Lannoto.Contracts.Data.Repository;
 using Lannoto.Contracts.Dto;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
-using Lannoto.Contracts.Interfaces.Database.Schema;
 using Schema = Lannoto.Providers.Config.Helpers.Schema;
 using Utilities = Lannoto.Contracts.Mappers.Helpers.Utilities;
 
@@ -98,7 +97,7 @@ namespace Lannoto.Providers.Config.Repositories
                 database.ParseDataRowMember<string>(record[Schema.Credential.CredentialId.Name]),
                 database.ParseDataRowMember<string>(record[Schema.Credential.Username.Name]),
                 password,
-                Vmb.SharedContracts.Data.Config.HashType.NONE, 0, true);
+                Vmb.SharedContracts.Data.Config.HashType.NoHash, 0, true);
         }
 
         /// <summary>
@@ -138,16 +137,16 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.SandboxRestoreSetting.TableName);
-            queryBuilder.AddJoin(JoinType.Left, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equal, Schema.SandboxRestoreSetting.TableName, Schema.SandboxRestoreSetting.RestoreToHostFk.Name);
-            queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equal, Schema.SandboxRestoreSetting.TableName, Schema.SandboxRestoreSetting.RestoreToUnconfiguredHostCredentialsFk.Name);
-            queryBuilder.AddWhere(Schema.SandboxRestoreSetting.SandboxRestoreSettingId.Name, Comparison.Equal, sandboxRestoreId);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.SandboxRestoreSetting.TableName, Schema.SandboxRestoreSetting.RestoreToHostFk.Name);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.SandboxRestoreSetting.TableName, Schema.SandboxRestoreSetting.RestoreToUnconfiguredHostCredentialsFk.Name);
+            queryBuilder.AddWhere(Schema.SandboxRestoreSetting.SandboxRestoreSettingId.Name, Comparison.Equals, sandboxRestoreId);
 
             // The host table is left-joined, so a setting without a host has null host columns.
-            // The filter uses EqualOrNull for that reason.
+            // The filter keeps rows whose Removed is null for that reason.
             if (!includeRemovedHosts)
             {
-                WhereClause whereClause = new WhereClause(Schema.Host.Removed.Name);
-                whereClause.AddClause(LogicOperator.OR, Schema.Host.Removed.Name, Comparison.EqualOrNull, 1);
+                WhereClause whereClause = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null, ComparisonMode.SqliteDefault);
+                whereClause.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.SqliteDefault);
                 queryBuilder.AddWhere(whereClause);
             }
 
@@ -171,12 +170,12 @@ namespace Lannoto.Providers.Config.Repositories
                         {
                             switch ((Vmb.SharedContracts.Data.Config.CredentialTypes)System.Enum.Parse(typeof(Vmb.SharedContracts.Data.Config.CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
                             {
-                                case Vmb.SharedContracts.Data.Config.CredentialTypes.USER_ACCOUNT:
+                                case Vmb.SharedContracts.Data.Config.CredentialTypes.UserAccount:
                                 MapUserAccountCredentials(reader, sandboxRestoreSetting);
                                 break;
                         
                         
-                                case Vmb.SharedContracts.Data.Config.CredentialTypes.NETWORK:
+                                case Vmb.SharedContracts.Data.Config.CredentialTypes.Network:
                                 MapNetworkCredential(reader, sandboxRestoreSetting);
                                 break;
                             }
@@ -203,13 +202,13 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.SandboxRestoreSetting.TableName);
-            queryBuilder.AddJoin(JoinType.Left, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equal, Schema.SandboxRestoreSetting.TableName, Schema.SandboxRestoreSetting.RestoreToHostFk.Name);
-            queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equal, Schema.SandboxRestoreSetting.TableName, Schema.SandboxRestoreSetting.RestoreToUnconfiguredHostCredentialsFk.Name);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.SandboxRestoreSetting.TableName, Schema.SandboxRestoreSetting.RestoreToHostFk.Name);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.SandboxRestoreSetting.TableName, Schema.SandboxRestoreSetting.RestoreToUnconfiguredHostCredentialsFk.Name);
 
             if (!includeRemovedHosts)
             {
-                WhereClause whereClause = new WhereClause(Schema.Host.Removed.Name);
-                whereClause.AddClause(LogicOperator.OR, Schema.Host.Removed.Name, Comparison.EqualOrNull, 1);
+                WhereClause whereClause = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null, ComparisonMode.SqliteDefault);
+                whereClause.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.SqliteDefault);
                 queryBuilder.AddWhere(whereClause);    
             }
 
@@ -229,12 +228,12 @@ namespace Lannoto.Providers.Config.Repositories
                         {
                             switch ((Vmb.SharedContracts.Data.Config.CredentialTypes)System.Enum.Parse(typeof(Vmb.SharedContracts.Data.Config.CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
                             {
-                                case Vmb.SharedContracts.Data.Config.CredentialTypes.USER_ACCOUNT:
+                                case Vmb.SharedContracts.Data.Config.CredentialTypes.UserAccount:
                                 MapUserAccountCredentials(reader, sandboxRestoreSetting);
                                 break;
                         
                         
-                                case Vmb.SharedContracts.Data.Config.CredentialTypes.NETWORK:
+                                case Vmb.SharedContracts.Data.Config.CredentialTypes.Network:
                                 MapNetworkCredential(reader, sandboxRestoreSetting);
                                 break;
                             }
@@ -261,19 +260,19 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.SandboxRestoreSetting.TableName);
-            queryBuilder.AddJoin(JoinType.Left, Schema.Host.TableName,
-                Schema.Host.HostId.Name, Comparison.Equal,
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Host.TableName,
+                Schema.Host.HostId.Name, Comparison.Equals,
                 Schema.SandboxRestoreSetting.TableName,
                 Schema.SandboxRestoreSetting.RestoreToHostFk.Name);
-            queryBuilder.AddJoin(JoinType.Left,
+            queryBuilder.AddJoin(JoinType.LeftJoin,
                 Schema.BackupSchedule.TableName,
                 Schema.BackupSchedule.BackupScheduleId.Name,
-                Comparison.Equal,
+                Comparison.Equals,
                 Schema.SandboxRestoreSetting.TableName,
                 Schema.SandboxRestoreSetting.BackupScheduleFk.Name);
 
-            WhereClause whereClause = new WhereClause(Schema.Host.Removed.Name);
-            whereClause.AddClause(LogicOperator.OR, Schema.Host.Removed.Name, Comparison.EqualOrNull, 1);
+            WhereClause whereClause = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null, ComparisonMode.SqliteDefault);
+            whereClause.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.SqliteDefault);
             queryBuilder.AddWhere(whereClause); 
 
             string query = queryBuilder.BuildQuery("GetBrief");
@@ -377,15 +376,15 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.SandboxRestoreSetting.TableName);
-            queryBuilder.AddJoin(JoinType.Inner, Schema.BackupSchedule.TableName, Schema.BackupSchedule.BackupScheduleId.Name, Comparison.Equal, Schema.SandboxRestoreSetting.TableName, Schema.SandboxRestoreSetting.BackupScheduleFk.Name);
-            queryBuilder.AddJoin(JoinType.Left, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equal, Schema.SandboxRestoreSetting.TableName, Schema.SandboxRestoreSetting.RestoreToHostFk.Name);
-            queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equal, Schema.SandboxRestoreSetting.TableName, Schema.SandboxRestoreSetting.RestoreToUnconfiguredHostCredentialsFk.Name);
-            queryBuilder.AddWhere(Schema.SandboxRestoreSetting.BackupScheduleFk.Name, Comparison.Equal, backupScheduleId);
+            queryBuilder.AddJoin(JoinType.InnerJoin, Schema.BackupSchedule.TableName, Schema.BackupSchedule.BackupScheduleId.Name, Comparison.Equals, Schema.SandboxRestoreSetting.TableName, Schema.SandboxRestoreSetting.BackupScheduleFk.Name);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.SandboxRestoreSetting.TableName, Schema.SandboxRestoreSetting.RestoreToHostFk.Name);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.SandboxRestoreSetting.TableName, Schema.SandboxRestoreSetting.RestoreToUnconfiguredHostCredentialsFk.Name);
+            queryBuilder.AddWhere(Schema.SandboxRestoreSetting.BackupScheduleFk.Name, Comparison.Equals, backupScheduleId);
 
             if (!includeRemovedHosts)
             {
-                WhereClause whereClause = new WhereClause(Schema.Host.Removed.Name);
-                whereClause.AddClause(LogicOperator.OR, Schema.Host.Removed.Name, Comparison.EqualOrNull, 1);
+                WhereClause whereClause = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null, ComparisonMode.SqliteDefault);
+                whereClause.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.SqliteDefault);
                 queryBuilder.AddWhere(whereClause);
             }
 
@@ -408,12 +407,12 @@ namespace Lannoto.Providers.Config.Repositories
                         {
                             switch ((Vmb.SharedContracts.Data.Config.CredentialTypes)System.Enum.Parse(typeof(Vmb.SharedContracts.Data.Config.CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
                             {
-                                case Vmb.SharedContracts.Data.Config.CredentialTypes.USER_ACCOUNT:
+                                case Vmb.SharedContracts.Data.Config.CredentialTypes.UserAccount:
                                 MapUserAccountCredentials(reader, sandboxRestoreSetting);
                                 break;
                         
                         
-                                case Vmb.SharedContracts.Data.Config.CredentialTypes.NETWORK:
+                                case Vmb.SharedContracts.Data.Config.CredentialTypes.Network:
                                 MapNetworkCredential(reader, sandboxRestoreSetting);
                                 break;
                             }
@@ -439,31 +438,31 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.SandboxRestoreSetting.TableName);
-            queryBuilder.AddJoin(JoinType.Inner,
+            queryBuilder.AddJoin(JoinType.InnerJoin,
                 Schema.BackupSchedule.TableName,
                 Schema.BackupSchedule.BackupScheduleId.Name,
-                Comparison.Equal,
+                Comparison.Equals,
                 Schema.SandboxRestoreSetting.TableName,
                 Schema.SandboxRestoreSetting.BackupScheduleFk.Name);
-            queryBuilder.AddJoin(JoinType.Inner,
+            queryBuilder.AddJoin(JoinType.InnerJoin,
                 Schema.ScheduleSubscriber.TableName,
                 Schema.ScheduleSubscriber.BackupScheduleFk.Name,
-                Comparison.Equal,
+                Comparison.Equals,
                 Schema.BackupSchedule.TableName,
                 Schema.BackupSchedule.BackupScheduleId.Name);
-            queryBuilder.AddJoin(JoinType.Left,
+            queryBuilder.AddJoin(JoinType.LeftJoin,
                 Schema.Host.TableName,
                 Schema.Host.HostId.Name,
-                Comparison.Equal,
+                Comparison.Equals,
                 Schema.SandboxRestoreSetting.TableName,
                 Schema.SandboxRestoreSetting.RestoreToHostFk.Name);
-            queryBuilder.AddJoin(JoinType.Left, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equal, Schema.SandboxRestoreSetting.TableName, Schema.SandboxRestoreSetting.RestoreToUnconfiguredHostCredentialsFk.Name);
-            queryBuilder.AddWhere(Schema.ScheduleSubscriber.VmFk.Name, Comparison.Equal, virtualMachineDbId);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.SandboxRestoreSetting.TableName, Schema.SandboxRestoreSetting.RestoreToUnconfiguredHostCredentialsFk.Name);
+            queryBuilder.AddWhere(Schema.ScheduleSubscriber.VmFk.Name, Comparison.Equals, virtualMachineDbId);
 
             if (!includeRemovedHosts)
             {
-                WhereClause whereClause = new WhereClause(Schema.Host.Removed.Name);
-                whereClause.AddClause(LogicOperator.OR, Schema.Host.Removed.Name, Comparison.EqualOrNull, 1);
+                WhereClause whereClause = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null, ComparisonMode.SqliteDefault);
+                whereClause.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.SqliteDefault);
                 queryBuilder.AddWhere(whereClause);
             }
 
@@ -483,12 +482,12 @@ namespace Lannoto.Providers.Config.Repositories
                         {
                             switch ((Vmb.SharedContracts.Data.Config.CredentialTypes)System.Enum.Parse(typeof(Vmb.SharedContracts.Data.Config.CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
                             {
-                                case Vmb.SharedContracts.Data.Config.CredentialTypes.USER_ACCOUNT:
+                                case Vmb.SharedContracts.Data.Config.CredentialTypes.UserAccount:
                                 MapUserAccountCredentials(reader, sandboxRestoreSetting);
                                 break;
                         
                         
-                                case Vmb.SharedContracts.Data.Config.CredentialTypes.NETWORK:
+                                case Vmb.SharedContracts.Data.Config.CredentialTypes.Network:
                                 MapNetworkCredential(reader, sandboxRestoreSetting);
                                 break;
                             }
@@ -536,31 +535,31 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.SandboxRestoreSetting.TableName);
-            queryBuilder.AddJoin(JoinType.Inner,
+            queryBuilder.AddJoin(JoinType.InnerJoin,
                 Schema.BackupSchedule.TableName,
                 Schema.BackupSchedule.BackupScheduleId.Name,
-                Comparison.Equal,
+                Comparison.Equals,
                 Schema.SandboxRestoreSetting.TableName,
                 Schema.SandboxRestoreSetting.BackupScheduleFk.Name);
             
-            queryBuilder.AddJoin(JoinType.Inner,
+            queryBuilder.AddJoin(JoinType.InnerJoin,
                 Schema.ScheduleSubscriber.TableName,
                 Schema.ScheduleSubscriber.BackupScheduleFk.Name,
-                Comparison.Equal,
+                Comparison.Equals,
                 Schema.BackupSchedule.TableName,
                 Schema.BackupSchedule.BackupScheduleId.Name);
 
-            queryBuilder.AddJoin(JoinType.Left,
+            queryBuilder.AddJoin(JoinType.LeftJoin,
                 Schema.Host.TableName,
                 Schema.Host.HostId.Name,
-                Comparison.Equal,
+                Comparison.Equals,
                 Schema.SandboxRestoreSetting.TableName,
                 Schema.SandboxRestoreSetting.RestoreToHostFk.Name);
             
-            queryBuilder.AddJoin(JoinType.Left,
+            queryBuilder.AddJoin(JoinType.LeftJoin,
                 Schema.Credential.TableName,
                 Schema.Credential.CredentialId.Name,
-                Comparison.Equal,
+                Comparison.Equals,
                 Schema.SandboxRestoreSetting.TableName,
                 Schema.SandboxRestoreSetting.RestoreToUnconfiguredHostCredentialsFk.Name);
 
@@ -588,12 +587,12 @@ namespace Lannoto.Providers.Config.Repositories
                         {
                             switch ((Vmb.SharedContracts.Data.Config.CredentialTypes)System.Enum.Parse(typeof(Vmb.SharedContracts.Data.Config.CredentialTypes), database.ParseDataRowMember<string>(reader[Schema.Credential.Type.Name]), true))
                             {
-                                case Vmb.SharedContracts.Data.Config.CredentialTypes.USER_ACCOUNT:
+                                case Vmb.SharedContracts.Data.Config.CredentialTypes.UserAccount:
                                 MapUserAccountCredentials(reader, sandboxRestoreSetting);
                                 break;
                         
                         
-                                case Vmb.SharedContracts.Data.Config.CredentialTypes.NETWORK:
+                                case Vmb.SharedContracts.Data.Config.CredentialTypes.Network:
                                 MapNetworkCredential(reader, sandboxRestoreSetting);
                                 break;
                             }
@@ -711,7 +710,7 @@ namespace Lannoto.Providers.Config.Repositories
             {
                 {Schema.SandboxRestoreSetting.RestoreToHostFk.Name, string.Empty},
             };
-            queryBuilder.AddWhere(Schema.SandboxRestoreSetting.RestoreToHostFk.Name, Comparison.Equal, hostId);
+            queryBuilder.AddWhere(Schema.SandboxRestoreSetting.RestoreToHostFk.Name, Comparison.Equals, hostId);
 
             string query = queryBuilder.BuildQuery("UnassignHost");
 
@@ -760,7 +759,7 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = QueryType.Update;
             queryBuilder.SelectFromTable(Schema.SandboxRestoreSetting.TableName);
             queryBuilder.Updates = MapSandboxRestoreSettingValues(sandboxRestoreSetting);
-            queryBuilder.AddWhere(Schema.SandboxRestoreSetting.SandboxRestoreSettingId.Name, Comparison.Equal, sandboxRestoreSetting.ID);
+            queryBuilder.AddWhere(Schema.SandboxRestoreSetting.SandboxRestoreSettingId.Name, Comparison.Equals, sandboxRestoreSetting.ID);
 
             string query = queryBuilder.BuildQuery("Update");
 
@@ -807,7 +806,7 @@ namespace Lannoto.Providers.Config.Repositories
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Delete;
             queryBuilder.SelectFromTable(Schema.SandboxRestoreSetting.TableName);
-            queryBuilder.AddWhere(Schema.SandboxRestoreSetting.SandboxRestoreSettingId.Name, Comparison.Equal, sandboxRestoreSettingId);
+            queryBuilder.AddWhere(Schema.SandboxRestoreSetting.SandboxRestoreSettingId.Name, Comparison.Equals, sandboxRestoreSettingId);
 
             string query = queryBuilder.BuildQuery("Delete");
 

@@ -10,7 +10,7 @@ using Lannoto.Contracts.Data.Database.Enums;
 using Lannoto.Contracts.Dto;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
-using Lannoto.Providers.Config.Helpers.Schema;
+using Lannoto.Providers.Config.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using WelleRix.Contracts.Dto;
 
@@ -30,20 +30,20 @@ namespace Lannoto.Providers.Config.Repositories
 
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
             // The left join keeps machines that have no backup settings row. The inner join on
             // Host drops machines whose host row does not exist.
-            queryBuilder.AddJoin(JoinType.Left, VirtualMachineBackupSetting.TableName, VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Eq, VirtualMachine.TableName, VirtualMachine.VirtualMachineDbId.Name);
-            queryBuilder.AddJoin(JoinType.Inner, Host.TableName, Host.HostId.Name, Comparison.Eq, VirtualMachine.TableName, VirtualMachine.HostFk.Name);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.VirtualMachineBackupSetting.TableName, Schema.VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.VirtualMachineDbId.Name);
+            queryBuilder.AddJoin(JoinType.InnerJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.HostFk.Name);
             // Left join, so hosts without a cluster still appear; their cluster columns read as
             // empty.
-            queryBuilder.AddJoin(JoinType.Left, Cluster.TableName, Cluster.ClusterId.Name, Comparison.Eq, Host.TableName, Host.ClusterFk.Name);
-            queryBuilder.AddJoin(new JoinClause(VirtualMachineOffsiteLocationPool.PoolGrouped));
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Cluster.TableName, Schema.Cluster.ClusterId.Name, Comparison.Equals, Schema.Host.TableName, Schema.Host.ClusterFk.Name);
+            queryBuilder.AddJoin(new JoinClause(Schema.VirtualMachineOffsiteLocationPool.PoolGrouped));
 
             // A host is listed when its Removed flag is unset (null) or holds any value other than
             // 1.
-            var whereClause = new WhereClause(Host.Removed.Name, Comparison.Eq, null);
-            whereClause.AddClause(LogicOperator.Or, Host.Removed.Name, Comparison.NotEq, 1);
+            var whereClause = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null);
+            whereClause.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1);
             queryBuilder.AddWhere(whereClause);
 
             string query = queryBuilder.BuildQuery("GetConfiguredSummarySettings");
@@ -56,8 +56,8 @@ namespace Lannoto.Providers.Config.Repositories
                 {
                     while (dataReader.Read())
                     {
-                        string hostId = database.ParseDataRowMember<string>(dataReader[VirtualMachine.HostFk.Name], false);
-                        string clusterId = database.ParseDataRowMember<string>(dataReader[Host.ClusterFk.Name], false);
+                        string hostId = database.ParseDataRowMember<string>(dataReader[Schema.VirtualMachine.HostFk.Name], false);
+                        string clusterId = database.ParseDataRowMember<string>(dataReader[Schema.Host.ClusterFk.Name], false);
                         // Hosts are grouped by cluster id followed by host id, so cluster c1 and
                         // host h7 give the key "c1h7". A host with no cluster contributes only its
                         // host id, because concatenating a null string adds nothing.
@@ -69,13 +69,13 @@ namespace Lannoto.Providers.Config.Repositories
                             var summaryHostBrief = new SummaryHostBaseBrief
                             {
                                 ClusterId = clusterId,
-                                ClusterName = database.ParseDataRowMember<string>(dataReader[Cluster.ClusterName.Name], false),
-                                ClusterType = database.ParseDataRowMember<int>(dataReader[Cluster.ClusterType.Name], false),
-                                HostAddress = database.ParseDataRowMember<string>(dataReader[Host.HostAddress.Name], false),
-                                HostLabel = database.ParseDataRowMember<string>(dataReader[Host.HostLabel.Name], false),
-                                HostName = database.ParseDataRowMember<string>(dataReader[Host.HostName.Name], false),
-                                HostType = database.ParseDataRowMember<HostType>(dataReader[Host.HostType.Name], true),
-                                Id = database.ParseDataRowMember<string>(dataReader[Host.HostId.Name], false),
+                                ClusterName = database.ParseDataRowMember<string>(dataReader[Schema.Cluster.ClusterName.Name], false),
+                                ClusterType = database.ParseDataRowMember<int>(dataReader[Schema.Cluster.ClusterType.Name], false),
+                                HostAddress = database.ParseDataRowMember<string>(dataReader[Schema.Host.HostAddress.Name], false),
+                                HostLabel = database.ParseDataRowMember<string>(dataReader[Schema.Host.HostLabel.Name], false),
+                                HostName = database.ParseDataRowMember<string>(dataReader[Schema.Host.HostName.Name], false),
+                                HostType = database.ParseDataRowMember<HostType>(dataReader[Schema.Host.HostType.Name], true),
+                                Id = database.ParseDataRowMember<string>(dataReader[Schema.Host.HostId.Name], false),
                                 VirtualMachines = new List<SummaryVMBaseBrief>()
                             };
                             summaryHostsBrief.Add(dictionaryKey, summaryHostBrief);
@@ -85,21 +85,21 @@ namespace Lannoto.Providers.Config.Repositories
                         {
                             ClusterId = clusterId,
                             HostId = hostId,
-                            BackupLocationPoolId = database.ParseDataRowMember<string>(dataReader[VirtualMachine.PrimaryBackupLocationPoolFk.Name], false),
+                            BackupLocationPoolId = database.ParseDataRowMember<string>(dataReader[Schema.VirtualMachine.PrimaryBackupLocationPoolFk.Name], false),
                             OffsiteLocationPoolId = database.ParseDataRowMember<string>(dataReader["SecondaryPoolIds"], false).Split(','),
-                            HostLabel = database.ParseDataRowMember<string>(dataReader[Host.HostLabel.Name], false),
-                            HostName = database.ParseDataRowMember<string>(dataReader[Host.HostName.Name], false),
-                            HostType = database.ParseDataRowMember<int>(dataReader[Host.HostType.Name], false),
-                            VirtualMachineName = database.ParseDataRowMember<string>(dataReader[VirtualMachine.VirtualMachineName.Name], false),
-                            VirtualMachineId = database.ParseDataRowMember<string>(dataReader[VirtualMachine.VirtualMachineDbId.Name], false),
-                            VirtualMachineSystemId = database.ParseDataRowMember<string>(dataReader[VirtualMachine.VirtualMachineSystemId.Name], false),
-                            VirtualMachineType = database.ParseDataRowMember<int>(dataReader[VirtualMachine.VirtualMachineType.Name], false)
+                            HostLabel = database.ParseDataRowMember<string>(dataReader[Schema.Host.HostLabel.Name], false),
+                            HostName = database.ParseDataRowMember<string>(dataReader[Schema.Host.HostName.Name], false),
+                            HostType = database.ParseDataRowMember<int>(dataReader[Schema.Host.HostType.Name], false),
+                            VirtualMachineName = database.ParseDataRowMember<string>(dataReader[Schema.VirtualMachine.VirtualMachineName.Name], false),
+                            VirtualMachineId = database.ParseDataRowMember<string>(dataReader[Schema.VirtualMachine.VirtualMachineDbId.Name], false),
+                            VirtualMachineSystemId = database.ParseDataRowMember<string>(dataReader[Schema.VirtualMachine.VirtualMachineSystemId.Name], false),
+                            VirtualMachineType = database.ParseDataRowMember<int>(dataReader[Schema.VirtualMachine.VirtualMachineType.Name], false)
                         };
                         // ESXi machines are prefixed with their system id so that same-named
                         // machines stay distinct. For example, system id 12, name web and host
                         // label esx01 give "12 - web (esx01)"; on other host types the result is
                         // "web (esx01)".
-                        summaryVMBaseBrief.VirtualMachineFullyQualifiedName = $"{(summaryVMBaseBrief.HostType == (int)HostType.ESXI ? summaryVMBaseBrief.VirtualMachineSystemId + " - " + summaryVMBaseBrief.VirtualMachineName : summaryVMBaseBrief.VirtualMachineName)} ({summaryVMBaseBrief.HostLabel})";
+                        summaryVMBaseBrief.VirtualMachineFullyQualifiedName = $"{(summaryVMBaseBrief.HostType == (int)HostType.VmWare ? summaryVMBaseBrief.VirtualMachineSystemId + " - " + summaryVMBaseBrief.VirtualMachineName : summaryVMBaseBrief.VirtualMachineName)} ({summaryVMBaseBrief.HostLabel})";
                         summaryHostsBrief[dictionaryKey].VirtualMachines.Add(summaryVMBaseBrief);
                     }
                 }
@@ -113,9 +113,9 @@ namespace Lannoto.Providers.Config.Repositories
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
 
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
-            queryBuilder.Updates = new Dictionary<string, object>{ { VirtualMachineOffsiteLocationPool.BackupLocationPoolFk.Name , newPoolId } };
-            queryBuilder.AddWhere(VirtualMachineOffsiteLocationPool.BackupLocationPoolFk.Name, Comparison.Eq, currentPoolId);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
+            queryBuilder.Updates = new Dictionary<string, object>{ { Schema.VirtualMachineOffsiteLocationPool.BackupLocationPoolFk.Name , newPoolId } };
+            queryBuilder.AddWhere(Schema.VirtualMachineOffsiteLocationPool.BackupLocationPoolFk.Name, Comparison.Equals, currentPoolId);
 
             string query = queryBuilder.BuildQuery("ChangeVirtualMachinesSecondaryPoolId");
 
@@ -138,9 +138,9 @@ namespace Lannoto.Providers.Config.Repositories
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
 
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
-            queryBuilder.Updates = new Dictionary<string, object> { { VirtualMachine.ReplicationBackupLocationPoolFk.Name, newPoolId } };
-            queryBuilder.AddWhere(VirtualMachine.ReplicationBackupLocationPoolFk.Name, Comparison.Eq, currentPoolId);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
+            queryBuilder.Updates = new Dictionary<string, object> { { Schema.VirtualMachine.ReplicationBackupLocationPoolFk.Name, newPoolId } };
+            queryBuilder.AddWhere(Schema.VirtualMachine.ReplicationBackupLocationPoolFk.Name, Comparison.Equals, currentPoolId);
 
             string query = queryBuilder.BuildQuery("ChangeVirtualMachinesReplicationPoolId");
 
@@ -161,14 +161,14 @@ namespace Lannoto.Providers.Config.Repositories
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
 
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
             queryBuilder.Updates = new Dictionary<string, object>{ 
-                { VirtualMachine.PrimaryBackupLocationPoolFk.Name, null },
-                { VirtualMachine.PrimaryLocationIsDefault.Name, false }
+                { Schema.VirtualMachine.PrimaryBackupLocationPoolFk.Name, null },
+                { Schema.VirtualMachine.PrimaryLocationIsDefault.Name, false }
             };
             // The PrimaryLocationIsDefault filter limits the reset to default-assigned machines.
             // Without it, explicit choices would be cleared as well.
-            queryBuilder.AddWhere(VirtualMachine.PrimaryLocationIsDefault.Name, Comparison.Eq, true);
+            queryBuilder.AddWhere(Schema.VirtualMachine.PrimaryLocationIsDefault.Name, Comparison.Equals, true);
 
             string query = queryBuilder.BuildQuery("ClearVirtualMachinePrimaryDefaultLocation");
 
@@ -191,11 +191,11 @@ namespace Lannoto.Providers.Config.Repositories
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectCount();
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
-            queryBuilder.AddJoin(JoinType.Inner, VirtualMachineOffsiteLocationPool.TableName, VirtualMachineOffsiteLocationPool.VirtualMachineFk.Name, Comparison.Eq, VirtualMachine.TableName, VirtualMachine.VirtualMachineDbId.Name);
-            queryBuilder.AddJoin(JoinType.Inner, BackupLocation.TableName, BackupLocation.BackupLocationPoolFk.Name, Comparison.Eq, VirtualMachineOffsiteLocationPool.TableName, VirtualMachineOffsiteLocationPool.BackupLocationPoolFk.Name);
-            queryBuilder.AddWhere(VirtualMachine.VirtualMachineDbId.Name, Comparison.Eq, virtualMachineId);
-            queryBuilder.AddWhere(BackupLocation.IsImmutable.Name, Comparison.Eq, true);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
+            queryBuilder.AddJoin(JoinType.InnerJoin, Schema.VirtualMachineOffsiteLocationPool.TableName, Schema.VirtualMachineOffsiteLocationPool.VirtualMachineFk.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.VirtualMachineDbId.Name);
+            queryBuilder.AddJoin(JoinType.InnerJoin, Schema.BackupLocation.TableName, Schema.BackupLocation.BackupLocationPoolFk.Name, Comparison.Equals, Schema.VirtualMachineOffsiteLocationPool.TableName, Schema.VirtualMachineOffsiteLocationPool.BackupLocationPoolFk.Name);
+            queryBuilder.AddWhere(Schema.VirtualMachine.VirtualMachineDbId.Name, Comparison.Equals, virtualMachineId);
+            queryBuilder.AddWhere(Schema.BackupLocation.IsImmutable.Name, Comparison.Equals, true);
             string query = queryBuilder.BuildQuery("HasSecondaryAssignedToImmutable");
 
             using (IDbCommand command = this.Context.CreateCommand())
@@ -217,9 +217,9 @@ namespace Lannoto.Providers.Config.Repositories
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
 
             queryBuilder.QueryType = QueryType.Select;
-            queryBuilder.SelectColumn(VirtualMachine.VirtualMachineDbId.Name);
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
-            queryBuilder.AddWhereQuery(VirtualMachine.VirtualMachineDbId.Name, Comparison.NotIn, $" Select {VirtualMachineOffsiteLocationPool.VirtualMachineFk} FROM {VirtualMachineOffsiteLocationPool.TableName} ");
+            queryBuilder.SelectColumn(Schema.VirtualMachine.VirtualMachineDbId.Name);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
+            queryBuilder.AddWhereQuery(Schema.VirtualMachine.VirtualMachineDbId.Name, Comparison.NotIn, $" Select {Schema.VirtualMachineOffsiteLocationPool.VirtualMachineFk} FROM {Schema.VirtualMachineOffsiteLocationPool.TableName} ", ComparisonMode.SqliteDefault);
 
             string query = queryBuilder.BuildQuery("GetVirtualMachinesWithoutSecondaryLocationSet");
 
@@ -231,7 +231,7 @@ namespace Lannoto.Providers.Config.Repositories
                 {
                     while (dataReader.Read())
                     {
-                        ids.Add(database.ParseDataRowMember<string>(dataReader[VirtualMachine.VirtualMachineDbId.Name], false));
+                        ids.Add(database.ParseDataRowMember<string>(dataReader[Schema.VirtualMachine.VirtualMachineDbId.Name], false));
                     }
                 }
             }
@@ -249,14 +249,14 @@ namespace Lannoto.Providers.Config.Repositories
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
 
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
             queryBuilder.Updates = new Dictionary<string, object>{
-                { VirtualMachine.PrimaryBackupLocationPoolFk.Name, backupLocationPoolId },
-                { VirtualMachine.PrimaryLocationIsDefault.Name, true }
+                { Schema.VirtualMachine.PrimaryBackupLocationPoolFk.Name, backupLocationPoolId },
+                { Schema.VirtualMachine.PrimaryLocationIsDefault.Name, true }
             };
             // Machines that already have a primary pool, whether default or explicit, are left
             // unchanged.
-            queryBuilder.AddWhere(VirtualMachine.PrimaryBackupLocationPoolFk.Name, Comparison.Eq, null);
+            queryBuilder.AddWhere(Schema.VirtualMachine.PrimaryBackupLocationPoolFk.Name, Comparison.Equals, null);
 
             string query = queryBuilder.BuildQuery("SetVirtualMachinePrimaryDefaultLocationForUnassigned");
 
@@ -276,10 +276,10 @@ namespace Lannoto.Providers.Config.Repositories
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
 
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
             queryBuilder.Updates = new Dictionary<string, object>{
-                { VirtualMachine.PrimaryBackupLocationPoolFk.Name, backupLocationPoolId },
-                { VirtualMachine.PrimaryLocationIsDefault.Name, true }
+                { Schema.VirtualMachine.PrimaryBackupLocationPoolFk.Name, backupLocationPoolId },
+                { Schema.VirtualMachine.PrimaryLocationIsDefault.Name, true }
             };
 
             // Each id becomes a quoted SQL literal with embedded single quotes doubled, so ab'c
@@ -287,7 +287,7 @@ namespace Lannoto.Providers.Config.Repositories
             // yields 'a','b' for the IN list, matched against the system id rather than the
             // database id.
             var stringifiedVmIds = string.Join(",", virtualMachineIds.Select(x => $"'{x?.Replace("'", "''")}'"));
-            queryBuilder.AddWhere(VirtualMachine.VirtualMachineSystemId.Name, Comparison.In, stringifiedVmIds);
+            queryBuilder.AddWhere(Schema.VirtualMachine.VirtualMachineSystemId.Name, Comparison.In, stringifiedVmIds);
 
             string query = queryBuilder.BuildQuery("SetVirtualMachinePrimaryDefaultLocationForAutoConfig");
 
@@ -324,7 +324,7 @@ namespace Lannoto.Providers.Config.Repositories
         /// <summary>
         /// Per host, returns a tuple of (CDP count, replication count, GFS count). The CDP and
         /// replication values are sums of their enabled flags, and GFS counts the settings whose
-        /// policy equals GfsArchivalPolicy.On.
+        /// policy equals GfsArchivalPolicy.ArchiveOldBackups.
         /// </summary>
         public Dictionary<string, (int, int, int)> GetHostsVmMetricsDetails()
         {
@@ -332,20 +332,20 @@ namespace Lannoto.Providers.Config.Repositories
             Dictionary<string, (int, int, int)> hostetsVmsCdpReplicationGfs = new Dictionary<string, (int, int, int)>();
             string[] columns =
             {
-                VirtualMachine.HostFk.Name,
-                queryBuilder.BuildAggregation(VirtualMachineBackupSetting.CdpEnabled.Name, AggregationType.Sum),
-                queryBuilder.BuildAggregation(VirtualMachineBackupSetting.ReplicationEnabled.Name, AggregationType.Sum),
-                queryBuilder.BuildAggregation($"CASE {VirtualMachineBackupSetting.GfsArchivalPolicy.Name} WHEN {(int)GfsArchivalPolicy.On} THEN 1 ELSE 0 END", AggregationType.Sum, VirtualMachineBackupSetting.GfsArchivalPolicy.Name)
+                Schema.VirtualMachine.HostFk.Name,
+                queryBuilder.BuildAggregation(Schema.VirtualMachineBackupSetting.CdpEnabled.Name, AggregationType.Sum),
+                queryBuilder.BuildAggregation(Schema.VirtualMachineBackupSetting.ReplicationEnabled.Name, AggregationType.Sum),
+                queryBuilder.BuildAggregation($"CASE {Schema.VirtualMachineBackupSetting.GfsArchivalPolicy.Name} WHEN {(int)Lannoto.Vmb.SharedContracts.Data.Cdp.GfsArchivalPolicy.ArchiveOldBackups} THEN 1 ELSE 0 END", AggregationType.Sum, Schema.VirtualMachineBackupSetting.GfsArchivalPolicy.Name)
             };
 
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectColumns(columns);
-            queryBuilder.SelectFromTable(VirtualMachineBackupSetting.TableName);
+            queryBuilder.SelectFromTable(Schema.VirtualMachineBackupSetting.TableName);
 
             // The inner join counts only settings rows that have a matching machine, so a host
             // with no configured machine is absent from the result.
-            queryBuilder.AddJoin(JoinType.Inner, VirtualMachine.TableName, VirtualMachine.VirtualMachineDbId.Name, Comparison.Eq, VirtualMachineBackupSetting.TableName, VirtualMachineBackupSetting.VmDatabaseId.Name);
-            queryBuilder.GroupBy(new GroupByClause(VirtualMachine.HostFk.Name));
+            queryBuilder.AddJoin(JoinType.InnerJoin, Schema.VirtualMachine.TableName, Schema.VirtualMachine.VirtualMachineDbId.Name, Comparison.Equals, Schema.VirtualMachineBackupSetting.TableName, Schema.VirtualMachineBackupSetting.VmDatabaseId.Name);
+            queryBuilder.GroupBy(new GroupByClause(Schema.VirtualMachine.HostFk.Name));
 
 
             string query = queryBuilder.BuildQuery("GetHostsVmMetricsDetails");
@@ -358,12 +358,12 @@ namespace Lannoto.Providers.Config.Repositories
                 {
                     while (dataReader.Read())
                     {
-                        string hostId = database.ParseDataRowMember<string>(dataReader[VirtualMachine.HostFk.Name], false);
+                        string hostId = database.ParseDataRowMember<string>(dataReader[Schema.VirtualMachine.HostFk.Name], false);
                         // The sum arrives as null when there is nothing to add, and it is treated
                         // as zero.
-                        int cdpCount = database.ParseDataRowMember<int?>(dataReader[VirtualMachineBackupSetting.CdpEnabled.Name], false) ?? 0;
-                        int replicationCount = database.ParseDataRowMember<int?>(dataReader[VirtualMachineBackupSetting.ReplicationEnabled.Name], false) ?? 0;
-                        int gfsCount = database.ParseDataRowMember<int>(dataReader[VirtualMachineBackupSetting.GfsArchivalPolicy.Name], false);
+                        int cdpCount = database.ParseDataRowMember<int?>(dataReader[Schema.VirtualMachineBackupSetting.CdpEnabled.Name], false) ?? 0;
+                        int replicationCount = database.ParseDataRowMember<int?>(dataReader[Schema.VirtualMachineBackupSetting.ReplicationEnabled.Name], false) ?? 0;
+                        int gfsCount = database.ParseDataRowMember<int>(dataReader[Schema.VirtualMachineBackupSetting.GfsArchivalPolicy.Name], false);
                         // Grouping by host yields a single row per host id, so Add does not meet a
                         // duplicate key.
                         hostetsVmsCdpReplicationGfs.Add(hostId, (cdpCount, replicationCount, gfsCount));
@@ -384,14 +384,14 @@ namespace Lannoto.Providers.Config.Repositories
             Dictionary<string, int> hostetsConfiguratedVmsCount = new Dictionary<string, int>();
             string[] columns =
             {
-                VirtualMachine.HostFk.Name,
-                queryBuilder.BuildAggregation("CASE WHEN " + VirtualMachine.PrimaryBackupLocationPoolFk.Name + " IS NOT NULL THEN 1 ELSE 0 END", AggregationType.Sum, "Configured")
+                Schema.VirtualMachine.HostFk.Name,
+                queryBuilder.BuildAggregation("CASE WHEN " + Schema.VirtualMachine.PrimaryBackupLocationPoolFk.Name + " IS NOT NULL THEN 1 ELSE 0 END", AggregationType.Sum, "Configured")
 
             };
 
             queryBuilder.SelectColumns(columns);
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
-            queryBuilder.GroupBy(new GroupByClause(VirtualMachine.HostFk.Name));
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
+            queryBuilder.GroupBy(new GroupByClause(Schema.VirtualMachine.HostFk.Name));
 
             string query = queryBuilder.BuildQuery("GetConfiguratedVmsCount");
 
@@ -403,7 +403,7 @@ namespace Lannoto.Providers.Config.Repositories
                 {
                     while (dataReader.Read())
                     {
-                        string hostId = database.ParseDataRowMember<string>(dataReader[VirtualMachine.HostFk.Name], false);
+                        string hostId = database.ParseDataRowMember<string>(dataReader[Schema.VirtualMachine.HostFk.Name], false);
                         int configuratedCount = database.ParseDataRowMember<int>(dataReader["Configured"], false);
                         // One row per host comes from the GROUP BY, which keeps the keys unique.
                         hostetsConfiguratedVmsCount.Add(hostId, configuratedCount);
@@ -427,13 +427,13 @@ namespace Lannoto.Providers.Config.Repositories
 
             if (isPrimary)
             {
-                queryBuilder.SelectFromTable(VirtualMachine.TableName);
-                queryBuilder.AddWhere(VirtualMachine.PrimaryBackupLocationPoolFk.Name, Comparison.Eq, backupLocationPoolId);
+                queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
+                queryBuilder.AddWhere(Schema.VirtualMachine.PrimaryBackupLocationPoolFk.Name, Comparison.Equals, backupLocationPoolId);
             }
             else
             {
-                queryBuilder.SelectFromTable(VirtualMachineOffsiteLocationPool.TableName);
-                queryBuilder.AddWhere(VirtualMachineOffsiteLocationPool.BackupLocationPoolFk, Comparison.Eq, backupLocationPoolId);
+                queryBuilder.SelectFromTable(Schema.VirtualMachineOffsiteLocationPool.TableName);
+                queryBuilder.AddWhere(Schema.VirtualMachineOffsiteLocationPool.BackupLocationPoolFk, Comparison.Equals, backupLocationPoolId);
             }
 
             using (IDbCommand command = this.Context.CreateCommand())

@@ -3,14 +3,8 @@ using Lannoto.Contracts.Data.Database.Clauses;
 using Lannoto.Contracts.Data.Database.Enums;
 using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
-using Lannoto.Contracts.Interfaces.Config.Utilities;
 using Lannoto.Contracts.Interfaces.Database;
-using Lannoto.Contracts.Interfaces.Utilities;
-using Lannoto.Contracts.Telemetry;
 using Lannoto.Providers.Config.Helpers;
-using Lannoto.Providers.Config.Utilities;
-using Lannoto.Providers.Exceptions;
-using Lannoto.Providers.Exceptions.Config;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using System.Collections.Generic;
 using System.Data;
@@ -32,26 +26,26 @@ namespace Lannoto.Providers.Config.Repositories
 			qb.SelectFromTable(Schema.VirtualMachine.TableName);
 
 			// Left join so a machine with no backup setting row is still returned.
-			qb.AddJoin(JoinType.Left,
+			qb.AddJoin(JoinType.LeftJoin,
 				Schema.VirtualMachineBackupSetting.TableName,
 				Schema.VirtualMachineBackupSetting.VmDatabaseId.Name,
 				Comparison.Equals,
 				Schema.VirtualMachine.TableName,
 				Schema.VirtualMachine.VirtualMachineDbId.Name,
-				ComparisonMode.WithoutValueSubstitution);
+				ComparisonMode.SqliteDefault);
 
 			// Inner join drops machines whose host row is missing, and gives the removed-host
 			// filter its column.
-			qb.AddJoin(JoinType.Inner,
+			qb.AddJoin(JoinType.InnerJoin,
 				Schema.Host.TableName,
 				Schema.Host.HostId.Name,
 				Comparison.Equals,
 				Schema.VirtualMachine.TableName,
 				Schema.VirtualMachine.HostFk.Name,
-				ComparisonMode.WithoutValueSubstitution);
+				ComparisonMode.SqliteDefault);
 
 			qb.AddOrderBy(Schema.VirtualMachine.VirtualMachineName.Name);
-			qb.AddWhere(Schema.VirtualMachine.VirtualMachineDbId.Name, Comparison.Equals, virtualMachineDbId, ComparisonMode.WithValueSubstitution);
+			qb.AddWhere(Schema.VirtualMachine.VirtualMachineDbId.Name, Comparison.Equals, virtualMachineDbId, ComparisonMode.SqliteDefault);
 
 			List<string> secondaryBaseLocationIds = null;
 			// The pool ids come from a separate repository call made before the main query runs;
@@ -66,8 +60,8 @@ namespace Lannoto.Providers.Config.Repositories
 				// A removed flag that is NULL or anything but 1 counts as not removed, so hosts
 				// with no flag set still match. Both parts are needed: a NULL fails the not-equals
 				// test on its own.
-				var wc = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null, ComparisonMode.WithValueSubstitution, LogicOperator.And);
-				wc.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.WithValueSubstitution);
+				var wc = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null, ComparisonMode.SqliteDefault, LogicOperator.And);
+				wc.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.SqliteDefault);
 				qb.AddWhere(wc);
 			}
 
@@ -107,7 +101,7 @@ namespace Lannoto.Providers.Config.Repositories
 			qb.SelectFromTable(Schema.VirtualMachine.TableName);
 
 			qb.AddOrderBy(Schema.VirtualMachine.VirtualMachineName.Name);
-			qb.AddWhere(Schema.VirtualMachine.VirtualMachineDbId.Name, Comparison.Equals, virtualMachineDbId, ComparisonMode.WithValueSubstitution);
+			qb.AddWhere(Schema.VirtualMachine.VirtualMachineDbId.Name, Comparison.Equals, virtualMachineDbId, ComparisonMode.SqliteDefault);
 
 			var sqlQuery = qb.BuildQuery("GetVMIdentifier");
 
@@ -142,19 +136,19 @@ namespace Lannoto.Providers.Config.Repositories
 			qb.QueryType = QueryType.Select;
 			qb.SelectColumn(Schema.Host.HostType.Name);
 			qb.SelectFromTable(Schema.VirtualMachine.TableName);
-			qb.AddJoin(JoinType.Inner,
+			qb.AddJoin(JoinType.InnerJoin,
 				Schema.Host.TableName,
 				Schema.Host.HostId.Name,
 				Comparison.Equals,
 				Schema.VirtualMachine.TableName,
 				Schema.VirtualMachine.HostFk.Name,
-				ComparisonMode.WithValueSubstitution);
+				ComparisonMode.SqliteDefault);
 			// The id is compared with LIKE, so any % or _ in it acts as a wildcard.
-			qb.AddWhere(Schema.VirtualMachine.VirtualMachineDbId.Name, Comparison.Like, virtualMachineDbId, ComparisonMode.WithValueSubstitution);
+			qb.AddWhere(Schema.VirtualMachine.VirtualMachineDbId.Name, Comparison.Like, virtualMachineDbId, ComparisonMode.SqliteDefault);
 			// Hosts flagged removed are always excluded here; this method has no switch to include
 			// them.
-			var wc = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null, ComparisonMode.WithValueSubstitution, LogicOperator.And);
-			wc.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.WithValueSubstitution);
+			var wc = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null, ComparisonMode.SqliteDefault, LogicOperator.And);
+			wc.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.SqliteDefault);
 			qb.AddWhere(wc);
 
 			var sqlQuery = qb.BuildQuery("GetHostType");
@@ -184,17 +178,17 @@ namespace Lannoto.Providers.Config.Repositories
 			qb.QueryType = QueryType.Select;
 			qb.SelectColumn(Schema.Host.HostType.Name);
 			qb.SelectFromTable(Schema.VirtualMachine.TableName);
-			qb.AddJoin(JoinType.Inner,
+			qb.AddJoin(JoinType.InnerJoin,
 				Schema.Host.TableName,
 				Schema.Host.HostId.Name,
 				Comparison.Equals,
 				Schema.VirtualMachine.TableName,
 				Schema.VirtualMachine.HostFk.Name,
-				ComparisonMode.WithValueSubstitution);
+				ComparisonMode.SqliteDefault);
 			// The system id is compared with LIKE, so any % or _ in it acts as a wildcard.
-			qb.AddWhere(Schema.VirtualMachine.VirtualMachineSystemId.Name, Comparison.Like, VirtualMachineSystemId, ComparisonMode.WithValueSubstitution);
-			var wc = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null, ComparisonMode.WithValueSubstitution, LogicOperator.And);
-			wc.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.WithValueSubstitution);
+			qb.AddWhere(Schema.VirtualMachine.VirtualMachineSystemId.Name, Comparison.Like, VirtualMachineSystemId, ComparisonMode.SqliteDefault);
+			var wc = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null, ComparisonMode.SqliteDefault, LogicOperator.And);
+			wc.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.SqliteDefault);
 			qb.AddWhere(wc);
 
 			var sqlQuery = qb.BuildQuery("GetHostTypeBySystemId");
@@ -226,23 +220,23 @@ namespace Lannoto.Providers.Config.Repositories
 			qb.SelectAllColumns();
 			qb.SelectFromTable(Schema.VirtualMachine.TableName);
 
-			qb.AddJoin(JoinType.Left,
+			qb.AddJoin(JoinType.LeftJoin,
 				Schema.VirtualMachineBackupSetting.TableName,
 				Schema.VirtualMachineBackupSetting.VmDatabaseId.Name,
 				Comparison.Equals,
 				Schema.VirtualMachine.TableName,
 				Schema.VirtualMachine.VirtualMachineDbId.Name,
-				ComparisonMode.WithoutValueSubstitution);
+				ComparisonMode.SqliteDefault);
 
-			qb.AddJoin(JoinType.Inner,
+			qb.AddJoin(JoinType.InnerJoin,
 				Schema.Host.TableName,
 				Schema.Host.HostId.Name,
 				Comparison.Equals,
 				Schema.VirtualMachine.TableName,
 				Schema.VirtualMachine.HostFk.Name,
-				ComparisonMode.WithoutValueSubstitution);
+				ComparisonMode.SqliteDefault);
 
-			qb.AddWhere(Schema.VirtualMachine.VirtualMachineSystemId.Name, Comparison.Equals, clusterVmIdentifier.VirtualMachineSystemId, ComparisonMode.WithValueSubstitution);
+			qb.AddWhere(Schema.VirtualMachine.VirtualMachineSystemId.Name, Comparison.Equals, clusterVmIdentifier.VirtualMachineSystemId, ComparisonMode.SqliteDefault);
 			// Host ids are quoted and inner quotes doubled by hand because this IN clause gets no
 			// value substitution; a host id such as o'k becomes 'o''k'. With no host ids in the
 			// cluster the list is empty.
@@ -250,8 +244,8 @@ namespace Lannoto.Providers.Config.Repositories
 
 			if (!includeRemovedHosts)
 			{
-				var wc = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null, ComparisonMode.WithValueSubstitution, LogicOperator.And);
-				wc.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.WithValueSubstitution);
+				var wc = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null, ComparisonMode.SqliteDefault, LogicOperator.And);
+				wc.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.SqliteDefault);
 				qb.AddWhere(wc);
 			}
 
@@ -289,31 +283,31 @@ namespace Lannoto.Providers.Config.Repositories
 			qb.SelectAllColumns();
 			qb.SelectFromTable(Schema.VirtualMachine.TableName);
 
-			qb.AddJoin(JoinType.Left,
+			qb.AddJoin(JoinType.LeftJoin,
 				Schema.VirtualMachineBackupSetting.TableName,
 				Schema.VirtualMachineBackupSetting.VmDatabaseId.Name,
 				Comparison.Equals,
 				Schema.VirtualMachine.TableName,
 				Schema.VirtualMachine.VirtualMachineDbId.Name,
-				ComparisonMode.WithoutValueSubstitution);
+				ComparisonMode.SqliteDefault);
 
-			qb.AddJoin(JoinType.Inner,
+			qb.AddJoin(JoinType.InnerJoin,
 				Schema.Host.TableName,
 				Schema.Host.HostId.Name,
 				Comparison.Equals,
 				Schema.VirtualMachine.TableName,
 				Schema.VirtualMachine.HostFk.Name,
-				ComparisonMode.WithoutValueSubstitution);
+				ComparisonMode.SqliteDefault);
 
-			qb.AddWhere(Schema.VirtualMachine.VirtualMachineSystemId.Name, Comparison.Equals, clusterVmIdentifier.VirtualMachineSystemId, ComparisonMode.WithValueSubstitution);
+			qb.AddWhere(Schema.VirtualMachine.VirtualMachineSystemId.Name, Comparison.Equals, clusterVmIdentifier.VirtualMachineSystemId, ComparisonMode.SqliteDefault);
 			// Host ids are quoted and inner quotes doubled by hand because this IN clause gets no
 			// value substitution; an empty cluster yields an empty list.
 			qb.AddWhere(Schema.VirtualMachine.HostFk.Name, Comparison.In, string.Join(",", hostIds.Select(s => "'" + (s ?? string.Empty).Replace("'", "''") + "'").ToArray()));
 
 			if (!includeRemovedHosts)
 			{
-				var wc = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null, ComparisonMode.WithValueSubstitution, LogicOperator.And);
-				wc.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.WithValueSubstitution);
+				var wc = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null, ComparisonMode.SqliteDefault, LogicOperator.And);
+				wc.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.SqliteDefault);
 				qb.AddWhere(wc);
 			}
 
@@ -354,24 +348,24 @@ namespace Lannoto.Providers.Config.Repositories
 			qb.SelectFromTable(Schema.VirtualMachine.TableName);
 
 			qb.AddJoin(
-				JoinType.Inner,
+				JoinType.InnerJoin,
 				Schema.Host.TableName,
 				Schema.Host.HostId.Name,
 				Comparison.Equals,
 				Schema.VirtualMachine.TableName,
 				Schema.VirtualMachine.HostFk.Name,
-				ComparisonMode.WithValueSubstitution);
+				ComparisonMode.SqliteDefault);
 
 			qb.AddWhere(
 				Schema.VirtualMachine.VirtualMachineSystemId.Name,
 				Comparison.Equals,
 				clusterVmIdentifier.VirtualMachineSystemId,
-				ComparisonMode.WithValueSubstitution);
+				ComparisonMode.SqliteDefault);
 			qb.AddWhere(
 				Schema.Host.ClusterFk.Name,
 				Comparison.Equals,
 				clusterVmIdentifier.ClusterId,
-				ComparisonMode.WithValueSubstitution);
+				ComparisonMode.SqliteDefault);
 
 			if (!includeRemovedHosts)
 			{
@@ -379,14 +373,14 @@ namespace Lannoto.Providers.Config.Repositories
 					Schema.Host.Removed.Name,
 					Comparison.Equals,
 					null,
-					ComparisonMode.WithValueSubstitution,
+					ComparisonMode.SqliteDefault,
 					LogicOperator.And);
 				wc.AddClause(
 					LogicOperator.Or,
 					Schema.Host.Removed.Name,
 					Comparison.NotEquals,
 					1,
-					ComparisonMode.WithValueSubstitution);
+					ComparisonMode.SqliteDefault);
 				qb.AddWhere(wc);
 			}
 
@@ -419,24 +413,24 @@ namespace Lannoto.Providers.Config.Repositories
 			qb.SelectAllColumns();
 			qb.SelectFromTable(Schema.VirtualMachine.TableName);
 
-			qb.AddJoin(JoinType.Inner,
+			qb.AddJoin(JoinType.InnerJoin,
 				Schema.Host.TableName,
 				Schema.Host.HostId.Name,
 				Comparison.Equals,
 				Schema.VirtualMachine.TableName,
 				Schema.VirtualMachine.HostFk.Name,
-				ComparisonMode.WithoutValueSubstitution);
+				ComparisonMode.SqliteDefault);
 
-			qb.AddJoin(JoinType.Left,
+			qb.AddJoin(JoinType.LeftJoin,
 				Schema.VirtualMachineBackupSetting.TableName,
 				Schema.VirtualMachineBackupSetting.VmDatabaseId.Name,
 				Comparison.Equals,
 				Schema.VirtualMachine.TableName,
 				Schema.VirtualMachine.VirtualMachineDbId.Name,
-				ComparisonMode.WithoutValueSubstitution);
+				ComparisonMode.SqliteDefault);
 
-			qb.AddWhere(Schema.VirtualMachine.VirtualMachineSystemId.Name, Comparison.Equals, clusterVmIdentifier.VirtualMachineSystemId, ComparisonMode.WithValueSubstitution);
-			qb.AddWhere(Schema.Host.ClusterFk.Name, Comparison.Equals, clusterVmIdentifier.ClusterId, ComparisonMode.WithValueSubstitution);
+			qb.AddWhere(Schema.VirtualMachine.VirtualMachineSystemId.Name, Comparison.Equals, clusterVmIdentifier.VirtualMachineSystemId, ComparisonMode.SqliteDefault);
+			qb.AddWhere(Schema.Host.ClusterFk.Name, Comparison.Equals, clusterVmIdentifier.ClusterId, ComparisonMode.SqliteDefault);
 
 			var sqlQuery = qb.BuildQuery("GetVmDetailsOnlyByClusterVmIdentifier");
 

@@ -2,19 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using Lannoto.Activation.Products.Contracts.Dto;
 using Lannoto.Contracts.Data.Database.Clauses;
 using Lannoto.Contracts.Data.Database.Enums;
 using Lannoto.Contracts.Dto;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
-using Lannoto.OrganisationService.Logging.Tracing;
 using Lannoto.Providers.Config.Helpers;
-using Lannoto.Providers.Config.Helpers.Schema;
 using Lannoto.Vmb.SharedContracts.Data;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Enums.SyslogEventTriggerMode;
-using WelleRix.Contracts.Dto.Objects;
 using VirtualMachine = Lannoto.Providers.Config.Helpers.Schema.VirtualMachine;
 using VirtualMachineData = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
 
@@ -35,20 +30,20 @@ namespace Lannoto.Providers.Config.Repositories
             var queryBuilder = this.database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
             // The left join keeps VMs that have no backup setting row. The inner host join drops
             // VMs whose host row is missing.
-            queryBuilder.AddJoin(JoinType.Left, VirtualMachineBackupSetting.TableName, VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equals, VirtualMachine.TableName, VirtualMachine.VirtualMachineDbId.Name);
-            queryBuilder.AddJoin(JoinType.Inner, Host.TableName, Host.HostId.Name, Comparison.Equals, VirtualMachine.TableName, VirtualMachine.HostFk.Name);
-            queryBuilder.AddOrderBy(VirtualMachine.VirtualMachineName.Name, Sorting.Ascending);
-            queryBuilder.AddWhere(Host.ClusterFk.Name, Comparison.Equals, clusterId);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.VirtualMachineBackupSetting.TableName, Schema.VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.VirtualMachineDbId.Name);
+            queryBuilder.AddJoin(JoinType.InnerJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.HostFk.Name);
+            queryBuilder.AddOrderBy(Schema.VirtualMachine.VirtualMachineName.Name, Sorting.Ascending);
+            queryBuilder.AddWhere(Schema.Host.ClusterFk.Name, Comparison.Equals, clusterId);
 
             if (!includeRemovedHosts)
             {
                 // A NULL Removed value counts as not removed. Without the OR-IS-NULL branch,
                 // "Removed <> 1" would also drop rows where Removed is NULL.
-                var whereClause = new WhereClause(Host.Removed.Name, Comparison.Equals, null);
-                whereClause.AddClause(LogicOperator.Or, Host.Removed.Name, Comparison.NotEquals, 1);
+                var whereClause = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null);
+                whereClause.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1);
                 queryBuilder.AddWhere(whereClause);
             }
 
@@ -82,10 +77,10 @@ namespace Lannoto.Providers.Config.Repositories
             var queryBuilder = this.database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
-            queryBuilder.AddJoin(JoinType.Left, Host.TableName, Host.HostId.Name, Comparison.Equals, VirtualMachine.TableName, VirtualMachine.HostFk.Name);
-            queryBuilder.AddOrderBy(VirtualMachine.VirtualMachineName.Name, Sorting.Ascending);
-            queryBuilder.AddWhere(VirtualMachine.LicenseKeyFk.FullName, Comparison.Equals, licenseKey);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.HostFk.Name);
+            queryBuilder.AddOrderBy(Schema.VirtualMachine.VirtualMachineName.Name, Sorting.Ascending);
+            queryBuilder.AddWhere(Schema.VirtualMachine.LicenseKeyFk.FullName, Comparison.Equals, licenseKey);
 
             var query = queryBuilder.BuildQuery("GetByLicenseKey");
 
@@ -117,10 +112,10 @@ namespace Lannoto.Providers.Config.Repositories
             var queryBuilder = this.database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
-            queryBuilder.AddJoin(JoinType.Left, Host.TableName, Host.HostId.Name, Comparison.Equals, VirtualMachine.TableName, VirtualMachine.HostFk.Name);
-            queryBuilder.AddOrderBy(VirtualMachine.VirtualMachineName.Name, Sorting.Ascending);
-            queryBuilder.AddWhere(VirtualMachine.LicenseKeyFk.FullName, Comparison.NotEquals, null);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.HostFk.Name);
+            queryBuilder.AddOrderBy(Schema.VirtualMachine.VirtualMachineName.Name, Sorting.Ascending);
+            queryBuilder.AddWhere(Schema.VirtualMachine.LicenseKeyFk.FullName, Comparison.NotEquals, null);
 
             var query = queryBuilder.BuildQuery("GetUniqueVirtualMachineLicenseIdsPerHost");
 
@@ -133,7 +128,7 @@ namespace Lannoto.Providers.Config.Repositories
                     {
                         // The key is the VM's own HostFk column, so grouping does not depend on
                         // whether the joined host row exists.
-                        var hostId = database.ParseDataRowMember<string>(reader[VirtualMachine.HostFk.Name]);
+                        var hostId = database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.HostFk.Name]);
                         if (!output.ContainsKey(hostId))
                         {
                             output.Add(hostId, new HashSet<string>());
@@ -141,7 +136,7 @@ namespace Lannoto.Providers.Config.Repositories
                         
                         // The HashSet drops duplicates, so many VMs sharing a license on one host
                         // yield that license once.
-                        output[hostId].Add(database.ParseDataRowMember<string>(reader[VirtualMachine.LicenseKeyFk.Name]));
+                        output[hostId].Add(database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.LicenseKeyFk.Name]));
                     }
                 }
             }
@@ -160,16 +155,16 @@ namespace Lannoto.Providers.Config.Repositories
             var queryBuilder = this.database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
-            queryBuilder.AddJoin(JoinType.Inner, VirtualMachineBackupSetting.TableName, VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equals, VirtualMachine.TableName, VirtualMachine.VirtualMachineDbId.Name);
-            queryBuilder.AddJoin(JoinType.Inner, Host.TableName, Host.HostId.Name, Comparison.Equals, VirtualMachine.TableName, VirtualMachine.HostFk.Name);
-            queryBuilder.AddOrderBy(VirtualMachine.VirtualMachineName.Name, Sorting.Ascending);
-            queryBuilder.AddWhere(VirtualMachineBackupSetting.ReplicationEnabled.FullName, Comparison.Equals, true);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
+            queryBuilder.AddJoin(JoinType.InnerJoin, Schema.VirtualMachineBackupSetting.TableName, Schema.VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.VirtualMachineDbId.Name);
+            queryBuilder.AddJoin(JoinType.InnerJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.HostFk.Name);
+            queryBuilder.AddOrderBy(Schema.VirtualMachine.VirtualMachineName.Name, Sorting.Ascending);
+            queryBuilder.AddWhere(Schema.VirtualMachineBackupSetting.ReplicationEnabled.FullName, Comparison.Equals, true);
 
             if (!includeRemovedHosts)
             {
-                var whereClause = new WhereClause(Host.Removed.Name, Comparison.Equals, null);
-                whereClause.AddClause(LogicOperator.Or, Host.Removed.Name, Comparison.NotEquals, 1);
+                var whereClause = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null);
+                whereClause.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1);
                 queryBuilder.AddWhere(whereClause);
             }
 
@@ -206,16 +201,16 @@ namespace Lannoto.Providers.Config.Repositories
             var queryBuilder = this.database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
-            queryBuilder.AddJoin(JoinType.Inner, VirtualMachineBackupSetting.TableName, VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equals, VirtualMachine.TableName, VirtualMachine.VirtualMachineDbId.Name);
-            queryBuilder.AddJoin(JoinType.Inner, Host.TableName, Host.HostId.Name, Comparison.Equals, VirtualMachine.TableName, VirtualMachine.HostFk.Name);
-            queryBuilder.AddOrderBy(VirtualMachine.VirtualMachineName.Name, Sorting.Ascending);
-            queryBuilder.AddWhere(VirtualMachineBackupSetting.CdpEnabled.FullName, Comparison.Equals, true);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
+            queryBuilder.AddJoin(JoinType.InnerJoin, Schema.VirtualMachineBackupSetting.TableName, Schema.VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.VirtualMachineDbId.Name);
+            queryBuilder.AddJoin(JoinType.InnerJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.HostFk.Name);
+            queryBuilder.AddOrderBy(Schema.VirtualMachine.VirtualMachineName.Name, Sorting.Ascending);
+            queryBuilder.AddWhere(Schema.VirtualMachineBackupSetting.CdpEnabled.FullName, Comparison.Equals, true);
 
             if (!includeRemovedHosts)
             {
-                var whereClause = new WhereClause(Host.Removed.Name, Comparison.Equals, null);
-                whereClause.AddClause(LogicOperator.Or, Host.Removed.Name, Comparison.NotEquals, 1);
+                var whereClause = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null);
+                whereClause.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1);
                 queryBuilder.AddWhere(whereClause);
             }
 
@@ -254,21 +249,21 @@ namespace Lannoto.Providers.Config.Repositories
             var queryBuilder = this.database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
-            queryBuilder.AddJoin(JoinType.Left, VirtualMachineBackupSetting.TableName, VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equals, VirtualMachine.TableName, VirtualMachine.VirtualMachineDbId.Name);
-            queryBuilder.AddJoin(JoinType.Inner, Host.TableName, Host.HostId.Name, Comparison.Equals, VirtualMachine.TableName, VirtualMachine.HostFk.Name);
-            queryBuilder.AddOrderBy(VirtualMachine.VirtualMachineName.Name, Sorting.Ascending);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.VirtualMachineBackupSetting.TableName, Schema.VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.VirtualMachineDbId.Name);
+            queryBuilder.AddJoin(JoinType.InnerJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.HostFk.Name);
+            queryBuilder.AddOrderBy(Schema.VirtualMachine.VirtualMachineName.Name, Sorting.Ascending);
 
             // Each id is quoted and its single quotes doubled so it can be embedded as an SQL
             // string literal in the IN list. A null id becomes ''. For example, ids a and o'b give
             // 'a', 'o''b'.
             var idString = string.Join(", ", virtualMachineDbIdsAr.Select(i => $"'{i?.Replace("'", "''")}'").ToArray());
-            queryBuilder.AddWhere(VirtualMachine.VirtualMachineDbId.Name, Comparison.In, idString);
+            queryBuilder.AddWhere(Schema.VirtualMachine.VirtualMachineDbId.Name, Comparison.In, idString);
 
             if (!includeRemovedHosts)
             {
-                var whereClause = new WhereClause(Host.Removed.Name, Comparison.Equals, null);
-                whereClause.AddClause(LogicOperator.Or, Host.Removed.Name, Comparison.NotEquals, 1);
+                var whereClause = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null);
+                whereClause.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1);
                 queryBuilder.AddWhere(whereClause);
             }
 
@@ -287,7 +282,7 @@ namespace Lannoto.Providers.Config.Repositories
                         Map(reader, item);
                         MapEncryptionKeyOverride(reader, item);
                         MapBackupSetting(reader, item);
-                        var poolId = database.ParseDataRowMember<string>(reader[VirtualMachine.PrimaryBackupLocationPoolFk.Name]);
+                        var poolId = database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.PrimaryBackupLocationPoolFk.Name]);
                         // VMs with a null or blank pool id share the "Default" cache key, so they
                         // all resolve to one cached pool entry.
                         if (string.IsNullOrWhiteSpace(poolId)) poolId = "Default";
@@ -325,11 +320,11 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = QueryType.Select;
 
             var columns = new List<string>();
-            columns.AddRange(VirtualMachine.Fields.Select(s => s.FullName));
-            columns.Add(Host.ClusterFk.FullName);
-            columns.Add(Host.HostLabel.FullName);
-            columns.Add(Host.HostName.FullName);
-            columns.Add(Host.HostType.FullName);
+            columns.AddRange(Schema.VirtualMachine.Fields.Select(s => s.FullName));
+            columns.Add(Schema.Host.ClusterFk.FullName);
+            columns.Add(Schema.Host.HostLabel.FullName);
+            columns.Add(Schema.Host.HostName.FullName);
+            columns.Add(Schema.Host.HostType.FullName);
             var sandboxRestoreSettingId = "SandboxRestoreSettingId";
             // These are bare aliases produced by the joined subqueries, not schema fields, so they
             // are added by name.
@@ -337,13 +332,13 @@ namespace Lannoto.Providers.Config.Repositories
             columns.Add(sandboxRestoreSettingId);
             queryBuilder.SelectColumns(columns.ToArray());
 
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
-            queryBuilder.AddJoin(JoinType.Left, Host.TableName, Host.HostId.Name, Comparison.Equals, VirtualMachine.TableName, VirtualMachine.HostFk.Name);
-            queryBuilder.AddJoin(new JoinClause(VirtualMachineOffsiteLocationPool.PoolGrouped));
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.HostFk.Name);
+            queryBuilder.AddJoin(new JoinClause(Schema.VirtualMachineOffsiteLocationPool.PoolGrouped));
             // The inner join keeps only VMs that subscribe to at least one schedule that has a
             // sandbox restore setting. GROUP_CONCAT folds all of a VM's setting ids into one
             // comma-separated string per VmFk.
-            queryBuilder.AddJoin(new JoinClause($"INNER JOIN (Select GROUP_CONCAT(SandboxRestoreSettingId) as SandboxRestoreSettingId, VmFk FROM ScheduleSubscriber INNER JOIN SandboxRestoreSetting ON (SandboxRestoreSetting.BackupScheduleFk = ScheduleSubscriber.BackupScheduleFk) GROUP BY VmFk) as ScheduleSubscriber ON ScheduleSubscriber.VmFk = {VirtualMachine.TableName}.{VirtualMachine.VirtualMachineDbId.Name} "));
+            queryBuilder.AddJoin(new JoinClause($"INNER JOIN (Select GROUP_CONCAT(SandboxRestoreSettingId) as SandboxRestoreSettingId, VmFk FROM ScheduleSubscriber INNER JOIN SandboxRestoreSetting ON (SandboxRestoreSetting.BackupScheduleFk = ScheduleSubscriber.BackupScheduleFk) GROUP BY VmFk) as ScheduleSubscriber ON ScheduleSubscriber.VmFk = {Schema.VirtualMachine.TableName}.{Schema.VirtualMachine.VirtualMachineDbId.Name} "));
 
             var query = queryBuilder.BuildQuery("GetScheduledVms");
 
@@ -356,19 +351,19 @@ namespace Lannoto.Providers.Config.Repositories
                     while (reader.Read())
                     {
                         var item = new SummaryVirtualMachineBaseBrief {SandboxRestoreSettings = new List<SummaryVirtualMachineBriefScheduleItem>()};
-                        item.HostId = database.ParseDataRowMember<string>(reader[VirtualMachine.HostFk.Name]);
-                        item.VirtualMachineId = database.ParseDataRowMember<string>(reader[VirtualMachine.VirtualMachineDbId.Name]);
-                        item.VirtualMachineName = database.ParseDataRowMember<string>(reader[VirtualMachine.VirtualMachineName.Name]);
-                        item.VirtualMachineSystemId = database.ParseDataRowMember<string>(reader[VirtualMachine.VirtualMachineSystemId.Name]);
-                        item.VirtualMachineType = database.ParseDataRowMember<int>(reader[VirtualMachine.VirtualMachineType.Name]);
-                        item.HasBackupLocation = !string.IsNullOrEmpty(database.ParseDataRowMember<string>(reader[VirtualMachine.PrimaryBackupLocationPoolFk.Name]));
+                        item.HostId = database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.HostFk.Name]);
+                        item.VirtualMachineId = database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.VirtualMachineDbId.Name]);
+                        item.VirtualMachineName = database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.VirtualMachineName.Name]);
+                        item.VirtualMachineSystemId = database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.VirtualMachineSystemId.Name]);
+                        item.VirtualMachineType = database.ParseDataRowMember<int>(reader[Schema.VirtualMachine.VirtualMachineType.Name]);
+                        item.HasBackupLocation = !string.IsNullOrEmpty(database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.PrimaryBackupLocationPoolFk.Name]));
                         // SecondaryPoolIds comes from the grouped offsite pool join. Any non-blank
                         // value means the VM has an offsite location.
                         item.HasOffsiteLocation = !string.IsNullOrWhiteSpace(database.ParseDataRowMember<string>(reader["SecondaryPoolIds"]));
-                        item.ClusterId = database.ParseDataRowMember<string>(reader[Host.ClusterFk.Name]);
-                        item.HostLabel = database.ParseDataRowMember<string>(reader[Host.HostLabel.Name]);
-                        item.HostName = database.ParseDataRowMember<string>(reader[Host.HostName.Name]);
-                        item.HostType = database.ParseDataRowMember<int>(reader[Host.HostType.Name]);
+                        item.ClusterId = database.ParseDataRowMember<string>(reader[Schema.Host.ClusterFk.Name]);
+                        item.HostLabel = database.ParseDataRowMember<string>(reader[Schema.Host.HostLabel.Name]);
+                        item.HostName = database.ParseDataRowMember<string>(reader[Schema.Host.HostName.Name]);
+                        item.HostType = database.ParseDataRowMember<int>(reader[Schema.Host.HostType.Name]);
                         // ESXi hosts (type 4) prefix the name with the system id, as in "vm-12 -
                         // Web (HostA)". Other host types give "Web (HostA)".
                         item.VirtualMachineFullyQualifiedName = $"{(item.HostType == EsxiHostType ? item.VirtualMachineSystemId + " - " + item.VirtualMachineName : item.VirtualMachineName)} ({item.HostLabel})";

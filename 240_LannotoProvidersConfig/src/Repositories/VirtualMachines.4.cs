@@ -1,5 +1,4 @@
 using Lannoto.Providers.Config.Helpers;
-using Lannoto.Providers.Config.Helpers.Schema;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -24,9 +23,9 @@ namespace Lannoto.Providers.Config.Repositories {
             var qb = database.GetQueryBuilder();
             qb.QueryType = QueryType.Select;
             var columns = new List<string>();
-            columns.AddRange(VirtualMachine.Fields.Select(s => s.FullName));
-            columns.AddRange(VirtualMachineBackupSetting.Fields.Select(s => s.FullName));
-            columns.Add(Host.HostLabel.FullName);
+            columns.AddRange(Schema.VirtualMachine.Fields.Select(s => s.FullName));
+            columns.AddRange(Schema.VirtualMachineBackupSetting.Fields.Select(s => s.FullName));
+            columns.Add(Schema.Host.HostLabel.FullName);
 
             // The SecondaryPoolIds column exists only when the grouped pool join below is added.
             // This check, the join and MapSecondaryBackupLocations must stay in step.
@@ -36,17 +35,17 @@ namespace Lannoto.Providers.Config.Repositories {
             }
 
             qb.SelectColumns(columns.ToArray());
-            qb.SelectFromTable(VirtualMachine.TableName);
+            qb.SelectFromTable(Schema.VirtualMachine.TableName);
             // Left joins keep machines that have no backup setting row or no matching host. The
             // host label is then empty.
-            qb.AddJoin(JoinType.Left, VirtualMachineBackupSetting.TableName, VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equal, VirtualMachine.TableName, VirtualMachine.VirtualMachineDbId.Name);
-            qb.AddJoin(JoinType.Left, Host.TableName, Host.HostId.Name, Comparison.Equal, VirtualMachine.TableName, VirtualMachine.HostFk.Name);
+            qb.AddJoin(JoinType.LeftJoin, Schema.VirtualMachineBackupSetting.TableName, Schema.VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.VirtualMachineDbId.Name);
+            qb.AddJoin(JoinType.LeftJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.HostFk.Name);
             // This join supplies the SecondaryPoolIds column selected above.
             if (getSecondaryPoolIds)
             {
-                qb.AddJoin(new JoinClause(VirtualMachineOffsiteLocationPool.PoolGrouped));
+                qb.AddJoin(new JoinClause(Schema.VirtualMachineOffsiteLocationPool.PoolGrouped));
             }
-            qb.AddOrderBy(VirtualMachine.VirtualMachineName.Name);
+            qb.AddOrderBy(Schema.VirtualMachine.VirtualMachineName.Name);
 
             // A null list means no id filter, so every machine is returned.
             if (virtualMachineDbIds != null)
@@ -54,7 +53,7 @@ namespace Lannoto.Providers.Config.Repositories {
                 // Each id is wrapped in single quotes with embedded quotes doubled, so O'Brien
                 // becomes 'O''Brien' in the IN list. A null id becomes the empty literal ''.
                 var virtualMachineDbIdsAsString = string.Join(", ", virtualMachineDbIds.Select(i => $"'{i?.Replace("'", "''")}'"));
-                qb.AddWhere(VirtualMachine.VirtualMachineDbId.Name, Comparison.In, virtualMachineDbIdsAsString);
+                qb.AddWhere(Schema.VirtualMachine.VirtualMachineDbId.Name, Comparison.In, virtualMachineDbIdsAsString);
             }
 
             var query = qb.BuildQuery(nameof(this.GetBase));
@@ -99,31 +98,31 @@ namespace Lannoto.Providers.Config.Repositories {
             var qb = database.GetQueryBuilder();
             qb.QueryType = QueryType.Select;
             qb.SelectAllColumns();
-            qb.SelectFromTable(VirtualMachine.TableName);
-            qb.AddJoin(JoinType.Left, VirtualMachineBackupSetting.TableName, VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equal, VirtualMachine.TableName, VirtualMachine.VirtualMachineDbId.Name);
+            qb.SelectFromTable(Schema.VirtualMachine.TableName);
+            qb.AddJoin(JoinType.LeftJoin, Schema.VirtualMachineBackupSetting.TableName, Schema.VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.VirtualMachineDbId.Name);
             // The inner join drops machines whose host row is missing, unlike the left join in
             // GetBase.
-            qb.AddJoin(JoinType.Inner, Host.TableName, Host.HostId.Name, Comparison.Equal, VirtualMachine.TableName, VirtualMachine.HostFk.Name);
-            qb.AddOrderBy(VirtualMachine.VirtualMachineName.Name);
+            qb.AddJoin(JoinType.InnerJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.HostFk.Name);
+            qb.AddOrderBy(Schema.VirtualMachine.VirtualMachineName.Name);
 
             // A null or empty host list skips the host filter, so every host is searched.
             if (hostIdList != null && hostIdList.Any())
             {
                 // ToString is called on each id, so a null entry throws.
                 string hostIdListAsString = string.Join(", ", hostIdList.Select(i => $"'{i.ToString().Replace("'", "''")}'").ToArray());
-                qb.AddWhere(VirtualMachine.HostFk.Name, Comparison.In, hostIdListAsString);
+                qb.AddWhere(Schema.VirtualMachine.HostFk.Name, Comparison.In, hostIdListAsString);
             }
 
             // The system id filter is always applied, even when the value is null.
-            qb.AddWhere(VirtualMachine.VirtualMachineSystemId.Name, Comparison.Equal, virtualMachineSystemId);
+            qb.AddWhere(Schema.VirtualMachine.VirtualMachineSystemId.Name, Comparison.Equals, virtualMachineSystemId);
 
             if (!includeRemovedHosts)
             {
                 // The Removed check is built as one clause and added as a unit, so its Or stays
                 // grouped apart from the other filters. Hosts with Removed equal to 1 fail the
                 // second condition.
-                var filters = new WhereClause(Host.Removed.Name);
-                filters.AddClause(LogicOperator.Or, Host.Removed.Name, Comparison.NotEqual, 1);
+                var filters = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null);
+                filters.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1);
 
                 qb.AddWhere(filters);
             }
@@ -168,9 +167,9 @@ namespace Lannoto.Providers.Config.Repositories {
             qb.QueryType = QueryType.Select;
 
             qb.SelectCount();
-            qb.SelectFromTable(VirtualMachine.TableName);
+            qb.SelectFromTable(Schema.VirtualMachine.TableName);
             // Only machines with a primary backup location pool value are counted.
-            qb.AddWhere(VirtualMachine.PrimaryBackupLocationPoolFk.Name, Comparison.NotEqual);
+            qb.AddWhere(Schema.VirtualMachine.PrimaryBackupLocationPoolFk.Name, Comparison.NotEquals, null);
 
             var query = qb.BuildQuery(nameof(this.AtLeastOneVMAssignedToBackupLocation));
 
@@ -198,26 +197,26 @@ namespace Lannoto.Providers.Config.Repositories {
             qb.QueryType = QueryType.Select;
 
             qb.SelectAllColumns();
-            qb.SelectFromTable(VirtualMachine.TableName);
-            qb.AddJoin(JoinType.Inner, Host.TableName, Host.HostId.Name, Comparison.Equal, VirtualMachine.TableName, VirtualMachine.HostFk.Name);
-            qb.AddOrderBy(VirtualMachine.VirtualMachineName.Name);
+            qb.SelectFromTable(Schema.VirtualMachine.TableName);
+            qb.AddJoin(JoinType.InnerJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.HostFk.Name);
+            qb.AddOrderBy(Schema.VirtualMachine.VirtualMachineName.Name);
 
             // hostIdList must not be null, and none of its entries may be null, because Select and
             // ToString are called on them directly. The host filter is always applied here.
             string hostIdListAsString = string.Join(", ", hostIdList.Select(i => $"'{i.ToString().Replace("'", "''")}'").ToArray());
-            qb.AddWhere(VirtualMachine.HostFk.Name, Comparison.In, hostIdListAsString);
+            qb.AddWhere(Schema.VirtualMachine.HostFk.Name, Comparison.In, hostIdListAsString);
 
             // A null or empty system id leaves out the system id filter, so all systems on the
             // listed hosts are grouped.
             if (!string.IsNullOrEmpty(virtualMachineSystemId))
             {
-                qb.AddWhere(VirtualMachine.VirtualMachineSystemId.Name, Comparison.Equal, virtualMachineSystemId);
+                qb.AddWhere(Schema.VirtualMachine.VirtualMachineSystemId.Name, Comparison.Equals, virtualMachineSystemId);
             }
 
             if (!includeRemovedHosts)
             {
-                var filters = new WhereClause(Host.Removed.Name);
-                filters.AddClause(LogicOperator.Or, Host.Removed.Name, Comparison.NotEqual, 1);
+                var filters = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null);
+                filters.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1);
 
                 qb.AddWhere(filters);
             }
@@ -233,12 +232,12 @@ namespace Lannoto.Providers.Config.Repositories {
                     {
                         var vm = new VirtualMachineDiscoveryIdentifier()
                         {
-                            ID = this.database.ParseDataRowMember<string>(reader[VirtualMachine.VirtualMachineDbId.Name]),
-                            HostId = this.database.ParseDataRowMember<string>(reader[VirtualMachine.HostFk.Name]),
-                            LicenseId = this.database.ParseDataRowMember<string>(reader[VirtualMachine.LicenseKeyFk.Name]),
-                            VirtualMachineName = this.database.ParseDataRowMember<string>(reader[VirtualMachine.VirtualMachineName.Name]),
-                            VirtualMachineSystemId = this.database.ParseDataRowMember<string>(reader[VirtualMachine.VirtualMachineSystemId.Name]),
-                            VirtualMachineType = (VirtualMachineType)Enum.Parse(typeof(VirtualMachineType), this.database.ParseDataRowMember<string>(reader[VirtualMachine.VirtualMachineType.Name]), true),
+                            ID = this.database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.VirtualMachineDbId.Name]),
+                            HostId = this.database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.HostFk.Name]),
+                            LicenseId = this.database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.LicenseKeyFk.Name]),
+                            VirtualMachineName = this.database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.VirtualMachineName.Name]),
+                            VirtualMachineSystemId = this.database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.VirtualMachineSystemId.Name]),
+                            VirtualMachineType = (VirtualMachineType)Enum.Parse(typeof(VirtualMachineType), this.database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.VirtualMachineType.Name]), true),
                         };
 
                         // Rows are grouped by system id, so the same system found on several hosts
@@ -270,18 +269,18 @@ namespace Lannoto.Providers.Config.Repositories {
             var qb = database.GetQueryBuilder();
             qb.QueryType = QueryType.Select;
             qb.SelectAllColumns();
-            qb.SelectFromTable(VirtualMachine.TableName);
-            qb.AddJoin(JoinType.Left, VirtualMachineBackupSetting.TableName, VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equal, VirtualMachine.TableName, VirtualMachine.VirtualMachineDbId.Name);
-            qb.AddJoin(JoinType.Inner, Host.TableName, Host.HostId.Name, Comparison.Equal, VirtualMachine.TableName, VirtualMachine.HostFk.Name);
+            qb.SelectFromTable(Schema.VirtualMachine.TableName);
+            qb.AddJoin(JoinType.LeftJoin, Schema.VirtualMachineBackupSetting.TableName, Schema.VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.VirtualMachineDbId.Name);
+            qb.AddJoin(JoinType.InnerJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.HostFk.Name);
 
             if (!includeRemovedHosts)
             {
-                var filters = new WhereClause(Host.Removed.Name);
-                filters.AddClause(LogicOperator.Or, Host.Removed.Name, Comparison.NotEqual, 1);
+                var filters = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null);
+                filters.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1);
                 qb.AddWhere(filters);
             }
 
-            qb.AddOrderBy(VirtualMachine.VirtualMachineName.Name);
+            qb.AddOrderBy(Schema.VirtualMachine.VirtualMachineName.Name);
 
             var query = qb.BuildQuery(nameof(this.Get));
             var backupLocationPools = new Dictionary<string, BackupLocationPool>();
@@ -302,7 +301,7 @@ namespace Lannoto.Providers.Config.Repositories {
 
                         // Machines with no primary pool, or a blank one, all share the "Default"
                         // cache key.
-                        var poolId = this.database.ParseDataRowMember<string>(reader[VirtualMachine.PrimaryBackupLocationPoolFk.Name]);
+                        var poolId = this.database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.PrimaryBackupLocationPoolFk.Name]);
 
                         if (string.IsNullOrWhiteSpace(poolId))
                         {
@@ -345,21 +344,21 @@ namespace Lannoto.Providers.Config.Repositories {
             var qb = this.database.GetQueryBuilder();
             qb.QueryType = QueryType.Select;
             qb.SelectAllColumns();
-            qb.SelectFromTable(VirtualMachine.TableName);
-            qb.AddJoin(JoinType.Left, VirtualMachineBackupSetting.TableName, VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equal, VirtualMachine.TableName, VirtualMachine.VirtualMachineDbId.Name);
-            qb.AddJoin(JoinType.Inner, Host.TableName, Host.HostId.Name, Comparison.Equal, VirtualMachine.TableName, VirtualMachine.HostFk.Name);
+            qb.SelectFromTable(Schema.VirtualMachine.TableName);
+            qb.AddJoin(JoinType.LeftJoin, Schema.VirtualMachineBackupSetting.TableName, Schema.VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.VirtualMachineDbId.Name);
+            qb.AddJoin(JoinType.InnerJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.HostFk.Name);
             // This join supplies the secondary pool data read by MapSecondaryBackupLocations,
             // which is mapped for every row here.
-            qb.AddJoin(new JoinClause(VirtualMachineOffsiteLocationPool.PoolGrouped));
+            qb.AddJoin(new JoinClause(Schema.VirtualMachineOffsiteLocationPool.PoolGrouped));
 
             if (!includeRemovedHosts)
             {
-                var filters = new WhereClause(Host.Removed.Name);
-                filters.AddClause(LogicOperator.Or, Host.Removed.Name, Comparison.NotEqual, 1);
+                var filters = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null);
+                filters.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1);
                 qb.AddWhere(filters);
             }
 
-            qb.AddOrderBy(VirtualMachine.VirtualMachineName.Name);
+            qb.AddOrderBy(Schema.VirtualMachine.VirtualMachineName.Name);
 
             var query = qb.BuildQuery(nameof(this.GetVmsBase));
 
@@ -397,16 +396,16 @@ namespace Lannoto.Providers.Config.Repositories {
             var qb = this.database.GetQueryBuilder();
             qb.QueryType = QueryType.Select;
             qb.SelectAllColumns();
-            qb.SelectFromTable(VirtualMachine.TableName);
+            qb.SelectFromTable(Schema.VirtualMachine.TableName);
             // With the inner join, only machines whose host row exists are listed.
-            qb.AddJoin(JoinType.Inner, Host.TableName, Host.HostId.Name, Comparison.Equal, VirtualMachine.TableName, VirtualMachine.HostFk.Name);
+            qb.AddJoin(JoinType.InnerJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.HostFk.Name);
             if (!includeRemovedHosts)
             {
-                var filters = new WhereClause(Host.Removed.Name);
-                filters.AddClause(LogicOperator.Or, Host.Removed.Name, Comparison.NotEqual, 1);
+                var filters = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null);
+                filters.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1);
                 qb.AddWhere(filters);
             }
-            qb.AddOrderBy(VirtualMachine.VirtualMachineName.Name);
+            qb.AddOrderBy(Schema.VirtualMachine.VirtualMachineName.Name);
 
             var query = qb.BuildQuery(nameof(this.GetVirtualMachinesIdentifier));
 

@@ -5,8 +5,10 @@ using Lannoto.Contracts.Data.Database.Enums;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Contracts.Mappers.BackupData;
-using Lannoto.Providers.Config.Helpers.Schema;
+using Lannoto.Providers.Config.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
+using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
+using TemplateAppliedStatus = Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,13 +22,12 @@ namespace Lannoto.Providers.Config.Repositories {
 			// Check if VM exists already. In such cases, throw an error.
 			var queryVm = database.GetQueryBuilder();
 			queryVm.QueryType = QueryType.Select;
-			queryVm.SelectFromTable(VirtualMachine.TableName);
-			// Both conditions use LogicOperator.None; what joins them is decided by the query
-			// builder.
-			queryVm.AddWhere(VirtualMachine.VirtualMachineSystemId.Name, Comparison.Equal, virtualMachine.VirtualMachineSystemId, ComparisonMode.Encoded,
-				LogicOperator.None);
-			queryVm.AddWhere(VirtualMachine.HostFk.Name, Comparison.Equal, virtualMachine.HostId, ComparisonMode.Encoded,
-				LogicOperator.None);
+			queryVm.SelectFromTable(Schema.VirtualMachine.TableName);
+			// The two conditions are joined with And.
+			queryVm.AddWhere(Schema.VirtualMachine.VirtualMachineSystemId.Name, Comparison.Equals, virtualMachine.VirtualMachineSystemId, ComparisonMode.SqliteDefault,
+				LogicOperator.And);
+			queryVm.AddWhere(Schema.VirtualMachine.HostFk.Name, Comparison.Equals, virtualMachine.HostId, ComparisonMode.SqliteDefault,
+				LogicOperator.And);
 			var vmSql = queryVm.BuildQuery("Create");
 
 			using (var cmd = Context.CreateCommand()) {
@@ -49,7 +50,7 @@ namespace Lannoto.Providers.Config.Repositories {
 
 			var query = database.GetQueryBuilder();
 			query.QueryType = QueryType.Insert;
-			query.SelectFromTable(VirtualMachine.TableName);
+			query.SelectFromTable(Schema.VirtualMachine.TableName);
 			query.Inserts = MapVirtualMachineValues(virtualMachine);
 			var sql = query.BuildQuery("Create");
 
@@ -101,10 +102,10 @@ namespace Lannoto.Providers.Config.Repositories {
 					// group binds tighter than ||, so the expiry check applies only to Free, while
 					// Evaluation qualifies whatever its expiry.
 					if (license == null 
-						|| (license.Edition == LicenseKeyEdition.Free 
+						|| (license.Edition == LicenseKeyEdition.Freeware 
 							&& license.ExpiryDate.HasValue
 							&& license.ExpiryDate < DateTime.UtcNow
-							|| license.Edition == LicenseKeyEdition.Evaluation)) {
+							|| license.Edition == LicenseKeyEdition.Trial)) {
 						enableDeduplication = true;
 					}
 				}
@@ -127,7 +128,7 @@ namespace Lannoto.Providers.Config.Repositories {
 					GfsArchiveMonthly = backupSettings.GfsArchiveMonthly,
 					GfsArchiveYearly = backupSettings.GfsArchiveYearly,
 					SkipVss = true,
-					CmcConfigurationTemplateStatus = TemplateAppliedStatus.None
+					CmcConfigurationTemplateStatus = TemplateAppliedStatus.Unknown
 				};
 
 				// SkipVss is already true in the initializer, so this assignment changes nothing,
@@ -169,10 +170,10 @@ namespace Lannoto.Providers.Config.Repositories {
 				}
 
 				if (hostLicense == null 
-				    || (hostLicense.Edition == LicenseKeyEdition.Free 
+				    || (hostLicense.Edition == LicenseKeyEdition.Freeware 
 				        && hostLicense.ExpiryDate.HasValue
 				        && hostLicense.ExpiryDate < DateTime.UtcNow
-				        || hostLicense.Edition == LicenseKeyEdition.Evaluation)) {
+				        || hostLicense.Edition == LicenseKeyEdition.Trial)) {
 					enableDeduplication = true;
 				}
 			}
@@ -187,13 +188,13 @@ namespace Lannoto.Providers.Config.Repositories {
 
 				var query = database.GetQueryBuilder();
 				query.QueryType = QueryType.Insert;
-				query.SelectFromTable(VirtualMachine.TableName);
+				query.SelectFromTable(Schema.VirtualMachine.TableName);
 				query.Inserts = MapVirtualMachineValues(virtualMachine);
 				// A blank or whitespace pool id adds neither column, so the machine gets no
 				// primary pool and no default-location flag.
 				if (!string.IsNullOrWhiteSpace(defaultPrimaryPoolId)) {
-					query.Inserts.Add(VirtualMachine.PrimaryBackupLocationPoolFk.Name, defaultPrimaryPoolId);
-					query.Inserts.Add(VirtualMachine.PrimaryLocationIsDefault.Name, true);
+					query.Inserts.Add(Schema.VirtualMachine.PrimaryBackupLocationPoolFk.Name, defaultPrimaryPoolId);
+					query.Inserts.Add(Schema.VirtualMachine.PrimaryLocationIsDefault.Name, true);
 				}
 				var sql = query.BuildQuery("Create");
 
@@ -224,7 +225,7 @@ namespace Lannoto.Providers.Config.Repositories {
 					GfsArchiveMonthly = backupSettings.GfsArchiveMonthly,
 					GfsArchiveYearly = backupSettings.GfsArchiveYearly,
 					SkipVss = true,
-					CmcConfigurationTemplateStatus = TemplateAppliedStatus.None
+					CmcConfigurationTemplateStatus = TemplateAppliedStatus.Unknown
 				};
 
 				if (skipVssOverride) {
@@ -280,19 +281,19 @@ namespace Lannoto.Providers.Config.Repositories {
 			var systemIds = new List<string>();
 			var query = database.GetQueryBuilder();
 			query.QueryType = QueryType.Select;
-			query.SelectFromTable(VirtualMachine.TableName);
-			query.SelectColumns(VirtualMachine.VirtualMachineSystemId.Name);
-			query.GroupBy(new GroupByClause(VirtualMachine.VirtualMachineSystemId.Name, ComparisonMode.Encoded));
+			query.SelectFromTable(Schema.VirtualMachine.TableName);
+			query.SelectColumns(Schema.VirtualMachine.VirtualMachineSystemId.Name);
+			query.GroupBy(new GroupByClause(Schema.VirtualMachine.VirtualMachineSystemId.Name, ComparisonMode.SqliteDefault));
 			// Keeps only system ids that occur on more than one row, across all hosts.
-			query.AddHaving("Count(VirtualMachineSystemId)", Comparison.Greater, 1, ComparisonMode.Encoded,
-				LogicOperator.None);
+			query.AddHaving("Count(VirtualMachineSystemId)", Comparison.GreaterThan, 1, ComparisonMode.SqliteDefault,
+				LogicOperator.And);
 			using (var cmd = Context.CreateCommand()) {
 				cmd.CommandText = query.BuildQuery("GetDuplicateVirtualMachines");
 				using (var reader = cmd.ExecuteReader()) {
 					while (reader.Read()) {
 						// Because we are using VirtualMachineSystemId in the second query as well (with encoding), there is no need
 						// to encode this result as well
-						systemIds.Add(database.ParseDataRowMember<string>(reader[VirtualMachine.VirtualMachineSystemId.Name], false));
+						systemIds.Add(database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.VirtualMachineSystemId.Name], false));
 					}
 				}
 			}
@@ -310,15 +311,15 @@ namespace Lannoto.Providers.Config.Repositories {
 			var query = database.GetQueryBuilder();
 			query.QueryType = QueryType.Select;
 			query.SelectAllColumns();
-			query.SelectFromTable(VirtualMachine.TableName);
+			query.SelectFromTable(Schema.VirtualMachine.TableName);
 			// The inner join drops machines whose host row is missing, so duplicates on deleted
 			// hosts do not appear.
-			query.AddJoin(JoinType.InnerJoin, Host.TableName, Host.HostId.Name, Comparison.Equal, VirtualMachine.TableName, VirtualMachine.HostFk.Name,
-				ComparisonMode.Encoded);
-			query.AddWhere(VirtualMachine.VirtualMachineSystemId.Name, Comparison.In,
+			query.AddJoin(JoinType.InnerJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.HostFk.Name,
+				ComparisonMode.SqliteDefault);
+			query.AddWhere(Schema.VirtualMachine.VirtualMachineSystemId.Name, Comparison.In,
 				string.Join(",", systemIds.Select(s => $"'{s?.Replace("'", "''")}'").ToArray()
 				
-				), ComparisonMode.Encoded);
+				), ComparisonMode.SqliteDefault);
 			var sql = query.BuildQuery("GetVirtualMachinesBySystemIds");
 			
 			using (var cmd = Context.CreateCommand()) {
@@ -340,14 +341,14 @@ namespace Lannoto.Providers.Config.Repositories {
 			var query = database.GetQueryBuilder();
 			query.QueryType = QueryType.Select;
 			query.SelectAllColumns();
-			query.SelectFromTable(VirtualMachine.TableName);
-			query.AddJoin(JoinType.InnerJoin, Host.TableName, Host.HostId.Name, Comparison.Equal, VirtualMachine.TableName, VirtualMachine.HostFk.Name,
-				ComparisonMode.Encoded);
+			query.SelectFromTable(Schema.VirtualMachine.TableName);
+			query.AddJoin(JoinType.InnerJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.HostFk.Name,
+				ComparisonMode.SqliteDefault);
 			// An empty systemIds list produces an empty IN list.
-			query.AddWhere(VirtualMachine.VirtualMachineSystemId.Name, Comparison.In, 
-				string.Join(",", systemIds.Select(s => $"'{s?.Replace("'", "''")}'").ToArray()), ComparisonMode.Encoded);
+			query.AddWhere(Schema.VirtualMachine.VirtualMachineSystemId.Name, Comparison.In, 
+				string.Join(",", systemIds.Select(s => $"'{s?.Replace("'", "''")}'").ToArray()), ComparisonMode.SqliteDefault);
 			// Limits the match to one host, so the same system id on other hosts is not returned.
-			query.AddWhere(VirtualMachine.HostFk.Name, Comparison.Equal, hostId, ComparisonMode.Encoded, LogicOperator.None);
+			query.AddWhere(Schema.VirtualMachine.HostFk.Name, Comparison.Equals, hostId, ComparisonMode.SqliteDefault, LogicOperator.And);
 
 			var sql = query.BuildQuery("GetVirtualMachinesByHostIdAndSystemIds");
 
@@ -370,8 +371,8 @@ namespace Lannoto.Providers.Config.Repositories {
 			var query = database.GetQueryBuilder();
 			query.QueryType = QueryType.Select;
 			query.SelectAllColumns();
-			query.SelectFromTable(VirtualMachine.TableName);
-			query.AddWhere(VirtualMachine.HostFk.Name, Comparison.Equal, hostId, ComparisonMode.Encoded, LogicOperator.None);
+			query.SelectFromTable(Schema.VirtualMachine.TableName);
+			query.AddWhere(Schema.VirtualMachine.HostFk.Name, Comparison.Equals, hostId, ComparisonMode.SqliteDefault, LogicOperator.And);
 			var sql = query.BuildQuery("GetBasicDetailsOnlyByHostId");
 
 			using (var cmd = Context.CreateCommand()) {
@@ -395,26 +396,26 @@ namespace Lannoto.Providers.Config.Repositories {
 			var query = database.GetQueryBuilder();
 			query.QueryType = QueryType.Select;
 			query.SelectAllColumns();
-			query.SelectFromTable(VirtualMachine.TableName);
+			query.SelectFromTable(Schema.VirtualMachine.TableName);
 			// A left join keeps machines that have no backup settings row.
-			query.AddJoin(JoinType.LeftJoin, VirtualMachineBackupSetting.TableName, VirtualMachineBackupSetting.VmDatabaseId.Name,
-				Comparison.Equal, VirtualMachine.TableName,
-				VirtualMachine.VirtualMachineDbId.Name, ComparisonMode.Encoded);
-			query.AddJoin(JoinType.InnerJoin, Host.TableName, Host.HostId.Name, Comparison.Equal, VirtualMachine.TableName, VirtualMachine.HostFk.Name,
-				ComparisonMode.Encoded);
-			query.AddJoin(new JoinClause(VirtualMachineOffsiteLocationPool.PoolGrouped));
-			query.AddWhere(VirtualMachine.HostFk.Name, Comparison.Equal, hostId, ComparisonMode.Encoded, LogicOperator.None);
+			query.AddJoin(JoinType.LeftJoin, Schema.VirtualMachineBackupSetting.TableName, Schema.VirtualMachineBackupSetting.VmDatabaseId.Name,
+				Comparison.Equals, Schema.VirtualMachine.TableName,
+				Schema.VirtualMachine.VirtualMachineDbId.Name, ComparisonMode.SqliteDefault);
+			query.AddJoin(JoinType.InnerJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.HostFk.Name,
+				ComparisonMode.SqliteDefault);
+			query.AddJoin(new JoinClause(Schema.VirtualMachineOffsiteLocationPool.PoolGrouped));
+			query.AddWhere(Schema.VirtualMachine.HostFk.Name, Comparison.Equals, hostId, ComparisonMode.SqliteDefault, LogicOperator.And);
 			if (!includeRemovedHosts) {
 				// Removed may be NULL or 1. Matching NULL or any value other than 1 keeps hosts
 				// that were never flagged.
-				var whereClause = new WhereClause(Host.Removed.Name, Comparison.Equal, null, ComparisonMode.Encoded,
-					LogicOperator.None, false);
-				whereClause.AddClause(LogicOperator.Or, Host.Removed.Name, Comparison.NotEqual, 1, ComparisonMode.Encoded);
+				var whereClause = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null, ComparisonMode.SqliteDefault,
+					LogicOperator.And, false);
+				whereClause.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.SqliteDefault);
 				query.AddWhere(whereClause);
 			}
 
 			// Results come back ordered by machine name.
-			query.AddOrderBy(VirtualMachine.VirtualMachineName.Name);
+			query.AddOrderBy(Schema.VirtualMachine.VirtualMachineName.Name);
 			var sql = query.BuildQuery("GetByHostId");
 			using (var cmd = Context.CreateCommand()) {
 				cmd.CommandText = sql;

@@ -8,8 +8,12 @@ using Lannoto.Contracts.Data.Database.Enums;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Contracts.Mappers;
-using Lannoto.Providers.Config.Helpers.Schema;
+using Lannoto.Providers.Config.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
+using VirtualMachineType = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachineType;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using ClusterVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterVmIdentifier;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
 using Host = Lannoto.Providers.Config.Helpers.Schema.Host;
 using VirtualMachine = Lannoto.Providers.Config.Helpers.Schema.VirtualMachine;
 using VirtualMachineBackupSetting = Lannoto.Providers.Config.Helpers.Schema.VirtualMachineBackupSetting;
@@ -18,10 +22,8 @@ using VirtualMachineOffsiteLocationPool = Lannoto.Contracts.Data.Config.VirtualM
 
 namespace Lannoto.Providers.Config.Repositories
 {
-    public class VirtualMachines : Repository<VirtualMachineBase>, IVirtualMachines, IVirtualMachinesRead
+    public partial class VirtualMachines : Repository<VirtualMachineBase>, IVirtualMachines, IVirtualMachinesRead
     {
-        private readonly IDatabase database;
-
         public IEnumerable<VirtualMachineData> GetByHostId(string hostId, Dictionary<string, BackupLocationPool> pools)
         {
             var virtualMachines = new List<VirtualMachineData>();
@@ -32,15 +34,15 @@ namespace Lannoto.Providers.Config.Repositories
             // Left outer join so that machines with no backup setting row are still listed. Their
             // backup setting columns come back as NULL.
             queryBuilder.AddJoin(
-                JoinType.LeftOuter,
+                JoinType.LeftJoin,
                 VirtualMachineBackupSetting.TableName, VirtualMachineBackupSetting.VmDatabaseId.Name,
-                Comparison.Equals, VirtualMachine.TableName, VirtualMachine.VirtualMachineDbId.Name, ComparisonMode.None);
+                Comparison.Equals, VirtualMachine.TableName, VirtualMachine.VirtualMachineDbId.Name, ComparisonMode.SqliteDefault);
             // Inner join: a machine whose host row is missing is never returned, even before the
             // removed-host filter is applied.
             queryBuilder.AddJoin(
-                JoinType.Inner,
+                JoinType.InnerJoin,
                 Host.TableName, Host.HostId.Name,
-                Comparison.Equals, VirtualMachine.TableName, VirtualMachine.HostFk.Name, ComparisonMode.None);
+                Comparison.Equals, VirtualMachine.TableName, VirtualMachine.HostFk.Name, ComparisonMode.SqliteDefault);
 
             // Grouped offsite pool join supplies the columns read by MapSecondaryBackupLocations.
             // A query that omits this join must not call that mapper.
@@ -49,17 +51,17 @@ namespace Lannoto.Providers.Config.Repositories
                     Helpers.Schema.VirtualMachineOffsiteLocationPool.PoolGrouped
                 )
             );
-            queryBuilder.AddWhere(VirtualMachine.HostFk.Name, Comparison.Equals, hostId, ComparisonMode.None,
-                LogicOperator.None);
+            queryBuilder.AddWhere(VirtualMachine.HostFk.Name, Comparison.Equals, hostId, ComparisonMode.SqliteDefault,
+                LogicOperator.And);
             // Keeps hosts whose Removed flag is NULL or anything other than 1. A plain "Removed !=
             // 1" would drop the NULL rows, because SQL comparisons with NULL are never true.
-            var whereClause = new WhereClause(Host.Removed.Name, Comparison.Equals, null, ComparisonMode.None,
-                LogicOperator.None, false);
-            whereClause.AddClause(LogicOperator.OR, Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.None);
+            var whereClause = new WhereClause(Host.Removed.Name, Comparison.Equals, null, ComparisonMode.SqliteDefault,
+                LogicOperator.And, false);
+            whereClause.AddClause(LogicOperator.Or, Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.SqliteDefault);
             queryBuilder.AddWhere(whereClause);
 
             // Name order is the order callers receive the list in.
-            queryBuilder.AddOrderBy(VirtualMachine.VirtualMachineName.Name, Sorting.Ascending, ComparisonMode.None);
+            queryBuilder.AddOrderBy(VirtualMachine.VirtualMachineName.Name, Sorting.Ascending, ComparisonMode.SqliteDefault);
 
             var query = queryBuilder.BuildQuery(nameof(GetByHostId));
             using (var command = Context.CreateCommand())
@@ -144,14 +146,14 @@ namespace Lannoto.Providers.Config.Repositories
             qb.SelectFromTable(VirtualMachine.TableName);
 
             qb.AddJoin(
-                JoinType.LeftOuter,
+                JoinType.LeftJoin,
                 VirtualMachineBackupSetting.TableName, VirtualMachineBackupSetting.VmDatabaseId.Name,
                 Comparison.Equals, VirtualMachine.TableName, VirtualMachine.VirtualMachineDbId.Name,
-                ComparisonMode.None);
+                ComparisonMode.SqliteDefault);
             qb.AddJoin(
-                JoinType.Inner,
+                JoinType.InnerJoin,
                 Host.TableName, Host.HostId.Name,
-                Comparison.Equals, VirtualMachine.TableName, VirtualMachine.HostFk.Name, ComparisonMode.None);
+                Comparison.Equals, VirtualMachine.TableName, VirtualMachine.HostFk.Name, ComparisonMode.SqliteDefault);
 
             qb.AddJoin(
                 new JoinClause(
@@ -161,19 +163,19 @@ namespace Lannoto.Providers.Config.Repositories
             // No host filter is added for a blank id, so the query covers all hosts.
             if (!string.IsNullOrWhiteSpace(hostId))
             {
-                qb.AddWhere(VirtualMachine.HostFk.Name, Comparison.Equals, hostId, ComparisonMode.None, LogicOperator.None);
+                qb.AddWhere(VirtualMachine.HostFk.Name, Comparison.Equals, hostId, ComparisonMode.SqliteDefault, LogicOperator.And);
             }
 
             if (!includeRemovedHosts)
             {
                 WhereClause whereClause = new WhereClause(
                     Host.Removed.Name, Comparison.Equals,
-                    null, ComparisonMode.None, LogicOperator.None, false);
-                whereClause.AddClause(LogicOperator.OR, Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.None);
+                    null, ComparisonMode.SqliteDefault, LogicOperator.And, false);
+                whereClause.AddClause(LogicOperator.Or, Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.SqliteDefault);
                 qb.AddWhere(whereClause);
             }
 
-            qb.AddOrderBy(VirtualMachine.VirtualMachineName.Name, Sorting.Ascending, ComparisonMode.None);
+            qb.AddOrderBy(VirtualMachine.VirtualMachineName.Name, Sorting.Ascending, ComparisonMode.SqliteDefault);
 
             var query = qb.BuildQuery(nameof(GetVirtualMachinesBase));
             using (var command = Context.CreateCommand())
@@ -208,25 +210,25 @@ namespace Lannoto.Providers.Config.Repositories
             qb.SelectAllColumns();
             qb.SelectFromTable(VirtualMachine.TableName);
             qb.AddJoin(
-                JoinType.LeftOuter,
+                JoinType.LeftJoin,
                 VirtualMachineBackupSetting.TableName, VirtualMachineBackupSetting.VmDatabaseId.Name,
-                Comparison.Equals, VirtualMachine.TableName, VirtualMachine.VirtualMachineDbId.Name, ComparisonMode.None);
+                Comparison.Equals, VirtualMachine.TableName, VirtualMachine.VirtualMachineDbId.Name, ComparisonMode.SqliteDefault);
             qb.AddJoin(
-                JoinType.Inner,
+                JoinType.InnerJoin,
                 Host.TableName, Host.HostId.Name,
-                Comparison.Equals, VirtualMachine.TableName, VirtualMachine.HostFk.Name, ComparisonMode.None);
+                Comparison.Equals, VirtualMachine.TableName, VirtualMachine.HostFk.Name, ComparisonMode.SqliteDefault);
 
             qb.AddWhere(VirtualMachine.VirtualMachineSystemId.Name, Comparison.Equals, clusterVmIdentifier.VirtualMachineSystemId,
-                ComparisonMode.None, LogicOperator.None);
+                ComparisonMode.SqliteDefault, LogicOperator.And);
             qb.AddWhere(Host.ClusterFk.Name, Comparison.Equals, clusterVmIdentifier.ClusterId,
-                ComparisonMode.None, LogicOperator.None);
+                ComparisonMode.SqliteDefault, LogicOperator.And);
             WhereClause whereClause = new WhereClause(
                 Host.Removed.Name, Comparison.Equals,
-            null, ComparisonMode.None, LogicOperator.None, false);
-            whereClause.AddClause(LogicOperator.OR, Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.None);
+            null, ComparisonMode.SqliteDefault, LogicOperator.And, false);
+            whereClause.AddClause(LogicOperator.Or, Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.SqliteDefault);
             qb.AddWhere(whereClause);
 
-            qb.AddOrderBy(VirtualMachine.VirtualMachineName.Name, Sorting.Ascending, ComparisonMode.None);
+            qb.AddOrderBy(VirtualMachine.VirtualMachineName.Name, Sorting.Ascending, ComparisonMode.SqliteDefault);
 
             var query = qb.BuildQuery(nameof(GetVirtualMachineBase));
             using (var command = Context.CreateCommand())
@@ -261,9 +263,9 @@ namespace Lannoto.Providers.Config.Repositories
 
             qb.SelectAllColumns();
             qb.SelectFromTable(VirtualMachine.TableName);
-            qb.AddWhere(VirtualMachine.HostFk.Name, Comparison.Equals, hostId, ComparisonMode.None, LogicOperator.None);
+            qb.AddWhere(VirtualMachine.HostFk.Name, Comparison.Equals, hostId, ComparisonMode.SqliteDefault, LogicOperator.And);
 
-            qb.AddOrderBy(VirtualMachine.VirtualMachineName.Name, Sorting.Ascending, ComparisonMode.None);
+            qb.AddOrderBy(VirtualMachine.VirtualMachineName.Name, Sorting.Ascending, ComparisonMode.SqliteDefault);
 
             var query = qb.BuildQuery(nameof(GetBaseByHostId));
             using (var command = Context.CreateCommand())
@@ -356,14 +358,14 @@ namespace Lannoto.Providers.Config.Repositories
             qb.SelectFromTable(VirtualMachine.TableName);
 
             qb.AddJoin(
-                JoinType.LeftOuter,
+                JoinType.LeftJoin,
                 VirtualMachineBackupSetting.TableName, VirtualMachineBackupSetting.VmDatabaseId.Name,
-                Comparison.Equals, VirtualMachine.TableName, VirtualMachine.VirtualMachineDbId.Name, ComparisonMode.None);
+                Comparison.Equals, VirtualMachine.TableName, VirtualMachine.VirtualMachineDbId.Name, ComparisonMode.SqliteDefault);
             qb.AddJoin(
-                JoinType.Inner,
+                JoinType.InnerJoin,
                 Host.TableName, Host.HostId.Name,
                 Comparison.Equals, VirtualMachine.TableName, VirtualMachine.HostFk.Name,
-                ComparisonMode.None);
+                ComparisonMode.SqliteDefault);
 
             if (isDefault)
             {
@@ -374,13 +376,13 @@ namespace Lannoto.Providers.Config.Repositories
                 {
                     defaultRepositoryWhereClause = new WhereClause(
                         VirtualMachine.PrimaryBackupLocationPoolFk.FullName, Comparison.Equals,
-                        null, ComparisonMode.None,
-                        LogicOperator.OR, false);
+                        null, ComparisonMode.SqliteDefault,
+                        LogicOperator.Or, false);
                     defaultRepositoryWhereClause.AddClause(
-                        LogicOperator.OR,
+                        LogicOperator.Or,
                         VirtualMachine.PrimaryBackupLocationPoolFk.FullName,
                         Comparison.Equals, string.Empty,
-                        ComparisonMode.None
+                        ComparisonMode.SqliteDefault
                     );
                 }
                 else
@@ -391,8 +393,8 @@ namespace Lannoto.Providers.Config.Repositories
                     defaultRepositoryWhereClause = new WhereClause(
                         VirtualMachine.VirtualMachineDbId.FullName, Comparison.NotIn,
                         $"'{string.Join("','", vmIds.Select(vmId => vmId.Replace("'", "''")))}'",
-                        ComparisonMode.None,
-                        LogicOperator.OR, false);
+                        ComparisonMode.SqliteDefault,
+                        LogicOperator.Or, false);
                 }
                 qb.AddWhere(defaultRepositoryWhereClause);
             }
@@ -403,8 +405,8 @@ namespace Lannoto.Providers.Config.Repositories
                 nonDefaultRepositoryWhereClause = new WhereClause(
                     VirtualMachine.PrimaryBackupLocationPoolFk.FullName,
                     Comparison.Equals, backupLocationPoolId,
-                    ComparisonMode.None,
-                    LogicOperator.None, false);
+                    ComparisonMode.SqliteDefault,
+                    LogicOperator.And, false);
             }
             else
             {
@@ -426,8 +428,8 @@ namespace Lannoto.Providers.Config.Repositories
                     nonDefaultRepositoryWhereClause = new WhereClause(
                         VirtualMachine.VirtualMachineDbId.FullName, Comparison.In,
                         $"'{string.Join("','", subQueryResult.Select(vmId => vmId?.Replace("'", "''")).ToArray())}'",
-                        ComparisonMode.None,
-                        LogicOperator.None, false);
+                        ComparisonMode.SqliteDefault,
+                        LogicOperator.And, false);
                 }
                 else
                 {
@@ -441,8 +443,8 @@ namespace Lannoto.Providers.Config.Repositories
             {
                 var whereClause = new WhereClause(
                     Host.Removed.Name, Comparison.Equals,
-                null, ComparisonMode.None, LogicOperator.None, false);
-                whereClause.AddClause(LogicOperator.OR, Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.None);
+                null, ComparisonMode.SqliteDefault, LogicOperator.And, false);
+                whereClause.AddClause(LogicOperator.Or, Host.Removed.Name, Comparison.NotEquals, 1, ComparisonMode.SqliteDefault);
                 qb.AddWhere(whereClause);
             }
 
@@ -473,7 +475,7 @@ namespace Lannoto.Providers.Config.Repositories
                         var primaryBackLocationPoolId = database.ParseDataRowMember<string>(
                             reader[VirtualMachine.PrimaryBackupLocationPoolFk.Name], false);
                         var isHostTypeHyperV = database.ParseDataRowMember<HostType>(
-                            reader[Host.HostType.Name], true) == HostType.Hyperv;
+                            reader[Host.HostType.Name], true) == HostType.HyperV;
 
                         // For Hyper-V hosts with isConnectedToHost set, primary queries skip
                         // machines with no primary pool of their own.

@@ -12,7 +12,7 @@ using Lannoto.Contracts.Data.Database.Clauses;
 using Lannoto.Contracts.Data.Database.Enums;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
-using Lannoto.Providers.Config.Helpers.Schema;
+using Lannoto.Providers.Config.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Cdp;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 
@@ -39,36 +39,36 @@ namespace Lannoto.Providers.Config.Repositories
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
-            queryBuilder.AddJoin(JoinType.Inner,
-                ScheduleSubscriber.TableName,
-                ScheduleSubscriber.VmFk.Name,
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
+            queryBuilder.AddJoin(JoinType.InnerJoin,
+                Schema.ScheduleSubscriber.TableName,
+                Schema.ScheduleSubscriber.VmFk.Name,
                 Comparison.Equals,
-                VirtualMachine.TableName,
-                VirtualMachine.VirtualMachineDbId.Name);
+                Schema.VirtualMachine.TableName,
+                Schema.VirtualMachine.VirtualMachineDbId.Name);
             // The inner join to Host drops any machine whose HostFk matches no host row, even when
             // includeRemovedHosts is true.
-            queryBuilder.AddJoin(JoinType.Inner,
-                Host.TableName,
-                Host.HostId.Name,
+            queryBuilder.AddJoin(JoinType.InnerJoin,
+                Schema.Host.TableName,
+                Schema.Host.HostId.Name,
                 Comparison.Equals,
-                VirtualMachine.TableName,
-                VirtualMachine.HostFk.Name);
+                Schema.VirtualMachine.TableName,
+                Schema.VirtualMachine.HostFk.Name);
             // The left join keeps machines that have no backup settings row; their settings
             // columns read back as null for MapBackupSetting.
-            queryBuilder.AddJoin(JoinType.Left,
-                VirtualMachineBackupSetting.TableName,
-                VirtualMachineBackupSetting.VmDatabaseId.Name,
+            queryBuilder.AddJoin(JoinType.LeftJoin,
+                Schema.VirtualMachineBackupSetting.TableName,
+                Schema.VirtualMachineBackupSetting.VmDatabaseId.Name,
                 Comparison.Equals,
-                VirtualMachine.TableName,
-                VirtualMachine.VirtualMachineDbId.Name);
-            queryBuilder.AddWhere(ScheduleSubscriber.BackupScheduleFk.Name, Comparison.Equals, backupScheduleId);
+                Schema.VirtualMachine.TableName,
+                Schema.VirtualMachine.VirtualMachineDbId.Name);
+            queryBuilder.AddWhere(Schema.ScheduleSubscriber.BackupScheduleFk.Name, Comparison.Equals, backupScheduleId);
 
             if (!includeRemovedHosts)
             {
                 // if they don't want removed hosts, we need an additional where clause
-                var removedHostClause = new WhereClause(Host.Removed.Name, Comparison.Equals);
-                removedHostClause.AddClause(LogicOperator.Or, Host.Removed.Name, Comparison.NotEquals, 1);
+                var removedHostClause = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null);
+                removedHostClause.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1);
                 queryBuilder.AddWhere(removedHostClause);
             }
 
@@ -103,7 +103,7 @@ namespace Lannoto.Providers.Config.Repositories
         {
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Insert;
-            queryBuilder.SelectFromTable(ScheduleSubscriber.TableName);
+            queryBuilder.SelectFromTable(Schema.ScheduleSubscriber.TableName);
             queryBuilder.Inserts = MapVirtualMachineSubscriberValues(virtualMachineDbId, backupScheduleId);
 
             int rowsChanged = 0;
@@ -142,9 +142,9 @@ namespace Lannoto.Providers.Config.Repositories
         {
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Delete;
-            queryBuilder.SelectFromTable(ScheduleSubscriber.TableName);
-            queryBuilder.AddWhere(ScheduleSubscriber.BackupScheduleFk.Name, Comparison.Equals, backupScheduleId);
-            queryBuilder.AddWhere(ScheduleSubscriber.VmFk.Name, Comparison.Equals, virtualMachineDbId);
+            queryBuilder.SelectFromTable(Schema.ScheduleSubscriber.TableName);
+            queryBuilder.AddWhere(Schema.ScheduleSubscriber.BackupScheduleFk.Name, Comparison.Equals, backupScheduleId);
+            queryBuilder.AddWhere(Schema.ScheduleSubscriber.VmFk.Name, Comparison.Equals, virtualMachineDbId);
 
             string query = queryBuilder.BuildQuery();
             using (IDbCommand command = Context.CreateCommand())
@@ -193,8 +193,8 @@ namespace Lannoto.Providers.Config.Repositories
             //build the query using our internal query builder
             IQueryBuilder deleteQueryBuilder = database.GetQueryBuilder();
             deleteQueryBuilder.QueryType = QueryType.Delete;
-            deleteQueryBuilder.SelectFromTable(VirtualMachine.TableName);
-            deleteQueryBuilder.AddWhere(VirtualMachine.VirtualMachineDbId.Name, Comparison.Equals, virtualMachineDbId);
+            deleteQueryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
+            deleteQueryBuilder.AddWhere(Schema.VirtualMachine.VirtualMachineDbId.Name, Comparison.Equals, virtualMachineDbId);
 
             string deleteQuery = deleteQueryBuilder.BuildQuery();
             using (IDbCommand command = this.Context.CreateCommand())
@@ -208,8 +208,8 @@ namespace Lannoto.Providers.Config.Repositories
 
                 IQueryBuilder deleteSettingsQueryBuilder = database.GetQueryBuilder();
                 deleteSettingsQueryBuilder.QueryType = QueryType.Delete;
-                deleteSettingsQueryBuilder.SelectFromTable(VirtualMachineBackupSetting.TableName);
-                deleteSettingsQueryBuilder.AddWhere(VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equals, virtualMachineDbId);
+                deleteSettingsQueryBuilder.SelectFromTable(Schema.VirtualMachineBackupSetting.TableName);
+                deleteSettingsQueryBuilder.AddWhere(Schema.VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equals, virtualMachineDbId);
 
                 string deleteSettingQuery = deleteSettingsQueryBuilder.BuildQuery();
                 // One command object is reused; each step only swaps CommandText, since no
@@ -219,8 +219,8 @@ namespace Lannoto.Providers.Config.Repositories
 
                 IQueryBuilder deleteSubscribersQueryBuilder = database.GetQueryBuilder();
                 deleteSubscribersQueryBuilder.QueryType = QueryType.Delete;
-                deleteSubscribersQueryBuilder.SelectFromTable(ScheduleSubscriber.TableName);
-                deleteSubscribersQueryBuilder.AddWhere(ScheduleSubscriber.VmFk.Name, Comparison.Equals, virtualMachineDbId);
+                deleteSubscribersQueryBuilder.SelectFromTable(Schema.ScheduleSubscriber.TableName);
+                deleteSubscribersQueryBuilder.AddWhere(Schema.ScheduleSubscriber.VmFk.Name, Comparison.Equals, virtualMachineDbId);
 
                 string deleteSubscribersQuery = deleteSubscribersQueryBuilder.BuildQuery();
                 command.CommandText = deleteSubscribersQuery;
@@ -290,9 +290,9 @@ namespace Lannoto.Providers.Config.Repositories
         {
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
             queryBuilder.AddWhere(
-                VirtualMachine.VirtualMachineDbId.Name,
+                Schema.VirtualMachine.VirtualMachineDbId.Name,
                 Comparison.In,
                 string.Join(",", virtualMachinesToUpdate.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()));
 
@@ -300,8 +300,8 @@ namespace Lannoto.Providers.Config.Repositories
             // pool is never marked as the default one.
             queryBuilder.Updates = new Dictionary<string, object>
             {
-                { VirtualMachine.PrimaryBackupLocationPoolFk.Name, backupLocationPoolId },
-                { VirtualMachine.PrimaryLocationIsDefault.Name, false },
+                { Schema.VirtualMachine.PrimaryBackupLocationPoolFk.Name, backupLocationPoolId },
+                { Schema.VirtualMachine.PrimaryLocationIsDefault.Name, false },
             };
 
             string query = queryBuilder.BuildQuery();
@@ -324,13 +324,13 @@ namespace Lannoto.Providers.Config.Repositories
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
 
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
-            queryBuilder.AddWhere(VirtualMachine.VirtualMachineDbId.Name, Comparison.Equals, virtualMachineId);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
+            queryBuilder.AddWhere(Schema.VirtualMachine.VirtualMachineDbId.Name, Comparison.Equals, virtualMachineId);
 
             queryBuilder.Updates = new Dictionary<string, object>
             {
-                { VirtualMachine.LicenseKeyFk.Name, licenseKeyId },
-                { VirtualMachine.LicenseLastUpdateDate.Name, DateTime.UtcNow },
+                { Schema.VirtualMachine.LicenseKeyFk.Name, licenseKeyId },
+                { Schema.VirtualMachine.LicenseLastUpdateDate.Name, DateTime.UtcNow },
             };
 
             bool result;
@@ -368,13 +368,13 @@ namespace Lannoto.Providers.Config.Repositories
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
 
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
-            queryBuilder.AddWhere(VirtualMachine.HostFk.Name, Comparison.Equals, hostId);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
+            queryBuilder.AddWhere(Schema.VirtualMachine.HostFk.Name, Comparison.Equals, hostId);
 
             queryBuilder.Updates = new Dictionary<string, object>
             {
-                { VirtualMachine.LicenseKeyFk.Name, licenseKeyId },
-                { VirtualMachine.LicenseLastUpdateDate.Name, DateTime.UtcNow },
+                { Schema.VirtualMachine.LicenseKeyFk.Name, licenseKeyId },
+                { Schema.VirtualMachine.LicenseLastUpdateDate.Name, DateTime.UtcNow },
             };
 
             string query = queryBuilder.BuildQuery();
@@ -399,13 +399,13 @@ namespace Lannoto.Providers.Config.Repositories
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
 
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
-            queryBuilder.AddWhere(VirtualMachine.LicenseKeyFk.Name, Comparison.Equals, oldLicenseKeyId);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
+            queryBuilder.AddWhere(Schema.VirtualMachine.LicenseKeyFk.Name, Comparison.Equals, oldLicenseKeyId);
 
             queryBuilder.Updates = new Dictionary<string, object>
             {
-                { VirtualMachine.LicenseKeyFk.Name, licenseKeyId },
-                { VirtualMachine.LicenseLastUpdateDate.Name, DateTime.UtcNow },
+                { Schema.VirtualMachine.LicenseKeyFk.Name, licenseKeyId },
+                { Schema.VirtualMachine.LicenseLastUpdateDate.Name, DateTime.UtcNow },
             };
 
             string query = queryBuilder.BuildQuery();
@@ -427,15 +427,15 @@ namespace Lannoto.Providers.Config.Repositories
         {
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
             // The FK is set back to the same licenseKeyId it is matched on, so in effect only
             // LicenseLastUpdateDate changes.
-            queryBuilder.AddWhere(VirtualMachine.LicenseKeyFk.Name, Comparison.Equals, licenseKeyId);
+            queryBuilder.AddWhere(Schema.VirtualMachine.LicenseKeyFk.Name, Comparison.Equals, licenseKeyId);
 
             queryBuilder.Updates = new Dictionary<string, object>
             {
-                { VirtualMachine.LicenseKeyFk.Name, licenseKeyId },
-                { VirtualMachine.LicenseLastUpdateDate.Name, DateTime.UtcNow },
+                { Schema.VirtualMachine.LicenseKeyFk.Name, licenseKeyId },
+                { Schema.VirtualMachine.LicenseLastUpdateDate.Name, DateTime.UtcNow },
             };
 
             string query = queryBuilder.BuildQuery();
@@ -456,13 +456,13 @@ namespace Lannoto.Providers.Config.Repositories
         {
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
-            queryBuilder.AddWhere(VirtualMachine.VirtualMachineDbId.Name, Comparison.In, string.Join(",", virtualMachineIds.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()));
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
+            queryBuilder.AddWhere(Schema.VirtualMachine.VirtualMachineDbId.Name, Comparison.In, string.Join(",", virtualMachineIds.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()));
 
             queryBuilder.Updates = new Dictionary<string, object>
             {
-                { VirtualMachine.LicenseKeyFk.Name, licenseKeyId },
-                { VirtualMachine.LicenseLastUpdateDate.Name, DateTime.UtcNow },
+                { Schema.VirtualMachine.LicenseKeyFk.Name, licenseKeyId },
+                { Schema.VirtualMachine.LicenseLastUpdateDate.Name, DateTime.UtcNow },
             };
 
             bool result;
@@ -500,15 +500,15 @@ namespace Lannoto.Providers.Config.Repositories
 
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
             queryBuilder.AddWhere(
-                VirtualMachine.VirtualMachineDbId.Name,
+                Schema.VirtualMachine.VirtualMachineDbId.Name,
                 Comparison.In,
                 string.Join(",", idsToUpdate.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()));
 
             queryBuilder.Updates = new Dictionary<string, object>
             {
-                { VirtualMachine.ReplicationBackupLocationPoolFk.Name, replicationLocationPoolId },
+                { Schema.VirtualMachine.ReplicationBackupLocationPoolFk.Name, replicationLocationPoolId },
             };
 
             bool success;
@@ -554,15 +554,15 @@ namespace Lannoto.Providers.Config.Repositories
 
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
 
             queryBuilder.Updates = new Dictionary<string, object>
             {
-                { VirtualMachine.VirtualMachineName.Name, newVirtualMachineName },
+                { Schema.VirtualMachine.VirtualMachineName.Name, newVirtualMachineName },
             };
 
             //apply the where clause
-            queryBuilder.AddWhere(VirtualMachine.VirtualMachineDbId.Name, Comparison.Like, virtualMachineDatabaseId);
+            queryBuilder.AddWhere(Schema.VirtualMachine.VirtualMachineDbId.Name, Comparison.Like, virtualMachineDatabaseId);
 
             bool success;
             string query = queryBuilder.BuildQuery();
@@ -606,35 +606,35 @@ namespace Lannoto.Providers.Config.Repositories
         {
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(VirtualMachineBackupSetting.TableName);
+            queryBuilder.SelectFromTable(Schema.VirtualMachineBackupSetting.TableName);
 
             queryBuilder.Updates = new Dictionary<string, object>
             {
-                { VirtualMachineBackupSetting.RetentionDays.Name, retentionDaysToUpdate },
-                { VirtualMachineBackupSetting.SecondaryRetentionDays.Name, secondaryRetentionDaysToUpdate },
-                { VirtualMachineBackupSetting.GfsArchivalPolicy.Name, archivalPolicyToUpdate },
+                { Schema.VirtualMachineBackupSetting.RetentionDays.Name, retentionDaysToUpdate },
+                { Schema.VirtualMachineBackupSetting.SecondaryRetentionDays.Name, secondaryRetentionDaysToUpdate },
+                { Schema.VirtualMachineBackupSetting.GfsArchivalPolicy.Name, archivalPolicyToUpdate },
             };
 
             // Each GFS count is written only when above zero, so passing 0 (the default) keeps the
             // stored value rather than clearing it.
             if (gfsArchiveWeekly > 0)
             {
-                queryBuilder.Updates.Add(VirtualMachineBackupSetting.GfsArchiveWeekly.Name, gfsArchiveWeekly);
+                queryBuilder.Updates.Add(Schema.VirtualMachineBackupSetting.GfsArchiveWeekly.Name, gfsArchiveWeekly);
             }
 
             if (gfsArchiveMonthly > 0)
             {
-                queryBuilder.Updates.Add(VirtualMachineBackupSetting.GfsArchiveMonthly.Name, gfsArchiveMonthly);
+                queryBuilder.Updates.Add(Schema.VirtualMachineBackupSetting.GfsArchiveMonthly.Name, gfsArchiveMonthly);
             }
 
             if (gfsArchiveYearly > 0)
             {
-                queryBuilder.Updates.Add(VirtualMachineBackupSetting.GfsArchiveYearly.Name, gfsArchiveYearly);
+                queryBuilder.Updates.Add(Schema.VirtualMachineBackupSetting.GfsArchiveYearly.Name, gfsArchiveYearly);
             }
 
             // Despite the name, only an UPDATE runs; VMs with no settings row gain none, and when
             // none of the ids have a row the call throws ALTERR_CONFIGREPOS_084.
-            queryBuilder.AddWhere(VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.In, string.Join(",", virtualMachinesToUpdate.Select(x => "'" + x.ToString(CultureInfo.InvariantCulture).Replace("'", "''") + "'")));
+            queryBuilder.AddWhere(Schema.VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.In, string.Join(",", virtualMachinesToUpdate.Select(x => "'" + x.ToString(CultureInfo.InvariantCulture).Replace("'", "''") + "'")));
 
             string query = queryBuilder.BuildQuery();
 

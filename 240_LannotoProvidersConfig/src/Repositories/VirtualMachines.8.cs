@@ -1,20 +1,18 @@
 #region Imports
 
+using Lannoto.Common.Tracing.Sources;
 using Lannoto.Contracts.Data.Database.Enums;
-using Lannoto.Contracts.Data.Config.Filters;
-using Lannoto.Contracts.Data.Config.InitializeData;
 using Lannoto.Contracts.Data.Config.DatabaseMappings;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Linq;
 using Lannoto.Contracts.Interfaces.Config;
-using Lannoto.Providers.Config.Helpers.Schema;
+using Lannoto.Providers.Config.Helpers;
 using Schema = Lannoto.Providers.Config.Helpers.Schema.VirtualMachineBackupSetting;
 
 #endregion
@@ -49,7 +47,7 @@ namespace Lannoto.Providers.Config.Repositories
             // comma-joined into one literal IN list (AddAsValue). For example, ["a", "b'c"]
             // becomes 'a','b''c'. A null id becomes '' and matches no row.
             queryBuilder.AddWhere(Schema.VmDatabaseId.Name, Comparison.In, string.Join(",", virtualMachinesToUpdate.Select(x => "'" + (x ?? string.Empty).Replace("'", "''") + "'")), 
-                ComparisonMode.AddAsValue, LogicOperator.And);
+                ComparisonMode.SqliteDefault, LogicOperator.And);
 
             string query = queryBuilder.BuildQuery("UpsertBackupRetentionSettings");
             bool result;
@@ -88,7 +86,7 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.AddWhere(Schema.VmDatabaseId.Name, Comparison.In,
                 string.Join(",",
                     virtualMachinesToUpdate.Select(x => "'" + x.ToString(CultureInfo.InvariantCulture).Replace("'", "''") + "'")),
-                ComparisonMode.AddAsValue, LogicOperator.And);
+                ComparisonMode.SqliteDefault, LogicOperator.And);
 
             bool result;
             string query = queryBuilder.BuildQuery("UpsertExcludedDrives");
@@ -127,8 +125,8 @@ namespace Lannoto.Providers.Config.Repositories
             else if (!virtualMachineBackupSettings.SkipVss && virtualMachineBackupSettings.CdpAppConsistency == Vmb.SharedContracts.Data.Cdp.CdpAppConsistency.CrashConsistent)
             {
                 // The choice rests on how the CdpMaxFrequency enum values order against
-                // FiveMinutes. Reordering that enum changes which periodic mode is picked.
-                if (virtualMachineBackupSettings.CdpFrequency >= Vmb.SharedContracts.Data.Cdp.CdpMaxFrequency.FiveMinutes)
+                // EveryFiveMinutes. Reordering that enum changes which periodic mode is picked.
+                if (virtualMachineBackupSettings.CdpFrequency >= Vmb.SharedContracts.Data.Cdp.CdpMaxFrequency.EveryFiveMinutes)
                 {
                     virtualMachineBackupSettings.CdpAppConsistency = Vmb.SharedContracts.Data.Cdp.CdpAppConsistency.PeriodicCrashConsistent;
                 }
@@ -181,7 +179,7 @@ namespace Lannoto.Providers.Config.Repositories
             }
             
             queryBuilder.AddWhere(Schema.VmDatabaseId.Name, Comparison.In, string.Join(",", virtualMachinesToUpdate.Select(s => "'" + (s ?? string.Empty).Replace("'", "''") + "'")),
-                ComparisonMode.AddAsValue, LogicOperator.And);
+                ComparisonMode.SqliteDefault, LogicOperator.And);
             
             string query = queryBuilder.BuildQuery("UpsertBackupSettings");
             bool result;
@@ -218,7 +216,7 @@ namespace Lannoto.Providers.Config.Repositories
             }
             else if (!virtualMachineBackupSettings.SkipVss && virtualMachineBackupSettings.CdpAppConsistency == Vmb.SharedContracts.Data.Cdp.CdpAppConsistency.CrashConsistent)
             {
-                if (virtualMachineBackupSettings.CdpFrequency >= Vmb.SharedContracts.Data.Cdp.CdpMaxFrequency.FiveMinutes)
+                if (virtualMachineBackupSettings.CdpFrequency >= Vmb.SharedContracts.Data.Cdp.CdpMaxFrequency.EveryFiveMinutes)
                 {
                     virtualMachineBackupSettings.CdpAppConsistency = Vmb.SharedContracts.Data.Cdp.CdpAppConsistency.PeriodicCrashConsistent;
                 }
@@ -310,8 +308,8 @@ namespace Lannoto.Providers.Config.Repositories
                         {Schema.ReplicationTargetHostId.Name, settingsReplicationTargetHostId }
                     };
 
-                    queryBuilder.AddWhere(Schema.VmDatabaseId.Name, Comparison.EqualTo, vm.VirtualMachineId,
-                        ComparisonMode.AddAsValue, LogicOperator.And);
+                    queryBuilder.AddWhere(Schema.VmDatabaseId.Name, Comparison.Equals, vm.VirtualMachineId,
+                        ComparisonMode.SqliteDefault, LogicOperator.And);
 
                     string query = queryBuilder.BuildQuery("SetupReplicationSettings");
                     using (IDbCommand command = this.Context.CreateCommand())
@@ -427,7 +425,7 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.AddWhere(Schema.VmDatabaseId.Name, Comparison.In,
                 string.Join(",",
                     virtualMachinesToUpdate.Select(x => "'" + x.VirtualMachineId.ToString(CultureInfo.InvariantCulture).Replace("'", "''") + "'").ToArray()),
-                ComparisonMode.AddAsValue, LogicOperator.And);
+                ComparisonMode.SqliteDefault, LogicOperator.And);
 
             string query = queryBuilder.BuildQuery("UpdateReplicationIndividualSettings");
 
@@ -462,7 +460,7 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.AddWhere(Schema.VmDatabaseId.Name, Comparison.In,
                 string.Join(",",
                     virtualMachinesToUpdate.Select(x => "'" + x.ToString(CultureInfo.InvariantCulture).Replace("'", "''") + "'")),
-                ComparisonMode.AddAsValue, LogicOperator.And);
+                ComparisonMode.SqliteDefault, LogicOperator.And);
 
             bool result;
             string query = queryBuilder.BuildQuery("SetDataVerificationStatus");

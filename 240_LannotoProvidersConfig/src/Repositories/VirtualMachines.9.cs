@@ -13,10 +13,11 @@ namespace Lannoto.Providers.Config.Repositories
     using Lannoto.Contracts.Data.Database.Enums;
     using Lannoto.Contracts.Interfaces.Config.Repositories;
     using Lannoto.Contracts.Interfaces.Database;
-    using Lannoto.Contracts.Mappers.KeyCode;
-    using Lannoto.Providers.Config.Helpers.Schema;
+    using Lannoto.Providers.Config.Helpers;
     using Lannoto.Vmb.SharedContracts.Data;
     using Lannoto.Vmb.SharedContracts.Data.Config;
+    using VssAgentStatus = Lannoto.Vmb.SharedContracts.Data.Config.VssAgentStatus;
+    using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
     using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 
     using Contracts.Data.Config;
@@ -41,20 +42,20 @@ namespace Lannoto.Providers.Config.Repositories
         {
             IQueryBuilder queryBuilder = this.database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(VirtualMachineBackupSetting.TableName);
+            queryBuilder.SelectFromTable(Schema.VirtualMachineBackupSetting.TableName);
             queryBuilder.Updates = new Dictionary<string, object>
                                        {
                                            {
-                                               VirtualMachineBackupSetting.CmcConfigurationTemplateStatus.Name,
-                                               (int)CmcConfigurationTemplateStatus.OverriddenByManualProductChanges
+                                               Schema.VirtualMachineBackupSetting.CmcConfigurationTemplateStatus.Name,
+                                               (int)TemplateAppliedStatus.OverriddenByManualProductChanges
                                            }
                                        };
             // Each id is wrapped in single quotes with embedded quotes doubled, then the ids are
             // joined into one IN list. For example, the ids ab'c and d become 'ab''c','d'.
-            queryBuilder.AddWhere(VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.In, string.Join(",", backupSettingIds.Select(x => $"'{x.ToString(CultureInfo.InvariantCulture).Replace("'", "''")}'").ToArray()));
+            queryBuilder.AddWhere(Schema.VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.In, string.Join(",", backupSettingIds.Select(x => $"'{x.ToString(CultureInfo.InvariantCulture).Replace("'", "''")}'").ToArray()));
             // Only rows that have a template version are changed. A setting with no template
             // version is left alone and is not counted as affected.
-            queryBuilder.AddWhere(VirtualMachineBackupSetting.CmcConfigurationTemplateVersionGuid.Name, Comparison.NotEqual, null);
+            queryBuilder.AddWhere(Schema.VirtualMachineBackupSetting.CmcConfigurationTemplateVersionGuid.Name, Comparison.NotEquals, null);
             var query = queryBuilder.BuildQuery(nameof(SetTemplateStatusToOverriddenByManualProductChanges));
             bool allUpdated;
             using (IDbCommand cmd = this.Context.CreateCommand())
@@ -86,14 +87,14 @@ namespace Lannoto.Providers.Config.Repositories
         {
             IQueryBuilder queryBuilder = this.database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(VirtualMachineBackupSetting.TableName);
+            queryBuilder.SelectFromTable(Schema.VirtualMachineBackupSetting.TableName);
             queryBuilder.Updates = new Dictionary<string, object>
                                        {
                                            {
-                                               VirtualMachineBackupSetting.CmcConfigurationTemplateStatus.Name,
-                                               (int)CmcConfigurationTemplateStatus.NotApplied
+                                               Schema.VirtualMachineBackupSetting.CmcConfigurationTemplateStatus.Name,
+                                               (int)TemplateAppliedStatus.Unknown
                                            },
-                                           { VirtualMachineBackupSetting.CmcConfigurationTemplateVersionGuid.Name, null }
+                                           { Schema.VirtualMachineBackupSetting.CmcConfigurationTemplateVersionGuid.Name, null }
                                        };
 
             // No WHERE clause is added, so every backup setting row is reset: the status becomes
@@ -120,15 +121,15 @@ namespace Lannoto.Providers.Config.Repositories
         {
             IQueryBuilder queryBuilder = this.database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(VirtualMachineBackupSetting.TableName);
+            queryBuilder.SelectFromTable(Schema.VirtualMachineBackupSetting.TableName);
             queryBuilder.Updates = new Dictionary<string, object>
                                        {
                                            {
-                                               VirtualMachineBackupSetting.VssAgentStatus.Name,
+                                               Schema.VirtualMachineBackupSetting.VssAgentStatus.Name,
                                                (int)vssAgentStatus
                                            }
                                        };
-            queryBuilder.AddWhere(VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equal, virtualMachineDatabaseId);
+            queryBuilder.AddWhere(Schema.VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equals, virtualMachineDatabaseId);
             bool updated;
             var query = queryBuilder.BuildQuery(nameof(this.UpdateVirtualMachineAgentStatus));
             using (IDbCommand cmd = this.Context.CreateCommand())
@@ -171,17 +172,17 @@ namespace Lannoto.Providers.Config.Repositories
 
             IQueryBuilder queryBuilder = this.database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(VirtualMachineBackupSetting.TableName);
+            queryBuilder.SelectFromTable(Schema.VirtualMachineBackupSetting.TableName);
             // The column holds the inverse of the argument. Enabling application consistency
             // stores SkipVss = false.
             queryBuilder.Updates = new Dictionary<string, object>
                                        {
                                            {
-                                               VirtualMachineBackupSetting.SkipVss.Name,
+                                               Schema.VirtualMachineBackupSetting.SkipVss.Name,
                                                !enabled
                                            }
                                        };
-            queryBuilder.AddWhere(VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.In, parameterValue);
+            queryBuilder.AddWhere(Schema.VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.In, parameterValue);
             var query = queryBuilder.BuildQuery(nameof(this.UpdateApplicationConsistent));
             bool allUpdated;
             using (IDbCommand cmd = this.Context.CreateCommand())
@@ -219,11 +220,11 @@ namespace Lannoto.Providers.Config.Repositories
         {
             IQueryBuilder queryBuilder = this.database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
             // The host id is written exactly as given, so a null host id stores null in the host
             // foreign key column.
             queryBuilder.Updates = this.MapHostIdValues(hostId);
-            queryBuilder.AddWhere(VirtualMachine.VirtualMachineDbId.Name, Comparison.Equal, virtualMachineDbId);
+            queryBuilder.AddWhere(Schema.VirtualMachine.VirtualMachineDbId.Name, Comparison.Equals, virtualMachineDbId);
             var query = queryBuilder.BuildQuery($"{nameof(this.SetHostId)}");
             using (IDbCommand cmd = this.Context.CreateCommand())
             {
@@ -247,10 +248,10 @@ namespace Lannoto.Providers.Config.Repositories
             IQueryBuilder queryBuilder = this.database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectCount();
-            queryBuilder.SelectFromTable(VirtualMachineBackupSetting.TableName);
+            queryBuilder.SelectFromTable(Schema.VirtualMachineBackupSetting.TableName);
             // Only rows with CDP enabled are counted. The count is returned as the scalar from the
             // query.
-            queryBuilder.AddWhere(VirtualMachineBackupSetting.CdpEnabled.Name, Comparison.Equal, true);
+            queryBuilder.AddWhere(Schema.VirtualMachineBackupSetting.CdpEnabled.Name, Comparison.Equals, true);
 
             var query = queryBuilder.BuildQuery($"{nameof(this.GetVirtualMachineWithCdpCount)}");
             using IDbCommand cmd = this.Context.CreateCommand();
@@ -272,7 +273,7 @@ namespace Lannoto.Providers.Config.Repositories
             // The only column updated is the host foreign key.
             return new Dictionary<string, object>
                        {
-                           { VirtualMachine.HostFk.Name, hostId }
+                           { Schema.VirtualMachine.HostFk.Name, hostId }
                        };
         }
 
@@ -287,9 +288,9 @@ namespace Lannoto.Providers.Config.Repositories
         {
             IQueryBuilder queryBuilder = this.database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Select;
-            queryBuilder.SelectColumn(VirtualMachine.EncryptionKeyOverride.Name);
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
-            queryBuilder.AddWhere(VirtualMachine.VirtualMachineDbId.Name, Comparison.Equal, virtualMachineDbId);
+            queryBuilder.SelectColumn(Schema.VirtualMachine.EncryptionKeyOverride.Name);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
+            queryBuilder.AddWhere(Schema.VirtualMachine.VirtualMachineDbId.Name, Comparison.Equals, virtualMachineDbId);
 
             var query = queryBuilder.BuildQuery($"{nameof(this.GetEncryptionKeyOverrideProtected)}");
             string encodedEncryptionKeyOverride;
@@ -322,18 +323,18 @@ namespace Lannoto.Providers.Config.Repositories
             IQueryBuilder queryBuilder = this.database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
             // With an inner join, a virtual machine without a backup setting row is left out of
             // the result.
-            queryBuilder.AddJoin(JoinType.Inner, VirtualMachineBackupSetting.TableName, VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equal, VirtualMachine.TableName, VirtualMachine.VirtualMachineDbId.Name, ComparisonMode.NoParameter);
+            queryBuilder.AddJoin(JoinType.InnerJoin, Schema.VirtualMachineBackupSetting.TableName, Schema.VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.VirtualMachineDbId.Name, ComparisonMode.SqliteDefault);
             // With a left join, a virtual machine with no host row is still returned. Its host
             // columns are DBNull.
-            queryBuilder.AddJoin(JoinType.Left, Host.TableName, Host.HostId.Name, Comparison.Equal, VirtualMachine.TableName, VirtualMachine.HostFk.Name, ComparisonMode.NoParameter);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.HostFk.Name, ComparisonMode.SqliteDefault);
             // With no ids, no filter is added and every virtual machine that has backup settings
             // is returned.
             if (virtualMachineDbIds.Any())
             {
-                queryBuilder.AddWhere(VirtualMachine.VirtualMachineDbId.Name, Comparison.In, parsedVirtualMachineDbId);
+                queryBuilder.AddWhere(Schema.VirtualMachine.VirtualMachineDbId.Name, Comparison.In, parsedVirtualMachineDbId);
             }
 
             var query = queryBuilder.BuildQuery($"{nameof(this.GetSummaryRequirements)}");
@@ -344,29 +345,29 @@ namespace Lannoto.Providers.Config.Repositories
                 {
                     while (reader.Read())
                     {
-                        string virtualMachineDbId = this.database.ParseDataRowMember<string>(reader[VirtualMachine.VirtualMachineDbId.Name]);
+                        string virtualMachineDbId = this.database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.VirtualMachineDbId.Name]);
 
                         // Pool links are matched to the machine id without regard to case.
                         var allLocationPoolIds = vmPools.Where(vmPool => vmPool.VirtualMachineId.Equals(virtualMachineDbId, StringComparison.OrdinalIgnoreCase)).Select(vmPool => vmPool.BackupLocationPoolId).ToList();
 
                         var tempBackupRequirement = new SummaryRequirements()
                                                         {
-                                                            VirtualMachineId = this.database.ParseDataRowMember<string>(reader[VirtualMachine.VirtualMachineDbId.Name]),
-                                                            PrimaryBackupLocationPoolId = this.database.ParseDataRowMember<string>(reader[VirtualMachine.PrimaryBackupLocationPoolFk.Name]),
+                                                            VirtualMachineId = this.database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.VirtualMachineDbId.Name]),
+                                                            PrimaryBackupLocationPoolId = this.database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.PrimaryBackupLocationPoolFk.Name]),
                                                             SecondaryBackupLocationPoolIds = allLocationPoolIds,
-                                                            LicenseId = this.database.ParseDataRowMember<string>(reader[VirtualMachine.LicenseKeyFk.Name])
+                                                            LicenseId = this.database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.LicenseKeyFk.Name])
                                                         };
 
                         var tempVirtualMachine = new Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine
                                                      {
-                                                         ID = this.database.ParseDataRowMember<string>(reader[VirtualMachine.VirtualMachineDbId.Name]),
-                                                         BackupSettings = { ID = this.database.ParseDataRowMember<string>(reader[VirtualMachine.VirtualMachineDbId.Name]) }
+                                                         ID = this.database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.VirtualMachineDbId.Name]),
+                                                         BackupSettings = { ID = this.database.ParseDataRowMember<string>(reader[Schema.VirtualMachine.VirtualMachineDbId.Name]) }
                                                      };
 
                         this.MapBackupSetting(reader, tempVirtualMachine);
                         // A missing host, such as a null host foreign key or no matching host row,
                         // is treated as WindowsGeneric.
-                        tempBackupRequirement.HostOperatingSystem = reader[Host.HostOperatingSystem.Name] == DBNull.Value ? HostOperatingSystemType.WindowsGeneric : (HostOperatingSystemType)this.database.ParseDataRowMember<int>(reader[Host.HostOperatingSystem.Name]);
+                        tempBackupRequirement.HostOperatingSystem = reader[Schema.Host.HostOperatingSystem.Name] == DBNull.Value ? HostOperatingSystemType.WindowsGeneric : (HostOperatingSystemType)this.database.ParseDataRowMember<int>(reader[Schema.Host.HostOperatingSystem.Name]);
 
                         // This relies on the numeric order of HostOperatingSystemType. Every type
                         // whose value is at or below Linux has CDP and replication forced off in
@@ -394,34 +395,34 @@ namespace Lannoto.Providers.Config.Repositories
                 // Schedule Subscriber
                 var columnNames = new[]
                                       {
-                                          ScheduleSubscriber.BackupScheduleFk.Name,
-                                          ScheduleSubscriber.VmFk.Name
+                                          Schema.ScheduleSubscriber.BackupScheduleFk.Name,
+                                          Schema.ScheduleSubscriber.VmFk.Name
                                       };
 
                 queryBuilder = this.database.GetQueryBuilder();
                 queryBuilder.QueryType = QueryType.Select;
                 queryBuilder.SelectColumns(columnNames);
-                queryBuilder.SelectFromTable(ScheduleSubscriber.TableName);
+                queryBuilder.SelectFromTable(Schema.ScheduleSubscriber.TableName);
 
                 queryBuilder.AddJoin(
-                    JoinType.Left,
-                    BackupSchedule.TableName,
-                    BackupSchedule.BackupScheduleId.Name,
-                    Comparison.Equal,
-                    ScheduleSubscriber.TableName,
-                    ScheduleSubscriber.BackupScheduleFk.Name,
-                    ComparisonMode.NoParameter);
+                    JoinType.LeftJoin,
+                    Schema.BackupSchedule.TableName,
+                    Schema.BackupSchedule.BackupScheduleId.Name,
+                    Comparison.Equals,
+                    Schema.ScheduleSubscriber.TableName,
+                    Schema.ScheduleSubscriber.BackupScheduleFk.Name,
+                    ComparisonMode.SqliteDefault);
 
                 // Schedules whose primary or secondary sub operation type is 1 are not attached to
                 // the summary.
-                queryBuilder.AddWhere(BackupSchedule.PrimaryJobSubOperationType.Name, Comparison.NotEqual, 1);
-                queryBuilder.AddWhere(BackupSchedule.SecondaryJobSubOperationType.Name, Comparison.NotEqual, 1);
+                queryBuilder.AddWhere(Schema.BackupSchedule.PrimaryJobSubOperationType.Name, Comparison.NotEquals, 1);
+                queryBuilder.AddWhere(Schema.BackupSchedule.SecondaryJobSubOperationType.Name, Comparison.NotEquals, 1);
 
                 // With no ids, every subscriber row is read. Rows for machines that are not in the
                 // dictionary fall into the warning branch below.
                 if (virtualMachineDbIds.Any())
                 {
-                    queryBuilder.AddWhere(ScheduleSubscriber.VmFk.Name, Comparison.In, parsedVirtualMachineDbId);
+                    queryBuilder.AddWhere(Schema.ScheduleSubscriber.VmFk.Name, Comparison.In, parsedVirtualMachineDbId);
                 }
 
                 query = queryBuilder.BuildQuery($"{nameof(this.GetSummaryRequirements)}");
@@ -432,8 +433,8 @@ namespace Lannoto.Providers.Config.Repositories
                     {
                         while (reader.Read())
                         {
-                            string tempVmFk = this.database.ParseDataRowMember<string>(reader[ScheduleSubscriber.VmFk.Name]);
-                            string tempScheduleFk = this.database.ParseDataRowMember<string>(reader[ScheduleSubscriber.BackupScheduleFk.Name]);
+                            string tempVmFk = this.database.ParseDataRowMember<string>(reader[Schema.ScheduleSubscriber.VmFk.Name]);
+                            string tempScheduleFk = this.database.ParseDataRowMember<string>(reader[Schema.ScheduleSubscriber.BackupScheduleFk.Name]);
 
                             // A subscriber whose machine was not returned by the first query is
                             // logged and skipped rather than added.
@@ -470,18 +471,18 @@ namespace Lannoto.Providers.Config.Repositories
         {
             IQueryBuilder queryBuilder = this.database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Update;
-            queryBuilder.SelectFromTable(VirtualMachineBackupSetting.TableName);
+            queryBuilder.SelectFromTable(Schema.VirtualMachineBackupSetting.TableName);
             queryBuilder.Updates = new Dictionary<string, object>
                                        {
                                            {
-                                               VirtualMachineBackupSetting.CdpEnabled.Name,
+                                               Schema.VirtualMachineBackupSetting.CdpEnabled.Name,
                                                cdpEnabled
                                            }
                                        };
             // Ids are quoted and escaped the same way as in the other bulk updates. A null id
             // becomes ''. The affected row count is not checked here, so unmatched ids are
             // silently ignored.
-            queryBuilder.AddWhere(VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.In, string.Join(",", backupSettingIds.Select(s => $"'{s?.Replace("'", "''")}'").ToArray()));
+            queryBuilder.AddWhere(Schema.VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.In, string.Join(",", backupSettingIds.Select(s => $"'{s?.Replace("'", "''")}'").ToArray()));
 
             var query = queryBuilder.BuildQuery($"{nameof(this.UpdateCdpEnabledByHostType)}");
             using (IDbCommand cmd = this.Context.CreateCommand())
@@ -508,19 +509,19 @@ namespace Lannoto.Providers.Config.Repositories
             IQueryBuilder queryBuilder = this.database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
-            queryBuilder.SelectFromTable(VirtualMachine.TableName);
-            queryBuilder.AddJoin(JoinType.Inner, VirtualMachineBackupSetting.TableName, VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equal, VirtualMachine.TableName, VirtualMachine.VirtualMachineDbId.Name, ComparisonMode.NoParameter);
-            queryBuilder.AddJoin(JoinType.Left, Host.TableName, Host.HostId.Name, Comparison.Equal, VirtualMachine.TableName, VirtualMachine.HostFk.Name, ComparisonMode.NoParameter);
+            queryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
+            queryBuilder.AddJoin(JoinType.InnerJoin, Schema.VirtualMachineBackupSetting.TableName, Schema.VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.VirtualMachineDbId.Name, ComparisonMode.SqliteDefault);
+            queryBuilder.AddJoin(JoinType.LeftJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.HostFk.Name, ComparisonMode.SqliteDefault);
             // Filtering on a host column drops rows with no host, so in practice the left join
             // keeps only machines whose host matches the type.
-            queryBuilder.AddWhere(Host.HostType.Name, Comparison.Equal, (int)hostType);
+            queryBuilder.AddWhere(Schema.Host.HostType.Name, Comparison.Equals, (int)hostType);
 
             if (!includeRemovedHosts)
             {
                 // A host counts as present when Removed is null or any value other than 1. Both
                 // conditions sit in one group so that the OR does not escape the host type filter.
-                WhereClause removedClauseGroup = new WhereClause(Host.Removed.Name, Comparison.Equal, null);
-                removedClauseGroup.AddClause(LogicOperator.Or, Host.Removed.Name, Comparison.NotEqual, 1);
+                WhereClause removedClauseGroup = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null);
+                removedClauseGroup.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.NotEquals, 1);
 
                 queryBuilder.AddWhere(removedClauseGroup);
             }

@@ -6,7 +6,7 @@ using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Contracts.Mappers.BackupData;
-using Lannoto.Providers.Config.Helpers.Schema;
+using Lannoto.Providers.Config.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using System;
 using System.Collections.Generic;
@@ -35,19 +35,19 @@ namespace Lannoto.Providers.Config.Repositories
 
         protected override void Map(IDataRecord record, VirtualMachineBase virtualMachine)
         {
-            virtualMachine.ID = database.ParseDataRowMember<string>(record[VirtualMachine.VirtualMachineDbId.Name]);
-            virtualMachine.HostId = database.ParseDataRowMember<string>(record[VirtualMachine.HostFk.Name]);
-            virtualMachine.LicenseId = database.ParseDataRowMember<string>(record[VirtualMachine.LicenseKeyFk.Name]);
+            virtualMachine.ID = database.ParseDataRowMember<string>(record[Schema.VirtualMachine.VirtualMachineDbId.Name]);
+            virtualMachine.HostId = database.ParseDataRowMember<string>(record[Schema.VirtualMachine.HostFk.Name]);
+            virtualMachine.LicenseId = database.ParseDataRowMember<string>(record[Schema.VirtualMachine.LicenseKeyFk.Name]);
             // A NULL date column leaves LicenseLastUpdateDate null instead of being passed to the
             // parser.
-            if (record[VirtualMachine.LicenseLastUpdateDate.Name] != DBNull.Value)
+            if (record[Schema.VirtualMachine.LicenseLastUpdateDate.Name] != DBNull.Value)
             {
                 // The typed parse is tried first; if it throws for any reason, the value is read
                 // again as text in the fixed "yyyy-MM-dd HH-mm-ss" form, with hyphens in the time,
                 // e.g. "2020-03-15 14-05-09".
                 try
                 {
-                    virtualMachine.LicenseLastUpdateDate = database.ParseDataRowMember<DateTime>(record[VirtualMachine.LicenseLastUpdateDate.Name]);
+                    virtualMachine.LicenseLastUpdateDate = database.ParseDataRowMember<DateTime>(record[Schema.VirtualMachine.LicenseLastUpdateDate.Name]);
                 }
                 catch (Exception)
                 {
@@ -55,7 +55,7 @@ namespace Lannoto.Providers.Config.Repositories
                     // AssumeUniversal treats the text as UTC, and the en-US culture keeps parsing
                     // the same on any machine locale. Text that matches neither form yields null
                     // instead of an exception.
-                    if (DateTime.TryParseExact(database.ParseDataRowMember<string>(record[VirtualMachine.LicenseLastUpdateDate.Name]), "yyyy-MM-dd HH-mm-ss", new System.Globalization.CultureInfo("en-US"), System.Globalization.DateTimeStyles.AssumeUniversal, out parsed))
+                    if (DateTime.TryParseExact(database.ParseDataRowMember<string>(record[Schema.VirtualMachine.LicenseLastUpdateDate.Name]), "yyyy-MM-dd HH-mm-ss", new System.Globalization.CultureInfo("en-US"), System.Globalization.DateTimeStyles.AssumeUniversal, out parsed))
                     {
                         virtualMachine.LicenseLastUpdateDate = parsed;
                     }
@@ -70,18 +70,18 @@ namespace Lannoto.Providers.Config.Repositories
                 virtualMachine.LicenseLastUpdateDate = null;
             }
 
-            virtualMachine.HostLabel = database.ParseDataRowMember<string>(record[Host.HostLabel.Name]);
-            virtualMachine.VirtualMachineName = database.ParseDataRowMember<string>(record[VirtualMachine.VirtualMachineName.Name]);
-            virtualMachine.VirtualMachineSystemId = database.ParseDataRowMember<string>(record[VirtualMachine.VirtualMachineSystemId.Name]);
-            virtualMachine.LastKnowNodeCache = database.ParseDataRowMember<string>(record[VirtualMachine.LastKnowNodeCache.Name]);
+            virtualMachine.HostLabel = database.ParseDataRowMember<string>(record[Schema.Host.HostLabel.Name]);
+            virtualMachine.VirtualMachineName = database.ParseDataRowMember<string>(record[Schema.VirtualMachine.VirtualMachineName.Name]);
+            virtualMachine.VirtualMachineSystemId = database.ParseDataRowMember<string>(record[Schema.VirtualMachine.VirtualMachineSystemId.Name]);
+            virtualMachine.LastKnowNodeCache = database.ParseDataRowMember<string>(record[Schema.VirtualMachine.LastKnowNodeCache.Name]);
             // Enum.Parse is case-insensitive here and throws when the stored text names no
             // VirtualMachineType member, so one bad row fails the whole read.
-            virtualMachine.VirtualMachineType = (VirtualMachineType)Enum.Parse(typeof(VirtualMachineType), database.ParseDataRowMember<string>(record[VirtualMachine.VirtualMachineType.Name]), true);
+            virtualMachine.VirtualMachineType = (VirtualMachineType)Enum.Parse(typeof(VirtualMachineType), database.ParseDataRowMember<string>(record[Schema.VirtualMachine.VirtualMachineType.Name]), true);
             // Copying the machine id into BackupSettings.ID is what lets MapBackupSetting run,
             // since that method skips any settings object with an empty ID. This assumes
             // BackupSettings is already created on the machine object.
             virtualMachine.BackupSettings.ID = virtualMachine.ID;
-            virtualMachine.PrimaryBackupLocationId = database.ParseDataRowMember<string>(record[VirtualMachine.PrimaryBackupLocationPoolFk.Name]);
+            virtualMachine.PrimaryBackupLocationId = database.ParseDataRowMember<string>(record[Schema.VirtualMachine.PrimaryBackupLocationPoolFk.Name]);
         }
 
         /// <summary>
@@ -95,21 +95,21 @@ namespace Lannoto.Providers.Config.Repositories
 
         protected void Map(IDataRecord record, VirtualMachineDiscoveryIdentifier virtualMachine)
         {
-            virtualMachine.ID = database.ParseDataRowMember<string>(record[VirtualMachine.VirtualMachineDbId.Name]);
-            virtualMachine.HostId = database.ParseDataRowMember<string>(record[VirtualMachine.HostFk.Name]);
-            virtualMachine.LicenseId = database.ParseDataRowMember<string>(record[VirtualMachine.LicenseKeyFk.Name]);
-            virtualMachine.VirtualMachineSystemId = database.ParseDataRowMember<string>(record[VirtualMachine.VirtualMachineSystemId.Name]);
-            virtualMachine.VirtualMachineType = (VirtualMachineType)Enum.Parse(typeof(VirtualMachineType), database.ParseDataRowMember<string>(record[VirtualMachine.VirtualMachineType.Name]), true);
+            virtualMachine.ID = database.ParseDataRowMember<string>(record[Schema.VirtualMachine.VirtualMachineDbId.Name]);
+            virtualMachine.HostId = database.ParseDataRowMember<string>(record[Schema.VirtualMachine.HostFk.Name]);
+            virtualMachine.LicenseId = database.ParseDataRowMember<string>(record[Schema.VirtualMachine.LicenseKeyFk.Name]);
+            virtualMachine.VirtualMachineSystemId = database.ParseDataRowMember<string>(record[Schema.VirtualMachine.VirtualMachineSystemId.Name]);
+            virtualMachine.VirtualMachineType = (VirtualMachineType)Enum.Parse(typeof(VirtualMachineType), database.ParseDataRowMember<string>(record[Schema.VirtualMachine.VirtualMachineType.Name]), true);
         }
 
         protected void MapBasicDetailsOnly(IDataRecord record, Vmb.SharedContracts.Data.Config.VirtualMachine virtualMachine)
         {
-            virtualMachine.ID = database.ParseDataRowMember<string>(record[VirtualMachine.VirtualMachineDbId.Name]);
-            virtualMachine.HostId = database.ParseDataRowMember<string>(record[VirtualMachine.HostFk.Name]);
-            virtualMachine.LicenseId = database.ParseDataRowMember<string>(record[VirtualMachine.LicenseKeyFk.Name]);
-            virtualMachine.VirtualMachineName = database.ParseDataRowMember<string>(record[VirtualMachine.VirtualMachineName.Name]);
-            virtualMachine.VirtualMachineSystemId = database.ParseDataRowMember<string>(record[VirtualMachine.VirtualMachineSystemId.Name]);
-            virtualMachine.VirtualMachineType = (VirtualMachineType)Enum.Parse(typeof(VirtualMachineType), database.ParseDataRowMember<string>(record[VirtualMachine.VirtualMachineType.Name]), true);
+            virtualMachine.ID = database.ParseDataRowMember<string>(record[Schema.VirtualMachine.VirtualMachineDbId.Name]);
+            virtualMachine.HostId = database.ParseDataRowMember<string>(record[Schema.VirtualMachine.HostFk.Name]);
+            virtualMachine.LicenseId = database.ParseDataRowMember<string>(record[Schema.VirtualMachine.LicenseKeyFk.Name]);
+            virtualMachine.VirtualMachineName = database.ParseDataRowMember<string>(record[Schema.VirtualMachine.VirtualMachineName.Name]);
+            virtualMachine.VirtualMachineSystemId = database.ParseDataRowMember<string>(record[Schema.VirtualMachine.VirtualMachineSystemId.Name]);
+            virtualMachine.VirtualMachineType = (VirtualMachineType)Enum.Parse(typeof(VirtualMachineType), database.ParseDataRowMember<string>(record[Schema.VirtualMachine.VirtualMachineType.Name]), true);
         }
 
         private void MapBackupLocationPools(IDataRecord record, Vmb.SharedContracts.Data.Config.VirtualMachine virtualMachine)
@@ -141,7 +141,7 @@ namespace Lannoto.Providers.Config.Repositories
         /// </summary>
         private void MapEncryptionKeyOverride(IDataRecord record, VirtualMachineBase virtualMachine)
         {
-            string encryptionKeyOverrideId = database.ParseDataRowMember<string>(record[VirtualMachine.EncryptionKeyOverride.Name]);
+            string encryptionKeyOverrideId = database.ParseDataRowMember<string>(record[Schema.VirtualMachine.EncryptionKeyOverride.Name]);
             IProtectedDatas protectedData = RepositoryProvider.GetRepository<IProtectedDatas>();
             if (!string.IsNullOrEmpty(encryptionKeyOverrideId))
             {
@@ -160,18 +160,18 @@ namespace Lannoto.Providers.Config.Repositories
                 var defaultValues = new VirtualMachineBackupSettings {};
                 // A NULL or non-latest format is rejected with BackupFormatNotSupportedException
                 // before any other column is read, so older stored settings never reach callers.
-                if (record[VirtualMachineBackupSetting.BackupVersionFormat.Name] == DBNull.Value
-                    || database.ParseDataRowMember<Vmb.SharedContracts.Data.BackupData.BackupVersionFormat>(record[VirtualMachineBackupSetting.BackupVersionFormat.Name], true) != BackupVersionFormatMapper.LatestBackupVersionFormat)
+                if (record[Schema.VirtualMachineBackupSetting.BackupVersionFormat.Name] == DBNull.Value
+                    || database.ParseDataRowMember<Vmb.SharedContracts.Data.BackupData.BackupVersionFormat>(record[Schema.VirtualMachineBackupSetting.BackupVersionFormat.Name], true) != BackupVersionFormatMapper.LatestBackupVersionFormat)
                 {
                     throw new BackupFormatNotSupportedException("BackupVersionFormat null or not latest");
                 }
 
-                var backupVersionFormat = database.ParseDataRowMember<Vmb.SharedContracts.Data.BackupData.BackupVersionFormat>(record[VirtualMachineBackupSetting.BackupVersionFormat.Name], true);
+                var backupVersionFormat = database.ParseDataRowMember<Vmb.SharedContracts.Data.BackupData.BackupVersionFormat>(record[Schema.VirtualMachineBackupSetting.BackupVersionFormat.Name], true);
                 // Flag columns are stored as integers and turned into bool with Convert.ToBoolean,
                 // so any non-zero value reads as true. A NULL column falls back to the default
                 // from a fresh VirtualMachineBackupSettings.
-                var dedupEnabled = Convert.ToBoolean(record[VirtualMachineBackupSetting.DedupEnabled.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[VirtualMachineBackupSetting.DedupEnabled.Name]) : Convert.ToInt32(defaultValues.DedupEnabled));
-                var cdpMaxFrequencyEnum = record[VirtualMachineBackupSetting.CdpFrequency.Name] != DBNull.Value ? database.ParseDataRowMember<Vmb.SharedContracts.Data.Cdp.CdpMaxFrequency>(record[VirtualMachineBackupSetting.CdpFrequency.Name], true) : defaultValues.CdpFrequency;
+                var dedupEnabled = Convert.ToBoolean(record[Schema.VirtualMachineBackupSetting.DedupEnabled.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[Schema.VirtualMachineBackupSetting.DedupEnabled.Name]) : Convert.ToInt32(defaultValues.DedupEnabled));
+                var cdpMaxFrequencyEnum = record[Schema.VirtualMachineBackupSetting.CdpFrequency.Name] != DBNull.Value ? database.ParseDataRowMember<Vmb.SharedContracts.Data.Cdp.CdpMaxFrequency>(record[Schema.VirtualMachineBackupSetting.CdpFrequency.Name], true) : defaultValues.CdpFrequency;
                 // An integer with no matching CdpMaxFrequency member can still be cast to the
                 // enum, so it is checked here and replaced by the default.
                 if (!Enum.IsDefined(typeof(Vmb.SharedContracts.Data.Cdp.CdpMaxFrequency), cdpMaxFrequencyEnum))
@@ -183,40 +183,40 @@ namespace Lannoto.Providers.Config.Repositories
                 // BackupSettings is lost apart from what the row supplies.
                 virtualMachine.BackupSettings = new VirtualMachineBackupSettings
                 {
-                    ID = database.ParseDataRowMember<string>(record[VirtualMachineBackupSetting.VmDatabaseId.Name]),
-                    ReverseDeltaResetCount = record[VirtualMachineBackupSetting.ReverseDeltaResetCount.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[VirtualMachineBackupSetting.ReverseDeltaResetCount.Name]) : defaultValues.ReverseDeltaResetCount,
-                    ReverseDelta = record[VirtualMachineBackupSetting.ReverseDelta.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[VirtualMachineBackupSetting.ReverseDelta.Name]) : defaultValues.ReverseDelta,
-                    UseCompression = Convert.ToBoolean(record[VirtualMachineBackupSetting.UseCompression.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[VirtualMachineBackupSetting.UseCompression.Name]) : Convert.ToInt32(defaultValues.UseCompression)),
-                    UseEncryption = Convert.ToBoolean(record[VirtualMachineBackupSetting.UseEncryption.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[VirtualMachineBackupSetting.UseEncryption.Name]) : Convert.ToInt32(defaultValues.UseEncryption)),
-                    BackupIsos = Convert.ToBoolean(record[VirtualMachineBackupSetting.BackupIsos.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[VirtualMachineBackupSetting.BackupIsos.Name]) : Convert.ToInt32(defaultValues.BackupIsos)),
-                    FailOnIsos = Convert.ToBoolean(record[VirtualMachineBackupSetting.FailOnIsos.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[VirtualMachineBackupSetting.FailOnIsos.Name]) : Convert.ToInt32(defaultValues.FailOnIsos)),
-                    SkipVss = Convert.ToBoolean(record[VirtualMachineBackupSetting.SkipVss.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[VirtualMachineBackupSetting.SkipVss.Name]) : Convert.ToInt32(defaultValues.SkipVss)),
-                    TruncateLogs = Convert.ToBoolean(record[VirtualMachineBackupSetting.TruncateLogs.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[VirtualMachineBackupSetting.TruncateLogs.Name]) : Convert.ToInt32(defaultValues.TruncateLogs)),
-                    VssAgentStatus = record[VirtualMachineBackupSetting.VssAgentStatus.Name] != DBNull.Value ? database.ParseDataRowMember<VssAgentStatus>(record[VirtualMachineBackupSetting.VssAgentStatus.Name], true) : defaultValues.VssAgentStatus,
-                    RetentionDays = record[VirtualMachineBackupSetting.RetentionDays.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[VirtualMachineBackupSetting.RetentionDays.Name]) : defaultValues.RetentionDays,
-                    SecondaryRetentionDays = record[VirtualMachineBackupSetting.SecondaryRetentionDays.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[VirtualMachineBackupSetting.SecondaryRetentionDays.Name]) : defaultValues.SecondaryRetentionDays,
-                    SecondaryRetentionIsImmutable = database.ParseDataRowMember<bool>(record[VirtualMachineBackupSetting.SecondaryRetentionIsImmutable.Name]),
-                    ExcludedVirtualDiskList = record[VirtualMachineBackupSetting.ExcludedVirtualDiskList.Name] != DBNull.Value ? database.ParseDataRowMember<string>(record[VirtualMachineBackupSetting.ExcludedVirtualDiskList.Name]).Split('|').ToList() : defaultValues.ExcludedVirtualDiskList,
-                    CbtEnabled = Convert.ToBoolean(record[VirtualMachineBackupSetting.CbtEnabled.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[VirtualMachineBackupSetting.CbtEnabled.Name]) : Convert.ToInt32(defaultValues.CbtEnabled)),
-                    AutoEnableCbt = Convert.ToBoolean(record[VirtualMachineBackupSetting.AutoEnableCbt.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[VirtualMachineBackupSetting.AutoEnableCbt.Name]) : Convert.ToInt32(defaultValues.AutoEnableCbt)),
+                    ID = database.ParseDataRowMember<string>(record[Schema.VirtualMachineBackupSetting.VmDatabaseId.Name]),
+                    ReverseDeltaResetCount = record[Schema.VirtualMachineBackupSetting.ReverseDeltaResetCount.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[Schema.VirtualMachineBackupSetting.ReverseDeltaResetCount.Name]) : defaultValues.ReverseDeltaResetCount,
+                    ReverseDelta = record[Schema.VirtualMachineBackupSetting.ReverseDelta.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[Schema.VirtualMachineBackupSetting.ReverseDelta.Name]) : defaultValues.ReverseDelta,
+                    UseCompression = Convert.ToBoolean(record[Schema.VirtualMachineBackupSetting.UseCompression.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[Schema.VirtualMachineBackupSetting.UseCompression.Name]) : Convert.ToInt32(defaultValues.UseCompression)),
+                    UseEncryption = Convert.ToBoolean(record[Schema.VirtualMachineBackupSetting.UseEncryption.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[Schema.VirtualMachineBackupSetting.UseEncryption.Name]) : Convert.ToInt32(defaultValues.UseEncryption)),
+                    BackupIsos = Convert.ToBoolean(record[Schema.VirtualMachineBackupSetting.BackupIsos.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[Schema.VirtualMachineBackupSetting.BackupIsos.Name]) : Convert.ToInt32(defaultValues.BackupIsos)),
+                    FailOnIsos = Convert.ToBoolean(record[Schema.VirtualMachineBackupSetting.FailOnIsos.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[Schema.VirtualMachineBackupSetting.FailOnIsos.Name]) : Convert.ToInt32(defaultValues.FailOnIsos)),
+                    SkipVss = Convert.ToBoolean(record[Schema.VirtualMachineBackupSetting.SkipVss.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[Schema.VirtualMachineBackupSetting.SkipVss.Name]) : Convert.ToInt32(defaultValues.SkipVss)),
+                    TruncateLogs = Convert.ToBoolean(record[Schema.VirtualMachineBackupSetting.TruncateLogs.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[Schema.VirtualMachineBackupSetting.TruncateLogs.Name]) : Convert.ToInt32(defaultValues.TruncateLogs)),
+                    VssAgentStatus = record[Schema.VirtualMachineBackupSetting.VssAgentStatus.Name] != DBNull.Value ? database.ParseDataRowMember<VssAgentStatus>(record[Schema.VirtualMachineBackupSetting.VssAgentStatus.Name], true) : defaultValues.VssAgentStatus,
+                    RetentionDays = record[Schema.VirtualMachineBackupSetting.RetentionDays.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[Schema.VirtualMachineBackupSetting.RetentionDays.Name]) : defaultValues.RetentionDays,
+                    SecondaryRetentionDays = record[Schema.VirtualMachineBackupSetting.SecondaryRetentionDays.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[Schema.VirtualMachineBackupSetting.SecondaryRetentionDays.Name]) : defaultValues.SecondaryRetentionDays,
+                    SecondaryRetentionIsImmutable = database.ParseDataRowMember<bool>(record[Schema.VirtualMachineBackupSetting.SecondaryRetentionIsImmutable.Name]),
+                    ExcludedVirtualDiskList = record[Schema.VirtualMachineBackupSetting.ExcludedVirtualDiskList.Name] != DBNull.Value ? database.ParseDataRowMember<string>(record[Schema.VirtualMachineBackupSetting.ExcludedVirtualDiskList.Name]).Split('|').ToList() : defaultValues.ExcludedVirtualDiskList,
+                    CbtEnabled = Convert.ToBoolean(record[Schema.VirtualMachineBackupSetting.CbtEnabled.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[Schema.VirtualMachineBackupSetting.CbtEnabled.Name]) : Convert.ToInt32(defaultValues.CbtEnabled)),
+                    AutoEnableCbt = Convert.ToBoolean(record[Schema.VirtualMachineBackupSetting.AutoEnableCbt.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[Schema.VirtualMachineBackupSetting.AutoEnableCbt.Name]) : Convert.ToInt32(defaultValues.AutoEnableCbt)),
                     BackupVersionFormat = backupVersionFormat,
                     DedupEnabled = dedupEnabled,
-                    CmcConfigurationTemplateStatus = record[VirtualMachineBackupSetting.CmcConfigurationTemplateStatus.Name] != DBNull.Value ? database.ParseDataRowMember<TemplateAppliedStatus>(record[VirtualMachineBackupSetting.CmcConfigurationTemplateStatus.Name], true) : defaultValues.CmcConfigurationTemplateStatus,
-                    CmcConfigurationTemplateVersionGuid = record[VirtualMachineBackupSetting.CmcConfigurationTemplateVersionGuid.Name] != DBNull.Value ? database.ParseDataRowMember<string>(record[VirtualMachineBackupSetting.CmcConfigurationTemplateVersionGuid.Name]) : defaultValues.CmcConfigurationTemplateVersionGuid,
-                    LastAttemptedTemplateAssignmentDate = database.ParseDataRowMember<DateTime?>(record[VirtualMachineBackupSetting.LastAttemptedTemplateAssignmentDate.Name]),
-                    DataVerificationEnabled = Convert.ToBoolean(record[VirtualMachineBackupSetting.DataVerificationEnabled.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[VirtualMachineBackupSetting.DataVerificationEnabled.Name]) : Convert.ToInt32(defaultValues.DataVerificationEnabled)),
-                    CdpEnabled = Convert.ToBoolean(record[VirtualMachineBackupSetting.CdpEnabled.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[VirtualMachineBackupSetting.CdpEnabled.Name]) : Convert.ToInt32(defaultValues.CdpEnabled)),
+                    CmcConfigurationTemplateStatus = record[Schema.VirtualMachineBackupSetting.CmcConfigurationTemplateStatus.Name] != DBNull.Value ? database.ParseDataRowMember<TemplateAppliedStatus>(record[Schema.VirtualMachineBackupSetting.CmcConfigurationTemplateStatus.Name], true) : defaultValues.CmcConfigurationTemplateStatus,
+                    CmcConfigurationTemplateVersionGuid = record[Schema.VirtualMachineBackupSetting.CmcConfigurationTemplateVersionGuid.Name] != DBNull.Value ? database.ParseDataRowMember<string>(record[Schema.VirtualMachineBackupSetting.CmcConfigurationTemplateVersionGuid.Name]) : defaultValues.CmcConfigurationTemplateVersionGuid,
+                    LastAttemptedTemplateAssignmentDate = database.ParseDataRowMember<DateTime?>(record[Schema.VirtualMachineBackupSetting.LastAttemptedTemplateAssignmentDate.Name]),
+                    DataVerificationEnabled = Convert.ToBoolean(record[Schema.VirtualMachineBackupSetting.DataVerificationEnabled.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[Schema.VirtualMachineBackupSetting.DataVerificationEnabled.Name]) : Convert.ToInt32(defaultValues.DataVerificationEnabled)),
+                    CdpEnabled = Convert.ToBoolean(record[Schema.VirtualMachineBackupSetting.CdpEnabled.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[Schema.VirtualMachineBackupSetting.CdpEnabled.Name]) : Convert.ToInt32(defaultValues.CdpEnabled)),
                     CdpFrequency = cdpMaxFrequencyEnum,
-                    CdpAppConsistency = record[VirtualMachineBackupSetting.CdpAppConsistency.Name] != DBNull.Value ? database.ParseDataRowMember<Vmb.SharedContracts.Data.Cdp.CdpAppConsistency>(record[VirtualMachineBackupSetting.CdpAppConsistency.Name], true) : defaultValues.CdpAppConsistency,
-                    GfsArchivalPolicy = record[VirtualMachineBackupSetting.GfsArchivalPolicy.Name] != DBNull.Value ? database.ParseDataRowMember<Vmb.SharedContracts.Data.Cdp.GfsArchivalPolicy>(record[VirtualMachineBackupSetting.GfsArchivalPolicy.Name], true) : defaultValues.GfsArchivalPolicy,
-                    GfsArchiveWeekly = database.ParseDataRowMember<int>(record[VirtualMachineBackupSetting.GfsArchiveWeekly.Name]),
-                    GfsArchiveMonthly = database.ParseDataRowMember<int>(record[VirtualMachineBackupSetting.GfsArchiveMonthly.Name]),
-                    GfsArchiveYearly = database.ParseDataRowMember<int>(record[VirtualMachineBackupSetting.GfsArchiveYearly.Name]),
+                    CdpAppConsistency = record[Schema.VirtualMachineBackupSetting.CdpAppConsistency.Name] != DBNull.Value ? database.ParseDataRowMember<Vmb.SharedContracts.Data.Cdp.CdpAppConsistency>(record[Schema.VirtualMachineBackupSetting.CdpAppConsistency.Name], true) : defaultValues.CdpAppConsistency,
+                    GfsArchivalPolicy = record[Schema.VirtualMachineBackupSetting.GfsArchivalPolicy.Name] != DBNull.Value ? database.ParseDataRowMember<Vmb.SharedContracts.Data.Cdp.GfsArchivalPolicy>(record[Schema.VirtualMachineBackupSetting.GfsArchivalPolicy.Name], true) : defaultValues.GfsArchivalPolicy,
+                    GfsArchiveWeekly = database.ParseDataRowMember<int>(record[Schema.VirtualMachineBackupSetting.GfsArchiveWeekly.Name]),
+                    GfsArchiveMonthly = database.ParseDataRowMember<int>(record[Schema.VirtualMachineBackupSetting.GfsArchiveMonthly.Name]),
+                    GfsArchiveYearly = database.ParseDataRowMember<int>(record[Schema.VirtualMachineBackupSetting.GfsArchiveYearly.Name]),
 
                     //Replication
-                    ReplicationEnabled = Convert.ToBoolean(record[VirtualMachineBackupSetting.ReplicationEnabled.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[VirtualMachineBackupSetting.ReplicationEnabled.Name]) : Convert.ToInt32(defaultValues.ReplicationEnabled)),
-                    ReplicationActive = Convert.ToBoolean(record[VirtualMachineBackupSetting.ReplicationActive.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[VirtualMachineBackupSetting.ReplicationActive.Name]) : Convert.ToInt32(defaultValues.ReplicationActive)),
-                    ReplicationTargetHostId = database.ParseDataRowMember<string>(record[VirtualMachineBackupSetting.ReplicationTargetHostId.Name]),
+                    ReplicationEnabled = Convert.ToBoolean(record[Schema.VirtualMachineBackupSetting.ReplicationEnabled.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[Schema.VirtualMachineBackupSetting.ReplicationEnabled.Name]) : Convert.ToInt32(defaultValues.ReplicationEnabled)),
+                    ReplicationActive = Convert.ToBoolean(record[Schema.VirtualMachineBackupSetting.ReplicationActive.Name] != DBNull.Value ? database.ParseDataRowMember<int>(record[Schema.VirtualMachineBackupSetting.ReplicationActive.Name]) : Convert.ToInt32(defaultValues.ReplicationActive)),
+                    ReplicationTargetHostId = database.ParseDataRowMember<string>(record[Schema.VirtualMachineBackupSetting.ReplicationTargetHostId.Name]),
                 };
             }
         }
@@ -230,14 +230,14 @@ namespace Lannoto.Providers.Config.Repositories
         {
             return new Dictionary<string, object>
                 {
-                    { VirtualMachine.VirtualMachineDbId.Name, virtualMachine.VirtualMachineId},
-                    { VirtualMachine.VirtualMachineSystemId.Name, virtualMachine.VirtualMachineSystemId},
-                    { VirtualMachine.HostFk.Name, virtualMachine.HostId},
-                    { VirtualMachine.LicenseKeyFk.Name, virtualMachine.LicenseId},
-                    { VirtualMachine.LicenseLastUpdateDate.Name, virtualMachine.LicenseLastUpdateDate},
-                    { VirtualMachine.VirtualMachineName.Name, virtualMachine.VirtualMachineName},
-                    { VirtualMachine.VirtualMachineType.Name, (int)virtualMachine.VirtualMachineType},
-                    { VirtualMachine.LastKnowNodeCache.Name, virtualMachine.LastKnowNodeCache},
+                    { Schema.VirtualMachine.VirtualMachineDbId.Name, virtualMachine.VirtualMachineId},
+                    { Schema.VirtualMachine.VirtualMachineSystemId.Name, virtualMachine.VirtualMachineSystemId},
+                    { Schema.VirtualMachine.HostFk.Name, virtualMachine.HostId},
+                    { Schema.VirtualMachine.LicenseKeyFk.Name, virtualMachine.LicenseId},
+                    { Schema.VirtualMachine.LicenseLastUpdateDate.Name, virtualMachine.LicenseLastUpdateDate},
+                    { Schema.VirtualMachine.VirtualMachineName.Name, virtualMachine.VirtualMachineName},
+                    { Schema.VirtualMachine.VirtualMachineType.Name, (int)virtualMachine.VirtualMachineType},
+                    { Schema.VirtualMachine.LastKnowNodeCache.Name, virtualMachine.LastKnowNodeCache},
                 };
         }
 
@@ -248,8 +248,8 @@ namespace Lannoto.Providers.Config.Repositories
         {
             return new Dictionary<string, object>
                 {
-                    { ScheduleSubscriber.BackupScheduleFk.Name, backupScheduleId},
-                    { ScheduleSubscriber.VmFk.Name, virtualMachineDbId},
+                    { Schema.ScheduleSubscriber.BackupScheduleFk.Name, backupScheduleId},
+                    { Schema.ScheduleSubscriber.VmFk.Name, virtualMachineDbId},
                 };
         }
 
@@ -259,20 +259,20 @@ namespace Lannoto.Providers.Config.Repositories
             var selectVmQueryBuilder = database.GetQueryBuilder();
             selectVmQueryBuilder.QueryType = QueryType.Select;
             selectVmQueryBuilder.SelectAllColumns();
-            selectVmQueryBuilder.SelectFromTable(VirtualMachine.TableName);
-            selectVmQueryBuilder.AddJoin(JoinType.Left, VirtualMachineBackupSetting.TableName, VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equals, VirtualMachine.TableName, VirtualMachine.VirtualMachineDbId.Name);
+            selectVmQueryBuilder.SelectFromTable(Schema.VirtualMachine.TableName);
+            selectVmQueryBuilder.AddJoin(JoinType.LeftJoin, Schema.VirtualMachineBackupSetting.TableName, Schema.VirtualMachineBackupSetting.VmDatabaseId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.VirtualMachineDbId.Name);
             // The inner join drops machines whose host row does not exist, whatever
             // includeRemovedHosts is set to. The left join keeps machines that have no settings
             // row.
-            selectVmQueryBuilder.AddJoin(JoinType.Inner, Host.TableName, Host.HostId.Name, Comparison.Equals, VirtualMachine.TableName, VirtualMachine.HostFk.Name);
-            selectVmQueryBuilder.AddOrderBy(VirtualMachine.VirtualMachineName.Name, Sorting.Ascending);
-            selectVmQueryBuilder.AddWhere(VirtualMachine.VirtualMachineDbId.Name, Comparison.Equals, virtualMachineDbId);
+            selectVmQueryBuilder.AddJoin(JoinType.InnerJoin, Schema.Host.TableName, Schema.Host.HostId.Name, Comparison.Equals, Schema.VirtualMachine.TableName, Schema.VirtualMachine.HostFk.Name);
+            selectVmQueryBuilder.AddOrderBy(Schema.VirtualMachine.VirtualMachineName.Name, Sorting.Ascending);
+            selectVmQueryBuilder.AddWhere(Schema.VirtualMachine.VirtualMachineDbId.Name, Comparison.Equals, virtualMachineDbId);
             if (!includeRemovedHosts)
             {
                 // Hosts count as not removed when Removed is NULL or false, so rows written before
                 // the flag existed are still returned.
-                var removeCondition = new WhereClause(Host.Removed.Name, Comparison.IsNull);
-                removeCondition.AddClause(LogicOperator.Or, Host.Removed.Name, Comparison.Is, false);
+                var removeCondition = new WhereClause(Schema.Host.Removed.Name, Comparison.Equals, null);
+                removeCondition.AddClause(LogicOperator.Or, Schema.Host.Removed.Name, Comparison.Equals, false);
                 selectVmQueryBuilder.AddWhere(removeCondition);
             }
 

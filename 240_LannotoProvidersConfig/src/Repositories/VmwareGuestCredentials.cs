@@ -5,7 +5,7 @@ using Lannoto.Contracts.Data.Database.Enums;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
-using Lannoto.Providers.Config.Helpers.Schema;
+using Lannoto.Providers.Config.Helpers;
 using System;
 using System.Data;
 using System.Globalization;
@@ -33,14 +33,14 @@ namespace Lannoto.Providers.Config.Repositories
 
         protected override void Map(IDataRecord record, VmwareGuestCredentialEntity entity)
         {
-            entity.ID = database.ParseDataRowMember<string>(record[VmwareGuestCredential.VirtualMachineDbId.Name]);
-            entity.Username = database.ParseDataRowMember<string>(record[VmwareGuestCredential.Username.Name]);
+            entity.ID = database.ParseDataRowMember<string>(record[Schema.VmwareGuestCredential.VirtualMachineDbId.Name]);
+            entity.Username = database.ParseDataRowMember<string>(record[Schema.VmwareGuestCredential.Username.Name]);
             MapEncryptionKey(record, entity);
         }
 
         private void MapEncryptionKey(IDataRecord record, VmwareGuestCredentialEntity vmwareGuestcredential)
         {
-            var encryptionKeyProtected = database.ParseDataRowMember<string>(record[VmwareGuestCredential.PasswordFk.Name]);
+            var encryptionKeyProtected = database.ParseDataRowMember<string>(record[Schema.VmwareGuestCredential.PasswordFk.Name]);
             var protectedDataRepository = RepositoryProvider.GetRepository<IProtectedDatas>();
 
             if (string.IsNullOrEmpty(encryptionKeyProtected) == false)
@@ -64,8 +64,8 @@ namespace Lannoto.Providers.Config.Repositories
             var query = database.GetQueryBuilder();
             query.QueryType = QueryType.Select;
             query.SelectAllColumns();
-            query.SelectFromTable(VmwareGuestCredential.TableName);
-            query.AddWhere(VmwareGuestCredential.VirtualMachineDbId.Name, Comparison.Equals, VirtualMachineDbId, ComparisonMode.Normal, LogicOperator.And);
+            query.SelectFromTable(Schema.VmwareGuestCredential.TableName);
+            query.AddWhere(Schema.VmwareGuestCredential.VirtualMachineDbId.Name, Comparison.Equals, VirtualMachineDbId, ComparisonMode.SqliteDefault, LogicOperator.And);
             var cmdText = query.BuildQuery("Get");
 
             using (var cmd = Context.CreateCommand())
@@ -138,7 +138,7 @@ namespace Lannoto.Providers.Config.Repositories
             }
 
             var queryBuilder = database.GetQueryBuilder();
-            queryBuilder.SelectFromTable(VmwareGuestCredential.TableName);
+            queryBuilder.SelectFromTable(Schema.VmwareGuestCredential.TableName);
 
             if (vmwGuestCrehdentialAlreadyExist == false)
             {
@@ -151,7 +151,7 @@ namespace Lannoto.Providers.Config.Repositories
                 queryBuilder.Updates = MapMasterEncryptionValues(vmwareGuestCredential, protectedData);
                 // The update is restricted to the one machine; the key column is written again
                 // with the same value it already had.
-                queryBuilder.AddWhere(new WhereClause("VirtualMachineDbId", Comparison.Equals, vmwareGuestCredential.ID, ComparisonMode.Normal, LogicOperator.And, false));
+                queryBuilder.AddWhere(new WhereClause("VirtualMachineDbId", Comparison.Equals, vmwareGuestCredential.ID, ComparisonMode.SqliteDefault, LogicOperator.And, false));
             }
 
             var cmdText = queryBuilder.BuildQuery("Set");
@@ -196,8 +196,8 @@ namespace Lannoto.Providers.Config.Repositories
 
             var queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Delete;
-            queryBuilder.SelectFromTable(VmwareGuestCredential.TableName);
-            queryBuilder.AddWhere(VmwareGuestCredential.VirtualMachineDbId.Name, Comparison.Equals, virtualMachineDbID, ComparisonMode.Normal, LogicOperator.And);
+            queryBuilder.SelectFromTable(Schema.VmwareGuestCredential.TableName);
+            queryBuilder.AddWhere(Schema.VmwareGuestCredential.VirtualMachineDbId.Name, Comparison.Equals, virtualMachineDbID, ComparisonMode.SqliteDefault, LogicOperator.And);
             var cmdText = queryBuilder.BuildQuery("Delete");
 
             using (var cmd = Context.CreateCommand())
@@ -218,9 +218,9 @@ namespace Lannoto.Providers.Config.Repositories
         {
             var insertValues = new System.Collections.Generic.Dictionary<string, object>
                 {
-                    { VmwareGuestCredential.VirtualMachineDbId.Name, vmwareGuestCredential.ID },
-                    { VmwareGuestCredential.Username.Name, vmwareGuestCredential.Username },
-                    { VmwareGuestCredential.PasswordFk.Name, protectedData.ID }
+                    { Schema.VmwareGuestCredential.VirtualMachineDbId.Name, vmwareGuestCredential.ID },
+                    { Schema.VmwareGuestCredential.Username.Name, vmwareGuestCredential.Username },
+                    { Schema.VmwareGuestCredential.PasswordFk.Name, protectedData.ID }
                 };
 
             return insertValues;
@@ -230,9 +230,9 @@ namespace Lannoto.Providers.Config.Repositories
         {
             var query = database.GetQueryBuilder();
             query.QueryType = QueryType.Select;
-            query.SelectColumn(VmwareGuestCredential.PasswordFk.Name);
-            query.SelectFromTable(VmwareGuestCredential.TableName);
-            query.AddWhere(VmwareGuestCredential.VirtualMachineDbId.Name, Comparison.Equals, virtualMachineDbID, ComparisonMode.Normal, LogicOperator.And);
+            query.SelectColumn(Schema.VmwareGuestCredential.PasswordFk.Name);
+            query.SelectFromTable(Schema.VmwareGuestCredential.TableName);
+            query.AddWhere(Schema.VmwareGuestCredential.VirtualMachineDbId.Name, Comparison.Equals, virtualMachineDbID, ComparisonMode.SqliteDefault, LogicOperator.And);
             var cmdText = query.BuildQuery("GetEncryptionKeyProtected");
 
             string encryptionKeyProtected;

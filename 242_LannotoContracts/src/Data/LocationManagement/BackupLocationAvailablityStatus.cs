@@ -73,6 +73,8 @@ namespace Lannoto.Contracts.Data.LocationManagement
         [EnumMember]
         BackblazeConnectionError = 28,
         [EnumMember]
-        BackblazeObjectlockingEnabled = 29
+        BackblazeObjectlockingEnabled = 29,
+        [EnumMember]
+        S3BackupConnectionVersioningDisabled = 30
     }
 }

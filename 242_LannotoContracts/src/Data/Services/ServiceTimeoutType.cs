@@ -10,6 +10,7 @@ namespace Lannoto.Contracts.Data.Services
         Long,
         Infinite,
         Custom,
-        Sbl
+        Sbl,
+        OnConnect
     }
 }

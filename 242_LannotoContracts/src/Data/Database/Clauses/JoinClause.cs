@@ -113,7 +113,7 @@ namespace Lannoto.Contracts.Data.Database.Clauses
         /// <param name="fromColumnName">The column name in the FROM clause.</param>
         /// <param name="caseSensitivity">Whether this clause should be case sensitive or not.</param>
         /// <param name="and">Whether to use and/or use OR in the clause.</param>
-        public JoinClause AddSubJoinClause(string toTableName, string toColumnName, Comparison @operator, string fromTableName, string fromColumnName, ComparisonMode caseSensitivity, bool and = true)
+        public JoinClause AddSubJoinClause(string toTableName, string toColumnName, Comparison @operator, string fromTableName, string fromColumnName, ComparisonMode caseSensitivity = ComparisonMode.SqliteDefault, bool and = true)
         {
             // Passing and=false records OR instead of AND for this extra condition.
             SubJoinClauses.Add(new SubJoinClause(and ? LogicOperator.And : LogicOperator.Or, toTableName, toColumnName, @operator, fromTableName, fromColumnName, caseSensitivity));

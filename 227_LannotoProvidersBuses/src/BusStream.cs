@@ -1,0 +1,106 @@
+using Lannoto.Contracts.Interfaces.Logging;
+using System;
+using System.IO;
+
+namespace Lannoto.Providers.Buses
+{
+    /// <summary>
+    /// A byte stream over one mux channel. Writes go out as frames of at most MaxPayloadLength
+    /// bytes; SignalEndOfStream sends an end mark, at which a read returns 0 once and then goes on
+    /// with whatever follows. It joins a mux as the bus its implicit conversion gives.
+    /// </summary>
+    public class BusStream : Stream
+    {
+        /// <summary>
+        /// The largest payload a TxFrame accepts.
+        /// </summary>
+        public const int MaxPayloadLength = 16 * 1024 * 1024;
+        private readonly Channel channel;
+        private RxFrame current;
+
+        public BusStream(string name, Bus innerBus, ILogProvider logger = null)
+        {
+            channel = new Channel(name, innerBus, logger);
+        }
+
+        public static implicit operator Bus(BusStream stream) => stream.channel;
+
+        public void SignalEndOfStream() => channel.PushChunk(null, 0, 0);
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            if (count == 0)
+                return 0;
+            while (true)
+            {
+                if (current == null)
+                {
+                    current = channel.PullFrame();
+                    // A 0 flag is the end mark; it is consumed by this read.
+                    if (Compact.ReadUInt64(current.Stream) == 0)
+                    {
+                        current = null;
+                        return 0;
+                    }
+                }
+                int read = current.Stream.Read(buffer, offset, count);
+                if (current.Stream.Position == current.Stream.Length)
+                    current = null;
+                if (read > 0)
+                    return read;
+            }
+        }
+
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            for (int sent = 0; sent < count; sent += MaxPayloadLength)
+                channel.PushChunk(buffer, offset + sent, Math.Min(MaxPayloadLength, count - sent));
+        }
+
+        public override void Flush() { }
+
+        public override bool CanRead => true;
+        public override bool CanWrite => true;
+        public override bool CanSeek => false;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                channel.Dispose();
+            base.Dispose(disposing);
+        }
+
+        private sealed class Channel : Bus
+        {
+            public Channel(string name, Bus innerBus, ILogProvider logger) : base(name, innerBus, logger) { }
+
+            /// <summary>
+            /// Sends the bytes flagged 1, or with a null buffer the end mark, flagged 0.
+            /// </summary>
+            public void PushChunk(byte[] buffer, int offset, int count)
+            {
+                TxFrame f;
+                try
+                {
+                    byte[] payload = buffer == null ? noBytes : new byte[count];
+                    if (buffer != null)
+                        Buffer.BlockCopy(buffer, offset, payload, 0, count);
+                    f = new TxFrame(payload);
+                    f.AddHeader(buffer == null ? zeroBytes : oneBytes);
+                }
+                catch (Exception ex)
+                {
+                    Dispose(ex);
+                    throw ExposedException;
+                }
+                Push(f);
+            }
+
+            public RxFrame PullFrame() => Pull();
+        }
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for the vSphere API binding (Vim25Service): a reference to a managed object on the host.
+namespace Vim25Api
+{
+    public class ManagedObjectReference
+    {
+        public string type { get; set; }
+        public string Value { get; set; }
+    }
+}
