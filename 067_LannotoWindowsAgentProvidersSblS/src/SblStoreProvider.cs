@@ -12,6 +12,7 @@ using Lannoto.Obs.SharedContracts;
 using Lannoto.Store.AosV7;
 using Lannoto.Store.AosV7.Wcf;
 using Lannoto.Store.Contracts;
+using Lannoto.Store.Contracts.Data.Enums;
 using Lannoto.Store.Contracts.Locations;
 using Lannoto.Store.Foundation.Providers.Common.Paths;
 using Lannoto.Store.Operation.Backup.Contracts;
@@ -93,7 +94,7 @@ namespace Lannoto.WindowsAgent.Providers.SblStore
         public void Init(bool isFirstBackup, bool isPrimaryLocation = true, EntityIdentifier entity = null)
         {
             this.isFirstBackup = isFirstBackup;
-            this.entity = entity ?? new PhysicalMachineIdentifier(Environment.MachineName, "");
+            this.entity = entity ?? new PhysicalMachineIdentifier(Environment.MachineName, null);
             if (inception == null)
             {
                 // The inception installs only assemblies already loaded, so the cloud providers it
@@ -171,6 +172,12 @@ namespace Lannoto.WindowsAgent.Providers.SblStore
             this.encryptionKey = encryptionKey;
             var selector = new RealmSelector
             {
+                InstallationId = StoreConstants.InstallationId,
+                // The agent's data transfer cuts blocks of these sizes and compresses each new one
+                // with QuickLZ level 1 before writing it.
+                Compression = Lannoto.Common.Compression.CompressionAlgorithm.QuickLZLevel1,
+                MinBlockSize = Lannoto.WindowsAgent.Contracts.Constants.MinRabinBlockSize,
+                MaxBlockSize = Lannoto.WindowsAgent.Contracts.Constants.MaxRabinBlockSize,
                 EntityType = entity.EntityType,
                 EncryptionAlgo = encryptionKey?.AlgorithmId ?? EncryptionAlgorithm.None
             };
@@ -243,9 +250,10 @@ namespace Lannoto.WindowsAgent.Providers.SblStore
         {
             this.disksToBackup = disksToBackup;
             var previous = isFirstBackup ? null : previousVersionTimestamp?.ToUniversalTime();
-            // Every agent backup is a milestone; the previous version only lets the store reuse its mapping.
+            // Every agent backup is a milestone, which writes its mapping directly; the previous
+            // version only lets the store reuse its mapping.
             backupSession = inception.CreateStoreBackupSession(new BackupOperationDescriptor(CdpBackupType.Milestone,
-                versionTimestamp.ToUniversalTime(), true, false, false, null, previous));
+                versionTimestamp.ToUniversalTime(), true, true, false, new ResultsHistory(BackupResultsOperations), previous));
             backupSession.Component.SetupBackupSession();
             MappingOperations = new SblMappingOperations(backupSession.Component, null, timestamps, logger);
         }
@@ -590,7 +598,7 @@ namespace Lannoto.WindowsAgent.Providers.SblStore
         {
             this.realmId = realmId;
             using (inception.StartEntitySession(new EntitySessionOperationDescriptor(jobId, null, DateTime.UtcNow, GetBackupLocation(), realmId,
-                       entity, StoreConstants.StoreRoot, SessionType.DeleteEntity, encryptionKey, false), cancellationToken))
+                       entity, StoreConstants.StoreRoot, SessionType.DeleteEntity, encryptionKey, false, Disconnected), cancellationToken))
             using (var delete = inception.CreateDeleteEntity())
             {
                 delete.Component.DeleteEntity();
@@ -910,13 +918,19 @@ namespace Lannoto.WindowsAgent.Providers.SblStore
 
         #region Sessions
 
+        /// <summary>
+        /// The agent reaches its folder or cloud location directly, with no store service beside
+        /// it, so its sessions run disconnected: locks and dedup lookups stay in this process.
+        /// </summary>
+        private const bool Disconnected = true;
+
         private EntitySessionOperationDescriptor EntityDescriptor(Guid jobId, SessionType sessionType) =>
             new EntitySessionOperationDescriptor(jobId, null, DateTime.UtcNow, GetBackupLocation(), realmId, entity,
-                StoreConstants.StoreRoot, sessionType, encryptionKey, false);
+                StoreConstants.StoreRoot, sessionType, encryptionKey, false, Disconnected);
 
         private LocationOperationDescriptor LocationDescriptor(SessionType sessionType) =>
             new LocationOperationDescriptor(Guid.NewGuid(), null, DateTime.UtcNow, sessionType, GetBackupLocation(),
-                StoreConstants.StoreRoot, encryptionKey, false);
+                StoreConstants.StoreRoot, encryptionKey, false, Disconnected);
 
         private IDisposable StartLocationSession() =>
             inception.StartBackupLocationManagementSession(LocationDescriptor(SessionType.BackupLocationManagement), CancellationToken.None);
@@ -927,7 +941,25 @@ namespace Lannoto.WindowsAgent.Providers.SblStore
         private IComponentWrapper<IStoreQueryOperation> CreateQuery(Guid realmId, CancellationToken cancellationToken) =>
             inception.CreateStoreQueryOperation(new RealmSessionOperationDescriptor(Guid.NewGuid(), null, DateTime.UtcNow,
                 SessionType.RealmManagement, GetBackupLocation(), realmId, entity.EntityType, StoreConstants.StoreRoot,
-                encryptionKey, false), cancellationToken);
+                encryptionKey, false, Disconnected), cancellationToken);
+
+        /// <summary>
+        /// The entity's successful backups, as the agent's results file records them.
+        /// </summary>
+        private sealed class ResultsHistory : IBackupHistoryProvider
+        {
+            private readonly IBackupResultsOperations results;
+
+            public ResultsHistory(IBackupResultsOperations results) => this.results = results;
+
+            public IEnumerable<DateTime> GetAllSuccessfulMilestones(EntityIdentifier entity, Order order, int limit = -1)
+            {
+                var milestones = (results?.GetAllBackupResults() ?? new List<BackupResultEntry>())
+                    .Where(r => r.Result == ResultType.Success).Select(r => r.VersionTimestamp.ToUniversalTime()).OrderBy(v => v);
+                var ordered = order == Order.Descending ? milestones.Reverse() : milestones;
+                return limit >= 0 ? ordered.Take(limit) : ordered;
+            }
+        }
 
         private void CloseSessions()
         {

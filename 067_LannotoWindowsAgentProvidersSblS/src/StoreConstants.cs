@@ -24,5 +24,12 @@ namespace Lannoto.WindowsAgent.Providers.SblStore
         public const string SkippedFilesDbNameLatest = "SkippedFiles-Latest.altdb";
 
         public const string StoreRoot = "LannotoWindowsAgentStore";
+
+        /// <summary>
+        /// The installation that the store library files the agent's realms under. Agents have no
+        /// store service of their own, so they all share this one: a realm that one agent wrote is
+        /// found again by another agent restoring from the same location.
+        /// </summary>
+        public static readonly System.Guid InstallationId = new System.Guid("12347232-6a3a-4b27-b348-9469c193b2e4");
     }
 }

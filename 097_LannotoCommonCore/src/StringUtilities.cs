@@ -45,5 +45,10 @@ namespace Lannoto.Common.Core
         /// Ticks are TimeSpan ticks (100 ns).
         /// </summary>
         public static string FormatTicksAsHumanReadable(long ticks) => FormatTimeSpanAsHumanReadable(TimeSpan.FromTicks(ticks));
+
+        /// <summary>
+        /// A size for the text of an error shown to the user, as FormatBytesAsHumanReadable.
+        /// </summary>
+        public static string ConvertToSizeString(long bytes) => FormatBytesAsHumanReadable(bytes);
     }
 }

@@ -9,6 +9,10 @@ namespace Lannoto.Store.Contracts
         SecondaryTransferMapping = 1,
         SecondaryTransferMappingFinished,
         SecondaryTransferBlocks,
-        SecondaryTransferBlocksFinished
+        SecondaryTransferBlocksFinished,
+        Reader,
+        Writer,
+        Transfer,
+        DataComplete
     }
 }

@@ -8,5 +8,13 @@ namespace Lannoto.Store.Contracts
         None = 0,
         Cbt = 1,
         ActiveAreas = 2,
+        Full,
+        Unsupported,
+        Zeros,
+        VmcDiffIn,
+        WinChangeTracker,
+        Exact,
+        NoChangeTrackingData,
+        NoIncrementalMarker,
     }
 }

@@ -74,6 +74,12 @@ public class BlockInfo : IRenderableAsProperties, System.IComparable<BlockInfo>
     set { SharedBlock.PlaintextLength = value; }
   }
 
+  public byte[] PlaintextChecksum
+  {
+    get { return SharedBlock.PlaintextChecksum; }
+    set { SharedBlock.PlaintextChecksum = value; }
+  }
+
   public bool IsBlank
   {
     get { return SharedBlock.IsBlank; }

@@ -42,12 +42,14 @@ public class BlockShared : IRenderableAsProperties
     /// sanity check bit.
     /// </summary>
     NotApplicable             = 4,
+    BlockUnwanted             = 5,
   };
 
   public enum ActionStatus
   {
     Initial, AwaitingTreatment, 
-    AwaitingSanityCheck, AwaitingTracking, Ready
+    AwaitingSanityCheck, AwaitingTracking, Ready,
+    Ignore, PendingTransfer
   };
 
   public int TreatedLength;

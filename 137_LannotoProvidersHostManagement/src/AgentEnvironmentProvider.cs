@@ -8,7 +8,6 @@ using Lannoto.Contracts.Data.DriveManagement;
 using Lannoto.Contracts.Data.HostManagement;
 using Lannoto.Contracts.Data.LocationManagement;
 using Lannoto.Contracts.Interfaces.DriveManagement;
-using Lannoto.Contracts.Interfaces.Hardware;
 using Lannoto.Contracts.Interfaces.HostManagement;
 using Lannoto.Contracts.Interfaces.HyperV;
 using Lannoto.Contracts.Interfaces.Logging;
@@ -17,7 +16,6 @@ using Lannoto.Contracts.OffsiteServer;
 using Lannoto.Contracts.OffsiteServer.Service;
 using Lannoto.Contracts.OffsiteServer.Service.Data;
 using Lannoto.Contracts.OffsiteServer.Service.Data.Connection;
-using Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Management;
 using Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication;
 using Lannoto.Obs.SharedContracts.Service.Data.Connection;
 using Lannoto.Obs.SharedContracts.Service.Data.PostArguments;
@@ -31,6 +29,8 @@ using Lannoto.Services.BackupAgent.Proxy;
 using Lannoto.Vmb.SharedContracts;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
+using ControlConnectionDetails = Lannoto.Obs.SharedContracts.Service.Data.Connection.ControlConnectionDetails;
+using HostOperatingSystemType = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType;
 using WelleRix.Contracts;
 using WelleRix.Contracts.Dto.AgentApi.Connector;
 using System;
@@ -138,6 +138,15 @@ namespace Lannoto.Providers.HostManagement
             backupLocationPoolManager.PrepareBackupLocation(networkLocation);
         }
 
+        /// <summary>
+        /// Opens a replication session on the server, checks its replication data port and pings
+        /// its data port; any failure throws.
+        /// </summary>
+        public void TestServerLocationConnection(ServerBackupLocation serverLocation)
+        {
+            FullTestServerLocationConnectionAos(serverLocation);
+        }
+
         public int GetNumberOfCores()
         {
             if (Environment.ProcessorCount <= 4)
@@ -200,12 +209,12 @@ namespace Lannoto.Providers.HostManagement
             try
             {
                 TestNetworkLocationConnection(networkLocation);
-                networkLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.LocationAvailable;
+                networkLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.Connected;
             }
             catch (Exception testNetworkLocationException)
             {
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, testNetworkLocationException);
-                networkLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.LocationUnavailable;
+                networkLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.NotConnected;
             }
 
             long totalSpace;
@@ -227,17 +236,17 @@ namespace Lannoto.Providers.HostManagement
             {
                 ReplicationGetHostDetailsResponse getHostDetailsResponse = FullTestServerLocationConnectionAos(serverLocation);
                 MapServerLocationStatusFromReplicationDetails(getHostDetailsResponse, serverLocation, ref serverLocationStatus);
-                serverLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.LocationAvailable;
+                serverLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.Connected;
             }
             catch (Exception ex) when (ex.Message.StartsWith("ALTERR_SERVICEVERSION_001"))
             {
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, ex);
-                serverLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.CloudNotEnabled;
+                serverLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.IncompatibleVersion;
             }
             catch (Exception ex)
             {
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, ex);
-                serverLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.LocationUnavailable;
+                serverLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.NotConnected;
             }
 
             return serverLocationStatus;
@@ -277,7 +286,7 @@ namespace Lannoto.Providers.HostManagement
             };
 
             // Build session details
-            var sessionDetails = new SessionDetails(SessionType.Replication, serverLocation.Credential.Username, serverLocation.Credential.Password, ServiceVersions.Current.Vmb);
+            var sessionDetails = new SessionDetails(SessionType.ReplicationSession, serverLocation.Credential.Username, serverLocation.Credential.Password, ServiceVersions.Current.Vmb);
 
             // Build proxy
             var proxy = new Providers.OffsiteServer.Client.ClientProxies.Proxy(profileFolderProvider, logProvider);
@@ -339,7 +348,7 @@ namespace Lannoto.Providers.HostManagement
             };
 
             // Build session details
-            var sessionDetails = new SessionDetails(SessionType.Replication, serverLocation.Credential.Username, serverLocation.Credential.Password, ServiceVersions.Current.Vmb);
+            var sessionDetails = new SessionDetails(SessionType.ReplicationSession, serverLocation.Credential.Username, serverLocation.Credential.Password, ServiceVersions.Current.Vmb);
 
             // Build proxy
             var proxy = new Providers.OffsiteServer.Client.ClientProxies.Proxy(profileFolderProvider, logProvider);
@@ -451,7 +460,7 @@ namespace Lannoto.Providers.HostManagement
                 }
 
                 var locationTestOperationDescriptor = new Store.Contracts.LocationOperationDescriptor(Guid.NewGuid(), null, Store.Utils.TimeUtils.Truncate(DateTime.UtcNow),
-                    Store.Contracts.SessionType.TestConnection, sblBackupLocation, "VMB9", null, true, false, null);
+                    Store.Contracts.SessionType.BackupLocationManagement, sblBackupLocation, "VMB9", null, true, false, null);
 
                 var inception = Providers.SblStore.SblStoreHelper.GetInception();
                 using (inception.StartBackupLocationManagementSession(locationTestOperationDescriptor, System.Threading.CancellationToken.None))
@@ -459,7 +468,7 @@ namespace Lannoto.Providers.HostManagement
                     Providers.SblStore.SblCommonHelper.TestConnection(backupLocation, inception);
                 }
 
-                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.LocationAvailable;
+                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.Connected;
 
                 var localBackupLocation = backupLocation as LocalBackupLocation;
                 if (localBackupLocation != null)
@@ -472,52 +481,52 @@ namespace Lannoto.Providers.HostManagement
             catch (Exception ex) when (ex.AllErrorInfos().Any(ei => ei.Key.Equals("AzureInvalidConnectionString")))
             {
                 Tracer.Warn("Test connection failed", backupLocation, ex, this);
-                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.AzureSblInvalidConnectionString;
+                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.IncorrectCredentialsAzure;
             }
             catch (Exception ex) when (ex.AllErrorInfos().Any(ei => ei.Key.Equals("AzureInvalidContianerName")))
             {
                 Tracer.Warn("Test connection failed", backupLocation, ex, this);
-                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.AzureSblInvalidContainerName;
+                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.IncorrectContainerName;
             }
             catch (Exception ex) when (ex.AllErrorInfos().Any(ei => ei.Key.Equals("AzureVersioningEnabled")))
             {
                 Tracer.Warn("Test connection failed", backupLocation, ex, this);
-                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.AzureBackupConnectionBlobVersionEnabled;
+                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.VersioningEnabledAzure;
             }
             catch (Exception ex) when (ex.AllErrorInfos().Any(ei => ei.Key.Equals("AzureTimeBasedRetentionPolicyEnabled")))
             {
                 Tracer.Warn("Test connection failed", backupLocation, ex, this);
-                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.AzureBackupConnectionTimeBasedRetentionPolicyEnabled;
+                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.TimeBasedRetentionPolicyEnabledAzure;
             }
             catch (Exception ex) when (ex.AllErrorInfos().Any(ei => ei.Key.Equals("AzureImmutabilitySupportDisabled")))
             {
                 Tracer.Warn("Test connection failed", backupLocation, ex, this);
-                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.AzureBackupConnectionImmutabilityDisabled;
+                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.ImmutabilitySupportDisabledAzure;
             }
             catch (Exception ex) when (ex.AllErrorInfos().Any(ei => ei.Key.Equals("S3MFADeleteEnabled")))
             {
                 Tracer.Warn("Test connection failed", backupLocation, ex, this);
-                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.S3BackupConnectionMFADeleteEnabled;
+                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.MFADeleteEnabledS3;
             }
             catch (Exception ex) when (ex.AllErrorInfos().Any(ei => ei.Key.Equals("S3InvalidCredentials")))
             {
                 Tracer.Warn("Test connection failed", backupLocation, ex, this);
-                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.S3SblInvalidCredentials;
+                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.IncorrectCredentials;
             }
             catch (Exception ex) when (ex.AllErrorInfos().Any(ei => ei.Key.Equals("S3InvalidRegion")))
             {
                 Tracer.Warn("Test connection failed", backupLocation, ex, this);
-                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.S3SblInvalidS3Region;
+                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.IncorrectBucketRegion;
             }
             catch (Exception ex) when (ex.AllErrorInfos().Any(ei => ei.Key.Equals("S3InvalidBucketName")))
             {
                 Tracer.Warn("Test connection failed", backupLocation, ex, this);
-                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.S3SblInvalidBucketName;
+                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.BucketNotFound;
             }
             catch (Exception ex) when (ex.AllErrorInfos().Any(ei => ei.Key.Equals("S3ObjectLockingDisabled")))
             {
                 Tracer.Warn("Test connection failed", backupLocation, ex, this);
-                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.S3BackupConnectionBucketAccessDisabled;
+                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.ObjectLockingDisabledS3;
             }
             catch (Exception ex) when (ex.AllErrorInfos().Any(ei => ei.Key.Equals("S3BucketVersioningDisabled")))
             {
@@ -527,7 +536,7 @@ namespace Lannoto.Providers.HostManagement
             catch (Exception ex) when (ex.AllErrorInfos().All(ei => ei.Key.Equals("BackblazeObjectlockingEnabled")) && canDoPartialValidation)
             {
                 Tracer.Warn("Test connection failed with canDoPartialValidation flag. Exempting failure.", backupLocation, ex, this);
-                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.LocationAvailable;
+                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.Connected;
             }
             catch (Exception ex) when (ex.AllErrorInfos().Any(ei => ei.Key.Equals("BackblazeObjectlockingEnabled")))
             {
@@ -537,7 +546,7 @@ namespace Lannoto.Providers.HostManagement
             catch (Exception ex) when (ex.AllErrorInfos().Any(ei => ei.Key.Equals("S3BucketVersioningEnabled")))
             {
                 Tracer.Warn("Test connection failed", backupLocation, ex, this);
-                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.S3BackupConnectionBucketAccessEnabled;
+                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.BucketVersioningEnabled;
             }
             catch (Exception ex) when (ex.AllErrorInfos().Any(ei => ei.Key.Equals("CloudServerTimeDiscrepancy")))
             {
@@ -547,38 +556,38 @@ namespace Lannoto.Providers.HostManagement
             catch (Exception ex) when (ex.AllErrorInfos().Any(ei => ei.Key.Equals("TestConnectionDeleteError")))
             {
                 Tracer.Warn("Test connection failed", backupLocation, ex, this);
-                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.FailedToDeleteTestConnectionObject;
+                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.TestConnectionDeleteError;
             }
             catch (Exception ex) when (ex.AllErrorInfos().Any(ei => ei.Key.Equals("S3BucketLifecycleNotDefault")))
             {
                 Tracer.Warn("Test connection failed", backupLocation, ex, this);
-                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.S3BucketLifecycleNotDefault;
+                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.BucketLifecycleNotDefault;
             }
             catch (Exception ex) when (ex.AllErrorInfos().All(ei => ei.Key.Equals("S3BucketLifecycleNotLastVersionOnly")) && canDoPartialValidation)
             {
                 Tracer.Warn("Test connection failed with canDoPartialValidation flag. Exempting failure.", backupLocation, ex, this);
-                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.LocationAvailable;
+                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.Connected;
             }
             catch (Exception ex) when (ex.AllErrorInfos().Any(ei => ei.Key.Equals("S3BucketLifecycleNotLastVersionOnly")))
             {
                 Tracer.Warn("Test connection failed", backupLocation, ex, this);
-                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.BackupLocationLifecycleNotLastVersionOnly;
+                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.BucketLifecycleNotLastVersionOnly;
             }
             catch (Exception ex) when (ex.AllErrorInfos().Any(ei => ei.Key.Equals("BackblazeConnectionForbidden")))
             {
                 Tracer.Warn("Test connection failed", backupLocation, ex, this);
-                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.BackupLocationBackblazeConnectionForbidden;
+                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.BackblazeConnectionError;
             }
             catch (Exception ex) when (s3BackupLocation != null)
             {
                 Tracer.Warn("Test connection failed", backupLocation, ex, this);
-                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.LocationUnavailable;
+                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.NotConnected;
                 backupLocationStatus.ServerException = ex;
             }
             catch (Exception ex)
             {
                 Tracer.Warn("Test connection failed", backupLocation, ex, this);
-                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.LocationUnavailable;
+                backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.NotConnected;
             }
 
             return backupLocationStatus;
@@ -607,7 +616,7 @@ namespace Lannoto.Providers.HostManagement
         private void UpdateUncPathIfRequired(NetworkBackupLocation networkLocation)
         {
             var operatingSystem = GetOperatingSystem();
-            if (operatingSystem == HostOperatingSystemType.AgentWindows
+            if (operatingSystem == HostOperatingSystemType.WindowsGeneric
                 || operatingSystem == HostOperatingSystemType.AgentWindowsAzsHci)
             {
                 networkLocation.UncPath = networkLocation.UncPath?.ToUpper().Replace("LOCALHOST", Environment.MachineName).Replace("127.0.0.1", Environment.MachineName);
@@ -628,7 +637,7 @@ namespace Lannoto.Providers.HostManagement
             try
             {
                 var locationStatus = GetNetworkLocationStatus(networkLocationAsShared);
-                if (locationStatus.BackupLocationAvailablity != BackupLocationAvailablityStatus.LocationAvailable)
+                if (locationStatus.BackupLocationAvailablity != BackupLocationAvailablityStatus.Connected)
                 {
                     logProvider.Trace(MethodBase.GetCurrentMethod().Name, "GetNetworkLocationStatus Failed: " + locationStatus.BackupLocationAvailablity.ToString());
                     return false;
@@ -674,7 +683,7 @@ namespace Lannoto.Providers.HostManagement
         public bool CheckForMappedDriveRestoreLocation(string driveLetter)
         {
             var driveType = driveProvider.GetSingleDrive(driveLetter, false).DriveTypeId;
-            if (driveType == Vmb.SharedContracts.Data.Hardware.DriveType.RemoteDrive) return true;
+            if (driveType == Vmb.SharedContracts.Data.Hardware.DriveType.NETWORK_DRIVE) return true;
             return false;
         }
 
@@ -842,7 +851,7 @@ namespace Lannoto.Providers.HostManagement
         /// <summary>
         /// Gets the OS Version
         /// </summary>
-        public (string productType, string productName, string osVersion) GetOsVersion()
+        public (string version, string name, string releaseId) GetOsVersion()
         {
             string logMethodName = MethodBase.GetCurrentMethod().Name;
             try

@@ -53,7 +53,7 @@ namespace Lannoto.Providers.HostManagement
             // getting the host details using the specified hostId
             // as hostId is required to configure HyperVControlProvider
             Host configHost;
-            using (var uow = this.config.GetConfigUow())
+            using (var uow = this.config.GetConfigUow(true))
             {
                 configHost = uow.Hosts.GetHostDetailsOnly(hostId);
                 Log(MethodBase.GetCurrentMethod().Name, "Retrieved Host from HostId: " + hostId + " from ConfigDB");
@@ -75,7 +75,7 @@ namespace Lannoto.Providers.HostManagement
             // the specified node wasn't the one running the node
             // let's try looking for VM from all the available hosts in the cluster and update the Host details in the summary
             List<HostBase> nodeList;
-            using (var uow = this.config.GetConfigUow())
+            using (var uow = this.config.GetConfigUow(true))
             {
                 // The configured host is excluded because it has already been searched.
                 nodeList = uow.Hosts.GetHostDetailsOnlyByClusterId(configHost.ClusterId).Where(h => !h.ID.Equals(configHost.ID, StringComparison.OrdinalIgnoreCase)).ToList();
@@ -162,7 +162,7 @@ namespace Lannoto.Providers.HostManagement
 
             var updatedVms = new List<string>();
 
-            using (var uow = config.GetConfigUow())
+            using (var uow = config.GetConfigUow(true))
             {
                 hostList = uow.Hosts.GetHostDetailsOnlyByClusterId(clusterId).ToList();
                 vmList = uow.VirtualMachines.GetByClusterId(clusterId).ToList();
@@ -173,7 +173,7 @@ namespace Lannoto.Providers.HostManagement
             foreach (var host in hostList)
             {
                 // Inaccessible hosts are skipped, so VMs running on them keep their stored host.
-                if (host.HostAccessibiltyStatus == HostAccessibilityStatus.Accessible)
+                if (host.HostAccessibiltyStatus == HostAccessibilityStatus.Connected)
                 {
                     var hostVms = hostEnvironmentProvider.GetVirtualMachines(host); // VMs in WMI
 

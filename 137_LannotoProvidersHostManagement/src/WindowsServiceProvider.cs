@@ -5,7 +5,6 @@ using System.ServiceProcess;
 using System.Threading;
 using Lannoto.Base.Utilities.Networking;
 using Lannoto.Contracts.Data.HostManagement;
-using Lannoto.Contracts.Data.Services.ServiceRm;
 using Lannoto.Contracts.Interfaces.HostManagement;
 
 namespace Lannoto.Providers.HostManagement

@@ -1,7 +1,6 @@
 using Lannoto.Common.Castle;
 using Lannoto.Common.Encryption;
 using Lannoto.Common.Tracing;
-using Lannoto.Contracts;
 using Lannoto.Contracts.Data;
 using Lannoto.Contracts.Data.FileLevelRestore;
 using Lannoto.Contracts.Data.Messages;
@@ -186,7 +185,7 @@ namespace Lannoto.Providers.FileLevelRestore
 
                     EntitySessionOperationDescriptor sessionOperationDescriptor = new EntitySessionOperationDescriptor(
                         serviceAuthDetails.JobId, serviceAuthDetails.AuthToken, restoreOperationDescriptor.OperationStartTimeUtc,
-                        sblBackupLocation, realmId, VmID, "VMB9", SessionType.ReadOnly, password, false,
+                        sblBackupLocation, realmId, VmID, "VMB9", SessionType.Restore, password, false,
                         true, storeServiceAddress);
 
                     // The entity session must stay open around the restore session, which is why
@@ -487,7 +486,7 @@ namespace Lannoto.Providers.FileLevelRestore
                 }
                 else
                 {
-                    // An unknown ID returns null here, whereas OpenPartition returns InvalidHandle
+                    // An unknown ID returns null here, whereas OpenPartition returns InvalidDiskId
                     // and the bool methods return false.
                     return null;
                 }
@@ -506,7 +505,7 @@ namespace Lannoto.Providers.FileLevelRestore
                 }
                 else
                 {
-                    return FileLevelRestoreOpenPartitionResult.InvalidHandle;
+                    return FileLevelRestoreOpenPartitionResult.InvalidDiskId;
                 }
             }
             return fileLevelRestoreVirtualDisk.OpenPartition(partitionNumber);

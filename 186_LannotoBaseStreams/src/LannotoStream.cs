@@ -4,17 +4,24 @@ using System.IO;
 namespace Lannoto.Base.Streams
 {
   /// <summary>
-  /// Base of the product's disk streams: they read, write and seek through their own Read, Write,
-  /// Seek and Position. Data goes straight to the disk, so Flush has nothing to do; the length is
-  /// the disk's own, which a derived stream reports, and it cannot be changed.
+  /// Base of the product's disk streams: a derived stream says in its constructor whether it
+  /// reads, writes and seeks (all off until then) and does so through its own Read, Write, Seek
+  /// and Position. Data goes straight to the disk, so Flush has nothing to do; the length is the
+  /// disk's own, which a derived stream reports, and it cannot be changed.
   /// </summary>
   public abstract class LannotoStream : Stream
   {
-    public override bool CanRead => true;
+    protected bool InternalCanRead { get; set; }
 
-    public override bool CanSeek => true;
+    protected bool InternalCanSeek { get; set; }
 
-    public override bool CanWrite => true;
+    protected bool InternalCanWrite { get; set; }
+
+    public override bool CanRead => InternalCanRead;
+
+    public override bool CanSeek => InternalCanSeek;
+
+    public override bool CanWrite => InternalCanWrite;
 
     public override long Length => throw new NotSupportedException();
 

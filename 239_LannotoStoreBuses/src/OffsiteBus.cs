@@ -26,6 +26,9 @@ namespace Lannoto.Store.Buses
             TransferMappingDb,
             AbortBus,
             End,
+            EndSecondaryTransfer,
+            ErrorReport,
+            AbortBackup,
         }
 
         public readonly BinaryReader ControlReader;

@@ -7,6 +7,8 @@ namespace Lannoto.Store.Buses
     {
         Abort = 0,
         SendMapping = 1,
-        End = 2
+        End = 2,
+        SendFinalData,
+        ReceivedFinalData
     }
 }

@@ -255,7 +255,26 @@ namespace Lannoto.Store.Buses
             MigrateWarning,
             MigrateError,
             LocalError,
-            UserAbort
+            UserAbort,
+            Backup,
+            BackupFinish,
+            BackupStart,
+            BackupWrite,
+            CentralizedBackup,
+            Remove,
+            RepositoryStatistics,
+            Validate,
+            RestoreError,
+            RequestBlocks,
+            Error,
+            End,
+            RequestBlocksAsync,
+            Start,
+            All,
+            Primary,
+            Reader,
+            Retention,
+            EndTransferError
         }
     }
 }

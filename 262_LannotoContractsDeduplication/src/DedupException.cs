@@ -251,7 +251,18 @@ namespace Lannoto.Contracts.Deduplication
             VerifyPlaintextChecksum_PlaintextChecksumLengthMismatch,
             VerifyTreatedChecksum_TreatedChecksumIsNull,
             VerifyTreatedChecksum_TreatedChecksumLengthMismatch,
-            VerifyTreatedChecksum_TreatedChecksumMismatch
+            VerifyTreatedChecksum_TreatedChecksumMismatch,
+            LockValueMismatch,
+            FileMissing,
+            FileAlreadyExists,
+            SavingFileFailed,
+            MissingLockChecksum,
+            InvalidBlockSizeParameters,
+            FipsComplianceFailure,
+            FileIsDamaged,
+            FileCorrupt,
+            ChecksumMismatch,
+            HashMismatch
         }
 
         #endregion

@@ -183,6 +183,14 @@ namespace Lannoto.Providers.PathBuilders
 
         public string DedupServiceKillListFolder => Paths.Combine(DedupServiceFolderParent, FileAndFolderNames.ProfileFolderDedupFolderDedupServiceKillListFolder);
 
+        // The dedup service's own files beside its kill list folder: the connection details the
+        // local service writes, its realm mappings and its checksum database folder.
+        public string DedupServiceConnectionDetailsPath => Paths.Combine(DedupServiceFolderParent, "DedupServiceConnectionDetails.altj");
+
+        public string DedupServiceRealmsMappingPath => Paths.Combine(DedupServiceFolderParent, "RealmsMapping.altj");
+
+        public string DedupServiceChecksumDbFolder => Paths.Combine(DedupServiceFolderParent, "ChecksumDb");
+
         /// <summary>
         /// Returns null when the file does not exist or its text is empty. Content whose trimmed
         /// form starts with "{" is parsed as JSON. Any other non-empty content is used as one path

@@ -7,7 +7,6 @@ using System.Management.Automation;
 using System.Diagnostics;
 using System.Text;
 
-using ISCSI;
 using ISCSI.Server;
 using DiskAccessLibrary;
 

@@ -13,12 +13,12 @@ using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading;
-using Lannoto.Base.IO.FileOp;
+using static Lannoto.Base.IO.FileOp;
 using Lannoto.Base.Streams;
 using Lannoto.Base.Utilities;
 using Lannoto.Base.Utilities.Disk;
 using Lannoto.Base.Utilities.SourceFileTypes;
-using Lannoto.Common.Diagnostics;
+using SourceFileTypes = Lannoto.Base.Utilities.SourceFileTypes.SourceFileTypes;
 using Lannoto.Common.Encryption;
 using Lannoto.Common.Tracing;
 using Lannoto.Contracts.Data.DataTransfer;
@@ -157,7 +157,7 @@ namespace Lannoto.Providers.HyperV
                     // When the lookup fails, GetVssMetadataOriginalPath reports it through ex
                     // rather than by throwing. ex has to be checked straight after the call.
                     string originalPath = this.is2016 ? vDisks[diskIndex] : this.factory.VssMetadataProvider.GetVssMetadataOriginalPath(vssMetadata,
-                        parameters.OldVmSystemGuid, vDisks[diskIndex], ref ex);
+                        parameters.OldVmSystemGuid, vDisks[diskIndex], out ex);
                     if (ex != null)
                     {
                         throw new Exception($"Could not find original path for file {vDisks[diskIndex]}",
@@ -611,7 +611,7 @@ namespace Lannoto.Providers.HyperV
 
             Exception ex = null;
             string originalPath = this.is2016 ? preMapPath : this.factory.VssMetadataProvider.GetVssMetadataOriginalPath(vssMetadata,
-                parameters.OldVmSystemGuid, preMapPath, ref ex);
+                parameters.OldVmSystemGuid, preMapPath, out ex);
 
             if (ex != null)
             {
@@ -712,7 +712,7 @@ namespace Lannoto.Providers.HyperV
             
             Exception ex = null;
             string originalPath = this.is2016 ? preMapPath : this.factory.VssMetadataProvider.GetVssMetadataOriginalPath(vssMetadata,
-                parameters.OldVmSystemGuid, preMapPath, ref ex).ToLowerInvariant();
+                parameters.OldVmSystemGuid, preMapPath, out ex).ToLowerInvariant();
 
             if (ex != null)
             {
@@ -930,7 +930,7 @@ namespace Lannoto.Providers.HyperV
             
             Exception ex = null;
             string filePath = this.is2016 ? originalPath : this.factory.VssMetadataProvider.GetVssMetadataOriginalPath(vssMetadata,
-                parameters.OldVmSystemGuid, originalPath, ref ex);
+                parameters.OldVmSystemGuid, originalPath, out ex);
 
             if (ex != null)
             {
@@ -1038,12 +1038,12 @@ namespace Lannoto.Providers.HyperV
                 // those used when the data was written, or the key will not decrypt the backed-up
                 // disks. With no decryption key given, encryptionKey stays null and is passed on
                 // as null.
-                this.encryptionKey = EncryptionKey.Create(EncryptionAlgorithm.AES256, parameters.DecryptionKey,
-                    Constants.DedupPwdPepper, 100000);
+                this.encryptionKey = EncryptionKey.Create(EncryptionAlgorithm.Aes256, parameters.DecryptionKey,
+                    Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000);
             }
 
             Tracer.Info("Getting backup history entry: " + parameters.VersionTime.ToString(CultureInfo.InvariantCulture), this);
-            BackupHistory historyEntry = backupHistoryManager.GetHistoryEntry(parameters.VersionTime, TimestampType.VersionTime, true);
+            BackupHistory historyEntry = backupHistoryManager.GetHistoryEntry(parameters.VersionTime, TimestampType.VersionTimestamp, true);
             int hostOs = (int)historyEntry.HostOperatingSystem;
             // Only the half-open range [15, 50) sets is2016. Every other value leaves it false,
             // which is the older path that reads original paths from VSS metadata.
@@ -1141,7 +1141,7 @@ namespace Lannoto.Providers.HyperV
         //Copies a file from the backup to the given local path
         private void ExtractSourceFile(IStoreRestoreSession restoreSession, SourceFile sourceFile, string destinationPath)
         {
-            using (OnePassStream source = new OnePassStream(restoreSession, sourceFile, encryptionKey, false))
+            using (OnePassStream source = new OnePassStream(restoreSession, sourceFile, encryptionKey))
             using (CompatibleFileStream destination = new CompatibleFileStream(destinationPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read, FileAttrib.Normal, (ILogProvider)null))
             {
                 source.CopyTo(destination);

@@ -13,7 +13,7 @@ using Lannoto.Base.Utilities.FileSystem;
 using Lannoto.Common.Encryption;
 using Lannoto.Contracts.Data.DriveManagement;
 using Lannoto.Contracts.Data.HostManagement;
-using Lannoto.Contracts.Data.HostManagement.Vss;
+using static Lannoto.Contracts.Data.HostManagement.Vss;
 using Lannoto.Contracts.Data.HyperV;
 using Lannoto.Contracts.Data.LocationManagement;
 using Lannoto.Contracts.Data.Vmware;
@@ -25,7 +25,11 @@ using Lannoto.Providers.ISCSI;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using WelleRix.Contracts.Dto.AgentApi.Connector;
-using WelleRix.Contracts.Dto.AgentApi.v1;
+using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
+using HostOperatingSystemType = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType;
+using VirtualMachineState = Lannoto.Vmb.SharedContracts.Data.HostManagement.VirtualMachineState;
+using FailedHostConnectionReason = Lannoto.Vmb.SharedContracts.Data.HostManagement.FailedHostConnectionReason;
+using ClusterType = Lannoto.Vmb.SharedContracts.Data.HostManagement.ClusterType;
 
 namespace Lannoto.Providers.HyperV
 {
@@ -97,12 +101,12 @@ namespace Lannoto.Providers.HyperV
 
             if (!string.IsNullOrEmpty(cluster.ClusterName))
             {
-                cluster.ClusterType = ClusterType.Hyperv;
+                cluster.ClusterType = ClusterType.HyperV;
                 cluster.Hosts = GetHostsInCluster(cluster);
             }
             else
             {
-                cluster.ClusterType = ClusterType.NoCluster;
+                cluster.ClusterType = ClusterType.StandaloneHost;
             }
 
             return cluster;
@@ -257,7 +261,7 @@ namespace Lannoto.Providers.HyperV
             HostOperatingSystemType localHostOperatingSystem = this.GetOperatingSystem(host);
             // On the two 2016 system types the disk list comes from the agent. Every other system
             // type reads the VM's XML configuration file.
-            if (localHostOperatingSystem == HostOperatingSystemType.Windows2016A || localHostOperatingSystem == HostOperatingSystemType.Windows11_2016B)
+            if (localHostOperatingSystem == HostOperatingSystemType.WindowsServer2016 || localHostOperatingSystem == HostOperatingSystemType.WindowsServerBuild1709)
             {
                 toReturn = agentEnvironmentProvider.GetVirtualDisks2016(vm.VirtualMachineSystemId);
             }
@@ -542,7 +546,7 @@ namespace Lannoto.Providers.HyperV
             return this.agentEnvironmentProvider.GetOperatingSystem();
         }
 
-        public (string friendlyName,string version, string build) GetOsVersion(HostBase host)
+        public (string version, string name, string releaseId) GetOsVersion(HostBase host)
         {
             return agentEnvironmentProvider.GetOsVersion();
         }
@@ -622,7 +626,7 @@ namespace Lannoto.Providers.HyperV
         {
             //Set up management scope
             ManagementScope scope = new ManagementScope(string.Format("\\\\{0}\\root\\virtualization\\v2", Environment.MachineName));
-            if (this.GetOperatingSystem(null) != HostOperatingSystemType.Windows10)
+            if (this.GetOperatingSystem(null) != HostOperatingSystemType.WindowsServer2016)
             {
                 scope = new ManagementScope(string.Format("\\\\{0}\\root\\virtualization", Environment.MachineName));
             }
@@ -653,7 +657,7 @@ namespace Lannoto.Providers.HyperV
         {
             //Set up management scope
             ManagementScope scope = new ManagementScope(string.Format("\\\\{0}\\root\\virtualization\\v2", Environment.MachineName));
-            if (this.GetOperatingSystem(null) != HostOperatingSystemType.Windows10)
+            if (this.GetOperatingSystem(null) != HostOperatingSystemType.WindowsServer2016)
             {
                 scope = new ManagementScope(string.Format("\\\\{0}\\root\\virtualization", Environment.MachineName));
             }
@@ -973,9 +977,9 @@ namespace Lannoto.Providers.HyperV
             try
             {
                 HostOperatingSystemType os = this.GetOperatingSystem(null);
-                // Relies on the HostOperatingSystemType ordering: types below Windows10 return an
+                // Relies on the HostOperatingSystemType ordering: types below WindowsServer2016 return an
                 // empty list.
-                if (os < HostOperatingSystemType.Windows10)
+                if (os < HostOperatingSystemType.WindowsServer2016)
                 {
                     Log(methodName, "Shared disks are not available on this OS");
                     return new List<string>();

@@ -18,6 +18,9 @@ using Lannoto.Contracts.Data.Vmware;
 using WelleRix.Contracts.Dto.AgentApi.Connector;
 using System.Reflection;
 using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
+using HostOperatingSystemType = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType;
+using VirtualMachineState = Lannoto.Vmb.SharedContracts.Data.HostManagement.VirtualMachineState;
+using FailedHostConnectionReason = Lannoto.Vmb.SharedContracts.Data.HostManagement.FailedHostConnectionReason;
 using System.Linq;
 using Lannoto.Base.Utilities.Networking;
 using System.Management;
@@ -67,7 +70,7 @@ namespace Lannoto.Providers.HyperV
         {
             // This is preset so the out parameter is assigned on every path. Failures here are
             // reported by exception, so callers only see this value alongside a successful test.
-            failureReason = FailedHostConnectionReason.FailedToAuthenticate;
+            failureReason = FailedHostConnectionReason.FailedAuthentication;
 
             var connectionDetails = connectionManager.GetConnectionByManagedByBackupAgentId(host.ManagedByBackupAgentId);
             if (connectionDetails == null)
@@ -494,7 +497,7 @@ namespace Lannoto.Providers.HyperV
             backupAgentProxyHelper.OpenConnection(connectionDetails, delegate (IBackupAgentService serviceProxy)
             {
                 res = serviceProxy.DeleteVirtualMachine(host.AuthenticationToken, host, vm);
-            }, serviceTimeoutType: ServiceTimeoutType.LongOperation);
+            }, timeoutType: ServiceTimeoutType.Long);
 
             if (res.ReturnResult != ServiceReturnResult.Success)
             {
@@ -703,12 +706,12 @@ namespace Lannoto.Providers.HyperV
         }
 
         /// <summary>
-        /// The initial Enabled value is only a placeholder; the agent's out value replaces it.
+        /// The initial On value is only a placeholder; the agent's out value replaces it.
         /// </summary>
         public AutomountStatus CheckAutomountStatus(HostBase host)
         {
             var connectionDetails = connectionManager.GetConnectionByManagedByBackupAgentId(host.ManagedByBackupAgentId);
-            AutomountStatus status = AutomountStatus.Enabled;
+            AutomountStatus status = AutomountStatus.On;
             ServiceReturn res = null;
             backupAgentProxyHelper.OpenConnection(connectionDetails, delegate (IBackupAgentService serviceProxy)
             {
@@ -950,7 +953,7 @@ namespace Lannoto.Providers.HyperV
 
         public HostOperatingSystemType GetOperatingSystem(HostBase host)
         {
-            var operatingSystemType = HostOperatingSystemType.Undefined;
+            var operatingSystemType = HostOperatingSystemType.Unknown;
             // Like GetHostName, this works for hosts with or without an agent id.
             var connectionDetails = string.IsNullOrEmpty(host.ManagedByBackupAgentId) ? connectionManager.BuildConnectionDetails(host.HostAddress,
                 host.Credentials, host.AuthenticationToken) : connectionManager.GetConnectionByManagedByBackupAgentId(host.ManagedByBackupAgentId);
@@ -974,7 +977,7 @@ namespace Lannoto.Providers.HyperV
         /// This returns caption, version and architecture as reported by the agent. It shares code
         /// 037 with the two neighbouring methods.
         /// </summary>
-        public (string Caption, string Version, string Architecture) GetOsVersion(HostBase host)
+        public (string version, string name, string releaseId) GetOsVersion(HostBase host)
         {
             (string Caption, string Version, string Architecture) envInfo = new(string.Empty, string.Empty, string.Empty);
             var connectionDetails = string.IsNullOrEmpty(host.ManagedByBackupAgentId) ? connectionManager.BuildConnectionDetails(host.HostAddress,
@@ -1150,6 +1153,105 @@ namespace Lannoto.Providers.HyperV
             }
 
             return hostExternalIdentifier;
+        }
+
+        // The backup agent service has no operation for the members below, so they cannot be
+        // carried out on a remote Hyper-V host; they run only through the local provider on the
+        // host itself.
+
+        public List<Host> GetHostsInCluster(HostCluster cluster)
+        {
+            throw new NotSupportedException();
+        }
+
+        public List<string> GetHostDatastores(HostBase host)
+        {
+            throw new NotSupportedException();
+        }
+
+        public Dictionary<HostBase, List<string>> GetHostsDatastores(List<HostBase> hosts)
+        {
+            throw new NotSupportedException();
+        }
+
+        public Dictionary<string, List<VirtualMachine>> GetHostsVirtualMachines(HostBase host)
+        {
+            throw new NotSupportedException();
+        }
+
+        public string GetVirtualMachineClusterNode(string managedByBackupAgentId, string targetVirtualMachineSystemId)
+        {
+            throw new NotSupportedException();
+        }
+
+        public List<VirtualMachineSnapshot> GetVirtualMachineSnapshots(HostBase host, VirtualMachineBase vm)
+        {
+            throw new NotSupportedException();
+        }
+
+        public bool VssSupported(Host host, VirtualMachine vm, out Vss.NotSupportedReason notSupportedReason)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void SetParentHardDisk(string childPath, string parentPath)
+        {
+            throw new NotSupportedException();
+        }
+
+        public string GetParentHardDisk(string vhdPath)
+        {
+            throw new NotSupportedException();
+        }
+
+        public DateTime GetLastBootupDateTime()
+        {
+            throw new NotSupportedException();
+        }
+
+        public DateTime GetLastStateChangeDateTime(string vmId)
+        {
+            throw new NotSupportedException();
+        }
+
+        public DateTime GetLastConfigChangeDateTime(string vmId)
+        {
+            throw new NotSupportedException();
+        }
+
+        public bool IsVmOnCurrentNode(string vmName)
+        {
+            throw new NotSupportedException();
+        }
+
+        public TimeSpan GetVmProcessUptime(string vmId)
+        {
+            throw new NotSupportedException();
+        }
+
+        public string GetDriveHardwareInfo(string driveLetter)
+        {
+            throw new NotSupportedException();
+        }
+
+        public string GetMemoryHardwareInfo()
+        {
+            throw new NotSupportedException();
+        }
+
+        public List<string> GetSharedDiskPathsForVm(string vmId)
+        {
+            throw new NotSupportedException();
+        }
+
+        public bool IsVmReplicaDestination(string vmId)
+        {
+            throw new NotSupportedException();
+        }
+
+        public List<System.Diagnostics.Eventing.Reader.EventRecord> GetSystemLogEvents(string eventId, DateTime dateFrom)
+        {
+            throw new NotSupportedException();
         }
     }
 }

@@ -23,6 +23,12 @@ namespace DiscUtils.Vhd
             ownership = ownsFiles;
         }
 
+        /// <summary>
+        /// Whether the footer is rewritten when the disk is disposed. This stand-in only reads, so
+        /// it never writes a footer either way.
+        /// </summary>
+        public bool AutoCommitFooter { get; set; } = true;
+
         public override long Capacity => files[0].Capacity;
 
         public override Geometry Geometry => files[0].Geometry;

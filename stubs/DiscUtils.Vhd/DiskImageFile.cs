@@ -24,6 +24,14 @@ namespace DiscUtils.Vhd
         private readonly uint[] blockAllocationTable;
         private readonly List<string> parentLocators = new List<string>();
 
+        /// <summary>
+        /// The stream stays open when the file is disposed.
+        /// </summary>
+        public DiskImageFile(Stream stream)
+            : this(stream, Ownership.None)
+        {
+        }
+
         public DiskImageFile(Stream stream, Ownership ownsStream)
         {
             this.stream = stream;
@@ -72,7 +80,7 @@ namespace DiscUtils.Vhd
             }
         }
 
-        public FileInfo Information => new FileInfo(parentLocators.AsReadOnly());
+        public DiskImageFileInfo Information => new DiskImageFileInfo { DynamicParentLocators = parentLocators.AsReadOnly() };
 
         public override long Capacity => capacity;
 

@@ -1,25 +1,60 @@
-// Stands in for DiscUtils.Vhdx.dll: a disk made of a chain of VHDX image files, child first.
+// Stands in for DiscUtils.Vhdx.dll: a VHDX disk made of a chain of files, child first.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using DiscUtils.Streams;
 
 namespace DiscUtils.Vhdx
 {
     public sealed class Disk : VirtualDisk
     {
+        private readonly List<DiskImageFile> files;
+        private readonly Ownership ownership;
+        private SparseStream content;
+
+        /// <summary>
+        /// files runs from the child to the root parent.
+        /// </summary>
         public Disk(IList<DiskImageFile> files, Ownership ownsFiles)
         {
-            throw new NotSupportedException("VHDX disks cannot be read in this build: DiscUtils.Vhdx is a stand-in.");
+            if (files == null || files.Count == 0)
+                throw new ArgumentException("At least one disk image file is needed", nameof(files));
+            this.files = files.ToList();
+            ownership = ownsFiles;
         }
 
-        // No disk is ever opened (the constructor refuses), so nothing below is reached.
-        public override long Capacity => throw new NotSupportedException();
-        public override SparseStream Content => throw new NotSupportedException();
+        public override long Capacity => files[0].Capacity;
+
+        public override Geometry Geometry => files[0].Geometry;
+
         public override VirtualDiskClass DiskClass => VirtualDiskClass.HardDisk;
-        public override VirtualDiskTypeInfo DiskTypeInfo => throw new NotSupportedException();
-        public override Geometry Geometry => throw new NotSupportedException();
-        public override IEnumerable<VirtualDiskLayer> Layers => throw new NotSupportedException();
-        public override VirtualDisk CreateDifferencingDisk(DiscFileSystem fileSystem, string path) => throw new NotSupportedException();
-        public override VirtualDisk CreateDifferencingDisk(string path) => throw new NotSupportedException();
+
+        public override SparseStream Content => content ?? (content = new DiskChainStream(files, Ownership.None));
+
+        public override IEnumerable<VirtualDiskLayer> Layers => files;
+
+        public override VirtualDiskTypeInfo DiskTypeInfo => new VirtualDiskTypeInfo { Name = "VHDX", Variant = files[0].IsSparse ? "dynamic" : "fixed" };
+
+        public override VirtualDisk CreateDifferencingDisk(DiscFileSystem fileSystem, string path)
+        {
+            throw new NotSupportedException("Creating VHDX files is not part of this stand-in");
+        }
+
+        public override VirtualDisk CreateDifferencingDisk(string path)
+        {
+            throw new NotSupportedException("Creating VHDX files is not part of this stand-in");
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                content?.Dispose();
+                if (ownership == Ownership.Dispose)
+                    foreach (var file in files) file.Dispose();
+            }
+
+            base.Dispose(disposing);
+        }
     }
 }

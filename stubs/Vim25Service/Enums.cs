@@ -23,4 +23,74 @@ namespace Vim25Api
         yellow,
         red,
     }
+
+    public enum SharesLevel
+    {
+        low,
+        normal,
+        high,
+        custom,
+    }
+
+    public enum LatencySensitivitySensitivityLevel
+    {
+        low,
+        normal,
+        medium,
+        high,
+        custom,
+    }
+
+    public enum VirtualSCSISharing
+    {
+        noSharing,
+        virtualSharing,
+        physicalSharing,
+    }
+
+    public enum TaskInfoState
+    {
+        queued,
+        running,
+        success,
+        error,
+    }
+
+    public enum HostSystemConnectionState
+    {
+        connected,
+        notResponding,
+        disconnected,
+    }
+
+    public enum VirtualMachineConnectionState
+    {
+        connected,
+        disconnected,
+        orphaned,
+        inaccessible,
+        invalid,
+    }
+
+    public enum VirtualDeviceConfigSpecOperation
+    {
+        add,
+        remove,
+        edit,
+    }
+
+    public enum VirtualDeviceConfigSpecFileOperation
+    {
+        create,
+        destroy,
+        replace,
+    }
+
+    public enum VirtualMachineToolsStatus
+    {
+        toolsNotInstalled,
+        toolsNotRunning,
+        toolsOld,
+        toolsOk,
+    }
 }

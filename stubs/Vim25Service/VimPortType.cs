@@ -51,6 +51,18 @@ namespace Vim25Api
         void DestroyView(ManagedObjectReference _this);
 
         [OperationContract(Action = "urn:vim25/6.7")]
+        ManagedObjectReference FindByUuid(ManagedObjectReference _this, ManagedObjectReference datacenter, string uuid, bool vmSearch, bool instanceUuid);
+
+        [OperationContract(Action = "urn:vim25/6.7")]
+        void CancelTask(ManagedObjectReference _this);
+
+        [OperationContract(Action = "urn:vim25/6.7")]
+        void RenameSnapshot(ManagedObjectReference _this, string name, string description);
+
+        [OperationContract(Action = "urn:vim25/6.7")]
+        void RefreshStorageInfo(ManagedObjectReference _this);
+
+        [OperationContract(Action = "urn:vim25/6.7")]
         void Reload(ManagedObjectReference _this);
 
         [OperationContract(Action = "urn:vim25/6.7")]

@@ -17,6 +17,40 @@ namespace Lannoto.Vmb.SharedContracts.Data.Cdp
         [EnumMember]
         Scheduled,
         [EnumMember]
-        Manual
+        Manual,
+        [EnumMember]
+        LastMilestone,
+        [EnumMember]
+        WriteFilter,
+        [EnumMember]
+        WriteFilterMilestone,
+        [EnumMember]
+        Interim,
+        [EnumMember]
+        Interims,
+        [EnumMember]
+        Milestone,
+        [EnumMember]
+        ImageMilestone,
+        [EnumMember]
+        Full,
+        [EnumMember]
+        Immediate,
+        [EnumMember]
+        StartMilestone,
+        [EnumMember]
+        BackupCycleEnded,
+        [EnumMember]
+        UserInterim,
+        [EnumMember]
+        UserContinuousInterim,
+        [EnumMember]
+        UserContinuousManual,
+        [EnumMember]
+        MilestoneSendToCloud,
+        [EnumMember]
+        MilestoneSendToCloudTransient,
+        [EnumMember]
+        MilestoneSendToCloudWarningDuringCheckpointMerge
     }
 }

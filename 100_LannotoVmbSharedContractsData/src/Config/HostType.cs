@@ -27,6 +27,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         BackupAgent,
         [EnumMember]
-        File
+        File,
+        [EnumMember]
+        vSphere,
+        [EnumMember]
+        DiskLocation
     }
 }

@@ -27,6 +27,14 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         PrimaryReplication,
         [EnumMember]
-        ReplicationMirror
+        ReplicationMirror,
+        [EnumMember]
+        WelleRixStorage,
+        [EnumMember]
+        AzureBlobStorage,
+        [EnumMember]
+        Aos,
+        [EnumMember]
+        AosPure
     }
 }

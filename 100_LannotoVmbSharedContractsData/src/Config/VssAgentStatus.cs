@@ -21,6 +21,16 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         Required,
         [EnumMember]
-        RequiredNeedsUpgrade
+        RequiredNeedsUpgrade,
+        [EnumMember]
+        NotApplicable,
+        [EnumMember]
+        NotInstalled,
+        [EnumMember]
+        UpToDate,
+        [EnumMember]
+        NeedsUpgrade,
+        [EnumMember]
+        Operational
     }
 }

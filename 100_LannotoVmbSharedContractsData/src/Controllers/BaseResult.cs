@@ -27,6 +27,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.Controllers
         /// rollback.
         /// </summary>
         [EnumMember]
-        RolledBack
+        RolledBack,
+        [EnumMember]
+        NotStarted,
+        [EnumMember]
+        Skipped
     }
 }

@@ -19,6 +19,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.HostManagement
         [EnumMember]
         Proxmox,
         [EnumMember]
-        Numi
+        Numi,
+        [EnumMember]
+        Cluster
     }
 }

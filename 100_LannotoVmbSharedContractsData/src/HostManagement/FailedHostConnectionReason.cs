@@ -33,6 +33,11 @@ namespace Lannoto.Vmb.SharedContracts.Data.HostManagement
         [EnumMember]
         PluginNotInstalledOrInaccessible,
         [EnumMember]
-        VmScreeningFailed
+        VmScreeningFailed,
+        /// <summary>
+        /// The local host is always reachable; a reconnect test does not apply to it.
+        /// </summary>
+        [EnumMember]
+        LocalDoesNotSupportReconnect
     }
 }

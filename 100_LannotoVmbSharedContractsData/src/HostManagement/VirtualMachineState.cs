@@ -24,6 +24,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.HostManagement
         /// <summary>
         /// Starting
         /// </summary>
-        Starting
+        Starting,
+        /// <summary>
+        /// Not known yet: the state before the agent has reported one
+        /// </summary>
+        Undefined
     }
 }

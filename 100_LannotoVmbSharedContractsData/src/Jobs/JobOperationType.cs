@@ -67,6 +67,54 @@ namespace Lannoto.Vmb.SharedContracts.Data.Jobs
         [EnumMember]
         Export = 28,
         [EnumMember]
-        DeleteBackup = 29
+        DeleteBackup = 29,
+        [EnumMember]
+        AzureArchive = 30,
+        [EnumMember]
+        AcqVssWriter = 31,
+        [EnumMember]
+        OnsiteBackupFull = 32,
+        [EnumMember]
+        OnsiteBackupImmutable = 33,
+        [EnumMember]
+        NodeJournalsMigration = 34,
+        [EnumMember]
+        ReplicaInstantBoot = 35,
+        [EnumMember]
+        ReplicaFailover = 36,
+        [EnumMember]
+        ReplicaVerification = 37,
+        [EnumMember]
+        ReplicaPromote = 38,
+        [EnumMember]
+        ReplicaDr = 39,
+        [EnumMember]
+        Replica = 40,
+        [EnumMember]
+        ReplicationUpdate = 41,
+        [EnumMember]
+        RestorePointsPruning = 42,
+        [EnumMember]
+        RemoteVerification = 43,
+        [EnumMember]
+        OffsiteReplication = 44,
+        [EnumMember]
+        NativeBackup = 45,
+        [EnumMember]
+        ContinuousDataProtectionPruning = 46,
+        [EnumMember]
+        CheckLicense = 47,
+        [EnumMember]
+        CdpBackup = 48,
+        [EnumMember]
+        AzureBackup = 49,
+        [EnumMember]
+        VeeamBackup = 50,
+        [EnumMember]
+        RestoreAsClone = 51,
+        [EnumMember]
+        OffsiteCopyCancel = 52,
+        [EnumMember]
+        DeactivatedAzureTest = 53
     }
 }

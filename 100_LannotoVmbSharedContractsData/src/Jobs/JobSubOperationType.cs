@@ -25,5 +25,13 @@ namespace Lannoto.Vmb.SharedContracts.Data.Jobs
 
         [EnumMember]
         CrossPlatform = 5,
+        [EnumMember]
+        Verification = 6,
+        [EnumMember]
+        FullVerification = 7,
+        [EnumMember]
+        RemoteNoneIncremental = 8,
+        [EnumMember]
+        Restore = 9
     }
 }

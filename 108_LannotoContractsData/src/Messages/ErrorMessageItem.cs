@@ -98,6 +98,8 @@ namespace Lannoto.Contracts.Data.Messages
         ReplicationBootError = 50,
         ReplicationMakeLiveError = 51,
         ReplicationSwitchOffError = 52,
+        Esx = 53,
+        EnterpriseDistributeUpdate = 54,
     }
     #endregion enums
 

@@ -28,6 +28,11 @@ namespace Lannoto.Base.IO {
         public enum Codes {
             LockFileTimeout = 1,
             OperationTimeout = 2,
+            LockNotAcquired,
+            FileLockedMarker,
+            FileLocked,
+            FileLockFailed,
+            AlreadyLocked,
         }
 
         public new const string ComponentName = "BASE_IO";

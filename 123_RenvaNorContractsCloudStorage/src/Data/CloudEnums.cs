@@ -37,7 +37,8 @@ namespace RenvaNor.Contracts.CloudStorage.Data
 			Retention,
 			RestoreableVersions,
 			RetentionTest,
-			BackupOrRestore
+			BackupOrRestore,
+			DataDeduplicationMaintenance
 		}
 
 		/// <summary>
@@ -50,7 +51,9 @@ namespace RenvaNor.Contracts.CloudStorage.Data
 			/// Printed by name in ToStringFromParameters, so renaming changes selector strings.
 			/// </summary>
 			QuickLZ = 0,
-			SharpZipLib = 1
+			SharpZipLib = 1,
+			None,
+			LZ4
 		}
 
 		/// <summary>
@@ -60,7 +63,8 @@ namespace RenvaNor.Contracts.CloudStorage.Data
 		public enum EncryptionAlgorithm : ushort
 		{
 			None = 0,
-			Aes256 = 1
+			Aes256 = 1,
+			AES256GCM
 		}
 
 		/// <summary>
@@ -76,7 +80,9 @@ namespace RenvaNor.Contracts.CloudStorage.Data
 			RetentionRunning,
 			BackupRunning,
 			VmOperationAlreadyRunning,
-			InfoContainerAlreadyLeased
+			InfoContainerAlreadyLeased,
+			AnotherSessionRunningOnTheSameRealm,
+			AnotherInstallationRunningOnTheSameCustomer
 		}
 
 		/// <summary>
@@ -91,7 +97,9 @@ namespace RenvaNor.Contracts.CloudStorage.Data
 			Unknown,
 			BackupDataDbNotFound,
 			BackupDataDbCorrupted,
-			Missing
+			Missing,
+			DSReset,
+			DSFailure
 		}
 	}
 }

@@ -85,7 +85,7 @@ namespace Lannoto.Contracts.Mappers.Job
 			};
 
 			//Set up retrospective value.
-			switch (archivedJob.JobType.OperationType)
+			switch ((JobOperationType)archivedJob.JobType.OperationType)
 			{
 				// Plain and continuous backups share one retrospective shape. The destination
 				// location and user describe where the backup was replicated to.

@@ -34,7 +34,7 @@ namespace Lannoto.Contracts.Mappers.Rest
 
             // Local backups report the source location, offsite backups the destination; other
             // operation types leave Location unset.
-            switch (archivedJob.JobType.OperationType)
+            switch ((JobOperationType)archivedJob.JobType.OperationType)
             {
                 case JobOperationType.Backup:
                     MapLocalBackup(archivedJob, backupDetails);

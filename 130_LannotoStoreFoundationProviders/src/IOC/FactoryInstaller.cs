@@ -2,10 +2,16 @@ using Lannoto.Common.Castle.Facilities.TypedFactory;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.Factories;
 using Lannoto.Store.Contracts.Interfaces;
+using Lannoto.Store.Contracts.Locations;
 using Lannoto.Store.Contracts.OptionSupport;
 using Lannoto.Store.Foundation.Contracts;
 using Lannoto.Store.Foundation.Contracts.Factories;
+using Lannoto.Store.Foundation.Contracts.Backup;
 using Lannoto.Store.Foundation.Contracts.HealthMonitor;
+using Lannoto.Store.Foundation.Providers.Common.Backup;
+using Lannoto.Store.Foundation.Providers.Common.DedupRebuild;
+using Lannoto.Store.Foundation.Contracts.RealmSelection;
+using Lannoto.Store.Foundation.Providers.Common.Paths;
 using Lannoto.Store.Kernel;
 using Castle.Facilities.TypedFactory;
 using Castle.MicroKernel;
@@ -66,6 +72,85 @@ namespace Lannoto.Store.Foundation.Providers.IOC
 						return k => k.ReleaseComponent(basket);
 					})
 					.Named("OriginLocationProvider-" + StorageMedium.Folder),
+
+				// IBackupLocationManager: paths are taken relative to the location's folder, under the
+			// session's root folder.
+				Component
+					.For<IBackupLocationManager>()
+					.ImplementedBy<FolderBackupLocationManager>()
+					.LifestyleScoped()
+					.DynamicParameters((IKernel kernel, Arguments args) =>
+					{
+						var basket = kernel.Resolve<IBasket>();
+						var descriptor = (LocationOperationDescriptor)basket.GetItem<SessionContext>().SessionDescriptor;
+						args[typeof(FolderBackupLocation)] = (FolderBackupLocation)descriptor.Location;
+						args.AddNamed("rootDir", descriptor.RootFolderName);
+						return k => k.ReleaseComponent(basket);
+					})
+					.ExtendedProperties(Property.ForKey(typeof(StorageMedium)).Eq(StorageMedium.Folder)),
+
+			// Realm paths (relative to the location) and the PPF paths that the page stores open
+			// directly (absolute).
+				Component
+					.For<IRealmPathProvider, IPPFPathProvider>()
+					.ImplementedBy<RealmFolderPathProvider>()
+					.LifestyleScoped()
+					.DynamicParameters((IKernel kernel, Arguments args) =>
+					{
+						var basket = kernel.Resolve<IBasket>();
+						args[typeof(RealmSessionOperationDescriptor)] = (RealmSessionOperationDescriptor)basket.GetItem<SessionContext>().SessionDescriptor;
+						args[typeof(IFilenameProvider)] = BackupLocationFilenameProvider.Instance;
+						return k => k.ReleaseComponent(basket);
+					})
+					.Named("RealmFolderPathProvider-" + StorageMedium.Folder)
+					.ExtendedProperties(Property.ForKey(typeof(StorageMedium)).Eq(StorageMedium.Folder)),
+				Component
+					.For<IFolderPPFPathProvider>()
+					.ImplementedBy<FolderPPFPathProvider>()
+					.LifestyleScoped(),
+
+				Component
+					.For<IRootInfoProvider>()
+					.ImplementedBy<FolderRootInfoProvider>()
+					.LifestyleScoped()
+					.ExtendedProperties(Property.ForKey(typeof(StorageMedium)).Eq(StorageMedium.Folder)),
+				Component
+					.For<IRealmLimitsProvider>()
+					.ImplementedBy<FolderRealmLimitsProvider>()
+					.LifestyleScoped()
+					.ExtendedProperties(Property.ForKey(typeof(StorageMedium)).Eq(StorageMedium.Folder)),
+
+				Component
+					.For<IWorkingFolderIntegrityManager>()
+					.ImplementedBy<WorkingFolderIntegrityManager>()
+					.LifestyleScoped()
+					.DynamicParameters((IKernel kernel, Arguments args) =>
+					{
+						var basket = kernel.Resolve<IBasket>();
+						args[typeof(SessionContext)] = basket.GetItem<SessionContext>();
+						return k => k.ReleaseComponent(basket);
+					}),
+
+				Component
+					.For<IFailedBackupRecoveryManager>()
+					.ImplementedBy<RobustFailedBackupRecoveryManager>()
+					.LifestyleScoped()
+					.DynamicParameters((IKernel kernel, Arguments args) =>
+					{
+						var basket = kernel.Resolve<IBasket>();
+						var sessionContext = basket.GetItem<SessionContext>();
+						args[typeof(SessionContext)] = sessionContext;
+						args[typeof(EntitySessionOperationDescriptor)] = (EntitySessionOperationDescriptor)sessionContext.SessionDescriptor;
+						args[typeof(BackupOperationDescriptor)] = basket.GetItem<BackupOperationDescriptor>();
+						return k => k.ReleaseComponent(basket);
+					})
+					.ExtendedProperties(Property.ForKey(typeof(StorageMedium)).Eq(StorageMedium.Folder)),
+				Component
+					.For<IDedupRebuildProvider>()
+					.ImplementedBy<DedupNoRebuildProvider>()
+					.LifestyleScoped()
+					.Named("DedupNoRebuildProvider-" + StorageMedium.Folder)
+					.ExtendedProperties(Property.ForKey(typeof(StorageMedium)).Eq(StorageMedium.Folder)),
 
 				// ILocalFolderProvider
 				Component

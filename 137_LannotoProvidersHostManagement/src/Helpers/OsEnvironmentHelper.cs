@@ -11,16 +11,16 @@ namespace Lannoto.Providers.HostManagement.Helpers
     {
         /// <summary>
         /// Maps the OS build number to a display name and type; any build not listed is reported as
-        /// WindowsUnknown.
+        /// UnsupportedWindowsServer.
         /// </summary>
         private static readonly Dictionary<int, (string, HostOperatingSystemType)> SupportedBuildVersionList
             = new Dictionary<int, (string, HostOperatingSystemType)>
                   {
-                      { 7601, ("Windows Server 2008 R2", HostOperatingSystemType.Windows2008R2) },
-                      { 9200, ("Windows Server 2012", HostOperatingSystemType.Windows2012) },
-                      { 9600, ("Windows Server 2012 R2", HostOperatingSystemType.Windows2012R2) },
-                      { 14393, ("Windows Server 2016", HostOperatingSystemType.Windows2016) },
-                      { 16299, ("Windows Server 1709", HostOperatingSystemType.WindowsUnknown) }
+                      { 7601, ("Windows Server 2008 R2", HostOperatingSystemType.WindowsServer2008R2) },
+                      { 9200, ("Windows Server 2012", HostOperatingSystemType.WindowsServer2012) },
+                      { 9600, ("Windows Server 2012 R2", HostOperatingSystemType.WindowsServer2012R2) },
+                      { 14393, ("Windows Server 2016", HostOperatingSystemType.WindowsServer2016) },
+                      { 16299, ("Windows Server 1709", HostOperatingSystemType.UnsupportedWindowsServer) }
                   };
 
         public static HostOperatingSystemType GetHostOperatingSystemType()
@@ -31,15 +31,15 @@ namespace Lannoto.Providers.HostManagement.Helpers
                         typeof(OsEnvironmentHelper),
                         nameof(GetHostOperatingSystemType));
 
-            // A client OS is reported as Desktop whatever its build number.
+            // A client OS is reported as WindowsClient whatever its build number.
             if (!isServer)
             {
-                return HostOperatingSystemType.Desktop;
+                return HostOperatingSystemType.WindowsClient;
             }
 
             if (!SupportedBuildVersionList.TryGetValue(buildVersion, out var hostOperatingSystemInfo))
             {
-                return HostOperatingSystemType.WindowsUnknown;
+                return HostOperatingSystemType.UnsupportedWindowsServer;
             }
 
             Tracer.Info($"Build version: {buildVersion} Product Name: {hostOperatingSystemInfo.Item1} Installation Type: {EnvironmentInfo.InstallationType} {nameof(HostOperatingSystemType)}: {hostOperatingSystemInfo.Item2}", typeof(OsEnvironmentHelper), nameof(GetHostOperatingSystemType));

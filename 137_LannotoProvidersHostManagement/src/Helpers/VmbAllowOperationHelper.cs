@@ -18,7 +18,7 @@ namespace Lannoto.Providers.HostManagement.Helpers
             // A host with no cache entry, or with no cache at all, counts as not allowed.
             return _vmbAllowOperationCacheList
                        ?.FirstOrDefault(h => h.HostId == hostId)
-                       ?.Result == BlockOSResult.Allowed;
+                       ?.Result == BlockOSResult.False;
         }
 
         internal static void AddHostAllowedToCacheList(IList<VmbAllowOperationResponse> vmbAllowOperationResponse)

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Lannoto.Contracts.Data.Messages;
-using Lannoto.Contracts.Data.Operations;
 using Lannoto.Contracts.Interfaces.Logging;
 using System.Reflection;
 

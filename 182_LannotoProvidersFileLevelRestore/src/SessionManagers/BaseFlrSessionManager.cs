@@ -57,7 +57,7 @@ namespace Lannoto.Providers.FileLevelRestore.SessionManagers
                 var sessOpDescriptor = new RealmSessionOperationDescriptor(Guid.NewGuid(),
                     null,
                     TimeUtils.Truncate(DateTime.UtcNow),
-                    SessionType.Management,
+                    SessionType.RealmManagement,
                     backupLocation,
                     realmId,
                     _entityIdentifier.EntityType,
@@ -74,11 +74,12 @@ namespace Lannoto.Providers.FileLevelRestore.SessionManagers
                     _backupData = _providerFactory.GetIBackupHistoryManagerInstanceSbl(queryOperation.Component,
                                                                                     _entityIdentifier,
                                                                                     tempWorkingDirectory,
-                                                                                    _providerFactory.BackupPathProviderV7.BackupDataDbFileName);
+                                                                                    _providerFactory.BackupPathProviderV7.BackupDataDbFileName,
+                                                                                    CancellationToken.None);
 
                     // This must run while the management session and query operation are still
                     // open. Both are disposed when the using blocks end.
-                    _backupData.GetOrCreateBackupData();
+                    _backupData.GetOrCreateBackupData(CancellationToken.None);
                 }
             }
             else
@@ -91,7 +92,7 @@ namespace Lannoto.Providers.FileLevelRestore.SessionManagers
 
         /// <summary>
         /// An overload for callers that hold the key as a string. A null or empty string means the
-        /// backup is unencrypted. Any other string is turned into a Rijndael256 key with a pepper
+        /// backup is unencrypted. Any other string is turned into an AES-256 key with a pepper
         /// and 100000 iterations.
         /// </summary>
         public void GetFileLevelRestoreDriveList(DateTime versionTimeStamp, out List<BackupFile> backupFilesList, out List<BackupFile> activeDrivesList, out bool isHyperV2016, string encryptionKey="")
@@ -102,7 +103,7 @@ namespace Lannoto.Providers.FileLevelRestore.SessionManagers
                                       out isHyperV2016,
                                       string.IsNullOrEmpty(encryptionKey)
                                       ? null
-                                      : EncryptionKey.Create(EncryptionAlgorithm.Rijndael256, encryptionKey, Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000));
+                                      : EncryptionKey.Create(EncryptionAlgorithm.Aes256, encryptionKey, Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000));
         }
 
         protected IEnumerable<BackupFile> GetRestoreFileList(DateTime versionTimeStamp, out BackupHistory backupEntry)

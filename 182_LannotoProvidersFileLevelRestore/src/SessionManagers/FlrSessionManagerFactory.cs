@@ -1,6 +1,7 @@
 using System;
 using Lannoto.Contracts.Interfaces;
 using Lannoto.Store.Contracts.Locations;
+using BackupLocation = Lannoto.Store.Contracts.Locations.BackupLocation;
 using Lannoto.Providers.FileLevelRestore.Interfaces;
 using Lannoto.Store.Contracts;
 using Lannoto.Vmb.SharedContracts.Data.Config;
@@ -24,7 +25,7 @@ namespace Lannoto.Providers.FileLevelRestore.SessionManagers
                 case HostType.HyperV:
                     //should return Hyper-v FLR Store provider, 
                     return new HyperVFlrSessionManager(realmId, backupLocation, restoreSession, providerFactory, tempWorkingDirectory, entityIdentifier, bdata);
-                case HostType.VMWare:
+                case HostType.VmWare:
                     // Only the VMware manager takes the log provider, and its constructor throws
                     // ArgumentNullException when it is null.
                     return new VmwareFlrSessionManager(realmId, backupLocation, restoreSession, logProvider, providerFactory, tempWorkingDirectory, entityIdentifier, bdata);

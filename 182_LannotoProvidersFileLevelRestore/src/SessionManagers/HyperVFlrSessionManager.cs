@@ -13,6 +13,7 @@ using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.Locations;
 using Lannoto.Store.OnePass;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
+using HostOperatingSystemType = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 
 namespace Lannoto.Providers.FileLevelRestore.SessionManagers
@@ -141,7 +142,7 @@ namespace Lannoto.Providers.FileLevelRestore.SessionManagers
                     Tracer.Debug("Active Drive: " + activeDrive.DrivePath);
                     // translate the file name (in GuestRestoreExtraInfo we might have recorded the renaming done on this vhd, as seen from the VSS host memory)
 
-                    string sourceDrive = _providerFactory.VssMetadataProvider.GetVssMetadataRenamedPath(guestRestoreExtraInfoString, _entityIdentifier.MachineId, activeDrive.DrivePath, ref ex);
+                    string sourceDrive = _providerFactory.VssMetadataProvider.GetVssMetadataRenamedPath(guestRestoreExtraInfoString, _entityIdentifier.MachineId, activeDrive.DrivePath, out ex);
                     Tracer.Debug("Log from GetVssMetadataOriginalPath:");
                     // The same ex variable is shared across all drives, so any failure aborts the
                     // whole listing.

@@ -77,7 +77,7 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks {
                 // CurrentDriveStatus is assigned further down, so on a first-time failure this
                 // line reads whatever was set before and may be null.
                 CurrentDriveStatus.ErrorMessage = "ALTERR_DISKMOUNTRESTORE_004";
-                CurrentDriveStatus.Status = MountStatus.MountFailed;
+                CurrentDriveStatus.Status = MountStatus.Failed;
                 Log("--- " + status.PlatformFilename + " END MOUNT - FAILED ---", System.Reflection.MethodInfo.GetCurrentMethod().Name);
                 return FileLevelRestoreMountResult.AlreadyMounted;
             }
@@ -108,13 +108,13 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks {
                 string errorMessage;
                 CurrentDriveStatus.DriveLetters = mng.GetDriveLetters(out errorMessage);
 
-                // Drive letters may be only partly assigned. The status is then MountFailed, yet
-                // the method still returns Succeeded and the iSCSI session stays up.
+                // Drive letters may be only partly assigned. The status is then Failed, yet
+                // the method still returns Success and the iSCSI session stays up.
                 if (errorMessage != null) {
                     Log(status.VirtualDiskIdentifier + " : Partial Success Mount",
                                 System.Reflection.MethodInfo.GetCurrentMethod().Name);
                     CurrentDriveStatus.ErrorMessage = errorMessage;
-                    CurrentDriveStatus.Status = MountStatus.MountFailed;
+                    CurrentDriveStatus.Status = MountStatus.Failed;
                 } else {
                     Log(status.VirtualDiskIdentifier + " : Successful Mount",
                                 System.Reflection.MethodInfo.GetCurrentMethod().Name);
@@ -124,14 +124,14 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks {
                 Log(status.VirtualDiskIdentifier + " : Failed Mount", System.Reflection.MethodInfo.GetCurrentMethod().Name);
                 Log("Failed to mount disk", "Mount", e);
                 CurrentDriveStatus.ErrorMessage = e.Message;
-                CurrentDriveStatus.Status = MountStatus.MountFailed;
+                CurrentDriveStatus.Status = MountStatus.Failed;
                 Log("--- " + status.PlatformFilename + " END MOUNT - FAILED ---",
                             System.Reflection.MethodInfo.GetCurrentMethod().Name);
-                return FileLevelRestoreMountResult.Failed;
+                return FileLevelRestoreMountResult.Fail;
             }
 
             Log("--- " + status.PlatformFilename + " END MOUNT - SUCCESS ---", System.Reflection.MethodInfo.GetCurrentMethod().Name);
-            return FileLevelRestoreMountResult.Succeeded;
+            return FileLevelRestoreMountResult.Success;
         }
 
         /// <summary>
@@ -142,7 +142,7 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks {
             Log("Entered ", System.Reflection.MethodInfo.GetCurrentMethod().Name);
             lock (this.operationLock) {
                 if (this.operationRunning) {
-                    return FileLevelRestoreOpenPartitionResult.OperationAlreadyExists;
+                    return FileLevelRestoreOpenPartitionResult.OperationInProgress;
                 }
 
                 this.operationRunning = true;
@@ -163,13 +163,13 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks {
 
                 if (!this.virtualDisk.IsPartitioned) {
                     Log("disk is not partitioned, return", System.Reflection.MethodInfo.GetCurrentMethod().Name);
-                    return FileLevelRestoreOpenPartitionResult.DriveNotPartitioned;
+                    return FileLevelRestoreOpenPartitionResult.NotPartitioned;
                 }
 
                 // Only the upper bound is checked. A negative id reaches the Partitions indexer.
                 if (partitionId >= this.virtualDisk.Partitions.Partitions.Count) {
                     Log("partition ID > disk.Partitions.Partitions.Count. Return", System.Reflection.MethodInfo.GetCurrentMethod().Name);
-                    return FileLevelRestoreOpenPartitionResult.OutOfRangePartition;
+                    return FileLevelRestoreOpenPartitionResult.InvalidPartitionId;
                 }
 
                 try {
@@ -190,7 +190,7 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks {
                             disk);
                     }
 
-                    return FileLevelRestoreOpenPartitionResult.PartitionError;
+                    return FileLevelRestoreOpenPartitionResult.OpenPartitionStreamFail;
                 }
 
                 try {
@@ -210,7 +210,7 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks {
                     currentFileStream.Dispose();
                     Log("Stream disposed successfully",
                                 System.Reflection.MethodInfo.GetCurrentMethod().Name);
-                    var disk = FileLevelRestoreOpenPartitionResult.Failed;
+                    var disk = FileLevelRestoreOpenPartitionResult.Fail;
                     // Maps the file system's message codes to specific results, and any other
                     // message becomes Failed. Renaming those codes in FileLevelRestoreFileSystem
                     // changes the outcome here.
@@ -219,10 +219,10 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks {
                             disk = FileLevelRestoreOpenPartitionResult.UnsupportedFileSystem;
                             break;
                         case "ALTERR_FLRFILESYSTEM_004":
-                            disk = FileLevelRestoreOpenPartitionResult.ProtectedByPartitionEncryption;
+                            disk = FileLevelRestoreOpenPartitionResult.ResilientFileSystemDetected;
                             break;
                         default:
-                            disk = FileLevelRestoreOpenPartitionResult.Failed;
+                            disk = FileLevelRestoreOpenPartitionResult.Fail;
                             break;
                     }
 

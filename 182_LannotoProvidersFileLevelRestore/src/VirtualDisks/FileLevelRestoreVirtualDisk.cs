@@ -55,7 +55,7 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks
                     // The session is ended with a success status even when it is only closed. A
                     // failure here is logged and not rethrown, so the wrappers and the key are
                     // still released.
-                    StoreRestoreSession.EndRestoreSession((GroundLayerOperationStatus)BackupOperationStatus.Success);
+                    StoreRestoreSession.EndRestoreSession(GroundLayerOperationStatus.Success);
                     sessionStarted = false;
                 }
                 catch (Exception oex)
@@ -142,7 +142,7 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks
                     realmId,
                     vmIdentifer,
                     "VMB9",
-                    SessionType.Access,
+                    SessionType.Restore,
                     encryptionKey,
                     false,
                     true,
@@ -438,7 +438,7 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks
                             }
                         }
                         break;
-                    case HostType.Kvm:
+                    case HostType.Proxmox:
                     case HostType.File:
                         Tracer.Debug($"Start processing disk path: {platformFilePath}");
                         Tracer.Debug($"Setting timestamp to last in activeDriveList with value: {version}");
@@ -474,7 +474,7 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks
                     {
                         // The component is null-checked because the failure may have come from
                         // session creation itself.
-                        _restoreComponentWrapper?.Component?.EndRestoreSession((GroundLayerOperationStatus)BackupOperationStatus.Success);
+                        _restoreComponentWrapper?.Component?.EndRestoreSession(GroundLayerOperationStatus.Success);
                         sessionStarted = false;
                     }
                     catch (Exception oex)

@@ -24,7 +24,9 @@ namespace Lannoto.Contracts.OffsiteServer.Data
             MigrateError,
 
             LocalError,
-            UserAbort
+            UserAbort,
+            Download,
+            Integrity
         }
 
         public Exception Error;

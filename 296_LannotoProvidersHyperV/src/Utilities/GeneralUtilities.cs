@@ -4,13 +4,11 @@ using System.Linq;
 using System.Management;
 using Lannoto.Contracts.Data.HyperV;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Providers.HyperV.Helpers;
 using Lannoto.Providers.HyperV.HyperVConfigParser;
 using Lannoto.Providers.HyperV.Resources;
 using Microsoft.Win32;
 using System.Xml;
 using Lannoto.Resources.Strings;
-using Lannoto.Base.Utilities.FileSystem;
 using System.Reflection;
 using System.Diagnostics;
 

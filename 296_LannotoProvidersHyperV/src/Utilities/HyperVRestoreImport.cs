@@ -9,7 +9,7 @@ using System.Reflection;
 
 namespace Lannoto.Providers.HyperV.Utilities
 {
-  public class HyperVRestoreImport : Contracts.Interfaces.HyperV.IHyperVRestoreImport
+  public class HyperVRestoreImport : Lannoto.Contracts.Interfaces.HyperV.IHyperVRestoreImport
   {
     private readonly ILogProvider logger;
 
@@ -28,7 +28,7 @@ namespace Lannoto.Providers.HyperV.Utilities
     public HyperVRestoreImport(ILogProvider logProvider)
     {
       // A missing log provider is replaced by a blank one, so Log never has to check for null.
-      this.logger = (logProvider ?? new Contracts.Interfaces.Logging.BlankLogProvider());
+      this.logger = (logProvider ?? new Lannoto.Contracts.Interfaces.Logging.BlankLogProvider());
     }
 
     /// <summary>

@@ -503,7 +503,7 @@ namespace Lannoto.Providers.HyperV.Utilities
             // the pause is 60 s instead of 5 s, and a pause also follows the last failure.
             for (int retryCounter = 0; retryCounter < 5; retryCounter++)
             {
-                vssRestoreProvider.HandleLink(restoredFileList, retryCounter, ref vssPostRestoreError);
+                vssRestoreProvider.HandleLink(restoredFileList, retryCounter, out vssPostRestoreError);
 
                 if (vssPostRestoreError == null)
                 {
@@ -608,7 +608,7 @@ namespace Lannoto.Providers.HyperV.Utilities
 
                         // A post-restore error is thrown only if everything else succeeded.
                         // Otherwise it is logged so the original exception is kept.
-                        pVssRestoreProvider.EndRestore(ref postRestoreError);
+                        pVssRestoreProvider.EndRestore(out postRestoreError);
 
                         if (postRestoreError != null)
                         {

@@ -9,7 +9,7 @@ using System.Threading;
 using Lannoto.Base.IO;
 using Lannoto.Base.Utilities.SourceFileTypes;
 using Lannoto.Contracts.Data.HyperV;
-using Lannoto.Contracts.Data.HyperV.Checkpoints;
+using static Lannoto.Contracts.Data.HyperV.Checkpoints;
 using Lannoto.Contracts.Interfaces.HyperV;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.HyperV.Contracts;
@@ -397,7 +397,7 @@ namespace Lannoto.Providers.HyperV.Utilities
                     return VirtualMachineState.Saved;
 
                 case (int)MachineState.Off:
-                    return VirtualMachineState.Off;
+                    return VirtualMachineState.TurnedOff;
 
                 case (int)MachineState.Running:
                     return VirtualMachineState.Running;

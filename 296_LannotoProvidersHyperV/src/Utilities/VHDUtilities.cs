@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Management;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
@@ -130,6 +132,137 @@ namespace Lannoto.Providers.HyperV.Utilities
                 throw new Exception("ALTERR_VHDPARENT_001", new ArgumentException("path must point to one of these file types: vhd, avhd, vhdx, avhdx", "path"));
         }
 
+
+        /// <summary>
+        /// Creates a differencing disk at path whose parent is parentPath (New-VHD -Differencing).
+        /// Failures are reported through the return value and message, not thrown.
+        /// </summary>
+        public bool CreateDifferencingVirtualDisk(string path, string parentPath, out string message)
+        {
+            try
+            {
+                PowershellCommandBuilder.CreateCommand("New-VHD")
+                    .AddParameter("Path", path)
+                    .AddParameter("ParentPath", parentPath)
+                    .AddParameter("Differencing")
+                    .ExecuteWithoutOutput();
+                message = "Created differencing disk " + path + " with parent " + parentPath;
+                return true;
+            }
+            catch (Exception ex)
+            {
+                message = "Failed to create differencing disk " + path + " with parent " + parentPath + ": " + ex.Message;
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Clears the read-only attribute of the mounted disk and brings it online, through a
+        /// diskpart script written to tempFolderPath and removed afterwards.
+        /// </summary>
+        public bool SetMountedVirtualDiskAttributes(int diskIndex, string tempFolderPath, out string message)
+        {
+            string scriptPath = Path.Combine(tempFolderPath, "diskattributes_" + Guid.NewGuid().ToString("N") + ".txt");
+            try
+            {
+                File.WriteAllLines(scriptPath, new[]
+                {
+                    "select disk " + diskIndex,
+                    "attributes disk clear readonly",
+                    "online disk noerr"
+                });
+
+                var startInfo = new System.Diagnostics.ProcessStartInfo("diskpart.exe", "/s \"" + scriptPath + "\"")
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    CreateNoWindow = true
+                };
+                using (var process = System.Diagnostics.Process.Start(startInfo))
+                {
+                    string output = process.StandardOutput.ReadToEnd();
+                    process.WaitForExit();
+                    message = output;
+                    return process.ExitCode == 0;
+                }
+            }
+            catch (Exception ex)
+            {
+                message = "Failed to set attributes of disk " + diskIndex + ": " + ex.Message;
+                return false;
+            }
+            finally
+            {
+                try
+                {
+                    if (File.Exists(scriptPath))
+                        File.Delete(scriptPath);
+                }
+                catch (IOException)
+                {
+                }
+            }
+        }
+
+        /// <summary>
+        /// Mounts the disk (Mount-VHD), makes it writable and online, and adds the drive letter of
+        /// each of its partitions to driveLetters. Progress and failures go to messages.
+        /// </summary>
+        public bool MountVirtualDisk(string path, List<string> driveLetters, List<string> messages, string tempFolderPath)
+        {
+            try
+            {
+                var mounted = PowershellCommandBuilder.CreateCommand("Mount-VHD")
+                    .AddParameter("Path", path)
+                    .AddParameter("PassThru")
+                    .Execute();
+                int diskIndex = Convert.ToInt32(mounted.First().Properties["DiskNumber"].Value);
+                messages.Add("Mounted " + path + " as disk " + diskIndex);
+
+                if (!SetMountedVirtualDiskAttributes(diskIndex, tempFolderPath, out string attributesMessage))
+                {
+                    messages.Add(attributesMessage);
+                    return false;
+                }
+
+                var partitions = PowershellCommandBuilder.CreateCommand("Get-Partition")
+                    .AddParameter("DiskNumber", diskIndex)
+                    .Execute();
+                foreach (var partition in partitions)
+                {
+                    object letter = partition.Properties["DriveLetter"]?.Value;
+                    if (letter != null && letter.ToString().Trim('\0', ' ').Length > 0)
+                        driveLetters.Add(letter.ToString().Trim('\0', ' ') + ":");
+                }
+
+                return true;
+            }
+            catch (Exception ex)
+            {
+                messages.Add("Failed to mount " + path + ": " + ex.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Dismounts the disk (Dismount-VHD). Failures go to messages.
+        /// </summary>
+        public bool UnmountVirtualDisk(string path, List<string> messages)
+        {
+            try
+            {
+                PowershellCommandBuilder.CreateCommand("Dismount-VHD")
+                    .AddParameter("Path", path)
+                    .ExecuteWithoutOutput();
+                messages.Add("Dismounted " + path);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                messages.Add("Failed to dismount " + path + ": " + ex.Message);
+                return false;
+            }
+        }
 
         /// <summary>
         /// Changes the child's recorded parent through the host's virtualization tools, not by

@@ -6,10 +6,10 @@ using System.Management;
 using System.Reflection;
 using Lannoto.Base.Utilities.FileSystem;
 using Lannoto.Common.Utils;
+using AltEnvironment = Lannoto.Common.Utils.AltEnvironment;
 using Lannoto.Contracts.Data.HostManagement;
 using Lannoto.Contracts.Data.HyperV;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Base.Utilities.Win32;
 using Lannoto.Providers.HostManagement.Helpers;
 using Microsoft.Win32;
 using Lannoto.Resources.Strings;
@@ -376,23 +376,23 @@ namespace Lannoto.Providers.HyperV.Utilities
                 {
                     logger.Trace(MethodBase.GetCurrentMethod().Name, "Key does not exist");
                     //One or more of the Keys don't exist.
-                    return AutomountStatus.KeyNotFound;
+                    return AutomountStatus.KeyDoesNotExist;
                 }
 
                 if (key.GetValue(NOAUTOMOUNT_REG_VALUE) == null)
                 {
                     logger.Trace(MethodBase.GetCurrentMethod().Name, "Value does not exist");
                     //There is no such value
-                    return AutomountStatus.ValueNotFound;
+                    return AutomountStatus.ValueDoesNotExist;
                 }
 
                 // Only the exact string "1" counts as disabled. Any other stored value, including
-                // 0 or 2, is reported as Enabled.
+                // 0 or 2, is reported as On.
                 if (key.GetValue(NOAUTOMOUNT_REG_VALUE).ToString() != "1")
                 {
                     logger.Trace(MethodBase.GetCurrentMethod().Name, "Value is zero");
                     //Automount is enabled
-                    return AutomountStatus.Enabled;
+                    return AutomountStatus.On;
                 }
 
                 logger.Trace(MethodBase.GetCurrentMethod().Name, "Value is non-zero.. starting process.");
@@ -413,14 +413,14 @@ namespace Lannoto.Providers.HyperV.Utilities
                 proc.StandardOutput.ReadToEnd();
                 proc.WaitForExit();
 
-                // The exit code of the process is not checked. Disabled is returned once it has
-                // exited.
-                return AutomountStatus.Disabled;
+                // The exit code of the process is not checked. ValueIsZero (automount off) is
+                // returned once it has exited.
+                return AutomountStatus.ValueIsZero;
             }
             catch (Exception ex)
             {
                 logger.Trace(MethodBase.GetCurrentMethod().Name, "EXCEPTION WHILE CHECKING AUTOMOUNT: " + ex.Message + ", " + ex.StackTrace);
-                return AutomountStatus.Failed;
+                return AutomountStatus.Error;
             }
         }
 

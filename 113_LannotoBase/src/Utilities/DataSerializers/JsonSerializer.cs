@@ -15,6 +15,14 @@ namespace Lannoto.Base.Utilities.DataSerializers
             return JsonConvert.SerializeObject(value, Formatting.Indented);
         }
 
+        /// <summary>
+        /// Without indenting the text stays on one line, as stored in a database column.
+        /// </summary>
+        public string Serialize(object value, bool indented)
+        {
+            return JsonConvert.SerializeObject(value, indented ? Formatting.Indented : Formatting.None);
+        }
+
         public T Deserialize<T>(string json)
         {
             return JsonConvert.DeserializeObject<T>(json);

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Security;
+using System.Net.Sockets;
 
 namespace Lannoto.Base.Utilities.Networking
 {
@@ -78,6 +80,27 @@ namespace Lannoto.Base.Utilities.Networking
             }
 
             return openPorts;
+        }
+
+        /// <summary>
+        /// SHA-1 thumbprint (lower-case hex, no separators) of the TLS certificate that the server
+        /// at "host:port" presents. The certificate is only read, not trusted or checked.
+        /// </summary>
+        public static string GetSSLCertificateThumbprint(string hostAndPort)
+        {
+            if (string.IsNullOrEmpty(hostAndPort))
+                throw new ArgumentNullException(nameof(hostAndPort));
+
+            int colon = hostAndPort.LastIndexOf(':');
+            string host = colon > 0 ? hostAndPort.Substring(0, colon) : hostAndPort;
+            int port = colon > 0 ? int.Parse(hostAndPort.Substring(colon + 1), System.Globalization.CultureInfo.InvariantCulture) : 443;
+
+            using (var client = new TcpClient(host, port))
+            using (var ssl = new SslStream(client.GetStream(), false, (sender, certificate, chain, errors) => true))
+            {
+                ssl.AuthenticateAsClient(host);
+                return ssl.RemoteCertificate.GetCertHashString().ToLowerInvariant();
+            }
         }
     }
 }

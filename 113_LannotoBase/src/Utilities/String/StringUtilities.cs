@@ -15,6 +15,16 @@ namespace Lannoto.Base.Utilities.String
         public static string FormatBytesAsHumanReadable(this long bytes) => Lannoto.Common.Core.StringUtilities.FormatBytesAsHumanReadable(bytes);
 
         /// <summary>
+        /// Ticks are TimeSpan ticks (100 ns).
+        /// </summary>
+        public static string FormatTicksAsHumanReadable(long ticks) => Lannoto.Common.Core.StringUtilities.FormatTicksAsHumanReadable(ticks);
+
+        /// <summary>
+        /// A size for the text of an error shown to the user, as FormatBytesAsHumanReadable.
+        /// </summary>
+        public static string ConvertToSizeString(long bytes) => Lannoto.Common.Core.StringUtilities.ConvertToSizeString(bytes);
+
+        /// <summary>
         /// Compact by size: "250 ms", "12.5 s", "3m 07s", "2h 05m 09s", "4d 03h 10m". Negative
         /// spans get a leading "-".
         /// </summary>
@@ -57,6 +67,27 @@ namespace Lannoto.Base.Utilities.String
         public static StringBuilder AppendLine(this StringBuilder builder, string format, object arg0)
         {
             return builder.AppendFormat(format, arg0).AppendLine();
+        }
+
+        /// <summary>
+        /// Puts separator between every interval characters of value, e.g. ("3071642f", ":", 2)
+        /// gives "30:71:64:2f".
+        /// </summary>
+        public static string InsertStringAtInterval(string value, string separator, int interval)
+        {
+            if (value == null)
+                throw new ArgumentNullException(nameof(value));
+            if (interval <= 0)
+                throw new ArgumentOutOfRangeException(nameof(interval));
+
+            var builder = new StringBuilder(value.Length + value.Length / interval * (separator?.Length ?? 0));
+            for (int i = 0; i < value.Length; i += interval)
+            {
+                if (i > 0)
+                    builder.Append(separator);
+                builder.Append(value, i, Math.Min(interval, value.Length - i));
+            }
+            return builder.ToString();
         }
     }
 }

@@ -9,6 +9,7 @@ namespace Lannoto.Contracts.Data.BackupAgents
         Invalid,
         N1,
         N2,
-        Obs
+        Obs,
+        Agent
     }
 }

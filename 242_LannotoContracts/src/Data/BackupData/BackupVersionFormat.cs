@@ -11,6 +11,8 @@ namespace Lannoto.Contracts.Data.BackupData
         [EnumMember]
         Version5 = 0,
         [EnumMember]
-        Version7 = 1
+        Version7 = 1,
+        [EnumMember]
+        BackupChain = 2
     }
 }

@@ -24,6 +24,8 @@ namespace Lannoto.Contracts.Data.Config
         [EnumMember]
         DataStore,
         [EnumMember]
-        S3
+        S3,
+        [EnumMember]
+        GCStorage
     }
 }

@@ -19,6 +19,15 @@ namespace Lannoto.Contracts.Data.Controllers
         [EnumMember]
         InProgress,
         [EnumMember]
-        Postponed
+        Postponed,
+        // As in the Lannoto.Vmb.SharedContracts copy of this enum.
+        [EnumMember]
+        RanWithExceptionWarnings,
+        [EnumMember]
+        RolledBack,
+        [EnumMember]
+        NotStarted,
+        [EnumMember]
+        Skipped
     }
 }

@@ -19,6 +19,21 @@ namespace Lannoto.Contracts.Data.HostManagement
         [EnumMember]
         Busy,
         [EnumMember]
-        SubAgentNotRunning
+        SubAgentNotRunning,
+        [EnumMember]
+        Healthy,
+        [EnumMember]
+        Maintenance,
+        [EnumMember]
+        NA,
+        [EnumMember]
+        Unaccounted,
+        /// <summary>
+        /// A cluster node whose cluster service is paused.
+        /// </summary>
+        [EnumMember]
+        Paused,
+        [EnumMember]
+        Removed
     }
 }

@@ -27,6 +27,8 @@ namespace Lannoto.Contracts.Data.HostManagement
         [EnumMember]
         Infrastructure,
         [EnumMember]
-        Root
+        Root,
+        [EnumMember]
+        ManagementServer
     }
 }

@@ -36,7 +36,25 @@ namespace Lannoto.Contracts.Data.HostManagement
             [System.Runtime.Serialization.EnumMember]
             NotWindows,
             [System.Runtime.Serialization.EnumMember]
-            UsingGuestAgent
+            UsingGuestAgent,
+            [System.Runtime.Serialization.EnumMember]
+            NotSupported,
+            [System.Runtime.Serialization.EnumMember]
+            NoTools,
+            [System.Runtime.Serialization.EnumMember]
+            ToolsNotInstalled,
+            [System.Runtime.Serialization.EnumMember]
+            ToolsNotRunning,
+            [System.Runtime.Serialization.EnumMember]
+            HasIndependentDisks,
+            [System.Runtime.Serialization.EnumMember]
+            HasIndependentPersistentDisks,
+            [System.Runtime.Serialization.EnumMember]
+            HasIndependentNonPersistentDisks,
+            [System.Runtime.Serialization.EnumMember]
+            KnownUnsupportedWorkload,
+            [System.Runtime.Serialization.EnumMember]
+            VmwareVssServicesDetectedOnHostToken
         }
 
     }

@@ -120,10 +120,10 @@ namespace Lannoto.Contracts.Data.Jobs
 		#region Job Configuration Data
 
 		[DataMember]
-		public JobType JobType { get; set; }
+		public Vmb.SharedContracts.Data.Jobs.JobType JobType { get; set; }
 
 		[DataMember]
-		public TriggerType TriggerType { get; set; }
+		public Vmb.SharedContracts.Data.Jobs.TriggerType TriggerType { get; set; }
 
 		/// <summary>
 		/// Null for jobs that were not scheduled.
@@ -162,7 +162,7 @@ namespace Lannoto.Contracts.Data.Jobs
 		/// serializer.
 		/// </summary>
 		[DataMember]
-		public IEnumerable<JobFile> JobFiles { get; set; }
+		public IEnumerable<Vmb.SharedContracts.Data.Jobs.JobFile> JobFiles { get; set; }
 
 		/// <summary>
 		/// Marks the record as deleted instead of removing it, so it still shows up in queries

@@ -12,6 +12,12 @@ namespace Lannoto.Contracts.Data.Jobs
         CheckBlockTreatedChecksum,
 
         [EnumMember]
-        CheckBlockHeader
+        CheckBlockHeader,
+
+        [EnumMember]
+        WholeRDFIncludingHeaderCheck,
+
+        [EnumMember]
+        DataPayloadOnlyNoHeaderCheck
     }
 }

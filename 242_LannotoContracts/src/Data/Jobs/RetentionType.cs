@@ -11,6 +11,8 @@ namespace Lannoto.Contracts.Data.Jobs
         [EnumMember]
         Scheduled,
         [EnumMember]
-        FreeSpaceWizard
+        FreeSpaceWizard,
+        [EnumMember]
+        Archive
     }
 }

@@ -34,6 +34,8 @@ namespace Lannoto.Contracts.Data.Reset
         [EnumMember]
         SwitchToV7BackupFormat = 11,
         [EnumMember]
-        BlockSizeMismatch = 12
+        BlockSizeMismatch = 12,
+        [EnumMember]
+        DSReset
     }
 }

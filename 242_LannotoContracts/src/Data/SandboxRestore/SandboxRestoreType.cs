@@ -11,6 +11,10 @@ namespace Lannoto.Contracts.Data.SandboxRestore
         [EnumMember]
         TestRestore,
         [EnumMember]
-        Verification
+        Verification,
+        [EnumMember]
+        Replica,
+        [EnumMember]
+        ReplicaDR
     }
 }

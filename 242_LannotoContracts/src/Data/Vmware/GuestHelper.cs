@@ -22,7 +22,12 @@ namespace Lannoto.Contracts.Data.Vmware
             VmwareCrashConsistent,
             CrashConsistent,
             Failed,
-            UnknownError
+            UnknownError,
+            SucceededWithVmTools,
+            CompletedWithWriterErrors,
+            CompletedWithVmToolsWriterErrors,
+            CompletedButWithVmToolsWarnings,
+            CrashconsistentFailed
         }
 
         /// <summary>
@@ -65,7 +70,8 @@ namespace Lannoto.Contracts.Data.Vmware
             IsOS64bit,
 
             Quit, //< QUIT
-            InitCreate
+            InitCreate,
+            SetKey
         }
 
         public class GuestCredentials
@@ -79,7 +85,8 @@ namespace Lannoto.Contracts.Data.Vmware
             Standard,
             Exchange,
             Sql,
-            ExchangeSql
+            ExchangeSql,
+            None
         }
         
         /// <summary>

@@ -26,7 +26,7 @@ namespace Lannoto.Contracts.Interfaces.Config
 		/// All write operations must be wrapped with a Commit() method,
 		/// and we then return StatusCodes.Updated. The Commit()'s implementation has built-in error handling.
 		/// </summary>
-		IConfigUow GetConfigUow(bool readonlyMode);
+		IConfigUow GetConfigUow(bool readonlyMode = false);
 
 		/// <summary>
 		/// Licence details are saved and read back by console unique id.

@@ -11,7 +11,7 @@ namespace Lannoto.Contracts.Interfaces.Database
     {
         ITraceSource Tracer { get; }
 
-        IDatabaseContext GetContext(ConnectionStringDetails connectionStringDetails, bool readOnly);
+        IDatabaseContext GetContext(ConnectionStringDetails connectionStringDetails, bool readOnly = false);
         IQueryBuilder GetQueryBuilder();
         /// <summary>
         /// customEnum marks columns stored in the product's own enum form.

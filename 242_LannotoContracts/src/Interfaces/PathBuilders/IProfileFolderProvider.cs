@@ -69,6 +69,9 @@ namespace Lannoto.Contracts.Interfaces.PathBuilders
         /// </summary>
         string DedupServiceTempFolderOverride { get; }
         string DedupServiceKillListFolder { get; }
+        string DedupServiceConnectionDetailsPath { get; }
+        string DedupServiceRealmsMappingPath { get; }
+        string DedupServiceChecksumDbFolder { get; }
 
         /// <summary>
         /// Config data, SPLA reporting and instant boot locations.

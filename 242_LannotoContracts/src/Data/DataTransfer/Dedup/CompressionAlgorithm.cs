@@ -8,6 +8,8 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup
     public enum CompressionAlgorithm : UInt16
     {
         QuickLZ,
-        SharpZipLib
+        SharpZipLib,
+        None,
+        LZ4
     }
 }

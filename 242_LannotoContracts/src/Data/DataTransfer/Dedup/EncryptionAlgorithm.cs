@@ -8,6 +8,7 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup
     public enum EncryptionAlgorithm : UInt16
     {
         None,
-        Aes256
+        Aes256,
+        Aes256gcm
     }
 }

@@ -153,5 +153,71 @@ namespace Lannoto.Contracts.Interfaces.DataTransfer.Dedup
 		bool ForceVShpere65SslThumbprintRetrievalMode { get; }
 
 		bool KeepDataOnFailedRestore{ get; }
+	
+		// The dedup service, its clients, kill list, rebuild, optimisation, verification and
+		// Azure settings.
+		string DedupServiceId { get; }
+
+		string DedupServiceAddress { get; }
+
+		int DedupServicePort { get; }
+
+		int DedupMeanBlockSize { get; }
+
+		TimeSpan DedupClientHandshakeSignalTimeout { get; }
+
+		TimeSpan DedupClientLookupBlockTimeout { get; }
+
+		TimeSpan DedupClientTrackBlockTimeout { get; }
+
+		TimeSpan DedupClientUntrackBlocksExactTimeout { get; }
+
+		TimeSpan DedupClientUntrackBlocksExactReceiveTimeout { get; }
+
+		TimeSpan DedupClientKillListOperationTimeout { get; }
+
+		TimeSpan DedupClientUnloadHashDb { get; }
+
+		TimeSpan DedupClientPingInterval { get; }
+
+		TimeSpan DedupClientPingTimeout { get; }
+
+		int KillListServiceBatchSize { get; }
+
+		TimeSpan RetentionActiveVmTime { get; }
+
+		TimeSpan RebuildMaxMinutesTimeout { get; }
+
+		long MaxRawDataFileSize { get; }
+
+		long RdfOptimisationCappingSize { get; }
+
+		long DedupRealmBloatedThreshold { get; }
+
+		long DedupRealmBloatedThresholdEntities { get; }
+
+		long OffsiteRestoreDedupWindow { get; }
+
+		int MergeInterimsMaxGroupSize { get; }
+
+		bool MergeInterimsSuppressCheckValidBoundaries { get; }
+
+		bool ReclaimLeakedAreas { get; }
+
+		int DataVerificationMaxBlackBlocks { get; }
+
+		int DataVerificationMaxBlackBlocksAllowedInDatabase { get; }
+
+		int AzureDegreeOfParallelism { get; }
+
+		int AzureProcessFailBlockRetries { get; }
+
+		TimeSpan AzureRestorePayloadCloseTimeout { get; }
+
+		/// <summary>
+		/// Until this time (UTC) every block is verified after it is written; EnableSuperParanoid
+		/// moves it forward.
+		/// </summary>
+		DateTime SuperParanoidEnabledUntil { get; set; }
 	}
 }

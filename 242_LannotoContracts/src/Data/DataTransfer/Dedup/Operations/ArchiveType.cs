@@ -11,6 +11,8 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Operations
         [EnumMember]
         None = 0,
         [EnumMember]
-        WeeklyMonthlyYearlyLastBackup = 1
+        WeeklyMonthlyYearlyLastBackup = 1,
+        Cutoff,
+        GFS
     }
 }

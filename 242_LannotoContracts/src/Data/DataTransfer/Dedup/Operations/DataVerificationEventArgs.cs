@@ -22,7 +22,10 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Operations
         {
             MergingLifetimes,
             VerifyingRdfs,
-            UpdatingAffectedVms
+            UpdatingAffectedVms,
+            Verifying,
+            Untracking,
+            GettingLifetimes
         }
 
         public readonly OperationType Operation;

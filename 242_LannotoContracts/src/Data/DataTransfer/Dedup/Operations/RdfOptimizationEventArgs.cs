@@ -31,6 +31,8 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Operations
             CreatingInstructionList = 1,
             Optimizing = 2,
             Completed = 3,
+            Generating,
+            Scheduling,
         }
 
         public RdfOptimizationEventArgs(OperationType operation, long processedUnits = 0, long totalUnits = 0, int rawDataFilesRemaining = 0, int currentRDF = 0, long rdfSize = 0, string message = null) : base() {

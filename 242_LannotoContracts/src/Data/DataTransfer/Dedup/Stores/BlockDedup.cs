@@ -7,7 +7,7 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Stores
     /// A block as the dedup service sees it: where its stored copy lies and the checksum of its
     /// plain data.
     /// </summary>
-    public class BlockDedup
+    public class BlockDedup : Lannoto.Contracts.Interfaces.Logging.ILoggable
     {
         /// <summary>
         /// What the dedup service's lookup found for the block.
@@ -22,7 +22,9 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Stores
             Present,
             NotPresent,
             FoundInLifetimeDb,
-            MustUpload
+            MustUpload,
+            Pending,
+            Completed
         }
 
         /// <summary>
@@ -55,6 +57,16 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Stores
         public Status State { get; set; }
 
         public SanityCheckStatus SanityCheckCount { get; set; }
+
+        /// <summary>
+        /// Flags that the dedup stages keep with the block, each in its own bits.
+        /// </summary>
+        public byte BitField { get; set; }
+
+        /// <summary>
+        /// A blank block has no plain data checksum and no payload to fetch.
+        /// </summary>
+        public bool IsBlank => PlaintextChecksum == null;
 
         /// <summary>
         /// Marks a block whose stored copy has not been checked yet as checked.

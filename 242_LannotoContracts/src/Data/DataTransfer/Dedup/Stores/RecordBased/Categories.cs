@@ -32,6 +32,31 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased
         LinkSolo = 14,
         IntegrityCheck = 15,
         LinkMerged = 17,
-        UnlinkAllEntityBlocks = 19
+        UnlinkAllEntityBlocks = 19,
+        // Categories of the later generations of the deduplication provider, numbered after
+        // the highest assigned value (BlockSizes = 20) so that no two share a byte.
+        FileSystem = 21,
+        FileSystemTreated = 22,
+        VssConfig = 23,
+        VmwareVmConfig = 24,
+        BackedUpItemMetadata = 25,
+        BackedUpVolumeMetadata = 26,
+        WriterMetadata = 27,
+        VmSignature = 28,
+        EntityLifetimeContents = 29,
+        FreeSpaceLifetime = 30,
+        Revisions = 31,
+        RestrictedDelta = 32,
+        ConfigEquivalencyDB = 33,
+        ActiveRCTDB = 34,
+        DiskMappingDB = 35,
+        DedupDB = 36,
+        KillListDB = 37,
+        VolumeSnapshotRelationDB = 38,
+        CheckpointDB = 39,
+        BitlevelTablesDB = 40,
+        ActiveReplicaDB = 41,
+        OldLayoutMarkerDB = 42,
+        ActiveLifetimeDatabase = 43
     }
 }

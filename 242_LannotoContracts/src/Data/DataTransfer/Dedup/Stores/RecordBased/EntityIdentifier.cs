@@ -18,7 +18,9 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased {
     public abstract class EntityIdentifier : IPayload, IPropertyProvider, ILoggable {
         public enum EntityTypes : byte {
             VirtualMachine = 0,
-            PhysicalMachine = 1
+            PhysicalMachine = 1,
+            Source,
+            Device
         }
 
         /// <summary>
