@@ -15,6 +15,10 @@ namespace Lannoto.Store.Contracts
         S3 = 7,
         AzureSas = 8,
         S3Immutable = 9,
-        AzureImmutable = 10
+        AzureImmutable = 10,
+        WelleRixStorage,
+        ScaleOut,
+        WelleRixStorageV2,
+        Wasabi
     }
 }

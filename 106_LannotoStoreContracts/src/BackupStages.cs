@@ -13,6 +13,7 @@ namespace Lannoto.Store.Contracts
         Reader,
         Writer,
         Transfer,
-        DataComplete
+        DataComplete,
+        Clearup
     }
 }

@@ -1,29 +1,17 @@
-using Lannoto.Common.Exceptions;
-using Lannoto.Common.LightServiceLocator;
-using Lannoto.Common.Runtime;
-using Lannoto.Common.Tracing.Extensions;
+using Lannoto.Common.Tracing.Sources;
 using Lannoto.Common.Utils;
 using Lannoto.Contracts;
 using Lannoto.Contracts.Interfaces.OptionSupport;
-using Lannoto.Podium.DataPathsLogic;
-using Lannoto.Podium.Extensions;
 using Lannoto.Providers.Proxmox.Apis.PveshSupport;
 using Lannoto.Providers.Proxmox.Contracts;
 using Lannoto.Providers.Proxmox.Installers;
-using Lannoto.Providers.Proxmox.Installers.Integration;
 using Lannoto.Providers.Proxmox.Model.Pve;
 using Lannoto.Providers.Proxmox.Opera;
 using Lannoto.Providers.Ssh;
-using Lannoto.Vmb.SharedContracts;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
-using Lannoto.Vmb.SharedContracts.Data.SuccessfulRestore;
-using Lannoto.Vmb.SharedContracts.Extensions;
-using Lannoto.Vmb.SharedContracts.Interfaces;
-using WelleRix.Contracts.Dto.AgentApi.Cbt.V2;
 using WelleRix.Contracts.Dto.AgentApi.Connector;
 using WelleRix.Contracts.Dto.Enums.Common;
-using WelleRix.Contracts.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,13 +19,15 @@ using System.Net;
 using System.Runtime.ExceptionServices;
 using System.Text.RegularExpressions;
 using Lannoto.Contracts.Data.HostManagement;
-using Lannoto.Vmb.SharedContracts.Data.Agent;
-using Lannoto.Vmb.SharedContracts.Data.Agent.Hotadd;
-using Lannoto.Vmb.SharedContracts.Exceptions;
+using FailedHostConnectionReason = Lannoto.Vmb.SharedContracts.Data.HostManagement.FailedHostConnectionReason;
+using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
+using HostOperatingSystemType = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType;
+using ClusterType = Lannoto.Vmb.SharedContracts.Data.HostManagement.ClusterType;
+using HostAccessibilityStatus = Lannoto.Vmb.SharedContracts.Data.Config.HostAccessibilityStatus;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using VirtualMachineType = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachineType;
 using Renci.SshNet;
 using Renci.SshNet.Common;
-using Container = Lannoto.Common.LightServiceLocator.Container;
-using VersionConflictException = Lannoto.Vmb.SharedContracts.Exceptions.VersionConflictException;
 using System.Text.Json;
 
 namespace Lannoto.Providers.Proxmox
@@ -102,11 +92,11 @@ namespace Lannoto.Providers.Proxmox
                 {
                     hostCluster.ClusterName = clusterResource.Name;
                     hostCluster.ClusterAddress = clusterResource.Ip;
-                    hostCluster.ClusterType = ClusterType.Hosts;
+                    hostCluster.ClusterType = ClusterType.Proxmox;
                 }
                 else
                 {
-                    hostCluster.ClusterType = ClusterType.SingleHost;
+                    hostCluster.ClusterType = ClusterType.StandaloneHost;
                 }
                 foreach (var resource in resources.Where(t => t.Type == ClusterStatus.TypeEnum.Node))
                 {
@@ -115,13 +105,13 @@ namespace Lannoto.Providers.Proxmox
                         HostAddress = resource.Ip,
                         HostName = resource.Name,
                         HostLabel = resource.Name,
-                        HostType = HostType.Linux,
+                        HostType = HostType.Proxmox,
                         HostAccessibiltyStatus =
                             resource.Online == null
-                                ? HostAccessibilityStatus.UnknownPruneMe
+                                ? HostAccessibilityStatus.Unknown
                                 : resource.Online.Value
-                                    ? HostAccessibilityStatus.ConnectedAfterTest
-                                    : HostAccessibilityStatus.TestConnectionFailed
+                                    ? HostAccessibilityStatus.Connected
+                                    : HostAccessibilityStatus.Disconnected
                     });
                 }
                 return hostCluster;
@@ -166,7 +156,7 @@ namespace Lannoto.Providers.Proxmox
                     var version = new Version(pveVersion.Release);
                     if (!ProxmoxOptions.IsPveVersionAllowed(version))
                     {
-                        failureReason = FailedHostConnectionReason.PveVersionNotAllowed;
+                        failureReason = FailedHostConnectionReason.HostVersionIncompatible;
                         return;
                     }
                 }
@@ -177,7 +167,7 @@ namespace Lannoto.Providers.Proxmox
                 var sblStoreIdInstalledInThePlugin = ProxmoxPluginManager.GetManagedById(Ssh, sshProfile);
                 if (!ProxmoxPluginManager.CanTakeOwnership(sblStoreIdInstalledInThePlugin) && !ProxmoxPluginManager.PluginValidator.IsOwner(sblStoreIdInstalledInThePlugin, sblInstallationStoreId))
                 {
-                    failureReason = FailedHostConnectionReason.HostManagedByDifferentConnector;
+                    failureReason = FailedHostConnectionReason.AlreadyManaged;
                     return;
                 }
 
@@ -191,7 +181,7 @@ namespace Lannoto.Providers.Proxmox
                     }
                     if (!ProxmoxPluginManager.PluginValidator.IsPluginCompatible(version, false))
                     {
-                        failureReason = FailedHostConnectionReason.VersionMismatch;
+                        failureReason = FailedHostConnectionReason.HypervisorAgentVersionIncompatible;
                         return;
                     }
                 }
@@ -204,7 +194,7 @@ namespace Lannoto.Providers.Proxmox
                 // name absent from that list fails the test even when every earlier check passed.
                 if (datastores.Contains(host.FleecingStorage) == false)
                 {
-                    failureReason = FailedHostConnectionReason.FleecingStorageNotValid;
+                    failureReason = FailedHostConnectionReason.InvalidFleecingStorage;
                     return;
                 }
 
@@ -216,7 +206,7 @@ namespace Lannoto.Providers.Proxmox
             catch (SshAuthenticationException e)
             {
                 Tracer.Error("Test connection failed", e);
-                failureReason = FailedHostConnectionReason.AdminCredentialsManagementServerFailed;
+                failureReason = FailedHostConnectionReason.FailedAuthentication;
             }
             catch (Exception e)
             {
@@ -311,7 +301,7 @@ namespace Lannoto.Providers.Proxmox
                         VirtualMachineName = resource.Name,
                         HostLabel = host.HostName,
                         //Guest OS type will not be filled in when rediscovering
-                        VirtualMachineType = VirtualMachineType.Linux,
+                        VirtualMachineType = VirtualMachineType.StandardVirtualMachine,
                         EncryptionKeyOverride = host.EncryptionKeyOverride
                     };
                     virtualMachines.Add(virtualMachine);
@@ -343,10 +333,10 @@ namespace Lannoto.Providers.Proxmox
                     ClusterId = hostToQuery.ClusterId,
                     Label = cluster.ClusterName,
                     NodeType = NodeType.Cluster,
-                    Status = InfrastructureStatus.Connected,
+                    Status = InfrastructureStatus.Online,
                     LastUpdated = DateTime.Now,
                     ParentId = null,
-                    Platform = HostType.Linux,
+                    Platform = HostType.Proxmox,
                     Configured = true
                 };
                 infrastructureSummaries.Add(clusterInfraSummary);
@@ -363,15 +353,15 @@ namespace Lannoto.Providers.Proxmox
                     NodeType = NodeType.Host,
                     LastUpdated = DateTime.Now,
                     ParentId = cluster.ClusterName == null ? null : clusterInfraSummary.Id,
-                    Platform = HostType.Linux,
+                    Platform = HostType.Proxmox,
                     Configured = ((hostsInCluster != null && hostsInCluster.Any()) == false || hostsInCluster.Any(x => x.HostName.Equals(node.HostLabel, StringComparison.OrdinalIgnoreCase) && x.Removed == false))
                 };
 
                 // Only a node reported online counts as connected; offline and unknown nodes are
                 // both shown as inaccessible.
-                hostInfrastructureSummary.Status = node.HostAccessibiltyStatus == HostAccessibilityStatus.ConnectedAfterTest
-                    ? InfrastructureStatus.Connected
-                    : InfrastructureStatus.Inaccessible;
+                hostInfrastructureSummary.Status = node.HostAccessibiltyStatus == HostAccessibilityStatus.Connected
+                    ? InfrastructureStatus.Online
+                    : InfrastructureStatus.Offline;
 
 
                 if (hostInfrastructureSummary.Configured)
@@ -434,7 +424,7 @@ namespace Lannoto.Providers.Proxmox
                         var extIdentifier = mac.Split(new[] { ':' }, 2, StringSplitOptions.RemoveEmptyEntries)[1].Trim();
                         identifiers.ExternalIdentifiers.Add(new ExternalIdentifierPair
                         {
-                            Type = HostIdentifierType.MacAddresses,
+                            Type = HostIdentifierType.MacAddress,
                             Identifier = extIdentifier
                         });
                         Tracer.Info(extIdentifier ?? "");
@@ -442,6 +432,39 @@ namespace Lannoto.Providers.Proxmox
                 }
 
                 return identifiers;
+            }
+            catch (Exception e)
+            {
+                MapAndThrow(ExceptionDispatchInfo.Capture(e));
+                throw;
+            }
+        }
+        public List<VirtualDisk> GetVirtualDisks(HostBase host, VirtualMachine vm)
+        {
+            try
+            {
+                var pveSh = new Pvesh(Ssh);
+                // The VM's system id is its vmid; the disks are the configuration's bus, EFI and
+                // TPM disk entries, so CD-ROMs are left out.
+                var (vmConfig, _) = pveSh.GetVmConfig(host.HostName, Convert.ToInt64(vm.VirtualMachineSystemId), SshCommandProfile.ReasonableSync);
+                var virtualDisks = new List<VirtualDisk>();
+                foreach (var device in vmConfig.GetPertinentDevices())
+                {
+                    // "scsi1" gives controller type "scsi" and drive number 1; efidisk0 and
+                    // tpmstate0 keep their whole name as controller type.
+                    var busMatch = VmConfig.PertinentDevicePattern.Match(device.Name);
+                    virtualDisks.Add(new VirtualDisk
+                    {
+                        ID = device.Name,
+                        ControllerType = busMatch.Success ? busMatch.Groups[1].Value : device.Name,
+                        DriveType = device.Media,
+                        DrivePath = device.File,
+                        Label = device.Name,
+                        ControllerNumber = 0,
+                        DriveNumber = busMatch.Success ? Convert.ToInt32(busMatch.Groups[2].Value) : 0
+                    });
+                }
+                return virtualDisks;
             }
             catch (Exception e)
             {

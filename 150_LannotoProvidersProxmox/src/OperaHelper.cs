@@ -29,8 +29,7 @@ public static class OperaHelper
     {
         using var stream = new MemoryStream();
         Tracer.Debug("Retrieved config stream from file", nameof(GetVmConfiguration));
-        restoreSession.TransferVmConfigFile(stream, "PMX", encryptionKey,
-            validateChecksum: false);
+        restoreSession.TransferVmConfigFile(stream, "PMX", encryptionKey);
         stream.Position = 0;
         Tracer.Debug("Retrieved config stream", nameof(GetVmConfiguration));
         return GetVmConfiguration(stream, out _);

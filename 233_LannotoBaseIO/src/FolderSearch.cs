@@ -17,5 +17,17 @@ namespace Lannoto.Base.IO {
         public static IEnumerable<string> GetDirectories(string folder) {
             return Directory.Exists(folder) ? Directory.EnumerateDirectories(folder) : new string[0];
         }
+
+        /// <summary>
+        /// True when the folder holds no file and no subfolder; a missing folder counts as empty.
+        /// </summary>
+        public static bool IsDirectoryEmpty(string folder) {
+            if (!Directory.Exists(folder)) {
+                return true;
+            }
+            using (var entries = Directory.EnumerateFileSystemEntries(folder).GetEnumerator()) {
+                return !entries.MoveNext();
+            }
+        }
     }
 }

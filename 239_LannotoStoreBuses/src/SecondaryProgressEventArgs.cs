@@ -64,6 +64,14 @@ namespace Lannoto.Store.Buses
         public static SecondaryProgressEventArgs CreateProgress(OperationType operation, long processedUnits, long totalUnits) => new SecondaryProgressEventArgs(operation, processedUnits, totalUnits, null);
         public static SecondaryProgressEventArgs AssembleProgress(OperationType operation, long processedUnits, long totalUnits, Exception error) => new SecondaryProgressEventArgs(operation, processedUnits, totalUnits, error);
 
+        /// <summary>
+        /// The constructors of the older providers: an error, a count of units that are all done
+        /// (zero gives a marquee, as CreateOperationComplete and CreateMarquee), and a progress.
+        /// </summary>
+        public SecondaryProgressEventArgs(OperationType operation, Exception error) : this(operation, 0, 0, error) { }
+        public SecondaryProgressEventArgs(OperationType operation, long units) : this(operation, units, units, null) { }
+        public SecondaryProgressEventArgs(OperationType operation, long processedUnits, long totalUnits) : this(operation, processedUnits, totalUnits, null) { }
+
         private SecondaryProgressEventArgs(OperationType operation, long processedUnits, long totalUnits, Exception error)
         {
             this.Operation = operation;

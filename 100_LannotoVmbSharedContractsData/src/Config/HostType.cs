@@ -29,8 +29,6 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         File,
         [EnumMember]
-        vSphere,
-        [EnumMember]
         DiskLocation
     }
 }

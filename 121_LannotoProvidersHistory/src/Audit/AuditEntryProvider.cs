@@ -5,7 +5,6 @@ namespace Lannoto.Providers.History.Audit {
   using Lannoto.Contracts.Data.Audit;
   using Lannoto.Contracts.Data.Database;
   using Lannoto.Contracts.Data.Database.Enums;
-  using Lannoto.Contracts.Exceptions;
   using Lannoto.Contracts.Interfaces.Database;
   using Lannoto.Contracts.Interfaces.History;
   using Lannoto.Contracts.Interfaces.Logging;

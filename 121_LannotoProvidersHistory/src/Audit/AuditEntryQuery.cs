@@ -131,18 +131,18 @@ namespace Lannoto.Providers.History.Audit
 
             // Newer pages ask for ids above the newest id seen, and older pages ask for ids below
             // the oldest id seen.
-            query.AddWhere(Schema.AuditEntry.RowId.FullName, getNewerItems ? Comparison.GreaterThan : Comparison.LessThan, getNewerItems ? newestRowIdQueried : oldestRowIdQueried, ComparisonMode.CaseSensitive);
+            query.AddWhere(Schema.AuditEntry.RowId.FullName, getNewerItems ? Comparison.GreaterThan : Comparison.LessThan, getNewerItems ? newestRowIdQueried : oldestRowIdQueried, ComparisonMode.SqliteDefault);
 
             if (From.HasValue)
             {
                 // The bounds are converted to UTC text in yyyy-MM-dd HH:mm:ss form, so the audit
                 // time column is compared as UTC.
-                query.AddWhere(Schema.AuditEntry.AuditTime.Name, Comparison.GreaterThanOrEqual, From.Value.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
+                query.AddWhere(Schema.AuditEntry.AuditTime.Name, Comparison.GreaterOrEquals, From.Value.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
             }
 
             if (To.HasValue)
             {
-                query.AddWhere(Schema.AuditEntry.AuditTime.Name, Comparison.LessThanOrEqual, To.Value.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
+                query.AddWhere(Schema.AuditEntry.AuditTime.Name, Comparison.LessOrEquals, To.Value.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
             }
             
             if (AuditEntryQueryParameters != null && AuditEntryQueryParameters.Users != null)

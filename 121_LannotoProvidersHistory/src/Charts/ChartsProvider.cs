@@ -2,7 +2,6 @@ using Lannoto.Contracts.Data.Charts;
 using Lannoto.Contracts.Data.Database;
 using Lannoto.Contracts.Data.Database.Clauses;
 using Lannoto.Contracts.Data.Database.Enums;
-using Lannoto.Contracts.Data.Database.QueryResults;
 using Lannoto.Contracts.Data.History;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Database;
@@ -10,9 +9,8 @@ using Lannoto.Contracts.Interfaces.History;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.History.Charts.Helpers;
 using Lannoto.Providers.History.Charts.Helpers.DataRowClasses;
-using Lannoto.Providers.History.Charts.Helpers.Schema;
-using Lannoto.Providers.History.Jobs.Helpers.Schema;
-using Lannoto.Vmb.SharedContracts.Config;
+using static Lannoto.Providers.History.Charts.Helpers.Schema;
+using static Lannoto.Providers.History.Jobs.Helpers.Schema;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
@@ -106,9 +104,9 @@ namespace Lannoto.Providers.History.Charts
                 conn.CreateTableIfNotExists(DurationRange.TableName, DurationRange.Fields.ToList());
                 conn.CreateTableIfNotExists(ProtectedVmDataSize.TableName, ProtectedVmDataSize.Fields.ToList());
                 conn.CreateTableIfNotExists(ChartsJobHistory.TableName, ChartsJobHistory.Fields.ToList());
-                conn.CreateIndexIfNotExists(name: ChartsJobHistory.TimeStartedTicksIndexName,
+                conn.CreateIndexIfNotExists(indexName: ChartsJobHistory.TimeStartedTicksIndexName,
                                                     tableName: ChartsJobHistory.TableName,
-                                                    columns: ChartsJobHistory.TimeStartedTicks);
+                                                    property: ChartsJobHistory.TimeStartedTicks);
 
                 // The schema changes are committed together.
                 conn.Commit();
@@ -149,17 +147,17 @@ namespace Lannoto.Providers.History.Charts
                 List<string> selectFields = new List<string>();
                 selectFields.Add(ArchivedJob.SourceBackupLocationId.FullName);
                 selectFields.Add(ArchivedJob.SourceBackupLocationName.FullName);
-                selectFields.Add(queryBuilder.BuildAggregation(column: ArchivedJob.TotalVmSourceSize.Name, aggregationType: AggregationType.Sum, newColumnName: "TotalVmSourceSize"));
-                selectFields.Add(queryBuilder.BuildAggregation(column: ArchivedJob.TotalLatestSize.Name, aggregationType: AggregationType.Sum, newColumnName: "TotalLatestSize"));
-                selectFields.Add(queryBuilder.BuildAggregation(column: ArchivedJob.TotalSize.Name, aggregationType: AggregationType.Sum, newColumnName: "TotalBackupSize"));
-                selectFields.Add(queryBuilder.BuildAggregation(column: ArchivedJob.OriginalSizeProcessed.Name, aggregationType: AggregationType.Sum, newColumnName: "SumUncompressedChangeData"));
-                selectFields.Add(queryBuilder.BuildAggregation(column: ArchivedJob.TreatedSizeProcessed.Name, aggregationType: AggregationType.Sum, newColumnName: "SumCompressedChangedData"));
+                selectFields.Add(queryBuilder.BuildAggregation(field: ArchivedJob.TotalVmSourceSize.Name, aggregationType: AggregationType.Sum, alias: "TotalVmSourceSize"));
+                selectFields.Add(queryBuilder.BuildAggregation(field: ArchivedJob.TotalLatestSize.Name, aggregationType: AggregationType.Sum, alias: "TotalLatestSize"));
+                selectFields.Add(queryBuilder.BuildAggregation(field: ArchivedJob.TotalSize.Name, aggregationType: AggregationType.Sum, alias: "TotalBackupSize"));
+                selectFields.Add(queryBuilder.BuildAggregation(field: ArchivedJob.OriginalSizeProcessed.Name, aggregationType: AggregationType.Sum, alias: "SumUncompressedChangeData"));
+                selectFields.Add(queryBuilder.BuildAggregation(field: ArchivedJob.TreatedSizeProcessed.Name, aggregationType: AggregationType.Sum, alias: "SumCompressedChangedData"));
 
-                JoinClause joinClause = new JoinClause(joinType: JoinType.Inner, tableTwoName: SourceBackupLocationTimeStartedView.ViewName, columnOneName: ArchivedJob.SourceBackupLocationId.Name, comparison: Comparison.Equal, tableOneName: ArchivedJob.TableName, columnTwoName: ArchivedJob.SourceBackupLocationId.Name, comparisonMode: ComparisonMode.ExactMatch);
-                joinClause.AddSubJoinClause(tableOneName: SourceBackupLocationTimeStartedView.ViewName, columnOneName: SourceBackupLocationTimeStartedView.TimeStarted.Name, comparison: Comparison.Equal, tableTwoName: ArchivedJob.TableName, columnTwoName: ArchivedJob.TimeStarted.Name, comparisonMode: ComparisonMode.ExactMatch, useOr: true);
-                joinClause.AddSubJoinClause(tableOneName: SourceBackupLocationTimeStartedView.ViewName, columnOneName: SourceBackupLocationTimeStartedView.SourceBackupLocationId.Name, comparison: Comparison.Equal, tableTwoName: ArchivedJob.TableName, columnTwoName: ArchivedJob.SourceBackupLocationId.Name, comparisonMode: ComparisonMode.ExactMatch, useOr: true);
-                joinClause.AddSubJoinClause(tableOneName: SourceBackupLocationTimeStartedView.ViewName, columnOneName: SourceBackupLocationTimeStartedView.SourceVirtualMachineSystemId.Name, comparison: Comparison.Equal, tableTwoName: ArchivedJob.TableName, columnTwoName: ArchivedJob.SourceVirtualMachineSystemId.Name, comparisonMode: ComparisonMode.ExactMatch, useOr: true);
-                queryBuilder.AddJoin(joinClause: joinClause);
+                JoinClause joinClause = new JoinClause(join: JoinType.InnerJoin, toTableName: SourceBackupLocationTimeStartedView.ViewName, toColumnName: ArchivedJob.SourceBackupLocationId.Name, @operator: Comparison.Equals, fromTableName: ArchivedJob.TableName, fromColumnName: ArchivedJob.SourceBackupLocationId.Name, caseSensitivity: ComparisonMode.SqliteDefault);
+                joinClause.AddSubJoinClause(toTableName: SourceBackupLocationTimeStartedView.ViewName, toColumnName: SourceBackupLocationTimeStartedView.TimeStarted.Name, @operator: Comparison.Equals, fromTableName: ArchivedJob.TableName, fromColumnName: ArchivedJob.TimeStarted.Name, caseSensitivity: ComparisonMode.SqliteDefault, and: false);
+                joinClause.AddSubJoinClause(toTableName: SourceBackupLocationTimeStartedView.ViewName, toColumnName: SourceBackupLocationTimeStartedView.SourceBackupLocationId.Name, @operator: Comparison.Equals, fromTableName: ArchivedJob.TableName, fromColumnName: ArchivedJob.SourceBackupLocationId.Name, caseSensitivity: ComparisonMode.SqliteDefault, and: false);
+                joinClause.AddSubJoinClause(toTableName: SourceBackupLocationTimeStartedView.ViewName, toColumnName: SourceBackupLocationTimeStartedView.SourceVirtualMachineSystemId.Name, @operator: Comparison.Equals, fromTableName: ArchivedJob.TableName, fromColumnName: ArchivedJob.SourceVirtualMachineSystemId.Name, caseSensitivity: ComparisonMode.SqliteDefault, and: false);
+                queryBuilder.AddJoin(newJoin: joinClause);
 
                 queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
                 queryBuilder.SelectColumns(selectFields.ToArray());
@@ -167,58 +165,58 @@ namespace Lannoto.Providers.History.Charts
 
                 if (chartQuery.DateFrom != null)
                 {
-                    queryBuilder.AddWhere(fieldName: ArchivedJob.TimeStarted.Name, comparison: Comparison.GreaterThanEqual, value: chartQuery.DateFrom.Value, comparisonModeForValue: ComparisonMode.ExactMatch);
+                    queryBuilder.AddWhere(field: ArchivedJob.TimeStarted.Name, @operator: Comparison.GreaterOrEquals, compareValue: chartQuery.DateFrom.Value, caseSensitivity: ComparisonMode.SqliteDefault);
                 }
                 if (chartQuery.DateTo != null)
                 {
-                    queryBuilder.AddWhere(fieldName: ArchivedJob.TimeStarted.Name, comparison: Comparison.LessThanEqual, value: chartQuery.DateTo.Value, comparisonModeForValue: ComparisonMode.ExactMatch);
+                    queryBuilder.AddWhere(field: ArchivedJob.TimeStarted.Name, @operator: Comparison.LessOrEquals, compareValue: chartQuery.DateTo.Value, caseSensitivity: ComparisonMode.SqliteDefault);
                 }
                 if (chartQuery.BackupLocationIds != null && chartQuery.BackupLocationIds.Any())
                 {
                     // Each id is quoted and its single quotes are doubled, so an id such as o'k
                     // becomes 'o''k' inside the IN list.
-                    queryBuilder.AddWhere(fieldName: ArchivedJob.SourceBackupLocationId.FullName, comparison: Comparison.In, value: string.Join(",", chartQuery.BackupLocationIds.Select(x => "'" + x?.Replace("'", "''") + "'").ToArray()), comparisonModeForValue: ComparisonMode.ExactMatch);
+                    queryBuilder.AddWhere(field: ArchivedJob.SourceBackupLocationId.FullName, @operator: Comparison.In, compareValue: string.Join(",", chartQuery.BackupLocationIds.Select(x => "'" + x?.Replace("'", "''") + "'").ToArray()), caseSensitivity: ComparisonMode.SqliteDefault);
                 }
                 if (chartQuery.ClusterIds != null && chartQuery.ClusterIds.Any())
                 {
-                    queryBuilder.AddWhere(fieldName: ArchivedJob.ClusterId.FullName, comparison: Comparison.In, value: string.Join(",", chartQuery.ClusterIds.Select(x => "'" + x?.Replace("'", "''") + "'").ToArray()), comparisonModeForValue: ComparisonMode.ExactMatch);
+                    queryBuilder.AddWhere(field: ArchivedJob.ClusterId.FullName, @operator: Comparison.In, compareValue: string.Join(",", chartQuery.ClusterIds.Select(x => "'" + x?.Replace("'", "''") + "'").ToArray()), caseSensitivity: ComparisonMode.SqliteDefault);
                 }
                 if (chartQuery.HostIds != null && chartQuery.HostIds.Any())
                 {
-                    queryBuilder.AddWhere(fieldName: ArchivedJob.SourceHostId.FullName, comparison: Comparison.In, value: string.Join(",", chartQuery.HostIds.Select(x => "'" + x?.Replace("'", "''") + "'").ToArray()), comparisonModeForValue: ComparisonMode.ExactMatch);
+                    queryBuilder.AddWhere(field: ArchivedJob.SourceHostId.FullName, @operator: Comparison.In, compareValue: string.Join(",", chartQuery.HostIds.Select(x => "'" + x?.Replace("'", "''") + "'").ToArray()), caseSensitivity: ComparisonMode.SqliteDefault);
                 }
                 if (chartQuery.VirtualMachineIds != null && chartQuery.VirtualMachineIds.Any())
                 {
-                    queryBuilder.AddWhere(fieldName: ArchivedJob.SourceVirtualMachineSystemId.FullName, comparison: Comparison.In, value: string.Join(",", chartQuery.VirtualMachineIds.Select(x => "'" + x?.Replace("'", "''") + "'").ToArray()), comparisonModeForValue: ComparisonMode.ExactMatch);
+                    queryBuilder.AddWhere(field: ArchivedJob.SourceVirtualMachineSystemId.FullName, @operator: Comparison.In, compareValue: string.Join(",", chartQuery.VirtualMachineIds.Select(x => "'" + x?.Replace("'", "''") + "'").ToArray()), caseSensitivity: ComparisonMode.SqliteDefault);
                 }
 
                 // only successful replication
                 queryBuilder.AddWhere(
-                            fieldName: ArchivedJob.JobResult.FullName,
-                            comparison: Comparison.Equal,
-                            value: (int)BaseResult.Success,
-                            comparisonModeForValue: ComparisonMode.ExactMatch);
+                            field: ArchivedJob.JobResult.FullName,
+                            @operator: Comparison.Equals,
+                            compareValue: (int)BaseResult.Success,
+                            caseSensitivity: ComparisonMode.SqliteDefault);
                 queryBuilder.AddWhere(
-                            fieldName: ArchivedJob.JobOperationType.FullName,
-                            comparison: Comparison.Equal,
-                            value: (int)JobOperationType.Replication,
-                            comparisonModeForValue: ComparisonMode.ExactMatch);
+                            field: ArchivedJob.JobOperationType.FullName,
+                            @operator: Comparison.Equals,
+                            compareValue: (int)JobOperationType.Replication,
+                            caseSensitivity: ComparisonMode.SqliteDefault);
                 queryBuilder.AddWhere(
-                            fieldName: ArchivedJob.Deleted.FullName,
-                            comparison: Comparison.Equal,
-                            value: 0,
-                            comparisonModeForValue: ComparisonMode.ExactMatch);
+                            field: ArchivedJob.Deleted.FullName,
+                            @operator: Comparison.Equals,
+                            compareValue: 0,
+                            caseSensitivity: ComparisonMode.SqliteDefault);
 
                 // One row is returned per source backup location, sorted by location name.
-                List<GroupByClause> groupBy = new List<GroupByClause>() { new GroupByClause(ArchivedJob.SourceBackupLocationId.FullName, ComparisonMode.ExactMatch) };
-                queryBuilder.GroupBy(groupClauses: groupBy.ToArray());
-                queryBuilder.AddOrderBy(field: ArchivedJob.SourceBackupLocationName.FullName, ordering: Sorting.Ascending, mode: ComparisonMode.ExactMatch);
+                List<GroupByClause> groupBy = new List<GroupByClause>() { new GroupByClause(ArchivedJob.SourceBackupLocationId.FullName, ComparisonMode.SqliteDefault) };
+                queryBuilder.GroupBy(columns: groupBy.ToArray());
+                queryBuilder.AddOrderBy(field: ArchivedJob.SourceBackupLocationName.FullName, order: Sorting.Ascending, comparisonMode: ComparisonMode.SqliteDefault);
 
-                DataTable results = historyConn.ExecuteQuery(query: queryBuilder.BuildQuery("QueryCompressionChart"));
+                DataTable results = historyConn.ExecuteQuery(sql: queryBuilder.BuildQuery("QueryCompressionChart"));
 
                 // The column names passed to the mapper must match the aliases given to the
                 // aggregations above.
-                chartRecords.AddRange(results.Rows.Cast<DataRow>().Select(row => Map.CompressionChart(row, database, selectedItems: chartQuery, selectedColumn: "TotalVmSourceSize", offsiteColumn: "TotalLatestSize", changedColumn: "SumUncompressedChangeData", compressedColumn: "SumCompressedChangedData", totalBackupSizeColumn: "TotalBackupSize")));
+                chartRecords.AddRange(results.Rows.Cast<DataRow>().Select(row => Map.CompressionChart(row, database, chartQuery, "TotalVmSourceSize", "TotalLatestSize", "SumUncompressedChangeData", "SumCompressedChangedData", "TotalBackupSize")));
             }
 
             return chartRecords;
@@ -270,12 +268,12 @@ namespace Lannoto.Providers.History.Charts
             List<HostCluster> hostClusters = new List<HostCluster>();
             using (IConfigUow conUow = this.configProvider.GetConfigUow())
             {
-                pools = conUow.BackupLocationPools.Get(isV7OnlyFilter: true).ToList();
+                pools = conUow.BackupLocationPools.Get().ToList();
                 // Only the first location of each pool counts. Pools without locations are
                 // skipped, so a pool adds its folder size at most once.
                 backupLocationIds.AddRange(pools.Select(pool => pool.BackupLocations.FirstOrDefault()).Where(location => location != null).Select(location => location.ID));
                 allVms = conUow.VirtualMachines.GetVirtualMachinesBase().ToList();
-                hostClusters = conUow.Clusters.GetDetailsOnly(ClusterType.VmwareOnly).ToList();
+                hostClusters = conUow.Clusters.GetDetailsOnly(ClusterType.VmWare).ToList();
             }
 
             // With no machines, no locations or no VMware clusters, an empty list is returned.
@@ -293,28 +291,28 @@ namespace Lannoto.Providers.History.Charts
 
                 IQueryBuilder queryBuilderDedup = this.database.GetQueryBuilder();
                 queryBuilderDedup.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
-                queryBuilderDedup.SelectColumn(queryBuilderDedup.BuildAggregation(column: ProtectedVmDataSize.ProtectedDataSize.Name, aggregationType: AggregationType.Sum, newColumnName: "SumProtectedSize"));
+                queryBuilderDedup.SelectColumn(queryBuilderDedup.BuildAggregation(field: ProtectedVmDataSize.ProtectedDataSize.Name, aggregationType: AggregationType.Sum, alias: "SumProtectedSize"));
                 queryBuilderDedup.SelectFromTable(ProtectedVmDataSize.TableName);
-                queryBuilderDedup.AddWhere(fieldName: ProtectedVmDataSize.DedupEnabled.FullName, comparison: Comparison.Equal, value: 1, comparisonModeForValue: ComparisonMode.ExactMatch);
-                queryBuilderDedup.AddWhere(fieldName: ProtectedVmDataSize.VirtualMachineSystemId.FullName, comparison: Comparison.In, value: string.Join(",", allVms.Select(x => "'" + x.VirtualMachineSystemId?.Replace("'", "''") + "'").ToArray()), comparisonModeForValue: ComparisonMode.ExactMatch);
-                queryBuilderDedup.AddWhere(fieldName: ProtectedVmDataSize.ClusterId.FullName, comparison: Comparison.In, value: string.Join(",", hostClusters.Select(x => "'" + x.ID?.Replace("'", "''") + "'").ToArray()), comparisonModeForValue: ComparisonMode.ExactMatch);
+                queryBuilderDedup.AddWhere(field: ProtectedVmDataSize.DedupEnabled.FullName, @operator: Comparison.Equals, compareValue: 1, caseSensitivity: ComparisonMode.SqliteDefault);
+                queryBuilderDedup.AddWhere(field: ProtectedVmDataSize.VirtualMachineSystemId.FullName, @operator: Comparison.In, compareValue: string.Join(",", allVms.Select(x => "'" + x.VirtualMachineSystemId?.Replace("'", "''") + "'").ToArray()), caseSensitivity: ComparisonMode.SqliteDefault);
+                queryBuilderDedup.AddWhere(field: ProtectedVmDataSize.ClusterId.FullName, @operator: Comparison.In, compareValue: string.Join(",", hostClusters.Select(x => "'" + x.ID?.Replace("'", "''") + "'").ToArray()), caseSensitivity: ComparisonMode.SqliteDefault);
                 // Both sums are limited to operation type 1 and differ only in the dedup flag.
-                queryBuilderDedup.AddWhere(fieldName: ProtectedVmDataSize.OperationType.FullName, comparison: Comparison.Equal, value: 1, comparisonModeForValue: ComparisonMode.ExactMatch);
+                queryBuilderDedup.AddWhere(field: ProtectedVmDataSize.OperationType.FullName, @operator: Comparison.Equals, compareValue: 1, caseSensitivity: ComparisonMode.SqliteDefault);
 
                 // TryParse leaves the value at 0 when the sum is null, for example when no rows
                 // match, so a missing sum counts as zero.
-                long.TryParse(chartHisConn.ExecuteScalar(query: queryBuilderDedup.BuildQuery("QueryDeduplicationRatioChart")), out protectedSizeWithDedup);
+                long.TryParse(chartHisConn.ExecuteScalar(sql: queryBuilderDedup.BuildQuery("QueryDeduplicationRatioChart")), out protectedSizeWithDedup);
 
                 IQueryBuilder queryBuilderNoDedup = this.database.GetQueryBuilder();
                 queryBuilderNoDedup.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
-                queryBuilderNoDedup.SelectColumn(queryBuilderNoDedup.BuildAggregation(column: ProtectedVmDataSize.ProtectedDataSize.Name, aggregationType: AggregationType.Sum, newColumnName: "SumProtectedSize"));
+                queryBuilderNoDedup.SelectColumn(queryBuilderNoDedup.BuildAggregation(field: ProtectedVmDataSize.ProtectedDataSize.Name, aggregationType: AggregationType.Sum, alias: "SumProtectedSize"));
                 queryBuilderNoDedup.SelectFromTable(ProtectedVmDataSize.TableName);
-                queryBuilderNoDedup.AddWhere(fieldName: ProtectedVmDataSize.DedupEnabled.FullName, comparison: Comparison.Equal, value: 0, comparisonModeForValue: ComparisonMode.ExactMatch);
-                queryBuilderNoDedup.AddWhere(fieldName: ProtectedVmDataSize.VirtualMachineSystemId.FullName, comparison: Comparison.In, value: string.Join(",", allVms.Select(x => "'" + x.VirtualMachineSystemId?.Replace("'", "''") + "'").ToArray()), comparisonModeForValue: ComparisonMode.ExactMatch);
-                queryBuilderNoDedup.AddWhere(fieldName: ProtectedVmDataSize.ClusterId.FullName, comparison: Comparison.In, value: string.Join(",", hostClusters.Select(x => "'" + x.ID?.Replace("'", "''") + "'").ToArray()), comparisonModeForValue: ComparisonMode.ExactMatch);
-                queryBuilderNoDedup.AddWhere(fieldName: ProtectedVmDataSize.OperationType.FullName, comparison: Comparison.Equal, value: 1, comparisonModeForValue: ComparisonMode.ExactMatch);
+                queryBuilderNoDedup.AddWhere(field: ProtectedVmDataSize.DedupEnabled.FullName, @operator: Comparison.Equals, compareValue: 0, caseSensitivity: ComparisonMode.SqliteDefault);
+                queryBuilderNoDedup.AddWhere(field: ProtectedVmDataSize.VirtualMachineSystemId.FullName, @operator: Comparison.In, compareValue: string.Join(",", allVms.Select(x => "'" + x.VirtualMachineSystemId?.Replace("'", "''") + "'").ToArray()), caseSensitivity: ComparisonMode.SqliteDefault);
+                queryBuilderNoDedup.AddWhere(field: ProtectedVmDataSize.ClusterId.FullName, @operator: Comparison.In, compareValue: string.Join(",", hostClusters.Select(x => "'" + x.ID?.Replace("'", "''") + "'").ToArray()), caseSensitivity: ComparisonMode.SqliteDefault);
+                queryBuilderNoDedup.AddWhere(field: ProtectedVmDataSize.OperationType.FullName, @operator: Comparison.Equals, compareValue: 1, caseSensitivity: ComparisonMode.SqliteDefault);
 
-                long.TryParse(chartHisConn.ExecuteScalar(query: queryBuilderNoDedup.BuildQuery("QueryDeduplicationRatioChart")), out protectedSizeWithoutDedup);
+                long.TryParse(chartHisConn.ExecuteScalar(sql: queryBuilderNoDedup.BuildQuery("QueryDeduplicationRatioChart")), out protectedSizeWithoutDedup);
 
 
 
@@ -325,17 +323,17 @@ namespace Lannoto.Providers.History.Charts
                 // The date maximum is grouped per location, and the size column is read next to it
                 // without being aggregated. Which row the size comes from depends on the database
                 // engine.
-                selectFields.Add(queryBuilder.BuildAggregation(column: BackupFolderSize.RecordDate.Name, aggregationType: AggregationType.Max, newColumnName: "MaxBackupDataDate"));
+                selectFields.Add(queryBuilder.BuildAggregation(field: BackupFolderSize.RecordDate.Name, aggregationType: AggregationType.Max, alias: "MaxBackupDataDate"));
 
                 queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
                 queryBuilder.SelectColumns(selectFields.ToArray());
-                queryBuilder.SelectFromTable(tableName: BackupFolderSize.TableName);
-                queryBuilder.AddWhere(fieldName: BackupFolderSize.BackupLocationDbId.FullName, comparison: Comparison.In, value: string.Join(",", backupLocationIds.Select(x => "'" + x?.Replace("'", "''") + "'").ToArray()), comparisonModeForValue: ComparisonMode.ExactMatch);
+                queryBuilder.SelectFromTable(table: BackupFolderSize.TableName);
+                queryBuilder.AddWhere(field: BackupFolderSize.BackupLocationDbId.FullName, @operator: Comparison.In, compareValue: string.Join(",", backupLocationIds.Select(x => "'" + x?.Replace("'", "''") + "'").ToArray()), caseSensitivity: ComparisonMode.SqliteDefault);
 
-                List<GroupByClause> groupBy = new List<GroupByClause>() { new GroupByClause(BackupFolderSize.BackupLocationDbId.FullName, ComparisonMode.ExactMatch) };
-                queryBuilder.GroupBy(groupClauses: groupBy.ToArray());
+                List<GroupByClause> groupBy = new List<GroupByClause>() { new GroupByClause(BackupFolderSize.BackupLocationDbId.FullName, ComparisonMode.SqliteDefault) };
+                queryBuilder.GroupBy(columns: groupBy.ToArray());
 
-                DataTable queryResult = chartHisConn.ExecuteQuery(query: queryBuilder.BuildQuery("QueryDeduplicationRatioChart"));
+                DataTable queryResult = chartHisConn.ExecuteQuery(sql: queryBuilder.BuildQuery("QueryDeduplicationRatioChart"));
                 foreach (DataRow row in queryResult.Rows)
                 {
                     backupSizeWithDedup += this.database.ParseDataRowMember<long>(row, BackupFolderSize.BackupFolderSizeLatest.Name);
@@ -421,16 +419,16 @@ namespace Lannoto.Providers.History.Charts
                     queryBuilderDate.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
                     // The column name comes from the transfer table's schema but is looked up in
                     // the folder size table. The two names must stay the same.
-                    queryBuilderDate.SelectColumn(queryBuilderDate.BuildAggregation(column: DataTransfered.RecordDate.Name, aggregationType: AggregationType.Max, newColumnName: "MaxBackupDataDate"));
-                    queryBuilderDate.SelectFromTable(tableName: BackupFolderSize.TableName);
-                    queryBuilderDate.AddWhere(fieldName: BackupFolderSize.BackupLocationDbId.FullName, comparison: Comparison.Equal, value: backupLocationDbId, comparisonModeForValue: ComparisonMode.ExactMatch);
-                    DataTable dateResult = chartHisConn.ExecuteQuery(query: queryBuilderDate.BuildQuery("QueryBackupSizePieChart"));
+                    queryBuilderDate.SelectColumn(queryBuilderDate.BuildAggregation(field: DataTransfered.RecordDate.Name, aggregationType: AggregationType.Max, alias: "MaxBackupDataDate"));
+                    queryBuilderDate.SelectFromTable(table: BackupFolderSize.TableName);
+                    queryBuilderDate.AddWhere(field: BackupFolderSize.BackupLocationDbId.FullName, @operator: Comparison.Equals, compareValue: backupLocationDbId, caseSensitivity: ComparisonMode.SqliteDefault);
+                    DataTable dateResult = chartHisConn.ExecuteQuery(sql: queryBuilderDate.BuildQuery("QueryBackupSizePieChart"));
 
                     // An aggregate without matching rows still returns one row holding null. That
                     // null leaves mostRecentDate unset, and the location is then skipped.
                     if (dateResult.Rows.Count > 0)
                     {
-                        mostRecentDate = this.database.ParseDataRowMember<DateTime?>(dataRow: dateResult.Rows[0], columnName: "MaxBackupDataDate");
+                        mostRecentDate = this.database.ParseDataRowMember<DateTime?>(row: dateResult.Rows[0], column: "MaxBackupDataDate");
                     }
 
                     if (mostRecentDate != null)
@@ -445,18 +443,18 @@ namespace Lannoto.Providers.History.Charts
 
                         queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
                         queryBuilder.SelectColumns(selectFields.ToArray());
-                        queryBuilder.SelectFromTable(tableName: BackupFolderSize.TableName);
-                        queryBuilder.AddWhere(fieldName: BackupFolderSize.BackupLocationDbId.FullName, comparison: Comparison.Equal, value: backupLocationDbId, comparisonModeForValue: ComparisonMode.ExactMatch);
+                        queryBuilder.SelectFromTable(table: BackupFolderSize.TableName);
+                        queryBuilder.AddWhere(field: BackupFolderSize.BackupLocationDbId.FullName, @operator: Comparison.Equals, compareValue: backupLocationDbId, caseSensitivity: ComparisonMode.SqliteDefault);
                         // The whole UTC day of the newest record is selected, from 00:00:00 to
                         // 23:59:59. Values within the last second of that day are not matched.
-                        queryBuilder.AddWhere(fieldName: BackupFolderSize.RecordDate.FullName, comparison: Comparison.GreaterThanEqual, value: new DateTime(mostRecentDate.Value.Year,
+                        queryBuilder.AddWhere(field: BackupFolderSize.RecordDate.FullName, @operator: Comparison.GreaterOrEquals, compareValue: new DateTime(mostRecentDate.Value.Year,
                             mostRecentDate.Value.Month,
-                            mostRecentDate.Value.Day, 0, 0, 0, DateTimeKind.Utc), comparisonModeForValue: ComparisonMode.ExactMatch)
-                                .AddClause(logicOperator: LogicOperator.And, fieldName: BackupFolderSize.RecordDate.FullName, comparison: Comparison.LessThanEqual, value: new DateTime(mostRecentDate.Value.Year,
+                            mostRecentDate.Value.Day, 0, 0, 0, DateTimeKind.Utc), caseSensitivity: ComparisonMode.SqliteDefault)
+                                .AddClause(logic: LogicOperator.And, fieldName: BackupFolderSize.RecordDate.FullName, compareOperator: Comparison.LessOrEquals, compareValue: new DateTime(mostRecentDate.Value.Year,
                                 mostRecentDate.Value.Month,
-                                mostRecentDate.Value.Day, 23, 59, 59, DateTimeKind.Utc), comparisonModeForValue: ComparisonMode.ExactMatch);
+                                mostRecentDate.Value.Day, 23, 59, 59, DateTimeKind.Utc), caseSensitivity: ComparisonMode.SqliteDefault);
 
-                        DataTable queryResult = chartHisConn.ExecuteQuery(query: queryBuilder.BuildQuery("QueryBackupSizePieChart"));
+                        DataTable queryResult = chartHisConn.ExecuteQuery(sql: queryBuilder.BuildQuery("QueryBackupSizePieChart"));
                         chartRecords.AddRange(queryResult.Rows.Cast<DataRow>().Select(row => Map.BackupSizePieChart(row, database)));
                     }
                 }
@@ -507,7 +505,7 @@ namespace Lannoto.Providers.History.Charts
 
                 queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
                 queryBuilder.SelectColumns(selectFields.ToArray());
-                queryBuilder.SelectFromTable(tableName: BackupFolderSize.TableName);
+                queryBuilder.SelectFromTable(table: BackupFolderSize.TableName);
 
                 if (chartQuery.DateFrom.HasValue)
                 {
@@ -523,7 +521,7 @@ namespace Lannoto.Providers.History.Charts
                             dateFrom = chartQuery.DateFrom.Value;
                             break;
                     }
-                    queryBuilder.AddWhere(fieldName: BackupFolderSize.RecordDate.FullName, comparison: Comparison.GreaterThanEqual, value: dateFrom.ToUniversalTime(), comparisonModeForValue: ComparisonMode.ExactMatch);
+                    queryBuilder.AddWhere(field: BackupFolderSize.RecordDate.FullName, @operator: Comparison.GreaterOrEquals, compareValue: dateFrom.ToUniversalTime(), caseSensitivity: ComparisonMode.SqliteDefault);
                 }
 
                 if (chartQuery.DateTo.HasValue)
@@ -538,18 +536,18 @@ namespace Lannoto.Providers.History.Charts
                             dateTo = chartQuery.DateTo.Value;
                             break;
                     }
-                    queryBuilder.AddWhere(fieldName: BackupFolderSize.RecordDate, comparison: Comparison.LessThanEqual, value: dateTo.ToUniversalTime());
+                    queryBuilder.AddWhere(field: BackupFolderSize.RecordDate, @operator: Comparison.LessOrEquals, compareValue: dateTo.ToUniversalTime());
                 }
 
                 if (chartQuery.BackupLocationIds != null && chartQuery.BackupLocationIds.Any())
                 {
-                    queryBuilder.AddWhere(fieldName: BackupFolderSize.BackupLocationDbId.FullName, comparison: Comparison.In, value: string.Join(",", chartQuery.BackupLocationIds.Select(x => "'" + x?.Replace("'", "''") + "'").ToArray()), comparisonModeForValue: ComparisonMode.Left);
+                    queryBuilder.AddWhere(field: BackupFolderSize.BackupLocationDbId.FullName, @operator: Comparison.In, compareValue: string.Join(",", chartQuery.BackupLocationIds.Select(x => "'" + x?.Replace("'", "''") + "'").ToArray()), caseSensitivity: ComparisonMode.SqliteDefault);
                 }
 
-                DataTable queryResult = chartHisConn.ExecuteQuery(query: queryBuilder.BuildQuery("QueryTrendBackupSizeChart"));
+                DataTable queryResult = chartHisConn.ExecuteQuery(sql: queryBuilder.BuildQuery("QueryTrendBackupSizeChart"));
                 foreach (DataRow row in queryResult.Rows)
                 {
-                    DateTime recordedDateTime = this.database.ParseDataRowMember<DateTime>(dataRow: row, columnName: BackupFolderSize.RecordDate.Name);
+                    DateTime recordedDateTime = this.database.ParseDataRowMember<DateTime>(row: row, column: BackupFolderSize.RecordDate.Name);
                     // Rows are grouped by UTC day in memory. Sizes of all locations on the same
                     // day are added into one chart point.
                     DateTime recordDate = new DateTime(recordedDateTime.Year, recordedDateTime.Month, recordedDateTime.Day, 0, 0, 0, DateTimeKind.Utc);
@@ -563,7 +561,7 @@ namespace Lannoto.Providers.History.Charts
                     }
                     else
                     {
-                        existingDateRecord.TotalBackupSize += this.database.ParseDataRowMember<long>(dataRow: row, columnName: BackupFolderSize.BackupFolderSizeLatest.Name);
+                        existingDateRecord.TotalBackupSize += this.database.ParseDataRowMember<long>(row: row, column: BackupFolderSize.BackupFolderSizeLatest.Name);
                     }
                 }
             }
@@ -592,41 +590,41 @@ namespace Lannoto.Providers.History.Charts
                 IQueryBuilder queryBuilder = this.database.GetQueryBuilder();
                 List<string> selectFields = new List<string>()
                 {
-                    queryBuilder.BuildAggregation(column: DataTransfered.OriginalData.Name, aggregationType: AggregationType.Sum),
-                    queryBuilder.BuildAggregation(column: DataTransfered.CompressedData.Name, aggregationType: AggregationType.Sum),
-                    queryBuilder.BuildAggregation(column: DataTransfered.DeduplicatedData.Name, aggregationType: AggregationType.Sum)
+                    queryBuilder.BuildAggregation(field: DataTransfered.OriginalData.Name, aggregationType: AggregationType.Sum),
+                    queryBuilder.BuildAggregation(field: DataTransfered.CompressedData.Name, aggregationType: AggregationType.Sum),
+                    queryBuilder.BuildAggregation(field: DataTransfered.DeduplicatedData.Name, aggregationType: AggregationType.Sum)
                 };
                 // The date is formatted as year-month-day and used for grouping, which sums the
                 // transfers of all machines per day.
-                selectFields.Add(queryBuilder.BuildFormattedDateField(dateField: DataTransfered.RecordDate.Name, format: DateFormat.YYYYmmdd_Dash, newColName: "DateStarted"));
+                selectFields.Add(queryBuilder.BuildFormattedDateField(field: DataTransfered.RecordDate.Name, dateFormat: DateFormat.DayMonthYearDigits, alias: "DateStarted"));
 
                 queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
                 queryBuilder.SelectColumns(selectFields.ToArray());
-                queryBuilder.SelectFromTable(tableName: DataTransfered.TableName);
+                queryBuilder.SelectFromTable(table: DataTransfered.TableName);
                 if (chartQuery.DateFrom.HasValue)
                 {
                     // The dates are passed on without converting their kind, unlike the backup
                     // size trend.
-                    queryBuilder.AddWhere(fieldName: DataTransfered.RecordDate, comparison: Comparison.GreaterThanEqual, value: chartQuery.DateFrom.Value);
+                    queryBuilder.AddWhere(field: DataTransfered.RecordDate, @operator: Comparison.GreaterOrEquals, compareValue: chartQuery.DateFrom.Value);
                 }
                 if (chartQuery.DateTo.HasValue)
                 {
-                    queryBuilder.AddWhere(fieldName: DataTransfered.RecordDate, comparison: Comparison.LessThanEqual, value: chartQuery.DateTo.Value);
+                    queryBuilder.AddWhere(field: DataTransfered.RecordDate, @operator: Comparison.LessOrEquals, compareValue: chartQuery.DateTo.Value);
                 }
                 if (chartQuery.ClusterIds != null && chartQuery.ClusterIds.Any())
                 {
-                    queryBuilder.AddWhere(fieldName: DataTransfered.ClusterId, comparison: Comparison.In, value: string.Join(",", chartQuery.ClusterIds.Select(x => "'" + x?.Replace("'", "''") + "'").ToArray()));
+                    queryBuilder.AddWhere(field: DataTransfered.ClusterId, @operator: Comparison.In, compareValue: string.Join(",", chartQuery.ClusterIds.Select(x => "'" + x?.Replace("'", "''") + "'").ToArray()));
                 }
                 if (chartQuery.VirtualMachineIds != null && chartQuery.VirtualMachineIds.Any())
                 {
-                    queryBuilder.AddWhere(fieldName: DataTransfered.VirtualMachineSystemId, comparison: Comparison.In, value: string.Join(",", chartQuery.VirtualMachineIds.Select(x => "'" + x?.Replace("'", "''") + "'").ToArray()));
+                    queryBuilder.AddWhere(field: DataTransfered.VirtualMachineSystemId, @operator: Comparison.In, compareValue: string.Join(",", chartQuery.VirtualMachineIds.Select(x => "'" + x?.Replace("'", "''") + "'").ToArray()));
                 }
 
-                List<GroupByClause> groupBy = new List<GroupByClause>() { new GroupByClause("DateStarted", ComparisonMode.ExactMatch) };
-                queryBuilder.GroupBy(groupClauses: groupBy.ToArray());
+                List<GroupByClause> groupBy = new List<GroupByClause>() { new GroupByClause("DateStarted", ComparisonMode.SqliteDefault) };
+                queryBuilder.GroupBy(columns: groupBy.ToArray());
 
-                DataTable queryResult = chartHisConn.ExecuteQuery(query: queryBuilder.BuildQuery("QueryTrendBackupTransferChart"));
-                chartRecords.AddRange(queryResult.Rows.Cast<DataRow>().Select(row => Map.TrendBackupTransferChart(row: row, database: database, selectedItems: chartQuery, dateStartedColumn: "DateStarted")));
+                DataTable queryResult = chartHisConn.ExecuteQuery(sql: queryBuilder.BuildQuery("QueryTrendBackupTransferChart"));
+                chartRecords.AddRange(queryResult.Rows.Cast<DataRow>().Select(row => Map.TrendBackupTransferChart(row, database, chartQuery, "DateStarted")));
             }
 
             return chartRecords;
@@ -652,27 +650,27 @@ namespace Lannoto.Providers.History.Charts
                 IQueryBuilder queryBuilder = this.database.GetQueryBuilder();
                 queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
                 queryBuilder.SelectColumns(DurationRange.Fields.Select(x => x.Name).ToArray());
-                queryBuilder.SelectFromTable(tableName: DurationRange.TableName);
+                queryBuilder.SelectFromTable(table: DurationRange.TableName);
                 if (chartQuery.DateFrom.HasValue)
                 {
                     // A range is included only when it lies completely inside the window, starting
                     // at or after DateFrom and ending at or before DateTo.
-                    queryBuilder.AddWhere(fieldName: DurationRange.StartTime, comparison: Comparison.GreaterThanEqual, value: chartQuery.DateFrom.Value);
+                    queryBuilder.AddWhere(field: DurationRange.StartTime, @operator: Comparison.GreaterOrEquals, compareValue: chartQuery.DateFrom.Value);
                 }
                 if (chartQuery.DateTo.HasValue)
                 {
-                    queryBuilder.AddWhere(fieldName: DurationRange.EndTime, comparison: Comparison.LessThanEqual, value: chartQuery.DateTo.Value);
+                    queryBuilder.AddWhere(field: DurationRange.EndTime, @operator: Comparison.LessOrEquals, compareValue: chartQuery.DateTo.Value);
                 }
                 if (chartQuery.ClusterIds != null && chartQuery.ClusterIds.Any())
                 {
-                    queryBuilder.AddWhere(fieldName: DurationRange.ClusterId, comparison: Comparison.In, value: string.Join(",", chartQuery.ClusterIds.Select(x => "'" + x?.Replace("'", "''") + "'").ToArray()));
+                    queryBuilder.AddWhere(field: DurationRange.ClusterId, @operator: Comparison.In, compareValue: string.Join(",", chartQuery.ClusterIds.Select(x => "'" + x?.Replace("'", "''") + "'").ToArray()));
                 }
                 if (chartQuery.VirtualMachineIds != null && chartQuery.VirtualMachineIds.Any())
                 {
-                    queryBuilder.AddWhere(fieldName: DurationRange.VirtualMachineSystemId, comparison: Comparison.In, value: string.Join(",", chartQuery.VirtualMachineIds.Select(x => "'" + x?.Replace("'", "''") + "'").ToArray()));
+                    queryBuilder.AddWhere(field: DurationRange.VirtualMachineSystemId, @operator: Comparison.In, compareValue: string.Join(",", chartQuery.VirtualMachineIds.Select(x => "'" + x?.Replace("'", "''") + "'").ToArray()));
                 }
 
-                DataTable queryResult = chartHisConn.ExecuteQuery(query: queryBuilder.BuildQuery("QueryTrendBackupDurationRangeChart"));
+                DataTable queryResult = chartHisConn.ExecuteQuery(sql: queryBuilder.BuildQuery("QueryTrendBackupDurationRangeChart"));
                 chartRecords.AddRange(queryResult.Rows.Cast<DataRow>().Select(row => Map.MapTrendBackupDurationRecord(row, this.database)));
             }
 
@@ -747,13 +745,13 @@ namespace Lannoto.Providers.History.Charts
                     this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"Inserting Backup Folder Stats for BackupLocationId {backupLocationId} and Date {recordDate.ToString("yyyyMMdd")}.");
 
                     IQueryBuilder queryBuilderFind = this.database.GetQueryBuilder();
-                    queryBuilderFind.SelectFromTable(tableName: BackupFolderSize.TableName);
+                    queryBuilderFind.SelectFromTable(table: BackupFolderSize.TableName);
                     queryBuilderFind.SelectAllColumns();
 
                     queryBuilderFind.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
-                    queryBuilderFind.AddWhere(fieldName: BackupFolderSize.RecordDate, comparison: Comparison.Equal, value: recordDate);
-                    queryBuilderFind.AddWhere(fieldName: BackupFolderSize.BackupLocationDbId, comparison: Comparison.Equal, value: backupLocationId);
-                    var queryResult = chartHisConn.ExecuteQuery(query: queryBuilderFind.BuildQuery("UpdateBackupFolderSize"));
+                    queryBuilderFind.AddWhere(field: BackupFolderSize.RecordDate, @operator: Comparison.Equals, compareValue: recordDate);
+                    queryBuilderFind.AddWhere(field: BackupFolderSize.BackupLocationDbId, @operator: Comparison.Equals, compareValue: backupLocationId);
+                    var queryResult = chartHisConn.ExecuteQuery(sql: queryBuilderFind.BuildQuery("UpdateBackupFolderSize"));
 
                     // The lookup and the insert or update together form one upsert keyed by UTC
                     // day and backup location. The lock taken around it stops two writers from
@@ -763,17 +761,17 @@ namespace Lannoto.Providers.History.Charts
                         this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"No records found - this is an insert.");
 
                         IQueryBuilder queryBuilderInsert = this.database.GetQueryBuilder();
-                        queryBuilderInsert.SelectFromTable(tableName: BackupFolderSize.TableName);
+                        queryBuilderInsert.SelectFromTable(table: BackupFolderSize.TableName);
                         queryBuilderInsert.QueryType = Contracts.Data.Database.Enums.QueryType.Insert;
-                        queryBuilderInsert.Inserts = Map.MapBackupFolderSizeValues(utcDate: recordDate,
-                                                k_backupLocationDbId: backupLocationId,
-                                                k_backupFolderSizeLatest: backupFolderSizeLatest,
-                                                k_backupFolderSizeOldVersions: backupFolderSizeOld,
-                                                k_backupFolderSizeObsolete: backupFolderSizeObsolete,
-                                                k_freeSpace: diskFreeSize,
-                                                k_diskSize: diskSize);
+                        queryBuilderInsert.Inserts = Map.MapBackupFolderSizeValues(recordDate,
+                                                backupLocationId,
+                                                backupFolderSizeLatest,
+                                                backupFolderSizeOld,
+                                                backupFolderSizeObsolete,
+                                                diskFreeSize,
+                                                diskSize);
 
-                        chartHisConn.ExecuteNonQuery(query: queryBuilderInsert.BuildQuery("UpdateBackupFolderSize"));
+                        chartHisConn.ExecuteNonQuery(sql: queryBuilderInsert.BuildQuery("UpdateBackupFolderSize"));
                         this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"Inserted new record.");
                     }
                     else
@@ -792,19 +790,19 @@ namespace Lannoto.Providers.History.Charts
                         chartHistoryRecord.FreeSpace = diskFreeSize;
 
                         IQueryBuilder queryBuilderUpdate = this.database.GetQueryBuilder();
-                        queryBuilderUpdate.SelectFromTable(tableName: BackupFolderSize.TableName);
+                        queryBuilderUpdate.SelectFromTable(table: BackupFolderSize.TableName);
                         queryBuilderUpdate.QueryType = Contracts.Data.Database.Enums.QueryType.Update;
-                        queryBuilderUpdate.Updates = Map.MapBackupFolderSizeValues(utcDate: chartHistoryRecord.RecordDateUtc,
-                            k_backupLocationDbId: chartHistoryRecord.BackupLocationDbId,
-                            k_backupFolderSizeLatest: chartHistoryRecord.BackupFolderSizeLatest,
-                            k_backupFolderSizeOldVersions: chartHistoryRecord.BackupFolderSizeOldVersions,
-                            k_backupFolderSizeObsolete: chartHistoryRecord.BackupFolderSizeObsolete,
-                            k_freeSpace: chartHistoryRecord.FreeSpace,
-                            k_diskSize: chartHistoryRecord.DiskSize);
-                        queryBuilderUpdate.AddWhere(fieldName: BackupFolderSize.RecordDate, comparison: Comparison.Equal, value: recordDate);
-                        queryBuilderUpdate.AddWhere(fieldName: BackupFolderSize.BackupLocationDbId, comparison: Comparison.Equal, value: backupLocationId);
+                        queryBuilderUpdate.Updates = Map.MapBackupFolderSizeValues(chartHistoryRecord.RecordDateUtc,
+                            chartHistoryRecord.BackupLocationDbId,
+                            chartHistoryRecord.BackupFolderSizeLatest,
+                            chartHistoryRecord.BackupFolderSizeOldVersions,
+                            chartHistoryRecord.BackupFolderSizeObsolete,
+                            chartHistoryRecord.FreeSpace,
+                            chartHistoryRecord.DiskSize);
+                        queryBuilderUpdate.AddWhere(field: BackupFolderSize.RecordDate, @operator: Comparison.Equals, compareValue: recordDate);
+                        queryBuilderUpdate.AddWhere(field: BackupFolderSize.BackupLocationDbId, @operator: Comparison.Equals, compareValue: backupLocationId);
 
-                        chartHisConn.ExecuteNonQuery(query: queryBuilderUpdate.BuildQuery("UpdateBackupFolderSize"));
+                        chartHisConn.ExecuteNonQuery(sql: queryBuilderUpdate.BuildQuery("UpdateBackupFolderSize"));
                         this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"Updated record.");
                     }
 
@@ -846,18 +844,18 @@ namespace Lannoto.Providers.History.Charts
                     this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"Inserting Data Transferred Stats for {nameof(operationType)} {operationType}, {nameof(clusterId)} {clusterId}, {nameof(virtualMachineSystemId)} {virtualMachineSystemId} and Date {recordDate.ToString("yyyyMMdd")}.");
 
                     IQueryBuilder queryBuilderFind = this.database.GetQueryBuilder();
-                    queryBuilderFind.SelectFromTable(tableName: DataTransfered.TableName);
+                    queryBuilderFind.SelectFromTable(table: DataTransfered.TableName);
                     queryBuilderFind.SelectAllColumns();
 
                     queryBuilderFind.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
-                    queryBuilderFind.AddWhere(fieldName: DataTransfered.RecordDate, comparison: Comparison.Equal, value: recordDate);
-                    queryBuilderFind.AddWhere(fieldName: DataTransfered.OperationType, comparison: Comparison.Equal, value: operationType);
-                    queryBuilderFind.AddWhere(fieldName: DataTransfered.ClusterId, comparison: Comparison.Equal, value: clusterId);
-                    queryBuilderFind.AddWhere(fieldName: DataTransfered.VirtualMachineSystemId, comparison: Comparison.Equal, value: virtualMachineSystemId);
+                    queryBuilderFind.AddWhere(field: DataTransfered.RecordDate, @operator: Comparison.Equals, compareValue: recordDate);
+                    queryBuilderFind.AddWhere(field: DataTransfered.OperationType, @operator: Comparison.Equals, compareValue: operationType);
+                    queryBuilderFind.AddWhere(field: DataTransfered.ClusterId, @operator: Comparison.Equals, compareValue: clusterId);
+                    queryBuilderFind.AddWhere(field: DataTransfered.VirtualMachineSystemId, @operator: Comparison.Equals, compareValue: virtualMachineSystemId);
                     // The dedup flag is part of the key, so one day, operation, cluster and
                     // machine can hold two rows, one with deduplication and one without.
-                    queryBuilderFind.AddWhere(fieldName: DataTransfered.DedupEnabled, comparison: Comparison.Equal, value: dedupEnabled ? 1 : 0);
-                    var queryResult = chartHisConn.ExecuteQuery(query: queryBuilderFind.BuildQuery("UpdateDataTransferred"));
+                    queryBuilderFind.AddWhere(field: DataTransfered.DedupEnabled, @operator: Comparison.Equals, compareValue: dedupEnabled ? 1 : 0);
+                    var queryResult = chartHisConn.ExecuteQuery(sql: queryBuilderFind.BuildQuery("UpdateDataTransferred"));
 
 
                     if (queryResult.Rows.Count == 0)
@@ -865,18 +863,18 @@ namespace Lannoto.Providers.History.Charts
                         this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"No records found - this is an insert.");
 
                         IQueryBuilder queryBuilderInsert = this.database.GetQueryBuilder();
-                        queryBuilderInsert.SelectFromTable(tableName: DataTransfered.TableName);
+                        queryBuilderInsert.SelectFromTable(table: DataTransfered.TableName);
                         queryBuilderInsert.QueryType = Contracts.Data.Database.Enums.QueryType.Insert;
-                        queryBuilderInsert.Inserts = Map.MapDataTransferredValues(date: recordDate,
-                            k_operationType: operationType,
-                            k_clusterId: clusterId,
-                            k_virtualMachineSystemId: virtualMachineSystemId,
-                            k_originalData: originalDataTransferSize,
-                            k_deduplicatedData: deduplicatedDataTransferSize,
-                            k_compressedData: compressedDataTransferSize,
-                            k_dedupEnabled: dedupEnabled ? 1 : 0);
+                        queryBuilderInsert.Inserts = Map.MapDataTransferredValues(recordDate,
+                            operationType,
+                            clusterId,
+                            virtualMachineSystemId,
+                            originalDataTransferSize,
+                            deduplicatedDataTransferSize,
+                            compressedDataTransferSize,
+                            dedupEnabled ? 1 : 0);
 
-                        chartHisConn.ExecuteNonQuery(query: queryBuilderInsert.BuildQuery("UpdateDataTransferred"));
+                        chartHisConn.ExecuteNonQuery(sql: queryBuilderInsert.BuildQuery("UpdateDataTransferred"));
                         this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"Inserted new record.");
                     }
                     else
@@ -893,25 +891,25 @@ namespace Lannoto.Providers.History.Charts
                         existing.CompressedData += compressedDataTransferSize;
 
                         IQueryBuilder queryBuilderUpdate = this.database.GetQueryBuilder();
-                        queryBuilderUpdate.SelectFromTable(tableName: DataTransfered.TableName);
+                        queryBuilderUpdate.SelectFromTable(table: DataTransfered.TableName);
                         queryBuilderUpdate.QueryType = Contracts.Data.Database.Enums.QueryType.Update;
                         // The update writes back the values read from the existing row for the key
                         // columns, so only the three sizes change.
-                        queryBuilderUpdate.Updates = Map.MapDataTransferredValues(date: existing.RecordDateUtc,
-                            k_operationType: existing.OperationType,
-                            k_clusterId: existing.ClusterId,
-                            k_virtualMachineSystemId: existing.VirtualMachineSystemId,
-                            k_originalData: existing.OriginalData,
-                            k_deduplicatedData: existing.DeduplicatedData,
-                            k_compressedData: existing.CompressedData,
-                            k_dedupEnabled: existing.DedupEnabled);
-                        queryBuilderUpdate.AddWhere(fieldName: DataTransfered.RecordDate, comparison: Comparison.Equal, value: recordDate);
-                        queryBuilderUpdate.AddWhere(fieldName: DataTransfered.OperationType, comparison: Comparison.Equal, value: operationType);
-                        queryBuilderUpdate.AddWhere(fieldName: DataTransfered.ClusterId, comparison: Comparison.Equal, value: clusterId);
-                        queryBuilderUpdate.AddWhere(fieldName: DataTransfered.VirtualMachineSystemId, comparison: Comparison.Equal, value: virtualMachineSystemId);
-                        queryBuilderUpdate.AddWhere(fieldName: DataTransfered.DedupEnabled, comparison: Comparison.Equal, value: dedupEnabled ? 1 : 0);
+                        queryBuilderUpdate.Updates = Map.MapDataTransferredValues(existing.RecordDateUtc,
+                            existing.OperationType,
+                            existing.ClusterId,
+                            existing.VirtualMachineSystemId,
+                            existing.OriginalData,
+                            existing.DeduplicatedData,
+                            existing.CompressedData,
+                            existing.DedupEnabled);
+                        queryBuilderUpdate.AddWhere(field: DataTransfered.RecordDate, @operator: Comparison.Equals, compareValue: recordDate);
+                        queryBuilderUpdate.AddWhere(field: DataTransfered.OperationType, @operator: Comparison.Equals, compareValue: operationType);
+                        queryBuilderUpdate.AddWhere(field: DataTransfered.ClusterId, @operator: Comparison.Equals, compareValue: clusterId);
+                        queryBuilderUpdate.AddWhere(field: DataTransfered.VirtualMachineSystemId, @operator: Comparison.Equals, compareValue: virtualMachineSystemId);
+                        queryBuilderUpdate.AddWhere(field: DataTransfered.DedupEnabled, @operator: Comparison.Equals, compareValue: dedupEnabled ? 1 : 0);
 
-                        chartHisConn.ExecuteNonQuery(query: queryBuilderUpdate.BuildQuery("UpdateDataTransferred"));
+                        chartHisConn.ExecuteNonQuery(sql: queryBuilderUpdate.BuildQuery("UpdateDataTransferred"));
                         this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"Updated record.");
                     }
 
@@ -944,32 +942,32 @@ namespace Lannoto.Providers.History.Charts
                     this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"Inserting ProtectedVmSize Stats for {nameof(operationType)} {operationType}, {nameof(clusterId)} {clusterId}, {nameof(virtualMachineSystemId)} {virtualMachineSystemId} and Date {recordDate.ToString("yyyyMMdd")}.");
 
                     IQueryBuilder queryBuilderFind = this.database.GetQueryBuilder();
-                    queryBuilderFind.SelectFromTable(tableName: ProtectedVmDataSize.TableName);
+                    queryBuilderFind.SelectFromTable(table: ProtectedVmDataSize.TableName);
                     queryBuilderFind.SelectAllColumns();
 
                     queryBuilderFind.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
                     // The lookup key has no date and no dedup flag. Each operation type, cluster
                     // and machine keeps a single row that always holds the latest protected size.
-                    queryBuilderFind.AddWhere(fieldName: ProtectedVmDataSize.OperationType, comparison: Comparison.Equal, value: operationType);
-                    queryBuilderFind.AddWhere(fieldName: ProtectedVmDataSize.ClusterId, comparison: Comparison.Equal, value: clusterId);
-                    queryBuilderFind.AddWhere(fieldName: ProtectedVmDataSize.VirtualMachineSystemId, comparison: Comparison.Equal, value: virtualMachineSystemId);
+                    queryBuilderFind.AddWhere(field: ProtectedVmDataSize.OperationType, @operator: Comparison.Equals, compareValue: operationType);
+                    queryBuilderFind.AddWhere(field: ProtectedVmDataSize.ClusterId, @operator: Comparison.Equals, compareValue: clusterId);
+                    queryBuilderFind.AddWhere(field: ProtectedVmDataSize.VirtualMachineSystemId, @operator: Comparison.Equals, compareValue: virtualMachineSystemId);
 
-                    var queryResult = chartHisConn.ExecuteQuery(query: queryBuilderFind.BuildQuery("UpdateProtectedVmDataSize"));
+                    var queryResult = chartHisConn.ExecuteQuery(sql: queryBuilderFind.BuildQuery("UpdateProtectedVmDataSize"));
                     if (queryResult.Rows.Count == 0)
                     {
                         this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"No records found - this is an insert.");
                         IQueryBuilder queryBuilderInsert = this.database.GetQueryBuilder();
-                        queryBuilderInsert.SelectFromTable(tableName: ProtectedVmDataSize.TableName);
+                        queryBuilderInsert.SelectFromTable(table: ProtectedVmDataSize.TableName);
                         queryBuilderInsert.QueryType = Contracts.Data.Database.Enums.QueryType.Insert;
                         queryBuilderInsert.Inserts = Map.MapProtectedVmDataSizeValues(
-                            date: recordDate,
-                            k_operationType: operationType,
-                            k_clusterId: clusterId,
-                            k_virtualMachineSystemId: virtualMachineSystemId,
-                            k_protectedDataSize: protectedDataSize,
-                            k_dedupEnabled: dedupEnabled ? 1 : 0);
+                            recordDate,
+                            operationType,
+                            clusterId,
+                            virtualMachineSystemId,
+                            protectedDataSize,
+                            dedupEnabled ? 1 : 0);
 
-                        chartHisConn.ExecuteNonQuery(query: queryBuilderInsert.BuildQuery("UpdateProtectedVmDataSize"));
+                        chartHisConn.ExecuteNonQuery(sql: queryBuilderInsert.BuildQuery("UpdateProtectedVmDataSize"));
                         this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"Inserted new record.");
                     }
                     else
@@ -981,20 +979,20 @@ namespace Lannoto.Providers.History.Charts
                         existing.ProtectedDataSize = protectedDataSize;
 
                         IQueryBuilder queryBuilderUpdate = this.database.GetQueryBuilder();
-                        queryBuilderUpdate.SelectFromTable(tableName: ProtectedVmDataSize.TableName);
+                        queryBuilderUpdate.SelectFromTable(table: ProtectedVmDataSize.TableName);
                         queryBuilderUpdate.QueryType = Contracts.Data.Database.Enums.QueryType.Update;
                         queryBuilderUpdate.Updates = Map.MapProtectedVmDataSizeValues(
-                            date: existing.RecordDateUtc,
-                            k_operationType: existing.OperationType,
-                            k_clusterId: existing.ClusterId,
-                            k_virtualMachineSystemId: existing.VirtualMachineSystemId,
-                            k_protectedDataSize: existing.ProtectedDataSize,
-                            k_dedupEnabled: existing.DedupEnabled);
-                        queryBuilderUpdate.AddWhere(fieldName: ProtectedVmDataSize.OperationType, comparison: Comparison.Equal, value: operationType);
-                        queryBuilderUpdate.AddWhere(fieldName: ProtectedVmDataSize.ClusterId, comparison: Comparison.Equal, value: clusterId);
-                        queryBuilderUpdate.AddWhere(fieldName: ProtectedVmDataSize.VirtualMachineSystemId, comparison: Comparison.Equal, value: virtualMachineSystemId);
+                            existing.RecordDateUtc,
+                            existing.OperationType,
+                            existing.ClusterId,
+                            existing.VirtualMachineSystemId,
+                            existing.ProtectedDataSize,
+                            existing.DedupEnabled);
+                        queryBuilderUpdate.AddWhere(field: ProtectedVmDataSize.OperationType, @operator: Comparison.Equals, compareValue: operationType);
+                        queryBuilderUpdate.AddWhere(field: ProtectedVmDataSize.ClusterId, @operator: Comparison.Equals, compareValue: clusterId);
+                        queryBuilderUpdate.AddWhere(field: ProtectedVmDataSize.VirtualMachineSystemId, @operator: Comparison.Equals, compareValue: virtualMachineSystemId);
 
-                        chartHisConn.ExecuteNonQuery(query: queryBuilderUpdate.BuildQuery("UpdateProtectedVmDataSize"));
+                        chartHisConn.ExecuteNonQuery(sql: queryBuilderUpdate.BuildQuery("UpdateProtectedVmDataSize"));
                         this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"Updated record.");
                     }
 
@@ -1014,9 +1012,9 @@ namespace Lannoto.Providers.History.Charts
                 case JobOperationType.Replication:
                 case JobOperationType.Backup:
                 case JobOperationType.Restore:
-                case JobOperationType.FileLevelRestore:
+                case JobOperationType.VmFileRestore:
                 case JobOperationType.RestoreAsClone:
-                case JobOperationType.BootFromBackup:
+                case JobOperationType.InstantBoot:
                     break;
                 default:
                     // Logs with a null-conditional call, although the constructor always assigns a
@@ -1061,16 +1059,16 @@ namespace Lannoto.Providers.History.Charts
                     this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"This is an insert.");
 
                     IQueryBuilder queryBuilderInsert = this.database.GetQueryBuilder();
-                    queryBuilderInsert.SelectFromTable(tableName: DurationRange.TableName);
+                    queryBuilderInsert.SelectFromTable(table: DurationRange.TableName);
                     queryBuilderInsert.QueryType = Contracts.Data.Database.Enums.QueryType.Insert;
                     queryBuilderInsert.Inserts = Map.MapDurationRangeValues(
-                        k_operationType: operationType,
-                        k_clusterId: clusterId,
-                        k_virtualMachineSystemId: virtualMachineSystemId,
-                        k_startTime: jobStart,
-                        k_endTime: jobEnd);
+                        operationType,
+                        clusterId,
+                        virtualMachineSystemId,
+                        jobStart,
+                        jobEnd);
 
-                    chartHisConn.ExecuteNonQuery(query: queryBuilderInsert.BuildQuery("InsertDurationRange"));
+                    chartHisConn.ExecuteNonQuery(sql: queryBuilderInsert.BuildQuery("InsertDurationRange"));
                     this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"Inserted new record.");
 
                     chartHisConn.Commit();
@@ -1102,12 +1100,12 @@ namespace Lannoto.Providers.History.Charts
                 using (IDatabaseContext chartHisConn = this.database.GetContext(this.chartsConnectionStringDetails, false))
                 {
                     IQueryBuilder queryBuilderInsert = this.database.GetQueryBuilder();
-                    queryBuilderInsert.SelectFromTable(tableName: ChartsJobHistory.TableName);
+                    queryBuilderInsert.SelectFromTable(table: ChartsJobHistory.TableName);
                     queryBuilderInsert.QueryType = Contracts.Data.Database.Enums.QueryType.Insert;
                     queryBuilderInsert.Inserts = Map.MapChartsJobHistoryValues(virtualMachineDbId, jobId, operationType, subOperationType, jobResult, hasWarnings, timeStarted.Value,
                         totalDuration, ReplicationFlags);
 
-                    chartHisConn.ExecuteNonQuery(query: queryBuilderInsert.BuildQuery("InsertChartsJobHistory"));
+                    chartHisConn.ExecuteNonQuery(sql: queryBuilderInsert.BuildQuery("InsertChartsJobHistory"));
 
                     chartHisConn.Commit();
                 }
@@ -1130,9 +1128,9 @@ namespace Lannoto.Providers.History.Charts
                 queryBuilderAndExecute.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
                 queryBuilderAndExecute.SelectColumns(ChartsJobHistory.Fields.Select(x => x.Name).ToArray());
                 queryBuilderAndExecute.SelectFromTable(ChartsJobHistory.TableName);
-                queryBuilderAndExecute.AddWhere(fieldName: ChartsJobHistory.VirtualMachineDbId, comparison: Comparison.Equal, value: virtualMachineDbId);
+                queryBuilderAndExecute.AddWhere(field: ChartsJobHistory.VirtualMachineDbId, @operator: Comparison.Equals, compareValue: virtualMachineDbId);
 
-                DataTable queryResult = chartHisConn.ExecuteQuery(query: queryBuilderAndExecute.BuildQuery("GetChartsJobHistory"));
+                DataTable queryResult = chartHisConn.ExecuteQuery(sql: queryBuilderAndExecute.BuildQuery("GetChartsJobHistory"));
                 chartRecords.AddRange(queryResult.Rows.Cast<DataRow>().Select(row => Map.MapChartsJobHistoryRecord(row, this.database)));
             }
 
@@ -1174,13 +1172,13 @@ namespace Lannoto.Providers.History.Charts
                     // before that cutoff are returned.
                     DateTime validRecords = maxRecord.AddTicks(-1 * entriesOlderThan.Ticks);
 
-                    queryBuilder.AddWhere(fieldName: ChartsJobHistory.VirtualMachineDbId, comparison: Comparison.Equal, value: vmPerMax.Key);
+                    queryBuilder.AddWhere(field: ChartsJobHistory.VirtualMachineDbId, @operator: Comparison.Equals, compareValue: vmPerMax.Key);
                     // The comparison is strict, so an entry started exactly at the cutoff tick is
                     // kept. The comparison uses the ticks column because that column carries the
                     // index created with the schema.
-                    queryBuilder.AddWhere(fieldName: ChartsJobHistory.TimeStartedTicks, comparison: Comparison.LessThan, value: validRecords.Ticks);
+                    queryBuilder.AddWhere(field: ChartsJobHistory.TimeStartedTicks, @operator: Comparison.LessThan, compareValue: validRecords.Ticks);
 
-                    DataTable queryResult = chartHisConn.ExecuteQuery(query: queryBuilder.BuildQuery("GetChartsJobHistory"));
+                    DataTable queryResult = chartHisConn.ExecuteQuery(sql: queryBuilder.BuildQuery("GetChartsJobHistory"));
                     chartRecords.AddRange(queryResult.Rows.Cast<DataRow>().Select(row => Map.MapChartsJobHistoryRecord(row, this.database)));
 
                 }
@@ -1204,17 +1202,17 @@ namespace Lannoto.Providers.History.Charts
                 queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
                 queryBuilder.SelectColumns(columns: selectColumns);
                 queryBuilder.SelectFromTable(ChartsJobHistory.TableName);
-                queryBuilder.AddWhere(fieldName: ChartsJobHistory.VirtualMachineDbId, comparison: Comparison.Equal, value: virtualMachineId);
-                queryBuilder.AddWhere(fieldName: ChartsJobHistory.OperationType, comparison: Comparison.Equal, value: jobOperationType);
+                queryBuilder.AddWhere(field: ChartsJobHistory.VirtualMachineDbId, @operator: Comparison.Equals, compareValue: virtualMachineId);
+                queryBuilder.AddWhere(field: ChartsJobHistory.OperationType, @operator: Comparison.Equals, compareValue: jobOperationType);
 
                 // fromDate is compared with the UTC start-time column without any conversion, so
                 // callers should pass a UTC value.
                 if (fromDate != null && fromDate.HasValue)
                 {
-                    queryBuilder.AddWhere(fieldName: ChartsJobHistory.TimeStartedUtc, comparison: Comparison.GreaterThanEqual, value: fromDate.Value);
+                    queryBuilder.AddWhere(field: ChartsJobHistory.TimeStartedUtc, @operator: Comparison.GreaterOrEquals, compareValue: fromDate.Value);
                 }
 
-                DataTable queryResult = chartHisConn.ExecuteQuery(query: queryBuilder.BuildQuery("GetChartsJobHistory"));
+                DataTable queryResult = chartHisConn.ExecuteQuery(sql: queryBuilder.BuildQuery("GetChartsJobHistory"));
                 chartRecords.AddRange(queryResult.Rows.Cast<DataRow>().Select(row => Map.MapReplicationHistoryChart(row, this.database)));
             }
 
@@ -1228,21 +1226,21 @@ namespace Lannoto.Providers.History.Charts
             IQueryBuilder queryBuilder = this.database.GetQueryBuilder();
             List<string> selectFields = new List<string>();
             selectFields.Add(ChartsJobHistory.VirtualMachineDbId.Name);
-            selectFields.Add(queryBuilder.BuildAggregation(column: ChartsJobHistory.TimeStartedTicks.Name, aggregationType: AggregationType.Max, newColumnName: "MaxTimeStarted"));
+            selectFields.Add(queryBuilder.BuildAggregation(field: ChartsJobHistory.TimeStartedTicks.Name, aggregationType: AggregationType.Max, alias: "MaxTimeStarted"));
 
             queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Select;
             queryBuilder.SelectColumns(selectFields.ToArray());
-            queryBuilder.SelectFromTable(tableName: ChartsJobHistory.TableName);
+            queryBuilder.SelectFromTable(table: ChartsJobHistory.TableName);
             // The ids are quoted and single quotes are doubled before they are joined into one IN
             // list. For ids a and b'c the value becomes 'a','b''c'.
             var vmIds = "'" + string.Join("','", virtualMachines.Select(x => x.ID?.Replace("'", "''"))) + "'";
-            queryBuilder.AddWhere(fieldName: ChartsJobHistory.VirtualMachineDbId, comparison: Comparison.In, value: vmIds);
+            queryBuilder.AddWhere(field: ChartsJobHistory.VirtualMachineDbId, @operator: Comparison.In, compareValue: vmIds);
 
             // just in case the same vm is there twice for some reason
-            List<GroupByClause> groupBy = new List<GroupByClause>() { new GroupByClause(ChartsJobHistory.VirtualMachineDbId.Name, Contracts.Data.Database.Enums.ComparisonMode.ExactMatch) };
-            queryBuilder.GroupBy(groupClauses: groupBy.ToArray());
+            List<GroupByClause> groupBy = new List<GroupByClause>() { new GroupByClause(ChartsJobHistory.VirtualMachineDbId.Name, Contracts.Data.Database.Enums.ComparisonMode.SqliteDefault) };
+            queryBuilder.GroupBy(columns: groupBy.ToArray());
 
-            DataTable queryResult = dbContext.ExecuteQuery(query: queryBuilder.BuildQuery("GetChartsJobHistoryVmsMaxTime"));
+            DataTable queryResult = dbContext.ExecuteQuery(sql: queryBuilder.BuildQuery("GetChartsJobHistoryVmsMaxTime"));
             var virtualMachinesMaxTimestamp = new Dictionary<string, DateTime>();
             foreach (DataRow r in queryResult.Rows)
             {
@@ -1274,10 +1272,10 @@ namespace Lannoto.Providers.History.Charts
                 // empty list here, because an empty list would still produce the one value '' and
                 // every row would count as unconfigured.
                 var vmIds = "'" + string.Join("','", configuredVms.Select(x => x.ID?.Replace("'", "''"))) + "'";
-                queryBuilder.AddWhere(fieldName: ChartsJobHistory.VirtualMachineDbId, comparison: Comparison.NotIn, value: vmIds);
+                queryBuilder.AddWhere(field: ChartsJobHistory.VirtualMachineDbId, @operator: Comparison.NotIn, compareValue: vmIds);
 
 
-                DataTable queryResult = chartHisConn.ExecuteQuery(query: queryBuilder.BuildQuery("GetChartsJobHistoryUnconfiguredVms"));
+                DataTable queryResult = chartHisConn.ExecuteQuery(sql: queryBuilder.BuildQuery("GetChartsJobHistoryUnconfiguredVms"));
                 chartRecords.AddRange(queryResult.Rows.Cast<DataRow>().Select(row => Map.MapChartsJobHistoryRecord(row, this.database)));
             }
 
@@ -1300,11 +1298,11 @@ namespace Lannoto.Providers.History.Charts
                     // Rows are deleted by job id, not by machine. Every row that shares a listed
                     // job id is removed, including rows of other machines.
                     var jobIds = "'" + string.Join("','", JobIds.Select(x => x?.Replace("'", "''"))) + "'";
-                    queryBuilder.AddWhere(fieldName: ChartsJobHistory.JobId, comparison: Comparison.In, value: jobIds);
+                    queryBuilder.AddWhere(field: ChartsJobHistory.JobId, @operator: Comparison.In, compareValue: jobIds);
 
                     // The return value is the number of affected rows and is used only for the
                     // trace message.
-                    var removedRecords = chartHisConn.ExecuteNonQuery(query: queryBuilder.BuildQuery("DeleteChartsJobHistoryByJobIds"));
+                    var removedRecords = chartHisConn.ExecuteNonQuery(sql: queryBuilder.BuildQuery("DeleteChartsJobHistoryByJobIds"));
 
                     this.logProvider?.Trace(MethodBase.GetCurrentMethod().Name, $"Removed {removedRecords} entries");
 
@@ -1342,7 +1340,7 @@ namespace Lannoto.Providers.History.Charts
         {
             using (IConfigUow configUow = this.configProvider.GetConfigUow())
             {
-                return configUow.VirtualMachines.GetBase().ToList();
+                return configUow.VirtualMachines.GetVmsBase().ToList();
             }
         }
 

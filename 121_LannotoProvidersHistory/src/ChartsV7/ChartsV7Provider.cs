@@ -21,7 +21,7 @@ using Lannoto.Contracts.Interfaces.History;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.History.ChartsV7.Helpers;
 using Lannoto.Providers.History.ChartsV7.Helpers.DataRowClasses;
-using Lannoto.Providers.History.ChartsV7.Helpers.Schema;
+using static Lannoto.Providers.History.ChartsV7.Helpers.Schema;
 
 namespace Lannoto.Providers.History.ChartsV7
 {
@@ -174,13 +174,12 @@ namespace Lannoto.Providers.History.ChartsV7
             // The configuration is read in its own unit of work and closed before the chart
             // database is opened, so the two contexts are never held at the same time.
             List<DeduplicationRatioChart> results = new List<DeduplicationRatioChart>();
-            var pools = new List<BackupLocationPool>();
+            var pools = new List<Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool>();
             var locationIds = new List<string>();
-            var vms = new List<VirtualMachine>();
-            var clusters = new List<HostCluster>();
-            using (var config = this.configProvider.DbContext)
+            var vms = new List<Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine>();
+            var clusters = new List<Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster>();
             {
-                using (var configUow = config.CreateUnitOfWork(true))
+                using (var configUow = this.configProvider.GetConfigUow(true))
                 {
                     pools = configUow.BackupLocationPools.Get(true).ToList();
                     // Only the first location of each pool counts, and pools with no locations are
@@ -205,12 +204,12 @@ namespace Lannoto.Providers.History.ChartsV7
                     dedupEnabledQuery.QueryType = QueryType.Select;
                     dedupEnabledQuery.SelectColumn(dedupEnabledQuery.BuildAggregation(ProtectedVmDataSize.ProtectedDataSize.Name, AggregationType.Sum, "SumProtectedSize"));
                     dedupEnabledQuery.SelectFromTable(ProtectedVmDataSize.TableName);
-                    dedupEnabledQuery.AddWhere(ProtectedVmDataSize.DedupEnabled.FullName, Comparison.Equal, 1);
+                    dedupEnabledQuery.AddWhere(ProtectedVmDataSize.DedupEnabled.FullName, Comparison.Equals, 1);
                     dedupEnabledQuery.AddWhere(ProtectedVmDataSize.VirtualMachineSystemId.FullName, Comparison.In, BuildInList(vms.Select(x => x.VirtualMachineSystemId)));
                     dedupEnabledQuery.AddWhere(ProtectedVmDataSize.ClusterId.FullName, Comparison.In, BuildInList(clusters.Select(x => x.ID)));
                     // Operation type 1 limits the sum to one operation type's rows. Without it,
                     // offsite copy rows for the same VM would add to the total again.
-                    dedupEnabledQuery.AddWhere(ProtectedVmDataSize.OperationType.FullName, Comparison.Equal, 1);
+                    dedupEnabledQuery.AddWhere(ProtectedVmDataSize.OperationType.FullName, Comparison.Equals, 1);
 
                     string dedupEnabledQueryString = dedupEnabledQuery.BuildQuery();
 
@@ -223,10 +222,10 @@ namespace Lannoto.Providers.History.ChartsV7
                     dedupMissingQuery.QueryType = QueryType.Select;
                     dedupMissingQuery.SelectColumn(dedupMissingQuery.BuildAggregation(ProtectedVmDataSize.ProtectedDataSize.Name, AggregationType.Sum, "SumProtectedSize"));
                     dedupMissingQuery.SelectFromTable(ProtectedVmDataSize.TableName);
-                    dedupMissingQuery.AddWhere(ProtectedVmDataSize.DedupEnabled.FullName, Comparison.Equal, 0);
+                    dedupMissingQuery.AddWhere(ProtectedVmDataSize.DedupEnabled.FullName, Comparison.Equals, 0);
                     dedupMissingQuery.AddWhere(ProtectedVmDataSize.VirtualMachineSystemId.FullName, Comparison.In, BuildInList(vms.Select(x => x.VirtualMachineSystemId)));
                     dedupMissingQuery.AddWhere(ProtectedVmDataSize.ClusterId.FullName, Comparison.In, BuildInList(clusters.Select(x => x.ID)));
-                    dedupMissingQuery.AddWhere(ProtectedVmDataSize.OperationType.FullName, Comparison.Equal, 1);
+                    dedupMissingQuery.AddWhere(ProtectedVmDataSize.OperationType.FullName, Comparison.Equals, 1);
 
                     string dedupMissingQueryString = dedupMissingQuery.BuildQuery();
 
@@ -252,7 +251,7 @@ namespace Lannoto.Providers.History.ChartsV7
 
                     var deduplicationDataSavedGroupByClauses = new List<GroupByClause>
                     {
-                        new GroupByClause(BackupFolderSize.BackupLocationDbId.FullName, ComparisonMode.Case_Sensitive)
+                        new GroupByClause(BackupFolderSize.BackupLocationDbId.FullName, ComparisonMode.SqliteDefault)
                     };
                     deduplicationDataSavedQuery.GroupBy(deduplicationDataSavedGroupByClauses.ToArray());
                     string deduplicationDataSavedQueryString = deduplicationDataSavedQuery.BuildQuery();
@@ -345,7 +344,7 @@ namespace Lannoto.Providers.History.ChartsV7
                     latestDateQuery.QueryType = QueryType.Select;
                     latestDateQuery.SelectColumn(latestDateQuery.BuildAggregation(DataTransfered.RecordDate.Name, AggregationType.Max, "MaxBackupDataDate"));
                     latestDateQuery.SelectFromTable(BackupFolderSize.TableName);
-                    latestDateQuery.AddWhere(BackupFolderSize.BackupLocationDbId.FullName, Comparison.Equal, backupLocationId);
+                    latestDateQuery.AddWhere(BackupFolderSize.BackupLocationDbId.FullName, Comparison.Equals, backupLocationId);
                     var latestDateTable = dbContext.ExecuteQuery(latestDateQuery.BuildQuery());
                     if (latestDateTable.Rows.Count > 0)
                     {
@@ -368,12 +367,12 @@ namespace Lannoto.Providers.History.ChartsV7
                         query.QueryType = QueryType.Select;
                         query.SelectColumns(columns.ToArray());
                         query.SelectFromTable(BackupFolderSize.TableName);
-                        query.AddWhere(BackupFolderSize.BackupLocationDbId.FullName, Comparison.Equal, backupLocationId);
+                        query.AddWhere(BackupFolderSize.BackupLocationDbId.FullName, Comparison.Equals, backupLocationId);
                         // The range runs from 00:00:00 to 23:59:59 of the latest record's calendar
                         // day. For example, a latest record at 2 p.m. selects every row stamped on
                         // that day.
-                        query.AddWhere(BackupFolderSize.RecordDate.FullName, Comparison.GreaterThanAndEqual, new DateTime(latestDate.Value.Year, latestDate.Value.Month, latestDate.Value.Day, 0, 0, 0))
-                             .AddClause(LogicOperator.And, BackupFolderSize.RecordDate.FullName, Comparison.LessThanAndEqual, new DateTime(latestDate.Value.Year, latestDate.Value.Month, latestDate.Value.Day, 23, 59, 59));
+                        query.AddWhere(BackupFolderSize.RecordDate.FullName, Comparison.GreaterOrEquals, new DateTime(latestDate.Value.Year, latestDate.Value.Month, latestDate.Value.Day, 0, 0, 0))
+                             .AddClause(LogicOperator.And, BackupFolderSize.RecordDate.FullName, Comparison.LessOrEquals, new DateTime(latestDate.Value.Year, latestDate.Value.Month, latestDate.Value.Day, 23, 59, 59));
 
                         DataTable dbResult = dbContext.ExecuteQuery(query.BuildQuery());
                         results.AddRange(dbResult.Rows.Cast<DataRow>().Select(row => Map.BackupSizePieChart(row, this.database)));
@@ -441,14 +440,14 @@ namespace Lannoto.Providers.History.ChartsV7
                     dateFromUtc = chartQuery.DateFrom.Value.Kind == DateTimeKind.Local
                                       ? chartQuery.DateFrom.Value.ToUniversalTime()
                                       : new DateTime(chartQuery.DateFrom.Value.Ticks, DateTimeKind.Utc).ToUniversalTime();
-                    query.AddWhere(BackupFolderSize.RecordDate.FullName, Comparison.GreaterThanAndEqual, dateFromUtc.Value);
+                    query.AddWhere(BackupFolderSize.RecordDate.FullName, Comparison.GreaterOrEquals, dateFromUtc.Value);
                 }
                 if (chartQuery.DateTo.HasValue)
                 {
                     var dateToUtc = chartQuery.DateTo.Value.Kind == DateTimeKind.Local
                                         ? chartQuery.DateTo.Value.ToUniversalTime()
                                         : new DateTime(chartQuery.DateTo.Value.Ticks, DateTimeKind.Utc).ToUniversalTime();
-                    query.AddWhere(BackupFolderSize.RecordDate.FullName, Comparison.LessThanAndEqual, dateToUtc);
+                    query.AddWhere(BackupFolderSize.RecordDate.FullName, Comparison.LessOrEquals, dateToUtc);
                 }
 
                 if (chartQuery.BackupLocationIds != null && chartQuery.BackupLocationIds.Any())
@@ -511,7 +510,7 @@ namespace Lannoto.Providers.History.ChartsV7
                     query.BuildAggregation(DataTransfered.OriginalData.Name, AggregationType.Sum),
                     query.BuildAggregation(DataTransfered.CompressedData.Name, AggregationType.Sum),
                     query.BuildAggregation(DataTransfered.DeduplicatedData.Name, AggregationType.Sum),
-                    query.BuildFormattedDateField(DataTransfered.RecordDate.Name, Lannoto.Contracts.Data.Database.Enums.DateFormat.YearMonthDay, "DateStarted"),
+                    query.BuildFormattedDateField(DataTransfered.RecordDate.Name, Lannoto.Contracts.Data.Database.Enums.DateFormat.DayMonthYearDigits, "DateStarted"),
                 };
 
                 query.QueryType = QueryType.Select;
@@ -520,11 +519,11 @@ namespace Lannoto.Providers.History.ChartsV7
 
                 if (chartQuery.DateFrom.HasValue)
                 {
-                    query.AddWhere(DataTransfered.RecordDate.Name, Comparison.GreaterThanAndEqual, chartQuery.DateFrom.Value);
+                    query.AddWhere(DataTransfered.RecordDate.Name, Comparison.GreaterOrEquals, chartQuery.DateFrom.Value);
                 }
                 if (chartQuery.DateTo.HasValue)
                 {
-                    query.AddWhere(DataTransfered.RecordDate.Name, Comparison.LessThanAndEqual, chartQuery.DateTo.Value);
+                    query.AddWhere(DataTransfered.RecordDate.Name, Comparison.LessOrEquals, chartQuery.DateTo.Value);
                 }
                 if (chartQuery.ClusterIds != null && chartQuery.ClusterIds.Any())
                 {
@@ -539,7 +538,7 @@ namespace Lannoto.Providers.History.ChartsV7
                 // clusters or VMs match.
                 var groupBy = new List<GroupByClause>()
                     {
-                        new GroupByClause("DateStarted", ComparisonMode.Case_Sensitive)
+                        new GroupByClause("DateStarted", ComparisonMode.SqliteDefault)
                     };
                 query.GroupBy(groupBy.ToArray());
 
@@ -576,7 +575,7 @@ namespace Lannoto.Providers.History.ChartsV7
                 // an hour as active if any matching VM or cluster used it.
                 var columns = new List<string>
                 {
-                    query.BuildFormattedDateField(Duration.RecordDate.Name, DateFormat.YearMonthDay, "DateStarted"),
+                    query.BuildFormattedDateField(Duration.RecordDate.Name, DateFormat.DayMonthYearDigits, "DateStarted"),
                     Duration.OperationType.Name,
                     query.BuildAggregation(Duration.HourZero.Name, AggregationType.Max),
                     query.BuildAggregation(Duration.HourOne.Name, AggregationType.Max),
@@ -610,11 +609,11 @@ namespace Lannoto.Providers.History.ChartsV7
 
                 if (chartQuery.DateFrom.HasValue)
                 {
-                    query.AddWhere(Duration.RecordDate.Name, Comparison.GreaterThanAndEqual, chartQuery.DateFrom.Value);
+                    query.AddWhere(Duration.RecordDate.Name, Comparison.GreaterOrEquals, chartQuery.DateFrom.Value);
                 }
                 if (chartQuery.DateTo.HasValue)
                 {
-                    query.AddWhere(Duration.RecordDate.Name, Comparison.LessThanAndEqual, chartQuery.DateTo.Value);
+                    query.AddWhere(Duration.RecordDate.Name, Comparison.LessOrEquals, chartQuery.DateTo.Value);
                 }
                 if (chartQuery.ClusterIds != null && chartQuery.ClusterIds.Any())
                 {
@@ -627,8 +626,8 @@ namespace Lannoto.Providers.History.ChartsV7
 
                 var groupBy = new List<GroupByClause>()
                     {
-                        new GroupByClause("DateStarted", ComparisonMode.Case_Sensitive),
-                        new GroupByClause(Duration.OperationType.Name, ComparisonMode.Case_Sensitive),
+                        new GroupByClause("DateStarted", ComparisonMode.SqliteDefault),
+                        new GroupByClause(Duration.OperationType.Name, ComparisonMode.SqliteDefault),
                     };
                 query.GroupBy(groupBy.ToArray());
 
@@ -637,13 +636,13 @@ namespace Lannoto.Providers.History.ChartsV7
                 foreach (DataRow row in dt.Rows)
                 {
                     var dateCurrent = database.ParseDataRowMember<string>(row, "DateStarted");
-                    // The formatted date is parsed as "dd-MM-yyyy". The DateFormat.YearMonthDay
+                    // The formatted date is parsed as "dd-MM-yyyy". The DateFormat.DayMonthYearDigits
                     // builder has to produce this layout, or the parse throws.
                     var dateDate = DateTime.ParseExact(database.ParseDataRowMember<string>(row, "DateStarted"), "dd-MM-yyyy", CultureInfo.InvariantCulture);
                     // DataTable.Select picks that day's row for each operation type, so both types
                     // are handled in the same pass over the hour columns.
                     DataRow[] filterBackupRows = dt.Select(string.Format("{0} = '{1}' AND {2} = {3}", "DateStarted", dateCurrent, Duration.OperationType.Name, (int)JobOperationType.Backup));
-                    DataRow[] filterBackupCopyRows = dt.Select(string.Format("{0} = '{1}' AND {2} = {3}", "DateStarted", dateCurrent, Duration.OperationType.Name, (int)JobOperationType.OffSiteBackupCopy));
+                    DataRow[] filterBackupCopyRows = dt.Select(string.Format("{0} = '{1}' AND {2} = {3}", "DateStarted", dateCurrent, Duration.OperationType.Name, (int)JobOperationType.OffsiteBackup));
 
                     // Each day is handled once, on its first row. The row for the other operation
                     // type on the same day is then skipped, because both were already read through
@@ -760,14 +759,14 @@ namespace Lannoto.Providers.History.ChartsV7
                                     results.Add(new TrendBackupDurationChart
                                     {
                                         Date = dateDate,
-                                        OperationType = JobOperationType.OffSiteBackupCopy,
+                                        OperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.OffsiteBackup,
                                         Start = entry.Key,
                                         End = 23
                                     });
                                     results.Add(new TrendBackupDurationChart
                                     {
                                         Date = dateDate.AddDays(1),
-                                        OperationType = JobOperationType.OffSiteBackupCopy,
+                                        OperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.OffsiteBackup,
                                         Start = 0,
                                         End = entry.Value
                                     });
@@ -777,7 +776,7 @@ namespace Lannoto.Providers.History.ChartsV7
                                     results.Add(new TrendBackupDurationChart
                                     {
                                         Date = dateDate,
-                                        OperationType = JobOperationType.OffSiteBackupCopy,
+                                        OperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.OffsiteBackup,
                                         Start = entry.Key,
                                         End = entry.Value
                                     });
@@ -793,14 +792,14 @@ namespace Lannoto.Providers.History.ChartsV7
                                     results.Add(new TrendBackupDurationChart
                                     {
                                         Date = dateDate,
-                                        OperationType = JobOperationType.Backup,
+                                        OperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.Backup,
                                         Start = entry.Key,
                                         End = 23
                                     });
                                     results.Add(new TrendBackupDurationChart
                                     {
                                         Date = dateDate.AddDays(1),
-                                        OperationType = JobOperationType.Backup,
+                                        OperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.Backup,
                                         Start = 0,
                                         End = entry.Value
                                     });
@@ -810,7 +809,7 @@ namespace Lannoto.Providers.History.ChartsV7
                                     results.Add(new TrendBackupDurationChart
                                     {
                                         Date = dateDate,
-                                        OperationType = JobOperationType.Backup,
+                                        OperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.Backup,
                                         Start = entry.Key,
                                         End = entry.Value
                                     });
@@ -850,11 +849,11 @@ namespace Lannoto.Providers.History.ChartsV7
 
                 if (chartQuery.DateFrom.HasValue)
                 {
-                    query.AddWhere(DurationRange.StartTime.Name, Comparison.GreaterThanAndEqual, chartQuery.DateFrom.Value);
+                    query.AddWhere(DurationRange.StartTime.Name, Comparison.GreaterOrEquals, chartQuery.DateFrom.Value);
                 }
                 if (chartQuery.DateTo.HasValue)
                 {
-                    query.AddWhere(DurationRange.EndTime.Name, Comparison.LessThanAndEqual, chartQuery.DateTo.Value);
+                    query.AddWhere(DurationRange.EndTime.Name, Comparison.LessOrEquals, chartQuery.DateTo.Value);
                 }
                 if (chartQuery.ClusterIds != null && chartQuery.ClusterIds.Any())
                 {
@@ -882,7 +881,7 @@ namespace Lannoto.Providers.History.ChartsV7
         /// </summary>
         private bool CheckWhetherJobSupportsChartData(Job job)
         {
-            if (job.JobType.OperationType != JobOperationType.Backup && job.JobType.OperationType != JobOperationType.OffSiteBackupCopy)
+            if (job.JobType.OperationType != JobOperationType.Backup && job.JobType.OperationType != JobOperationType.OffsiteBackup)
             {
                 this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, string.Format("No interest in Operation Type: {0}, clusterId {1}, virtualMachineSystemId {2}.", job.JobType.OperationType, job.ClusterId, job.VirtualMachineSystemId));
                 return false;
@@ -975,13 +974,13 @@ namespace Lannoto.Providers.History.ChartsV7
                     IQueryBuilder qb = this.database.GetQueryBuilder();
 
                     // Get data from CHARTS data
-                    qb.SelectFromTable(BackupFolderSize.TableName)
-                      .SelectAllColumns();
+                    qb.SelectFromTable(BackupFolderSize.TableName);
+                      qb.SelectAllColumns();
                     qb.QueryType = QueryType.Select;
 
                     // Add Where clause
-                    qb.AddWhere(BackupFolderSize.RecordDate.Name, Comparison.Equal, recordDateUtc);
-                    qb.AddWhere(BackupFolderSize.BackupLocationDbId.Name, Comparison.Equal, backupLocationId);
+                    qb.AddWhere(BackupFolderSize.RecordDate.Name, Comparison.Equals, recordDateUtc);
+                    qb.AddWhere(BackupFolderSize.BackupLocationDbId.Name, Comparison.Equals, backupLocationId);
 
                     string queryString = qb.BuildQuery();
                     DataTable dt = dbCxt.ExecuteQuery(queryString);
@@ -1019,8 +1018,8 @@ namespace Lannoto.Providers.History.ChartsV7
                         trendQuery.SelectFromTable(BackupFolderSize.TableName);
                         trendQuery.QueryType = QueryType.Update;
                         trendQuery.Updates = Map.MapBackupFolderSizeValues(existingData.RecordDateUtc, existingData.BackupLocationDbId, existingData.BackupFolderSizeLatest, existingData.BackupFolderSizeOldVersions, existingData.BackupFolderSizeObsolete, existingData.FreeSpace, existingData.DiskSize);
-                        trendQuery.AddWhere(BackupFolderSize.RecordDate.Name, Comparison.Equal, recordDateUtc);
-                        trendQuery.AddWhere(BackupFolderSize.BackupLocationDbId.Name, Comparison.Equal, backupLocationId);
+                        trendQuery.AddWhere(BackupFolderSize.RecordDate.Name, Comparison.Equals, recordDateUtc);
+                        trendQuery.AddWhere(BackupFolderSize.BackupLocationDbId.Name, Comparison.Equals, backupLocationId);
                         dbCxt.ExecuteNonQuery(trendQuery.BuildQuery());
 
                         this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Updated record.");
@@ -1080,18 +1079,18 @@ namespace Lannoto.Providers.History.ChartsV7
                     IQueryBuilder selectQuery = this.database.GetQueryBuilder();
 
                     // Get data from CHARTS data
-                    selectQuery.SelectFromTable(DataTransfered.TableName)
-                               .SelectAllColumns();
+                    selectQuery.SelectFromTable(DataTransfered.TableName);
+                               selectQuery.SelectAllColumns();
                     selectQuery.QueryType = QueryType.Select;
 
                     // Add Where clause
-                    selectQuery.AddWhere(DataTransfered.RecordDate.Name, Comparison.Equal, recordDateUtc);
-                    selectQuery.AddWhere(DataTransfered.OperationType.Name, Comparison.Equal, operationType);
-                    selectQuery.AddWhere(DataTransfered.ClusterId.Name, Comparison.Equal, clusterId);
-                    selectQuery.AddWhere(DataTransfered.VirtualMachineSystemId.Name, Comparison.Equal, virtualMachineSystemId);
+                    selectQuery.AddWhere(DataTransfered.RecordDate.Name, Comparison.Equals, recordDateUtc);
+                    selectQuery.AddWhere(DataTransfered.OperationType.Name, Comparison.Equals, operationType);
+                    selectQuery.AddWhere(DataTransfered.ClusterId.Name, Comparison.Equals, clusterId);
+                    selectQuery.AddWhere(DataTransfered.VirtualMachineSystemId.Name, Comparison.Equals, virtualMachineSystemId);
                     // The dedup flag is part of the key, so a VM that changes setting within a day
                     // gets two rows instead of one mixed total.
-                    selectQuery.AddWhere(DataTransfered.DedupEnabled.Name, Comparison.Equal, deduplicationEnabled ? 1 : 0);
+                    selectQuery.AddWhere(DataTransfered.DedupEnabled.Name, Comparison.Equals, deduplicationEnabled ? 1 : 0);
 
                     string queryString = selectQuery.BuildQuery();
                     DataTable dt = dbCxt.ExecuteQuery(queryString);
@@ -1121,11 +1120,11 @@ namespace Lannoto.Providers.History.ChartsV7
                         trendQuery.SelectFromTable(DataTransfered.TableName);
                         trendQuery.QueryType = QueryType.Update;
                         trendQuery.Updates = Map.MapDataTransferredValues(existingData.RecordDateUtc, existingData.OperationType, existingData.ClusterId, existingData.VirtualMachineSystemId, existingData.OriginalData, existingData.DeduplicatedData, existingData.CompressedData, existingData.DedupEnabled);
-                        trendQuery.AddWhere(DataTransfered.RecordDate.Name, Comparison.Equal, recordDateUtc);
-                        trendQuery.AddWhere(DataTransfered.OperationType.Name, Comparison.Equal, operationType);
-                        trendQuery.AddWhere(DataTransfered.ClusterId.Name, Comparison.Equal, clusterId);
-                        trendQuery.AddWhere(DataTransfered.VirtualMachineSystemId.Name, Comparison.Equal, virtualMachineSystemId);
-                        trendQuery.AddWhere(DataTransfered.DedupEnabled.Name, Comparison.Equal, deduplicationEnabled ? 1 : 0);
+                        trendQuery.AddWhere(DataTransfered.RecordDate.Name, Comparison.Equals, recordDateUtc);
+                        trendQuery.AddWhere(DataTransfered.OperationType.Name, Comparison.Equals, operationType);
+                        trendQuery.AddWhere(DataTransfered.ClusterId.Name, Comparison.Equals, clusterId);
+                        trendQuery.AddWhere(DataTransfered.VirtualMachineSystemId.Name, Comparison.Equals, virtualMachineSystemId);
+                        trendQuery.AddWhere(DataTransfered.DedupEnabled.Name, Comparison.Equals, deduplicationEnabled ? 1 : 0);
                         dbCxt.ExecuteNonQuery(trendQuery.BuildQuery());
 
                         this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Updated record.");
@@ -1176,14 +1175,14 @@ namespace Lannoto.Providers.History.ChartsV7
                     IQueryBuilder selectQuery = this.database.GetQueryBuilder();
 
                     // Get data from CHARTS data
-                    selectQuery.SelectFromTable(ProtectedVmDataSize.TableName)
-                               .SelectAllColumns();
+                    selectQuery.SelectFromTable(ProtectedVmDataSize.TableName);
+                               selectQuery.SelectAllColumns();
                     selectQuery.QueryType = QueryType.Select;
 
                     // Add Where clause
-                    selectQuery.AddWhere(ProtectedVmDataSize.OperationType.Name, Comparison.Equal, operationType);
-                    selectQuery.AddWhere(ProtectedVmDataSize.ClusterId.Name, Comparison.Equal, clusterId);
-                    selectQuery.AddWhere(ProtectedVmDataSize.VirtualMachineSystemId.Name, Comparison.Equal, virtualMachineSystemId);
+                    selectQuery.AddWhere(ProtectedVmDataSize.OperationType.Name, Comparison.Equals, operationType);
+                    selectQuery.AddWhere(ProtectedVmDataSize.ClusterId.Name, Comparison.Equals, clusterId);
+                    selectQuery.AddWhere(ProtectedVmDataSize.VirtualMachineSystemId.Name, Comparison.Equals, virtualMachineSystemId);
 
                     string queryString = selectQuery.BuildQuery();
                     DataTable dt = dbCxt.ExecuteQuery(queryString);
@@ -1211,9 +1210,9 @@ namespace Lannoto.Providers.History.ChartsV7
                         trendQuery.SelectFromTable(ProtectedVmDataSize.TableName);
                         trendQuery.QueryType = QueryType.Update;
                         trendQuery.Updates = Map.MapProtectedVmDataSizeValues(existingData.RecordDateUtc, existingData.OperationType, existingData.ClusterId, existingData.VirtualMachineSystemId, existingData.ProtectedDataSize, existingData.DedupEnabled);
-                        trendQuery.AddWhere(ProtectedVmDataSize.OperationType.Name, Comparison.Equal, operationType);
-                        trendQuery.AddWhere(ProtectedVmDataSize.ClusterId.Name, Comparison.Equal, clusterId);
-                        trendQuery.AddWhere(ProtectedVmDataSize.VirtualMachineSystemId.Name, Comparison.Equal, virtualMachineSystemId);
+                        trendQuery.AddWhere(ProtectedVmDataSize.OperationType.Name, Comparison.Equals, operationType);
+                        trendQuery.AddWhere(ProtectedVmDataSize.ClusterId.Name, Comparison.Equals, clusterId);
+                        trendQuery.AddWhere(ProtectedVmDataSize.VirtualMachineSystemId.Name, Comparison.Equals, virtualMachineSystemId);
                         dbCxt.ExecuteNonQuery(trendQuery.BuildQuery());
 
                         this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Updated record.");
@@ -1231,13 +1230,13 @@ namespace Lannoto.Providers.History.ChartsV7
         /// </summary>
         public void UpdateDuration(Job job)
         {
-            if (job.JobType.OperationType != JobOperationType.Backup
-                && job.JobType.OperationType != JobOperationType.OffSiteBackupCopy
-                && job.JobType.OperationType != JobOperationType.RestorePointsPruning
-                && job.JobType.OperationType != JobOperationType.ContinuousDataProtectionPruning
-                && job.JobType.OperationType != JobOperationType.VirtualMachineRestore
-                && job.JobType.OperationType != JobOperationType.FileLevelRestore
-                && job.JobType.OperationType != JobOperationType.ReplicationUpdate)
+            if ((Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType)job.JobType.OperationType != Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.Backup
+                && (Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType)job.JobType.OperationType != Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.OffsiteBackup
+                && (Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType)job.JobType.OperationType != Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.RestorePointsPruning
+                && (Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType)job.JobType.OperationType != Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.ContinuousDataProtectionPruning
+                && (Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType)job.JobType.OperationType != Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.VmRestore
+                && (Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType)job.JobType.OperationType != Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.VmFileRestore
+                && (Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType)job.JobType.OperationType != Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.ReplicationUpdate)
             {
                 this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, string.Format("No interest in Operation Type: {0}, clusterId {1}, virtualMachineSystemId {2}.", job.JobType.OperationType, job.ClusterId, job.VirtualMachineSystemId));
                 return;
@@ -1331,15 +1330,15 @@ namespace Lannoto.Providers.History.ChartsV7
             IQueryBuilder selectQuery = this.database.GetQueryBuilder();
 
             // Get data from CHARTS data
-            selectQuery.SelectFromTable(Duration.TableName)
-                       .SelectAllColumns();
+            selectQuery.SelectFromTable(Duration.TableName);
+                       selectQuery.SelectAllColumns();
             selectQuery.QueryType = QueryType.Select;
 
             // Add Where clause
-            selectQuery.AddWhere(Duration.RecordDate.Name, Comparison.Equal, recordDateUtc);
-            selectQuery.AddWhere(Duration.OperationType.Name, Comparison.Equal, operationType);
-            selectQuery.AddWhere(Duration.ClusterId.Name, Comparison.Equal, clusterId);
-            selectQuery.AddWhere(Duration.VirtualMachineSystemId.Name, Comparison.Equal, virtualMachineSystemId);
+            selectQuery.AddWhere(Duration.RecordDate.Name, Comparison.Equals, recordDateUtc);
+            selectQuery.AddWhere(Duration.OperationType.Name, Comparison.Equals, operationType);
+            selectQuery.AddWhere(Duration.ClusterId.Name, Comparison.Equals, clusterId);
+            selectQuery.AddWhere(Duration.VirtualMachineSystemId.Name, Comparison.Equals, virtualMachineSystemId);
 
             DataTable dbResult = dbContext.ExecuteQuery(selectQuery.BuildQuery());
 
@@ -1371,10 +1370,10 @@ namespace Lannoto.Providers.History.ChartsV7
                 query.SelectFromTable(Duration.TableName);
                 query.QueryType = QueryType.Update;
                 query.Updates = Map.MapDurationValues(existingData.RecordDateUtc, existingData.OperationType, existingData.ClusterId, existingData.VirtualMachineSystemId, existingData.Hours);
-                query.AddWhere(Duration.RecordDate.Name, Comparison.Equal, recordDateUtc);
-                query.AddWhere(Duration.OperationType.Name, Comparison.Equal, operationType);
-                query.AddWhere(Duration.ClusterId.Name, Comparison.Equal, clusterId);
-                query.AddWhere(Duration.VirtualMachineSystemId.Name, Comparison.Equal, virtualMachineSystemId);
+                query.AddWhere(Duration.RecordDate.Name, Comparison.Equals, recordDateUtc);
+                query.AddWhere(Duration.OperationType.Name, Comparison.Equals, operationType);
+                query.AddWhere(Duration.ClusterId.Name, Comparison.Equals, clusterId);
+                query.AddWhere(Duration.VirtualMachineSystemId.Name, Comparison.Equals, virtualMachineSystemId);
                 dbContext.ExecuteNonQuery(query.BuildQuery());
                 this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Updated record.");
             }
@@ -1386,13 +1385,13 @@ namespace Lannoto.Providers.History.ChartsV7
         /// </summary>
         public void UpdateDurationRange(Job job)
         {
-            if (job.JobType.OperationType != JobOperationType.Backup
-                && job.JobType.OperationType != JobOperationType.OffSiteBackupCopy
-                && job.JobType.OperationType != JobOperationType.RestorePointsPruning
-                && job.JobType.OperationType != JobOperationType.ContinuousDataProtectionPruning
-                && job.JobType.OperationType != JobOperationType.VirtualMachineRestore
-                && job.JobType.OperationType != JobOperationType.FileLevelRestore
-                && job.JobType.OperationType != JobOperationType.ReplicationUpdate)
+            if ((Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType)job.JobType.OperationType != Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.Backup
+                && (Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType)job.JobType.OperationType != Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.OffsiteBackup
+                && (Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType)job.JobType.OperationType != Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.RestorePointsPruning
+                && (Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType)job.JobType.OperationType != Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.ContinuousDataProtectionPruning
+                && (Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType)job.JobType.OperationType != Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.VmRestore
+                && (Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType)job.JobType.OperationType != Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.VmFileRestore
+                && (Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType)job.JobType.OperationType != Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.ReplicationUpdate)
             {
                 this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, string.Format("No interest in Operation Type: {0}, clusterId {1}, virtualMachineSystemId {2}.", job.JobType.OperationType, job.ClusterId, job.VirtualMachineSystemId));
                 return;

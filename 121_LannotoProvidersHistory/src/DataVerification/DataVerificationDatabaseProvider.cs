@@ -108,7 +108,7 @@ namespace Lannoto.Providers.History.DataVerification
                     IQueryBuilder queryBuilderBackupLocation = database.GetQueryBuilder();
                     List<string> backupLocationColumnNames = new();
                     backupLocationColumnNames.AddRange(BackupLocationTable.Fields.Select(field => field.Name));
-                    queryBuilderBackupLocation.QueryType = QueryType.SELECT;
+                    queryBuilderBackupLocation.QueryType = QueryType.Select;
                     queryBuilderBackupLocation.SelectColumns(backupLocationColumnNames.ToArray());
                     queryBuilderBackupLocation.SelectFromTable(BackupLocationTable.TableName);
                     queryBuilderBackupLocation.SelectAllColumns();
@@ -126,14 +126,14 @@ namespace Lannoto.Providers.History.DataVerification
                     foreach (BackupLocationVerificationStatus backupLocationVerificationStatus in backupLocationVerificationStatuses)
                     {
                         queryBuilderBackupLocation = database.GetQueryBuilder();
-                        queryBuilderBackupLocation.QueryType = QueryType.SELECT;
+                        queryBuilderBackupLocation.QueryType = QueryType.Select;
                         queryBuilderBackupLocation.SelectColumns(affectedVirtualMachinesColumnNames.ToArray());
                         queryBuilderBackupLocation.SelectFromTable(AffectedVirtualMachineTable.TableName);
-                        queryBuilderBackupLocation.AddWhere(new WhereClause(AffectedVirtualMachineTable.BackupLocationId, Comparison.EQUALTO, backupLocationVerificationStatus.BackupLocationId));
+                        queryBuilderBackupLocation.AddWhere(new WhereClause(AffectedVirtualMachineTable.BackupLocationId, Comparison.Equals, backupLocationVerificationStatus.BackupLocationId));
                         // Undismissed means Dismissed is false or NULL. Rows from before the
                         // column was added have NULL, so testing for false alone would hide them.
-                        WhereClause whereClauseDismissed = new WhereClause(AffectedVirtualMachineTable.Dismissed, Comparison.EQUALTO, false);
-                        whereClauseDismissed.AddClause(LogicOperator.OR, AffectedVirtualMachineTable.Dismissed.Name, Comparison.EQUALTO, null!, ComparisonMode.UPPERCASE);
+                        WhereClause whereClauseDismissed = new WhereClause(AffectedVirtualMachineTable.Dismissed, Comparison.Equals, false);
+                        whereClauseDismissed.AddClause(LogicOperator.Or, AffectedVirtualMachineTable.Dismissed.Name, Comparison.Equals, null!, ComparisonMode.OrdinalIgnoreCase);
                         queryBuilderBackupLocation.AddWhere(whereClauseDismissed);
                         queryBuilderBackupLocation.SelectAllColumns();
                         DataTable resultAffectedVirtualMachines = context.ExecuteQuery(queryBuilderBackupLocation.BuildQuery("QueryBackupLocationsVerificationStatuses"));
@@ -143,11 +143,11 @@ namespace Lannoto.Providers.History.DataVerification
                         foreach (AffectedVirtualMachine affectedVirtualMachine in affectedVirtualMachines)
                         {
                             queryBuilderBackupLocation = database.GetQueryBuilder();
-                            queryBuilderBackupLocation.QueryType = QueryType.SELECT;
+                            queryBuilderBackupLocation.QueryType = QueryType.Select;
                             queryBuilderBackupLocation.SelectColumns(virtualMachineColumnNames.ToArray());
                             queryBuilderBackupLocation.SelectFromTable(VirtualMachineDetailsTable.TableName);
-                            queryBuilderBackupLocation.AddWhere(new WhereClause(VirtualMachineDetailsTable.ClusterId, Comparison.EQUALTO, affectedVirtualMachine.ClusterId));
-                            queryBuilderBackupLocation.AddWhere(new WhereClause(VirtualMachineDetailsTable.VirtualMachineSystemId, Comparison.EQUALTO, affectedVirtualMachine.VirtualMachineSystemId));
+                            queryBuilderBackupLocation.AddWhere(new WhereClause(VirtualMachineDetailsTable.ClusterId, Comparison.Equals, affectedVirtualMachine.ClusterId));
+                            queryBuilderBackupLocation.AddWhere(new WhereClause(VirtualMachineDetailsTable.VirtualMachineSystemId, Comparison.Equals, affectedVirtualMachine.VirtualMachineSystemId));
                             queryBuilderBackupLocation.SelectAllColumns();
                             DataTable virtualMachineDetailsResult = context.ExecuteQuery(queryBuilderBackupLocation.BuildQuery("QueryBackupLocationsVerificationStatuses"));
                             List<BillingVirtualMachineDetails> virtualMachineDetailsResults = new();
@@ -185,13 +185,13 @@ namespace Lannoto.Providers.History.DataVerification
                 using (IDatabaseContext context = database.GetContext(connectionStringDetails, true))
                 {
                     IQueryBuilder queryBuilder = database.GetQueryBuilder();
-                    queryBuilder.QueryType = QueryType.SELECT;
+                    queryBuilder.QueryType = QueryType.Select;
                     queryBuilder.SelectCount();
                     queryBuilder.SelectFromTable(AffectedVirtualMachineTable.TableName);
                     // This uses the same false-or-NULL filter as the status query, so the result
                     // agrees with the CorruptionDetected flags set there.
-                    WhereClause whereClauseDismissed = new WhereClause(AffectedVirtualMachineTable.Dismissed, Comparison.EQUALTO, false);
-                    whereClauseDismissed.AddClause(LogicOperator.OR, AffectedVirtualMachineTable.Dismissed.Name, Comparison.EQUALTO, null!, ComparisonMode.UPPERCASE);
+                    WhereClause whereClauseDismissed = new WhereClause(AffectedVirtualMachineTable.Dismissed, Comparison.Equals, false);
+                    whereClauseDismissed.AddClause(LogicOperator.Or, AffectedVirtualMachineTable.Dismissed.Name, Comparison.Equals, null!, ComparisonMode.OrdinalIgnoreCase);
                     queryBuilder.AddWhere(whereClauseDismissed);
 
                     // ExecuteScalar returns the COUNT, and any positive value counts as detected.
@@ -223,19 +223,19 @@ namespace Lannoto.Providers.History.DataVerification
                 using (IDatabaseContext context = database.GetContext(connectionStringDetails, false))
                 {
                     IQueryBuilder queryBuilder = database.GetQueryBuilder();
-                    queryBuilder.QueryType = QueryType.DELETE;
+                    queryBuilder.QueryType = QueryType.Delete;
                     // Single quotes inside each id are doubled and each id is quoted, producing a
                     // literal IN list. For example, O'Neil becomes 'O''Neil'. A null id becomes
                     // the empty literal ''.
-                    queryBuilder.AddWhere(BackupLocationTable.BackupLocationDbId, Comparison.IN, string.Join(",", backupLocationIds.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()), LogicOperator.OR);
+                    queryBuilder.AddWhere(BackupLocationTable.BackupLocationDbId, Comparison.In, string.Join(",", backupLocationIds.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()), LogicOperator.Or);
                     queryBuilder.SelectFromTable(BackupLocationTable.TableName);
                     // The location row and its affected VM rows are deleted in one context and
                     // committed together.
                     context.ExecuteNonQuery(queryBuilder.BuildQuery(nameof(DeleteBackupLocationVerificationStatus)));
 
                     queryBuilder = database.GetQueryBuilder();
-                    queryBuilder.QueryType = QueryType.DELETE;
-                    queryBuilder.AddWhere(AffectedVirtualMachineTable.BackupLocationId, Comparison.IN, string.Join(",", backupLocationIds.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()), LogicOperator.OR);
+                    queryBuilder.QueryType = QueryType.Delete;
+                    queryBuilder.AddWhere(AffectedVirtualMachineTable.BackupLocationId, Comparison.In, string.Join(",", backupLocationIds.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()), LogicOperator.Or);
                     queryBuilder.SelectFromTable(AffectedVirtualMachineTable.TableName);
                     context.ExecuteNonQuery(queryBuilder.BuildQuery(nameof(DeleteBackupLocationVerificationStatus)));
 
@@ -263,14 +263,14 @@ namespace Lannoto.Providers.History.DataVerification
                 using (IDatabaseContext context = database.GetContext(connectionStringDetails, false))
                 {
                     IQueryBuilder queryBuilder = database.GetQueryBuilder();
-                    queryBuilder.QueryType = QueryType.DELETE;
-                    queryBuilder.AddWhere(BackupLocationTable.BackupLocationDbId, Comparison.EQUALTO, backupLocationId);
+                    queryBuilder.QueryType = QueryType.Delete;
+                    queryBuilder.AddWhere(BackupLocationTable.BackupLocationDbId, Comparison.Equals, backupLocationId);
                     queryBuilder.SelectFromTable(BackupLocationTable.TableName);
                     context.ExecuteNonQuery(queryBuilder.BuildQuery(nameof(DeleteBackupLocationVerificationStatus)));
 
                     queryBuilder = database.GetQueryBuilder();
-                    queryBuilder.QueryType = QueryType.DELETE;
-                    queryBuilder.AddWhere(AffectedVirtualMachineTable.BackupLocationId, Comparison.EQUALTO, backupLocationId);
+                    queryBuilder.QueryType = QueryType.Delete;
+                    queryBuilder.AddWhere(AffectedVirtualMachineTable.BackupLocationId, Comparison.Equals, backupLocationId);
                     queryBuilder.SelectFromTable(AffectedVirtualMachineTable.TableName);
                     context.ExecuteNonQuery(queryBuilder.BuildQuery(nameof(DeleteBackupLocationVerificationStatus)));
 
@@ -305,7 +305,7 @@ namespace Lannoto.Providers.History.DataVerification
                 using (IDatabaseContext context = database.GetContext(connectionStringDetails, false))
                 {
                     IQueryBuilder queryBuilder = database.GetQueryBuilder();
-                    queryBuilder.QueryType = QueryType.UPDATE;
+                    queryBuilder.QueryType = QueryType.Update;
                     queryBuilder.Updates = new Dictionary<string, object>
                     {
                         {
@@ -313,11 +313,11 @@ namespace Lannoto.Providers.History.DataVerification
                             true
                         }
                     };
-                    queryBuilder.AddWhere(AffectedVirtualMachineTable.VirtualMachineSystemId, Comparison.EQUALTO, virtualMachineSystemId);
-                    queryBuilder.AddWhere(AffectedVirtualMachineTable.ClusterId, Comparison.EQUALTO, clusterId);
+                    queryBuilder.AddWhere(AffectedVirtualMachineTable.VirtualMachineSystemId, Comparison.Equals, virtualMachineSystemId);
+                    queryBuilder.AddWhere(AffectedVirtualMachineTable.ClusterId, Comparison.Equals, clusterId);
                     // Only versions at or before the given time are dismissed. A newer damaged
                     // restore point stays visible and still raises alerts.
-                    queryBuilder.AddWhere(AffectedVirtualMachineTable.VersionTime, Comparison.LESSTHANOREQUALTO, version);
+                    queryBuilder.AddWhere(AffectedVirtualMachineTable.VersionTime, Comparison.LessOrEquals, version);
                     queryBuilder.SelectFromTable(AffectedVirtualMachineTable.TableName);
                     context.ExecuteNonQuery(queryBuilder.BuildQuery(nameof(DismissAffectedVirtualMachine)));
                     context.Commit();
@@ -370,7 +370,7 @@ namespace Lannoto.Providers.History.DataVerification
                         break;
                     }
 
-                    case JobOperationType.OffsiteCopy:
+                    case JobOperationType.OffsiteBackup:
                     {
                         // Only offsite copies check for null entities here. The other job types
                         // pass null through, and ProcessVerificationResults returns early on it.
@@ -423,11 +423,11 @@ namespace Lannoto.Providers.History.DataVerification
                     if (affectedVm.Entity is VirtualMachineIdentifier affectedVmIdentifier)
                     {
                         IQueryBuilder existingAffectedVmQueryBuilder = database.GetQueryBuilder();
-                        existingAffectedVmQueryBuilder.QueryType = QueryType.SELECT;
+                        existingAffectedVmQueryBuilder.QueryType = QueryType.Select;
                         existingAffectedVmQueryBuilder.SelectFromTable(AffectedVirtualMachineTable.TableName);
-                        existingAffectedVmQueryBuilder.AddWhere(AffectedVirtualMachineTable.ClusterId, Comparison.EQUALTO, affectedVmIdentifier.ClusterId);
-                        existingAffectedVmQueryBuilder.AddWhere(AffectedVirtualMachineTable.VirtualMachineSystemId, Comparison.EQUALTO, affectedVmIdentifier.MachineId);
-                        existingAffectedVmQueryBuilder.AddWhere(AffectedVirtualMachineTable.BackupLocationId, Comparison.EQUALTO, backupLocationId);
+                        existingAffectedVmQueryBuilder.AddWhere(AffectedVirtualMachineTable.ClusterId, Comparison.Equals, affectedVmIdentifier.ClusterId);
+                        existingAffectedVmQueryBuilder.AddWhere(AffectedVirtualMachineTable.VirtualMachineSystemId, Comparison.Equals, affectedVmIdentifier.MachineId);
+                        existingAffectedVmQueryBuilder.AddWhere(AffectedVirtualMachineTable.BackupLocationId, Comparison.Equals, backupLocationId);
                         DataTable resultAffectedVirtualMachines = context.ExecuteQuery(existingAffectedVmQueryBuilder.BuildQuery(nameof(ProcessVerificationResults)));
                         List<AffectedVirtualMachine> existingAffectedVirtualMachines = new();
                         existingAffectedVirtualMachines.AddRange(resultAffectedVirtualMachines.Rows.Cast<DataRow>().Select(row => Map.AffectedVirtualMachines(row, database)));
@@ -436,11 +436,11 @@ namespace Lannoto.Providers.History.DataVerification
                         // dismissal of a newer or equal restore point therefore silences damage
                         // reported on older ones. The break means at most one callback is queued
                         // per call, however many VMs are affected.
-                        if (!existingAffectedVirtualMachines.Any(affectedVersion => affectedVersion.VersionTime >= affectedVm.VersionRange.Start && affectedVersion.Dismissed))
+                        if (!existingAffectedVirtualMachines.Any(affectedVersion => affectedVersion.VersionTime >= affectedVm.VersionRange.from && affectedVersion.Dismissed))
                         {
                             // The restore point is corrupting
                             logProvider.Trace(this, MethodBase.GetCurrentMethod(), "Corruption detected. Firing callback");
-                            callbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.DataVerification, null), true);
+                            callbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.DataVerificationCorruptionDetectedCallback, null), true);
                             logProvider.Trace(this, MethodBase.GetCurrentMethod(), "Callback fired");
                             break;
                         }
@@ -463,9 +463,9 @@ namespace Lannoto.Providers.History.DataVerification
         {
             using IDatabaseContext context = database.GetContext(connectionStringDetails, false);
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.SELECT;
+            queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectFromTable(BackupLocationTable.TableName);
-            queryBuilder.AddWhere(BackupLocationTable.BackupLocationDbId, Comparison.EQUALTO, backupLocationId);
+            queryBuilder.AddWhere(BackupLocationTable.BackupLocationDbId, Comparison.Equals, backupLocationId);
             return context.ExecuteQuery(queryBuilder.BuildQuery(nameof(BackupLocationExists))).Rows.Count > 0;
         }
 
@@ -476,9 +476,9 @@ namespace Lannoto.Providers.History.DataVerification
             using (IDatabaseContext context = database.GetContext(connectionStringDetails, false))
             {
                 IQueryBuilder queryBuilder = database.GetQueryBuilder();
-                queryBuilder.QueryType = QueryType.SELECT;
+                queryBuilder.QueryType = QueryType.Select;
                 queryBuilder.SelectFromTable(BackupLocationTable.TableName);
-                queryBuilder.AddWhere(BackupLocationTable.BackupLocationDbId, Comparison.EQUALTO, backupLocation.ID);
+                queryBuilder.AddWhere(BackupLocationTable.BackupLocationDbId, Comparison.Equals, backupLocation.ID);
                 DataTable result = context.ExecuteQuery(queryBuilder.BuildQuery(nameof(UpsertBackupLocation)));
 
                 // This is a read-then-write upsert. It relies on lockObject, held by every public
@@ -488,7 +488,7 @@ namespace Lannoto.Providers.History.DataVerification
                 queryBuilder = database.GetQueryBuilder();
                 if (newLocation)
                 {
-                    queryBuilder.QueryType = QueryType.INSERT;
+                    queryBuilder.QueryType = QueryType.Insert;
                     queryBuilder.Inserts = Map.BackupLocationVerificationStatusValues(jobId, backupLocation, baseResult, true);
                 }
                 else
@@ -497,9 +497,9 @@ namespace Lannoto.Providers.History.DataVerification
                     // ScanStartDate yet. Otherwise it is false, so an existing ScanStartDate is
                     // passed false on later upserts.
                     BackupLocationVerificationStatus existingBackupLocation = Map.BackupLocationVerificationStatus(result.Rows[0], database);
-                    queryBuilder.QueryType = QueryType.UPDATE;
+                    queryBuilder.QueryType = QueryType.Update;
                     queryBuilder.Updates = Map.BackupLocationVerificationStatusValues(jobId, backupLocation, baseResult, !existingBackupLocation.ScanStartDate.HasValue);
-                    queryBuilder.AddWhere(BackupLocationTable.BackupLocationDbId, Comparison.EQUALTO, backupLocation.ID);
+                    queryBuilder.AddWhere(BackupLocationTable.BackupLocationDbId, Comparison.Equals, backupLocation.ID);
                 }
 
                 queryBuilder.SelectFromTable(BackupLocationTable.TableName);
@@ -559,10 +559,10 @@ namespace Lannoto.Providers.History.DataVerification
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), $"Upserting virtual machine details for VmSystemId {virtualMachine.VirtualMachineSystemId} with Cluster ID {host.ClusterId} and name {virtualMachine.VirtualMachineName}");
 
                 IQueryBuilder queryBuilder = database.GetQueryBuilder();
-                queryBuilder.QueryType = QueryType.SELECT;
+                queryBuilder.QueryType = QueryType.Select;
                 queryBuilder.SelectFromTable(VirtualMachineDetailsTable.TableName);
-                queryBuilder.AddWhere(VirtualMachineDetailsTable.ClusterId, Comparison.EQUALTO, host.ClusterId);
-                queryBuilder.AddWhere(VirtualMachineDetailsTable.VirtualMachineSystemId, Comparison.EQUALTO, virtualMachine.VirtualMachineSystemId);
+                queryBuilder.AddWhere(VirtualMachineDetailsTable.ClusterId, Comparison.Equals, host.ClusterId);
+                queryBuilder.AddWhere(VirtualMachineDetailsTable.VirtualMachineSystemId, Comparison.Equals, virtualMachine.VirtualMachineSystemId);
                 DataTable result = context.ExecuteQuery(queryBuilder.BuildQuery(nameof(UpdateAffectedVirtualMachinesState)));
 
                 queryBuilder = database.GetQueryBuilder();
@@ -570,15 +570,15 @@ namespace Lannoto.Providers.History.DataVerification
                 // across locations and overwritten by the latest report.
                 if (result.Rows.Count == 0)
                 {
-                    queryBuilder.QueryType = QueryType.INSERT;
+                    queryBuilder.QueryType = QueryType.Insert;
                     queryBuilder.Inserts = Map.VirtualMachineDetailsValues(host, virtualMachine);
                 }
                 else
                 {
-                    queryBuilder.QueryType = QueryType.UPDATE;
+                    queryBuilder.QueryType = QueryType.Update;
                     queryBuilder.Updates = Map.VirtualMachineDetailsValues(host, virtualMachine);
-                    queryBuilder.AddWhere(VirtualMachineDetailsTable.ClusterId, Comparison.EQUALTO, host.ClusterId);
-                    queryBuilder.AddWhere(VirtualMachineDetailsTable.VirtualMachineSystemId, Comparison.EQUALTO, virtualMachine.VirtualMachineSystemId);
+                    queryBuilder.AddWhere(VirtualMachineDetailsTable.ClusterId, Comparison.Equals, host.ClusterId);
+                    queryBuilder.AddWhere(VirtualMachineDetailsTable.VirtualMachineSystemId, Comparison.Equals, virtualMachine.VirtualMachineSystemId);
                 }
 
                 queryBuilder.SelectFromTable(VirtualMachineDetailsTable.TableName);
@@ -587,29 +587,29 @@ namespace Lannoto.Providers.History.DataVerification
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), $"Virtual Machine Details for VmSystemId {virtualMachine.VirtualMachineSystemId} with Cluster ID {host.ClusterId} and name {virtualMachine.VirtualMachineName} upserted");
 
                 queryBuilder = database.GetQueryBuilder();
-                queryBuilder.QueryType = QueryType.SELECT;
+                queryBuilder.QueryType = QueryType.Select;
                 queryBuilder.SelectFromTable(AffectedVirtualMachineTable.TableName);
-                queryBuilder.AddWhere(AffectedVirtualMachineTable.ClusterId, Comparison.EQUALTO, host.ClusterId);
-                queryBuilder.AddWhere(AffectedVirtualMachineTable.VirtualMachineSystemId, Comparison.EQUALTO, virtualMachine.VirtualMachineSystemId);
-                queryBuilder.AddWhere(AffectedVirtualMachineTable.BackupLocationId, Comparison.EQUALTO, backupLocationId);
+                queryBuilder.AddWhere(AffectedVirtualMachineTable.ClusterId, Comparison.Equals, host.ClusterId);
+                queryBuilder.AddWhere(AffectedVirtualMachineTable.VirtualMachineSystemId, Comparison.Equals, virtualMachine.VirtualMachineSystemId);
+                queryBuilder.AddWhere(AffectedVirtualMachineTable.BackupLocationId, Comparison.Equals, backupLocationId);
                 DataTable resultAffectedVirtualMachines = context.ExecuteQuery(queryBuilder.BuildQuery(nameof(UpdateAffectedVirtualMachinesState)));
                 List<AffectedVirtualMachine> affectedVirtualMachines = new();
                 affectedVirtualMachines.AddRange(resultAffectedVirtualMachines.Rows.Cast<DataRow>().Select(row => Map.AffectedVirtualMachines(row, database)));
 
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), $"Affected Virtual Machines for VmSystemId {virtualMachine.VirtualMachineSystemId} with Cluster ID {host.ClusterId} and name {virtualMachine.VirtualMachineName} retrieved");
 
-                logProvider.Trace(this, MethodBase.GetCurrentMethod(), $"Inserting or ignoring version {affectedEntity.VersionRange.Start}");
+                logProvider.Trace(this, MethodBase.GetCurrentMethod(), $"Inserting or ignoring version {affectedEntity.VersionRange.from}");
 
                 queryBuilder = database.GetQueryBuilder();
-                queryBuilder.QueryType = QueryType.SELECT;
+                queryBuilder.QueryType = QueryType.Select;
                 queryBuilder.SelectFromTable(AffectedVirtualMachineTable.TableName);
-                queryBuilder.AddWhere(AffectedVirtualMachineTable.ClusterId, Comparison.EQUALTO, host.ClusterId);
-                queryBuilder.AddWhere(AffectedVirtualMachineTable.VirtualMachineSystemId, Comparison.EQUALTO, virtualMachine.VirtualMachineSystemId);
-                queryBuilder.AddWhere(AffectedVirtualMachineTable.BackupLocationId, Comparison.EQUALTO, backupLocationId);
+                queryBuilder.AddWhere(AffectedVirtualMachineTable.ClusterId, Comparison.Equals, host.ClusterId);
+                queryBuilder.AddWhere(AffectedVirtualMachineTable.VirtualMachineSystemId, Comparison.Equals, virtualMachine.VirtualMachineSystemId);
+                queryBuilder.AddWhere(AffectedVirtualMachineTable.BackupLocationId, Comparison.Equals, backupLocationId);
                 // The version is matched as text in the same "yyyy-MM-dd HH:mm:ss.fffK" form used
                 // for the delete below. Changing the format on only one side would make every
                 // report look like a new version.
-                queryBuilder.AddWhere(AffectedVirtualMachineTable.VersionTime.Name, Comparison.EQUALTO, affectedEntity.VersionRange.Start.ToString("yyyy-MM-dd HH:mm:ss.fffK"), ComparisonMode.UPPERCASE);
+                queryBuilder.AddWhere(AffectedVirtualMachineTable.VersionTime.Name, Comparison.Equals, affectedEntity.VersionRange.from.ToString("yyyy-MM-dd HH:mm:ss.fffK"), ComparisonMode.OrdinalIgnoreCase);
                 result = context.ExecuteQuery(queryBuilder.BuildQuery(nameof(UpdateAffectedVirtualMachinesState)));
 
                 queryBuilder = database.GetQueryBuilder();
@@ -617,15 +617,15 @@ namespace Lannoto.Providers.History.DataVerification
                 // Dismissed value.
                 if (result.Rows.Count == 0)
                 {
-                    queryBuilder.QueryType = QueryType.INSERT;
+                    queryBuilder.QueryType = QueryType.Insert;
                     queryBuilder.SelectFromTable(AffectedVirtualMachineTable.TableName);
                     // A new version row inherits the dismissed state when a dismissed row for the
                     // same VM and location has a version at or after this one. For example, if
                     // 10:00 was dismissed and 09:00 is now reported, the 09:00 row is stored as
                     // dismissed. If 11:00 is reported instead, it is stored as not dismissed.
-                    bool addDismissed = affectedVirtualMachines.Any(x => x.VersionTime >= affectedEntity.VersionRange.Start && x.Dismissed);
+                    bool addDismissed = affectedVirtualMachines.Any(x => x.VersionTime >= affectedEntity.VersionRange.from && x.Dismissed);
                     logProvider.Trace(this, MethodBase.GetCurrentMethod(), "Affected version is going to be inserted as " + (addDismissed ? "already" : "not") + " dismissed");
-                    queryBuilder.Inserts = Map.AffectedVirtualMachinesValues(virtualMachine, host, backupLocationId, affectedEntity.VersionRange.Start, addDismissed);
+                    queryBuilder.Inserts = Map.AffectedVirtualMachinesValues(virtualMachine, host, backupLocationId, affectedEntity.VersionRange.from, addDismissed);
                     context.ExecuteNonQuery(queryBuilder.BuildQuery(nameof(UpdateAffectedVirtualMachinesState)));
                 }
 
@@ -635,12 +635,12 @@ namespace Lannoto.Providers.History.DataVerification
                 // location is deleted. Each VM therefore keeps only the version last reported for
                 // it, so the dismissed lookup above must run before this delete.
                 queryBuilder = database.GetQueryBuilder();
-                queryBuilder.QueryType = QueryType.DELETE;
+                queryBuilder.QueryType = QueryType.Delete;
                 queryBuilder.SelectFromTable(AffectedVirtualMachineTable.TableName);
-                queryBuilder.AddWhere(AffectedVirtualMachineTable.ClusterId, Comparison.EQUALTO, host.ClusterId);
-                queryBuilder.AddWhere(AffectedVirtualMachineTable.VirtualMachineSystemId, Comparison.EQUALTO, virtualMachine.VirtualMachineSystemId);
-                queryBuilder.AddWhere(AffectedVirtualMachineTable.BackupLocationId, Comparison.EQUALTO, backupLocationId);
-                queryBuilder.AddWhere(AffectedVirtualMachineTable.VersionTime, Comparison.NOTEQUALTO, affectedEntity.VersionRange.Start.ToString("yyyy-MM-dd HH:mm:ss.fffK"));
+                queryBuilder.AddWhere(AffectedVirtualMachineTable.ClusterId, Comparison.Equals, host.ClusterId);
+                queryBuilder.AddWhere(AffectedVirtualMachineTable.VirtualMachineSystemId, Comparison.Equals, virtualMachine.VirtualMachineSystemId);
+                queryBuilder.AddWhere(AffectedVirtualMachineTable.BackupLocationId, Comparison.Equals, backupLocationId);
+                queryBuilder.AddWhere(AffectedVirtualMachineTable.VersionTime, Comparison.NotEquals, affectedEntity.VersionRange.from.ToString("yyyy-MM-dd HH:mm:ss.fffK"));
                 context.ExecuteNonQuery(queryBuilder.BuildQuery(nameof(UpdateAffectedVirtualMachinesState)));
 
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), $"Deleted versions which are not being used anymore for Affected VM ID {affectedVmIdentifier.MachineId} with Cluster ID {affectedVmIdentifier.ClusterId}");
@@ -656,22 +656,22 @@ namespace Lannoto.Providers.History.DataVerification
                 // Wrapping the result in one more pair of quotes turns it into an IN list. For
                 // example, a and b give a','b, which becomes 'a','b'.
                 string[] columns = { $"GROUP_CONCAT({AffectedVirtualMachineTable.ClusterId.Name}, ''',''') as {AffectedVirtualMachineTable.ClusterId.Name}", $"GROUP_CONCAT({AffectedVirtualMachineTable.VirtualMachineSystemId.Name}, ''',''') as {AffectedVirtualMachineTable.VirtualMachineSystemId.Name}" };
-                queryBuilder.QueryType = QueryType.SELECT;
+                queryBuilder.QueryType = QueryType.Select;
                 queryBuilder.SelectColumns(columns);
                 queryBuilder.SelectFromTable(AffectedVirtualMachineTable.TableName);
-                queryBuilder.AddWhere(AffectedVirtualMachineTable.BackupLocationId, Comparison.EQUALTO, backupLocationId);
+                queryBuilder.AddWhere(AffectedVirtualMachineTable.BackupLocationId, Comparison.Equals, backupLocationId);
                 DataTable result = context.ExecuteQuery(queryBuilder.BuildQuery(nameof(UpdateAffectedVirtualMachinesState)));
 
                 if (result.Rows.Count > 0)
                 {
                     queryBuilder = database.GetQueryBuilder();
-                    queryBuilder.QueryType = QueryType.DELETE;
+                    queryBuilder.QueryType = QueryType.Delete;
                     queryBuilder.SelectFromTable(AffectedVirtualMachineTable.TableName);
                     // Each column is checked against its own list, so a row is kept when its
                     // cluster id or its VM id appears anywhere in the concatenated values.
-                    queryBuilder.AddWhere(AffectedVirtualMachineTable.ClusterId, Comparison.NOTIN, "'" + database.ParseDataRowMember<string>(result.Rows[0], AffectedVirtualMachineTable.ClusterId.Name, false) + "'");
-                    queryBuilder.AddWhere(AffectedVirtualMachineTable.VirtualMachineSystemId, Comparison.NOTIN, "'" + database.ParseDataRowMember<string>(result.Rows[0], AffectedVirtualMachineTable.VirtualMachineSystemId.Name, false) + "'");
-                    queryBuilder.AddWhere(AffectedVirtualMachineTable.BackupLocationId, Comparison.EQUALTO, backupLocationId);
+                    queryBuilder.AddWhere(AffectedVirtualMachineTable.ClusterId, Comparison.NotIn, "'" + database.ParseDataRowMember<string>(result.Rows[0], AffectedVirtualMachineTable.ClusterId.Name, false) + "'");
+                    queryBuilder.AddWhere(AffectedVirtualMachineTable.VirtualMachineSystemId, Comparison.NotIn, "'" + database.ParseDataRowMember<string>(result.Rows[0], AffectedVirtualMachineTable.VirtualMachineSystemId.Name, false) + "'");
+                    queryBuilder.AddWhere(AffectedVirtualMachineTable.BackupLocationId, Comparison.Equals, backupLocationId);
                     context.ExecuteNonQuery(queryBuilder.BuildQuery(nameof(UpdateAffectedVirtualMachinesState)));
                 }
             }
@@ -689,9 +689,9 @@ namespace Lannoto.Providers.History.DataVerification
             logProvider.Trace(this, MethodBase.GetCurrentMethod(), $"Removing affected virtual machines for backup location ID {backupLocationId}");
 
             IQueryBuilder queryBuilder = database.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.DELETE;
+            queryBuilder.QueryType = QueryType.Delete;
             queryBuilder.SelectFromTable(AffectedVirtualMachineTable.TableName);
-            queryBuilder.AddWhere(AffectedVirtualMachineTable.BackupLocationId.Name, Comparison.EQUALTO, backupLocationId, ComparisonMode.LOWERCASE);
+            queryBuilder.AddWhere(AffectedVirtualMachineTable.BackupLocationId.Name, Comparison.Equals, backupLocationId, ComparisonMode.OrdinalIgnoreCase);
             context.ExecuteNonQuery(queryBuilder.BuildQuery(nameof(RemoveAffectedVirtualMachines)));
 
             context.Commit();

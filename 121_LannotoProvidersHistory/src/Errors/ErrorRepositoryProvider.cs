@@ -149,7 +149,7 @@ namespace Lannoto.Providers.History.Errors
             var shareUnavailable = database.ParseDataRowMember<bool>(row, ErrorMessages.ShareUnavailable.Name);
             // Rows from before the backup type column existed hold NULL there and read as
             // Unspecified.
-            var errorMessageBackupType = row[ErrorMessages.ErrorMessageBackupType.Name] == DBNull.Value ? ErrorMessageBackupType.Unspecified : database.ParseDataRowMember<ErrorMessageBackupType>(row, ErrorMessages.ErrorMessageBackupType.Name, true);
+            var errorMessageBackupType = row[ErrorMessages.ErrorMessageBackupType.Name] == DBNull.Value ? ErrorMessageBackupType.Unknown : database.ParseDataRowMember<ErrorMessageBackupType>(row, ErrorMessages.ErrorMessageBackupType.Name, true);
             var errorInfoType = row[ErrorMessageItems.ErrorInfoType.Name] != DBNull.Value ? database.ParseDataRowMember<string>(row[ErrorMessageItems.ErrorInfoType.Name]) : null;
 
             var errorMessage = new ErrorMessage
@@ -211,13 +211,13 @@ namespace Lannoto.Providers.History.Errors
                     for (int items = 0; items < filter.JobOperationExcludes.Count; items++)
                     {
                         var where = new WhereClause(ErrorMessages.OperationType.Name, Comparison.Equals,
-                                        filter.JobOperationExcludes[items].JobOperationType, ComparisonMode.AlwaysAdd,
-                                        items < filter.JobOperationExcludes.Count - 1 ? LogicOperator.And : LogicOperator.None);
+                                        filter.JobOperationExcludes[items].JobOperationType, ComparisonMode.SqliteDefault,
+                                        items < filter.JobOperationExcludes.Count - 1 ? LogicOperator.And : LogicOperator.And);
                         if (items == 0)
                             where.StartsWithNot = true;
 
                         if (filter.JobOperationExcludes[items].Result != null)                        
-                            where.AddClause(LogicOperator.None, ErrorMessages.Severity.Name, Comparison.Equals, (int)filter.JobOperationExcludes[items].Result, ComparisonMode.AlwaysAdd);                                                                                           
+                            where.AddClause(LogicOperator.And, ErrorMessages.Severity.Name, Comparison.Equals, (int)filter.JobOperationExcludes[items].Result, ComparisonMode.SqliteDefault);                                                                                           
                         
                         builder.AddWhere(where);
                     }
@@ -228,7 +228,7 @@ namespace Lannoto.Providers.History.Errors
                 {
                     // Matches the VM name containing the search text anywhere.
                     string vm = string.Format("%{0}%", filter.Search);
-                    var where = new WhereClause(ErrorMessages.VmName.Name, Comparison.Like, vm, ComparisonMode.SkipIfEmpty);
+                    var where = new WhereClause(ErrorMessages.VmName.Name, Comparison.Like, vm, ComparisonMode.SqliteDefault);
                     builder.AddWhere(where);
                 }
                 
@@ -237,19 +237,19 @@ namespace Lannoto.Providers.History.Errors
                     // Host ids become a quoted, comma-separated IN list. Embedded single quotes
                     // are doubled, so "a'b" becomes 'a''b'.
                     builder.AddWhere(ErrorMessages.HostGuid.Name, Comparison.In,
-                        string.Join(",", filter.HostIds.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()), ComparisonMode.SkipIfEmpty);
+                        string.Join(",", filter.HostIds.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()), ComparisonMode.SqliteDefault);
                 }
                 // Explicit operation types take priority. JobOperationTypes apply only when
                 // OperationTypes is null or empty.
                 if (filter.OperationTypes != null && filter.OperationTypes.Count > 0)
                 {
                     var operations = filter.OperationTypes.Select(operationType => ((int)operationType).ToString()).ToArray();
-                    builder.AddWhere(new WhereClause(ErrorMessages.OperationType.Name, Comparison.In, string.Join(",", operations), ComparisonMode.SkipIfEmpty));
+                    builder.AddWhere(new WhereClause(ErrorMessages.OperationType.Name, Comparison.In, string.Join(",", operations), ComparisonMode.SqliteDefault));
                 }
                 else if (filter.JobOperationTypes != null && filter.JobOperationTypes.Count > 0)
                 {
                     var operations = filter.JobOperationTypes.Select(operationType => ((int)operationType.Key).ToString()).ToArray();
-                    builder.AddWhere(new WhereClause(ErrorMessages.OperationType.Name, Comparison.In, string.Join(",", operations), ComparisonMode.SkipIfEmpty));
+                    builder.AddWhere(new WhereClause(ErrorMessages.OperationType.Name, Comparison.In, string.Join(",", operations), ComparisonMode.SqliteDefault));
                 }
 
                 if (filter.FromDate != null || filter.ToDate != null)
@@ -272,16 +272,16 @@ namespace Lannoto.Providers.History.Errors
                     // side alone limits ErrorTime.
                     if (filter.FromDate != null && filter.ToDate != null)
                     {
-                        where = new WhereClause(ErrorMessages.ErrorTime.Name, Comparison.Large, filter.FromDate.Value);
-                        where.AddClause(LogicOperator.None, ErrorMessages.ErrorTime.Name, Comparison.Less, filter.ToDate.Value);
+                        where = new WhereClause(ErrorMessages.ErrorTime.Name, Comparison.GreaterThan, filter.FromDate.Value);
+                        where.AddClause(LogicOperator.And, ErrorMessages.ErrorTime.Name, Comparison.LessThan, filter.ToDate.Value);
                     }
                     else if (filter.FromDate != null)
                     {
-                        where = new WhereClause(ErrorMessages.ErrorTime.Name, Comparison.Large, filter.FromDate.Value);
+                        where = new WhereClause(ErrorMessages.ErrorTime.Name, Comparison.GreaterThan, filter.FromDate.Value);
                     }
                     else
                     {
-                        where = new WhereClause(ErrorMessages.ErrorTime.Name, Comparison.Less, filter.ToDate.Value);
+                        where = new WhereClause(ErrorMessages.ErrorTime.Name, Comparison.LessThan, filter.ToDate.Value);
                     }
                     builder.AddWhere(where);                   
                 }
@@ -310,7 +310,7 @@ namespace Lannoto.Providers.History.Errors
                         var sortColumn = ResolveSortColumn(sorting.ColumnName);
                         if (sortColumn != null)
                         {
-                            builder.AddOrderBy(sortColumn, sorting.SortAsc ? Sorting.Ascending : Sorting.Descending, ComparisonMode.SkipIfEmpty);
+                            builder.AddOrderBy(sortColumn, sorting.SortAsc ? Sorting.Ascending : Sorting.Descending, ComparisonMode.SqliteDefault);
                         }
                     }
                 }
@@ -520,7 +520,7 @@ namespace Lannoto.Providers.History.Errors
                 builder.Updates.Add(ErrorMessages.ShareUnavailable.Name, errorMessage.ShareUnavailable);
                 builder.Updates.Add(ErrorMessages.ErrorMessageBackupType.Name, (int)errorMessage.ErrorMessageBackupType);
 
-                builder.AddWhere(ErrorMessages.Guid.Name, Comparison.Equals, errorMessage.Guid, ComparisonMode.SkipIfEmpty, LogicOperator.None);
+                builder.AddWhere(ErrorMessages.Guid.Name, Comparison.Equals, errorMessage.Guid, ComparisonMode.SqliteDefault, LogicOperator.And);
                 dbContext.ExecuteNonQuery(builder.BuildQuery("UpdateErrorMessageWithoutItems"));
                 dbContext.Commit();
             }
@@ -556,7 +556,7 @@ namespace Lannoto.Providers.History.Errors
                 builder.QueryType = QueryType.Select;
                 builder.SelectCount();
                 builder.SelectFromTable(ErrorMessages.TableName);
-                builder.AddWhere(ErrorMessages.Guid.Name, Comparison.Equals, guid, ComparisonMode.SkipIfEmpty, LogicOperator.None);
+                builder.AddWhere(ErrorMessages.Guid.Name, Comparison.Equals, guid, ComparisonMode.SqliteDefault, LogicOperator.And);
 
                 var sql = builder.BuildQuery("ErrorMessageExist");
                 // The count is parsed strictly, so a non-numeric result throws instead of reading
@@ -660,7 +660,7 @@ namespace Lannoto.Providers.History.Errors
 
                 // Level 2 is where the host clauses go when operation types are also filtered.
                 // This nests them apart from the top-level clauses.
-                builder.AddWhereLevel(2, LogicOperator.None);
+                builder.AddWhereLevel(2, LogicOperator.And);
                 bool includeAllHosts = true;
                 bool includeAllHostRecords;
                 WhereClause hostsWhereClause = default(WhereClause);
@@ -668,34 +668,34 @@ namespace Lannoto.Providers.History.Errors
                 // Rows of operation type EnterpriseDistributeUpdate are constrained by severity.
                 // This clause carries the NOT flag on "type = X AND severity = 1".
                 var scansExclusionWhereClause = new WhereClause(ErrorMessages.OperationType.Name, Comparison.Equals,
-                    (int) ErrorMessageOperationType.EnterpriseDistributeUpdate, ComparisonMode.AlwaysAdd, LogicOperator.And, false);
+                    (int) ErrorMessageOperationType.EnterpriseDistributeUpdate, ComparisonMode.SqliteDefault, LogicOperator.And, false);
                 scansExclusionWhereClause.StartsWithNot = true;
-                scansExclusionWhereClause.AddClause(LogicOperator.None, ErrorMessages.Severity.Name, Comparison.Equals, 1);
+                scansExclusionWhereClause.AddClause(LogicOperator.And, ErrorMessages.Severity.Name, Comparison.Equals, 1);
                 builder.AddWhere(scansExclusionWhereClause);
 
                 // A second clause on the same type with severity 0 follows. It is joined to the
                 // previous clause by its And operator.
                 var scans2ExclusionWhereClause = new WhereClause(ErrorMessages.OperationType.Name, Comparison.Equals,
-                    (int) ErrorMessageOperationType.EnterpriseDistributeUpdate, ComparisonMode.AlwaysAdd, LogicOperator.None, false);
-                scans2ExclusionWhereClause.AddClause(LogicOperator.None, ErrorMessages.Severity.Name, Comparison.Equals, 0);
+                    (int) ErrorMessageOperationType.EnterpriseDistributeUpdate, ComparisonMode.SqliteDefault, LogicOperator.And, false);
+                scans2ExclusionWhereClause.AddClause(LogicOperator.And, ErrorMessages.Severity.Name, Comparison.Equals, 0);
                 builder.AddWhere(scans2ExclusionWhereClause);
 
                 if (parameters.ExcludedOperationTypes != null && parameters.ExcludedOperationTypes.Any())
                 {
                     // Excluded types are written straight into a NOT IN list joined with commas.
-                    builder.AddWhere(ErrorMessages.OperationType.Name, Comparison.NotIn, string.Join(",", parameters.ExcludedOperationTypes), ComparisonMode.SkipIfEmpty);
+                    builder.AddWhere(ErrorMessages.OperationType.Name, Comparison.NotIn, string.Join(",", parameters.ExcludedOperationTypes), ComparisonMode.SqliteDefault);
                 }
                 // When rows without a host are wanted, the host clause ends with Or so that it
                 // joins the null-or-empty host clause added later.
-                LogicOperator logicOperator = parameters.IncludeUnspecifiedHostRecords ? LogicOperator.Or : LogicOperator.None;
+                LogicOperator logicOperator = parameters.IncludeUnspecifiedHostRecords ? LogicOperator.Or : LogicOperator.And;
                 // With old records included, hosts are chosen by exclusion: every unselected host
                 // must differ. Otherwise only the selected hosts match, joined with Or.
                 if (parameters.IncludeOldRecords)
                 {
                     if (parameters.UnSelectedHosts.Count > 0)
                     {
-                        currentHostWhereClause = new WhereClause(ErrorMessages.HostGuid.Name, Comparison.NotEquels, parameters.UnSelectedHosts[0],
-                            ComparisonMode.SkipIfEmpty, logicOperator, false);
+                        currentHostWhereClause = new WhereClause(ErrorMessages.HostGuid.Name, Comparison.NotEquals, parameters.UnSelectedHosts[0],
+                            ComparisonMode.SqliteDefault, logicOperator, false);
                         includeAllHosts = false;
                     }
 
@@ -705,7 +705,7 @@ namespace Lannoto.Providers.History.Errors
                     {
                         for (int i = 1; i < parameters.UnSelectedHosts.Count; i++)
                         {
-                            currentHostWhereClause.AddClause(LogicOperator.None, ErrorMessages.HostGuid.Name, Comparison.NotEquels, parameters.UnSelectedHosts[i], ComparisonMode.SkipIfEmpty);
+                            currentHostWhereClause.AddClause(LogicOperator.And, ErrorMessages.HostGuid.Name, Comparison.NotEquals, parameters.UnSelectedHosts[i], ComparisonMode.SqliteDefault);
                         }
                     }
                 }
@@ -714,7 +714,7 @@ namespace Lannoto.Providers.History.Errors
                     if (parameters.SSelectedHosts.Count > 0)
                     {
                         currentHostWhereClause = new WhereClause(ErrorMessages.HostGuid.Name, Comparison.Equals, parameters.SSelectedHosts[0],
-                            ComparisonMode.SkipIfEmpty, logicOperator, false);
+                            ComparisonMode.SqliteDefault, logicOperator, false);
                         includeAllHosts = false;
                     }
 
@@ -722,7 +722,7 @@ namespace Lannoto.Providers.History.Errors
                     {
                         for (int i = 1; i < parameters.SSelectedHosts.Count; i++)
                         {
-                            currentHostWhereClause.AddClause(LogicOperator.Or, ErrorMessages.HostGuid.Name, Comparison.Equals, parameters.SSelectedHosts[i], ComparisonMode.SkipIfEmpty);
+                            currentHostWhereClause.AddClause(LogicOperator.Or, ErrorMessages.HostGuid.Name, Comparison.Equals, parameters.SSelectedHosts[i], ComparisonMode.SqliteDefault);
                         }
                     }
                 }
@@ -739,16 +739,16 @@ namespace Lannoto.Providers.History.Errors
                     else
                     {
                         hostsWhereClause = new WhereClause(ErrorMessages.HostGuid.Name, Comparison.Equals, null,
-                            ComparisonMode.SkipIfEmpty, LogicOperator.None, false);
-                        hostsWhereClause.AddClause(LogicOperator.Or, ErrorMessages.HostGuid.Name, Comparison.Equals, "", ComparisonMode.SkipIfEmpty);
+                            ComparisonMode.SqliteDefault, LogicOperator.And, false);
+                        hostsWhereClause.AddClause(LogicOperator.Or, ErrorMessages.HostGuid.Name, Comparison.Equals, "", ComparisonMode.SqliteDefault);
                         includeAllHostRecords = false;
                     }
                 }
                 else
                 {
-                    hostsWhereClause = new WhereClause(ErrorMessages.HostGuid.Name, Comparison.NotEquels, null,
-                        ComparisonMode.SkipIfEmpty, LogicOperator.None, false);
-                    hostsWhereClause.AddClause(LogicOperator.None, ErrorMessages.HostGuid.Name, Comparison.NotEquels, "", ComparisonMode.SkipIfEmpty);
+                    hostsWhereClause = new WhereClause(ErrorMessages.HostGuid.Name, Comparison.NotEquals, null,
+                        ComparisonMode.SqliteDefault, LogicOperator.And, false);
+                    hostsWhereClause.AddClause(LogicOperator.And, ErrorMessages.HostGuid.Name, Comparison.NotEquals, "", ComparisonMode.SqliteDefault);
                     includeAllHostRecords = false;
                 }
 
@@ -782,7 +782,7 @@ namespace Lannoto.Providers.History.Errors
                 {
                     // The operation types are matched with Or among themselves inside one clause.
                     WhereClause operationTypeWhereClause = new WhereClause(ErrorMessages.OperationType.Name, Comparison.Equals, parameters.OperationTypes[0],
-                        ComparisonMode.AlwaysAdd, LogicOperator.None, false);
+                        ComparisonMode.SqliteDefault, LogicOperator.And, false);
 
                     if (parameters.OperationTypes.Count > 1)
                     {
@@ -798,20 +798,20 @@ namespace Lannoto.Providers.History.Errors
                 // used. With one bound only that side applies.
                 if (parameters.TimeStartedFromDateTime.HasValue && parameters.TimeStartedToDateTime.HasValue)
                 {
-                    var whereClause = new WhereClause(ErrorMessages.ErrorTime.Name, Comparison.Large, parameters.TimeStartedFromDateTime.Value,
-                        ComparisonMode.AlwaysAdd, LogicOperator.None, false);
-                    whereClause.AddClause(LogicOperator.None, ErrorMessages.ErrorTime.Name, Comparison.Less, parameters.TimeStartedToDateTime.Value);
+                    var whereClause = new WhereClause(ErrorMessages.ErrorTime.Name, Comparison.GreaterThan, parameters.TimeStartedFromDateTime.Value,
+                        ComparisonMode.SqliteDefault, LogicOperator.And, false);
+                    whereClause.AddClause(LogicOperator.And, ErrorMessages.ErrorTime.Name, Comparison.LessThan, parameters.TimeStartedToDateTime.Value);
                     builder.AddWhere(whereClause);
                 }
                 else
                 {
                     WhereClause? whereClause = null;
                     if (parameters.TimeStartedFromDateTime.HasValue)
-                        whereClause = new WhereClause(ErrorMessages.ErrorTime.Name, Comparison.Large, parameters.TimeStartedFromDateTime.Value,
-                            ComparisonMode.AlwaysAdd, LogicOperator.None, false);
+                        whereClause = new WhereClause(ErrorMessages.ErrorTime.Name, Comparison.GreaterThan, parameters.TimeStartedFromDateTime.Value,
+                            ComparisonMode.SqliteDefault, LogicOperator.And, false);
                     else if (parameters.TimeStartedToDateTime.HasValue)
-                        whereClause = new WhereClause(ErrorMessages.ErrorTime.Name, Comparison.Less, parameters.TimeStartedToDateTime.Value,
-                            ComparisonMode.AlwaysAdd, LogicOperator.None, false);
+                        whereClause = new WhereClause(ErrorMessages.ErrorTime.Name, Comparison.LessThan, parameters.TimeStartedToDateTime.Value,
+                            ComparisonMode.SqliteDefault, LogicOperator.And, false);
 
                     if (whereClause != null)
                         builder.AddWhere(whereClause.Value);
@@ -821,8 +821,8 @@ namespace Lannoto.Providers.History.Errors
                 {
                     // Matches text contained in either the VM name or the error code.
                     var searchText = string.Format("%{0}%", parameters.SSearch);
-                    var whereClause = new WhereClause(ErrorMessages.VmName.Name, Comparison.Like, searchText, ComparisonMode.SkipIfEmpty, LogicOperator.None, false);
-                    whereClause.AddClause(LogicOperator.Or, ErrorMessageItems.ErrorCode.Name, Comparison.Like, searchText, ComparisonMode.SkipIfEmpty);
+                    var whereClause = new WhereClause(ErrorMessages.VmName.Name, Comparison.Like, searchText, ComparisonMode.SqliteDefault, LogicOperator.And, false);
+                    whereClause.AddClause(LogicOperator.Or, ErrorMessageItems.ErrorCode.Name, Comparison.Like, searchText, ComparisonMode.SqliteDefault);
                     builder.AddWhere(whereClause);
                 }
 
@@ -838,7 +838,7 @@ namespace Lannoto.Providers.History.Errors
                         var mColnames = parameters.ColumnMapping[sortCol];
                         string columnName = columnNames[int.Parse(mColnames)];
                         string sortDirection = parameters.SSortDir[sortingCols];
-                        builder.AddOrderBy(columnName, sortDirection.ToLower() == "asc" ? Sorting.Ascending : Sorting.Descending, ComparisonMode.AlwaysAdd);
+                        builder.AddOrderBy(columnName, sortDirection.ToLower() == "asc" ? Sorting.Ascending : Sorting.Descending, ComparisonMode.SqliteDefault);
                     }
                 }
 
@@ -878,13 +878,13 @@ namespace Lannoto.Providers.History.Errors
                     for (int items = 0; items < filter.JobOperationExcludes.Count; items++)
                     {
                         var where = new WhereClause(ErrorMessages.OperationType.Name, Comparison.Equals,
-                                        (int)filter.JobOperationExcludes[items].Key, ComparisonMode.AlwaysAdd,
-                                        items < filter.JobOperationExcludes.Count - 1 ? LogicOperator.And : LogicOperator.None);
+                                        (int)filter.JobOperationExcludes[items].Key, ComparisonMode.SqliteDefault,
+                                        items < filter.JobOperationExcludes.Count - 1 ? LogicOperator.And : LogicOperator.And);
                         if (items == 0)
                             where.StartsWithNot = true;
 
                         if (filter.JobOperationExcludes[items].Result != null)
-                            where.AddClause(LogicOperator.None, ErrorMessages.Severity.Name, Comparison.Equals, (int)filter.JobOperationExcludes[items].Result, ComparisonMode.AlwaysAdd);
+                            where.AddClause(LogicOperator.And, ErrorMessages.Severity.Name, Comparison.Equals, (int)filter.JobOperationExcludes[items].Result, ComparisonMode.SqliteDefault);
                         
                         builder.AddWhere(where);
                     }
@@ -894,24 +894,24 @@ namespace Lannoto.Providers.History.Errors
                 if (!string.IsNullOrEmpty(filter.Search))
                 {
                     string vm = string.Format("%{0}%", filter.Search);
-                    var where = new WhereClause(ErrorMessages.VmName.Name, Comparison.Like, vm, ComparisonMode.SkipIfEmpty);
+                    var where = new WhereClause(ErrorMessages.VmName.Name, Comparison.Like, vm, ComparisonMode.SqliteDefault);
                     builder.AddWhere(where);
                 }
 
                 if (filter.HostIds != null && filter.HostIds.Count > 0)
                 {
                     builder.AddWhere(ErrorMessages.HostGuid.Name, Comparison.In,
-                        string.Join(",", filter.HostIds.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()), ComparisonMode.SkipIfEmpty);
+                        string.Join(",", filter.HostIds.Select(s => "'" + s?.Replace("'", "''") + "'").ToArray()), ComparisonMode.SqliteDefault);
                 }
                 if (filter.OperationTypes != null && filter.OperationTypes.Count > 0)
                 {
                     var operations = filter.OperationTypes.Select(operationType => ((int)operationType).ToString()).ToArray();
-                    builder.AddWhere(new WhereClause(ErrorMessages.OperationType.Name, Comparison.In, string.Join(",", operations), ComparisonMode.SkipIfEmpty));
+                    builder.AddWhere(new WhereClause(ErrorMessages.OperationType.Name, Comparison.In, string.Join(",", operations), ComparisonMode.SqliteDefault));
                 }
                 else if (filter.JobOperationTypes != null && filter.JobOperationTypes.Count > 0)
                 {
                     var operations = filter.JobOperationTypes.Select(operationType => ((int)operationType.Key).ToString()).ToArray();
-                    builder.AddWhere(new WhereClause(ErrorMessages.OperationType.Name, Comparison.In, string.Join(",", operations), ComparisonMode.SkipIfEmpty));
+                    builder.AddWhere(new WhereClause(ErrorMessages.OperationType.Name, Comparison.In, string.Join(",", operations), ComparisonMode.SqliteDefault));
                 }
 
                 if (filter.FromDate != null || filter.ToDate != null)
@@ -929,16 +929,16 @@ namespace Lannoto.Providers.History.Errors
                     WhereClause where;
                     if (filter.FromDate != null && filter.ToDate != null)
                     {
-                        where = new WhereClause(ErrorMessages.ErrorTime.Name, Comparison.Large, filter.FromDate.Value);
-                        where.AddClause(LogicOperator.None, ErrorMessages.ErrorTime.Name, Comparison.Less, filter.ToDate.Value);
+                        where = new WhereClause(ErrorMessages.ErrorTime.Name, Comparison.GreaterThan, filter.FromDate.Value);
+                        where.AddClause(LogicOperator.And, ErrorMessages.ErrorTime.Name, Comparison.LessThan, filter.ToDate.Value);
                     }
                     else if (filter.FromDate != null)
                     {
-                        where = new WhereClause(ErrorMessages.ErrorTime.Name, Comparison.Large, filter.FromDate.Value);
+                        where = new WhereClause(ErrorMessages.ErrorTime.Name, Comparison.GreaterThan, filter.FromDate.Value);
                     }
                     else
                     {
-                        where = new WhereClause(ErrorMessages.ErrorTime.Name, Comparison.Less, filter.ToDate.Value);
+                        where = new WhereClause(ErrorMessages.ErrorTime.Name, Comparison.LessThan, filter.ToDate.Value);
                     }
                     builder.AddWhere(where);
                 }
@@ -975,7 +975,7 @@ namespace Lannoto.Providers.History.Errors
                         var sortColumn = ResolveSortColumn(sorting.ColumnName);
                         if (sortColumn != null)
                         {
-                            builder.AddOrderBy(sortColumn, sorting.SortAsc ? Sorting.Ascending : Sorting.Descending, ComparisonMode.SkipIfEmpty);
+                            builder.AddOrderBy(sortColumn, sorting.SortAsc ? Sorting.Ascending : Sorting.Descending, ComparisonMode.SqliteDefault);
                         }
                     }
                 }
@@ -1098,11 +1098,11 @@ namespace Lannoto.Providers.History.Errors
                 ErrorMessageItems.ErrorInfoType.Name);
 
             builder.SelectFromTable(ErrorMessages.TableName);
-            builder.AddJoin(JoinType.LeftInner, ErrorMessageItems.TableName, ErrorMessageItems.ErrorMessageGuid.Name, Comparison.Equals,
+            builder.AddJoin(JoinType.LeftJoin, ErrorMessageItems.TableName, ErrorMessageItems.ErrorMessageGuid.Name, Comparison.Equals,
                 ErrorMessages.TableName, ErrorMessages.Guid.Name);
             // This keeps only items marked top-level or at sequence 0, so a message normally
             // contributes its leading item instead of one row per item.
-            builder.AddWhere(ErrorMessageItems.TopLevelItem.Name, Comparison.Equals, 1, ComparisonMode.AlwaysAdd, LogicOperator.None).AddClause(LogicOperator.Or, ErrorMessageItems.Sequence.Name, Comparison.Equals, 0);
+            builder.AddWhere(ErrorMessageItems.TopLevelItem.Name, Comparison.Equals, 1, ComparisonMode.SqliteDefault, LogicOperator.And).AddClause(LogicOperator.Or, ErrorMessageItems.Sequence.Name, Comparison.Equals, 0);
 
             return builder.BuildQuery("GetErrorMessageSummaryViewSqlStatement");
         }
@@ -1287,7 +1287,7 @@ namespace Lannoto.Providers.History.Errors
                 // Job ids become a quoted IN list with single quotes doubled. For example, a and
                 // b'c give 'a','b''c'.
                 var jobList = "'" + string.Join("','", jobIds.Select(id => id?.Replace("'", "''"))) + "'";
-                builder.AddWhere(ErrorMessages.JobId.Name, Comparison.In, jobList, ComparisonMode.AlwaysAdd, LogicOperator.None);
+                builder.AddWhere(ErrorMessages.JobId.Name, Comparison.In, jobList, ComparisonMode.SqliteDefault, LogicOperator.And);
 
                 dbContext.ExecuteNonQuery(builder.BuildQuery("CleanupOldJobErrors"));
 
@@ -1298,7 +1298,7 @@ namespace Lannoto.Providers.History.Errors
                 // The item list comes from the guids read before the delete. With no matching
                 // messages it is the single value '' .
                 var errorList = "'" + string.Join("','", errors.Select(x => x.Guid?.Replace("'", "''"))) + "'";
-                builder.AddWhere(ErrorMessageItems.ErrorMessageGuid.Name, Comparison.In, errorList, ComparisonMode.AlwaysAdd, LogicOperator.None);
+                builder.AddWhere(ErrorMessageItems.ErrorMessageGuid.Name, Comparison.In, errorList, ComparisonMode.SqliteDefault, LogicOperator.And);
 
                 dbContext.ExecuteNonQuery(builder.BuildQuery("CleanupOldJobErrors"));
 
@@ -1320,7 +1320,7 @@ namespace Lannoto.Providers.History.Errors
                 builder.SelectFromTable(ErrorMessages.TableName);
 
                 var jobList = "'" + string.Join("','", jobIds.Select(id => id?.Replace("'", "''"))) + "'";
-                builder.AddWhere(ErrorMessages.JobId.Name, Comparison.In, jobList, ComparisonMode.AlwaysAdd, LogicOperator.None);
+                builder.AddWhere(ErrorMessages.JobId.Name, Comparison.In, jobList, ComparisonMode.SqliteDefault, LogicOperator.And);
 
                 var dataTable = dbContext.ExecuteQuery(builder.BuildQuery("GetByJobIds"));
                 errors.AddRange(dataTable.Rows.Cast<DataRow>().Select(row => ToErrorHistory(row)));

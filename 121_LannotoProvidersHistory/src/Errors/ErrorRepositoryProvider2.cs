@@ -108,19 +108,19 @@ namespace Lannoto.Providers.History.Errors
                 qb.SelectFromTable(ErrorMessages.TableName);
 
                 // Each exclude adds one clause on the operation type, optionally paired with a
-                // severity match. The first clause is negated. Every clause but the last opens a
-                // group, and the last joins with And, so the excludes form one negated block.
+                // severity match. The first clause is negated. Every clause but the last is
+                // followed by AND NOT and the last by And, so no excluded operation type matches.
                 if (filter.JobOperationExcludes != null)
                 {
                     for (int i = 0; i < filter.JobOperationExcludes.Count; i++)
                     {
                         WhereClause wc = new WhereClause(
                             ErrorMessages.OperationType.Name,
-                            Comparison.EqualTo,
+                            Comparison.Equals,
                             (int)filter.JobOperationExcludes[i].Key,
-                            ComparisonMode.Parameterized,
+                            ComparisonMode.SqliteDefault,
                             i < filter.JobOperationExcludes.Count - 1
-                                ? LogicOperator.OpenGroup
+                                ? LogicOperator.AndNot
                                 : LogicOperator.And, false);
 
                         // Only the first exclude clause carries the negation. A list with a single
@@ -137,9 +137,9 @@ namespace Lannoto.Providers.History.Errors
                             wc.AddClause(
                                 LogicOperator.And,
                                 ErrorMessages.Severity.Name,
-                                Comparison.EqualTo,
+                                Comparison.Equals,
                                 (int)filter.JobOperationExcludes[i].Result,
-                                ComparisonMode.Parameterized);
+                                ComparisonMode.SqliteDefault);
                         }
 
                         // Add this where clause
@@ -156,9 +156,9 @@ namespace Lannoto.Providers.History.Errors
                     // Add to where clause
                     WhereClause wc = new WhereClause(
                         ErrorMessages.VmName.Name,
-                        Comparison.Similar,
+                        Comparison.Like,
                         search,
-                        ComparisonMode.Parameterized,
+                        ComparisonMode.SqliteDefault,
                         LogicOperator.And,
                         false);
 
@@ -176,7 +176,7 @@ namespace Lannoto.Providers.History.Errors
                         ErrorMessages.HostGuid.Name,
                         Comparison.In,
                         string.Join(",", filter.HostIds.Select(s => "'" + (s ?? string.Empty).Replace("'", "''") + "'").ToArray()),
-                        ComparisonMode.Literal,
+                        ComparisonMode.SqliteDefault,
                         LogicOperator.And);
                 }
 
@@ -194,7 +194,7 @@ namespace Lannoto.Providers.History.Errors
                             ErrorMessages.OperationType.Name,
                             Comparison.In,
                             string.Join(",", filterOperationTypes),
-                            ComparisonMode.Literal,
+                            ComparisonMode.SqliteDefault,
                             LogicOperator.And,
                             false));
                 }
@@ -209,7 +209,7 @@ namespace Lannoto.Providers.History.Errors
                             ErrorMessages.OperationType.Name,
                             Comparison.In,
                             string.Join(",", filterOperationTypes),
-                            ComparisonMode.Literal,
+                            ComparisonMode.SqliteDefault,
                             LogicOperator.And,
                             false));
                 }
@@ -256,26 +256,26 @@ namespace Lannoto.Providers.History.Errors
                     {
                         wc = new WhereClause(
                             ErrorMessages.ErrorTime.Name,
-                            Comparison.GreaterThanOrEqual,
+                            Comparison.GreaterOrEquals,
                             filter.FromDate.Value,
-                            ComparisonMode.Parameterized,
+                            ComparisonMode.SqliteDefault,
                             LogicOperator.And,
                             false);
 
                         wc.AddClause(
                             LogicOperator.And,
                             ErrorMessages.ErrorTime.Name,
-                            Comparison.LesserThanOrEqual,
+                            Comparison.LessOrEquals,
                             filter.ToDate.Value,
-                            ComparisonMode.Parameterized);
+                            ComparisonMode.SqliteDefault);
                     }
                     else if (filter.FromDate != null)
                     {
                         wc = new WhereClause(
                             ErrorMessages.ErrorTime.Name,
-                            Comparison.GreaterThanOrEqual,
+                            Comparison.GreaterOrEquals,
                             filter.FromDate.Value,
-                            ComparisonMode.Parameterized,
+                            ComparisonMode.SqliteDefault,
                             LogicOperator.And,
                             false);
                     }
@@ -283,9 +283,9 @@ namespace Lannoto.Providers.History.Errors
                     {
                         wc = new WhereClause(
                             ErrorMessages.ErrorTime.Name,
-                            Comparison.LesserThanOrEqual,
+                            Comparison.LessOrEquals,
                             filter.ToDate.Value,
-                            ComparisonMode.Parameterized,
+                            ComparisonMode.SqliteDefault,
                             LogicOperator.And,
                             false);
                     }
@@ -343,7 +343,7 @@ namespace Lannoto.Providers.History.Errors
                         }
 
                         // Add to order by clause
-                        qb.AddOrderBy(cs.ColumnName, cs.SortAsc ? Sorting.Ascending : Sorting.Descending, ComparisonMode.Literal);
+                        qb.AddOrderBy(cs.ColumnName, cs.SortAsc ? Sorting.Ascending : Sorting.Descending, ComparisonMode.SqliteDefault);
                     }
                 }
 
@@ -387,8 +387,8 @@ namespace Lannoto.Providers.History.Errors
                 qb.QueryType = QueryType.Select;
                 qb.SelectFromTable(ErrorMessages.TableName);
 
-                // Exclude clauses follow the same rules as in Get: the first is negated, groups
-                // open until the last, and severity is paired when Result is set. The operation
+                // Exclude clauses follow the same rules as in Get: the first is negated, the others
+                // follow AND NOT, and severity is paired when Result is set. The operation
                 // type value is passed as is, without an int cast.
                 if (filter.JobOperationExcludes != null)
                 {
@@ -396,11 +396,11 @@ namespace Lannoto.Providers.History.Errors
                     {
                         WhereClause wc = new WhereClause(
                             ErrorMessages.OperationType.Name,
-                            Comparison.EqualTo,
+                            Comparison.Equals,
                             filter.JobOperationExcludes[i].JobOperationType,
-                            ComparisonMode.Parameterized,
+                            ComparisonMode.SqliteDefault,
                             i < filter.JobOperationExcludes.Count - 1
-                                ? LogicOperator.OpenGroup
+                                ? LogicOperator.AndNot
                                 : LogicOperator.And, false);
 
                         if (i == 0)
@@ -413,9 +413,9 @@ namespace Lannoto.Providers.History.Errors
                             wc.AddClause(
                                 LogicOperator.And,
                                 ErrorMessages.Severity.Name,
-                                Comparison.EqualTo,
+                                Comparison.Equals,
                                 (int)filter.JobOperationExcludes[i].Result,
-                                ComparisonMode.Parameterized);
+                                ComparisonMode.SqliteDefault);
                         }
 
                         // Add this where clause
@@ -431,9 +431,9 @@ namespace Lannoto.Providers.History.Errors
                     // Add to where clause
                     WhereClause wc = new WhereClause(
                         ErrorMessages.VmName.Name,
-                        Comparison.Similar,
+                        Comparison.Like,
                         search,
-                        ComparisonMode.Parameterized,
+                        ComparisonMode.SqliteDefault,
                         LogicOperator.And,
                         false);
 
@@ -450,7 +450,7 @@ namespace Lannoto.Providers.History.Errors
                         ErrorMessages.HostGuid.Name,
                         Comparison.In,
                         string.Join(",", filter.HostIds.Select(s => "'" + (s ?? string.Empty).Replace("'", "''") + "'").ToArray()),
-                        ComparisonMode.Literal,
+                        ComparisonMode.SqliteDefault,
                         LogicOperator.And);
                 }
 
@@ -466,7 +466,7 @@ namespace Lannoto.Providers.History.Errors
                             ErrorMessages.OperationType.Name,
                             Comparison.In,
                             string.Join(",", filterOperationTypes),
-                            ComparisonMode.Literal,
+                            ComparisonMode.SqliteDefault,
                             LogicOperator.And,
                             false));
                 }
@@ -480,7 +480,7 @@ namespace Lannoto.Providers.History.Errors
                             ErrorMessages.OperationType.Name,
                             Comparison.In,
                             string.Join(",", filterOperationTypes),
-                            ComparisonMode.Literal,
+                            ComparisonMode.SqliteDefault,
                             LogicOperator.And,
                             false));
                 }
@@ -521,26 +521,26 @@ namespace Lannoto.Providers.History.Errors
                     {
                         wc = new WhereClause(
                             ErrorMessages.ErrorTime.Name,
-                            Comparison.GreaterThanOrEqual,
+                            Comparison.GreaterOrEquals,
                             filter.FromDate.Value,
-                            ComparisonMode.Parameterized,
+                            ComparisonMode.SqliteDefault,
                             LogicOperator.And,
                             false);
 
                         wc.AddClause(
                             LogicOperator.And,
                             ErrorMessages.ErrorTime.Name,
-                            Comparison.LesserThanOrEqual,
+                            Comparison.LessOrEquals,
                             filter.ToDate.Value,
-                            ComparisonMode.Parameterized);
+                            ComparisonMode.SqliteDefault);
                     }
                     else if (filter.FromDate != null)
                     {
                         wc = new WhereClause(
                             ErrorMessages.ErrorTime.Name,
-                            Comparison.GreaterThanOrEqual,
+                            Comparison.GreaterOrEquals,
                             filter.FromDate.Value,
-                            ComparisonMode.Parameterized,
+                            ComparisonMode.SqliteDefault,
                             LogicOperator.And,
                             false);
                     }
@@ -548,9 +548,9 @@ namespace Lannoto.Providers.History.Errors
                     {
                         wc = new WhereClause(
                             ErrorMessages.ErrorTime.Name,
-                            Comparison.LesserThanOrEqual,
+                            Comparison.LessOrEquals,
                             filter.ToDate.Value,
-                            ComparisonMode.Parameterized,
+                            ComparisonMode.SqliteDefault,
                             LogicOperator.And,
                             false);
                     }
@@ -589,7 +589,7 @@ namespace Lannoto.Providers.History.Errors
                         }
 
                         // Add to order by clause
-                        qb.AddOrderBy(cs.ColumnName, cs.SortAsc ? Sorting.Ascending : Sorting.Descending, ComparisonMode.Literal);
+                        qb.AddOrderBy(cs.ColumnName, cs.SortAsc ? Sorting.Ascending : Sorting.Descending, ComparisonMode.SqliteDefault);
                     }
                 }
 

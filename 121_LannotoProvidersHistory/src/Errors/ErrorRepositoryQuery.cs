@@ -239,9 +239,8 @@ namespace Lannoto.Providers.History.Errors
                 var builder = this.databaseProvider.GetQueryBuilder();
                 builder.SelectColumn(Schema.ErrorMessages.JobId.Name);
                 builder.SelectFromTable(Schema.ErrorMessages.TableName);
-                // The id is quoted with its single quotes doubled because AsIs inserts the text
-                // unchanged.
-                builder.AddWhere(Schema.ErrorMessages.Guid.Name, Comparison.Equal, "'" + id.Replace("'", "''") + "'", ComparisonMode.AsIs);
+                // The query builder quotes the id and doubles its single quotes.
+                builder.AddWhere(Schema.ErrorMessages.Guid.Name, Comparison.Equals, id, ComparisonMode.SqliteDefault);
                 // Several rows could share a guid. Sorting by RowId descending makes the scalar
                 // value come from the newest of them.
                 builder.AddOrderBy(Schema.ErrorMessages.RowId.Name, Sorting.Descending);
@@ -500,30 +499,30 @@ namespace Lannoto.Providers.History.Errors
             builder.AddWhere(Schema.ErrorMessages.RowId.Name,
                              getNewerItems ? Comparison.GreaterThan : Comparison.LessThan,
                              getNewerItems ? this.newestRowIdQueried : this.oldestRowIdQueried,
-                             ComparisonMode.AsIs);
+                             ComparisonMode.SqliteDefault);
 
             if (this.From.HasValue)
             {
                 // From and To are local or unspecified times. They are converted to UTC to match
                 // the stored ErrorTime, and both bounds are inclusive.
                 builder.AddWhere(Schema.ErrorMessages.ErrorTime.Name,
-                    Comparison.GreaterThanEqualTo, this.From.Value.ToUniversalTime());
+                    Comparison.GreaterOrEquals, this.From.Value.ToUniversalTime());
             }
 
             if (this.To.HasValue)
             {
                 builder.AddWhere(Schema.ErrorMessages.ErrorTime.Name,
-                    Comparison.LessThanEqualTo, this.To.Value.ToUniversalTime());
+                    Comparison.LessOrEquals, this.To.Value.ToUniversalTime());
             }
 
             // A null or empty VmGuids list adds no VM filter, so every VM's errors are returned.
             if (this.VmGuids != null && this.VmGuids.Count > 0)
             {
-                // Each id is wrapped in quotes and its single quotes are doubled, because the AsIs
-                // mode places the text straight into the SQL. For example, a'b becomes 'a''b'.
+                // Each id is wrapped in quotes and its single quotes are doubled, because an IN
+                // list goes into the SQL unchanged. For example, a'b becomes 'a''b'.
                 builder.AddWhere(Schema.ErrorMessages.VmGuid.Name,
-                    Comparison.IN, String.Join(",", this.VmGuids.Select(x => "'"+ x.ToString(CultureInfo.InvariantCulture).Replace("'", "''") +"'").ToArray()),
-                    ComparisonMode.AsIs);
+                    Comparison.In, String.Join(",", this.VmGuids.Select(x => "'"+ x.ToString(CultureInfo.InvariantCulture).Replace("'", "''") +"'").ToArray()),
+                    ComparisonMode.SqliteDefault);
             }
             
             // Rows are returned newest first, and LimitRecords caps the page at maxItems.
@@ -546,9 +545,9 @@ namespace Lannoto.Providers.History.Errors
                 var builder = this.databaseProvider.GetQueryBuilder();
                 builder.SelectAllColumns();
                 builder.SelectFromTable(Schema.ErrorMessageSummaryView.ViewName);
-                builder.AddWhere(Schema.ErrorMessages.JobId.Name, Comparison.IN,
+                builder.AddWhere(Schema.ErrorMessages.JobId.Name, Comparison.In,
                        String.Join(",", jobIds.Select(x => "'"+ x.ToString(CultureInfo.InvariantCulture).Replace("'", "''") +"'").ToArray()),
-                       ComparisonMode.AsIs);
+                       ComparisonMode.SqliteDefault);
                 builder.AddOrderBy(Schema.ErrorMessages.RowId.Name, Sorting.Descending);
                 return builder.BuildQuery("BuildQueryByJobIds");
             }
@@ -558,11 +557,11 @@ namespace Lannoto.Providers.History.Errors
                 builder.SelectAllColumns();
                 builder.SelectFromTable(Schema.ErrorMessages.TableName);
                 // A left join keeps messages that have no items, so they are still returned.
-                builder.AddJoin(JoinType.Left, Schema.ErrorMessageItems.TableName, Schema.ErrorMessageItems.ErrorMessageGuid.Name, Comparison.Equal,
-                    Schema.ErrorMessages.TableName, Schema.ErrorMessages.Guid.Name, ComparisonMode.AsIs);
-                builder.AddWhere(Schema.ErrorMessages.JobId.Name, Comparison.IN,
+                builder.AddJoin(JoinType.LeftJoin, Schema.ErrorMessageItems.TableName, Schema.ErrorMessageItems.ErrorMessageGuid.Name, Comparison.Equals,
+                    Schema.ErrorMessages.TableName, Schema.ErrorMessages.Guid.Name, ComparisonMode.SqliteDefault);
+                builder.AddWhere(Schema.ErrorMessages.JobId.Name, Comparison.In,
                        String.Join(",", jobIds.Select(x => "'"+ x.ToString(CultureInfo.InvariantCulture).Replace("'", "''") +"'").ToArray()),
-                       ComparisonMode.AsIs);
+                       ComparisonMode.SqliteDefault);
                 // Rows are ordered by job, then guid, then item Sequence. This keeps each
                 // message's rows together and in item order.
                 builder.AddOrderBy(Schema.ErrorMessages.JobId.Name, Sorting.Descending);
@@ -582,9 +581,9 @@ namespace Lannoto.Providers.History.Errors
                 var builder = this.databaseProvider.GetQueryBuilder();
                 builder.SelectAllColumns();
                 builder.SelectFromTable(Schema.ErrorMessageSummaryView.ViewName);
-                builder.AddWhere(Schema.ErrorMessages.Guid.Name, Comparison.IN,
+                builder.AddWhere(Schema.ErrorMessages.Guid.Name, Comparison.In,
                        String.Join(",", errorIds.Select(x => "'"+ x.ToString(CultureInfo.InvariantCulture).Replace("'", "''") +"'").ToArray()),
-                       ComparisonMode.AsIs);
+                       ComparisonMode.SqliteDefault);
                 builder.AddOrderBy(Schema.ErrorMessages.RowId.Name, Sorting.Descending);
                 return builder.BuildQuery("BuildQueryByErrorIds");
             }
@@ -593,13 +592,13 @@ namespace Lannoto.Providers.History.Errors
                 var builder = this.databaseProvider.GetQueryBuilder();
                 builder.SelectAllColumns();
                 builder.SelectFromTable(Schema.ErrorMessages.TableName);
-                builder.AddJoin(JoinType.Left, Schema.ErrorMessageItems.TableName, Schema.ErrorMessageItems.ErrorMessageGuid.Name, Comparison.Equal,
-                    Schema.ErrorMessages.TableName, Schema.ErrorMessages.Guid.Name, ComparisonMode.AsIs);
+                builder.AddJoin(JoinType.LeftJoin, Schema.ErrorMessageItems.TableName, Schema.ErrorMessageItems.ErrorMessageGuid.Name, Comparison.Equals,
+                    Schema.ErrorMessages.TableName, Schema.ErrorMessages.Guid.Name, ComparisonMode.SqliteDefault);
                 // The qualified column name ties the filter to the messages table once both tables
                 // are joined.
-                builder.AddWhere(Schema.ErrorMessages.Guid.FullName, Comparison.IN,
+                builder.AddWhere(Schema.ErrorMessages.Guid.FullName, Comparison.In,
                        String.Join(",", errorIds.Select(x => "'"+ x.ToString(CultureInfo.InvariantCulture).Replace("'", "''") +"'").ToArray()),
-                       ComparisonMode.AsIs);
+                       ComparisonMode.SqliteDefault);
                 // Grouping by guid and then Sequence keeps each message's items together and in
                 // order.
                 builder.AddOrderBy(Schema.ErrorMessages.Guid.FullName);

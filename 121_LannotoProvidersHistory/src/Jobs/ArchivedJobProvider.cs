@@ -8,7 +8,6 @@ using Lannoto.Base.Utilities.String;
 using Lannoto.Contracts.Data.Database;
 using Lannoto.Contracts.Data.Database.Clauses;
 using Lannoto.Contracts.Data.Database.Enums;
-using Lannoto.Contracts.Data.Database.Extensions;
 using Lannoto.Contracts.Data.HostManagement;
 using Lannoto.Contracts.Data.History;
 using Lannoto.Contracts.Data.Jobs;
@@ -24,6 +23,9 @@ using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationResults;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationRetrospective;
 using ArchivedJob = Lannoto.Contracts.Data.Jobs.ArchivedJob;
+using Job = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
+using JobSubOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobSubOperationType;
 
 namespace Lannoto.Providers.History.Jobs
 {
@@ -131,7 +133,7 @@ namespace Lannoto.Providers.History.Jobs
                 summaryProvider.UpdateLastOperationDetails(virtualMachineDbId, archivedJob, true);
             }
 
-            if (replicationSummary != null && archivedJob.JobType.OperationType == JobOperationType.Replicate)
+            if (replicationSummary != null && archivedJob.JobType.OperationType == JobOperationType.Replication)
             {
                 replicationSummary.UpdateLastOperationDetails(virtualMachineDbId, archivedJob);
             }
@@ -154,13 +156,13 @@ namespace Lannoto.Providers.History.Jobs
                 // NotStarted and InProgress rows are placeholders for jobs still running, so they
                 // are left out of every count.
                 int[] states = new int[] { (int)BaseResult.NotStarted, (int)BaseResult.InProgress };
-                query.AddWhere(new WhereClause(Schema.ArchivedJob.JobResult.Name, Comparison.NotIn, string.Join(",", states), ComparisonMode.CaseInSensitive));
-                var or = new WhereClause(Schema.ArchivedJob.JobResult.Name, Comparison.Equals, BaseResult.Complete, ComparisonMode.CaseInSensitive);
-                or.AddClause(LogicOperator.AND, Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, (int)JobOperationType.ReplicaInstantBoot, ComparisonMode.CaseInSensitive);
+                query.AddWhere(new WhereClause(Schema.ArchivedJob.JobResult.Name, Comparison.NotIn, string.Join(",", states), ComparisonMode.OrdinalIgnoreCase));
+                var or = new WhereClause(Schema.ArchivedJob.JobResult.Name, Comparison.Equals, BaseResult.Success, ComparisonMode.OrdinalIgnoreCase);
+                or.AddClause(LogicOperator.And, Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, (int)JobOperationType.ReplicaInstantBoot, ComparisonMode.OrdinalIgnoreCase);
                 query.AddWhere(or);
 
-                var andGrp = new WhereClause(Schema.ArchivedJob.JobResult.Name, Comparison.Equals, BaseResult.Complete, ComparisonMode.CaseInSensitive);
-                andGrp.AddClause(LogicOperator.AND, Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, (int)JobOperationType.ReplicaFailover, ComparisonMode.CaseInSensitive);
+                var andGrp = new WhereClause(Schema.ArchivedJob.JobResult.Name, Comparison.Equals, BaseResult.Success, ComparisonMode.OrdinalIgnoreCase);
+                andGrp.AddClause(LogicOperator.And, Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, (int)JobOperationType.ReplicaFailover, ComparisonMode.OrdinalIgnoreCase);
                 query.AddWhere(andGrp);
                 int.TryParse(dbContext.ExecuteScalar(query.BuildQuery("CountAll")), out totalRecordsDisplay);
             }
@@ -195,23 +197,23 @@ namespace Lannoto.Providers.History.Jobs
                 query.QueryType = QueryType.Select;
                 query.SelectAllColumns();
                 query.SelectFromTable(Schema.ArchivedJob.TableName);
-                query.AddWhereLevel(2, LogicOperator.AND);
+                query.AddWhereLevel(2, LogicOperator.And);
 
                 int[] states = new int[] { (int)BaseResult.NotStarted, (int)BaseResult.InProgress };
-                query.AddWhere(new WhereClause(Schema.ArchivedJob.JobResult.Name, Comparison.NotIn, string.Join(",", states), ComparisonMode.CaseInSensitive));
+                query.AddWhere(new WhereClause(Schema.ArchivedJob.JobResult.Name, Comparison.NotIn, string.Join(",", states), ComparisonMode.OrdinalIgnoreCase));
 
-                WhereClause orGrp = new WhereClause(Schema.ArchivedJob.JobResult.Name, Comparison.Equals, BaseResult.Complete, ComparisonMode.CaseInSensitive);
-                orGrp.AddClause(LogicOperator.AND, Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, (int)JobOperationType.ReplicaInstantBoot, ComparisonMode.CaseInSensitive);
+                WhereClause orGrp = new WhereClause(Schema.ArchivedJob.JobResult.Name, Comparison.Equals, BaseResult.Success, ComparisonMode.OrdinalIgnoreCase);
+                orGrp.AddClause(LogicOperator.And, Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, (int)JobOperationType.ReplicaInstantBoot, ComparisonMode.OrdinalIgnoreCase);
                 query.AddWhere(orGrp);
 
-                WhereClause andGrp = new WhereClause(Schema.ArchivedJob.JobResult.Name, Comparison.NotEquals, BaseResult.Failed, ComparisonMode.CaseInSensitive, LogicOperator.AND);
-                andGrp.AddClause(LogicOperator.AND, Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, (int)JobOperationType.ReplicaFailover, ComparisonMode.CaseInSensitive);
+                WhereClause andGrp = new WhereClause(Schema.ArchivedJob.JobResult.Name, Comparison.NotEquals, BaseResult.Failed, ComparisonMode.OrdinalIgnoreCase, LogicOperator.And);
+                andGrp.AddClause(LogicOperator.And, Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, (int)JobOperationType.ReplicaFailover, ComparisonMode.OrdinalIgnoreCase);
                 query.AddWhere(andGrp);
 
 
                 if (parameters.ExcludedOperationTypes != null && parameters.ExcludedOperationTypes.Any())
                 {
-                    query.AddWhere(Schema.ArchivedJob.JobOperationType.Name, Comparison.NotIn, string.Join(",", parameters.ExcludedOperationTypes), ComparisonMode.CaseInSensitive, LogicOperator.AND);
+                    query.AddWhere(Schema.ArchivedJob.JobOperationType.Name, Comparison.NotIn, string.Join(",", parameters.ExcludedOperationTypes), ComparisonMode.OrdinalIgnoreCase, LogicOperator.And);
                 }
 
                 var hostClause = true;
@@ -221,7 +223,7 @@ namespace Lannoto.Providers.History.Jobs
                 // When records without a host are included, the host group is joined with OR so
                 // that it can combine with the null-host group below. Otherwise all filters are
                 // ANDed.
-                var andOp = parameters.IncludeUnspecifiedHostRecords ? LogicOperator.OR : LogicOperator.AND;
+                var andOp = parameters.IncludeUnspecifiedHostRecords ? LogicOperator.Or : LogicOperator.And;
                 // With IncludeOldRecords, the filter excludes the unselected hosts, so hosts not
                 // listed anywhere still appear. Without it, only the selected hosts are kept.
                 if (parameters.IncludeOldRecords)
@@ -231,7 +233,7 @@ namespace Lannoto.Providers.History.Jobs
                         // hostGrp is only set when the list is non-empty. hostClause stays true
                         // otherwise, and that flag is what prevents an unset group from being
                         // added.
-                        hostGrp = new WhereClause(Schema.ArchivedJob.SourceHostId.Name, Comparison.NotEquals, parameters.UnSelectedHosts[0], ComparisonMode.CaseInSensitive, andOp);
+                        hostGrp = new WhereClause(Schema.ArchivedJob.SourceHostId.Name, Comparison.NotEquals, parameters.UnSelectedHosts[0], ComparisonMode.OrdinalIgnoreCase, andOp);
                         hostClause = false;
                     }
 
@@ -239,7 +241,7 @@ namespace Lannoto.Providers.History.Jobs
                     {
                         for (int i = 1; i < parameters.UnSelectedHosts.Count; i++)
                         {
-                            hostGrp.AddClause(LogicOperator.AND, Schema.ArchivedJob.SourceHostId.Name, Comparison.NotEquals, parameters.UnSelectedHosts[i], ComparisonMode.CaseInSensitive);
+                            hostGrp.AddClause(LogicOperator.And, Schema.ArchivedJob.SourceHostId.Name, Comparison.NotEquals, parameters.UnSelectedHosts[i], ComparisonMode.OrdinalIgnoreCase);
                         }
                     }
                 }
@@ -247,7 +249,7 @@ namespace Lannoto.Providers.History.Jobs
                 {
                     if (parameters.SSelectedHosts.Count > 0)
                     {
-                        hostGrp = new WhereClause(Schema.ArchivedJob.SourceHostId.Name, Comparison.Equals, parameters.SSelectedHosts[0], ComparisonMode.CaseInSensitive, andOp);
+                        hostGrp = new WhereClause(Schema.ArchivedJob.SourceHostId.Name, Comparison.Equals, parameters.SSelectedHosts[0], ComparisonMode.OrdinalIgnoreCase, andOp);
                         hostClause = false;
                     }
 
@@ -255,7 +257,7 @@ namespace Lannoto.Providers.History.Jobs
                     {
                         for (int i = 1; i < parameters.SSelectedHosts.Count; i++)
                         {
-                            hostGrp.AddClause(LogicOperator.OR, Schema.ArchivedJob.SourceHostId.Name, Comparison.Equals, parameters.SSelectedHosts[i], ComparisonMode.CaseInSensitive);
+                            hostGrp.AddClause(LogicOperator.Or, Schema.ArchivedJob.SourceHostId.Name, Comparison.Equals, parameters.SSelectedHosts[i], ComparisonMode.OrdinalIgnoreCase);
                         }
                     }
                 }
@@ -263,7 +265,7 @@ namespace Lannoto.Providers.History.Jobs
                 // filter on virtual machine
                 if (parameters.SelectedVirtualMachinesIds.Any())
                 {
-                    query.AddWhere(Schema.ArchivedJob.SourceVirtualMachineDbId.Name, Comparison.IN, string.Join(",", parameters.SelectedVirtualMachinesIds.Select(s => QuoteSqlLiteral(s)).ToArray()), ComparisonMode.CaseInSensitive, andOp);
+                    query.AddWhere(Schema.ArchivedJob.SourceVirtualMachineDbId.Name, Comparison.In, string.Join(",", parameters.SelectedVirtualMachinesIds.Select(s => QuoteSqlLiteral(s)).ToArray()), ComparisonMode.OrdinalIgnoreCase, andOp);
                 }
 
                 // A host filter with records lacking a host included adds a group matching a null
@@ -273,15 +275,15 @@ namespace Lannoto.Providers.History.Jobs
                 {
                     if (!hostClause)
                     {
-                        nullGrp = new WhereClause(Schema.ArchivedJob.SourceHostId.Name, Comparison.Equals, null, ComparisonMode.CaseInSensitive, LogicOperator.AND);
-                        nullGrp.AddClause(LogicOperator.OR, Schema.ArchivedJob.SourceHostId.Name, Comparison.Equals, "", ComparisonMode.CaseInSensitive);
+                        nullGrp = new WhereClause(Schema.ArchivedJob.SourceHostId.Name, Comparison.Equals, null, ComparisonMode.OrdinalIgnoreCase, LogicOperator.And);
+                        nullGrp.AddClause(LogicOperator.Or, Schema.ArchivedJob.SourceHostId.Name, Comparison.Equals, "", ComparisonMode.OrdinalIgnoreCase);
                         nullClause = false;
                     }
                 }
                 else
                 {
-                    nullGrp = new WhereClause(Schema.ArchivedJob.SourceHostId.Name, Comparison.NotEquals, null, ComparisonMode.CaseInSensitive, LogicOperator.AND);
-                    nullGrp.AddClause(LogicOperator.AND, Schema.ArchivedJob.SourceHostId.Name, Comparison.NotEquals, "", ComparisonMode.CaseInSensitive);
+                    nullGrp = new WhereClause(Schema.ArchivedJob.SourceHostId.Name, Comparison.NotEquals, null, ComparisonMode.OrdinalIgnoreCase, LogicOperator.And);
+                    nullGrp.AddClause(LogicOperator.And, Schema.ArchivedJob.SourceHostId.Name, Comparison.NotEquals, "", ComparisonMode.OrdinalIgnoreCase);
                     nullClause = false;
                 }
 
@@ -313,12 +315,12 @@ namespace Lannoto.Providers.History.Jobs
 
                 if (parameters.OperationTypes.Count > 0)
                 {
-                    var grp = new WhereClause(Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, parameters.OperationTypes[0], ComparisonMode.CaseInSensitive, LogicOperator.AND);
+                    var grp = new WhereClause(Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, parameters.OperationTypes[0], ComparisonMode.OrdinalIgnoreCase, LogicOperator.And);
                     if (parameters.OperationTypes.Count > 1)
                     {
                         for (int i = 1; i < parameters.OperationTypes.Count; i++)
                         {
-                            grp.AddClause(LogicOperator.OR, Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, parameters.OperationTypes[i], ComparisonMode.CaseInSensitive);
+                            grp.AddClause(LogicOperator.Or, Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, parameters.OperationTypes[i], ComparisonMode.OrdinalIgnoreCase);
                         }
                     }
 
@@ -330,16 +332,16 @@ namespace Lannoto.Providers.History.Jobs
                 WhereClause? timeGrp = null;
                 if (parameters.TimeStartedFromDateTime != null && parameters.TimeStartedToDateTime != null)
                 {
-                    timeGrp = new WhereClause(Schema.ArchivedJob.TimeStarted.Name, Comparison.GreaterThanEqualTo, parameters.TimeStartedFromDateTime.Value, ComparisonMode.CaseInSensitive, LogicOperator.AND);
-                    timeGrp.Value.AddClause(LogicOperator.AND, Schema.ArchivedJob.TimeStarted.Name, Comparison.LessThanEqualTo, parameters.TimeStartedToDateTime.Value, ComparisonMode.CaseInSensitive);
+                    timeGrp = new WhereClause(Schema.ArchivedJob.TimeStarted.Name, Comparison.GreaterOrEquals, parameters.TimeStartedFromDateTime.Value, ComparisonMode.OrdinalIgnoreCase, LogicOperator.And);
+                    timeGrp.Value.AddClause(LogicOperator.And, Schema.ArchivedJob.TimeStarted.Name, Comparison.LessOrEquals, parameters.TimeStartedToDateTime.Value, ComparisonMode.OrdinalIgnoreCase);
                 }
                 else if (parameters.TimeStartedFromDateTime != null)
                 {
-                    timeGrp = new WhereClause(Schema.ArchivedJob.TimeStarted.Name, Comparison.GreaterThanEqualTo, parameters.TimeStartedFromDateTime.Value, ComparisonMode.CaseInSensitive, LogicOperator.AND);
+                    timeGrp = new WhereClause(Schema.ArchivedJob.TimeStarted.Name, Comparison.GreaterOrEquals, parameters.TimeStartedFromDateTime.Value, ComparisonMode.OrdinalIgnoreCase, LogicOperator.And);
                 }
                 else if (parameters.TimeStartedToDateTime != null)
                 {
-                    timeGrp = new WhereClause(Schema.ArchivedJob.TimeStarted.Name, Comparison.LessThanEqualTo, parameters.TimeStartedToDateTime.Value, ComparisonMode.CaseInSensitive, LogicOperator.AND);
+                    timeGrp = new WhereClause(Schema.ArchivedJob.TimeStarted.Name, Comparison.LessOrEquals, parameters.TimeStartedToDateTime.Value, ComparisonMode.OrdinalIgnoreCase, LogicOperator.And);
                 }
 
                 if (timeGrp.HasValue)
@@ -354,11 +356,11 @@ namespace Lannoto.Providers.History.Jobs
                     // label, name or virtual machine name. All of these use the label column's
                     // case sensitivity.
                     string query_search = string.Format("%{0}%", parameters.SSearch);
-                    var searchGrp = new WhereClause(Schema.ArchivedJob.SourceHostAddress.Name, Comparison.Like, query_search, Schema.ArchivedJob.SourceHostLabel.CaseSensitivity, LogicOperator.AND);
-                    searchGrp.AddClause(LogicOperator.OR, Schema.ArchivedJob.SourceHostAddress.Name, Comparison.Like, query_search, Schema.ArchivedJob.SourceHostLabel.CaseSensitivity);
-                    searchGrp.AddClause(LogicOperator.OR, Schema.ArchivedJob.SourceHostLabel.Name, Comparison.Like, query_search, Schema.ArchivedJob.SourceHostLabel.CaseSensitivity);
-                    searchGrp.AddClause(LogicOperator.OR, Schema.ArchivedJob.SourceHostName.Name, Comparison.Like, query_search, Schema.ArchivedJob.SourceHostLabel.CaseSensitivity);
-                    searchGrp.AddClause(LogicOperator.OR, Schema.ArchivedJob.SourceVmName.Name, Comparison.Like, query_search, Schema.ArchivedJob.SourceHostLabel.CaseSensitivity);
+                    var searchGrp = new WhereClause(Schema.ArchivedJob.SourceHostAddress.Name, Comparison.Like, query_search, Schema.ArchivedJob.SourceHostLabel.CaseSensitivity, LogicOperator.And);
+                    searchGrp.AddClause(LogicOperator.Or, Schema.ArchivedJob.SourceHostAddress.Name, Comparison.Like, query_search, Schema.ArchivedJob.SourceHostLabel.CaseSensitivity);
+                    searchGrp.AddClause(LogicOperator.Or, Schema.ArchivedJob.SourceHostLabel.Name, Comparison.Like, query_search, Schema.ArchivedJob.SourceHostLabel.CaseSensitivity);
+                    searchGrp.AddClause(LogicOperator.Or, Schema.ArchivedJob.SourceHostName.Name, Comparison.Like, query_search, Schema.ArchivedJob.SourceHostLabel.CaseSensitivity);
+                    searchGrp.AddClause(LogicOperator.Or, Schema.ArchivedJob.SourceVmName.Name, Comparison.Like, query_search, Schema.ArchivedJob.SourceHostLabel.CaseSensitivity);
 
                     query.AddWhere(searchGrp);
                 }
@@ -379,12 +381,12 @@ namespace Lannoto.Providers.History.Jobs
                         string trueColumn = columnNames[int.Parse(humanColumnIndex)];
                         string sortDir = parameters.SSortDir[sortColIndex];
 
-                        query.AddOrderBy(trueColumn, sortDir.ToLower() == "asc" ? Sorting.Ascending : Sorting.Descending, ComparisonMode.CaseInSensitive); //add the oder by statement
+                        query.AddOrderBy(trueColumn, sortDir.ToLower() == "asc" ? Sorting.Ascending : Sorting.Descending, ComparisonMode.OrdinalIgnoreCase); //add the oder by statement
                         // Sorting by operation type also sorts by sub-operation type in the same
                         // direction, so rows of one type keep a stable sub-type order.
                         if (trueColumn == Schema.ArchivedJob.JobOperationType.Name)
                         {
-                            query.AddOrderBy(Schema.ArchivedJob.JobSubOperationType.Name, sortDir.ToLower() == "asc" ? Sorting.Ascending : Sorting.Descending, ComparisonMode.CaseInSensitive); //add the oder by statement
+                            query.AddOrderBy(Schema.ArchivedJob.JobSubOperationType.Name, sortDir.ToLower() == "asc" ? Sorting.Ascending : Sorting.Descending, ComparisonMode.OrdinalIgnoreCase); //add the oder by statement
                         }
                     }
                 }
@@ -393,7 +395,7 @@ namespace Lannoto.Providers.History.Jobs
                 {
                     List<int> intHostTypeList = hostTypeList.Select(c => (int)c).ToList();
                     string joinedHostLlist = string.Join(",", intHostTypeList);
-                    query.AddWhere(new WhereClause(Schema.ArchivedJob.SourceHostType.Name, Comparison.IN, joinedHostLlist, ComparisonMode.CaseInSensitive, LogicOperator.AND));
+                    query.AddWhere(new WhereClause(Schema.ArchivedJob.SourceHostType.Name, Comparison.In, joinedHostLlist, ComparisonMode.OrdinalIgnoreCase, LogicOperator.And));
 
                 }
 
@@ -429,21 +431,21 @@ namespace Lannoto.Providers.History.Jobs
                 query.SelectFromTable(Schema.ArchivedJob.TableName);
 
                 //level 1 group
-                query.AddWhereLevel(1, LogicOperator.AND);
+                query.AddWhereLevel(1, LogicOperator.And);
                 //level 2 group
-                query.AddWhereLevel(2, LogicOperator.AND);
+                query.AddWhereLevel(2, LogicOperator.And);
 
                 // filter string on name
                 if (!string.IsNullOrEmpty(filter.Search))
                 {
                     var parsed = $"%{filter.Search}%";
-                    var parsed_clause = new WhereClause(Schema.ArchivedJob.SourceVmName.Name, Comparison.Like, parsed, Schema.ArchivedJob.SourceVmName.CaseSensitivity, LogicOperator.AND);
+                    var parsed_clause = new WhereClause(Schema.ArchivedJob.SourceVmName.Name, Comparison.Like, parsed, Schema.ArchivedJob.SourceVmName.CaseSensitivity, LogicOperator.And);
                     query.AddWhere(parsed_clause);
                 }
 
                 if (filter.HostIds != null && filter.HostIds.Count > 0)
                 {
-                    query.AddWhere(Schema.ArchivedJob.SourceHostId.Name, Comparison.IN, string.Join(",", filter.HostIds.Select(s => QuoteSqlLiteral(s)).ToArray()), ComparisonMode.CaseSensitive);
+                    query.AddWhere(Schema.ArchivedJob.SourceHostId.Name, Comparison.In, string.Join(",", filter.HostIds.Select(s => QuoteSqlLiteral(s)).ToArray()), ComparisonMode.SqliteDefault);
                 }
 
                 if (filter.JobOperationTypes != null && filter.JobOperationTypes.Count > 0)
@@ -455,20 +457,20 @@ namespace Lannoto.Providers.History.Jobs
                     for (int i = 0; i < filter.JobOperationTypes.Count; i++)
                     {
                         var jobSubOperationType = filter.JobOperationTypes[sortedJobOperationTypes[i]];
-                        var opTypeClause = new WhereClause(Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, (int)sortedJobOperationTypes[i], Schema.ArchivedJob.JobOperationType.CaseSensitivity, i < filter.JobOperationTypes.Count - 1 ? LogicOperator.OR : LogicOperator.AND);
+                        var opTypeClause = new WhereClause(Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, (int)sortedJobOperationTypes[i], Schema.ArchivedJob.JobOperationType.CaseSensitivity, i < filter.JobOperationTypes.Count - 1 ? LogicOperator.Or : LogicOperator.And);
                         // A null sub-type means any sub-type of that operation. A value adds an
                         // AND on JobSubOperationType.
                         if (jobSubOperationType != null)
                         {
-                            opTypeClause.AddClause(LogicOperator.AND, Schema.ArchivedJob.JobSubOperationType.Name, Comparison.Equals, (int)jobSubOperationType, Schema.ArchivedJob.JobSubOperationType.CaseSensitivity);
+                            opTypeClause.AddClause(LogicOperator.And, Schema.ArchivedJob.JobSubOperationType.Name, Comparison.Equals, (int)jobSubOperationType, Schema.ArchivedJob.JobSubOperationType.CaseSensitivity);
                         }
-                        query.AddWhere(opTypeClause, parentLevel: 2);
+                        query.AddWhere(opTypeClause, level: 2);
                     }
                 }
                 // operation types
                 else if (filter.OperationTypes != null && filter.OperationTypes.Count > 0)
                 {
-                    query.AddWhere(new WhereClause(Schema.ArchivedJob.JobOperationType.Name, Comparison.IN, string.Join(",", filter.OperationTypes.Select(operationType => ((int)operationType).ToString()).ToArray()), Schema.ArchivedJob.JobOperationType.CaseSensitivity, LogicOperator.AND));
+                    query.AddWhere(new WhereClause(Schema.ArchivedJob.JobOperationType.Name, Comparison.In, string.Join(",", filter.OperationTypes.Select(operationType => ((int)operationType).ToString()).ToArray()), Schema.ArchivedJob.JobOperationType.CaseSensitivity, LogicOperator.And));
                 }
 
                 // date filters
@@ -490,16 +492,16 @@ namespace Lannoto.Providers.History.Jobs
                     WhereClause timeGrp;
                     if (filter.FromDate != null && filter.ToDate != null)
                     {
-                        timeGrp = new WhereClause(Schema.ArchivedJob.TimeStarted.Name, Comparison.GreaterThanEqualTo, filter.FromDate.Value, ComparisonMode.CaseInSensitive, LogicOperator.AND);
-                        timeGrp.AddClause(LogicOperator.AND, Schema.ArchivedJob.TimeStarted.Name, Comparison.LessThanEqualTo, filter.ToDate.Value, ComparisonMode.CaseInSensitive);
+                        timeGrp = new WhereClause(Schema.ArchivedJob.TimeStarted.Name, Comparison.GreaterOrEquals, filter.FromDate.Value, ComparisonMode.OrdinalIgnoreCase, LogicOperator.And);
+                        timeGrp.AddClause(LogicOperator.And, Schema.ArchivedJob.TimeStarted.Name, Comparison.LessOrEquals, filter.ToDate.Value, ComparisonMode.OrdinalIgnoreCase);
                     }
                     else if (filter.FromDate != null)
                     {
-                        timeGrp = new WhereClause(Schema.ArchivedJob.TimeStarted.Name, Comparison.GreaterThanEqualTo, filter.FromDate.Value, ComparisonMode.CaseInSensitive, LogicOperator.AND);
+                        timeGrp = new WhereClause(Schema.ArchivedJob.TimeStarted.Name, Comparison.GreaterOrEquals, filter.FromDate.Value, ComparisonMode.OrdinalIgnoreCase, LogicOperator.And);
                     }
                     else
                     {
-                        timeGrp = new WhereClause(Schema.ArchivedJob.TimeStarted.Name, Comparison.LessThanEqualTo, filter.ToDate.Value, ComparisonMode.CaseInSensitive, LogicOperator.AND);
+                        timeGrp = new WhereClause(Schema.ArchivedJob.TimeStarted.Name, Comparison.LessOrEquals, filter.ToDate.Value, ComparisonMode.OrdinalIgnoreCase, LogicOperator.And);
                     }
 
                     query.AddWhere(timeGrp);
@@ -508,14 +510,14 @@ namespace Lannoto.Providers.History.Jobs
                 if (filter.HostTypes != null && filter.HostTypes.Count > 0)
                 {
 
-                    // HostType.NONE is dropped from the list.
-                    string[] hostTypeExpression = filter.HostTypes.Where(t => t != HostType.NONE).Select(hostType => ((int)hostType).ToString()).ToArray();
-                    query.AddWhere(new WhereClause(Schema.ArchivedJob.SourceHostType.Name, Comparison.IN, string.Join(",",hostTypeExpression), ComparisonMode.CaseSensitive, LogicOperator.AND));
+                    // HostType.Unknown is dropped from the list.
+                    string[] hostTypeExpression = filter.HostTypes.Where(t => t != HostType.Unknown).Select(hostType => ((int)hostType).ToString()).ToArray();
+                    query.AddWhere(new WhereClause(Schema.ArchivedJob.SourceHostType.Name, Comparison.In, string.Join(",",hostTypeExpression), ComparisonMode.SqliteDefault, LogicOperator.And));
                 }
 
                 // Jobs that have not started or are still running are never listed.
                 int[] states = new int[] { (int)BaseResult.NotStarted, (int)BaseResult.InProgress };
-                query.AddWhere(new WhereClause(Schema.ArchivedJob.JobResult.Name, Comparison.NotIn, string.Join(",", states), ComparisonMode.CaseInSensitive));
+                query.AddWhere(new WhereClause(Schema.ArchivedJob.JobResult.Name, Comparison.NotIn, string.Join(",", states), ComparisonMode.OrdinalIgnoreCase));
 
 
 
@@ -526,16 +528,16 @@ namespace Lannoto.Providers.History.Jobs
                 {
                     foreach (var jobOperationTypeExclude in filter.JobOperationExcludes)
                     {
-                        var expression = new WhereClause(Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, jobOperationTypeExclude.JobOperationType, ComparisonMode.CaseInSensitive, LogicOperator.None);
+                        var expression = new WhereClause(Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, jobOperationTypeExclude.JobOperationType, ComparisonMode.OrdinalIgnoreCase, LogicOperator.And);
                         if (jobOperationTypeExclude.SubOperationType.HasValue)
                         {
-                            expression.AddClause(LogicOperator.AND, Schema.ArchivedJob.JobSubOperationType.Name, Comparison.Equals, jobOperationTypeExclude.SubOperationType.Value, ComparisonMode.CaseInSensitive);
+                            expression.AddClause(LogicOperator.And, Schema.ArchivedJob.JobSubOperationType.Name, Comparison.Equals, jobOperationTypeExclude.SubOperationType.Value, ComparisonMode.OrdinalIgnoreCase);
                         }
 
 
                         if (jobOperationTypeExclude.Result.HasValue)
                         {
-                            expression.AddClause(LogicOperator.AND, Schema.ArchivedJob.JobResult.Name, Comparison.Equals, (int)jobOperationTypeExclude.Result.Value, ComparisonMode.CaseInSensitive);
+                            expression.AddClause(LogicOperator.And, Schema.ArchivedJob.JobResult.Name, Comparison.Equals, (int)jobOperationTypeExclude.Result.Value, ComparisonMode.OrdinalIgnoreCase);
                         }
 
                         query.AddWhere(expression);
@@ -561,7 +563,7 @@ namespace Lannoto.Providers.History.Jobs
                     {
                         // ColumnName goes straight into ORDER BY, so it must be a real column name
                         // such as TimeStarted.Name.
-                        query.AddOrderBy(columnSorting.ColumnName, columnSorting.SortAsc ? Sorting.Ascending : Sorting.Descending, ComparisonMode.CaseSensitive); //add the oder by statement
+                        query.AddOrderBy(columnSorting.ColumnName, columnSorting.SortAsc ? Sorting.Ascending : Sorting.Descending, ComparisonMode.SqliteDefault); //add the oder by statement
                     }
                 }
 
@@ -635,7 +637,7 @@ namespace Lannoto.Providers.History.Jobs
             BackupLocation backupLocation = new BackupLocation();
             var host = new HostBase() { HostType = job.HostType, HostName = job.HostName, HostLabel = job.HostLabel, ID = job.HostId };
             BackupLocation destinationBackupLocation = new BackupLocation();
-            var destinationHost = new HostBase() { HostType = HostType.NONE };
+            var destinationHost = new HostBase() { HostType = HostType.Unknown };
             VirtualMachineBase restoredAsVirtualMachine = new VirtualMachineBase();
             var userId = string.Empty;
             var username = string.Empty;
@@ -648,7 +650,7 @@ namespace Lannoto.Providers.History.Jobs
                 // A replicate job keeps its replication target as the destination and records the
                 // replication user. Other backup jobs take source location, host and realm from
                 // the retrospective.
-                if (job.JobType.OperationType == JobOperationType.Replicate)
+                if (job.JobType.OperationType == JobOperationType.Replication)
                 {
                     destinationBackupLocation = backupRetro.ReplicationLocation;
                     username = backupRetro.ReplicationUserName;
@@ -778,13 +780,13 @@ namespace Lannoto.Providers.History.Jobs
             // A job that finishes without a definite result is stored as Failed, so it leaves the
             // NotStarted state that hides it from listings.
             if (archivedJob.OperationResult.JobResult == BaseResult.NotStarted ||
-                archivedJob.OperationResult.JobResult == BaseResult.NotDefined)
+                archivedJob.OperationResult.JobResult == BaseResult.Unknown)
             {
                 archivedJob.OperationResult.JobResult = BaseResult.Failed;
             }
 
             // CBT status is only kept for completed VMware backups whose result carries it.
-            if (job.HostType == HostType.VMWARE && job.JobType.OperationType == JobOperationType.Backup && job.OperationResult is BackupOperationResult && job.OperationResult.JobResult == BaseResult.Complete)
+            if (job.HostType == HostType.VmWare && job.JobType.OperationType == JobOperationType.Backup && job.OperationResult is BackupOperationResult && job.OperationResult.JobResult == BaseResult.Success)
             {
                 archivedJob.CbtBackupStatus = ((BackupOperationResult)job.OperationResult).CbtBackupStatus;
                 archivedJob.CbtValidationStatus = ((BackupOperationResult)job.OperationResult).CbtValidationStatus;
@@ -814,7 +816,7 @@ namespace Lannoto.Providers.History.Jobs
             BackupLocation backupLocation = new BackupLocation();
             var host = new HostBase() { HostType = job.HostType, HostName = job.HostName, HostLabel = job.HostLabel, ID = job.HostId };
             BackupLocation destinationBackupLocation = new BackupLocation();
-            var destinationHost = new HostBase() { HostType = HostType.NONE };
+            var destinationHost = new HostBase() { HostType = HostType.Unknown };
             VirtualMachineBase restoredAsVirtualMachine = new VirtualMachineBase();
             var userId = string.Empty;
             var username = string.Empty;
@@ -1006,7 +1008,7 @@ namespace Lannoto.Providers.History.Jobs
             }
 
             if (archivedJob.OperationResult.JobResult == BaseResult.NotStarted ||
-                archivedJob.OperationResult.JobResult == BaseResult.NotDefined)
+                archivedJob.OperationResult.JobResult == BaseResult.Unknown)
             {
                 archivedJob.OperationResult.JobResult = result;
             }
@@ -1038,7 +1040,7 @@ namespace Lannoto.Providers.History.Jobs
             BackupLocation backupLocation = new BackupLocation();
             var host = new HostBase() { HostType = job.HostType, HostName = job.HostName, HostLabel = job.HostLabel, ID = job.HostId };
             BackupLocation destinationBackupLocation = new BackupLocation();
-            var destinationHost = new HostBase() { HostType = HostType.NONE };
+            var destinationHost = new HostBase() { HostType = HostType.Unknown };
             VirtualMachineBase restoredAsVirtualMachine = new VirtualMachineBase();
             var userId = string.Empty;
             var username = string.Empty;
@@ -1155,18 +1157,18 @@ namespace Lannoto.Providers.History.Jobs
                 query.AddWhere(Schema.ArchivedJob.DestinationBackupLocationId, Comparison.Equals, hostVmBackupLocationIdentifier.LocationId);
             }
 
-            query.AddWhere(Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, jobOperationType, ComparisonMode.CaseSensitive);
+            query.AddWhere(Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, jobOperationType, ComparisonMode.SqliteDefault);
             // includeExactDateMatchInDeletion chooses whether a job started exactly at the cut-off
             // is also marked deleted (<=) or kept (<).
             if (includeExactDateMatchInDeletion)
             {
-                query.AddWhere(Schema.ArchivedJob.TimeStarted.Name, Comparison.LessThanEqualTo, dateFrom,
-                    ComparisonMode.CaseInSensitive);
+                query.AddWhere(Schema.ArchivedJob.TimeStarted.Name, Comparison.LessOrEquals, dateFrom,
+                    ComparisonMode.OrdinalIgnoreCase);
             }
             else
             {
                 query.AddWhere(Schema.ArchivedJob.TimeStarted.Name, Comparison.LessThan, dateFrom,
-                    ComparisonMode.CaseInSensitive);
+                    ComparisonMode.OrdinalIgnoreCase);
             }
 
             var oldJobs = new List<ArchivedJob>();
@@ -1190,7 +1192,7 @@ namespace Lannoto.Providers.History.Jobs
                 query.Updates = new Dictionary<string, object>() { { Schema.ArchivedJob.Deleted.Name, true } };
                 // Row ids are GUID strings generated in this class, and they are wrapped in quotes
                 // to form the IN list.
-                query.AddWhere(Schema.ArchivedJob.ArchivedJobId, Comparison.IN, string.Join(",", oldJobs.Select(x => x.ID)
+                query.AddWhere(Schema.ArchivedJob.ArchivedJobId, Comparison.In, string.Join(",", oldJobs.Select(x => x.ID)
                     .Select(s => {return "'" + s + "'";}).ToArray()));
                 dbContext.ExecuteNonQuery(query.BuildQuery("MarkOlderJobsAsDeleted"));
 
@@ -1222,7 +1224,7 @@ namespace Lannoto.Providers.History.Jobs
 
                 foreach (var oldJob in jobs)
                 {
-                    oldJob.EntityType = Store.Contracts.EntityIdentifier.EntityTypes.Vm;
+                    oldJob.EntityType = Store.Contracts.EntityIdentifier.EntityTypes.VirtualMachine;
                 }
 
                 query = database.GetQueryBuilder();
@@ -1231,7 +1233,7 @@ namespace Lannoto.Providers.History.Jobs
                 // Only the database column is written here. The EntityType set on the mapped
                 // objects above is not persisted by itself.
                 query.Updates = new Dictionary<string, object>() { { Schema.ArchivedJob.EntityType.Name, 0} };
-                query.AddWhere(Schema.ArchivedJob.ArchivedJobId, Comparison.IN, string.Join(",", jobs.Select(x => x.ID)
+                query.AddWhere(Schema.ArchivedJob.ArchivedJobId, Comparison.In, string.Join(",", jobs.Select(x => x.ID)
                     .Select(s => { return "'" + s + "'"; }).ToArray()));
                 dbContext.ExecuteNonQuery(query.BuildQuery("MarkJobsAsVirtualMachine"));
 
@@ -1284,8 +1286,8 @@ namespace Lannoto.Providers.History.Jobs
             var query = database.GetQueryBuilder();
             query.SelectAllColumns();
             query.SelectFromTable(Schema.ArchivedJob.TableName);
-            query.AddWhere(Schema.ArchivedJob.JobId.Name, Comparison.Equals, jobId, ComparisonMode.CaseSensitive);
-            query.AddOrderBy(Schema.ArchivedJob.TimeStarted.Name, Sorting.Descending, ComparisonMode.CaseInSensitive);
+            query.AddWhere(Schema.ArchivedJob.JobId.Name, Comparison.Equals, jobId, ComparisonMode.SqliteDefault);
+            query.AddOrderBy(Schema.ArchivedJob.TimeStarted.Name, Sorting.Descending, ComparisonMode.OrdinalIgnoreCase);
 
 
             ArchivedJob archivedJob;
@@ -1302,7 +1304,7 @@ namespace Lannoto.Providers.History.Jobs
                 query = database.GetQueryBuilder();
                 query.SelectFromTable(Schema.ArchivedJobFile.TableName);
                 query.SelectAllColumns();
-                query.AddWhere(Schema.ArchivedJobFile.ArchivedJobFk.Name, Comparison.Equals, archivedJob.ID, ComparisonMode.CaseSensitive);
+                query.AddWhere(Schema.ArchivedJobFile.ArchivedJobFk.Name, Comparison.Equals, archivedJob.ID, ComparisonMode.SqliteDefault);
 
                 foreach (DataRow row in dbContext.ExecuteQuery(query.BuildQuery("GetJobResult")).Rows)
                 {
@@ -1323,8 +1325,8 @@ namespace Lannoto.Providers.History.Jobs
             query.SelectAllColumns();
             query.SelectFromTable(Schema.ArchivedJob.TableName);
             // The ids are quoted through QuoteSqlLiteral before they go into the IN list.
-            query.AddWhere(Schema.ArchivedJob.JobId.Name, Comparison.IN, string.Join(",", jobIds.Select(s => QuoteSqlLiteral(s)).ToArray()), ComparisonMode.CaseSensitive);
-            query.AddOrderBy(Schema.ArchivedJob.TimeStarted.Name, Sorting.Descending, ComparisonMode.CaseInSensitive);
+            query.AddWhere(Schema.ArchivedJob.JobId.Name, Comparison.In, string.Join(",", jobIds.Select(s => QuoteSqlLiteral(s)).ToArray()), ComparisonMode.SqliteDefault);
+            query.AddOrderBy(Schema.ArchivedJob.TimeStarted.Name, Sorting.Descending, ComparisonMode.OrdinalIgnoreCase);
 
             List<ArchivedJob> archivedJobs = new List<ArchivedJob>();
 
@@ -1343,7 +1345,7 @@ namespace Lannoto.Providers.History.Jobs
                     query = database.GetQueryBuilder();
                     query.SelectFromTable(Schema.ArchivedJobFile.TableName);
                     query.SelectAllColumns();
-                    query.AddWhere(Schema.ArchivedJobFile.ArchivedJobFk.Name, Comparison.Equals, archivedJob.ID, ComparisonMode.CaseSensitive);
+                    query.AddWhere(Schema.ArchivedJobFile.ArchivedJobFk.Name, Comparison.Equals, archivedJob.ID, ComparisonMode.SqliteDefault);
 
                     foreach (DataRow row in dbContext.ExecuteQuery(query.BuildQuery("GetJobResult")).Rows)
                     {
@@ -1383,27 +1385,27 @@ namespace Lannoto.Providers.History.Jobs
             var query = database.GetQueryBuilder();
             query.SelectAllColumns();
             query.SelectFromTable(Schema.ArchivedJob.TableName);
-            query.AddWhere(Schema.ArchivedJob.ClusterId.Name, Comparison.Equals, clusterVmIdentifier.ClusterId, ComparisonMode.CaseSensitive);
-            query.AddWhere(Schema.ArchivedJob.SourceVirtualMachineSystemId.Name, Comparison.Equals, clusterVmIdentifier.VirtualMachineSystemId, ComparisonMode.CaseSensitive);
+            query.AddWhere(Schema.ArchivedJob.ClusterId.Name, Comparison.Equals, clusterVmIdentifier.ClusterId, ComparisonMode.SqliteDefault);
+            query.AddWhere(Schema.ArchivedJob.SourceVirtualMachineSystemId.Name, Comparison.Equals, clusterVmIdentifier.VirtualMachineSystemId, ComparisonMode.SqliteDefault);
 
             if (jobOperationTypesStr.Count > 0)
             {
-                query.AddWhere(Schema.ArchivedJob.JobOperationType.Name, Comparison.IN, StringUtilities.Join(",", jobOperationTypesStr));
+                query.AddWhere(Schema.ArchivedJob.JobOperationType.Name, Comparison.In, StringUtilities.Join(",", jobOperationTypesStr));
             }
 
             if (jobSubOperationTypesStr.Count > 0)
             {
-                query.AddWhere(Schema.ArchivedJob.JobSubOperationType.Name, Comparison.IN, StringUtilities.Join(",", jobSubOperationTypesStr));
+                query.AddWhere(Schema.ArchivedJob.JobSubOperationType.Name, Comparison.In, StringUtilities.Join(",", jobSubOperationTypesStr));
             }
 
             if (resultTypesStr.Count > 0)
             {
-                query.AddWhere(Schema.ArchivedJob.JobResult.Name, Comparison.IN, StringUtilities.Join(",", resultTypesStr));
+                query.AddWhere(Schema.ArchivedJob.JobResult.Name, Comparison.In, StringUtilities.Join(",", resultTypesStr));
             }
 
 
 
-            query.AddOrderBy(Schema.ArchivedJob.TimeStarted.Name, Sorting.Descending, ComparisonMode.CaseInSensitive);
+            query.AddOrderBy(Schema.ArchivedJob.TimeStarted.Name, Sorting.Descending, ComparisonMode.OrdinalIgnoreCase);
 
             List<ArchivedJob> archivedJobs = new List<ArchivedJob>();
             using (var dbContext = database.GetContext(connectionStringDetails, true))
@@ -1523,7 +1525,7 @@ namespace Lannoto.Providers.History.Jobs
                         JobOperationType.InstantBoot, null
                     },
                     {
-                        JobOperationType.OffSiteBackupRestore, null
+                        JobOperationType.SecondaryRemoteRestore, null
                     },
                     {
                         JobOperationType.Verification, null
@@ -1747,13 +1749,13 @@ namespace Lannoto.Providers.History.Jobs
         {
             var query = database.GetQueryBuilder();
             query.SelectColumns(Schema.ArchivedJob.SourceBackupLocationId.Name, Schema.ArchivedJob.ClusterId.Name, Schema.ArchivedJob.SourceVirtualMachineSystemId.Name, query.BuildAggregation(Schema.ArchivedJob.TimeStarted.FullName, AggregationType.Max, Schema.ArchivedJob.TimeStarted.Name));
-            query.AddWhere(Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, 1, ComparisonMode.CaseSensitive);
-            query.AddWhere(Schema.ArchivedJob.JobResult.Name, Comparison.Equals, 1, ComparisonMode.CaseSensitive);
-            query.AddWhere(Schema.ArchivedJob.Deleted.Name, Comparison.Equals, 0, ComparisonMode.CaseSensitive);
+            query.AddWhere(Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, 1, ComparisonMode.SqliteDefault);
+            query.AddWhere(Schema.ArchivedJob.JobResult.Name, Comparison.Equals, 1, ComparisonMode.SqliteDefault);
+            query.AddWhere(Schema.ArchivedJob.Deleted.Name, Comparison.Equals, 0, ComparisonMode.SqliteDefault);
             query.SelectFromTable(Schema.ArchivedJob.TableName);
             // The grouping must list the same three columns as the SELECT apart from the
             // aggregate, otherwise the MAX would not be per location, cluster and virtual machine.
-            var groups = new List<GroupByClause>() { new GroupByClause(Schema.ArchivedJob.SourceBackupLocationId.Name, ComparisonMode.CaseInSensitive), new GroupByClause(Schema.ArchivedJob.ClusterId.Name, ComparisonMode.CaseInSensitive), new GroupByClause(Schema.ArchivedJob.SourceVirtualMachineSystemId.Name, ComparisonMode.CaseInSensitive) };
+            var groups = new List<GroupByClause>() { new GroupByClause(Schema.ArchivedJob.SourceBackupLocationId.Name, ComparisonMode.OrdinalIgnoreCase), new GroupByClause(Schema.ArchivedJob.ClusterId.Name, ComparisonMode.OrdinalIgnoreCase), new GroupByClause(Schema.ArchivedJob.SourceVirtualMachineSystemId.Name, ComparisonMode.OrdinalIgnoreCase) };
             query.GroupBy(groups.ToArray());
             return query.BuildQuery("GetSourceBackupLocationTimeStartedViewSqlStatement");
         }
@@ -1787,19 +1789,19 @@ namespace Lannoto.Providers.History.Jobs
             BackupLocation backupLocation = new BackupLocation();
             var host = new HostBase() { HostType = job.HostType, HostName = job.HostName, HostLabel = job.HostLabel, ID = job.HostId };
             BackupLocation destinationBackupLocation = new BackupLocation();
-            var destinationHost = new HostBase() { HostType = HostType.NONE };
+            var destinationHost = new HostBase() { HostType = HostType.Unknown };
             VirtualMachineBase restoredAsVirtualMachine = new VirtualMachineBase();
             var userId = string.Empty;
             var username = string.Empty;
             Guid realmId = new Guid();
 
             if (archivedJob.OperationResult.JobResult == BaseResult.NotStarted ||
-                archivedJob.OperationResult.JobResult == BaseResult.NotDefined)
+                archivedJob.OperationResult.JobResult == BaseResult.Unknown)
             {
                 archivedJob.OperationResult.JobResult = BaseResult.Failed;
             }
 
-            if (job.HostType == HostType.VMWARE && job.JobType.OperationType == JobOperationType.Backup && job.OperationResult is BackupOperationResult && job.OperationResult.JobResult == BaseResult.Complete)
+            if (job.HostType == HostType.VmWare && job.JobType.OperationType == JobOperationType.Backup && job.OperationResult is BackupOperationResult && job.OperationResult.JobResult == BaseResult.Success)
             {
                 archivedJob.CbtBackupStatus = ((BackupOperationResult)job.OperationResult).CbtBackupStatus;
                 archivedJob.CbtValidationStatus = ((BackupOperationResult)job.OperationResult).CbtValidationStatus;
@@ -1835,7 +1837,7 @@ namespace Lannoto.Providers.History.Jobs
 
                 // A replicate job with a replication location records it as the destination, along
                 // with the replication user.
-                if (job.JobType.OperationType == JobOperationType.Replicate && backupRetro.ReplicationLocation != null)
+                if (job.JobType.OperationType == JobOperationType.Replication && backupRetro.ReplicationLocation != null)
                 {
                     destinationBackupLocation = backupRetro.ReplicationLocation;
                     username = backupRetro.ReplicationUserName;
@@ -2039,8 +2041,8 @@ namespace Lannoto.Providers.History.Jobs
                 var query = database.GetQueryBuilder();
                 query.SelectColumns(columns.ToArray());
                 query.SelectFromTable(Schema.ArchivedJob.TableName);
-                query.AddWhere(Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, (int)JobOperationType.CheckLicense, ComparisonMode.CaseInSensitive);
-                query.AddWhere(Schema.ArchivedJob.TimeStarted.Name, Comparison.GreaterThan, from, ComparisonMode.CaseInSensitive);
+                query.AddWhere(Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, (int)JobOperationType.CheckLicense, ComparisonMode.OrdinalIgnoreCase);
+                query.AddWhere(Schema.ArchivedJob.TimeStarted.Name, Comparison.GreaterThan, from, ComparisonMode.OrdinalIgnoreCase);
 
                 var table = context.ExecuteQuery(query.BuildQuery("GetLatestDisconnectedHostIds"));
 
@@ -2060,7 +2062,7 @@ namespace Lannoto.Providers.History.Jobs
             var query = database.GetQueryBuilder();
             query.QueryType = QueryType.Delete;
             query.SelectFromTable(Schema.ArchivedJob.TableName);
-            query.AddWhere(Schema.ArchivedJob.JobId.Name, Comparison.Equals, jobId, ComparisonMode.CaseSensitive);
+            query.AddWhere(Schema.ArchivedJob.JobId.Name, Comparison.Equals, jobId, ComparisonMode.SqliteDefault);
 
 
             using (var dbContext = database.GetContext(connectionStringDetails))

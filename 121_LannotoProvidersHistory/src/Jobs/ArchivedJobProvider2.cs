@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Lannoto.Providers.History.Jobs.Helpers;
-using Lannoto.Contracts.Data.Checksums;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.Controllers;
 using Lannoto.Contracts.Data.Database;
-using Lannoto.Contracts.Data.Database.Base;
 using Lannoto.Contracts.Data.Database.Clauses;
 using Lannoto.Contracts.Data.Database.Enums;
 using Lannoto.Contracts.Data.History;
@@ -15,12 +13,10 @@ using Lannoto.Contracts.Data.Logging;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Contracts.Interfaces.History;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Core.Interfaces;
-using WelleRix.Contracts.Dto.Logging.Enum;
-using Lannoto.Contracts.Data.Database.Joins;
-using Lannoto.Contracts.Operational;
 using Lannoto.Contracts.Data.Jobs;
 using Mapper = Lannoto.Providers.History.Jobs.Helpers.Map;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
 
 namespace Lannoto.Providers.History.Jobs
 {
@@ -82,7 +78,7 @@ namespace Lannoto.Providers.History.Jobs
                     // The search text is wrapped in wildcards, so "web" matches any name that
                     // contains "web". It is sent as a parameter, not placed into the SQL text.
                     string search = $"%{filter.Search}%";
-                    var whereClause = new WhereClause(Schema.ArchivedJob.SourceVmName.Name, Comparison.Like, search, ComparisonMode.Parameterized);
+                    var whereClause = new WhereClause(Schema.ArchivedJob.SourceVmName.Name, Comparison.Like, search, ComparisonMode.SqliteDefault);
                     queryBuilder.AddWhere(whereClause);
                 }
                 if (filter.HostIds != null && filter.HostIds.Count > 0)
@@ -90,10 +86,10 @@ namespace Lannoto.Providers.History.Jobs
                     List<string> hostIds = filter.HostIds.Select(s => Convert.ToString(s)).ToList();
                     // The first host id opens the clause and each further id is joined to it with
                     // OR, so a row matches any one of the listed hosts.
-                    var hostClause = new WhereClause(Schema.ArchivedJob.SourceHostId.Name, Comparison.Equals, hostIds[0], ComparisonMode.Parameterized, LogicOperator.And);
+                    var hostClause = new WhereClause(Schema.ArchivedJob.SourceHostId.Name, Comparison.Equals, hostIds[0], ComparisonMode.SqliteDefault, LogicOperator.And);
                     for (int i = 1; i < hostIds.Count; i++)
                     {
-                        hostClause.AddClause(LogicOperator.OR, Schema.ArchivedJob.SourceHostId.Name, Comparison.Equals, hostIds[i], ComparisonMode.Parameterized);
+                        hostClause.AddClause(LogicOperator.Or, Schema.ArchivedJob.SourceHostId.Name, Comparison.Equals, hostIds[i], ComparisonMode.SqliteDefault);
                     }
                     queryBuilder.AddWhere(hostClause);
                 }
@@ -110,10 +106,10 @@ namespace Lannoto.Providers.History.Jobs
                         // Every entry except the last is joined to the next with OR, and the last
                         // ends the level with And. When a sub-operation is set, it narrows only
                         // its own operation type.
-                        var whereLevel2 = new WhereClause(Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, (int)jobOperationTypes[i], ComparisonMode.Parameterized, i < filter.JobOperationTypes.Count - 1 ? LogicOperator.OR : LogicOperator.And);
+                        var whereLevel2 = new WhereClause(Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, (int)jobOperationTypes[i], ComparisonMode.SqliteDefault, i < filter.JobOperationTypes.Count - 1 ? LogicOperator.Or : LogicOperator.And);
                         if (subOperation.HasValue)
                         {
-                            whereLevel2.AddClause(LogicOperator.And, Schema.ArchivedJob.JobSubOperationType.Name, Comparison.Equals, (int)subOperation.Value, ComparisonMode.Parameterized);
+                            whereLevel2.AddClause(LogicOperator.And, Schema.ArchivedJob.JobSubOperationType.Name, Comparison.Equals, (int)subOperation.Value, ComparisonMode.SqliteDefault);
                         }
                         queryBuilder.AddWhere(whereLevel2, 2);
                     }
@@ -121,7 +117,7 @@ namespace Lannoto.Providers.History.Jobs
                 else if (filter.OperationTypes != null && filter.OperationTypes.Count > 0)
                 {
                     string[] operationTypes = filter.OperationTypes.Select(operationType => ((int)operationType).ToString()).ToArray();
-                    queryBuilder.AddWhere(new WhereClause(Schema.ArchivedJob.JobOperationType.Name, Comparison.Include, string.Join(",", operationTypes), ComparisonMode.Parameterized));
+                    queryBuilder.AddWhere(new WhereClause(Schema.ArchivedJob.JobOperationType.Name, Comparison.In, string.Join(",", operationTypes), ComparisonMode.SqliteDefault));
                 }
 
                 // This normalises the caller's filter in place. FromDate moves to 00:00:00 UTC and
@@ -137,13 +133,13 @@ namespace Lannoto.Providers.History.Jobs
                     // set, it gives an open-ended bound.
                     if (filter.FromDate != null && filter.ToDate != null)
                     {
-                        var whereLevel2 = new WhereClause(Schema.ArchivedJob.TimeStarted.Name, Comparison.GreaterThanOrEqual, filter.FromDate.Value, ComparisonMode.Direct);
-                        whereLevel2.AddClause(LogicOperator.And, Schema.ArchivedJob.TimeStarted.Name, Comparison.LessThanOrEqual, filter.ToDate.Value, ComparisonMode.Direct);
+                        var whereLevel2 = new WhereClause(Schema.ArchivedJob.TimeStarted.Name, Comparison.GreaterOrEquals, filter.FromDate.Value, ComparisonMode.SqliteDefault);
+                        whereLevel2.AddClause(LogicOperator.And, Schema.ArchivedJob.TimeStarted.Name, Comparison.LessOrEquals, filter.ToDate.Value, ComparisonMode.SqliteDefault);
                         queryBuilder.AddWhere(whereLevel2);
                     }
                     else
                     {
-                        WhereClause whereClause = filter.FromDate != null ? new WhereClause(Schema.ArchivedJob.TimeStarted.Name, Comparison.GreaterThanOrEqual, filter.FromDate.Value, ComparisonMode.Direct) : new WhereClause(Schema.ArchivedJob.TimeStarted.Name, Comparison.LessThanOrEqual, filter.ToDate.Value, ComparisonMode.Direct);
+                        WhereClause whereClause = filter.FromDate != null ? new WhereClause(Schema.ArchivedJob.TimeStarted.Name, Comparison.GreaterOrEquals, filter.FromDate.Value, ComparisonMode.SqliteDefault) : new WhereClause(Schema.ArchivedJob.TimeStarted.Name, Comparison.LessOrEquals, filter.ToDate.Value, ComparisonMode.SqliteDefault);
                         queryBuilder.AddWhere(whereClause);
                     }
                 }
@@ -152,12 +148,12 @@ namespace Lannoto.Providers.History.Jobs
                 {
                     // Default HostType values are removed before the Include list is built.
                     string[] hostTypes = filter.HostTypes.Where(t => t != default(HostType)).Select(hostType => ((int)hostType).ToString()).ToArray();
-                    queryBuilder.AddWhere(new WhereClause(Schema.ArchivedJob.SourceHostType.Name, Comparison.Include, string.Join(",", hostTypes), ComparisonMode.Parameterized));
+                    queryBuilder.AddWhere(new WhereClause(Schema.ArchivedJob.SourceHostType.Name, Comparison.In, string.Join(",", hostTypes), ComparisonMode.SqliteDefault));
 
                 }
 
                 // Jobs still in progress are always left out of both the count and the page.
-                queryBuilder.AddWhere(new WhereClause(Schema.ArchivedJob.JobResult.Name, Comparison.NotEquals, BaseResult.InProgress, ComparisonMode.Direct, LogicOperator.Not));
+                queryBuilder.AddWhere(new WhereClause(Schema.ArchivedJob.JobResult.Name, Comparison.NotEquals, BaseResult.InProgress, ComparisonMode.SqliteDefault, LogicOperator.And));
 
                 if (filter.JobOperationExcludes != null)
                 {
@@ -166,14 +162,14 @@ namespace Lannoto.Providers.History.Jobs
                         // Each exclude drops the rows that match its operation type, together with
                         // its sub-operation and result when those are given. When they are not
                         // given, the exclude drops every row of that operation type.
-                        WhereClause whereClause = new WhereClause(Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, exclude.JobOperationType, ComparisonMode.Direct, LogicOperator.Not);
+                        WhereClause whereClause = new WhereClause(Schema.ArchivedJob.JobOperationType.Name, Comparison.Equals, exclude.JobOperationType, ComparisonMode.SqliteDefault, LogicOperator.And, true);
                         if (exclude.SubOperationType.HasValue)
                         {
-                            whereClause.AddClause(LogicOperator.And, Schema.ArchivedJob.JobSubOperationType.Name, Comparison.Equals, exclude.SubOperationType.Value, ComparisonMode.Direct);
+                            whereClause.AddClause(LogicOperator.And, Schema.ArchivedJob.JobSubOperationType.Name, Comparison.Equals, exclude.SubOperationType.Value, ComparisonMode.SqliteDefault);
                         }
                         if (exclude.Result.HasValue)
                         {
-                            whereClause.AddClause(LogicOperator.And, Schema.ArchivedJob.JobResult.Name, Comparison.Equals, (int)exclude.Result.Value, ComparisonMode.Direct);
+                            whereClause.AddClause(LogicOperator.And, Schema.ArchivedJob.JobResult.Name, Comparison.Equals, (int)exclude.Result.Value, ComparisonMode.SqliteDefault);
                         }
 
                         queryBuilder.AddWhere(whereClause);
@@ -209,7 +205,7 @@ namespace Lannoto.Providers.History.Jobs
                         {
                             continue;
                         }
-                        queryBuilder.AddOrderBy(columnName, columnSorting.SortAsc ? Sorting.Ascending : Sorting.Descending, ComparisonMode.Parameterized);
+                        queryBuilder.AddOrderBy(columnName, columnSorting.SortAsc ? Sorting.Ascending : Sorting.Descending, ComparisonMode.SqliteDefault);
                     }
                 }
 

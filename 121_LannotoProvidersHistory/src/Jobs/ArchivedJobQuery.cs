@@ -96,7 +96,7 @@ namespace Lannoto.Providers.History.Jobs
             List<ArchivedJob> archivedJobList = new List<ArchivedJob>();
             int recordsReturned = 0;
 
-            using (var dbContext = databaseProvider.GetContext(connectionStringDetails, autoClose: true))
+            using (var dbContext = databaseProvider.GetContext(connectionStringDetails, readOnly: true))
             {
                 // The query is built at call time, so changes to From, To or the parameters apply
                 // to the next page, while the row boundaries carry over.
@@ -170,23 +170,23 @@ namespace Lannoto.Providers.History.Jobs
                 DBSchema.RowId.FullName,
                 getNewerItems ? Comparison.GreaterThan : Comparison.LessThan,
                 getNewerItems ? newestRowIdQueried : oldestRowIdQueried,
-                ComparisonMode.Value);
+                ComparisonMode.SqliteDefault);
 
             // Should never happen but this just guards against this query returning dummy records.
-            queryBuilder.AddWhere(DBSchema.JobResult.Name, Comparison.NotEqualTo, 4, ComparisonMode.Value);
+            queryBuilder.AddWhere(DBSchema.JobResult.Name, Comparison.NotEquals, 4, ComparisonMode.SqliteDefault);
 
             // Just apply the From to Where clause
             if (From != null)
             {
                 // Stored start times are compared in UTC. A local From or To is converted first,
                 // and both ends are inclusive.
-                queryBuilder.AddWhere(DBSchema.TimeStarted.Name, Comparison.GreaterThanEqualTo, From.Value.ToUniversalTime());
+                queryBuilder.AddWhere(DBSchema.TimeStarted.Name, Comparison.GreaterOrEquals, From.Value.ToUniversalTime());
             }
 
             // Just apply the To to Where clause
             if (To != null)
             {
-                queryBuilder.AddWhere(DBSchema.TimeStarted.Name, Comparison.LessThanEqualTo, To.Value.ToUniversalTime());
+                queryBuilder.AddWhere(DBSchema.TimeStarted.Name, Comparison.LessOrEquals, To.Value.ToUniversalTime());
             }
 
             // Only the first non-null identifier filter in this order is applied: HostIdentifiers,
@@ -201,9 +201,9 @@ namespace Lannoto.Providers.History.Jobs
                 {
                     WhereClause whereClause = new WhereClause(
                         DBSchema.JobOperationType.Name,
-                        Comparison.Equal,
+                        Comparison.Equals,
                         this.ArchivedJobQueryParameters.JobType.OperationType,
-                        ComparisonMode.Value);
+                        ComparisonMode.SqliteDefault);
 
                     queryBuilder.AddWhere(whereClause);
                 }
@@ -223,7 +223,7 @@ namespace Lannoto.Providers.History.Jobs
                     {
                         WhereClause whereClause = new WhereClause(
                             DBSchema.JobResult.Name,
-                            Comparison.InSet,
+                            Comparison.In,
                             StringUtilities.Join(",", resultTypes));
 
                         queryBuilder.AddWhere(whereClause);
@@ -235,11 +235,11 @@ namespace Lannoto.Providers.History.Jobs
                 {
                     WhereClause whereClause = new WhereClause(
                         DBSchema.UserId.Name,
-                        Comparison.NotEqualTo,
+                        Comparison.NotEquals,
                         null,
-                        ComparisonMode.Value);
+                        ComparisonMode.SqliteDefault);
 
-                    whereClause.AddClause(LogicOperator.And, DBSchema.UserId.Name, Comparison.NotEqualTo, string.Empty);
+                    whereClause.AddClause(LogicOperator.And, DBSchema.UserId.Name, Comparison.NotEquals, string.Empty);
 
                     queryBuilder.AddWhere(whereClause);
                 }
@@ -251,12 +251,12 @@ namespace Lannoto.Providers.History.Jobs
                     // enters the set as one string literal.
                     queryBuilder.AddWhere(
                         DBSchema.SourceHostId.Name,
-                        Comparison.InSet,
+                        Comparison.In,
                         string.Join(",", ArchivedJobQueryParameters
                                             .HostIdentifiers
                                             .Select(x => $"'{x.ToString(CultureInfo.InvariantCulture).Replace("'", "''")}'")
                                             .ToArray()),
-                        ComparisonMode.Value);
+                        ComparisonMode.SqliteDefault);
 
                     skipBackupLocationClauses = true;
                 }
@@ -269,8 +269,8 @@ namespace Lannoto.Providers.History.Jobs
                         // Each pair is joined to the others with Or, and its host and virtual
                         // machine conditions are joined with And, so a row matches when any one
                         // pair matches in full.
-                        queryBuilder.AddWhere(DBSchema.SourceHostId.Name, Comparison.Equal, hostVmIdentifier.HostId, ComparisonMode.Value, LogicOperator.Or)
-                            .AddClause(LogicOperator.And, DBSchema.SourceVirtualMachineSystemId.Name, Comparison.Equal, hostVmIdentifier.VirtualMachineSystemId);
+                        queryBuilder.AddWhere(DBSchema.SourceHostId.Name, Comparison.Equals, hostVmIdentifier.HostId, ComparisonMode.SqliteDefault, LogicOperator.Or)
+                            .AddClause(LogicOperator.And, DBSchema.SourceVirtualMachineSystemId.Name, Comparison.Equals, hostVmIdentifier.VirtualMachineSystemId);
                     }
 
                     skipBackupLocationClauses = true;
@@ -282,8 +282,8 @@ namespace Lannoto.Providers.History.Jobs
                     foreach (ClusterVmIdentifier hostVmIdentifier in ArchivedJobQueryParameters.ClusterVmIdentifiers)
                     {
                         // Same pattern as the host pairs, keyed on cluster instead of host.
-                        queryBuilder.AddWhere(DBSchema.ClusterId.Name, Comparison.Equal, hostVmIdentifier.ClusterId, ComparisonMode.Value, LogicOperator.Or)
-                            .AddClause(LogicOperator.And, DBSchema.SourceVirtualMachineSystemId.Name, Comparison.Equal, hostVmIdentifier.VirtualMachineSystemId);
+                        queryBuilder.AddWhere(DBSchema.ClusterId.Name, Comparison.Equals, hostVmIdentifier.ClusterId, ComparisonMode.SqliteDefault, LogicOperator.Or)
+                            .AddClause(LogicOperator.And, DBSchema.SourceVirtualMachineSystemId.Name, Comparison.Equals, hostVmIdentifier.VirtualMachineSystemId);
                     }
 
                     skipBackupLocationClauses = true;
@@ -296,10 +296,10 @@ namespace Lannoto.Providers.History.Jobs
                     {
                         // Host, virtual machine and backup location must all match within one
                         // entry, and entries are alternatives to one another.
-                        WhereClause whereClause = new WhereClause(DBSchema.SourceHostId.Name, Comparison.Equal, hostBackupLocationId.HostId, ComparisonMode.Value, LogicOperator.Or);
+                        WhereClause whereClause = new WhereClause(DBSchema.SourceHostId.Name, Comparison.Equals, hostBackupLocationId.HostId, ComparisonMode.SqliteDefault, LogicOperator.Or);
 
-                        whereClause.AddClause(LogicOperator.And, DBSchema.SourceVirtualMachineSystemId.Name, Comparison.Equal, hostBackupLocationId.VirtualMachineSystemId);
-                        whereClause.AddClause(LogicOperator.And, DBSchema.SourceBackupLocationId.Name, Comparison.Equal, hostBackupLocationId.LocationId);
+                        whereClause.AddClause(LogicOperator.And, DBSchema.SourceVirtualMachineSystemId.Name, Comparison.Equals, hostBackupLocationId.VirtualMachineSystemId);
+                        whereClause.AddClause(LogicOperator.And, DBSchema.SourceBackupLocationId.Name, Comparison.Equals, hostBackupLocationId.LocationId);
 
                         queryBuilder.AddWhere(whereClause);
                     }
@@ -310,7 +310,7 @@ namespace Lannoto.Providers.History.Jobs
 
             // Descending RowId order together with the limit makes each page hold the highest row
             // ids that pass the boundary condition.
-            queryBuilder.AddOrderBy(DBSchema.RowId.FullName, Sorting.Desc);
+            queryBuilder.AddOrderBy(DBSchema.RowId.FullName, Sorting.Descending);
             queryBuilder.LimitRecords = maxItems;
 
             string query = queryBuilder.BuildQuery(nameof(this.BuildQuery));

@@ -54,7 +54,7 @@ namespace Lannoto.Providers.History.SandboxRestore
             var queryBuilder = database.GetQueryBuilder();
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.SuccessfulSandboxRestore.TableName);
-            queryBuilder.AddWhere(Schema.SuccessfulSandboxRestore.SuccessfulSandboxRestoreId.Name, Comparison.Equal, successfulSandboxRestoreId, ComparisonMode.And, LogicOperator.And);
+            queryBuilder.AddWhere(Schema.SuccessfulSandboxRestore.SuccessfulSandboxRestoreId.Name, Comparison.Equals, successfulSandboxRestoreId, ComparisonMode.SqliteDefault, LogicOperator.And);
 
             // The second argument to GetContext is true for the read paths only and is left out
             // where a call writes and commits.
@@ -78,7 +78,7 @@ namespace Lannoto.Providers.History.SandboxRestore
                 queryBuilder = database.GetQueryBuilder();
                 queryBuilder.SelectFromTable(Schema.SuccessfulSandboxRestoreFiles.TableName);
                 queryBuilder.SelectAllColumns();
-                queryBuilder.AddWhere(Schema.SuccessfulSandboxRestoreFiles.SuccessfulSandboxRestoreFk.Name, Comparison.Equal, successfulSandboxRestoreId, ComparisonMode.And, LogicOperator.And);
+                queryBuilder.AddWhere(Schema.SuccessfulSandboxRestoreFiles.SuccessfulSandboxRestoreFk.Name, Comparison.Equals, successfulSandboxRestoreId, ComparisonMode.SqliteDefault, LogicOperator.And);
 
                 var queryResults = databaseContext.ExecuteQuery(queryBuilder.BuildQuery("Get"));
                 foreach (DataRow row in queryResults.Rows)
@@ -111,7 +111,7 @@ namespace Lannoto.Providers.History.SandboxRestore
 
                 if (includeDeleted == false)
                 {
-                    queryBuilder.AddWhere(Schema.SuccessfulSandboxRestore.Deleted.Name, Comparison.Equal, false, ComparisonMode.And, LogicOperator.And);
+                    queryBuilder.AddWhere(Schema.SuccessfulSandboxRestore.Deleted.Name, Comparison.Equals, false, ComparisonMode.SqliteDefault, LogicOperator.And);
                 }
 
                 var results = databaseContext.ExecuteQuery(queryBuilder.BuildQuery("Get"));
@@ -123,7 +123,7 @@ namespace Lannoto.Providers.History.SandboxRestore
                     queryBuilder = database.GetQueryBuilder();
                     queryBuilder.SelectFromTable(Schema.SuccessfulSandboxRestoreFiles.TableName);
                     queryBuilder.SelectAllColumns();
-                    queryBuilder.AddWhere(Schema.SuccessfulSandboxRestoreFiles.SuccessfulSandboxRestoreFk.Name, Comparison.Equal, successfulSandboxRestore.ID, ComparisonMode.And, LogicOperator.And);
+                    queryBuilder.AddWhere(Schema.SuccessfulSandboxRestoreFiles.SuccessfulSandboxRestoreFk.Name, Comparison.Equals, successfulSandboxRestore.ID, ComparisonMode.SqliteDefault, LogicOperator.And);
 
                     var queryResults = databaseContext.ExecuteQuery(queryBuilder.BuildQuery("Get"));
                     foreach (DataRow row in queryResults.Rows)
@@ -198,7 +198,7 @@ namespace Lannoto.Providers.History.SandboxRestore
                 queryBuilder.QueryType = QueryType.Update;
                 queryBuilder.SelectFromTable(Schema.SuccessfulSandboxRestore.TableName);
                 queryBuilder.Updates = Map.SuccessfulSandboxRestoreValues(successfulSandboxRestore);
-                queryBuilder.AddWhere(Schema.SuccessfulSandboxRestore.SuccessfulSandboxRestoreId.Name, Comparison.Equal, successfulSandboxRestore.ID, ComparisonMode.And, LogicOperator.And);
+                queryBuilder.AddWhere(Schema.SuccessfulSandboxRestore.SuccessfulSandboxRestoreId.Name, Comparison.Equals, successfulSandboxRestore.ID, ComparisonMode.SqliteDefault, LogicOperator.And);
                 databaseContext.ExecuteNonQuery(queryBuilder.BuildQuery("Update"));
 
                 // Each file gets its own query built against the files table with the parent's ID
@@ -250,7 +250,7 @@ namespace Lannoto.Providers.History.SandboxRestore
                 }
 
                 queryBuilder.SelectFromTable(Schema.SuccessfulSandboxRestore.TableName);
-                queryBuilder.AddWhere(Schema.SuccessfulSandboxRestore.SuccessfulSandboxRestoreId.Name, Comparison.Equal, successfulSandboxRestoreId, ComparisonMode.And, LogicOperator.And);
+                queryBuilder.AddWhere(Schema.SuccessfulSandboxRestore.SuccessfulSandboxRestoreId.Name, Comparison.Equals, successfulSandboxRestoreId, ComparisonMode.SqliteDefault, LogicOperator.And);
                 databaseContext.ExecuteNonQuery(queryBuilder.BuildQuery("Delete"));
 
                 // A physical delete also removes the file rows; the parent row is removed first,
@@ -260,7 +260,7 @@ namespace Lannoto.Providers.History.SandboxRestore
                     queryBuilder = database.GetQueryBuilder();
                     queryBuilder.QueryType = QueryType.Delete;
                     queryBuilder.SelectFromTable(Schema.SuccessfulSandboxRestoreFiles.TableName);
-                    queryBuilder.AddWhere(Schema.SuccessfulSandboxRestoreFiles.SuccessfulSandboxRestoreFk.Name, Comparison.Equal, successfulSandboxRestoreId, ComparisonMode.And, LogicOperator.And);
+                    queryBuilder.AddWhere(Schema.SuccessfulSandboxRestoreFiles.SuccessfulSandboxRestoreFk.Name, Comparison.Equals, successfulSandboxRestoreId, ComparisonMode.SqliteDefault, LogicOperator.And);
                     databaseContext.ExecuteNonQuery(queryBuilder.BuildQuery("Delete"));
                 }
 

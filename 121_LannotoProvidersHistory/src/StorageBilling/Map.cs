@@ -1,6 +1,6 @@
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Providers.History.StorageBilling.Helpers.DataRowClasses;
-using Lannoto.Providers.History.StorageBilling.Helpers.Schema;
+using static Lannoto.Providers.History.StorageBilling.Helpers.Schema;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -6,7 +6,6 @@ using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Contracts.Interfaces.History;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Vmb.SharedContracts.Data;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.History;
@@ -19,6 +18,7 @@ using System.Data;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using StorageBillingVmDetails = Lannoto.Vmb.SharedContracts.Data.History.StorageBillingVmDetails;
 
 namespace Lannoto.Providers.History.StorageBilling
 {
@@ -140,7 +140,7 @@ namespace Lannoto.Providers.History.StorageBilling
                         {
                             { Helpers.Schema.ProtectedVmDataSize.IsConfigured.Name , 0 }
                         };
-                        updateQB.AddWhere(Helpers.Schema.ProtectedVmDataSize.BackupLocationPoolId.Name, Comparison.IN, string.Join(",", itemArray.Select(s => "'" + (s?.ToString()?.Replace("'", "''")) + "'").ToArray()));
+                        updateQB.AddWhere(Helpers.Schema.ProtectedVmDataSize.BackupLocationPoolId.Name, Comparison.In, string.Join(",", itemArray.Select(s => "'" + (s?.ToString()?.Replace("'", "''")) + "'").ToArray()));
                         context.ExecuteNonQuery(updateQB.BuildQuery(nameof(UpdateStorageBillingV7Schema)));
                     }
                 }
@@ -507,7 +507,7 @@ namespace Lannoto.Providers.History.StorageBilling
         /// </summary>
         public void UpdateProtectedVmDataSizeAfterRetention(JobOperationType operationType, BaseOperationResult operationResult, long lastUpdatedTicks)
         {
-            if (operationType != JobOperationType.Retention)
+            if (operationType != JobOperationType.RetentionCleanup)
             {
                 return;
             }
@@ -707,7 +707,7 @@ namespace Lannoto.Providers.History.StorageBilling
                 // The join matches location ids case-sensitively, so only VMs whose location id
                 // matches a BackupFolderSize row exactly are returned. The IsDriveRotation and
                 // LocationPath read from these rows come from the folder table.
-                JoinClause joinCausofuse = new JoinClause(JoinType.Inner, Helpers.Schema.BackupFolderSize.TableName, Helpers.Schema.BackupFolderSize.BackupLocationDbId.Name, Comparison.Equals, Helpers.Schema.ProtectedVmDataSize.TableName, Helpers.Schema.ProtectedVmDataSize.BackupLocationId.Name, ComparisonMode.CaseSensitive);
+                JoinClause joinCausofuse = new JoinClause(JoinType.InnerJoin, Helpers.Schema.BackupFolderSize.TableName, Helpers.Schema.BackupFolderSize.BackupLocationDbId.Name, Comparison.Equals, Helpers.Schema.ProtectedVmDataSize.TableName, Helpers.Schema.ProtectedVmDataSize.BackupLocationId.Name, ComparisonMode.SqliteDefault);
 
                 IQueryBuilder qb = this.database.GetQueryBuilder();
                 qb.AddJoin(joinCausofuse);
@@ -796,18 +796,18 @@ namespace Lannoto.Providers.History.StorageBilling
                 // The join here is on pool id, case-insensitive. The drive-rotation statistics
                 // join on location id, case-sensitive. Each row is grouped by location id, so
                 // TotalOriginalSize is the protected-data sum for the VMs joined to that location.
-                JoinClause joinCausofuse = new JoinClause(JoinType.Inner, Helpers.Schema.ProtectedVmDataSize.TableName, Helpers.Schema.ProtectedVmDataSize.BackupLocationPoolId.Name, Comparison.Equals, Helpers.Schema.BackupFolderSize.TableName, Helpers.Schema.BackupFolderSize.BackupLocationPoolId.Name, ComparisonMode.CaseInsensitive);
+                JoinClause joinCausofuse = new JoinClause(JoinType.InnerJoin, Helpers.Schema.ProtectedVmDataSize.TableName, Helpers.Schema.ProtectedVmDataSize.BackupLocationPoolId.Name, Comparison.Equals, Helpers.Schema.BackupFolderSize.TableName, Helpers.Schema.BackupFolderSize.BackupLocationPoolId.Name, ComparisonMode.OrdinalIgnoreCase);
                 qb.AddJoin(joinCausofuse);
                 qb.QueryType = QueryType.Select;
                 qb.SelectColumns(columnList.ToArray());
                 qb.SelectFromTable(Helpers.Schema.BackupFolderSize.TableName);
-                qb.AddWhere(Helpers.Schema.ProtectedVmDataSize.IsConfigured.FullName, Comparison.Equals, 1, ComparisonMode.CaseInsensitive);
-                qb.AddWhere(Helpers.Schema.BackupFolderSize.BackupLocationType.FullName, Comparison.NotEquals, (int)LocationType.Cloud, ComparisonMode.CaseInsensitive);
-                qb.AddWhere(Helpers.Schema.BackupFolderSize.IsDriveRotation.FullName, Comparison.Equals, false, ComparisonMode.CaseInsensitive);
+                qb.AddWhere(Helpers.Schema.ProtectedVmDataSize.IsConfigured.FullName, Comparison.Equals, 1, ComparisonMode.OrdinalIgnoreCase);
+                qb.AddWhere(Helpers.Schema.BackupFolderSize.BackupLocationType.FullName, Comparison.NotEquals, (int)LocationType.Cloud, ComparisonMode.OrdinalIgnoreCase);
+                qb.AddWhere(Helpers.Schema.BackupFolderSize.IsDriveRotation.FullName, Comparison.Equals, false, ComparisonMode.OrdinalIgnoreCase);
 
                 List<GroupByClause> groupByColumns = new List<GroupByClause>()
                 {
-                    new GroupByClause(Helpers.Schema.ProtectedVmDataSize.BackupLocationId.FullName, ComparisonMode.CaseInsensitive)
+                    new GroupByClause(Helpers.Schema.ProtectedVmDataSize.BackupLocationId.FullName, ComparisonMode.OrdinalIgnoreCase)
                 };
 
                 qb.GroupBy(groupByColumns.ToArray());
@@ -859,7 +859,7 @@ namespace Lannoto.Providers.History.StorageBilling
                 };
                 columnList.Add(qb.BuildAggregation(Helpers.Schema.ProtectedVmDataSize.ProtectedDataSize.Name, AggregationType.Sum, "TotalOriginalSize"));
 
-                JoinClause joinCausofuse = new JoinClause(JoinType.Inner, Helpers.Schema.BackupFolderSize.TableName, Helpers.Schema.BackupFolderSize.BackupLocationDbId.Name, Comparison.Equals, Helpers.Schema.ProtectedVmDataSize.TableName, Helpers.Schema.ProtectedVmDataSize.BackupLocationId.Name, ComparisonMode.CaseSensitive);
+                JoinClause joinCausofuse = new JoinClause(JoinType.InnerJoin, Helpers.Schema.BackupFolderSize.TableName, Helpers.Schema.BackupFolderSize.BackupLocationDbId.Name, Comparison.Equals, Helpers.Schema.ProtectedVmDataSize.TableName, Helpers.Schema.ProtectedVmDataSize.BackupLocationId.Name, ComparisonMode.SqliteDefault);
                 qb.AddJoin(joinCausofuse);
                 qb.QueryType = QueryType.Select;
                 qb.SelectColumns(columnList.ToArray());
@@ -870,7 +870,7 @@ namespace Lannoto.Providers.History.StorageBilling
 
                 List<GroupByClause> groupByColumns = new List<GroupByClause>()
                 {
-                    new GroupByClause(Helpers.Schema.BackupFolderSize.BackupLocationPoolId.FullName, ComparisonMode.CaseInsensitive),
+                    new GroupByClause(Helpers.Schema.BackupFolderSize.BackupLocationPoolId.FullName, ComparisonMode.OrdinalIgnoreCase),
                 };
 
                 qb.GroupBy(groupByColumns.ToArray());
@@ -910,13 +910,13 @@ namespace Lannoto.Providers.History.StorageBilling
                 // Only pools found by the first query are used, given as a list of quoted literals
                 // with single quotes doubled. When no drive-rotation pool has configured VMs, the
                 // list is empty and this query is built with an empty IN list.
-                qb.AddWhere(Helpers.Schema.BackupFolderSize.BackupLocationPoolId.FullName, Comparison.IN, string.Join(",", keyValuePairs.Select(s => "'" + s.Key?.Replace("'", "''") + "'").ToArray()));
+                qb.AddWhere(Helpers.Schema.BackupFolderSize.BackupLocationPoolId.FullName, Comparison.In, string.Join(",", keyValuePairs.Select(s => "'" + s.Key?.Replace("'", "''") + "'").ToArray()));
                 qb.AddWhere(Helpers.Schema.BackupFolderSize.BackupLocationType.FullName, Comparison.NotEquals, (int)LocationType.Cloud);
                 qb.AddWhere(Helpers.Schema.BackupFolderSize.IsDriveRotation.FullName, Comparison.Equals, true);
 
                 List<GroupByClause> groupByColumns = new List<GroupByClause>()
                 {
-                    new GroupByClause(Helpers.Schema.BackupFolderSize.BackupLocationPoolId.FullName, ComparisonMode.CaseInsensitive),
+                    new GroupByClause(Helpers.Schema.BackupFolderSize.BackupLocationPoolId.FullName, ComparisonMode.OrdinalIgnoreCase),
                 };
 
                 qb.GroupBy(groupByColumns.ToArray());
@@ -981,12 +981,12 @@ namespace Lannoto.Providers.History.StorageBilling
 
                     List<GroupByClause> groupByColumns = new List<GroupByClause>()
                     {
-                        new GroupByClause(Lannoto.Providers.History.StorageBilling.Helpers.Schema.ProtectedVmDataSize.VirtualMachineSystemId.FullName, ComparisonMode.CaseInsensitive),
-                        new GroupByClause(Lannoto.Providers.History.StorageBilling.Helpers.Schema.ProtectedVmDataSize.BackupLocationType.FullName, ComparisonMode.CaseInsensitive),
-                        new GroupByClause(Lannoto.Providers.History.StorageBilling.Helpers.Schema.ProtectedVmDataSize.ClusterId.FullName, ComparisonMode.CaseInsensitive),
-                        new GroupByClause(Lannoto.Providers.History.StorageBilling.Helpers.Schema.ProtectedVmDataSize.LastUpdatedTicks.FullName, ComparisonMode.CaseInsensitive),
-                        new GroupByClause(Lannoto.Providers.History.StorageBilling.Helpers.Schema.ProtectedVmDataSize.BackupLocationPoolId.FullName, ComparisonMode.CaseInsensitive),
-                        new GroupByClause(Lannoto.Providers.History.StorageBilling.Helpers.Schema.ProtectedVmDataSize.BackupLocationId.FullName, ComparisonMode.CaseInsensitive)
+                        new GroupByClause(Lannoto.Providers.History.StorageBilling.Helpers.Schema.ProtectedVmDataSize.VirtualMachineSystemId.FullName, ComparisonMode.OrdinalIgnoreCase),
+                        new GroupByClause(Lannoto.Providers.History.StorageBilling.Helpers.Schema.ProtectedVmDataSize.BackupLocationType.FullName, ComparisonMode.OrdinalIgnoreCase),
+                        new GroupByClause(Lannoto.Providers.History.StorageBilling.Helpers.Schema.ProtectedVmDataSize.ClusterId.FullName, ComparisonMode.OrdinalIgnoreCase),
+                        new GroupByClause(Lannoto.Providers.History.StorageBilling.Helpers.Schema.ProtectedVmDataSize.LastUpdatedTicks.FullName, ComparisonMode.OrdinalIgnoreCase),
+                        new GroupByClause(Lannoto.Providers.History.StorageBilling.Helpers.Schema.ProtectedVmDataSize.BackupLocationPoolId.FullName, ComparisonMode.OrdinalIgnoreCase),
+                        new GroupByClause(Lannoto.Providers.History.StorageBilling.Helpers.Schema.ProtectedVmDataSize.BackupLocationId.FullName, ComparisonMode.OrdinalIgnoreCase)
                     };
                     qb.GroupBy(groupByColumns.ToArray());
 
@@ -1007,7 +1007,7 @@ namespace Lannoto.Providers.History.StorageBilling
                     // contributes one rowid, so at most one row per group survives. If the table
                     // is empty the list is empty, and the result rests on how the builder renders
                     // an empty NOT IN list.
-                    deleteQueryBuilder.AddWhere(rowidcolumn, Comparison.NotIN, string.Join(",", rows.Select(s => "'" + s + "'").ToArray()));
+                    deleteQueryBuilder.AddWhere(rowidcolumn, Comparison.NotIn, string.Join(",", rows.Select(s => "'" + s + "'").ToArray()));
                     var result = context.ExecuteNonQuery(deleteQueryBuilder.BuildQuery(nameof(RemoveDuplicateEntries)));
                     if (result > 0)
                     {

@@ -1,20 +1,14 @@
-using Lannoto.Contracts.Data.Base.DataAttributes;
-using Lannoto.Contracts.Data.Base.Entities;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.Database;
 using Lannoto.Contracts.Data.Database.Clauses;
 using Lannoto.Contracts.Data.Database.Enums;
-using Lannoto.Contracts.Data.Database.Schema.Config;
 using Lannoto.Contracts.Data.HostManagement;
 using Lannoto.Contracts.Data.OffsiteBackupLocation;
 using Lannoto.Contracts.Interfaces;
-using WelleRix.Contracts.Dto.BackblazeB2;
-using WelleRix.Contracts.Dto.ResponseStatus;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Contracts.Interfaces.History;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Contracts.Interfaces.OffsiteBackupLocation;
 using Lannoto.Providers.History.Summary.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using System;
@@ -23,8 +17,9 @@ using System.Data;
 using System.Linq;
 using System.Reflection;
 using static Lannoto.Providers.History.Summary.Helpers.Schema;
-using Lannoto.Contracts.Data.Database.Schema.Common;
 using InfrastructureSummary = Lannoto.Contracts.Data.HostManagement.InfrastructureSummary;
+using ClusterHostIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterHostIdentifier;
+using UnconfiguredVirtualMachine = Lannoto.Providers.History.Summary.Helpers.Schema.UnconfiguredVirtualMachine;
 
 namespace Lannoto.Providers.History.Summary
 {
@@ -325,7 +320,7 @@ namespace Lannoto.Providers.History.Summary
                         GfsArchiveMonthly = vm.VirtualMachineBackupSettings.GfsArchiveMonthly,
                         GfsArchiveYearly = vm.VirtualMachineBackupSettings.GfsArchiveYearly
                     };
-                    summary.HostOperatingSystem = vm.HostOperatingSystem;
+                    summary.HostOperatingSystem = (Lannoto.Contracts.Data.HostManagement.HostOperatingSystemType)vm.HostOperatingSystem;
 
                     // Backup locations summary
                     summary.BackupLocationsSummary.PrimaryBackupLocationPoolId = vm.PrimaryBackupLocationPoolId;
@@ -413,9 +408,9 @@ namespace Lannoto.Providers.History.Summary
                     ConfiguredVirtualMachine.VirtualMachineId.FullName);
 
                 query.AddWhere(
-                    columnName: ConfiguredVirtualMachine.VirtualMachineId.Name,
-                    comparison: Comparison.Equals,
-                    value: virtualMachineDbId
+                    field: ConfiguredVirtualMachine.VirtualMachineId.Name,
+                    @operator: Comparison.Equals,
+                    compareValue: virtualMachineDbId
                 );
 
                 using (var offsiteBackupLocationPoolIds = db.ExecuteQuery(query.BuildQuery(nameof(GetOffsiteBackupLocationsPoolId))))

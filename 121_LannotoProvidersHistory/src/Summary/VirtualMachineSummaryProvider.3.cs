@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Lannoto.Contracts.Data.Config;
-using Lannoto.Contracts.Data.Config.Filter;
 using Lannoto.Contracts.Data.Database.Enums;
 using Lannoto.Contracts.Data.OffsiteBackupLocation;
 using Lannoto.Contracts.Interfaces.Config;
@@ -11,12 +10,11 @@ using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Contracts.Interfaces.History;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Contracts.Interfaces.Projections;
 using Lannoto.Contracts.Interfaces.Scheduler;
 using Lannoto.Providers.History.Summary.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
-using Lannoto.Providers.History.Summary.Helpers.Projections;
+using BackupSchedule = Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule;
 namespace Lannoto.Providers.History.Summary
 {
     public partial class VirtualMachineSummaryProvider : VirtualMachineSummaryProviderBase, IVirtualMachineSummaryProvider
@@ -34,7 +32,7 @@ namespace Lannoto.Providers.History.Summary
                     {
                         // The slot is worked out from the pool's own id for each VM, so a VM that
                         // holds the pool in its second slot has that slot cleared, not the first.
-                        OffsiteBackupLocationNumber backupLocationNumber = OffsiteBackupLocationNumber.None;
+                        OffsiteBackupLocationNumber backupLocationNumber = OffsiteBackupLocationNumber.Unknown;
                         backupLocationNumber = DetermineOffsiteBackupLocationNumber(vmPool.VirtualMachineId, vmPool.BackupLocationPoolId);
 
                         SummaryUpdaters.SetOffsiteBackupLocationPoolId(database, dbcontext, vmPool.VirtualMachineId, backupLocationNumber, clearAllOtherOffsiteRelatedFields: clearAllOtherOffsiteRelatedFields, logProvider: logProvider);
@@ -259,7 +257,7 @@ namespace Lannoto.Providers.History.Summary
                     LicenseDetails license = licensesReader.Get(virtualMachineId.LicenseId);
                     // A license id that no longer resolves to a license leaves the VM's key
                     // unchanged.
-                    if (license != null && license.Type != LicenseType.ArbitraryLicenseKey)
+                    if (license != null && license.Type != LicenseType.IndividualKey)
                         uow.VirtualMachines.UpdateLicenseKeyId(virtualMachineDbId, null);
                 }
 
@@ -477,7 +475,7 @@ namespace Lannoto.Providers.History.Summary
 #pragma warning restore CS0618 // Type or member is obsolete
 
                 // Don't allow the update to affect anything but the specified records.
-                qb.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId.Name, Comparison.Equals, virtualMachineDbId, ComparisonMode.NoComparison, LogicOperator.None);
+                qb.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId.Name, Comparison.Equals, virtualMachineDbId, ComparisonMode.SqliteDefault, LogicOperator.And);
 
                 // The update is committed immediately, so the data is already gone when the trace
                 // is written and the event is raised.

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Lannoto.Base;
-using Lannoto.Base.Helpers;
 using Lannoto.Common.Tracing;
-using Lannoto.Contracts.Data;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.Database.Enums;
 using Lannoto.Contracts.Data.HostManagement;
@@ -14,30 +12,18 @@ using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.History;
-using Lannoto.Contracts.Interfaces.Scheduler.Queue;
 using Lannoto.Providers.History.Summary.Helpers;
 using Schema = Lannoto.Providers.History.Summary.Helpers.Schema;
 using VMSchema = Lannoto.Providers.History.Summary.Helpers.Schema.ConfiguredVirtualMachine;
-using Lannoto.Vmb.SharedContracts.Data.Controllers.Report;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Contracts.Interfaces.Scheduler;
 using System.Reflection;
-using Lannoto.Contracts.Interfaces.Archive.Queue;
-using Lannoto.CommonContext.Database.Helpers;
-using Lannoto.Providers.AzureHandler;
-using Lannoto.Common.Archive.Models.Azure;
-using Lannoto.Base.Tasks;
-using Lannoto.Common.Data.Upload;
-using Lannoto.Contracts.Interfaces.Archive.Upload;
 using Lannoto.Contracts.Data.Scheduler;
-using Lannoto.Vmb.Core.Jobs;
-using Lannoto.Vmb.SharedContracts.Data.Io.Serializable;
-using Lannoto.Vmb.SharedContracts.Data.Io;
 using Newtonsoft.Json;
-using Lannoto.Vmb.SharedContracts.Data.Io.Serializable.RedeployAgent;
-using Lannoto.Contracts.Interfaces.VMCredentials;
-using Lannoto.Store.Contracts.Interfaces.Group;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
+using BackupSchedule = Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule;
+using ClusterVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterVmIdentifier;
 
 namespace Lannoto.Providers.History.Summary
 {
@@ -131,7 +117,7 @@ namespace Lannoto.Providers.History.Summary
                     queryBuilder.QueryType = QueryType.Select;
                     queryBuilder.SelectCount();
                     queryBuilder.SelectFromTable(Schema.ConfiguredVirtualMachine.TableName);
-                    queryBuilder.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId.Name, Comparison.Equal, virtualMachineDbId);
+                    queryBuilder.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId.Name, Comparison.Equals, virtualMachineDbId);
 
                     
                     // A count of zero means there is no summary row. This method never inserts
@@ -152,7 +138,7 @@ namespace Lannoto.Providers.History.Summary
                     DateTime? nextScheduledBackupTime = new DateTime?(DateTime.MinValue), nextScheduledVaultTime = new DateTime?(DateTime.MinValue),
                         nextScheduledVerificationTime = new DateTime?(DateTime.MinValue), lastScheduledBackupTime = new DateTime?(DateTime.MinValue),
                         lastScheduledVaultTime = new DateTime?(DateTime.MinValue), lastScheduledVerificationTime = new DateTime?(DateTime.MinValue);
-                    OffsiteBackupLocationNumber offsiteBackupLocationNumber = OffsiteBackupLocationNumber.None;
+                    OffsiteBackupLocationNumber offsiteBackupLocationNumber = OffsiteBackupLocationNumber.Unknown;
                     // The early lookup only fills an empty id, so this is always true here; when
                     // it is false every last and next time stays at DateTime.MinValue.
                     if (!string.IsNullOrEmpty(virtualMachineDbId))
@@ -170,7 +156,7 @@ namespace Lannoto.Providers.History.Summary
                             lastScheduledVaultTime = scheduleSearcher.LastScheduledJob(new JobType { OperationType = JobOperationType.AzureArchive }, virtualMachineDbId, virtualMachineSchedulesMap);
                             if (backupLocationPool != null && backupLocationPool.ID == archivedJob.DestinationBackupLocationPoolId)
                             {
-                                offsiteBackupLocationNumber = OffsiteBackupLocationNumber.Primary;
+                                offsiteBackupLocationNumber = OffsiteBackupLocationNumber.First;
                             }
                             else
                             {
@@ -254,7 +240,7 @@ namespace Lannoto.Providers.History.Summary
                         return;
                     }
 
-                    queryBuilder.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId.Name, Comparison.Equal, virtualMachineDbId);
+                    queryBuilder.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId.Name, Comparison.Equals, virtualMachineDbId);
 
                     database.ExecuteNonQuery(queryBuilder.BuildQuery("UpdateLastOperationDetailsNoLock"));
                     logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"UPDATED VM SUMMARY TABLE WITH ARCHIVED JOB: Virtual Machine DB Id {virtualMachineDbId}");
@@ -326,7 +312,7 @@ namespace Lannoto.Providers.History.Summary
                     queryBuilder.QueryType = QueryType.Select;
                     queryBuilder.SelectCount();
                     queryBuilder.SelectFromTable(Schema.ConfiguredVirtualMachine.TableName);
-                    queryBuilder.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId.Name, Comparison.Equal, virtualMachineDbId);
+                    queryBuilder.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId.Name, Comparison.Equals, virtualMachineDbId);
 
 
                     int read = Convert.ToInt32(database.ExecuteScalar(queryBuilder.BuildQuery("UpdateLastOperationDetailsNoLock")));
@@ -347,7 +333,7 @@ namespace Lannoto.Providers.History.Summary
                     queryBuilder.QueryType = Lannoto.Contracts.Data.Database.Enums.QueryType.Update;
                     queryBuilder.SelectFromTable(Schema.ConfiguredVirtualMachine.TableName);
 
-                    OffsiteBackupLocationNumber offsiteBackupLocationNumber = OffsiteBackupLocationNumber.None;
+                    OffsiteBackupLocationNumber offsiteBackupLocationNumber = OffsiteBackupLocationNumber.Unknown;
 
                     if(operationType == JobOperationType.AzureArchive)
                     {
@@ -362,7 +348,7 @@ namespace Lannoto.Providers.History.Summary
                         if (backupLocationPool != null 
                             && backupLocationPool.ID == offsiteBackupLocationPoolId)
                         {
-                            offsiteBackupLocationNumber = OffsiteBackupLocationNumber.Primary;
+                            offsiteBackupLocationNumber = OffsiteBackupLocationNumber.First;
                         }
                         else
                         {
@@ -404,7 +390,7 @@ namespace Lannoto.Providers.History.Summary
                         return;
                     }
 
-                    queryBuilder.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId.Name, Comparison.Equal, virtualMachineDbId);
+                    queryBuilder.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId.Name, Comparison.Equals, virtualMachineDbId);
 
                     database.ExecuteNonQuery(queryBuilder.BuildQuery("UpdateLastOperationDetailsNoLock"));
                     database.Commit();
@@ -485,7 +471,7 @@ namespace Lannoto.Providers.History.Summary
                     queryBuilder.QueryType = Lannoto.Contracts.Data.Database.Enums.QueryType.Select;
                     queryBuilder.SelectColumn(Schema.ConfiguredVirtualMachine.VirtualMachineId.Name);
                     queryBuilder.SelectFromTable(Schema.ConfiguredVirtualMachine.TableName);
-                    queryBuilder.AddWhere(Schema.ConfiguredVirtualMachine.HostId.Name, Comparison.Equal, hostId);
+                    queryBuilder.AddWhere(Schema.ConfiguredVirtualMachine.HostId.Name, Comparison.Equals, hostId);
 
                     List<string> vmDbIds = (from DataRow virtualMachineDb in
                                                           database.ExecuteQuery(queryBuilder.BuildQuery("DeleteAllHostVmsFromConfiguredNoLock")).Rows
@@ -497,7 +483,7 @@ namespace Lannoto.Providers.History.Summary
                         queryBuilder = this.database.GetQueryBuilder();
                         queryBuilder.QueryType = QueryType.Delete;
                         queryBuilder.SelectFromTable(Schema.ConfiguredVirtualMachine.TableName);
-                        queryBuilder.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId.Name, Comparison.Equal, vmDbId);
+                        queryBuilder.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId.Name, Comparison.Equals, vmDbId);
                         database.ExecuteNonQuery(queryBuilder.BuildQuery("DeleteAllHostVmsFromConfiguredNoLock"));
                     }
                 }
@@ -538,7 +524,7 @@ namespace Lannoto.Providers.History.Summary
                     queryBuilder.SelectFromTable(Schema.UnconfiguredVirtualMachine.TableName);
                     // The host filter uses Like mode instead of the plain equality used on the
                     // configured table.
-                    queryBuilder.AddWhere(Schema.UnconfiguredVirtualMachine.HostId.Name, Comparison.Equal, hostId, ComparisonMode.Like);
+                    queryBuilder.AddWhere(Schema.UnconfiguredVirtualMachine.HostId.Name, Comparison.Equals, hostId, ComparisonMode.SqliteDefault);
                     database.ExecuteNonQuery(queryBuilder.BuildQuery("DeleteAllHostVmsFromUnconfigured"));
                 }
                 database.Commit();
@@ -579,7 +565,7 @@ namespace Lannoto.Providers.History.Summary
                 queryBuilder.SelectFromTable(Schema.InfrastructureSummary.TableName);
                 // The existence check and the update both match Id with Like mode, so an update
                 // can touch every row the pattern matches.
-                queryBuilder.AddWhere(Schema.InfrastructureSummary.Id.Name, Comparison.Equal, infrastructureSummary.Id, ComparisonMode.Like);
+                queryBuilder.AddWhere(Schema.InfrastructureSummary.Id.Name, Comparison.Equals, infrastructureSummary.Id, ComparisonMode.SqliteDefault);
 
                 int read = Convert.ToInt32(database.ExecuteScalar(queryBuilder.BuildQuery("UpsertInfrastructure")));
 
@@ -601,7 +587,7 @@ namespace Lannoto.Providers.History.Summary
                 else if (queryBuilder.QueryType == QueryType.Update)
                 {
                     queryBuilder.Updates = Map.InfrastructureValues(infrastructureSummary);
-                    queryBuilder.AddWhere(Schema.InfrastructureSummary.Id.Name, Comparison.Equal, infrastructureSummary.Id, ComparisonMode.Like);
+                    queryBuilder.AddWhere(Schema.InfrastructureSummary.Id.Name, Comparison.Equals, infrastructureSummary.Id, ComparisonMode.SqliteDefault);
                 }
 
                 database.ExecuteNonQuery(queryBuilder.BuildQuery("UpsertInfrastructure"));

@@ -16,6 +16,8 @@ using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Renci.SshNet;
 using Lannoto.Base.Utilities.String;
 using Lannoto.Common.Tracing;
+using ClusterType = Lannoto.Vmb.SharedContracts.Data.HostManagement.ClusterType;
+using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
 
 namespace Lannoto.Providers.History.Summary
 {
@@ -32,7 +34,7 @@ namespace Lannoto.Providers.History.Summary
                 foreach (UnconfiguredVirtualMachine uvm in unconfiguredVirtualMachine)
                 {
                     IQueryBuilder builder = this.database.GetQueryBuilder();
-                    builder.QueryType = Lannoto.Contracts.Data.Database.Enums.QueryType.InsertUpdate;
+                    builder.QueryType = Lannoto.Contracts.Data.Database.Enums.QueryType.InsertOrReplace;
                     builder.SelectFromTable(Schema.UnconfiguredVirtualMachine.TableName);
                     builder.Inserts = Map.UnconfiguredVirtualMachineValues(uvm, false, false);
 
@@ -253,7 +255,7 @@ namespace Lannoto.Providers.History.Summary
                     try
                     {
                         // Batch up all infrastructure hosts and all hosts involved in discovery
-                        if (!allInfraScsiHostsInvolvedInDiscovery.ContainsKey(host.ID) && host.HostType != HostType.HostTypeUnknown && !allInfraScsiHostsInvolvedInDiscovery.Values.Any(x => x.ClusterId.Equals(host.ClusterId, StringComparison.OrdinalIgnoreCase)))
+                        if (!allInfraScsiHostsInvolvedInDiscovery.ContainsKey(host.ID) && host.HostType != HostType.Unknown && !allInfraScsiHostsInvolvedInDiscovery.Values.Any(x => x.ClusterId.Equals(host.ClusterId, StringComparison.OrdinalIgnoreCase)))
                         {
                             allInfraScsiHostsInvolvedInDiscovery.Add(host.ID, host);
                         }

@@ -1,8 +1,4 @@
-using Lannoto.Base.LogError;
-using Lannoto.Base.LogError.GlobalExceptionHandler;
 using Lannoto.Base.Utilities.String;
-using Lannoto.Base.Windows;
-using Lannoto.Common.Logging;
 using Lannoto.Contracts;
 using Lannoto.Contracts.Data.DataTransfer;
 using Lannoto.Contracts.Data.Licensing;
@@ -13,12 +9,10 @@ using Lannoto.Contracts.Interfaces.HostManagement;
 using Lannoto.Contracts.Interfaces.History;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.History.Summary.Helpers;
-using Lannoto.Providers.History.Utilities;
 using Lannoto.Providers.Proxmox;
 using Lannoto.Resources.Strings;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
-using Lannoto.Vmb.SharedContracts.Data.Messages;
 using HostBase = Lannoto.Vmb.SharedContracts.Data.Config.HostBase;
 using Newtonsoft.Json;
 using Renci.SshNet;
@@ -31,6 +25,8 @@ using System.Reflection;
 using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
 using IHost = Lannoto.Vmb.SharedContracts.Data.Config.IHost;
 using UserAccountCredential = Lannoto.Vmb.SharedContracts.Data.Config.UserAccountCredential;
+using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails;
+using LicenseType = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseType;
 
 namespace Lannoto.Providers.History.Summary
 {
@@ -65,16 +61,16 @@ namespace Lannoto.Providers.History.Summary
             var liveEnvQueriesByCluster =
                             new Dictionary<string, Dictionary<string, List<VirtualMachine>>>();
             // get the default backup location, so new virtual machines can be associated with it
-            using (var configUow = this.config.GetConfigUow(writable: true))
+            using (var configUow = this.config.GetConfigUow(readonlyMode: false))
             {
                 // The default pool and subscription licence are read once and shared by every host
                 // in the run. Hosts without a default pool get no automatic configuration.
-                defaultBackupLocationPool = configUow.BackupLocationPools.GetDefault(writable: true);
+                defaultBackupLocationPool = configUow.BackupLocationPools.GetDefault(isPrimary: true);
 
                 // Only a subscription licence flagged as default is used. Otherwise the licence is
                 // null.
                 license =
-                    configUow.Licenses.GetDefault(writable: false).Where(
+                    configUow.Licenses.GetDefault(includeDeleted: false).Where(
                             l => l.Type == LicenseType.Subscription && l.DefaultLicense)
                         .FirstOrDefault();
             }
@@ -111,7 +107,7 @@ namespace Lannoto.Providers.History.Summary
 
                     switch (configuredHost.HostType)
                     {
-                        case HostType.VMWare:
+                        case HostType.VmWare:
                             environment = this.vmwareEnvironmentProvider;
                             this.logProvider.Trace(
                                         System.Reflection.MethodBase.GetCurrentMethod().Name,
@@ -197,7 +193,7 @@ namespace Lannoto.Providers.History.Summary
                     bool hostChanged = false;
 
                     Dictionary<string, List<VirtualMachineDiscoveryIdentifier>> configuredVmInThisCluster;
-                    using (IConfigUow configUow = this.config.GetConfigUow(writable: true))
+                    using (IConfigUow configUow = this.config.GetConfigUow(readonlyMode: false))
                     {
                         // The lookup covers every host in the hosts list, not only this node. That
                         // is what lets a machine configured under another node be found and moved.
@@ -214,7 +210,7 @@ namespace Lannoto.Providers.History.Summary
 
                     List<VirtualMachine> newlyConfiguredVMs = new List<VirtualMachine>();
 
-                    using (IConfigUow configUow = this.config.GetConfigUow(writable: true))
+                    using (IConfigUow configUow = this.config.GetConfigUow(readonlyMode: false))
                     {
                         // The auto-configuration flag is read again for every host, so a change
                         // made during the run affects the hosts that follow.
@@ -302,7 +298,7 @@ namespace Lannoto.Providers.History.Summary
                         if (defaultBackupLocationPool != null && isAutoConfigEnabled && newlyConfiguredVMs != null && newlyConfiguredVMs.Count > 0)
                         {
                             // Create vm before this vm is found in the config. If the config had these vm's then this section wont be executed
-                            if (!primaryLocationIsLocal || configuredHost.HostType != HostType.VMWare)
+                            if (!primaryLocationIsLocal || configuredHost.HostType != HostType.VmWare)
                             {
                                 // count and subLicenseIdOfVM are filled through ref. A non-empty
                                 // subLicenseIdOfVM later triggers the subscription licence sync.
@@ -324,7 +320,7 @@ namespace Lannoto.Providers.History.Summary
                         else if (!isAutoConfigEnabled)
                         {
                             // This will do the whole hostVirtualMachines loop, but with mspAllowsVMBCreation set to false here
-                            if (!primaryLocationIsLocal || configuredHost.HostType != HostType.VMWare)
+                            if (!primaryLocationIsLocal || configuredHost.HostType != HostType.VmWare)
                             {
                                 // create vm with mspAllowsVMBCreation set to false, no MSP call is done.
                                 ConfigureNewVirtualMachines(license, configuredHost, newConfiguredVmInThisCluster, hostVirtualMachines, ref count, ref subLicenseIdOfVM, configuredVmInThisCluster, defaultBackupLocationPool?.ID, false);
@@ -374,7 +370,7 @@ namespace Lannoto.Providers.History.Summary
                                     configuredHost.ClusterId + ", VmGuid: " + virtualMachine.VirtualMachineSystemId);
                             }
 
-                            using (IConfigUow configUow = this.config.GetConfigUow(writable: false))
+                            using (IConfigUow configUow = this.config.GetConfigUow(readonlyMode: true))
                             {
                                 // Every record for this system id whose HostId differs from the
                                 // current host is repointed to the current host. The comparison

@@ -17,10 +17,12 @@ using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Contracts.Interfaces.History;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.ProfileMigration;
-using Lannoto.Contracts.Proxmox;
 using Lannoto.Providers.History.Summary.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
+using ClusterVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterVmIdentifier;
+using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
 
 namespace Lannoto.Providers.History.Summary
 {
@@ -83,9 +85,9 @@ namespace Lannoto.Providers.History.Summary
                                                                  VirtualMachineName = liveVirtualMachine.VirtualMachineName,
                                                                  VirtualMachineType = liveVirtualMachine.VirtualMachineType,
                                                                  LicenseId = licenseKeyId
-                                                             }), licenseKeyId, skipVssOverride, disableAutoDetectVss: true, excludeSystemState: false, primaryPoolId: defulatPrimaryPoolId).ToList();
+                                                             }), licenseKeyId, skipVssOverride, defaultPrimaryPoolId: defulatPrimaryPoolId).ToList();
 
-                BackupLocationPool backupLocationPool = uow.BackupLocationPools.GetDefault();
+                BackupLocationPool backupLocationPool = uow.BackupLocationPools.GetDefault(isPrimary: true);
                     if(backupLocationPool != null)
                     {
                         List<string> virtualMachinesWithoutSecondaryLocationSet = uow.VirtualMachines.GetVirtualMachinesWithoutSecondaryLocationSet();

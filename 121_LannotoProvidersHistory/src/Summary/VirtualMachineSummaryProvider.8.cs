@@ -13,7 +13,6 @@ using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.History.Summary.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.InstantBoot;
-using Lannoto.Vmb.SharedContracts.Data.ValueObjects;
 
 namespace Lannoto.Providers.History.Summary
 {
@@ -291,7 +290,7 @@ namespace Lannoto.Providers.History.Summary
                         // The NOT IN list is every live VM id, each quoted by ToQuotedInListValue.
                         // Rows for this cluster whose system id is absent from that list are
                         // removed. Rows for other clusters are never touched.
-                        query.AddWhere(Schema.UnconfiguredVirtualMachine.VirtualMachineSystemId.Name, Comparison.NotIn, string.Join(",", liveVirtualMachinesDetectedInCluster.Select(ToQuotedInListValue).ToArray()), ComparisonMode.And);
+                        query.AddWhere(Schema.UnconfiguredVirtualMachine.VirtualMachineSystemId.Name, Comparison.NotIn, string.Join(",", liveVirtualMachinesDetectedInCluster.Select(ToQuotedInListValue).ToArray()), ComparisonMode.SqliteDefault);
 
                         var sql = query.BuildQuery();
 
@@ -391,7 +390,7 @@ namespace Lannoto.Providers.History.Summary
             query.SelectFromTable(Schema.SchedulePromise.TableName);
             foreach (var newVm in insertNewVms)
             {
-                query.Inserts = Map.SchedulePromiseValues(newVm, nextBackupPromise, nextOffsiteCopyPromise);
+                query.Inserts = Map.SchedulePromiseValues(newVm, nextBackupPromise, nextOffsiteCopyPromise, true);
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Virtual machine ID " + newVm + " was added to Schedule Promise.");
             }
 
@@ -408,7 +407,7 @@ namespace Lannoto.Providers.History.Summary
                     var query = database.GetQueryBuilder();
                     query.QueryType = QueryType.Delete;
                     query.SelectFromTable(Schema.SchedulePromise.TableName);
-                    query.AddWhere(Schema.SchedulePromise.VirtualMachineId.Name, Comparison.In, string.Join(",", removedVms.Select(ToQuotedInListValue).ToArray()), ComparisonMode.And);
+                    query.AddWhere(Schema.SchedulePromise.VirtualMachineId.Name, Comparison.In, string.Join(",", removedVms.Select(ToQuotedInListValue).ToArray()), ComparisonMode.SqliteDefault);
 
                     context.ExecuteNonQuery(query.BuildQuery());
                     context.Commit();

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 
 using Lannoto.Contracts;
-using Lannoto.Contracts.Data;
 using Lannoto.Contracts.Data.DataTransfer;
 using Lannoto.Contracts.Data.Database;
 using Lannoto.Contracts.Data.Database.Clauses;
@@ -21,11 +20,12 @@ using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Contracts.Interfaces.ProfileMigration;
 using Lannoto.Contracts.Interfaces.Scheduler;
 using Lannoto.Providers.History.Summary.Helpers;
-using Lannoto.Providers.History.Summary.Helpers.Schema;
+using static Lannoto.Providers.History.Summary.Helpers.Schema;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Base.Utilities.ExtensionMethods;
 
 using Lannoto.Base.IO;
+using UnconfiguredVirtualMachine = Lannoto.Providers.History.Summary.Helpers.Schema.UnconfiguredVirtualMachine;
 
 namespace Lannoto.Providers.History.Summary
 {
@@ -139,7 +139,7 @@ namespace Lannoto.Providers.History.Summary
                     // row. The null test is needed because a plain "not equal to 1" comparison
                     // does not match nulls in SQL.
                     WhereClause whereClause = new WhereClause(ConfiguredVirtualMachine.HostRemoved.Name, Comparison.Equals, null);
-                    whereClause.AddClause(LogicOperator.Or, ConfiguredVirtualMachine.HostRemoved.Name, Comparison.NotEqual, 1);
+                    whereClause.AddClause(LogicOperator.Or, ConfiguredVirtualMachine.HostRemoved.Name, Comparison.NotEquals, 1);
                     queryBuilder.AddWhere(whereClause);
                 }
 
@@ -199,7 +199,7 @@ namespace Lannoto.Providers.History.Summary
                     if (!includeRemovedHosts)
                     {
                         WhereClause whereClause = new WhereClause(ConfiguredVirtualMachine.HostRemoved.Name, Comparison.Equals, null);
-                        whereClause.AddClause(LogicOperator.Or, ConfiguredVirtualMachine.HostRemoved.Name, Comparison.NotEqual, 1);
+                        whereClause.AddClause(LogicOperator.Or, ConfiguredVirtualMachine.HostRemoved.Name, Comparison.NotEquals, 1);
                         queryBuilder.AddWhere(whereClause);
                     }
 
@@ -208,7 +208,7 @@ namespace Lannoto.Providers.History.Summary
                         // Each identifier adds an OR'd group of ClusterId AND
                         // VirtualMachineSystemId, so a row matches when it belongs to any one of
                         // the requested machines in this batch.
-                        WhereClause whereClause = new WhereClause(ConfiguredVirtualMachine.ClusterId.Name, Comparison.Equals, clusterVmIdentifier.ClusterId, ComparisonMode.None, LogicOperator.Or);
+                        WhereClause whereClause = new WhereClause(ConfiguredVirtualMachine.ClusterId.Name, Comparison.Equals, clusterVmIdentifier.ClusterId, ComparisonMode.SqliteDefault, LogicOperator.Or);
                         whereClause.AddClause(LogicOperator.And, ConfiguredVirtualMachine.VirtualMachineSystemId.Name, Comparison.Equals, clusterVmIdentifier.VirtualMachineSystemId);
                         queryBuilder.AddWhere(whereClause);
                     }
@@ -261,7 +261,7 @@ namespace Lannoto.Providers.History.Summary
                 queryBuilder.AddWhere(ConfiguredVirtualMachine.VirtualMachineId.Name, Comparison.Equals, null);
 
                 WhereClause whereClause = new WhereClause(UnconfiguredVirtualMachine.HostRemoved.Name, Comparison.Equals, null);
-                whereClause.AddClause(LogicOperator.Or, UnconfiguredVirtualMachine.HostRemoved.Name, Comparison.NotEqual, 1);
+                whereClause.AddClause(LogicOperator.Or, UnconfiguredVirtualMachine.HostRemoved.Name, Comparison.NotEquals, 1);
                 queryBuilder.AddWhere(whereClause);
 
                 DataTable dataTable = databaseContext.ExecuteQuery(queryBuilder.BuildQuery());
@@ -307,7 +307,7 @@ namespace Lannoto.Providers.History.Summary
                     // Hyper-V names are prefixed with the system id; for example system id "abc",
                     // name "web" and label "H1" give "abc - web (H1)", while any other host type
                     // gives "web (H1)".
-                    vm.VirtualMachineFullyQualifiedName = $"{(vm.HostType == (int)HostType.HYPERV ? ($"{vm.VirtualMachineSystemId} - {vm.VirtualMachineName}") : vm.VirtualMachineName)} ({vm.HostLabel})";
+                    vm.VirtualMachineFullyQualifiedName = $"{(vm.HostType == (int)HostType.HyperV ? ($"{vm.VirtualMachineSystemId} - {vm.VirtualMachineName}") : vm.VirtualMachineName)} ({vm.HostLabel})";
 
                     summary[summaryId].VirtualMachines.Add(vm);
                 }
@@ -334,8 +334,8 @@ namespace Lannoto.Providers.History.Summary
                 {
                     // AddMargin is used on this table's HostRemoved filter, unlike the view
                     // queries; both still treat null as not removed.
-                    WhereClause whereClause = new WhereClause(ConfiguredVirtualMachine.HostRemoved.Name, Comparison.Equals, null, ComparisonMode.AddMargin);
-                    whereClause.AddClause(LogicOperator.Or, ConfiguredVirtualMachine.HostRemoved.Name, Comparison.NotEqual, 1, ComparisonMode.AddMargin);
+                    WhereClause whereClause = new WhereClause(ConfiguredVirtualMachine.HostRemoved.Name, Comparison.Equals, null, ComparisonMode.SqliteDefault);
+                    whereClause.AddClause(LogicOperator.Or, ConfiguredVirtualMachine.HostRemoved.Name, Comparison.NotEquals, 1, ComparisonMode.SqliteDefault);
                     queryBuilder.AddWhere(whereClause);
                 }
 
@@ -436,9 +436,9 @@ namespace Lannoto.Providers.History.Summary
                 DateTime dateTimeNow = DateTime.UtcNow;
                 // The OR group keeps both schedule tests together so they are ANDed as one
                 // condition with the cluster and id filters.
-                WhereClause whereClause = new WhereClause(ConfiguredVirtualMachine.NextBackupTime.Name, Comparison.LessThan, dateTimeNow, ComparisonMode.None,
+                WhereClause whereClause = new WhereClause(ConfiguredVirtualMachine.NextBackupTime.Name, Comparison.LessThan, dateTimeNow, ComparisonMode.SqliteDefault,
                                                           LogicOperator.Or);
-                whereClause.AddClause(LogicOperator.Or, ConfiguredVirtualMachine.NextOffsiteCopyTime.Name, Comparison.LessThan, dateTimeNow, ComparisonMode.None);
+                whereClause.AddClause(LogicOperator.Or, ConfiguredVirtualMachine.NextOffsiteCopyTime.Name, Comparison.LessThan, dateTimeNow, ComparisonMode.SqliteDefault);
                 queryBuilder.AddWhere(whereClause);
 
                 DataTable dataTable = databaseContext.ExecuteQuery(queryBuilder.BuildQuery());
@@ -473,7 +473,7 @@ namespace Lannoto.Providers.History.Summary
                 if (!includeRemovedHosts)
                 {
                     WhereClause whereClause = new WhereClause(ConfiguredVirtualMachine.HostRemoved.Name, Comparison.Equals, null);
-                    whereClause.AddClause(LogicOperator.Or, ConfiguredVirtualMachine.HostRemoved.Name, Comparison.NotEqual, 1);
+                    whereClause.AddClause(LogicOperator.Or, ConfiguredVirtualMachine.HostRemoved.Name, Comparison.NotEquals, 1);
                     queryBuilder.AddWhere(whereClause);
                 }
 

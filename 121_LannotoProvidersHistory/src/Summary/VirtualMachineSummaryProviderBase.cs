@@ -5,12 +5,11 @@ namespace Lannoto.Providers.History.Summary
   using System.Data;
   using System.Linq;
 
+  using Helpers;
   using Lannoto.Contracts.Data.Database;
   using Lannoto.Contracts.Data.Database.Enums;
-  using Lannoto.Contracts.Data.SchedulerAndHistory;
   using Lannoto.Contracts.Interfaces.Database;
 
-  using Helpers;
 
   /// <summary>
   /// Holds the database handle and connection details shared by the schema create and update
@@ -298,14 +297,14 @@ namespace Lannoto.Providers.History.Summary
       innerSelectQueryBuilder.AddWhere(Schema.ConfiguredVirtualMachine.ClusterId.FullName,
         Comparison.Equals,
         new ColumnProperty { ColumnName = Schema.UnconfiguredVirtualMachine.ClusterId.FullName },
-        ComparisonMode.Column,
-        LogicOperator.None);
+        ComparisonMode.SqliteDefault,
+        LogicOperator.And);
 
       innerSelectQueryBuilder.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineSystemId.FullName,
         Comparison.Equals,
         new ColumnProperty { ColumnName = Schema.UnconfiguredVirtualMachine.VirtualMachineSystemId.FullName },
-        ComparisonMode.Column,
-        LogicOperator.None);
+        ComparisonMode.SqliteDefault,
+        LogicOperator.And);
 
       // The correlated NOT EXISTS keeps an unconfigured row only when no configured row has the
       // same ClusterId and VirtualMachineSystemId. A machine held in both tables therefore appears

@@ -32,8 +32,7 @@ namespace Lannoto.Store.Services.Client.IOC
 					}),
 				Component.For<IOperationService>()
 					.ImplementedBy<RobustOpSvcClient>()
-					.LifestyleScoped().ExtendedProperties(Property.ForKey("DisconnectedOperation").Eq(false)),
-				Component.For<IOperationService>().ImplementedBy<ZZTempNoOpService>().LifestyleScoped().ExtendedProperties(Property.ForKey("DisconnectedOperation").Eq(true)),
+					.LifestyleScoped(),
 				Component.For<IWcfClientFactory<IDedupServiceWcf>>()
 					.ImplementedBy<WcfClientFactory<IDedupServiceWcf>>()
 					.LifestyleScoped().DynamicParameters((kernel, args) =>
@@ -73,7 +72,6 @@ namespace Lannoto.Store.Services.Client.IOC
 			// Chooses which IDeduplicationService registration to resolve, using the
 			// DisconnectedOperation properties.
 			container.Kernel.AddHandlerSelector(new Kernel.IOC.DummyServiceHandlerSelector<IDeduplicationService>(container));
-			container.Kernel.AddHandlerSelector(new Kernel.IOC.DummyServiceHandlerSelector<IOperationService>(container));
 		}
 	}
 }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Threading;
 using Lannoto.Common.Utils;
 using Lannoto.Providers.CoreStuff;
-using Lannoto.Providers.Proxmox.Apis;
 using Lannoto.Providers.Proxmox.Model.Pve;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 

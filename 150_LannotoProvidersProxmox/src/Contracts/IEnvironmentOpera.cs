@@ -1,6 +1,8 @@
 using WelleRix.Contracts.Dto.AgentApi.Connector;
 using Lannoto.Contracts.Data.HostManagement;
-using Lannoto.Vmb.SharedContracts.Data;
+using FailedHostConnectionReason = Lannoto.Vmb.SharedContracts.Data.HostManagement.FailedHostConnectionReason;
+using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
+using HostOperatingSystemType = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Providers.Proxmox.Model.Pve;

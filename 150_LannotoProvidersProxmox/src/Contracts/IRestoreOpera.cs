@@ -5,7 +5,7 @@ using Lannoto.Common.Utils;
 using Lannoto.Common.Utils.Progressing;
 using Lannoto.Providers.CoreStuff;
 using Lannoto.Providers.Proxmox.Model.Pve;
-using Lannoto.Providers.Ssh.Shell;
+using static Lannoto.Providers.Ssh.Shell;
 using Lannoto.Store.Contracts.Interfaces;
 
 namespace Lannoto.Providers.Proxmox.Contracts
@@ -20,7 +20,7 @@ namespace Lannoto.Providers.Proxmox.Contracts
         /// </summary>
         long VmId { get; }
         long GetStorageFreeSpace();
-        (string drivePath, StatDirectoryInfo) GetTempDirectoryInfo(CancellationToken cancellation);
+        (string FullPath, StatDirectoryInfo ReportedStorageInfo) GetTempDirectoryInfo(CancellationToken cancellation);
         StatDirectoryInfo GetDirectoryInfo(string directoryName, CancellationToken cancellation);
         /// <summary>
         /// nicWarning reports a problem with the network interfaces during preparation.

@@ -38,7 +38,7 @@ namespace Lannoto.Providers.Proxmox.Errors
         }
 
         public ProxmoxException(Codes code)
-            : this(code, null, null)
+            : this(code, (Exception)null, null)
         {
         }
 

@@ -15,7 +15,6 @@ using Lannoto.Providers.OptionSupport;
 using Lannoto.Providers.Proxmox.Apis.PveshSupport;
 using Lannoto.Providers.Proxmox.Contracts;
 using Lannoto.Providers.Proxmox.Errors;
-using Lannoto.Providers.Proxmox.Extensions;
 using Lannoto.Providers.Proxmox.Model.Pve;
 using Lannoto.Providers.Proxmox.Opera;
 using Lannoto.Providers.SblStore;
@@ -219,7 +218,7 @@ namespace Lannoto.Providers.Proxmox.Installers
                 {
                     AddStorage(sshSession, host.HostName, sshProfile);
                 }
-                Tracer.Trace($"Installed package {PluginSharedData.DebPackageName} already at version {PluginSharedData.DebFileVersion}. Skipping install.");
+                Tracer.Trace($"Installed package {PluginSharedData.PluginName} already at version {PluginSharedData.DebFileVersion}. Skipping install.");
                 return;
             }
 
@@ -271,7 +270,7 @@ namespace Lannoto.Providers.Proxmox.Installers
             // from the package.
             AddStorage(sshSession, host.HostName, sshProfile);
 
-            Tracer.Trace($"Installed {PluginSharedData.DebPackageName} version {PluginSharedData.DebFileVersion}", this);
+            Tracer.Trace($"Installed {PluginSharedData.PluginName} version {PluginSharedData.DebFileVersion}", this);
         }
 
         private void Uninstall(SshSession sshSession, HostBase host, CancellationToken cancellation)
@@ -288,12 +287,12 @@ namespace Lannoto.Providers.Proxmox.Installers
 
             // Only this node's storages of the plugin type are removed, and this happens before
             // the package is uninstalled.
-            foreach (var vmbStorage in service.GetResources(sshProfile).Where(r => r.Type == ClusterResource.TypeEnum.Storage && r.Plugintype == PluginSharedData.PluginType && r.Node == host.HostName))
+            foreach (var vmbStorage in service.GetResources(sshProfile).Where(r => r.Type == ClusterResource.TypeEnum.Storage && r.Plugintype == PluginSharedData.StorageType && r.Node == host.HostName))
             {
                 sshSession.ExecuteCommand("pvesm remove " + vmbStorage.Storage, sshProfile);
             }
 
-            sshSession.ExecuteCommand($"apt-get -y remove {PluginSharedData.DebPackageName}", sshProfile);
+            sshSession.ExecuteCommand($"apt-get -y remove {PluginSharedData.PluginName}", sshProfile);
             RemovePluginContent(sshSession);
         }
 
@@ -346,7 +345,7 @@ namespace Lannoto.Providers.Proxmox.Installers
         private static ClusterResource GetVmbStore(IEnumerable<ClusterResource> resources, string node)
         {
             // SingleOrDefault throws if more than one matching storage exists on the node.
-            return resources.SingleOrDefault(r => r.Type == ClusterResource.TypeEnum.Storage && r.Plugintype == PluginSharedData.PluginType && r.Storage == PluginSharedData.StorageName && r.Node == node);
+            return resources.SingleOrDefault(r => r.Type == ClusterResource.TypeEnum.Storage && r.Plugintype == PluginSharedData.StorageType && r.Storage == PluginSharedData.StorageName && r.Node == node);
         }
 
         private static ClusterResource GetVmbStore(SshSession sshSession, string node)
@@ -403,7 +402,7 @@ namespace Lannoto.Providers.Proxmox.Installers
         {
             // Exit code 1 (package unknown) is accepted and yields empty output, which becomes a
             // null version.
-            var version = sshSession.ExecuteCommand("dpkg-query -W -f='${Version}' " + PluginSharedData.DebPackageName, sshProfile with {SuccessExitCodes = new[] {0, 1}}).Command.Result;
+            var version = sshSession.ExecuteCommand("dpkg-query -W -f='${Version}' " + PluginSharedData.PluginName, sshProfile with {SuccessExitCodes = new[] {0, 1}}).Command.Result;
 
             // Versions that System.Version cannot parse, such as Debian revisions with a hyphen,
             // throw here.
@@ -425,7 +424,7 @@ namespace Lannoto.Providers.Proxmox.Installers
             {
                 var commandOutcome = sshSession.ExecuteCommand(SshSession.QuoteCommand("cat {0}", new[] {PluginInfoFullPath}), sshProfile);
                 var data = commandOutcome.Command.Result;
-                if (data.IsNullOrEmpty())
+                if (string.IsNullOrEmpty(data))
                 {
                     return Guid.Empty;
                 }

@@ -367,7 +367,7 @@ namespace Lannoto.Providers.Proxmox.Opera {
           _oldHostVmBackupState.LastVersion.Value == _previousBackupTimestampUtc);
 
         if (changed) {
-          Tracer.Trace(_previousBackupTimestampUtc == null ? TraceLevel.Info : TraceLevel.Warning, "Last backup state requires a full backup", stateInfo, this);
+          Tracer.Trace(_previousBackupTimestampUtc == null ? TraceLevel.Info : TraceLevel.Warn, "Last backup state requires a full backup", stateInfo, this);
         } else {
           Tracer.Info("Last backup state allows an incremental backup", stateInfo, this);
         }
@@ -450,9 +450,9 @@ namespace Lannoto.Providers.Proxmox.Opera {
       _udsCmd = StartUds();
       _releaser.AddReleasable(_udsCmd, null);
 
-      _udsReader = new LineReader(_udsCmd.OutputStream, autoClose: false);
+      _udsReader = new LineReader(_udsCmd.OutputStream, leaveOpen: true);
       _releaser.AddReleasable(_udsReader, null);
-      _udsWriter = new LineWriter(_udsCmd.InputStream, lineEnding: LineWriter.LineEndingLF, autoClose: false);
+      _udsWriter = new LineWriter(_udsCmd.InputStream, lineEnding: LineWriter.LineEndingLF, leaveOpen: true);
       _releaser.AddReleasable(_udsWriter, null);
 
       _vzCmd = StartPlugin(fleecingStorage!);
@@ -548,7 +548,7 @@ namespace Lannoto.Providers.Proxmox.Opera {
 
       // The NBD device is disconnected before replying to backup_vm, because the host begins its
       // cleanup as soon as it receives the reply.
-      WriteUdsReply(_udsWriter!, "backup_vm", CancellationToken.None, new BackupVmReplyPayload() { Success = operationResult == BaseResult.SUCCESS }, TimeSpan.FromMinutes(1));
+      WriteUdsReply(_udsWriter!, "backup_vm", CancellationToken.None, new BackupVmReplyPayload() { Success = operationResult == BaseResult.Success }, TimeSpan.FromMinutes(1));
 
       // The host only sends backup_cleanup after the backup_vm reply. Its Success flag decides,
       // together with the local result, whether the state is saved.
@@ -556,9 +556,9 @@ namespace Lannoto.Providers.Proxmox.Opera {
 
       // A failed backup deletes the state so the next run is full. Other non-success results leave
       // the old file in place, and the state is saved only if both sides succeeded.
-      if (operationResult == BaseResult.FAILED) {
+      if (operationResult == BaseResult.Failed) {
         DeleteHostVmBackupStateFile();
-      } else if (operationResult == BaseResult.SUCCESS && cleanupRequestPayload.Success) {
+      } else if (operationResult == BaseResult.Success && cleanupRequestPayload.Success) {
         _ = SaveHostVmBackupStateFile();
       }
 
@@ -575,7 +575,7 @@ namespace Lannoto.Providers.Proxmox.Opera {
 
       // The data was transferred completely, but the host-side cleanup failed, so the operation is
       // still reported as an error.
-      if (operationResult == BaseResult.SUCCESS && !cleanupRequestPayload.Success) {
+      if (operationResult == BaseResult.Success && !cleanupRequestPayload.Success) {
         Tracer.Warn("The backup operation failed on the host. Nevertheless  everything was backed up successfully!", cleanupRequestPayload.Info?.Error, this);
         throw new Lannoto.Providers.Proxmox.Errors.ProxmoxException(Lannoto.Providers.Proxmox.Errors.ProxmoxException.Codes.HostBackupCleanupFailed);
       }

@@ -124,7 +124,7 @@ namespace Lannoto.Providers.Proxmox.Opera
             if (vmBoot != null)
             {
                 var newVmBoot = vmBoot.Clone();
-                var orderAttribute = newVmBoot.GetAttribute("order");
+                var orderAttribute = newVmBoot.GetAttribute("order", null);
                 if (orderAttribute != null)
                 {
                     // Only devices that were actually restored stay in the order. For example

@@ -38,7 +38,7 @@ namespace Lannoto.Providers.Proxmox.Opera
             ITraceSource? tracer = null)
             : base(sshConnectionInfo, node, vmName, includedDisks, storage, disableNic, proxmoxOptions, OnDiskRestoreFailure, tracer)
         {
-            Tracer.Banner("CrossPlatform Restore PVE", this, TraceLevel.VeryImportant);
+            Tracer.Banner("CrossPlatform Restore PVE", this, TraceLevel.Transition);
 
             Tracer.Info("Opera", new Dictionary<string, object>
             {
@@ -81,7 +81,7 @@ namespace Lannoto.Providers.Proxmox.Opera
 
                 using (var inputStream = interactiveCmd.InputStream)
                 {
-                    var digestStatus = new ProxmoxActivity(ProxmoxActivity.Operations.RestoreVmDisk__Progress__DigestStatus, deviceName);
+                    var digestStatus = new ProxmoxActivity(ProxmoxActivity.Operations.RestoreUploadData, deviceName);
                     long copiedBytes = CoreUtil.CopyStreamFast(rawSourceStream, inputStream, rawSourceStream.Length, digestStatus, progress, cancellation);
 
                     Tracer.Debug(FormattableString.Invariant($"Uploaded {copiedBytes} B ({copiedBytes.FormatBytesAsHumanReadable()})"), this);

@@ -5,14 +5,16 @@ using System.Linq;
 using System.Threading;
 
 using Lannoto.Base.IO;
-using Lannoto.Base.Streams;
 using Lannoto.Base.Utilities.Disk;
+using Lannoto.Base.Streams;
 using Lannoto.Common.Core;
 using Lannoto.Common.Encryption;
 using Lannoto.Common.Tracing.Formatters;
+using Lannoto.Common.Tracing.Sources;
 using Lannoto.Contracts;
 using Lannoto.Contracts.Data.DataTransfer;
 using Lannoto.Contracts.Interfaces;
+using IProviderFactory = Lannoto.Contracts.Interfaces.IProviderFactory;
 using Lannoto.Contracts.Interfaces.InstantBoot;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.OptionSupport;
@@ -83,7 +85,7 @@ public class ProxmoxInstantBootOpera : ProxmoxBaseRestoreOpera, IProxmoxBootFrom
       Tracer.Debug("Temporary folder created at " + _tempFolder.FolderPath);
       if (!string.IsNullOrEmpty(parameters.DecryptionKey))
       {
-         _encryptionKey = EncryptionKey.Create(EncryptionAlgorithm.Aes256, parameters.DecryptionKey, Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper);
+         _encryptionKey = EncryptionKey.Create(EncryptionAlgorithm.Aes256, parameters.DecryptionKey, Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000);
       }
 
       // Needs _encryptionKey already set, since the VM configuration is read from the possibly
@@ -236,7 +238,7 @@ public class ProxmoxInstantBootOpera : ProxmoxBaseRestoreOpera, IProxmoxBootFrom
          _connections.Add(conn);
 
          Tracer.Debug("Opening virtual disk from backup");
-         conn.OnePassStream = new OnePassStream(_storeRestoreSession, sourceFile, _encryptionKey, false);
+         conn.OnePassStream = new OnePassStream(_storeRestoreSession, sourceFile, _encryptionKey);
 
 
          Tracer.Debug("Creating diff file");

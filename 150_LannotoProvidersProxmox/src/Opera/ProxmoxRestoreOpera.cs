@@ -17,8 +17,8 @@ using Lannoto.Providers.Proxmox.Errors;
 using Lannoto.Providers.Proxmox.Model.Pve;
 using Lannoto.Providers.Proxmox.Opera.Data;
 using Lannoto.Providers.Ssh;
-using Lannoto.Providers.Ssh.PosixUtilities;
 using Renci.SshNet;
+using Shell = Lannoto.Providers.Ssh.Shell;
 
 namespace Lannoto.Providers.Proxmox.Opera
 {

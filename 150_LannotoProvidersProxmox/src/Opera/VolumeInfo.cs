@@ -6,7 +6,6 @@ using Lannoto.Common.Tracing.Sources;
 using Lannoto.Providers.CoreStuff;
 using Lannoto.Providers.Proxmox.Opera.Data;
 using Lannoto.Providers.Ssh;
-using Lannoto.Common.Tracing.Extensions;
 using MoreLinq.Extensions;
 
 namespace Lannoto.Providers.Proxmox.Opera

@@ -49,6 +49,17 @@ namespace Lannoto.Store.Ground.Providers.SFS
                     CheckEntitySFS(sfsParams);
                     break;
 
+                // No particular reason (a realm being opened, or a backup once its realm is known):
+                // every scope that the parameters name is checked, widest first.
+                case ResetBackupReason.Unknown:
+                    CheckRootSFS(sfsParams);
+                    CheckRealmSFS(sfsParams);
+                    if (sfsParams.Entity != null)
+                    {
+                        CheckEntitySFS(sfsParams);
+                    }
+                    break;
+
                 default:
                     // Any reason value outside the three scopes is rejected, not silently ignored.
                     throw new System.NotSupportedException($"Reset reason {sfsParams.Reason} not supported");

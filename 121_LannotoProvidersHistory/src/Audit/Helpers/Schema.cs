@@ -31,7 +31,7 @@ namespace Lannoto.Providers.History.Audit.Helpers {
       public static FieldProperty AuditId = new FieldProperty {
         Name = "AuditId",
         FullName = string.Format("{0}.{1}", TableName, "AuditId"),
-        FieldType = DataType.String,
+        FieldType = DataType.Text,
         PrimaryKey = true
       };
 
@@ -41,12 +41,12 @@ namespace Lannoto.Providers.History.Audit.Helpers {
       /// </summary>
       public static FieldProperty AuditTime = new FieldProperty {
         Name = "AuditTime",
-        FieldType = DataType.String
+        FieldType = DataType.Text
       };
 
       public static FieldProperty User = new FieldProperty {
         Name = "User",
-        FieldType = DataType.String
+        FieldType = DataType.Text
       };
 
       public static FieldProperty SessionType = new FieldProperty {
@@ -56,12 +56,12 @@ namespace Lannoto.Providers.History.Audit.Helpers {
 
       public static FieldProperty MethodName = new FieldProperty {
         Name = "MethodName",
-        FieldType = DataType.String
+        FieldType = DataType.Text
       };
 
       public static FieldProperty Parameters = new FieldProperty {
         Name = "Parameters",
-        FieldType = DataType.String
+        FieldType = DataType.Text
       };
 
       public static FieldProperty Result = new FieldProperty {
@@ -71,12 +71,12 @@ namespace Lannoto.Providers.History.Audit.Helpers {
 
       public static FieldProperty IpAddress = new FieldProperty {
         Name = "IpAddress",
-        FieldType = DataType.String
+        FieldType = DataType.Text
       };
 
       public static FieldProperty MachineName = new FieldProperty {
         Name = "MachineName",
-        FieldType = DataType.String
+        FieldType = DataType.Text
       };
 
       /// <summary>

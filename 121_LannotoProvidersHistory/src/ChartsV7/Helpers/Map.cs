@@ -5,7 +5,7 @@ using System.Globalization;
 using Lannoto.Contracts.Data.History;
 using Lannoto.Contracts.Data.Jobs;
 using Lannoto.Contracts.Interfaces.Database;
-using Lannoto.Providers.History.ChartsV7.Helpers.Schema;
+using static Lannoto.Providers.History.ChartsV7.Helpers.Schema;
 using Lannoto.Providers.History.ChartsV7.Helpers.DataRowClasses;
 
 namespace Lannoto.Providers.History.ChartsV7.Helpers
@@ -146,7 +146,7 @@ namespace Lannoto.Providers.History.ChartsV7.Helpers
             record.StartTimestamp = database.ParseDataRowMember<DateTime>(row, DurationRange.StartTime.Name);
             record.EndTimestamp = database.ParseDataRowMember<DateTime>(row, DurationRange.EndTime.Name);
             // The third argument true is passed every time an enum column is parsed in this class.
-            record.OperationType = database.ParseDataRowMember<JobOperationType>(row, DurationRange.OperationType.Name, true);
+            record.OperationType = database.ParseDataRowMember<Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType>(row, DurationRange.OperationType.Name, true);
             return record;
         }
         #endregion //Historical Charts

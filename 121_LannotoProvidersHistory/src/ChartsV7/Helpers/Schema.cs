@@ -27,7 +27,7 @@ namespace Lannoto.Providers.History.ChartsV7.Helpers
             {
                 Name = "RecordDate",
                 FullName = string.Format("{0}.{1}", TableName, "RecordDate"),
-                FieldType = DataType.Long,
+                FieldType = DataType.Integer,
                 NotNull = true
             };
             /// <summary>
@@ -38,7 +38,7 @@ namespace Lannoto.Providers.History.ChartsV7.Helpers
             {
                 Name = "BackupLocationDbId",
                 FullName = string.Format("{0}.{1}", TableName, "BackupLocationDbId"),
-                FieldType = DataType.Long,
+                FieldType = DataType.Integer,
                 NotNull = true
             };
             /// <summary>
@@ -113,7 +113,7 @@ namespace Lannoto.Providers.History.ChartsV7.Helpers
             {
                 Name = "RecordDate",
                 FullName = string.Format("{0}.{1}", TableName, "RecordDate"),
-                FieldType = DataType.Long,
+                FieldType = DataType.Integer,
                 NotNull = true
             };
             /// <summary>
@@ -131,14 +131,14 @@ namespace Lannoto.Providers.History.ChartsV7.Helpers
             {
                 Name = "ClusterId",
                 FullName = string.Format("{0}.{1}", TableName, "ClusterId"),
-                FieldType = DataType.Long,
+                FieldType = DataType.Integer,
                 NotNull = true
             };
             public static FieldProperty VirtualMachineSystemId = new FieldProperty
             {
                 Name = "VirtualMachineSystemId",
                 FullName = string.Format("{0}.{1}", TableName, "VirtualMachineSystemId"),
-                FieldType = DataType.Long,
+                FieldType = DataType.Integer,
                 NotNull = true
             };
             public static FieldProperty OriginalData = new FieldProperty
@@ -202,7 +202,7 @@ namespace Lannoto.Providers.History.ChartsV7.Helpers
             {
                 Name = "RecordDate",
                 FullName = string.Format("{0}.{1}", TableName, "RecordDate"),
-                FieldType = DataType.Long,
+                FieldType = DataType.Integer,
                 NotNull = true
             };
             public static FieldProperty OperationType = new FieldProperty
@@ -216,14 +216,14 @@ namespace Lannoto.Providers.History.ChartsV7.Helpers
             {
                 Name = "ClusterId",
                 FullName = string.Format("{0}.{1}", TableName, "ClusterId"),
-                FieldType = DataType.Long,
+                FieldType = DataType.Integer,
                 NotNull = true
             };
             public static FieldProperty VirtualMachineSystemId = new FieldProperty
             {
                 Name = "VirtualMachineSystemId",
                 FullName = string.Format("{0}.{1}", TableName, "VirtualMachineSystemId"),
-                FieldType = DataType.Long,
+                FieldType = DataType.Integer,
                 NotNull = true
             };
             /// <summary>
@@ -486,14 +486,14 @@ namespace Lannoto.Providers.History.ChartsV7.Helpers
             {
                 Name = "ClusterId",
                 FullName = string.Format("{0}.{1}", TableName, "ClusterId"),
-                FieldType = DataType.Long,
+                FieldType = DataType.Integer,
                 NotNull = true
             };
             public static FieldProperty VirtualMachineSystemId = new FieldProperty
             {
                 Name = "VirtualMachineSystemId",
                 FullName = string.Format("{0}.{1}", TableName, "VirtualMachineSystemId"),
-                FieldType = DataType.Long,
+                FieldType = DataType.Integer,
                 NotNull = true
             };
             /// <summary>
@@ -504,14 +504,14 @@ namespace Lannoto.Providers.History.ChartsV7.Helpers
             {
                 Name = "StartTime",
                 FullName = string.Format("{0}.{1}", TableName, "StartTime"),
-                FieldType = DataType.Long,
+                FieldType = DataType.Integer,
                 NotNull = false
             };
             public static FieldProperty EndTime = new FieldProperty
             {
                 Name = "EndTime",
                 FullName = string.Format("{0}.{1}", TableName, "EndTime"),
-                FieldType = DataType.Long,
+                FieldType = DataType.Integer,
                 NotNull = false
             };
 
@@ -540,7 +540,7 @@ namespace Lannoto.Providers.History.ChartsV7.Helpers
             {
                 Name = "RecordDate",
                 FullName = string.Format("{0}.{1}", TableName, "RecordDate"),
-                FieldType = DataType.Long,
+                FieldType = DataType.Integer,
                 NotNull = true
             };
             public static FieldProperty OperationType = new FieldProperty
@@ -554,14 +554,14 @@ namespace Lannoto.Providers.History.ChartsV7.Helpers
             {
                 Name = "ClusterId",
                 FullName = string.Format("{0}.{1}", TableName, "ClusterId"),
-                FieldType = DataType.Long,
+                FieldType = DataType.Integer,
                 NotNull = true
             };
             public static FieldProperty VirtualMachineSystemId = new FieldProperty
             {
                 Name = "VirtualMachineSystemId",
                 FullName = string.Format("{0}.{1}", TableName, "VirtualMachineSystemId"),
-                FieldType = DataType.Long,
+                FieldType = DataType.Integer,
                 NotNull = true
             };
             /// <summary>

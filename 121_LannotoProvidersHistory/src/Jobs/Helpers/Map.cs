@@ -691,7 +691,7 @@ namespace Lannoto.Providers.History.Jobs.Helpers
             // For vCenter sources the displayed VM name is prefixed with the VM system ID, e.g.
             // system ID "X" and name "Y" become "X - Y". File-level restores and empty names are
             // left unchanged. Only the returned object is changed, not the row.
-            if (archivedJob.JobType.OperationType != JobOperationType.FileLevelRestore && !string.IsNullOrEmpty(archivedJob.SourceVmName) && archivedJob.SourceHostType == HostType.vCenter)
+            if (archivedJob.JobType.OperationType != JobOperationType.VmFileRestore && !string.IsNullOrEmpty(archivedJob.SourceVmName) && archivedJob.SourceHostType == HostType.VmWare)
             {
                 archivedJob.SourceVmName = archivedJob.SourceVirtualMachineSystemId + " - " + archivedJob.SourceVmName;
             }

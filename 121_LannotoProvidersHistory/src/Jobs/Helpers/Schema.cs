@@ -40,32 +40,32 @@ namespace Lannoto.Providers.History.Jobs.Helpers
             {
                 Name = "ArchivedJobId",
                 FullName = $"{TableName}.ArchivedJobId",
-                FieldType = DataType.Guid,
+                FieldType = DataType.Text,
                 PrimaryKey = true
             };
             public static FieldProperty JobId = new FieldProperty
             {
                 Name = "JobId",
                 FullName = $"{TableName}.JobId",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty JobGroupId = new FieldProperty
             {
                 Name = "JobGroupId",
                 FullName = $"{TableName}.JobGroupId",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty ClusterId = new FieldProperty
             {
                 Name = "ClusterId",
                 FullName = $"{TableName}.ClusterId",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty SourceBackupLocationId = new FieldProperty
             {
                 Name = "SourceBackupLocationId",
                 FullName = $"{TableName}.SourceBackupLocationId",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             /// <summary>
             /// Names, labels and addresses in this table are marked CaseSensitive. Ids and type
@@ -75,168 +75,168 @@ namespace Lannoto.Providers.History.Jobs.Helpers
             {
                 Name = "SourceBackupLocationName",
                 FullName = $"{TableName}.SourceBackupLocationName",
-                FieldType = DataType.Guid,
-                CaseSensitivity = ComparisonMode.CaseSensitive
+                FieldType = DataType.Text,
+                CaseSensitivity = ComparisonMode.SqliteDefault
             };
             public static FieldProperty SourceBackupLocationType = new FieldProperty
             {
                 Name = "SourceBackupLocationType",
                 FullName = $"{TableName}.SourceBackupLocationType",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty SourceBackupLocationDetails = new FieldProperty
             {
                 Name = "SourceBackupLocationDetails",
                 FullName = $"{TableName}.SourceBackupLocationDetails",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty DestinationBackupLocationPoolId = new FieldProperty
             {
                 Name = "DestinationBackupLocationPoolId",
                 FullName = $"{TableName}.DestinationBackupLocationPoolId",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty DestinationBackupLocationId = new FieldProperty
             {
                 Name = "DestinationBackupLocationId",
                 FullName = $"{TableName}.DestinationBackupLocationId",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty DestinationBackupLocationName = new FieldProperty
             {
                 Name = "DestinationBackupLocationName",
                 FullName = $"{TableName}.DestinationBackupLocationName",
-                FieldType = DataType.Guid,
-                CaseSensitivity = ComparisonMode.CaseSensitive
+                FieldType = DataType.Text,
+                CaseSensitivity = ComparisonMode.SqliteDefault
             };
             public static FieldProperty DestinationBackupLocationType = new FieldProperty
             {
                 Name = "DestinationBackupLocationType",
                 FullName = $"{TableName}.DestinationBackupLocationType",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty DestinationBackupLocationDetails = new FieldProperty
             {
                 Name = "DestinationBackupLocationDetails",
                 FullName = $"{TableName}.DestinationBackupLocationDetails",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty SourceHostId = new FieldProperty
             {
                 Name = "SourceHostId",
                 FullName = $"{TableName}.SourceHostId",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty SourceHostType = new FieldProperty
             {
                 Name = "SourceHostType",
                 FullName = $"{TableName}.SourceHostType",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty SourceHostName = new FieldProperty
             {
                 Name = "SourceHostName",
                 FullName = $"{TableName}.SourceHostName",
-                FieldType = DataType.Guid,
-                CaseSensitivity = ComparisonMode.CaseSensitive
+                FieldType = DataType.Text,
+                CaseSensitivity = ComparisonMode.SqliteDefault
             };
             public static FieldProperty SourceHostLabel = new FieldProperty
             {
                 Name = "SourceHostLabel",
                 FullName = $"{TableName}.SourceHostLabel",
-                FieldType = DataType.Guid,
-                CaseSensitivity = ComparisonMode.CaseSensitive
+                FieldType = DataType.Text,
+                CaseSensitivity = ComparisonMode.SqliteDefault
             };
             public static FieldProperty SourceHostAddress = new FieldProperty
             {
                 Name = "SourceHostAddress",
                 FullName = $"{TableName}.SourceHostAddress",
-                FieldType = DataType.Guid,
-                CaseSensitivity = ComparisonMode.CaseSensitive
+                FieldType = DataType.Text,
+                CaseSensitivity = ComparisonMode.SqliteDefault
             };
             public static FieldProperty DestinationHostId = new FieldProperty
             {
                 Name = "DestinationHostId",
                 FullName = $"{TableName}.DestinationHostId",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty DestinationHostType = new FieldProperty
             {
                 Name = "DestinationHostType",
                 FullName = $"{TableName}.DestinationHostType",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty DestinationHostName = new FieldProperty
             {
                 Name = "DestinationHostName",
                 FullName = $"{TableName}.DestinationHostName",
-                FieldType = DataType.Guid,
-                CaseSensitivity = ComparisonMode.CaseSensitive
+                FieldType = DataType.Text,
+                CaseSensitivity = ComparisonMode.SqliteDefault
             };
             public static FieldProperty DestinationHostLabel = new FieldProperty
             {
                 Name = "DestinationHostLabel",
                 FullName = $"{TableName}.DestinationHostLabel",
-                FieldType = DataType.Guid,
-                CaseSensitivity = ComparisonMode.CaseSensitive
+                FieldType = DataType.Text,
+                CaseSensitivity = ComparisonMode.SqliteDefault
             };
             public static FieldProperty DestinationHostAddress = new FieldProperty
             {
                 Name = "DestinationHostAddress",
                 FullName = $"{TableName}.DestinationHostAddress",
-                FieldType = DataType.Guid,
-                CaseSensitivity = ComparisonMode.CaseSensitive
+                FieldType = DataType.Text,
+                CaseSensitivity = ComparisonMode.SqliteDefault
             };
             public static FieldProperty SourceVirtualMachineDbId = new FieldProperty
             {
                 Name = "SourceVirtualMachineDbId",
                 FullName = $"{TableName}.SourceVirtualMachineDbId",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty SourceVirtualMachineSystemId = new FieldProperty
             {
                 Name = "SourceVirtualMachineSystemId",
                 FullName = $"{TableName}.SourceVirtualMachineSystemId",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty SourceVmName = new FieldProperty
             {
                 Name = "SourceVmName",
                 FullName = $"{TableName}.SourceVmName",
-                FieldType = DataType.Guid,
-                CaseSensitivity = ComparisonMode.CaseSensitive
+                FieldType = DataType.Text,
+                CaseSensitivity = ComparisonMode.SqliteDefault
             };
             public static FieldProperty DestinationVirtualMachineDbId = new FieldProperty
             {
                 Name = "DestinationVirtualMachineDbId",
                 FullName = $"{TableName}.DestinationVirtualMachineDbId",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty DestinationVirtualMachineSystemId = new FieldProperty
             {
                 Name = "DestinationVirtualMachineSystemId",
                 FullName = $"{TableName}.DestinationVirtualMachineSystemId",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty DestinationVmName = new FieldProperty
             {
                 Name = "DestinationVmName",
                 FullName = $"{TableName}.DestinationVmName",
-                FieldType = DataType.Guid,
-                CaseSensitivity = ComparisonMode.CaseSensitive
+                FieldType = DataType.Text,
+                CaseSensitivity = ComparisonMode.SqliteDefault
             };
             public static FieldProperty UserId = new FieldProperty
             {
                 Name = "UserId",
                 FullName = $"{TableName}.UserId",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty UserName = new FieldProperty
             {
                 Name = "UserName",
                 FullName = $"{TableName}.UserName",
-                FieldType = DataType.Guid,
-                CaseSensitivity = ComparisonMode.CaseSensitive
+                FieldType = DataType.Text,
+                CaseSensitivity = ComparisonMode.SqliteDefault
             };
 
             /// <summary>
@@ -282,25 +282,25 @@ namespace Lannoto.Providers.History.Jobs.Helpers
             {
                 Name = "TimeScheduled",
                 FullName = $"{TableName}.TimeScheduled",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty JsonParameters = new FieldProperty
             {
                 Name = "JsonParameters",
                 FullName = $"{TableName}.JsonParameters",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty TimeStarted = new FieldProperty
             {
                 Name = "TimeStarted",
                 FullName = $"{TableName}.TimeStarted",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty TimeEnded = new FieldProperty
             {
                 Name = "TimeEnded",
                 FullName = $"{TableName}.TimeEnded",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
 
             /// <summary>
@@ -311,7 +311,7 @@ namespace Lannoto.Providers.History.Jobs.Helpers
             {
                 Name = "ImmutableExpiryDate",
                 FullName = $"{TableName}.ImmutableExpiryDate",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
 
             public static FieldProperty ActiveDuration = new FieldProperty
@@ -336,7 +336,7 @@ namespace Lannoto.Providers.History.Jobs.Helpers
             {
                 Name = "JsonErrors",
                 FullName = $"{TableName}.JsonErrors",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty OriginalSizeProcessed = new FieldProperty
             {
@@ -378,7 +378,7 @@ namespace Lannoto.Providers.History.Jobs.Helpers
             {
                 Name = "LicenseKey",
                 FullName = $"{TableName}.LicenseKey",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty SplaLicense = new FieldProperty
             {
@@ -420,7 +420,7 @@ namespace Lannoto.Providers.History.Jobs.Helpers
             {
                 Name = "RealmId",
                 FullName = $"{TableName}.RealmId",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty MigratedToV7 = new FieldProperty
             {
@@ -530,7 +530,7 @@ namespace Lannoto.Providers.History.Jobs.Helpers
             {
                 Name = "ArchivedJobFileId",
                 FullName = $"{TableName}.ArchivedJobFileId",
-                FieldType = DataType.Guid,
+                FieldType = DataType.Text,
                 PrimaryKey = true
             };
             /// <summary>
@@ -541,19 +541,19 @@ namespace Lannoto.Providers.History.Jobs.Helpers
             {
                 Name = "ArchivedJobFk",
                 FullName = $"{TableName}.ArchivedJobFk",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty SourceFilePath = new FieldProperty
             {
                 Name = "SourceFilePath",
                 FullName = $"{TableName}.SourceFilePath",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty DestinationFilePath = new FieldProperty
             {
                 Name = "DestinationFilePath",
                 FullName = $"{TableName}.DestinationFilePath",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty ActionCode = new FieldProperty
             {
@@ -594,19 +594,19 @@ namespace Lannoto.Providers.History.Jobs.Helpers
             {
                 Name = "ClusterId",
                 FullName = $"{ViewName}.ClusterId",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty SourceBackupLocationId = new FieldProperty
             {
                 Name = "SourceBackupLocationId",
                 FullName = $"{ViewName}.SourceBackupLocationId",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             public static FieldProperty SourceVirtualMachineSystemId = new FieldProperty
             {
                 Name = "SourceVirtualMachineSystemId",
                 FullName = $"{ViewName}.SourceVirtualMachineSystemId",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
             /// <summary>
             /// As in ArchivedJob, TimeStarted is typed Guid here. It has no CaseSensitivity or
@@ -616,7 +616,7 @@ namespace Lannoto.Providers.History.Jobs.Helpers
             {
                 Name = "TimeStarted",
                 FullName = $"{ViewName}.TimeStarted",
-                FieldType = DataType.Guid
+                FieldType = DataType.Text
             };
         }
     }

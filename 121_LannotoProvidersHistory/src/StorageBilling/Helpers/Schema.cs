@@ -26,69 +26,69 @@ namespace Lannoto.Providers.History.StorageBilling.Helpers
          {
             Name = "RecordDate",
             FullName = $"{TableName}.RecordDate",
-            FieldType = DataType.DateTime,
+            FieldType = DataType.Date,
             NotNull = true
          };
          public static FieldProperty BackupLocationDbId = new FieldProperty
          {
             Name = "BackupLocationDbId",
             FullName = $"{TableName}.BackupLocationDbId",
-            FieldType = DataType.DateTime,
+            FieldType = DataType.Date,
             NotNull = true
          };
          public static FieldProperty BackupFolderSizeLatest = new FieldProperty
          {
             Name = "BackupFolderSizeLatest",
             FullName = $"{TableName}.BackupFolderSizeLatest",
-            FieldType = DataType.Long,
+            FieldType = DataType.Integer,
          };
          public static FieldProperty BackupFolderSizeOldVersions = new FieldProperty
          {
             Name = "BackupFolderSizeOldVersions",
             FullName = $"{TableName}.BackupFolderSizeOldVersions",
-            FieldType = DataType.Long,
+            FieldType = DataType.Integer,
          };
          public static FieldProperty BackupFolderSizeObsolete = new FieldProperty
          {
             Name = "BackupFolderSizeObsolete",
             FullName = $"{TableName}.BackupFolderSizeObsolete",
-            FieldType = DataType.Long,
+            FieldType = DataType.Integer,
          };
          public static FieldProperty FreeSpace = new FieldProperty
          {
             Name = "FreeSpace",
             FullName = $"{TableName}.FreeSpace",
-            FieldType = DataType.Long,
+            FieldType = DataType.Integer,
          };
          public static FieldProperty DiskSize = new FieldProperty
          {
             Name = "DiskSize",
             FullName = $"{TableName}.DiskSize",
-            FieldType = DataType.Long,
+            FieldType = DataType.Integer,
          };
          public static FieldProperty BackupLocationPoolId = new FieldProperty
          {
             Name = "BackupLocationPoolId",
             FullName = $"{TableName}.BackupLocationPoolId",
-            FieldType = DataType.DateTime,
+            FieldType = DataType.Date,
          };
          public static FieldProperty LocationPath = new FieldProperty
          {
             Name = "LocationPath",
             FullName = $"{TableName}.LocationPath",
-            FieldType = DataType.DateTime,
+            FieldType = DataType.Date,
          };
          public static FieldProperty UserAccountId = new FieldProperty
          {
             Name = "UserAccountId",
             FullName = $"{TableName}.UserAccountId",
-            FieldType = DataType.DateTime,
+            FieldType = DataType.Date,
          };
          public static FieldProperty LastUpdatedTicks = new FieldProperty
          {
             Name = "LastUpdatedTicks",
             FullName = $"{TableName}.LastUpdatedTicks",
-            FieldType = DataType.Long,
+            FieldType = DataType.Integer,
             NotNull = true
          };
          /// <summary>
@@ -99,21 +99,21 @@ namespace Lannoto.Providers.History.StorageBilling.Helpers
          {
             Name = "BackupLocationType",
             FullName = $"{TableName}.BackupLocationType",
-            FieldType = DataType.Long,
+            FieldType = DataType.Integer,
             NotNull = true
          };
          public static FieldProperty IsDriveRotation = new FieldProperty
          {
             Name = "IsDriveRotation",
             FullName = $"{TableName}.IsDriveRotation",
-            FieldType = DataType.Long,
+            FieldType = DataType.Integer,
             NotNull = true
          };
          public static FieldProperty IsPrimaryLocation = new FieldProperty
          {
             Name = "IsPrimaryLocation",
             FullName = $"{TableName}.IsPrimaryLocation",
-            FieldType = DataType.Long,
+            FieldType = DataType.Integer,
             NotNull = true
          };
 
@@ -131,32 +131,36 @@ namespace Lannoto.Providers.History.StorageBilling.Helpers
       public static class ProtectedVmDataSize
       {
          public static string TableName = "ProtectedVmDataSize";
+         /// <summary>
+         /// SQLite's implicit row id column; the table declares no column of its own for it.
+         /// </summary>
+         public static string rowid = "rowid";
          public static FieldProperty RecordDate = new FieldProperty
          {
             Name = "RecordDate",
             FullName = $"{TableName}.RecordDate",
-            FieldType = DataType.DateTime,
+            FieldType = DataType.Date,
             NotNull = true
          };
          public static FieldProperty OperationType = new FieldProperty
          {
             Name = "OperationType",
             FullName = $"{TableName}.OperationType",
-            FieldType = DataType.Long,
+            FieldType = DataType.Integer,
             NotNull = true
          };
          public static FieldProperty ClusterId = new FieldProperty
          {
             Name = "ClusterId",
             FullName = $"{TableName}.ClusterId",
-            FieldType = DataType.DateTime,
+            FieldType = DataType.Date,
             NotNull = true
          };
          public static FieldProperty VirtualMachineSystemId = new FieldProperty
          {
             Name = "VirtualMachineSystemId",
             FullName = $"{TableName}.VirtualMachineSystemId",
-            FieldType = DataType.DateTime,
+            FieldType = DataType.Date,
             NotNull = true
          };
          /// <summary>
@@ -167,52 +171,52 @@ namespace Lannoto.Providers.History.StorageBilling.Helpers
          {
             Name = "ProtectedDataSize",
             FullName = $"{TableName}.OriginalProtectedDataSizeData",
-            FieldType = DataType.Long
+            FieldType = DataType.Integer
          };
          public static FieldProperty DedupEnabled = new FieldProperty
          {
             Name = "DedupEnabled",
             FullName = $"{TableName}.DedupEnabled",
-            FieldType = DataType.Long
+            FieldType = DataType.Integer
          };
          public static FieldProperty BackupLocationId = new FieldProperty
          {
             Name = "BackupLocationId",
             FullName = $"{TableName}.BackupLocationId",
-            FieldType = DataType.DateTime,
+            FieldType = DataType.Date,
             NotNull = true
          };
          public static FieldProperty BackupLocationPoolId = new FieldProperty
          {
             Name = "BackupLocationPoolId",
             FullName = $"{TableName}.BackupLocationPoolId",
-            FieldType = DataType.DateTime,
+            FieldType = DataType.Date,
             NotNull = true
          };
          public static FieldProperty BackupLocationType = new FieldProperty
          {
             Name = "BackupLocationType",
             FullName = $"{TableName}.BackupLocationType",
-            FieldType = DataType.Long,
+            FieldType = DataType.Integer,
             NotNull = true
          };
          public static FieldProperty LocationPath = new FieldProperty
          {
             Name = "LocationPath",
             FullName = $"{TableName}.LocationPath",
-            FieldType = DataType.DateTime,
+            FieldType = DataType.Date,
          };
          public static FieldProperty IsConfigured = new FieldProperty
          {
             Name = "IsConfigured",
             FullName = $"{TableName}.IsConfigured",
-            FieldType = DataType.Long
+            FieldType = DataType.Integer
          };
          public static FieldProperty LastUpdatedTicks = new FieldProperty
          {
             Name = "LastUpdatedTicks",
             FullName = $"{TableName}.LastUpdatedTicks",
-            FieldType = DataType.Long,
+            FieldType = DataType.Integer,
             NotNull = true
          };
          /// <summary>

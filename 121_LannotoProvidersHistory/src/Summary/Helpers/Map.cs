@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Runtime.CompilerServices;
 using Lannoto.Base.Utilities.DataSerializers;
-using Lannoto.Contracts.Data;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.HostManagement;
 using Lannoto.Contracts.Data.Messages;
@@ -22,6 +21,9 @@ using InfrastructureSummary = Lannoto.Contracts.Data.HostManagement.Infrastructu
 using SchedulePromise = Lannoto.Contracts.Data.HostManagement.SchedulePromise;
 using VirtualMachineSummary = Lannoto.Contracts.Data.HostManagement.VirtualMachineSummary;
 using VirtualMachineSummaryBackup = Lannoto.Contracts.Data.HostManagement.VirtualMachineSummaryBackup;
+using UnconfiguredVirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.UnconfiguredVirtualMachine;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using VirtualMachineType = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachineType;
 
 namespace Lannoto.Providers.History.Summary.Helpers
 {
@@ -489,7 +491,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
 
             // The last offsite schedule time is recorded only for offsite copy jobs. The one value
             // is written to each listed location, First and Second alike.
-            if (archivedJob.JobType.OperationType == JobOperationType.OffsiteCopy)
+            if (archivedJob.JobType.OperationType == JobOperationType.OffsiteBackup)
             {
                 // An empty list writes no offsite schedule column. This is not treated as an
                 // error.
@@ -608,7 +610,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
 
             // Offsite copy results are split by location. Each listed location receives the same
             // job figures in its own set of columns.
-            if (archivedJob.JobType.OperationType == JobOperationType.OffsiteCopy)
+            if (archivedJob.JobType.OperationType == JobOperationType.OffsiteBackup)
             {
                 // dates is computed once, before the loop, and is shared by every location in the
                 // list.
@@ -859,7 +861,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
 
             // offsiteBackupLocationNumber is read only in this branch. For backup operations its
             // value is ignored.
-            if (operationType == JobOperationType.OffsiteCopy)
+            if (operationType == JobOperationType.OffsiteBackup)
             {                
                 var timeStartedForDb = timeStarted.ToUniversalTime();
 
@@ -959,7 +961,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
 
             // The last offsite schedule time is written only for offsite copy jobs, to each
             // location in the list.
-            if (archivedJob.JobType.OperationType == JobOperationType.OffsiteCopy)
+            if (archivedJob.JobType.OperationType == JobOperationType.OffsiteBackup)
             {
                 foreach (var offsiteBackupLocationNumber in offsiteBackupLocationNumbers)
                 {
@@ -1422,7 +1424,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
                     Schema.ActiveInstantBoot.RestoredHostAuthToken.Name),
                 RestoredHostOsType =
                     row[Schema.ActiveInstantBoot.RestoredHostOsType.Name] == DBNull.Value
-                        ? HostOperatingSystemType.Undefined
+                        ? HostOperatingSystemType.Unknown
                         : (HostOperatingSystemType) Enum.Parse(typeof(HostOperatingSystemType),
                             database.ParseDataRowMember<string>(row, Schema.ActiveInstantBoot.RestoredHostOsType.Name),
                             true),

@@ -43,42 +43,42 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "ClusterId",
                 FullName = $"{TableName}.{nameof(ClusterId)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty HostId = new FieldProperty
             {
                 Name = "HostId",
                 FullName = $"{TableName}.{nameof(HostId)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty HostType = new FieldProperty
             {
                 Name = "HostType",
                 FullName = $"{TableName}.{nameof(HostType)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty HostName = new FieldProperty
             {
                 Name = "HostName",
                 FullName = $"{TableName}.{nameof(HostName)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty HostLabel = new FieldProperty
             {
                 Name = "HostLabel",
                 FullName = $"{TableName}.{nameof(HostLabel)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty HostAddress = new FieldProperty
             {
                 Name = "HostAddress",
                 FullName = $"{TableName}.{nameof(HostAddress)}",
-                FieldType = DataType.String
+                FieldType = DataType.Text
             };
 
             /// <summary>
@@ -90,7 +90,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "VirtualMachineId",
                 FullName = $"{TableName}.{nameof(VirtualMachineId)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
                 PrimaryKey = true,
             };
 
@@ -98,7 +98,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "VirtualMachineSystemId",
                 FullName = $"{TableName}.{nameof(VirtualMachineSystemId)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty VirtualMachineType = new FieldProperty
@@ -112,14 +112,14 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "VirtualMachineName",
                 FullName = $"{TableName}.{nameof(VirtualMachineName)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastBackupJobId = new FieldProperty
             {
                 Name = "LastBackupJobId",
                 FullName = $"{TableName}.{nameof(LastBackupJobId)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastBackupResult = new FieldProperty
@@ -137,21 +137,21 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "LastBackupTime",
                 FullName = $"{TableName}.{nameof(LastBackupTime)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastAttemptedBackupTime = new FieldProperty
             {
                 Name = "LastAttemptedBackupTime",
                 FullName = $"{TableName}.{nameof(LastAttemptedBackupTime)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastBackupLocation = new FieldProperty
             {
                 Name = "LastBackupLocation",
                 FullName = $"{TableName}.{nameof(LastBackupLocation)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             /// <summary>
@@ -163,14 +163,14 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "LastBackupTotalVmSourceSize",
                 FullName = $"{TableName}.{nameof(LastBackupTotalVmSourceSize)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastBackupTotalLatestSize = new FieldProperty
             {
                 Name = "LastBackupTotalLatestSize",
                 FullName = $"{TableName}.{nameof(LastBackupTotalLatestSize)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             /// <summary>
@@ -188,28 +188,28 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "LastAttemptedBackupLocation",
                 FullName = $"{TableName}.{nameof(LastAttemptedBackupLocation)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastAttemptedBackupTotalVmSourceSize = new FieldProperty
             {
                 Name = "LastAttemptedBackupTotalVmSourceSize",
                 FullName = $"{TableName}.{nameof(LastAttemptedBackupTotalVmSourceSize)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastAttemptedBackupTotalLatestSize = new FieldProperty
             {
                 Name = "LastAttemptedBackupTotalLatestSize",
                 FullName = $"{TableName}.{nameof(LastAttemptedBackupTotalLatestSize)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty NextBackupTime = new FieldProperty
             {
                 Name = "NextBackupTime",
                 FullName = $"{TableName}.{nameof(NextBackupTime)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty TotalBackupSize = new FieldProperty
@@ -272,7 +272,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "LastOffsiteCopyJobId",
                 FullName = $"{TableName}.{nameof(LastOffsiteCopyJobId)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             /// <summary>
@@ -283,7 +283,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "LastSecondOffsiteCopyJobId",
                 FullName = $"{TableName}.{nameof(LastSecondOffsiteCopyJobId)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastOffsiteCopyResult = new FieldProperty
@@ -297,49 +297,49 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "LastOffsiteCopyTime",
                 FullName = $"{TableName}.{nameof(LastOffsiteCopyTime)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastAttemptedOffsiteCopyTime = new FieldProperty
             {
                 Name = "LastAttemptedOffsiteCopyTime",
                 FullName = $"{TableName}.{nameof(LastAttemptedOffsiteCopyTime)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastOffsiteCopyLocation = new FieldProperty
             {
                 Name = "LastOffsiteCopyLocation",
                 FullName = $"{TableName}.{nameof(LastOffsiteCopyLocation)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastOffsiteCopyTotalVmSourceSize = new FieldProperty
             {
                 Name = "LastOffsiteCopyTotalVmSourceSize",
                 FullName = $"{TableName}.{nameof(LastOffsiteCopyTotalVmSourceSize)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastOffsiteCopyTotalLatestSize = new FieldProperty
             {
                 Name = "LastOffsiteCopyTotalLatestSize",
                 FullName = $"{TableName}.{nameof(LastOffsiteCopyTotalLatestSize)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastAttemptedOffsiteCopyLocation = new FieldProperty
             {
                 Name = "LastAttemptedOffsiteCopyLocation",
                 FullName = $"{TableName}.{nameof(LastAttemptedOffsiteCopyLocation)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty NextOffsiteCopyTime = new FieldProperty
             {
                 Name = "NextOffsiteCopyTime",
                 FullName = $"{TableName}.{nameof(NextOffsiteCopyTime)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty TotalOffsiteCopySize = new FieldProperty
@@ -395,14 +395,14 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "LastAttemptedOffsiteCopyTotalVmSourceSize",
                 FullName = $"{TableName}.{nameof(LastAttemptedOffsiteCopyTotalVmSourceSize)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastAttemptedOffsiteCopyTotalLatestSize = new FieldProperty
             {
                 Name = "LastAttemptedOffsiteCopyTotalLatestSize",
                 FullName = $"{TableName}.{nameof(LastAttemptedOffsiteCopyTotalLatestSize)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastOffsiteCopyInfo = new FieldProperty
@@ -423,42 +423,42 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "LastSecondOffsiteCopyTime",
                 FullName = $"{TableName}.{nameof(LastSecondOffsiteCopyTime)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastAttemptedSecondOffsiteCopyTime = new FieldProperty
             {
                 Name = "LastAttemptedSecondOffsiteCopyTime",
                 FullName = $"{TableName}.{nameof(LastAttemptedSecondOffsiteCopyTime)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastSecondOffsiteCopyLocation = new FieldProperty
             {
                 Name = "LastSecondOffsiteCopyLocation",
                 FullName = $"{TableName}.{nameof(LastSecondOffsiteCopyLocation)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastSecondOffsiteCopyTotalVmSourceSize = new FieldProperty
             {
                 Name = "LastSecondOffsiteCopyTotalVmSourceSize",
                 FullName = $"{TableName}.{nameof(LastSecondOffsiteCopyTotalVmSourceSize)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastSecondOffsiteCopyTotalLatestSize = new FieldProperty
             {
                 Name = "LastSecondOffsiteCopyTotalLatestSize",
                 FullName = $"{TableName}.{nameof(LastSecondOffsiteCopyTotalLatestSize)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastAttemptedSecondOffsiteCopyLocation = new FieldProperty
             {
                 Name = "LastAttemptedSecondOffsiteCopyLocation",
                 FullName = $"{TableName}.{nameof(LastAttemptedSecondOffsiteCopyLocation)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty TotalSecondOffsiteCopySize = new FieldProperty
@@ -514,14 +514,14 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "LastAttemptedSecondOffsiteCopyTotalVmSourceSize",
                 FullName = $"{TableName}.{nameof(LastAttemptedSecondOffsiteCopyTotalVmSourceSize)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastAttemptedSecondOffsiteCopyTotalLatestSize = new FieldProperty
             {
                 Name = "LastAttemptedSecondOffsiteCopyTotalLatestSize",
                 FullName = $"{TableName}.{nameof(LastAttemptedSecondOffsiteCopyTotalLatestSize)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastSecondOffsiteCopyInfo = new FieldProperty
@@ -581,28 +581,28 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "LastBackupScheduleTime",
                 FullName = $"{TableName}.{nameof(LastBackupScheduleTime)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastOffsiteCopyScheduleTime = new FieldProperty
             {
                 Name = "LastOffsiteCopyScheduleTime",
                 FullName = $"{TableName}.{nameof(LastOffsiteCopyScheduleTime)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastSecondOffsiteCopyScheduleTime = new FieldProperty
             {
                 Name = "LastSecondOffsiteCopyScheduleTime",
                 FullName = $"{TableName}.{nameof(LastSecondOffsiteCopyScheduleTime)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastVerificationJobId = new FieldProperty
             {
                 Name = "LastVerificationJobId",
                 FullName = $"{TableName}.{nameof(LastVerificationJobId)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastVerificationResult = new FieldProperty
@@ -623,7 +623,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "LastVerificationTime",
                 FullName = $"{TableName}.{nameof(LastVerificationTime)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastAttemptedVerificationType = new FieldProperty
@@ -637,21 +637,21 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "LastAttemptedVerificationTime",
                 FullName = $"{TableName}.{nameof(LastAttemptedVerificationTime)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastVerificationScheduleTime = new FieldProperty
             {
                 Name = "LastVerificationScheduleTime",
                 FullName = $"{TableName}.{nameof(LastVerificationScheduleTime)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty NextVerificationTime = new FieldProperty
             {
                 Name = "NextVerificationTime",
                 FullName = $"{TableName}.{nameof(NextVerificationTime)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             /// <summary>
@@ -662,14 +662,14 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "FirstOffsiteBackupLocationPoolId",
                 FullName = $"{TableName}.{nameof(FirstOffsiteBackupLocationPoolId)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty SecondOffsiteBackupLocationPoolId = new FieldProperty
             {
                 Name = "SecondOffsiteBackupLocationPoolId",
                 FullName = $"{TableName}.{nameof(SecondOffsiteBackupLocationPoolId)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             /// <summary>
@@ -679,7 +679,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "ImmutableExpiryDate",
                 FullName = $"{TableName}.{nameof(ImmutableExpiryDate)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             /// <summary>
@@ -800,7 +800,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "ClusterId",
                 FullName = $"{TableName}.{nameof(ClusterId)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
                 PrimaryKey = true,
                 NotNull = true,
             };
@@ -809,35 +809,35 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "HostId",
                 FullName = $"{TableName}.{nameof(HostId)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty HostType = new FieldProperty
             {
                 Name = "HostType",
                 FullName = $"{TableName}.{nameof(HostType)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty HostName = new FieldProperty
             {
                 Name = "HostName",
                 FullName = $"{TableName}.{nameof(HostName)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty HostLabel = new FieldProperty
             {
                 Name = "HostLabel",
                 FullName = $"{TableName}.{nameof(HostLabel)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty HostAddress = new FieldProperty
             {
                 Name = "HostAddress",
                 FullName = $"{TableName}.{nameof(HostAddress)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             /// <summary>
@@ -847,7 +847,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "VirtualMachineSystemId",
                 FullName = $"{TableName}.{nameof(VirtualMachineSystemId)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
                 PrimaryKey = true,
                 NotNull = true,
             };
@@ -863,7 +863,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "VirtualMachineName",
                 FullName = $"{TableName}.{nameof(VirtualMachineName)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty Configured = new FieldProperty
@@ -919,21 +919,21 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "Id",
                 FullName = $"{TableName}.{nameof(Id)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty ParentId = new FieldProperty
             {
                 Name = "ParentId",
                 FullName = $"{TableName}.{nameof(ParentId)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty Label = new FieldProperty
             {
                 Name = "Label",
                 FullName = $"{TableName}.{nameof(Label)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             /// <summary>
@@ -965,14 +965,14 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "LastUpdated",
                 FullName = $"{TableName}.{nameof(LastUpdated)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty ClusterId = new FieldProperty
             {
                 Name = "ClusterId",
                 FullName = $"{TableName}.{nameof(ClusterId)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             /// <summary>
@@ -983,14 +983,14 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "MigratedClusterId",
                 FullName = $"{TableName}.{nameof(MigratedClusterId)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty HostId = new FieldProperty
             {
                 Name = "HostId",
                 FullName = $"{TableName}.{nameof(HostId)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty Configured = new FieldProperty
@@ -1033,77 +1033,77 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "Id",
                 FullName = $"{TableName}.{nameof(Id)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty OriginalClusterId = new FieldProperty
             {
                 Name = "OriginalClusterId",
                 FullName = $"{TableName}.{nameof(OriginalClusterId)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty OriginalHostId = new FieldProperty
             {
                 Name = "OriginalHostId",
                 FullName = $"{TableName}.{nameof(OriginalHostId)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty OriginalHostName = new FieldProperty
             {
                 Name = "OriginalHostName",
                 FullName = $"{TableName}.{nameof(OriginalHostName)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty OriginalHostType = new FieldProperty
             {
                 Name = "OriginalHostType",
                 FullName = $"{TableName}.{nameof(OriginalHostType)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty OriginalHostLabel = new FieldProperty
             {
                 Name = "OriginalHostLabel",
                 FullName = $"{TableName}.{nameof(OriginalHostLabel)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty OriginalVmSystemId = new FieldProperty
             {
                 Name = "OriginalVmSystemId",
                 FullName = $"{TableName}.{nameof(OriginalVmSystemId)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty OriginalVmName = new FieldProperty
             {
                 Name = "OriginalVmName",
                 FullName = $"{TableName}.{nameof(OriginalVmName)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty RestoredHostId = new FieldProperty
             {
                 Name = "RestoredHostId",
                 FullName = $"{TableName}.{nameof(RestoredHostId)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty RestoredHostName = new FieldProperty
             {
                 Name = "RestoredHostName",
                 FullName = $"{TableName}.{nameof(RestoredHostName)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty RestoredHostAddress = new FieldProperty
             {
                 Name = "RestoredHostAddress",
                 FullName = $"{TableName}.{nameof(RestoredHostAddress)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             /// <summary>
@@ -1114,42 +1114,42 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "RestoredHostAuthToken",
                 FullName = $"{TableName}.{nameof(RestoredHostAuthToken)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty RestoredHostOsType = new FieldProperty
             {
                 Name = "RestoredHostOsType",
                 FullName = $"{TableName}.{nameof(RestoredHostOsType)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty RestoredVmName = new FieldProperty
             {
                 Name = "RestoredVmName",
                 FullName = $"{TableName}.{nameof(RestoredVmName)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty RestoredMainRestorePath = new FieldProperty
             {
                 Name = "RestoredMainRestorePath",
                 FullName = $"{TableName}.{nameof(RestoredMainRestorePath)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty RestoredVhdRestorePath = new FieldProperty
             {
                 Name = "RestoredVhdRestorePath",
                 FullName = $"{TableName}.{nameof(RestoredVhdRestorePath)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty RestoredDatastoreName = new FieldProperty
             {
                 Name = "RestoredDatastoreName",
                 FullName = $"{TableName}.{nameof(RestoredDatastoreName)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             /// <summary>
@@ -1160,7 +1160,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "InstantBootType",
                 FullName = $"{TableName}.{nameof(InstantBootType)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             /// <summary>
@@ -1171,14 +1171,14 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "ErrorMessages",
                 FullName = $"{TableName}.{nameof(ErrorMessages)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty LastUpdated = new FieldProperty
             {
                 Name = "LastUpdated",
                 FullName = $"{TableName}.{nameof(LastUpdated)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty>
@@ -1222,7 +1222,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
                 Name = "VirtualMachineId",
                 FullName = $"{TableName}.{nameof(VirtualMachineId)}",
                 PrimaryKey = true,
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
                 NotNull = true,
             };
 
@@ -1230,14 +1230,14 @@ namespace Lannoto.Providers.History.Summary.Helpers
             {
                 Name = "NextBackupPromise",
                 FullName = $"{TableName}.{nameof(NextBackupPromise)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static FieldProperty NextOffsiteCopyPromise = new FieldProperty
             {
                 Name = "NextOffsiteCopyPromise",
                 FullName = $"{TableName}.{nameof(NextOffsiteCopyPromise)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
             };
 
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty>

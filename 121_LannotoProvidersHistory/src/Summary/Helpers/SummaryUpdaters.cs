@@ -7,26 +7,17 @@ using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.Database;
 using Lannoto.Contracts.Data.Database.Clauses;
 using Lannoto.Contracts.Data.Database.Enums;
-using Lannoto.Contracts.Data.Sql.Pagination;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.Scheduler;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Data.Database.Transactions;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
-using Lannoto.Vmb.SharedContracts.Data.Logging.Backup;
-using Lannoto.Store.Contracts.Enums;
-using Lannoto.Providers.History.Configuration;
-using Lannoto.Providers.Property;
-using Lannoto.Vmb.SharedContracts.Composition;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
-using Lannoto.Vmb.SharedContracts.Data.Logging.Verification;
-using Lannoto.Contracts.Utilities;
 using WelleRix.Contracts.Dto;
 using System.Collections;
-using Lannoto.Contracts.Porcelain;
 using Lannoto.Base.Utilities;
-using Schema = Lannoto.Providers.History.Configuration.Schema;
+using Schema = Lannoto.Providers.History.Summary.Helpers.Schema;
+using BackupSchedule = Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule;
 
 namespace Lannoto.Providers.History.Summary.Helpers
 {
@@ -62,9 +53,9 @@ namespace Lannoto.Providers.History.Summary.Helpers
                         IQueryBuilder query = database.GetQueryBuilder();
                         query.QueryType = QueryType.Insert;
                         query.SelectFromTable(Schema.ConfiguredVirtualMachine.TableName);
-                        // The three null arguments and isFreshConfigure mark this as a first-time
+                        // The three null arguments and configured mark this as a first-time
                         // row with no schedule or offsite data yet.
-                        query.Inserts = Map.VirtualMachineSummaryValues(host, virtualMachine, null, null, null, isFreshConfigure: true);
+                        query.Inserts = Map.VirtualMachineSummaryValues(host, virtualMachine, null, null, null, configured: true);
                         dbContext.ExecuteNonQuery(query.BuildQuery("CreateVirtualMachineOnFirstConfigure"));
                         logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"CREATE RECORD IN VM SUMMARY TABLE Virtual Machine DB Id: {virtualMachine.ID}");
                     }
@@ -100,7 +91,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
                         query.Updates = Map.VirtualMachineSummaryValuesHostDetailsAndVirtualMachineName(host, virtualMachine);
                         // Matched case-insensitively here and in UpdateHostRemovedFlag, while the
                         // schedule updaters use the default comparison on the same column.
-                        query.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId.Name, Comparison.Equal, virtualMachine.ID, ComparisonMode.CaseInsensitive);
+                        query.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId.Name, Comparison.Equals, virtualMachine.ID, ComparisonMode.OrdinalIgnoreCase);
                         dbContext.ExecuteNonQuery(query.BuildQuery("UpdateHostDetailsAndVirtualMachineName"));
                         logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"UPSERT VM SUMMARY TABLE - Host Details - Virtual Machine Id: {virtualMachine.ID}");
                     }
@@ -143,7 +134,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
                     query.QueryType = QueryType.Update;
                     query.SelectFromTable(Schema.ConfiguredVirtualMachine.TableName);
                     query.Updates = Map.VirtualMachineSummaryValuesNextBackupTime(nextBackupTime);
-                    query.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId.Name, Comparison.Equal, virtualMachine.ID);
+                    query.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId.Name, Comparison.Equals, virtualMachine.ID);
                     DateTime? lastScheduledJob = scheduleSearcher.LastScheduledJob(new JobType() { OperationType = JobOperationType.Backup }, virtualMachine.ID, scheduleSubscriptions);
                     // Rule: with no attempt yet, the last scheduled time takes the next scheduled
                     // time; if the last attempt is older than the most recent scheduled slot, the
@@ -179,8 +170,8 @@ namespace Lannoto.Providers.History.Summary.Helpers
                     // This builder is only used to build the CASE fields; a fresh builder is taken
                     // for the update itself.
                     IQueryBuilder query = database.GetQueryBuilder();
-                    DateTime? nextOffsiteCopyTime = scheduleSearcher.NextScheduledJob(new JobType() { OperationType = JobOperationType.OffsiteCopy }, virtualMachine.ID, scheduleSubscriptions);
-                    DateTime? lastScheduledJob = scheduleSearcher.LastScheduledJob(new JobType() { OperationType = JobOperationType.OffsiteCopy }, virtualMachine.ID, scheduleSubscriptions);
+                    DateTime? nextOffsiteCopyTime = scheduleSearcher.NextScheduledJob(new JobType() { OperationType = JobOperationType.OffsiteBackup }, virtualMachine.ID, scheduleSubscriptions);
+                    DateTime? lastScheduledJob = scheduleSearcher.LastScheduledJob(new JobType() { OperationType = JobOperationType.OffsiteBackup }, virtualMachine.ID, scheduleSubscriptions);
                     Dictionary<string, object> updates = new Dictionary<string, object>();
 
                     updates.Add(Schema.ConfiguredVirtualMachine.LastOffsiteCopyScheduleTime.Name, query.BuildField($@"CASE WHEN({Schema.ConfiguredVirtualMachine.LastAttemptedOffsiteCopyTime.Name} IS NULL) THEN {ToDatabaseTime(nextOffsiteCopyTime)}
@@ -199,12 +190,12 @@ namespace Lannoto.Providers.History.Summary.Helpers
 
                     // Adds the next offsite copy time into the same dictionary, so both CASE
                     // fields and the next time go out in one UPDATE.
-                    Map.VirtualMachineSummaryValuesNextOffsiteCopyTime(updates, nextOffsiteCopyTime, isProFeatureEnabled: true);
+                    Map.VirtualMachineSummaryValuesNextOffsiteCopyTime(updates, nextOffsiteCopyTime);
                     query = database.GetQueryBuilder();
                     query.QueryType = QueryType.Update;
                     query.SelectFromTable(Schema.ConfiguredVirtualMachine.TableName);
                     query.Updates = updates;
-                    query.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId.Name, Comparison.Equal, virtualMachine.ID);
+                    query.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId.Name, Comparison.Equals, virtualMachine.ID);
 
 
                     dbContext.ExecuteNonQuery(query.BuildQuery("UpdateNextAndLastScheduledOffsiteCopyTime"));
@@ -248,7 +239,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
                         SubOperationType = JobSubOperationType.RemoteNoneIncremental
                     }, virtualMachine.ID, scheduleSubscriptions);
 
-                    DateTime? nextScheduledVerification = Map.GetCorrectVerificationScheduleTime(nextVerificationTime, nextRemoteVerificationTime);
+                    DateTime? nextScheduledVerification = Map.GetCorrectVerificationScheduleTime(nextVerificationTime, nextRemoteVerificationTime, true);
 
                     query.Updates = Map.VirtualMachineSummaryValuesNextVerificationTime(nextScheduledVerification);
 
@@ -269,7 +260,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
                     // Same rule as the backup CASE, applied to LastAttemptedVerificationTime with
                     // the merged times.
                     query.Updates.Add(Schema.ConfiguredVirtualMachine.LastVerificationScheduleTime.Name, query.BuildField($@"CASE WHEN({Schema.ConfiguredVirtualMachine.LastAttemptedVerificationTime.Name} IS NULL) THEN {ToDatabaseTime(nextScheduledVerification)} WHEN({Schema.ConfiguredVirtualMachine.LastAttemptedVerificationTime.Name} < {ToDatabaseTime(correctLastScheduledVerification)}) THEN {Schema.ConfiguredVirtualMachine.LastAttemptedVerificationTime.Name} ELSE {ToDatabaseTime(correctLastScheduledVerification)} END"));
-                    query.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId.Name, Comparison.Equal, virtualMachine.ID);
+                    query.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId.Name, Comparison.Equals, virtualMachine.ID);
                     dbContext.ExecuteNonQuery(query.BuildQuery("UpdateNextVerificationTime"));
                     logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"UPSERT VM SUMMARY TABLE - Next Verification Time - Virtual Machine Id: {virtualMachine.ID}");
                 }
@@ -290,7 +281,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
                 query.QueryType = QueryType.Update;
                 query.SelectFromTable(Schema.ConfiguredVirtualMachine.TableName);
                 query.Updates = Map.VirtualMachineSummaryValuesHostRemoved(hostRemoved);
-                query.AddWhere(Schema.ConfiguredVirtualMachine.HostId.Name, Comparison.Equal, hostId, ComparisonMode.CaseInsensitive);
+                query.AddWhere(Schema.ConfiguredVirtualMachine.HostId.Name, Comparison.Equals, hostId, ComparisonMode.OrdinalIgnoreCase);
                 dbContext.ExecuteNonQuery(query.BuildQuery("UpdateHostRemovedFlag"));
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"UPSERT VM SUMMARY TABLE - Host Removed - Host Id: {hostId}");
                 dbContext.Commit();
@@ -302,7 +293,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
         /// commit or rollback.
         /// </summary>
         internal static void SetOffsiteBackupLocationPoolId(IDatabase database, IDatabaseContext dbContext, string virtualMachineId, OffsiteBackupLocationNumber offsiteBackupLocationNumber,
-            string offsiteBackupLocationPoolId, bool clearAllOtherOffsiteRelatedFields, bool potentialClearExpired, ILogProvider logProvider)
+            string offsiteBackupLocationPoolId = null, bool clearAllOtherOffsiteRelatedFields = false, bool potentialClearExpired = false, ILogProvider logProvider = null)
         {
             // Clears ImmutableExpiryDate only when the pool column is null or holds a different
             // pool, that is, when the pool actually changes. Keeping the same pool leaves the
@@ -316,13 +307,13 @@ namespace Lannoto.Providers.History.Summary.Helpers
                 {
                     {Schema.ConfiguredVirtualMachine.ImmutableExpiryDate.Name, null}
                 };
-                clearExpiredVmsQuery.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId, Comparison.Equal, virtualMachineId);
+                clearExpiredVmsQuery.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId, Comparison.Equals, virtualMachineId);
                 // Any value other than First selects the second pool column.
                 string offsitePoolIdColumn = offsiteBackupLocationNumber == OffsiteBackupLocationNumber.First
                     ? Schema.ConfiguredVirtualMachine.FirstOffsiteBackupLocationPoolId.Name
                     : Schema.ConfiguredVirtualMachine.SecondOffsiteBackupLocationPoolId.Name;
-                WhereClause clearExpiredVmsWhereClause = new WhereClause(offsitePoolIdColumn, Comparison.Equal, null);
-                clearExpiredVmsWhereClause.AddClause(LogicOperator.Or, offsitePoolIdColumn, Comparison.NotEqual, offsiteBackupLocationPoolId);
+                WhereClause clearExpiredVmsWhereClause = new WhereClause(offsitePoolIdColumn, Comparison.Equals, null);
+                clearExpiredVmsWhereClause.AddClause(LogicOperator.Or, offsitePoolIdColumn, Comparison.NotEquals, offsiteBackupLocationPoolId);
                 clearExpiredVmsQuery.AddWhere(clearExpiredVmsWhereClause);
                 int retCount = dbContext.ExecuteNonQuery(clearExpiredVmsQuery.BuildQuery("SetOffsiteBackupLocationPoolId"));
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"{retCount} ImmutableExpiryDate VMS changed. VM ID {virtualMachineId}");
@@ -332,7 +323,7 @@ namespace Lannoto.Providers.History.Summary.Helpers
             query.QueryType = QueryType.Update;
             query.SelectFromTable(Schema.ConfiguredVirtualMachine.TableName);
             query.Updates = Map.OffsiteBackupLocationPoolId(offsiteBackupLocationNumber, offsiteBackupLocationPoolId, clearAllOtherOffsiteRelatedFields);
-            query.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId, Comparison.Equal, virtualMachineId);
+            query.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineId, Comparison.Equals, virtualMachineId);
 
             // Exactly one row must be updated; zero or several rows throw, leaving the caller's
             // transaction uncommitted. An earlier expiry clear in the same context is part of that

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Lannoto.Common.Tracing.Contexts;
-using Lannoto.Common.Tracing.Extensions;
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.Providers.CoreStuff;
 using Lannoto.Providers.Proxmox.Opera.Data;

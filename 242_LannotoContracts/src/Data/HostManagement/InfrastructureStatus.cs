@@ -25,8 +25,6 @@ namespace Lannoto.Contracts.Data.HostManagement
         [EnumMember]
         Maintenance,
         [EnumMember]
-        NA,
-        [EnumMember]
         Unaccounted,
         /// <summary>
         /// A cluster node whose cluster service is paused.

@@ -27,8 +27,6 @@ namespace Lannoto.Contracts.Data.HostManagement
         [EnumMember]
         Infrastructure,
         [EnumMember]
-        Root,
-        [EnumMember]
-        ManagementServer
+        Root
     }
 }
