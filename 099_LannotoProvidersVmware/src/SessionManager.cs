@@ -6,7 +6,6 @@ using System.IdentityModel.Selectors;
 using System.IdentityModel.Tokens;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Authentication;
-using Vim25Api = Vim25Api;
 using Lannoto.Contracts.Interfaces.Logging;
 using Tracer = Lannoto.Common.Tracing.Tracer;
 using Lannoto.Providers.Security;

@@ -111,6 +111,11 @@ namespace Lannoto.Contracts.Interfaces.Logging
             TraceWarning(logger, caller, method, null, ex);
         }
 
+        public static void TraceWarning(this ILogProvider logger, object caller, MethodBase method, string message)
+        {
+            TraceWarning(logger, caller, method, message, null);
+        }
+
         /// <summary>
         /// Dispose the result, usually with using, to write the matching EndRegion.
         /// </summary>

@@ -1090,6 +1090,18 @@ namespace Lannoto.Resources.Strings {
             }
         }
         
+        public static string V7BasePath {
+            get {
+                return ResourceManager.GetString("V7BasePath", resourceCulture);
+            }
+        }
+        
+        public static string V7SBasePath {
+            get {
+                return ResourceManager.GetString("V7SBasePath", resourceCulture);
+            }
+        }
+        
         public static string VddkProcessLogs {
             get {
                 return ResourceManager.GetString("VddkProcessLogs", resourceCulture);

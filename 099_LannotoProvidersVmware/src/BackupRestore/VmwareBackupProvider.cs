@@ -7,9 +7,9 @@ using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
 using Lannoto.Common.Tracing;
 using Lannoto.Contracts;
-using Lannoto.Contracts.Data.HostManagement.Vss;
+using static Lannoto.Contracts.Data.HostManagement.Vss;
 using Lannoto.Contracts.Data.Vmware;
-using Lannoto.Contracts.Data.Vmware.GuestHelper;
+using static Lannoto.Contracts.Data.Vmware.GuestHelper;
 using Lannoto.Contracts.Interfaces.Controllers.Helpers;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.OptionSupport;
@@ -25,7 +25,7 @@ namespace Lannoto.Providers.Vmware.BackupRestore
     /// Backs up one vSphere virtual machine through a temporary named snapshot, and holds the
     /// snapshot and config state that later calls rely on.
     /// </summary>
-    public class VmwareBackupProvider : IVmwareBackupProvider
+    public partial class VmwareBackupProvider : IVmwareBackupProvider
     {
         public Stream BackupDataStream { get; set; }
 
@@ -218,7 +218,7 @@ namespace Lannoto.Providers.Vmware.BackupRestore
             {                        
                 logProvider.TraceWarning(this, currentMethod,
                     "Time difference between Agent Host and VMware is approximately : "
-                    + timeSpanBetweenHosts.TotalMinutes.ToString("##.##") + " minutes. This can cause problems");
+                    + timeSpanBetweenHosts.TotalMinutes.ToString("##.##") + " minutes. This can cause problems", null);
             }
         }
 

@@ -110,7 +110,7 @@ namespace Lannoto.Providers.Vmware.BackupRestore
             {
                 try
                 {
-                    Connect(disablePowerShellConnection: false);
+                    Connect(readOnly: false);
                 }
                 catch (Exception ex)
                 {

@@ -10,7 +10,7 @@ using Lannoto.Providers.Vmware.Helpers;
 using System.Reflection;
 using Lannoto.Base.Utilities;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Contracts.Data.Vmware.GuestHelper;
+using static Lannoto.Contracts.Data.Vmware.GuestHelper;
 
 namespace Lannoto.Providers.Vmware.Guest
 {

@@ -71,7 +71,7 @@ namespace Lannoto.Providers.Vmware.Guest
                 if (m_guestPath == null) throw new Exception("Please push the agent to the guest first");
                 // Ping is the only call here with a real 10-second timeout. The other operations
                 // pass a zero TimeSpan and a final argument of 1 instead of 0.
-                var response = m_guestOperations.PerformGuestAgentOperation(m_guestPath, m_guestAuth, Lannoto.Contracts.Data.Vmware.GuestHelper.GuestAgentOperation.Ping, TimeSpan.FromSeconds(10), 0);
+                var response = m_guestOperations.PerformGuestAgentOperation(m_guestPath, m_guestAuth, Lannoto.Contracts.Data.Vmware.GuestHelper.GuestAgentOperation.TestComms, TimeSpan.FromSeconds(10), 0);
                 var resultString = System.Text.Encoding.UTF8.GetString(response);
                 // The match is exact and ordinal, so trailing whitespace or a newline after
                 // "SUCCESS" makes the check fail.
@@ -106,17 +106,17 @@ namespace Lannoto.Providers.Vmware.Guest
             // Do not use a timeout.  For whatever reason the wstool call does not return
             // until the thread dies.  In this instance just trust that everything will
             // work
-            var response = m_guestOperations.PerformGuestAgentOperation(m_guestPath, m_guestAuth, Lannoto.Contracts.Data.Vmware.GuestHelper.GuestAgentOperation.RegisterLannotoWriter, new TimeSpan(), 1);
+            var response = m_guestOperations.PerformGuestAgentOperation(m_guestPath, m_guestAuth, Lannoto.Contracts.Data.Vmware.GuestHelper.GuestAgentOperation.RegisterWriter, new TimeSpan(), 1);
             var resultString = System.Text.Encoding.UTF8.GetString(response);
             if (resultString == "SUCCESS")
             {
                 Log(methodName, $"Request succeeded");
-                return BaseResult.SUCCESS;
+                return BaseResult.Success;
             }
 
             Log(methodName, $"REQUEST FAILED");
             Log(methodName, $"Exception text = {GetExceptionMessage(resultString)}");
-            return BaseResult.FAILURE;
+            return BaseResult.Failed;
         }
 
         //------------------------------------------------------------------------------
@@ -131,17 +131,17 @@ namespace Lannoto.Providers.Vmware.Guest
             // Do not use a timeout.  For whatever reason the wstool call does not return
             // until the thread dies.  In this instance just trust that everything will
             // work
-            var response = m_guestOperations.PerformGuestAgentOperation(m_guestPath, m_guestAuth, Lannoto.Contracts.Data.Vmware.GuestHelper.GuestAgentOperation.DeregisterLannotoWriter, new TimeSpan(), 1);
+            var response = m_guestOperations.PerformGuestAgentOperation(m_guestPath, m_guestAuth, Lannoto.Contracts.Data.Vmware.GuestHelper.GuestAgentOperation.DeregisterWriter, new TimeSpan(), 1);
             var resultString = System.Text.Encoding.UTF8.GetString(response);
             if (resultString == "SUCCESS")
             {
                 Log(methodName, $"Request succeeded");
-                return BaseResult.SUCCESS;
+                return BaseResult.Success;
             }
 
             Log(methodName, $"REQUEST FAILED");
             Log(methodName, $"Exception text = {GetExceptionMessage(resultString)}");
-            return BaseResult.FAILURE;
+            return BaseResult.Failed;
         }
 
 
@@ -162,17 +162,17 @@ namespace Lannoto.Providers.Vmware.Guest
                 if (resultString == "FREEZE")
                 {
                     Log(methodName, $"Request succeeded");
-                    return BaseResult.SUCCESS;
+                    return BaseResult.Success;
                 }
 
                 Log(methodName, $"REQUEST FAILED");
                 Log(methodName, $"Exception text = {GetExceptionMessage(resultString)}");
-                return BaseResult.FAILURE;
+                return BaseResult.Failed;
             }
             catch (Exception e)
             {
                 Log(methodName, $"Exception in TakeShadowCopy Call", e);
-                return BaseResult.FAILURE;
+                return BaseResult.Failed;
             }
         }
 
@@ -195,7 +195,7 @@ namespace Lannoto.Providers.Vmware.Guest
                 if (resultString == "SUCCESS")
                 {
                     Log(methodName, $"Request succeeded");
-                    return BaseResult.SUCCESS;
+                    return BaseResult.Success;
                 }
                 // Writer errors on release still count as success, since the freeze itself was
                 // lifted. The whole raw reply, prefix included, goes back to the caller in
@@ -204,17 +204,17 @@ namespace Lannoto.Providers.Vmware.Guest
                 {
                     Log(methodName, $"Request succeeded with writer error");
                     failedWriters = resultString;
-                    return BaseResult.SUCCESS;
+                    return BaseResult.Success;
                 }
 
                 Log(methodName, $"REQUEST FAILED");
                 Log(methodName, $"Exception text = {GetExceptionMessage(resultString)}");
-                return BaseResult.FAILURE;
+                return BaseResult.Failed;
             }
             catch (Exception e)
             {
                 Log(methodName, $"Exception in ReleaseFreeze Call", e);
-                return BaseResult.FAILURE;
+                return BaseResult.Failed;
             }
         }
 
@@ -240,12 +240,12 @@ namespace Lannoto.Providers.Vmware.Guest
                 // ArgumentOutOfRangeException, because the start index of 8 is past the end of the
                 // 7-character string.
                 metadata = resultString.Substring("SUCCESS\n".Length);
-                return BaseResult.SUCCESS;
+                return BaseResult.Success;
             }
 
             Log(methodName, $"REQUEST FAILED");
             Log(methodName, $"Exception text = {GetExceptionMessage(resultString)}");
-            return BaseResult.FAILURE;
+            return BaseResult.Failed;
         }
 
         //------------------------------------------------------------------------------
@@ -263,14 +263,14 @@ namespace Lannoto.Providers.Vmware.Guest
             // by the success flag.
             byte[] response;
             if(success)
-                response = m_guestOperations.PerformGuestAgentOperation(m_guestPath, m_guestAuth, Lannoto.Contracts.Data.Vmware.GuestHelper.GuestAgentOperation.BackupComplete, new TimeSpan(), 1);
+                response = m_guestOperations.PerformGuestAgentOperation(m_guestPath, m_guestAuth, Lannoto.Contracts.Data.Vmware.GuestHelper.GuestAgentOperation.BackupSuccess, new TimeSpan(), 1);
             else
-                response = m_guestOperations.PerformGuestAgentOperation(m_guestPath, m_guestAuth, Lannoto.Contracts.Data.Vmware.GuestHelper.GuestAgentOperation.BackupCompleteFailure, new TimeSpan(), 1);
+                response = m_guestOperations.PerformGuestAgentOperation(m_guestPath, m_guestAuth, Lannoto.Contracts.Data.Vmware.GuestHelper.GuestAgentOperation.BackupFailed, new TimeSpan(), 1);
             string resultString = System.Text.Encoding.UTF8.GetString(response);
             if (resultString == "SUCCESS")
             {
                 Log(methodName, $"Request succeeded");
-                return BaseResult.SUCCESS;
+                return BaseResult.Success;
             }
             // A writer error counts as success only when a successful backup was reported. After a
             // BackupCompleteFailure request, a "WRITERERROR" reply is treated as a failure and
@@ -279,12 +279,12 @@ namespace Lannoto.Providers.Vmware.Guest
             {
                 Log(methodName, $"Request succeeded with writer error");
                 failedWriters = resultString;
-                return BaseResult.SUCCESS;
+                return BaseResult.Success;
             }
 
             Log(methodName, $"REQUEST FAILED");
             Log(methodName, $"Exception text = {GetExceptionMessage(resultString)}");
-            return BaseResult.FAILURE;
+            return BaseResult.Failed;
         }
 
         //------------------------------------------------------------------------------
@@ -302,12 +302,12 @@ namespace Lannoto.Providers.Vmware.Guest
             if (resultString == "SUCCESS")
             {
                 Log(methodName, $"Request succeeded");
-                return BaseResult.SUCCESS;
+                return BaseResult.Success;
             }
 
             Log(methodName, $"REQUEST FAILED");
             Log(methodName, $"Exception text = {GetExceptionMessage(resultString)}");
-            return BaseResult.FAILURE;
+            return BaseResult.Failed;
         }
     }
 }

@@ -7,8 +7,8 @@ using System.Reflection;
 using System.Text;
 using Lannoto.Common.Tracing;
 using Lannoto.Contracts;
-using Lannoto.Contracts.Data.HostManagement.Vss;
-using Lannoto.Contracts.Data.Vmware.GuestHelper;
+using static Lannoto.Contracts.Data.HostManagement.Vss;
+using static Lannoto.Contracts.Data.Vmware.GuestHelper;
 using Lannoto.Contracts.Interfaces.Controllers.Helpers;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.Vmware;
@@ -20,7 +20,7 @@ using Version = System.Version;
 
 namespace Lannoto.Providers.Vmware.Guest
 {
-    public class VmwareGuestHelperProvider : IVmwareGuestHelperProvider, IDisposable
+    public partial class VmwareGuestHelperProvider : IVmwareGuestHelperProvider, IDisposable
     {
         //VM
         private readonly SessionManager session;
@@ -291,7 +291,7 @@ namespace Lannoto.Providers.Vmware.Guest
             {
                 case NotSupportedReason.NotSupported:
                     return "ALTERR_VMWARE_VSSNOTSUPPORTED_001";
-                case NotSupportedReason.VirtualMachineNotInPoweredOnState:
+                case NotSupportedReason.VmNotTurnedOn:
                     return "ALTERR_VMWARE_VSSNOTSUPPORTED_010";
                 case NotSupportedReason.NoTools:
                     return "ALTERR_VMWARE_VSSNOTSUPPORTED_002";
@@ -400,7 +400,7 @@ namespace Lannoto.Providers.Vmware.Guest
                     // volumes are held frozen; every path out of the try that follows passes
                     // through the finally, so the freeze is always released.
                     var takeShadowResult = requestSender.TakeShadowCopy();
-                    if (takeShadowResult != BaseResult.Ok)
+                    if (takeShadowResult != BaseResult.Success)
                     {
                         throw new Exception("ALTERR_VMWAREGUESTHELPER_001");
                     }
@@ -437,7 +437,7 @@ namespace Lannoto.Providers.Vmware.Guest
                         // propagating. A release error is thrown only when a snapshot was taken;
                         // otherwise it is logged and the original ALTERR_VMWAREGUESTHELPER_102
                         // keeps propagating.
-                        if (requestSender.ReleaseFreeze(out WriterFailures) != BaseResult.Ok)
+                        if (requestSender.ReleaseFreeze(out WriterFailures) != BaseResult.Success)
                         {
                             if (needsVmSnapshotCleanup)
                             {
@@ -460,7 +460,7 @@ namespace Lannoto.Providers.Vmware.Guest
                             vmwareBackupProvider.CompleteFreezeSnapshot();
                             if (string.IsNullOrEmpty(WriterFailures))
                             {
-                                operationDetails.Result = OperationResult.Succeeded;
+                                operationDetails.Result = OperationResult.Success;
                                 Log(xyz, null, "Shadow copy completed with no writer errors.");
                             }
                             else
@@ -505,7 +505,7 @@ namespace Lannoto.Providers.Vmware.Guest
                         string BCDAndWriterMetaData;
                         const string Separator = "||LANNOTO||";
                         var vssDetailResult = requestSender.GetVssDetails(out BCDAndWriterMetaData);
-                        if (vssDetailResult != BaseResult.Ok)
+                        if (vssDetailResult != BaseResult.Success)
                         {
                             throw new Exception("ALTERR_VMWAREGUESTHELPER_003");
                         }
@@ -616,7 +616,7 @@ namespace Lannoto.Providers.Vmware.Guest
                             operationDetails.Result = OperationResult.SucceededWithVmTools;
                             // A quiesced snapshot that reports any writers present is downgraded
                             // to CompletedWithVmToolsWriterErrors.
-                            if (WP != WritersPresent.No)
+                            if (WP != WritersPresent.None)
                                 operationDetails.Result = OperationResult.CompletedWithVmToolsWriterErrors;   
                         }
                         else
@@ -705,7 +705,7 @@ namespace Lannoto.Providers.Vmware.Guest
                     if (prepResult)
                     {
                         Log(xyz, null, "Prepared non-quiesced snapshot successfully");
-                        operationDetails.Result = OperationResult.Crashconsistent;
+                        operationDetails.Result = OperationResult.CrashConsistent;
                     }
                     else
                     {
@@ -773,7 +773,7 @@ namespace Lannoto.Providers.Vmware.Guest
                 // down the writer and the session.
                 var backupCompleteResult = requestSender.BackupComplete(backupSuccess, out WriterFailures);
 
-                if (backupCompleteResult != BaseResult.Ok)
+                if (backupCompleteResult != BaseResult.Success)
                 {
                     error = new Exception("ALTERR_VMWAREGUESTHELPER_014");
                 }

@@ -7,7 +7,7 @@ namespace Lannoto.Providers.Vmware.Guest
     using System.Text;
     using System.Threading;
     using System.Web.Security;
-    using Lannoto.Contracts.Data.Vmware.GuestHelper;
+    using static Lannoto.Contracts.Data.Vmware.GuestHelper;
     using Lannoto.Contracts.Interfaces.Config;
     using Lannoto.Contracts.Interfaces.Logging;
     using Lannoto.Contracts.Interfaces.Vmware;
@@ -15,7 +15,7 @@ namespace Lannoto.Providers.Vmware.Guest
     using Vim25Api;
     using Lannoto.Vmb.SharedContracts.Data.Config;
 
-    public class VmwareGuestServiceProvider : IVmwareGuestServiceProvider
+    public partial class VmwareGuestServiceProvider : IVmwareGuestServiceProvider
     {
         private static readonly RNGCryptoServiceProvider rand = new RNGCryptoServiceProvider();
 

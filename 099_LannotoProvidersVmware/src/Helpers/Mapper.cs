@@ -3,9 +3,7 @@ namespace Lannoto.Providers.Vmware.Helpers
     #region Using Directives
     using Lannoto.Contracts.Data.HostManagement;
     using Vim25Api;
-    using Lannoto.Contracts.Data.Constants;
     using Lannoto.Contracts.Data.Common;
-    using Lannoto.Contracts.Provider;
     using Lannoto.Vmb.SharedContracts.Data.Config;
 
     #endregion Using Directives
@@ -28,13 +26,13 @@ namespace Lannoto.Providers.Vmware.Helpers
                     return Lannoto.Contracts.Data.HostManagement.InfrastructureStatus.Online;
 
                 case HostSystemPowerState.poweredOff:
-                // Standby and unknown hosts count as Offline rather than NA; NA is left for values
-                // outside the enum.
+                // Standby and unknown hosts count as Offline rather than Unknown; Unknown is left
+                // for values outside the enum.
                 case HostSystemPowerState.standBy:
                 case HostSystemPowerState.unknown:
                     return Lannoto.Contracts.Data.HostManagement.InfrastructureStatus.Offline;
                 default:
-                    return Lannoto.Contracts.Data.HostManagement.InfrastructureStatus.NA;
+                    return Lannoto.Contracts.Data.HostManagement.InfrastructureStatus.Unknown;
             }
         }
         public static InfrastructureStatus InfrastructureStatus(VirtualMachinePowerState powerState)
@@ -49,7 +47,7 @@ namespace Lannoto.Providers.Vmware.Helpers
                 case VirtualMachinePowerState.suspended:
                     return Lannoto.Contracts.Data.HostManagement.InfrastructureStatus.Offline;
                 default:
-                    return Lannoto.Contracts.Data.HostManagement.InfrastructureStatus.NA;
+                    return Lannoto.Contracts.Data.HostManagement.InfrastructureStatus.Unknown;
             }
         }
         public static NodeType NodeType(ManagedObjectReference mor)
@@ -61,7 +59,7 @@ namespace Lannoto.Providers.Vmware.Helpers
                 case "HostSystem":
                     return Lannoto.Contracts.Data.HostManagement.NodeType.Host;
                 case "Datacenter":
-                    return Lannoto.Contracts.Data.HostManagement.NodeType.DataCenter;
+                    return Lannoto.Contracts.Data.HostManagement.NodeType.Datacenter;
                 case "ClusterComputeResource":
                     return Lannoto.Contracts.Data.HostManagement.NodeType.Cluster;
                 // A standalone ComputeResource wraps a single host, so it maps to Host, like

@@ -14,12 +14,12 @@ namespace Lannoto.Providers.Vmware.Helpers
     /// </summary>
     public static class TaskHelper
     {
-        public static void WaitForTask(SessionManager session, ManagedObjectReference taskManagedObjectRef, ILogProvider logProvider = null, Action<int> progress = null)
+        public static void WaitForTask(this SessionManager session, ManagedObjectReference taskManagedObjectRef, ILogProvider logProvider = null, Action<int> progress = null)
         {
             WaitForTask(session, taskManagedObjectRef, logProvider, progress, false);
         }
 
-        public static ManagedObjectReference WaitForTaskAndGetMor(SessionManager session, ManagedObjectReference taskManagedObjectRef, ILogProvider logProvider = null, Action<int> progress = null)
+        public static ManagedObjectReference WaitForTaskAndGetMor(this SessionManager session, ManagedObjectReference taskManagedObjectRef, ILogProvider logProvider = null, Action<int> progress = null)
         {
             return WaitForTask(session, taskManagedObjectRef, logProvider, progress, true);
         }

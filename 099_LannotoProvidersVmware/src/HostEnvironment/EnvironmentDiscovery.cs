@@ -844,6 +844,50 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
         }
 
         /// <summary>
+        /// Reads the properties that specString names (see BuildFilterSpec) for every object of
+        /// the named types in the whole inventory, page by page, and applies them to the cache. The
+        /// session is opened on first use and kept for later calls; the view is destroyed again.
+        /// </summary>
+        public void Populate(string specString)
+        {
+            if (specString == null)
+            {
+                throw new ArgumentNullException(nameof(specString));
+            }
+
+            if (s == null)
+            {
+                s = new VmwareSession(vSphereAddress, ssoAddress, username, password, ports, ssoCertificatePath, ssoCertificatePrivateKeyPassword, ssoUseDefaultCertificate);
+            }
+
+            var types = specString.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n')
+                .Select(x => x.Trim())
+                .Where(x => x.IndexOf(':') > 0)
+                .Select(x => x.Substring(0, x.IndexOf(':')).Trim())
+                .Distinct()
+                .ToArray();
+
+            var view = s.ViewManager.CreateContainerView(s.RootFolder, types, true);
+            try
+            {
+                var result = s.PropertyCollector.RetrievePropertiesEx(new[] { BuildFilterSpec(specString, view) }, new RetrieveOptions());
+                while (result != null)
+                {
+                    FilterUpdated(result.objects);
+                    if (string.IsNullOrEmpty(result.token))
+                    {
+                        break;
+                    }
+                    result = s.PropertyCollector.ContinueRetrievePropertiesEx(result.token);
+                }
+            }
+            finally
+            {
+                view.Destroy();
+            }
+        }
+
+        /// <summary>
         /// Each non-blank line of specString is "Type:prop1, prop2, ...". For example,
         /// "VirtualMachine: name, runtime" asks for name and runtime on every VirtualMachine. Blank
         /// lines are skipped, and a line without ':' throws.

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
+using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
 
 namespace Lannoto.Providers.Vmware.HostEnvironment
 {
@@ -354,7 +355,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                 {
                     HostPorts = new List<Int32> { configs.port },
                     HostName = configs.name,
-                    HostType = Vmb.SharedContracts.Data.Config.HostType.VMWare,
+                    HostType = Vmb.SharedContracts.Data.Config.HostType.VmWare,
                     HostAddress = session.VddkHost,
                     VirtualMachines = GetHostVirtualMachines(configs.name)
                 });
@@ -376,7 +377,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                 {
                     HostPorts = new List<Int32> { configs.port },
                     HostName = configs.name,
-                    HostType = Vmb.SharedContracts.Data.Config.HostType.VMWare,
+                    HostType = Vmb.SharedContracts.Data.Config.HostType.VmWare,
                 });
             }
 
@@ -397,7 +398,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                 {
                     ClusterName = name,
                     Hosts = GetHostsInCluster(name),
-                    ClusterType = Vmb.SharedContracts.Data.HostManagement.ClusterType.VMWare
+                    ClusterType = Vmb.SharedContracts.Data.HostManagement.ClusterType.VmWare
                 });
             }
 
@@ -498,7 +499,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                         {
                             Id = matching != null ? matching.Id : Guid.NewGuid().ToString(),
                             LastUpdated = DateTime.Now,
-                            Platform = Vmb.SharedContracts.Data.Config.HostType.VMWare,
+                            Platform = Vmb.SharedContracts.Data.Config.HostType.VmWare,
                             ParentId = parentId,
                             Label = name,
                             ClusterId = hostToQuery.ClusterId,
@@ -536,7 +537,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                     // inventory name.
                     var matching = existingInfrastructureSummaries?.FirstOrDefault(x => x.Label == hostToQuery.HostAddress &&
                                                                                         x.ClusterId == hostToQuery.ClusterId &&
-                                                                                        x.NodeType == NodeType.ManagementServer);
+                                                                                        x.NodeType == NodeType.VCenter);
 
                     var id = matching != null ? matching.Id : Guid.NewGuid().ToString();
 
@@ -544,11 +545,11 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                     {
                         Id = id,
                         LastUpdated = DateTime.Now,
-                        Platform = Vmb.SharedContracts.Data.Config.HostType.VMWare,
+                        Platform = Vmb.SharedContracts.Data.Config.HostType.VmWare,
                         ParentId = null,
                         Label = hostToQuery.HostAddress,
                         ClusterId = hostToQuery.ClusterId,
-                        NodeType = NodeType.ManagementServer,
+                        NodeType = NodeType.VCenter,
                         Status = InfrastructureStatus.Unaccounted,
                         Configured = true  //for the duration of the discover process set configured flag to true for all the nodes so that they don't get removed
                     };
@@ -616,7 +617,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                         {
                             Id = matching == null ? Guid.NewGuid().ToString() : matching.Id,
                             LastUpdated = DateTime.Now,
-                            Platform = Vmb.SharedContracts.Data.Config.HostType.VMWare,
+                            Platform = Vmb.SharedContracts.Data.Config.HostType.VmWare,
                             ParentId = parentId,
                             Label = name,
                             ClusterId = hostToQuery.ClusterId,
@@ -651,7 +652,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                         {
                             Id = matching == null ? Guid.NewGuid().ToString() : matching.Id,
                             LastUpdated = DateTime.Now,
-                            Platform = Vmb.SharedContracts.Data.Config.HostType.VMWare,
+                            Platform = Vmb.SharedContracts.Data.Config.HostType.VmWare,
                             ParentId = string.IsNullOrEmpty(currentInfrastructureSummary.Id) ? parentId : currentInfrastructureSummary.Id,
                             Label = hostLabel,
                             ClusterId = hostToQuery.ClusterId,
@@ -696,7 +697,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                                 {
                                     Id = matchingVm == null ? Guid.NewGuid().ToString() : matchingVm.Id,
                                     LastUpdated = DateTime.Now,
-                                    Platform = Vmb.SharedContracts.Data.Config.HostType.VMWare,
+                                    Platform = Vmb.SharedContracts.Data.Config.HostType.VmWare,
                                     ParentId = hostInfrastructureSummary.Id,
                                     Label = vmLabel,
                                     ClusterId = hostToQuery.ClusterId,

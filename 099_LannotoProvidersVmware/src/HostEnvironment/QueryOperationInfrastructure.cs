@@ -1,9 +1,7 @@
 using Lannoto.Contracts.Data.HostManagement;
-using Lannoto.Contracts.Data.VMware;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Vmware.Helpers;
 using Lannoto.Providers.Vmware.vSphere;
-using Lannoto.Resources.Strings.Vmware;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using System;
 using System.Collections.Generic;
@@ -42,7 +40,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
 
             if (this.env == null)
             {
-                this.logger.TraceWarning(this, m, "env is null");
+                this.logger.TraceWarning(this, m, "env is null", null);
             }
             else foreach (HostSystem item in this.env.OfType<HostSystem>())
             {
@@ -58,7 +56,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
 
             if (hostSystem == null)
             {
-                this.logger.TraceWarning(this, m, "hostname " + hostName + " was not found");
+                this.logger.TraceWarning(this, m, "hostname " + hostName + " was not found", null);
                 // An unknown host gives an empty list rather than an exception.
                 return virtualMachines;
             }
@@ -138,7 +136,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
 
             if (this.env == null)
             {
-                this.logger.TraceWarning(this, m, "env is null");
+                this.logger.TraceWarning(this, m, "env is null", null);
             }
 
             foreach (Vmware.vSphere.VirtualMachine vm in this.env.OfType<Providers.Vmware.vSphere.VirtualMachine>())
@@ -231,7 +229,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                         {
                             Id = existingInfrastructureSummary?.Id ?? Guid.NewGuid().ToString(),
                             LastUpdated = DateTime.Now,
-                            Platform = HostType.vSphere,
+                            Platform = HostType.VmWare,
                             ParentId = parentId,
                             Label = nodeName,
                             ClusterId = hostToQuery.ClusterId,
@@ -260,7 +258,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                 {
                     Id = id,
                     LastUpdated = DateTime.Now,
-                    Platform = HostType.vSphere,
+                    Platform = HostType.VmWare,
                     ParentId = null,
                     Label = hostToQuery.HostAddress,
                     ClusterId = hostToQuery.ClusterId,
@@ -310,7 +308,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                         {
                             Id = existingInfrastructureSummary?.Id ?? Guid.NewGuid().ToString(),
                             LastUpdated = DateTime.Now,
-                            Platform = HostType.vSphere,
+                            Platform = HostType.VmWare,
                             ParentId = parentId,
                             Label = nodeName,
                             ClusterId = hostToQuery.ClusterId,
@@ -342,7 +340,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                         {
                             Id = existingInfrastructureSummary?.Id ?? Guid.NewGuid().ToString(),
                             LastUpdated = DateTime.Now,
-                            Platform = HostType.vSphere,
+                            Platform = HostType.VmWare,
                             ParentId = string.IsNullOrEmpty(currentItemInfrastructureDiscovery.Id) ? parentId : currentItemInfrastructureDiscovery.Id,
                             Label = hostLabel,
                             ClusterId = hostToQuery.ClusterId,
@@ -385,7 +383,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                                 {
                                     Id = vmInfrastructureSummary?.Id ?? Guid.NewGuid().ToString(),
                                     LastUpdated = DateTime.Now,
-                                    Platform = HostType.vSphere,
+                                    Platform = HostType.VmWare,
                                     ParentId = hostInfrastructureSummary.Id,
                                     Label = vm.name,
                                     ClusterId = hostToQuery.ClusterId,
@@ -394,7 +392,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                                 };
 
 
-                                Vim25Api.VirtualMachinePowerState vmState = hostSystem.runtime.powerState;
+                                Vim25Api.VirtualMachinePowerState vmState = vm.runtime.powerState;
                                 infrastructureSummary.Status = Mapper.InfrastructureStatus(vmState);
 
                                 newInfrastructureSummaries.Add(infrastructureSummary);

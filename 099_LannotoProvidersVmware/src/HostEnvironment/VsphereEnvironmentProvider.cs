@@ -1,17 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Interfaces.HostManagement;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Contracts.Interfaces.Models.HostManagement;
-using Lannoto.Contracts.Interfaces.Tracing;
 using Lannoto.Contracts.Interfaces.Vmware;
-using Lannoto.Contracts.Repositories.Vmware;
 using Lannoto.Providers.Vmware.Helpers;
-using Lannoto.Providers.Vmware.Helpers.DataObjects;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Providers.Vmware.Helpers.EntitiesFactory;
 using Vim25Api;
-using Lannoto.Contracts.Interfaces.Vmware.TasksMonitor;
 using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
 
 namespace Lannoto.Providers.Vmware.HostEnvironment
@@ -45,6 +41,72 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                 throw new ArgumentNullException(nameof(logProvider));
 
             this.logProvider = logProvider ?? new BlankLogProvider();
+        }
+
+        /// <summary>
+        /// The vCenter server that manages the ESXi host; empty when the host is not managed.
+        /// </summary>
+        public string GetVCenterAddress(HostBase host)
+        {
+            using (var session = CreateSession(host))
+            {
+                return new QueryOperation(session).GetHostManagementServerIp();
+            }
+        }
+
+        public List<Host> DiscoverVCenterEnvironment(HostBase host)
+        {
+            using (var session = CreateSession(host))
+            {
+                return new QueryOperation(session).GetHosts();
+            }
+        }
+
+        public bool SnapshotExists(HostBase host, VirtualMachineBase virtualMachine)
+        {
+            if (virtualMachine == null)
+                throw new ArgumentNullException(nameof(virtualMachine));
+
+            using (var session = CreateSession(host))
+            {
+                return new QueryOperation(session).SnapshotsExist(virtualMachine.VirtualMachineSystemId);
+            }
+        }
+
+        public string GetHostVersion(HostBase host)
+        {
+            using (var session = CreateSession(host))
+            {
+                return new QueryOperation(session).GetHostVersion(host);
+            }
+        }
+
+        public string GetVirtualMachineHardwareVersion(HostBase host, VirtualMachineBase virtualMachine)
+        {
+            if (virtualMachine == null)
+                throw new ArgumentNullException(nameof(virtualMachine));
+
+            using (var session = CreateSession(host))
+            {
+                return new QueryOperation(session).GetVirtualMachineHardwareVersion(virtualMachine.VirtualMachineSystemId);
+            }
+        }
+
+        /// <summary>
+        /// Free space in bytes of the named datastore.
+        /// </summary>
+        public long GetDatastoreFreeSpace(HostBase host, string datastoreName)
+        {
+            using (var session = CreateSession(host))
+            {
+                return new QueryOperation(session).GetDatastoreFreeSpace(datastoreName);
+            }
+        }
+
+        private SessionManager CreateSession(HostBase host)
+        {
+            Log("Connecting to " + host?.HostAddress, nameof(CreateSession));
+            return HostSessionHelper.CreateSession(host, logProvider);
         }
 
         #region HostEnvironmentProvider

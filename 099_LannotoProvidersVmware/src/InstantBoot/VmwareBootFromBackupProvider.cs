@@ -3,12 +3,10 @@ using Lannoto.Base.Streams;
 using Lannoto.Base.Utilities.Disk;
 using Lannoto.Base.Utilities.Network;
 using Lannoto.Contracts.Data.DataTransfer;
-using Lannoto.Contracts.Data.Remotables;
 using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Interfaces.InstantBoot;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.PathBuilders;
-using Lannoto.Contracts.Interfaces.Provisioning;
 using Lannoto.Providers.Vmware.Helpers;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.Data;
@@ -71,7 +69,7 @@ namespace Lannoto.Providers.Vmware.InstantBoot
             // These inputs must match the ones used when the backup was encrypted, or decryption
             // fails. No password means no key, and backup data is read as-is.
             if ( !string.IsNullOrEmpty( parameters.DecryptionKey ) )
-                encryptionKey = Lannoto.Common.Encryption.EncryptionKey.Create( Lannoto.Common.Encryption.EncryptionAlgorithm.AES256, parameters.DecryptionKey, Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000 );
+                encryptionKey = Lannoto.Common.Encryption.EncryptionKey.Create( Lannoto.Common.Encryption.EncryptionAlgorithm.Aes256, parameters.DecryptionKey, Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000 );
 
             L("constructor", "Creating temporary folder");
             tempFolder = factory.GetIDisposableTempFolderProvider( logger, "VMW_BOOT", "" );
@@ -501,7 +499,7 @@ namespace Lannoto.Providers.Vmware.InstantBoot
                 vsphereKeepaliveTimer = new Timer( KeepSessionAlive, this, 60000, 60000 );
 
                 // validate host type
-                if ( parameters.RestoreToHost.HostType != HostType.VMWare )
+                if ( parameters.RestoreToHost.HostType != HostType.VmWare )
                 {
                     L(nameof(Start), "supplied host is not a vmware host");
                     throw new Exception( "ALTERR_INSTANTBOOT_VMW_013" );

@@ -29,11 +29,11 @@ namespace Lannoto.Providers.Vmware.Vddk
             // The method name is captured once and used as the trace tag for log entries.
             var methodName = MethodBase.GetCurrentMethod().Name;
 
-            // The proxy is used when the mode is explicitly Cdp, or when no mode is set but the
+            // The proxy is used when the mode is explicitly ManagedProcess, or when it is Auto but the
             // job is a CDP backup. Every other combination falls through to direct calls.
-            if ((managedProcessData.VddkManagedProcessMode == VddkManagedProcessMode.None
+            if ((managedProcessData.VddkManagedProcessMode == VddkManagedProcessMode.Auto
                  && managedProcessData.CdpBackup) ||
-                managedProcessData.VddkManagedProcessMode == VddkManagedProcessMode.Cdp)
+                managedProcessData.VddkManagedProcessMode == VddkManagedProcessMode.ManagedProcess)
             {
                 var ipcProxy = new VddkManagedClientProxyHelper<IVddkManagedIpc>(logProvider);
                 // One endpoint per job and disk, e.g. job "42" and disk "abc" give "42-abc", so

@@ -4,6 +4,7 @@ namespace Lannoto.Providers.Vmware.VDDK
     using System.Runtime.InteropServices;
     using System.Threading;
     using System.Collections.Generic;
+    using System.Text;
 
     /// <summary>
     /// C# wrapper around Vmware's Virtual Disk Development Kit (VDDK)
@@ -747,6 +748,77 @@ namespace Lannoto.Providers.Vmware.VDDK
             {
                 throw new VddkException(req.error.ToString());
             }
+        }
+
+        /// <summary>
+        /// Transport modes the loaded VDDK offers, in its order of preference (it lists them
+        /// separated by colons, e.g. "file:san:hotadd:nbdssl:nbd").
+        /// </summary>
+        public static unsafe string[] AvailableTransportModes
+        {
+            get
+            {
+                var buffer = new byte[TextBufferSize];
+                fixed (byte* data = buffer)
+                {
+                    var error = list_transport_modes(data, (uint)buffer.Length);
+                    if (error != Errors.NONE)
+                    {
+                        throw new VddkException(error.ToString());
+                    }
+                }
+                return TextFromBuffer(buffer).Split(new[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
+            }
+        }
+
+        /// <summary>
+        /// Transport mode that the given connection uses, e.g. "nbdssl".
+        /// </summary>
+        public static unsafe string CurrentTransportMode(byte connectionID)
+        {
+            if (connectionID == 0 || connectionID > MaximumConnections)
+            {
+                throw new ArgumentOutOfRangeException("connectionID");
+            }
+
+            var buffer = new byte[TextBufferSize];
+            lock (locks[connectionID])
+            {
+                fixed (byte* data = buffer)
+                {
+                    var error = current_transport_method(connectionID, data, (uint)buffer.Length);
+                    if (error != Errors.NONE)
+                    {
+                        throw new VddkException(error.ToString());
+                    }
+                }
+            }
+            return TextFromBuffer(buffer);
+        }
+
+        /// <summary>
+        /// VDDK's own text for a VIX error code; an empty string when it has none.
+        /// </summary>
+        public static unsafe string TranslateVixErrorCode(ulong vixErrorCode)
+        {
+            var buffer = new byte[TextBufferSize];
+            fixed (byte* data = buffer)
+            {
+                if (get_error_text(vixErrorCode, data, (uint)buffer.Length) != Errors.NONE)
+                {
+                    return string.Empty;
+                }
+            }
+            return TextFromBuffer(buffer);
+        }
+
+        private const int TextBufferSize = 1024;
+
+        // The native side writes a NUL-terminated ANSI string into the buffer.
+        private static string TextFromBuffer(byte[] buffer)
+        {
+            int length = Array.IndexOf(buffer, (byte)0);
+            return Encoding.ASCII.GetString(buffer, 0, length < 0 ? buffer.Length : length);
         }
 
         public static void Deinitialize()

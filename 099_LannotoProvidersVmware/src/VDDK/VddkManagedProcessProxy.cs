@@ -95,7 +95,7 @@ namespace Lannoto.Providers.Vmware.Vddk
                 case BackupAgentNodes.N2:
                     return  string.Format("VddkManagedProcess-{0}.exe", "N2");
 
-                case BackupAgentNodes.OBS:
+                case BackupAgentNodes.Obs:
                     return  string.Format("VddkManagedProcess-{0}.exe", "OBS");
 
                 case BackupAgentNodes.Agent:

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Lannoto.Providers.Vmware.Vim25Api;
+using Vim25Api;
 
 namespace Lannoto.Providers.Vmware.vSphere
 {

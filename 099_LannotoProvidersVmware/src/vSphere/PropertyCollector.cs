@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using Lannoto.Providers.Vmware.Vim25Api;
+using Vim25Api;
 
 namespace Lannoto.Providers.Vmware.vSphere
 {

@@ -1,5 +1,5 @@
 using System;
-using Lannoto.Providers.Vmware.Vim25Api;
+using Vim25Api;
 
 namespace Lannoto.Providers.Vmware.vSphere
 {

@@ -15,13 +15,14 @@ namespace Lannoto.Providers.Vmware.vSphere
     }
 
     /// <summary>
-    /// Returns null when the server reports no match or a reference without type or value.
+    /// Searches the whole inventory when datacenter is null. Returns null when the server reports
+    /// no match or a reference without type or value.
     /// </summary>
     public ManagedEntity FindByUuid(Datacenter datacenter, string uuid, bool vmSearch, bool instanceUuid)
     {
       return session.Invoke(x =>
       {
-        ManagedObjectReference mor = x.FindByUuid(this.mor, datacenter.mor, uuid, vmSearch, instanceUuid);
+        ManagedObjectReference mor = x.FindByUuid(this.mor, datacenter?.mor, uuid, vmSearch, instanceUuid);
         return (mor != null && mor.type != null && mor.Value != null) ? ManagedObject.Construct<ManagedEntity>(mor, session) : null;
       });
     }

@@ -13,9 +13,9 @@ namespace Lannoto.Providers.Vmware.vSphere
   /// </summary>
   public class VmwareSession : IDisposable
   {
-    private readonly SessionManager _sessionManager;
+    private readonly Vmware.SessionManager _sessionManager;
 
-    public SessionManager SessionManager
+    public Vmware.SessionManager SessionManager
     {
       get { return _sessionManager; }
     }
@@ -298,7 +298,7 @@ namespace Lannoto.Providers.Vmware.vSphere
       try
       {
         L = new object();
-        _sessionManager = new SessionManager(vSphereAddress, ssoAddress, username, password, ports, ssoCertificatePath, ssoCertificatePrivateKeyPassword, ssoUseDefaultCertificate, null);
+        _sessionManager = new Vmware.SessionManager(vSphereAddress, ssoAddress, username, password, ports, ssoCertificatePath, ssoCertificatePrivateKeyPassword, ssoUseDefaultCertificate, null);
         ServiceInstance = ManagedObject.Construct<ServiceInstance>(_sessionManager.ServiceInstanceMor, this);
 
         var content = _sessionManager.VimService.RetrieveServiceContent(ServiceInstance);

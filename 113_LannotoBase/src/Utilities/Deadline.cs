@@ -276,6 +276,14 @@ namespace Lannoto.Base.Utilities
             return new Deadline(deadline);
         }
 
+        /// <summary>
+        /// The same point in time as the Lannoto.Common.Core deadline that the newer code builds.
+        /// </summary>
+        public static implicit operator Deadline(Lannoto.Common.Core.Deadline deadline)
+        {
+            return deadline == null ? null : new Deadline(deadline.Value);
+        }
+
         /// Extra named constant for `TimeSpan -1` value for `Infinite` for use with methods like lock waiting that modal with infinite timeouts (as oppposed to absolute infinite deadlines.  
         public const int InfiniteMillis = -1;
     }

@@ -5,12 +5,12 @@ using Lannoto.Store.Contracts.Interfaces;
 using Lannoto.Store.Contracts.Locations;
 using Lannoto.Store.Contracts.OptionSupport;
 using Lannoto.Store.Foundation.Contracts;
-using Lannoto.Store.Foundation.Contracts.Factories;
 using Lannoto.Store.Foundation.Contracts.Backup;
+using Lannoto.Store.Foundation.Contracts.Factories;
 using Lannoto.Store.Foundation.Contracts.HealthMonitor;
+using Lannoto.Store.Foundation.Contracts.RealmSelection;
 using Lannoto.Store.Foundation.Providers.Common.Backup;
 using Lannoto.Store.Foundation.Providers.Common.DedupRebuild;
-using Lannoto.Store.Foundation.Contracts.RealmSelection;
 using Lannoto.Store.Foundation.Providers.Common.Paths;
 using Lannoto.Store.Kernel;
 using Castle.Facilities.TypedFactory;
@@ -73,7 +73,7 @@ namespace Lannoto.Store.Foundation.Providers.IOC
 					})
 					.Named("OriginLocationProvider-" + StorageMedium.Folder),
 
-				// IBackupLocationManager: paths are taken relative to the location's folder, under the
+			// IBackupLocationManager: paths are taken relative to the location's folder, under the
 			// session's root folder.
 				Component
 					.For<IBackupLocationManager>()

@@ -1,28 +1,28 @@
-using Castle.MicroKernel.Handlers;
 using Castle.MicroKernel;
+using Castle.MicroKernel.Handlers;
 using Castle.MicroKernel.Registration;
 using Castle.MicroKernel.SubSystems.Configuration;
 using Castle.Windsor;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Foundation.Contracts;
+using Lannoto.Store.Foundation.Contracts.Backup;
 using Lannoto.Store.Foundation.Contracts.BackupLocationManagement;
 using Lannoto.Store.Foundation.Contracts.DeleteEntity;
 using Lannoto.Store.Foundation.Contracts.Integrity;
 using Lannoto.Store.Foundation.Contracts.IO;
-using Lannoto.Store.Foundation.Contracts.Retention;
-using Lannoto.Store.Foundation.Contracts.RealmSelection;
-using Lannoto.Store.Foundation.Contracts.Backup;
 using Lannoto.Store.Foundation.Contracts.LifespanRecovery;
+using Lannoto.Store.Foundation.Contracts.RealmSelection;
+using Lannoto.Store.Foundation.Contracts.Retention;
 using Lannoto.Store.Foundation.Providers.Common.Backup;
+using Lannoto.Store.Foundation.Providers.Common.BackupLocationManagement;
 using Lannoto.Store.Foundation.Providers.Common.BRR;
 using Lannoto.Store.Foundation.Providers.Common.DedupRebuild;
-using Lannoto.Store.Foundation.Providers.Common.LifespanRecovery;
-using Lannoto.Store.Foundation.Providers.Common.BackupLocationManagement;
 using Lannoto.Store.Foundation.Providers.Common.DeleteEntity;
 using Lannoto.Store.Foundation.Providers.Common.Extensions;
 using Lannoto.Store.Foundation.Providers.Common.Info;
 using Lannoto.Store.Foundation.Providers.Common.Integrity;
 using Lannoto.Store.Foundation.Providers.Common.IO;
+using Lannoto.Store.Foundation.Providers.Common.LifespanRecovery;
 using Lannoto.Store.Foundation.Providers.Common.Locking;
 using Lannoto.Store.Foundation.Providers.Common.Paths;
 using Lannoto.Store.Foundation.Providers.Common.PPF;
@@ -115,7 +115,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.IOC
         /// <summary>
         /// Hands the component the session context of the scope it is resolved in.
         /// </summary>
-        private static ComponentReleasingDelegate AddSessionContext(Castle.MicroKernel.IKernel kernel, Castle.MicroKernel.Arguments args)
+        private static ComponentReleasingDelegate AddSessionContext(IKernel kernel, Arguments args)
         {
             var basket = kernel.Resolve<IBasket>();
             args[typeof(SessionContext)] = basket.GetItem<SessionContext>();

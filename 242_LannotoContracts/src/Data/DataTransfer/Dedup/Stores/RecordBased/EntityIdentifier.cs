@@ -109,5 +109,35 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased {
         public override int GetHashCode() {
             return EntityType.GetHashCode();
         }
+
+        /// <summary>
+        /// The same VM or PM as the store contracts' identifier (Lannoto.Store.Contracts), whose
+        /// MachineId is the VmId or PmId here; other entity types have no record-based form.
+        /// </summary>
+        public static implicit operator EntityIdentifier(Lannoto.Store.Contracts.EntityIdentifier entity) {
+            switch (entity) {
+            case null:
+                return null;
+            case Lannoto.Store.Contracts.VirtualMachineIdentifier vm:
+                return new VirtualMachineIdentifier(vm.CustomerId, vm.ClusterId, vm.MachineId);
+            case Lannoto.Store.Contracts.PhysicalMachineIdentifier pm:
+                return new PhysicalMachineIdentifier(pm.CustomerId, pm.MachineId);
+            default:
+                throw new NotSupportedException("Entity type: " + entity.EntityType);
+            }
+        }
+
+        public static implicit operator Lannoto.Store.Contracts.EntityIdentifier(EntityIdentifier entity) {
+            switch (entity) {
+            case null:
+                return null;
+            case VirtualMachineIdentifier vm:
+                return new Lannoto.Store.Contracts.VirtualMachineIdentifier(vm.VmId, vm.ClusterId, vm.CustomerId);
+            case PhysicalMachineIdentifier pm:
+                return new Lannoto.Store.Contracts.PhysicalMachineIdentifier(pm.PmId, pm.CustomerId);
+            default:
+                throw new NotSupportedException("Entity type: " + entity.EntityType);
+            }
+        }
     }
 }
