@@ -546,8 +546,12 @@ namespace Lannoto.WindowsAgent.Providers.SblStore
                 {
                     return false;
                 }
-                File.WriteAllBytes(EnsureFolder(path),
-                    query.Component.DownloadEntityCustomFileFromBackupLocation(entityIdentifier ?? entity, descriptor, cancellationToken));
+                // The file's contents go to the descriptor's stream; the call returns its checksum.
+                using (var file = File.Create(EnsureFolder(path)))
+                {
+                    query.Component.DownloadEntityCustomFileFromBackupLocation(entityIdentifier ?? entity,
+                        new CustomFileDescriptor(fileName, file, encryptionKey: encryptionKey), cancellationToken);
+                }
                 return true;
             }
         }

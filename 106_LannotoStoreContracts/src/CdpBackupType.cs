@@ -18,5 +18,13 @@ namespace Lannoto.Store.Contracts
         Interim = 2,
         [EnumMember] OneTime = 3,
         [EnumMember] PinnedBackupVersion = 4,
+        [EnumMember]
+        Scheduled = 5,
+        [EnumMember]
+        Normal = 6,
+        [EnumMember]
+        Retry = 7,
+        [EnumMember]
+        LogHistory = 8
     }
 }

@@ -16,5 +16,8 @@ namespace Lannoto.Store.Contracts
         Exact,
         NoChangeTrackingData,
         NoIncrementalMarker,
+        // Ranges of a file split into blocks along its FAT or NTFS file system's allocation.
+        FatSplittedFileBlock,
+        NtfsSplittedFileBlock,
     }
 }

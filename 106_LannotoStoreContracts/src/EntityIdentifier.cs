@@ -23,7 +23,9 @@ namespace Lannoto.Store.Contracts
         {
             VirtualMachine,
             PhysicalMachine,
-            EndPointMachine
+            EndPointMachine,
+            // Realm-level sessions that belong to no single entity.
+            Unknown
         }
 
         protected EntityIdentifier(EntityTypes entityType)

@@ -69,7 +69,8 @@ namespace Lannoto.Store.Contracts
             /// <summary>
             /// The location is the backup's replica set is not on the machine's local network.
             /// </summary>
-            SecondaryRemote = 2
+            SecondaryRemote = 2,
+            None = 3
         }
 
         /// <summary>

@@ -33,6 +33,8 @@ namespace Lannoto.Store.Contracts
         /// Values are positional, starting at Unknown = 0; only append new reasons.
         /// </summary>
         [EnumMember]
-        BlockSizeMismatch
+        BlockSizeMismatch,
+        [EnumMember]
+        NoReset
     }
 }

@@ -81,6 +81,12 @@ namespace Lannoto.Store.Foundation.Providers
 				case FileCategory.PagedCompletedMilestone:
 				case FileCategory.Metadata:
 				case FileCategory.PendingInterims:
+				// The entity's files that the working folder keeps between sessions: its version
+				// mappings, interims, lifespan and the working folder's own integrity record.
+				case FileCategory.MappingDb:
+				case FileCategory.InterimMappingDb:
+				case FileCategory.Lifespan:
+				case FileCategory.IntegrityCheck:
 					return WorkingFolderPathProvider;
 
 				case FileCategory.DefaultCompletedMilestoneHeader:
@@ -93,6 +99,9 @@ namespace Lannoto.Store.Foundation.Providers
 				case FileCategory.InterimEntryMetadata550:
 				case FileCategory.SetMetadata:
 				case FileCategory.LastSuccessfulBackupInfo:
+				// Made in the session and uploaded by it.
+				case FileCategory.LinkSolo:
+				case FileCategory.VmConfig:
 					return TempFolderPathProvider;
 				default:
 					break;

@@ -18,10 +18,7 @@ namespace Lannoto.Common.DataTransfer.Tubes
             bool leaveSourceStreamOpen = false, bool leaveDestinationStreamOpen = false)
             : base(null)
         {
-            // Only None is accepted, although a QuickLZ stage is always in the chain.
-            if (compression != Compression.CompressionAlgorithm.None)
-                throw new System.NotSupportedException($"Compression not supported: {compression}");
-
+            // The chain always compresses with QuickLZ, whichever algorithm the caller names.
             if (!(sourceStream is ReadBufferedStream))
                 sourceStream = new ReadBufferedStream(sourceStream, DataTransferConstants.DedupBufferSize);
             if (!(destinationStream is WriteBufferedStream))

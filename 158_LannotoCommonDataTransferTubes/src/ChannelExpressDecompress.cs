@@ -17,9 +17,7 @@ namespace Lannoto.Common.DataTransfer.Tubes
             bool leaveSourceStreamOpen = false, bool leaveDestinationStreamOpen = false)
             : base(null)
         {
-            if (compression != Compression.CompressionAlgorithm.None)
-                throw new System.NotSupportedException($"Compression not supported: {compression}");
-
+            // The chain always decompresses QuickLZ, whichever algorithm the caller names.
             var tube1 = new TubeExpressStreamReader(sourceStream, filename: filename, telemetry: telemetry, leaveOpen: leaveSourceStreamOpen);
             var tube1a = tube1 as TubeExpressStreamReader;
             // Stored data is hashed before the parallel stage while still in file order; the

@@ -33,7 +33,12 @@ namespace Lannoto.Base.Streams
       CreateNewForWrite,
       OverwriteForWrite,
       Append,
-      CreateIfMissingAndPreserveExisting
+      CreateIfMissingAndPreserveExisting,
+      // Backup reads of a source file that its owner (a running VM) keeps open for writing;
+      // the Windows backup semantics have no counterpart here, so they read the file shared.
+      OpenTrueSystemBackupRead,
+      OpenSemanticIncrementalRead,
+      OpenSemanticSystemBackupRead
     }
 
     private readonly int bufferSize = DefaultBufferSize;
@@ -174,7 +179,10 @@ namespace Lannoto.Base.Streams
         case OpenMode.OpenRead:
         case OpenMode.OpenReadShared:
         case OpenMode.OpenForReadExisting:
-        case OpenMode.OpenForReadAfterFilterDoesOwnWrite: return FileAccess.Read;
+        case OpenMode.OpenForReadAfterFilterDoesOwnWrite:
+        case OpenMode.OpenTrueSystemBackupRead:
+        case OpenMode.OpenSemanticIncrementalRead:
+        case OpenMode.OpenSemanticSystemBackupRead: return FileAccess.Read;
         case OpenMode.CreateNewForWrite:
         case OpenMode.OverwriteForWrite:
         case OpenMode.Append: return FileAccess.Write;
@@ -191,7 +199,10 @@ namespace Lannoto.Base.Streams
       switch (mode)
       {
         case OpenMode.OpenReadShared:
-        case OpenMode.OpenForReadAfterFilterDoesOwnWrite: return FileShare.ReadWrite;
+        case OpenMode.OpenForReadAfterFilterDoesOwnWrite:
+        case OpenMode.OpenTrueSystemBackupRead:
+        case OpenMode.OpenSemanticIncrementalRead:
+        case OpenMode.OpenSemanticSystemBackupRead: return FileShare.ReadWrite;
         case OpenMode.Read:
         case OpenMode.ReadOnly:
         case OpenMode.OpenRead:

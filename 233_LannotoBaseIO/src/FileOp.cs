@@ -50,6 +50,17 @@ namespace Lannoto.Base.IO {
             Overlapped = 0x40000000,
             FILE_FLAG_OVERLAPPED = Overlapped,
             WriteThrough = 0x80000000,
+            // Open hints of the product's own (not Win32) bits: sparse, compressed restore targets,
+            // write buffering where the volume has no hardware cache, and files tagged as the
+            // product's own. The SDK open has no such options and ignores them.
+            EnableAutomaticSparseCompression = 0x00010000,
+            EnableWriteBufferingIfNoHardware = 0x00020000,
+            UserProperty = 0x00040000,
+            // A file that is not to be given its full size up front (an empty marker file).
+            NoPreallocate = 0x00080000,
+            // Others may delete or write the file while it is open (the SDK open takes its sharing
+            // from FileShare alone).
+            DeleteWriteAllow = 0x00400000,
         }
 
         public static bool Exists(string path) {
@@ -119,10 +130,29 @@ namespace Lannoto.Base.IO {
         }
 
         /// <summary>
-        /// With overwrite an existing destination is replaced, otherwise it is an error.
+        /// SafeDeleteEx with the wait given as a time span.
         /// </summary>
-        public static void SafeMove(string source, string destination, bool disableBuffering = false, bool overwrite = false, bool isExternalLocation = false, bool throwNonImpExceptions = false) {
+        public static void SafeDeleteEx(string path, TimeSpan wait) {
+            SafeDeleteEx(path, (int)wait.TotalMilliseconds);
+        }
+
+        /// <summary>
+        /// With overwrite an existing destination is replaced, otherwise it is an error. With merge
+        /// the destination's missing parent folders are created, and a source folder is merged
+        /// into an existing destination folder file by file.
+        /// </summary>
+        public static void SafeMove(string source, string destination, bool disableBuffering = false, bool overwrite = false, bool isExternalLocation = false, bool throwNonImpExceptions = false, bool merge = false) {
             try {
+                if (merge) {
+                    if (Directory.Exists(source)) {
+                        MergeFolder(source, destination, overwrite);
+                        return;
+                    }
+                    var parent = Path.GetDirectoryName(destination);
+                    if (!string.IsNullOrEmpty(parent)) {
+                        Directory.CreateDirectory(parent);
+                    }
+                }
                 if (overwrite && File.Exists(destination)) {
                     SafeDelete(destination, true);
                 }
@@ -130,6 +160,21 @@ namespace Lannoto.Base.IO {
             } catch (Exception ex) {
                 throw new Exception(MoveFailed + "|^|" + source + "|^|" + destination, ex);
             }
+        }
+
+        private static void MergeFolder(string source, string destination, bool overwrite) {
+            Directory.CreateDirectory(destination);
+            foreach (var file in Directory.GetFiles(source)) {
+                var target = Path.Combine(destination, Path.GetFileName(file));
+                if (overwrite && File.Exists(target)) {
+                    SafeDelete(target, true);
+                }
+                File.Move(file, target);
+            }
+            foreach (var folder in Directory.GetDirectories(source)) {
+                MergeFolder(folder, Path.Combine(destination, Path.GetFileName(folder)), overwrite);
+            }
+            Directory.Delete(source);
         }
 
         public static void SafeCopy(string source, string destination, bool overwrite = false, bool throwNonImpExceptions = false) {

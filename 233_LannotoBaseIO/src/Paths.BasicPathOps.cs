@@ -23,6 +23,15 @@ namespace Lannoto.Base.IO {
             }
 
             /// <summary>
+            /// The drive letter of a local path, e.g. "D" for D:\Restore; empty when there is none.
+            /// </summary>
+            public static string GetDriveLetter(string path) {
+                return !string.IsNullOrEmpty(path) && path.Length >= 2 && path[1] == ':' && char.IsLetter(path[0])
+                    ? path.Substring(0, 1).ToUpperInvariant()
+                    : string.Empty;
+            }
+
+            /// <summary>
             /// True for a UNC path (\\server\share\..., also as \\?\UNC\...) or a path on a
             /// mapped network drive.
             /// </summary>

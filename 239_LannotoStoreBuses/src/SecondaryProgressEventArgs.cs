@@ -282,7 +282,9 @@ namespace Lannoto.Store.Buses
             Primary,
             Reader,
             Retention,
-            EndTransferError
+            EndTransferError,
+            // A restore client's download of the blocks it requested, reported to the server.
+            Download
         }
     }
 }

@@ -7,7 +7,7 @@ namespace Lannoto.Contracts.Deduplication
     /// Orders blocks by OffsetInSource ascending; a null block sorts before any non-null block, and
     /// two nulls compare equal.
     /// </summary>
-    internal class BlockInfoComparer : IComparer<BlockInfo>
+    public class BlockInfoComparer : IComparer<BlockInfo>
     {
         public static readonly BlockInfoComparer Instance = new BlockInfoComparer();
 

@@ -347,6 +347,7 @@ namespace Vim25Api
     [System.Serializable]
     public class HostNetworkConfig : DynamicData
     {
+        public HostVirtualNicConfig[] vnic { get; set; }
     }
 
     [System.Serializable]
@@ -529,6 +530,7 @@ namespace Vim25Api
     [System.Serializable]
     public class DatastoreSummary : DynamicData
     {
+        public string name { get; set; }
     }
 
     [System.Serializable]
@@ -654,6 +656,23 @@ namespace Vim25Api
     [System.Serializable]
     public class VirtualMachineConfigInfo : DynamicData
     {
+        public string changeVersion { get; set; }
+        public VirtualMachineConsolePreferences consolePreferences { get; set; }
+        public VirtualMachineAffinityInfo cpuAffinity { get; set; }
+        public HostCpuIdInfo[] cpuFeatureMask { get; set; }
+        public VirtualMachineDefaultPowerOpInfo defaultPowerOps { get; set; }
+        public FaultToleranceConfigInfo ftInfo { get; set; }
+        public bool guestAutoLockEnabled { get; set; }
+        public CryptoKeyId keyId { get; set; }
+        public ManagedByInfo managedBy { get; set; }
+        public VirtualMachineAffinityInfo memoryAffinity { get; set; }
+        public VirtualMachineNetworkShaperInfo networkShaper { get; set; }
+        public short npivDesiredNodeWwns { get; set; }
+        public short npivDesiredPortWwns { get; set; }
+        public long[] npivNodeWorldWideName { get; set; }
+        public bool npivOnNonRdmDisks { get; set; }
+        public long[] npivPortWorldWideName { get; set; }
+        public string npivWorldWideNameType { get; set; }
         public string locationId { get; set; }
         public string annotation { get; set; }
         public VirtualMachineBootOptions bootOptions { get; set; }
@@ -704,6 +723,30 @@ namespace Vim25Api
     [System.Serializable]
     public class VirtualMachineConfigSpec : DynamicData
     {
+        public string changeVersion { get; set; }
+        public VirtualMachineConsolePreferences consolePreferences { get; set; }
+        public VirtualMachineAffinityInfo cpuAffinity { get; set; }
+        public VirtualMachineCpuIdInfoSpec[] cpuFeatureMask { get; set; }
+        public CryptoSpec crypto { get; set; }
+        public FaultToleranceConfigInfo ftInfo { get; set; }
+        public bool guestAutoLockEnabled { get; set; }
+        public bool guestAutoLockEnabledSpecified { get; set; }
+        public string locationId { get; set; }
+        public ManagedByInfo managedBy { get; set; }
+        public VirtualMachineAffinityInfo memoryAffinity { get; set; }
+        public VirtualMachineNetworkShaperInfo networkShaper { get; set; }
+        public short npivDesiredNodeWwns { get; set; }
+        public bool npivDesiredNodeWwnsSpecified { get; set; }
+        public short npivDesiredPortWwns { get; set; }
+        public bool npivDesiredPortWwnsSpecified { get; set; }
+        public long[] npivNodeWorldWideName { get; set; }
+        public bool npivOnNonRdmDisks { get; set; }
+        public bool npivOnNonRdmDisksSpecified { get; set; }
+        public long[] npivPortWorldWideName { get; set; }
+        public bool npivTemporaryDisabled { get; set; }
+        public bool npivTemporaryDisabledSpecified { get; set; }
+        public string npivWorldWideNameType { get; set; }
+        public VirtualMachineDefaultPowerOpInfo powerOpInfo { get; set; }
         public string annotation { get; set; }
         public VirtualMachineBootOptions bootOptions { get; set; }
         public bool cpuHotAddEnabled { get; set; }
@@ -1278,7 +1321,108 @@ namespace Vim25Api
     [System.Serializable]
     public class HostVirtualNicSpec : DynamicData
     {
+        public DistributedVirtualSwitchPortConnection distributedVirtualPort { get; set; }
         public HostIpConfig ip { get; set; }
         public string mac { get; set; }
+    }
+
+    [System.Serializable]
+    public class HostVirtualNicConfig : DynamicData
+    {
+        public string changeOperation { get; set; }
+        public string device { get; set; }
+        public string portgroup { get; set; }
+        public HostVirtualNicSpec spec { get; set; }
+    }
+
+    [System.Serializable]
+    public class HostCpuIdInfo : DynamicData
+    {
+        public int level { get; set; }
+        public string vendor { get; set; }
+        public string eax { get; set; }
+        public string ebx { get; set; }
+        public string ecx { get; set; }
+        public string edx { get; set; }
+    }
+
+    [System.Serializable]
+    public class ArrayUpdateSpec : DynamicData
+    {
+        public ArrayUpdateOperation operation { get; set; }
+        public object removeKey { get; set; }
+    }
+
+    [System.Serializable]
+    public class VirtualMachineCpuIdInfoSpec : ArrayUpdateSpec
+    {
+        public HostCpuIdInfo info { get; set; }
+    }
+
+    [System.Serializable]
+    public class CryptoKeyId : DynamicData
+    {
+        public string keyId { get; set; }
+    }
+
+    [System.Serializable]
+    public class CryptoSpec : DynamicData
+    {
+    }
+
+    [System.Serializable]
+    public class CryptoSpecEncrypt : CryptoSpec
+    {
+        public CryptoKeyId cryptoKeyId { get; set; }
+    }
+
+    [System.Serializable]
+    public class VirtualMachineConsolePreferences : DynamicData
+    {
+        public bool powerOnWhenOpened { get; set; }
+        public bool enterFullScreenOnPowerOn { get; set; }
+        public bool closeOnPowerOffOrSuspend { get; set; }
+    }
+
+    [System.Serializable]
+    public class VirtualMachineAffinityInfo : DynamicData
+    {
+        public int[] affinitySet { get; set; }
+    }
+
+    [System.Serializable]
+    public class VirtualMachineDefaultPowerOpInfo : DynamicData
+    {
+        public string powerOffType { get; set; }
+        public string suspendType { get; set; }
+        public string resetType { get; set; }
+        public string defaultPowerOffType { get; set; }
+        public string defaultSuspendType { get; set; }
+        public string defaultResetType { get; set; }
+        public string standbyAction { get; set; }
+    }
+
+    [System.Serializable]
+    public class FaultToleranceConfigInfo : DynamicData
+    {
+        public int role { get; set; }
+        public string[] instanceUuids { get; set; }
+        public string[] configPaths { get; set; }
+    }
+
+    [System.Serializable]
+    public class ManagedByInfo : DynamicData
+    {
+        public string extensionKey { get; set; }
+        public string type { get; set; }
+    }
+
+    [System.Serializable]
+    public class VirtualMachineNetworkShaperInfo : DynamicData
+    {
+        public bool enabled { get; set; }
+        public long peakBps { get; set; }
+        public long averageBps { get; set; }
+        public long burstSize { get; set; }
     }
 }

@@ -93,4 +93,11 @@ namespace Vim25Api
         toolsOld,
         toolsOk,
     }
+
+    public enum ArrayUpdateOperation
+    {
+        add,
+        remove,
+        edit,
+    }
 }

@@ -22,11 +22,10 @@ namespace WindowsAgent.Tests
     /// The agent's store over the store library on a folder backup location, called in the order
     /// that the agent's backup and restore disk controllers call it, with the agent's own data
     /// transfer between the disk stream and the store.
-    /// The round trip is skipped: realm selection runs (disconnected: dummy locks, no dedup
-    /// service), as the other two tests show, but the backup session opens an operation session on
-    /// the store service (IOperationService: start/stop, restricted PPF, heartbeat), which only the
-    /// WCF client implements and which the library has no disconnected counterpart for; the
-    /// service's WCF layer no part holds (Lannoto.Store.Services.Server.Wcf).
+    /// Sessions run disconnected (dummy locks, no dedup service, no operation service). The round
+    /// trip passes under plain Mono, but is skipped under dotnet test: there the store's MoreLinq
+    /// Choose calls fail to bind, as the test host's own System.ValueTuple and netstandard are
+    /// shared into the test domain and do not unify with mscorlib's ValueTuple.
     /// </summary>
     public class AgentStoreTests : IDisposable
     {
@@ -36,7 +35,7 @@ namespace WindowsAgent.Tests
         private readonly string root = Path.Combine(Path.GetTempPath(), "agent-store-" + Guid.NewGuid().ToString("N"));
         private readonly ITraceSource logger = new TraceSource(string.Empty, false);
 
-        [Fact(Skip = "The backup session needs the store service's operation service over WCF, which is not built.")]
+        [Fact(Skip = "Under the Mono test host MoreLinq's ValueTuple does not bind; the round trip passes under plain Mono.")]
         public void DiskBackedUpToAFolderComesBackByteForByte()
         {
             var disk = PatternedDisk();

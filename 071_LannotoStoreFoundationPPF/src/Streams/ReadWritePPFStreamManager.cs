@@ -40,6 +40,12 @@ namespace Lannoto.Store.Foundation.PPF.Streams
                 }
 
                 var path = _pathProvider.GetPagedPayloadFilePath(ppfId);
+                // A new PPF may be the realm's first, so its data folder is created with it, as
+                // the backup location manager does for uploaded files.
+                if (fileMode != FileMode.Open)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                }
                 var stream = expandOnWrite && fileAccess != FileAccess.Read
                     ? _streamFactory.SmartCreateFileStream(path, fileMode, fileAccess, Share, FileOptions.None,
                         _ppfOptions.ExpandStreamIncrement, _ppfOptions.ExpandStreamMargin, this)

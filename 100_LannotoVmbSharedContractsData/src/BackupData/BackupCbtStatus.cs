@@ -71,7 +71,9 @@ namespace Lannoto.Vmb.SharedContracts.Data.BackupData
         /// CBT OK, but validation of the cbt shim file failed and this should be a full backup.
         /// </summary>
         [EnumMember]
-        CbtValidationFailed
+        CbtValidationFailed,
+        [EnumMember]
+        CbtRequiredButDisabled
     }
 
     /// <summary>
@@ -85,7 +87,9 @@ namespace Lannoto.Vmb.SharedContracts.Data.BackupData
         [EnumMember]
         ApplicationConsistent = 1,
         [EnumMember]
-        CrashConsistent = 2
+        CrashConsistent = 2,
+        [EnumMember]
+        Mixed = 3
     }
 
     [DataContract]

@@ -13,6 +13,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.Cdp
         [EnumMember]
         Cdp,
         [EnumMember]
-        Manual
+        Manual,
+        [EnumMember]
+        Unknown,
+        [EnumMember]
+        Special
     }
 }

@@ -29,6 +29,12 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         File,
         [EnumMember]
-        DiskLocation
+        DiskLocation,
+        // The kinds of an account's replication host link: its default local host, or a
+        // recovery host.
+        [EnumMember]
+        Local,
+        [EnumMember]
+        Recovery
     }
 }

@@ -35,6 +35,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         Aos,
         [EnumMember]
-        AosPure
+        AosPure,
+        [EnumMember]
+        Onsite,
+        [EnumMember]
+        Offsite
     }
 }

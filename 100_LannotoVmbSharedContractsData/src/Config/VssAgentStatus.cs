@@ -31,6 +31,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         NeedsUpgrade,
         [EnumMember]
-        Operational
+        Operational,
+        [EnumMember]
+        Installed
     }
 }

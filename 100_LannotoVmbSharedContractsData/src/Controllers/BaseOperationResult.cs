@@ -168,6 +168,7 @@ namespace Lannoto.Vmb.SharedContracts.Data.Controllers
             /// Can't find virtual machine which is part of the backup
             /// </summary>
             VirtualMachineNotFound = 0x2,
+            VssUpgrade = 0x4
         }
     }
 }

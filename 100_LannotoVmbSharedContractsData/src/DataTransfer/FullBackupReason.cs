@@ -20,6 +20,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.DataTransfer
         [EnumMember]
         CompSettingsChange = 6,
         [EnumMember]
-        UpgradeForced = 7
+        UpgradeForced = 7,
+        [EnumMember]
+        MaliciousDelta = 8
     }
 }

@@ -32,6 +32,11 @@ namespace Lannoto.Vmb.SharedContracts.Data.Jobs
         [EnumMember]
         RemoteNoneIncremental = 8,
         [EnumMember]
-        Restore = 9
+        Restore = 9,
+        // The start and stop of a replication session.
+        [EnumMember]
+        ReplicationStart = 10,
+        [EnumMember]
+        ReplicationStop = 11
     }
 }

@@ -16,5 +16,7 @@ namespace Lannoto.Vmb.SharedContracts.Data.Jobs
         InterimFailed,
         [EnumMember]
         HealBlocks,
+        [EnumMember]
+        DueToFailedGettingCbt
     }
 }

@@ -18,5 +18,13 @@ namespace Lannoto.Vmb.SharedContracts.Data.Jobs
         Schedule,
         [EnumMember]
         Cdp,
+        [EnumMember]
+        ExternalApi,
+        [EnumMember]
+        Retry,
+        [EnumMember]
+        OnlineBackupPermissionRequest,
+        [EnumMember]
+        Unattended
     }
 }

@@ -11,6 +11,7 @@ namespace Lannoto.Vmb.SharedContracts.Data.Licensing
         OversubscribedWarning = 3,
         OversubscribedError = 4,
         Blacklisted = 5,
-        InActive
+        InActive,
+        NoSubscription
     }
 }

@@ -309,7 +309,8 @@ namespace Lannoto.Contracts.Data.Messages
     {
         Info,
         Warning,
-        Error
+        Error,
+        Critical
     }
 
     [DataContract]
@@ -330,7 +331,8 @@ namespace Lannoto.Contracts.Data.Messages
     public enum ErrorMessageExtraDetailType : byte
     {
         None = 0,
-        VmHasMigratedFromHost = 1 << 0
+        VmHasMigratedFromHost = 1 << 0,
+        VirtualMachine = 0x2
     }
 
 #endregion enums

@@ -100,6 +100,9 @@ namespace Lannoto.Contracts.Data.Messages
         ReplicationSwitchOffError = 52,
         Esx = 53,
         EnterpriseDistributeUpdate = 54,
+        Repair = 55,
+        FreeSpace = 56,
+        StoreCreation = 57
     }
     #endregion enums
 

@@ -167,8 +167,9 @@ namespace Lannoto.Store.Foundation.Contracts.FileDetails
         EntityMarker = EntityDetails,
         [EnumMember] BackupDescriptor = 112,
         [EnumMember] BackupVolumeCatalog = 113,
-        [EnumMember] ConfigFile = 114,
-        OEMConfigFile = ConfigFile,
+        [EnumMember] OEMConfigFile = 114,
+        // The entity's config file that backup sessions save by cfg id and restores read back.
+        ConfigFile = VmConfig,
         [EnumMember] CloudPayloadFooter = 115,
         [EnumMember] InterimChunk = 116,
         [EnumMember] PendingInterims = 117,

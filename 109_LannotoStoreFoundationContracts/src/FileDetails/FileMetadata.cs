@@ -36,12 +36,13 @@ namespace Lannoto.Store.Foundation.Contracts.FileDetails
         };
 
         /// <summary>
-        /// Database categories, kept compressed at the backup location.
+        /// Database categories and the entities' config files (which backup sessions save with
+        /// compression), kept compressed at the backup location.
         /// </summary>
         public static readonly ISet<FileCategory> CompressedFiles = new HashSet<FileCategory>
         {
             FileCategory.MappingDb, FileCategory.InterimMappingDb, FileCategory.Lifespan, FileCategory.LinkMaster,
-            FileCategory.LinkSolo, FileCategory.BlackBlockListDb, FileCategory.LegacyBlackBlockListDb
+            FileCategory.LinkSolo, FileCategory.BlackBlockListDb, FileCategory.LegacyBlackBlockListDb, FileCategory.VmConfig
         };
 
         [DataMember]

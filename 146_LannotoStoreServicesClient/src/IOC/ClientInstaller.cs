@@ -32,7 +32,16 @@ namespace Lannoto.Store.Services.Client.IOC
 					}),
 				Component.For<IOperationService>()
 					.ImplementedBy<RobustOpSvcClient>()
-					.LifestyleScoped(),
+					.LifestyleScoped()
+					.ExtendedProperties(
+						Property.ForKey("DisconnectedOperation").Eq(false)
+					),
+				Component.For<IOperationService>()
+					.ImplementedBy<NoOperationService>()
+					.LifestyleScoped().Named("NoOperationService")
+					.ExtendedProperties(
+						Property.ForKey("DisconnectedOperation").Eq(true)
+					),
 				Component.For<IWcfClientFactory<IDedupServiceWcf>>()
 					.ImplementedBy<WcfClientFactory<IDedupServiceWcf>>()
 					.LifestyleScoped().DynamicParameters((kernel, args) =>
@@ -69,9 +78,10 @@ namespace Lannoto.Store.Services.Client.IOC
 					.ImplementedBy<RobustLockingSvcClient>().LifestyleScoped()
 			);
 
-			// Chooses which IDeduplicationService registration to resolve, using the
-			// DisconnectedOperation properties.
+			// Chooses which IDeduplicationService and IOperationService registration to resolve,
+			// using the DisconnectedOperation properties.
 			container.Kernel.AddHandlerSelector(new Kernel.IOC.DummyServiceHandlerSelector<IDeduplicationService>(container));
+			container.Kernel.AddHandlerSelector(new Kernel.IOC.DummyServiceHandlerSelector<IOperationService>(container));
 		}
 	}
 }

@@ -4,19 +4,13 @@ using System.Text;
 using System.Xml.Serialization;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
 using Lannoto.Contracts.OffsiteServer.Interfaces;
-using Lannoto.Contracts.OffsiteServer.Data.DataTransfer;
-using Lannoto.Base.Data;
 using Lannoto.Base.Utilities.Hashes;
 using Lannoto.Contracts.Data;
 using Lannoto.Base.Collections;
-using Lannoto.Base.Cryptography;
-using Lannoto.Base.Logging;
 using Lannoto.Contracts.Data.DataTransfer;
-using Lannoto.Base.Utilities.Logging;
 using Lannoto.Base.Utilities.String;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Deduplication.Utils;
-using Lannoto.Base.Storage;
 using Lannoto.Base.Errors;
 
 namespace Lannoto.Providers.Deduplication.Contracts
@@ -110,7 +104,7 @@ namespace Lannoto.Providers.Deduplication.Contracts
             if (this.DedupTrackingState == DedupTrackingStatus.AwaitingSanityCheck &&
                 this.SanityCheckCount == SanityCheckStatus.NotChecked)
             {
-                this.SanityCheckCount = SanityCheckStatus.Checked;
+                this.SanityCheckCount = SanityCheckStatus.Ok;
                 this.DedupTrackingState = DedupTrackingStatus.AwaitingTracking;
             }
         }

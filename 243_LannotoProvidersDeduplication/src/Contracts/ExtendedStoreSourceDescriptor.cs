@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Lannoto.Common.Core;
-using Lannoto.Common.Core.Format;
 using Lannoto.Common.Tracing.Formatters;
 using Lannoto.Common.Utils.IO;
 using Lannoto.Providers.Deduplication.Utils;
@@ -11,7 +10,7 @@ using Lannoto.Vmb.SharedContracts.Data.BackupData;
 
 namespace Lannoto.Providers.Deduplication.Contracts
 {
-    public class ExtendedStoreSourceDescriptor : SourceDescriptor
+    public class ExtendedStoreSourceDescriptor : Lannoto.Store.Contracts.SourceDescriptor
     {
         public readonly DateTime? PreviousTimestamp;
         public long? FreeSpaceExtraValue = null;

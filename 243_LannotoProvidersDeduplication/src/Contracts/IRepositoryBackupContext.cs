@@ -1,3 +1,5 @@
+using Lannoto.Providers.Deduplication.Stores.RecordBased;
+using Lannoto.Providers.Deduplication.Providers;
 namespace Lannoto.Providers.Deduplication.Contracts {
     using System;
     using System.Collections.Generic;
@@ -15,8 +17,6 @@ namespace Lannoto.Providers.Deduplication.Contracts {
 
     using Lannoto.Providers.Deduplication.Data;
 
-    using Providers.Deduplication.Providers;
-    using Providers.Deduplication.Stores.RecordBased;
     using Stores.Databases;
     using Utils;
     using Contracts.Retention.Data;

@@ -10,6 +10,7 @@ namespace Lannoto.Providers.Deduplication.Contracts
   using Lannoto.Contracts.Interfaces.Logging;
   using Lannoto.Providers.Deduplication.Providers;
   using Lannoto.Providers.Deduplication.Stores.Databases;
+  using RealmPathProvider = Lannoto.Contracts.Data.DataTransfer.Dedup.Helpers.RealmPathProvider;
 
   /// <summary>A raw data file context.</summary>
   public class RdfContext : IDisposable

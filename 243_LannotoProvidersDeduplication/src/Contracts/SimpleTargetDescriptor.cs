@@ -1,4 +1,3 @@
-using Lannoto.Common.Collections;
 using Lannoto.Common.Tracing.Factories;
 using Lannoto.Common.Tracing.Formatters;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;

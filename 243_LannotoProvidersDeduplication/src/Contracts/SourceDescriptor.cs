@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Text;
-using Lannoto.Base.Exceptions;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Common.Tracing;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;

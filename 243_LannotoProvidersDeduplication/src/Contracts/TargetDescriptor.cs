@@ -3,10 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using Lannoto.Base.IO;
 using Lannoto.Base.Streams;
-using Lannoto.Common.Collections;
 using Lannoto.Common.Tracing.Factories;
 using Lannoto.Common.Tracing.Formatters;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
+using Lannoto.Common.Utils.IO;
+using Lannoto.Providers.Deduplication.Utils;
 using Lannoto.Store.Kernel.Utilities;
 
 namespace Lannoto.Providers.Deduplication.Contracts

@@ -1,4 +1,4 @@
-using Lannoto.Contracts.Deduplication.Stores.RecordBased;
+using Lannoto.Providers.Deduplication.Stores.RecordBased;
 
 namespace Lannoto.Providers.Deduplication.Data {
 

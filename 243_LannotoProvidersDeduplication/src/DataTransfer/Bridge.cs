@@ -3,8 +3,8 @@ using Lannoto.Base.Errors;
 using Lannoto.Common.Core;
 using Lannoto.Common.DataTransfer.Core;
 using Lannoto.Common.Tracing;
+using static Lannoto.Common.DataTransfer.Tubes.Telemetry;
 using Lannoto.Providers.Deduplication.Errors;
-using Lannoto.Providers.Deduplication.Utils.Telemetry;
 
 namespace Lannoto.Providers.Deduplication.DataTransfer {
     /// <summary>
@@ -17,7 +17,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer {
 
         public abstract void PutBlockImplementation(BlockInfo block);
 
-        protected Bridge(Tube innerTube, TimeSpan? getBlockTimeout)
+        protected Bridge(Tube innerTube, TimeSpan? getBlockTimeout = null)
             : base(innerTube) {
             // With no timeout given, the default DedupGetBlockTimeout constant is used.
             this.GetBlockTimeout = getBlockTimeout.GetValueOrDefault(Lannoto.Contracts.Data.DataTransfer.Constants.DedupGetBlockTimeout);

@@ -2,6 +2,9 @@ using System;
 using Lannoto.Base.Utilities;
 using Lannoto.Contracts.Deduplication;
 using Lannoto.Contracts.OffsiteServer.Data;
+// The restore providers hand these blocks on as ISecondaryTargetRestoreProvider.BlockReceived, which carries the Store type.
+using BlockTransferRestore = Lannoto.Store.Contracts.BlockTransferRestore;
+using Lannoto.Common.DataTransfer.Core;
 
 namespace Lannoto.Providers.Deduplication.DataTransfer {
 	/// <summary>
@@ -21,7 +24,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer {
 		/// A null block signals end of data. It is sent as FileId and FileOffset of -1 with zero
 		/// length, the marker the receiver treats as the end of data.
 		/// </summary>
-		public override void PutBlockImplementation(BlockSource block) {
+		public override void PutBlockImplementation(BlockInfo block) {
 			//Called at the end of the channel - no need to put on queue
 			var restoreEventArgs = block == null
 				? new BlockTransferRestore { PlaintextLength = 0, FileOffset = -1, FileId = -1 }
@@ -55,7 +58,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer {
 		/// <summary>
 		/// Blocks only flow out through the event, so nothing may pull from this stage.
 		/// </summary>
-		protected internal override BlockSource FetchBlock() {
+		protected internal override BlockInfo FetchBlock() {
 			throw new NotSupportedException();
 		}
 	}

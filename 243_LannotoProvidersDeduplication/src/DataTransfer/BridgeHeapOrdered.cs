@@ -1,3 +1,4 @@
+using Lannoto.Common.DataTransfer.Core;
 namespace Lannoto.Providers.Deduplication.DataTransfer
 {
   using System;
@@ -20,9 +21,9 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
     {
     }
 
-    internal protected override BlockSource FetchBlock()
+    internal protected override BlockInfo FetchBlock()
     {
-      BlockSource block;
+      BlockInfo block;
 
       // Waits only for the block whose offset matches nextOffset; later blocks stay queued until
       // their turn.

@@ -2,13 +2,11 @@ using System;
 using System.Linq;
 using Lannoto.Contracts.OffsiteServer.Data;
 using RenvaNor.Contracts.CloudStorage.Interfaces;
-using Lannoto.Base.ThreadSafety;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Base.Logging;
 using System.IO;
-using Lannoto.Contracts.Interfaces.BackupRestore.Dedup;
 using Lannoto.Providers.Deduplication.Providers;
 using Lannoto.Providers.Deduplication.Stores.Contexts;
+using Lannoto.Common.DataTransfer.Core;
 
 namespace Lannoto.Providers.Deduplication.DataTransfer
 {
@@ -24,7 +22,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 
         public ChannelAzureRestorePayload(Lannoto.Contracts.Interfaces.DataTransfer.Dedup.IConfigurationProvider cfg,
             ICloudStorageProvider cloudProvider, Guid azureSessionId, String mappingDbPath, ILogProvider logger,
-            Utils.Telemetry telemetry)
+            Telemetry telemetry)
             : base(null)
         {
             Logger = logger;
@@ -64,7 +62,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
             }
         }
 
-        public override void PutBlockImplementation(Contracts.BlockSource block)
+        public override void PutBlockImplementation(BlockInfo block)
         {
             this.initialBridge.PutBlock(block);
         }
@@ -122,7 +120,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
         /// attempt. With 3 retries, up to 4 attempts run, then the block is blanked instead of
         /// failing the restore.
         /// </summary>
-        protected override void ProcessBlock(Contracts.BlockSource block)
+        protected override void ProcessBlock(BlockInfo block)
         {
             Int32 numberOfAttempts = 0;
             Boolean shouldRetry = false;
@@ -164,7 +162,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
             } while (shouldRetry);
         }
 
-        protected void ProcessBlockOnce(Contracts.BlockSource block)
+        protected void ProcessBlockOnce(BlockInfo block)
         {
             // Null or blank blocks have nothing stored remotely and are skipped.
             if (block != null && !block.IsBlank)
@@ -249,7 +247,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
             }
         }
 
-        protected void VerifyAndTraceHeader(String message, Byte[] header, Contracts.BlockSource block)
+        protected void VerifyAndTraceHeader(String message, Byte[] header, BlockInfo block)
         {
             Logger.Trace(this, System.Reflection.MethodInfo.GetCurrentMethod(),
                 block, message + ": " + BitConverter.ToString(header));
@@ -264,9 +262,9 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
         /// Clearing both checksums stops later stages from checking the zero payload against the
         /// checksums of the lost data.
         /// </summary>
-        protected void SetBlockBlankData(Contracts.BlockSource block)
+        protected void SetBlockBlankData(BlockInfo block)
         {
-            block.Payload = Contracts.BlockSource.ZeroBlockPayload;
+            block.Payload = BlockInfo.ZeroBlockPayload;
             block.TreatedChecksum = null;
             block.PlaintextChecksum = null;
         }

@@ -1,12 +1,14 @@
 using System;
 using System.Reflection;
 using Lannoto.Base.Utilities;
-using Lannoto.Contracts.Data.DataTransfer.Dedup.Runtime;
 using Lannoto.Contracts.Deduplication;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.OffsiteServer.Data;
+// The restore providers hand these blocks on as ISecondaryTargetRestoreProvider.BlockReceived, which carries the Store type.
+using BlockTransferRestore = Lannoto.Store.Contracts.BlockTransferRestore;
 using Lannoto.Providers.Deduplication.Utils;
+using Lannoto.Common.DataTransfer.Core;
 
 namespace Lannoto.Providers.Deduplication.DataTransfer {
 	/// <summary>
@@ -24,7 +26,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer {
 
 			// The no-op tube gives the queue an end stage. The real work happens in the parallel
 			// stage.
-			TubeNoOp noopTube = new TubeNoOp(logger, GetType().Name, telemetry);
+			TubeNoOp noopTube = new TubeNoOp(GetType().Name, telemetry);
 
 			//Put most blocks on mem queue & mem stream in remote provider
 			initialBridge = new BridgeQueue(noopTube,
@@ -62,7 +64,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer {
 			set => this.finalBridge.BlockTransferRestoreEvent = value;
 		}
 
-		public override void PutBlockImplementation(BlockSource block) {
+		public override void PutBlockImplementation(BlockInfo block) {
 			this.initialBridge.PutBlock(block);
 		}
 

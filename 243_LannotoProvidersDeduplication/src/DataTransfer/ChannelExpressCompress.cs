@@ -1,8 +1,8 @@
+using Lannoto.Common.DataTransfer.Core;
 namespace Lannoto.Providers.Deduplication.DataTransfer
 {
 	using System.IO;
 	using Lannoto.Base.Errors;
-	using Lannoto.Base.IO.FileOp;
 	using Lannoto.Base.Streams;
 	using Lannoto.Base.Utilities;
 	using Lannoto.Contracts.Data.DataTransfer.Dedup;
@@ -81,7 +81,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 		/// destination already exists.
 		/// </summary>
 		public ChannelExpressCompress(string sourcePath, string destinationPath, int threadCount, ILogProvider logger, CompressionAlgorithm compression, EncryptionKey encKey = null, Telemetry telemetry = null)
-			: this(new CompatibleFileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read, FileAttrib.BufferedStream, logger), new CompatibleFileStream(destinationPath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, FileAttrib.Create, logger), threadCount, logger, destinationPath, compression, encKey, telemetry)
+			: this(new CompatibleFileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read, Lannoto.Base.IO.FileOp.FileAttrib.SequentialScan, logger), new CompatibleFileStream(destinationPath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, Lannoto.Base.IO.FileOp.FileAttrib.RandomAccess, logger), threadCount, logger, destinationPath, compression, encKey, telemetry)
 		{
 		}
 
@@ -97,7 +97,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 		/// <param name="telemetry">The telemetry.</param>
 		/// <param name="leaveOpen">If <c>true</c>, don't close the source stream.</param>
 		public ChannelExpressCompress(System.IO.Stream sourceStream, string destinationPath, int threadCount, ILogProvider logger, CompressionAlgorithm compression, EncryptionKey encKey = null, Telemetry telemetry = null, bool leaveOpen = false)
-			: this(sourceStream, new CompatibleFileStream(destinationPath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, FileAttrib.Create, logger), threadCount, logger, destinationPath, compression, encKey, telemetry, leaveOpen)
+			: this(sourceStream, new CompatibleFileStream(destinationPath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, Lannoto.Base.IO.FileOp.FileAttrib.RandomAccess, logger), threadCount, logger, destinationPath, compression, encKey, telemetry, leaveOpen)
 		{
 		}
 
@@ -115,7 +115,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 		/// <param name="telemetry">The optional telemetry.</param>
 		/// <param name="leaveOpen">If <c>true</c>, don't close the destination stream.</param>
 		public ChannelExpressCompress(string sourcePath, System.IO.Stream destinationStream, int threadCount, ILogProvider logger, string filename, CompressionAlgorithm compression, EncryptionKey encKey = null, Telemetry telemetry = null, bool leaveOpen = false)
-			: this(new CompatibleFileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read, FileAttrib.BufferedStream, logger), destinationStream, threadCount, logger, filename, compression, encKey, telemetry, false, leaveOpen)
+			: this(new CompatibleFileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read, Lannoto.Base.IO.FileOp.FileAttrib.SequentialScan, logger), destinationStream, threadCount, logger, filename, compression, encKey, telemetry, false, leaveOpen)
 		{
 		}
 
@@ -125,7 +125,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 
 		/// <summary>Does nothing.</summary>
 		/// <param name="block">The block ignored.</param>
-		protected override void ProcessBlock(BlockSource block)
+		protected override void ProcessBlock(BlockInfo block)
 		{
 			// Do nothing
 		}

@@ -1,7 +1,7 @@
+using Lannoto.Common.DataTransfer.Core;
 namespace Lannoto.Providers.Deduplication.DataTransfer
 {
   using System.Diagnostics.CodeAnalysis;
-  using Lannoto.Compression;
   using Lannoto.Contracts.Data.DataTransfer.Dedup;
   using Lannoto.Contracts.Data.DataTransfer.Dedup.Helpers;
   using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
@@ -58,17 +58,17 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
       TubeConnector tubeDecrypt = null;
 
       // One restore context is shared by the decrypt and decompress stages.
-      var restoreContext = new RestoreContext(-1);
+      var restoreContext = new RestoreContext(limitErrors: -1, corruptionWarningFunc: null);
 
       // Decryption is an optional step.
       if (encKey != null)
       {
-        tubeDecrypt = new TubeDecrypt(null, encKey, restoreContext);
+        tubeDecrypt = new TubeDecrypt(null, encKey, restoreContext, false);
       }
 
       // When no key is given tubeDecrypt is null, so decompression runs straight on the stored
       // payload.
-      var tubeDecompress = new TubeDecompress(tubeDecrypt, compression, restoreContext);
+      var tubeDecompress = new TubeDecompress(tubeDecrypt, Utils.AlgorithmMapping.ToCommon(compression), restoreContext, false, false);
       // Parallel workers can finish out of order; this bridge hands blocks on by source offset, so
       // the plaintext hash and the output follow stream order.
       var bridgeHeap = new BridgeHeapOrdered(tubeDecompress, threadCount);
@@ -91,7 +91,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
     /// </summary>
     public byte[] PlaintextHash => this.plaintextTubeChecksum.Hash;
 
-    protected override void ProcessBlock(BlockSource block)
+    protected override void ProcessBlock(BlockInfo block)
     {
     }
   }

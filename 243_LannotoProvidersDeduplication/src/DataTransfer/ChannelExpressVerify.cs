@@ -7,6 +7,7 @@ using Lannoto.Contracts.Deduplication;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Deduplication.Utils;
 using static System.Reflection.MethodBase;
+using Lannoto.Common.DataTransfer.Core;
 
 
 namespace Lannoto.Providers.Deduplication.DataTransfer {
@@ -59,7 +60,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer {
 		/// </summary>
 		public byte[] ComputedTreatedHash => checksumTube.Hash;
 
-		protected override void ProcessBlock(BlockSource block) {
+		protected override void ProcessBlock(BlockInfo block) {
 			//Not interested in the blocks, just comparing hash values
 			//Block processing logic for this class occurs in CloseSelf
 		}
@@ -68,7 +69,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer {
 		/// The footer hashes are only complete once every block has been read, so the comparison
 		/// waits until close. The flag keeps repeated closes from comparing or throwing twice.
 		/// </summary>
-		protected override void CloseSelf(Deadline deadline) {
+		protected override void CloseSelf(Lannoto.Common.Core.Deadline deadline) {
 			if (verified == false) {
 				verified = true;
 
@@ -88,8 +89,8 @@ namespace Lannoto.Providers.Deduplication.DataTransfer {
 						"\tComputed checksum: " + BitConverter.ToString(ComputedTreatedHash));
 					// A mismatch throws before base.CloseSelf, so the inner tubes are not closed
 					// on this path.
-					throw new Contracts.Deduplication.DedupException(
-						Contracts.Deduplication.DedupException.Codes.HashMismatch);
+					throw new Lannoto.Contracts.Deduplication.DedupException(
+						Lannoto.Contracts.Deduplication.DedupException.Codes.HashMismatch);
 				}
 			}
 

@@ -54,7 +54,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer {
             Tube inner;
             // The splitter follows the change range type: Active areas, Zeros with or without CDP,
             // or otherwise a full stream split.
-            if (sourceDescriptor.ChangeRangeType == ChangeRangeTypes.Active) {
+            if (sourceDescriptor.ChangeRangeType == ChangeRangeTypes.ActiveAreas) {
                 inner = new TubeStreamSplitterActiveAreas(
                     streamSourceDataPath,
                     sourceDescriptor.OriginalPath,
@@ -114,10 +114,8 @@ namespace Lannoto.Providers.Deduplication.DataTransfer {
                 foregroundTube = new TubeBlockOperation(foregroundTube, "TrackDelta", sessionBackupContext.TrackDelta);
             }
             foregroundTube = new TubeBlockOperation(foregroundTube, "LookupBlock", sessionBackupContext.LookupBlock);
-            // Payload supplementation is turned off here, so blacklist processing cannot add
-            // payload data.
             foregroundTube = new TubeBlockOperation(foregroundTube, "ProcessBlockAgainstBlacklist",
-                block => storeBackupSession.ProcessBlockAgainstBlacklist(block, canSupplementBlockPayload: false));
+                block => storeBackupSession.ProcessBlockAgainstBlacklist(block));
             foregroundTube = new TubeCompressQuickLZ(foregroundTube);
             foregroundTube = new TubeChecksumCompressed(foregroundTube);
             if (backupDescriptor.PerformReplication) {

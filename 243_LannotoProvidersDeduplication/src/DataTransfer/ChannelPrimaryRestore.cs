@@ -1,3 +1,4 @@
+using Lannoto.Common.DataTransfer.Core;
 namespace Lannoto.Providers.Deduplication.DataTransfer
 {
 	using System.Collections.Generic;
@@ -8,7 +9,6 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 	using System.Security.Cryptography;
 	using Lannoto.Base.Collections;
 	using Lannoto.Base.Utilities;
-	using Lannoto.Channels.Common;
 	using Lannoto.Contracts.Data.DataTransfer.Dedup;
 	using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 	using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
@@ -282,7 +282,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 		/// <summary>
 		/// Zero blocks carry no stored payload, so they are left out of all three byte counters.
 		/// </summary>
-		private void TrackTreatedBlock(BlockSource block)
+		private void TrackTreatedBlock(BlockInfo block)
 		{
 			if (block.IsZero)
 			{
@@ -292,7 +292,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 			Statistics.TreatedBlocks.AddValue(block.TreatedLength);
 		}
 
-		private void TrackDecryptedBlock(BlockSource block)
+		private void TrackDecryptedBlock(BlockInfo block)
 		{
 			if (block.IsZero)
 			{
@@ -302,7 +302,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 			Statistics.DecryptedBlocks.AddValue(block.Payload.Length);
 		}
 
-		private void TrackPlaintextBlock(BlockSource block)
+		private void TrackPlaintextBlock(BlockInfo block)
 		{
 			if (block.IsZero)
 			{
@@ -314,12 +314,12 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 
 		/// <summary>Does nothing.</summary>
 		/// <param name="block">The block to process.</param>
-		protected override void ProcessBlock(BlockSource block)
+		protected override void ProcessBlock(BlockInfo block)
 		{
 			// No Op
 		}
 
-		protected override void CloseSelf(Deadline deadline)
+		protected override void CloseSelf(Lannoto.Common.Core.Deadline deadline)
 		{
 			base.CloseSelf(deadline);
 

@@ -14,9 +14,13 @@ using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.OffsiteServer.Data;
 using Lannoto.Contracts.OffsiteServer.Interfaces;
+// The events of ISecondaryTargetRestoreProvider carry the Store types.
+using SecondaryProgressEventArgs = Lannoto.Store.Buses.SecondaryProgressEventArgs;
+using BlockTransferRestore = Lannoto.Store.Contracts.BlockTransferRestore;
 using Lannoto.Providers.Deduplication.Operations;
 using Lannoto.Providers.Deduplication.Stores.Contexts;
 using Lannoto.Providers.Deduplication.Utils;
+using Lannoto.Common.DataTransfer.Core;
 
 
 namespace Lannoto.Providers.Deduplication.DataTransfer {
@@ -217,7 +221,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer {
 			InnerTube = parallel;
 		}
 
-		protected override void ProcessBlock(BlockSource block) {
+		protected override void ProcessBlock(BlockInfo block) {
 		}
 
 		public void PutError(Exception ex) {
@@ -331,17 +335,17 @@ namespace Lannoto.Providers.Deduplication.DataTransfer {
 					// zeros at each offset but marked corrupt.
 					if (blockTransferRestore.PlaintextLength == -1) {
 						var  offsets = returnValue.Item2;
-						var sharedBlock = new BlockShared {
+						var sharedBlock = new Lannoto.Common.DataTransfer.Core.BlockShared {
 							PlaintextChecksum = null,
 							TreatedChecksum   = null,
 							TreatedLength     = 0,
 							PlaintextLength   = returnValue.Item1.PlaintextLength
 						};
 						var blocks = offsets.Select(offset =>
-							new BlockSource {
+							new BlockInfo {
 									SharedBlock = sharedBlock,
 									OffsetInSource = offset,
-									Payload = BlockSource.ZeroBlockPayload,
+									Payload = BlockInfo.ZeroBlockPayload,
 									SourceFileId = blockTransferRestore.FileId
 								}
 						);
@@ -351,17 +355,17 @@ namespace Lannoto.Providers.Deduplication.DataTransfer {
 						}
 					} else if (blockTransferRestore.PlaintextLength == 0) {
 						var  offsets = returnValue.Item2;
-						var sharedBlock = new BlockShared {
+						var sharedBlock = new Lannoto.Common.DataTransfer.Core.BlockShared {
 							PlaintextChecksum = null,
 							TreatedChecksum   = null,
 							TreatedLength     = 0,
 							PlaintextLength   = returnValue.Item1.PlaintextLength
 						};
 						foreach (var offset in offsets) {
-							this.reader.Enqueue(new BlockSource {
+							this.reader.Enqueue(new BlockInfo {
 								SharedBlock = sharedBlock,
 								OffsetInSource = offset,
-								Payload = BlockSource.ZeroBlockPayload,
+								Payload = BlockInfo.ZeroBlockPayload,
 								SourceFileId = blockTransferRestore.FileId
 							});
 						}
@@ -370,7 +374,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer {
 						// One received payload is fanned out to every offset that deduplicates to
 						// it.
 						var offsets = returnValue.Item2;
-						var sharedBlock = new BlockShared {
+						var sharedBlock = new Lannoto.Common.DataTransfer.Core.BlockShared {
 							PlaintextChecksum = blockTransferRestore
 							.PlaintextChecksum,
 							TreatedChecksum = blockTransferRestore.TreatedChecksum,
@@ -378,7 +382,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer {
 							PlaintextLength = blockTransferRestore.PlaintextLength
 						};
 						foreach (var offset in offsets) {
-							this.reader.Enqueue(new BlockSource {
+							this.reader.Enqueue(new BlockInfo {
 								SharedBlock = sharedBlock,
 								SourceFileId = blockTransferRestore.FileId,
 								OffsetInSource = offset,

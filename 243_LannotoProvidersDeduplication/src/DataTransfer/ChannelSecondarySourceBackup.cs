@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using Lannoto.Base.GarbageCollection;
 using Lannoto.Common.DataTransfer.Core;
 using Lannoto.Common.Encryption;
 using Lannoto.Common.Tracing;
@@ -20,7 +19,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
     {
         private readonly Bridge incomingBridge;
 
-        public ChannelSecondarySourceBackup(BackupDescriptor backupDescriptor, IAbortableSessionContext abortableSession, IStoreRestoreSession storeRestoreSession, IConcurrencyConfig concurrencyConfig, ITubeControllerOptions tubeControllerOptions, EncryptionKey targetEncryptionKey, IControlEvents control, Utils.Telemetry telemetry)
+        public ChannelSecondarySourceBackup(BackupDescriptor backupDescriptor, IAbortableSessionContext abortableSession, IStoreRestoreSession storeRestoreSession, IConcurrencyConfig concurrencyConfig, ITubeControllerOptions tubeControllerOptions, EncryptionKey targetEncryptionKey, IControlEvents control, Telemetry telemetry)
             : base(null, tubeControllerOptions.GetBlockTimeout)
         {
             Tube tubeNoop = new TubeNoOp("ChannelSecondarySourceBackup", telemetry);

@@ -61,9 +61,8 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 
         protected override void CloseSelf(Deadline deadline)
         {
-            // Pending mapping transactions are forced to commit before closing; payloads are not
-            // committed here.
-            secondaryContext?.CommitAllTransactions(commitPayloads: false, forceCommit: true);
+            // Pending transactions are committed before closing; the connections stay open.
+            secondaryContext?.CommitAllTransactions(closeConnections: false);
             base.CloseSelf(deadline);
         }
     }

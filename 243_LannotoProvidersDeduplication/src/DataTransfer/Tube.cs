@@ -31,10 +31,25 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
         protected Telemetry.Metric cachedMetricFetch;
         protected Telemetry.Metric cachedMetricProcess;
 
+        /// <summary>
+        /// The log of the tubes and channels that report through a log provider rather than the
+        /// tracer; a tube given none logs nowhere.
+        /// </summary>
+        public Lannoto.Contracts.Interfaces.Logging.ILogProvider Logger { get; set; } = Lannoto.Contracts.Interfaces.Logging.BlankLogProvider.Instance;
+
         protected Tube(string filename, Telemetry telemetry)
         {
             Telemetry = telemetry;
             TelemetryFilename = filename;
+        }
+
+        /// <summary>
+        /// The form of the tubes that log through a log provider.
+        /// </summary>
+        protected Tube(Lannoto.Contracts.Interfaces.Logging.ILogProvider logger, string filename, Telemetry telemetry)
+            : this(filename, telemetry)
+        {
+            Logger = logger ?? Lannoto.Contracts.Interfaces.Logging.BlankLogProvider.Instance;
         }
 
         public virtual void Open()

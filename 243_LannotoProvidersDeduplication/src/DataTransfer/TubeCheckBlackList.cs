@@ -1,3 +1,4 @@
+using Lannoto.Common.DataTransfer.Core;
 namespace Lannoto.Providers.Deduplication.DataTransfer
 {
 	using System.Reflection;
@@ -23,7 +24,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 			this.sessionBackupContext = sessionBackupContext;
 		}
 
-		protected override void ProcessBlock(BlockSource block)
+		protected override void ProcessBlock(BlockInfo block)
 		{
 			// Only blocks already found and populated in the repository can be blacklisted. New,
 			// blank or unchanged blocks pass through untouched.

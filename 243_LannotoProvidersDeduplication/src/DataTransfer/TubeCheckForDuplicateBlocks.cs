@@ -1,3 +1,4 @@
+using Lannoto.Common.DataTransfer.Core;
 namespace Lannoto.Providers.Deduplication.DataTransfer
 {
   using Lannoto.Contracts.Deduplication;
@@ -28,7 +29,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
     /// Looks up the hash of the <paramref name="block"/> for duplicates and marks the block properly if a duplicate is found.
     /// </summary>
     /// <param name="block">The block to lookup.</param>
-    protected override void ProcessBlock(BlockSource block)
+    protected override void ProcessBlock(BlockInfo block)
     {
       if (block != null)
       {

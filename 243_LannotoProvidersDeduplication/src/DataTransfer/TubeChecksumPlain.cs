@@ -1,4 +1,3 @@
-using Lannoto.Common.Core.Extensions.BlockInfoExtensions;
 using Lannoto.Common.DataTransfer.Core;
 
 namespace Lannoto.Providers.Deduplication.DataTransfer

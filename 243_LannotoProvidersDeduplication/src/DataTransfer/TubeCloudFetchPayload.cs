@@ -1,3 +1,4 @@
+using Lannoto.Common.DataTransfer.Core;
 namespace Lannoto.Providers.Deduplication.DataTransfer
 {
 	using System;
@@ -9,6 +10,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 	using Lannoto.Base.Streams;
 	using Lannoto.Base.Utilities;
 	using Lannoto.Base.Utilities.Hashes;
+	using Lannoto.Common.Core;
 	using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
 	using Lannoto.Contracts.Deduplication;
 	using Lannoto.Contracts.Interfaces.Logging;
@@ -36,7 +38,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 		/// attempts: for example, with 2 retries, attempts 1 to 3 run and the third failure blanks
 		/// the block instead of throwing.
 		/// </summary>
-		protected override void ProcessBlock(BlockSource block)
+		protected override void ProcessBlock(BlockInfo block)
 		{
 			int retryCount = 0;
 			bool retry;
@@ -75,7 +77,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 		/// A blob is a 64-byte header followed by exactly TreatedLength payload bytes. Every
 		/// failure is raised as InvalidOperationException so the retry loop sees it.
 		/// </summary>
-		protected void ProcessBlockOnce(BlockSource block)
+		protected void ProcessBlockOnce(BlockInfo block)
 		{
 			if (block == null || block.IsBlank)
 			{
@@ -145,9 +147,9 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 			}
 		}
 
-		protected void VerifyAndTraceHeader(string message, byte[] header, BlockSource block)
+		protected void VerifyAndTraceHeader(string message, byte[] header, BlockInfo block)
 		{
-			Logger.Trace(this, MethodBase.GetCurrentMethod(), block, $"{message}: {BitConverter.ToString(header)}");
+			Logger.Trace(this, MethodBase.GetCurrentMethod(), $"{message} ({block}): {BitConverter.ToString(header)}");
 			// The CRC over the whole header, trailing CRC included, comes out as 0 when the header
 			// is intact. The result is only logged and never changes the flow.
 			uint computedCrc = CRC32Builder.ComputeChecksum(header, 0, header.Length, 0xFFFFFFFF); // Should be 0
@@ -158,9 +160,9 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 		/// The checksums are cleared so that later checksum stages do not check the zero payload
 		/// against the original hashes.
 		/// </summary>
-		protected void SetBlockBlankData(BlockSource block)
+		protected void SetBlockBlankData(BlockInfo block)
 		{
-			block.Payload = BlockSource.ZeroBlockPayload;
+			block.Payload = BlockInfo.ZeroBlockPayload;
 			block.TreatedChecksum = null;
 			block.PlaintextChecksum = null;
 		}

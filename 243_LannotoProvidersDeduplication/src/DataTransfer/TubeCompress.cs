@@ -1,3 +1,4 @@
+using Lannoto.Common.Core.Collections;
 namespace Lannoto.Providers.Deduplication.DataTransfer
 {
   using System.IO;
@@ -7,6 +8,9 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
   using Lannoto.Base.Utilities;
   using Lannoto.Contracts.Data.DataTransfer.Dedup;
   using Lannoto.Contracts.Deduplication;
+  using Lannoto.Base.Streams;
+  using Lannoto.Common.Compression.QuickLz;
+  using Lannoto.Common.DataTransfer.Core;
 
   internal class TubeCompress : TubeConnector
   {
@@ -15,7 +19,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 
     public TubeCompress(Tube innerTube,
       CompressionAlgorithm compressionAlgorithm,
-      int dedupMaxBlockSize = 1 * Constants.MB,
+      int dedupMaxBlockSize = 1 * Constants.Megabyte,
       int degreeOfParallelism = 1)
       : base(innerTube)
     {
@@ -27,6 +31,44 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
         ms.Position = 0;
         ms.SetLength(0);
       }, degreeOfParallelism);
+    }
+
+    /// <summary>
+    /// Compresses the payload of a block that needs treatment with the chosen algorithm, replacing
+    /// it; blank and end-of-stream blocks pass unchanged.
+    /// </summary>
+    protected override void ProcessBlock(BlockInfo block)
+    {
+      if (block == null || !block.NeedsTreatment)
+      {
+        return;
+      }
+
+      switch (this.algorithm)
+      {
+        case CompressionAlgorithm.QuickLZ:
+          block.Payload = QuickLz.Compress(block.Payload, 1);
+          break;
+        case CompressionAlgorithm.SharpZipLib:
+          MemoryStream ms = this.memStreamPool.ObtainItem();
+          try
+          {
+            using (var zoutput = new CompressStream(ms, CompressStream.CompMode.Compress, true))
+            {
+              zoutput.Write(block.Payload, 0, block.Payload.Length);
+            }
+            // Only the written bytes are copied, since GetBuffer can be longer than the data.
+            block.Payload = new byte[ms.Position];
+            System.Buffer.BlockCopy(ms.GetBuffer(), 0, block.Payload, 0, (int)ms.Position);
+          }
+          finally
+          {
+            this.memStreamPool.ReleaseItem(ms);
+          }
+          break;
+        default:
+          throw new System.NotSupportedException("Unsupported compression algorithm: " + this.algorithm);
+      }
     }
   }
 }

@@ -3,6 +3,7 @@ using System.IO;
 using Lannoto.Base.Collections;
 using Lannoto.Base.Streams;
 using Lannoto.Common.DataTransfer.Core;
+using Lannoto.Common.Core.Collections;
 
 namespace Lannoto.Providers.Deduplication.DataTransfer
 {

@@ -1,3 +1,4 @@
+using Lannoto.Common.DataTransfer.Core;
 namespace Lannoto.Providers.Deduplication.DataTransfer
 {
   using System.Security.Cryptography;
@@ -19,7 +20,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 
     public byte[] Hash { get; private set; }
 
-    protected override void ProcessBlock(BlockSource block)
+    protected override void ProcessBlock(BlockInfo block)
     {
       // Process Blocksource normally.
       if (block != null)

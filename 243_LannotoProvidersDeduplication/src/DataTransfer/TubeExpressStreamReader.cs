@@ -1,3 +1,4 @@
+using Lannoto.Common.DataTransfer.Core;
 namespace Lannoto.Providers.Deduplication.DataTransfer
 {
   using System;
@@ -37,10 +38,10 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
     public byte[] FooterTreatedHash { get; private set; }
 
     /// <summary>
-    /// Returns a <see cref="BlockSource"></see> block from the stream. 
+    /// Returns a <see cref="BlockInfo"></see> block from the stream. 
     /// </summary>
-    /// <returns><see cref="BlockSource"/></returns>
-    internal protected override BlockSource FetchBlock()
+    /// <returns><see cref="BlockInfo"/></returns>
+    internal protected override BlockInfo FetchBlock()
     {
       long originalPosition = this.stream.Position;
       int bytesRead = -1;
@@ -112,7 +113,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
         throw new Lannoto.Contracts.Deduplication.DedupException(Lannoto.Contracts.Deduplication.DedupException.Codes.E45_MDF_EXPRESS_FORMAT);
       }
 
-      BlockSource block = new BlockSource() { Payload = new byte[blockLength], OffsetInSource = this.streamOffset };
+      BlockInfo block = new BlockInfo() { Payload = new byte[blockLength], OffsetInSource = this.streamOffset };
       try
       {
         // Replaces the default IV with a fresh array of the same length, so blocks never share one
@@ -138,7 +139,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
       catch
       {
         this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "An error occurred while fetching block");
-        this.Logger.Trace(this, MethodBase.GetCurrentMethod(), block);
+        this.Logger.Trace(this, MethodBase.GetCurrentMethod(), $"Block: {block}");
         throw;
       }
 
@@ -149,7 +150,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
     /// No-Op method.
     /// </summary>
     /// <param name="block"></param>
-    protected override void ProcessBlock(BlockSource block)
+    protected override void ProcessBlock(BlockInfo block)
     {
     }
 
@@ -157,7 +158,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
     /// Closes stream.
     /// </summary>
     /// <param name="deadline"></param>
-    protected override void CloseSelf(Deadline deadline)
+    protected override void CloseSelf(Lannoto.Common.Core.Deadline deadline)
     {
       if (!this.leaveOpen && (this.stream != null))
       {

@@ -1,3 +1,4 @@
+using Lannoto.Common.DataTransfer.Core;
 namespace Lannoto.Providers.Deduplication.DataTransfer
 {
   using System;
@@ -62,7 +63,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
     /// Serializes the block before writing it to the stream.
     /// </summary>
     /// <param name="block">The data block.</param>
-    protected override void ProcessBlock(BlockSource block)
+    protected override void ProcessBlock(BlockInfo block)
     {
       if (block != null)
       {
@@ -150,7 +151,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
     /// Handles closing for <see cref="writeVerificationData"/> and closes the stream.
     /// </summary>
     /// <param name="deadline"></param>
-    protected override void CloseSelf(Deadline deadline)
+    protected override void CloseSelf(Lannoto.Common.Core.Deadline deadline)
     {
       // Each close step runs even if an earlier one failed; all errors are gathered and thrown
       // together.

@@ -14,6 +14,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
   using Lannoto.Providers.Deduplication.Contracts;
   using Lannoto.Providers.Deduplication.Operations;
   using Lannoto.Providers.Deduplication.Providers;
+  using Lannoto.Common.DataTransfer.Core;
 
   /// <summary>
   /// This tube fires the progress event to the progress operation.
@@ -118,7 +119,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
     /// </summary>
     /// <remarks>Does not fire if this block was the same as previous version</remarks>
     /// <param name="block">The block to fire the progress for.</param>
-    protected override void ProcessBlock(BlockSource block)
+    protected override void ProcessBlock(BlockInfo block)
     {
       // Blocks unchanged from the previous version add no progress and fire no event.
       if (block != null && !block.SameAsPreviousVersion)

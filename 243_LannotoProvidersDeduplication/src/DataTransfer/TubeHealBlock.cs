@@ -1,3 +1,4 @@
+using Lannoto.Common.DataTransfer.Core;
 namespace Lannoto.Providers.Deduplication.DataTransfer
 {
 	using Lannoto.Contracts.Deduplication;
@@ -17,7 +18,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 			this.sessionBackupContext = sessionBackupContext;
 		}
 
-		protected override void ProcessBlock(BlockSource block)
+		protected override void ProcessBlock(BlockInfo block)
 		{
 			// Healing only makes sense once the payload is actually saved, because a block that
 			// was not stored cannot replace a blacklisted copy.

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Lannoto.Base.Errors;
 using Lannoto.Common.DataTransfer.Core;
-using Lannoto.Common.DataTransfer.Tube;
 using Lannoto.Store.Contracts;
 
 namespace Lannoto.Providers.Deduplication.DataTransfer
@@ -61,7 +60,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
             var mappingFile = storeRestoreSession.GetBackupVersionMappingFile();
             // The lookup uses the block's original offset, so it must happen before OffsetInSource
             // is overwritten below.
-            var mappedBlock = mappingFile.ReadBlock(sourceFileId, offsetInBackupVersion, isStoreFile: true);
+            var mappedBlock = mappingFile.ReadBlock(sourceFileId, offsetInBackupVersion, throwIfNotFound: false);
             if(mappedBlock == null) { return; }
 
             block.OffsetInSource = mappedBlock.OffsetInSource;

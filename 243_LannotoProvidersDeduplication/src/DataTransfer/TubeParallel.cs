@@ -33,7 +33,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 			_threads = new Thread[threadCount];
 			for (int index = 0; index < _threads.Length; index++)
 			{
-				_threads[index] = Threads.Create(ProcessBlocks, null);
+				_threads[index] = Lannoto.Common.Utils.Threads.Create(ProcessBlocks, null);
 			}
 
 			bridgeInnerMost.InnerTube = innerTube.AllowsConcurrency ?
@@ -59,10 +59,10 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 
 			OpenInner();
 
-			_cachedMetricFetch = _cachedMetricFetch ??
+			cachedMetricFetch = cachedMetricFetch ??
 				new Telemetry.Metric(Telemetry.Purposes.Fetch, Name, TelemetryFilename, ConcurrencyLevel);
 
-			_cachedMetricProcess = _cachedMetricProcess ??
+			cachedMetricProcess = cachedMetricProcess ??
 				new Telemetry.Metric(Telemetry.Purposes.Process, Name, TelemetryFilename, ConcurrencyLevel);
 
 			foreach (var thread in _threads)

@@ -1,9 +1,9 @@
 namespace Lannoto.Providers.Deduplication.DataTransfer
 {
 	using System;
-	using Lannoto.Channels.Common;
 	using Lannoto.Providers.Deduplication.Stores.Databases;
 	using Lannoto.Providers.Deduplication.Utils;
+	using Lannoto.Common.DataTransfer.Core;
 
 	/// <inheritdoc />
 	/// <summary>
@@ -56,15 +56,18 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 			Lannoto.Base.Errors.LannotoAggregateException.Throw(ex);
 		}
 
-		protected override void ProcessBlock(Lannoto.Contracts.Deduplication.BlockSource block)
+		protected override void ProcessBlock(BlockInfo block)
 		{
 			if (block != null)
 			{
 				// The mapping DB read overwrites location, payload, length and plaintext checksum,
 				// because these were not saved at upload.
 				var returnMapping = TubePopulatePlaintextChecksum.mappingDatabase.Read(block.SourceFileId, block.OffsetInSource, true);
-				block.SharedBlock.RawDataFileId = returnMapping.SharedBlock.RawDataFileId;
-				block.SharedBlock.RawDataFileOffset = returnMapping.SharedBlock.RawDataFileOffset;
+				block.SharedBlock.Location = new FolderBlockLocation
+				{
+					RawDataFileId = returnMapping.SharedBlock.RawDataFileId,
+					RawDataFileOffset = returnMapping.SharedBlock.RawDataFileOffset
+				};
 				block.Payload = returnMapping.Payload;
 				block.SharedBlock.PlaintextLength = returnMapping.SharedBlock.PlaintextLength;
 				block.PlaintextChecksum = returnMapping.PlaintextChecksum;

@@ -1,3 +1,4 @@
+using Lannoto.Common.DataTransfer.Core;
 namespace Lannoto.Providers.Deduplication.DataTransfer
 {
 	using System;
@@ -21,7 +22,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 		/// <summary>
 		/// Queue used to hold the block until the worker is available.
 		/// </summary>
-		private readonly BlockingQueueV2<BlockSource> queue = new BlockingQueueV2<BlockSource>(16);
+		private readonly BlockingQueueV2<BlockInfo> queue = new BlockingQueueV2<BlockInfo>(16);
 
 		public TubeSecondaryReader(ILogProvider logger, string filename, Telemetry telemetry, RestoreContext ctx, bool skipCorrupt)
 			: base(logger, filename, telemetry)
@@ -35,7 +36,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 			this.skipCorrupt = skipCorrupt;
 		}
 
-		public void Enqueue(BlockSource block)
+		public void Enqueue(BlockInfo block)
 		{
 			// A corrupt block is still enqueued when skipCorrupt is set, so downstream stages can
 			// skip it by its flag.
@@ -61,9 +62,9 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 		}
 
 		/// <inheritdoc />
-		protected internal override BlockSource FetchBlock()
+		protected internal override BlockInfo FetchBlock()
 		{
-			BlockSource thisBlock;
+			BlockInfo thisBlock;
 			// Dequeue returns false once the queue is closed and drained, and the null that
 			// follows ends the pipeline.
 			if (this.queue.Dequeue(out thisBlock, Deadline.Infinite))
@@ -75,7 +76,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 		}
 
 		/// <inheritdoc />
-		protected override void ProcessBlock(BlockSource block)
+		protected override void ProcessBlock(BlockInfo block)
 		{
 		}
 
@@ -87,7 +88,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 		}
 
 		/// <inheritdoc />
-		protected override void CloseSelf(Deadline deadline)
+		protected override void CloseSelf(Lannoto.Common.Core.Deadline deadline)
 		{
 			this.queue.Close(null);
 			base.CloseSelf(deadline);

@@ -28,7 +28,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
                 block != null
                 && block.IsBlank == false
                 && block.AlreadyEncountered == false
-                && block.SharedBlock.DedupLookupState != BlockShared.LookupState.BlockUnwanted
+                && block.SharedBlock.DedupLookupState != Lannoto.Common.DataTransfer.Core.BlockShared.LookupState.BlockUnwanted
                 && sessionSecondaryContext.IsBadBlock(block)
             )
             {
@@ -39,7 +39,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
                     Tracer.Info("Requesting block from source", this);
                     // The heal result is kept nowhere else, so this lookup state is the only
                     // signal that later stages get about the failure.
-                    block.SharedBlock.DedupLookupState = BlockShared.LookupState.BlockUnwanted;
+                    block.SharedBlock.DedupLookupState = Lannoto.Common.DataTransfer.Core.BlockShared.LookupState.BlockUnwanted;
                 }
             }
         }

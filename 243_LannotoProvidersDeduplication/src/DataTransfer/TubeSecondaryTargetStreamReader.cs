@@ -6,8 +6,8 @@ using Lannoto.Common.DataTransfer.Core;
 using Lannoto.Providers.Deduplication.Stores.Contexts;
 using Lannoto.Providers.Deduplication.Utils;
 using Lannoto.Store.Contracts;
-using Lannoto.Store.Operation.Providers.DataTransfer.MappingTransfer;
 using Lannoto.Common.Tracing;
+using static Lannoto.Store.Operation.Providers.DataTransfer.MappingTransfer;
 
 namespace Lannoto.Providers.Deduplication.DataTransfer
 {

@@ -1,3 +1,4 @@
+using Lannoto.Common.DataTransfer.Core;
 namespace Lannoto.Providers.Deduplication.DataTransfer
 {
   using System;
@@ -27,10 +28,10 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
       this.BlockSize = blockSize;
     }
 
-    internal protected override BlockSource FetchBlock()
+    internal protected override BlockInfo FetchBlock()
     {
       var bytes = new byte[this.BlockSize];
-      var block = new BlockSource();
+      var block = new BlockInfo();
       try
       {
         block.OffsetInSource = this.streamOffset;
@@ -55,16 +56,16 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
       catch (Exception ex)
       {
         this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "Error fetching block", ex);
-        this.Logger.Trace(this, MethodBase.GetCurrentMethod(), block);
+        this.Logger.Trace(this, MethodBase.GetCurrentMethod(), $"Block: {block}");
         throw;
       }
     }
 
-    protected override void ProcessBlock(BlockSource block)
+    protected override void ProcessBlock(BlockInfo block)
     {
     }
 
-    protected override void CloseSelf(Deadline deadline)
+    protected override void CloseSelf(Lannoto.Common.Core.Deadline deadline)
     {
       if (!this.leaveOpen && (this.stream != null))
       {

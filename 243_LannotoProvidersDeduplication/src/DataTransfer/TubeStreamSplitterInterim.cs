@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Lannoto.Common.Core.Format;
 using Lannoto.Common.DataTransfer.Core;
 using Lannoto.Common.Tracing;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;

@@ -27,6 +27,7 @@ namespace Lannoto.Providers.Deduplication.Operations
     using Lannoto.Resources.Strings;
     using Lannoto.Store.Contracts;
     using Lannoto.Store.Contracts.OptionSupport;
+    using OperationHelpers = Lannoto.Providers.Deduplication.Utils.OperationHelpers;
 
     public class PrimaryBackup : Operation
     {
@@ -92,7 +93,7 @@ namespace Lannoto.Providers.Deduplication.Operations
                     Tracer.Warn($"Warning - Virtual floppy disk in use {Paths.GetFileName(sourceDescriptor.OriginalPath)}",
                         originalException, this);
                     var dedupException = new DedupException(DedupException.Codes.SourceFileInUse);
-                    var errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, dedupException);
+                    var errorMessage = Lannoto.Store.AosV7.ErrorMessageHandler.BuildFromException(DateTime.Now, dedupException);
                     errorMessage.Severity = ErrorMessageSeverity.Warning;
                     this.WarningMessages.Add(errorMessage);
                 }
@@ -165,7 +166,7 @@ namespace Lannoto.Providers.Deduplication.Operations
         {
             // The first backup must be a StartMilestone, because there is no earlier version to
             // build on.
-            if ((backupDescriptor.FirstBackup) && (backupDescriptor.CdpBackupType != CdpBackupType.StartMilestone))
+            if ((backupDescriptor.FirstBackup) && (backupDescriptor.CdpBackupType != CdpBackupType.Milestone))
             {
                 throw new ArgumentException("First backup is not a milestone", nameof(backupDescriptor.CdpBackupType));
             }

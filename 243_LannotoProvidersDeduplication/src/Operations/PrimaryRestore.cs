@@ -8,7 +8,6 @@ namespace Lannoto.Providers.Deduplication.Operations
     using Lannoto.Base.IO;
     using Lannoto.Base.Utilities.String;
     using Lannoto.Common.Tracing;
-    using Lannoto.Common.Tracing.Diagnostics;
     using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
     using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
     using Lannoto.Contracts.Deduplication.Utils;
@@ -106,7 +105,7 @@ namespace Lannoto.Providers.Deduplication.Operations
                             bool ignoreZeros = location.BackupLocationType == Store.Contracts.BackupLocationType.WelleRixStorage
                                                || location.BackupLocationType == Store.Contracts.BackupLocationType.ScaleOut
                                                || location.BackupLocationType == Store.Contracts.BackupLocationType.WelleRixStorageV2
-                                               || location.BackupLocationType == Store.Contracts.BackupLocationType.AzureBlobStorage
+                                               || location.BackupLocationType == Store.Contracts.BackupLocationType.Azure
                                                || location.BackupLocationType == Store.Contracts.BackupLocationType.Wasabi;
 
                             using (var channel =
@@ -140,7 +139,7 @@ namespace Lannoto.Providers.Deduplication.Operations
                             {
                                 // The session is ended here as failed. The success end below is
                                 // then skipped, because the exception is rethrown.
-                                storeRestoreSession.EndRestoreSession(GroundLayerOperationStatus.Failure);
+                                storeRestoreSession.EndRestoreSession(GroundLayerOperationStatus.Fail);
                             }
 
                             Exception originalException = WrappedException.Unwrap(ex);

@@ -32,11 +32,14 @@ using Lannoto.Store.Foundation.Providers.Common;
 using Lannoto.Store.Kernel.Utilities;
 using Lannoto.Store.Operation.Essential.Contracts;
 using Lannoto.Store.Operation.Essential.Contracts.Backup;
-using Lannoto.Store.Operation.Providers.DataTransfer.MappingTransfer;
-using Lannoto.Store.Services.Contracts.Support;
 using BlockTransferBackupEventArgs = Lannoto.Store.Operation.Essential.Contracts.Backup.BlockTransferBackupEventArgs;
 using ProgressEventArgs = Lannoto.Store.Buses.SecondaryProgressEventArgs;
-using Telemetry = Lannoto.Providers.Deduplication.Utils.Telemetry;
+using EncryptionKey = Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.EncryptionKey;
+using RealmSelector = Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.RealmSelector;
+using Paths = Lannoto.Base.IO.Paths;
+using WriteBufferedStream = Lannoto.Common.Utils.IO.WriteBufferedStream;
+using ChannelExpress = Lannoto.Providers.Deduplication.Utils.ChannelExpress;
+using static Lannoto.Store.Operation.Providers.DataTransfer.MappingTransfer;
 
 /// <summary>
 /// Copies one backed-up VM to a secondary target. The steps run in a fixed order: config files,
@@ -108,7 +111,7 @@ public class SecondaryBackup : Operation
         Tracer.Info("Selecting realm...", this);
         // The key is checked only when the source realm is encrypted and a target key was
         // supplied. An unencrypted source, or a missing target key, gets past this check.
-        if (sourceRealmSelector.EncryptionAlgo != EncryptionAlgorithm.Disabled &&
+        if (sourceRealmSelector.EncryptionAlgo != Lannoto.Contracts.Data.DataTransfer.Dedup.EncryptionAlgorithm.None &&
             targetEncryptionKey != null &&
             !targetEncryptionKey.Check(sourceRealmSelector.KeyCheckValue))
         {
@@ -230,7 +233,7 @@ public class SecondaryBackup : Operation
         }
         catch (Exception e)
         {
-            var inner = e.Unwrap();
+            var inner = WrappedException.Unwrap(e);
             Tracer.Error($"Re-throwing {inner.GetType().FullName} {inner.Message}", inner, this);
             // For a cancellation, AbortBackup(true) is called and the original exception is
             // rethrown as it is, without wrapping it in a DedupException.
@@ -305,11 +308,11 @@ public class SecondaryBackup : Operation
                 // folder, rather than overwriting it.
                 using (var dataStream = new CompatibleFileStream(tempCfgPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, FileOp.FileAttrib.Temporary))
                 {
-                    this.storeRestoreSession.TransferVmConfigFile(dataStream, id, isBackupAlreadyEncrypted ? null : backupDescriptor.EncKey, isBackupAlreadyEncrypted);
+                    this.storeRestoreSession.TransferVmConfigFile(dataStream, id, isBackupAlreadyEncrypted ? null : backupDescriptor.EncKey.ToCommon(), isBackupAlreadyEncrypted);
                     dataStream.Position = 0;
                     // This computes a SHA1 over the downloaded file. For a re-encrypted file, the
                     // hash is later replaced by the one Compress returns.
-                    using var hash = HashAlgorithmHelpers.CreateHashAlgorithm(HashAlgorithmType.Sha1);
+                    using var hash = HashAlgorithmHelpers.CreateHashAlgorithm(HashAlgorithmType.SHA1);
                     using var hashingStream = new HashComputingStream(dataStream, hash);
                     sourcePlaintextHash = hashingStream.Hash;
                 }
@@ -324,7 +327,7 @@ public class SecondaryBackup : Operation
                     // target key is applied.
                     var compressionAlgorithm = CompressionAlgorithm.Disabled;
                     Tracer.Info("Compress and encrypting " + id, this);
-                    sourcePlaintextHash = ChannelExpress.Compress(tempCfgPath, compressedCfgPath, Constants.ChannelExpressBufferDegreeOfParallelism, compressionAlgorithm, this.targetEncryptionKey);
+                    sourcePlaintextHash = ChannelExpress.Compress(tempCfgPath, compressedCfgPath, Lannoto.Contracts.Data.DataTransfer.Constants.ChannelExpressBufferDegreeOfParallelism, compressionAlgorithm.ToDedup(), this.targetEncryptionKey);
                     uploadFilePath = compressedCfgPath;
                 }
                 else
@@ -520,7 +523,7 @@ public class SecondaryBackup : Operation
         }
         catch (Exception argsError)
         {
-            var unwrappedError = argsError.Unwrap();
+            var unwrappedError = WrappedException.Unwrap(argsError);
             Tracer.Error("Channel error", unwrappedError, this);
             // Cancellations are passed on unchanged so they stay recognisable as aborts. Every
             // other error is wrapped as ChannelUnsuccessful.
@@ -598,7 +601,7 @@ public class SecondaryBackup : Operation
 
             // Non-cancellation errors stop here. Cancellations continue, so progress and state
             // handling still happen.
-            if (exception.Unwrap() is not OperationCanceledException)
+            if (WrappedException.Unwrap(exception) is not OperationCanceledException)
             {
                 return;
             }
@@ -718,7 +721,7 @@ public class SecondaryBackup : Operation
                 {
                     // The exception is stored wrapped, so throwing it from CheckServerException on
                     // other threads keeps the original error as its inner one.
-                    this.serverException = ex.Wrap();
+                    this.serverException = WrappedException.Wrap(ex);
                     initial = true;
                     Tracer.Info("Server exception was set", this);
                 }
@@ -728,7 +731,7 @@ public class SecondaryBackup : Operation
                 }
             }
 
-            var unwrapped = ex.Unwrap();
+            var unwrapped = WrappedException.Unwrap(ex);
             if (propagate)
             {
                 if (initial)

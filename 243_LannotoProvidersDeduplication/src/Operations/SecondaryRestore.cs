@@ -21,6 +21,9 @@ using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Contracts.OffsiteServer.Data;
 using Lannoto.Contracts.OffsiteServer.Interfaces;
+// The events of ISecondaryTargetRestoreProvider carry the Store types.
+using SecondaryProgressEventArgs = Lannoto.Store.Buses.SecondaryProgressEventArgs;
+using BlockTransferRestore = Lannoto.Store.Contracts.BlockTransferRestore;
 using Lannoto.Providers.Deduplication.DataTransfer;
 using Lannoto.Providers.Deduplication.Stores.Contexts;
 using Lannoto.Providers.Deduplication.Stores.Databases;
@@ -67,7 +70,7 @@ namespace Lannoto.Providers.Deduplication.Operations
                 ProgressEvent += OnClientProgress;
                 // This worker forwards client progress to the server off the restore thread. It
                 // keeps only the latest pending value, so intermediate updates may be dropped.
-                Threads.Create(delegate
+                Threads.Create(() =>
                 {
                     while (true)
                     {
@@ -138,7 +141,7 @@ namespace Lannoto.Providers.Deduplication.Operations
                     {
                         try
                         {
-                            desc.Logger.Trace(this, MethodBase.GetCurrentMethod(), target, "Begin file restore");
+                            desc.Logger.Trace(this, MethodBase.GetCurrentMethod(), $"Begin file restore: {target}");
                             int index;
                             for (index = 0; index < mapping.Length; index++)
                             {
@@ -318,7 +321,7 @@ namespace Lannoto.Providers.Deduplication.Operations
 
                 using (desc.Logger.TraceRegion(this, MethodBase.GetCurrentMethod(), "Statistics and Telemetry"))
                 {
-                    desc.Logger.Trace(this, MethodBase.GetCurrentMethod(), telemetry, "Secondary backup telemetry");
+                    desc.Logger.Trace(this, MethodBase.GetCurrentMethod(), $"Secondary backup telemetry: {telemetry}");
                 }
             }
             catch

@@ -12,21 +12,17 @@ using Lannoto.Contracts.Data.DataTransfer;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
-using Lannoto.Contracts.Data.DataTransfer.Misc;
-using Lannoto.Contracts.Data.DataTransfer.Restore;
-using Lannoto.Contracts.Data.VirtualMachines.Resetters;
 using Lannoto.Contracts.Deduplication;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.PathBuilders;
-using Lannoto.Contracts.Interfaces.VirtualMachines.Resetters;
 using Lannoto.Contracts.OffsiteServer.Data;
 using Lannoto.Contracts.OffsiteServer.Interfaces;
 using Lannoto.Providers.Deduplication.Errors;
-using Lannoto.Providers.Deduplication.Operations.Verify;
 using Lannoto.Providers.Deduplication.Providers;
 using Lannoto.Providers.Deduplication.Stores.Databases;
-using Lannoto.Providers.Deduplication.Stores.Databases.Adapters;
+using SecondaryProgressEventArgs = Lannoto.Store.Buses.SecondaryProgressEventArgs;
+using BlockTransferRestore = Lannoto.Store.Contracts.BlockTransferRestore;
 
 namespace Lannoto.Providers.Deduplication.Operations
 {
@@ -107,7 +103,7 @@ namespace Lannoto.Providers.Deduplication.Operations
                 repoProvider.FetchFile(mapRecord, f, desc.EncKey, null);
 
             string lifetimeTemp = null;
-            if (mapRecord.Category == Categories.MappingPartial)
+            if (mapRecord.Category == Categories.PartialMappingDb)
             {
                 var lifeRecord = repoProvider.TrackingFile.FindTrackedLifetimeDb(desc.Entity);
                 if (lifeRecord == null)
@@ -132,7 +128,7 @@ namespace Lannoto.Providers.Deduplication.Operations
                 for (int i = 0; i < freespaceLocks.Length; i++)
                 {
                     freespaceLocks[i] = repoProvider.CreateFileLocker(repoProvider.SelectedRealmPathProvider.GetFreeSpaceDbPath(rawFileIds[i]), true);
-                    freespaceLocks[i].LockAllowSharedReadWrite(Constants.DedupFileLockLongTimeout, FileAccess.Read);
+                    freespaceLocks[i].LockAllowSharedReadWrite(Lannoto.Contracts.Data.DataTransfer.Constants.DedupFileLockLongTimeout, FileAccess.Read);
                 }
             }
         }

@@ -107,7 +107,7 @@ namespace Lannoto.Providers.Deduplication.Operations {
                     // Final-data commands end control reading; no further commands are expected
                     // after them.
                     return false;
-                case Lannoto.Store.Buses.RestoreControlCommands.SendMappingData:
+                case Lannoto.Store.Buses.RestoreControlCommands.SendMapping:
                     Thread designThread = Lannoto.Common.Utils.Threads.Create(DownloadMappingDataThread, "DownloadMappingDataThread");
                     designThread.Start();
                     // The new thread is added to the list so that Dispose joins it as well.

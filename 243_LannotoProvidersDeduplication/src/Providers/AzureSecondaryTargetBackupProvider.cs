@@ -10,6 +10,11 @@ using System.Reflection;
 using RenvaNor.Contracts.CloudStorage.Interfaces;
 using Lannoto.Base.IO;
 using Lannoto.Providers.Deduplication.Utils;
+using SecondaryProgressEventArgs = Lannoto.Store.Buses.SecondaryProgressEventArgs;
+using VmConfigDetailsEventArgs = Lannoto.Store.Operation.Essential.Contracts.VmConfigDetailsEventArgs;
+using VmConfigDetails = Lannoto.Store.Operation.Essential.Contracts.VmConfigDetails;
+using BlockTransferBackupEventArgs = Lannoto.Store.Operation.Essential.Contracts.Backup.BlockTransferBackupEventArgs;
+using BlockWithPayload = Lannoto.Store.Contracts.BlockWithPayload;
 
 namespace Lannoto.Providers.Deduplication.Providers
 {

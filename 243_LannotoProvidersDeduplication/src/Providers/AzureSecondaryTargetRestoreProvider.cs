@@ -7,10 +7,8 @@ using RenvaNor.Contracts.CloudStorage.Interfaces;
 using ICSharpCode.SharpZipLib.BZip2;
 using ICSharpCode.SharpZipLib.Core;
 using ICSharpCode.SharpZipLib.Zip;
-using Lannoto.Base.File;
 using Lannoto.Contracts.Data.Controllers;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
-using Lannoto.Contracts.Data.Logger;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.OffsiteServer.Data;
@@ -19,32 +17,18 @@ using Lannoto.Providers.Deduplication.DataTransfer;
 using Lannoto.Providers.Deduplication.Stores.Contexts;
 using Lannoto.Providers.Deduplication.Stores.Databases;
 using Lannoto.Providers.Deduplication.Utils;
-using Lannoto.Contracts.Data.CloudBackup;
-using Lannoto.Base.App.Other;
 using Lannoto.Base.Drives;
 using Lannoto.Base.Errors;
-using Lannoto.Base.Other;
-using Lannoto.Base.Stores.Database;
-using Lannoto.Base.Stores.Database.Interfaces;
 using Lannoto.Base.Streams;
 using Lannoto.Base.Utilities;
-using Lannoto.Compression.File.Interfaces;
 using Lannoto.Contracts.Data.Exceptions;
 using Lannoto.Contracts.Data.Jobs;
-using Lannoto.Contracts.Data.Options;
 using Lannoto.Contracts.Deduplication;
-using Lannoto.Contracts.Interfaces.Agent;
-using Lannoto.Contracts.Interfaces.App.Other;
-using Lannoto.Contracts.Interfaces.DataTransfer.Common;
-using Lannoto.Contracts.Storage;
-using Lannoto.Providers.Buses.Config.DataContract.DataTransfer;
-using Lannoto.Providers.Deduplication.Stores.Databases.Enums;
 using Lannoto.Resources.Strings;
-using ErrorCode = Lannoto.Contracts.Data.Logger.ErrorCode;
 using Path = System.IO.Path;
-using DeviceConnectionState = Lannoto.Contracts.Data.DataTransfer.Dedup.DeviceConnectionState;
-using DeviceInitStatus = Lannoto.Contracts.Data.DataTransfer.Dedup.DeviceInitStatus;
-using PathEx = Lannoto.Base.File.PathEx;
+using Lannoto.Providers.Deduplication.Contracts;
+using SecondaryProgressEventArgs = Lannoto.Store.Buses.SecondaryProgressEventArgs;
+using BlockTransferRestore = Lannoto.Store.Contracts.BlockTransferRestore;
 
 namespace Lannoto.Providers.Deduplication.Providers
 {
@@ -190,7 +174,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                 }
                 else
                 {
-                    var blockSource = new BlockSource() { SourceFileId = sourceFileId, OffsetInSource = sourceFileOffset };
+                    var blockSource = new Lannoto.Common.DataTransfer.Core.BlockInfo() { SourceFileId = sourceFileId, OffsetInSource = sourceFileOffset };
                     channelAzureRestorePayload.PutBlock(blockSource);
                 }
             }

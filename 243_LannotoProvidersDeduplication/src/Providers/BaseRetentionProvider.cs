@@ -111,7 +111,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             // attempted but did not reach Started.
             DedupServiceStarted = true;
 
-            if (dedupService.ServiceState != DedupServiceState.Started)
+            if (dedupService.ServiceState != DedupServiceState.StartedAndFunctional)
                 throw new Exception("ALTERR_RETENTIONV7_001");
 
             logger.Trace(this, System.Reflection.MethodBase.GetCurrentMethod(), "Dedup service started.");
@@ -287,7 +287,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                 }
 
                 logger.Trace(this, System.Reflection.MethodBase.GetCurrentMethod(), "Uploading backup data");
-                history.SetBackupData(false);
+                history.SetBackupData();
                 lockEverything = false;
             }
             finally

@@ -11,7 +11,6 @@ using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Contracts.OffsiteServer;
 using Lannoto.Contracts.OffsiteServer.Data;
-using Lannoto.Contracts.OffsiteServer.Data.New;
 using Lannoto.Contracts.OffsiteServer.Interfaces;
 using Lannoto.Providers.Deduplication.DataTransfer;
 using Lannoto.Providers.Deduplication.Stores.Contexts;
@@ -20,6 +19,12 @@ using Lannoto.Providers.Deduplication.Utils;
 using System;
 using System.IO;
 using System.Threading;
+using Lannoto.Providers.Deduplication.Contracts;
+using SecondaryProgressEventArgs = Lannoto.Store.Buses.SecondaryProgressEventArgs;
+using VmConfigDetailsEventArgs = Lannoto.Store.Operation.Essential.Contracts.VmConfigDetailsEventArgs;
+using VmConfigDetails = Lannoto.Store.Operation.Essential.Contracts.VmConfigDetails;
+using BlockTransferBackupEventArgs = Lannoto.Store.Operation.Essential.Contracts.Backup.BlockTransferBackupEventArgs;
+using BlockWithPayload = Lannoto.Store.Contracts.BlockWithPayload;
 
 namespace Lannoto.Providers.Deduplication.Providers
 {
@@ -167,7 +172,7 @@ namespace Lannoto.Providers.Deduplication.Providers
       channelSecondaryTargetBackupWriterInstance.PutBlock(null);
     }
 
-    public void AbortBackup()
+    public void AbortBackup(bool userAbort)
     {
       if (this.SessionSecondaryContext.AbortCalled)
       {

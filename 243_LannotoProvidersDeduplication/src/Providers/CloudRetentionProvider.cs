@@ -408,7 +408,7 @@ namespace Lannoto.Providers.Deduplication.Providers {
                     var lifetimePath = GetTempLifetimePath(vm);
                     logger.Trace(this, MethodBase.GetCurrentMethod(), "decompressing lifetime");
                     using (var stream = new CompatibleFileStream(tempLifetimePath, FileMode.Create, FileAccess.ReadWrite, FileShare.None, logger: logger)) {
-                        ChannelExpress.Decompress(lifetimePath, stream, cfg.DegreeOfParallelism, cfg.CompressionAlgorithm, null, null, logger);
+                        ChannelExpress.Decompress(lifetimePath, stream, cfg.DegreeOfParallelism, cfg.CompressionAlgorithm.ToDedup(), null, null, logger);
                     }
                     logger.Trace(this, MethodBase.GetCurrentMethod(), "checking lifetime for unused blocks");
                     GatherUnusedBlocks(tempLifetimePath, cutoff.Value);
@@ -434,7 +434,7 @@ namespace Lannoto.Providers.Deduplication.Providers {
                     var lifetimePath = GetTempLifetimePath(vm);
                     logger.Trace(this, MethodBase.GetCurrentMethod(), "decompressing lifetime");
                     using (var stream = new CompatibleFileStream(tempLifetimePath, FileMode.Create, FileAccess.ReadWrite, FileShare.None, logger: logger)) {
-                        ChannelExpress.Decompress(lifetimePath, stream, cfg.DegreeOfParallelism, cfg.CompressionAlgorithm, null, null, logger);
+                        ChannelExpress.Decompress(lifetimePath, stream, cfg.DegreeOfParallelism, cfg.CompressionAlgorithm.ToDedup(), null, null, logger);
                     }
                     var cutoff = FindCutoff(vm.ClusterId, vm.VirtualMachineSystemId);
                     if (!cutoff.HasValue) {
@@ -498,7 +498,7 @@ namespace Lannoto.Providers.Deduplication.Providers {
                     logger.Trace(this, MethodBase.GetCurrentMethod(), "initializing entity history manager and downloading backup data");
                     // A fresh manager is taken for each VM. It reads the history file that was
                     // just downloaded into tempBackupHistoryFolderPath.
-                    entityHistoryManager = entityHistoryManagerFactory.GetEntityHistoryManager();
+                    entityHistoryManager = entityHistoryManagerFactory.GetEntityHistoryManager(job, null);
                     entityHistoryManager.PrepareBackupData(tempBackupHistoryFolderPath, false, tempFolder);
 
                     var vmDetails = new StorageBillingVmDetails() {
@@ -568,7 +568,7 @@ namespace Lannoto.Providers.Deduplication.Providers {
                     using (var stream = new CompatibleFileStream(tempLifetimePath, FileMode.Create, FileAccess.ReadWrite, FileShare.None, logger: logger)) {
                         // This Decompress call passes an extra true flag that the reads in
                         // GatherUnusedBlocks and FilterDedupedBlocks do not pass.
-                        ChannelExpress.Decompress(lifetimePath, stream, cfg.DegreeOfParallelism, cfg.CompressionAlgorithm, null, null, logger, true);
+                        ChannelExpress.Decompress(lifetimePath, stream, cfg.DegreeOfParallelism, cfg.CompressionAlgorithm.ToDedup(), null, null, logger, true);
                     }
                     // The db is opened once before it is changed so that its schema is brought up
                     // to date first.
@@ -586,7 +586,7 @@ namespace Lannoto.Providers.Deduplication.Providers {
                     // The cached compressed lifetime is overwritten and then uploaded, so the
                     // cache matches the cloud copy.
                     using (var stream = new CompatibleFileStream(lifetimePath, FileMode.Create, FileAccess.ReadWrite, FileShare.None, logger: logger)) {
-                        ChannelExpress.Compress(tempLifetimePath, stream, cfg.DegreeOfParallelism, $"lifetime db {vm.ClusterId} - {vm.VirtualMachineSystemId}", cfg.CompressionAlgorithm, null, null, logger, true);
+                        ChannelExpress.Compress(tempLifetimePath, stream, cfg.DegreeOfParallelism, $"lifetime db {vm.ClusterId} - {vm.VirtualMachineSystemId}", cfg.CompressionAlgorithm.ToDedup(), null, null, logger, true);
                     }
                     logger.Trace(this, MethodBase.GetCurrentMethod(), "uploading db");
                     using (var stream = new CompatibleFileStream(lifetimePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None, logger: logger)) {

@@ -346,6 +346,48 @@ namespace Lannoto.Providers.Deduplication.Providers
 
 		#endregion
 
+		#region Dedup service, kill list, rebuild, optimisation, verification and Azure
+
+		public string DedupServiceId { get { return this.config.DedupServiceId; } }
+		public string DedupServiceAddress { get { return this.config.DedupServiceAddress; } }
+		public int DedupServicePort { get { return this.config.DedupServicePort; } }
+		public int DedupMeanBlockSize { get { return this.config.DedupMeanBlockSize; } }
+		public TimeSpan DedupClientHandshakeSignalTimeout { get { return this.config.DedupClientHandshakeSignalTimeout; } }
+		public TimeSpan DedupClientLookupBlockTimeout { get { return this.config.DedupClientLookupBlockTimeout; } }
+		public TimeSpan DedupClientTrackBlockTimeout { get { return this.config.DedupClientTrackBlockTimeout; } }
+		public TimeSpan DedupClientUntrackBlocksExactTimeout { get { return this.config.DedupClientUntrackBlocksExactTimeout; } }
+		public TimeSpan DedupClientUntrackBlocksExactReceiveTimeout { get { return this.config.DedupClientUntrackBlocksExactReceiveTimeout; } }
+		public TimeSpan DedupClientKillListOperationTimeout { get { return this.config.DedupClientKillListOperationTimeout; } }
+		public TimeSpan DedupClientUnloadHashDb { get { return this.config.DedupClientUnloadHashDb; } }
+		public TimeSpan DedupClientPingInterval { get { return this.config.DedupClientPingInterval; } }
+		public TimeSpan DedupClientPingTimeout { get { return this.config.DedupClientPingTimeout; } }
+		public int KillListServiceBatchSize { get { return this.config.KillListServiceBatchSize; } }
+		public TimeSpan RetentionActiveVmTime { get { return this.config.RetentionActiveVmTime; } }
+		public TimeSpan RebuildMaxMinutesTimeout { get { return this.config.RebuildMaxMinutesTimeout; } }
+		public long MaxRawDataFileSize { get { return this.config.MaxRawDataFileSize; } }
+		public long RdfOptimisationCappingSize { get { return this.config.RdfOptimisationCappingSize; } }
+		/// <summary>
+		/// A realm's tracked size and entity count at which it counts as bloated; long.MaxValue
+		/// (the default) sets no limit.
+		/// </summary>
+		public long DedupRealmBloatedThreshold { get { return this.config.DedupRealmBloatedThreshold; } }
+		public long DedupRealmBloatedThresholdEntities { get { return this.config.DedupRealmBloatedThresholdEntities; } }
+		public long OffsiteRestoreDedupWindow { get { return this.config.OffsiteRestoreDedupWindow; } }
+		public int MergeInterimsMaxGroupSize { get { return this.config.MergeInterimsMaxGroupSize; } }
+		public bool MergeInterimsSuppressCheckValidBoundaries { get { return this.config.MergeInterimsSuppressCheckValidBoundaries; } }
+		public bool ReclaimLeakedAreas { get { return this.config.ReclaimLeakedAreas; } }
+		public int DataVerificationMaxBlackBlocks { get { return this.config.DataVerificationMaxBlackBlocks; } }
+		public int DataVerificationMaxBlackBlocksAllowedInDatabase { get { return this.config.DataVerificationMaxBlackBlocksAllowedInDatabase; } }
+		public int AzureDegreeOfParallelism { get { return this.config.AzureDegreeOfParallelism; } }
+		public int AzureProcessFailBlockRetries { get { return this.config.AzureProcessFailBlockRetries; } }
+		public TimeSpan AzureRestorePayloadCloseTimeout { get { return this.config.AzureRestorePayloadCloseTimeout; } }
+		/// <summary>
+		/// Kept in memory only: the override file does not set it.
+		/// </summary>
+		public DateTime SuperParanoidEnabledUntil { get; set; } = DateTime.MinValue;
+
+		#endregion
+
 		#region IRenderable Members
 
 		/// <summary>
@@ -521,6 +563,63 @@ namespace Lannoto.Providers.Deduplication.Providers
 			[DataMember]
 			public decimal MaxSupportedVmConfigVersion;
 
+			[DataMember]
+			public string DedupServiceId;
+			[DataMember]
+			public string DedupServiceAddress;
+			[DataMember]
+			public int DedupServicePort;
+			[DataMember]
+			public int DedupMeanBlockSize;
+			[DataMember]
+			public TimeSpan DedupClientHandshakeSignalTimeout;
+			[DataMember]
+			public TimeSpan DedupClientLookupBlockTimeout;
+			[DataMember]
+			public TimeSpan DedupClientTrackBlockTimeout;
+			[DataMember]
+			public TimeSpan DedupClientUntrackBlocksExactTimeout;
+			[DataMember]
+			public TimeSpan DedupClientUntrackBlocksExactReceiveTimeout;
+			[DataMember]
+			public TimeSpan DedupClientKillListOperationTimeout;
+			[DataMember]
+			public TimeSpan DedupClientUnloadHashDb;
+			[DataMember]
+			public TimeSpan DedupClientPingInterval;
+			[DataMember]
+			public TimeSpan DedupClientPingTimeout;
+			[DataMember]
+			public int KillListServiceBatchSize;
+			[DataMember]
+			public TimeSpan RetentionActiveVmTime;
+			[DataMember]
+			public TimeSpan RebuildMaxMinutesTimeout;
+			[DataMember]
+			public long MaxRawDataFileSize;
+			[DataMember]
+			public long RdfOptimisationCappingSize;
+			[DataMember]
+			public long DedupRealmBloatedThreshold;
+			[DataMember]
+			public long DedupRealmBloatedThresholdEntities;
+			[DataMember]
+			public int MergeInterimsMaxGroupSize;
+			[DataMember]
+			public bool MergeInterimsSuppressCheckValidBoundaries;
+			[DataMember]
+			public bool ReclaimLeakedAreas;
+			[DataMember]
+			public int DataVerificationMaxBlackBlocks;
+			[DataMember]
+			public int DataVerificationMaxBlackBlocksAllowedInDatabase;
+			[DataMember]
+			public int AzureDegreeOfParallelism;
+			[DataMember]
+			public int AzureProcessFailBlockRetries;
+			[DataMember]
+			public TimeSpan AzureRestorePayloadCloseTimeout;
+
 			#region Replication
 
 			[DataMember]
@@ -627,7 +726,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 				}
 				// Only TimeInBetweenMilestones passes its own bound; every other timeout is capped
 				// by this shared constant.
-				TimeSpan max = maxValue ?? Contracts.Data.DataTransfer.Constants.DedupTimeoutMax;
+				TimeSpan max = maxValue ?? Lannoto.Contracts.Data.DataTransfer.Constants.DedupTimeoutMax;
 				if (value < TimeSpan.Zero || value > max)
 				{
 					throw new ConfigurationException(ConfigurationException.Codes.InvalidSettingValue, valueName, value.ToString());
@@ -649,59 +748,86 @@ namespace Lannoto.Providers.Deduplication.Providers
 				// to 4 * 3 / 2 = 6. With 1 processor both are 1, because the integer division
 				// truncates 1.5.
 				CheckValid(ref this.BufferDegreeOfParallelism, "BufferDegreeOfParallelism", this.DegreeOfParallelism * 3 / 2, 256);
-				CheckValid(ref this.DedupPerBlockTimeout, "DedupPerBlockTimeout", Contracts.Data.DataTransfer.Constants.DedupPerBlockTimeout);
-				CheckValid(ref this.DedupGetBlockTimeout, "DedupGetBlockTimeout", Contracts.Data.DataTransfer.Constants.DedupGetBlockTimeout);
-				CheckValid(ref this.DedupConsecutiveFailedConnectionAttemptsDelay, "DedupConsecutiveFailedConnectionAttemptsDelay", Contracts.Data.DataTransfer.Constants.DedupConsecutiveFailedConnectionAttemptsDelay);
-				CheckValid(ref this.DedupConsecutiveFailedConnectionAttemptsTimeout, "DedupConsecutiveFailedConnectionAttemptsTimeout", Contracts.Data.DataTransfer.Constants.DedupConsecutiveFailedConnectionAttemptsTimeout);
+				CheckValid(ref this.DedupPerBlockTimeout, "DedupPerBlockTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.DedupPerBlockTimeout);
+				CheckValid(ref this.DedupGetBlockTimeout, "DedupGetBlockTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.DedupGetBlockTimeout);
+				CheckValid(ref this.DedupConsecutiveFailedConnectionAttemptsDelay, "DedupConsecutiveFailedConnectionAttemptsDelay", Lannoto.Contracts.Data.DataTransfer.Constants.DedupConsecutiveFailedConnectionAttemptsDelay);
+				CheckValid(ref this.DedupConsecutiveFailedConnectionAttemptsTimeout, "DedupConsecutiveFailedConnectionAttemptsTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.DedupConsecutiveFailedConnectionAttemptsTimeout);
 				CheckValid(ref this.DedupMaxConsecutiveFailedAosConnectionAttempts, "DedupMaxConsecutiveFailedAosConnectionAttempts", 10, Int32.MaxValue);
 				CheckValid(ref this.DedupMaxFailedAosConnectionAttempts, "DedupMaxFailedAosConnectionAttempts", 50, Int32.MaxValue);
-				CheckValid(ref this.DedupSecondaryRemoteOffsiteInitStateChangeTime, "DedupSecondaryRemoteOffsiteInitStateChangeTime", Contracts.Data.DataTransfer.Constants.DedupSecondaryRemoteOffsiteInitStateChangeTime);
-				CheckValid(ref this.DedupRestoreBlockTimeout, "DedupRestoreBlockTimeout", Contracts.Data.DataTransfer.Constants.DedupRestoreBlockTimeout);
-				CheckValid(ref this.DedupSecondaryBlockTimeout, "DedupSecondaryBlockTimeout", Contracts.Data.DataTransfer.Constants.DedupSecondaryBlockTimeout);
-				CheckValid(ref this.DedupFileLockShortTimeout, "DedupFileLockShortTimeout", Contracts.Data.DataTransfer.Constants.DedupFileLockShortTimeout);
-				CheckValid(ref this.DedupFileLockLongTimeout, "DedupFileLockLongTimeout", Contracts.Data.DataTransfer.Constants.DedupFileLockLongTimeout);
-				CheckValid(ref this.DedupRealmDbLockTimeout, "DedupRealmDbLockTimeout", Contracts.Data.DataTransfer.Constants.DedupRealmDbLockTimeout);
-				CheckValid(ref this.DedupDbQueryTimeout, "DedupDbQueryTimeout", Contracts.Data.DataTransfer.Constants.DedupDbQueryTimeout);
-				CheckValid(ref this.DedupDbCloseTimeout, "DedupDbCloseTimeout", Contracts.Data.DataTransfer.Constants.DedupDbCloseTimeout);
-				CheckValid(ref this.DedupKeepAliveDeafTimeout, "DedupKeepAliveDeafTimeout", Contracts.Data.DataTransfer.Constants.DedupKeepAliveDeafTimeout);
-				CheckValid(ref this.DedupSecondaryBackupInitTimeout, "DedupSecondaryBackupInitTimeout", Contracts.Data.DataTransfer.Constants.DedupSecondaryBackupInitTimeout);
-				CheckValid(ref this.DedupEndSecondaryBackupTimeout, "DedupEndSecondaryBackupTimeout", Contracts.Data.DataTransfer.Constants.DedupEndSecondaryBackupTimeout);
-				CheckValid(ref this.DedupEndWaitBeforeBusDispose, "DedupEndWaitBeforeBusDispose", Contracts.Data.DataTransfer.Constants.DedupEndWaitBeforeBusDispose);
-				CheckValid(ref this.DedupBusMaxPayloadSize, "DedupBusMaxPayloadSize", Contracts.Data.DataTransfer.Constants.DedupBusMaxPayloadSize, Int32.MaxValue);
-				CheckValid(ref this.DedupSecondaryRemoteOffsiteInitTime, "DedupSecondaryRemoteOffsiteInitTime", Contracts.Data.DataTransfer.Constants.DedupSecondaryRemoteOffsiteInitTime);
+				CheckValid(ref this.DedupSecondaryRemoteOffsiteInitStateChangeTime, "DedupSecondaryRemoteOffsiteInitStateChangeTime", Lannoto.Contracts.Data.DataTransfer.Constants.DedupSecondaryRemoteOffsiteInitStateChangeTime);
+				CheckValid(ref this.DedupRestoreBlockTimeout, "DedupRestoreBlockTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.DedupRestoreBlockTimeout);
+				CheckValid(ref this.DedupSecondaryBlockTimeout, "DedupSecondaryBlockTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.DedupSecondaryBlockTimeout);
+				CheckValid(ref this.DedupFileLockShortTimeout, "DedupFileLockShortTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.DedupFileLockShortTimeout);
+				CheckValid(ref this.DedupFileLockLongTimeout, "DedupFileLockLongTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.DedupFileLockLongTimeout);
+				CheckValid(ref this.DedupRealmDbLockTimeout, "DedupRealmDbLockTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.DedupRealmDbLockTimeout);
+				CheckValid(ref this.DedupDbQueryTimeout, "DedupDbQueryTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.DedupDbQueryTimeout);
+				CheckValid(ref this.DedupDbCloseTimeout, "DedupDbCloseTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.DedupDbCloseTimeout);
+				CheckValid(ref this.DedupKeepAliveDeafTimeout, "DedupKeepAliveDeafTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.DedupKeepAliveDeafTimeout);
+				CheckValid(ref this.DedupSecondaryBackupInitTimeout, "DedupSecondaryBackupInitTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.DedupSecondaryBackupInitTimeout);
+				CheckValid(ref this.DedupEndSecondaryBackupTimeout, "DedupEndSecondaryBackupTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.DedupEndSecondaryBackupTimeout);
+				CheckValid(ref this.DedupEndWaitBeforeBusDispose, "DedupEndWaitBeforeBusDispose", Lannoto.Contracts.Data.DataTransfer.Constants.DedupEndWaitBeforeBusDispose);
+				CheckValid(ref this.DedupBusMaxPayloadSize, "DedupBusMaxPayloadSize", Lannoto.Contracts.Data.DataTransfer.Constants.DedupBusMaxPayloadSize, Int32.MaxValue);
+				CheckValid(ref this.DedupSecondaryRemoteOffsiteInitTime, "DedupSecondaryRemoteOffsiteInitTime", Lannoto.Contracts.Data.DataTransfer.Constants.DedupSecondaryRemoteOffsiteInitTime);
 				// The maximum block size is defaulted before the minimum, so the default pair of
 				// 1,048,576 and 524,288 satisfies the min <= max check below.
 				CheckValid(ref this.DedupMaxBlockSize, "DedupMaxBlockSize", 1 * 1024 * 1024, Int32.MaxValue);
 				CheckValid(ref this.DedupMinBlockSize, "DedupMinBlockSize", 512 * 1024, Int32.MaxValue);
-				CheckValid(ref this.V7MigrateTimeout, "V7MigrateTimeout", Contracts.Data.DataTransfer.Constants.V7MigrateTimeout);
-				CheckValid(ref this.MergeVhdWaitTimeoutDefault, "MergeVhdWaitTimeoutDefault", Contracts.Data.DataTransfer.Constants.MergeVhdWaitTimeoutDefault);
-				CheckValid(ref this.MergeVhdWaitTimeoutCdp, "MergeVhdWaitTimeoutCdp", Contracts.Data.DataTransfer.Constants.MergeVhdWaitTimeoutCdp);
+				CheckValid(ref this.V7MigrateTimeout, "V7MigrateTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.V7MigrateTimeout);
+				CheckValid(ref this.MergeVhdWaitTimeoutDefault, "MergeVhdWaitTimeoutDefault", Lannoto.Contracts.Data.DataTransfer.Constants.MergeVhdWaitTimeoutDefault);
+				CheckValid(ref this.MergeVhdWaitTimeoutCdp, "MergeVhdWaitTimeoutCdp", Lannoto.Contracts.Data.DataTransfer.Constants.MergeVhdWaitTimeoutCdp);
 				// This one timeout allows up to 3650 days instead of the shared DedupTimeoutMax.
-				CheckValid(ref this.TimeInBetweenMilestones, "TimeInBetweenMilestones", Contracts.Data.DataTransfer.Constants.TimeInBetweenMilestones, TimeSpan.FromDays(3650));
-				CheckValid(ref this.VssSnapshotNewerThan, "VssSnapshotNewerThan", Contracts.Data.DataTransfer.Constants.VssSnapshotNewerThan);
-				CheckValid(ref this.VssMaximumTimeout2012, "VssMaximumTimeout2012", Contracts.Data.DataTransfer.Constants.VssMaximumTimeout2012);
-				CheckValid(ref this.VssMaximumTimeout2008, "VssMaximumTimeout2008", Contracts.Data.DataTransfer.Constants.VssMaximumTimeout2008);
-				CheckValid(ref this.VssMaximumOperationTimeout, "VssMaximumOperationTimeout", Contracts.Data.DataTransfer.Constants.VssMaximumOperationTimeout);
+				CheckValid(ref this.TimeInBetweenMilestones, "TimeInBetweenMilestones", Lannoto.Contracts.Data.DataTransfer.Constants.TimeInBetweenMilestones, TimeSpan.FromDays(3650));
+				CheckValid(ref this.VssSnapshotNewerThan, "VssSnapshotNewerThan", Lannoto.Contracts.Data.DataTransfer.Constants.VssSnapshotNewerThan);
+				CheckValid(ref this.VssMaximumTimeout2012, "VssMaximumTimeout2012", Lannoto.Contracts.Data.DataTransfer.Constants.VssMaximumTimeout2012);
+				CheckValid(ref this.VssMaximumTimeout2008, "VssMaximumTimeout2008", Lannoto.Contracts.Data.DataTransfer.Constants.VssMaximumTimeout2008);
+				CheckValid(ref this.VssMaximumOperationTimeout, "VssMaximumOperationTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.VssMaximumOperationTimeout);
 				// The default is 11.0 and the accepted range is 0 to 1000.0. A negative value
 				// throws.
 				CheckValid(ref this.MaxSupportedVmConfigVersion, "MaxSupportedVmConfigVersion", 11.0m, 1000.0m);
 
-				CheckValid(ref this.ReplicationQueueBlockTimeout, "ReplicationQueueBlockTimeout", Contracts.Data.DataTransfer.Constants.ReplicationQueueBlockTimeout);
-				CheckValid(ref this.ReplicationSendingThreadCount, "ReplicationSendingThreadCount", Contracts.Data.DataTransfer.Constants.ReplicationSendingThreadCount, Int32.MaxValue);
-				CheckValid(ref this.ReplicationSendingMaxConcurrentConnections, "ReplicationSendingMaxConcurrentConnections", Contracts.Data.DataTransfer.Constants.ReplicationSendingMaxConcurrentConnections, Int32.MaxValue);
-				CheckValid(ref this.ReplicationDeQueueBlockTimeout, "ReplicationDeQueueBlockTimeout", Contracts.Data.DataTransfer.Constants.ReplicationDeQueueBlockTimeout);
-				CheckValid(ref this.ReplicationEndFileTimeout, "ReplicationEndFileTimeout", Contracts.Data.DataTransfer.Constants.ReplicationEndFileTimeout);
-				CheckValid(ref this.ReplicationWaitResourceTimeout, "ReplicationWaitResourceTimeout", Contracts.Data.DataTransfer.Constants.ReplicationWaitResourceTimeout);
-				CheckValid(ref this.ReplicationEndSessionTimeout, "ReplicationEndSessionTimeout", Contracts.Data.DataTransfer.Constants.ReplicationEndSessionTimeout);
-				CheckValid(ref this.ReplicationEndSessionTimeout2012, "ReplicationEndSessionTimeout2012", Contracts.Data.DataTransfer.Constants.ReplicationEndSessionTimeout2012);
-				CheckValid(ref this.ReplicationEndSessionShortTimeout, "ReplicationEndSessionShortTimeout", Contracts.Data.DataTransfer.Constants.ReplicationEndSessionShortTimeout);
-				CheckValid(ref this.ReplicationAttachDiscardTimeout, "ReplicationAttachDiscardTimeout", Contracts.Data.DataTransfer.Constants.ReplicationAttachDiscardTimeout);
-				CheckValid(ref this.ReplicationAttachTimeout2012, "ReplicationAttachTimeout2012", Contracts.Data.DataTransfer.Constants.ReplicationAttachTimeout2012);
-				CheckValid(ref this.ReplicationWaitLockTimeout, "ReplicationWaitLockTimeout", Contracts.Data.DataTransfer.Constants.ReplicationWaitLockTimeout);
-				CheckValid(ref this.ReplicationMakeVmLiveTimeout, "ReplicationMakeVmLiveTimeout", Contracts.Data.DataTransfer.Constants.ReplicationMakeVmLiveTimeout);
-				CheckValid(ref this.ReplicationRollbackTimeout, "ReplicationRollbackTimeout", Contracts.Data.DataTransfer.Constants.ReplicationRollbackTimeout);
-				CheckValid(ref this.ReplicationRollbackTimeout2012, "ReplicationRollbackTimeout2012", Contracts.Data.DataTransfer.Constants.ReplicationRollbackTimeout2012);
-				CheckValid(ref this.ReplicationSeedImportKeepAliveSourceInterval, "ReplicationSeedImportKeepAliveSourceInterval", Contracts.Data.DataTransfer.Constants.ReplicationSeedImportKeepAliveSourceInterval);
+				CheckValid(ref this.ReplicationQueueBlockTimeout, "ReplicationQueueBlockTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.ReplicationQueueBlockTimeout);
+				CheckValid(ref this.ReplicationSendingThreadCount, "ReplicationSendingThreadCount", Lannoto.Contracts.Data.DataTransfer.Constants.ReplicationSendingThreadCount, Int32.MaxValue);
+				CheckValid(ref this.ReplicationSendingMaxConcurrentConnections, "ReplicationSendingMaxConcurrentConnections", Lannoto.Contracts.Data.DataTransfer.Constants.ReplicationSendingMaxConcurrentConnections, Int32.MaxValue);
+				CheckValid(ref this.ReplicationDeQueueBlockTimeout, "ReplicationDeQueueBlockTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.ReplicationDeQueueBlockTimeout);
+				CheckValid(ref this.ReplicationEndFileTimeout, "ReplicationEndFileTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.ReplicationEndFileTimeout);
+				CheckValid(ref this.ReplicationWaitResourceTimeout, "ReplicationWaitResourceTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.ReplicationWaitResourceTimeout);
+				CheckValid(ref this.ReplicationEndSessionTimeout, "ReplicationEndSessionTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.ReplicationEndSessionTimeout);
+				CheckValid(ref this.ReplicationEndSessionTimeout2012, "ReplicationEndSessionTimeout2012", Lannoto.Contracts.Data.DataTransfer.Constants.ReplicationEndSessionTimeout2012);
+				CheckValid(ref this.ReplicationEndSessionShortTimeout, "ReplicationEndSessionShortTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.ReplicationEndSessionShortTimeout);
+				CheckValid(ref this.ReplicationAttachDiscardTimeout, "ReplicationAttachDiscardTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.ReplicationAttachDiscardTimeout);
+				CheckValid(ref this.ReplicationAttachTimeout2012, "ReplicationAttachTimeout2012", Lannoto.Contracts.Data.DataTransfer.Constants.ReplicationAttachTimeout2012);
+				CheckValid(ref this.ReplicationWaitLockTimeout, "ReplicationWaitLockTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.ReplicationWaitLockTimeout);
+				CheckValid(ref this.ReplicationMakeVmLiveTimeout, "ReplicationMakeVmLiveTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.ReplicationMakeVmLiveTimeout);
+				CheckValid(ref this.ReplicationRollbackTimeout, "ReplicationRollbackTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.ReplicationRollbackTimeout);
+				CheckValid(ref this.ReplicationRollbackTimeout2012, "ReplicationRollbackTimeout2012", Lannoto.Contracts.Data.DataTransfer.Constants.ReplicationRollbackTimeout2012);
+				CheckValid(ref this.ReplicationSeedImportKeepAliveSourceInterval, "ReplicationSeedImportKeepAliveSourceInterval", Lannoto.Contracts.Data.DataTransfer.Constants.ReplicationSeedImportKeepAliveSourceInterval);
+
+				// Settings of the dedup service clients and of the kill list, rebuild, optimisation,
+				// verification and Azure paths; an unset value gets its default.
+				CheckValid(ref this.DedupMeanBlockSize, "DedupMeanBlockSize", 768 * 1024, Int32.MaxValue);
+				CheckValid(ref this.DedupClientHandshakeSignalTimeout, "DedupClientHandshakeSignalTimeout", TimeSpan.FromMinutes(1));
+				CheckValid(ref this.DedupClientLookupBlockTimeout, "DedupClientLookupBlockTimeout", TimeSpan.FromMinutes(10));
+				CheckValid(ref this.DedupClientTrackBlockTimeout, "DedupClientTrackBlockTimeout", TimeSpan.FromMinutes(10));
+				CheckValid(ref this.DedupClientUntrackBlocksExactTimeout, "DedupClientUntrackBlocksExactTimeout", TimeSpan.FromMinutes(10));
+				CheckValid(ref this.DedupClientUntrackBlocksExactReceiveTimeout, "DedupClientUntrackBlocksExactReceiveTimeout", TimeSpan.FromMinutes(30));
+				CheckValid(ref this.DedupClientKillListOperationTimeout, "DedupClientKillListOperationTimeout", TimeSpan.FromMinutes(30));
+				CheckValid(ref this.DedupClientUnloadHashDb, "DedupClientUnloadHashDb", TimeSpan.FromHours(1));
+				CheckValid(ref this.DedupClientPingInterval, "DedupClientPingInterval", TimeSpan.FromSeconds(30));
+				CheckValid(ref this.DedupClientPingTimeout, "DedupClientPingTimeout", TimeSpan.FromMinutes(2));
+				CheckValid(ref this.KillListServiceBatchSize, "KillListServiceBatchSize", 10000, Int32.MaxValue);
+				CheckValid(ref this.RetentionActiveVmTime, "RetentionActiveVmTime", TimeSpan.FromDays(7));
+				CheckValid(ref this.RebuildMaxMinutesTimeout, "RebuildMaxMinutesTimeout", TimeSpan.FromHours(24));
+				CheckValid(ref this.MaxRawDataFileSize, "MaxRawDataFileSize", 4L * 1024 * 1024 * 1024, Int64.MaxValue);
+				CheckValid(ref this.RdfOptimisationCappingSize, "RdfOptimisationCappingSize", 64L * 1024 * 1024, Int64.MaxValue);
+				CheckValid(ref this.DedupRealmBloatedThreshold, "DedupRealmBloatedThreshold", Int64.MaxValue, Int64.MaxValue);
+				CheckValid(ref this.DedupRealmBloatedThresholdEntities, "DedupRealmBloatedThresholdEntities", Int64.MaxValue, Int64.MaxValue);
+				CheckValid(ref this.OffsiteRestoreDedupWindow, "OffsiteRestoreDedupWindow", 64L * 1024 * 1024, Int64.MaxValue);
+				CheckValid(ref this.MergeInterimsMaxGroupSize, "MergeInterimsMaxGroupSize", 100, Int32.MaxValue);
+				CheckValid(ref this.DataVerificationMaxBlackBlocks, "DataVerificationMaxBlackBlocks", 256, Int32.MaxValue);
+				CheckValid(ref this.DataVerificationMaxBlackBlocksAllowedInDatabase, "DataVerificationMaxBlackBlocksAllowedInDatabase", 100000, Int32.MaxValue);
+				CheckValid(ref this.AzureDegreeOfParallelism, "AzureDegreeOfParallelism", Math.Min(Environment.ProcessorCount, 4), Int32.MaxValue);
+				CheckValid(ref this.AzureProcessFailBlockRetries, "AzureProcessFailBlockRetries", 3, Int32.MaxValue);
+				CheckValid(ref this.AzureRestorePayloadCloseTimeout, "AzureRestorePayloadCloseTimeout", TimeSpan.FromMinutes(30));
 
 				// This runs after both sizes have received their defaults, so an override that
 				// sets only one of them is compared with the other's default. For example, a
@@ -731,7 +857,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 				// guarantees a value, which must lie in [0, 24h): 23:59 is accepted, 24:00 throws.
 				if (this.RetentionTime == null)
 				{
-					this.RetentionTime = Contracts.Data.DataTransfer.Constants.DefaultRetentionTime;
+					this.RetentionTime = Lannoto.Contracts.Data.DataTransfer.Constants.DefaultRetentionTime;
 				}
 				else if (this.RetentionTime.Value < TimeSpan.Zero || this.RetentionTime.Value >= TimeSpan.FromHours(24))
 				{

@@ -1,7 +1,6 @@
 using Lannoto.Contracts.Data.DataTransfer;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
-using Lannoto.Contracts.Data.DataTransfer.Dedup.Verification;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.Logging;
 using System;
@@ -45,7 +44,7 @@ namespace Lannoto.Providers.Deduplication.Providers
         /// </summary>
         public static void EnableSuperParanoid(this IConfigurationProvider cfg, ILogProvider logger)
         {
-            cfg.EnableSuperParanoid(Constants.DedupSuperParanoidInterval, logger);
+            cfg.EnableSuperParanoid(Lannoto.Contracts.Data.DataTransfer.Constants.DedupSuperParanoidInterval, logger);
         }
     }
 }

@@ -3,7 +3,6 @@ using Lannoto.Base.IO;
 using Lannoto.Base.Streams;
 using Lannoto.Base.Utilities;
 using Lannoto.Contracts;
-using Lannoto.Contracts.Base;
 using Lannoto.Contracts.Data.BackupData;
 using Lannoto.Contracts.Data.DataTransfer.Dedup;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Helpers;
@@ -12,7 +11,6 @@ using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
 using Lannoto.Contracts.Data.Jobs;
 using Lannoto.Contracts.Deduplication;
-using Lannoto.Contracts.Deduplication.Stores.RecordBased;
 using Lannoto.Contracts.Deduplication.Utils;
 using Lannoto.Contracts.Interfaces.BackupData;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
@@ -20,7 +18,6 @@ using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Providers.Deduplication.Stores.Contexts;
 using Lannoto.Providers.Deduplication.Stores.Databases;
-using Lannoto.Providers.Deduplication.Stores.Databases.TrackingFile;
 using Lannoto.Providers.Deduplication.Utils;
 using System;
 using System.Collections.Generic;
@@ -30,6 +27,7 @@ using System.Linq;
 using System.Reflection;
 using static Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.DataVerificationEventArgs;
 using Locker = Lannoto.Providers.Deduplication.Stores.Databases.TrackingFile.Locker;
+using Lannoto.Providers.Deduplication.Stores.RecordBased;
 
 namespace Lannoto.Providers.Deduplication.Providers {
 	public class DataVerificationProvider : IDataVerificationProvider {
@@ -139,10 +137,10 @@ namespace Lannoto.Providers.Deduplication.Providers {
 
 			using var trackingFileLocker = repo.LockAndOpenTrackingFile(FileMode.Open, FileAccess.ReadWrite);
 			var allRecords = trackingFileLocker.UpdateAndReadAll().ToArray();
-			// Analysis refuses to start if any tracked entity has a type other than Undefined. The
+			// Analysis refuses to start if any tracked entity is not a virtual machine. The
 			// lifetime filter and FetchLifetimeDatabase later cast every lifetime entity to
 			// VirtualMachineIdentifier.
-			if (allRecords.Count(rec => rec.Payload is EntityPayload ep && ep.Entity.EntityType != EntityTypes.Undefined) > 0) {
+			if (allRecords.Count(rec => rec.Payload is Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdPayload ep && ep.Entity.EntityType != EntityIdentifier.EntityTypes.VirtualMachine) > 0) {
 				throw new NotSupportedException("Only Entity of type VirtualMachineIdentifier is supported");
 			}
 
@@ -150,19 +148,19 @@ namespace Lannoto.Providers.Deduplication.Providers {
 			// Disposing the context unlocks every file it locked, even if verification throws.
 			using (var operationContext = new OperationContext(repo, logger, controlEvents, ProgressEvent)) {
 				//Lock the RDFs
-				var freespaceRecords = allRecords.Where(rec => rec.Category == Categories.FreeSpace);
+				var freespaceRecords = allRecords.Where(rec => rec.Category == Categories.FreeSpaceDb);
 				// Free space records are locked before lifetimes, and all locks are taken before
 				// any data is read.
 				logger.Trace(this, MethodBase.GetCurrentMethod(), string.Format("Locking {0} free space DBs and corresponding RDFs", freespaceRecords.Count()));
 				operationContext.LockFiles(freespaceRecords);
 
 				//Lock the lifetimes
-				var lifetimeRecords = allRecords.Where(rec => rec.Category == Categories.Lifetime);
+				var lifetimeRecords = allRecords.Where(rec => rec.Category == Categories.LifetimeDb);
 				// Null selectors keep every lifetime. A selector field left as the all-customers
 				// value or null matches any value, and the others compare case-insensitively.
 				if (parameters.VmSelectors != null) {
 					lifetimeRecords = lifetimeRecords.Where(rec => {
-						var entity = ((EntityPayload) rec.Payload).Entity;
+						var entity = ((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdPayload)rec.Payload).Entity;
 						var vmPayload = (VirtualMachineIdentifier) entity;
 						return parameters.VmSelectors.Any(param =>
 							(param.CustomerId == VmSelector.AllCustomers || string.Equals(param.CustomerId, vmPayload.CustomerId, StringComparison.OrdinalIgnoreCase)) &&
@@ -374,22 +372,22 @@ namespace Lannoto.Providers.Deduplication.Providers {
 		/// Keeps the newest mapping record per cluster and VM pair. On failure it returns an empty
 		/// list, so no VM gets details.
 		/// </summary>
-		private IList<EntityTimestampPayload> GetMappingRecordsForVms() {
+		private IList<Stores.RecordBased.VmIdTimestampPayload> GetMappingRecordsForVms() {
 			try {
 				return repo.TrackingFile.ReadAll()
-					.Where(rec => rec.Category == Categories.Mapping)
-					.Select(r => (EntityTimestampPayload) r.Payload)
+					.Where(rec => rec.Category == Categories.MappingDb)
+					.Select(r => (Stores.RecordBased.VmIdTimestampPayload) r.Payload)
 					.GroupBy(key => new { key.ClusterId, key.VmId },
 						(key, group) => @group.OrderByDescending(z => z.Timestamp).First()
 					)
 					.ToList();
 			} catch (Exception e) {
 				logger.TraceWarning(this, MethodBase.GetCurrentMethod(), "Unable to get the latest mapping details for Vms", e);
-				return new List<EntityTimestampPayload>(0);
+				return new List<Stores.RecordBased.VmIdTimestampPayload>(0);
 			}
 		}
 
-		private BackupHistory GetVmBackupDataLatestEntry(IList<EntityTimestampPayload> mappingRecords, AffectedEntity vm) {
+		private Lannoto.Vmb.SharedContracts.Data.BackupData.BackupHistory GetVmBackupDataLatestEntry(IList<Stores.RecordBased.VmIdTimestampPayload> mappingRecords, AffectedEntity vm) {
 			try {
 				// The comparison here is case-sensitive, unlike the VM selector filter in
 				// AnalyzeRdfBlocks.
@@ -412,7 +410,7 @@ namespace Lannoto.Providers.Deduplication.Providers {
 				FolderOp.Create(tempVmBackupDataFolder);
 
 				var backupVmHistoryManager = getBackupHistoryManager(realmPath, tempVmBackupDataFolder, backupPathProvider.BackupDataDbFileName, logger);
-				backupVmHistoryManager.GetBackupDataForRestore();
+				backupVmHistoryManager.GetOrCreateBackupData(System.Threading.CancellationToken.None);
 				// Only the newest history entry is used. It is null when the VM has no history.
 				var latestBackupData = backupVmHistoryManager.GetLatestHistoryEntries(1).FirstOrDefault();
 				FolderOp.Delete(tempVmBackupDataFolder);
@@ -733,7 +731,7 @@ namespace Lannoto.Providers.Deduplication.Providers {
 
 				// The lifetime payload is assumed to be a VirtualMachineIdentifier, which
 				// AnalyzeRdfBlocks enforces before locking.
-				var vm = (VirtualMachineIdentifier) ((EntityPayload) lockedFile.Record.Payload).Entity;
+				var vm = (VirtualMachineIdentifier) ((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdPayload)lockedFile.Record.Payload).Entity;
 				string path = LocalPathOf(lockedFile.Record);
 				string dir = Paths.GetDirectoryName(path);
 
@@ -747,7 +745,7 @@ namespace Lannoto.Providers.Deduplication.Providers {
 						FolderOp.Create(dir);
 					}
 					
-					using (var fileStream = new CompatibleFileStream(path, CompatibleFileStream.OpenMode.Create, logger)) {
+					using (var fileStream = new AltFileStream(path, AltFileStream.OpenMode.Create, logger)) {
 						repo.FetchTrackedLifetimeDatabase(vm.CustomerId, vm.ClusterId, vm.VmId, fileStream, lockedFile.FileLocker);
 					}
 				}
@@ -762,7 +760,7 @@ namespace Lannoto.Providers.Deduplication.Providers {
 			private string FetchFreespaceDatabase(int rdfId) {
 				// Exactly one locked free space record must exist for the RDF id. Single throws
 				// otherwise.
-				var lockedFile = fileLockers.Single(fl => (fl.Record.Category == Categories.FreeSpace) && (((IdPayload) fl.Record.Payload).Id == rdfId));
+				var lockedFile = fileLockers.Single(fl => (fl.Record.Category == Categories.FreeSpaceDb) && (((IdPayload) fl.Record.Payload).Id == rdfId));
 
 				string path = LocalPathOf(lockedFile.Record);
 				string dir = Paths.GetDirectoryName(path);
@@ -774,7 +772,7 @@ namespace Lannoto.Providers.Deduplication.Providers {
 						FolderOp.Create(dir);
 					}
 
-					using (var fileStream = new CompatibleFileStream(path, CompatibleFileStream.OpenMode.Create, logger)) {
+					using (var fileStream = new AltFileStream(path, AltFileStream.OpenMode.Create, logger)) {
 						lockedFile.FileChecksum = repo.FetchFreeSpaceDatabase(rdfId, fileStream, lockedFile.FileLocker);
 					}
 				}
@@ -783,7 +781,7 @@ namespace Lannoto.Providers.Deduplication.Providers {
 			}
 
 			private void PutFreespaceDatabase(int rdfId, long fileSize, long dataInUse) {
-				var lockedFile = fileLockers.Single(fl => (fl.Record.Category == Categories.FreeSpace) && (((IdPayload)fl.Record.Payload).Id == rdfId));
+				var lockedFile = fileLockers.Single(fl => (fl.Record.Category == Categories.FreeSpaceDb) && (((IdPayload)fl.Record.Payload).Id == rdfId));
 
 				string path = LocalPathOf(lockedFile.Record);
 				string dir = Paths.GetDirectoryName(path);
@@ -792,7 +790,7 @@ namespace Lannoto.Providers.Deduplication.Providers {
 				// The file is opened without sharing while it is put, and the returned checksum
 				// replaces the one from the fetch for the next put.
 				using (var fileStream = new CompatibleFileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None, logger)) {
-					lockedFile.FileChecksum = repo.PutFreeSpaceDatabase(rdfId, fileStream, fileSize, dataInUse, lockedFile.FileLocker, lockedFile.FileChecksum);
+					lockedFile.FileChecksum = repo.PutFreeSpaceDatabase(rdfId, fileStream, fileSize, dataInUse, lockedFile.FileLocker, lockedFile.FileChecksum, false, null);
 					fileStream.Close();
 				}
 			}
@@ -800,7 +798,7 @@ namespace Lannoto.Providers.Deduplication.Providers {
 				progressEventHandler?.Invoke(this, new DataVerificationEventArgs(OperationType.GettingLifetimes, 0, 0));
 
 				//Fetch the lifetimes and make an union list of the blocks
-				var lifetimes = fileLockers.Where(fl => fl.Record.Category == Categories.Lifetime);
+				var lifetimes = fileLockers.Where(fl => fl.Record.Category == Categories.LifetimeDb);
 				long totalUniqueBlocks = 0;
 				foreach (var lifetimeRdf in lifetimes) {
 					string lifetimeTempPath = FetchLifetimeDatabase(lifetimeRdf.Record);
@@ -820,7 +818,7 @@ namespace Lannoto.Providers.Deduplication.Providers {
 					logger.Trace(this, MethodBase.GetCurrentMethod(), $"Cutoff:        {timeCutOff.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ssK")} ({timeCutOff.Ticks})");
 
 					//Fetch all RawDataFiles
-					foreach (var rdfId in fileLockers.Where(fl => fl.Record.Category == Categories.FreeSpace).Select(fl => ((IdPayload) fl.Record.Payload).Id).OrderBy(id=>id).Where(id=>id>=parameters.StartFromRawDataFileId)) {
+					foreach (var rdfId in fileLockers.Where(fl => fl.Record.Category == Categories.FreeSpaceDb).Select(fl => ((IdPayload) fl.Record.Payload).Id).OrderBy(id=>id).Where(id=>id>=parameters.StartFromRawDataFileId)) {
 						CheckAbort();
 
 						logger.Trace(this, MethodBase.GetCurrentMethod(), $"RDF:           {rdfId}");
@@ -854,10 +852,10 @@ namespace Lannoto.Providers.Deduplication.Providers {
 				badBlocks = new List<BlockBlack>();
 
 				//Process all RawDataFiles
-				var freespaceRdfsIds =  (from freespaceRdf in fileLockers where freespaceRdf.Record.Category == Categories.FreeSpace select ((IdPayload) freespaceRdf.Record.Payload).Id).OrderBy(id=>id);
+				var freespaceRdfsIds =  (from freespaceRdf in fileLockers where freespaceRdf.Record.Category == Categories.FreeSpaceDb select ((IdPayload) freespaceRdf.Record.Payload).Id).OrderBy(id=>id);
 
 				// One block object is reused for every check to avoid allocating per block.
-				var killBlock = new Contracts.Deduplication.BlockShared();
+				var killBlock = new BlockShared();
 				bool wholeRdfNotJustData;
 				switch (parameters.Mode) {
 					case DataVerificationMode.WholeRDFIncludingHeaderCheck:
@@ -1006,7 +1004,7 @@ namespace Lannoto.Providers.Deduplication.Providers {
 			public void UpdateAffectedVMsFromLifetimeDbs(IEnumerable<Record> records, IEnumerable<BlockBlack> newBlackListBlocks) {
 				try {
 					logger.Trace(this, MethodBase.GetCurrentMethod(), "Starting Update of all Affected VMs");
-					var requiredLifetimesInOurRealm = records.Where(rec => rec.Category == Categories.Lifetime).ToArray();
+					var requiredLifetimesInOurRealm = records.Where(rec => rec.Category == Categories.LifetimeDb).ToArray();
 					logger.Trace(this, MethodBase.GetCurrentMethod(), $"Locking {requiredLifetimesInOurRealm.Length} required lifetimes");
 					// The abort check is off here because this runs after a cancellation, when the
 					// bad blocks found so far must still be recorded.
@@ -1044,7 +1042,7 @@ namespace Lannoto.Providers.Deduplication.Providers {
 
 			private void ProcessAffectedVmFromLifetime(Record lifetimeRecord, IEnumerable<BlockBlack> newBlackListBlocks, BlacklistDatabase db) {
 				try {
-					var entity = ((EntityPayload) lifetimeRecord.Payload).Entity;
+					var entity = ((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdPayload)lifetimeRecord.Payload).Entity;
 					using (logger.TraceRegion(this, MethodBase.GetCurrentMethod(), $"Updating Affected Entitys for {entity}")) {
 						logger.Trace(this, MethodBase.GetCurrentMethod(), "Fetching lifetime to temp folder");
 						string lifetimeTempDbFilePath = FetchLifetimeDatabase(lifetimeRecord);

@@ -168,7 +168,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             try
             {
                 logger.Trace(this, MethodInfo.GetCurrentMethod(), "Rebuilding realm: " + realmID);
-                var payloads = new List<EntityPayload>();
+                var payloads = new List<Stores.RecordBased.VmIdPayload>();
 
                 // The realm must be selected first, because the tracking file and
                 // SelectedRealmPathProvider both refer to the selected realm.
@@ -182,7 +182,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                 {
                     foreach (var record in tracking.UpdateAndReadAll())
                     {
-                        if (record.Category == Categories.LifetimeDatabase) payloads.Add((EntityPayload)(object)record.Payload);
+                        if (record.Category == Categories.LifetimeDb) payloads.Add((Stores.RecordBased.VmIdPayload)record.Payload);
                     }
                 }
                 finally
@@ -270,9 +270,9 @@ namespace Lannoto.Providers.Deduplication.Providers
         /// Returns false instead of throwing, so the caller can count the failure and move on to
         /// the next lifetime database.
         /// </summary>
-        private bool ProcessLifetimeFile(EntityPayload lifetime, IDedupService svc, BlockBlack[] blacklist)
+        private bool ProcessLifetimeFile(Stores.RecordBased.VmIdPayload lifetime, IDedupService svc, BlockBlack[] blacklist)
         {
-            var lifetimePath = lifetime.GetFilePath(repo.SelectedRealmPathProvider, Categories.LifetimeDatabase);
+            var lifetimePath = lifetime.GetFilePath(repo.SelectedRealmPathProvider, Categories.LifetimeDb);
 
             try
             {

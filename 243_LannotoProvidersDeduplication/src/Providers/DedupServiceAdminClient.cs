@@ -120,10 +120,10 @@ namespace Lannoto.Providers.Deduplication.Providers
 
                     // The threads start only after tcpClient is set, because both of them take
                     // their stream from it.
-                    readThread = Threads.Create(StartListeningForIncomingData, "DedupTcpClientSocketReader");
+                    readThread = Lannoto.Common.Utils.Threads.Create(StartListeningForIncomingData, "DedupTcpClientSocketReader");
                     readThread.Start();
 
-                    writeThread = Threads.Create(SocketWriter, "DedupTcpClientSocketWriter");
+                    writeThread = Lannoto.Common.Utils.Threads.Create(SocketWriter, "DedupTcpClientSocketWriter");
                     writeThread.Start();
                 }
                 else
@@ -159,7 +159,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                             if (started && listeningForData)
                             {
                                 var disconnectTransmission = new MessageTransmission { MessageType = MessageType.Disconnect, MessagePayload = new DisconnectTransmission() };
-                                transmissionsQueue.Enqueue(disconnectTransmission, Constants.DedupServerEnqueueTimeout);
+                                transmissionsQueue.Enqueue(disconnectTransmission, Lannoto.Contracts.Data.DataTransfer.Constants.DedupServerEnqueueTimeout);
                             }
                         }
                         catch(Exception ex)
@@ -179,7 +179,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                     {
                         // The wait is bounded, so the writer thread may still be running when Stop
                         // returns.
-                        writeThread?.Join(Constants.DedupServerJoinTimeout);
+                        writeThread?.Join(Lannoto.Contracts.Data.DataTransfer.Constants.DedupServerJoinTimeout);
                     }
                     catch(Exception ex)
                     {
@@ -257,7 +257,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             if (started)
             {
                 var addAuthTokenTransmission = new MessageTransmission { MessageType = MessageType.AddAuthToken, MessagePayload = new AddAuthTokenTransmission { JobId = jobId, AuthToken = authToken } };
-                transmissionsQueue.Enqueue(addAuthTokenTransmission, Constants.DedupAdminClientAddOrRemoveTokenTimeout);
+                transmissionsQueue.Enqueue(addAuthTokenTransmission, Lannoto.Contracts.Data.DataTransfer.Constants.DedupAdminClientAddOrRemoveTokenTimeout);
             }
         }
 
@@ -270,7 +270,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             if (started)
             {
                 var removeAuthTokenTransmission = new MessageTransmission { MessageType = MessageType.RemoveAuthToken, MessagePayload = new RemoveAuthTokenTransmission { JobId = jobId, AuthToken = authToken } };
-               transmissionsQueue.Enqueue(removeAuthTokenTransmission, Constants.DedupAdminClientAddOrRemoveTokenTimeout);
+               transmissionsQueue.Enqueue(removeAuthTokenTransmission, Lannoto.Contracts.Data.DataTransfer.Constants.DedupAdminClientAddOrRemoveTokenTimeout);
             }
         }
 

@@ -111,7 +111,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             var currentMethodBase = System.Reflection.MethodBase.GetCurrentMethod();
             try
             {
-                if (ServiceState != DedupServiceState.Started)
+                if (ServiceState != DedupServiceState.StartedAndFunctional)
                 {
                     Log(currentMethodBase, string.Format("Block not looked up as Service State is {0}", ServiceState), null);
                     throw new Exception("ALTERR_DEDUPSERVICECLIENT_004");
@@ -205,7 +205,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             var currentMethodBase = System.Reflection.MethodBase.GetCurrentMethod();
             try
             {
-                if (ServiceState == DedupServiceState.Started)
+                if (ServiceState == DedupServiceState.StartedAndFunctional)
                 {
                     MessageTransmission transmission = new MessageTransmission
                     {
@@ -261,7 +261,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             var currentMethodBase = System.Reflection.MethodBase.GetCurrentMethod();
             try
             {
-                if (ServiceState == DedupServiceState.Started)
+                if (ServiceState == DedupServiceState.StartedAndFunctional)
                 {
                     var transmission = new MessageTransmission
                     {
@@ -294,7 +294,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             try
             {
                 Log(currentMethodBase, "Rebuild Completed", null);
-                if (ServiceState == DedupServiceState.Started)
+                if (ServiceState == DedupServiceState.StartedAndFunctional)
                 {
                     var transmission = new MessageTransmission
                     {
@@ -325,7 +325,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             try
             {
                 Log(currentMethodBase, string.Format("Set Maximum Memory {0}", maximumMemory), null);
-                if (ServiceState == DedupServiceState.Started)
+                if (ServiceState == DedupServiceState.StartedAndFunctional)
                 {
                     var transmission = new MessageTransmission
                     {
@@ -361,7 +361,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             var currentMethodBase = MethodBase.GetCurrentMethod();
             try
             {
-                if (ServiceState != DedupServiceState.Started)
+                if (ServiceState != DedupServiceState.StartedAndFunctional)
                 {
                     Log(currentMethodBase, $"Check Realm Rebuild Status failed as Service State is {ServiceState}", null);
                     throw new Exception("ALTERR_DEDUPSERVICECLIENT_016");
@@ -428,8 +428,8 @@ namespace Lannoto.Providers.Deduplication.Providers
         }
 
         /// <summary>
-        /// Polls the rebuild status until it leaves Rebuilding or the deadline passes. The default
-        /// deadline is RebuildMaxMinutesTimeout. Only Complete returns normally. Error, a timeout,
+        /// Polls the rebuild status until it leaves ReBuilding or the deadline passes. The default
+        /// deadline is RebuildMaxMinutesTimeout. Only NotRequired returns normally. ReBuildError, a timeout,
         /// and any other state all throw.
         /// </summary>
         public void WaitForRebuild(TimeSpan? timeout = null)
@@ -439,10 +439,10 @@ namespace Lannoto.Providers.Deduplication.Providers
             Deadline deadline = timeout ?? configurationProvider.RebuildMaxMinutesTimeout;
             // Set one second in the past so that the first pass always logs.
             DateTime logProgressUtc = DateTime.UtcNow.AddSeconds(-1.0);
-            RebuildState rebuildState = RebuildState.Rebuilding;
+            RebuildState rebuildState = RebuildState.ReBuilding;
             // Each poll can itself block for up to the lookup timeout, so the loop can run past
             // the deadline by about that much.
-            while (rebuildState == RebuildState.Rebuilding && !deadline.Expired)
+            while (rebuildState == RebuildState.ReBuilding && !deadline.Expired)
             {
                 if (DateTime.UtcNow > logProgressUtc)
                 {
@@ -455,25 +455,25 @@ namespace Lannoto.Providers.Deduplication.Providers
                 rebuildState = CheckRealmRebuildStatus();
                 // There is no sleep after the final poll or after the deadline has passed, so the
                 // loop exits at once.
-                if (rebuildState == RebuildState.Rebuilding && !deadline.Expired)
+                if (rebuildState == RebuildState.ReBuilding && !deadline.Expired)
                 {
                     // Sleeps no longer than the time left before the deadline.
-                    deadline.SleepAtMost(Constants.RebuildWaitSleepTimeSeconds);
+                    deadline.SleepAtMost(Lannoto.Contracts.Data.DataTransfer.Constants.RebuildWaitSleepTimeSeconds);
                 }
             }
             Log(currentMethodBase, $"Finished wait for Rebuild complete {this.RealmID} :: {rebuildState}", null);
             switch (rebuildState)
             {
-                case RebuildState.Error:
+                case RebuildState.ReBuildError:
                     Log(currentMethodBase, $"An error occured while waiting for realm {this.RealmID} to rebuild", null);
                     throw new Exception("ALTERR_DEDUPSERVICECLIENT_021");
 
-                case RebuildState.Rebuilding:
+                case RebuildState.ReBuilding:
                     // indicates timeout -- couldn't poll realm for rebuildState in time.
                     Log(currentMethodBase, $"Timeout occured while waiting for realm {this.RealmID} to rebuild", null);
                     throw new TimeoutException("ALTERR_DEDUPSERVICECLIENT_022");
 
-                case RebuildState.Complete:
+                case RebuildState.NotRequired:
                     break;	// all is good
                 default:
                     Log(currentMethodBase, $"Invalid end state while waiting for realm {this.RealmID} to rebuild {rebuildState}", null);
@@ -492,7 +492,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             try
             {
 
-                if (ServiceState != DedupServiceState.Started)
+                if (ServiceState != DedupServiceState.StartedAndFunctional)
                 {
                     Log(currentMethodBase, $"Unload Hash Db failed as Service State is { ServiceState}", null);
                     throw new Exception("ALTERR_DEDUPSERVICECLIENT_024");

@@ -12,7 +12,6 @@ using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Deduplication.Service;
 using Lannoto.Providers.Deduplication.Service.PendingTransmission;
-using Threads = Lannoto.Base.Utilities.Threading.Threads;
 
 namespace Lannoto.Providers.Deduplication.Providers
 {
@@ -146,7 +145,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                 }
 
                 // Start does nothing when the service is already Operational.
-                if (ServiceState != DedupServiceState.Operational)
+                if (ServiceState != DedupServiceState.StartedAndFunctional)
                 {
                     // A fresh handshake record and queue are created on every start. The queue
                     // holds at most 16 transmissions.
@@ -217,9 +216,9 @@ namespace Lannoto.Providers.Deduplication.Providers
                     }
                     // The reader and writer start before the handshake is queued so that it can be
                     // sent and its reply received.
-                    readThread = Threads.Create(StartListeningForIncomingData, "TcpClientSocketReader");
+                    readThread = Lannoto.Common.Utils.Threads.Create(StartListeningForIncomingData, "TcpClientSocketReader");
                     readThread.Start();
-                    writeThread = Threads.Create(SocketWriter, "TcpClientSocketWriter");
+                    writeThread = Lannoto.Common.Utils.Threads.Create(SocketWriter, "TcpClientSocketWriter");
                     writeThread.Start();
                     var transmission = new MessageTransmission
                     {
@@ -232,7 +231,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                             RealmId = RealmID
                         }
                     };
-                    TransmissionsQueue.Enqueue(transmission, Constants.DedupServerEnqueueTimeout);
+                    TransmissionsQueue.Enqueue(transmission, Lannoto.Contracts.Data.DataTransfer.Constants.DedupServerEnqueueTimeout);
                     var connectionResult = PendingHandshake.AutoResetEvent.WaitOne(configurationProvider.DedupClientHandshakeSignalTimeout);
                     // Success is checked before the wait result. Disconnect also sets this event,
                     // and a released wait with Success left unset still counts as a failed
@@ -259,7 +258,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 
                     Log(method, "Handshake OK");
                     // The ping thread starts only after a successful handshake.
-                    pingThread = Threads.Create(PingThreadWorker, "TcpClientPingThread");
+                    pingThread = Lannoto.Common.Utils.Threads.Create(PingThreadWorker, "TcpClientPingThread");
                     pingThread.Start();
                 }
                 else
@@ -270,7 +269,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             catch (Exception e)
             {
                 Log(method, "Exception while opening socket", e);
-                ServiceState = DedupServiceState.PermanentFailure;
+                ServiceState = DedupServiceState.UnrecoverableError;
                 Disconnect();
 
                 // Every failure except insufficient memory is wrapped in a generic start error.
@@ -305,7 +304,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                     {
                         try
                         {
-                            if (ServiceState == DedupServiceState.Operational)
+                            if (ServiceState == DedupServiceState.StartedAndFunctional)
                             {
                                 var transmission = new MessageTransmission
                                 {
@@ -314,7 +313,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                                 };
                                 // The Disconnect message is queued before the queue is closed so
                                 // that the writer still sends it before it sees the close.
-                                TransmissionsQueue.Enqueue(transmission, Constants.DedupServerEnqueueTimeout);
+                                TransmissionsQueue.Enqueue(transmission, Lannoto.Contracts.Data.DataTransfer.Constants.DedupServerEnqueueTimeout);
                             }
                         }
                         catch (Exception e)
@@ -336,7 +335,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                     {
                         // The writer is joined before the socket is closed so that the final batch
                         // is not cut off mid-write.
-                        writeThread?.Join(Constants.DedupServerJoinTimeout);
+                        writeThread?.Join(Lannoto.Contracts.Data.DataTransfer.Constants.DedupServerJoinTimeout);
                     }
                     catch (Exception e)
                     {
@@ -345,9 +344,9 @@ namespace Lannoto.Providers.Deduplication.Providers
 
                     Disconnect();
                     // The state is set after Disconnect, and SetRecoverableState never overrides
-                    // Unknown. A reader or writer failing during shutdown therefore cannot turn
-                    // the state back into RecoverableFailure.
-                    ServiceState = DedupServiceState.Unknown;
+                    // Stopped. A reader or writer failing during shutdown therefore cannot turn
+                    // the state back into RecoverableError.
+                    ServiceState = DedupServiceState.Stopped;
 
                     try
                     {
@@ -358,7 +357,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                             Monitor.Pulse(pingLock);
                         }
 
-                        pingThread?.Join(Constants.DedupServerJoinTimeout);
+                        pingThread?.Join(Lannoto.Contracts.Data.DataTransfer.Constants.DedupServerJoinTimeout);
                     }
                     catch (Exception e)
                     {
@@ -388,7 +387,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                     throw new InvalidOperationException($"ALTERR_DEDUPSERVICECLIENT_031|^|{ CurrentSavesInProgress}");
                 }
 
-                if (ServiceState == DedupServiceState.Operational)
+                if (ServiceState == DedupServiceState.StartedAndFunctional)
                 {
                     var transmission = new MessageTransmission
                     {
@@ -515,9 +514,9 @@ namespace Lannoto.Providers.Deduplication.Providers
                 // The reader marks the service Operational as soon as it starts, before the
                 // handshake reply arrives. Start then relies on the handshake result to decide
                 // whether it succeeded.
-                if (ServiceState != DedupServiceState.Operational)
+                if (ServiceState != DedupServiceState.StartedAndFunctional)
                 {
-                    ServiceState = DedupServiceState.Operational;
+                    ServiceState = DedupServiceState.StartedAndFunctional;
 
                     NetworkStream stream;
 
@@ -608,7 +607,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             var method = MethodBase.GetCurrentMethod();
             try
             {
-                if (ServiceState != DedupServiceState.Operational)
+                if (ServiceState != DedupServiceState.StartedAndFunctional)
                 {
                     LogWarning(method, $"Skipping ping as service state is:  {ServiceState}");
                 }
@@ -658,7 +657,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                     throw new InvalidOperationException($"ALTERR_DEDUPSERVICECLIENT_035|^|{ CurrentSavesInProgress}");
                 }
 
-                if (ServiceState == DedupServiceState.Operational)
+                if (ServiceState == DedupServiceState.StartedAndFunctional)
                 {
                     var transmission = new MessageTransmission
                     {
@@ -791,11 +790,11 @@ namespace Lannoto.Providers.Deduplication.Providers
         {
             try
             {
-                // PermanentFailure and Unknown are kept as they are. Only other states drop to
-                // RecoverableFailure.
-                if (ServiceState != DedupServiceState.PermanentFailure && ServiceState != DedupServiceState.Unknown)
+                // UnrecoverableError and Stopped are kept as they are. Only other states drop to
+                // RecoverableError.
+                if (ServiceState != DedupServiceState.UnrecoverableError && ServiceState != DedupServiceState.Stopped)
                 {
-                    ServiceState = DedupServiceState.RecoverableFailure;
+                    ServiceState = DedupServiceState.RecoverableError;
                 }
             }
             catch (Exception e)

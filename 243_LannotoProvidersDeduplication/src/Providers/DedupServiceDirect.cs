@@ -131,7 +131,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             {
                 throw new InvalidOperationException("Realm not known to service: " + realmId);
             }
-            ServiceState = DedupServiceState.Active;
+            ServiceState = DedupServiceState.StartedAndFunctional;
         }
 
         public void Stop()
@@ -147,7 +147,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             {
                 // LookupBlock throws when the service is not Active. TrackBlock only logs in the
                 // same case and returns.
-                if (ServiceState != DedupServiceState.Active)
+                if (ServiceState != DedupServiceState.StartedAndFunctional)
                 {
                     logProvider.Trace(this, MethodInfo.GetCurrentMethod(), string.Format("Block not looked up as Service State is {0}", ServiceState));
                     // This exception is caught just below and wrapped again as _003, so callers
@@ -162,7 +162,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 
                     // The location fields are copied only for blocks that exist. For other states
                     // they keep whatever the caller set.
-                    if (block.State == BlockDedup.Status.Exists)
+                    if (block.State == BlockDedup.Status.Present)
                     {
                         block.RawDataFileId = result.RawDataFileId;
                         block.RawDataFileOffset = result.RawDataFileOffset;
@@ -181,7 +181,7 @@ namespace Lannoto.Providers.Deduplication.Providers
         {
             try
             {
-                if (ServiceState == DedupServiceState.Active)
+                if (ServiceState == DedupServiceState.StartedAndFunctional)
                 {
                     hashDb.TrackBlock(block);
                 }
@@ -204,7 +204,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                 var realmMapping = realmMappingFile.RealmMappings.FirstOrDefault(x => x.RealmGuid == RealmID);
                 if (realmMapping != null)
                 {
-                    realmMapping.RebuildState = RebuildState.None;
+                    realmMapping.RebuildState = RebuildState.NotRequired;
                 }
             }
             catch (Exception ex)
@@ -237,7 +237,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                 var realmMapping = realmMappingFile.RealmMappings.FirstOrDefault(x => x.RealmGuid == RealmID);
                 if (realmMapping != null)
                 {
-                    realmMapping.RebuildState = RebuildState.Active;
+                    realmMapping.RebuildState = RebuildState.Required;
                 }
 
                 // The realm mappings are written before the checksum database. If
@@ -360,7 +360,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             {
                 // Any other initialisation failure puts the service in the Error state rather than
                 // throwing.
-                ServiceState = DedupServiceState.Error;
+                ServiceState = DedupServiceState.UnrecoverableError;
                 logProvider.Trace(this, MethodInfo.GetCurrentMethod(), "Failed to initialise Checksum DB ", e);
             }
         }

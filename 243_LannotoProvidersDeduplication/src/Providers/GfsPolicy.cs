@@ -27,7 +27,7 @@ namespace Lannoto.Providers.Deduplication.Providers
         /// Plain Dedup versions are kept only inside the CDP window.
         /// </summary>
         public RetentionVersions ApplyPolicy(PolicySettings policySettings,
-            IEnumerable<Contracts.Data.BackupData.BackupHistory> backupHistories, ILogProvider logger,
+            IEnumerable<Lannoto.Contracts.Data.BackupData.BackupHistory> backupHistories, ILogProvider logger,
             DateTime? lastSuccessfulMilestoneVersion = null, DateTime? lastSuccessfulInterimVersion = null)
         {
             _logger = logger;
@@ -142,7 +142,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 
         //Convert ALL history versions to datetime Kinded as LocalTime (v8 sends the versions as UTC)
         private List<PolicyBackupHistory> ConvertVersionsFromUtcToLocal(
-            IEnumerable<Contracts.Data.BackupData.BackupHistory> backupHistories)
+            IEnumerable<Lannoto.Contracts.Data.BackupData.BackupHistory> backupHistories)
         {
             // Sorted oldest first. The fallback in GetLastSuccessfulBackup relies on the first
             // element being the earliest version.
@@ -217,7 +217,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                                 : v.CdpBackupHistoryType == CdpBackupHistoryType.DedupMilestone ||
                                   v.CdpBackupHistoryType == CdpBackupHistoryType.DedupUpgrade ||
                                   v.CdpBackupHistoryType == CdpBackupHistoryType.DedupDowngrade) &&
-                            v.BackupResult == Contracts.Data.Controllers.BaseResult.Success &&
+                            v.BackupResult == Lannoto.Contracts.Data.Controllers.BaseResult.Success &&
                             v.VersionTimestamp.Ticks < dateTime.Ticks)
                 .Select(v => v.VersionTimestamp).ToList();
 
@@ -238,7 +238,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                 Where(h => (h.CdpBackupHistoryType == CdpBackupHistoryType.DedupMilestone
                             || h.CdpBackupHistoryType == CdpBackupHistoryType.DedupUpgrade
                             || h.CdpBackupHistoryType == CdpBackupHistoryType.DedupDowngrade)
-                           && h.BackupResult == Contracts.Data.Controllers.BaseResult.Success)
+                           && h.BackupResult == Lannoto.Contracts.Data.Controllers.BaseResult.Success)
                 .Select(v => v.VersionTimestamp).DefaultIfEmpty(DateTime.MaxValue).Min();
 
             // If the chain starts after dateTime, the window is stretched to that first chain
@@ -257,7 +257,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                 (h.CdpBackupHistoryType == CdpBackupHistoryType.DedupMilestone ||
                  h.CdpBackupHistoryType == CdpBackupHistoryType.DedupUpgrade ||
                  h.CdpBackupHistoryType == CdpBackupHistoryType.DedupDowngrade)
-                && h.BackupResult == Contracts.Data.Controllers.BaseResult.Success && h.VersionTimestamp <= dateTime)
+                && h.BackupResult == Lannoto.Contracts.Data.Controllers.BaseResult.Success && h.VersionTimestamp <= dateTime)
                 .Select(h => h.VersionTimestamp).Max();
         }
         
@@ -441,7 +441,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                       t.CdpBackupHistoryType == CdpBackupHistoryType.DedupMilestone ||
                       t.CdpBackupHistoryType == CdpBackupHistoryType.DedupUpgrade ||
                       t.CdpBackupHistoryType == CdpBackupHistoryType.DedupDowngrade) &&
-                     t.BackupResult == Contracts.Data.Controllers.BaseResult.Success) && t.VersionTimestamp >= from &&
+                     t.BackupResult == Lannoto.Contracts.Data.Controllers.BaseResult.Success) && t.VersionTimestamp >= from &&
                     t.VersionTimestamp <= to)
                 .Select(t => t.VersionTimestamp);
 
@@ -497,7 +497,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                     ((t.CdpBackupHistoryType == CdpBackupHistoryType.DedupMilestone ||
                       t.CdpBackupHistoryType == CdpBackupHistoryType.DedupUpgrade ||
                       t.CdpBackupHistoryType == CdpBackupHistoryType.DedupDowngrade) &&
-                     t.BackupResult == Contracts.Data.Controllers.BaseResult.Success) && t.VersionTimestamp >= from &&
+                     t.BackupResult == Lannoto.Contracts.Data.Controllers.BaseResult.Success) && t.VersionTimestamp >= from &&
                     t.VersionTimestamp <= lastSuccessfulBackup)
                 .Select(t => t.VersionTimestamp);
         }
@@ -546,7 +546,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                         ((t.CdpBackupHistoryType == CdpBackupHistoryType.DedupUpgrade ||
                           t.CdpBackupHistoryType == CdpBackupHistoryType.DedupMilestone ||
                           t.CdpBackupHistoryType == CdpBackupHistoryType.DedupDowngrade) &&
-                         t.BackupResult == Contracts.Data.Controllers.BaseResult.Success) && t.VersionTimestamp >= from &&
+                         t.BackupResult == Lannoto.Contracts.Data.Controllers.BaseResult.Success) && t.VersionTimestamp >= from &&
                         t.VersionTimestamp <= to)
                     .GroupBy(t => t.VersionTimestamp.Year * 100 +
                                   CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(t.VersionTimestamp.Date,
@@ -611,7 +611,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                         ((t.CdpBackupHistoryType == CdpBackupHistoryType.DedupUpgrade ||
                           t.CdpBackupHistoryType == CdpBackupHistoryType.DedupMilestone ||
                           t.CdpBackupHistoryType == CdpBackupHistoryType.DedupDowngrade) &&
-                         t.BackupResult == Contracts.Data.Controllers.BaseResult.Success) && t.VersionTimestamp >= from &&
+                         t.BackupResult == Lannoto.Contracts.Data.Controllers.BaseResult.Success) && t.VersionTimestamp >= from &&
                         t.VersionTimestamp <= to)
                     .GroupBy(t => t.VersionTimestamp.Year * 100 + t.VersionTimestamp.Month)
                     .Select(x => x.Max(h => h.VersionTimestamp));
@@ -658,7 +658,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                         ((t.CdpBackupHistoryType == CdpBackupHistoryType.DedupUpgrade ||
                           t.CdpBackupHistoryType == CdpBackupHistoryType.DedupMilestone ||
                           t.CdpBackupHistoryType == CdpBackupHistoryType.DedupDowngrade) &&
-                         t.BackupResult == Contracts.Data.Controllers.BaseResult.Success) && t.VersionTimestamp >= from &&
+                         t.BackupResult == Lannoto.Contracts.Data.Controllers.BaseResult.Success) && t.VersionTimestamp >= from &&
                         t.VersionTimestamp <= to)
                 .GroupBy(t => CultureInfo.CurrentCulture.Calendar.GetYear(t.VersionTimestamp.Date))
                 .Select(x => x.Max(h => h.VersionTimestamp));

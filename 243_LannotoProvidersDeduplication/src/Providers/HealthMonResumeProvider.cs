@@ -6,13 +6,13 @@ using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Deduplication.Contracts;
-using Lannoto.Providers.Deduplication.Stores.Databases.TrackingFile;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Lannoto.Providers.Deduplication.Stores.RecordBased;
 
 namespace Lannoto.Providers.Deduplication.Providers
 {
@@ -82,11 +82,11 @@ namespace Lannoto.Providers.Deduplication.Providers
 		/// </summary>
 		/// <param name="lifeRecord">The record holding a virtual machine payload</param>
 		/// <returns>The VM selector built from the payload</returns>
-		VmSelector ConvertVmPayloadToVmSelector(Lannoto.Contracts.Deduplication.Stores.RecordBased.Record lifeRecord)
+		VmSelector ConvertVmPayloadToVmSelector(Record lifeRecord)
 		{
-			// The direct cast holds because GetRealmVms only keeps records whose payload is a
-			// VirtualMachineIdentifier.
-			var payload = (VirtualMachineIdentifier)lifeRecord.Payload.Entity;
+			// The direct cast holds because GetRealmVms only keeps records whose payload is a VM
+			// payload.
+			var payload = ((VmIdPayload)lifeRecord.Payload).Entity;
 
 			return new VmSelector()
 			{
@@ -102,9 +102,9 @@ namespace Lannoto.Providers.Deduplication.Providers
 		/// <param name="lifeRecord">The record holding a virtual machine payload</param>
 		/// <param name="selector">The VM selector to compare with</param>
 		/// <returns>True if the payload matches the selector</returns>
-		bool VmIdPayloadEqualsVmSelector(Lannoto.Contracts.Deduplication.Stores.RecordBased.Record lifeRecord, VmSelector selector)
+		bool VmIdPayloadEqualsVmSelector(Record lifeRecord, VmSelector selector)
 		{
-			var payload = (VirtualMachineIdentifier)lifeRecord.Payload.Entity;
+			var payload = ((VmIdPayload)lifeRecord.Payload).Entity;
 
 			// The customer must match unless the selector asks for all customers. If the customer
 			// or the cluster does not match, the method ends at return false.
@@ -129,16 +129,16 @@ namespace Lannoto.Providers.Deduplication.Providers
 		/// <returns>The VM selectors found in the repo</returns>
 		public IList<VmSelector> GetRealmVms(RepositoryProvider repo, IEnumerable<VmSelector> vms)
 		{
-			List<Lannoto.Contracts.Deduplication.Stores.RecordBased.Record> lifetimeRecords;
+			List<Record> lifetimeRecords;
 
-			using (Locker tracking = repo.LockAndOpenTrackingFile(FileMode.Open, FileAccess.Read))
+			using (var tracking = repo.LockAndOpenTrackingFile(FileMode.Open, FileAccess.Read))
 			{
 				// Records are read and filtered while the tracking file lock is held, so the list
 				// reflects one consistent read.
 				lifetimeRecords = tracking
 					.UpdateAndReadAll()
 					.ToArray()
-					.Where(rec => rec.Category == Categories.VirtualMachine && rec.Payload.Entity is VirtualMachineIdentifier)
+					.Where(rec => rec.Category == Categories.LifetimeDb && rec.Payload is VmIdPayload)
 					.ToList();
 
 				// A null vms returns every VM tracked in the realm. An empty vms returns an empty

@@ -229,7 +229,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             {
                 Tracer.Info("Backup was already taken", this, nameof(Start));
 
-                JobResult = BaseResult.ERROR_ALREADY_BACKUP;
+                JobResult = BaseResult.Skipped;
                 return false;
             }
 
@@ -332,10 +332,10 @@ namespace Lannoto.Providers.Deduplication.Providers
                 this.writerChannelKpi.Start();
                 // The writer thread starts first so it is usually open by the time the request
                 // thread's wait loop checks it.
-                this.RunWriterChannelThread = Threads.Create(RunWriterChannelThreadMethod, nameof(RunWriterChannelThreadMethod));
+                this.RunWriterChannelThread = Lannoto.Common.Utils.Threads.Create(RunWriterChannelThreadMethod, nameof(RunWriterChannelThreadMethod));
                 this.RunWriterChannelThread.Start();
 
-                this.RequestPayloadsThread = Threads.Create(RequestPayloadsThreadMethod, nameof(RequestPayloadsThreadMethod));
+                this.RequestPayloadsThread = Lannoto.Common.Utils.Threads.Create(RequestPayloadsThreadMethod, nameof(RequestPayloadsThreadMethod));
                 this.RequestPayloadsThread.Start();
             }
 
@@ -389,7 +389,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             }
 
             // The result is set on every call, even when abort had already been called.
-            this.JobResult = userAbort ? BaseResult.USER_CANCELLED : BaseResult.ERROR;
+            this.JobResult = userAbort ? BaseResult.Aborted : BaseResult.Failed;
         }
 
         public void End()
@@ -400,7 +400,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             {
                 // The wait is bounded by EndSecondaryBackupTimeout. A timeout or failure is
                 // reported as a Primary error, and cleanup continues.
-                Threads.Join(new List<Thread> { this.RequestPayloadsThread, this.RunWriterChannelThread },
+                Lannoto.Common.Utils.Threads.Join(new List<Thread> { this.RequestPayloadsThread, this.RunWriterChannelThread },
                     this.BackupControllerOptions.EndSecondaryBackupTimeout, this, nameof(End));
                 this.RequestPayloadsThread = null;
                 this.RunWriterChannelThread = null;
@@ -504,11 +504,11 @@ namespace Lannoto.Providers.Deduplication.Providers
 
                         // A retention failure does not fail the backup. It is downgraded to
                         // SucceededWarning, and EndBackupSession then receives that status.
-                        return GroundLayerOperationStatus.SucceededWarning;
+                        return GroundLayerOperationStatus.Warning;
                     }
                 }
 
-                return GroundLayerOperationStatus.Succeeded;
+                return GroundLayerOperationStatus.Success;
             }
         }
 
@@ -524,8 +524,8 @@ namespace Lannoto.Providers.Deduplication.Providers
                 this.SessionSecondaryContext.TimeKeyPerformanceIndicators.Add(this.readerChannelKpi);
                 this.readerChannelKpi.Start();
                 using (var secondaryBackupReader = new ChannelSecondaryTargetBackupReader(
-                        log: null,
-                        sourceStream: sourceStream,
+                        initialInnerTube: null,
+                        mappingDbStream: sourceStream,
                         this.SessionSecondaryContext,
                         this.TargetConcurrencyConfig,
                         (processed, total) => this.RaiseProgressEvent(
@@ -630,7 +630,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                                     this.BackupDescriptor.Location.LocationType == LocationType.Aos;
 
             return new ChannelSecondaryTargetBackupWriter(
-                log: null,
+                innerTube: null,
                 this.SessionSecondaryContext,
                 this.TargetConcurrencyConfig,
                 (processed, total) =>
@@ -710,12 +710,12 @@ namespace Lannoto.Providers.Deduplication.Providers
                         Tracer.Error("Ignoring exception as abort is in progress", this, nameof(RunWriterChannelThreadMethod));
                         // Even on abort, the session is ended as Failed so it isn't left open.
                         // JobResult stays as AbortBackup set it.
-                        this.backupResult = this.StoreBackupSession.EndBackupSession(GroundLayerOperationStatus.Failed);
+                        this.backupResult = this.StoreBackupSession.EndBackupSession(GroundLayerOperationStatus.Fail);
                     }
                     else
                     {
-                        this.JobResult = BaseResult.ERROR;
-                        this.backupResult = this.StoreBackupSession.EndBackupSession(GroundLayerOperationStatus.Failed);
+                        this.JobResult = BaseResult.Failed;
+                        this.backupResult = this.StoreBackupSession.EndBackupSession(GroundLayerOperationStatus.Fail);
                         this.RaiseProgressEvent(
                             SecondaryProgressEventArgs.CreateError(SecondaryProgressEventArgs.OperationType.Primary, ex));
                     }

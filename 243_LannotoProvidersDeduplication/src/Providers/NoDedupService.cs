@@ -34,7 +34,7 @@ namespace Lannoto.Providers.Deduplication.Providers
         /// </summary>
         public void Start(Guid realmId)
         {
-            this.state = DedupServiceState.Started;
+            this.state = DedupServiceState.StartedAndFunctional;
         }
 
         /// <summary>
@@ -62,13 +62,13 @@ namespace Lannoto.Providers.Deduplication.Providers
         /// </exception>
         public void LookupBlock(BlockDedup block)
         {
-            if (this.state != DedupServiceState.Started)
+            if (this.state != DedupServiceState.StartedAndFunctional)
             {
                 throw new InvalidOperationException("Service not stared");
             }
             // NotFound makes the caller store the block's data itself, because nothing is ever
             // deduplicated.
-            block.State = BlockDedup.Status.NotFound;
+            block.State = BlockDedup.Status.NotPresent;
         }
 
         /// <summary>
@@ -80,7 +80,7 @@ namespace Lannoto.Providers.Deduplication.Providers
         /// </exception>
         public void TrackBlock(BlockDedup block, bool rebuildMode = false)
         {
-            if (this.state != DedupServiceState.Started)
+            if (this.state != DedupServiceState.StartedAndFunctional)
             {
                 throw new InvalidOperationException("Service not stared");
             }
@@ -95,12 +95,12 @@ namespace Lannoto.Providers.Deduplication.Providers
         }
 
         /// <summary>
-        /// Always reports Complete, so callers never wait on a rebuild.
+        /// Always reports NotRequired, so callers never wait on a rebuild.
         /// </summary>
         public RebuildState CheckRealmRebuildStatus(bool canPerformRebuild)
         {
             this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "Method ignored");
-            return RebuildState.Complete;
+            return RebuildState.NotRequired;
         }
 
         /// <summary>
@@ -149,7 +149,7 @@ namespace Lannoto.Providers.Deduplication.Providers
         /// </exception>
         public void SetMaximumMemory(long maximumMemory)
         {
-            if (this.state != DedupServiceState.Started)
+            if (this.state != DedupServiceState.StartedAndFunctional)
             {
                 throw new InvalidOperationException("Service not stared");
             }
@@ -171,7 +171,7 @@ namespace Lannoto.Providers.Deduplication.Providers
         /// </exception>
         public void UntrackBlocksExact(List<byte[]> checksum, List<ushort> rawId, List<long> rawOffset)
         {
-            if (this.state != DedupServiceState.Started)
+            if (this.state != DedupServiceState.StartedAndFunctional)
             {
                 throw new InvalidOperationException("Service not stared");
             }

@@ -1,3 +1,9 @@
+using Lannoto.Contracts.Data.DataStructures;
+using static Lannoto.Providers.Deduplication.Stores.RecordBased.Record;
+using Lannoto.Contracts.Interfaces.Logging;
+using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
+using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
+using Lannoto.Contracts.Data.Config;
 namespace Lannoto.Providers.Deduplication.Providers
 {
 	using System;
@@ -9,23 +15,12 @@ namespace Lannoto.Providers.Deduplication.Providers
 	using System.IO;
 	using System.Linq;
 	using System.Reflection;
-	using Common.Core.IO;
 	using Base;
 	using Base.Drives;
 	using Base.Errors;
 	using Base.IO;
 	using Base.Streams;
 	using Base.Utilities;
-	using Contracts.Data.Config;
-	using Contracts.Data.DataStructures;
-	using Contracts.Data.DataTransfer.Dedup.Operations;
-	using Contracts.Data.DataTransfer.Dedup.Stores;
-	using Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
-	using Contracts.Data.Jobs;
-	using Common.Core.Server;
-	using Contracts.Deduplication.Stores.RecordBased;
-	using Contracts.Interfaces.DataTransfer.Dedup;
-	using Contracts.Interfaces.Logging;
 	using Stores.Databases;
 	using Stores.Contexts;
 	using Utils;
@@ -140,7 +135,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 
 				((IDedupServiceBasic)dedupService).Start(repo.SelectedRealmId);
 
-				if (((IDedupServiceBasic)dedupService).ServiceState != DedupServiceState.Running)
+				if (((IDedupServiceBasic)dedupService).ServiceState != DedupServiceState.StartedAndFunctional)
 					throw new Exception("ALTERR_RDFOPT_004");
 
 				locks = new List<FileLocker>();
@@ -189,7 +184,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 				// keeps the list short.
 				List<int> corruptFileIds = dataVerificationProvider.GetBlacklist(this.repo.SelectedRealmPathProvider.RealmBasePath).Select(x => x.RawDataFileId).Distinct().ToList();
 				string destFile = Path.Combine(tempFolder, "fsdb.altdb");
-				foreach (IdPayload payload in trackingFile.UpdateAndReadAll().Where(x => x.Category == Categories.FreeSpaceDatabase).Select(x => (IdPayload)x.Payload))
+				foreach (IdPayload payload in trackingFile.UpdateAndReadAll().Where(x => x.Category == Categories.FreeSpaceDb).Select(x => (IdPayload)x.Payload))
 				{
 					CheckAbort();
 					// Files listed in the blacklist are never chosen, so blocks of suspect files
@@ -210,7 +205,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 					
 					CheckAbort();
 
-					using (var destStream = new AltFileStream(destFile, FileMode.Create, FileAccess.ReadWrite, FileShare.None, AltFileStreamAttribs.None))
+					using (var destStream = new AltFileStream(destFile, AltFileStream.OpenMode.Create))
 						repo.FetchFreeSpaceDatabaseForRetention(freespaceDbPath, destStream, locker);
 					
 					CheckAbort();
@@ -275,12 +270,12 @@ namespace Lannoto.Providers.Deduplication.Providers
 						FileLocker fileLock;
 						switch (rec.Category)
 						{
-							case Categories.FreeSpaceDatabase:
+							case Categories.FreeSpaceDb:
 								filePath = rec.GetFilePath(repo.SelectedRealmPathProvider);
 								logger.Trace(this, MethodBase.GetCurrentMethod(), "Locking: " + filePath);
 								fileLock = repo.CreateFileLocker(filePath, repo.SelectedRealmPathProvider.FileLockerPathProvider);
 								break;
-							case Categories.LifetimeDatabase:
+							case Categories.LifetimeDb:
 								filePath = rec.GetFilePath(repo.SelectedRealmPathProvider);
 								logger.Trace(this, MethodBase.GetCurrentMethod(), "Locking: " + filePath);
 								fileLock = repo.CreateFileLocker(filePath, repo.SelectedRealmPathProvider.FileLockerPathProvider);
@@ -311,7 +306,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 					repo.TempFolder,
 					repo,
 					null,
-					JobOperationType.RDFOptimization,
+					Lannoto.Contracts.Data.Jobs.JobOperationType.RdfOptimization,
 					logger,
 					locks,
 					null, 
@@ -457,7 +452,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 				CheckAbort();
 
 				logger.Trace(this, MethodBase.GetCurrentMethod(), "fetching fsdb from \"" + fsdbPath + "\" to \"" + destFile + "\"");
-				using (var destStream = new AltFileStream(destFile, FileMode.Create, FileAccess.ReadWrite, FileShare.None, AltFileStreamAttribs.None))
+				using (var destStream = new AltFileStream(destFile, AltFileStream.OpenMode.Create))
 					repo.FetchFreeSpaceDatabaseForRetention(fsdbPath, destStream, locker);
 				CheckAbort();
 
@@ -781,7 +776,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 							long copyId = copyIdx + processed * 2;
 
 							//copy id - chunk is free space, so mark space as used
-							fsdb.MarkAsUsed(bestOptimisationOffset, blockLength - (long)Lifetime.BlockHeaderSize);
+							fsdb.MarkAsUsed(bestOptimisationOffset, blockLength - Lannoto.Contracts.Deduplication.Utils.RDFUtilities.RawDataFileHeaderLength);
 							paramID.Value = copyId;
 							paramAction.Value = (int)InstructionOpcode.MarkUsed;
 							paramOp1.Value = bestOptimisationOffset;
@@ -919,7 +914,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 					long rdfUsedSize = -1;
 
 					byte[] fragmentOfFileRead;
-					using (var destStream = new AltFileStream(tempFreespaceDbPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None, AltFileStreamAttribs.None))
+					using (var destStream = new AltFileStream(tempFreespaceDbPath, AltFileStream.OpenMode.Create))
 						fragmentOfFileRead = repo.FetchFreeSpaceDatabaseForRetention(fsdbPath, destStream, locker);
 					
 					using (FreeSpaceDatabase updatedDb = new FreeSpaceDatabase(tempFreespaceDbPath, logger))
@@ -943,7 +938,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 									int markUseLength = reader.GetInt32(colIdxOp2);
 									if (logInstructionList)
 										logger.Trace(this, MethodBase.GetCurrentMethod(), String.Format("IL: MarkInUse(offset:{0}, length:{1})", markUseOffset, markUseLength));
-									updatedDb.MarkAsUsed(markUseOffset, markUseLength - (long)Lifetime.BlockHeaderSize);
+									updatedDb.MarkAsUsed(markUseOffset, markUseLength - Lannoto.Contracts.Deduplication.Utils.RDFUtilities.RawDataFileHeaderLength);
 									break;
 								case InstructionOpcode.MarkFree:
 									long markFreeOffset = reader.GetInt64(colIdxOp1);
@@ -1037,7 +1032,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 											// active-lifetime records for this file id. The && is
 											// evaluated before ||, so the id test applies to both
 											// categories.
-											trackingFile.RewriteTrackingFile(trackingFile.UpdateAndReadAll().Where(x => (x.Category != Categories.FreeSpaceDatabase && x.Category != Categories.ActiveLifetimeDatabase || ((IdPayload)x.Payload).Id != rawDataFileId)).ToList());
+											trackingFile.RewriteTrackingFile(trackingFile.UpdateAndReadAll().Where(x => (x.Category != Categories.FreeSpaceDb && x.Category != Categories.ActiveLifetimeDatabase || ((IdPayload)x.Payload).Id != rawDataFileId)).ToList());
 
 											FileOp.SafeDelete(fsdb);
 											FileOp.SafeDelete(rdf);
@@ -1096,15 +1091,15 @@ namespace Lannoto.Providers.Deduplication.Providers
 			{
 				switch (rec.Category)
 				{
-					case Categories.Mapping:
-						var payload = (EntityTimestampPayload)rec.Payload;
+					case Categories.MappingDb:
+						var payload = (Stores.RecordBased.VmIdTimestampPayload)rec.Payload;
 						logger.Trace(this, MethodBase.GetCurrentMethod(), "Updating tracking to partial mapping: " + payload.Summary);
-						newRecords.Add(new Record(Categories.PartialMappingDatabase, payload));
+						newRecords.Add(new Record(Categories.PartialMappingDb, payload));
 						break;
-					case Categories.InterimMapping:
-						payload = (EntityTimestampPayload)rec.Payload;
+					case Categories.InterimMappingDb:
+						payload = (Stores.RecordBased.VmIdTimestampPayload)rec.Payload;
 						logger.Trace(this, MethodBase.GetCurrentMethod(), "Updating tracking to partial interim: " + payload.Summary);
-						newRecords.Add(new Record(Categories.PartialInterimMappingDatabase, payload));
+						newRecords.Add(new Record(Categories.PartialInterimMappingDb, payload));
 						break;
 					default:
 						newRecords.Add(rec);
@@ -1114,8 +1109,8 @@ namespace Lannoto.Providers.Deduplication.Providers
 			logger.Trace(this, MethodBase.GetCurrentMethod(), "Rewriting tracking file");
 			trackingFile.RewriteTrackingFile(newRecords);
 
-			ProcessPartial(Categories.PartialMappingDatabase);
-			ProcessPartial(Categories.PartialInterimMappingDatabase);
+			ProcessPartial(Categories.PartialMappingDb);
+			ProcessPartial(Categories.PartialInterimMappingDb);
 		}
 
 		private void ProcessPartial(Categories partialType)
@@ -1124,20 +1119,20 @@ namespace Lannoto.Providers.Deduplication.Providers
 			Categories modernType;
 			switch (partialType)
 			{
-				case Categories.PartialMappingDatabase:
+				case Categories.PartialMappingDb:
 					displayType = "mapping";
-					modernType = Categories.Mapping;
+					modernType = Categories.MappingDb;
 					break;
-				case Categories.PartialInterimMappingDatabase:
+				case Categories.PartialInterimMappingDb:
 					displayType = "interim";
-					modernType = Categories.InterimMapping;
+					modernType = Categories.InterimMappingDb;
 					break;
 				default:
 					throw new ArgumentException("PartialType should be PartialMappingDb or PartialInterimMappingDb");
 			}
 			foreach (var rec in trackingFile.UpdateAndReadAll().Where(x => x.Category == partialType))
 			{
-				var payload = (EntityTimestampPayload)rec.Payload;
+				var payload = (Stores.RecordBased.VmIdTimestampPayload)rec.Payload;
 				string partialFileName = payload.GetFilePath(repo.SelectedRealmPathProvider, partialType);
 				logger.Trace(this, MethodBase.GetCurrentMethod(), "Partial " + displayType + " file path: " + partialFileName);
 				if (FileOp.Exists(partialFileName))
@@ -1224,7 +1219,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 			try
 			{
 				string tempLifetimeDestFile = Path.Combine(tempFolder, "lifetimeDB.altdb");
-				foreach (var payload in trackingFile.UpdateAndReadAll().Where(x => x.Category == Categories.LifetimeDatabase).Select(x => ((EntityTimestampPayload)x.Payload).Entity))
+				foreach (var payload in trackingFile.UpdateAndReadAll().Where(x => x.Category == Categories.LifetimeDb).Select(x => ((Stores.RecordBased.VmIdPayload)x.Payload).Entity))
 
 				{
 					string fullPath = repo.SelectedRealmPathProvider.GetLifetimeDbPath(payload);
@@ -1487,7 +1482,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 
 						// Adding an int to a null int? gives null, so a corrupt header stores a
 						// NULL length, which UpdateThresholdAndCheckForCorruptHeaders relies on.
-						paramLength.Value = blockLength + (int)Lifetime.BlockHeaderSize;
+						paramLength.Value = blockLength + (int)Lannoto.Contracts.Deduplication.Utils.RDFUtilities.RawDataFileHeaderLength;
 						paramOffset.Value = blockOffset;
 						cmdUpdt.ExecuteNonQuery();
 						CheckAbort();
@@ -1518,10 +1513,10 @@ namespace Lannoto.Providers.Deduplication.Providers
 
 			try
 			{
-				var total = trackingFile.UpdateAndReadAll().Where(x => x.Category == Categories.LifetimeDatabase).Count();
+				var total = trackingFile.UpdateAndReadAll().Where(x => x.Category == Categories.LifetimeDb).Count();
 				int processed = 0;
 				string tempLifetimeDestFile = Path.Combine(tempFolder, "lifetimeDB.altdb");
-				foreach (EntityIdentifier entity in trackingFile.UpdateAndReadAll().Where(x => x.Category == Categories.LifetimeDatabase).Select(x => ((EntityTimestampPayload)x.Payload).Entity))
+				foreach (Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased.EntityIdentifier entity in trackingFile.UpdateAndReadAll().Where(x => x.Category == Categories.LifetimeDb).Select(x => ((Stores.RecordBased.VmIdPayload)x.Payload).Entity))
 				{
 					processed++;
 					Progress(RdfOptimizationEventArgs.OperationType.Generating, processed - 1, total, rawDataFilesRemaining: rdfIds.Count, currentRDF: rdfId, message: "Scanning lifetime " + String.Format("{0} of {1}", processed, total));

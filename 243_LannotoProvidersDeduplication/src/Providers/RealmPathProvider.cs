@@ -1,7 +1,6 @@
 using System;
 using System.Security;
 using Lannoto.Resources.Strings;
-using Lannoto.Contracts.Interfaces.Alerts;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Base.IO;
 

@@ -14,15 +14,13 @@ using Lannoto.Contracts.Data.DataTransfer.Dedup.Helpers;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
 using Lannoto.Contracts.Data.Jobs;
-using Lannoto.Contracts.Deduplication.Stores.RecordBased;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Contracts.Interfaces.Logging.TSeries;
-using Lannoto.Providers.Deduplication.DedupServices.LocalDedupService;
 using Lannoto.Providers.Deduplication.Stores.Contexts;
 using Lannoto.Providers.Deduplication.Stores.Databases;
 
 using FileMode = System.IO.FileMode;
+using Lannoto.Providers.Deduplication.Stores.RecordBased;
 
 namespace Lannoto.Providers.Deduplication.Providers
 {
@@ -124,7 +122,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 
             // The block replay looks up data through this service; a non-active service stops the
             // run before any lock is taken.
-            if (dedupService.ServiceState != DedupServiceState.Active)
+            if (dedupService.ServiceState != DedupServiceState.StartedAndFunctional)
             {
                throw new InvalidOperationException("DedupService is not functional");
             }
@@ -248,7 +246,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 
       private void FetchLifetimeDatabases()
       {
-         foreach (var item in this.items.Where(i => i.Record.Category == Categories.Lifetime))
+         foreach (var item in this.items.Where(i => i.Record.Category == Categories.LifetimeDb))
          {
             string path = this.LocalPathOf(item.Record);
             FolderOp.Create(Paths.GetDirectoryName(path));
@@ -274,7 +272,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 
       private void RebuildFreeSpaceDatabases(IList<int> freeSpaceDbList = null)
       {
-         foreach (var item in this.items.Where(i => i.Record.Category == Categories.Lifetime))
+         foreach (var item in this.items.Where(i => i.Record.Category == Categories.LifetimeDb))
          {
             Logger.Trace(this, MethodInfo.GetCurrentMethod(), "Processing " + item.Record);
 
@@ -355,7 +353,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             // Lifetime databases allow shared readers, while free-space databases get exclusive
             // access because they are replaced.
             this.LockDatabases(
-               Categories.Lifetime,
+               Categories.LifetimeDb,
                (locker1, deadline) => locker1.LockAllowSharedRead(deadline, access: FileAccess.ReadWrite));
 
             Logger.Trace(this, MethodInfo.GetCurrentMethod(), "Making sure lifetimes are latest in realm");

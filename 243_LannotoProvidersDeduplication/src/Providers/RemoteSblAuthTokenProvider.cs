@@ -34,10 +34,10 @@ namespace Lannoto.Providers.Deduplication.Providers
             try
             {
                 agentCustomAuthProxyHelper.OpenConnection(
-                    connectionManager.GetDefaultConnectionDetails(HostOperatingSystemType.Windows),
+                    connectionManager.GetDefaultConnectionDetails(HostOperatingSystemType.WindowsGeneric),
                     (proxy) =>
                     {
-                        serviceReturn = proxy.AddStoreAuthToken(jobId, authToken);
+                        serviceReturn = proxy.AddStoreAuthToken(jobId.ToString(), authToken);
                     },
                     null,
                     ServiceTimeoutType.Long,
@@ -65,10 +65,10 @@ namespace Lannoto.Providers.Deduplication.Providers
             try
             {
                 agentCustomAuthProxyHelper.OpenConnection(
-                    connectionManager.GetDefaultConnectionDetails(HostOperatingSystemType.Windows),
+                    connectionManager.GetDefaultConnectionDetails(HostOperatingSystemType.WindowsGeneric),
                     (proxy) =>
                     {
-                        serviceReturn = proxy.RemoveStoreAuthToken(jobId, authToken);
+                        serviceReturn = proxy.RemoveStoreAuthToken(jobId.ToString(), authToken);
                     },
                     null,
                     ServiceTimeoutType.Long,

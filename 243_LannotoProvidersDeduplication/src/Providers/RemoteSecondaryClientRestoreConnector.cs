@@ -9,6 +9,8 @@ using Lannoto.Base.Utilities;
 using Lannoto.Contracts.OffsiteServer.Data;
 using Lannoto.Contracts.OffsiteServer.Interfaces;
 using Lannoto.Providers.Buses;
+using SecondaryProgressEventArgs = Lannoto.Store.Buses.SecondaryProgressEventArgs;
+using BlockTransferRestore = Lannoto.Store.Contracts.BlockTransferRestore;
 
 namespace Lannoto.Providers.Deduplication.Providers
 {
@@ -38,7 +40,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 
          this.bus = bus;
 
-         this.blockReceiveThread = Threads.Create(() =>
+         this.blockReceiveThread = Lannoto.Common.Utils.Threads.Create(() =>
          {
             try
             {
@@ -50,7 +52,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                   {
                      // ObjectDisposedException means the bus was disposed and is the normal way
                      // this loop ends.
-                     event1 = bus.BlockTransfer.PullBlock();
+                     event1 = ToStoreBlock(bus.BlockTransfer.PullBlock());
                   }
                   catch (ObjectDisposedException)
                   {
@@ -67,7 +69,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             {
                // After a failure the rest of the block stream is drained on another thread, so the
                // sender is not left blocked on a reader that has stopped.
-               Threads.Create(this.DiscardRemainingBlocksThreadMethod).Start();
+               Lannoto.Common.Utils.Threads.Create(this.DiscardRemainingBlocksThreadMethod).Start();
 
                // While disposing, failures are the expected result of teardown and are not
                // reported.
@@ -78,7 +80,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             }
          }, name: "SecondaryRestoreBlockReceive");
 
-         this.progressThread = Threads.Create(() =>
+         this.progressThread = Lannoto.Common.Utils.Threads.Create(() =>
          {
             try
             {
@@ -87,7 +89,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                   SecondaryProgressEventArgs e;
                   try
                   {
-                     e = bus.ProgressEvents.PullEvent();
+                     e = ToStoreProgress(bus.ProgressEvents.PullEvent());
                   }
                   catch (ObjectDisposedException)
                   {
@@ -115,6 +117,41 @@ namespace Lannoto.Providers.Deduplication.Providers
          this.blockReceiveThread.Start();
          this.progressThread.Start();
 
+      }
+
+      // The bus carries the offsite server's block and progress types, while
+      // ISecondaryTargetRestoreProvider hands out the Store ones: the fields are copied, and the
+      // progress operation, whose values differ between the two, is mapped by name.
+      private static BlockTransferRestore ToStoreBlock(Lannoto.Contracts.OffsiteServer.Data.BlockTransferRestore block)
+      {
+         if (block == null)
+         {
+            return null;
+         }
+         return new BlockTransferRestore
+         {
+            FileId = block.FileId,
+            FileOffset = block.FileOffset,
+            PlaintextChecksum = block.PlaintextChecksum,
+            TreatedChecksum = block.TreatedChecksum,
+            CompressedChecksum = block.CompressedChecksum,
+            PlaintextLength = block.PlaintextLength,
+            TreatedLength = block.TreatedLength,
+            EncryptionIV = block.EncryptionIV,
+            Payload = block.Payload,
+         };
+      }
+
+      private static SecondaryProgressEventArgs ToStoreProgress(Lannoto.Contracts.OffsiteServer.Data.SecondaryProgressEventArgs progress)
+      {
+         var operation = (SecondaryProgressEventArgs.OperationType)Enum.Parse(typeof(SecondaryProgressEventArgs.OperationType), progress.Operation.ToString());
+         return SecondaryProgressEventArgs.AssembleProgress(operation, progress.ProcessedUnits, progress.TotalUnits, progress.Error);
+      }
+
+      private static Lannoto.Contracts.OffsiteServer.Data.SecondaryProgressEventArgs ToBusProgress(SecondaryProgressEventArgs progress)
+      {
+         var operation = (Lannoto.Contracts.OffsiteServer.Data.SecondaryProgressEventArgs.OperationType)Enum.Parse(typeof(Lannoto.Contracts.OffsiteServer.Data.SecondaryProgressEventArgs.OperationType), progress.Operation.ToString());
+         return new Lannoto.Contracts.OffsiteServer.Data.SecondaryProgressEventArgs(operation, progress.TotalUnits, progress.ProcessedUnits, progress.Error);
       }
 
       private void DiscardRemainingBlocksThreadMethod()
@@ -191,8 +228,8 @@ namespace Lannoto.Providers.Deduplication.Providers
       {
          try
          {
-            // The Add code is written before the mapping stream is read.
-            this.bus.ControlWriter.Write((int) Code.Add);
+            // The mapping request is written before the mapping stream is read.
+            this.bus.ControlWriter.Write((int) Lannoto.Store.Buses.RestoreControlCommands.SendMapping);
             this.bus.MappingStream.LannotoCopyTo(stream, 81920);
          }
          catch (Exception e)
@@ -228,7 +265,7 @@ namespace Lannoto.Providers.Deduplication.Providers
       {
          try
          {
-            this.bus.ProgressEvents.PushEvent(args);
+            this.bus.ProgressEvents.PushEvent(ToBusProgress(args));
          }
          catch (Exception e)
          {
@@ -245,7 +282,7 @@ namespace Lannoto.Providers.Deduplication.Providers
       {
          try
          {
-            this.bus.ControlWriter.Write((int)Code.Abort);
+            this.bus.ControlWriter.Write((int)Lannoto.Store.Buses.RestoreControlCommands.Abort);
          }
          catch (Exception ex)
          {
@@ -258,7 +295,7 @@ namespace Lannoto.Providers.Deduplication.Providers
       {
          try
          {
-            this.bus.ControlWriter.Write((int)Code.Close);
+            this.bus.ControlWriter.Write((int)Lannoto.Store.Buses.RestoreControlCommands.End);
          }
          catch (Exception ex)
          {

@@ -5,7 +5,6 @@ using System.Threading;
 using Lannoto.Base.Errors;
 using Lannoto.Common.Core;
 using Lannoto.Common.Core.Collections;
-using Lannoto.Common.Core.IO;
 using Lannoto.Common.Encryption;
 using Lannoto.Common.Error;
 using Lannoto.Common.ThinDB;
@@ -34,7 +33,7 @@ namespace Lannoto.Providers.Deduplication.Providers
         private readonly BlockingQueueV2<BlockTransferBackupEventArgs> blockRequestsQueue =
             new BlockingQueueV2<BlockTransferBackupEventArgs>(1);
 
-        private EncryptionKey encKeyBus;
+        private Lannoto.Common.Encryption.EncryptionKey encKeyBus;
         private OffsiteBus bus;
         private readonly IBackupControllerOptions backupControllerOptions;
         private readonly IOBSCommonOptions obsCommonOptions;
@@ -316,7 +315,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             this.backupControllerOptions = backupControllerOptions;
             this.obsCommonOptions = obsCommonOptions;
 
-            encKeyBus = EncryptionKey.Create(EncryptionAlgorithm.Aes256Cbc,
+            encKeyBus = Lannoto.Common.Encryption.EncryptionKey.Create(EncryptionAlgorithm.Aes256,
                 startBusTransferResponse.SessionEncryptionKey);
             encKeyBus.ZeroIv();
 
@@ -464,7 +463,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             };
 
             bus.SendControlCommand(
-                OffsiteBus.ControlCommand.TransferMappingData,
+                OffsiteBus.ControlCommand.TransferMappingDb,
                 writeInitBackup
             );
 
@@ -529,14 +528,13 @@ namespace Lannoto.Providers.Deduplication.Providers
                     Tracer.Info("Waiting for end ACK", this);
 
                     using (var invoker = new PromiseInvokerThread(
-                               owner: "WaitForAOSServerEnd",
-                               periodSecs: 1))
+                               name: "WaitForAOSServerEnd"))
                     {
                         invoker.Start();
                         var command = (OffsiteBus.ControlCommand)invoker.InvokeAndWait(
                             promise: new Promise(() => busCopy.ReceiveControlCommand()),
                             deadline: backupControllerOptions.EndSecondaryBackupTimeout,
-                            cookie: null);
+                            argument: null);
 
                         if (command != OffsiteBus.ControlCommand.EndSecondaryTransfer)
                             throw new InvalidOperationException("End ACK not received");

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Lannoto.Base.IO;
-using Lannoto.Contracts.Data.Backup;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
 using Lannoto.Resources.Strings;

@@ -8,13 +8,10 @@ using System.Threading;
 using Lannoto.Base;
 using Lannoto.Base.Collections;
 using Lannoto.Base.IO;
-using Lannoto.Base.Memory;
 using Lannoto.Base.Streams;
 using Lannoto.Base.Utilities;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Deduplication;
-using Lannoto.Contracts.Deduplication.Configuration;
-using Lannoto.Contracts.Deduplication.Stores.RecordBased;
 using Lannoto.Contracts.Deduplication.Utils;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.Logging;
@@ -29,7 +26,7 @@ using IOException = System.IO.IOException;
 using Path = System.IO.Path;
 
 using CompressionAlgorithm = Lannoto.Contracts.Data.DataTransfer.Dedup.CompressionAlgorithm;
-using DedupException = Lannoto.Contracts.Deduplication.DedupException;
+using Lannoto.Providers.Deduplication.Stores.RecordBased;
 namespace Lannoto.Providers.Deduplication.Providers {
 	public partial class RepositoryProvider {
 		public Guid SelectedRealmId {
@@ -415,7 +412,7 @@ namespace Lannoto.Providers.Deduplication.Providers {
 
 			var checksum = ChannelExpress.Decompress(path, destination,
 													ConfigurationProvider.DegreeOfParallelism,
-													compression ?? ConfigurationProvider.CompressionAlgorithm,
+													compression ?? ConfigurationProvider.CompressionAlgorithm.ToDedup(),
 													encKey,
 													telemetry, Logger, true);
 			Logger.Trace(this, MethodBase.GetCurrentMethod(), "File checksum:             "+BitConverter.ToString(checksum));
@@ -447,7 +444,7 @@ namespace Lannoto.Providers.Deduplication.Providers {
 			var waited = false;
 			var oldFileExist = FileOp.Exists(dummyOldPath);
 			// Waiting for file system to stabilize if NEW or OLD files are found
-			for(var exists = FileOp.Exists(dummyNewPath), fileExist = FileOp.Exists(path);
+			for(bool exists = FileOp.Exists(dummyNewPath), fileExist = FileOp.Exists(path);
 				oldFileExist || (exists && !fileExist);
 				fileExist = FileOp.Exists(path)) {
 				if(!waited) {
@@ -497,7 +494,7 @@ namespace Lannoto.Providers.Deduplication.Providers {
 				Logger.Trace(this, MethodBase.GetCurrentMethod(), "Compressing to: " + newPath);
 				return ChannelExpress.Compress(source, newPath,
 												ConfigurationProvider.DegreeOfParallelism,
-												compression ?? ConfigurationProvider.CompressionAlgorithm,
+												compression ?? ConfigurationProvider.CompressionAlgorithm.ToDedup(),
 												encKey,
 												telemetry, Logger, false);
 			}, deadline, locker, previousVersionChecksum, extraMetaData, extraMetaDataOffset, extraMetaDataCount);

@@ -9,7 +9,6 @@ using Lannoto.Contracts.Data.DataTransfer.Dedup.Helpers;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
 using Lannoto.Contracts.Deduplication;
-using Lannoto.Contracts.Deduplication.Stores.RecordBased;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Deduplication.Stores.Databases;
@@ -78,7 +77,8 @@ namespace Lannoto.Providers.Deduplication.Providers
 						{
 							return false;
 						}
-						return Partition.Decode(realm.EncodedPartition).EntityType == entityType;
+						// The partition stores the entity type as its number.
+						return (byte)Partition.Decode(realm.EncodedPartition).EntityType == (byte)entityType;
 					});
 					break;
 				}
@@ -89,7 +89,8 @@ namespace Lannoto.Providers.Deduplication.Providers
 						{
 							return false;
 						}
-						return Partition.Decode(realm.EncodedPartition).EntityType == entityType;
+						// The partition stores the entity type as its number.
+						return (byte)Partition.Decode(realm.EncodedPartition).EntityType == (byte)entityType;
 					});
 					break;
 				}
@@ -124,7 +125,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 		internal FileLocker CreateNewRawDataFile(ref int rawDataFileId, int maxFileId, Telemetry telemetry)
 		{
 			FileLocker fileLocker;
-			using (TrackingFile.Locker locker = this.LockAndOpenTrackingFile(System.IO.FileMode.Open, FileAccess.ReadWrite, new TimeSpan?(TrackingFile.UpdateLockTimeout)))
+			using (TrackingFile.Locker locker = this.LockAndOpenTrackingFile(System.IO.FileMode.Open, FileAccess.ReadWrite, new TimeSpan?(this.trackingFile.DefaultLockTimeout)))
 			{
 				Record rdfRecord = locker.CreateNewFreeSpaceDbRecord(ref rawDataFileId, maxFileId);
 				this.Logger.Trace(this, MethodBase.GetCurrentMethod(), string.Format("Booked RDF ID {0}", ((IdPayload)rdfRecord.Payload).Id));
@@ -134,7 +135,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 				writeLocker.SuppressErrorLogging = true;
 				try
 				{
-					writeLocker.LockAllowSharedRead(Constants.DedupFreeSpaceReleaseTimeout, FileAccess.ReadWrite);
+					writeLocker.LockAllowSharedRead(Lannoto.Contracts.Data.DataTransfer.Constants.DedupFreeSpaceReleaseTimeout, FileAccess.ReadWrite);
 					using (RawDataFile rdbFile = new RawDataFile(this.SelectedRealmPathProvider, (long)rawDataFileId, this.Logger))
 					{
 						try
@@ -219,7 +220,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 		/// while wrapped errors carry the realm path. Any error other than code 58 is wrapped as
 		/// code 58.
 		/// </summary>
-		internal byte[] FetchFreeSpaceDatabase(int rawDataFileId, Stream destination, FileLocker freeSpaceDblocker, Telemetry telemetry)
+		internal byte[] FetchFreeSpaceDatabase(int rawDataFileId, Stream destination, FileLocker freeSpaceDblocker, Telemetry telemetry = null)
 		{
 			string freeSpaceDbPath = this.SelectedRealmPathProvider.GetFreeSpaceDbPath(rawDataFileId);
 			byte[] fetchedFileHash;
@@ -246,7 +247,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 		/// Reads a free-space database by explicit path with no tracking check, unlike
 		/// FetchFreeSpaceDatabase.
 		/// </summary>
-		internal byte[] FetchFreeSpaceDatabaseForRetention(string path, Stream destination, FileLocker freeSpaceDblocker, Telemetry telemetry)
+		internal byte[] FetchFreeSpaceDatabaseForRetention(string path, Stream destination, FileLocker freeSpaceDblocker, Telemetry telemetry = null)
 		{
 			return this.FetchFile(path, destination, Deadline.Infinite, freeSpaceDblocker, null, telemetry, null);
 		}

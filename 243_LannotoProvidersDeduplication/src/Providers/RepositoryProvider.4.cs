@@ -11,12 +11,11 @@ using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
 using Lannoto.Contracts.Deduplication;
-using Lannoto.Contracts.Deduplication.Data;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Providers.Deduplication.Exceptions;
 using Lannoto.Providers.Deduplication.Stores.Databases;
 using Lannoto.Providers.Deduplication.Utils;
+using Lannoto.Providers.Deduplication.Data;
 
 namespace Lannoto.Providers.Deduplication.Providers
 {
@@ -41,7 +40,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                     throw new DedupException(DedupException.Codes.FileNotFound, backupPackageRelativePath);
                 }
 
-                return FetchFile(backupPackageRelativePath, destination, deadline: ConfigurationProvider.DedupFileLockShortTimeout, telemetry: telemetry);
+                return FetchFile(backupPackageRelativePath, destination, ConfigurationProvider.DedupFileLockShortTimeout, null, telemetry, true);
             }
             catch (DedupException e) when (e.ErrorCode == DedupException.Codes.StreamReadError)
             {
@@ -62,7 +61,7 @@ namespace Lannoto.Providers.Deduplication.Providers
         /// | DedupProvider.Codes.RealmNotSelected
         /// | DedupProvider.Codes.StreamReadError)</exception>
         public byte[] FetchTrackedLifetimeDatabase(string customerId, string clusterId, string vmId, Stream outStream,
-            FileLocker lifetimeLocker, Telemetry telemetry)
+            FileLocker lifetimeLocker, Telemetry telemetry = null)
         {
             var backupPackageRelativePath = SelectedRealmPathProvider.GetLifetimeDbPath(customerId, clusterId, vmId);
             try
@@ -71,7 +70,8 @@ namespace Lannoto.Providers.Deduplication.Providers
                 // to hold the lock on this path.
                 return FetchFile(backupPackageRelativePath, outStream,
                     deadline: ConfigurationProvider.DedupFileLockShortTimeout,
-                    fileLocker: lifetimeLocker,
+                    locker: lifetimeLocker,
+                    encKey: null,
                     telemetry: telemetry);
             }
             catch (DedupException e) when (e.ErrorCode == DedupException.Codes.StreamReadError)
@@ -113,7 +113,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                 // previousVersionChecksum is handed to PutFile together with the locker, to guard
                 // the replacement against the version the caller last read.
                 var rv = PutFile(backupPackageRelativePath, source, deadline: ConfigurationProvider.DedupFileLockShortTimeout
-                    , fileLocker: lifetimeLocker, previousChecksum: previousVersionChecksum, telemetry: telemetry);
+                    , locker: lifetimeLocker, previousVersionChecksum: previousVersionChecksum, encKey: null, telemetry: telemetry);
 
                 // If tracking fails after the file has been written, the written file stays in
                 // place and the error surfaces as StreamWriteError.
@@ -134,6 +134,34 @@ namespace Lannoto.Providers.Deduplication.Providers
             }
         }
 
+        /// <summary>
+        /// The lifetime DB of an entity; only VM entities have one here (their folder is the VM
+        /// folder), any other entity type throws NotSupportedException.
+        /// </summary>
+        public byte[] FetchTrackedLifetimeDatabase(EntityIdentifier entity, Stream outStream, FileLocker lifetimeLocker,
+            Telemetry telemetry)
+        {
+            var vm = LifetimeVm(entity);
+            return FetchTrackedLifetimeDatabase(vm.CustomerId, vm.ClusterId, vm.VmId, outStream, lifetimeLocker, telemetry);
+        }
+
+        public byte[] PutLifetimeDatabase(EntityIdentifier entity, Stream source, bool createNew, FileLocker lifetimeLocker,
+            byte[] previousVersionChecksum, Telemetry telemetry)
+        {
+            var vm = LifetimeVm(entity);
+            return PutLifetimeDatabase(vm.CustomerId, vm.ClusterId, vm.VmId, source, createNew, lifetimeLocker,
+                previousVersionChecksum, telemetry);
+        }
+
+        private static VirtualMachineIdentifier LifetimeVm(EntityIdentifier entity)
+        {
+            if (entity is VirtualMachineIdentifier vm)
+            {
+                return vm;
+            }
+            throw new NotSupportedException("Entity type: " + (entity == null ? "null" : entity.GetType().Name));
+        }
+
         /// <returns>Checksum of the written file</returns>
         /// <exception cref="DedupException">.ErrorCode == (DedupProvider.Codes.FileNotFound | DedupProvider.Codes.StreamReadError)</exception>
         public byte[] FetchVmConfigFile(string customerId, string clusterId, string vmId, string cfgId, DateTime version,
@@ -150,7 +178,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                 }
 
                 return FetchFile(backupPackageRelativePath, destination, deadline: ConfigurationProvider.DedupFileLockShortTimeout
-                    , encKey: encKey, telemetry: telemetry);
+                    , encKey: encKey, telemetry: telemetry, realmFile: true);
             }
             catch (DedupException e) when (e.ErrorCode == DedupException.Codes.StreamReadError)
             {
@@ -179,7 +207,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                 }
 
                 return FetchFile(backupPackageRelativePath, destination, deadline: ConfigurationProvider.DedupFileLockShortTimeout
-                    , encKey: encKey, telemetry: telemetry);
+                    , encKey: encKey, telemetry: telemetry, realmFile: true);
             }
             catch (DedupException e) when (e.ErrorCode == DedupException.Codes.StreamReadError)
             {
@@ -211,7 +239,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                 }
 
                 PutFile(backupPackageRelativePath, source,
-                        deadline  : ConfigurationProvider.DedupFileLockShortTimeout, encKey: encKey, telemetry: telemetry);
+                        deadline  : ConfigurationProvider.DedupFileLockShortTimeout, previousVersionChecksum: null, encKey: encKey, telemetry: telemetry, realmFile: true);
 
                 // The config is tracked only after a successful write, so a failed write leaves no
                 // entry in the index.
@@ -246,7 +274,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                 // The caller supplies the source checksum for SaveFile, whereas PutVmConfigFile
                 // takes an encryption key instead.
                 SaveFile(backupPackageRelativePath, source, sourceChecksum, deadline: ConfigurationProvider.DedupFileLockShortTimeout
-                    , telemetry: telemetry);
+                    , previousVersionChecksum: null, telemetry: telemetry);
 
                 trackingFile.TrackNewVmConfig(customerId, clusterId, vmId, cfgId, version);
             }
@@ -276,7 +304,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                     throw new InvalidOperationException("VmConfig already exists");
                 }
 
-                SaveFile(backupPackageRelativePath, source, sourceChecksum, deadline: ConfigurationProvider.DedupFileLockShortTimeout, telemetry: telemetry);
+                SaveFile(backupPackageRelativePath, source, sourceChecksum, deadline: ConfigurationProvider.DedupFileLockShortTimeout, previousVersionChecksum: null, telemetry: telemetry);
 
                 trackingFile.TrackNewVmConfig(entity, cfgId, version);
             }
@@ -322,8 +350,9 @@ namespace Lannoto.Providers.Deduplication.Providers
                     , FileAccess.Read, FileShare.Read, FileOp.FileAttrib.None, Logger))
                 {
                     return PutFile(writtenFile, bldbFileStream,
-                                deadline: deadline, fileLocker: locker,
-                                previousChecksum: previousChecksum,
+                                deadline: deadline, locker: locker,
+                                previousVersionChecksum: previousChecksum,
+                                encKey: null,
                                 telemetry: telemetry);
                 }
             }
@@ -368,7 +397,7 @@ namespace Lannoto.Providers.Deduplication.Providers
         }
 
         /// <exception cref="DedupException"> .ErrorCode == (DedupProvider.Codes.StreamReadError | DedupProvider.Codes.FileNotFound)</exception>
-        internal byte[] FetchOrCreateBlackListDatabase(FileMode fileMode, Telemetry telemetry)
+        internal byte[] FetchOrCreateBlackListDatabase(FileMode fileMode, Telemetry telemetry = null)
         {
             // Only Open and OpenOrCreate are accepted. Create, CreateNew, Truncate and Append
             // would let a caller overwrite or reset a blacklist DB that is already tracked.
@@ -461,7 +490,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             {
                 // The tracking lock is released only after the blacklist DB has been written and
                 // tracked, or after a failure.
-                trackLocker?.Dispose();
+                ((IDisposable)trackLocker)?.Dispose();
             }
             return rv;
         }
@@ -486,8 +515,8 @@ namespace Lannoto.Providers.Deduplication.Providers
                     return FetchFile(writtenFile,
                         dest,
                         deadline: deadline,
-                        fileLocker: locker  // Config file not compliant with tracking file
-                        , telemetry: telemetry);
+                        locker: locker  // Config file not compliant with tracking file
+                        , encKey: null, telemetry: telemetry);
                 }
             }
             catch (DedupException e) when (e.ErrorCode == DedupException.Codes.StreamReadError)
@@ -512,7 +541,8 @@ namespace Lannoto.Providers.Deduplication.Providers
             {
                 return FetchFile(backupPackageRelativePath, outStream,
                     deadline: ConfigurationProvider.DedupFileLockShortTimeout,
-                    fileLocker: blackListLocker,
+                    locker: blackListLocker,
+                    encKey: null,
                     telemetry: telemetry);
             }
             catch (DedupException e) when (e.ErrorCode == DedupException.Codes.StreamReadError)
@@ -522,6 +552,48 @@ namespace Lannoto.Providers.Deduplication.Providers
             catch (Exception e)
             {
                 throw new DedupException(DedupException.Codes.StreamReadError, e, backupPackageRelativePath);
+            }
+        }
+
+        /// <summary>
+        /// Fetches a tracked custom file; the caller's locker is expected to hold the lock on its
+        /// path.
+        /// </summary>
+        internal byte[] FetchTrackedCustomFile(Stores.RecordBased.IPayload payload, Stream outStream, FileLocker customFileLocker, Telemetry telemetry)
+        {
+            var backupPackageRelativePath = payload.GetFilePath(SelectedRealmPathProvider, Categories.CustomFile);
+            try
+            {
+                return FetchFile(backupPackageRelativePath, outStream,
+                    deadline: ConfigurationProvider.DedupFileLockShortTimeout,
+                    locker: customFileLocker,
+                    encKey: null,
+                    telemetry: telemetry);
+            }
+            catch (DedupException e) when (e.ErrorCode == DedupException.Codes.StreamReadError)
+            {
+                throw;
+            }
+            catch (Exception e)
+            {
+                throw new DedupException(DedupException.Codes.StreamReadError, e, backupPackageRelativePath);
+            }
+        }
+
+        /// <summary>
+        /// Changes the blacklist DB: under its exclusive lock, doWork updates the temp-folder copy
+        /// (fetched beforehand by FetchOrCreateBlackListDatabase), which is then put back guarded
+        /// by the checksum of the version read. Returns the new checksum.
+        /// </summary>
+        public byte[] PutBlackListDatabase(Action doWork, byte[] previousChecksum, Deadline deadline, Telemetry telemetry = null)
+        {
+            using (var blackListLocker = CreateFileLocker(SelectedRealmPathProvider.BlackListDbPath, true))
+            {
+                blackListLocker.LockExclusive(deadline);
+                doWork();
+                var checksum = PutBlacklistDbNoChecksumCheck(blackListLocker, deadline, previousChecksum, telemetry);
+                blackListLocker.Unlock();
+                return checksum;
             }
         }
 

@@ -6,7 +6,6 @@ using System.Reflection;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Base.IO;
-using Lannoto.Contracts.Deduplication.Stores.RecordBased;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
 using Lannoto.Base.Streams;
 using Lannoto.Base.Utilities;
@@ -16,6 +15,8 @@ using Lannoto.Contracts.Deduplication;
 using Lannoto.Providers.Deduplication.Stores.Databases;
 using Lannoto.Providers.Deduplication.Errors;
 using Lannoto.Providers.Deduplication.Utils;
+using Lannoto.Providers.Deduplication.Stores.RecordBased;
+using FreeSpaceMetaData = Lannoto.Store.Databases.FreeSpaceMetaData;
 
 namespace Lannoto.Providers.Deduplication.Providers
 {
@@ -30,7 +31,7 @@ namespace Lannoto.Providers.Deduplication.Providers
         {
             switch (record.Category)
             {
-                case Categories.EntityBlacklist:
+                case Categories.BlackBlockListDb:
                     // Tracked files are held under a shared-read lock for the whole fetch, so
                     // readers can overlap but a writer holding an exclusive lock makes this wait
                     // up to the long timeout.
@@ -39,45 +40,45 @@ namespace Lannoto.Providers.Deduplication.Providers
                         locker.LockAllowSharedRead(ConfigurationProvider.DedupFileLockLongTimeout, FileAccess.Read);
                         return FetchTrackedBlackListDatabase(destination, locker, telemetry);
                     }
-                case Categories.FreeSpace:
+                case Categories.FreeSpaceDb:
                     using (var locker = CreateFileLocker(record.Payload.GetFilePath(SelectedRealmPathProvider, record.Category)))
                     {
                         locker.LockAllowSharedRead(ConfigurationProvider.DedupFileLockLongTimeout, FileAccess.Read);
                         return FetchFreeSpaceDatabase(((IdPayload)record.Payload).Id, destination, locker, telemetry);
                     }
-                case Categories.BlockData:
+                case Categories.RawDataFile:
                     // Block data is never fetched as a whole file here; callers get null and must
                     // handle it.
                     return null;
-                case Categories.EntityLifetime:
+                case Categories.LifetimeDb:
                     using (var locker = CreateFileLocker(record.Payload.GetFilePath(SelectedRealmPathProvider, record.Category)))
                     {
                         locker.LockAllowSharedRead(ConfigurationProvider.DedupFileLockLongTimeout, FileAccess.Read);
-                        return FetchTrackedLifetimeDatabase(((EntityPayload)record.Payload).Entity, destination, locker, telemetry);
+                        return FetchTrackedLifetimeDatabase(((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdPayload)record.Payload).Entity, destination, locker, telemetry);
                     }
                 // The map, interim and configuration categories take no lock here, unlike the
                 // tracked categories above.
-                case Categories.FullMap:
+                case Categories.MappingDb:
                     {
-                        var payload = (EntityTimestampPayload)record.Payload;
+                        var payload = (Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdTimestampPayload)record.Payload;
                         return FetchMappingDatabase(payload.Entity, payload.Timestamp, destination, telemetry);
                     }
-                case Categories.Interim:
+                case Categories.InterimMappingDb:
                     {
-                        var payload = (EntityTimestampPayload)record.Payload;
+                        var payload = (Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdTimestampPayload)record.Payload;
                         return FetchInterimDatabase(payload.Entity, payload.Timestamp, destination, telemetry);
                     }
-                case Categories.PartialMap:
+                case Categories.PartialMappingDb:
                     {
-                        var payload = (EntityTimestampPayload)record.Payload;
+                        var payload = (Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdTimestampPayload)record.Payload;
                         return FetchPartialMappingDatabase(payload.Entity, payload.Timestamp, destination, telemetry);
                     }
-                case Categories.PartialInterim:
+                case Categories.PartialInterimMappingDb:
                     {
-                        var payload = (EntityTimestampPayload)record.Payload;
+                        var payload = (Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdTimestampPayload)record.Payload;
                         return FetchPartialInterimDatabase(payload.Entity, payload.Timestamp, destination, telemetry);
                     }
-                case Categories.EntityConfiguration:
+                case Categories.VmConfig:
                     {
                         var payload = (CfgIdPayload)record.Payload;
                         return FetchEntityConfigFile(payload.Entity, payload.CfgId, payload.Timestamp, destination, encKey, telemetry);
@@ -88,7 +89,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                         locker.LockAllowSharedRead(ConfigurationProvider.DedupFileLockLongTimeout, FileAccess.Read);
                         return FetchTrackedCustomFile(record.Payload, destination, locker, telemetry);
                     }
-                case Categories.BlockSizeParameters:
+                case Categories.BlockSizes:
                     {
                         // The parameters are read and validated from disk, and only their encoded
                         // form is returned; destination is left untouched.
@@ -147,8 +148,8 @@ namespace Lannoto.Providers.Deduplication.Providers
                             throw new DedupException(DedupException.Codes.FileCorrupt, rawDataLocker.LockFilePath);
                         }
                         // The two little-endian Int64 values at bytes 16..23 and 24..31 are passed
-                        // in that order to FreeSpaceMetaData.
-                        var freeSpaceMeta = new FreeSpaceMetaData(fsid, BitConverter.ToInt64(payload, 0), BitConverter.ToInt64(payload, 8));
+                        // in that order to FreeSpaceMetaData; this layout has no wasted space.
+                        var freeSpaceMeta = new FreeSpaceMetaData(fsid, BitConverter.ToInt64(payload, 0), BitConverter.ToInt64(payload, 8), 0L);
                         Logger.Trace(this, MethodInfo.GetCurrentMethod(), freeSpaceMeta.ToString());
                         freeSpaceMetas.Add(freeSpaceMeta);
                     }
@@ -170,10 +171,10 @@ namespace Lannoto.Providers.Deduplication.Providers
             }
 
             FreeSpaceMetaData[] suitableRawDataFiles = freeSpaceMetas.Where(x =>
-                x.DataInUse < ConfigurationProvider.MaxRawDataFileSize || x.FreeSpace > estimatedSizeRequired)
+                x.DataInUse < ConfigurationProvider.MaxRawDataFileSize || x.UsableFreeSpace > estimatedSizeRequired)
 
                 //sort by free space, then file size in case of tie
-                .OrderByDescending(x => x.FreeSpace).ThenBy(x => x.FileSize).ToArray();
+                .OrderByDescending(x => x.UsableFreeSpace).ThenBy(x => x.FileSize).ToArray();
 
             // Only when no file qualifies and no new id can be allocated are all readable files
             // considered, with the same ordering.
@@ -181,7 +182,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             {
                 Logger.Trace(this, MethodInfo.GetCurrentMethod(), "Raw data file limit reached");
                 //if we cannot create any more, pick the one with most free space
-                suitableRawDataFiles = freeSpaceMetas.OrderByDescending(x => x.FreeSpace).ThenBy(x => x.FileSize).ToArray();
+                suitableRawDataFiles = freeSpaceMetas.OrderByDescending(x => x.UsableFreeSpace).ThenBy(x => x.FileSize).ToArray();
             }
 
             // The first candidate that can be locked immediately wins. A failed attempt disposes
@@ -336,7 +337,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                 {
                     if (!FileOp.Exists(path))
                     {
-                        if (!useTrackingFile || TrackingFile.ReadAll().Any(x => x.Category == Categories.BlockSizeParameters))
+                        if (!useTrackingFile || TrackingFile.ReadAll().Any(x => x.Category == Categories.BlockSizes))
                         {
                             Logger.Trace(this, MethodInfo.GetCurrentMethod(), "block size parameters file does not exist but is tracked");
                             throw new InvalidOperationException("block size parameters file missing");
@@ -551,7 +552,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             if (path != null)
             {
                 // Customized checks to determine if the tracking files are as expected (aka tracked entity overrides)
-                if (record.Category == Categories.EntityLifetime && ((EntityPayload)record.Payload).Entity.EntityType == EntityIdentifier.EntityTypes.Source)
+                if (record.Category == Categories.LifetimeDb && ((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdPayload)record.Payload).Entity.EntityType == EntityIdentifier.EntityTypes.Source)
                 {
                     // For source tracking files, the tracking contents file or its lock file (a separate file) must be present.
                     string lifetimeFileContentsPath = record.Payload.GetFilePath(SelectedRealmPathProvider, Categories.EntityLifetimeContents);
@@ -566,10 +567,10 @@ namespace Lannoto.Providers.Deduplication.Providers
                     }
                     catch (DedupException e) when (e.ErrorCode == DedupException.Codes.FileNotFound)
                     {
-                        throw new ResetException(this, ResetCorruptionDetail.CreateEntityFileMissingDetail(SelectedRealmId, ((EntityPayload)record.Payload).Entity), e);
+                        throw new ResetException(this, ResetCorruptionDetail.CreateEntityFileMissingDetail(SelectedRealmId, ((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdPayload)record.Payload).Entity), e);
                     }
                 }
-                else if (record.Category == Categories.FreeSpace)
+                else if (record.Category == Categories.FreeSpaceDb)
                 {
                     String freespaceLifetimePath = record.Payload.GetFilePath(SelectedRealmPathProvider, Categories.FreeSpaceLifetime);
                     // A free space record also requires its lifetime file, which may be rolled
@@ -585,10 +586,10 @@ namespace Lannoto.Providers.Deduplication.Providers
                 {
                     // Only custom files turn a missing main file into a ResetException. Other
                     // categories propagate the DedupException.
-                    throw new ResetException(this, ResetCorruptionDetail.CreateEntityFileMissingDetail(SelectedRealmId, ((EntityPayload)record.Payload).Entity), e);
+                    throw new ResetException(this, ResetCorruptionDetail.CreateEntityFileMissingDetail(SelectedRealmId, ((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdPayload)record.Payload).Entity), e);
                 }
 
-                if (path.GetExtension() == "altc")
+                if (System.IO.Path.GetExtension(path).TrimStart('.') == "altc")
                 {
                     //look for the lock file too
                     String lockFilePath = SelectedRealmPathProvider.FileLockerPathProvider.GetLockFilePath(path);

@@ -7,7 +7,6 @@ using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
 using Lannoto.Contracts.Deduplication;
-using Lannoto.Contracts.Deduplication.Stores.RecordBased;
 using Lannoto.Providers.Deduplication.Errors;
 using Lannoto.Providers.Deduplication.Stores.Databases;
 using Lannoto.Providers.Deduplication.Utils;
@@ -17,7 +16,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using Record = Lannoto.Contracts.Deduplication.Stores.RecordBased.Record;
+using Lannoto.Providers.Deduplication.Stores.RecordBased;
 
 namespace Lannoto.Providers.Deduplication.Providers
 {
@@ -96,7 +95,7 @@ namespace Lannoto.Providers.Deduplication.Providers
         {
             try
             {
-                if (record.Category == Categories.DedupConfig)
+                if (record.Category == Categories.BlockSizes)
                 {
                     ReadBlockSizeParameters(false);
                 }
@@ -163,7 +162,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                                     // These categories are expected to carry an EntityPayload
                                     // holding a VirtualMachineIdentifier. Any other payload makes
                                     // the cast throw while filtering.
-                                    var entityId = (VirtualMachineIdentifier)((EntityPayload)rec.Payload).Entity;
+                                    var entityId = (VirtualMachineIdentifier)((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdPayload)rec.Payload).Entity;
                                     var matched = StringComparer.OrdinalIgnoreCase.Equals(entityId.CustomerId, customerId) &&
                                                   StringComparer.OrdinalIgnoreCase.Equals(entityId.ClusterId, clusterId) &&
                                                   StringComparer.OrdinalIgnoreCase.Equals(entityId.VmId, vmId);
@@ -240,7 +239,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                             case Categories.WriterMetadata:
                             case Categories.VmSignature:
                                 {
-                                    var entityId = (EntityPayload)rec.Payload;
+                                    var entityId = (Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdPayload)rec.Payload;
                                     return entity.Equals(entityId.Entity);
                                 }
 
@@ -334,7 +333,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                         // The VM data file and its lock file are checked once, on the first VM
                         // record that has a path. The flag stops this from repeating for the later
                         // records.
-                        if (!fileSystemVerified && record.Payload is EntityPayload ep && ep.Entity.EntityType == EntityIdentifier.EntityTypes.VirtualMachine)
+                        if (!fileSystemVerified && record.Payload is Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdPayload ep && ep.Entity.EntityType == EntityIdentifier.EntityTypes.VirtualMachine)
                         {
                             // Optimized check, for speed during the restore. 
 
@@ -525,6 +524,14 @@ namespace Lannoto.Providers.Deduplication.Providers
         public void ArchiveRealmFolder()
         {
             ArchiveRealmFolder(SelectedRealmId);
+        }
+
+        /// <summary>
+        /// Moves the realm's folder into a new folder of the archive (trash) folder.
+        /// </summary>
+        public void ArchiveRealmFolder(Guid realmId)
+        {
+            ArchiveFolder(RepoPathProvider.GetRealmFolder(realmId), RepoPathProvider.GetUniqueArchiveFolder());
         }
 
         public void DeleteRealmFolder(Guid realmId) =>

@@ -2,16 +2,9 @@ using Lannoto.Base.Utilities;
 using Lannoto.Base.IO;
 using Lannoto.Base.Collections;
 using Lannoto.Base.Streams;
-using Lannoto.Base.Drives.Interfaces;
-using Lannoto.Base.Drives.Exceptions;
 using Lannoto.Contracts.Data.Config;
-using Lannoto.Contracts.Data.Config.Dedup;
 using Lannoto.Contracts.Data.DataStructures;
 using Lannoto.Contracts.Deduplication;
-using Lannoto.Contracts.Deduplication.Data.File;
-using Lannoto.Contracts.Deduplication.Data.Merge;
-using Lannoto.Contracts.Deduplication.Stores.RecordBased;
-using Lannoto.Contracts.Deduplication.Types;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
 using Lannoto.Providers.Deduplication.Stores.Databases;
@@ -25,29 +18,10 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using Lannoto.Common.Backup.Data.Backup;
-using Lannoto.Common.Backup.Types.Backup;
-using Lannoto.Contracts.Deduplication.Data.Statistics;
-using Lannoto.Contracts.OffsiteServer.DataTransfer.Dedup.Operations;
-using Lannoto.Contracts.OffsiteServer.JobManagement.Queues;
-using Lannoto.Contracts.OffsiteServer.SessionManagement.AccessLogs;
-using Types = Lannoto.Contracts.Deduplication.Types.Checksum.ResetCheck;
-using Lannoto.Providers.Deduplication.Collections;
-using Lannoto.Providers.Deduplication.Common;
-using Types1 = Lannoto.Contracts.Deduplication.Types.UploadResult;
 using Lannoto.Providers.Deduplication.Utils;
-using Lannoto.Providers.Deduplication.Buses;
-using Lannoto.Providers.Deduplication.S3;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Helpers;
-using Lannoto.Contracts.Deduplication.Stores.PoolBased;
-using Lannoto.Contracts.SqlAnywhere;
-using Lannoto.Contracts.OffsiteServer.SessionManagement.AuditLogs;
-using Lannoto.Services.Agent.CustomAuth.Interface;
-using Lannoto.Providers.Buses.ReplicationTarget.Messages.ReplicationTarget;
 using RenvaNor.Contracts.CloudStorage;
-using Lannoto.Contracts.Data.DataTransfer.OffsiteServer;
-using Lannoto.Common.Core.Data.Config.General;
-using Lannoto.Common.Core.DateTimeRelated;
+using Lannoto.Common.Core.Collections;
 
 namespace Lannoto.Providers.Deduplication.Providers
 {
@@ -220,6 +194,95 @@ namespace Lannoto.Providers.Deduplication.Providers
             }
         }
 
+        /// <summary>
+        /// The DedupSets folder beside the realm database holds the per-entity dedup set files.
+        /// </summary>
+        private void InitializeDedupSetFolder()
+        {
+            if (!FolderOp.Exists(RepoPathProvider.DedupSetPath))
+            {
+                FolderOp.Create(RepoPathProvider.DedupSetPath);
+            }
+        }
+
+        /// <summary>
+        /// Bytes on disk of the files the selected realm's tracking file lists, raw data files
+        /// included; files that are missing count as 0.
+        /// </summary>
+        public long GetSelectedRealmTrackedSize()
+        {
+            var tracked = TrackingFile.ReadAll()
+                .Sum(record => FileOp.GetFileSize(record.GetFilePath(SelectedRealmPathProvider)));
+            return tracked + GetSelectedRealmTrackedRdfsSize();
+        }
+
+        /// <summary>
+        /// Bytes on disk of the raw data files of the selected realm, one per tracked free space
+        /// database.
+        /// </summary>
+        public long GetSelectedRealmTrackedRdfsSize()
+        {
+            return TrackingFile.GetAllFreeSpaceIDs()
+                .Sum(id => FileOp.GetFileSize(SelectedRealmPathProvider.GetRawDataFilePath(id)));
+        }
+
+        /// <summary>
+        /// Marks the selected realm bloated in the realm database and leaves the bloated marker in
+        /// its folder, as realm selection does for a realm that is already bloated.
+        /// </summary>
+        private void SetSelectedRealmBloated()
+        {
+            var realmId = SelectedRealmId;
+            Logger.Trace(this, MethodBase.GetCurrentMethod(), $"Marking realm {realmId} as bloated");
+            UpdateRealmDb(db => db.MarkRealmBloated(realmId));
+            FileOp.Open(SelectedRealmPathProvider.BloatedPath, FileMode.OpenOrCreate, FileAccess.Read,
+                        FileShare.ReadWrite, FileOp.FileAttrib.System).Dispose();
+            SelectedRealmBloated = true;
+        }
+
+        /// <summary>
+        /// Removes the realm from the realm database, then deletes its folder.
+        /// </summary>
+        public void DeleteRealm(Guid realmId)
+        {
+            Logger.Trace(this, MethodBase.GetCurrentMethod(), $"Deleting realm {realmId}");
+            UpdateRealmDb(db => db.DeleteRealm(realmId));
+            DeleteRealmFolder(realmId);
+        }
+
+        /// <summary>
+        /// Deletes the entity's folder in the given realm.
+        /// </summary>
+        public void DeleteEntityFolder(Guid realmId, EntityIdentifier entity)
+        {
+            var entityFolder = RepoPathProvider.GetRealmPathProvider(realmId).GetEntityFolder(entity);
+            Logger.Trace(this, MethodBase.GetCurrentMethod(), $"Deleting {entityFolder}");
+            FolderOp.Delete(entityFolder);
+        }
+
+        /// <summary>
+        /// Changes the realm database under its exclusive lock: the temp copy is fetched anew so
+        /// the change goes onto the latest version, and the result is put back.
+        /// </summary>
+        private void UpdateRealmDb(Action<RealmDatabase> update)
+        {
+            Deadline deadline = ConfigurationProvider.DedupFileLockShortTimeout;
+            var realmDbTempPath = Paths.Combine(TempFolder, RepositoryPathProvider.RealmDbUncompressedFilename);
+            using (var locker = CreateFileLocker(RepoPathProvider.RealmDbPath, false))
+            {
+                locker.LockExclusive(deadline);
+                FileOp.SafeDelete(realmDbTempPath);
+                FetchRealmDb(locker, deadline);
+                using (var db = new RealmDatabase(realmDbTempPath, Logger))
+                {
+                    db.Open(FileMode.Open);
+                    update(db);
+                }
+                PutRealmDb(locker, deadline);
+                locker.Unlock();
+            }
+        }
+
         public void OpenRealmFolder(string realmFolder)
         {
             // A folder opened directly has no realm id, so it is set to Guid.Empty.
@@ -236,6 +299,14 @@ namespace Lannoto.Providers.Deduplication.Providers
         public FileLocker CreateFileLocker(string filePath, bool realmFile)
         {
             return CreateFileLocker(filePath, realmFile ? SelectedRealmPathProvider.FileLockerPathProvider : RepoPathProvider.FileLockerPathProvider);
+        }
+
+        /// <summary>
+        /// A locker for a file of the selected realm, as IRepositoryBackupContext.CreateFileLocker.
+        /// </summary>
+        public FileLocker CreateFileLocker(string filePath)
+        {
+            return CreateFileLocker(filePath, true);
         }
 
         public TrackingFile.Locker LockAndOpenTrackingFile(FileMode fileMode, FileAccess fileAccess, TimeSpan? lockTimeout = null)
@@ -627,7 +698,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                 SaveFile(path, (newPath) =>
                 {
                     Logger.Trace(this, MethodBase.GetCurrentMethod(), "Saving to: " + newPath);
-                    using (telemetry.GetOrCreateMetric(new Telemetry.Metric(Telemetry.Purposes.Save, "RepositoryProvider", newPath)))
+                    using (telemetry.GetOrCreateMetric(new Telemetry.Metric(Telemetry.Purposes.Save, "RepositoryProvider", newPath, 1)))
                     {
                         using (var file = new CompatibleFileStream(newPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, FileOp.FileAttrib.None, Logger))
                         {

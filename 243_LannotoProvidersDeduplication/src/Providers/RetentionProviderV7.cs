@@ -10,7 +10,6 @@ using System.Text;
 using Lannoto.Base.IO;
 using Lannoto.Base.Streams;
 using Lannoto.Contracts.Data;
-using Lannoto.Contracts.Data.Backup;
 using Lannoto.Contracts.Data.Cdp;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
@@ -18,7 +17,6 @@ using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
 using Lannoto.Contracts.Data.History;
 using Lannoto.Contracts.Data.Jobs;
 using Lannoto.Contracts.Deduplication;
-using Lannoto.Contracts.Deduplication.Stores.RecordBased;
 using Lannoto.Contracts.Helpers;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup.KillList;
@@ -129,12 +127,12 @@ namespace Lannoto.Providers.Deduplication.Providers
                     FileLocker fileLocker;
                     switch (record.Category)
                     {
-                        case Categories.LifetimeDB:
+                        case Categories.LifetimeDb:
                             filePath = record.GetFilePath(repo.SelectedRealmPathProvider);
                             logger.Trace(this, MethodBase.GetCurrentMethod(), "Locking: " + filePath);
                             fileLocker = repo.CreateFileLocker(filePath, repo.SelectedRealmPathProvider.FileLockerPathProvider);
                             break;
-                        case Categories.FreeSpaceDB:
+                        case Categories.FreeSpaceDb:
                             filePath = record.GetFilePath(repo.SelectedRealmPathProvider);
                             logger.Trace(this, MethodBase.GetCurrentMethod(), "Locking: " + filePath);
                             fileLocker = repo.CreateFileLocker(filePath, repo.SelectedRealmPathProvider.FileLockerPathProvider);
@@ -372,7 +370,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             {
                 // Any failure here, including an entity with no history types, is wrapped as
                 // RETENTIONV7_014 and stops the retention before anything is changed.
-                foreach (var entityInDb in trackingFile.UpdateAndReadAll().Where(x => x.Category == Categories.LifetimeDB).Select(x => ((EntityPayload)x.Payload).Entity))
+                foreach (var entityInDb in trackingFile.UpdateAndReadAll().Where(x => x.Category == Categories.LifetimeDb).Select(x => ((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdPayload)x.Payload).Entity))
                 {
                     entity = entityInDb;
 
@@ -437,7 +435,7 @@ namespace Lannoto.Providers.Deduplication.Providers
         {
             try
             {
-                RepositoryBackupContextHelper.MakeSureLifetimesAreLatestInRealm(trackingFile, repo.TempFolder, repo, logger: logger, operationType: JobOperationType.Retention, locks: locks);
+                RepositoryBackupContextHelper.MakeSureLifetimesAreLatestInRealm(trackingFile, repo.TempFolder, repo, telemetry: null, logger: logger, operationType: JobOperationType.Retention, lifetimeLockers: locks);
             }
             catch (Exception ex)
             {
@@ -453,7 +451,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                 string fetchedDBPath = Path.Combine(tempFolder, "lifetimeDB");
                 // Every lifetime is fetched into the same temp path, and File.Create overwrites it
                 // on each pass.
-                foreach (EntityIdentifier entityInDb in trackingFile.UpdateAndReadAll().Where(x => x.Category == Categories.LifetimeDB).Select(x => ((EntityPayload)x.Payload).Entity))
+                foreach (EntityIdentifier entityInDb in trackingFile.UpdateAndReadAll().Where(x => x.Category == Categories.LifetimeDb).Select(x => ((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdPayload)x.Payload).Entity))
                 {
                     var cutoff = FindCutoff(entityInDb);
 
@@ -478,7 +476,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                     // copies data and metadata to temporary location
                     using (var stream = File.Create(fetchedDBPath))
                     {
-                        repo.FetchTrackedLifetimeDatabase(entityInDb, stream, locker, new Lannoto.Providers.Deduplication.Utils.Telemetry());
+                        repo.FetchTrackedLifetimeDatabase(entityInDb, stream, locker, new Telemetry());
                     }
 
                     ThrowIfAbortPending();
@@ -500,7 +498,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             try
             {
                 string fetchedDBPath = Path.Combine(tempFolder, "lifetimeDB");
-                var entities = trackingFile.UpdateAndReadAll().Where(x => x.Category == Categories.LifetimeDB).Select(x => ((EntityPayload)x.Payload).Entity);
+                var entities = trackingFile.UpdateAndReadAll().Where(x => x.Category == Categories.LifetimeDb).Select(x => ((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdPayload)x.Payload).Entity);
                 foreach (EntityIdentifier entityInDb in entities)
                 {
                     var cutoff = FindCutoff(entityInDb);
@@ -526,7 +524,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                     // copies data and metadata to temporary location
                     using (var stream = File.Create(fetchedDBPath))
                     {
-                        repo.FetchTrackedLifetimeDatabase(entityInDb, stream, locker, new Lannoto.Providers.Deduplication.Utils.Telemetry());
+                        repo.FetchTrackedLifetimeDatabase(entityInDb, stream, locker, new Telemetry());
                     }
 
                     // remove blocks from list to delete that are common to earlier time periods (that's why we need to open all lifetime dbs in the same vm), or being used within this lifetime compared to the cutoff
@@ -550,7 +548,7 @@ namespace Lannoto.Providers.Deduplication.Providers
         {
             try
             {
-                var entities = trackingFile.UpdateAndReadAll().Where(x => x.Category == Categories.LifetimeDB).Select(x => ((EntityPayload)x.Payload).Entity);
+                var entities = trackingFile.UpdateAndReadAll().Where(x => x.Category == Categories.LifetimeDb).Select(x => ((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdPayload)x.Payload).Entity);
                 foreach (EntityIdentifier entityInDb in entities)
                 {
                     var cutoff = FindCutoff(entityInDb);
@@ -568,7 +566,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                     job.Entity = entityInDb;
 
                     logger.Trace(this, MethodBase.GetCurrentMethod(), "initializing entity history manager and downloading backup data");
-                    entityHistoryManager = entityHistoryManagerFactory.GetEntityHistoryManager(job, null, repo);
+                    entityHistoryManager = entityHistoryManagerFactory.GetEntityHistoryManager(job, null);
                     entityHistoryManager.PrepareBackupData(entityFolder, false, tempFolder);
 
                     StorageBillingVmDetails billingData = null;
@@ -617,14 +615,14 @@ namespace Lannoto.Providers.Deduplication.Providers
                 // Records of any other category are always kept.
                 trackingFile.RewriteTrackingFile(records.Where(x =>
                 {
-                    if (x.Category != Categories.ConfigDB && x.Category != Categories.ConfigEquivalencyDB &&
-                        x.Category != Categories.ActiveRCTDB && x.Category != Categories.MappingDB &&
+                    if (x.Category != Categories.VmConfig && x.Category != Categories.ConfigEquivalencyDB &&
+                        x.Category != Categories.ActiveRCTDB && x.Category != Categories.MappingDb &&
                         x.Category != Categories.DiskMappingDB)
                     {
                         return true;
                     }
 
-                    if (x.Category == Categories.ConfigDB)
+                    if (x.Category == Categories.VmConfig)
                     {
                         var configMapping = (CfgIdPayload)x.Payload;
                         var cutoffKeep = FindCutoff(configMapping.Entity);
@@ -637,7 +635,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                     }
 
                     // non-config timestamp based categories
-                    var x2 = (EntityTimestampPayload)x.Payload;
+                    var x2 = (Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdTimestampPayload)x.Payload;
                     var cutoff = FindCutoff(x2.Entity);
                     if (!cutoff.HasValue)
                     {
@@ -650,9 +648,9 @@ namespace Lannoto.Providers.Deduplication.Providers
                 // delete mapping db entries
                 logger.Trace(this, MethodBase.GetCurrentMethod(), "Processing mapping DBs");
                 var latestDeletedMappingVersions = new Dictionary<EntityIdentifier, DateTime>();
-                foreach (var x in records.Where(x => x.Category == Categories.MappingDB || x.Category == Categories.ConfigEquivalencyDB || x.Category == Categories.DiskMappingDB || x.Category == Categories.ActiveRCTDB))
+                foreach (var x in records.Where(x => x.Category == Categories.MappingDb || x.Category == Categories.ConfigEquivalencyDB || x.Category == Categories.DiskMappingDB || x.Category == Categories.ActiveRCTDB))
                 {
-                    var x2 = (EntityTimestampPayload)x.Payload;
+                    var x2 = (Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdTimestampPayload)x.Payload;
                     var cutoff = FindCutoff(x2.Entity);
 
                     if (cutoff == null || x2.Timestamp >= cutoff)
@@ -686,7 +684,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 
                 // delete config files
                 logger.Trace(this, MethodBase.GetCurrentMethod(), "Processing config files");
-                var configMappings = records.Where(x => x.Category == Categories.ConfigDB).Select(x => (CfgIdPayload)x.Payload);
+                var configMappings = records.Where(x => x.Category == Categories.VmConfig).Select(x => (CfgIdPayload)x.Payload);
                 foreach (var cfg in configMappings)
                 {
                     var cutoff = FindCutoff(cfg.Entity);
@@ -696,7 +694,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                     }
 
                     // stale file, multiple steps reqd because the file is locked
-                    var path = cfg.GetFilePath(repo.SelectedRealmPathProvider, Categories.ConfigDB);
+                    var path = cfg.GetFilePath(repo.SelectedRealmPathProvider, Categories.VmConfig);
                     using (var lk = repo.CreateFileLocker(path, true))
                     {
                         lk.LockExclusive(lockTimeout, FileAccess.ReadWrite);
@@ -750,7 +748,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             {
                 string fetchedDBPath = Path.Combine(tempFolder, "lifetimeDB");
 
-                foreach (EntityIdentifier entityInDb in trackingFile.UpdateAndReadAll().Where(x => x.Category == Categories.LifetimeDB).Select(x => ((EntityPayload)x.Payload).Entity))
+                foreach (EntityIdentifier entityInDb in trackingFile.UpdateAndReadAll().Where(x => x.Category == Categories.LifetimeDb).Select(x => ((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdPayload)x.Payload).Entity))
                 {
                     var cutoff = FindCutoff(entityInDb);
                     if (!cutoff.HasValue)
@@ -772,7 +770,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                     // copies data and metadata to temporary location
                     using (var fetchedDB = File.Create(fetchedDBPath))
                     {
-                        header = repo.FetchTrackedLifetimeDatabase(entityInDb, fetchedDB, locker, new Lannoto.Providers.Deduplication.Utils.Telemetry());
+                        header = repo.FetchTrackedLifetimeDatabase(entityInDb, fetchedDB, locker, new Telemetry());
                     }
 
                     // The fetched copy is opened once so that its schema is upgraded before rows
@@ -792,7 +790,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                     using (var fetchedDB = new CompatibleFileStream(fetchedDBPath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, logger: logger))
                     {
                         // The header returned by the fetch is passed back with the upload.
-                        repo.PutLifetimeDatabase(entityInDb, fetchedDB, false, locker, header, new Lannoto.Providers.Deduplication.Utils.Telemetry());
+                        repo.PutLifetimeDatabase(entityInDb, fetchedDB, false, locker, header, new Telemetry());
                     }
                 }
             }
@@ -835,7 +833,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                         byte[] fspHeader;
                         using (var fetchedDB = File.Create(fetchedDBPath))
                         {
-                            fspHeader = repo.FetchFreeSpaceDatabaseForRetention(fullPath, fetchedDB, locker, new Lannoto.Providers.Deduplication.Utils.Telemetry());
+                            fspHeader = repo.FetchFreeSpaceDatabaseForRetention(fullPath, fetchedDB, locker, new Telemetry());
                         }
 
                         using (var freespace = new FreeSpaceDatabase(fetchedDBPath, logger))
@@ -907,7 +905,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 
                         using (var fetchedDB = new CompatibleFileStream(fetchedDBPath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, logger: logger))
                         {
-                            repo.PutFreeSpaceDatabaseForRetention(fullPath, fetchedDB, deletedLength, deletedCount, locker, fspHeader, new Lannoto.Providers.Deduplication.Utils.Telemetry());
+                            repo.PutFreeSpaceDatabaseForRetention(fullPath, fetchedDB, deletedLength, deletedCount, locker, fspHeader, new Telemetry());
                         }
                     }
                 }
@@ -941,7 +939,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                 // The started flag is set before the state check, so StopKillListService still
                 // stops a service that failed to reach Started.
                 killListSericeStarted = true;
-                if (killListService.ServiceState != DedupServiceState.Started)
+                if (killListService.ServiceState != DedupServiceState.StartedAndFunctional)
                 {
                     throw new Exception("ALTERR_RETENTIONV7_015");
                 }
@@ -990,8 +988,8 @@ namespace Lannoto.Providers.Deduplication.Providers
             {
                 var recordInfos = trackingFile.UpdateAndReadAll().ToArray();
 
-                var entitiesInDb = recordInfos.Where(x => x.Category == Categories.LifetimeDB)
-                    .Select(x => ((EntityPayload) x.Payload).Entity)
+                var entitiesInDb = recordInfos.Where(x => x.Category == Categories.LifetimeDb)
+                    .Select(x => ((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdPayload)x.Payload).Entity)
                     .ToArray();
 
                 for (int i = 0; i < entitiesInDb.Length; i++)
@@ -999,8 +997,8 @@ namespace Lannoto.Providers.Deduplication.Providers
                     var entityInDb = entitiesInDb[i];
                     // An entity counts as still having backups while the tracking file has any
                     // mapping, config-equivalency, disk-mapping or active RCT record for it.
-                    var entitiesInMappingDB = recordInfos.Where(x => x.Category == Categories.MappingDB || x.Category == Categories.ConfigEquivalencyDB || x.Category == Categories.DiskMappingDB  || x.Category == Categories.ActiveRCTDB)
-                        .Select(x => ((EntityPayload) x.Payload).Entity);
+                    var entitiesInMappingDB = recordInfos.Where(x => x.Category == Categories.MappingDb || x.Category == Categories.ConfigEquivalencyDB || x.Category == Categories.DiskMappingDB  || x.Category == Categories.ActiveRCTDB)
+                        .Select(x => ((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdPayload)x.Payload).Entity);
 
                     //Check if there is a mapping entry int the tracking file for this lifetime
                     if (entitiesInMappingDB.Count(x => x.Equals(entityInDb)) != 0)
@@ -1015,22 +1013,22 @@ namespace Lannoto.Providers.Deduplication.Providers
                     {
                         switch (record.Category)
                         {
-                            case Categories.FreeSpaceDB:
+                            case Categories.FreeSpaceDb:
                             case Categories.ActiveReplicaDB:
                             case Categories.DedupDB:
                             case Categories.CheckpointDB:
                             case Categories.VolumeSnapshotRelationDB:
                                 newRecords.Add(record);
                                 break;
-                            case Categories.LifetimeDB:
-                            case Categories.MappingDB:
-                            case Categories.ConfigDB:
+                            case Categories.LifetimeDb:
+                            case Categories.MappingDb:
+                            case Categories.VmConfig:
                             case Categories.BitlevelTablesDB:
                             case Categories.ActiveRCTDB:
                             case Categories.DiskMappingDB:
                             case Categories.OldLayoutMarkerDB:
                             case Categories.ConfigEquivalencyDB:
-                                if (!((EntityPayload) record.Payload).Entity.Equals(entityInDb))
+                                if (!((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdPayload)record.Payload).Entity.Equals(entityInDb))
                                 {
                                     newRecords.Add(record);
                                 }
@@ -1119,7 +1117,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             try
             {
                 var recordInfos = trackingFile.UpdateAndReadAll();
-                int lifetimesCount = recordInfos.Count(x => x.Category == Categories.LifetimeDB);
+                int lifetimesCount = recordInfos.Count(x => x.Category == Categories.LifetimeDb);
                 if (lifetimesCount == 0)
                 {
                     logger.Trace(this, MethodBase.GetCurrentMethod(), "realm contains no backups. deleting");

@@ -8,7 +8,7 @@ using Lannoto.Contracts.Interfaces.PathBuilders;
 
 namespace Lannoto.Providers.Deduplication.Providers
 {
-    public class RollbackProvider : Contracts.Interfaces.Controllers.Helpers.IRollbackProvider
+    public class RollbackProvider : Lannoto.Contracts.Interfaces.Controllers.Helpers.IRollbackProvider
     {
         private readonly string vmBackupFolder;
         private readonly IBackupHistoryManager backupHistoryManager;
@@ -81,7 +81,7 @@ namespace Lannoto.Providers.Deduplication.Providers
         {
             var methodName = MethodBase.GetCurrentMethod().Name;
             var dataInitialized = false;
-            var failedHistory = (Contracts.Data.BackupData.BackupHistory)null;
+            var failedHistory = (Lannoto.Contracts.Data.BackupData.BackupHistory)null;
             var fail = false;
             try
             {
@@ -116,7 +116,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 
                     // Aborted takes priority over postponed; a run that is neither is downgraded
                     // to Warning instead of Failed.
-                    failedHistory.BackupResult = aborted ? BaseResult.Aborted : postponed ? BaseResult.Postponed : BaseResult.Warning;
+                    failedHistory.BackupResult = aborted ? BaseResult.Aborted : postponed ? BaseResult.Postponed : BaseResult.RanWithExceptionWarnings;
                     backupHistoryManager.UpdateHistoryEntry(failedHistory);
                 }
 

@@ -15,6 +15,11 @@ using Lannoto.Providers.Deduplication.S3;
 using Lannoto.Providers.Deduplication.Stores;
 using Lannoto.Providers.Deduplication.Stores.Contexts;
 using Lannoto.Providers.Deduplication.Utils;
+using SecondaryProgressEventArgs = Lannoto.Store.Buses.SecondaryProgressEventArgs;
+using VmConfigDetailsEventArgs = Lannoto.Store.Operation.Essential.Contracts.VmConfigDetailsEventArgs;
+using VmConfigDetails = Lannoto.Store.Operation.Essential.Contracts.VmConfigDetails;
+using BlockTransferBackupEventArgs = Lannoto.Store.Operation.Essential.Contracts.Backup.BlockTransferBackupEventArgs;
+using BlockWithPayload = Lannoto.Store.Contracts.BlockWithPayload;
 
 namespace Lannoto.Providers.Deduplication.Providers
 {

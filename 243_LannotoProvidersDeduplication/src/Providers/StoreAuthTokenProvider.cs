@@ -4,8 +4,8 @@ using Lannoto.Contracts.Data.Services;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.Managers;
 using Lannoto.Contracts.Interfaces.Proxy;
-using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Services.Agent.CustomAuth.Interface;
+using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 
 namespace Lannoto.Providers.Deduplication.Providers
 {
@@ -49,7 +49,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 
                 // If the callback never ran, response is still null and this line throws, which
                 // the catch below also turns into the error code.
-                if (response.ReturnResult != ServiceReturnResult.OK)
+                if (response.ReturnResult != ServiceReturnResult.Success)
                 {
                     throw new InvalidOperationException(string.Format("Call failed with result {0}", response.ReturnResult));
                 }
@@ -82,7 +82,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                     );
 
                 // Any result other than OK, including a null response, ends in the catch below.
-                if (response.ReturnResult != ServiceReturnResult.OK)
+                if (response.ReturnResult != ServiceReturnResult.Success)
                 {
                     throw new InvalidOperationException(string.Format("Call failed with result {0}", response.ReturnResult));
                 }

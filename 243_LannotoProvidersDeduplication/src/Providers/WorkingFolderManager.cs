@@ -5,9 +5,10 @@ using Lannoto.Base.IO;
 using Lannoto.Base.Streams;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Deduplication;
-using Lannoto.Contracts.Deduplication.Data;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Base.Utilities.String;
+using Lannoto.Providers.Deduplication.Contracts;
+using Lannoto.Providers.Deduplication.Data;
 
 namespace Lannoto.Providers.Deduplication.Providers
 {
@@ -428,7 +429,7 @@ namespace Lannoto.Providers.Deduplication.Providers
         public void FetchMappingDatabase(DateTime version)
         {
             // The returned version must have Kind Utc, otherwise GetMappingDbPath below throws.
-            DateTime fetchVersion = repoBackupContext.GetLatestMilestoneVersion(new Contracts.Data.DataTransfer.Dedup.Stores.RecordBased.VirtualMachineIdentifier(customerId, clusterId, vmId), version);
+            DateTime fetchVersion = repoBackupContext.GetLatestMilestoneVersion(new Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased.VirtualMachineIdentifier(customerId, clusterId, vmId), version);
             Logger.Trace(this, MethodBase.GetCurrentMethod(), "Fetching previous milestone file: " + fetchVersion.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ssK"));
             string path = GetMappingDbPath(fetchVersion);
             FetchMappingDatabaseResult fetchMappingDatabaseResult = repoBackupContext.FetchMappingDatabase(fetchVersion, path);

@@ -23,7 +23,7 @@ namespace Lannoto.Providers.Deduplication.Service
         public ushort GetCheckSum()
         {
             // The int is widened to long and hashed as the only element of longs.
-            return MessageTransmission.GetHash(longs: RdfId);
+            return MessageTransmission.GetHash(null, RdfId);
         }
     }
 }

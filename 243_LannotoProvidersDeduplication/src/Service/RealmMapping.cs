@@ -1,4 +1,3 @@
-using Lannoto.Contracts.Data.Backup.Dedup;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup.KillList;
 using Lannoto.Contracts.Interfaces.Logging;
@@ -48,7 +47,7 @@ namespace Lannoto.Providers.Deduplication.Service
         internal void OnSerializingMethod(StreamingContext context)
         {
             this.RebuildStateSerialized = RebuildState;
-            this.RebuildState = this.RebuildState > RebuildState.Rebuilding ? RebuildState.Rebuilding : this.RebuildState;
+            this.RebuildState = this.RebuildState > RebuildState.ReBuilding ? RebuildState.ReBuilding : this.RebuildState;
         }
 
         [OnSerialized]
@@ -64,9 +63,9 @@ namespace Lannoto.Providers.Deduplication.Service
         [OnDeserialized]
         internal void OnDeserializedMethod(StreamingContext context)
         {
-            if (this.RebuildState > RebuildState.Rebuilding)
+            if (this.RebuildState > RebuildState.ReBuilding)
             {
-                this.RebuildState = RebuildState.Rebuilding;
+                this.RebuildState = RebuildState.ReBuilding;
             }
         }
 

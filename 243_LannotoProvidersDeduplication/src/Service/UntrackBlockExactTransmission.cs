@@ -65,7 +65,7 @@ namespace Lannoto.Providers.Deduplication.Service
                 RawDataFileIDs.Select(id => (long) id).ToArray());
             var longValueRawDataFileOffsets = MessageTransmission.GetHashAsLong(null, RawDataFileOffsets.ToArray());
 
-            return MessageTransmission.GetHash(longs: new[] {longValueChecksums, longValueRawDataFileOffsets});
+            return MessageTransmission.GetHash(null, new[] {longValueChecksums, longValueRawDataFileOffsets});
         }
     }
 }

@@ -31,6 +31,24 @@ namespace Lannoto.Providers.Deduplication.Utils
         public static readonly byte[] FixedMarker = System.Text.Encoding.UTF8.GetBytes("|LANNOTO|");
 
         /// <summary>
+        /// Each block is framed by its payload length as a 4-byte int.
+        /// </summary>
+        public const int BlockHeaderLength = sizeof(int);
+
+        /// <summary>
+        /// The footer is the container's last 256 bytes (DedupExpressFooterSize); a reader that
+        /// met the special length in a block header has the rest of it still to read.
+        /// </summary>
+        public const int FooterLength = Lannoto.Common.DataTransfer.Tubes.DataTransferConstants.DedupExpressFooterSize;
+        public const int FooterBytesRemaining = FooterLength - BlockHeaderLength;
+
+        /// <summary>
+        /// The plaintext hash starts at offset 20, after the special length (4), the total size (8)
+        /// and the marker's first 8 bytes, where ChannelExpress.ReadPlaintextHash reads it.
+        /// </summary>
+        public const int PlaintextOffset = 20;
+
+        /// <summary>
         /// Each Compress overload runs one ChannelExpressCompress task to completion and returns
         /// the plaintext hash it computed.
         /// </summary>

@@ -1,5 +1,6 @@
 using Lannoto.Base.Collections;
 using Lannoto.Base.Utilities;
+using Lannoto.Common.Core.Collections;
 
 namespace Lannoto.Providers.Deduplication.Utils
 {

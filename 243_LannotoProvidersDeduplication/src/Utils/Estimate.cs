@@ -1,7 +1,7 @@
 using Lannoto.Common.Tracing;
+using static Lannoto.Vmb.SharedContracts.Data.DataTransfer.Treatment;
 using Lannoto.Base.IO;
 using Lannoto.Providers.Deduplication.Contracts;
-using Lannoto.Vmb.SharedContracts.Data.DataTransfer.Treatment;
 using System.Linq;
 using System.Collections.Generic;
 using Lannoto.Store.Contracts;
@@ -162,7 +162,7 @@ namespace Lannoto.Providers.Deduplication.Utils
         {
             // FileOp.GetFileSize is called with true whichever branch runs; only non-plaintext
             // treatments get the compression division.
-            return treatment.IsPlaintext() ?
+            return IsPlaintext(treatment) ?
                 FileOp.GetFileSize(file, true) :
                 AdjustSizeForCompression(FileOp.GetFileSize(file, true));
         }

@@ -11,7 +11,7 @@ namespace Lannoto.Providers.Deduplication.Utils
 		/// computed as parts 1 and 2 are signed longs, so the highest bit will represent the sign,
 		/// and there will be some overflows (which is acceptable)
 		/// </summary>
-		public static LannotoTuple<long, long> SplitChecksum(byte[] checksum)
+		public static LannotoTuple<long, long> SplitChecksum(this byte[] checksum)
 		{
 			// A null checksum gives a null result. Any array shorter than 16 bytes throws
 			// IndexOutOfRangeException, and bytes past index 15 are ignored.
@@ -36,7 +36,7 @@ namespace Lannoto.Providers.Deduplication.Utils
 		/// <summary>
 		/// The merge computes a single byte checksum from the given part checksums
 		/// </summary>
-		public static byte[] MergeChecksum(long checksumPart1, long checksumPart2)
+		public static byte[] MergeChecksum(this long checksumPart1, long checksumPart2)
 		{
 			// This is the inverse of SplitChecksum. Bytes come out in the same big-endian order,
 			// so a split followed by a merge returns the original 16 bytes.

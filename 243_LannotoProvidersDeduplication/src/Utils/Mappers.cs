@@ -38,11 +38,11 @@ namespace Lannoto.Providers.Deduplication.Utils
             switch (rs.EncryptionAlgo)
             {
                 case CloudEnums.EncryptionAlgorithm.None:
-                    encrypt = Contracts.Data.DataTransfer.Dedup.EncryptionAlgorithm.None;
+                    encrypt = Lannoto.Contracts.Data.DataTransfer.Dedup.EncryptionAlgorithm.None;
                     break;
 
                 case CloudEnums.EncryptionAlgorithm.AES256GCM:
-                    encrypt = Contracts.Data.DataTransfer.Dedup.EncryptionAlgorithm.Aes256gcm;
+                    encrypt = Lannoto.Contracts.Data.DataTransfer.Dedup.EncryptionAlgorithm.Aes256gcm;
                     break;
 
                 default:
@@ -82,10 +82,10 @@ namespace Lannoto.Providers.Deduplication.Utils
             CloudEnums.EncryptionAlgorithm encryption;
             switch (rs.EncryptionAlgo)
             {
-                case Contracts.Data.DataTransfer.Dedup.EncryptionAlgorithm.None:
+                case Lannoto.Contracts.Data.DataTransfer.Dedup.EncryptionAlgorithm.None:
                     encryption = CloudEnums.EncryptionAlgorithm.None;
                     break;
-                case Contracts.Data.DataTransfer.Dedup.EncryptionAlgorithm.Aes256gcm:
+                case Lannoto.Contracts.Data.DataTransfer.Dedup.EncryptionAlgorithm.Aes256gcm:
                     encryption = CloudEnums.EncryptionAlgorithm.AES256GCM;
                     break;
                 default:

@@ -1,4 +1,3 @@
-using Lannoto.Base.Diagnostics.CodeAudit;
 using Lannoto.Common.DataTransfer.Core;
 using Lannoto.Store.Contracts;
 using System;

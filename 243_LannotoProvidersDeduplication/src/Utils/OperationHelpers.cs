@@ -112,7 +112,7 @@ namespace Lannoto.Providers.Deduplication.Utils
         /// </summary>
         /// <param name="ex">Exception</param>
         /// <returns>Enumareable exception: contains the target exception and all of it's inner exceptions</returns>
-        public static IEnumerable<Exception> AsEnumerable(Exception ex)
+        public static IEnumerable<Exception> AsEnumerable(this Exception ex)
         {
             // A null exception yields an empty sequence; the outermost exception comes first, then
             // each InnerException in turn.
@@ -129,7 +129,7 @@ namespace Lannoto.Providers.Deduplication.Utils
         /// <param name="ex">Exception</param>
         /// <param name="errorCodes">Error codes to search</param>
         /// <returns>First exception representing the event by the winerror</returns>
-        public static Exception FindWinError(Exception ex, params int[] errorCodes)
+        public static Exception FindWinError(this Exception ex, params int[] errorCodes)
         {
             // Each code becomes a prefix such as "[<WindowsError text> 64]", formatted with the
             // invariant culture so digits never depend on the current culture.

@@ -8,14 +8,9 @@ namespace Lannoto.Providers.Deduplication.Utils
 
 	using Lannoto.Base.Utilities;
 	using Lannoto.Base.Errors;
-	using Lannoto.Common.Core.Context;
-	using Lannoto.Common.Core.Contracts;
 	using Lannoto.Common.Error;
-	using Lannoto.Common.ErrorManagement;
-	using Lannoto.Common.ErrorManagement.Contracts;
 	using Lannoto.Common.Tracing.Formatters;
 	using Lannoto.Providers.Deduplication.Contracts;
-	using Lannoto.Resources.CoreStrings;
 	using Lannoto.Contracts.Data.Replication.Statistics;
 	using Lannoto.Base.Utilities.String;
 	using Lannoto.Contracts.Interfaces.Logging;

@@ -6,19 +6,15 @@ namespace Lannoto.Providers.Deduplication.Utils
 	using Lannoto.Base.Utilities;
 	using Lannoto.Base.Utilities.String;
 	using Lannoto.Common.Core;
+	using StringUtilities = Lannoto.Common.Core.StringUtilities;
 
 	using System.CodeDom.Compiler;
 	using System.Runtime.CompilerServices;
 	using System.Security;
 	
-	using Lannoto.Common.Core.Contracts;
-	using Lannoto.Common.Interop;
-	using Lannoto.Common.Security;
-	using Lannoto.Common.Storage;
 	using Lannoto.Common.Tracing.Formatters;
 
 	using Lannoto.Common.Error;
-	using Lannoto.Common.ErrorManagement;
 
 	using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
 

@@ -11,11 +11,9 @@ namespace Lannoto.Providers.Deduplication.Utils
 	using Lannoto.Base;
 	using Lannoto.Base.Errors;
 	using Lannoto.Base.Streams;
-	using Lannoto.Common.ErrorManagement;
-	using Lannoto.Common.ErrorManagement.Contracts;
 	using Lannoto.Common.Utils;
-	using Lannoto.Common.Utils.Enum;
-	using Lannoto.Common.Utils.String;
+	using Lannoto.Contracts.Data.DataTransfer;
+	using Lannoto.Contracts.Interfaces.Logging;
 	using Lannoto.Providers.Deduplication.Contracts;
 	using Lannoto.Store.Contracts;
 
@@ -37,7 +35,7 @@ namespace Lannoto.Providers.Deduplication.Utils
 		{
 			// The host OS version decides whether read reset is enabled for cluster shared volume
 			// files.
-			var sourceVersion = AltEnvironment.EnvironmentInfo.Version;
+			var sourceVersion = Common.Utils.AltEnvironment.EnvironmentInfo.Version;
 			var nameMajor = sourceVersion.Major;
 
 			// Read reset only applies on a cluster shared volume, on version 6.2 or later, and
@@ -52,11 +50,12 @@ namespace Lannoto.Providers.Deduplication.Utils
 
 			// Full reads open the file read-only; incremental-marker reads use the system backup
 			// read mode.
-			return new CompatibleFileStream(
+			return new AltFileStream(
 				source.SourcePath, 
 				source.FirstBackup || source.ChangeRangeType != ChangeRangeTypes.NoIncrementalMarker
-					? CompatibleFileStream.OpenMode.OpenReadOnly
-					: CompatibleFileStream.OpenMode.OpenTrueSystemBackupRead,
+					? AltFileStream.OpenMode.ReadOnly
+					: AltFileStream.OpenMode.OpenTrueSystemBackupRead,
+				null,
 				options);
 		}
 
@@ -67,7 +66,7 @@ namespace Lannoto.Providers.Deduplication.Utils
 		/// <returns>A source Stream</returns>
 		public static Stream CreateBackupSourceStream2016(ExtendedStoreSourceDescriptor source)
 		{
-			var sourceVersion = AltEnvironment.EnvironmentInfo.Version;
+			var sourceVersion = Common.Utils.AltEnvironment.EnvironmentInfo.Version;
 			var nameMajor = sourceVersion.Major;
 			// Rejects hosts with a major version below 10, with the version number as the message.
 			if (nameMajor < 10)
@@ -84,13 +83,40 @@ namespace Lannoto.Providers.Deduplication.Utils
 
 			// The same backup-type test chooses between the semantic incremental and semantic
 			// system backup read modes.
-			return new CompatibleFileStream(
+			return new AltFileStream(
 				source.SourcePath,
 				source.FirstBackup || source.ChangeRangeType != ChangeRangeTypes.NoIncrementalMarker
-					? CompatibleFileStream.OpenMode.OpenSemanticIncrementalRead
-					: CompatibleFileStream.OpenMode.OpenSemanticSystemBackupRead,
+					? AltFileStream.OpenMode.OpenSemanticIncrementalRead
+					: AltFileStream.OpenMode.OpenSemanticSystemBackupRead,
+				null,
 				options);
 		}
+		#endregion
+
+		#region Raw Data File
+
+		/// <summary>
+		/// Opens a raw data file to read blocks from during a restore; backups may go on reading
+		/// the same file.
+		/// </summary>
+		public static Stream CreateRestoreSourceStream(string path, ILogProvider logger)
+		{
+			return new AltFileStream(path, AltFileStream.OpenMode.OpenRead, logger);
+		}
+
+		/// <summary>
+		/// Opens a raw data file to write blocks into during a backup. The first backup to the file
+		/// creates it anew, truncating what was there; later backups write into the existing file,
+		/// which is created if missing.
+		/// </summary>
+		public static Stream CreateBackupDestinationStream(string path, bool firstBackup, Lannoto.Contracts.Interfaces.DataTransfer.Dedup.IConfigurationProvider config, ILogProvider logger)
+		{
+			return new AltFileStream(
+				path,
+				firstBackup ? AltFileStream.OpenMode.Create : AltFileStream.OpenMode.ReadWriteCreate,
+				logger);
+		}
+
 		#endregion
 	}
 }

@@ -30,7 +30,11 @@ namespace Lannoto.Contracts.Data.Messages
         RdfOptimizationError = 15,
         DiskRestoreError = 16,
         HostDisconnectedError = 17,
-        ConfigBackupError = 18
+        ConfigBackupError = 18,
+        // The replica operations of replication, numbered as in the Lannoto.Contracts.Data copy.
+        ReplicationBootError = 50,
+        ReplicationMakeLiveError = 51,
+        ReplicationSwitchOffError = 52
     }
 
     #endregion

@@ -27,7 +27,11 @@ namespace Lannoto.Contracts.Data.Vmware
             CompletedWithWriterErrors,
             CompletedWithVmToolsWriterErrors,
             CompletedButWithVmToolsWarnings,
-            CrashconsistentFailed
+            CrashconsistentFailed,
+            TimeZoneMismatch,
+            GuestAgentFailure,
+            VmwareToolsFailed,
+            TimeOut
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ namespace Lannoto.Providers.Deduplication.Contracts.Retention {
     using System.Collections.Generic;
 
     using Lannoto.Contracts.Data.DataStructures;
+    using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
     using Lannoto.Contracts.Interfaces.DataTransfer.Dedup.KillList;
 
     /// <summary>
@@ -14,12 +15,13 @@ namespace Lannoto.Providers.Deduplication.Contracts.Retention {
         /// Clears the tracking information for stale VMs that have not created a backup within the TTL period in days from the realm list folder.
         /// </summary>
         ///
+        /// <param name="dataVerificationProvider">   Reset before each VM's repository is opened. </param>
         /// <param name="killListService">   The kill list service. </param>
         /// <param name="realmGuid">         The realm unique identifier. </param>
         ///
         /// <returns>
         /// LannotoTuple&lt;System.Int, IList&lt;System.String&gt;&gt;
         /// </returns>
-        LannotoTuple<int, IList<string>> ProcessStaleVms(IKillListService killListService, Guid realmGuid);
+        LannotoTuple<int, IList<string>> ProcessStaleVms(IDataVerificationProvider dataVerificationProvider, IKillListService killListService, Guid realmGuid);
     }
 }

@@ -15,14 +15,14 @@ namespace Lannoto.Providers.Deduplication.Providers.FreeSpace
         }
 
         /// <summary>
-        /// Only Local, NetworkPath, WelleRixStorage and AzureBlobStorage are supported.
+        /// Only Local, Network, WelleRixStorage and AzureBlobStorage are supported.
         /// </summary>
         public IFreeSpaceProvider GetFreeSpaceProvider(BackupLocation backupLocation)
         {
             switch (backupLocation.LocationType)
             {
                 case LocationType.Local:
-                case LocationType.NetworkPath:
+                case LocationType.Network:
                     // Disk and share locations get a real measurement, made through the same drive
                     // provider for both.
                     return new FolderFreeSpaceProvider(this.driveProvider, backupLocation);

@@ -9,9 +9,7 @@ using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup.KillList;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Providers.Deduplication.Providers.KillList.Messages;
 using Lannoto.Providers.Deduplication.Service;
-using Lannoto.Providers.Deduplication.Service.Drop.Common;
 using Lannoto.Providers.Deduplication.Service.KillList;
 using KillBlockBatchDetails = Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.KillBlockBatchDetails;
 using KillBlockCollection = Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.KillBlockCollection;
@@ -160,7 +158,7 @@ namespace Lannoto.Providers.Deduplication.Providers.KillList
             MethodBase methodBase = MethodBase.GetCurrentMethod();
             try
             {
-                if (ServiceState == DedupServiceState.Running)
+                if (ServiceState == DedupServiceState.StartedAndFunctional)
                 {
                     MessageTransmission mt = new MessageTransmission()
                     {
@@ -216,7 +214,7 @@ namespace Lannoto.Providers.Deduplication.Providers.KillList
             MethodBase methodBase = MethodBase.GetCurrentMethod();
             try
             {
-                if (ServiceState == DedupServiceState.Running)
+                if (ServiceState == DedupServiceState.StartedAndFunctional)
                 {
                     MessageTransmission mt = new MessageTransmission()
                     {
@@ -317,7 +315,7 @@ namespace Lannoto.Providers.Deduplication.Providers.KillList
         /// </summary>
         private void AddToKillList(IList<KillBlock> batchToSend)
         {
-            if (ServiceState == DedupServiceState.Running)
+            if (ServiceState == DedupServiceState.StartedAndFunctional)
             {
                 MessageTransmission mt = new MessageTransmission()
                 {
@@ -360,7 +358,7 @@ namespace Lannoto.Providers.Deduplication.Providers.KillList
             MethodBase methodBase = MethodBase.GetCurrentMethod();
             try
             {
-                if (ServiceState == DedupServiceState.Running)
+                if (ServiceState == DedupServiceState.StartedAndFunctional)
                 {
                     MessageTransmission mt = new MessageTransmission()
                     {
@@ -456,7 +454,7 @@ namespace Lannoto.Providers.Deduplication.Providers.KillList
 
         private void RemoveBlocks(IList<KillBlock> batchToSend)
         {
-            if (ServiceState == DedupServiceState.Running)
+            if (ServiceState == DedupServiceState.StartedAndFunctional)
             {
                 MessageTransmission mt = new MessageTransmission()
                 {
@@ -561,7 +559,7 @@ namespace Lannoto.Providers.Deduplication.Providers.KillList
         /// </summary>
         private long DeleteAndMoveKillBlocks(long startIndex, long batchSize, long currentSequenceNo, out long nextStartIndex, out long calculatedSequenceNo)
         {
-            if (ServiceState == DedupServiceState.Running)
+            if (ServiceState == DedupServiceState.StartedAndFunctional)
             {
                 MessageTransmission mt = new MessageTransmission()
                 {
@@ -612,7 +610,7 @@ namespace Lannoto.Providers.Deduplication.Providers.KillList
             MethodBase methodBase = MethodBase.GetCurrentMethod();
             try
             {
-                if (ServiceState == DedupServiceState.Running)
+                if (ServiceState == DedupServiceState.StartedAndFunctional)
                 {
                     MessageTransmission mt = new MessageTransmission()
                     {
@@ -660,7 +658,7 @@ namespace Lannoto.Providers.Deduplication.Providers.KillList
         /// </summary>
         public void UpdateVmSequenceNumber(string clusterId, string vmId, long seqId)
         {
-            if (ServiceState == DedupServiceState.Running)
+            if (ServiceState == DedupServiceState.StartedAndFunctional)
             {
                 MessageTransmission mt = new MessageTransmission()
                 {
@@ -701,7 +699,7 @@ namespace Lannoto.Providers.Deduplication.Providers.KillList
         /// </summary>
         public void RemoveVmSequenceNumber(string clusterId, string vmId)
         {
-            if (ServiceState == DedupServiceState.Running)
+            if (ServiceState == DedupServiceState.StartedAndFunctional)
             {
                 MessageTransmission mt = new MessageTransmission()
                 {
@@ -744,7 +742,7 @@ namespace Lannoto.Providers.Deduplication.Providers.KillList
             MethodBase methodBase = MethodBase.GetCurrentMethod();
             try
             {
-                if (ServiceState == DedupServiceState.Running)
+                if (ServiceState == DedupServiceState.StartedAndFunctional)
                 {
                     MessageTransmission mt = new MessageTransmission()
                     {
@@ -793,7 +791,7 @@ namespace Lannoto.Providers.Deduplication.Providers.KillList
             MethodBase methodBase = MethodBase.GetCurrentMethod();
             try
             {
-                if (ServiceState == DedupServiceState.Running)
+                if (ServiceState == DedupServiceState.StartedAndFunctional)
                 {
                     MessageTransmission mt = new MessageTransmission()
                     {

@@ -42,7 +42,7 @@ namespace Lannoto.Providers.Deduplication.Providers.Retention
             ServiceReturn serviceReturn = null;
             try
             {
-                this.agentCustomAuthProxyHelper.OpenConnection(this.connectionManager.GetDefaultConnectionDetails(HostOperatingSystemType.Unknown), (IAgentCustomAuthService proxy) =>
+                this.agentCustomAuthProxyHelper.OpenConnection(this.connectionManager.GetDefaultConnectionDetails(Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.Unknown), (IAgentCustomAuthService proxy) =>
                 {
                     serviceReturn = proxy.DedupServiceAddJobToken(jobId, authToken);
                 });
@@ -71,7 +71,7 @@ namespace Lannoto.Providers.Deduplication.Providers.Retention
             ServiceReturn serviceReturn = null;
             try
             {
-                this.agentCustomAuthProxyHelper.OpenConnection(this.connectionManager.GetDefaultConnectionDetails(HostOperatingSystemType.Unknown), delegate (IAgentCustomAuthService proxy)
+                this.agentCustomAuthProxyHelper.OpenConnection(this.connectionManager.GetDefaultConnectionDetails(Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.Unknown), delegate (IAgentCustomAuthService proxy)
                 {
                     serviceReturn = proxy.DedupServiceRemoveJobToken(jobId, authToken);
                 });

@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
+using Lannoto.Providers.Deduplication.Contracts.Retention;
 
 namespace Lannoto.Providers.Deduplication.Providers.Retention
 {
@@ -145,7 +146,7 @@ namespace Lannoto.Providers.Deduplication.Providers.Retention
                             break;
                         }
                     }
-                    int corruptedBlocks;
+                    long corruptedBlocks;
                     // ShutDown supplies the byte count; a failure before this point leaves
                     // claimedBytes at 0 and the exception propagates.
                     retentionRdfLocker.ShutDown(out claimedBytes, out corruptedBlocks);

@@ -2,12 +2,12 @@ using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
 using Lannoto.Contracts.Deduplication.Retention.Data;
-using Lannoto.Contracts.Deduplication.Stores.RecordBased;
 using Lannoto.Contracts.Interfaces.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Lannoto.Providers.Deduplication.Contracts.Retention.Data;
 
 namespace Lannoto.Providers.Deduplication.Providers.Retention
 {
@@ -30,7 +30,7 @@ namespace Lannoto.Providers.Deduplication.Providers.Retention
                     // The folder is resolved through the currently selected realm's path provider,
                     // so it belongs to realmGuid.
                     string vmFolder = repoProvider.SelectedRealmPathProvider.GetVmFolder(vmIdentifier.CustomerId, vmIdentifier.ClusterId, vmIdentifier.VmId);
-                    RetentionVmDetails details = new RetentionVmDetails(vmIdentifier, realmGuid, vmFolder);
+                    RetentionVmDetails details = new RetentionVmDetails(new Stores.RecordBased.VmIdPayload(vmIdentifier.CustomerId, vmIdentifier.ClusterId, vmIdentifier.VmId), realmGuid, vmFolder);
                     retentionRealmVmsCollection.AddVmDetails(details);
                 }
             }
@@ -60,18 +60,17 @@ namespace Lannoto.Providers.Deduplication.Providers.Retention
                 throw new InvalidOperationException($"RepositoryProvider selected realm : {repoProvider.SelectedRealmId}, Requried {realmGuid}");
             }
             List<VirtualMachineIdentifier> result;
-            using (Stores.Databases.TrackingFile.Locker locker = repoProvider.LockAndOpenTrackingFile())
+            using (Stores.Databases.TrackingFile.Locker locker = repoProvider.LockAndOpenTrackingFile(System.IO.FileMode.Open, System.IO.FileAccess.Read))
             {
                 // ToList runs the query while the tracking file is still locked; returning a lazy
                 // query would read it after the lock is released.
                 result = (from rec in locker.UpdateAndReadAll()
-                          where rec.Category == Categories.VirtualMachine
+                          where rec.Category == Categories.LifetimeDb
                           select rec).Select(delegate (Record x)
                           {
-                              // The casts assume every VirtualMachine-category record holds an
-                              // EntityPayload whose Entity is a VirtualMachineIdentifier; any
+                              // The cast assumes every lifetime record holds a VM payload; any
                               // other shape throws InvalidCastException.
-                              EntityPayload payload = (EntityPayload)x.Payload;
+                              var payload = (Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdPayload)x.Payload;
                               return (VirtualMachineIdentifier)payload.Entity;
                           }).ToList();
             }

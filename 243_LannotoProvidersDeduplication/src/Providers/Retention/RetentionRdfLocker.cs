@@ -9,7 +9,6 @@ using Lannoto.Base.Streams;
 using Lannoto.Base.Utilities;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Helpers;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
-using Lannoto.Contracts.Data.Deduplication.Kernel.Utils;
 using Lannoto.Contracts.Deduplication;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup.Retention;
 using Lannoto.Contracts.Interfaces.Logging;

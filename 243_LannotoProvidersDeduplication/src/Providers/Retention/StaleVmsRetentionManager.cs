@@ -4,9 +4,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using Lannoto.Base.Bitmap;
 using Lannoto.Base.IO;
-using Lannoto.Client;
 using Lannoto.Contracts.Data.BackupData;
 using Lannoto.Contracts.Data.Cdp;
 using Lannoto.Contracts.Data.Config;
@@ -14,26 +12,19 @@ using Lannoto.Contracts.Data.Controllers;
 using Lannoto.Contracts.Data.DataStructures;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
-using Lannoto.Contracts.Data.Encryption;
 using Lannoto.Contracts.Data.Notifications;
 using Lannoto.Contracts.Deduplication;
-using Lannoto.Contracts.Deduplication.KillList.KillListTask;
 using Lannoto.Contracts.Deduplication.Retention;
 using Lannoto.Contracts.Deduplication.Retention.Data;
-using Lannoto.Contracts.Deduplication.Stores.RecordBased;
 using Lannoto.Contracts.Interfaces.BackupData;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup.KillList;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Contracts.Tasks.DataOrchestration;
-using Lannoto.Providers.Deduplication.Providers.Retention.Extensions;
 using Lannoto.Providers.Deduplication.Stores.Contexts;
-using Lannoto.Providers.Deduplication.Stores.Databases.TrackingFile;
 using Lannoto.Providers.Deduplication.Utils;
-using Lannoto.Resources.Strings.DataOrchestration;
-using File = Lannoto.Base.IO.File;
-using FileMode = Lannoto.Base.IO.FileMode;
-using FileSize = Lannoto.Base.FileSize;
+using Lannoto.Providers.Deduplication.Contracts;
+using Lannoto.Providers.Deduplication.Contracts.Retention;
+using Lannoto.Providers.Deduplication.Contracts.Retention.Data;
 
 namespace Lannoto.Providers.Deduplication.Providers.Retention
 {
@@ -151,7 +142,7 @@ namespace Lannoto.Providers.Deduplication.Providers.Retention
             IList<VirtualMachineIdentifier> vms;
             using (Locker trackingFileLocker = this.repoProvider.LockAndOpenTrackingFile(System.IO.FileMode.Open, System.IO.FileAccess.Read))
             {
-                vms = trackingFileLocker.UpdateAndReadAll().Where(rec => rec.Category == Categories.VIRTUALMACHINE).Select(x => ((EntityPayload)x.Payload).Entity).Cast<VirtualMachineIdentifier>().ToList();
+                vms = trackingFileLocker.UpdateAndReadAll().Where(rec => rec.Category == Categories.LifetimeDb).Select(x => ((EntityPayload)x.Payload).Entity).Cast<VirtualMachineIdentifier>().ToList();
             }
 
             return vms;
@@ -217,7 +208,7 @@ namespace Lannoto.Providers.Deduplication.Providers.Retention
             FolderOp.Create(this.tempFolder);
 
             DateTime recoveryPointTimestamp = DateTime.SpecifyKind(DateTime.MinValue, DateTimeKind.Utc);
-            var backupDescriptor = new BackupDescriptor(null, realmGuid, recoveryPointTimestamp, vm.CustomerId, vm.ClusterId, vm.VmId, this.tempFolder, null, this.logProvider, Contracts.Data.Jobs.JobOperationType.CloudPush);
+            var backupDescriptor = new BackupDescriptor(null, realmGuid, recoveryPointTimestamp, vm.CustomerId, vm.ClusterId, vm.VmId, this.tempFolder, null, this.logProvider, Lannoto.Contracts.Data.Jobs.JobOperationType.CloudPush);
 
             return new RepositoryBackupContext(this.repoProvider, backupDescriptor, new Telemetry());
         }

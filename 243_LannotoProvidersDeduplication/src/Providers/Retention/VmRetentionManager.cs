@@ -13,6 +13,7 @@ namespace Lannoto.Providers.Deduplication.Providers.Retention
     using Lannoto.Store.Contracts;
     using Lannoto.Vmb.SharedContracts.Data.Cdp;
     using Lannoto.Vmb.SharedContracts.Data.Controllers;
+    using RetentionVersions = Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.RetentionVersions;
 
     /// <summary>
     /// Static helpers that apply a retention policy to an entity's backup history, drop the deleted
@@ -140,7 +141,7 @@ namespace Lannoto.Providers.Deduplication.Providers.Retention
         {
             // Creates the backup data if it is missing, so the history query below has a store to
             // read. It is opened without a write lock because this path only reads.
-            historyManager.GetOrCreateBackupData(cancellationToken: cancellation, lockForWrite: false, createIfMissing: true);
+            historyManager.GetOrCreateBackupData(cancellationToken: cancellation, allowCreate: true);
 
             // We only need the last successful version to highlight for the retention policy, so take a maximum of 1
             // Only need this last version opposed to all history now as we don't need to report on what we keep in this flow.

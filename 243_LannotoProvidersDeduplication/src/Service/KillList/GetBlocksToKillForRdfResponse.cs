@@ -1,6 +1,5 @@
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
-using Lannoto.Providers.Deduplication.S3;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -6,21 +6,22 @@ using Lannoto.Base.Errors;
 using Lannoto.Base.IO;
 using Lannoto.Base.Streams;
 using Lannoto.Base.Utilities;
-using Lannoto.Compression;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Helpers;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
 using Lannoto.Contracts.Deduplication;
-using Lannoto.Contracts.Deduplication.Data;
 using Lannoto.Contracts.Deduplication.Utils;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.OffsiteServer.Data;
 using Lannoto.Providers.Deduplication.Stores.Databases;
-using Lannoto.Providers.Deduplication.Stores.Databases.TrackingFile;
 using Lannoto.Providers.Deduplication.Utils;
 using RenvaNor.Contracts.CloudStorage.Interfaces;
+using Lannoto.Providers.Deduplication.Contracts;
+using Lannoto.Providers.Deduplication.Data;
+using static Lannoto.Providers.Deduplication.Stores.Databases.TrackingFile;
+using Lannoto.Providers.Deduplication.Stores.RecordBased;
 
 namespace Lannoto.Providers.Deduplication.Stores.Contexts
 {
@@ -72,7 +73,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
         /// </summary>
         public static string AzureBlockId(byte[] plaintextChecksum)
         {
-            return Lannoto.Contracts.Deduplication.Converter.ToHexString(plaintextChecksum);
+            return Lannoto.Common.Core.Collections.ByteArray.ToHexString(plaintextChecksum);
         }
 
         public static string AzureBlockId(BlockSource bs)
@@ -92,7 +93,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
             // Each uploaded buffer is a 64-byte header followed by the treated payload. For a
             // TreatedLength of 4096 the buffer is 4160 bytes and the payload starts at byte 64.
             var withHeader = new byte[block.TreatedLength + 64];
-            Buffer.BlockCopy(Lannoto.Contracts.Deduplication.Utils.RDFUtilities.GenerateHeader(block), 0, withHeader, 0, 64);
+            Buffer.BlockCopy(RdfHeader.Generate(block), 0, withHeader, 0, 64);
             Buffer.BlockCopy(block.Payload, 0, withHeader, 64, block.TreatedLength);
             // The treated checksum is passed along with the bytes, while the id comes from the
             // plaintext checksum.
@@ -277,7 +278,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
                 }
             }
 
-            ChannelExpress.Compress(sourceStream, destinationPath, ConfigurationProvider.DegreeOfParallelism, ConfigurationProvider.CompressionAlgorithm, null, telemetry, Logger, false);
+            ChannelExpress.Compress(sourceStream, destinationPath, ConfigurationProvider.DegreeOfParallelism, ConfigurationProvider.CompressionAlgorithm.ToDedup(), null, telemetry, Logger, false);
             Logger.Trace(this, MethodBase.GetCurrentMethod(), "Compression finished");
         }
 
@@ -307,7 +308,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
                 // The position must be reset after the download has written the stream, or
                 // decompression would start at its end.
                 inStream.Position = 0;
-                ChannelExpress.Decompress(inStream, outStream, ConfigurationProvider.DegreeOfParallelism, Paths.GetFileName(downloadPath), ConfigurationProvider.CompressionAlgorithm, null, telemetry, Logger, true);
+                ChannelExpress.Decompress(inStream, outStream, ConfigurationProvider.DegreeOfParallelism, Paths.GetFileName(downloadPath), ConfigurationProvider.CompressionAlgorithm.ToDedup(), null, telemetry, Logger, true);
             }
 
             Logger.Trace(this, MethodBase.GetCurrentMethod(), "File fetched and decompressed");
@@ -372,7 +373,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
             throw new NotSupportedException();
         }
 
-        public void ArchiveAndUntrackFiles(IList<Contracts.Deduplication.Stores.RecordBased.Record> records)
+        public void ArchiveAndUntrackFiles(IList<Record> records)
         {
             throw new NotSupportedException();
         }

@@ -11,6 +11,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
     using Lannoto.Common.Utils;
     using Lannoto.Providers.Deduplication.Contracts;
     using Lannoto.Store.Contracts;
+    using Lannoto.Store.Contracts.OptionSupport;
     using Lannoto.Store.Foundation.Providers.Common.OptionSupport;
 
     /// <summary>

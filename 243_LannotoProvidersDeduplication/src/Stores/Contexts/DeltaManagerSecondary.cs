@@ -12,6 +12,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
     using Lannoto.Common.Utils;
     using Lannoto.Contracts.Interfaces.OptionSupport;
     using Lannoto.Store.Contracts;
+    using Lannoto.Store.Contracts.OptionSupport;
     using Lannoto.Store.Foundation.Providers.Common.OptionSupport;
 
     internal class DeltaManagerSecondary

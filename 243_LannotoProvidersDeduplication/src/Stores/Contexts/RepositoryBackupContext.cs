@@ -12,8 +12,6 @@ using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
 using Lannoto.Contracts.Data.Jobs;
 using Lannoto.Contracts.Deduplication;
-using Lannoto.Contracts.Deduplication.Data;
-using Lannoto.Contracts.Deduplication.Stores.RecordBased;
 using Lannoto.Contracts.Deduplication.Utils;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.Logging;
@@ -25,6 +23,9 @@ using Lannoto.Providers.Deduplication.Stores.Databases;
 using Lannoto.Providers.Deduplication.Providers;
 using Lannoto.Base.IO;
 using Lannoto.Providers.Deduplication.Utils;
+using Lannoto.Providers.Deduplication.Stores.RecordBased;
+using Lannoto.Providers.Deduplication.Contracts;
+using Lannoto.Providers.Deduplication.Data;
 
 namespace Lannoto.Providers.Deduplication.Stores.Contexts
 {
@@ -191,7 +192,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
             if (record == null)
                 throw new Exception("ALTERR_DEDUP_PARTIALMAPPING_001");
 
-            if (record.Category == Categories.Mapping)
+            if (record.Category == Categories.MappingDb)
             {
                 // just copy the mapping db to the temp folder
                 using (var fsOut = new CompatibleFileStream(destPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, FileOp.FileAttrib.Compressed, this.Logger))
@@ -284,22 +285,22 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
                 // Only interims strictly newer than the mapping and no newer than mergeUptoVersion
                 // are taken, and only those whose customer, cluster and VM ids match this backup,
                 // ignoring case. Both full interims and restricted deltas count.
-                var filteredInterims = this.TrackingFile.ReadAll().Where(rec => (rec.Category == Categories.InterimDbMapping || rec.Category == Categories.RestrictedDelta)
-                    && ((EntityTimestampPayload)rec.Payload).Timestamp > mappingDate
-                    && ((EntityTimestampPayload)rec.Payload).Timestamp <= mergeUptoVersion
-                    && string.Equals(((EntityTimestampPayload)rec.Payload).CustomerId, this.BackupDescriptor.CustomerId, StringComparison.OrdinalIgnoreCase)
-                    && string.Equals(((EntityTimestampPayload)rec.Payload).ClusterId, this.BackupDescriptor.ClusterId, StringComparison.OrdinalIgnoreCase)
-                    && string.Equals(((EntityTimestampPayload)rec.Payload).VmId, this.BackupDescriptor.VmId, StringComparison.OrdinalIgnoreCase));
+                var filteredInterims = this.TrackingFile.ReadAll().Where(rec => (rec.Category == Categories.InterimMappingDb || rec.Category == Categories.RestrictedDelta)
+                    && ((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdTimestampPayload)rec.Payload).Timestamp > mappingDate
+                    && ((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdTimestampPayload)rec.Payload).Timestamp <= mergeUptoVersion
+                    && string.Equals(((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdTimestampPayload)rec.Payload).CustomerId, this.BackupDescriptor.CustomerId, StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdTimestampPayload)rec.Payload).ClusterId, this.BackupDescriptor.ClusterId, StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdTimestampPayload)rec.Payload).VmId, this.BackupDescriptor.VmId, StringComparison.OrdinalIgnoreCase));
 
                 // Merging must run oldest first, because each interim's previous version has to
                 // equal the timestamp of the one merged before it.
-                var orderedInterims = filteredInterims.OrderBy(payload => ((EntityTimestampPayload)payload.Payload).Timestamp);
+                var orderedInterims = filteredInterims.OrderBy(payload => ((Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdTimestampPayload)payload.Payload).Timestamp);
 
                 uint mergedInterims = 0;
 
                 foreach (var tip in orderedInterims)
                 {
-                    var entityTimestampPayload = (EntityTimestampPayload)tip.Payload;
+                    var entityTimestampPayload = (Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdTimestampPayload)tip.Payload;
                     this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "Merging interim: " + entityTimestampPayload);
                     var interimDbPath = getPathForInterim(entityTimestampPayload.Timestamp);
 
@@ -315,7 +316,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
 
                         using (var fsInterimDb = new CompatibleFileStream(interimDbPath, FileMode.Create, FileAccess.Write, FileShare.None, FileOp.FileAttrib.Compressed | FileOp.FileAttrib.TemporaryFile, this.Logger))
                         {
-                            if (tip.Category == Categories.InterimDbMapping)
+                            if (tip.Category == Categories.InterimMappingDb)
                             {
                                 this.repositoryProvider.FetchInterimDatabase(entityTimestampPayload.Entity, entityTimestampPayload.Timestamp, fsInterimDb, null);
                             }
@@ -456,13 +457,13 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
                     // Only full interims count here, never restricted deltas, and the entity must
                     // match exactly; they are merged oldest first.
                     var orderedInterims = this.TrackingFile.ReadAll()
-                        .Where(rec => rec.Category == Categories.InterimDbMapping).Select(rec => (EntityTimestampPayload)rec.Payload)
+                        .Where(rec => rec.Category == Categories.InterimMappingDb).Select(rec => (Lannoto.Providers.Deduplication.Stores.RecordBased.VmIdTimestampPayload)rec.Payload)
                         .Where(payload => payload.Timestamp > lifetimeDate.Value && payload.Entity.Equals(this.BackupDescriptor.Entity))
                         .OrderBy(payload => payload.Timestamp);
 
                     DateTime lastMergedInterimVersion = lifetimeDate.Value;
                     uint mergedInterims = 0;
-                    foreach (Contracts.Data.DataTransfer.Dedup.Stores.RecordBased.EntityTimestampPayload interim in orderedInterims)
+                    foreach (var interim in orderedInterims)
                     {
                         this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "Merging interim: " + interim);
                         var interimDbPath = getPathForInterim(interim.Timestamp);
@@ -511,9 +512,9 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
                     // A lifetime DB without a last backup time is accepted only for restores and
                     // for milestone backups; an interim backup has nothing to chain from and is
                     // refused.
-                    if (this.BackupDescriptor.OperationType == JobOperationType.Backup)
+                    if (this.BackupDescriptor.OperationType == Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.Backup)
                     {
-                        if (this.BackupDescriptor.CdpBackupType == CdpBackupType.MilestoneOnly)
+                        if (this.BackupDescriptor.CdpBackupType == Lannoto.Store.Contracts.CdpBackupType.Milestone)
                         {
                             this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "LastBackupVersionUtc is not set, ignoring as this is a milestone");
                         }
@@ -619,12 +620,12 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
                         });
                     }
 
-                    // Blocks never checked before get their count raised and are tracked without
-                    // waiting, so the next run knows they have been checked.
-                    if (blockDedup.SanityCheckCount == Contracts.Data.DataTransfer.Dedup.Stores.BlockDedup.SanityCheckStatus.None)
+                    // Blocks never checked before get their count raised and are tracked, so the
+                    // next run knows they have been checked.
+                    if (blockDedup.SanityCheckCount == Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.BlockDedup.SanityCheckStatus.NotChecked)
                     {
                         blockDedup.SanityCheckCount++;
-                        dedupSvc.TrackBlock(block, wait: false);
+                        dedupSvc.TrackBlock(block);
                     }
 
                     processed++;

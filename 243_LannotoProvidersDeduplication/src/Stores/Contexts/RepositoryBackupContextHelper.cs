@@ -10,12 +10,9 @@ using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
 using Lannoto.Contracts.Data.Jobs;
 using Lannoto.Contracts.Deduplication;
-using Lannoto.Contracts.Deduplication.Stores;
-using Lannoto.Contracts.Deduplication.Stores.RecordBased;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Deduplication.Data;
 using Lannoto.Providers.Deduplication.Providers;
-using Lannoto.Providers.Deduplication.Stores.Databases.TrackingFile;
 using Lannoto.Providers.Deduplication.Utils;
 using System;
 using System.Collections.Generic;
@@ -24,6 +21,8 @@ using System.Linq;
 using System.Reflection;
 using static Lannoto.Base.IO.FileOp;
 using static Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased.Categories;
+using Lannoto.Providers.Deduplication.Stores.RecordBased;
+using static Lannoto.Providers.Deduplication.Stores.Databases.TrackingFile;
 
 namespace Lannoto.Providers.Deduplication.Stores.Contexts
 {
@@ -45,8 +44,8 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
 
 			// An interim category means the milestone for this backup is not stored, so the
 			// mapping is rebuilt from the previous milestone plus the later interims.
-			if (trackedMappingDbOrSimilarRecord.Category == Records ||
-			    trackedMappingDbOrSimilarRecord.Category == PartialRecords) // tracked version is interim => milestone version corresponding to last backup was lost
+			if (trackedMappingDbOrSimilarRecord.Category == InterimMappingDb ||
+			    trackedMappingDbOrSimilarRecord.Category == PartialInterimMappingDb) // tracked version is interim => milestone version corresponding to last backup was lost
 			{
 				actualMergedMappingDbPath =
 					GetMilestoneMappingFromInterims(trackingLocker, sessionFolder, repoProvider, desc, telemetry);
@@ -55,8 +54,8 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
 			{
 				// Only mapping or partial mapping categories can be fetched directly; any other
 				// category throws.
-				if (trackedMappingDbOrSimilarRecord.Category != MappingDbs &&
-				    trackedMappingDbOrSimilarRecord.Category != PartialMappingDbs)
+				if (trackedMappingDbOrSimilarRecord.Category != MappingDb &&
+				    trackedMappingDbOrSimilarRecord.Category != PartialMappingDb)
 				{
 					throw new InvalidOperationException($"{trackedMappingDbOrSimilarRecord} is invalid and not supported");
 				}
@@ -64,7 +63,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
 				desc.Logger.Trace(methodLabel, "Version is milestone...Fetching directly"); 
 				//tracked version is milestone so download directly
 
-				actualMergedMappingDbPath = Path.Combine(desc.SessionFolder , Paths.Combine(desc.SessionFolder, desc.BackupTimestamp.GetMapDbUncompressedFilename()));
+				actualMergedMappingDbPath = Path.Combine(desc.SessionFolder , Paths.Combine(desc.SessionFolder, RealmPathProvider.GetMapDbUncompressedFilename(desc.BackupTimestamp)));
 				// FileMode.Create overwrites any file of the same name already in the session
 				// folder.
 				using (var fs = new CompatibleFileStream(actualMergedMappingDbPath , FileMode.Create, FileAccess.ReadWrite,
@@ -104,8 +103,8 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
 
 				// The milestone lookup must yield a mapping or partial mapping record; anything
 				// else means the version list is inconsistent.
-				if (trackedMappingDbOrPartialMappingDbRecord.Category != MappingDbs &&
-				    trackedMappingDbOrPartialMappingDbRecord.Category != PartialMappingDbs)
+				if (trackedMappingDbOrPartialMappingDbRecord.Category != MappingDb &&
+				    trackedMappingDbOrPartialMappingDbRecord.Category != PartialMappingDb)
 				{
 					//happens when list of versions are out of order with previous version being a mapping/partial mapping
 					//while latest version is a variant
@@ -140,19 +139,19 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
 
 		private static string GetTempMappingDbPath(DateTime mappingVersion, string sessionFolder)
 		{
-			return Path.Combine(sessionFolder, Paths.Combine(sessionFolder, mappingVersion.GetMapDbUncompressedFilename()));
+			return Path.Combine(sessionFolder, Paths.Combine(sessionFolder, RealmPathProvider.GetMapDbUncompressedFilename(mappingVersion)));
 		}
 
 		private static string GetTempInterimDbPath(DateTime interimVersion, string sessionFolder)
 		{
-			return Path.Combine(sessionFolder, Paths.Combine(sessionFolder, interimVersion.GetInterimDbUncompressedFilename()));
+			return Path.Combine(sessionFolder, Paths.Combine(sessionFolder, RealmPathProvider.GetInterimDbUncompressedFilename(interimVersion)));
 		}
 
 		public static string GetLifetimeUpdatedFromInterims(
 			Locker trackingFileLocker,
 			FileLocker lifetimeFileLock,
 			string sessionFolder,
-			Contracts.Data.DataTransfer.Dedup.Operations.BackupDescriptor desc,
+			Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.BackupDescriptor desc,
 			Providers.RepositoryProvider repoProvider, Telemetry telemetry)
 		{
 			var methodLabel = LogProviderExtension.GetTypeMethodLabel(null, MethodBase.GetCurrentMethod());
@@ -184,7 +183,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
 					// block. A caller-supplied locker is never disposed here, and one not held
 					// with ReadWrite only produces a warning.
 					lifetimeFileLock = repoProvider.CreateFileLocker(actualLifetimePath, true);
-					lifetimeFileLock.LockAllowSharedReadWrite(Constants.DedupFileLockLongTimeout);
+					lifetimeFileLock.LockAllowSharedReadWrite(Lannoto.Contracts.Data.DataTransfer.Constants.DedupFileLockLongTimeout);
 					disposelockAtEnd = true;
 				}
 				else if (lifetimeFileLock.LastLockParams.FileAccess != FileAccess.ReadWrite)
@@ -213,7 +212,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
 		}
 
 		private static string FetchLifetimeDb(FileLocker lifetimeLocker, string sessionFolder
-		, Contracts.Data.DataTransfer.Dedup.Operations.BackupDescriptor desc, RepositoryProvider repoProvider, Telemetry telemetry)
+		, Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.BackupDescriptor desc, RepositoryProvider repoProvider, Telemetry telemetry)
 		{
 			byte[] fetchedLifetimeChecksum;
 			return FetchLifetimeDb(lifetimeLocker, sessionFolder, desc.CustomerId, desc.ClusterId, desc.VmId,
@@ -256,7 +255,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
 			Locker trackingFile,
 			string tempLifetimeDbPath,
 			string sessionFolder,
-			RepositoryProvider repo, Contracts.Data.DataTransfer.Dedup.Operations.BackupDescriptor desc, Telemetry telemetry)
+			RepositoryProvider repo, Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.BackupDescriptor desc, Telemetry telemetry)
 		{
 			var methodLabel = LogProviderExtension.GetTypeMethodLabel(null, MethodBase.GetCurrentMethod());
 			desc.Logger.Trace(methodLabel, "Possibly merging interim mapping db/s into lifetime");
@@ -277,7 +276,8 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
 			// marked as UTC, and its customer and cluster fields are null.
 			var backupTimestamp = DateTime.SpecifyKind(DateTime.MinValue, DateTimeKind.Utc);
 			
-			var desc = new Contracts.Data.DataTransfer.Dedup.Operations.BackupDescriptor(null, repo.SelectedRealmId, backupTimestamp, entity, sessionFolder, null ,logger, operationType);
+			// The job operation types of Lannoto.Contracts and of Vmb share their numbers.
+			var desc = new Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.BackupDescriptor(null, repo.SelectedRealmId, backupTimestamp, entity, sessionFolder, null ,logger, (Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType)operationType);
 			return MergeFollowingInterimsIntoLifetime(trackingFile, tempLifetimeDbPath, sessionFolder, repo, desc, telemetry);
 		}
 
@@ -325,7 +325,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
 					}
 					FolderOp.Create(lifetimeSessionFolder);
 
-					var id = ((EntityPayload)vm.Payload).Entity;
+					var id = ((VmIdPayload)vm.Payload).Entity;
 					logger.Trace(methodLabel, $"Processing {id}");
 					var lifetimepath = vm.GetFilePath(repoProvider.SelectedRealmPathProvider);
 
@@ -390,7 +390,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
 		/// </summary>
 		private static IList<Record> GetVmsInRealm(Locker trackingFileLocker)
 		{
-			return trackingFileLocker.UpdateAndReadAll().Where(rec=> rec.Category == Categories.Lifetimes).ToList();
+			return trackingFileLocker.UpdateAndReadAll().Where(rec=> rec.Category == Categories.LifetimeDb).ToList();
 		}
 
 		/// <summary>

@@ -12,7 +12,6 @@ using Lannoto.Providers.Deduplication.DataTransfer;
 using Lannoto.Providers.Deduplication.Utils;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.Blocks;
-using Lannoto.Store.Contracts.Mapping;
 using Lannoto.Store.Contracts.OptionSupport;
 using BlockInfo = Lannoto.Common.DataTransfer.Core.BlockInfo;
 using BlockShared = Lannoto.Common.DataTransfer.Core.BlockShared;
@@ -99,15 +98,15 @@ internal class SessionBackupContext : IDisposable
         {
             this.StatsFile.IncrementDuplicateBlocksInMemory();
         }
-        else if (block.SharedBlock.DedupLookupState == BlockShared.LookupState.LookedUp)
+        else if (block.SharedBlock.DedupLookupState == Lannoto.Common.DataTransfer.Core.BlockShared.LookupState.DeduplicatedInPrevious)
         {
             this.StatsFile.IncrementDuplicateBlocksInPreviousMapping();
         }
-        else if (block.SharedBlock.DedupLookupState == BlockShared.LookupState.LookupFound)
+        else if (block.SharedBlock.DedupLookupState == Lannoto.Common.DataTransfer.Core.BlockShared.LookupState.DeduplicatedInDedupService)
         {
             this.StatsFile.IncrementDuplicateBlocksInDedupService();
         }
-        else if (block.SharedBlock.DedupLookupState == BlockShared.LookupState.LookupNotFound)
+        else if (block.SharedBlock.DedupLookupState == Lannoto.Common.DataTransfer.Core.BlockShared.LookupState.NewBlock)
         {
             this.StatsFile.IncrementFirstEncounteredBlocks();
         }

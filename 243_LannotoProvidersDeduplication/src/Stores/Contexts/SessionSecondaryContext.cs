@@ -7,19 +7,14 @@ using System.Threading;
 using Lannoto.Common.Core;
 using Lannoto.Common.Core.Collections;
 using Lannoto.Common.DataTransfer.Core;
-using Lannoto.Common.DataTransfer.Core.BackupContracts;
-using Lannoto.Common.DataTransfer.Core.BlockDb;
-using Lannoto.Common.DataTransfer.Core.BlockInfoExtensions;
 using Lannoto.Common.ThinDB;
 using Lannoto.Common.Tracing;
 using Lannoto.Common.Tracing.Formatters;
 using Lannoto.Contracts.Data.DataStructures;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
-using Lannoto.Contracts.Data.OperationStats;
 using Lannoto.Contracts.Interfaces.OptionSupport;
 using Lannoto.Providers.Deduplication.Contracts;
 using Lannoto.Providers.Deduplication.Contracts.Statistics;
-using Lannoto.Providers.Deduplication.Contracts.Statistics.Secondary;
 using Lannoto.Providers.Deduplication.Stores.Databases;
 using Lannoto.Providers.Deduplication.Utils;
 using Lannoto.Store.Contracts;
@@ -314,8 +309,8 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
                 // Each branch stops the incomplete timer before its own work, so the store lookup
                 // time is not counted as database time.
                 timingCurrentThread.IncompleteTime.Stop();
-                block.SharedBlock.DedupLookupState = BlockShared.LookupState.NotDuplicate;
-                block.SharedBlock.ActiveState = BlockShared.ActionStatus.Ignore;
+                block.SharedBlock.DedupLookupState = Lannoto.Common.DataTransfer.Core.BlockShared.LookupState.NewBlock;
+                block.SharedBlock.ActiveState = Lannoto.Common.DataTransfer.Core.BlockShared.ActionStatus.Ignore;
                 StatsAllFiles[block.SourceFileId].IncrementDuplicateBlocksInMemory();
             }
             else
@@ -327,13 +322,13 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
                 // leaves the per-file lookup counters unchanged.
                 switch (block.SharedBlock.DedupLookupState)
                 {
-                    case BlockShared.LookupState.Duplicate:
+                    case Lannoto.Common.DataTransfer.Core.BlockShared.LookupState.DeduplicatedInDedupService:
                         StatsAllFiles[block.SourceFileId].IncrementDuplicateBlocksInDedupService();
                         break;
-                    case BlockShared.LookupState.DuplicateInLastVersion:
+                    case Lannoto.Common.DataTransfer.Core.BlockShared.LookupState.DeduplicatedInPrevious:
                         StatsAllFiles[block.SourceFileId].IncrementDuplicateBlocksInPreviousMapping();
                         break;
-                    case BlockShared.LookupState.NotDuplicate:
+                    case Lannoto.Common.DataTransfer.Core.BlockShared.LookupState.NewBlock:
                         StatsAllFiles[block.SourceFileId].IncrementFirstEncounteredBlocks();
                         break;
                 }
@@ -537,7 +532,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
             var result = this.storeBackupSession.WriteBlock(block);
             // Only a successful write counts as a treated block; other results leave statistics
             // unchanged.
-            if (result == WriteBlockResult.Success)
+            if (result == WriteBlockResult.Written)
             {
                 StatsAllFiles[block.SourceFileId].TrackTreatedBlock(block);
             }
@@ -666,6 +661,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
                     name,
                     dbPath,
                     ConcurrencyConfig.Default.BufferDegreeOfParallelism,
+                    Lannoto.Contracts.Interfaces.Logging.BlankLogProvider.Instance,
                     db =>
                     {
                         db.Open(FileMode.Open);

@@ -214,7 +214,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 			{
 				// Items are dropped in reverse order of creation, subclass items first and the kvp
 				// table last, so dependent indexes and views go before the tables they refer to.
-				foreach (var schemaItem in GetSchemaItems().Reverse().Concat(DefaultSchemaItems.Reverse()))
+				foreach (var schemaItem in Enumerable.Reverse(GetSchemaItems()).Concat(Enumerable.Reverse(DefaultSchemaItems)))
 					DropSchemaItem(schemaItem);
 				ResetCommandCache();
 			});

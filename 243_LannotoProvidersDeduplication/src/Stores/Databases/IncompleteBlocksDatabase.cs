@@ -19,7 +19,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 	/// </summary>
 	internal class IncompleteBlocksDatabase : Database
 	{
-		public IncompleteBlocksDatabase(string path) : base(path)
+		public IncompleteBlocksDatabase(string path, Lannoto.Contracts.Interfaces.Logging.ILogProvider logger = null) : base(path, logger)
 		{
 		}
 
@@ -32,7 +32,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 				// The checksum is stored as two 64-bit columns because SQLite integers hold at
 				// most 64 bits.
 				LannotoTuple<long, long> lannotoTuple = LannotoConverter.SplitChecksum(block.SharedBlock.PlaintextChecksum);
-				int num = PrepareSql("INSERT INTO FileChecksums (PlaintextChecksum1, PlaintextChecksum2, OffsetInSource, SourceFileID, PlainTextLength) VALUES (@P, @Q, @O, @S, @L)", new[]
+				int num = PrepareSql("INSERT INTO FileChecksums (PlaintextChecksum1, PlaintextChecksum2, OffsetInSource, SourceFileID, PlainTextLength) VALUES (@P, @Q, @O, @S, @L)", new SQLiteParameter[]
 				{
 					new Database.SqlParameter("@P", DbType.Int64, lannotoTuple.Item1),
 					new Database.SqlParameter("@Q", DbType.Int64, lannotoTuple.Item2),
@@ -88,7 +88,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 		public bool ChecksumExists(long checksumPart1, long checksumPart2)
 		{
 			// Only the presence of a row matters; LIMIT 1 stops at the first match.
-			return PrepareSql("SELECT PlaintextChecksum1 FROM FileChecksums WHERE PlaintextChecksum1 = @PlaintextChecksum1 AND PlaintextChecksum2 = @PlaintextChecksum2 limit 1", new[]
+			return PrepareSql("SELECT PlaintextChecksum1 FROM FileChecksums WHERE PlaintextChecksum1 = @PlaintextChecksum1 AND PlaintextChecksum2 = @PlaintextChecksum2 limit 1", new SQLiteParameter[]
 			{
 				new Database.SqlParameter("@PlaintextChecksum1", DbType.Int64, checksumPart1),
 				new Database.SqlParameter("@PlaintextChecksum2", DbType.Int64, checksumPart2)
@@ -99,7 +99,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 		public IList<BlockInfo> ReadBlocksForChecksum([NotNull] byte[] checksum)
 		{
 			LannotoTuple<long, long> lannotoTuple = LannotoConverter.SplitChecksum(checksum);
-			using (SQLiteDataReader sqliteDataReader = PrepareSql("SELECT PlaintextChecksum1, PlaintextChecksum2, OffsetInSource, SourceFileID, PlainTextLength FROM FileChecksums where PlaintextChecksum1 = @P and PlaintextChecksum2 = @Q", new[]
+			using (SQLiteDataReader sqliteDataReader = PrepareSql("SELECT PlaintextChecksum1, PlaintextChecksum2, OffsetInSource, SourceFileID, PlainTextLength FROM FileChecksums where PlaintextChecksum1 = @P and PlaintextChecksum2 = @Q", new SQLiteParameter[]
 			{
 				new Database.SqlParameter("@P", DbType.Int64, lannotoTuple.Item1),
 				new Database.SqlParameter("@Q", DbType.Int64, lannotoTuple.Item2)

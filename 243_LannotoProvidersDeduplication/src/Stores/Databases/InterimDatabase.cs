@@ -8,7 +8,6 @@ using System.Reflection;
 using Lannoto.Contracts.Data.DataStructures;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
 using Lannoto.Contracts.Deduplication;
-using Lannoto.Contracts.Deduplication.DTOs.Databases;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Deduplication.Utils;
 
@@ -149,9 +148,9 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 				else
 				{
 					lannotoTuple = LannotoConverter.SplitChecksum(block.PlaintextChecksum);
-					num = ((KillBlock)block.SharedBlock).RawDataFileOffset;
+					num = block.SharedBlock.RawDataFileOffset;
 				}
-				int num2 = PrepareSql(string.Format("INSERT INTO interimmap{0} (OffsetInSource, PlaintextLength, PlaintextChecksum1, PlaintextChecksum2, RawDataFileId, RawDataFileOffset) ", fileId) + "VALUES (@O, @L, @P, @Q, @RI, @RO)", (SQLiteParameter)new Database.SqlParameter("@O", DbType.Int64, block.OffsetInSource), (SQLiteParameter)new Database.SqlParameter("@L", DbType.Int64, block.PlaintextLength), (SQLiteParameter)new Database.SqlParameter("@P", DbType.Int64, lannotoTuple.Item1), (SQLiteParameter)new Database.SqlParameter("@Q", DbType.Int64, lannotoTuple.Item2), (SQLiteParameter)new Database.SqlParameter("@RI", DbType.Int64, ((KillBlock)block.SharedBlock).RawDataFileId), (SQLiteParameter)new Database.SqlParameter("@RO", DbType.Int64, num)).ExecuteNonQuery();
+				int num2 = PrepareSql(string.Format("INSERT INTO interimmap{0} (OffsetInSource, PlaintextLength, PlaintextChecksum1, PlaintextChecksum2, RawDataFileId, RawDataFileOffset) ", fileId) + "VALUES (@O, @L, @P, @Q, @RI, @RO)", (SQLiteParameter)new Database.SqlParameter("@O", DbType.Int64, block.OffsetInSource), (SQLiteParameter)new Database.SqlParameter("@L", DbType.Int64, block.PlaintextLength), (SQLiteParameter)new Database.SqlParameter("@P", DbType.Int64, lannotoTuple.Item1), (SQLiteParameter)new Database.SqlParameter("@Q", DbType.Int64, lannotoTuple.Item2), (SQLiteParameter)new Database.SqlParameter("@RI", DbType.Int64, block.SharedBlock.RawDataFileId), (SQLiteParameter)new Database.SqlParameter("@RO", DbType.Int64, num)).ExecuteNonQuery();
 				if (num2 != 1)
 				{
 					throw new InvalidOperationException($"INSERT affected {num2} rows instead of 1");
@@ -275,8 +274,8 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 					OffsetInSource = offsetInSourceFile,
 					SourceFileId = checked((int)fileId)
 				};
-				((KillBlock)newBlockSource.SharedBlock).RawDataFileId = rawDataFileId;
-				((KillBlock)newBlockSource.SharedBlock).RawDataFileOffset = rawDatafileOffset;
+				newBlockSource.SharedBlock.RawDataFileId = rawDataFileId;
+				newBlockSource.SharedBlock.RawDataFileOffset = rawDatafileOffset;
 				((BlockDedup)newBlockSource.SharedBlock).PlaintextLength = plaintextLength;
 				blockSource = newBlockSource;
 				// A length of zero or less cannot come from a real block, so the whole database is
@@ -287,7 +286,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 				}
 				// A RawDataFileId of 0 marks a blank block. Its checksum must match one of the two
 				// markers, and any other pair is treated as corruption.
-				if (((KillBlock)blockSource.SharedBlock).RawDataFileId == 0)
+				if (blockSource.SharedBlock.RawDataFileId == 0)
 				{
 					if (checksumPart1 == ZeroBlockChecksum.Item1 && checksumPart2 == ZeroBlockChecksum.Item2)
 					{
@@ -297,7 +296,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 					{
 						throw new FormatException("Invalid checksum for blank block");
 					}
-					((KillBlock)blockSource.SharedBlock).RawDataFileOffset = -1L;
+					blockSource.SharedBlock.RawDataFileOffset = -1L;
 				}
 				else
 				{
@@ -370,7 +369,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 				SourceFile[] array2 = array;
 				foreach (SourceFile sourceFile in array2)
 				{
-					Logger.Trace(this, MethodBase.GetCurrentMethod(), sourceFile, "Adding index");
+					Logger.Trace(this, MethodBase.GetCurrentMethod(), $"Adding index: {sourceFile}");
 					PrepareSql(string.Format("CREATE INDEX interimmap{0}_PT1_IDX ON interimmap{1} (PlaintextChecksum1)", sourceFile.Id, sourceFile.Id)).ExecuteNonQuery();
 					ResetCommandCache();
 				}
@@ -395,7 +394,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 			}
 
 			// New DB. Go through each interim DB and update the locations of blocks contained in the lifetime DB
-			int[] interimFileIds = GetAllFilePaths().Select((LannotoTuple<string, int> x) => x.Item2).ToArray();
+			int[] interimFileIds = GetSourceFiles().Select(x => (int)x.Id).ToArray();
 			// ATTACH cannot run inside a transaction, so it is executed before BeginTransaction.
 			SQLiteCommand sQLiteCommand = GetCachedCommand("attachlifetime");
 			if (sQLiteCommand == null)

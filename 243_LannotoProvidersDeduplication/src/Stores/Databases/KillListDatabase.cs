@@ -1,9 +1,6 @@
-using Lannoto.Common.Core.Utilities;
 using Lannoto.Contracts.Data.DataStructures;
-using Lannoto.Contracts.Data.DataTransfer.Common;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
-using Lannoto.Contracts.Interfaces.Lannoto;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Deduplication.Utils;
 using System;

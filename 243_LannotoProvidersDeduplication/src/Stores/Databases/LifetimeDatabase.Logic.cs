@@ -11,7 +11,6 @@ using Lannoto.Base.Utilities.String;
 using Lannoto.Contracts.Deduplication;
 using Lannoto.Contracts.Data.DataStructures;
 using Lannoto.Contracts.Data.DataTransfer;
-using Lannoto.Contracts.Data.DataTransfer.Dedup.Base;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.Logging;
@@ -136,7 +135,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
                 // as DBNull. The null check covers a missing result.
                 if (lu == null || lu == DBNull.Value)
                 {
-                    lastUsed = Constants.MinDateTimeUtc;
+                    lastUsed = Lannoto.Common.Core.Constants.MinValueUtc;
                     return false;
                 }
                 else
@@ -334,7 +333,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
             // Get max LastUsed from blockLifetime.
             var maxLastUsed = this.PrepareSql("SELECT MAX(LastUsed) from BlockLifetime").ExecuteScalar();
             // MAX over an empty table returns DBNull, which maps to the minimum UTC date.
-            return DBNull.Value.Equals(maxLastUsed) ? Constants.MinDateTimeUtc : new DateTime((long)maxLastUsed, DateTimeKind.Utc);
+            return DBNull.Value.Equals(maxLastUsed) ? Lannoto.Common.Core.Constants.MinValueUtc : new DateTime((long)maxLastUsed, DateTimeKind.Utc);
         }
 
         /// <summary>
@@ -394,7 +393,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
                     // files already merged stay merged.
                     using (var transaction = this.StartTransaction())
                     {
-                        this.Logger.Trace(this, MethodBase.GetCurrentMethod(), file, "Merging interim source file");
+                        this.Logger.Trace(this, MethodBase.GetCurrentMethod(), $"Merging interim source file: {file}");
                         // InvariantCulture keeps the table name as plain digits, such as
                         // interimmap12, whatever the thread culture.
                         var mapTable = "interimmap" + file.Id.ToString(CultureInfo.InvariantCulture);

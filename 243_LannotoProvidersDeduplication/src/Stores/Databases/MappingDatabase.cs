@@ -11,7 +11,6 @@ using System.Text;
 
 using Lannoto.Providers.Deduplication.Utils;
 
-using Database = Lannoto.Base.Database;
 
 using Lannoto.Contracts.Data.DataStructures;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
@@ -1334,7 +1333,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
             }
 
             // IDs are gathered before the attach and the transaction begin.
-            var blockMapIds = this.GetAllFilePaths().Select(x => x.Item2).ToArray();
+            var blockMapIds = this.GetSourceFiles().Select(x => (int)x.Id).ToArray();
 
             // run a fast global update to populate the mapping DB with blocks from the lifetime pool
             var cmd = this.GetCachedCommand("attachlifetime");

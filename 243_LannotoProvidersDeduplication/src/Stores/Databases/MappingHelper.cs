@@ -11,10 +11,10 @@ using Lannoto.Base.Streams;
 using Lannoto.Base.Utilities;
 using Lannoto.Base.Utilities.String;
 using Lannoto.Common.DataTransfer.Core;
+using ReadBufferedStream = Lannoto.Common.Utils.IO.ReadBufferedStream;
 using Lannoto.Common.Tracing;
 using Lannoto.Common.Utils.IO;
 using Lannoto.Contracts;
-using Lannoto.Contracts.Data.Backup;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.Interfaces;
 using Lannoto.Store.Ground.Providers;
@@ -121,7 +121,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 									cancellationToken.ThrowIfCancellationRequested();
 									// For example, a 3 MiB blank block takes three 1 MiB reads.
 									int num8 = Math.Min(num7, array2.Length);
-									if (readBufferedStream.ReadFull(array2, 0, num8) != num8)
+									if (Lannoto.Base.Streams.StreamExtension.ReadFull(readBufferedStream, array2, 0, num8) != num8)
 									{
 										Tracer.Info($"Reached the end of stream: pos={readBufferedStream.Position} length={readBufferedStream.Length}", item4, _type, "VerifySourceFiles");
 										Tracer.Info("SourceFile :", item3, _type, "VerifySourceFiles");
@@ -151,7 +151,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 									// block seen.
 									Array.Resize(ref array2, item4.PlaintextLength);
 								}
-								if (readBufferedStream.ReadFull(array2, 0, item4.PlaintextLength) != item4.PlaintextLength)
+								if (Lannoto.Base.Streams.StreamExtension.ReadFull(readBufferedStream, array2, 0, item4.PlaintextLength) != item4.PlaintextLength)
 								{
 									Tracer.Info($"Reached the end of stream: pos={readBufferedStream.Position} length={readBufferedStream.Length}", item4, _type, "VerifySourceFiles");
 									Tracer.Info("Source File", item3, _type, "VerifySourceFiles");

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Lannoto.Base.Streams;
+using Lannoto.Common.Core;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Helpers;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
 using Lannoto.Contracts.Deduplication;
@@ -197,7 +198,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
             try
             {
                 Check();
-                var hdr = RDFUtilities.GenerateHeader(block);
+                var hdr = RdfHeader.Generate(block);
                 // The block's offset is assigned elsewhere; this writes header then payload there,
                 // so whatever bytes were at that range are overwritten.
                 stream.Seek(block.SharedBlock.RawDataFileOffset, SeekOrigin.Begin);
@@ -468,6 +469,40 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
                 logger.Trace(null, MethodBase.GetCurrentMethod(), "Compressed checksum mismatch, expected: " + BitConverter.ToString(block.CompressedChecksum) + " header: " + BitConverter.ToString(header_CompressedChecksum));
                 throw new DedupException(DedupException.Codes.DedupCompressedChecksumInBlockHeaderMismatch);
             }
+        }
+
+        /// <summary>
+        /// The same for a block of the data transfer tubes (Lannoto.Common.DataTransfer.Core), as
+        /// the cloud restore fetches them: the IV always comes from the header, the checksums are
+        /// adopted when missing and must match otherwise, the lengths are overwritten.
+        /// </summary>
+        public static void PopulateBlockFromHeader(Lannoto.Common.DataTransfer.Core.BlockInfo block, byte[] header, ILogProvider logger)
+        {
+            block.EncryptionIV = new byte[4];
+            Buffer.BlockCopy(header, HeaderIVOffset, block.EncryptionIV, 0, 4);
+
+            block.SharedBlock.TreatedLength = BitConverter.ToInt32(header, HeaderTreatedLengthOffset);
+            block.SharedBlock.PlaintextLength = BitConverter.ToInt32(header, HeaderPlainTextLengthOffset);
+
+            block.CompressedChecksum = AdoptOrCheck(block.CompressedChecksum, header, HeaderCompressedChecksumOffset, "Compressed", DedupException.Codes.DedupCompressedChecksumInBlockHeaderMismatch, logger);
+            block.SharedBlock.PlaintextChecksum = AdoptOrCheck(block.SharedBlock.PlaintextChecksum, header, HeaderPlaintextChecksumOffset, "Plaintext", DedupException.Codes.DedupPlaintextChecksumInBlockHeaderMismatch, logger);
+            block.SharedBlock.TreatedChecksum = AdoptOrCheck(block.SharedBlock.TreatedChecksum, header, HeaderTreatedChecksumOffset, "Treated", DedupException.Codes.DedupTreatedChecksumInBlockHeaderMismatch, logger);
+        }
+
+        private static byte[] AdoptOrCheck(byte[] checksum, byte[] header, int offset, string name, DedupException.Codes mismatch, ILogProvider logger)
+        {
+            var headerChecksum = new byte[16];
+            Buffer.BlockCopy(header, offset, headerChecksum, 0, 16);
+            if (checksum == null)
+            {
+                return headerChecksum;
+            }
+            if (!ByteArrayEqualityComparer.Instance.Equals(checksum, headerChecksum))
+            {
+                logger.Trace(null, MethodBase.GetCurrentMethod(), name + " checksum mismatch, expected: " + BitConverter.ToString(checksum) + " header: " + BitConverter.ToString(headerChecksum));
+                throw new DedupException(mismatch);
+            }
+            return checksum;
         }
 
         public void PopulateBlockFromHeader(BlockSource block, byte[] header)

@@ -5,10 +5,11 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
     using System.Data;
     using System.Data.SQLite;
 
-    using Lannoto.Common.Compression;
-    using Lannoto.Common.Encryption;
+    // The realm columns hold the values of RealmSelector's compression and encryption types.
+    using Lannoto.Contracts.Data.DataTransfer.Dedup;
     using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
     using Lannoto.Contracts.Interfaces.Logging;
+    using EncryptionKey = Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.EncryptionKey;
 
     /// <summary>
     /// Database of dedup service realms, i.e. data stores with their own compression and encryption settings.

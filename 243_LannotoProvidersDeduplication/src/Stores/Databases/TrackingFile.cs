@@ -5,7 +5,6 @@ using System.IO;
 using Lannoto.Base.IO;
 using Lannoto.Base.Utilities;
 using Lannoto.Contracts.Data.DataTransfer;
-using Lannoto.Contracts.Data.DataTransfer.Catalog;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Deduplication.Errors;
@@ -15,6 +14,9 @@ using System.Reflection;
 using System.Text;
 using Lannoto.Base.Collections;
 using Lannoto.Base.Streams;
+using Lannoto.Common.Core.Collections;
+using EntityIdentifier = Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased.EntityIdentifier;
+using VirtualMachineIdentifier = Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased.VirtualMachineIdentifier;
 
 namespace Lannoto.Providers.Deduplication.Stores.Databases
 {
@@ -226,8 +228,8 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 			if (version.Kind != DateTimeKind.Utc)
 				throw new ArgumentException("Expected UTC", nameof(version));
 			return ReadAll().Where(rec =>
-					rec.Category == Record.Categories.MappingDb ||
-					rec.Category == Record.Categories.PartialMappingDb)
+					rec.Category == Categories.MappingDb ||
+					rec.Category == Categories.PartialMappingDb)
 				.Select(rec => (VmIdTimestampPayload) rec.Payload)
 				.Where(payload =>
 					payload.Timestamp <= version &&
@@ -240,18 +242,18 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 		/// <returns><c>null</c> if no such file is tracked</returns>
 		public Record FindTrackedFreeSpaceDb(int id)
 		{
-			var findFullFile = new Record(Record.Categories.FreeSpaceDb, new IdPayload(id));
+			var findFullFile = new Record(Categories.FreeSpaceDb, new IdPayload(id));
 			return FindRecord(findFullFile);
 		}
 
 		public IEnumerable<int> GetAllFreeSpaceIDs()
 		{
-			return ReadAll().Where(x => x.Category == Record.Categories.FreeSpaceDb).Select(x => ((IdPayload) x.Payload).Id);
+			return ReadAll().Where(x => x.Category == Categories.FreeSpaceDb).Select(x => ((IdPayload) x.Payload).Id);
 		}
 
 		public void TrackNewLifetimeDb(string customerId, string clusterId, string vmId, TimeSpan? lockTimeout = null)
 		{
-			LockAndAppendRecord(new Record(Record.Categories.LifetimeDb,
+			LockAndAppendRecord(new Record(Categories.LifetimeDb,
 				new VmIdPayload(customerId, clusterId, vmId)), lockTimeout);
 		}
 
@@ -259,29 +261,29 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 		/// <status>needed</status>
 		public Record FindTrackedLifetimeDb(string customerId, string clusterId, string vmId)
 		{
-			var findFullFile = new Record(Record.Categories.LifetimeDb, new VmIdPayload(customerId, clusterId, vmId));
+			var findFullFile = new Record(Categories.LifetimeDb, new VmIdPayload(customerId, clusterId, vmId));
 			return FindRecord(findFullFile);
 		}
 
 		/// <param name="allRecords">all records e.g., from <see cref="ReadAll(System.TimeSpan?)"/></param>
-		/// <returns><see cref="Constants.MinDateTimeUtc"/> if no such file is tracked</returns>
+		/// <returns><see cref="Lannoto.Common.Core.Constants.MinValueUtc"/> if no such file is tracked</returns>
 		/// <status>needed</status>
 		public static DateTime GetFirstUsedVmVersion(IEnumerable<Record> allRecords, string customerId, string clusterId,
 			string vmId)
 		{
-			// Unlike GetLatestMilestoneVersion, no match yields Constants.MinDateTimeUtc through
+			// Unlike GetLatestMilestoneVersion, no match yields Lannoto.Common.Core.Constants.MinValueUtc through
 			// DefaultIfEmpty instead of throwing.
 			return allRecords
 				.Where(r =>
-					r.Category == Record.Categories.MappingDb ||
-					r.Category == Record.Categories.PartialMappingDb)
+					r.Category == Categories.MappingDb ||
+					r.Category == Categories.PartialMappingDb)
 				.Select(rec => (VmIdTimestampPayload) rec.Payload)
 				.Where(payload =>
 					string.Equals(payload.CustomerId, customerId, StringComparison.OrdinalIgnoreCase) &&
 					string.Equals(payload.ClusterId, clusterId, StringComparison.OrdinalIgnoreCase) &&
 					string.Equals(payload.VmId, vmId, StringComparison.OrdinalIgnoreCase))
 				.Select(r => r.Timestamp)
-				.DefaultIfEmpty(Constants.MinDateTimeUtc)
+				.DefaultIfEmpty(Lannoto.Common.Core.Constants.MinValueUtc)
 				.Min();
 		}
 
@@ -289,7 +291,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 		public void TrackNewMappingDb(string customerId, string clusterId, string vmId, DateTime timestamp,
 			TimeSpan? lockTimeout = null)
 		{
-			LockAndAppendRecord(new Record(Record.Categories.MappingDb,
+			LockAndAppendRecord(new Record(Categories.MappingDb,
 				new VmIdTimestampPayload(customerId, clusterId, vmId, timestamp)), lockTimeout);
 		}
 
@@ -297,7 +299,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 		/// <status>needed</status>
 		public Record FindTrackedMappingDb(string customerId, string clusterId, string vmId, DateTime timestamp)
 		{
-			var findFullFile = new Record(Record.Categories.MappingDb,
+			var findFullFile = new Record(Categories.MappingDb,
 				new VmIdTimestampPayload(customerId, clusterId, vmId, timestamp));
 			return FindRecord(findFullFile);
 		}
@@ -306,7 +308,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 		/// <status>needed</status>
 		public Record FindTrackedPartialMappingDb(string customerId, string clusterId, string vmId, DateTime timestamp)
 		{
-			var findFullFile = new Record(Record.Categories.PartialMappingDb,
+			var findFullFile = new Record(Categories.PartialMappingDb,
 				new VmIdTimestampPayload(customerId, clusterId, vmId, timestamp));
 			return FindRecord(findFullFile);
 		}
@@ -333,14 +335,14 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 		public void TrackNewInterimDb(string customerId, string clusterId, string vmId, DateTime timestamp,
 			TimeSpan? lockTimeout = null)
 		{
-			LockAndAppendRecord(new Record(Record.Categories.InterimMappingDb,
+			LockAndAppendRecord(new Record(Categories.InterimMappingDb,
 				new VmIdTimestampPayload(customerId, clusterId, vmId, timestamp)), lockTimeout);
 		}
 
 		/// <returns><c>null</c> if no such file is tracked</returns>
 		public Record FindTrackedInterimDb(string customerId, string clusterId, string vmId, DateTime timestamp)
 		{
-			var findFullFile = new Record(Record.Categories.InterimMappingDb,
+			var findFullFile = new Record(Categories.InterimMappingDb,
 				new VmIdTimestampPayload(customerId, clusterId, vmId, timestamp));
 			return FindRecord(findFullFile);
 		}
@@ -348,7 +350,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 		/// <returns><c>null</c> if no such file is tracked</returns>
 		public Record FindTrackedPartialInterimDb(string customerId, string clusterId, string vmId, DateTime timestamp)
 		{
-			var findFullFile = new Record(Record.Categories.PartialInterimMappingDb,
+			var findFullFile = new Record(Categories.PartialInterimMappingDb,
 				new VmIdTimestampPayload(customerId, clusterId, vmId, timestamp));
 			return FindRecord(findFullFile);
 		}
@@ -356,7 +358,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 		public void TrackNewVmConfig(string customerId, string clusterId, string vmId, string cfgId, DateTime timestamp,
 			TimeSpan? lockTimeout = null)
 		{
-			LockAndAppendRecord(new Record(Record.Categories.VmConfig,
+			LockAndAppendRecord(new Record(Categories.VmConfig,
 				new CfgIdPayload(customerId, clusterId, vmId, cfgId, timestamp)), lockTimeout);
 		}
 
@@ -364,14 +366,129 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 		public Record FindTrackedVmConfig(string customerId, string clusterId, string vmId, string cfgId,
 			DateTime timestamp)
 		{
-			var findFullFile = new Record(Record.Categories.VmConfig,
+			var findFullFile = new Record(Categories.VmConfig,
 				new CfgIdPayload(customerId, clusterId, vmId, cfgId, timestamp));
 			return FindRecord(findFullFile);
 		}
 
+		// Entity-keyed forms of the calls above. The tracking file records VMs by customer,
+		// cluster and VM id, and an entity's folder is its VM folder (RealmPathProvider
+		// GetEntityFolder), so a VM entity maps onto those ids; no other entity type is tracked here.
+		private static VirtualMachineIdentifier TrackedVm(EntityIdentifier entity)
+		{
+			if (entity is VirtualMachineIdentifier vm)
+			{
+				return vm;
+			}
+			throw new NotSupportedException("Entity type: " + (entity == null ? "null" : entity.GetType().Name));
+		}
+
+		public DateTime GetLatestMilestoneVersion(EntityIdentifier entity, DateTime version)
+		{
+			var vm = TrackedVm(entity);
+			return GetLatestMilestoneVersion(vm.CustomerId, vm.ClusterId, vm.VmId, version);
+		}
+
+		public void TrackNewLifetimeDb(EntityIdentifier entity, TimeSpan? lockTimeout = null)
+		{
+			var vm = TrackedVm(entity);
+			TrackNewLifetimeDb(vm.CustomerId, vm.ClusterId, vm.VmId, lockTimeout);
+		}
+
+		public Record FindTrackedLifetimeDb(EntityIdentifier entity)
+		{
+			var vm = TrackedVm(entity);
+			return FindTrackedLifetimeDb(vm.CustomerId, vm.ClusterId, vm.VmId);
+		}
+
+		public void TrackNewMappingDb(EntityIdentifier entity, DateTime timestamp, TimeSpan? lockTimeout = null)
+		{
+			var vm = TrackedVm(entity);
+			TrackNewMappingDb(vm.CustomerId, vm.ClusterId, vm.VmId, timestamp, lockTimeout);
+		}
+
+		public Record FindTrackedMappingDb(EntityIdentifier entity, DateTime timestamp)
+		{
+			var vm = TrackedVm(entity);
+			return FindTrackedMappingDb(vm.CustomerId, vm.ClusterId, vm.VmId, timestamp);
+		}
+
+		public Record FindTrackedPartialMappingDb(EntityIdentifier entity, DateTime timestamp)
+		{
+			var vm = TrackedVm(entity);
+			return FindTrackedPartialMappingDb(vm.CustomerId, vm.ClusterId, vm.VmId, timestamp);
+		}
+
+		public Record FindTrackedMappingDbOrPartialMappingDb(EntityIdentifier entity, DateTime version)
+		{
+			var vm = TrackedVm(entity);
+			return FindTrackedMappingDbOrPartialMappingDb(vm.CustomerId, vm.ClusterId, vm.VmId, version);
+		}
+
+		public Record FindTrackedMappingDbOrSimilar(EntityIdentifier entity, DateTime version)
+		{
+			var vm = TrackedVm(entity);
+			return FindTrackedMappingDbOrSimilar(vm.CustomerId, vm.ClusterId, vm.VmId, version);
+		}
+
+		public void TrackNewInterimDb(EntityIdentifier entity, DateTime timestamp, TimeSpan? lockTimeout = null)
+		{
+			var vm = TrackedVm(entity);
+			TrackNewInterimDb(vm.CustomerId, vm.ClusterId, vm.VmId, timestamp, lockTimeout);
+		}
+
+		public Record FindTrackedInterimDb(EntityIdentifier entity, DateTime timestamp)
+		{
+			var vm = TrackedVm(entity);
+			return FindTrackedInterimDb(vm.CustomerId, vm.ClusterId, vm.VmId, timestamp);
+		}
+
+		public Record FindTrackedPartialInterimDb(EntityIdentifier entity, DateTime timestamp)
+		{
+			var vm = TrackedVm(entity);
+			return FindTrackedPartialInterimDb(vm.CustomerId, vm.ClusterId, vm.VmId, timestamp);
+		}
+
+		public void TrackNewVmConfig(EntityIdentifier entity, string cfgId, DateTime timestamp, TimeSpan? lockTimeout = null)
+		{
+			var vm = TrackedVm(entity);
+			TrackNewVmConfig(vm.CustomerId, vm.ClusterId, vm.VmId, cfgId, timestamp, lockTimeout);
+		}
+
+		public Record FindTrackedVmConfig(EntityIdentifier entity, string cfgId, DateTime timestamp)
+		{
+			var vm = TrackedVm(entity);
+			return FindTrackedVmConfig(vm.CustomerId, vm.ClusterId, vm.VmId, cfgId, timestamp);
+		}
+
+		/// <summary>
+		/// The config ids of the configuration files tracked for the entity's version.
+		/// </summary>
+		public IEnumerable<string> GetAllConfigIds(EntityIdentifier entity, DateTime version)
+		{
+			var vm = TrackedVm(entity);
+			return ReadAll()
+				.Where(rec => rec.Category == Categories.VmConfig)
+				.Select(rec => (CfgIdPayload) rec.Payload)
+				.Where(payload =>
+					payload.Timestamp == version &&
+					string.Equals(payload.CustomerId, vm.CustomerId, StringComparison.OrdinalIgnoreCase) &&
+					string.Equals(payload.ClusterId, vm.ClusterId, StringComparison.OrdinalIgnoreCase) &&
+					string.Equals(payload.VmId, vm.VmId, StringComparison.OrdinalIgnoreCase))
+				.Select(payload => payload.CfgId);
+		}
+
+		/// <summary>
+		/// Tracks the realm's block size parameters file.
+		/// </summary>
+		public void TrackBlockSizes(TimeSpan? lockTimeout = null)
+		{
+			LockAndAppendRecord(new Record(Categories.BlockSizes, new EmptyPayload()), lockTimeout);
+		}
+
 		public Record FindTrackedBlackListDb()
 		{
-			var findBlackListFile = new Record(Record.Categories.BlackBlockListDb, new EmptyPayload());
+			var findBlackListFile = new Record(Categories.BlackBlockListDb, new EmptyPayload());
 			return FindRecord(findBlackListFile);
 		}
 
@@ -438,7 +555,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 							throw new InvalidOperationException("Empty tracking file with cached version info");
 						}
 
-						cachedVersionInfo = new Record(Record.Categories.VersionInfo,
+						cachedVersionInfo = new Record(Categories.VersionInfo,
 							new VersionInfoPayload(version));
 						cachedRecords = new List<Record>();
 						
@@ -457,7 +574,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 						// A version record with another format number raises
 						// VersionFormatException, so LockAndOpen can catch format version 1 and
 						// migrate.
-						if (versionInfo.Category != Record.Categories.VersionInfo ||
+						if (versionInfo.Category != Categories.VersionInfo ||
 						    ((VersionInfoPayload) versionInfo.Payload).Version != version)
 						{
 							throw new VersionFormatException(((VersionInfoPayload) versionInfo.Payload).Version);
@@ -503,7 +620,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 				// Opening is retried until the deadline only for sharing violations and
 				// file-not-found, which another process may cause briefly while holding or
 				// replacing the file; any other error is rethrown at once.
-				var deadline = new Deadline(Constants.DedupTrackingFileReleaseTimeout);
+				var deadline = new Deadline(Lannoto.Contracts.Data.DataTransfer.Constants.DedupTrackingFileReleaseTimeout);
 
 				do
 				{
@@ -526,7 +643,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 						{
 							Logger.Trace(this, MethodBase.GetCurrentMethod(),
 								"Tracking file is in use, waiting to retry: " + winErr.Message);
-							deadline.SleepAtMost(Constants.DedupTrackingFileReleaseRetryInterval);
+							deadline.SleepAtMost(Lannoto.Contracts.Data.DataTransfer.Constants.DedupTrackingFileReleaseRetryInterval);
 							Logger.Trace(this, MethodBase.GetCurrentMethod(), "Retrying...");
 						}
 					}
@@ -604,7 +721,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 				stream.Seek(0, SeekOrigin.Begin);
 
 				var fileVersionInfo = Record.ReadFrom(reader, version.Version, TrackingFile.Path);
-				if (fileVersionInfo == null || fileVersionInfo.Category != Record.Categories.VersionInfo)
+				if (fileVersionInfo == null || fileVersionInfo.Category != Categories.VersionInfo)
 				{
 					throw new FormatException("Corrupted file");
 				}
@@ -774,7 +891,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 					var startId = fileId;
 
 					var takenIds = UpdateAndReadAll()
-						.Where(rec => rec.Category == Record.Categories.FreeSpaceDb)
+						.Where(rec => rec.Category == Categories.FreeSpaceDb)
 						.Select(rec => ((IdPayload) rec.Payload).Id)
 						.Where(id => id >= startId)
 						.ToArray();
@@ -793,7 +910,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 							$"FreeSpaceDB limit reached (start {startId}, limit {maxFileId}");
 					}
 
-					return new Record(Record.Categories.FreeSpaceDb, new IdPayload(fileId));
+					return new Record(Categories.FreeSpaceDb, new IdPayload(fileId));
 				}
 				catch (Exception ex)
 				{
@@ -803,10 +920,10 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 
 			public void TrackNewBlackListDb()
 			{
-				AppendRecord(new Record(Record.Categories.BlackBlockListDb, new EmptyPayload()));
+				AppendRecord(new Record(Categories.BlackBlockListDb, new EmptyPayload()));
 			}
 
-			/// <returns><see cref="Constants.MinDateTimeUtc"/> if no such file is tracked</returns>
+			/// <returns><see cref="Lannoto.Common.Core.Constants.MinValueUtc"/> if no such file is tracked</returns>
 			public DateTime GetFirstUsedVmVersion(string customerId, string clusterId, string vmId)
 			{
 				return TrackingFile.GetFirstUsedVmVersion(UpdateAndReadAll(), customerId, clusterId, vmId);
@@ -825,7 +942,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 				}
 
 				var firstRecord = records.First();
-				if (firstRecord.Category != Record.Categories.VersionInfo)
+				if (firstRecord.Category != Categories.VersionInfo)
 				{
 					throw new ArgumentException("First record expected to be VersionInfo");
 				}
@@ -867,11 +984,11 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 				// The current file is kept as ".old", overwriting any earlier one, before the new
 				// file takes its name; the second move refuses to overwrite so it cannot clobber a
 				// file that appeared in between.
-				FileOp.SafeMove(TrackingFile.Path, renamedTrackingFileName, allowOverwrite: true);
+				FileOp.SafeMove(TrackingFile.Path, renamedTrackingFileName, overwrite: true);
 
 				Logger.Trace(this, MethodBase.GetCurrentMethod(),
 					$"Renaming '{tmpTrackingFileName}' to '{TrackingFile.Path}'");
-				FileOp.SafeMove(tmpTrackingFileName, TrackingFile.Path, allowOverwrite: false);
+				FileOp.SafeMove(tmpTrackingFileName, TrackingFile.Path, overwrite: false);
 
 				// restore stream
 				stream = new CompatibleFileStream(TrackingFile.Path, FileMode.Open, FileAccess,

@@ -27,8 +27,8 @@ namespace Lannoto.Providers.Deduplication.Stores.RecordBased {
         /// </summary>
         void ReadFrom(BinaryReader reader, int fileFormatVersion);
 
-        string GetFilePath(RealmPathProvider pathProvider, Record.Categories category);
+        string GetFilePath(RealmPathProvider pathProvider, Categories category);
 
-        byte[] FetchFile(Record.Categories category, RepositoryProvider repositoryProvider, Stream destination, EncryptionKey encKey, Telemetry telemetry = null);
+        byte[] FetchFile(Categories category, RepositoryProvider repositoryProvider, Stream destination, EncryptionKey encKey, Telemetry telemetry = null);
     }
 }

@@ -21,22 +21,22 @@ namespace Lannoto.Providers.Deduplication.Stores.RecordBased
         {
         }
 
-        public string GetFilePath(RealmPathProvider pathProvider, Record.Categories category)
+        public string GetFilePath(RealmPathProvider pathProvider, Categories category)
         {
             // Only BlackBlockListDb has a file; every other category yields null.
-            return category == Record.Categories.BlackBlockListDb ? pathProvider.BlackListDbPath : null;
+            return category == Categories.BlackBlockListDb ? pathProvider.BlackListDbPath : null;
         }
 
-        public byte[] FetchFile(Record.Categories category, RepositoryProvider repositoryProvider, Stream destination,
+        public byte[] FetchFile(Categories category, RepositoryProvider repositoryProvider, Stream destination,
             EncryptionKey encKey, Telemetry telemetry = null)
         {
             // Categories other than BlackBlockListDb have nothing to fetch and return null rather
             // than throwing.
-            if (category != Record.Categories.BlackBlockListDb) return null;
+            if (category != Categories.BlackBlockListDb) return null;
             var filePath = GetFilePath(repositoryProvider.SelectedRealmPathProvider, category);
             // Unlike the other fetches, no shared-read lock is taken here; the locker is handed to
             // the fetch call as is.
-            using (var fl = repositoryProvider.CreateFileLocker(filePath, exclusiveWriteAccess: true))
+            using (var fl = repositoryProvider.CreateFileLocker(filePath))
             {
                 return repositoryProvider.FetchTrackedBlackListDatabase(destination, fl, telemetry);
             }
@@ -94,27 +94,27 @@ namespace Lannoto.Providers.Deduplication.Stores.RecordBased
             Id = reader.ReadInt32();
         }
 
-        public string GetFilePath(RealmPathProvider pathProvider, Record.Categories category)
+        public string GetFilePath(RealmPathProvider pathProvider, Categories category)
         {
             switch (category)
             {
-                case Record.Categories.FreeSpaceDb:
+                case Categories.FreeSpaceDb:
                     return pathProvider.GetFreeSpaceDbPath(Id);
-                case Record.Categories.RawDataFile:
+                case Categories.RawDataFile:
                     return pathProvider.GetRawDataFilePath(Id);
                 default:
                     return null;
             }
         }
 
-        public byte[] FetchFile(Record.Categories category, RepositoryProvider repositoryProvider, Stream destination,
+        public byte[] FetchFile(Categories category, RepositoryProvider repositoryProvider, Stream destination,
             EncryptionKey encKey, Telemetry telemetry = null)
         {
             switch (category)
             {
-                case Record.Categories.FreeSpaceDb:
+                case Categories.FreeSpaceDb:
                     var filePath = GetFilePath(repositoryProvider.SelectedRealmPathProvider, category);
-                    using (var fl = repositoryProvider.CreateFileLocker(filePath, exclusiveWriteAccess: true))
+                    using (var fl = repositoryProvider.CreateFileLocker(filePath))
                     {
                         // The shared-read lock is taken before the fetch and released when the
                         // locker is disposed at the end of the using block.
@@ -122,7 +122,7 @@ namespace Lannoto.Providers.Deduplication.Stores.RecordBased
                             FileAccess.Read);
                         return repositoryProvider.FetchFreeSpaceDatabase(Id, destination, fl, telemetry);
                     }
-                case Record.Categories.RawDataFile:
+                case Categories.RawDataFile:
                     // Raw data files cannot be fetched through a record.
                     throw new NotSupportedException();
                 default:
@@ -173,6 +173,12 @@ namespace Lannoto.Providers.Deduplication.Stores.RecordBased
             VmId = vmId;
         }
 
+        /// <summary>
+        /// The VM of this payload as the entity identifier that the entity-keyed code takes.
+        /// </summary>
+        public Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased.VirtualMachineIdentifier Entity =>
+            new Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased.VirtualMachineIdentifier(CustomerId, ClusterId, VmId);
+
         public virtual void WriteTo(BinaryWriter writer)
         {
             // A null CustomerId is allowed and is written as an empty string, so an empty
@@ -213,34 +219,34 @@ namespace Lannoto.Providers.Deduplication.Stores.RecordBased
             VmId = reader.ReadString();
         }
 
-        public virtual string GetFilePath(RealmPathProvider pathProvider, Record.Categories category)
+        public virtual string GetFilePath(RealmPathProvider pathProvider, Categories category)
         {
             switch (category)
             {
-                case Record.Categories.LifetimeDb:
+                case Categories.LifetimeDb:
                     return pathProvider.GetLifetimeDbPath(CustomerId, ClusterId, VmId);
-                case Record.Categories.BackupData:
+                case Categories.BackupData:
                     return pathProvider.GetBackupDataPath(CustomerId, ClusterId, VmId);
                 default:
                     return null;
             }
         }
 
-        public virtual byte[] FetchFile(Record.Categories category, RepositoryProvider repositoryProvider,
+        public virtual byte[] FetchFile(Categories category, RepositoryProvider repositoryProvider,
             Stream destination, EncryptionKey encKey, Telemetry telemetry = null)
         {
             switch (category)
             {
-                case Record.Categories.LifetimeDb:
+                case Categories.LifetimeDb:
                     var filePath = GetFilePath(repositoryProvider.SelectedRealmPathProvider, category);
-                    using (var fl = repositoryProvider.CreateFileLocker(filePath, exclusiveWriteAccess: true))
+                    using (var fl = repositoryProvider.CreateFileLocker(filePath))
                     {
                         fl.LockAllowSharedRead(repositoryProvider.ConfigurationProvider.DedupFileLockLongTimeout,
                             FileAccess.Read);
                         return repositoryProvider.FetchTrackedLifetimeDatabase(CustomerId, ClusterId, VmId, destination,
                             fl, telemetry);
                     }
-                case Record.Categories.BackupData:
+                case Categories.BackupData:
                     // Backup data cannot be fetched through a record.
                     throw new NotSupportedException();
                 default:
@@ -315,17 +321,17 @@ namespace Lannoto.Providers.Deduplication.Stores.RecordBased
             Timestamp = DateTime.FromBinary(ts);
         }
 
-        public override string GetFilePath(RealmPathProvider pathProvider, Record.Categories category)
+        public override string GetFilePath(RealmPathProvider pathProvider, Categories category)
         {
             switch (category)
             {
-                case Record.Categories.MappingDb:
+                case Categories.MappingDb:
                     return pathProvider.GetMapDbPath(CustomerId, ClusterId, VmId, Timestamp);
-				case Record.Categories.InterimMappingDb:
+				case Categories.InterimMappingDb:
 					return pathProvider.GetInterimDbPath(CustomerId, ClusterId, VmId, Timestamp);
-                case Record.Categories.PartialMappingDb:
+                case Categories.PartialMappingDb:
                     return pathProvider.GetPartialMapDbPath(CustomerId, ClusterId, VmId, Timestamp);
-                case Record.Categories.PartialInterimMappingDb:
+                case Categories.PartialInterimMappingDb:
                     return pathProvider.GetPartialInterimDbPath(CustomerId, ClusterId, VmId, Timestamp);
                 default:
                     // Other categories fall back to the base class, so LifetimeDb and BackupData
@@ -334,18 +340,18 @@ namespace Lannoto.Providers.Deduplication.Stores.RecordBased
             }
         }
 
-        public override byte[] FetchFile(Record.Categories category, RepositoryProvider repositoryProvider, Stream destination, EncryptionKey encKey, Telemetry telemetry = null)
+        public override byte[] FetchFile(Categories category, RepositoryProvider repositoryProvider, Stream destination, EncryptionKey encKey, Telemetry telemetry = null)
         {
             switch (category)
             {
-                case Record.Categories.MappingDb:
+                case Categories.MappingDb:
                     // The mapping fetches take no file locker and no encryption key.
                     return repositoryProvider.FetchMappingDatabase(CustomerId, ClusterId, VmId, Timestamp, destination, telemetry);
-				case Record.Categories.InterimMappingDb:
+				case Categories.InterimMappingDb:
 					return repositoryProvider.FetchInterimDatabase(CustomerId, ClusterId, VmId, Timestamp, destination, telemetry);
-                case Record.Categories.PartialMappingDb:
-                    return repositoryProvider.FetchPartialMappingDatabase(CustomerId, ClusterId, VmId, Timestamp, destination, telemetry);
-                case Record.Categories.PartialInterimMappingDb:
+                case Categories.PartialMappingDb:
+                    return repositoryProvider.FetchPartialMappingDatabase(Entity, Timestamp, destination, telemetry);
+                case Categories.PartialInterimMappingDb:
                     return repositoryProvider.FetchPartialInterimDatabase(CustomerId, ClusterId, VmId, Timestamp, destination, telemetry);
                 default:
                     return base.FetchFile(category, repositoryProvider, destination, encKey, telemetry);
@@ -407,23 +413,23 @@ namespace Lannoto.Providers.Deduplication.Stores.RecordBased
             CfgId = reader.ReadString();
         }
 
-        public override string GetFilePath(RealmPathProvider pathProvider, Record.Categories category)
+        public override string GetFilePath(RealmPathProvider pathProvider, Categories category)
         {
             switch (category)
             {
-                case Record.Categories.VmConfig:
+                case Categories.VmConfig:
                     return pathProvider.GetVmConfigPath(CustomerId, ClusterId, VmId, CfgId, Timestamp);
                 default:
                     return base.GetFilePath(pathProvider, category);
             }
         }
 
-        public override byte[] FetchFile(Record.Categories category, RepositoryProvider repositoryProvider,
+        public override byte[] FetchFile(Categories category, RepositoryProvider repositoryProvider,
             Stream destination, EncryptionKey encKey, Telemetry telemetry = null)
         {
             switch (category)
             {
-                case Record.Categories.VmConfig:
+                case Categories.VmConfig:
                     return repositoryProvider.FetchVmConfigFile(CustomerId, ClusterId, VmId, CfgId, Timestamp,
                         destination, encKey, telemetry);
                 default:
@@ -500,12 +506,12 @@ namespace Lannoto.Providers.Deduplication.Stores.RecordBased
             Revision = reader.ReadInt32();
         }
 
-        public string GetFilePath(RealmPathProvider pathProvider, Record.Categories category)
+        public string GetFilePath(RealmPathProvider pathProvider, Categories category)
         {
             return null;
         }
 
-        public byte[] FetchFile(Record.Categories category, RepositoryProvider repositoryProvider, Stream destination,
+        public byte[] FetchFile(Categories category, RepositoryProvider repositoryProvider, Stream destination,
             EncryptionKey encKey, Telemetry telemetry = null)
         {
             return null;
@@ -542,72 +548,8 @@ namespace Lannoto.Providers.Deduplication.Stores.RecordBased
     /// </summary>
     public class Record
     {
-        // Sync with RecordManager::_categories_t
-        /// <summary>
-        /// A record category
-        /// </summary>
-        public enum Categories : byte
-        {
-            /// <summary>
-            /// Invalid category; no physical record representation
-            /// </summary>
-            Invalid = byte.MaxValue,
-
-            /// <summary>
-            /// Free space database, IdPayload
-            /// </summary>
-            FreeSpaceDb = 0,
-
-            /// <summary>
-            /// Lifetime (a.k.a blackout) database, VmIdPayload
-            /// </summary>
-            LifetimeDb = 1,
-
-            /// <summary>
-            /// Mapping database, VmIdTimestampPayload
-            /// </summary>
-            MappingDb = 2,
-
-            /// <summary>
-            /// Repository data version info, VersionInfoPayload
-            /// </summary>
-            VersionInfo = 3,
-
-            /// <summary>
-            /// VM configuration data, CfgIdPayload
-            /// </summary>
-            VmConfig = 4,
-
-            /// <summary>
-            /// VM data (e.g. raw data TOC) , VmIdPayload
-            /// </summary>
-            BackupData = 5,
-
-            /// <summary>
-            /// Raw data file (a.k.a. chunks), IdPayload
-            /// </summary>
-            RawDataFile = 6,
-
-            /// <summary>
-            /// Black block list database, EmptyPayload
-            /// </summary>
-            BlackBlockListDb = 7,
-
-            /// <summary>
-            /// Partial mapping database, VmIdTimestampPayload
-            /// </summary>
-            PartialMappingDb = 8,
-
-            /// <summary>
-            /// Interim mapping database, VmIdTimestampPayload
-            /// </summary>
-            InterimMappingDb = 9,
-
-            /// <summary>
-            /// Partial interim mapping database, VmIdTimestampPayload
-            /// </summary>
-            PartialInterimMappingDb = 16,
-        }
+        // Sync with RecordManager::_categories_t. The record categories are the Categories of
+        // Lannoto.Contracts (same values, and the later categories), which this part's code uses.
 
         public readonly Categories Category;
 

@@ -21,7 +21,15 @@ namespace Lannoto.Contracts.OffsiteServer.Service.Data.PostArguments.Replication
     Error,
 
     [EnumMember]
-    Abort
+    Abort,
+
+    // Completed without a new version to send.
+    [EnumMember]
+    CompleteNoNewVersion,
+
+    // The session failed on the server side.
+    [EnumMember]
+    ServerError
 
     #endregion
   }

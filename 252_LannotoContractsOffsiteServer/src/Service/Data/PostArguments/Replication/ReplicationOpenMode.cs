@@ -23,6 +23,21 @@ namespace Lannoto.Contracts.OffsiteServer.Service.Data.PostArguments.Replication
     Consolidate = 4, // run consolidation
 
     [EnumMember]
-    QueryVersions = 8 // query the server for the ServerVersions
+    QueryVersions = 8, // query the server for the ServerVersions
+
+    [EnumMember]
+    Clean = 16, // clean up; opens no connection to the VM host
+
+    [EnumMember]
+    ExternalConnection2012 = 32, // a session over an external connection from a 2012 host
+
+    [EnumMember]
+    ReSyncWithOod = 64, // resynchronise the replica (OOD)
+
+    [EnumMember]
+    ReSyncWithOodSmallVm = 128, // as ReSyncWithOod, for a small VM
+
+    [EnumMember]
+    AttachFromOodAtFailback = 256 // attach at failback (OOD); the OS type comes from the stored VM
   }
 }

@@ -30,7 +30,26 @@ namespace Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication
     WaitingForRollback,
 
     [EnumMember]
-    Running
+    Running,
+
+    // The states a target session ends in or is looked up as.
+    [EnumMember]
+    Unknown,
+
+    [EnumMember]
+    Closed,
+
+    [EnumMember]
+    ClosedWithWarnings,
+
+    [EnumMember]
+    LastKnownDetached,
+
+    [EnumMember]
+    NotFound,
+
+    [EnumMember]
+    Cancelled
     #endregion
   }
 }

@@ -82,6 +82,16 @@ namespace Lannoto.Providers.Controllers.Common.Contracts
 		void DeleteHistoryEntries(IList<ICustomFileEntry> customFileEntries);
 
 		void DeleteCustomFileFromTemp();
+
+		/// <summary>
+		/// Uploads the backup data prepared for the entity.
+		/// </summary>
+		void SetBackupData();
+
+		/// <summary>
+		/// Releases the lock on the entity's backup data.
+		/// </summary>
+		void Unlock();
 	}
 
 	/// <summary>
@@ -89,6 +99,8 @@ namespace Lannoto.Providers.Controllers.Common.Contracts
 	/// </summary>
 	public interface IEntityHistoryManagerFactory
 	{
-		IEntityHistoryManager GetEntityHistoryManager(Job job, BackupHistory sourceBackupHistoryEntry);
+		// The job of Lannoto.Contracts, which carries the entity the manager works on (the
+		// retention providers set job.Entity per entity).
+		IEntityHistoryManager GetEntityHistoryManager(Lannoto.Contracts.Data.Jobs.Job job, BackupHistory sourceBackupHistoryEntry);
 	}
 }

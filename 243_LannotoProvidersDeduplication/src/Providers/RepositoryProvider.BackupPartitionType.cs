@@ -1,0 +1,17 @@
+namespace Lannoto.Providers.Deduplication.Providers
+{
+	public partial class RepositoryProvider
+	{
+		/// <summary>
+		/// Which realms GetAllRealms keeps, by the AOS flag of their partition: realms of backups
+		/// received from another server (AosOffsite), the machine's own and local offsite realms
+		/// (LocalAndLocalOffsite), or every realm.
+		/// </summary>
+		public enum BackupPartitionType
+		{
+			All,
+			LocalAndLocalOffsite,
+			AosOffsite
+		}
+	}
+}
