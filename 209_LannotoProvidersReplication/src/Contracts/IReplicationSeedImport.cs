@@ -1,11 +1,6 @@
 using System;
 using Lannoto.Common.Encryption;
-using Lannoto.Common.Utils.Remoting;
-using Lannoto.Contracts.Data.Fabric;
-using Lannoto.Contracts.Data.Policy;
-using Lannoto.Contracts.Exceptions;
 using Lannoto.Contracts.Interfaces.OptionSupport;
-using Lannoto.Contracts.Interfaces.RemoteExecution;
 using Lannoto.Contracts.OffsiteServer.Data.Replication;
 using Lannoto.Contracts.OffsiteServer.Interfaces;
 using Lannoto.Contracts.OffsiteServer.Service.Data;

@@ -5,8 +5,6 @@ using Lannoto.Contracts.OffsiteServer.Service.Data.PostArguments.Replication;
 using Lannoto.Contracts.OffsiteServer.Data.Replication;
 using Lannoto.Contracts.Data.Replication;
 using Lannoto.Obs.SharedContracts.Service.Data.Responses;
-using Lannoto.Obs.SharedContracts.Overrides;
-using Lannoto.Obs.SharedContracts.Data.Logging;
 
 namespace Lannoto.Providers.Replication.Contracts
 {

@@ -1,7 +1,4 @@
 using Lannoto.Contracts.Data.Controllers;
-using Lannoto.Contracts.Data.Policy;
-using Lannoto.Contracts.Data.Recovery;
-using Lannoto.Providers.Replication.Data.RequestsResponses;
 
 namespace Lannoto.Providers.Replication.Data
 {

@@ -32,6 +32,13 @@ namespace Lannoto.Providers.Replication.Data
         Renaming,
         Moving,
         Deleting,
-        CreatingDelta
+        CreatingDelta,
+        UpToDate,
+        CorruptAttached,
+        CorruptForAttach,
+        // Set before the files of a new version are finalized (delta or whole-file mode), so an
+        // interrupted finalization leaves a state other than Updating.
+        PartiallyCommittedDelta,
+        PartiallyCommittedFile
     }
 }

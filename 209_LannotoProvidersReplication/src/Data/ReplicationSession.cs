@@ -8,6 +8,9 @@ using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Newtonsoft.Json;
 using System;
+using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
+using OperationControllerStatus = Lannoto.Contracts.Data.Controllers.OperationControllerStatus;
+using BaseProgressObject = Lannoto.Contracts.Data.Controllers.BaseProgressObject;
 
 namespace Lannoto.Providers.Replication.Data
 {
@@ -46,17 +49,17 @@ namespace Lannoto.Providers.Replication.Data
                 throw new ArgumentNullException(nameof(provider));
             if (sessionDetails == null)
                 throw new ArgumentNullException(nameof(sessionDetails));
-            // Undefined values as well as None and Unknown are rejected, so OpenMode is always a
-            // concrete mode.
-            if (!Enum.IsDefined(typeof(ReplicationOpenMode), sessionDetails.ReplicationOpenMode) || sessionDetails.ReplicationOpenMode == ReplicationOpenMode.None || sessionDetails.ReplicationOpenMode == ReplicationOpenMode.Unknown)
+            // Undefined values as well as Unknown are rejected, so OpenMode is always a concrete
+            // mode.
+            if (!Enum.IsDefined(typeof(ReplicationOpenMode), sessionDetails.ReplicationOpenMode) || sessionDetails.ReplicationOpenMode == ReplicationOpenMode.Unknown)
                 throw new ArgumentException(nameof(ReplicationOpenMode));
 
             OpenMode = sessionDetails.ReplicationOpenMode;
             CustomerDisplayName = customerDisplayName;
             OsType = sessionDetails.HostOperatingSystemType;
 
-            // The job id is the session GUID in hyphenated "D" form. Write mode is reported as an
-            // ingest and every other mode as a restore.
+            // The job id is the session GUID in hyphenated "D" form. Add mode is reported as a
+            // replication add and every other mode as a restore.
             slimJob = new SlimJob
             {
                 ID = sessionGuid.ToString("D"),
@@ -64,10 +67,10 @@ namespace Lannoto.Providers.Replication.Data
                 HostLabel = sessionDetails.HostLabel,
                 HostName = sessionDetails.HostName,
                 JobOperationType = JobOperationType.Replication,
-                JobSubOperationType = OpenMode == ReplicationOpenMode.WriteMode
-                    ? JobSubOperationType.Ingest
+                JobSubOperationType = OpenMode == ReplicationOpenMode.Add
+                    ? JobSubOperationType.ReplicationAdd
                     : JobSubOperationType.Restore,
-                OperationResult = BaseResult.ReplicationInProgress,
+                OperationResult = BaseResult.InProgress,
                 VirtualMachineSystemId = sessionDetails.VmSystemId,
                 VmName = sessionDetails.VmName,
                 CustomerDisplayName = CustomerDisplayName,
@@ -95,7 +98,7 @@ namespace Lannoto.Providers.Replication.Data
                     return new ProgressContainer
                     {
                         Job = slimJob,
-                        Status = OperationControllerStatus.InProgress,
+                        Status = OperationControllerStatus.Processing,
                         Progress = new BaseProgressObject
                         {
                             AllowAbort = false,

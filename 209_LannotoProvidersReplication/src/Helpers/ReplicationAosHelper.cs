@@ -5,7 +5,6 @@ using Lannoto.Contracts.OffsiteServer.Interfaces.Config;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using System;
 using System.Linq;
-using Lannoto.Contracts.OffsiteServer.Enumerations.Config;
 using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
 
 namespace Lannoto.Providers.Replication.Helpers

@@ -127,7 +127,7 @@ namespace Lannoto.Providers.Replication.Mappers
             return (ushort) ((v >> 8) | (v << 8));
         }
 
-        public static ulong ToUInt64(byte[] value, int startIndex)
+        public static ulong ToUInt64(this byte[] value, int startIndex)
         {
             // BitConverter reads in host order, so a big-endian host reverses the result to keep
             // the little-endian layout. BitConverter throws if fewer bytes remain than the type
@@ -137,35 +137,35 @@ namespace Lannoto.Providers.Replication.Mappers
             return BitConverter.ToUInt64(value, startIndex);
         }
 
-        public static long ToInt64(byte[] value, int startIndex)
+        public static long ToInt64(this byte[] value, int startIndex)
         {
             if (!BitConverter.IsLittleEndian)
                 return (long)ReverseUInt64((ulong) BitConverter.ToInt64(value, startIndex));
             return BitConverter.ToInt64(value, startIndex);
         }
 
-        public static uint ToUInt32(byte[] value, int startIndex)
+        public static uint ToUInt32(this byte[] value, int startIndex)
         {
             if (!BitConverter.IsLittleEndian)
                 return ReverseUInt32(BitConverter.ToUInt32(value, startIndex));
             return BitConverter.ToUInt32(value, startIndex);
         }
 
-        public static int ToInt32(byte[] value, int startIndex)
+        public static int ToInt32(this byte[] value, int startIndex)
         {
             if (!BitConverter.IsLittleEndian)
                 return (int)ReverseUInt32((uint)BitConverter.ToInt32(value, startIndex));
             return BitConverter.ToInt32(value, startIndex);
         }
 
-        public static ushort ToUInt16(byte[] value, int startIndex)
+        public static ushort ToUInt16(this byte[] value, int startIndex)
         {
             if (!BitConverter.IsLittleEndian)
                 return ReverseUInt16(BitConverter.ToUInt16(value, startIndex));
             return BitConverter.ToUInt16(value, startIndex);
         }
 
-        public static short ToInt16(byte[] value, int startIndex)
+        public static short ToInt16(this byte[] value, int startIndex)
         {
             if (!BitConverter.IsLittleEndian)
                 return (short)ReverseUInt16((ushort)BitConverter.ToInt16(value, startIndex));

@@ -1,5 +1,6 @@
 using Lannoto.Contracts.OffsiteServer.Service.Data.Connection;
 using Lannoto.Obs.SharedContracts.Service.Data.Connection;
+using ControlConnectionDetails = Lannoto.Contracts.OffsiteServer.Service.Data.Connection.ControlConnectionDetails;
 
 namespace Lannoto.Providers.Replication.Mappers
 {

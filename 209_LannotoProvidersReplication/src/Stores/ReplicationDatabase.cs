@@ -1568,8 +1568,8 @@ namespace Lannoto.Providers.Replication.Stores
 
 			set
 			{
-				// Unknown, or any value that is not defined in the enum, cannot be stored.
-				if (!Enum.IsDefined(typeof(VmFolderState), value) || value == VmFolderState.Unknown)
+				// RESERVED, or any value that is not defined in the enum, cannot be stored.
+				if (!Enum.IsDefined(typeof(VmFolderState), value) || value == VmFolderState.RESERVED)
 				{
 					throw new ArgumentException("value");
 				}
@@ -2450,7 +2450,7 @@ namespace Lannoto.Providers.Replication.Stores
 			if (previousVersion == 1)
 			{
 				this.Logger.Trace(this, MethodBase.GetCurrentMethod(), string.Format("Upgrading database from version {0} to {1}.", previousVersion, previousVersion + 1));
-				var command = this.PrepareSql("ALTER TABLE `Versions` ADD `ConfigurationVersion` text not null DEFAULT `0.0`", null);
+				var command = this.PrepareSql("ALTER TABLE `Versions` ADD `ConfigurationVersion` text not null DEFAULT `0.0`");
 				command.ExecuteNonQuery();
 				++previousVersion;
 				this.Logger.Trace(this, MethodBase.GetCurrentMethod(), string.Format("Database version now is {0}.", previousVersion));
@@ -2593,7 +2593,7 @@ namespace Lannoto.Providers.Replication.Stores
 						// it, so the pair stays symmetric.
 						return;
 
-					case ReplicationOpenMode.Replicate:
+					case ReplicationOpenMode.Add:
 						{
 							// While consolidation is pending, no installation may take the add
 							// lock.
@@ -2786,7 +2786,7 @@ namespace Lannoto.Providers.Replication.Stores
 
 				switch (mode)
 				{
-					case ReplicationOpenMode.Replicate:
+					case ReplicationOpenMode.Add:
 						if (oldValue.RollbackOwner == default(Guid))
 						{
 							if (oldValue.RollbackInstance != default(Guid))
@@ -3082,7 +3082,7 @@ namespace Lannoto.Providers.Replication.Stores
 				{
 					case ReplicationOpenMode.Consolidate:
 						return;
-					case ReplicationOpenMode.Replicate:
+					case ReplicationOpenMode.Add:
 						if (!oldValue.Add)
 						{
 							return;

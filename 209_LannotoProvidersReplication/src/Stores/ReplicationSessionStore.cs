@@ -280,7 +280,7 @@ namespace Lannoto.Providers.Replication.Stores
 					}
 					// Only forward sessions report progress. The heap order is not sorted, so the
 					// array order is not meaningful.
-					return heap.Where(o => o.OpenMode == ReplicationOpenMode.Forward)
+					return heap.Where(o => o.OpenMode == ReplicationOpenMode.Add)
 							   .Select(x => x.Progress)
 							   .ToArray();
 				}

@@ -127,7 +127,7 @@ namespace Lannoto.Providers.Replication.Providers.Attach
 				string vmSystemId;
 				// Only the two 2016 server editions are accepted here. Every other OS, including
 				// the 2012 range, must go through AttachVm2012 instead.
-				if (details.OsType == HostOperatingSystemType.Windows2016StandardServer || details.OsType == HostOperatingSystemType.Windows2016DatacenterServer)
+				if (details.OsType == HostOperatingSystemType.WindowsServer2016)
 				{
 					hyperVSharedRestoreOperations.PostRestoreOperations2016(import, mappedFilePaths, restoreParameters, out vmName, out vmSystemId);
 				}
@@ -204,7 +204,7 @@ namespace Lannoto.Providers.Replication.Providers.Attach
 				// Accepts every OS value from Windows2012StandardServer up to, but not including,
 				// Windows2016StandardServer. This relies on the enum values in that range being
 				// ordered, and it keeps this path apart from AttachVm2016.
-				if (details.OsType >= HostOperatingSystemType.Windows2012StandardServer && details.OsType < HostOperatingSystemType.Windows2016StandardServer)
+				if (details.OsType >= HostOperatingSystemType.WindowsServer2012 && details.OsType < HostOperatingSystemType.WindowsServer2016)
 				{
 					var backupVssLogFile = vssLogPathFactory("RESTORE");
 					logger.Trace(this, methodBase, "Vss log file to use = " + backupVssLogFile);
@@ -267,7 +267,7 @@ namespace Lannoto.Providers.Replication.Providers.Attach
 				{
 					var state = localHyperVHostEnvironmentProvider.GetVirtualMachineState(host, vm);
 					logger.Trace(this, methodBase, string.Format("Vm state is {0}", state));
-					if (state != VirtualMachineState.Off)
+					if (state != VirtualMachineState.TurnedOff)
 					{
 						if (force)
 						{
@@ -320,7 +320,7 @@ namespace Lannoto.Providers.Replication.Providers.Attach
 					logger.Trace(this, methodBase, string.Format("Vm state is {0}", state));
 					// The machine is never switched off here. Callers must call SwitchOffVm first,
 					// otherwise deletion is refused.
-					if (state != VirtualMachineState.Off)
+					if (state != VirtualMachineState.TurnedOff)
 					{
 						throw new InvalidOperationException("Unable to detach as vm is not turned off");
 					}
@@ -383,7 +383,7 @@ namespace Lannoto.Providers.Replication.Providers.Attach
 				currentState = localHyperVHostEnvironmentProvider.GetVirtualMachineState(host, vm);
 				// Saved counts as stopped for the purpose of ending the loop. A paused or
 				// still-running machine keeps the loop polling.
-				if (currentState == VirtualMachineState.Off || currentState == VirtualMachineState.Saved)
+				if (currentState == VirtualMachineState.TurnedOff || currentState == VirtualMachineState.Saved)
 				{
 					logger.Trace(this, methodBase, string.Format("Vm {0} {1} state is {2}", vm.VirtualMachineName, vm.VirtualMachineSystemId, currentState));
 					break;
@@ -395,7 +395,7 @@ namespace Lannoto.Providers.Replication.Providers.Attach
 			// A machine that reached Saved also ends the wait loop, but only Off passes this
 			// check, so a saved machine is reported as failing to turn off just as a timeout is.
 			// The error text carries the name and system id separated by "|^|".
-			if (currentState != VirtualMachineState.Off)
+			if (currentState != VirtualMachineState.TurnedOff)
 			{
 				logger.Trace(this, methodBase, "Vm " + vm.VirtualMachineName + " " + vm.VirtualMachineSystemId + " failed to turn off");
 				throw new Exception("ALTERR_REPLICATIONHOSTATTACH_001|^|" + vm.VirtualMachineName + "|^|" + vm.VirtualMachineSystemId);

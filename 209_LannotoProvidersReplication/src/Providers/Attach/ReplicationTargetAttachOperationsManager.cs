@@ -22,12 +22,11 @@ using System;
 using System.Reflection;
 using System.Threading.Tasks;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Providers.Replication.Contracts.Client;
-using Lannoto.Vmb.SharedContracts.Data.Exceptions;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Base.Errors;
 using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
 using Lannoto.Base.Utilities;
+using BaseResponse = Lannoto.Obs.SharedContracts.Service.Data.Responses.BaseResponse;
 
 namespace Lannoto.Providers.Replication.Providers.Attach
 {
@@ -169,7 +168,7 @@ namespace Lannoto.Providers.Replication.Providers.Attach
       {
          ReplicationBootStatus replBootStatus = new ReplicationBootStatus
          {
-            BootStatus = BootStatus.Attaching,
+            BootStatus = BootStatus.Booting,
             VirtualMachineClusterId = clusterId,
             VirtualMachineSystemId = vmSystemId,
             AttachVmName = attachVmName,
@@ -183,8 +182,8 @@ namespace Lannoto.Providers.Replication.Providers.Attach
          try
          {
             logProvider.Trace(this, MethodBase.GetCurrentMethod(), "Starting attach of " + attachVmName + " (" + sourceVmName + ") original system ID " + vmSystemId);
-            replicationSummary.UpdateBootStatus(clusterId, vmSystemId, BootStatus.Attaching);
-            callbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.ReplicationBootStatus, replBootStatus), true);
+            replicationSummary.UpdateBootStatus(clusterId, vmSystemId, BootStatus.Booting);
+            callbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.ReplicationVmsBootStatusCallback, replBootStatus), true);
 
             startSessionRet = StartSessionForVmOperation(accountId, clusterId, sourceVmName, vmSystemId, hostType, replicationHostId);
 
@@ -207,7 +206,7 @@ namespace Lannoto.Providers.Replication.Providers.Attach
                // leaves BootedVmId unset.
                replBootStatus = new ReplicationBootStatus
                {
-                  BootStatus = BootStatus.AttachedAndReadyToPowerOn,
+                  BootStatus = BootStatus.Booted,
                   VirtualMachineClusterId = clusterId,
                   VirtualMachineSystemId = vmSystemId,
                   AttachVmName = attachVmName,
@@ -239,11 +238,11 @@ namespace Lannoto.Providers.Replication.Providers.Attach
             var exceptionToBuildErrorMessageFrom = e.Message.StartsWith("ALTERR", StringComparison.OrdinalIgnoreCase) ? e : new Exception("ALTERR_REPLICATIONTARGETATTACH_001");
 
             ErrorMessage errMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, exceptionToBuildErrorMessageFrom, 
-                                                                             string.Empty, ErrorMessageOperationType.VmAttach, 
+                                                                             string.Empty, ErrorMessageOperationType.ReplicationBootError, 
                                                                              ErrorMessageSeverity.Error, false);
             replBootStatus = new ReplicationBootStatus
                                   {
-                                     BootStatus = BootStatus.Failed,
+                                     BootStatus = BootStatus.BootFailed,
                                      VirtualMachineClusterId = clusterId,
                                      VirtualMachineSystemId = vmSystemId,
                                      LastOperationError = errMessage,
@@ -263,7 +262,7 @@ namespace Lannoto.Providers.Replication.Providers.Attach
             // Always runs, so the summary and the callback queue end with the final state, Failed
             // on any error, after the Attaching state sent at the start.
             replicationSummary.UpdateBootStatus(clusterId, vmSystemId, replBootStatus.BootStatus, replBootStatus.BootedVmId, replBootStatus.LastOperationError);
-            callbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.ReplicationBootStatus, replBootStatus), true);
+            callbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.ReplicationVmsBootStatusCallback, replBootStatus), true);
          }
       }
 
@@ -278,7 +277,7 @@ namespace Lannoto.Providers.Replication.Providers.Attach
          // the start fails.
          ReplicationBootStatus replBootStatus = new ReplicationBootStatus
          {
-            BootStatus = BootStatus.PreparingForDiscard,
+            BootStatus = BootStatus.SwitchingOff,
             VirtualMachineClusterId = clusterId,
             VirtualMachineSystemId = vmSystemId,
             SourceVmName = vmName
@@ -287,8 +286,8 @@ namespace Lannoto.Providers.Replication.Providers.Attach
          try
          {
             logProvider.Trace(this, MethodBase.GetCurrentMethod(), "Starting discard of original system id " + vmSystemId);
-            replicationSummary.UpdateBootStatus(clusterId, vmSystemId, BootStatus.PreparingForDiscard);
-            callbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.ReplicationBootStatus, replBootStatus), true);
+            replicationSummary.UpdateBootStatus(clusterId, vmSystemId, BootStatus.SwitchingOff);
+            callbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.ReplicationVmsBootStatusCallback, replBootStatus), true);
 
             ReplicationStartSessionResponse startSessionRet = StartSessionForVmOperation(accountId, clusterId, vmName, vmSystemId, hostType, replicationHostId);
 
@@ -301,7 +300,7 @@ namespace Lannoto.Providers.Replication.Providers.Attach
                                                                                             ReplicationControllerOptions.AttachDiscardTimeout,                                                                       "DiscardVmDoWork.Detach");
                replBootStatus = new ReplicationBootStatus
                {
-                  BootStatus = BootStatus.NotAttached,
+                  BootStatus = BootStatus.Off,
                   VirtualMachineClusterId = clusterId,
                   VirtualMachineSystemId = vmSystemId,
                   SourceVmName = vmName
@@ -329,13 +328,13 @@ namespace Lannoto.Providers.Replication.Providers.Attach
             var exceptionToBuildErrorMessageFrom = e.Message.StartsWith("ALTERR", StringComparison.OrdinalIgnoreCase) ? e : new Exception("ALTERR_REPLICATIONTARGETATTACH_002");
 
             ErrorMessage errMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, exceptionToBuildErrorMessageFrom, 
-                                                                             string.Empty, ErrorMessageOperationType.VmDiscard, 
+                                                                             string.Empty, ErrorMessageOperationType.ReplicationSwitchOffError, 
                                                                              ErrorMessageSeverity.Error, false);
             // DiscardFailed, not Failed, lets clients tell a failed discard apart from a failed
             // attach.
             replBootStatus = new ReplicationBootStatus
                                  {
-                                    BootStatus = BootStatus.DiscardFailed,
+                                    BootStatus = BootStatus.TurnOffFailed,
                                     VirtualMachineClusterId = clusterId,
                                     VirtualMachineSystemId = vmSystemId,
                                     LastOperationError = errMessage,
@@ -347,7 +346,7 @@ namespace Lannoto.Providers.Replication.Providers.Attach
             // No booted machine id is passed, which clears it after both a successful and a failed
             // discard.
             replicationSummary.UpdateBootStatus(clusterId, vmSystemId, replBootStatus.BootStatus, null, replBootStatus.LastOperationError);
-            callbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.ReplicationBootStatus, replBootStatus), true);
+            callbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.ReplicationVmsBootStatusCallback, replBootStatus), true);
          }
       }
 
@@ -361,7 +360,7 @@ namespace Lannoto.Providers.Replication.Providers.Attach
 
          ReplicationBootStatus replBootStatus = new ReplicationBootStatus
          {
-            BootStatus = BootStatus.PreparingForOwnership,
+            BootStatus = BootStatus.MakingLive,
             VirtualMachineClusterId = clusterId,
             VirtualMachineSystemId = vmSystemId,
             SourceVmName = vmName
@@ -370,9 +369,9 @@ namespace Lannoto.Providers.Replication.Providers.Attach
          try
          {
             logProvider.Trace(this, MethodBase.GetCurrentMethod(), "Starting making live of original system id " + vmSystemId);
-            replicationSummary.UpdateBootStatus(clusterId, vmSystemId, BootStatus.PreparingForOwnership);
+            replicationSummary.UpdateBootStatus(clusterId, vmSystemId, BootStatus.MakingLive);
 
-            callbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.ReplicationBootStatus, replBootStatus), true);
+            callbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.ReplicationVmsBootStatusCallback, replBootStatus), true);
 
             ReplicationStartSessionResponse startSessionRet = StartSessionForVmOperation(accountId, clusterId, vmName, vmSystemId, hostType, replicationHostId);
             var clientStatus = ReplicationClientStatus.ServerError;
@@ -388,7 +387,7 @@ namespace Lannoto.Providers.Replication.Providers.Attach
                replicationSummary.UpdateReplicationStatus(clusterId, vmSystemId, ReplicationSummaryStatus.OK);
                replBootStatus = new ReplicationBootStatus
                {
-                  BootStatus = BootStatus.NotAttached,
+                  BootStatus = BootStatus.Off,
                   VirtualMachineClusterId = clusterId,
                   VirtualMachineSystemId = vmSystemId,
                   SourceVmName = vmName
@@ -418,11 +417,11 @@ namespace Lannoto.Providers.Replication.Providers.Attach
             var exceptionToBuildErrorMessageFrom = e.Message.StartsWith("ALTERR", StringComparison.OrdinalIgnoreCase) ? e : new Exception("ALTERR_REPLICATIONTARGETATTACH_003");
 
             ErrorMessage errMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, exceptionToBuildErrorMessageFrom, 
-                                                                             string.Empty, ErrorMessageOperationType.VmMakeLive, 
+                                                                             string.Empty, ErrorMessageOperationType.ReplicationMakeLiveError, 
                                                                              ErrorMessageSeverity.Error, false);
             replBootStatus = new ReplicationBootStatus
                                  {
-                                    BootStatus = BootStatus.OperationFailed,
+                                    BootStatus = BootStatus.MakeLiveFailed,
                                     VirtualMachineClusterId = clusterId,
                                     VirtualMachineSystemId = vmSystemId,
                                     LastOperationError = errMessage,
@@ -432,7 +431,7 @@ namespace Lannoto.Providers.Replication.Providers.Attach
          finally
          {
             replicationSummary.UpdateBootStatus(clusterId, vmSystemId, replBootStatus.BootStatus, null, replBootStatus.LastOperationError);
-            callbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.ReplicationBootStatus, replBootStatus), true);
+            callbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.ReplicationVmsBootStatusCallback, replBootStatus), true);
          }
       }
 
@@ -503,7 +502,7 @@ namespace Lannoto.Providers.Replication.Providers.Attach
          // Get Location Details
          ReplicationLocationDetails locDetails = ReplicationAosHelper.GetReplicationLocationDetailsByAccountId(accountId, replicationHostId, hostType, configProvider, logProvider);
          StartReplicationSessionDetails rep = new StartReplicationSessionDetails(clusterId, string.Empty, vmName, vmSystemId, string.Empty, string.Empty, string.Empty, hostType,
-                                                                             HostOperatingSystemType.Unknown, queryOnly ? ReplicationOpenMode.Query : ReplicationOpenMode.Read, DateTime.Now, replicationHostId);
+                                                                             HostOperatingSystemType.Unknown, queryOnly ? ReplicationOpenMode.QueryVersions : ReplicationOpenMode.Attach, DateTime.Now, replicationHostId);
          // Start Session
          ReplicationStartSessionResponse startSessionRet;
          // Only Hyper-V sessions pass the host details; every other host type uses the overload

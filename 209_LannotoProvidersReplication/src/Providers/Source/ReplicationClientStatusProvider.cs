@@ -191,7 +191,7 @@ namespace Lannoto.Providers.Replication.Providers.Source
                     {
                         ClusterId = clusterId,
                         VirtualMachineSystemId = paused.VirtualMachineSystemId
-                    }, ReplicationSummaryStatus.ProtectionPaused);
+                    }, ReplicationSummaryStatus.Paused);
                 }
 
                 if (activeVms.Any())
@@ -230,7 +230,7 @@ namespace Lannoto.Providers.Replication.Providers.Source
             {
                 if (bootStatusResult.Status == TaskStatus.RanToCompletion)
                 {
-                    callbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.ReplicationBootStatus, bootStatusResult.Result));
+                    callbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.ReplicationVmsBootStatusCallback, bootStatusResult.Result));
                 }
                 else if (bootStatusResult.Status == TaskStatus.Faulted)
                 {
@@ -277,7 +277,7 @@ namespace Lannoto.Providers.Replication.Providers.Source
                     };
 
                 var sessionDetails = new Obs.SharedContracts.Service.Data.PostArguments.SessionDetails(
-                    Obs.SharedContracts.Service.Data.PostArguments.SessionType.Vmb,
+                    Obs.SharedContracts.Service.Data.PostArguments.SessionType.Normal,
                     location.Credential.Username,
                     location.Credential.Password, 
                     ServiceVersions.Current.Vmb);
@@ -314,7 +314,7 @@ namespace Lannoto.Providers.Replication.Providers.Source
             var errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_REPLICATIONCLIENTSTATUSPROVIDER_001"));
             return virtualMachineIdentifiers.ConvertAll(e => new ReplicationBootStatus
             {
-                BootStatus = BootStatus.Failed,
+                BootStatus = BootStatus.Error,
                 VirtualMachineClusterId = e.ClusterId,
                 VirtualMachineId = e.VirtualMachineId,
                 VirtualMachineSystemId = e.VirtualMachineSystemId,
@@ -382,7 +382,7 @@ namespace Lannoto.Providers.Replication.Providers.Source
                     };
 
                 var sessionDetails = new Obs.SharedContracts.Service.Data.PostArguments.SessionDetails(
-                    Obs.SharedContracts.Service.Data.PostArguments.SessionType.Vmb,
+                    Obs.SharedContracts.Service.Data.PostArguments.SessionType.Normal,
                     location.Credential.Username,
                     location.Credential.Password, 
                     ServiceVersions.Current.Vmb);

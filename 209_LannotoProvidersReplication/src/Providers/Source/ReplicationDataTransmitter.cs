@@ -4,7 +4,6 @@ using Lannoto.Contracts.Data.DataStructures;
 using Lannoto.Contracts.Data.Replication;
 using Lannoto.Contracts.Data.Replication.Statistics;
 using Lannoto.Contracts.Helpers;
-using Lannoto.Contracts.Interfaces.Backup.Service.Data;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.OptionSupport;
 using Lannoto.Contracts.Interfaces.Replication;

@@ -1,6 +1,3 @@
-using Lannoto.Contracts.Data.Deduplication;
-using Lannoto.Contracts.Data.DeferentialFileCopy;
-using Lannoto.Contracts.Data.MetaData;
 using Lannoto.Contracts.Data.Replication;
 using Lannoto.Contracts.Data.Replication.Statistics;
 using Lannoto.Contracts.Interfaces.Replication;
@@ -16,6 +13,7 @@ using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
+using RealmSelector = Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.RealmSelector;
 
 namespace Lannoto.Providers.Replication.Providers.Source
 {

@@ -40,6 +40,11 @@ using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Resp = Lannoto.Obs.SharedContracts.Service.Data.Responses;
+using RealmSelector = Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.RealmSelector;
+using BaseProgressObject = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseProgressObject;
+using SourceDescriptor = Lannoto.Store.Contracts.SourceDescriptor;
+using EncryptionKey = Lannoto.Common.Encryption.EncryptionKey;
+using EncryptionAlgorithm = Lannoto.Common.Encryption.EncryptionAlgorithm;
 
 namespace Lannoto.Providers.Replication.Providers.Source
 {
@@ -56,7 +61,7 @@ namespace Lannoto.Providers.Replication.Providers.Source
 			Func<DateTime, string> GetMappingDelegate, Action<string, string> DecompressFileDelegate,
 		    ILogProvider logger)
 			: base(hostMachine, virtualMachine, serverBackupLocation, operationTimeStarted, cancellationToken,
-				SetExternalError, ReplicationOpenMode.SourceBackup, clientProxy, replicationControllerOptions, logger)
+				SetExternalError, ReplicationOpenMode.Add, clientProxy, replicationControllerOptions, logger)
 		{
 			this.secondaryRepositoryPools = secondaryRepositoryPools;
 			this.replicationRepositoryPoolId = replicationRepositoryPoolId;
@@ -317,7 +322,7 @@ namespace Lannoto.Providers.Replication.Providers.Source
 
 					// Hosts from Windows 2016 on use RollbackTimeout; older hosts use
 					// RollbackTimeout2012.
-					var timeout = this.hostMachine.HostOperatingSystemType >= HostOperatingSystemType.Windows2016_MIN ? this.replicationControllerOptions.RollbackTimeout : this.replicationControllerOptions.RollbackTimeout2012;
+					var timeout = this.hostMachine.HostOperatingSystemType >= HostOperatingSystemType.WindowsServer2016 ? this.replicationControllerOptions.RollbackTimeout : this.replicationControllerOptions.RollbackTimeout2012;
 
 					// The rollback is polled until the target reports RollbackInProgress false or
 					// the timeout passes.
@@ -440,10 +445,10 @@ namespace Lannoto.Providers.Replication.Providers.Source
 	        {
 	            var errMsg = ErrorMessageHandler.BuildFromException(DateTime.Now,
 	                new Exception("ALTERR_VMREPLICATIONSOURCEMANAGER_IMPORT_ABORT_001"), "",
-	                ErrorMessageOperationType.Unknown, ErrorMessageSeverity.Warning, false);
+	                ErrorMessageOperationType.Default, ErrorMessageSeverity.Warning, false);
 	            // Ending the session is best effort. Cancellation is swallowed and other errors
 	            // are logged, so seeding is still attempted.
-	            this.WaitForReplicationSessionToEnd(Vmb.SharedContracts.Data.Controllers.BaseResult.OperationUserAborted, errMsg, false);
+	            this.WaitForReplicationSessionToEnd(Vmb.SharedContracts.Data.Controllers.BaseResult.Aborted, errMsg, false);
 	        }
 	        catch (OperationCanceledException)
 	        {
@@ -539,7 +544,7 @@ namespace Lannoto.Providers.Replication.Providers.Source
 	        // The caller's job type is cloned so that changing the operation type does not alter
 	        // the original job.
 	        JobType seedImportJobType = job.JobType.Clone();
-	        seedImportJobType.OperationType = JobOperationType.JobReplicationImport;
+	        seedImportJobType.OperationType = JobOperationType.ReplicationImport;
 	        seedImportJobType.SubOperationType = JobSubOperationType.None;
 
 	        // Seeding requires the source encryption key; a null or empty key stops the import
@@ -554,7 +559,7 @@ namespace Lannoto.Providers.Replication.Providers.Source
 	        // check value lets the target pick the matching realm without the key itself.
 	        EncryptionKey ek = EncryptionKey.Create(EncryptionAlgorithm.AESThenHMAC, sourceEncryptionKey,
 	            Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000);
-	        RealmSelector realmSelector = new RealmSelector()
+	        var realmSelector = new Lannoto.Store.Contracts.RealmSelector()
 	        {
 	            EncryptionAlgo = ek.AlgorithmId,
 	            KeyCheckValue = ek.GenerateKeyCheckValue(),
@@ -599,7 +604,7 @@ namespace Lannoto.Providers.Replication.Providers.Source
 				{
 					seedImportKeepAliveWorking = true;
 					this.clientProxy.JobsProxy.SendInstruction(this.controlConnectionDetails,
-						new Instruction(InstructionType.KeepAlive), this.sessionId,
+						new Instruction(InstructionType.KeepAlive, null), this.sessionId,
 						false).ThrowIfError();
 					// Any successful send clears the failure clock, so only an unbroken run of
 					// failures counts toward the timeout.
@@ -1073,7 +1078,7 @@ namespace Lannoto.Providers.Replication.Providers.Source
                     //if we are dealing with a win2016 source, we need to populate the platform file path
                     //so that the tageting server (which might be a windows 2012 R2) can properly link the file without issues
                     if (sourceOperatingSystemType >=
-                        HostOperatingSystemType.Windows2016_MIN)
+                        HostOperatingSystemType.WindowsServer2016)
                     {
 
                         // A file with no backup-file entry, i.e. not a Hyper-V disk, falls back to
@@ -1641,10 +1646,10 @@ namespace Lannoto.Providers.Replication.Providers.Source
                             newRecoveryFileDetail.ChangeRanges =
                                 MappingComparer
                                     .MappingDifferencesList(
-                                                            lastReplicationMilestoneMapping,
+                                                            (IMappingDatabase)lastReplicationMilestoneMapping,
                                                             originalFileDetail
                                                                 .Id,
-                                                            latestSuccessfulVersionMapping,
+                                                            (IMappingDatabase)latestSuccessfulVersionMapping,
                                                             backupFileDetail
                                                                 .Id);
                             RecoveryFilesDetails.Add(

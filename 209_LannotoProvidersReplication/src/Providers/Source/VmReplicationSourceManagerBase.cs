@@ -114,7 +114,7 @@ namespace Lannoto.Providers.Replication.Providers.Source {
             if (replicationControllerOptions == null) {
                 throw new ArgumentNullException(nameof(replicationControllerOptions));
             }
-            if (!Enum.IsDefined(typeof(ReplicationOpenMode), openMode) || openMode == ReplicationOpenMode.None) {
+            if (!Enum.IsDefined(typeof(ReplicationOpenMode), openMode) || openMode == ReplicationOpenMode.Unknown) {
                 throw new ArgumentException(nameof(openMode));
             }
             if (clientProxy == null) {
@@ -190,7 +190,7 @@ namespace Lannoto.Providers.Replication.Providers.Source {
         private void StartAOSSession() {
             this.logger.Trace(this, MethodBase.GetCurrentMethod(), "Starting OBS session...");
             var sessionDetails = new SessionDetails(
-                SessionType.VmReplication,
+                SessionType.ReplicationSession,
                 this.replicationServerBackupLocation.Credential.Username,
                 this.replicationServerBackupLocation.Credential.Password,
                 ServiceVersions.Current.Vmb);
@@ -389,10 +389,10 @@ namespace Lannoto.Providers.Replication.Providers.Source {
             if (!this.performReplicationActions) {
                 this.logger.Trace(this, MethodBase.GetCurrentMethod(), "Skipping wait for replication end as no replication was performed");
                 if (this.sessionId == null) {
-                    return BaseResult.Error;
+                    return BaseResult.Failed;
                 } else {
                     this.CloseAosSession();
-                    return BaseResult.Error;
+                    return BaseResult.Failed;
                 }
             }
 
@@ -455,15 +455,15 @@ namespace Lannoto.Providers.Replication.Providers.Source {
             if (this.ErrorOccured) {
                 //Only send the replication error
                 if (this.FirstErrorOccured is OperationCanceledException && this.cancellationToken.IsCancellationRequested) {
-                    endDetails = new ReplicationSessionEndedDetails(ReplicationClientStatus.Cancelled, "", "");
-                    replicationBaseResult = BaseResult.Cancel;
+                    endDetails = new ReplicationSessionEndedDetails(ReplicationClientStatus.Abort, "", "");
+                    replicationBaseResult = BaseResult.Aborted;
                 } else {
-                    endDetails = new ReplicationSessionEndedDetails(ReplicationClientStatus.ErrorOccured, this.FirstErrorOccured.Message, "");
-                    replicationBaseResult = BaseResult.Error;
+                    endDetails = new ReplicationSessionEndedDetails(ReplicationClientStatus.Error, this.FirstErrorOccured.Message, "");
+                    replicationBaseResult = BaseResult.Failed;
                 }
-            } else if (this.GetReplicationOtherError() is string otherError && backupResult != BaseResult.Cancel && !string.IsNullOrEmpty(otherError)) {
-                endDetails = new ReplicationSessionEndedDetails(ReplicationClientStatus.ErrorOccured, otherError, "");
-                replicationBaseResult = BaseResult.Error;
+            } else if (this.GetReplicationOtherError() is string otherError && backupResult != BaseResult.Aborted && !string.IsNullOrEmpty(otherError)) {
+                endDetails = new ReplicationSessionEndedDetails(ReplicationClientStatus.Error, otherError, "");
+                replicationBaseResult = BaseResult.Failed;
             } else {
                 endDetails = new ReplicationSessionEndedDetails(this.GetReplicationClientStatus(backupResult),
                                 callerError == null ? "" : this.GetErrorMessageString(callerError), "");
@@ -506,13 +506,13 @@ namespace Lannoto.Providers.Replication.Providers.Source {
             switch (result) {
                 case BaseResult.Success:
                     return ReplicationClientStatus.Success;
-                case BaseResult.Cancel:
-                    return ReplicationClientStatus.Cancelled;
-                case BaseResult.Error:
+                case BaseResult.Aborted:
+                    return ReplicationClientStatus.Abort;
+                case BaseResult.Failed:
                 case BaseResult.Abort:
                 case BaseResult.NoReplication:
                 case BaseResult.Password:
-                    return ReplicationClientStatus.ErrorOccured;
+                    return ReplicationClientStatus.Error;
                 default:
                     throw new NotSupportedException($"Unsupported base result {result}");
             }
@@ -525,7 +525,7 @@ namespace Lannoto.Providers.Replication.Providers.Source {
             this.logger.Trace(this, MethodBase.GetCurrentMethod(), $"Sending Replication end result as {endDetails.SessionEndedType}");
 
             var response = default(ReplicationEndSessionResponse);
-            var totalTime = (this.hostMachine.HostOperatingSystemType >= Lannoto.VMware.VDDK.HostOperatingSystemType.Esx6x ||
+            var totalTime = (this.hostMachine.HostOperatingSystemType >= Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.VSphere60 ||
                                this.openMode != ReplicationOpenMode.ExternalConnection2012)
                                ? this.replicationControllerOptions.EndSessionTimeout
                                : this.replicationControllerOptions.EndSessionTimeout2012;
@@ -545,11 +545,11 @@ namespace Lannoto.Providers.Replication.Providers.Source {
                 if (response.IsSessionEnded) {
                     this.logger.Trace(this, MethodBase.GetCurrentMethod(), $"End Replication Session response: {response.Status}");
                     switch (response.Status) {
-                        case ReplicationSessionStatus.Completed:
+                        case ReplicationSessionStatus.Success:
                             return;
 
                         case ReplicationSessionStatus.Cancelled:
-                            if (endDetails.SessionEndedType == ReplicationClientStatus.ErrorOccured) {
+                            if (endDetails.SessionEndedType == ReplicationClientStatus.Error) {
                                 // A caller error occured without a source error so just return and let the controller process normally
                                 return;
                             } else {
@@ -557,7 +557,7 @@ namespace Lannoto.Providers.Replication.Providers.Source {
                             }
 
                         case ReplicationSessionStatus.Error:
-                            if (endDetails.SessionEndedType == ReplicationClientStatus.ErrorOccured) {
+                            if (endDetails.SessionEndedType == ReplicationClientStatus.Error) {
                                 /*
                                  * Source controller generated an error some time before the cancel happened, and trying to stop the pending cancel
                                  * thats waiting to complete.
@@ -571,7 +571,7 @@ namespace Lannoto.Providers.Replication.Providers.Source {
 
                         case ReplicationSessionStatus.NotFound:        // returned if connection was not even established at target side i.e pass initial error to for correct client error
                         case ReplicationSessionStatus.Aborted:
-                        case ReplicationSessionStatus.InProgress:
+                        case ReplicationSessionStatus.Running:
                             throw new InvalidOperationException($"{response.Status} should not result in session ended");
 
                         default:
@@ -607,7 +607,7 @@ namespace Lannoto.Providers.Replication.Providers.Source {
             try {
                 var deadline = new Deadline(totalTime);
                 var insert2mintraceDeadline = DateTime.UtcNow.AddMinutes(-1);
-                var errorCheckDetails = new ReplicationSessionEndedDetails(ReplicationClientStatus.Cancelled, code, "");
+                var errorCheckDetails = new ReplicationSessionEndedDetails(ReplicationClientStatus.Abort, code, "");
                 var response = default(ReplicationEndSessionResponse);
 
                 while (!deadline.Expired) {
@@ -621,14 +621,14 @@ namespace Lannoto.Providers.Replication.Providers.Source {
                     if (response.IsSessionEnded) {
                         this.logger.Trace(this, MethodBase.GetCurrentMethod(), $"Abort End Replication Session response: {response.Status}");
                         switch (response.Status) {
-                            case ReplicationSessionStatus.Completed:
+                            case ReplicationSessionStatus.Success:
                             case ReplicationSessionStatus.Cancelled:
                             case ReplicationSessionStatus.Error: //From source error
                                 return;
 
                             case ReplicationSessionStatus.NotFound:
                             case ReplicationSessionStatus.Aborted:
-                            case ReplicationSessionStatus.InProgress:
+                            case ReplicationSessionStatus.Running:
                                 throw new InvalidOperationException($"{response.Status} should not result in abort session ended");
 
                             default:

@@ -115,7 +115,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 
             // All checks run only when a new session is opened. Any other open mode skips them,
             // and the method returns without throwing.
-            if (sessionDetails.ReplicationOpenMode == ReplicationOpenMode.NewReplicationSession)
+            if (sessionDetails.ReplicationOpenMode == ReplicationOpenMode.Add)
             {
                 logger.Trace(this, currentMethod, "Start session checks are staring:");
 
@@ -132,11 +132,11 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
                     var ex =
                         new Exception("ALTERR_REPLICATIONALLOWED_001|^|" +
                                       (replicationHost != null &&
-                                       replicationHost.Host.HostType == HostType.VmwareHost
+                                       replicationHost.Host.HostType == HostType.VmWare
                                            ? "VSphere 5.0 and 5.1 are"
                                            : "Windows Server 2008R2 is"));
                     logger.Trace(this, currentMethod, (replicationHost != null &&
-                                                      replicationHost.Host.HostType == HostType.VmwareHost
+                                                      replicationHost.Host.HostType == HostType.VmWare
                                                           ? "vsphere 5.0 and 5.1 are not supported "
                                                           : "2008R2 is not supported "), ex);
                     throw ex;
@@ -217,7 +217,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
         {
             // This is also an ordinal range test, from ESX55 to ESX67 inclusive, and it depends on
             // the enum's order in the same way.
-            if (targetOSType < HostOperatingSystemType.ESX55 || targetOSType > HostOperatingSystemType.ESX67)
+            if (targetOSType < HostOperatingSystemType.VSphere55 || targetOSType > HostOperatingSystemType.VSphere67)
             {
                 return false;
             }
@@ -264,7 +264,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 
             // A null replicationHost means the local Hyper-V path. Only a VMware host switches the
             // space check to the datastore.
-            bool isVmware = replicationHost != null && replicationHost.Host.HostType == HostType.VmwareHost;
+            bool isVmware = replicationHost != null && replicationHost.Host.HostType == HostType.VmWare;
 
             foreach (var fd in fileDescriptors)
             {
@@ -474,8 +474,8 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 
         private bool VmwareVersionsNotSupported(HostOperatingSystemType sourceOSType, HostOperatingSystemType targetOSType, ILogProvider logger)
         {
-            return (sourceOSType == HostOperatingSystemType.DevVmw50OperatingSystem || sourceOSType == HostOperatingSystemType.DevVmw51OperatingSystem ||
-                    targetOSType == HostOperatingSystemType.DevVmw50OperatingSystem || targetOSType == HostOperatingSystemType.DevVmw51OperatingSystem);
+            return (sourceOSType == HostOperatingSystemType.VSphere50 || sourceOSType == HostOperatingSystemType.VSphere51 ||
+                    targetOSType == HostOperatingSystemType.VSphere50 || targetOSType == HostOperatingSystemType.VSphere51);
         }
 
         private bool CheckFreeSpace(BackupLocation location, long sizeRequired, ILogProvider logger)
@@ -567,7 +567,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
             // A VMware host that goes through a management server gets only management-server
             // connection details. All other hosts get both management-server and hypervisor
             // details built from the same address, ports and credentials.
-            if (replicationHost.HostType == HostType.VmwareHost && replicationHost.UseManagementServerConnection)
+            if (replicationHost.HostType == HostType.VmWare && replicationHost.UseManagementServerConnection)
             {
                 host.UseManagementServerConnection = true;
                 host.ManagementServerConnectionDetails = this.CreateNewHostConnectionDetails(replicationHost);
@@ -595,7 +595,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
         {
             var host = ToConfigHost(replicationHost);
 
-            if (host.HostType == HostType.HyperVHost)
+            if (host.HostType == HostType.HyperV)
             {
                 if (host.IsLocalHost())
                 {
@@ -603,7 +603,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
                 }
                 return factory.GetHyperVRemoteEnvironmentProvider(logProvider).GetOperatingSystem(host);
             }
-            if (host.HostType == HostType.VmwareHost)
+            if (host.HostType == HostType.VmWare)
             {
                 return factory.GetVmwareHostEnvironmentProvider(logProvider).GetOperatingSystem(host);
             }

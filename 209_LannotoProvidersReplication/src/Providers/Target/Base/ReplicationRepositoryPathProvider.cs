@@ -123,7 +123,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
         public string VmDetailsPath(string customerId, string clusterId, string vmId, string vmName)
         {
             return Path.Combine(VmPath(customerId, clusterId, vmId),
-                StringUtilities.SanitizeFilename(vmName) + VmNameDetailsExtension);
+                Lannoto.Store.Foundation.Providers.Utils.OperationHelpers.SanitizeFilename(vmName) + VmNameDetailsExtension);
         }
 
         public string VmDetailsPath(VmIdentifier vm, string vmName)

@@ -5,21 +5,17 @@ using Lannoto.Common.Compression;
 using Lannoto.Common.Utils.IO;
 using Lannoto.Contracts.Data;
 using Lannoto.Contracts.Helpers;
-using Lannoto.Contracts.Interfaces.Deduplication;
 using Lannoto.Contracts.Interfaces.HyperV;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Contracts.Interfaces.OperationOptions;
 using Lannoto.Contracts.Interfaces.OptionSupport;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Contracts.OffsiteServer.Service.Data.PostArguments.Replication;
 using Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication;
-using Lannoto.Contracts.Resources;
 using Lannoto.Providers.Deduplication;
 using Lannoto.Providers.Deduplication.Data;
 using Lannoto.Providers.OptionSupport;
 using Lannoto.Providers.Replication.Contracts;
 using Lannoto.Providers.Replication.Data;
-using Lannoto.Providers.Replication.Providers.Target.Utils;
 using Lannoto.Providers.Replication.Stores;
 using Lannoto.Providers.SblStore;
 using Lannoto.Store.Contracts;
@@ -38,7 +34,6 @@ using System.Security.Principal;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Lannoto.Providers.HyperV.Helpers;
 
 namespace Lannoto.Providers.Replication.Providers.Target.Base
 {
@@ -266,7 +261,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 
                 // NONE and undefined enum values are rejected because the database lock is
                 // acquired per mode.
-                if (!Enum.IsDefined(typeof(ReplicationOpenMode), mode) || mode == ReplicationOpenMode.NONE)
+                if (!Enum.IsDefined(typeof(ReplicationOpenMode), mode) || mode == ReplicationOpenMode.Unknown)
                 {
                     throw new ArgumentException("mode");
                 }
@@ -472,7 +467,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
             logger.Trace(this, MethodInfo.GetCurrentMethod(), "Destroying");
 
             // Only UPDATE mode may destroy the repository.
-            if (mode != ReplicationOpenMode.UPDATE)
+            if (mode != ReplicationOpenMode.Add)
             {
                 throw new Exception("Repository must be opened in Add mode");
             }
@@ -1165,7 +1160,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
                     throw new ArgumentOutOfRangeException("value");
                 }
 
-                if (mode != ReplicationOpenMode.UPDATE)
+                if (mode != ReplicationOpenMode.Add)
                 {
                     throw new Exception("Repository must be opened in Add mode");
                 }
@@ -1303,7 +1298,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
         {
             // Only UPDATE mode may read mapping CRCs. A CRC file shorter than four bytes is an
             // error.
-            if (mode != ReplicationOpenMode.UPDATE)
+            if (mode != ReplicationOpenMode.Add)
             {
                 throw new Exception("Repository must be opened in Add mode");
             }
@@ -1319,7 +1314,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
             {
                 byte[] data = new byte[4];
 
-                if (fs.ReadFull(data, 0, 4) != 4)
+                if (Lannoto.Base.Streams.StreamExtension.ReadFull(fs, data, 0, 4) != 4)
                 {
                     throw new Exception("Unexpected EOF in mapping crc file at " + mappingPath);
                 }
@@ -1441,7 +1436,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
         {
             MethodBase currentMethod = MethodInfo.GetCurrentMethod();
 
-            if (mode != ReplicationOpenMode.UPDATE)
+            if (mode != ReplicationOpenMode.Add)
             {
                 throw new Exception("Repository must be opened in Add mode");
             }
@@ -1930,7 +1925,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
             Action flushQueue)
         {
             MethodBase currentMethod = MethodInfo.GetCurrentMethod();
-            if (mode != ReplicationOpenMode.UPDATE)
+            if (mode != ReplicationOpenMode.Add)
             {
                 throw new Exception("Repository must be opened in Add mode");
             }
@@ -2300,7 +2295,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
                 // Mapping db path
                 var mappingDbPath = Paths.MappingRootFolder(Vm);
 
-                MappingDatabaseHelper.FullyMergeMappingDatabase(vmId, version, mappingDbPath, mappings, replicationMappingPath, tempFolder.FolderPath, compress, default(CompressionAlgorithm), Constants.ChannelExpressDegreeOfParallelism, cancellationToken);
+                MappingDatabaseHelper.FullyMergeMappingDatabase(vmId, version, mappingDbPath, mappings, replicationMappingPath, tempFolder.FolderPath, compress, default(CompressionAlgorithm), Lannoto.Store.Foundation.Providers.Common.Constants.ChannelExpressDegreeOfParallelism, cancellationToken);
 
                 if (compress)
                 {

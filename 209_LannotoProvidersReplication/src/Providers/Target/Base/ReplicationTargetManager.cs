@@ -16,7 +16,6 @@ using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.OptionSupport;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Contracts.Interfaces.Vmware;
-using Lannoto.Contracts.MessageTrace;
 using Lannoto.Contracts.OffsiteServer.Data.Replication;
 using Lannoto.Contracts.OffsiteServer.Interfaces;
 using Lannoto.Contracts.OffsiteServer.Service.Data.PostArguments.Replication;
@@ -92,7 +91,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 									{
 										byte[] array = new byte[32];
 										compatibleFileStream.Seek(0L, SeekOrigin.Begin);
-										if (compatibleFileStream.ReadFull(array, 0, 32) == 32)
+										if (Lannoto.Base.Streams.StreamExtension.ReadFull(compatibleFileStream, array, 0, 32) == 32)
 										{
 											string s = null;
 											try
@@ -345,7 +344,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 						case ReplicationSessionStatus.Closed:
 							errorException = new Exception(endResponse.ErrorCode);
 							break;
-						case ReplicationSessionStatus.Failed:
+						case ReplicationSessionStatus.Error:
 							if (string.IsNullOrWhiteSpace(endResponse.ErrorCode))
 							{
 								errorException = new Exception("ALTERR_REPLICATIONTARGETMANAGER_002");
@@ -427,6 +426,20 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 			}
 		}
 
+		/// <summary>
+		/// A session without a replication host (Hyper-V): the repository keeps each disk as
+		/// delta files and attaches through the local Hyper-V host.
+		/// </summary>
+		public ReplicationStartSessionResponse StartSession(
+			string customerId,
+			string customerAccountName,
+			string customerDisplayName,
+			BackupLocation backupLocationDetails,
+			StartReplicationSessionDetails sessionDetails)
+		{
+			return StartSession(customerId, customerAccountName, customerDisplayName, null, backupLocationDetails, sessionDetails);
+		}
+
 		public ReplicationStartSessionResponse StartSession(
 			string customerId,
 			string customerAccountName,
@@ -490,7 +503,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 				logger.Trace(this, currentMethod, string.Format(
 					"replication:{0} - creating replication logger",
 					/* 0 */ sessionId));
-				ReplicationTargetTraceManager.SessionInfo sessionInfo = new ReplicationTargetTraceManager.SessionInfo(sessionId, sessionDetails.VmName, vmSystemId, HostType.Vmware, DateTime.Now, sessionDetails.ReplicationOpenMode);
+				ReplicationTargetTraceManager.SessionInfo sessionInfo = new ReplicationTargetTraceManager.SessionInfo(sessionId, sessionDetails.VmName, vmSystemId, sessionDetails.HostType, DateTime.Now, sessionDetails.ReplicationOpenMode);
 				// The trace source is created before the checks so that a refused start is still
 				// logged in its own session trace. The outer catch hands it to
 				// HandleFailedStartSession to be closed.
@@ -502,13 +515,22 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 				// serialises session starts with every lookup and EndSession call.
 				lock (this.sessions)
 				{
-					Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType startSessionHostOs = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.UndefinedOrUnknown;
+					Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType startSessionHostOs = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.Unknown;
 					ReplicationTargetProvider replicationTargetProvider;
 					try
 					{
 						logger.Trace(this, currentMethod, string.Format("replication:{0} - creating replication provider - open mode: {1}", sessionId, sessionDetails.ReplicationOpenMode));
 						startSessionHostOs = GetHostOperatingSystemTypeForSession(backupLocationDetails, customerId, sessionDetails);
-						replicationTargetProvider = new ReplicationTargetProvider(ServerId, InstanceId, new VmIdentifier(customerId, clusterId, vmSystemId), backupLocationDetails
+						// VMware replicas live on the replication host; any other VM is kept as
+						// delta files here.
+						replicationTargetProvider = sessionDetails.HostType != HostType.VmWare
+							? (ReplicationTargetProvider)new Delta.ReplicationTargetProvider(ServerId, InstanceId, new VmIdentifier(customerId, clusterId, vmSystemId), backupLocationDetails
+								, new Func<ReplicationQueueGroup.ReplicationQueue>(ReplicationTargetManager.queueManager.CreateQueue)
+								, factory.GetHyperVSharedRestoreOperations
+								, (string sourceVmSystemId) => ReplicationHostAttachProvider.GetInstance(sourceVmSystemId, factory, traceLogProvider)
+								, sessionDetails.ReplicationOpenMode, replicationAllowedOperationsProvider, tempFolderBuilder
+								, traceSource, traceLogProvider)
+							: new Vmware.ReplicationTargetProvider(ServerId, InstanceId, new VmIdentifier(customerId, clusterId, vmSystemId), backupLocationDetails
 							, replicationHost, new Func<ReplicationQueueGroup.ReplicationQueue>(ReplicationTargetManager.queueManager.CreateQueue)
 								, sessionDetails.ReplicationOpenMode, replicationAllowedOperationsProvider, tempFolderBuilder
 							, (DateTime operationTime, IVmwareControllerOptions vmwareControllerOptions) =>
@@ -697,7 +719,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 			// A client that finished with no new version is not reported as failed, and a
 			// successful client turns Failed or ClosedWithWarnings into Closed. A client-reported
 			// failure always wins. In every other case the provider's status is kept.
-			if (clientStatus == ReplicationClientStatus.CompleteNoNewVersion && response.Status == ReplicationSessionStatus.Failed)
+			if (clientStatus == ReplicationClientStatus.CompleteNoNewVersion && response.Status == ReplicationSessionStatus.Error)
 			{
 				response.Status = ReplicationSessionStatus.Closed;
 				// An error code the provider already set is kept, and a blank one is filled in.
@@ -706,7 +728,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 					response.ErrorCode = finalErrorCode;
 				}
 			}
-			else if (clientStatus == ReplicationClientStatus.CompleteSuccessfully && (response.Status == ReplicationSessionStatus.ClosedWithWarnings || response.Status == ReplicationSessionStatus.Failed))
+			else if (clientStatus == ReplicationClientStatus.Success && (response.Status == ReplicationSessionStatus.ClosedWithWarnings || response.Status == ReplicationSessionStatus.Error))
 			{
 				response.Status = ReplicationSessionStatus.Closed;
 				if (string.IsNullOrWhiteSpace(response.ErrorCode))
@@ -714,9 +736,9 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 					response.ErrorCode = finalErrorCode;
 				}
 			}
-			else if (clientStatus == ReplicationClientStatus.Failed)
+			else if (clientStatus == ReplicationClientStatus.Error)
 			{
-				response.Status = ReplicationSessionStatus.Failed;
+				response.Status = ReplicationSessionStatus.Error;
 			}
 			return response;
 		}

@@ -295,7 +295,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 
 				switch (openMode)
 				{
-					case ReplicationOpenMode.ReadWrite:
+					case ReplicationOpenMode.Add:
 						// A version cannot be added while the VM is attached, so read-write
 						// opening fails rather than starting a session.
 						if (this.repo.IsVmAttached)
@@ -317,7 +317,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 							this.state = State.Created;
 						}
 						break;
-					case ReplicationOpenMode.ReadOnly:
+					case ReplicationOpenMode.Attach:
 						// Read-only sessions on an attached VM start in Attached, so Detach and
 						// EndSession apply right away.
 						if (this.repo.IsVmAttached)
@@ -332,7 +332,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 						}
 						break;
 					default:
-						if (openMode == ReplicationOpenMode.Query)
+						if (openMode == ReplicationOpenMode.QueryVersions)
 						{
 							this.state = State.Created;
 						}
@@ -783,7 +783,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 						// added, so a Success status is refused.
 						case State.Created:
 						case State.CreatedNeedsRollback:
-							if (this.OpenMode == ReplicationOpenMode.Query)
+							if (this.OpenMode == ReplicationOpenMode.QueryVersions)
 							{
 								this.logger.Trace(this, currentMethod,
 									string.Format("ending query session. ClientStatus: {0}", clientStatus));
@@ -796,7 +796,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 								string.Format(
 									"end session has been called before AddVersion was called. Nothing to abort. ClientStatus: {0}",
 									clientStatus));
-							if (this.OpenMode == ReplicationOpenMode.ReadWrite &&
+							if (this.OpenMode == ReplicationOpenMode.Add &&
 							    clientStatus == ReplicationClientStatus.Success)
 							{
 								throw new Exception("replication wasn't started, so client can't be successful");

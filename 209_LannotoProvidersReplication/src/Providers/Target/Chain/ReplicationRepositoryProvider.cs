@@ -217,7 +217,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Chain
                                                 // A link file of any other length, a short read or a
                                                 // failed CRC check is treated as absent. The merge
                                                 // then rewrites the identifier and the link file.
-                                                if (cfs.Length == 20 && cfs.ReadFull(tmpGuid, 0, 16) == 16 && cfs.ReadFull(crc, 0, 4) == 4)
+                                                if (cfs.Length == 20 && Lannoto.Base.Streams.StreamExtension.ReadFull(cfs, tmpGuid, 0, 16) == 16 && Lannoto.Base.Streams.StreamExtension.ReadFull(cfs, crc, 0, 4) == 4)
                                                 {
                                                     uint data = ((uint)crc[0] << 24) | ((uint)crc[1] << 16) | ((uint)crc[2] << 8) | ((uint)crc[3]);
                                                     // Folding the stored CRC into the computed one has
@@ -1021,7 +1021,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Chain
                             PerformTransaction(() =>
                             {
                                 //clear database of versions
-                                foreach (var version in Versions.Reverse())
+                                foreach (var version in Enumerable.Reverse(Versions))
                                     db.DeleteVersion(version.Version);
                             });
 

@@ -2,7 +2,6 @@ using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.OffsiteServer.Service.Data.PostArguments.Replication;
 using Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication;
-using Lannoto.Providers.Replication.Contracts.Target;
 using Lannoto.Providers.Replication.Data;
 using Lannoto.Common.Tracing.Sources;
 using System;
@@ -13,6 +12,7 @@ using Lannoto.Providers.Replication.Providers.Target.Base;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
 
 namespace Lannoto.Providers.Replication.Providers.Target.Chain
 {

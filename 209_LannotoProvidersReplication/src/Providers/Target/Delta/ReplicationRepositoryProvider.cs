@@ -597,7 +597,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Delta
 
                     PerformTransaction(() =>
                     {
-                        foreach (var version in Versions.Reverse())
+                        foreach (var version in Enumerable.Reverse(Versions))
                         {
                             db.DeleteVersion(version.Version);
                         }
@@ -615,7 +615,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Delta
 
                 PerformTransaction(() =>
                 {
-                    foreach (var version in Versions.Reverse())
+                    foreach (var version in Enumerable.Reverse(Versions))
                     {
                         db.DeleteVersion(version.Version);
                     }
@@ -944,7 +944,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Delta
                 {
                     //if it i send a vhdx via a vhd the backupsoftware gets annoyed and stores the actual vhd in the vhd_set file and the dodgy block bat xml thing in the vhdx. It restores ok but then we can't use it
                     //it's visible in the synthetic rct thing, but the vhds all have the same guid
-                    using (VhdStream.CreateDisk(dest, rawFile.Item1, SourceFileTypes.IsHyperVLegacyVHD(rawFile.Item3) ? VhdStream.DiskType.Vhd : VhdStream.DiskType.Vhdx, VhdStream.DiskSubType.Differencing, files.First(x => string.Equals(rawFile.Item3, x.Identifier, StringComparison.OrdinalIgnoreCase)).VhdGuidIdentifier)) { }
+                    using (VhdStream.CreateDisk(dest, rawFile.Item1, SourceFileTypes.IsHyperVLegacyVHD(rawFile.Item3) ? VhdStream.DiskType.Vhd : VhdStream.DiskType.Vhdx, VhdStream.DiskSubType.Differencing, files.First(x => string.Equals(rawFile.Item3, x.Identifier, StringComparison.OrdinalIgnoreCase)).VhdGuidIdentifier, 0, 0, 0, CancellationToken.None, null)) { }
                 }
                 else
                 {
@@ -959,7 +959,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Delta
             MethodBase currentMethod = MethodBase.GetCurrentMethod();
             switch (mode)
             {
-                case ReplicationOpenMode.Write:
+                case ReplicationOpenMode.Add:
                     logger.Trace(this, currentMethod, "setting session state to WaitingForRollback");
                     stateChange(ReplicationSessionStatus.WaitingForRollback);
 
@@ -1001,7 +1001,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Delta
         /// </summary>
         protected override void CreateFullDisk(bool vhdx, string newFilePath, long size, int blockSize, Guid newGuid, int sectorSize)
         {
-            using (new CompatibleFileStream(newFilePath, FileMode.CreateNew)) { }
+            using (new CompatibleFileStream(newFilePath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.Read)) { }
         }
 
         protected override void CreateDifferencingDisk(bool vhdx, string newFilePath, string previousVersionFilePath, long size)
@@ -1042,7 +1042,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Delta
             //if i'm not in the chain send back the place i should be
             if (!isChainAllowed)
             {
-                return Paths.ConfigPath(Vm, version, identifier, Files(version), hyperVRestoreOperations);
+                return Paths.ConfigPath(Vm, version, identifier, Files(version), hyperVRestoreOperations, false);
             }
             //send back the place i was meant to be before it moved everything to this chain thing
             return Paths.FileChainVersionPath(Vm, fileId, version, Path.GetFileName(identifier));
@@ -1158,7 +1158,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Delta
 
                 var file = files.First(x => x.FileId == instruction.FileId);
 
-                string path = ReplicationRepositoryPathProvider.IsChainAllowedForFile(file.Identifier) ? Paths.FileChainVersionPath(Vm, file.FileId, previousVersion, file.Identifier) : Paths.ConfigPath(Vm, previousVersion, file.Identifier, files, hyperVRestoreOperations);
+                string path = ReplicationRepositoryPathProvider.IsChainAllowedForFile(file.Identifier) ? Paths.FileChainVersionPath(Vm, file.FileId, previousVersion, file.Identifier) : Paths.ConfigPath(Vm, previousVersion, file.Identifier, files, hyperVRestoreOperations, false);
                 if (FileOp.Exists(path))
                 {
                     var destPath = path + ".deleted";
@@ -1271,7 +1271,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Delta
                                 foreach (var instruction in db.MarkVersionDeletedWithInstructions(uncommittedVersion))
                                 {
                                     var file = files.First(x => x.FileId == instruction.FileId);
-                                    string path = ReplicationRepositoryPathProvider.IsChainAllowedForFile(file.Identifier) ? Paths.FileChainVersionPath(Vm, file.FileId, uncommittedVersion, file.Identifier) : Paths.ConfigPath(Vm, uncommittedVersion, file.Identifier, files, hyperVRestoreOperations);
+                                    string path = ReplicationRepositoryPathProvider.IsChainAllowedForFile(file.Identifier) ? Paths.FileChainVersionPath(Vm, file.FileId, uncommittedVersion, file.Identifier) : Paths.ConfigPath(Vm, uncommittedVersion, file.Identifier, files, hyperVRestoreOperations, false);
                                     if (FileOp.Exists(path))
                                     {
                                         FileOp.SafeDeleteEx(path, deleteWait);
@@ -1460,7 +1460,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Delta
                                         }
                                         else
                                         {
-                                            var configFilePath = Paths.ConfigPath(Vm, uncommittedVersion, file.Identifier, files, hyperVRestoreOperations);
+                                            var configFilePath = Paths.ConfigPath(Vm, uncommittedVersion, file.Identifier, files, hyperVRestoreOperations, false);
                                             if (FileOp.Exists(configFilePath))
                                             {
                                                 FileOp.SafeDeleteEx(configFilePath, deleteWait);

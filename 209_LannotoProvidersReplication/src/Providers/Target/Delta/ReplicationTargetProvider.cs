@@ -18,8 +18,8 @@ using Lannoto.Common.Tracing.Sources;
 namespace Lannoto.Providers.Replication.Providers.Target.Delta
 {
     /// <summary>
-    /// Delta variant of the target provider: passes isTargetDeltaBackups true to the base and
-    /// builds its repository lazily through repoCreateFunc, so nothing is opened until the base
+    /// Delta variant of the target provider: passes deltaMode true to the base and
+    /// builds its repository lazily through repoFactory, so nothing is opened until the base
     /// asks for it.
     /// </summary>
     internal class ReplicationTargetProvider : Base.ReplicationTargetProvider
@@ -47,9 +47,9 @@ namespace Lannoto.Providers.Replication.Providers.Target.Delta
                   vm,
                   location,
                   queueCreationFunc,
-                  isTargetDeltaBackups: true,
+                  deltaMode: true,
                   openMode: openMode,
-                  repoCreateFunc: () => new ReplicationRepositoryProvider(
+                  repoFactory: () => new ReplicationRepositoryProvider(
                       serverId,
                       instanceId,
                       vm,

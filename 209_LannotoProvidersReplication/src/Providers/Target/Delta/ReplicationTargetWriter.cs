@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Lannoto.Contracts.Data.Deduplication;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.OffsiteServer.Service.Data.PostArguments.Replication;
 using Lannoto.Providers.Replication.Contracts;

@@ -1,17 +1,13 @@
-using Lannoto.Base.IO.Streams;
 using Lannoto.Base.Streams;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.OffsiteServer.Data.Replication;
 using Lannoto.Contracts.OffsiteServer.Service.Data.PostArguments.Replication;
 using Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication;
-using Lannoto.Contracts.OffsiteServer.Service.Responses;
 using Lannoto.Providers.Replication.Contracts;
 using Lannoto.Providers.Replication.Data;
-using Lannoto.Providers.Replication.Exceptions;
 using Lannoto.Providers.Replication.Providers.Target.Base;
 using Lannoto.Providers.Vmware;
 using Lannoto.Providers.Vmware.Helpers;
-using Lannoto.Providers.Vmware.Foundation;
 using Lannoto.Providers.Vmware.vSphere;
 using System;
 using System.Collections.Generic;
@@ -23,10 +19,11 @@ using Vim25Api;
 using System.IO;
 using Lannoto.Contracts.Data.Vmware;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Base.IO.FileOp;
 using Lannoto.Contracts.Interfaces.PathBuilders;
+using static Lannoto.Base.IO.FileOp;
 using Newtonsoft.Json;
 using System.Globalization;
+using VirtualMachine = Lannoto.Providers.Vmware.vSphere.VirtualMachine;
 
 namespace Lannoto.Providers.Replication.Providers.Target.Vmware
 {
@@ -849,7 +846,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Vmware
                 // "current", which detach can discard.
                 currentSnapshot.Remove(true, true);
                 currentSnapshot = remoteVm.CreateSnapshot(currentSnapshotName, "", false, false);
-                remoteVm.PowerOn();
+                remoteVm.PowerOn(null);
                 attachComplete = true;
                 powerOn = true;
                 return Guid.Empty;
@@ -915,7 +912,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Vmware
                     PerformTransaction(
                         () =>
                         {
-                            foreach (var ver in vers.Reverse())
+                            foreach (var ver in Enumerable.Reverse(vers))
                             {
                                 db.MarkVersionDeleted(ver.Version);
                             }
@@ -937,7 +934,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Vmware
                         {
                             remotevmuuid = null;
 
-                            foreach (var ver in vers.Reverse())
+                            foreach (var ver in Enumerable.Reverse(vers))
                             {
                                 db.DeleteVersion(ver.Version);
                             }

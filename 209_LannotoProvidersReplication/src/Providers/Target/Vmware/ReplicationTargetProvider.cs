@@ -34,8 +34,8 @@ namespace Lannoto.Providers.Replication.Providers.Target.Vmware
 		/// The repository factory is passed to the base constructor as a delegate; a null logger is
 		/// replaced by BlankLogProvider there, but vddkFactory must not be null.
 		/// </summary>
-		public ReplicationTargetProvider(Guid serverId, Guid instanceId, VmIdentifier vm, BackupLocation location, ReplicationHostDetails replicationHost, Func<ReplicationQueueGroup.ReplicationQueue> queueCreationFunc, ReplicationOpenMode openMode, IReplicationAllowedOperationsProvider allowedOpProvider, Func<ILogProvider, string, string, Contracts.Interfaces.PathBuilders.IDisposableTemporaryFolderProvider> tempFolderBuilder, Func<DateTime, IVmwareControllerOptions, IVddkManaged> vddkFactory, ITraceSource tracer, ILogProvider logger)
-			: base(vm, location, queueCreationFunc, alwaysUseTempFolder: false, openMode, () => new ReplicationRepositoryProvider(serverId, instanceId, vm, location, replicationHost, openMode, allowedOpProvider, tempFolderBuilder(logger, "", ""), logger ?? BlankLogProvider.Instance), allowedOpProvider, tracer, logger)
+		public ReplicationTargetProvider(Guid serverId, Guid instanceId, VmIdentifier vm, BackupLocation location, ReplicationHostDetails replicationHost, Func<ReplicationQueueGroup.ReplicationQueue> queueCreationFunc, ReplicationOpenMode openMode, IReplicationAllowedOperationsProvider allowedOpProvider, Func<ILogProvider, string, string, Lannoto.Contracts.Interfaces.PathBuilders.IDisposableTemporaryFolderProvider> tempFolderBuilder, Func<DateTime, IVmwareControllerOptions, IVddkManaged> vddkFactory, ITraceSource tracer, ILogProvider logger)
+			: base(vm, location, queueCreationFunc, deltaMode: false, openMode, () => new ReplicationRepositoryProvider(serverId, instanceId, vm, location, replicationHost, openMode, allowedOpProvider, tempFolderBuilder(logger, "", ""), logger ?? BlankLogProvider.Instance), allowedOpProvider, tracer, logger)
 		{
 			this.vddkFactory = vddkFactory ?? throw new ArgumentNullException(nameof(vddkFactory));
 			this.replicationHost = replicationHost;

@@ -32,13 +32,13 @@ namespace Lannoto.Providers.Replication.Providers.Target.Vmware
 
 		private readonly Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType hostOs;
 
-		private readonly Providers.OptionSupport.OptionsManager optionsManager;
+		private readonly Lannoto.Providers.OptionSupport.OptionsManager optionsManager;
 
 		private IVmwareControllerOptions VmwareControllerOptions =>
 			optionsManager.GetOption<IVmwareControllerOptions>();
 
 		internal ReplicationTargetWriter(DateTime version, ReplicationRepositoryProvider repo, ILogProvider logger, ReplicationFileDescriptor[] fileDescriptors, Func<DateTime, IVmwareControllerOptions, IVddkManaged> vddkFactory)
-			: base(version, repo, logger, fileDescriptors, vixQuestEnabled: false)
+			: base(version, repo, logger, fileDescriptors, setReadOnly: false)
 		{
 			if (vddkFactory == null)
 			{
@@ -78,7 +78,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Vmware
 			}
 			// The options manager is created before the factory call because
 			// VmwareControllerOptions reads through it.
-			optionsManager = new Providers.OptionSupport.OptionsManager(Providers.SblStore.SblStoreHelper.GetInception());
+			optionsManager = new Lannoto.Providers.OptionSupport.OptionsManager(Lannoto.Providers.SblStore.SblStoreHelper.GetInception());
 			vddk = vddkFactory(version, VmwareControllerOptions);
 		}
 

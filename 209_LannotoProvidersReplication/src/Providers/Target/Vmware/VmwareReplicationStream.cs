@@ -9,6 +9,7 @@ using System;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Vim25Api;
 using System.Reflection;
+using SessionManager = Lannoto.Providers.Vmware.SessionManager;
 
 namespace Lannoto.Providers.Replication.Providers.Target.Vmware
 {
@@ -22,7 +23,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Vmware
 
         public VmwareReplicationStream(SessionManager session, IVddkManaged vddk, VirtualMachine vm, VirtualMachineSnapshot snapshot,
             VirtualDisk virtualDisk, HostOperatingSystemType hostOs, IVmwareControllerOptions vmwareControllerOptions)
-            : base(vddk, session.Session, vm.mor, snapshot.mor, hostOs, vmwareControllerOptions)
+            : base(vddk, session, vm.mor, snapshot.mor, hostOs, vmwareControllerOptions)
         {
             var mb = MethodBase.GetCurrentMethod();
             Log(mb, "Initializing VmwareReplicationStream");
@@ -87,7 +88,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Vmware
             {
                 try
                 {
-                    Connect();
+                    Connect(readOnly: false);
                 }
                 catch (Exception ex)
                 {

@@ -4,7 +4,7 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.ServiceModel;
-using Lannoto.Providers.Vmware.WsdlFiles.Vim25Api;
+using Vim25Api;
 
 namespace Lannoto.Providers.Replication.Providers.Target.Vmware.vSphere
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using Lannoto.Providers.Vmware.WsdlFiles.Vim25Api;
+using Vim25Api;
 
 namespace Lannoto.Providers.Replication.Providers.Target.Vmware.vSphere
 {

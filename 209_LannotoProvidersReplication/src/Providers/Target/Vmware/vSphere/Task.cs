@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Lannoto.Providers.Vmware.WsdlFiles.Vim25Api;
+using Vim25Api;
 
 namespace Lannoto.Providers.Replication.Providers.Target.Vmware.vSphere
 {

@@ -1,5 +1,5 @@
 using System;
-using Lannoto.Providers.Vmware.WsdlFiles.Vim25Api;
+using Vim25Api;
 
 namespace Lannoto.Providers.Replication.Providers.Target.Vmware.vSphere
 {
