@@ -35,6 +35,20 @@ namespace Lannoto.Store.Contracts
         [EnumMember]
         BlockSizeMismatch,
         [EnumMember]
-        NoReset
+        NoReset,
+        [EnumMember]
+        ResetReasonSecondAccessCheck,
+        [EnumMember]
+        ResetReasonFirstAccessCheck,
+        [EnumMember]
+        VasRemoteSFS,
+        [EnumMember]
+        SuspectedTimeJump,
+        [EnumMember]
+        ResetOperationInProgress,
+        [EnumMember]
+        GroupingBackupFailedToFinalize,
+        [EnumMember]
+        GroupingRestoreFailedToRestoreAllPoints
     }
 }

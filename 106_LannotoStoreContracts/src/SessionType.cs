@@ -23,5 +23,13 @@ namespace Lannoto.Store.Contracts
 		CloudTransfer,
 		Write,
 		InsiderProtection,
+		UploadBackup,
+		DownloadBackup,
+		VaultBackup,
+		DeleteShortTerm,
+		ForgetBackup,
+		ConnectRealm,
+		Local,
+		StaleBackup
 	}
 }

@@ -19,6 +19,12 @@ namespace Lannoto.Store.Services.Contracts
             set { _success = value; }
         }
 
+        /// <summary>
+        /// Data stored with the lock (by the S3 consistent service), handed back on acquiring it.
+        /// </summary>
+        [DataMember]
+        public byte[] LockData;
+
         public static implicit operator bool(LockResult result)
         {
             return result.Success;

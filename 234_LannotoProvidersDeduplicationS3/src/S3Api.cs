@@ -20,6 +20,7 @@ namespace Lannoto.Providers.Deduplication.S3
     using Lannoto.Base.Utilities;
     using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
     using Lannoto.Contracts.Deduplication.Services;
+    using Lannoto.Store.Services.Contracts;
     using Lannoto.Providers.Deduplication.S3.Contracts;
     using Lannoto.Contracts.Interfaces.Logging;
     using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
@@ -100,7 +101,7 @@ namespace Lannoto.Providers.Deduplication.S3
             try
             {
                 // Create the file in advance in case content size is 0
-                using (var fileStream = new CompatibleFileStream(filePath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, FileOp.FileAttrib.NoCache, logger))
+                using (var fileStream = new CompatibleFileStream(filePath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, FileOp.FileAttrib.NoBuffering, logger))
                 {
                     // Download the compressed file from S3 and write it to the a temporary directory
                     client.CopyObjectContent(key, fileStream, logger);
@@ -127,7 +128,7 @@ namespace Lannoto.Providers.Deduplication.S3
             byte[] lockData;
 
             // Attempt to get a shared lock on the file so we can preflight the checksum
-            lockData = GetLockData(LockMode.Shared, lockKey, deadline);
+            lockData = GetLockData(LockMode.Read, lockKey, deadline);
 
             // A null result from the shared lock means the consistent service holds no checksum
             // for this key. The shared lock is released before the exclusive one is requested, so
@@ -139,7 +140,7 @@ namespace Lannoto.Providers.Deduplication.S3
                 consistentService.ReleaseLock(lockKey);
                 // Whatever this returns, the caller still holds a lock on lockKey and must release
                 // it.
-                lockData = GetLockData(LockMode.Exclusive, lockKey, deadline);
+                lockData = GetLockData(LockMode.Write, lockKey, deadline);
                 logger.Trace(this, MethodInfo.GetCurrentMethod(), "Obtained Exclusive lock on " + lockKey);
             }
 
@@ -222,7 +223,7 @@ namespace Lannoto.Providers.Deduplication.S3
                         destination.SetLength(end);
 
                         logger.Trace(this, MethodInfo.GetCurrentMethod(), "Copying the file to the destination stream");
-                        using (var fileStream = new CompatibleFileStream(pathToTemporaryDownloadedFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None, FileOp.FileAttrib.NoCache, logger))
+                        using (var fileStream = new CompatibleFileStream(pathToTemporaryDownloadedFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None, FileOp.FileAttrib.NoBuffering, logger))
                         {
                             fileStream.LannotoCopyTo(destination);
                         }
@@ -302,12 +303,12 @@ namespace Lannoto.Providers.Deduplication.S3
                 try
                 {
                     // Create an empty file as pretext in case file content is empty
-                    using (var stream = new CompatibleFileStream(compressedTempFilePath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, FileOp.FileAttrib.NoCache, logger)) // -V3063 PVS Studio false positive.
+                    using (var stream = new CompatibleFileStream(compressedTempFilePath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, FileOp.FileAttrib.NoBuffering, logger)) // -V3063 PVS Studio false positive.
                     {
                         client.CopyObjectContent(oldKey, stream, logger);
                     }
 
-                    using (var destinationStream = new CompatibleFileStream(decompressedTempFilePath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, FileOp.FileAttrib.NoCache, logger))
+                    using (var destinationStream = new CompatibleFileStream(decompressedTempFilePath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, FileOp.FileAttrib.NoBuffering, logger))
                     {
                         plaintextChecksum = Decompress(
                             compressedTempFilePath,
@@ -376,7 +377,7 @@ namespace Lannoto.Providers.Deduplication.S3
             var lockKey = PathProvider.FileLockerPathProvider.GetLockFilePath(record);
 
             // Attempt to get exclusive lock on record
-            var lockData = GetLockData(LockMode.Exclusive, lockKey, lockDeadline);
+            var lockData = GetLockData(LockMode.Write, lockKey, lockDeadline);
 
             try
             {
@@ -486,7 +487,7 @@ namespace Lannoto.Providers.Deduplication.S3
             // Determine S3 path to file
             var key = PathProvider.GetFilePath(record);
             var lockKey = PathProvider.FileLockerPathProvider.GetLockFilePath(record);
-            var storedChecksum = GetLockData(LockMode.Exclusive, lockKey, deadline);
+            var storedChecksum = GetLockData(LockMode.Write, lockKey, deadline);
 
             try
             {
@@ -577,7 +578,7 @@ namespace Lannoto.Providers.Deduplication.S3
             var lockKey = PathProvider.FileLockerPathProvider.GetLockFilePath(record);
 
             // Acquire shared lock to get access to stored hash
-            var lockData = GetLockData(LockMode.Shared, lockKey, deadline);
+            var lockData = GetLockData(LockMode.Read, lockKey, deadline);
 
             try
             {
@@ -665,7 +666,7 @@ namespace Lannoto.Providers.Deduplication.S3
             logger.Trace(this, MethodInfo.GetCurrentMethod(), "Uploading already compressed file " + record.Summary + " with plaintextchecksum " + BitConverter.ToString(plaintextchecksum));
 
             var lockKey = PathProvider.FileLockerPathProvider.GetLockFilePath(record);
-            var storedChecksum = GetLockData(LockMode.Exclusive, lockKey, deadline);
+            var storedChecksum = GetLockData(LockMode.Write, lockKey, deadline);
 
             try
             {
@@ -788,7 +789,7 @@ namespace Lannoto.Providers.Deduplication.S3
             var allFiles = new List<string>();
 
             var mappingPayload = new EntityTimestampPayload(vm, version);
-            var mappingRecord = new Record(Categories.Mapping, mappingPayload);
+            var mappingRecord = new Record(Categories.MappingDb, mappingPayload);
 
             // Delete mappings first, as without lock files, VM can't be considered to exist.
             var mappingLockKey = PathProvider.FileLockerPathProvider.GetLockFilePath(mappingRecord);

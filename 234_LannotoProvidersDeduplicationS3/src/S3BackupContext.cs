@@ -14,12 +14,13 @@ using Lannoto.Contracts.Data.DataTransfer.Dedup.Helpers;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
-using Lannoto.Contracts.Deduplication.Data;
+using Lannoto.Providers.Deduplication.Contracts;
+using Lannoto.Providers.Deduplication.Data;
 using Lannoto.Contracts.Deduplication.Stores.RecordBased;
 using Lannoto.Base.IO;
 using Lannoto.Base.Utilities;
 using Lannoto.Base.Streams;
-using Lannoto.Providers.Deduplication.Stores.Databases.TrackingFile;
+using static Lannoto.Providers.Deduplication.Stores.Databases.TrackingFile;
 
 #endregion
 
@@ -87,14 +88,14 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             // this operation could be fused with the master process, but this is less cohesive
             // and nice; frankly, this should probably be backup agent's responsability, OR filesystem's
-            ((KillBlock) block.SharedBlock).RawDataFileId = SelectedRawDataFileId;
+            block.SharedBlock.RawDataFileId = SelectedRawDataFileId;
             // Buffer holds header then payload: for TreatedLength 4096 it is 4160 bytes, header at
             // 0..63 and payload from 64.
             var blockWithHeader = new byte[block.TreatedLength + SlotHeaderSize];
 
             // first, write header data
             Buffer.BlockCopy(
-                RDFUtilities.GenerateHeader(block), 0, blockWithHeader, 0,
+                Utils.RdfHeader.Generate(block), 0, blockWithHeader, 0,
                 SlotHeaderSize);
 
             // then, payload
@@ -256,10 +257,10 @@ namespace Lannoto.Providers.Deduplication.S3
 
         public FileLocker CreateFileLocker(string filePath) => throw new NotSupportedException();
 
-        public Providers.Deduplication.Stores.Databases.TrackingFile.Locker LockAndOpenTrackingFile(
+        public Stores.Databases.TrackingFile.Locker LockAndOpenTrackingFile(
             FileMode fileMode,
             FileAccess fileAccess)
-            => new Providers.Deduplication.Stores.Databases.TrackingFile.Locker();
+            => new Stores.Databases.TrackingFile.Locker();
 
         public bool StopFreeSpaceDbManager(out long fileSize, out long dataInUse)
         {
@@ -278,7 +279,7 @@ namespace Lannoto.Providers.Deduplication.S3
         /// </summary>
         public void SetBlockRdfOffset(BlockSource block)
         {
-            ((KillBlock) block.SharedBlock).RawDataFileOffset = 0;
+            block.SharedBlock.RawDataFileOffset = 0;
         }
 
         /// <summary>
@@ -311,7 +312,7 @@ namespace Lannoto.Providers.Deduplication.S3
             throw new NotSupportedException();
         }
 
-        public void ArchiveAndUntrackFiles(IList<Record> records)
+        public void ArchiveAndUntrackFiles(IList<Stores.RecordBased.Record> records)
         {
             throw new NotSupportedException();
         }
@@ -368,7 +369,7 @@ namespace Lannoto.Providers.Deduplication.S3
 
             var payload = new EntityTimestampPayload(entityIdentifier, version);
 
-            return new Record(Categories.Mapping, payload);
+            return new Record(Categories.MappingDb, payload);
         }
 
         /// <summary>
@@ -379,7 +380,7 @@ namespace Lannoto.Providers.Deduplication.S3
             var vmIdentifier = new VirtualMachineIdentifier(BackupDescriptor.CustomerId, BackupDescriptor.ClusterId,
                 BackupDescriptor.VmId);
 
-            return new Record(Categories.Lifetime, new EntityPayload(vmIdentifier));
+            return new Record(Categories.LifetimeDb, new EntityPayload(vmIdentifier));
         }
 
         #endregion

@@ -10,7 +10,6 @@ using System.Text;
 using Lannoto.Base.Streams;
 using Lannoto.Base.Utilities;
 using Lannoto.Contracts.Data.Config;
-using Lannoto.Contracts.Delegates;
 using Lannoto.Contracts.Deduplication;
 using Lannoto.Contracts.Deduplication.Services;
 using Lannoto.Contracts.Interfaces.Logging;
@@ -25,7 +24,6 @@ using Amazon.S3.Util;
 using HttpStatusCode = System.Net.HttpStatusCode;
 using IConfigurationProvider = Lannoto.Contracts.Interfaces.DataTransfer.Dedup.IConfigurationProvider;
 using Record = Lannoto.Contracts.Deduplication.Stores.RecordBased.Record;
-using FolderRehydrateState = Lannoto.Contracts.Deduplication.Services.IConsistentService.FolderRehydrateState;
 using Amazon.S3.IO;
 using FileMode = System.IO.FileMode;
 using FileAccess = System.IO.FileAccess;
@@ -121,7 +119,7 @@ namespace Lannoto.Providers.Deduplication.S3
             {
                 ServiceURL = serviceUrl,
                 // For local private cloud we use the path instead of the host part of the uri
-                ForcePathStyle = backupLocation.S3Type == S3BackupLocation.S3BackupLocationType.S3Emulator,
+                ForcePathStyle = backupLocation.S3Type == S3BackupLocation.S3BackupLocationType._MinIO,
                 ProgressUpdateInterval = 512 * 1024,
                 ReadWriteTimeout = configProvider.S3ReadWriteTimeout,
                 Timeout = configProvider.S3ConnectionTimeout,

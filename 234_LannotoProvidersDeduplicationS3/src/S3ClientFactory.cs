@@ -1,6 +1,5 @@
 using System;
 using Lannoto.Contracts.Data.Config;
-using Lannoto.Contracts.Delegates;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Deduplication.S3.Contracts;
 using IConfigurationProvider = Lannoto.Contracts.Interfaces.DataTransfer.Dedup.IConfigurationProvider;
@@ -27,7 +26,7 @@ namespace Lannoto.Providers.Deduplication.S3
             {
                 switch (s3Location.S3Type)
                 {
-                    case S3BackupLocation.S3BackupLocationType.S3Emulator:
+                    case S3BackupLocation.S3BackupLocationType._MinIO:
                         return new S3EmulatorClient(s3Location, this.configProvider, this.defaultLogger);
                     case S3BackupLocation.S3BackupLocationType.AWS:
                         return new S3AWSClient(s3Location, this.configProvider, this.defaultLogger);

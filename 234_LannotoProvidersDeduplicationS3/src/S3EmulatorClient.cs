@@ -1,7 +1,6 @@
 using System;
 using Lannoto.Base.Streams;
 using Lannoto.Contracts.Data.Config;
-using Lannoto.Contracts.Delegates;
 using Lannoto.Contracts.Interfaces.Logging;
 using IConfigurationProvider = Lannoto.Contracts.Interfaces.DataTransfer.Dedup.IConfigurationProvider;
 using Amazon.S3;
@@ -13,7 +12,6 @@ using System.IO;
 using HttpStatusCode = System.Net.HttpStatusCode;
 using System.Security.Cryptography;
 using Record = Lannoto.Contracts.Deduplication.Stores.RecordBased.Record;
-using FolderRehydrateState = Lannoto.Contracts.Deduplication.Services.IConsistentService.FolderRehydrateState;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
 using FileMode = System.IO.FileMode;
 using FileAccess = System.IO.FileAccess;

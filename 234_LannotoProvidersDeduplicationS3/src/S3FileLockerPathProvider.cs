@@ -1,14 +1,9 @@
 using System.IO;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
-using Lannoto.Contracts.Deduplication.Services.SharedObjectService;
-using Lannoto.Contracts.Interfaces.DataTransfer.Dedup.SharedResourceService;
 using Lannoto.Providers.Deduplication.S3.Contracts;
 using Amazon.S3.Model;
 using FileShare = System.IO.FileShare;
 using Lannoto.Contracts.Deduplication.Stores.RecordBased;
-using static Lannoto.Contracts.Deduplication.Services.IConsistentService;
-using Lannoto.Base.Threading;
-using Lannoto.Base.Utilities.Tasks;
 using Lannoto.Contracts.Interfaces.Logging;
 
 namespace Lannoto.Providers.Deduplication.S3

@@ -31,12 +31,12 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             switch (fileInfo.Category)
             {
-                case Categories.Unsupported:
+                case Categories.Invalid:
                     throw new NotSupportedException($"File Category {fileInfo.Category} is not supported");
-                case Categories.StorageChunks:
+                case Categories.FreeSpaceDb:
                     IdPayload idp = (IdPayload)fileInfo.Payload;
                     return string.Format("FS{0:D3}.altdb.altc", idp.Id);
-                case Categories.MapDb:
+                case Categories.MappingDb:
                     EntityTimestampPayload timestampPayload = (EntityTimestampPayload)fileInfo.Payload;
                     // The "K" specifier writes "Z" only for UTC kinds; a local or unspecified time
                     // would give an offset or nothing, and GetRecord could not parse it back.
@@ -48,7 +48,7 @@ namespace Lannoto.Providers.Deduplication.S3
                     // For example 2021-03-04 05:06:07 UTC gives "Map20210304T050607Z.altdb.altc".
                     return string.Format("Map{0:yyyyMMdd'T'HHmmssK}.altdb.altc", timestampPayload.Timestamp);
 
-                case Categories.PartialMapDb:
+                case Categories.PartialMappingDb:
                     EntityTimestampPayload oTimestampPayload = (EntityTimestampPayload)fileInfo.Payload;
                     if (oTimestampPayload.Timestamp.Kind != DateTimeKind.Utc)
                     {
@@ -57,7 +57,7 @@ namespace Lannoto.Providers.Deduplication.S3
 
                     return $"PartialMap{oTimestampPayload.Timestamp:yyyyMMdd'T'HHmmssK}.altdb";
 
-                case Categories.IncMapDb:
+                case Categories.InterimMappingDb:
                     EntityTimestampPayload iTimestampPayload = (EntityTimestampPayload)fileInfo.Payload;
                     if (iTimestampPayload.Timestamp.Kind != DateTimeKind.Utc)
                     {
@@ -66,7 +66,7 @@ namespace Lannoto.Providers.Deduplication.S3
 
                     return $"Map{iTimestampPayload.Timestamp:yyyyMMdd'T'HHmmssK}i.altdb.altc";
 
-                case Categories.IncPartialMapDb:
+                case Categories.PartialInterimMappingDb:
                     EntityTimestampPayload iiTimestampPayload = (EntityTimestampPayload)fileInfo.Payload;
                     if (iiTimestampPayload.Timestamp.Kind != DateTimeKind.Utc)
                     {
@@ -85,11 +85,11 @@ namespace Lannoto.Providers.Deduplication.S3
                     // For a config id of "abc" at that time this gives
                     // "Cfg20210304T050607Z_abc.bin.altc".
                     return $"Cfg{cfgPayload.Timestamp:yyyyMMdd'T'HHmmssK}_{cfgPayload.CfgId}.bin.altc";
-                case Categories.StorageMapDb:
+                case Categories.BlackBlockListDb:
                     return "BLDB.altdb.altc";
                 case Categories.BackupData:
                     return "BackupData.dat.altc";
-                case Categories.Lifetime:
+                case Categories.LifetimeDb:
                     return "Lifetime.altdb.altc";
                 default:
                     throw new ArgumentException($"Unsupported File Category: {fileInfo}", nameof(fileInfo));
@@ -115,7 +115,7 @@ namespace Lannoto.Providers.Deduplication.S3
                 var timestamp = GetTimestamp(matches.Groups[1].Value);
                 var mapdbPayload = new EntityTimestampPayload(vm, timestamp);
 
-                return new Record(Categories.MapDb, mapdbPayload);
+                return new Record(Categories.MappingDb, mapdbPayload);
             }
 
             matches = VmConfigPattern.Match(filename);
@@ -130,7 +130,7 @@ namespace Lannoto.Providers.Deduplication.S3
             // StartsWith rather than equality so the lock suffix on listed keys is accepted.
             if (filename.StartsWith("Lifetime.altdb.altc"))
             {
-                return new Record(Categories.Lifetime, new EntityPayload(vm));
+                return new Record(Categories.LifetimeDb, new EntityPayload(vm));
             }
 
             if (filename.StartsWith("BackupData.dat.altc"))
@@ -165,7 +165,7 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             switch (category)
             {
-                case Categories.MapDb:
+                case Categories.MappingDb:
                     // Takes the first three characters, "Map", as a listing prefix; this also
                     // matches incremental map names.
                     return "Map{0:yyyyMMdd'T'HHmmssK}.altdb.altc".Substring(0, 3);

@@ -3,6 +3,7 @@ namespace Lannoto.Providers.Deduplication.S3
     using System;
 
     using Lannoto.Contracts.Deduplication.Services;
+    using Lannoto.Store.Services.Contracts;
 
     public class S3NoConsistentService : IConsistentService
     {

@@ -3,6 +3,7 @@ namespace Lannoto.Providers.Deduplication.S3
     using System;
 
     using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
+    using Lannoto.Common.Core.Collections;
     using Lannoto.Contracts.Deduplication;
     using Lannoto.Contracts.Deduplication.Services;
     using Lannoto.Contracts.Deduplication.Stores.RecordBased;
@@ -48,7 +49,7 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             // For example a hash of 0xAB 0xCD gives "HABCD.details.dat" in the realm root,
             // assuming an upper-case hex converter.
-            string filename = $"H{Converter.ToHexString(realmHash)}.details.dat";
+            string filename = $"H{ByteArray.ToHexString(realmHash)}.details.dat";
             return Combine(this.RealmBasePath, filename);
         }
 
@@ -144,7 +145,7 @@ namespace Lannoto.Providers.Deduplication.S3
 
         public string GetBlockKey(byte[] plaintextChecksum)
         {
-            string id = Converter.ToHexString(plaintextChecksum);
+            string id = ByteArray.ToHexString(plaintextChecksum);
             return Combine(this.DataFolder, id);
         }
 
@@ -169,19 +170,19 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             switch (fileInfo.Category)
             {
-                case Categories.StorageChunks:
-                case Categories.StorageMapDb:
-                case Categories.Unsupported:
+                case Categories.FreeSpaceDb:
+                case Categories.BlackBlockListDb:
+                case Categories.Invalid:
                     // Unsupported gets a folder here but GetFileName throws for it, so GetFilePath
                     // still fails.
                     return "Data";
 
-                case Categories.MapDb:
-                case Categories.PartialMapDb:
+                case Categories.MappingDb:
+                case Categories.PartialMappingDb:
                 case Categories.BackupData:
-                case Categories.IncMapDb:
-                case Categories.IncPartialMapDb:
-                case Categories.Lifetime:
+                case Categories.InterimMappingDb:
+                case Categories.PartialInterimMappingDb:
+                case Categories.LifetimeDb:
                     // These payloads must carry a VirtualMachineIdentifier as their entity, or the
                     // cast throws.
                     var mapdbPayload = (EntityPayload)fileInfo.Payload;

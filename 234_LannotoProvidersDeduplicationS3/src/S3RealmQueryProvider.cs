@@ -79,7 +79,7 @@ namespace Lannoto.Providers.Deduplication.S3
 
         public IEnumerable<Record> GetVmMappingFiles(VirtualMachineIdentifier vm)
         {
-            var category = S3FilenameProvider.GetFileFilter(Categories.MapDb);
+            var category = S3FilenameProvider.GetFileFilter(Categories.MappingDb);
             return this.GetVmFiles(vm, category);
         }
 

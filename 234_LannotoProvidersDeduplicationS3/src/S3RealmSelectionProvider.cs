@@ -4,6 +4,7 @@ using Lannoto.Base.Utilities;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Deduplication;
 using Lannoto.Contracts.Deduplication.Services;
+using Lannoto.Store.Services.Contracts;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Deduplication.S3.Contracts;
 using Amazon.S3;
@@ -114,8 +115,8 @@ namespace Lannoto.Providers.Deduplication.S3
                 logger.Trace(this, MethodInfo.GetCurrentMethod(), "Acquiring shared lock on realm hash path : " + realmHashKey);
                 // The shared lock is only a read of the lock data. It is released at once,
                 // whatever the result.
-                result = consistentService.AcquireLock(LockMode.Shared, realmHashKey, timeout);
-                logger.Trace(this, MethodInfo.GetCurrentMethod(), result, "Lock Result");
+                result = consistentService.AcquireLock(LockMode.Read, realmHashKey, timeout);
+                logger.Trace(this, MethodInfo.GetCurrentMethod(), "Lock Result : " + result.Success);
                 consistentService.ReleaseLock(realmHashKey);
                 logger.Trace(this, MethodInfo.GetCurrentMethod(), "Released shared lock on realm hash path : " + realmHashKey);
 
@@ -136,12 +137,12 @@ namespace Lannoto.Providers.Deduplication.S3
                     logger.Trace(this, MethodInfo.GetCurrentMethod(), "Acquiring exclusive lock on realm hash path : " + realmHashKey);
                     // Exclusive lock so only one caller creates the realm. The finally block
                     // releases it on every path, including returns and throws.
-                    result = consistentService.AcquireLock(LockMode.Exclusive, realmHashKey, timeout);
+                    result = consistentService.AcquireLock(LockMode.Write, realmHashKey, timeout);
                     try
                     {
                         //If we didn't acquire exclusive lock successfully, we can go back and retry from the top.
 
-                        logger.Trace(this, MethodInfo.GetCurrentMethod(), result, "Lock Result ");
+                        logger.Trace(this, MethodInfo.GetCurrentMethod(), "Lock Result : " + result.Success);
 
                         if (result.Success)
                         {
@@ -197,7 +198,7 @@ namespace Lannoto.Providers.Deduplication.S3
 
             if (realmHashGuid == Guid.Empty)
             {
-                throw new LannotoIOException(LannotoIOException.Codes.DedupTimeouts, new TimeoutException(),
+                throw new LannotoIOException(LannotoIOException.Codes.OperationTimeout, new TimeoutException(),
                     realmHashKey, realmHashKey);
             }
 

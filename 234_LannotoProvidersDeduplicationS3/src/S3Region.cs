@@ -22,7 +22,7 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.GenericHost, "" }
+                { S3BackupLocation.S3BackupLocationType._MinIO, "" }
             },
             Value = ""
         };
@@ -32,8 +32,8 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.AWSHost, "US East (N. Virginia)" },
-                { S3BackupLocation.S3BackupLocationType.WasabiHost, "us-east-1" }
+                { S3BackupLocation.S3BackupLocationType.AWS, "US East (N. Virginia)" },
+                { S3BackupLocation.S3BackupLocationType.Wasabi, "us-east-1" }
             },
             Value = "us-east-1"
         };
@@ -42,8 +42,8 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.AWSHost, "US East (Ohio)" },
-                { S3BackupLocation.S3BackupLocationType.WasabiHost, "us-east-2" }
+                { S3BackupLocation.S3BackupLocationType.AWS, "US East (Ohio)" },
+                { S3BackupLocation.S3BackupLocationType.Wasabi, "us-east-2" }
             },
             Value = "us-east-2"
         };
@@ -52,8 +52,8 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.AWSHost, "US West (N. California)" },
-                { S3BackupLocation.S3BackupLocationType.WasabiHost, "us-west-1" }
+                { S3BackupLocation.S3BackupLocationType.AWS, "US West (N. California)" },
+                { S3BackupLocation.S3BackupLocationType.Wasabi, "us-west-1" }
             },
             Value = "us-west-1"
         };
@@ -63,8 +63,8 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.AWSHost, "EU (Frankfurt)" },
-                { S3BackupLocation.S3BackupLocationType.WasabiHost, "eu-central-1" }
+                { S3BackupLocation.S3BackupLocationType.AWS, "EU (Frankfurt)" },
+                { S3BackupLocation.S3BackupLocationType.Wasabi, "eu-central-1" }
             },
             Value = "eu-central-1"
         };
@@ -77,8 +77,8 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.AWSHost, "EU (Ireland)" },
-                { S3BackupLocation.S3BackupLocationType.WasabiHost, "eu-west-1 (London)" }
+                { S3BackupLocation.S3BackupLocationType.AWS, "EU (Ireland)" },
+                { S3BackupLocation.S3BackupLocationType.Wasabi, "eu-west-1 (London)" }
             },
             Value = "eu-west-1"
         };
@@ -87,8 +87,8 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.AWSHost, "EU (London)" },
-                { S3BackupLocation.S3BackupLocationType.WasabiHost, "eu-west-2 (Paris)" }
+                { S3BackupLocation.S3BackupLocationType.AWS, "EU (London)" },
+                { S3BackupLocation.S3BackupLocationType.Wasabi, "eu-west-2 (Paris)" }
             },
             Value = "eu-west-2"
         };
@@ -98,8 +98,8 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.AWSHost, "Asia Pacific (Tokyo)" },
-                { S3BackupLocation.S3BackupLocationType.WasabiHost, "ap-northeast-1 (Tokyo)" }
+                { S3BackupLocation.S3BackupLocationType.AWS, "Asia Pacific (Tokyo)" },
+                { S3BackupLocation.S3BackupLocationType.Wasabi, "ap-northeast-1 (Tokyo)" }
             },
             Value = "ap-northeast-1"
         };
@@ -107,8 +107,8 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.AWSHost, "Asia Pacific (Seoul)" },
-                { S3BackupLocation.S3BackupLocationType.WasabiHost, "ap-northeast-2 (Osaka)" }
+                { S3BackupLocation.S3BackupLocationType.AWS, "Asia Pacific (Seoul)" },
+                { S3BackupLocation.S3BackupLocationType.Wasabi, "ap-northeast-2 (Osaka)" }
             },
             Value = "ap-northeast-2"
         };
@@ -118,8 +118,8 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.AWSHost, "Canada (Central)" },
-                { S3BackupLocation.S3BackupLocationType.WasabiHost, "ca-central-1 (Toronto)" }
+                { S3BackupLocation.S3BackupLocationType.AWS, "Canada (Central)" },
+                { S3BackupLocation.S3BackupLocationType.Wasabi, "ca-central-1 (Toronto)" }
             },
             Value = "ca-central-1"
         };
@@ -129,7 +129,7 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.WasabiHost, "us-central-1" }
+                { S3BackupLocation.S3BackupLocationType.Wasabi, "us-central-1" }
             },
             Value = "us-central-1"
         };
@@ -139,7 +139,7 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.WasabiHost, "eu-central-2 (Frankfurt)" }
+                { S3BackupLocation.S3BackupLocationType.Wasabi, "eu-central-2 (Frankfurt)" }
             },
             Value = "eu-central-2"
         };
@@ -149,7 +149,7 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.AWSHost, "US West (Oregon)" },
+                { S3BackupLocation.S3BackupLocationType.AWS, "US West (Oregon)" },
             },
             Value = "us-west-2"
         };
@@ -157,7 +157,7 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.AWSHost, "Asia Pacific (Hong Kong)" },
+                { S3BackupLocation.S3BackupLocationType.AWS, "Asia Pacific (Hong Kong)" },
             },
             Value = "ap-east-1"
         };
@@ -165,7 +165,7 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.AWSHost, "Asia Pacific (Mumbai)" },
+                { S3BackupLocation.S3BackupLocationType.AWS, "Asia Pacific (Mumbai)" },
             },
             Value = "ap-south-1"
         };
@@ -173,7 +173,7 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.AWSHost, "Asia Pacific (Osaka-Local)" },
+                { S3BackupLocation.S3BackupLocationType.AWS, "Asia Pacific (Osaka-Local)" },
             },
             Value = "ap-northeast-3"
         };
@@ -181,7 +181,7 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.AWSHost, "Asia Pacific (Singapore)" },
+                { S3BackupLocation.S3BackupLocationType.AWS, "Asia Pacific (Singapore)" },
             },
             Value = "ap-southeast-1"
         };
@@ -189,7 +189,7 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.AWSHost, "Asia Pacific (Sydney)" },
+                { S3BackupLocation.S3BackupLocationType.AWS, "Asia Pacific (Sydney)" },
             },
             Value = "ap-southeast-2"
         };
@@ -197,7 +197,7 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.AWSHost, "EU (Paris)" },
+                { S3BackupLocation.S3BackupLocationType.AWS, "EU (Paris)" },
             },
             Value = "eu-west-3"
         };
@@ -205,7 +205,7 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.AWSHost, "EU (Stockholm)" },
+                { S3BackupLocation.S3BackupLocationType.AWS, "EU (Stockholm)" },
             },
             Value = "eu-north-1"
         };
@@ -213,7 +213,7 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.AWSHost, "EU (Milan)" },
+                { S3BackupLocation.S3BackupLocationType.AWS, "EU (Milan)" },
             },
             Value = "eu-south-1"
         };
@@ -221,7 +221,7 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.AWSHost, "South America (São Paulo)" },
+                { S3BackupLocation.S3BackupLocationType.AWS, "South America (São Paulo)" },
             },
             Value = "sa-east-1"
         };
@@ -229,7 +229,7 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.AWSHost, "Middle East (Bahrain)" },
+                { S3BackupLocation.S3BackupLocationType.AWS, "Middle East (Bahrain)" },
             },
             Value = "me-south-1"
         };
@@ -237,7 +237,7 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             SupportedHost = new Dictionary<S3BackupLocation.S3BackupLocationType, string>
             {
-                { S3BackupLocation.S3BackupLocationType.AWSHost, "Africa (Cape Town)" },
+                { S3BackupLocation.S3BackupLocationType.AWS, "Africa (Cape Town)" },
             },
             Value = "af-south-1"
         };

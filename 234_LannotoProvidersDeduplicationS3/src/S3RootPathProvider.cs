@@ -1,5 +1,6 @@
 using System;
 using System.Text.RegularExpressions;
+using Lannoto.Common.Core.Collections;
 using Lannoto.Contracts.Deduplication;
 
 namespace Lannoto.Providers.Deduplication.S3
@@ -25,7 +26,7 @@ namespace Lannoto.Providers.Deduplication.S3
         /// </summary>
         public static string RealmHashAsString(byte[] realmHash)
         {
-            return Converter.ToHexString(realmHash);
+            return ByteArray.ToHexString(realmHash);
         }
 
         public static string GetRealmHashFilename(byte[] realmHash)

@@ -1,4 +1,5 @@
 using Lannoto.Base.Streams;
+using Lannoto.Base.Utilities;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
 using Lannoto.Contracts.Interfaces.Logging;

@@ -1,4 +1,3 @@
-using Lannoto.Contracts.Data.DataTransfer.Dedup.OffsiteServer;
 using Lannoto.Contracts.Data.Config;
 using System;
 using System.Linq;
@@ -41,8 +40,8 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             switch (host)
             {
-                case S3BackupLocation.S3BackupLocationType.AWSHost:
-                case S3BackupLocation.S3BackupLocationType.WasabiHost:
+                case S3BackupLocation.S3BackupLocationType.AWS:
+                case S3BackupLocation.S3BackupLocationType.Wasabi:
                     return SecureServiceUrlPrefix;
                 // Every type other than AWS and Wasabi uses plain http.
                 default:
@@ -54,9 +53,9 @@ namespace Lannoto.Providers.Deduplication.S3
         {
             switch (host)
             {
-                case S3BackupLocation.S3BackupLocationType.AWSHost:
+                case S3BackupLocation.S3BackupLocationType.AWS:
                     return AWSServiceBaseUrl;
-                case S3BackupLocation.S3BackupLocationType.WasabiHost:
+                case S3BackupLocation.S3BackupLocationType.Wasabi:
                     return WasabiServiceBaseUrl;
                 default:
                     return LocalhostBaseUrl;

@@ -262,7 +262,9 @@ namespace Lannoto.Contracts.Deduplication
             FileIsDamaged,
             FileCorrupt,
             ChecksumMismatch,
-            HashMismatch
+            HashMismatch,
+            // A stored key's lock checksum is not the one the writer expected (S3 stores).
+            KeyIntegrityConflict
         }
 
         #endregion

@@ -1215,5 +1215,17 @@ namespace Lannoto.Resources.Strings {
                 return ResourceManager.GetString("BackupDataDbLockedFileName", resourceCulture);
             }
         }
+        
+        public static string CbtNoActive {
+            get {
+                return ResourceManager.GetString("CbtNoActive", resourceCulture);
+            }
+        }
+        
+        public static string CbtForceReset {
+            get {
+                return ResourceManager.GetString("CbtForceReset", resourceCulture);
+            }
+        }
     }
 }

@@ -93,6 +93,48 @@ namespace Lannoto.Providers.HyperV
             }
         }
 
+        /// <summary>
+        /// The configuration version (Msvm_VirtualSystemSettingData.Version) of the realized
+        /// settings of the virtual machine vmId, or null when it cannot be read.
+        /// </summary>
+        public static string GetVmConfigurationVersion(string vmId)
+        {
+            try
+            {
+                string query = "select * from Msvm_VirtualSystemSettingData where VirtualSystemType = 'Microsoft:Hyper-V:System:Realized' and VirtualSystemIdentifier = '"
+                    + vmId.Replace("\\", "\\\\").Replace("'", "\\'") + "'";
+                using (var searcher = new ManagementObjectSearcher(DefaultScope(), new ObjectQuery(query)))
+                using (ManagementObjectCollection settings = searcher.Get())
+                {
+                    return settings.Cast<ManagementObject>().Select(setting => setting["Version"]?.ToString()).FirstOrDefault();
+                }
+            }
+            catch (ManagementException)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// The virtual machine configuration versions this host supports: the Version of each
+        /// Msvm_VirtualSystemSettingData that Msvm_VirtualSystemManagementCapabilities defines.
+        /// Throws ManagementException where the host has no such query (before the V2 namespace).
+        /// </summary>
+        public static System.Collections.Generic.List<string> GetHyperVSupportedVmConfigVersions()
+        {
+            var scope = new ManagementScope(@"\\.\" + WmiNamespace.VirtualizationV2);
+            using (var searcher = new ManagementObjectSearcher(scope, new ObjectQuery("select * from Msvm_VirtualSystemManagementCapabilities")))
+            using (ManagementObjectCollection capabilities = searcher.Get())
+            {
+                return capabilities.Cast<ManagementObject>()
+                    .SelectMany(capability => capability.GetRelated("Msvm_VirtualSystemSettingData", "Msvm_SettingsDefineCapabilities", null, null, null, null, false, null).Cast<ManagementObject>())
+                    .Select(setting => setting["Version"]?.ToString())
+                    .Where(version => !string.IsNullOrEmpty(version))
+                    .Distinct()
+                    .ToList();
+            }
+        }
+
         private static ManagementObject GetComputerSystemByName(string name, ManagementScope scope)
         {
             string query = "select * from Msvm_ComputerSystem where Name = '" + name.Replace("\\", "\\\\").Replace("'", "\\'") + "'";

@@ -51,6 +51,24 @@ namespace Lannoto.Vmb.SharedContracts.Data.Cdp
         [EnumMember]
         MilestoneSendToCloudTransient,
         [EnumMember]
-        MilestoneSendToCloudWarningDuringCheckpointMerge
+        MilestoneSendToCloudWarningDuringCheckpointMerge,
+        [EnumMember]
+        InProgress,
+        [EnumMember]
+        MilestoneCommitted,
+        [EnumMember]
+        CommittedCrash,
+        [EnumMember]
+        Physical,
+        [EnumMember]
+        MilestonePlus,
+        [EnumMember]
+        MilestoneUpload,
+        [EnumMember]
+        Normal,
+        [EnumMember]
+        ChainedMarkerHistoryType,
+        [EnumMember]
+        ChainedHistoryType
     }
 }

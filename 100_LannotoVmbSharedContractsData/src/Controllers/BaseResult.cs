@@ -31,6 +31,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Controllers
         [EnumMember]
         NotStarted,
         [EnumMember]
-        Skipped
+        Skipped,
+        [EnumMember]
+        CompletedWithErrors
     }
 }

@@ -115,6 +115,16 @@ namespace Lannoto.Vmb.SharedContracts.Data.Jobs
         [EnumMember]
         OffsiteCopyCancel = 52,
         [EnumMember]
-        DeactivatedAzureTest = 53
+        DeactivatedAzureTest = 53,
+        [EnumMember]
+        FailoverGeneralChecks = 54,
+        [EnumMember]
+        RemoteBackup = 55,
+        [EnumMember]
+        ReplicateFromPrimary = 56,
+        [EnumMember]
+        RestoreFull = 57,
+        [EnumMember]
+        RestoreByExpress = 58
     }
 }

@@ -37,6 +37,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Jobs
         [EnumMember]
         ReplicationStart = 10,
         [EnumMember]
-        ReplicationStop = 11
+        ReplicationStop = 11,
+        [EnumMember]
+        RemoteBackupAsDiff = 12
     }
 }

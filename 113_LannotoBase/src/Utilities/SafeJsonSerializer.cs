@@ -14,6 +14,26 @@ namespace Lannoto.Base.Utilities
     {
         private const string TempSuffix = ".tmp";
 
+        /// <summary>
+        /// The same JSON as written to disk, as a string (for small objects kept in a store).
+        /// </summary>
+        public static string SerializeToString(object value)
+        {
+            return JsonConvert.SerializeObject(value, Formatting.Indented);
+        }
+
+        /// <summary>
+        /// An empty or null text gives the type's default (null for a class).
+        /// </summary>
+        public static T DeserializeFromString<T>(string json)
+        {
+            if (string.IsNullOrEmpty(json))
+            {
+                return default(T);
+            }
+            return JsonConvert.DeserializeObject<T>(json);
+        }
+
         public void SerializeToDiskSafe(object value, string path)
         {
             var tempPath = path + TempSuffix;

@@ -381,6 +381,14 @@ namespace Lannoto.Providers.Deduplication.Providers
 		public int AzureDegreeOfParallelism { get { return this.config.AzureDegreeOfParallelism; } }
 		public int AzureProcessFailBlockRetries { get { return this.config.AzureProcessFailBlockRetries; } }
 		public TimeSpan AzureRestorePayloadCloseTimeout { get { return this.config.AzureRestorePayloadCloseTimeout; } }
+		public TimeSpan S3SlowOperationTime { get { return this.config.S3SlowOperationTime; } }
+		public TimeSpan S3StuckOperationTimeout { get { return this.config.S3StuckOperationTimeout; } }
+		public TimeSpan S3PollingOperationInterval { get { return this.config.S3PollingOperationInterval; } }
+		public TimeSpan S3ReadWriteTimeout { get { return this.config.S3ReadWriteTimeout; } }
+		public TimeSpan S3ConnectionTimeout { get { return this.config.S3ConnectionTimeout; } }
+		public int S3MaxRetries { get { return this.config.S3MaxRetries; } }
+		public bool S3DisableTransferUtility { get { return this.config.S3DisableTransferUtility; } }
+		public int ConsistentServiceBatchSize { get { return this.config.ConsistentServiceBatchSize; } }
 		/// <summary>
 		/// Kept in memory only: the override file does not set it.
 		/// </summary>
@@ -619,6 +627,22 @@ namespace Lannoto.Providers.Deduplication.Providers
 			public int AzureProcessFailBlockRetries;
 			[DataMember]
 			public TimeSpan AzureRestorePayloadCloseTimeout;
+			[DataMember]
+			public TimeSpan S3SlowOperationTime;
+			[DataMember]
+			public TimeSpan S3StuckOperationTimeout;
+			[DataMember]
+			public TimeSpan S3PollingOperationInterval;
+			[DataMember]
+			public TimeSpan S3ReadWriteTimeout;
+			[DataMember]
+			public TimeSpan S3ConnectionTimeout;
+			[DataMember]
+			public int S3MaxRetries;
+			[DataMember]
+			public bool S3DisableTransferUtility;
+			[DataMember]
+			public int ConsistentServiceBatchSize;
 
 			#region Replication
 
@@ -828,6 +852,13 @@ namespace Lannoto.Providers.Deduplication.Providers
 				CheckValid(ref this.AzureDegreeOfParallelism, "AzureDegreeOfParallelism", Math.Min(Environment.ProcessorCount, 4), Int32.MaxValue);
 				CheckValid(ref this.AzureProcessFailBlockRetries, "AzureProcessFailBlockRetries", 3, Int32.MaxValue);
 				CheckValid(ref this.AzureRestorePayloadCloseTimeout, "AzureRestorePayloadCloseTimeout", TimeSpan.FromMinutes(30));
+				CheckValid(ref this.S3SlowOperationTime, "S3SlowOperationTime", TimeSpan.FromMinutes(1));
+				CheckValid(ref this.S3StuckOperationTimeout, "S3StuckOperationTimeout", TimeSpan.FromMinutes(10));
+				CheckValid(ref this.S3PollingOperationInterval, "S3PollingOperationInterval", TimeSpan.FromSeconds(10));
+				CheckValid(ref this.S3ReadWriteTimeout, "S3ReadWriteTimeout", TimeSpan.FromMinutes(5));
+				CheckValid(ref this.S3ConnectionTimeout, "S3ConnectionTimeout", TimeSpan.FromSeconds(100));
+				CheckValid(ref this.S3MaxRetries, "S3MaxRetries", 4, Int32.MaxValue);
+				CheckValid(ref this.ConsistentServiceBatchSize, "ConsistentServiceBatchSize", 1000, Int32.MaxValue);
 
 				// This runs after both sizes have received their defaults, so an override that
 				// sets only one of them is compared with the other's default. For example, a

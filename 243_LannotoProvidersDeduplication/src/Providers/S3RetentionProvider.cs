@@ -6,11 +6,8 @@ using System.Linq;
 using System.Reflection;
 using System.Timers;
 using Lannoto.Base.IO;
-using Lannoto.Base.Exceptions;
 using Lannoto.Base.Streams;
 using Lannoto.Base.Utilities;
-using Lannoto.Contracts.Data.Backup.Base;
-using Lannoto.Contracts.Data.BackupProvider.Targets;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
@@ -260,7 +257,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             foreach (var vm in vms.ToArray()) // iterate a copy of the list so that items in the list can be removed
             {
                 var localCopy = GetTempLifetimePath(vm);
-                var lifetimeRecord = new Record(Categories.API
+                var lifetimeRecord = new Record(Categories.LifetimeDb
                                               , new EntityPayload(vm));
                 if (!s3Api.IsTracked(lifetimeRecord, cfg.DedupFileLockShortTimeout))
                 {
@@ -297,7 +294,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             {
                 var vmSessionLock = s3Api.PathProvider.GetVmSessionLock(vm);
                 // The lock is shared, not exclusive.
-                var vmLockResult = consistencyServer.AcquireLock(LockMode.Shared, vmSessionLock, cfg.DedupFileLockShortTimeout);
+                var vmLockResult = consistencyServer.AcquireLock(Lannoto.Store.Services.Contracts.LockMode.Read, vmSessionLock, cfg.DedupFileLockShortTimeout);
                 locks.Add(vmSessionLock);
 
                 if (vmLockResult.Success == false)
@@ -591,9 +588,9 @@ namespace Lannoto.Providers.Deduplication.Providers
                     }
 
                     var payload = new EntityPayload(vm);
-                    var backupHistoryRecord = new Record(Categories.S3BackupData      // location for S3 compliant APIs
+                    var backupHistoryRecord = new Record(Categories.BackupData      // location for S3 compliant APIs
                                                        , payload);
-                    var lifetimeRecord = new Record(Categories.API
+                    var lifetimeRecord = new Record(Categories.LifetimeDb
                                                   , payload);
                     if (!s3Api.IsTracked(backupHistoryRecord, cfg.DedupFileLockShortTimeout))
                     {
@@ -637,8 +634,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                                , "initializing entity history manager and downloading backup data");
                     // Built again for each VM because each VM's backup data is downloaded into the
                     // same folder.
-                    this.entityHistoryManager = this.entityHistoryManagerFactory.GetEntityHistoryManager(null
-                                                                                                       , null
+                    this.entityHistoryManager = this.entityHistoryManagerFactory.GetEntityHistoryManager((Lannoto.Contracts.Data.Jobs.Job)null
                                                                                                        , null);
                     this.entityHistoryManager.PrepareBackupData(tempBackupHistoryFolderPath
                                                               , false
@@ -780,7 +776,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                         continue;
                     }
 
-                    var lifetimeRecord = new Record(Categories.API
+                    var lifetimeRecord = new Record(Categories.LifetimeDb
                                                   , new EntityPayload(vm));
                     // The indexer throws if the lifetime was never downloaded. Such VMs were
                     // already removed from vms by DownloadAllLifetimes.

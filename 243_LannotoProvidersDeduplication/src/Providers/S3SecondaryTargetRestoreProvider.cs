@@ -5,14 +5,12 @@ using System.Reflection;
 using System.Text;
 using Lannoto.Base.Streams;
 using Lannoto.Contracts;
-using Lannoto.Contracts.Cloud;
 using Lannoto.Contracts.Data.Controllers;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased;
 using Lannoto.Contracts.Deduplication;
 using Lannoto.Contracts.Deduplication.Stores.RecordBased;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
-using Lannoto.Contracts.Interfaces.Deduplication;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.OffsiteServer.Data;
 using Lannoto.Contracts.OffsiteServer.Interfaces;
@@ -20,6 +18,9 @@ using Lannoto.Providers.Deduplication.DataTransfer;
 using Lannoto.Providers.Deduplication.S3;
 using Lannoto.Providers.Deduplication.Stores.Databases;
 using Lannoto.Providers.Deduplication.Utils;
+using MappingType = Lannoto.Providers.Deduplication.Contracts.MappingType;
+using SecondaryProgressEventArgs = Lannoto.Store.Buses.SecondaryProgressEventArgs;
+using BlockTransferRestore = Lannoto.Store.Contracts.BlockTransferRestore;
 
 namespace Lannoto.Providers.Deduplication.Providers
 {
@@ -111,9 +112,9 @@ namespace Lannoto.Providers.Deduplication.Providers
                 restoreDescriptor.ClusterId,
                 restoreDescriptor.VmId), restoreDescriptor.BackupTimestamp);
 
-            var lookupRecord = new Record(Categories.MappingData, timestampPayload);
+            var lookupRecord = new Record(Categories.MappingDb, timestampPayload);
 
-            var mappingDbPath = Paths.Combine(restoreDescriptor.SessionFolder, S3FilenameProvider.GetMapDbUncompressedFilename(timestampPayload.Timestamp));
+            var mappingDbPath = Lannoto.Base.IO.Paths.Combine(restoreDescriptor.SessionFolder, S3FilenameProvider.GetMapDbUncompressedFilename(timestampPayload.Timestamp));
             // CreateNew fails if the file already exists in the session folder, so each session
             // fetches the mapping database for a timestamp once.
             using (var mappingDbFs = new CompatibleFileStream(mappingDbPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, logger: logger))
@@ -163,14 +164,14 @@ namespace Lannoto.Providers.Deduplication.Providers
                     channelCloudRestorePayload.PutBlock(null);
 
                     logger.Trace(this, MethodBase.GetCurrentMethod(), "Stopping azure restore payload channel");
-                    channelCloudRestorePayload.Close(Deadline.FromHours(2));
+                    channelCloudRestorePayload.Close(new Lannoto.Common.Core.Deadline(TimeSpan.FromHours(2)));
                     logger.Trace(this, MethodBase.GetCurrentMethod(), "Azure restore payload channel stopped");
                     channelCloudRestorePayload.Dispose();
                     channelCloudRestorePayload = null;
                 }
                 else
                 {
-                    var required = new BlockSource
+                    var required = new Lannoto.Common.DataTransfer.Core.BlockInfo
                     {
                         SourceFileId = sourceFileId,
                         OffsetInSource = sourceFileOffset
@@ -234,7 +235,7 @@ namespace Lannoto.Providers.Deduplication.Providers
         }
 
         /// <summary>
-        /// An error is sent both to Progress subscribers as a stop event and to the local progress
+        /// An error is sent both to Progress subscribers as an error event and to the local progress
         /// object; a failure to notify subscribers does not stop the second step.
         /// </summary>
         private void SignalError(Exception ex)
@@ -242,7 +243,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             try
             {
                 Progress?.Invoke(this,
-                    new SecondaryProgressEventArgs(SecondaryProgressEventArgs.OperationType.Stop, ex));
+                    new SecondaryProgressEventArgs(SecondaryProgressEventArgs.OperationType.Error, ex));
             }
             catch (ObjectDisposedException) { }
             catch (Exception e)
@@ -250,7 +251,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                 logger.Trace(this, MethodBase.GetCurrentMethod(), "Failed to propagate error over progress", e);
             }
 
-            ServerProgress(new SecondaryProgressEventArgs(SecondaryProgressEventArgs.OperationType.Stop, ex));
+            ServerProgress(new SecondaryProgressEventArgs(SecondaryProgressEventArgs.OperationType.Error, ex));
         }
 
         public void Abort()

@@ -66,5 +66,14 @@ namespace Lannoto.Providers.Deduplication.Utils
         {
             return key == null ? null : CommonKey.Create(key.AlgorithmId.ToCommon(), key.Key, key.IV);
         }
+
+        /// <summary>
+        /// The same key material and IV under the dedup key type of Lannoto.Contracts; null stays
+        /// null.
+        /// </summary>
+        public static DedupKey ToDedup(this CommonKey key)
+        {
+            return key == null ? null : DedupKey.Create(key.AlgorithmId.ToDedup(), key.Key, key.IV);
+        }
     }
 }

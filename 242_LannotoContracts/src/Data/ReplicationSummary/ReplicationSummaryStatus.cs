@@ -20,5 +20,8 @@ namespace Lannoto.Contracts.Data.ReplicationSummary
         Error,
         [EnumMember]
         VmAttached,
+        // Back to normal after a replica was attached or made live.
+        [EnumMember]
+        OK,
     }
 }

@@ -7,6 +7,11 @@ namespace Lannoto.Contracts.Data.Seeding
     public class SeedDetails : IRenderableAsProperties
     {
         /// <summary>
+        /// The seed details format this build writes.
+        /// </summary>
+        public const int FORMAT_VERSION = 1;
+
+        /// <summary>
         /// The setters are private so values come only from the constructor or deserialization.
         /// </summary>
         [DataMember]

@@ -214,6 +214,25 @@ namespace Lannoto.Contracts.Interfaces.DataTransfer.Dedup
 
 		TimeSpan AzureRestorePayloadCloseTimeout { get; }
 
+		// S3 stores: SDK client timeouts and retries, the times after which a running S3 call is
+		// reported as slow or stuck and how often that is checked, and how many deleted block
+		// checksums go to the consistent service in one call.
+		TimeSpan S3SlowOperationTime { get; }
+
+		TimeSpan S3StuckOperationTimeout { get; }
+
+		TimeSpan S3PollingOperationInterval { get; }
+
+		TimeSpan S3ReadWriteTimeout { get; }
+
+		TimeSpan S3ConnectionTimeout { get; }
+
+		int S3MaxRetries { get; }
+
+		bool S3DisableTransferUtility { get; }
+
+		int ConsistentServiceBatchSize { get; }
+
 		/// <summary>
 		/// Until this time (UTC) every block is verified after it is written; EnableSuperParanoid
 		/// moves it forward.

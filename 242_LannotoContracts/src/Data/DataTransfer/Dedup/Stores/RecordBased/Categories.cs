@@ -57,6 +57,8 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased
         BitlevelTablesDB = 40,
         ActiveReplicaDB = 41,
         OldLayoutMarkerDB = 42,
-        ActiveLifetimeDatabase = 43
+        ActiveLifetimeDatabase = 43,
+        // Protection database of the offsite (S3) stores; it has no object of its own in the bucket.
+        OffsiteProtectionDb = 44
     }
 }

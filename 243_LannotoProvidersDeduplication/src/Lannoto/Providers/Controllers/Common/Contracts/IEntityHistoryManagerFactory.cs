@@ -102,5 +102,9 @@ namespace Lannoto.Providers.Controllers.Common.Contracts
 		// The job of Lannoto.Contracts, which carries the entity the manager works on (the
 		// retention providers set job.Entity per entity).
 		IEntityHistoryManager GetEntityHistoryManager(Lannoto.Contracts.Data.Jobs.Job job, BackupHistory sourceBackupHistoryEntry);
+
+		// The job of Lannoto.Vmb.SharedContracts.Data, as the secondary-target copy (254's
+		// SecondaryTargetLogicProvider) passes it.
+		IEntityHistoryManager GetEntityHistoryManager(Job job, BackupHistory sourceBackupHistoryEntry);
 	}
 }
