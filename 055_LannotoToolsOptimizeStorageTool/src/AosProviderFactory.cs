@@ -10,68 +10,33 @@ using Lannoto.Contracts.Interfaces.Controllers.Helpers;
 using Lannoto.Contracts.Interfaces.Security;
 using Lannoto.Contracts.Interfaces.Callbacks;
 using Lannoto.Contracts.Interfaces.BackupData;
-using Lannoto.Contracts.Data.Operations;
 using Lannoto.Contracts.Interfaces.Database;
-using Lannoto.Contracts.Interfaces.SystemRestore;
-using Lannoto.Contracts.Data.SystemRestore;
 using Lannoto.Contracts.Data.Config;
-using Lannoto.Providers.BackupData;
 using Lannoto.Base;
 using RenvaNor.Contracts.CloudStorage.Interfaces;
-using RenvaNor.Providers.Cloud;
-using Lannoto.Contracts.Data.Agents;
 using Lannoto.Providers.Controllers;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
-using Lannoto.Providers.Deduplication.Helper;
 using Lannoto.Providers.Deduplication.Providers;
-using Lannoto.Base.Constants;
-using Lannoto.Contracts.Data.WindowsApi;
-using Lannoto.Contracts.Data.Controllers.Service;
-using Lannoto.Providers.Controllers.Managed;
-using Lannoto.Base.Exceptions;
-using Lannoto.Providers.Overrides.BackupAgents.Restore;
-using Lannoto.Contracts.BackupAgent;
-using Lannoto.Contracts.Controllers.Common;
 using Lannoto.Resources.Strings;
-using Lannoto.Contracts.Data.Controllers.Replication;
 using Lannoto.Contracts.Data.Database;
-using Lannoto.Contracts.BackupAgent.Callbacks;
-using Lannoto.Contracts.Data.Errors;
-using Lannoto.Contracts.Interfaces.AuthorizedOperations;
 using System.Linq;
-using Lannoto.Contracts.Data.Agents.Managed;
 using Lannoto.Contracts.Interfaces.HostManagement;
-using Lannoto.Contracts.Data.Controller.History;
 using Lannoto.Contracts.Interfaces.Controllers;
-using Lannoto.Providers.Deduplication.Remoting;
 using Lannoto.Contracts.OffsiteServer.Interfaces;
 using Lannoto.Contracts.OffsiteServer.Data;
 using Lannoto.Contracts.OffsiteServer.Service.Interfaces.Replication;
 using Lannoto.Contracts.Interfaces.Vmware;
-using Lannoto.Providers.Controllers.Replication;
-using Lannoto.Contracts.OffsiteServer.Config;
-using Lannoto.Contracts.OffsiteServer.Service.Interfaces.Config;
-using Lannoto.Contracts.OffsiteServer.Service.Interfaces.Helpers;
 using Lannoto.Providers.SqliteManagement;
 using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Interfaces.DataTransfer;
-using Lannoto.Contracts.Data;
 using Lannoto.Contracts.Data.HostManagement;
-using Lannoto.Common;
-using Lannoto.Contracts.Interfaces.HostManagement.WindowsServices;
 using Lannoto.Contracts.Interfaces.ReplicationSummary;
 using Lannoto.Providers.Callbacks;
 using Lannoto.Providers.OffsiteServer.Config;
 using Lannoto.Contracts.Interfaces.Config.Helpers;
 using Lannoto.Contracts.OffsiteServer.Interfaces.Helpers;
-using Lannoto.Providers.OffsiteServer.Managers;
-using Lannoto.Providers.OffsiteServer.Helpers;
-using Lannoto.Infrastructure.Core.Windows;
-using Lannoto.Providers.OffsiteServer.Service.Control;
 using System.ServiceProcess;
 using System.Runtime.Remoting;
-using Lannoto.Contracts.OffsiteServer.Service.Communication;
-using Lannoto.Contracts.OffsiteServer.Service.Communication.ProgressCallbacks;
 using Lannoto.Contracts.OffsiteServer;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Providers.PathBuilders;
@@ -170,7 +135,7 @@ namespace Lannoto.Tools.OptimizeStorageTool
 
         public IJobManager JobManager { get; }
 
-        public IOperationControllerManager OperationControllerManager { get; }
+        public Lannoto.Contracts.OffsiteServer.Interfaces.IOperationControllerManager OperationControllerManager { get; }
 
         public IPathTimestampProvider PathTimestampProvider { get; }
 
@@ -312,7 +277,7 @@ namespace Lannoto.Tools.OptimizeStorageTool
         /// <returns>IDatabase</returns>
         public IDatabase GetIDatabaseInstance()
         {
-            return new SqliteProvider();
+            return new SqliteProvider(Lannoto.Common.Tracing.Sources.DefaultSources.Main);
         }
         /// <returns>IAllowedUsersManager</returns>
         public IAllowedUsersManager GetIAllowedUsersManagerInstance()
@@ -538,6 +503,47 @@ namespace Lannoto.Tools.OptimizeStorageTool
             {
                 throw new NotImplementedException();
             }
+        }
+        /// <summary>
+        /// One trace source per variety; not used by the optimization path.
+        /// </summary>
+        public Lannoto.Common.Tracing.Sources.ITraceSource GetTraceSource(AosTraceVariety variety)
+        {
+            throw new NotImplementedException();
+        }
+        /// <param name="traceSource">The trace source</param>
+        /// <returns>IDatabase</returns>
+        public IDatabase GetIDatabaseInstance(Lannoto.Common.Tracing.Sources.ITraceSource traceSource)
+        {
+            return new SqliteProvider(traceSource);
+        }
+        public IStoreServiceProvider StoreServiceProvider { get; }
+        public IBackupHistoryManager GetIBackupHistoryManagerInstanceSbl(Lannoto.Store.Contracts.IStoreQueryOperation storeQueryOperation,
+            Lannoto.Store.Contracts.EntityIdentifier entity, string workingDirectory, string fileName, System.Threading.CancellationToken cancellationToken)
+        {
+            throw new NotImplementedException();
+        }
+        public IVddkManaged GetVddkManagedInstance(Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType osType, string sessionId, DateTime operationTime,
+            Lannoto.Contracts.Interfaces.OptionSupport.IVmwareControllerOptions vmwareControllerOptions, ILogProvider logger, string diskUuid = null)
+        {
+            throw new NotImplementedException();
+        }
+        public Lannoto.Contracts.Interfaces.FreeSpace.IFreeSpaceProvider GetFreeSpaceProvider(Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation backupLocation)
+        {
+            throw new NotImplementedException();
+        }
+        public IRestoreLocator CreateRestoreLocator(string customerId, bool configuredEntitiesOnly)
+        {
+            throw new NotImplementedException();
+        }
+        public IRestoreLocator CreateSeedRestoreLocator()
+        {
+            throw new NotImplementedException();
+        }
+        public IStartFromScratchProvider GetStartFromScratchProvider(Lannoto.Store.Contracts.LocationOperationDescriptor operationDescriptor,
+            System.Threading.CancellationToken cancellationToken)
+        {
+            throw new NotImplementedException();
         }
         #pragma warning restore 1591
     }

@@ -4,7 +4,6 @@ using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Deduplication.Providers;
 using Lannoto.Providers.Logging;
 using Fclp;
-using Lannoto.Contracts.Data.Operations;
 using Lannoto.Contracts.Data.Common;
 using Lannoto.Resources.Strings;
 

@@ -23,7 +23,9 @@ namespace Lannoto.Tools.OptimizeStorageTool
 	class OptimizeAosClass
 	{
 		private readonly ManualResetEvent _controllerReady = new ManualResetEvent(false);
-		private readonly IProviderFactory _providerFactory;
+		// The tool's own factory, which serves both IProviderFactory generations: the controller
+		// takes it as its IProviderFactory, and the tool reads DedupProvider from it.
+		private readonly OptimizeStorageToolProviderFactory _providerFactory;
 		private readonly List<string> _backupLocationPathList;
 		private RdfOptimizationOperationResults _controllerResult;
 		private ILogProvider _logger;
@@ -204,24 +206,43 @@ namespace Lannoto.Tools.OptimizeStorageTool
 			}
 			else
 			{
-				using (var dbContext = _aosProviderFactory.ConfigProvider.DbContext)
+				using (IConfigUow configUow = _aosProviderFactory.ConfigProvider.GetConfigUow(true))
 				{
-					using (IConfigUow configUow = dbContext.CreateUnitOfWork(true))
-					{
-						// Network locations are looked up among configured ones by UNC path,
-						// ignoring case; with no match the result is null.
-						backupLocation = configUow.BackupLocations.Get()
-							.Where(x => x.LocationType == _locationType)
-							.ToList()
-							.Cast<NetworkBackupLocation>()
-							.FirstOrDefault(x => Paths.Compare(x.UncPath.ToLowerInvariant(), backupLocationPath.ToLowerInvariant()));
-						_logger.Trace(MethodBase.GetCurrentMethod().Name, "The backup location ID: " + backupLocation?.ID);
-						_providerFactory.DriveProvider.VerifyNetworkPath((NetworkBackupLocation) backupLocation);
-					}
+					// Network locations are looked up among configured ones by UNC path,
+					// ignoring case; with no match the result is null. The config store holds
+					// them in the shared-contracts form.
+					var networkLocation = configUow.BackupLocations.Get()
+						.Where(x => (int) x.LocationType == (int) _locationType)
+						.ToList()
+						.Cast<Lannoto.Vmb.SharedContracts.Data.Config.NetworkBackupLocation>()
+						.FirstOrDefault(x => Paths.Compare(x.UncPath.ToLowerInvariant(), backupLocationPath.ToLowerInvariant()));
+					_logger.Trace(MethodBase.GetCurrentMethod().Name, "The backup location ID: " + networkLocation?.ID);
+					// Checks the UNC path, connects with the location's credential and checks
+					// that the folder exists.
+					_providerFactory.BackupLocationPoolManager.PrepareBackupLocation(networkLocation);
+					backupLocation = ToNetworkBackupLocation(networkLocation);
 				}
 			}
 
 			return backupLocation;
+		}
+
+		private static NetworkBackupLocation ToNetworkBackupLocation(Lannoto.Vmb.SharedContracts.Data.Config.NetworkBackupLocation location)
+		{
+			if (location == null) return null;
+			return new NetworkBackupLocation
+			{
+				ID = location.ID,
+				Description = location.Description,
+				BackupLocationPoolId = location.BackupLocationPoolId,
+				Priority = location.Priority,
+				CredentialFk = location.CredentialFk,
+				UncPath = location.UncPath,
+				Size = location.Size,
+				FreeSpace = location.FreeSpace,
+				Credential = location.Credential == null ? null : new NetworkCredential(location.Credential.ID,
+					location.Credential.Username, location.Credential.Password, location.Credential.Domain)
+			};
 		}
 
 		private void ControllerOnReadyEvent(object sender, JobEventArgs jobEventArgs)
@@ -240,7 +261,8 @@ namespace Lannoto.Tools.OptimizeStorageTool
 			var result = (Contracts.Data.EventHandling.JobEventTrigger) eventTrigger;
 			// Runs on the controller's thread; the result is stored before Set so the waiting
 			// thread reads it after release.
-			_controllerResult = (RdfOptimizationOperationResults) result.Job.OperationResult;
+			// The trigger's job carries the result as its base type of the shared contracts.
+			_controllerResult = (RdfOptimizationOperationResults) (object) result.Job.OperationResult;
 			_controllerReady.Set();
 		}
 

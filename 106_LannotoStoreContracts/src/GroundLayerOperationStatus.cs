@@ -17,5 +17,6 @@ namespace Lannoto.Store.Contracts
         PartialSucceed,
         StorageFailure,
         EntityNotFound,
+        Unspecified
     }
 }

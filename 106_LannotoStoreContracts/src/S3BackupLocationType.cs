@@ -23,6 +23,12 @@ namespace Lannoto.Store.Contracts
         [EnumMember]
         S3Object,
         [EnumMember]
-        S3Block
+        S3Block,
+        [EnumMember]
+        AmazonGlacier,
+        [EnumMember]
+        Azure,
+        [EnumMember]
+        GenericS3
     }
 }

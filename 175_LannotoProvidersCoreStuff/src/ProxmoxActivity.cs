@@ -11,7 +11,15 @@ namespace Lannoto.Providers.CoreStuff
             BackupDownloadData,
             Restore,
             RestoreUploadData,
-            RestoreImportDisk
+            RestoreImportDisk,
+            DecompressDeviceStream,
+            InjectDevice,
+            RestoreDevice,
+            Cleanup,
+            Overall,
+            ZeroOut,
+            ProxmoxRestoreOperation,
+            ProxmoxRestoreAll
         }
 
         public readonly Operations Operation;

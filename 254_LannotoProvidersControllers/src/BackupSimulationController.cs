@@ -6,14 +6,8 @@ using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Interfaces.Cache;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Contracts.Interfaces.Resources;
-using Lannoto.Contracts.Interfaces.Schedule;
-using Lannoto.Providers.CoreStuff.ControllerRequestHandler;
-using Lannoto.Vmb.SharedContracts.Data.Configuration;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
-using Lannoto.Vmb.SharedContracts.Data.Infrastructure;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
-using Lannoto.Vmb.SharedContracts.Data.Jobs.JobPerformance;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationResults;
 
 namespace Lannoto.Providers.Controllers
@@ -87,7 +81,7 @@ namespace Lannoto.Providers.Controllers
                     throw new Exception("Backup simulation controller failed");
                 }
 
-                if (Job.JobType.OperationType == JobOperationType.ReplicationCopy)
+                if (Job.JobType.OperationType == JobOperationType.Replication)
                 {
                     result = new BackupOperationResult()
                     {
@@ -102,7 +96,7 @@ namespace Lannoto.Providers.Controllers
                         BackupType = Job.TriggerType == TriggerType.Retry ? CdpBackupType.Retry : CdpBackupType.Normal
                     };
                 }
-                else if (Job.JobType.OperationType == JobOperationType.OffsiteCopy)
+                else if (Job.JobType.OperationType == JobOperationType.OffsiteBackup)
                 {
                     result = new OffsiteCopyOperationResult()
                     {
@@ -140,7 +134,7 @@ namespace Lannoto.Providers.Controllers
                 // every simulated failure reports the same code with Critical severity.
                 var errMsg =
                     ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASEBACKUPCONTROLLER_029", e),
-                        Job.ID, ErrorMessageOperationType.Backup, ErrorMessageSeverity.Critical,
+                        Job.ID, ErrorMessageOperationType.BackupError, ErrorMessageSeverity.Critical,
                         false);
                 AddErrorMessage(errMsg);
             }

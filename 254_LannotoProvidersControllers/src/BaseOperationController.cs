@@ -7,18 +7,17 @@ using System.Threading;
 using System.Timers;
 using Lannoto.Base.Errors;
 using Lannoto.Base.IO;
-using Lannoto.Common.Core.ProfileFolderProvider;
 using Lannoto.Common.Tracing.Contexts;
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.Common.Utils;
 using Lannoto.Constants;
-using Lannoto.Constants.Settings;
 using Lannoto.Contracts;
 using Lannoto.Contracts.Data;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.EventHandling;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Interfaces;
+using IProviderFactory = Lannoto.Contracts.Interfaces.IProviderFactory;
 using Lannoto.Contracts.Interfaces.Controllers;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Controllers.Helpers;
@@ -27,19 +26,14 @@ using Lannoto.Providers.SblStore;
 using Lannoto.Providers.TracingLogProvider;
 using Lannoto.Store.Contracts;
 using Lannoto.Base;
-using Lannoto.Constants.SettingKeys;
 using Lannoto.Resources.Strings;
 using Lannoto.Store.Utils;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationRetrospective;
-using Lannoto.Store.Ground.Interlocks;
-using Lannoto.Store.Ground.Interlocks.Contexts;
 using JobType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobType;
-using BackupType = Lannoto.Vmb.SharedContracts.Data.Jobs.BackupType;
 using Timer = System.Timers.Timer;
-using Lannoto.Constants.Domain.Store;
 
 namespace Lannoto.Providers.Controllers
 {
@@ -49,8 +43,8 @@ namespace Lannoto.Providers.Controllers
 		public bool SupportsAbort => true;
 		public bool SupportsProgress => true;
 		public bool SuportsPause => true;
-		public bool IsBusy => ControllerStatus == OperationControllerStatus.Busy;
-		public bool IsReady => ControllerStatus == OperationControllerStatus.Ready;
+		public bool IsBusy => ControllerStatus == OperationControllerStatus.Processing;
+		public bool IsReady => ControllerStatus == OperationControllerStatus.Processed;
 
 		protected readonly IProviderFactory ProviderFactory;
 		protected BaseProgressObject ProgressObject;
@@ -122,7 +116,7 @@ namespace Lannoto.Providers.Controllers
 			// for it.
 			if (!this.Job.Cancelled)
 			{
-				this.ControllerStatus = OperationControllerStatus.Busy;
+				this.ControllerStatus = OperationControllerStatus.Processing;
 			}
 
 			DoWorkDelegate workerAsync = DoWork;
@@ -296,7 +290,7 @@ namespace Lannoto.Providers.Controllers
 				errorMessage.VmName = this.Job.VmName;
 			}
 
-			if (errorMessage.OperationType == ErrorMessageOperationType.Unspecified)
+			if (errorMessage.OperationType == ErrorMessageOperationType.Default)
 			{
 				errorMessage.OperationType = ErrorMessageHandler.ConvertJobTypeToErrorType(this.Job.JobType);
 			}
@@ -514,7 +508,7 @@ namespace Lannoto.Providers.Controllers
 			{
 				Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult result = new Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult()
 				{
-					JobResult = BaseResult.Failure,
+					JobResult = BaseResult.Failed,
 					TimeStarted = DateTime.Now,
 					TimeEnded = DateTime.Now
 				};
@@ -599,7 +593,7 @@ namespace Lannoto.Providers.Controllers
 					this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "Clearing DataTransferTemp folder.  ERROR: ", ex);
 				}
 
-				this.ControllerStatus = OperationControllerStatus.Ready;
+				this.ControllerStatus = OperationControllerStatus.Processed;
 
 				if (this.ReadyEvent != null)
 				{

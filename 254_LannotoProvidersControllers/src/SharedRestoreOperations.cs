@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
-using Lannoto.Base.IO.Paths;
 using Lannoto.Contracts;
 using Lannoto.Contracts.Data.Jobs;
 using Lannoto.Contracts.Data.Jobs.OperationParameters;
@@ -12,6 +11,7 @@ using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.VSS;
 using Lannoto.Contracts.Data.DataTransfer;
 using Lannoto.Contracts.Interfaces.BackupData;
+using Lannoto.Base.IO;
 
 namespace Lannoto.Providers.Controllers
 {
@@ -366,7 +366,7 @@ namespace Lannoto.Providers.Controllers
                         Log(methodName, "Post Restore");
                         // After success an EndRestore error fails the call; after a failure it is
                         // only logged so the first error is the one that propagates.
-                        pVssRestoreProvider.EndRestore(ref postRestoreError);
+                        pVssRestoreProvider.EndRestore(out postRestoreError);
                         if (postRestoreError != null)
                         {
                             if (success)
@@ -398,8 +398,7 @@ namespace Lannoto.Providers.Controllers
             Log(methodName, "Performing substitutions...");
             try
             {
-                // The returned snapshot root is not used below.
-                var virtualMachineSnapshotPath = providerFactory.HyperVConfigParser.GetSnapshotDataRoot(restoreParameters.MainRestorePath, logger);
+                providerFactory.HyperVConfigParser.GetSnapshotDataRoot(restoreParameters.MainRestorePath, logger);
 
                 if (restoreParameters.SandboxRestore)
                 {
@@ -449,8 +448,8 @@ namespace Lannoto.Providers.Controllers
                     {
                         logger.StartRegion(logger.GetTypeMethodLabel(GetType().ToString(), methodName),
                             "Getting parent paths for: " + vhdFile);
-                        providerFactory.VhdUtilities.GetParentPaths(vhdFile, ref hasParent, ref relativePath,
-                            ref volumePath, ref absolutePath, logger);
+                        providerFactory.VhdUtilities.GetParentPaths(vhdFile, out hasParent, out relativePath,
+                            out volumePath, out absolutePath, logger);
                         logger.EndRegion(logger.GetTypeMethodLabel(GetType().ToString(), methodName),
                             "Completed getting parent paths for: " + vhdFile);
                     }
@@ -613,7 +612,7 @@ namespace Lannoto.Providers.Controllers
 
             for (var i = 0; i < maxnumretries; i++)
             {
-                vssRestoreProvider.HandleLink(restoredFileList, i, ref handleLinkError);
+                vssRestoreProvider.HandleLink(restoredFileList, i, out handleLinkError);
                 if (handleLinkError == null) break;
                 Log(methodName, "*** PERMISSIONS RETRY ***");
 

@@ -38,6 +38,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.HostManagement
         /// The local host is always reachable; a reconnect test does not apply to it.
         /// </summary>
         [EnumMember]
-        LocalDoesNotSupportReconnect
+        LocalDoesNotSupportReconnect,
+        [EnumMember]
+        CurrentInstallationIdDoesNotMatchTheLicences
     }
 }

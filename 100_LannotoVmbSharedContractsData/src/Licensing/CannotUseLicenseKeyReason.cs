@@ -26,5 +26,7 @@ namespace Lannoto.Vmb.SharedContracts.Data.Licensing
         ConnectionIssue,
         [EnumMember]
         LicenseAlreadyInUse,
+        [EnumMember]
+        BreaksNodeSpecification
     }
 }

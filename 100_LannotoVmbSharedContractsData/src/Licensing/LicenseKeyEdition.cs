@@ -23,6 +23,16 @@ namespace Lannoto.Vmb.SharedContracts.Data.Licensing
         [EnumMember]
         UnlimitedPlus,
         [EnumMember]
-        Advanced
+        Advanced,
+        [EnumMember]
+        Unlicensed,
+        [EnumMember]
+        Server,
+        [EnumMember]
+        Essential,
+        [EnumMember]
+        EssentialHyperconverged,
+        [EnumMember]
+        Hyperconverged
     }
 }

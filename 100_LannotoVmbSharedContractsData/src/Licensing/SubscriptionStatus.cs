@@ -12,6 +12,9 @@ namespace Lannoto.Vmb.SharedContracts.Data.Licensing
         OversubscribedError = 4,
         Blacklisted = 5,
         InActive,
-        NoSubscription
+        NoSubscription,
+        SubscriptionOverDue,
+        LicenseNotLinkedToSubscription,
+        EndOfSubscriptionFinalRenewal
     }
 }

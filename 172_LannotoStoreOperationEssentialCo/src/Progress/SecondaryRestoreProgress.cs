@@ -11,7 +11,8 @@ namespace Lannoto.Store.Operation.Essential.Contracts.Progress
         TransferringData = 3,
         HandshakeInProgress = 4,
         SwitchingToTelemetryProtocol = 5,
-        TransferInProgress = 6
+        TransferInProgress = 6,
+        Processing = 7
     }
 
     public class SecondaryRestoreProgress : BaseProgress

@@ -85,16 +85,16 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
                     // WarningIcon is set when a single realm fails, so the job still reports
                     // Successful but with a warning.
-                    result = BuildOperationResult(BaseResult.Successful, WarningIcon);
+                    result = BuildOperationResult(BaseResult.Success, WarningIcon);
                 }
                 catch (OperationCanceledException) when (IsAbortPending())
                 {
                     //User manually cancelled the job without being forced, this operation is considered warning.
-                    result = BuildOperationResult(BaseResult.Cancelled, true);
+                    result = BuildOperationResult(BaseResult.Aborted, true);
 
                     mainErrorMessage = ErrorMessageHandler.BuildFromException(
                         DateTime.Now, new Exception("ALTERR_BACKUPLOCATIONOPTCONTROLLER_001"), Job.ID,
-                        ErrorMessageOperationType.BackupLocationOptimization, ErrorMessageSeverity.Low, true);
+                        ErrorMessageOperationType.RdfOptimizationError, ErrorMessageSeverity.Info, true);
                 }
                 catch (Exception e)
                 {
@@ -103,7 +103,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
                     mainErrorMessage = ErrorMessageHandler.BuildFromException(
                         DateTime.Now, new Exception("ALTERR_BACKUPLOCATIONOPTCONTROLLER_002", e), Job.ID,
-                        ErrorMessageOperationType.BackupLocationOptimization, ErrorMessageSeverity.Medium, false);
+                        ErrorMessageOperationType.RdfOptimizationError, ErrorMessageSeverity.Warning, false);
                 }
                 finally
                 {
@@ -145,7 +145,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
             // Only file-based storage can be optimized; other media fail the job through the
             // general catch.
-            if (_sblBackupLocation.BackupLocationType.GetStorageMedium() != StorageMedium.File)
+            if (_sblBackupLocation.BackupLocationType.GetStorageMedium() != StorageMedium.Folder)
             {
                 Tracer.Error(
                     $"Backup location optimization not supported for {_sblBackupLocation.BackupLocationType} locations",
@@ -302,17 +302,17 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         {
             MaintenanceSessionOperationDescriptor sessionDescriptor =
                 new MaintenanceSessionOperationDescriptor(
-                    JobId: JobId,
-                    StoreAuthenticationToken: Job.StoreAuthToken,
-                    OperationTimeUtc: Job.OperationTimeUtc,
-                    BackupLocation: _sblBackupLocation,
-                    RealmId: realmDetails.RealmId,
-                    EntityType: EntityIdentifier.EntityTypes.Vm,
-                    RootFolderName: _operationParameters.RootFolderName,
-                    OverrideEncryptionKey: null,
-                    RebuildPPFs: false,
-                    UnshareRealm: false,
-                    SblServerAddress: _preloadedConfig.StoreServiceDetails.Address);
+                    jobId: JobId,
+                    serviceAuthToken: Job.StoreAuthToken,
+                    operationStartTimeUtc: Job.OperationTimeUtc,
+                    location: _sblBackupLocation,
+                    realmId: realmDetails.RealmId,
+                    entityType: EntityIdentifier.EntityTypes.VirtualMachine,
+                    rootFolderName: _operationParameters.RootFolderName,
+                    encryptionKey: null,
+                    allowSignatureVerificationBypass: false,
+                    executeDataVerification: false,
+                    storeServiceIpOverride: _preloadedConfig.StoreServiceDetails.Address);
 
             // Retries share the job's cancellation token, so cancelling the job also ends the wait
             // between attempts.

@@ -17,7 +17,7 @@ using Lannoto.Common.Encryption;
 using Lannoto.Common.Error;
 using Lannoto.Common.Tracing;
 using Lannoto.Constants;
-using Lannoto.Contracts.Data.Controllers;
+using ControllerException = Lannoto.Contracts.Data.Controllers.ControllerException;
 using Lannoto.Contracts.Data.DataTransfer;
 using Lannoto.Contracts.Data.DataTransfer.Dedup;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
@@ -31,7 +31,6 @@ using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.OptionSupport;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Contracts.Interfaces.Replication;
-using Lannoto.Contracts.Interfaces.Secure;
 using Lannoto.Contracts.Mappers.BackupData;
 using Lannoto.Contracts.OffsiteServer.Service.Interfaces.Client;
 using Lannoto.Base.Errors;
@@ -71,6 +70,15 @@ using Lannoto.Vmb.SharedContracts.Data.Jobs.PreloadedConfig;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using BackupParameters = Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters.BackupParameters;
 using JobPostponedException = Lannoto.Contracts.Data.Controllers.JobPostponedException;
+using EncryptionKey = Lannoto.Common.Encryption.EncryptionKey;
+using RealmSelector = Lannoto.Store.Contracts.RealmSelector;
+using FullBackupReason = Lannoto.Vmb.SharedContracts.Data.DataTransfer.FullBackupReason;
+using ArchiveType = Lannoto.Vmb.SharedContracts.Data.DataTransfer.Dedup.Operations.ArchiveType;
+using Archive = Lannoto.Vmb.SharedContracts.Data.DataTransfer.Dedup.Operations.Archive;
+using ChannelExpress = Lannoto.Common.DataTransfer.Tubes.ChannelExpress;
+using EncryptionAlgorithm = Lannoto.Common.Encryption.EncryptionAlgorithm;
+using SourceFileTypes = Lannoto.Base.Utilities.SourceFileTypes.SourceFileTypes;
+using CompressionAlgorithm = Lannoto.Common.Compression.CompressionAlgorithm;
 
 namespace Lannoto.Providers.Controllers.CdpLocalControllers
 {
@@ -204,7 +212,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         protected VssAgentStatus AgentStatus;
 
         protected bool AddedCbtWarning = false;
-        protected BackupCbtStatus SavedCbtStatusForBackupResult = BackupCbtStatus.NotAttempted;
+        protected BackupCbtStatus SavedCbtStatusForBackupResult = BackupCbtStatus.Unknown;
 
         protected ValidationStatus SavedCbtValidationForBackupResult;
 
@@ -243,7 +251,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
         protected readonly SortedList<string, long> CbtChangeSizes = new SortedList<string, long>();
 
-        protected readonly Lannoto.Providers.Deduplication.Utils.Telemetry Telemetry = new Lannoto.Providers.Deduplication.Utils.Telemetry();
+        protected readonly Lannoto.Common.DataTransfer.Tubes.Telemetry Telemetry = new Lannoto.Common.DataTransfer.Tubes.Telemetry();
 
         // SBL cdp backup type specific
         protected CdpBackupType CdpBackupType;
@@ -335,7 +343,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             if (OperativeOptions.VerificationFolder == null)
             {
                 ((Lannoto.Store.Ground.Providers.OptionSupport.OperativeOptions)OperativeOptions).ProfilePathProvider =
-                    SblStoreHelper.GetProfilePathProvider();
+                    SblStoreHelper.GetProfilePathProvider(ProviderFactory.ProfileFolderProvider);
             }
 
 
@@ -377,7 +385,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             {
                 string gfsOverrideFilePath = Paths.Combine(ProviderFactory.ProfileFolderProvider.OverrideFolderParent, "GfsOverride.txt");
                 if (FileOp.Exists(gfsOverrideFilePath) &&
-                    BackupParameters.RetentionPolicySettings.Archive.ArchiveType == ArchiveType.GrandfatherFatherSon)
+                    BackupParameters.RetentionPolicySettings.Archive.ArchiveType == ArchiveType.WeeklyMonthlyYearlyLastBackup)
                 {
                     Tracer.Info("GFS Override file found: " + gfsOverrideFilePath);
                     var serializer = new JsonSerializer();
@@ -554,7 +562,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
             DateTime timeEnded = DateTime.Now;
 
-            bool vmNotFound = GetErrors().Any(x => x.OperationType == ErrorMessageOperationType.Backup);
+            bool vmNotFound = GetErrors().Any(x => x.OperationType == ErrorMessageOperationType.BackupError);
 
             BackupOperationResult returnResult = new BackupOperationResult
             {
@@ -565,7 +573,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 JobResult = result,
                 TotalDuration = GetOperationDuration(timeEnded),
                 VssResult = BackupParameters == null ? default(SnapshotResult) : BackupParameters.SnapshotResult,
-                FilesProcessedCount = result == BaseResult.OK ? NewBackupHistoryEntry.Files.Count(file => file.Updated == true) : 0,
+                FilesProcessedCount = result == BaseResult.Success ? NewBackupHistoryEntry.Files.Count(file => file.Updated == true) : 0,
                 HasWarnings = warningIcon && vmNotFound,
                 RetentionResults = RetentionResults,
                 SplaLicense = SplaLicense,
@@ -635,7 +643,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
             // The backup timestamp starts as the UTC minimum value. Replication stays off for this
             // run if the replication manager already recorded an error while starting its session.
-            BackupDescriptor = new BackupDescriptor(BackupLocation, RealmId, DateTime.SpecifyKind(DateTime.MinValue, DateTimeKind.Utc), Entity, TemporaryFolderProvider.FolderPath, SblEncKey, Logger, JobOperationType.Backup)
+            BackupDescriptor = new BackupDescriptor(BackupLocation, RealmId, DateTime.SpecifyKind(DateTime.MinValue, DateTimeKind.Utc), Entity, TemporaryFolderProvider.FolderPath, SblEncKey.ToDedup(), Logger, JobOperationType.Backup)
             {
                 CdpBackupType = CdpBackupType,
                 CdpEnabledForVm = VirtualMachine.BackupSettings.CdpEnabled.GetValueOrDefault(),
@@ -795,7 +803,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 if (BackupPreloadedConfig.LicenseDetails.SubscriptionStatus == SubscriptionStatus.NoSubscription)
                 {
                     var noSubscriptionError = new Exception("ALTERR_BASEBACKUPCONTROLLER_044");
-                    var noSubscriptionErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, noSubscriptionError, Job.ID, ErrorMessageOperationType.Backup, ErrorMessageSeverity.MajorFailure, false); ;
+                    var noSubscriptionErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, noSubscriptionError, Job.ID, ErrorMessageOperationType.BackupError, ErrorMessageSeverity.Error, false); ;
                     noSubscriptionErrorMessage.Severity = ErrorMessageSeverity.Warning;
                     AddErrorMessage(noSubscriptionErrorMessage);
                 }
@@ -824,7 +832,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             {
                 LocalBackupLocation backupLocationOverride = (LocalBackupLocation) BackupParameters.BackupLocationOverride;
                 BackupLocation locationAfterSharing = driveSharing.PerformSharingIfNecessaryAndGetAccessibleLocation(backupLocationOverride,
-                    Job.HostType, Job.HostOperatingSystem, Job.HostId, BackupPreloadedConfig.HostMachine.HostAddress, true);
+                    Job.HostType, Job.HostOperatingSystem, Job.HostId, BackupPreloadedConfig.HostMachine.HostAddress, true, false);
                 BackupParameters.BackupLocationOverride = locationAfterSharing;
             }
 
@@ -841,7 +849,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 if (localLocation != null)
                 {
                     BackupLocation locationAfterSharing = driveSharing.PerformSharingIfNecessaryAndGetAccessibleLocation(localLocation,
-                    Job.HostType, Job.HostOperatingSystem, Job.HostId, BackupPreloadedConfig.HostMachine.HostAddress, true);
+                    Job.HostType, Job.HostOperatingSystem, Job.HostId, BackupPreloadedConfig.HostMachine.HostAddress, true, false);
 
                     // Only the first original is kept when two local locations resolve to the same
                     // network location.
@@ -934,14 +942,14 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             // note that the realm selector uses another identifier specific implementation
             RealmSelector realmSelector
                 = new RealmSelector(
-                EncryptionAlgorithmId: SblEncKey == null ? EncryptionAlgorithm.None : SblEncKey.AlgorithmId,
-                    CompressionAlgorithmId: default(CompressionAlgorithm),
-                    EntityType: EntityIdentifier.EntityTypes.VirtualMachine,
-                    InstallationId: storeInstallationId,
-                    EncryptionKeyCheckValue: SblEncKey == null ? 0L : SblEncKey.GenerateKeyCheckValue(),
-                    Partition: GetPartition().Encode(),
-                    MinBlockSize: blockSizeParameters.MinBlockSize,
-                    MaxBlockSize: blockSizeParameters.MaxBlockSize);
+                encryptionAlgorithm: SblEncKey == null ? EncryptionAlgorithm.None : SblEncKey.AlgorithmId,
+                    compressionAlgorithm: default(CompressionAlgorithm),
+                    entityType: EntityIdentifier.EntityTypes.VirtualMachine,
+                    installationId: storeInstallationId,
+                    keyCheckValue: SblEncKey == null ? 0L : SblEncKey.GenerateKeyCheckValue(),
+                    partitionIdentifier: GetPartition().Encode(),
+                    minBlockSize: blockSizeParameters.MinBlockSize,
+                    maxBlockSize: blockSizeParameters.MaxBlockSize);
             realmSelector.Normalise();
             return realmSelector;
         }
@@ -1023,7 +1031,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
             PerformStartFromScratchIfRequired();
 
-            CheckStartFromScratch(ResetBackupReason.NotSet);
+            CheckStartFromScratch(ResetBackupReason.NoReset);
         }
 
         /// <summary>
@@ -1108,7 +1116,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             {
                 Tracer.Warn("Cannot get product version - ProductVersion in backup history will be empty", ex);
             }
-            OperatingSystemType = HostOperatingSystemType.None;
+            OperatingSystemType = HostOperatingSystemType.Unknown;
             try
             {
                 OperatingSystemType = GetHostOperatingSystemType();
@@ -1119,7 +1127,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             }
 
             var vmHardwareVersion = string.Empty;
-            if (Job.HostType == HostType.ESXi)
+            if (Job.HostType == HostType.VmWare)
             {
                 vmHardwareVersion = ProviderFactory.VSphereEnvironmentProvider.GetVirtualMachineHardwareVersion(HostMachine, VirtualMachine);
             }
@@ -1145,7 +1153,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 Tracer.Info("No deleted versions found.");
             }
 
-            if (Job.HostType == HostType.ESXi)
+            if (Job.HostType == HostType.VmWare)
             {
                 // Force whole disk dedup backup until ESXi snapshot is supported (more advanced disk CBT required)
                 foreach (BackupFile maliciousFile in NewBackupHistoryEntry.Files.Where(backupFile => backupFile.OriginalDiskCapacity < backupFile.PreviousVersionFileSize)
@@ -1163,14 +1171,14 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 {
                     Tracer.Error("START FROM SCRATCH: Encryption is on and previous EC hash is empty");
                     ResetRequiredDuringNextBackup = true;
-                    ResetRequiredDuringNextBackupReason = ResetBackupReason.Other;
+                    ResetRequiredDuringNextBackupReason = ResetBackupReason.Unknown;
                     throw new Exception("ALTERR_BASEBACKUPCONTROLLER_006");
                 }
                 if (!VirtualMachine.BackupSettings.UseEncryption && !string.IsNullOrEmpty(previousBackupEntry.ECHash))
                 {
                     Tracer.Error("START FROM SCRATCH: Encryption is off and previous EC hash is not empty");
                     ResetRequiredDuringNextBackup = true;
-                    ResetRequiredDuringNextBackupReason = ResetBackupReason.Other;
+                    ResetRequiredDuringNextBackupReason = ResetBackupReason.Unknown;
                     throw new Exception("ALTERR_BASEBACKUPCONTROLLER_007");
                 }
                 if (VirtualMachine.BackupSettings.UseEncryption && !string.IsNullOrEmpty(previousBackupEntry.ECHash))
@@ -1180,7 +1188,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     {
                         Tracer.Error("START FROM SCRATCH: Detected change in EC hash!");
                         ResetRequiredDuringNextBackup = true;
-                        ResetRequiredDuringNextBackupReason = ResetBackupReason.DetectedECChange;
+                        ResetRequiredDuringNextBackupReason = ResetBackupReason.EncryptionKeyChange;
                         throw new Exception("ALTERR_BASEBACKUPCONTROLLER_008");
                     }
                 }
@@ -1189,7 +1197,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 {
                     Tracer.Error("START FROM SCRATCH: Detected change in treatment!");
                     ResetRequiredDuringNextBackup = true;
-                    ResetRequiredDuringNextBackupReason = ResetBackupReason.Other;
+                    ResetRequiredDuringNextBackupReason = ResetBackupReason.Unknown;
                     throw new Exception("ALTERR_BASEBACKUPCONTROLLER_009");
                 }
             }
@@ -1343,7 +1351,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
                     PostBackupOperations();
 
-                    returnResult = BuildOperationResult(BaseResult.OK, WarningIcon);
+                    returnResult = BuildOperationResult(BaseResult.Success, WarningIcon);
                 }
             }
             catch (ResetException ex)
@@ -1356,14 +1364,14 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 ResetRequiredDuringNextBackupReason = ex.Detail.Reason;
                 BackupParameters.ResetCorruptionDetail = ex.Detail;
                 RealmId = ex.Detail.RealmId;
-                mainErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASEBACKUPCONTROLLER_029", ex), Job.ID, ErrorMessageOperationType.Backup, ErrorMessageSeverity.MajorFailure, false);
+                mainErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASEBACKUPCONTROLLER_029", ex), Job.ID, ErrorMessageOperationType.BackupError, ErrorMessageSeverity.Error, false);
                 returnResult = BuildOperationResult(BaseResult.Failed);
             }
             catch (ControllerException ex)
             {
                 mainErrorMessage = ex.ErrorMessage;
                 mainErrorMessage.AddTopLevelItem("ALTERR_BASEBACKUPCONTROLLER_016", default(ErrorMessageOperationType), null);
-                returnResult = BuildOperationResult(ex.BaseResult);
+                returnResult = BuildOperationResult((BaseResult)ex.BaseResult);
             }
             catch (Exception ex) when (ex.All().OfType<JobPostponedException>().Any())
             {
@@ -1374,13 +1382,13 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             }
             catch (Exception ex) when (IsAbortPending() && ex.All().OfType<OperationCanceledException>().Any())
             {
-                mainErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASEBACKUPCONTROLLER_017"), Job.ID, ErrorMessageOperationType.Backup, ErrorMessageSeverity.Warning, true);
+                mainErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASEBACKUPCONTROLLER_017"), Job.ID, ErrorMessageOperationType.BackupError, ErrorMessageSeverity.Warning, true);
                 returnResult = BuildOperationResult(BaseResult.Aborted, warningIcon: true);
             }
             catch (SharingException ex)
             {
                 Tracer.Error("SHARING EXCEPTION:", ex);
-                mainErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASEBACKUPCONTROLLER_036"), Job.ID, ErrorMessageOperationType.Backup, ErrorMessageSeverity.MajorFailure, false);
+                mainErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASEBACKUPCONTROLLER_036"), Job.ID, ErrorMessageOperationType.BackupError, ErrorMessageSeverity.Error, false);
                 mainErrorMessage.BackupLocationId = ex.BackupLocationId;
                 mainErrorMessage.ShareUnavailable = true;
                 returnResult = BuildOperationResult(BaseResult.Failed);
@@ -1393,7 +1401,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 Exception newEx = new Exception(OperationHelper.WasRecoveryActionTaken(ex) ? "ALTERR_BASEBACKUPCONTROLLER_030" : "ALTERR_BASEBACKUPCONTROLLER_018", ex);
 
                 Tracer.Error("MAIN EXCEPTION IN CONTROLLER:", newEx);
-                mainErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, newEx, Job.ID, ErrorMessageOperationType.Backup, ErrorMessageSeverity.MajorFailure, false);
+                mainErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, newEx, Job.ID, ErrorMessageOperationType.BackupError, ErrorMessageSeverity.Error, false);
                 returnResult = BuildOperationResult(BaseResult.Failed);
                 networkDropErrorDetected = OperationHelper.WasNetworkDropErrorDetected(ex);
                 Tracer.Info((networkDropErrorDetected ? "Network" : "No network") + " drop errors detected");
@@ -1451,7 +1459,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
                     // The temporary folder is kept after any result other than OK. It holds the
                     // downloaded history database and mapping files.
-                    if (TemporaryFolderProvider != null && returnResult != null && returnResult.JobResult == BaseResult.OK)
+                    if (TemporaryFolderProvider != null && returnResult != null && returnResult.JobResult == BaseResult.Success)
                     {
                         TemporaryFolderProvider.Dispose();
                     }
@@ -1461,14 +1469,14 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 catch (Exception e)
                 {
                     Tracer.Error(
-                        (returnResult != null && returnResult.JobResult == BaseResult.OK
+                        (returnResult != null && returnResult.JobResult == BaseResult.Success
                             ? "MAIN EXCEPTION: Adding error message encountered in finally block"
                             : "ADDITIONAL EXCEPTION: Adding error message encountered in finally block"), e);
                     ErrorMessage em = ErrorMessageHandler.BuildFromException(DateTime.Now,
-                        new Exception("ALTERR_BASEBACKUPCONTROLLER_019", e), Job.ID, ErrorMessageOperationType.Backup,
-                        ErrorMessageSeverity.MajorFailure, false);
+                        new Exception("ALTERR_BASEBACKUPCONTROLLER_019", e), Job.ID, ErrorMessageOperationType.BackupError,
+                        ErrorMessageSeverity.Error, false);
                     AddErrorMessage(em, LogOnlyErrorMessage(em));
-                    if (returnResult != null && returnResult.JobResult == BaseResult.OK)
+                    if (returnResult != null && returnResult.JobResult == BaseResult.Success)
                     {
                         // An OK result that failed during finalisation is turned into a fresh
                         // Failed result. That rebuild also refreshes the end time and durations.
@@ -1494,7 +1502,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     {
                         string result = "CONTROLLER RESULT = " + returnResult.JobResult;
 
-                        if (returnResult.JobResult == BaseResult.OK && returnResult.HasWarnings)
+                        if (returnResult.JobResult == BaseResult.Success && returnResult.HasWarnings)
                         {
                             result += " with Warnings";
                         }
@@ -1538,7 +1546,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         // A successful run writes a flag saying a backup was taken, with no reset
                         // required and no permission. That is what makes the next run go through
                         // the start-from-scratch check.
-                        if (returnResult.JobResult == BaseResult.OK)
+                        if (returnResult.JobResult == BaseResult.Success)
                         {
                             resetFlagToRecord = CreateResetFlag(HostMachine.ClusterId, VirtualMachine.VirtualMachineSystemId,
                                 backupResult.LocationUsed, true,
@@ -1585,10 +1593,10 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 });
                 }
 
-                if (returnResult.JobResult == BaseResult.OK)
+                if (returnResult.JobResult == BaseResult.Success)
                 {
                     // If the return result to the job was successful, then update BackupResult
-                    NewBackupHistoryEntry.BackupResult = BaseResult.OK;
+                    NewBackupHistoryEntry.BackupResult = BaseResult.Success;
                 }
 
                 // set transformed file sizes (i.e. dedup transformation results)      
@@ -1629,7 +1637,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     Tracer.Warn("Failed getting disk size / free space", ex);
                 }
 
-                if (returnResult.JobResult == BaseResult.OK)
+                if (returnResult.JobResult == BaseResult.Success)
                 {
                     try
                     {
@@ -1683,16 +1691,16 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
                 // For an OK run, the verify path is taken, which also passes the operation time
                 // and the result.
-                ProcessSetBackupData(cancellationTokenSource.Token, returnResult.JobResult == BaseResult.OK, returnResult.JobResult);
+                ProcessSetBackupData(cancellationTokenSource.Token, returnResult.JobResult == BaseResult.Success, returnResult.JobResult);
 
                 Tracer.Info("Set FINAL backup history entry as follows:", NewBackupHistoryEntry);
             }
             catch (Exception ex)
             {
-                ErrorMessage error = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASEBACKUPCONTROLLER_014", ex), Job.ID, ErrorMessageOperationType.Backup, ErrorMessageSeverity.MajorFailure, false);
-                Tracer.Error(returnResult != null && returnResult.JobResult == BaseResult.OK ? "MAIN EXCEPTION: Adding SetBackupData error message:" : "ADDITIONAL EXCEPTION: Adding extra SetBackupData error message:", ex);
+                ErrorMessage error = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASEBACKUPCONTROLLER_014", ex), Job.ID, ErrorMessageOperationType.BackupError, ErrorMessageSeverity.Error, false);
+                Tracer.Error(returnResult != null && returnResult.JobResult == BaseResult.Success ? "MAIN EXCEPTION: Adding SetBackupData error message:" : "ADDITIONAL EXCEPTION: Adding extra SetBackupData error message:", ex);
                 AddErrorMessage(error, LogOnlyErrorMessage(error));
-                if (returnResult != null && returnResult.JobResult == BaseResult.OK)
+                if (returnResult != null && returnResult.JobResult == BaseResult.Success)
                 {
                     returnResult.JobResult = BaseResult.Failed;
                 }
@@ -1718,7 +1726,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             catch (Exception ex)
             {
                 ErrorMessage em = ErrorMessageHandler.BuildFromException(DateTime.Now,
-                    new Exception("ALTERR_BASEBACKUPCONTROLLER_040", ex), Job.ID, ErrorMessageOperationType.Replication,
+                    new Exception("ALTERR_BASEBACKUPCONTROLLER_040", ex), Job.ID, ErrorMessageOperationType.ReplicationError,
                     ErrorMessageSeverity.Warning, false);
                 Tracer.Warn("Failed to end replication session", ex);
                 AddErrorMessage(em, LogOnlyErrorMessage(em));
@@ -1736,15 +1744,15 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 if (backupResult != null && PerformReplication)
                 {
                     backupResult.ReplicationResult = replicationResult;
-                    if (backupResult.JobResult != BaseResult.OK)
+                    if (backupResult.JobResult != BaseResult.Success)
                     {
                         string errorMessageId =
                             backupResult.JobResult == BaseResult.Aborted
                                 ? "ALTERR_BASEBACKUPCONTROLLER_017"
                                 : "ALTERR_BASEBACKUPCONTROLLER_041";
                         ErrorMessage em = ErrorMessageHandler.BuildFromException(DateTime.Now,
-                            new Exception(errorMessageId), Job.ID, ErrorMessageOperationType.Replication,
-                            ErrorMessageSeverity.MajorFailure, false);
+                            new Exception(errorMessageId), Job.ID, ErrorMessageOperationType.ReplicationError,
+                            ErrorMessageSeverity.Error, false);
                         AddErrorMessage(em, LogOnlyErrorMessage(em));
                     }
                 }
@@ -1790,16 +1798,16 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 // we lost data - enable super paranoid mode
                 inception.EnableSuperParanoid();
                 Exception newException = new Exception("ALTERR_BASEBACKUPCONTROLLER_032");
-                ErrorMessage error = ErrorMessageHandler.BuildFromException(DateTime.Now, newException, Job.ID, ErrorMessageOperationType.Backup, ErrorMessageSeverity.MajorFailure, false);
+                ErrorMessage error = ErrorMessageHandler.BuildFromException(DateTime.Now, newException, Job.ID, ErrorMessageOperationType.BackupError, ErrorMessageSeverity.Error, false);
                 error.Severity = ErrorMessageSeverity.Warning;
                 AddErrorMessage(error);
-                returnResult.PostOperationFlag |= BaseOperationResult.PostOperationFlags.FlagVssUpgrade;
+                returnResult.PostOperationFlag |= BaseOperationResult.PostOperationFlags.VssUpgrade;
             }
-            if (otherErrors > 0 && returnResult.JobResult == BaseResult.OK)
+            if (otherErrors > 0 && returnResult.JobResult == BaseResult.Success)
             {
                 Tracer.Warn($"Event log indicates suspicious {otherErrors} errors.");
                 Exception newException = new Exception("ALTERR_BASEBACKUPCONTROLLER_033");
-                ErrorMessage error = ErrorMessageHandler.BuildFromException(DateTime.Now, newException, Job.ID, ErrorMessageOperationType.Backup, ErrorMessageSeverity.MajorFailure, false);
+                ErrorMessage error = ErrorMessageHandler.BuildFromException(DateTime.Now, newException, Job.ID, ErrorMessageOperationType.BackupError, ErrorMessageSeverity.Error, false);
                 error.Severity = ErrorMessageSeverity.Warning;
                 AddErrorMessage(error);
             }
@@ -1847,7 +1855,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 RetentionSuccess = false;
                 Tracer.Warn("Retention failed: ", ex);
                 ErrorMessage error = ErrorMessageHandler.BuildFromException(DateTime.Now,
-                    new Exception("ALTERR_BASEBACKUPCONTROLLER_005", ex), Job.ID, ErrorMessageOperationType.Retention,
+                    new Exception("ALTERR_BASEBACKUPCONTROLLER_005", ex), Job.ID, ErrorMessageOperationType.RetentionError,
                     ErrorMessageSeverity.Warning, false);
                 AddErrorMessage(error);
                 WarningIcon = true;
@@ -1994,7 +2002,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         private void LogReplicationWarning(Exception ex)
         {
             AddErrorMessage(ErrorMessageHandler.BuildFromException(DateTime.Now, ex, Job.ID,
-                ErrorMessageOperationType.Replication, ErrorMessageSeverity.Warning, false));
+                ErrorMessageOperationType.ReplicationError, ErrorMessageSeverity.Warning, false));
             WarningIcon = true;
         }
 
@@ -2017,7 +2025,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             // The derived key is compared later through its check value against previous history
             // entries. Changing the algorithm, pepper or count here changes the check value for
             // the same password.
-            SblEncKey = EncryptionKey.Create(EncryptionAlgorithm.AES256, Password, Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000);
+            SblEncKey = EncryptionKey.Create(EncryptionAlgorithm.Aes256, Password, Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000);
         }
 
         protected void CheckFreeSpace(ExtendedStoreSourceDescriptor[] sourceDescriptors)
@@ -2106,7 +2114,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
         private void RemovePersistentFolder(BaseOperationResult result)
         {
-            if (result != null && result.JobResult == BaseResult.OK)
+            if (result != null && result.JobResult == BaseResult.Success)
             {
                 if (SessionPersistentTempFolderProvider != null)
                 {
@@ -2122,7 +2130,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         /// </summary>
         private void EndWorkingFolder(BaseOperationResult result)
         {
-            if (result != null && result.JobResult == BaseResult.OK && RetentionSuccess)
+            if (result != null && result.JobResult == BaseResult.Success && RetentionSuccess)
             {
                 CurrentCachedConfigDetails.LastSuccessfulBackupVersionTimeUtc = BackupParameters.VersionTime;
                 if (CdpBackupType == CdpBackupType.Milestone)
@@ -2144,7 +2152,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 else
                 {
                     // non-forced crash (driven by host/vm or config)
-                    if (SnapshotConsistencyType == BackupHistoryConsistencyType.Crash || 
+                    if (SnapshotConsistencyType == BackupHistoryConsistencyType.CrashConsistent || 
                         (SnapshotConsistencyType == BackupHistoryConsistencyType.Mixed && VirtualMachine.BackupSettings.SkipVss))
                     {
                         Tracer.Info("CrashConsistent not forced success");
@@ -2182,12 +2190,12 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 Tracer.Info("Forcing failed interim retry");
                 try
                 {
-                    ErrorMessage em = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASEBACKUPCONTROLLER_034"), Job.ID, ErrorMessageOperationType.Backup, ErrorMessageSeverity.Warning, false);
+                    ErrorMessage em = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASEBACKUPCONTROLLER_034"), Job.ID, ErrorMessageOperationType.BackupError, ErrorMessageSeverity.Warning, false);
                     result.JobResult = BaseResult.Postponed;
                     result.HasWarnings = true;
                     if (Job.PostponedReason == PostponedReason.None)
                     {
-                        result.PostponedReason = PostponedReason.InterimBackupFailed;
+                        result.PostponedReason = PostponedReason.InterimFailed;
                     }
                     AddErrorMessage(em);
                 }
@@ -2247,7 +2255,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
         protected void SetVirtualMachineConfigurationVersion()
         {
-            var configurationVersion = VirtualMachineSettings.GetVmConfigurationVersion(VirtualMachine.VirtualMachineSystemId);
+            var configurationVersion = Lannoto.Providers.HyperV.VirtualMachineSettings.GetVmConfigurationVersion(VirtualMachine.VirtualMachineSystemId);
             // The version is null when it cannot be read, and the fixed fallback value is used
             // then.
             if (configurationVersion == null)
@@ -2273,7 +2281,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
             if (mainErrorMessage.ErrorMessageExtraDetailType.HasFlag(ErrorMessageExtraDetailType.VirtualMachine))
             {
-                returnResult.PostOperationFlag |= BaseOperationResult.PostOperationFlags.FlagVmNotFound;
+                returnResult.PostOperationFlag |= BaseOperationResult.PostOperationFlags.VirtualMachineNotFound;
             }
         }
 
@@ -2304,7 +2312,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             // for others, we log warnings as info (not warning)
             // for interims, we log errors as info (so as not to spike the cdp tile with too many errors)
             return !(CdpBackupType == CdpBackupType.Milestone || CdpBackupType == CdpBackupType.Scheduled
-                || (CdpBackupType == CdpBackupType.Interim && message.Severity != ErrorMessageSeverity.MajorFailure));
+                || (CdpBackupType == CdpBackupType.Interim && message.Severity != ErrorMessageSeverity.Error));
         }
 
 
@@ -2392,7 +2400,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             {
                 // the head backup type or milestone is triggered by the user, so we want to check the connection
                 // anyway the connection should be checked eventually before starting main backup
-                if (BackupParameters.CdpBackupTriggerType == CdpBackupTriggerType.OnDemand ||
+                if (BackupParameters.CdpBackupTriggerType == CdpBackupTriggerType.Manual ||
                     BackupParameters.CdpBackupTriggerType == CdpBackupTriggerType.Unknown)
                 {
                     SblCommonHelper.TestConnection(BackupLocation, inception);

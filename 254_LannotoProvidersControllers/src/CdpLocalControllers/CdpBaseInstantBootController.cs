@@ -1,18 +1,15 @@
 using Lannoto.Contracts.Data;
-using Lannoto.Contracts.Data.Controllers;
+using ControllerException = Lannoto.Contracts.Data.Controllers.ControllerException;
 using Lannoto.Contracts.Data.InstantBoot;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Interfaces.BackupData;
 using Lannoto.Contracts.Interfaces.Controllers;
 using Lannoto.Contracts.Interfaces.Controllers.Helpers;
-using Lannoto.Contracts.Interfaces.Failover;
 using Lannoto.Contracts.Interfaces.InstantBoot;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.OptionSupport;
 using Lannoto.Contracts.Interfaces.PathBuilders;
-using Lannoto.Providers.Powershell.VirtualMachine;
-using Lannoto.Providers.Powershell.VirtualMachine.Options;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.Locations;
 using Lannoto.Store.Contracts.OptionSupport;
@@ -30,7 +27,6 @@ using Lannoto.Common.Encryption;
 using Lannoto.Common.Tracing;
 using Lannoto.Constants;
 using Lannoto.Providers.OffsiteServer.Client;
-using Lannoto.Providers.Powershell.Managers;
 using Lannoto.Providers.SblStore;
 using Lannoto.Providers.SblStore.Mappers;
 using System;
@@ -38,11 +34,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Lannoto.Common.Castle;
-using Lannoto.Providers.Powershell.VirtualMachine.SnapshotIdentifier;
-using Lannoto.Store.Contracts.EntityCrud;
-using Lannoto.Contracts.Data.ManagementKit;
 using Lannoto.Resources.Strings;
-using Lannoto.Store.Contracts.RealmManagement;
 using Lannoto.Store.Operation.Essential.Contracts;
 using Lannoto.Store.Operation.Genesis;
 
@@ -224,7 +216,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         {
             // Adds a restore-corruption warning without stopping the job. WarningIcon carries the
             // warning into the completed result.
-            this.AddErrorMessage(ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception(LannotoErrorsGlobal.ALTERR_RESTORECORRUPTION_001), this.Job.ID, ErrorMessageOperationType.InstantBoot, ErrorMessageSeverity.Warning, false));
+            this.AddErrorMessage(ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception(LannotoErrorsGlobal.ALTERR_RESTORECORRUPTION_001), this.Job.ID, ErrorMessageOperationType.InstantBootError, ErrorMessageSeverity.Warning, false));
             this.WarningIcon = true;
         }
 
@@ -308,7 +300,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             }
             // The session is marked Processing before any store work, so a failure past this point
             // must move it to a final status in DoWork.
-            this.InstantBootSessionProvider.SetStatus(this.InstantBootParams.InstantBootSessionId, InstantBootStatus.Processing, null);
+            this.InstantBootSessionProvider.SetStatus(this.InstantBootParams.InstantBootSessionId, InstantBootStatus.Booting, null);
             this.ProgressObject = new BaseProgressObject
             {
                 AllowAbort = false,
@@ -343,7 +335,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 this.RealmId,
                 this.VirtualMachineIdentifier,
                 "VMB9",
-                SessionType.ReadOnly,
+                SessionType.Restore,
                 this.EncKey,
                 false,
                 true,
@@ -370,7 +362,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             this.BackupHistoryManager = this.InstantBootSessionProvider
                 .GetSessionDetails(this.InstantBootParams.InstantBootSessionId).BackupHistoryManager;
             this.BackupHistoryEntry =
-                this.BackupHistoryManager.GetHistoryEntry(this.InstantBootParams.VersionTime, Lannoto.Contracts.Data.DataTransfer.TimestampType.OnSite, true);
+                this.BackupHistoryManager.GetHistoryEntry(this.InstantBootParams.VersionTime, Lannoto.Contracts.Data.DataTransfer.TimestampType.VersionTimestamp, true);
         }
 
         /// <summary>
@@ -389,7 +381,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 // The key is derived from the password, a fixed pepper and 100000 iterations.
                 // Changing any of these gives a different key whose check value no longer matches
                 // ECHash.
-                this.EncKey = EncryptionKey.Create(EncryptionAlgorithm.AES256CCMHmac512,
+                this.EncKey = EncryptionKey.Create(EncryptionAlgorithm.Aes256,
                     this.Password, Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000);
                 // Compares the key check value with the hash stored with the version, so a wrong
                 // password fails here before any data is read.
@@ -523,7 +515,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 if (!AllowOperation(InstantBootParams.RestoreToHost, null, VirtualMachineIdentifier, InstantBootParams.RestoreFromLocation, null, StoreQueryOperationWrapper.Component, out errorMsg))
                 {
                     // Send a InstantBootSessionFailure | Failed to attach due to skipped or missing backup
-                    InstantBootSessionProvider.SetStatus(InstantBootParams.InstantBootSessionId, InstantBootStatus.InstantBootSessionFailure, errorMsg);
+                    InstantBootSessionProvider.SetStatus(InstantBootParams.InstantBootSessionId, InstantBootStatus.Error, errorMsg);
                     result = BuildOperationResult(BaseResult.Failed);
                 }
                 else
@@ -536,8 +528,8 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     this.PostRestoreOperations();
 
                     // Send a Running status
-                    InstantBootSessionProvider.SetStatus(InstantBootParams.InstantBootSessionId, InstantBootStatus.Running, null);
-                    result = BuildOperationResult(BaseResult.Completed, this.WarningIcon);
+                    InstantBootSessionProvider.SetStatus(InstantBootParams.InstantBootSessionId, InstantBootStatus.Booted, null);
+                    result = BuildOperationResult(BaseResult.Success, this.WarningIcon);
                 }
             }
             catch (Exception e1)
@@ -553,9 +545,9 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     if (InstantBootParams != null)
                     {
                         // Send a SessionKilled status
-                        InstantBootSessionProvider.SetStatus(InstantBootParams.InstantBootSessionId, InstantBootStatus.SessionKilled, null);
+                        InstantBootSessionProvider.SetStatus(InstantBootParams.InstantBootSessionId, InstantBootStatus.Aborted, null);
                     }
-                    errorMsg = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception(LannotoErrorsGlobal.ALTERR_BASERESTORECONTROLLER_007), this.Job.ID, ErrorMessageOperationType.Restore, ErrorMessageSeverity.Warning, true);
+                    errorMsg = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception(LannotoErrorsGlobal.ALTERR_BASERESTORECONTROLLER_007), this.Job.ID, ErrorMessageOperationType.RestoreError, ErrorMessageSeverity.Warning, true);
                     result = BuildOperationResult(BaseResult.Aborted, true);
                 }
                 else
@@ -566,22 +558,22 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         errorMsg = castedException.ErrorMessage;
                         // Adds a generic top-level item to the controller's own message before it
                         // is passed to the session and the job.
-                        errorMsg.AddTopLevelItem(LannotoErrorsGlobal.ALTERR_BASERESTORECONTROLLER_006, ErrorMessageOperationType.Generic, null);
+                        errorMsg.AddTopLevelItem(LannotoErrorsGlobal.ALTERR_BASERESTORECONTROLLER_006, ErrorMessageOperationType.Default, null);
                         if (InstantBootParams != null)
                         {
                             // Send a InstantBootSessionFailure
-                            InstantBootSessionProvider.SetStatus(InstantBootParams.InstantBootSessionId, InstantBootStatus.InstantBootSessionFailure, errorMsg);
+                            InstantBootSessionProvider.SetStatus(InstantBootParams.InstantBootSessionId, InstantBootStatus.Error, errorMsg);
                         }
 
-                        result = BuildOperationResult(castedException.BaseResult);
+                        result = BuildOperationResult((BaseResult)castedException.BaseResult);
                     }
                     else
                     {
-                        errorMsg = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception(LannotoErrorsGlobal.ALTERR_BASERESTORECONTROLLER_008, unwrappedException), this.Job.ID, ErrorMessageOperationType.Restore, ErrorMessageSeverity.Error);
+                        errorMsg = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception(LannotoErrorsGlobal.ALTERR_BASERESTORECONTROLLER_008, unwrappedException), this.Job.ID, ErrorMessageOperationType.RestoreError, ErrorMessageSeverity.Error);
                         if (InstantBootParams != null)
                         {
                             // Send a InstantBootSessionFailure
-                            InstantBootSessionProvider.SetStatus(InstantBootParams.InstantBootSessionId, InstantBootStatus.InstantBootSessionFailure, errorMsg);
+                            InstantBootSessionProvider.SetStatus(InstantBootParams.InstantBootSessionId, InstantBootStatus.Error, errorMsg);
                         }
                         result = BuildOperationResult(BaseResult.Failed);
                     }
@@ -635,7 +627,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
                     // Only dispose the temporary folder if the restore completed cleanly
                     // Do this before tracing the result so that the temporary folder can be easily found by the user for analysis if the operations completed with a fail
-                    if (TemporaryFolderProvider != null && result != null && result.JobResult == BaseResult.Completed)
+                    if (TemporaryFolderProvider != null && result != null && result.JobResult == BaseResult.Success)
                     {
                         TemporaryFolderProvider.Dispose();
                     }
@@ -645,16 +637,16 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 }
                 catch (Exception e2)
                 {
-                    Tracer.Error(result != null && result.JobResult == BaseResult.Completed ? "MAIN EXCEPTION: Adding error message encountered in finally block:" : "ADDITIONAL EXCEPTION: Adding error message encountered in finally block", e2, this, "DoWork");
-                    ErrorMessage errorMsg2 = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception(LannotoErrorsGlobal.ALTERR_BASERESTORECONTROLLER_009, e2), this.Job.ID, ErrorMessageOperationType.Restore, ErrorMessageSeverity.Error);
+                    Tracer.Error(result != null && result.JobResult == BaseResult.Success ? "MAIN EXCEPTION: Adding error message encountered in finally block:" : "ADDITIONAL EXCEPTION: Adding error message encountered in finally block", e2, this, "DoWork");
+                    ErrorMessage errorMsg2 = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception(LannotoErrorsGlobal.ALTERR_BASERESTORECONTROLLER_009, e2), this.Job.ID, ErrorMessageOperationType.RestoreError, ErrorMessageSeverity.Error);
                     AddErrorMessage(errorMsg2);
                     // Only a completed result is downgraded to Failed when cleanup throws. An
                     // existing failure keeps its original result and session status.
-                    if (result != null && result.JobResult == BaseResult.Completed)
+                    if (result != null && result.JobResult == BaseResult.Success)
                     {
                         if (InstantBootParams != null)
                         {
-                            InstantBootSessionProvider.SetStatus(InstantBootParams.InstantBootSessionId, InstantBootStatus.InstantBootSessionFailure, errorMsg2);
+                            InstantBootSessionProvider.SetStatus(InstantBootParams.InstantBootSessionId, InstantBootStatus.Error, errorMsg2);
                         }
                         result = this.BuildOperationResult(BaseResult.Failed);
                     }
@@ -679,7 +671,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         /// </summary>
         private void InitialiseRealmManagment()
         {
-            var realmSessionOperationDescriptor = new RealmSessionOperationDescriptor(this.JobId, Job.StoreAuthToken, Job.OperationTimeUtc, SessionType.Cleanup, this.BackupLocation, RealmId, this.VirtualMachineIdentifier.EntityType, "VMB9", this.EncKey, false, true, this.InstantBootPreloadedConfig.StoreServiceDetails.Address);
+            var realmSessionOperationDescriptor = new RealmSessionOperationDescriptor(this.JobId, Job.StoreAuthToken, Job.OperationTimeUtc, SessionType.Maintenance, this.BackupLocation, RealmId, this.VirtualMachineIdentifier.EntityType, "VMB9", this.EncKey, false, true, this.InstantBootPreloadedConfig.StoreServiceDetails.Address);
             // The cancellation token ties this cleanup-type session to job cancellation. The
             // session is disposed in DoWork's finally block.
             RealmSessionWrapper = Inception.StartRealmManagementSession(realmSessionOperationDescriptor, this.cancellationTokenSource.Token);

@@ -8,10 +8,9 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 	using Lannoto.Common.Encryption;
 	using Lannoto.Common.Tracing;
 	using Lannoto.Contracts.Data;
-	using Lannoto.Contracts.Data.Controllers;
+	using ControllerException = Lannoto.Contracts.Data.Controllers.ControllerException;
 	using Lannoto.Contracts.Data.Messages;
 	using Lannoto.Contracts.Interfaces;
-	using Lannoto.Contracts.Interfaces.AccountManagement;
 	using Lannoto.Contracts.Interfaces.BackupData;
 	using Lannoto.Contracts.Interfaces.Config;
 	using Lannoto.Contracts.Interfaces.Config.Repositories;
@@ -32,7 +31,6 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 	using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationRetrospective;
 	using Lannoto.Vmb.SharedContracts.Data.Jobs.PreloadedConfig;
 	using Lannoto.Vmb.SharedContracts.Data.Licensing;
-	using Lannoto.Vmb.SharedContracts.Data.Session.GenerationCommit;
 	public abstract class CdpBaseRestoreController : BaseOperationController
 	{
 		protected abstract void MainRestoreOperations();
@@ -67,7 +65,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 		{
 			// The corruption is recorded as a warning. The job can still finish with a success
 			// result, flagged by WarningIcon.
-			AddErrorMessage(Lannoto.Base.Errors.ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_RESTORECORRUPTION_001"), Job.ID, RestoreErrorMessageOperationType, ErrorMessageSeverity.WARNING, false));
+			AddErrorMessage(Lannoto.Base.Errors.ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_RESTORECORRUPTION_001"), Job.ID, RestoreErrorMessageOperationType, ErrorMessageSeverity.Warning, false));
 			WarningIcon = true;
 		}
 		private void SetSblRealmId()
@@ -211,7 +209,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 				// The key is derived from the password with a fixed pepper and 100000 iterations.
 				// Any change to the algorithm, pepper or iteration count makes keys from existing
 				// backups fail VerifyEncKey.
-				SblEncKey = EncryptionKey.Create(EncryptionAlgorithm.Aes256GcmHmacSha256, Password, Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000);
+				SblEncKey = EncryptionKey.Create(EncryptionAlgorithm.Aes256, Password, Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000);
 			}
 		}
 		private void VerifyEncKey()
@@ -257,7 +255,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 			// The realm session is opened with the key derived in InitEncKey, so
 			// InitialiseParameters must run first. SblEncKey may be null here when no password was
 			// supplied.
-			RealmSessionOperationDescriptor realmOperationsDescriptor = new RealmSessionOperationDescriptor(JobId, Job.StoreAuthToken, Job.OperationTimeUtc, Store.Contracts.SessionType.Restore, SblBackupLocation, SblRealmId, Entity.EntityType, "VMB9", SblEncKey, fromSnapshot: false, performHeartBeat: true, null);
+			RealmSessionOperationDescriptor realmOperationsDescriptor = new RealmSessionOperationDescriptor(JobId, Job.StoreAuthToken, Job.OperationTimeUtc, Store.Contracts.SessionType.Restore, SblBackupLocation, SblRealmId, Entity.EntityType, "VMB9", SblEncKey, false, false, null);
 			// The session gets the controller's cancellation token, so an abort can stop the
 			// session as well as the restore steps.
 			RealmSessionWrapper = inception.StartRealmManagementSession(realmOperationsDescriptor, cancellationTokenSource.Token);
@@ -267,7 +265,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 			Tracer.Info("Pre-restore operations...", this, "PreRestoreOperations");
 			BackupHistoryManager = ProviderFactory.GetIBackupHistoryManagerInstanceSbl(StoreQueryOperationWrapper.Component, Entity, TemporaryFolderProvider.FolderPath, ProviderFactory.BackupPathProviderV7.BackupDataDbFileName, cancellationTokenSource.Token);
 			BackupHistoryManager.GetOrCreateBackupData(cancellationTokenSource.Token, false, false);
-			BackupHistoryEntry = BackupHistoryManager.GetHistoryEntry(RestoreParameters.VersionTime, Lannoto.Contracts.Data.DataTransfer.TimestampType.Generation, true);
+			BackupHistoryEntry = BackupHistoryManager.GetHistoryEntry(RestoreParameters.VersionTime, Lannoto.Contracts.Data.DataTransfer.TimestampType.VersionTimestamp, true);
 			// Backups with this label cannot be restored with checksum verification, so the job is
 			// refused before any work begins.
 			if (BackupHistoryEntry.Label == "V4MIGRATED" && RestoreParameters.RestoreWithChecksumVerifications)
@@ -361,8 +359,8 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 					// result with a warning.
 					if (IsAbortPending())
 					{
-						errorMessage = Lannoto.Base.Errors.ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASERESTORECONTROLLER_007"), Job.ID, RestoreErrorMessageOperationType, ErrorMessageSeverity.WARNING, true);
-						baseOperationResult = BuildOperationResult(BaseResult.Canceled, true);
+						errorMessage = Lannoto.Base.Errors.ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASERESTORECONTROLLER_007"), Job.ID, RestoreErrorMessageOperationType, ErrorMessageSeverity.Warning, true);
+						baseOperationResult = BuildOperationResult(BaseResult.Aborted, true);
 					}
 					else
 					{
@@ -372,12 +370,12 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 							errorMessage = ex3.ErrorMessage;
 							// A controller exception keeps its own message and result, with this
 							// code added as the top-level item.
-							errorMessage.AddTopLevelItem("ALTERR_BASERESTORECONTROLLER_006", ErrorMessageOperationType.NO_OP, null);
-							baseOperationResult = BuildOperationResult(ex3.BaseResult, false);
+							errorMessage.AddTopLevelItem("ALTERR_BASERESTORECONTROLLER_006", ErrorMessageOperationType.Default, null);
+							baseOperationResult = BuildOperationResult((BaseResult)ex3.BaseResult, false);
 						}
 						else
 						{
-							errorMessage = Lannoto.Base.Errors.ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASERESTORECONTROLLER_008", ex2), Job.ID, RestoreErrorMessageOperationType, ErrorMessageSeverity.CRASH, false);
+							errorMessage = Lannoto.Base.Errors.ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASERESTORECONTROLLER_008", ex2), Job.ID, RestoreErrorMessageOperationType, ErrorMessageSeverity.Error, false);
 							baseOperationResult = BuildOperationResult(BaseResult.Failed, false);
 						}
 					}
@@ -421,7 +419,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 					catch (Exception ex4)
 					{
 						Tracer.Error((baseOperationResult != null && baseOperationResult.JobResult == BaseResult.Success) ? "MAIN EXCEPTION: Adding error message encountered in finally block:" : "ADDITIONAL EXCEPTION: Adding error message encountered in finally block:", ex4, this, "DoWork");
-						ErrorMessage item = Lannoto.Base.Errors.ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASERESTORECONTROLLER_009", ex4), Job.ID, RestoreErrorMessageOperationType, ErrorMessageSeverity.CRASH, false);
+						ErrorMessage item = Lannoto.Base.Errors.ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASERESTORECONTROLLER_009", ex4), Job.ID, RestoreErrorMessageOperationType, ErrorMessageSeverity.Error, false);
 						AddErrorMessage(item);
 						// A cleanup failure only turns a success into a failure. A result that is
 						// already failed or cancelled is kept, so the first error stays the
@@ -478,7 +476,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 				{
 					IVirtualMachineDiscoveryIdentifier vMIdentifier = configUow.VirtualMachines.GetVMIdentifier(job.VirtualMachineDbId);
 					restorePreloadedConfig.LicenseDetailsOfSourceHost = configUow.Licenses.Get(vMIdentifier.LicenseId, false);
-					if (restorePreloadedConfig.LicenseDetailsOfSourceHost != null && restorePreloadedConfig.LicenseDetailsOfSourceHost.Edition != LicenseKeyEdition.None)
+					if (restorePreloadedConfig.LicenseDetailsOfSourceHost != null && restorePreloadedConfig.LicenseDetailsOfSourceHost.Edition != LicenseKeyEdition.Unknown)
 					{
 						LicenseDetails licenseDetails;
 						CannotUseLicenseKeyReason cannotUseLicenseKeyReason;
@@ -499,9 +497,9 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 						// Nothing is loaded for the destination when the target host has no ID.
 						if (!string.IsNullOrEmpty(restoreParameters.RestoreToHost.ID))
 						{
-							IHostBase hostBase = configUow.Hosts.GetBase(restoreParameters.RestoreToHost.ID, false);
+							HostBase hostBase = configUow.Hosts.GetBase(restoreParameters.RestoreToHost.ID, false);
 							restorePreloadedConfig.LicenseDetailsOfDestHost = configUow.Licenses.Get(hostBase.LicenseKeyId, false);
-							if (restorePreloadedConfig.LicenseDetailsOfDestHost != null && restorePreloadedConfig.LicenseDetailsOfDestHost.Edition != LicenseKeyEdition.None)
+							if (restorePreloadedConfig.LicenseDetailsOfDestHost != null && restorePreloadedConfig.LicenseDetailsOfDestHost.Edition != LicenseKeyEdition.Unknown)
 							{
 								LicenseDetails licenseDetails2;
 								CannotUseLicenseKeyReason cannotUseLicenseKeyReason2;
@@ -559,6 +557,6 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 		protected Guid SblRealmId;
 		protected Lannoto.Store.Contracts.Locations.BackupLocation SblBackupLocation;
 		protected IComponentWrapper<Lannoto.Store.Contracts.ISession> RealmSessionWrapper;
-		protected ErrorMessageOperationType RestoreErrorMessageOperationType = ErrorMessageOperationType.RESTORE;
+		protected ErrorMessageOperationType RestoreErrorMessageOperationType = ErrorMessageOperationType.RestoreError;
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using Lannoto.Providers.Deduplication.Utils;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -11,7 +12,6 @@ using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.DriveSharing;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.VSS;
-using Lannoto.Providers.Controllers.CdpLocalControllers.Base;
 using Lannoto.Providers.Controllers.Common.Operations;
 using Lannoto.Providers.Controllers.Helpers;
 using Lannoto.Providers.Deduplication.Contracts;
@@ -136,7 +136,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 ProgressObject.ShowMarquee = true;
                 SetProgressObject(ProgressObject);
 
-                var restoreDescriptor = new RestoreDescriptor(RestoreParameters.VersionTime, CustomerId, Job.ClusterId, Job.VirtualMachineSystemId, TemporaryFolderProvider.FolderPath, SblEncKey, Logger);
+                var restoreDescriptor = new RestoreDescriptor(RestoreParameters.VersionTime, CustomerId, Job.ClusterId, Job.VirtualMachineSystemId, TemporaryFolderProvider.FolderPath, SblEncKey.ToDedup(), Logger);
                 var targetDescriptors = new List<ITargetDescriptor>();
 
                 foreach (var restoreFile in RestoreFileList)
@@ -157,7 +157,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     // and read through a stream built from the recorded block size, sector size
                     // and identifier. Other files and older hosts are addressed by
                     // PlatformFilePath with the default stream.
-                    if ((BackupHistoryEntry.HostOperatingSystem == HostOperatingSystemType.Windows_2016 || BackupHistoryEntry.HostOperatingSystem == HostOperatingSystemType.Windows_2019)
+                    if ((BackupHistoryEntry.HostOperatingSystem == HostOperatingSystemType.WindowsServer2016 || BackupHistoryEntry.HostOperatingSystem == HostOperatingSystemType.WindowsServer2019)
                         && SourceFileTypes.IsFileHyperVDisk(restoreFile.SourceFilePath))
                     {
                         // Copied into a local before the lambda is created, so the stream factory
@@ -217,8 +217,8 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         /*The restore host os version is either the same as the backup os, and no transformation is done, or
                          * the restore host os was selected from a restore operation where by definition no transformation is required.
                          * Therefore it is always safe to assume that the vhd block size is not to be altered. */
-                                       (BackupHistoryEntry.HostOperatingSystem != HostOperatingSystemType.Windows_2016 &&
-                                        BackupHistoryEntry.HostOperatingSystem != HostOperatingSystemType.Windows_2019), //microsoft disk partition alignment behavior available since 2016
+                                       (BackupHistoryEntry.HostOperatingSystem != HostOperatingSystemType.WindowsServer2016 &&
+                                        BackupHistoryEntry.HostOperatingSystem != HostOperatingSystemType.WindowsServer2019), //microsoft disk partition alignment behavior available since 2016
                                        true);
                     }
                 }
@@ -359,7 +359,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         {
             // Merging only runs for backups from hosts older than 2016, and only when there is
             // more than one file to restore. A single disk has no snapshot chain to fold.
-            if (BackupHistoryEntry.HostOperatingSystem >= HostOperatingSystemType.Windows_2016 || RestoreFileList.Count <= 1)
+            if (BackupHistoryEntry.HostOperatingSystem >= HostOperatingSystemType.WindowsServer2016 || RestoreFileList.Count <= 1)
             {
                 Log(MethodBase.GetCurrentMethod().Name, string.Format("Merging snapshots disks not needed. OS {0} and number of restore files {1}", BackupHistoryEntry.HostOperatingSystem, RestoreFileList.Count));
                 return;

@@ -1,20 +1,18 @@
 using Lannoto.Base.Errors;
+using Lannoto.Providers.Deduplication.Utils;
 using Lannoto.Base.IO;
 using Lannoto.Base.Streams;
 using Lannoto.Base.Utilities.SourceFileTypes;
 using Lannoto.Common.Castle;
-using Lannoto.Common.DataTransfer.Core.Runtime;
-using Lannoto.Common.Streams;
 using Lannoto.Common.Tracing;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
+using Lannoto.Contracts.Data.InstantBoot;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.HostManagement;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.VSS;
-using Lannoto.Errors;
 using Lannoto.Providers.Controllers.Common.Operations;
 using Lannoto.Providers.Controllers.Helpers;
-using Lannoto.Providers.Controllers.Progress;
 using Lannoto.Providers.Deduplication.Operations;
 using Lannoto.Providers.HyperV.Utilities;
 using Lannoto.Store.Contracts.OptionSupport;
@@ -108,9 +106,9 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             Tracer.Info("Main restore operations...", this, "MainRestoreOperations");
             // The autorecover snapshot default GUID and the VSS metadata are fetched only for
             // non-2016 hosts. On 2016 hosts, defaultGuid and vssMetadata stay null.
-            if (base.BackupHistoryEntry.HostOperatingSystem != global::Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.Hyper_V_Server_2016 && base.BackupHistoryEntry.HostOperatingSystem != global::Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.Windows_Server_2016)
+            if (base.BackupHistoryEntry.HostOperatingSystem != global::Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.WindowsServer2016 && base.BackupHistoryEntry.HostOperatingSystem != global::Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.WindowsServer2016)
             {
-                defaultGuid = ProviderFactory.VssMetadataProvider.GetAutorecoverSnapshotDefaultGuid(base.BackupHistoryEntry.GuestOsRestoreExtraInfo, Job.VirtualMachineSystemId, base.InstantBootParams.MainRestorePath, ref vssMetadata, ref ex);
+                defaultGuid = ProviderFactory.VssMetadataProvider.GetAutorecoverSnapshotDefaultGuid(base.BackupHistoryEntry.GuestOsRestoreExtraInfo, Job.VirtualMachineSystemId, base.InstantBootParams.MainRestorePath, out vssMetadata, out ex);
                 if (ex != null)
                 {
                     throw new Exception("ALTERR_HYPERVRESTORECONTROLLER_001", ex);
@@ -136,13 +134,13 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 // really local time would keep the same clock reading and would now be read as
                 // UTC.
                 base.InstantBootParams.VersionTime = DateTime.SpecifyKind(base.InstantBootParams.VersionTime, DateTimeKind.Utc);
-                D2D.Operations.RestoreDescriptor restoreDescriptor = new D2D.Operations.RestoreDescriptor(base.InstantBootParams.VersionTime, Job.CustomerId, Job.ClusterId, Job.VirtualMachineSystemId, TemporaryFolderProvider.FolderPath, EncKey, base.Logger);
+                D2D.Operations.RestoreDescriptor restoreDescriptor = new D2D.Operations.RestoreDescriptor(base.InstantBootParams.VersionTime, Job.CustomerId, Job.ClusterId, Job.VirtualMachineSystemId, TemporaryFolderProvider.FolderPath, EncKey.ToDedup(), base.Logger);
                 List<Lannoto.Providers.Deduplication.Contracts.TargetDescriptor> list = new List<Lannoto.Providers.Deduplication.Contracts.TargetDescriptor>();
                 ProgressObject.Current = 0L;
                 ProgressObject.Total = 0L;
                 ProgressObject.ShowMarquee = true;
                 SetProgressObject(ProgressObject);
-                bool hyperV2016RestoreTarget = base.BackupHistoryEntry.HostOperatingSystem == global::Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.Hyper_V_Server_2016 || base.BackupHistoryEntry.HostOperatingSystem == global::Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.Windows_Server_2016;
+                bool hyperV2016RestoreTarget = base.BackupHistoryEntry.HostOperatingSystem == global::Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.WindowsServer2016 || base.BackupHistoryEntry.HostOperatingSystem == global::Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.WindowsServer2016;
                 if (hyperV2016RestoreTarget)
                 {
                     int num = RestoreFileList.Count((BackupFile x) => SourceFileTypes.IsHyperV2016OrLaterVmFile(x.PlatformFilePath));
@@ -195,7 +193,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                             // Corruption is counted in restoreContext, up to
                             // MaximumCorruptedBlocks, and reported through AddCorruptionWarning.
                             // Queue-depth mismatches are ignored only for targets older than 2016.
-                            primaryRestore.RestoreVm(ConcurrencyOptionsResolver.Resolve(global::Lannoto.Store.Contracts.SessionType.Restore, base.BackupLocation), TubeControllerOptions, restoreDescriptor, list.ToArray(), restoredFileList, controlEvents, wrapper.Component, base.BackupLocation, base.InstantBootParams.SandboxRestore, skipEncryptedCheck: false, restoreContext, throwOnTrimMismatch: false, ignoreQueueDepthMismatch: !hyperV2016RestoreTarget, skipMissingStore: true);
+                            primaryRestore.RestoreVm(ConcurrencyOptionsResolver.Resolve(global::Lannoto.Store.Contracts.SessionType.Restore, base.BackupLocation), TubeControllerOptions, restoreDescriptor, list.ToArray(), restoredFileList, controlEvents, wrapper.Component, base.BackupLocation, base.InstantBootParams.SandboxRestore, false, restoreContext, restoreSessionStarted: false);
                         }
                     }
                 }
@@ -279,7 +277,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         SetProgressObject(ProgressObject);
                         Thread.Sleep(1000);
                     }
-                    while (mergeState == MergeProcessState.InProgress);
+                    while (mergeState == MergeProcessState.CopyingParent || mergeState == MergeProcessState.MergingChanges);
                     if (mergeState == MergeProcessState.Error)
                     {
                         Tracer.Error("An error has occurred while the merge was in progress", differencingStream.MergeException, this, "MainRestoreOperations");
@@ -287,7 +285,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     }
                     // A merge that leaves InProgress without reaching Completed or Error is
                     // treated as a failure.
-                    if (mergeState != MergeProcessState.Completed)
+                    if (mergeState != MergeProcessState.Finished)
                     {
                         throw new Exception("ALTERR_INSTANTBOOT_HYPERV_016");
                     }
@@ -304,7 +302,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 // restore fails, so the cleanup below can find the VM by that id. On 2016 hosts
                 // the id is set only by PostRestoreOperations2016, so it may be unset if the
                 // failure came earlier.
-                if (base.BackupHistoryEntry.HostOperatingSystem != global::Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.Hyper_V_Server_2016 && base.BackupHistoryEntry.HostOperatingSystem != global::Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.Windows_Server_2016)
+                if (base.BackupHistoryEntry.HostOperatingSystem != global::Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.WindowsServer2016 && base.BackupHistoryEntry.HostOperatingSystem != global::Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.WindowsServer2016)
                 {
                     ((InstantBootRetrospective)base.Job.OperationRetrospective).RestoredVirtualMachineSystemId = newGuid;
                 }
@@ -374,7 +372,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             postRestoreDone = true;
             base.PostRestoreOperations();
             Tracer.Info("Post restore operations...", this, "PostRestoreOperations");
-            if (base.BackupHistoryEntry.HostOperatingSystem == global::Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.Hyper_V_Server_2016 || base.BackupHistoryEntry.HostOperatingSystem == global::Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.Windows_Server_2016)
+            if (base.BackupHistoryEntry.HostOperatingSystem == global::Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.WindowsServer2016 || base.BackupHistoryEntry.HostOperatingSystem == global::Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.WindowsServer2016)
             {
                 // The id that PostRestoreOperations2016 returns replaces any earlier
                 // RestoredVirtualMachineSystemId.
@@ -385,14 +383,14 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             sharedRestoreOperations.PostRestoreMethods(newGuid, vssMetadata, base.InstantBootParams, restoredFileList, substitutions, vssRestoreProvider, out var vssRestoreException, out var authoritativeRestoreException);
             if (vssRestoreException != null)
             {
-                AddErrorMessage(ErrorMessageHandler.BuildFromException(DateTime.Now, vssRestoreException, Job.ID, global::Lannoto.Contracts.Data.Messages.ErrorMessageOperationType.Restore, global::Lannoto.Contracts.Data.Messages.ErrorMessageSeverity.Error));
+                AddErrorMessage(ErrorMessageHandler.BuildFromException(DateTime.Now, vssRestoreException, Job.ID, global::Lannoto.Contracts.Data.Messages.ErrorMessageOperationType.RestoreError, global::Lannoto.Contracts.Data.Messages.ErrorMessageSeverity.Error));
             }
             // Authoritative-restore failures are built at error severity and then lowered to
             // warnings. They set the warning icon and do not fail the job, unlike VSS restore
             // failures, which are kept as errors.
             if (authoritativeRestoreException != null)
             {
-                global::Lannoto.Contracts.Data.Messages.ErrorMessage errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, authoritativeRestoreException, Job.ID, global::Lannoto.Contracts.Data.Messages.ErrorMessageOperationType.Restore, global::Lannoto.Contracts.Data.Messages.ErrorMessageSeverity.Error);
+                global::Lannoto.Contracts.Data.Messages.ErrorMessage errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, authoritativeRestoreException, Job.ID, global::Lannoto.Contracts.Data.Messages.ErrorMessageOperationType.RestoreError, global::Lannoto.Contracts.Data.Messages.ErrorMessageSeverity.Error);
                 errorMessage.Severity = global::Lannoto.Contracts.Data.Messages.ErrorMessageSeverity.Warning;
                 WarningIcon = true;
                 AddErrorMessage(errorMessage);

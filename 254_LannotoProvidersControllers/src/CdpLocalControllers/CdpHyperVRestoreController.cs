@@ -1,11 +1,11 @@
 namespace Lannoto.Providers.Controllers.CdpLocalControllers
 {
     using System;
+    using Lannoto.Providers.Deduplication.Utils;
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
     using System.Reflection;
-    using Lannoto.Base.Enums;
     using Lannoto.Base.Errors;
     using Lannoto.Base.IO;
     using Lannoto.Base.Utilities;
@@ -19,7 +19,6 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
     using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
     using Lannoto.Contracts.Interfaces.Logging;
     using Lannoto.Contracts.Interfaces.VSS;
-    using Lannoto.Contracts.Model.Params;
     using Lannoto.Providers.Controllers.Common.Operations;
     using Lannoto.Providers.Controllers.Helpers;
     using Lannoto.Providers.Deduplication.Contracts;
@@ -135,7 +134,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             // Only pre-2016 hosts need the autorecover snapshot default GUID and VSS metadata. Any
             // error reported through the out parameter aborts the restore.
             if (BackupHistoryEntry.HostOperatingSystem != HostOperatingSystemType.WindowsServer2016 &&
-                BackupHistoryEntry.HostOperatingSystem != HostOperatingSystemType.WindowsClient10)
+                BackupHistoryEntry.HostOperatingSystem != HostOperatingSystemType.WindowsClient)
             {
                 defaultGuid = ProviderFactory.VssMetadataProvider.GetAutorecoverSnapshotDefaultGuid(BackupHistoryEntry.GuestOsRestoreExtraInfo, Job.VirtualMachineSystemId, RestoreParameters.MainRestorePath, out vssMetadata, out ex);
 
@@ -152,7 +151,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             {
                 Log(methodName, "Starting to process file list...");
 
-                ProgressObject.CurrentSubOperationCode = SubOperationCodes.RESTORING_DATA;
+                ProgressObject.CurrentSubOperationCode = ProgressComponentCodes.RESTORING_DATA;
                 ProgressObject.Current = 0;
                 ProgressObject.Total = 0;
                 ProgressObject.ShowMarquee = false;
@@ -167,12 +166,12 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
                 RestoreFileList = orderedList;
 
-                var restoreDescriptor = new RestoreDescriptor(RestoreParameters.VersionTime, CustomerId, Job.ClusterId, Job.VirtualMachineSystemId, TemporaryFolderProvider.FolderPath, SblEncKey, Logger);
+                var restoreDescriptor = new RestoreDescriptor(RestoreParameters.VersionTime, CustomerId, Job.ClusterId, Job.VirtualMachineSystemId, TemporaryFolderProvider.FolderPath, SblEncKey.ToDedup(), Logger);
 
                 var targetList = new List<TargetDescriptor>();
 
                 if (BackupHistoryEntry.HostOperatingSystem == HostOperatingSystemType.WindowsServer2016 ||
-                    BackupHistoryEntry.HostOperatingSystem == HostOperatingSystemType.WindowsClient10)
+                    BackupHistoryEntry.HostOperatingSystem == HostOperatingSystemType.WindowsClient)
                 {
                     // A 2016-or-later backup must contain between one and three matching VM files.
                     // Zero, or more than three, fails with the count appended to the error code.
@@ -198,7 +197,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
                         string destFile;
                         if (BackupHistoryEntry.HostOperatingSystem == HostOperatingSystemType.WindowsServer2016 ||
-                            BackupHistoryEntry.HostOperatingSystem == HostOperatingSystemType.WindowsClient10)
+                            BackupHistoryEntry.HostOperatingSystem == HostOperatingSystemType.WindowsClient)
                         {
                             destFile = sharedRestoreOperations.GetDestFile2016(RestoreParameters, restoreMappings2016, restoreFile.SourceFilePath, restoreFile.PlatformFilePath);
                         }
@@ -208,7 +207,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         }
 
                         if (BackupHistoryEntry.HostOperatingSystem == HostOperatingSystemType.WindowsServer2016 ||
-                            BackupHistoryEntry.HostOperatingSystem == HostOperatingSystemType.WindowsClient10)
+                            BackupHistoryEntry.HostOperatingSystem == HostOperatingSystemType.WindowsClient)
                         {
                             if (SourceFileTypes.IsFileHyperVDisk(restoreFile.SourceFilePath))
                             {
@@ -261,7 +260,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                             RestorePreloadedConfig.StoreServiceDetails.Address);
 
 
-                        IEntitySessionDescriptor entitySessionDescriptor =
+                        EntitySessionOperationDescriptor entitySessionDescriptor =
                             new EntitySessionOperationDescriptor(
                                 JobId,
                                 Job.StoreAuthToken,
@@ -295,9 +294,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                                 RestoreParameters.SandboxRestore,
                                 false,
                                 restoreContext,
-                                shortCircuitCompleteFiles: false,
-                                createPlaceholders: !(BackupHistoryEntry.HostOperatingSystem == HostOperatingSystemType.WindowsServer2016 || BackupHistoryEntry.HostOperatingSystem == HostOperatingSystemType.WindowsClient10),
-                                restoreMetadata: true);
+                                restoreSessionStarted: false);
                         }
                     }
                 }
@@ -370,7 +367,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             string destFolder;
 
             if (BackupHistoryEntry.HostOperatingSystem == HostOperatingSystemType.WindowsServer2016 ||
-                BackupHistoryEntry.HostOperatingSystem == HostOperatingSystemType.WindowsClient10)
+                BackupHistoryEntry.HostOperatingSystem == HostOperatingSystemType.WindowsClient)
             {
                 // Overwrites the restored VM id that MainRestoreOperations set to the generated
                 // GUID.
@@ -389,14 +386,14 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 {
                     // The immediate exception is recorded as an error message, and the
                     // post-restore step continues.
-                    AddErrorMessage(ErrorMessageHandler.BuildFromException(DateTime.Now, immediateException, Job.ID, ErrorMessageOperationType.Restore, ErrorMessageSeverity.Error, false));
+                    AddErrorMessage(ErrorMessageHandler.BuildFromException(DateTime.Now, immediateException, Job.ID, ErrorMessageOperationType.RestoreError, ErrorMessageSeverity.Error, false));
                 }
 
                 if (restoreWarningException != null)
                 {
                     // The warning exception is built as an error message, downgraded to a warning
                     // below, and also sets the warning icon.
-                    var errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, restoreWarningException, Job.ID, ErrorMessageOperationType.Restore, ErrorMessageSeverity.Error, false);
+                    var errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, restoreWarningException, Job.ID, ErrorMessageOperationType.RestoreError, ErrorMessageSeverity.Error, false);
                     // Put the severity back to warning
                     errorMessage.Severity = ErrorMessageSeverity.Warning;
                     WarningIcon = true;

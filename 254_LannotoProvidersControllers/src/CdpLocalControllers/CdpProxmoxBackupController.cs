@@ -15,7 +15,6 @@ using Lannoto.Contracts.Interfaces.DriveSharing;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.OptionSupport;
 using Lannoto.Contracts.Interfaces.Replication;
-using Lannoto.Contracts.Interfaces.Storage.Block;
 using Lannoto.Contracts.OffsiteServer;
 using Lannoto.Providers.Controllers.Helpers;
 using Lannoto.Providers.CoreStuff;
@@ -33,7 +32,6 @@ using Lannoto.Providers.Ssh;
 using Lannoto.Providers.TracingLogProvider;
 using Lannoto.Resources.Strings;
 using Lannoto.Store.Contracts;
-using Lannoto.Store.Contracts.Primitives;
 using Lannoto.Store.Operation.Genesis;
 using Lannoto.Store.OnePass;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
@@ -93,7 +91,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             ILogProvider logProvider)
             : base(job, providerFactory, driveSharing, replicationDataTransmitterFactory, logProvider)
         {
-            OperaTracer = ControllerTraceManager.CreateOperationControllerTraceSource(this, Job, ControllerTraceManager.TracerTypes.Opera);
+            OperaTracer = ControllerTraceManager.CreateOperationControllerTraceSource(this, Job, ControllerTraceManager.TracerTypes.Operation);
             // Synchronous SSH commands from this profile are cancelled together with the job.
             _cancellableSshProfile = SshCommandProfile.ReasonableSync with
             {
@@ -290,7 +288,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             if (proxmoxDisks == null || proxmoxDisks.Count == 0)
             {
                 Tracer.Info("NO VIRTUAL DISKS TO BACKUP WERE FOUND", this, nameof(QueryDevices));
-                throw new ProxmoxException(ProxmoxException.Codes.VirtualDiskMissing);
+                throw new ProxmoxException(ProxmoxException.Codes.NoDiskToBackupFound);
             }
         }
 
@@ -301,7 +299,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             {
                 AddedCbtWarning = true;
                 AddErrorMessage(ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_VMWARECBT_001", innerEx), Job.ID,
-                    ErrorMessageOperationType.Backup, ErrorMessageSeverity.Warning));
+                    ErrorMessageOperationType.BackupError, ErrorMessageSeverity.Warning));
                 WarningIcon = true;
             }
         }
@@ -323,7 +321,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 if (discoveredBaseAllocationExtents != null)
                 {
                     var profilerBasedExtentsSum = discoveredBaseAllocationExtents
-                        .Where(extent => extent.Category == BaseAllocationStates.Allocated)
+                        .Where(extent => extent.Category == BaseAllocationStates.Data)
                         .Sum(extent => extent.Length);
                     // The original size is replaced only when the allocated extents add up to
                     // something positive and different. For example, allocated extents of 6 GiB
@@ -412,7 +410,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         {
             Tracer.Info("Main backup operations...", this, nameof(MainBackupOperations));
 
-            replicationSourceManager.RecoveryPreHandleCbtLogic(PreviousTimestamp, CdpBackupType == Store.Contracts.CdpBackupType.Continuous);
+            replicationSourceManager.RecoveryPreHandleCbtLogic(PreviousTimestamp, CdpBackupType == Store.Contracts.CdpBackupType.LogHistory);
 
             AdjustOriginalSizeOfFiles();
 
@@ -429,7 +427,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             // run is reported as a first backup.
             var isFirstBackup = NewBackupHistoryEntry.Files.
                 Where(file => file.Modified && !file.Excluded && file.Key != FileAndFolderNames.ConfigPath).
-                All(backupFile => backupFile.FullBackupReason == FullBackupReason.NoRestorePoint);
+                All(backupFile => backupFile.FullBackupReason == FullBackupReason.First);
 
             ProgressObject.CurrentSubOperationCode = isFirstBackup ? "FIRST_BACKUP" : "UPDATING_DATA";
             SetProgressObject(ProgressObject, false);
@@ -553,8 +551,8 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                             if (badBlocksThatCanBeHealed.Any())
                             {
                                 Tracer.Error("Some bad blocks can be healed, restarting to take a full backup", storeBackupSession.GetBlocksThatCanBeHealed(SourceDescriptors), this, nameof(MainBackupOperations));
-                                var errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new ProxmoxException(ProxmoxException.Codes.PveBadBlocksMessage), Job.ID, ErrorMessageOperationType.Backup, ErrorMessageSeverity.Warning);
-                                throw new JobPostponedException(errorMessage, PostponedReason.ReadBlocksFailed);
+                                var errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new ProxmoxException(ProxmoxException.Codes.PostponeToHeal), Job.ID, ErrorMessageOperationType.BackupError, ErrorMessageSeverity.Warning);
+                                throw new JobPostponedException(errorMessage, PostponedReason.HealBlocks);
                             }
 
                             BackupControllerCdpProvider.SaveVmDetails(LocalFolderCache, VirtualMachine.VirtualMachineName, HostMachine.ClusterId, Job.HostId, Job.HostName);
@@ -572,8 +570,8 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                                 SourceDescriptors,
                                 controlEvents,
                                 replicationSourceManager,
-                                storeBackupSourceDescriptor: storeBackupOperationDescriptor,
-                                bsSession: storeBackupSession,
+                                storeBackupOperationDescriptor,
+                                storeBackupSession,
                                 blockSizeParameters,
                                 Telemetry);
 
@@ -623,7 +621,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
                             // The session status reflects only the retention result. The disk
                             // transfer has already succeeded by the time this line is reached.
-                            var result = storeBackupSession.EndBackupSession(RetentionSuccess ? GroundLayerOperationStatus.Success : GroundLayerOperationStatus.Failure);
+                            var result = storeBackupSession.EndBackupSession(RetentionSuccess ? GroundLayerOperationStatus.Success : GroundLayerOperationStatus.Fail);
 
                             AffectedEntities = result.AffectedEntities;
                         }
@@ -632,7 +630,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                             Tracer.Error("Ending SBL backup session due to exception", ex, this, nameof(MainBackupOperations));
                             // Every failure ends the store session as Aborted before the exception
                             // is rethrown, so no session is left open.
-                            var result = storeBackupSession.EndBackupSession(GroundLayerOperationStatus.Aborted);
+                            var result = storeBackupSession.EndBackupSession(GroundLayerOperationStatus.Cancelled);
                             AffectedEntities = result.AffectedEntities;
                             throw;
                         }
@@ -681,7 +679,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 // only traced.
                 if (returnResult.JobResult == BaseResult.Success)
                 {
-                    AddErrorMessage(ex, ErrorMessageOperationType.Backup, ErrorMessageSeverity.Warning);
+                    AddErrorMessage(ex, ErrorMessageOperationType.BackupError, ErrorMessageSeverity.Warning);
                     returnResult.HasWarnings = true;
                 }
             }
@@ -693,7 +691,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             // FinishHostBackup on it.
             _proxmoxBackupOpera?.Dispose();
             _proxmoxBackupOpera = null;
-            ControllerTraceManager.DisposeOperationControllerTraceSource(OperaTracer);
+            ControllerTraceManager.DisposeOperationControllerTraceSource(OperaTracer, GetErrors());
             base.OnStartDoWorkCompleted(result, exception);
         }
 
@@ -706,8 +704,8 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         private void AddReplicationVersion()
         {
             replicationSourceManager.AddVersion(
-                SnapshotConsistencyType == BackupHistoryConsistencyType.ApplicationConsistency,
-                CdpBackupType == Store.Contracts.CdpBackupType.Continuous,
+                SnapshotConsistencyType == BackupHistoryConsistencyType.ApplicationConsistent,
+                CdpBackupType == Store.Contracts.CdpBackupType.LogHistory,
                 BackupDescriptor.BackupTimestamp,
                 SourceDescriptors,
                 NewBackupHistoryEntry.Files.ToList(),
@@ -748,7 +746,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     backupJob.OperationTimeUtc,
                     entity,
                     versionTime,
-                    includeSourceFiles: true,
+                    true,
                     storeServiceAddress)
                 {
                     UseExistingMappingIfFound = true
@@ -787,7 +785,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 // Single requires exactly one file with this name in the previous version. A disk
                 // that is new since then makes this throw.
                 var sourceFile = SourceFiles.Single(file => file.Filename == filename);
-                return new OnePassStream(StoreRestoreSession, sourceFile, _encKey, false);
+                return new OnePassStream(StoreRestoreSession, sourceFile, _encKey);
             }
 
             /// <summary>

@@ -3,66 +3,46 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Lannoto.Resources.Strings;
-using Lannoto.Vmb.SharedContracts.Base.JsonConverters;
-using Lannoto.Vmb.SharedContracts.Base.JsonConverters.Statuses;
-using Lannoto.Buffer;
 using Lannoto.Contracts.Data.DataStructures;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.Messages;
+using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Interfaces.Controllers;
-using Lannoto.Contracts.Interfaces.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Interfaces.DriveSharing;
 using Lannoto.Contracts.Interfaces.HostManagement;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.OptionSupport;
-using Lannoto.Contracts.Interfaces.Sustainability;
-using Lannoto.Providers.Cdp;
 using Lannoto.Providers.Controllers.Helpers;
 using Lannoto.Providers.CoreStuff;
 using Lannoto.Providers.Proxmox;
 using Lannoto.Providers.Proxmox.Contracts;
 using Lannoto.Providers.Proxmox.Errors;
 using Lannoto.Providers.Proxmox.Opera;
-using Lannoto.Providers.Proxmox.Opera.Models;
-using Lannoto.Providers.Proxmox.Utils.ApiUtils.ApiCalls;
 using Lannoto.Providers.TracingLogProvider;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Config;
+using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
-using Lannoto.Vmb.SharedContracts.Data.Reporting;
 using Lannoto.WindowsAgent.Providers.Common;
-using Lannoto.WindowsAgent.Providers.OptionSupport;
 using System.Reactive.Linq;
 using Lannoto.Base.Errors;
 using Lannoto.Common.Tracing;
+using Lannoto.Common.Tracing.Sources;
 using Lannoto.Common.Utils;
 using Lannoto.Common.Utils.Progressing;
 using Lannoto.Contracts.Data;
-using Lannoto.Contracts.Interfaces.Backup;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
-using Lannoto.Contracts.Interfaces.IO;
-using Lannoto.Contracts.Interfaces.OffsiteServer;
-using Lannoto.Contracts.Interfaces.OperationRegisters;
-using Lannoto.Contracts.Interfaces.Statuses;
-using Lannoto.Providers.Controllers.Backup;
 using Lannoto.Providers.OffsiteServer.Client;
-using Lannoto.Providers.Proxmox.Utils.ApiUtils;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.OnePass;
-using Lannoto.Vmb.SharedContracts.Base;
 using Lannoto.Vmb.SharedContracts.Data;
-using Lannoto.Vmb.SharedContracts.Data.JobContributions;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationRetrospective;
-using Lannoto.Contracts.Interfaces.HostAgent.VmIdentification.Native;
-using Lannoto.Vmb.SharedContracts.Entity;
 using Renci.SshNet;
 using Lannoto.Common.DataTransfer;
-using Lannoto.Contracts.Interfaces.Providers.NativeVmIdentification;
 using Polly;
 using System.Reactive.Concurrency;
 using Renci.SshNet.Sftp;
-using Lannoto.Contracts.Interfaces.StaticConfig;
 
 namespace Lannoto.Providers.Controllers.CdpLocalControllers
 {
@@ -88,7 +68,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
         public CdpProxmoxDiskRestoreController(Vmb.SharedContracts.Data.Jobs.Job job, IProviderFactory providerFactory, IDriveSharing driveSharing, ILogProvider logProvider) : base(job, providerFactory, driveSharing, logProvider)
         {
-            OperaTracer = ControllerTraceManager.CreateOperationControllerTraceSource(this, Job, ControllerTraceManager.TracerTypes.Logical);
+            OperaTracer = ControllerTraceManager.CreateOperationControllerTraceSource(this, Job, ControllerTraceManager.TracerTypes.Operation);
             restoredFileList = new List<string>();
             backupDisksInfo = new Dictionary<string, LannotoTuple<long, string, string>>();
         }
@@ -138,16 +118,16 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 "VMB9",
                 SessionType.Restore,
                 SblEncKey,
-                preferredLocationIsICU: false,
-                isDeduplicated: true,
-                serviceAdress: RestorePreloadedConfig.StoreServiceDetails.Address);
+                false,
+                true,
+                RestorePreloadedConfig.StoreServiceDetails.Address);
 
             var restoreSessionDescriptor = new RestoreOperationDescriptor(JobId,
                 Job.StoreAuthToken,
                 Job.OperationTimeUtc,
                 Entity,
                 RestoreParameters.VersionTime,
-                isDeduplicated: true,
+                true,
                 RestorePreloadedConfig.StoreServiceDetails.Address);
 
             var restoreTargets = backupDisksInfo.Select(x => x.Key).ToList();
@@ -178,7 +158,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     using (var qemuConfigStream = new MemoryStream())
                     {
                         Tracer.Info("Retrieved config stream from file");
-                        storeSession.TransferVmConfigFile(qemuConfigStream, "PMX", SblEncKey, isDeduplicated: false);
+                        storeSession.TransferVmConfigFile(qemuConfigStream, "PMX", SblEncKey);
                         Tracer.Info("Retrieved config stream");
 
                         Tracer.Info("Getting restore provider...");
@@ -215,8 +195,8 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         if (nicWarning)
                         {
                             AddErrorMessage(ErrorMessageHandler.BuildFromException(DateTime.Now,
-                                new Exception("ALTERR_VMWARE_RESTORE_NIC_WARNING"), Job.ID, ErrorMessageOperationType.Restore,
-                                ErrorMessageSeverity.NonCritical, false));
+                                new Exception("ALTERR_VMWARE_RESTORE_NIC_WARNING"), Job.ID, ErrorMessageOperationType.RestoreError,
+                                ErrorMessageSeverity.Warning, false));
                         }
 
                         Tracer.Info("Starting to process file list...");
@@ -253,19 +233,19 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
                             var compositeActivity = new ProxmoxActivity(
                                 ProxmoxActivity.Operations.ProxmoxRestoreAll,
-                                fileName: null
+                                detail: null
                             );
                             var compositeProgress = new CompositeProgressTracker<ProxmoxActivity>(
                                 subActivities.ToArray(),
                                 compositeActivity,
                                 new Progress<ActivityProgress<ProxmoxActivity>>((activityProgress) =>
                                 {
-                                    ProgressObject.Current = activityProgress.Current;
-                                    ProgressObject.Total = activityProgress.Maximum;
+                                    ProgressObject.Current = (long)activityProgress.Current;
+                                    ProgressObject.Total = (long)activityProgress.Maximum;
                                     SetProgressObject(ProgressObject);
                                 })
                             );
-                            var progressTracer = new ActivityProgressTracer<ProxmoxActivity>(Formats.Detailed);
+                            var progressTracer = new ActivityProgressTracer<ProxmoxActivity>(Formats.ByteQuantity);
 
                             // Each activity's progress goes through a one-minute trace reporter,
                             // then the composite tracker, then a one-second throttle, so the UI
@@ -286,7 +266,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
                                 using (var restoreStream = new OnePassStream(storeSession,
                                     sourceFiles.Where(f => f.Filename == restoreFile.BackupFileName).Single(),
-                                    SblEncKey, false))
+                                    SblEncKey))
                                 {
                                     _proxmoxRestoreOpera.RestoreDevice(
                                         restoreFile.BackupFileName,
@@ -368,7 +348,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         {
             // The opera tracer made in the constructor is released here, once the work has
             // finished.
-            ControllerTraceManager.DisposeOperationControllerTraceSource(OperaTracer);
+            ControllerTraceManager.DisposeOperationControllerTraceSource(OperaTracer, GetErrors());
             base.OnStartDoWorkCompleted(result, exception);
         }
 
@@ -382,7 +362,8 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             if (IsAbortPending())
                 return;
 
-            AddErrorMessage(new ProxmoxException(ProxmoxException.Codes.DiskRestoreFailed, deviceName));
+            AddErrorMessage(new ProxmoxException(ProxmoxException.Codes.DeviceRestoreError, deviceName),
+                ErrorMessageOperationType.RestoreError, ErrorMessageSeverity.Warning);
         }
     }
 }

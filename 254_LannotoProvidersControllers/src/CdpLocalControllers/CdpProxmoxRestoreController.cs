@@ -7,12 +7,10 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
-    using Lannoto.Antlr.Parser_v1.Runtime.Misc;
     using Lannoto.Common.Castle;
     using Lannoto.Common.Tracing;
     using Lannoto.Common.Tracing.Attributes;
     using Lannoto.Common.Utils.Progressing;
-    using Lannoto.Components.Backup.Staging;
     using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
     using Lannoto.Contracts.Data.Messages;
     using Lannoto.Contracts.Interfaces.OptionSupport;
@@ -41,7 +39,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         public CdpProxmoxRestoreController(Lannoto.Vmb.SharedContracts.Data.Jobs.Job job, Contracts.Interfaces.IProviderFactory providerFactory, Contracts.Interfaces.DriveSharing.IDriveSharing driveSharing, Contracts.Interfaces.Logging.ILogProvider logProvider)
             : base(job, providerFactory, driveSharing, logProvider)
         {
-            OperaTracer = ControllerTraceManager.CreateOperationControllerTraceSource(this, Job, ControllerTraceManager.TracerTypes.Local);
+            OperaTracer = ControllerTraceManager.CreateOperationControllerTraceSource(this, Job, ControllerTraceManager.TracerTypes.Operation);
         }
 
         protected override void MainRestoreOperations()
@@ -112,8 +110,8 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     // the restore still goes on.
                     if (needToSkipNicCreation)
                     {
-                        AddErrorMessage(new ProxmoxException(ProxmoxException.Codes.LinkedCloneNotSupported),
-                            skipWarnings: true);
+                        AddErrorMessage(new ProxmoxException(ProxmoxException.Codes.RestoreNicWarning),
+                            ErrorMessageOperationType.RestoreError, ErrorMessageSeverity.Warning, suppressWarningIcon: true);
                     }
 
                     Tracer.Info("Starting to process file list...");
@@ -160,7 +158,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                             });
                         var compositeProgress = new CompositeProgressTracker<ProxmoxActivity>(fileSizes.ToArray(), overallActivity, uiProgress);
 
-                        var progressTracer = new ActivityProgressTracer<ProxmoxActivity>();
+                        var progressTracer = new ActivityProgressTracer<ProxmoxActivity>(Formats.ByteQuantity);
 
                         // This loop uses the same filter as the weighting loop above, so every
                         // disk restored has a matching progress entry.
@@ -236,7 +234,8 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         {
             if (!IsAbortPending())
             {
-                AddErrorMessage(new ProxmoxException(ProxmoxException.Codes.DiskRestoreFailed, deviceName), skipWarnings: false);
+                AddErrorMessage(new ProxmoxException(ProxmoxException.Codes.DeviceRestoreError, deviceName),
+                    ErrorMessageOperationType.RestoreError, ErrorMessageSeverity.Warning);
             }
         }
 
@@ -249,7 +248,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         {
             // The tracer created in the constructor is disposed here, once the work completes,
             // before the base handling runs.
-            ControllerTraceManager.DisposeOperationControllerTraceSource(OperaTracer);
+            ControllerTraceManager.DisposeOperationControllerTraceSource(OperaTracer, GetErrors());
             base.OnStartDoWorkCompleted(result, exception);
         }
     }

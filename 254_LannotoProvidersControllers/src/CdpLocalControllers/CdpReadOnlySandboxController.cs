@@ -1,6 +1,7 @@
 namespace Lannoto.Providers.Controllers.CdpLocalControllers
 {
     using System;
+    using Lannoto.Providers.Deduplication.Utils;
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
@@ -8,10 +9,9 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
     using Lannoto.Common.Castle;
     using Lannoto.Common.Encryption;
     using Lannoto.Common.Tracing;
-    using Lannoto.Contracts.Data.Controllers;
+    using ControllerException = Lannoto.Contracts.Data.Controllers.ControllerException;
     using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
     using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
-    using Lannoto.Contracts.Data.OptionSupport;
     using Lannoto.Contracts.Data.Messages;
     using Lannoto.Contracts.Interfaces.BackupData;
     using Lannoto.Contracts.Interfaces.Config;
@@ -28,24 +28,26 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
     using Lannoto.Providers.Deduplication.Operations;
     using Lannoto.Providers.Deduplication.Stores;
     using Lannoto.Providers.Deduplication.Stores.Contexts;
-    using Lannoto.Providers.OptionSupport.Controllers;
     using Lannoto.Providers.SblStore;
     using Lannoto.Providers.SblStore.Mappers;
     using Lannoto.Resources.Strings;
     using Lannoto.Store.Contracts;
     using Lannoto.Store.Contracts.Locations;
-    using Lannoto.Store.Contracts.My;
     using Lannoto.Store.Contracts.OptionSupport;
     using Lannoto.Store.Operation.Genesis;
     using Lannoto.Vmb.SharedContracts.Data.BackupData;
     using Lannoto.Vmb.SharedContracts.Data.Config;
     using Lannoto.Vmb.SharedContracts.Data.Controllers;
     using Lannoto.Vmb.SharedContracts.Data.Jobs;
+    using Lannoto.Vmb.SharedContracts.Data.Licensing;
     using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
     using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationRetrospective;
     using Lannoto.Vmb.SharedContracts.Data.Jobs.PreloadedConfig;
-    using Lannoto.Vmb.SharedContracts.Data.DriveSharing;
-    using Vmb.SharedContracts.Data.Licensing;
+    using EncryptionKey = Lannoto.Common.Encryption.EncryptionKey;
+    using BackupLocation = Lannoto.Store.Contracts.Locations.BackupLocation;
+    using ServerBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.ServerBackupLocation;
+    using S3BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.S3BackupLocation;
+    using NetworkBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.NetworkBackupLocation;
 
     public class CdpReadOnlySandboxController : BaseOperationController
     {
@@ -102,7 +104,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         /// </summary>
         protected void AddCorruptionWarning()
         {
-            this.AddErrorMessage(ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_RESTORECORRUPTION_001"), this.Job.ID, ErrorMessageOperationType.BackupCreation, ErrorMessageSeverity.Warning));
+            this.AddErrorMessage(ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_RESTORECORRUPTION_001"), this.Job.ID, ErrorMessageOperationType.BackupError, ErrorMessageSeverity.Warning));
             this.WarningIcon = true;
         }
 
@@ -244,7 +246,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             // SBL handles optional encryption
             if (!string.IsNullOrEmpty(this.Password))
             {
-                this.EncKey = EncryptionKey.Create(EncryptionAlgorithm.Aes256, this.Password, Contracts.Data.DataTransfer.Constants.DedupPwdPepper);
+                this.EncKey = EncryptionKey.Create(EncryptionAlgorithm.Aes256, this.Password, Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000);
             }
         }
 
@@ -280,12 +282,13 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                                                                                  this.JobId,
                                                                                  this.Job.StoreAuthToken,
                                                                                  this.Job.OperationTimeUtc,
-                                                                                 SessionType.CloudDisasterRecoveryStandbyApply,
+                                                                                 SessionType.RealmManagement,
                                                                                  this.SblBackupLocation,
                                                                                  this.SblRealmId,
                                                                                  this.Entity.EntityType,
                                                                                  "VMB9",
-                                                                                 this.EncKey);
+                                                                                 this.EncKey,
+                                                                                 false);
 
             this.RealmSessionWrapper = this.inception.StartRealmManagementSession(sessionOperationDescriptor, this.cancellationTokenSource.Token);
         }
@@ -304,7 +307,9 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         this.Job.HostType,
                         this.Job.HostOperatingSystem,
                         this.Job.HostId,
-                        this.VerificationPreloadedConfig.HostMachine.HostAddress);
+                        this.VerificationPreloadedConfig.HostMachine.HostAddress,
+                        isPrimary: true,
+                        isRestore: true);
 
                 if (this.VerificationParameters.VerificationLocation is NetworkBackupLocation networkBackupLocation)
                 {
@@ -360,7 +365,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             this.BackupHistoryManager.GetOrCreateBackupData(this.cancellationTokenSource.Token);
             // The version is looked up by its modified timestamp, using VersionTime, which
             // InitialiseParameters has already marked as UTC.
-            this.BackupHistoryEntry = this.BackupHistoryManager.GetHistoryEntry(VerificationParameters.VersionTime, Contracts.Data.DataTransfer.TimestampType.Modified);
+            this.BackupHistoryEntry = this.BackupHistoryManager.GetHistoryEntry(VerificationParameters.VersionTime, Contracts.Data.DataTransfer.TimestampType.VersionTimestamp);
             // Entries carrying this migration label cannot be verified by this controller and are
             // rejected with a dedicated error.
             if (this.BackupHistoryEntry.Label == "V4MIGRATED")
@@ -410,7 +415,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             this.SetProgressObject(ProgressObject);
 
             // Construct restore and target descriptors from restore file list.
-            var restoreDescriptor = new RestoreDescriptor(VerificationParameters.VersionTime, this.CustomerId, this.Job.ClusterId, this.Job.VirtualMachineSystemId, this.TemporaryFolderProvider.FolderPath, this.EncKey, this.Logger);
+            var restoreDescriptor = new RestoreDescriptor(VerificationParameters.VersionTime, this.CustomerId, this.Job.ClusterId, this.Job.VirtualMachineSystemId, this.TemporaryFolderProvider.FolderPath, this.EncKey.ToDedup(), this.Logger);
             var targetDescriptors = new List<ITargetDescriptor>();
             // The configuration file is skipped here and in the FilesProcessedCount of
             // BuildOperationResult, so only disk files count as restore targets.
@@ -429,7 +434,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             var primaryRestore = new PrimaryRestore { Progress = ProgressObject };
             primaryRestore.ProgressEvent += this.OnProgressEvent;
             // With SkipCorruption true we can still fail tests when we run into more than MaximumCorruptedBlocks corrupted blocks during the restore.
-            var restoreContext = new RestoreContext(this.RestoreControllerOptions.MaximumCorruptedBlocks);
+            var restoreContext = new RestoreContext(this.RestoreControllerOptions.MaximumCorruptedBlocks, null);
             ControlEvents controlEventsHandler = null;
             try
             {
@@ -482,7 +487,8 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                                              this.SblBackupLocation,
                                              this.VerificationParameters.DeepVerification,
                                              true,
-                                             restoreContext);
+                                             restoreContext,
+                                             restoreSessionStarted: false);
                 }
 
                 this.ProgressObject.ShowMarquee = true;
@@ -558,7 +564,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
                     if (!AllowOperation(VerificationPreloadedConfig.HostMachine, null, Entity, VerificationParameters.VerificationLocation, null, this.StoreQueryOperationWrapper.Component, out mainErrorMessage))
                     {
-                        controllerResult = BuildOperationResult(BaseResult.Error);
+                        controllerResult = BuildOperationResult(BaseResult.Failed);
                     }
                     else
                     {
@@ -581,19 +587,19 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     // warning message and the warning flag set.
                     if (IsAbortPending())
                     {
-                        mainErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_VERIFICATIONCONTROLLER_004"), Job.ID, ErrorMessageOperationType.BackupCreation, ErrorMessageSeverity.Warning, true);
+                        mainErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_VERIFICATIONCONTROLLER_004"), Job.ID, ErrorMessageOperationType.BackupError, ErrorMessageSeverity.Warning, true);
                         controllerResult = BuildOperationResult(BaseResult.Aborted, true);
                     }
                     else if (unwrappedMainLogicException is ControllerException controllerException)
                     {
                         mainErrorMessage = controllerException.ErrorMessage;
-                        mainErrorMessage.AddTopLevelItem("ALTERR_VERIFICATIONCONTROLLER_003", ErrorMessageOperationType.None);
-                        controllerResult = BuildOperationResult(controllerException.BaseResult, false);
+                        mainErrorMessage.AddTopLevelItem("ALTERR_VERIFICATIONCONTROLLER_003", ErrorMessageOperationType.Default);
+                        controllerResult = BuildOperationResult((BaseResult)controllerException.BaseResult, false);
                     }
                     else
                     {
-                        mainErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_VERIFICATIONCONTROLLER_005", unwrappedMainLogicException), Job.ID, ErrorMessageOperationType.BackupCreation);
-                        controllerResult = BuildOperationResult(BaseResult.Error, false);
+                        mainErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_VERIFICATIONCONTROLLER_005", unwrappedMainLogicException), Job.ID, ErrorMessageOperationType.BackupError);
+                        controllerResult = BuildOperationResult(BaseResult.Failed, false);
                     }
                 }
                 finally
@@ -639,7 +645,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                             Tracer.Error("ADDITIONAL EXCEPTION: Adding error message encountered in finally block:", ex2, this, "DoWork");
                         }
 
-                        var errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_VERIFICATIONCONTROLLER_009", ex2), Job.ID, ErrorMessageOperationType.BackupCreation);
+                        var errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_VERIFICATIONCONTROLLER_009", ex2), Job.ID, ErrorMessageOperationType.BackupError);
                         AddErrorMessage(errorMessage);
 
                         // A failure in the cleanup block downgrades a successful result to Error.
@@ -647,7 +653,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         // the reported one.
                         if (controllerResult != null && controllerResult.JobResult == BaseResult.Success)
                         {
-                            controllerResult = BuildOperationResult(BaseResult.Error, false);
+                            controllerResult = BuildOperationResult(BaseResult.Failed, false);
                         }
                     }
                     finally

@@ -2,19 +2,18 @@ using Lannoto.Common.Core;
 using Lannoto.Common.Encryption;
 using Lannoto.Common.Tracing;
 using Lannoto.Contracts.Data.BackupAgents;
-using Lannoto.Contracts.Data.Controllers;
-using Lannoto.Contracts.Data.Deduplication;
+using ControllerException = Lannoto.Contracts.Data.Controllers.ControllerException;
+using JobPostponedException = Lannoto.Contracts.Data.Controllers.JobPostponedException;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Data.Vmware;
-using Lannoto.Contracts.Data.Vmware.GuestHelper;
+using static Lannoto.Contracts.Data.Vmware.GuestHelper;
+using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Interfaces.Controllers.Helpers;
+using Lannoto.Providers.Controllers.Helpers;
 using Lannoto.Contracts.Interfaces.DriveSharing;
-using Lannoto.Contracts.Interfaces.HypervisorManagement;
 using Lannoto.Contracts.Interfaces.OptionSupport;
-using Lannoto.Contracts.Interfaces.Providers.V1.ServiceControl;
 using Lannoto.Contracts.Interfaces.Replication;
 using Lannoto.Contracts.Interfaces.Vmware;
-using Lannoto.Vmb.OffsiteContracts.Data.Deduplication;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
@@ -35,17 +34,15 @@ using System.Timers;
 using Lannoto.Base.Errors;
 using Lannoto.Base.IO;
 using Lannoto.Base.Streams;
-using Lannoto.Common.Exceptions;
-using Lannoto.Common.Tracing.Contracts;
 using Lannoto.Common.Utils.Serialization;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Contracts.Interfaces.Retention;
-using Lannoto.Contracts.Retention;
+using Lannoto.Providers.Deduplication.Contracts;
 using Lannoto.Providers.Deduplication.Operations;
 using Lannoto.Providers.Deduplication.Utils;
 using Lannoto.Resources.Strings;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.Operations.Backup;
+using DedupProgressEventArgs = Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.DedupProgressEventArgs;
 
 namespace Lannoto.Providers.Controllers.CdpLocalControllers
 {
@@ -127,7 +124,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 			using (var stream = vmwareBackupProvider.GetVirtualMachineConfigStream())
 			{
 				stream.Position = 0;
-				storeBackupSession.SaveVmConfigFileToBackupLocation(stream, ConfigTypes.VMWARE, false, SblEncKey);
+				storeBackupSession.SaveVmConfigFileToBackupLocation(stream, "VMW", false, SblEncKey);
 			}
 
 			Log(mi, "Config Saved");
@@ -203,7 +200,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 				// Log truncation is requested only when the agent reports Installed; with
 				// truncation off the status from backup settings is used without checking.
 				guestHelperProvider.PerformShadowCopy(VirtualMachine.BackupSettings.TruncateLogs && agentStatus == VssAgentStatus.Installed,
-					VirtualMachine.BackupSettings.SkipVss, ref logFilePath, ref guestOperationDetails);
+					VirtualMachine.BackupSettings.SkipVss, out logFilePath, out guestOperationDetails);
 
 				Log(mi, "Perform snapshot returned: " + guestOperationDetails.Result);
 
@@ -219,14 +216,14 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 					case OperationResult.Success:
 					case OperationResult.GuestAgentFailure:
 						// Application consistent snapshot, all good.
-						BackupParameters.SnapshotResult = SnapshotResult.AppConsistent;
+						BackupParameters.SnapshotResult = SnapshotResult.Success;
 						BackupParameters.SnapshotMetadata = guestOperationDetails.BackupComponentsDocument;
 						BackupParameters.VersionTime = vmwareBackupProvider.GetSnapshotCreateTime();
 						SnapshotConsistencyType = BackupHistoryConsistencyType.ApplicationConsistent;
 						break;
-					case OperationResult.NoTruncate:
+					case OperationResult.FallbackSuccessfulNoTruncate:
 						// We took app-consistent snapshot but the user chose to skip truncation, add a warning.
-						BackupParameters.SnapshotResult = SnapshotResult.AppConsistent;
+						BackupParameters.SnapshotResult = SnapshotResult.Success;
 						BackupParameters.SnapshotMetadata = guestOperationDetails.BackupComponentsDocument;
 						BackupParameters.VersionTime = vmwareBackupProvider.GetSnapshotCreateTime();
 						Log(mi, "Adding VSS warning..");
@@ -262,7 +259,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 						WarningIcon = true;
 						SnapshotConsistencyType = BackupHistoryConsistencyType.CrashConsistent;
 						break;
-					case OperationResult.Fallback:
+					case OperationResult.FallbackSuccessful:
 						BackupParameters.SnapshotResult = SnapshotResult.CrashConsistent;
 						BackupParameters.VersionTime = vmwareBackupProvider.GetSnapshotCreateTime();
 						if (!VirtualMachine.BackupSettings.SkipVss)
@@ -285,7 +282,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 							// When the user chose to skip VSS, the fallback is recorded as app
 							// consistent so no warning is raised, while the history still stores
 							// crash consistent.
-							BackupParameters.SnapshotResult = SnapshotResult.AppConsistent;
+							BackupParameters.SnapshotResult = SnapshotResult.Success;
 						}
 						SnapshotConsistencyType = BackupHistoryConsistencyType.CrashConsistent;
 						break;
@@ -301,9 +298,9 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 			}
 			catch (Exception ex)
 			{
-				BackupParameters.SnapshotResult = SnapshotResult.Fail;
-				BackupParameters.SnapshotErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_VMWAREBACKUPCONTROLLER_858", ex), Job.ID, ErrorMessageOperationType.Backup, ErrorMessageSeverity.Error);
-				throw new ControllerException(BaseResult.Failed, BackupParameters.SnapshotErrorMessage);
+				BackupParameters.SnapshotResult = SnapshotResult.Failure;
+				BackupParameters.SnapshotErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_VMWAREBACKUPCONTROLLER_858", ex), Job.ID, ErrorMessageOperationType.BackupError, ErrorMessageSeverity.Error);
+				throw new ControllerException(Lannoto.Contracts.Data.Controllers.BaseResult.Failed, BackupParameters.SnapshotErrorMessage);
 			}
 		}
 
@@ -416,7 +413,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 						// Status is keyed by the file name of the VMDK path, which must match
 						// BackupFileName in HandleCbtLogic or it throws ALTERR_VMWARECBT_002.
 						var path = Path.GetFileName(BackupProviderSbl.GetVmdkPath(vmdk.Uuid)) ?? "";
-						diskCbtStatus.Add(path, BackupCbtStatus.DisabledByUser);
+						diskCbtStatus.Add(path, BackupCbtStatus.CbtUserDisabled);
 					}
 					return;
 				}
@@ -437,7 +434,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 					if (vmwareBackupProvider.IsCbtEnabled(vmdk.Uuid))
 					{
 						Log(mi, "Cbt is enabled for this disk");
-						diskCbtStatus.Add(path, BackupCbtStatus.Available);
+						diskCbtStatus.Add(path, BackupCbtStatus.CbtAvailable);
 
 						// The reset is done once per VM, not per disk, which cbtReadyForVm guards;
 						// the flag is then cleared in the store.
@@ -463,7 +460,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 						Log(mi, "Trying to enable CBT for VM");
 						vmwareBackupProvider.EnableCbt();
 						Log(mi, "Enable succeeded");
-						diskCbtStatus.Add(path, BackupCbtStatus.Available);
+						diskCbtStatus.Add(path, BackupCbtStatus.CbtAvailable);
 						continue;
 					}
 
@@ -472,7 +469,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 						AddCbtWarning(new Exception("ALTERR_VMWARECBT_800"));
 					}
 
-					diskCbtStatus.Add(path, BackupCbtStatus.NotAvailable);
+					diskCbtStatus.Add(path, BackupCbtStatus.CbtUnavailable);
 				}
 			}
 			catch (Exception e)
@@ -483,7 +480,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 				foreach (var vmdk in vmdks)
 				{
 					var path = Path.GetFileName(BackupProviderSbl.GetVmdkPath(vmdk.Uuid)) ?? "";
-					diskCbtStatus.Add(path, BackupCbtStatus.NotAvailable);
+					diskCbtStatus.Add(path, BackupCbtStatus.CbtUnavailable);
 				}
 
 				// Only one CBT warning is shown per job, because AddCbtWarning ignores later
@@ -787,7 +784,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 				backupFile.CbtStatus = BackupCbtStatus.CbtRequiredButDisabled;
 				// Dictionary Add throws on a duplicate key, so each BackupFileName must appear
 				// once among the filtered files.
-				backupTypeDecisions.Add(backupFile.BackupFileName, backupFile.FullBackupReason != FullBackupReason.NotFullBackup ? CbtDecision.ForceDisabled : CbtDecision.DisabledWithPrevious);
+				backupTypeDecisions.Add(backupFile.BackupFileName, backupFile.FullBackupReason != FullBackupReason.None ? CbtDecision.FullLegacy : CbtDecision.ScanLegacy);
 				Log(mi, "Updated backup decision to " + backupTypeDecisions[backupFile.BackupFileName]);
 			}
 
@@ -858,13 +855,13 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 				}
 
 				Log(mi, "Got CBT status as: " + diskCbtStatus[backupFile.BackupFileName]);
-				if (diskCbtStatus[backupFile.BackupFileName] == BackupCbtStatus.Available)
+				if (diskCbtStatus[backupFile.BackupFileName] == BackupCbtStatus.CbtAvailable)
 				{
 					Log(mi, "Cbt is available");
 
 					// The boundary check is skipped on a first backup, where there is no previous
 					// size, and on a retry already postponed for CBT, where CBT was just reset.
-					if (backupFile.FullBackupReason != FullBackupReason.IsFirstBackup && Job.PostponedReason != PostponedReason.DueToFailedGettingCbt)
+					if (backupFile.FullBackupReason != FullBackupReason.First && Job.PostponedReason != PostponedReason.DueToFailedGettingCbt)
 					{
 						Log(mi, "Not first backup, checking for CBT 128GB boundary problem with sizes: " + backupFile.OriginalDiskCapacity + " / " + backupFile.PreviousVersionFileSize);
 						if (CbtVmwareBugDetected(backupFile.OriginalDiskCapacity, backupFile.PreviousVersionFileSize))
@@ -883,10 +880,10 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 					if (vmwareBackupProvider.IsActiveDiskAreasSupported(backupFile.BackupFileName) && !doNotUseActiveAreas)
 					{
 						Log(mi, "Active disk areas is available");
-						if (backupFile.FullBackupReason != FullBackupReason.NotFullBackup)
+						if (backupFile.FullBackupReason != FullBackupReason.None)
 						{
 							Log(mi, "Full backup with active areas");
-							backupTypeDecisions.Add(backupFile.BackupFileName, CbtDecision.FullBackup);
+							backupTypeDecisions.Add(backupFile.BackupFileName, CbtDecision.FullQactive);
 							Log(mi, "Backup decision set to: " + backupTypeDecisions[backupFile.BackupFileName]);
 							if (!PopulateChangedBlocks(backupFile, "*", true, out activeAreasFailed, out changedBlocksEx, out activeAreasSize))
 							{
@@ -900,7 +897,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 							if (vmwareBackupProvider.IsCbtResetRequired(backupFile.BackupFileName, backupFile.PreviousChangeId) || forceCbtReset)
 							{
 								Log(mi, "CBT reset required");
-								backupTypeDecisions.Add(backupFile.BackupFileName, CbtDecision.ForcedReset);
+								backupTypeDecisions.Add(backupFile.BackupFileName, CbtDecision.ScanQactive);
 								Log(mi, "Backup decision set to: " + backupTypeDecisions[backupFile.BackupFileName]);
 								if (!PopulateChangedBlocks(backupFile, "*", true, out activeAreasFailed, out changedBlocksEx, out activeAreasSize))
 								{
@@ -916,7 +913,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 									HandleGetChangedBlocksFailed(false, false, changedBlocksEx);
 									return;
 								}
-								backupTypeDecisions.Add(backupFile.BackupFileName, activeAreasFailed ? CbtDecision.IncrementalWithPrevious : CbtDecision.ActiveIncrementalWithPrevious);
+								backupTypeDecisions.Add(backupFile.BackupFileName, activeAreasFailed ? CbtDecision.CbtQactiveDisabled : CbtDecision.CbtQactiveEnabled);
 								Log(mi, "Backup decision set to: " + backupTypeDecisions[backupFile.BackupFileName]);
 							}
 						}
@@ -934,22 +931,22 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 					else
 					{
 						Log(mi, "Active disk areas not supported");
-						if (backupFile.FullBackupReason != FullBackupReason.NotFullBackup)
+						if (backupFile.FullBackupReason != FullBackupReason.None)
 						{
 							Log(mi, "Full backup without active areas");
-							backupTypeDecisions.Add(backupFile.BackupFileName, CbtDecision.ForceDisabled);
+							backupTypeDecisions.Add(backupFile.BackupFileName, CbtDecision.FullLegacy);
 							Log(mi, "Backup decision set to: " + backupTypeDecisions[backupFile.BackupFileName]);
 						}
 						else if (vmwareBackupProvider.IsCbtResetRequired(backupFile.BackupFileName, backupFile.PreviousChangeId) || forceCbtReset)
 						{
 							Log(mi, "CBT reset required");
-							backupTypeDecisions.Add(backupFile.BackupFileName, CbtDecision.DisabledWithPrevious);
+							backupTypeDecisions.Add(backupFile.BackupFileName, CbtDecision.ScanLegacy);
 							Log(mi, "Backup decision set to: " + backupTypeDecisions[backupFile.BackupFileName]);
 						}
 						else
 						{
 							Log(mi, "CBT reset NOT required");
-							backupTypeDecisions.Add(backupFile.BackupFileName, CbtDecision.IncrementalWithPrevious);
+							backupTypeDecisions.Add(backupFile.BackupFileName, CbtDecision.CbtQactiveDisabled);
 							Log(mi, "Backup decision set to: " + backupTypeDecisions[backupFile.BackupFileName]);
 							if (!PopulateChangedBlocks(backupFile, backupFile.PreviousChangeId, false, out activeAreasFailed, out changedBlocksEx, out activeAreasSize))
 							{
@@ -962,7 +959,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 				else
 				{
 					Log(mi, "Cbt is not supported or not available");
-					backupTypeDecisions.Add(backupFile.BackupFileName, backupFile.FullBackupReason != FullBackupReason.NotFullBackup ? CbtDecision.ForceDisabled : CbtDecision.DisabledWithPrevious);
+					backupTypeDecisions.Add(backupFile.BackupFileName, backupFile.FullBackupReason != FullBackupReason.None ? CbtDecision.FullLegacy : CbtDecision.ScanLegacy);
 					Log(mi, "Backup decision set to: " + backupTypeDecisions[backupFile.BackupFileName]);
 				}
 
@@ -1004,12 +1001,12 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 				}
 
 				SortedList<long, long> cbtMap = null;
-				if (file.CbtStatus == BackupCbtStatus.Available)
+				if (file.CbtStatus == BackupCbtStatus.CbtAvailable)
 				{
 					Log(mi, "Cbt status for disk is available.");
 					Log(mi, "Backup type decision: " + backupTypeDecisions[file.BackupFileName]);
 					// Disabled decisions pass no change map, so the whole disk is read.
-					if (backupTypeDecisions[file.BackupFileName] != CbtDecision.ForceDisabled && backupTypeDecisions[file.BackupFileName] != CbtDecision.DisabledWithPrevious)
+					if (backupTypeDecisions[file.BackupFileName] != CbtDecision.FullLegacy && backupTypeDecisions[file.BackupFileName] != CbtDecision.ScanLegacy)
 					{
 						cbtMap = CbtChangeLists[file.SourceFilePath];
 					}
@@ -1020,10 +1017,10 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 				var fileForClosure = file;
 				var decision = backupTypeDecisions[file.BackupFileName];
 				// A full or reset read may reopen the disk again if opening fails.
-				var forceRetryDiskOpen = decision == CbtDecision.FullBackup || decision == CbtDecision.ForcedReset;
+				var forceRetryDiskOpen = decision == CbtDecision.FullQactive || decision == CbtDecision.ScanQactive;
 
 				var processData = new VmwareManagedProcessData {
-					ProcessLogFileName = Logger.GetFileName().Replace("_" + BaseResult.Error, ""),
+					ProcessLogFileName = Logger.GetFileName().Replace("_" + BaseResult.Failed, ""),
 					VddkLogFileNameIdentifier = vddkLogFileIdentifier,
 					JobId = Job.ID,
 					VddkMajor = backupAgentStartupConfiguration.VddkMajor,
@@ -1065,7 +1062,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
 			var isFirstBackupForVm = NewBackupHistoryEntry.Files.Where(file => !file.Excluded
 																	 && file.Modified
-																	 && file.Key != FileAndFolderNames.ConfigPath).All(backupFile => backupFile.FullBackupReason == FullBackupReason.IsFirstBackup);
+																	 && file.Key != FileAndFolderNames.ConfigPath).All(backupFile => backupFile.FullBackupReason == FullBackupReason.First);
 
 			ProgressObject.CurrentSubOperationCode = isFirstBackupForVm ? ProgressDescription.SubOperationWord.FIRST_BACKUP : ProgressDescription.SubOperationWord.UPDATING_DATA;
 			SetProgressObject(ProgressObject);
@@ -1145,7 +1142,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 					controlEvents = new ControlEvents(this, BackupDescriptor.Logger);
 					controlEvents.StateChange += DataTransferProgressEvent;
 
-					var storeBackupOperationDescriptor = GetBackupOperationDescriptor(performFirstBackupCall: isFirstBackupForVm);
+					var storeBackupOperationDescriptor = GetBackupOperationDescriptor(isFirstBackup: isFirstBackupForVm);
 
 					using (var sessionWrapper = inception.CreateStoreBackupSession(storeBackupOperationDescriptor))
 					{
@@ -1212,7 +1209,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
 							this.PerformInlineRetention(storeBackupSession);
 
-							var operationResult = storeBackupSession.EndBackupSession(RetentionSuccess ? GroundLayerOperationStatus.Success : GroundLayerOperationStatus.Failed);
+							var operationResult = storeBackupSession.EndBackupSession(RetentionSuccess ? GroundLayerOperationStatus.Success : GroundLayerOperationStatus.Fail);
 							AffectedEntities = operationResult.AffectedEntities;
 						}
 						catch (Exception e)
@@ -1220,7 +1217,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 							Tracer.Error("Ending SBL backup session due Exception: " + e.Message, this);
 							// The session is ended with an error status before the exception is
 							// rethrown so the store does not keep it open.
-							var operationResult = storeBackupSession.EndBackupSession(GroundLayerOperationStatus.Error);
+							var operationResult = storeBackupSession.EndBackupSession(GroundLayerOperationStatus.Fail);
 							AffectedEntities = operationResult.AffectedEntities;
 							throw;
 						}
@@ -1333,16 +1330,16 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 							}
 							break;
 						case OperationResult.GuestAgentFailure:
-						case OperationResult.NoTruncate:
+						case OperationResult.FallbackSuccessfulNoTruncate:
 						case OperationResult.VmwareToolsFailed:
-						case OperationResult.Fallback:
+						case OperationResult.FallbackSuccessful:
 							Tracer.Info("Calling Vmware provider release backup",this);
 							vmwareBackupProvider.ReleaseBackup(true);
 							Tracer.Trace("Done", this);
 							break;
 						// No snapshot is released for these results.
 						case OperationResult.TimeOut:
-						case OperationResult.Crash:
+						case OperationResult.CrashConsistent:
 						default:
 							Tracer.Info("Nothing to do since guest operation details result requires no action.",this);
 							break;

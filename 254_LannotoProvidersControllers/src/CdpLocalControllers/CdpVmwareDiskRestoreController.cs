@@ -1,4 +1,5 @@
 using System;
+using Lannoto.Providers.Deduplication.Utils;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -8,8 +9,6 @@ using Lannoto.Base.Errors;
 using Lannoto.Base.IO;
 using Lannoto.Base.Streams;
 using Lannoto.Common.Castle;
-using Lannoto.Common.Castle.Lifestyles;
-using Lannoto.Common.Constants;
 using Lannoto.Common.Utils;
 using Lannoto.Contracts.Data.DataStructures;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
@@ -55,9 +54,9 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         {
             // Disk restore is refused on these host versions before any session or stream is
             // opened.
-            if (Job.HostOperatingSystem == HostOperatingSystemType.ESXi50
-                || Job.HostOperatingSystem == HostOperatingSystemType.ESXi51
-                || Job.HostOperatingSystem == HostOperatingSystemType.ESXi55)
+            if (Job.HostOperatingSystem == HostOperatingSystemType.VSphere50
+                || Job.HostOperatingSystem == HostOperatingSystemType.VSphere51
+                || Job.HostOperatingSystem == HostOperatingSystemType.VSphere55)
             {
                 Logger.Trace(null, MethodBase.GetCurrentMethod(), "Vmware versions 5.0, 5.1 and 5.5 are not support disk restore.");
 
@@ -111,7 +110,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         {
             Log(MethodBase.GetCurrentMethod().Name, "Main restore operations...", null);
 
-            ProgressObject.CurrentSubOperationCode = SubOperationStatus.RESTORING_DATA;
+            ProgressObject.CurrentSubOperationCode = ProgressComponentCodes.RESTORING_DATA;
             ProgressObject.Total = 0;
             SetProgressObject(ProgressObject);
 
@@ -167,18 +166,18 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     {
                         // A NIC problem during preparation does not stop the restore; it is
                         // recorded as a warning only.
-                        ErrorMessage warningErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_VMWARE_RESTORE_NIC_WARNING"), Job.ID, ErrorMessageOperationType.Restore, ErrorMessageSeverity.Warning, false);
+                        ErrorMessage warningErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_VMWARE_RESTORE_NIC_WARNING"), Job.ID, ErrorMessageOperationType.RestoreError, ErrorMessageSeverity.Warning, false);
                         AddErrorMessage(warningErrorMessage);
                     }
 
                     Log(MethodBase.GetCurrentMethod().Name, "Starting to process file list...", null);
 
-                    ProgressObject.CurrentSubOperationCode = SubOperationStatus.RESTORING_DATA;
+                    ProgressObject.CurrentSubOperationCode = ProgressComponentCodes.RESTORING_DATA;
                     ProgressObject.Current = 0;
                     SetProgressObject(ProgressObject);
 
                     RestoreDescriptor restoreDescriptor = new RestoreDescriptor(RestoreParameters.VersionTime, CustomerId,
-                        Job.ClusterId, Job.VirtualMachineSystemId, TemporaryFolderProvider.FolderPath, SblEncKey, Logger);
+                        Job.ClusterId, Job.VirtualMachineSystemId, TemporaryFolderProvider.FolderPath, SblEncKey.ToDedup(), Logger);
 
                     List<TargetDescriptor> restoreStreamList = new List<TargetDescriptor>();
 
@@ -346,7 +345,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         {
             Log(MethodBase.GetCurrentMethod().Name, "Post restore operations...", null);
 
-            ProgressObject.CurrentSubOperationCode = SubOperationStatus.COMPLETING;
+            ProgressObject.CurrentSubOperationCode = ProgressComponentCodes.COMPLETING;
             ProgressObject.ShowMarquee = true;
             ProgressObject.AllowAbort = false;
             ProgressObject.FileTotal = 0;

@@ -1,16 +1,16 @@
 using System;
+using Lannoto.Providers.Deduplication.Utils;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Lannoto.Base.Errors;
 using Lannoto.Base.Streams;
-using Lannoto.Common.Error.Internal.Languages;
 using Lannoto.Common.Tracing;
 using Lannoto.Contracts.Data.DataStructures;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.Exceptions;
 using Lannoto.Contracts.Data.Messages;
-using Lannoto.Contracts.Data.ProgressObjects;
+using Lannoto.Contracts.Data.InstantBoot;
 using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Interfaces.Controllers.Helpers;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
@@ -107,7 +107,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 if (warning)
                 {
                     var msg = ErrorMessageHandler.BuildFromException(DateTime.Now,
-                        new Exception("ALTERR_VMWARE_RESTORE_NIC_WARNING"), this.Job.ID, ErrorMessageOperationType.Restore, ErrorMessageSeverity.Warning);
+                        new Exception("ALTERR_VMWARE_RESTORE_NIC_WARNING"), this.Job.ID, ErrorMessageOperationType.RestoreError, ErrorMessageSeverity.Warning);
                     this.AddErrorMessage(msg);
                 }
                 Tracer.Info("Starting to process file list...", this, "MainRestoreOperations");
@@ -117,7 +117,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 // Runs before any target is built, so a lack of space fails the job before data
                 // moves.
                 FreeSpaceHelper.CheckFreeSpace(ProviderFactory, ((RestoreParameters)InstantBootParams), RestoreFileList);
-                var restoreDescriptor = new RestoreDescriptor(((RestoreParameters)InstantBootParams).VersionTime, this.Job.CustomerId, this.Job.ClusterId, this.Job.VirtualMachineSystemId, this.TemporaryFolderProvider.FolderPath, EncKey, this.Logger);
+                var restoreDescriptor = new RestoreDescriptor(((RestoreParameters)InstantBootParams).VersionTime, this.Job.CustomerId, this.Job.ClusterId, this.Job.VirtualMachineSystemId, this.TemporaryFolderProvider.FolderPath, EncKey.ToDedup(), this.Logger);
                 var targetDescriptors = new List<TargetDescriptor>();
                 // The config entry is skipped here and in the merge loop, so both loops cover the
                 // same set of disks.
@@ -190,9 +190,8 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                                 ((RestoreParameters)InstantBootParams).SandboxRestore,
                                 false,
                                 ctx,
-                                useDirectRequest: false,
-                                acceptCorruptedChunks: true,
-                                notifyCallbackBeforeMarkingCorrupted: true);
+                                restoreSessionStarted: false,
+                                skipCorrupted: true);
                         }
 
                     }
@@ -265,7 +264,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         ProgressObject.Current = (long)(diff.MergeProgress() * 1000000);
                         SetProgressObject(ProgressObject, false);
                         System.Threading.Thread.Sleep(1000);
-                    } while (mergeState == MergeProcessState.Running);
+                    } while (mergeState == MergeProcessState.CopyingParent || mergeState == MergeProcessState.MergingChanges);
                     if (mergeState == MergeProcessState.Error)
                     {
                         var ex = diff.MergeException;

@@ -1,11 +1,11 @@
 using System;
+using Lannoto.Providers.Deduplication.Utils;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using Lannoto.Base.Errors;
 using Lannoto.Base.Streams;
-using Lannoto.Common.Error.Internal.Languages;
 using Lannoto.Contracts.Data.DataStructures;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.Exceptions;
@@ -13,13 +13,10 @@ using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Interfaces.Controllers.Helpers;
 using Lannoto.Contracts.Interfaces.DriveSharing;
-using Lannoto.Contracts.Interfaces.XenServer.Restore;
 using Lannoto.Providers.Controllers.Helpers;
 using Lannoto.Providers.Deduplication.Contracts;
 using Lannoto.Store.Contracts;
 using Lannoto.Common.Tracing;
-using Lannoto.Contracts.Data.DataTransfer.Processor;
-using Lannoto.Contracts.Data.Exceptions.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.OptionSupport;
@@ -29,19 +26,14 @@ using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationRetrospective;
-using Lannoto.Vmb.SharedContracts.Data.VMConfigFiles.XenConfigFiles;
 using Lannoto.Common.Castle;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
-using Lannoto.Contracts.Data.ProgressObjects;
-using Lannoto.Contracts.Data.ProgressObjects.DataTransfer;
 using Lannoto.Contracts.Interfaces.DataTransfer;
-using Lannoto.Contracts.Interfaces.Jobs.Control;
 using Lannoto.Providers.Deduplication;
 using Lannoto.Providers.Deduplication.Operations;
 using System.Timers;
 using Lannoto.Providers.SblStore;
 using System.ServiceModel;
-using Lannoto.WindowsAgent.Providers.Common.Backup;
 
 namespace Lannoto.Providers.Controllers.CdpLocalControllers
 {
@@ -138,7 +130,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         {
                             var msg = ErrorMessageHandler.BuildFromException(DateTime.Now,
                                 new Exception("ALTERR_VMWARE_RESTORE_NIC_WARNING"), this.Job.ID,
-                                ErrorMessageOperationType.Restore, ErrorMessageSeverity.Warning);
+                                ErrorMessageOperationType.RestoreError, ErrorMessageSeverity.Warning);
                             this.AddErrorMessage(msg);
                         }
                         Log(System.Reflection.MethodBase.GetCurrentMethod().Name, "Starting to process file list...");
@@ -147,7 +139,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         ProgressObject.Current = 0;
                         SetProgressObject(ProgressObject, false);
                         var restoreDescriptor = new RestoreDescriptor(RestoreParameters.VersionTime, CustomerId, Job.ClusterId,
-                            Job.VirtualMachineSystemId, TemporaryFolderProvider.FolderPath, SblEncKey, Logger);
+                            Job.VirtualMachineSystemId, TemporaryFolderProvider.FolderPath, SblEncKey.ToDedup(), Logger);
                         var targetDescriptors = new List<TargetDescriptor>();
                         // The config entry is not a disk and gets no target.
                         foreach (var restoreFile in RestoreFileList.Where(file => file.Key != FileAndFolderNames.ConfigPath))
@@ -195,9 +187,8 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                                 RestoreParameters.SandboxRestore,
                                 false,
                                 ctx,
-                                useDirectRequest: true,
-                                acceptCorruptedChunks: true,
-                                notifyCallbackBeforeMarkingCorrupted: true);
+                                restoreSessionStarted: false,
+                                skipCorrupted: true);
                             // Abort is disabled once data is written, because only finishing steps
                             // remain.
                             ProgressObject.ShowMarquee = true;

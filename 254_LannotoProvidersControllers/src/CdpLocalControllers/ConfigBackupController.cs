@@ -3,22 +3,20 @@ using Lannoto.Contracts.Interfaces.ConfigBackup;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Resources.Strings;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
+using static Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationResults;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationRetrospective;
-using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationSettings;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.PreloadedConfig;
 using System;
 using Lannoto.Common.Tracing;
-using Lannoto.Contracts.Data.Controllers;
+using ControllerException = Lannoto.Contracts.Data.Controllers.ControllerException;
 using Lannoto.Base.Errors;
 using System.Collections.Generic;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Contracts.Data.Messages;
 using System.Reflection;
-using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.Control;
-using Lannoto.Providers.Controllers.Common.DataTransferOps.Tubes;
 
 namespace Lannoto.Providers.Controllers.CdpLocalControllers
 {
@@ -89,8 +87,8 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             // The check runs before PrepareBackupLocation, so an unsupported location type never
             // reaches the pool manager.
             if (configBackupParameters.ConfigBackupLocation.LocationType != LocationType.Offsite &&
-                configBackupParameters.ConfigBackupLocation.LocationType != LocationType.LocalPath && 
-                configBackupParameters.ConfigBackupLocation.LocationType != LocationType.CloudStorage)
+                configBackupParameters.ConfigBackupLocation.LocationType != LocationType.Local && 
+                configBackupParameters.ConfigBackupLocation.LocationType != LocationType.Cloud)
             {
                 throw new NotSupportedException($"LocationType {configBackupParameters.ConfigBackupLocation.LocationType} is not supported");
             }
@@ -209,20 +207,20 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             {
                 errormessage = ex.ErrorMessage;
                 errormessage.AddTopLevelItem("ALTERR_CONFIGBACKUPCONTROLLER_006", default(ErrorMessageOperationType));
-                retval = BuildOperationResult(ex.BaseResult, false);
+                retval = BuildOperationResult((BaseResult)ex.BaseResult, false);
             }
             catch (OperationCanceledException)
             {
                 // Cancellation is reported with Information severity and the warning icon set, not
                 // as a failure.
-                errormessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_CONFIGBACKUPCONTROLLER_007"), Job.ID, ErrorMessageOperationType.ConfigurationBackup, ErrorMessageSeverity.Information, true);
-                retval = BuildOperationResult(Cancelled, true);
+                errormessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_CONFIGBACKUPCONTROLLER_007"), Job.ID, ErrorMessageOperationType.ConfigBackupError, ErrorMessageSeverity.Info, true);
+                retval = BuildOperationResult(Aborted, true);
             }
             catch (Exception ex)
             {
                 Tracer.Error("MAIN EXCEPTION IN CONTROLLER:", ex, this);
-                errormessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_CONFIGBACKUPCONTROLLER_008"), Job.ID, ErrorMessageOperationType.ConfigurationBackup);
-                retval = BuildOperationResult(Failure, false);
+                errormessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_CONFIGBACKUPCONTROLLER_008"), Job.ID, ErrorMessageOperationType.ConfigBackupError);
+                retval = BuildOperationResult(Failed, false);
             }
             finally
             {
@@ -255,11 +253,11 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     // has already failed is kept as it is.
                     Tracer.Error(retval != null && retval.JobResult == Success ? "MAIN EXCEPTION: Adding error message encountered in finally block:" : "ADDITIONAL EXCEPTION: Adding error message encountered in finally block:", this);
 
-                    var finallyErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_CONFIGBACKUPCONTROLLER_009", ex), Job.ID, ErrorMessageOperationType.ConfigurationBackup);
+                    var finallyErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_CONFIGBACKUPCONTROLLER_009", ex), Job.ID, ErrorMessageOperationType.ConfigBackupError);
                     AddErrorMessage(finallyErrorMessage);
                     if (retval != null && retval.JobResult == Success)
                     {
-                        retval = BuildOperationResult(Failure, false);
+                        retval = BuildOperationResult(Failed, false);
                     }
                 }
                 finally

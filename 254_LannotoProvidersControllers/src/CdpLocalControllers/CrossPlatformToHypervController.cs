@@ -1,4 +1,5 @@
 using Lannoto.Common.Tracing;
+using Lannoto.Providers.Deduplication.Utils;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
 using Lannoto.Contracts.Interfaces;
@@ -11,21 +12,17 @@ using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Lannoto.Contracts.Data.Mirroring;
 using Vim25Api;
 using Lannoto.Providers.Vmware.Helpers;
 using Lannoto.Providers.Controllers.Common.Operations;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Deduplication;
-using Lannoto.Providers.Controllers.Common.DataTransferOps.Tubes;
 using Lannoto.Providers.Controllers.Helpers;
 using Lannoto.Contracts.Interfaces.DriveSharing;
-using Lannoto.Providers.Deduplication.Stores.Sandbox.Contracts;
 using Lannoto.Providers.Deduplication.Stores.Contexts;
 using Lannoto.Providers.Deduplication.Contracts;
 using Lannoto.Providers.Deduplication.Operations;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationSettings;
 using System.Linq;
 using System.ServiceModel;
 using Lannoto.Common.Castle;
@@ -160,7 +157,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     Job.ClusterId,
                     Job.VirtualMachineSystemId,
                     TemporaryFolderProvider.FolderPath,
-                    SblEncKey,
+                    SblEncKey.ToDedup(),
                     Logger
                 );
                 
@@ -241,7 +238,8 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         SblBackupLocation,
                         RestoreParameters.SandboxRestore,
                         false, // cancelIfNetworkLimitReached
-                        context);
+                        context,
+                        restoreSessionStarted: false);
 
                     ProgressObject.ShowMarquee = true;
                     ProgressObject.AllowAbort = false;
@@ -279,12 +277,12 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         {
             switch (Job.HostType)
             {
-                case HostType.VMware:
+                case HostType.VmWare:
                     var vmwareConfig = GetVmwareVmConfiguration(storeRestoreSession);
                     return IsGen2Compatible(vmwareConfig);
                 
                 case HostType.Proxmox:
-                    VmConfigSettings pveConfig = OperaHelper.GetVmConfiguration(
+                    Lannoto.Providers.Proxmox.Opera.VmConfiguration pveConfig = OperaHelper.GetVmConfiguration(
                         storeRestoreSession,
                         SblEncKey
                     );

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Lannoto.Common.Castle;
-using Lannoto.Common.Serialization;
 using Lannoto.Common.Tracing;
 using Lannoto.Common.Utils.Progressing;
 using Lannoto.Contracts.Data.Messages;
@@ -14,18 +13,13 @@ using Lannoto.Providers.CoreStuff;
 using Lannoto.Providers.Proxmox.Contracts;
 using Lannoto.Providers.Proxmox.Errors;
 using Lannoto.Providers.Proxmox.Opera;
-using Lannoto.Providers.Store.Contracts;
 using Lannoto.Resources.Strings;
 using Lannoto.Store.Contracts;
-using Lannoto.Store.Contracts.Errors;
-using Lannoto.Store.Contracts.Existence;
 using Lannoto.Store.OnePass;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationRetrospective;
-using Lannoto.Vmb.SharedContracts.Data.ProviderConfigs;
-using Lannoto.Vmb.SharedContracts.Providers;
 using Renci.SshNet;
 
 namespace Lannoto.Providers.Controllers.CdpLocalControllers
@@ -85,7 +79,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
             EntitySessionOperationDescriptor entitySession = new EntitySessionOperationDescriptor(JobId, Job.StoreAuthToken,
                 Job.OperationTimeUtc, SblBackupLocation, SblRealmId, Entity, "VMB9",
-                SessionType.Read, SblEncKey, false, true, RestorePreloadedConfig.StoreServiceDetails.Address);
+                SessionType.Restore, SblEncKey, false, true, RestorePreloadedConfig.StoreServiceDetails.Address);
             // The entity session must stay open for the whole restore session nested inside it;
             // both are disposed in reverse order on exit.
             using (IDisposable entitySessionIdentity = inception.StartEntitySession(entitySession, cancellationTokenSource.Token))
@@ -131,8 +125,8 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         _proxmoxRestoreOpera.PrepareRestore(out var nicSettingUpdated);
                         if (nicSettingUpdated)
                         {
-                            AddErrorMessage(new Exception("ALTERR_PROXMOX_RESTORE_NIC_WARNING"), type: ErrorMessageOperationType.BackupRestore,
-                                severity: ErrorMessageSeverity.Warning);
+                            AddErrorMessage(new Exception("ALTERR_PROXMOX_RESTORE_NIC_WARNING"), errorMessageOperationType: ErrorMessageOperationType.RestoreError,
+                                errorMessageSeverity: ErrorMessageSeverity.Warning);
                         }
 
                         Tracer.Info("Starting to process file list...", this, "MainRestoreOperations");
@@ -182,7 +176,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                             });
                             var compositeProgress = new CompositeProgressTracker<ProxmoxActivity>(contribInfos.ToArray(), compositeActivity, aggregateProgress);
 
-                            var progressTracer = new ActivityProgressTracer<ProxmoxActivity>();
+                            var progressTracer = new ActivityProgressTracer<ProxmoxActivity>(Formats.ByteQuantity);
                             // Every activity reports at most once a second into a fork. The fork
                             // feeds the composite bar and a tracer that logs at most once a
                             // minute.
@@ -266,8 +260,8 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             if (IsAbortPending())
                 return;
 
-            AddErrorMessage(new ProxmoxException(ProxmoxException.Codes.UnableToRestore, deviceName),
-                type: ErrorMessageOperationType.BackupRestore, severity: ErrorMessageSeverity.Warning, addToLog: false);
+            AddErrorMessage(new ProxmoxException(ProxmoxException.Codes.DeviceRestoreError, deviceName),
+                errorMessageOperationType: ErrorMessageOperationType.RestoreError, errorMessageSeverity: ErrorMessageSeverity.Warning);
         }
     }
 }

@@ -1,10 +1,10 @@
 #region Using Directives
 
 using System;
+using Lannoto.Providers.Deduplication.Utils;
 using System.Collections.Generic;
 using System.IO;
 using Lannoto.Constants;
-using Lannoto.Contracts.Constants.ExceptionHandling;
 using Lannoto.Contracts.Data.DataStructures;
 using Lannoto.Common.Tracing;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
@@ -24,7 +24,6 @@ using Lannoto.Resources.Strings;
 using Lannoto.Store.Contracts;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
-using Lannoto.Vmb.SharedContracts.Data.FileLevelRestore;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
@@ -61,7 +60,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         protected override void PlatformSpecificPreRestoreOperations()
         {
             // ESXi 5.0, 5.1 and 5.5 are refused before any file list or free-space work is done.
-            if (Job.HostOperatingSystem == HostOperatingSystemType.VMWare_ESXi50 || Job.HostOperatingSystem == HostOperatingSystemType.VMWare_ESXi51 || Job.HostOperatingSystem == HostOperatingSystemType.VMWare_ESXi55)
+            if (Job.HostOperatingSystem == HostOperatingSystemType.VSphere50 || Job.HostOperatingSystem == HostOperatingSystemType.VSphere51 || Job.HostOperatingSystem == HostOperatingSystemType.VSphere55)
             {
                 Tracer.Info("Vmware versions 5.0, 5.1 and 5.5 are not supported Cross platform restore.", this);
                 throw new Exception("ALTERR_VMWAREDISKRESTORE_001");
@@ -158,7 +157,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             var success = false;
 
             // Opens the store session
-            var startEntitySessionDescriptor = new EntitySessionOperationDescriptor(JobId, Job.StoreAuthToken, Job.OperationTimeUtc, SblBackupLocation, SblRealmId, Entity, "VMB9", Lannoto.Store.Contracts.SessionType.Read, SblEncKey, false, true, RestorePreloadedConfig.StoreServiceDetails.Address);
+            var startEntitySessionDescriptor = new EntitySessionOperationDescriptor(JobId, Job.StoreAuthToken, Job.OperationTimeUtc, SblBackupLocation, SblRealmId, Entity, "VMB9", Lannoto.Store.Contracts.SessionType.Restore, SblEncKey, false, true, RestorePreloadedConfig.StoreServiceDetails.Address);
             var storeRestoreDescriptor = new RestoreOperationDescriptor(JobId, Job.StoreAuthToken, Job.OperationTimeUtc, Entity, RestoreParameters.VersionTime, true, RestorePreloadedConfig.StoreServiceDetails.Address);
 
             var filesToRestore = backupDisksInfo.Select(x => x.Key).ToList();
@@ -178,7 +177,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 if (SblEncKey != null)
                 {
                     // Created only when the backup location carries an encryption key.
-                    Common.Encryption.EncryptionKey.Create(SblEncKey.AlgorithmId, SblEncKey.Key, SblEncKey.IV);
+                    Lannoto.Common.Encryption.EncryptionKey.Create(SblEncKey.AlgorithmId, SblEncKey.Key, SblEncKey.IV);
                 }
 
                 // The last argument is true for a disks-only restore, which is the case where no
@@ -207,7 +206,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     {
                         // A NIC reset the provider needs is logged as a warning and does not stop
                         // the restore.
-                        var errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_VMWARE_RESTORE_NIC_WARNING"), Job.ID, ErrorMessageOperationType.RestoreOperation, ErrorMessageSeverity.Warning, false);
+                        var errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_VMWARE_RESTORE_NIC_WARNING"), Job.ID, ErrorMessageOperationType.RestoreError, ErrorMessageSeverity.Warning, false);
                         AddErrorMessage(errorMessage);
                     }
 
@@ -217,7 +216,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     ProgressObject.Current = 0;
                     SetProgressObject(ProgressObject, false);
 
-                    var restoreDescriptor = new RestoreDescriptor(RestoreParameters.VersionTime, CustomerId, Job.ClusterId, Job.VirtualMachineSystemId, TemporaryFolderProvider.FolderPath, SblEncKey, Logger);
+                    var restoreDescriptor = new RestoreDescriptor(RestoreParameters.VersionTime, CustomerId, Job.ClusterId, Job.VirtualMachineSystemId, TemporaryFolderProvider.FolderPath, SblEncKey.ToDedup(), Logger);
                     var targetStores = new List<TargetDescriptor>();
 
                     foreach (BackupFile restoreFile in RestoreFileList.Where(file => file.Key != FileAndFolderNames.ConfigPath))
@@ -259,7 +258,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         // no warning to the job there.
                         var restoreContext = new RestoreContext(RestoreControllerOptions.MaximumCorruptedBlocks, RestoreParameters.SandboxRestore ? null : (Action)AddCorruptionWarning);
 
-                        primaryRestore.RestoreVm(ConcurrencyOptionsResolver.Resolve(Lannoto.Store.Contracts.SessionType.Read, SblBackupLocation), TubeControllerOptions, restoreDescriptor, targetStores.ToArray(), restoredFileList, controlEvents, store, SblBackupLocation, RestoreParameters.SandboxRestore, false, restoreContext, true, true, true);
+                        primaryRestore.RestoreVm(ConcurrencyOptionsResolver.Resolve(Lannoto.Store.Contracts.SessionType.Restore, SblBackupLocation), TubeControllerOptions, restoreDescriptor, targetStores.ToArray(), restoredFileList, controlEvents, store, SblBackupLocation, RestoreParameters.SandboxRestore, false, restoreContext, true, true, true);
 
                         ProgressObject.ShowMarquee = true;
                         ProgressObject.AllowAbort = false;

@@ -1,8 +1,6 @@
 #region Using Directives
 
 using System;
-using Lannoto.Base.Encryption;
-using Lannoto.Contracts.Data.Encryption;
 using Lannoto.Contracts.Data.FileLevelRestore;
 using Lannoto.Contracts.Interfaces.BackupData;
 using Lannoto.Contracts.Interfaces.DriveSharing;
@@ -11,12 +9,9 @@ using Lannoto.Contracts.Interfaces.InstantBoot;
 using Lannoto.Providers.FileLevelRestore;
 using Lannoto.Resources.Strings;
 using Lannoto.Store.Contracts;
-using Lannoto.Vmb.SharedContracts.HypervVMManagement;
-using Lannoto.Vmb.SharedContracts.MountedDrive;
-using Lannoto.Contracts.Constants.ExceptionHandling;
-using Lannoto.Contracts.Data.InventoryService;
 using System.Linq;
 using System.Collections.Generic;
+using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
@@ -83,7 +78,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         {
             // Runs before SanitizeOperation, so the shared provider exists even when the iSCSI
             // service check then throws.
-            LazyInitializer.EnsureInitialized(ref FLRProvider, () => new LocalFileLevelRestoreProvider(providerFactory, backupAgentTraceManager.GetLogProvider(BackupAgentTraceManager.Variety.FileLevelRestore)));
+            LazyInitializer.EnsureInitialized(ref FLRProvider, () => new LocalFileLevelRestoreProvider(providerFactory, backupAgentTraceManager.GetLogProvider(BackupAgentTraceManager.Variety.ItemLevelRestore)));
             DiskRestoreParams = (DiskRestoreParameters)job.OperationParameters;
             SanitizeOperation();
         }
@@ -134,7 +129,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 VirtualMachineHostId = Job.HostId,
                 VirtualMachineCustomerId = Job.CustomerId,
                 VirtualDiskIdentifier = flrIdent,
-                Status = MountStatus.Ok,
+                Status = MountStatus.Mounted,
                 VirtualMachineName = Job.VmName,
                 HostLabel = Job.HostLabel,
                 PlatformFilename = disk.PlatformFilename,
@@ -238,7 +233,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         // Always takes the first free port, which is only removed after a
                         // successful mount, so a failed mount lets the next disk try the same
                         // port.
-                        if (FLRProvider.MountVirtualDisk(flrIdentifier, availableIscsiPorts[0], drivestatus) == FileLevelRestoreMountResult.Ok)
+                        if (FLRProvider.MountVirtualDisk(flrIdentifier, availableIscsiPorts[0], drivestatus) == FileLevelRestoreMountResult.Success)
                         {
                             // A cleared MountedDiskId marks the disk as mounted;
                             // BuildOperationResult relies on this.
@@ -267,7 +262,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         {
             // Only when the result is Warning does each disk still carrying a MountedDiskId get a
             // failure report.
-            if (result == BaseResult.Warning)
+            if (result == BaseResult.RanWithExceptionWarnings)
             {
                 foreach (var disk in DiskRestoreParams.DiskList)
                 {

@@ -1,13 +1,11 @@
 using System;
 using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Main.Base.Utils;
 using Lannoto.Providers.Controllers.Common.Operations;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationResults;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationRetrospective;
-using Lannoto.Main.Helpers;
 using System.Threading;
 using System.Collections.Generic;
 using System.Linq;
@@ -73,14 +71,14 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 }
                 catch (OperationCanceledException) when(IsAbortPending())
                 {
-                    errorMessageObject = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_FREESPACEWIZARDCONTROLLER_001"), Job.ID, ErrorMessageOperationType.FreeSpace, ErrorMessageSeverity.Warning, canBeIgnored:true);
+                    errorMessageObject = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_FREESPACEWIZARDCONTROLLER_001"), Job.ID, ErrorMessageOperationType.FreeSpace, ErrorMessageSeverity.Warning);
                     opResult = BuildOperationResult(Vmb.SharedContracts.Data.Controllers.BaseResult.Aborted, true);
                 }
                 catch (Exception exception)
                 {
                     Tracer.Error("MAIN EXCEPTION IN CONTROLLER:", exception, this, nameof(DoWork));
                     errorMessageObject = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_FREESPACEWIZARDCONTROLLER_003", exception), Job.ID, Contracts.Data.Messages.ErrorMessageOperationType.FreeSpace, ErrorMessageSeverity.Critical, false);
-                    opResult = BuildOperationResult(Vmb.SharedContracts.Data.Controllers.BaseResult.Error, false);
+                    opResult = BuildOperationResult(Vmb.SharedContracts.Data.Controllers.BaseResult.Failed, false);
                 }
                 finally
                 {
@@ -116,7 +114,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         AddErrorMessage(newErrorMessage);
                         if (opResult != null && opResult.JobResult == Vmb.SharedContracts.Data.Controllers.BaseResult.Success)
                         {
-                            opResult = BuildOperationResult(Vmb.SharedContracts.Data.Controllers.BaseResult.Error, false);
+                            opResult = BuildOperationResult(Vmb.SharedContracts.Data.Controllers.BaseResult.Failed, false);
                         }
                     }
                     finally
@@ -171,6 +169,21 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     ((RetentionCleanupRetrospective)Job.OperationRetrospective).Passwords = freeSpaceWizardOperation.GetUsedPasswords().ToList();
                 }
             }
+        }
+
+        /// <summary>
+        /// The operation on this job's location, with its store service and the controller's
+        /// cancellation, so an abort stops the free-space work.
+        /// </summary>
+        private FreeSpaceWizardOperation GetFreeSpaceWizardOperation()
+        {
+            Tracer.Info("Reclaiming space from backup location...", this, nameof(GetFreeSpaceWizardOperation));
+            ProgressObject.CurrentSubOperationCode = "RUNNING";
+            SetProgressObject(ProgressObject, false);
+
+            return new FreeSpaceWizardOperation(Job, persistentFolderProvider.FolderPath,
+                ProviderFactory.StoreServiceProvider.GetStoreServiceDetails(), ProviderFactory.GetIBackupHistoryManagerInstanceSbl,
+                Cancellation);
         }
 
         private void PostFreeSpaceOperation()

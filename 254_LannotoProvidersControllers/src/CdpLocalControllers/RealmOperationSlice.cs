@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Lannoto.Main.Helpers.DataTransfer;
 using Lannoto.Providers.Controllers.Common.Operations;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;

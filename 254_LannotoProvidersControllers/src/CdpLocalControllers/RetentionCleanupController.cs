@@ -6,7 +6,8 @@ using Lannoto.Base.Errors;
 using Lannoto.Base.IO;
 using Lannoto.Base.Utilities.DataSerializers;
 using Lannoto.Common.Tracing;
-using Lannoto.Contracts.Data.Controllers;
+using ControllerException = Lannoto.Contracts.Data.Controllers.ControllerException;
+using RemoteSecondaryRetentionStateReturn = Lannoto.Contracts.Data.Controllers.RemoteSecondaryRetentionStateReturn;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Interfaces.Logging;
@@ -147,7 +148,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     bool loadedGfs = false;
                     foreach (var vmSetting in retentionCleanupParameters.VmsRetentionSettings)
                     { 
-                        if (vmSetting.Value.Archive.ArchiveType == ArchiveType.GrandfatherFatherSon)
+                        if (vmSetting.Value.Archive.ArchiveType == ArchiveType.WeeklyMonthlyYearlyLastBackup)
                         {
                             vmSetting.Value.Archive = archive;
                             if (!loadedGfs)
@@ -306,12 +307,12 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 catch (ControllerException e)
                 {
                     errorMessage = e.ErrorMessage;
-                    errorMessage.AddTopLevelItem("ALTERR_RETENTIONCLEANUPCONTROLLER_006", ErrorMessageOperationType.Unknown, null);
-                    operationResult = BuildOperationResult(e.BaseResult);
+                    errorMessage.AddTopLevelItem("ALTERR_RETENTIONCLEANUPCONTROLLER_006", ErrorMessageOperationType.Default, null);
+                    operationResult = BuildOperationResult((BaseResult)e.BaseResult);
                 }
                 catch (OperationCanceledException) when (IsAbortPending())
                 {
-                    errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_RETENTIONCLEANUPCONTROLLER_007"), Job.ID, ErrorMessageOperationType.StoreCreation, ErrorMessageSeverity.Information, true);
+                    errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_RETENTIONCLEANUPCONTROLLER_007"), Job.ID, ErrorMessageOperationType.StoreCreation, ErrorMessageSeverity.Info, true);
                     operationResult = BuildOperationResult(BaseResult.Aborted, true);
                 }
                 catch (DriveNotFoundException e) when (retentionCleanupParameters.CleanupLocationIsDriveRotation)
@@ -324,7 +325,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     Tracer.Error("MAIN EXCEPTION IN CONTROLLER:", e, this);
 
                     errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_RETENTIONCLEANUPCONTROLLER_008", e), Job.ID, ErrorMessageOperationType.StoreCreation);
-                    operationResult = BuildOperationResult(BaseResult.Fail);
+                    operationResult = BuildOperationResult(BaseResult.Failed);
                 }
                 finally
                 {
@@ -365,7 +366,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
                         if (operationResult != null && operationResult.JobResult == BaseResult.Success)
                         {
-                            operationResult = BuildOperationResult(BaseResult.Fail);
+                            operationResult = BuildOperationResult(BaseResult.Failed);
                         }
                     }
                     finally
@@ -408,6 +409,29 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             }
         }
 
+        /// <summary>
+        /// Runs the retention cleanup on the local location through RetentionCleanupOperation; the
+        /// affected entities are collected even when the run throws or is aborted.
+        /// </summary>
+        private void LocalRetention()
+        {
+            using (var retentionOperation = new Lannoto.Providers.Controllers.Common.Operations.RetentionCleanupOperation(Job,
+                       retentionCleanupPreloadedConfig.StoreServiceDetails, retentionCleanupParameters,
+                       optionsManager.GetOption<Lannoto.Contracts.Interfaces.OptionSupport.IRetentionCleanupControllerOptions>(),
+                       ProviderFactory.GetStartFromScratchProvider, ProviderFactory.GetIBackupHistoryManagerInstanceSbl,
+                       persistentFolderProvider.FolderPath, AddErrorMessage, cancellationTokenSource.Token))
+            {
+                try
+                {
+                    WarningIcon = retentionOperation.StartRetention(CheckControllerAbort);
+                }
+                finally
+                {
+                    affectedEntities = retentionOperation.GetAffectedEntities();
+                }
+            }
+        }
+
         private void RemoteRetention()
         {
             const int maxFailedCount = 3;
@@ -432,12 +456,12 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 StoreAuthToken = Job.StoreAuthToken,
                 SecondaryTargetParameters = new Lannoto.Obs.SharedContracts.Data.SecondaryTargetParameters.SecondaryTargetRetentionParameters
                 {
-                    RetentionType = Lannoto.Contracts.Data.Jobs.RetentionType.Periodic,
+                    RetentionType = Lannoto.Contracts.Data.Jobs.RetentionType.Scheduled,
                     VmsRetentionSettings = retentionCleanupParameters.VmsRetentionSettings
                 }
             };
 
-            SessionDetails sessionOptions = new SessionDetails(SessionType.Job,
+            SessionDetails sessionOptions = new SessionDetails(Lannoto.Obs.SharedContracts.Service.Data.PostArguments.SessionType.RetentionSession,
                 serverBackupLocation.Credential.Username, serverBackupLocation.Credential.Password, ServiceVersions.Current.Vmb);
 
             ControlConnectionDetails controlConnectionDetails = new ControlConnectionDetails
@@ -487,8 +511,8 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         {
                             InstructionResponse progressResponse = proxy.JobsProxy.SendInstruction(
                                 controlConnectionDetails,
-                                new Lannoto.Obs.SharedContracts.Service.Data.PostArguments.Instruction(InstructionType.GetRemoteSecondaryRetentionState),
-                                sessionId);
+                                new Lannoto.Obs.SharedContracts.Service.Data.PostArguments.Instruction(InstructionType.GetRemoteSecondaryRetentionState, null),
+                                sessionId, false);
 
                             progressResponse.ThrowIfError();
 
@@ -529,7 +553,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
                     try
                     {
-                        JobResultResponse endJobResponse = proxy.JobsProxy.EndJob(controlConnectionDetails, sessionId);
+                        JobResultResponse endJobResponse = proxy.JobsProxy.EndJob(controlConnectionDetails, sessionId, false);
 
                         endJobResponse.ThrowIfError();
 
@@ -557,7 +581,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         {
                             Tracer.Warn("EndJob instruction could not be sent to server", e, this, nameof(RemoteRetention));
                             WarningIcon = true;
-                            AddErrorMessage(ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_RETENTIONCONTROLLER_003"), Job.ID, ErrorMessageOperationType.StoreCreation, ErrorMessageSeverity.Information, false));
+                            AddErrorMessage(ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_RETENTIONCONTROLLER_003"), Job.ID, ErrorMessageOperationType.StoreCreation, ErrorMessageSeverity.Info, false));
                         }
                         else
                         {

@@ -10,7 +10,6 @@ namespace Lannoto.Providers.Controllers.Common
     using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
     using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
     using Lannoto.Contracts.Interfaces.Logging;
-    using Lannoto.Contracts.Interfaces.PathBuilders.Providers.PathProviders;
     using Lannoto.Providers.Deduplication.Providers;
 
     /// <summary>
@@ -71,7 +70,7 @@ namespace Lannoto.Providers.Controllers.Common
 
                     switch (rebuildStatus)
                     {
-                        case RebuildState.RebuildRequired:
+                        case RebuildState.Required:
                             logger.Trace(
                                 nameof(RealmRebuildLogicProvider) + "." + nameof(
                                     CheckAndPerformRealmRebuild),
@@ -147,7 +146,7 @@ namespace Lannoto.Providers.Controllers.Common
                             break;
                         // The error codes thrown here are message keys; keep them stable because
                         // callers may look them up.
-                        case RebuildState.Error:
+                        case RebuildState.ReBuildError:
                             logger.Trace(
                                 nameof(RealmRebuildLogicProvider) + "." + nameof(
                                     CheckAndPerformRealmRebuild),
@@ -155,7 +154,7 @@ namespace Lannoto.Providers.Controllers.Common
                             throw new Exception("ALTERR_REALM_REBUILD_001");
                         // Unlike the wait after a rebuild started here, this wait passes no
                         // timeout to WaitForRebuild.
-                        case RebuildState.RebuildInProgress:
+                        case RebuildState.ReBuilding:
                             logger.Trace(
                                 nameof(RealmRebuildLogicProvider) + "." + nameof(
                                     CheckAndPerformRealmRebuild),
@@ -177,7 +176,7 @@ namespace Lannoto.Providers.Controllers.Common
                                     CheckAndPerformRealmRebuild),
                                 "Wait for rebuild completed");
                             break;
-                        case RebuildState.RebuildRequiredButCannotRebuild:
+                        case RebuildState.RequiredCannotRebuild:
                             logger.Trace(
                                 nameof(RealmRebuildLogicProvider) + "." + nameof(
                                     CheckAndPerformRealmRebuild),

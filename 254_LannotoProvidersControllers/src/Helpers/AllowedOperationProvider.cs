@@ -10,16 +10,12 @@ using System.Threading;
 using Lannoto.Base;
 using Lannoto.Base.Errors;
 using Lannoto.Base.Errors.ConversionToCodes;
-using Lannoto.Base.IO.Paths;
-using Lannoto.Base.IO.Shares;
+using static Lannoto.Base.IO.Paths;
 using Lannoto.Base.Streams;
 using Lannoto.Base.Utilities.SourceFileTypes;
 using Lannoto.Common.Compression;
-using Lannoto.Common.Constants;
 using Lannoto.Common.Encryption;
-using Lannoto.Common.Encryption.Exceptions;
 using Lannoto.Common.Error;
-using Lannoto.Common.Error.Exceptions;
 using Lannoto.Common.ThinDB;
 using Lannoto.Common.Tracing;
 using Lannoto.Common.Tracing.Sources;
@@ -28,92 +24,51 @@ using Lannoto.Constants;
 using Lannoto.Contracts;
 using Lannoto.Contracts.Data.Database.Enums;
 using Lannoto.Contracts.Data.DataTransfer;
-using Lannoto.Contracts.Data.Hyperv;
 using Lannoto.Contracts.Data.HyperV;
 using Lannoto.Contracts.Data.Messages;
-using Lannoto.Contracts.Data.Offsite;
-using Lannoto.Contracts.Data.Powershell;
 using Lannoto.Contracts.Data.Replication;
-using Lannoto.Contracts.Data.Tracing;
 using Lannoto.Contracts.Data.Vmware;
 using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Interfaces.BackupData;
 using Lannoto.Contracts.Interfaces.Controllers;
 using Lannoto.Contracts.Interfaces.Controllers.Helpers;
-using Lannoto.Contracts.Interfaces.Deduplication;
 using Lannoto.Contracts.Interfaces.HostManagement;
-using Lannoto.Contracts.Interfaces.Hyperv;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Contracts.Interfaces.Offsite;
 using Lannoto.Contracts.Interfaces.PathBuilders;
-using Lannoto.Contracts.Interfaces.Proxmox;
-using Lannoto.Contracts.Interfaces.Providers;
 using Lannoto.Contracts.Interfaces.Replication;
-using Lannoto.Contracts.Interfaces.Storage;
-using Lannoto.Contracts.Interfaces.VirtualMachineManagement;
 using Lannoto.Contracts.Interfaces.Vmware;
 using Lannoto.Providers.Controllers.Common;
-using Lannoto.Providers.Controllers.Exceptions;
 using Lannoto.Providers.Controllers.Helpers;
 using Lannoto.Providers.Deduplication;
 using Lannoto.Providers.Deduplication.Utils;
 using Lannoto.Providers.HyperV;
-using Lannoto.Providers.HostManagement.Exceptions;
-using Lannoto.Providers.HostManagement.Factories;
 using Lannoto.Providers.HostManagement.Helpers;
 using Lannoto.Providers.Powershell;
-using Lannoto.Providers.Powershell.Exceptions;
 using Lannoto.Providers.Proxmox;
-using Lannoto.Providers.Proxmox.Helpers;
 using Lannoto.Providers.Proxmox.Model.Pve;
-using Lannoto.Providers.VersionUpgrades;
-using Lannoto.Providers.VirtualDisks;
-using Lannoto.Providers.VirtualDisks.Vhd;
-using Lannoto.Providers.VirtualDisks.Vhdx;
-using Lannoto.Providers.Vmware.Exceptions;
 using Lannoto.Resources.Strings;
-using Lannoto.StreamCrypto;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Foundation.Contracts;
 using Lannoto.Store.Foundation.Providers.Common;
-using Lannoto.Store.Ground.Contracts;
-using Lannoto.Store.Ground.Exceptions;
 using Lannoto.Store.Ground.Providers;
 using Lannoto.Store.Operation.Contracts;
 using Lannoto.Store.Operation.Essential.Contracts;
 using Lannoto.Store.OnePass;
-using Lannoto.Units;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
-using Lannoto.Vmb.SharedContracts.Data.Backups;
 using Lannoto.Vmb.SharedContracts.Data.Cdp;
-using Lannoto.Vmb.SharedContracts.Data.Common;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
-using Lannoto.Vmb.SharedContracts.Data.DataTransfer.Treatment;
-using Lannoto.Vmb.SharedContracts.Data.DataTransfer.Treatment.ProcessingUnit;
-using Lannoto.Vmb.SharedContracts.Data.DataTransfer.VirtualDisks;
+using static Lannoto.Vmb.SharedContracts.Data.DataTransfer.Treatment;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
-using Lannoto.Vmb.SharedContracts.Data.Hyperv;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
-using Lannoto.Vmb.SharedContracts.Data.Jobs.Activities;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.PreloadedConfig;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
-using Lannoto.Vmb.SharedContracts.Data.Offsite;
-using Lannoto.Vmb.SharedContracts.Data.Storage;
 using Renci.SshNet;
-using Vim25Service;
-using ConnectionInfo = Lannoto.Contracts.Data.Vmware.ConnectionInfo;
-using ConnectionResultInfo = Lannoto.Contracts.Data.Vmware.ConnectionResultInfo;
 using ConnectionsToTest = Lannoto.Contracts.Data.Vmware.ConnectionsToTest;
-using CredentialSet = Lannoto.Contracts.Data.Vmware.CredentialSet;
-using HostConnectionReport = Lannoto.Contracts.Data.Hyperv.HostConnectionReport;
-using VBSecurity = Lannoto.Vmb.SharedContracts.Data.Common.VBSecurity;
-using VirtualDisk = Lannoto.Contracts.Data.VirtualDisks.VirtualDisk;
-using VMBackupType = Lannoto.Contracts.Data.Common.VMBackupType;
-using VMCreationSettings = Lannoto.Contracts.Data.Common.VMCreationSettings;
-using VMRestoreType = Lannoto.Vmb.SharedContracts.Data.Common.VMRestoreType;
 using MoreLinq;
+using IProviderFactory = Lannoto.Contracts.Interfaces.IProviderFactory;
+using SourceFileTypes = Lannoto.Base.Utilities.SourceFileTypes.SourceFileTypes;
 
 namespace Lannoto.Providers.Controllers.Helpers
 {
@@ -132,7 +87,7 @@ namespace Lannoto.Providers.Controllers.Helpers
             isController = false;
             actionsRequired = new List<Func<ErrorMessage>>();
             lastSuccessForTimezone = DateTime.MinValue;
-            osType = HostOperatingSystemType.Undefined;
+            osType = HostOperatingSystemType.Unknown;
         }
 
         #endregion constructors
@@ -183,7 +138,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                     actionsRequired.Add(CommonCheckVmCompatibility);
                     break;
 
-                case JobOperationType.OffsiteCopy:
+                case JobOperationType.OffsiteBackup:
 
                     actionsRequired.Add(CommonCheckLicensing);
                     actionsRequired.Add(CommonCheckVmBackupDataAvailable);
@@ -192,7 +147,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                     actionsRequired.Add(OffsiteCheckStartFromScratchStatus);
                     break;
 
-                case JobOperationType.FileRestore:
+                case JobOperationType.VmFileRestore:
 
                     actionsRequired.Add(CommonCheckLicensing);
                     actionsRequired.Add(CommonCheckVmBackupDataAvailable);
@@ -224,7 +179,7 @@ namespace Lannoto.Providers.Controllers.Helpers
             if (errorMessage != null)
             {
                 errorMessageList.Add(errorMessage);
-                if (errorMessage.Severity == ErrorMessageSeverity.Errored)
+                if (errorMessage.Severity == ErrorMessageSeverity.Error)
                 {
                     // critical message, stop
                     return true;
@@ -281,7 +236,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                     {
                         switch (pHost.HostType)
                         {
-                            case HostType.Hyperv:
+                            case HostType.HyperV:
                                 // The controller reads Hyper-V details through the local provider,
                                 // other callers through the remote one. Later Hyper-V checks use
                                 // whichever provider was chosen here.
@@ -291,7 +246,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                                 hypervConfigVersion = hyperVHostEnvironmentProvider.GetMaxConfigurationSupportedVersion(host);
                                 break;
 
-                            case HostType.Vmware:
+                            case HostType.VmWare:
                                 vmwareHostEnvironmentProvider = providerFactory.GetVmwareHostEnvironmentProvider(logProvider);
                                 osType = vmwareHostEnvironmentProvider.GetOperatingSystem(host);
                                 vSphereEnvironmentProvider = providerFactory.VSphereEnvironmentProvider;
@@ -351,7 +306,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                     errorMessage.HostName = pHost == null ? "null" : pHost.HostName;
                     errorMessage.VmGuid = job.VirtualMachineSystemId;
                     errorMessage.VmName = job.VmName;
-                    errorMessage.Severity = ErrorMessageSeverity.Errored;
+                    errorMessage.Severity = ErrorMessageSeverity.Error;
                     errorMessageList.Add(errorMessage);
                 }
             }
@@ -381,12 +336,12 @@ namespace Lannoto.Providers.Controllers.Helpers
                 // host is judged on its OS only when it reports a configuration version above 10.
                 // The version is parsed with the invariant culture, so "9.0" gives 9.0 on every
                 // locale. A null version skips the Hyper-V test.
-                if (host.HostType == HostType.Hyperv && hypervConfigVersion != null && Convert.ToDecimal(hypervConfigVersion, CultureInfo.InvariantCulture) > 10 && !SupportedHostVersions(host.HostType, osType))
+                if (host.HostType == HostType.HyperV && hypervConfigVersion != null && Convert.ToDecimal(hypervConfigVersion, CultureInfo.InvariantCulture) > 10 && !SupportedHostVersions(host.HostType, osType))
                 {
                     return BuildOsNotSupportedException(jobId, out errorMessageList);
                 }
 
-                if (host.HostType == HostType.Vmware && !SupportedHostVersions(host.HostType, osType))
+                if (host.HostType == HostType.VmWare && !SupportedHostVersions(host.HostType, osType))
                 {
                     return BuildOsNotSupportedException(jobId, out errorMessageList);
                 }
@@ -420,7 +375,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                     break;
 
                 case JobOperationType.Restore:
-                case JobOperationType.BootFromBackup:
+                case JobOperationType.InstantBoot:
                 case JobOperationType.RestoreByExpress:
                     message = LannotoMessageCodes.AllowedManager_029 + "|^|" + job.HostType.ToString();
                     break;
@@ -432,7 +387,7 @@ namespace Lannoto.Providers.Controllers.Helpers
             errorMessage.HostName = host == null ? "null" : host.HostName;
             errorMessage.VmGuid = job.VirtualMachineSystemId;
             errorMessage.VmName = job.VmName;
-            errorMessage.Severity = ErrorMessageSeverity.Errored;
+            errorMessage.Severity = ErrorMessageSeverity.Error;
             errorMessageList.Add(errorMessage);
 
             return false;
@@ -443,7 +398,7 @@ namespace Lannoto.Providers.Controllers.Helpers
             ErrorMessage errorMessage = null;
             try
             {
-                if (job.HostType == HostType.Vmware)
+                if (job.HostType == HostType.VmWare)
                 {
                     switch (job.JobType.OperationType)
                     {
@@ -468,7 +423,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                                 catch (Exception e)
                                 {
                                     errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, e, job.ID, GetErrorType());
-                                    errorMessage.Severity = ErrorMessageSeverity.Errored;
+                                    errorMessage.Severity = ErrorMessageSeverity.Error;
                                 }
                             }
 
@@ -509,7 +464,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                             try
                             {
                                 //check if the os of target host is lower then original source host
-                                if (histEntry.HostOperatingSystem >= HostOperatingSystemType.VmwareESXi60 && restoreHostOsType < histEntry.HostOperatingSystem)
+                                if (histEntry.HostOperatingSystem >= HostOperatingSystemType.VSphere60 && restoreHostOsType < histEntry.HostOperatingSystem)
                                 {
                                     throw new Exception(LannotoMessageCodes.AllowedManager_023 + "|^|" + recipientHostVer);
                                 }
@@ -522,7 +477,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                             catch (Exception e)
                             {
                                 errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, e, job.ID, GetErrorType());
-                                errorMessage.Severity = ErrorMessageSeverity.Errored;
+                                errorMessage.Severity = ErrorMessageSeverity.Error;
                             }
 
                             break;
@@ -579,11 +534,11 @@ namespace Lannoto.Providers.Controllers.Helpers
 
                                     switch (backupConfig.HostMachine.HostType)
                                     {
-                                        case HostType.Hyperv:
+                                        case HostType.HyperV:
                                             cluster = hyperVHostEnvironmentProvider.GetCluster(backupConfig.HostMachine);
                                             break;
 
-                                        case HostType.Vmware:
+                                        case HostType.VmWare:
                                             cluster = vmwareHostEnvironmentProvider.GetCluster(backupConfig.HostMachine);
                                             break;
 
@@ -606,7 +561,7 @@ namespace Lannoto.Providers.Controllers.Helpers
 
                                     if (!license.AllowClusterSupport)
                                     {
-                                        if (cluster != null && cluster.ClusterType != ClusterType.Undefined)
+                                        if (cluster != null && cluster.ClusterType != ClusterType.Unknown)
                                         {
                                             throw new Exception(LannotoMessageCodes.AllowedManager_LICENSING_805);
                                         }
@@ -620,13 +575,13 @@ namespace Lannoto.Providers.Controllers.Helpers
                             catch (Exception e)
                             {
                                 errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, e, job.ID, GetErrorType());
-                                errorMessage.Severity = ErrorMessageSeverity.Errored;
+                                errorMessage.Severity = ErrorMessageSeverity.Error;
                             }
                         }
 
                         break;
 
-                    case JobOperationType.OffsiteCopy:
+                    case JobOperationType.OffsiteBackup:
                         if (job.PreloadedConfig != null && job.PreloadedConfig is OffsiteCopyPreloadedConfig)
                         {
                             OffsiteCopyPreloadedConfig offsiteCopyConfig = job.PreloadedConfig as OffsiteCopyPreloadedConfig;
@@ -666,7 +621,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                                 {
                                     switch (s3Location.S3Type)
                                     {
-                                        case S3BackupLocationType.AmazonS3:
+                                        case S3BackupLocationType.AWS:
                                             throw new Exception(LannotoMessageCodes.AllowedManager_LICENSING_812);
                                         case S3BackupLocationType.AmazonGlacier:
                                             throw new Exception(LannotoMessageCodes.AllowedManager_LICENSING_813);
@@ -682,7 +637,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                             catch (Exception e)
                             {
                                 errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, e, job.ID, GetErrorType());
-                                errorMessage.Severity = ErrorMessageSeverity.Errored;
+                                errorMessage.Severity = ErrorMessageSeverity.Error;
                             }
                         }
                         break;
@@ -878,7 +833,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                 // After the specific subscription states above are handled, only an active
                 // subscription or a final renewal may go on.
                 if (license.Type == LicenseType.Subscription &&
-                    license.SubscriptionStatus != SubscriptionStatus.ActiveSubscription &&
+                    license.SubscriptionStatus != SubscriptionStatus.Active &&
                     license.SubscriptionStatus != SubscriptionStatus.EndOfSubscriptionFinalRenewal)
                 {
                     throw new Exception(LannotoMessageCodes.AllowedManager_LICENSING_818);
@@ -909,7 +864,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                 Tracer.Error("Database not found", this, nameof(CommonCheckVmBackupDataAvailable));
                 ErrorMessage errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception(LannotoMessageCodes.AllowedManager_027),
                                                                                                                          job.ID, GetErrorType());
-                errorMessage.Severity = isController ? ErrorMessageSeverity.Errored : ErrorMessageSeverity.Warning;
+                errorMessage.Severity = isController ? ErrorMessageSeverity.Error : ErrorMessageSeverity.Warning;
                 return errorMessage;
             }
             return null;
@@ -927,14 +882,14 @@ namespace Lannoto.Providers.Controllers.Helpers
 
                 switch (host.HostType)
                 {
-                    case HostType.Hyperv:
-                        hyperVHostEnvironmentProvider.TestHostConnection(host, ConnectionsToTest.All, ref isProvisioningDisabled,
+                    case HostType.HyperV:
+                        hyperVHostEnvironmentProvider.TestHostConnection(host, ConnectionsToTest.ManagementConsoleAndHypervisor, ref isProvisioningDisabled,
                                                             ref isAuthentcationFailed,
                                                              ref requiredCredentialIssue,
                                                              ref failedHostConnectionDescription);
                         break;
 
-                    case HostType.Vmware:
+                    case HostType.VmWare:
                         if (host.UseManagementServerConnection)
                         {
                             vmwareHostEnvironmentProvider.TestHostConnection(host, ConnectionsToTest.OnlyViWithNfc, ref isProvisioningDisabled,
@@ -944,7 +899,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                         }
                         else
                         {
-                            vmwareHostEnvironmentProvider.TestHostConnection(host, ConnectionsToTest.All, ref isProvisioningDisabled,
+                            vmwareHostEnvironmentProvider.TestHostConnection(host, ConnectionsToTest.ManagementConsoleAndHypervisor, ref isProvisioningDisabled,
                                                         ref isAuthentcationFailed,
                                                          ref requiredCredentialIssue,
                                                          ref failedHostConnectionDescription);
@@ -980,23 +935,23 @@ namespace Lannoto.Providers.Controllers.Helpers
                 // A VMware installation ID that does not match the license is reported before the
                 // generic connection error and takes its place, unless authentication itself
                 // failed.
-                if (host.HostType == HostType.Vmware && !isAuthentcationFailed && requiredCredentialIssue == FailedHostConnectionReason.CurrentInstallationIdDoesNotMatchTheLicences)
+                if (host.HostType == HostType.VmWare && !isAuthentcationFailed && requiredCredentialIssue == FailedHostConnectionReason.CurrentInstallationIdDoesNotMatchTheLicences)
                 {
                     errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now,
                                                                           new Exception(LannotoMessageCodes.AllowedManager_025 + "|^|" + host.HostName),
                                                                           this.job.ID, GetErrorType());
-                    errorMessage.Severity = ErrorMessageSeverity.Errored;
+                    errorMessage.Severity = ErrorMessageSeverity.Error;
                 }
 
-                else if (host.HostType == HostType.Hyperv && !isProvisioningDisabled ||
-                    host.HostType == HostType.Vmware && host.UseManagementServerConnection &&
+                else if (host.HostType == HostType.HyperV && !isProvisioningDisabled ||
+                    host.HostType == HostType.VmWare && host.UseManagementServerConnection &&
                                      (!isProvisioningDisabled || !isAuthentcationFailed) ||
-                    host.HostType == HostType.Vmware && !host.UseManagementServerConnection && !isAuthentcationFailed)
+                    host.HostType == HostType.VmWare && !host.UseManagementServerConnection && !isAuthentcationFailed)
                 {
                     errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now,
                                                                                new Exception(LannotoMessageCodes.AllowedManager_006 + "|^|" + host.HostName),
                                                                                this.job.ID, GetErrorType());
-                    errorMessage.Severity = ErrorMessageSeverity.Errored;
+                    errorMessage.Severity = ErrorMessageSeverity.Error;
                 }
             }
             catch (Exception ex)
@@ -1022,9 +977,9 @@ namespace Lannoto.Providers.Controllers.Helpers
                 // The treatment type follows the VM's compression and encryption settings, so the
                 // free-space estimate matches how the data will be stored.
                 if (virtualMachine.BackupSettings.UseCompression)
-                    treatmentType = virtualMachine.BackupSettings.UseEncryption ? TreatmentType.CompressDedupeEncrypt : TreatmentType.CompressDedupe;
+                    treatmentType = virtualMachine.BackupSettings.UseEncryption ? TreatmentType.CompFullEncrypt : TreatmentType.CompFull;
                 else
-                    treatmentType = virtualMachine.BackupSettings.UseEncryption ? TreatmentType.DedupeEncrypt : TreatmentType.Dedupe;
+                    treatmentType = virtualMachine.BackupSettings.UseEncryption ? TreatmentType.Encrypt : TreatmentType.None;
 
                 IBackupProvider backupProvider = providerFactory.GetIBackupProviderSbl(virtualMachine, primaryBackupLocation, logProvider);
 
@@ -1087,7 +1042,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                 if (!triedDownloadBackupdata && backupHistoryManager == null)
                 {
                     backupHistoryManager = providerFactory.GetIBackupHistoryManagerInstanceSbl(storeQueryOperation, VirtualMachineIdentifier,
-                        temporaryFolderProvider.FolderPath, providerFactory.BackupPathProviderV7.BackupDataDbFileName);
+                        temporaryFolderProvider.FolderPath, providerFactory.BackupPathProviderV7.BackupDataDbFileName, CancellationToken.None);
                     Tracer.Info("Getting backup data from backup history", this, nameof(EnsureBackupdataDownloaded));
 
                     backupHistoryManager.GetOrCreateBackupData(CancellationToken.None);
@@ -1130,7 +1085,7 @@ namespace Lannoto.Providers.Controllers.Helpers
 
             try
             {
-                BackupHistory lastBackupHistory = backupHistoryManager.GetLatestHistoryEntries(1, Vmb.SharedContracts.Data.Controllers.BaseResult.Success, true, null, Sorting.DescendingByVersionTimestamp).FirstOrDefault();
+                BackupHistory lastBackupHistory = backupHistoryManager.GetLatestHistoryEntries(1, Vmb.SharedContracts.Data.Controllers.BaseResult.Success, true, null, Sorting.Descending).FirstOrDefault();
 
                 DateTime? versionDateTime = null;
                 BackupParameters opParams = (BackupParameters)(job.OperationParameters);
@@ -1162,7 +1117,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                         job.ID,
                         GetErrorType());
 
-                    errorMessage.Severity = ErrorMessageSeverity.Errored;
+                    errorMessage.Severity = ErrorMessageSeverity.Error;
                     return errorMessage;
                 }
 
@@ -1177,7 +1132,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                             new Exception(LannotoMessageCodes.AllowedManager_205 + "|^|" + lastBackupHistory.OperationTimestamp.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)),
                             job.ID, GetErrorType());
 
-                        errorMessage.Severity = ErrorMessageSeverity.Errored;
+                        errorMessage.Severity = ErrorMessageSeverity.Error;
                         return errorMessage;
                     }
                 }
@@ -1193,7 +1148,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                     new Exception(LannotoMessageCodes.AllowedManager_103 + "|^|" +
                         MethodInfo.GetCurrentMethod().Name, ex), job.ID, GetErrorType());
 
-                errorMessage.Severity = ErrorMessageSeverity.Errored;
+                errorMessage.Severity = ErrorMessageSeverity.Error;
             }
 
             return errorMessage;
@@ -1204,11 +1159,11 @@ namespace Lannoto.Providers.Controllers.Helpers
             ErrorMessage errorMessage = null;
             try
             {
-                if (host.HostType == HostType.Hyperv)
+                if (host.HostType == HostType.HyperV)
                 {
                     try
                     {
-                        if (hyperVHostEnvironmentProvider.CheckAutomountStatus(host) == AutomountStatus.AutomountOn)
+                        if (hyperVHostEnvironmentProvider.CheckAutomountStatus(host) == AutomountStatus.On)
                         {
                             Log(MethodInfo.GetCurrentMethod(), "AUTOMOUNT FOUND ON");
                         }
@@ -1217,7 +1172,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                     {
                         errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception(LannotoMessageCodes.AllowedManager_008, e), job.ID,
                                                                               GetErrorType());
-                        errorMessage.Severity = ErrorMessageSeverity.Errored;
+                        errorMessage.Severity = ErrorMessageSeverity.Error;
                     }
                 }
             }
@@ -1234,7 +1189,7 @@ namespace Lannoto.Providers.Controllers.Helpers
             ErrorMessage errorMessage = null;
             try
             {
-                if (host.HostType == HostType.Hyperv)
+                if (host.HostType == HostType.HyperV)
                 {
                     // 72 retries with 10 seconds between polls. Because the counter is tested
                     // before it is decremented, a merge still running after 73 polls, about 730
@@ -1254,7 +1209,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                                                                                   job.ID, GetErrorType());
                             // The timeout blocks the job on the controller and is only a warning
                             // elsewhere. A merge that ends within the wait gives no message.
-                            errorMessage.Severity = isController ? ErrorMessageSeverity.Errored : ErrorMessageSeverity.Warning;
+                            errorMessage.Severity = isController ? ErrorMessageSeverity.Error : ErrorMessageSeverity.Warning;
                             // Not allowed and speak to the user
                             break;
                         }
@@ -1266,7 +1221,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                 errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception(LannotoMessageCodes.AllowedManager_104 + "|^|" +
                                                                                                   MethodInfo.GetCurrentMethod().Name, ex), job.ID,
                                                                       GetErrorType());
-                errorMessage.Severity = ErrorMessageSeverity.Errored;
+                errorMessage.Severity = ErrorMessageSeverity.Error;
             }
 
             return errorMessage;
@@ -1279,18 +1234,18 @@ namespace Lannoto.Providers.Controllers.Helpers
             {
                 // The OS version tested here is the one this process runs on, not the host's.
                 // Older systems skip the incremental backup flag check entirely.
-                if (!OsEnvironmentHelper.IsWindows2012OrAbove(AltEnvironment.EnvironmentInfo.Version))
+                if (!OsEnvironmentHelper.IsWindows2012OrAbove(Lannoto.Common.Utils.AltEnvironment.EnvironmentInfo.Version))
                 {
                     Log(MethodInfo.GetCurrentMethod(), "This is NOT Server 2012 or newer, skip...");
                     // No error
                     return null;
                 }
 
-                if (host.HostType == HostType.Hyperv && hyperVHostEnvironmentProvider.IsIncrementalBackupEnabled(host, virtualMachine))
+                if (host.HostType == HostType.HyperV && hyperVHostEnvironmentProvider.IsIncrementalBackupEnabled(host, virtualMachine))
                 {
                     errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception(LannotoMessageCodes.AllowedManager_009), job.ID,
                                                                           GetErrorType());
-                    errorMessage.Severity = ErrorMessageSeverity.Errored;
+                    errorMessage.Severity = ErrorMessageSeverity.Error;
                 }
             }
             catch (Exception ex)
@@ -1298,7 +1253,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                 errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception(LannotoMessageCodes.AllowedManager_105 + "|^|" +
                                                                                                   MethodInfo.GetCurrentMethod().Name, ex), job.ID,
                                                                       GetErrorType());
-                errorMessage.Severity = ErrorMessageSeverity.Errored;
+                errorMessage.Severity = ErrorMessageSeverity.Error;
             }
 
             return errorMessage;
@@ -1309,7 +1264,7 @@ namespace Lannoto.Providers.Controllers.Helpers
             ErrorMessage errorMessage = null;
             try
             {
-                if (host.HostType == HostType.Hyperv)
+                if (host.HostType == HostType.HyperV)
                 {
                     // Always queries through the local Hyper-V provider, whatever provider was
                     // chosen in AllowOperation. The VM must appear there by its system ID or it is
@@ -1328,9 +1283,9 @@ namespace Lannoto.Providers.Controllers.Helpers
                                                                                             host.HostName), job.ID,
                                                                               GetErrorType());
 
-                        errorMessage.Severity = ErrorMessageSeverity.Errored;
+                        errorMessage.Severity = ErrorMessageSeverity.Error;
                         // The flag is OR-ed in so extra details already on the message are kept.
-                        errorMessage.ErrorMessageExtraDetailType |= ErrorMessageExtraDetailType.MachinePossiblyMigrated;
+                        errorMessage.ErrorMessageExtraDetailType |= ErrorMessageExtraDetailType.VmHasMigratedFromHost;
                     }
                 }
             }
@@ -1339,7 +1294,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                 errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception(LannotoMessageCodes.AllowedManager_108 + "|^|" +
                                                                                                   MethodInfo.GetCurrentMethod().Name, ex), job.ID,
                                                                       GetErrorType());
-                errorMessage.Severity = ErrorMessageSeverity.Errored;
+                errorMessage.Severity = ErrorMessageSeverity.Error;
             }
 
             return errorMessage;
@@ -1362,7 +1317,7 @@ namespace Lannoto.Providers.Controllers.Helpers
             {
                 switch (host.HostType)
                 {
-                    case HostType.Hyperv:
+                    case HostType.HyperV:
                         BackupParameters opParameters = job.OperationParameters as BackupParameters;
 
                         if (opParameters == null)
@@ -1373,8 +1328,8 @@ namespace Lannoto.Providers.Controllers.Helpers
                         // Server 2016 and 2019 hosts are asked for VM snapshots directly. Other
                         // hosts are judged by whether the backup file list holds differencing
                         // disks.
-                        if (osType == HostOperatingSystemType.WindowsServer2016Os ||
-                            osType == HostOperatingSystemType.WindowsServer2019Os)
+                        if (osType == HostOperatingSystemType.WindowsServer2016 ||
+                            osType == HostOperatingSystemType.WindowsServer2019)
                         {
                             if (hyperVHostEnvironmentProvider.GetVirtualMachineSnapshots(host, virtualMachine).Count > 0)
                             {
@@ -1382,7 +1337,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                                                                     new Exception(LannotoMessageCodes.AllowedManager_011), job.ID,
                                                                     GetErrorType());
 
-                                errorMessage.Severity = ErrorMessageSeverity.Errored;
+                                errorMessage.Severity = ErrorMessageSeverity.Error;
                             }
                         }
                         else
@@ -1399,14 +1354,14 @@ namespace Lannoto.Providers.Controllers.Helpers
                                                                                       new Exception(LannotoMessageCodes.AllowedManager_011), job.ID,
                                                                                       GetErrorType());
 
-                                    errorMessage.Severity = ErrorMessageSeverity.Errored;
+                                    errorMessage.Severity = ErrorMessageSeverity.Error;
                                     return errorMessage;
                                 }
                             }
                         }
                         break;
 
-                    case HostType.Vmware:
+                    case HostType.VmWare:
 
                         // Only the parameter type is checked; any snapshot on the VMware VM blocks
                         // a backup that excludes disks.
@@ -1421,7 +1376,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                                                                                   new Exception(LannotoMessageCodes.AllowedManager_015), job.ID,
                                                                                   GetErrorType());
 
-                            errorMessage.Severity = ErrorMessageSeverity.Errored;
+                            errorMessage.Severity = ErrorMessageSeverity.Error;
                             return errorMessage;
                         }
                         break;
@@ -1432,7 +1387,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                 errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception(LannotoMessageCodes.AllowedManager_106 + "|^|" +
                                                                                                   MethodInfo.GetCurrentMethod().Name, ex), job.ID,
                                                                       GetErrorType());
-                errorMessage.Severity = ErrorMessageSeverity.Errored;
+                errorMessage.Severity = ErrorMessageSeverity.Error;
             }
 
             return errorMessage;
@@ -1448,7 +1403,7 @@ namespace Lannoto.Providers.Controllers.Helpers
 
             try
             {
-                if (host.HostType == HostType.Hyperv)
+                if (host.HostType == HostType.HyperV)
                 {
                     BackupParameters opParameters = job.OperationParameters as BackupParameters;
 
@@ -1489,7 +1444,7 @@ namespace Lannoto.Providers.Controllers.Helpers
 
             try
             {
-                if (host.HostType == HostType.Hyperv)
+                if (host.HostType == HostType.HyperV)
                 {
                     if (!virtualMachine.BackupSettings.BackupIsos)
                         return null;
@@ -1542,18 +1497,18 @@ namespace Lannoto.Providers.Controllers.Helpers
                 {
                     switch (host.HostType)
                     {
-                        case HostType.Hyperv:
+                        case HostType.HyperV:
                             // Replication needs at least Windows Server 2012 on Hyper-V or
                             // Citadel1 on VMware. It is never available for Proxmox or any other
                             // host type.
-                            if (host.HostOperatingSystemType < HostOperatingSystemType.WindowsServer2012Os)
+                            if (host.HostOperatingSystemType < HostOperatingSystemType.WindowsServer2012)
                             {
                                 throw new NotSupportedException(
                                     $"Host {host.HostType} with OS {host.HostOperatingSystemType} is not supported");
                             }
                             break;
 
-                        case HostType.Vmware:
+                        case HostType.VmWare:
                             if (host.HostOperatingSystemType < HostOperatingSystemType.VmwareESXiCitadel1)
                             {
                                 throw new NotSupportedException(
@@ -1577,7 +1532,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                 errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now,
                     new Exception(LannotoMessageCodes.AllowedManager_110 + "|^|" + host.HostType + "|^|" +
                                     host.HostOperatingSystemType), job.ID, GetErrorType());
-                errorMessage.Severity = ErrorMessageSeverity.Errored;
+                errorMessage.Severity = ErrorMessageSeverity.Error;
             }
 
             return errorMessage;
@@ -1603,7 +1558,7 @@ namespace Lannoto.Providers.Controllers.Helpers
             ErrorMessage errorMessage = null;
             try
             {
-                if (host.HostType == HostType.Hyperv)
+                if (host.HostType == HostType.HyperV)
                 {
                     RestoreParameters opParameters = job.OperationParameters as RestoreParameters;
 
@@ -1616,7 +1571,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                         {
                             errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception(LannotoMessageCodes.AllowedManager_310), job.ID,
                                                                 GetErrorType());
-                            errorMessage.Severity = ErrorMessageSeverity.Errored;
+                            errorMessage.Severity = ErrorMessageSeverity.Error;
                             return errorMessage;
                         }
                     }
@@ -1629,7 +1584,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                         {
                             errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception(LannotoMessageCodes.AllowedManager_010), job.ID,
                                                                                   GetErrorType());
-                            errorMessage.Severity = ErrorMessageSeverity.Errored;
+                            errorMessage.Severity = ErrorMessageSeverity.Error;
                         }
                     }
                 }
@@ -1664,35 +1619,35 @@ namespace Lannoto.Providers.Controllers.Helpers
             switch (job.JobType.OperationType)
             {
                 case JobOperationType.Backup:
-                case JobOperationType.MachineTransfer:
-                    return ErrorMessageOperationType.FullBackupOperation;
+                case JobOperationType.Migrate:
+                    return ErrorMessageOperationType.BackupError;
 
-                case JobOperationType.OffsiteCopy:
-                    return ErrorMessageOperationType.OffsiteCopyOperation;
+                case JobOperationType.OffsiteBackup:
+                    return ErrorMessageOperationType.OffsiteCopyError;
 
                 case JobOperationType.RestoreFull:
-                    return ErrorMessageOperationType.RestoreFullOperation;
+                    return ErrorMessageOperationType.RestoreError;
 
                 case JobOperationType.Restore:
-                    return ErrorMessageOperationType.RestoreOperation;
+                    return ErrorMessageOperationType.RestoreError;
 
-                case JobOperationType.Cdp:
-                    return ErrorMessageOperationType.CdpOperation;
+                case JobOperationType.CdpBackup:
+                    return ErrorMessageOperationType.BackupError;
 
-                case JobOperationType.FileRestore:
-                    return ErrorMessageOperationType.OffsiteCopyOperation;
+                case JobOperationType.VmFileRestore:
+                    return ErrorMessageOperationType.OffsiteCopyError;
 
                 case JobOperationType.RestoreByExpress:
-                    return ErrorMessageOperationType.FileRestoreOperation;
+                    return ErrorMessageOperationType.RestoreError;
 
                 default:
-                    return ErrorMessageOperationType.Unknwon;
+                    return ErrorMessageOperationType.Default;
             }
         }
 
         private static bool IsVirtualMachineCompatibleWithHost(HostType hostType, string hostVersion, string vmVersion)
         {
-            if (hostType == HostType.Vmware)
+            if (hostType == HostType.VmWare)
             {
                 // Same "text-number" parsing as the backup check. The part after the first '-'
                 // must be a short integer.
@@ -1745,9 +1700,9 @@ namespace Lannoto.Providers.Controllers.Helpers
             Tracer.Info($"HostType:   {hostType}, HostOsType: {hostOsType}", typeof(AllowedOperationProvider), nameof(SupportedHostVersions));
             switch (hostType)
             {
-                case HostType.Hyperv:
+                case HostType.HyperV:
                     return SupportedHypervHosts.Contains(hostOsType);
-                case HostType.Vmware:
+                case HostType.VmWare:
                     return SupportedVmwareHosts.Contains(hostOsType);
                 case HostType.Proxmox:
                     return SupportedProxmoxHosts.Contains(hostOsType);
@@ -1762,10 +1717,10 @@ namespace Lannoto.Providers.Controllers.Helpers
         #region Variables
         private static readonly HostOperatingSystemType[] SupportedHypervHosts =
         {
-            HostOperatingSystemType.WindowsServer2012Os,
-            HostOperatingSystemType.WindowsServer2012R2Os,
-            HostOperatingSystemType.WindowsServer2016Os,
-            HostOperatingSystemType.WindowsServer2019Os,
+            HostOperatingSystemType.WindowsServer2012,
+            HostOperatingSystemType.WindowsServer2012R2,
+            HostOperatingSystemType.WindowsServer2016,
+            HostOperatingSystemType.WindowsServer2019,
             HostOperatingSystemType.WindowsHyperVHost,
             HostOperatingSystemType.WindowsHyperVHost10,
             HostOperatingSystemType.WindowsClient

@@ -112,8 +112,8 @@ namespace Lannoto.Providers.Controllers.Helpers
                 comment,
                 logMetadata,
                 exception,
-                sourceClass: typeof(BackupLocationHelper),
-                sourceMember: nameof(GetSafeBackupLocationSize));
+                caller: typeof(BackupLocationHelper),
+                memberName: nameof(GetSafeBackupLocationSize));
 
             return backupLocationSizeInBytes;
         }

@@ -36,6 +36,9 @@ using Lannoto.Base.IO;
 using Lannoto.Base.Utilities.String;
 using Lannoto.Base.Utilities.SourceFileTypes;
 using Lannoto.Contracts.Data.Database.Enums;
+using Treatment = Lannoto.Vmb.SharedContracts.Data.DataTransfer.Treatment;
+using FullBackupReason = Lannoto.Vmb.SharedContracts.Data.DataTransfer.FullBackupReason;
+using SourceFileTypes = Lannoto.Base.Utilities.SourceFileTypes.SourceFileTypes;
 
 namespace Lannoto.Providers.Controllers.Helpers
 {
@@ -98,11 +101,11 @@ namespace Lannoto.Providers.Controllers.Helpers
             // compression only gives ZIP, encryption only gives AESCTR, and neither gives DIRECT.
             if (virtualMachine.BackupSettings.UseCompression)
             {
-                backupFile.Treatment = virtualMachine.BackupSettings.UseEncryption ? Treatment.TreatmentType.ZIP_AESCTR : Treatment.TreatmentType.ZIP;
+                backupFile.Treatment = virtualMachine.BackupSettings.UseEncryption ? Treatment.TreatmentType.CompFullEncrypt : Treatment.TreatmentType.CompFull;
             }
             else
             {
-                backupFile.Treatment = virtualMachine.BackupSettings.UseEncryption ? Treatment.TreatmentType.AESCTR : Treatment.TreatmentType.DIRECT;
+                backupFile.Treatment = virtualMachine.BackupSettings.UseEncryption ? Treatment.TreatmentType.Encrypt : Treatment.TreatmentType.None;
             }
 
             if (Treatment.IsCompressed(DefaultTreatments.DefaultLocalTreatment(backupFile.SourceFilePath)))
@@ -181,7 +184,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                     {
                         Log(MethInfo, "Setting file full backup reason to FIRST");
 
-                        backupFile.FullBackupReason = FullBackupReason.FIRST;
+                        backupFile.FullBackupReason = FullBackupReason.First;
                         backupFile.SequenceNumber = 1;
                     }
 
@@ -206,7 +209,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                     {
                         Log(MethInfo, "Detected change in compression treatment, without change in encryption treatment!");
 
-                        backupFile.FullBackupReason = FullBackupReason.COMPRESSION_CHANGE;
+                        backupFile.FullBackupReason = FullBackupReason.CompSettingsChange;
                     }
                     else if (previousFile != null &&
                         previousSuccessfulBackupEntry != null &&
@@ -214,7 +217,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                     {
                         Log(MethInfo, "Detected upgrade to V5 - next backup will be a full backup");
 
-                        backupFile.FullBackupReason = FullBackupReason.V5_UPGRADE;
+                        backupFile.FullBackupReason = FullBackupReason.UpgradeForced;
                     }
 
                     backupFile.BackupFileName = Paths.GetFileName(backupFile.SourceFilePath);
@@ -227,14 +230,14 @@ namespace Lannoto.Providers.Controllers.Helpers
                         Log(MethInfo, "File excluded");
 
                         backupFile.Excluded = true;
-                        backupFile.FullBackupReason = FullBackupReason.NONE;
+                        backupFile.FullBackupReason = FullBackupReason.None;
                     }
                     else if (additionalExclusions.Any(excludedFilePair => excludedFilePair.Value.Equals(backupFile.SourceFilePath, StringComparison.OrdinalIgnoreCase)))
                     {
                         Log(MethInfo, "File additionally excluded");
 
                         backupFile.Excluded = true;
-                        backupFile.FullBackupReason = FullBackupReason.NONE;
+                        backupFile.FullBackupReason = FullBackupReason.None;
                     }
                     else
                     {
@@ -243,7 +246,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                         if (isHyperV)
                         {
                             //if backup is from hyper-v host, assume the files are vhd/vhdx
-                            if (osHost >= HostOperatingSystemType.WS2012 &&
+                            if (osHost >= HostOperatingSystemType.WindowsServer2012 &&
                                 osHost < HostOperatingSystemType.WSConnectorMin)
                             {
                                 if (SourceFileTypes.IsFileHyperVDisk(backupFile.VssFilePath))
@@ -335,7 +338,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                     SourceFilePath = sourcePaths.SourcePath,
                     PlatformFilePath = sourcePaths.PlatformPath,
                     VssFilePath = sourcePaths.VssPath,
-                    FullBackupReason = FullBackupReason.NONE,
+                    FullBackupReason = FullBackupReason.None,
                     OperationTimestamp = operationTime,
                     VersionTimestamp = versionTime,
                     AutoRecoverFile = sourcePaths.AutoRecoveryFile,
@@ -360,16 +363,16 @@ namespace Lannoto.Providers.Controllers.Helpers
                     // This DIRECT value is always replaced by the settings-based choice below.
                     // Unlike data files, the config file's treatment ignores file-type defaults
                     // and does not check for a password.
-                    backupFile.Treatment = Treatment.TreatmentType.DIRECT;
+                    backupFile.Treatment = Treatment.TreatmentType.None;
                     backupFile.Modified = true;
                     backupFile.Updated = true;
                     if (virtualMachine.BackupSettings.UseCompression)
                     {
-                        backupFile.Treatment = virtualMachine.BackupSettings.UseEncryption ? Treatment.TreatmentType.ZIP_AESCTR : Treatment.TreatmentType.ZIP;
+                        backupFile.Treatment = virtualMachine.BackupSettings.UseEncryption ? Treatment.TreatmentType.CompFullEncrypt : Treatment.TreatmentType.CompFull;
                     }
                     else
                     {
-                        backupFile.Treatment = virtualMachine.BackupSettings.UseEncryption ? Treatment.TreatmentType.AESCTR : Treatment.TreatmentType.DIRECT;
+                        backupFile.Treatment = virtualMachine.BackupSettings.UseEncryption ? Treatment.TreatmentType.Encrypt : Treatment.TreatmentType.None;
                     }
                 }
 
@@ -392,7 +395,7 @@ namespace Lannoto.Providers.Controllers.Helpers
             {
                 backupHistoryManager.GetOrCreateBackupData(cancellationToken, createIfNecessary, true);
 
-                previousSuccessfulBackupEntry = backupHistoryManager.GetLatestHistoryEntries(1, BaseResult.Successful, true).FirstOrDefault();
+                previousSuccessfulBackupEntry = backupHistoryManager.GetLatestHistoryEntries(1, BaseResult.Success, true).FirstOrDefault();
 
                 if (previousSuccessfulBackupEntry != null)
                 {
@@ -496,7 +499,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                 int timezoneOffset,
                 VirtualMachineState? machineState = null,
                 CdpBackupHistoryType cdpBackupHistoryType = CdpBackupHistoryType.FileLevelBackup,
-                BackupHistoryConsistencyType vssConsistencyType = BackupHistoryConsistencyType.None,
+                BackupHistoryConsistencyType vssConsistencyType = BackupHistoryConsistencyType.Unknown,
                 string configurationVersion = null
         )
         {
@@ -510,7 +513,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                 backupFilesV5,
                 additionalExclusions,
                 encKeyCheckValue,
-                currentJob.HostType == HostType.Hyperv,
+                currentJob.HostType == HostType.HyperV,
                 hostOperatingSystem,
                 machineState);
 
@@ -525,7 +528,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                 HostType = currentJob.HostType,
                 VirtualMachineID = currentJob.VirtualMachineSystemId,
                 VirtualMachineName = currentJob.VmName,
-                BackupResult = BaseResult.Running,
+                BackupResult = BaseResult.InProgress,
                 ManualBackup = currentJob.TriggerType == TriggerType.Manual,
                 FirstBackup = (previousSuccessfulBackupEntry == null),
                 Files = backupFilesV5.ToList(),

@@ -4,7 +4,6 @@ using System.Linq;
 using Lannoto.Contracts.Data.BackupData;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.Jobs;
-using Lannoto.Contracts.Data.Pipeline;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 
@@ -25,8 +24,7 @@ namespace Lannoto.Providers.Controllers.Helpers
             {
                 case JobOperationType.Backup:
                     vm = null;
-                    using (var dbContext = configProvider.DbContext)
-                    using (var configUow = dbContext.CreateUnitOfWork(true))
+                    using (var configUow = configProvider.GetConfigUow(true))
                     {
                         vm = configUow.VirtualMachines.Get(job.VirtualMachineDbId, false);
                         var backupLocations = new List<BackupLocation>();
@@ -34,7 +32,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                         {
                             // The cast throws for jobs whose parameters are not backup parameters.
                             // That is reported as error 002, and so is a null VM or pool.
-                            var backupLocation = ((OperationParameters.BackupParameters)job.OperationParameters)
+                            var backupLocation = ((Lannoto.Contracts.Data.Jobs.OperationParameters.BackupParameters)job.OperationParameters)
                                 .BackupLocationOverride;
                             if (backupLocation == null)
                             {
@@ -48,7 +46,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                         catch (Exception)
                         {
                             throw new Exception(
-                                $"{nameof(LannotoErrorCodes.ALTERR_BACKUPVERSIONSINGPROVIDER_002)}");
+                                $"{nameof(Lannoto.Resources.Strings.Exceptions.ALTERR_BACKUPVERSIONSINGPROVIDER_002)}");
                         }
 
                         foreach (var backupLocation in backupLocations)
@@ -87,7 +85,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                         if (vm.BackupSettings.BackupVersionFormat == BackupVersionFormat.Version1)
                         {
                             throw new Exception(
-                                $"{nameof(LannotoErrorCodes.ALTERR_BACKUPVERSIONSINGPROVIDER_001)}");
+                                $"{nameof(Lannoto.Resources.Strings.Exceptions.ALTERR_BACKUPVERSIONSINGPROVIDER_001)}");
                         }
                     }
 

@@ -10,6 +10,7 @@ using Lannoto.Providers.Proxmox.Errors;
 using Lannoto.Resources.Strings;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
+using StringUtilities = Lannoto.Base.Utilities.String.StringUtilities;
 
 namespace Lannoto.Providers.Controllers.Helpers
 {
@@ -88,7 +89,7 @@ namespace Lannoto.Providers.Controllers.Helpers
             // The temp directory is checked before storage, so a shortage there is reported first.
             if (requiredTempDirectorySize > stat.AvailableSize)
             {
-                throw new ProxmoxException(ProxmoxException.Codes.Restore_InsufficientFreeSpaceOnTmpDirectory, new[]
+                throw new ProxmoxException(ProxmoxException.Codes.NoFreeSpace, new[]
                 {
                     tempDir,
                     StringUtilities.ConvertToSizeString(requiredTempDirectorySize),

@@ -47,12 +47,12 @@ namespace Lannoto.Providers.Controllers.Helpers {
                     // A missing preloaded config or host/VM means the group cannot be processed.
                     // The whole method throws before any provider is created.
                     if (job.PreloadedConfig == null) {
-                        throw new Exception(nameof(Errors.ALTERR_HYPERVVSSCONTROLLERCOMMON_001));
+                        throw new Exception(nameof(Lannoto.Resources.Strings.Exceptions.ALTERR_HYPERVVSSCONTROLLERCOMMON_001));
                     }
 
                     BackupPreloadedConfig bpConfig = ( BackupPreloadedConfig ) job.PreloadedConfig;
                     if (bpConfig.HostMachine == null || bpConfig.VirtualMachine == null) {
-                        throw new Exception(nameof(Errors.ALTERR_HYPERVVSSCONTROLLERCOMMON_002));
+                        throw new Exception(nameof(Lannoto.Resources.Strings.Exceptions.ALTERR_HYPERVVSSCONTROLLERCOMMON_002));
                     }
                 }
 
@@ -66,7 +66,7 @@ namespace Lannoto.Providers.Controllers.Helpers {
                     else {
                         if (job.HostId != hostId) {
                             logger.Trace(TRACESTRING, "Jobs with different Host IDs in the same group found");
-                            throw new Exception(nameof(Errors.ALTERR_HYPERVVSSCONTROLLERCOMMON_003));
+                            throw new Exception(nameof(Lannoto.Resources.Strings.Exceptions.ALTERR_HYPERVVSSCONTROLLERCOMMON_003));
                         }
                     }
                 }
@@ -84,7 +84,7 @@ namespace Lannoto.Providers.Controllers.Helpers {
 
                 foreach (Job job in jobGroup.JobList) {
                     if (job.PreloadedConfig == null) {
-                        throw new Exception(nameof(Errors.ALTERR_HYPERVVSSCONTROLLERCOMMON_005));
+                        throw new Exception(nameof(Lannoto.Resources.Strings.Exceptions.ALTERR_HYPERVVSSCONTROLLERCOMMON_005));
                     }
 
                     BackupPreloadedConfig bpConfig = ( BackupPreloadedConfig ) job.PreloadedConfig;
@@ -243,7 +243,7 @@ namespace Lannoto.Providers.Controllers.Helpers {
                     foreach (Job job in jobGroup.JobList) {
                         var jobBackupParameters = ( BackupParameters ) job.OperationParameters;
 
-                        jobBackupParameters.SnapshotResult = SnapshotResult.Failed;
+                        jobBackupParameters.SnapshotResult = SnapshotResult.Failure;
                         jobBackupParameters.SnapshotErrorMessage = globalVssError;
                     }
                 }
@@ -300,7 +300,7 @@ namespace Lannoto.Providers.Controllers.Helpers {
                             if (skipVss)
                                 jobBackupParameters.SnapshotResult = SnapshotResult.Success;
                             else {
-                                jobBackupParameters.SnapshotErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception(nameof(Errors.ALTERR_CRASHCONSISTENT_002), removedDrivesException), job.ID);
+                                jobBackupParameters.SnapshotErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception(nameof(Lannoto.Resources.Strings.Exceptions.ALTERR_CRASHCONSISTENT_002), removedDrivesException), job.ID);
                                 jobBackupParameters.SnapshotErrorMessage.Severity = ErrorMessageSeverity.Warning;
                                 // This branch runs only when skipVss is false, so HidePopup is
                                 // always false here.
@@ -318,9 +318,9 @@ namespace Lannoto.Providers.Controllers.Helpers {
                         }
                         else {
                             /* error, we shouldnt have got here */
-                            jobBackupParameters.SnapshotResult = SnapshotResult.Failed;
+                            jobBackupParameters.SnapshotResult = SnapshotResult.Failure;
 
-                            Exception Ex = new Exception(nameof(Errors.ALTERR_HYPERVVSSCONTROLLERCOMMON_004));
+                            Exception Ex = new Exception(nameof(Lannoto.Resources.Strings.Exceptions.ALTERR_HYPERVVSSCONTROLLERCOMMON_004));
                             jobBackupParameters.SnapshotErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, Ex, job.ID);
 
                             logger.Trace(TRACESTRING, "Controller: Doing VSS Work.  Got VSS Data from Provider.  UNSPECIFIED ERROR.  JobID: " + job.ID, Ex);
@@ -340,7 +340,7 @@ namespace Lannoto.Providers.Controllers.Helpers {
 
                             jobBackupParameters.BackupSourceFiles = new List<BackupSourceFile>();
                             foreach (FileLocationDetails ld in vssVmDescriptor.FileLocationDetails) {
-                                jobBackupParameters.BackupSourceFiles.Add(new BackupSourceFile { IsFileOnClusterSharedVolume = ( ld.LocationType == VssLocationType.ClusterSharedVolume ), IsVmwareConfigFile = false, SourcePath = ld.OriginalFilePath, PlatformPath = ld.OriginalFilePath, VmwareConfigFile = null, VssPath = ld.VssFilePath, LocationType = ld.LocationType, AddedExclusivelyByVss = ld.AddedExclusivelyByVss, AutoRecoveryFile = ld.AutoRecoveryFile });
+                                jobBackupParameters.BackupSourceFiles.Add(new BackupSourceFile { IsFileOnClusterSharedVolume = ( ld.LocationType == VssLocationType.Csv ), IsVmwareConfigFile = false, SourcePath = ld.OriginalFilePath, PlatformPath = ld.OriginalFilePath, VmwareConfigFile = null, VssPath = ld.VssFilePath, LocationType = ld.LocationType, AddedExclusivelyByVss = ld.AddedExclusivelyByVss, AutoRecoveryFile = ld.AutoRecoveryFile });
                             }
                             break;
                         }
@@ -351,7 +351,7 @@ namespace Lannoto.Providers.Controllers.Helpers {
 
                         var jobBackupParameters = ( BackupParameters ) job.OperationParameters;
 
-                        jobBackupParameters.SnapshotResult = SnapshotResult.Failed;
+                        jobBackupParameters.SnapshotResult = SnapshotResult.Failure;
                         jobBackupParameters.SnapshotErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, e, job.ID);
 
                         logger.Trace(TRACESTRING, "Controller: Doing VSS Work.  Got VSS Data from Provider.  EXCEPTION.  JobID: " + job.ID, e);
@@ -538,7 +538,7 @@ namespace Lannoto.Providers.Controllers.Helpers {
             lock (jobGroup.JobList) {
                 foreach (Job job in jobGroup.JobList) {
                     if (job.PreloadedConfig == null) {
-                        throw new Exception(nameof(Errors.ALTERR_HYPERVVSSCONTROLLERCOMMON_006));
+                        throw new Exception(nameof(Lannoto.Resources.Strings.Exceptions.ALTERR_HYPERVVSSCONTROLLERCOMMON_006));
                     }
 
                     BackupPreloadedConfig bpConfig = ( BackupPreloadedConfig ) job.PreloadedConfig;

@@ -7,7 +7,6 @@ namespace Lannoto.Providers.Controllers.Helpers
   using Contracts.BackupServer.Data.Protocol;
   using Contracts.BackupServer.Interfaces.Helpers;
   using Contracts.BackupServer.Interfaces.Proxies;
-  using Contracts.Constants;
   using Contracts.Data.BackupData;
   using Contracts.Data.Config;
   using Contracts.Data.DataTransfer;
@@ -189,7 +188,7 @@ namespace Lannoto.Providers.Controllers.Helpers
         // Pending.
         Session session = new Session(
           authenticationResult.Token,
-          Session.SessionTypes.Rollback, 
+          Session.SessionTypes.RollbackSession, 
           DateTime.MaxValue,
           SessionStatus.Pending,
           sessionId,
@@ -230,7 +229,7 @@ namespace Lannoto.Providers.Controllers.Helpers
         {
 					// A session already in progress on the repository gets its own error code so
 					// callers can tell it apart from other start failures.
-					if (reason == DisallowStartSessionReason.SessionInProgress)
+					if (reason == DisallowStartSessionReason.ExistingSessionForUserHost)
 					{
 						throw new Exception(ErrorConstants.ALTERR_OFFSITEPROVIDER_006);
 					}
@@ -381,7 +380,7 @@ namespace Lannoto.Providers.Controllers.Helpers
       SessionVm sessionVm; 
       // DesiredTimestamp puts the timestamp in the fourth SessionVm argument and MaxValue in the
       // third. Any other type swaps them, so the unused slot always holds MaxValue.
-      if (timestampType == TimestampType.DesiredTimestamp)
+      if (timestampType == TimestampType.VersionTimestamp)
       {
         sessionVm = new SessionVm(virtualMachine.VirtualMachineSystemId, virtualMachine.VirtualMachineName, DateTime.MaxValue, timestamp);
       }

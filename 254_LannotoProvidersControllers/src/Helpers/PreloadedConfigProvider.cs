@@ -1,8 +1,8 @@
 using System;
 using System.Reflection;
-using Lannoto.Contracts.Data.Jobs;
-using Lannoto.Contracts.Data.Jobs.OperationParameters;
-using Lannoto.Contracts.Data.Jobs.PreloadedConfig;
+using Lannoto.Vmb.SharedContracts.Data.Jobs;
+using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
+using Lannoto.Vmb.SharedContracts.Data.Jobs.PreloadedConfig;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Controllers.Helpers;
 using Lannoto.Contracts.Interfaces.Logging;
@@ -47,8 +47,7 @@ namespace Lannoto.Providers.Controllers.Helpers
 
             // The unit of work is disposed before returning, so the returned records must not rely
             // on lazy loading from this context.
-            using (var dbContext = configProvider.DbContext)
-            using (var configUow = dbContext.CreateUnitOfWork(false))
+            using (var configUow = configProvider.GetConfigUow(false))
             {
                 preloadConfig.VirtualMachine = configUow.VirtualMachines.Get(job.VirtualMachineDbId, false);
                 preloadConfig.HostMachine = configUow.Hosts.Get(job.HostId, false);
@@ -78,8 +77,7 @@ namespace Lannoto.Providers.Controllers.Helpers
             var preloadConfig = new OffsiteCopyPreloadedConfig();
             Log(MethodBase.GetCurrentMethod().Name, "Getting offsite copy preloaded config data");
 
-            using (var dbContext = configProvider.DbContext)
-            using (var configUow = dbContext.CreateUnitOfWork(false))
+            using (var configUow = configProvider.GetConfigUow(false))
             {
                 preloadConfig.HostMachine = configUow.Hosts.Get(job.HostId, false);
                 if (preloadConfig.HostMachine == null)

@@ -1,6 +1,6 @@
 using System.Runtime.Serialization;
 using System.Text;
-using Lannoto.Base.Constants;
+using static Lannoto.Base.Constants;
 using Lannoto.Base.IO;
 using Lannoto.Base.Utilities.DataSerializers;
 using Lannoto.Contracts.Interfaces.Logging;

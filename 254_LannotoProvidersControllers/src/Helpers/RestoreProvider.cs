@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
 using Lannoto.Base.IO;
-using Lannoto.Base.IO.Paths;
+using static Lannoto.Base.IO.Paths;
 using Lannoto.Common.Tracing;
 using Lannoto.Contracts.Interfaces.Controllers.Helpers;
 using Lannoto.Contracts.Interfaces.DriveManagement;
 using Lannoto.Contracts.Interfaces.VSS;
-using Lannoto.Providers.HyperV.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 
@@ -189,14 +188,14 @@ namespace Lannoto.Providers.Controllers.Helpers
 
                 switch (hostOperatingSystemType)
                 {
-                    case HostOperatingSystemType.Win2008:
-                    case HostOperatingSystemType.Win2008r2:
-                    case HostOperatingSystemType.Win2012:
-                    case HostOperatingSystemType.Win2012r2:
-                    case HostOperatingSystemType.Win2016:
+                    case HostOperatingSystemType.WindowsServer2008:
+                    case HostOperatingSystemType.WindowsServer2008R2:
+                    case HostOperatingSystemType.WindowsServer2012:
+                    case HostOperatingSystemType.WindowsServer2012R2:
+                    case HostOperatingSystemType.WindowsServer2016:
                         // With the limit set, a Windows-hosted backup cannot go to a target whose
                         // enum value is Win2016 or higher.
-                        if (limitToWin2016Build1607 && (int)currentOperatingSystem >= (int)HostOperatingSystemType.Win2016) //align with InstallerV2 logic
+                        if (limitToWin2016Build1607 && (int)currentOperatingSystem >= (int)HostOperatingSystemType.WindowsServer2016) //align with InstallerV2 logic
                         {
                             throw new Exception("ALTERR_RESTOREPROVIDER_408");
                         }
@@ -246,7 +245,7 @@ namespace Lannoto.Providers.Controllers.Helpers
             {
                 // A ManagementException leaves the list empty, which sends the check down the old
                 // compatibility matrix below.
-                supportedConfigVersions = Lannoto.Providers.HyperV.Utilities.VirtualMachineSettings.GetHyperVSupportedVmConfigVersions();
+                supportedConfigVersions = Lannoto.Providers.HyperV.VirtualMachineSettings.GetHyperVSupportedVmConfigVersions();
             }
             catch (System.Management.ManagementException ex)
             {
@@ -272,7 +271,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                 HostOperatingSystemType backupOperatingSystem = backupHistory.HostOperatingSystem;
                 // Backups from 2008 or 2008 R2 hosts are limited so they cannot be restored onto
                 // Win2016 or later.
-                CheckVersionCompatibility(currentOperatingSystem, backupOperatingSystem, backupOperatingSystem == HostOperatingSystemType.Win2008 || backupOperatingSystem == HostOperatingSystemType.Win2008r2);
+                CheckVersionCompatibility(currentOperatingSystem, backupOperatingSystem, backupOperatingSystem == HostOperatingSystemType.WindowsServer2008 || backupOperatingSystem == HostOperatingSystemType.WindowsServer2008R2);
             }
             else if (supportedConfigVersions.Contains(backupHistory.ConfigurationVersion))
             {

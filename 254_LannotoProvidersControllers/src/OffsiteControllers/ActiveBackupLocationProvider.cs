@@ -46,7 +46,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
         /// </summary>
         public static ActiveBackupLocationProvider Create(IProviderFactory providerFactory, Job job, IDriveSharing driveSharing, ILogProvider logger)
         {
-            if (job.JobType.OperationType == JobOperationType.OffsiteCopy ||
+            if (job.JobType.OperationType == JobOperationType.OffsiteBackup ||
                 job.JobType.OperationType == JobOperationType.ReplicateFromPrimary)
             {
                 var preloadedConfig = (PreloadedConfig.OffsiteCopyPreloadedConfig) job.PreloadedConfig;

@@ -202,7 +202,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                 if (ignoredError != null)
                 {
                     AddErrorMessage(ErrorMessageHandler.BuildFromException(DateTime.Now, ignoredError, this.Job.ID,
-                        ErrorMessageOperationType.Restore, ErrorMessageSeverity.Error));
+                        ErrorMessageOperationType.RestoreError, ErrorMessageSeverity.Error));
                 }
 
                 if (unimportantWarning != null)
@@ -219,7 +219,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
         {
             // Built with Error severity, then lowered to Warning, and the warning icon is set.
             ErrorMessage warning = ErrorMessageHandler.BuildFromException(DateTime.Now, additionalWarning, Job.ID,
-                ErrorMessageOperationType.Restore,
+                ErrorMessageOperationType.RestoreError,
                 ErrorMessageSeverity.Error);
             warning.Severity = ErrorMessageSeverity.Warning;
             WarningIcon = true;

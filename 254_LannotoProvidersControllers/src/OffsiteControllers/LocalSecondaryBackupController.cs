@@ -1,14 +1,11 @@
 using Lannoto.Base.Errors;
 using Lannoto.Base.IO;
-using Lannoto.Base.Jobs;
 using Lannoto.Base.Utilities.DataSerializers;
 using Lannoto.Base.Utilities.SourceFileTypes;
-using Lannoto.Base.Utilities.Time;
 using Lannoto.Base.VirtualDisks;
 using Lannoto.Common.Backup;
 using Lannoto.Common.Castle;
 using Lannoto.Common.Core;
-using Lannoto.Common.DataTransfer.Core.Tube;
 using Lannoto.Common.Encryption;
 using Lannoto.Common.Error;
 using Lannoto.Common.Tracing;
@@ -18,15 +15,10 @@ using Lannoto.Contracts.Data.DataTransfer.Dedup;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.Exceptions;
 using Lannoto.Contracts.Data.Messages;
-using Lannoto.Contracts.Handlers.Interfaces.Sessions;
 using Lannoto.Contracts.Interfaces;
-using Lannoto.Contracts.Interfaces.Jobs;
-using Lannoto.Contracts.Interfaces.Jobs.JobPriority;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.OptionSupport;
 using Lannoto.Contracts.Interfaces.PathBuilders;
-using Lannoto.Contracts.Interfaces.Sessions;
-using Lannoto.Contracts.Interfaces.Tasks;
 using Lannoto.Contracts.Mappers.BackupData;
 using Lannoto.Contracts.OffsiteServer;
 using Lannoto.Contracts.OffsiteServer.Interfaces;
@@ -35,7 +27,6 @@ using Lannoto.Providers.Controllers.Common;
 using Lannoto.Providers.Controllers.Common.Contracts;
 using Lannoto.Providers.Controllers.Common.OffsiteProviders;
 using Lannoto.Providers.Controllers.Common.SecondaryOperationHelpers;
-using Lannoto.Providers.Controllers.Contracts;
 using Lannoto.Providers.Controllers.Helpers;
 using Lannoto.Providers.Deduplication.Operations;
 using Lannoto.Providers.Deduplication.Providers;
@@ -61,8 +52,6 @@ using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationResults;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationRetrospective;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.PreloadedConfig;
-using Lannoto.Vmb.SharedContracts.Data.Messages;
-using Lannoto.Vmb.SharedContracts.Data.WindowsAgent.Messages;
 using Lannoto.WindowsAgent.Providers.Common;
 using System;
 using System.Collections.Generic;
@@ -76,6 +65,17 @@ using System.Timers;
 using BackupLocationMapper = Lannoto.Providers.SblStore.Mappers.BackupLocationMapper;
 using SessionType = Lannoto.Store.Contracts.SessionType;
 using Timer = System.Timers.Timer;
+using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
+using BaseOperationResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult;
+using BaseProgressObject = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseProgressObject;
+using RemoteSecondaryBackupState = Lannoto.Vmb.SharedContracts.Data.Controllers.RemoteSecondaryBackupState;
+using RemoteSecondaryBackupStateReturn = Lannoto.Vmb.SharedContracts.Data.Controllers.RemoteSecondaryBackupStateReturn;
+using SnapshotResult = Lannoto.Vmb.SharedContracts.Data.Controllers.SnapshotResult;
+using EncryptionKey = Lannoto.Common.Encryption.EncryptionKey;
+using EncryptionAlgorithm = Lannoto.Common.Encryption.EncryptionAlgorithm;
+using RealmSelector = Lannoto.Store.Contracts.RealmSelector;
+using RealmDetails = Lannoto.Store.Contracts.RealmDetails;
+using Telemetry = Lannoto.Common.DataTransfer.Tubes.Telemetry;
 
 namespace Lannoto.Providers.Controllers.OffsiteControllers
 {
@@ -360,7 +360,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                     throw new Exception("ALTERR_OFFSITEBACKUPCONTROLLER_005|^|" + location.ID);
             }
 
-            if (Job.JobType.OperationType == JobOperationType.InitSeedDiskJob && location.ID == null)
+            if (Job.JobType.OperationType == JobOperationType.SeedToDisk && location.ID == null)
             {
                 location.ID = Guid.NewGuid().ToString();
                 Tracer.Info("Setting seed backup location Id to " + location.ID, this, "SetDestinationActiveBackupLocation");
@@ -379,7 +379,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
             ProgressObject.AllowAbort = false;
             SetProgressObject(ProgressObject);
 
-            if (Job.HostType == HostType.HyperV && Job.JobType.OperationType == JobOperationType.InitSeedDiskJob)
+            if (Job.HostType == HostType.HyperV && Job.JobType.OperationType == JobOperationType.SeedToDisk)
             {
                 var localLocation = offsiteCopyParameters.OffsiteLocationOverride as LocalBackupLocation;
                 if (localLocation != null && localLocation.ConnectedToHost != null)
@@ -441,7 +441,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                 storeQueryOperation, vmEntity, sourceWorkingDirectory,
                 ProviderFactory.BackupPathProviderV7.BackupDataDbFileName, cancellationTokenSource.Token);
 
-            backupHistoryManager.GetOrCreateBackupData(cancellationTokenSource.Token, downloadFromPrimary: false, bypassProfileDriveCheck: true);
+            backupHistoryManager.GetOrCreateBackupData(cancellationTokenSource.Token, allowCreate: false);
 
             var cdpBackupHistoryTypes = new CdpBackupHistoryType?[]
               {
@@ -454,7 +454,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
 
             var latestVersion =
                         backupHistoryManager
-                        .GetLatestHistoryEntries(numberOfEntries: 1, completedStatus: BaseResult.Success, excludeCvmVersions: true, cdpBackupHistoryTypes, Lannoto.Contracts.Data.Database.Enums.Sorting.Descending)
+                        .GetLatestHistoryEntries(topEntries: 1, backupResult: BaseResult.Success, includeBackupFiles: true, cdpBackupHistoryTypes, Lannoto.Contracts.Data.Database.Enums.Sorting.Descending)
                         .FirstOrDefault();
 
             if (latestVersion != null)
@@ -561,7 +561,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
         {
             try
             {
-                JobResultResponse endJobResponse = clientProxy.JobsProxy.EndJob(connectionDetails, sessionId);
+                JobResultResponse endJobResponse = clientProxy.JobsProxy.EndJob(connectionDetails, sessionId, false);
                 endJobResponse.ThrowIfError();
                 serverBaseOperationResult = endJobResponse.Result;
             }
@@ -572,7 +572,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                 {
                     AddErrorMessage(ErrorMessageHandler.BuildFromException(DateTime.Now,
                         new Exception("ALTERR_OFFSITE_BACKUPDATA_001"), Job.ID,
-                        ErrorMessageOperationType.System, ErrorMessageSeverity.Warning));
+                        ErrorMessageOperationType.Default, ErrorMessageSeverity.Warning));
                     WarningIcon = true;
                 }
             }
@@ -599,7 +599,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
             Tracer.Info("Initializing Remote Secondary Target Provider", this, "RemoteOffsite");
 
             var location = partialTargetRealmSelector.GetDecodedPartition();
-            location.TargetLocation = Store.Contracts.Partition.TargetLocations.ObsServer;
+            location.TargetLocation = Store.Contracts.Partition.TargetLocations.SecondaryRemote;
             partialTargetRealmSelector.Partition = location;
 
             var jobDetails = new JobDetails
@@ -630,7 +630,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                 },
             };
 
-            var sessionDetails = new SessionDetails(Lannoto.Obs.SharedContracts.Service.Data.PostArguments.SessionType.BackupJob, serverBackupLocation.Credential.Username,
+            var sessionDetails = new SessionDetails(Lannoto.Obs.SharedContracts.Service.Data.PostArguments.SessionType.BackupSession, serverBackupLocation.Credential.Username,
                 serverBackupLocation.Credential.Password, ServiceVersions.Current.Vmb);
 
             connectionDetails = new ControlConnectionDetails
@@ -676,7 +676,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
 
                 Tracer.Info("Starting job...", this, "RemoteOffsite");
 
-                JobResponse jobResponse = clientProxy.JobsProxy.StartJob(connectionDetails, jobDetails, startSessionResponse.SessionId, true);
+                StartJobResponse jobResponse = clientProxy.JobsProxy.StartJob(connectionDetails, jobDetails, startSessionResponse.SessionId, true);
                 jobResponse.ThrowIfError();
 
                 Tracer.Info("Starting keepalive timer", this, "RemoteOffsite");
@@ -731,11 +731,11 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                             e = new Exception("ALTERR_OFFSITEBACKUPCONTROLLER_072");
                         }
 
-                        var errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, e, Job.ID, ErrorMessageOperationType.System, ErrorMessageSeverity.Critical);
+                        var errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, e, Job.ID, ErrorMessageOperationType.Default, ErrorMessageSeverity.Error);
                         var errorMessages = ErrorMessageHandler.ConvertToBase64String(new List<ErrorMessage> { errorMessage });
 
-                        var failedOperationInstruction = new Instruction(InstructionType.FailOperation, errorMessages);
-                        clientProxy.JobsProxy.SendInstruction(connectionDetails, failedOperationInstruction, sessionId);
+                        var failedOperationInstruction = new Instruction(InstructionType.FailedOperation, errorMessages);
+                        clientProxy.JobsProxy.SendInstruction(connectionDetails, failedOperationInstruction, sessionId, false);
 
                         Tracer.Info("Failed operation instruction sent to server to update result to Failed", this, "RemoteOffsite");
                     }
@@ -781,16 +781,16 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                                     latestBackupHistoryEntry.VersionTimestamp,
                                     vmEntity,
                                     sourceWorkingDirectory,
-                                   encKeySourceBackupLocation,
+                                   encKeySourceBackupLocation.ToDedup(),
                                    Logger,
                                    JobOperationType.Backup)
             {
-                CdpBackupType = Store.Contracts.CdpBackupType.None,
+                CdpBackupType = Store.Contracts.CdpBackupType.Unknown,
             };
 
             Tracer.Info("BackupDescriptor", backupDescriptor, this, "MainOffsiteBackupOperations");
 
-            var entityOpenSession = SecondaryControllerHelpers.CreateEntitySession(Job, backupDescriptor.EncKey, sblSourceBackupLocation, realmId, inception, offsiteCopyPreloadedConfig.StoreServiceDetails.Address,
+            var entityOpenSession = SecondaryControllerHelpers.CreateEntitySession(Job, backupDescriptor.EncKey.ToCommon(), sblSourceBackupLocation, realmId, inception, offsiteCopyPreloadedConfig.StoreServiceDetails.Address,
                 SessionType.Local, cancellationTokenSource.Token, null);
 
             using (entityOpenSession)
@@ -804,7 +804,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
 
                         var secondaryBackup = new SecondaryBackup(
                             restoreSessionInstance, sourceRealmSelector, concurrencyOptions,
-                            TubeControllerOptions, encKeyTargetBackupLocation, sourceWorkingDirectory,
+                            TubeControllerOptions, encKeyTargetBackupLocation.ToDedup(), sourceWorkingDirectory,
                             telemetry);
 
                         try
@@ -864,7 +864,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                 ActiveDuration = (long)ActiveTime.TotalSeconds,
                 JobResult = result,
                 TotalDuration = (long)timeEnded.Subtract(Job.OperationTime).TotalSeconds,
-                VssResult = SnapshotResult.Done, // N/A for offsite - set as a neutral result.
+                VssResult = SnapshotResult.None, // N/A for offsite - set as a neutral result.
                 SplaLicense = splaLicense,
                 LicenseKey = licenseKey,
                 HasWarnings = warningIcon,
@@ -968,7 +968,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
             catch (Exception ex)
             {
                 var ex2 = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_OFFSITEBACKUPCONTROLLER_039", ex), Job.ID,
-                    ErrorMessageOperationType.System, ErrorMessageSeverity.Critical);
+                    ErrorMessageOperationType.Default, ErrorMessageSeverity.Error);
 
                 Tracer.Error("ADDITIONAL EXCEPTION: Adding extra SetBackupData error message:", ex, this, "SaveBackupData");
                 if (returnResult != null && returnResult.JobResult == BaseResult.Success)
@@ -1055,8 +1055,8 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                     if (ce != null)
                     {
                         mainErrorMessage = ce.ErrorMessage;
-                        mainErrorMessage.AddTopLevelItem("ALTERR_OFFSITEBACKUPCONTROLLER_034", ErrorMessageOperationType.Controller, new List<string> { TargetBackupLocation.ToString() });
-                        returnResult = BuildOperationResult(ce.BaseResult);
+                        mainErrorMessage.AddTopLevelItem("ALTERR_OFFSITEBACKUPCONTROLLER_034", ErrorMessageOperationType.Default, new List<string> { TargetBackupLocation.ToString() });
+                        returnResult = BuildOperationResult((BaseResult)ce.BaseResult);
                     }
                     else if (e is OperationCanceledException || IsAbortPending())
                     {
@@ -1064,16 +1064,16 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                         {
                             mainErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now,
                                 new Exception("ALTERR_OFFSITEBACKUPCONTROLLER_068"), Job.ID,
-                                ErrorMessageOperationType.System, ErrorMessageSeverity.Critical);
+                                ErrorMessageOperationType.Default, ErrorMessageSeverity.Error);
                         }
                         else
                         {
                             mainErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now,
                             new Exception("ALTERR_OFFSITEBACKUPCONTROLLER_035" +
-                                $"|^|{TargetBackupLocation}"), Job.ID, ErrorMessageOperationType.System,
+                                $"|^|{TargetBackupLocation}"), Job.ID, ErrorMessageOperationType.Default,
                             ErrorMessageSeverity.Warning, true);
                         }
-                        returnResult = BuildOperationResult(BaseResult.Abort, true);
+                        returnResult = BuildOperationResult(BaseResult.Aborted, true);
                     }
                     else if (e.All().Any(ex1 => ex1 is SharingException))
                     {
@@ -1082,7 +1082,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
 
                         mainErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now,
                         new Exception("ALTERR_OFFSITEBACKUPCONTROLLER_090", se), Job.ID,
-                        ErrorMessageOperationType.Data, ErrorMessageSeverity.Critical);
+                        ErrorMessageOperationType.Default, ErrorMessageSeverity.Error);
                         mainErrorMessage.BackupLocationId = se.BackupLocationId;
                         mainErrorMessage.ShareUnavailable = true;
                         returnResult = BuildOperationResult(BaseResult.Failed);
@@ -1094,7 +1094,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                         mainErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now,
                             new Exception("ALTERR_OFFSITEBACKUPCONTROLLER_241" +
                                 $"|^|{activeBackupLocationProvider.TargetBackupLocationPool.BackupLocations.FirstOrDefault()}", sfe), Job.ID,
-                            ErrorMessageOperationType.System, ErrorMessageSeverity.Critical);
+                            ErrorMessageOperationType.Default, ErrorMessageSeverity.Error);
 
                         returnResult = BuildOperationResult(BaseResult.Failed);
                     }
@@ -1102,8 +1102,8 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                     {
                         mainErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now,
                         new Exception("ALTERR_OFFSITEBACKUPCONTROLLER_036" +
-                                $"|^|{activeBackupLocationProvider.TargetBackupLocationPool.BackupLocations.FirstOrDefault()}", e), Job.ID, ErrorMessageOperationType.System,
-                        ErrorMessageSeverity.Critical);
+                                $"|^|{activeBackupLocationProvider.TargetBackupLocationPool.BackupLocations.FirstOrDefault()}", e), Job.ID, ErrorMessageOperationType.Default,
+                        ErrorMessageSeverity.Error);
                         returnResult = BuildOperationResult(BaseResult.Failed);
                     }
                 }
@@ -1144,9 +1144,9 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                             {
                                 newResetFlag = CreateResetFlag(hostMachine.ClusterId,
                                     virtualMachine.VirtualMachineSystemId,
-                                    offsiteCopyResult.OffsiteLocationUsed, true, false, ResetBackupReason.NotSet, false, false, RealmId.ToString());
+                                    offsiteCopyResult.OffsiteLocationUsed, true, false, ResetBackupReason.Unknown, false, false, RealmId.ToString());
                             }
-                            else if (resetFlag != null && resetRequiredDuringNextBackupReason != ResetBackupReason.NotSet)
+                            else if (resetFlag != null && resetRequiredDuringNextBackupReason != ResetBackupReason.Unknown)
                             {
                                 newResetFlag = CreateResetFlag(hostMachine.ClusterId,
                                     virtualMachine.VirtualMachineSystemId,
@@ -1210,7 +1210,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                 errorMessage =
                     ErrorMessageHandler.BuildFromException(DateTime.Now,
                         new Exception("ALTERR_OFFSITEBACKUPCONTROLLER_242" + $"|^|{TargetBackupLocation}",
-                            notSupportedException), Job.ID, ErrorMessageOperationType.System, ErrorMessageSeverity.Critical);
+                            notSupportedException), Job.ID, ErrorMessageOperationType.Default, ErrorMessageSeverity.Error);
             }
             else
             {
@@ -1225,7 +1225,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                 errorMessage =
                     ErrorMessageHandler.BuildFromException(DateTime.Now,
                         new Exception("ALTERR_OFFSITEBACKUPCONTROLLER_066" + $"|^|{TargetBackupLocation}",
-                            resetException), Job.ID, ErrorMessageOperationType.System, ErrorMessageSeverity.Critical);
+                            resetException), Job.ID, ErrorMessageOperationType.Default, ErrorMessageSeverity.Error);
             }
 
             return errorMessage;
@@ -1370,7 +1370,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
             {
                 var keepAliveInstruction = new Instruction(InstructionType.KeepAlive, null);
                 var keepAliveResponse =
-                    clientProxy.JobsProxy.SendInstruction(connectionDetails, keepAliveInstruction, sessionId);
+                    clientProxy.JobsProxy.SendInstruction(connectionDetails, keepAliveInstruction, sessionId, false);
                 keepAliveResponse.ThrowIfError();
                 keepAliveFirstFailure = null;
             }
@@ -1414,13 +1414,13 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
         {
             Tracer.Info("Starting wait for Offsite Initialisation", this, "WaitForOffsiteInitialisation");
 
-            RemoteSecondaryBackupState state = RemoteSecondaryBackupState.WaitingForOffsiteInitialisation;
+            RemoteSecondaryBackupState state = RemoteSecondaryBackupState.NotInitialised;
             RemoteSecondaryBackupStateReturn ret = null;
 
             DateTime nextLogTime = DateTime.UtcNow.AddSeconds(-1);
             Deadline deadline = (Deadline)ObsClientOptions.SecondaryRemoteOffsiteInitTime;
 
-            while (state == RemoteSecondaryBackupState.WaitingForOffsiteInitialisation && !deadline.Expired)
+            while (state == RemoteSecondaryBackupState.NotInitialised && !deadline.Expired)
             {
                 if (DateTime.UtcNow > nextLogTime)
                 {
@@ -1433,8 +1433,8 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                     throw new OperationCanceledException();
                 }
 
-                var instruction = new Instruction(InstructionType.CheckOffsiteInitialisation, null);
-                var instructionResponse = clientProxy.JobsProxy.SendInstruction(connectionDetails, instruction, sessionId);
+                var instruction = new Instruction(InstructionType.IsBackupInitialisedState, null);
+                var instructionResponse = clientProxy.JobsProxy.SendInstruction(connectionDetails, instruction, sessionId, false);
                 instructionResponse.ThrowIfError();
                 ret =
                     jsonSerializer.Deserialize<RemoteSecondaryBackupStateReturn>(
@@ -1443,7 +1443,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                 state = ret.State;
             }
 
-            if (state == RemoteSecondaryBackupState.WaitingForOffsiteInitialisationFailed)
+            if (state == RemoteSecondaryBackupState.InitialiseError)
             {
                 if (string.IsNullOrEmpty(ret?.ErrorMessage))
                 {
@@ -1470,11 +1470,11 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
 
                 throw new Exception("ALTERR_OFFSITEBACKUPCONTROLLER_085", innerException);
             }
-            else if (state == RemoteSecondaryBackupState.WaitingForOffsiteInitialisation && deadline.Expired)
+            else if (state == RemoteSecondaryBackupState.NotInitialised && deadline.Expired)
             {
                 throw new TimeoutException("ALTERR_OFFSITEBACKUPCONTROLLER_086");
             }
-            else if (state != RemoteSecondaryBackupState.OffsiteInitialisationComplete)
+            else if (state != RemoteSecondaryBackupState.InitialiseSuccess)
             {
                 throw new Exception("ALTERR_OFFSITEBACKUPCONTROLLER_087");
             }

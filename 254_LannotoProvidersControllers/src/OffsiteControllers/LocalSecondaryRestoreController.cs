@@ -39,6 +39,13 @@ using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationRetrospective;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.PreloadedConfig;
+using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
+using BaseOperationResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult;
+using BaseProgressObject = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseProgressObject;
+using EncryptionKey = Lannoto.Common.Encryption.EncryptionKey;
+using BackupLocation = Lannoto.Store.Contracts.Locations.BackupLocation;
+using ServerBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.ServerBackupLocation;
+using Telemetry = Lannoto.Common.DataTransfer.Tubes.Telemetry;
 
 
 namespace Lannoto.Providers.Controllers.OffsiteControllers
@@ -99,7 +106,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
 		{
 			AddErrorMessage(ErrorMessageHandler.BuildFromException(DateTime.Now,
 				new Exception("ALTERR_RESTORECORRUPTION_001"),
-				Job.ID, ErrorMessageOperationType.ReplayChanges,
+				Job.ID, ErrorMessageOperationType.OffsiteRestoreError,
 				ErrorMessageSeverity.Warning));
 
 			WarningIcon = true;
@@ -212,31 +219,31 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
 				Job.ClusterId,
 				Job.VirtualMachineSystemId,
 				TemporaryFolderProvider.FolderPath,
-				EncKeyBackupLocation,
+				EncKeyBackupLocation.ToDedup(),
 				Logger
 			);
 
 			var restoreParameters = new SecondaryRestoreOpDescriptor(
-				JobId: JobId,
-				ObsAuthToken: Job.StoreAuthToken,
-				Timestamp: Job.OperationTimeUtc,
-				Entity: Entity,
-				Version: OffsiteRestoreParameters.VersionTime,
-				Location: SblBackupLocation,
-				EncryptionKey: EncKeyBackupLocation,
-				Protocol: ServiceVersions.Current.Vmb,
-				TempFolderPath: TemporaryFolderProvider.FolderPath,
-				RealmId: RealmId,
-				HostName: OffsiteRestoreParameters.RestoreToHost.HostName,
-				NewName: RestoredVirtualMachine.VirtualMachineName,
-				VerificationMode: OffsiteRestoreParameters.SandboxRestore ? VerificationChecksumMode.TreatedChecksum : VerificationChecksumMode.Undefined);
+				jobId: JobId,
+				serviceAuthToken: Job.StoreAuthToken,
+				operationStartTimeUtc: Job.OperationTimeUtc,
+				entity: Entity,
+				versionToRestore: OffsiteRestoreParameters.VersionTime,
+				restoreLocation: SblBackupLocation,
+				encryptionKey: EncKeyBackupLocation,
+				productProtocolVersion: ServiceVersions.Current.Vmb,
+				tempFolder: TemporaryFolderProvider.FolderPath,
+				realmId: RealmId,
+				restoreToHost: OffsiteRestoreParameters.RestoreToHost.HostName,
+				restoreAsName: RestoredVirtualMachine.VirtualMachineName,
+				verificationChecksumMode: OffsiteRestoreParameters.SandboxRestore ? VerificationChecksumMode.TreatedChecksum : VerificationChecksumMode.Disabled);
 
 			Tracer.Info("StartRestoreOperation", restoreParameters, this);
 			var conn = new AosWcfConnection(ServiceVersions.CheckObsVersion);
 			// The wrapper owns the store operation; it is disposed and cleared in
 			// PerformSpecificFinaliseRestoreOperations.
 			SecondaryRestoreOperationWrapper = inception.CreateSecondaryRestoreOperation(
-				init: restoreParameters,
+				descriptor: restoreParameters,
 				aosConnection: conn
 			);
 
@@ -352,7 +359,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
 						AddErrorMessage(ErrorMessageHandler.BuildFromException(
 							DateTime.Now, new LannotoError(firstError),
 							Job.ID,
-							ErrorMessageOperationType.ReplayChanges,
+							ErrorMessageOperationType.OffsiteRestoreError,
 							ErrorMessageSeverity.Warning));
 
 						WarningIcon = true;
@@ -361,18 +368,18 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
 					PostOffsiteRestoreOperations();
 
 					Tracer.Info("VM has been successfully restored", this);
-					result = BuildOperationResult(BaseResult.COMPLETED, WarningIcon);
+					result = BuildOperationResult(BaseResult.Success, WarningIcon);
 				}
 				else
 				{
-					result = BuildOperationResult(BaseResult.RUNTIME_ERROR);
+					result = BuildOperationResult(BaseResult.Failed);
 				}
 			}
 			catch (Exception exception)
 			{
 				// Unwrap the exception first so a ControllerException or a cancellation that
 				// arrives wrapped is still matched by the type checks below.
-				var unwrappedException = exception.Unwrap();
+				var unwrappedException = WrappedException.Unwrap(exception);
 
 				Tracer.Error("MAIN EXCEPTION IN CONTROLLER", unwrappedException, this);
 
@@ -385,28 +392,28 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
 				{
 					errorMessage = controllerException.ErrorMessage;
 					errorMessage.AddTopLevelItem("ALTERR_BASEOFFSITERESTORECONTROLLER_017", default(ErrorMessageOperationType));
-					result = BuildOperationResult(controllerException.BaseResult);
+					result = BuildOperationResult((BaseResult)controllerException.BaseResult);
 				}
 				else if (unwrappedException is OperationCanceledException
 					&& IsAbortPending())
 				{
 					errorMessage = ErrorMessageHandler.BuildFromException(
 						DateTime.Now, new Exception("ALTERR_BASEOFFSITERESTORECONTROLLER_018"),
-						Job.ID, ErrorMessageOperationType.ReplayChanges,
+						Job.ID, ErrorMessageOperationType.OffsiteRestoreError,
 						ErrorMessageSeverity.Warning, true);
 
 					result = BuildOperationResult(
-						BaseResult.USER_CANCELLED,
+						BaseResult.Aborted,
 						true);
 				}
 				else
 				{
 					errorMessage = ErrorMessageHandler.BuildFromException(
 						DateTime.Now, new Exception("ALTERR_BASEOFFSITERESTORECONTROLLER_019",
-						unwrappedException), Job.ID, ErrorMessageOperationType.ReplayChanges,
+						unwrappedException), Job.ID, ErrorMessageOperationType.OffsiteRestoreError,
 						ErrorMessageSeverity.Error);
 
-					result = BuildOperationResult(BaseResult.RUNTIME_ERROR);
+					result = BuildOperationResult(BaseResult.Failed);
 				}
 			}
 			finally
@@ -438,22 +445,22 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
 				{
 					// The wording tells whether this is the only error (the job had completed) or
 					// a second one on top of an earlier failure.
-					Tracer.Error((result?.JobResult == BaseResult.COMPLETED ?
+					Tracer.Error((result?.JobResult == BaseResult.Success ?
 						"MAIN EXCEPTION: Adding error message encountered in finally block:"
 						: "ADDITIONAL EXCEPTION: Adding error message encountered in " +
 						 "finally block:"), ex, this);
 					var additionalErrorMessage = ErrorMessageHandler.BuildFromException(
 						DateTime.Now, new Exception("ALTERR_BASEOFFSITERESTORECONTROLLER_020",
-						ex), Job.ID, ErrorMessageOperationType.ReplayChanges,
+						ex), Job.ID, ErrorMessageOperationType.OffsiteRestoreError,
 						ErrorMessageSeverity.Error);
 
 					AddErrorMessage(additionalErrorMessage);
 
 					// A failure while finishing a completed job downgrades it to RUNTIME_ERROR;
 					// results that already failed keep their original outcome.
-					if (result?.JobResult == BaseResult.COMPLETED)
+					if (result?.JobResult == BaseResult.Success)
 					{
-						result = BuildOperationResult(BaseResult.RUNTIME_ERROR);
+						result = BuildOperationResult(BaseResult.Failed);
 					}
 				}
 				finally
@@ -465,7 +472,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
 
 					// The temporary folder is disposed only when the job completed; after an
 					// error, cancellation or a failed finally step it is left on disk.
-					if (TemporaryFolderProvider != null && result?.JobResult == BaseResult.COMPLETED)
+					if (TemporaryFolderProvider != null && result?.JobResult == BaseResult.Success)
 					{
 						TemporaryFolderProvider.Dispose();
 					}
@@ -490,7 +497,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
 			Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult result)
 		{
 			SecondaryRestoreOperation?.StopRestoreOperation(result == null ?
-					GroundLayerOperationStatus.Error :
+					GroundLayerOperationStatus.Fail :
 					OperationResultMapper.ToGroundLayerOperationStatus(result));
 			SecondaryRestoreOperationWrapper?.Dispose();
 			SecondaryRestoreOperationWrapper = null;

@@ -54,7 +54,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
         public ProxmoxLocalSecondaryRestoreController(Job job, IProviderFactory providerFactory, ILogProvider logProvider)
             : base(job, providerFactory, logProvider)
         {
-            OperaTracer = ControllerTraceManager.CreateOperationControllerTraceSource(this, job, ControllerTraceManager.TracerTypes.OperaTracer);
+            OperaTracer = ControllerTraceManager.CreateOperationControllerTraceSource(this, job, ControllerTraceManager.TracerTypes.Operation);
         }
 
         protected override void PlatformSpecificCalls()
@@ -114,7 +114,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                 Tracer.Debug($"Created empty VM with ID {_proxmoxRestoreOpera.VmId}", this, "RestoreFiles");
                 if (performHostOfflineWorkaround)
                 {
-                    var warningMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_VMWARE_RESTORE_NIC_WARNING"), Job.ID, ErrorMessageOperationType.Restore, ErrorMessageSeverity.Warning);
+                    var warningMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_VMWARE_RESTORE_NIC_WARNING"), Job.ID, ErrorMessageOperationType.RestoreError, ErrorMessageSeverity.Warning);
                     AddErrorMessage(warningMessage);
                 }
 
@@ -131,7 +131,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                 var compositeActivities = new List<CompositeProgressTracker<ProxmoxActivity>.ContributionInfo>();
                 foreach (var file in restoredFiles)
                 {
-                    var activity = new ProxmoxActivity(ProxmoxActivity.Operations.RestoreData, file.SourceFilePath);
+                    var activity = new ProxmoxActivity(ProxmoxActivity.Operations.RestoreUploadData, file.SourceFilePath);
                     // Each disk contributes twice, weighted by its capacity. Data copy counts 9
                     // parts and zeroing counts 1, so a 100 GB disk shows 90% once its data is
                     // written and 100% after zeroing.
@@ -141,7 +141,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                 }
 
                 // Progress reported with this activity is not counted toward any contribution.
-                var extraInfo = new ProxmoxActivity(ProxmoxActivity.Operations.Ignored, null);
+                var extraInfo = new ProxmoxActivity(ProxmoxActivity.Operations.Nothing, null);
                 var reportProgress = new Progress<ActivityProgress<ProxmoxActivity>>(activityProgress =>
                 {
                     // Composite progress overwrites Total with the weighted maximum. This replaces
@@ -152,7 +152,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                 });
 
                 var compositeProgress = new CompositeProgressTracker<ProxmoxActivity>(compositeActivities.ToArray(), extraInfo, reportProgress);
-                var progressTracer = new ActivityProgressTracer<ProxmoxActivity>(Formats.ShowPercentage);
+                var progressTracer = new ActivityProgressTracer<ProxmoxActivity>(Formats.ByteQuantity);
 
                 // Every activity gets two trackers. A one-second tracker feeds the composite bar,
                 // and forks to a one-minute tracker that writes percentage lines to the trace.
@@ -246,14 +246,14 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
         {
             if (!IsAbortPending())
             {
-                AddErrorMessage(new ProxmoxException(ProxmoxException.Codes.SetDiskFail, deviceName), ErrorMessageOperationType.OffsiteRestore, ErrorMessageSeverity.Warning);
+                AddErrorMessage(new ProxmoxException(ProxmoxException.Codes.DeviceRestoreError, deviceName), ErrorMessageOperationType.OffsiteRestoreError, ErrorMessageSeverity.Warning);
             }
         }
 
         protected override void OnStartDoWorkCompleted(BaseOperationResult result, Exception exception)
         {
             // Disposes the tracer created in the constructor before the base completion runs.
-            ControllerTraceManager.DisposeOperationControllerTraceSource(OperaTracer);
+            ControllerTraceManager.DisposeOperationControllerTraceSource(OperaTracer, GetErrors());
             base.OnStartDoWorkCompleted(result, exception);
         }
     }

@@ -62,7 +62,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
             // If the Backup being restored contains a BackupFileVersion == OSTYPEESXI55 or higher
             // then this is one on the newer Esxi hosts(64bit) & it can only be restored to an Esxi host equal to or later than the backupfile
             // otherwise this restore will most likely fail as an Esxi 32bit vm wont run on Esxi64bit hosts
-            if (backupFileVersion >= HostOperatingSystemType.Esxi55 && jobHostVersion < backupFileVersion)
+            if (backupFileVersion >= HostOperatingSystemType.VSphere55 && jobHostVersion < backupFileVersion)
             {
                 // The message code carries the target host version after the "|^|" separator.
                 throw new Exception("ALTERR_ALLOWED_805|^|" + jobHostVersion);
@@ -115,7 +115,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
 
                 if (performHostOfflineWorkaround)
                 {
-                    var warningMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_VMWARE_RESTORE_NIC_WARNING"), Job.ID, ErrorMessageOperationType.Restore, ErrorMessageSeverity.Warning);
+                    var warningMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_VMWARE_RESTORE_NIC_WARNING"), Job.ID, ErrorMessageOperationType.RestoreError, ErrorMessageSeverity.Warning);
                     AddErrorMessage(warningMessage);
                 }
 

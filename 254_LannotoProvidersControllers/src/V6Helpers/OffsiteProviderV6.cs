@@ -181,9 +181,9 @@ namespace Lannoto.Providers.Controllers.V6Helpers
                 //set up session details
                 var session = new Session(
                         authenticationResult.Token,
-                        Session.SessionTypes.RollbackVmSpecific,
+                        Session.SessionTypes.RollbackSession,
                         DateTime.MaxValue,
-                        SessionStatus.Started,
+                        SessionStatus.Running,
                         sessionId,
                         authenticationResult.UserAccountId,
                         hostId,
@@ -223,7 +223,7 @@ namespace Lannoto.Providers.Controllers.V6Helpers
                 {
                     // A session already in progress gets its own code, so it can be told apart
                     // from other start failures.
-                    if (disallowStartSessionReason == DisallowStartSessionReason.InProgress)
+                    if (disallowStartSessionReason == DisallowStartSessionReason.ExistingSessionForUserHost)
                     {
                         throw new Exception("ALTERR_OFFSITEPROVIDER_006");
                     }
@@ -409,7 +409,7 @@ namespace Lannoto.Providers.Controllers.V6Helpers
 
             // Only the field that matches timestampType holds the real timestamp; the other is
             // DateTime.MaxValue.
-            var vm = (timestampType == TimestampType.StartTime) ?
+            var vm = (timestampType == TimestampType.OperationTimestamp) ?
                 new SessionVm(virtualMachine.VirtualMachineSystemId, virtualMachine.VirtualMachineName, DateTime.MaxValue, timestamp)
                 : new SessionVm(virtualMachine.VirtualMachineSystemId, virtualMachine.VirtualMachineName, timestamp, DateTime.MaxValue);
 

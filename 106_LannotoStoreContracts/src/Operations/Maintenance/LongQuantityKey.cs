@@ -14,5 +14,9 @@ namespace Lannoto.Store.Contracts.Operations.Maintenance
         TotalNumBlocks,
         PagesDeleted,
         KeyCount,
+        CarriedSpace,
+        PotentialCapacity,
+        DataSpace,
+        IntegrityFilesSpace
     }
 }

@@ -19,6 +19,7 @@ namespace Lannoto.Store.Contracts.Operations.Maintenance
         StartUntracking,
         UntrackBlocks,
         StopUntracking,
-        PPFRemoveBlocks
+        PPFRemoveBlocks,
+        PPFStatistics
     }
 }

@@ -7,7 +7,7 @@ namespace Lannoto.Contracts.Data.Controllers
     public class RemoteSecondaryRetentionStateReturn
     {
         [DataMember]
-        public BaseProgressObject Progress { get; set; }
+        public Vmb.SharedContracts.Data.Controllers.BaseProgressObject Progress { get; set; }
 
         [DataMember]
         public bool Completed { get; set; }

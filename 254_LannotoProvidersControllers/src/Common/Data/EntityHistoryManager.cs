@@ -108,7 +108,7 @@ namespace Lannoto.Providers.Controllers.Common.Data
 
             logger.StartRegion(logger.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), $"Set \"IN PROGRESS\" backup history entry as follows:");
             logger.Trace(this, MethodInfo.GetCurrentMethod(), NewPhysicalMachineFileEntry.ToLog());
-            logger.EndRegion(logger.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name));
+            logger.EndRegion(logger.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), $"Set \"IN PROGRESS\" backup history entry as follows:");
         }
 
         public void CheckEncryptionKeyHash()
@@ -176,7 +176,7 @@ namespace Lannoto.Providers.Controllers.Common.Data
                     logger.StartRegion(logger.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name),
                         $"Set FINAL backup custom file entry as follows:");
                     logger.Trace(this, MethodInfo.GetCurrentMethod(), NewPhysicalMachineFileEntry.ToLog());
-                    logger.EndRegion(logger.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name));
+                    logger.EndRegion(logger.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), $"Set FINAL backup custom file entry as follows:");
                 }
                 catch (Exception ex)
                 {

@@ -1,13 +1,14 @@
 namespace Lannoto.Providers.Controllers.Common.Data
 {
     using System;
+    using OperationHelpers = Lannoto.Contracts.Deduplication.Utils.OperationHelpers;
+    using SourceDescriptor = Lannoto.Store.Contracts.SourceDescriptor;
     using System.Collections.Generic;
     using System.Globalization;
     using System.Linq;
     using System.Threading;
 
     using Lannoto.Base.Errors;
-    using Lannoto.Base.Utilities.PathUtilities;
     using Lannoto.Base.Utilities.SourceFileTypes;
     using Lannoto.Base.Utilities.String;
     using Lannoto.Contracts.Data.DataTransfer;
@@ -23,7 +24,7 @@ namespace Lannoto.Providers.Controllers.Common.Data
     using Lannoto.Vmb.SharedContracts.Data.BackupData;
     using Lannoto.Vmb.SharedContracts.Data.Cdp;
     using Lannoto.Vmb.SharedContracts.Data.Controllers;
-    using Lannoto.Vmb.SharedContracts.Data.DataTransfer.Treatment;
+    using static Lannoto.Vmb.SharedContracts.Data.DataTransfer.Treatment;
     using Lannoto.Vmb.SharedContracts.Data.Jobs;
 
     using Lannoto.Common.Tracing;
@@ -84,7 +85,7 @@ namespace Lannoto.Providers.Controllers.Common.Data
         public void ProcessSetBackupData(
             CancellationToken cancellationToken,
             bool verify = false,
-            BaseResult result = BaseResult.Miscellaneous,
+            BaseResult result = BaseResult.Unknown,
             Action uploadDb = null)
         {
             Tracer.Info("Setting backup data...", this, nameof(this.ProcessSetBackupData));
@@ -154,6 +155,25 @@ namespace Lannoto.Providers.Controllers.Common.Data
             Tracer.Info("Backup data prepared", this, nameof(this.PrepareBackupData));
         }
 
+        // Backup data is located through the store (the overload above); the folder-based
+        // location of the older generation is not used here.
+        public void PrepareBackupData(string vmBackupFolder, bool createBackupData, string targetWorkingDirectory)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void SetBackupData()
+        {
+            this.BackupHistoryManager.SetBackupData(CancellationToken.None);
+        }
+
+        // The history manager keeps no lock of its own; releasing the loaded backup data means it
+        // is no longer written back when the run ends.
+        public void Unlock()
+        {
+            this.gotBackupData = false;
+        }
+
         /// <summary>
         /// Function to be used with throttling
         /// </summary>
@@ -179,7 +199,7 @@ namespace Lannoto.Providers.Controllers.Common.Data
             this.PreviousBackupHistoryEntry = this.BackupHistoryManager.GetLatestHistoryEntries(
                 1,
                 BaseResult.Success,
-                orderBy: Sorting.Desc).FirstOrDefault();
+                sorting: Sorting.Descending).FirstOrDefault();
 
             Tracer.Info(
                 this.PreviousBackupHistoryEntry != null
@@ -234,16 +254,16 @@ namespace Lannoto.Providers.Controllers.Common.Data
             this.newBackupHistoryEntry = new BackupHistory(this.job.OperationTimeUtc, this.sourceBackupHistoryEntry.VersionTimestamp)
                                                 {
                                                     BackupIdentifier = this.sourceBackupHistoryEntry.BackupIdentifier,
-                                                    BackupResult = BaseResult.Incomplete,
+                                                    BackupResult = BaseResult.InProgress,
                                                     Maintained = false,
                                                     FileCount = this.sourceBackupHistoryEntry.Files.Count(),
                                                     FirstBackup = false,
                                                     Label = string.Empty,
-                                                    VssResult = SnapshotResult.Failed,
+                                                    VssResult = SnapshotResult.Failure,
                                                     VirtualMachineName = this.sourceBackupHistoryEntry.VirtualMachineName,
                                                     VirtualMachineID = this.sourceBackupHistoryEntry.VirtualMachineID,
                                                     ECHash = this.ecHash,
-                                                    Verification = BackupVerificationStatus.Incomplete,
+                                                    Verification = BackupVerificationStatus.NotVerified,
                                                     GuestOsRestoreExtraInfo = this.sourceBackupHistoryEntry.GuestOsRestoreExtraInfo,
                                                     BackupVersionFormat = this.sourceBackupHistoryEntry.BackupVersionFormat,
                                                     HostID = this.sourceBackupHistoryEntry.HostID,
@@ -486,7 +506,7 @@ namespace Lannoto.Providers.Controllers.Common.Data
                     this.ProcessSetBackupData(
                         default,
                         false,
-                        BaseResult.Miscellaneous,
+                        BaseResult.Unknown,
                         uploadDb);
                 }
 
@@ -525,16 +545,16 @@ namespace Lannoto.Providers.Controllers.Common.Data
                     if (this.newBackupHistoryEntry.OriginalSize == 0)
                     {
                         this.newBackupHistoryEntry.TransmittedSize = this.newBackupHistoryEntry.Files
-                            .Where(file => file.Updated && !file.SourceFilePath.IsConfigFile()).Sum(file => file.TransmittedSize);
+                            .Where(file => file.Updated && !Lannoto.Base.Utilities.SourceFileTypes.SourceFileTypes.IsConfigFile(file.SourceFilePath)).Sum(file => file.TransmittedSize);
 
                         this.newBackupHistoryEntry.DeltaSize = this.newBackupHistoryEntry.Files
-                            .Where(file => file.Updated && !file.SourceFilePath.IsConfigFile()).Sum(file => file.DeltaSize);
+                            .Where(file => file.Updated && !Lannoto.Base.Utilities.SourceFileTypes.SourceFileTypes.IsConfigFile(file.SourceFilePath)).Sum(file => file.DeltaSize);
 
                         this.newBackupHistoryEntry.OriginalSize = this.newBackupHistoryEntry.Files
-                            .Where(file => file.Updated && !file.SourceFilePath.IsConfigFile()).Sum(file => file.OriginalSize);
+                            .Where(file => file.Updated && !Lannoto.Base.Utilities.SourceFileTypes.SourceFileTypes.IsConfigFile(file.SourceFilePath)).Sum(file => file.OriginalSize);
                         
                         this.newBackupHistoryEntry.UncompressedWrittenData = this.newBackupHistoryEntry.Files
-                            .Where(file => file.Updated && !file.SourceFilePath.IsConfigFile()).Sum(file => file.UncompressedWrittenData);
+                            .Where(file => file.Updated && !Lannoto.Base.Utilities.SourceFileTypes.SourceFileTypes.IsConfigFile(file.SourceFilePath)).Sum(file => file.UncompressedWrittenData);
                     }
 
                     this.BackupHistoryManager.UpdateHistoryEntry(this.newBackupHistoryEntry);
@@ -560,7 +580,7 @@ namespace Lannoto.Providers.Controllers.Common.Data
                     if(this.gotBackupData)
                     {
                         Tracer.Info("Setting backup data without update db", this, nameof(this.EndCustomHistoryManager));
-                        this.ProcessSetBackupData(default, false, BaseResult.Miscellaneous, uploadDb);
+                        this.ProcessSetBackupData(default, false, BaseResult.Unknown, uploadDb);
                     }
                 }
 
@@ -572,7 +592,7 @@ namespace Lannoto.Providers.Controllers.Common.Data
                 if (this.gotBackupData)
                 {
                     Tracer.Info("Setting backup data...", this, nameof(this.EndCustomHistoryManager));
-                    this.ProcessSetBackupData(default, false, BaseResult.Miscellaneous, uploadDb);
+                    this.ProcessSetBackupData(default, false, BaseResult.Unknown, uploadDb);
                 }
 
                 Tracer.Warn("Backup history could not be updated", e, this, nameof(this.EndCustomHistoryManager));

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Security.Cryptography;
-using Lannoto.Common.Core.Collections.ByteArray;
+using Lannoto.Common.Core.Collections;
 using Lannoto.Common.Tracing.Formatters;
 using Lannoto.Store.Contracts;
 using Lannoto.Vmb.SharedContracts.Data.Config;

@@ -1,4 +1,5 @@
 using Lannoto.Base.IO;
+using OperationHelpers = Lannoto.Contracts.Deduplication.Utils.OperationHelpers;
 using Lannoto.Common.Tracing;
 using Lannoto.Common.ThinDB;
 using Lannoto.Contracts.Data;
@@ -302,10 +303,9 @@ namespace Lannoto.Providers.Controllers.Common.InternalProviders
 
 
                 List<BackupHistory> previousHistoryEntries = backupHistoryManager.GetLatestHistoryEntries(
-                        count: takeCount,
-                        allowedResultType: BaseResult.Success,
-                        allowRecentlyDeleted: false,
-                        selectedCdpVersionTypes: cdpHistoryTypes
+                        topEntries: takeCount,
+                        backupResult: BaseResult.Success,
+                        historyTypes: cdpHistoryTypes
                     ).ToList();
 
                 BackupHistory latestEntry = null;
@@ -344,7 +344,7 @@ namespace Lannoto.Providers.Controllers.Common.InternalProviders
                 CdpBackupHistoryType[] cdpTypes = new CdpBackupHistoryType[] { CdpBackupHistoryType.Interim };
                 // When latestEntry is null, which happens when takeCount is 1, the range has no
                 // upper bound and includes every interim entry after the milestone.
-                if (backupHistoryManager.GetEntriesBetween(latestMilestoneEntry.VersionTimestamp, latestEntry?.VersionTimestamp, selectedCdpVersionTypes: cdpTypes).Any())
+                if (backupHistoryManager.GetEntriesBetween(latestMilestoneEntry.VersionTimestamp, latestEntry?.VersionTimestamp, historyTypes: cdpTypes).Any())
                 {
                     return latestMilestoneEntry;
                 }
@@ -391,7 +391,7 @@ namespace Lannoto.Providers.Controllers.Common.InternalProviders
                 // The retention policy is built from cutoff and GFS rules taken from
                 // retentionSettings. Deletion runs against the open store session and can be
                 // cancelled through cancellationToken.
-                var retentionPolicy = new CutoffAndGfsRetentionPolicy(retentionSettings);
+                var retentionPolicy = new CutoffAndGfsRetentionPolicy(retentionSettings.ToDedup());
 
                 Tracer.Info("Performing Sbl retention", this, "PerformInlineRetentionSbl");
 
@@ -413,10 +413,9 @@ namespace Lannoto.Providers.Controllers.Common.InternalProviders
             // SingleOrDefault is safe here because at most one entry is requested, and it returns
             // null when there is none.
             var previousEntry = backupHistoryManager.GetLatestHistoryEntries(
-                    count: 1, 
-                    allowedResultType: BaseResult.Success, 
-                    allowRecentlyDeleted: false, 
-                    selectedCdpVersionTypes: cdpHistoryTypes
+                    topEntries: 1, 
+                    backupResult: BaseResult.Success, 
+                    historyTypes: cdpHistoryTypes
                 ).SingleOrDefault();
 
             if (previousEntry == null)
@@ -432,7 +431,7 @@ namespace Lannoto.Providers.Controllers.Common.InternalProviders
             // No upper bound is given, so every interim entry newer than the milestone is
             // included. This assumes backupHistoryEntry itself is not yet an Interim entry in the
             // history; otherwise its own sizes would be counted twice.
-            var intermediateRecords = backupHistoryManager.GetEntriesBetween(previousEntry.VersionTimestamp, selectedResultTypes:BaseResult.Success, selectedCdpVersionTypes: cdpTypes);
+            var intermediateRecords = backupHistoryManager.GetEntriesBetween(previousEntry.VersionTimestamp, mostRecentVersionTime: null, backupResult:BaseResult.Success, historyTypes: cdpTypes);
 
             long accumulatedDeltaSize = 0, accumulatedTransmittedSize = 0, accumulatedUncompressedWrittenData = 0;
 
@@ -471,10 +470,10 @@ namespace Lannoto.Providers.Controllers.Common.InternalProviders
         {
             try
             {
-                localFolderCache.SaveDataToEntityFolder(vmName, Base.Utilities.String.StringUtilities.SanitizeFilename(vmName) + DetailsVmNameExtension);
+                localFolderCache.SaveDataToEntityFolder(vmName, Lannoto.Store.Foundation.Providers.Utils.OperationHelpers.SanitizeFilename(vmName) + DetailsVmNameExtension);
                 localFolderCache.SaveDataToEntityFolder(vmClusterId, vmClusterId + DetailsClusterIdExtension);
                 localFolderCache.SaveDataToEntityFolder(vmHostId, vmHostId + DetailsHostIdExtension);
-                localFolderCache.SaveDataToEntityFolder(vmHostName, Base.Utilities.String.StringUtilities.SanitizeFilename(vmHostName) + DetailsHostNameExtension);
+                localFolderCache.SaveDataToEntityFolder(vmHostName, Lannoto.Store.Foundation.Providers.Utils.OperationHelpers.SanitizeFilename(vmHostName) + DetailsHostNameExtension);
             }
             catch (Exception exception)
             {

@@ -23,7 +23,7 @@ namespace Lannoto.Providers.Controllers.Common.InternalProviders
                 throw new ArgumentNullException(nameof(vmSettings));
             }
 
-            if (cdpBackupType == CdpBackupType.None)
+            if (cdpBackupType == CdpBackupType.Unknown)
             {
                 throw new ArgumentException(nameof(cdpBackupType));
             }

@@ -30,7 +30,7 @@ namespace Lannoto.Providers.Controllers.Common.InternalProviders
 		/// If there is a failure at the working folder checks then this should fail back to a
 		/// milestone.
 		/// </summary>
-		public (CdpBackupType determinedCdpBackupType, WorkingFolderCachedConfig loadedWorkingFolderCachedConfig) CheckMilestoneInterim(ResetFlag resetFlag, bool firstBackupOrPermissionGranted, CdpBackupTriggerType cdpBackupTriggerType, DateTime currentBackupOperationTime, TimeSpan maxTimeBetweenMilestones, WorkingFolderCachedConfig currentConfig, ILocalFolderCache localFolderCache, IVmReplicationSourceManager replicationSourceManager)
+		public (CdpBackupType Result, WorkingFolderCachedConfig UpdatedConfig) CheckMilestoneInterim(ResetFlag resetFlag, bool firstBackupOrPermissionGranted, CdpBackupTriggerType cdpBackupTriggerType, DateTime currentBackupOperationTime, TimeSpan maxTimeBetweenMilestones, WorkingFolderCachedConfig currentConfig, ILocalFolderCache localFolderCache, IVmReplicationSourceManager replicationSourceManager)
 		{
 			// Argument checks run outside the try so a null argument throws instead of being
 			// turned into a milestone.

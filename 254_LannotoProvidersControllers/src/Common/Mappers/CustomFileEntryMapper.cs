@@ -15,11 +15,11 @@ namespace Lannoto.Providers.Controllers.Common.Mappers
         {
             switch (baseResult)
             {
-                case BaseResult.Warning:
+                case BaseResult.RanWithExceptionWarnings:
                     return Wra.ResultType.Warning;
-                case BaseResult.Error:
+                case BaseResult.Failed:
                     return Wra.ResultType.Error;
-                case BaseResult.Cancelled:
+                case BaseResult.Aborted:
                     return Wra.ResultType.Canceled;
                 case BaseResult.Success:
                 case BaseResult.CompletedWithErrors:

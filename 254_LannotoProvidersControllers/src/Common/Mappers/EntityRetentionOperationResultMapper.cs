@@ -16,7 +16,7 @@ namespace Lannoto.Providers.Controllers.Common.Mappers
                 case GroundLayerOperationStatus.Warning:
                     return EntityRetentionOperationResult.Warning;
 
-                case GroundLayerOperationStatus.Error:
+                case GroundLayerOperationStatus.Fail:
                     return EntityRetentionOperationResult.Fail;
 
                 default:

@@ -22,7 +22,6 @@ using Lannoto.Contracts.Interfaces.OptionSupport;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Providers.Controllers.Common.Contracts;
 using Lannoto.Providers.Controllers.Common.SecondaryOperationHelpers;
-using Lannoto.Providers.Controllers.Common.SecondaryOperationHelpers.DTOs;
 using Lannoto.Providers.Controllers.Helpers;
 using Lannoto.Providers.Deduplication.Utils;
 using Lannoto.Providers.OptionSupport;
@@ -31,14 +30,15 @@ using Lannoto.Providers.SblStore.Mappers;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.OptionSupport;
 using Lannoto.Store.Operation.Genesis;
-using Lannoto.Store.Operation.Genesis.Interfaces;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.PreloadedConfig;
-using Lannoto.Vmb.SharedContracts.VirtualMachine.BackupSettings;
 using Environment = System.Environment;
+using EncryptionKey = Lannoto.Common.Encryption.EncryptionKey;
+using RealmSelector = Lannoto.Store.Contracts.RealmSelector;
+using BaseOperationResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult;
 
 namespace Lannoto.Providers.Controllers.Common.OffsiteProviders
 {
@@ -208,7 +208,7 @@ namespace Lannoto.Providers.Controllers.Common.OffsiteProviders
                 throw new InvalidOperationException("Backup session already started");
             }
             //Start the backup session as we are going to retrieve the backup location map which depends on it
-            backupSessionWrapper = SecondaryControllerHelpers.CreateEntitySession(job, BackupDescriptor.EncKey,
+            backupSessionWrapper = SecondaryControllerHelpers.CreateEntitySession(job, BackupDescriptor.EncKey.ToCommon(),
                 BackupLocationMapper.ToSblBackupLocation(targetBackupLocation), RealmId, inception,
                 storeServiceDetails.Address, SessionType.Backup, cancellationToken, entity);
         }
@@ -286,7 +286,7 @@ namespace Lannoto.Providers.Controllers.Common.OffsiteProviders
             // A reset is only carried out when permission was granted and a known corruption
             // reason was supplied.
             if (resetFlag.ResetPermissionGranted
-                && operationParameters.ResetCorruptionDetail != null && operationParameters.ResetCorruptionDetail.Reason != ResetBackupReason.ResetReasonUnknown)
+                && operationParameters.ResetCorruptionDetail != null && operationParameters.ResetCorruptionDetail.Reason != ResetBackupReason.Unknown)
             {
                 getStartFromScratchProviderFunc.Invoke(GetLocationOperationDescriptor(), cancellationToken)
                     .StartFromScratch(operationParameters.ResetCorruptionDetail);
@@ -363,7 +363,7 @@ namespace Lannoto.Providers.Controllers.Common.OffsiteProviders
             
             // Reading VersionTimestamp here is the first use of EntityHistoryManager during phase
             // 1.
-            BackupDescriptor = new BackupDescriptor(targetBackupLocation, RealmId, EntityHistoryManager.VersionTimestamp, entity, TargetWorkingDirectory, encryptionKey, logger, JobOperationType.Backup)
+            BackupDescriptor = new BackupDescriptor(targetBackupLocation, RealmId, EntityHistoryManager.VersionTimestamp, entity, TargetWorkingDirectory, encryptionKey.ToDedup(), logger, JobOperationType.Backup)
             {
                 CdpBackupType = CdpBackupType.Normal
             };
@@ -423,13 +423,13 @@ namespace Lannoto.Providers.Controllers.Common.OffsiteProviders
                     // The stream is rewound so the upload reads the serialized JSON from its
                     // start.
                     stream.Position = 0;
-                    var toUpload = new CustomFileDescriptor(backupPathProviderV7.SeedDetails, stream, sourceStreamClosed: true, retryEnabled: true);
+                    var toUpload = new CustomFileDescriptor(backupPathProviderV7.SeedDetails, stream);
                     StoreQueryOperation.SaveEntityCustomFileToBackupLocation(entity, toUpload, cancellationToken);
                 }
                 catch (Exception e)
                 {
                     Tracer.Error("Unable to write SeedDetails", e, this, nameof(SaveBackupHistory));
-                    throw new Exception($"ALTERR_SECONDARYTARGETLOGICPROVIDER_005{Labels.ExceptionParamsSeparator}{backupPathProviderV7.SeedDetails}", e);
+                    throw new Exception($"ALTERR_SECONDARYTARGETLOGICPROVIDER_005{Lannoto.Base.Errors.ErrorMessageHandler.ErrorParameterSeperator}{backupPathProviderV7.SeedDetails}", e);
                 }
             }
             

@@ -10,16 +10,14 @@ using Lannoto.Contracts.Interfaces.BackupData;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Providers.Deduplication.Providers;
 using Lannoto.Providers.Deduplication.Providers.Retention;
-using Lannoto.Providers.Deduplication.Providers.StaleEntity;
 using Lannoto.Store.Contracts.Locations;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.Cdp;
-using Lannoto.Vmb.SharedContracts.Data.Enums;
-using Lannoto.Vmb.SharedContracts.Data.Job;
 using System.Threading;
 using Lannoto.Common.Castle;
 using MoreLinq;
+using BackupLocation = Lannoto.Store.Contracts.Locations.BackupLocation;
 
 namespace Lannoto.Providers.Controllers.Common.Operations
 {
@@ -127,7 +125,7 @@ namespace Lannoto.Providers.Controllers.Common.Operations
                     case FreeSpaceMethod.DeletePartialEntity:
                         return backupHistoryManager.IsDeleteEntityInProgress()
                             ? EntityRetentionOperationResult.Success
-                            : EntityRetentionOperationResult.NotRemovedAsIsNotInDeleteInProgress;
+                            : EntityRetentionOperationResult.NotRun;
                     default:
                         throw new NotSupportedException($"Free space method {entityFreeSpaceDetails.Method} not supported");
                 }
@@ -181,7 +179,7 @@ namespace Lannoto.Providers.Controllers.Common.Operations
 
             // Warning and better entries, newest first, with already maintained versions excluded
             // before the policy is applied.
-            var backupHistoryEntries = backupHistoryManager.GetLatestHistoryEntries(int.MaxValue, BaseResult.Warning, true, null, Sorting.SortDescending)
+            var backupHistoryEntries = backupHistoryManager.GetLatestHistoryEntries(int.MaxValue, BaseResult.RanWithExceptionWarnings, true, null, Sorting.Descending)
                 .Where(entry => !entry.Maintained);
 
             // True when the policy keeps nothing, meaning deleting versions would leave the item

@@ -96,7 +96,7 @@ namespace Lannoto.Providers.Controllers.Common.Operations
             // their data.
             var sessionDescriptor = new LocationOperationDescriptor(_jobId, _job.StoreAuthToken, _job.OperationTimeUtc,
                 SessionType.BackupLocationManagement, _sblBackupLocation, _rootFolderName, encryptionKey: null,
-                operationInterruptible: true, reUploadMarkerFilesIfNeeded: false, serviceAddress: _storeServiceDetails.Address);
+                allowSignatureVerificationBypass: false, storeServiceIpOverride: _storeServiceDetails.Address);
             using (_sblInception.StartBackupLocationManagementSession(sessionDescriptor, _cancellationToken))
             {
                 // The connection is tested inside the open session, before any realm is
@@ -125,7 +125,7 @@ namespace Lannoto.Providers.Controllers.Common.Operations
             // The enforce flag is true only when no key was found and the location demands one, so
             // the store side can reject the session rather than read data without a key.
             var descriptor = new RealmSessionOperationDescriptor(
-                _jobId, _job.StoreAuthToken, _job.OperationTimeUtc, SessionType.RealmDataManagement, _sblBackupLocation,
+                _jobId, _job.StoreAuthToken, _job.OperationTimeUtc, SessionType.RealmManagement, _sblBackupLocation,
                 realmDetails.RealmId, default(EntityIdentifier.EntityTypes), _rootFolderName, encryptionKey,
                 (encryptionKey == null) && BackupLocationHelper.ShouldEnforceEncKey(_sblBackupLocation), false, _storeServiceDetails.Address);
             return _sblInception.CreateStoreQueryOperation(descriptor, _cancellationToken);

@@ -1,14 +1,13 @@
 using Lannoto.Base.Errors;
+using Lannoto.Providers.Deduplication.Providers.Retention;
 using Lannoto.Common.Castle;
 using Lannoto.Common.Core;
 using Lannoto.Common.Encryption;
-using Lannoto.Common.Error.Extensions;
+using static Lannoto.Common.Error.Extensions;
 using Lannoto.Common.Tracing;
 using Lannoto.Common.Tracing.Contexts;
-using Lannoto.Common.Tracing.EventData;
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.Common.Utils.Serialization;
-using Lannoto.Contracts.BackupData;
 using Lannoto.Contracts.Data.Database.Enums;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Deduplication.Retention.Data;
@@ -20,9 +19,7 @@ using Lannoto.Providers.Controllers.CdpLocalControllers;
 using Lannoto.Providers.Controllers.Common.Contracts.Maintenance;
 using Lannoto.Providers.Controllers.Common.Operations;
 using Lannoto.Providers.Controllers.Common.Progress;
-using Lannoto.Providers.Controllers.Exceptions;
 using Lannoto.Providers.Controllers.Helpers;
-using Lannoto.Providers.SblStore.Exceptions;
 using Lannoto.Providers.SblStore.Helper;
 using Lannoto.Providers.TracingLogProvider;
 using Lannoto.Store.Contracts;
@@ -66,6 +63,32 @@ namespace Lannoto.Providers.Controllers.Common.Operations
 
         private readonly MaintenanceOperationProgressStatus _operationProgressStatus;
 
+        /// <summary>
+        /// Cleans up the parameters' location under its root folder, with every encryption key the
+        /// parameters list.
+        /// </summary>
+        public RetentionCleanupOperation(Lannoto.Vmb.SharedContracts.Data.Jobs.Job job,
+                                         Lannoto.Vmb.SharedContracts.Data.Config.SblStoreServiceDetails storeServiceDetails,
+                                         RetentionCleanupParameters retentionCleanupParameters,
+                                         IRetentionCleanupControllerOptions retentionCleanupControllerOptions,
+                                         Func<LocationOperationDescriptor, CancellationToken, IStartFromScratchProvider> getStartFromScratchProviderFunc,
+                                         Func<IStoreQueryOperation, EntityIdentifier, string, string, CancellationToken, IBackupHistoryManager>
+                                             getIBackupHistoryManagerInstanceSbl,
+                                         string tempFolderPath,
+                                         Action<ErrorMessage> addErrorMessage,
+                                         CancellationToken cancellationToken)
+            : base(job, storeServiceDetails, Lannoto.Providers.SblStore.Mappers.BackupLocationMapper.ToSblBackupLocation(retentionCleanupParameters.CleanupLocation),
+                getIBackupHistoryManagerInstanceSbl, retentionCleanupParameters.AllEncryptionKeys, tempFolderPath,
+                retentionCleanupParameters.RootFolderName, cancellationToken)
+        {
+            _retentionCleanupParameters = retentionCleanupParameters;
+            _retentionCleanupControllerOptions = retentionCleanupControllerOptions;
+            _getStartFromScratchProviderFunc = getStartFromScratchProviderFunc;
+            _addErrorMessage = addErrorMessage;
+            _affectedEntities = new ConcurrentBag<AffectedEntity>();
+            _operationProgressStatus = new MaintenanceOperationProgressStatus();
+        }
+
         private static readonly BackupLocationType[] AllowConcurrentRealmsForLocationTypes =
         {
             BackupLocationType.Disk,
@@ -86,8 +109,8 @@ namespace Lannoto.Providers.Controllers.Common.Operations
 
             var locationOperationDescriptor = new LocationOperationDescriptor(_jobId, _job.StoreAuthToken,
                 _job.OperationTimeUtc, SessionType.ForgetBackup, _sblBackupLocation, _rootFolderName,
-                encryptionKey, enforceEncryption: encryptionKey == null && BackupLocationHelper.ShouldEnforceEncKey(_sblBackupLocation),
-                enableBackupHealthMonitor: false, _storeServiceDetails.Address);
+                encryptionKey, allowSignatureVerificationBypass: false,
+                storeServiceIpOverride: _storeServiceDetails.Address);
 
             try
             {
@@ -145,7 +168,7 @@ namespace Lannoto.Providers.Controllers.Common.Operations
                     // Interlocked.Increment starting from -1 numbers the slices 0, 1, 2 and so on
                     // without duplicates across concurrent workers. The order follows dequeue
                     // order, not the shuffled array index.
-                    var realmOperationSlice = new RealmOperationSlice(_job, (uint) Interlocked.Increment(ref realmSequence), realmDetails.RealmId, BaseResult.Abort);
+                    var realmOperationSlice = new RealmOperationSlice(_job, (uint) Interlocked.Increment(ref realmSequence), realmDetails.RealmId, BaseResult.Aborted);
                     var sw = Stopwatch.StartNew();
                     using (var sliceTraceSource = SliceTraceManager.CreateOperationSliceTraceSource(realmOperationSlice))
                     using (new ScopedTraceSource(sliceTraceSource))
@@ -261,8 +284,8 @@ namespace Lannoto.Providers.Controllers.Common.Operations
                         faultExceptions.First());
 
                     var errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now,
-                       new Exception("ALTERR_RETENTIONCLEANUPCONTROLLER_011"), _job.ID, ErrorMessageOperationType.TaskRetention,
-                       ErrorMessageSeverity.Warn);
+                       new Exception("ALTERR_RETENTIONCLEANUPCONTROLLER_011"), _job.ID, ErrorMessageOperationType.RetentionError,
+                       ErrorMessageSeverity.Warning);
 
                     _addErrorMessage(errorMessage);
                     // _warningIcon is written from concurrent workers without synchronization. It
@@ -280,7 +303,7 @@ namespace Lannoto.Providers.Controllers.Common.Operations
 
                 // Any failure reports the slice as Warning, and the per-realm warning flag is
                 // false even though _warningIcon may have been set.
-                return (BaseResult.Warning, false);
+                return (BaseResult.RanWithExceptionWarnings, false);
             }
         }
 
@@ -338,9 +361,9 @@ namespace Lannoto.Providers.Controllers.Common.Operations
                 _job.OperationTimeUtc, _sblBackupLocation, realmDetails.RealmId, EntityIdentifier.EntityTypes.Unknown,
                 _retentionCleanupParameters.RootFolderName,
                 GetEncryptionKey(realmDetails.KeyCheckValue),
-                enforceEncryption: false,
-                enableBackupHealthMonitor: _retentionCleanupParameters.BackupHealthMonitorEnabled,
-                _storeServiceDetails.Address);
+                allowSignatureVerificationBypass: false,
+                executeDataVerification: _retentionCleanupParameters.BackupHealthMonitorEnabled,
+                storeServiceIpOverride: _storeServiceDetails.Address);
 
             using (var sessionWrapper = _sblInception.StartMaintenanceSession(instanceDescriptor, _cancellationToken))
             {
@@ -355,8 +378,8 @@ namespace Lannoto.Providers.Controllers.Common.Operations
                     if (retentionCleanupResult.HasWarnings)
                     {
                         var errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now,
-                            new Exception("During data verification, some bad blocks were encountered."), _job.ID, ErrorMessageOperationType.EvaluationPolicy,
-                            ErrorMessageSeverity.Warn);
+                            new Exception("During data verification, some bad blocks were encountered."), _job.ID, ErrorMessageOperationType.DataVerificationError,
+                            ErrorMessageSeverity.Warning);
                         _addErrorMessage(errorMessage);
                         warnIcon = true;
                         _warningIcon = true;
@@ -473,7 +496,7 @@ namespace Lannoto.Providers.Controllers.Common.Operations
         {
             if (BackupLocationHelper.ShouldEnforceEncKey(_sblBackupLocation))
             {
-                if (realm.EncryptionAlgo != EncryptionAlgorithm.Aes256GcmNist)
+                if (realm.EncryptionAlgo != EncryptionAlgorithm.Aes256)
                 {
                     reason = $"Unexpected encryption algorithm {realm.EncryptionAlgo}";
                     return true;
@@ -593,15 +616,15 @@ namespace Lannoto.Providers.Controllers.Common.Operations
                     GetIBackupHistoryManagerInstanceSbl, tempFolderPath, GetEncryptionKey(realmDetails.KeyCheckValue),
                     _storeServiceDetails);
 
-                var errorMessages = retentionManager.ProcessStaleEntities(_job, _sblBackupLocation, _retentionCleanupParameters.RootFolderName, realmDetails.RealmId, _cancellationToken).errorMessages;
+                var errorMessages = retentionManager.ProcessStaleEntities(_job, _sblBackupLocation, _retentionCleanupParameters.RootFolderName, realmDetails.RealmId, _cancellationToken).failedEntities;
 
                 if (errorMessages.Any())
                 {
                     foreach (var errorMessageStr in errorMessages)
                     {
                         ErrorMessage errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now,
-                        new Exception(errorMessageStr), _job.ID, ErrorMessageOperationType.TaskRetention,
-                        ErrorMessageSeverity.Warn);
+                        new Exception(errorMessageStr), _job.ID, ErrorMessageOperationType.RetentionError,
+                        ErrorMessageSeverity.Warning);
 
                         _addErrorMessage(errorMessage);
                     }
@@ -671,7 +694,7 @@ namespace Lannoto.Providers.Controllers.Common.Operations
                         fileStream,
                         null,
                         false,
-                        true, skipRecovery: true);
+                        true);
                     
                     storeQueryOperation.DownloadEntityCustomFileFromBackupLocation(entity, fileDescriptor, _cancellationToken);
                     

@@ -1,5 +1,5 @@
 using Lannoto.Base.IO;
-using Lannoto.Base.IO.Paths;
+using static Lannoto.Base.IO.Paths;
 using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.HyperV.Utilities;
@@ -57,7 +57,7 @@ namespace Lannoto.Providers.Controllers.Common.Operations
                 // directory structure is dropped. For example, restoring D:\bk\a\x.vhdx into E:\vm
                 // gives E:\vm\x.vhdx.
                 destFile = BasicPathOps.AddSlash(restorePath);
-                destFile += PathOp.GetFileName(fileOnBackupDrive);
+                destFile += Paths.GetFileName(fileOnBackupDrive);
                 if (IsFileHyperVDisk(fileOnBackupDrive))
                 {
                     // Only Hyper-V disk types go through duplicate resolution, which may hand back
@@ -222,7 +222,7 @@ namespace Lannoto.Providers.Controllers.Common.Operations
                     {
                         logger.StartRegion(logger.GetTypeMethodLabel(GetType().ToString(), method), "Getting parent paths for: " + thisFile);
 
-                        providerFactory.VhdUtilities.GetParentPaths(thisFile, ref hasParent, ref theRelativePath, ref theVolumePath, ref absPath, logger);
+                        providerFactory.VhdUtilities.GetParentPaths(thisFile, out hasParent, out theRelativePath, out theVolumePath, out absPath, logger);
 
                         logger.EndRegion(logger.GetTypeMethodLabel(GetType().ToString(), method), "Completed getting parent paths for: " + thisFile);
 
@@ -300,7 +300,7 @@ namespace Lannoto.Providers.Controllers.Common.Operations
                     if (u[0].EndsWith("avhd", StringComparison.OrdinalIgnoreCase) || u[0].EndsWith("avhdx", StringComparison.OrdinalIgnoreCase))
                     {
 
-                        string[] toAdd = new string[2] { BasicPathOps.AddSlash(PathOp.GetDirectoryName(u[0])), BasicPathOps.AddSlash(PathOp.GetDirectoryName(u[1])) };
+                        string[] toAdd = new string[2] { BasicPathOps.AddSlash(Paths.GetDirectoryName(u[0])), BasicPathOps.AddSlash(Paths.GetDirectoryName(u[1])) };
 
                         // Only the first mapping seen for a source folder is kept. Later avhd(x)
                         // files from the same folder cannot map it to a different destination.

@@ -1,5 +1,5 @@
 using Lannoto.Base.IO;
-using Lannoto.Base.IO.Paths;
+using static Lannoto.Base.IO.Paths;
 using Lannoto.Base.Utilities.SourceFileTypes;
 using Lannoto.Base.VirtualDisks;
 using Lannoto.Contracts.Interfaces.Logging;
@@ -40,7 +40,7 @@ namespace Lannoto.Providers.Controllers.Common.Operations
                 }
 
                 // check that that folder exists
-                var folder = PathOp.GetDirectoryName(filePath);
+                var folder = Paths.GetDirectoryName(filePath);
                 if (FolderOp.Exists(folder) == false)
                 {
                     FolderOp.Create(folder);
@@ -49,7 +49,7 @@ namespace Lannoto.Providers.Controllers.Common.Operations
                 logger.Trace(null, method, $"Getting vhdType");
                 // Legacy .vhd targets are created fixed-size, meaning fully allocated up front.
                 // All other types are created dynamic.
-                var vhdType = (SourceFileTypes.IsHyperVLegacyVHD(filePath)) ? DiskType.Fixed : DiskType.Dynamic;
+                var vhdType = (SourceFileTypes.IsHyperVLegacyVHD(filePath)) ? DiskSubType.Fixed : DiskSubType.Dynamic;
 
                 logger.Trace(null, method, $"Creating VirtualDiskStream");
                 // If no disk GUID is supplied, a new one is generated. A non-empty value that is
@@ -58,8 +58,9 @@ namespace Lannoto.Providers.Controllers.Common.Operations
                 var result = VhdStream.CreateDisk(
                     filePath,
                     null,
+                    // Unknown lets the virtual disk service take the format from the extension.
+                    DiskType.Unknown,
                     vhdType,
-                    DiskSubType.Generic,
                     guid,
                     diskSize,
                     0,
@@ -69,8 +70,9 @@ namespace Lannoto.Providers.Controllers.Common.Operations
 
                 try
                 {
-                    result.Online = true;
-                    return result;
+                    // CreateDisk returns the new disk offline; it is reopened attached.
+                    result.Dispose();
+                    return new VhdStream(true, filePath, false);
                 }
                 catch
                 {

@@ -13,6 +13,7 @@ using Lannoto.Store.Contracts.Locations;
 using Lannoto.Store.Operation.Genesis;
 using Lannoto.Base.Errors;
 using Lannoto.Common.Tracing;
+using EncryptionKey = Lannoto.Common.Encryption.EncryptionKey;
 
 namespace Lannoto.Providers.Controllers.Common.SecondaryOperationHelpers
 {
@@ -73,8 +74,8 @@ namespace Lannoto.Providers.Controllers.Common.SecondaryOperationHelpers
                 Guid.Parse(job.ID), job.StoreAuthToken, job.OperationTimeUtc,
                 sourceBackupLocation, sourceRealmId, entity ?? job.Entity,
                 "VMB9", sessionType,
-                encryptionKey, isRecovery: false, isDisconnected: IsDisconnectedEntitySession(sessionType),
-                storeServiceAddress: storeServiceAddress);
+                encryptionKey, allowSignatureVerificationBypass: false, disconnectedOperation: IsDisconnectedEntitySession(sessionType),
+                storeServiceIpOverride: storeServiceAddress);
 
             return inception.StartEntitySession(sessionDescriptor, cancellation);
         }

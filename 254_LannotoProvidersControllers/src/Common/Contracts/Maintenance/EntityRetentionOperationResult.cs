@@ -14,7 +14,7 @@ namespace Lannoto.Providers.Controllers.Common.Contracts.Maintenance
         /// </summary>
         public static bool IsSuccessful(this EntityRetentionOperationResult result)
         {
-            return result == EntityRetentionOperationResult.Successful ||
+            return result == EntityRetentionOperationResult.Success ||
                    result == EntityRetentionOperationResult.NotRun;
         }
     }

@@ -58,6 +58,9 @@ namespace Lannoto.Obs.SharedContracts.Service.Data.PostArguments
 
 		[EnumMember]
 		GetConfig = 16,
+
+		[EnumMember]
+		GetRemoteSecondaryRetentionState = 17,
 	}
 }
 #pragma warning restore 1591

@@ -1,4 +1,5 @@
 using Lannoto.Common.Castle;
+using Lannoto.Providers.Deduplication.Utils;
 using Lannoto.Common.Encryption;
 using Lannoto.Common.Error;
 using Lannoto.Common.Tracing;
@@ -94,13 +95,14 @@ namespace Lannoto.Providers.Deduplication.Providers.Retention
                     try
                     {
                         var entityDescriptor = new EntitySessionOperationDescriptor(
-                            sessionGuid: Guid.Parse(job.ID),
-                            sessionNonce: job.StoreAuthToken,
-                            stringLocation: job.OperationTimeUtc,
-                            backupLocation: backupLocation,
+                            jobId: Guid.Parse(job.ID),
+                            serviceAuthToken: job.StoreAuthToken,
+                            operationStartTimeUtc: job.OperationTimeUtc,
+                            location: backupLocation,
                             realmId: realmId,
-                            entityToProcess: entity,
-                            tempFolder: rootFolderName, SessionType.StaleBackup, encKey: encKey, isOnePass: false, storeRetentionSupport: false, StoreServiceDetails.Address
+                            entity: entity,
+                            rootFolderName: rootFolderName, sessionType: SessionType.StaleBackup, encryptionKey: encKey,
+                            allowSignatureVerificationBypass: false, storeServiceIpOverride: StoreServiceDetails.Address
                             );
 
                         using (inception.StartEntitySession(entityDescriptor, cancellationToken))
@@ -129,7 +131,7 @@ namespace Lannoto.Providers.Deduplication.Providers.Retention
                                     }
 
 
-                                    var retentionPolicy = new CutoffAndGfsRetentionPolicy(retentionPolicySettings);
+                                    var retentionPolicy = new CutoffAndGfsRetentionPolicy(retentionPolicySettings.ToDedup());
 
                                     if (DeleteBackupVersions(staleEntityInlineRetention: inlineRetention, entity: entity, policy: retentionPolicy, lastSuccessfulMilestoneVersion: activeLastSuccessful, cancellationToken: cancellationToken))
                                     {
@@ -182,7 +184,7 @@ namespace Lannoto.Providers.Deduplication.Providers.Retention
                 outputStream.Position = 0;
 
 
-                var fileDescriptor = new CustomFileDescriptor(fileName, outputStream, null, isTransient: false, isVMFile: true, encKey: null, true);
+                var fileDescriptor = new CustomFileDescriptor(fileName, outputStream, null, false, true, null, true);
 
                 storeQueryOperation.SaveEntityCustomFileToBackupLocation(entity, fileDescriptor, cancellationToken);
                 outputStream.Close();
