@@ -32,7 +32,6 @@ namespace Vim25Api
         public string type { get; set; }
         public string path { get; set; }
         public bool skip { get; set; }
-        public bool skipSpecified { get; set; }
         public SelectionSpec[] selectSet { get; set; }
     }
 
@@ -41,7 +40,6 @@ namespace Vim25Api
     {
         public ManagedObjectReference obj { get; set; }
         public bool skip { get; set; }
-        public bool skipSpecified { get; set; }
         public SelectionSpec[] selectSet { get; set; }
     }
 
@@ -50,7 +48,6 @@ namespace Vim25Api
     {
         public string type { get; set; }
         public bool all { get; set; }
-        public bool allSpecified { get; set; }
         public string[] pathSet { get; set; }
     }
 
@@ -189,15 +186,11 @@ namespace Vim25Api
     public class GuestInfo : DynamicData
     {
         public VirtualMachineToolsStatus toolsStatus { get; set; }
-        public bool toolsStatusSpecified { get; set; }
         public string toolsRunningStatus { get; set; }
-        public string toolsVersionStatus2 { get; set; }
         public string guestFamily { get; set; }
         public string guestId { get; set; }
-        public string guestFullName { get; set; }
         public string hostName { get; set; }
         public string ipAddress { get; set; }
-        public string guestState { get; set; }
     }
 
     [System.Serializable]
@@ -216,10 +209,6 @@ namespace Vim25Api
         public ManagedObjectReference storageSystem { get; set; }
         public ManagedObjectReference networkSystem { get; set; }
         public ManagedObjectReference iscsiManager { get; set; }
-        public ManagedObjectReference datastoreSystem { get; set; }
-        public ManagedObjectReference firewallSystem { get; set; }
-        public ManagedObjectReference serviceSystem { get; set; }
-        public ManagedObjectReference virtualNicManager { get; set; }
     }
 
     [System.Serializable]
@@ -228,7 +217,6 @@ namespace Vim25Api
         public string name { get; set; }
         public int port { get; set; }
         public string sslThumbprint { get; set; }
-        public string vmotionEnabled { get; set; }
     }
 
     [System.Serializable]
@@ -255,9 +243,7 @@ namespace Vim25Api
     [System.Serializable]
     public class HostInternetScsiHba : HostHostBusAdapter
     {
-        public bool networkBindingSupport { get; set; }
         public bool networkBindingSupportSpecified { get; set; }
-        public bool isSoftwareBased { get; set; }
         public string iScsiName { get; set; }
         public HostInternetScsiHbaStaticTarget[] configuredStaticTarget { get; set; }
     }
@@ -269,7 +255,6 @@ namespace Vim25Api
         public int port { get; set; }
         public bool portSpecified { get; set; }
         public string iScsiName { get; set; }
-        public string discoveryMethod { get; set; }
         public HostInternetScsiHbaAuthenticationProperties authenticationProperties { get; set; }
     }
 
@@ -277,14 +262,8 @@ namespace Vim25Api
     public class HostInternetScsiHbaAuthenticationProperties : DynamicData
     {
         public bool chapAuthEnabled { get; set; }
-        public string chapName { get; set; }
-        public string chapSecret { get; set; }
-        public string chapAuthenticationType { get; set; }
         public bool chapInherited { get; set; }
         public bool chapInheritedSpecified { get; set; }
-        public string mutualChapName { get; set; }
-        public string mutualChapSecret { get; set; }
-        public string mutualChapAuthenticationType { get; set; }
         public bool mutualChapInherited { get; set; }
         public bool mutualChapInheritedSpecified { get; set; }
     }
@@ -298,14 +277,12 @@ namespace Vim25Api
     public class HostInternetScsiTargetTransport : HostTargetTransport
     {
         public string iScsiName { get; set; }
-        public string iScsiAlias { get; set; }
         public string[] address { get; set; }
     }
 
     [System.Serializable]
     public class HostIpConfig : DynamicData
     {
-        public bool dhcp { get; set; }
         public string ipAddress { get; set; }
         public string subnetMask { get; set; }
     }
@@ -361,8 +338,6 @@ namespace Vim25Api
         public HostSystemConnectionState connectionState { get; set; }
         public HostSystemPowerState powerState { get; set; }
         public bool inMaintenanceMode { get; set; }
-        public System.DateTime bootTime { get; set; }
-        public bool bootTimeSpecified { get; set; }
     }
 
     [System.Serializable]
@@ -397,14 +372,8 @@ namespace Vim25Api
     [System.Serializable]
     public class IscsiPortInfo : DynamicData
     {
-        public string vnicDevice { get; set; }
         public HostVirtualNic vnic { get; set; }
-        public string pnicDevice { get; set; }
         public PhysicalNic pnic { get; set; }
-        public string switchName { get; set; }
-        public string portgroupName { get; set; }
-        public string complianceStatus { get; set; }
-        public string pathStatus { get; set; }
     }
 
     [System.Serializable]
@@ -519,7 +488,6 @@ namespace Vim25Api
     public class DatastoreHostMount : DynamicData
     {
         public ManagedObjectReference key { get; set; }
-        public HostMountInfo mountInfo { get; set; }
     }
 
     [System.Serializable]
@@ -638,9 +606,6 @@ namespace Vim25Api
     public class VirtualEthernetCard : VirtualDevice
     {
         public string addressType { get; set; }
-        public string macAddress { get; set; }
-        public bool wakeOnLanEnabled { get; set; }
-        public bool wakeOnLanEnabledSpecified { get; set; }
     }
 
     [System.Serializable]
@@ -648,7 +613,6 @@ namespace Vim25Api
     {
         public bool quiescedSnapshotsSupported { get; set; }
         public bool quiescedSnapshotsSupportedSpecified { get; set; }
-        public bool snapshotOperationsSupported { get; set; }
         public bool changeTrackingSupported { get; set; }
         public bool changeTrackingSupportedSpecified { get; set; }
     }
@@ -689,7 +653,6 @@ namespace Vim25Api
         public VirtualMachineFlagInfo flags { get; set; }
         public VirtualMachineForkConfigInfo forkConfigInfo { get; set; }
         public string guestId { get; set; }
-        public string guestFullName { get; set; }
         public VirtualHardware hardware { get; set; }
         public LatencySensitivity latencySensitivity { get; set; }
         public int maxMksConnections { get; set; }
@@ -892,7 +855,6 @@ namespace Vim25Api
         public string programPath { get; set; }
         public string arguments { get; set; }
         public string workingDirectory { get; set; }
-        public string[] envVariables { get; set; }
     }
 
     [System.Serializable]
@@ -901,10 +863,8 @@ namespace Vim25Api
         public string name { get; set; }
         public long pid { get; set; }
         public string owner { get; set; }
-        public string cmdLine { get; set; }
         public System.DateTime startTime { get; set; }
         public System.DateTime endTime { get; set; }
-        public bool endTimeSpecified { get; set; }
         public int exitCode { get; set; }
         public bool exitCodeSpecified { get; set; }
     }
@@ -914,13 +874,6 @@ namespace Vim25Api
     {
         public string label { get; set; }
         public string summary { get; set; }
-    }
-
-    [System.Serializable]
-    public class HostMountInfo : DynamicData
-    {
-        public string path { get; set; }
-        public string accessMode { get; set; }
     }
 
     [System.Serializable]
@@ -942,11 +895,9 @@ namespace Vim25Api
     public class ScsiLun : DynamicData
     {
         public string deviceName { get; set; }
-        public string lunType { get; set; }
         public string displayName { get; set; }
         public string key { get; set; }
         public string uuid { get; set; }
-        public string canonicalName { get; set; }
     }
 
     [System.Serializable]
@@ -991,7 +942,6 @@ namespace Vim25Api
     {
         public LatencySensitivitySensitivityLevel level { get; set; }
         public int sensitivity { get; set; }
-        public bool sensitivitySpecified { get; set; }
     }
 
     [System.Serializable]
@@ -999,7 +949,6 @@ namespace Vim25Api
     {
         public string scheduledHardwareUpgradeStatus { get; set; }
         public string upgradePolicy { get; set; }
-        public string versionKey { get; set; }
     }
 
     [System.Serializable]
@@ -1015,8 +964,6 @@ namespace Vim25Api
         public bool beforeGuestStandbySpecified { get; set; }
         public bool beforeGuestShutdown { get; set; }
         public bool beforeGuestShutdownSpecified { get; set; }
-        public bool beforeGuestReboot { get; set; }
-        public bool beforeGuestRebootSpecified { get; set; }
         public string toolsUpgradePolicy { get; set; }
         public bool syncTimeWithHost { get; set; }
         public bool syncTimeWithHostSpecified { get; set; }
@@ -1056,10 +1003,6 @@ namespace Vim25Api
         public string virtualMmuUsage { get; set; }
         public string virtualExecUsage { get; set; }
         public string snapshotPowerOffBehavior { get; set; }
-        public bool vbsEnabled { get; set; }
-        public bool vbsEnabledSpecified { get; set; }
-        public bool vvtdEnabled { get; set; }
-        public bool vvtdEnabledSpecified { get; set; }
     }
 
     [System.Serializable]
@@ -1067,8 +1010,6 @@ namespace Vim25Api
     {
         public bool parentEnabled { get; set; }
         public bool parentEnabledSpecified { get; set; }
-        public string childForkGroupId { get; set; }
-        public string parentForkGroupId { get; set; }
         public string childType { get; set; }
     }
 
@@ -1228,8 +1169,6 @@ namespace Vim25Api
         public string name { get; set; }
         public int total { get; set; }
         public int used { get; set; }
-        public bool usedSpecified { get; set; }
-        public string costUnit { get; set; }
     }
 
     [System.Serializable]
@@ -1253,18 +1192,11 @@ namespace Vim25Api
     {
         public ManagedObjectReference key { get; set; }
         public int dataKey { get; set; }
-        public int memoryKey { get; set; }
     }
 
     [System.Serializable]
     public class VirtualMachineBootOptions : DynamicData
     {
-        public long bootDelay { get; set; }
-        public bool bootDelaySpecified { get; set; }
-        public bool enterBIOSSetup { get; set; }
-        public bool enterBIOSSetupSpecified { get; set; }
-        public bool efiSecureBootEnabled { get; set; }
-        public bool efiSecureBootEnabledSpecified { get; set; }
     }
 
     [System.Serializable]
@@ -1329,7 +1261,6 @@ namespace Vim25Api
     [System.Serializable]
     public class HostVirtualNicConfig : DynamicData
     {
-        public string changeOperation { get; set; }
         public string device { get; set; }
         public string portgroup { get; set; }
         public HostVirtualNicSpec spec { get; set; }
@@ -1340,17 +1271,12 @@ namespace Vim25Api
     {
         public int level { get; set; }
         public string vendor { get; set; }
-        public string eax { get; set; }
-        public string ebx { get; set; }
-        public string ecx { get; set; }
-        public string edx { get; set; }
     }
 
     [System.Serializable]
     public class ArrayUpdateSpec : DynamicData
     {
         public ArrayUpdateOperation operation { get; set; }
-        public object removeKey { get; set; }
     }
 
     [System.Serializable]
@@ -1379,41 +1305,28 @@ namespace Vim25Api
     [System.Serializable]
     public class VirtualMachineConsolePreferences : DynamicData
     {
-        public bool powerOnWhenOpened { get; set; }
-        public bool enterFullScreenOnPowerOn { get; set; }
-        public bool closeOnPowerOffOrSuspend { get; set; }
     }
 
     [System.Serializable]
     public class VirtualMachineAffinityInfo : DynamicData
     {
-        public int[] affinitySet { get; set; }
     }
 
     [System.Serializable]
     public class VirtualMachineDefaultPowerOpInfo : DynamicData
     {
-        public string powerOffType { get; set; }
-        public string suspendType { get; set; }
-        public string resetType { get; set; }
-        public string defaultPowerOffType { get; set; }
-        public string defaultSuspendType { get; set; }
-        public string defaultResetType { get; set; }
-        public string standbyAction { get; set; }
     }
 
     [System.Serializable]
     public class FaultToleranceConfigInfo : DynamicData
     {
         public int role { get; set; }
-        public string[] instanceUuids { get; set; }
         public string[] configPaths { get; set; }
     }
 
     [System.Serializable]
     public class ManagedByInfo : DynamicData
     {
-        public string extensionKey { get; set; }
         public string type { get; set; }
     }
 
@@ -1421,8 +1334,5 @@ namespace Vim25Api
     public class VirtualMachineNetworkShaperInfo : DynamicData
     {
         public bool enabled { get; set; }
-        public long peakBps { get; set; }
-        public long averageBps { get; set; }
-        public long burstSize { get; set; }
     }
 }
