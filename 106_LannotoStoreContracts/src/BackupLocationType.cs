@@ -19,6 +19,8 @@ namespace Lannoto.Store.Contracts
         WelleRixStorage,
         ScaleOut,
         WelleRixStorageV2,
-        Wasabi
+        Wasabi,
+        // The product's own cloud storage.
+        Lannoto
     }
 }

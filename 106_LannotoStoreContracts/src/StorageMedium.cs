@@ -8,6 +8,8 @@ namespace Lannoto.Store.Contracts
         Folder,
         Azure,
         AosV7,
-        S3
+        S3,
+        // A network file system share.
+        NFS
     }
 }

@@ -93,7 +93,7 @@ namespace Lannoto.Providers.DriveManagement
                     // Update the entries of the BackupDataDatabase with the new Cluster ID
                     IDisposableTemporaryFolderProvider tempFolderProvider = providerFactory.GetIDisposableTempFolderProvider();
                     backupHistoryManager = providerFactory.GetIBackupHistoryManagerInstance(newVmPath, tempFolderProvider.FolderPath, providerFactory.BackupPathProviderV7.BackupDataDbFileName, logProvider);
-                    backupHistoryManager.GetBackupData();
+                    backupHistoryManager.GetOrCreateBackupData(System.Threading.CancellationToken.None);
                     backupHistoryManagerOpened = true;
                     // int.MaxValue asks for every history entry so that none keep the old cluster
                     // ID.
@@ -108,7 +108,7 @@ namespace Lannoto.Providers.DriveManagement
                             backupHistoryManager.UpdateHistoryEntry(haveHistoryEntry);
                         }
                     }
-                    backupHistoryManager.SetBackupData(null, null, null, clusterId);
+                    backupHistoryManager.SetBackupData(null, null, null, clusterId, null, null, System.Threading.CancellationToken.None);
                     changesSavedOnPreviousDrive = true;
 
                     Log(MethodInfo.GetCurrentMethod().Name, "Backup History Entries have been updated with the new Cluster ID");
@@ -127,7 +127,7 @@ namespace Lannoto.Providers.DriveManagement
                     if (backupHistoryManagerOpened && !changesSavedOnPreviousDrive)
                     {
                         // Something went wrong, set the Cluster ID in the now opened BackupDataDatabase
-                        backupHistoryManager.SetBackupData(null, null, null, clusterId);
+                        backupHistoryManager.SetBackupData(null, null, null, clusterId, null, null, System.Threading.CancellationToken.None);
                     }
                 }
 

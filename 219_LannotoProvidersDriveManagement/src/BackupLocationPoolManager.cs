@@ -1,7 +1,7 @@
 namespace Lannoto.Providers.DriveManagement
 {
 	using System;
-	using Lannoto.Base.IO.Paths;
+	using static Lannoto.Base.IO.Paths;
 	using Lannoto.Common.Error;
 	using Lannoto.Common.Tracing;
 	using Lannoto.Contracts.Data.Exceptions;
@@ -78,7 +78,7 @@ namespace Lannoto.Providers.DriveManagement
 		{
 			switch (locationType)
 			{
-				case LocationType.Disk:
+				case LocationType.Local:
 					return new LocalBackupLocationPreparer(this.driveProvider);
 				case LocationType.Network:
 					return new NetworkBackupLocationPreparer();

@@ -1,7 +1,7 @@
 namespace Lannoto.Providers.DriveManagement
 {
 	using Lannoto.Base.Drives;
-	using Lannoto.Base.IO.Paths;
+	using static Lannoto.Base.IO.Paths;
 	using Lannoto.Common.Core;
 	using Lannoto.Common.Tracing;
 	using Lannoto.Contracts.Data.DriveManagement;
@@ -274,9 +274,9 @@ namespace Lannoto.Providers.DriveManagement
 
 			if (backupLocation.LocationType == LocationType.Network)
 			{
-				NetworkUtil.GetUncDriveSizes((backupLocation as NetworkBackupLocation).UncPath, ref totalSpace, ref freeSpace);
+				NetworkUtil.GetUncDriveSizes((backupLocation as NetworkBackupLocation).UncPath, out totalSpace, out freeSpace);
 			}
-			else if (backupLocation.LocationType == LocationType.Disk)
+			else if (backupLocation.LocationType == LocationType.Local)
 			{
 				var locatedDrive = LocalDrives.GetSingleDrive((backupLocation as LocalBackupLocation).VolumeSerialNumber, true);
 				try
@@ -317,15 +317,15 @@ namespace Lannoto.Providers.DriveManagement
 			totalSpace = 0;
 			long freeSpace = 0;
 
-			if (path.IsNetworkLocation())
+			if (BasicPathOps.IsNetworkLocation(path))
 			{
-				NetworkUtil.GetUncDriveSizes(path, ref totalSpace, ref freeSpace);
+				NetworkUtil.GetUncDriveSizes(path, out totalSpace, out freeSpace);
 
 				return freeSpace;
 			}
 			else
 			{
-				var tempLocalDriveLetter = path.GetDriveLetter().ToString(CultureInfo.InvariantCulture);
+				var tempLocalDriveLetter = BasicPathOps.GetDriveLetter(path).ToString(CultureInfo.InvariantCulture);
 				var locatedDrive = LocalDrives.GetSingleDrive(tempLocalDriveLetter);
 
 				try

@@ -10,6 +10,9 @@ namespace Lannoto.Providers.DriveManagement
 	using Lannoto.Contracts.Interfaces.Logging;
 	using Lannoto.Vmb.SharedContracts.Data.Config;
 	using System.Web.Security;
+	using Credential = Lannoto.Vmb.SharedContracts.Data.Config.Credential;
+	using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
+	using UserAccountCredential = Lannoto.Vmb.SharedContracts.Data.Config.UserAccountCredential;
 
 	/// <summary>
 	/// Keeps one dedicated local account per host, or per "LOCALHOST" when there is no host, with

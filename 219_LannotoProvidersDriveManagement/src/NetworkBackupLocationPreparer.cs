@@ -3,13 +3,14 @@ namespace Lannoto.Providers.DriveManagement
 	using Lannoto.Base.Drives.Internal;
 	using Lannoto.Base.Errors;
 	using Lannoto.Base.IO;
-	using Lannoto.Base.IO.Paths;
+	using static Lannoto.Base.IO.Paths;
 	using Lannoto.Common.Tracing;
 	using Lannoto.Contracts.Interfaces.DriveManagement;
 	using Lannoto.Vmb.SharedContracts.Data.Config;
 	using System;
 	using System.ComponentModel;
 	using System.Threading;
+	using StringResources = Lannoto.Resources.Strings;
 
 	public class NetworkBackupLocationPreparer : IBackupLocationPreparer
 	{
@@ -45,7 +46,7 @@ namespace Lannoto.Providers.DriveManagement
 				Tracer.Debug("Validating network location UNC path", this, "CheckAndAuthenticateNetwork");
 				// Any exception raised during validation, including one from a null path, is
 				// reported as the invalid-path error.
-				if (!networkLocation.UncPath.IsNetworkLocation() || networkLocation.UncPath == "" ||
+				if (!BasicPathOps.IsNetworkLocation(networkLocation.UncPath) || networkLocation.UncPath == "" ||
 					networkLocation.UncPath.IndexOfAny(System.IO.Path.GetInvalidPathChars()) > 0)
 				{
 					throw new Exception(StringResources.StringResources.DirectDriveProvider_VerifyNetworkPath_The_network_path_entered_is_invalid);

@@ -1,5 +1,4 @@
 using System.Net.Sockets;
-using Lannoto.Base.Net;
 using Lannoto.Base.Collections;
 using Lannoto.Providers.Deduplication.Service;
 

@@ -39,6 +39,12 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         Onsite,
         [EnumMember]
-        Offsite
+        Offsite,
+        [EnumMember]
+        BackupAgentDisk,
+        [EnumMember]
+        Tape,
+        [EnumMember]
+        SingleDisk
     }
 }

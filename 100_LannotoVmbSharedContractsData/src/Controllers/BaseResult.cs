@@ -33,6 +33,12 @@ namespace Lannoto.Vmb.SharedContracts.Data.Controllers
         [EnumMember]
         Skipped,
         [EnumMember]
-        CompletedWithErrors
+        CompletedWithErrors,
+        [EnumMember]
+        Abort,
+        [EnumMember]
+        NoReplication,
+        [EnumMember]
+        Password
     }
 }

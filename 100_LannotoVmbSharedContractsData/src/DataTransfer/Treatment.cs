@@ -31,7 +31,15 @@ namespace Lannoto.Vmb.SharedContracts.Data.DataTransfer
             CompFullEncrypt = 0x110001,
 
             [EnumMember]
-            CompRleEncrypt = 0x1110001
+            CompRleEncrypt = 0x1110001,
+
+            // Stages of data copied between stores, on bits of their own above the ones the
+            // helpers below test.
+            [EnumMember]
+            Raw = 0x10000001,
+
+            [EnumMember]
+            Processed = 0x20000001
         };
 
         /// <summary>

@@ -93,6 +93,53 @@ namespace Lannoto.Vmb.SharedContracts.Data.HostManagement
         /// Tracking (RCT).
         /// </summary>
         [EnumMember]
-        Server2016_RCT_MicrosoftVhdxBackupPlugin = 25
+        Server2016_RCT_MicrosoftVhdxBackupPlugin = 25,
+        // Windows Hyper-V hosts, below 50 with the other Windows hosts.
+        [EnumMember]
+        WindowsHyperVHost = 26,
+        [EnumMember]
+        WindowsHyperVHost10 = 27,
+        [EnumMember]
+        WindowsNanoServer = 28,
+        [EnumMember]
+        WindowsNanoServer2016 = 29,
+        [EnumMember]
+        Hyper_V = 33,
+        // Linux distributions, at 100 and above, outside the Windows and vSphere ranges.
+        [EnumMember]
+        UltimateCore = 100,
+        [EnumMember]
+        Unbuntu = 101,
+        [EnumMember]
+        CentOs = 102,
+        [EnumMember]
+        RedHat = 103,
+        // VMware releases by code name, in the vSphere range above VSphere51.
+        [EnumMember]
+        VmwareESXiCitadel1 = 52,
+        [EnumMember]
+        VmwareESXiCitadel1u1 = 53,
+        [EnumMember]
+        VmwareESXiCitadel1u2 = 54,
+        [EnumMember]
+        VmwareESXiCitadel1u3 = 56,
+        [EnumMember]
+        VmwareVcenterCitadel1GenericeVC = 57,
+        [EnumMember]
+        VmwareVcenterCitadel1u1 = 58,
+        [EnumMember]
+        VmwareVcenterCitadel1u2 = 59,
+        [EnumMember]
+        VmwareVcenterCitadel1u3 = 61,
+        [EnumMember]
+        VmwareESXiClearwater = 62,
+        [EnumMember]
+        VmwareVcenterClearwater = 63,
+        // Hyper-V replication targets: 2012R2 Core and Windows 10 close the supported range that
+        // starts at WindowsServer2012R2.
+        [EnumMember]
+        WindowsServer2012R2Core = 42,
+        [EnumMember]
+        Windows10 = 43
     }
 }

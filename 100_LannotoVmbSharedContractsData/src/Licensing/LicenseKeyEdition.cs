@@ -33,6 +33,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Licensing
         [EnumMember]
         EssentialHyperconverged,
         [EnumMember]
-        Hyperconverged
+        Hyperconverged,
+        [EnumMember]
+        Business3
     }
 }

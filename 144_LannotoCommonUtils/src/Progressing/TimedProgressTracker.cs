@@ -62,6 +62,35 @@ namespace Lannoto.Common.Utils.Progressing
         }
 
         /// <summary>
+        /// Initializes a timed progress tracker without a listener: it only keeps the timing of the
+        /// selected activity, read through TimedProgress.
+        /// </summary>
+        /// <param name="selectedActivity">
+        /// Name of the activity being tracked, other ones are ignored.
+        /// </param>
+        public TimedProgressTracker(TActivity selectedActivity)
+        {
+            _timedProgress = new TimedProgress<TActivity>(selectedActivity);
+            ActivityEqualityComparer = EqualityComparer<TActivity>.Default;
+        }
+
+        /// <summary>
+        /// Combines a tracker with another progress listener: each report goes to both.
+        /// </summary>
+        public static IProgress<ActivityProgress<TActivity>> operator |(TimedProgressTracker<TActivity> left, IProgress<ActivityProgress<TActivity>> right)
+        {
+            return new ProgressFork<ActivityProgress<TActivity>>(left, right);
+        }
+
+        /// <summary>
+        /// Combines a progress listener with a tracker: each report goes to both.
+        /// </summary>
+        public static IProgress<ActivityProgress<TActivity>> operator |(IProgress<ActivityProgress<TActivity>> left, TimedProgressTracker<TActivity> right)
+        {
+            return new ProgressFork<ActivityProgress<TActivity>>(left, right);
+        }
+
+        /// <summary>
         /// Initializes the timed progress tracker with a previous progress state and optional start time.
         /// </summary>
         /// <remarks>The start time is assumed to be the time when the progress was 0.</remarks>
@@ -148,9 +177,9 @@ namespace Lannoto.Common.Utils.Progressing
                         _timedProgress.EndTime = now;
                     }
                     _timedProgress.LastProgress = currentProgress;
-                    // The listener is called while the lock is held, so it must not report back
-                    // into this tracker.
-                    ProgressListener.Report(_timedProgress);
+                    // The listener, if any, is called while the lock is held, so it must not
+                    // report back into this tracker.
+                    ProgressListener?.Report(_timedProgress);
                     _lastReported = now;
                 }
             }

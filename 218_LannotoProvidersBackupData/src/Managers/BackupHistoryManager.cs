@@ -120,12 +120,27 @@ namespace Lannoto.Providers.BackupData.Managers
         }
 
 
-        public IEnumerable<BackupHistory> GetLatestHistoryEntries(int topEntries, bool includeBackupFiles = true)
+        public IEnumerable<BackupHistory> GetLatestHistoryEntries(int topEntries, bool includeBackupFiles = true, CdpBackupHistoryType?[] filter = null)
         {
             IQueryBuilder query = databaseProvider.GetQueryBuilder();
 
             query.SelectAllColumns();
             query.SelectFromTable(BackupHistoriesTableMapping.TableName);
+
+            // Unlike historyTypes of the other overload, the filter lists the types to keep.
+            if (filter != null)
+            {
+                string historyTypesToKeep = String.Join(",", filter.Where(n => n.HasValue).Select(x => (int)x.Value));
+
+                var wh = new WhereClause(BackupHistoriesTableMapping.Field_Extra8, Comparison.In, historyTypesToKeep, ComparisonMode.Forced);
+
+                if (filter.Contains(null))
+                {
+                    wh.AddClause(LogicOperator.OR, BackupHistoriesTableMapping.Field_Extra8, Comparison.Equals, null, ComparisonMode.Forced);
+                }
+
+                query.AddWhere(wh);
+            }
 
             query.AddOrderBy(BackupHistoriesTableMapping.Field_OperationTimestamp, Sorting.Descending);
 

@@ -430,7 +430,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
 				throw new NotSupportedException(nameof(async));
 			}
 
-			if (InstructionType.Code_OSVMB_OffsiteReplicationSeedImportProgressRequest == instruction.InstructionType)
+			if (InstructionType.GetReplicationSeedProgress == instruction.InstructionType)
 			{
 				RemoteSecondaryReplicationSeedImportProgressRequest request = this.jsonSerializer.Deserialize<RemoteSecondaryReplicationSeedImportProgressRequest>(instruction.InstructionJsonPayload);
 				if (request.abort == true)
@@ -453,7 +453,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
 
 				return new InstructionResponse()
 				{
-					InstructionResponseType = InstructionType.Code_OSVMB_OffsiteReplicationSeedImportProgressRequest,
+					InstructionResponseType = InstructionType.GetReplicationSeedProgress,
 					InstructionResponseJsonPayload = this.jsonSerializer.Serialize(returnObject, false)
 				};
 			}

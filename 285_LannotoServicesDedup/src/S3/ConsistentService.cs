@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.ServiceModel;
 using Lannoto.Contracts.Deduplication.Services;
+using Lannoto.Store.Services.Contracts;
 using Lannoto.Contracts.Interfaces.Logging;
 
 namespace Lannoto.Services.Dedup.S3
@@ -329,7 +330,7 @@ namespace Lannoto.Services.Dedup.S3
                     }
 
                     // Shared holders may read the data but only an exclusive holder may change it.
-                    if (lockHolder.LockMode != LockMode.Exclusive)
+                    if (lockHolder.LockMode != LockMode.Write)
                     {
                         throw new InvalidOperationException("Exclusive lock is required for key " + key);
                     }

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using Lannoto.Contracts.Deduplication.Services;
+using Lannoto.Store.Services.Contracts;
 
 namespace Lannoto.Services.Dedup.S3
 {
@@ -38,11 +39,11 @@ namespace Lannoto.Services.Dedup.S3
             bool acquired;
             switch (lockMode)
             {
-                case LockMode.Shared:
+                case LockMode.Read:
                     acquired = readerWriterLock.TryEnterReadLock(timeout);
                     break;
 
-                case LockMode.Exclusive:
+                case LockMode.Write:
                     acquired = readerWriterLock.TryEnterWriteLock(timeout);
                     break;
 
@@ -65,11 +66,11 @@ namespace Lannoto.Services.Dedup.S3
                 ReleaseTimeUtc = DateTime.UtcNow;
                 switch (lockMode)
                 {
-                    case LockMode.Shared:
+                    case LockMode.Read:
                         readerWriterLock.ExitReadLock();
                         break;
 
-                    case LockMode.Exclusive:
+                    case LockMode.Write:
                         readerWriterLock.ExitWriteLock();
                         break;
 

@@ -1,7 +1,7 @@
 using Lannoto.Base.IO;
 using Lannoto.Base.Utilities;
-using Lannoto.Contracts.Deduplication.Data;
 using Lannoto.Contracts.Deduplication.Services;
+using Lannoto.Store.Services.Contracts;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Deduplication.Stores.Databases;
 using System;

@@ -89,5 +89,14 @@ namespace Lannoto.Base.Utilities.String
             }
             return builder.ToString();
         }
+
+        /// <summary>
+        /// True when value is a GUID in any of the formats Guid.Parse accepts; result is empty
+        /// otherwise.
+        /// </summary>
+        public static bool TryParseGuid(string value, out Guid result)
+        {
+            return Guid.TryParse(value, out result);
+        }
     }
 }

@@ -555,9 +555,9 @@ namespace Lannoto.Providers.Replication.Providers.Source
 	                "VM has encryption enabled but no password was supplied");
 	        }
 
-	        // The key is derived with AESThenHMAC, the dedup pepper and 100000 iterations. Its key
+	        // The key is derived for Aes256, the dedup pepper and 100000 iterations. Its key
 	        // check value lets the target pick the matching realm without the key itself.
-	        EncryptionKey ek = EncryptionKey.Create(EncryptionAlgorithm.AESThenHMAC, sourceEncryptionKey,
+	        EncryptionKey ek = EncryptionKey.Create(EncryptionAlgorithm.Aes256, sourceEncryptionKey,
 	            Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000);
 	        var realmSelector = new Lannoto.Store.Contracts.RealmSelector()
 	        {
@@ -975,7 +975,7 @@ namespace Lannoto.Providers.Replication.Providers.Source
                 }
                 // A disk is only replicable incrementally if its change ranges are trustworthy. A
                 // disk fails here only when it is not a first backup, is not new for recovery, has
-                // change ranges other than Actual, and is not flagged AutoRecoverFile.
+                // change ranges other than Exact, and is not flagged AutoRecoverFile.
                 // IsRecoveryNewFile raises error 021 unless RecoveryPreHandleCbtLogic succeeded
                 // first, so that call must come before AddVersion.
                 var invalidFiles =
@@ -990,7 +990,7 @@ namespace Lannoto.Providers.Replication.Providers.Source
                                                   .OriginalPath)
                         && d.ChangeRangeType
                         != ChangeRangeTypes
-                               .Actual
+                               .Exact
                         &&
                         !GetBackupFile(d, backupFiles)
                              .AutoRecoverFile

@@ -20,7 +20,11 @@ namespace Lannoto.Contracts.Interfaces.BackupData
         /// </summary>
         BackupHistory GetHistoryEntry(DateTime timestamp, Data.DataTransfer.TimestampType timestampType, bool includeBackupFiles = true);
 
-        IEnumerable<BackupHistory> GetLatestHistoryEntries(int topEntries, bool includeBackupFiles = true);
+        /// <summary>
+        /// A non-null filter keeps only the entries of the listed history types; a null in it also
+        /// keeps entries without a type.
+        /// </summary>
+        IEnumerable<BackupHistory> GetLatestHistoryEntries(int topEntries, bool includeBackupFiles = true, CdpBackupHistoryType?[] filter = null);
 
         BackupHistory GetMostRecentDeleted();
 

@@ -69,7 +69,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
             // every Windows10 host in that state.
             try
             {
-                var vmConfigVersions = VirtualMachineSettings.GetHyperVSupportedVmConfigVersions();
+                var vmConfigVersions = Lannoto.Providers.HyperV.VirtualMachineSettings.GetHyperVSupportedVmConfigVersions();
                 var versionsString = string.Join(",", vmConfigVersions);
                 logger.Trace(this, MethodBase.GetCurrentMethod(), "OS supported configuration versions " + versionsString);
 

@@ -61,6 +61,11 @@ namespace Lannoto.Obs.SharedContracts.Service.Data.PostArguments
 
 		[EnumMember]
 		GetRemoteSecondaryRetentionState = 17,
+		/// <summary>
+		/// Asks the target for the progress of a replication seed import (and can abort it).
+		/// </summary>
+		[EnumMember]
+		GetReplicationSeedProgress = 18,
 	}
 }
 #pragma warning restore 1591
