@@ -6,7 +6,7 @@ using System.Threading;
 using Lannoto.Base.Drives;
 using Lannoto.Base.IO;
 using Lannoto.Contracts.Data.Config;
-using Lannoto.Contracts.Data.Jobs;
+using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Contracts.Data.Jobs.OperationParameters;
 using Lannoto.Contracts.Data.Jobs.OperationResults;
 using Lannoto.Contracts.Interfaces;
@@ -118,7 +118,7 @@ namespace Lannoto.Tools.OptimizeStorageTool
 
 			// The job's own ID and token are registered with the service before the controller
 			// starts, and paired again on removal.
-			dedupClient.AddAuthToken(job.ID, job.DedupServiceAuthenticationToken);
+			dedupClient.AddAuthToken(job.ID, job.StoreAuthToken);
 			try
 			{
 				var rdfOptimizationOperationResults = StartControllerAndGetResult(job);
@@ -129,7 +129,7 @@ namespace Lannoto.Tools.OptimizeStorageTool
 			{
 				// Runs even when the optimization throws, so the token is removed and the service
 				// session stopped before the exception reaches Runner.
-				dedupClient.RemoveAuthToken(job.ID, job.DedupServiceAuthenticationToken);
+				dedupClient.RemoveAuthToken(job.ID, job.StoreAuthToken);
 				dedupClient.Stop();
 			}
 		}
@@ -141,10 +141,10 @@ namespace Lannoto.Tools.OptimizeStorageTool
 			return new Job
 			{
 				ID = Guid.NewGuid().ToString(),
-				DedupServiceAuthenticationToken = Guid.NewGuid().ToString(),
+				StoreAuthToken = Guid.NewGuid().ToString(),
 				JobType = new JobType
 				{
-					OperationType = JobOperationType.RdfOptimization,
+					OperationType = JobOperationType.BackupLocationOptimization,
 					SubOperationType = JobSubOperationType.None,
 					Remote = false
 				},
@@ -178,8 +178,9 @@ namespace Lannoto.Tools.OptimizeStorageTool
 		private Contracts.Data.Jobs.PreloadedConfig.RdfOptimizationPreloadedConfig GetBackupLocationPool(
 			BackupLocation backupLocation)
 		{
-			// The pool holds only the location being optimized.
-			var backupLocationPool = new BackupLocationPool { BackupLocations = new List<BackupLocation> { backupLocation } };
+			// The controller reads only whether the pool rotates drives; the location being
+			// optimized travels in the parameters' selector.
+			var backupLocationPool = new Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool();
 			return new Contracts.Data.Jobs.PreloadedConfig.RdfOptimizationPreloadedConfig
 			{
 				DedupServiceDetails = _providerFactory.DedupProvider.GetDedupServiceDetails(
@@ -245,9 +246,9 @@ namespace Lannoto.Tools.OptimizeStorageTool
 			};
 		}
 
-		private void ControllerOnReadyEvent(object sender, JobEventArgs jobEventArgs)
+		private void ControllerOnReadyEvent(object sender, Contracts.Data.Jobs.JobEventArgs jobEventArgs)
 		{
-			_controllerResult = jobEventArgs.Job.OperationResult as RdfOptimizationOperationResults;
+			_controllerResult = (object) jobEventArgs.Job.OperationResult as RdfOptimizationOperationResults;
 			_controllerReady.Set();
 		}
 

@@ -7,6 +7,7 @@ using Lannoto.Contracts.Interfaces.DriveManagement;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Providers.Deduplication.Providers;
+using Lannoto.Providers.DriveManagement;
 using Lannoto.Providers.Logging;
 using Lannoto.Providers.PathBuilders;
 
@@ -35,6 +36,8 @@ namespace Lannoto.Tools.OptimizeStorageTool
             ProductVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             DefaultLogger = new LogProvider(Paths.Combine(ProfileFolderProvider.LogFolderParent,
                 Assembly.GetExecutingAssembly().GetName().Name + ".log"));
+            DriveProvider = new DirectDriveProvider();
+            BackupLocationPoolManager = new BackupLocationPoolManager(DriveProvider);
         }
 
         public string ProductVersion { get; }

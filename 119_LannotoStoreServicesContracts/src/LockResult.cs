@@ -25,6 +25,19 @@ namespace Lannoto.Store.Services.Contracts
         [DataMember]
         public byte[] LockData;
 
+        public LockResult()
+        {
+        }
+
+        /// <summary>
+        /// An acquired lock, with the data last stored with it (null when none).
+        /// </summary>
+        public LockResult(byte[] lockData)
+        {
+            Success = true;
+            LockData = lockData;
+        }
+
         public static implicit operator bool(LockResult result)
         {
             return result.Success;

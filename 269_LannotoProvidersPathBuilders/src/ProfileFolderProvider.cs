@@ -191,6 +191,11 @@ namespace Lannoto.Providers.PathBuilders
 
         public string DedupServiceChecksumDbFolder => Paths.Combine(DedupServiceFolderParent, "ChecksumDb");
 
+        // The dedup service's logs and their archive, named as LogFolderParent and LogArchiveFolder.
+        public string DedupServiceLogFolderParent => Paths.Combine(DedupServiceFolderParent, FileAndFolderNames.ProfileFolderLogFolderParent);
+
+        public string DedupServiceLogArchiveFolder => Paths.Combine(DedupServiceLogFolderParent, FileAndFolderNames.LogArchiveFolder);
+
         /// <summary>
         /// Returns null when the file does not exist or its text is empty. Content whose trimmed
         /// form starts with "{" is parsed as JSON. Any other non-empty content is used as one path

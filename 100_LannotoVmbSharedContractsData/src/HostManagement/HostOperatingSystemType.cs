@@ -104,7 +104,7 @@ namespace Lannoto.Vmb.SharedContracts.Data.HostManagement
         [EnumMember]
         WindowsNanoServer2016 = 29,
         [EnumMember]
-        Hyper_V = 33,
+        Hyper_V = 35,
         // Linux distributions, at 100 and above, outside the Windows and vSphere ranges.
         [EnumMember]
         UltimateCore = 100,
@@ -138,8 +138,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.HostManagement
         // Hyper-V replication targets: 2012R2 Core and Windows 10 close the supported range that
         // starts at WindowsServer2012R2.
         [EnumMember]
-        WindowsServer2012R2Core = 42,
+        WindowsServer2012R2Core = 33,
         [EnumMember]
-        Windows10 = 43
+        Windows10 = 34
     }
 }

@@ -35,7 +35,7 @@ using Lannoto.Store.Operation.Essential.Contracts.Backup;
 using BlockTransferBackupEventArgs = Lannoto.Store.Operation.Essential.Contracts.Backup.BlockTransferBackupEventArgs;
 using ProgressEventArgs = Lannoto.Store.Buses.SecondaryProgressEventArgs;
 using EncryptionKey = Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.EncryptionKey;
-using RealmSelector = Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.RealmSelector;
+using RealmSelector = Lannoto.Store.Contracts.RealmSelector;
 using Paths = Lannoto.Base.IO.Paths;
 using WriteBufferedStream = Lannoto.Common.Utils.IO.WriteBufferedStream;
 using ChannelExpress = Lannoto.Providers.Deduplication.Utils.ChannelExpress;
@@ -111,7 +111,7 @@ public class SecondaryBackup : Operation
         Tracer.Info("Selecting realm...", this);
         // The key is checked only when the source realm is encrypted and a target key was
         // supplied. An unencrypted source, or a missing target key, gets past this check.
-        if (sourceRealmSelector.EncryptionAlgo != Lannoto.Contracts.Data.DataTransfer.Dedup.EncryptionAlgorithm.None &&
+        if (sourceRealmSelector.EncryptionAlgo != Lannoto.Common.Encryption.EncryptionAlgorithm.None &&
             targetEncryptionKey != null &&
             !targetEncryptionKey.Check(sourceRealmSelector.KeyCheckValue))
         {

@@ -351,6 +351,8 @@ namespace Lannoto.Providers.Deduplication.Providers
 		public string DedupServiceId { get { return this.config.DedupServiceId; } }
 		public string DedupServiceAddress { get { return this.config.DedupServiceAddress; } }
 		public int DedupServicePort { get { return this.config.DedupServicePort; } }
+		public int DedupServiceServerPort { get { return this.config.DedupServiceServerPort; } }
+		public bool DisableDedupServiceErrorDetection { get { return this.config.DisableDedupServiceErrorDetection; } }
 		public int DedupMeanBlockSize { get { return this.config.DedupMeanBlockSize; } }
 		public TimeSpan DedupClientHandshakeSignalTimeout { get { return this.config.DedupClientHandshakeSignalTimeout; } }
 		public TimeSpan DedupClientLookupBlockTimeout { get { return this.config.DedupClientLookupBlockTimeout; } }
@@ -577,6 +579,10 @@ namespace Lannoto.Providers.Deduplication.Providers
 			public string DedupServiceAddress;
 			[DataMember]
 			public int DedupServicePort;
+			[DataMember]
+			public int DedupServiceServerPort;
+			[DataMember]
+			public bool DisableDedupServiceErrorDetection;
 			[DataMember]
 			public int DedupMeanBlockSize;
 			[DataMember]
@@ -839,6 +845,8 @@ namespace Lannoto.Providers.Deduplication.Providers
 				CheckValid(ref this.DedupClientPingInterval, "DedupClientPingInterval", TimeSpan.FromSeconds(30));
 				CheckValid(ref this.DedupClientPingTimeout, "DedupClientPingTimeout", TimeSpan.FromMinutes(2));
 				CheckValid(ref this.KillListServiceBatchSize, "KillListServiceBatchSize", 10000, Int32.MaxValue);
+				// The port the optimize-storage tool's admin client connects to by default.
+				CheckValid(ref this.DedupServiceServerPort, "DedupServiceServerPort", 35114, 65535);
 				CheckValid(ref this.RetentionActiveVmTime, "RetentionActiveVmTime", TimeSpan.FromDays(7));
 				CheckValid(ref this.RebuildMaxMinutesTimeout, "RebuildMaxMinutesTimeout", TimeSpan.FromHours(24));
 				CheckValid(ref this.MaxRawDataFileSize, "MaxRawDataFileSize", 4L * 1024 * 1024 * 1024, Int64.MaxValue);

@@ -247,9 +247,9 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                             );
                             var progressTracer = new ActivityProgressTracer<ProxmoxActivity>(Formats.ByteQuantity);
 
-                            // Each activity's progress goes through a one-minute trace reporter,
-                            // then the composite tracker, then a one-second throttle, so the UI
-                            // gets combined values while the log stays sparse.
+                            // Each activity's progress goes to a one-minute trace reporter, to the
+                            // composite tracker and to a one-second timing tracker, so the UI gets
+                            // combined values while the log stays sparse.
                             IProgress<ActivityProgress<ProxmoxActivity>> ProgressMapper(ProxmoxActivity activity) => new TimedProgressTracker<ProxmoxActivity>(activity, progressTracer) {
                                 ReportInterval = TimeSpan.FromMinutes(1),
                             } | compositeProgress | new TimedProgressTracker<ProxmoxActivity>(activity) {

@@ -14,7 +14,6 @@ using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Data.Controllers;
 using Lannoto.Contracts.Interfaces.Config;
-using Lannoto.Contracts.Data.Jobs.JobState;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.Licensing;
 using Lannoto.Contracts.Data.Jobs.OperationParameters;
@@ -23,13 +22,19 @@ using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Contracts.Data.Jobs.OperationResults;
 using Lannoto.Contracts.Data.Jobs.OperationRetrospective;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
-using Lannoto.Providers.Deduplication.Deduplication;
 
 using Lannoto.Resources.Strings;
 using Lannoto.Providers.Deduplication.Errors;
 using Lannoto.Providers.Controllers.Helpers;
 using Lannoto.Providers.Deduplication.Providers;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
+using IProviderFactory = Lannoto.Contracts.Interfaces.IProviderFactory;
+using Job = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
+using BasePreloadedConfig = Lannoto.Vmb.SharedContracts.Data.Jobs.PreloadedConfig.BasePreloadedConfig;
+using BaseOperationResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult;
+using BaseProgressObject = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseProgressObject;
+using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
 
 namespace Lannoto.Providers.Controllers.CdpLocalControllers
 {
@@ -43,6 +48,11 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         protected RdfOptimizationResults RdfOptimizationResults = new RdfOptimizationResults();
         protected DedupService DedupServiceDetails = null;
         protected readonly IConfigurationProvider ConfigurationProvider;
+        /// <summary>
+        /// The factory passed in, as the older IProviderFactory that serves the deduplication store
+        /// (DedupProvider and its data verification and RDF optimization providers).
+        /// </summary>
+        protected readonly Lannoto.Contracts.IProviderFactory DedupProviderFactory;
         protected bool SkipRdfOptimizationOnRotationDrive;
         protected int TotalAnalyzedFailedBlocks;
         private RdfOverrides _rdfOverrides;
@@ -66,11 +76,12 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
         public CdpRdfOptimizationController(Job job, IProviderFactory providerFactory,
             IControllerLoggerPathBuilder controllerLoggerPathBuilder,
             ILogProviderFactory logProviderFactory, ILogProvider logger, bool isAos = false, string specificRealm = null, int specificOperationTimeout = -1)
-            : base(job, providerFactory, controllerLoggerPathBuilder, logProviderFactory, logger)
+            : base(job, providerFactory, logger)
         {
             if (logger != null)
                 logger.Trace(logger.GetTypeMethodLabel(GetType().ToString(), "ctor"), "Instantiating RdfOptimizationController");
-            ConfigurationProvider = providerFactory.DedupProvider.CreateConfigurationProvider(providerFactory.ProfileFolderProvider, Logger);
+            DedupProviderFactory = (Lannoto.Contracts.IProviderFactory)providerFactory;
+            ConfigurationProvider = DedupProviderFactory.DedupProvider.CreateConfigurationProvider(providerFactory.ProfileFolderProvider, Logger);
 
             _isAos = isAos;
 
@@ -98,7 +109,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 // result is stored on the job so that later readers see the same instance.
                 RdfOptimizationPreloadedConfig =
                     (RdfOptimizationPreloadedConfig)GetConfigurationData(Job, ProviderFactory.Config, ProviderFactory.LicensingProvider,
-                    ConfigurationProvider, ProviderFactory.DedupProvider, ProviderFactory.ProfileFolderProvider, Logger);
+                    ConfigurationProvider, DedupProviderFactory.DedupProvider, ProviderFactory.ProfileFolderProvider, Logger);
 
                 //Set the Job PreloadedConfig
                 Job.PreloadedConfig = RdfOptimizationPreloadedConfig;
@@ -191,7 +202,9 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
             try
             {
-                preparedBackupLocation = ProviderFactory.BackupLocationPoolManager.PrepareBackupLocation(ProviderFactory.DriveProvider, Logger, location, false, false);
+                // The pool manager throws when the location cannot be prepared.
+                PrepareSharedContractsLocation(location);
+                preparedBackupLocation = true;
             }
             catch (Exception e)
             {
@@ -222,6 +235,51 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             Log(currentMethodName, "Location prepared");
         }
 
+        /// <summary>
+        /// The pool manager prepares locations of the shared contracts: a local or network location
+        /// is handed to it as one, and the device id it finds for a local one is set back on the
+        /// selector's location, whose path the repository reads.
+        /// </summary>
+        private void PrepareSharedContractsLocation(BackupLocation location)
+        {
+            if (location is LocalBackupLocation localLocation)
+            {
+                var sharedLocation = new Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupLocation
+                {
+                    ID = localLocation.ID,
+                    Description = localLocation.Description,
+                    BackupLocationPoolId = localLocation.BackupLocationPoolId,
+                    Priority = localLocation.Priority,
+                    CredentialFk = localLocation.CredentialFk,
+                    VolumeSerialNumber = localLocation.VolumeSerialNumber,
+                    VolumeName = localLocation.VolumeName,
+                    DeviceId = localLocation.DeviceId,
+                    Directory = localLocation.Directory
+                };
+                ProviderFactory.BackupLocationPoolManager.PrepareBackupLocation(sharedLocation);
+                localLocation.SetDeviceId(sharedLocation.DeviceId);
+            }
+            else if (location is NetworkBackupLocation networkLocation)
+            {
+                var credential = networkLocation.Credential;
+                ProviderFactory.BackupLocationPoolManager.PrepareBackupLocation(new Lannoto.Vmb.SharedContracts.Data.Config.NetworkBackupLocation
+                {
+                    ID = networkLocation.ID,
+                    Description = networkLocation.Description,
+                    BackupLocationPoolId = networkLocation.BackupLocationPoolId,
+                    Priority = networkLocation.Priority,
+                    CredentialFk = networkLocation.CredentialFk,
+                    UncPath = networkLocation.UncPath,
+                    Credential = credential == null ? null : new Lannoto.Vmb.SharedContracts.Data.Config.NetworkCredential(credential.ID,
+                        credential.Username, credential.Password, credential.Domain)
+                });
+            }
+            else
+            {
+                throw new NotSupportedException(string.Format("Backup location type {0} cannot be prepared", location.LocationType));
+            }
+        }
+
         private void CheckRdfOptimizationSelector(RdfOptimizationParameters parms)
         {
             Logger.Trace(this, MethodBase.GetCurrentMethod(), "\tRootFolderName:       " + parms.RootFolderName);
@@ -238,7 +296,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
             //Validation
             //Rdf optimization on offsite server does not have any use case at the moment.
-            if (rdfOptimizationSelector.BackupLocation.LocationType == LocationType.LannotoOffsite)
+            if (rdfOptimizationSelector.BackupLocation.LocationType == LocationType.Server)
                 throw new NotSupportedException(string.Format("This feature doesn't support AOS. Backup Location type set {0}",
                     rdfOptimizationSelector.BackupLocation.LocationType));
 
@@ -378,22 +436,22 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     Log(currentMethodName, "WrappedException: Operation was cancelled ");
 
                     topLevelErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_RDFOPTCONTROLLER_003"),
-                        Job.ID, ErrorMessageOperationType.RdfOptimization, ErrorMessageSeverity.Information, true);
-                    controllerResult = BuildOperationResult(BaseResult.Cancelled, true);
+                        Job.ID, ErrorMessageOperationType.RdfOptimizationError, ErrorMessageSeverity.Info, true);
+                    controllerResult = BuildOperationResult(BaseResult.Aborted, true);
                 }
                 else if (controllerException != null)
                 {
                     topLevelErrorMessage = controllerException.ErrorMessage;
                     // A ControllerException keeps its own message and its own BaseResult. Only a
                     // top-level item is added to the message.
-                    topLevelErrorMessage.AddTopLevelItem("ALTERR_RDFOPTCONTROLLER_004", ErrorMessageOperationType.Undefined);
-                    controllerResult = BuildOperationResult(controllerException.BaseResult);
+                    topLevelErrorMessage.AddTopLevelItem("ALTERR_RDFOPTCONTROLLER_004", ErrorMessageOperationType.Default);
+                    controllerResult = BuildOperationResult((BaseResult)controllerException.BaseResult);
                 }
                 else
                 {
                     topLevelErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_RDFOPTCONTROLLER_005", unwrappedException),
-                        Job.ID, ErrorMessageOperationType.RdfOptimization);
-                    controllerResult = BuildOperationResult(BaseResult.Failure);
+                        Job.ID, ErrorMessageOperationType.RdfOptimizationError);
+                    controllerResult = BuildOperationResult(BaseResult.Failed);
                 }
             }
             finally
@@ -417,7 +475,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     // The temporary folder is disposed only after Success or Cancelled. After
                     // Failure or a skip-free error it is left on disk.
                     if (TemporaryFolderProvider != null && controllerResult != null &&
-                        (controllerResult.JobResult == BaseResult.Success || controllerResult.JobResult == BaseResult.Cancelled))
+                        (controllerResult.JobResult == BaseResult.Success || controllerResult.JobResult == BaseResult.Aborted))
                     {
                         TemporaryFolderProvider.Dispose();
                     }
@@ -432,7 +490,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         : "ADDITIONAL EXCEPTION: Adding error message encountered in finally block:");
 
                     var finallyErrorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_RDFOPTCONTROLLER_006", e),
-                        Job.ID, ErrorMessageOperationType.RdfOptimization);
+                        Job.ID, ErrorMessageOperationType.RdfOptimizationError);
 
                     AddErrorMessage(finallyErrorMessage, false);
 
@@ -441,7 +499,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     if (controllerResult != null && controllerResult.JobResult == BaseResult.Success)
                     {
                         //Overwrite the previous BackupResult because it doesn't make sense to have success here, since our finally has failed.
-                        controllerResult = BuildOperationResult(BaseResult.Failure);
+                        controllerResult = BuildOperationResult(BaseResult.Failed);
                     }
                 }
                 finally
@@ -472,14 +530,11 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             var parameters = (RdfOptimizationParameters)job.OperationParameters;
 
             BackupLocationPool backupLocationPool;
-            // The unit of work and the DbContext are both disposed before the pool is used. The
-            // pool must already hold whatever the controller reads from it later.
-            using (var dbContext = config.DbContext)
+            // The unit of work is disposed before the pool is used. The pool must already hold
+            // whatever the controller reads from it later.
+            using (var unitOfWork = config.GetConfigUow(true))
             {
-                using (var unitOfWork = dbContext.CreateUnitOfWork(true))
-                {
-                    backupLocationPool = unitOfWork.BackupLocationPools.Get(parameters.RdfOptimizationSelector.BackupLocation.BackupLocationPoolId);
-                }
+                backupLocationPool = unitOfWork.BackupLocationPools.Get(parameters.RdfOptimizationSelector.BackupLocation.BackupLocationPoolId);
             }
 
             var preloadedConfig = new RdfOptimizationPreloadedConfig()
@@ -504,7 +559,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             var isUpdateProgress = true;
             switch (args.Operation)
             {
-                case RdfOptimizationEventArgs.OperationType.Preparing:
+                case RdfOptimizationEventArgs.OperationType.ChoosingRdf:
                     ProgressObject.AllowAbort = true;
                     ProgressObject.ShowMarquee = true;
                     ProgressObject.CurrentSubOperationCode = "PREPARING";
@@ -536,7 +591,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         isUpdateProgress = false;
                     }
                     break;
-                case RdfOptimizationEventArgs.OperationType.Complete:
+                case RdfOptimizationEventArgs.OperationType.Completed:
                     ProgressObject.AllowAbort = true;
                     ProgressObject.ShowMarquee = true;
                     ProgressObject.CurrentSubOperationCode = "COMPLETING";
@@ -603,7 +658,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
                 // A missing realm database is treated as nothing to optimize. The run is marked
                 // completed and DoWork reports Success. Every other reset reason is rethrown.
-                if (e.Detail.Reason == Contracts.Data.Reset.ResetBackupReason.MissingRealmDb)
+                if (e.Detail.Reason == Contracts.Data.Reset.ResetBackupReason.RealmDbMissing)
                 {
                     Log(currentMethodName, "reason was a missing realm db. rdf optimization is SKIPPED");
                     RdfOptimizationResults.IsOptimizationCompleted = true;
@@ -617,7 +672,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
             // Remote partitions are used when the controller was built for AOS, otherwise local
             // ones. Only realms for this dedup service Id are returned.
-            var realms = repo.GetAllRealms(_isAos ? RepositoryProvider.BackupPartitionType.Remote : RepositoryProvider.BackupPartitionType.Local, DedupServiceDetails.Id);
+            var realms = repo.GetAllRealms(_isAos ? RepositoryProvider.BackupPartitionType.AosOffsite : RepositoryProvider.BackupPartitionType.LocalAndLocalOffsite, DedupServiceDetails.Id);
 
             using (Logger.TraceRegion(this, MethodBase.GetCurrentMethod(), "Found Realms"))
             {
@@ -737,7 +792,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 var realmFolder = repo.SelectedRealmPathProvider.RealmBasePath;
                 Log(currentMethodName, "Got Realm Folder: " + realmFolder);
 
-                var dedupService = ProviderFactory.DedupProvider.CreateDedupService(DedupServiceDetails, true, Job.ID, Job.DedupServiceAuthenticationToken, realmId,
+                var dedupService = DedupProviderFactory.DedupProvider.CreateDedupService(DedupServiceDetails, true, Job.ID, Job.StoreAuthToken, realmId,
                                                 ConfigurationProvider, Logger);
 
                 IRdfOptimizationProvider opt = null;
@@ -749,9 +804,9 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     dedupService.Start(realmId);
                     Log(currentMethodName, "Dedup Service Started");
 
-                    var dataVerificationProvider = ProviderFactory.GetDataVerificationProvider(dedupService, ConfigurationProvider, TemporaryFolderProvider.FolderPath, Logger);
+                    var dataVerificationProvider = DedupProviderFactory.GetDataVerificationProvider(dedupService, ConfigurationProvider, TemporaryFolderProvider.FolderPath, Logger);
 
-                    using (opt = ProviderFactory.GetRdfOptimizationProvider(dedupService, ConfigurationProvider, TemporaryFolderProvider.FolderPath, dataVerificationProvider,
+                    using (opt = DedupProviderFactory.GetRdfOptimizationProvider(dedupService, ConfigurationProvider, TemporaryFolderProvider.FolderPath, dataVerificationProvider,
                                                                             controlEvents, Logger, RdfOptimizationParameters.RdfOptimizationSelector.BackupLocation,
                                                                             realmId, RdfOptimizationParameters.RootFolderName))
                     {

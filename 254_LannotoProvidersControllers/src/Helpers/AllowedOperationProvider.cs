@@ -883,26 +883,26 @@ namespace Lannoto.Providers.Controllers.Helpers
                 switch (host.HostType)
                 {
                     case HostType.HyperV:
-                        hyperVHostEnvironmentProvider.TestHostConnection(host, ConnectionsToTest.ManagementConsoleAndHypervisor, ref isProvisioningDisabled,
-                                                            ref isAuthentcationFailed,
-                                                             ref requiredCredentialIssue,
-                                                             ref failedHostConnectionDescription);
+                        hyperVHostEnvironmentProvider.TestHostConnection(host, ConnectionsToTest.ManagementConsoleAndHypervisor, out isProvisioningDisabled,
+                                                            out isAuthentcationFailed,
+                                                             out requiredCredentialIssue,
+                                                             out failedHostConnectionDescription);
                         break;
 
                     case HostType.VmWare:
                         if (host.UseManagementServerConnection)
                         {
-                            vmwareHostEnvironmentProvider.TestHostConnection(host, ConnectionsToTest.OnlyViWithNfc, ref isProvisioningDisabled,
-                                                                ref isAuthentcationFailed,
-                                                                 ref requiredCredentialIssue,
-                                                                 ref failedHostConnectionDescription);
+                            vmwareHostEnvironmentProvider.TestHostConnection(host, ConnectionsToTest.ManagementConsoleOnly, out isProvisioningDisabled,
+                                                                out isAuthentcationFailed,
+                                                                 out requiredCredentialIssue,
+                                                                 out failedHostConnectionDescription);
                         }
                         else
                         {
-                            vmwareHostEnvironmentProvider.TestHostConnection(host, ConnectionsToTest.ManagementConsoleAndHypervisor, ref isProvisioningDisabled,
-                                                        ref isAuthentcationFailed,
-                                                         ref requiredCredentialIssue,
-                                                         ref failedHostConnectionDescription);
+                            vmwareHostEnvironmentProvider.TestHostConnection(host, ConnectionsToTest.ManagementConsoleAndHypervisor, out isProvisioningDisabled,
+                                                        out isAuthentcationFailed,
+                                                         out requiredCredentialIssue,
+                                                         out failedHostConnectionDescription);
                         }
                         break;
 
@@ -919,10 +919,10 @@ namespace Lannoto.Providers.Controllers.Helpers
 
                             using (var operaInstance = new EnvironmentOpera(info, OperaHelper.ProxmoxOptions))
                             {
-                                operaInstance.TestHostConnection(host, id, true, backup: job != null, ref isProvisioningDisabled,
-                                                                     ref isAuthentcationFailed,
-                                                                     ref requiredCredentialIssue,
-                                                                     ref failedHostConnectionDescription,
+                                operaInstance.TestHostConnection(host, id, true, checkPlugin: job != null, out isProvisioningDisabled,
+                                                                     out isAuthentcationFailed,
+                                                                     out requiredCredentialIssue,
+                                                                     out failedHostConnectionDescription,
                                                                      Providers.Ssh.SshCommandProfile.ReasonableSync);
                             }
                             break;

@@ -24,7 +24,7 @@ namespace Lannoto.Providers.Controllers.Helpers
         {
             var storageMedium = backupLocation.BackupLocationType.GetStorageMedium();
             return storageMedium == Store.Contracts.StorageMedium.NFS ||
-                storageMedium == Store.Contracts.StorageMedium.Cloud;
+                storageMedium == Store.Contracts.StorageMedium.Azure;
         }
 
         /// <summary>

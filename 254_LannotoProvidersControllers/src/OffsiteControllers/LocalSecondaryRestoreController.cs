@@ -339,9 +339,9 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
 				// AllowOperation receives ServerBackupLocation, which this class never assigns, so
 				// it is null unless a derived class sets it first. On refusal errorMessage is
 				// filled and logged in finally.
-				if (AllowOperation(OffsiteRestoreParameters.RestoreToHost,
-					entity: Entity, serverBackupLocation: ServerBackupLocation,
-					errorMessage: out errorMessage))
+				if (AllowOperation(OffsiteRestoreParameters.RestoreToHost, virtualMachine: null,
+					vmEntity: Entity, primaryBackupLocation: ServerBackupLocation, secondaryBackupLocation: null,
+					storeQueryOperation: null, mainErrorMessage: out errorMessage))
 				{
 					PreOffsiteRestoreOperations();
 

@@ -44,6 +44,22 @@ namespace Lannoto.Base.Utilities.Networking
         }
 
         /// <summary>
+        /// This machine's IPv4 unicast addresses as text, leaving out loopback; with onlyUp only
+        /// those of network interfaces that are up.
+        /// </summary>
+        public static IEnumerable<string> GetLocalIpV4Addresses(bool onlyUp)
+        {
+            return NetworkInterface.GetAllNetworkInterfaces()
+                .Where(n => !onlyUp || n.OperationalStatus == OperationalStatus.Up)
+                .SelectMany(n => n.GetIPProperties().UnicastAddresses)
+                .Select(u => u.Address)
+                .Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a))
+                .Select(a => a.ToString())
+                .Distinct()
+                .ToList();
+        }
+
+        /// <summary>
         /// The first free port from startRange to endRange, or with randomize a free one picked at
         /// random in the range. Throws when every port in the range is in use.
         /// </summary>

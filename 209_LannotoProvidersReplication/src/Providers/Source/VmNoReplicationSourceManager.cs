@@ -13,7 +13,7 @@ using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
-using RealmSelector = Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.RealmSelector;
+using RealmSelector = Lannoto.Store.Contracts.RealmSelector;
 
 namespace Lannoto.Providers.Replication.Providers.Source
 {

@@ -40,7 +40,7 @@ using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Resp = Lannoto.Obs.SharedContracts.Service.Data.Responses;
-using RealmSelector = Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.RealmSelector;
+using RealmSelector = Lannoto.Store.Contracts.RealmSelector;
 using BaseProgressObject = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseProgressObject;
 using SourceDescriptor = Lannoto.Store.Contracts.SourceDescriptor;
 using EncryptionKey = Lannoto.Common.Encryption.EncryptionKey;

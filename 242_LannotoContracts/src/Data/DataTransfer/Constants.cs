@@ -81,5 +81,15 @@ namespace Lannoto.Contracts.Data.DataTransfer
         public const int ChannelExpressBufferDegreeOfParallelism = 2;
         // Time of day at which retention runs; it must lie in [0, 24h).
         public static readonly TimeSpan DefaultRetentionTime = TimeSpan.FromHours(1);
+        // The dedup service (TCP server): how long closing waits for its listener thread, the
+        // default cap on a realm's kill list (entries), how long a changed realm must be idle
+        // before the maintenance timer saves it and how long an unused one stays loaded, and how
+        // long a rebuild may go without progress before it is marked as failed (as the store
+        // service's DeduplicationManager).
+        public static readonly TimeSpan DedupServiceCloseTimeout = TimeSpan.FromSeconds(30);
+        public const ulong KillListCapValue = 100000000;
+        public static readonly TimeSpan SaveHashDbAfterMinutes = TimeSpan.FromMinutes(5);
+        public static readonly TimeSpan UnloadHashDbAfterMinutes = TimeSpan.FromMinutes(30);
+        public static readonly TimeSpan RebuildProgressMinutesTimeout = TimeSpan.FromMinutes(60);
     }
 }

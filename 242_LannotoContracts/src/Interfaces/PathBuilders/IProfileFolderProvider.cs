@@ -72,6 +72,8 @@ namespace Lannoto.Contracts.Interfaces.PathBuilders
         string DedupServiceConnectionDetailsPath { get; }
         string DedupServiceRealmsMappingPath { get; }
         string DedupServiceChecksumDbFolder { get; }
+        string DedupServiceLogFolderParent { get; }
+        string DedupServiceLogArchiveFolder { get; }
 
         /// <summary>
         /// Config data, SPLA reporting and instant boot locations.

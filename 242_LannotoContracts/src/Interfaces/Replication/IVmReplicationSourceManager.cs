@@ -9,7 +9,7 @@ using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
-using RealmSelector = Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.RealmSelector;
+using RealmSelector = Lannoto.Store.Contracts.RealmSelector;
 
 namespace Lannoto.Contracts.Interfaces.Replication
 {

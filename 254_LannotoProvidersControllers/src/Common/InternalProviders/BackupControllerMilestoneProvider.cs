@@ -375,8 +375,9 @@ namespace Lannoto.Providers.Controllers.Common.InternalProviders
 
             Tracer.Info("Checking free space on primary", this, "CheckFreeSpace");
 
-            // The estimate includes deltas, reverse data and the CDP copy.
-            var freeSpaceRequired = Estimate.StorageSpaceRequired(sourceDescriptors, includeDeltas: true, includeReverse: true, includeCdpCopy: true);
+            // Lenient estimate (incremental sources without exact change ranges are left out),
+            // adjusted for compression, plus the free-space margin.
+            var freeSpaceRequired = Estimate.StorageSpaceRequired(sourceDescriptors, lenient: true, adjustForComperssion: true, addLeeway: true);
             backupProvider.CheckFreeSpace(freeSpaceRequired, licenseKeyEdition);
 
             Tracer.Info("Done free space check on primary", this, "CheckFreeSpace");

@@ -91,7 +91,7 @@ namespace Lannoto.Providers.Controllers.Common.Operations
 
         private static readonly BackupLocationType[] AllowConcurrentRealmsForLocationTypes =
         {
-            BackupLocationType.Disk,
+            BackupLocationType.Local,
             BackupLocationType.Lannoto
         };
 
@@ -592,7 +592,7 @@ namespace Lannoto.Providers.Controllers.Common.Operations
                 // Single() throws unless exactly one history entry matches the filter, which
                 // includes the case where there is no milestone history at all.
                 return backupHistoryManager
-                    .GetLatestHistoryEntries(1, suppressExpectedCalculatedSummaryExceptions: true,
+                    .GetLatestHistoryEntries(1,
                         filter: requiredHistoryTypes)
                     .Single()
                     .VersionTimestamp;

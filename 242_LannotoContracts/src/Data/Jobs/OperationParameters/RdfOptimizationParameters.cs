@@ -7,7 +7,7 @@ namespace Lannoto.Contracts.Data.Jobs.OperationParameters
     /// Inputs for an RDF optimisation pass.
     /// </summary>
     [DataContract]
-    public class RdfOptimizationParameters : BaseOperationParameters
+    public class RdfOptimizationParameters : Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters.BaseOperationParameters
     {
         [DataMember]
         public RdfOptimizationSelector RdfOptimizationSelector;

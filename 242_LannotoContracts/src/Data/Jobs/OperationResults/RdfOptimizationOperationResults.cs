@@ -8,7 +8,7 @@ namespace Lannoto.Contracts.Data.Jobs.OperationResults
     /// Result wrapper for an RDF optimisation run. RdfOptimizationResults is null until set.
     /// </summary>
     [DataContract]
-    public class RdfOptimizationOperationResults : BaseOperationResult
+    public class RdfOptimizationOperationResults : Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult
     {
         [DataMember]
         public RdfOptimizationResults RdfOptimizationResults { get; set; }

@@ -6,10 +6,10 @@ namespace Lannoto.Contracts.Data.Jobs.PreloadedConfig {
     /// Has no DataContract attribute, unlike its sibling types. Its DataMember markings therefore
     /// follow the serializer's rules for that case.
     /// </summary>
-    public class RdfOptimizationPreloadedConfig : BasePreloadedConfig {
+    public class RdfOptimizationPreloadedConfig : Lannoto.Vmb.SharedContracts.Data.Jobs.PreloadedConfig.BasePreloadedConfig {
         [DataMember]
         public DedupService DedupServiceDetails { get; set; }
         [DataMember]
-        public BackupLocationPool BackupLocationPool { get; set; }
+        public Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool BackupLocationPool { get; set; }
     }
 }

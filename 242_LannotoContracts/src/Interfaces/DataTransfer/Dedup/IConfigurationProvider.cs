@@ -162,6 +162,14 @@ namespace Lannoto.Contracts.Interfaces.DataTransfer.Dedup
 
 		int DedupServicePort { get; }
 
+		/// <summary>
+		/// The port the dedup service itself listens on, and whether it leaves out its error
+		/// detection.
+		/// </summary>
+		int DedupServiceServerPort { get; }
+
+		bool DisableDedupServiceErrorDetection { get; }
+
 		int DedupMeanBlockSize { get; }
 
 		TimeSpan DedupClientHandshakeSignalTimeout { get; }

@@ -33,6 +33,7 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Operations
             Completed = 3,
             Generating,
             Scheduling,
+            Shrinking,
         }
 
         public RdfOptimizationEventArgs(OperationType operation, long processedUnits = 0, long totalUnits = 0, int rawDataFilesRemaining = 0, int currentRDF = 0, long rdfSize = 0, string message = null) : base() {

@@ -64,6 +64,11 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Stores
         public byte BitField { get; set; }
 
         /// <summary>
+        /// Set once the block's payload has been written to its raw data file.
+        /// </summary>
+        public bool IsPayloadSaved { get; set; }
+
+        /// <summary>
         /// A blank block has no plain data checksum and no payload to fetch.
         /// </summary>
         public bool IsBlank => PlaintextChecksum == null;
