@@ -15,6 +15,7 @@ using Lannoto.Contracts.OffsiteServer.Interfaces.Config;
 using Lannoto.Providers.Controllers.CdpLocalControllers;
 using Lannoto.Providers.Deduplication.Providers;
 using Lannoto.Providers.PathBuilders;
+using Lannoto.Providers.SblStore;
 using Lannoto.Tools.OptimizeStorageTool.Util;
 using Path = System.IO.Path;
 
@@ -49,6 +50,9 @@ namespace Lannoto.Tools.OptimizeStorageTool
 				new OptStorageLogProviderFactory(string.Format("{0}_{1:yyyy'-'MM'-'dd}.log",
 					Assembly.GetExecutingAssembly().GetName().Name, DateTime.UtcNow));
 			_providerFactory = new OptimizeStorageToolProviderFactory();
+			// The controllers open the store library through its process-wide inception, which
+			// the services start and the tool starts here; the tool's locations are folders.
+			SblStoreHelper.InitializeInception(_providerFactory.ProfileFolderProvider, false, false);
 			_aosProviderFactory = new AosProviderFactory(_providerFactory.ProductVersion);
 		}
 

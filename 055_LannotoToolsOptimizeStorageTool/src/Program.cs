@@ -235,10 +235,11 @@ namespace Lannoto.Tools.OptimizeStorageTool
             if (args is CommandLineOptions cmdLineOptions)
             {
                 _optimizeAosClass = new OptimizeAosClass(cmdLineOptions.BaseFolder, _logger, cmdLineOptions.RealmId, cmdLineOptions.OperationTimeout);
-                // The optimization runs on a separate foreground thread. Start returns
-                // immediately, and the process does not end until Runner finishes.
+                // The optimization runs on a separate foreground thread; Run waits for it, so
+                // Main sees the error that Runner stored.
                 _programThread = new Thread(_optimizeAosClass.Runner);
                 _programThread.Start();
+                _programThread.Join();
             }
         }
     }

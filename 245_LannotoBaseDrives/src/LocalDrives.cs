@@ -10,7 +10,7 @@ namespace Lannoto.Base.Drives
 {
     /// <summary>
     /// The drives of this machine as LogicalDrive records. The volume serial number is read from
-    /// Windows; elsewhere it stays empty.
+    /// Windows; elsewhere it is the mount's device number.
     /// </summary>
     public static class LocalDrives
     {
@@ -55,11 +55,27 @@ namespace Lannoto.Base.Drives
 
         private static string ReadVolumeSerialNumber(string root)
         {
-            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return string.Empty;
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return ReadMountDeviceNumber(root);
 
             return GetVolumeInformation(root, null, 0, out var serial, out _, out _, null, 0)
                 ? serial.ToString("X8")
                 : string.Empty;
+        }
+
+        /// <summary>
+        /// Outside Windows a volume is told apart by the device number ("major:minor") of its
+        /// mount in /proc/self/mountinfo; empty when the mount is not listed there.
+        /// </summary>
+        private static string ReadMountDeviceNumber(string root)
+        {
+            const string mountInfo = "/proc/self/mountinfo";
+            if (!File.Exists(mountInfo)) return string.Empty;
+
+            var mountPoint = root.Length > 1 ? root.TrimEnd('/') : root;
+            var fields = File.ReadLines(mountInfo)
+                .Select(line => line.Split(' '))
+                .LastOrDefault(f => f.Length > 4 && f[4] == mountPoint);
+            return fields?[2] ?? string.Empty;
         }
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]

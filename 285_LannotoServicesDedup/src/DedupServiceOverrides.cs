@@ -8,6 +8,8 @@ using Lannoto.Base.Utilities.DataSerializers;
 
 namespace Lannoto.Services.Dedup
 {
+    using Constants = Lannoto.Contracts.Data.DataTransfer.Constants;
+
     /// <summary>
     /// Configuration values for the deduplication service
     /// </summary>

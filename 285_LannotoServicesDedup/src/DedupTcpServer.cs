@@ -27,16 +27,19 @@ using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup.KillList;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.PathBuilders;
+using IProviderFactory = Lannoto.Contracts.IProviderFactory;
 using Lannoto.Providers.Deduplication.Providers.KillList;
 using Lannoto.Providers.Deduplication.Service;
 using Lannoto.Providers.Deduplication.Service.KillList;
 using Lannoto.Providers.Deduplication.Stores.Databases;
+using Lannoto.Providers.Deduplication.Utils;
 using Lannoto.Resources.Strings;
-using Constants = Lannoto.Contracts.Data.DataTransfer.Constants;
 using Timer = System.Timers.Timer;
 
 namespace Lannoto.Services.Dedup
 {
+    using Constants = Lannoto.Contracts.Data.DataTransfer.Constants;
+
     public partial class DedupTcpServer : IDisposable, IJobAuthenticator
     {
         private readonly IProviderFactory providerFactory;
@@ -272,56 +275,56 @@ namespace Lannoto.Services.Dedup
                                 // when the socket is closed under it.
                                 state.DisconnectedGracefully = true;
                                 return;
-                            case MessageType.AddAuthTokenRequest:
+                            case MessageType.AddAuthToken:
                                 AddAuthToken(state, received);
                                 break;
-                            case MessageType.RemoveAuthTokenRequest:
+                            case MessageType.RemoveAuthToken:
                                 RemoveAuthToken(state, received);
                                 break;
-                            case MessageType.HandshakeSend:
+                            case MessageType.Handshake:
                                 ProcessHandshake(state, received);
                                 break;
                             case MessageType.LookupBlockSend:
                                 LookupBlock(state, received);
                                 break;
-                            case MessageType.TrackBlockSend:
+                            case MessageType.TrackBlock:
                                 TrackBlock(state, received);
                                 break;
-                            case MessageType.SaveDbSend:
+                            case MessageType.SaveData:
                                 SaveData(state, received);
                                 break;
-                            case MessageType.SetMaximumMemorySend:
+                            case MessageType.SetMaximumMemory:
                                 UserSetMaximumMemory(state, received);
                                 break;
-                            case MessageType.UntrackBlockExactSend:
+                            case MessageType.UntrackExact:
                                 UntrackBlockExact(state, received);
                                 break;
-                            case MessageType.RebuildCompletedSend:
+                            case MessageType.RebuildCompleted:
                                 RebuildCompleted(state, received);
                                 break;
-                            case MessageType.CheckRealmRebuildStatusSend:
+                            case MessageType.CheckRealmRebuildStatus:
                                 CheckRealmRebuildStatus(state, received);
                                 break;
-                            case MessageType.UnloadHashDbSend:
+                            case MessageType.UnloadHashDb:
                                 UnloadHashDb(state, received);
                                 break;
-                            case MessageType.PingSend:
+                            case MessageType.Ping:
                                 PingReceived(state, received);
                                 break;
-                            case MessageType.ClearRealmDataSend:
+                            case MessageType.ClearRealmData:
                                 ClearRealmData(state, received);
                                 break;
-                            case MessageType.GetSequenceNoSend:
-                            case MessageType.PutFullListSend:
-                            case MessageType.GetBlocksSend:
-                            case MessageType.RemoveKillBlocksSend:
-                            case MessageType.UpdateVmSequenceNoSend:
-                            case MessageType.GetActiveVmsSend:
-                            case MessageType.GetBlocksToKillForRdfSend:
-                            case MessageType.KillListSizeExceededSend:
-                            case MessageType.RemoveVmSequenceNoSend:
-                            case MessageType.DeleteAndMoveKillBlocksSend:
-                            case MessageType.SaveKillListSend:
+                            case MessageType.GetSequenceNo:
+                            case MessageType.PutFullList:
+                            case MessageType.GetBlocks:
+                            case MessageType.RemoveKillBlocks:
+                            case MessageType.UpdateVmSequenceNumber:
+                            case MessageType.GetActiveVms:
+                            case MessageType.GetBlocksToKillForRdf:
+                            case MessageType.KillListSizeExceeded:
+                            case MessageType.RemoveVmSequenceNo:
+                            case MessageType.DeleteAndMoveKillBlocks:
+                            case MessageType.SaveKillList:
                                 HandleCommonMessageReceived(state, received);
                                 break;
                             default:
@@ -391,78 +394,78 @@ namespace Lannoto.Services.Dedup
                         {
                             switch (messageTransmission.MessageType)
                             {
-                                case MessageType.HandshakeSend:
+                                case MessageType.Handshake:
                                     ProcessHandShakeReply(state, memoryStreamBinaryWriter);
                                     break;
                                 case MessageType.LookupBlockSend:
                                     LookupBlockReply(state, messageTransmission.MessagePayload,
                                         memoryStreamBinaryWriter);
                                     break;
-                                case MessageType.UntrackBlockExactSend:
+                                case MessageType.UntrackExact:
                                     UntrackExactReply(state, messageTransmission.MessagePayload,
                                         memoryStreamBinaryWriter);
                                     break;
-                                case MessageType.CheckRealmRebuildStatusSend:
+                                case MessageType.CheckRealmRebuildStatus:
                                     CheckRealmRebuildStatusReply(state, messageTransmission.MessagePayload,
                                         memoryStreamBinaryWriter);
                                     break;
-                                case MessageType.UnloadHashDbSend:
+                                case MessageType.UnloadHashDb:
                                     UnloadHashDbReply(state, messageTransmission.MessagePayload,
                                         memoryStreamBinaryWriter);
                                     break;
-                                case MessageType.PingSend:
+                                case MessageType.Ping:
                                     PingReply(state, messageTransmission.MessagePayload,
                                         memoryStreamBinaryWriter);
                                     break;
-                                case MessageType.SaveDbSend:
+                                case MessageType.SaveData:
                                     SaveDataReply(state, messageTransmission.MessagePayload,
                                         memoryStreamBinaryWriter);
                                     break;
-                                case MessageType.ClearRealmDataSend:
+                                case MessageType.ClearRealmData:
                                     ClearRealmDataReply(state, messageTransmission.MessagePayload,
                                         memoryStreamBinaryWriter);
                                     break;
-                                case MessageType.GetSequenceNoSend:
+                                case MessageType.GetSequenceNo:
                                     GetSequenceNumberReply(state, messageTransmission.MessagePayload,
                                         memoryStreamBinaryWriter);
                                     break;
-                                case MessageType.PutFullListSend:
+                                case MessageType.PutFullList:
                                     PutFullListReply(state, messageTransmission.MessagePayload,
                                         memoryStreamBinaryWriter);
                                     break;
-                                case MessageType.GetBlocksSend:
+                                case MessageType.GetBlocks:
                                     GetBlocksReply(state, messageTransmission.MessagePayload,
                                         memoryStreamBinaryWriter);
                                     break;
-                                case MessageType.RemoveKillBlocksSend:
+                                case MessageType.RemoveKillBlocks:
                                     RemoveKillBlocksReply(state, messageTransmission.MessagePayload,
                                         memoryStreamBinaryWriter);
                                     break;
-                                case MessageType.DeleteAndMoveKillBlocksSend:
+                                case MessageType.DeleteAndMoveKillBlocks:
                                     DeleteAndMoveKillBlocksReply(state, messageTransmission.MessagePayload,
                                         memoryStreamBinaryWriter);
                                     break;
-                                case MessageType.UpdateVmSequenceNoSend:
+                                case MessageType.UpdateVmSequenceNumber:
                                     UpdateVmSequenceNoReply(state, messageTransmission.MessagePayload,
                                         memoryStreamBinaryWriter);
                                     break;
-                                case MessageType.GetActiveVmsSend:
+                                case MessageType.GetActiveVms:
                                     GetActiveVmsReply(state, messageTransmission.MessagePayload,
                                         memoryStreamBinaryWriter);
                                     break;
-                                case MessageType.GetBlocksToKillForRdfSend:
+                                case MessageType.GetBlocksToKillForRdf:
                                     GetBlocksToKillForRdfReply(state, messageTransmission.MessagePayload,
                                         memoryStreamBinaryWriter);
                                     break;
-                                case MessageType.KillListSizeExceededSend:
+                                case MessageType.KillListSizeExceeded:
                                     KillListSizeExceededReply(state, messageTransmission.MessagePayload,
                                         memoryStreamBinaryWriter);
                                     break;
-                                case MessageType.RemoveVmSequenceNoSend:
+                                case MessageType.RemoveVmSequenceNo:
                                     RemoveVmSequenceNoReply(state, messageTransmission.MessagePayload,
                                         memoryStreamBinaryWriter);
                                     break;
-                                case MessageType.SaveKillListSend:
+                                case MessageType.SaveKillList:
                                     SaveKillListReply(state, messageTransmission.MessagePayload,
                                         memoryStreamBinaryWriter);
                                     break;
@@ -957,7 +960,7 @@ namespace Lannoto.Services.Dedup
                     hashDb.TrackBlock(data.BlockDedup);
                     // Refreshing LastRebuildEventTime keeps MonitorRebuildingRealmsProgress from
                     // treating an active rebuild as stalled.
-                    if (data.RebuildMode && mapping.RebuildState == RebuildState.Building)
+                    if (data.RebuildMode && mapping.RebuildState == RebuildState.ReBuilding)
                     {
                         mapping.LastRebuildEventTime = DateTime.UtcNow;
                     }
@@ -1062,7 +1065,7 @@ namespace Lannoto.Services.Dedup
                     try
                     {
                         UpdateLastAccess(mapping);
-                        ChangeMappingState(mapping, RebuildState.NoRebuildRequired, RebuildState.Building);
+                        ChangeMappingState(mapping, RebuildState.NotRequired, RebuildState.ReBuilding);
                         logProvider.Trace(this, MethodBase.GetCurrentMethod(),
                             $"Realm ID {state.RealmIdGuid} Rebuild Completed");
                     }
@@ -1205,9 +1208,9 @@ namespace Lannoto.Services.Dedup
                         hashDb = GetHashDb(state.RealmIdGuid, true);
                         block = hashDb.LookupBlock(messageTransmissionLookup.PlaintextChecksum);
 
-                        if (block.State == BlockDedup.Status.ExactMatch)
+                        if (block.State == BlockDedup.Status.Present)
                         {
-                            mapping.DedupServiceKillListManager.RemoveBlock(block);
+                            mapping.DedupServiceKillListManager.RemoveBlock(new KillBlock(block.RawDataFileId, block.RawDataFileOffset, block.PlaintextChecksum));
                         }
                     }
                     catch (CorruptedStateException)
@@ -1221,8 +1224,8 @@ namespace Lannoto.Services.Dedup
                         block = new BlockDedup
                         {
                             PlaintextChecksum = messageTransmissionLookup.PlaintextChecksum,
-                            SanityCheckCount = BlockDedup.SanityCheckStatus.Fail,
-                            State = BlockDedup.Status.NoMatch
+                            SanityCheckCount = BlockDedup.SanityCheckStatus.AllSanityCheckFailed,
+                            State = BlockDedup.Status.NotPresent
                         };
                     }
                 }
@@ -1270,7 +1273,7 @@ namespace Lannoto.Services.Dedup
 
             var messageTransmission2 = new MessageTransmission
             {
-                MessageType = MessageType.UntrackBlockExactReceive,
+                MessageType = MessageType.UntrackExactResponse,
                 MessagePayload = new UntrackBlockExactResponseTransmission() { ErrorMessage = errorMsg }
             };
 
@@ -1359,17 +1362,17 @@ namespace Lannoto.Services.Dedup
         private void CheckRealmRebuildStatusReply(SocketState state, ITransmission messageTransmission, BinaryWriter memoryStreamBinaryWriter)
         {
             var checkRealmRebuildStatusSend = (CheckRealmRebuildStatusSend) messageTransmission;
-            var rebuildState = RebuildState.NoRebuildRequired;
+            var rebuildState = RebuildState.NotRequired;
             var mapping = GetRealmMappingThreadSafe(state.RealmIdGuid);
             
             lock (mapping)
             {
                 switch (mapping.RebuildState)
                 {
-                    case RebuildState.RebuildRequired:
+                    case RebuildState.Required:
                         if (checkRealmRebuildStatusSend.CanPerformRebuild)
                         {
-                            rebuildState = RebuildState.RebuildRequired;
+                            rebuildState = RebuildState.Required;
                             logProvider.Trace(this, MethodBase.GetCurrentMethod(),
                                 $"Resetting hash db {mapping.RealmGuid}");
                             ResetHashDb(mapping);
@@ -1379,13 +1382,13 @@ namespace Lannoto.Services.Dedup
                         }
                         else
                         {
-                            rebuildState = RebuildState.RequestingRebuild;
+                            rebuildState = RebuildState.RequiredCannotRebuild;
                         }
 
                         break;
-                    case RebuildState.NoRebuildRequired:
-                    case RebuildState.Building:
-                    case RebuildState.Error:
+                    case RebuildState.NotRequired:
+                    case RebuildState.ReBuilding:
+                    case RebuildState.ReBuildError:
                         rebuildState = mapping.RebuildState;
                         break;
                     default:
@@ -1397,7 +1400,7 @@ namespace Lannoto.Services.Dedup
 
             var messageTransmission2 = new MessageTransmission
             {
-                MessageType = MessageType.CheckRealmRebuildStatusReceive,
+                MessageType = MessageType.CheckRealmRebuildStatusResponse,
                 MessagePayload = new CheckRealmRebuildStatusReceive
                 {
                     RebuildState = rebuildState,
@@ -1466,7 +1469,7 @@ namespace Lannoto.Services.Dedup
 
             var messageTransmission2 = new MessageTransmission
             {
-                MessageType = MessageType.UnloadHashDbReceive,
+                MessageType = MessageType.UnloadHashDbResponse,
                 MessagePayload = new UnloadHashDbResponse { ErrorMessage = errorMsg }
             };
 
@@ -1499,7 +1502,7 @@ namespace Lannoto.Services.Dedup
 
             var messageTransmission2 = new MessageTransmission
             {
-                MessageType = MessageType.SaveDbReceive,
+                MessageType = MessageType.SaveDataResponse,
                 MessagePayload = new SaveDbResponse() { ErrorMessage = errorMsg }
             };
 
@@ -1547,7 +1550,7 @@ namespace Lannoto.Services.Dedup
 
             var messageTransmission2 = new MessageTransmission
             {
-                MessageType = MessageType.ClearRealmDataReceive,
+                MessageType = MessageType.ClearRealmDataResponse,
                 MessagePayload = new ClearRealmDataResponse() { ErrorMessage = errorMsg }
             };
 
@@ -1561,7 +1564,7 @@ namespace Lannoto.Services.Dedup
 
             var messageTransmission2 = new MessageTransmission
             {
-                MessageType = MessageType.PongReceive,
+                MessageType = MessageType.Pong,
                 MessagePayload = new PongTransmission
                 {
                 }
@@ -1601,7 +1604,7 @@ namespace Lannoto.Services.Dedup
             {
                 var messageTransmission2 = new MessageTransmission
                 {
-                    MessageType = MessageType.GetSequenceNoReceive,
+                    MessageType = MessageType.GetSequenceNoResponse,
                     MessagePayload = new GetSequenceNoResponse
                     {
                         ErrorMessage = errorMsg,
@@ -1618,7 +1621,7 @@ namespace Lannoto.Services.Dedup
             {
                 var messageTransmission2 = new MessageTransmission
                 {
-                    MessageType = MessageType.GetSequenceNoReceive,
+                    MessageType = MessageType.GetSequenceNoResponse,
                     MessagePayload = new GetSequenceNoResponse
                     {
                         ErrorMessage = "ALTERR_DEDUPTCPSERVER_130"
@@ -1655,7 +1658,7 @@ namespace Lannoto.Services.Dedup
 
             var messageTransmission2 = new MessageTransmission
             {
-                MessageType = MessageType.KillListSizeExceededReceive,
+                MessageType = MessageType.KillListSizeExceededResponse,
                 MessagePayload = new KillListSizeExceededResponse
                 {
                     ErrorMessage = errorMsg,
@@ -1691,7 +1694,7 @@ namespace Lannoto.Services.Dedup
 
             var messageTransmission2 = new MessageTransmission
             {
-                MessageType = MessageType.SaveKillListReceive,
+                MessageType = MessageType.SaveKillListResponse,
                 MessagePayload = new SaveKillListResponse { ErrorMessage = errorMsg }
             };
 
@@ -1718,7 +1721,7 @@ namespace Lannoto.Services.Dedup
 
             var messageTransmission2 = new MessageTransmission
             {
-                MessageType = MessageType.PutFullListReceive,
+                MessageType = MessageType.PutFullListResponse,
                 MessagePayload = new PutFullListResponse { ErrorMessage = errorMsg }
             };
 
@@ -1745,8 +1748,187 @@ namespace Lannoto.Services.Dedup
 
             var messageTransmission2 = new MessageTransmission
             {
-                MessageType = MessageType.RemoveKillBlocksReceive,
+                MessageType = MessageType.RemoveKillBlocksResponse,
                 MessagePayload = new RemoveKillBlocksResponse { ErrorMessage = errorMsg }
+            };
+
+            messageTransmission2.Send(memoryStreamBinaryWriter);
+        }
+
+        /// <summary>
+        /// Answers one page of kill list blocks between the two sequence numbers. The client passes
+        /// NextStartIndex back as the start index of its next request.
+        /// </summary>
+        private void GetBlocksReply(SocketState state, ITransmission messageTransmission, BinaryWriter memoryStreamBinaryWriter)
+        {
+            var errorMsg = "";
+            KillBlockCollection blocks = null;
+
+            try
+            {
+                var seqRequest = (GetBlocksTransmission)messageTransmission;
+
+                var mapping = GetRealmMappingThreadSafe(state.RealmIdGuid);
+                blocks = mapping.DedupServiceKillListManager.GetBlocks(seqRequest.StartSequenceNo, seqRequest.MaxSequenceNo,
+                    new KillBlockBatchDetails { StartIndex = seqRequest.StartIndex, BatchSize = seqRequest.BatchSize });
+            }
+            catch (Exception e)
+            {
+                logProvider.Trace(this, MethodBase.GetCurrentMethod(), "An error has occurred while getting blocks", e);
+
+                errorMsg = "ALTERR_DEDUPTCPSERVER_122";
+            }
+
+            var messageTransmission2 = new MessageTransmission
+            {
+                MessageType = MessageType.GetBlocksResponse,
+                MessagePayload = new GetBlocksResponse
+                {
+                    ErrorMessage = errorMsg,
+                    NextStartIndex = blocks?.NextStartIndex ?? 0,
+                    Blocks = blocks?.KillBlocks ?? new List<KillBlock>()
+                }
+            };
+
+            messageTransmission2.Send(memoryStreamBinaryWriter);
+        }
+
+        /// <summary>
+        /// Runs one batch of the delete-and-move pass. The client feeds NextStartIndex and
+        /// CalculatedSequenceNumber into its next request and stops after a batch that moved fewer
+        /// blocks than it asked for.
+        /// </summary>
+        private void DeleteAndMoveKillBlocksReply(SocketState state, ITransmission messageTransmission, BinaryWriter memoryStreamBinaryWriter)
+        {
+            var errorMsg = "";
+            long movedBlocks = 0;
+            long nextStartIndex = 0;
+            long calculatedSequenceNo = 0;
+
+            try
+            {
+                var seqRequest = (DeleteAndMoveKillBlocksTransmission)messageTransmission;
+
+                logProvider.Trace(this, MethodBase.GetCurrentMethod(),
+                    $"Starting delete and move kill blocks: {state.RealmIdGuid}");
+                var mapping = GetRealmMappingThreadSafe(state.RealmIdGuid);
+                logProvider.Trace(this, MethodBase.GetCurrentMethod(),
+                    $"Getting RealmMapping Lock: {state.RealmIdGuid}");
+
+                movedBlocks = mapping.DedupServiceKillListManager.DeleteAndMoveKillBlocks(
+                    new KillBlockBatchDetails { StartIndex = seqRequest.StartIndex, BatchSize = seqRequest.BatchSize },
+                    seqRequest.SequenceNo, out nextStartIndex, out calculatedSequenceNo);
+            }
+            catch (Exception e)
+            {
+                logProvider.Trace(this, MethodBase.GetCurrentMethod(), "An error has occurred while deleting and moving kill blocks", e);
+
+                errorMsg = "ALTERR_DEDUPTCPSERVER_124";
+            }
+
+            var messageTransmission2 = new MessageTransmission
+            {
+                MessageType = MessageType.DeleteAndMoveKillBlocksResponse,
+                MessagePayload = new DeleteAndMoveKillBlocksResponse
+                {
+                    ErrorMessage = errorMsg,
+                    NextStartIndex = nextStartIndex,
+                    MovedBlocks = movedBlocks,
+                    CalculatedSequenceNumber = calculatedSequenceNo
+                }
+            };
+
+            messageTransmission2.Send(memoryStreamBinaryWriter);
+            logProvider.Trace(this, MethodBase.GetCurrentMethod(), $"Finished delete and move kill blocks {state.RealmIdGuid} : {movedBlocks}");
+        }
+
+        private void UpdateVmSequenceNoReply(SocketState state, ITransmission messageTransmission, BinaryWriter memoryStreamBinaryWriter)
+        {
+            var errorMsg = "";
+
+            try
+            {
+                var seqRequest = (UpdateVmSequenceNumberTransmission)messageTransmission;
+
+                var mapping = GetRealmMappingThreadSafe(state.RealmIdGuid);
+                mapping.DedupServiceKillListManager.UpdateVmSequenceNumber(seqRequest.ClusterId, seqRequest.VmId,
+                    seqRequest.SequenceNo);
+            }
+            catch (Exception e)
+            {
+                logProvider.Trace(this, MethodBase.GetCurrentMethod(), "An error has occurred while updating vm sequence no", e);
+
+                errorMsg = "ALTERR_DEDUPTCPSERVER_125";
+            }
+
+            var messageTransmission2 = new MessageTransmission
+            {
+                MessageType = MessageType.UpdateVmSequenceNumberResponse,
+                MessagePayload = new UpdateVmSequenceNumberResponse { ErrorMessage = errorMsg }
+            };
+
+            messageTransmission2.Send(memoryStreamBinaryWriter);
+        }
+
+        /// <summary>
+        /// Answers one page of the blocks to kill for a raw data file, paged like GetBlocksReply.
+        /// </summary>
+        private void GetBlocksToKillForRdfReply(SocketState state, ITransmission messageTransmission, BinaryWriter memoryStreamBinaryWriter)
+        {
+            var errorMsg = "";
+            KillBlockCollection blocks = null;
+
+            try
+            {
+                var seqRequest = (GetBlocksToKillForRdfTransmission)messageTransmission;
+
+                var mapping = GetRealmMappingThreadSafe(state.RealmIdGuid);
+                blocks = mapping.DedupServiceKillListManager.GetBlocksToKillForRdf(seqRequest.RdfId,
+                    new KillBlockBatchDetails { StartIndex = seqRequest.StartIndex, BatchSize = seqRequest.BatchSize });
+            }
+            catch (Exception e)
+            {
+                logProvider.Trace(this, MethodBase.GetCurrentMethod(), "An error has occurred while getting blocks to kill for rdf", e);
+
+                errorMsg = "ALTERR_DEDUPTCPSERVER_127";
+            }
+
+            var messageTransmission2 = new MessageTransmission
+            {
+                MessageType = MessageType.GetBlocksToKillForRdfResponse,
+                MessagePayload = new GetBlocksToKillForRdfResponse
+                {
+                    ErrorMessage = errorMsg,
+                    NextStartIndex = blocks?.NextStartIndex ?? 0,
+                    Blocks = blocks?.KillBlocks ?? new List<KillBlock>()
+                }
+            };
+
+            messageTransmission2.Send(memoryStreamBinaryWriter);
+        }
+
+        private void RemoveVmSequenceNoReply(SocketState state, ITransmission messageTransmission, BinaryWriter memoryStreamBinaryWriter)
+        {
+            var errorMsg = "";
+
+            try
+            {
+                var seqRequest = (RemoveVmSequenceNumberTransmission)messageTransmission;
+
+                var mapping = GetRealmMappingThreadSafe(state.RealmIdGuid);
+                mapping.DedupServiceKillListManager.RemoveVmSequenceNumber(seqRequest.ClusterId, seqRequest.VmId);
+            }
+            catch (Exception e)
+            {
+                logProvider.Trace(this, MethodBase.GetCurrentMethod(), "An error has occurred while removing vm sequence no", e);
+
+                errorMsg = "ALTERR_DEDUPTCPSERVER_129";
+            }
+
+            var messageTransmission2 = new MessageTransmission
+            {
+                MessageType = MessageType.RemoveVmSequenceNoResponse,
+                MessagePayload = new RemoveVmSequenceNumberResponse { ErrorMessage = errorMsg }
             };
 
             messageTransmission2.Send(memoryStreamBinaryWriter);
@@ -1782,7 +1964,7 @@ namespace Lannoto.Services.Dedup
 
             var messageTransmission2 = new MessageTransmission
             {
-                MessageType = MessageType.GetActiveVmsReceive,
+                MessageType = MessageType.GetActiveVmsResponse,
                 MessagePayload = new GetActiveVmsResponse
                 {
                     ErrorMessage = errorMsg,
@@ -2136,7 +2318,7 @@ namespace Lannoto.Services.Dedup
 
                     foreach (var realmMapping in realmMappingsFile.RealmMappings)
                     {
-                        if (realmMapping.RebuildState == RebuildState.RebuildRequired)
+                        if (realmMapping.RebuildState == RebuildState.Required)
                         {
                             logProvider.Trace(this, MethodBase.GetCurrentMethod(),
                                 $"Realm {realmMapping.RealmGuid} already requires rebuild");
@@ -2487,7 +2669,7 @@ namespace Lannoto.Services.Dedup
                                     // checksum must match the one recorded in the mapping at the
                                     // last successful save. A new realm passes a null checksum,
                                     // and any loaded file will not match it.
-                                    var checksum = db.ReadFromFile(dbPath, CompressionAlgorithm.Gzipped);
+                                    var checksum = db.ReadFromFile(dbPath, CompressionAlgorithm.SharpZipLib);
 
                                     if (!ByteArrayEqualityComparer.Instance.Equals(checksum, dbchecksum))
                                     {
@@ -2635,7 +2817,7 @@ namespace Lannoto.Services.Dedup
             }
 
             FolderOp.Create(Paths.GetDirectoryName(dbPath));
-            var checksum = hashDb.WriteToFile(dbPath + ".new", CompressionAlgorithm.Gzipped);
+            var checksum = hashDb.WriteToFile(dbPath + ".new", CompressionAlgorithm.SharpZipLib);
             logProvider.Trace(this, MethodBase.GetCurrentMethod(), "Checksum DB Saved to " + dbPath + ".new");
             FileOp.SafeMove(dbPath + ".new", dbPath);
 
@@ -3266,7 +3448,7 @@ namespace Lannoto.Services.Dedup
         {
             lock (mapping)
             {
-                ChangeMappingState(mapping, RebuildState.RebuildRequired, RebuildState.NoRebuildRequired);
+                ChangeMappingState(mapping, RebuildState.Required, RebuildState.NotRequired);
             }
         }
 
@@ -3274,7 +3456,7 @@ namespace Lannoto.Services.Dedup
         {
             lock (realmMapping)
             {
-                ChangeMappingState(realmMapping, RebuildState.Building, RebuildState.RebuildRequired);
+                ChangeMappingState(realmMapping, RebuildState.ReBuilding, RebuildState.Required);
             }
         }
 
@@ -3304,7 +3486,7 @@ namespace Lannoto.Services.Dedup
                 return;
             }
 
-            ChangeMappingState(mapping, RebuildState.Error, RebuildState.Building);
+            ChangeMappingState(mapping, RebuildState.ReBuildError, RebuildState.ReBuilding);
         }
 
         /// <summary>
@@ -3323,7 +3505,7 @@ namespace Lannoto.Services.Dedup
                     var oldStateCopy = mapping.RebuildState;
                     mapping.RebuildState = newState;
 
-                    if (mapping.RebuildState == RebuildState.Building)
+                    if (mapping.RebuildState == RebuildState.ReBuilding)
                     {
                         mapping.LastRebuildEventTime = DateTime.UtcNow;
                     }
@@ -3359,10 +3541,10 @@ namespace Lannoto.Services.Dedup
 
                 if (rebuildMode)
                 {
-                    return mapping.RebuildState == RebuildState.Error;
+                    return mapping.RebuildState == RebuildState.ReBuildError;
                 }
 
-                return mapping.RebuildState != RebuildState.NoRebuildRequired;
+                return mapping.RebuildState != RebuildState.NotRequired;
             }
         }
 
@@ -3382,7 +3564,7 @@ namespace Lannoto.Services.Dedup
                         $"Getting RealmMapping Lock: {realmMapping.RealmGuid}");
                     lock (realmMapping)
                     {
-                        if (realmMapping.RebuildState == RebuildState.Building)
+                        if (realmMapping.RebuildState == RebuildState.ReBuilding)
                         {
                             // A Building realm with no tracked block or state change for
                             // RebuildProgressMinutesTimeout is moved to Error. TrackBlock in
@@ -3393,7 +3575,7 @@ namespace Lannoto.Services.Dedup
                                 logProvider.Trace(this, MethodBase.GetCurrentMethod(),
                                     $"Realm: {realmMapping.RealmGuid} rebuilding timeout: {realmMapping.LastRebuildEventTime} UTC: {DateTime.UtcNow}"
                                 );
-                                ChangeMappingState(realmMapping, RebuildState.Error);
+                                ChangeMappingState(realmMapping, RebuildState.ReBuildError);
                             }
                         }
                     }
@@ -3446,7 +3628,7 @@ namespace Lannoto.Services.Dedup
             var mapping = GetRealmMapping(realmGuid);
             if (mapping != null
                 && mapping.LastAccessed > mapping.LastSaveTime
-                && mapping.RebuildState == RebuildState.NoRebuildRequired
+                && mapping.RebuildState == RebuildState.NotRequired
                 && mapping.HashDbChecksum?.Length > 0)
             {
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(),

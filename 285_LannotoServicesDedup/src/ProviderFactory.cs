@@ -51,6 +51,8 @@ using System;
 using System.Collections.Generic;
 using System.IdentityModel.Selectors;
 using System.IO;
+using IProviderFactory = Lannoto.Contracts.IProviderFactory;
+using IScheduleSearcher = Lannoto.Contracts.Interfaces.Scheduling.IScheduleSearcher;
 
 namespace Lannoto.Services.Dedup
 {
@@ -176,7 +178,7 @@ namespace Lannoto.Services.Dedup
         /// </summary>
         public IDatabase GetIDatabaseInstance()
         {
-            return new Providers.SqliteManagement.SqliteProvider();
+            return new Providers.SqliteManagement.SqliteProvider(Lannoto.Common.Tracing.Sources.DefaultSources.Main);
         }
 
         public IDriveProvider DriveProvider { get; private set; }
@@ -310,7 +312,7 @@ namespace Lannoto.Services.Dedup
                     // with other callers of GetIDatabaseInstance.
                     var database = GetIDatabaseInstance();
                     IDataDefinitionBuilder configDataDefinitionBuilder = new DataDefinitionBuilder(database, ConfigSqliteConnectionObject);
-                    config = new ConfigProvider(database, configDataDefinitionBuilder, ConfigSqliteConnectionObject, configLogger);
+                    config = new ConfigProvider(database, configDataDefinitionBuilder, ConfigSqliteConnectionObject);
                 }
                 return config;
             }
@@ -558,7 +560,7 @@ namespace Lannoto.Services.Dedup
             IConfigurationProvider configurationProvider, string tempFolder, ILogProvider logger)
         {
             return new Providers.Deduplication.Providers.DataVerificationProvider(dedupService, configurationProvider,
-                tempFolder, logger);
+                tempFolder, logger, GetIBackupHistoryManagerInstance, BackupPathProviderV7);
         }
 
         /// <summary>
@@ -601,6 +603,97 @@ namespace Lannoto.Services.Dedup
         public IVmbAllowOperationClient GetVmbAllowOperationClient
         {
             get { throw new NotSupportedException(); }
+        }
+
+        /// <summary>
+        /// The rest of IProviderFactory: jobs, scheduling, remote transfer, CBT, VSS, VMware and
+        /// the other host-side components are not created by this factory either. The properties
+        /// stay null and the methods throw.
+        /// </summary>
+        public IArchivedJobProvider2 ArchivedJobProvider2 { get; }
+        public Lannoto.Contracts.Interfaces.BackupServer.IBackupServerProvider BackupServerProvider { get; }
+        public ICbtDriverInstaller CbtDriverInstaller { get; }
+        public IChartsV7Provider ChartsV7Provider { get; }
+        public IConfigBackupController ConfigBackupController { get; }
+        public IErrorRepositoryProvider2 ErrorRepositoryProvider2 { get; }
+        public IExchangeRestoreProvider ExchangeRestoreProvider { get; }
+        public Lannoto.Contracts.Interfaces.Managers.IJobBatcher JobBatcher { get; }
+        public Lannoto.Contracts.Interfaces.Scheduling.IJobScheduler JobScheduler { get; }
+        public Lannoto.Contracts.Interfaces.Managers.IJobWorkerSyncManager JobWorkerSyncManager { get; }
+        public Lannoto.Contracts.Interfaces.Controllers.IOperationControllerManager OperationControllerManager { get; }
+        public Lannoto.Contracts.Interfaces.RemoteDataTransfer.IRemoteFileTransferClient RemoteFileTransferClient { get; }
+        public Lannoto.Contracts.Interfaces.RemoteDataTransfer.IRemoteFileTransferServer RemoteFileTransferServer { get; }
+        public Lannoto.Contracts.Interfaces.RemoteDataTransfer.IRemoteTransferTester RemoteTransferTester { get; }
+        public ISeedingDataTransferProvider SeedingDataTransferProvider { get; }
+        public IShareableLocationProvider ShareableLocationProvider { get; }
+        public Lannoto.Contracts.Interfaces.Managers.ISnapshotJobManager SnapshotJobManager { get; }
+        public ISplaManager SplaManager { get; }
+        public ISubAgentInstallerProvider SubAgentInstallerProvider { get; }
+        public IVssReleaseSyncProvider VssReleaseSyncProvider { get; }
+
+        public ICloudStorageProvider GetCloudStorageProvider(CloudBackupLocation location)
+        {
+            throw new NotSupportedException();
+        }
+
+        public ICbtChangesProvider GetCbtChangesProviderInstance()
+        {
+            throw new NotSupportedException();
+        }
+
+        public IDatabaseConversionProvider GetDatabaseConversionTool(string path)
+        {
+            throw new NotSupportedException();
+        }
+
+        public IBackupProvider GetIBackupProviderV5(Host host, VirtualMachine virtualMachine, BackupLocation backupLocation, ILogProvider logProvider, string temporaryFolder)
+        {
+            throw new NotSupportedException();
+        }
+
+        public IBackupProvider GetIBackupProviderV7(Host host, VirtualMachine virtualMachine, BackupLocation backupLocation, ILogProvider logProvider, string temporaryFolder)
+        {
+            throw new NotSupportedException();
+        }
+
+        public Lannoto.Contracts.Interfaces.Managers.IJobManager GetIJobManagerInstance(ILogProvider logger, bool autoRecovery = true)
+        {
+            throw new NotSupportedException();
+        }
+
+        public IPreloadedConfigProvider GetIPreloadedConfigProvider(ILogProvider logProvider, string temporaryFolder)
+        {
+            throw new NotSupportedException();
+        }
+
+        public Lannoto.Contracts.Interfaces.RemoteDataTransfer.IRemoteDataTransferClient GetRemoteDataTransferClient(ILogProvider logProvider, Func<Lannoto.Contracts.Data.RemoteDataTransfer.RemoteDataTransferUploadEventArgs, bool> dataUploadedFunc, Func<Lannoto.Contracts.Data.RemoteDataTransfer.RemoteDataTransferDownloadEventArgs, bool> dataDownloadedFunc)
+        {
+            throw new NotSupportedException();
+        }
+
+        public Lannoto.Contracts.Interfaces.RemoteDataTransfer.IRemoteDataTransferServer GetRemoteDataTransferServer(ILogProvider logProvider, Func<byte[], Lannoto.Contracts.Data.RemoteDataTransfer.RemoteDataTransferResult> dataReceivedFunc)
+        {
+            throw new NotSupportedException();
+        }
+
+        public IVmwareBackupProvider GetVmwareBackupProvider(ILogProvider logProvider, Host host, VirtualMachine virtualMachine)
+        {
+            throw new NotSupportedException();
+        }
+
+        public IVmwareGuestHelperProvider GetVmwareGuestHelperProvider(Host host, VirtualMachine virtualMachine, IVmwareBackupProvider vmwareBackupProvider, string tempFolder, ILogProvider logProvider)
+        {
+            throw new NotSupportedException();
+        }
+
+        public IVmwareRestoreProvider GetVmwareRestoreProvider(ILogProvider logProvider, Host host, string vmName, MemoryStream virtualMachineConfig, bool isNicDisabled, string datastoreName = null, List<string> includedDisks = null, IDictionary<string, LannotoTuple<long, string, int>> diskRestoreSizes = null)
+        {
+            throw new NotSupportedException();
+        }
+
+        public IVssBackupProvider GetVssBackupProviderInstance(List<VirtualMachine> virtualMachines, ILogProvider logProvider, string vssLogFile, string writerOverrideFile = "", string enableProvidersFile = "", string providerOverrideFile = "")
+        {
+            throw new NotSupportedException();
         }
     }
 }
