@@ -73,7 +73,10 @@ namespace Lannoto.Store.Bus {
 				if(busRxQueues != null)
 					foreach(BlockingQueueV2<RxFrame> t in busRxQueues)
 						t.Close(ExposedException);
-				muxPullThread.Abort();
+				// The pull thread disposing the mux from its own catch is already on its way out, so
+				// only another thread aborts it (a self-abort there can crash Mono's runtime).
+				if(Thread.CurrentThread != muxPullThread)
+					muxPullThread.Abort();
 			}
 		}
 

@@ -76,6 +76,12 @@ namespace Store.Tests
                     var received = new MemoryStream();
                     b.ConfigStream.CopyTo(received);
                     Assert.Equal(payload, received.ToArray());
+
+                    // The connection ends first, so each pull thread leaves on its own before the
+                    // buses are disposed.
+                    client.Client.Shutdown(SocketShutdown.Both);
+                    server.Client.Shutdown(SocketShutdown.Both);
+                    Thread.Sleep(500);
                 }
             }
             listener.Stop();
