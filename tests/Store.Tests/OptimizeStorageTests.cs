@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Lannoto.Base.Drives;
+using Lannoto.Providers.Deduplication.Providers;
 using Lannoto.Providers.DriveManagement;
 using Lannoto.Tools.OptimizeStorageTool;
 using Lannoto.Vmb.SharedContracts.Data.Config;
@@ -15,6 +16,17 @@ namespace Store.Tests
         {
             Assert.Equal((int)OptimizeExitCodes.COMMAND_SYNTAX_ERROR,
                 Program.Main(new[] { "-l", Path.GetTempPath(), "-r", "not-a-guid" }));
+        }
+
+        [Fact]
+        public void DedupRepositoryLivesInAFolderLocationAndRefusesObjectStores()
+        {
+            var local = new Lannoto.Contracts.Data.Config.LocalBackupLocation { Directory = "store" };
+            local.SetDeviceId("D:");
+            Assert.Equal(Path.Combine("D:\\store", "V7S"), new RepositoryPathProvider(local, "V7S").BasePath);
+
+            var s3 = new Lannoto.Contracts.Data.Config.S3BackupLocation { BucketName = "bucket" };
+            Assert.Throws<ArgumentException>(() => new RepositoryPathProvider(s3, "V7S"));
         }
 
         [Fact]

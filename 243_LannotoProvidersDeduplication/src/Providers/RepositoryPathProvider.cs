@@ -15,9 +15,10 @@ namespace Lannoto.Providers.Deduplication.Providers
 
         public RepositoryPathProvider(BackupLocation location, string rootFolderName)
         {
-            // Only S3 and Google Cloud Storage locations are accepted; any other location type
-            // throws before any path is built.
-            if (location.LocationType != LocationType.S3 && location.LocationType != LocationType.GCStorage)
+            // The repository lives in a folder (its paths and lock files hang off the location's
+            // path), so object-store locations, S3 and Google Cloud Storage, are refused before
+            // any path is built.
+            if (location.LocationType == LocationType.S3 || location.LocationType == LocationType.GCStorage)
                 throw new ArgumentException($"Backup location type {location.LocationType} is not supported");
 
             Location = location;
