@@ -21,11 +21,19 @@ namespace Lannoto.Base.Drives
 		/// </summary>
 		public static ulong GetFreeSpace(string path)
 		{
-			if (!GetDiskFreeSpaceEx(path, out ulong freeBytesAvailable, out _, out _))
+			GetSizes(path, out ulong freeBytesAvailable, out _);
+			return freeBytesAvailable;
+		}
+
+		/// <summary>
+		/// The bytes available to the calling user and the size of the volume or share.
+		/// </summary>
+		internal static void GetSizes(string path, out ulong freeBytesAvailable, out ulong totalNumberOfBytes)
+		{
+			if (!GetDiskFreeSpaceEx(path, out freeBytesAvailable, out totalNumberOfBytes, out _))
 			{
 				throw new Exception(Win32Error.NormalizeException(new Win32Exception(Marshal.GetLastWin32Error())));
 			}
-			return freeBytesAvailable;
 		}
 	}
 }

@@ -1,8 +1,3 @@
-using System;
-using System.ComponentModel;
-using System.Runtime.InteropServices;
-using Lannoto.Base.Errors;
-
 namespace Lannoto.Base.Drives
 {
 	/// <summary>
@@ -12,10 +7,6 @@ namespace Lannoto.Base.Drives
 	/// </summary>
 	public static class NetworkUtil
 	{
-		[DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-		[return: MarshalAs(UnmanagedType.Bool)]
-		private static extern bool GetDiskFreeSpaceEx(string directoryName, out ulong freeBytesAvailable, out ulong totalNumberOfBytes, out ulong totalNumberOfFreeBytes);
-
 		/// <summary>
 		/// totalSpace is the size of the share; freeSpace the bytes available to the calling user.
 		/// </summary>
@@ -24,10 +15,7 @@ namespace Lannoto.Base.Drives
 			// A UNC name passed to GetDiskFreeSpaceEx must end with a backslash.
 			var directoryName = uncPath.EndsWith("\\") ? uncPath : uncPath + "\\";
 
-			if (!GetDiskFreeSpaceEx(directoryName, out ulong freeBytesAvailable, out ulong totalNumberOfBytes, out _))
-			{
-				throw new Exception(Win32Error.NormalizeException(new Win32Exception(Marshal.GetLastWin32Error())));
-			}
+			FreeSpace.GetSizes(directoryName, out ulong freeBytesAvailable, out ulong totalNumberOfBytes);
 
 			totalSpace = (long)totalNumberOfBytes;
 			freeSpace = (long)freeBytesAvailable;
