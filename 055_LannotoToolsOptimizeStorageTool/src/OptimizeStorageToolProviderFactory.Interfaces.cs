@@ -66,6 +66,11 @@ namespace Lannoto.Tools.OptimizeStorageTool
 
         ICallbackProvider Lannoto.Contracts.Interfaces.IProviderFactory.CallbackProvider { get { return default; } }
 
+        RenvaNor.Contracts.CloudStorage.Interfaces.ICloudStorageProvider Lannoto.Contracts.Interfaces.IProviderFactory.GetCloudStorageProvider(Vmb.SharedContracts.Data.Config.CloudBackupLocation location, ILogProvider logProvider)
+        {
+            throw new NotSupportedException();
+        }
+
         IDataProtector Lannoto.Contracts.Interfaces.IProviderFactory.DataProtector { get { return default; } }
 
         IPasswordSecurity Lannoto.Contracts.Interfaces.IProviderFactory.PasswordSecurity { get { return default; } }

@@ -397,14 +397,12 @@ namespace Lannoto.Providers.ErrorReport
                                 BackupAgentProxyHelper.OpenConnection(connection,
                                     (serviceProxy) =>
                                     {
-                                        // The first call passes a null segmentTransport by ref;
-                                        // the agent fills it in, and every later call sends it
-                                        // back so the agent can continue where the previous chunk
-                                        // ended.
+                                        // Each call hands back the agent's next chunk; the agent
+                                        // keeps its own read position between calls.
                                         backAgentServiceReturn =
                                         serviceProxy.GetNextErrorReportBytes(
                                             sessionToken,
-                                            ref segmentTransport);
+                                            out segmentTransport);
                                     });
 
                                 // The loop writes chunks only while the agent reports success and
@@ -422,7 +420,7 @@ namespace Lannoto.Providers.ErrorReport
                                     {
                                         backAgentServiceReturn = serviceProxy.GetNextErrorReportBytes(
                                             sessionToken,
-                                            ref segmentTransport);
+                                            out segmentTransport);
                                     });
                                 }
                             }
@@ -562,7 +560,7 @@ namespace Lannoto.Providers.ErrorReport
                                 (serviceProxy) =>
                                 {
                                     backupAgentServiceResult = serviceProxy.GetErrorReportStatus(sessionToken,
-                                        ref reportDetail);
+                                        out reportDetail);
                                 });
                             if (backupAgentServiceResult.ReturnResult != Contracts.Data.Services.ServiceReturnResult.Success)
                             {

@@ -25,6 +25,8 @@ namespace Lannoto.Store.Contracts
         [EnumMember]
         Retry = 7,
         [EnumMember]
-        LogHistory = 8
+        LogHistory = 8,
+        // The job handler's (281) name for no (valid) backup type.
+        Invalid = Unknown
     }
 }

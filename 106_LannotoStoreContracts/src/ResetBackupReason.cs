@@ -49,6 +49,30 @@ namespace Lannoto.Store.Contracts
         [EnumMember]
         GroupingBackupFailedToFinalize,
         [EnumMember]
-        GroupingRestoreFailedToRestoreAllPoints
+        GroupingRestoreFailedToRestoreAllPoints,
+        // Appended for the MSP configuration provider: why applying a portal template needs a
+        // reset. None and NoResetRequired are its names for NoReset.
+        [EnumMember]
+        VirtualMachineEncryptionUpdate,
+        [EnumMember]
+        DedupUpdate,
+        [EnumMember]
+        CdpWasDisabled,
+        [EnumMember]
+        ReadErrorForCdp,
+        [EnumMember]
+        ArchiveDisabledImmutableAgent,
+        [EnumMember]
+        CdpChainIsFragmentedOrNoLongerValid,
+        [EnumMember]
+        CdpChainSizeExceedsManageableLimit,
+        None = NoReset,
+        NoResetRequired = NoReset,
+        // Appended for the job handler (281): the backup location (repository) changed, and the
+        // first-run (get started) setup moved the machine to another location.
+        [EnumMember]
+        RepositoryChange = 1000,
+        [EnumMember]
+        GetStartedTransition = 1001
     }
 }

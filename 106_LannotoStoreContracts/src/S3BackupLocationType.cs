@@ -29,6 +29,12 @@ namespace Lannoto.Store.Contracts
         [EnumMember]
         Azure,
         [EnumMember]
-        GenericS3
+        GenericS3,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] AmazonS3 = 10,
+        [EnumMember] None = 11,
+        [EnumMember] Amazon = 12,
+        // Appended for the metrics provider (133), which names them.
+        [EnumMember] VellaRelCloudStorage = 13
     }
 }

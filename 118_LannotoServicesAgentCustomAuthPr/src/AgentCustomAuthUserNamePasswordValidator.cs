@@ -6,7 +6,7 @@ using System.ServiceModel;
 using Lannoto.Contracts.Interfaces.CredentialManagement;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.PathBuilders;
-using Lannoto.Vmb.SharedContracts.Data.HostManagement;
+using Lannoto.Contracts.Data.HostManagement;
 
 namespace Lannoto.Services.Agent.CustomAuth.Proxy
 {
@@ -54,7 +54,7 @@ namespace Lannoto.Services.Agent.CustomAuth.Proxy
                         logProvider.Trace(MethodInfo.GetCurrentMethod().Name, "Authentication OK");
                         return;
 
-                    case FailedHostConnectionReason.IncorrectCredentials:
+                    case FailedHostConnectionReason.FailedAuthentication:
                         logProvider.Trace(MethodInfo.GetCurrentMethod().Name, "Failed Authentication");
                         throw new FaultException(ProxyException.IncorrectWindowsUsernameOrPassword);
                 }

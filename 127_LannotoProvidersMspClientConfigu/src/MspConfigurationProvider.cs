@@ -26,6 +26,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using BackupSchedule = Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule;
+using ResetFlag = Lannoto.Vmb.SharedContracts.Data.Config.ResetFlag;
+using ClusterVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterVmIdentifier;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using HostVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.HostVmIdentifier;
+using JobSubOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobSubOperationType;
+using TemplateAppliedStatus = Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus;
+using VirtualMachineBackupSettings = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachineBackupSettings;
 
 namespace Lannoto.Providers.MspClient.Configuration
 {
@@ -126,7 +134,7 @@ namespace Lannoto.Providers.MspClient.Configuration
                     Dictionary<string, LicenseDetails> licenses = new Dictionary<string, LicenseDetails>();
 
                     // The license dictionary is passed empty.
-                    IEnumerable<KeyValuePair<string, HostVmIdentifier>> discoveredVirtualMachines = uow.VirtualMachines.Create(virtualMachines, licenses, skipVssOverride, createVmOnMsp: true);
+                    IEnumerable<KeyValuePair<string, HostVmIdentifier>> discoveredVirtualMachines = uow.VirtualMachines.Create(virtualMachines, licenses, skipVssOverride);
                     uow.SaveChanges();
 
                     List<KeyValuePair<string, string>> hostVmPairs = new List<KeyValuePair<string, string>>();
@@ -575,7 +583,7 @@ namespace Lannoto.Providers.MspClient.Configuration
                     // Cannot use backup schedules and subscriptions as mem reference because the subscription does not relate to the schedule. Only ids are available.
                     var subscriptionsAfterOperation = uow.BackupSchedules.GetBackupScheduleSubscriptions();
 
-                    virtualMachineSummaryProvider.UpdateAllScheduleTimes(virtualMachinesToUpdateSchedulesFor, subscriptionsAfterOperation, inMemOnly: true);
+                    virtualMachineSummaryProvider.UpdateAllScheduleTimes(virtualMachinesToUpdateSchedulesFor, subscriptionsAfterOperation);
                 }
 
                 // Nothing above is saved until this call, so an exception before it leaves the
@@ -750,7 +758,7 @@ namespace Lannoto.Providers.MspClient.Configuration
                                     // A CDP template is never applied to a machine on a standalone
                                     // Hyper-V host or a Windows 10 host; that status is recorded
                                     // instead.
-                                    if (host.HostType == HostType.HyperVStandAlone || host.HostOperatingSystemType == Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.MicrosoftWindows10)
+                                    if (host.HostType == HostType.HyperVStandAlone || host.HostOperatingSystemType == Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.Windows10)
                                     {
                                         if (!backupSettingsToUpsert.ContainsKey(virtualMachine.ID))
                                         {
@@ -778,7 +786,7 @@ namespace Lannoto.Providers.MspClient.Configuration
                             // Check dedup and encryption setting mismatch with backups in progress - no apply block
                             if ((applyingTemplate.Setting.UseDeduplication != virtualMachine.BackupSettings.DedupEnabled ||
                                  applyingTemplate.Setting.UseEncryption != virtualMachine.BackupSettings.UseEncryption) &&
-                                 progressContainers.Any(x => x.Status != Vmb.SharedContracts.Data.Controllers.OperationControllerStatus.Cancelled &&
+                                 progressContainers.Any(x => x.Status != Contracts.Data.Controllers.OperationControllerStatus.Cancelled &&
                                  x.Job.VirtualMachineDbId == virtualMachine.ID))
                             {
                                 if (!backupSettingsToUpsert.ContainsKey(virtualMachine.ID))

@@ -7,7 +7,6 @@ using System.Security.AccessControl;
 using System.Text;
 using System.Web.Security;
 using Lannoto.Base.IO;
-using Lannoto.Base.IO.Paths;
 using Lannoto.Base.Utilities.Authentication;
 using Lannoto.Base.Utilities.String;
 using Lannoto.Common.Tracing;
@@ -268,7 +267,7 @@ namespace Lannoto.Management.DriveSharing
             try
             {
                 NetworkLocationStatus status = GetNetworkLocationStatus(networkLocationUnderTest);
-                if (status.BackupLocationAvailablity != BackupLocationAvailablityStatus.Available)
+                if (status.BackupLocationAvailablity != BackupLocationAvailablityStatus.Connected)
                 {
                     this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, "GetNetworkLocationStatus Failed: " + status.BackupLocationAvailablity);
                     return false;
@@ -306,12 +305,12 @@ namespace Lannoto.Management.DriveSharing
             try
             {
                 this.backupLocationPoolManager.PrepareBackupLocation(networkLocation);
-                status.BackupLocationAvailablity = BackupLocationAvailablityStatus.Available;
+                status.BackupLocationAvailablity = BackupLocationAvailablityStatus.Connected;
             }
             catch (Exception ex)
             {
                 this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, ex);
-                status.BackupLocationAvailablity = BackupLocationAvailablityStatus.Inaccessible;
+                status.BackupLocationAvailablity = BackupLocationAvailablityStatus.NotConnected;
             }
 
             // Free space is queried even when preparation failed. An exception here propagates to
@@ -345,9 +344,9 @@ namespace Lannoto.Management.DriveSharing
 
             Guid newGuid = Guid.NewGuid();
             // Membership.GeneratePassword gives a 25-character password with at least 10
-            // non-alphanumeric characters. HashType.None marks the password as held in plain form,
+            // non-alphanumeric characters. HashType.NoHash marks the password as held in plain form,
             // because it is later handed to CreateLocalAccount and to the share credentials.
-            return new UserAccountCredential(newGuid.ToString(), newUserName, Membership.GeneratePassword(PasswordLength, PasswordSpecialCharacterCount), HashType.None, 0, true);
+            return new UserAccountCredential(newGuid.ToString(), newUserName, Membership.GeneratePassword(PasswordLength, PasswordSpecialCharacterCount), HashType.NoHash, 0, true);
         }
 
         public NetworkCredential CheckAndCreateUser(Contracts.Data.Config.LannotoUser lannotoUser)
@@ -362,7 +361,7 @@ namespace Lannoto.Management.DriveSharing
                 // A missing user, or a username/password credential with a blank part, gets a
                 // fresh random account instead.
                 if (lannotoUser == null || lannotoUser.Credentials == null ||
-                    ((lannotoUser.Credentials.CredentialType == CredentialTypes.UsernameAndPassword) &&
+                    ((lannotoUser.Credentials.CredentialType == CredentialTypes.UserAccount) &&
                         (string.IsNullOrWhiteSpace(((NetworkCredential)lannotoUser.Credentials).Username) || string.IsNullOrWhiteSpace(((NetworkCredential)lannotoUser.Credentials).Password))))
                 {
                     this.logProvider.Trace(this, MethodInfo.GetCurrentMethod(), "Generating a new user account");
@@ -374,7 +373,7 @@ namespace Lannoto.Management.DriveSharing
                 }
                 else
                 {
-                    if (lannotoUser.Credentials.CredentialType == CredentialTypes.UsernameAndPassword)
+                    if (lannotoUser.Credentials.CredentialType == CredentialTypes.UserAccount)
                     {
                         NetworkCredential workingCredential = (NetworkCredential)lannotoUser.Credentials;
 
@@ -432,7 +431,7 @@ namespace Lannoto.Management.DriveSharing
                     throw new Exception("ALTERR_DriveSharing_001");
                 }
 
-                if (lannotoUser.Credentials.CredentialType == CredentialTypes.UsernameAndPassword)
+                if (lannotoUser.Credentials.CredentialType == CredentialTypes.UserAccount)
                 {
                     NetworkCredential workingCredential = (NetworkCredential)lannotoUser.Credentials;
 
@@ -583,7 +582,7 @@ namespace Lannoto.Management.DriveSharing
                 // Any status other than Available fails the whole call, even though the share and
                 // ACL were already created. They are left in place and will be deleted and
                 // recreated on the next attempt with the same name.
-                if (status.BackupLocationAvailablity != BackupLocationAvailablityStatus.Available)
+                if (status.BackupLocationAvailablity != BackupLocationAvailablityStatus.Connected)
                 {
                     this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, "GetNetworkLocationStatus Failed: " + status.BackupLocationAvailablity);
                     throw new Exception("ALTERR_AGENTENVIRONMENTPROVIDER_005");

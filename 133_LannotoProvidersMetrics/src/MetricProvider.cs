@@ -36,7 +36,7 @@ namespace Lannoto.Providers.Metrics
             ILicensing licensingProvider,
             string profileFolderPath,
             string agentId
-        ) : base(agentId, profileFolderPath, ProductType.VMB)
+        ) : base(agentId, profileFolderPath, ProductType.VmBackup)
         {
             _configProvider = configProvider ?? throw new ArgumentNullException(nameof(configProvider));
             _chartsProvider = chartsProvider ?? throw new ArgumentNullException(nameof(chartsProvider));
@@ -108,9 +108,9 @@ namespace Lannoto.Providers.Metrics
             IEnumerable<Lannoto.Vmb.SharedContracts.Data.Config.HostBase> hosts;
             // The host list is read inside the unit of work, while each host is queried after the
             // unit of work is closed.
-            using (var uow = _configProvider.GetConfigUow(ReadOnly: true))
+            using (var uow = _configProvider.GetConfigUow(true))
             {
-                hosts = uow.Hosts.GetBase(includeCredentials: false, includeSshFingerPrint: true);
+                hosts = uow.Hosts.GetBase();
             }
 
             var details = new List<MetricHostDetail>();

@@ -25,7 +25,7 @@ namespace Lannoto.Providers.Metrics
             string agentId,
             IAosCmcManager aosCmcManager,
             string profileFolderPath
-        ) : base(agentId, profileFolderPath, ProductType.OBS)
+        ) : base(agentId, profileFolderPath, ProductType.OffsiteBackupServer)
         {
             // This value is not null-checked, unlike the other dependencies, so a null manager
             // only surfaces when GetMetrics runs and the failure is logged by ReportMetrics.

@@ -1,15 +1,12 @@
 using Lannoto.Base.Security;
 using WelleRix.Sdk.Contracts.Data.Results;
-using WelleRix.Sdk.Contracts.Enums.ErrorCodes;
 using WelleRix.Sdk.Contracts.Enums.Results;
 using WelleRix.Sdk.Contracts.Interfaces.Sdk;
-using WelleRix.Sdk.Contracts.SyncProcess;
 using WelleRix.Sdk.Provider.Security;
 using Lannoto.Contracts.Data.MspClient;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Contracts.OffsiteServer.Data.AosMspClient;
-using Lannoto.Contracts.OffsiteServer.Interfaces.Cmc;
 using Lannoto.Contracts.OffsiteServer.Interfaces.Helpers;
 using Lannoto.Providers.OffsiteServer.CmcLink.Mappers;
 using WelleRix.Contracts.Dto.Api;
@@ -131,7 +128,7 @@ namespace Lannoto.Providers.OffsiteServer.CmcLink
             {
                 // The agent password is generated here and sent to the portal as the server
                 // password. It becomes the credential Authenticate uses.
-                AgentLoginDetails agentLoginDetails = new AgentLoginDetails() { AgentPassword = Membership.GeneratePassword(Constants.AgentPasswordLength, Constants.AgentPasswordMinNonAlpaNumericCharacters) };
+                AgentLoginDetails agentLoginDetails = new AgentLoginDetails() { AgentPassword = Membership.GeneratePassword(WelleRix.Contracts.Dto.Constants.Constants.AgentPasswordLength, WelleRix.Contracts.Dto.Constants.Constants.AgentPasswordMinNonAlpaNumericCharacters) };
 
                 var cloudApiResponse = baasSdkProvider.Access.Register(new OffsiteServerInformation()
                 {

@@ -33,7 +33,7 @@ namespace Lannoto.Providers.OffsiteServer.CmcLink
     {
         #region Fields
 
-        private Cloud.Sdk.Contracts.Interfaces.Sdk.IBaasSdkProvider baasSdkProvider;
+        private WelleRix.Sdk.Contracts.Interfaces.Sdk.IBaasSdkProvider baasSdkProvider;
 
         private ILogProvider logProvider;
 
@@ -586,9 +586,8 @@ namespace Lannoto.Providers.OffsiteServer.CmcLink
 
                 var newFolderPath = string.Empty;
 
-                // The new folder path is filled in through the ref argument by the service helper;
-                // it stays empty if the helper does not set it.
-                var result = this.aosServiceHelper.CreateNewFolder(createFolderInfo.ParentPath, createFolderInfo.NewFolderName, ref newFolderPath);
+                // The new folder path is filled in through the out argument by the service helper.
+                var result = this.aosServiceHelper.CreateNewFolder(createFolderInfo.ParentPath, createFolderInfo.NewFolderName, out newFolderPath);
 
                 var mappedResult = Mappers.AosCmcFolderMapper.ToAosCmcNewFolderResult(result);
 

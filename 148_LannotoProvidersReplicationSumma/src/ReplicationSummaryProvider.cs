@@ -13,6 +13,7 @@ using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationResults;
 using Lannoto.Vmb.SharedContracts.Data.Replication;
+using SlimJob = Lannoto.Vmb.SharedContracts.Data.Jobs.SlimJob;
 using System;
 using System.Collections.Generic;
 
@@ -72,8 +73,8 @@ namespace Lannoto.Providers.ReplicationSummary
                         {
                             ClusterId = vm.ClusterId,
                             HostId = vm.HostId,
-                            HostType = vm.HostType,
-                            HostOperatingSystemType = vm.HostOperatingSystemType,
+                            HostType = (HostType)vm.HostType,
+                            HostOperatingSystemType = (HostOperatingSystemType)vm.HostOperatingSystemType,
                             HostLabel = vm.HostLabel,
                             HostName = vm.HostName,
                             VirtualMachineId = vm.VirtualMachineId,

@@ -5,18 +5,14 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Lannoto.Contracts.Data.Controllers;
-using Lannoto.Contracts.Data.Helpers.LoggerMessages;
 using Lannoto.Contracts.Interfaces.Activity;
 using Lannoto.Contracts.Interfaces.Activity.Cache;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.Managers;
-using Lannoto.Contracts.Interfaces.Models;
-using Lannoto.Contracts.Interfaces.Models.Activity;
-using Lannoto.Contracts.Interfaces.Services.Activity;
-using Lannoto.Resources.Strings.Agent;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
+using OperationControllerStatus = Lannoto.Contracts.Data.Controllers.OperationControllerStatus;
 
 namespace Lannoto.Providers.Activity
 {

@@ -5,6 +5,11 @@ using System.ServiceModel.Web;
 using Lannoto.Services.Rest.Library.Interface.DTO;
 using Lannoto.Services.Rest.Library.Interface.POST;
 using Lannoto.Services.Rest.Library.Interface.Responses;
+using BackupLocationWithCredentails = Lannoto.Contracts.Dto.Rest.BackupLocationWithCredentails;
+using SeedToDiskData = Lannoto.Contracts.Data.Rest.SeedToDiskData;
+using UserLoginCredentials = Lannoto.Contracts.Data.Rest.UserLoginCredentials;
+using VerificationOperationData = Lannoto.Contracts.Data.Rest.VerificationOperationData;
+using VmBackupSettingsUpdateData = Lannoto.Contracts.Data.Rest.VmBackupSettingsUpdateData;
 
 namespace Lannoto.Services.Rest.Library.Interface
 {

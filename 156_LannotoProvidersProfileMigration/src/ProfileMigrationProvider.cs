@@ -17,7 +17,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using System.Linq;
 using Lannoto.Providers.Config.Helpers;
-using Lannoto.Providers.Config.Helpers.Schema;
+using static Lannoto.Providers.Config.Helpers.Schema;
 using Lannoto.Base.Utilities.FileSystem;
 
 namespace Lannoto.Providers.ProfileMigration

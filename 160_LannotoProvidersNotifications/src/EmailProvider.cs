@@ -1,7 +1,7 @@
 using Lannoto.Contracts.Data.Notifications;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.Notifications;
-using Lannoto.Contracts.Interfaces.Notifications.EventHandlers;
+using static Lannoto.Contracts.Interfaces.Notifications.EventHandlers;
 using Lannoto.Resources.Strings;
 using System;
 using System.Collections.Generic;

@@ -60,7 +60,7 @@ namespace Lannoto.Providers.Notifications
             {
                 // An Undefined operation type writes no entry but still reports true, so callers
                 // cannot tell it apart from a successful write.
-                if (operationNotification.JobOperationType == Vmb.SharedContracts.Data.Jobs.JobOperationType.Undefined)
+                if (operationNotification.JobOperationType == Vmb.SharedContracts.Data.Jobs.JobOperationType.Unknown)
                 {
                     return true;
                 }
@@ -164,14 +164,14 @@ namespace Lannoto.Providers.Notifications
                         eventLogEntryType = EventLogEntryType.Warning;
                         eventID = 5001;
                     }
-                    else if (Result.VSSResult == SnapshotResult.Timeout)
+                    else if (Result.VSSResult == SnapshotResult.CrashConsistent)
                     {
                         // If we were unable to get a VSS snapshot we aren't application consistent so warn
                         backupResult = NotificationResources.str_Crash_consistent_backup;
                         eventLogEntryType = EventLogEntryType.Warning;
                         eventID = 5001;
                     }
-                    else if (Result.VSSResult == SnapshotResult.Error)
+                    else if (Result.VSSResult == SnapshotResult.Failure)
                     {
                         backupResult = NotificationResources.str_Crash_consistent_backup;
                         eventLogEntryType = EventLogEntryType.Warning;

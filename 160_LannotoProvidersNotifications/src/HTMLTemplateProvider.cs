@@ -11,6 +11,7 @@ using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
+using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -233,23 +234,23 @@ namespace Lannoto.Providers.Notifications
                     if (item.DaysToExpiry <= 0)
                     {
                         sb2.AppendLine("<div class=\"license-issue\">\r\n" +
-                        "<img alt=\"\" src=\"cid:iconWarning\" style=\"vertical-align: top; padding-right: 2px; width: 16px; height: 16px; display: inline-block;\"> VM Backup " + item.LicenseDetails.Edition.ToHrf() +
+                        "<img alt=\"\" src=\"cid:iconWarning\" style=\"vertical-align: top; padding-right: 2px; width: 16px; height: 16px; display: inline-block;\"> VM Backup " + ((Vmb.SharedContracts.Data.Licensing.LicenseKeyEdition)item.LicenseDetails.Edition).ToHrf() +
                         " Subscription expired. \r\n" +
                         "<a href=\"" + item.RenewalUrl + "\"> Renew now</a>\r\n" +
                         "</div>\r\n");
 
-                        sbText.AppendLine(System.Environment.NewLine + "VM Backup " + item.LicenseDetails.Edition.ToHrf() +
+                        sbText.AppendLine(System.Environment.NewLine + "VM Backup " + ((Vmb.SharedContracts.Data.Licensing.LicenseKeyEdition)item.LicenseDetails.Edition).ToHrf() +
                         " Subscription expired. Renew now at " + item.RenewalUrl + System.Environment.NewLine);
                     }
                     else
                     {
                         sb2.AppendLine("<div class=\"license-issue\">\r\n" +
-                         "<img alt=\"\" src=\"cid:iconWarning\" style=\"vertical-align: top; padding-right: 2px; width: 16px; height: 16px; display: inline-block;\"> VM Backup " + item.LicenseDetails.Edition.ToHrf() +
+                         "<img alt=\"\" src=\"cid:iconWarning\" style=\"vertical-align: top; padding-right: 2px; width: 16px; height: 16px; display: inline-block;\"> VM Backup " + ((Vmb.SharedContracts.Data.Licensing.LicenseKeyEdition)item.LicenseDetails.Edition).ToHrf() +
                          " Subscription is about to expire on " + item.LicenseDetails.ExpiryDate?.ToString("D") + ". \r\n" +
                          "<a href=\"" + item.RenewalUrl + "\"> Renew now.</a>\r\n" +
                          "</div>\r\n");
 
-                        sbText.AppendLine(System.Environment.NewLine + "VM Backup " + item.LicenseDetails.Edition.ToHrf() +
+                        sbText.AppendLine(System.Environment.NewLine + "VM Backup " + ((Vmb.SharedContracts.Data.Licensing.LicenseKeyEdition)item.LicenseDetails.Edition).ToHrf() +
                         " Subscription is about to expire on " + item.LicenseDetails.ExpiryDate?.ToString("D") +
                         ". Renew now at " + item.RenewalUrl + System.Environment.NewLine);
                     }
@@ -435,7 +436,7 @@ namespace Lannoto.Providers.Notifications
             timestamp = dateString + " " + Lannoto.Resources.Strings.NotificationResources.str_at + " " + hourString;
 
             // Main backup operation status
-            if (Result.RestoreResult == RestoreResult.Successful)
+            if (Result.RestoreResult == RestoreResult.Success)
             {
                 // The flags are checked in a fixed order, so a fire drill that is also marked as
                 // verify-only is reported as a fire drill.
@@ -650,7 +651,7 @@ namespace Lannoto.Providers.Notifications
             timestamp = dateString + " " + Lannoto.Resources.Strings.NotificationResources.str_at + " " + hourString;
 
             // Main backup operation status
-            if (Result.SnapshotResult == BaseResult.Successful)
+            if (Result.SnapshotResult == BaseResult.Success)
             {
                 // Skipped files count as warnings even when the snapshot itself succeeded.
                 if (Result.TotalErrors > 0)
@@ -660,12 +661,12 @@ namespace Lannoto.Providers.Notifications
                 }
                 else
                 {
-                    if (Result.VSSResult == SnapshotResult.SnapshotCreatedButFailedToCopyDataWithVss)
+                    if (Result.VSSResult == SnapshotResult.CrashConsistent)
                     {
                         statusString = Lannoto.Resources.Strings.NotificationResources.str_Crash_consistent_backup;
                         status = 1;
                     }
-                    else if (Result.VSSResult == SnapshotResult.SnapshotCreatedUsingBackupSoftwareButFailedToCopyDataWithVss)
+                    else if (Result.VSSResult == SnapshotResult.Failure)
                     {
                         statusString = Lannoto.Resources.Strings.NotificationResources.str_Crash_consistent_backup;
                         status = 1;
@@ -677,7 +678,7 @@ namespace Lannoto.Providers.Notifications
                 }
                 // Replication overrides the wording and resets status to 0. The later checks for
                 // crash-consistent copies and HasWarnings can still raise it to 1.
-                if (Result.JobOperationType == JobOperationType.ReplicateVM)
+                if (Result.JobOperationType == JobOperationType.Replication)
                 {
                     statusString = Lannoto.Resources.Strings.NotificationResources.str_Successful_Replication;
                     status = 0;
@@ -763,12 +764,12 @@ namespace Lannoto.Providers.Notifications
                 messageSizeString = messageSizeString.Replace(Lannoto.Resources.Strings.NotificationResources.str_total_of_bytes_for + " ", "");
 
                 // A crash-consistent copy is a warning even when the backup had no other problems.
-                if (Result.VSSResult == SnapshotResult.SnapshotCreatedButFailedToCopyDataWithVss)
+                if (Result.VSSResult == SnapshotResult.CrashConsistent)
                 {
                     status = 1;
                     messageSizeString = messageSizeString + " " + Lannoto.Resources.Strings.NotificationResources.str_WARNING_Backed_up_in_crash_consistent;
                 }
-                else if (Result.VSSResult == SnapshotResult.SnapshotCreatedUsingBackupSoftwareButFailedToCopyDataWithVss)
+                else if (Result.VSSResult == SnapshotResult.Failure)
                 {
                     status = 1;
                     messageSizeString = messageSizeString + " " + Lannoto.Resources.Strings.NotificationResources.str_WARNING_Backed_up_in_crash_consistent;
@@ -823,7 +824,7 @@ namespace Lannoto.Providers.Notifications
                 {
                     statusString = Lannoto.Resources.Strings.NotificationResources.str_Failed_Retention;
                 }
-                if (Result.JobOperationType == JobOperationType.ReplicateVM)
+                if (Result.JobOperationType == JobOperationType.Replication)
                 {
                     statusString = Lannoto.Resources.Strings.NotificationResources.str_Failed_Replication;
                 }
@@ -940,7 +941,7 @@ namespace Lannoto.Providers.Notifications
             timestamp = dateString + " " + Lannoto.Resources.Strings.NotificationResources.str_at + " " + hourString;
 
             // Main backup operation status
-            if (Result.SnapshotResult == BaseResult.Successful)
+            if (Result.SnapshotResult == BaseResult.Success)
             {
                 if (Result.TotalErrors > 0)
                 {

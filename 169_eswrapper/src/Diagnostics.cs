@@ -72,7 +72,7 @@ namespace eswrapper
                 Logger.WriteLine("domain: " + pars.domain);
 
                 /****** Try to find mailbox in exchange *****/
-                EmailAddress address = mailbox.ConnectToMailbox(pars);
+                var address = mailbox.ConnectToMailbox(pars);
                 // A null address counts as a failed connection.
                 if (address == null)
                 {

@@ -5,7 +5,6 @@ using System.IO;
 using System.DirectoryServices;
 
 using AsyncClient;
-using AsyncClient.DataTypes.Misc;
 using AsyncClient.DataTypes.Enums;
 
 using FileInfo = AsyncClient.DataTypes.Full.FileInfo;

@@ -4,10 +4,8 @@ namespace Lannoto.UI.Service.Interface.Dto
     using System.Runtime.Serialization;
     using System.ServiceModel;
 
-    using Lannoto.Contracts.Common;
     using Lannoto.Contracts.Data;
     using Lannoto.Contracts.Data.Hardware;
-    using Lannoto.Contracts.Data.Wan;
 
     /// <summary>
     /// Data contract for one backup location. It carries fields for local, network and WAN location

@@ -3,7 +3,6 @@ namespace Lannoto.UI.Service.Interface.Dto
     using System.Collections.Generic;
     using System.Runtime.Serialization;
     using System.ServiceModel;
-    using Lannoto.Contracts.Common;
     using Lannoto.Contracts.Data;
 
     /// <summary>

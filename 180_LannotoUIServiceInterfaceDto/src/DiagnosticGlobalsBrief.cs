@@ -2,7 +2,6 @@ namespace Lannoto.UI.Service.Interface.Dto
 {
     using System.Runtime.Serialization;
     using System.ServiceModel;
-    using Lannoto.Contracts.Common;
 
     /// <summary>
     /// Global diagnostics options. Seen records whether the user has already been shown these

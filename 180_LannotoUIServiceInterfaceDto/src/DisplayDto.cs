@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
 using Lannoto.Contracts;
-using Lannoto.Contracts.Data.Backup;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Interfaces.Logging;
 

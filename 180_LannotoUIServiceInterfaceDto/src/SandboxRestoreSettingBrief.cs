@@ -5,7 +5,6 @@ namespace Lannoto.UI.Service.Interface.Dto
   using System.Runtime.Serialization;
   
   #region UI.Mod
-  using Lannoto.DataContract.Api;
   #endregion
 
   /// <summary>

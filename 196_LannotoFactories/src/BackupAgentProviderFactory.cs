@@ -67,10 +67,11 @@ using Renci.SshNet;
 using Lannoto.Providers.MspClient.Configuration;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Services.Contracts;
+using IScheduleSearcher = Lannoto.Contracts.Interfaces.Scheduler.IScheduleSearcher;
 
 namespace Lannoto.Factories
 {
-    public class BackupAgentProviderFactory : IProviderFactory
+    public partial class BackupAgentProviderFactory : IProviderFactory
     {
         readonly IConnectionManager connectionManager;
         readonly IRotationManager rotationManager;
@@ -248,7 +249,7 @@ namespace Lannoto.Factories
         /// </summary>
         public IVhdxUtils VhdxUtils => new VhdxUtils();
 
-        public ILogProvider DefaultLogger { get; }
+        public ILogProvider DefaultLogger { get; private set; }
         /// <summary>
         /// Fetched from the trace manager on every use instead of being cached.
         /// </summary>

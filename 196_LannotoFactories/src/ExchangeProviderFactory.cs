@@ -62,6 +62,9 @@ using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Renci.SshNet;
+using IScheduleSearcher = Lannoto.Contracts.Interfaces.Scheduler.IScheduleSearcher;
+using IJobScheduler = Lannoto.Contracts.Interfaces.Scheduler.IJobScheduler;
+using Job = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
 
 namespace Lannoto.Factories
 {
@@ -198,6 +201,11 @@ namespace Lannoto.Factories
         public IExchangeRestoreProvider ExchangeRestoreProvider { get; private set; }
 
         public IFlrDataTransferProvider GetFlrDataTransferProviderInstance()
+        {
+            throw new NotImplementedException();
+        }
+
+        public RenvaNor.Contracts.CloudStorage.Interfaces.ICloudStorageProvider GetCloudStorageProvider(CloudBackupLocation location, ILogProvider logProvider)
         {
             throw new NotImplementedException();
         }

@@ -96,6 +96,7 @@ using Lannoto.Providers.Vmware.InstantBoot;
 using Lannoto.Providers.Vmware.VDDK;
 using Lannoto.Providers.Vss;
 using Renci.SshNet;
+using IScheduleSearcher = Lannoto.Contracts.Interfaces.Scheduler.IScheduleSearcher;
 
 namespace Lannoto.Factories
 {
@@ -899,6 +900,31 @@ namespace Lannoto.Factories
 		public IBootFromBackupISCSICheck HyperVBootFromBackupIscsiCheck()
 		{
 			return new HyperVBootFromBackupISCSICheck();
+		}
+
+		public IHyperVBootFromBackupProvider HyperVBootFromBackupProvider(InstantBootParameters parameters, IStoreRestoreSession storeRestoreSession, IBackupHistoryManager manager, ILogProvider logger = null)
+		{
+			return new HyperVBootFromBackupProvider(this, parameters, storeRestoreSession, manager, logger);
+		}
+
+		public RenvaNor.Contracts.CloudStorage.Interfaces.ICloudStorageProvider GetCloudStorageProvider(CloudBackupLocation location, ILogProvider logProvider)
+		{
+			// Azure is the one cloud location type.
+			return new RenvaNor.Providers.Azure.AzureProvider(logProvider);
+		}
+
+		/// <summary>
+		/// The folder-based history manager and the FLR data transfer belong to the older
+		/// backup format, which this factory does not build.
+		/// </summary>
+		public IBackupHistoryManager GetIBackupHistoryManagerInstance(string backupFolderPath, string workingDirectory, string fileName, ILogProvider logger)
+		{
+			throw new NotSupportedException();
+		}
+
+		public IFlrDataTransferProvider GetFlrDataTransferProviderInstance()
+		{
+			throw new NotSupportedException();
 		}
 
 		public IStoreServiceProvider StoreServiceProvider => Lannoto.Providers.Deduplication.Providers.StoreServiceProvider.Instance;

@@ -18,7 +18,12 @@ namespace Lannoto.Providers.TracingLogProvider
       Msp,
       SandboxRestore,
       VmSummary,
-      Config
+      Config,
+      ConfigBackup,
+      // Names the factory (196) uses for varieties above: the same sources and log files.
+      Default = Worker,
+      Summary = VmSummary,
+      MspService = Msp
     }
 
     private readonly IProfileFolderProvider profileFolderProvider;

@@ -21,7 +21,10 @@ namespace Lannoto.Providers.TracingLogProvider
       InstantBoot,
       ItemLevelRestore,
       Startup,
-      DiskMountRestore
+      DiskMountRestore,
+      ProxmoxOpera,
+      // The name the factory (196) uses for the main variety: the same source and log file.
+      Default = Main
     }
 
     private readonly IProfileFolderProvider profileFolderProvider;

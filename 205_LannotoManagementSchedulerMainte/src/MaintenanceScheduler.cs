@@ -25,6 +25,11 @@ using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
+using LocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
+using LocalBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupLocation;
+using ScheduleType = Lannoto.Contracts.Data.Config.ScheduleType;
 
 namespace Lannoto.Management.Scheduler.Maintenance
 {
@@ -404,14 +409,14 @@ namespace Lannoto.Management.Scheduler.Maintenance
                 foreach (var location in backupPool.BackupLocations)
                 {
                     // Cloud locations get no retention job from this scheduler.
-                    if (location.LocationType == LocationType.CloudLocation)
+                    if (location.LocationType == LocationType.Cloud)
                     {
                         continue;
                     }
 
                     var backupAgentId = agentId;
 
-                    if (location.LocationType == LocationType.LocalLocation)
+                    if (location.LocationType == LocationType.Local)
                     {
                         var localLocation = (LocalBackupLocation)location;
 
@@ -494,7 +499,7 @@ namespace Lannoto.Management.Scheduler.Maintenance
                 {
                     var backupAgentId = agentId;
 
-                    if (location.LocationType == LocationType.LocalLocation)
+                    if (location.LocationType == LocationType.Local)
                     {
                         var localLocation = (LocalBackupLocation)location;
 
@@ -573,7 +578,7 @@ namespace Lannoto.Management.Scheduler.Maintenance
                 return false;
             }
 
-            if (routine.ScheduleType == ScheduleType.Week)
+            if (routine.ScheduleType == ScheduleType.Weekly)
             {
                 // For weekly schedules, today's UTC weekday must be one of the schedule days,
                 // because now is DateTime.UtcNow.

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Reflection;
-using Lannoto.Base.Extensions;
 using Lannoto.Base.Utilities.Networking;
 using Lannoto.Contracts.Data.CentralMonitoringConsole;
 using Lannoto.Contracts.Data.Controllers;
@@ -22,6 +21,9 @@ using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
+using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
+using FailedHostConnectionReason = Lannoto.Vmb.SharedContracts.Data.HostManagement.FailedHostConnectionReason;
+using OperationControllerStatus = Lannoto.Contracts.Data.Controllers.OperationControllerStatus;
 
 namespace Lannoto.Providers.CentralMonitoringConsole
 {
@@ -126,7 +128,7 @@ namespace Lannoto.Providers.CentralMonitoringConsole
 
                 // Remote agents are left out here, and internal non-configured hosts are not
                 // added. The loop below therefore reports only configured hosts.
-                var hosts = config.Hosts.GetHostDetailsOnly(ignoreRemoteAgents: true, addInternalNonConfigured: false).ToList();
+                var hosts = config.Hosts.GetHostDetailsOnly().Where(h => h.HostType != HostType.WindowsRemoteAgent).ToList();
 
                 var result = new List<CmcHost>(hosts.Count);
                 
@@ -293,10 +295,10 @@ namespace Lannoto.Providers.CentralMonitoringConsole
                                         // The default response is kept, with its reason
                                         // overwritten. Its Version is therefore whatever a fresh
                                         // HostConnectionResponse holds.
-                                        connectionResponse.FailedHostConnectionReason = FailedHostConnectionReason.ConnectionLost;
+                                        connectionResponse.FailedHostConnectionReason = Contracts.Data.HostManagement.FailedHostConnectionReason.NoResponse;
                                     }
 
-                                    cmcHost.FailedHostConnectionReason = connectionResponse.FailedHostConnectionReason;
+                                    cmcHost.FailedHostConnectionReason = (FailedHostConnectionReason)connectionResponse.FailedHostConnectionReason;
                                     cmcHost.VersionDetails = new VersionDetails { Version = connectionResponse.Version };
                                 }
                                 else
@@ -318,10 +320,10 @@ namespace Lannoto.Providers.CentralMonitoringConsole
                                     }
                                     catch (Exception)
                                     {
-                                        // For non-agent hosts, an exception becomes ConnectionLost
+                                        // For non-agent hosts, an exception becomes NoResponse
                                         // but is never counted. These hosts are therefore never
                                         // flagged for reconnection.
-                                        failedConnectionReason = FailedHostConnectionReason.ConnectionLost;
+                                        failedConnectionReason = FailedHostConnectionReason.NoResponse;
                                     }
 
                                     cmcHost.FailedHostConnectionReason = failedConnectionReason;
@@ -458,7 +460,7 @@ namespace Lannoto.Providers.CentralMonitoringConsole
                                 cmcHost.BackupStatus = BackupStatus.BackupWarning; 
                             }
 
-                            if (configuredVms.Any(x => !String.IsNullOrEmpty(x.BackupLocationsSummary.PrimaryBackupLocationPoolId) && x.LastBackupResult == BaseResult.Error))
+                            if (configuredVms.Any(x => !String.IsNullOrEmpty(x.BackupLocationsSummary.PrimaryBackupLocationPoolId) && x.LastBackupResult == BaseResult.Failed))
                             {
                                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name),
                                     "One or more backup errors have been detected");
@@ -545,7 +547,7 @@ namespace Lannoto.Providers.CentralMonitoringConsole
                                 cmcHost.OffsiteCopyStatus = OffsiteCopyStatus.OffsiteCopyWarning;
                             }
 
-                            if (configuredVms.Any(x => x.BackupLocationsSummary.SecondaryBackupLocationPoolIds != null && x.BackupLocationsSummary.SecondaryBackupLocationPoolIds.Any() && x.LastOffsiteCopyResult == BaseResult.Error))
+                            if (configuredVms.Any(x => x.BackupLocationsSummary.SecondaryBackupLocationPoolIds != null && x.BackupLocationsSummary.SecondaryBackupLocationPoolIds.Any() && x.LastOffsiteCopyResult == BaseResult.Failed))
                             {
                                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name),
                                     "One or more offsite copy errors have been detected");
@@ -573,7 +575,7 @@ namespace Lannoto.Providers.CentralMonitoringConsole
 
         /// <summary>
         /// Returns the jobs behind the activity-state entries, Pending ones when pending is true
-        /// and InProgress ones otherwise. Manually triggered jobs are always excluded, so a manual
+        /// and Processing ones otherwise. Manually triggered jobs are always excluded, so a manual
         /// backup never shows as queued or in progress. The unit of work and context are disposed
         /// before filtering, which works because Get returns a materialised list.
         /// </summary>
@@ -589,7 +591,7 @@ namespace Lannoto.Providers.CentralMonitoringConsole
                 }
             }
 
-            return (pending ? activeJobContainers.Where(w => w.Job.TriggerType != TriggerType.Manual && w.Status == OperationControllerStatus.Pending) : activeJobContainers.Where(w => w.Job.TriggerType != TriggerType.Manual && w.Status == OperationControllerStatus.InProgress)).Select(x => x.Job).ToList();
+            return (pending ? activeJobContainers.Where(w => w.Job.TriggerType != TriggerType.Manual && w.Status == OperationControllerStatus.Pending) : activeJobContainers.Where(w => w.Job.TriggerType != TriggerType.Manual && w.Status == OperationControllerStatus.Processing)).Select(x => x.Job).ToList();
         }
 
         /// <summary>

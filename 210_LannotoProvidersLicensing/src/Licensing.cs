@@ -13,13 +13,12 @@ using Lannoto.PortalModels.SubscriptionApi.LicenseFunction;
 using Newtonsoft.Json;
 using System.Threading;
 using Lannoto.PortalModels.SubscriptionApi.TypeClasses;
-using Lannoto.PortalModels.SubscriptionApi.TypeClasses.EnduserSubscType;
+using static Lannoto.PortalModels.SubscriptionApi.TypeClasses.EnduserSubscType;
 using System.Security.Cryptography;
 using System.Text;
 using Lannoto.Base.Utilities.String;
 using Lannoto.Contracts.Data.SPLA;
 using Lannoto.Contracts.Data.Updates;
-using Lannoto.Contracts.Data.Updates.Exceptions;
 using Lannoto.Contracts.Interfaces.HostManagement;
 using Lannoto.Contracts.Interfaces.Licensing;
 using Lannoto.Contracts.Interfaces.Logging;
@@ -32,6 +31,14 @@ using Lannoto.Contracts.Data.Licensing;
 using Lannoto.Providers.Licensing.Mappers;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using CartFunction = Lannoto.PortalModels.SubscriptionApi.CartFunction;
+using CannotUseLicenseKeyReason = Lannoto.Vmb.SharedContracts.Data.Licensing.CannotUseLicenseKeyReason;
+using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails;
+using ProductPollingActionType = Lannoto.Vmb.SharedContracts.Data.Licensing.ProductPollingActionType;
+using EndUserSubscriptionType = Lannoto.Vmb.SharedContracts.Data.Licensing.EndUserSubscriptionType;
+using Version = System.Version;
+using LicenseType = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseType;
+using LicenseKeyEdition = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseKeyEdition;
+using CheckForUpdateResponse = Lannoto.PortalModels.SubscriptionApi.LicenseFunction.CheckForUpdateResponse;
 
 namespace Lannoto.Providers.Licensing
 {
@@ -243,7 +250,7 @@ namespace Lannoto.Providers.Licensing
                     else
                     {
                         //This is a perpetual license
-                        licenseDetails.Type = LicenseType.PerpetualLicense;
+                        licenseDetails.Type = LicenseType.Perpetual;
                     }
                 }
             }
@@ -715,7 +722,7 @@ namespace Lannoto.Providers.Licensing
                 SponserText = "",
                 SponserUrl = "",
                 SponsorLogo = "",
-                Type = LicenseType.PerpetualLicense,
+                Type = LicenseType.Perpetual,
                 ValidTill = resultantExpiryDate,
                 ExpiryDate = resultantExpiryDate,
                 Version = Assembly.GetEntryAssembly().GetName().Version,
@@ -780,6 +787,33 @@ namespace Lannoto.Providers.Licensing
         //here we do nothing in the callback.
         private void ActivateLicenseKeyCallback(IAsyncResult ar)
         {
+        }
+
+        /// <summary>
+        /// Reports a CBT check in the background, as SafeActivateLicenseKeyAsync activates a key.
+        /// </summary>
+        public bool SafeCbtCallHomeAsync(Lannoto.Contracts.Data.CBT.CbtProductDetailsCallHomeInfo productDetailsCallHome, Lannoto.Contracts.Data.CBT.CbtJobDetailsCallHomeInfo jobDetailsCallHome)
+        {
+            try
+            {
+                var callHome = new CbtCallHomeDelegate(CbtCallHome);
+                callHome.BeginInvoke(productDetailsCallHome, jobDetailsCallHome, ActivateLicenseKeyCallback, callHome);
+                return true;
+            }
+            catch (Exception exception)
+            {
+                logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Failed to send CBT call home", exception);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The maker's call-home service for CBT reports is not in the first commit: the report is
+        /// traced and goes nowhere.
+        /// </summary>
+        private void CbtCallHome(Lannoto.Contracts.Data.CBT.CbtProductDetailsCallHomeInfo productDetailsCallHome, Lannoto.Contracts.Data.CBT.CbtJobDetailsCallHomeInfo jobDetailsCallHome)
+        {
+            logProvider.Trace(MethodBase.GetCurrentMethod().Name, "CBT call home: " + JsonConvert.SerializeObject(new { productDetailsCallHome, jobDetailsCallHome }));
         }
 
         private void ActivateLicenseKey(ProductPollingActionType actionType, string trackingCode, int hostType, string productVersion, string licenseKey, string installId, string hostInstallId)

@@ -29,6 +29,12 @@ using Lannoto.Vmb.SharedContracts.Data.InstantBoot;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Renci.SshNet;
+using ActiveInstantBoot = Lannoto.Vmb.SharedContracts.Data.InstantBoot.ActiveInstantBoot;
+using Job = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
+using InstantBootType = Lannoto.Vmb.SharedContracts.Data.InstantBoot.InstantBootType;
+using JobType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobType;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
+using TriggerType = Lannoto.Vmb.SharedContracts.Data.Jobs.TriggerType;
 
 namespace Lannoto.Providers.InstantBoot
 {
@@ -168,7 +174,7 @@ namespace Lannoto.Providers.InstantBoot
                 {
                     try
                     {
-                        providerFactory.VmwareBootFromBackupIscsiCheck().CleanupISCSI(vmwareHostView, ref closedIscsiPort);
+                        providerFactory.VmwareBootFromBackupIscsiCheck().CleanupISCSI(vmwareHostView, out closedIscsiPort);
                     }
                     catch (Exception e)
                     {
@@ -189,7 +195,7 @@ namespace Lannoto.Providers.InstantBoot
                 {
                     try
                     {
-                        providerFactory.ProxmoxBootFromBackupIscsiCheck().CleanupISCSI(proxmoxHostView, ref closedIscsiPort);
+                        providerFactory.ProxmoxBootFromBackupIscsiCheck().CleanupISCSI(proxmoxHostView, out closedIscsiPort);
                     }
                     catch (Exception e)
                     {
@@ -510,9 +516,9 @@ namespace Lannoto.Providers.InstantBoot
                         throw new Exception("ALTERR_INSTANTBOOTMANAGERPROVIDER_027");
                     }
 
-                    // This relies on the enum order: every value at or below Windows2008R2 is
+                    // This relies on the enum order: every value at or below WindowsServer2008R2 is
                     // rejected.
-                    if (restoreToHostType <= HostOperatingSystemType.Windows2008R2)
+                    if (restoreToHostType <= HostOperatingSystemType.WindowsServer2008R2)
                     {
                         Tracer.Trace(
                             "Instant boot is not supported on 2008R2 or earlier OSs", this);
@@ -715,12 +721,12 @@ namespace Lannoto.Providers.InstantBoot
                 {
                     switch (credential.CredentialType)
                     {
-                        case CredentialTypes.UserAccountCredential:
+                        case CredentialTypes.UserAccount:
                             var userAccountCredential = (UserAccountCredential)instantBootParameters.RestoreToHost.Credentials;
                             openIscsiPort.HostUsername = userAccountCredential.Username;
                             openIscsiPort.HostPassword = userAccountCredential.Password;
                             break;
-                        case CredentialTypes.NetworkCredential:
+                        case CredentialTypes.Network:
                             var networkCredential = (NetworkCredential)instantBootParameters.RestoreToHost.Credentials;
                             openIscsiPort.HostUsername = networkCredential.Username;
                             openIscsiPort.HostPassword = networkCredential.Password;

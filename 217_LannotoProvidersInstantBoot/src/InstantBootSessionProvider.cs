@@ -149,7 +149,7 @@ namespace Lannoto.Providers.InstantBoot
                 RealmSessionOperationDescriptor realmSessionDescriptor = new RealmSessionOperationDescriptor(Guid.NewGuid(), null,
                         TimeUtils.Truncate(DateTime.UtcNow), SessionType.Maintenance, backupLocation,
                         instantBootParameters.RestoreAdditionalInformation.RealmId, vmIdentifier.EntityType, "VMB9",
-                        null, clientDriven: true, handleInterrupts: true, _storeServiceDetails.Address);
+                        null, true, true, _storeServiceDetails.Address);
 
                 // The realm management session and the query operation exist only while the backup
                 // data is read or created. Both are disposed before the entity and restore
@@ -160,9 +160,9 @@ namespace Lannoto.Providers.InstantBoot
                     using (var queryOperation = _inception.CreateStoreQueryOperation())
                     {
                         historyManager = _providerFactory.GetIBackupHistoryManagerInstanceSbl(queryOperation.Component, vmIdentifier,
-                        tempFolderProvider.FolderPath, _providerFactory.BackupPathProviderV7.BackupDataDbFileName);
+                        tempFolderProvider.FolderPath, _providerFactory.BackupPathProviderV7.BackupDataDbFileName, CancellationToken.None);
                         Tracer.Info("Backup history manager set", this, "StartSession");
-                        historyManager.GetOrCreateBackupData();
+                        historyManager.GetOrCreateBackupData(CancellationToken.None);
                     }
                 }
 
@@ -178,14 +178,14 @@ namespace Lannoto.Providers.InstantBoot
                 RestoreOperationDescriptor restoreOpDescriptor =
                     new RestoreOperationDescriptor(guid, tempServiceAuthDetails.AuthToken,
                     operationStartTimeUtc: realmSessionDescriptor.OperationStartTimeUtc, vmIdentifier,
-                    versionTime: instantBootParameters.VersionTime, terminateOnTimeout: true, _storeServiceDetails.Address);
+                    instantBootParameters.VersionTime, true, _storeServiceDetails.Address);
 
                 EntitySessionOperationDescriptor sessionDescriptor = new EntitySessionOperationDescriptor(guid, tempServiceAuthDetails.AuthToken,
                     operationStartTimeUtc: realmSessionDescriptor.OperationStartTimeUtc, backupLocation, instantBootParameters.RestoreAdditionalInformation.RealmId, vmIdentifier, "VMB9",
-                    SessionType.Restore, null, clientDriven: true, handleInterrupts: true, _storeServiceDetails.Address);
+                    SessionType.Restore, null, true, true, _storeServiceDetails.Address);
                 // The entity session and the restore session are kept in the session info, and
                 // DisposeSessions ends and disposes them when the VM is made live or discarded.
-                var storeSession = _inception.StartEntitySession(sessionDescriptor);
+                var storeSession = _inception.StartEntitySession(sessionDescriptor, CancellationToken.None);
 
                 var storeRestoreSession = _inception.CreateStoreRestoreSession(restoreOpDescriptor);
                 storeRestoreSession.Component.StartRestoreSession();
@@ -202,7 +202,7 @@ namespace Lannoto.Providers.InstantBoot
                         // passed to the SSH connection info unchanged.
                         var port = host.HostPorts.FirstOrDefault();
                         var connNfo = new PasswordConnectionInfo(hostAddress, port, credentials.Username, credentials.Password);
-                        var proxmoxInstantBootingProvider = _providerFactory.ProxmoxBootFromBackupOpera(connNfo: connNfo, instantBootParameters: instantBootParameters, storeRestoreSession.Component);
+                        var proxmoxInstantBootingProvider = _providerFactory.ProxmoxBootFromBackupOpera(connNfo, instantBootParameters, storeRestoreSession.Component);
 
                         // The session becomes visible to other calls only once its provider
                         // exists, so GetSessionDetails never returns a half-built entry. The Guid
@@ -255,7 +255,7 @@ namespace Lannoto.Providers.InstantBoot
                         // Both the history entry lookup and the version check run before the
                         // Hyper-V provider is created. An incompatible backup therefore fails the
                         // start with 003 before any session entry exists.
-                        BackupHistory backupHistoryEntry = historyManager.GetHistoryEntry(instantBootParameters.VersionTime);
+                        BackupHistory backupHistoryEntry = historyManager.GetHistoryEntry(instantBootParameters.VersionTime, TimestampType.VersionTimestamp);
 
                         HostOperatingSystemType restoreToHostOperatingSystemType = _providerFactory.AgentEnvironmentProvider.GetOperatingSystem();
                         _providerFactory.GetIRestoreProvider().CheckVersionCompatibility(restoreToHostOperatingSystemType, backupHistoryEntry);
@@ -867,9 +867,9 @@ namespace Lannoto.Providers.InstantBoot
                 // The host's type, OS, id and address are passed so the sharing step can return a
                 // location that this host can reach.
                 instantBootParameters.RestoreFromLocation = _driveSharing.PerformSharingIfNecessaryAndGetAccessibleLocation(
-                        restoreSourceLocation: localLocation, hostType: instantBootParameters.RestoreToHost.HostType,
-                        hostOperatingSystemType: restoreToHostOperatingSystemType, hostId: instantBootParameters.RestoreToHost.ID,
-                        hostAddress: instantBootParameters.RestoreToHost.HostAddress, localShareUser: true, isInstantBoot: true);
+                        localLocation, instantBootParameters.RestoreToHost.HostType,
+                        restoreToHostOperatingSystemType, instantBootParameters.RestoreToHost.ID,
+                        instantBootParameters.RestoreToHost.HostAddress, true, true);
 
                 if (instantBootParameters.RestoreFromLocation is Vmb.SharedContracts.Data.Config.NetworkBackupLocation)
                 {

@@ -29,7 +29,6 @@ using Lannoto.Providers.Overrides;
 using Lannoto.Providers.PathBuilders;
 using Lannoto.Providers.ProfileMigration;
 using Lannoto.Providers.SblStore;
-using Lannoto.Providers.Support;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Services.Agent.Worker.Helpers;
 using Lannoto.Services.Agent.Worker.Ioc;

@@ -4,7 +4,6 @@ using System.Reflection;
 using System.ServiceModel;
 using Lannoto.Contracts.BackupServer.Data.Protocol;
 using Lannoto.Contracts.Data.Config;
-using Lannoto.Contracts.Data.Extension;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Interfaces.Logging;
 

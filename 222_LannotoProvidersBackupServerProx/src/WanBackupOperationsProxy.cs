@@ -5,12 +5,11 @@ using System.ServiceModel;
 using System.Threading;
 using Lannoto.Contracts.BackupServer.Data;
 using Lannoto.Contracts.BackupServer.Data.Protocol;
-using Lannoto.Contracts.BackupServer.Data.Protocol.Session;
+using static Lannoto.Contracts.BackupServer.Data.Protocol.Session;
 using Lannoto.Contracts.BackupServer.Interfaces.Proxies;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.Controllers.Retention;
 using Lannoto.Contracts.Data.DataTransfer;
-using Lannoto.Contracts.Data.Extension;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Interfaces.Logging;
 

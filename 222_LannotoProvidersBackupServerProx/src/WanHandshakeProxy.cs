@@ -3,7 +3,7 @@ using System.ServiceModel;
 using System.ServiceModel.Security;
 using System.Net.Sockets;
 using Lannoto.Contracts.BackupServer.Data.Protocol;
-using Lannoto.Contracts.BackupServer.Data.Protocol.Session;
+using static Lannoto.Contracts.BackupServer.Data.Protocol.Session;
 using Lannoto.Contracts.BackupServer.Interfaces.Proxies;
 using Lannoto.Contracts.BackupServer.Interfaces.Protocol;
 using Lannoto.Contracts.Data.BackupData;

@@ -1,7 +1,7 @@
 using System;
 using System.ServiceModel;
 using Lannoto.Contracts.BackupServer.Data.Protocol;
-using Lannoto.Contracts.BackupServer.Data.Protocol.Session;
+using static Lannoto.Contracts.BackupServer.Data.Protocol.Session;
 using Lannoto.Contracts.BackupServer.Interfaces.Proxies;
 using Lannoto.Contracts.BackupServer.Interfaces.Protocol;
 using Lannoto.Contracts.Data.BackupData;

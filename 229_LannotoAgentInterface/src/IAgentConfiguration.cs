@@ -99,11 +99,11 @@ namespace Lannoto.Agent.Interface
         AgentServiceReturn ConfigUpdateCluster(string sessionToken, HostClusterDei hostCluster, out bool success);
 
         /// <summary>
-        /// ClusterType.Any is the default, so callers get clusters of every type unless they ask
+        /// ClusterType.Unknown (no type filter) is the default, so callers get clusters of every type unless they ask
         /// for one.
         /// </summary>
         [OperationContract]
-        AgentServiceReturn ConfigGetClustersByType(string sessionToken, out IEnumerable<HostCluster> hostClusters, ClusterType clusterType = ClusterType.Any);
+        AgentServiceReturn ConfigGetClustersByType(string sessionToken, out IEnumerable<HostCluster> hostClusters, ClusterType clusterType = ClusterType.Unknown);
 
         /// <summary>
         /// This method handles creating either a standalone host as well as a cluster (and its associated hosts).

@@ -61,6 +61,10 @@ namespace Lannoto.Base.IO {
             // Others may delete or write the file while it is open (the SDK open takes its sharing
             // from FileShare alone).
             DeleteWriteAllow = 0x00400000,
+            // Follow a symbolic link to its target: no bit, the opposite of OpenReparsePoint.
+            OpenReparseFollowSymlink = 0,
+            // Others may delete the file while it is open (the heartbeat file's name for it).
+            AllowDelete = DeleteWriteAllow,
         }
 
         public static bool Exists(string path) {
@@ -233,6 +237,17 @@ namespace Lannoto.Base.IO {
             var stream = new FileStream(handle, FileAccess.ReadWrite, 1);
             GC.SuppressFinalize(stream);
             stream.Flush(true);
+        }
+
+        /// <summary>
+        /// Writes the first length bytes of buffer at the handle's position, which moves past them.
+        /// </summary>
+        public static void SafeWrite(SafeFileHandle handle, byte[] buffer, uint length) {
+            // Not disposed: closing this wrapper would close the caller's handle.
+            var stream = new FileStream(handle, FileAccess.Write, 1);
+            GC.SuppressFinalize(stream);
+            stream.Write(buffer, 0, checked((int)length));
+            stream.Flush();
         }
 
         /// <summary>

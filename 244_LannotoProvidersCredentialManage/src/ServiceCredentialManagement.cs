@@ -1,4 +1,3 @@
-using Lannoto.Base.Error;
 using Lannoto.Base.IO;
 using Lannoto.Base.Security;
 using Lannoto.Base.Utilities.Authentication;
@@ -8,6 +7,7 @@ using Lannoto.Contracts.Interfaces.CredentialManagement;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
+using FailedHostConnectionReason = Lannoto.Contracts.Data.HostManagement.FailedHostConnectionReason;
 using Newtonsoft.Json;
 using System;
 using System.Reflection;
@@ -78,7 +78,7 @@ namespace Lannoto.Providers.CredentialManagement
                         result.MachineName = Environment.MachineName;
                         // Valid credentials that lack the built-in Administrators role are
                         // reported the same way as wrong credentials.
-                        result.FailedHostConnectionReason = FailedHostConnectionReason.InvalidCredentials;
+                        result.FailedHostConnectionReason = FailedHostConnectionReason.FailedAuthentication;
                         return result;
                     }
                 }
@@ -86,24 +86,24 @@ namespace Lannoto.Providers.CredentialManagement
             catch (System.ComponentModel.Win32Exception ex)
             {
                 this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Win32Exception: " + ex.Message, ex);
-                // Only native error 1326 maps to InvalidCredentials. Every other Win32 failure is
-                // reported as GenericError.
+                // Only native error 1326 maps to FailedAuthentication. Every other Win32 failure is
+                // reported as Error.
                 if (ex.NativeErrorCode == 1326)
                 {
-                    result.FailedHostConnectionReason = FailedHostConnectionReason.InvalidCredentials;
+                    result.FailedHostConnectionReason = FailedHostConnectionReason.FailedAuthentication;
                 }
                 else
                 {
-                    result.FailedHostConnectionReason = FailedHostConnectionReason.GenericError;
+                    result.FailedHostConnectionReason = FailedHostConnectionReason.Error;
                 }
                 return result;
             }
             catch (IdentityNotMappedException)
             {
-                // Failure to map the impersonated identity is reported as HostNotReachable, not as
+                // Failure to map the impersonated identity is reported as NoResponse, not as
                 // a credential problem.
                 this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Identity for impersonated user is null");
-                result.FailedHostConnectionReason = FailedHostConnectionReason.HostNotReachable;
+                result.FailedHostConnectionReason = FailedHostConnectionReason.NoResponse;
                 return result;
             }
             catch (Exception ex)
@@ -111,7 +111,7 @@ namespace Lannoto.Providers.CredentialManagement
                 // This catch-all means the method never throws. Callers always get a response and
                 // must check FailedHostConnectionReason.
                 this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Catch all exception. Message: " + ex.Message, ex);
-                result.FailedHostConnectionReason = FailedHostConnectionReason.GenericError;
+                result.FailedHostConnectionReason = FailedHostConnectionReason.Error;
                 return result;
             }
         }

@@ -26,6 +26,16 @@ namespace Lannoto.Base.Drives
 		}
 
 		/// <summary>
+		/// The bytes available to the calling user; totalNumberOfBytes gets the size of the volume
+		/// or share.
+		/// </summary>
+		public static ulong GetFreeSpace(string path, ref ulong totalNumberOfBytes)
+		{
+			GetSizes(path, out ulong freeBytesAvailable, out totalNumberOfBytes);
+			return freeBytesAvailable;
+		}
+
+		/// <summary>
 		/// The bytes available to the calling user and the size of the volume or share.
 		/// </summary>
 		internal static void GetSizes(string path, out ulong freeBytesAvailable, out ulong totalNumberOfBytes)

@@ -78,6 +78,42 @@ namespace Lannoto.Base.Drives
             return fields?[2] ?? string.Empty;
         }
 
+        /// <summary>
+        /// Volume GUID paths ("\\?\Volume{...}\") of the lettered drives, each to its drive letter
+        /// ("C:"); keys compare without case when ignoreCase is set. Empty outside Windows, which
+        /// has no volume GUIDs.
+        /// </summary>
+        public static Dictionary<string, string> GetVolumeDriveLetterMapping(bool ignoreCase)
+        {
+            var result = new Dictionary<string, string>(ignoreCase ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return result;
+
+            foreach (var drive in DriveInfo.GetDrives())
+            {
+                var volumeName = GetVolumeGuidPath(drive.RootDirectory.FullName);
+                if (volumeName != null && !result.ContainsKey(volumeName))
+                {
+                    result.Add(volumeName, drive.Name.TrimEnd('\\'));
+                }
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// The volume GUID path of a mount point ("C:\" or a folder a volume is mounted on); null
+        /// when it is not a mount point.
+        /// </summary>
+        internal static string GetVolumeGuidPath(string mountPoint)
+        {
+            var buffer = new StringBuilder(64);
+            var path = mountPoint.EndsWith("\\") ? mountPoint : mountPoint + "\\";
+            return GetVolumeNameForVolumeMountPoint(path, buffer, buffer.Capacity) ? buffer.ToString() : null;
+        }
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool GetVolumeNameForVolumeMountPoint(string volumeMountPoint, StringBuilder volumeName, int bufferLength);
+
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern bool GetVolumeInformation(string rootPathName, StringBuilder volumeNameBuffer,
             int volumeNameSize, out uint volumeSerialNumber, out uint maximumComponentLength,

@@ -2,27 +2,27 @@ using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.Config.DatabaseMappings;
 using Lannoto.Contracts.Data.DataVerification;
 using Lannoto.Contracts.Data.HostManagement;
-using Lannoto.Contracts.Data.Packages;
-using Lannoto.Contracts.Data.Receptionist;
 using Lannoto.Contracts.Data.Security;
 using Lannoto.Contracts.Data.Services;
-using Lannoto.Contracts.Data.Shared;
-using Lannoto.Contracts.Data.Subscription;
-using Lannoto.Contracts.Dto.Config;
-using Lannoto.Vmb.SharedContracts.Data.Backup;
-using Lannoto.Vmb.SharedContracts.Data.BackupLocation;
 using Lannoto.Vmb.SharedContracts.Data.Cdp;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Data.DataVerification;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
-using Lannoto.Vmb.SharedContracts.Data.IscsiTarget;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
-using Lannoto.Vmb.SharedContracts.Data.Notifications;
-using Lannoto.Vmb.SharedContracts.Data.Packages;
 using Lannoto.Vmb.SharedContracts.Data.Reset;
-using Lannoto.Vmb.SharedContracts.Data.ResourceGovernor;
 using System.Collections.Generic;
 using System.ServiceModel;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
+using BackupSchedule = Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule;
+using ClusterHostVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterHostVmIdentifier;
+using ClusterType = Lannoto.Vmb.SharedContracts.Data.HostManagement.ClusterType;
+using ClusterVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterVmIdentifier;
+using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
+using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using HostVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.HostVmIdentifier;
+using ResetFlag = Lannoto.Vmb.SharedContracts.Data.Config.ResetFlag;
+using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
 
 namespace Lannoto.Services.Agent.Interface
 {
@@ -146,7 +146,7 @@ namespace Lannoto.Services.Agent.Interface
 
         [OperationContract]
         ServiceReturn ConfigGetClustersByType(string sessionToken, out IEnumerable<HostCluster> hostClusters,
-            ClusterType clusterType = ClusterType.NONE);
+            ClusterType clusterType = ClusterType.Unknown);
 
         /// <summary>
         /// The isStandAlone, isNewCluster and hostClusterDei arguments together describe how the

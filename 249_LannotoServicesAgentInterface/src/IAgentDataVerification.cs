@@ -1,6 +1,5 @@
 using System;
 using Lannoto.Contracts.Data.DataVerification;
-using Lannoto.Contracts.Data.DataVerification.ValidationMessages;
 using Lannoto.Contracts.Data.Services;
 using System.Collections.Generic;
 using System.ServiceModel;

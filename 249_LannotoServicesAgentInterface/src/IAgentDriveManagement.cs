@@ -5,7 +5,7 @@ using Lannoto.Contracts.Data.DriveSharing;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Vmb.SharedContracts.Data;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Data.Config.Backup;
+using S3BackupLocation = Lannoto.Contracts.Data.Config.S3BackupLocation;
 
 namespace Lannoto.Services.Agent.Interface
 {

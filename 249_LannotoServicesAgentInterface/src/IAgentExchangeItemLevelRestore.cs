@@ -4,7 +4,6 @@ using System.ServiceModel;
 using Lannoto.Contracts.Data.FileLevelRestore;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Data.Config.Backup;
 
 namespace Lannoto.Services.Agent.Interface
 {

@@ -6,6 +6,9 @@ using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Contracts.Data.HostManagement;
 using Lannoto.Contracts.Data.Vmware;
 using WelleRix.Contracts.Dto.AgentApi.Connector;
+using FailedHostConnectionReason = Lannoto.Vmb.SharedContracts.Data.HostManagement.FailedHostConnectionReason;
+using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
+using HostOperatingSystemType = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType;
 
 namespace Lannoto.Services.Agent.Interface
 {

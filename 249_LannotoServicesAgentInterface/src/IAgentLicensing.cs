@@ -9,6 +9,8 @@ namespace Lannoto.Services.Agent.Interface
 	using Lannoto.Vmb.SharedContracts.Data.Licensing;
     using Lannoto.Contracts.Data.Licensing;
     using Lannoto.Contracts.Data.Updates;
+    using CannotUseLicenseKeyReason = Lannoto.Vmb.SharedContracts.Data.Licensing.CannotUseLicenseKeyReason;
+    using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails;
 
     /// <summary>
     /// WCF contract for licence work on hosts, virtual machines and the licence store. Every
@@ -26,7 +28,7 @@ namespace Lannoto.Services.Agent.Interface
 		/// a key cannot be used without a second call per host.
 		/// </summary>
 		[OperationContract]
-		ServiceReturn<List<(HostBase, CannotUseLicenseKeyReason, LicenseDetails)>> GetLicenseDetailsForHosts(string sessionToken, bool verifyKey);
+		ServiceReturn<List<(HostBase host, CannotUseLicenseKeyReason failureReason, LicenseDetails licenseDetails)>> GetLicenseDetailsForHosts(string sessionToken, bool verifyKey);
 
 		/// <summary>
 		/// Failure reasons come back through an out parameter rather than the ServiceReturn, so

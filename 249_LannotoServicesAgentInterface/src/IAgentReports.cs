@@ -26,7 +26,7 @@ namespace Lannoto.Services.Agent.Interface
 
 		/// <summary>
 		/// totalRecords and totalRecordsDisplay are two separate counts of matching records, as
-		/// paged tables need. hostType defaults to none.
+		/// paged tables need. hostType defaults to Unknown, no host filter.
 		/// </summary>
 		[OperationContract]
         ServiceReturn GetArchivedOperations(
@@ -35,7 +35,7 @@ namespace Lannoto.Services.Agent.Interface
             out IEnumerable<ArchivedJob> archivedJobs,
             out int totalRecords,
             out int totalRecordsDisplay,
-			HostType hostType = HostType.none);
+			HostType hostType = HostType.Unknown);
 
 		#endregion
 

@@ -8,6 +8,7 @@ using Lannoto.Contracts.Data.Services;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.InstantBoot;
 using Lannoto.Contracts.Data.Config;
+using ClusterVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterVmIdentifier;
 
 namespace Lannoto.Services.Agent.Interface
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Threading;
 using Lannoto.Common.Tracing;
-using Lannoto.Constants.Management;
 using Lannoto.Contracts;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.CredentialManagement;
@@ -26,7 +25,6 @@ using Lannoto.Contracts.Mappers.Job;
 using Lannoto.Contracts.Mappers.Retention;
 using Lannoto.Contracts.Mappers.VirtualMachine;
 using Lannoto.Store.Contracts;
-using Lannoto.Vmb.SharedContracts.Data;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
@@ -34,6 +32,19 @@ using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationResults;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationRetrospective;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
+using BackupSchedule = Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule;
+using ClusterVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterVmIdentifier;
+using Job = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
+using JobType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobType;
+using TriggerType = Lannoto.Vmb.SharedContracts.Data.Jobs.TriggerType;
+using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
+using VirtualMachineState = Lannoto.Contracts.Data.Scheduler.VirtualMachineState;
+using ClusterHostVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterHostVmIdentifier;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
+using JobSubOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobSubOperationType;
+using LocalBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupLocation;
 
 namespace Lannoto.Management.Scheduler.Handler
 {

@@ -13,6 +13,8 @@ using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.Scheduling;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
 
 namespace Lannoto.Management.Scheduler.Handler
 {
@@ -235,7 +237,7 @@ namespace Lannoto.Management.Scheduler.Handler
             {
                 Log($"Virtual Machine has already been deleted. Only delete it from config", MethodBase.GetCurrentMethod().Name);
             }
-            else if (hostEnvironmentProvider.GetVirtualMachineState(host, vm) != VirtualMachineState.Off)
+            else if (hostEnvironmentProvider.GetVirtualMachineState(host, vm) != VirtualMachineState.TurnedOff)
             {
                 // The VM is shut down before it is deleted. Existence is checked again afterwards
                 // because the VM may have disappeared in the meantime.

@@ -62,7 +62,7 @@ namespace Lannoto.Providers.BackupAgent.Settings
                 // Service names match without regard to case; with duplicate names the first entry
                 // in file order wins, and no match returns null. An entry with a null ServiceName
                 // throws here.
-                return startupConfigurations.FirstOrDefault(x => x.ServiceName.Equals(serviceName, StringComparison.OrdinalIgnoreCase));
+                return startupConfigurations.FirstOrDefault(x => x.InstalledServiceName.Equals(serviceName, StringComparison.OrdinalIgnoreCase));
             }
             catch (Exception ex)
             {

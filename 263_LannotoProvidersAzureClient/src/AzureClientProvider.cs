@@ -8,6 +8,11 @@ using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Logging;
 using RenvaNor.Contracts.CloudStorage;
 using RenvaNor.Contracts.CloudStorage.Data;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
+using CloudBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.CloudBackupLocation;
+using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
+using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
 
 namespace Lannoto.Providers.AzureClient
 {
@@ -58,8 +63,7 @@ namespace Lannoto.Providers.AzureClient
 				Dictionary<string, List<CloudVirtualMachineRetentionPolicy>> virtualMachinesByCloudBackupLocationId
 					= new Dictionary<string, List<CloudVirtualMachineRetentionPolicy>>();
 
-				using (IConfigContext context = this.providerFactory.Config.DbContext)
-				using (IConfigUow uow = context.CreateUnitOfWork(true))
+				using (IConfigUow uow = this.providerFactory.Config.GetConfigUow(true))
 				{
 					foreach (RetentionPolicyUpdate retentionPolicyUpdate in retentionPolicyUpdates)
 					{

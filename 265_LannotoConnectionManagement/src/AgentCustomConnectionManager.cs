@@ -8,13 +8,10 @@ using Lannoto.Services.BackupAgent.Proxy;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using System;
-using Lannoto.Connection.Management.Helpers;
 using LocalBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupLocation;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Services.BackupAgent.Interface.Helpers;
-using Lannoto.Services.BackupAgent.Proxy.TwoWaySession;
 using Lannoto.Providers.Deduplication.Providers;
-using Lannoto.Services.BackupAgent.Proxy.Interfaces;
 using CredentialTypes = Lannoto.Vmb.SharedContracts.Data.Config.CredentialTypes;
 using NetworkCredential = Lannoto.Vmb.SharedContracts.Data.Config.NetworkCredential;
 using UserAccountCredential = Lannoto.Vmb.SharedContracts.Data.Config.UserAccountCredential;
@@ -74,7 +71,7 @@ namespace Lannoto.Connection.Management
             // the two below throws ArgumentOutOfRangeException.
             switch (credential.CredentialType)
             {
-                case CredentialTypes.UserAccountCredential:
+                case CredentialTypes.UserAccount:
                     var userAccountCredential = (UserAccountCredential)credential;
 
                     return new AgentCustomAuthConnectionDetails
@@ -83,7 +80,7 @@ namespace Lannoto.Connection.Management
                         Username = userAccountCredential.Username,
                         Password = userAccountCredential.Password
                     };
-                case CredentialTypes.NetworkCredential:
+                case CredentialTypes.Network:
                     var networkCredential = (NetworkCredential)credential;
 
                     return new AgentCustomAuthConnectionDetails

@@ -4,7 +4,6 @@ using Lannoto.Contracts.Interfaces.Proxy;
 using Lannoto.Services.BackupAgent.Proxy;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
-using Lannoto.Connection.Management.Helpers;
 using Lannoto.Contracts.Mappers.Connections;
 using System;
 using System.Collections.Generic;
@@ -76,7 +75,7 @@ namespace Lannoto.Connection.Management
             }
             switch (credential.CredentialType)
             {
-                case CredentialTypes.UserAccountCredential:
+                case CredentialTypes.UserAccount:
                     var userAccountCredential = (UserAccountCredential)credential;
                     return new BackupAgentConnectionDetails
                     {
@@ -84,7 +83,7 @@ namespace Lannoto.Connection.Management
                         Username = userAccountCredential.Username,
                         Password = userAccountCredential.Password
                     };
-                case CredentialTypes.NetworkCredential:
+                case CredentialTypes.Network:
                     var networkCredential = (NetworkCredential)credential;
                     return new BackupAgentConnectionDetails
                     {

@@ -1,7 +1,7 @@
 using Lannoto.Base.IO;
 using Lannoto.Constants.Maintenance;
 using Lannoto.Contracts.Data.Config;
-using Lannoto.Contracts.Data.Jobs;
+using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Contracts.Data.Maintenance;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Contracts.Interfaces.Logging;

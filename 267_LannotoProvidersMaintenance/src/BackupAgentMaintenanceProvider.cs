@@ -1,5 +1,5 @@
 using Lannoto.Base.IO;
-using Lannoto.Contracts.Data.Jobs;
+using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Contracts.Data.Maintenance;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Contracts.Interfaces.Logging;
@@ -303,7 +303,7 @@ namespace Lannoto.Providers.Maintenance
                 // already advanced and is not rolled back.
                 try
                 {
-                    var connectionDetails = connectionManager.GetDefaultConnectionDetails(Contracts.Data.HostManagement.HostOperatingSystemType.Windows);
+                    var connectionDetails = connectionManager.GetDefaultConnectionDetails(Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.Windows);
                     this.agentCustomAuthProxyHelper.OpenConnection(connectionDetails, proxy => { proxy.UpdateBackupAgentMaintenanceStatus(connectionManager.GetBackupAgentId(), maintenanceStatus); }, timeoutType: ServiceTimeoutType.Extended);
                 }
                 catch (Exception ex)
@@ -499,7 +499,7 @@ namespace Lannoto.Providers.Maintenance
                         return false;
                     }
 
-                    var connectionDetails = connectionManager.GetDefaultConnectionDetails(Contracts.Data.HostManagement.HostOperatingSystemType.Windows);
+                    var connectionDetails = connectionManager.GetDefaultConnectionDetails(Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.Windows);
                     // With no connection details the agent counts as not in maintenance, even
                     // though the local state says otherwise.
                     if (connectionDetails == null) return false;

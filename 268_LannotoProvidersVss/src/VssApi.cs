@@ -7,7 +7,6 @@ using Lannoto.Base.Drives;
 using Lannoto.Base.Errors;
 using Lannoto.Base.IO;
 using Lannoto.Common.Tracing;
-using Lannoto.Contracts.Exceptions;
 using Lannoto.Contracts.Interfaces.Logging;
 
 namespace Lannoto.Providers.Vss
@@ -394,7 +393,7 @@ namespace Lannoto.Providers.Vss
     }
 
     /// <summary>
-    /// P/Invoke declarations; all but the last three declare Cdecl, and those three use the
+    /// P/Invoke declarations; all but the last four declare Cdecl, and those four use the
     /// platform default convention.
     /// </summary>
     static class VssCppInterop
@@ -510,6 +509,12 @@ namespace Lannoto.Providers.Vss
 
         [DllImport("altagent.dll")]
         public static extern Guid StartShadowCopySet();
+
+        /// <summary>
+        /// Size of the changes on a shadow drive between two snapshots (endSnapshotId null: up to now).
+        /// </summary>
+        [DllImport("libSnapshotSize.dll")]
+        public static extern ulong Calculate(string drive, string startSnapshotId, string endSnapshotId);
     }
 
 }

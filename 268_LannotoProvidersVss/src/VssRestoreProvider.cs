@@ -163,7 +163,7 @@ namespace Lannoto.Providers.Vss
                 }
                 // On 2012 R2 and later no ACLs are written; on older versions every listed file
                 // gets the VM account rule.
-                if (OsEnvironmentHelper.IsWindows2012R2OrAbove(AltEnvironment.EnvironmentInfo.Version))
+                if (OsEnvironmentHelper.IsWindows2012R2OrAbove(Lannoto.Common.Utils.AltEnvironment.EnvironmentInfo.Version))
                 {
                     Log(methodName, "We are dealing with Server 2012 R2.  No Need to Set Permissions.");
                 }

@@ -8,7 +8,6 @@ namespace Lannoto.Providers.Snapshot
     using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
     using Lannoto.Contracts.Data.VSS;
     using Lannoto.Contracts.Interfaces.Logging;
-    using Lannoto.Providers.Deduplication.Stores.Bitmaps;
     using Lannoto.Providers.Deduplication.Stores.Databases;
 
     /// <summary>

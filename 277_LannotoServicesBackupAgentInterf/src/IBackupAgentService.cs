@@ -16,7 +16,8 @@ namespace Lannoto.Services.BackupAgent.Interface
                                            IBackupAgentItemLevelRestore,
                                            IBackupAgentRestoreOperations,
                                            IBackupAgentInstantBoot,
-                                           IBackupAgentDriveManagement
+                                           IBackupAgentDriveManagement,
+                                           IBackupAgentMaintenance
     {
     }
 }

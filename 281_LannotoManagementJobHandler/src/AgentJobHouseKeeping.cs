@@ -6,7 +6,6 @@ using Lannoto.Common.Tracing;
 using Lannoto.Contracts;
 using Lannoto.Contracts.Data.Callbacks;
 using Lannoto.Contracts.Data.Config;
-using Lannoto.Contracts.Data.Constants;
 using Lannoto.Contracts.Data.HostManagement;
 using Lannoto.Contracts.Data.Jobs;
 using Lannoto.Contracts.Data.Messages;
@@ -24,11 +23,9 @@ using Lannoto.Contracts.Interfaces.MspClient;
 using Lannoto.Contracts.Interfaces.Notifications;
 using Lannoto.Contracts.Interfaces.OptionSupport;
 using Lannoto.Contracts.Interfaces.ReplicationSummary;
-using Lannoto.Contracts.Interfaces.Vmb.Nodes;
 using Lannoto.Contracts.Mappers.Messaging;
 using Lannoto.Providers.OptionSupport;
 using Lannoto.Providers.SblStore;
-using Lannoto.Services.Agent.CustomAuth.Utilities;
 using Lannoto.Store.Contracts;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Config;
@@ -40,6 +37,17 @@ using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationResults;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationRetrospective;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using Lannoto.Vmb.SharedContracts.Data.Replication;
+using ClusterVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterVmIdentifier;
+using ErrorMessageBrief = Lannoto.Contracts.Data.Messages.ErrorMessageBrief;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
+using ResetFlag = Lannoto.Vmb.SharedContracts.Data.Config.ResetFlag;
+using TriggerType = Lannoto.Vmb.SharedContracts.Data.Jobs.TriggerType;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
+using ClusterHostIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterHostIdentifier;
+using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
+using HostVmBackupLocationIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.HostVmBackupLocationIdentifier;
+using JobSubOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobSubOperationType;
+using VssAgentStatus = Lannoto.Vmb.SharedContracts.Data.Config.VssAgentStatus;
 
 namespace Lannoto.Management.Job.Handler
 {
@@ -845,7 +853,7 @@ namespace Lannoto.Management.Job.Handler
                                                 ? ((BackupRetrospective)operationRetrospective).BackedUpToLocation.ID
                                                 : ((OffsiteCopyRetrospective)operationRetrospective).CopiedToLocation
                                                     .ID
-                                        }, operationType, maintainedBackupHistory.VersionTimestamp);
+                                        }, operationType, maintainedBackupHistory.VersionTimestamp, true);
                                 }
                                 else
                                 {
@@ -935,11 +943,11 @@ namespace Lannoto.Management.Job.Handler
                     return;
                 }
 
-                virtualMachineSummaryProvider.UpdateLastOperationDetailsNoLock(job.VirtualMachineDbId, job.JobId, job.OperationType,
+                virtualMachineSummaryProvider.UpdateLastOperationDetailsNoLock(job.VirtualMachineDbId, job.JobId, (JobOperationType)job.OperationType,
                     job.JobResult, job.HasWarnings, job.TimeStarted.Value, job.TotalLatestSize,
                     job.TotalSize, job.OriginalSizeProcessed, job.TreatedSizeProcessed, job.TotalVmSourceSize, job.TotalDuration, true, job.BackupLocationPoolId);
 
-                if (this.mspProvider.ActiveMode > MspMode.NotSet)
+                if (this.mspProvider.ActiveMode > 0)
                 {
                     this.mspProvider.SafePortalSendInfrastructureAsync(false);
                 }
@@ -959,8 +967,8 @@ namespace Lannoto.Management.Job.Handler
         {
             try
             {
-                if (job.TimeStarted.HasValue && job.OperationType == JobOperationType.Backup &&
-                    job.JobSubOperationType == JobSubOperationType.RunOnceReplication)
+                if (job.TimeStarted.HasValue && (JobOperationType)job.OperationType == JobOperationType.Backup &&
+                    (JobSubOperationType)job.JobSubOperationType == JobSubOperationType.RunOnceReplication)
                 {
                     var replicationJob = job.ToReplicationJob();
                     replicationSummary.UpdateInterimLastOperationDetails(replicationJob.VirtualMachineDbId, replicationJob.JobId,
@@ -972,8 +980,8 @@ namespace Lannoto.Management.Job.Handler
                     chartsProvider.InsertChartsJobHistory(
                         replicationJob.VirtualMachineDbId,
                         replicationJob.JobId,
-                        replicationJob.OperationType,
-                        replicationJob.JobSubOperationType,
+                        (JobOperationType)replicationJob.OperationType,
+                        (JobSubOperationType)replicationJob.JobSubOperationType,
                         replicationJob.JobResult,
                         replicationJob.HasWarnings,
                         replicationJob.TimeStarted,

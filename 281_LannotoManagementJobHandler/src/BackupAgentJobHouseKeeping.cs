@@ -22,7 +22,6 @@ using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationResults;
 using Lannoto.Base.Errors;
 using Lannoto.Contracts.Data.Services;
-using Lannoto.Contracts.Extensions;
 using Lannoto.Store.Contracts;
 
 namespace Lannoto.Management.Job.Handler
@@ -262,7 +261,7 @@ namespace Lannoto.Management.Job.Handler
                 logProvider.Trace(typeof(BackupAgentJobHouseKeeping), MethodBase.GetCurrentMethod(), $"Job with ID {job.ID} is ready. Instructing ArchivedJob Provider to update record in ArchivedJob table");
                 // jobArchivedSync is not null-checked. If it is null, the exception is caught and
                 // logged, and the job stays unmarked.
-                jobArchivedSync.MarkJobsAsCompleted(new List<Vmb.SharedContracts.Data.Jobs.Job> { job });
+                jobArchivedSync.MarkJobsAsCompleted(new List<Vmb.SharedContracts.Data.Jobs.Job> { job }, true);
             }
             catch (Exception ex)
             {
@@ -353,7 +352,7 @@ namespace Lannoto.Management.Job.Handler
 
                     if (errorMessage.OperationType == ErrorMessageOperationType.Unknown)
                     {
-                        errorMessage.OperationType = job.JobType.ConvertJobTypeToErrorType();
+                        errorMessage.OperationType = ErrorMessageHandler.ConvertJobTypeToErrorType(job.JobType);
                     }
                 }
 
@@ -404,8 +403,8 @@ namespace Lannoto.Management.Job.Handler
                         // The job is upserted as skipped before the failure and its errors are
                         // synced to history. errorHistorySync is not null-checked, so a null here
                         // is caught and logged after the upsert has already happened.
-                        archivedJobProvider.UpsertJobAsSkipped(job);
-                        errorHistorySync.JobFailed(new List<Vmb.SharedContracts.Data.Jobs.Job>() { job }, errorMessages);
+                        archivedJobProvider.UpsertJobAsSkipped(job, BaseResult.Failure);
+                        errorHistorySync.JobFailed(new List<Vmb.SharedContracts.Data.Jobs.Job>() { job }, errorMessages, true);
                     }
                 }
                 catch (Exception ex)
@@ -434,7 +433,7 @@ namespace Lannoto.Management.Job.Handler
 
             // errorHistorySync is not null-checked, so a null here throws a NullReferenceException
             // rather than an ArgumentNullException.
-            errorHistorySync.AddJobErrors(errorMessages);
+            errorHistorySync.AddJobErrors(errorMessages, true);
         }
 
     }

@@ -19,13 +19,14 @@ using Lannoto.Contracts.Interfaces.Managers;
 using Lannoto.Contracts.Interfaces.Scheduler;
 using Lannoto.Providers.SblStore;
 using Lannoto.Management.Job.Handler.Enums;
-using Lannoto.Vmb.SharedContracts.Data;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Lannoto.Store.Services.Contracts;
-using Lannoto.Contracts.Mappers;
+using SnapshotResult = Lannoto.Contracts.Data.VSS.SnapshotResult;
+using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
+using OperationControllerStatus = Lannoto.Vmb.SharedContracts.Data.Controllers.OperationControllerStatus;
 
 namespace Lannoto.Management.Job.Handler
 {
@@ -477,7 +478,7 @@ namespace Lannoto.Management.Job.Handler
                 {
                     Job = activeJob.ToSlim(),
                     Progress = activeOperationController.GetProgress(),
-                    Status = activeOperationController.GetOperationStatus()
+                    Status = (Lannoto.Contracts.Data.Controllers.OperationControllerStatus)activeOperationController.GetOperationStatus()
                 });
             }
 

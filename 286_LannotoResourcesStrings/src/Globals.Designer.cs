@@ -32,6 +32,12 @@ namespace Lannoto.Resources.Strings {
             }
         }
         
+        public static string MSP_Connection_Status {
+            get {
+                return ResourceManager.GetString("MSP_Connection_Status", resourceCulture);
+            }
+        }
+        
         public static string AddedDefaultMaintenancePolicies {
             get {
                 return ResourceManager.GetString("AddedDefaultMaintenancePolicies", resourceCulture);

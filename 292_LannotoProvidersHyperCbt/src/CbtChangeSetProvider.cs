@@ -4,7 +4,6 @@ using System.IO;
 using System.Collections;
 using System.Linq;
 using System.Reflection;
-using Lannoto.Base.Diagnostics;
 using Lannoto.Base.IO;
 using Lannoto.Contracts.Data.BackupData;
 using Lannoto.Contracts.Data.CBT;
@@ -20,6 +19,8 @@ using Lannoto.Contracts.Data.Jobs.PreloadedConfig;
 using Lannoto.Contracts.Data.DataStructures;
 using Lannoto.Contracts.Data.HostManagement;
 using System.Management.Automation;
+using Job = Lannoto.Contracts.Data.Jobs.Job;
+using HostOperatingSystemType = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType;
 
 namespace Lannoto.Providers.HyperCbt
 { 
@@ -584,7 +585,7 @@ namespace Lannoto.Providers.HyperCbt
                                     var deleteEx = default(Exception);
                                     // A failed delete is only logged. The drive's status is still
                                     // reset below.
-                                    if (!changeSet.Delete(ref deleteEx))
+                                    if (!changeSet.Delete(out deleteEx))
                                     {
                                         this.Log(MethodBase.GetCurrentMethod().Name, "ERROR WHILE DELETING TRACKING FILE: " + changeSet.TrackingFile.FullPath, deleteEx);
                                     }
@@ -826,7 +827,7 @@ namespace Lannoto.Providers.HyperCbt
                 Log(methodName, "Drive: " + backupFile.SourceFilePath);
 
                 List<long> mismatches = null;
-                var match = dtProvider.StealthModeCompare(stealthModeDb, ref mismatches, ref bitsSet, ref bitsNotSet);
+                var match = dtProvider.StealthModeCompare(stealthModeDb, out mismatches, out bitsSet, out bitsNotSet);
                 int exceededZeroCount = 0;
                 bool sendErrorReport = false;
                 if (match)
@@ -842,7 +843,7 @@ namespace Lannoto.Providers.HyperCbt
                     if (mismatches.Count > 0)
                     {
                         Log(methodName, "Processing mismatched offsets: " + mismatches);
-                        dtProvider.ProcessDtCbtMismatch(mismatches, ref exceededZeroCount);
+                        dtProvider.ProcessDtCbtMismatch(mismatches, out exceededZeroCount);
 
                         //Fast forward the count reset
                         Log(methodName, "Last time exceeded report count = " + this.lastTimeExceededReportCount 
@@ -1228,10 +1229,10 @@ namespace Lannoto.Providers.HyperCbt
 
                 this.Log(methodName, "Drive is on a CSV, checking for redirected access");
 
-                HostOperatingSystemType currentOs = hostEnvironmentProvider.GetOperatingSystem();
+                HostOperatingSystemType currentOs = hostEnvironmentProvider.GetOperatingSystem(null);
                 // This relies on the enum order of HostOperatingSystemType putting older systems
                 // below Server2012.
-                if (currentOs < HostOperatingSystemType.Server2012)
+                if (currentOs < HostOperatingSystemType.WindowsServer2012)
                 {
                     this.Log(methodName, "Current OS does not support redirected/block-redirected access");
                     return false;
@@ -1281,7 +1282,7 @@ namespace Lannoto.Providers.HyperCbt
                     return true; //true drive is being (block) redirected. CBT is also tangled, as we speak!
                 }
 
-                if (currentOs != HostOperatingSystemType.Server2012R2)
+                if (currentOs != HostOperatingSystemType.WindowsServer2012R2)
                 {
                     this.Log(methodName, "PS cmdlet not supported on non-Windows2012 R2 OS, not running checks");
                     return false;

@@ -27,6 +27,8 @@ using Newtonsoft.Json;
 
 namespace Lannoto.Providers.MspClient
 {
+    using Constants = WelleRix.Contracts.Dto.Constants.Constants;
+
     public partial class MspApiClientProvider : IMspApiClientProvider
     {
         /// <summary>

@@ -5,23 +5,18 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading;
-using Lannoto.Base.Errors.Exceptions;
 using Lannoto.Base.IO;
 using Lannoto.Base.Security;
 using Lannoto.Base.Utilities;
 using Lannoto.Base.Utilities.DataSerializers;
 using Lannoto.Base.Utilities.ExtensionMethods;
 using Lannoto.Contracts.Data;
-using Lannoto.Contracts.Data.Backups;
-using Lannoto.Contracts.Data.Base.Secrets;
 using Lannoto.Contracts.Data.Callbacks;
 using Lannoto.Contracts.Data.History;
 using Lannoto.Contracts.Data.HttpClient;
 using Lannoto.Contracts.Data.Jobs;
 using Lannoto.Contracts.Data.MspClient;
-using Lannoto.Contracts.Data.MspClient.OmsMetaDataCollection;
 using Lannoto.Contracts.Data.SPLA2;
-using Lannoto.Contracts.Data.Storage;
 using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Logging;
@@ -30,7 +25,6 @@ using WelleRix.Contracts.Dto.AgentApi.Access;
 using WelleRix.Contracts.Dto.AgentApi.Alert;
 using WelleRix.Contracts.Dto.AgentApi.Billing;
 using WelleRix.Contracts.Dto.AgentApi.Infrastructure;
-using WelleRix.Contracts.Dto.AgentApi.OnlineBackup;
 using WelleRix.Contracts.Dto.AgentApi.SyncError;
 using WelleRix.Contracts.Dto.Constants;
 using WelleRix.Contracts.Dto.Enums.Common;
@@ -39,12 +33,13 @@ using WelleRix.Contracts.Dto.RulesOfEngagement;
 using Newtonsoft.Json;
 
 using Lannoto.Providers.MspClient.Helpers;
-using Lannoto.Providers.MspClient.Instructions;
 using Lannoto.Providers.MspClient.Mappers;
 using Lannoto.Resources.Strings;
 
 namespace Lannoto.Providers.MspClient
 {
+    using Constants = WelleRix.Contracts.Dto.Constants.Constants;
+
     public partial class MspApiClientProvider : IMspApiClientProvider
     {
         #region Public Methods

@@ -11,6 +11,9 @@ using Lannoto.Providers.MspClient.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
+using ClusterVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterVmIdentifier;
+using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
+using InfrastructureSummary = Lannoto.Contracts.Data.HostManagement.InfrastructureSummary;
 
 namespace Lannoto.Providers.MspClient
 {
@@ -44,10 +47,10 @@ namespace Lannoto.Providers.MspClient
             using (var config = providerFactory.Config.GetConfigUow())
             {
                 hostClusters = config.Clusters.GetDetailsOnly().ToList();
-                hosts = config.Hosts.GetBase(hydrateLicenseKeyId: true);
+                hosts = config.Hosts.GetHostDetailsOnly().ToList();
                 notificationSettings = config.NotificationSettings.Get().ToList();
 
-                vms = config.VirtualMachines.GetBase().ToList();
+                vms = config.VirtualMachines.GetVmsBase().ToList();
                 // Each distinct license id used by a VM is looked up and verified once. Distinct
                 // compares ordinally, so ids that differ only in case are looked up separately.
                 foreach (string licenseId in vms.Where(x => !string.IsNullOrEmpty(x.LicenseId)).Select(y => y.LicenseId).Distinct())
@@ -69,7 +72,7 @@ namespace Lannoto.Providers.MspClient
                             // list.
                             try
                             {
-                                providerFactory.LicensingProvider.VerifyLicenseKey(license.SignedLicenseKey, false, null, ref licenseVerificationDetails, ref cannotUseLicenseKey);
+                                providerFactory.LicensingProvider.VerifyLicenseKey(license.SignedLicenseKey, false, null, out licenseVerificationDetails, out cannotUseLicenseKey);
                                 license.Verified = licenseVerificationDetails.Verified;
                                 // A failure reason is copied only when verification gave an
                                 // explicit false. A null result leaves the reason at whatever the

@@ -27,6 +27,7 @@ using Newtonsoft.Json;
 using System.Threading;
 using System.Timers;
 using Timer = System.Timers.Timer;
+using SubscriptionStatus = WelleRix.Contracts.Dto.Enums.Common.SubscriptionStatus;
 
 namespace Lannoto.Providers.MspClient
 {
@@ -449,12 +450,12 @@ namespace Lannoto.Providers.MspClient
                 // still holds back the next unforced attempt for a full interval.
                 lastSuccessfulSplaCall = DateTime.UtcNow;
 
-                using (var configUow = this.providerFactory.Config.GetConfigUow(autoSave: false))
+                using (var configUow = this.providerFactory.Config.GetConfigUow())
                 {
                     // Hosts on an SPLA licence or a Free edition licence are the ones that may be
                     // moved onto the cloud SPLA key.
                     var licenses = configUow.Licenses.Get(false).Where(license => license.Spla2 || license.Edition == LicenseKeyEdition.Free).ToList();
-                    var hosts = configUow.Hosts.GetBase(false, activeOnly: true).ToList();
+                    var hosts = configUow.Hosts.GetHostDetailsOnly().ToList();
                     var removedLicenses = licenses.Where(license => license.Spla2).ToList();
                     var hostsRequireNewLicenses = new List<HostBase>();
                     var hostLicensesToRemove = new List<HostBase>();
@@ -516,7 +517,7 @@ namespace Lannoto.Providers.MspClient
                                 splaLicenseFromCloudApi.Spla = false;
                                 splaLicenseFromCloudApi.Spla2 = true;
                                 splaLicenseFromCloudApi.ExpiryDate = splaKeyFromCloud.ExpiryDate;
-                                configUow.Licenses.Upsert(splaLicenseFromCloudApi, unprotectAndProtect: true, autoSave: true, skipEditionOverride: true, skipActivate: false); // do not skip activation in this case since it is the spla license on boot
+                                configUow.Licenses.Upsert(splaLicenseFromCloudApi, false, false, false, false); // do not skip activation in this case since it is the spla license on boot
                                 this.Log(MethodBase.GetCurrentMethod().Name, $"Upserted License ID {splaLicenseFromCloudApi.LicenseKey}");
                             }
 
@@ -563,7 +564,7 @@ namespace Lannoto.Providers.MspClient
                 // reach the catch below.
                 Task.Factory.StartNew(() =>
                 {
-                    this.configSync.SyncConfiguration(mspPushRequired: false);
+                    this.configSync.SyncConfiguration();
                 });
 
                 this.providerFactory.MspProvider.SafePortalSendInfrastructureAsync(false);
@@ -590,12 +591,12 @@ namespace Lannoto.Providers.MspClient
                 this.Log(MethodBase.GetCurrentMethod().Name, "Resetting SPLA");
 
                 // Currently just handle removing all SPLA licenses
-                using (var configUow = this.providerFactory.Config.GetConfigUow(autoSave: false))
+                using (var configUow = this.providerFactory.Config.GetConfigUow())
                 {
-                    var licenses = configUow.Licenses.Get(includeObjectGraph: false).Where(x => x.Spla2).ToList();
+                    var licenses = configUow.Licenses.Get(false).Where(x => x.Spla2).ToList();
                     foreach (var license in licenses)
                     {
-                        foreach (var host in configUow.Hosts.GetByLicenseKey(license.LicenseKey, loadReferences: false))
+                        foreach (var host in configUow.Hosts.GetByLicenseKey(license.LicenseKey))
                         {
                             configUow.VirtualMachines.UpdateLicenseKeyIdByHostId(host.ID, null);
                             configUow.Hosts.DeleteLicense(host.ID);
@@ -604,7 +605,7 @@ namespace Lannoto.Providers.MspClient
 
                         // The licence is deleted only after its hosts are detached, so no host is
                         // left pointing at a missing licence.
-                        configUow.Licenses.Delete(license.LicenseKey, autoSave: false);
+                        configUow.Licenses.Delete(license.LicenseKey);
                         Log(MethodBase.GetCurrentMethod().Name, $"Deleted SPLA License: {license.LicenseKey}");
                     }
 
@@ -613,7 +614,7 @@ namespace Lannoto.Providers.MspClient
 
                 Task.Factory.StartNew(() =>
                 {
-                    this.configSync.SyncConfiguration(mspPushRequired: false);
+                    this.configSync.SyncConfiguration();
                 });
 
                 Log(MethodBase.GetCurrentMethod().Name, "SPLA Reset Successful");

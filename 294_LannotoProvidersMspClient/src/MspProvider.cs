@@ -1212,7 +1212,7 @@ namespace Lannoto.Providers.MspClient
 
                 try
                 {
-                    var mappedError = Base.Errors.ErrorMessageHandler.BuildFromException(DateTime.Now, ex, string.Empty, Contracts.Data.Messages.ErrorMessageOperationType.Unknown, Contracts.Data.Messages.ErrorMessageSeverity.Error, false);
+                    var mappedError = Base.Errors.ErrorMessageHandler.BuildFromException(DateTime.Now, ex, string.Empty, Contracts.Data.Messages.ErrorMessageOperationType.Default, Contracts.Data.Messages.ErrorMessageSeverity.Error, false);
 
                     ack.ResponseError = CmcErrorNotificationMapper.Map(mappedError, Utilities.ProductName);
                 }

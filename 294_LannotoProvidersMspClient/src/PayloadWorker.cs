@@ -2,7 +2,6 @@ using Lannoto.Base.Security;
 using Lannoto.Common.Encryption;
 using Lannoto.Contracts;
 using Lannoto.Contracts.Data;
-using Lannoto.Contracts.Data.BackupManagement;
 using Lannoto.Contracts.Data.DataTransfer;
 using Lannoto.Contracts.Data.DriveManagement;
 using Lannoto.Contracts.Data.Jobs;
@@ -34,9 +33,20 @@ using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Lannoto.Vmb.SharedContracts.Data.Cdp;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using IProviderFactory = Lannoto.Contracts.Interfaces.IProviderFactory;
+using Job = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
+using JobType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobType;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
+using JobSubOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobSubOperationType;
+using BackupParameters = Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters.BackupParameters;
+using OffsiteCopyParameters = Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters.OffsiteCopyParameters;
+using OffsiteRestoreParameters = Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters.OffsiteRestoreParameters;
+using RestoreParameters = Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters.RestoreParameters;
 
 namespace Lannoto.Providers.MspClient
 {
+    using Constants = Lannoto.Contracts.Data.DataTransfer.Constants;
+
     public class PayloadWorker : IPayloadWorker
     {
         private readonly IProviderFactory providerFactory;
@@ -1332,7 +1342,7 @@ namespace Lannoto.Providers.MspClient
             // This is a second accepted form: a key check value of an AES-256 key derived from the
             // password with the dedup pepper over 100000 iterations. Changing the pepper or the
             // count would make every stored hash of this form stop matching.
-            var ecKeyHash = EncryptionKey.Create(EncryptionAlgorithm.AES256, dcryptionKey, Constants.DedupPwdPepper, 100000).GenerateKeyCheckValue().ToString();
+            var ecKeyHash = EncryptionKey.Create(EncryptionAlgorithm.Aes256, dcryptionKey, Constants.DedupPwdPepper, 100000).GenerateKeyCheckValue().ToString();
 
             // The key counts as correct if the instruction's EcHash matches either form. The
             // comparison is ordinal and case-sensitive.

@@ -29,6 +29,7 @@ using WelleRix.Contracts.Dto.PublicApi.Instructions;
 using Newtonsoft.Json;
 using JsonSerializer = Lannoto.Base.Utilities.DataSerializers.JsonSerializer;
 using Timer = System.Timers.Timer;
+using IProviderFactory = Lannoto.Contracts.Interfaces.IProviderFactory;
 
 namespace Lannoto.Providers.MspClient
 {
@@ -953,7 +954,7 @@ namespace Lannoto.Providers.MspClient
                                 // This call blocks until an instruction is available. A null
                                 // result means the queue has been closed, for example by Stop, and
                                 // the handler loop then ends.
-                                var pendingInstruction = pendingInstructions.BlockingDequeue();
+                                var pendingInstruction = pendingInstructions.Dequeue();
                             if (pendingInstruction == null)
                             {
                                 Log(

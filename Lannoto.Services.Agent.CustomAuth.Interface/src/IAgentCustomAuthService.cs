@@ -1,4 +1,5 @@
 using System.ServiceModel;
+using Lannoto.Contracts.Data.Maintenance;
 using Lannoto.Contracts.Data.Services;
 
 namespace Lannoto.Services.Agent.CustomAuth.Interface
@@ -9,18 +10,22 @@ namespace Lannoto.Services.Agent.CustomAuth.Interface
     /// ends. Every call answers with a ServiceReturn whose ReturnResult is OK on success.
     /// </summary>
     [ServiceContract]
-    public interface IAgentCustomAuthService
+    public interface IAgentCustomAuthService : IAgentCustomAuthActivity, IAgentCustomAuthDataSync, IAgentCustomAuthConfigBackup, IAgentCustomAuthVssHandler, IAgentCustomAuthVssQueue, IAgentCustomAuthVolumeBitmapStore, IAgentCustomAuthConnectivity, IAgentCustomAuthDriveManagement, IAgentCustomAuthStoreAuthTokens
     {
-        [OperationContract]
-        ServiceReturn AddStoreAuthToken(string jobId, string authToken);
-
-        [OperationContract]
-        ServiceReturn RemoveStoreAuthToken(string jobId, string authToken);
-
         [OperationContract]
         ServiceReturn DedupServiceAddJobToken(string jobId, string authToken);
 
         [OperationContract]
         ServiceReturn DedupServiceRemoveJobToken(string jobId, string authToken);
+
+        /// <summary>
+        /// A backup agent reports the stage its maintenance routine has reached; the agent answers
+        /// with the stage it holds for that backup agent (None once maintenance is over).
+        /// </summary>
+        [OperationContract]
+        ServiceReturn UpdateBackupAgentMaintenanceStatus(string backupAgentId, MaintenanceStatus maintenanceStatus);
+
+        [OperationContract]
+        ServiceReturn<MaintenanceStatus> GetAgentMaintenanceRoutineStatus(string backupAgentId);
     }
 }

@@ -15,6 +15,7 @@ using System.Linq;
 using Lannoto.Base.Streams;
 using Lannoto.Providers.Vmware.Helpers;
 using Vim25Api;
+using HostOperatingSystemType = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType;
 
 namespace Lannoto.Providers.Vmware.HostEnvironment
 {
@@ -74,45 +75,45 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
 
             if (retVal.StartsWith("5.5"))
             {
-                return HostOperatingSystemType.ESXi55;
+                return HostOperatingSystemType.VSphere55;
             }
 
             if (retVal.StartsWith("6.0"))
             {
-                return HostOperatingSystemType.ESXi60;
+                return HostOperatingSystemType.VSphere60;
             }
             if (retVal.StartsWith("6.5"))
             {
-                return HostOperatingSystemType.ESXi65;
+                return HostOperatingSystemType.VSphere65;
             }
             if (retVal.StartsWith("6.7"))
             {
-                return HostOperatingSystemType.ESXi67;
+                return HostOperatingSystemType.VSphere67;
             }
             if (retVal.StartsWith("7.0"))
             {
-                return HostOperatingSystemType.ESXi70;
+                return HostOperatingSystemType.VSphere70;
             }
             if (retVal.StartsWith("8.0"))
             {
-                return HostOperatingSystemType.ESXi80;
+                return HostOperatingSystemType.VSphere80;
             }
             if (retVal.StartsWith("9.0"))
             {
-                return HostOperatingSystemType.ESXi90;
+                return HostOperatingSystemType.VSphere90;
             }
 
             // Versions with any other prefix also map to Unknown.
             return HostOperatingSystemType.Unknown;
         }
 
-        public (string name, string type, string version) GetOsVersion(HostBase host)
+        public (string version, string name, string releaseId) GetOsVersion(HostBase host)
         {
             var mB = MethodBase.GetCurrentMethod();
             var retVal = GetVersion(host, mB);
 
-            // Only the version is filled; name and type are always empty.
-            return (string.Empty, string.Empty, retVal);
+            // Only the version is filled; name and release id are always empty.
+            return (retVal, string.Empty, string.Empty);
         }
 
         public bool IsWindows10(string hostAddress, string username, string password)

@@ -671,7 +671,7 @@ namespace Lannoto.Providers.Vmware.InstantBoot
                     L(nameof(Start), "added connection with key {0}", conn.diskKey);
                     // open backup disk
                     L(nameof(Start), "opening virtual disk from backup");
-                    conn.onePassStream = new OnePassStream(_storeRestoreSession, file, encryptionKey, false);
+                    conn.onePassStream = new OnePassStream(_storeRestoreSession, file, encryptionKey);
 
                     L(nameof(Start), "creating diff file");
                     var diffPath = Paths.CombineMultiple( tempFolder.FolderPath, uuid + ".diff" );

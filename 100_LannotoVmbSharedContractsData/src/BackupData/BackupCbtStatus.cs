@@ -73,7 +73,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.BackupData
         [EnumMember]
         CbtValidationFailed,
         [EnumMember]
-        CbtRequiredButDisabled
+        CbtRequiredButDisabled,
+        // Appended for the backup provider (254), which names it.
+        [EnumMember]
+        ChangesDetected
     }
 
     /// <summary>

@@ -69,6 +69,19 @@ namespace Lannoto.Vmb.SharedContracts.Data.Cdp
         [EnumMember]
         ChainedMarkerHistoryType,
         [EnumMember]
-        ChainedHistoryType
+        ChainedHistoryType,
+        [EnumMember]
+        FileLevelBackup,
+        // Appended for the backup data manager (218), which names them: ByTime, Forced and
+        // Persistent are the kinds it counts neither as milestones nor as protected data;
+        // IncrementalBackup is what it reads for a history row written without a kind.
+        [EnumMember]
+        ByTime,
+        [EnumMember]
+        Forced,
+        [EnumMember]
+        Persistent,
+        [EnumMember]
+        IncrementalBackup
     }
 }

@@ -11,6 +11,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.Cdp
         [EnumMember]
         DeleteOldBackups,
         [EnumMember]
-        ArchiveOldBackups
+        ArchiveOldBackups,
+        [EnumMember]
+        Undefined,
+        [EnumMember]
+        Primary
     }
 }

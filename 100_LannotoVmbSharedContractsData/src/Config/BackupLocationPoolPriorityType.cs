@@ -11,6 +11,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         NormalPriority,
         [EnumMember]
-        DayPriority
+        DayPriority,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] Custom
     }
 }

@@ -41,7 +41,9 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
             [EnumMember]
             Unknown = 0,
             [EnumMember]
-            Azure = 1
+            Azure = 1,
+            // The MSP client's name for Unknown.
+            None = Unknown
         }
     }
 }

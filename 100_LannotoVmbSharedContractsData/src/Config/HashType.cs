@@ -15,6 +15,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         SignedMD5,
         [EnumMember]
-        Pbkdf2
+        Pbkdf2,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] SHA1
     }
 }

@@ -35,6 +35,55 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         Local,
         [EnumMember]
-        Recovery
+        Recovery,
+        // Appended for the callers that name them; VMWare is the older spelling of VmWare. The
+        // new kinds take values after the MSP client's (20 and up).
+        VMWare = VmWare,
+        [EnumMember]
+        HyperVStandaloneHost = 21,
+        [EnumMember]
+        HyperVHostCluster = 22,
+        [EnumMember]
+        DedicatedHost = 23,
+        [EnumMember]
+        WindowsRemoteAgent = 24,
+        // The MSP configuration provider's spellings of VmWare and HyperVStandaloneHost.
+        VmwareHost = VmWare,
+        HyperVStandAlone = HyperVStandaloneHost,
+        // The job scheduler's (250) names for a Hyper-V host.
+        HypervServer = HyperV,
+        HvHost = HyperV,
+        // The MSP client's (294) spellings.
+        HyperVStandalone = HyperVStandaloneHost,
+        HypervCluster = HyperVHostCluster,
+        Vmware = VmWare,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] ESXI = 13,
+        [EnumMember] VCENTER = 14,
+        [EnumMember] HYPERVISOR = 15,
+        [EnumMember] UNDEFINED = 16,
+        [EnumMember] AgentLocal = 17,
+        [EnumMember] M365 = 18,
+        [EnumMember] Cloud = 19,
+        [EnumMember]
+        VMM = 20,
+        // The snapshot garbage collector's (268) name for the Hyper-V hosts whose VMs it snapshots.
+        VirtualMachine = HyperV,
+        // The config sync's (168) name for a Proxmox host.
+        PROXY = Proxmox,
+        // The job handler's (281) names; Stub is a host no other part names (appended).
+        VMware = VmWare,
+        WINDOWS = HyperV,
+        Server = PhysicalServer,
+        [EnumMember] Stub = 50,
+        // Appended for the restore details provider (218), which names it.
+        [EnumMember] Nutanix = 51,
+        // The instant boot providers' (217) names for the host kinds.
+        HyperVHost = HyperV,
+        VmWareHost = VmWare,
+        ProxmoxHost = Proxmox,
+        MSHVHostType = HyperV,
+        VMwareHostType = VmWare,
+        ProxmoxHostType = Proxmox
     }
 }

@@ -45,6 +45,21 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         Tape,
         [EnumMember]
-        SingleDisk
+        SingleDisk,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] AzureDatacenter,
+        [EnumMember] LocalDrive,
+        [EnumMember] LannotoDestination,
+        [EnumMember] Undefined,
+        // Appended for the backup data restore locator (218), which accepts a Data Domain
+        // location; no location class sets it yet.
+        [EnumMember] DataDomain,
+        // The config sync's (168) upper-case name for a network location.
+        NETWORK = Network,
+        // The names an older profile database stores, which the profile migration (156) parses.
+        FixedDrive = Local,
+        Unc = Network,
+        LannotoServer = Server,
+        AzureBlob = AzureBlobStorage
     }
 }

@@ -15,6 +15,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         MonthlyWeekOfMonth,
         [EnumMember]
-        Daily
+        Daily,
+        // The names the schedule searcher (250) gives the same kinds.
+        ByWeekDay = Weekly,
+        ByDayOfMonth = MonthlyDayOfMonth,
+        ByDayOfWeekOccurance = MonthlyWeekOfMonth
     }
 }

@@ -14,6 +14,11 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         None,
         [EnumMember]
-        Aos
+        Aos,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] SecondaryLocationV9,
+        [EnumMember] LegacyLocation,
+        [EnumMember] CenterDevice,
+        [EnumMember] CenterDeviceBackupManager
     }
 }

@@ -30,6 +30,26 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         /// Appended last so earlier statuses keep their implicit values.
         /// </summary>
         [EnumMember]
-        CdpNotSupported
+        CdpNotSupported,
+        // Appended for the MSP configuration provider, which records these outcomes of applying
+        // a portal template.
+        [EnumMember]
+        Success,
+        [EnumMember]
+        None,
+        [EnumMember]
+        FailedToApply,
+        [EnumMember]
+        OverriddenByAutomaticProductChanges,
+        [EnumMember]
+        OverriddenByAutomaticProductChangesWhileJobInProgress,
+        [EnumMember]
+        OverriddenByAutomaticProductEncryptionKeyNotFound,
+        [EnumMember]
+        OverriddenByAutomaticProductCdpNotSupported,
+        [EnumMember]
+        OverriddenByAdminUser,
+        [EnumMember]
+        PendingResetPermission
     }
 }

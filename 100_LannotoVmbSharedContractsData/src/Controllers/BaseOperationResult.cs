@@ -168,7 +168,11 @@ namespace Lannoto.Vmb.SharedContracts.Data.Controllers
             /// Can't find virtual machine which is part of the backup
             /// </summary>
             VirtualMachineNotFound = 0x2,
-            VssUpgrade = 0x4
+            VssUpgrade = 0x4,
+            // Appended for the job handler (281): the machine moved to another host, and its
+            // concurrency was set below zero (values chosen in this build).
+            VmMoved = 0x8,
+            NegativeConcurrencyChanged = 0x10
         }
     }
 }

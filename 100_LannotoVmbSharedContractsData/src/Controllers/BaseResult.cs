@@ -39,6 +39,29 @@ namespace Lannoto.Vmb.SharedContracts.Data.Controllers
         [EnumMember]
         NoReplication,
         [EnumMember]
-        Password
+        Password,
+        [EnumMember]
+        SuccessWithWarnings,
+        [EnumMember]
+        Incomplete,
+        [EnumMember]
+        NotAvailable,
+        [EnumMember]
+        Corrupted,
+        // Appended for the job scheduler (250): a scheduled job that found another of its kind
+        // still running or queued. Failure is the name the scheduler and job handler give Failed.
+        [EnumMember]
+        TriggeredButAlreadyRunning,
+        Failure = Failed,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] Warning = 19,
+        [EnumMember] NotRun = 20,
+        [EnumMember] Warnings = 21,
+        [EnumMember] Cancelled = 22,
+        [EnumMember] Undefined = 23,
+        [EnumMember] ErrorOperationCancelled = 24,
+        [EnumMember] Fail = 25,
+        // The data sync's (168) name for a job still running.
+        Running = InProgress
     }
 }

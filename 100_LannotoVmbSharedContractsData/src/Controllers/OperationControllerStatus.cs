@@ -9,5 +9,13 @@ namespace Lannoto.Vmb.SharedContracts.Data.Controllers
         Processing,
         Processed,
         Paused,
+        // Appended for the MSP client (294), which names them.
+        CancellationRequested,
+        Running,
+        PausedWaitingMoreDataBlocks,
+        Initialising,
+        // The job handler's (281) names for a controller that has started its work.
+        StartedWithAuth = Running,
+        StartedWithoutAuth = Processing
     }
 }

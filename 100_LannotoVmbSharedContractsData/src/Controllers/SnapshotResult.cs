@@ -18,5 +18,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.Controllers
         CrashConsistent = 3,
         [EnumMember]
         Removed = 4,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] NotNecessary = 5,
+        [EnumMember] Failed = 6,
+        [EnumMember] Partial = 7,
+        [EnumMember] Undefined = 8
     }
 }

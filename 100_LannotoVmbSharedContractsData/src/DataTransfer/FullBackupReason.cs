@@ -22,6 +22,9 @@ namespace Lannoto.Vmb.SharedContracts.Data.DataTransfer
         [EnumMember]
         UpgradeForced = 7,
         [EnumMember]
-        MaliciousDelta = 8
+        MaliciousDelta = 8,
+        // Appended for the backup data manager (218): the full copy that starts a yearly group.
+        [EnumMember]
+        YearlyGroup = 9
     }
 }

@@ -105,6 +105,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.HostManagement
         WindowsNanoServer2016 = 29,
         [EnumMember]
         Hyper_V = 35,
+        // Just above the Windows values (all below 49): the backup provider (254) takes hosts
+        // from WindowsServer2012 up to it as Hyper-V hosts.
+        [EnumMember]
+        WSConnectorMin = 49,
         // Linux distributions, at 100 and above, outside the Windows and vSphere ranges.
         [EnumMember]
         UltimateCore = 100,
@@ -140,6 +144,57 @@ namespace Lannoto.Vmb.SharedContracts.Data.HostManagement
         [EnumMember]
         WindowsServer2012R2Core = 33,
         [EnumMember]
-        Windows10 = 34
+        Windows10 = 34,
+        // Appended for the callers that name them (values chosen in this build: Windows kinds inside the
+        // Windows range below 50, the Elastic Linux NAS with the Linux distributions).
+        [EnumMember]
+        Windows = 36,
+        [EnumMember]
+        WindowsClient7 = 37,
+        [EnumMember]
+        WindowsClient8 = 38,
+        [EnumMember]
+        WindowsClient8_1 = 39,
+        [EnumMember]
+        WindowsClient10 = 43,
+        [EnumMember]
+        WindowsClient11 = 44,
+        [EnumMember]
+        WindowsClient12 = 45,
+        [EnumMember]
+        WindowsVirtualServer2008 = 46,
+        [EnumMember]
+        WindowsVirtualServer2008R2 = 47,
+        [EnumMember]
+        WindowsVirtualServer2012 = 48,
+        [EnumMember]
+        LinuxElastic = 104,
+        // No operating system given: the connection managers' default, where any local agent serves.
+        [EnumMember]
+        NullType = -1,
+        // The job scheduler (250) groups backups of Hyper-V hosts from 2016 to 2019.
+        HyperVWin2016 = WindowsServer2016,
+        HyperVWin2019 = WindowsServer2019,
+        // The agent installer's (255) server kinds; values chosen in this build in a free slot below 10.
+        [EnumMember]
+        Server_2008_R2_or_Newer = 7,
+        [EnumMember]
+        Server_FailoverCluster_2008_or_Newer = 8,
+        [EnumMember]
+        Server_2019_or_Newer = 9,
+        // The VSS manager's (268) names for its host generations: down-level 2008 hosts (no CBT,
+        // below every later server), 2012 hosts and non-clustered Windows 8 hosts.
+        Win2008 = WindowsServer2008R2,
+        Win2012 = WindowsServer2012,
+        Win8NotClustered = WindowsClient8,
+        // The snapshot queue's (276) names for the server generations it groups, in the order
+        // its range check relies on.
+        Win2008R2Std = WindowsServer2008R2,
+        Win2012Std = WindowsServer2012,
+        Win2012R2Std = WindowsServer2012R2,
+        // The config sync's (168) spelling of the Ubuntu distribution.
+        Ubuntu = Unbuntu,
+        // The job handler (281) runs jobs of container hosts one at a time (value chosen in this build).
+        [EnumMember] Container = 120
     }
 }

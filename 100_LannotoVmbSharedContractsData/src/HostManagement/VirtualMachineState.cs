@@ -28,6 +28,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.HostManagement
         /// <summary>
         /// Not known yet: the state before the agent has reported one
         /// </summary>
-        Undefined
+        Undefined,
+        /// <summary>
+        /// Running, with Hyper-V reporting a critical condition (its "Running-Critical" state)
+        /// </summary>
+        RunningCritical
     }
 }

@@ -125,6 +125,75 @@ namespace Lannoto.Vmb.SharedContracts.Data.Jobs
         [EnumMember]
         RestoreFull = 57,
         [EnumMember]
-        RestoreByExpress = 58
+        RestoreByExpress = 58,
+        // Appended for the activity processor, which hides pending jobs of these types: a job that
+        // cannot run yet, and a job grouping a hypervisor with its cluster.
+        [EnumMember]
+        JobUnexecutable = 59,
+        [EnumMember]
+        UnionHypervisorAndCluster = 60,
+        // The name most callers give the offsite copy job.
+        OffsiteCopy = OffsiteBackup,
+        // The names the maintenance scheduler (205) gives the jobs its routines run.
+        ExecuteRetentionCleanup = RetentionCleanup,
+        ExecuteBackupConfigRoutine = ConfigBackup,
+        ExecuteVirtualDiskOptimizationNoWarning = BackupLocationOptimization,
+        // The names the job scheduler (250) gives its scheduled jobs: a sandbox restore is a
+        // restore (under a new name), a startup verification boots a backup to verify it.
+        Cdp = CdpBackup,
+        OffsiteBackupCopy = OffsiteBackup,
+        SandboxRestore = Restore,
+        StartupVerification = Verification,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] BackupHyperV = 61,
+        [EnumMember] BackupVmware = 62,
+        [EnumMember] ReplicationHyperV = 63,
+        [EnumMember] ReplicationVmware = 64,
+        [EnumMember] ActiveSync = 65,
+        [EnumMember] ReplicationPlannedFailover = 66,
+        [EnumMember] BackupAgentVhdOnLocalDrive = 67,
+        [EnumMember] BackupCloud = 68,
+        [EnumMember] ReplicationCloud = 69,
+        [EnumMember] ActiveSyncCloud = 70,
+        [EnumMember] BackupAgentFile = 71,
+        [EnumMember] BackupAgentFolder = 72,
+        [EnumMember] BackupAgentPhysical = 73,
+        [EnumMember] SbsCohoAddition = 74,
+        [EnumMember] SbsCohoDeletion = 75,
+        [EnumMember] RecoveryRealVm = 76,
+        [EnumMember] RecoveryNutanix = 77,
+        [EnumMember] RecoveryAzure = 78,
+        [EnumMember] Undefined = 79,
+        [EnumMember] Retention = 80,
+        [EnumMember] LocalRetentionMerge = 81,
+        [EnumMember] LannotoSelfBackup = 82,
+        // A primary backup, and a restore from an offsite location.
+        BackupToDisk = Backup,
+        [EnumMember] OptimizeOffsite = 84,
+        OffsiteRestore = SecondaryRemoteRestore,
+        // The upper-case name some callers (168, 281) give a backup.
+        BACKUP = Backup,
+        // The job handler's (281) names: other spellings of the types above, and the types it
+        // names that no other part does (values chosen in this build, from 200).
+        Offsite = OffsiteBackup,
+        OffSiteCopy = OffsiteBackup,
+        OFFSITE_COPY = OffsiteBackup,
+        ConfigSync = ConfigBackup,
+        InstantRecovery = InstantBoot,
+        INSTANT_RESTORE = InstantBoot,
+        RestoreFiles = VmFileRestore,
+        RESTORE = Restore,
+        CDP_REPLICATE = Replication,
+        [EnumMember] Cleanup = 200,
+        [EnumMember] PerformanceTest = 201,
+        [EnumMember] Virtualise = 202,
+        [EnumMember] CopyReplica = 203,
+        [EnumMember] RESTORE_AND_START = 204,
+        [EnumMember] FLUSH_CLUSTER_CONFIG = 205,
+        [EnumMember] MODIFY_OS_SERVICES = 206,
+        [EnumMember] AGENT_VM_NAME_RESET_REGISTRY_CHANGE = 207,
+        [EnumMember] CREATE_NEW_CLUSTER = 208,
+        [EnumMember] ADD_BARE_METAL_RECOVERY_TEMPLATE_TEST = 209,
+        [EnumMember] BACKFLUSH = 210
     }
 }

@@ -39,6 +39,28 @@ namespace Lannoto.Vmb.SharedContracts.Data.Jobs
         [EnumMember]
         ReplicationStop = 11,
         [EnumMember]
-        RemoteBackupAsDiff = 12
+        RemoteBackupAsDiff = 12,
+        // Appended for the MSP configuration provider, which leaves file level restore schedules alone.
+        [EnumMember]
+        FileLevelRestore = 13,
+        // Appended for the job scheduler (250): a backup that also replicates, and its name for a
+        // sandbox restore.
+        [EnumMember]
+        Replication = 14,
+        Sandbox = SandboxRestore,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] Backup = 15,
+        [EnumMember] InitialCopy = 16,
+        [EnumMember] IncrementalSync = 17,
+        [EnumMember] ReverseReplication = 18,
+        [EnumMember] Continuous = 19,
+        [EnumMember] Undefined = 20,
+        // A plain primary job.
+        Primary = None,
+        // The job handler's (281) names for the same kinds.
+        RunOnceReplication = Replication,
+        BACKUP_WITH_REPLICATION = Replication,
+        UNDEFINED_OR_DEFAULT = None,
+        Any = None
     }
 }

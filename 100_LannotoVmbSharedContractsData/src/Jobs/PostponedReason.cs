@@ -17,6 +17,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Jobs
         [EnumMember]
         HealBlocks,
         [EnumMember]
-        DueToFailedGettingCbt
+        DueToFailedGettingCbt,
+        // The job handler's (281) name for no reason.
+        Unknown = None
     }
 }

@@ -25,6 +25,28 @@ namespace Lannoto.Vmb.SharedContracts.Data.Jobs
         [EnumMember]
         OnlineBackupPermissionRequest,
         [EnumMember]
-        Unattended
+        Unattended,
+        // Appended for the activity processor, which hides pending jobs of these triggers: jobs
+        // the agent queues at its start and jobs waiting in a queue behind another.
+        [EnumMember]
+        OnStartup,
+        [EnumMember]
+        Queuing,
+        // The name the maintenance scheduler (205) gives a scheduled trigger.
+        Scheduled = Schedule,
+        // The job scheduler's (250) names: no trigger due, and a continuous-protection milestone.
+        None = Unknown,
+        ScheduledMilestone = Cdp,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] NewVmInBackedUpGroup = 11,
+        [EnumMember] VmAssociation = 12,
+        [EnumMember] Api = 13,
+        // The job handler's (281) names: API, user and backup schedules, continuous protection,
+        // and a mesh trigger no other part names (appended).
+        API = ExternalApi,
+        UserSchedule = Schedule,
+        ScheduledBackup = Schedule,
+        CdpSchedule = Cdp,
+        [EnumMember] Mesh = 50
     }
 }

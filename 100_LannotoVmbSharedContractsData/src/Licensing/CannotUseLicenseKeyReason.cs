@@ -27,6 +27,17 @@ namespace Lannoto.Vmb.SharedContracts.Data.Licensing
         [EnumMember]
         LicenseAlreadyInUse,
         [EnumMember]
-        BreaksNodeSpecification
+        BreaksNodeSpecification,
+        // Appended for the licensing provider (210), which names them.
+        [EnumMember]
+        TheGivenKeyConfigurationIsInvalid,
+        [EnumMember]
+        SubscriptionPortalCommError,
+        [EnumMember]
+        NotValidForThisVmbVersion,
+        [EnumMember]
+        LicenseExpired,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] UnknownError
     }
 }

@@ -7,6 +7,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Licensing
     {
         Unknown = 0,
         Rentevan = 1,
-        PerHost
+        PerHost,
+        // Appended for the licensing provider (210), which names them.
+        PerVM
     }
 }

@@ -35,6 +35,38 @@ namespace Lannoto.Vmb.SharedContracts.Data.Licensing
         [EnumMember]
         Hyperconverged,
         [EnumMember]
-        Business3
+        Business3,
+        // Appended for the callers that name them.
+        [EnumMember]
+        Free,
+        [EnumMember]
+        Professional,
+        [EnumMember]
+        Desktop,
+        // Appended for the licensing provider (210), which names them.
+        [EnumMember]
+        None,
+        [EnumMember]
+        StandardEdition,
+        [EnumMember]
+        CloudEdition,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] TrialV2,
+        // The central monitoring provider (207) passes test-mode licences through unverified.
+        [EnumMember]
+        TestMode,
+        // Appended for the backup provider (254), which names them.
+        [EnumMember]
+        Pro,
+        [EnumMember]
+        MSPV8,
+        // Appended for the profile migration (156), which names them.
+        [EnumMember]
+        Ultimate,
+        [EnumMember]
+        LimitedFree,
+        // Appended for the metrics provider (133), which names them.
+        [EnumMember]
+        Evaluation
     }
 }

@@ -20,6 +20,11 @@ namespace Lannoto.Vmb.SharedContracts.Data.Licensing
         /// A key bought for one VM; it stays with the VM when the VM moves to an unlicensed node.
         /// </summary>
         [EnumMember]
-        IndividualKey
+        IndividualKey,
+        // Appended for the metrics provider (133), which names them.
+        [EnumMember]
+        SPLA2,
+        [EnumMember]
+        PerpetualWithSMA
     }
 }

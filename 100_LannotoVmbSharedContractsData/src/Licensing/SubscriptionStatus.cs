@@ -15,6 +15,15 @@ namespace Lannoto.Vmb.SharedContracts.Data.Licensing
         NoSubscription,
         SubscriptionOverDue,
         LicenseNotLinkedToSubscription,
-        EndOfSubscriptionFinalRenewal
+        EndOfSubscriptionFinalRenewal,
+        // Appended for the licensing provider (210), which names them.
+        OverSubscribed,
+        TemporarilyAccessible,
+        Disabled,
+        // Appended for the profile migration (156), which names them.
+        NotApplicable,
+        SuspendedDueToGracePeriodExceeded,
+        SubscriptionNotFound,
+        SubscriptionCanceled
     }
 }

@@ -12,6 +12,11 @@ namespace Lannoto.Vmb.SharedContracts.Data.Replication
     public enum ReplicationResponseFlags : uint
     {
         [EnumMember]
-        VmAttached = 0x00000001
+        VmAttached = 0x00000001,
+        [EnumMember]
+        ReplicationNeeded = 0x00000002,
+        // Appended for the job handler (281): the replica was removed.
+        [EnumMember]
+        Removed = 0x00000004
     }
 }

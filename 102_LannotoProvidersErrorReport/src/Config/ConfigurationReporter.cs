@@ -3,16 +3,12 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Linq;
 using System.Reflection;
-using Lannoto.Base.Cryptography;
-using Lannoto.Base.IO.Data.Interfaces;
-using Lannoto.Base.IO.Data.Types;
 using Lannoto.Contracts;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.SandboxRestore;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.ErrorReport;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Contracts.Resources;
 using Lannoto.Providers.CoreStuff;
 using Lannoto.Providers.ErrorReport.Helpers;
 using Lannoto.Store.Contracts;
@@ -23,7 +19,19 @@ using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using Lannoto.Vmb.SharedContracts.Interfaces;
-using Lannoto.Vmb.SharedContracts.Resources;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
+using BackupSchedule = Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule;
+using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
+using CloudBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.CloudBackupLocation;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using LocalBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupLocation;
+using LocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
+using NetworkBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.NetworkBackupLocation;
+using ResetFlag = Lannoto.Vmb.SharedContracts.Data.Config.ResetFlag;
+using S3BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.S3BackupLocation;
+using ScheduleType = Lannoto.Vmb.SharedContracts.Data.Config.ScheduleType;
+using ServerBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.ServerBackupLocation;
+using ServerBackupLocationType = Lannoto.Vmb.SharedContracts.Data.Config.ServerBackupLocationType;
 
 namespace Lannoto.Providers.ErrorReport.Config
 {
@@ -368,7 +376,7 @@ namespace Lannoto.Providers.ErrorReport.Config
 
                         break;
 
-                    case LocationType.OffsiteSource:
+                    case LocationType.Cloud:
                         if (backupLocation is CloudBackupLocation CloudBackupLocation)
                         {
                             resultBuilder.AppendLine(CloudBackupLocation.ToString());
@@ -380,7 +388,7 @@ namespace Lannoto.Providers.ErrorReport.Config
                         }
                         break;
 
-                    case LocationType.S3Cloud:
+                    case LocationType.S3:
                         if (backupLocation is S3BackupLocation s3BackupLocation)
                         {
                             resultBuilder.AppendLine(s3BackupLocation.ToString());
@@ -561,7 +569,7 @@ namespace Lannoto.Providers.ErrorReport.Config
 
                                 break;
 
-                            case NotificationServerType.Event:
+                            case NotificationServerType.EventLog:
 
                                 var eventLogServer = notificationServer as EventLogNotificationServer;
                                 if (eventLogServer != null)
@@ -689,7 +697,7 @@ namespace Lannoto.Providers.ErrorReport.Config
 
                     switch (sandboxRestoreSetting.SandboxRestoreType)
                     {
-                        case SandboxRestoreType.HyperV:
+                        case SandboxRestoreType.TestRestore:
                             sandboxRestoreSchedules.Add(schedule);
                             break;
 
@@ -697,7 +705,7 @@ namespace Lannoto.Providers.ErrorReport.Config
                             sandboxVerificationSchedules.Add(schedule);
                             break;
 
-                        // Sandbox types other than HyperV and Verification are reported with the
+                        // Sandbox types other than TestRestore and Verification are reported with the
                         // regular schedules.
                         default:
                             regularSchedules.Add(schedule);
@@ -770,7 +778,7 @@ namespace Lannoto.Providers.ErrorReport.Config
 
                     switch (backupSchedule.ScheduleType)
                     {
-                        case ScheduleType.Monthly:
+                        case ScheduleType.MonthlyDayOfMonth:
 
                             resultBuilder.AppendLine("\t" + "Day of Month: " + backupSchedule.DayOfMonth);
 
@@ -783,7 +791,7 @@ namespace Lannoto.Providers.ErrorReport.Config
 
                             break;
 
-                        case ScheduleType.MonthlyRelative:
+                        case ScheduleType.MonthlyWeekOfMonth:
 
                             // Values below 5 are printed as the occurrence number, and 5 or above
                             // as Last. For example, 2 prints "2" and 5 prints "Last".
@@ -920,7 +928,7 @@ namespace Lannoto.Providers.ErrorReport.Config
                         resultBuilder.AppendLine();
                     }
 
-                    resultBuilder.AppendLine($" {virtualMachine.VirtualMachineName} : GFS Enabled - {virtualMachine.BackupSettings.GfsArchivalPolicy == GfsArchivalPolicy.Enabled}");
+                    resultBuilder.AppendLine($" {virtualMachine.VirtualMachineName} : GFS Enabled - {virtualMachine.BackupSettings.GfsArchivalPolicy == GfsArchivalPolicy.ArchiveOldBackups}");
                 }
 
                 virtualMachines.Sort((x, y) => x.BackupSettings.SecondaryRetentionDays.CompareTo(y.BackupSettings.SecondaryRetentionDays));
@@ -944,7 +952,7 @@ namespace Lannoto.Providers.ErrorReport.Config
                         resultBuilder.AppendLine();
                     }
 
-                    resultBuilder.AppendLine($" {virtualMachine.VirtualMachineName} : GFS Enabled - {virtualMachine.BackupSettings.GfsArchivalPolicy == GfsArchivalPolicy.Enabled}");
+                    resultBuilder.AppendLine($" {virtualMachine.VirtualMachineName} : GFS Enabled - {virtualMachine.BackupSettings.GfsArchivalPolicy == GfsArchivalPolicy.ArchiveOldBackups}");
                     resultBuilder.AppendLine($" {virtualMachine.VirtualMachineName} : IsImmutable - {virtualMachine.BackupSettings.SecondaryRetentionIsImmutable}");
                 }
 

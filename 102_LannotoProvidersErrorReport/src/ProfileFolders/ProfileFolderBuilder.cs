@@ -7,6 +7,7 @@ using System.Reflection;
 
 using Lannoto.Base.IO;
 using Lannoto.Common.Utils.IO;
+using Paths = Lannoto.Base.IO.Paths;
 using Lannoto.Contracts.Interfaces.ErrorReport;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.PathBuilders;

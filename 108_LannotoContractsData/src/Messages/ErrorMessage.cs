@@ -310,7 +310,9 @@ namespace Lannoto.Contracts.Data.Messages
         Info,
         Warning,
         Error,
-        Critical
+        Critical,
+        // The job handler's (281) upper-case name.
+        ERROR = Error
     }
 
     [DataContract]

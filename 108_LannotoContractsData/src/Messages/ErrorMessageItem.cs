@@ -102,7 +102,21 @@ namespace Lannoto.Contracts.Data.Messages
         EnterpriseDistributeUpdate = 54,
         Repair = 55,
         FreeSpace = 56,
-        StoreCreation = 57
+        StoreCreation = 57,
+        Backup_Unknown = 58,
+        VmReplicationManager_ReplicationBootStatus = 59,
+        VmReplicationManager_HaltBootedVmCmd = 60,
+        VmReplicationManager_DeleteBootedVmCmd = 61,
+        InstallAgent = 62,
+        // The job handler's (281) names: replication and backup errors, and errors of no
+        // particular operation.
+        Replicate = ReplicationError,
+        Backup = BackupError,
+        Unknown = Default,
+        Other = Default,
+        JOB = Default,
+        // The instant boot manager's (217) name for errors while starting an instant boot.
+        StartInstantBoot = InstantBootError
     }
     #endregion enums
 

@@ -7,6 +7,8 @@ using WelleRix.Contracts.Dto.Enums.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
+using TemplateAppliedStatus = Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus;
 
 namespace Lannoto.Providers.MspClient.Configuration.Mappers
 {
@@ -64,7 +66,7 @@ namespace Lannoto.Providers.MspClient.Configuration.Mappers
                 ReverseDeltaResetCount = virtualMachine.BackupSettings.ReverseDeltaResetCount,
                 TruncateLogs = virtualMachine.BackupSettings.TruncateLogs,
                 UseCompression = virtualMachine.BackupSettings.UseCompression,
-                VssAgentStatus = virtualMachine.BackupSettings.VssAgentStatus,
+                VssAgentStatus = (Contracts.Data.Config.VssAgentStatus)virtualMachine.BackupSettings.VssAgentStatus,
                 CdpEnabled = virtualMachine.BackupSettings.CdpEnabled,
                 CdpFrequency = virtualMachine.BackupSettings.CdpFrequency,
                 CdpAppConsistency = virtualMachine.BackupSettings.CdpAppConsistency,
@@ -81,7 +83,7 @@ namespace Lannoto.Providers.MspClient.Configuration.Mappers
         /// Copies the current settings unchanged and records only the template status, the version
         /// and the attempt time.
         /// </summary>
-        public static VirtualMachineBackupSettingsDei MapState(Vmb.SharedContracts.Data.Config.VirtualMachineBackupSettings currentBackupSettings, WelleRix.Contracts.Dto.Enums.Common.TemplateAppliedStatus templateAppliedStatus, string templateVersion)
+        public static VirtualMachineBackupSettingsDei MapState(Vmb.SharedContracts.Data.Config.VirtualMachineBackupSettings currentBackupSettings, TemplateAppliedStatus templateAppliedStatus, string templateVersion = null)
         {
             return new Contracts.Data.Config.DatabaseMappings.VirtualMachineBackupSettingsDei
             {
@@ -96,7 +98,7 @@ namespace Lannoto.Providers.MspClient.Configuration.Mappers
                 ReverseDeltaResetCount = currentBackupSettings.ReverseDeltaResetCount,
                 TruncateLogs = currentBackupSettings.TruncateLogs,
                 UseCompression = currentBackupSettings.UseCompression,
-                VssAgentStatus = currentBackupSettings.VssAgentStatus,
+                VssAgentStatus = (Contracts.Data.Config.VssAgentStatus)currentBackupSettings.VssAgentStatus,
                 CdpEnabled = currentBackupSettings.CdpEnabled,
                 CdpFrequency = currentBackupSettings.CdpFrequency,
                 CdpAppConsistency = currentBackupSettings.CdpAppConsistency,
@@ -109,7 +111,7 @@ namespace Lannoto.Providers.MspClient.Configuration.Mappers
             };
         }
 
-        public static VirtualMachineBackupSettingsDei MapState(VirtualMachineBackupSettingsDei currentBackupSettings, WelleRix.Contracts.Dto.Enums.Common.TemplateAppliedStatus templateAppliedStatus, string templateVersion)
+        public static VirtualMachineBackupSettingsDei MapState(VirtualMachineBackupSettingsDei currentBackupSettings, TemplateAppliedStatus templateAppliedStatus, string templateVersion)
         {
             return new Contracts.Data.Config.DatabaseMappings.VirtualMachineBackupSettingsDei
             {
@@ -190,7 +192,7 @@ namespace Lannoto.Providers.MspClient.Configuration.Mappers
                         break;
                     }
 
-                case Vmb.SharedContracts.Data.Config.ScheduleType.MonthlyDay:
+                case Vmb.SharedContracts.Data.Config.ScheduleType.MonthlyDayOfMonth:
                     {
                         dayIdentifier = cmcSchedule.DayIdentifier;
                         break;

@@ -13,6 +13,14 @@ namespace Lannoto.Contracts.Mappers.Cluster
         /// The hosts are attached as given and not copied. Credentials go through the type-based
         /// converter, which throws on unsupported types.
         /// </summary>
+        /// <summary>
+        /// The cluster's details only, with an empty host list.
+        /// </summary>
+        public static HostCluster ToHostCluster(this Lannoto.Contracts.Data.ConfigCache.Cluster cluster)
+        {
+            return ToHostCluster(cluster, new List<Vmb.SharedContracts.Data.Config.Host>());
+        }
+
         public static HostCluster ToHostCluster(this Lannoto.Contracts.Data.ConfigCache.Cluster cluster, List<Vmb.SharedContracts.Data.Config.Host> hosts)
         {
             if (cluster == null)

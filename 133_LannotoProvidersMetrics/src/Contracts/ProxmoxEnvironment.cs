@@ -18,12 +18,12 @@ namespace Lannoto.Providers.Metrics.Contracts
 
         public ProxmoxEnvironment(PasswordConnectionInfo sshConnectionInfo)
         {
-            _opera = new EnvironmentOpera(connectionInfo: sshConnectionInfo, operaOptions: OperaHelper.ProxmoxOptions);
+            _opera = new EnvironmentOpera(sshConnectionInfo, OperaHelper.ProxmoxOptions);
         }
 
         public IEnumerable<(string node, string storage, string type)> GetStorageResources(HostBase host)
         {
-            var storageResourcesPerHost = _opera.GetHostsDatastoreResources(hosts: new List<HostBase> { host }, storageType: StorageContentType.Images);
+            var storageResourcesPerHost = _opera.GetHostsDatastoreResources(new List<HostBase> { host }, StorageContentType.Images);
 
             // The lookup uses the same host object that went into the request, so its key is
             // always present if the call returns.
@@ -38,7 +38,7 @@ namespace Lannoto.Providers.Metrics.Contracts
         /// </summary>
         public int GetDistinctVmCountForStorage(string node, string storage)
         {
-            return _opera.GetDisksContentFromStorage(localNode: node, storageName: storage).Select(s => s.Vmid).Distinct().Count();
+            return _opera.GetDisksContentFromStorage(node, storage).Select(s => s.Vmid).Distinct().Count();
         }
 
         public string GetReleaseVersion()

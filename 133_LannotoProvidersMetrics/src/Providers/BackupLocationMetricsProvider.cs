@@ -24,7 +24,7 @@ namespace Lannoto.Providers.Metrics.Providers
             var locationsPerDriveRotation = new Dictionary<string, int>();
             var vmsPerBackupLocationType = new Dictionary<string, int>();
 
-            using (var uow = _config.GetConfigUow(ReadOnly: true))
+            using (var uow = _config.GetConfigUow(true))
             {
                 foreach (var backupLocationPool in uow.BackupLocationPools.Get())
                 {

@@ -63,7 +63,7 @@ namespace Lannoto.Providers.Metrics.Providers
             Dictionary<string, (int, int, int)> hostsVmMetricsDetails;
             Dictionary<string, int> hostsVmConfigurationDetails;
 
-            using (var uow = _config.GetConfigUow(ReadOnly: true))
+            using (var uow = _config.GetConfigUow(true))
             {
                 hostsVmMetricsDetails = uow.VirtualMachines.GetHostsVmMetricsDetails();
                 hostsVmConfigurationDetails = uow.VirtualMachines.GetConfiguratedVmsCount();

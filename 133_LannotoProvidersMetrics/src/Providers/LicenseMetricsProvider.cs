@@ -20,7 +20,7 @@ namespace Lannoto.Providers.Metrics.Providers
             var licenseDetails = new List<MetricLicenseDetails>();
             IEnumerable<LicenseDetails> licenses;
 
-            using (var uow = _config.GetConfigUow(ReadOnly: true))
+            using (var uow = _config.GetConfigUow(true))
             {
                 licenses = uow.Licenses.Get();
             }

@@ -107,7 +107,7 @@ namespace Lannoto.Providers.Metrics.Providers
                 Guid.NewGuid(),
                 null,
                 Store.Utils.TimeUtils.Truncate(DateTime.UtcNow),
-                Store.Contracts.SessionType.LocationManagement,
+                Store.Contracts.SessionType.BackupLocationManagement,
                 s3BackupLocation.ToSblBackupLocation(),
                 "VMB9",
                 null,
@@ -127,7 +127,7 @@ namespace Lannoto.Providers.Metrics.Providers
 
         private IEnumerable<BackupLocation> GetS3BackupLocation()
         {
-            using (var uow = _configProvider.GetConfigUow(ReadOnly: true))
+            using (var uow = _configProvider.GetConfigUow(true))
             {
                 // The Where filter is deferred, but Get is evaluated while the unit of work is
                 // open, and the caller enumerates the result after it is closed.

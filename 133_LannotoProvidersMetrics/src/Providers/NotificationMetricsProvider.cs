@@ -25,7 +25,7 @@ namespace Lannoto.Providers.Metrics.Providers
         {
             IEnumerable<NotificationServer> notificationServers;
 
-            using (var uow = _config.GetConfigUow(ReadOnly: true))
+            using (var uow = _config.GetConfigUow(true))
             {
                 notificationServers = uow.NotificationSettings.GetNotificationServers(NotificationServerType.Email);
             }

@@ -20,7 +20,7 @@ namespace Lannoto.Providers.Metrics.Providers
         /// </summary>
         public int GetConfiguredAccountCount() 
         {
-            using (var uow = _configProvider.GetConfigUow(ReadOnly: true))
+            using (var uow = _configProvider.GetConfigUow(true))
             {
                 return uow.UserAccounts.GetAccountCount();
             }

@@ -22,7 +22,7 @@ namespace Lannoto.Providers.Metrics.Providers
             List<Lannoto.Contracts.OffsiteServer.Data.Config.ReplicationHost> replicationHosts;
             Dictionary<string, int> replicationHostCount;
             
-            using (var uow = _configProvider.GetConfigUow(ReadOnly: true))
+            using (var uow = _configProvider.GetConfigUow(true))
             {
                 replicationHosts = uow.ReplicationHosts.Get();
                 replicationHostCount = uow.AccountHostLinks.GetConfiguredByHostIdCount();

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Lannoto.Contracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Data.Storage;
 using Lannoto.Vmb.SharedContracts.Data.Hardware;
 
 namespace Lannoto.Services.UserInterface.Interface.Dto

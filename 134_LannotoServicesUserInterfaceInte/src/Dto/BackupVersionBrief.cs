@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using Lannoto.CommonUtilities.Json;
-using Lannoto.Contracts.Interfaces.Enums;
 
 namespace Lannoto.Services.UserInterface.Interface.Dto
 {

@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using Lannoto.CommonUtilities;
-using Lannoto.Contracts.Interfaces.Enums;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Services.UserInterface.Interface.Helpers;
 
 namespace Lannoto.Services.UserInterface.Interface.Dto
 {

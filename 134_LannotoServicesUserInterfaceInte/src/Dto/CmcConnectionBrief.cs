@@ -23,7 +23,7 @@ namespace Lannoto.Services.UserInterface.Interface.Dto
         /// than the default port.
         /// </summary>
         [DataMember]
-        public int ServerPort = Contracts.Constants.DefaultCommandPort;
+        public int ServerPort = 35710; // the console's default command port (no file holds the constant it named; 180's copy gives 35710)
 
         [DataMember]
         public bool UseIntegratedWindowsSecurity { get; set; }

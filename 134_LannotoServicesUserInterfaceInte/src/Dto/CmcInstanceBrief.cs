@@ -1,7 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using Lannoto.CommonUtilities;
-using Lannoto.Services.UserInterface.Common;
 using Lannoto.Services.UserInterface.Interface.Dto;
 
 namespace Lannoto.Services.UserInterface.Interface.Dto

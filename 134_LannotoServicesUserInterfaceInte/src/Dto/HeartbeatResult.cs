@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Contracts.Logging;
-using Lannoto.Messaging.DataContracts.Hosts;
-using Lannoto.Vmb.SharedContracts.Data.Callbacks;
-using Lannoto.Vmb.SharedContracts.Data.RestoreOperations;
 
 namespace Lannoto.Services.UserInterface.Interface.Dto
 {

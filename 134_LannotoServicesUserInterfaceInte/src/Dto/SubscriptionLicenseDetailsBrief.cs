@@ -1,6 +1,5 @@
 namespace Lannoto.Services.UserInterface.Interface.Dto
 {
-    using Lannoto.Vmb.SharedContracts.License;
     using System.Runtime.Serialization;
 
     [DataContract]

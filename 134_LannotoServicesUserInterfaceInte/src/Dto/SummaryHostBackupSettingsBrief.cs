@@ -1,6 +1,5 @@
 namespace Lannoto.Services.UserInterface.Interface.Dto
 {
-    using Lannoto.Vmb.SharedContracts.Backup;
     using System.Collections.Generic;
     using System.Runtime.Serialization;
 

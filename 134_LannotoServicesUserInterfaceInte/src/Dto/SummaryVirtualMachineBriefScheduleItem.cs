@@ -1,8 +1,5 @@
 namespace Lannoto.Services.UserInterface.Interface.Dto
 {
-    using Lannoto.Vmb.SharedContracts.License;
-    using Lannoto.Vmb.SharedContracts.Schedule;
-    using Lannoto.Vmb.SharedContracts.VirtualMachine;
     using System.Runtime.Serialization;
 
     /// <summary>

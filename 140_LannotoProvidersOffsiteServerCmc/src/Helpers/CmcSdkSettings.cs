@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Configuration;
 using WelleRix.Sdk.Contracts.Data.Settings;
 using WelleRix.Sdk.Contracts.Interfaces.Settings;
 
@@ -43,6 +44,15 @@ namespace Lannoto.Providers.OffsiteServer.CmcLink.Helpers
 
         /// <inheritdoc />
         public List<string> SecureSocketsWhitelistedIssuedTo { get; }
+
+        // Asked for by the console SDK: the platform's address and keys come from the service's settings.
+        public CmcApiKeys CmcApiKeys => new CmcApiKeys(ConfigurationManager.AppSettings["CmcPlatformApiKey"] ?? "", ConfigurationManager.AppSettings["CmcProductApiKey"] ?? "");
+
+        public string PlatformApiUrl => ConfigurationManager.AppSettings["CmcPlatformApiUrl"] ?? "https://platform.lannoto.example";
+
+        public bool EnableMachineEncryption => true;
+
+        public int? SignalerPortOverride => null;
 
         #endregion
     }

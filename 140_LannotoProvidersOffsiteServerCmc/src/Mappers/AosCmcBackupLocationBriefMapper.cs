@@ -1,4 +1,4 @@
-using Lannoto.Contracts.OffsiteServer.Service.Data.Dto.Enums;
+using static Lannoto.Contracts.OffsiteServer.Service.Data.Dto.Enums;
 using WelleRix.Contracts.Dto.Enums.Common;
 using WelleRix.Contracts.Dto.PublicApi.BackupLocation;
 using ServerBackupLocationType = WelleRix.Contracts.Dto.Enums.Common.ServerBackupLocationType;

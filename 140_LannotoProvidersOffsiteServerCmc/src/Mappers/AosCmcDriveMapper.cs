@@ -1,13 +1,13 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Lannoto.Base.IO.Paths;
-using Lannoto.Contracts.OffsiteServer.Service.Data.Dto.Enums;
+using static Lannoto.Base.IO.Paths;
+using static Lannoto.Contracts.OffsiteServer.Service.Data.Dto.Enums;
 using Lannoto.Providers.OffsiteServer.CmcLink.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using WelleRix.Contracts.Dto.Enums.Common;
 using WelleRix.Contracts.Dto.PublicApi.BackupLocation;
-using AosLocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
+using AosLocationType = WelleRix.Contracts.Dto.Enums.Common.BackupLocationType;
 using AosBackupLocationBrief = Lannoto.Contracts.OffsiteServer.Service.Data.Dto.BackupLocationBrief;
 using LocationType = Lannoto.Contracts.OffsiteServer.Service.Data.Dto.Enums.LocationType;
 
@@ -71,8 +71,8 @@ namespace Lannoto.Providers.OffsiteServer.CmcLink.Mappers
                 {
                     Id = backupLocationBrief.Id,
                     Description = cmcVolumeMountPath,
-                    DeviceId = cmcVolumeMountPath.RemoveSlash(),
-                    Name = cmcVolumeMountPath.RemoveSlash(),
+                    DeviceId = BasicPathOps.RemoveSlash(cmcVolumeMountPath),
+                    Name = BasicPathOps.RemoveSlash(cmcVolumeMountPath),
                     Directory = backupLocationBrief.LocationPath.Substring(Path.GetPathRoot(backupLocationBrief.LocationPath).Length),
                     FileSystem = backupLocationBrief.FileSystemType,
                     LocationPath = backupLocationBrief.LocationPath,
@@ -136,8 +136,8 @@ namespace Lannoto.Providers.OffsiteServer.CmcLink.Mappers
                 return new AosBackupLocationBrief
                 {
                     Description = cmcVolumeMountPath,
-                    DeviceId = cmcVolumeMountPath.RemoveSlash(),
-                    Name = cmcVolumeMountPath.RemoveSlash(),
+                    DeviceId = BasicPathOps.RemoveSlash(cmcVolumeMountPath),
+                    Name = BasicPathOps.RemoveSlash(cmcVolumeMountPath),
                     Directory = backupLocationBrief.LocationPath.Substring(Path.GetPathRoot(backupLocationBrief.LocationPath).Length),
                     FileSystem = backupLocationBrief.FileSystemType,
                     LocationPath = backupLocationBrief.LocationPath,

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Lannoto.Contracts.Data.Backup;
 using Lannoto.Contracts.OffsiteServer.Data.AosMspClient;
 using WelleRix.Contracts.Dto.Api;
 using MspDetails = Lannoto.Contracts.OffsiteServer.Data.AosMspClient.AosMspDetails;

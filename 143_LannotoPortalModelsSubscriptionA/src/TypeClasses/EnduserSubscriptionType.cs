@@ -7,7 +7,9 @@ namespace Lannoto.PortalModels.SubscriptionApi.TypeClasses
         /// </summary>
         public enum EnduserSubscriptionType
         {
-            Rentevan_Enduser = 1
+            Rentevan_Enduser = 1,
+            // Appended for the licensing provider (210), which names it.
+            PerVM = 2
         }
     }
 }

@@ -7,6 +7,10 @@ namespace Lannoto.PortalModels.SubscriptionApi.TypeClasses
     {
         Unk = 0,
         Alt = 1,
-        Hor = 2
+        Hor = 2,
+        // Appended for the licensing provider (210), which names them.
+        Undefined = 3,
+        Organization = 4,
+        Distributor = 5
     }
 }

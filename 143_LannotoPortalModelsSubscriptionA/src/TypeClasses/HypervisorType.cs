@@ -9,6 +9,9 @@ namespace Lannoto.PortalModels.SubscriptionApi.TypeClasses
         HyperV = 1,
         VMWare = 2,
         Mixed = 3,
-        Proxmox = 4
+        Proxmox = 4,
+        // Appended for the licensing provider (210), which names them.
+        VMware = VMWare,
+        Xen = 5
     }
 }

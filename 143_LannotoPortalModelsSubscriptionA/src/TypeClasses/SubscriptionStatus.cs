@@ -9,6 +9,14 @@ namespace Lannoto.PortalModels.SubscriptionApi.TypeClasses
         Expired = 2,
         OversubscribedWarning = 3,
         OversubscribedError = 4,
-        Blacklisted = 5
+        Blacklisted = 5,
+        // Appended for the licensing provider (210), which names them.
+        OverSubscribed = 6,
+        TemporarilyAccessible = 7,
+        Disabled = 8,
+        // Appended for the profile migration (156), which names them.
+        SuspendedDueToGracePeriodExceeded = 9,
+        SubscriptionNotFound = 10,
+        SubscriptionCanceled = 11
     }
 }

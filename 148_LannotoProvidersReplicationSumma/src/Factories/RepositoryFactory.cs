@@ -35,7 +35,7 @@ namespace Lannoto.Providers.ReplicationSummary.Factories
             return new Dictionary<Type, Func<IDatabaseContext, IDatabase, object>>
             {
                 { typeof(IInfrastructureSummary), (dbContext, database) => new Infrastructure(dbContext, database, repositoryProvider) },
-                { typeof(IReplication),(dbContext, database) => new Replication(dbContext,database, repositoryProvider) },
+                { typeof(IReplication),(dbContext, database) => new Repositories.Replication(dbContext,database, repositoryProvider) },
                 { typeof(IReplicationTargetHost),(dbContext, database) => new ReplicationTargetHost(dbContext,database, repositoryProvider) }
             };
         }

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Lannoto.Contracts.Data.Database;
-using static Lannoto.Contracts.Data.Database.Enums;
+using Lannoto.Contracts.Data.Database.Enums;
 
 namespace Lannoto.Providers.ReplicationSummary.Helpers
 {
@@ -30,20 +30,20 @@ namespace Lannoto.Providers.ReplicationSummary.Helpers
             /// <summary>
             /// FullName is "Infrastructure.Id", the table-qualified form of Name.
             /// </summary>
-            public static FieldProperty Id = new FieldProperty { Name = "Id", FullName = $"{TableName}.Id", PrimaryKey = true, FieldType = DataType.Long, NotNull = true };
-            public static FieldProperty ClusterId = new FieldProperty { Name = "ClusterId", FullName = $"{TableName}.ClusterId", PrimaryKey = false, FieldType = DataType.Long };
-            public static FieldProperty HostId = new FieldProperty { Name = "HostId", FullName = $"{TableName}.HostId", PrimaryKey = false, FieldType = DataType.Long };
-            public static FieldProperty HostType = new FieldProperty { Name = "HostType", FullName = $"{TableName}.HostType", PrimaryKey = false, FieldType = DataType.Int };
-            public static FieldProperty HostOperatingSystemType = new FieldProperty { Name = "HostOperatingSystemType", FullName = $"{TableName}.HostOperatingSystemType", PrimaryKey = false, FieldType = DataType.Int };
-            public static FieldProperty HostName = new FieldProperty { Name = "HostName", FullName = $"{TableName}.HostName", PrimaryKey = false, FieldType = DataType.Long };
+            public static FieldProperty Id = new FieldProperty { Name = "Id", FullName = $"{TableName}.Id", PrimaryKey = true, FieldType = DataType.Text, NotNull = true };
+            public static FieldProperty ClusterId = new FieldProperty { Name = "ClusterId", FullName = $"{TableName}.ClusterId", PrimaryKey = false, FieldType = DataType.Text };
+            public static FieldProperty HostId = new FieldProperty { Name = "HostId", FullName = $"{TableName}.HostId", PrimaryKey = false, FieldType = DataType.Text };
+            public static FieldProperty HostType = new FieldProperty { Name = "HostType", FullName = $"{TableName}.HostType", PrimaryKey = false, FieldType = DataType.Integer };
+            public static FieldProperty HostOperatingSystemType = new FieldProperty { Name = "HostOperatingSystemType", FullName = $"{TableName}.HostOperatingSystemType", PrimaryKey = false, FieldType = DataType.Integer };
+            public static FieldProperty HostName = new FieldProperty { Name = "HostName", FullName = $"{TableName}.HostName", PrimaryKey = false, FieldType = DataType.Text };
             /// <summary>
             /// Name and FullName use "Hostlabel" with a lower-case l, unlike the member name; code
             /// that matches column names by exact string must use this spelling.
             /// </summary>
-            public static FieldProperty HostLabel = new FieldProperty { Name = "Hostlabel", FullName = $"{TableName}.Hostlabel", PrimaryKey = false, FieldType = DataType.Long };
-            public static FieldProperty VirtualMachineId = new FieldProperty { Name = "VirtualMachineId", FullName = $"{TableName}.VirtualMachineId", PrimaryKey = false, FieldType = DataType.Long };
-            public static FieldProperty VirtualMachineSystemId = new FieldProperty { Name = "VirtualMachineSystemId", FullName = $"{TableName}.VirtualMachineSystemId", PrimaryKey = false, FieldType = DataType.Long };
-            public static FieldProperty VirtualMachineName = new FieldProperty { Name = "VirtualMachineName", FullName = $"{TableName}.VirtualMachineName", PrimaryKey = false, FieldType = DataType.Long };
+            public static FieldProperty HostLabel = new FieldProperty { Name = "Hostlabel", FullName = $"{TableName}.Hostlabel", PrimaryKey = false, FieldType = DataType.Text };
+            public static FieldProperty VirtualMachineId = new FieldProperty { Name = "VirtualMachineId", FullName = $"{TableName}.VirtualMachineId", PrimaryKey = false, FieldType = DataType.Text };
+            public static FieldProperty VirtualMachineSystemId = new FieldProperty { Name = "VirtualMachineSystemId", FullName = $"{TableName}.VirtualMachineSystemId", PrimaryKey = false, FieldType = DataType.Text };
+            public static FieldProperty VirtualMachineName = new FieldProperty { Name = "VirtualMachineName", FullName = $"{TableName}.VirtualMachineName", PrimaryKey = false, FieldType = DataType.Text };
 
             /// <summary>
             /// Order follows the declarations above; any column added as a field must also be added
@@ -72,34 +72,34 @@ namespace Lannoto.Providers.ReplicationSummary.Helpers
         {
             public static string TableName = "ReplicationSummary";
 
-            public static FieldProperty Id = new FieldProperty { Name = "Id", FullName = $"{TableName}.Id", PrimaryKey = true, FieldType = DataType.Long, NotNull = true };
+            public static FieldProperty Id = new FieldProperty { Name = "Id", FullName = $"{TableName}.Id", PrimaryKey = true, FieldType = DataType.Text, NotNull = true };
             /// <summary>
             /// InfrastructureFk is the only NotNull column besides the key, so every summary row
             /// must name an Infrastructure row.
             /// </summary>
-            public static FieldProperty InfrastructureFk = new FieldProperty { Name = "InfrastructureFk", FullName = $"{TableName}.InfrastructureFk", PrimaryKey = false, FieldType = DataType.Long, NotNull = true };
-            public static FieldProperty LastReplicationJobId = new FieldProperty { Name = "LastReplicationJobId", FullName = $"{TableName}.LastReplicationJobId", PrimaryKey = false, FieldType = DataType.Long };
-            public static FieldProperty LastSuccessfulReplicationTime = new FieldProperty { Name = "LastSuccessfulReplicationTime", FullName = $"{TableName}.LastSuccessfulReplicationTime", PrimaryKey = false, FieldType = DataType.Long };
-            public static FieldProperty LastReplicationTime = new FieldProperty { Name = "LastReplicationTime", FullName = $"{TableName}.LastReplicationTime", PrimaryKey = false, FieldType = DataType.Long };
-            public static FieldProperty LastReplicationResult = new FieldProperty { Name = "LastReplicationResult", FullName = $"{TableName}.LastReplicationResult", PrimaryKey = false, FieldType = DataType.Int };
-            public static FieldProperty BootState = new FieldProperty { Name = "BootState", FullName = $"{TableName}.BootState", PrimaryKey = false, FieldType = DataType.Int };
-            public static FieldProperty BootedVmId = new FieldProperty { Name = "BootedVmId", FullName = $"{TableName}.BootedVmId", PrimaryKey = false, FieldType = DataType.Long };
-            public static FieldProperty LastOperationError = new FieldProperty { Name = "LastOperationError", FullName = $"{TableName}.LastOperationError", PrimaryKey = false, FieldType = DataType.Long };
+            public static FieldProperty InfrastructureFk = new FieldProperty { Name = "InfrastructureFk", FullName = $"{TableName}.InfrastructureFk", PrimaryKey = false, FieldType = DataType.Text, NotNull = true };
+            public static FieldProperty LastReplicationJobId = new FieldProperty { Name = "LastReplicationJobId", FullName = $"{TableName}.LastReplicationJobId", PrimaryKey = false, FieldType = DataType.Text };
+            public static FieldProperty LastSuccessfulReplicationTime = new FieldProperty { Name = "LastSuccessfulReplicationTime", FullName = $"{TableName}.LastSuccessfulReplicationTime", PrimaryKey = false, FieldType = DataType.Text };
+            public static FieldProperty LastReplicationTime = new FieldProperty { Name = "LastReplicationTime", FullName = $"{TableName}.LastReplicationTime", PrimaryKey = false, FieldType = DataType.Text };
+            public static FieldProperty LastReplicationResult = new FieldProperty { Name = "LastReplicationResult", FullName = $"{TableName}.LastReplicationResult", PrimaryKey = false, FieldType = DataType.Integer };
+            public static FieldProperty BootState = new FieldProperty { Name = "BootState", FullName = $"{TableName}.BootState", PrimaryKey = false, FieldType = DataType.Integer };
+            public static FieldProperty BootedVmId = new FieldProperty { Name = "BootedVmId", FullName = $"{TableName}.BootedVmId", PrimaryKey = false, FieldType = DataType.Text };
+            public static FieldProperty LastOperationError = new FieldProperty { Name = "LastOperationError", FullName = $"{TableName}.LastOperationError", PrimaryKey = false, FieldType = DataType.Text };
             /// <summary>
             /// Refers to ReplicationTargetHost.ReplicationTargetHostId, which is not NotNull here,
             /// so a row may have no target.
             /// </summary>
-            public static FieldProperty ReplicationTargetHostIdFk = new FieldProperty { Name = "ReplicationTargetHostIdFk", FullName = $"{TableName}.ReplicationTargetHostIdFk", PrimaryKey = false, FieldType = DataType.Long };
-            public static FieldProperty ReplicationAosAccountId = new FieldProperty { Name = "ReplicationAosAccountId", FullName = $"{TableName}.ReplicationAosAccountId", PrimaryKey = false, FieldType = DataType.Long };
+            public static FieldProperty ReplicationTargetHostIdFk = new FieldProperty { Name = "ReplicationTargetHostIdFk", FullName = $"{TableName}.ReplicationTargetHostIdFk", PrimaryKey = false, FieldType = DataType.Text };
+            public static FieldProperty ReplicationAosAccountId = new FieldProperty { Name = "ReplicationAosAccountId", FullName = $"{TableName}.ReplicationAosAccountId", PrimaryKey = false, FieldType = DataType.Text };
             /// <summary>
             /// The only column marked CaseInsensitive, so comparisons on the username ignore letter
             /// case while all other columns keep the default mode.
             /// </summary>
-            public static FieldProperty ReplicationAosUsername = new FieldProperty { Name = "ReplicationAosUsername", FullName = $"{TableName}.ReplicationAosUsername", PrimaryKey = false, FieldType = DataType.Long, CaseSensitivity = ComparisonMode.CaseInsensitive };
+            public static FieldProperty ReplicationAosUsername = new FieldProperty { Name = "ReplicationAosUsername", FullName = $"{TableName}.ReplicationAosUsername", PrimaryKey = false, FieldType = DataType.Text, CaseSensitivity = ComparisonMode.OrdinalIgnoreCase };
             /// <summary>
             /// Declared as Int rather than a boolean type, so callers store the flag as a number.
             /// </summary>
-            public static FieldProperty Deleted = new FieldProperty { Name = "Deleted", FullName = $"{TableName}.Deleted", PrimaryKey = false, FieldType = DataType.Int };
+            public static FieldProperty Deleted = new FieldProperty { Name = "Deleted", FullName = $"{TableName}.Deleted", PrimaryKey = false, FieldType = DataType.Integer };
 
             /// <summary>
             /// The trailing entry has no comma; a new column added after Deleted needs one before
@@ -137,7 +137,7 @@ namespace Lannoto.Providers.ReplicationSummary.Helpers
                 Name = "ReplicationTargetHostId",
                 FullName = $"{TableName}.ReplicationTargetHostId",
                 PrimaryKey = true,
-                FieldType = DataType.Long,
+                FieldType = DataType.Text,
                 NotNull = true
             };
 
@@ -150,7 +150,7 @@ namespace Lannoto.Providers.ReplicationSummary.Helpers
                 Name = "ReplicationTargetHostAddress",
                 FullName = $"{TableName}.ReplicationTargetHostAddress",
                 PrimaryKey = false,
-                FieldType = DataType.Long,
+                FieldType = DataType.Text,
                 NotNull = true
             };
 
@@ -159,7 +159,7 @@ namespace Lannoto.Providers.ReplicationSummary.Helpers
                 Name = "ReplicationTargetHostName",
                 FullName = $"{TableName}.ReplicationTargetHostName",
                 PrimaryKey = false,
-                FieldType = DataType.Long
+                FieldType = DataType.Text
             };
 
             public static FieldProperty ReplicationTargetHostType = new FieldProperty
@@ -167,7 +167,7 @@ namespace Lannoto.Providers.ReplicationSummary.Helpers
                 Name = "ReplicationTargetHostType",
                 FullName = $"{TableName}.ReplicationTargetHostType",
                 PrimaryKey = false,
-                FieldType = DataType.Int,
+                FieldType = DataType.Integer,
             };
 
             public static FieldProperty ReplicationTargetHostDisplayName = new FieldProperty
@@ -175,7 +175,7 @@ namespace Lannoto.Providers.ReplicationSummary.Helpers
                 Name = "ReplicationTargetHostDisplayName",
                 FullName = $"{TableName}.ReplicationTargetHostDisplayName",
                 PrimaryKey = false,
-                FieldType = DataType.Long
+                FieldType = DataType.Text
             };
 
             public static FieldProperty ReplicationTargetHostOperatingSystemType = new FieldProperty
@@ -183,7 +183,7 @@ namespace Lannoto.Providers.ReplicationSummary.Helpers
                 Name = "ReplicationTargetHostOperatingSystemType",
                 FullName = $"{TableName}.ReplicationTargetHostOperatingSystemType",
                 PrimaryKey = false,
-                FieldType = DataType.Int,
+                FieldType = DataType.Integer,
             };
 
             /// <summary>

@@ -114,7 +114,7 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.Infrastructure.TableName);
-            queryBuilder.AddWhere(Schema.Infrastructure.Id.Name, Comparison.Equal, id);
+            queryBuilder.AddWhere(Schema.Infrastructure.Id.Name, Comparison.Equals, id);
             string sql = queryBuilder.BuildQuery(nameof(Get));
             using (var command = Context.CreateCommand())
             {
@@ -141,8 +141,8 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.Infrastructure.TableName);
-            queryBuilder.AddWhere(Schema.Infrastructure.VirtualMachineId.Name, Comparison.Equal, virtualMachineId);
-            queryBuilder.AddWhere(Schema.Infrastructure.VirtualMachineSystemId.Name, Comparison.Equal, virtualMachineSystemId);
+            queryBuilder.AddWhere(Schema.Infrastructure.VirtualMachineId.Name, Comparison.Equals, virtualMachineId);
+            queryBuilder.AddWhere(Schema.Infrastructure.VirtualMachineSystemId.Name, Comparison.Equals, virtualMachineSystemId);
             string sql = queryBuilder.BuildQuery(nameof(Get));
             using (var command = Context.CreateCommand())
             {
@@ -172,7 +172,7 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.Infrastructure.TableName);
-            queryBuilder.AddWhere(Schema.Infrastructure.VirtualMachineId.Name, Comparison.Equal, virtualMachineId);
+            queryBuilder.AddWhere(Schema.Infrastructure.VirtualMachineId.Name, Comparison.Equals, virtualMachineId);
             string sql = queryBuilder.BuildQuery(nameof(GetByVirtualMachineDbId));
             using (var command = Context.CreateCommand())
             {
@@ -271,7 +271,7 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
                 { Schema.Infrastructure.VirtualMachineSystemId.Name, infrastructure.VirtualMachineSystemId},
                 { Schema.Infrastructure.VirtualMachineName.Name, infrastructure.VirtualMachineName}
             };
-            queryBuilder.AddWhere(Schema.Infrastructure.Id.Name, Comparison.Equal, infrastructure.Id);
+            queryBuilder.AddWhere(Schema.Infrastructure.Id.Name, Comparison.Equals, infrastructure.Id);
             string sql = queryBuilder.BuildQuery(nameof(Update));
             using (var command = Context.CreateCommand())
             {
@@ -292,7 +292,7 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
             var queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Delete;
             queryBuilder.SelectFromTable(Schema.Infrastructure.TableName);
-            queryBuilder.AddWhere(Schema.Infrastructure.Id.Name, Comparison.Equal, id);
+            queryBuilder.AddWhere(Schema.Infrastructure.Id.Name, Comparison.Equals, id);
             string sql = queryBuilder.BuildQuery(nameof(Delete));
             using (var command = Context.CreateCommand())
             {
@@ -315,7 +315,7 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.Infrastructure.TableName);
-            queryBuilder.AddWhere(Schema.Infrastructure.Id.Name, Comparison.Equal, id);
+            queryBuilder.AddWhere(Schema.Infrastructure.Id.Name, Comparison.Equals, id);
             string sql = queryBuilder.BuildQuery(nameof(Exists));
             using (var command = Context.CreateCommand())
             {
@@ -340,9 +340,9 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.Infrastructure.TableName);
-            queryBuilder.AddWhere(Schema.Infrastructure.HostId.Name, Comparison.Equal, hostId);
-            queryBuilder.AddWhere(Schema.Infrastructure.VirtualMachineId.Name, Comparison.Equal, virtualMachineId);
-            queryBuilder.AddWhere(Schema.Infrastructure.VirtualMachineSystemId.Name, Comparison.Equal, virtualMachineSystemId);
+            queryBuilder.AddWhere(Schema.Infrastructure.HostId.Name, Comparison.Equals, hostId);
+            queryBuilder.AddWhere(Schema.Infrastructure.VirtualMachineId.Name, Comparison.Equals, virtualMachineId);
+            queryBuilder.AddWhere(Schema.Infrastructure.VirtualMachineSystemId.Name, Comparison.Equals, virtualMachineSystemId);
             string sql = queryBuilder.BuildQuery(nameof(Exists));
             using (var command = Context.CreateCommand())
             {
@@ -374,8 +374,8 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.Infrastructure.TableName);
-            queryBuilder.AddWhere(Schema.Infrastructure.ClusterId.Name, Comparison.Equal, clusterId);
-            queryBuilder.AddWhere(Schema.Infrastructure.VirtualMachineSystemId.Name, Comparison.Equal, virtualMachineSystemId);
+            queryBuilder.AddWhere(Schema.Infrastructure.ClusterId.Name, Comparison.Equals, clusterId);
+            queryBuilder.AddWhere(Schema.Infrastructure.VirtualMachineSystemId.Name, Comparison.Equals, virtualMachineSystemId);
             string sql = queryBuilder.BuildQuery(nameof(GetByClusterId));
             using (var command = Context.CreateCommand())
             {

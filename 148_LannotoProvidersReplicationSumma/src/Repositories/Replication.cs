@@ -11,7 +11,7 @@ using Lannoto.Contracts.Data.ReplicationSummary;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Contracts.Interfaces.ReplicationSummary;
 using Lannoto.Contracts.Interfaces.Serialization;
-using Lannoto.Providers.ReplicationSummary.Helpers.Schema;
+using Lannoto.Providers.ReplicationSummary.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Base.Utilities.DataSerializers;
@@ -135,7 +135,7 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
       query.SelectFromTable( Schema.ReplicationSummary.TableName );
       if( !includeDeleted )
       {
-        query.AddWhere( Schema.ReplicationSummary.Deleted, Comparison.NotEqual, true );
+        query.AddWhere( Schema.ReplicationSummary.Deleted, Comparison.IsNot, true );
       }
 
       var summaries = new List<ReplicationSummaryInfo>();
@@ -173,7 +173,7 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
       query.SelectFromTable( Schema.ReplicationSummary.TableName );
       if( !includeDeleted )
       {
-        query.AddWhere( Schema.ReplicationSummary.Deleted, Comparison.NotEqual, true );
+        query.AddWhere( Schema.ReplicationSummary.Deleted, Comparison.IsNot, true );
       }
 
       // One row per target host key, so each key appears at most once. Summaries with no target
@@ -181,7 +181,7 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
       query.GroupBy( new GroupByClause()
       {
         FieldName = Schema.ReplicationSummary.ReplicationTargetHostIdFk.Name,
-        ComparisonMode = ComparisonMode.Table
+        ComparisonMode = ComparisonMode.SqliteDefault
       } );
 
       var sqlQuery = query.BuildQuery( "GetReplicatedCounts" );
@@ -222,29 +222,29 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
       query.SelectFromTable( Schema.ReplicationSummary.TableName );
       // The inner join drops any summary whose infrastructure row is gone, so those never appear
       // in this list.
-      query.AddJoin( JoinType.Inner,
+      query.AddJoin( JoinType.InnerJoin,
         Schema.Infrastructure.TableName,
         Schema.Infrastructure.Id.Name,
         Comparison.Equals,
         Schema.ReplicationSummary.TableName,
         Schema.ReplicationSummary.InfrastructureFk.Name,
-        ComparisonMode.Field );
+        ComparisonMode.SqliteDefault );
       // Left outer join, so summaries with no target host, or whose target host row is gone, are
       // still returned.
-      query.AddJoin( JoinType.LeftOuter,
+      query.AddJoin( JoinType.LeftJoin,
         Schema.ReplicationTargetHost.TableName,
         Schema.ReplicationTargetHost.ReplicationTargetHostId.Name,
         Comparison.Equals,
         Schema.ReplicationSummary.TableName,
         Schema.ReplicationSummary.ReplicationTargetHostIdFk.Name,
-        ComparisonMode.Field );
+        ComparisonMode.SqliteDefault );
       if( !includeDeleted )
       {
-        query.AddWhere( Schema.ReplicationSummary.Deleted, Comparison.NotEqual, true );
+        query.AddWhere( Schema.ReplicationSummary.Deleted, Comparison.IsNot, true );
       }
       // Rows come back sorted by host name and then by machine name within each host.
-      query.AddOrderBy( Schema.Infrastructure.HostName.Name, Sorting.Ascending, ComparisonMode.Field );
-      query.AddOrderBy( Schema.Infrastructure.VirtualMachineName.Name, Sorting.Ascending, ComparisonMode.Field );
+      query.AddOrderBy( Schema.Infrastructure.HostName.Name, Sorting.Ascending, ComparisonMode.SqliteDefault );
+      query.AddOrderBy( Schema.Infrastructure.VirtualMachineName.Name, Sorting.Ascending, ComparisonMode.SqliteDefault );
 
       var summaries = new List<VirtualMachineReplicationSummary>();
       using( var command = Context.CreateCommand() )
@@ -327,7 +327,7 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
       query.AddWhere( Schema.ReplicationSummary.ReplicationAosAccountId, Comparison.Equals, id );
       if( !includeDeleted )
       {
-        query.AddWhere( Schema.ReplicationSummary.Deleted, Comparison.NotEqual, true );
+        query.AddWhere( Schema.ReplicationSummary.Deleted, Comparison.IsNot, true );
       }
 
       using( var command = Context.CreateCommand() )
@@ -369,7 +369,7 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
       query.AddWhere( Schema.ReplicationSummary.InfrastructureFk, Comparison.Equals, id );
       if( !includeDeleted )
       {
-        query.AddWhere( Schema.ReplicationSummary.Deleted, Comparison.NotEqual, true );
+        query.AddWhere( Schema.ReplicationSummary.Deleted, Comparison.IsNot, true );
       }
 
       using( var command = Context.CreateCommand() )
@@ -916,9 +916,9 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
       query.SelectFromTable( Schema.ReplicationSummary.TableName );
       // The two conditions are joined with Or, so rows whose key is NULL or an empty string are
       // both updated. Rows that already have a host keep it.
-      query.AddWhere( Schema.ReplicationSummary.ReplicationTargetHostIdFk.Name, Comparison.Equals, null, ComparisonMode.Table,
+      query.AddWhere( Schema.ReplicationSummary.ReplicationTargetHostIdFk.Name, Comparison.Equals, null, ComparisonMode.SqliteDefault,
         LogicOperator.Or );
-      query.AddWhere( Schema.ReplicationSummary.ReplicationTargetHostIdFk.Name, Comparison.Equals, "", ComparisonMode.Table,
+      query.AddWhere( Schema.ReplicationSummary.ReplicationTargetHostIdFk.Name, Comparison.Equals, "", ComparisonMode.SqliteDefault,
         LogicOperator.Or );
       query.Updates = new Dictionary<string, object>
       {
@@ -945,20 +945,20 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
       query.QueryType = QueryType.Select;
       query.SelectAllColumns();
       query.SelectFromTable( Schema.ReplicationSummary.TableName );
-      query.AddJoin( JoinType.Inner,
+      query.AddJoin( JoinType.InnerJoin,
         Schema.Infrastructure.TableName,
         Schema.Infrastructure.Id.Name,
         Comparison.Equals,
         Schema.ReplicationSummary.TableName,
         Schema.ReplicationSummary.InfrastructureFk.Name,
-        ComparisonMode.Field );
+        ComparisonMode.SqliteDefault );
       // The machine is matched by both its id and its system id. The first joined row found is
       // returned.
       query.AddWhere( Schema.Infrastructure.VirtualMachineId, Comparison.Equals, vm.VirtualMachineId );
       query.AddWhere( Schema.Infrastructure.VirtualMachineSystemId, Comparison.Equals, vm.VirtualMachineSystemId );
       if( !includeDeleted )
       {
-        query.AddWhere( Schema.ReplicationSummary.Deleted, Comparison.NotEqual, true );
+        query.AddWhere( Schema.ReplicationSummary.Deleted, Comparison.IsNot, true );
       }
 
       using( var command = Context.CreateCommand() )
@@ -1003,13 +1003,13 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
       query.SelectFromTable( Schema.ReplicationSummary.TableName );
       // Not filtered by the Deleted flag, so logically deleted summaries are included. Summaries
       // without an infrastructure row are dropped by the inner join.
-      query.AddJoin( JoinType.Inner,
+      query.AddJoin( JoinType.InnerJoin,
         Schema.Infrastructure.TableName,
         Schema.Infrastructure.Id.Name,
         Comparison.Equals,
         Schema.ReplicationSummary.TableName,
         Schema.ReplicationSummary.InfrastructureFk.Name,
-        ComparisonMode.Field );
+        ComparisonMode.SqliteDefault );
 
       using( var command = Context.CreateCommand() )
       {
@@ -1051,20 +1051,20 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
       query.SelectFromTable( Schema.ReplicationSummary.TableName );
       // The Deleted flag is not filtered, so a logically deleted summary can be returned. Only the
       // first row is used.
-      query.AddJoin( JoinType.Inner,
+      query.AddJoin( JoinType.InnerJoin,
         Schema.Infrastructure.TableName,
         Schema.Infrastructure.Id.Name,
         Comparison.Equals,
         Schema.ReplicationSummary.TableName,
         Schema.ReplicationSummary.InfrastructureFk.Name,
-        ComparisonMode.Field );
-      query.AddJoin( JoinType.LeftOuter,
+        ComparisonMode.SqliteDefault );
+      query.AddJoin( JoinType.LeftJoin,
         Schema.ReplicationTargetHost.TableName,
         Schema.ReplicationTargetHost.ReplicationTargetHostId.Name,
         Comparison.Equals,
         Schema.ReplicationSummary.TableName,
         Schema.ReplicationSummary.ReplicationTargetHostIdFk.Name,
-        ComparisonMode.Field );
+        ComparisonMode.SqliteDefault );
       query.AddWhere( Schema.Infrastructure.VirtualMachineId, Comparison.Equals, vm.VirtualMachineId );
       query.AddWhere( Schema.Infrastructure.VirtualMachineSystemId, Comparison.Equals, vm.VirtualMachineSystemId );
 

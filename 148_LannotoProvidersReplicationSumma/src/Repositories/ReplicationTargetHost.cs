@@ -83,7 +83,7 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
             createQuery.QueryType = QueryType.Select;
             createQuery.SelectAllColumns();
             createQuery.SelectFromTable(Schema.ReplicationTargetHost.TableName);
-            createQuery.AddWhere(Schema.ReplicationTargetHost.ReplicationTargetHostId.Name, Comparison.Equal, id, ComparisonMode.PARAMETER);
+            createQuery.AddWhere(Schema.ReplicationTargetHost.ReplicationTargetHostId.Name, Comparison.Equals, id, ComparisonMode.SqliteDefault);
             var getSql = createQuery.BuildQuery("Get");
 
             using (var command = Context.CreateCommand())
@@ -171,7 +171,7 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
                 { Schema.ReplicationTargetHost.ReplicationTargetHostOperatingSystemType.Name, summary.ReplicationTargetHostOperatingSystemType }
             };
 
-            updateQuery.AddWhere(Schema.ReplicationTargetHost.ReplicationTargetHostId.Name, Comparison.Equal, summary.ReplicationTargetHostId, ComparisonMode.PARAMETER);
+            updateQuery.AddWhere(Schema.ReplicationTargetHost.ReplicationTargetHostId.Name, Comparison.Equals, summary.ReplicationTargetHostId, ComparisonMode.SqliteDefault);
             var updateSql = updateQuery.BuildQuery("Update");
 
             using (var command = Context.CreateCommand())
@@ -188,7 +188,7 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
             var deleteQuery = this.database.GetQueryBuilder();
             deleteQuery.QueryType = QueryType.Delete;
             deleteQuery.SelectFromTable(Schema.ReplicationTargetHost.TableName);
-            deleteQuery.AddWhere(Schema.ReplicationTargetHost.ReplicationTargetHostId.Name, Comparison.Equal, replicationHostId, ComparisonMode.PARAMETER);
+            deleteQuery.AddWhere(Schema.ReplicationTargetHost.ReplicationTargetHostId.Name, Comparison.Equals, replicationHostId, ComparisonMode.SqliteDefault);
             var deleteSql = deleteQuery.BuildQuery("Delete");
 
             using (var command = this.Context.CreateCommand())
@@ -217,7 +217,7 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
 
             // The ids are quoted and joined with commas into one value for the NOT IN comparison.
             // For example, ids a and b become 'a','b'.
-            deleteQuery.AddWhere(Schema.ReplicationTargetHost.ReplicationTargetHostId.Name, Comparison.NotIn, string.Join(",", targetHostIds.Select(s => $"'{s}'").ToArray()), ComparisonMode.PARAMETER);
+            deleteQuery.AddWhere(Schema.ReplicationTargetHost.ReplicationTargetHostId.Name, Comparison.NotIn, string.Join(",", targetHostIds.Select(s => $"'{s}'").ToArray()), ComparisonMode.SqliteDefault);
 
             var deleteSql = deleteQuery.BuildQuery("DeleteUnusedReplicationHosts");
 
@@ -237,7 +237,7 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
             deleteQuery.QueryType = QueryType.Select;
             deleteQuery.SelectAllColumns();
             deleteQuery.SelectFromTable(Schema.ReplicationTargetHost.TableName);
-            deleteQuery.AddWhere(Schema.ReplicationTargetHost.ReplicationTargetHostId.Name, Comparison.Equal, replicationHostId, ComparisonMode.PARAMETER);
+            deleteQuery.AddWhere(Schema.ReplicationTargetHost.ReplicationTargetHostId.Name, Comparison.Equals, replicationHostId, ComparisonMode.SqliteDefault);
             var existsSql = deleteQuery.BuildQuery("Exists");
 
             using (var command = this.Context.CreateCommand())

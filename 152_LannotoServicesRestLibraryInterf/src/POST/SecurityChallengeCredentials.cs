@@ -1,4 +1,5 @@
 using System.Runtime.Serialization;
+using UserLoginCredentials = Lannoto.Contracts.Data.Rest.UserLoginCredentials;
 
 namespace Lannoto.Services.Rest.Library.Interface.POST
 {

@@ -1,4 +1,5 @@
 using Lannoto.Services.Rest.Library.Interface.DTO;
+using Lannoto.Contracts.Dto.Rest;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 

@@ -1,5 +1,6 @@
 using Lannoto.Services.Rest.Library.Interface.DTO;
 using Lannoto.Services.Rest.Library.Interface.POST;
+using VmBackupSettingsData = Lannoto.Contracts.Data.Rest.VmBackupSettingsData;
 using System.Runtime.Serialization;
 
 namespace Lannoto.Services.Rest.Library.Interface.Responses

@@ -1,4 +1,5 @@
 using Lannoto.Common.Tracing;
+using Sources = Lannoto.Common.Tracing.Sources;
 using Lannoto.Contracts.Data.Database;
 using Lannoto.Contracts.Data.ProfileMigration;
 using Lannoto.Contracts.Dto.ProfileMigration;

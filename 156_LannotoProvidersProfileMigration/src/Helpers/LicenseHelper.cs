@@ -438,7 +438,7 @@ namespace Lannoto.Providers.ProfileMigration.Helpers
 			if (!IsLicenseKeyValidForThisBuild(licenseDetails.Version))
 			{
 				//Has to match one of the known ones here
-				failureReason = CannotUseLicenseKeyReason.WrongVersion;
+				failureReason = CannotUseLicenseKeyReason.WrongProductVersion;
 
 				throw new Exception("ALTERR_LICENSINGPROVIDER_004"); //Matchin issue
 			}

@@ -33,6 +33,8 @@ using System.IO;
 using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
 using VirtualMachine = Lannoto.Contracts.Data.ConfigCache.VirtualMachine;
 using ResetFlag = Lannoto.Vmb.SharedContracts.Data.Config.ResetFlag;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using LocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
 
 namespace Lannoto.Providers.Data.Sync.Config
 {
@@ -131,7 +133,7 @@ namespace Lannoto.Providers.Data.Sync.Config
             // first for this reason.
             configCacheDatabase.StoreService = currentStoreService.ToStoreServiceConfig();
 
-            using (var uow = configProviderSync.GetConfigUow(ignoreMissingMEK: true))
+            using (var uow = configProviderSync.GetConfigUow(readonlyMode: true))
             {
                 configCacheDatabase.Globals = uow.Globals.Get().Select(s => s.ToGlobal()).ToList();
 

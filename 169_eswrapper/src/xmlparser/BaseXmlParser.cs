@@ -13,7 +13,7 @@ namespace eswrapper.xmlparser
     internal abstract class BaseXmlParser
     {
         protected XmlNode           m_node          { get; set; }  //current node containing xml-data
-        protected XmlDocument       m_XmlDoc;       //Main document of Mailbox
+        protected static XmlDocument m_XmlDoc;      //Main document of Mailbox, shared by the parsers that build one XML
         protected ItemTypesEnum     m_parserType    { get; set; }
         protected string            m_parserTag     { get; set; }
         protected string            m_classType     { get; set; }

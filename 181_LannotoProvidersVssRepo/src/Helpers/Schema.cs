@@ -5,7 +5,10 @@ namespace Lannoto.Providers.VssRepo.Helpers
 {
     /// <summary>
     /// Holds the table and column definitions used by DataDefinitionBuilder to create tables and
-    /// add columns.
+    /// add columns. The first commit names the column kinds INTEGER and TEXT the other way round
+    /// from what the columns hold (ids, GUIDs, JSON and timestamps in "INTEGER", flags and the OS
+    /// type in "TEXT", the upgrade adding UsingCbt as INTEGER); SQLite returns a column's values
+    /// by its declared type, so here each column is declared as what it holds.
     /// </summary>
     public static class Schema
     {
@@ -16,24 +19,23 @@ namespace Lannoto.Providers.VssRepo.Helpers
             /// The only column marked PrimaryKey in any table; Volume, VirtualMachine and Job link
             /// to a request through their own SnapshotRequestId column.
             /// </summary>
-            public static FieldProperty SnapshotRequestId = new FieldProperty { Name = "SnapshotRequestId", FullName = $"{TableName}.SnapshotRequestId", PrimaryKey = true, FieldType = DataType.INTEGER, NotNull = true };
-            public static FieldProperty SnapshotSetId = new FieldProperty { Name = "SnapshotSetId", FullName = $"{TableName}.SnapshotSetId", PrimaryKey = false, FieldType = DataType.INTEGER, NotNull = true };
-            public static FieldProperty ClusterId = new FieldProperty { Name = "ClusterId", FullName = $"{TableName}.ClusterId", PrimaryKey = false, FieldType = DataType.INTEGER, NotNull = true };
-            public static FieldProperty HostId = new FieldProperty { Name = "HostId", FullName = $"{TableName}.HostId", PrimaryKey = false, FieldType = DataType.INTEGER, NotNull = true };
+            public static FieldProperty SnapshotRequestId = new FieldProperty { Name = "SnapshotRequestId", FullName = $"{TableName}.SnapshotRequestId", PrimaryKey = true, FieldType = DataType.Text, NotNull = true };
+            public static FieldProperty SnapshotSetId = new FieldProperty { Name = "SnapshotSetId", FullName = $"{TableName}.SnapshotSetId", PrimaryKey = false, FieldType = DataType.Text, NotNull = true };
+            public static FieldProperty ClusterId = new FieldProperty { Name = "ClusterId", FullName = $"{TableName}.ClusterId", PrimaryKey = false, FieldType = DataType.Text, NotNull = true };
+            public static FieldProperty HostId = new FieldProperty { Name = "HostId", FullName = $"{TableName}.HostId", PrimaryKey = false, FieldType = DataType.Text, NotNull = true };
             /// <summary>
             /// RequestTimestamp, LastHeartBeatTimestamp and SnapshotDetails set no NotNull, so
             /// these may be left empty.
             /// </summary>
-            public static FieldProperty RequestTimestamp = new FieldProperty { Name = "RequestTimestamp", FullName = $"{TableName}.RequestTimestamp", PrimaryKey = false, FieldType = DataType.INTEGER };
-            public static FieldProperty HostOperatingSystemType = new FieldProperty { Name = "HostOperatingSystemType", FullName = $"{TableName}.HostOperatingSystemType", PrimaryKey = false, FieldType = DataType.TEXT, NotNull = true };
-            public static FieldProperty LastHeartBeatTimestamp = new FieldProperty { Name = "LastHeartBeatTimestamp", FullName = $"{TableName}.LastHeartBeatTimestamp", PrimaryKey = false, FieldType = DataType.INTEGER };
-            public static FieldProperty SnapshotDetails = new FieldProperty { Name = "SnapshotDetails", FullName = $"{TableName}.SnapshotDetails", PrimaryKey = false, FieldType = DataType.INTEGER };
-            public static FieldProperty AppConsistent = new FieldProperty { Name = "AppConsistent", FullName = $"{TableName}.AppConsistent", PrimaryKey = false, FieldType = DataType.TEXT, NotNull = true };
+            public static FieldProperty RequestTimestamp = new FieldProperty { Name = "RequestTimestamp", FullName = $"{TableName}.RequestTimestamp", PrimaryKey = false, FieldType = DataType.Text };
+            public static FieldProperty HostOperatingSystemType = new FieldProperty { Name = "HostOperatingSystemType", FullName = $"{TableName}.HostOperatingSystemType", PrimaryKey = false, FieldType = DataType.Integer, NotNull = true };
+            public static FieldProperty LastHeartBeatTimestamp = new FieldProperty { Name = "LastHeartBeatTimestamp", FullName = $"{TableName}.LastHeartBeatTimestamp", PrimaryKey = false, FieldType = DataType.Text };
+            public static FieldProperty SnapshotDetails = new FieldProperty { Name = "SnapshotDetails", FullName = $"{TableName}.SnapshotDetails", PrimaryKey = false, FieldType = DataType.Text };
+            public static FieldProperty AppConsistent = new FieldProperty { Name = "AppConsistent", FullName = $"{TableName}.AppConsistent", PrimaryKey = false, FieldType = DataType.Integer, NotNull = true };
             /// <summary>
-            /// This column is declared here as TEXT, while UpdateConfigData adds it as INTEGER to
-            /// existing tables, so new and upgraded files can differ in declared type.
+            /// Declared INTEGER, as UpdateConfigData adds it to existing tables.
             /// </summary>
-            public static FieldProperty UsingCbt = new FieldProperty { Name = "UsingCbt", FullName = $"{TableName}.UsingCbt", PrimaryKey = false, FieldType = DataType.TEXT };
+            public static FieldProperty UsingCbt = new FieldProperty { Name = "UsingCbt", FullName = $"{TableName}.UsingCbt", PrimaryKey = false, FieldType = DataType.Integer };
 
             // Keep any newly added fields at the end so that existing tables can get updated with these
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty> { SnapshotRequestId, SnapshotSetId, ClusterId, HostId, RequestTimestamp, LastHeartBeatTimestamp, SnapshotDetails, HostOperatingSystemType, AppConsistent, UsingCbt };
@@ -42,14 +44,14 @@ namespace Lannoto.Providers.VssRepo.Helpers
         public static class Volume
         {
             public static string TableName = "Volume";
-            public static FieldProperty SnapshotRequestId = new FieldProperty { Name = "SnapshotRequestId", FullName = $"{TableName}.SnapshotRequestId", PrimaryKey = false, FieldType = DataType.INTEGER, NotNull = true };
+            public static FieldProperty SnapshotRequestId = new FieldProperty { Name = "SnapshotRequestId", FullName = $"{TableName}.SnapshotRequestId", PrimaryKey = false, FieldType = DataType.Text, NotNull = true };
             /// <summary>
             /// PreviousSnapshotId alone among Volume columns allows null.
             /// </summary>
-            public static FieldProperty PreviousSnapshotId = new FieldProperty { Name = "PreviousSnapshotId", FullName = $"{TableName}.PreviousSnapshotId", PrimaryKey = false, FieldType = DataType.INTEGER, NotNull = false };
-            public static FieldProperty SnapshotId = new FieldProperty { Name = "SnapshotId", FullName = $"{TableName}.SnapshotId", PrimaryKey = false, FieldType = DataType.INTEGER, NotNull = true };
-            public static FieldProperty VolumeIdentifier = new FieldProperty { Name = "VolumeIdentifier", FullName = $"{TableName}.VolumeIdentifier", PrimaryKey = false, FieldType = DataType.INTEGER, NotNull = true };
-            public static FieldProperty IsCsv = new FieldProperty { Name = "IsCsv", FullName = $"{TableName}.IsCsv", PrimaryKey = false, FieldType = DataType.TEXT, NotNull = true };
+            public static FieldProperty PreviousSnapshotId = new FieldProperty { Name = "PreviousSnapshotId", FullName = $"{TableName}.PreviousSnapshotId", PrimaryKey = false, FieldType = DataType.Text, NotNull = false };
+            public static FieldProperty SnapshotId = new FieldProperty { Name = "SnapshotId", FullName = $"{TableName}.SnapshotId", PrimaryKey = false, FieldType = DataType.Text, NotNull = true };
+            public static FieldProperty VolumeIdentifier = new FieldProperty { Name = "VolumeIdentifier", FullName = $"{TableName}.VolumeIdentifier", PrimaryKey = false, FieldType = DataType.Text, NotNull = true };
+            public static FieldProperty IsCsv = new FieldProperty { Name = "IsCsv", FullName = $"{TableName}.IsCsv", PrimaryKey = false, FieldType = DataType.Integer, NotNull = true };
 
             // Keep any newly added fields at the end so that existing tables can get updated with these
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty> { SnapshotRequestId, PreviousSnapshotId, SnapshotId, VolumeIdentifier, IsCsv };
@@ -58,10 +60,10 @@ namespace Lannoto.Providers.VssRepo.Helpers
         public static class VirtualMachine
         {
             public static string TableName = "VirtualMachine";
-            public static FieldProperty SnapshotRequestId = new FieldProperty { Name = "SnapshotRequestId", FullName = $"{TableName}.SnapshotRequestId", PrimaryKey = false, FieldType = DataType.INTEGER, NotNull = true };
-            public static FieldProperty VirtualMachineSystemId = new FieldProperty { Name = "VirtualMachineSystemId", FullName = $"{TableName}.VirtualMachineSystemId", PrimaryKey = false, FieldType = DataType.INTEGER, NotNull = true };
-            public static FieldProperty VirtualMachineDetails = new FieldProperty { Name = "VirtualMachineDetails", FullName = $"{TableName}.VirtualMachineDetails", PrimaryKey = false, FieldType = DataType.INTEGER, NotNull = true };
-            public static FieldProperty AppConsistent = new FieldProperty { Name = "AppConsistent", FullName = $"{TableName}.AppConsistent", PrimaryKey = false, FieldType = DataType.TEXT, NotNull = true };
+            public static FieldProperty SnapshotRequestId = new FieldProperty { Name = "SnapshotRequestId", FullName = $"{TableName}.SnapshotRequestId", PrimaryKey = false, FieldType = DataType.Text, NotNull = true };
+            public static FieldProperty VirtualMachineSystemId = new FieldProperty { Name = "VirtualMachineSystemId", FullName = $"{TableName}.VirtualMachineSystemId", PrimaryKey = false, FieldType = DataType.Text, NotNull = true };
+            public static FieldProperty VirtualMachineDetails = new FieldProperty { Name = "VirtualMachineDetails", FullName = $"{TableName}.VirtualMachineDetails", PrimaryKey = false, FieldType = DataType.Text, NotNull = true };
+            public static FieldProperty AppConsistent = new FieldProperty { Name = "AppConsistent", FullName = $"{TableName}.AppConsistent", PrimaryKey = false, FieldType = DataType.Integer, NotNull = true };
 
             // Keep any newly added fields at the end so that existing tables can get updated with these
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty> { SnapshotRequestId, VirtualMachineSystemId, VirtualMachineDetails, AppConsistent };
@@ -70,8 +72,8 @@ namespace Lannoto.Providers.VssRepo.Helpers
         public static class Job
         {
             public static string TableName = "Job";
-            public static FieldProperty SnapshotRequestId = new FieldProperty { Name = "SnapshotRequestId", FullName = $"{TableName}.SnapshotRequestId", PrimaryKey = false, FieldType = DataType.INTEGER, NotNull = true };
-            public static FieldProperty JobId = new FieldProperty { Name = "JobId", FullName = $"{TableName}.JobId", PrimaryKey = false, FieldType = DataType.INTEGER, NotNull = true };
+            public static FieldProperty SnapshotRequestId = new FieldProperty { Name = "SnapshotRequestId", FullName = $"{TableName}.SnapshotRequestId", PrimaryKey = false, FieldType = DataType.Text, NotNull = true };
+            public static FieldProperty JobId = new FieldProperty { Name = "JobId", FullName = $"{TableName}.JobId", PrimaryKey = false, FieldType = DataType.Text, NotNull = true };
 
             // Keep any newly added fields at the end so that existing tables can get updated with these
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty> { SnapshotRequestId, JobId };

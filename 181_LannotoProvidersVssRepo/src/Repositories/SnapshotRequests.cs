@@ -4,13 +4,14 @@ namespace Lannoto.Providers.VssRepo.Repositories
     using System.Collections.Generic;
     using System.Data;
     using System.Linq;
+    using Lannoto.Common.Tracing.Sources;
     using Lannoto.Contracts.Data.Database.Clauses;
     using Lannoto.Contracts.Data.Database.Enums;
     using Lannoto.Contracts.Data.VSS.Repo;
     using Lannoto.Contracts.Interfaces.Database;
     using Lannoto.Contracts.Interfaces.VSS.Repo;
     using Lannoto.Contracts.Interfaces.VSS.Repo.Repositories;
-    using Lannoto.Providers.VssRepo.Helpers.Schema;
+    using static Lannoto.Providers.VssRepo.Helpers.Schema;
     using Lannoto.Vmb.SharedContracts.Data.Config;
     using Newtonsoft.Json;
     using SnapshotRequest = Lannoto.Providers.VssRepo.Helpers.Schema.SnapshotRequest;
@@ -57,7 +58,7 @@ namespace Lannoto.Providers.VssRepo.Repositories
             snapshotRequest.RequestTimestamp = DateTime.SpecifyKind(this.database.ParseDataRowMember<DateTime>(record[SnapshotRequest.RequestTimestamp.Name]), DateTimeKind.Utc);
             // A stored integer that is no longer an enum member is still accepted, so rows written
             // with other values can still be read.
-            snapshotRequest.HostOperatingSystemType = this.database.ParseDataRowMember<Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType>(record[SnapshotRequest.HostOperatingSystemType.Name], allowEnumUndefinedValue: true);
+            snapshotRequest.HostOperatingSystemType = this.database.ParseDataRowMember<Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType>(record[SnapshotRequest.HostOperatingSystemType.Name], customEnum: true);
             snapshotRequest.AppConsistent = this.database.ParseDataRowMember<bool>(record[SnapshotRequest.AppConsistent.Name]);
             // A missing UsingCbt value counts as using CBT. GetPreviousSnapshotRequest applies the
             // same rule in SQL by matching NULL or 1.
@@ -232,9 +233,9 @@ namespace Lannoto.Providers.VssRepo.Repositories
             selectColumns.Add(builder.BuildAggregation(Volume.VolumeIdentifier.FullName, AggregationType.GroupConcat, SnapshotRequestGroupConcat.Volumes));
             builder.SelectColumns(selectColumns.ToArray());
 
-            builder.AddJoin(JoinType.LeftOuter, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
             builder.GroupBy(new GroupByClause(SnapshotRequest.SnapshotRequestId.FullName));
 
             builder.AddWhere(SnapshotRequest.SnapshotRequestId.FullName, Comparison.Equals, snapshotRequestId);
@@ -279,9 +280,9 @@ namespace Lannoto.Providers.VssRepo.Repositories
             selectColumns.Add(builder.BuildAggregation(Volume.VolumeIdentifier.FullName, AggregationType.GroupConcat, SnapshotRequestGroupConcat.Volumes));
             builder.SelectColumns(selectColumns.ToArray());
 
-            builder.AddJoin(JoinType.LeftOuter, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
             builder.GroupBy(new GroupByClause(SnapshotRequest.SnapshotRequestId.FullName));
 
             var query = builder.BuildQuery("Get");
@@ -359,9 +360,9 @@ namespace Lannoto.Providers.VssRepo.Repositories
             selectColumns.Add(builder.BuildAggregation(Volume.VolumeIdentifier.FullName, AggregationType.GroupConcat, SnapshotRequestGroupConcat.Volumes));
             builder.SelectColumns(selectColumns.ToArray());
 
-            builder.AddJoin(JoinType.LeftOuter, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
             builder.GroupBy(new GroupByClause(SnapshotRequest.SnapshotRequestId.FullName));
 
             builder.AddWhere(SnapshotRequest.SnapshotRequestId.FullName, Comparison.Equals, snapshotRequestId);
@@ -411,9 +412,9 @@ namespace Lannoto.Providers.VssRepo.Repositories
             selectColumns.Add(builder.BuildAggregation(Volume.VolumeIdentifier.FullName, AggregationType.GroupConcat, SnapshotRequestGroupConcat.Volumes));
             builder.SelectColumns(selectColumns.ToArray());
 
-            builder.AddJoin(JoinType.LeftOuter, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
             builder.GroupBy(new GroupByClause(SnapshotRequest.SnapshotRequestId.FullName));
 
             builder.AddWhere(SnapshotRequest.ClusterId.FullName, Comparison.Equals, clusterId);
@@ -431,7 +432,7 @@ namespace Lannoto.Providers.VssRepo.Repositories
             // match. Only a caller that needs CBT is restricted.
             if (usingCbt)
             {
-                builder.AddWhere(SnapshotRequest.UsingCbt.FullName, Comparison.Equals, true, ComparisonMode.CaseSensitive);
+                builder.AddWhere(SnapshotRequest.UsingCbt.FullName, Comparison.Equals, true, ComparisonMode.SqliteDefault);
             }
 
             var query = builder.BuildQuery("GetMatchingCrashConsistentSnapshotRequest");
@@ -495,9 +496,9 @@ namespace Lannoto.Providers.VssRepo.Repositories
             selectColumns.Add(builder.BuildAggregation(Volume.VolumeIdentifier.FullName, AggregationType.GroupConcat, SnapshotRequestGroupConcat.Volumes));
             builder.SelectColumns(selectColumns.ToArray());
 
-            builder.AddJoin(JoinType.LeftOuter, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
             builder.GroupBy(new GroupByClause(SnapshotRequest.SnapshotRequestId.FullName));
 
             builder.AddWhere(SnapshotRequest.ClusterId.FullName, Comparison.Equals, clusterId);
@@ -511,7 +512,7 @@ namespace Lannoto.Providers.VssRepo.Repositories
 
             if (usingCbt)
             {
-                builder.AddWhere(SnapshotRequest.UsingCbt.FullName, Comparison.Equals, true, ComparisonMode.CaseSensitive);
+                builder.AddWhere(SnapshotRequest.UsingCbt.FullName, Comparison.Equals, true, ComparisonMode.SqliteDefault);
             }
 
             var query = builder.BuildQuery("GetMatchingAppConsistentSnapshotRequest");
@@ -663,9 +664,9 @@ namespace Lannoto.Providers.VssRepo.Repositories
             selectColumns.Add(builder.BuildAggregation(Volume.VolumeIdentifier.FullName, AggregationType.GroupConcat, SnapshotRequestGroupConcat.Volumes));
             builder.SelectColumns(selectColumns.ToArray());
 
-            builder.AddJoin(JoinType.LeftOuter, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
             builder.GroupBy(new GroupByClause(SnapshotRequest.SnapshotRequestId.FullName));
 
             // Ids are quoted and inner quotes doubled before being joined for IN. For example, ids
@@ -743,27 +744,27 @@ namespace Lannoto.Providers.VssRepo.Repositories
 
             // The NULL-or-1 pair is added as a single clause so that the OR does not widen the
             // other conditions.
-            var cbtClause = new WhereClause(SnapshotRequest.UsingCbt.Name, Comparison.Equals, null, isEncapsulated: false);
+            var cbtClause = new WhereClause(SnapshotRequest.UsingCbt.Name, Comparison.Equals, null);
             cbtClause.AddClause(LogicOperator.Or, SnapshotRequest.UsingCbt.Name, Comparison.Equals, 1);
 
             builder.AddWhere(cbtClause);
             // The comparison is strict, so a request whose timestamp equals latestSnapshotTime is
             // not treated as previous.
-            builder.AddWhere(SnapshotRequest.RequestTimestamp.FullName, Comparison.LessThan, latestSnapshotTime, ComparisonMode.CaseSensitive);
+            builder.AddWhere(SnapshotRequest.RequestTimestamp.FullName, Comparison.LessThan, latestSnapshotTime, ComparisonMode.SqliteDefault);
 
             if (!string.IsNullOrEmpty(hostId))
             {
                 builder.AddWhere(SnapshotRequest.HostId.FullName, Comparison.Equals, hostId);
             }
 
-            builder.AddJoin(JoinType.LeftOuter, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
             // Ordering by descending heartbeat and limiting to 1 returns the most recently active
             // candidate, not the one with the latest RequestTimestamp.
             builder.AddOrderBy(SnapshotRequest.LastHeartBeatTimestamp.FullName, Sorting.Descending);
             // Grouping ignores case, so ids that differ only in case fall into one group.
-            builder.GroupBy(new GroupByClause(SnapshotRequest.SnapshotRequestId.FullName, ComparisonMode.CaseInsensitive));
+            builder.GroupBy(new GroupByClause(SnapshotRequest.SnapshotRequestId.FullName, ComparisonMode.OrdinalIgnoreCase));
             builder.LimitClause = new LimitClause(1);
 
             var query = builder.BuildQuery("GetPreviousSnapshotRequest");
@@ -1265,9 +1266,9 @@ namespace Lannoto.Providers.VssRepo.Repositories
             selectColumns.Add(builder.BuildAggregation(Volume.VolumeIdentifier.FullName, AggregationType.GroupConcat, SnapshotRequestGroupConcat.Volumes));
             builder.SelectColumns(selectColumns.ToArray());
 
-            builder.AddJoin(JoinType.LeftOuter, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
             builder.GroupBy(new GroupByClause(SnapshotRequest.SnapshotRequestId.FullName));
 
             // The WHERE filter on the joined Job column restricts the concatenation, so JobIds on
@@ -1315,9 +1316,9 @@ namespace Lannoto.Providers.VssRepo.Repositories
             selectColumns.Add(builder.BuildAggregation(Volume.VolumeIdentifier.FullName, AggregationType.GroupConcat, SnapshotRequestGroupConcat.Volumes));
             builder.SelectColumns(selectColumns.ToArray());
 
-            builder.AddJoin(JoinType.LeftOuter, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
             builder.GroupBy(new GroupByClause(SnapshotRequest.SnapshotRequestId.FullName));
 
             builder.AddWhere(SnapshotRequest.HostId.FullName, Comparison.Equals, hostId);
@@ -1366,16 +1367,16 @@ namespace Lannoto.Providers.VssRepo.Repositories
             selectColumns.Add(builder.BuildAggregation(Volume.VolumeIdentifier.FullName, AggregationType.GroupConcat, SnapshotRequestGroupConcat.Volumes));
             builder.SelectColumns(selectColumns.ToArray());
 
-            builder.AddJoin(JoinType.LeftOuter, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
             builder.GroupBy(new GroupByClause(SnapshotRequest.SnapshotRequestId.FullName));
 
             builder.AddWhere(SnapshotRequest.HostId.Name, Comparison.In, string.Join(",", hostIds.Select(s => $"'{s?.Replace("'", "''")}'").ToArray()));
-            builder.AddWhere(SnapshotRequest.LastHeartBeatTimestamp.Name, Comparison.LessOrEquals, DateTime.UtcNow.AddMinutes(-heartbeatOlderThanMinutes), ComparisonMode.CaseSensitive);
+            builder.AddWhere(SnapshotRequest.LastHeartBeatTimestamp.Name, Comparison.LessOrEquals, DateTime.UtcNow.AddMinutes(-heartbeatOlderThanMinutes), ComparisonMode.SqliteDefault);
             // This matches only a stored false. A NULL UsingCbt, which Map reads as true, is never
             // selected here.
-            builder.AddWhere(SnapshotRequest.UsingCbt.Name, Comparison.Equals, false, ComparisonMode.CaseSensitive);
+            builder.AddWhere(SnapshotRequest.UsingCbt.Name, Comparison.Equals, false, ComparisonMode.SqliteDefault);
             var query = builder.BuildQuery("GetNonCbtSnapshots");
 
             using (var cmd = this.Context.CreateCommand())
@@ -1425,13 +1426,13 @@ namespace Lannoto.Providers.VssRepo.Repositories
             selectColumns.Add(builder.BuildAggregation(Volume.VolumeIdentifier.FullName, AggregationType.GroupConcat, SnapshotRequestGroupConcat.Volumes));
             builder.SelectColumns(selectColumns.ToArray());
 
-            builder.AddJoin(JoinType.LeftOuter, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
-            builder.AddJoin(JoinType.LeftOuter, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, VirtualMachine.TableName, VirtualMachine.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Job.TableName, Job.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
+            builder.AddJoin(JoinType.LeftJoin, Volume.TableName, Volume.SnapshotRequestId.Name, Comparison.Equals, SnapshotRequest.TableName, SnapshotRequest.SnapshotRequestId.Name);
             builder.GroupBy(new GroupByClause(SnapshotRequest.SnapshotRequestId.FullName));
 
             builder.AddWhere(SnapshotRequest.HostId.Name, Comparison.In, string.Join(",", hostIds.Select(s => $"'{s?.Replace("'", "''")}'").ToArray()));
-            builder.AddWhere(SnapshotRequest.LastHeartBeatTimestamp.Name, Comparison.LessOrEquals, DateTime.UtcNow.AddMinutes(-snapshotStaleJobMinutes), ComparisonMode.CaseSensitive);
+            builder.AddWhere(SnapshotRequest.LastHeartBeatTimestamp.Name, Comparison.LessOrEquals, DateTime.UtcNow.AddMinutes(-snapshotStaleJobMinutes), ComparisonMode.SqliteDefault);
             var query = builder.BuildQuery("GetSnapshotsWhichHaveStaleJobs");
 
             using (var cmd = this.Context.CreateCommand())

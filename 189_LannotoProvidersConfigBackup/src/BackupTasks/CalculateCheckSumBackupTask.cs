@@ -7,7 +7,6 @@ using Lannoto.Base.Streams;
 using Lannoto.Contracts.Interfaces.ConfigBackup;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Config.Backup.TaskParams;
-using Lannoto.Providers.Config.Backup.TaskParams.Interface;
 
 namespace Lannoto.Providers.Config.Backup.BackupTasks {
     /// <summary>

@@ -2,7 +2,6 @@ using Lannoto.Base.IO;
 using Lannoto.Contracts.Interfaces.ConfigBackup;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Config.Backup.TaskParams;
-using Lannoto.Resources.Strings.VMBackup;
 using System;
 using System.Reflection;
 

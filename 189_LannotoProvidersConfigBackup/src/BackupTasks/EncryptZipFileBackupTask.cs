@@ -1,11 +1,9 @@
 using Lannoto.Base.IO;
 using Lannoto.Common.DataTransfer.Tubes;
 using Lannoto.Common.Encryption;
-using Lannoto.Constants.Dedup;
 using Lannoto.Contracts.Interfaces.ConfigBackup;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Config.Backup.TaskParams;
-using Lannoto.Resources.Strings.VMBackup;
 using System;
 using System.Reflection;
 
@@ -33,7 +31,7 @@ namespace Lannoto.Providers.Config.Backup.BackupTasks {
             // only on the extension.
             var encFile = zipFile.Replace(".zip", ".enc");
             try {
-                var encryptionKey = EncryptionKey.Create(EncryptionAlgorithm.AES256, "<CONFIG_BACKUP_PASSWORD>", Dedup.DedupPwdPepper, 100000);
+                var encryptionKey = EncryptionKey.Create(EncryptionAlgorithm.Aes256, "<CONFIG_BACKUP_PASSWORD>", Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000);
                 // CompressionAlgorithm.None is used because the input is already zipped.
                 ChannelExpress.Compress(zipFile, encFile, 1,
                     Lannoto.Common.Compression.CompressionAlgorithm.None, encryptionKey);

@@ -1,7 +1,6 @@
 using Lannoto.Contracts.Interfaces.ConfigBackup;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Config.Backup.TaskParams;
-using Lannoto.Resources.Strings.VMBackup;
 using System;
 using System.Reflection;
 

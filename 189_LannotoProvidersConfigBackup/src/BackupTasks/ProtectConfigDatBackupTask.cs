@@ -1,9 +1,7 @@
 using Lannoto.Base.IO;
 using Lannoto.Contracts.Interfaces.ConfigBackup;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Providers.Config.Backup.Extensions;
 using Lannoto.Providers.Config.Backup.TaskParams;
-using Lannoto.Resources.Strings.VMBackup;
 using System;
 using System.Reflection;
 

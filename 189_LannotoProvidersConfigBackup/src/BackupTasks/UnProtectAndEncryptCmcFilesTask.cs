@@ -11,8 +11,6 @@ using Lannoto.Contracts.Interfaces.Security;
 using Lannoto.Providers.Config.Backup.TaskParams;
 using Lannoto.Providers.Config.Backup.Helper;
 using Lannoto.Providers.Config.Backup.Files;
-using Lannoto.Base.Extensions;
-using Lannoto.OffsiteServer.Contracts.Logging;
 using Lannoto.Contracts.Data.MspClient;
 using WelleRix.Sdk.Contracts.Data.Cache;
 using Lannoto.Contracts.OffsiteServer.Data.AosMspClient;

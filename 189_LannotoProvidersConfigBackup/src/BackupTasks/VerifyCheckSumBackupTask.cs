@@ -6,8 +6,6 @@ using System.Reflection;
 using Lannoto.Contracts.Interfaces.ConfigBackup;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Config.Backup.TaskParams;
-using Lannoto.OffsiteServer.Contracts.Logging;
-using Lannoto.Base.Extensions;
 using Lannoto.Base.Streams;
 
 namespace Lannoto.Providers.Config.Backup.BackupTasks

@@ -14,7 +14,7 @@ namespace Lannoto.Providers.Config.Backup.Files {
 			FullFileName = fullFileName;
 			FileName = Path.GetFileName( FullFileName );
 			Protected = true;
-			SecurityType = ConfigBackupFileSecurityTypes.CloudProtected;
+			SecurityType = ConfigBackupFileSecurityTypes.CloudSdk;
 		}
 
 		public string FileName { get; }

@@ -13,7 +13,7 @@ namespace Lannoto.Providers.Config.Backup.Files {
 			FullFileName = fullFileName;
 			FileName = Path.GetFileName( FullFileName );
 			Protected = true;
-			SecurityType = ConfigBackupFileSecurityTypes.DefaultProtect;
+			SecurityType = ConfigBackupFileSecurityTypes.Default;
 		}
 
 		public string FileName { get; }

@@ -21,7 +21,7 @@ namespace Lannoto.Providers.Config.Backup.Files {
 		//Interface implementation
 		public string FileName {
 			get {
-				return Constants.ConfigDataFileName;
+				return TaskParams.Constants.ConfigDataFileName;
 			}
 		}
 

@@ -20,7 +20,7 @@ namespace Lannoto.Providers.Config.Backup.Files {
         //Interface implementation
         public string FileName {
             get {
-                return Constants.JobHistoryFileName;
+                return TaskParams.Constants.JobHistoryFileName;
             }
         }
 

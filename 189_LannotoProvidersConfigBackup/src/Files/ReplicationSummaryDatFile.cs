@@ -19,7 +19,7 @@ namespace Lannoto.Providers.Config.Backup.Files {
 		//Interface implementation
 		public string FileName {
 			get {
-				return Constants.ReplicationSummaryFileName;
+				return TaskParams.Constants.ReplicationSummaryFileName;
 			}
 		}
 

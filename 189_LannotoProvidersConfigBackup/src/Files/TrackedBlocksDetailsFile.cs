@@ -16,7 +16,7 @@ namespace Lannoto.Providers.Config.Backup.Files {
         //Interface implementation
         public string FileName {
 			get {
-				return Constants.TrackedBlocksDetailsFileName;
+				return TaskParams.Constants.TrackedBlocksDetailsFileName;
 			}
 		}
 

@@ -56,9 +56,9 @@ namespace Lannoto.Providers.Config.Backup.Helper {
 		/// </summary>
 		public static ProtectedDataFileProtector GetProtectedDataFileProtectorByType(ConfigBackupFileSecurityTypes securityType, JsonSerializer jsonSerializer) {
 			switch (securityType) {
-				case ConfigBackupFileSecurityTypes.DefaultProtect:
+				case ConfigBackupFileSecurityTypes.Default:
 					return new ProtectedDataFileProtector(jsonSerializer, TaskParams.Constants.DeafultEntropyKey, DataProtectionScope.LocalMachine);
-				case ConfigBackupFileSecurityTypes.CloudProtected:
+				case ConfigBackupFileSecurityTypes.CloudSdk:
 					return new ProtectedDataFileProtector(jsonSerializer, TaskParams.Constants.CloudEntropyKey, DataProtectionScope.LocalMachine);
 				default:
 					throw new System.NotSupportedException(string.Format("Security type {0} not supported.", securityType));

@@ -4,7 +4,6 @@ using Lannoto.Common.DataTransfer.Tubes;
 using Lannoto.Common.Encryption;
 using Lannoto.Contracts.Interfaces.ConfigBackup;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Constants.Dedup;
 using Lannoto.Providers.Config.Backup.TaskParams;
 using System;
 using System.Reflection;
@@ -48,9 +47,9 @@ namespace Lannoto.Providers.Config.Backup.RestoreTasks
                 // The key is built from a fixed passphrase and pepper with 100000 iterations, so
                 // backups need no user input here; these values must match the ones used when the
                 // backup was written.
-                EncryptionKey key = EncryptionKey.Create(EncryptionAlgorithm.AES256WithSaltRandom,
+                EncryptionKey key = EncryptionKey.Create(EncryptionAlgorithm.Aes256,
                    "CONFIG_BACKUP_PASSPHRASE",
-                   Lannoto.Constants.Dedup.Dedup.DedupPwdPepper,
+                   Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper,
                    100000);
 
                 ChannelExpress.Decompress(

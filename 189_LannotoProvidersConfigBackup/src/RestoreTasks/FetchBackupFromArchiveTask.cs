@@ -1,7 +1,6 @@
 using Lannoto.Base.IO;
 using Lannoto.Contracts.Interfaces.ConfigBackup;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Providers.Common.BackupAndRestore;
 using Lannoto.Providers.Config.Backup.TaskParams;
 using System;
 using System.IO;

@@ -11,7 +11,6 @@ using Lannoto.Contracts.Data.Database;
 using Lannoto.Contracts.Interfaces.ConfigBackup;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Config.Backup.TaskParams;
-using Lannoto.Providers.Config.Backup.TaskParams.Interface;
 using Lannoto.Providers.Config.Helpers;
 using Lannoto.Resources.Strings;
 using Lannoto.Vmb.SharedContracts.Data.Config;
@@ -59,7 +58,7 @@ namespace Lannoto.Providers.Config.Backup.RestoreTasks {
 
             var connectionStringDetails = new ConnectionStringDetails {
                 DataSource = Paths.Combine(Paths.Combine(restoreParameters.ProfileFolderParent,
-                    FileAndFolderNames.ProfileFolderConfigDataFolder), Constants.ConfigDataFileName),
+                    FileAndFolderNames.ProfileFolderConfigDataFolder), TaskParams.Constants.ConfigDataFileName),
 
                 ForeignKeySupport = false,
                 Password = ""

@@ -6,7 +6,6 @@ using Lannoto.Base.IO;
 using Lannoto.Contracts.Interfaces.ConfigBackup;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Config.Backup.TaskParams;
-using Lannoto.Providers.Config.Backup.TaskParams.Interface;
 using System.Reflection;
 
 namespace Lannoto.Providers.Config.Backup.RestoreTasks {

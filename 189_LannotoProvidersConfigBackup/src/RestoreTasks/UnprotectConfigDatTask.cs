@@ -3,7 +3,6 @@ using System.Reflection;
 using Lannoto.Contracts.Interfaces.ConfigBackup;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.Config.Backup.TaskParams;
-using Lannoto.Providers.Config.Backup.TaskParams.Interface;
 
 namespace Lannoto.Providers.Config.Backup.RestoreTasks {
     /// <summary>

@@ -55,5 +55,7 @@ namespace Lannoto.Providers.Config.Backup.TaskParams
 		public static string ChartsFileName { get { return FileAndFolderNames.ProfileFolderChartDatabasePath; } }
 		public static string StorageBillingFileName { get { return FileAndFolderNames.ProfileFolderStorageBillDatabasePath; } }
 		public static string TrackedBlocksDetailsFileName { get { return FileAndFolderNames.ProfileFolderStoreDedupServiceTrackedBlocksDetailsFilename; } }
+		public static string RealmsMappingFileName { get { return FileAndFolderNames.ProfileFolderDedupFolderDedupServiceRealmsMappingPath; } }
+		public static string ConnectionDetailsFileName { get { return FileAndFolderNames.ProfileFolderDedupFolderDedupServiceConnectionDetailsPath; } }
 	}
 }

@@ -150,5 +150,16 @@ namespace Lannoto.Providers.Config.Cache.Repositories
             // A missing pool and a pool whose flag is not set both give false.
             return this.configCacheDatabase.BackupLocationPool.FirstOrDefault(w => w.BackupLocationPoolId.Equals(backupLocationPoolId, StringComparison.InvariantCultureIgnoreCase))?.CdpEnabledInPast == true;
         }
-    }
+    
+
+        public BackupLocationPool GetByHostId(string hostId, bool primary, bool includeRemovedHosts = false)
+        {
+            var host = configCacheDatabase.Host.FirstOrDefault(h => h.Id == hostId && (includeRemovedHosts || !h.Removed));
+            if (host == null)
+            {
+                return null;
+            }
+            return Get(primary ? host.PrimaryBackupLocationPoolFk : host.SecondaryBackupLocationPoolFk);
+        }
+}
 }

@@ -1,3 +1,4 @@
+using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -49,5 +50,35 @@ namespace Lannoto.Providers.Config.Cache.Repositories
                 .Where(w => w.VirtualMachineDbIds.Contains(virtualMachineDbId))
                 .Select(s => BackupScheduleMapper.ToBackupSchedule(s));
         }
-    }
+    
+
+        public IEnumerable<BackupSchedule> Get(bool enabledOnly, JobOperationType jobOperationType)
+        {
+            // As the configuration database does: enabledOnly filters, and only the primary job
+            // type is matched.
+            return configCacheDatabase.BackupSchedule
+                .Where(w => (!enabledOnly || w.Enabled) && w.PrimaryJobType.OperationType == jobOperationType)
+                .Select(s => BackupScheduleMapper.ToBackupSchedule(s)).ToList();
+        }
+
+        public Dictionary<BackupSchedule, List<string>> GetBackupScheduleSubscriptions()
+        {
+            return configCacheDatabase.BackupSchedule.ToDictionary(
+                s => BackupScheduleMapper.ToBackupSchedule(s),
+                s => s.VirtualMachineDbIds?.ToList() ?? new List<string>());
+        }
+
+        public Dictionary<BackupSchedule, List<string>> GetBackupScheduleSubscriptions(List<BackupSchedule> schedules)
+        {
+            return schedules.ToDictionary(
+                s => s,
+                s => configCacheDatabase.BackupSchedule.FirstOrDefault(w => w.Id.Equals(s.ID, StringComparison.InvariantCultureIgnoreCase))?.VirtualMachineDbIds?.ToList() ?? new List<string>());
+        }
+
+        public bool IsCmcWithNoSubscriptions(string scheduleId)
+        {
+            var schedule = configCacheDatabase.BackupSchedule.FirstOrDefault(w => w.Id.Equals(scheduleId, StringComparison.InvariantCultureIgnoreCase));
+            return schedule != null && schedule.Cmc && (schedule.VirtualMachineDbIds == null || !schedule.VirtualMachineDbIds.Any());
+        }
+}
 }

@@ -41,10 +41,10 @@ namespace Lannoto.Providers.Config.Cache.Repositories
         }
 
         /// <summary>
-        /// Filters on equality, so the default NONE returns only clusters typed NONE.
-        /// GetDetailsOnly treats NONE as "all types" instead.
+        /// Filters on equality, so the default Unknown returns only clusters typed Unknown.
+        /// GetDetailsOnly treats Unknown as "all types" instead.
         /// </summary>
-        public IEnumerable<HostCluster> Get(ClusterType clusterType = ClusterType.NONE)
+        public IEnumerable<HostCluster> Get(ClusterType clusterType = ClusterType.Unknown)
         {
             // Deferred: on every enumeration each cluster rescans the whole Host collection, so
             // the cost is clusters times hosts.
@@ -55,11 +55,19 @@ namespace Lannoto.Providers.Config.Cache.Repositories
                     .Select(sH => HostMapper.ToHost(sH)).ToList()));
         }
 
-        public IEnumerable<HostCluster> GetDetailsOnly(ClusterType clusterType = ClusterType.NONE)
+        public IEnumerable<HostCluster> GetDetailsOnly(ClusterType clusterType = ClusterType.Unknown)
         {
             return configCacheDatabase.Cluster
-                .Where(w => w.ClusterType == clusterType || clusterType == ClusterType.NONE)
+                .Where(w => w.ClusterType == clusterType || clusterType == ClusterType.Unknown)
                 .Select(s => ClusterMapper.ToHostCluster(s));
         }
-    }
+    
+
+        public IEnumerable<HostClusterBase> Get(List<string> hostNames)
+        {
+            return configCacheDatabase.Cluster
+                .Where(c => configCacheDatabase.Host.Any(h => h.ClusterFk == c.ClusterId && hostNames.Contains(h.HostName)))
+                .Select(s => ClusterMapper.ToHostCluster(s)).ToList();
+        }
+}
 }

@@ -230,5 +230,21 @@ namespace Lannoto.Providers.Config.Cache.Repositories
             // Removed and compares ids ignoring case.
             return configCacheDatabase.Host.FirstOrDefault(f => f.Id.Equals(hostId, StringComparison.OrdinalIgnoreCase))?.ManagedByBackupAgentId;
         }
-    }
+    
+
+        public List<Host> GetHostDetailsOnly(List<string> hostIds, bool includeRemoved = false)
+        {
+            return hostIds.Select(id => GetHostDetailsOnly(id, includeRemoved)).Where(h => h != null).ToList();
+        }
+
+        public IEnumerable<Host> GetWithVirtualMachineBasicDetails(HostType hostType = HostType.Unknown, bool includeRemoved = false, bool includeRestoreHost = false)
+        {
+            return Get(hostType, includeRemoved, includeRestoreHost);
+        }
+
+        public Dictionary<string, int> GetCountByLicenseKeys(List<string> licenseKeys, bool includeRemoved = false)
+        {
+            return licenseKeys.Distinct().ToDictionary(k => k, k => GetByLicenseKey(k, includeRemoved).Count());
+        }
+}
 }

@@ -37,5 +37,12 @@ namespace Lannoto.Providers.Config.Cache.Repositories
             // With includeDeleted false, only licenses not marked deleted are returned.
             return configCacheDatabase.License.Where(x => includeDeleted ? true : x.Deleted == false).Select(s => s.ToLicense()).ToList();
         }
-    }
+    
+
+        public LicenseDetails GetByHostId(string hostId)
+        {
+            var host = configCacheDatabase.Host.FirstOrDefault(h => h.Id == hostId);
+            return host == null || string.IsNullOrEmpty(host.LicenseKeyFk) ? null : Get(host.LicenseKeyFk);
+        }
+}
 }

@@ -2,7 +2,6 @@ using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Helpers;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Interfaces.Database;
-using Lannoto.Vmb.SharedContracts.Data.VmHostComms;
 using System.Linq;
 using System.Security;
 using Host = Lannoto.Contracts.Data.ConfigCache.Host;

@@ -59,5 +59,19 @@ namespace Lannoto.Providers.Config.Cache.Repositories
 				.Where(w => w.VirtualMachineDbIds.Contains(virtualMachineDbId))
 				.Select(s => SandboxRestoreSettingsMapper.ToSandboxRestoreSetting(s.SandboxRestoreSetting, BackupScheduleMapper.ToBackupSchedule(s)));
 		}
-	}
+	
+
+		public Dictionary<Contracts.Data.Config.SandboxRestoreSetting, List<string>> GetSandboxRestoreScheduleSubscriptions()
+		{
+			return GetSandboxRestoreScheduleSubscriptions(Get().ToList());
+		}
+
+		public Dictionary<Contracts.Data.Config.SandboxRestoreSetting, List<string>> GetSandboxRestoreScheduleSubscriptions(List<Contracts.Data.Config.SandboxRestoreSetting> settings)
+		{
+			// A sandbox restore runs for the VMs of the backup schedule it belongs to.
+			return settings.ToDictionary(
+				s => s,
+				s => configCacheDatabase.BackupSchedule.FirstOrDefault(w => w.Id == s.BackupSchedule?.ID)?.VirtualMachineDbIds?.ToList() ?? new List<string>());
+		}
+}
 }

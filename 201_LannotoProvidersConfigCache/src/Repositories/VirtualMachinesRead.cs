@@ -207,5 +207,85 @@ namespace Lannoto.Providers.Config.Cache.Repositories
 
 			return dataVm;
 		}
-	}
+	
+
+		// The interface members below are answered from the cached VMs and hosts; what the cache
+		// does not hold (summaries, metrics, pool memberships by type) is not supported here.
+		public List<VirtualMachine> Get(IEnumerable<string> virtualMachineDbIds, bool includeRemovedHosts = false)
+		{
+			return virtualMachineDbIds.Select(id => Get(id, includeRemovedHosts)).Where(vm => vm != null).ToList();
+		}
+
+		public List<VirtualMachineBase> GetBase(IEnumerable<string> virtualMachineDbIds, bool getProtectData = false, bool getSecondaryIds = false)
+		{
+			return virtualMachineDbIds.Select(id => GetVirtualMachine(id, false, getSecondaryIds)).Where(vm => vm != null).ToList();
+		}
+
+		public IEnumerable<VirtualMachine> GetWithReplication(bool includeRemovedHosts = false)
+		{
+			return configurationDatabase.VirtualMachine.Where(vm => !string.IsNullOrEmpty(vm.ReplicationBackupLocationPoolFk))
+				.Select(vm => Get(vm.Id, includeRemovedHosts)).ToList();
+		}
+
+		public IEnumerable<VirtualMachine> GetCDPEnabledVMs(bool includeRemovedHosts = false)
+		{
+			return Get(includeRemovedHosts).Where(vm => vm.BackupSettings?.CdpEnabled == true).ToList();
+		}
+
+		public IEnumerable<VirtualMachine> GetByLicenseKey(string licenseKey)
+		{
+			return configurationDatabase.VirtualMachine.Where(vm => string.Equals(vm.LicenseId, licenseKey, StringComparison.InvariantCultureIgnoreCase))
+				.Select(vm => VirtualMachineMapper.ToVirtualMachine(vm, null, null, null)).ToList();
+		}
+
+		public HostType GetHostType(string virtualMachineDbId)
+		{
+			var vm = configurationDatabase.VirtualMachine.FirstOrDefault(w => w.Id.Equals(virtualMachineDbId, StringComparison.InvariantCultureIgnoreCase));
+			return HostTypeOf(vm);
+		}
+
+		public HostType GetHostTypeBySystemId(string virtualMachineSystemId)
+		{
+			var vm = configurationDatabase.VirtualMachine.FirstOrDefault(w => w.VirtualMachineSystemId.Equals(virtualMachineSystemId, StringComparison.InvariantCultureIgnoreCase));
+			return HostTypeOf(vm);
+		}
+
+		private HostType HostTypeOf(Contracts.Data.ConfigCache.VirtualMachine vm)
+		{
+			var host = vm == null ? null : configurationDatabase.Host.FirstOrDefault(h => h.Id == vm.HostId);
+			return host == null ? HostType.Unknown : host.HostType;
+		}
+
+		public int GetVmsByBackupLocationPoolCount(string backupLocationPoolId, bool isPrimary)
+		{
+			return configurationDatabase.VirtualMachine.Count(vm => isPrimary
+				? vm.PrimaryBackupLocationPoolFk == backupLocationPoolId
+				: vm.SecondaryBackupLocationPoolFks != null && vm.SecondaryBackupLocationPoolFks.Contains(backupLocationPoolId));
+		}
+
+		public IEnumerable<VirtualMachineBase> GetVmDetailsOnlyByBackupLocationPoolId(string backupLocationPoolId, bool isPrimary, bool isConnectedToHost, bool isDefault, bool includeRemovedHosts = false, List<Contracts.Data.Config.VirtualMachineOffsiteLocationPool> vmOffsitePools = null)
+		{
+			throw new NotSupportedException("The configuration cache does not hold this data.");
+		}
+
+		public IEnumerable<VirtualMachineBase> GetSubscribers(string backupScheduleId, bool includeRemovedHosts = false)
+		{
+			throw new NotSupportedException("The configuration cache does not hold this data.");
+		}
+
+		public List<Contracts.Data.Config.SummaryRequirements> GetSummaryRequirements(IEnumerable<string> virtualMachineDbIds)
+		{
+			throw new NotSupportedException("The configuration cache does not hold this data.");
+		}
+
+		public Dictionary<string, (int primaryCbsCount, int replicationCbsCount, int immutableCbsCount)> GetHostsVmMetricsDetails()
+		{
+			throw new NotSupportedException("The configuration cache does not hold this data.");
+		}
+
+		public Dictionary<string, int> GetConfiguratedVmsCount()
+		{
+			throw new NotSupportedException("The configuration cache does not hold this data.");
+		}
+}
 }

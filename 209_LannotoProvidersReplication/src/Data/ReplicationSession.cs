@@ -10,7 +10,7 @@ using Newtonsoft.Json;
 using System;
 using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
 using OperationControllerStatus = Lannoto.Contracts.Data.Controllers.OperationControllerStatus;
-using BaseProgressObject = Lannoto.Contracts.Data.Controllers.BaseProgressObject;
+using BaseProgressObject = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseProgressObject;
 
 namespace Lannoto.Providers.Replication.Data
 {

@@ -4,6 +4,7 @@ using Lannoto.PortalModels.SubscriptionApi.LicenseFunction;
 using Lannoto.PortalModels.SubscriptionApi.TypeClasses;
 using System;
 using System.Linq;
+using CheckForUpdateRequest = Lannoto.PortalModels.SubscriptionApi.LicenseFunction.CheckForUpdateRequest;
 
 namespace Lannoto.Providers.Licensing.Mappers
 {

@@ -4,10 +4,11 @@ using Lannoto.Contracts.Data.DataTransfer;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.DataTransfer;
-using Lannoto.Vmb.SharedContracts.Data.DataTransfer.Treatment;
+using static Lannoto.Vmb.SharedContracts.Data.DataTransfer.Treatment;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using FullBackupReason = Lannoto.Vmb.SharedContracts.Data.DataTransfer.FullBackupReason;
 
 namespace Lannoto.Providers.BackupData.DatabaseTableMappings
 {

@@ -326,10 +326,9 @@ namespace Lannoto.Providers.BackupData.DatabaseTableMappings
             switch (timestampType)
             {
                 case TimestampType.OperationTimestamp: return Field_OperationTimestamp;
-                // EndTime maps to the VersionTimestamp column, not the EndTime column, so an
-                // EndTime query filters on VersionTimestamp.
-                case TimestampType.EndTime: return Field_VersionTimestamp;
-                // Any TimestampType other than OperationTimestamp and EndTime throws, so a new
+                // The version time is the VersionTimestamp column, not the EndTime column.
+                case TimestampType.VersionTimestamp: return Field_VersionTimestamp;
+                // Any TimestampType other than OperationTimestamp and VersionTimestamp throws, so a new
                 // enum member needs a case here before it can be queried.
                 default: throw new Exception("There is no mapping in the database for the given timestamp type");
             }
@@ -342,7 +341,7 @@ namespace Lannoto.Providers.BackupData.DatabaseTableMappings
         public static String BuildInsertCommand(IDatabase databaseProvider, BackupHistory history)
         {
             IQueryBuilder queryBuilder = databaseProvider.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.INSERT;
+            queryBuilder.QueryType = QueryType.Insert;
             queryBuilder.SelectFromTable(TableName);
 
             // Every column in CreateTable except ErrorNumber and Errors is written here, so those
@@ -411,7 +410,7 @@ namespace Lannoto.Providers.BackupData.DatabaseTableMappings
         public static String BuildUpdateCommand(IDatabase databaseProvider, BackupHistory history)
         {
             IQueryBuilder queryBuilder = databaseProvider.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.UPDATE;
+            queryBuilder.QueryType = QueryType.Update;
             queryBuilder.SelectFromTable(TableName);
 
             queryBuilder.Updates.Add(Field_VersionTimestamp, history.VersionTimestamp);
@@ -461,10 +460,10 @@ namespace Lannoto.Providers.BackupData.DatabaseTableMappings
             queryBuilder.Updates.Add(ConfigurationVersion, history.ConfigurationVersion);
 
             //Where clause has to be at the end. Otherwise bad SQL syntax
-            queryBuilder.AddWhere(Field_ID, Comparison.EQ, history.ID);
+            queryBuilder.AddWhere(Field_ID, Comparison.Equals, history.ID);
             // The row is matched on ID and OperationTimestamp together, so an update reaches only
             // the entry with both values equal to the history's.
-            queryBuilder.AddWhere(Field_OperationTimestamp, Comparison.EQ, history.OperationTimestamp);
+            queryBuilder.AddWhere(Field_OperationTimestamp, Comparison.Equals, history.OperationTimestamp);
 
             return queryBuilder.BuildQuery();
         }
@@ -476,15 +475,15 @@ namespace Lannoto.Providers.BackupData.DatabaseTableMappings
         public static String BuildDeleteCommand(IDatabase databaseProvider, BackupHistory history = null)
         {
             IQueryBuilder queryBuilder = databaseProvider.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.DELETE;
+            queryBuilder.QueryType = QueryType.Delete;
             queryBuilder.SelectFromTable(TableName);
 
             if (history != null)
             {
-                queryBuilder.AddWhere(Field_ID, Comparison.EQ, history.ID);
+                queryBuilder.AddWhere(Field_ID, Comparison.Equals, history.ID);
                 // The same two-field match as in the update, so a delete removes only the entry
                 // whose ID and OperationTimestamp both match.
-                queryBuilder.AddWhere(Field_OperationTimestamp, Comparison.EQ, history.OperationTimestamp);
+                queryBuilder.AddWhere(Field_OperationTimestamp, Comparison.Equals, history.OperationTimestamp);
             }
 
             return queryBuilder.BuildQuery();
@@ -498,7 +497,7 @@ namespace Lannoto.Providers.BackupData.DatabaseTableMappings
         {
             // Older tables may lack the ConfigurationVersion column, so its presence is checked
             // before reading; a missing column or a null value both yield "0".
-            string configVersion = record.Table.Columns.Contains(ConfigurationVersion) ? databaseProvider.ParseDataRowMember<string>(record, ConfigurationVersion, isNullable: false) : "0";
+            string configVersion = record.Table.Columns.Contains(ConfigurationVersion) ? databaseProvider.ParseDataRowMember<string>(record, ConfigurationVersion) : "0";
             if (configVersion == null)
             {
                 configVersion = "0";
@@ -507,65 +506,65 @@ namespace Lannoto.Providers.BackupData.DatabaseTableMappings
             // OperationTimestamp and VersionTimestamp go through the constructor; the rest are set
             // as properties afterwards.
             return new BackupHistory(
-                        databaseProvider.ParseDataRowMember<DateTime>(record, Field_OperationTimestamp, isNullable: false),
-                        databaseProvider.ParseDataRowMember<DateTime>(record, Field_VersionTimestamp, isNullable: false))
+                        databaseProvider.ParseDataRowMember<DateTime>(record, Field_OperationTimestamp),
+                        databaseProvider.ParseDataRowMember<DateTime>(record, Field_VersionTimestamp))
             {
-                ID = databaseProvider.ParseDataRowMember<String>(record, Field_ID, isNullable: false),
+                ID = databaseProvider.ParseDataRowMember<String>(record, Field_ID),
 
-                EndTime = databaseProvider.ParseDataRowMember<DateTime>(record, Field_EndTime, isNullable: false),
+                EndTime = databaseProvider.ParseDataRowMember<DateTime>(record, Field_EndTime),
 
-                ActiveDuration = databaseProvider.ParseDataRowMember<TimeSpan>(record, Field_ActiveDuration, isNullable: false),
-                TotalDuration = databaseProvider.ParseDataRowMember<TimeSpan>(record, Field_PauseDuration, isNullable: false),
+                ActiveDuration = databaseProvider.ParseDataRowMember<TimeSpan>(record, Field_ActiveDuration),
+                TotalDuration = databaseProvider.ParseDataRowMember<TimeSpan>(record, Field_PauseDuration),
 
-                DeltaSize = databaseProvider.ParseDataRowMember<Int64>(record, Field_DeltaSize, isNullable: false),
-                FinalSize = databaseProvider.ParseDataRowMember<Int64>(record, Field_FinalSize, isNullable: false),
-                OriginalSize = databaseProvider.ParseDataRowMember<Int64>(record, Field_OriginalSize, isNullable: false),
-                TransmittedSize = databaseProvider.ParseDataRowMember<Int64>(record, Field_TransmittedSize, isNullable: false),
+                DeltaSize = databaseProvider.ParseDataRowMember<Int64>(record, Field_DeltaSize),
+                FinalSize = databaseProvider.ParseDataRowMember<Int64>(record, Field_FinalSize),
+                OriginalSize = databaseProvider.ParseDataRowMember<Int64>(record, Field_OriginalSize),
+                TransmittedSize = databaseProvider.ParseDataRowMember<Int64>(record, Field_TransmittedSize),
 
-                VssResult = databaseProvider.ParseDataRowMember<SnapshotResult>(record, Field_VSSResult, isNullable: true),
-                BackupResult = databaseProvider.ParseDataRowMember<BaseResult>(record, Field_BackupResult, isNullable: true),
+                VssResult = databaseProvider.ParseDataRowMember<SnapshotResult>(record, Field_VSSResult),
+                BackupResult = databaseProvider.ParseDataRowMember<BaseResult>(record, Field_BackupResult),
 
-                FileCount = databaseProvider.ParseDataRowMember<int>(record, Field_FileCount, isNullable: false),
-                Changes = databaseProvider.ParseDataRowMember<int>(record, Field_Changes, isNullable: false),
+                FileCount = databaseProvider.ParseDataRowMember<int>(record, Field_FileCount),
+                Changes = databaseProvider.ParseDataRowMember<int>(record, Field_Changes),
 
-                Maintained = databaseProvider.ParseDataRowMember<bool>(record, Field_Maintained, isNullable: false),
-                FirstBackup = databaseProvider.ParseDataRowMember<bool>(record, Field_FirstBackup, isNullable: false),
-                ManualBackup = databaseProvider.ParseDataRowMember<bool>(record, Field_ManualBackup, isNullable: false),
+                Maintained = databaseProvider.ParseDataRowMember<bool>(record, Field_Maintained),
+                FirstBackup = databaseProvider.ParseDataRowMember<bool>(record, Field_FirstBackup),
+                ManualBackup = databaseProvider.ParseDataRowMember<bool>(record, Field_ManualBackup),
 
-                Label = databaseProvider.ParseDataRowMember<String>(record, Field_Label, isNullable: false),
-                ECHash = databaseProvider.ParseDataRowMember<String>(record, Field_ECHash, isNullable: false),
+                Label = databaseProvider.ParseDataRowMember<String>(record, Field_Label),
+                ECHash = databaseProvider.ParseDataRowMember<String>(record, Field_ECHash),
 
-                ClusterID = databaseProvider.ParseDataRowMember<String>(record, Field_ClusterID, isNullable: false),
-                ClusterName = databaseProvider.ParseDataRowMember<String>(record, Field_ClusterName, isNullable: false),
-                HostID = databaseProvider.ParseDataRowMember<String>(record, Field_HostID, isNullable: false),
-                HostName = databaseProvider.ParseDataRowMember<String>(record, Field_HostName, isNullable: false),
-                HostType = databaseProvider.ParseDataRowMember<HostType>(record, Field_HostType, isNullable: true),
+                ClusterID = databaseProvider.ParseDataRowMember<String>(record, Field_ClusterID),
+                ClusterName = databaseProvider.ParseDataRowMember<String>(record, Field_ClusterName),
+                HostID = databaseProvider.ParseDataRowMember<String>(record, Field_HostID),
+                HostName = databaseProvider.ParseDataRowMember<String>(record, Field_HostName),
+                HostType = databaseProvider.ParseDataRowMember<HostType>(record, Field_HostType),
 
-                VirtualMachineID = databaseProvider.ParseDataRowMember<String>(record, Field_VirtualMachineID, isNullable: false),
-                VirtualMachineName = databaseProvider.ParseDataRowMember<String>(record, Field_VirtualMachineName, isNullable: false),
-                Verification = databaseProvider.ParseDataRowMember<BackupVerificationStatus>(record, Field_Verification, isNullable: true),
+                VirtualMachineID = databaseProvider.ParseDataRowMember<String>(record, Field_VirtualMachineID),
+                VirtualMachineName = databaseProvider.ParseDataRowMember<String>(record, Field_VirtualMachineName),
+                Verification = databaseProvider.ParseDataRowMember<BackupVerificationStatus>(record, Field_Verification),
 
-                GuestOsRestoreExtraInfo = databaseProvider.ParseDataRowMember<String>(record, Field_GuestOsRestoreExtraInfo, isNullable: false),
+                GuestOsRestoreExtraInfo = databaseProvider.ParseDataRowMember<String>(record, Field_GuestOsRestoreExtraInfo),
 
-                ErrorMessageEncoded = databaseProvider.ParseDataRowMember<String>(record, Field_ErrorCode, isNullable: false),
+                ErrorMessageEncoded = databaseProvider.ParseDataRowMember<String>(record, Field_ErrorCode),
 
-                ProductVersion = databaseProvider.ParseDataRowMember<String>(record, Field_Extra1, isNullable: false),
-                Extra2Internal = databaseProvider.ParseDataRowMember<String>(record, Field_Extra2, isNullable: false),
-                VirtualMachineHardwareVersion = databaseProvider.ParseDataRowMember<String>(record, Field_Extra3, isNullable: false),
-                BackupVersionFormat = !String.IsNullOrEmpty(databaseProvider.ParseDataRowMember<String>(record, Field_Extra4, isNullable: false)) ?
-                                        (BackupVersionFormat)databaseProvider.ParseDataRowMember<int>(record, Field_Extra4, isNullable: false) :
+                ProductVersion = databaseProvider.ParseDataRowMember<String>(record, Field_Extra1),
+                Extra2Internal = databaseProvider.ParseDataRowMember<String>(record, Field_Extra2),
+                VirtualMachineHardwareVersion = databaseProvider.ParseDataRowMember<String>(record, Field_Extra3),
+                BackupVersionFormat = !String.IsNullOrEmpty(databaseProvider.ParseDataRowMember<String>(record, Field_Extra4)) ?
+                                        (BackupVersionFormat)databaseProvider.ParseDataRowMember<int>(record, Field_Extra4) :
                                         BackupVersionFormatMapper.LatestBackupVersionFormat, //if the format is empty, must be an old version. Mark as the latest format
-                TimezoneId = databaseProvider.ParseDataRowMember<String>(record, Field_Extra5, isNullable: false),
-                TimezoneOffset = !String.IsNullOrEmpty(databaseProvider.ParseDataRowMember<String>(record, Field_Extra6, isNullable: false)) ?
-                                        databaseProvider.ParseDataRowMember<int>(record, Field_Extra6, isNullable: false) : 0,
-                ReferencePointId = databaseProvider.ParseDataRowMember<String>(record, Field_Extra7, isNullable: false),
-                CdpBackupHistoryType = (CdpBackupHistoryType)(!String.IsNullOrEmpty(databaseProvider.ParseDataRowMember<String>(record, Field_Extra8, isNullable: false)) ?
-                                                               databaseProvider.ParseDataRowMember<int>(record, Field_Extra8, isNullable: false) :
+                TimezoneId = databaseProvider.ParseDataRowMember<String>(record, Field_Extra5),
+                TimezoneOffset = !String.IsNullOrEmpty(databaseProvider.ParseDataRowMember<String>(record, Field_Extra6)) ?
+                                        databaseProvider.ParseDataRowMember<int>(record, Field_Extra6) : 0,
+                ReferencePointId = databaseProvider.ParseDataRowMember<String>(record, Field_Extra7),
+                CdpBackupHistoryType = (CdpBackupHistoryType)(!String.IsNullOrEmpty(databaseProvider.ParseDataRowMember<String>(record, Field_Extra8)) ?
+                                                               databaseProvider.ParseDataRowMember<int>(record, Field_Extra8) :
                                                                (int)CdpBackupHistoryType.IncrementalBackup),
-                ConsistencyType = (BackupHistoryConsistencyType)(!String.IsNullOrEmpty(databaseProvider.ParseDataRowMember<String>(record, Field_Extra9, isNullable: false)) ?
-                                                                databaseProvider.ParseDataRowMember<int>(record, Field_Extra9, isNullable: false) :
+                ConsistencyType = (BackupHistoryConsistencyType)(!String.IsNullOrEmpty(databaseProvider.ParseDataRowMember<String>(record, Field_Extra9)) ?
+                                                                databaseProvider.ParseDataRowMember<int>(record, Field_Extra9) :
                                                                 (int)BackupHistoryConsistencyType.CrashConsistent),
-                UncompressedWrittenData = databaseProvider.ParseDataRowMember<Int64>(record, Field_Extra10, isNullable: false),
+                UncompressedWrittenData = databaseProvider.ParseDataRowMember<Int64>(record, Field_Extra10),
 
                 ConfigurationVersion = configVersion
             };

@@ -23,7 +23,7 @@ namespace Lannoto.Providers.BackupData.DatabaseTableMappings
         {
             Name = "key",
             FullName = string.Format("{0}.{1}", TableName, "key"),
-            FieldType = DataType.STRING
+            FieldType = DataType.Text
         };
 
         /// <summary>
@@ -39,14 +39,14 @@ namespace Lannoto.Providers.BackupData.DatabaseTableMappings
         {
             Name = "value",
             FullName = string.Format("{0}.{1}", TableName, "value"),
-            FieldType = DataType.STRING
+            FieldType = DataType.Text
         };
 
         public static FieldProperty LastUpdated = new FieldProperty
         {
             Name = "lastUpdated",
             FullName = string.Format("{0}.{1}", TableName, "lastUpdated"),
-            FieldType = DataType.STRING
+            FieldType = DataType.Text
         };
 
         #endregion
@@ -82,7 +82,7 @@ namespace Lannoto.Providers.BackupData.DatabaseTableMappings
         {
             var queryBuilder = databaseProvider.GetQueryBuilder();
 
-            queryBuilder.QueryType = QueryType.INSERT;
+            queryBuilder.QueryType = QueryType.Insert;
             queryBuilder.SelectFromTable(TableName);
             queryBuilder.Inserts.Add(Key.Name, DatabaseVersionKey);
             // Invariant culture keeps the stored number free of locale-specific formatting so it
@@ -98,7 +98,7 @@ namespace Lannoto.Providers.BackupData.DatabaseTableMappings
         private static string BuildUpdateDatabaseVersionCommand(IDatabase databaseProvider, uint version)
         {
             var queryBuilder = databaseProvider.GetQueryBuilder();
-            queryBuilder.QueryType = QueryType.UPDATE;
+            queryBuilder.QueryType = QueryType.Update;
             queryBuilder.SelectFromTable(TableName);
             // The key goes into the update set, not a WHERE clause; the row is chosen only by
             // whatever the query builder does with these updates, since no AddWhere is called
@@ -117,7 +117,7 @@ namespace Lannoto.Providers.BackupData.DatabaseTableMappings
             var queryBuilder = databaseProvider.GetQueryBuilder();
             queryBuilder.SelectColumn(Value.Name);
             queryBuilder.SelectFromTable(TableName);
-            queryBuilder.AddWhere(Key.Name, Comparison.EQUAL, DatabaseVersionKey, ComparisonMode.NONE, LogicOperator.NONE);
+            queryBuilder.AddWhere(Key.Name, Comparison.Equals, DatabaseVersionKey, ComparisonMode.SqliteDefault, LogicOperator.And);
             return queryBuilder.BuildQuery("BuildCurrentVersionCommand");
         }
 
@@ -129,7 +129,7 @@ namespace Lannoto.Providers.BackupData.DatabaseTableMappings
         {
             var queryBuilder = databaseProvider.GetQueryBuilder();
 
-            queryBuilder.QueryType = QueryType.INSERT;
+            queryBuilder.QueryType = QueryType.Insert;
             queryBuilder.SelectFromTable(TableName);
             queryBuilder.Inserts.Add(Key.Name, EntityRetentionStatusKey);
             // The enum member name is stored as text, so renaming PendingDelete changes what
@@ -148,7 +148,7 @@ namespace Lannoto.Providers.BackupData.DatabaseTableMappings
             var queryBuilder = databaseProvider.GetQueryBuilder();
             queryBuilder.SelectColumn(Value.Name);
             queryBuilder.SelectFromTable(TableName);
-            queryBuilder.AddWhere(Key.Name, Comparison.EQUAL, EntityRetentionStatusKey, ComparisonMode.NONE, LogicOperator.NONE);
+            queryBuilder.AddWhere(Key.Name, Comparison.Equals, EntityRetentionStatusKey, ComparisonMode.SqliteDefault, LogicOperator.And);
             return queryBuilder.BuildQuery("BuildGetDeleteEntityInProgressCommand");
         }
 

@@ -42,14 +42,14 @@ namespace Lannoto.Providers.BackupData.DatabaseTableMappings
                     // ID is the primary key, so inserting the same directory identifier twice is
                     // expected to fail as a duplicate key.
                     Name = Field_ID,
-                    FieldType = DataType.String,
+                    FieldType = DataType.Text,
                     NotNull = false,
                     PrimaryKey = true
                 },
                 new FieldProperty
                 {
                     Name = Field_Name,
-                    FieldType = DataType.String,
+                    FieldType = DataType.Text,
                     NotNull = false,
                 },
             });

@@ -1,4 +1,5 @@
 using Lannoto.Base.Utilities.String;
+using Lannoto.Store.Foundation.Providers.Utils;
 
 namespace Lannoto.Providers.BackupData.Helpers
 {
@@ -14,7 +15,7 @@ namespace Lannoto.Providers.BackupData.Helpers
             // cluster suffixes, so those markers survive this delete.
             FriendlyFilesMoverHelpers.DeleteFriendlyFiles(directory);
 
-            vmFriendlyName = StringUtilities.SanitizeFilename(vmFriendlyName);
+            vmFriendlyName = OperationHelpers.SanitizeFilename(vmFriendlyName);
 
             // The name is the whole payload. The file content stays empty because null lines
             // become an empty string.
@@ -25,7 +26,7 @@ namespace Lannoto.Providers.BackupData.Helpers
         {
             HostFriendlyFilesMoverHelpers.DeleteFriendlyFiles(directory);
 
-            hostFriendlyName = StringUtilities.SanitizeFilename(hostFriendlyName);
+            hostFriendlyName = OperationHelpers.SanitizeFilename(hostFriendlyName);
 
             HostFriendlyFilesMoverHelpers.WriteToFriendlyFile(directory, HostFriendlyFilesMoverHelpers.AppendFriendlyFileExtension(hostFriendlyName), null);
         }
@@ -34,7 +35,7 @@ namespace Lannoto.Providers.BackupData.Helpers
         {
             HostNameFriendlyFilesMoverHelpers.DeleteFriendlyFiles(directory);
 
-            hostName = StringUtilities.SanitizeFilename(hostName);
+            hostName = OperationHelpers.SanitizeFilename(hostName);
 
             HostNameFriendlyFilesMoverHelpers.WriteToFriendlyFile(directory, HostNameFriendlyFilesMoverHelpers.AppendFriendlyFileExtension(hostName), null);
         }
@@ -43,7 +44,7 @@ namespace Lannoto.Providers.BackupData.Helpers
         {
             ClusterFriendlyFilesMoverHelpers.DeleteFriendlyFiles(directory);
 
-            clusterFriendlyName = StringUtilities.SanitizeFilename(clusterFriendlyName);
+            clusterFriendlyName = OperationHelpers.SanitizeFilename(clusterFriendlyName);
 
             ClusterFriendlyFilesMoverHelpers.WriteToFriendlyFile(directory, ClusterFriendlyFilesMoverHelpers.AppendFriendlyFileExtension(clusterFriendlyName), null);
         }

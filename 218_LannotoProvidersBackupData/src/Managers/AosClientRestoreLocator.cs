@@ -35,7 +35,7 @@ namespace Lannoto.Providers.BackupData.Managers
 
         public static bool SupportsBackupLocation(BackupLocation location)
         {
-            return location.LocationType == LocationType.AOSOffsiteServer;
+            return location.LocationType == LocationType.Server;
         }
 
         public EntityRestoreDetails[] GetRestoreDetails(BackupLocation location, EntityIdentifier.EntityTypes entityType, EntityIdentifier[] onlyForEntities, CancellationToken cancellation)
@@ -65,7 +65,7 @@ namespace Lannoto.Providers.BackupData.Managers
                     UseHttps = false
                 };
 
-                var sessionDetails = new SessionDetails(SessionType.Impersonation, locationDetails.Credential.Username, locationDetails.Credential.Password, ServiceVersions.Current.Vmb);
+                var sessionDetails = new SessionDetails(Lannoto.Obs.SharedContracts.Service.Data.PostArguments.SessionType.ClientMetadataSession, locationDetails.Credential.Username, locationDetails.Credential.Password, ServiceVersions.Current.Vmb);
                 var sessionResponse = proxy.Sessions.StartSession(connectionDetails, sessionDetails);
 
                 try

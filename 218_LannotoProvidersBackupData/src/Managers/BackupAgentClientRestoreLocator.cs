@@ -33,7 +33,7 @@ namespace Lannoto.Providers.BackupData.Managers
 
         public static bool SupportsBackupLocation(BackupLocation location)
         {
-            return location.LocationType == LocationType.DiskBackupSystem && ((LocalBackupLocation)location).ConnectedToHost != null;
+            return location.LocationType == LocationType.Local && ((LocalBackupLocation)location).ConnectedToHost != null;
         }
 
         public EntityRestoreDetails[] GetRestoreDetails(BackupLocation location, EntityIdentifier.EntityTypes entityType, EntityIdentifier[] onlyForEntities, CancellationToken cancellation)

@@ -51,7 +51,7 @@ namespace Lannoto.Providers.BackupData.Managers
         /// </summary>
         public IEnumerable<BackupFile> QueryOlderThanOrEqualTo(DateTime timestamp, TimestampType timestampType)
         {
-            var queryCommand = BackupFilesTableMapping.ConstructQueryCommand(databaseProvider, timestamp, Comparison.LessThanOrEqualTo, timestampType);
+            var queryCommand = BackupFilesTableMapping.ConstructQueryCommand(databaseProvider, timestamp, Comparison.LessOrEquals, timestampType);
 
             return ExecuteQueryAndParse(queryCommand);
         }
@@ -60,7 +60,7 @@ namespace Lannoto.Providers.BackupData.Managers
         /// </summary>
         public IEnumerable<BackupFile> QueryNewerThanOrEqualTo(DateTime timestamp, TimestampType timestampType)
         {
-            var queryCommand = BackupFilesTableMapping.ConstructQueryCommand(databaseProvider, timestamp, Comparison.GreaterThanOrEqualTo, timestampType);
+            var queryCommand = BackupFilesTableMapping.ConstructQueryCommand(databaseProvider, timestamp, Comparison.GreaterOrEquals, timestampType);
 
             return ExecuteQueryAndParse(queryCommand);
         }
@@ -70,7 +70,7 @@ namespace Lannoto.Providers.BackupData.Managers
         /// </summary>
         public IEnumerable<BackupFile> QueryExact(DateTime timestamp, TimestampType timestampType)
         {
-            var queryCommand = BackupFilesTableMapping.ConstructQueryCommand(databaseProvider, timestamp, Comparison.EqualTo, timestampType);
+            var queryCommand = BackupFilesTableMapping.ConstructQueryCommand(databaseProvider, timestamp, Comparison.Equals, timestampType);
 
             return ExecuteQueryAndParse(queryCommand);
         }

@@ -25,11 +25,15 @@ using Lannoto.Store.Contracts.Data.Enums;
 using Lannoto.Store.Foundation.Providers;
 using Lannoto.Store.Foundation.Providers.Common;
 using Lannoto.Store.Foundation.Providers.Common.Paths;
-using Lannoto.Store.Operation.Genesis.Store;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Cdp;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.DataTransfer;
+using BackupFile = Lannoto.Vmb.SharedContracts.Data.BackupData.BackupFile;
+using BackupHistory = Lannoto.Vmb.SharedContracts.Data.BackupData.BackupHistory;
+using VirtualMachineRestoreDetails = Lannoto.Vmb.SharedContracts.Data.BackupData.VirtualMachineRestoreDetails;
+using FullBackupReason = Lannoto.Vmb.SharedContracts.Data.DataTransfer.FullBackupReason;
+using Lannoto.Store.Foundation.Providers.Utils;
 
 
 namespace Lannoto.Providers.BackupData.Managers
@@ -132,11 +136,11 @@ namespace Lannoto.Providers.BackupData.Managers
             {
                 string historyTypesToKeep = String.Join(",", filter.Where(n => n.HasValue).Select(x => (int)x.Value));
 
-                var wh = new WhereClause(BackupHistoriesTableMapping.Field_Extra8, Comparison.In, historyTypesToKeep, ComparisonMode.Forced);
+                var wh = new WhereClause(BackupHistoriesTableMapping.Field_Extra8, Comparison.In, historyTypesToKeep, ComparisonMode.SqliteDefault);
 
                 if (filter.Contains(null))
                 {
-                    wh.AddClause(LogicOperator.OR, BackupHistoriesTableMapping.Field_Extra8, Comparison.Equals, null, ComparisonMode.Forced);
+                    wh.AddClause(LogicOperator.Or, BackupHistoriesTableMapping.Field_Extra8, Comparison.Equals, null, ComparisonMode.SqliteDefault);
                 }
 
                 query.AddWhere(wh);
@@ -159,7 +163,7 @@ namespace Lannoto.Providers.BackupData.Managers
             query.SelectFromTable(BackupHistoriesTableMapping.TableName);
             query.AddWhere(
                 BackupHistoriesTableMapping.Field_Maintained,
-                Comparison.Equals, true, ComparisonMode.Literal);
+                Comparison.Equals, true, ComparisonMode.SqliteDefault);
             query.AddOrderBy(BackupHistoriesTableMapping.Field_OperationTimestamp, Sorting.Descending);
 
             query.LimitRecords = 1;
@@ -179,7 +183,7 @@ namespace Lannoto.Providers.BackupData.Managers
             query.SelectFromTable(BackupHistoriesTableMapping.TableName);
             query.AddWhere(
                 BackupHistoriesTableMapping.Field_BackupResult,
-                Comparison.Equals, (int)backupResult, ComparisonMode.Forced);
+                Comparison.Equals, (int)backupResult, ComparisonMode.SqliteDefault);
 
             // The listed history types are excluded with NOT IN, not included. A null in the array
             // also lets rows with a NULL Extra8 through. Without the null, those rows drop out,
@@ -190,19 +194,19 @@ namespace Lannoto.Providers.BackupData.Managers
                 // ByTime's integer value.
                 string historyTypesToFilterOut = String.Join(",", historyTypes.Where(n => n.HasValue).Select(x => (int)x.Value));
                 
-                var wh = new WhereClause(BackupHistoriesTableMapping.Field_Extra8, Comparison.NotIn, historyTypesToFilterOut, ComparisonMode.Forced);
+                var wh = new WhereClause(BackupHistoriesTableMapping.Field_Extra8, Comparison.NotIn, historyTypesToFilterOut, ComparisonMode.SqliteDefault);
                 
                 if (historyTypes.Contains(null))
                 {
                     // This adds an OR to the NOT IN clause, so rows without a history type are
                     // kept as well.
-                    wh.AddClause(LogicOperator.OR, BackupHistoriesTableMapping.Field_Extra8, Comparison.Equals, null, ComparisonMode.Forced);
+                    wh.AddClause(LogicOperator.Or, BackupHistoriesTableMapping.Field_Extra8, Comparison.Equals, null, ComparisonMode.SqliteDefault);
                 }
 
                 query.AddWhere(wh);
             }
 
-            query.AddOrderBy(BackupHistoriesTableMapping.Field_OperationTimestamp, sorting, ComparisonMode.Forced);
+            query.AddOrderBy(BackupHistoriesTableMapping.Field_OperationTimestamp, sorting, ComparisonMode.SqliteDefault);
 
             // With topEntries = -1, as passed by GetAllSuccessfulMilestones by default, the effect
             // depends on how the query builder treats a negative limit.
@@ -223,15 +227,15 @@ namespace Lannoto.Providers.BackupData.Managers
             if (backupResult != null)
             {
                 query.AddWhere(BackupHistoriesTableMapping.Field_BackupResult,
-                    Comparison.Equals, (int)backupResult.Value, ComparisonMode.Forced);
+                    Comparison.Equals, (int)backupResult.Value, ComparisonMode.SqliteDefault);
             }
 
             query.AddWhere(BackupHistoriesTableMapping.Field_VersionTimestamp,
-                    Comparison.GreaterThanOrEqual, oldestVersionTime, ComparisonMode.Forced);
+                    Comparison.GreaterOrEquals, oldestVersionTime, ComparisonMode.SqliteDefault);
             if (mostRecentVersionTime != null)
             {
                 query.AddWhere(BackupHistoriesTableMapping.Field_VersionTimestamp,
-                    Comparison.LessThanOrEqual, mostRecentVersionTime, ComparisonMode.Forced);
+                    Comparison.LessOrEquals, mostRecentVersionTime, ComparisonMode.SqliteDefault);
             }
 
             // Unlike the other overload, this one takes no nulls, so rows with a NULL Extra8 are
@@ -239,7 +243,7 @@ namespace Lannoto.Providers.BackupData.Managers
             if (historyTypes != null)
             {
                 string historyTypesFilter = string.Join(",", historyTypes.Select(x => (int)x));
-                query.AddWhere(BackupHistoriesTableMapping.Field_Extra8, Comparison.NotIn, historyTypesFilter, ComparisonMode.Forced);
+                query.AddWhere(BackupHistoriesTableMapping.Field_Extra8, Comparison.NotIn, historyTypesFilter, ComparisonMode.SqliteDefault);
             }
 
             query.AddOrderBy(BackupHistoriesTableMapping.Field_OperationTimestamp, Sorting.Descending);
@@ -316,15 +320,16 @@ namespace Lannoto.Providers.BackupData.Managers
                 // The last argument is the isProtected flag. MarkDeleteEntityInProgress uploads
                 // with false, and normal saves use true.
                 var customFileDescriptor = new CustomFileDescriptor(databaseFileName, fileStream, null, true, false, null, isProtected);
-                storeQueryOperation.SaveEntityCustomFileToBackupLocation(entity, customFileDescriptor);
+                storeQueryOperation.SaveEntityCustomFileToBackupLocation(entity, customFileDescriptor, CancellationToken.None);
                 fileStream.Close();
             }
         }
 
         private void SetDatabaseVersion(IDatabaseContext dbContext)
         {
+            // Runs on a database just created, which has no version row yet.
             string query = BackupLannotoKvpTableMapping.BuildSetDatabaseVersionCommand(databaseProvider,
-                arg: CurrentVersion);
+                null, CurrentVersion);
 
             dbContext.ExecuteNonQuery(query);
         }
@@ -682,7 +687,7 @@ namespace Lannoto.Providers.BackupData.Managers
                     // The lookup uses version time even though the parameter is called
                     // operationTimestamp. A missing entry makes GetHistoryEntry throw, and that
                     // surfaces as error 002, not 001.
-                    BackupHistory historyEntry = GetHistoryEntry(operationTimestamp.Value, TimestampType.VersionTime);
+                    BackupHistory historyEntry = GetHistoryEntry(operationTimestamp.Value, TimestampType.VersionTimestamp);
                     if (historyEntry.BackupResult == result)
                     {
                         verificationResult = true;
@@ -768,7 +773,7 @@ namespace Lannoto.Providers.BackupData.Managers
         {
             // This finds the newest updated YearlyGroup full copy of the path at or before this
             // entry's version time. It returns null if there is none.
-            List<BackupFile> backupFiles = backupFilesManager.QueryOlderThanOrEqualTo(historyEntry.VersionTimestamp, TimestampType.OperationTime).ToList()
+            List<BackupFile> backupFiles = backupFilesManager.QueryOlderThanOrEqualTo(historyEntry.VersionTimestamp, TimestampType.OperationTimestamp).ToList()
                 .Where(f => f.SourceFilePath.Equals(backupFilePath, StringComparison.OrdinalIgnoreCase)
                             && f.Updated
                             && f.FullBackupReason == FullBackupReason.YearlyGroup).OrderByDescending(f => f.VersionTimestamp).ToList();
@@ -801,18 +806,18 @@ namespace Lannoto.Providers.BackupData.Managers
             };
             string historyTypesToFilterOut = String.Join(",", historyTypes.Select(x => (int)x.Value));
             
-            var wh = new WhereClause(BackupHistoriesTableMapping.Field_Extra8, Comparison.NotIn, historyTypesToFilterOut, ComparisonMode.Forced);
-            wh.AddClause(LogicOperator.OR, BackupHistoriesTableMapping.Field_Extra8, Comparison.Equals, null, ComparisonMode.Forced);
+            var wh = new WhereClause(BackupHistoriesTableMapping.Field_Extra8, Comparison.NotIn, historyTypesToFilterOut, ComparisonMode.SqliteDefault);
+            wh.AddClause(LogicOperator.Or, BackupHistoriesTableMapping.Field_Extra8, Comparison.Equals, null, ComparisonMode.SqliteDefault);
 
             query.SelectColumns(BackupHistoriesTableMapping.Field_OriginalSize,
                 BackupHistoriesTableMapping.Field_DeltaSize);
             query.SelectFromTable(BackupHistoriesTableMapping.TableName);
             query.AddWhere(
                 BackupHistoriesTableMapping.Field_BackupResult,
-                Comparison.Equals, 1, ComparisonMode.Forced);
+                Comparison.Equals, 1, ComparisonMode.SqliteDefault);
             query.AddWhere(
                 BackupHistoriesTableMapping.Field_Maintained,
-                Comparison.Equals, 0, ComparisonMode.Forced);
+                Comparison.Equals, 0, ComparisonMode.SqliteDefault);
             query.AddWhere(wh);
             query.AddOrderBy(BackupHistoriesTableMapping.Field_OperationTimestamp, Sorting.Ascending);
             
@@ -852,7 +857,7 @@ namespace Lannoto.Providers.BackupData.Managers
         public IEnumerable<BackupFile> GetRestoreFileList(BackupHistory historyEntry)
         {
             List<BackupFile> availableVersions = backupFilesManager.QueryOlderThanOrEqualTo(historyEntry.VersionTimestamp,
-                TimestampType.OperationTime).ToList();
+                TimestampType.OperationTimestamp).ToList();
             foreach (BackupFile file in historyEntry.Files)
             {
                 if (file.Updated)
@@ -981,7 +986,7 @@ namespace Lannoto.Providers.BackupData.Managers
                     {
                         // Files are matched by the entry's operation timestamp against the files'
                         // version time.
-                        historyEntry.Files = backupFilesManager.QueryExact(historyEntry.OperationTimestamp, TimestampType.VersionTime).ToList();
+                        historyEntry.Files = backupFilesManager.QueryExact(historyEntry.OperationTimestamp, TimestampType.VersionTimestamp).ToList();
                     }
                     backupHistoryList.Add(historyEntry);
                 }

@@ -302,7 +302,7 @@ namespace Lannoto.Providers.BackupData.Managers
             queryBuilder.SelectFromTable(FoldersTableMapping.TableName);
             // The match is case-sensitive, so identifiers or names that differ only in case are
             // treated as different values.
-            queryBuilder.AddWhere(knownFieldName, Comparison.Equals, knownFieldValue, ComparisonMode.MatchCase);
+            queryBuilder.AddWhere(knownFieldName, Comparison.Equals, knownFieldValue, ComparisonMode.SqliteDefault);
             return queryBuilder.BuildQuery();
         }
 

@@ -17,6 +17,9 @@ using Lannoto.Store.Foundation.Providers.Common;
 using Lannoto.Store.Operation.Genesis;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Config;
+using BackupFile = Lannoto.Vmb.SharedContracts.Data.BackupData.BackupFile;
+using BackupHistory = Lannoto.Vmb.SharedContracts.Data.BackupData.BackupHistory;
+using VirtualMachineRestoreDetails = Lannoto.Vmb.SharedContracts.Data.BackupData.VirtualMachineRestoreDetails;
 
 namespace Lannoto.Providers.BackupData.Managers
 {
@@ -55,15 +58,13 @@ namespace Lannoto.Providers.BackupData.Managers
         {
             var locationTask = new LocationOperationDescriptor(
                     jobId: jobId,
-                    taskId: null,
+                    serviceAuthToken: null,
                     operationStartTimeUtc: operationStartTimeUtc,
-                    operationType: SessionType.ConfigurationManagement,
+                    sessionType: SessionType.BackupLocationManagement,
                     location: backupLocation,
                     rootFolderName: this.rootFolderName,
-                    fixedSessionKey: null,
-                    timeLimitedSessionKey: true,
-                    allowToOverrideSessionKey: true,
-                    prefixForAutoDetection: null);
+                    encryptionKey: null,
+                    allowSignatureVerificationBypass: false);
 
             return this.inception.StartBackupLocationManagementSession(locationTask, cancellationToken);
         }
@@ -99,17 +100,15 @@ namespace Lannoto.Providers.BackupData.Managers
 
                     var realmTask = new RealmSessionOperationDescriptor(
                             jobId: jobId,
-                            taskId: null,
+                            serviceAuthToken: null,
                             operationStartTimeUtc: operationStartTimeUtc,
-                            operationType: SessionType.MetadataReader,
+                            sessionType: SessionType.RealmManagement,
                             location: location,
                             realmId: realm.RealmId,
                             entityType: entityType,
                             rootFolderName: this.rootFolderName,
-                            fixedSessionKey: null,
-                            timeLimitedSessionKey: true,
-                            allowToOverrideSessionKey: true,
-                            prefixForAutoDetection: null);
+                            encryptionKey: null,
+                            allowSignatureVerificationBypass: false);
 
                     using (this.inception.StartRealmManagementSession(realmTask, cancellation))
                     using (var provider = this.inception.CreateStoreQueryOperation())
@@ -201,15 +200,15 @@ namespace Lannoto.Providers.BackupData.Managers
 
         /// <summary>
         /// Local disks count only when they are not attached to a host. Network, DataDomain,
-        /// CloudAppend and Azure locations are always accepted.
+        /// append-only cloud (S3) and Azure (Cloud) locations are always accepted.
         /// </summary>
         public static bool SupportsBackupLocation(BackupLocation location)
         {
-            return (location.LocationType == LocationType.LocalHard && ((LocalBackupLocation)location).ConnectedToHost == null)
-                || location.LocationType == LocationType.NetworkShare
+            return (location.LocationType == LocationType.Local && ((LocalBackupLocation)location).ConnectedToHost == null)
+                || location.LocationType == LocationType.Network
                 || location.LocationType == LocationType.DataDomain
-                || location.LocationType == LocationType.CloudAppend
-                || location.LocationType == LocationType.AzureCloud;
+                || location.LocationType == LocationType.S3
+                || location.LocationType == LocationType.Cloud;
         }
 
         /// <summary>
@@ -251,17 +250,15 @@ namespace Lannoto.Providers.BackupData.Managers
                     {
                         var task = new RealmSessionOperationDescriptor(
                                 jobId: operationId,
-                                taskId: null,
+                                serviceAuthToken: null,
                                 operationStartTimeUtc: operationStartTimeUtc,
-                                operationType: SessionType.MetadataReader,
+                                sessionType: SessionType.RealmManagement,
                                 location: sblLocation,
                                 realmId: entry.Key,
                                 entityType: EntityIdentifier.EntityTypes.VirtualMachine,
                                 rootFolderName: this.rootFolderName,
-                                fixedSessionKey: null,
-                                timeLimitedSessionKey: true,
-                                allowToOverrideSessionKey: true,
-                                prefixForAutoDetection: null);
+                                encryptionKey: null,
+                                allowSignatureVerificationBypass: false);
 
                         using (this.inception.StartRealmManagementSession(task, cancellation))
                         using (var provider = this.inception.CreateStoreQueryOperation())

@@ -3,22 +3,24 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Lannoto.Common.Tracing;
-using Lannoto.Contracts.Data.BackupData;
 using Lannoto.Contracts.Data.Database.Enums;
 using Lannoto.Contracts.Interfaces.BackupData;
-using Lannoto.Contracts.Interfaces.BackupData.Scope;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Foundation.Providers.Common;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Cdp;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
+using Lannoto.Vmb.SharedContracts.Data.HostManagement;
+using BackupFile = Lannoto.Vmb.SharedContracts.Data.BackupData.BackupFile;
+using BackupHistory = Lannoto.Vmb.SharedContracts.Data.BackupData.BackupHistory;
+using VirtualMachineRestoreDetails = Lannoto.Vmb.SharedContracts.Data.BackupData.VirtualMachineRestoreDetails;
 
 namespace Lannoto.Providers.BackupData.Managers
 {
     /// <summary>
-    /// Builds restore details for one VM from its backup history. Only unmaintained Version8
-    /// entries become versions.
+    /// Builds restore details for one VM from its backup history. Only unmaintained entries of
+    /// the latest format (Version9, which the store's backups write) become versions.
     /// </summary>
     internal class VirtualMachineRestoreDetailsProvider : IRestoreDetailsProvider
     {
@@ -39,15 +41,15 @@ namespace Lannoto.Providers.BackupData.Managers
 
             Tracer.Info("Database exists", this, "PopulateEntityRestoreDetails");
 
-            // Int32.MaxValue fetches every automatic entry, sorted oldest first by operation
+            // Int32.MaxValue fetches every successful entry, sorted oldest first by operation
             // timestamp.
             var versions = backupManager
                 .GetLatestHistoryEntries(
-                    automaticCount: Int32.MaxValue,
-                    type: BaseResult.Automatic,
-                    sortAscending: true,
+                    topEntries: Int32.MaxValue,
+                    backupResult: BaseResult.Success,
+                    includeBackupFiles: true,
                     historyTypes: null,
-                    sorting: Sorting.OperationTimestamp)
+                    sorting: Sorting.Ascending)
                 .ToArray();
 
             Tracer.Info($"Version Count : {versions.Length}", this, "PopulateEntityRestoreDetails");
@@ -55,7 +57,7 @@ namespace Lannoto.Providers.BackupData.Managers
             if (versions.Any())
             {
                 // VM, host and cluster identity comes from the oldest entry, versions[0].
-                restoreDetails.RestoreStatus = VirtualMachineRestoreDetails.VirtualMachineRestoreStatus.Success;
+                restoreDetails.RestoreStatus = VirtualMachineRestoreDetails.VirtualMachineRestoreStatus.Ready;
                 restoreDetails.EcHash = versions[0].ECHash;
 
                 restoreDetails.VirtualMachineName = versions[0].VirtualMachineName;
@@ -71,7 +73,7 @@ namespace Lannoto.Providers.BackupData.Managers
                 {
                     // A timestamp already listed is skipped, so duplicate history entries add one
                     // version only.
-                    if (!v.Maintained && v.BackupVersionFormat == BackupVersionFormat.Version8 && !restoreDetails.Versions.Contains(v.VersionTimestamp))
+                    if (!v.Maintained && v.BackupVersionFormat == BackupVersionFormat.Version9 && !restoreDetails.Versions.Contains(v.VersionTimestamp))
                     {
                         Tracer.Info("  Version " + v.VersionTimestamp.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ssK"), this, "PopulateEntityRestoreDetails");
 
@@ -106,12 +108,12 @@ namespace Lannoto.Providers.BackupData.Managers
 
                                 if (itemVersion.CompareTo(minUnsupportedVersion) < 0)
                                 {
-                                    rd.NotSupportedReason = RestoreDiskNotSupportedReason.BackupTakenWithPreBalancedBackupSoftwareVersion;
+                                    rd.NotSupportedReason = RestoreDiskNotSupportedReason.IncompatibleProductVersion;
                                 }
                                 else
                                 {
                                     // Because && binds tighter than ||, an empty platform path is
-                                    // always marked NotVirtualDiskFormat. A non-disk extension is
+                                    // always marked FileNotRestoreable. A non-disk extension is
                                     // marked only when the host is not Nutanix.
                                     if (string.IsNullOrEmpty(file.PlatformFilePath)
                                         || !(file.PlatformFilePath.EndsWith(".vhdx", StringComparison.OrdinalIgnoreCase)
@@ -120,12 +122,12 @@ namespace Lannoto.Providers.BackupData.Managers
                                         && v.HostType != HostType.Nutanix
                                         )
                                     {
-                                        rd.NotSupportedReason = RestoreDiskNotSupportedReason.NotVirtualDiskFormat;
+                                        rd.NotSupportedReason = RestoreDiskNotSupportedReason.FileNotRestoreable;
                                     }
 
-                                    if (v.HostOperatingSystem == HostOperatingSystem.HyperV ||
-                                        v.HostOperatingSystem == HostOperatingSystem.HyperV2012 ||
-                                        v.HostOperatingSystem == HostOperatingSystem.HyperV2012R2)
+                                    if (v.HostOperatingSystem == HostOperatingSystemType.WindowsServer2008R2 ||
+                                        v.HostOperatingSystem == HostOperatingSystemType.WindowsServer2012 ||
+                                        v.HostOperatingSystem == HostOperatingSystemType.WindowsServer2012R2)
                                     {
                                         // On Hyper-V, a disk is a parent when another file's
                                         // ParentPath names its platform path. It is root when its
@@ -158,7 +160,7 @@ namespace Lannoto.Providers.BackupData.Managers
             }
             else
             {
-                restoreDetails.RestoreStatus = VirtualMachineRestoreDetails.VirtualMachineRestoreStatus.NoAvailableVersions;
+                restoreDetails.RestoreStatus = VirtualMachineRestoreDetails.VirtualMachineRestoreStatus.NeverBackedUp;
             }
 
             // Runs whether or not versions exist, to fill in a missing name from the VM info file.
@@ -181,7 +183,7 @@ namespace Lannoto.Providers.BackupData.Managers
 
         /// <summary>
         /// Never throws for a virtual machine entity. A missing store file maps to
-        /// NoAvailableVersions and any other failure maps to Error.
+        /// NeverBackedUp and any other failure maps to Error.
         /// </summary>
         public EntityRestoreDetails ObtainRestoreDetails(BackupLocation location, Guid realmId,
             EntityIdentifier entity, IStoreQueryOperation storeQueryOperation,
@@ -206,7 +208,7 @@ namespace Lannoto.Providers.BackupData.Managers
             catch (StoreFileNotFoundException)
             {
                 Tracer.Warn("StoreFileNotFoundException", this, "ObtainRestoreDetails");
-                restoreDetails.RestoreStatus = VirtualMachineRestoreDetails.VirtualMachineRestoreStatus.NoAvailableVersions;
+                restoreDetails.RestoreStatus = VirtualMachineRestoreDetails.VirtualMachineRestoreStatus.NeverBackedUp;
             }
             catch (Exception e)
             {

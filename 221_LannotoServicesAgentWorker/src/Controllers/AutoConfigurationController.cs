@@ -4,7 +4,6 @@ using Lannoto.Common.Tracing;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Contracts.Dto;
-using Lannoto.Contracts.Dto.Web_UI;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Resources.Strings;

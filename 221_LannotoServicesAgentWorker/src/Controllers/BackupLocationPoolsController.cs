@@ -15,6 +15,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web.Http;
 using Lannoto.Contracts.Interfaces.Config;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {

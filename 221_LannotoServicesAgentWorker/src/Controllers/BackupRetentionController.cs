@@ -9,7 +9,6 @@ using Lannoto.Common.Tracing;
 using Lannoto.Contracts.Data.Common;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.Config.DatabaseMappings;
-using Lannoto.Contracts.Data.Security.SecurityChallenge;
 using Lannoto.Contracts.Dto;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Services.Agent.Interface;

@@ -14,7 +14,6 @@ using Lannoto.Contracts.Dto;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Data.Config.DatabaseMappings;
-using Lannoto.Contracts.Data.Config.Actions;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {

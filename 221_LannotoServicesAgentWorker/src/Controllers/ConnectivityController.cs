@@ -35,7 +35,6 @@ using Lannoto.Services.Agent.Worker.Mappers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
-using Lannoto.Vmb.SharedContracts.Data.Retention;
 using Global = Lannoto.Resources.Strings.Globals;
 using Tracer = Lannoto.Common.Tracing.Tracer;
 using Utilities = Lannoto.Services.Agent.Worker.Helpers.Utilities;

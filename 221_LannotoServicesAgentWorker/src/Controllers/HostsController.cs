@@ -26,6 +26,7 @@ using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using FailedHostConnectionReason = Lannoto.Vmb.SharedContracts.Data.HostManagement.FailedHostConnectionReason;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {

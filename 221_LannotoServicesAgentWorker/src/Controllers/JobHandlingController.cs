@@ -21,6 +21,7 @@ using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using Newtonsoft.Json;
+using Job = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
 #endregion
 
 namespace Lannoto.Services.Agent.Worker.Controllers

@@ -6,7 +6,6 @@ using Lannoto.Contracts.Data.Services;
 using Lannoto.Contracts.Dto;
 using Lannoto.Contracts.Dto.Rest;
 using Lannoto.Contracts.Mappers.Helpers;
-using Lannoto.Contracts.Mappers.Helpers.Dto;
 using Lannoto.Contracts.Mappers.Rest;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Services.Agent.Worker.Attributes;
@@ -17,6 +16,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Authentication;
 using System.Web.Http;
+using Dto = Lannoto.Contracts.Dto;
+using RetentionPolicy = Lannoto.Contracts.Data.Config.RetentionPolicy;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {

@@ -17,7 +17,6 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 	using Lannoto.Contracts.Dto;
 	using Lannoto.Contracts.Mappers.Helpers;
 	using Lannoto.Contracts.Mappers.Rest;
-	using Lannoto.Providers.Support;
 	using Lannoto.Services.Agent.Interface;
 	using Lannoto.Services.Agent.Worker.Attributes;
 	using Lannoto.Vmb.SharedContracts.Data.Config;

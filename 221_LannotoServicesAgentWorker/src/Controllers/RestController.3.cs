@@ -6,8 +6,6 @@ using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Web.Http;
 using System.Web.Http.Description;
-using Lannoto.Common.Exceptions;
-using Lannoto.Common.Mapping;
 using Lannoto.Common.Tracing;
 using Lannoto.Contracts.Data.Config.DatabaseMappings;
 using Lannoto.Contracts.Data.HostManagement;
@@ -19,18 +17,13 @@ using Lannoto.Contracts.Dto.Rest;
 using Lannoto.Contracts.Interfaces.Security;
 using Lannoto.Contracts.Mappers.Helpers;
 using Lannoto.Contracts.Mappers.Rest;
-using Lannoto.Interface.SecurityChallenge;
 using Lannoto.Resources.Strings;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Services.Agent.Worker.Attributes;
 using Lannoto.Services.Agent.Worker.Helpers;
 using Lannoto.Store.Contracts.Interfaces;
-using Lannoto.Store.Contracts.Interfaces.Security;
-using Lannoto.Vmb.SharedContracts.Data.Common;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
-using Lannoto.Vmb.SharedContracts.Data.Stores;
-using Lannoto.Vmb.SharedContracts.Data.Subscription;
 using Newtonsoft.Json;
 
 namespace Lannoto.Services.Agent.Worker.Controllers

@@ -22,12 +22,10 @@ using System.Web.Http;
 using Lannoto.Base.Drives;
 using Lannoto.Common.Tracing;
 using Lannoto.Constants;
-using Lannoto.Contracts.Data.Rest.ApiResources;
 using Lannoto.Resources;
 using Lannoto.Vmb.SharedContracts;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
-using Lannoto.Vmb.SharedContracts.Data.Setting;
 using NetworkCredential = Lannoto.Vmb.SharedContracts.Data.Config.NetworkCredential;
 
 namespace Lannoto.Services.Agent.Worker.Controllers

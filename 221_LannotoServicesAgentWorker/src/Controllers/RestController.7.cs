@@ -3,7 +3,6 @@ using Lannoto.Contracts.Data.Rest.Responses;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Contracts.Dto;
 using Lannoto.Contracts.Dto.Rest;
-using Lannoto.Contracts.Enums.Data;
 using Lannoto.Contracts.Mappers;
 using Lannoto.Contracts.Mappers.BackupData;
 using Lannoto.Contracts.Mappers.Rest;

@@ -12,7 +12,6 @@ using Lannoto.Services.Agent.Worker.Attributes;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
-using Lannoto.Vmb.SharedContracts.Data.Restore;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -22,6 +21,7 @@ using System.Net.Http.Headers;
 using System.Security.Authentication;
 using System.Web;
 using System.Web.Http;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {

@@ -10,7 +10,6 @@ using Lannoto.Contracts.Interfaces.Branding;
 using Lannoto.Contracts.Mappers.Rest;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
-using Lannoto.Vmb.SharedContracts.Data.Tasks;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using System.Web.Http;
@@ -20,12 +19,11 @@ using System.Net.Http;
 using System.Web.Http.Description;
 using Lannoto.Contracts.Data.Services;
 using System.Security.Authentication;
-using Resources = Lannoto.Resources.Strings.Strings;
-using ServiceStrings = Lannoto.Services.Agent.CustomAuth.Interface.Resources.Strings;
 using Lannoto.Services.Agent.CustomAuth.Interface;
 using System;
 using Lannoto.Contracts.Data.HostManagement;
 using System.Globalization;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {

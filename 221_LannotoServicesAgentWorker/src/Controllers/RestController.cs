@@ -13,13 +13,10 @@ using Lannoto.Contracts.Data.Rest.Responses;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Contracts.Dto;
 using Lannoto.Contracts.Dto.Rest;
-using Lannoto.Contracts.Helpers.Common;
 using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Interfaces.Branding;
 using Lannoto.Contracts.Interfaces.Config;
-using Lannoto.Contracts.Interfaces.Nodes;
 using Lannoto.Contracts.Interfaces.Security;
-using Lannoto.Contracts.Interfaces.Vmb;
 using Lannoto.Contracts.Mappers.Rest;
 using Lannoto.Providers.ProfileMigration;
 using Lannoto.Services.Agent.Interface;
@@ -29,7 +26,6 @@ using Lannoto.Store.Services.Contracts;
 using Lannoto.Vmb.SharedContracts.Data;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Data.Vmb;
 using WelleRix.Contracts.Dto;
 
 namespace Lannoto.Services.Agent.Worker.Controllers

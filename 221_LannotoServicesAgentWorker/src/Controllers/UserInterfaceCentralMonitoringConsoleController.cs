@@ -8,7 +8,6 @@ using Lannoto.Contracts.Data.Services;
 using Lannoto.Contracts.Dto;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Services.Agent.Worker.Mappers;
-using Lannoto.PortalModels.SubscriptionApi.Models;
 
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Services.Agent.Worker.Helpers;

@@ -5,28 +5,16 @@ using System.Web.Http;
 using System.Web.Http.Description;
 using Lannoto.Common.Tracing;
 using Lannoto.Contracts.Data.Services;
-using Lannoto.Contracts.Data.SubscriptionApi.ApplicationService;
 using Lannoto.Contracts.Dto;
 using Lannoto.Resources.Strings;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Services.Agent.Worker.Attributes;
 using Lannoto.Services.Agent.Worker.Helpers;
-using Lannoto.Services.Agent.Worker.Helpers.Interfaces;
 using Lannoto.Services.Agent.Worker.Mappers;
 using Newtonsoft.Json;
-using LannotoContracts = Lannoto.Contracts.Data.SubscriptionApi.ApplicationService;
-using Lannoto.Vmb.SharedContracts.Data.Services;
-using Lannoto.Services.BackupAgent.Agent.Proxy;
 using System.Collections.Concurrent;
-using Lannoto.Contracts.Data.BackupAgent;
-using Lannoto.Contracts.Dto.Products;
-using Lannoto.Contracts.Data.Email;
-using Lannoto.Contracts.Data.SubscriptionApi.ApplicationService.LannotoBackup;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.History;
-using Lannoto.Providers.Support;
-using Lannoto.Services.BackupAgent.FileIo.Proxy;
-using Lannoto.Services.Support.Proxy.Interfaces;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 
 namespace Lannoto.Services.Agent.Worker.Controllers

@@ -15,16 +15,12 @@ using Newtonsoft.Json;
 using LannotoBackupAgent = Lannoto.Vmb.SharedContracts.Data.Config.Host;
 using LannotoBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupLocation;
 using Lannoto.Common.Tracing;
-using Lannoto.Contracts.Converters;
-using Lannoto.Contracts.Data.Activity.Context;
-using Lannoto.Contracts.Data.Config.Context;
 using Lannoto.Contracts.Data.Controllers;
 using Lannoto.Contracts.Data.DriveSharing;
 using Lannoto.Contracts.Data.Jobs;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Contracts.Data.VSS.Repo;
-using Lannoto.Contracts.Extensions;
 using Lannoto.Contracts.Helpers;
 using Lannoto.Contracts.Interfaces.Config;
 using JobType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobType;
@@ -38,14 +34,11 @@ using Lannoto.Contracts.Interfaces.Proxy;
 using Lannoto.Contracts.Interfaces.Scheduler;
 using Lannoto.Contracts.Interfaces.VSS;
 using Lannoto.Contracts.Interfaces.VSS.Cache;
-using Lannoto.Vmb.SharedContracts.Data.Exchange;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationRetrospective;
-using Lannoto.Vmb.SharedContracts.Data.VirtualMachines;
 
 using Lannoto.Contracts.Interfaces;
-using Lannoto.Contracts.Data.Store;
 using Lannoto.Contracts.Interfaces.ConfigBackup;
 using Lannoto.Contracts.Data.ConfigBackup;
 using BackupAgentConnectionStatus = Lannoto.Contracts.Data.BackupAgents.BackupAgentConnectionStatus;
@@ -54,8 +47,8 @@ using Lannoto.Contracts.Data.VSS;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
 using LocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
-using OperationParameters = Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters.OperationParameters;
 using ServiceExtensions = Lannoto.Contracts.Mappers.Service.Response;
+using VolumeDetail = Lannoto.Contracts.Data.VSS.Repo.VolumeDetail;
 
 namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
 {

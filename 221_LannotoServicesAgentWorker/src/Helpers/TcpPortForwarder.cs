@@ -1,6 +1,5 @@
 using Lannoto.Common.Tracing;
 using Lannoto.Common.Utils;
-using Lannoto.Constants.Agent;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Web.Http.Dependencies;
 using Castle.Core.Internal;
 using Castle.MicroKernel;
+using IDependencyResolver = System.Web.Http.Dependencies.IDependencyResolver;
 
 namespace Lannoto.Services.Agent.Worker.Ioc
 {

@@ -13,14 +13,18 @@ using Lannoto.Providers.Overrides;
 using Lannoto.Resources.Strings;
 using Lannoto.Services.Agent.Worker.Helpers;
 using Lannoto.Store.Contracts;
-using Lannoto.VM.Sdk.Common;
-using Lannoto.Vmb.Sdk.Common;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Interfaces.Config;
 using WelleRix.Contracts.Dto;
 using Newtonsoft.Json;
 using Credential = Lannoto.Vmb.SharedContracts.Data.Config.Credential;
 using UserAccountCredential = Lannoto.Vmb.SharedContracts.Data.Config.UserAccountCredential;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
+using CloudBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.CloudBackupLocation;
+using LocalBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupLocation;
+using NetworkBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.NetworkBackupLocation;
+using S3BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.S3BackupLocation;
+using ServerBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.ServerBackupLocation;
 
 #endregion
 

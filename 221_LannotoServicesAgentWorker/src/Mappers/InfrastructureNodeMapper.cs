@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net;
 using Lannoto.Contracts.Data.HostManagement;
 using Lannoto.Contracts.Dto;
-using Lannoto.Providers.Support;
 using Lannoto.Resources.Strings;
 
 namespace Lannoto.Services.Agent.Worker.Mappers
@@ -201,12 +200,12 @@ namespace Lannoto.Services.Agent.Worker.Mappers
         }
 
         /// <summary>
-        /// The status check comes first, so an Uknown or Orphan node shows a warning icon whatever
+        /// The status check comes first, so an Unknown or Orphan node shows a warning icon whatever
         /// its kind. Platform and VM nodes use the default Normal status and never get a warning.
         /// </summary>
         internal static string MapIcon(NodeType nodeType, int platform, InfrastructureStatus status = InfrastructureStatus.Normal)
         {
-            if (status == InfrastructureStatus.Uknown)
+            if (status == InfrastructureStatus.Unknown)
                 return "fa-lg fa fa-warning text-danger";
 
             if (status == InfrastructureStatus.Orphan)

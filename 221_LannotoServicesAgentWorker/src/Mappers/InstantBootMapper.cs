@@ -1,6 +1,7 @@
 using Lannoto.Contracts.Data.InstantBoot;
 using Lannoto.Contracts.Dto;
 using Lannoto.Vmb.SharedContracts.Data.InstantBoot;
+using ActiveInstantBoot = Lannoto.Vmb.SharedContracts.Data.InstantBoot.ActiveInstantBoot;
 
 namespace Lannoto.Services.Agent.Worker.Mappers
 {

@@ -12,6 +12,8 @@ using LannotoDto = Lannoto.Contracts.Dto;
 using JobOperationParams = Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using VMB = Lannoto.Vmb.SharedContracts.Data.Jobs;
 using VMBCdp = Lannoto.Vmb.SharedContracts.Data.Cdp;
+using Job = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
+using JobType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobType;
 
 namespace Lannoto.Services.Agent.Worker.Mappers
 {

@@ -7,6 +7,7 @@ using Lannoto.Resources.Strings;
 using Lannoto.Services.Agent.Worker.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using Utilities = Lannoto.Services.Agent.Worker.Helpers.Utilities;
+using CannotUseLicenseKeyReason = Lannoto.Vmb.SharedContracts.Data.Licensing.CannotUseLicenseKeyReason;
 
 namespace Lannoto.Services.Agent.Worker.Mappers
 {

@@ -5,7 +5,6 @@ namespace Lannoto.Services.Agent.Worker.Mappers
     using System.Collections.Generic;
     using Lannoto.Vmb.SharedContracts.Data.Config;
     using Lannoto.Store.Contracts;
-    using Lannoto.Contracts.Mappers.ResetParametersMappers;
 
     public static class ResetParametersMapper
     {

@@ -15,6 +15,7 @@ using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Contracts.Mappers;
+using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
 
 namespace Lannoto.Services.Agent.Worker.Mappers
 {

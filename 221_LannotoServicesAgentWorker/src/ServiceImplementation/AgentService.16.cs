@@ -9,19 +9,18 @@ using Lannoto.Contracts.Data.Licensing;
 using Lannoto.Contracts.Data.Updates;
 using Lannoto.Contracts.Mappers.Config;
 using Lannoto.Contracts.Mappers.Service;
-using Lannoto.Contracts.Mappers.Updates;
 using Lannoto.Providers.Config;
-using Lannoto.Resources.Strings.Service;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Vmb.SharedContracts.Data.Cdp;
 using WelleRix.Contracts.Dto.PublicApi.Licensing;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
-using Lannoto.Services.Agent.Worker.ServiceImplementation.Properties;
 using Castle.Core.Internal;
 using GfsArchivalPolicy = Lannoto.Vmb.SharedContracts.Data.Cdp.GfsArchivalPolicy;
 using ResponseMapper = Lannoto.Contracts.Mappers.Service.Response;
+using CannotUseLicenseKeyReason = Lannoto.Vmb.SharedContracts.Data.Licensing.CannotUseLicenseKeyReason;
+using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {

@@ -1,13 +1,8 @@
 using Lannoto.Base.Errors;
-using Lannoto.Contracts.Data.FileSystem;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.PortalModels.Agent;
-using Lannoto.PortalModels.Agent.MspClient;
-using Lannoto.Resources.Strings.TemporaryResources;
 using Lannoto.Services.Agent.Interface;
-using Lannoto.Services.Agent.Worker.JsonWebClientAuthentication;
 using Lannoto.Services.BackupAgent.Proxy;
 using WelleRix.Contracts.Dto;
 using Microsoft.Owin.Hosting;
@@ -16,8 +11,6 @@ using System.Net.Http.Formatting;
 using System.Reactive.Concurrency;
 using System.ServiceModel;
 using ContractMapper = Lannoto.Contracts.Mappers;
-using MspRemote = Lannoto.Services.BackupAgent.Interface.MspRemote;
-using PaymentPlanProviders = Lannoto.Constants.MspPaymentPlanProviders;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
     public partial class AgentService : IAgentService, IAgentConnectivity, IAgentConfiguration, IAgentInstallers, IAgentCharts, IAgentCallbacks, IAgentLicensing, IAgentVirtualMachineSummary, IAgentHostEnvironment, IAgentErrorHistory, IAgentErrorReport, IAgentHistory, IAgentDriveManagement, IAgentExchangeItemLevelRestore, IAgentReports, IAgentInstantBoot, IAgentNotifications, IAgentMspLink, IAgentJobManagement, IAgentItemLevelRestore, IAgentFileSystem, IAgentActivity, IAgentRestoreOperations, IAgentMaintenance, IAgentCentralMonitoringConsole, IAgentDataVerification, IAgentReplication, IAgentProxySettings, IAgentProfileMigration {

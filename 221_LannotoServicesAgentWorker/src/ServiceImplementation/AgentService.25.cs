@@ -6,7 +6,6 @@ using System.Reactive.Linq;
 using System.Reflection;
 using Lannoto.Base.IO;
 using Lannoto.Common.Tracing.Sources;
-using Lannoto.Constants.Agent;
 using Lannoto.Contracts.Data.BackupAgents;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.DataTransfer;

@@ -1,42 +1,21 @@
 using Lannoto.Constants;
-using Lannoto.Contracts.Attributes;
-using Lannoto.Contracts.Data.AgentEnvironment;
-using Lannoto.Contracts.Data.AzureStorage;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.DataVerification;
-using Lannoto.Contracts.Data.Exchange;
-using Lannoto.Contracts.Data.ExchangeItemLevelRestore;
-using Lannoto.Contracts.Data.ExtensibilityManager;
-using Lannoto.Contracts.Data.ItemLevelRestore;
-using Lannoto.Contracts.Data.Scheduling;
 using Lannoto.Contracts.Data.Services;
-using Lannoto.Contracts.Data.Sql;
-using Lannoto.Contracts.Data.Sharepoint;
-using Lannoto.Contracts.Data.VmDiscovery;
-using Lannoto.Contracts.Data.VssWriter;
 using Lannoto.Contracts.Interfaces;
-using Lannoto.Contracts.Interfaces.AgentEnvironment;
-using Lannoto.Contracts.Interfaces.AzureStorage;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.Proxy;
 using Lannoto.Contracts.Mappers;
-using Lannoto.Contracts.Mappers.RestoreOperation;
 using Lannoto.Contracts.Mappers.Service;
-using Lannoto.Providers.ErrorReport.ErrorReportTypes;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Services.BackupAgent.Interface;
-using Lannoto.Store.Contracts.A9;
-using Lannoto.Vmb.SharedContracts.Data.AdviserApi;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Data.Metrics;
-using Lannoto.Vmb.SharedContracts.Data.Monitoring;
-using Lannoto.Vmb.SharedContracts.Data.Scheduling;
-using WelleRix.Contracts.Dto.AgentAPIMetrics;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {

@@ -9,6 +9,7 @@ using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.Security;
 using Lannoto.Contracts.Mappers.Service;
 using Lannoto.Vmb.SharedContracts.Data.Config;
+using BackupSchedule = Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {

@@ -10,14 +10,12 @@ using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Config.Repositories;
 using Lannoto.Contracts.Mappers.Service;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using WelleRix.DataContracts.Config.Dto;
 using Lannoto.PortalModels.SubscriptionApi;
-using Lannoto.PortalModels.SubscriptionApi.Models.CMCModels;
-using Lannoto.PortalModels.SubscriptionApi.Models.MonitoringModels;
-using AD = Lannoto.Vmb.SharedContracts.Data.ActiveDirectory;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Common.Utils;
-using Lannoto.Constants.Tracking;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
+using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {

@@ -11,22 +11,21 @@ using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Interfaces.Activity.Cache;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Database;
-using Lannoto.Contracts.Interfaces.Hosts.Provider;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Contracts.Interfaces.VirtualMachines.Provider;
 using Lannoto.Contracts.Mappers.Service;
 using Lannoto.Resources.Strings;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Data.DeploymentManager;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
-using Lannoto.Vmb.SharedContracts.Helpers;
 using Lannoto.Vmb.SharedContracts.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Lannoto.Vmb.SharedContracts.Data;
+using ClusterType = Lannoto.Vmb.SharedContracts.Data.HostManagement.ClusterType;
+using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
+using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -601,7 +600,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
         /// The result is produced before the unit of work is disposed, and if it is a deferred
         /// query, enumerating it later would run after that disposal.
         /// </summary>
-        public IEnumerable<HostCluster> ConfigGetClustersByType(ClusterType clusterType = ClusterType.ToBeConfigured)
+        public IEnumerable<HostCluster> ConfigGetClustersByType(ClusterType clusterType = ClusterType.Unknown)
         {
             using (var configUow = this.providerFactory.Config.GetConfigUow(true))
             {

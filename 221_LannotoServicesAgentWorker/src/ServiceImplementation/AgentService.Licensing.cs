@@ -1,19 +1,10 @@
-using Lannoto.Constants.Contract;
-using Lannoto.Constants.Data;
-using Lannoto.Constants.Functional;
-using Lannoto.Contracts.Common;
-using Lannoto.Contracts.Common.Time;
-using Lannoto.Contracts.Common.Time.Api.Portal;
-using Lannoto.Contracts.Common.Tracing;
 using Lannoto.Contracts.Data.Common;
 using Lannoto.Contracts.Data.Licensing;
 using Lannoto.Contracts.Data.Logging;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Mappers.Service;
-using Lannoto.Portal.SubscriptionApi.Contracts.Constants;
 using Lannoto.Services.Agent.Interface;
-using Lannoto.Services.Agent.Worker.ServiceImplementation.InfrastructureTracking;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using System;
@@ -22,6 +13,8 @@ using System.Linq;
 using System.Reflection;
 using System.Timers;
 using Lannoto.Contracts.Dto;
+using CannotUseLicenseKeyReason = Lannoto.Vmb.SharedContracts.Data.Licensing.CannotUseLicenseKeyReason;
+using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {

@@ -10,13 +10,9 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
     using System.Timers;
 
     using Lannoto.Common.Tracing.Sources;
-    using Lannoto.ConfigModels;
     using Lannoto.Constants;
-    using Lannoto.Constants.Logging;
     using Lannoto.Contracts;
-    using Lannoto.Contracts.Common;
     using Lannoto.Contracts.Data.Activity;
-    using Lannoto.Contracts.Data.Api.Sabacus.Security;
     using Lannoto.Contracts.Data.Callbacks;
     using Lannoto.Contracts.Data.CentralMonitoringConsole;
     using Lannoto.Contracts.Data.Config;
@@ -34,8 +30,6 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
     using Lannoto.Contracts.Interfaces.Config.Repositories;
     using Lannoto.Contracts.Interfaces.Database;
     using Lannoto.Contracts.Interfaces.Managers;
-    using Lannoto.Contracts.Interfaces.Providers;
-    using Lannoto.Contracts.Interfaces.Requests;
     using Lannoto.Contracts.Interfaces.Scheduler;
     using Lannoto.Contracts.Interfaces.Scheduling;
     using Lannoto.Contracts.Interfaces.Security;
@@ -43,19 +37,12 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
     using Lannoto.Contracts.Interfaces.VSS.Repo;
     using Lannoto.Contracts.Mappers;
     using Lannoto.Contracts.Mappers.Service;
-    using Lannoto.Constants.Product;
-    using Lannoto.DataStore;
     using Lannoto.Providers.ErrorReport;
     using Lannoto.Providers.Metrics;
-    using Lannoto.Services.Agent.ExchangeItemLevelRestore;
     using Lannoto.Services.Agent.Interface;
-    using Lannoto.Services.Agent.Worker.Error;
     using Lannoto.Services.BackupAgent.Interface;
     using Lannoto.Services.BackupAgent.Proxy;
-    using Lannoto.Store.Operation.Genesis.Activity;
-    using Lannoto.Store.Operation.Genesis.Error;
-    using Lannoto.Utils;
-    using Lannoto.Contracts.Interfaces.BackupAgent;
+    using Lannoto.Services.Agent.Worker.Error;
     using Lannoto.Contracts.Interfaces.FileLevelRestore;
     using Lannoto.Contracts.Interfaces.JobHouseKeeping;
     using Lannoto.Contracts.Interfaces.MspClient;
@@ -63,29 +50,18 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
     using Lannoto.Contracts.Interfaces.Overrides;
     using Lannoto.Contracts.Interfaces.Proxy;
     using Lannoto.Contracts.Interfaces.ProfileMigration;
-    using Lannoto.Contracts.Interfaces.Service;
-    using Lannoto.Dto;
     using Lannoto.Providers.TracingLogProvider;
-    using Lannoto.Services.Agent.Common;
-    using Lannoto.Services.Connectivity.Proxy;
-    using Lannoto.Store.Contracts.Helpers;
     using Lannoto.Store.Operation.Genesis;
     using Lannoto.Contracts.Data.ProfileMigration;
     using Lannoto.Contracts.Interfaces.DataSync.Config;
     using Lannoto.Contracts.Interfaces.Logging;
-    using Lannoto.Contracts.Interfaces.MspClient.BackupData;
-    using Lannoto.Contracts.Rbac;
-    using Lannoto.Data.AgentBackupData;
-    using Lannoto.Logging;
-    using Lannoto.MspAuthentication.UserManagement.UserGroup;
     using Lannoto.Providers.Security;
     using Lannoto.Resources.Strings;
     using Lannoto.Vmb.SharedContracts.Data.Config;
     using Lannoto.Vmb.SharedContracts.Data.HostManagement;
     using Microsoft.Owin.Hosting;
-    using Lannoto.ObscureCast.Extensions;
-    using Lannoto.WebApiUtils.SelfHost.Base;
-    using StoreFileInfo = Lannoto.Store.FileSystem.StoreFileInfo;
+    using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
+    using IProviderFactory = Lannoto.Contracts.Interfaces.IProviderFactory;
 
     [ErrorBehavior]
     [RpcBehavior]

@@ -15,7 +15,6 @@ using Lannoto.Contracts.Data.DriveManagement;
 using Lannoto.Contracts.Data.DriveSharing;
 using Lannoto.Contracts.Data.ErrorReport;
 using Lannoto.Contracts.Data.FileLevelRestore;
-using Lannoto.Contracts.Data.Filters;
 using Lannoto.Contracts.Data.HostManagement;
 using Lannoto.Contracts.Data.Installers;
 using Lannoto.Contracts.Data.InstantBoot;
@@ -27,7 +26,6 @@ using Lannoto.Contracts.Data.Licensing;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Data.MspClient;
 using Lannoto.Contracts.Data.Security;
-using Lannoto.Contracts.Data.ServiceLog;
 using Lannoto.Contracts.Data.Vmware;
 using WelleRix.Contracts.Dto.AgentApi.Connector;
 using Lannoto.Contracts.Mappers;
@@ -45,7 +43,32 @@ using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using Lannoto.Vmb.SharedContracts.Data.Reset;
 using Lannoto.Vmb.SharedContracts.Data.VirtualDiskRestore;
 using Lannoto.Contracts.Data.ProfileMigration;
-using Lannoto.Contracts.Data.Reports;
+using ActiveInstantBoot = Lannoto.Vmb.SharedContracts.Data.InstantBoot.ActiveInstantBoot;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
+using BackupSchedule = Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule;
+using CannotUseLicenseKeyReason = Lannoto.Vmb.SharedContracts.Data.Licensing.CannotUseLicenseKeyReason;
+using ClusterHostVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterHostVmIdentifier;
+using ClusterType = Lannoto.Vmb.SharedContracts.Data.HostManagement.ClusterType;
+using ClusterVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterVmIdentifier;
+using FailedHostConnectionReason = Lannoto.Vmb.SharedContracts.Data.HostManagement.FailedHostConnectionReason;
+using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
+using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
+using HostOperatingSystemType = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using HostVmBackupLocationIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.HostVmBackupLocationIdentifier;
+using HostVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.HostVmIdentifier;
+using Job = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
+using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails;
+using LocalBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupLocation;
+using ResetFlag = Lannoto.Vmb.SharedContracts.Data.Config.ResetFlag;
+using S3BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.S3BackupLocation;
+using ServerBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.ServerBackupLocation;
+using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
+using BackupAgent = Lannoto.Contracts.Data.Config.BackupAgent;
+using Cdp = Lannoto.Vmb.SharedContracts.Data.Cdp;
+using ReplicationSummary = Lannoto.Contracts.Data.ReplicationSummary;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -2295,7 +2318,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
         }
 
         public ServiceReturn
-            RetrieveS3Regions(string sessionToken, S3BackupLocation.S3BackupLocationType s3BackupLocationType,
+            RetrieveS3Regions(string sessionToken, Lannoto.Contracts.Data.Config.S3BackupLocation.S3BackupLocationType s3BackupLocationType,
                 out List<KeyValuePair<string, string>> regions)
         {
             using (new ScopedTraceSource(this.tracer))

@@ -12,6 +12,7 @@ using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Contracts.Dto.ProfileMigration;
 using Lannoto.Contracts.Data.Config.DatabaseMappings;
 using System.Reflection;
+using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails;
 using KVP = System.Collections.Generic.KeyValuePair<string, string>;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation

@@ -35,7 +35,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "VirtualMachineDbId",
                 FullName   = $"{TableName}.VirtualMachineDbId",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true
             };
 
@@ -43,7 +43,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Username",
                 FullName  = $"{TableName}.Username",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -53,7 +53,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "PasswordFk",
                 FullName  = $"{TableName}.PasswordFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -81,7 +81,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "LannotoUserId",
                 FullName   = $"{TableName}.LannotoUserId",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true
             };
 
@@ -93,7 +93,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "HostIdOrLocalhost",
                 FullName  = $"{TableName}.HostIdOrLocalhost",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -103,14 +103,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "CredentialFk",
                 FullName  = $"{TableName}.CredentialFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty LastUsed = new FieldProperty
             {
                 Name      = "LastUsed",
                 FullName  = $"{TableName}.LastUsed",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -139,7 +139,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "HostId",
                 FullName   = $"{TableName}.HostId",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true
             };
 
@@ -152,7 +152,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name            = "HostName",
                 FullName        = $"{TableName}.HostName",
-                FieldType       = DataType.Integer,
+                FieldType       = DataType.Int,
                 CaseSensitivity = ComparisonMode.OrdinalIgnoreCase
             };
 
@@ -160,7 +160,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "HostType",
                 FullName  = $"{TableName}.HostType",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -170,7 +170,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name            = "HostLabel",
                 FullName        = $"{TableName}.HostLabel",
-                FieldType       = DataType.Integer,
+                FieldType       = DataType.Int,
                 CaseSensitivity = ComparisonMode.OrdinalIgnoreCase
             };
 
@@ -182,7 +182,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name            = "HostAddress",
                 FullName        = $"{TableName}.HostAddress",
-                FieldType       = DataType.Integer,
+                FieldType       = DataType.Int,
                 CaseSensitivity = ComparisonMode.OrdinalIgnoreCase
             };
 
@@ -193,7 +193,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name            = "HostSsoAddress",
                 FullName        = $"{TableName}.HostSsoAddress",
-                FieldType       = DataType.Integer,
+                FieldType       = DataType.Int,
                 CaseSensitivity = ComparisonMode.OrdinalIgnoreCase
             };
 
@@ -204,7 +204,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "HostPorts",
                 FullName  = $"{TableName}.HostPorts",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty AutoBackupAllVms = new FieldProperty
@@ -222,14 +222,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "EncryptionKeyOverride",
                 FullName  = $"{TableName}.EncryptionKeyOverride",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty AuthenticationToken = new FieldProperty
             {
                 Name      = "AuthenticationToken",
                 FullName  = $"{TableName}.AuthenticationToken",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -239,7 +239,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "CredentialFk",
                 FullName  = $"{TableName}.CredentialFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -250,14 +250,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "PrimaryBackupLocationPoolFk",
                 FullName  = $"{TableName}.PrimaryBackupLocationPoolFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty SecondaryBackupLocationPoolFk = new FieldProperty
             {
                 Name      = "SecondaryBackupLocationPoolFk",
                 FullName  = $"{TableName}.SecondaryBackupLocationPoolFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -267,7 +267,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ClusterFk",
                 FullName  = $"{TableName}.ClusterFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -277,21 +277,21 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "LicenseKeyFk",
                 FullName  = $"{TableName}.LicenseKeyFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty HardwareId = new FieldProperty
             {
                 Name      = "HardwareId",
                 FullName  = $"{TableName}.HardwareId",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty ExternalIdentifier = new FieldProperty
             {
                 Name      = "ExternalIdentifier",
                 FullName  = $"{TableName}.ExternalIdentifier",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty UseManagementServerConnection = new FieldProperty
@@ -305,7 +305,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Version",
                 FullName  = $"{TableName}.Version",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty AccessibilityStatus = new FieldProperty
@@ -347,7 +347,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ManagedByBackupAgentFk",
                 FullName  = $"{TableName}.ManagedByBackupAgentFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty HostOperatingSystem = new FieldProperty
@@ -375,7 +375,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "FleecingStorage",
                 FullName  = $"{TableName}.FleecingStorage",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -427,7 +427,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "ClusterId",
                 FullName   = $"{TableName}.ClusterId",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true
             };
 
@@ -435,14 +435,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ClusterName",
                 FullName  = $"{TableName}.ClusterName",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty ClusterAddress = new FieldProperty
             {
                 Name      = "ClusterAddress",
                 FullName  = $"{TableName}.ClusterAddress",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty ClusterType = new FieldProperty
@@ -459,21 +459,21 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "CredentialFk",
                 FullName  = $"{TableName}.CredentialFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty ClusterSsoAddress = new FieldProperty
             {
                 Name      = "ClusterSsoAddress",
                 FullName  = $"{TableName}.ClusterSsoAddress",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty ClusterSsoCertificatePath = new FieldProperty
             {
                 Name      = "ClusterSsoCertificatePath",
                 FullName  = $"{TableName}.ClusterSsoCertificatePath",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -484,7 +484,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ClusterSsoCertificatePrivateKeyPassword",
                 FullName  = $"{TableName}.ClusterSsoCertificatePrivateKeyPassword",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -502,7 +502,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ClusterPorts",
                 FullName  = $"{TableName}.ClusterPorts",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -541,7 +541,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "VirtualMachineId",
                 FullName   = $"{TableName}.VirtualMachineId",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true
             };
 
@@ -553,7 +553,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "VirtualMachineSystemId",
                 FullName  = $"{TableName}.VirtualMachineSystemId",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -563,7 +563,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "HostFk",
                 FullName  = $"{TableName}.HostFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -574,28 +574,28 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "LicenseKeyFk",
                 FullName  = $"{TableName}.LicenseKeyFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty LicenseLastUpdateDate = new FieldProperty
             {
                 Name      = "LicenseLastUpdateDate",
                 FullName  = $"{TableName}.LicenseLastUpdateDate",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty VirtualMachineName = new FieldProperty
             {
                 Name      = "VirtualMachineName",
                 FullName  = $"{TableName}.VirtualMachineName",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty VirtualMachineType = new FieldProperty
             {
                 Name      = "VirtualMachineType",
                 FullName  = $"{TableName}.VirtualMachineType",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -606,14 +606,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "LastKnowNodeCache",
                 FullName  = $"{TableName}.LastKnowNodeCache",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty EncryptionKeyOverride = new FieldProperty
             {
                 Name      = "EncryptionKeyOverride",
                 FullName  = $"{TableName}.EncryptionKeyOverride",
-                FieldType = DataType.Integer,
+                FieldType = DataType.Int,
             };
 
             /// <summary>
@@ -625,7 +625,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "PrimaryBackupLocationPoolFk",
                 FullName  = $"{TableName}.PrimaryBackupLocationPoolFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -635,7 +635,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ReplicationBackupLocationPoolFk",
                 FullName  = $"{TableName}.ReplicationBackupLocationPoolFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -687,7 +687,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "VmBackupSettingId",
                 FullName   = $"{TableName}.VmBackupSettingId",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true
             };
 
@@ -811,7 +811,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ExcludedVirtualDiskList",
                 FullName  = $"{TableName}.ExcludedVirtualDiskList",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty CbtEnabled = new FieldProperty
@@ -850,7 +850,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "CmcConfigurationTemplateVersionGuid",
                 FullName  = $"{TableName}.CmcConfigurationTemplateVersionGuid",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty CmcConfigurationTemplateStatus = new FieldProperty
@@ -864,7 +864,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "LastAttemptedTemplateAssignmentDate",
                 FullName  = $"{TableName}.LastAttemptedTemplateAssignmentDate",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty DataVerificationEnabled = new FieldProperty
@@ -958,7 +958,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ReplicationTargetHostId",
                 FullName  = $"{TableName}.ReplicationTargetHostId",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -1050,7 +1050,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "VirtualMachineOffsiteLocationPoolId",
                 FullName   = $"{TableName}.VirtualMachineOffsiteLocationPoolId",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true
             };
 
@@ -1061,7 +1061,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "VirtualMachineFk",
                 FullName  = $"{TableName}.VirtualMachineFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -1072,7 +1072,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "BackupLocationPoolFk",
                 FullName  = $"{TableName}.BackupLocationPoolFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -1109,7 +1109,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "BackupScheduleId",
                 FullName   = $"{TableName}.BackupScheduleId",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true
             };
 
@@ -1120,14 +1120,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "PrimaryDays",
                 FullName  = $"{TableName}.PrimaryDays",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty SecondaryDays = new FieldProperty
             {
                 Name      = "SecondaryDays",
                 FullName  = $"{TableName}.SecondaryDays",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -1151,7 +1151,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ScheduleType",
                 FullName  = $"{TableName}.ScheduleType",
-                FieldType = DataType.Integer,
+                FieldType = DataType.Int,
             };
 
             public static FieldProperty Enabled = new FieldProperty
@@ -1182,35 +1182,35 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "PrimaryJobOperationType",
                 FullName  = $"{TableName}.PrimaryJobOperationType",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty PrimaryJobSubOperationType = new FieldProperty
             {
                 Name      = "PrimaryJobSubOperationType",
                 FullName  = $"{TableName}.PrimaryJobSubOperationType",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty SecondaryJobOperationType = new FieldProperty
             {
                 Name      = "SecondaryJobOperationType",
                 FullName  = $"{TableName}.SecondaryJobOperationType",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty SecondaryJobSubOperationType = new FieldProperty
             {
                 Name      = "SecondaryJobSubOperationType",
                 FullName  = $"{TableName}.SecondaryJobSubOperationType",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty ScheduleHostType = new FieldProperty
             {
                 Name      = "ScheduleHostType",
                 FullName  = $"{TableName}.ScheduleHostType",
-                FieldType = DataType.Integer,
+                FieldType = DataType.Int,
             };
 
             public static FieldProperty Cmc = new FieldProperty
@@ -1270,7 +1270,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "BackupScheduleFk",
                 FullName   = $"{TableName}.BackupScheduleFk",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer
+                FieldType  = DataType.Int
             };
 
             /// <summary>
@@ -1281,7 +1281,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "VmFk",
                 FullName   = $"{TableName}.VmFk",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer
+                FieldType  = DataType.Int
             };
 
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty>
@@ -1304,7 +1304,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "BackupLocationPoolId",
                 FullName   = $"{TableName}.BackupLocationPoolId",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true
             };
 
@@ -1312,14 +1312,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Label",
                 FullName  = $"{TableName}.Label",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty PriorityType = new FieldProperty
             {
                 Name      = "PriorityType",
                 FullName  = $"{TableName}.PriorityType",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty BackupPriority = new FieldProperty
@@ -1361,7 +1361,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "OffsiteServerId",
                 FullName  = $"{TableName}.OffsiteServerId",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty>
@@ -1390,7 +1390,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "BackupLocationId",
                 FullName   = $"{TableName}.BackupLocationId",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true
             };
 
@@ -1401,7 +1401,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "BackupLocationPoolFk",
                 FullName  = $"{TableName}.BackupLocationPoolFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -1411,14 +1411,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ConnectedToHostFk",
                 FullName  = $"{TableName}.ConnectedToHostFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty SharedAsPath = new FieldProperty
             {
                 Name      = "SharedAsPath",
                 FullName  = $"{TableName}.SharedAsPath",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty Priority = new FieldProperty
@@ -1432,35 +1432,35 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Description",
                 FullName  = $"{TableName}.Description",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty LocationType = new FieldProperty
             {
                 Name      = "LocationType",
                 FullName  = $"{TableName}.LocationType",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty VolumeSerialNumber = new FieldProperty
             {
                 Name      = "VolumeSerialNumber",
                 FullName  = $"{TableName}.VolumeSerialNumber",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty VolumeName = new FieldProperty
             {
                 Name      = "VolumeName",
                 FullName  = $"{TableName}.VolumeName",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty DeviceId = new FieldProperty
             {
                 Name      = "DeviceId",
                 FullName  = $"{TableName}.DeviceId",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -1471,7 +1471,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Name",
                 FullName  = $"{TableName}.Name",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -1482,14 +1482,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Filesystem",
                 FullName  = $"{TableName}.Filesystem",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty Directory = new FieldProperty
             {
                 Name      = "Directory",
                 FullName  = $"{TableName}.Directory",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty Size = new FieldProperty
@@ -1503,35 +1503,35 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "LastUsedDeviceId",
                 FullName  = $"{TableName}.LastUsedDeviceId",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty UncPath = new FieldProperty
             {
                 Name      = "UncPath",
                 FullName  = $"{TableName}.UncPath",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty DefaultRepositoryDisplayName = new FieldProperty
             {
                 Name      = "DefaultRepositoryDisplayName",
                 FullName  = $"{TableName}.DefaultRepositoryDisplayName",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty DefaultMultipleRepositoryDisplayNames = new FieldProperty
             {
                 Name      = "DefaultMultipleRepositoryDisplayNames",
                 FullName  = $"{TableName}.DefaultMultipleRepositoryDisplayNames",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty ServerAddress = new FieldProperty
             {
                 Name      = "ServerAddress",
                 FullName  = $"{TableName}.ServerAddress",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -1570,7 +1570,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "ServerType",
                 FullName  = $"{TableName}.ServerType",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -1580,7 +1580,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "CredentialFk",
                 FullName  = $"{TableName}.CredentialFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -1601,7 +1601,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "RetentionPolicyId",
                 FullName  = $"{TableName}.RetentionPolicyId",
-                FieldType = DataType.Integer,
+                FieldType = DataType.Int,
                 NotNull   = false,
             };
 
@@ -1654,7 +1654,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "CredentialId",
                 FullName   = $"{TableName}.CredentialId",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true
             };
 
@@ -1662,28 +1662,28 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Type",
                 FullName  = $"{TableName}.Type",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty Username = new FieldProperty
             {
                 Name      = "Username",
                 FullName  = $"{TableName}.Username",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty Password = new FieldProperty
             {
                 Name      = "Password",
                 FullName  = $"{TableName}.Password",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty Domain = new FieldProperty
             {
                 Name      = "Domain",
                 FullName  = $"{TableName}.Domain",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty>
@@ -1708,7 +1708,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "ProtectedDataId",
                 FullName   = $"{TableName}.ProtectedDataId",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true
             };
 
@@ -1719,7 +1719,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Value",
                 FullName  = $"{TableName}.Value",
-                FieldType = DataType.Integer,
+                FieldType = DataType.Int,
                 NotNull   = true
             };
 
@@ -1742,7 +1742,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "ProtectedDataExportId",
                 FullName   = $"{TableName}.ProtectedDataExportId",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true
             };
 
@@ -1753,7 +1753,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Value",
                 FullName  = $"{TableName}.Value",
-                FieldType = DataType.Integer,
+                FieldType = DataType.Int,
                 NotNull   = true
             };
 
@@ -1776,7 +1776,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "MasterEncryptionKeyId",
                 FullName   = $"{TableName}.MasterEncryptionKeyId",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true
             };
 
@@ -1831,7 +1831,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "Key",
                 FullName   = $"{TableName}.Key",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true
             };
 
@@ -1866,7 +1866,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "SandboxRestoreSettingId",
                 FullName   = $"{TableName}.SandboxRestoreSettingId",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true
             };
 
@@ -1877,7 +1877,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "BackupScheduleFk",
                 FullName  = $"{TableName}.BackupScheduleFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -1887,14 +1887,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "RestoreToHostId",
                 FullName  = $"{TableName}.RestoreToHostId",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty RestoreToDatastore = new FieldProperty
             {
                 Name      = "RestoreToDatastore",
                 FullName  = $"{TableName}.RestoreToDatastore",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -1905,40 +1905,40 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "RestoreToUnconfiguredHostAddress",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostAddress",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty RestoreToUnconfiguredHostName = new FieldProperty
             {
                 Name      = "RestoreToUnconfiguredHostName",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostName",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty RestoreToUnconfiguredHostLabel = new FieldProperty
             {
                 Name      = "RestoreToUnconfiguredHostLabel",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostLabel",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty RestoreToUnconfiguredHostAuthToken = new FieldProperty
             {
                 Name      = "RestoreToUnconfiguredHostAuthToken",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostAuthToken",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
             public static FieldProperty RestoreToUnconfiguredHostSsoAddress = new FieldProperty
             {
                 Name      = "RestoreToUnconfiguredHostSsoAddress",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostSsoAddress",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
             public static FieldProperty RestoreToUnconfiguredHostSsoCertificatePath = new FieldProperty
             {
                 Name      = "RestoreToUnconfiguredHostSsoCertificatePath",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostSsoCertificatePath",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
             /// <summary>
             /// Column name leaves out "Sso" that the member name has:
@@ -1948,7 +1948,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "RestoreToUnconfiguredHostCertificatePrivateKeyPassword",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostCertificatePrivateKeyPassword",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
             public static FieldProperty RestoreToUnconfiguredHostSsoUseDefaultCertificate = new FieldProperty
             {
@@ -1963,13 +1963,13 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "RestoreToUnconfiguredHostCredentialsFk",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostCredentialsFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
             public static FieldProperty RestoreToUnconfiguredHostPorts = new FieldProperty
             {
                 Name      = "RestoreToUnconfiguredHostPorts",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostPorts",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
 
@@ -1977,14 +1977,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Comments",
                 FullName  = $"{TableName}.Comments",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty RestoreToLocation = new FieldProperty
             {
                 Name      = "RestoreToLocation",
                 FullName  = $"{TableName}.RestoreToLocation",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty SandboxRestoreType = new FieldProperty
@@ -2053,7 +2053,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "SuccessfulSandboxRestoreId",
                 FullName   = $"{TableName}.SuccessfulSandboxRestoreId",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true
             };
 
@@ -2061,21 +2061,21 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "SandboxRestoreTime",
                 FullName  = $"{TableName}.SandboxRestoreTime",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty RestoredVirtualMachineName = new FieldProperty
             {
                 Name      = "RestoredVirtualMachineName",
                 FullName  = $"{TableName}.RestoredVirtualMachineName",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty RestoredVirtualMachineSystemId = new FieldProperty
             {
                 Name      = "RestoredVirtualMachineSystemId",
                 FullName  = $"{TableName}.RestoredVirtualMachineSystemId",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -2085,28 +2085,28 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "RestoreToHostId",
                 FullName  = $"{TableName}.RestoreToHostId",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty RestoreToUnconfiguredHostAddress = new FieldProperty
             {
                 Name      = "RestoreToUnconfiguredHostAddress",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostAddress",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty RestoreToUnconfiguredHostAuthToken = new FieldProperty
             {
                 Name      = "RestoreToUnconfiguredHostAuthToken",
                 FullName  = $"{TableName}.RestoreToUnconfiguredHostAuthToken",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty DeleteAt = new FieldProperty
             {
                 Name      = "DeleteAt",
                 FullName  = $"{TableName}.DeleteAt",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty>
@@ -2135,7 +2135,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "NotificationSettingId",
                 FullName   = $"{TableName}.NotificationSettingId",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true,
             };
 
@@ -2143,7 +2143,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "NotificationType",
                 FullName  = $"{TableName}.NotificationType",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty NotifySuccess = new FieldProperty
@@ -2287,7 +2287,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "OffsiteCopySettingId",
                 FullName   = $"{TableName}.OffsiteCopySettingId",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true
             };
 
@@ -2330,7 +2330,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "NotificationServerId",
                 FullName   = $"{TableName}.NotificationServerId",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true
             };
 
@@ -2338,21 +2338,21 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "NotificationServerType",
                 FullName  = $"{TableName}.NotificationServerType",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty Description = new FieldProperty
             {
                 Name      = "Description",
                 FullName  = $"{TableName}.Description",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty SmtpServer = new FieldProperty
             {
                 Name      = "SmtpServer",
                 FullName  = $"{TableName}.SmtpServer",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty SmtpPort = new FieldProperty
@@ -2366,14 +2366,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "SmtpFrom",
                 FullName  = $"{TableName}.SmtpFrom",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty SmtpRecipients = new FieldProperty
             {
                 Name      = "SmtpRecipients",
                 FullName  = $"{TableName}.SmtpRecipients",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty SmtpEnableSsl = new FieldProperty
@@ -2387,7 +2387,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "HostAddress",
                 FullName  = $"{TableName}.HostAddress",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -2397,7 +2397,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "CredentialFk",
                 FullName  = $"{TableName}.CredentialFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -2407,7 +2407,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "NotificationSettingFk",
                 FullName  = $"{TableName}.NotificationSettingFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static IEnumerable<FieldProperty> Fields = new List<FieldProperty>
@@ -2442,7 +2442,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name       = "ClusterId",
                 FullName   = $"{TableName}.ClusterId",
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true,
                 PrimaryKey = true
             };
@@ -2455,7 +2455,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name       = "VirtualMachineSystemId",
                 FullName   = $"{TableName}.VirtualMachineSystemId",
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true,
                 PrimaryKey = true
             };
@@ -2468,7 +2468,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name       = "BackupLocationId",
                 FullName   = $"{TableName}.BackupLocationId",
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 PrimaryKey = true
             };
 
@@ -2507,7 +2507,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "RealmID",
                 FullName  = $"{TableName}.RealmID",
-                FieldType = DataType.Integer,
+                FieldType = DataType.Int,
                 NotNull   = false
             };
 
@@ -2536,7 +2536,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name       = "LicenseId",
                 FullName   = $"{TableName}.LicenseId",
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true,
                 PrimaryKey = true
             };
@@ -2559,14 +2559,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "LicenseKey",
                 FullName  = $"{TableName}.LicenseKey",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty SignedLicenseKey = new FieldProperty
             {
                 Name      = "SignedLicenseKey",
                 FullName  = $"{TableName}.SignedLicenseKey",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -2577,49 +2577,49 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "SponserText",
                 FullName  = $"{TableName}.SponserText",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty SponserUrl = new FieldProperty
             {
                 Name      = "SponserUrl",
                 FullName  = $"{TableName}.SponserUrl",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty SponsorLogo = new FieldProperty
             {
                 Name      = "SponsorLogo",
                 FullName  = $"{TableName}.SponsorLogo",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty ValidTill = new FieldProperty
             {
                 Name      = "ValidTill",
                 FullName  = $"{TableName}.ValidTill",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty ExpiryDate = new FieldProperty
             {
                 Name      = "ExpiryDate",
                 FullName  = $"{TableName}.ExpiryDate",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty ResolvedSponsorLogoPath = new FieldProperty
             {
                 Name      = "ResolvedSponsorLogoPath",
                 FullName  = $"{TableName}.ResolvedSponsorLogoPath",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty TechnicalContact = new FieldProperty
             {
                 Name      = "TechnicalContact",
                 FullName  = $"{TableName}.TechnicalContact",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty DefaultLicense = new FieldProperty
@@ -2738,7 +2738,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Version",
                 FullName  = $"{TableName}.Version",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -2763,7 +2763,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "DeactivationDate",
                 FullName  = $"{TableName}.DeactivationDate",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty Spla = new FieldProperty
@@ -2791,7 +2791,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "CustomField1",
                 FullName  = $"{TableName}.CustomField1",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty AllowCdp = new FieldProperty
@@ -2812,35 +2812,35 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "SmaExpiryDate",
                 FullName  = $"{TableName}.SmaExpiryDate",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty RefreshKeyExpiryDate = new FieldProperty
             {
                 Name      = "RefreshKeyExpiryDate",
                 FullName  = $"{TableName}.RefreshKeyExpiryDate",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty ResetLicenseUsageAllowedAfter = new FieldProperty
             {
                 Name      = "ResetLicenseUsageAllowedAfter",
                 FullName  = $"{TableName}.ResetLicenseUsageAllowedAfter",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty SubscriptionStartDate = new FieldProperty
             {
                 Name      = "SubscriptionStartDate",
                 FullName  = $"{TableName}.SubscriptionStartDate",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty SubscriptionAssignedVms = new FieldProperty
             {
                 Name      = "SubscriptionAssignedVms",
                 FullName  = $"{TableName}.SubscriptionAssignedVms",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty SmaActive = new FieldProperty
@@ -2854,7 +2854,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "SmaRenewalLink",
                 FullName  = $"{TableName}.SmaRenewalLink",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty SubscriptionLimit = new FieldProperty
@@ -2882,14 +2882,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "SubscriptionStatus",
                 FullName  = $"{TableName}.SubscriptionStatus",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty SubscriptionType = new FieldProperty
             {
                 Name      = "SubscriptionType",
                 FullName  = $"{TableName}.SubscriptionType",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty ExpiringSubscriptionNotificationSent = new FieldProperty
@@ -2988,7 +2988,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "BackupAgentId",
                 FullName   = $"{TableName}.BackupAgentId",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true
             };
 
@@ -3000,7 +3000,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name            = "Address",
                 FullName        = $"{TableName}.Address",
-                FieldType       = DataType.Integer,
+                FieldType       = DataType.Int,
                 CaseSensitivity = ComparisonMode.OrdinalIgnoreCase
             };
 
@@ -3008,14 +3008,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "Port",
                 FullName  = $"{TableName}.Port",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty AuthenticationToken = new FieldProperty
             {
                 Name      = "AuthenticationToken",
                 FullName  = $"{TableName}.AuthenticationToken",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -3025,7 +3025,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "CredentialFk",
                 FullName  = $"{TableName}.CredentialFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             /// <summary>
@@ -3035,14 +3035,14 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "RunsOnHostFk",
                 FullName  = $"{TableName}.RunsOnHostFk",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty HostOsType = new FieldProperty
             {
                 Name      = "HostOsType",
                 FullName  = $"{TableName}.HostOsType",
-                FieldType = DataType.Integer
+                FieldType = DataType.Int
             };
 
             public static FieldProperty ConnectionStatus = new FieldProperty
@@ -3085,7 +3085,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name       = "Id",
                 FullName   = $"{TableName}.Id",
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true,
                 PrimaryKey = true
             };
@@ -3185,7 +3185,7 @@ namespace Lannoto.Providers.Config.Helpers
             {
                 Name      = "BackupLocationIdFk",
                 FullName  = $"{TableName}.BackupLocationIdFk",
-                FieldType = DataType.Integer,
+                FieldType = DataType.Int,
                 NotNull   = false,
             };
 
@@ -3222,7 +3222,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "Id",
                 FullName   = $"{TableName}.{nameof(Id)}",
                 PrimaryKey = true,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true,
             };
 
@@ -3240,7 +3240,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "Start",
                 FullName   = $"{TableName}.{nameof(Start)}",
                 PrimaryKey = false,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true,
             };
 
@@ -3261,7 +3261,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "ScheduleType",
                 FullName   = $"{TableName}.{nameof(ScheduleType)}",
                 PrimaryKey = false,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true,
             };
 
@@ -3270,7 +3270,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "ScheduleDays",
                 FullName   = $"{TableName}.{nameof(ScheduleDays)}",
                 PrimaryKey = false,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = true,
             };
 
@@ -3291,7 +3291,7 @@ namespace Lannoto.Providers.Config.Helpers
                 Name       = "Settings",
                 FullName   = $"{TableName}.{nameof(Settings)}",
                 PrimaryKey = false,
-                FieldType  = DataType.Integer,
+                FieldType  = DataType.Int,
                 NotNull    = false,
             };
 

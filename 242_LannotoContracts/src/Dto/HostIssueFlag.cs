@@ -6,6 +6,15 @@ namespace Lannoto.Contracts.Dto
     public enum HostIssueFlag
     {
         AddIssue,
-        RemoveIssue
+        RemoveIssue,
+        // Appended for the engine (221), whose host issues name the flag by what happened: the
+        // raising names are AddIssue, the clearing names RemoveIssue.
+        None = AddIssue,
+        Found = AddIssue,
+        Failed = AddIssue,
+        Disconnected = AddIssue,
+        AlwaysBroadcast = RemoveIssue,
+        Resolved = RemoveIssue,
+        Disconnection_Resolved = RemoveIssue
     }
 }

@@ -8,6 +8,18 @@ namespace Lannoto.Contracts.Dto
         IncompatibleVersion,
         SwitchedOff,
         LicenseIssue,
-        MissingHostOsType
+        MissingHostOsType,
+        // Appended for the issue types the engine (221) raises.
+        ApplianceConnection,
+        BackupAgentIssue,
+        CannotConnectToIps,
+        CannotConnectToSubAgent,
+        Connectivity,
+        InvalidCredentials,
+        InvalidLicenseKey,
+        License,
+        MissingOsType,
+        SubagentUpToDate,
+        Version
     }
 }

@@ -109,6 +109,10 @@ namespace Lannoto.Contracts.Interfaces
         IVirtualMachineLocatorProvider VirtualMachineLocatorProvider { get; }
         IReplicationSummary ReplicationSummary { get; }
         IConfig Config { get; }
+        /// <summary>
+        /// Cloud storage client for one cloud backup location; the account details go with each call.
+        /// </summary>
+        RenvaNor.Contracts.CloudStorage.Interfaces.ICloudStorageProvider GetCloudStorageProvider(Vmb.SharedContracts.Data.Config.CloudBackupLocation location, ILogProvider logProvider);
         IScheduleSearcher ScheduleSearcher { get; }
         IArchivedJobProvider ArchivedJobProvider { get; }
         IErrorRepositoryProvider ErrorRepositoryProvider { get; }

@@ -19,28 +19,28 @@ namespace Lannoto.Providers.History.Cache.Errors
             public static FieldProperty Guid = new FieldProperty {
                 Name = nameof(Guid),
                 FullName = $"{TableName}.{nameof(Guid)}",
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
                 PrimaryKey = true
             };
 
             public static FieldProperty ErrorMessageGuid = new FieldProperty {
                 Name = nameof(ErrorMessageGuid),
-                FieldType = DataType.String
+                FieldType = DataType.Text
             };
 
             public static FieldProperty SystemError = new FieldProperty {
                 Name = nameof(SystemError),
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ErrorCode = new FieldProperty {
                 Name = nameof(ErrorCode),
-                FieldType = DataType.String
+                FieldType = DataType.Text
             };
 
             public static FieldProperty Parameters = new FieldProperty {
                 Name = nameof(Parameters),
-                FieldType = DataType.String
+                FieldType = DataType.Text
             };
 
             /// <summary>
@@ -48,7 +48,7 @@ namespace Lannoto.Providers.History.Cache.Errors
             /// </summary>
             public static FieldProperty Sequence = new FieldProperty {
                 Name = nameof(Sequence),
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -57,13 +57,13 @@ namespace Lannoto.Providers.History.Cache.Errors
             public static FieldProperty ErrorInfoType = new FieldProperty
             {
                 Name = nameof(ErrorInfoType),
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
                 NotNull = false
             };
 
             public static FieldProperty TopLevelItem = new FieldProperty {
                 Name = nameof(TopLevelItem),
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>

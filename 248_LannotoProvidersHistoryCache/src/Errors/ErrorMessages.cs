@@ -25,7 +25,7 @@ namespace Lannoto.Providers.History.Cache.Errors
             {
                 Name = "RowId",
                 FullName = TableName + ".RowId",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
             /// <summary>
             /// Guid is the primary key; the item table refers to a message through this value in
@@ -35,7 +35,7 @@ namespace Lannoto.Providers.History.Cache.Errors
             {
                 Name = "Guid", 
                 FullName = TableName + ".Guid", 
-                FieldType = DataType.String,
+                FieldType = DataType.Text,
                 PrimaryKey = true
             };
             /// <summary>
@@ -45,72 +45,72 @@ namespace Lannoto.Providers.History.Cache.Errors
             public static FieldProperty ErrorTime = new FieldProperty
             {
                 Name = "ErrorTime", 
-                FieldType = DataType.String
+                FieldType = DataType.Text
             };
             public static FieldProperty ErrorTimeTz = new FieldProperty
             {
                 Name = "ErrorTimeTz", 
-                FieldType = DataType.String
+                FieldType = DataType.Text
             };
             public static FieldProperty ErrorTimeOffset = new FieldProperty
             {
                 Name = "ErrorTimeOffset",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
             public static FieldProperty ErrorGroupGuid = new FieldProperty
             {
                 Name = "ErrorGroupGuid", 
-                FieldType = DataType.String
+                FieldType = DataType.Text
             };
             public static FieldProperty VmGuid = new FieldProperty
             {
                 Name = "VmGuid", 
-                FieldType = DataType.String
+                FieldType = DataType.Text
             };
             public static FieldProperty VmName = new FieldProperty
             {
                 Name = "VmName", 
-                FieldType = DataType.String
+                FieldType = DataType.Text
             };
             public static FieldProperty HostGuid = new FieldProperty
             {
                 Name = "HostGuid", 
-                FieldType = DataType.String
+                FieldType = DataType.Text
             };
             public static FieldProperty HostName = new FieldProperty
             {
                 Name = "HostName", 
-                FieldType = DataType.String
+                FieldType = DataType.Text
             };
             public static FieldProperty ClusterGuid = new FieldProperty
             {
                 Name = "ClusterGuid", 
-                FieldType = DataType.String
+                FieldType = DataType.Text
             };
             public static FieldProperty OperationType = new FieldProperty
             {
                 Name = "OperationType",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
             public static FieldProperty JobId = new FieldProperty
             {
                 Name = "JobId", 
-                FieldType = DataType.String
+                FieldType = DataType.Text
             };
             public static FieldProperty VssError = new FieldProperty
             {
                 Name = "VssError", 
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
             public static FieldProperty VssAgentError = new FieldProperty
             {
                 Name = "VssAgentError", 
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
             public static FieldProperty Severity = new FieldProperty
             {
                 Name = "Severity", 
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
             /// <summary>
             /// Declared after Severity but listed before it in Fields; the list, not declaration
@@ -119,7 +119,7 @@ namespace Lannoto.Providers.History.Cache.Errors
             public static FieldProperty HidePopup = new FieldProperty
             {
                 Name = "HidePopup",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>
@@ -127,18 +127,18 @@ namespace Lannoto.Providers.History.Cache.Errors
             /// </summary>
             public static FieldProperty BackupLocationId = new FieldProperty {
                 Name = "BackupLocationId",
-                FieldType = DataType.String
+                FieldType = DataType.Text
             };
 
             public static FieldProperty ShareUnavailable = new FieldProperty {
                 Name = "ShareUnavailable",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             public static FieldProperty ErrorMessageBackupType = new FieldProperty
             {
                 Name = "ErrorMessageBackupType",
-                FieldType = DataType.Int
+                FieldType = DataType.Integer
             };
 
             /// <summary>

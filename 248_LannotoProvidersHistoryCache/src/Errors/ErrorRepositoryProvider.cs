@@ -87,7 +87,7 @@ namespace Lannoto.Providers.History.Cache.Errors
                 queryBuilder.SelectFromTable(Schema.ErrorMessageSummaryView.ViewName);
                 // Filters on JobId through the view. Messages without items are not returned here
                 // either.
-                queryBuilder.AddWhere(Schema.ErrorMessages.JobId.Name, Contracts.Data.Database.Enums.Comparison.Equal, jobId, ComparisonMode.NameToValue);
+                queryBuilder.AddWhere(Schema.ErrorMessages.JobId.Name, Contracts.Data.Database.Enums.Comparison.Equals, jobId, ComparisonMode.SqliteDefault);
                 var dataTable = context.ExecuteQuery(queryBuilder.BuildQuery("GetByJobId"));
                 errorMessages.AddRange(dataTable.Rows.Cast<DataRow>().Select(row => this.Map(row)));
             }
@@ -195,12 +195,12 @@ namespace Lannoto.Providers.History.Cache.Errors
                 // Items are removed before their parent rows, and both deletes are committed
                 // together.
                 queryBuilder.SelectFromTable(Schema.ErrorMessageItems.TableName);
-                queryBuilder.AddWhere(Schema.ErrorMessageItems.ErrorMessageGuid.Name, Comparison.In, idString, ComparisonMode.NameToValue);
+                queryBuilder.AddWhere(Schema.ErrorMessageItems.ErrorMessageGuid.Name, Comparison.In, idString, ComparisonMode.SqliteDefault);
                 context.ExecuteNonQuery(queryBuilder.BuildQuery("Delete"));
                 queryBuilder = this.database.GetQueryBuilder();
                 queryBuilder.QueryType = Contracts.Data.Database.Enums.QueryType.Delete;
                 queryBuilder.SelectFromTable(Schema.ErrorMessages.TableName);
-                queryBuilder.AddWhere(Schema.ErrorMessages.Guid.Name, Comparison.In, idString, ComparisonMode.NameToValue);
+                queryBuilder.AddWhere(Schema.ErrorMessages.Guid.Name, Comparison.In, idString, ComparisonMode.SqliteDefault);
                 context.ExecuteNonQuery(queryBuilder.BuildQuery("Delete"));
                 context.Commit();
             }
@@ -330,16 +330,16 @@ namespace Lannoto.Providers.History.Cache.Errors
                 JoinType.LeftJoin,
                 Schema.ErrorMessageItems.TableName,
                 Schema.ErrorMessageItems.ErrorMessageGuid.Name,
-                Comparison.Equal,
+                Comparison.Equals,
                 Schema.ErrorMessages.TableName,
                 Schema.ErrorMessages.Guid.Name,
-                ComparisonMode.NameToName);
+                ComparisonMode.SqliteDefault);
             // The view keeps only top-level items or the first item (Sequence 0), so Get normally
             // returns one row per message. A message with no items gets NULLs from the left join,
             // fails both tests and is absent from the view. A message whose Sequence 0 item and a
             // later top-level item both match shows up twice.
-            queryBuilder.AddWhere(Schema.ErrorMessageItems.TopLevelItem.Name, Contracts.Data.Database.Enums.Comparison.Equal, 1)
-                        .AddClause(LogicOperator.OR, Schema.ErrorMessageItems.Sequence.Name, Comparison.Equal, 0);
+            queryBuilder.AddWhere(Schema.ErrorMessageItems.TopLevelItem.Name, Contracts.Data.Database.Enums.Comparison.Equals, 1)
+                        .AddClause(LogicOperator.Or, Schema.ErrorMessageItems.Sequence.Name, Comparison.Equals, 0);
             return queryBuilder.BuildQuery("GetErrorMessageSummaryViewSqlStatement");
         }
 
@@ -361,7 +361,7 @@ namespace Lannoto.Providers.History.Cache.Errors
             string errorGroupGuid = this.database.ParseDataRowMember<string>(row, Schema.ErrorMessages.ErrorGroupGuid.Name);
             string vmGuid = this.database.ParseDataRowMember<string>(row, Schema.ErrorMessages.VmGuid.Name);
             string vmName = this.database.ParseDataRowMember<string>(row, Schema.ErrorMessages.VmName.Name);
-            var operationType = this.database.ParseDataRowMember<ErrorMessageOperationType>(row, Schema.ErrorMessages.OperationType.Name);
+            var operationType = this.database.ParseDataRowMember<ErrorMessageOperationType>(row, Schema.ErrorMessages.OperationType.Name, true);
             string jobId = this.database.ParseDataRowMember<string>(row, Schema.ErrorMessages.JobId.Name);
             bool systemError = this.database.ParseDataRowMember<Boolean>(row, Schema.ErrorMessageItems.SystemError.Name);
             string errorCode = this.database.ParseDataRowMember<string>(row, Schema.ErrorMessageItems.ErrorCode.Name);
@@ -370,7 +370,7 @@ namespace Lannoto.Providers.History.Cache.Errors
             string clusterGuid = this.database.ParseDataRowMember<string>(row, Schema.ErrorMessages.ClusterGuid.Name);
             bool vssError = this.database.ParseDataRowMember<bool>(row, Schema.ErrorMessages.VssError.Name);
             bool vssAgentError = this.database.ParseDataRowMember<bool>(row, Schema.ErrorMessages.VssAgentError.Name);
-            var severity = this.database.ParseDataRowMember<ErrorMessageSeverity>(row, Schema.ErrorMessages.Severity.Name);
+            var severity = this.database.ParseDataRowMember<ErrorMessageSeverity>(row, Schema.ErrorMessages.Severity.Name, true);
             bool hidePopup = this.database.ParseDataRowMember<bool>(row, Schema.ErrorMessages.HidePopup.Name);
             string errorParameters = this.database.ParseDataRowMember<string>(row, Schema.ErrorMessageItems.Parameters.Name);
             // ErrorInfoType may be NULL on items stored before the column was added, and it is
@@ -378,8 +378,8 @@ namespace Lannoto.Providers.History.Cache.Errors
             string errorInfoType = row[Schema.ErrorMessageItems.ErrorInfoType.Name] != DBNull.Value ? this.database.ParseDataRowMember<string>(row[Schema.ErrorMessageItems.ErrorInfoType.Name]) : null;
             string backupLocationId = this.database.ParseDataRowMember<string>(row, Schema.ErrorMessages.BackupLocationId.Name);
             bool shareUnavailable = this.database.ParseDataRowMember<bool>(row, Schema.ErrorMessages.ShareUnavailable.Name);
-            // Rows saved before this column existed hold NULL, which is read as Regular.
-            var errorMessageBackupType = row[Schema.ErrorMessages.ErrorMessageBackupType.Name] == DBNull.Value ? ErrorMessageBackupType.Regular : this.database.ParseDataRowMember<ErrorMessageBackupType>(row, Schema.ErrorMessages.ErrorMessageBackupType.Name);
+            // Rows saved before this column existed hold NULL, which is read as Unknown.
+            var errorMessageBackupType = row[Schema.ErrorMessages.ErrorMessageBackupType.Name] == DBNull.Value ? ErrorMessageBackupType.Unknown : this.database.ParseDataRowMember<ErrorMessageBackupType>(row, Schema.ErrorMessages.ErrorMessageBackupType.Name, true);
 
             var errorMessage = new ErrorMessage()
             {

@@ -22,6 +22,10 @@ namespace Lannoto.Contracts.OffsiteServer.Data {
     public enum AosCloudErrorSeverity {
         Info,
         Warning,
-        Critical
+        Critical,
+        // The names the console link (140) uses: minor, major and plain errors on the same scale.
+        Minor = Info,
+        Major = Warning,
+        Error = Critical
     }
 }

@@ -9,7 +9,10 @@ namespace Lannoto.Contracts.OffsiteServer.Data
     {
         Successful,
         Warning,
-        Failed
+        Failed,
+        // The names the console link (140) uses.
+        Success = Successful,
+        Error = Failed
     }
 
     /// <summary>

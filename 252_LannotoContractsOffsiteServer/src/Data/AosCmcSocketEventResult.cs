@@ -19,9 +19,9 @@ namespace Lannoto.Contracts.OffsiteServer.Data
         public bool IsErrorCode { get; set; }
 
         /// <summary>
-        /// Error flag defaults to false, so only callers that report an error code need to pass it.
+        /// Resync and error flags default to false, so only callers that need them pass them.
         /// </summary>
-        public AosCmcSocketEventResult(AosCloudResult cloudReturnResult, InstructionContext instructionContext, bool resyncRequired, bool isErrorCode = false)
+        public AosCmcSocketEventResult(AosCloudResult cloudReturnResult, InstructionContext instructionContext, bool resyncRequired = false, bool isErrorCode = false)
         {
             CloudReturnResult = cloudReturnResult;
             InstructionContext = instructionContext;

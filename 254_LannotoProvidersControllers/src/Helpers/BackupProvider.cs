@@ -300,8 +300,8 @@ namespace Lannoto.Providers.Controllers.Helpers
             //for VHDX files, need to do it this way...
             // Vssfile path is correct & readable.
             var diskType = SourceFileTypes.IsHyperVLegacyVHD(backupFile.VssFilePath)
-                    ? VhdStream.DiskType.Fixed
-                    : VhdStream.DiskType.Dynamic;
+                    ? VhdStream.DiskType.Vhd
+                    : VhdStream.DiskType.Vhdx;
 
             using (var diskStream = new VhdStream(false, backupFile.VssFilePath, true, diskType))
             {
@@ -309,8 +309,8 @@ namespace Lannoto.Providers.Controllers.Helpers
                 // Both the original size and the disk capacity take the disk's virtual length, not
                 // the size of the file on disk.
                 backupFile.OriginalDiskCapacity = diskStream.Length;
-                backupFile.VHDBlockSize = (int?) diskStream.BlockSize;
-                backupFile.VHDSectorSize = (int?) diskStream.SectorSize;
+                backupFile.VHDBlockSize = (int) diskStream.BlockSize;
+                backupFile.VHDSectorSize = (int) diskStream.SectorSize;
                 backupFile.VHDIdentifier = diskStream.VirtualDiskId.ToString();
             }
 

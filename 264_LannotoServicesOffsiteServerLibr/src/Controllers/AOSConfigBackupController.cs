@@ -10,6 +10,8 @@ using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationResults;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationRetrospective;
 using System;
 using System.Reflection;
+using BaseOperationResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult;
+using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
 
 namespace Lannoto.Services.OffsiteServer.Library.Controllers
 {

@@ -4,7 +4,6 @@ using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Obs.SharedContracts.Service.Data.Responses;
 using Lannoto.Contracts.OffsiteServer.Interfaces;
 using Lannoto.Contracts.OffsiteServer.Interfaces.Controllers;
-using Lannoto.Vmb.SharedContracts.Data.Controllers.Backup;
 
 namespace Lannoto.Services.OffsiteServer.Library.Controllers
 {

@@ -16,19 +16,19 @@ using System;
 using System.Collections.Generic;
 using Lannoto.Contracts.OffsiteServer.Interfaces;
 using Lannoto.Contracts.OffsiteServer.Interfaces.Controllers;
-using Lannoto.Vmb.SharedContracts.Data.Controllers.ProcessStats;
 using Lannoto.Obs.SharedContracts.Service.Data.PostArguments;
 using Lannoto.Obs.SharedContracts.Service.Data.Responses;
 using Lannoto.Base.Errors;
 using Lannoto.Vmb.SharedContracts;
 using Lannoto.Common.Tracing;
 using WelleRix.Contracts.Dto;
-using Lannoto.Contracts.Data.Backup;
 using System.Linq;
 using System.Reflection;
 using Lannoto.Base.Utilities.DataSerializers;
 using System.Threading;
 using System.Timers;
+using BaseOperationResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult;
+using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
 
 
 namespace Lannoto.Services.OffsiteServer.Library.Controllers

@@ -24,7 +24,6 @@ using Lannoto.Obs.SharedContracts.Service.Data.Responses;
 using Lannoto.Providers.Replication.Contracts;
 using Lannoto.Providers.Replication.Providers.Target.Base;
 using Lannoto.Resources.Strings;
-using Lannoto.Services.OffsiteServer.Library.Abstracts;
 using Lannoto.Services.OffsiteServer.Library.Providers;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Ground.Providers;
@@ -36,6 +35,9 @@ using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationResults;
 using DataTransferConstants = Lannoto.Contracts.Data.DataTransfer.Constants;
+using BaseOperationResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult;
+using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
+using BaseProgressObject = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseProgressObject;
 
 namespace Lannoto.Services.OffsiteServer.Library.Controllers
 {

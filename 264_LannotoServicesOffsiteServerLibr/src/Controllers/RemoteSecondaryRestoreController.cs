@@ -29,6 +29,8 @@ using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.OptionSupport;
 using Newtonsoft.Json;
 using JsonSerializer = Lannoto.Base.Utilities.DataSerializers.JsonSerializer;
+using BaseOperationResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult;
+using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
 
 namespace Lannoto.Services.OffsiteServer.Library.Controllers
 {

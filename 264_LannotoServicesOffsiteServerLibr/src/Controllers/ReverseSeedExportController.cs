@@ -6,7 +6,6 @@ using Lannoto.Common.Encryption;
 using Lannoto.Common.Tracing;
 using Lannoto.Contracts.Data.Controllers;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
-using Lannoto.Contracts.Data.DataTransfer.Dedup.StreamInfo;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Interfaces.BackupData;
 using Lannoto.Contracts.Interfaces.Logging;
@@ -25,7 +24,6 @@ using Lannoto.Services.OffsiteServer.Library.Factories;
 using Lannoto.Store.Buses;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.OptionSupport;
-using Lannoto.Store.Contracts.Requests.StoreServiceOperation;
 using Lannoto.Store.Foundation.Providers.Common.Extensions;
 using Lannoto.Store.Operation.Genesis;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
@@ -34,12 +32,14 @@ using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationResults;
-using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationResults.Remote;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.PreloadedConfig;
-using WelleRix.Contracts.Dto.DiskSpace;
 using System;
 using System.Linq;
 using System.Reflection;
+using BaseOperationResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult;
+using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
+using RealmDetails = Lannoto.Store.Contracts.RealmDetails;
+using RealmSelector = Lannoto.Store.Contracts.RealmSelector;
 
 namespace Lannoto.Services.OffsiteServer.Library.Controllers
 {
@@ -72,7 +72,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
         private Guid sourceRealmId;
         private RealmDetails _sourceRealmDetails;
 
-        private readonly Providers.Deduplication.Utils.Telemetry _telemetry = new Providers.Deduplication.Utils.Telemetry();
+        private readonly Lannoto.Common.DataTransfer.Tubes.Telemetry _telemetry = new Lannoto.Common.DataTransfer.Tubes.Telemetry();
 
         public ReverseSeedExportController(Vmb.SharedContracts.Data.Jobs.Job job, IOffsiteServerProviderFactory providerFactory, Contracts.Interfaces.Logging.ILogProvider logProvider) : base(job, providerFactory, logProvider)
         {

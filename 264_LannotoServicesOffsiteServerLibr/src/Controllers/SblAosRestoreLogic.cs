@@ -21,7 +21,7 @@ using Lannoto.Providers.SblStore;
 using Lannoto.Providers.SblStore.Mappers;
 using Lannoto.Services.OffsiteServer.Library.Factories;
 using Lannoto.Store.Operation.Genesis;
-using Lannoto.Store.Operation.Providers.DataTransfer.MappingTransfer;
+using static Lannoto.Store.Operation.Providers.DataTransfer.MappingTransfer;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using JobClass = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
 using BackupLocation = Lannoto.Store.Contracts.Locations.BackupLocation;

@@ -40,6 +40,11 @@ using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationResults;
 using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
 using SblBackupLocation = Lannoto.Store.Contracts.Locations.BackupLocation;
+using BaseOperationResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult;
+using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
+using RealmDetails = Lannoto.Store.Contracts.RealmDetails;
+using RealmSelector = Lannoto.Store.Contracts.RealmSelector;
+using Lannoto.Common.DataTransfer.Tubes;
 
 namespace Lannoto.Services.OffsiteServer.Library.Controllers
 {

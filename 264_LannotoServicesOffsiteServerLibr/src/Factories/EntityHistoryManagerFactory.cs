@@ -4,9 +4,7 @@ using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.OffsiteServer.Interfaces;
 using Lannoto.Providers.Controllers.Common.Contracts;
 using Lannoto.Providers.Controllers.Common.Data;
-using Lannoto.Providers.Controllers.Host.Contracts;
 using Lannoto.Store.Contracts;
-using Lannoto.Store.Foundation.Contracts.Operations;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using System;
@@ -56,6 +54,13 @@ namespace Lannoto.Services.OffsiteServer.Library.Factories
                 default:
                     throw new NotSupportedException(string.Format("{0}", job.Entity.EntityType));
             }
+        }
+
+        // The older deduplication-store retention providers (243) pass the Lannoto.Contracts job
+        // and locate backup data by folder; as in 254's factory, only the store-backed managers are held.
+        public IEntityHistoryManager GetEntityHistoryManager(Lannoto.Contracts.Data.Jobs.Job job, BackupHistory sourceBackupHistoryEntry)
+        {
+            throw new NotSupportedException();
         }
     }
 }

@@ -15,7 +15,7 @@ using Lannoto.Contracts.OffsiteServer.Interfaces;
 using Lannoto.Contracts.OffsiteServer.Interfaces.Config;
 using Lannoto.Contracts.OffsiteServer.Interfaces.Helpers;
 using Lannoto.Contracts.OffsiteServer.Service.Data.Dto;
-using Lannoto.Contracts.OffsiteServer.Service.Data.Dto.Enums;
+using static Lannoto.Contracts.OffsiteServer.Service.Data.Dto.Enums;
 using Lannoto.Providers.Config.Backup.TaskParams;
 using Lannoto.Providers.OffsiteServer.Config;
 using Lannoto.Resources.Strings;

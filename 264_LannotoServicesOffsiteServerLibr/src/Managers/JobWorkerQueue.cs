@@ -1,6 +1,5 @@
 using Lannoto.Base.Utilities;
 using Lannoto.Common.Core;
-using Lannoto.Common.Utils.Log;
 using Lannoto.Contracts.Data.Controllers;
 using Lannoto.Contracts.Data.EventHandling;
 using Lannoto.Contracts.Interfaces.Controllers;
@@ -11,17 +10,15 @@ using Lannoto.Obs.SharedContracts.Service.Data.PostArguments;
 using Lannoto.Obs.SharedContracts.Service.Data.Responses;
 using Lannoto.Providers.Controllers;
 using Lannoto.Providers.SblStore;
-using Lannoto.Store.Contracts.DataStore;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
-using Lannoto.Vmb.SharedContracts.Data.JobDataStore;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
-using Lannoto.Vmb.SharedContracts.Data.WebResponses;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Timers;
+using Lannoto.Contracts.Interfaces.EventHandling;
 
 namespace Lannoto.Services.OffsiteServer.Library.Managers
 {

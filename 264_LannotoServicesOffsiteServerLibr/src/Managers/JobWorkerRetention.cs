@@ -15,8 +15,6 @@ using Lannoto.Contracts.OffsiteServer.Data.Jobs;
 using Lannoto.Contracts.OffsiteServer.Interfaces;
 using Lannoto.Contracts.OffsiteServer.Interfaces.Config;
 using Lannoto.Contracts.OffsiteServer.Interfaces.Controllers;
-using Lannoto.Contracts.OffsiteServer.Interfaces.Repositories;
-using Lannoto.Contracts.OffsiteServer.Interfaces.Repositories.Archive;
 using Lannoto.Obs.SharedContracts;
 using Lannoto.Obs.SharedContracts.Service.Data.PostArguments;
 using Lannoto.Obs.SharedContracts.Service.Data.Responses;

@@ -2,9 +2,10 @@ using System.Collections.Generic;
 using System.Linq;
 using Lannoto.Contracts.Data.Controllers;
 using Lannoto.Contracts.OffsiteServer.Service.Data.Dto;
-using Lannoto.Contracts.OffsiteServer.Service.Data.Dto.Enums;
+using static Lannoto.Contracts.OffsiteServer.Service.Data.Dto.Enums;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
+using BaseProgressObject = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseProgressObject;
 
 namespace Lannoto.Services.OffsiteServer.Library.Mappers {
     /// <summary>

@@ -16,7 +16,6 @@ using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
-using Lannoto.Vmb.SharedContracts.Exceptions;
 
 namespace Lannoto.Services.OffsiteServer.Library.Providers
 {

@@ -9,8 +9,8 @@ using Lannoto.Constants.Management;
 using Lannoto.Contracts.Data.CredentialManagement;
 using Lannoto.Contracts.Data.Database;
 using Lannoto.Contracts.Data.VSS;
-using Lannoto.Contracts.Data.VSS.Jobs;
 using Lannoto.Contracts.Data.VSS.Repo;
+using VolumeDetail = Lannoto.Contracts.Data.VSS.Repo.VolumeDetail;
 using Lannoto.Contracts.Helpers;
 using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Interfaces.Cache;
@@ -20,11 +20,8 @@ using Lannoto.Contracts.Interfaces.DriveManagement;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.OptionSupport;
 using Lannoto.Contracts.Interfaces.Overrides;
-using Lannoto.Contracts.Interfaces.UOW;
 using Lannoto.Contracts.Interfaces.VSS.Cache;
 using Lannoto.Contracts.Interfaces.VSS.Facade;
-using Lannoto.Contracts.Interfaces.VSS.FS.HyperV;
-using Lannoto.Contracts.Interfaces.VSS.FS.VMware;
 using Lannoto.Resources.Strings;
 using Lannoto.Services.BackupAgent.Interface.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
@@ -244,7 +241,7 @@ namespace Lannoto.Providers.Vss.Cache
             // later tick succeeds.
             if (string.IsNullOrEmpty(hostId))
             {
-                string currentBackupAgentId;
+                string currentBackupAgentId = null;
                 BackupAgentTwoWaySessionData backupAgentTwoWaySessionData = serviceCredentialManagement.GetBackupAgentTwoWaySessionData();
                 bool bBackupAgentsContainsKey = backupAgentTwoWaySessionData != null && backupAgentTwoWaySessionData.BackupAgentId.TryGetValue(BackupAgentStartupHelper.BackupAgentServiceName, out currentBackupAgentId);
                 if (bBackupAgentsContainsKey)

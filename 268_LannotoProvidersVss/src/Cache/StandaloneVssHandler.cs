@@ -31,12 +31,11 @@ namespace Lannoto.Providers.Vss.Cache
         }
 
         /// <summary>
-        /// Read-only lookups open the unit of work with lazy loading enabled. Writes open it with
-        /// lazy loading disabled.
+        /// Read-only lookups open the unit of work read-only. Writes open it writable.
         /// </summary>
         public bool SnapshotRequestExists(string snapshotRequestId)
         {
-            using (var uow = this.vssRepo.GetVssUow(enableLazyLoading: true))
+            using (var uow = this.vssRepo.GetVssUow(readonlyMode: true))
             {
                 return uow.SnapshotRequests.Exists(snapshotRequestId);
             }
@@ -44,7 +43,7 @@ namespace Lannoto.Providers.Vss.Cache
 
         public SnapshotRequest GetSnapshotRequest(string snapshotRequestId)
         {
-            using (var uow = this.vssRepo.GetVssUow(enableLazyLoading: true))
+            using (var uow = this.vssRepo.GetVssUow(readonlyMode: true))
             {
                 return uow.SnapshotRequests.Get(snapshotRequestId);
             }
@@ -52,7 +51,7 @@ namespace Lannoto.Providers.Vss.Cache
 
         public List<SnapshotRequest> GetSnapshotRequests(string hostId)
         {
-            using (var uow = this.vssRepo.GetVssUow(enableLazyLoading: true))
+            using (var uow = this.vssRepo.GetVssUow(readonlyMode: true))
             {
                 return uow.SnapshotRequests.GetSnapshotRequestsByHostId(hostId);
             }
@@ -67,7 +66,7 @@ namespace Lannoto.Providers.Vss.Cache
             string clusterId, string hostId, string jobId, List<string> volumes,
             DateTime snapshotNewerThan, bool cbtEnabled)
         {
-            using (var uow = this.vssRepo.GetVssUow(enableLazyLoading: false))
+            using (var uow = this.vssRepo.GetVssUow(readonlyMode: false))
             {
                 // The job ID is used only for linking, not for matching. Matching goes by cluster,
                 // host, volumes, a snapshot newer than the given time, and the CBT flag.
@@ -93,7 +92,7 @@ namespace Lannoto.Providers.Vss.Cache
             string clusterId, string hostId, string jobId, List<Vmb.SharedContracts.Data.Config.VirtualMachineBase> virtualMachines, List<string> volumes,
             DateTime snapshotNewerThan, bool cbtEnabled)
         {
-            using (var uow = this.vssRepo.GetVssUow(enableLazyLoading: false))
+            using (var uow = this.vssRepo.GetVssUow(readonlyMode: false))
             {
                 var snapshotRequest = uow.SnapshotRequests.GetMatchingAppConsistentSnapshotRequest(
                     clusterId, hostId, virtualMachines.Select(vm => vm.VirtualMachineSystemId).ToList(),
@@ -111,7 +110,7 @@ namespace Lannoto.Providers.Vss.Cache
 
         public SnapshotRequest GetPreviousSnapshotRequest(string clusterId, string hostId, string volume, DateTime latestSnapshotTime)
         {
-            using (var uow = this.vssRepo.GetVssUow(enableLazyLoading: true))
+            using (var uow = this.vssRepo.GetVssUow(readonlyMode: true))
             {
                 return uow.SnapshotRequests.GetPreviousSnapshotRequest(
                     clusterId, hostId, volume, latestSnapshotTime);
@@ -124,7 +123,7 @@ namespace Lannoto.Providers.Vss.Cache
         /// </summary>
         public void PollSnapshotRequest(string snapshotRequestId)
         {
-            using (var uow = this.vssRepo.GetVssUow(enableLazyLoading: false))
+            using (var uow = this.vssRepo.GetVssUow(readonlyMode: false))
             {
                 uow.SnapshotRequests.UpdateHeartbeat(snapshotRequestId);
                 uow.SaveChanges();
@@ -138,7 +137,7 @@ namespace Lannoto.Providers.Vss.Cache
         /// </summary>
         public void PollSnapshotRequests(List<string> snapshotRequestIds)
         {
-            using (var uow = this.vssRepo.GetVssUow(enableLazyLoading: false))
+            using (var uow = this.vssRepo.GetVssUow(readonlyMode: false))
             {
                 uow.SnapshotRequests.UpdateHeartbeats(snapshotRequestIds);
                 uow.SaveChanges();
@@ -148,7 +147,7 @@ namespace Lannoto.Providers.Vss.Cache
 
         public void DeleteSnapshotRequest(string snapshotRequestId)
         {
-            using (var uow = this.vssRepo.GetVssUow(enableLazyLoading: false))
+            using (var uow = this.vssRepo.GetVssUow(readonlyMode: false))
             {
                 uow.SnapshotRequests.DeleteSnapshotRequest(snapshotRequestId);
                 uow.SaveChanges();
@@ -160,7 +159,7 @@ namespace Lannoto.Providers.Vss.Cache
         /// </summary>
         public void DeleteSnapshotRequests(List<string> snapshotRequestIds)
         {
-            using (var uow = this.vssRepo.GetVssUow(enableLazyLoading: false))
+            using (var uow = this.vssRepo.GetVssUow(readonlyMode: false))
             {
                 uow.SnapshotRequests.DeleteSnapshotRequests(snapshotRequestIds);
                 uow.SaveChanges();
@@ -176,7 +175,7 @@ namespace Lannoto.Providers.Vss.Cache
             if (!hostId.Any())
                 return new List<SnapshotRequest>();
             var unusedSnapshotRequests = new List<SnapshotRequest>();
-            using (var uow = this.vssRepo.GetVssUow(enableLazyLoading: true))
+            using (var uow = this.vssRepo.GetVssUow(readonlyMode: true))
             {
                 unusedSnapshotRequests = uow.SnapshotRequests.GetUnusedSnapshotRequests(hostId, snapshotStaleHours, snapshotStaleSnapshotNotTakenMinutes);
             }
@@ -185,7 +184,7 @@ namespace Lannoto.Providers.Vss.Cache
 
         public void AddJobInterest(string snapshotRequestId, string jobId)
         {
-            using (var uow = this.vssRepo.GetVssUow(enableLazyLoading: false))
+            using (var uow = this.vssRepo.GetVssUow(readonlyMode: false))
             {
                 /*
                  * Delete any which are stale as senarios exist where a job is cancelled or some other scenario occurs
@@ -215,7 +214,7 @@ namespace Lannoto.Providers.Vss.Cache
         /// </summary>
         public void RemoveJobInterest(string jobId)
         {
-            using (var uow = this.vssRepo.GetVssUow(enableLazyLoading: false))
+            using (var uow = this.vssRepo.GetVssUow(readonlyMode: false))
             {
                 var jobs = uow.SnapshotRequests.GetSnapshotRequestsByJobId(jobId);
                 foreach (var job in jobs)
@@ -235,7 +234,7 @@ namespace Lannoto.Providers.Vss.Cache
         {
             if (hostIds != null && hostIds.Any())
             {
-                using (var uow = this.vssRepo.GetVssUow(enableLazyLoading: false))
+                using (var uow = this.vssRepo.GetVssUow(readonlyMode: false))
                 {
                     uow.SnapshotRequests.RemoveJobInterestForHosts(hostIds);
                     uow.SaveChanges();
@@ -252,7 +251,7 @@ namespace Lannoto.Providers.Vss.Cache
         {
             if(hostIds != null && hostIds.Any())
             {
-                using (var uow = this.vssRepo.GetVssUow(enableLazyLoading: false))
+                using (var uow = this.vssRepo.GetVssUow(readonlyMode: false))
                 {
                     uow.SnapshotRequests.RemoveStaleJobInterestsForHosts(hostIds, snapshotStaleJobMinutes);
                     uow.SaveChanges();
@@ -268,7 +267,7 @@ namespace Lannoto.Providers.Vss.Cache
         /// </summary>
         public void RemoveStaleJobInterestWithInvalidSnapshotReferences()
         {
-            using (var uow = this.vssRepo.GetVssUow(enableLazyLoading: false))
+            using (var uow = this.vssRepo.GetVssUow(readonlyMode: false))
             {
                 var jobs = uow.SnapshotRequests.GetJobs();
                 foreach(var job in jobs)
@@ -294,7 +293,7 @@ namespace Lannoto.Providers.Vss.Cache
         {
             if (hostIds != null && hostIds.Any())
             {
-                using (var uow = this.vssRepo.GetVssUow(enableLazyLoading: false))
+                using (var uow = this.vssRepo.GetVssUow(readonlyMode: false))
                 {
                     uow.SnapshotRequests.RemoveVolumesNotUsingCbtForHosts(hostIds, heartbeatOlderThanMinutes);
                     uow.SaveChanges();
@@ -312,7 +311,7 @@ namespace Lannoto.Providers.Vss.Cache
         {
             // This removes only the volume entry matching this snapshot ID within the given
             // request. Other volumes of the request are left as they are.
-            using (var uow = this.vssRepo.GetVssUow(enableLazyLoading: false))
+            using (var uow = this.vssRepo.GetVssUow(readonlyMode: false))
             {
                 uow.SnapshotRequests.RemoveVolumeBySnapshotId(snapshotRequestId, snapshotId);
                 uow.SaveChanges();
@@ -326,7 +325,7 @@ namespace Lannoto.Providers.Vss.Cache
         /// </summary>
         public void InsertSnapshotRequest(SnapshotRequest snapshotRequest)
         {
-            using (var uow = this.vssRepo.GetVssUow(enableLazyLoading: false))
+            using (var uow = this.vssRepo.GetVssUow(readonlyMode: false))
             {
                 uow.SnapshotRequests.Insert(snapshotRequest);
                 uow.SaveChanges();

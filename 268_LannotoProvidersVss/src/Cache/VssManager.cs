@@ -4,13 +4,11 @@ using Lannoto.Common.Castle;
 using Lannoto.Base.Errors;
 using Lannoto.Base.IO;
 using Lannoto.Base.Utilities;
-using Lannoto.Contracts.Data.Backup;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Data.VSS;
 using Lannoto.Contracts.Data.VSS.Repo;
+using VolumeDetail = Lannoto.Contracts.Data.VSS.Repo.VolumeDetail;
 using Lannoto.Contracts.Helpers;
-using Lannoto.Contracts.Interfaces.Alerting;
-using Lannoto.Contracts.Interfaces.Backups;
 using Lannoto.Contracts.Interfaces.CredentialManagement;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Contracts.Interfaces.Logging;
@@ -19,9 +17,6 @@ using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Contracts.Interfaces.VSS;
 using Lannoto.Contracts.Interfaces.VSS.Cache;
 using Lannoto.Contracts.Interfaces.Cache;
-using Lannoto.Vmb.SharedContracts.Constants.AgentService;
-using Lannoto.Vmb.SharedContracts.Interfaces.AgentDatabase;
-using Lannoto.Vmb.SharedContracts.Interfaces.AgentSecureDatabase;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Vss;
@@ -734,7 +729,7 @@ namespace Lannoto.Providers.Vss.Cache
                 {
                     // CanTakeSnapshot fills updatedSnapshotQueueItem. Everything after the loop
                     // reads the updated item, not the one that was queued.
-                    canTakeSnapshot = snapshotQueueWcf.CanTakeSnapshot(snapshotQueueItem, ref updatedSnapshotQueueItem);
+                    canTakeSnapshot = snapshotQueueWcf.CanTakeSnapshot(snapshotQueueItem, out updatedSnapshotQueueItem);
 
                     // The caller must keep refreshing SnapshotWaitHeartbeat while it waits. If it
                     // has not been refreshed for 60 seconds, the worker gives up with Error and
@@ -1274,7 +1269,7 @@ namespace Lannoto.Providers.Vss.Cache
                             {
                                 snapId = fileLocation.VssSnapshot.ToString();
 
-                                isCsv = fileLocation.LocationType == VssLocationType.CSV;
+                                isCsv = fileLocation.LocationType == VssLocationType.Csv;
 
                                 break;
                             }
@@ -1306,7 +1301,7 @@ namespace Lannoto.Providers.Vss.Cache
             {
                 foreach (FileLocationDetails fileLocation in detail.FileLocationDetails.Where(x => !string.IsNullOrEmpty(x.VssVolume) && x.VssVolume.Equals(volume, StringComparison.OrdinalIgnoreCase)))
                 {
-                    if (fileLocation.LocationType == VssLocationType.SMB)
+                    if (fileLocation.LocationType == VssLocationType.Smb3)
                     {
                         logProvider.Trace(this, MethodBase.GetCurrentMethod(), "CBT not available for volume " + volume + ". Full scan is required");
                         return true;
@@ -1446,7 +1441,7 @@ namespace Lannoto.Providers.Vss.Cache
                                         },
                                         IsCsv =
                                             vmVssDescriptors.First()
-                                                .FileLocationDetails.Any(x => x.LocationType == VssLocationType.CSV)
+                                                .FileLocationDetails.Any(x => x.LocationType == VssLocationType.Csv)
                                     };
 
                                     groupedVmDetails.Add(groupedVmDetail);

@@ -6,6 +6,7 @@ namespace Lannoto.Providers.Snapshot.Operations
     using Lannoto.Common.Compression.QuickLz;
     using Lannoto.Common.Utils.IO;
     using Lannoto.Contracts.Data.VSS;
+    using Lannoto.Contracts.Helpers;
 
     public static class VolumeBitmapOperations
     {
@@ -123,6 +124,24 @@ namespace Lannoto.Providers.Snapshot.Operations
             var buf = new byte[4];
             inStream.ReadFull(buf, 0);
             return BitConverter.ToInt32(buf, 0);
+        }
+
+        /// <summary>
+        /// Writes the bitmap in the layout ReadFrom reads: version 0, algorithm, format, bytes per
+        /// bit, size, bit count (-1 when Bits is null), then the bits.
+        /// </summary>
+        public static void StoreTo(this VolumeBitmap bitmap, Stream outStream)
+        {
+            outStream.WriteByte(0);
+            outStream.WriteByte((byte)bitmap.CompressionAlgo);
+            outStream.WriteByte((byte)bitmap.Format);
+            WriteInt(outStream, checked((int)bitmap.BytesPerBit));
+            WriteInt(outStream, bitmap.SizeInBytes);
+            WriteInt(outStream, bitmap.Bits?.Length ?? -1);
+            if (bitmap.Bits != null)
+            {
+                outStream.Write(bitmap.Bits, 0, bitmap.Bits.Length);
+            }
         }
 
         public static void ReadFrom(this VolumeBitmap bitmap, Stream inStream)

@@ -6,6 +6,7 @@ namespace Lannoto.Providers.Snapshot.Pelvevia
     using System.Reflection;
     using System.Security;
     using Lannoto.Base.IO;
+    using Lannoto.Base.Utilities;
     using Lannoto.Base.Streams;
     using Lannoto.Contracts.Data.VSS;
     using Lannoto.Contracts.Interfaces.Logging;

@@ -4,6 +4,7 @@ using Lannoto.Contracts.Data;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Contracts.Data.VSS;
 using Lannoto.Contracts.Data.VSS.Repo;
+using VolumeDetail = Lannoto.Contracts.Data.VSS.Repo.VolumeDetail;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.Managers;
 using Lannoto.Contracts.Interfaces.Proxy;

@@ -125,7 +125,7 @@ namespace Lannoto.Providers.Snapshot.Store
                         // A null bitmap is sent to the service as a length of -1 rather than 0.
                         returnResponse = proxy.VolumeBitmapStoreStartSaveSession(volumeSnapshotDetail,
                             volumeSnapshotDetail.Bitmap != null ? volumeSnapshotDetail.Bitmap.Bits.Length : -1);
-                    }, timeoutType: ServiceTimeoutType.Long, throwExceptionIfBusy: false);
+                    }, timeoutType: ServiceTimeoutType.Long);
 
                 // This check runs after OpenConnection returns, so returnResponse must have been
                 // set by the callback. If it was not, the NullReferenceException is caught below
@@ -156,7 +156,7 @@ namespace Lannoto.Providers.Snapshot.Store
                     proxy =>
                     {
                         returnResponse = proxy.VolumeBitmapStoreStartGetSession(fromSetSnapshotSystemId, toSetSnapshotSystemId, fromVolumeSnaphotSystemId, toVolumeSnaphotSystemId);
-                    }, timeoutType: ServiceTimeoutType.Long, throwExceptionIfBusy: false);
+                    }, timeoutType: ServiceTimeoutType.Long);
 
                 if (returnResponse.ReturnResult != ServiceReturnResult.Success)
                 {
@@ -192,7 +192,7 @@ namespace Lannoto.Providers.Snapshot.Store
                             throw new InvalidOperationException(
                                 string.Format("Call failed with result {0}", returnResponse.ReturnResult));
                         }
-                    }, timeoutType: ServiceTimeoutType.Long, throwExceptionIfBusy: false);
+                    }, timeoutType: ServiceTimeoutType.Long);
             }
             catch (Exception ex)
             {
@@ -211,7 +211,7 @@ namespace Lannoto.Providers.Snapshot.Store
                     proxy =>
                     {
                         returnResponse = proxy.VolumeBitmapStoreGetData(id, index, length);
-                    }, timeoutType: ServiceTimeoutType.Long, throwExceptionIfBusy: false);
+                    }, timeoutType: ServiceTimeoutType.Long);
 
                 if (returnResponse.ReturnResult != ServiceReturnResult.Success)
                 {
@@ -239,7 +239,7 @@ namespace Lannoto.Providers.Snapshot.Store
                         {
                             throw new InvalidOperationException(string.Format("Call failed with result {0}", returnResponse.ReturnResult));
                         }
-                    }, timeoutType: ServiceTimeoutType.Long, throwExceptionIfBusy: false);
+                    }, timeoutType: ServiceTimeoutType.Long);
 
             }
             catch (Exception ex)
@@ -261,7 +261,7 @@ namespace Lannoto.Providers.Snapshot.Store
                         {
                             throw new InvalidOperationException(string.Format("Call failed with result {0}", returnResponse.ReturnResult));
                         }
-                    }, timeoutType: ServiceTimeoutType.Long, throwExceptionIfBusy: false);
+                    }, timeoutType: ServiceTimeoutType.Long);
             }
             catch (Exception ex)
             {

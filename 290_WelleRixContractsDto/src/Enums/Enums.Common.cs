@@ -185,7 +185,18 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] AccountLocked = 11,
             [EnumMember] ConnectorNotSupported = 12,
             [EnumMember] ConnectorConflict = 13,
-            [EnumMember] AgentBlocked = 14
+            [EnumMember] AgentBlocked = 14,
+            // Appended for the MSP client (294), which names them.
+            [EnumMember] Success = 15,
+            [EnumMember] PasswordLockedAfterRepeatedFailedPasswordAttempts = 16,
+            [EnumMember] BlockedDueToPayment = 17,
+            [EnumMember] UnknownError = 18,
+            [EnumMember] NetworkError = 19,
+            [EnumMember] OK = 20,
+            [EnumMember] EntityDisabled = 21,
+            [EnumMember] InvalidPassword = 22,
+            [EnumMember] InvalidAgentId = 23,
+            [EnumMember] NoAccessPermission = 24
         }
 
         [Serializable, DataContract]
@@ -204,7 +215,13 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] OperationHistory = 2,
             [EnumMember] Progress = 3,
             [EnumMember] Tamper = 4,
-            [EnumMember] SplaUsage = 5
+            [EnumMember] SplaUsage = 5,
+            // Appended for the MSP client (294), which names them.
+            [EnumMember] PortalUpdateFailed = 6,
+            [EnumMember] OperationHistoryQueueDamaged = 7,
+            [EnumMember] SplaUsageQueueDamaged = 8,
+            [EnumMember] SyncErrorQueueDamaged = 9,
+            [EnumMember] LoadAgentIdentificationFailure = 10
         }
 
         /// <summary>
@@ -244,7 +261,10 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] Ok = 0,
             [EnumMember] Fail = 1,
             [EnumMember] Warn = 2,
-            [EnumMember] Info = 3
+            [EnumMember] Info = 3,
+            // Appended for the MSP client (294), which names them.
+            [EnumMember] Critical = 4,
+            [EnumMember] Warning = 5
         }
 
         [Serializable, DataContract]
@@ -330,7 +350,9 @@ namespace WelleRix.Contracts.Dto.Enums
         public enum AosVersion
         {
             [EnumMember] Version6 = 0,
-            [EnumMember] Version7 = 1
+            [EnumMember] Version7 = 1,
+            // Appended for the MSP client (294), which names them.
+            [EnumMember] Vmb9 = 2
         }
 
         /// <summary>
@@ -380,7 +402,60 @@ namespace WelleRix.Contracts.Dto.Enums
             /// AccountIsOnServer is currently 28, the 28th member counting from 1. Appending a
             /// member makes the new one 29.
             /// </summary>
-            [EnumMember] AccountIsOnServer
+            [EnumMember] AccountIsOnServer,
+            // Appended for the MSP client (294), which names them.
+            [EnumMember] WindowsAgentInstallerMsiCall = 28,
+            [EnumMember] CheckPortalLogin = 29,
+            [EnumMember] AgentRegistration = 30,
+            [EnumMember] AuthenticateAgent = 31,
+            [EnumMember] AgentSavePkc = 32,
+            [EnumMember] SendTimezone = 33,
+            [EnumMember] UnregisterAgent = 34,
+            [EnumMember] AuthenticateTestAgentConnection = 35,
+            [EnumMember] UpdateInstructionResult = 36,
+            [EnumMember] UpdateInstructions3 = 37,
+            [EnumMember] UpdateHeartbeat = 38,
+            [EnumMember] UpdateInstallationStatus = 39,
+            [EnumMember] UpdateInfrastructureFailure = 40,
+            [EnumMember] GetSplaKey = 41,
+            [EnumMember] AddFreeSpaceAlert = 42,
+            [EnumMember] AddAgentSyncErrors = 43,
+            [EnumMember] AddAgentSplaUsageStatistics = 44,
+            [EnumMember] AddAgentOperationHistory = 45,
+            [EnumMember] SubmitStorageStatistic = 46,
+            [EnumMember] RefreshAccountsDetailsManagedByCmc = 47,
+            [EnumMember] ManagementInstructionKeyV5 = 48,
+            [EnumMember] AgentMspDetailsV5 = 49,
+            [EnumMember] IsVersionSupported = 50,
+            [EnumMember] IsAgentAllowedV5 = 51,
+            [EnumMember] AgentConfigDownload = 52,
+            [EnumMember] GenerateAccessKey = 53,
+            [EnumMember] ConfigDownload = 54,
+            [EnumMember] UpdateActivity = 55,
+            [EnumMember] SignIn = 56,
+            [EnumMember] EmailExists = 57,
+            [EnumMember] InstructionPublicKey = 58,
+            [EnumMember] PushMessage = 59,
+            [EnumMember] LastUpdate = 60,
+            [EnumMember] AddBackupFailureUpload = 61,
+            [EnumMember] MinSupportedVersion = 62,
+            [EnumMember] TestConnection = 63,
+            [EnumMember] SplaUsageStatistic = 64,
+            [EnumMember] RefreshSpla = 65,
+            [EnumMember] TimezoneCheck = 66,
+            [EnumMember] AllowedTo = 67,
+            [EnumMember] FinaliseUploadKeyExchange = 68,
+            [EnumMember] ResultShortPoll = 69,
+            [EnumMember] UnregisterFromControlPanel = 70,
+            [EnumMember] GetAgentMspDetails = 71,
+            [EnumMember] AuthenticateWithMsp = 72,
+            [EnumMember] RegisterWithManagementConsole = 73,
+            [EnumMember] AddRunningSyncError = 74,
+            [EnumMember] AddCompletedOperationHistory = 75,
+            [EnumMember] IsBeta = 76,
+            [EnumMember] DownloadRule = 77,
+            [EnumMember] SyncOffsiteLocationDetails = 78,
+            [EnumMember] GetMspStorageUsage = 79
         }
 
         [Serializable, DataContract]
@@ -395,7 +470,17 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] Office = 6,
             [EnumMember] PhysicalServer = 7,
             [EnumMember] Endpoint = 8,
-            [EnumMember] Mpm = 9
+            [EnumMember] Mpm = 9,
+            // Appended for the MSP client (294), which names them.
+            [EnumMember] DataApi = 10,
+            [EnumMember] CmcAgent = 11,
+            [EnumMember] PortalApi = 12,
+            [EnumMember] AgentApi = 13,
+            [EnumMember] Portal = 14,
+            [EnumMember] Mgmt = 15,
+            [EnumMember] Pmgmt = 16,
+            [EnumMember] Rule = 17,
+            [EnumMember] LannotoCmcMspService = 18
         }
 
         [Serializable, DataContract]
@@ -991,7 +1076,9 @@ namespace WelleRix.Contracts.Dto.Enums
         public enum BaasAccountType
         {
             [EnumMember] Unknown = 0,
-            [EnumMember] AOS = 1
+            [EnumMember] AOS = 1,
+            // An offsite server's own user account, as the console link (140) creates it.
+            [EnumMember] Standard = 2
         }
 
         [Serializable, DataContract]
@@ -1050,7 +1137,19 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] Usb = 11,
             [EnumMember] Nas = 12,
             [EnumMember] OffsiteLocal = 13,
-            [EnumMember] OffsiteVirtual = 14
+            [EnumMember] OffsiteVirtual = 14,
+            // The names the offsite server's console link (140) sends.
+            LocalDrive = Local,
+            UncPath = UncShare,
+            NA = Unknown,
+            // Appended for the MSP client (294), which names them.
+            [EnumMember] ConnectedToUnc = 15,
+            [EnumMember] ConnectedToServer = 16,
+            [EnumMember] ConnectedToCloud = 17,
+            [EnumMember] S3Cloud = 18,
+            [EnumMember] ConnectedToHost = 19,
+            [EnumMember] Undefined = 20,
+            [EnumMember] BackupServer = 21
         }
 
         [DataContract]
@@ -1157,7 +1256,10 @@ namespace WelleRix.Contracts.Dto.Enums
         public enum CloudBackupLocationType
         {
             [EnumMember] Unknown = 0,
-            [EnumMember] Azure = 1
+            [EnumMember] Azure = 1,
+            NA = Unknown,
+            // Appended for the MSP client (294), which names them.
+            [EnumMember] None = 2
         }
 
         [DataContract]
@@ -1201,6 +1303,8 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] LannotoSupportPortal = 8,
             [EnumMember] Mpm = 9,
             [EnumMember] SelfServicedUser = 10,
+            // Appended for the MSP client (294), which names them.
+            [EnumMember] SDK = 11
         }
 
         /// <summary>
@@ -1225,7 +1329,16 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] CannotConnectToHost = 4,
             [EnumMember] FolderAlreadyExists = 5,
             [EnumMember] InvalidFolderName = 6,
-            Success = CreatedSuccessfully
+            Success = CreatedSuccessfully,
+            // Refusals the offsite server's console link (140) reports.
+            [EnumMember] SpecialFolder = 7,
+            [EnumMember] OsDrive = 8,
+            [EnumMember] FailedInvalidDriveLetter = 9,
+            FailedDirectoryExists = FolderAlreadyExists,
+            // Appended for the MSP client (294), which names them.
+            [EnumMember] HostNotFound = 10,
+            [EnumMember] PathAlreadyExists = 11,
+            [EnumMember] ParentPathNotFound = 12
         }
 
         [DataContract]
@@ -1626,7 +1739,15 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] HyperV = 1,
             [EnumMember] VmWare = 2,
             [EnumMember] PhysicalServer = 3,
-            [EnumMember] Proxmox = 4
+            [EnumMember] Proxmox = 4,
+            // Appended for the MSP client (294), which names them.
+            [EnumMember] ESXI = 5,
+            [EnumMember] VCENTER = 6,
+            [EnumMember] HV = 7,
+            [EnumMember] UNDEFINED = 8,
+            [EnumMember] VMware = 9,
+            [EnumMember] AgentLocal = 10,
+            [EnumMember] M365 = 11
         }
 
         [Serializable, DataContract]
@@ -1696,7 +1817,29 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] Replication = 19,
             [EnumMember] ReplicationImport = 20,
             [EnumMember] SetJobScripts = 21,
-            [EnumMember] ValidationScript = 22
+            [EnumMember] ValidationScript = 22,
+            // Appended for the MSP client (294), which names them.
+            [EnumMember] BackupHyperV = 23,
+            [EnumMember] BackupVmware = 24,
+            [EnumMember] ReplicationHyperV = 25,
+            [EnumMember] ReplicationVmware = 26,
+            [EnumMember] ActiveSync = 27,
+            [EnumMember] ReplicationPlannedFailover = 28,
+            [EnumMember] BackupAgentVhdOnLocalDrive = 29,
+            [EnumMember] BackupCloud = 30,
+            [EnumMember] ReplicationCloud = 31,
+            [EnumMember] ActiveSyncCloud = 32,
+            [EnumMember] BackupAgentFile = 33,
+            [EnumMember] BackupAgentFolder = 34,
+            [EnumMember] BackupAgentPhysical = 35,
+            [EnumMember] SbsCohoAddition = 36,
+            [EnumMember] SbsCohoDeletion = 37,
+            [EnumMember] RecoveryRealVm = 38,
+            [EnumMember] RecoveryNutanix = 39,
+            [EnumMember] RecoveryAzure = 40,
+            [EnumMember] NA = 41,
+            [EnumMember] OffsiteCopyAgent = 42,
+            [EnumMember] VerificationAgent = 43
         }
 
         [Serializable, DataContract]
@@ -1706,7 +1849,14 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] SandboxRestore = 1,
             [EnumMember] ReverseSeed = 2,
             [EnumMember] ReplicationAdd = 3,
-            [EnumMember] ReplicationAttach = 4
+            [EnumMember] ReplicationAttach = 4,
+            // Appended for the MSP client (294), which names them.
+            [EnumMember] Backup = 5,
+            [EnumMember] InitialCopy = 6,
+            [EnumMember] IncrementalSync = 7,
+            [EnumMember] ReverseReplication = 8,
+            [EnumMember] Continuous = 9,
+            [EnumMember] Undefined = 10
         }
 
         [Serializable, DataContract]
@@ -2053,7 +2203,11 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] Paused = 3,
             Queued = Pending,
             InProgress = Processing,
-            Finished = Processed
+            Finished = Processed,
+            // Appended for the MSP client (294), which names them.
+            [EnumMember] Cancelling = 4,
+            [EnumMember] Running = 5,
+            [EnumMember] Initialising = 6
         }
 
         [Serializable, DataContract]
@@ -2066,7 +2220,12 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] InProgress = 4,
             [EnumMember] Postponed = 5,
             [EnumMember] Empty = 6,
-            Failure = Failed
+            Failure = Failed,
+            // Appended for the MSP client (294), which names them.
+            [EnumMember] CompletedWithErrors = 7,
+            [EnumMember] Warnings = 8,
+            [EnumMember] Cancelled = 9,
+            [EnumMember] None = 10
         }
 
         [Serializable, DataContract]
@@ -2192,7 +2351,11 @@ namespace WelleRix.Contracts.Dto.Enums
             /// <summary>
             ///     Used to indicate an operation has been skipped due to not being licensed.
             /// </summary>
-            [EnumMember] Skipped = 3
+            [EnumMember] Skipped = 3,
+            // Appended for the MSP client (294), which names them.
+            [EnumMember] Failure = 4,
+            [EnumMember] SentToAgent = 5,
+            [EnumMember] NoOp = 6
         }
 
         [Serializable, DataContract]
@@ -2226,7 +2389,10 @@ namespace WelleRix.Contracts.Dto.Enums
         public enum S3BackupLocationType
         {
             [EnumMember] AWS = 0,
-            [EnumMember] Wasabi = 1
+            [EnumMember] Wasabi = 1,
+            // Appended for the MSP client (294), which names them.
+            [EnumMember] None = 2,
+            [EnumMember] Amazon = 3
         }
 
         [Serializable, DataContract]
@@ -2267,7 +2433,16 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] Local = 0,
             [EnumMember] Wan = 1,
             [EnumMember] None = 2,
-            [EnumMember] Aos = 3
+            [EnumMember] Aos = 3,
+            // The server kinds of the offsite server's console link (140).
+            [EnumMember] General = 4,
+            [EnumMember] IscsiBackUp = 5,
+            NA = None,
+            // Appended for the MSP client (294), which names them.
+            [EnumMember] SecondaryLocationV9 = 6,
+            [EnumMember] LegacyLocation = 7,
+            [EnumMember] CenterDevice = 8,
+            [EnumMember] CenterDeviceBackupManager = 9
         }
 
         [DataContract]
@@ -2324,7 +2499,12 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] Success = 1,
             [EnumMember] Failure = 2,
             [EnumMember] CrashConsistent = 3,
-            [EnumMember] Removed = 4
+            [EnumMember] Removed = 4,
+            // Appended for the MSP client (294), which names them.
+            [EnumMember] NotNecessary = 5,
+            [EnumMember] Failed = 6,
+            [EnumMember] Partial = 7,
+            [EnumMember] Undefined = 8
         }
 
         [Serializable, DataContract]
@@ -2332,7 +2512,10 @@ namespace WelleRix.Contracts.Dto.Enums
         {
             [EnumMember] Unknown = 0,
             [EnumMember] Active = 1,
-            [EnumMember] NoSubscription = 2
+            [EnumMember] NoSubscription = 2,
+            // Appended for the MSP client (294), which names them.
+            [EnumMember] None = 3,
+            [EnumMember] Disabled = 4
         }
 
         [Serializable, DataContract]
@@ -2464,7 +2647,12 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] Manual = 1,
             [EnumMember] Msp = 2,
             [EnumMember] Schedule = 3,
-            [EnumMember] Cdp = 4
+            [EnumMember] Cdp = 4,
+            // Appended for the MSP client (294), which names them.
+            [EnumMember] Scheduled = 5,
+            [EnumMember] NewVmInBackedUpGroup = 6,
+            [EnumMember] VmAssociation = 7,
+            [EnumMember] Undefined = 8
         }
 
         [Serializable, DataContract]

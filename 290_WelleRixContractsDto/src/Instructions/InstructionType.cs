@@ -611,5 +611,18 @@ namespace WelleRix.Contracts.Dto.Instructions
         /// </summary>
         [EnumMember] RestoreFile = 141,
         [EnumMember] ExportSystemState = 142,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] Unknown = 143,
+        [EnumMember] OffsiteCopyJob = 144,
+        [EnumMember] OffsiteRestoreJob = 145,
+        [EnumMember] RestoreJob = 146,
+        [EnumMember] SeedToDiskJob = 147,
+        [EnumMember] DriveList = 148,
+        [EnumMember] ClearData = 149,
+        [EnumMember] RefreshSplaKey = 150,
+        [EnumMember] BackupPolicySetting = 151,
+        [EnumMember] SetDefaultBackupLocationPools = 152,
+        [EnumMember] SendStorageReport = 153,
+        [EnumMember] BackupJob = 154
     }
 }

@@ -44,7 +44,7 @@ namespace Lannoto.Providers.HyperCbt.Helpers
               logProvider.Trace(MethodBase.GetCurrentMethod().Name, "EOF notification detected: " + changeSetFilename);
               logProvider.Trace(MethodBase.GetCurrentMethod().Name, "EOF notification value: " + currentEntry.Key + "|" + currentEntry.Value);
             }
-            else if (entryParts[2].Equals(CbtRecord.NotifyType.InitialSizeAllocation.ToString()))
+            else if (entryParts[2].Equals(CbtRecord.NotifyType.SizeAlloc.ToString()))
             {
               logProvider.Trace(MethodBase.GetCurrentMethod().Name, "SizeAlloc notification detected: " + changeSetFilename);
               logProvider.Trace(MethodBase.GetCurrentMethod().Name, "SizeAlloc notification value: " + currentEntry.Key + "|" + currentEntry.Value);

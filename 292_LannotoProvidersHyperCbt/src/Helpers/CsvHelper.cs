@@ -52,8 +52,11 @@ namespace Lannoto.Providers.HyperCbt.Helpers
       Runspace runspace = RunspaceFactory.CreateRunspace();
       runspace.Open();
 
-      Pipeline pipeline = runspace.CreatePipeline();
-      pipeline.Commands.AddScript("Get-ClusterSharedVolumeState");
+      // PowerShell Standard has no Runspace.CreatePipeline; a PowerShell pipeline on the runspace
+      // runs the script the same way.
+      PowerShell pipeline = PowerShell.Create();
+      pipeline.Runspace = runspace;
+      pipeline.AddScript("Get-ClusterSharedVolumeState");
 
       Collection<PSObject> results = pipeline.Invoke();
       runspace.Close();

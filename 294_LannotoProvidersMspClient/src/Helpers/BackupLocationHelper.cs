@@ -15,6 +15,7 @@ using Lannoto.Providers.MspClient.Mappers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using WelleRix.Contracts.Dto.Enums.Common;
 using WelleRix.Contracts.Dto.PublicApi.BackupLocation;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
 
 namespace Lannoto.Providers.MspClient.Helpers
 {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Lannoto.Contracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using WelleRix.Contracts.Dto.Activity;
+using BaseProgressObject = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseProgressObject;
 
 namespace Lannoto.Providers.MspClient.Mappers
 {
@@ -27,7 +28,7 @@ namespace Lannoto.Providers.MspClient.Mappers
 					{
 						HideFromUi = progressContainer.HideFromUi,
 						SnapShotTaken = progressContainer.SnapShotTaken,
-						Status = OperationMapper.MapOperationControllerStatus(progressContainer.Status),
+						Status = OperationMapper.MapOperationControllerStatus((Vmb.SharedContracts.Data.Controllers.OperationControllerStatus)progressContainer.Status),
 						Progress = Progress(progressContainer.Progress),
 						Job = OperationMapper.MapSlimJob(progressContainer.Job)
 					};

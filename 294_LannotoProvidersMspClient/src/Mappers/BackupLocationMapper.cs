@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using WelleRix.Sdk.Mappers.PublicApi;
 using Lannoto.Contracts.Data.MspClient;
 using Lannoto.Contracts.Interfaces;
 using Lannoto.Providers.MspClient.Helpers;

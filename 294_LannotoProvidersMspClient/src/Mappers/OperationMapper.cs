@@ -13,6 +13,8 @@ using JobAndSubOperationType = WelleRix.Contracts.Dto.History.JobAndSubOperation
 using JobAndSubOperationTypeExclude = WelleRix.Contracts.Dto.History.JobAndSubOperationTypeExclude;
 using SlimJob = Lannoto.Vmb.SharedContracts.Data.Jobs.SlimJob;
 using TriggerType = WelleRix.Contracts.Dto.Enums.Common.TriggerType;
+using JobOperationType = WelleRix.Contracts.Dto.Enums.Common.JobOperationType;
+using JobSubOperationType = WelleRix.Contracts.Dto.Enums.Common.JobSubOperationType;
 
 namespace Lannoto.Providers.MspClient.Mappers
 {

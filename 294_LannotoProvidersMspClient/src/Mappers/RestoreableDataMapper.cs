@@ -52,7 +52,7 @@ namespace Lannoto.Providers.MspClient.Mappers
                         TimezoneId = version.TimezoneId,
                         TimezoneOffset = version.TimezoneOffset,
                         VersionFormat = (int)version.VersionFormat,
-                        ConsistencyType = version.ConsistencyType,
+                        ConsistencyType = (WelleRix.Contracts.Dto.Enums.Common.BackupHistoryConsistencyType)version.ConsistencyType,
                         EcHash = virtualMachineRestoreDetails.EcHash,
                         BackupFolderPath = virtualMachineRestoreDetails.SourcePath,
                         SerializedBackupVersionExtraInfo = serializedRestoreAdditionalInformation
@@ -92,7 +92,7 @@ namespace Lannoto.Providers.MspClient.Mappers
                 TimezoneId = detail.TimezoneId,
                 TimezoneOffset = detail.TimezoneOffset,
                 VersionFormat = (int)detail.VersionFormat,
-                ConsistencyType = detail.ConsistencyType,
+                ConsistencyType = (WelleRix.Contracts.Dto.Enums.Common.BackupHistoryConsistencyType)detail.ConsistencyType,
                 EcHash = virtualMachineRestoreDetails.EcHash,
                 BackupFolderPath = virtualMachineRestoreDetails.SourcePath
             }).ToList();

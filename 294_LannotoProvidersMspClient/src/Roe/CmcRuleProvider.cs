@@ -20,6 +20,7 @@ using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.OptionSupport;
 using Lannoto.Providers.SblStore;
+using Lannoto.Resources.Strings;
 
 namespace Lannoto.Providers.MspClient.Roe
 {

@@ -19,7 +19,7 @@ namespace Lannoto.Base.Utilities.FileSystem
         /// The path without trailing backslashes, except that a drive root keeps its own
         /// ("C:\" stays "C:\").
         /// </summary>
-        public static string RemoveFinalSlashFromPath(string path)
+        public static string RemoveFinalSlashFromPath(this string path)
         {
             if (string.IsNullOrEmpty(path))
                 return path;

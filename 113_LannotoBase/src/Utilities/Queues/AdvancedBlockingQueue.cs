@@ -58,6 +58,20 @@ namespace Lannoto.Base.Utilities.Queues
 		/// <summary>
 		/// Takes the first item, or returns default(T) at once when the queue is empty.
 		/// </summary>
+		/// <summary>
+		/// A copy of the items waiting in the queue, oldest first.
+		/// </summary>
+		public T[] QueuedItems
+		{
+			get
+			{
+				lock (Items)
+				{
+					return Items.ToArray();
+				}
+			}
+		}
+
 		public T NonBlockingDequeue()
 		{
 			lock (Items)

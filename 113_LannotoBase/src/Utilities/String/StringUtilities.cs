@@ -98,5 +98,33 @@ namespace Lannoto.Base.Utilities.String
         {
             return Guid.TryParse(value, out result);
         }
+
+        /// <summary>
+        /// The value with every white-space character (spaces, tabs, line breaks) taken out.
+        /// </summary>
+        public static string RemoveAllWhitespace(string value)
+        {
+            var builder = new StringBuilder(value.Length);
+            foreach (char c in value)
+            {
+                if (!char.IsWhiteSpace(c))
+                    builder.Append(c);
+            }
+            return builder.ToString();
+        }
+
+        /// <summary>
+        /// The MD5 digest of the value's UTF-8 bytes as 32 lowercase hex digits.
+        /// </summary>
+        public static string CalculateMd5Hash(string value)
+        {
+            using (var md5 = System.Security.Cryptography.MD5.Create())
+            {
+                var builder = new StringBuilder(32);
+                foreach (byte b in md5.ComputeHash(Encoding.UTF8.GetBytes(value)))
+                    builder.Append(b.ToString("x2"));
+                return builder.ToString();
+            }
+        }
     }
 }

@@ -7,6 +7,9 @@ namespace WelleRix.Sdk.Contracts.Enums.Results
     {
         Info,
         Warning,
-        Critical
+        Critical,
+        // The names the offsite server's console link (140) maps from: minor and major errors.
+        Minor = Info,
+        Major = Warning
     }
 }

@@ -9,6 +9,7 @@ namespace WelleRix.Sdk.Contracts.Enums.Results
         Failed,
         ConfigBackupNeeded,
         Success = Successful,
-        Failure = Failed
+        Failure = Failed,
+        Error = Failed
     }
 }

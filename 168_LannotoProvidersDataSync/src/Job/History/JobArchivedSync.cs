@@ -21,6 +21,7 @@ using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationResults;
+using ResetFlag = Lannoto.Vmb.SharedContracts.Data.Config.ResetFlag;
 
 namespace Lannoto.Providers.Data.Sync.Job.History
 {
@@ -239,7 +240,7 @@ namespace Lannoto.Providers.Data.Sync.Job.History
                     foreach (var job in jobs)
                     {
                         if (job.OperationResult is BackupOperationResult operationResult &&
-                            operationResult.BackupType == Lannoto.Store.Contracts.CdpBackupType.FULL &&
+                            operationResult.BackupType == Lannoto.Store.Contracts.CdpBackupType.Interim &&
                             job.OperationResult.JobResult != Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult.Success &&
                             job.OperationResult.JobResult != Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult.Running)
                         {
@@ -371,7 +372,7 @@ namespace Lannoto.Providers.Data.Sync.Job.History
                 foreach (var job in jobs)
                 {
                     if (job.OperationResult is BackupOperationResult operationResult &&
-                        operationResult.BackupType == Lannoto.Store.Contracts.CdpBackupType.FULL &&
+                        operationResult.BackupType == Lannoto.Store.Contracts.CdpBackupType.Interim &&
                         job.OperationResult.JobResult != Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult.Running &&
                         job.OperationResult.JobResult != Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult.Success)
                     {

@@ -11,6 +11,11 @@ namespace Lannoto.Contracts.BackupServer.Data.Protocol
         ErrorNotInitialized,
         ErrorIncompatibleVersion,
         ErrorInvalidAuthToken,
-        ErrorAnotherConsoleIsRegistered
+        ErrorAnotherConsoleIsRegistered,
+        // Names the WAN proxies (222) compare and return: the same outcomes as Success and Error.
+        Successful = Success,
+        NoError = Success,
+        Failed = Error,
+        Error_General = Error
     }
 }

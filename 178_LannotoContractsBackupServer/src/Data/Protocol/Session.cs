@@ -111,7 +111,7 @@ namespace Lannoto.Contracts.BackupServer.Data.Protocol
         }
 
         /// <summary>
-        /// These values are sent as the strings Version4 and Version5, not as numbers.
+        /// These values are sent as their names (Version4, Version5, ...), not as numbers.
         /// </summary>
         [DataContract(Namespace = "lannoto-wan-protocol", Name = "ClientTypes")]
         public enum ClientTypes
@@ -119,7 +119,12 @@ namespace Lannoto.Contracts.BackupServer.Data.Protocol
             [EnumMember(Value = "Version4")]
             Version4,
             [EnumMember(Value = "Version5")]
-            Version5
+            Version5,
+            // The client types the WAN proxies (222) send: the agent's and the Hyper-V backup server's.
+            [EnumMember(Value = "LannotoAgent")]
+            LannotoAgent,
+            [EnumMember(Value = "BackupServerHyperV")]
+            BackupServerHyperV
         }
 
         /// <summary>

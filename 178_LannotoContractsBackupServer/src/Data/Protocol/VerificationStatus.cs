@@ -10,6 +10,8 @@ namespace Lannoto.Contracts.BackupServer.Data.Protocol
         VerificationPostponed,
         VerificationNotRequired,
         VerificationSucceeded,
-        VerificationFailed
+        VerificationFailed,
+        // Set by the WAN proxy (222) before the server reports a state.
+        Unknown
     }
 }

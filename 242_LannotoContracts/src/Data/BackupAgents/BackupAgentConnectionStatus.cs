@@ -28,5 +28,7 @@ namespace Lannoto.Contracts.Data.BackupAgents
 
         // A port on this side is closed to the agent
         LocalPortDenied,
+        // The config sync's (168) name for a managed agent that answers.
+        Connected = Success
     }
 }

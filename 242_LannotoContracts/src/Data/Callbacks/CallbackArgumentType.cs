@@ -67,6 +67,15 @@ namespace Lannoto.Contracts.Data.Callbacks
         [EnumMember]
         SmaStatusCallback,
         [EnumMember]
-        ReplicationHostConnectionStatusChanged
+        ReplicationHostConnectionStatusChanged,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] InfrastructureConflict,
+        // The instant boot manager (217) reports that a booted VM is being shut down.
+        [EnumMember] InstantBootShutdown,
+        // The job handler's (281) names for these callbacks; they stand last so that they number
+        // no member after them.
+        Reset = ResetParameters,
+        JobReady = JobReadyCallback,
+        Error = ErrorMessageCallback,
     }
 }

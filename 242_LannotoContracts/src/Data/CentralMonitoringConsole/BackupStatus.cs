@@ -54,5 +54,23 @@ namespace Lannoto.Contracts.Data.CentralMonitoringConsole
         /// </summary>
         [EnumMember]
         Unknown,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] UnprotectedData,
+        [EnumMember] LongTimeSinceLastBackup,
+        [EnumMember] Healthy,
+        [EnumMember] NeverRun,
+        [EnumMember] Warnings,
+        [EnumMember] LastBackupFailed,
+        // The central monitoring provider's (207) names: two new statuses, then its names for
+        // the statuses above.
+        [EnumMember]
+        NotBackedUp,
+        [EnumMember]
+        NotConfigured,
+        Success = LastBackupForAllVmsOk,
+        StaleBackup = StaleBackupOfMoreThan48Hours,
+        BackupError = OneOrMoreBackupErrors,
+        BackupWarning = OneOrMoreBackupWarnings,
+        BackupQueued = BackupPending
     }
 }

@@ -14,5 +14,8 @@ namespace Lannoto.Contracts.Data.CentralMonitoringConsole
 
         [EnumMember]
         OnOrMoreBackupLocationsDisconnected,
+        // The central monitoring provider's (207) names for the two statuses above.
+        Connected = AllBackupLocationsConnected,
+        Disconnected = OnOrMoreBackupLocationsDisconnected
     }
 }

@@ -22,6 +22,8 @@ namespace Lannoto.Contracts.Data.CentralMonitoringConsole
         [EnumMember]
         Unknown, //White Status Icon
         [EnumMember]
-        OnlineNoStatus //White Status Icon (listed under Unknown Backup Status)
+        OnlineNoStatus, //White Status Icon (listed under Unknown Backup Status)
+        // The central monitoring provider's (207) name for Online.
+        Connected = Online
     }
 }

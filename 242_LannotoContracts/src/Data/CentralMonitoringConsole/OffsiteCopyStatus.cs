@@ -55,5 +55,24 @@ namespace Lannoto.Contracts.Data.CentralMonitoringConsole
         /// </summary>
         [EnumMember]
         Unknown,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] UnprotectedData,
+        [EnumMember] LongTimeSinceLastOffsiteCopy,
+        [EnumMember] Healthy,
+        [EnumMember] NeverRun,
+        [EnumMember] Warnings,
+        [EnumMember] LastOffsiteCopyFailed,
+        // The central monitoring provider's (207) names: two new statuses, then its names for
+        // the statuses above.
+        [EnumMember]
+        NotOffsiteCopied,
+        [EnumMember]
+        NotConfigured,
+        Success = LastCopyForAllVmsOk,
+        StaleOffsiteCopy = StaleCopyOfMoreThan48Hours,
+        OffsiteCopyError = OneOrMoreCopyErrors,
+        OffsiteCopyWarning = OneOrMoreCopyWarnings,
+        OffsiteCopyQueued = CopyPending,
+        OffsiteCopyInProgress = CopyInProgress
     }
 }

@@ -41,5 +41,31 @@ namespace Lannoto.Contracts.Data.Config
         /// </summary>
         [DataMember]
         public string Settings { get; set; }
+
+        /// <summary>
+        /// The operations (and sub-operations) that backup agents may still run while in
+        /// maintenance.
+        /// </summary>
+        [DataMember]
+        public List<JobOperationType> AllowedOperations { get; set; }
+
+        [DataMember]
+        public List<JobSubOperationType> AllowedSubOperations { get; set; }
+
+        /// <summary>
+        /// Whether the routine runs alone, with every other job held back.
+        /// </summary>
+        [DataMember]
+        public bool Exclusive { get; set; }
+
+        /// <summary>
+        /// Milliseconds a backup agent may stay waiting for its jobs (block) or unblocking before
+        /// it counts as stale; null for no limit.
+        /// </summary>
+        [DataMember]
+        public int? BlockCommandTtl { get; set; }
+
+        [DataMember]
+        public int? UnblockCommandTtl { get; set; }
     }
 }

@@ -13,5 +13,7 @@ namespace Lannoto.Contracts.Data.Config
 
         [EnumMember]
         EventLog,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] FailedBackup
     }
 }

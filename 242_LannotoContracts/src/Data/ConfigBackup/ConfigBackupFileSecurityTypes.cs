@@ -14,6 +14,12 @@ namespace Lannoto.Contracts.Data.ConfigBackup
         [EnumMember]
         CloudSdk,
         [EnumMember]
-        Unkown
+        Unkown,
+        // Appended for the configuration backup (189): None marks a file copied as it is, Custom
+        // one whose own provider protects it.
+        [EnumMember]
+        None,
+        [EnumMember]
+        Custom
     }
 }

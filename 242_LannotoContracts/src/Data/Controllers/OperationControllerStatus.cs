@@ -8,6 +8,8 @@ namespace Lannoto.Contracts.Data.Controllers
         Pending,
         Processing,
         Processed,
-        Paused
+        Paused,
+        // Appended for the MSP configuration provider, which skips cancelled operations.
+        Cancelled
     }
 }

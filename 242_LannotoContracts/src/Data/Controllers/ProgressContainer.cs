@@ -24,7 +24,7 @@ namespace Lannoto.Contracts.Data.Controllers
         public SlimJob Job { get; set; }
 
         [DataMember]
-        public BaseProgressObject Progress { get; set; }
+        public Vmb.SharedContracts.Data.Controllers.BaseProgressObject Progress { get; set; }
 
         [DataMember]
         public OperationControllerStatus Status { get; set; }

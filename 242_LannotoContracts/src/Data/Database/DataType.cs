@@ -22,5 +22,9 @@ namespace Lannoto.Contracts.Data.Database
         Number,
         [EnumMember]
         Date,
+        // Written into the schema as INT: integer affinity, but a primary key declared INT is not
+        // the table's rowid, so it also holds the text keys and ids that the configuration stores.
+        [EnumMember]
+        Int,
     }
 }

@@ -11,6 +11,10 @@ namespace Lannoto.Contracts.Data.ErrorReport
         [EnumMember] Incomplete, 
         [EnumMember] Complete, 
         [EnumMember] Error, 
-        [EnumMember] Aborted
+        [EnumMember] Aborted,
+        // The names the error report manager and providers give the first three.
+        InProgress = Incomplete,
+        Succeeded = Complete,
+        Failed = Error
     }
 }

@@ -32,6 +32,12 @@ namespace Lannoto.Contracts.Data.HostManagement
         [EnumMember]
         Paused,
         [EnumMember]
-        Removed
+        Removed,
+        // Appended for the engine's infrastructure tree (221): a node in its usual state, and a
+        // node whose parent is gone.
+        [EnumMember]
+        Normal,
+        [EnumMember]
+        Orphan
     }
 }

@@ -17,6 +17,8 @@ namespace Lannoto.Contracts.Data.HttpClient
         [EnumMember]
         Put,
         [EnumMember]
-        Delete
+        Delete,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] GET
     }
 }

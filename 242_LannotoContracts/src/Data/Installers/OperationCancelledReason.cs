@@ -20,5 +20,10 @@ namespace Lannoto.Contracts.Data.Installers
         /// </summary>
         [EnumMember]
         UnsupportedOs = 2,
+        // Appended for the agent installer (255), which names them.
+        [EnumMember]
+        LocalTokensDirectoryNotSet,
+        [EnumMember]
+        RemoteInstallerNotFound
     }
 }

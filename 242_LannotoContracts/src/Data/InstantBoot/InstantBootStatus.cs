@@ -35,6 +35,17 @@ namespace Lannoto.Contracts.Data.InstantBoot
         [EnumMember]
         ShuttingDown,
         [EnumMember]
-        WaitingForPowerOff
+        WaitingForPowerOff,
+        // The instant boot session provider's (217) names: a session found by none of the
+        // agents, and a short-term session that ended as it should.
+        [EnumMember]
+        NotFound,
+        [EnumMember]
+        Success,
+        Initiated = Pending,
+        Running = Booted,
+        Terminating = ShuttingDown,
+        AwaitingShutdown = WaitingForPowerOff,
+        MadePermanent = Live
     }
 }

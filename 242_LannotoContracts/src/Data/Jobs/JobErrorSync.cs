@@ -13,7 +13,7 @@ namespace Lannoto.Contracts.Data.Jobs
     public class JobErrorSync
     {
         [DataMember]
-        public List<Job> Job { get; set; }
+        public List<Vmb.SharedContracts.Data.Jobs.Job> Job { get; set; }
 
         [DataMember]
         public List<InterimJobValues> InterimJobs { get; set; }

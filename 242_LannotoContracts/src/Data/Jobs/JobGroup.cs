@@ -21,7 +21,7 @@ namespace Lannoto.Contracts.Data.Jobs
         [DataMember]
         public String ConcurrencyIdentifier { get; set; }
         [DataMember]
-        public List<Job> JobList { get; set; }
+        public List<Vmb.SharedContracts.Data.Jobs.Job> JobList { get; set; }
         [DataMember]
         public DateTime? LastProcessAttempt { get; set; }
         [DataMember]
@@ -43,7 +43,7 @@ namespace Lannoto.Contracts.Data.Jobs
             // Empty string rather than null, so the identifier can be compared without a null
             // check.
             this.ConcurrencyIdentifier = "";
-            this.JobList = new List<Job>();
+            this.JobList = new List<Vmb.SharedContracts.Data.Jobs.Job>();
             // Never null on a new group, so callers can read snapshot state without checking.
             this.EarlySnapshotDetails = new JobGroupEarlySnapshotDetails();
             this.BatchingInProgress = false;

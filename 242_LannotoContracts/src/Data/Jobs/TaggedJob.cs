@@ -7,13 +7,13 @@ namespace Lannoto.Contracts.Data.Jobs
     /// </summary>
     public class TaggedJob<T>
     {
-        public TaggedJob(Job job, T tag)
+        public TaggedJob(Vmb.SharedContracts.Data.Jobs.Job job, T tag)
         {
             Job = job;
             Tag = tag;
         }
 
-        public Job Job { get; set; }
+        public Vmb.SharedContracts.Data.Jobs.Job Job { get; set; }
         public T Tag { get; set; }
     }
 }

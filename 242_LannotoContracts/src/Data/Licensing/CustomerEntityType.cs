@@ -7,6 +7,16 @@ namespace Lannoto.Contracts.Data.Licensing
     {
         Unknown,
         Lannoto,
-        Hornet
+        Hornet,
+        // Appended for the licensing provider (210), which names them.
+        Standard,
+        NonMSP,
+        Undefined,
+        Organization,
+        Distributor,
+        // Appended for the metrics provider (133), which names them.
+        Unmanaged,
+        DirectCustomer,
+        MspCustomer
     }
 }

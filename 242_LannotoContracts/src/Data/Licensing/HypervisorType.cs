@@ -8,6 +8,9 @@ namespace Lannoto.Contracts.Data.Licensing
         Unknown,
         HyperV,
         VMWare,
-        Mixed
+        Mixed,
+        // Appended for the licensing provider (210), which names them.
+        VMware = VMWare,
+        Xen = 4
     }
 }

@@ -75,6 +75,8 @@ namespace Lannoto.Contracts.Data.LocationManagement
         [EnumMember]
         BackblazeObjectlockingEnabled = 29,
         [EnumMember]
-        S3BackupConnectionVersioningDisabled = 30
+        S3BackupConnectionVersioningDisabled = 30,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] NotAvailable = 31
     }
 }

@@ -6,6 +6,8 @@ namespace Lannoto.Contracts.Data.MspClient
     public enum CmcRequestFailure
     {
         HaltedByRule,
-        InvalidCertificate
+        InvalidCertificate,
+        // Appended for the MSP client (294), which names them.
+        GateFailure
     }
 }

@@ -13,6 +13,8 @@ namespace Lannoto.Contracts.Data.MspClient
         [EnumMember]
         Disconnected,
         [EnumMember]
-        Connected
+        Connected,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] Deregistered
     }
 }

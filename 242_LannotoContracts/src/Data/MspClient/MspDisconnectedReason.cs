@@ -31,6 +31,17 @@ namespace Lannoto.Contracts.Data.MspClient
         [EnumMember]
         Unknown,
         [EnumMember]
-        AccountLocked
+        AccountLocked,
+        // Appended for the MSP client (294), which names them.
+        [EnumMember] NotAuthenticated,
+        [EnumMember] NoPkc,
+        [EnumMember] RetrievalFailed,
+        [EnumMember] NotDisconnected,
+        [EnumMember] InvalidInputOrServerError,
+        [EnumMember] VersionNotSupported,
+        [EnumMember] EntityDisabled,
+        [EnumMember] InvalidPassword,
+        [EnumMember] AgentNotFound,
+        [EnumMember] UnknownError
     }
 }

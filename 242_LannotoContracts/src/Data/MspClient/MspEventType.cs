@@ -54,6 +54,26 @@ namespace Lannoto.Contracts.Data.MspClient
         VmOffsiteCopyLocationsWithStatus,
         SetBackupLocationPoolsBackupPriority,
         SetMultipleOffsiteBackupLocationPoolsEnabledState,
-        UpdateTheSoftwareUpdater
+        UpdateTheSoftwareUpdater,
+        // Appended for the MSP client (294), which names them.
+        ActiveModeUpdatePayload = 48,
+        ReceivedInfrastructureItem = 49,
+        ConfiguredRestorableData = 50,
+        JobErrorMessageQuery = 51,
+        DirectoryListQuery = 52,
+        DriveListQuery = 53,
+        AssignLicense = 54,
+        BackupPolicySetting = 55,
+        BackupLocationPool = 56,
+        UnassignLicense = 57,
+        CreateNewFolderQuery = 58,
+        ForwardPassword = 59,
+        SendStorageReport = 60,
+        ClearData = 61,
+        ReceivedPushUpdate = 62,
+        ReceivedRefreshSplaKey = 63,
+        ReceivedOperationHistoryRequest = 64,
+        ReceivedErrorHistoryRequest = 65,
+        ReceivedJobGroup = 66
     }
 }

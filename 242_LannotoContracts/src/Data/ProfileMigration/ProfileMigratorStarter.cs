@@ -7,6 +7,9 @@ namespace Lannoto.Contracts.Data.ProfileMigration
     public enum ProfileMigratorStarter
     {
         VMB = 1,
-        OBS = 2
+        OBS = 2,
+        // Appended for the profile migration (156), which names them.
+        VmbV8Migration = 3,
+        ObsV8Migration = 4
     }
 }

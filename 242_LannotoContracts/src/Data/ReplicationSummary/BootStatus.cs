@@ -31,5 +31,20 @@ namespace Lannoto.Contracts.Data.ReplicationSummary
         MakeLiveFailed,
         [EnumMember]
         Error,
+        // The replication summary provider's (148) boot, halt and delete states.
+        [EnumMember]
+        None,
+        [EnumMember]
+        NotAttached,
+        [EnumMember]
+        Pending,
+        [EnumMember]
+        Halting,
+        [EnumMember]
+        HaltError,
+        [EnumMember]
+        Deleting,
+        [EnumMember]
+        DeletionError
     }
 }

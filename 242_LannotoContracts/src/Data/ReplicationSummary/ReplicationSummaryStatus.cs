@@ -23,5 +23,20 @@ namespace Lannoto.Contracts.Data.ReplicationSummary
         // Back to normal after a replica was attached or made live.
         [EnumMember]
         OK,
+        // The replication summary provider's (148) states of the last replication.
+        [EnumMember]
+        Success,
+        [EnumMember]
+        SuccessWithWarnings,
+        [EnumMember]
+        Incomplete,
+        [EnumMember]
+        Failed,
+        [EnumMember]
+        NotConfigured,
+        [EnumMember]
+        Pending,
+        [EnumMember]
+        Unknown
     }
 }

@@ -15,6 +15,9 @@ namespace Lannoto.Contracts.Data.SandboxRestore
         [EnumMember]
         Replica,
         [EnumMember]
-        ReplicaDR
+        ReplicaDR,
+        // Appended for the job scheduler (250): a sandbox restore that runs on its schedule.
+        [EnumMember]
+        Automatic
     }
 }

@@ -14,6 +14,14 @@ namespace Lannoto.Contracts.Data.Scheduler
         [EnumMember]
         Idle,
         [EnumMember]
-        Queued
+        Queued,
+        // Appended for the job scheduler (250): its job is sent and not yet reported back.
+        [EnumMember]
+        Triggered,
+        // The job handler's (281) names, and a job that failed (appended).
+        InQueue = Queued,
+        InProgress = Running,
+        Active = Running,
+        [EnumMember] Failed = 10
     }
 }

@@ -36,6 +36,26 @@ namespace Lannoto.Contracts.Data.Services
         [EnumMember]
         AlreadyManaged,
         [EnumMember]
-        OperationNotAllowed
+        OperationNotAllowed,
+        // Appended for the callers that name it: a reply whose outcome was never set, such as a
+        // service call that did not run.
+        [EnumMember]
+        UnknownError,
+        // Appended for the callers that name it: the agent answers MigratingHistoryToCentral while
+        // it moves job history to the central store.
+        [EnumMember]
+        MigratingHistoryToCentral,
+        // The backup agent accepts a job while others of the VM are still queued (217).
+        [EnumMember]
+        WarningJobsExist,
+        // The engine's web controllers (221): the default result of a failure that the web layer
+        // itself reports.
+        [EnumMember]
+        UserInterfaceServiceError,
+        // Succeeded, Ok and OK are other names of Success, which most service callers compare
+        // against; they stand last so that they number no member after them.
+        Succeeded = Success,
+        Ok = Success,
+        OK = Success,
     }
 }

@@ -11,6 +11,12 @@ namespace Lannoto.Contracts.Data.Services
         Infinite,
         Custom,
         Sbl,
-        OnConnect
+        OnConnect,
+        // Appended for the callers that name them; client managers give them their custom timeouts.
+        Extended,
+        Default,
+        FileCopy,
+        // The older name of Long (217, 190).
+        LongOperation = Long
     }
 }

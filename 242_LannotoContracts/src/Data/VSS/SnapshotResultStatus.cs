@@ -3,8 +3,8 @@ using System.Runtime.Serialization;
 namespace Lannoto.Contracts.Data.VSS
 {
     /// <summary>
-    /// Unknown is 0. Creating comes last at 7, after the failure values, so its number does not
-    /// show where it falls in the order of states.
+    /// Unknown is 0. Creating is 7, after the failure values, so its number does not show where
+    /// it falls in the order of states; the VSS manager's states follow it.
     /// </summary>
     [DataContract]
     public enum SnapshotResultStatus
@@ -25,5 +25,17 @@ namespace Lannoto.Contracts.Data.VSS
         VssTimeout,
         [EnumMember]
         Creating,
+        [EnumMember]
+        Processing,
+        [EnumMember]
+        CacheHit,
+        [EnumMember]
+        TooManySnapshots,
+        [EnumMember]
+        SnapshotTaking,
+        [EnumMember]
+        ErrorWithDetails,
+        [EnumMember]
+        FailedWithError,
     }
 }

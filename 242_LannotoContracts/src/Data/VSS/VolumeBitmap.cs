@@ -13,14 +13,20 @@ namespace Lannoto.Contracts.Data.VSS
             [EnumMember]
             None,
             [EnumMember]
-            QuickLz
+            QuickLZ,
+            [EnumMember]
+            Gzip
         }
             
         [DataContract]
         public enum BitmapFormat
         {
             [EnumMember]
-            System
+            System,
+            // The raw (system) format's name in the snapshot provider (276).
+            Raw = System,
+            [EnumMember]
+            HyperV
         }
             
         /// <summary>
@@ -41,7 +47,7 @@ namespace Lannoto.Contracts.Data.VSS
         /// For an uncompressed System bitmap, TrySetSizeInBytes overwrites the sizeInBytes argument
         /// with Bits.Length. The argument therefore only survives for compressed bitmaps.
         /// </summary>
-        public VolumeBitmap(BitmapFormat format, byte[] bits, ulong bytesPerBit, CompressionAlgorithm compressionAlgo, ulong bitmapHash, int sizeInBytes = -1)
+        public VolumeBitmap(BitmapFormat format, byte[] bits, ulong bytesPerBit, CompressionAlgorithm compressionAlgo = CompressionAlgorithm.None, ulong bitmapHash = 0, int sizeInBytes = -1)
         {
             Bits = bits;
             BytesPerBit = bytesPerBit;

@@ -13,6 +13,9 @@ namespace Lannoto.Contracts.Data.Vmware
         [EnumMember]
         ManagementConsoleOnly,
         [EnumMember]
-        ManagementConsoleAndHypervisor
+        ManagementConsoleAndHypervisor,
+        // The central monitoring provider's (207) names: the host itself, or its vCenter.
+        HostToTest = HypervisorOnly,
+        VCenterToTest = ManagementConsoleOnly
     }
 }

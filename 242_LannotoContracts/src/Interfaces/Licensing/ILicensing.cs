@@ -34,6 +34,12 @@ namespace Lannoto.Contracts.Interfaces.Licensing {
         void GenerateTrialKey(System.DateTime expiryDate, out LicenseDetails licenseDetails);
         bool SafeActivateLicenseKeyAsync(ProductPollingActionType actionType, string trackingCode, int hostType, string productVersion, string licenseKey, string installId, string hostInstallId);
 
+        /// <summary>
+        /// Reports a CBT check (the product and the job's comparison details) in the background;
+        /// false when it could not be started.
+        /// </summary>
+        bool SafeCbtCallHomeAsync(Lannoto.Contracts.Data.CBT.CbtProductDetailsCallHomeInfo productDetailsCallHome, Lannoto.Contracts.Data.CBT.CbtJobDetailsCallHomeInfo jobDetailsCallHome);
+
         List<CheckForUpdateDetails> CheckForUpdate(CheckForUpdateRequestBrief information, IEnumerable<string> addedHostOsTypes);
 
         bool IsSplaLicenseDeactivatedCallHome(string licenseKey);

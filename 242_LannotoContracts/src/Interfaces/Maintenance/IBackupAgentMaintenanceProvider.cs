@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Lannoto.Contracts.Data.Jobs;
+using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Contracts.Data.Maintenance;
 
 namespace Lannoto.Contracts.Interfaces.Maintenance;

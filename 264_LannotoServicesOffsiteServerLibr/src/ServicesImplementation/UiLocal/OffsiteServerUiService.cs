@@ -5,7 +5,7 @@ using Lannoto.Contracts.Data.Services;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.OffsiteServer.Service.Data.Connection;
 using Lannoto.Contracts.OffsiteServer.Service.Data.Dto;
-using Lannoto.Contracts.OffsiteServer.Service.Data.Dto.Enums;
+using static Lannoto.Contracts.OffsiteServer.Service.Data.Dto.Enums;
 using Lannoto.Contracts.OffsiteServer.Service.Interfaces;
 using Lannoto.Providers.OffsiteServer.Client.ProxyHelpers;
 using Lannoto.Services.OffsiteServer.Library.Helpers;

@@ -10,6 +10,8 @@ namespace Lannoto.Providers.Snapshot.VssTracker.Data
         /// levels.
         /// </summary>
         UseExtendedIndexBehavior = 1u << 0,
+        // Asks the tracker to checksum what it writes (used on client editions); this build's bit.
+        WriteChecksum = 1u << 2,
         DebugLogging = 1u << 30,
         TraceLogging = 1u << 31
     }
@@ -17,6 +19,7 @@ namespace Lannoto.Providers.Snapshot.VssTracker.Data
     public enum VssTrackerErrorCode
     {
         Ok = 0,
+        Success = Ok,
         BufferIsNull = 1,
         Eof = 2,
 

@@ -49,7 +49,16 @@ namespace Lannoto.Contracts.OffsiteServer.Service.Data.Dto
       FolderAlreadyExists = 5,
 
       [EnumMember]
-      InvalidFolderName = 6
+      InvalidFolderName = 6,
+
+      // Refusals the console link (140) reports: a special or system-drive folder, a bad drive.
+      [EnumMember]
+      SpecialFolder = 7,
+      [EnumMember]
+      OsDrive = 8,
+      [EnumMember]
+      FailedInvalidDriveLetter = 9,
+      FailedDirectoryExists = FolderAlreadyExists
     }
 
 
@@ -100,6 +109,15 @@ namespace Lannoto.Contracts.OffsiteServer.Service.Data.Dto
 
       [EnumMember]
       DataStore = 6, // a data store
+
+      // The names the console link (140) uses: the same kinds, and Azure storage.
+      LocalDrive = Local,
+      UncNetworkShare = Network,
+      NetworkStore = Server,
+      NotAvailable = Unknown,
+
+      [EnumMember]
+      Azure = 7,
     }
 
 
@@ -139,7 +157,14 @@ namespace Lannoto.Contracts.OffsiteServer.Service.Data.Dto
       Wan = 1,
 
       [EnumMember]
-      None = 2
+      None = 2,
+
+      // Server location kinds the console link (140) reports: a general server and an iSCSI backup.
+      [EnumMember]
+      General = 3,
+
+      [EnumMember]
+      IscsiBackUp = 4
     }
     #endregion
   }
