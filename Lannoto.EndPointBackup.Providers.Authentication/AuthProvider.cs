@@ -7,7 +7,8 @@ namespace Lannoto.EndPointBackup.Providers.Authentication
 {
     /// <summary>
     /// Signs console users in with their Windows account: only members of the local
-    /// Administrators group are let in. Where Windows logon is not available nobody is.
+    /// Administrators group are let in. Where Windows logon is not available, the machine's
+    /// administrators are, through PAM (PamLogon).
     /// </summary>
     public class AuthProvider
     {
@@ -43,7 +44,7 @@ namespace Lannoto.EndPointBackup.Providers.Authentication
             }
             catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
             {
-                return null;
+                return PamLogon.IsAdministrator(loginCredentials.Username, (string)loginCredentials.Password) ? new UserDetails { DisplayName = loginCredentials.Upn } : null;
             }
             try
             {

@@ -4,6 +4,14 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 
 namespace Lannoto.EndPointBackup.Providers.Certificate
 {
@@ -61,23 +69,41 @@ namespace Lannoto.EndPointBackup.Providers.Certificate
             return new X509Certificate2(path, password, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
         }
 
+        /// <summary>
+        /// Made with BouncyCastle, as the physical backup's certificates are: Mono has no
+        /// CertificateRequest.
+        /// </summary>
         static X509Certificate2 Create(string name)
         {
-            using (RSA rsa = RSA.Create(2048))
+            var random = new SecureRandom();
+            var keyGenerator = new RsaKeyPairGenerator();
+            keyGenerator.Init(new KeyGenerationParameters(random, 2048));
+            AsymmetricCipherKeyPair keys = keyGenerator.GenerateKeyPair();
+
+            var subject = new X509Name("CN=" + name);
+            var generator = new X509V3CertificateGenerator();
+            generator.SetSerialNumber(BigInteger.ProbablePrime(120, random));
+            generator.SetIssuerDN(subject);
+            generator.SetSubjectDN(subject);
+            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+            generator.SetNotAfter(DateTime.UtcNow.AddYears(10));
+            generator.SetPublicKey(keys.Public);
+            generator.AddExtension(X509Extensions.SubjectAlternativeName, false, new GeneralNames(new[]
             {
-                var request = new CertificateRequest("CN=" + name, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                var alternativeNames = new SubjectAlternativeNameBuilder();
-                alternativeNames.AddDnsName(Environment.MachineName);
-                alternativeNames.AddDnsName("localhost");
-                request.CertificateExtensions.Add(alternativeNames.Build());
-                request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, false));
-                request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
-                using (X509Certificate2 created = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(10)))
-                {
-                    // Re-imported so that the private key is kept with the stored certificate.
-                    return new X509Certificate2(created.Export(X509ContentType.Pfx), (string)null,
-                        X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
-                }
+                new GeneralName(GeneralName.DnsName, Environment.MachineName), new GeneralName(GeneralName.DnsName, "localhost")
+            }));
+            generator.AddExtension(X509Extensions.KeyUsage, false, new KeyUsage(KeyUsage.DigitalSignature | KeyUsage.KeyEncipherment));
+            generator.AddExtension(X509Extensions.ExtendedKeyUsage, false, new ExtendedKeyUsage(KeyPurposeID.id_kp_serverAuth));
+            Org.BouncyCastle.X509.X509Certificate certificate = generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keys.Private, random));
+
+            var pkcs12 = new Pkcs12StoreBuilder().Build();
+            pkcs12.SetKeyEntry(name, new AsymmetricKeyEntry(keys.Private), new[] { new X509CertificateEntry(certificate) });
+            using (var pfx = new MemoryStream())
+            {
+                pkcs12.Save(pfx, new char[0], random);
+                // Imported so that the private key is kept with the stored certificate.
+                return new X509Certificate2(pfx.ToArray(), string.Empty,
+                    X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
             }
         }
 

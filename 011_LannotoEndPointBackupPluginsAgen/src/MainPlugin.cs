@@ -149,7 +149,7 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.Main
                 relativeAddress = Constants.GetAgentWcfServiceAddressFromPid(pid);
             }
 
-            var baseAddressUri = new Uri(baseAddress);
+            var baseAddressUri = new Uri(LocalWcf.Address(baseAddress));
             serviceHost = new ServiceHost(typeof (CoreServiceProviderAgent), baseAddressUri);
             // The int.MaxValue sizes allow large messages, and the unlimited receive timeout keeps
             // an idle UI channel open instead of dropping it.
@@ -159,7 +159,7 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.Main
                 ReceiveTimeout = TimeSpan.MaxValue,
                 MaxReceivedMessageSize = int.MaxValue
             };
-            serviceHost.AddServiceEndpoint(typeof (ICoreServiceAgent), netNamedPipeBinding, relativeAddress);
+            serviceHost.AddServiceEndpoint(typeof (ICoreServiceAgent), LocalWcf.Binding(netNamedPipeBinding), LocalWcf.Address(relativeAddress));
             serviceHost.Open();
         }
 

@@ -163,7 +163,7 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.Main
         private void StartUiWcfServer() {
             Tracer.Info($"Starting UI WCF server...", this);
 
-            var baseAddress = new Uri("net.pipe://localhost/LannotoEndPointBackupManager");
+            var baseAddress = new Uri(LocalWcf.Address("net.pipe://localhost/LannotoEndPointBackupManager"));
             uiServiceHost = new ServiceHost(typeof(CoreServiceProviderManager), baseAddress);
 
             var binding = new NetNamedPipeBinding {
@@ -175,7 +175,7 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.Main
             CoreServiceProviderManager.UiFunctionsProvider = uiFunctionsProvider;
 
             var serviceAddress = "net.pipe://localhost/LannotoEndPointBackupManager/CoreService";
-            uiServiceHost.AddServiceEndpoint(typeof(ICoreServiceManager), binding, serviceAddress);
+            uiServiceHost.AddServiceEndpoint(typeof(ICoreServiceManager), LocalWcf.Binding(binding), LocalWcf.Address(serviceAddress));
             uiServiceHost.Open();
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.ServiceModel;
 using System.Threading.Tasks;
@@ -10,6 +11,9 @@ using Lannoto.EndPointBackup.Contracts.Data;
 using Lannoto.EndPointBackup.Contracts.Data.Api.Epm;
 using Lannoto.EndPointBackup.Contracts.Data.Results;
 using Lannoto.EndPointBackup.Contracts.Interfaces;
+using Lannoto.EndPointBackup.Contracts.Interfaces.JsonWebToken;
+using Lannoto.EndPointBackup.JsonWebToken;
+using Lannoto.EndPointBackup.Providers.Security;
 using Lannoto.EndPointBackup.Providers.Manager.Config;
 using WelleRix.Contracts.Dto.EndpointApi;
 using WelleRix.Contracts.Dto.Enums.Common;
@@ -148,17 +152,26 @@ namespace Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService
             }
         }
 
+        /// <summary>
+        /// An approved agent receives a token naming its endpoint, which its later calls carry.
+        /// Approval is read from the stored endpoint, since it is given after the agent connected.
+        /// </summary>
         public ServiceReturnResult<AgentContext> Authenticate()
         {
             var agent = CurrentAgent();
+            if (agent != null)
+            {
+                agent.EndpointInfo = ConfigProvider.GetInstance().GetEndpointInfo(agent.EndpointInfo.Id, false) ?? agent.EndpointInfo;
+            }
             return agent != null && agent.IsApproved
-                ? new ServiceReturnResult<AgentContext>(Outcome.Ok, new AgentContext())
+                ? new ServiceReturnResult<AgentContext>(Outcome.Ok, new AgentContext { Jwt = AgentTokens().EncodeJsonWebToken(agent.EndpointInfo.Id, "agent", string.Empty, out _) })
                 : new ServiceReturnResult<AgentContext>(Outcome.Error, null);
         }
 
         public ServiceReturnResult SyncOperationHistory(AgentContext agentContext, List<OperationHistory> operationHistoryList)
         {
-            if (CurrentAgent() == null || ResultStoreProvider == null)
+            var agent = CurrentAgent();
+            if (agent == null || ResultStoreProvider == null || !IsTokenOf(agent, agentContext))
             {
                 return new ServiceReturnResult(Outcome.Error);
             }
@@ -167,9 +180,19 @@ namespace Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService
             return new ServiceReturnResult(Outcome.Ok);
         }
 
+        /// <summary>
+        /// An agent's connection test: it passes when the agent speaks this manager's protocol, and
+        /// names the manager and its MSP.
+        /// </summary>
         public ServiceReturnResult<TestEpmConnResult> TestEpmConnection(TestEpmConnInfo testEpmConnInfo)
         {
-            return new ServiceReturnResult<TestEpmConnResult>(Outcome.Ok, new TestEpmConnResult());
+            var managerDetails = UiFunctionsProvider?.GetManagerDetails();
+            return new ServiceReturnResult<TestEpmConnResult>(Outcome.Ok, new TestEpmConnResult
+            {
+                MspName = managerDetails?.MspName,
+                MspManagerName = managerDetails?.ManagerName,
+                EpmConnIssue = testEpmConnInfo?.ProtocolVersion == Common.Constants.AgentProtocolVersion ? EpmConnIssue.None : EpmConnIssue.InvalidVersion
+            });
         }
 
         public void FinishedConnectToManager()
@@ -316,6 +339,21 @@ namespace Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService
                 NeedsUpdate = connectedAgents.Values.Count(agent =>
                     Version.TryParse(agent.AgentVersion, out var version) && version < managerVersion)
             };
+        }
+
+        private static ITokenProvider AgentTokens() => new TokenProvider(new CryptographyProvider(),
+            ConfigurationManager.AppSettings["JsonWebTokenEncryptionKey"], ConfigurationManager.AppSettings["JsonWebTokenHashingKey"]);
+
+        private static bool IsTokenOf(ConnectedAgent agent, AgentContext agentContext)
+        {
+            try
+            {
+                return AgentTokens().DecodeJsonWebToken(agentContext?.Jwt).Item2.Subject == agent.EndpointInfo.Id;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         private static ConnectedAgent CurrentAgent()

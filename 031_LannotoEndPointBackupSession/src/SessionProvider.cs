@@ -95,6 +95,7 @@ namespace Lannoto.EndPointBackup.Session
             {
                sessions.Remove(r);
             }
+            cryptographyProvider.SaveAndProtect(sessionFile, sessions);
          }
          catch (Exception) { }
       }

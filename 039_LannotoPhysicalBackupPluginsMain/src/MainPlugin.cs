@@ -96,7 +96,7 @@ namespace Lannoto.PhysicalBackup.Plugins.Main
 
             // The pipe path is fixed, so only one instance of this service can hold it on a
             // machine; clients must use this exact base address plus "/CoreService".
-            var baseAddress = new Uri("net.pipe://localhost/LannotoPhysicalServerBackup");
+            var baseAddress = new Uri(LocalWcf.Address("net.pipe://localhost/LannotoPhysicalServerBackup"));
             // The host is built from the provider type rather than an instance, so WCF creates
             // provider objects itself; state shared with this plugin goes through the static
             // members set before Open.
@@ -112,7 +112,7 @@ namespace Lannoto.PhysicalBackup.Plugins.Main
 
             string coreServiceAddress = baseAddress + "/CoreService";
 
-            serviceHost.AddServiceEndpoint(typeof(ICoreService), netNamedPipeBinding, coreServiceAddress);
+            serviceHost.AddServiceEndpoint(typeof(ICoreService), LocalWcf.Binding(netNamedPipeBinding), coreServiceAddress);
             serviceHost.Open();
         }
 

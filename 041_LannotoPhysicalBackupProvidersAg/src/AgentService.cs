@@ -48,7 +48,7 @@ namespace Lannoto.PhysicalBackup.Providers.AgentService {
 
 			// The factory is kept so Dispose can close it. Closing the factory also closes the
 			// channel created from it.
-			duplexChannelFactory = new DuplexChannelFactory<ICoreService>(instanceContext, binding, remoteAddress);
+			duplexChannelFactory = new DuplexChannelFactory<ICoreService>(instanceContext, binding is NetNamedPipeBinding pipe ? Common.LocalWcf.Binding(pipe) : binding, Common.LocalWcf.Address(remoteAddress));
 			// The channel is created but not explicitly opened, so the pipe connection is made on
 			// the first call through coreService. A failure to reach the service surfaces there,
 			// not in this constructor.

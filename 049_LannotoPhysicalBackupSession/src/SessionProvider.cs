@@ -99,6 +99,7 @@ namespace Lannoto.PhysicalBackup.Session
                 {
                     sessions.Remove(expiredSession);
                 }
+                cryptographyProvider.SaveAndProtect(sessionFile, sessions);
             }
             catch
             {

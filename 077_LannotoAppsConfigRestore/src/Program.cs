@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
-using Lannoto.Contracts.Data.Config;
+using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Interfaces.ConfigBackup;
 using Path = System.IO.Path;
@@ -128,7 +128,7 @@ namespace Lannoto.Apps.ConfigRestore
 				Console.WriteLine("Restoring latest version {0} ...", versions.Last());
 				try
 				{
-					configBackupProvider.RestoreConfig(backupLocation, versions.Last(), sameHost, null);
+					configBackupProvider.RestoreConfig(backupLocation, versions.Last(), sameHost);
 					Console.WriteLine("Ready");
 				}
 				catch (Exception)

@@ -49,6 +49,7 @@ using Lannoto.Providers.SqliteManagement;
 using Lannoto.Providers.PathBuilders;
 using Lannoto.Providers.Logging;
 using HostManagement = Lannoto.Providers.HostManagement;
+using IScheduleSearcher = Lannoto.Contracts.Interfaces.Scheduler.IScheduleSearcher;
 
 namespace Lannoto.Apps.ConfigRestore
 {
@@ -56,7 +57,7 @@ namespace Lannoto.Apps.ConfigRestore
     /// Members not needed for restoring configuration are left unset or return null, so callers
     /// must handle a null result from them.
     /// </summary>
-    public class ProviderFactory : IProviderFactory
+    public partial class ProviderFactory : IProviderFactory
     {
         private IWindowsServiceProvider  windowsServiceProvider;
         private IBackupLocationPoolManager  backupLocationPoolManager;
@@ -79,12 +80,11 @@ namespace Lannoto.Apps.ConfigRestore
             {
                 if(this.configBackupProvider == null)
                 {
-                    // The config backup provider receives this factory itself plus the profile
-                    // folder provider and default logger, so reading this property first also
-                    // creates the logger and a new profile folder provider. It is cached after the
-                    // first read, so later reads return the same object even if the factory's
-                    // other members change.
-                    this.configBackupProvider = new Lannoto.Providers.Config.Backup.ConfigBackupProvider(this, this.ProfileFolderProvider, this.DefaultLogger);
+                    // The config backup provider receives the factory's providers and default
+                    // logger, so reading this property first also creates the logger and a new
+                    // profile folder provider. It is cached after the first read, so later reads
+                    // return the same object even if the factory's other members change.
+                    this.configBackupProvider = new Lannoto.Providers.Config.Backup.ConfigBackupProvider(this.ProfileFolderProvider, this.BackupPathProviderV7, this.WindowsServiceProvider, this.GetIDatabaseInstance(Lannoto.Common.Tracing.Sources.DefaultSources.Main), this.BackupLocationPoolManager, this.DefaultLogger);
                 }
 
                 return this.configBackupProvider;
@@ -101,7 +101,7 @@ namespace Lannoto.Apps.ConfigRestore
                 // Created on first read and reused afterwards; the null check means a reset to
                 // null would cause a rebuild on the next read.
                 if (this.backupLocationPoolManager == null)
-                    this.backupLocationPoolManager = new BackupLocationPoolManager();
+                    this.backupLocationPoolManager = new BackupLocationPoolManager(this.DriveProvider);
 
                 return this.backupLocationPoolManager;
             }
@@ -168,7 +168,7 @@ namespace Lannoto.Apps.ConfigRestore
         /// <summary>
         /// Each call returns a new SqliteProvider; callers own the instance they receive.
         /// </summary>
-        public IDatabase GetIDatabaseInstance() { return new SqliteProvider(); }
+        public IDatabase GetIDatabaseInstance(Lannoto.Common.Tracing.Sources.ITraceSource traceSource) { return new SqliteProvider(traceSource); }
         public IAllowedUsersManager AllowedUsersManager{ get; }
 
         public IVSphereEnvironmentProvider VSphereEnvironmentProvider { get; private set; }

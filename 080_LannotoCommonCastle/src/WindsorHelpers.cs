@@ -9,7 +9,7 @@ namespace Lannoto.Common.Castle
 		/// Attaches the instance to the creation context, so releasing the burden also releases the
 		/// instance through the kernel.
 		/// </summary>
-		public static void AttachReleaseBurden(IKernel kernel, CreationContext creationContext, object instance)
+		public static void AttachReleaseBurden(this IKernel kernel, CreationContext creationContext, object instance)
 		{
 			Burden burden = creationContext.CreateBurden(null, false);
 			burden.SetRootInstance(instance);

@@ -5,7 +5,6 @@ using System.Data.SQLite;
 using ICSharpCode.SharpZipLib.Core;
 using ICSharpCode.SharpZipLib.Zip;
 using Lannoto.Providers.PathBuilders;
-using Lannoto.Base.Serializing;
 using Lannoto.Base.IO;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Base.Streams;
@@ -85,7 +84,7 @@ namespace Lannoto.ErrorReporter
                                        
                     // Code page 0 means the system ANSI code page, so non-ASCII file names keep
                     // their characters.
-                    ZipConstants.DefaultCodePage = 0; //for asian characters
+                    ZipStrings.CodePage = 0; //for asian characters
 
                     using (ZipOutputStream s = new ZipOutputStream(File.Create(tmpEntry)))
                     {                        

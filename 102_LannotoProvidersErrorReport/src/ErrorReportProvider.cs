@@ -26,8 +26,8 @@ namespace Lannoto.Providers.ErrorReport
     /// Builds this agent's error report segment (profile folders, host information, the
     /// configuration where there is one, system information on request) as a zip file in the
     /// profile's segment folder, hands it out in chunks, merges segments into one package and
-    /// uploads a package. The upload goes to the address in the program's app setting
-    /// "ErrorReportUploadUrl"; without it an upload completes as failed.
+    /// uploads a package (an HTTP POST of the file) to the address in the program's app setting
+    /// "ErrorReportUploadUrl"; without it nothing is sent and the upload completes as failed.
     /// </summary>
     public class ErrorReportProvider : IErrorReportProvider
     {
@@ -154,8 +154,8 @@ namespace Lannoto.Providers.ErrorReport
             }
 
             uploadClient = new WebClient();
-            uploadClient.Headers["X-Report-Email"] = reportUserDetails?.Email ?? string.Empty;
-            uploadClient.Headers["X-Report-Product-Version"] = reportUserDetails?.ProductVersion ?? string.Empty;
+            // The user's details travel as JSON in the ReportUserDetails header.
+            uploadClient.Headers["ReportUserDetails"] = Newtonsoft.Json.JsonConvert.SerializeObject(reportUserDetails);
             uploadClient.UploadProgressChanged += (sender, e) =>
                 UploadProgressHandler?.Invoke(this, new UploadProgressEventArgs(e.TotalBytesToSend, e.BytesSent, e.ProgressPercentage, "Upload"));
             uploadClient.UploadFileCompleted += (sender, e) =>

@@ -21,6 +21,9 @@ namespace Lannoto.Store.Contracts
         WelleRixStorageV2,
         Wasabi,
         // The product's own cloud storage.
-        Lannoto
+        Lannoto,
+        // Appended for the override migrator (223), which names them.
+        S3StandardIA,
+        AzureArchive
     }
 }

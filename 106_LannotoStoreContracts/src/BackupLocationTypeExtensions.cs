@@ -19,6 +19,7 @@ namespace Lannoto.Store.Contracts
                 case BackupLocationType.Azure:
                 case BackupLocationType.AzureSas:
                 case BackupLocationType.AzureImmutable:
+                case BackupLocationType.AzureArchive:
                     return StorageMedium.Azure;
 
                 case BackupLocationType.Server:
@@ -26,6 +27,7 @@ namespace Lannoto.Store.Contracts
 
                 case BackupLocationType.S3:
                 case BackupLocationType.S3Immutable:
+                case BackupLocationType.S3StandardIA:
                     return StorageMedium.S3;
 
                 default:

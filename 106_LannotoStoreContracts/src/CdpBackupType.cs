@@ -27,6 +27,10 @@ namespace Lannoto.Store.Contracts
         [EnumMember]
         LogHistory = 8,
         // The job handler's (281) name for no (valid) backup type.
-        Invalid = Unknown
+        Invalid = Unknown,
+        // Appended for the offsite server library (264), which names them.
+        [EnumMember] SinglePass = 9,
+        [EnumMember] Stable = 10,
+        [EnumMember] Sync = 11,
     }
 }

@@ -19,5 +19,7 @@ namespace Lannoto.Store.Contracts
         // Ranges of a file split into blocks along its FAT or NTFS file system's allocation.
         FatSplittedFileBlock,
         NtfsSplittedFileBlock,
+        // The Hyper-V RCT backup controller's (254) name for the allocated (active) areas of a disk.
+        Allocated = ActiveAreas,
     }
 }

@@ -17,6 +17,12 @@ namespace Lannoto.Store.Contracts
         PartialSucceed,
         StorageFailure,
         EntityNotFound,
-        Unspecified
+        Unspecified,
+        // The offsite server library's (264) names.
+        Completed = Success,
+        Successful = Success,
+        Failed = Fail,
+        InternalError = OperationError,
+        OperationStarted = InProgress,
     }
 }

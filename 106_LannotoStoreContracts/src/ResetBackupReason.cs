@@ -73,6 +73,15 @@ namespace Lannoto.Store.Contracts
         [EnumMember]
         RepositoryChange = 1000,
         [EnumMember]
-        GetStartedTransition = 1001
+        GetStartedTransition = 1001,
+        // Appended for the offsite server library (264), which names them.
+        EntityCorrupt = 1002,
+        NewlyProtectedEntity = 1003,
+        UpgradeFormat = 1004,
+        // Appended for the job handler (281): a reset of a whole realm after an update, after a
+        // reinstallation, and of one deleted machine.
+        [EnumMember] Update = 1005,
+        [EnumMember] Reinstall = 1006,
+        [EnumMember] EntityDelete = 1007,
     }
 }

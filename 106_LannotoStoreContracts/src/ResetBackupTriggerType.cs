@@ -16,5 +16,8 @@ namespace Lannoto.Store.Contracts
         Manually = 1,
         [EnumMember]
         Detected,
+        // Appended for the job handler (281): a reset that runs once the backup has completed.
+        [EnumMember]
+        AfterCompletion,
     }
 }

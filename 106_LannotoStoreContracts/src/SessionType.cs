@@ -30,6 +30,13 @@ namespace Lannoto.Store.Contracts
 		ForgetBackup,
 		ConnectRealm,
 		Local,
-		StaleBackup
+		StaleBackup,
+		// Appended for the offsite server library (264), which names them.
+		Read = 26,
+		ReadLocation = 27,
+		ReadRealm = 28,
+		SecondaryRestore = 29,
+		BackupInformation = 30,
+		EntityBackup = 31,
 	}
 }

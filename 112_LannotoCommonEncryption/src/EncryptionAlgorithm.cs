@@ -4,5 +4,13 @@ namespace Lannoto.Common.Encryption
     {
         None = 0,
         Aes256 = 1,
+        // The backup agent's (259) name for the strongest algorithm there is.
+        Strongest = Aes256,
+        // Appended for the offsite server library (264), which names them.
+        AES256 = Aes256,
+        AES128_CBC = 2,
+        AesManaged = 3,
+        // Appended for the engine (221), which names them.
+        BlowfishCtrHmacSha1 = 4
     }
 }

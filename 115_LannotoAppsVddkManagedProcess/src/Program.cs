@@ -78,14 +78,14 @@ namespace Lannoto.Apps.VddkManagedProcess
             Console.WriteLine("Service node: " + arguments.ServiceNode);
 
             // The node decides which brand manager, and so which profile folders, supply the log
-            // and temp folders; None or an unknown value ends startup here with an exception.
+            // and temp folders; Invalid or an unknown value ends startup here with an exception.
             switch (arguments.ServiceNode)
             {
-                case BackupAgentNodes.OnsiteServer:
-                case BackupAgentNodes.OnsiteClient:
+                case BackupAgentNodes.N1:
+                case BackupAgentNodes.N2:
                     productBrandManager = new ProductBrandManager(string.Empty);
                     break;
-                case BackupAgentNodes.OffsiteServer:
+                case BackupAgentNodes.Obs:
                     productBrandManager = new OffsiteServerProductBrandManager();
                     break;
                 default:
@@ -144,8 +144,8 @@ namespace Lannoto.Apps.VddkManagedProcess
         /// </summary>
         static Tuple<ICommandLineParserResult, VddkCommandLineArguments> InitCommandLine(string[] args)
         {
-            // None is left out of the help text because startup rejects it as a node.
-            var possibleBackupNodes = Enum.GetValues(typeof(BackupAgentNodes)).Cast<BackupAgentNodes>().Where(n => n != BackupAgentNodes.None);
+            // Invalid is left out of the help text because startup rejects it as a node.
+            var possibleBackupNodes = Enum.GetValues(typeof(BackupAgentNodes)).Cast<BackupAgentNodes>().Where(n => n != BackupAgentNodes.Invalid);
             var p = new FluentCommandLineParser<VddkCommandLineArguments>();
 
             p.Setup(arg => arg.EndPointIdentifier)

@@ -1,12 +1,14 @@
 using System;
+using System.IO;
 
 namespace Lannoto.Common.Cryptography.Helpers
 {
     public static class MachineIdHelper
     {
         /// <summary>
-        /// Always throws; callers on this build never receive an identifier.
+        /// The Linux machine's identifier (systemd's /etc/machine-id), which machine-bound
+        /// encryption keys are derived from on Linux.
         /// </summary>
-        public static string RetrieveLinuxMachineId() => throw new PlatformNotSupportedException("This operation is only supported on OS Platform Linux.");
+        public static string RetrieveLinuxMachineId() => File.ReadAllText("/etc/machine-id").Trim();
     }
 }

@@ -16,7 +16,8 @@ namespace Lannoto.Services.UserInterface.Interface
         IUserInterfaceLiveChat, IUserInterfaceStartFromScratch, IUserInterfaceFreeSpaceWizard, IUserInterfaceRdfShrink,
         IUserInterfaceLicensing, IUserInterfaceErrorReporting, IUserInterfaceCentralMonitoringConsole,
         IUserInterfaceAdvancedSettings, IUserInterfaceCloudManagementConsole, IUserInterfaceDataVerification,
-        IUserInterfaceMaintenance, IUserInterfaceProxySettings, IUserInterfaceProfileMigration
+        IUserInterfaceMaintenance, IUserInterfaceProxySettings, IUserInterfaceProfileMigration,
+        IUserInterfaceMasterEncryptionKey, IUserInterfaceRestore, IUserInterfaceInstantBoot, IUserInterfaceReplication
     {
     }
 }

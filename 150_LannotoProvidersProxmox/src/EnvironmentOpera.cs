@@ -174,7 +174,7 @@ namespace Lannoto.Providers.Proxmox
                 if (checkPlugin)
                 {
                     var version = ProxmoxPluginManager.GetPluginVersion(Ssh, sshProfile);
-                    if (version == null || !ProxmoxPluginManager.PluginValidator.IsPluginStorageAvailable(Ssh, host.HostName, sshProfile))
+                    if (version == null || !ProxmoxPluginManager.PluginValidator.IsPluginStorageAvailable(Ssh, hostName, sshProfile))
                     {
                         failureReason = FailedHostConnectionReason.PluginNotInstalledOrInaccessible;
                         return;

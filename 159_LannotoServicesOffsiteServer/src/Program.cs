@@ -194,10 +194,10 @@ namespace Lannoto.Services.OffsiteServer
         private static void Main(string[] args)
         {
             // Captures traces arising in this program even before tracing is properly set up.
-            Sources.DefaultSources.Main.Threshold = TraceLevel.All;
+            Common.Tracing.Sources.DefaultSources.Main.Threshold = TraceLevel.All;
 
             // Captures traces arising in the MetaTrace mechanism.
-            Sources.DefaultSources.MetaTrace.Threshold = TraceLevel.All;
+            Common.Tracing.Sources.DefaultSources.MetaTrace.Threshold = TraceLevel.All;
 
             // Before any other setup
             try

@@ -90,6 +90,9 @@ namespace Lannoto.Services.OffsiteServer
             try
             {
                 service.Open();
+                // Mono's ServiceHost.Open leaves an ambient transaction on the opening thread, which the
+                // service's later SQLite connections on this thread would enlist in (and lock on).
+                System.Transactions.Transaction.Current = null;
                 opened = true;
             }
             finally

@@ -65,6 +65,9 @@ namespace Lannoto.Services.OffsiteServer
             // Open throws if the port is taken or the certificate is missing, and the host is not
             // aborted here.
             serviceHost.Open();
+            // Mono's ServiceHost.Open leaves an ambient transaction on the opening thread, which the
+            // service's later SQLite connections on this thread would enlist in (and lock on).
+            System.Transactions.Transaction.Current = null;
 
             return serviceHost;
         }

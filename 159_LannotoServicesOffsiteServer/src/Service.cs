@@ -53,6 +53,9 @@ namespace Lannoto.Services.OffsiteServer
     using Lannoto.Common.Utils;
     using Lannoto.Resources.Strings;
     using Topshelf;
+    // Topshelf's own Host interface would hide the configuration's host here.
+    using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
+    using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
 
     /// <summary>
     /// Topshelf control
@@ -65,6 +68,10 @@ namespace Lannoto.Services.OffsiteServer
         /// instance in the process.
         /// </summary>
         private static readonly object ConnectivityTestLock = new object();
+
+        // Mono's net.tcp listener cannot listen on the unspecified address: under Mono the server's
+        // ports open on the loopback address.
+        private static readonly IPAddress ListenAddress = Type.GetType("Mono.Runtime") != null ? IPAddress.Loopback : IPAddress.Any;
 
         /// <summary>
         /// The control service host.
@@ -332,7 +339,7 @@ namespace Lannoto.Services.OffsiteServer
                         var osRestService = new OffsiteServerRestService(this.providerFactory, config.BusPort);
                         // If this fails, controlServiceHost stays null and Stop skips it. Startup
                         // goes on to the other endpoints.
-                        this.controlServiceHost = RestServiceFactory.BuildService(osRestService, this.providerFactory, "OffsiteServerRestService", IPAddress.Any, config.ControlPort);
+                        this.controlServiceHost = RestServiceFactory.BuildService(osRestService, this.providerFactory, "OffsiteServerRestService", ListenAddress, config.ControlPort);
                     }
                     catch (Exception e)
                     {
@@ -410,7 +417,7 @@ namespace Lannoto.Services.OffsiteServer
                     this.busServer = BusServiceManager.BuildService(
                         this.providerFactory.JobManager,
                         100,
-                        new BusConnectionDetails { ListenEndPoint = new IPEndPoint(IPAddress.Any, config.BusPort) });
+                        new BusConnectionDetails { ListenEndPoint = new IPEndPoint(ListenAddress, config.BusPort) });
                 }
                 catch (Exception e)
                 {
@@ -442,7 +449,7 @@ namespace Lannoto.Services.OffsiteServer
                     profileMigrationProvider,
                     sessionMaximumDurationOverride);
 
-                this.uiServiceHost = UiServiceFactory.BuildService(offsiteServerUiService, this.providerFactory, "OffsiteServerUiService", IPAddress.Any, config.UiServicePort);
+                this.uiServiceHost = UiServiceFactory.BuildService(offsiteServerUiService, this.providerFactory, "OffsiteServerUiService", ListenAddress, config.UiServicePort);
 
                 // Runs only after the host has opened; an exception from BuildService skips it.
                 offsiteServerUiService.PostInitializeOperations();
@@ -727,10 +734,10 @@ namespace Lannoto.Services.OffsiteServer
         {
             // A non-empty override replaces the profile folder as the base of the temp path.
             string tempOverride = this.providerFactory.ProfileFolderProvider.TempFolderOverride;
-            string dataTransferTempFolderPath = Paths.Combine(this.providerFactory.ProfileFolderProvider.ProfileFolderParent, Strings.FileAndFolderNames.DataTransferTemp);
+            string dataTransferTempFolderPath = Paths.Combine(this.providerFactory.ProfileFolderProvider.ProfileFolderParent, FileAndFolderNames.DataTransferTemp);
             if (!String.IsNullOrEmpty(tempOverride))
             {
-                dataTransferTempFolderPath = Paths.Combine(tempOverride, Strings.FileAndFolderNames.DataTransferTemp);
+                dataTransferTempFolderPath = Paths.Combine(tempOverride, FileAndFolderNames.DataTransferTemp);
                 Tracer.Info("DataTransferTemp override found");
             }
             Tracer.Info("Clearing DataTransferTemp folder." + Strings.NonBreakingSpace + "Path:" + Strings.NonBreakingSpace + dataTransferTempFolderPath);
@@ -748,12 +755,12 @@ namespace Lannoto.Services.OffsiteServer
                 // and exceptions are not caught in this handler.
                 this.providerFactory.DtTempRotationProvider.TrimTempDataBySize(
                     dataTransferTempFolderPath,
-                    maximumFolderSizeInMbsOverride: 5120,
+                    maximumSize: 5120,
                     this.providerFactory.DefaultLogger,
                     availableFreeSpace,
-                    backupSnapshotCategoryToOverride: 3/*BackupSnapshotCategory.Temporary*/,
-                    calculateTrimmedByCategory: null,
-                    maximumStageCounterForLogging: 3);
+                    skipLatest: 3/*BackupSnapshotCategory.Temporary*/,
+                    includeList: null,
+                    deleteOlderThanDays: 3);
                 Tracer.Info("DataTransferTemp folder trim check completed. Path: " + dataTransferTempFolderPath);
             }
         }

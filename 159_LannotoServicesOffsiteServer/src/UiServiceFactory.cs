@@ -31,6 +31,9 @@ namespace Lannoto.Services.OffsiteServer
             binding.Security.Mode = SecurityMode.TransportWithMessageCredential;
             binding.Security.Transport.ClientCredentialType = TcpClientCredentialType.Windows;
             binding.Security.Message.ClientCredentialType = MessageCredentialType.Windows;
+            // Mono's WCF has no message security over net.tcp: there the channel keeps its Windows
+            // transport security only (203's client does the same).
+            if (Type.GetType("Mono.Runtime") != null) binding.Security.Mode = SecurityMode.Transport;
             // 20971520 bytes = 20 MB per message, with arrays capped at 2097152 (2 MB). String
             // content length is not limited.
             binding.MaxReceivedMessageSize = 20971520;
@@ -60,6 +63,9 @@ namespace Lannoto.Services.OffsiteServer
             
             // Open throws if the port is in use. The caller catches this, so no host is stored.
             host.Open();
+            // Mono's ServiceHost.Open leaves an ambient transaction on the opening thread, which the
+            // service's later SQLite connections on this thread would enlist in (and lock on).
+            System.Transactions.Transaction.Current = null;
             return host;
         }
     }

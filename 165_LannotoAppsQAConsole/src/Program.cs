@@ -33,6 +33,12 @@ using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using ProductBrandManager = Lannoto.Providers.PathBuilders.ProductBrandManager;
+using Job = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
+using JobType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobType;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
+using JobSubOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobSubOperationType;
+using TriggerType = Lannoto.Vmb.SharedContracts.Data.Jobs.TriggerType;
+using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
 
 namespace Lannoto.Apps.QA.Console {
     class Program
@@ -346,7 +352,7 @@ namespace Lannoto.Apps.QA.Console {
                     default:
                         ErrorMessage em = new ErrorMessage();
                         em.AddTopLevelItem("Invalid Parameter", ErrorMessageOperationType.None);
-                        res = new ServiceReturn(ServiceReturnResult.Exception, em, null, null);
+                        res = new ServiceReturn(ServiceReturnResult.Error, em, null, null);
                         break;
                 }
 
@@ -388,7 +394,7 @@ namespace Lannoto.Apps.QA.Console {
         /// <summary>
         /// Applies the optional agent address and port, then opens and closes a connection with an
         /// empty callback only to prove that the agent can be reached. Any exception becomes an
-        /// Exception result instead of propagating, so Main prints the result before it aborts.
+        /// Error result instead of propagating, so Main prints the result before it aborts.
         /// </summary>
         private static ServiceReturn SetupConnection()
         {
@@ -414,7 +420,7 @@ namespace Lannoto.Apps.QA.Console {
             {
                 // The error message is empty, so the printed block shows only the result name with
                 // no detail lines.
-                res = new ServiceReturn(ServiceReturnResult.Exception, new ErrorMessage(), null, null);
+                res = new ServiceReturn(ServiceReturnResult.Error, new ErrorMessage(), null, null);
             }
 
             return res;
@@ -485,7 +491,7 @@ namespace Lannoto.Apps.QA.Console {
                     {
                         Job = null,
                         Progress = null,
-                        Status = OperationControllerStatus.New
+                        Status = OperationControllerStatus.Pending
                     };
 
                     res = serviceProxy.AddJob(job);
@@ -503,13 +509,13 @@ namespace Lannoto.Apps.QA.Console {
                     // than the AddJob result.
                     res = new ServiceReturn();
                     while (res.ReturnResult == ServiceReturnResult.Success &&
-                           progressContainer.Status != OperationControllerStatus.Finished)
+                           progressContainer.Status != OperationControllerStatus.Processed)
                     {
                         Thread.Sleep(1000);
 
                         var getActivityRes = serviceProxy.GetActivityForJob(jobId);
                         if (getActivityRes.ReturnResult == ServiceReturnResult.Success &&
-                            getActivityRes.ReturnData != null && getActivityRes.ReturnData == null)
+                            getActivityRes.ReturnData == null)
                         {
                             // This allows five waits of 60 seconds each, then gives up polling and
                             // goes on to read the job result anyway.
@@ -519,7 +525,7 @@ namespace Lannoto.Apps.QA.Console {
                             Thread.Sleep(60000);
                             progressContainer = new ProgressContainer()
                             {
-                                Status = OperationControllerStatus.Running
+                                Status = OperationControllerStatus.Processing
                             };
                         }
                         else
@@ -527,9 +533,12 @@ namespace Lannoto.Apps.QA.Console {
                             // Any poll that is not treated as empty resets the count, so only
                             // consecutive empty polls add up toward the limit.
                             nullProgressContainerCount = 0;
+                            // When the call failed, ReturnData is null and the previous progress
+                            // is kept.
+                            if (getActivityRes.ReturnData != null) progressContainer = getActivityRes.ReturnData;
                             if (res.ReturnResult == ServiceReturnResult.Success &&
-                                progressContainer.Status != OperationControllerStatus.New &&
-                                progressContainer.Status != OperationControllerStatus.Queued && progressContainer.Status == OperationControllerStatus.Finished)
+                                progressContainer.Status != OperationControllerStatus.Pending &&
+                                progressContainer.Status != OperationControllerStatus.Pending && progressContainer.Status == OperationControllerStatus.Processed)
                                 break;
                             // Cycles through 1, 2, 3, 1, and so on; the value is not read
                             // elsewhere in the method.
@@ -707,7 +716,7 @@ namespace Lannoto.Apps.QA.Console {
             // the parameters below.
             var jobType = new JobType()
             {
-                OperationType = offsite ? JobOperationType.OffsiteRestore : JobOperationType.RestoreFromBackup,
+                OperationType = offsite ? JobOperationType.OffsiteRestore : JobOperationType.Restore,
                 SubOperationType = restoreSandboxType2 ? JobSubOperationType.SandboxRestoreForRemediation : JobSubOperationType.None
             };
 
@@ -828,7 +837,7 @@ namespace Lannoto.Apps.QA.Console {
                     {
                         Job = null,
                         Progress = null,
-                        Status = OperationControllerStatus.New
+                        Status = OperationControllerStatus.Pending
                     };
 
                     res = serviceProxy.AddJob(job);
@@ -843,13 +852,13 @@ namespace Lannoto.Apps.QA.Console {
                     int nullProgressContainerCount = 0;
                     res = new ServiceReturn();
                     while (res.ReturnResult == ServiceReturnResult.Success &&
-                           progressContainer.Status != OperationControllerStatus.Finished)
+                           progressContainer.Status != OperationControllerStatus.Processed)
                     {
                         Thread.Sleep(1000);
 
                         var getActivityRes = serviceProxy.GetActivityForJob(jobId);
                         if (getActivityRes.ReturnResult == ServiceReturnResult.Success &&
-                            getActivityRes.ReturnData != null && getActivityRes.ReturnData == null)
+                            getActivityRes.ReturnData == null)
                         {
                             if (nullProgressContainerCount > 4)
                                 break;
@@ -857,14 +866,15 @@ namespace Lannoto.Apps.QA.Console {
                             Thread.Sleep(60000);
                             progressContainer = new ProgressContainer()
                             {
-                                Status = OperationControllerStatus.Running,
+                                Status = OperationControllerStatus.Processing,
                             };
                         }
                         else
                         {
+                            if (getActivityRes.ReturnData != null) progressContainer = getActivityRes.ReturnData;
                             if (res.ReturnResult == ServiceReturnResult.Success &&
-                                progressContainer.Status != OperationControllerStatus.New &&
-                                progressContainer.Status != OperationControllerStatus.Queued && progressContainer.Status == OperationControllerStatus.Finished)
+                                progressContainer.Status != OperationControllerStatus.Pending &&
+                                progressContainer.Status != OperationControllerStatus.Pending && progressContainer.Status == OperationControllerStatus.Processed)
                                 break;
                             splineCursor++;
 

@@ -13,6 +13,10 @@ namespace Lannoto.Services.BackupAgent.Proxy
 {
     public class BackupAgentClientManager :  IServiceClientManager
     {
+        // Under Mono the agent's service runs without security and reliable session (see
+        // BackupAgentServiceManager), so the client's binding does the same.
+        private static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
+
         private readonly ILogProvider logProvider;
 
         public BackupAgentClientManager(ILogProvider logProvider = null)
@@ -31,7 +35,7 @@ namespace Lannoto.Services.BackupAgent.Proxy
                     net.CloseTimeout = connectionDetails.ShortTimeouts.CloseTimeout;
                     net.SendTimeout = connectionDetails.ShortTimeouts.SendTimeout;
                     net.ReceiveTimeout = connectionDetails.ShortTimeouts.ReceiveTimeout;
-                    net.ReliableSession.InactivityTimeout = connectionDetails.ShortTimeouts.InactivityTimeout;
+                    if (!OnMono) net.ReliableSession.InactivityTimeout = connectionDetails.ShortTimeouts.InactivityTimeout;
                     break;
 
                 case ServiceTimeoutType.Medium:
@@ -39,7 +43,7 @@ namespace Lannoto.Services.BackupAgent.Proxy
                     net.CloseTimeout = connectionDetails.MediumTimeouts.CloseTimeout;
                     net.SendTimeout = connectionDetails.MediumTimeouts.SendTimeout;
                     net.ReceiveTimeout = connectionDetails.MediumTimeouts.ReceiveTimeout;
-                    net.ReliableSession.InactivityTimeout = connectionDetails.MediumTimeouts.InactivityTimeout;
+                    if (!OnMono) net.ReliableSession.InactivityTimeout = connectionDetails.MediumTimeouts.InactivityTimeout;
                     break;
 
                 case ServiceTimeoutType.Long:
@@ -47,7 +51,7 @@ namespace Lannoto.Services.BackupAgent.Proxy
                     net.CloseTimeout = connectionDetails.LongTimeouts.CloseTimeout;
                     net.SendTimeout = connectionDetails.LongTimeouts.SendTimeout;
                     net.ReceiveTimeout = connectionDetails.LongTimeouts.ReceiveTimeout;
-                    net.ReliableSession.InactivityTimeout = connectionDetails.LongTimeouts.InactivityTimeout;
+                    if (!OnMono) net.ReliableSession.InactivityTimeout = connectionDetails.LongTimeouts.InactivityTimeout;
                     break;
 
                 case ServiceTimeoutType.Infinite:
@@ -55,7 +59,7 @@ namespace Lannoto.Services.BackupAgent.Proxy
                     net.CloseTimeout = connectionDetails.InfiniteTimeouts.CloseTimeout;
                     net.SendTimeout = connectionDetails.InfiniteTimeouts.SendTimeout;
                     net.ReceiveTimeout = connectionDetails.InfiniteTimeouts.ReceiveTimeout;
-                    net.ReliableSession.InactivityTimeout = connectionDetails.InfiniteTimeouts.InactivityTimeout;
+                    if (!OnMono) net.ReliableSession.InactivityTimeout = connectionDetails.InfiniteTimeouts.InactivityTimeout;
                     break;
 
                 default:
@@ -63,11 +67,11 @@ namespace Lannoto.Services.BackupAgent.Proxy
                     net.CloseTimeout = connectionDetails.CustomTimeouts.CloseTimeout;
                     net.SendTimeout = connectionDetails.CustomTimeouts.SendTimeout;
                     net.ReceiveTimeout = connectionDetails.CustomTimeouts.ReceiveTimeout;
-                    net.ReliableSession.InactivityTimeout = connectionDetails.CustomTimeouts.InactivityTimeout;
+                    if (!OnMono) net.ReliableSession.InactivityTimeout = connectionDetails.CustomTimeouts.InactivityTimeout;
                     break;
             }
 
-            net.Security.Mode = SecurityMode.Message;
+            net.Security.Mode = OnMono ? SecurityMode.None : SecurityMode.Message;
             net.Security.Message.ClientCredentialType = MessageCredentialType.UserName;
 
             //Message size limit exceeded error inside the WCF layer.

@@ -19,6 +19,10 @@ namespace Lannoto.Services.BackupAgent.Proxy
 {
     public class BackupAgentServiceManager : IServiceManager
     {
+        // Mono's WCF has no message security and no reliable session on net.tcp: there the service
+        // runs the same contract without security, listening on the loopback address only.
+        private static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
+
         private ServiceHost serviceHost;
 
         private readonly IBackupAgentService backupAgentService;
@@ -53,7 +57,7 @@ namespace Lannoto.Services.BackupAgent.Proxy
 
                 try
                 {
-                    serviceHost = new ServiceHost(backupAgentService, new Uri(string.Format("net.tcp://{0}:{1}", seviceListenerAddress, BackupAgentStartupHelper.Configuration.Port)));
+                    serviceHost = new ServiceHost(backupAgentService, new Uri(string.Format("net.tcp://{0}:{1}", OnMono ? "127.0.0.1" : seviceListenerAddress, BackupAgentStartupHelper.Configuration.Port)));
                 }
                 catch (Exception ex)
                 {
@@ -67,7 +71,7 @@ namespace Lannoto.Services.BackupAgent.Proxy
                                      {
                                          Security =
                                              {
-                                                 Mode = SecurityMode.Message,
+                                                 Mode = OnMono ? SecurityMode.None : SecurityMode.Message,
                                                  Message =
                                                      {
                                                          ClientCredentialType =
@@ -98,7 +102,7 @@ namespace Lannoto.Services.BackupAgent.Proxy
                                      };
 
                     nettcp.ReceiveTimeout = TimeSpan.FromMinutes(60);
-                    nettcp.ReliableSession.InactivityTimeout = TimeSpan.FromMinutes(60);
+                    if (!OnMono) nettcp.ReliableSession.InactivityTimeout = TimeSpan.FromMinutes(60);
 
                     serviceHost.AddServiceEndpoint(typeof(IBackupAgentService), nettcp, serviceAddress);
 

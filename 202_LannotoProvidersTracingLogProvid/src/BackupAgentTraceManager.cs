@@ -23,8 +23,18 @@ namespace Lannoto.Providers.TracingLogProvider
       Startup,
       DiskMountRestore,
       ProxmoxOpera,
+      // Appended for the agent's installers (273): file-level restores, the agent's settings, the
+      // store library and the error repository each log to their own file.
+      FileLevelRestore,
+      BackupAgentSetting,
+      Sbl,
+      Csharp,
       // The name the factory (196) uses for the main variety: the same source and log file.
-      Default = Main
+      Default = Main,
+      // The agent's installers' (273) names for the main variety and for log rotation.
+      Agent = Main,
+      BackupAgent = Main,
+      LogRotator = LogRotation
     }
 
     private readonly IProfileFolderProvider profileFolderProvider;

@@ -28,7 +28,9 @@ namespace Lannoto.Providers.TracingLogProvider
     {
       Operation,
       Classified,
-      Other
+      Other,
+      // Appended for the offsite server library (264), which names them.
+      BackupAndOperation = 3,
     }
 
     public const string ControllerKey = "Controller";

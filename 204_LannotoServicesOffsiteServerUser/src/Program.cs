@@ -26,8 +26,8 @@ namespace Lannoto.Services.OffsiteServer.UserInterface
         {
             // Trace everything at every level, since start failures are only logged and never stop
             // the service.
-            Sources.DefaultSources.Main.Threshold = TraceLevel.All;
-            Sources.DefaultSources.MetaTrace.Threshold = TraceLevel.All;
+            Common.Tracing.Sources.DefaultSources.Main.Threshold = TraceLevel.All;
+            Common.Tracing.Sources.DefaultSources.MetaTrace.Threshold = TraceLevel.All;
             var folderProvider = new ProfileFolderProvider(new Lannoto.Providers.PathBuilders.OffsiteServerProductBrandManager(), null);
             // The trace manager outlives the Topshelf host, so the service can still log while it
             // is stopping.

@@ -87,8 +87,18 @@ namespace Lannoto.Providers.SqliteManagement
             // Create the connection
             this.connection = this.DbContext();
 
-            // Open up the context
-            this.connection.Open();
+            // Open up the context. If opening fails no caller gets the context to dispose, and the
+            // finalizer runs on another thread, which cannot release this thread's lock: release it
+            // here.
+            try
+            {
+                this.connection.Open();
+            }
+            catch
+            {
+                this.Dispose();
+                throw;
+            }
             this.connection.RollBack += (o, e) =>
             {
                 this.Tracer.Info("Database rollback called");

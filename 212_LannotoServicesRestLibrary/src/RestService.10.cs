@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Security.Authentication;
 using Lannoto.Common.Tracing;
 using Lannoto.Services.Agent.Proxy;
-using Lannoto.Services.Rest.Library.Constants;
 using Lannoto.Services.Rest.Library.Interface;
 using Lannoto.Services.Rest.Library.Interface.Responses;
 using Lannoto.Vmb.SharedContracts.Data.Cdp;
@@ -15,7 +14,6 @@ using Lannoto.Contracts.Interfaces.Proxy;
 using Lannoto.Services.Rest.Library.Mappers;
 using System.ServiceModel;
 using System.Linq;
-using Lannoto.Common.Tracing.Loggers;
 using Lannoto.Services.Rest.Library.Interface.DTO;
 
 
@@ -211,7 +209,7 @@ namespace Lannoto.Services.Rest.Library
                 // configHosts starts as an empty list, so the filter and loop below run safely if
                 // the agent leaves it empty.
                 IEnumerable<Lannoto.Vmb.SharedContracts.Data.Config.Host> configHosts = new List<Lannoto.Vmb.SharedContracts.Data.Config.Host>();
-                var hosts = new List<Interface.DTO.Host>();
+                var hosts = new List<Lannoto.Contracts.Dto.Rest.Host>();
 
                 var connection = this.GetConnectionFromSessionToken(sessionToken);
                 proxy.OpenConnection(connection, new OpenConnectionDelegate<IAgentService>((IAgentService serviceProxy) =>

@@ -207,7 +207,7 @@ namespace Lannoto.Services.Rest.Library
         private sealed class AddUpdateBackupLocationContext
         {
             public string sessionToken;
-            public Lannoto.Services.Rest.Library.Interface.DTO.BackupLocationWithCredentails backupLocation;
+            public Lannoto.Contracts.Dto.Rest.BackupLocationWithCredentails backupLocation;
             public Lannoto.Services.Rest.Library.Interface.Responses.SimpleResponse response;
             public Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation configLocation;
             public Lannoto.Contracts.Data.Services.ServiceReturn result;
@@ -465,7 +465,7 @@ namespace Lannoto.Services.Rest.Library
             public Nullable<DateTime> convertedDateTimeTo;
             public int topItemsCountInteger;
             public bool failed;
-            public List<Lannoto.Services.Rest.Library.Interface.DTO.OperationBackupDetails> details;
+            public List<Lannoto.Contracts.Dto.Rest.OperationBackupDetails> details;
 
             internal void GetBackupDetails(IAgentService serviceProxy)
             {

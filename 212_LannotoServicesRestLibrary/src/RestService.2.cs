@@ -1,25 +1,15 @@
 using Lannoto.Common.Encryption;
 using Lannoto.Common.Tracing;
 using Lannoto.Contracts.Data.Config;
-using Lannoto.Contracts.Data.Encryption;
 using Lannoto.Contracts.Data.HostManagement;
-using Lannoto.Contracts.Data.Info;
 using Lannoto.Contracts.Data.Jobs;
-using Lannoto.Contracts.Data.Reports;
-using Lannoto.Contracts.Data.Reports.Jobs;
-using Lannoto.Contracts.Data.Response;
 using Lannoto.Contracts.Data.Services;
-using Lannoto.Contracts.Data.Statistics;
-using Lannoto.Contracts.Enums.Constants;
-using Lannoto.Contracts.Extensions;
 using Lannoto.Contracts.Interfaces.Proxy;
-using Lannoto.Factories.LicenseFactory;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Services.Agent.Proxy;
 using Lannoto.Services.Rest.Library.Helpers;
 using Lannoto.Services.Rest.Library.Interface;
 using Lannoto.Services.Rest.Library.Interface.DTO;
-using Lannoto.Services.Rest.Library.Interface.Enums.Constants;
 using Lannoto.Services.Rest.Library.Interface.POST;
 using Lannoto.Services.Rest.Library.Interface.Responses;
 using Lannoto.Services.Rest.Library.Mappers;
@@ -28,9 +18,7 @@ using WelleRix.Contracts.Dto;
 //Vmb Library
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
-using Lannoto.Vmb.SharedContracts.Data.Statistics;
 
-using Resources;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
@@ -41,8 +29,10 @@ using System.ServiceModel.Web;
 using System.Web;
 using SysServiceReturn = Lannoto.Contracts.Data.Services.ServiceReturn;
 using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
-using Lannoto.Services.Rest.Library.Interface.Enums;
-using Lannoto.Contracts.Data.Restore;
+using Utilities = Lannoto.Contracts.Mappers.Helpers.Utilities;
+using ClusterVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterVmIdentifier;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
+using JobSubOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobSubOperationType;
 
 namespace Lannoto.Services.Rest.Library
 {
@@ -521,7 +511,7 @@ namespace Lannoto.Services.Rest.Library
                 SysServiceReturn result1 = null;
                 SysServiceReturn result2 = null;
                 AgentConnectionDetails agentServiceConnectionDetails = GetConnectionFromSessionToken(sessionToken);
-                List<Interface.DTO.BackupSchedule> schedules = new List<Interface.DTO.BackupSchedule>();
+                List<Lannoto.Contracts.Dto.Rest.BackupSchedule> schedules = new List<Lannoto.Contracts.Dto.Rest.BackupSchedule>();
                 List<Vmb.SharedContracts.Data.Config.BackupSchedule> configBackupSchedules = new List<Vmb.SharedContracts.Data.Config.BackupSchedule>();
                 List<SandboxRestoreSetting> configSandboxSchedules = new List<SandboxRestoreSetting>();
                 proxy.OpenConnection(agentServiceConnectionDetails,

@@ -3,13 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Lannoto.Common.Tracing;
 using Lannoto.Contracts.Data.Config.DatabaseMappings;
-using Lannoto.Contracts.Data.Enums;
 using Lannoto.Contracts.Data.Services;
-using Lannoto.Contracts.Data.Subscription.UserManagement.GetMsUser_v1;
-using Lannoto.Contracts.Interfaces.Encryption;
 using Lannoto.Factories;
 using Lannoto.Services.Rest.Library.Interface;
-using Lannoto.Services.UserInterface.Worker.Logging;
 using System.Security.Cryptography.X509Certificates;
 using Lannoto.Services.Rest.Library.Interface.DTO;
 using Lannoto.Services.Rest.Library.Interface.POST;
@@ -19,17 +15,14 @@ using Lannoto.Services.Agent.Proxy;
 using Lannoto.Services.Rest.Library.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Services.Agent.Interface;
-using Lannoto.Contracts.Data.Enums.Logging;
-using Lannoto.Services.Rest.Library.Constants;
-using Lannoto.Contracts.Data.Enums.Hypervisors;
-using Lannoto.Contracts.Data.Subscription.UserManagement.RestGetUserSecurityChallengeForUserSession;
-using Lannoto.Contracts.Data.Subscription.UserManagement.PostUsernameAuthentication;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using Lannoto.Resources.Strings;
-using Base64String = Lannoto.Common.Encryption.Base64String;
 using System.ServiceModel;
 using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
+using VmBackupSettingsUpdateData = Lannoto.Contracts.Data.Rest.VmBackupSettingsUpdateData;
+using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
+using Utilities = Lannoto.Contracts.Mappers.Helpers.Utilities;
 
 namespace Lannoto.Services.Rest.Library
 {
@@ -52,10 +45,10 @@ namespace Lannoto.Services.Rest.Library
                 // Both flags are parsed before the session is resolved. A flag string that fails
                 // to parse therefore never reaches the agent and ends in one of the catch blocks
                 // below.
-                bool includeBackupLocationsBoolean = includeBackupLocations.ConvertUriStringToBoolean();
-                bool includeOffsiteLocationsBoolean = includeOffsiteLocations.ConvertUriStringToBoolean();
+                bool includeBackupLocationsBoolean = Utilities.ConvertUriStringToBoolean(includeBackupLocations);
+                bool includeOffsiteLocationsBoolean = Utilities.ConvertUriStringToBoolean(includeOffsiteLocations);
                 AgentConnectionDetails agentConnectionDetails = GetConnectionFromSessionToken(sessionToken);
-                List<Interface.DTO.BackupLocation> backupLocations = new List<Interface.DTO.BackupLocation>();
+                List<Lannoto.Contracts.Dto.Rest.BackupLocation> backupLocations = new List<Lannoto.Contracts.Dto.Rest.BackupLocation>();
                 virtualMachines = new List<VirtualMachine>();
 
                 proxy.OpenConnection(agentConnectionDetails, serviceProxy =>
@@ -244,7 +237,7 @@ namespace Lannoto.Services.Rest.Library
                     return response;
                 }
 
-                enabledBoolean = enabled.ConvertUriStringToBoolean();
+                enabledBoolean = Utilities.ConvertUriStringToBoolean(enabled);
 
                 AgentConnectionDetails agentConnectionDetails = GetConnectionFromSessionToken(sessionToken);
 
@@ -299,7 +292,7 @@ namespace Lannoto.Services.Rest.Library
 
             try
             {
-                enabledBoolean = enabled.ConvertUriStringToBoolean();
+                enabledBoolean = Utilities.ConvertUriStringToBoolean(enabled);
 
                 AgentConnectionDetails agentConnectionDetails = GetConnectionFromSessionToken(sessionToken);
 

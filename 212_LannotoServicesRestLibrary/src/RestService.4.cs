@@ -19,6 +19,10 @@ using System.ServiceModel;
 using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
 using BackupSchedule = Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule;
 using LocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
+using BackupLocationWithCredentails = Lannoto.Contracts.Dto.Rest.BackupLocationWithCredentails;
+using Utilities = Lannoto.Contracts.Mappers.Helpers.Utilities;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
+using ScheduleType = Lannoto.Vmb.SharedContracts.Data.Config.ScheduleType;
 
 namespace Lannoto.Services.Rest.Library
 {
@@ -100,10 +104,10 @@ namespace Lannoto.Services.Rest.Library
             try
             {
                 ServiceReturn result = null;
-                List<Interface.DTO.BackupLocation> dtoBackupLocations = new List<Interface.DTO.BackupLocation>();
+                List<Lannoto.Contracts.Dto.Rest.BackupLocation> dtoBackupLocations = new List<Lannoto.Contracts.Dto.Rest.BackupLocation>();
 
-                bool includeBackupLocationsBoolean = Helpers.Utilities.ConvertUriStringToBoolean(includeBackupLocations);
-                bool includeOffsiteLocationsBoolean = Helpers.Utilities.ConvertUriStringToBoolean(includeOffsiteLocations);
+                bool includeBackupLocationsBoolean = Utilities.ConvertUriStringToBoolean(includeBackupLocations);
+                bool includeOffsiteLocationsBoolean = Utilities.ConvertUriStringToBoolean(includeOffsiteLocations);
 
                 var asc = GetConnectionFromSessionToken(sessionToken);
                 List<BackupLocationPool> backupLocationPools = new List<BackupLocationPool>();
@@ -401,7 +405,7 @@ namespace Lannoto.Services.Rest.Library
         /// Enum.Parse ignores case. An unknown LocationType name throws ArgumentException, which
         /// UpsertBackupLocation catches as a general error (ALTERR_REST_165).
         /// </summary>
-        private void ValidateParameters(Interface.DTO.BackupLocationWithCredentails backupLocation)
+        private void ValidateParameters(Lannoto.Contracts.Dto.Rest.BackupLocationWithCredentails backupLocation)
         {
             if (string.IsNullOrEmpty(backupLocation.LocationType))
             {
@@ -444,10 +448,10 @@ namespace Lannoto.Services.Rest.Library
 
             try
             {
-                var includeBackupSchedulesBoolean = Helpers.Utilities.ConvertUriStringToBoolean(includeBackupSchedules);
-                var includeSandboxRestoreSchedulesBoolean = Helpers.Utilities.ConvertUriStringToBoolean(includeSandboxRestoreSchedules);
+                var includeBackupSchedulesBoolean = Utilities.ConvertUriStringToBoolean(includeBackupSchedules);
+                var includeSandboxRestoreSchedulesBoolean = Utilities.ConvertUriStringToBoolean(includeSandboxRestoreSchedules);
 
-                List<Interface.DTO.BackupSchedule> dtoBackupSchedules = new List<Interface.DTO.BackupSchedule>();
+                List<Lannoto.Contracts.Dto.Rest.BackupSchedule> dtoBackupSchedules = new List<Lannoto.Contracts.Dto.Rest.BackupSchedule>();
 
                 ServiceReturn result = null;
                 var asc = GetConnectionFromSessionToken(sessionToken);

@@ -28,6 +28,9 @@ using Lannoto.Base.Drives;
 using Lannoto.Contracts.Data.Hardware;
 using NetworkCredential = Lannoto.Vmb.SharedContracts.Data.Config.NetworkCredential;
 using Lannoto.Services.Rest.Library.Interface.POST;
+using SeedToDiskData = Lannoto.Contracts.Data.Rest.SeedToDiskData;
+using VerificationOperationData = Lannoto.Contracts.Data.Rest.VerificationOperationData;
+using Lannoto.Services.Rest.Library.Helpers;
 
 namespace Lannoto.Services.Rest.Library
 {

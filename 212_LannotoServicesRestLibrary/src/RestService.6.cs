@@ -9,14 +9,12 @@ using Lannoto.Common.Tracing;
 using Lannoto.Contracts.Data.Logging;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Resources.Strings;
-using Lannoto.Contracts.Mappers;
 using Lannoto.Contracts.Mappers.BackupData;
 using Lannoto.Services.Agent.Proxy;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Services.Rest.Library.Mappers;
 using Lannoto.Services.Rest.Library.Interface;
 using Lannoto.Services.Rest.Library.Interface.DTO;
-using Lannoto.Services.Rest.Library.Interface.Exceptions;
 using Lannoto.Services.Rest.Library.Interface.POST;
 using Lannoto.Services.Rest.Library.Interface.Responses;
 
@@ -24,20 +22,10 @@ using Lannoto.Vmb.SharedContracts.Data;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
-using Lannoto.Vmb.SharedContracts.Data.Monitoring;
 using Lannoto.Base.Security;
 using Lannoto.Common.Encryption;
-using Lannoto.Contracts.New.DataPipelineJobs.Enums;
-using Lannoto.Contracts.Mappers.DataPipelineJobs;
-using Microsoft.Deployment.Compression.Zip;
-using Lannoto.Contracts.New.Encryption;
-using Lannoto.Contracts.New.Messages;
-using Lannoto.Vmb.SharedContracts.Data.VirtualMachines;
-using WelleRix.Lannoto.CloudBackupManagers.Cloud.Replication.Dto;
-using ZipFile = Lannoto.Common.IOManagers.Zip.ZipFile;
-using ZipException = Lannoto.Common.IOManagers.Zip.ZipException;
 using System.IO;
-using Lannoto.Contracts.New;
+using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
 
 namespace Lannoto.Services.Rest.Library
 {

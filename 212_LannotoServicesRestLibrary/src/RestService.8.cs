@@ -17,26 +17,20 @@ using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
-using Lannoto.Vmb.SharedContracts.Data.JobSchedule;
-using Lannoto.Vmb.SharedContracts.Data.Requests;
-using Lannoto.Contracts.Data.Backup.Backup;
-using Lannoto.Contracts.Data.Config.Csv;
-using Lannoto.Contracts.Data.Http;
-using Lannoto.Contracts.Data.Csv;
 using Lannoto.Contracts.Data.HostManagement;
 using Lannoto.Services.Rest.Library.Interface;
 using Lannoto.Services.Rest.Library.Interface.DTO;
 using Lannoto.Services.Rest.Library.Interface.POST;
-using Lannoto.Services.Rest.Library.Interface.Events;
-using Lannoto.Services.Rest.Library.Extensions;
 using Lannoto.Services.Rest.Library.Mappers;
-using Lannoto.Vmb.SharedContracts.Data.JobHistory;
 using Lannoto.Services.Rest.Library.Helpers;
-using Lannoto.Services.Rest.Library.SeedToDiskHelpers;
 using Lannoto.Factories;
 using Lannoto.Contracts.Interfaces.Proxy;
 using Lannoto.Services.Rest.Library.Interface.Responses;
 using Lannoto.Contracts.Data.DataTransfer;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
+using Job = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
+using TriggerType = Lannoto.Vmb.SharedContracts.Data.Jobs.TriggerType;
+using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
 
 namespace Lannoto.Services.Rest.Library
 {

@@ -5,7 +5,6 @@ using System.Security.Authentication;
 using System.ServiceModel;
 using Lannoto.Base.Security;
 using Lannoto.Common.Tracing;
-using Lannoto.Common.Tracing.Extensions;
 using Lannoto.Contracts;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Contracts.Interfaces.Logging;
@@ -19,7 +18,6 @@ using Lannoto.Services.Rest.Library.Interface.DTO;
 using Lannoto.Services.Rest.Library.Interface.POST;
 using Lannoto.Services.Rest.Library.Interface.Responses;
 using Lannoto.Services.Rest.Library.Mappers;
-using Lannoto.StoreContracts.Operations;
 using Lannoto.Vmb.SharedContracts;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Config;
@@ -27,6 +25,8 @@ using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
 using IRestService = Lannoto.Services.Rest.Library.Interface.IRestService;
 using AgentRestoreDetails = Lannoto.Vmb.SharedContracts.Data.BackupData.VirtualMachineRestoreDetails;
 using VirtualMachineRestoreDetails = Lannoto.Services.Rest.Library.Interface.DTO.VirtualMachineRestoreDetails;
+using Utilities = Lannoto.Contracts.Mappers.Helpers.Utilities;
+using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
 
 namespace Lannoto.Services.Rest.Library
 {

@@ -89,7 +89,7 @@ namespace Lannoto.Services.Agent.Worker
             this.overrideFactory = overrideFactory;
 
             var agentPort = 36110;
-            _tcpPortForwarder = new TcpPortForwarder(listenAddress: IPAddress.Any, listenPort: 36013, forwardAddress: IPAddress.Loopback, forwardPort: agentPort);
+            _tcpPortForwarder = new TcpPortForwarder(listenAddress: IPAddress.Any, listenPort: 36013, targetAddress: IPAddress.Loopback, targetPort: agentPort);
         }
 
         void StartWcfServices()

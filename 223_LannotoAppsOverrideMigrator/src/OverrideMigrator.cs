@@ -16,6 +16,7 @@ using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Reflection;
+using Sources = Lannoto.Common.Tracing.Sources;
 using Prov_BackupOption = Lannoto.Store.Ground.Providers.OptionSupport.BackupOptions;
 using Prov_TubeOption = Lannoto.Store.Ground.Providers.OptionSupport.TubeOptions;
 using Prov_OBSClientOption = Lannoto.Store.Ground.Providers.OptionSupport.OBSClientOptions;
@@ -163,7 +164,7 @@ namespace Lannoto.Apps.OverrideMigrator
 		}
 
 		/// <summary>
-		/// Errors always reach the console; Banner and above only when the caller belongs to this
+		/// Errors always reach the console; Info (the banner's level) and above only when the caller belongs to this
 		/// assembly, so other components' chatter stays in the file log.
 		/// </summary>
 		private bool FilterTraceItem(TraceItem item)
@@ -172,7 +173,7 @@ namespace Lannoto.Apps.OverrideMigrator
 			{
 				return true;
 			}
-			else if (item.Level >= (TraceLevel.Banner))
+			else if (item.Level >= (TraceLevel.Info))
 			{
 				return ((item.Caller as Type) ?? item.Caller?.GetType())?.Assembly == this.GetType().Assembly;
 			}

@@ -63,7 +63,7 @@ namespace Lannoto.Apps.ErrorReporter
                                            Password = string.Empty
                                        };
 
-            var database = new SqliteProvider(Sources.DefaultSources.Main);
+            var database = new SqliteProvider(Lannoto.Common.Tracing.Sources.DefaultSources.Main);
             var dataBuilder = new DataDefinitionBuilder(database, connectionString);
 
             IConfig config = new ConfigProvider(database, dataBuilder, connectionString);
@@ -204,7 +204,7 @@ namespace Lannoto.Apps.ErrorReporter
                     // segmentTransport is assigned null just above, so this branch always runs: an
                     // existing .partial file is deleted and the host is skipped, and an absent one
                     // falls through with nothing added.
-                    if (segmentTransport is null || segmentTransport.Status != ReportStatus.Completed)
+                    if (segmentTransport is null || segmentTransport.Status != ReportStatus.Succeeded)
                     {
                         if (FileOp.Exists(partialFilePath))
                         {
@@ -237,7 +237,7 @@ namespace Lannoto.Apps.ErrorReporter
                 }
 
                 //Agent Thread - add local files
-                if (this.errorReportProvider.ReportDetails.Status == ReportStatus.Completed)
+                if (this.errorReportProvider.ReportDetails.Status == ReportStatus.Succeeded)
                 {
                     // The local segment is merged only when it completed; otherwise the package
                     // holds just user details and remote segments.
@@ -325,7 +325,7 @@ namespace Lannoto.Apps.ErrorReporter
                 reportDetails.Add("AGENT", errorReportProvider.ReportDetails);
                 // Any status other than Unfinished, including Failed or Aborted, counts as done,
                 // so the wait loop ends on failure too.
-                if (errorReportProvider.ReportDetails.Status == ReportStatus.Unfinished)
+                if (errorReportProvider.ReportDetails.Status == ReportStatus.InProgress)
                 {
                     isAllComplete = false;
                 }

@@ -29,6 +29,11 @@ namespace Lannoto.Store.Buses
             EndSecondaryTransfer,
             ErrorReport,
             AbortBackup,
+            // The offsite server library's (264) names.
+            StartBackupSucceeded = 9,
+            VmConfig = TransferVmConfig,
+            TransferMappingData = TransferMappingDb,
+            Error = ErrorReport,
         }
 
         public readonly BinaryReader ControlReader;

@@ -284,7 +284,10 @@ namespace Lannoto.Store.Buses
             Retention,
             EndTransferError,
             // A restore client's download of the blocks it requested, reported to the server.
-            Download
+            Download,
+            // The offsite server library's (264) names.
+            Abort = UserAbort,
+            MainPhase = 32,
         }
     }
 }

@@ -49,9 +49,9 @@ namespace Lannoto.Providers.Ssh {
         /// else counts as an error.
         /// </summary>
         public bool ExecuteBoolcommand(string command, SshCommandProfile sshProfile) {
-            // Outcome tracing is switched off because a false result, exit status 1, is expected
-            // and is not a failure.
-            var flags = sshProfile.CommandFlags & ~(SshCommandFlags.TraceOutcome);
+            // Outcome tracing and throwing are switched off because a false result, exit status
+            // 1, is expected and is not a failure.
+            var flags = sshProfile.CommandFlags & ~(SshCommandFlags.TraceOutcome | SshCommandFlags.ThrowIfUnsuccessful);
             var outcome = Ssh.ExecuteCommand(command, sshProfile with { CommandFlags = flags });
             if (outcome.Command.ExitStatus == 0) {
                 return true;

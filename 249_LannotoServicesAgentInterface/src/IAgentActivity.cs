@@ -6,16 +6,15 @@ using Lannoto.Contracts.Data.Services;
 namespace Lannoto.Services.Agent.Interface
 {
     /// <summary>
-    /// WCF contract for reading progress of running jobs; each call carries the session token of a
-    /// registered client.
+    /// WCF contract for reading progress of running jobs.
     /// </summary>
     [ServiceContract]
     public interface IAgentActivity
     {
         [OperationContract]
-        ServiceReturn<List<ProgressContainer>> GetActivity(string sessionToken);
+        ServiceReturn<List<ProgressContainer>> GetActivity();
 
         [OperationContract]
-        ServiceReturn<ProgressContainer> GetActivityForJob(string sessionToken, string jobId);
+        ServiceReturn<ProgressContainer> GetActivityForJob(string jobId);
     }
 }

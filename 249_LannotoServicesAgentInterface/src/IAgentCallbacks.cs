@@ -13,6 +13,6 @@ namespace Lannoto.Services.Agent.Interface
         /// ServiceReturn carries the call's own outcome.
         /// </summary>
         [OperationContract]
-        ServiceReturn GetPendingCallbacks(string sessionToken, out Dictionary<string, CallbackArgument> callbacks);
+        ServiceReturn GetPendingCallbacks(out Dictionary<string, CallbackArgument> callbacks);
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.ServiceModel;
 using Lannoto.Contracts.Data.CentralMonitoringConsole;
 using Lannoto.Contracts.Data.Services;
@@ -8,7 +9,7 @@ namespace Lannoto.Services.Agent.Interface
     public interface IAgentCentralMonitoringConsole
     {
         /// <summary>
-        /// Unlike the other contracts, these operations take no session token. The flag asks the
+        /// These operations take no session token. The flag asks the
         /// agent to also check its backup locations when building the instance.
         /// </summary>
         [OperationContract]
@@ -16,5 +17,8 @@ namespace Lannoto.Services.Agent.Interface
 
         [OperationContract]
         ServiceReturn ResetHostReconnectionStatus(string hostId);
+
+        [OperationContract]
+        List<Lannoto.Contracts.Dto.MinifiedCmcInstanceBrief> GetSavedCMCInstance(bool deleteAfterRead);
     }
 }

@@ -27,8 +27,8 @@ using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
 namespace Lannoto.Services.Agent.Interface
 {
     /// <summary>
-    /// WCF contract for the agent's configuration store. Every operation takes the session token
-    /// first, so callers must register a connection before using any of them. Changing a signature
+    /// WCF contract for the agent's configuration store. Operations that take the session token
+    /// first need a registered connection before they are used. Changing a signature
     /// changes the wire contract, so clients must be regenerated.
     /// </summary>
     [ServiceContract]
@@ -39,8 +39,7 @@ namespace Lannoto.Services.Agent.Interface
         /// these defaults, so clients should pass every flag explicitly.
         /// </summary>
         [OperationContract]
-        ServiceReturn ConfigGetHosts(string sessionToken, out IEnumerable<Host> hosts, bool loadClusterDetails = false,
-            bool checkConnectedLocations = false, bool includeRestoreHost = false, bool includeVirtualMachines = true);
+        ServiceReturn ConfigGetHosts(out IEnumerable<Host> hosts, bool loadClusterDetails = false, bool checkConnectedLocations = false, bool includeRestoreHost = false, bool includeVirtualMachines = true);
 
         /// <summary>
         /// Returns the result inside ServiceReturn&lt;T&gt; rather than through an out parameter.
@@ -48,23 +47,13 @@ namespace Lannoto.Services.Agent.Interface
         /// one the method uses.
         /// </summary>
         [OperationContract]
-        ServiceReturn<IEnumerable<HostBase>> ConfigGetHostsBase(string sessionToken, bool includeRestoreHost = false);
+        ServiceReturn<IEnumerable<HostBase>> ConfigGetHostsBase(bool includeRestoreHost = false);
 
         [OperationContract]
-        ServiceReturn ConfigGetHostsByType(string sessionToken, out IEnumerable<Host> hosts,
-            HostType hostType, bool loadClusterDetails = false, bool includeRestoreHost = false);
+        ServiceReturn ConfigGetHostsByType(out IEnumerable<Host> hosts, HostType hostType, bool loadClusterDetails = false, bool includeRestoreHost = false);
 
         [OperationContract]
-        ServiceReturn<IEnumerable<HostBase>> ConfigGetHostsBaseByType(string sessionToken, HostType hostType,
-            bool includeRestoreHost = false);
-
-        [OperationContract]
-        ServiceReturn ConfigGetHostsByNames(string sessionToken, out IEnumerable<Host> hosts, List<string> hostNames,
-            bool loadClusterDetails = false, bool checkConnectedLocations = false);
-
-        [OperationContract]
-        ServiceReturn ConfigGetBackupLocationPool(string sessionToken, string backupLocationPoolId,
-            out BackupLocationPool backupLocationPool, bool getSubscriberCount = false);
+        ServiceReturn ConfigGetBackupLocationPool(string backupLocationPoolId, out BackupLocationPool backupLocationPool, bool getSubscriberCount = false);
 
 
         /// <summary>
@@ -72,40 +61,33 @@ namespace Lannoto.Services.Agent.Interface
         /// result to one kind.
         /// </summary>
         [OperationContract]
-        ServiceReturn ConfigGetBackupLocationPools(string sessionToken,
-            out IEnumerable<BackupLocationPool> backupLocationPools, bool? isPrimary = null,
-            bool getSubscriberCount = false);
+        ServiceReturn ConfigGetBackupLocationPools(out IEnumerable<BackupLocationPool> backupLocationPools, bool? isPrimary = null, bool getSubscriberCount = false);
 
         /// <summary>
         /// The pools that come back in updatedBackupLocationPools are the ones to keep using
         /// afterwards, since an insert may fill in fields that the input did not have.
         /// </summary>
         [OperationContract]
-        ServiceReturn ConfigUpsertBackupLocationPools(string sessionToken,
-            IEnumerable<BackupLocationPool> backupLocationPools,
-            out IEnumerable<BackupLocationPool> updatedBackupLocationPools);
+        ServiceReturn ConfigUpsertBackupLocationPools(IEnumerable<BackupLocationPool> backupLocationPools, out IEnumerable<BackupLocationPool> updatedBackupLocationPools);
 
         /// <summary>
         /// Intended to run before an upsert so that a duplicate pool is not created. The id of the
         /// matching pool is returned in existingBackupLocationPoolId.
         /// </summary>
         [OperationContract]
-        ServiceReturn ConfigBackupLocationPoolExists(string sessionToken,
-            BackupLocationPool backupLocationPool, out string existingBackupLocationPoolId);
+        ServiceReturn ConfigBackupLocationPoolExists(BackupLocationPool backupLocationPool, out string existingBackupLocationPoolId);
 
         [OperationContract]
-        ServiceReturn ConfigDeleteBackupLocationPools(string sessionToken, IEnumerable<string> backupLocationPoolIds);
+        ServiceReturn ConfigDeleteBackupLocationPools(IEnumerable<string> backupLocationPoolIds);
 
         [OperationContract]
-        ServiceReturn ConfigGetDashboardFlags(string sessionToken, out DashboardShortcuts shortcuts);
+        ServiceReturn ConfigGetDashboardFlags(out DashboardShortcuts shortcuts);
 
         [OperationContract]
-        ServiceReturn ConfigToggleDefaultBackupLocationPool(string sessionToken, string backupLocationPoolId,
-            bool isPrimary, bool isDefault);
+        ServiceReturn ConfigToggleDefaultBackupLocationPool(string backupLocationPoolId, bool isPrimary, bool isDefault, bool fromAutoConfiguration = false, Lannoto.Contracts.Dto.AutoConfigurationSettingsBrief autoConfigBrief = null, bool skipConfigSync = false, bool fromCP = false);
 
         [OperationContract]
-        ServiceReturn ConfigBackupLocationPoolsBackupPriorities(string sessionToken,
-            IEnumerable<BackupLocationPoolBackupPriority> backupLocationPoolsBackupPriority);
+        ServiceReturn ConfigBackupLocationPoolsBackupPriorities(IEnumerable<BackupLocationPoolBackupPriority> backupLocationPoolsBackupPriority, bool backupLocationPoolsArePrimary = false);
 
         /// <summary>
         /// A single operation both reads and writes the dismissed flag, chosen by the get
@@ -116,10 +98,7 @@ namespace Lannoto.Services.Agent.Interface
         ServiceReturn RetentionNotificationFlag(string sessionToken, bool get, out bool dismissed);
 
         [OperationContract]
-        ServiceReturn ConfigGetHost(string sessionToken, string hostId, bool getHostDetailsOnly, out Host host);
-
-        [OperationContract]
-        ServiceReturn<HostBase> ConfigGetHostBase(string sessionToken, string hostId);
+        ServiceReturn<HostBase> ConfigGetHostBase(string hostId);
 
         /// <summary>
         /// The dictionary is keyed by int, not by host name. Callers should not assume the keys
@@ -132,11 +111,11 @@ namespace Lannoto.Services.Agent.Interface
         ServiceReturn<Host> ConfigHostExistsByAddress(string sessionToken, string hostAddress, bool includeRestoreHost);
 
         /// <summary>
-        /// Returns the interface type IHostCluster. For WCF to serialize it, the concrete types
+        /// Returns the base type HostClusterBase. For WCF to serialize it, the concrete types
         /// must be known to the serializer.
         /// </summary>
         [OperationContract]
-        ServiceReturn ConfigGetClusters(string sessionToken, List<string> hostNames, out IEnumerable<IHostCluster> hostClusters);
+        ServiceReturn ConfigGetClusters(string sessionToken, List<string> hostNames, out IEnumerable<HostClusterBase> hostClusters);
 
         [OperationContract]
         ServiceReturn ConfigGetCluster(string sessionToken, string clusterId, out HostCluster hostCluster, bool getHosts = false);
@@ -145,8 +124,7 @@ namespace Lannoto.Services.Agent.Interface
         ServiceReturn ConfigUpdateCluster(string sessionToken, HostClusterDei hostCluster, out bool success);
 
         [OperationContract]
-        ServiceReturn ConfigGetClustersByType(string sessionToken, out IEnumerable<HostCluster> hostClusters,
-            ClusterType clusterType = ClusterType.Unknown);
+        IEnumerable<HostCluster> ConfigGetClustersByType(ClusterType clusterType = ClusterType.Unknown);
 
         /// <summary>
         /// The isStandAlone, isNewCluster and hostClusterDei arguments together describe how the
@@ -157,7 +135,7 @@ namespace Lannoto.Services.Agent.Interface
             bool isStandAlone, bool isNewCluster, out IEnumerable<HostDei> createdHosts, HostClusterDei hostClusterDei = null);
 
         [OperationContract]
-        ServiceReturn<List<HostBase>> ConfigGetHostDetailsOnly(string sessionToken);
+        ServiceReturn ConfigGetHostDetailsOnly(string hostId, out Host host);
 
         [OperationContract]
         ServiceReturn ConfigUpdateHosts(string sessionToken, IEnumerable<HostDei> hosts, out bool success);
@@ -206,34 +184,24 @@ namespace Lannoto.Services.Agent.Interface
         /// pattern.
         /// </summary>
         [OperationContract]
-        ServiceReturn ConfigUpdateRetentionPolicies(
-            string sessionToken,
-            List<RetentionPolicyUpdate> retentionPolicyUpdates,
-            List<RetentionPolicy> policiesToUpsert,
-            List<RetentionPolicy> policiesToDelete,
-            SecurityChallengeCredentials securityChallengeCredentials,
-            out bool success);
+        ServiceReturn ConfigUpdateRetentionPolicies(string sessionToken, List<RetentionPolicyUpdate> retentionPolicyUpdates, List<RetentionPolicy> policiesToUpsert, List<RetentionPolicy> policiesToDelete, SecurityChallengeCredentials securityChallengeCredentials, out bool success, bool validateKeyAutoConfig = false, bool skipValidation = false);
 
         /// <summary>
-        /// When triggerCOnfigSync is true, a configuration sync is pushed after the machines are
-        /// created. The parameter name is spelled this way in the contract and must stay as is.
+        /// When triggerConfigSync is true, a configuration sync is pushed after the machines are
+        /// created.
         /// </summary>
         [OperationContract]
-        ServiceReturn ConfigCreateVirtualMachines(string sessionToken, IEnumerable<VirtualMachineDei> virtualMachines,
-               bool triggerCOnfigSync, out IEnumerable<KeyValuePair<string, HostVmIdentifier>> hostVmIdentifiers);
+        ServiceReturn ConfigCreateVirtualMachines(IEnumerable<VirtualMachineDei> virtualMachines, bool triggerConfigSync, out IEnumerable<KeyValuePair<string, HostVmIdentifier>> hostVmIdentifiers);
 
         [OperationContract]
-        ServiceReturn SetFreewareRetention(string sessionToken, IEnumerable<string> hostIds);
+        ServiceReturn SetFreewareRetention(IEnumerable<string> hostIds);
 
         /// <summary>
         /// The dictionary is keyed by a virtual machine id string. Setting syncConfiguration to
         /// false leaves propagation to a later sync.
         /// </summary>
         [OperationContract]
-        ServiceReturn ConfigUpsertVirtualMachineBackupSettings(
-            string sessionToken,
-            Dictionary<string, VirtualMachineBackupSettingsDei> virtualMachineBackupSettingsDei,
-            bool syncConfiguration);
+        ServiceReturn ConfigUpsertVirtualMachineBackupSettings(Dictionary<string, VirtualMachineBackupSettingsDei> virtualMachineBackupSettingsDei, bool syncConfiguration);
 
         [OperationContract]
         ServiceReturn ConfigUpdateApplicationConsistent(string sessionToken, List<string> lannotoVirtualMachineRefs,
@@ -244,30 +212,26 @@ namespace Lannoto.Services.Agent.Interface
             IEnumerable<ClusterVmIdentifier> clusterVmIdentifiers, out bool success);
 
         [OperationContract]
-        ServiceReturn ConfigGetResetFlags(string sessionToken, out IEnumerable<ResetFlag> resetFlags);
+        ServiceReturn ConfigGetResetFlags(out IEnumerable<ResetFlag> resetFlags);
 
         /// <summary>
         /// The primary and secondary location flags choose which backup locations receive the
         /// reset-flag upsert. If both are false, no location is selected.
         /// </summary>
         [OperationContract]
-        ServiceReturn ConfigUpsertResetFlagPermissionGranted(string sessionToken,
-            IEnumerable<ClusterHostVmIdentifier> clusterVmIdentifiers, bool upsertPrimaryLocation,
-            bool upsertSecondaryLocation, bool resetFlagPermissionGranted, bool resetRequired, bool syncConfig);
+        ServiceReturn ConfigUpsertResetFlagPermissionGranted(IEnumerable<ClusterHostVmIdentifier> clusterHostVmIdentifiers, bool upsertPrimaryLocation, bool upsertSecondaryLocation, bool resetFlagPermissionGranted, bool resetRequired, bool syncConfig);
 
         [OperationContract]
-        ServiceReturn ConfigUpsertResetFlags(string sessionToken, IEnumerable<ResetFlag> resetFlags);
+        ServiceReturn ConfigUpsertResetFlags(IEnumerable<ResetFlag> resetFlags);
 
         [OperationContract]
-        ServiceReturn ConfigUpsertResetParameters(string sessionToken, IEnumerable<ResetParameters> resetParameters, bool resetPermissionGranted);
+        ServiceReturn ConfigUpsertResetParameters(IEnumerable<Lannoto.Contracts.Dto.ResetParametersUiBrief> resetParameters, bool resetPermissionGranted);
 
         /// <summary>
-        /// Retention counts are plain ints with no range enforced by the contract. This overload
-        /// requires security challenge credentials, while the GFS overload below does not take any.
+        /// Retention counts are plain ints with no range enforced by the contract.
         /// </summary>
         [OperationContract]
-        ServiceReturn ConfigUpsertVirtualMachineBackupRetentionSettings(string sessionToken,
-            IEnumerable<string> virtualMachineDbIds, int localRetention, int offsiteRetention, SecurityChallengeCredentials securityChallengeCredentials);
+        ServiceReturn ConfigUpsertVirtualMachineBackupRetentionSettings(string sessionToken, string virtualMachineDbId, int localRetention, int offsiteRetention);
 
         [OperationContract]
         ServiceReturn ConfigUpsertVirtualMachineBackupRetentionSettingsWithGfs(
@@ -287,16 +251,10 @@ namespace Lannoto.Services.Agent.Interface
         /// out.
         /// </summary>
         [OperationContract]
-        ServiceReturn ConfigUpsertVirtualMachinesBackupLocation(string sessionToken,
-            Dictionary<string, List<string>> primaryPools, Dictionary<string, List<string>> offsitePools,
-            List<string> deletedPools, List<string> unassignPrimaryIds,
-            Dictionary<string, List<string>> unassignVmsFromOffsitePools,
-            bool syncConfig);
+        ServiceReturn ConfigUpsertVirtualMachinesBackupLocation(Dictionary<string, List<string>> primaryPools, Dictionary<string, List<string>> offsitePools, List<string> deletedPools, List<string> unassignPrimaryIds, Dictionary<string, List<string>> unassignVmsFromOffsitePools, bool syncConfig);
 
         [OperationContract]
-        ServiceReturn ConfigUpsertVirtualMachinesBackupSchedules(string sessionToken,
-            Dictionary<string, List<string>> schedules, List<string> deletedSchedules,
-            Dictionary<string, List<string>> unassignScheduleIds);
+        ServiceReturn ConfigUpsertVirtualMachinesBackupSchedules(string sessionToken, Dictionary<string, List<string>> schedules, List<string> deletedSchedules, Dictionary<string, List<string>> unassignScheduleIds, bool skipSyncConfig = false);
 
         /// <summary>
         /// The subscriptions dictionary uses SandboxRestoreSetting objects as its keys. After
@@ -334,7 +292,7 @@ namespace Lannoto.Services.Agent.Interface
         ServiceReturn ConfigUpsertVirtualMachinesSandboxRestoreSettings(string sessionToken, Dictionary<string, List<string>> assign, Dictionary<string, List<string>> unassign, List<SandboxRestoreSetting> deletedSandboxRestoreSettings);
 
         [OperationContract]
-        ServiceReturn ConfigGetMasterEncryptionKey(string sessionToken, out MasterEncryptionKey masterEncryptionKey);
+        ServiceReturn ConfigGetMasterEncryptionKey(out MasterEncryptionKey masterEncryptionKey);
 
         /// <summary>
         /// Compares a candidate key with the stored one and returns only a match result in isMatch.
@@ -350,7 +308,7 @@ namespace Lannoto.Services.Agent.Interface
         /// required to be verified before the key is set.
         /// </summary>
         [OperationContract]
-        ServiceReturn ConfigSetMasterEncryptionKey(string sessionToken, string masterEncryptionKey, SecurityChallengeCredentials securityChallengeCredentials, bool verifySecurityChallenge, out bool success);
+        ServiceReturn ConfigSetMasterEncryptionKey(string masterEncryptionKey, SecurityChallengeCredentials securityChallengeCredentials, bool verifySecurityChallenge, out bool success);
 
         [OperationContract]
         ServiceReturn ConfigGetBackupSchedule(string sessionToken, string id, out BackupSchedule backupSchedule,
@@ -377,8 +335,7 @@ namespace Lannoto.Services.Agent.Interface
         ServiceReturn ConfigBackupScheduleExists(string sessionToken, BackupSchedule backupSchedule, out string scheduleId);
 
         [OperationContract]
-        ServiceReturn ConfigUpdateBackupSchedules(string sessionToken, IEnumerable<BackupSchedule> backupSchedules,
-            out bool success);
+        ServiceReturn ConfigUpdateBackupSchedules(string sessionToken, IEnumerable<BackupSchedule> backupSchedules, out bool success, bool skipConfigSync = false);
 
         [OperationContract]
         ServiceReturn ConfigGetGlobalValue(string sessionToken, string name, out Global global);
@@ -394,7 +351,7 @@ namespace Lannoto.Services.Agent.Interface
         ServiceReturn ConfigGetGlobal(string sessionToken, string name, out Global global);
 
         [OperationContract]
-        ServiceReturn ConfigGetGlobalState(string sessionToken, string name, out bool state);
+        ServiceReturn ConfigGetGlobalState(string name, out bool state);
 
         [OperationContract]
         ServiceReturn ConfigSetGlobalState(string sessionToken, string name, bool state, out bool success);
@@ -407,22 +364,17 @@ namespace Lannoto.Services.Agent.Interface
         /// by the implementation.
         /// </summary>
         [OperationContract]
-        ServiceReturn ConfigGetNotificationSettings(string sessionToken, int notificationType,
-            out NotificationSetting notificationSetting);
+        ServiceReturn ConfigGetNotificationSettings(int notificationType, out NotificationSetting notificationSetting);
 
         /// <summary>
         /// Email and event-log settings are always created together, and each gets its own returned
         /// id.
         /// </summary>
         [OperationContract]
-        ServiceReturn ConfigCreateNotificationSetting(string sessionToken,
-            NotificationSetting emailNotificationSetting, NotificationSetting eventLogNotificationSetting,
-            out string emailNotificationSettingsId, out string eventLogNotificationSettingsId);
+        ServiceReturn ConfigCreateNotificationSetting(NotificationSetting emailNotificationSetting, NotificationSetting eventLogNotificationSetting, out string emailNotificationSettingsId, out string eventLogNotificationSettingsId);
 
         [OperationContract]
-        ServiceReturn ConfigUpdateNotificationSetting(string sessionToken,
-            NotificationSetting emailNotificationSetting, NotificationSetting eventLogNotificationSetting,
-            out bool success);
+        ServiceReturn ConfigUpdateNotificationSetting(NotificationSetting emailNotificationSetting, NotificationSetting eventLogNotificationSetting, out bool success);
 
         [OperationContract]
         ServiceReturn ConfigGetBackupLocation(string sessionToken, string backupLocationId, out BackupLocation backupLocation);
@@ -432,9 +384,6 @@ namespace Lannoto.Services.Agent.Interface
 
         [OperationContract]
         ServiceReturn<bool> ConfigDataGetDataVerificationSettings(string sessionToken);
-
-        [OperationContract]
-        ServiceReturn ConfigDataSetDataVerificationSettings(string sessionToken, bool backupHealthMonitorEnabled);
 
         /// <summary>
         /// The concurrency value is not validated by the contract. Zero or negative values are
@@ -447,12 +396,21 @@ namespace Lannoto.Services.Agent.Interface
         ServiceReturn SetHostMaxOffsiteConcurrency(string sessionToken, string hostId, int maxConcurrency);
 
         [OperationContract]
-        ServiceReturn ConfigGetOffsiteCopySettings(string sessionToken, out OffsiteCopySetting offsiteCopySetting);
+        ServiceReturn ConfigGetOffsiteCopySettings(out OffsiteCopySetting offsiteCopySetting);
 
         [OperationContract]
-        ServiceReturn ConfigSetMultipleOffsiteCopiesEnabled(string sessionToken, bool multipleOffsiteCopiesEnabled);
+        ServiceReturn ConfigSetMultipleOffsiteCopiesEnabled(bool multipleOffsiteCopiesEnabled);
 
         [OperationContract]
-        ServiceReturn ConfigGetAssignedOffsitePoolsForVm(string sessionToken, string virtualMachineId, out List<string> offsitePoolIds);
+        ServiceReturn ConfigGetAssignedOffsitePoolsForVm(string virtualMachineId, out List<string> offsitePoolIds);
+
+        [OperationContract]
+        ServiceReturn ConfigTurnOffAutoConfiguration(out bool success, bool validateCreds = false, Lannoto.Contracts.Dto.SecurityChallengeCredentialsBrief securityChallengeCredentialsBrief = null);
+
+        [OperationContract]
+        ServiceReturn ConfigUpdateAutoConfiguration(Lannoto.Contracts.Dto.UpdateAutoConfigSettingsRequestBrief autoconfigSettingsRequestBrief, out bool success);
+
+        [OperationContract]
+        ServiceReturn UpsertRetentionPoliciesAutoConfig(Lannoto.Contracts.Dto.UpdateRetentionPoliciesRequestBrief updateRetentionPoliciesRequestBrief, out bool success, bool validateEncKey = false, bool skipValidation = false);
     }
 }

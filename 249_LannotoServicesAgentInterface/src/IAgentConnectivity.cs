@@ -7,32 +7,24 @@ using System.ServiceModel;
 namespace Lannoto.Services.Agent.Interface
 {
     /// <summary>
-    /// Session and host-connection contract. RegisterConnection issues the session token that every
-    /// other operation here needs, except TestConnection and CheckForPersistentSession.
+    /// Session and host-connection contract. RegisterConnection issues the session token that the
+    /// operations here that take one need.
     /// </summary>
     [ServiceContract]
     public interface IAgentConnectivity
     {
-        [OperationContract]
-        ServiceReturn TestConnection();
-
-        [OperationContract]
-        ServiceReturn CheckForPersistentSession(string identifier, out AgentServiceSessionData persistentSession);
-
         /// <summary>
         /// The credentials travel in plain string parameters, so how well they are protected
         /// depends on the binding's security settings.
         /// </summary>
         [OperationContract]
-        ServiceReturn TestConnectionToMachine(string sessionToken, string machineIpAddressOrName, string userName,
-            string password, string domain, out HostConnectionResponse hostConnectionResponse);
+        ServiceReturn TestConnectionToMachine(string machineIpAddressOrName, string userName, string password, string domain, out HostConnectionResponse hostConnectionResponse);
 
         [OperationContract]
-        ServiceReturn TestBackupAgentConnection(string sessionToken, string backupAgentId);
+        ServiceReturn TestBackupAgentConnection(string backupAgentId);
 
         [OperationContract]
-        ServiceReturn TestMachineConnectionStatus(string sessionToken, HostBase host,
-            out HostConnectionResponse hostConnectionResponse);
+        ServiceReturn TestMachineConnectionStatus(HostBase host, out HostConnectionResponse hostConnectionResponse);
 
         [OperationContract]
         ServiceReturn IsAgentInstalled(string sessionToken, string machineIpAddressOrName, string userName,
@@ -40,13 +32,13 @@ namespace Lannoto.Services.Agent.Interface
             string domain, out bool installed);
 
         [OperationContract]
-        ServiceReturn Authenticate(string sessionToken, HostBase host, out string authenticationToken);
+        ServiceReturn Authenticate(HostBase host, out string authenticationToken);
 
         [OperationContract]
         ServiceReturn AuthenticateAndSaveBackupAgentToken(string sessionToken, HostBase host);
 
         [OperationContract]
-        ServiceReturn IsSubAgentUpToDate(string sessionToken, HostBase host, out bool upToDate);
+        ServiceReturn IsSubAgentUpToDate(HostBase host, out bool upToDate);
 
         /// <summary>
         /// Both creates and renews a session. oldSessionToken allows an existing session to be
@@ -54,13 +46,7 @@ namespace Lannoto.Services.Agent.Interface
         /// mismatch, so a client can explain why it was refused.
         /// </summary>
         [OperationContract]
-        ServiceReturn RegisterConnection(string domain, string username, string password,
-            string clientProtocolVersion,
-            string oldSessionToken, AgentServiceSessionType agentServiceSessionType,
-            bool makeConnectionPersistent,
-            bool isPersistentConnection, out AgentServiceSessionData agentServiceSessionData,
-            out string otherIpConnected, out string protocolVersionRequired,
-            out string currentAgentProductVersion);
+        ServiceReturn RegisterConnection(string domain, string username, string password, string clientProtocolVersion, string oldSessionToken, Lannoto.Contracts.Interfaces.ServiceSessionType agentServiceSessionType, bool makeConnectionPersistent, out Lannoto.Contracts.Interfaces.ServiceSessionData agentServiceSessionData, out string otherIpConnected, out string protocolVersionRequired, out string currentAgentProductVersion);
 
         /// <summary>
         /// By default, persistent connections are removed too. Pass false to end only this session.
@@ -68,13 +54,10 @@ namespace Lannoto.Services.Agent.Interface
         [OperationContract]
         ServiceReturn UnregisterConnection(string sessionToken, bool removePersistentConnections = true);
 
-        /// <summary>
-        /// Keeps the session alive and must be called periodically.
-        /// </summary>
-        [OperationContract]
-        ServiceReturn PollConnection(string sessionToken);
-
         [OperationContract]
         ServiceReturn GetAgentMachineName(string sessionToken, out string agentMachineName);
+
+        [OperationContract]
+        void UpdateConsoleConnectionStatus(bool connected);
     }
 }

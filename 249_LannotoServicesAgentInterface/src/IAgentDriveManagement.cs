@@ -10,27 +10,20 @@ using S3BackupLocation = Lannoto.Contracts.Data.Config.S3BackupLocation;
 namespace Lannoto.Services.Agent.Interface
 {
     /// <summary>
-    /// Drive and location operations. Each call takes the session token first, like every contract
-    /// here, and reports its outcome through the returned ServiceReturn.
+    /// Drive and location operations. Each call reports its outcome through the returned
+    /// ServiceReturn.
     /// </summary>
     [ServiceContract]
     public interface IAgentDriveManagement
     {
         [OperationContract]
-        ServiceReturn GetConnectedLocalDrives(string sessionToken, Host host,
-          out List<LocalBackupLocation> driveList);
+        ServiceReturn GetConnectedLocalDrives(HostBase host, out List<LocalBackupLocation> driveList);
 
         /// <summary>
         /// The status type is named in full because the namespaces imported here do not supply it.
         /// </summary>
         [OperationContract]
-        ServiceReturn GetBackupLocationStatus(string sessionToken, HostBase host,
-            BackupLocation backupLocation,
-           out Lannoto.Contracts.Data.LocationManagement.BackupLocationStatus
-            backupLocationStatus);
-
-        [OperationContract]
-        ServiceReturn RetrieveS3Regions(string sessionToken, S3BackupLocation.S3BackupLocationType s3BackupLocationType, out List<KeyValuePair<string, string>> regions);
+        ServiceReturn GetBackupLocationStatus(HostBase host, BackupLocation backupLocation, out Lannoto.Contracts.Data.LocationManagement.BackupLocationStatus backupLocationStatus, bool CanDoPartialValidation = false);
 
         /// <summary>
         /// The two flags are passed through unchanged; what they do to the share is decided by the

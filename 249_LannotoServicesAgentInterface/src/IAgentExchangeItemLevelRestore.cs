@@ -15,151 +15,76 @@ namespace Lannoto.Services.Agent.Interface
     public interface IAgentExchangeItemLevelRestore
     {
         [OperationContract]
-        ServiceReturn GetExchangeSubfolders(
-                string sessionToken,
-                Host host, 
-                string nodeId,
-                Guid exchangeSessionToken,
-                out List<ExchangeTreeNode> exchangeTreeNodeList
-            );
+        ServiceReturn GetExchangeSubfolders(string sessionToken, string connectedHostId, string nodeId, Guid exchangeSessionToken, out List<ExchangeTreeNode> exchangeTreeNodeList);
 
         /// <summary>
         /// Items are read as a window, from startItem for count entries, out of the previews that
         /// RequestPreviewItems asked for.
         /// </summary>
         [OperationContract]
-        ServiceReturn ExchangeItemLevelRestoreRetrievePreviewItems(
-                string sessionToken,
-                Host host, 
-                int startItem,
-                int count,
-                out List<ExchangePreview> exchangePreviewList,
-                Guid exchangeSessionToken);
+        ServiceReturn ExchangeItemLevelRestoreRetrievePreviewItems(string sessionToken, string connectedHostId, int startItem, int count, out List<ExchangePreview> exchangePreviewList, Guid exchangeSessionToken);
 
         /// <summary>
         /// This starts the preview load, and RetrievePreviewItems collects the results afterward.
         /// </summary>
         [OperationContract]
-        ServiceReturn ExchangeItemLevelRestoreRequestPreviewItems(
-                string sessionToken,
-                Host host, 
-                string n,
-                out bool success,
-                Guid exchangeSessionToken);
+        ServiceReturn ExchangeItemLevelRestoreRequestPreviewItems(string sessionToken, string hostId, string n, out bool success, Guid exchangeSessionToken);
 
         /// <summary>
         /// This asks for the child nodes, and RetrieveTreeNodes collects them afterward.
         /// </summary>
         [OperationContract]
-        ServiceReturn ExchangeItemLevelRestoreRequestTreeSubNodes(
-                string sessionToken,
-                Host host, 
-                string nodeId,
-                out bool success,
-                Guid exchangeSessionToken);
+        ServiceReturn ExchangeItemLevelRestoreRequestTreeSubNodes(string sessionToken, string hostId, string nodeId, out bool success, Guid exchangeSessionToken);
 
         /// <summary>
         /// This works as an acknowledgement cursor. Pass the newAcknowledgement from the last call
         /// as lastAcknowledgement on the next, and at most max nodes come back per call.
         /// </summary>
         [OperationContract]
-        ServiceReturn ExchangeItemLevelRestoreRetrieveTreeNodes(
-                string sessionToken,
-                Host host, 
-                int max,
-                long lastAcknowledgement,
-                out long newAcknowledgement,
-                out List<ExchangeTreeNode> exchangeTreeNodeList,
-                Guid exchangeSessionToken);
+        ServiceReturn ExchangeItemLevelRestoreRetrieveTreeNodes(string sessionToken, string hostId, int max, long lastAcknowledgement, out long newAcknowledgement, out List<ExchangeTreeNode> exchangeTreeNodeList, Guid exchangeSessionToken);
 
         [OperationContract]
-        ServiceReturn ExchangeItemLevelRestoreExtract(
-                string sessionToken,
-                Host host, 
-                string path,
-                out bool success,
-                Guid exchangeSessionToken);
+        ServiceReturn ExchangeItemLevelRestoreExtract(string sessionToken, string connectedHostId, string path, out bool success, Guid exchangeSessionToken);
 
         [OperationContract]
-        ServiceReturn ExchangeItemLevelRestoreGetFullEmail(
-                string sessionToken,
-                Host host, 
-                ExchangeItemID e,
-                out ExchangeEmail exchangeEmail,
-                Guid exchangeSessionToken);
+        ServiceReturn ExchangeItemLevelRestoreGetFullEmail(string sessionToken, string connectedHostId, ExchangeItemID e, out ExchangeEmail exchangeEmail, Guid exchangeSessionToken);
 
         /// <summary>
         /// Poll this call while an extraction runs, and stop it with CancelExtraction.
         /// </summary>
         [OperationContract]
-        ServiceReturn ExchangeItemLevelRestoreGetExtractionProgress(
-                string sessionToken,
-                Host host, 
-                out ExchangeExtractionProgress exchangeExtractionProgress,
-                Guid exchangeSessionToken);
+        ServiceReturn ExchangeItemLevelRestoreGetExtractionProgress(string sessionToken, string hostId, out ExchangeExtractionProgress exchangeExtractionProgress, Guid exchangeSessionToken);
 
         [OperationContract]
-        ServiceReturn ExchangeItemLevelRestoreCancelExtraction(
-                string sessionToken,
-                Host host, 
-                out bool success,
-                Guid exchangeSessionToken);
+        ServiceReturn ExchangeItemLevelRestoreCancelExtraction(string sessionToken, string connectedHostId, out bool success, Guid exchangeSessionToken);
 
         /// <summary>
         /// This queues items for extraction without starting it. ResetExtractionList empties the
         /// queue.
         /// </summary>
         [OperationContract]
-        ServiceReturn ExchangeQueueExtractItems(
-                string sessionToken,
-                Host host, 
-                List<ExchangeItemID> items,
-                Guid exchangeSessionToken);
+        ServiceReturn ExchangeQueueExtractItems(string sessionToken, string connectedHostId, List<ExchangeItemID> items, Guid exchangeSessionToken);
 
         [OperationContract]
-        ServiceReturn ExchangeItemLevelRestoreReset(
-                string sessionToken,
-                Host host,
-                out bool success);
+        ServiceReturn ExchangeItemLevelRestoreReset(string sessionToken, string connectedHostId, out bool success);
 
         [OperationContract]
-        ServiceReturn ExchangeItemLevelRestoreDispose(
-                string sessionToken,
-                Host host,
-                out bool success);
+        ServiceReturn ExchangeItemLevelRestoreDispose(string sessionToken, string connectedHostId, out bool success);
 
         [OperationContract]
-        ServiceReturn ExchangeItemLevelRestoreResetExtractionList(
-                string sessionToken,
-                Host host,
-                Guid exchangeSessionToken);
+        ServiceReturn ExchangeItemLevelRestoreResetExtractionList(string sessionToken, string connectedHostId, Guid exchangeSessionToken);
 
         [OperationContract]
-        ServiceReturn ExchangeItemLevelRestoreSortActiveMailList(
-                string sessionToken,
-                Host host,
-                ExchangeColumn column,
-                bool isAscending,
-                Guid exchangeSessionToken);
+        ServiceReturn ExchangeItemLevelRestoreSortActiveMailList(string sessionToken, string connectedHostId, ExchangeColumn column, bool isAscending, Guid exchangeSessionToken);
 
         /// <summary>
         /// The name is misspelled, but it is the WCF operation name, so renaming it breaks existing
         /// clients.
         /// </summary>
         [OperationContract]
-        ServiceReturn ExchangeItemLevelResotreGetCurrentMailboxCount(
-                string sessionToken,
-                Host host,
-                Guid exchangeSessionToken,
-                out int currentMailboxCount);
+        ServiceReturn ExchangeItemLevelResotreGetCurrentMailboxCount(string sessionToken, string hostId, Guid exchangeSessionToken, out int currentMailboxCount);
 
-        /// <summary>
-        /// This opens the Exchange session, and its out Guid keys every later call. The password is
-        /// sent as plain text in the message.
-        /// </summary>
         [OperationContract]
-        ServiceReturn ExchangeItemLevelRestoreInitializeStreamV7(string sessionToken, Host host, string restoreAdditionalInformation, 
-            string vmSystemGuid, string backupDrivePath, string customerId, DateTime timestamp, string edbLocation, bool encrypted, 
-            string password, bool isHyperV, BackupLocation backupLocation, string clusterId, out Guid exchangeSessionToken);
+        ServiceReturn ExchangeItemLevelRestoreInitializeStream(string sessionToken, string connectedHostId, string restoreAdditionalInformation, string vmSystemGuid, string backupDrivePath, string customerId, DateTime timestamp, string edbLocation, bool encrypted, string password, HostType hostType, BackupLocation backupLocation, string clusterId, out Guid exchangeSessionToken);
     }
 }

@@ -17,9 +17,9 @@ namespace Lannoto.Services.Agent.Interface
         /// parentPath and folderName themselves.
         /// </summary>
         [OperationContract]
-        ServiceReturn CreateNewDirectory(string sessionToken, Host host, string parentPath, string folderName, out string newFolderPath);
+        ServiceReturn CreateNewDirectory(HostBase host, string parentPath, string folderName, out string newFolderPath);
 
         [OperationContract]
-        ServiceReturn GetSubDirectories(string sessionToken, Host host, string directoryPath, bool ignoreHiddenOrSystem, out List<LannotoDirectoryInfo> subDirectories);
+        ServiceReturn GetSubDirectories(HostBase host, string directoryPath, bool ignoreHiddenOrSystem, out List<LannotoDirectoryInfo> subDirectories);
     }
 }

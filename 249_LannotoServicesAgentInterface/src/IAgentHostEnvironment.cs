@@ -20,47 +20,37 @@ namespace Lannoto.Services.Agent.Interface
     public interface IAgentHostEnvironment
     {
         [OperationContract]
-        ServiceReturn GetCluster(string sessionToken, Host host,
-            out HostCluster hostCluster);
+        ServiceReturn GetCluster(HostBase host, out HostCluster hostCluster);
 
         [OperationContract]
-        ServiceReturn GetVirtualMachineDisks(string sessionToken, HostBase host,
-            VirtualMachine virtualMachine, out List<VirtualDisk> disks);
+        ServiceReturn GetVirtualMachineDisks(HostBase host, VirtualMachine virtualMachine, out List<VirtualDisk> disks);
 
         /// <summary>
         /// Each out flag reports one connection. On failure, failureReason explains why, and
         /// hostName is the name the host reported.
         /// </summary>
         [OperationContract]
-        ServiceReturn TestHostConnection(string sessionToken,
-            HostBase host, ConnectionsToTest connectionsToTest,
-            out bool successfulConnectionManagementConsole,
-            out bool successfulConnectionHypervisor, out FailedHostConnectionReason failureReason, out string hostName);
+        ServiceReturn TestHostConnection(HostBase host, ConnectionsToTest connectionsToTest, out bool successfulConnectionManagementConsole, out bool successfulConnectionHypervisor, out FailedHostConnectionReason failureReason, out string hostName, bool skipFullValidation = false);
 
         [OperationContract]
-        ServiceReturn GetVirtualMachineCount(string sessionToken,
-            HostBase host, out int count);
+        ServiceReturn GetVirtualMachineCount(string sessionToken, string hostId, out int count);
         [OperationContract]
         ServiceReturn<int> GetVirtualMachineWithCdpCount(string sessionToken);
         [OperationContract]
-        ServiceReturn GetHostDatastores(string sessionToken,
-            Host host, out List<string> datastores);
+        ServiceReturn GetHostDatastores(HostBase host, out List<string> datastores);
 
         /// <summary>
         /// Hosts are used as dictionary keys. Over WCF, a dictionary keyed by a complex type
         /// depends on how HostBase serializes.
         /// </summary>
         [OperationContract]
-        ServiceReturn GetHostsDatastores(string sessionToken,
-            out Dictionary<HostBase, List<string>> hostsDatastores);
+        ServiceReturn GetHostsDatastores(out Dictionary<HostBase, List<string>> hostsDatastores);
 
         [OperationContract]
-        ServiceReturn GetManagementServerAddress(string sessionToken,
-            Host host, out string managementServerAddress);
+        ServiceReturn GetManagementServerAddress(HostBase host, out string managementServerAddress);
 
         [OperationContract]
-        ServiceReturn DiscoverEnvironment(string sessionToken, HostBase host,
-            out List<Host> hosts);
+        ServiceReturn DiscoverEnvironment(HostBase host, out List<Host> hosts);
         
         [OperationContract]
         ServiceReturn DeleteVirtualMachine(string sessionToken, Host host,
@@ -71,8 +61,7 @@ namespace Lannoto.Services.Agent.Interface
             string vmSystemId, out bool exists);
 
         [OperationContract]
-        ServiceReturn GetHostExternalIdentifier(string sessionToken, HostBase host,
-            out HostExternalIdentifier hostExternalIdentifier);
+        ServiceReturn GetHostExternalIdentifier(HostBase host, out HostExternalIdentifier hostExternalIdentifier);
         
         [OperationContract]
         ServiceReturn<HostOperatingSystemType> GetHostOperatingSystemType(string sessionToken,
@@ -83,14 +72,15 @@ namespace Lannoto.Services.Agent.Interface
         /// registered. Plain-text credentials cross the wire.
         /// </summary>
         [OperationContract]
-        ServiceReturn IsWindows10(string sessionToken,
-            HostType hostType, string hostAddress, string username, string password);
+        ServiceReturn IsWindows10(HostType hostType, string hostAddress, string username, string password);
 
-        /// <summary>
-        /// The parameter name is misspelled, but callers that bind by the parameter name depend on
-        /// it.
-        /// </summary>
         [OperationContract]
-        ServiceReturn IsAzureStackHci(string sessiontToken, Host host);
+        bool IsAzureStackHci(HostBase host);
+
+        [OperationContract]
+        ServiceReturn CheckVmWareIssue(out bool showVmWareIssue);
+
+        [OperationContract]
+        ServiceReturn GetProxmoxFleecingStorage(HostBase host, out List<string> fleecingStorages);
     }
 }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using Lannoto.Contracts.Data.Installers;
 using Lannoto.Contracts.Data.Services;
+using Lannoto.Vmb.SharedContracts.Data.Config;
 
 namespace Lannoto.Services.Agent.Interface
 {
@@ -17,24 +18,22 @@ namespace Lannoto.Services.Agent.Interface
         /// alongside it.
         /// </summary>
         [OperationContract]
-        ServiceReturn InstallBackupAgent(string sessionToken, string node,
-            string domain, string userName, string password,
-            out bool cancelled, string callbackToken, string hostId, out OperationCancelledReason cancelledReason);
+        ServiceReturn InstallBackupAgent(string node, string domain, string userName, string password, out bool cancelled, string callbackToken, string hostId, out OperationCancelledReason cancelledReason);
 
         [OperationContract]
-        ServiceReturn UninstallBackupAgent(string sessionToken, string node,
-            string domain, string userName, string password,
-            out bool cancelled, string callbackToken, string hostId, out OperationCancelledReason cancelledReason);
+        ServiceReturn UninstallBackupAgent(string node, string domain, string userName, string password, out bool cancelled, string callbackToken, string hostId, out OperationCancelledReason cancelledReason);
 
         [OperationContract]
-        ServiceReturn InstallGuestAgent(string sessionToken,
-                List<VssAgentInstallParameters> installInstructions);
+        ServiceReturn InstallGuestAgent(List<VssAgentInstallParameters> installInstructions);
 
         /// <summary>
         /// The checksum and thumbprint let the agent check the upgrade package before installing
         /// it.
         /// </summary>
         [OperationContract]
-        ServiceReturn UpgradeAgent(string sessionToken, string version, string checksum, string thumbprint);
+        ServiceReturn UpgradeAgent(string version, string checksum, string thumbprint);
+
+        [OperationContract]
+        ServiceReturn InstallHypervisorAgent(HostBase host);
     }
 }

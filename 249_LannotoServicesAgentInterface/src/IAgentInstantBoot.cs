@@ -16,43 +16,35 @@ namespace Lannoto.Services.Agent.Interface
     public interface IAgentInstantBoot
     {
         [OperationContract]
-        ServiceReturn InstantBootStartSession(string sessionToken, Host host,
-            VirtualMachine virtualMachine,
-            InstantBootParameters instantBootParameters,
-            out string instantBootSessionId);
+        ServiceReturn InstantBootStartSession(HostBase host, VirtualMachineBase virtualMachine, InstantBootParameters instantBootParameters, out string instantBootSessionId);
 
         /// <summary>
         /// This keeps the booted VM. DiscardVm drops it instead. A session takes one of the two,
         /// then EndSession.
         /// </summary>
         [OperationContract]
-        ServiceReturn InstantBootMakeLiveVm(string sessionToken,
-            string instantBootSessionId);
+        ServiceReturn InstantBootMakeLiveVm(string instantBootSessionId);
 
         [OperationContract]
-        ServiceReturn InstantBootDiscardVm(string sessionToken,
-            string instantBootSessionId);
+        ServiceReturn InstantBootDiscardVm(string instantBootSessionId);
 
         [OperationContract]
-        ServiceReturn InstantBootGetSessionStatus(string sessionToken,
-            string instantBootSessionId, out InstantBootStatus instantBootStatus);
+        ServiceReturn InstantBootGetSessionStatus(string instantBootSessionId, out InstantBootStatus instantBootStatus);
 
         [OperationContract]
-        ServiceReturn InstantBootGetSessionsStatuses(string sessionToken,
-            out Dictionary<string, InstantBootData> instantBootData);
+        ServiceReturn InstantBootGetSessionsStatuses(out Dictionary<string, InstantBootData> instantBootData);
 
 
         [OperationContract]
-        ServiceReturn InstantBootEndSession(string sessionToken,
-            string instantBootSessionId);
+        ServiceReturn InstantBootEndSession(string instantBootSessionId);
         
         /// <summary>
         /// Check this before calling InstantBootRetry on a session that has failed.
         /// </summary>
         [OperationContract]
-        ServiceReturn InstantBootIsRetryable(string sessionToken, string instantBootSessionId, out bool isRetryable);
+        ServiceReturn InstantBootIsRetryable(string instantBootSessionId, out bool isRetryable);
         
         [OperationContract]
-        ServiceReturn InstantBootRetry(string sessionToken, string instantBootSessionId);
+        ServiceReturn InstantBootRetry(string instantBootSessionId);
     }
 }

@@ -12,18 +12,18 @@ namespace Lannoto.Services.Agent.Interface
     public interface IAgentJobManagement
     {
         [OperationContract]
-        ServiceReturn AddJob(string sessionToken, Job job);
+        ServiceReturn AddJob(Job job);
         
         [OperationContract]
-        ServiceReturn AddJobList(string sessionToken, List<Job> jobs);
+        ServiceReturn AddJobList(List<Job> jobs);
 
         [OperationContract]
-        ServiceReturn AbortJob(string sessionToken, string jobId);
+        ServiceReturn AbortJob(string jobId);
 
         /// <summary>
         /// This runs on a single backup location, given by its id.
         /// </summary>
         [OperationContract]
-        ServiceReturn StartRdfShrink(string sessionToken, string backupLocationId);
+        ServiceReturn StartRdfShrink(string backupLocationId);
     }
 }

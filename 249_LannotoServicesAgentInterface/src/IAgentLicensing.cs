@@ -13,115 +13,114 @@ namespace Lannoto.Services.Agent.Interface
     using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails;
 
     /// <summary>
-    /// WCF contract for licence work on hosts, virtual machines and the licence store. Every
-    /// operation except none takes a session token first, and results travel in a ServiceReturn,
-    /// with extra values in out parameters.
+    /// WCF contract for licence work on hosts, virtual machines and the licence store. Results
+    /// travel in a ServiceReturn, with extra values in out parameters.
     /// </summary>
     [ServiceContract]
 	public interface IAgentLicensing
 	{
 		[OperationContract]
-		ServiceReturn GenerateAndAssignTrialKey(string sessionToken, HostBase host, out LicenseDetails licenseDetails);
+		ServiceReturn GenerateAndAssignTrialKey(HostBase host, out LicenseDetails licenseDetails);
 
 		/// <summary>
 		/// Each tuple pairs a host with its failure reason and its details, so callers can show why
 		/// a key cannot be used without a second call per host.
 		/// </summary>
 		[OperationContract]
-		ServiceReturn<List<(HostBase host, CannotUseLicenseKeyReason failureReason, LicenseDetails licenseDetails)>> GetLicenseDetailsForHosts(string sessionToken, bool verifyKey);
+		List<(HostBase host, CannotUseLicenseKeyReason failureReason, LicenseDetails licenseDetails)> GetLicenseDetailsForHosts(bool verifyKey);
 
 		/// <summary>
 		/// Failure reasons come back through an out parameter rather than the ServiceReturn, so
 		/// callers must read both to know why a key was refused.
 		/// </summary>
 		[OperationContract]
-		ServiceReturn GetLicenseDetailsForHost(string sessionToken, HostBase host, bool verifyKey, out LicenseDetails licenseDetails, out CannotUseLicenseKeyReason failureReason);
+		ServiceReturn GetLicenseDetailsForHost(string hostId, bool verifyKey, out LicenseDetails licenseDetails, out CannotUseLicenseKeyReason failureReason);
 
 		[OperationContract]
-		ServiceReturn<List<LicenseDetails>> GetLicenseDetailsForAllHost(string sessionToken, bool verifyKey);
+		ServiceReturn<List<LicenseDetails>> GetLicenseDetailsForAllHost(bool verifyKey);
 
 		[OperationContract]
-		ServiceReturn AssignLicenseKeyToHost(string sessionToken, HostBase host, string signedLicenseKey, out CannotUseLicenseKeyReason failureReason);
+		ServiceReturn AssignLicenseKeyToHost(HostBase host, string signedLicenseKey, out CannotUseLicenseKeyReason failureReason);
 
 		[OperationContract]
-		ServiceReturn UnassignLicenseKeyFromHost(string sessionToken, HostBase host);
+		ServiceReturn UnassignLicenseKeyFromHost(HostBase host);
 
 		[OperationContract]
-		ServiceReturn<CheckForUpdateDetails> CheckForUpdate(string sessionToken, bool manualCheck);
+		ServiceReturn<CheckForUpdateDetails> CheckForUpdate(bool manualCheck);
 
 		[OperationContract]
-		ServiceReturn NotifyHostPushed(string sessionToken, List<Host> hosts);
+		ServiceReturn NotifyHostPushed(string sessionToken, List<HostBase> hosts);
 
 		/// <summary>
 		/// Both the outcome and the result object are returned, so callers check the ServiceReturn
 		/// before trusting licenseResult.
 		/// </summary>
 		[OperationContract]
-		ServiceReturn SafeSmaExpiryCheck(string sessionToken, List<SmaLicenseApBrief> licensing, out SmaLicenseCheckResultApBrief licenseResult);
+		ServiceReturn SafeSmaExpiryCheck(List<SmaLicenseApBrief> licensing, out SmaLicenseCheckResultApBrief licenseResult);
 
 		[OperationContract]
-		ServiceReturn<List<LicenseAssignments>> GetLicensesAssignments(string sessionToken);
+		ServiceReturn<List<LicenseAssignments>> GetLicensesAssignments();
 
 		#region Perpetual
 
 		[OperationContract]
-		ServiceReturn<List<LicenseDetails>> GetLicenses(string sessionToken, bool validate);
+		List<LicenseDetails> GetLicenses(bool validate);
 
 		[OperationContract]
-		ServiceReturn<LicenseDetails> GetLicenseDetailsForLicenseKey(string sessionToken, string licenseKey, out CannotUseLicenseKeyReason failureReason);
+		ServiceReturn<LicenseDetails> GetLicenseDetailsForLicenseKey(string licenseKey, out CannotUseLicenseKeyReason failureReason);
 
 		[OperationContract]
-		ServiceReturn AddPerpetualLicense(string sessionToken, string signedLicenseKey, out CannotUseLicenseKeyReason failureReason);
+		ServiceReturn AddPerpetualLicense(string signedLicenseKey, out CannotUseLicenseKeyReason failureReason);
 
 		[OperationContract]
-		ServiceReturn AddSubscriptionLicense(string sessionToken, SubscriptionLicenseDetails subscriptionLicenseDetails, out CannotUseLicenseKeyReason failureReason);
+		ServiceReturn AddSubscriptionLicense(SubscriptionLicenseDetails subscriptionLicenseDetails, out CannotUseLicenseKeyReason failureReason);
 
 		[OperationContract]
-		ServiceReturn RemoveLicense(string sessionToken, string licenseKey);
+		ServiceReturn RemoveLicense(string licenseKey);
 
 		#endregion
 
 		#region Subscription
 
 		[OperationContract]
-		ServiceReturn ResetSubscriptionLicenseUsage(string sessionToken, string licenseKey);
+		ServiceReturn ResetSubscriptionLicenseUsage(string licenseKey);
 
 		/// <summary>
 		/// The returned bool carries the auto-renew state after the toggle.
 		/// </summary>
 		[OperationContract]
-		ServiceReturn<bool> ToggleAutoRenew(string sessionToken, string licenseKey);
+		ServiceReturn<bool> ToggleAutoRenew(string licenseKey);
 
 		[OperationContract]
-		ServiceReturn SetSubscriptionLicenseAsDefault(string sessionToken, string licenseKey);
+		ServiceReturn SetSubscriptionLicenseAsDefault(string licenseKey);
 
 		[OperationContract]
-		ServiceReturn<LicensingUrls> GetLicensingUrls(string sessionToken);
+		ServiceReturn<LicensingUrls> GetLicensingUrls();
 
 		#endregion
 
 		#region Per-VM
 
 		[OperationContract]
-		ServiceReturn GetLicenseDetailsForVirtualMachine(string sessionToken, string virtualMachineLicenseId, out LicenseDetails licenseDetailsResult, out CannotUseLicenseKeyReason failureReason);
+		ServiceReturn GetLicenseDetailsForVirtualMachine(string virtualMachineLicenseId, out LicenseDetails licenseDetailsResult, out CannotUseLicenseKeyReason failureReason);
 
 		/// <summary>
 		/// Virtual machines and their hosts are passed as two separate lists for one licence key.
 		/// </summary>
 		[OperationContract]
-		ServiceReturn AssignLicenseKeyToVirtualMachines(string sessionToken, List<VirtualMachineDetailsForLicenseAssignment> virtualMachinesForAssigning, List<HostDetailsForLicenseAssignment> hostsForAssing, string licenseKey);
+		ServiceReturn AssignLicenseKeyToVirtualMachines(List<VirtualMachineDetailsForLicenseAssignment> virtualMachinesForAssigning, List<HostDetailsForLicenseAssignment> hostsForAssing, string licenseKey);
 
 		[OperationContract]
-		ServiceReturn UnassignLicenseKeyFromVirtualMachines(string sessionToken, VirtualMachineDetailsForLicenseAssignment virtualMachineDetails, HostDetailsForLicenseAssignment hostDetails, string licenseKey);
+		ServiceReturn UnassignLicenseKeyFromVirtualMachines(VirtualMachineDetailsForLicenseAssignment virtualMachineDetails, HostDetailsForLicenseAssignment hostDetails, string licenseKey);
 
 		[OperationContract]
-		ServiceReturn<NewSubscriptionLicenseDetailsBrief> GetNewSubscriptionLicense(string sessionToken);
+		ServiceReturn<Lannoto.Contracts.Dto.NewSubscriptionLicenseDetailsBrief> GetNewSubscriptionLicense();
 
 		[OperationContract]
-		ServiceReturn StartNewSubscriptionLicenseCheck(string sessionToken);
+		ServiceReturn StartNewSubscriptionLicenseCheck();
 		
 		[OperationContract]
-		ServiceReturn RemoveSubscriptionLicenseAsDefault(string sessionToken, string licenseKey);
+		ServiceReturn RemoveSubscriptionLicenseAsDefault(string licenseKey);
 		#endregion
 	}
 }

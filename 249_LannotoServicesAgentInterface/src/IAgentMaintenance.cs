@@ -38,6 +38,6 @@ namespace Lannoto.Services.Agent.Interface
 			out string jobId);
 
 		[OperationContract]
-		ServiceReturn SyncRetentionPolicies(string sessionToken, List<string> virtualMachinedbIds);
+		ServiceReturn SyncRetentionPolicies(List<string> virtualMachinedbIds);
 	}
 }

@@ -16,7 +16,7 @@ namespace Lannoto.Services.Agent.Interface
 	public interface IAgentMspLink
 	{
         [OperationContract]
-        ServiceReturn HandleSubscriptionLicense(string sessionToken, bool force);
+        ServiceReturn HandleSubscriptionLicense(bool force);
 
         [OperationContract]
         ServiceReturn IsLannotoRmmAvailable(string sessionToken, out bool isAvailable);

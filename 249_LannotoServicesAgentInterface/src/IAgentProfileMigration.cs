@@ -13,13 +13,16 @@ namespace Lannoto.Services.Agent.Interface
 		#region V8-V9
 
 		/// <summary>
-		/// Takes no session token, unlike the other agent contracts.
+		/// Takes no session token.
 		/// </summary>
 		[OperationContract]
 		ServiceReturn StartProfileMigrationTool();
 
 		[OperationContract]
 		ServiceReturn<ProfileMigrationSupport> GetV8ProfileMigrationStatus();
+
+		[OperationContract]
+		void HandleAfterMigration();
 		#endregion
 	}
 }

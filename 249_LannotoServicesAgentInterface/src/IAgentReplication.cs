@@ -22,13 +22,7 @@ namespace Lannoto.Services.Agent.Interface
 		/// the given continuous data protection frequency.
 		/// </summary>
 		[OperationContract]
-		ServiceReturn SetupReplication(
-           string sessionToken,
-           List<VirtualMachineHostDei> virtualMachineIdentifiers,
-           string replicationPoolId,
-           ReplicationTargetHostSummary targetHostDetails,
-           CdpMaxFrequency cdpFrequency,
-           string settingsReplicationTargetHostId);
+		ServiceReturn SetupReplication(List<VirtualMachineHostDei> virtualMachineIdentifiers, string replicationPoolId, ReplicationTargetHostSummary targetHostDetails, CdpMaxFrequency cdpFrequency, string settingsReplicationTargetHostId);
 		
 		/// <summary>
 		/// disableCdp defaults to false when a caller leaves it out.
@@ -45,14 +39,11 @@ namespace Lannoto.Services.Agent.Interface
 		[OperationContract]
 		ServiceReturn GetReplicationVmsBootStatus(string sessionToken, List<VirtualMachineHostDei> virtualMachineIdentifiers);
 
-		[OperationContract]
-		ServiceReturn GetVirtualMachineReplicationSummary(string sessionToken, out IEnumerable<VirtualMachineReplicationSummary> replicationSummaries);
-
 		/// <summary>
 		/// Gets all the configured replicated Virtual Machines on this Hyper V Host including those not backed up
 		/// </summary>
 		[OperationContract]
-		ServiceReturn<List<VirtualMachineReplicationSummary>> GetVirtualMachineReplicationSummaryWithUnconfigured(string sessionToken);
+		List<VirtualMachineReplicationSummary> GetVirtualMachineReplicationSummaryWithUnconfigured();
 
 		[OperationContract]
 		ServiceReturn GetRelicationVirtualMachineBackupSettings(string sessionToken, out IEnumerable<VirtualMachine> virtualMachines);

@@ -26,16 +26,10 @@ namespace Lannoto.Services.Agent.Interface
 
 		/// <summary>
 		/// totalRecords and totalRecordsDisplay are two separate counts of matching records, as
-		/// paged tables need. hostType defaults to Unknown, no host filter.
+		/// paged tables need. hostTypeList defaults to null, no host filter.
 		/// </summary>
 		[OperationContract]
-        ServiceReturn GetArchivedOperations(
-            string sessionToken,
-            ArchivedOperationsQueryParameters archivedOperationsQueryParameters,
-            out IEnumerable<ArchivedJob> archivedJobs,
-            out int totalRecords,
-            out int totalRecordsDisplay,
-			HostType hostType = HostType.Unknown);
+        ServiceReturn GetArchivedOperations(string sessionToken, ArchivedOperationsQueryParameters archivedOperationsQueryParameters, out IEnumerable<ArchivedJob> archivedJobs, out int totalRecords, out int totalRecordsDisplay, List<HostType> hostTypeList = null);
 
 		#endregion
 

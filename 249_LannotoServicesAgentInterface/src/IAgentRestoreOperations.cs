@@ -18,46 +18,29 @@ namespace Lannoto.Services.Agent.Interface
 		#region Restore Point Ops
 
 		/// <summary>
-		/// isPrimary marks whether the location is primary; only the listed configured virtual
-		/// machines are included.
+		/// Only the listed configured virtual machines are included.
 		/// </summary>
 		[OperationContract]
-		ServiceReturn GetVirtualMachinesAvailableForRestoreFromConfiguredLocation(
-            string sessionToken,
-            BackupLocation backupLocation,
-            bool isPrimary,
-            List<ClusterVmIdentifier> configuredVmsToInclude,
-            out List<VirtualMachineRestoreDetails> vmRestoreDetails);
+		ServiceReturn GetVirtualMachinesAvailableForRestoreFromConfiguredLocation(BackupLocation backupLocation, List<ClusterVmIdentifier> configuredVmsToInclude, out List<VirtualMachineRestoreDetails> vmRestoreDetails);
 
         /// <summary>
         /// Same as the configured-location lookup, but with no list of virtual machines to include.
         /// </summary>
         [OperationContract]
-        ServiceReturn GetVirtualMachinesAvailableForRestoreFromUnconfiguredLocation(
-            string sessionToken,
-            BackupLocation backupLocation,
-            bool isPrimary,
-            out List<VirtualMachineRestoreDetails> vmRestoreDetails);
+        ServiceReturn GetVirtualMachinesAvailableForRestoreFromUnconfiguredLocation(BackupLocation backupLocation, out List<VirtualMachineRestoreDetails> vmRestoreDetails);
 
 		/// <summary>
 		/// Each backup location maps to its isPrimary flag, and results come back keyed by the same
 		/// locations.
 		/// </summary>
 		[OperationContract]
-		ServiceReturn GetUnconfiguredVirtualMachinesForRestore(
-			string sessionToken,
-			Dictionary<BackupLocation, bool> backupLocations,
-			out Dictionary<BackupLocation, List<VirtualMachineRestoreDetails>> vmRestoreDetails);
+		ServiceReturn GetUnconfiguredVirtualMachinesForRestore(Dictionary<BackupLocation, bool> backupLocations, out Dictionary<BackupLocation, List<VirtualMachineRestoreDetails>> vmRestoreDetails);
 
 		/// <summary>
-		/// Restricts discovery to the given backup paths inside one location.
+		/// Discovers the restorable virtual machines inside one location.
 		/// </summary>
 		[OperationContract]
-		ServiceReturn GetRestorableVirtualMachinesFromPaths(
-			string sessionToken,
-			BackupLocation backupLocation,
-			List<string> virtualMachineBackupPaths,
-			out List<VirtualMachineRestoreDetails> vmRestoreDetails);
+		ServiceReturn GetRestorableVirtualMachinesFromPaths(BackupLocation backupLocation, out List<VirtualMachineRestoreDetails> vmRestoreDetails);
 
 		[OperationContract]
 		ServiceReturn<List<MountedDriveStatus>> GetMountedDriveStatus(string sessionToken);
@@ -67,6 +50,12 @@ namespace Lannoto.Services.Agent.Interface
 		/// </summary>
 		[OperationContract]
 		ServiceReturn UnmountDrives(string sessionToken, List<MountedDriveStatus> mountedDriveStatuses);
+
+		[OperationContract]
+		ServiceReturn GetUnconfiguredVirtualMachinesForFreeSpace(IEnumerable<BackupLocation> backupLocations, out Dictionary<BackupLocation, List<VirtualMachineRestoreDetails>> vmRestoreDetails);
+
+		[OperationContract]
+		ServiceReturn ValidateProxmoxDestinationPath(Lannoto.Contracts.Dto.HostBrief hostBrief, out bool pathExists);
 
 		#endregion
 

@@ -20,32 +20,32 @@ namespace Lannoto.Services.Agent.Interface
 	public interface IAgentVirtualMachineSummary
 	{
 		[OperationContract]
-		ServiceReturn GetVirtualMachineSummaryView(string sessionToken, out List<VirtualMachineSummary> virtualMachineSummaries);
+		List<VirtualMachineSummary> GetVirtualMachineSummaryView();
 
 		/// <summary>
 		/// Limits the summaries to the given cluster virtual-machine identifiers.
 		/// </summary>
 		[OperationContract]
-		ServiceReturn GetVirtualMachineSummary(string sessionToken, List<ClusterVmIdentifier> clusterVmIdentifiers, out IEnumerable<VirtualMachineSummary> virtualMachineSummaries);
+		IEnumerable<VirtualMachineSummary> GetVirtualMachineSummary(List<ClusterVmIdentifier> clusterVmIdentifiers = null);
 
 		[OperationContract]
-		ServiceReturn GetVirtualMachine(string sessionToken, out IEnumerable<VirtualMachineBase> virtualMachines);
+		IEnumerable<VirtualMachineBase> GetVirtualMachine();
 
 		[OperationContract]
-		ServiceReturn<VirtualMachineBase> GetVirtualMachineBase(string sessionToken, ClusterVmIdentifier clusterVmIdentifier);
+		VirtualMachineBase GetVirtualMachineBase(ClusterVmIdentifier clusterVmIdentifier);
 
 		[OperationContract]
-		ServiceReturn GetVirtualMachineSummaryByHostId(string sessionToken, string hostId, out IEnumerable<VirtualMachineSummary> virtualMachineSummaries);
+		IEnumerable<VirtualMachineSummary> GetVirtualMachineSummaryByHostId(string hostId);
 
 		/// <summary>
 		/// Per-host errors come back keyed by host id in a sorted list, so one failing host does
 		/// not hide results for the others.
 		/// </summary>
 		[OperationContract]
-		ServiceReturn DiscoverAndInsertVirtualMachines(string sessionToken, List<string> hostIds, out SortedList<string, ErrorMessage> hostErrors, bool updateVmNamesInConfig, bool isManuallyTriggered);
+		ServiceReturn DiscoverAndInsertVirtualMachines(List<string> hostIds, out SortedList<string, ErrorMessage> hostErrors, bool updateVmNamesInConfig, bool isManuallyTriggered);
 
 		[OperationContract]
-		ServiceReturn GetInfrastructureSummary(string sessionToken, out IEnumerable<InfrastructureSummary> infrastructureSummaries);
+		List<InfrastructureSummary> GetInfrastructureSummary();
 
 		[OperationContract]
 		ServiceReturn GetActiveInstantBoots(string sessionToken, out List<ActiveInstantBoot> activeInstantBoots);
@@ -54,7 +54,7 @@ namespace Lannoto.Services.Agent.Interface
         /// Lists the immutable backup locations the agent reports as at risk.
         /// </summary>
         [OperationContract]
-        ServiceReturn GetImmutableBackupLocationsAtRisk(string sessionToken, out List<ImmutableBackupLocationAtRisk> backupLocations);
+        List<ImmutableBackupLocationAtRisk> GetImmutableBackupLocationsAtRisk();
 
 	}
 }

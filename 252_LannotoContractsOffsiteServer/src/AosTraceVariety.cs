@@ -9,6 +9,11 @@ namespace Lannoto.Contracts.OffsiteServer
         , UIServiceLocal
         , UIServiceRemote
         , Replication
-        , Cmc
+        , Cmc,
+        // Names the offsite server library (264) and the UI program (204) give the remote and local UI service logs.
+        UIServiceLog = UIServiceRemote,
+        Ui = UIServiceLocal,
+        // The service program's (159) name for the main log.
+        AosRunning = Main,
     }
 }

@@ -825,7 +825,7 @@ namespace Lannoto.Management.Job.Handler
 
                 try
                 {
-                    Guid encryptedLicenseKey =
+                    string encryptedLicenseKey =
                         uow.VirtualMachines.GetVirtualMachine(job.VirtualMachineDbId, false, false).LicenseId;
 
 

@@ -103,7 +103,7 @@ namespace Lannoto.Apps.LaunchPad
 				// is chosen and the offsite one is never considered.
 				if (File.Exists(strFullPathToFileRmc))
 				{
-					executableToMigrateProfile = ProfileMigratorStarter.VmbProfileMigrator;
+					executableToMigrateProfile = ProfileMigratorStarter.VMB;
 				}
 				else
 				{
@@ -112,12 +112,12 @@ namespace Lannoto.Apps.LaunchPad
 						Tracer.Debug("Skipping V8 profile migration, as neither the VMB nor OBS Management Console executables exist", typeof(FrmLauncher), "CheckForV8ProfileMigration");
 						return false;
 					}
-					executableToMigrateProfile = ProfileMigratorStarter.ObsProfileMigrator;
+					executableToMigrateProfile = ProfileMigratorStarter.OBS;
 				}
 				ProfileFolderProvider profileFolderProvider = new ProfileFolderProvider(new ProductBrandManager(""), null);
 				WindowsServiceProvider serviceProvider = new WindowsServiceProvider();
 				ProfileMigrationProvider profileMigrationProvider = new ProfileMigrationProvider(profileFolderProvider, serviceProvider);
-				ProfileMigrationSupport profileMigrationSupport = (executableToMigrateProfile == ProfileMigratorStarter.VmbProfileMigrator) ? profileMigrationProvider.GetV8ProfileMigrationStatus() : profileMigrationProvider.GetOBSV8ProfileMigrationStatus();
+				ProfileMigrationSupport profileMigrationSupport = (executableToMigrateProfile == ProfileMigratorStarter.VMB) ? profileMigrationProvider.GetV8ProfileMigrationStatus() : profileMigrationProvider.GetOBSV8ProfileMigrationStatus();
 				// This is checked before the null test below, so a null status would throw here
 				// and be caught, which yields false.
 				if (!profileMigrationSupport.V9ConfigDatabaseConfigured)
@@ -183,8 +183,8 @@ namespace Lannoto.Apps.LaunchPad
 				return HostOperatingSystemType.WindowsServer2012;
 			case Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.WindowsServer2012R2:
 				return HostOperatingSystemType.WindowsServer2012R2;
-			case Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.WindowsServerVNext:
-			case Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.WindowsServerVNextCore:
+			case Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.WindowsServer2016:
+			case Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.WindowsServerBuild1709:
 				return HostOperatingSystemType.WindowsServerVNext;
 			default:
 				return HostOperatingSystemType.UnsupportedWindowsServer;

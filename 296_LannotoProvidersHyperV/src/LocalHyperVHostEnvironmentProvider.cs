@@ -1051,7 +1051,7 @@ namespace Lannoto.Providers.HyperV
             return VirtualMachineOperations.CheckReplicationMode(vmId, logProvider);
         }
 
-        public List<EventRecord> GetSystemLogEvents(string eventId, DateTime dateFrom)
+        public System.Collections.IList GetSystemLogEvents(string eventId, DateTime dateFrom)
         {
             // Formats the date as seven fractional digits plus two literal zeros, then the offset.
             // For example, 2 o'clock UTC gives "...T02:00:00.000000000Z" for the SystemTime

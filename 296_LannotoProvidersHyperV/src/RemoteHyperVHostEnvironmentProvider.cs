@@ -1249,7 +1249,7 @@ namespace Lannoto.Providers.HyperV
             throw new NotSupportedException();
         }
 
-        public List<System.Diagnostics.Eventing.Reader.EventRecord> GetSystemLogEvents(string eventId, DateTime dateFrom)
+        public System.Collections.IList GetSystemLogEvents(string eventId, DateTime dateFrom)
         {
             throw new NotSupportedException();
         }

@@ -15,6 +15,13 @@ namespace Lannoto.Services.Agent.CustomAuth.Interface
     [ServiceContract]
     public interface IAgentCustomAuthDataSync
     {
+        /// <summary>
+        /// The configuration cache (as JSON) that the agent keeps for this backup agent: the backup
+        /// agent downloads it on its config timer.
+        /// </summary>
+        [OperationContract]
+        ServiceReturn<string> GetConfigurationCache(string backupAgentId);
+
         [OperationContract]
         ServiceReturn<List<ArchivedJob>> GetLatestArchivedJobs(List<ClusterVmIdentifier> clusterVmIdentifiers);
 

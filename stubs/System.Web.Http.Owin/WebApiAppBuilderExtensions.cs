@@ -20,6 +20,22 @@ namespace Owin
         /// </summary>
         public static IAppBuilder UseWebApi(this IAppBuilder builder, HttpConfiguration configuration)
         {
+            // Web API looks for controllers in every loaded assembly; under Mono a type whose fields
+            // name a class Mono lacks (System.Diagnostics.Eventing.Reader) throws while it is checked,
+            // which would fail every request, so such a type is passed over.
+            configuration.Services.Replace(typeof(System.Web.Http.Dispatcher.IHttpControllerTypeResolver),
+                new System.Web.Http.Dispatcher.DefaultHttpControllerTypeResolver(type =>
+                {
+                    try
+                    {
+                        return type != null && type.IsClass && type.IsVisible && !type.IsAbstract && typeof(System.Web.Http.Controllers.IHttpController).IsAssignableFrom(type)
+                            && type.Name.Length > "Controller".Length && type.Name.EndsWith("Controller", StringComparison.OrdinalIgnoreCase);
+                    }
+                    catch (TypeLoadException)
+                    {
+                        return false;
+                    }
+                }));
             var invoker = new HttpMessageInvoker(new HttpServer(configuration));
             return builder.Use(new Func<AppFunc, AppFunc>(next => async env =>
             {
@@ -40,6 +56,7 @@ namespace Owin
                 }
                 bool isLocal = env.TryGetValue("server.IsLocal", out object local) && (bool)local;
                 request.Properties["MS_IsLocal"] = new Lazy<bool>(() => isLocal);
+                request.Properties["MS_OwinContext"] = new Microsoft.Owin.OwinContext(env);
 
                 HttpResponseMessage response = await invoker.SendAsync(request, CancellationToken.None);
                 if (request.Properties.ContainsKey("MS_NoRouteMatched"))

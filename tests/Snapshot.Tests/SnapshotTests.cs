@@ -9,6 +9,7 @@ using Lannoto.Contracts.Interfaces.VSS;
 using Lannoto.Contracts.Interfaces.VSS.Cache;
 using Lannoto.Contracts.Interfaces.VSS.Repo;
 using Lannoto.Providers.HyperCbt.Helpers;
+using Lannoto.Providers.Snapshot;
 using Lannoto.Providers.Snapshot.Operations;
 using Lannoto.Providers.SnapshotFacade;
 using Lannoto.Vmb.SharedContracts.Data.Config;
@@ -100,6 +101,48 @@ namespace Snapshot.Tests
             Assert.True(bitmap.CheckHash());
             bitmap.Bits[5] ^= 0x10;
             Assert.False(bitmap.CheckHash());
+        }
+    }
+
+    /// <summary>
+    /// The bitmap database records each volume snapshot with its set, volume, bitmap and the
+    /// snapshot before it, which CBT reads changes against.
+    /// </summary>
+    public class BitmapDatabaseTests
+    {
+        [Fact]
+        public void AVolumeSnapshotIsRecordedOnceWithItsPredecessorAndBitmap()
+        {
+            var path = Path.Combine(Path.GetTempPath(), "bitmaps-" + Guid.NewGuid() + ".db");
+            using (var database = new BitmapDatabase(path, new BlankLogProvider()))
+            {
+                database.Open(FileMode.CreateNew);
+                var volume = new Lannoto.Contracts.Data.VSS.VolumeDetail { SystemId = "volume", ClusterLabel = "" };
+                Assert.Throws<InvalidOperationException>(() => database.AddOrIgnoreSetSnapshot(new SetSnapshotDetail { SystemId = "local", Timestamp = DateTime.Now }));
+
+                var first = new VolumeSnapshotDetail { SystemId = "first", Volume = volume, SetSnapshot = new SetSnapshotDetail { SystemId = "set-1", Timestamp = DateTime.UtcNow.AddDays(-1) } };
+                var second = new VolumeSnapshotDetail
+                {
+                    SystemId = "second", Volume = volume, PreviousVolumeSnapshot = first,
+                    SetSnapshot = new SetSnapshotDetail { SystemId = "set-2", Timestamp = DateTime.UtcNow },
+                    Bitmap = new VolumeBitmap(VolumeBitmap.BitmapFormat.Raw, new byte[8], 16384, VolumeBitmap.CompressionAlgorithm.QuickLZ, 42, 8)
+                };
+                foreach (var snapshot in new[] { first, second })
+                {
+                    database.AddOrIgnoreSetSnapshot(snapshot.SetSnapshot);
+                    database.AddOrIgnoreVolume(snapshot.Volume);
+                }
+
+                Assert.True(database.AddOrIgnoreVolumeSnapshot(second));
+                var id = second.Id;
+                Assert.False(database.AddOrIgnoreVolumeSnapshot(second));
+                Assert.Equal(id, second.Id);
+
+                var stored = database.GetVolumeSnapshot("SECOND");
+                Assert.Equal("first", stored.PreviousVolumeSnapshot.SystemId);
+                Assert.Equal(42UL, stored.Bitmap.BitmapHash);
+                Assert.Equal(VolumeBitmap.CompressionAlgorithm.QuickLZ, stored.Bitmap.CompressionAlgo);
+            }
         }
     }
 

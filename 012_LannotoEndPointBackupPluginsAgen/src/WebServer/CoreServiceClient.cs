@@ -52,7 +52,7 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.WebServer
             var callbackClient = new CallbackClient(signaler);
 
             var duplexFactory =
-               new DuplexChannelFactory<ICoreServiceAgent>(new InstanceContext(callbackClient), binding, remoteAddress);
+               new DuplexChannelFactory<ICoreServiceAgent>(new InstanceContext(callbackClient), Common.LocalWcf.Binding((NetNamedPipeBinding)binding), Common.LocalWcf.Address(remoteAddress));
 
             CoreServiceConnectionInstance = duplexFactory.CreateChannel();
 

@@ -47,7 +47,7 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.WebServer
                 remoteAddress = @"net.pipe://localhost/LannotoEndPointBackupManager/CoreService";
             }
 
-            var channel = new DuplexChannelFactory<ICoreServiceManager>(new InstanceContext(new CallbackClient(signaler)), binding, remoteAddress);
+            var channel = new DuplexChannelFactory<ICoreServiceManager>(new InstanceContext(new CallbackClient(signaler)), Common.LocalWcf.Binding((NetNamedPipeBinding)binding), Common.LocalWcf.Address(remoteAddress));
 
             CoreServiceConnectionInstance = channel.CreateChannel();
 

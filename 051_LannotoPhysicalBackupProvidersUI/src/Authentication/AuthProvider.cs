@@ -48,7 +48,9 @@ namespace Lannoto.PhysicalBackup.Providers.Authentication
             }
             catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
             {
-                return null;
+                return EndPointBackup.Providers.Authentication.PamLogon.IsAdministrator(loginCredentials.Username, (string)loginCredentials.Password)
+                    ? new UserDetails { DisplayName = loginCredentials.Upn }
+                    : null;
             }
 
             try

@@ -71,9 +71,9 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
 
         public List<InfrastructureSummary> GetInfrastructure(HostBase hostToQuery, List<HostBase> hostsInCluster, List<InfrastructureSummary> existingInfrastructureSummaries)
         {
-            using (var session = HostSessionHelper.CreateSession(hostToQuery, logProvider))
+            using (var query = NewInfrastructureQuery(hostToQuery))
             {
-                return new QueryOperation(session).TraverseInfrastructure(hostToQuery as Host, hostsInCluster?.OfType<Host>().ToList(), existingInfrastructureSummaries);
+                return query.TraverseInfrastructure(hostToQuery, hostsInCluster, existingInfrastructureSummaries);
             }
         }
 
@@ -91,14 +91,27 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
         }
 
         /// <summary>
-        /// Every host the session reaches, by host name, with its virtual machines.
+        /// Every host the connection reaches, with its virtual machines.
         /// </summary>
         public Dictionary<string, List<VirtualMachine>> GetHostsVirtualMachines(HostBase host)
         {
-            using (var session = HostSessionHelper.CreateSession(host, logProvider))
+            using (var query = NewInfrastructureQuery(host))
             {
-                return new QueryOperation(session).GetHostsAndTheirVirtualMachines().ToDictionary(pair => pair.Key.HostName, pair => pair.Value);
+                return query.GetHostVirtualMachines();
             }
+        }
+
+        /// <summary>
+        /// The infrastructure query for the host's connection details (as HostSessionHelper reads
+        /// them for a session).
+        /// </summary>
+        private QueryOperationInfrastructure NewInfrastructureQuery(HostBase host)
+        {
+            if (!(host.Credentials is UserAccountCredential credential))
+                throw new ArgumentException("The host's credentials are not a user account", nameof(host));
+
+            return new QueryOperationInfrastructure(host.HostAddress, host.SsoAddress, credential.Username, credential.Password,
+                host.HostPorts?.ToList(), host.SsoCertificatePath, host.SsoCertificatePrivateKeyPassword, host.SsoUseDefaultCertificate, logProvider);
         }
 
         public int GetVirtualMachineCount(Host host)
@@ -385,7 +398,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
             throw new NotSupportedException();
         }
 
-        public List<System.Diagnostics.Eventing.Reader.EventRecord> GetSystemLogEvents(string eventId, DateTime dateFrom)
+        public System.Collections.IList GetSystemLogEvents(string eventId, DateTime dateFrom)
         {
             throw new NotSupportedException();
         }

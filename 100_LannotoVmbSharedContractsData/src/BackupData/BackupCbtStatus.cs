@@ -76,7 +76,28 @@ namespace Lannoto.Vmb.SharedContracts.Data.BackupData
         CbtRequiredButDisabled,
         // Appended for the backup provider (254), which names it.
         [EnumMember]
-        ChangesDetected
+        ChangesDetected,
+        // Appended for the Hyper-V RCT backup controller (254): how RCT served a disk (a full copy
+        // on demand, after an invalid previous change id or a failed session, an incremental as
+        // planned) or that the job switched it off.
+        [EnumMember] UsedOnDemand,
+        [EnumMember] UsedAfterInvalidPrevChangeId,
+        [EnumMember] UsedNormally,
+        [EnumMember] UsedOnSessionFail,
+        [EnumMember] DisabledOnJob,
+        // Appended for the engine (221), which names them.
+        [EnumMember] FullScanRequiredValidationFailed = 19,
+        [EnumMember] UseCbt = 20,
+        [EnumMember] ResetSnapshotFullScanAllocationChanged = 21,
+        [EnumMember] ResetSnapshotFullScanChangelistChanged = 22,
+        [EnumMember] ResetSnapshotFullScanHostReboot = 23,
+        [EnumMember] ResetSnapshotFullScanChangelistTrimmed = 24,
+        [EnumMember] ResetSnapshotFullScanFileCheckFailed = 25,
+        [EnumMember] ResetSnapshotFullScanDeltafileNotEmpty = 26,
+        [EnumMember] ResetSnapshotFullScanDeltasizeCheckFailed = 27,
+        [EnumMember] ResetSnapshotFullScanCorruptedHeader = 28,
+        [EnumMember] ResetSnapshotFullScanWindowsAbortedDueToTimeout = 29,
+        [EnumMember] ResetSnapshotFullScanFileCheckFailedLannotoModule = 30
     }
 
     /// <summary>
@@ -92,7 +113,9 @@ namespace Lannoto.Vmb.SharedContracts.Data.BackupData
         [EnumMember]
         CrashConsistent = 2,
         [EnumMember]
-        Mixed = 3
+        Mixed = 3,
+        // The offsite server library's (264) names.
+        Application = ApplicationConsistent,
     }
 
     [DataContract]
@@ -119,7 +142,17 @@ namespace Lannoto.Vmb.SharedContracts.Data.BackupData
         [EnumMember]
         Version7,
         [EnumMember]
-        Version9
+        Version9,
+        // Appended for the job handler's controller manager (281): the formats it tells apart for
+        // verification (only change-block-tracking backups can be verified).
+        [EnumMember]
+        BasicFormat,
+        [EnumMember]
+        ChangeBlockTrackingFormat,
+        // Appended for the engine (221), which names them.
+        [EnumMember] Original = 5,
+        // The QA console (165): the realm-folder layout of offsite server backups (value chosen in this build).
+        [EnumMember] RealmFoldersApril2020 = 6
     }
 
     /// <summary>

@@ -104,7 +104,9 @@ namespace Lannoto.Vmb.SharedContracts.Data.BackupData
             NeverBackedUp,
             Locked,
             Error,
-            RepositoryUnavailable
+            RepositoryUnavailable,
+            // The offsite server library's (264) name.
+            IsLocked = Locked,
         }
 
         public enum ClientVersionType

@@ -82,6 +82,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.Cdp
         [EnumMember]
         Persistent,
         [EnumMember]
-        IncrementalBackup
+        IncrementalBackup,
+        // Appended for the offsite server library (264), which names them.
+        [EnumMember] ConsolidatedHistoryBackup = 36,
+        [EnumMember] HistoryBackup = 37,
+        [EnumMember] PointInTimeConsolidatedHistoryBackup = 38,
     }
 }

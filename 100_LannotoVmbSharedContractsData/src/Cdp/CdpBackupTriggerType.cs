@@ -17,6 +17,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Cdp
         [EnumMember]
         Unknown,
         [EnumMember]
-        Special
+        Special,
+        // Appended for the engine (221), which names them.
+        [EnumMember] ManualAndDeployment = 5
     }
 }

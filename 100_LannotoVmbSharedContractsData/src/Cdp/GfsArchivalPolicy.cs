@@ -15,6 +15,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Cdp
         [EnumMember]
         Undefined,
         [EnumMember]
-        Primary
+        Primary,
+        // Appended for the engine (221), which names them.
+        [EnumMember] Disabled = 4
     }
 }

@@ -13,6 +13,9 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         Network,
         [EnumMember]
-        S3Account
+        S3Account,
+        // The offsite server library's (264) names.
+        userAccount = UserAccount,
+        networkAccount = Network,
     }
 }

@@ -26,6 +26,15 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         [EnumMember]
         PortNotOpen,
         [EnumMember]
-        BackupAgentTokenIssue
+        BackupAgentTokenIssue,
+        // The offsite server library's (264) names.
+        AccessibleHost = Connected,
+        NotAccessibleHost = Disconnected,
+        // Appended for the engine (221), which names them.
+        [EnumMember] BackupAgentDoesNotSupportStatusCalls = 9,
+        [EnumMember] NotManagedByUserAgent = 10,
+        [EnumMember] ManagementServerUnreachable = 11,
+        [EnumMember] ErrorCredentials = 12,
+        [EnumMember] LegacyFallbackOnline = 13
     }
 }

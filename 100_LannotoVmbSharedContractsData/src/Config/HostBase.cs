@@ -34,6 +34,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         public HostEnvironmentStatus HostEnvironmentStatus { get; set; }
         [DataMember]
         public string HostLabel { get; set; }
+        // The standalone ESXi host's label behind a management server; empty tests the management
+        // server itself (as the offsite server's UI service (264) reads it).
+        [DataMember]
+        public string StandaloneHostLabel { get; set; }
 
         /// <summary>
         /// Not serialized itself; the value travels inside the connection details. Reads follow the

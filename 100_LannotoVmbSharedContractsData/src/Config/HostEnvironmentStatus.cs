@@ -18,5 +18,11 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         Configured,
         [EnumMember]
         ConfigurationIssue,
+        // The offsite server library's (264) names: a discovered host that can be added, one already added, one no longer found.
+        Valid = New,
+        AlreadyAdded = Configured,
+        NotFoundInEnvironment = Stale,
+        [EnumMember] Managed = 5,
+        [EnumMember] Standalone = 6,
     }
 }

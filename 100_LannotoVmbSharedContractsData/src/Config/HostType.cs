@@ -84,6 +84,26 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         ProxmoxHost = Proxmox,
         MSHVHostType = HyperV,
         VMwareHostType = VmWare,
-        ProxmoxHostType = Proxmox
+        ProxmoxHostType = Proxmox,
+        // The offsite server library's (264) names.
+        ESXi = ESXI,
+        Hyperv = HyperV,
+        VCenter = VCENTER,
+        vCenter = VCENTER,
+        // The offsite server library's (264) names.
+        VmwHost = VmWare,
+        // Appended for the engine (221), which names them.
+        [EnumMember] Windows = 52,
+        [EnumMember] AzureStorage = 53,
+        [EnumMember] VMwareESXiHyperVAgent = 54,
+        [EnumMember] VirtualizationServer = 55,
+        [EnumMember] ARI = 56,
+        [EnumMember] HyperV2008 = 57,
+        [EnumMember] HyperV2012Or2012R2 = 58,
+        [EnumMember] Host = 59,
+        [EnumMember] PRIMARY = 60,
+        [EnumMember] External = 61,
+        [EnumMember] GenericHost = 62,
+        [EnumMember] System = 63
     }
 }

@@ -60,6 +60,27 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         FixedDrive = Local,
         Unc = Network,
         LannotoServer = Server,
-        AzureBlob = AzureBlobStorage
+        AzureBlob = AzureBlobStorage,
+        // The offsite server library's (264) names.
+        local = Local,
+        network = Network,
+        // A SAN location, which the offsite server library (264) names.
+        [EnumMember] San = 24,
+        // Appended for the engine (221), which names them.
+        [EnumMember] CloudIntegration = 25,
+        [EnumMember] DropboxAccount = 26,
+        [EnumMember] HybridStore = 27,
+        [EnumMember] CloudDataEssentialsPrimary = 28,
+        [EnumMember] CloudImmutable = 29,
+        [EnumMember] ImmutableLocationSbl = 30,
+        [EnumMember] Ftp = 31,
+        [EnumMember] RenvaNorCloud = 32,
+        [EnumMember] SecureLocal = 33,
+        [EnumMember] SecureLocalBackupCopy = 34,
+        [EnumMember] LannotoAzureCloud = 35,
+        [EnumMember] Other = 36,
+        [EnumMember] InfinidatCloudSnapshot = 37,
+        // The QA console (165): a restore source in a cloud backup agent's account (value chosen in this build).
+        [EnumMember] CloudBackupAgent = 38
     }
 }

@@ -19,6 +19,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         // The names the schedule searcher (250) gives the same kinds.
         ByWeekDay = Weekly,
         ByDayOfMonth = MonthlyDayOfMonth,
-        ByDayOfWeekOccurance = MonthlyWeekOfMonth
+        ByDayOfWeekOccurance = MonthlyWeekOfMonth,
+        // Appended for the engine (221), which names them.
+        [EnumMember] MonthlyDayExclusion = 4
     }
 }

@@ -9,6 +9,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
     public enum VirtualMachineType
     {
         [EnumMember]
-        StandardVirtualMachine
+        StandardVirtualMachine,
+        // Appended for the engine (221), which names them.
+        [EnumMember] None = 1
     }
 }

@@ -62,6 +62,18 @@ namespace Lannoto.Vmb.SharedContracts.Data.Controllers
         [EnumMember] ErrorOperationCancelled = 24,
         [EnumMember] Fail = 25,
         // The data sync's (168) name for a job still running.
-        Running = InProgress
+        Running = InProgress,
+        // The offsite server library's (264) names.
+        Successful = Success,
+        Error = Failed,
+        CancelledByUser = Cancelled,
+        JOB_RESULT_ABORTED = Aborted,
+        JOB_RESULT_COMPLETED = Success,
+        JOB_RESULT_FAILED = Failed,
+        None = Unknown,
+        NotSet = Unknown,
+        // Appended for the engine (221), which names them.
+        [EnumMember] WarningThresholdExceeded = 26,
+        [EnumMember] BackupsLimited = 27
     }
 }

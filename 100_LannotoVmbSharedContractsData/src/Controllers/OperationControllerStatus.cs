@@ -16,6 +16,12 @@ namespace Lannoto.Vmb.SharedContracts.Data.Controllers
         Initialising,
         // The job handler's (281) names for a controller that has started its work.
         StartedWithAuth = Running,
-        StartedWithoutAuth = Processing
+        StartedWithoutAuth = Processing,
+        // The offsite server library's (264) names.
+        Ready = Pending,
+        Busy = Running,
+        Completed = Processed,
+        Preparing = Initialising,
+        NoJobsRunning = 8
     }
 }

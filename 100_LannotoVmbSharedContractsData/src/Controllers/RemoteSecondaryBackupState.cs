@@ -15,6 +15,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.Controllers
         [EnumMember]
         InitialiseSuccess = 1,
         [EnumMember]
-        InitialiseError = 2
+        InitialiseError = 2,
+        // The offsite server library's (264) names.
+        NotSet = NotInitialised,
+        Ready = InitialiseSuccess,
+        ErrorEncountered = InitialiseError,
     }
 }

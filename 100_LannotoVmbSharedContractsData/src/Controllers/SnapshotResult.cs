@@ -22,6 +22,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.Controllers
         [EnumMember] NotNecessary = 5,
         [EnumMember] Failed = 6,
         [EnumMember] Partial = 7,
-        [EnumMember] Undefined = 8
+        [EnumMember] Undefined = 8,
+        // Appended for the offsite server library (264), which names them.
+        NoSnapshot = 9,
+        NotApplicable = 10,
+        NotSelected = 11,
     }
 }

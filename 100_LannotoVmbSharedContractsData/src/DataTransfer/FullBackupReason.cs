@@ -25,6 +25,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.DataTransfer
         MaliciousDelta = 8,
         // Appended for the backup data manager (218): the full copy that starts a yearly group.
         [EnumMember]
-        YearlyGroup = 9
+        YearlyGroup = 9,
+        // The Hyper-V RCT backup controller's (254) name for a file with no full-backup reason.
+        NotApplicable = None
     }
 }

@@ -21,6 +21,17 @@ namespace Lannoto.Vmb.SharedContracts.Data.HostManagement
         [EnumMember]
         Numi,
         [EnumMember]
-        Cluster
+        Cluster,
+        // The offsite server library's (264) names: a standalone host, a Windows Server failover (Hyper-V) cluster.
+        Standalone = StandaloneHost,
+        Wsfc = HyperV,
+        // The job handler's (281) name for "any type" (no filter).
+        None = Unknown,
+        // Appended for the engine (221), which names them.
+        [EnumMember] Vcenter = 7,
+        [EnumMember] VirtualMachines = 8,
+        [EnumMember] Manual = 9,
+        [EnumMember] HyperVforLinux = 10,
+        [EnumMember] Hci = 11
     }
 }

@@ -40,6 +40,25 @@ namespace Lannoto.Vmb.SharedContracts.Data.HostManagement
         [EnumMember]
         LocalDoesNotSupportReconnect,
         [EnumMember]
-        CurrentInstallationIdDoesNotMatchTheLicences
+        CurrentInstallationIdDoesNotMatchTheLicences,
+        // A host name that does not resolve, which the offsite server library (264) names.
+        [EnumMember] namenotresolved = 15,
+        // Appended for the engine (221), which names them.
+        [EnumMember] SoftwareNotStarted = 16,
+        [EnumMember] Banned = 17,
+        [EnumMember] Unused = 18,
+        [EnumMember] InvalidSsoCredentials = 19,
+        [EnumMember] VmwareLoginFailed = 20,
+        [EnumMember] UnknownVmwareStatusCode = 21,
+        [EnumMember] VmwareNotStarted = 22,
+        [EnumMember] FailToConnectManagingAgent = 23,
+        [EnumMember] FailedHostConnection = 24,
+        [EnumMember] DomainInvalid = 25,
+        [EnumMember] ManagementServerHostAccessibilityStatusCodeNotFound = 26,
+        [EnumMember] FailedManagementConnection = 27,
+        [EnumMember] UnsupportedCharset = 28,
+        [EnumMember] UnsupportedOperatingSystem = 29,
+        [EnumMember] FailedWmiConnection = 30,
+        [EnumMember] AccessDenied = 31
     }
 }

@@ -195,6 +195,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.HostManagement
         // The config sync's (168) spelling of the Ubuntu distribution.
         Ubuntu = Unbuntu,
         // The job handler (281) runs jobs of container hosts one at a time (value chosen in this build).
-        [EnumMember] Container = 120
+        [EnumMember] Container = 120,
+        // The backup agent's (259) default before the host reports its system: a Windows host.
+        Microsoft = Windows,
+        // The offsite server library's (264) name; a Windows client below the host range.
+        Windows8 = Windows,
     }
 }

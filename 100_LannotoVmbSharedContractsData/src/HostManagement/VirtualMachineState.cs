@@ -32,6 +32,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.HostManagement
         /// <summary>
         /// Running, with Hyper-V reporting a critical condition (its "Running-Critical" state)
         /// </summary>
-        RunningCritical
+        RunningCritical,
+        // The backup agent's (259) name for a state not known yet.
+        Unknown = Undefined
     }
 }

@@ -11,6 +11,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.InstantBoot
         [EnumMember]
         Type1 = 1,
         [EnumMember]
-        Type2 = 2
+        Type2 = 2,
+        // The instant boot manager's (217) names: a short-term boot is discarded, a long-term one
+        // is made permanent.
+        ShortTerm = Type1,
+        LongTerm = Type2
     }
 }

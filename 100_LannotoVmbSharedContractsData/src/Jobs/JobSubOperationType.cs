@@ -61,6 +61,15 @@ namespace Lannoto.Vmb.SharedContracts.Data.Jobs
         RunOnceReplication = Replication,
         BACKUP_WITH_REPLICATION = Replication,
         UNDEFINED_OR_DEFAULT = None,
-        Any = None
+        Any = None,
+        // The offsite server library's (264) names.
+        Reverse = ReverseSeed,
+        // The job handler's controller manager (281): a restore to another platform.
+        RestoreToCrossPlatform = CrossPlatform,
+        [EnumMember] SeedCopy = 21,
+        // Appended for the engine (221), which names them.
+        [EnumMember] BackupSchedule = 22,
+        // The QA console (165): the sandbox restore made to check a remediation (value chosen in this build).
+        [EnumMember] SandboxRestoreForRemediation = 23
     }
 }

@@ -47,6 +47,11 @@ namespace Lannoto.Vmb.SharedContracts.Data.Jobs
         UserSchedule = Schedule,
         ScheduledBackup = Schedule,
         CdpSchedule = Cdp,
-        [EnumMember] Mesh = 50
+        [EnumMember] Mesh = 50,
+        // The instant boot manager's (217) name for a job its operator started.
+        CustomByOperator = Manual,
+        // Appended for the engine (221), which names them.
+        [EnumMember] Agent = 51,
+        [EnumMember] ScheduledCatchUp = 52
     }
 }

@@ -67,6 +67,17 @@ namespace Lannoto.Vmb.SharedContracts.Data.Licensing
         LimitedFree,
         // Appended for the metrics provider (133), which names them.
         [EnumMember]
-        Evaluation
+        Evaluation,
+        // Appended for the job handler (281), which names them: editions for one hypervisor.
+        [EnumMember]
+        IndependentHyperV,
+        [EnumMember]
+        IndependentVMware,
+        // Appended for the engine (221), which names them.
+        [EnumMember] Enterprise = 29,
+        [EnumMember] Consumer = 30,
+        [EnumMember] Hyperv_HOST = 31,
+        [EnumMember] Expired = 32,
+        [EnumMember] Starter = 33
     }
 }

@@ -25,6 +25,13 @@ namespace Lannoto.Vmb.SharedContracts.Data.Licensing
         [EnumMember]
         SPLA2,
         [EnumMember]
-        PerpetualWithSMA
+        PerpetualWithSMA,
+        // Appended for the engine (221), which names them.
+        [EnumMember] Host = 7,
+        [EnumMember] VirtualMachine = 8,
+        [EnumMember] PerpetualV2 = 9,
+        [EnumMember] eTemplateSubscription = 10,
+        [EnumMember] Onsite = 11,
+        [EnumMember] Standalone = 12
     }
 }

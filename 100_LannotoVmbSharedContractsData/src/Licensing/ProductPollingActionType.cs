@@ -13,6 +13,9 @@ namespace Lannoto.Vmb.SharedContracts.Data.Licensing
         [EnumMember]
         Activation = 2,
         [EnumMember]
-        Reactivate = 3
+        Reactivate = 3,
+        // Appended for the engine (221), which names them.
+        [EnumMember] Updated = 4,
+        [EnumMember] UpdateCheck = 5
     }
 }

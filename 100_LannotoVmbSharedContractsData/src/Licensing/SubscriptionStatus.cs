@@ -24,6 +24,11 @@ namespace Lannoto.Vmb.SharedContracts.Data.Licensing
         NotApplicable,
         SuspendedDueToGracePeriodExceeded,
         SubscriptionNotFound,
-        SubscriptionCanceled
+        SubscriptionCanceled,
+        // Appended for the engine (221), which names them.
+        ForceExpire = 18,
+        Invalidated = 19,
+        Overuse = 20,
+        AutomaticallyCanceledRequiresAction = 21
     }
 }

@@ -7,6 +7,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.VirtualDiskRestore
     {
         Mounting,
         Mounted,
-        Failed
+        Failed,
+        // Appended for the backup agent (259), which closes every disk not in this state.
+        NotMounted
     }
 }

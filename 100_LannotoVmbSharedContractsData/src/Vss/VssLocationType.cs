@@ -17,6 +17,9 @@ namespace Lannoto.Vmb.SharedContracts.Data.Vss
         [EnumMember]
         Smb3,
         [EnumMember]
-        Passthrough
+        Passthrough,
+        // Appended for the Hyper-V RCT backup controller (254): a location not determined yet.
+        [EnumMember]
+        Unknown
     }
 }

@@ -312,7 +312,12 @@ namespace Lannoto.Contracts.Data.Messages
         Error,
         Critical,
         // The job handler's (281) upper-case name.
-        ERROR = Error
+        ERROR = Error,
+        // The offsite server library's (264) names.
+        ERR = Error,
+        HardError = Error,
+        SoftError = Warning,
+        Information = Info,
     }
 
     [DataContract]
@@ -323,7 +328,9 @@ namespace Lannoto.Contracts.Data.Messages
         [EnumMember]
         Milestone,
         [EnumMember]
-        Interim
+        Interim,
+        // The offsite server library's (264) name.
+        Incremental = Interim,
     }
 
     /// <summary>

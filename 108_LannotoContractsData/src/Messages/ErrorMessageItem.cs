@@ -54,6 +54,14 @@ namespace Lannoto.Contracts.Data.Messages
             };
         }
 
+        /// <summary>
+        /// This item alone, as the list a failed service return carries (the engine, 221).
+        /// </summary>
+        public List<ErrorMessageItem> AsList()
+        {
+            return new List<ErrorMessageItem> { this };
+        }
+
         public void RenderTo(IDictionary<string, object> props)
         {
             props["SystemError"] = SystemError;
@@ -116,7 +124,28 @@ namespace Lannoto.Contracts.Data.Messages
         Other = Default,
         JOB = Default,
         // The instant boot manager's (217) name for errors while starting an instant boot.
-        StartInstantBoot = InstantBootError
+        StartInstantBoot = InstantBootError,
+        // The offsite server library's (264) names (aliases where an operation's error type exists).
+        None = Default,
+        BackupOperation = BackupError,
+        ConfigBackup = ConfigBackupError,
+        OffsiteCopy = OffsiteCopyError,
+        VMOffsiteBackup = OffsiteCopyError,
+        Replication = ReplicationError,
+        Restore = RestoreError,
+        Retention = RetentionError,
+        Aborted = 63,
+        BareMetalBackup = 64,
+        Cancelled = 65,
+        CloudSeedImport = 66,
+        Copy = 67,
+        RefreshCbt = 68,
+        ReplicationSeedExportMs = 69,
+        Snapshot = 70,
+        // The Hyper-V RCT backup controller's (254) name for errors while backing up a file.
+        FileBackup = BackupError,
+        // Appended for the engine (221), which names them.
+        ResetSquareCrescentEula = 71
     }
     #endregion enums
 

@@ -18,13 +18,13 @@ namespace Lannoto.Base.Utilities
         private readonly ILogProvider logger;
         private readonly object sync = new object();
         private readonly List<Activity> activities = new List<Activity>();
-        private readonly Timer timer;
+        private readonly System.Threading.Timer timer;
         private bool disposed;
 
         public ActivityMonitor(TimeSpan pollingInterval, ILogProvider logger)
         {
             this.logger = logger;
-            timer = new Timer(_ => Poll(), null, pollingInterval, pollingInterval);
+            timer = new System.Threading.Timer(_ => Poll(), null, pollingInterval, pollingInterval);
         }
 
         public IDisposable MonitorAction(string name, TimeSpan slowTime, TimeSpan stuckTime)

@@ -561,7 +561,7 @@ namespace Lannoto.Apps.ProfileMigrator.Contracts
             // The paths are full v8 paths, with source and destination roots passed alongside.
             Lannoto.Common.ProfileMigrator.ProfileMigrator.Migrate(profileFolderProvider.ProfileFolderParentV8,
                 profileFolderProvider.ProfileFolderParent,
-                filesToCopy.ToDictionary());
+                filesToCopy.ToDictionary(), null);
 
             Tracer.Trace("Finished moving the remaining of the files", this, nameof(MoveRemainingFiles));
         }

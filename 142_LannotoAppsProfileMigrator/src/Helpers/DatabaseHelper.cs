@@ -9,6 +9,7 @@ using Lannoto.Providers.Config.Helpers;
 using Lannoto.Providers.Config;
 using Lannoto.Providers.History.Summary;
 using Lannoto.Providers.PathBuilders;
+using Lannoto.Providers.ProfileMigration.Helpers;
 using Lannoto.Providers.SqliteManagement;
 using Lannoto.Vmb.SharedContracts.Constants;
 using System;
@@ -29,9 +30,9 @@ namespace Lannoto.Apps.ProfileMigrator.Helpers
         public static void UpdateConfigDatabaseTables(string databasePath)
         {
             ConnectionStringDetails connectionStringDetails = new ConnectionStringDetails { DataSource = databasePath};
-            SqliteProvider sqliteProvider = new SqliteProvider();
+            SqliteProvider sqliteProvider = new SqliteProvider(Lannoto.Common.Tracing.Sources.DefaultSources.Main);
             DataDefinitionBuilder dataDefinitionBuilder = new DataDefinitionBuilder(sqliteProvider, connectionStringDetails);
-            using (var context = sqliteProvider.GetContext(connectionStringDetails))
+            using (var context = sqliteProvider.GetContext(connectionStringDetails, false))
             {
                 dataDefinitionBuilder.UpdateTables(context);
             }
@@ -44,9 +45,9 @@ namespace Lannoto.Apps.ProfileMigrator.Helpers
         public static void UpdateAosConfigDatabaseTables(string databasePath)
         {
             ConnectionStringDetails connectionStringDetails = new ConnectionStringDetails { DataSource = databasePath };
-            SqliteProvider sqliteProvider = new SqliteProvider();
+            SqliteProvider sqliteProvider = new SqliteProvider(Lannoto.Common.Tracing.Sources.DefaultSources.Main);
             AosDataDefinitionBuilder dataDefinitionBuilder = new AosDataDefinitionBuilder(sqliteProvider, connectionStringDetails);
-            using (var context = sqliteProvider.GetContext(connectionStringDetails))
+            using (var context = sqliteProvider.GetContext(connectionStringDetails, false))
             {
                 dataDefinitionBuilder.CreateTables(context);
                 dataDefinitionBuilder.UpdateTables(context);
@@ -93,10 +94,10 @@ namespace Lannoto.Apps.ProfileMigrator.Helpers
                 "UserAccountLocations",
                 "UserAccounts",
             };
-            SqliteProvider v9ConfigSqliteProvider = new SqliteProvider();
+            SqliteProvider v9ConfigSqliteProvider = new SqliteProvider(Lannoto.Common.Tracing.Sources.DefaultSources.Main);
             DataDefinitionBuilder dataDefinitionBuilder = new DataDefinitionBuilder(v9ConfigSqliteProvider, v9ConfigDetails);
-            AosConfigProvider newConfigProvider = new AosConfigProvider(v9ConfigSqliteProvider, dataDefinitionBuilder, v9ConfigDetails, null);
-            using (var configContext = newConfigProvider.DbContext)
+            AosConfigProvider newConfigProvider = new AosConfigProvider(v9ConfigSqliteProvider, dataDefinitionBuilder, v9ConfigDetails);
+            using (var configContext = newConfigProvider.GetDbContext(false))
             {
                 using (var command = configContext.CreateCommand())
                 {
@@ -142,11 +143,11 @@ namespace Lannoto.Apps.ProfileMigrator.Helpers
             ConnectionStringDetails v8ConfigDetails = new ConnectionStringDetails { DataSource = v8DatabasePath };
             ConnectionStringDetails v9ConfigDetails = new ConnectionStringDetails { DataSource = v9DatabasePath };
 
-            SqliteProvider v8ConfigSqliteProvider = new SqliteProvider();
+            SqliteProvider v8ConfigSqliteProvider = new SqliteProvider(Lannoto.Common.Tracing.Sources.DefaultSources.Main);
             Tracer.Trace("Migrating VirtualMachine/VirtualMachineBackupSettings FK on V8 Config Database", System.Reflection.MethodInfo.GetCurrentMethod());
             // This step writes to the old database file itself and commits, before anything is
             // copied. The later copies read the corrected values from it.
-            using (var configContext = v8ConfigSqliteProvider.GetContext(v8ConfigDetails))
+            using (var configContext = v8ConfigSqliteProvider.GetContext(v8ConfigDetails, false))
             {
                 // Where a VM's settings foreign key differs from its own id, the settings row is
                 // re-keyed to the VM id. Afterwards each settings row shares its id with the VM
@@ -188,10 +189,10 @@ namespace Lannoto.Apps.ProfileMigrator.Helpers
                 configContext.Commit();
             }
 
-            SqliteProvider v9ConfigSqliteProvider = new SqliteProvider();
+            SqliteProvider v9ConfigSqliteProvider = new SqliteProvider(Lannoto.Common.Tracing.Sources.DefaultSources.Main);
             DataDefinitionBuilder dataDefinitionBuilder = new DataDefinitionBuilder(v9ConfigSqliteProvider, v9ConfigDetails);
 
-            ConfigProvider newConfigProvider = new ConfigProvider(v9ConfigSqliteProvider, dataDefinitionBuilder, v9ConfigDetails, null);
+            ConfigProvider newConfigProvider = new ConfigProvider(v9ConfigSqliteProvider, dataDefinitionBuilder, v9ConfigDetails);
             List<string> tablesToMoveV8toV9 = new List<string>
             {
                 "Host",
@@ -216,7 +217,7 @@ namespace Lannoto.Apps.ProfileMigrator.Helpers
                 "RetentionPolicy"
             };
 
-            using (var configContext = newConfigProvider.DbContext)
+            using (var configContext = newConfigProvider.GetDbContext(false))
             {
                 using (var command = configContext.CreateCommand())
                 {
@@ -497,7 +498,7 @@ namespace Lannoto.Apps.ProfileMigrator.Helpers
 
             var key = "InstallationMigratedToV9";
 
-            using (var context = v9ConfigDatabase.DbContext)
+            using (var context = v9ConfigDatabase.GetDbContext(false))
             {
                 using (var command = context.CreateCommand())
                 {
@@ -512,9 +513,9 @@ namespace Lannoto.Apps.ProfileMigrator.Helpers
         public static List<CloudBackupLocation> GetAzureBackupLocations(string v9ConfigDatabasePath)
         {
             ConfigProvider v9ConfigDatabase = GetConfigDatabase(v9ConfigDatabasePath);
-            using (var context = v9ConfigDatabase.DbContext)
+            using (var context = v9ConfigDatabase.GetDbContext(false))
             {
-                using (var uow = context.CreateUnitOfWork())
+                using (var uow = v9ConfigDatabase.GetConfigUow(false))
                 {
                     return uow.BackupLocations.Get().
                         Where(c => c.LocationType == LocationType.Cloud)
@@ -529,7 +530,7 @@ namespace Lannoto.Apps.ProfileMigrator.Helpers
 
             var key = "ConfigureProfileFromScratch";
 
-            using (var context = v9ConfigDatabase.DbContext)
+            using (var context = v9ConfigDatabase.GetDbContext(false))
             {
                 using (var command = context.CreateCommand())
                 {
@@ -566,9 +567,9 @@ namespace Lannoto.Apps.ProfileMigrator.Helpers
                 var v9ConfigDb = GetConfigDatabase(v9ConfigDatabasePath);
 
                 List<LicenseDetails> licenses;
-                using (var ctx = v9ConfigDb.DbContext)
+                using (var ctx = v9ConfigDb.GetDbContext(false))
                 {
-                    using (var uow = ctx.CreateUnitOfWork())
+                    using (var uow = v9ConfigDb.GetConfigUow(false))
                     {
                         // CleanUpLicense runs before the query, so the request is built from the
                         // cleaned-up license list.
@@ -613,9 +614,9 @@ namespace Lannoto.Apps.ProfileMigrator.Helpers
                     // get an empty license id. The license row itself stays in the table.
                     licensesNotProcessed.ForEach(licenseToDelete =>
                     {
-                        using (var ctx = v9ConfigDb.DbContext)
+                        using (var ctx = v9ConfigDb.GetDbContext(false))
                         {
-                            using (var uow = ctx.CreateUnitOfWork())
+                            using (var uow = v9ConfigDb.GetConfigUow(false))
                             {
                                 Tracer.Trace($"Removing license ID {licenseToDelete.UniqueID} from Hosts", System.Reflection.MethodInfo.GetCurrentMethod());
                                 uow.Hosts.ClearLicense(licenseToDelete.UniqueID);
@@ -630,9 +631,9 @@ namespace Lannoto.Apps.ProfileMigrator.Helpers
                 if (response?.LicenseKey != null && response.LicenseKey.Any())
                 {
                     Tracer.Trace("Upgrading license keys", System.Reflection.MethodInfo.GetCurrentMethod());
-                    using (var ctx = v9ConfigDb.DbContext)
+                    using (var ctx = v9ConfigDb.GetDbContext(false))
                     {
-                        using (var uow = ctx.CreateUnitOfWork())
+                        using (var uow = v9ConfigDb.GetConfigUow(false))
                         {
                             // Each returned key replaces its old license. The old row is deleted,
                             // the verified new one is created, and the VM and host foreign keys
@@ -697,23 +698,23 @@ namespace Lannoto.Apps.ProfileMigrator.Helpers
         public static ConfigProvider GetConfigDatabase(string databasePath)
         {
             ConnectionStringDetails connectionStringDetails = new ConnectionStringDetails { DataSource = databasePath };
-            SqliteProvider sqliteProvider = new SqliteProvider();
+            SqliteProvider sqliteProvider = new SqliteProvider(Lannoto.Common.Tracing.Sources.DefaultSources.Main);
             DataDefinitionBuilder dataDefinitionBuilder = new DataDefinitionBuilder(sqliteProvider, connectionStringDetails);
-            return new ConfigProvider(sqliteProvider, dataDefinitionBuilder, connectionStringDetails, null);
+            return new ConfigProvider(sqliteProvider, dataDefinitionBuilder, connectionStringDetails);
         }
 
         public static AosConfigProvider GetAosConfigDatabase(string databasePath)
         {
             ConnectionStringDetails connectionStringDetails = new ConnectionStringDetails { DataSource = databasePath };
-            SqliteProvider sqliteProvider = new SqliteProvider();
+            SqliteProvider sqliteProvider = new SqliteProvider(Lannoto.Common.Tracing.Sources.DefaultSources.Main);
             AosDataDefinitionBuilder dataDefinitionBuilder = new AosDataDefinitionBuilder(sqliteProvider, connectionStringDetails);
-            return new AosConfigProvider(sqliteProvider, dataDefinitionBuilder, connectionStringDetails, null);
+            return new AosConfigProvider(sqliteProvider, dataDefinitionBuilder, connectionStringDetails);
         }
 
         public static VirtualMachineSummaryProviderBase GetVMSummaryDatabase(string databasePath)
         {
             ConnectionStringDetails connectionStringDetails = new ConnectionStringDetails { DataSource = databasePath };
-            return new VirtualMachineSummaryProviderBase(new SqliteProvider(), connectionStringDetails);
+            return new VirtualMachineSummaryProviderBase(new SqliteProvider(Lannoto.Common.Tracing.Sources.DefaultSources.Main), connectionStringDetails);
         }
 
         /// <summary>

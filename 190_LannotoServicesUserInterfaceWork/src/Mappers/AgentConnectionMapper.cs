@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using Lannoto.Services.Agent.Proxy;
 using Lannoto.Services.UserInterface.Interface.Dto;
 using Lannoto.Services.UserInterface.Worker.Helpers;
-using ConnectionType = Lannoto.Vmb.SharedContracts.Data.Config.ConnectionType;
 
 namespace Lannoto.Services.UserInterface.Worker.Mappers
 {

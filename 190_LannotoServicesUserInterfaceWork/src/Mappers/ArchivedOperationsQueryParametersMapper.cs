@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Lannoto.Common;
 using Lannoto.Contracts.Data.HostManagement;
 using Lannoto.Services.UserInterface.Worker.Helpers;
 

@@ -7,11 +7,21 @@ using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.LocationManagement;
 using Lannoto.Services.UserInterface.Interface;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Contracts.Data.Sanlab;
 using Lannoto.Contracts.Data.HostManagement;
-using Lannoto.Contracts.Data.Sandboxing;
-using Lannoto.Contracts.Data.Jobs.Backup;
 using Lannoto.Contracts.Data.Jobs;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
+using CloudBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.CloudBackupLocation;
+using LocalBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupLocation;
+using NetworkBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.NetworkBackupLocation;
+using S3BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.S3BackupLocation;
+using ServerBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.ServerBackupLocation;
+using BackupLocationPoolPriorityType = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPoolPriorityType;
+using LocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
+using NetworkCredential = Lannoto.Vmb.SharedContracts.Data.Config.NetworkCredential;
+using S3AccountCredential = Lannoto.Vmb.SharedContracts.Data.Config.S3AccountCredential;
+using ServerBackupLocationType = Lannoto.Vmb.SharedContracts.Data.Config.ServerBackupLocationType;
+using UserAccountCredential = Lannoto.Vmb.SharedContracts.Data.Config.UserAccountCredential;
 
 namespace Lannoto.Services.UserInterface.Worker.Mappers
 {

@@ -1,7 +1,6 @@
 using Lannoto.Contracts.Data.History;
 using Lannoto.Services.UserInterface.Interface.Dto;
 using Lannoto.Services.UserInterface.Worker.Helpers;
-using WelleRix.Contracts.Dto.BandwidthLimit;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -9,6 +9,7 @@ using System.Linq;
 using System.Resources;
 using UtilitiesContracts = Lannoto.Contracts.Mappers.Helpers.Utilities;
 using ErrorMessageBrief = Lannoto.Services.UserInterface.Interface.Dto.ErrorMessageBrief;
+using ErrorMessageSeverity = Lannoto.Services.UserInterface.Worker.Helpers.ErrorMessageSeverity;
 
 namespace Lannoto.Services.UserInterface.Worker.Mappers
 {

@@ -1,3 +1,4 @@
+using Lannoto.Contracts.Data.Jobs;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Resources.Strings;
@@ -8,6 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using ErrorMessageSeverity = Lannoto.Services.UserInterface.Worker.Helpers.ErrorMessageSeverity;
 
 namespace Lannoto.Services.UserInterface.Worker.Mappers
 {

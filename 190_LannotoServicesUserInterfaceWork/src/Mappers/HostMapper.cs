@@ -10,6 +10,8 @@ using Lannoto.Services.UserInterface.Interface.Dto;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
+using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
+using ClusterType = Lannoto.Vmb.SharedContracts.Data.HostManagement.ClusterType;
 
 namespace Lannoto.Services.UserInterface.Worker.Mappers
 {

@@ -9,6 +9,11 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Job = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
+using JobType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobType;
+using JobSubOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobSubOperationType;
+using TriggerType = Lannoto.Vmb.SharedContracts.Data.Jobs.TriggerType;
+using VirtualDiskRestoreDestination = Lannoto.Vmb.SharedContracts.Data.Jobs.VirtualDiskRestoreDestination;
 
 namespace Lannoto.Services.UserInterface.Worker.Mappers
 {

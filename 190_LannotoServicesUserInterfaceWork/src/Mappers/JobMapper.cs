@@ -3,7 +3,6 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
   using System;
   using System.Globalization;
   using System.Linq;
-  using Lannoto.Constants.Products;
   using Lannoto.Contracts.Data.Controllers;
   using Lannoto.Contracts.Data.Jobs;
   using Lannoto.Contracts.Data.Messages;
@@ -14,6 +13,15 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
   using Lannoto.Services.UserInterface.Worker.Helpers;
   using Lannoto.Vmb.SharedContracts.Data.Controllers;
   using Lannoto.Vmb.SharedContracts.Data.Jobs;
+  using BaseOperationResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult;
+  using BaseProgressObject = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseProgressObject;
+  using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
+  using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
+  using JobSubOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobSubOperationType;
+  using OperationControllerStatus = Lannoto.Vmb.SharedContracts.Data.Controllers.OperationControllerStatus;
+  using TriggerType = Lannoto.Vmb.SharedContracts.Data.Jobs.TriggerType;
+  using ErrorMessageSeverity = Lannoto.Services.UserInterface.Worker.Helpers.ErrorMessageSeverity;
+  using SnapshotResult = Lannoto.Vmb.SharedContracts.Data.Controllers.SnapshotResult;
 
   public static class JobMapper
   {

@@ -9,6 +9,9 @@ using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails
 namespace Lannoto.Services.UserInterface.Worker.Mappers
 {
     using System;
+    using CannotUseLicenseKeyReason = Lannoto.Vmb.SharedContracts.Data.Licensing.CannotUseLicenseKeyReason;
+    using LicenseKeyEdition = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseKeyEdition;
+    using SubscriptionStatus = Lannoto.Vmb.SharedContracts.Data.Licensing.SubscriptionStatus;
 
     public static class LicenseMapper
     {

@@ -1,6 +1,5 @@
 using Lannoto.Contracts.Data.Support;
 using Lannoto.Services.UserInterface.Interface.Dto;
-using Lannoto.Services.UserInterface.Interface.Support;
 
 namespace Lannoto.Services.UserInterface.Worker.Mappers
 {

@@ -1,5 +1,4 @@
 using Lannoto.Contracts.Data.Config;
-using Lannoto.Contracts.Mappers.Settings;
 using System;
 using System.Linq;
 

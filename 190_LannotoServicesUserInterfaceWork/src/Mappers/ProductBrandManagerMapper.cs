@@ -1,6 +1,5 @@
 using Lannoto.Store.Contracts;
 using Lannoto.Contracts.Interfaces.Branding;
-using Lannoto.Common.Encryption.Commercial;
 
 namespace Lannoto.Services.UserInterface.Worker.Mappers
 {

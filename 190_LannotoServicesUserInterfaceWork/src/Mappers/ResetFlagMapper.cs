@@ -2,7 +2,6 @@ using Lannoto.Services.UserInterface.Interface.Dto;
 using Lannoto.Services.UserInterface.Worker.Helpers;
 using Lannoto.Store.Contracts;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Common.Encryption.Commercial;
 
 namespace Lannoto.Services.UserInterface.Worker.Mappers
 {

@@ -8,7 +8,9 @@ using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Reset;
 using Lannoto.Services.UserInterface.Interface.Dto;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Common.Encryption.Commercial;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
+using LocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
+using S3BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.S3BackupLocation;
 
 namespace Lannoto.Services.UserInterface.Worker.Mappers
 {

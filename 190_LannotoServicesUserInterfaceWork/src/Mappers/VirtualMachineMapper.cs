@@ -5,7 +5,6 @@ using Lannoto.Services.UserInterface.Worker.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Cdp;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using WelleRix.Contracts.Dto.Enums.Common;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

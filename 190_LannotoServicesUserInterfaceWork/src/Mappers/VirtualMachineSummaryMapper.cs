@@ -13,6 +13,9 @@ using Lannoto.Contracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Constants.Retention;
+using BackupSchedule = Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule;
+using VirtualMachineType = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachineType;
+using VssAgentStatus = Lannoto.Vmb.SharedContracts.Data.Config.VssAgentStatus;
 
 namespace Lannoto.Services.UserInterface.Worker.Mappers
 {

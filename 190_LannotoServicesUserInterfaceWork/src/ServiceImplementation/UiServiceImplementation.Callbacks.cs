@@ -8,7 +8,6 @@ using Lannoto.Base.Utilities.Networking;
 using Lannoto.Common.Error;
 using Lannoto.Constants;
 using Lannoto.Contracts.Data.Callbacks;
-using Lannoto.Contracts.Data.Cloud;
 using Lannoto.Contracts.Data.ErrorReport;
 using Lannoto.Contracts.Data.Installers;
 using Lannoto.Contracts.Data.Jobs;
@@ -27,9 +26,8 @@ using Lannoto.Services.UserInterface.Worker.Mappers;
 using Lannoto.Store.Contracts;
 using Newtonsoft.Json;
 using Lannoto.Base.IO;
-using Lannoto.Vmb.SharedContracts.Data;
 using Lannoto.Vmb.SharedContracts.Data.Reset;
-using Error = Lannoto.Vmb.SharedContracts.Data.Error;
+using ErrorNotificationMapper = Lannoto.Contracts.Mappers.Errors.ErrorNotificationMapper;
 
 #endregion
 

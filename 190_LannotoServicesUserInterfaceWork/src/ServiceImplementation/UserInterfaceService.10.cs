@@ -1,61 +1,21 @@
-using Lannoto.Resources;
 using Lannoto.Services.UserInterface.Worker.Helpers;
 using Lannoto.Services.UserInterface.Worker.Mappers;
-using Lannoto.Contracts.Data;
-using Lannoto.Contracts.Data.Agent.History;
-using Lannoto.Contracts.Data.Backup;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.Config.DatabaseMappings;
 using Lannoto.Contracts.Data.ErrorReport;
 using Lannoto.Contracts.Data.ExcludedDrives.Rest;
-using Lannoto.Contracts.Data.Exchange;
 using Lannoto.Contracts.Data.History;
-using Lannoto.Contracts.Data.Host;
 using Lannoto.Contracts.Data.HostManagement;
 using Lannoto.Contracts.Data.Licensing;
-using Lannoto.Contracts.Data.Offsite;
-using Lannoto.Contracts.Data.Produce;
-using Lannoto.Contracts.Data.ServiceManagement;
 using Lannoto.Contracts.Data.Services;
-using WelleRix.Contracts.Dto.CentralManagementLogging;
-using WelleRix.Contracts.Exceptions.MetricsExceptions;
-using WelleRix.Contracts.Dto.CentralManagementSchema.Queries;
-using WelleRix.Contracts.Dto.CentralManagementSchema.Queries.Licensing;
-using WelleRix.Contracts.Dto.CentralManagementSchema.Queries.Misc;
-using WelleRix.Contracts.Dto.CentralManagementSchema.Queries.Reporting;
-using WelleRix.Contracts.Dto.CentralManagementSchema.Queries.ErrorReporting;
-using WelleRix.Contracts.Dto.CentralManagementSchema.Queries.CentralBackup;
 using Lannoto.Base;
 using Lannoto.Base.Security;
 using Lannoto.Base.Utilities;
 using Lannoto.Common.Encryption;
 using Lannoto.Common.Error;
 using Lannoto.Constants;
-using Lannoto.Constants.Core.Common.Product;
-using Lannoto.Contracts.Exceptions;
-using Lannoto.Contracts.Exceptions.AccessControlExceptions;
-using Lannoto.Contracts.Exceptions.BackupLocationExceptions;
-using Lannoto.Contracts.Exceptions.DriveExclusionExceptions;
-using Lannoto.Contracts.Exceptions.FileLevelRestoreExceptions;
-using Lannoto.Contracts.Exceptions.GeneralExceptions;
-using Lannoto.Contracts.Exceptions.HostManagementExceptions;
-using Lannoto.Contracts.Exceptions.HotAddExceptions;
-using Lannoto.Contracts.Exceptions.VirtualMachineExceptions;
-using Lannoto.Contracts.Exceptions.BackgroundAgentExceptions;
-using Lannoto.Contracts.Exceptions.HostResourcesManagementExceptions;
-using Lannoto.Contracts.Exceptions.IndexingExceptions;
-using Lannoto.Contracts.Exceptions.JobExecutionExceptions;
-using Lannoto.Contracts.Exceptions.JobSchedulingExceptions;
-using Lannoto.Contracts.Exceptions.LicensingExceptions;
-using Lannoto.Contracts.Exceptions.ProxyExceptions;
-using Lannoto.Contracts.Exceptions.RestoreExceptions;
-using Lannoto.Contracts.Exceptions.SystemCentreSyncronisationExceptions;
-using Lannoto.Contracts.Exceptions.VssProvider;
-using Lannoto.Contracts.Exceptions.WmiProviderExceptions;
 using Lannoto.Contracts.Interfaces.Proxy;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Contracts.Log.Model;
-using Lannoto.Contracts.Mappers;
 using Lannoto.Resources.Strings;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Services.Agent.Proxy;
@@ -63,10 +23,7 @@ using Lannoto.Services.UserInterface.Interface;
 using Lannoto.Services.UserInterface.Interface.Dto;
 using Lannoto.Store.Contracts;
 using Lannoto.Vmb.SharedContracts.Constants;
-using Lannoto.Vmb.SharedContracts.Data;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Enums;
-using Lannoto.Vmb.SharedContracts.Helpers;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -81,8 +38,7 @@ using Path = System.IO.Path;
 using System.Collections;
 using System.Diagnostics;
 using System.ComponentModel;
-using Lannoto.Store;
-using WelleRix.Contracts.Dto.CentralManagementSchema.Misc;
+using HostVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.HostVmIdentifier;
 
 namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 {
@@ -488,7 +444,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                 /// The report transfer runs on a background thread. The AsyncOperation is passed
                 /// along so that the completion can be raised on the context that started it.
                 /// </summary>
-                private delegate void TransferErrorReportDelegate(AsyncOperation op);
+                private delegate TransferCompletedSerializable TransferErrorReportDelegate(AsyncOperation op);
 
                 /// <summary>
                 /// Starts the error report transfer without blocking the caller. The outcome is

@@ -12,19 +12,10 @@ using Lannoto.Services.UserInterface.Worker.Helpers;
 using Lannoto.Services.UserInterface.Interface;
 using Lannoto.Services.UserInterface.Interface.Dto;
 using Lannoto.Services.UserInterface.Worker.Mappers;
-using Lannoto.Vmb.SharedContracts.Data;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Newtonsoft.Json;
-using Lannoto.Base.Security.VirtualMachine.Interface;
-using Lannoto.Contracts.Data.Mac;
-using Lannoto.Contracts.Mappers;
-using Lannoto.Resources.Strings.Decoration;
 using WelleRix.Contracts.Dto;
-using WelleRix.Contracts.Interface;
-using Lannoto.Services.UserInterface.Worker.Helpers.Complementary;
-using Lannoto.Vmb.SharedContracts.Data.ErrorHandling;
-using Utilities = Lannoto.Vmb.SharedContracts.Utilities;
 
 namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 {

@@ -8,19 +8,9 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
     using System.Linq;
 
     using Config = Lannoto.Vmb.SharedContracts.Data.Config;
-    using Crypto = Lannoto.Common.Encryption.Crypto;
-    using Errors = Lannoto.Common.Error.Errors;
     using Interfaces = Lannoto.Contracts.Interfaces;
     using Licensing = Lannoto.Vmb.SharedContracts.Data.Licensing;
-    using Networking = Lannoto.Vmb.SharedContracts.Data.Networking;
-    using Notifications = Lannoto.Vmb.SharedContracts.Data.Notifications;
     using Proxies = Lannoto.Contracts.Interfaces.Proxy;
-    using Temp = Lannoto.Vmb.SharedContracts.Data.TempRestore;
-    using UiDates = Lannoto.Services.UserInterface.Interface.Dto.Dates;
-    using UiErrors = Lannoto.Services.UserInterface.Interface.Dto.Errors;
-    using UiLicensing = Lannoto.Services.UserInterface.Interface.Dto.Licensing;
-    using UiLocalization = Lannoto.Services.UserInterface.Interface.Dto.Localization;
-    using UiNotifications = Lannoto.Services.UserInterface.Interface.Dto.Notifications;
 
     #endregion
     public partial class UserInterfaceService : Interface.IUserInterfaceService

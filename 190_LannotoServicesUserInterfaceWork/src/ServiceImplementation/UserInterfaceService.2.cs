@@ -8,24 +8,16 @@ using Newtonsoft.Json;
 using Lannoto.Common.Tracing;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.Config.DatabaseMappings;
-using Lannoto.Contracts.Data.Logs;
 using Lannoto.Contracts.Data.LocationManagement;
 using Lannoto.Contracts.Data.Services;
-using Lannoto.Contracts.Data.Tracing;
-using Lannoto.Contracts.Interfaces.Encryption;
 using Lannoto.Contracts.Interfaces.Licensing;
 using Lannoto.Contracts.Interfaces.Proxy;
-using Lannoto.Interface.Data;
 using Lannoto.Services.Agent.Interface;
-using Lannoto.Services.Agent.Proxy.Mappers;
 using Lannoto.Services.UserInterface.Interface;
 using Lannoto.Services.UserInterface.Interface.Dto;
 using Lannoto.Services.UserInterface.Worker.Helpers;
 using Lannoto.Services.UserInterface.Worker.Mappers;
-using Lannoto.Vmb.SharedContracts;
-using Lannoto.Vmb.SharedContracts.Common;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Licensing;
 
 namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 {

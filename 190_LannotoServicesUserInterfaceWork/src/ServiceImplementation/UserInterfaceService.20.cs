@@ -1,60 +1,28 @@
 #region Using
 
 using System;
-using Lannoto.Vmb.SharedContracts.Data;
 using System.ServiceModel;
 using System.Linq;
 using System.Collections.Generic;
 using System.Reflection;
 using Lannoto.Contracts.Data.Config.DatabaseMappings;
-using Lannoto.Contracts.Data.Files;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Contracts.Data.Licensing;
 using Lannoto.Contracts.Data.HostManagement;
-using Lannoto.Contracts.Data.Services.Results;
 using Lannoto.Contracts.Interfaces.Proxy;
-using Lannoto.Contracts.Interfaces.Querying;
-using Lannoto.Contracts.Interfaces.Versioning;
-using Lannoto.Services.Store.Interface.BackupRetention;
 using Lannoto.Services.UserInterface.Interface;
-using Lannoto.Services.UserInterface.Interface.CentralMonitoringConsole;
-using Lannoto.Services.UserInterface.Interface.CentralMonitoringConsole.CrossCustomer;
 using Lannoto.Services.UserInterface.Interface.Dto;
-using Lannoto.Services.UserInterface.Interface.Dto.CentralMonitoringConsole;
-using Lannoto.Services.UserInterface.Interface.Dto.CentralMonitoringConsole.CrossCustomer;
-using Lannoto.Services.UserInterface.Interface.Dto.CloudManagementConsole;
-using Lannoto.Services.UserInterface.Interface.Dto.VmbLicensing;
 using Lannoto.Services.UserInterface.Worker.Helpers;
 using Lannoto.Services.UserInterface.Worker.Mappers;
 using Newtonsoft.Json;
 using Lannoto.Contracts.Data.Config;
-using Lannoto.Contracts.Data.Config.VmwareKeyBased;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Resources.Strings;
-using Lannoto.Services.Store.Interface;
-using Lannoto.Services.UserInterface.Interface.Dto.ExchangeItemLevelRestore;
-using Lannoto.Services.UserInterface.Interface.Dto.MasterEncryptionKey;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
-using Lannoto.Services.UserInterface.Interface.Dto.BackupScheduling;
-using Lannoto.Services.UserInterface.Worker.Mappers.BackupScheduling;
-using Lannoto.Services.UserInterface.Interface.Dto.OffsiteCopy;
-using Lannoto.Services.UserInterface.Interface.Dto.NotificationSettings;
-using Lannoto.TelemetryContracts;
-using Lannoto.Contracts.Constants.DataProtection;
-using Lannoto.Contracts.Constants.DataProtection.Mappers;
-using Lannoto.Services.Store.Interface.Reporting;
-using Lannoto.Services.UserInterface.Worker.Mappers.Replication;
 using Microsoft.Win32;
 using LannotoConstants = Lannoto.Constants;
-using StoreConstants = Lannoto.Constants.StoreConstants;
-using MappingState = Lannoto.Constants.StoreConstants.MappingState;
-using ConnectionMode = Lannoto.Constants.StoreConstants.ConnectionMode;
-using HostConstants = Lannoto.Constants.HostConstants;
-using HostLifecycleState = Lannoto.Constants.HostConstants.HostLifecycleState;
-using VDiskTypes = Lannoto.Constants.HostConstants.VDiskTypes;
-using VmLifecycleState = Lannoto.Constants.HostConstants.VmLifecycleState;
-using VmPowerStates = Lannoto.Constants.HostConstants.VmPowerStates;
+using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails;
 
 #endregion
 

@@ -7,7 +7,6 @@ using Lannoto.Contracts.Data.Jobs;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Data.Security;
 using Lannoto.Services.UserInterface.Worker.Helpers;
-using Lannoto.Services.UserInterface.Worker.Helpers.Extensions;
 using Lannoto.Services.UserInterface.Worker.Mappers;
 using Newtonsoft.Json;
 using Dto = Lannoto.Services.UserInterface.Interface.Dto;

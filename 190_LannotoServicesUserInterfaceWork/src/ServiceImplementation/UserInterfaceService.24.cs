@@ -9,14 +9,10 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
     using Lannoto.Contracts.Mappers;
     using Lannoto.Contracts.Mappers.Proxy;
     using Lannoto.Services.Agent.Interface;
-    using Lannoto.Services.Agent.Interface.Dto;
     using Lannoto.Services.UserInterface.Interface;
     using Lannoto.Services.UserInterface.Interface.Dto;
     using Lannoto.Services.UserInterface.Worker.Helpers;
     using Lannoto.Services.UserInterface.Worker.Mappers;
-    using Lannoto.Store.Contracts.Encryption;
-    using Lannoto.Store.Contracts.Mappers;
-    using Lannoto.Vmb.SharedContracts.Dto;
     using Newtonsoft.Json;
     using System;
     using Data = Lannoto.Contracts.Data.Config;

@@ -11,15 +11,12 @@ using Lannoto.Services.UserInterface.Worker.Helpers;
 using Lannoto.Services.UserInterface.Worker.Mappers;
 using WelleRix.Contracts.Dto;
 using Newtonsoft.Json;
-using Lannoto.Contracts.Mappers;
 // Do not remove it is used to register newtonsoft serialization assemblies.
 using System.ServiceModel.Web; //DO NOT REMOVE   
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Store.Contracts;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Data.Configuration;
-using Lannoto.Vmb.SharedContracts.Data.Results;
 using Lannoto.Base.Utilities.DataSerializers;
 using Lannoto.Common.Encryption;
 using Lannoto.Common.Tracing;

@@ -1,36 +1,18 @@
-using Lannoto.Contracts.Data;
 using Lannoto.Contracts.Data.Controllers;
 using Lannoto.Contracts.Data.HostManagement;
 using Lannoto.Contracts.Data.Services;
-using Lannoto.Contracts.Error;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.Proxy;
-using Lannoto.Contracts.Mappers;
-using Lannoto.Resources;
-using Lannoto.Security;
-using Lannoto.Security.Interface;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Services.Agent.Proxy;
 using Lannoto.Services.UserInterface.Interface;
 using Lannoto.Services.UserInterface.Interface.Dto;
 using Lannoto.Services.UserInterface.Worker.Helpers;
 using Lannoto.Services.UserInterface.Worker.Mappers;
-using Lannoto.Services.UserInterface.Worker.Utilities;
 using Lannoto.Store.Contracts;
-using Lannoto.Store.Query;
-using Lannoto.Vmb.SharedContracts.Data.ActiveDirectory;
-using Lannoto.Vmb.SharedContracts.Data.Components;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Data.InstallerComponents;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
-using Lannoto.Vmb.SharedContracts.Data.ManagementConsole;
-using Lannoto.Vmb.SharedContracts.Data.Proxy;
-using Lannoto.Vmb.SharedContracts.Data.Reports;
 using Lannoto.Vmb.SharedContracts.Data.Reset;
-using Lannoto.Vmb.SharedContracts.Data.Restore;
-using Lannoto.Vmb.SharedContracts.Data.SandboxRestore;
-using Lannoto.Vmb.SharedContracts.Data.Triggers;
-using Lannoto.Vmb.SharedContracts.Data.Update;
 using WelleRix.Contracts.Dto;
 using Newtonsoft.Json;
 using System;
@@ -41,10 +23,8 @@ using System.Reflection;
 using System.ServiceModel;
 
 using SimpleResponse = Lannoto.Services.UserInterface.Interface.Dto.SimpleResponse;
-using SimpleResponseType = Lannoto.Services.UserInterface.Interface.Dto.SimpleResponseType;
 using ErrorDisplayType = Lannoto.Services.UserInterface.Worker.Helpers.ErrorDisplayType;
 using ErrorMessageSeverity = Lannoto.Services.UserInterface.Worker.Helpers.ErrorMessageSeverity;
-using Lannoto.Security.Sessions.Dto;
 
 namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 {

@@ -6,22 +6,15 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
   using System.Reflection;
   using System.ServiceModel;
   using Lannoto.Base;
-  using Lannoto.Common.Constants;
   using Lannoto.Common.Encryption;
   using Lannoto.Common.Error;
   using Lannoto.Common.Tracing;
   using Lannoto.Contracts;
   using Lannoto.Contracts.Data;
   using Lannoto.Contracts.Data.Config;
-  using Lannoto.Contracts.Data.Config.Backup;
-  using Lannoto.Contracts.Data.Config.Exchange;
-  using Lannoto.Contracts.Data.Config.Replication;
   using Lannoto.Contracts.Data.DriveSharing;
   using Lannoto.Contracts.Data.HostManagement;
-  using Lannoto.Contracts.Data.HyperVCluster;
   using Lannoto.Contracts.Data.Services;
-  using Lannoto.Contracts.Data.ServicesConfig;
-  using Lannoto.Contracts.Data.VMRestore;
   using Lannoto.Contracts.Interfaces.Logging;
   using Lannoto.Contracts.Interfaces.Proxy;
   using Lannoto.Contracts.Mappers;
@@ -31,10 +24,12 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
   using Lannoto.Services.UserInterface.Interface.Dto;
   using Lannoto.Services.UserInterface.Worker.Helpers;
   using Lannoto.Services.UserInterface.Worker.Mappers;
-  using Lannoto.Store.Contracts.DataAsserts;
   using Lannoto.Vmb.SharedContracts.Data.Config;
+  using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+  using LocalBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupLocation;
+  using S3BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.S3BackupLocation;
+  using ServerBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.ServerBackupLocation;
 
-  using DtoData = Lannoto.Contracts.Data.VMRestore.DtoData;
 
   public partial class UserInterfaceService : IUserInterfaceService
   {

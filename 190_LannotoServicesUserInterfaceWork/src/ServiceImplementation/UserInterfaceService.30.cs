@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Lannoto.Common.Tracing.Client;
 using Lannoto.Contracts.Data.HostManagement;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Resources.Strings;
@@ -14,6 +13,8 @@ using Lannoto.Services.UserInterface.Worker.Mappers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Newtonsoft.Json;
+using ClusterType = Lannoto.Vmb.SharedContracts.Data.HostManagement.ClusterType;
+using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
 using static Lannoto.Services.UserInterface.Worker.Mappers.ResponseMapper;
 using static Lannoto.Services.UserInterface.Worker.Mappers.VirtualMachineSummaryMapper;
 

@@ -11,26 +11,16 @@ using Lannoto.Resources.Strings;
 using Lannoto.Common.Error;
 using Lannoto.Common.Tracing;
 using Lannoto.Contracts;
-using Lannoto.Contracts.Data;
-using Lannoto.Contracts.Mappers;
 using Lannoto.Services.UserInterface.Interface.Dto;
-using Lannoto.Services.UserInterface.Worker.Constants;
 using Lannoto.Services.UserInterface.Worker.Helpers;
 using Lannoto.Services.UserInterface.Worker.Mappers;
-using Lannoto.Services.UserInterface.Worker.Validators;
-using Lannoto.Vmb.SharedContracts.Data;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using WelleRix.Contracts.Dto;
 using Newtonsoft.Json;
-using BackupSchedule = Lannoto.Vmb.SharedContracts.Data.Config.Scheduling.BackupSchedule;
-using BackupSettings = Lannoto.Vmb.SharedContracts.Data.Config.BackupSettings;
 using ClusterType = Lannoto.Vmb.SharedContracts.Data.HostManagement.ClusterType;
-using Host = Lannoto.Vmb.SharedContracts.Data.HostManagement.Host;
 using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
 using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails;
 using LicenseKeyEdition = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseKeyEdition;
-using ProductEdition = Lannoto.Vmb.SharedContracts.Data.Licensing.ProductEdition;
-using VeeamProtectionGroup = Lannoto.Vmb.SharedContracts.Data.Veeam.VeeamProtectionGroup;
 
 namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 {

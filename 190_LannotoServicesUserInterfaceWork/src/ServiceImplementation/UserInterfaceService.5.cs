@@ -8,47 +8,24 @@ using System.Security;
 using System.Security.Authentication;
 using System.ServiceModel.Security;
 
-using Lannoto.Contracts.Data.Dc;
 using Lannoto.Contracts.Data.Notifications;
 using Lannoto.Contracts.Data.Services;
-using Lannoto.Contracts.Data.Scheduling;
-using Lannoto.Contracts.Data.StateDatabase;
-using Lannoto.Contracts.Data.VolumeShadowCopy;
 using Lannoto.Resources.Strings;
-using Lannoto.Contracts.Data.Environment;
 using Lannoto.Base.Security;
 using Lannoto.Contracts.Data.Logging;
 using Newtonsoft.Json;
-using Lannoto.Contracts.Data.Pool;
 using Lannoto.Contracts.Data.Replication;
-using Lannoto.Contracts.Data.Offsite;
-using Lannoto.Contracts.Data.TaskRun;
-using Lannoto.Contracts.Data.Time;
-using Lannoto.Contracts.Data.Upgrade;
 using Lannoto.Services.UserInterface.Worker.Mappers;
-using Lannoto.Contracts.Data.UserInterface;
-using Lannoto.Contracts.Data.FileOperations;
-using Lannoto.Contracts.Interfaces.Service;
-using Lannoto.Contracts.Interfaces.Web;
 using Lannoto.Services.UserInterface.Interface;
 using Lannoto.Services.UserInterface.Interface.Dto;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Services.Agent.Proxy;
-using Lannoto.Contracts.Data.BaseBackup;
-using Lannoto.Contracts.Data.Export;
-using Lannoto.Contracts.Data.Import;
 using System.Diagnostics.CodeAnalysis;
 using Lannoto.Common.Tracing;
 using Lannoto.Store.Contracts;
-using Lannoto.Contracts.Data.Helpdesk;
-using Lannoto.Base.Utilities.Extensions;
 using Lannoto.Contracts.Data.CentralMonitoringConsole;
 using Lannoto.Contracts.Data.Maintenance;
-using Lannoto.Contracts.Data.Repair;
-using Lannoto.Contracts.Data.VirtualMachines;
-using Lannoto.Base.Utilities.Logging;
 using Lannoto.Constants;
-using Lannoto.Contracts.Data;
 
 namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 {

@@ -1,6 +1,3 @@
-using Lannoto.Common.Error.Exceptions;
-using Lannoto.Common.Error.Helpers;
-using Lannoto.Contracts.Data;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.DriveSharing;
 using Lannoto.Contracts.Data.HostManagement;
@@ -11,7 +8,6 @@ using Lannoto.Services.UserInterface.Interface.Dto;
 using Lannoto.Services.UserInterface.Worker.Helpers;
 using Lannoto.Services.UserInterface.Worker.Mappers;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Base.Security.Encryption;
 using Lannoto.Base.Utilities;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;

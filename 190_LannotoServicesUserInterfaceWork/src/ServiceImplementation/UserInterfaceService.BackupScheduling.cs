@@ -1,20 +1,14 @@
-using Lannoto.Common.Error.Exceptions;
-using Lannoto.Common.Error.Helpers;
-using Lannoto.Contracts.Data;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Services.UserInterface.Interface;
 using Lannoto.Services.UserInterface.Interface.Dto;
 using Lannoto.Services.UserInterface.Worker.Helpers;
 using Lannoto.Services.UserInterface.Worker.Mappers;
-using Lannoto.Vmb.SharedContracts;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
 using Lannoto.Services.Agent.Interface;
-using Lannoto.Vmb.SharedContracts.Data.Diagnostics;
-using Lannoto.Contracts.Data.Utilities;
 using static Lannoto.Services.Agent.Interface.AgentService;
 
 namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation;

@@ -9,15 +9,13 @@ using System.Collections.Generic;
 using System.Linq;
 using Lannoto.Services.UserInterface.Interface.Dto;
 using Lannoto.Services.UserInterface.Worker.Mappers;
-using Lannoto.Contracts.Data.App.Agent;
 using Lannoto.Contracts.Data.Callbacks;
 using Lannoto.Contracts.Data.HostManagement;
-using Lannoto.Contracts.Data.UI;
-using LogDtos = Lannoto.Services.UserInterface.Interface.Dto.Logging;
 using Lannoto.Base.Utilities.String;
 using Lannoto.Services.Agent.Interface;
-using Lannoto.Services.UserInterface.Worker.ServiceConnector;
 using JobBrief = Lannoto.Services.UserInterface.Interface.Dto.JobBrief;
+using ErrorMessageSeverity = Lannoto.Services.UserInterface.Worker.Helpers.ErrorMessageSeverity;
+using ErrorNotificationMapper = Lannoto.Contracts.Mappers.Errors.ErrorNotificationMapper;
 
 namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 {

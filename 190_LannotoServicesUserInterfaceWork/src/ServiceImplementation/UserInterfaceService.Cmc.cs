@@ -4,13 +4,13 @@ using Lannoto.Services.Agent.Interface;
 using Lannoto.Services.UserInterface.Interface.Dto;
 using Lannoto.Services.UserInterface.Worker.Helpers;
 using Lannoto.Services.UserInterface.Worker.Mappers;
-using WelleRix.Contracts.Dto.VmbCentralMonitoringConsole;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
+using ErrorMessageSeverity = Lannoto.Services.UserInterface.Worker.Helpers.ErrorMessageSeverity;
 
 namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 {

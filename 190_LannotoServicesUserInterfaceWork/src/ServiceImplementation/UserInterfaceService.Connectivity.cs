@@ -1,28 +1,16 @@
-using Lannoto.Contracts.Data.Configuration;
 using Lannoto.Contracts.Data.Licensing;
-using Lannoto.Contracts.Data.Local;
 using Lannoto.Contracts.Data.Services;
-using Lannoto.Contracts.Data.Software;
 using Lannoto.Contracts.Data.Support;
-using Lannoto.Contracts.Data.System;
-using Lannoto.Contracts.Data.User;
-using Lannoto.Contracts.Data.Validation.Connectivity;
-using Lannoto.Contracts.Interfaces.Providers;
 using Lannoto.Services.Agent.Interface;
-using Lannoto.Services.Agent.Interface.Helpers;
-using Lannoto.Services.Agent.Interface.Support;
-using Lannoto.Services.UserInterface.Interface.Connectivity;
 using Lannoto.Services.UserInterface.Interface.Dto;
 using Lannoto.Services.UserInterface.Worker.Helpers;
 using Lannoto.Services.UserInterface.Worker.Mappers;
-using Lannoto.Vmb.SharedContracts.Data.Connection;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Reflection;
-using ConnectionStatus = Lannoto.Vmb.SharedContracts.Data.Connection.ConnectionStatus;
 
 namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 {

@@ -1,4 +1,3 @@
-using Lannoto.Contracts.Data;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Contracts.Data.Notifications;
 using Lannoto.Contracts.Data.HostManagement;
@@ -7,18 +6,13 @@ using Lannoto.Services.UserInterface.Interface;
 using Lannoto.Services.UserInterface.Interface.Dto;
 using Lannoto.Services.UserInterface.Worker.Helpers;
 using Lannoto.Services.UserInterface.Worker.Mappers;
-using Lannoto.Vmb.SharedContracts;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Contracts.Data.Messages;
-using Lannoto.Vmb.SharedContracts.Shared;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Data.Diagnostics;
-using Lannoto.Contracts.Data.Utilities;
-using Lannoto.Services.UserInterface.Worker.Mappers.CentralMonitoring;
 
 namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation;
 

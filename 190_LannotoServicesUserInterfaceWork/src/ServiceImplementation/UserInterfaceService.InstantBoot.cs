@@ -5,30 +5,25 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Reflection;
 using Lannoto.Base.Security;
-using Lannoto.Contracts.Data.Call;
 using Lannoto.Contracts.Data.InstantBoot;
-using Lannoto.Contracts.Data.Restore;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.Proxy;
 using Lannoto.Services.Agent.Interface;
-using Lannoto.Services.UserInterface.Worker.Helpers.Extensions;
 using Lannoto.Services.UserInterface.Worker.Mappers;
-using Lannoto.Services.UserInterface.Worker.Validation.Validators;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.InstantBoot;
-using Lannoto.Vmb.SharedContracts.Data.Tenants;
 using Newtonsoft.Json;
 using Lannoto.Services.UserInterface.Interface;
 using Lannoto.Services.UserInterface.Interface.Dto;
-using Lannoto.Base.IO.Paths;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
-using Lannoto.Vmb.SharedContracts.Data.Jobs.Information;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Common.Tracing;
 using Lannoto.Common.Error;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Services.UserInterface.Worker.Helpers;
 using Lannoto.Contracts.Data.Services;
+using ActiveInstantBoot = Lannoto.Vmb.SharedContracts.Data.InstantBoot.ActiveInstantBoot;
+using ErrorMessageSeverity = Lannoto.Services.UserInterface.Worker.Helpers.ErrorMessageSeverity;
 
 namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 {

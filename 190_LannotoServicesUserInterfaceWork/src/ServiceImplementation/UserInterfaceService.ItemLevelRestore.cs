@@ -1,4 +1,3 @@
-using Lannoto.Contracts.Data.ErrorReporting;
 using Lannoto.Contracts.Data.Exceptions;
 using Lannoto.Contracts.Data.FileLevelRestore;
 using Lannoto.Contracts.Data.Services;
@@ -11,8 +10,6 @@ using Lannoto.Services.UserInterface.Worker.Mappers;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Newtonsoft.Json;
 using System.Collections.Generic;
-using Lannoto.Vmb.SharedContracts.Loader;
-using Lannoto.Vmb.SharedContracts.Mapper.BackupData;
 
 namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 {

@@ -1,5 +1,3 @@
-using Lannoto.Contracts.Interfaces.Providers;
-using Lannoto.Services.Agent.Interface.Support;
 using Lannoto.Services.UserInterface.Interface.Dto;
 using Lannoto.Services.UserInterface.Worker.Mappers;
 using Newtonsoft.Json;

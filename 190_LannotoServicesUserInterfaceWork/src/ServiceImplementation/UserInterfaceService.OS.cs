@@ -1,5 +1,3 @@
-using Lannoto.Contracts.Data.BackupLocations;
-using Lannoto.Contracts.Data.CentralMonitoring;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.Jobs;
 using Lannoto.Contracts.Data.Overrides;
@@ -19,6 +17,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
+using ErrorNotificationMapper = Lannoto.Contracts.Mappers.Errors.ErrorNotificationMapper;
 
 namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 {

@@ -1,45 +1,28 @@
 using Lannoto.Constants;
 using Lannoto.Contracts.Data.Common;
-using Lannoto.Contracts.Data.Common.ErrorTypes;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.Config.DatabaseMappings;
 using Lannoto.Contracts.Data.Messages;
-using Lannoto.Contracts.Data.PoolApi;
 using Lannoto.Contracts.Data.Services;
-using Lannoto.Contracts.Data.Services.Internal.Common;
-using Lannoto.Contracts.Data.SystemUa;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Contracts.Mappers;
 using Lannoto.Resources.Strings;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Services.UserInterface.Interface;
 using Lannoto.Services.UserInterface.Interface.Dto;
 using Lannoto.Services.UserInterface.Worker.Helpers;
 using Lannoto.Services.UserInterface.Worker.Mappers;
-using Lannoto.Tenant.SystemUa.Messages;
 using Lannoto.Vmb.SharedContracts.Data.Cdp;
-using Lannoto.Vmb.SharedContracts.Data.Common.ErrorTypes;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Data.PoolApi;
-using Lannoto.Vmb.SharedContracts.Data.Services;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
-using BackupJobRemainingBackupsStatus = Lannoto.Contracts.Data.SystemUa.BackupJobRemainingBackupsStatus;
-using BackupJobSettings = Lannoto.Vmb.SharedContracts.Data.Config.BackupJobSettings;
 using BackupSchedule = Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule;
-using BackupScript = Lannoto.Vmb.SharedContracts.Data.Config.BackupScript;
-using DeletedSandboxMachineInfo = Lannoto.Contracts.Data.PoolApi.DeletedSandboxMachineInfo;
-using DriveExclusion = Lannoto.Vmb.SharedContracts.Data.Config.DriveExclusion;
-using Event = Lannoto.Vmb.SharedContracts.Data.Config.Event;
-using GfsArchive = Lannoto.Vmb.SharedContracts.Data.Services.GfsArchive;
 using HostVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.HostVmIdentifier;
-using SandboxMachine = Lannoto.Vmb.SharedContracts.Data.PoolApi.SandboxMachine;
-using VirtualHardDisk = Lannoto.Vmb.SharedContracts.Data.Config.VirtualHardDisk;
 using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
 using VirtualMachineBase = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachineBase;
+using ErrorMessageSeverity = Lannoto.Services.UserInterface.Worker.Helpers.ErrorMessageSeverity;
 
 namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 {

@@ -25,25 +25,21 @@ using Lannoto.Contracts.Data.Config.DatabaseMappings;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Resources.Strings;
 using Lannoto.Services.UserInterface.Worker.Mappers;
-using Lannoto.Services.UserInterface.Worker.ServiceImplementation.Dto;
 using Newtonsoft.Json.Serialization;
 using LannotoProxy = Lannoto.Services.UserInterface.Interface;
 using Lannoto.Contracts.Data.Config;
-using Lannoto.Contracts.Data.EmailControl;
 using Lannoto.Contracts.Interfaces.Overrides;
 using Lannoto.Contracts.Interfaces;
-using Lannoto.Contracts.Data.ErrorReporting;
 using Lannoto.Contracts.Data.HostManagement;
-using Lannoto.Resources.Strings.Constants;
 using Lannoto.Store.Contracts;
-using Lannoto.Store.Contracts.UserInterface.Types;
-using Lannoto.Vmb.SharedContracts.Data;
-using Lannoto.Contracts.Data.Codes.Services;
-using Lannoto.Contracts.Data.IscsiTarget;
-using Lannoto.Vmb.SharedContracts.Data.DataCenter;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 
 using WelleRix.Contracts.Dto;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
+using ClusterHostVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterHostVmIdentifier;
+using ClusterType = Lannoto.Vmb.SharedContracts.Data.HostManagement.ClusterType;
+using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
+using NetworkCredential = Lannoto.Vmb.SharedContracts.Data.Config.NetworkCredential;
 
 namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 {

@@ -3,7 +3,6 @@ using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.Jobs;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Contracts.Interfaces.Logging;
-using Lannoto.Contracts.Mappers;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Services.UserInterface.Interface;
 using Lannoto.Services.UserInterface.Interface.Dto;

@@ -52,6 +52,13 @@ namespace Lannoto.Providers.OffsiteServer.Client.ClientFactories
             netTcpBindnig.Security.Mode = SecurityMode.TransportWithMessageCredential;
             netTcpBindnig.Security.Transport.ClientCredentialType = TcpClientCredentialType.Certificate;
             netTcpBindnig.Security.Message.ClientCredentialType = MessageCredentialType.Windows;
+            // Mono's WCF has no message security over net.tcp: there the channel keeps Windows
+            // transport security only, as the offsite server's UI host (159) does.
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                netTcpBindnig.Security.Mode = SecurityMode.Transport;
+                netTcpBindnig.Security.Transport.ClientCredentialType = TcpClientCredentialType.Windows;
+            }
             netTcpBindnig.MaxReceivedMessageSize =
                 20971520;
             netTcpBindnig.ReaderQuotas.MaxStringContentLength = Int32.MaxValue;

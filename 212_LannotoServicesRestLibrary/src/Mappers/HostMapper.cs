@@ -4,11 +4,9 @@ using System.ServiceModel.Channels;
 using Lannoto.Common.Tracing;
 using Lannoto.Services.Agent.Proxy;
 using Lannoto.Services.Agent.Interface;
-using Lannoto.Services.Rest.Library.Exceptions;
 using Lannoto.Services.Rest.Library.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Cdp;
 using Lannoto.Vmb.SharedContracts.Data.Config;
-using Lannoto.Vmb.SharedContracts.Data.VM;
 
 namespace Lannoto.Services.Rest.Library.Mappers
 {
@@ -22,9 +20,9 @@ namespace Lannoto.Services.Rest.Library.Mappers
         /// The VM count is not on the host, so the caller supplies it; HostType is sent as its enum
         /// name.
         /// </summary>
-        public static Interface.DTO.Host MapHost(Host host, int vmCount)
+        public static Lannoto.Contracts.Dto.Rest.Host MapHost(Host host, int vmCount)
         {
-            return new Interface.DTO.Host
+            return new Lannoto.Contracts.Dto.Rest.Host
             {
                 LannotoHostId = host.ID,
                 ServerAddress = host.HostAddress,
@@ -40,7 +38,7 @@ namespace Lannoto.Services.Rest.Library.Mappers
         /// Rebuilds a host from the REST DTO; credentials, ports and status fields are left at
         /// their defaults.
         /// </summary>
-        public static Host MapHost(Interface.DTO.Host host)
+        public static Host MapHost(Lannoto.Contracts.Dto.Rest.Host host)
         {
             Host h = new Host();
 

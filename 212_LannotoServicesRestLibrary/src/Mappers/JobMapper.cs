@@ -6,7 +6,12 @@ using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Services.Rest.Library.Helpers;
 using Lannoto.Services.Rest.Library.Interface.DTO;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
-using WorkerUtilities = Lannoto.Services.UserInterface.Worker.Helpers.Utilities;
+using WorkerUtilities = Lannoto.Contracts.Mappers.Helpers.Utilities;
+using OperationBackupDetails = Lannoto.Contracts.Dto.Rest.OperationBackupDetails;
+using OperationHistoryDetails = Lannoto.Contracts.Dto.Rest.OperationHistoryDetails;
+using OperationRestoreDetails = Lannoto.Contracts.Dto.Rest.OperationRestoreDetails;
+using Utilities = Lannoto.Contracts.Mappers.Helpers.Utilities;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
 
 namespace Lannoto.Services.Rest.Library.Mappers
 {

@@ -1,7 +1,6 @@
 using System;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Resources.Strings;
-using Lannoto.Services.Rest.Library.Exceptions;
 using Lannoto.Services.Rest.Library.Helpers;
 using Lannoto.Services.Rest.Library.Interface.Responses;
 

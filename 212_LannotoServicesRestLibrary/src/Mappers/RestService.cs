@@ -10,33 +10,32 @@ using Lannoto.Contracts.Data.HostManagement;
 using Lannoto.Contracts.Data.MspClient;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Services.Agent.Interface;
-using Lannoto.Services.Rest.Library.Enum;
 using Lannoto.Services.Rest.Library.Interface;
 using Lannoto.Services.Rest.Library.Interface.DTO;
-using Lannoto.Services.Worker.Interface.Enums;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Contracts.Data;
 using Lannoto.Contracts.Data.Jobs;
 using Lannoto.Services.Agent.Proxy;
-using Lannoto.Services.Rest.Library.Interface.GET;
 using Lannoto.Services.Rest.Library.Interface.POST;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
+using Lannoto.Services.Rest.Library.Interface.Responses;
 
 
 namespace Lannoto.Services.Rest.Library.Mappers
 {
     using LocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
+    using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
 
     public static class BackupLocationMapper
     {
-        public static Interface.DTO.BackupLocation Map(Vmb.SharedContracts.Data.Config.BackupLocation backupLocation, bool isPrimary)
+        public static Lannoto.Contracts.Dto.Rest.BackupLocation Map(Vmb.SharedContracts.Data.Config.BackupLocation backupLocation, bool isPrimary)
         {
             // isPrimary is inverted into IsOffsiteBackupLocation, so any non-primary location is
             // reported as offsite.
             var locationType = backupLocation.LocationType;
-            var configBackupLocation = new Interface.DTO.BackupLocation
+            var configBackupLocation = new Lannoto.Contracts.Dto.Rest.BackupLocation
             {
                 BackupLocationId = backupLocation.ID,
                 LocationType = locationType.ToString(),
@@ -84,7 +83,7 @@ namespace Lannoto.Services.Rest.Library.Mappers
             return configBackupLocation;
         }
 
-        public static Vmb.SharedContracts.Data.Config.BackupLocation Map(Interface.DTO.BackupLocation backupLocation)
+        public static Vmb.SharedContracts.Data.Config.BackupLocation Map(Lannoto.Contracts.Dto.Rest.BackupLocation backupLocation)
         {
             // The parse ignores case, so "localdisk" and "LocalDisk" both match. A name that is
             // not in LocationType throws instead of returning null.
@@ -660,10 +659,11 @@ namespace Lannoto.Services.Rest.Library
         }
 
         /// <summary>
-        /// Assigns a new license to the host.
+        /// Assigns a new license to the host. The older form of the contract's AssignLicense
+        /// (RestService.10.cs), which nothing calls; named apart so that both halves compile.
         /// </summary>
         /// <returns></returns>
-        public BaseResponse AssignLicense(string sessionToken, LicenseData licenseData)
+        public BaseResponse AssignLicenseToHost(string sessionToken, LicenseData licenseData)
         {
             ServiceReturn result = null;
             CannotUseLicenseKeyReason cannotUseLicenseKeyReason = default(CannotUseLicenseKeyReason);
@@ -705,7 +705,7 @@ namespace Lannoto.Services.Rest.Library
         {
             ServiceReturn result = null;
             IEnumerable<Vmb.SharedContracts.Data.Config.Host> configHosts = null;
-            var hostList = new List<Lannoto.Services.Rest.Library.Interface.DTO.Host>();
+            var hostList = new List<Lannoto.Contracts.Dto.Rest.Host>();
             // The four flags are positional arguments of ConfigGetHosts and must stay in this
             // order.
             providerFactory.AgentServiceProxyFactory.UseProxy(false, (int)ClientType.Other, serviceProxy => { result = ((IAgentConfiguration)serviceProxy).ConfigGetHosts(sessionToken, out configHosts, false, false, false, true); });
@@ -725,7 +725,7 @@ namespace Lannoto.Services.Rest.Library
                         // and does not check it again.
                         result = ((IAgentHostEnvironment)serviceProxy).GetVirtualMachineCount(sessionToken, (Vmb.SharedContracts.Data.Config.HostBase)configHostLocal, out vmCount);
                     });
-                    hostList.Add(new Lannoto.Services.Rest.Library.Interface.DTO.Host()
+                    hostList.Add(new Lannoto.Contracts.Dto.Rest.Host()
                     {
                         Os = remoteHost.ProductName + ", " + remoteHost.ServicePack,
                         Memory = remoteHost.PhysicalMemory,

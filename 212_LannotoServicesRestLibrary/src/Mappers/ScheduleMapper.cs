@@ -6,6 +6,8 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Globalization;
 using Lannoto.Contracts.Data.Config;
+using ScheduleType = Lannoto.Vmb.SharedContracts.Data.Config.ScheduleType;
+using Utilities = Lannoto.Contracts.Mappers.Helpers.Utilities;
 
 namespace Lannoto.Services.Rest.Library.Mappers
 {
@@ -18,9 +20,9 @@ namespace Lannoto.Services.Rest.Library.Mappers
         /// <summary>
         /// The sandbox setting is optional and only affects the reported schedule type.
         /// </summary>
-        public static Interface.DTO.BackupSchedule ToDTOBackupSchedule(this Vmb.SharedContracts.Data.Config.BackupSchedule backupSchedule, SandboxRestoreSetting sandboxRestoreSetting = null)
+        public static Lannoto.Contracts.Dto.Rest.BackupSchedule ToDTOBackupSchedule(this Vmb.SharedContracts.Data.Config.BackupSchedule backupSchedule, SandboxRestoreSetting sandboxRestoreSetting = null)
         {
-            var restBackupSchedule = new Interface.DTO.BackupSchedule
+            var restBackupSchedule = new Lannoto.Contracts.Dto.Rest.BackupSchedule
             {
                 ScheduleId = backupSchedule.ID,
                 Enabled = backupSchedule.Enabled,

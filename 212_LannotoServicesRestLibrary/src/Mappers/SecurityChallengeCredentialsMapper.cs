@@ -12,7 +12,7 @@ namespace Lannoto.Services.Rest.Library.Mappers
         /// <summary>
         /// A plain login has no key, so EncryptionKey keeps its default.
         /// </summary>
-        public static agent.SecurityChallengeCredentials ToSecurityChallengeCredentials(this rest.UserLoginCredentials userLoginCredentials)
+        public static agent.SecurityChallengeCredentials ToSecurityChallengeCredentials(this Lannoto.Contracts.Data.Rest.UserLoginCredentials userLoginCredentials)
         {
             var agentUserCredentials = new SecurityChallengeCredentials()
             {

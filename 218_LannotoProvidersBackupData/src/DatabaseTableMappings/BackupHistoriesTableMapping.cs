@@ -521,8 +521,8 @@ namespace Lannoto.Providers.BackupData.DatabaseTableMappings
                 OriginalSize = databaseProvider.ParseDataRowMember<Int64>(record, Field_OriginalSize),
                 TransmittedSize = databaseProvider.ParseDataRowMember<Int64>(record, Field_TransmittedSize),
 
-                VssResult = databaseProvider.ParseDataRowMember<SnapshotResult>(record, Field_VSSResult),
-                BackupResult = databaseProvider.ParseDataRowMember<BaseResult>(record, Field_BackupResult),
+                VssResult = databaseProvider.ParseDataRowMember<SnapshotResult>(record, Field_VSSResult, true),
+                BackupResult = databaseProvider.ParseDataRowMember<BaseResult>(record, Field_BackupResult, true),
 
                 FileCount = databaseProvider.ParseDataRowMember<int>(record, Field_FileCount),
                 Changes = databaseProvider.ParseDataRowMember<int>(record, Field_Changes),
@@ -538,11 +538,11 @@ namespace Lannoto.Providers.BackupData.DatabaseTableMappings
                 ClusterName = databaseProvider.ParseDataRowMember<String>(record, Field_ClusterName),
                 HostID = databaseProvider.ParseDataRowMember<String>(record, Field_HostID),
                 HostName = databaseProvider.ParseDataRowMember<String>(record, Field_HostName),
-                HostType = databaseProvider.ParseDataRowMember<HostType>(record, Field_HostType),
+                HostType = databaseProvider.ParseDataRowMember<HostType>(record, Field_HostType, true),
 
                 VirtualMachineID = databaseProvider.ParseDataRowMember<String>(record, Field_VirtualMachineID),
                 VirtualMachineName = databaseProvider.ParseDataRowMember<String>(record, Field_VirtualMachineName),
-                Verification = databaseProvider.ParseDataRowMember<BackupVerificationStatus>(record, Field_Verification),
+                Verification = databaseProvider.ParseDataRowMember<BackupVerificationStatus>(record, Field_Verification, true),
 
                 GuestOsRestoreExtraInfo = databaseProvider.ParseDataRowMember<String>(record, Field_GuestOsRestoreExtraInfo),
 

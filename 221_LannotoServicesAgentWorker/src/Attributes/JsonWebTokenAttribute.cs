@@ -26,13 +26,34 @@ namespace Lannoto.Services.Agent.Worker.Attributes
         /// </summary>
         public bool Renew { get; }
 
-        public JsonWebTokenAttribute(bool renew = true)
+        /// <summary>
+        /// The named options the controllers give: IgnoreJwtValidation lets every request through
+        /// (actions that other services of the product call without a session), ShouldDecodeToken
+        /// URL-decodes a session token taken from the route; TokenAsUrlParam, PreventXsrf and
+        /// LogAsVmbClient are kept for the actions that name them.
+        /// </summary>
+        public JsonWebTokenAttribute(bool renew = true, bool ignoreJwtValidation = false, bool tokenAsUrlParam = false, bool shouldDecodeToken = false, bool preventXsrf = false, bool logAsVmbClient = false)
         {
             Renew = renew;
+            IgnoreJwtValidation = ignoreJwtValidation;
+            TokenAsUrlParam = tokenAsUrlParam;
+            ShouldDecodeToken = shouldDecodeToken;
+            PreventXsrf = preventXsrf;
+            LogAsVmbClient = logAsVmbClient;
         }
+
+        public bool IgnoreJwtValidation { get; }
+        public bool TokenAsUrlParam { get; }
+        public bool ShouldDecodeToken { get; }
+        public bool PreventXsrf { get; }
+        public bool LogAsVmbClient { get; }
 
         public override void OnAuthorization(HttpActionContext actionContext)
         {
+            if (IgnoreJwtValidation)
+            {
+                return;
+            }
             // Only the first cookie header value is searched for JWT; a missing header, value or
             // cookie all fall through as empty.
             string jwtInCookie = actionContext.Request.Headers.GetCookies()?.FirstOrDefault()?["JWT"]?.Value;
@@ -70,6 +91,10 @@ namespace Lannoto.Services.Agent.Worker.Attributes
                 return;
             }
             var sessionToken = actionContext.Request.GetRouteData().Values["sessionToken"].ToString();
+            if (ShouldDecodeToken)
+            {
+                sessionToken = HttpUtility.UrlDecode(sessionToken);
+            }
 
             var sessionProvider = actionContext.ControllerContext.Configuration.DependencyResolver
                .GetService(typeof(ISessionProvider)) as SessionProvider;

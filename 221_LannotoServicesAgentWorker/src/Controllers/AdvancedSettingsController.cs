@@ -39,7 +39,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 var hostSummaryIdList = new List<SummaryHostBackupSettingsBrief>();
                 var vmSummaryEnumerable = agentService.GetVirtualMachineSummary();
-                var hostList = agentService.ConfigGetClustersByType(Vmb.SharedContracts.Data.HostManagement.ClusterType.Hyperv);
+                var hostList = agentService.ConfigGetClustersByType(Vmb.SharedContracts.Data.HostManagement.ClusterType.HyperV);
 
                 foreach (var vm in vmSummaryEnumerable)
                 {
@@ -74,7 +74,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 tracer.Info(string.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_093", ServiceReturnResult.FatalError, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail("ALTERR_USERINTERFACESERVICE_093", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -138,7 +138,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 tracer.Info(string.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_135", ServiceReturnResult.FatalError, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail("ALTERR_USERINTERFACESERVICE_135", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -159,12 +159,12 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 }).ToList();
 
                 return agentService.InstallGuestAgent(installParams).ReturnResult == ServiceReturnResult.Success ? 
-                    MapSuccess(string.Empty) : MapFail("ALTERR_USERINTERFACESERVICE_403", ServiceReturnResult.FatalError, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                    MapSuccess(string.Empty) : MapFail("ALTERR_USERINTERFACESERVICE_403", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
             catch (Exception ex)
             {
                 tracer.Info(string.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_403", ServiceReturnResult.FatalError, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail("ALTERR_USERINTERFACESERVICE_403", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -183,12 +183,12 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     return MapSuccess(vmCount.ToString());
                 }
 
-                return MapFail("ALTERR_USERINTERFACESERVICE_463", ServiceReturnResult.FatalError, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail("ALTERR_USERINTERFACESERVICE_463", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
             catch (Exception ex)
             {
                 tracer.Info(string.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_464", ServiceReturnResult.FatalError, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail("ALTERR_USERINTERFACESERVICE_464", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
     }

@@ -51,7 +51,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                     if (!updatedGlobal || serviceReturn.ReturnResult != ServiceReturnResult.Success)
                     {
-                        return MapFail("ALTERR_USERINTERFACESERVICE_548", ServiceReturnResult.FatalError, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                        return MapFail("ALTERR_USERINTERFACESERVICE_548", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
                     }
                 }
 
@@ -62,7 +62,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_548", ServiceReturnResult.FatalError, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail("ALTERR_USERINTERFACESERVICE_548", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -86,7 +86,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_547", ServiceReturnResult.FatalError, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail("ALTERR_USERINTERFACESERVICE_547", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -108,7 +108,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_548", ServiceReturnResult.FatalError, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail("ALTERR_USERINTERFACESERVICE_548", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -136,7 +136,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 if (updatedGlobal == false || serviceReturn.ReturnResult != ServiceReturnResult.Success)
                 {
-                    return MapFail("ALTERR_USERINTERFACESERVICE_548", ServiceReturnResult.FatalError, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                    return MapFail("ALTERR_USERINTERFACESERVICE_548", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
                 }
 
                 return serviceReturn.ReturnResult != ServiceReturnResult.Success ?
@@ -146,7 +146,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_548", ServiceReturnResult.FatalError, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail("ALTERR_USERINTERFACESERVICE_548", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -176,7 +176,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_547", ServiceReturnResult.FatalError, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail("ALTERR_USERINTERFACESERVICE_547", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
     }

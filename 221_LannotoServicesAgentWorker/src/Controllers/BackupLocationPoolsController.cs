@@ -16,6 +16,9 @@ using System.Linq;
 using System.Web.Http;
 using Lannoto.Contracts.Interfaces.Config;
 using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
+using ClusterHostVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterHostVmIdentifier;
+using HostVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.HostVmIdentifier;
+using LocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {
@@ -156,7 +159,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         }
 
                         break;
-                    case LocationType.UncPath:
+                    case LocationType.Network:
                         if (backupLocationBrief.UncPath.EndsWith(@"VMB9\")
                             || backupLocationBrief.UncPath.EndsWith("VMB9"))
                         {

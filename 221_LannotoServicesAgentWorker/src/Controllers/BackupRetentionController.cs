@@ -45,7 +45,7 @@ public class BackupRetentionController : BaseController
             // response.
             var result = this.agentService.ConfigGetAllAvailableRetentionPolicies(string.Empty, out retentionPolicies);
 
-            if (result.ReturnResult != Contracts.Data.Services.ServiceReturnResult.GENERAL_SUCCESS)
+            if (result.ReturnResult != Contracts.Data.Services.ServiceReturnResult.Success)
             {
                 return this.MapFail("ALTERR_USERINTERFACESERVICE_169", result.ReturnResult, Helpers.ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, JsonConvert.SerializeObject(retentionPolicies));
             }
@@ -123,7 +123,7 @@ public class BackupRetentionController : BaseController
         {
             // Exceptions are traced and reported as a coded error without details.
             Tracer.Info(string.Empty, e, this, "GetAllAvailableRetentionPolicies");
-            return this.MapFail("ALTERR_USERINTERFACESERVICE_170", Contracts.Data.Services.ServiceReturnResult.CODED_ERROR, Helpers.ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, "");
+            return this.MapFail("ALTERR_USERINTERFACESERVICE_170", Contracts.Data.Services.ServiceReturnResult.Error, Helpers.ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, "");
         }
     }
 
@@ -273,7 +273,7 @@ public class BackupRetentionController : BaseController
             }
 
             // Starts as success so that the policy update still runs when no stubs need saving.
-            var result = new Contracts.Data.Services.ServiceReturn(Contracts.Data.Services.ServiceReturnResult.GENERAL_SUCCESS);
+            var result = new Contracts.Data.Services.ServiceReturn(Contracts.Data.Services.ServiceReturnResult.Success);
             Contracts.Data.Services.ServiceReturn resultTwo = null;
             var oops = false;
             /* Save the VM stubs */
@@ -281,7 +281,7 @@ public class BackupRetentionController : BaseController
             {
                 IEnumerable<KeyValuePair<string, Vmb.SharedContracts.Data.Config.HostVmIdentifier>> unused;
                 result = this.agentService.ConfigCreateVirtualMachines(vms, false, out unused);
-                if (result.ReturnResult != Contracts.Data.Services.ServiceReturnResult.GENERAL_SUCCESS)
+                if (result.ReturnResult != Contracts.Data.Services.ServiceReturnResult.Success)
                 {
                     // Report a migration failure with its parameter
                     if (result.ReturnMessage.Items.Any(a => a.ErrorCode.Equals("ALTERR_MIGRATION_001")))
@@ -293,7 +293,7 @@ public class BackupRetentionController : BaseController
 
             // Policies are updated only after the stubs were saved, since the updates reference
             // the stub ids.
-            if (result.ReturnResult == Contracts.Data.Services.ServiceReturnResult.GENERAL_SUCCESS)
+            if (result.ReturnResult == Contracts.Data.Services.ServiceReturnResult.Success)
             {
                 resultTwo = this.agentService.ConfigUpdateRetentionPolicies(string.Empty, resyncVirtualMachines, policiesToBeUpdated, policiesToBeUnassigned, SecurityChallengeCredentialsMapper.ToSecurityChallengeCredentials(updateRetentionPoliciesRequestBrief.SecurityChallengeCredentials), out var unusedTaskWasResynced, false, false);
             }
@@ -307,7 +307,7 @@ public class BackupRetentionController : BaseController
                 return this.MapFail("ALTERR_USERINTERFACESERVICE_171", result.ReturnResult, Helpers.ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, JsonConvert.SerializeObject(string.Empty));
             }
 
-			if (resultTwo.ReturnResult != Contracts.Data.Services.ServiceReturnResult.GENERAL_SUCCESS)
+			if (resultTwo.ReturnResult != Contracts.Data.Services.ServiceReturnResult.Success)
 			{
 				return this.MapFail("ALTERR_USERINTERFACESERVICE_172", resultTwo.ReturnResult, Helpers.ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, JsonConvert.SerializeObject(string.Empty));
 			}
@@ -318,7 +318,7 @@ public class BackupRetentionController : BaseController
         catch (Exception e)
         {
             Tracer.Info(string.Empty, e, this, "UpsertNewRetentionPolicies");
-            return this.MapFail("ALTERR_USERINTERFACESERVICE_173", Contracts.Data.Services.ServiceReturnResult.CODED_ERROR, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, "");
+            return this.MapFail("ALTERR_USERINTERFACESERVICE_173", Contracts.Data.Services.ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, "");
         }
     }
 
@@ -339,7 +339,7 @@ public class BackupRetentionController : BaseController
         catch (Exception e)
         {
             Tracer.Info(string.Empty, e, this, "MapBackupRetentionPolicy");
-            return this.MapFail("ALTERR_USERINTERFACESERVICE_453", Contracts.Data.Services.ServiceReturnResult.CODED_ERROR, Helpers.ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, "");
+            return this.MapFail("ALTERR_USERINTERFACESERVICE_453", Contracts.Data.Services.ServiceReturnResult.Error, Helpers.ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, "");
         }
     }
 
@@ -350,16 +350,16 @@ public class BackupRetentionController : BaseController
     {
         try
         {
-            var result = new Contracts.Data.Services.ServiceReturn(Contracts.Data.Services.ServiceReturnResult.GENERAL_SUCCESS);
+            var result = new Contracts.Data.Services.ServiceReturn(Contracts.Data.Services.ServiceReturnResult.Success);
             Contracts.Data.Services.ServiceReturn resultTwo = null;
 
             // result is always success here, so the auto-config upsert always runs.
-            if (result.ReturnResult == Contracts.Data.Services.ServiceReturnResult.GENERAL_SUCCESS)
+            if (result.ReturnResult == Contracts.Data.Services.ServiceReturnResult.Success)
             {
                 resultTwo = this.agentService.UpsertRetentionPoliciesAutoConfig(updateRetentionPoliciesRequestBrief, out var unusedTaskWasResynced, false, true);
             }
 
-            if (resultTwo.ReturnResult != Contracts.Data.Services.ServiceReturnResult.GENERAL_SUCCESS)
+            if (resultTwo.ReturnResult != Contracts.Data.Services.ServiceReturnResult.Success)
             {
                 return this.MapFail("ALTERR_USERINTERFACESERVICE_172", resultTwo.ReturnResult, Helpers.ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, JsonConvert.SerializeObject(string.Empty));
             }
@@ -369,7 +369,7 @@ public class BackupRetentionController : BaseController
         catch (Exception e)
         {
             Tracer.Info(string.Empty, e, this, "UpsertNewRetentionPoliciesAutoConfig");
-            return this.MapFail("ALTERR_USERINTERFACESERVICE_173", Contracts.Data.Services.ServiceReturnResult.CODED_ERROR, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, "");
+            return this.MapFail("ALTERR_USERINTERFACESERVICE_173", Contracts.Data.Services.ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, "");
         }
     }
 }

@@ -54,7 +54,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
          catch (Exception ex)
          {
             Tracer.Info(String.Empty, ex, this);
-            return MapFail("ALTERR_USERINTERFACESERVICE_137", ServiceReturnResult.Failed);
+            return MapFail("ALTERR_USERINTERFACESERVICE_137", ServiceReturnResult.Error);
          }
       }
 
@@ -81,7 +81,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
          catch (Exception ex)
          {
             Tracer.Info(String.Empty, ex, this);
-            return MapFail("ALTERR_USERINTERFACESERVICE_139", ServiceReturnResult.Failed);
+            return MapFail("ALTERR_USERINTERFACESERVICE_139", ServiceReturnResult.Error);
          }
       }
 
@@ -115,7 +115,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
          catch (Exception ex)
          {
             Tracer.Info(String.Empty, ex, this);
-            return MapFail("ALTERR_USERINTERFACESERVICE_141", ServiceReturnResult.Failed);
+            return MapFail("ALTERR_USERINTERFACESERVICE_141", ServiceReturnResult.Error);
          }
       }
 
@@ -153,7 +153,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             // called in this case, so error 143 marks it as a duplicate name.
             if (!String.IsNullOrEmpty(schedulesWithSimilarNames))
             {
-               return MapFail("ALTERR_USERINTERFACESERVICE_143", ServiceReturnResult.Failed);
+               return MapFail("ALTERR_USERINTERFACESERVICE_143", ServiceReturnResult.Error);
             }
 
 
@@ -169,7 +169,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
          catch (Exception ex)
          {
             Tracer.Info(String.Empty, ex, this);
-            return MapFail("ALTERR_USERINTERFACESERVICE_144", ServiceReturnResult.Failed);
+            return MapFail("ALTERR_USERINTERFACESERVICE_144", ServiceReturnResult.Error);
          }
       }
 
@@ -206,7 +206,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
             if (!string.IsNullOrEmpty(schedulesWithSimilarNames) && schedulesWithSimilarNames != backupScheduleItemBrief.Id)
             {
-               return MapFail("ALTERR_USERINTERFACESERVICE_146", ServiceReturnResult.Failed);
+               return MapFail("ALTERR_USERINTERFACESERVICE_146", ServiceReturnResult.Error);
             }
 
             // Returns the brief exactly as the client sent it. It is not re-read from storage.
@@ -215,7 +215,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
          catch (Exception ex)
          {
             Tracer.Info(String.Empty, ex, this);
-            return MapFail("ALTERR_USERINTERFACESERVICE_147", ServiceReturnResult.Failed);
+            return MapFail("ALTERR_USERINTERFACESERVICE_147", ServiceReturnResult.Error);
          }
       }
 
@@ -236,7 +236,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
          catch (Exception ex)
          {
             Tracer.Info(String.Empty, ex, this);
-            return MapFail("ALTERR_USERINTERFACESERVICE_150", ServiceReturnResult.Failed);
+            return MapFail("ALTERR_USERINTERFACESERVICE_150", ServiceReturnResult.Error);
          }
       }
 
@@ -382,7 +382,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
          catch (Exception ex)
          {
             Tracer.Info(String.Empty, ex, this);
-            return MapFail("ALTERR_USERINTERFACESERVICE_153", ServiceReturnResult.Failed);
+            return MapFail("ALTERR_USERINTERFACESERVICE_153", ServiceReturnResult.Error);
          }
       }
 
@@ -402,7 +402,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
          catch (Exception ex)
          {
             Tracer.Info(String.Empty, ex, this);
-            return MapFail("ALTERR_USERINTERFACESERVICE_154", ServiceReturnResult.Failed);
+            return MapFail("ALTERR_USERINTERFACESERVICE_154", ServiceReturnResult.Error);
          }
       }
    }

@@ -112,7 +112,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 case ServiceReturnResult.UserInterfaceServiceError:
 
                     // Each case looks up its localized header and falls back to the resource key
-                    // itself when the lookup comes back empty. Only this case and BetaExpired
+                    // itself when the lookup comes back empty. Only this case and ExpiredBeta
                     // honour the caller's display type and severity.
                     errorHeader = string.IsNullOrEmpty(
                         Utilities.GetResource(
@@ -139,7 +139,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     response.ErrorMessageSeverity = (int)ErrorMessageSeverity.Warning;
 
                     break;
-                case ServiceReturnResult.AgentConsoleVersionIncompatible:
+                case ServiceReturnResult.IncompatibleVersion:
                     errorHeader = string.IsNullOrEmpty(
                         Utilities.GetResource(
                             UiExceptions.ResourceManager,
@@ -150,7 +150,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     response.ErrorMessageSeverity = (int)ErrorMessageSeverity.Warning;
 
                     break;
-                case ServiceReturnResult.InvalidSession:
+                case ServiceReturnResult.InvalidSessionToken:
                     errorHeader = string.IsNullOrEmpty(
                         Utilities.GetResource(
                         UiExceptions.ResourceManager,
@@ -209,7 +209,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     response.ErrorMessageSeverity = (int)ErrorMessageSeverity.Warning;
 
                     break;
-                case ServiceReturnResult.BetaExpired:
+                case ServiceReturnResult.ExpiredBeta:
                     errorHeader = string.IsNullOrEmpty(
                         Utilities.GetResource(
                         UiExceptions.ResourceManager,

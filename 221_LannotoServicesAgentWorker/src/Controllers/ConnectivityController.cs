@@ -38,6 +38,7 @@ using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using Global = Lannoto.Resources.Strings.Globals;
 using Tracer = Lannoto.Common.Tracing.Tracer;
 using Utilities = Lannoto.Services.Agent.Worker.Helpers.Utilities;
+using ErrorMessageSeverity = Lannoto.Services.Agent.Worker.Helpers.ErrorMessageSeverity;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {
@@ -199,7 +200,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (SecurityNegotiationException ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_009", ServiceReturnResult.AccessDenied, ErrorDisplayType.LogOut, ErrorMessageSeverity.Error);
+                return MapFail("ALTERR_USERINTERFACESERVICE_009", ServiceReturnResult.UserNotAllowed, ErrorDisplayType.LogOut, ErrorMessageSeverity.Error);
             }
             catch (CommunicationException ex)
             {
@@ -209,7 +210,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_011", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail("ALTERR_USERINTERFACESERVICE_011", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -309,7 +310,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
         {
             try
             {
-                var callbackPairs = callbacks.Where(x => x.Value.CallbackType == CallbackArgumentType.FileConsistentNotification);
+                var callbackPairs = callbacks.Where(x => x.Value.CallbackType == CallbackArgumentType.FileConsistentByDefaultNotification);
                 return new FileConsistentNotificationResult { FileConsistentNotification = callbackPairs.Any(), SimpleResponse = MapEmptySuccess() };
 
             }
@@ -331,7 +332,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     sessionProvider.DataCorruptionDetected = false;
                     return new CorruptionDetectedCallbackResult() { CorruptionDetected = true, SimpleResponse = MapEmptySuccess() };
                 }
-                var callbackPairs = callbacks.Where(x => x.Value.CallbackType == CallbackArgumentType.CorruptionDetectedCallback);
+                var callbackPairs = callbacks.Where(x => x.Value.CallbackType == CallbackArgumentType.DataVerificationCorruptionDetectedCallback);
                 return new CorruptionDetectedCallbackResult() { CorruptionDetected = callbackPairs.Any(), SimpleResponse = MapEmptySuccess() };
             }
             catch (Exception e)
@@ -347,7 +348,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
         {
             try
             {
-                var backupConnectionCallbackPair = callbacks.FirstOrDefault(x => x.Value.CallbackType == CallbackArgumentType.BackupAgentConnectionStatus);
+                var backupConnectionCallbackPair = callbacks.FirstOrDefault(x => x.Value.CallbackType == CallbackArgumentType.BackupAgentConnectionStatusCallback);
                 // A KeyValuePair with a null key and null value is what FirstOrDefault returns
                 // when no callback matches.
                 if (backupConnectionCallbackPair.Equals(default(KeyValuePair<string, CallbackArgument>)))
@@ -367,7 +368,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     // Only Ok and BackupAgentDoesNotSupportStatusCalls count as connected. Every
                     // other status marks the host disconnected, and each host is reported either
                     // way so an earlier disconnection can be cleared.
-                    if (pair.Value != HostAccessibilityStatus.Ok && pair.Value != HostAccessibilityStatus.BackupAgentDoesNotSupportStatusCalls)
+                    if (pair.Value != HostAccessibilityStatus.Connected && pair.Value != HostAccessibilityStatus.BackupAgentDoesNotSupportStatusCalls)
                     {
                         HostIssue.Handle(pair.Key, HostIssueType.BackupAgentIssue, HostIssueFlag.Disconnected);
                     }
@@ -391,7 +392,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 // FirstOrDefault returns a default pair when nothing matches, and its Value is
                 // null, which is why the null check below guards the whole block.
-                var instantBootCallbackPair = callbacks.FirstOrDefault(x => x.Value.CallbackType == CallbackArgumentType.InstantBootCallReady);
+                var instantBootCallbackPair = callbacks.FirstOrDefault(x => x.Value.CallbackType == CallbackArgumentType.InstantBootCallReadyCallback);
 
                 var manualShutdown = false;
                 string sessionId = null;
@@ -422,7 +423,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
 
                 var pairList = callbacks.Where(x =>
-                        x.Value.CallbackType == CallbackArgumentType.InstantBootReady)
+                        x.Value.CallbackType == CallbackArgumentType.InstantBootCallReadyCallback)
                     .ToList();
 
                 var instantBootCallbackDictionary = new Dictionary<string, CallbackArgument>();
@@ -516,7 +517,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             try
             {
                 var callbackBrief = new InstantBootStatusResult() { InstantBootStatuses = null, SimpleResponse = MapEmptySuccess() };
-                var jobCallbackPair = callbacks.FirstOrDefault(x => x.Value.CallbackType == CallbackArgumentType.InstantBootStatus);
+                var jobCallbackPair = callbacks.FirstOrDefault(x => x.Value.CallbackType == CallbackArgumentType.InstantBootStatusesReadyCallback);
                 if (jobCallbackPair.Equals(default(KeyValuePair<string, CallbackArgument>)))
                 {
                     return callbackBrief;
@@ -537,7 +538,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this);
-                return new InstantBootStatusResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_424", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), InstantBootStatuses = null };
+                return new InstantBootStatusResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_424", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), InstantBootStatuses = null };
             }
         }
 
@@ -618,7 +619,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 Tracer.Info(string.Empty, e, this);
                 return new ErrorCallbacksResult()
                 {
-                    SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_012", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error),
+                    SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_012", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error),
                     ErrorNotifications = null
                 };
             }
@@ -701,7 +702,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 }
 
 
-                var jobIdCallbackPair = callbacks.FirstOrDefault(x => x.Value.CallbackType == CallbackArgumentType.ReportGenerationComplete);
+                var jobIdCallbackPair = callbacks.FirstOrDefault(x => x.Value.CallbackType == CallbackArgumentType.ErrorReportCompleteCallback);
                 if (jobIdCallbackPair.Value == null)
                 {
                     return null;
@@ -710,7 +711,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 // A callback whose report is still being generated is ignored. The console gets
                 // null until a final status arrives.
-                if (errorReportCompleted.ReportDetails.Status == ReportStatus.GeneratingReport)
+                if (errorReportCompleted.ReportDetails.Status == ReportStatus.Incomplete)
                 {
                     return null;
                 }
@@ -728,7 +729,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 sessionProvider.ErrorReportGenerationInProgress = false;
                 // Only a Completed report is uploaded automatically, and only when the request
                 // asked for submission. Result is true for every status other than Failed.
-                if (reportDetails.Status == ReportStatus.Completed && sessionProvider.AutomaticallySubmitErrorReport)
+                if (reportDetails.Status == ReportStatus.Complete && sessionProvider.AutomaticallySubmitErrorReport)
                 {
                     UploadErrorReport(reportDetails.Directory);
                 }
@@ -801,7 +802,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this);
-                return new UpdateAvailableCallbackResult() { CheckForUpdatesBrief = null, SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_347", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error) };
+                return new UpdateAvailableCallbackResult() { CheckForUpdatesBrief = null, SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_347", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error) };
             }
         }
 
@@ -853,7 +854,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 return new SmaStatusCallbackResult()
                 {
                     SmaStatusDetails = null,
-                    SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_472", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error)
+                    SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_472", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error)
                 };
             }
         }
@@ -865,7 +866,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 var progress = new List<KeyValuePair<string, string>>();
                 foreach (var pair in callbacks)
                 {
-                    if (pair.Value.CallbackType == CallbackArgumentType.InstallerProgressCallback)
+                    if (pair.Value.CallbackType == CallbackArgumentType.AgentInstallProgressChangedCallback)
                     {
                         foreach (var callback in (List<InstallProgressSerializable>)pair.Value.Argument)
                         {
@@ -888,7 +889,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this);
-                return new AgentInstallerProgressCallbacksResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_013", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), InstallerProgress = null };
+                return new AgentInstallerProgressCallbacksResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_013", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), InstallerProgress = null };
             }
         }
 
@@ -900,7 +901,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 var outcome = new List<InstallerOutcomeBrief>();
                 foreach (var pair in callbacks)
                 {
-                    if (pair.Value.CallbackType == CallbackArgumentType.InstallerCompleteCallback)
+                    if (pair.Value.CallbackType == CallbackArgumentType.AgentInstalledCallback)
                     {
                         foreach (var callback in (List<InstallCompletedSerializable>)pair.Value.Argument)
                         {
@@ -936,7 +937,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this);
-                return new AgentInstallerCompletedCallbacksResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_014", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), InstallerOutcome = null };
+                return new AgentInstallerCompletedCallbacksResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_014", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), InstallerOutcome = null };
             }
         }
 
@@ -947,7 +948,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 var outcome = new List<VssAgentInstallerOutcomeBrief>();
                 foreach (var pair in callbacks)
                 {
-                    if (pair.Value.CallbackType == CallbackArgumentType.VssAgentInstallCompleteCallback)
+                    if (pair.Value.CallbackType == CallbackArgumentType.VssAgentInstalledCallback)
                     {
                         foreach (var callback in (List<VssAgentInstallCompletedSerializable>)pair.Value.Argument)
                         {
@@ -980,7 +981,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this);
-                return new VssAgentInstallerCompletedCallbacksResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_404", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), InstallerOutcome = null };
+                return new VssAgentInstallerCompletedCallbacksResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_404", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), InstallerOutcome = null };
             }
         }
 
@@ -991,7 +992,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 var outcome = new List<ResetParametersUiBrief>();
                 foreach (var pair in callbacks)
                 {
-                    if (pair.Value.CallbackType == CallbackArgumentType.ResetParametersCallback)
+                    if (pair.Value.CallbackType == CallbackArgumentType.ResetParameters)
                     {
                         foreach (var item in (List<ResetParametersBrief>)pair.Value.Argument)
                         {
@@ -1017,7 +1018,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this);
-                return new StartFromScratchCallbacksResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_015", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), ResetParametersList = new List<ResetParametersUiBrief>() };
+                return new StartFromScratchCallbacksResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_015", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), ResetParametersList = new List<ResetParametersUiBrief>() };
             }
         }
 
@@ -1028,7 +1029,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 MspAgentConflictCallbackResult callbackBrief = null;
                 foreach (var pair in callbacks)
                 {
-                    if (pair.Value.CallbackType == CallbackArgumentType.MspAgentConflictCallback)
+                    if (pair.Value.CallbackType == CallbackArgumentType.MspAgentConflict)
                     {
                         var serializable = (MspAgentConflict)pair.Value.Argument;
                         callbackBrief = new MspAgentConflictCallbackResult() { SimpleResponse = MapEmptySuccess(), Conflict = serializable.InfrastructureConflict};
@@ -1093,12 +1094,12 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // extraction.
                 if (extractionResult.ErrorMessage != null)
                 {
-                    return new FileLevelRestoreHeartbeatResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_016", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), HeartbeatResult = null };
+                    return new FileLevelRestoreHeartbeatResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_016", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), HeartbeatResult = null };
                 }
 
                 if (getExtractionResultReturn.ReturnResult != ServiceReturnResult.OK)
                 {
-                    return new FileLevelRestoreHeartbeatResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_017", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), HeartbeatResult = null };
+                    return new FileLevelRestoreHeartbeatResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_017", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), HeartbeatResult = null };
                 }
 
                 // Extraction counts as finished only when the agent reports the end of results and
@@ -1163,7 +1164,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // Any failure clears the extracting flag, so later heartbeats stop polling until a
                 // new extraction sets it again.
                 sessionProvider.FileLevelRestoreExtracting = false;
-                return new FileLevelRestoreHeartbeatResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_018", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), HeartbeatResult = null };
+                return new FileLevelRestoreHeartbeatResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_018", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), HeartbeatResult = null };
             }
         }
 
@@ -1188,7 +1189,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_232", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail("ALTERR_USERINTERFACESERVICE_232", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -1226,7 +1227,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 Tracer.Info(string.Empty, e, this);
                 // A failure stops polling here the same way it does for file level restore.
                 sessionProvider.ExchangeLevelRestoreExtracting = false;
-                return new ExchangeLevelRestoreHeartbeatResult() { ExchangeExtractionProgress = null, SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_020", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error) };
+                return new ExchangeLevelRestoreHeartbeatResult() { ExchangeExtractionProgress = null, SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_020", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error) };
             }
         }
 
@@ -1242,7 +1243,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     var progressJobs = activityStreamResult.ReturnData;
                     // Jobs that completed successfully are left out of the stream. They reach the
                     // console through the completed job callbacks instead.
-                    jobs.AddRange((progressJobs.Where(progress => progress.Status != OperationControllerStatus.CompleteSucces))
+                    jobs.AddRange((progressJobs.Where(progress => progress.Status != Contracts.Data.Controllers.OperationControllerStatus.Processed))
                                      .Select(progress => JobMapper.MapProgress(progress)));
                 }
 
@@ -1260,7 +1261,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this);
-                return new ActivityStreamResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_022", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), Jobs = null };
+                return new ActivityStreamResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_022", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), Jobs = null };
             }
         }
 
@@ -1279,7 +1280,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this);
-                return new ImmutableBackupLocationsAtRiskResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_022", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), BackupLocationsAtRisk = null };
+                return new ImmutableBackupLocationsAtRiskResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_022", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), BackupLocationsAtRisk = null };
             }
         }
 
@@ -1298,14 +1299,14 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 return new MspPortalLinkStatusResult()
                 {
                     Status = null,
-                    SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_410", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error)
+                    SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_410", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error)
                 };
 
             }
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this);
-                return new MspPortalLinkStatusResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_410", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), Status = null };
+                return new MspPortalLinkStatusResult() { SimpleResponse = MapBaseFail("ALTERR_USERINTERFACESERVICE_410", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error), Status = null };
             }
         }
         #endregion
@@ -1343,7 +1344,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 string errorMessage;
                 // With RememberMe the password is passed as the remembered credential, and null is
                 // passed without it.
-                var returnValue = agentService.RegisterConnection(connection.Domain, connection.Username, connection.Password, "9.0.0.0", connection.RememberMe ? connection.Password : null, ServiceSessionType.ClientType, connection.RememberMe, out session, out connectedTo, out errorHost, out errorMessage);
+                var returnValue = agentService.RegisterConnection(connection.Domain, connection.Username, connection.Password, "9.0.0.0", connection.RememberMe ? connection.Password : null, ServiceSessionType.ManagementConsole, connection.RememberMe, out session, out connectedTo, out errorHost, out errorMessage);
                 if (returnValue.ReturnResult == ServiceReturnResult.OK)
                 {
 
@@ -1366,7 +1367,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         // Only remote sessions check whether the profile needs migration. A remote
                         // connection is refused while a supported profile has not been migrated
                         // yet.
-                        var isRemoteSession = connection.Type == (int) Vmb.SharedContracts.Data.Licensing.LicenseManagerType.Remote;
+                        var isRemoteSession = connection.Type == (int) Contracts.Dto.ConnectionType.Remote;
                         agentService.CheckIfCorruptionDetected(session.SessionToken, out dataCorruptionDetected);
 
                         //detect profile per connect on remote sessions only
@@ -1390,7 +1391,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             {
                                 //Do not allow Remote connection if profile is not migrated.
                                 Tracer.Info("Remote profile needs to be migrated, failing connect to remote", this);
-                                return MapFail("ALTERR_USERINTERFACESERVICE_PROFILE_MIGRATION_REQUIRED", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                                return MapFail("ALTERR_USERINTERFACESERVICE_PROFILE_MIGRATION_REQUIRED", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
                             }
                         }
 
@@ -1407,7 +1408,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 }
                 // An authentication failure is thrown so the catch below can choose the remote or
                 // local message from the connection type.
-                if (returnValue.ReturnResult == ServiceReturnResult.AuthenticationFail)
+                if (returnValue.ReturnResult == ServiceReturnResult.FailedAuthentication)
                 {
                     throw new AuthenticationException("ALTERR_USERINTERFACESERVICE_023");
                 }
@@ -1419,7 +1420,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     failureResult.ErrorMessage += " (" + ((connectedTo.ToLower().Trim() == "localhost" || connectedTo.ToLower().Trim() == "127.0.0.1") ? UiStrings.str_Console_connected_locally : connectedTo) + ")";
                 }
 
-                if (returnValue.ReturnResult == ServiceReturnResult.VersionMismatch && !string.IsNullOrEmpty(errorHost))
+                if (returnValue.ReturnResult == ServiceReturnResult.IncompatibleVersion && !string.IsNullOrEmpty(errorHost))
                 {
                     failureResult.ErrorMessage += " (" + errorHost + ")";
                 }
@@ -1430,12 +1431,12 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (AuthenticationException e)
             {
                 Tracer.Info(string.Empty, e, this);
-                return MapFail(connection.Type == (int)LicenseManagerType.Remote ? "ALTERR_USERINTERFACESERVICE_514" : "ALTERR_USERINTERFACESERVICE_304", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail(connection.Type == (int)Contracts.Dto.ConnectionType.Remote ? "ALTERR_USERINTERFACESERVICE_514" : "ALTERR_USERINTERFACESERVICE_304", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_025", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail("ALTERR_USERINTERFACESERVICE_025", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -1494,7 +1495,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_028", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail("ALTERR_USERINTERFACESERVICE_028", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -1605,7 +1606,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     var getNextSegmentReturn = agentService.GetNextErrorReportBytes(string.Empty, out segment);
                     // Segments are written while the agent keeps returning Transferring. The loop
                     // ends on a null segment, a failed call, or any other status.
-                    while (segment != null && getNextSegmentReturn.ReturnResult == ServiceReturnResult.OK && segment.Status == ReportStatus.Transferring)
+                    while (segment != null && getNextSegmentReturn.ReturnResult == ServiceReturnResult.OK && segment.Status == ReportStatus.Incomplete)
                     {
                         writer.Write(segment.Bytes, 0, segment.Bytes.Length);
                         getNextSegmentReturn = agentService.GetNextErrorReportBytes(string.Empty, out segment);
@@ -1617,7 +1618,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 }
                 // Any final status other than Completed deletes the partial file and reports
                 // failure.
-                if (segment.Status != ReportStatus.Completed)
+                if (segment.Status != ReportStatus.Complete)
                 {
 
                     if (FileOp.Exists(segmentLocation))
@@ -1700,13 +1701,13 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     IEnumerable<HostBase> hostsProper;
                     using (var cfg = config.GetConfigUow(true))
                     {
-                        hostsProper = cfg.Hosts.GetHostDetailsOnly(HostType.None);
+                        hostsProper = cfg.Hosts.GetHostDetailsOnly(HostType.Unknown);
                     }
 
                     var hostsList = hostsProper as IList<HostBase> ?? hostsProper.ToList();
 
                     var containsVmWare = hostsList.Any(x => x.HostType == HostType.VMware);
-                    var containsHyperV = hostsList.Any(x => x.HostType == HostType.Hyper_V);
+                    var containsHyperV = hostsList.Any(x => x.HostType == HostType.HyperV);
                     var containsProxmox = hostsList.Any(x => x.HostType == HostType.Proxmox);
 
 
@@ -1831,12 +1832,12 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     sessionProvider.ErrorReportGenerationInProgress = true;
                 }
 
-                return ret.ReturnResult != ServiceReturnResult.OK ? MapFail("ALTERR_USERINTERFACESERVICE_352", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(UiExceptions.ResourceManager, "ALTERR_USERINTERFACESERVICE_352")) : MapSuccess(JsonConvert.SerializeObject(true));
+                return ret.ReturnResult != ServiceReturnResult.OK ? MapFail("ALTERR_USERINTERFACESERVICE_352", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(UiExceptions.ResourceManager, "ALTERR_USERINTERFACESERVICE_352")) : MapSuccess(JsonConvert.SerializeObject(true));
             }
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_352", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(UiExceptions.ResourceManager, "ALTERR_USERINTERFACESERVICE_352"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_352", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(UiExceptions.ResourceManager, "ALTERR_USERINTERFACESERVICE_352"));
             }
         }
 
@@ -1856,12 +1857,12 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // heartbeat does not report a stale result.
                 sessionProvider.ErrorReportUploadReady = false;
                 sessionProvider.ErrorReportUploadSuccess = false;
-                return errorReportProvider.UploadErrorReportAsync(sessionProvider.ErrorReportUserDetails, pathToErrorReport) ? MapSuccess(JsonConvert.SerializeObject(true)) : MapFail("ALTERR_USERINTERFACESERVICE_353", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_353"));
+                return errorReportProvider.UploadErrorReportAsync(sessionProvider.ErrorReportUserDetails, pathToErrorReport) ? MapSuccess(JsonConvert.SerializeObject(true)) : MapFail("ALTERR_USERINTERFACESERVICE_353", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_353"));
             }
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_353", ServiceReturnResult.GeneralFail, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_353"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_353", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_353"));
             }
         }
 

@@ -64,7 +64,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 // A null serviceReturn means the flags were never queried, so it is not treated as
                 // a failure.
-                if (serviceReturn != null && serviceReturn.ReturnResult != ServiceReturnResult.SUCCESS)
+                if (serviceReturn != null && serviceReturn.ReturnResult != ServiceReturnResult.Success)
                 {
                     return MapFail("ALTERR_USERINTERFACESERVICE_029", serviceReturn.ReturnResult);
                 }
@@ -79,7 +79,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 var dashboardShortcutContainerBrief = DashboardMapper.Map(dashboardShortcuts, isQuickSetupCompleted, whatsNewBannerDismissedDate);
 
                 // Mark quick setup as completed once every shortcut is complete
-                if (dashboardShortcutContainerBrief.DashboardShortcuts.All(x => x.Status.Equals(RecommendationStatus.Complete)))
+                if (dashboardShortcutContainerBrief.DashboardShortcuts.All(x => x.Status.Equals(ShortcutStatus.Completed)))
                 {
                     bool success;
                     // The result of the persist call is ignored. The response still reports
@@ -95,7 +95,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // so callers never see the exception itself.
                 Tracer.Info(string.Empty, ex, this);
             }
-            return MapFail("ALTERR_USERINTERFACESERVICE_030", ServiceReturnResult.FAIL);
+            return MapFail("ALTERR_USERINTERFACESERVICE_030", ServiceReturnResult.Error);
         }
 
         [JsonWebToken]
@@ -161,7 +161,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 Tracer.Info(string.Empty, ex, this);
             }
-            return MapFail("ALTERR_USERINTERFACESERVICE_306", ServiceReturnResult.FAIL);
+            return MapFail("ALTERR_USERINTERFACESERVICE_306", ServiceReturnResult.Error);
         }
 
         [JsonWebToken]
@@ -176,7 +176,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // The list created above is replaced by the out argument. What pieCharts holds
                 // after a failed call depends on the service.
                 var errorReturn = agentService.PlotBackupDriveStatus(string.Empty, ChartMapper.Map(chartQueryBrief), out pieCharts);
-                if (errorReturn.ReturnResult != ServiceReturnResult.SUCCESS)
+                if (errorReturn.ReturnResult != ServiceReturnResult.Success)
                 {
                     return MapFail("ALTERR_USERINTERFACESERVICE_307", errorReturn.ReturnResult);
                 }
@@ -189,7 +189,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 Tracer.Info(string.Empty, ex, this);
             }
-            return MapFail("ALTERR_USERINTERFACESERVICE_308", ServiceReturnResult.FAIL);
+            return MapFail("ALTERR_USERINTERFACESERVICE_308", ServiceReturnResult.Error);
         }
 
         [JsonWebToken]
@@ -202,7 +202,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // Initialise empty VM chart
                 List<Contracts.Data.History.TrendBackupSizeChart> vmCharts = new List<Contracts.Data.History.TrendBackupSizeChart>();
                 var errorReturn = agentService.PlotTotalBackupSizePerDay(string.Empty, ChartMapper.Map(chartQueryBrief), out vmCharts);
-                if (errorReturn.ReturnResult != ServiceReturnResult.SUCCESS)
+                if (errorReturn.ReturnResult != ServiceReturnResult.Success)
                 {
                     return MapFail("ALTERR_USERINTERFACESERVICE_309", errorReturn.ReturnResult);
                 }
@@ -215,7 +215,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 Tracer.Info(string.Empty, ex, this);
             }
-            return MapFail("ALTERR_USERINTERFACESERVICE_310", ServiceReturnResult.FAIL);
+            return MapFail("ALTERR_USERINTERFACESERVICE_310", ServiceReturnResult.Error);
         }
 
         [JsonWebToken]
@@ -228,7 +228,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // Initialise empty VM chart
                 List<Contracts.Data.History.TrendBackupTransferChart> vmCharts = new List<Contracts.Data.History.TrendBackupTransferChart>();
                 var errorReturn = agentService.PlotDataBackedUpPerDay(string.Empty, ChartMapper.Map(chartQueryBrief), out vmCharts);
-                if (errorReturn.ReturnResult != ServiceReturnResult.SUCCESS)
+                if (errorReturn.ReturnResult != ServiceReturnResult.Success)
                 {
                     return MapFail("ALTERR_USERINTERFACESERVICE_313", errorReturn.ReturnResult);
                 }
@@ -241,7 +241,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 Tracer.Info(string.Empty, ex, this);
             }
-            return MapFail("ALTERR_USERINTERFACESERVICE_314", ServiceReturnResult.FAIL);
+            return MapFail("ALTERR_USERINTERFACESERVICE_314", ServiceReturnResult.Error);
         }
 
         [JsonWebToken]
@@ -253,7 +253,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 List<Contracts.Data.History.TrendBackupDurationChart> vmCharts = new List<Contracts.Data.History.TrendBackupDurationChart>();
                 var errorReturn = agentService.PlotAvgBackupDurationPerDay(string.Empty, ChartMapper.Map(chartQueryBrief), out vmCharts);
-                if (errorReturn.ReturnResult != ServiceReturnResult.SUCCESS)
+                if (errorReturn.ReturnResult != ServiceReturnResult.Success)
                 {
                     return MapFail("ALTERR_USERINTERFACESERVICE_311", errorReturn.ReturnResult);
                 }
@@ -282,7 +282,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 Tracer.Info(string.Empty, ex, this);
             }
-            return MapFail("ALTERR_USERINTERFACESERVICE_312", ServiceReturnResult.FAIL);
+            return MapFail("ALTERR_USERINTERFACESERVICE_312", ServiceReturnResult.Error);
 
         }
 
@@ -299,7 +299,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // Unlike the size and transfer charts, the compression data is mapped in the order
                 // the service returns it.
                 errorReturn = agentService.PlotCompression(string.Empty, chartQuery, out compressionCharts);
-                if (errorReturn.ReturnResult != ServiceReturnResult.SUCCESS)
+                if (errorReturn.ReturnResult != ServiceReturnResult.Success)
                 {
                     return MapFail("ALTERR_USERINTERFACESERVICE_406", errorReturn.ReturnResult);
                 }
@@ -313,7 +313,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 Tracer.Info(string.Empty, ex, this);
             }
-            return MapFail("ALTERR_USERINTERFACESERVICE_407", ServiceReturnResult.FAIL);
+            return MapFail("ALTERR_USERINTERFACESERVICE_407", ServiceReturnResult.Error);
         }
 
         [JsonWebToken]
@@ -328,7 +328,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 List<Contracts.Data.History.DeduplicationRatioChart> chart = null;
                 // The deduplication data is passed through in the order the service returns it.
                 errorReturn = agentService.PlotDeduplicationRatio(string.Empty, chartQuery, out chart);
-                if (errorReturn.ReturnResult != ServiceReturnResult.SUCCESS)
+                if (errorReturn.ReturnResult != ServiceReturnResult.Success)
                 {
                     return MapFail("ALTERR_USERINTERFACESERVICE_427", errorReturn.ReturnResult);
                 }
@@ -341,7 +341,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 Tracer.Info(string.Empty, ex, this);
             }
-            return MapFail("ALTERR_USERINTERFACESERVICE_428", ServiceReturnResult.FAIL);
+            return MapFail("ALTERR_USERINTERFACESERVICE_428", ServiceReturnResult.Error);
         }
     }
 }

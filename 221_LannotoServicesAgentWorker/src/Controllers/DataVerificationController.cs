@@ -40,7 +40,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
         [Route("GetDataVerificationSettings")]
         public IHttpActionResult GetDataVerificationSettings()
         {
-            // Any exception is traced and turned into a RuntimeError page alert, so callers never
+            // Any exception is traced and turned into an Error page alert, so callers never
             // get an unhandled 500 from here.
             try
             {
@@ -67,7 +67,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 Tracer.Info(string.Empty, ex, this, "GetDataVerificationSettings");
                 return this.MapFail(
                     "ALTERR_USERINTERFACESERVICE_438",
-                    ServiceReturnResult.RuntimeError,
+                    ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert,
                     ErrorMessageSeverity.Error);
             }
@@ -100,7 +100,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 Tracer.Info(string.Empty, ex, this, "SetDataVerificationSettings");
                 return this.MapFail(
                     "ALTERR_USERINTERFACESERVICE_439",
-                    ServiceReturnResult.RuntimeError,
+                    ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert,
                     ErrorMessageSeverity.Error);
             }
@@ -173,7 +173,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 Tracer.Info(string.Empty, ex, this, "GetDataVerificationReport");
                 return this.MapFail(
                     "ALTERR_USERINTERFACESERVICE_440",
-                    ServiceReturnResult.RuntimeError,
+                    ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert,
                     ErrorMessageSeverity.Error);
             }
@@ -192,7 +192,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 bool isDismissed = false;
                 // A null or unparsable LatestCorruptedVersionDate makes DateTime.Parse throw. That
-                // ends in the catch block as a RuntimeError rather than a service failure.
+                // ends in the catch block as an Error rather than a service failure.
                 ServiceReturn serviceReturn = this.agentService.DismissAffectedVirtualMachine(string.Empty,
                     affectedVirtualMachineBrief.VirtualMachineSystemId,
                     affectedVirtualMachineBrief.ClusterId,
@@ -220,7 +220,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 Tracer.Info(string.Empty, ex, this, "DismissAffectedVirtualMachine");
                 return this.MapFail(
                     "ALTERR_USERINTERFACESERVICE_441",
-                    ServiceReturnResult.RuntimeError,
+                    ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert,
                     ErrorMessageSeverity.Error);
             }

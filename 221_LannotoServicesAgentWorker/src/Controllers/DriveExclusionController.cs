@@ -137,7 +137,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 Tracer.Info(string.Empty, ex, this, "UpsertVmExcludedDrives");
                 return this.MapFail(
                     "ALTERR_USERINTERFACESERVICE_179",
-                    ServiceReturnResult.RuntimeError,
+                    ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert,
                     ErrorMessageSeverity.Error);
             }
@@ -207,7 +207,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 Tracer.Info(string.Empty, ex, this, "DiscoverVirtualMachineDrives");
                 return this.MapFail(
                     "ALTERR_USERINTERFACESERVICE_183",
-                    ServiceReturnResult.RuntimeError,
+                    ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert,
                     ErrorMessageSeverity.Error);
             }
@@ -236,7 +236,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 Tracer.Info(string.Empty, ex, this, "SnapshotExists");
                 return this.MapFail(
                     "ALTERR_USERINTERFACESERVICE_183",
-                    ServiceReturnResult.RuntimeError,
+                    ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert,
                     ErrorMessageSeverity.Error);
             }

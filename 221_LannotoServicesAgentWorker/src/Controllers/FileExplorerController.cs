@@ -17,6 +17,7 @@ using Lannoto.Services.Agent.Worker.Mappers;
 using Lannoto.Common.Tracing;
 using Newtonsoft.Json;
 using Lannoto.Contracts.Interfaces;
+using ErrorMessageSeverity = Lannoto.Services.Agent.Worker.Helpers.ErrorMessageSeverity;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {
@@ -74,7 +75,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 {
                     // The error text is sent JSON-serialized, so it reaches the client as a quoted
                     // string.
-                    return MapFail("ALTERR_USERINTERFACESERVICE_205", ServiceReturnResult.Fail_Generic, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, JsonConvert.SerializeObject(errorMessage));
+                    return MapFail("ALTERR_USERINTERFACESERVICE_205", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, JsonConvert.SerializeObject(errorMessage));
                 }
 
                 return MapSuccess(newDirectoryPath);
@@ -82,7 +83,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_206", ServiceReturnResult.Fail_Generic, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail("ALTERR_USERINTERFACESERVICE_206", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -177,7 +178,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 Tracer.Info(string.Empty, ex, this);
 
-                return MapFail("ALTERR_USERINTERFACESERVICE_209", ServiceReturnResult.Fail_Generic,
+                return MapFail("ALTERR_USERINTERFACESERVICE_209", ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }

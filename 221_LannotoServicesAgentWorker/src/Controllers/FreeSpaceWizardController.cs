@@ -20,6 +20,7 @@ using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using StringComparison = System.StringComparison;
+using ErrorMessageSeverity = Lannoto.Services.Agent.Worker.Helpers.ErrorMessageSeverity;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {
@@ -149,7 +150,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 Tracer.Info(string.Empty, ex, this);
 
-                return MapFail("ALTERR_USERINTERFACESERVICE_287", ServiceReturnResult.Fail_Generic, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail("ALTERR_USERINTERFACESERVICE_287", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
     }

@@ -27,6 +27,12 @@ using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using FailedHostConnectionReason = Lannoto.Vmb.SharedContracts.Data.HostManagement.FailedHostConnectionReason;
+using ClusterType = Lannoto.Vmb.SharedContracts.Data.HostManagement.ClusterType;
+using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
+using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
+using HostOperatingSystemType = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using NetworkCredential = Lannoto.Vmb.SharedContracts.Data.Config.NetworkCredential;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {
@@ -63,7 +69,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             // type is not tested, reports no issues.
             hasIssues = false;
             //agent not installed or connectivity issue to Agent
-            if (host.HostOperatingSystemType == HostOperatingSystemType.TBD)
+            if (host.HostOperatingSystemType == HostOperatingSystemType.Unknown)
             {
                 hostIssue.Handle(host, HostIssueType.CannotConnectToSubAgent, HostIssueFlag.None);
                 hasIssues = true;
@@ -87,7 +93,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     // and IP issues keep whatever state they had before. Only the agent issue set
                     // above changes.
                     if ((agentService.TestMachineConnectionStatus(host, out HostConnectionResponse hostConnectionResponse)).ReturnResult !=
-                        ServiceReturnResult.NoError)
+                        ServiceReturnResult.Success)
                     {
                         return;
                     }
@@ -118,7 +124,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     // discarded.
                     if ((agentService.TestHostConnection(host, connectionsToTest, out _, out _,
                         out FailedHostConnectionReason failedHostConnectionReason, out _, false)).ReturnResult !=
-                        ServiceReturnResult.NoError)
+                        ServiceReturnResult.Success)
                     {
                         // A failed service call leaves the credential and IP issues as they were,
                         // as in the Hyper-V branch.
@@ -138,14 +144,14 @@ namespace Lannoto.Services.Agent.Worker.Controllers
         {
             switch (failedHostConnectionReason)
             {
-                case FailedHostConnectionReason.InvalidHostCredentials:
+                case FailedHostConnectionReason.FailedAuthentication:
                     hostIssue.Handle(host, HostIssueType.InvalidCredentials, HostIssueFlag.None);
                     hasIssues = true;
                     break;
                 // Each of these reasons is reported as an IP connectivity issue rather than a
                 // credential issue, even the SSO credential failure.
                 case FailedHostConnectionReason.Unused:
-                case FailedHostConnectionReason.BackupAgentFailed:
+                case FailedHostConnectionReason.BackupAgentDisconnected:
                 case FailedHostConnectionReason.InvalidSsoCredentials:
                 case FailedHostConnectionReason.SoftwareNotStarted:
                     hostIssue.Handle(host, HostIssueType.CannotConnectToIps, HostIssueFlag.None);
@@ -153,7 +159,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     break;
                 // Authenticated is the success value of FailedHostConnectionReason, so both issues
                 // are broadcast as cleared.
-                case FailedHostConnectionReason.Authenticated:
+                case FailedHostConnectionReason.None:
                     hostIssue.Handle(host, HostIssueType.InvalidCredentials, HostIssueFlag.AlwaysBroadcast);
                     hostIssue.Handle(host, HostIssueType.CannotConnectToIps, HostIssueFlag.AlwaysBroadcast);
                     break;
@@ -179,9 +185,9 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 return MapSuccess(JsonConvert.SerializeObject(true));
             }
-            // The failure carries NoError as its result code. The page alert comes from the error
+            // The failure carries Success as its result code. The page alert comes from the error
             // code, not from a failed service call.
-            return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_043), ServiceReturnResult.NoError, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, JsonConvert.SerializeObject(foundHosts.ToList()));
+            return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_043), ServiceReturnResult.Success, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, JsonConvert.SerializeObject(foundHosts.ToList()));
         }
 
         /// <summary>
@@ -204,7 +210,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // is stored.
                 serviceReturn = agentService.Authenticate(HostMapper.MapHost(hostBrief), out authenticationToken);
 
-                if (serviceReturn.ReturnResult == ServiceReturnResult.NoError &&
+                if (serviceReturn.ReturnResult == ServiceReturnResult.Success &&
                     !string.IsNullOrEmpty(hostBrief.Id))
                 {
                     // The store steps run only after authentication succeeded, so a failed login
@@ -213,7 +219,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                     // Not every host has a backup agent. If none is found, only the host record
                     // gets the token.
-                    if (agentService.ConfigGetBackupAgentByHost(string.Empty, hostBrief.Id, out var backupAgent).ReturnResult == ServiceReturnResult.NoError &&
+                    if (agentService.ConfigGetBackupAgentByHost(string.Empty, hostBrief.Id, out var backupAgent).ReturnResult == ServiceReturnResult.Success &&
                         backupAgent != null)
                     {
                         // This result replaces the result of the host update, so the check below
@@ -228,8 +234,8 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // Either a failed authentication or a failed token store fails the request. The
                 // error code is the same for both, and the result code is the authentication
                 // result.
-                if (updateTokenServiceReturn.ReturnResult != ServiceReturnResult.NoError ||
-                    serviceReturn.ReturnResult != ServiceReturnResult.NoError)
+                if (updateTokenServiceReturn.ReturnResult != ServiceReturnResult.Success ||
+                    serviceReturn.ReturnResult != ServiceReturnResult.Success)
                 {
                     return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_044), serviceReturn.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
                 }
@@ -238,7 +244,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_045), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_045), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -271,12 +277,12 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 }
                 // Licenses are fetched whether or not the host query succeeded. Each host is
                 // mapped together with this license list.
-                var licenseReturn = agentService.GetLicenses();
-                if (serviceReturn.ReturnResult == ServiceReturnResult.NoError)
+                var licenseReturn = agentService.GetLicenses(false);
+                if (serviceReturn.ReturnResult == ServiceReturnResult.Success)
                 {
                     hostReturn.AddRange(hosts.Select(s => HostMapper.Map(s, licenseReturn)));
                 }
-                if (serviceReturn.ReturnResult != ServiceReturnResult.NoError)
+                if (serviceReturn.ReturnResult != ServiceReturnResult.Success)
                 {
                     return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_046), serviceReturn.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
                 }
@@ -286,7 +292,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_047), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_047), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -322,7 +328,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_047), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_047), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -342,11 +348,11 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 serviceReturn = agentService.ConfigGetHostsBase(includeRestoreHost);
 
-                if (serviceReturn.ReturnResult == ServiceReturnResult.NoError)
+                if (serviceReturn.ReturnResult == ServiceReturnResult.Success)
                 {
                     hostReturn.AddRange(serviceReturn.ReturnData.Select(s => HostMapper.Map(s)));
                 }
-                if (serviceReturn.ReturnResult != ServiceReturnResult.NoError)
+                if (serviceReturn.ReturnResult != ServiceReturnResult.Success)
                 {
                     return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_046), serviceReturn.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
                 }
@@ -357,7 +363,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_047), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_047), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -376,7 +382,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 if (string.IsNullOrEmpty(hostId))
                 {
-                    MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_447), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                    MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_447), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
                 }
 
                 ServiceReturn serviceReturn = null;
@@ -394,7 +400,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 if (host == null)
                 {
-                    return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_447), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                    return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_447), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
                 }
 
                 if (isPrimaryLocation)
@@ -420,9 +426,9 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 }
 
 
-                if (serviceReturn.ReturnResult != ServiceReturnResult.NoError)
+                if (serviceReturn.ReturnResult != ServiceReturnResult.Success)
                 {
-                    return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_448), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                    return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_448), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
                 }
                 // The page receives the stored number as a string, for example "1".
                 return MapSuccess(newConcurrencyValue.ToString());
@@ -430,7 +436,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_449), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_449), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -475,7 +481,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 // The returned dictionary is keyed by the index of the name in the list passed in,
                 // not by host id, so the indexes line up with hostBriefs.
-                if (agentService.ConfigHostExists(string.Empty, hostBriefs.Select(brief => brief.HostName).ToList(), out Dictionary<int, Host> hostsReturn).ReturnResult == ServiceReturnResult.NoError)
+                if (agentService.ConfigHostExists(string.Empty, hostBriefs.Select(brief => brief.HostName).ToList(), out Dictionary<int, Host> hostsReturn).ReturnResult == ServiceReturnResult.Success)
                 {
                     // Example: with three briefs where index 1 already exists, only briefs 0 and 2
                     // are mapped for insertion.
@@ -489,7 +495,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         {
                             serviceReturn = agentService.ConfigGetClusters(string.Empty,
                                 hostBriefs.Select(brief => brief.HostName).ToList(), out var foundClusters);
-                            if (serviceReturn.ReturnResult == ServiceReturnResult.NoError)
+                            if (serviceReturn.ReturnResult == ServiceReturnResult.Success)
                             {
                                 localHostbool = false;
                                 foundClusters = foundClusters.ToList();
@@ -529,7 +535,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         {
                             serviceReturnInsert = agentService.ConfigCreateHosts(string.Empty, hostsToInsert,
                                 isStandAlone, insertCluster, out insertedHosts, hostClusterToInsert);
-                            if (serviceReturnInsert.ReturnResult == ServiceReturnResult.NoError)
+                            if (serviceReturnInsert.ReturnResult == ServiceReturnResult.Success)
                             {
                                 // Each new host gets a trial key. The key result is discarded, so
                                 // a key failure does not fail the request.
@@ -548,7 +554,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         try
                         {
                             var serviceRet = agentService.HandleSubscriptionLicense(true);
-                            if (serviceRet.ReturnResult != ServiceReturnResult.NoError)
+                            if (serviceRet.ReturnResult != ServiceReturnResult.Success)
                             {
                                 Tracer.Info("Handle SPLA License forced Failed.", this);
                             }
@@ -584,7 +590,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // response.
                 if (foundClustersBool)
                 {
-                    return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_048), ServiceReturnResult.Failed,
+                    return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_048), ServiceReturnResult.Error,
                         ErrorDisplayType.PageAlert, ErrorMessageSeverity.Warning);
                 }
                 if (localHostbool)
@@ -610,7 +616,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_052), ServiceReturnResult.Failed,
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_052), ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, null);
             }
         }
@@ -696,7 +702,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 serviceReturn = agentService.ConfigHostExists(string.Empty, new List<string>() { hostBrief.HostName }, out Dictionary<int, Host> hostsReturn);
 
-                if (serviceReturn.ReturnResult == ServiceReturnResult.NoError)
+                if (serviceReturn.ReturnResult == ServiceReturnResult.Success)
                 {
                     // Only one name was sent, so the first entry is that host.
                     if (hostsReturn.Any())
@@ -744,7 +750,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             newHostID = hostDeis.First().Id;
                         }
 
-                        if (serviceReturn2.ReturnResult == ServiceReturnResult.NoError)
+                        if (serviceReturn2.ReturnResult == ServiceReturnResult.Success)
                         {
                             foreach (var hostDei in hostDeis)
                             {
@@ -762,16 +768,16 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     return MapFail(
                         hostBrief.HostType == (int)HostType.Hyperv
                             ? nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_050)
-                            : nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_348), ServiceReturnResult.Failed,
+                            : nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_348), ServiceReturnResult.Error,
                         ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, null);
                 }
 
                 // Failure of the lookup, failure of the write, or a false licenseBool all give the
                 // same error 349.
-                if (serviceReturn.ReturnResult != ServiceReturnResult.NoError || serviceReturn2.ReturnResult != ServiceReturnResult.NoError || !licenseBool)
+                if (serviceReturn.ReturnResult != ServiceReturnResult.Success || serviceReturn2.ReturnResult != ServiceReturnResult.Success || !licenseBool)
                 {
 
-                    return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_349), ServiceReturnResult.Failed,
+                    return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_349), ServiceReturnResult.Error,
                         ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, null);
                 }
                 return MapSuccess(JsonConvert.SerializeObject(new List<string> { newHostID }));
@@ -779,7 +785,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_347), ServiceReturnResult.Failed,
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_347), ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, null);
             }
         }
@@ -809,7 +815,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         ? agentService.ConfigDeleteHosts(string.Empty, hostIds, clusterIds, out returnBool)
                         : agentService.ConfigDeleteHost(string.Empty, hostIds.First(), out returnBool);
 
-                    if (serviceReturn.ReturnResult == ServiceReturnResult.NoError)
+                    if (serviceReturn.ReturnResult == ServiceReturnResult.Success)
                     {
                         foreach (var hostId in hostIds)
                         {
@@ -836,7 +842,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_054), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_054), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -854,7 +860,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 ServiceReturn serviceReturnUpdate = null;
                 bool returnBool = false;
                 var serviceReturnGet = agentService.ConfigGetHostDetailsOnly(hostId, out var hostReturn);
-                if (serviceReturnGet.ReturnResult == ServiceReturnResult.NoError)
+                if (serviceReturnGet.ReturnResult == ServiceReturnResult.Success)
                 {
                     // Host is mapped to HostBrief and then to HostDei, because ConfigUpdateHosts
                     // takes HostDei.
@@ -865,8 +871,8 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         out returnBool);
                 }
 
-                if (serviceReturnGet.ReturnResult == ServiceReturnResult.NoError &&
-                    serviceReturnUpdate.ReturnResult == ServiceReturnResult.NoError)
+                if (serviceReturnGet.ReturnResult == ServiceReturnResult.Success &&
+                    serviceReturnUpdate.ReturnResult == ServiceReturnResult.Success)
                 {
                     hostIssue.DiscoveryFinished(new List<string> { hostId });
                     if (sessionProvider.HostDiscrepancies.ContainsKey(hostId))
@@ -887,7 +893,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_402), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_402), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -913,7 +919,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 if (hostBrief.UseManagementServerConnection)
                 {
                     if (agentService.ConfigGetCluster(string.Empty, hostBrief.ClusterId, out var managementDetails, false).ReturnResult ==
-                        ServiceReturnResult.NoError && managementDetails != null)
+                        ServiceReturnResult.Success && managementDetails != null)
                     {
                         var hostClusterDei = HostMapper.MapCluster(managementDetails);
                         // The host's ports and credentials become the cluster's connection
@@ -973,7 +979,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     agentService.NotifyHostPushed(string.Empty, hostBases);
                 }
 
-                if (serviceReturn.ReturnResult != ServiceReturnResult.NoError)
+                if (serviceReturn.ReturnResult != ServiceReturnResult.Success)
                 {
                     return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_055), serviceReturn.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
                 }
@@ -982,7 +988,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_056), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_056), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -1015,7 +1021,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 }
                 agentService.NotifyHostPushed(string.Empty, hostBases);
 
-                if (serviceReturn.ReturnResult != ServiceReturnResult.NoError)
+                if (serviceReturn.ReturnResult != ServiceReturnResult.Success)
                 {
                     return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_055), serviceReturn.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
                 }
@@ -1024,7 +1030,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_056), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_056), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -1046,7 +1052,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 bool returnBool = false;
 
                 var serviceReturnOne = agentService.ConfigGetHostDetailsOnly(hostId, out Host host);
-                if (serviceReturnOne.ReturnResult == ServiceReturnResult.NoError)
+                if (serviceReturnOne.ReturnResult == ServiceReturnResult.Success)
                 {
                     // The stored host is mapped with no license data (null), since only the label
                     // changes.
@@ -1061,7 +1067,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_055), serviceReturnOne.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
                 }
 
-                if (serviceReturn.ReturnResult != ServiceReturnResult.NoError)
+                if (serviceReturn.ReturnResult != ServiceReturnResult.Success)
                 {
                     return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_055), serviceReturn.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
                 }
@@ -1070,7 +1076,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_056), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_056), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -1100,7 +1106,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 hostIssue.DiscoveryInProgress(hostIds, false);
 
-                if (serviceReturn.ReturnResult != ServiceReturnResult.NoError)
+                if (serviceReturn.ReturnResult != ServiceReturnResult.Success)
                 {
                     return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_057), serviceReturn.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Warning, JsonConvert.SerializeObject(eventMessages));
                 }
@@ -1113,7 +1119,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 hostIssue.DiscoveryInProgress(hostIds, false);
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_058), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_058), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -1155,13 +1161,13 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 {
                     bool setLicenseIssues = true;
                     // Any reason other than Unknown means the key cannot be used on this host.
-                    if (results.Reason != CannotUseLicenseKeyReason.Unknown)
+                    if (results.failureReason != CannotUseLicenseKeyReason.UnknownError)
                     {
                         //Invalid license for use with host.  Mark the host as having an issue.
                         setLicenseIssues = false;
-                        hostIssue.Handle(results.Host, HostIssueType.InvalidLicenseKey, HostIssueFlag.None);
+                        hostIssue.Handle(results.host, HostIssueType.InvalidLicenseKey, HostIssueFlag.None);
                     }
-                    else if (results.LicenseDetails is null)
+                    else if (results.licenseDetails is null)
                     {
                         // The reload runs again only while either result is still missing.
                         if (serviceVmReturn is null || vms is null)
@@ -1173,7 +1179,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             // their license issue cleared.
                             try
                             {
-                                var failovers = agentService.GetLicenses();
+                                var failovers = agentService.GetLicenses(false);
                                 if (failovers != null)
                                 {
                                     subscriptionLicences = failovers.Where(x => x.Type == LicenseType.Subscription)
@@ -1186,38 +1192,38 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             }
                         }
 
-                        if (serviceVmReturn.ReturnResult == ServiceReturnResult.NoError && vms != null &&
+                        if (serviceVmReturn.ReturnResult == ServiceReturnResult.Success && vms != null &&
                             subscriptionLicences != null)
                         {
                             //No valid license for backup job.  Determine reason and mark host state as have an issue.
                             //Is the host envolved in a backup job?
-                            var vmLicenses = vms.Where(x => x.HostId.Equals(results.Host.ID, StringComparison.OrdinalIgnoreCase))
+                            var vmLicenses = vms.Where(x => x.HostId.Equals(results.host.ID, StringComparison.OrdinalIgnoreCase))
                                 .Where(y => !String.IsNullOrEmpty(y.LicenseId)).Select(z => z.LicenseId).Distinct();
                             //Is the License ID of the vms accounted for?
                             if (!vmLicenses.Any())
                             {
                                 setLicenseIssues = false;
-                                hostIssue.Handle(results.Host, HostIssueType.InvalidLicenseKey, HostIssueFlag.None);
+                                hostIssue.Handle(results.host, HostIssueType.InvalidLicenseKey, HostIssueFlag.None);
                             }
                             else if (vmLicenses.Select(licenseId =>
                                     subscriptionLicences.Single(license =>
                                         license.LicenseId.Equals(licenseId, StringComparison.OrdinalIgnoreCase)))
                                 .Any(x => x.SubscriptionStatus == SubscriptionStatus.Expired
-                                            || x.SubscriptionStatus == SubscriptionStatus.Canceled
+                                            || x.SubscriptionStatus == SubscriptionStatus.SubscriptionCanceled
                                             || x.SubscriptionStatus == SubscriptionStatus.ForceExpire
                                             || x.RefreshKeyExpiryDate < DateTime.UtcNow.Date))
                             {
                                 //Key has expired. Mark host with key expired issue.
                                 setLicenseIssues = false;
-                                hostIssue.Handle(results.Host, HostIssueType.InvalidLicenseKey, HostIssueFlag.None);
+                                hostIssue.Handle(results.host, HostIssueType.InvalidLicenseKey, HostIssueFlag.None);
                             }
                         }
                     }
-                    else if (results.LicenseDetails.Edition == LicenseKeyEdition.Trial && LicenseMapper.Map(results.LicenseDetails, results.Reason).TrialDaysLeft <= 0)
+                    else if (results.licenseDetails.Edition == LicenseKeyEdition.Trial && LicenseMapper.Map(results.licenseDetails, results.failureReason).TrialDaysLeft <= 0)
                     {
                         //The trial license has expired.
                         setLicenseIssues = false;
-                        hostIssue.Handle(results.Host, HostIssueType.InvalidLicenseKey, HostIssueFlag.None);
+                        hostIssue.Handle(results.host, HostIssueType.InvalidLicenseKey, HostIssueFlag.None);
                     }
 
                     // setLicenseIssues stays true only when no rule above raised the license
@@ -1225,12 +1231,12 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     if (setLicenseIssues)
                     {
                         //clear license issues
-                        hostIssue.Handle(results.Host, HostIssueType.InvalidLicenseKey, HostIssueFlag.AlwaysBroadcast);
+                        hostIssue.Handle(results.host, HostIssueType.InvalidLicenseKey, HostIssueFlag.AlwaysBroadcast);
                     }
 
                     // The connectivity check runs for every host, including VMware and Proxmox,
                     // whatever the license outcome.
-                    HandleHostConnectivityIssues(results.Host, agentService, hostIssue, out _, true);
+                    HandleHostConnectivityIssues(results.host, agentService, hostIssue, out _, true);
                 }
 
             }
@@ -1264,7 +1270,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // method throws.
                 hostIssue.DiscoveryInProgress(new List<string> { hostBrief.Id }, false);
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_061), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_061), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -1288,7 +1294,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             agentService.TestMachineConnectionStatus(HostMapper.MapHost(hostBrief), out hostConnectionResponse);
             // Any reason other than Authenticated returns early, with fields from the table below.
             // A reason not listed leaves those fields as they came in.
-            if (hostConnectionResponse.FailedHostConnectionReason != FailedHostConnectionReason.Authenticated)
+            if (hostConnectionResponse.FailedHostConnectionReason != FailedHostConnectionReason.None)
             {
                 switch (hostConnectionResponse.FailedHostConnectionReason)
                 {
@@ -1312,7 +1318,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         break;
                     // Wrong credentials still mean the sub-agent answered, so an update is offered
                     // unless the host is local.
-                    case FailedHostConnectionReason.InvalidHostCredentials:
+                    case FailedHostConnectionReason.FailedAuthentication:
                         hostBrief.ConnectionSuccess = true;
                         hostBrief.ConnectionFailedReason = UiExceptions.ALTERR_USERINTERFACESERVICE_292;
                         hostBrief.ShowInstall = false;
@@ -1354,7 +1360,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 var returnService = agentService.GetHostOperatingSystemType(string.Empty, hostBrief.Id);
 
-                if (returnService.ReturnResult == ServiceReturnResult.NoError)
+                if (returnService.ReturnResult == ServiceReturnResult.Success)
                 {
                     hostBrief.HostOperatingSystemType = (int)returnService.ReturnData;
                 }
@@ -1364,7 +1370,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
             // A failed authentication leaves Authenticated as it came in. The connection is still
             // reported as successful below, because the machine answered.
-            if (serviceReturn.ReturnResult == ServiceReturnResult.NoError)
+            if (serviceReturn.ReturnResult == ServiceReturnResult.Success)
             {
                 hostBrief.Authenticated = true;
                 hostBrief.AuthenticationToken = authenticationToken;
@@ -1401,7 +1407,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 // The non-short-circuit & evaluates both operands, which are side-effect free
                 // here.
-                if (serviceReturn.ReturnResult == ServiceReturnResult.NoError & checkExistence)
+                if (serviceReturn.ReturnResult == ServiceReturnResult.Success & checkExistence)
                 {
                     serviceReturn = agentService.IsAgentInstalled(string.Empty, hostBrief.HostAddress,
                         hostBrief.Username, hostBrief.Password,
@@ -1409,7 +1415,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                     // The configuration is consulted only when the agent is not installed. An
                     // installed agent already ends the request with 062.
-                    if (serviceReturn.ReturnResult == ServiceReturnResult.NoError && !agentIsInstalled)
+                    if (serviceReturn.ReturnResult == ServiceReturnResult.Success && !agentIsInstalled)
                     {
                         //Only check the config if the local agent is NOT installed
                         serviceReturnExist = agentService.ConfigHostExists(string.Empty,
@@ -1424,7 +1430,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                     // A failed Windows 10 check is treated as not Windows 10, so it does not block
                     // the request.
-                    if (win10.ReturnResult == ServiceReturnResult.Failed)
+                    if (win10.ReturnResult == ServiceReturnResult.Error)
                     {
                         win10Agent = false;
                     }
@@ -1442,7 +1448,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
                 }
 
-                if (serviceReturn.ReturnResult == ServiceReturnResult.ErrorNeedToUpdateSubagent)
+                if (serviceReturn.ReturnResult == ServiceReturnResult.IncompatibleVersion)
                 {
                     // The machine name is returned under the IP_ADDRESS context, so the page can
                     // say which sub-agent needs the update.
@@ -1458,20 +1464,20 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 if (win10Agent)
                 {
-                    return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_457), ServiceReturnResult.Failed,
+                    return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_457), ServiceReturnResult.Error,
                         ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
                 }
 
-                if (serviceReturn.ReturnResult == ServiceReturnResult.NoError)
+                if (serviceReturn.ReturnResult == ServiceReturnResult.Success)
                 {
                     // Without checkExistence this always passes. With it, the lookup must have
                     // succeeded, and no configured host with this name may have a different id, so
                     // re-testing a saved host still passes.
                     if (!checkExistence ||
-                        serviceReturnExist.ReturnResult == ServiceReturnResult.NoError &&
+                        serviceReturnExist.ReturnResult == ServiceReturnResult.Success &&
                         (hostsReturn.Count == 0 || hostsReturn.Values.All(x => x.ID != hostBrief.Id)))
                     {
-                        if (hostConnectionResponse.FailedHostConnectionReason != FailedHostConnectionReason.Authenticated)
+                        if (hostConnectionResponse.FailedHostConnectionReason != FailedHostConnectionReason.None)
                         {
                             // A reason not listed leaves errorCode empty.
                             string errorCode = "";
@@ -1483,7 +1489,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                                 case FailedHostConnectionReason.Banned:
                                     errorCode = nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_064);
                                     break;
-                                case FailedHostConnectionReason.InvalidHostCredentials:
+                                case FailedHostConnectionReason.FailedAuthentication:
                                     errorCode = nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_065);
                                     break;
                                 case FailedHostConnectionReason.Unused:
@@ -1500,7 +1506,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 }
 
                 // The ids of the clashing hosts (their list indexes) are returned for the page.
-                if (checkExistence && serviceReturnExist.ReturnResult == ServiceReturnResult.NoError && hostsReturn.Count != 0)
+                if (checkExistence && serviceReturnExist.ReturnResult == ServiceReturnResult.Success && hostsReturn.Count != 0)
                 {
                     return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_069), serviceReturnExist.ReturnResult,
                         ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, JsonConvert.SerializeObject(hostsReturn.Keys.ToList()));
@@ -1510,7 +1516,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_071), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_071), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -1545,7 +1551,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // IP.
                 if (hostBrief.UseManagementServerConnection)
                 {
-                    connectionsToTest = hostBrief.IsManaged ? ConnectionsToTest.ManagementServer : ConnectionsToTest.HostIp;
+                    connectionsToTest = hostBrief.IsManaged ? ConnectionsToTest.ManagementServer : ConnectionsToTest.HypervisorOnly;
                 }
 
                 FailedHostConnectionReason failedHostConnectionReason = FailedHostConnectionReason.Unknown;
@@ -1572,7 +1578,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     success = isHostIpConnected & isManagementServerConnected;
                 }
 
-                if (serviceReturn.ReturnResult == ServiceReturnResult.NoError)
+                if (serviceReturn.ReturnResult == ServiceReturnResult.Success)
                 {
                     if (!success)
                     {
@@ -1591,7 +1597,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             case FailedHostConnectionReason.Banned:
                                 errorCode = nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_064);
                                 break;
-                            case FailedHostConnectionReason.InvalidHostCredentials:
+                            case FailedHostConnectionReason.FailedAuthentication:
                                 errorCode = nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_065);
                                 showHostIpIndex = true;
                                 break;
@@ -1601,7 +1607,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             case FailedHostConnectionReason.VmwareLoginFailed:
                                 errorCode = nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_409);
                                 break;
-                            case FailedHostConnectionReason.BackupAgentFailed:
+                            case FailedHostConnectionReason.BackupAgentDisconnected:
                                 errorCode = nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_BackupAgentDisconnected);
                                 showMgmtIndex = true;
                                 break;
@@ -1614,7 +1620,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             case FailedHostConnectionReason.Unknown:
                                 errorCode = nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_067);
                                 break;
-                            case FailedHostConnectionReason.Authenticated:
+                            case FailedHostConnectionReason.None:
                                 errorCode = nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_068);
                                 break;
                             case FailedHostConnectionReason.VmwareNotStarted:
@@ -1640,7 +1646,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_073), ServiceReturnResult.Failed,
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_073), ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
@@ -1670,7 +1676,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 var serviceReturn = agentService.GetProxmoxFleecingStorage(hostFinal, out storages);
 
-                if (serviceReturn.ReturnResult == ServiceReturnResult.NoError)
+                if (serviceReturn.ReturnResult == ServiceReturnResult.Success)
                 {
                     return MapSuccess(JsonConvert.SerializeObject(storages));
                 }
@@ -1681,7 +1687,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_073), ServiceReturnResult.Failed,
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_073), ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
@@ -1713,7 +1719,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         index = new KeyValuePair<int, string>(1, existing.First(x => x.ClusterAddress.Equals(hostBrief.ManagementServerAddress)).ID);
                         // A duplicate is returned as a failure with Info severity. The page reads
                         // the cluster id from the payload.
-                        return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_349), ServiceReturnResult.Failed,
+                        return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_349), ServiceReturnResult.Error,
                             ErrorDisplayType.PageAlert, ErrorMessageSeverity.Info, JsonConvert.SerializeObject(index));
                     }
                 }
@@ -1723,7 +1729,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_350), ServiceReturnResult.Failed,
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_350), ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
@@ -1762,7 +1768,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 if (!esxiManagedAsStandalone)
                 {
                     var serviceReturn = agentService.GetManagementServerAddress(HostMapper.MapHost(hostBrief), out managementServerAddress);
-                    if (serviceReturn.ReturnResult != ServiceReturnResult.NoError)
+                    if (serviceReturn.ReturnResult != ServiceReturnResult.Success)
                     {
                         return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_465), serviceReturn.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
                     }
@@ -1790,12 +1796,12 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 bool isSpecificVersion = false;
                 serviceReturn = agentService.IsSubAgentUpToDate(HostMapper.MapHost(hostBrief), out isSpecificVersion);
 
-                return serviceReturn.ReturnResult == ServiceReturnResult.NoError ? MapSuccess(isSpecificVersion.ToString()) : MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_074), serviceReturn.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return serviceReturn.ReturnResult == ServiceReturnResult.Success ? MapSuccess(isSpecificVersion.ToString()) : MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_074), serviceReturn.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_075), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_075), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -1813,7 +1819,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 Tracer.Info("Push backup Agent: " + hostBrief.HostAddress, this);
                 ServiceReturn serviceReturn = agentService.InstallBackupAgent(hostBrief.HostAddress, hostBrief.Domain, hostBrief.Username, hostBrief.Password, out bool failure, string.Empty, hostBrief.Id, out OperationCancelledReason operationCancelledReason);
-                if (serviceReturn.ReturnResult == ServiceReturnResult.NoError)
+                if (serviceReturn.ReturnResult == ServiceReturnResult.Success)
                 {
                     // failure is set when the install was cancelled. A reason not listed leaves
                     // errorCode empty.
@@ -1847,7 +1853,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_080), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_080), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -1866,7 +1872,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 ServiceReturn serviceReturn = agentService.InstallHypervisorAgent(HostMapper.MapHost(hostBrief));
 
-                if (serviceReturn.ReturnResult == ServiceReturnResult.NoError)
+                if (serviceReturn.ReturnResult == ServiceReturnResult.Success)
                 {
                     hostIssue.InstallingInProgress(new List<string> { hostBrief.HostAddress }, true);
                     bool returnResult = true;
@@ -1877,7 +1883,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             }
             catch
             {
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_081), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_081), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
 
             }
         }
@@ -1904,12 +1910,12 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 // The non-short-circuit & also evaluates the null check. The Hosts list is read
                 // only when both hold.
-                if (serviceReturn.ReturnResult == ServiceReturnResult.NoError & hostCluster != null)
+                if (serviceReturn.ReturnResult == ServiceReturnResult.Success & hostCluster != null)
                 {
                     serviceReturnExist = agentService.ConfigHostExists(string.Empty, hostCluster.Hosts.Select(x => x.HostName).ToList(), out hostsReturn);
                 }
 
-                if (serviceReturn.ReturnResult == ServiceReturnResult.NoError & hostCluster != null)
+                if (serviceReturn.ReturnResult == ServiceReturnResult.Success & hostCluster != null)
                 {
                     // Iterates over a copy, because hosts are removed from the list inside the
                     // loop. The host that was asked about is left out of the result.
@@ -1931,7 +1937,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     hostBriefReturn = HostMapper.MapCluster(hostCluster, updatedCredentials);
 
                     //checks for local hosts
-                    if (serviceReturnExist.ReturnResult == ServiceReturnResult.NoError && hostsReturn.Count > 0)
+                    if (serviceReturnExist.ReturnResult == ServiceReturnResult.Success && hostsReturn.Count > 0)
                     {
                         foreach (var existingHost in hostsReturn)
                         {
@@ -1969,14 +1975,14 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                                     // and only while the AllowManagedExsiAsStandalone override is
                                     // absent.
                                     hostFound.IsEsxiStandalone = !esxiManagedAsStandalone && (existingHost.Value.HostType == HostType.Vmware) &&
-                                                                 (existingHost.Value.Cluster.ClusterType == ClusterType.Esxi);
+                                                                 (existingHost.Value.Cluster.ClusterType == ClusterType.VmWare);
                                 }
                             }
                         }
                     }
                 }
 
-                if (serviceReturn.ReturnResult != ServiceReturnResult.NoError)
+                if (serviceReturn.ReturnResult != ServiceReturnResult.Success)
                 {
                     return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_081), serviceReturn.ReturnResult,
                         ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
@@ -1986,7 +1992,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_082), ServiceReturnResult.Failed,
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_082), ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
@@ -2004,7 +2010,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 int vmCount = 0;
                 ServiceReturn serviceReturn = agentService.GetVirtualMachineCount(string.Empty, hostId, out vmCount);
-                return serviceReturn.ReturnResult == ServiceReturnResult.NoError
+                return serviceReturn.ReturnResult == ServiceReturnResult.Success
                     ? MapSuccess(vmCount.ToString(CultureInfo.InvariantCulture))
                     : MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_083), serviceReturn.ReturnResult,
                         ErrorDisplayType.PageAlert, ErrorMessageSeverity.Warning, vmCount.ToString(CultureInfo.InvariantCulture));
@@ -2012,7 +2018,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_084), ServiceReturnResult.Failed,
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_084), ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
@@ -2029,7 +2035,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 ServiceReturn serviceReturn;
                 serviceReturn = agentService.ConfigGetGlobalState(name, out bool returnBool);
-                return serviceReturn.ReturnResult == ServiceReturnResult.NoError
+                return serviceReturn.ReturnResult == ServiceReturnResult.Success
                     ? MapSuccess(JsonConvert.SerializeObject(returnBool))
                     : MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_085), serviceReturn.ReturnResult,
                         ErrorDisplayType.PageAlert, ErrorMessageSeverity.Warning, JsonConvert.SerializeObject(returnBool));
@@ -2037,7 +2043,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_086), ServiceReturnResult.Failed,
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_086), ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
@@ -2052,7 +2058,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 ServiceReturn serviceReturn = new ServiceReturn();
                 bool returnBool = false;
                 serviceReturn = agentService.ConfigSetGlobalState(string.Empty, name, state, out returnBool);
-                return serviceReturn.ReturnResult == ServiceReturnResult.NoError
+                return serviceReturn.ReturnResult == ServiceReturnResult.Success
                     ? MapSuccess(JsonConvert.SerializeObject(returnBool))
                     : MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_087), serviceReturn.ReturnResult,
                         ErrorDisplayType.PageAlert, ErrorMessageSeverity.Warning, JsonConvert.SerializeObject(returnBool));
@@ -2060,7 +2066,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_088), ServiceReturnResult.Failed,
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_088), ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
@@ -2080,7 +2086,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 bool returnBool = false;
                 var g = new Global { Key = name, Value = state };
                 serviceReturn = agentService.ConfigSetGlobalValue(string.Empty, g, out returnBool);
-                return serviceReturn.ReturnResult == ServiceReturnResult.NoError
+                return serviceReturn.ReturnResult == ServiceReturnResult.Success
                     ? MapSuccess(JsonConvert.SerializeObject(returnBool))
                     : MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_087), serviceReturn.ReturnResult,
                         ErrorDisplayType.PageAlert, ErrorMessageSeverity.Warning, JsonConvert.SerializeObject(returnBool));
@@ -2088,7 +2094,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_088), ServiceReturnResult.Failed,
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_088), ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
@@ -2124,7 +2130,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 var password = merged["password"].Value<string>();
 
                 if (agentService.ConfigGetHosts(out var returnVal, false, false).ReturnResult ==
-                    ServiceReturnResult.NoError)
+                    ServiceReturnResult.Success)
                 {
                     foreach (var host in returnVal)
                     {
@@ -2166,7 +2172,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_089), ServiceReturnResult.Failed,
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_089), ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
@@ -2222,7 +2228,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 var hostReturn =
                     agentService.ConfigHostExistsByAddress(string.Empty, hostBrief.HostAddress, true);
-                if (hostReturn.ReturnResult == ServiceReturnResult.NoError)
+                if (hostReturn.ReturnResult == ServiceReturnResult.Success)
                 {
                     // Null data means no host is configured at this address yet.
                     if (hostReturn.ReturnData == null)
@@ -2233,7 +2239,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         if (!isStandAlone)
                         {
                             serviceReturn = agentService.ConfigGetClusters(string.Empty, new List<string>(){hostBrief.HostName}, out var foundClusters);
-                            if (serviceReturn.ReturnResult == ServiceReturnResult.NoError)
+                            if (serviceReturn.ReturnResult == ServiceReturnResult.Success)
                             {
                                 localHostbool = false;
                                 foundClusters = foundClusters.ToList();
@@ -2265,7 +2271,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         {
                             serviceReturnInsert = agentService.ConfigCreateHosts(string.Empty, hostsToInsert,
                                 isStandAlone, insertCluster, out insertedHosts, hostClusterToInsert);
-                            if (serviceReturnInsert.ReturnResult == ServiceReturnResult.NoError)
+                            if (serviceReturnInsert.ReturnResult == ServiceReturnResult.Success)
                             {
                                 licenseBool = false;
                             }
@@ -2316,7 +2322,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_052), ServiceReturnResult.Failed,
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_052), ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, null);
             }
         }
@@ -2338,7 +2344,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 serviceReturn = agentService.GetHostsDatastores(out dataStoreReturn);
 
-                if (serviceReturn != null && serviceReturn.ReturnResult == ServiceReturnResult.NoError)
+                if (serviceReturn != null && serviceReturn.ReturnResult == ServiceReturnResult.Success)
                 {
                     foreach (var dataStore in dataStoreReturn)
                     {
@@ -2354,14 +2360,14 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     }
                 }
 
-                return serviceReturn.ReturnResult != ServiceReturnResult.NoError
+                return serviceReturn.ReturnResult != ServiceReturnResult.Success
                     ? MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_339), serviceReturn.ReturnResult, ErrorDisplayType.PageAlert,ErrorMessageSeverity.Error)
                     : MapSuccess(JsonConvert.SerializeObject(hostDataStoreReturn));
             }
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_340), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_340), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -2391,14 +2397,14 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     }
                 }
 
-                return serviceReturn.ReturnResult != ServiceReturnResult.NoError
+                return serviceReturn.ReturnResult != ServiceReturnResult.Success
                     ? MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_339), serviceReturn.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error)
                     : MapSuccess(JsonConvert.SerializeObject(hostDataStoreReturn));
             }
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_340), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_340), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -2424,14 +2430,14 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 var hosts = dataStoreReturn.Select(HostMapper.Map).ToList(); ;
 
-                return serviceReturn.ReturnResult != ServiceReturnResult.NoError
+                return serviceReturn.ReturnResult != ServiceReturnResult.Success
                     ? MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_342), serviceReturn.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error)
                     : MapSuccess(JsonConvert.SerializeObject(hosts));
             }
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_343), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_343), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -2453,15 +2459,15 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 serviceReturnhosts = agentService.ConfigGetHostsBase(false);
 
-                List<LicenseDetails> licenseDetails = agentService.GetLicenses();
+                List<LicenseDetails> licenseDetails = agentService.GetLicenses(false);
 
                 summaryVirtualMachines = agentService.GetVirtualMachineSummary();
 
-                if (serviceReturnhosts.ReturnResult == ServiceReturnResult.NoError)
+                if (serviceReturnhosts.ReturnResult == ServiceReturnResult.Success)
                 {
                     hostReturn.AddRange(serviceReturnhosts.ReturnData.Select(host => HostMapper.MapHostsWithVirtualMachineLicensesBrief(host, summaryVirtualMachines, licenseDetails)));
                 }
-                if (serviceReturnhosts.ReturnResult != ServiceReturnResult.NoError)
+                if (serviceReturnhosts.ReturnResult != ServiceReturnResult.Success)
                 {
                     return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_519), serviceReturnhosts.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
                 }
@@ -2470,7 +2476,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Lannoto.Common.Tracing.Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_520), ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_520), ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
     }

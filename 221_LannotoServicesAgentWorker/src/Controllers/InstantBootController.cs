@@ -19,6 +19,8 @@ using System.Linq;
 using System.Web.Http;
 using System.Web.Http.Description;
 using System.Web.Http.Results;
+using ActiveInstantBoot = Lannoto.Vmb.SharedContracts.Data.InstantBoot.ActiveInstantBoot;
+using ErrorMessageSeverity = Lannoto.Services.Agent.Worker.Helpers.ErrorMessageSeverity;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {
@@ -158,7 +160,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // only this controller and the exception itself.
                 Tracer.Info(string.Empty, ex, this);
                 return MapFail("ALTERR_USERINTERFACESERVICE_423",
-                               ServiceReturnResult.Failed,
+                               ServiceReturnResult.Error,
                                ErrorDisplayType.PageAlert,
                                ErrorMessageSeverity.Error);
             }
@@ -192,7 +194,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 Tracer.Info(string.Empty, ex, this);
                 return MapFail("ALTERR_USERINTERFACESERVICE_413",
-                               ServiceReturnResult.Failed,
+                               ServiceReturnResult.Error,
                                ErrorDisplayType.PageAlert,
                                ErrorMessageSeverity.Error);
             }
@@ -226,7 +228,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 Tracer.Info(string.Empty, ex, this);
                 return MapFail("ALTERR_USERINTERFACESERVICE_415",
-                               ServiceReturnResult.Failed,
+                               ServiceReturnResult.Error,
                                ErrorDisplayType.PageAlert,
                                ErrorMessageSeverity.Error);
             }
@@ -263,7 +265,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 Tracer.Info(string.Empty, ex, this);
                 return MapFail("ALTERR_USERINTERFACESERVICE_417",
-                               ServiceReturnResult.Failed,
+                               ServiceReturnResult.Error,
                                ErrorDisplayType.PageAlert,
                                ErrorMessageSeverity.Error);
             }
@@ -296,7 +298,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 Tracer.Info(string.Empty, ex, this);
                 return MapFail("ALTERR_USERINTERFACESERVICE_419",
-                               ServiceReturnResult.Failed,
+                               ServiceReturnResult.Error,
                                ErrorDisplayType.PageAlert,
                                ErrorMessageSeverity.Error);
             }
@@ -332,7 +334,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 Tracer.Info(string.Empty, ex, this);
                 return MapFail("ALTERR_USERINTERFACESERVICE_431",
-                               ServiceReturnResult.Failed,
+                               ServiceReturnResult.Error,
                                ErrorDisplayType.PageAlert,
                                ErrorMessageSeverity.Error);
             }
@@ -365,7 +367,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 Tracer.Info(string.Empty, ex, this);
                 return MapFail("ALTERR_USERINTERFACESERVICE_433",
-                               ServiceReturnResult.Failed,
+                               ServiceReturnResult.Error,
                                ErrorDisplayType.PageAlert,
                                ErrorMessageSeverity.Error);
             }
@@ -416,7 +418,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 foreach (var item in instantBootData)
                 {
-                    var instatnBootStatus = InstantBootStatus.Cancelled;
+                    var instatnBootStatus = InstantBootStatus.Aborted;
 
                     // A session listed as active but missing from the status map is reported as
                     // Cancelled, so a session the status query no longer knows about still appears
@@ -436,7 +438,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 Tracer.Info(string.Empty, ex, this);
                 return MapFail("ALTERR_USERINTERFACESERVICE_425",
-                               ServiceReturnResult.Failed,
+                               ServiceReturnResult.Error,
                                ErrorDisplayType.PageAlert,
                                ErrorMessageSeverity.Error);
             }

@@ -10,7 +10,7 @@ using Lannoto.Contracts.Data.Jobs;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Contracts.Dto;
 using Lannoto.Contracts.Interfaces;
-using Lannoto.Base.IO.Paths;
+using static Lannoto.Base.IO.Paths;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Services.Agent.Worker.Attributes;
@@ -22,6 +22,10 @@ using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using Newtonsoft.Json;
 using Job = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
+using JobSubOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobSubOperationType;
+using JobType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobType;
+using TriggerType = Lannoto.Vmb.SharedContracts.Data.Jobs.TriggerType;
 #endregion
 
 namespace Lannoto.Services.Agent.Worker.Controllers
@@ -355,7 +359,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     if (summary == null)
                     {
                         instruction.Configured = false;
-                        instruction.InvalidReason = InstructionInvalidReason.VmOrHostNotFound;
+                        instruction.InvalidReason = (int)InvalidInstructionReason.InvalidInstruction;
                         continue;
                     }
 
@@ -364,7 +368,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         if (string.IsNullOrEmpty(summary.BackupLocationsSummary.PrimaryBackupLocationPoolId))
                         {
                             instruction.Configured = false;
-                            instruction.InvalidReason = InstructionInvalidReason.NoBackupLocation;
+                            instruction.InvalidReason = (int)InvalidInstructionReason.NoBackupLocationSet;
                             continue;
                         }
                     }
@@ -376,7 +380,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             || !summary.BackupLocationsSummary.SecondaryBackupLocationPoolIds.Any())
                         {
                             instruction.Configured = false;
-                            instruction.InvalidReason = InstructionInvalidReason.NoBackupLocation;
+                            instruction.InvalidReason = (int)InvalidInstructionReason.NoBackupLocationSet;
                             continue;
                         }
 
@@ -384,7 +388,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         if ((summary.LastBackupTime == null))
                         {
                             instruction.Configured = false;
-                            instruction.InvalidReason = InstructionInvalidReason.NoBackupDone;
+                            instruction.InvalidReason = (int)InvalidInstructionReason.NoSuccessfulLocalBackupTaken;
                             continue;
                         }
                     }
@@ -449,7 +453,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         foreach (var instruction in instructions.Where(instruction => instruction.HostId == hostClosure.ID && instruction.Configured))
                         {
                             instruction.Configured = false;
-                            instruction.InvalidReason = InstructionInvalidReason.HostIsNotAvailable;
+                            instruction.InvalidReason = (int)InvalidInstructionReason.HostRequiresUpdate;
                         }
                     }
                 }
@@ -474,7 +478,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             foreach (var instruction in instructions.Where(instruction => instruction.HostId == host.ID && instruction.Configured))
                             {
                                 instruction.Configured = false;
-                                instruction.InvalidReason = InstructionInvalidReason.HostIsNotAvailable;
+                                instruction.InvalidReason = (int)InvalidInstructionReason.HostRequiresUpdate;
                             }
                         }
                     }
@@ -535,7 +539,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                                 {
                                     liveVms = true;
                                     if (virtualMachineLicense.SubscriptionStatus ==
-                                          SubscriptionStatus.PastDue ||
+                                          SubscriptionStatus.SubscriptionOverDue ||
                                           virtualMachineLicense.SubscriptionStatus ==
                                           SubscriptionStatus.Expired ||
                                           virtualMachineLicense.SubscriptionStatus ==
@@ -572,7 +576,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         foreach (var instruction in instructions.Where(instruction => instruction.HostId == host.ID && instruction.Configured))
                         {
                             instruction.Configured = false;
-                            instruction.InvalidReason = InstructionInvalidReason.ApplianceHasIncorrectLicense;
+                            instruction.InvalidReason = (int)InvalidInstructionReason.LicenseIssue;
                         }
                     }
                 }
@@ -645,8 +649,8 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                         // These three operations skip the host lookup and take host type, name,
                         // label and cluster from the instruction itself.
-                        if (jobType.OperationType != JobOperationType.FileLevelRestore
-                            && jobType.OperationType != JobOperationType.VerifyVm
+                        if (jobType.OperationType != JobOperationType.VmFileRestore
+                            && jobType.OperationType != JobOperationType.Verification
                             && jobType.OperationType != JobOperationType.OffsiteBackup)
                         {
                             var hostResult = this.agentService.ConfigGetHostBase(instruction.HostId);
@@ -752,7 +756,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                                 case JobOperationType.RestoreOverlay:
                                     job = InstructionMapper.MapDiskRestoreInstruction(instruction, vmName, job);
                                     break;
-                                case JobOperationType.FileLevelRestore:
+                                case JobOperationType.VmFileRestore:
                                     job = InstructionMapper.MapRestoreInstruction(instruction, vmName, job);
                                     break;
                                 case JobOperationType.OffsiteRestore:
@@ -761,7 +765,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                                 case JobOperationType.InstantBoot:
                                     job = InstructionMapper.MapInstantBootInstruction(instruction, vmName, job);
                                     break;
-                                case JobOperationType.VerifyVm:
+                                case JobOperationType.Verification:
                                     job = InstructionMapper.MapVerificationInstruction(instruction, vmName, job);
                                     break;
                             }

@@ -353,7 +353,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
         [Route("FileLevelRestoreOpenPartition")]
         private FileLevelRestoreOpenPartitionResult FileLevelRestoreOpenPartition([FromBody]PartitionBrief partitionBrief)
         {
-            FileLevelRestoreOpenPartitionResult result = FileLevelRestoreOpenPartitionResult.Error;
+            FileLevelRestoreOpenPartitionResult result = FileLevelRestoreOpenPartitionResult.Fail;
 
             agentService.ItemLevelRestoreOpenPartition(string.Empty,
                 sessionProvider.FlrConnectedToHostId, partitionBrief.VirtualDiskId,
@@ -371,7 +371,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 FileLevelRestoreOpenPartitionResult result = FileLevelRestoreOpenPartition(partitionBrief);
 
-                if (result == FileLevelRestoreOpenPartitionResult.Error)
+                if (result == FileLevelRestoreOpenPartitionResult.Fail)
                 {
                     return MapFail("ALTERR_USERINTERFACESERVICE_227");
                 }
@@ -507,7 +507,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                         FileLevelRestoreOpenPartitionResult opResult = FileLevelRestoreOpenPartition(partitionBrief);
 
-                        if (opResult == FileLevelRestoreOpenPartitionResult.RefsFileSystem)
+                        if (opResult == FileLevelRestoreOpenPartitionResult.ResilientFileSystemDetected)
                         {
                             // A ReFS partition is recorded in the session so the client can be
                             // notified, and the partition is then not listed.
@@ -685,7 +685,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         case FileLevelRestoreColumn.Size:
                             d.Sort((x, y) => comparer.Compare(x.SortableSize, y.SortableSize));
                             break;
-                        case FileLevelRestoreColumn.Date:
+                        case FileLevelRestoreColumn.LastModified:
                             d.Sort((x, y) => comparer.Compare(x.SortableDate, y.SortableDate));
                             break;
                     }

@@ -19,6 +19,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web.Http;
 using System.Web.Http.Description;
+using CannotUseLicenseKeyReason = Lannoto.Vmb.SharedContracts.Data.Licensing.CannotUseLicenseKeyReason;
+using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
+using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails;
+using LicenseKeyEdition = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseKeyEdition;
+using LicenseType = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseType;
+using SubscriptionStatus = Lannoto.Vmb.SharedContracts.Data.Licensing.SubscriptionStatus;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {
@@ -117,12 +123,12 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     return MapSuccess(JsonConvert.SerializeObject(licensesAssignments));
                 }
 
-                return MapFail("ALTERR_USERINTERFACESERVICE_523", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_523"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_523", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_523"));
             }
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this, nameof(GetLicensesAssignments));
-                return MapFail("ALTERR_USERINTERFACESERVICE_523", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_523"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_523", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_523"));
             }
         }
 
@@ -151,7 +157,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this, nameof(GetLicenses));
-                return MapFail("ALTERR_USERINTERFACESERVICE_522", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_522"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_522", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_522"));
             }
         }
 
@@ -172,12 +178,12 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     return MapSuccess((true).ToString());
                 }
 
-                return MapFail("ALTERR_USERINTERFACESERVICE_526", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_526"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_526", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_526"));
             }
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this, nameof(StartNewSubscriptionLicenseCheck));
-                return MapFail("ALTERR_USERINTERFACESERVICE_526", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_526"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_526", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_526"));
             }
         }
 
@@ -255,7 +261,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this, nameof(AssignLicenseKeyToHost));
-                return MapFail("ALTERR_USERINTERFACESERVICE_301", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(UiExceptions.ResourceManager, "ALTERR_USERINTERFACESERVICE_301"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_301", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(UiExceptions.ResourceManager, "ALTERR_USERINTERFACESERVICE_301"));
             }
         }
 
@@ -293,7 +299,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this, nameof(GetLicenseDetailsForLicenseKey));
-                return MapFail("ALTERR_USERINTERFACESERVICE_529", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(UiExceptions.ResourceManager, "ALTERR_USERINTERFACESERVICE_529"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_529", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(UiExceptions.ResourceManager, "ALTERR_USERINTERFACESERVICE_529"));
             }
         }
 
@@ -334,7 +340,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this, nameof(AddPerpetualLicense));
-                return MapFail("ALTERR_USERINTERFACESERVICE_527", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_527"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_527", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_527"));
             }
         }
 
@@ -375,7 +381,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this, nameof(AddSubscriptionLicense));
-                return MapFail("ALTERR_USERINTERFACESERVICE_517", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_517"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_517", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_517"));
             }
         }
 
@@ -428,7 +434,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this, nameof(UnassignLicenseKeyFromHost));
-                return MapFail("ALTERR_USERINTERFACESERVICE_302", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_302"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_302", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_302"));
             }
         }
 
@@ -619,7 +625,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             // before the blocked, overuse and oversubscribed states. A licence
                             // with none of these keeps the Success severity set when the entry was
                             // created.
-                            if (subscriptionLicense.SubscriptionStatus == SubscriptionStatus.Disallowed || daysLeft <= 0)
+                            if (subscriptionLicense.SubscriptionStatus == SubscriptionStatus.Disabled || daysLeft <= 0)
                             {
                                 licenseOverviewDetails_.LicenseSeverity = (int)LicenseOverviewSeverity.Error;
                                 licenseOverviewDetails_.LicenseOverview = "Subscription license expired";
@@ -632,7 +638,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                                 licenseOverviewDetails_.LicenseOverview = string.Format("Subscription license expires in {0} day{1}", daysLeft, dayText);
 
                             }
-                            else if (subscriptionLicense.SubscriptionStatus == SubscriptionStatus.BlockedByLannoto)
+                            else if (subscriptionLicense.SubscriptionStatus == SubscriptionStatus.Blacklisted)
                             {
                                 licenseOverviewDetails_.LicenseSeverity = (int)LicenseOverviewSeverity.Error;
                                 licenseOverviewDetails_.LicenseOverview = UiStrings.str_LicenseIssue_SubscriptionLicenseBlockedByLannoto;
@@ -642,7 +648,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                                 licenseOverviewDetails_.LicenseSeverity = (int)LicenseOverviewSeverity.Error;
                                 licenseOverviewDetails_.LicenseOverview = UiStrings.str_LicenseIssue_SubscriptionLicenseOversubscribedError;
                             }
-                            else if (subscriptionLicense.SubscriptionStatus == SubscriptionStatus.Oversubscribed)
+                            else if (subscriptionLicense.SubscriptionStatus == SubscriptionStatus.OverSubscribed)
                             {
                                 licenseOverviewDetails_.LicenseSeverity = (int)LicenseOverviewSeverity.Warning;
                                 licenseOverviewDetails_.LicenseOverview = UiStrings.str_LicenseIssue_SubscriptionLicenseOversubscribedWarning;
@@ -666,7 +672,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this, nameof(GetLicenseOverview));
-                return MapFail("ALTERR_USERINTERFACESERVICE_314", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_314"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_314", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_314"));
 
             }
         }
@@ -692,7 +698,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // message text.
                 var agentGlobalRenewalConfig = agentService.ConfigGetGlobal(string.Empty, Globals.CheckForSMARenewalsAfter, out globConfig);
                 if (agentGlobalRenewalConfig.ReturnResult != ServiceReturnResult.Success)
-                    return MapFail("ALTERR_USERINTERFACESERVICE_437", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                    return MapFail("ALTERR_USERINTERFACESERVICE_437", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
 
                 // While the stored next-check time lies in the future, the default answer
                 // (AllValid true, DaysUntilExpired -1) is returned without contacting the SMA
@@ -793,7 +799,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this, nameof(GetExpiredSmaLicense));
-                return MapFail("ALTERR_USERINTERFACESERVICE_437", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail("ALTERR_USERINTERFACESERVICE_437", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -875,7 +881,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         }
                         else if (license.Type == LicenseType.Subscription)
                         {
-                            if (license.SubscriptionStatus == SubscriptionStatus.Fine)
+                            if (license.SubscriptionStatus == SubscriptionStatus.Active)
                             {
                                 allDetails.Add(GenerateValidSmaStatusDetails());
                             }
@@ -924,7 +930,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this, nameof(GetSmaStatus));
-                return MapFail("ALTERR_USERINTERFACESERVICE_437", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return MapFail("ALTERR_USERINTERFACESERVICE_437", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -946,12 +952,12 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 {
                     return MapSuccess((true).ToString());
                 }
-                return MapFail("ALTERR_USERINTERFACESERVICE_516", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_516"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_516", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_516"));
             }
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this, nameof(RemoveLicense));
-                return MapFail("ALTERR_USERINTERFACESERVICE_516", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_516"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_516", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_516"));
             }
         }
 
@@ -973,12 +979,12 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 {
                     return MapSuccess((true).ToString());
                 }
-                return MapFail("ALTERR_USERINTERFACESERVICE_525", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_525"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_525", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_525"));
             }
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this, nameof(ResetSubscriptionLicenseUsage));
-                return MapFail("ALTERR_USERINTERFACESERVICE_525", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_525"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_525", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_525"));
             }
         }
 
@@ -1000,12 +1006,12 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     var mappedResult = LicenseMapper.Map(result.ReturnData);
                     return MapSuccess(JsonConvert.SerializeObject(mappedResult));
                 }
-                return MapFail("ALTERR_USERINTERFACESERVICE_518", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_518"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_518", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_518"));
             }
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this, nameof(GetLicensingUrls));
-                return MapFail("ALTERR_USERINTERFACESERVICE_518", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_518"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_518", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_518"));
             }
         }
 
@@ -1027,12 +1033,12 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 {
                     return MapSuccess((true).ToString());
                 }
-                return MapFail("ALTERR_USERINTERFACESERVICE_524", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_524"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_524", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_524"));
             }
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this, nameof(SetSubscriptionLicenseAsDefault));
-                return MapFail("ALTERR_USERINTERFACESERVICE_524", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_524"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_524", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_524"));
             }
         }
 
@@ -1056,12 +1062,12 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     // or "false", not the constant "True" used elsewhere.
                     return MapSuccess((result.ReturnData).ToString().ToLower());
                 }
-                return MapFail("ALTERR_USERINTERFACESERVICE_521", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_521"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_521", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_521"));
             }
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this, nameof(ToggleAutoRenew));
-                return MapFail("ALTERR_USERINTERFACESERVICE_521", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_521"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_521", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_521"));
             }
         }
 
@@ -1090,12 +1096,12 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     return MapSuccess(JsonConvert.SerializeObject(result));
                 }
 
-                return MapFail("ALTERR_USERINTERFACESERVICE_530", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_530"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_530", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_530"));
             }
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this, nameof(AssignLicenseKeyToVirtualMachines));
-                return MapFail("ALTERR_USERINTERFACESERVICE_530", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_530"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_530", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_530"));
             }
         }
 
@@ -1125,7 +1131,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this, nameof(UnassignLicenseKeyFromVirtualMachines));
-                return MapFail("ALTERR_USERINTERFACESERVICE_531", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_531"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_531", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_531"));
             }
         }
 
@@ -1147,12 +1153,12 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 {
                     return MapSuccess((true).ToString());
                 }
-                return MapFail("ALTERR_USERINTERFACESERVICE_528", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_528"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_528", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_528"));
             }
             catch (Exception e)
             {
                 Tracer.Info(string.Empty, e, this, nameof(RemoveSubscriptionLicenseAsDefault));
-                return MapFail("ALTERR_USERINTERFACESERVICE_528", ServiceReturnResult.Failed, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_528"));
+                return MapFail("ALTERR_USERINTERFACESERVICE_528", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, Utilities.GetResource(typeof(UiExceptions), "ALTERR_USERINTERFACESERVICE_528"));
             }
         }
 

@@ -69,7 +69,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // Any exception is traced and turned into a failure result with code 400, so a bad
                 // edition value never reaches the client as an unhandled error.
                 Tracer.Info(string.Empty, ex, this, nameof(this.RetrieveLiveChatStatus));
-                return this.MapFail("ALTERR_USERINTERFACESERVICE_400", ServiceReturnResult.Failure, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return this.MapFail("ALTERR_USERINTERFACESERVICE_400", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -93,7 +93,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 Tracer.Info(string.Empty, ex, this, nameof(this.RetrieveSupportStatistics));
                 // Code 473 identifies a statistics failure, keeping it apart from the live chat
                 // failure code.
-                return this.MapFail("ALTERR_USERINTERFACESERVICE_473", ServiceReturnResult.Failure, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return this.MapFail("ALTERR_USERINTERFACESERVICE_473", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 

@@ -79,7 +79,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this, nameof(this.GetMasterEncryptionKey));
-                return this.MapFail("ALTERR_USERINTERFACESERVICE_211", ServiceReturnResult.Failure, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return this.MapFail("ALTERR_USERINTERFACESERVICE_211", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -194,7 +194,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 Tracer.Info(string.Empty, ex, this, nameof(this.SetMasterEncryptionKey));
                 return this.MapFail(
                     "ALTERR_USERINTERFACESERVICE_213",
-                    ServiceReturnResult.Failure,
+                    ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert,
                     ErrorMessageSeverity.Error);
             }
@@ -233,7 +233,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this, nameof(this.TestMasterEncryptionKey));
-                return this.MapFail("ALTERR_USERINTERFACESERVICE_509", ServiceReturnResult.Failure, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
+                return this.MapFail("ALTERR_USERINTERFACESERVICE_509", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
             }
         }
 
@@ -273,7 +273,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 Tracer.Info(string.Empty, ex, this, nameof(this.PreVerifySecurityChallengeCredentials));
                 return this.MapFail(
                     "ALTERR_USERINTERFACESERVICE_509",
-                    ServiceReturnResult.Failure,
+                    ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert,
                     ErrorMessageSeverity.Error);
             }

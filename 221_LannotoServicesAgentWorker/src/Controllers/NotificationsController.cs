@@ -16,6 +16,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
     using Lannoto.Services.Agent.Interface;
     using Lannoto.Services.Agent.Worker.Attributes;
     using Lannoto.Services.Agent.Worker.Helpers;
+    using ErrorMessageSeverity = Lannoto.Services.Agent.Worker.Helpers.ErrorMessageSeverity;
 
     /// <summary>
     /// The notification controller class.
@@ -176,7 +177,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 Tracer.Info(string.Empty, ex, this, nameof(GetLatestErrorNotifications));
                 return MapFail(
                     "ALTERR_USERINTERFACESERVICE_128",
-                    ServiceReturnResult.Failure,
+                    ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert,
                     ErrorMessageSeverity.Error);
             }
@@ -298,7 +299,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 Tracer.Info(string.Empty, ex, this, nameof(GetErrorNotificationsByJobId));
                 return MapFail(
                     "ALTERR_USERINTERFACESERVICE_130",
-                    ServiceReturnResult.Failure,
+                    ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert,
                     ErrorMessageSeverity.Info);
             }
@@ -385,7 +386,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 Tracer.Info(string.Empty, ex, this, nameof(GetErrorNotificationById));
                 return MapFail(
                     "ALTERR_USERINTERFACESERVICE_132",
-                    ServiceReturnResult.Failure,
+                    ServiceReturnResult.Error,
                     ErrorDisplayType.PageAlert,
                     ErrorMessageSeverity.Info);
             }

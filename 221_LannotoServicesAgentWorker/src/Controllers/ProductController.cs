@@ -157,7 +157,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_460), ServiceReturnResult.FailedDueToInternalError);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_460), ServiceReturnResult.Error);
             }
         }
 
@@ -182,13 +182,13 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 serviceReturn = agentService.CheckForUpdate(!backgroundCall);
 
                 //if background, then check and return
-                if (backgroundCall) { return MapSuccess(); }
+                if (backgroundCall) { return MapSuccess(string.Empty); }
 
                 //check for result
                 if (service.ReturnResult != ServiceReturnResult.Success || serviceRetry.ReturnResult != ServiceReturnResult.Success ||
                     serviceReturn.ReturnResult != ServiceReturnResult.Success || serviceReturn.ReturnData == null)
                 {
-                    return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_001), ServiceReturnResult.FailedDueToInternalError);
+                    return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_001), ServiceReturnResult.Error);
                 }
 
                 // Now work out alert status
@@ -202,7 +202,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 if (comparison == 1) { requiresUpdate = true; }
 
                 // Check for any errors
-                if (comparison == -2) { return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_001), ServiceReturnResult.FailedDueToInternalError); }
+                if (comparison == -2) { return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_001), ServiceReturnResult.Error); }
 
                 //pack brief
                 UpdateGlobalsBrief updateGlobalsBrief = new UpdateGlobalsBrief { CheckForFuture = state, WaitSevenDays = stateRetry };
@@ -222,7 +222,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return backgroundCall ? MapSuccess() : MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_001), ServiceReturnResult.FailedDueToInternalError);
+                return backgroundCall ? MapSuccess(string.Empty) : MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_001), ServiceReturnResult.Error);
             }
         }
 
@@ -254,7 +254,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_001), ServiceReturnResult.FailedDueToInternalError);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_001), ServiceReturnResult.Error);
             }
         }
 
@@ -304,7 +304,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_408), ServiceReturnResult.FailedDueToInternalError);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_408), ServiceReturnResult.Error);
             }
         }
 
@@ -361,7 +361,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_001), ServiceReturnResult.FailedDueToInternalError);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_001), ServiceReturnResult.Error);
             }
         }
 
@@ -390,7 +390,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_471), ServiceReturnResult.FailedDueToInternalError);
+                return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_471), ServiceReturnResult.Error);
             }
         }
     }

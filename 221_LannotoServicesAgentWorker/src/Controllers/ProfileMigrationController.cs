@@ -106,7 +106,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     return BadRequest(UiExceptions.ALTERR_USERINTERFACESERVICE_547);
                 }
 
-                migrationHelper = new MigrationHelper(profileFolderProvider,ProfileMigratorStarter.V8UI);
+                migrationHelper = new MigrationHelper(profileFolderProvider,ProfileMigratorStarter.VmbV8Migration);
                 migrationHelper.StartProfileMigration(null, null, vms);
                 var t = Task.Factory.StartNew(() =>
                 {

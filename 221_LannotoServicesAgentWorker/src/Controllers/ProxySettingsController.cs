@@ -60,7 +60,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
                 }
 
-                if (proxyData.Options == ProxyOptions.Custom && string.IsNullOrWhiteSpace(proxyData.Ip))
+                if (proxyData.Options == ProxyOptions.ManualProxy && string.IsNullOrWhiteSpace(proxyData.Ip))
                     return MapFail("ALTERR_USERINTERFACESERVICE_494", ServiceReturnResult.Fail,
                         ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);
 

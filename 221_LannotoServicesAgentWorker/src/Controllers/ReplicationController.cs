@@ -200,7 +200,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 var virtualMachineReplicationSummaryList = agentService.GetVirtualMachineReplicationSummaryWithUnconfigured();
                 completeInfrastructureSummaryList = agentService.GetInfrastructureSummary();
-                var hostClusterList = agentService.ConfigGetClustersByType(Vmb.SharedContracts.Data.HostManagement.ClusterType.Host);
+                var hostClusterList = agentService.ConfigGetClustersByType(Vmb.SharedContracts.Data.HostManagement.ClusterType.StandaloneHost);
                 agentService.GetRelicationVirtualMachineBackupSettings(string.Empty, out virtualMachineCompleteList);
                 hostsServiceReturn = agentService.ConfigGetHostDetailsOnly(string.Empty);
 

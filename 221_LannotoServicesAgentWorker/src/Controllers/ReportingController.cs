@@ -22,6 +22,8 @@ namespace Lannoto.Services.Agent.Worker.Controllers
     using Vmb.SharedContracts.Data.Config;
     using Helpers;
     using JsonSerializer = Lannoto.Base.Utilities.DataSerializers.JsonSerializer;
+    using ErrorMessageSeverity = Lannoto.Services.Agent.Worker.Helpers.ErrorMessageSeverity;
+    using ThemeUsage = Lannoto.Providers.Metrics.Contracts.ThemeUsage;
 
     /// <summary>
     /// Every action requires a JSON web token. Errors are returned as MapFail results carrying
@@ -105,7 +107,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         hostTypes.Add(HostType.HyperV);
 
                     if (IncludeProxmox)
-                        hostTypes.Add(HostType.ProxmoxVE);
+                        hostTypes.Add(HostType.Proxmox);
 
                     serviceResult = ((IAgentReports)this.agentService).GetArchivedOperations(string.Empty, queryParams, out archivedJobsList, out numberOfArchived, out totalNumberArchived, hostTypes);
                 }

@@ -258,7 +258,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             // With no GFS archiving the client's GFS values are replaced by fixed defaults (12
             // weekly, 12 monthly, 2 yearly), so duplicate detection and the stored policy see
             // consistent values.
-            if (Utilities.ToEnum<GfsArchivalPolicy>(newPolicyData.GfsArchivalPolicy) == GfsArchivalPolicy.None)
+            if (Utilities.ToEnum<GfsArchivalPolicy>(newPolicyData.GfsArchivalPolicy) == GfsArchivalPolicy.Disabled)
             {
                 newPolicyData.GfsArchiveWeekly = "12";
                 newPolicyData.GfsArchiveMonthly = "12";

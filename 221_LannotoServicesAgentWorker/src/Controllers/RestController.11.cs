@@ -21,6 +21,7 @@ using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
+using OperationControllerStatus = Lannoto.Vmb.SharedContracts.Data.Controllers.OperationControllerStatus;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {
@@ -104,7 +105,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             };
 
                             // If we've finished, try and get the job result from history and fill in the result properties.
-                            if (container.Status == OperationControllerStatus.Inactive && jobMetadata != null)
+                            if (container.Status == Contracts.Data.Controllers.OperationControllerStatus.Processed && jobMetadata != null)
                             {
                                 ArchivedJob archivedJob;
                                 // Only finished jobs that have metadata reach the job history. A
@@ -176,7 +177,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     ValidateParameters(licenseData);
 
                     ServiceReturn serviceReturn = null;
-                    CannotUseLicenseKeyReason invalidLicenseReason = CannotUseLicenseKeyReason.NotApplicable;
+                    CannotUseLicenseKeyReason invalidLicenseReason = CannotUseLicenseKeyReason.None;
 
                     // Get Host
                     Host currentHost = null;

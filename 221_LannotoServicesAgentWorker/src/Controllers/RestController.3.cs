@@ -25,6 +25,8 @@ using Lannoto.Store.Contracts.Interfaces;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Newtonsoft.Json;
+using Utilities = Lannoto.Contracts.Mappers.Helpers.Utilities;
+using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {
@@ -469,7 +471,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 								{
 									VirtualMachineId = Guid.NewGuid().ToString(),
 									HostId = summary.HostId,
-									VirtualMachineType = VirtualMachineType.Normal,
+									VirtualMachineType = VirtualMachineType.StandardVirtualMachine,
 									VirtualMachineSystemId = summary.VirtualMachineSystemId,
 									VirtualMachineName = summary.VirtualMachineName
 								};

@@ -18,6 +18,7 @@ using Lannoto.Contracts.Data.Services;
 using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
 using BackupLocationMapper = Lannoto.Contracts.Mappers.Rest.BackupLocationMapper;
 using BackupLocationDto = Lannoto.Contracts.Dto.Rest.BackupLocation;
+using BackupSchedule = Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {
@@ -460,7 +461,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     // Onsite backup locations are not supporting the below types
                     if (backupLocationToAdd.LocationType == LocationType.DropboxAccount
                         || backupLocationToAdd.LocationType == LocationType.HybridStore
-                        || backupLocationToAdd.LocationType == LocationType.OffsiteServer)
+                        || backupLocationToAdd.LocationType == LocationType.Server)
                     {
                         // Rejected before any service call, so nothing is written.
                         ResponseMapper.MapFail(result, "ALTERR_REST_148");
@@ -665,7 +666,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             var parsedLocationType = (LocationType)Enum.Parse(typeof(LocationType), backupLocation.LocationType, true);
 
             // A UNC share needs both a username and a password; an empty string counts as missing.
-            if (parsedLocationType == LocationType.UncShare)
+            if (parsedLocationType == LocationType.Network)
             {
                 if (string.IsNullOrEmpty(backupLocation.CredentialUsername))
                 {
@@ -679,7 +680,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
             // Local and UNC locations need a rooted path. For example, "D:\Backups" and
             // "\\server\share" pass, while "Backups" throws ArgumentException.
-            if (parsedLocationType == LocationType.Local || parsedLocationType == LocationType.UncShare)
+            if (parsedLocationType == LocationType.Local || parsedLocationType == LocationType.Network)
             {
                 if (string.IsNullOrEmpty(backupLocation.LocationPath))
                 {

@@ -27,6 +27,17 @@ using Lannoto.Vmb.SharedContracts;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using NetworkCredential = Lannoto.Vmb.SharedContracts.Data.Config.NetworkCredential;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
+using BackupSchedule = Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule;
+using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
+using Job = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
+using JobType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobType;
+using LocalBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupLocation;
+using NetworkBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.NetworkBackupLocation;
+using ScheduleType = Lannoto.Vmb.SharedContracts.Data.Config.ScheduleType;
+using TriggerType = Lannoto.Vmb.SharedContracts.Data.Jobs.TriggerType;
+using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {
@@ -77,7 +88,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 // Backup schedules are added first, then sandbox restore schedules, all in one
                 // BackupSchedules list.
-                if (result.ReturnResult == ServiceReturnResult.NoError)
+                if (result.ReturnResult == ServiceReturnResult.Success)
                 {
                     foreach (var src in sources)
                     {
@@ -133,7 +144,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // only entry of the list.
                 var result = this.agentService.ConfigUpsertVirtualMachinesBackupSchedules(sessionToken, new Dictionary<string, List<string>>(), new List<string> { backupScheduleId }, new Dictionary<string, List<string>>(), false);
 
-                if (result.ReturnResult != ServiceReturnResult.NoError)
+                if (result.ReturnResult != ServiceReturnResult.Success)
                 {
                     ResponseMapper.MapFail(response, "ALTERR_REST_171", result.ReturnResult);
                     return response;
@@ -174,19 +185,19 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 var scheduleToCreate = scheduleBackupData.ToBackupSchedule();
 
-                // A non-empty errorMessage with a NoError status means the existence check
+                // A non-empty errorMessage with a Success status means the existence check
                 // rejected the schedule, and nothing is created.
                 var existsResult = this.agentService.ConfigBackupScheduleExists(sessionToken, scheduleToCreate, out errorMessage);
 
                 // Creation runs only when the existence check succeeded and reported no message,
                 // so createResult stays null otherwise.
-                if (existsResult.ReturnResult == ServiceReturnResult.NoError && string.IsNullOrEmpty(errorMessage))
+                if (existsResult.ReturnResult == ServiceReturnResult.Success && string.IsNullOrEmpty(errorMessage))
                 {
                     createResult = this.agentService.ConfigCreateBackupSchedules(sessionToken, new List<Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule> { scheduleToCreate }, out createdScheduleIds);
                 }
 
-                if (existsResult.ReturnResult != ServiceReturnResult.NoError
-                    || (createResult != null && createResult.ReturnResult != ServiceReturnResult.NoError))
+                if (existsResult.ReturnResult != ServiceReturnResult.Success
+                    || (createResult != null && createResult.ReturnResult != ServiceReturnResult.Success))
                 {                    
                     // The creation status is reported when creation ran, otherwise the
                     // existence-check status.
@@ -197,7 +208,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 if (!string.IsNullOrEmpty(errorMessage))
                 {                    
                     // This is reached only when the existence check succeeded but returned a
-                    // message, so the status passed here is always NoError.
+                    // message, so the status passed here is always Success.
                     ResponseMapper.MapFail(response, "ALTERR_REST_170", existsResult.ReturnResult);
                     return response;
                 }
@@ -262,13 +273,13 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     }
                     break;
 
-                case ScheduleType.Monthly:
+                case ScheduleType.MonthlyWeekOfMonth:
                     // DayOfMonth must be a whole number from 1 to 31, bounds included, so "31"
                     // passes and "32" throws.
                     this.ParseAndValidateBetween(nameof(scheduleBackupData.DayOfMonth), scheduleBackupData.DayOfMonth, 1, 31);
                     break;
 
-                case ScheduleType.MonthlyOnDay:
+                case ScheduleType.MonthlyDayOfMonth:
                     // For this type DayOfMonth is limited to 1 to 5, and primary days are required
                     // as well.
                     this.ParseAndValidateBetween(nameof(scheduleBackupData.DayOfMonth), scheduleBackupData.DayOfMonth, 1, 5);
@@ -329,7 +340,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // is used.
                 result = this.agentService.ConfigGetVirtualMachine(sessionToken, new[] { lannotoVirtualMachineRef }.ToList(), out vms);
 
-                if (result.ReturnResult == ServiceReturnResult.NoError && vms != null)
+                if (result.ReturnResult == ServiceReturnResult.Success && vms != null)
                 {
                     vm = vms.FirstOrDefault();
                     if (vm != null)
@@ -339,7 +350,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         // no job is built and the request fails with ALTERR_REST_042.
                         result = this.agentService.ConfigGetHostDetailsOnly(vm.HostId, out host);
 
-                        if (result.ReturnResult == ServiceReturnResult.NoError && host != null)
+                        if (result.ReturnResult == ServiceReturnResult.Success && host != null)
                         {
                             // Each manual backup gets a fresh GUID as its job id, and that id is
                             // returned in response.Data on success.
@@ -366,7 +377,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             };
 
                             result = this.agentService.AddJob(job);
-                            if (result.ReturnResult == ServiceReturnResult.NoError)
+                            if (result.ReturnResult == ServiceReturnResult.Success)
                             {
                                 addedJob = true;
                             }
@@ -433,7 +444,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     // the others.
                     result = this.agentService.ConfigGetVirtualMachine(sessionToken, new[] { lannotoVirtualMachineRef }.ToList(), out vms);
 
-                    if (result.ReturnResult == ServiceReturnResult.NoError && vms != null)
+                    if (result.ReturnResult == ServiceReturnResult.Success && vms != null)
                     {
                         vm = vms.FirstOrDefault();
                         if (vm != null)
@@ -441,7 +452,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             Host host;
                             result = this.agentService.ConfigGetHostDetailsOnly(vm.HostId, out host);
 
-                            if (result.ReturnResult == ServiceReturnResult.NoError && host != null)
+                            if (result.ReturnResult == ServiceReturnResult.Success && host != null)
                             {
                                 var job = new Job
                                 {
@@ -484,7 +495,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 if (!failedToGetVMsHostsOrCreateJobs)
                 {
                     result = this.agentService.AddJobList(jobs);
-                    if (result.ReturnResult == ServiceReturnResult.NoError)
+                    if (result.ReturnResult == ServiceReturnResult.Success)
                     {
                         addedJob = true;
                     }
@@ -580,8 +591,8 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // The share must report Available before anything is queued; a failed call or any
                 // other status gives ALTERR_REST_133.
                 var contactedAgentResult = this.agentService.GetBackupLocationStatus(null, location, out status);
-                if (contactedAgentResult.ReturnResult == ServiceReturnResult.NoError &&
-                    status.BackupLocationAvailablity == BackupLocationAvailablityStatus.Available)
+                if (contactedAgentResult.ReturnResult == ServiceReturnResult.Success &&
+                    status.BackupLocationAvailablity == BackupLocationAvailablityStatus.Connected)
                 {
                     locationAvailable = true;
                 }

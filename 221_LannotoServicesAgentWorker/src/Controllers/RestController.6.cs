@@ -16,6 +16,9 @@ using Lannoto.Store.Contracts;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
+using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
+using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {
@@ -84,14 +87,14 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // Get host
                 retVal = agentService.ConfigGetHostDetailsOnly(verificationOperationData.VerificationLannotoHostId, out Host host);
 
-                if (retVal.ReturnResult == ServiceReturnResult.NoErrors && host != null)
+                if (retVal.ReturnResult == ServiceReturnResult.Success && host != null)
                 {
                     hostFound = true;
 
                     // Get backup location
                     retVal = agentService.ConfigGetBackupLocation(sessionToken, verificationOperationData.VerificationLocationId, out BackupLocation backupLocation);
 
-                    if (retVal.ReturnResult == ServiceReturnResult.NoErrors && backupLocation != null)
+                    if (retVal.ReturnResult == ServiceReturnResult.Success && backupLocation != null)
                     {
                         if (backupLocation is ServerBackupLocation)
                         {
@@ -145,7 +148,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                                 ,
                                 JobType = new JobType
                                 {
-                                    OperationType = JobOperationType.UserDriven_ManualVerificationTest
+                                    OperationType = JobOperationType.Verification
                                 }
                                 ,
                                 OperationTime = DateTime.Now
@@ -184,7 +187,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                             retVal = agentService.AddJob(job);
 
-                            if (retVal.ReturnResult == ServiceReturnResult.NoErrors)
+                            if (retVal.ReturnResult == ServiceReturnResult.Success)
                             {
                                 success = true;
                             }
@@ -364,17 +367,17 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // Get host
                 retVal = agentService.ConfigGetHostDetailsOnly(containingHostId, out Host hostBackup);
 
-                if (retVal.ReturnResult == ServiceReturnResult.NoErrors && hostBackup != null)
+                if (retVal.ReturnResult == ServiceReturnResult.Success && hostBackup != null)
                 {
                     // Get destination host
                     retVal = agentService.ConfigGetHostDetailsOnly(restoreOperationData.RestoreToLannotoHostId, out Host hostRestoring);
 
-                    if (retVal.ReturnResult == ServiceReturnResult.NoErrors && hostRestoring != null)
+                    if (retVal.ReturnResult == ServiceReturnResult.Success && hostRestoring != null)
                     {
                         // Get backup location
                         retVal = agentService.ConfigGetBackupLocation(sessionToken, restoreOperationData.RestoreFromLocationId, out BackupLocation backupLocation);
 
-                        if (retVal.ReturnResult == ServiceReturnResult.NoErrors && backupLocation != null)
+                        if (retVal.ReturnResult == ServiceReturnResult.Success && backupLocation != null)
                         {
                             bool isOffsiteRestore = backupLocation is ServerBackupLocation || backupLocation is CloudBackupLocation || backupLocation is S3BackupLocation;
 
@@ -428,7 +431,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                                 {
                                     OperationType    = isOffsiteRestore ? JobOperationType.OffsiteRestore : JobOperationType.Restore
                                     ,
-                                    SubOperationType = JobSubOperationType.UserDriven_SandboxRestore
+                                    SubOperationType = JobSubOperationType.SandboxRestore
                                 }
                                 ,
                                 OperationTime = DateTime.Now
@@ -511,7 +514,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                             retVal = agentService.AddJob(job);
 
-                            if (retVal.ReturnResult == ServiceReturnResult.NoErrors)
+                            if (retVal.ReturnResult == ServiceReturnResult.Success)
                             {
                                 success = true;
                             }

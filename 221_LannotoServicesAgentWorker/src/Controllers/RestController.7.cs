@@ -23,6 +23,8 @@ using System.Net.Http;
 using System.Security.Authentication;
 using Lannoto.Common.Tracing;
 using System.Web.Http;
+using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {
@@ -201,7 +203,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                                 HostType = restoreToHost.HostType,
                                 JobType = new Vmb.SharedContracts.Data.Jobs.JobType
                                 {
-                                    OperationType = isOffsite ? JobOperationType.RestoreOffsite : JobOperationType.Restore
+                                    OperationType = isOffsite ? JobOperationType.SecondaryRemoteRestore : JobOperationType.Restore
                                 },
                                 OperationTime = DateTime.Now,
                                 TriggerType = TriggerType.Agent,

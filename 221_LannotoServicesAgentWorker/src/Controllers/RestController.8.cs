@@ -22,6 +22,9 @@ using System.Security.Authentication;
 using System.Web;
 using System.Web.Http;
 using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
+using Job = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
+using JobType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobType;
+using TriggerType = Lannoto.Vmb.SharedContracts.Data.Jobs.TriggerType;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {
@@ -72,7 +75,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             HostType = host.HostType,
                             JobType = new JobType
                             {
-                                OperationType = offsiteCopyParameters.SeedToDisk ? JobOperationType.DiskSeed : JobOperationType.OffsiteCopy
+                                OperationType = offsiteCopyParameters.SeedToDisk ? JobOperationType.SeedToDisk : JobOperationType.OffsiteCopy
                             },
                             OperationTime = DateTime.Now,
                             TriggerType = TriggerType.Manual,
@@ -341,7 +344,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 string hash = passwordSecurity.HashPassword(virtualMachineSystemId.ToUpper(), providedDecryptionKey);
                 // This is a second stored form: the key check value of an AES-CBC key derived from
                 // the supplied key with the pepper and 100000 iterations.
-                string kcvHash = Lannoto.Common.Encryption.EncryptionKey.Create(Lannoto.Common.Encryption.EncryptionAlgorithm.AesCbc, providedDecryptionKey, Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000).GenerateKeyCheckValue().ToString();
+                string kcvHash = Lannoto.Common.Encryption.EncryptionKey.Create(Lannoto.Common.Encryption.EncryptionAlgorithm.AES128_CBC, providedDecryptionKey, Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000).GenerateKeyCheckValue().ToString();
 
                 // A match on either form is accepted. The password hash is tried first.
                 bool result = hash.Equals(previousVersionEcHash);
@@ -374,7 +377,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
         public OperationBackupDetailsResponse GetLastBackupDetails(string sessionToken, string lannotoVirtualMachineRef, short filter = 0, int itemsToRetrieve = 1, string dateTimeFrom = null, string dateTimeTo = null)
         {
             // filter 0 returns every result. itemsToRetrieve defaults to the single latest entry.
-            return GetBackupReport(sessionToken, lannotoVirtualMachineRef, filter, itemsToRetrieve, dateTimeFrom, dateTimeTo, Vmb.SharedContracts.Data.Jobs.JobOperationType.BackupJob);
+            return GetBackupReport(sessionToken, lannotoVirtualMachineRef, filter, itemsToRetrieve, dateTimeFrom, dateTimeTo, Vmb.SharedContracts.Data.Jobs.JobOperationType.Backup);
         }
 
         /// <summary>

@@ -24,6 +24,10 @@ using System;
 using Lannoto.Contracts.Data.HostManagement;
 using System.Globalization;
 using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
+using HostVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.HostVmIdentifier;
+using JobType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobType;
+using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
+using RetentionPolicy = Lannoto.Contracts.Dto.Rest.RetentionPolicy;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {
@@ -87,7 +91,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             break;
                         case 2:
                             archivedJobQueryParams.ResultTypes = new List<Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult>()
-                                { Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult.CompletedWithExceptions };
+                                { Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult.RanWithExceptionWarnings };
                             break;
                     }
                 }
@@ -383,7 +387,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 // Rejected credentials get their own code, ALTERR_REST_167, so the caller can tell
                 // a bad login apart from other failures, which are reported as ALTERR_REST_141.
-                if (srv.ReturnResult == Lannoto.Contracts.Data.Services.ServiceReturnResult.InvalidLogin)
+                if (srv.ReturnResult == Lannoto.Contracts.Data.Services.ServiceReturnResult.FailedAuthentication)
                 {
                     ResponseMapper.MapFail(model, "ALTERR_REST_167");
                     return model;

@@ -27,6 +27,9 @@ using Lannoto.Vmb.SharedContracts.Data;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using WelleRix.Contracts.Dto;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
+using ClusterVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterVmIdentifier;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
 
 namespace Lannoto.Services.Agent.Worker.Controllers
 {
@@ -103,9 +106,9 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 				var sessionData = new ServiceSessionData();
 				string userId, key, token;
 
-				var result = agentService.RegisterConnection(connection.Domain, connection.Username, connection.Password, "9.0.0.0", null, ServiceSessionType.Rest, false, out sessionData, out key, out userId, out token);
+				var result = agentService.RegisterConnection(connection.Domain, connection.Username, connection.Password, "9.0.0.0", null, ServiceSessionType.RestService, false, out sessionData, out key, out userId, out token);
 				
-				if (result.ReturnResult == ServiceReturnResult.SUCCESS)
+				if (result.ReturnResult == ServiceReturnResult.Success)
 				{
 					sessionData.IpAddress = GetIp();
 					response.Data = sessionData.SessionToken;
@@ -113,7 +116,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 					ResponseMapper.MapSuccess(response);
 					return response;
 				}
-				else if (result.ReturnResult == ServiceReturnResult.INVALID_USERNAME_OR_PASSWORD)
+				else if (result.ReturnResult == ServiceReturnResult.FailedAuthentication)
 				{
 					ResponseMapper.MapFail(response, "ALTERR_REST_134", result.ReturnResult);
 					return response;
@@ -146,7 +149,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 			{
 				var result = agentService.UnregisterConnection(sessionToken, true);
 				sessionProvider.RemoveSessionToken(sessionToken);
-				if (result.ReturnResult == ServiceReturnResult.SUCCESS)
+				if (result.ReturnResult == ServiceReturnResult.Success)
 				{
 					ResponseMapper.MapSuccess(response);
 					 
@@ -216,13 +219,13 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 				
 				// fetch vm
 				var vmResult = agentService.ConfigGetVirtualMachine(sessionToken, new List<string>{lannotoVirtualMachineRef}, out var vms);
-				if (vmResult.ReturnResult == ServiceReturnResult.SUCCESS && vms.Any())
+				if (vmResult.ReturnResult == ServiceReturnResult.Success && vms.Any())
 				{
 					var vm = vms.First();
 					
 					// fetch host
 					var hostResult = agentService.ConfigGetHostDetailsOnly(vm.HostId, out var hostDetails);
-					if (hostResult.ReturnResult == ServiceReturnResult.SUCCESS && hostDetails != null)
+					if (hostResult.ReturnResult == ServiceReturnResult.Success && hostDetails != null)
 					{
 						var restoreVmIdentifiersFromConfiguredLocationId = new ClusterVmIdentifier()
 						{
@@ -266,7 +269,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 										out var locationVms);
 								
 								if (findRestorableVmsFromLocationResult.ReturnResult ==
-								    ServiceReturnResult.SUCCESS && locationVms.Any())
+								    ServiceReturnResult.Success && locationVms.Any())
 								{
 									foreach (var locationVm in locationVms)
 									{
@@ -295,7 +298,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 										out var locationVms);
 								
 								if (findRestorableVmsFromLocationResult.ReturnResult ==
-								    ServiceReturnResult.SUCCESS && locationVms.Any())
+								    ServiceReturnResult.Success && locationVms.Any())
 								{
 									foreach (var locationVm in locationVms)
 									{
@@ -373,13 +376,13 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 				
 				// get the blid
 				var findBlResult = agentService.ConfigGetBackupLocation(sessionToken, backupLocationId, out selectedBackupLocation);
-				if (findBlResult.ReturnResult == ServiceReturnResult.SUCCESS && selectedBackupLocation != null)
+				if (findBlResult.ReturnResult == ServiceReturnResult.Success && selectedBackupLocation != null)
 				{
 					// fetch available restore points for alternative location
 					var findLocationsResult =
 						agentService.GetVirtualMachinesAvailableForRestoreFromUnconfiguredLocation(
 							selectedBackupLocation, out var locationVms);
-					if (findLocationsResult.ReturnResult == ServiceReturnResult.SUCCESS && locationVms.Any())
+					if (findLocationsResult.ReturnResult == ServiceReturnResult.Success && locationVms.Any())
 					{
 						foreach (var locationVm in locationVms)
 						{
@@ -451,7 +454,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
 				
 				var hostResult = agentService.ConfigGetHostBase(lannotoHostRef);
-				if (hostResult.ReturnResult == ServiceReturnResult.SUCCESS && hostResult.ReturnData != null)
+				if (hostResult.ReturnResult == ServiceReturnResult.Success && hostResult.ReturnData != null)
 				{
 					if (hostResult.ReturnData.HostType != HostType.Hyperv && hostResult.ReturnData.HostType != HostType.VMWare)
 					{
@@ -461,7 +464,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 					
 					// get datastores for the host
 					datastoresResult = agentService.GetHostDatastores(hostResult.ReturnData, out datastores);
-					if (datastoresResult.ReturnResult == ServiceReturnResult.SUCCESS && datastores.Any())
+					if (datastoresResult.ReturnResult == ServiceReturnResult.Success && datastores.Any())
 					{
 						dataStoreResponse.Datastores = datastores;
 						ResponseMapper.MapSuccess(dataStoreResponse);

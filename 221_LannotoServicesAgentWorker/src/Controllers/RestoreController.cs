@@ -117,7 +117,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 Tracer.Info(string.Empty, ex, this);
                 return MapFail("ALTERR_USERINTERFACESERVICE_215",
-                    ServiceReturnResult.GeneralFailure, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, "");
+                    ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, "");
             }
         }
 
@@ -172,7 +172,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 Tracer.Info(string.Empty, ex, this);
                 return MapFail("ALTERR_USERINTERFACESERVICE_215",
-                    ServiceReturnResult.GeneralFailure, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, "");
+                    ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, "");
             }
         }
 
@@ -311,7 +311,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 Tracer.Info(string.Empty, ex, this);
                 return MapFail(
                     "ALTERR_USERINTERFACESERVICE_217", 
-                    ServiceReturnResult.GeneralFailure, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, "");
+                    ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, "");
             }
         }
 
@@ -347,7 +347,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 var phraseFormattedVMId = validateDecryptionKeyBrief.VirtualMachineSystemId.ToUpper();
                 var phraseCorrect = passwordSecurity.HashPassword(phraseFormattedVMId, validateDecryptionKeyBrief.DecryptionKey);
 
-                var key = Lannoto.Common.Encryption.EncryptionKey.Create(Lannoto.Common.Encryption.EncryptionAlgorithm.Aes128, validateDecryptionKeyBrief.DecryptionKey, Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000);
+                var key = Lannoto.Common.Encryption.EncryptionKey.Create(Lannoto.Common.Encryption.EncryptionAlgorithm.AES128_CBC, validateDecryptionKeyBrief.DecryptionKey, Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000);
                 var newKeyCheckValue = key.GenerateKeyCheckValue().ToString();
 
                 var valid = phraseCorrect.Equals(validateDecryptionKeyBrief.EcHash);
@@ -363,7 +363,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 Tracer.Info(string.Empty, ex, this);
                 return MapFail(
                     "ALTERR_USERINTERFACESERVICE_218", 
-                    ServiceReturnResult.GeneralFailure, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error,
+                    ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error,
                     JsonConvert.SerializeObject(false));
             }
         }
@@ -383,13 +383,13 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     return MapSuccess(JsonConvert.SerializeObject(subDirExistInRoot));
                 }
 
-                return MapFail("ALTERR_USERINTERFACESERVICE_550", ServiceReturnResult.GeneralFailure, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, "");
+                return MapFail("ALTERR_USERINTERFACESERVICE_550", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, "");
 
             }
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_550", ServiceReturnResult.GeneralFailure, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, "");
+                return MapFail("ALTERR_USERINTERFACESERVICE_550", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, "");
             }
         }
 
@@ -411,7 +411,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(String.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_467", ServiceReturnResult.GeneralFailure, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, JsonConvert.SerializeObject(false));
+                return MapFail("ALTERR_USERINTERFACESERVICE_467", ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, JsonConvert.SerializeObject(false));
             }
         }
     }

@@ -61,7 +61,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // Exceptions are traced at Info level and the caller gets only the general failure
                 // code.
                 Tracer.Info(string.Empty, ex, this, nameof(GetSandboxRestoreSetting));
-                return MapFail("ALTERR_USERINTERFACESERVICE_156", Contracts.Data.Services.ServiceReturnResult.FailedGeneral);
+                return MapFail("ALTERR_USERINTERFACESERVICE_156", Contracts.Data.Services.ServiceReturnResult.Error);
             }
         }
 
@@ -87,7 +87,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this, nameof(GetSandboxRestoreSettings));
-                return MapFail("ALTERR_USERINTERFACESERVICE_158", Contracts.Data.Services.ServiceReturnResult.FailedGeneral);
+                return MapFail("ALTERR_USERINTERFACESERVICE_158", Contracts.Data.Services.ServiceReturnResult.Error);
             }
         }
 
@@ -126,7 +126,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // its id is passed back so the caller can point to it.
                 if (!string.IsNullOrEmpty(idForExisting))
                 {
-                    return MapFail("ALTERR_USERINTERFACESERVICE_160", Contracts.Data.Services.ServiceReturnResult.FailedGeneral, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, idForExisting);
+                    return MapFail("ALTERR_USERINTERFACESERVICE_160", Contracts.Data.Services.ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, idForExisting);
                 }
 
                 // Copies the ids the service assigned back by position, so ids and
@@ -145,7 +145,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this, nameof(CreateSandboxRestoreSetting));
-                return MapFail("ALTERR_USERINTERFACESERVICE_161", Contracts.Data.Services.ServiceReturnResult.FailedGeneral);
+                return MapFail("ALTERR_USERINTERFACESERVICE_161", Contracts.Data.Services.ServiceReturnResult.Error);
             }
         }
 
@@ -185,7 +185,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // same content; the update was skipped in that case.
                 if (!string.IsNullOrEmpty(idForExisting) && idForExisting != sandboxRestoreSettingBrief.Id)
                 {
-                    return MapFail("ALTERR_USERINTERFACESERVICE_163", Contracts.Data.Services.ServiceReturnResult.FailedGeneral, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, idForExisting);
+                    return MapFail("ALTERR_USERINTERFACESERVICE_163", Contracts.Data.Services.ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, idForExisting);
                 }
 
                 // Echoes the request brief rather than re-reading the stored setting.
@@ -194,7 +194,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this, nameof(UpdateSandboxRestoreSetting));
-                return MapFail("ALTERR_USERINTERFACESERVICE_164", Contracts.Data.Services.ServiceReturnResult.FailedGeneral);
+                return MapFail("ALTERR_USERINTERFACESERVICE_164", Contracts.Data.Services.ServiceReturnResult.Error);
             }
         }
 
@@ -216,7 +216,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this, nameof(DeleteSandboxRestoreSetting));
-                return MapFail("ALTERR_USERINTERFACESERVICE_166", Contracts.Data.Services.ServiceReturnResult.FailedGeneral);
+                return MapFail("ALTERR_USERINTERFACESERVICE_166", Contracts.Data.Services.ServiceReturnResult.Error);
             }
         }
 
@@ -290,7 +290,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this, nameof(UpsertSandboxRestoreSettings));
-                return MapFail("ALTERR_USERINTERFACESERVICE_168", Contracts.Data.Services.ServiceReturnResult.FailedGeneral);
+                return MapFail("ALTERR_USERINTERFACESERVICE_168", Contracts.Data.Services.ServiceReturnResult.Error);
             }
         }
     }

@@ -61,7 +61,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             OperationType = brief.IsPrimary ? JobOperationType.Backup : JobOperationType.OffsiteReset
                         },
                         HostType = brief.HostType,
-                        TriggerType = TriggerType.Immediate,
+                        TriggerType = TriggerType.Manual,
                         ScheduledTime = null,
                         OperationTime = DateTime.Now
                     };
@@ -86,18 +86,18 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     // All jobs go in one call, so success or failure is reported for the whole
                     // batch.
                     jobServiceReturn = this.agentService.AddJobList(jobs);
-                    if (jobServiceReturn.ReturnResult != ServiceReturnResult.Success || jobServiceReturn.ReturnResult == ServiceReturnResult.JobAlreadyExists)
+                    if (jobServiceReturn.ReturnResult != ServiceReturnResult.Success || jobServiceReturn.ReturnResult == ServiceReturnResult.DuplicateJob)
                     {
                         return MapFail(@"ALTERR_USERINTERFACESERVICE_279", jobServiceReturn.ReturnResult);
                     }
                 }
-                return MapSuccess();
+                return MapSuccess(string.Empty);
             }
             catch (Exception exception)
             {
                 // The exception is traced at info level with no message text.
                 Tracer.Info(string.Empty, exception, this, nameof(StartFromScratch));
-                return MapFail(@"ALTERR_USERINTERFACESERVICE_280", ServiceReturnResult.Exception);
+                return MapFail(@"ALTERR_USERINTERFACESERVICE_280", ServiceReturnResult.Error);
             }
         }
 
@@ -126,7 +126,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 {
                     // Only activity that is not Completed counts. Each cluster and VM pair is
                     // added at most once, even when it has several unfinished jobs.
-                    foreach(var progress in jobsInProgress.ReturnData.Where(x => x.Status != Vmb.SharedContracts.Data.Controllers.OperationControllerStatus.Completed))
+                    foreach(var progress in jobsInProgress.ReturnData.Where(x => x.Status != Contracts.Data.Controllers.OperationControllerStatus.Processed))
                     {
                         BackupSettingsBrief settings = backupSettingsBriefs.FirstOrDefault(x => x.ClusterId == progress.Job.ClusterId && x.VirtualMachineSystemId == progress.Job.VirtualMachineSystemId);
                         if(settings != null && !backupSettingsInReset.Any(x => x.ClusterId == progress.Job.ClusterId && x.VirtualMachineSystemId == progress.Job.VirtualMachineSystemId))
@@ -178,7 +178,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception exception)
             {
                 Tracer.Info(string.Empty, exception, this, nameof(GetResetFlagsForChangeInSettings));
-                return MapFail(@"ALTERR_USERINTERFACESERVICE_282", ServiceReturnResult.Exception);
+                return MapFail(@"ALTERR_USERINTERFACESERVICE_282", ServiceReturnResult.Error);
             }
         }
 
@@ -253,7 +253,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // The same code is used for the trace and the returned failure, so the two can be
                 // matched up.
                 Tracer.Info(@"ALTERR_USERINTERFACESERVICE_285", exception, this, nameof(GetResetFlagsForChangeInEncryptionKey));
-                return MapFail(@"ALTERR_USERINTERFACESERVICE_285", ServiceReturnResult.Exception);
+                return MapFail(@"ALTERR_USERINTERFACESERVICE_285", ServiceReturnResult.Error);
             }
         }
 
@@ -312,7 +312,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception exception)
             {
                 Tracer.Info(string.Empty, exception, this, nameof(GetResetFlagsForChangeInPrimaryLocation));
-                return MapFail(@"ALTERR_USERINTERFACESERVICE_515", ServiceReturnResult.Exception);
+                return MapFail(@"ALTERR_USERINTERFACESERVICE_515", ServiceReturnResult.Error);
             }
         }
     }

@@ -325,7 +325,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 ReplicationBackupLocationStatusBrief replicationStatusBrief = new ();
                 ServerLocationStatus status = null;
 
-                replicationHostsCollection = agentService.GetServerReplicationHosts(String.Empty, backupLoc, hostFilter == HostType.Unset ? null : hostFilter, out status);
+                replicationHostsCollection = agentService.GetServerReplicationHosts(String.Empty, backupLoc, hostFilter == HostType.Unknown ? null : hostFilter, out status);
 
                 // Success is judged only by a non-null status, not by the ServiceReturn result;
                 // when status is set, ReturnData is passed to the mapper as it stands, whatever

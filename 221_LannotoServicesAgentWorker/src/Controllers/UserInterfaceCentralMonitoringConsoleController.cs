@@ -49,14 +49,14 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     connectionDetails.Password,
                     "9.0.0.0",
                     connectionDetails.RememberSettings ? connectionDetails.Password : null,
-                    ServiceSessionType.UserInterface,
+                    ServiceSessionType.ManagementConsole,
                     connectionDetails.RememberSettings,
                     out ServiceSessionData serviceSessionData,
                     out string _,
                     out string _,
                     out string _);
 
-                if (serviceReturn.ReturnResult == ServiceReturnResult.AgentVersionOUTDATED)
+                if (serviceReturn.ReturnResult == ServiceReturnResult.IncompatibleVersion)
                     return MapFail(connectionDetails.Type == (int)CmcInstanceType.AHB ? "ALTERR_USERINTERFACESERVICE_514" : "ALTERR_USERINTERFACESERVICE_304", ServiceReturnResult.Fail);
 
                 if (serviceReturn.ReturnResult != ServiceReturnResult.Success)

@@ -104,7 +104,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // Every failure is reduced to one fixed error code. The exception is logged only
                 // at Info level.
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_093", ServiceReturnResult.ERROR, ErrorDisplayType.PageAlert,
+                return MapFail("ALTERR_USERINTERFACESERVICE_093", ServiceReturnResult.Error, ErrorDisplayType.PageAlert,
             ErrorMessageSeverity.Error, "");
             }
         }
@@ -184,7 +184,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                                 LastUpdated = DateTime.Now,
                                 NodeType = Contracts.Data.HostManagement.NodeType.Host,
                                 Platform = orphan.HostType,
-                                Status = Contracts.Data.HostManagement.InfrastructureStatus.ServerOnline
+                                Status = Contracts.Data.HostManagement.InfrastructureStatus.Online
                             };
 
                             // A manual cluster gets no cluster node. Its host keeps the platform
@@ -195,7 +195,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                                 // and as a PlatformType node for every other platform.
                                 var cluster = summaryInfrastructure.FirstOrDefault(x =>
                                     x.ClusterId == orphan.ClusterId && x.NodeType ==
-                                    (x.Platform == Vmb.SharedContracts.Data.Config.HostType.HyperV || x.Platform == Vmb.SharedContracts.Data.Config.HostType.Proxmox ? Contracts.Data.HostManagement.NodeType.Cluster : Contracts.Data.HostManagement.NodeType.PlatformType));
+                                    (x.Platform == Vmb.SharedContracts.Data.Config.HostType.HyperV || x.Platform == Vmb.SharedContracts.Data.Config.HostType.Proxmox ? Contracts.Data.HostManagement.NodeType.Cluster : Contracts.Data.HostManagement.NodeType.Infrastructure));
 
                                 if (cluster == null)
                                 {
@@ -207,17 +207,17 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                                         Configured = true,
                                         Label = clusterSummary.ClusterName,
                                         ParentId = clusterSummary.ClusterType == ClusterType.HyperV ? hyperVInfrastructureId
-                                            : clusterSummary.ClusterType == ClusterType.VMware ? vmWareInfrastructureId
+                                            : clusterSummary.ClusterType == ClusterType.VmWare ? vmWareInfrastructureId
                                             : proxmoxInfrastructureId,
                                         LastUpdated = DateTime.Now,
                                         NodeType = clusterSummary.ClusterType == ClusterType.HyperV ||
                                                    clusterSummary.ClusterType == ClusterType.HyperVforLinux
                                             ? Contracts.Data.HostManagement.NodeType.Cluster
-                                            : Contracts.Data.HostManagement.NodeType.PlatformType,
+                                            : Contracts.Data.HostManagement.NodeType.Infrastructure,
                                         Platform = clusterSummary.ClusterType == ClusterType.HyperV ? Vmb.SharedContracts.Data.Config.HostType.HyperV
-                                            : clusterSummary.ClusterType == ClusterType.VMware ? Vmb.SharedContracts.Data.Config.HostType.VMware
+                                            : clusterSummary.ClusterType == ClusterType.VmWare ? Vmb.SharedContracts.Data.Config.HostType.VMware
                                             : Vmb.SharedContracts.Data.Config.HostType.Proxmox,
-                                        Status = Contracts.Data.HostManagement.InfrastructureStatus.ServerOnline
+                                        Status = Contracts.Data.HostManagement.InfrastructureStatus.Online
                                     };
 
                                     // This adds to summaryInfrastructure while it is not being
@@ -321,7 +321,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_405", ServiceReturnResult.ERROR, ErrorDisplayType.PageAlert,
+                return MapFail("ALTERR_USERINTERFACESERVICE_405", ServiceReturnResult.Error, ErrorDisplayType.PageAlert,
             ErrorMessageSeverity.Error, "");
             }
         }
@@ -430,7 +430,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_405", ServiceReturnResult.ERROR, ErrorDisplayType.PageAlert,
+                return MapFail("ALTERR_USERINTERFACESERVICE_405", ServiceReturnResult.Error, ErrorDisplayType.PageAlert,
                     ErrorMessageSeverity.Error, "");
             }
         }
@@ -468,7 +468,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_097", ServiceReturnResult.ERROR, ErrorDisplayType.PageAlert,
+                return MapFail("ALTERR_USERINTERFACESERVICE_097", ServiceReturnResult.Error, ErrorDisplayType.PageAlert,
                 ErrorMessageSeverity.Error, JsonConvert.SerializeObject(new SummaryVirtualMachineBrief()));
             }
         }
@@ -505,7 +505,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_099", ServiceReturnResult.ERROR, ErrorDisplayType.PageAlert,
+                return MapFail("ALTERR_USERINTERFACESERVICE_099", ServiceReturnResult.Error, ErrorDisplayType.PageAlert,
             ErrorMessageSeverity.Error, "");
             }
         }
@@ -539,7 +539,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_111", ServiceReturnResult.ERROR, ErrorDisplayType.PageAlert,
+                return MapFail("ALTERR_USERINTERFACESERVICE_111", ServiceReturnResult.Error, ErrorDisplayType.PageAlert,
             ErrorMessageSeverity.Error, "");
             }
         }
@@ -564,7 +564,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_114", ServiceReturnResult.ERROR, ErrorDisplayType.PageAlert,
+                return MapFail("ALTERR_USERINTERFACESERVICE_114", ServiceReturnResult.Error, ErrorDisplayType.PageAlert,
             ErrorMessageSeverity.Error, JsonConvert.SerializeObject(false));
             }
         }
@@ -585,7 +585,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 var days = -1;
 
                 ret = agentService.ConfigGetVirtualMachines(string.Empty, out var virtualMachines);
-                var licenses = agentService.GetLicenses();
+                var licenses = agentService.GetLicenses(false);
 
                 if (ret.ReturnResult == ServiceReturnResult.OK && virtualMachines.Any())
                 {
@@ -650,7 +650,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             catch (Exception ex)
             {
                 Tracer.Info(string.Empty, ex, this);
-                return MapFail("ALTERR_USERINTERFACESERVICE_116", ServiceReturnResult.ERROR, ErrorDisplayType.PageAlert,
+                return MapFail("ALTERR_USERINTERFACESERVICE_116", ServiceReturnResult.Error, ErrorDisplayType.PageAlert,
             ErrorMessageSeverity.Error, JsonConvert.SerializeObject(false));
             }
         }
@@ -683,7 +683,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 Tracer.Info(string.Empty, ex, this);
                 // This reuses the same error codes as HasDefaultRetentionDays.
-                return MapFail("ALTERR_USERINTERFACESERVICE_116", ServiceReturnResult.ERROR, ErrorDisplayType.PageAlert,
+                return MapFail("ALTERR_USERINTERFACESERVICE_116", ServiceReturnResult.Error, ErrorDisplayType.PageAlert,
             ErrorMessageSeverity.Error, JsonConvert.SerializeObject(false));
             }
         }

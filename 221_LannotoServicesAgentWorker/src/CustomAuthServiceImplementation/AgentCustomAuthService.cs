@@ -44,11 +44,14 @@ using Lannoto.Contracts.Data.ConfigBackup;
 using BackupAgentConnectionStatus = Lannoto.Contracts.Data.BackupAgents.BackupAgentConnectionStatus;
 using Lannoto.Contracts.Data.ProfileMigration;
 using Lannoto.Contracts.Data.VSS;
+using VolumeBitmapStoreTransmitter = Lannoto.Contracts.Data.VSS.VolumeBitmapStoreTransmitter;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
 using LocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
 using ServiceExtensions = Lannoto.Contracts.Mappers.Service.Response;
 using VolumeDetail = Lannoto.Contracts.Data.VSS.Repo.VolumeDetail;
+using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
+using LannotoUser = Lannoto.Contracts.Data.Config.LannotoUser;
 
 namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
 {
@@ -200,7 +203,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             }
             catch (Exception)
             {
-                return new ServiceReturn(ServiceReturnResult.Failure);
+                return new ServiceReturn(ServiceReturnResult.Error);
             }
         }
 
@@ -222,7 +225,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             }
             catch (Exception)
             {
-                return new ServiceReturn(ServiceReturnResult.Failure);
+                return new ServiceReturn(ServiceReturnResult.Error);
             }
         }
 
@@ -244,7 +247,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             }
             catch (Exception)
             {
-                return new ServiceReturn(ServiceReturnResult.Failure);
+                return new ServiceReturn(ServiceReturnResult.Error);
             }
         }
 
@@ -261,14 +264,14 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
                 {
                     using (var activityStateUow = dbContext.Object.CreateUnitOfWork(false))
                     {
-                        activityStateUow.ActivityState.KeepAlive(jobIds, ref resultJobIds);
+                        activityStateUow.ActivityState.KeepAlive(jobIds, out resultJobIds);
                     }
                 }
                 return new ServiceReturn<List<string>>(ServiceReturnResult.Success, null, resultJobIds);
             }
             catch (Exception)
             {
-                return new ServiceReturn<List<string>>(ServiceReturnResult.Failure, null, (List<string>)null);
+                return new ServiceReturn<List<string>>(ServiceReturnResult.Error, null, (List<string>)null);
             }
         }
 
@@ -301,7 +304,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             }
             catch (Exception)
             {
-                return new ServiceReturn<bool>(ServiceReturnResult.Failure, null, false);
+                return new ServiceReturn<bool>(ServiceReturnResult.Error, null, false);
             }
         }
 
@@ -321,7 +324,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map<Guid>(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map<Guid>(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -337,7 +340,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map<GetFileChunkReturn>(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map<GetFileChunkReturn>(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -351,7 +354,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -384,7 +387,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name, null), ex);
-                return new ServiceReturn(ServiceReturnResult.Failure);
+                return new ServiceReturn(ServiceReturnResult.Error);
             }
         }
 
@@ -411,7 +414,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name, null), ex);
-                return new ServiceReturn<bool>(ServiceReturnResult.Failure, null, false);
+                return new ServiceReturn<bool>(ServiceReturnResult.Error, null, false);
             }
         }
 
@@ -429,7 +432,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             {
                 using (var configUow = providerFactory.Config.GetConfigUow(false))
                 {
-                    configUow.BackupAgents.SetConnectionStatus(backupAgentId, BackupAgentConnectionStatus.Online);
+                    configUow.BackupAgents.SetConnectionStatus(backupAgentId, BackupAgentConnectionStatus.Success);
                     configUow.SaveChanges();
                 }
             }
@@ -457,7 +460,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             {
                 logProvider.Trace(
                     logProvider.GetTypeMethodLabel( GetType().FullName, System.Reflection.MethodBase.GetCurrentMethod().Name, null ), ex );
-                return ServiceExtensions.Map<string>( ServiceReturnResult.Failure, ex );
+                return ServiceExtensions.Map<string>( ServiceReturnResult.Error, ex );
             }
         }
 
@@ -495,12 +498,12 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             {
                 if (archivedJobs.Count > 0)
                 {
-                    var result = ServiceExtensions.Map<List<ArchivedJob>>(ServiceReturnResult.PartiallySuccessful, ex);
+                    var result = ServiceExtensions.Map<List<ArchivedJob>>(ServiceReturnResult.PartialSuccess, ex);
                     result.ReturnData = archivedJobs;
                     return result;
                 }
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map<List<ArchivedJob>>(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map<List<ArchivedJob>>(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -524,7 +527,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
                     {
                         jobHouseKeeping.SendErrorMessageToUi(errorMessage);
                         // Ids are collected as each message is inserted, so after a mid-batch
-                        // failure the ids archived so far are returned as PartiallySuccessful and
+                        // failure the ids archived so far are returned as PartialSuccess and
                         // the agent can resend only the rest.
                         archivedIds.Add(errorMessage.Guid);
                     });
@@ -536,12 +539,12 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             {
                 if (archivedIds.Count > 0)
                 {
-                    var result = ServiceExtensions.Map<List<string>>(ServiceReturnResult.PartiallySuccessful, ex);
+                    var result = ServiceExtensions.Map<List<string>>(ServiceReturnResult.PartialSuccess, ex);
                     result.ReturnData = archivedIds;
                     return result;
                 }
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map<List<string>>(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map<List<string>>(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -583,7 +586,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
                                 }
                             }
                                    
-                            jobHouseKeeping.InsertJobHistory(job, ref archivedJobId);
+                            jobHouseKeeping.InsertJobHistory(job, out archivedJobId);
                             jobHouseKeeping.SendNotifications(job);
                             jobHouseKeeping.AddSuccessfulSandboxRestoreToConfig(job);
                             // A data verification failure is logged only and does not stop the
@@ -641,7 +644,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logLabel, ex);
-                return ServiceExtensions.Map<List<ResetFlag>>(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map<List<ResetFlag>>(ServiceReturnResult.Error, ex);
             }
             
             // This runs only when archiving succeeded, since the catch above returns early.
@@ -813,13 +816,13 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logLabel, ex);
-                return ServiceExtensions.Map<JobSyncResult>(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map<JobSyncResult>(ServiceReturnResult.Error, ex);
             }
 
             var resetFlag = configSync.GetConfigResetFlagFromConfigDatabaseById(backupAgentId);
             result = new JobSyncResult { ResetFlags = resetFlag, JobIds = jobIds };
             
-            providerFactory.MspProvider.SafePortalSendInfrastructureAsync(includePortalModels: false, forceIncludePortalModelsRefresh: true);
+            providerFactory.MspProvider.SafePortalSendInfrastructureAsync(true);
             return ServiceExtensions.MapSuccess(result);
         }
 
@@ -874,13 +877,13 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
                     return ServiceExtensions.Map(ServiceReturnResult.Success );
                 }
 
-                return ServiceExtensions.Map( ServiceReturnResult.Failure );
+                return ServiceExtensions.Map( ServiceReturnResult.Error );
             }
             catch (Exception ex)
             {
                 logProvider.Trace(
                     logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1014,11 +1017,11 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
                     {
                         // On partial success, the agent created credentials but not the share. The
                         // credentials are saved for reuse, but the caller is told the call failed.
-                        if (serviceResult != null && serviceResult.ReturnResult == ServiceReturnResult.PartiallySuccessful && serviceResult.ReturnData.SaveCredentials)
+                        if (serviceResult != null && serviceResult.ReturnResult == ServiceReturnResult.PartialSuccess && serviceResult.ReturnData.SaveCredentials)
                         {
                             logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Only Credentials Created Saving username: " + serviceResult.ReturnData.SharedAsCredentials.Username);
                             providerFactory.LannotoUsersProvider.SaveLannotoUser(serviceResult.ReturnData.SharedAsCredentials, string.IsNullOrWhiteSpace(localBackupLocation.ConnectedToHost?.ID) ? string.Empty : localBackupLocation.ConnectedToHost.ID);
-                            serviceResult.ReturnResult = ServiceReturnResult.Failure;
+                            serviceResult.ReturnResult = ServiceReturnResult.Error;
                             return serviceResult;
                         }
                         return serviceResult;
@@ -1029,7 +1032,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
                 catch (Exception ex)
                 {
                     logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                    return ServiceExtensions.Map<ShareDetails>(ServiceReturnResult.Failure, ex);
+                    return ServiceExtensions.Map<ShareDetails>(ServiceReturnResult.Error, ex);
                 }
             }
         }
@@ -1063,7 +1066,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
 
             }
         }
@@ -1071,30 +1074,30 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
         #endregion
 
         #region IAgentCustomAuthStoreAuthTokens    
-        public ServiceReturn AddStoreAuthToken(Guid jobId, string jobToken)
+        public ServiceReturn AddStoreAuthToken(string jobId, string jobToken)
         {
             try
             {
-                SblAuthTokenManager.AddToken(jobId, jobToken);
+                SblAuthTokenManager.AddToken(Guid.Parse(jobId), jobToken);
                 return ServiceExtensions.Map(ServiceReturnResult.Success);
             }
             catch (Exception e)
             {
                 Tracer.Error($"Error while adding SBL auth token for job {jobId}", e, this);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, e);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, e);
             }
         }
-        public ServiceReturn RemoveStoreAuthToken(Guid jobId, string jobToken)
+        public ServiceReturn RemoveStoreAuthToken(string jobId, string jobToken)
         {
             try
             {
-                SblAuthTokenManager.RemoveToken(jobId, jobToken);
+                SblAuthTokenManager.RemoveToken(Guid.Parse(jobId), jobToken);
                 return ServiceExtensions.Map(ServiceReturnResult.Success);
             }
             catch (Exception e)
             {
                 Tracer.Error($"Error while removing SBL auth token for job {jobId}", e, this);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, e);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, e);
             }
         }
         #endregion
@@ -1138,7 +1141,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map<Guid>(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map<Guid>(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1170,7 +1173,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map<VolumeBitmapStoreTransmitter.StartSessionGetResponse>(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map<VolumeBitmapStoreTransmitter.StartSessionGetResponse>(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1197,7 +1200,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map<byte[]>(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map<byte[]>(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1219,7 +1222,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1245,7 +1248,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1264,7 +1267,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1306,7 +1309,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map<bool>(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map<bool>(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1322,7 +1325,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map<SnapshotRequest>(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map<SnapshotRequest>(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1338,7 +1341,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map<List<SnapshotRequest>>(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map<List<SnapshotRequest>>(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1354,7 +1357,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map<SnapshotRequest>(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map<SnapshotRequest>(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1370,7 +1373,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map<SnapshotRequest>(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map<SnapshotRequest>(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1386,7 +1389,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map<SnapshotRequest>(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map<SnapshotRequest>(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1400,7 +1403,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1414,7 +1417,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1428,7 +1431,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1442,7 +1445,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1456,7 +1459,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map<List<SnapshotRequest>>(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map<List<SnapshotRequest>>(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1470,7 +1473,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1484,7 +1487,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1498,7 +1501,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1512,7 +1515,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1526,7 +1529,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1540,7 +1543,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1554,7 +1557,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1568,7 +1571,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1588,7 +1591,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map<Dictionary<string, SnapshotQueueItem>>(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map<Dictionary<string, SnapshotQueueItem>>(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1602,7 +1605,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1618,7 +1621,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map<List<ClusterHostVmIdentifier>>(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map<List<ClusterHostVmIdentifier>>(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1632,7 +1635,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1648,7 +1651,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map<SnapshotQueueItem>(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map<SnapshotQueueItem>(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1664,7 +1667,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map<SnapshotQueueItem>(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map<SnapshotQueueItem>(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1675,7 +1678,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             updatedSnapshotQueueItem = snapshotQueueItem;
             try
             {
-                var result = snapshotQueue.CanTakeSnapshot(snapshotQueueItem, ref updatedSnapshotQueueItem);
+                var result = snapshotQueue.CanTakeSnapshot(snapshotQueueItem, out updatedSnapshotQueueItem);
                 var serviceResponse = ServiceExtensions.Map<bool>(ServiceReturnResult.Success);
                 serviceResponse.ReturnData = result;
                 return serviceResponse;
@@ -1683,7 +1686,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map<bool>(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map<bool>(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1697,7 +1700,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1711,7 +1714,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 
@@ -1725,7 +1728,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             catch (Exception ex)
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), ex);
-                return ServiceExtensions.Map(ServiceReturnResult.Failure, ex);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, ex);
             }
         }
 

@@ -7,6 +7,10 @@ namespace Lannoto.Services.Agent.Worker.Helpers
     {
         PageAlert,
         AttemptReconnect,
-        LogOut
+        LogOut,
+        // Appended: the controllers name them.
+        ModalPopUp = 3,
+        NotificationBar = 4,
+        Dialog = 5
     }
 }

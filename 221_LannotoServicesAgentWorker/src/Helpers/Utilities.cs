@@ -54,10 +54,25 @@ namespace Lannoto.Services.Agent.Worker.Helpers
         /// <param name="foolProof">if set to <c>true</c> [format as foolproof date time].</param>
         /// <param name="restoreFriendly">if set to <c>true</c> [format as restore friendly date time].</param>
         /// <returns></returns>
-        public static string FormatDateTime(DateTime? dateTime, string nullText, bool fileNameFriendly = false,
+        public static string FormatDateTime(this DateTime? dateTime, string nullText, bool fileNameFriendly = false,
             bool foolProof = false, bool restoreFriendly = false)
         {
             return Lannoto.Contracts.Mappers.Helpers.Utilities.FormatDateTime(dateTime, nullText, fileNameFriendly, foolProof, restoreFriendly, false);
+        }
+
+        /// <summary>
+        ///     Formats a date for the web interface: a UTC value (isUtc) is shown in local time, and
+        ///     showFullDateTime adds the time of day to the date. No value gives an empty text.
+        /// </summary>
+        public static string FormatDateTime(DateTime? dateTime, bool isUtc = true, bool showFullDateTime = true)
+        {
+            if (!dateTime.HasValue)
+            {
+                return string.Empty;
+            }
+
+            DateTime dt = isUtc ? dateTime.Value.ToLocalTime() : dateTime.Value;
+            return showFullDateTime ? FormatDateTime(dt, string.Empty) : FormatDate(dt, string.Empty);
         }
 
         /// <summary>
@@ -102,7 +117,7 @@ namespace Lannoto.Services.Agent.Worker.Helpers
             return dt.ToString("ddd, dd MMM yyyy", CultureInfoFormatting);
         }
 
-        public static string FormatBytesReadable(long bytes)
+        public static string FormatBytesReadable(this long bytes)
         {
             return Lannoto.Contracts.Mappers.Helpers.Utilities.FormatBytesReadable(bytes);
         }
@@ -111,7 +126,7 @@ namespace Lannoto.Services.Agent.Worker.Helpers
         /// Only the largest unit present decides the form. For example, 1 day 2 hours gives the
         /// d/h/m string and hides seconds, and 90 seconds gives "1 minute".
         /// </summary>
-        public static string FormatTimeSpanReadable(TimeSpan timeSpan)
+        public static string FormatTimeSpanReadable(this TimeSpan timeSpan)
         {
             return timeSpan.Days > 0
               ? string.Format(UiStrings.d_h_m, timeSpan.Days, timeSpan.Hours, timeSpan.Minutes)
@@ -135,7 +150,7 @@ namespace Lannoto.Services.Agent.Worker.Helpers
         /// becomes "2 weeks" and 365 becomes "1 year". Other values stay in days, so 45 becomes "45
         /// days".
         /// </summary>
-        public static string FormatRetentionLabel(int days)
+        public static string FormatRetentionLabel(this int days)
         {
             if (days <= 0)
             {
@@ -199,7 +214,7 @@ namespace Lannoto.Services.Agent.Worker.Helpers
                     }
 
                     break;
-                case LocationType.None:
+                case LocationType.Unknown:
                     return string.Empty;
             }
 
@@ -243,7 +258,7 @@ namespace Lannoto.Services.Agent.Worker.Helpers
                     }
 
                     break;
-                case LocationType.AzureCloud:
+                case LocationType.AzureBlobStorage:
                     var azureBackupLocation = backupLocation as CloudBackupLocation;
                     if (azureBackupLocation != null)
                     {
@@ -257,7 +272,7 @@ namespace Lannoto.Services.Agent.Worker.Helpers
                     {
                         switch (s3BackupLocation.S3Type)
                         {
-                            case S3BackupLocationType.Aws:
+                            case S3BackupLocationType.AWS:
                                 // A missing resource key gives null, not empty.
                                 result = UiStrings.ResourceManager.GetString("str_Aws_location_description", CultureInfo.CurrentCulture);
                                 break;
@@ -273,7 +288,7 @@ namespace Lannoto.Services.Agent.Worker.Helpers
                         }
                     }
                     break;
-                case LocationType.None:
+                case LocationType.Unknown:
                     return string.Empty;
             }
 
@@ -593,7 +608,7 @@ namespace Lannoto.Services.Agent.Worker.Helpers
                             }
 
                             break;
-                        case ScheduleType.Monthly:
+                        case ScheduleType.MonthlyWeekOfMonth:
                             if (schedule.SecondaryMonthly)
                             {
                                 var actualStartDate = new DateTime(startDate.Value.Year, startDate.Value.Month, 1);
@@ -862,7 +877,7 @@ namespace Lannoto.Services.Agent.Worker.Helpers
                             }
 
                             break;
-                        case ScheduleType.Monthly:
+                        case ScheduleType.MonthlyWeekOfMonth:
                             {
                                 var actualStartDate = new DateTime(startDate.Value.Year, startDate.Value.Month, 1);
                                 for (var j = 0; j < 10; j++)
@@ -1155,7 +1170,7 @@ namespace Lannoto.Services.Agent.Worker.Helpers
             return result?.Replace("[%PRODUCTNAME%]", ProductName) ?? resourceKey;
         }
 
-        public static string FormatResetRequiredReason(ResetBackupReason resetRequiredReason, bool isPrimary)
+        public static string FormatResetRequiredReason(this ResetBackupReason resetRequiredReason, bool isPrimary)
         {
             // Builds a key such as str_resetflagreason_offsite_<name> for offsite. A value with no
             // enum name gives a key with no name part.

@@ -25,6 +25,11 @@ using LocalBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupL
 using NetworkBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.NetworkBackupLocation;
 using S3BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.S3BackupLocation;
 using ServerBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.ServerBackupLocation;
+using BackupLocationPoolPriorityType = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPoolPriorityType;
+using LocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
+using NetworkCredential = Lannoto.Vmb.SharedContracts.Data.Config.NetworkCredential;
+using S3AccountCredential = Lannoto.Vmb.SharedContracts.Data.Config.S3AccountCredential;
+using ServerBackupLocationType = Lannoto.Vmb.SharedContracts.Data.Config.ServerBackupLocationType;
 
 #endregion
 

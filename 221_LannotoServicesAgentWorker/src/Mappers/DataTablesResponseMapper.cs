@@ -8,6 +8,7 @@ using Lannoto.Contracts.Dto;
 using Lannoto.Contracts.Mappers.Errors;
 using Lannoto.Contracts.Data.Jobs;
 using Lannoto.Services.Agent.Worker.Helpers;
+using ErrorMessageSeverity = Lannoto.Services.Agent.Worker.Helpers.ErrorMessageSeverity;
 
 namespace Lannoto.Services.Agent.Worker.Mappers
 {
@@ -40,7 +41,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
             var dataTable = new DataTableResponse { iTotalDisplayRecords = totalRecordsDisplay, iTotalRecords = totalRecords, sEcho = sEcho };
 
             // Jobs whose result is DoesNotRun never produce a row.
-            foreach (var archivedJob in listData.Where(x => x.OperationResult.JobResult != Vmb.SharedContracts.Data.Controllers.BaseResult.DoesNotRun))
+            foreach (var archivedJob in listData.Where(x => x.OperationResult.JobResult != Vmb.SharedContracts.Data.Controllers.BaseResult.NotRun))
             {
                 // Successful validation and retention jobs are skipped, so only their
                 // non-successful runs reach the grid.
@@ -59,7 +60,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 }
                 var operationType = Lannoto.Contracts.Mappers.Helpers.Utilities.FormatJobOperationTypeReadable(archivedJob.JobType.OperationType, archivedJob.JobType.SubOperationType);
 
-                if (archivedJob.TriggerType == Vmb.SharedContracts.Data.Jobs.TriggerType.OperatorOnDemand)
+                if (archivedJob.TriggerType == Vmb.SharedContracts.Data.Jobs.TriggerType.Manual)
                 {
                     // Only operator on-demand runs get the trigger icon; the tooltip is empty.
                     operationType += "&nbsp" + string.Format(GridIconTemplate, JobMapper.MapTriggerTypeIcon(archivedJob.TriggerType), string.Empty);
@@ -135,7 +136,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                         operationType,
                         archivedJob.JobType.OperationType == Vmb.SharedContracts.Data.Jobs.JobOperationType.Retention ? "(Not Applicable)" : GetHostHtml(archivedJob.SourceHostType, archivedJob.SourceHostLabel),
                         archivedJob.JobType.OperationType == Vmb.SharedContracts.Data.Jobs.JobOperationType.Retention ? "" : string.Format("<div class='clip text-bold'><i class='fa fa-desktop text-primary'></i> {0}</div>",HttpUtility.HtmlEncode(archivedJob.SourceVmName)),
-                        archivedJob.JobType.OperationType == Vmb.SharedContracts.Data.Jobs.JobOperationType.Retention ? "" : MapCbtStatus(duration, archivedJob.CbtBackupStatus, archivedJob.CbtValidationStatus, archivedJob.SourceHostType == Vmb.SharedContracts.Data.Config.HostType.HyperVCluster && archivedJob.OperationResult.JobResult == Vmb.SharedContracts.Data.Controllers.BaseResult.Success),
+                        archivedJob.JobType.OperationType == Vmb.SharedContracts.Data.Jobs.JobOperationType.Retention ? "" : MapCbtStatus(duration, archivedJob.CbtBackupStatus, archivedJob.CbtValidationStatus, archivedJob.SourceHostType == Vmb.SharedContracts.Data.Config.HostType.HyperVHostCluster && archivedJob.OperationResult.JobResult == Vmb.SharedContracts.Data.Controllers.BaseResult.Success),
                         archivedJob.JobType.OperationType == Vmb.SharedContracts.Data.Jobs.JobOperationType.Retention ? "" : outcomeText ,
                         archivedJob.Deleted ? @"<span class='label text-xxs label-outline'>Retention Purged</span>" : string.Empty,
                         translatedErrorText == null ? string.Empty : string.Format("<div class='clip'>{0}</div>", translatedErrorText),
@@ -205,7 +206,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
         private static string GetHostHtml(Vmb.SharedContracts.Data.Config.HostType hostType, string hostLabel)
         {
             return string.Format(GridIconTemplate, HostMapper.MapGridIconForType(hostType), 
-                hostType == Vmb.SharedContracts.Data.Config.HostType.HyperVCluster ? "Microsoft Hyper-V" : "VmWare") +
+                hostType == Vmb.SharedContracts.Data.Config.HostType.HyperVHostCluster ? "Microsoft Hyper-V" : "VmWare") +
                 "&nbsp;" + HttpUtility.HtmlEncode(hostLabel);
         }
 

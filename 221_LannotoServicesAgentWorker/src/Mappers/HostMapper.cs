@@ -15,6 +15,7 @@ using ParentHostBrief = Lannoto.Contracts.Dto.HostBrief;
 using VirtualMachineLicenseBrief = Lannoto.Contracts.Dto.VirtualMachineLicenseBrief;
 using HostsWithVirtualMachineLicensesBrief = Lannoto.Contracts.Dto.HostsWithVirtualMachineLicensesBrief;
 using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
+using ClusterType = Lannoto.Vmb.SharedContracts.Data.HostManagement.ClusterType;
 
 
 namespace Lannoto.Services.Agent.Worker.Mappers
@@ -205,7 +206,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 // A host without a cluster still gets a cluster name, its display label, which
                 // gives the Sort methods a grouping key.
                 parentHost.Cluster.Id = null;
-                parentHost.Cluster.ClusterType = (int)ClusterType.NotSet;
+                parentHost.Cluster.ClusterType = (int)ClusterType.Unknown;
                 parentHost.Cluster.ClusterName = String.IsNullOrEmpty(host.HostLabel) ? host.HostName : host.HostLabel;
             }
 
@@ -345,7 +346,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
             else
             {
                 parentSafeHost.Cluster.Id = null;
-                parentSafeHost.Cluster.ClusterType = (int)ClusterType.NotSet;
+                parentSafeHost.Cluster.ClusterType = (int)ClusterType.Unknown;
                 parentSafeHost.Cluster.ClusterName = String.IsNullOrEmpty(host.HostLabel) ? host.HostName : host.HostLabel;
             }
 
@@ -729,7 +730,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
             // status already on the target object.
             if (host.HostType == HostType.VMWare || host.HostType == HostType.Proxmox)
             {
-                host.AccessibilityStatus = HostAccessibilityStatus.Accessible;
+                host.AccessibilityStatus = HostAccessibilityStatus.Connected;
             }
 
             host.ClusterId = hostBrief.ClusterId;
@@ -757,7 +758,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
         {
             switch (hostType)
             {
-                case HostType.NotSet:
+                case HostType.Unknown:
                     return "fa-question";
                 case HostType.Windows:
                     return "fa-windows";
@@ -876,7 +877,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 Id = host.ID,
                 ClusterId = host.ClusterId,
                 ClusterName = host.Cluster != null ? host.Cluster.ClusterName : String.IsNullOrEmpty(host.HostLabel) ? host.HostName : host.HostLabel,
-                ClusterType = host.Cluster != null ? (int)host.Cluster.ClusterType : (int)ClusterType.NotSet,
+                ClusterType = host.Cluster != null ? (int)host.Cluster.ClusterType : (int)ClusterType.Unknown,
                 HostAddress = host.HostAddress,
                 HostLabel = string.IsNullOrEmpty(host.HostLabel) ? host.HostName : host.HostLabel,
                 HostName = host.HostName,
@@ -914,7 +915,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
             // groups are emitted below, and ties keep their incoming order.
             unsortedList = unsortedList.OrderBy(x => x.Cluster.ClusterName).ToList();
 
-            foreach (var item in unsortedList.Where(x => x.Cluster.ClusterType != (int)ClusterType.Stand_Alone))
+            foreach (var item in unsortedList.Where(x => x.Cluster.ClusterType != (int)ClusterType.StandaloneHost))
             {
                 var currentEntry = item;
                 // The group is everything sharing the cluster name, ordered by host label, so
@@ -933,7 +934,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
 
             // Stand-alone hosts are appended after every cluster group, ordered by host label
             // alone.
-            var hostList = unsortedList.Where(x => x.Cluster.ClusterType == (int)ClusterType.Stand_Alone).OrderBy(x => x.HostLabel).ToList();
+            var hostList = unsortedList.Where(x => x.Cluster.ClusterType == (int)ClusterType.StandaloneHost).OrderBy(x => x.HostLabel).ToList();
             sortedList.AddRange(hostList);
 
             return sortedList;
@@ -957,7 +958,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
             // groups are emitted below.
             unsortedList = unsortedList.OrderBy(x => x.ClusterName).ToList();
 
-            foreach (var item in unsortedList.Where(x => x.ClusterType != (int)ClusterType.Stand_Alone))
+            foreach (var item in unsortedList.Where(x => x.ClusterType != (int)ClusterType.StandaloneHost))
             {
                 var currentEntry = item;
                 var sortedNestedHostList =
@@ -974,7 +975,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
 
             // Stand-alone hosts are appended after every cluster group, ordered by host label
             // alone.
-            var hostList = unsortedList.Where(x => x.ClusterType == (int)ClusterType.Stand_Alone).OrderBy(x => x.HostLabel).ToList();
+            var hostList = unsortedList.Where(x => x.ClusterType == (int)ClusterType.StandaloneHost).OrderBy(x => x.HostLabel).ToList();
             sortedList.AddRange(hostList);
 
             return sortedList;
@@ -997,7 +998,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
             // groups are emitted below.
             unsortedList = unsortedList.OrderBy(x => x.ClusterName).ToList();
 
-            foreach (var item in unsortedList.Where(x => x.ClusterType != (int)ClusterType.Stand_Alone))
+            foreach (var item in unsortedList.Where(x => x.ClusterType != (int)ClusterType.StandaloneHost))
             {
                 var currentEntry = item;
                 var sortedNestedHostList =
@@ -1014,7 +1015,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
 
             // Stand-alone hosts are appended after every cluster group, ordered by host label
             // alone.
-            var hostList = unsortedList.Where(x => x.ClusterType == (int)ClusterType.Stand_Alone).OrderBy(x => x.HostLabel).ToList();
+            var hostList = unsortedList.Where(x => x.ClusterType == (int)ClusterType.StandaloneHost).OrderBy(x => x.HostLabel).ToList();
             sortedList.AddRange(hostList);
 
             return sortedList;

@@ -4,6 +4,7 @@ using System.Net;
 using Lannoto.Contracts.Data.HostManagement;
 using Lannoto.Contracts.Dto;
 using Lannoto.Resources.Strings;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
 
 namespace Lannoto.Services.Agent.Worker.Mappers
 {
@@ -54,9 +55,9 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                         ? $"{summaryVirtualMachineBrief.VirtualMachineSystemId} - {summaryVirtualMachineBrief.VirtualMachineName}"
                         : summaryVirtualMachineBrief.VirtualMachineName)),
                 originalText = summaryVirtualMachineBrief.VirtualMachineName,
-                nodeType = (int)NodeType.VM,
+                nodeType = (int)NodeType.VirtualMachine,
                 platform = platform,
-                icon = MapIcon(NodeType.VM, platform),
+                icon = MapIcon(NodeType.VirtualMachine, platform),
                 virtualMachineSystemId = summaryVirtualMachineBrief.VirtualMachineSystemId,
                 clusterId = summaryVirtualMachineBrief.ClusterId,
                 hostId = summaryVirtualMachineBrief.HostId
@@ -81,9 +82,9 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                         ? $"{summaryVirtualMachineBrief.VirtualMachineSystemId} - {summaryVirtualMachineBrief.VirtualMachineName}"
                         : summaryVirtualMachineBrief.VirtualMachineName)),
                 originalText = summaryVirtualMachineBrief.VirtualMachineName,
-                nodeType = (int)NodeType.VM,
+                nodeType = (int)NodeType.VirtualMachine,
                 platform = platform,
-                icon = MapIcon(NodeType.VM, platform),
+                icon = MapIcon(NodeType.VirtualMachine, platform),
                 virtualMachineSystemId = summaryVirtualMachineBrief.VirtualMachineSystemId,
                 clusterId = summaryVirtualMachineBrief.ClusterId,
                 hostId = summaryVirtualMachineBrief.HostId
@@ -111,8 +112,8 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 text = UiStrings.str_Root_Infrastructure_Text,
                 originalText = UiStrings.str_Root_Infrastructure_Text,
                 nodeType = (int)NodeType.Infrastructure,
-                platform = (int)Platform.None,
-                icon = MapIcon(NodeType.Infrastructure, (int)Platform.None),
+                platform = (int)Vmb.SharedContracts.Data.Config.HostType.Unknown,
+                icon = MapIcon(NodeType.Infrastructure, (int)Vmb.SharedContracts.Data.Config.HostType.Unknown),
                 virtualMachineSystemId = null,
                 clusterId = null,
                 state = new InfrastructureNodeStateBrief { disabled = disable }
@@ -120,12 +121,12 @@ namespace Lannoto.Services.Agent.Worker.Mappers
 
             // A platform node is added only when at least one node of that platform exists. Empty
             // platforms therefore never appear in the tree.
-            if (infrastructureTree.Any(x => x.platform == (int)Platform.HyperV))
+            if (infrastructureTree.Any(x => x.platform == (int)Vmb.SharedContracts.Data.Config.HostType.HyperV))
             {
                 // Only parentless nodes are moved. Nodes that already have a parent stay under it,
                 // so nested nodes keep their place.
                 foreach (InfrastructureNodeBrief node in
-                    infrastructureTree.Where(node => node.platform == (int)Platform.HyperV
+                    infrastructureTree.Where(node => node.platform == (int)Vmb.SharedContracts.Data.Config.HostType.HyperV
                     && node.parent == "#"))
                 {
                     node.parent = hyperVId;
@@ -138,19 +139,19 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                     parent = UiStrings.str_Root_Infrastructure_Id,
                     text = UiStrings.str_Hyper_v,
                     originalText = UiStrings.str_Hyper_v,
-                    nodeType = (int)NodeType.Platform,
-                    platform = (int)Platform.HyperV,
-                    icon = MapIcon(NodeType.Platform, (int)Platform.HyperV),
+                    nodeType = (int)NodeType.Infrastructure,
+                    platform = (int)Vmb.SharedContracts.Data.Config.HostType.HyperV,
+                    icon = MapIcon(NodeType.Infrastructure, (int)Vmb.SharedContracts.Data.Config.HostType.HyperV),
                     virtualMachineSystemId = null,
                     clusterId = null,
                     state = new InfrastructureNodeStateBrief { disabled = disable }
                 });
             }
 
-            if (infrastructureTree.Any(x => x.platform == (int)Platform.VMware))
+            if (infrastructureTree.Any(x => x.platform == (int)Vmb.SharedContracts.Data.Config.HostType.VmWare))
             {
                 foreach (InfrastructureNodeBrief node in
-                    infrastructureTree.Where(node => node.platform == (int)Platform.VMware
+                    infrastructureTree.Where(node => node.platform == (int)Vmb.SharedContracts.Data.Config.HostType.VmWare
                     && node.parent == "#"))
                 {
                     node.parent = vmWareId;
@@ -162,9 +163,9 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                     parent = UiStrings.str_Root_Infrastructure_Id,
                     text = UiStrings.str_Vmware,
                     originalText = UiStrings.str_Vmware,
-                    nodeType = (int)NodeType.Platform,
-                    platform = (int)Platform.VMware,
-                    icon = MapIcon(NodeType.Platform, (int)Platform.VMware),
+                    nodeType = (int)NodeType.Infrastructure,
+                    platform = (int)Vmb.SharedContracts.Data.Config.HostType.VmWare,
+                    icon = MapIcon(NodeType.Infrastructure, (int)Vmb.SharedContracts.Data.Config.HostType.VmWare),
                     virtualMachineSystemId = null,
                     clusterId = null,
                     state = new InfrastructureNodeStateBrief { disabled = disable }
@@ -173,10 +174,10 @@ namespace Lannoto.Services.Agent.Worker.Mappers
             
             // The infrastructure root has Platform.None, so it is never picked up by any
             // platform's reparenting step.
-            if (infrastructureTree.Any(x => x.platform == (int)Platform.Proxmox))
+            if (infrastructureTree.Any(x => x.platform == (int)Vmb.SharedContracts.Data.Config.HostType.Proxmox))
             {
                 foreach (InfrastructureNodeBrief node in
-                    infrastructureTree.Where(node => node.platform == (int)Platform.Proxmox
+                    infrastructureTree.Where(node => node.platform == (int)Vmb.SharedContracts.Data.Config.HostType.Proxmox
                         && node.parent == "#"))
                 {
                     node.parent = proxmoxId;
@@ -187,9 +188,9 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                     parent = UiStrings.str_Root_Infrastructure_Id,
                     text = UiStrings.str_Proxmox,
                     originalText = UiStrings.str_Proxmox,
-                    nodeType = (int)NodeType.Platform,
-                    platform = (int)Platform.Proxmox,
-                    icon = MapIcon(NodeType.Platform, (int)Platform.Proxmox),
+                    nodeType = (int)NodeType.Infrastructure,
+                    platform = (int)Vmb.SharedContracts.Data.Config.HostType.Proxmox,
+                    icon = MapIcon(NodeType.Infrastructure, (int)Vmb.SharedContracts.Data.Config.HostType.Proxmox),
                     virtualMachineSystemId = null,
                     clusterId = null,
                     state = new InfrastructureNodeStateBrief { disabled = disable }
@@ -228,9 +229,9 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                     return "fa-lg fa fa-cubes";
                 case NodeType.Host:
                     return "fa-lg fa fa-th-list";
-                case NodeType.VM:
+                case NodeType.VirtualMachine:
                     return "fa-lg fa-lg fa fa-desktop";
-                case NodeType.Platform:
+                case NodeType.Infrastructure:
                     // Platform is matched by raw number here, so these cases must stay in step
                     // with the Platform enum values. Any platform not listed falls to the VMware
                     // icon.

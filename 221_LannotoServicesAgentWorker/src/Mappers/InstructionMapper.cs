@@ -14,6 +14,10 @@ using VMB = Lannoto.Vmb.SharedContracts.Data.Jobs;
 using VMBCdp = Lannoto.Vmb.SharedContracts.Data.Cdp;
 using Job = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
 using JobType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobType;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
+using JobSubOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobSubOperationType;
+using TriggerType = Lannoto.Vmb.SharedContracts.Data.Jobs.TriggerType;
+using VirtualDiskRestoreDestination = Lannoto.Vmb.SharedContracts.Data.Jobs.VirtualDiskRestoreDestination;
 
 namespace Lannoto.Services.Agent.Worker.Mappers
 {
@@ -54,7 +58,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 // Any operation type other than Backup is treated as an offsite copy. In that case
                 // poolId may be null, because it defaults to null, and the copy is never seeded to
                 // disk.
-                job.OperationParameters = new BackupParameters { CdpBackupTriggerType = VMBCdp.CdpBackupTriggerType.ManualSnapshot };
+                job.OperationParameters = new BackupParameters { CdpBackupTriggerType = VMBCdp.CdpBackupTriggerType.Manual };
             }
             else
             {
@@ -232,7 +236,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 // type takes the per-disk datastore name, with no location.
                 var restoreToOriginalLocation =
                     ((RestoreParameters)(DiskRestoreParameters)job.OperationParameters).RestoreToHost.HostType ==
-                        HostType.VMWareEsxi ||
+                        HostType.ESXI ||
                     ((RestoreParameters)(DiskRestoreParameters)job.OperationParameters).RestoreToHost.HostType ==
                         HostType.VMwareESXiHyperVAgent;
 

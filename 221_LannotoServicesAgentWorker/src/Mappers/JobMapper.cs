@@ -17,8 +17,10 @@ using BaseProgressObject = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseProg
 using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
 using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
 using JobSubOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobSubOperationType;
-using OperationControllerStatus = Lannoto.Vmb.SharedContracts.Data.Controllers.OperationControllerStatus;
+using OperationControllerStatus = Lannoto.Contracts.Data.Controllers.OperationControllerStatus;
 using TriggerType = Lannoto.Vmb.SharedContracts.Data.Jobs.TriggerType;
+using SnapshotResult = Lannoto.Vmb.SharedContracts.Data.Controllers.SnapshotResult;
+using ErrorMessageSeverity = Lannoto.Contracts.Data.Messages.ErrorMessageSeverity;
 
 namespace Lannoto.Services.Agent.Worker.Mappers
 {
@@ -140,7 +142,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 SubType = (int)progress.Job.JobSubOperationType,
                 Current = progress.Progress?.Current ?? 0,
                 ShowingCurrentInBytes = progress.Progress?.ShowingCurrentInBytes ?? false,
-                IsCdpBackup = progress.Job.TriggerType == TriggerType.CdpBackup,
+                IsCdpBackup = progress.Job.TriggerType == TriggerType.Cdp,
                 Visible = progress.Progress?.Visible ?? true,
                 ReplicationInProgress = progress.Progress?.ReplicationInProgress ?? false
             };
@@ -172,19 +174,19 @@ namespace Lannoto.Services.Agent.Worker.Mappers
 
             // Queued jobs are told apart by visibility: visible ones get the hourglass icon and
             // hidden ones get the ban icon.
-            if (OperationControllerStatus.Queued == progress.Status && false == progress.HideFromUi)
+            if (OperationControllerStatus.Pending == progress.Status && false == progress.HideFromUi)
             {
                 return "fa-hourglass-end";
             }
 
-            if (OperationControllerStatus.Queued == progress.Status && progress.HideFromUi)
+            if (OperationControllerStatus.Pending == progress.Status && progress.HideFromUi)
             {
                 return "fa-ban";
             }
 
             // An aborted job, an unlisted operation type, or an unmatched sub-operation all fall
             // through to the hourglass icon at the end.
-            if (OperationControllerStatus.Aborted != progress.Status)
+            if (OperationControllerStatus.Cancelled != progress.Status)
             {
                 if (JobSubOperationType.Undefined == progress.Job.JobSubOperationType)
                 {
@@ -239,9 +241,9 @@ namespace Lannoto.Services.Agent.Worker.Mappers
         {
             switch (status)
             {
-                case OperationControllerStatus.Queued:
+                case OperationControllerStatus.Pending:
                     return "pending";
-                case OperationControllerStatus.Running:
+                case OperationControllerStatus.Processing:
                     return "active";
                 case OperationControllerStatus.Paused:
                     return "active";
@@ -609,7 +611,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                     // The crash-consistent warning is appended only when the duration suffix is
                     // also added. A run with size savings and a failed snapshot gets no such
                     // warning.
-                    if ((job.OperationResult.VssResult == SnapshotResult.CouldNotComplete) &&
+                    if ((job.OperationResult.VssResult == SnapshotResult.Failure) &&
                         (job.OperationResult.JobResult == BaseResult.Success))
                     {
                         status = status + " " + UiStrings.str_WARNING_Backed_up_in_crash_consistent;
@@ -633,7 +635,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
 
             var description = string.Format(UiStrings.str_DashboardHistoryControl_at, dateString, time, status);
 
-            if (job.JobType.OperationType == JobOperationType.RestoreVirtualDisks && job.OperationResult.JobResult == BaseResult.Success && job.OperationResult.FilesProcessedCount > 0)
+            if (job.JobType.OperationType == JobOperationType.DiskRestore && job.OperationResult.JobResult == BaseResult.Success && job.OperationResult.FilesProcessedCount > 0)
             {
                 if (job.OperationResult.FilesProcessedCount == 1)
                 {
@@ -743,7 +745,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
         {
             // Queued jobs without progress show only the operation label, with no sub-operation or
             // processing text.
-            if (progress.Status == OperationControllerStatus.Queued && null == progress.Progress)
+            if (progress.Status == OperationControllerStatus.Pending && null == progress.Progress)
             {
                 return MapOperationLabel(progress.Job.JobOperationType, progress.Job.JobSubOperationType);
             }
@@ -779,12 +781,12 @@ namespace Lannoto.Services.Agent.Worker.Mappers
 
             // Once a snapshot has been taken, a queued job always reports the snapshot-queued
             // code, whether or not progress exists.
-            if (progress.Status == OperationControllerStatus.Queued && progress.SnapShotTaken)
+            if (progress.Status == OperationControllerStatus.Pending && progress.SnapShotTaken)
             {
                 return JobProgressCodes.SNAPSHOTQUEUED;
             }
 
-            if (progress.Status == OperationControllerStatus.Queued && null == progress.Progress)
+            if (progress.Status == OperationControllerStatus.Pending && null == progress.Progress)
             {
                 if (!progress.SnapShotTaken)
                 {

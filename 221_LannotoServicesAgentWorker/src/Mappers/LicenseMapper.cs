@@ -8,6 +8,8 @@ using Lannoto.Services.Agent.Worker.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using Utilities = Lannoto.Services.Agent.Worker.Helpers.Utilities;
 using CannotUseLicenseKeyReason = Lannoto.Vmb.SharedContracts.Data.Licensing.CannotUseLicenseKeyReason;
+using LicenseKeyEdition = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseKeyEdition;
+using SubscriptionStatus = Lannoto.Vmb.SharedContracts.Data.Licensing.SubscriptionStatus;
 
 namespace Lannoto.Services.Agent.Worker.Mappers
 {
@@ -64,7 +66,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 DeactivationDate = Utilities.FormatDateTime(licenseDetails.DeactivationDate, string.Empty),
                 SubscriptionLimit = licenseDetails.SubscriptionLimit,
                 SubscriptionLimitReached = licenseDetails.SubscriptionStatus == SubscriptionStatus.AutomaticallyCanceledRequiresAction ||
-                                           licenseDetails.SubscriptionStatus == SubscriptionStatus.Canceled ||
+                                           licenseDetails.SubscriptionStatus == SubscriptionStatus.SubscriptionCanceled ||
                                            licenseDetails.SubscriptionAssignedVms >= licenseDetails.SubscriptionLimit,
                 SubscriptionAssignedVms = licenseDetails.SubscriptionAssignedVms,
                 SubscriptionStartDate = Utilities.FormatDateTime(licenseDetails.SubscriptionStartDate, string.Empty),
@@ -73,7 +75,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                                              licenseDetails.ResetLicenseUsageAllowedAfter <= DateTime.UtcNow &&
                                              (licenseDetails.SubscriptionStatus ==
                                               SubscriptionStatus.AutomaticallyCanceledRequiresAction ||
-                                              licenseDetails.SubscriptionStatus == SubscriptionStatus.Canceled ||
+                                              licenseDetails.SubscriptionStatus == SubscriptionStatus.SubscriptionCanceled ||
                                               licenseDetails.SubscriptionAssignedVms >= licenseDetails.SubscriptionLimit),
                 AllowCdp = licenseDetails.AllowCdp,
                 AllowGfs = licenseDetails.AllowGfs,

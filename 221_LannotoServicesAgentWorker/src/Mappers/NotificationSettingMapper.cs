@@ -6,6 +6,9 @@ namespace Lannoto.Services.Agent.Worker.Mappers
     using Lannoto.Contracts.Dto;
     using Lannoto.Contracts.Data.Config;
     using Lannoto.Vmb.SharedContracts.Data.Config;
+    using HashType = Lannoto.Vmb.SharedContracts.Data.Config.HashType;
+    using NetworkCredential = Lannoto.Vmb.SharedContracts.Data.Config.NetworkCredential;
+    using UserAccountCredential = Lannoto.Vmb.SharedContracts.Data.Config.UserAccountCredential;
 	
     public static class NotificationSettingMapper
     {

@@ -45,7 +45,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
             // both settings changed, encryption is checked second and wins.
             if (backupSettingBrief.InitialDedupEnabled != backupSettingBrief.DedupEnabled)
             {
-                resetFlag.ResetRequiredReason = Store.Contracts.ResetBackupReason.DeduplicationSettingChange;
+                resetFlag.ResetRequiredReason = Store.Contracts.ResetBackupReason.DeduplicationChanged;
             }
 
             if (backupSettingBrief.InitialUseEncryption != backupSettingBrief.UseEncryption)

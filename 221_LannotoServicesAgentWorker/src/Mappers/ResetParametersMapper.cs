@@ -48,7 +48,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 backupLocationBrief.Description = $"{backupLocationBrief.VolumeName}|{((S3BackupLocationType)backupLocationBrief.ServerType).ToString()}";
             }
 
-            if (backupLocationBrief.LocationType == LocationType.Azure)
+            if (backupLocationBrief.LocationType == LocationType.AzureBlobStorage)
             {
                 backupLocationBrief.Description = $"{backupLocationBrief.Username}|Azure";
             }

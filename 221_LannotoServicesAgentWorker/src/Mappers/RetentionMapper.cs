@@ -48,7 +48,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                     return Resources.Strings.UiStrings.Backup_Location_Azure;
                 case Contracts.Data.OffsiteBackupLocation.SubBackupLocationType.Wasabi:
                     return Resources.Strings.UiStrings.Backup_Location_Wasabi;
-                case Contracts.Data.OffsiteBackupLocation.SubBackupLocationType.AWS:
+                case Contracts.Data.OffsiteBackupLocation.SubBackupLocationType.AmazonS3:
                     return Resources.Strings.UiStrings.Backup_Location_AWS;
                 default:
                     return string.Empty;

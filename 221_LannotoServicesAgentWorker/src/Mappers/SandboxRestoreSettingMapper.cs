@@ -7,6 +7,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BackupSchedule = Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule;
+using CredentialTypes = Lannoto.Vmb.SharedContracts.Data.Config.CredentialTypes;
+using HashType = Lannoto.Vmb.SharedContracts.Data.Config.HashType;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using NetworkCredential = Lannoto.Vmb.SharedContracts.Data.Config.NetworkCredential;
+using ScheduleType = Lannoto.Vmb.SharedContracts.Data.Config.ScheduleType;
+using UserAccountCredential = Lannoto.Vmb.SharedContracts.Data.Config.UserAccountCredential;
 
 namespace Lannoto.Services.Agent.Worker.Mappers
 {
@@ -37,7 +43,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 RestoreToUnconfiguredHostLabel = sandboxRestoreSettingBrief.RestoreToUnconfiguredHostLabel,
                 RestoreToUnconfiguredHostName = sandboxRestoreSettingBrief.RestoreToUnconfiguredHostName,
                 RestoreToUnconfiguredHostCredentials = sandboxRestoreSettingBrief.HostType == (int)HostType.VirtualizationServer
-                    ? new UserAccountCredential(sandboxRestoreSettingBrief.RestoreToUnconfiguredCredentialsId, sandboxRestoreSettingBrief.RestoreToUnconfiguredUsername, sandboxRestoreSettingBrief.RestoreToUnconfiguredPassword, HashType.PlainText, 0, true)
+                    ? new UserAccountCredential(sandboxRestoreSettingBrief.RestoreToUnconfiguredCredentialsId, sandboxRestoreSettingBrief.RestoreToUnconfiguredUsername, sandboxRestoreSettingBrief.RestoreToUnconfiguredPassword, HashType.NoHash, 0, true)
                     : null,
                 RestoreToUnconfiguredHostPorts = sandboxRestoreSettingBrief.RestoreToUnconfiguredPorts,
                 RestoreToUnconfiguredHostSsoAddress = sandboxRestoreSettingBrief.RestoreToUnconfiguredSsoAddress,
@@ -59,7 +65,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                     PrimaryJobType = new JobType()
                     {
                         OperationType = sandboxRestoreType == SandboxRestoreType.VirtualDisk ? JobOperationType.VirtualDiskSandboxRestore : JobOperationType.VirtualMachineSandboxRestore,
-                        SubOperationType = sandboxRestoreType == SandboxRestoreType.VirtualDisk ? JobSubOperationType.NotSet : JobSubOperationType.BackupSchedule
+                        SubOperationType = sandboxRestoreType == SandboxRestoreType.VirtualDisk ? JobSubOperationType.None : JobSubOperationType.BackupSchedule
                     }
                 }
             };
@@ -110,7 +116,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 // The credential is cast by its CredentialType. Only NetworkCredential carries a
                 // Domain; any other type is assumed to be a UserAccountCredential, and the cast
                 // throws if it is not.
-                if (sandboxRestoreSetting.RestoreToUnconfiguredHostCredentials.CredentialType == CredentialTypes.NetworkCredential)
+                if (sandboxRestoreSetting.RestoreToUnconfiguredHostCredentials.CredentialType == CredentialTypes.Network)
                 {
                     NetworkCredential typedCredential = (NetworkCredential)sandboxRestoreSetting.RestoreToUnconfiguredHostCredentials;
                     newSandboxRestoreSetting.RestoreToUnconfiguredDomain = typedCredential.Domain;

@@ -19,6 +19,10 @@ using Lannoto.Vmb.SharedContracts.Data.DataTransfer;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Newtonsoft.Json;
 using Lannoto.Contracts.Data.DataTransfer;
+using VirtualMachineType = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachineType;
+using BackupHistoryConsistencyType = Lannoto.Vmb.SharedContracts.Data.BackupData.BackupHistoryConsistencyType;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using TemplateAppliedStatus = Lannoto.Vmb.SharedContracts.Data.Config.TemplateAppliedStatus;
 
 namespace Lannoto.Services.Agent.Worker.Mappers
 {
@@ -361,18 +365,18 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 // only the "fa" class.
                 switch (backupLocation.LocationType)
                 {
-                    case LocationType.LocalStorage:
+                    case LocationType.Local:
 
                         locationIcon = "fa-hdd-o";
                         break;
-                    case LocationType.SharedFolder:
+                    case LocationType.Network:
 
                         locationIcon = "fa-sitemap";
                         break;
                     case LocationType.Ftp:
                         locationIcon = "fa-cloud";
                         break;
-                    case LocationType.LannotoOffsiteServer:
+                    case LocationType.Server:
                         locationIcon = "fa-cloud";
                         break;
                 }
@@ -438,7 +442,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 VirtualMachineId = virtualMachine.VirtualMachineId,
                 VirtualMachineSystemId = virtualMachine.VirtualMachineSystemId,
                 VirtualMachineName = virtualMachine.VirtualMachineName,
-                VirtualMachineType = VirtualMachineType.Hyperv,
+                VirtualMachineType = VirtualMachineType.StandardVirtualMachine,
                 HostType = virtualMachine.HostType,
                 HostOperatingSystemType = virtualMachine.HostOperatingSystem,
                 HostName = virtualMachine.HostDescription,
@@ -459,7 +463,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 VirtualMachineId = virtualMachine.VirtualMachineId,
                 VirtualMachineSystemId = virtualMachine.VirtualMachineSystemId,
                 VirtualMachineName = virtualMachine.VirtualMachineName,
-                VirtualMachineType = VirtualMachineType.Hyperv
+                VirtualMachineType = VirtualMachineType.StandardVirtualMachine
             };
         }
     }

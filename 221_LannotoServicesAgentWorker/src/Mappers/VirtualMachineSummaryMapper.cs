@@ -16,6 +16,9 @@ using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Contracts.Mappers;
 using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using VirtualMachineType = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachineType;
+using VssAgentStatus = Lannoto.Vmb.SharedContracts.Data.Config.VssAgentStatus;
 
 namespace Lannoto.Services.Agent.Worker.Mappers
 {
@@ -182,7 +185,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
       // nodes stay distinct. For example, system id "42", name "web01" and label "hv-a" give "42 -
       // web01 (hv-a)". A standalone host gives "web01 (hv-a)". If HostLabel is empty, HostName is
       // used in its place.
-      summaryVirtualMachineBrief.VirtualMachineFullyQualifiedName = string.Format("{0} ({1})", virtualMachineSummary.HostType == HostType.Cluster ? (object) (virtualMachineSummary.VirtualMachineSystemId + " - " + virtualMachineSummary.VirtualMachineName) : (object) virtualMachineSummary.VirtualMachineName, string.IsNullOrEmpty(virtualMachineSummary.HostLabel)
+      summaryVirtualMachineBrief.VirtualMachineFullyQualifiedName = string.Format("{0} ({1})", virtualMachineSummary.HostType == HostType.HyperVHostCluster ? (object) (virtualMachineSummary.VirtualMachineSystemId + " - " + virtualMachineSummary.VirtualMachineName) : (object) virtualMachineSummary.VirtualMachineName, string.IsNullOrEmpty(virtualMachineSummary.HostLabel)
         ? (object) virtualMachineSummary.HostName : (object) virtualMachineSummary.HostLabel);
       summaryVirtualMachineBrief.VirtualMachineSystemId = virtualMachineSummary.VirtualMachineSystemId;
       summaryVirtualMachineBrief.VirtualMachineType = (int) virtualMachineSummary.VirtualMachineType;
@@ -343,7 +346,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
         HostOperatingSystemType = (int) virtualMachineSummary.HostOperatingSystemType,
         VirtualMachineId = virtualMachineSummary.VirtualMachineId,
         VirtualMachineName = virtualMachineSummary.VirtualMachineName,
-        VirtualMachineFullyQualifiedName = (virtualMachineSummary.HostType == HostType.Cluster ? virtualMachineSummary.VirtualMachineSystemId + " - " + virtualMachineSummary.VirtualMachineName : virtualMachineSummary.VirtualMachineName) + " (" + (string.IsNullOrEmpty(virtualMachineSummary.HostLabel) ? virtualMachineSummary.HostName : virtualMachineSummary.HostLabel) + ")",
+        VirtualMachineFullyQualifiedName = (virtualMachineSummary.HostType == HostType.HyperVHostCluster ? virtualMachineSummary.VirtualMachineSystemId + " - " + virtualMachineSummary.VirtualMachineName : virtualMachineSummary.VirtualMachineName) + " (" + (string.IsNullOrEmpty(virtualMachineSummary.HostLabel) ? virtualMachineSummary.HostName : virtualMachineSummary.HostLabel) + ")",
         VirtualMachineSystemId = virtualMachineSummary.VirtualMachineSystemId,
         BootStatus = (int) virtualMachineSummary.BootStatus,
         BootedVmId = virtualMachineSummary.BootedVmId,

@@ -80,7 +80,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         // type, if one exists. Other host types get no agent.
                         switch (createdHost.HostType)
                         {
-                            case HostType.Hyper_V:
+                            case HostType.HyperV:
                                 agentsToCreate.Add(new Lannoto.Contracts.Data.Config.BackupAgent()
                                 {
                                     Id = Guid.NewGuid().ToString(),
@@ -88,11 +88,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                                     Port = Ports.BackupAgent.V9DefaultPort,
                                     RunsOnHostId = createdHost.Id,
                                     AuthenticationToken = createdHost.AuthenticationToken,
-                                    Node = Lannoto.Contracts.Data.BackupAgents.BackupAgentNodes.One
+                                    Node = Lannoto.Contracts.Data.BackupAgents.BackupAgentNodes.N1
                                 });
                                 break;
                             case HostType.ARI:
-                            case HostType.PROXMOX:
+                            case HostType.Proxmox:
                                 // If no local agent matches, the host stays unmanaged and no error
                                 // is raised.
                                 var baToAssign = uow.BackupAgents.GetByHostOperatingSystemType(createdHost.HostOperatingSystem).FirstOrDefault(x => x.IsLocalHost());
@@ -123,7 +123,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 foreach (var dei in hostDeis)
                 {
                     this.providerFactory.LicensingProvider.SafeActivateLicenseKeyAsync(
-                        ProductPollingActionType.ActivateHost,
+                        ProductPollingActionType.Activation,
                         this.downloadId,
                         (int)dei.HostType,
                         this.agentProductVersion,
@@ -166,13 +166,13 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 this.OnConfigurationUpdateTrigger();
                 this.CheckAllowedOsVersions();
 
-                return Response.Map(ServiceReturnResult.ReturnOk);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
                 // Any failure, including a failure after the commit, returns this error. Hosts
                 // saved earlier stay in the config.
-                return Response.Map(ServiceReturnResult.ReturnError, new Exception("ALTERR_AGENTSERVICE_021", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_021", ex));
             }
         }
 
@@ -190,7 +190,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map<List<Lannoto.Vmb.SharedContracts.Data.Config.HostBase>>(ServiceReturnResult.ReturnError, new Exception("ALTERR_AGENTSERVICE_020", ex));
+                return Response.Map<List<Lannoto.Vmb.SharedContracts.Data.Config.HostBase>>(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_020", ex));
             }
         }
 
@@ -246,11 +246,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 this.HandleHostsConnectivity();
                 this.OnConfigurationUpdateTrigger();
                 success = true;
-                return Response.Map(ServiceReturnResult.ReturnOk);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.ReturnError, new Exception("ALTERR_AGENTSERVICE_022", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_022", ex));
             }
         }
 
@@ -265,7 +265,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
 
                     //if host type is hyperv - support for old backup agents
-                    if (host.HostType == HostType.Hyper_V)
+                    if (host.HostType == HostType.HyperV)
                     {
                         //update relevant backup agents if any
                         var oldHost = uow.Hosts.GetHostDetailsOnly(host.Id);
@@ -297,11 +297,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 this.HandleHostsConnectivity();
                 this.OnConfigurationUpdateTrigger();
                 success = true;
-                return Response.Map(ServiceReturnResult.ReturnOk);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.ReturnError, new Exception("ALTERR_AGENTSERVICE_022", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_022", ex));
             }
         }
 
@@ -334,12 +334,12 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     foreach (var hostId in hostsToDelete)
                     {
                         var hostToDelete = uow.Hosts.GetBase(hostId);
-                        if (hostToDelete != null && hostToDelete.HostType == HostType.Hyper_V &&
+                        if (hostToDelete != null && hostToDelete.HostType == HostType.HyperV &&
                             !hostToDelete.HostAddress.Equals("LOCALHOST", StringComparison.OrdinalIgnoreCase) && !hostToDelete.HostAddress.Equals("127.0.0.1", StringComparison.OrdinalIgnoreCase))
                         {
                             removedBackupAgentHosts.Add(hostToDelete);
                         }
-                        else if (hostToDelete != null && hostToDelete.HostType == HostType.PROXMOX)
+                        else if (hostToDelete != null && hostToDelete.HostType == HostType.Proxmox)
                         {
                             // Read inside the loop for each Proxmox host. The plugin uninstall
                             // starts before the hosts are deleted from config and is not awaited,
@@ -394,7 +394,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                             var uninstallBackupAgentResult = this.UninstallBackupAgent(hostCredentials.HostAddress, hostCredentials.Domain, hostCredentials.Username, hostCredentials.Password,
                                 out bool operationCancelled, Guid.NewGuid().ToString(), hostCredentials.Id, out var cancellationReason);
-                            if (uninstallBackupAgentResult.ReturnResult != ServiceReturnResult.ReturnOk)
+                            if (uninstallBackupAgentResult.ReturnResult != ServiceReturnResult.Success)
                             {
                                 logProvider.Trace(MethodBase.GetCurrentMethod().Name,
                                     string.Format("Unable to uninstall Backup Agent installed on {0} due to failed communication {1}. Please log in to the host and stop Vellarel services.", hostToDelete.HostAddress, uninstallBackupAgentResult.ReturnResult));
@@ -438,17 +438,17 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 this.providerFactory.BackupAgentInstallerProvider.SerializeAndProtectHostCredentials(null, hostsToDelete);
 
                 //Check if hosts loaded into memory are licensed
-                this.providerFactory.MspProvider.HandleSubscriptionLicense();
+                this.providerFactory.MspProvider.HandleSubscriptionLicense(false);
                 this.OnConfigurationUpdateTrigger();
                 // Reloads connections after the config changes are saved, so deleted hosts drop
                 // out.
                 this.connectionManager.Load();
                 success = true;
-                return Response.Map(ServiceReturnResult.ReturnOk);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.ReturnError, new Exception("ALTERR_AGENTSERVICE_023", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_023", ex));
             }
         }
 

@@ -45,7 +45,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			try
 			{
 				// Verify the session is still true or not
-				if (!VerifySessionToken(sessionToken)) return Response.Map( ServiceReturnResult.ERROR_AUTHENTICATION , new Exception( "ALTERR_AGENTSERVICE_284" ) );
+				if (!VerifySessionToken(sessionToken)) return Response.Map( ServiceReturnResult.FailedAuthentication , new Exception( "ALTERR_AGENTSERVICE_284" ) );
 
 				// Delegate to lower level backup agent service if configured to use a host other than the machine that is running this code
 				if (string.IsNullOrWhiteSpace(connectedHostId))
@@ -73,7 +73,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			catch ( Exception ex )
 			{
 				Tracer.Error( "Failed to dispose exchange item level restore" , this );
-				return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new Exception( "ALTERR_AGENTSERVICE_104" , ex ) );
+				return Response.Map( ServiceReturnResult.Error , new Exception( "ALTERR_AGENTSERVICE_104" , ex ) );
 			}
 		}
 
@@ -83,7 +83,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			try
 			{
 				// Verify the session is still true or not
-				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.ERROR_AUTHENTICATION , new Exception( "ALTERR_AGENTSERVICE_285" ) );
+				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.FailedAuthentication , new Exception( "ALTERR_AGENTSERVICE_285" ) );
 
 				// Delegate to lower level backup agent service if configured to use a host other than the machine that is running this code
 				if ( string.IsNullOrWhiteSpace( connectedHostId ) )
@@ -109,7 +109,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			}
 			catch ( Exception ex )
 			{
-				return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new Exception( "ALTERR_AGENTSERVICE_105" , ex ) );
+				return Response.Map( ServiceReturnResult.Error , new Exception( "ALTERR_AGENTSERVICE_105" , ex ) );
 			}
 		}
 
@@ -119,7 +119,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			try
 			{
 				// Verify the session is still true or not
-				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.ERROR_AUTHENTICATION , new Exception( "ALTERR_AGENTSERVICE_286" ) );
+				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.FailedAuthentication , new Exception( "ALTERR_AGENTSERVICE_286" ) );
 
 				// Delegate to lower level backup agent service if configured to use a host other than the machine that is running this code
 				if ( string.IsNullOrWhiteSpace( connectedHostId ) )
@@ -144,7 +144,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			}
 			catch ( Exception ex )
 			{
-				return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new Exception( "ALTERR_AGENTSERVICE_106" , ex ) );
+				return Response.Map( ServiceReturnResult.Error , new Exception( "ALTERR_AGENTSERVICE_106" , ex ) );
 			}
 		}
 
@@ -154,7 +154,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			try
 			{
 				// Verify the session is still true or not
-				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.ERROR_AUTHENTICATION , new Exception( "ALTERR_AGENTSERVICE_429" ) );
+				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.FailedAuthentication , new Exception( "ALTERR_AGENTSERVICE_429" ) );
 
 				// Delegate to lower level backup agent service if configured to use a host other than the machine that is running this code
 				if ( string.IsNullOrWhiteSpace( connectedHostId ) )
@@ -179,7 +179,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			}
 			catch ( Exception ex )
 			{
-				return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new Exception( "ALTERR_AGENTSERVICE_433" , ex ) );
+				return Response.Map( ServiceReturnResult.Error , new Exception( "ALTERR_AGENTSERVICE_433" , ex ) );
 			}
 		}
 
@@ -189,7 +189,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			try
 			{
 				// Verify the session is still true or not
-				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.ERROR_AUTHENTICATION , new Exception( "ALTERR_AGENTSERVICE_430" ) );
+				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.FailedAuthentication , new Exception( "ALTERR_AGENTSERVICE_430" ) );
 
 				// Delegate to lower level backup agent service if configured to use a host other than the machine that is running this code
 				if ( string.IsNullOrWhiteSpace( hostId ) )
@@ -215,7 +215,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			}
 			catch ( Exception ex )
 			{
-				return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new Exception( "ALTERR_AGENTSERVICE_434" , ex ) );
+				return Response.Map( ServiceReturnResult.Error , new Exception( "ALTERR_AGENTSERVICE_434" , ex ) );
 			}
 		}
 
@@ -237,23 +237,23 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 					switch ( host.HostType )
 					{
 						// Use this property as it provides out of the box PowerShell disposal
-						case HostType.HYPERV_AGENT:
+						case HostType.HyperV:
 							if ( providerFactory.GetHyperVRemoteEnvironmentProvider( logProvider ).CreateNewDirectory( host , parentPath , folderName , out newFolderPath , out t , out ofs ) ) return Response.Map( ServiceReturnResult.OK );
 							break;
-						case HostType.VMWARE_VCENTER:
-							return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new NotSupportedException() );
+						case HostType.VCENTER:
+							return Response.Map( ServiceReturnResult.Error , new NotSupportedException() );
 						default:
-							return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new NotSupportedException() );
+							return Response.Map( ServiceReturnResult.Error , new NotSupportedException() );
 					}
 				}
 
-				if ( ofs ) return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new Exception( "ALTERR_AGENTSERVICE_394" ) );
-				if ( t ) return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new Exception( "ALTERR_AGENTSERVICE_395" ) );
-				return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new Exception( "ALTERR_AGENTSERVICE_396" ) );
+				if ( ofs ) return Response.Map( ServiceReturnResult.Error , new Exception( "ALTERR_AGENTSERVICE_394" ) );
+				if ( t ) return Response.Map( ServiceReturnResult.Error , new Exception( "ALTERR_AGENTSERVICE_395" ) );
+				return Response.Map( ServiceReturnResult.Error , new Exception( "ALTERR_AGENTSERVICE_396" ) );
 			}
 			catch ( Exception ex )
 			{
-				return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new Exception( "ALTERR_AGENTSERVICE_106" , ex ) );
+				return Response.Map( ServiceReturnResult.Error , new Exception( "ALTERR_AGENTSERVICE_106" , ex ) );
 			}
 		}
 
@@ -274,13 +274,13 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 					// Use this property as it provides out of the box PowerShell disposal
 					switch ( host.HostType )
 					{
-						case HostType.HYPERV_AGENT:
+						case HostType.HyperV:
 							subDirectories = providerFactory.GetHyperVRemoteEnvironmentProvider( logProvider ).GetSubDirectories( host , directoryPath , ignoreHiddenOrSystem );
 							break;
-						case HostType.VMWARE_VCENTER:
-							return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new NotSupportedException() );
+						case HostType.VCENTER:
+							return Response.Map( ServiceReturnResult.Error , new NotSupportedException() );
 						default:
-							return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new NotSupportedException() );
+							return Response.Map( ServiceReturnResult.Error , new NotSupportedException() );
 					}
 				}
 
@@ -288,7 +288,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			}
 			catch ( Exception ex )
 			{
-				return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new Exception( "ALTERR_AGENTSERVICE_107" , ex ) );
+				return Response.Map( ServiceReturnResult.Error , new Exception( "ALTERR_AGENTSERVICE_107" , ex ) );
 			}
 		}
 
@@ -299,7 +299,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			try
 			{
 				// Verify the session is still true or not
-				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.ERROR_AUTHENTICATION , new Exception( "ALTERR_AGENTSERVICE_289" ) );
+				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.FailedAuthentication , new Exception( "ALTERR_AGENTSERVICE_289" ) );
 
 				queryToken = providerFactory.ArchivedJobProvider.BeginQuery( from , to , parameters );
 
@@ -308,7 +308,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			catch ( Exception E )
 			{
 				Tracer.Error( "Job History query could not be started" , E , this );
-				return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new Exception( "ALTERR_AGENTSERVICE_109" , E ) );
+				return Response.Map( ServiceReturnResult.Error , new Exception( "ALTERR_AGENTSERVICE_109" , E ) );
 			}
 
 		}
@@ -320,7 +320,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			try
 			{
 				// Verify the session is still true or not
-				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.ERROR_AUTHENTICATION , new Exception( "ALTERR_AGENTSERVICE_290" ) );
+				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.FailedAuthentication , new Exception( "ALTERR_AGENTSERVICE_290" ) );
 
 				isValid = providerFactory.ArchivedJobProvider.IsQueryTokenValid( queryToken );
 
@@ -328,7 +328,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			}
 			catch ( Exception ex )
 			{
-				return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new Exception( "ALTERR_AGENTSERVICE_110" , ex ) );
+				return Response.Map( ServiceReturnResult.Error , new Exception( "ALTERR_AGENTSERVICE_110" , ex ) );
 			}
 		}
 
@@ -341,7 +341,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			try
 			{
 				// Verify the session is still true or not
-				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.ERROR_AUTHENTICATION , new Exception( "ALTERR_AGENTSERVICE_291" ) );
+				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.FailedAuthentication , new Exception( "ALTERR_AGENTSERVICE_291" ) );
 
 				archivedJobs = providerFactory.ArchivedJobProvider.GetNext( queryToken , out moreJobsAvailable , maxItems );
 				return Response.Map( ServiceReturnResult.OK );
@@ -349,7 +349,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			catch ( Exception E )
 			{
 				Tracer.Error( "Retrieval of job history failed" , E , this );
-				return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new Exception( "ALTERR_AGENTSERVICE_111" , E ) );
+				return Response.Map( ServiceReturnResult.Error , new Exception( "ALTERR_AGENTSERVICE_111" , E ) );
 			}
 
 		}
@@ -361,14 +361,14 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			try
 			{
 				// Verify the session is still true or not
-				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.ERROR_AUTHENTICATION , new Exception( "ALTERR_AGENTSERVICE_291" ) );
+				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.FailedAuthentication , new Exception( "ALTERR_AGENTSERVICE_291" ) );
 
 				archivedJobs = providerFactory.ArchivedJobProvider.GetSets( maxItems );
 				return Response.Map( ServiceReturnResult.OK );
 			}
 			catch ( Exception ex )
 			{
-				return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new Exception( "ALTERR_AGENTSERVICE_111" , ex ) );
+				return Response.Map( ServiceReturnResult.Error , new Exception( "ALTERR_AGENTSERVICE_111" , ex ) );
 			}
 		}
 
@@ -381,14 +381,14 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			try
 			{
 				// Verify the session is still true or not
-				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.ERROR_AUTHENTICATION , new Exception( "ALTERR_AGENTSERVICE_292" ) );
+				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.FailedAuthentication , new Exception( "ALTERR_AGENTSERVICE_292" ) );
 
 				archivedJobs = providerFactory.ArchivedJobProvider.GetNew( queryToken , out moreJobsAvailable , maxItems );
 				return Response.Map( ServiceReturnResult.OK );
 			}
 			catch ( Exception ex )
 			{
-				return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new Exception( "ALTERR_AGENTSERVICE_112" , ex ) );
+				return Response.Map( ServiceReturnResult.Error , new Exception( "ALTERR_AGENTSERVICE_112" , ex ) );
 			}
 		}
 
@@ -397,7 +397,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			try
 			{
 				// Verify the session is still true or not
-				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.ERROR_AUTHENTICATION , new Exception( "ALTERR_AGENTSERVICE_293" ) );
+				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.FailedAuthentication , new Exception( "ALTERR_AGENTSERVICE_293" ) );
 
 				providerFactory.ArchivedJobProvider.EndQuery( queryToken );
 
@@ -406,7 +406,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			catch ( Exception E )
 			{
 				Tracer.Error( "Job History query could not be ended" , E , this );
-				return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new Exception( "ALTERR_AGENTSERVICE_113" , E ) );
+				return Response.Map( ServiceReturnResult.Error , new Exception( "ALTERR_AGENTSERVICE_113" , E ) );
 			}
 		}
 
@@ -417,7 +417,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			{
 
 				// Verify the session is still true or not
-				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.ERROR_AUTHENTICATION , new Exception( "ALTERR_AGENTSERVICE_295" ) );
+				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.FailedAuthentication , new Exception( "ALTERR_AGENTSERVICE_295" ) );
 
 				archivedJob = providerFactory.ArchivedJobProvider.GetJobResult( jobId );
 
@@ -425,7 +425,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			}
 			catch ( Exception ex )
 			{
-				return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new Exception( "ALTERR_AGENTSERVICE_115" , ex ) );
+				return Response.Map( ServiceReturnResult.Error , new Exception( "ALTERR_AGENTSERVICE_115" , ex ) );
 			}
 		}
 
@@ -440,7 +440,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			{
 
 				// Verify the session is still true or not
-				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.ERROR_AUTHENTICATION , new Exception( "ALTERR_AGENTSERVICE_296" ) );
+				if ( !VerifySessionToken( sessionToken ) ) return Response.Map( ServiceReturnResult.FailedAuthentication , new Exception( "ALTERR_AGENTSERVICE_296" ) );
 
 				archivedJobs = providerFactory.ArchivedJobProvider.GetJobResult( jobIds );
 
@@ -456,7 +456,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			}
 			catch ( Exception ex )
 			{
-				return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new Exception( "ALTERR_AGENTSERVICE_116" , ex ) );
+				return Response.Map( ServiceReturnResult.Error , new Exception( "ALTERR_AGENTSERVICE_116" , ex ) );
 			}
 		}
 
@@ -469,16 +469,15 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			{
 				switch ( host.HostType )
 				{
-					case HostType.HYPERV_AGENT:
-					case HostType.HYPER_V:
+					case HostType.HyperV:
 						// Use this property as it provides out of the box PowerShell disposal
 						hostCluster = providerFactory.GetHyperVRemoteEnvironmentProvider( logProvider ).GetCluster( host );
 						break;
-					case HostType.VMWARE_VCENTER:
+					case HostType.VCENTER:
 						hostCluster = providerFactory.GetVmwareHostEnvironmentProvider( logProvider ).GetCluster( host );
 						break;
 
-					case HostType.PROXMOX_VE:
+					case HostType.Proxmox:
 						{
 							UserAccountCredential CredentialsUsed = host.Credentials as UserAccountCredential;
 
@@ -496,7 +495,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			}
 			catch ( Exception ex )
 			{
-				return Response.Map( ServiceReturnResult.ERROR_EXCEPTION , new Exception( "ALTERR_AGENTSERVICE_118" , ex ) );
+				return Response.Map( ServiceReturnResult.Error , new Exception( "ALTERR_AGENTSERVICE_118" , ex ) );
 			}
 		}
 	}

@@ -53,8 +53,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 switch (host.HostType)
                 {
-                    case HostType.PhysicalHyperV:
-                    case HostType.VirtualHyperV:
+                    case HostType.HyperV:
                         // For Hyper-V, the host is swapped for the node the VM currently runs on,
                         // so the disks are read from that node and not from the host record that
                         // was passed in.
@@ -109,12 +108,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 switch (host.HostType)
                 {
-                    case HostType.PhysicalHyperV:
-                    case HostType.VirtualHyperV:                      
-                        this.providerFactory.GetHyperVRemoteEnvironmentProvider(this.logProvider).TestHostConnection(host, connectionsToTest, ref successfulConnectionManagementConsole, ref successfulConnectionHypervisor, ref failureReason, ref hostName);
+                    case HostType.HyperV:
+                        this.providerFactory.GetHyperVRemoteEnvironmentProvider(this.logProvider).TestHostConnection(host, connectionsToTest, out successfulConnectionManagementConsole, out successfulConnectionHypervisor, out failureReason, out hostName);
                         break;
                     case HostType.VMWare:
-                        this.providerFactory.GetVmwareHostEnvironmentProvider(this.logProvider).TestHostConnection(host, connectionsToTest, ref successfulConnectionManagementConsole, ref successfulConnectionHypervisor, ref failureReason, ref hostName);
+                        this.providerFactory.GetVmwareHostEnvironmentProvider(this.logProvider).TestHostConnection(host, connectionsToTest, out successfulConnectionManagementConsole, out successfulConnectionHypervisor, out failureReason, out hostName);
 
                     // A VMware host run through a backup agent only counts as reachable if that
                     // agent also answers. Any non-success reply, or any exception while
@@ -158,7 +156,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                       // The SBL installation store ID is read inside its own unit of work, which
                       // is disposed before the SSH session opens, so no config transaction stays
                       // open during the remote test.
-                      using (var configUow = this.providerFactory.Config.GetConfigUow(readOnly: false))
+                      using (var configUow = this.providerFactory.Config.GetConfigUow(readonlyMode: false))
                         {
                             sblInstallationStoreId = SblCommonHelper.GetSblInstallationStoreId(configUow);
                         }
@@ -172,7 +170,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             // or change of an existing server rather than a fresh add.
                             proxmoxManager.TestHostConnection(host,
                                                               sblInstallationStoreId,
-                                                              skipSblPackageValidation: connectionsToTest == ConnectionsToTest.ManagementConsoleHost,
+                                                              skipSblPackageValidation: connectionsToTest == ConnectionsToTest.ManagementConsoleOnly,
                                                               isUpgradeOrAlterExistingServer: !(host.ID == null || string.IsNullOrEmpty(host.ManagedByBackupAgentId)) || skipFullValidation,
                                                               successfulConnectionManagementConsole: ref successfulConnectionManagementConsole,
                                                               successfulConnectionHypervisor: ref successfulConnectionHypervisor,
@@ -203,7 +201,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     // The session token is checked before any work is done; on failure count stays
                     // 0.
-                    return Response.Map(ServiceReturnResult.UnathorizedAccess, new Exception("ALTERR_AGENTSERVICE_302"));
+                    return Response.Map(ServiceReturnResult.UserNotAllowed, new Exception("ALTERR_AGENTSERVICE_302"));
                 }
                 
                 count = this.providerFactory.VirtualMachineSummaryProvider.CountAll(hostId);
@@ -222,7 +220,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!VerifySessionToken(sessionToken))
                 {
-                    return Response.Map<int>(ServiceReturnResult.UnathorizedAccess, new Exception("ALTERR_AGENTSERVICE_577"));
+                    return Response.Map<int>(ServiceReturnResult.UserNotAllowed, new Exception("ALTERR_AGENTSERVICE_577"));
                 }
 
                 int countOfVmsWithCdp;
@@ -248,8 +246,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {                
                 switch (host.HostType)
                 {
-                    case HostType.VirtualHyperV:
-                    case HostType.PhysicalHyperV:
+                    case HostType.HyperV:
                         // Hyper-V has no datastore listing; the exception is caught below and
                         // returned as an Error result.
                         throw new NotSupportedException();
@@ -334,7 +331,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 List<HostBase> vmwarehosts;
                 List<HostBase> proxmoxhosts;
 
-                using (IConfigUow configUow = this.providerFactory.Config.GetConfigUow(readOnly: true))
+                using (IConfigUow configUow = this.providerFactory.Config.GetConfigUow(readonlyMode: true))
                 {
                     // Both host lists are copied with ToList while the read-only unit of work is
                     // still open; the remote queries below run after it is disposed.
@@ -426,8 +423,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 switch (host.HostType)
                 {
-                    case HostType.VirtualHyperV:
-                    case HostType.PhysicalHyperV:
+                    case HostType.HyperV:
                         throw new NotSupportedException();
                     case HostType.VMWare:
                         managementServerAddress = this.providerFactory.VSphereEnvironmentProvider.GetVCenterAddress(host);
@@ -453,8 +449,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 switch (host.HostType)
                 {
-                    case HostType.VirtualHyperV:
-                    case HostType.PhysicalHyperV:
+                    case HostType.HyperV:
                         throw new NotSupportedException();
                     case HostType.VMWare:
                         hosts = this.providerFactory.VSphereEnvironmentProvider.DiscoverVCenterEnvironment(host);
@@ -479,13 +474,12 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!VerifySessionToken(sessionToken))
                 {
-                    return Response.Map(ServiceReturnResult.UnathorizedAccess, new Exception("ALTERR_AGENTSERVICE_434"));
+                    return Response.Map(ServiceReturnResult.UserNotAllowed, new Exception("ALTERR_AGENTSERVICE_434"));
                 }
                 
                 switch (host.HostType)
                 {
-                    case HostType.VirtualHyperV:
-                    case HostType.PhysicalHyperV:
+                    case HostType.HyperV:
                         this.providerFactory.GetHyperVRemoteEnvironmentProvider(this.logProvider).DeleteVirtualMachine(host, virtualMachine);
                         break;
                     case HostType.VMWare:
@@ -512,12 +506,12 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!VerifySessionToken(sessionToken))
                 {
-                    return Response.Map(ServiceReturnResult.UnathorizedAccess, new Exception("ALTERR_AGENTSERVICE_441"));
+                    return Response.Map(ServiceReturnResult.UserNotAllowed, new Exception("ALTERR_AGENTSERVICE_441"));
                 }
 
                 HostBase host;
 
-                using (IConfigUow configUow = this.providerFactory.Config.GetConfigUow(readOnly: true))
+                using (IConfigUow configUow = this.providerFactory.Config.GetConfigUow(readonlyMode: true))
                 {
                     // The host is looked up by ID in config; an unknown ID gives null and is
                     // reported as Error ALTERR_AGENTSERVICE_442.
@@ -531,8 +525,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                 switch (host.HostType)
                 {
-                    case HostType.VirtualHyperV:
-                    case HostType.PhysicalHyperV:
+                    case HostType.HyperV:
                         throw new NotSupportedException();
                     case HostType.VMWare:
                         // Only the system ID is filled in on this VirtualMachine; the provider

@@ -28,6 +28,7 @@ using Lannoto.Providers.TracingLogProvider;
 using Lannoto.Resources.Strings;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Vmb.SharedContracts.Data.Config;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using WelleRix.Contracts.Dto.Enums.Common;
 using WelleRix.Contracts.Dto.InstructionResponses;
@@ -44,6 +45,8 @@ using Lannoto.Providers.ProfileMigration;
 using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
 using NetworkCredential = Lannoto.Vmb.SharedContracts.Data.Config.NetworkCredential;
 using HostOperatingSystemType = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType;
+using UserAccountCredential = Lannoto.Vmb.SharedContracts.Data.Config.UserAccountCredential;
+using HostAccessibilityStatus = Lannoto.Vmb.SharedContracts.Data.Config.HostAccessibilityStatus;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -120,9 +123,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
 
                 return
-                    Lannoto.Contracts.Mappers.Service.Response.Map(
-                        ServiceReturnResult.Success,
-                        null);
+                    Lannoto.Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
@@ -134,7 +135,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
         /// <summary>
         /// Reads the stored operating system type of one host. A bad session token gives
-        /// BadSessionToken. An unknown host id or any exception gives Error with no payload, so
+        /// InvalidSessionToken. An unknown host id or any exception gives Error with no payload, so
         /// callers cannot tell those two apart.
         /// </summary>
         public ServiceReturn<HostOperatingSystemType> GetHostOperatingSystemType(string sessionToken, string hostId)
@@ -145,7 +146,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     return
                         Lannoto.Contracts.Mappers.Service.Response.Map<HostOperatingSystemType>(
-                            ServiceReturnResult.BadSessionToken,
+                            ServiceReturnResult.InvalidSessionToken,
                             new Exception("ALTERR_AGENTSERVICE_441"));
                 }
 
@@ -239,7 +240,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 if (host.IsLocalHost())
                 {
                     return providerFactory.GetHyperVLocalHostEnvironmentProvider()
-                        .IsAzureStackHci(null);
+                        .IsAzureStackHci(null, false);
                 }
 
                 // VMware hosts are never HCI, so no remote call is made for them.
@@ -248,7 +249,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     return false;
                 }
 
-                return providerFactory.GetHyperVRemoteEnvironmentProvider(logProvider).IsAzureStackHci(host);
+                return providerFactory.GetHyperVRemoteEnvironmentProvider(logProvider).IsAzureStackHci(host, false);
             }
             catch (Exception ex)
             {
@@ -364,9 +365,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     });
 
                 return
-                    Lannoto.Contracts.Mappers.Service.Response.Map(
-                        ServiceReturnResult.Success,
-                        null);
+                    Lannoto.Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Success);
 
             }
             catch (Exception ex)
@@ -411,8 +410,8 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         password,
                         callbackToken,
                         hostId,
-                        ref cancelled,
-                        ref cancelledReason);
+                        out cancelled,
+                        out cancelledReason);
                 
                 // Status and credential bookkeeping has its own try. A failure there is only
                 // logged and does not turn a started install into an error result.
@@ -445,7 +444,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     }
                     // The portal is told about the changed infrastructure whether or not a host id
                     // was given.
-                    providerFactory.MspProvider.SafePortalSendInfrastructureAsync();
+                    providerFactory.MspProvider.SafePortalSendInfrastructureAsync(false);
                 }
                 catch (Exception ex3)
                 {
@@ -453,9 +452,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
 
                 return
-                    Lannoto.Contracts.Mappers.Service.Response.Map(
-                        ServiceReturnResult.Success,
-                        null);
+                    Lannoto.Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception e)
             {
@@ -492,12 +489,10 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     password,
                     callbackToken,
                     hostId,
-                    ref cancelled,
-                    ref cancelledReason);
+                    out cancelled,
+                    out cancelledReason);
 
-                return Lannoto.Contracts.Mappers.Service.Response.Map(
-                    ServiceReturnResult.Success,
-                    null);
+                return Lannoto.Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception e)
             {
@@ -538,7 +533,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             // Error is attached. Otherwise it is Failed, with the mapped error.
                             response.Results.Add(agentId, new HostAgentUpgradeBrief()
                             {
-                                Status = e.Outcome && e.Error == null ? HostAgentUpgradeStatus.Completed : HostAgentUpgradeStatus.Failed,
+                                Status = e.Outcome && e.Error == null ? HostAgentUpgradeStatus.Successful : HostAgentUpgradeStatus.Failed,
                                 Error = e.Outcome && e.Error == null ? null : Lannoto.Contracts.Mappers.Errors.CmcErrorNotificationMapper.Map(e.Error, Utilities.ProductName),
                             });
 
@@ -569,7 +564,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 InstallCompletedSerializable InstallCompletedMessage = new InstallCompletedSerializable(e.Node, e.Outcome, e.CallbackToken, e.HostId, e.Error);
                 // The console message is queued even when the portal reply failed or was skipped.
                 // A false return from the queue is only logged.
-                if (!providerFactory.CallbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.InstallCompleted, new List<InstallCompletedSerializable> { InstallCompletedMessage }), true))
+                if (!providerFactory.CallbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.AgentInstalledCallback, new List<InstallCompletedSerializable> { InstallCompletedMessage }), true))
                 {
                     logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodInfo.GetCurrentMethod().Name), $"Failed to send install completed to the Management Console.  Could be that no console is connected, or that the Callback Queue is full");
                 }
@@ -622,7 +617,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // logged.
                 if (e.Outcome)
                 {
-                    providerFactory.MspProvider.SafePortalSendInfrastructureAsync();
+                    providerFactory.MspProvider.SafePortalSendInfrastructureAsync(false);
                 }
                 else
                 {
@@ -644,7 +639,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             try
             {
                 InstallCompletedSerializable InstallCompletedMessage = new InstallCompletedSerializable(e.Node, e.Outcome, e.CallbackToken, e.HostId, e.Error);
-                if (!providerFactory.CallbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.UninstallCompleted, new List<InstallCompletedSerializable> { InstallCompletedMessage }), true))
+                if (!providerFactory.CallbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.AgentUninstalledCallback, new List<InstallCompletedSerializable> { InstallCompletedMessage }), true))
                 {
                     logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodInfo.GetCurrentMethod().Name), $"Failed to send uninstall completed to the Management Console.  Could be that no console is connected, or that the Callback Queue is full");
                 }
@@ -680,7 +675,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             // activity text is the only sign of which stage the install is in.
                             response.Results.Add(agentId, new HostAgentUpgradeBrief()
                             {
-                                Status = HostAgentUpgradeStatus.Downloading,
+                                Status = HostAgentUpgradeStatus.InProgress,
                                 StatusLabel = e.Activity,
                             });
 
@@ -709,7 +704,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // The console gets the node as HostAddress together with the activity and
                 // percentage. A false return from the queue is only logged.
                 InstallProgressSerializable InstallProgressMessage = new InstallProgressSerializable() { Activity = e.Activity, ProgressPercentage = e.ProgressPercentage, HostAddress = e.Node };
-                if (!providerFactory.CallbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.InstallProgress, new List<InstallProgressSerializable> { InstallProgressMessage }), true))
+                if (!providerFactory.CallbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.AgentInstallProgressChangedCallback, new List<InstallProgressSerializable> { InstallProgressMessage }), true))
                 {
                     logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodInfo.GetCurrentMethod().Name), $"Failed to send progress to the Management Console.  Could be that no console is connected, or that the Callback Queue is full");
                 }

@@ -191,7 +191,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 				{
 					using (IConfigUow config = providerFactory.Config.GetConfigUow(false))
 					{
-						config.VirtualMachines.UpdateVirtualMachineAgentStatus(virtualMachine.ID, Vmb.SharedContracts.Data.Config.VssAgentStatus.Ready);
+						config.VirtualMachines.UpdateVirtualMachineAgentStatus(virtualMachine.ID, Vmb.SharedContracts.Data.Config.VssAgentStatus.Operational);
 
 						config.SaveChanges();
 					}
@@ -228,7 +228,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 				// A false return is logged, not thrown, so a missing console or a full queue never
 				// fails the caller.
 				if (!providerFactory.CallbackProvider.AddArgumentToCallbackQueue(
-					new CallbackArgument(CallbackArgumentType.VssAgentInstallCompleted, new List<VssAgentInstallCompletedSerializable>() { serializable })
+					new CallbackArgument(CallbackArgumentType.VssAgentInstalledCallback, new List<VssAgentInstallCompletedSerializable>() { serializable })
 					, true))
 				{
 					logProvider.Trace(logProvider.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), "Failed to send guest agent install completed to the Management Console.  Could be that no console is connected, or that the Callback Queue is full");
@@ -480,7 +480,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 		public ServiceReturn InstantBootGetSessionStatus(string instantBootSessionId, out InstantBootStatus instantBootStatus)
 		{
 			// Initializing is what the caller sees when the lookup throws.
-			instantBootStatus = InstantBootStatus.Initializing;
+			instantBootStatus = InstantBootStatus.Pending;
 
 			try
 			{
@@ -598,7 +598,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 				};
 
 				if (!providerFactory.CallbackProvider.AddArgumentToCallbackQueue(
-					new CallbackArgument(CallbackArgumentType.InstantBootCallReady, serializable)
+					new CallbackArgument(CallbackArgumentType.InstantBootCallReadyCallback, serializable)
 					, true))
 				{
 					logProvider.Trace(logProvider.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), "Failed to send instant boot call ready to the Management Console.  Could be that no console is connected, or that the Callback Queue is full");
@@ -624,7 +624,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 				};
 
 				if (!providerFactory.CallbackProvider.AddArgumentToCallbackQueue(
-					new CallbackArgument(CallbackArgumentType.InstantBootStatusesReady, serializable)
+					new CallbackArgument(CallbackArgumentType.InstantBootStatusesReadyCallback, serializable)
 					, true))
 				{
 					logProvider.Trace(logProvider.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), "Failed to send instant boot statuses ready to the Management Console.  Could be that no console is connected, or that the Callback Queue is full");
@@ -713,7 +713,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
 					// The key depends on the password, the pepper and the iteration count
 					// together. Changing any one of them yields a different key.
-					encryptionKey = EncryptionKey.Create(EncryptionAlgorithm.AES256, password, Constants.Dedup.Dedup.DedupPwdPepper, 100000);
+					encryptionKey = EncryptionKey.Create(EncryptionAlgorithm.AES256, password, Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000);
 				}
 
 
@@ -775,7 +775,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 													encrypted);
 											},
 											null,
-											ServiceTimeoutType.Maximum);
+											ServiceTimeoutType.Infinite);
 
 					if (resultX.ReturnResult != ServiceReturnResult.OK)
 					{

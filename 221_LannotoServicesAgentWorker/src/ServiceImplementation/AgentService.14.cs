@@ -49,7 +49,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     if (!VerifySessionToken(sessionToken))
                     {
-                        return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.FailSessionTokenNotAuthenticated, new Exception("ALTERR_AGENTSERVICE_308"));
+                        return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.InvalidSessionToken, new Exception("ALTERR_AGENTSERVICE_308"));
                     }
 
                     var additionalInformation = RestoreAdditionalInformation.Deserialize(restoreAdditionalInformation);
@@ -60,13 +60,13 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     {
                         if (password.Trim().Equals(string.Empty))
                         {
-                            if (ConfigGetMasterEncryptionKey(out var masterEncryptionKey).ReturnResult == ServiceReturnResult.FailUnknown)
+                            if (ConfigGetMasterEncryptionKey(out var masterEncryptionKey).ReturnResult == ServiceReturnResult.Error)
                             {
                                 throw new Exception("ALTERR_AGENTSERVICE_399");
                             }
                             password = masterEncryptionKey.Key;
                         }
-                        key = EncryptionKey.Create(EncryptionAlgorithm.BlowfishCtrHmacSha1, password, Lannoto.Constants.Dedup.Dedup.DedupPwdPepper, 100000);
+                        key = EncryptionKey.Create(EncryptionAlgorithm.BlowfishCtrHmacSha1, password, Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000);
                     }
 
                     if (string.IsNullOrWhiteSpace(connectedHostId))
@@ -104,7 +104,6 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             {
                                 res = agcProxy.ItemLevelRestoreOpenVirtualDiskV7(
                                         sessionToken
-                                        , Constants.Locations.Backup.LocalBackupHostId
                                         , restoreFromLocation
                                         , restoreAdditionalInformation
                                         , path
@@ -136,7 +135,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
                 catch (Exception ex)
                 {
-                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.FailUnknown, new Exception("ALTERR_AGENTSERVICE_128", ex));
+                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_128", ex));
                 }
                 finally
                 {
@@ -161,7 +160,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     if (!VerifySessionToken(sessionToken))
                     {
-                        return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.FailSessionTokenNotAuthenticated, new Exception("ALTERR_AGENTSERVICE_309"));
+                        return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.InvalidSessionToken, new Exception("ALTERR_AGENTSERVICE_309"));
                     }
 
                     if (string.IsNullOrWhiteSpace(connectedHostId))
@@ -180,7 +179,6 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             {
                                 res = agcProxy.ItemLevelRestoreCloseVirtualDisk(
                                         sessionToken
-                                        , Constants.Locations.Backup.LocalBackupHostId
                                         , virtualDiskId
                                         , out backupAgentIsClosed
                                     );
@@ -196,7 +194,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
                 catch (Exception ex)
                 {
-                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.FailUnknown, new Exception("ALTERR_AGENTSERVICE_129", ex));
+                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_129", ex));
                 }
             }
 
@@ -207,7 +205,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     if (!VerifySessionToken(sessionToken))
                     {
-                        return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.FailSessionTokenNotAuthenticated, new Exception("ALTERR_AGENTSERVICE_310"));
+                        return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.InvalidSessionToken, new Exception("ALTERR_AGENTSERVICE_310"));
                     }
 
                     if (string.IsNullOrWhiteSpace(connectedHostId))
@@ -227,7 +225,6 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             {
                                 res = agcProxy.ItemLevelRestoreListValidPartitions(
                                         sessionToken
-                                        , Constants.Locations.Backup.LocalBackupHostId
                                         , virtualDiskId
                                         , out backupAgentPartitions
                                     );
@@ -243,18 +240,18 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
                 catch (Exception ex)
                 {
-                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.FailUnknown, new Exception("ALTERR_AGENTSERVICE_130", ex));
+                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_130", ex));
                 }
             }
 
             public ServiceReturn ItemLevelRestoreOpenPartition(string sessionToken, string connectedHostId, string virtualDiskId, int partitionNumber, out FileLevelRestoreOpenPartitionResult isOpened)
             {
-                isOpened = FileLevelRestoreOpenPartitionResult.Failure;
+                isOpened = FileLevelRestoreOpenPartitionResult.Fail;
                 try
                 {
                     if (!VerifySessionToken(sessionToken))
                     {
-                        return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.FailSessionTokenNotAuthenticated, new Exception("ALTERR_AGENTSERVICE_311"));
+                        return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.InvalidSessionToken, new Exception("ALTERR_AGENTSERVICE_311"));
                     }
 
                     if (string.IsNullOrWhiteSpace(connectedHostId))
@@ -263,7 +260,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     }
                     else
                     {
-                        var backupAgentIsOpened = FileLevelRestoreOpenPartitionResult.Failure;
+                        var backupAgentIsOpened = FileLevelRestoreOpenPartitionResult.Fail;
                         var proxy = connectionManager.GetConnectionByHostId(connectedHostId);
                         ServiceReturn res = null;
                         backupAgentProxyHelper.OpenConnection
@@ -273,7 +270,6 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             {
                                 res = agcProxy.ItemLevelRestoreOpenPartition(
                                         sessionToken
-                                        , Constants.Locations.Backup.LocalBackupHostId
                                         , virtualDiskId
                                         , partitionNumber
                                         , out backupAgentIsOpened
@@ -290,7 +286,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
                 catch (Exception ex)
                 {
-                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.FailUnknown, new Exception("ALTERR_AGENTSERVICE_131", ex));
+                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_131", ex));
                 }
             }
 
@@ -301,7 +297,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     if (!VerifySessionToken(sessionToken))
                     {
-                        return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.FailSessionTokenNotAuthenticated, new Exception("ALTERR_AGENTSERVICE_312"));
+                        return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.InvalidSessionToken, new Exception("ALTERR_AGENTSERVICE_312"));
                     }
 
                     if (string.IsNullOrWhiteSpace(connectedHostId))
@@ -320,7 +316,6 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             {
                                 res = agcProxy.ItemLevelRestoreClosePartition(
                                         sessionToken
-                                        , Constants.Locations.Backup.LocalBackupHostId
                                         , virtualDiskId
                                         , partitionNumber
                                         , out backupAgentIsClosed
@@ -337,7 +332,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
                 catch (Exception ex)
                 {
-                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.FailUnknown, new Exception("ALTERR_AGENTSERVICE_132", ex));
+                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_132", ex));
                 }
             }
 
@@ -348,7 +343,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     if (!VerifySessionToken(sessionToken))
                     {
-                        return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.FailSessionTokenNotAuthenticated, new Exception("ALTERR_AGENTSERVICE_315"));
+                        return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.InvalidSessionToken, new Exception("ALTERR_AGENTSERVICE_315"));
                     }
 
                     if (string.IsNullOrWhiteSpace(connectedHostId))
@@ -368,7 +363,6 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                                 res = agcProxy.ItemLevelRestoreListFilesAsync
                                 (
                                     sessionToken
-                                    , Constants.Locations.Backup.LocalBackupHostId
                                     , virtualDiskId
                                     , directoryPath
                                     , out backupAgentSuccess
@@ -385,7 +379,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
                 catch (Exception ex)
                 {
-                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.FailUnknown, new Exception("ALTERR_AGENTSERVICE_135", ex));
+                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_135", ex));
                 }
             }
 
@@ -396,7 +390,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     if (!VerifySessionToken(sessionToken))
                     {
-                        return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.FailSessionTokenNotAuthenticated, new Exception("ALTERR_AGENTSERVICE_316"));
+                        return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.InvalidSessionToken, new Exception("ALTERR_AGENTSERVICE_316"));
                     }
 
                     if (string.IsNullOrWhiteSpace(connectedHostId))
@@ -414,7 +408,6 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             (agcProxy) => res = agcProxy.ItemLevelRestoreListDirectoriesAsync
                                 (
                                     sessionToken
-                                    , Constants.Locations.Backup.LocalBackupHostId
                                     , virtualDiskId
                                     , directoryPath
                                     , out backupAgentSuccess
@@ -431,7 +424,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
                 catch (Exception ex)
                 {
-                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.FailUnknown, new Exception("ALTERR_AGENTSERVICE_136", ex));
+                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_136", ex));
                 }
             }
 
@@ -442,7 +435,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     if (!VerifySessionToken(sessionToken))
                     {
-                        return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.FailSessionTokenNotAuthenticated, new Exception("ALTERR_AGENTSERVICE_319"));
+                        return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.InvalidSessionToken, new Exception("ALTERR_AGENTSERVICE_319"));
                     }
 
                     if (string.IsNullOrWhiteSpace(connectedHostId))
@@ -461,7 +454,6 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             {
                                 res = agcProxy.ItemLevelRestoreEndOperation(
                                         sessionToken
-                                        , Constants.Locations.Backup.LocalBackupHostId
                                         , virtualDiskId
                                         , out backupAgentSuccess
                                     );
@@ -477,7 +469,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
                 catch (Exception ex)
                 {
-                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.FailUnknown, new Exception("ALTERR_AGENTSERVICE_139", ex));
+                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_139", ex));
                 }
             }
 
@@ -488,7 +480,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     if (!VerifySessionToken(sessionToken))
                     {
-                        return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.FailSessionTokenNotAuthenticated, new Exception("ALTERR_AGENTSERVICE_320"));
+                        return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.InvalidSessionToken, new Exception("ALTERR_AGENTSERVICE_320"));
                     }
 
                     if (string.IsNullOrWhiteSpace(connectedHostId))
@@ -516,7 +508,6 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             {
                                 res = agcProxy.ItemLevelRestoreGetResults(
                                         sessionToken
-                                        , Constants.Locations.Backup.LocalBackupHostId
                                         , virtualDiskId
                                         , out backupAgentIlrRes
                                     );
@@ -532,7 +523,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
                 catch (Exception ex)
                 {
-                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.FailUnknown, new Exception("ALTERR_AGENTSERVICE_140", ex));
+                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_140", ex));
                 }
             }
 
@@ -556,8 +547,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             (agcProxy) =>
                             {
                                 res = agcProxy.ItemLevelRestoreExtractRuleset(
-                                        Constants.Locations.Backup.LocalBackupHostId
-                                        , virtualDiskId
+                                        virtualDiskId
                                         , ruleset
                                         , dest
                                         , uncDomain
@@ -577,7 +567,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
                 catch (Exception ex)
                 {
-                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.FailUnknown, new Exception("ALTERR_AGENTSERVICE_141", ex));
+                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_141", ex));
                 }
             }
             

@@ -61,7 +61,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                             //Filter out restores and non VSS jobs
                             if (job.TriggerType != TriggerType.Cdp &&
                                 job.JobType.OperationType == JobOperationType.Backup &&
-                                job.HostType == HostType.MicrosoftHyperV &&
+                                job.HostType == HostType.HyperV &&
                                 !groupItems.Any(x => x.ClusterHostVmIdentifier.ClusterId.Equals(job.ClusterId, StringComparison.OrdinalIgnoreCase) && x.ClusterHostVmIdentifier.VirtualMachineSystemId.Equals(job.VirtualMachineSystemId, StringComparison.OrdinalIgnoreCase)))
                             {
                                 HostOperatingSystemType hostOperatingSystem = configUow.Hosts.GetHostOperatingSystemType(job.HostId);
@@ -124,7 +124,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                     // Offsite optimisation without a target agent goes to the agent of the host
                     // the local backup location is attached to, or to the local agent when it is
                     // attached to none. The cast assumes the location is a LocalBackupLocation.
-                    if (string.IsNullOrWhiteSpace(job.TargetBackupAgent) && job.JobType.OperationType == JobOperationType.OffsiteBackupLocationOptimizae)
+                    if (string.IsNullOrWhiteSpace(job.TargetBackupAgent) && job.JobType.OperationType == JobOperationType.OptimizeOffsite)
                     {
                         BackupLocationOptimizationParameters operationParameters = (BackupLocationOptimizationParameters)job.OperationParameters;
                         backupAgentConnectionDetails = connectionManager.GetConnectionByBackupLocation(operationParameters.BackupLocation);
@@ -162,7 +162,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                         // A disk mount for a remote Hyper-V host runs on the local agent, with the
                         // remote host set as the restore target. If there is no local agent, only
                         // this job fails.
-                        if (!host.IsLocalHost() && host.HostType == HostType.MicrosoftHyperV)
+                        if (!host.IsLocalHost() && host.HostType == HostType.HyperV)
                         {
                             logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Disk Mount Restore is not available for remote hosts");
                             Lannoto.Contracts.Data.Config.BackupAgent backupAgent = null;
@@ -229,7 +229,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                 // queued on their agents.
                 if (!success && jobs.Count == 1)
                 {
-                    return Response.Map(ServiceReturnResult.Fault);
+                    return Response.Map(ServiceReturnResult.Error);
                 }
             }
             catch (Exception ex)
@@ -311,7 +311,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Fault, new Exception("ALTERR_AGENTSERVICE_145", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_145", ex));
             }
         }
 
@@ -323,7 +323,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Fault, new Exception("ALTERR_AGENTSERVICE_145", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_145", ex));
             }
         }
 
@@ -348,7 +348,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
 
                 if (activityProgress?.Job == null)
                 {
-                    return Response.Map(ServiceReturnResult.Fault, new Exception("ALTERR_AGENTSERVICE_149"));
+                    return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_149"));
                 }
 
                 IServiceConnectionDetails backupAgentConnectionDetails =
@@ -365,14 +365,14 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
 
                 if (proxyResponse == null || proxyResponse.ReturnResult != ServiceReturnResult.Success)
                 {
-                    return Response.Map(ServiceReturnResult.Fault, new Exception("ALTERR_AGENTSERVICE_149"));
+                    return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_149"));
                 }
 
                 return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Fault, new Exception("ALTERR_AGENTSERVICE_149", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_149", ex));
             }
         }
         #endregion
@@ -412,7 +412,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
 
                 jobType = new JobType()
                 {
-                    OperationType = JobOperationType.OffsiteBackupLocationOptimizae,
+                    OperationType = JobOperationType.OptimizeOffsite,
                     SubOperationType = JobSubOperationType.Undefined
                 };
 
@@ -442,12 +442,12 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                 }
                 else
                 {
-                    return Response.Map(ServiceReturnResult.Fault, new Exception("ALTERR_AGENTSERVICE_557"));
+                    return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_557"));
                 }
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Fault, new Exception("ALTERR_AGENTSERVICE_557", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_557", ex));
             }
         }
         #endregion
@@ -500,7 +500,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Fault, new Exception("ALTERR_AGENTSERVICE_152", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_152", ex));
             }
         }
 
@@ -509,7 +509,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
             IEnumerable<HostBase> hosts;
             using (IConfigUow configUow = providerFactory.Config.GetConfigUow(true))
             {
-                hosts = configUow.Hosts.GetHostDetailsOnly(HostType.None);
+                hosts = configUow.Hosts.GetHostDetailsOnly(HostType.Unknown);
             }
 
             List<(HostBase host, CannotUseLicenseKeyReason failureReason, LicenseDetails licenseDetails)> results = new List<(HostBase host, CannotUseLicenseKeyReason failureReason, LicenseDetails licenseDetails)>();
@@ -543,7 +543,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                 {
                     // Licences with edition None are returned unverified. A licence whose
                     // verification throws is dropped from the list, not reported.
-                    if (license != null && license.Edition != LicenseEdition.None && verifyKey)
+                    if (license != null && license.Edition != LicenseKeyEdition.None && verifyKey)
                     {
                         try
                         {
@@ -551,8 +551,8 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                                 license.SignedLicenseKey,
                                 license.Deactivated,
                                 license.DeactivationDate,
-                                ref licenseResult,
-                                ref failureReason);
+                                out licenseResult,
+                                out failureReason);
 
                             result.Add(licenseResult);
                         }
@@ -569,7 +569,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
             }
             catch (Exception ex)
             {
-                return Response.Map<List<LicenseDetails>>(ServiceReturnResult.Fault, new Exception("ALTERR_AGENTSERVICE_156", ex));
+                return Response.Map<List<LicenseDetails>>(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_156", ex));
             }
         }
 
@@ -592,7 +592,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                 }
                 // Without verifyKey, or for edition None, the stored details are returned as they
                 // are. A verification exception yields null details but still Success.
-                if (licenseDetails != null && licenseDetails.Edition != LicenseEdition.None && verifyKey)
+                if (licenseDetails != null && licenseDetails.Edition != LicenseKeyEdition.None && verifyKey)
                 {
                     try
                     {
@@ -600,8 +600,8 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                             licenseDetails.SignedLicenseKey,
                             licenseDetails.Deactivated,
                             licenseDetails.DeactivationDate,
-                            ref newLicenseDetails,
-                            ref failureReason);
+                            out newLicenseDetails,
+                            out failureReason);
                         licenseDetails = newLicenseDetails;
                     }
                     catch (Exception)
@@ -614,7 +614,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Fault, new Exception("ALTERR_AGENTSERVICE_156", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_156", ex));
             }
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Lannoto.Contracts.Data.Services;
+using Lannoto.Services.Agent.Worker.ServiceImplementation.Properties;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.Cdp;
 using Lannoto.Contracts.Data.Licensing;
@@ -21,6 +22,10 @@ using GfsArchivalPolicy = Lannoto.Vmb.SharedContracts.Data.Cdp.GfsArchivalPolicy
 using ResponseMapper = Lannoto.Contracts.Mappers.Service.Response;
 using CannotUseLicenseKeyReason = Lannoto.Vmb.SharedContracts.Data.Licensing.CannotUseLicenseKeyReason;
 using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using LicenseKeyEdition = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseKeyEdition;
+using LicenseType = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseType;
+using ProductPollingActionType = Lannoto.Vmb.SharedContracts.Data.Licensing.ProductPollingActionType;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -32,7 +37,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             // The out values are set before the try, so they are defined on every return path.
             // When no license is found, the call still reports Success with a null result.
             licenseDetailsResult = null;
-            failureReason = CannotUseLicenseKeyReason.InvalidLicenseKey;
+            failureReason = CannotUseLicenseKeyReason.InvalidKey;
 
             try
             {
@@ -93,7 +98,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
         public ServiceReturn AssignLicenseKeyToHost(HostBase host, string signedLicenseKey,
                                                    out CannotUseLicenseKeyReason failureReason)
         {
-            failureReason = CannotUseLicenseKeyReason.InvalidLicenseKey;
+            failureReason = CannotUseLicenseKeyReason.InvalidKey;
             LicenseDetails licenseDetails = null;
 
             try
@@ -167,7 +172,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     // A standalone Hyper-V host needs cluster support only when its ClusterId
                     // groups more than one host. Any other host type needs it unless its cluster
                     // is HCI.
-                    if (hostDetails.HostType == HostType.StandaloneHyperV)
+                    if (hostDetails.HostType == HostType.HyperVStandaloneHost)
                     {
                         var clusteredHosts = config.Hosts.GetByClusterId(hostDetails.ClusterId).ToList();
                         // A count of one is the host itself, so a lone standalone host is accepted
@@ -231,7 +236,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // Both notifications fire only after a successful save. A failure earlier in the
                 // method skips them.
                 OnConfigurationUpdateTrigger();
-                providerFactory.MspProvider.SafePortalSendInfrastructureAsync();
+                providerFactory.MspProvider.SafePortalSendInfrastructureAsync(false);
 
                 return ResponseMapper.Map(ServiceReturnResult.Success);
             }
@@ -257,7 +262,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
 
                 OnConfigurationUpdateTrigger();
-                providerFactory.MspProvider.SafePortalSendInfrastructureAsync();
+                providerFactory.MspProvider.SafePortalSendInfrastructureAsync(false);
 
                 return ResponseMapper.Map(ServiceReturnResult.Success);
             }
@@ -301,7 +306,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     if (string.IsNullOrEmpty(host.HardwareId))
                         logProvider.Trace(MethodBase.GetCurrentMethod()?.Name, new Exception(ErrorMessageTextKeys.ALTERR_AGENTSERVICE_425));
                     else
-                        providerFactory.LicensingProvider.SafeActivateLicenseKeyAsync(ProductPollingActionType.Registration,
+                        providerFactory.LicensingProvider.SafeActivateLicenseKeyAsync(ProductPollingActionType.Install,
                             downloadId, (int)host.HostType,
                             agentProductVersion,
                             host.LicenseKeyId,
@@ -420,7 +425,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             validatedLicenses.Add(ld);
                             continue;
                         }
-                        var info = CannotUseLicenseKeyReason.InvalidLicenseKey;
+                        var info = CannotUseLicenseKeyReason.InvalidKey;
                         try
                         {
                             providerFactory.LicensingProvider.VerifyLicenseKey(ld.SignedLicenseKey,
@@ -485,7 +490,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
         public ServiceReturn AddPerpetualLicense(string signedLicenseKey, out CannotUseLicenseKeyReason failureReason)
         {
-            failureReason = CannotUseLicenseKeyReason.InvalidLicenseKey;
+            failureReason = CannotUseLicenseKeyReason.InvalidKey;
             LicenseDetails licenseDetails = null;
 
             try
@@ -539,7 +544,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
 
                 OnConfigurationUpdateTrigger();
-                providerFactory.MspProvider.SafePortalSendInfrastructureAsync();
+                providerFactory.MspProvider.SafePortalSendInfrastructureAsync(false);
 
                 return ResponseMapper.Map(ServiceReturnResult.Success);
             }

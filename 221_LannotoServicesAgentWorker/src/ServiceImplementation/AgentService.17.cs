@@ -14,6 +14,7 @@ using Lannoto.Contracts.Data.Licensing;
 using Lannoto.Contracts.Data.Logging;
 using Lannoto.Contracts.Data.MspClient;
 using Lannoto.Contracts.Data.Security;
+using Lannoto.Contracts.Data.Errors;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Contracts.Data.Updates;
 using Lannoto.Contracts.Interfaces;
@@ -33,6 +34,15 @@ using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using MspClient = Lannoto.Contracts.Data.MspClient;
 using HostVmBackupLocationIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.HostVmBackupLocationIdentifier;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using Job = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
+using JobType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobType;
+using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails;
+using LicenseType = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseType;
+using LocalBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupLocation;
+using LocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
+using TriggerType = Lannoto.Vmb.SharedContracts.Data.Jobs.TriggerType;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -45,33 +55,33 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
         {
             try
             {
-                if (string.IsNullOrEmpty(licenseKey)) return Response.Map(ServiceReturnResult.FAILED_UNEXPECTEDLY, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_599));
-                if (virtualMachineDetails == null && hostDetails == null) return Response.Map(ServiceReturnResult.FAILED_UNEXPECTEDLY, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_599));
+                if (string.IsNullOrEmpty(licenseKey)) return Response.Map(ServiceReturnResult.Error, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_599));
+                if (virtualMachineDetails == null && hostDetails == null) return Response.Map(ServiceReturnResult.Error, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_599));
 
                 using (var configProvider = this.providerFactory.Config.GetConfigUow(false))
                 {
                     var license = configProvider.Licenses.Get(licenseKey, false);
                     if (license == null)
                     {
-                        return Response.Map(ServiceReturnResult.FAILED_UNEXPECTEDLY, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_599));
+                        return Response.Map(ServiceReturnResult.Error, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_599));
                     }
 
                     if (license.Type == LicenseType.PerpetualV2)
                     {
                         if (hostDetails == null)
                         {
-                            return Response.Map(ServiceReturnResult.FAILED_UNEXPECTEDLY, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_599));
+                            return Response.Map(ServiceReturnResult.Error, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_599));
                         }
 
                         var hosts = configProvider.Hosts.GetByClusterId(hostDetails.ClusterId, false);
-                        var hostDbEntry = hosts.Where(x => (hostDetails.IsStandAlone && x.Type == HostType.StandAlone) || x.Name.Equals(hostDetails.HostName, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
+                        var hostDbEntry = hosts.Where(x => (hostDetails.IsStandAlone && x.Type == HostType.HyperVStandaloneHost) || x.Name.Equals(hostDetails.HostName, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
                         if (hostDbEntry == null)
                         {
-                            return Response.Map(ServiceReturnResult.FAILED_UNEXPECTEDLY, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_599));
+                            return Response.Map(ServiceReturnResult.Error, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_599));
                         }
                         if (hostDbEntry.LicenseKeyId != licenseKey)
                         {
-                            return Response.Map(ServiceReturnResult.FAILED_UNEXPECTEDLY, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_599));
+                            return Response.Map(ServiceReturnResult.Error, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_599));
                         }
 
                         var vms = configProvider.VirtualMachines.GetByClusterId(hostDetails.ClusterId, false);
@@ -104,11 +114,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             var vm = vms.Where(x => x.Name.Equals(virtualMachineDetails.VirtualMachineName, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
                             if (vm == null)
                             {
-                                return Response.Map(ServiceReturnResult.FAILED_UNEXPECTEDLY, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_599));
+                                return Response.Map(ServiceReturnResult.Error, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_599));
                             }
                             if (vm.LicenseId != licenseKey)
                             {
-                                return Response.Map(ServiceReturnResult.FAILED_UNEXPECTEDLY, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_599));
+                                return Response.Map(ServiceReturnResult.Error, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_599));
                             }
                             else
                             {
@@ -117,7 +127,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         }
                         else
                         {
-                            return Response.Map(ServiceReturnResult.FAILED_UNEXPECTEDLY, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_599));
+                            return Response.Map(ServiceReturnResult.Error, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_599));
                         }
 
                         HandleSubscriptionLicenseSyncAsync(licenseKey, true);
@@ -128,7 +138,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 OnConfigurationUpdateTrigger();
 
                 this.providerFactory.MspProvider.SafePortalSendInfrastructureAsync(false);
-                return Response.Map(ServiceReturnResult.SUCCESS);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception)
             {
@@ -156,11 +166,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 OnConfigurationUpdateTrigger();
 
                 this.providerFactory.MspProvider.SafePortalSendInfrastructureAsync(false);
-                return Response.Map(ServiceReturnResult.SUCCESS);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.FAILED_UNEXPECTEDLY, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_605, ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_605, ex));
             }
         }
 
@@ -177,8 +187,8 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             List<string> allEncryptionKeys = new List<string>();
             try
             {
-                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.AUTHENTICATION_ERROR, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_339));
-                if (!securityChallengeProvider.ValidateChallenge(securityChallengeCredentials, false)) return Response.Map(ServiceReturnResult.SECURITY_CHALLENGE_FAILED, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_579));
+                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.FailedAuthentication, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_339));
+                if (!securityChallengeProvider.ValidateChallenge(securityChallengeCredentials, false)) return Response.Map(ServiceReturnResult.SecurityChallengeFailed, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_579));
 
                 this.logProvider.Trace(System.Reflection.MethodBase.GetCurrentMethod().Name,
                     "Starting Manual Retention");
@@ -237,11 +247,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 this.logProvider.Trace(System.Reflection.MethodBase.GetCurrentMethod().Name,
                     "Manual Retention Sent Completed");
 
-                return Response.Map(ServiceReturnResult.SUCCESS);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.FAILED_UNEXPECTEDLY, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_159, ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_159, ex));
             }
         }
 
@@ -260,7 +270,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         .ToHashSet();
                     if (poolIds == null || !poolIds.Any())
                     {
-                        return Response.Map(ServiceReturnResult.SUCCESS);
+                        return Response.Map(ServiceReturnResult.Success);
                     }
 
                     if (virtualMachinedbIds == null)
@@ -309,11 +319,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     configHandler.SendRetentionPolciesToOffsiteServersAsync(updates);
                 }
 
-                return Response.Map(ServiceReturnResult.SUCCESS);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.FAILED_UNEXPECTEDLY, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_030, ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_030, ex));
             }
         }
 
@@ -323,18 +333,18 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 this.providerFactory.MspProvider.HandleSubscriptionLicense(force);
                 this.providerFactory.MspProvider.SafePortalSendInfrastructureAsync(false);
-                return Response.Map(ServiceReturnResult.SUCCESS);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.FAILED_UNEXPECTEDLY, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_547, ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_547, ex));
             }
         }
 
         public ServiceReturn IsLannotoRmmAvailable(string sessionToken, out bool isAvailable)
         {
             isAvailable = true;
-            return Response.Map(ServiceReturnResult.SUCCESS);
+            return Response.Map(ServiceReturnResult.Success);
         }
 
         public ServiceReturn MspGetStatus(string sessionToken, out MspStatus mspStatus)
@@ -342,14 +352,14 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             mspStatus = null;
             try
             {
-                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.AUTHENTICATION_ERROR, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_456));
+                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.FailedAuthentication, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_456));
 
                 mspStatus = this.providerFactory.MspProvider.GetStatus();
-                return Response.Map(ServiceReturnResult.SUCCESS);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.FAILED_UNEXPECTEDLY, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_457, ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_457, ex));
             }
         }
 
@@ -358,14 +368,14 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             mspStatus = null;
             try
             {
-                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.AUTHENTICATION_ERROR, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_456));
+                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.FailedAuthentication, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_456));
 
                 mspStatus = this.providerFactory.MspProvider.PortalTestConnection(portalKeyOrUsername, portalPassword);
-                return Response.Map(ServiceReturnResult.SUCCESS);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.FAILED_UNEXPECTEDLY, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_457, ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_457, ex));
             }
         }
 
@@ -373,16 +383,16 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
         {
             try
             {
-                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.AUTHENTICATION_ERROR, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_452));
+                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.FailedAuthentication, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_452));
 
                 var productTypeIdentifier = "";
                 this.providerFactory.MspProvider.PortalAuthenticate(entityId, portalKeyOrUsername, portalPassword, allowManagement, true, true, true, productTypeIdentifier);
                 var task = Task.Run(() => HandleCheckForUpdates(true));
-                return Response.Map(ServiceReturnResult.SUCCESS);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.FAILED_UNEXPECTEDLY, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_453, ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_453, ex));
             }
         }
 
@@ -390,14 +400,14 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
         {
             try
             {
-                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.AUTHENTICATION_ERROR, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_551));
+                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.FailedAuthentication, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_551));
 
                 this.providerFactory.MspProvider.Reconnect();
-                return Response.Map(ServiceReturnResult.SUCCESS);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.FAILED_UNEXPECTEDLY, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_553, ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_553, ex));
             }
         }
 
@@ -405,8 +415,8 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
         {
             try
             {
-                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.AUTHENTICATION_ERROR, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_452));
-                if (!securityChallengeProvider.ValidateChallenge(securityChallengeCredentials, false)) return Response.Map(ServiceReturnResult.SECURITY_CHALLENGE_FAILED, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_579));
+                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.FailedAuthentication, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_452));
+                if (!securityChallengeProvider.ValidateChallenge(securityChallengeCredentials, false)) return Response.Map(ServiceReturnResult.SecurityChallengeFailed, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_579));
 
                 this.providerFactory.MspProvider.PortalUnregister();
                 using (var configurationUow = this.providerFactory.Config.GetConfigUow(false))
@@ -421,11 +431,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                     configurationUow.SaveChanges();
                 }
-                return Response.Map(ServiceReturnResult.SUCCESS);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.FAILED_UNEXPECTEDLY, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_453, ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_453, ex));
             }
         }
     }

@@ -21,7 +21,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
         public ServiceReturn MspSendInfrastructureAsync(string sessionToken) {
             try {
                 if (!VerifySessionToken(sessionToken)) {
-                    return ContractMapper.Service.Response.Map(ServiceReturnResult.Failed, new Exception("ALTERR_AGENTSERVICE_454"));
+                    return ContractMapper.Service.Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_454"));
                 }
 
                 // The return value is ignored, so only an exception thrown here turns into an
@@ -43,7 +43,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
             isBeta = false;
             try {
                 if (!VerifySessionToken(sessionToken)) {
-                    return ContractMapper.Service.Response.Map(ServiceReturnResult.Failed, new Exception("ALTERR_AGENTSERVICE_548"));
+                    return ContractMapper.Service.Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_548"));
                 }
 
                 // The provider fills the message through its out parameter and returns the beta

@@ -34,6 +34,10 @@ using Lannoto.Providers.MspClient;
 using Lannoto.Providers.MspClient.Helpers;
 using Lannoto.Providers.MspClient.Mappers;
 using Lannoto.Providers.ProfileMigration;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
+using ClusterVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterVmIdentifier;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using LocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -152,9 +156,9 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                     var configuredRestorableDataResponse = ConfiguredRestorableData(configured.VirtualMachines, out RestorableDataResponse restorableDataResponseTemp);
 
-                    // Any result other than SuccessWithResult is passed through as is, and the
+                    // Any result other than Success is passed through as is, and the
                     // cache stays cleared.
-                    if (configuredRestorableDataResponse.ReturnResult != ServiceReturnResult.SuccessWithResult)
+                    if (configuredRestorableDataResponse.ReturnResult != ServiceReturnResult.Success)
                         return configuredRestorableDataResponse;
 
                     // The cache fields are replaced with the new result's collections. An
@@ -243,7 +247,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         }
                     }
 
-                    return Response.Map(ServiceReturnResult.SuccessWithResult);
+                    return Response.Map(ServiceReturnResult.Success);
                 }
 
                 //Refreshed cache can then be interacted with from cache with paging
@@ -289,7 +293,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             restorableDataResponse.RestorableDataList.Add(cloneCachedVm);
                         }
 
-                return Response.Map(ServiceReturnResult.SuccessWithResult);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
@@ -418,7 +422,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 restorableDataResponse.Datastores = datastores;
                 restorableDataResponse.BackupLocations = backupLocations;
 
-                return Response.Map(ServiceReturnResult.SuccessWithResult);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {

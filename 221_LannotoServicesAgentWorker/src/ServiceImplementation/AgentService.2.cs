@@ -435,9 +435,9 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         !string.IsNullOrEmpty(mskKey.Key)))
                     {
                         logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Verification of the security challenge failed");
-                        // A failed challenge returns SecurityChallengeNotMet before any policy is
+                        // A failed challenge returns SecurityChallengeFailed before any policy is
                         // touched. success stays false.
-                        return Response.Map(ServiceReturnResult.SecurityChallengeNotMet, new Exception("ALTERR_AGENTSERVICE_579"));
+                        return Response.Map(ServiceReturnResult.SecurityChallengeFailed, new Exception("ALTERR_AGENTSERVICE_579"));
                     }
                 }
 

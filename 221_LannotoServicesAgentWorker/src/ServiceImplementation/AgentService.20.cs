@@ -37,6 +37,11 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using ServiceResponseMapper = Lannoto.Contracts.Mappers.Service.Response;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
+using ClusterVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterVmIdentifier;
+using HostVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.HostVmIdentifier;
+using ResetFlag = Lannoto.Vmb.SharedContracts.Data.Config.ResetFlag;
+using VirtualMachineType = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachineType;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -65,7 +70,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 if (poolRes.ReturnResult != 0 || poolsCountRes.ReturnResult != 0)
                 {
                     mspProvider.SafeRefreshAccountsDetailsManagedByCmcAsync();
-                    return ServiceResponseMapper.Map(ServiceReturnResult.Failed, new List<ErrorMessageItem>() { new ErrorMessageItem("ERROR_SUBSCRIBERS_CHECK") });
+                    return ServiceResponseMapper.Map(ServiceReturnResult.Error, new List<ErrorMessageItem>() { new ErrorMessageItem("ERROR_SUBSCRIBERS_CHECK") });
                 }
 
                 // An entry with no database id is a VM the agent does not know yet. It gets a new
@@ -92,7 +97,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     // so a failure here stops the whole update before any membership changes.
                     if (ConfigCreateVirtualMachines(virtualMachines, false, out IEnumerable<KeyValuePair<string, HostVmIdentifier>> createdVirtualMachines).ReturnResult != ServiceReturnResult.Success)
                     {
-                        return ServiceResponseMapper.Map(ServiceReturnResult.Failed, new List<ErrorMessageItem>() { new ErrorMessageItem("POOL_CREATE_VMs_ERROR") });
+                        return ServiceResponseMapper.Map(ServiceReturnResult.Error, new List<ErrorMessageItem>() { new ErrorMessageItem("POOL_CREATE_VMs_ERROR") });
                     }
                 }
 
@@ -167,7 +172,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // vmToBackupLocaitonsToRemove is always empty here.
                 if (ConfigUpsertVirtualMachinesBackupLocation(assToAddPrimaryVms, assToAddSecondaryVms, vmToBackupLocaitonsToRemove, pool.IsPrimary ? primarySubsToRemove : vmToBackupLocaitonsToRemove, pool.IsPrimary ? vmToLocationsToRemove : assToAddSubscribers).ReturnResult != ServiceReturnResult.Success)
                 {
-                    return ServiceResponseMapper.Map(ServiceReturnResult.Failed, new List<ErrorMessageItem>() { new ErrorMessageItem("POOL_Subscribers_ERROR") });
+                    return ServiceResponseMapper.Map(ServiceReturnResult.Error, new List<ErrorMessageItem>() { new ErrorMessageItem("POOL_Subscribers_ERROR") });
                 }
 
                 return ServiceResponseMapper.Map(ServiceReturnResult.Success);
@@ -175,7 +180,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             catch (Exception e)
             {
                 logProvider.Trace(System.Reflection.MethodBase.GetCurrentMethod().Name, e);
-                return ServiceResponseMapper.Map(ServiceReturnResult.Failed, e);
+                return ServiceResponseMapper.Map(ServiceReturnResult.Error, e);
             }
         }
 
@@ -193,19 +198,19 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // loaded. Both cases give POOL_HAS_VMs.
                 if (poolRes.ReturnResult != 0 || pool.SubscriberCount > 0)
                 {
-                    return ServiceResponseMapper.Map(ServiceReturnResult.Failed, new List<ErrorMessageItem>() { new ErrorMessageItem("POOL_HAS_VMs") });
+                    return ServiceResponseMapper.Map(ServiceReturnResult.Error, new List<ErrorMessageItem>() { new ErrorMessageItem("POOL_HAS_VMs") });
                 }
                 List<string> poolId = new List<string>() { backupLocationPoolId };
                 if (ConfigDeleteBackupLocationPools(poolId).ReturnResult != ServiceReturnResult.Success)
                 {
-                    return ServiceResponseMapper.Map(ServiceReturnResult.Failed, new List<ErrorMessageItem>() { new ErrorMessageItem("POOL_DELETE_ERROR") });
+                    return ServiceResponseMapper.Map(ServiceReturnResult.Error, new List<ErrorMessageItem>() { new ErrorMessageItem("POOL_DELETE_ERROR") });
                 }
                 return ServiceResponseMapper.Map(ServiceReturnResult.Success);
             }
             catch (Exception e)
             {
                 logProvider.Trace(System.Reflection.MethodBase.GetCurrentMethod().Name, e);
-                return ServiceResponseMapper.Map(ServiceReturnResult.Failed, e);
+                return ServiceResponseMapper.Map(ServiceReturnResult.Error, e);
             }
         }
         #endregion
@@ -276,7 +281,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 else
                 {
                     logProvider.Trace(System.Reflection.MethodBase.GetCurrentMethod().Name, result.ReturnMessage);
-                    return ServiceResponseMapper.Map(ServiceReturnResult.Failed);
+                    return ServiceResponseMapper.Map(ServiceReturnResult.Error);
                 }
                 // When a restart from scratch is needed, the key is not stored at all. The call
                 // still reports success, and the caller reads startFromScratchRequired to act on
@@ -290,13 +295,13 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // though ConfigSetMasterEncryptionKey's own ServiceReturn is not checked.
                 if (!reconfigureChain)
                 {
-                    return ServiceResponseMapper.Map(ServiceReturnResult.Failed);
+                    return ServiceResponseMapper.Map(ServiceReturnResult.Error);
                 }
             }
             catch (Exception e)
             {
                 logProvider.Trace(System.Reflection.MethodBase.GetCurrentMethod().Name, e);
-                return ServiceResponseMapper.Map(ServiceReturnResult.Failed, e);
+                return ServiceResponseMapper.Map(ServiceReturnResult.Error, e);
             }
             return ServiceResponseMapper.Map(ServiceReturnResult.Success);
         }
@@ -317,13 +322,13 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 var result = ConfigToggleDefaultBackupLocationPool(backupLocationPoolId, isPrimary, isDefault);
                 if (result.ReturnResult != ServiceReturnResult.Success)
                 {
-                    return ServiceResponseMapper.Map(ServiceReturnResult.Failed);
+                    return ServiceResponseMapper.Map(ServiceReturnResult.Error);
                 }
             }
             catch (Exception e)
             {
                 logProvider.Trace(System.Reflection.MethodBase.GetCurrentMethod().Name, e);
-                return ServiceResponseMapper.Map(ServiceReturnResult.Failed, e);
+                return ServiceResponseMapper.Map(ServiceReturnResult.Error, e);
             }
             return ServiceResponseMapper.Map(ServiceReturnResult.Success);
         }
@@ -342,14 +347,14 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 ServiceReturn offsiteRes = ConfigGetOffsiteCopySettings(out OffsiteCopySetting olRes);
                 if (offsiteRes.ReturnResult != ServiceReturnResult.Success)
                 {
-                    return ServiceResponseMapper.Map(ServiceReturnResult.Failed, new List<ErrorMessageItem>() { new ErrorMessageItem("OFFSITE_COPY_SETTINGS_GET_ERROR") });
+                    return ServiceResponseMapper.Map(ServiceReturnResult.Error, new List<ErrorMessageItem>() { new ErrorMessageItem("OFFSITE_COPY_SETTINGS_GET_ERROR") });
                 }
                 response.MultipleOffsiteCopyLocationsEnabled = olRes.MultipleLocationsEnabled;
 
                 ServiceReturn poolsRes = ConfigGetBackupLocationPools(out IEnumerable<BackupLocationPool> poolOutput);
                 if (poolsRes.ReturnResult != ServiceReturnResult.Success)
                 {
-                    return ServiceResponseMapper.Map(ServiceReturnResult.Failed, new List<ErrorMessageItem>() { new ErrorMessageItem("POOL_ERROR") });
+                    return ServiceResponseMapper.Map(ServiceReturnResult.Error, new List<ErrorMessageItem>() { new ErrorMessageItem("POOL_ERROR") });
                 }
                 foreach (var pool in poolOutput)
                 {
@@ -372,7 +377,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             catch (Exception e)
             {
                 logProvider.Trace(System.Reflection.MethodBase.GetCurrentMethod().Name, e);
-                return ServiceResponseMapper.Map(ServiceReturnResult.Failed, e);
+                return ServiceResponseMapper.Map(ServiceReturnResult.Error, e);
             }
         }
 

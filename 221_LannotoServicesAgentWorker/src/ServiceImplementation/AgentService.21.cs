@@ -18,6 +18,7 @@ using Lannoto.Contracts.Data.MspClient;
 using Lannoto.Base.Security;
 using WelleRix.Contracts.Dto.PublicApi.Infrastructure;
 using WelleRix.Contracts.Dto.PublicApi.VmOffsiteCopyLocations;
+using OffsiteCopyStatus = WelleRix.Contracts.Dto.PublicApi.VmOffsiteCopyLocations.OffsiteCopyStatus;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {

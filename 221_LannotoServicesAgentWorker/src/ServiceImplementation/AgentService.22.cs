@@ -7,7 +7,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.ServiceModel;
 using System.Text;
-using Lannoto.Base.Constants;
+using static Lannoto.Base.Constants;
 using Lannoto.Base.Drives;
 using Lannoto.Base.Errors;
 using Lannoto.Base.IO;
@@ -43,6 +43,13 @@ using WelleRix.Contracts.Dto.Instructions;
 using Lannoto.Providers.MspClient.Mappers;
 using Newtonsoft.Json;
 using Renci.SshNet;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
+using HashType = Lannoto.Vmb.SharedContracts.Data.Config.HashType;
+using LocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
+using NetworkCredential = Lannoto.Vmb.SharedContracts.Data.Config.NetworkCredential;
+using ServerBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.ServerBackupLocation;
+using UserAccountCredential = Lannoto.Vmb.SharedContracts.Data.Config.UserAccountCredential;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -103,7 +110,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             // The update trigger fires after SaveChanges, so anything it notifies
                             // reads the new password.
                             OnConfigurationUpdateTrigger();
-                            return Response.Map(ServiceReturnResult.SUCCESSFUL);
+                            return Response.Map(ServiceReturnResult.Success);
                         }
                     }                            
                 }
@@ -111,11 +118,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             catch (Exception exp)
             {
                 this.logProvider.Trace(methodName, $"Failed Save Password for account id {forwardPassword.AccountId}", exp);
-                return Response.Map(ServiceReturnResult.FAILED,
+                return Response.Map(ServiceReturnResult.Error,
                                     new ErrorMessageItem("SAVE_PASSWORD_UPSERT_FAILED").AsList());
             }
 
-            return Response.Map(ServiceReturnResult.FAILED,
+            return Response.Map(ServiceReturnResult.Error,
                                 new ErrorMessageItem("SAVE_PASSWORD_FAILED").AsList());
         }
         private void OnRefreshOffsiteLocationDetails(List<RefreshOffsiteLocationDetails> refreshOffsiteLocationDetails)
@@ -153,7 +160,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     {
                         var legacyObs = configUow.BackupLocationPools.Get(false).Where(w =>
                             !w.IsCMCManaged &&
-                            w.BackupLocations.Any(a => a.LocationType == LocationType.OffsiteServer)).ToList();
+                            w.BackupLocations.Any(a => a.LocationType == LocationType.Server)).ToList();
 
                         // A legacy offsite pool counts only if it has virtual machines assigned.
                         // The first such pool is enough, so the loop stops there.
@@ -297,7 +304,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             // means the catch below can read AccountId safely.
             if (instruction?.OffsiteServerIpAndPorts == null)
             {
-                return Response.Map(ServiceReturnResult.FAILED,
+                return Response.Map(ServiceReturnResult.Error,
                                     new ErrorMessageItem("UPDATE_OFFSITESERVER_CONNECTION_NO_DATA_FAILED").AsList());
             }
 
@@ -322,17 +329,17 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     logProvider.Trace(methodName, $"Account Id {instruction.OffsiteServerIpAndPorts.AccountId} updated");
                     // Listeners are notified only when a row actually changed.
                     OnConfigurationUpdateTrigger();
-                    return Response.Map(ServiceReturnResult.SUCCESSFUL);
+                    return Response.Map(ServiceReturnResult.Success);
                 }
             }
             catch (Exception ex)
             {
                 logProvider.Trace(methodName, $"Failed to update account id {instruction.OffsiteServerIpAndPorts.AccountId}", ex);
-                return Response.Map(ServiceReturnResult.FAILED,
+                return Response.Map(ServiceReturnResult.Error,
                                     new ErrorMessageItem("UPDATE_OFFSITESERVER_CONNECTION_DB_FAILED").AsList());                
             }
 
-            return Response.Map(ServiceReturnResult.FAILED,
+            return Response.Map(ServiceReturnResult.Error,
                                 new ErrorMessageItem("UPDATE_OFFSITESERVER_CONNECTION_FAILED").AsList());
         }
         #region IAgentNotifications
@@ -351,20 +358,20 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!this.VerifySessionToken(sessionToken))
                 {
-                    return Response.Map(ServiceReturnResult.FAILED_INVALIDSESSIONTOKEN,
+                    return Response.Map(ServiceReturnResult.InvalidSessionToken,
                                         new Exception("ALTERR_AGENTSERVICE_340"));
                 }
 
                 // The outcome of the send is reported through success and message. The service
-                // result is SUCCESSFUL whenever no exception was thrown, even if the mail was not
+                // result is Success whenever no exception was thrown, even if the mail was not
                 // sent.
-                success = this.providerFactory.EmailProvider.SendEmail(this.Map(notificationSetting), subject, body, isHtml, token, filesToAttach, ref message);
+                success = this.providerFactory.EmailProvider.SendEmail(this.Map(notificationSetting), subject, body, isHtml, token, filesToAttach, out message);
 
-                return Response.Map(ServiceReturnResult.SUCCESSFUL);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception exc)
             {
-                return Response.Map(ServiceReturnResult.FAILED,
+                return Response.Map(ServiceReturnResult.Error,
                                     new Exception("ALTERR_AGENTSERVICE_160", exc));
             }
         }
@@ -376,7 +383,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!this.VerifySessionToken(sessionToken))
                 {
-                    return Response.Map(ServiceReturnResult.FAILED_INVALIDSESSIONTOKEN,
+                    return Response.Map(ServiceReturnResult.InvalidSessionToken,
                                       new Exception("ALTERR_AGENTSERVICE_341"));
                 }
 
@@ -384,11 +391,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // shows that no exception occurred.
                 success = this.providerFactory.NotificationProvider.EnableNotifications();
 
-                return Response.Map(ServiceReturnResult.SUCCESSFUL);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception exc)
             {
-                return Response.Map(ServiceReturnResult.FAILED,
+                return Response.Map(ServiceReturnResult.Error,
                                     new Exception("ALTERR_AGENTSERVICE_161", exc));
             }
         }
@@ -428,13 +435,13 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
         {
             try
             {
-                var processId = this.profileMigrationProvider.LaunchProfileMigratorExe(ProfileMigratorStarter.AgentWorker);
+                var processId = this.profileMigrationProvider.LaunchProfileMigratorExe(ProfileMigratorStarter.VMB);
 
                 // An empty or null process ID is taken as a failed launch. Whatever ID came back
                 // is placed in ReturnData in both cases.
                 var serviceReturn = string.IsNullOrEmpty(processId)
-                    ? Response.Map(ServiceReturnResult.FAILED)
-                    : Response.Map(ServiceReturnResult.SUCCESSFUL);
+                    ? Response.Map(ServiceReturnResult.Error)
+                    : Response.Map(ServiceReturnResult.Success);
 
                 serviceReturn.ReturnData = processId;
 
@@ -446,7 +453,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     "An error occurred while launching the profile migration tool",
                     exception);
 
-                return Response.Map(ServiceReturnResult.FAILED,
+                return Response.Map(ServiceReturnResult.Error,
                     new Exception("ALTERR_AGENTSERVICE_PROFILEMIGRATION_001", exception));
             }
         }
@@ -457,7 +464,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 var migrationPossible = this.profileMigrationProvider.GetV8ProfileMigrationStatus();
 
-                return Response.Map(migrationPossible, ServiceReturnResult.SUCCESSFUL);
+                return Response.Map(migrationPossible, ServiceReturnResult.Success);
             }
             catch (Exception exception)
             {
@@ -465,7 +472,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     "An error occurred while checking migration status",
                     exception);
 
-                return Response.Map<ProfileMigrationSupport>(ServiceReturnResult.FAILED,
+                return Response.Map<ProfileMigrationSupport>(ServiceReturnResult.Error,
                     new Exception("ALTERR_AGENTSERVICE_PROFILEMIGRATION_002", exception));
             }
         }        
@@ -479,7 +486,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!this.VerifySessionToken(sessionToken))
                 {
-                    return Response.Map(ServiceReturnResult.FAILED_INVALIDSESSIONTOKEN,
+                    return Response.Map(ServiceReturnResult.InvalidSessionToken,
                         new Exception("ALTERR_AGENTSERVICE_348"));
                 }
 
@@ -509,14 +516,14 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // config store.
                 this.ConfigureProxySettings(true);
 
-                return Response.Map(ServiceReturnResult.SUCCESSFUL);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception e)
             {
                 this.logProvider.Trace(MethodBase.GetCurrentMethod().Name,
                     e);
 
-                return Response.Map(ServiceReturnResult.FAILED);
+                return Response.Map(ServiceReturnResult.Error);
             }
         }
         private void ConfigureProxySettings(bool syncWithConfig)
@@ -601,11 +608,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!this.VerifySessionToken(sessionToken))
                 {
-                    return Response.Map<ProxyData>(ServiceReturnResult.FAILED_INVALIDSESSIONTOKEN,
+                    return Response.Map<ProxyData>(ServiceReturnResult.InvalidSessionToken,
                         new Exception("ALTERR_AGENTSERVICE_351"));
                 }
 
-                // When no settings file exists, the result is still SUCCESSFUL, with null data.
+                // When no settings file exists, the result is still Success, with null data.
                 return Response.MapSuccess(this.LoadProxySettings());
             }
             catch (Exception e)
@@ -613,7 +620,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 this.logProvider.Trace(MethodBase.GetCurrentMethod().Name,
                     e);
 
-                return Response.Map<ProxyData>(ServiceReturnResult.FAILED);
+                return Response.Map<ProxyData>(ServiceReturnResult.Error);
             }
         }
         #endregion

@@ -19,6 +19,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -66,11 +67,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                 providerFactory.MspProvider.SafePortalSendInfrastructureAsync(true, true);
 
-                return Mappers.Service.Response.Map(ServiceReturnResult.Success);
+                return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Mappers.Service.Response.Map(ServiceReturnResult.GeneralFailure,
+                return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error,
                     new Exception($"ALTERR_AGENTSERVICE_REPLICATION_002", ex));
             }
         }
@@ -82,7 +83,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!VerifySessionToken(sessionToken))
                 {
-                    return Mappers.Service.Response.Map(ServiceReturnResult.InvalidToken,
+                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.InvalidSessionToken,
                         new Exception($"ALTERR_AGENTSERVICE_REPLICATION_003"));
                 }
 
@@ -103,11 +104,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                 providerFactory.MspProvider.SafePortalSendInfrastructureAsync(true, true);
 
-                return Mappers.Service.Response.Map(ServiceReturnResult.Success);
+                return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Mappers.Service.Response.Map(ServiceReturnResult.GeneralFailure,
+                return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error,
                     new Exception($"ALTERR_AGENTSERVICE_REPLICATION_004", ex));
             }
         }
@@ -119,7 +120,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!VerifySessionToken(sessionToken))
                 {
-                    return Mappers.Service.Response.Map(ServiceReturnResult.InvalidToken,
+                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.InvalidSessionToken,
                         new Exception($"ALTERR_AGENTSERVICE_REPLICATION_005"));
                 }
 
@@ -137,11 +138,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                 providerFactory.MspProvider.SafePortalSendInfrastructureAsync(true, true);
 
-                return Mappers.Service.Response.Map(ServiceReturnResult.Success);
+                return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Mappers.Service.Response.Map(ServiceReturnResult.GeneralFailure,
+                return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error,
                     new Exception($"ALTERR_AGENTSERVICE_REPLICATION_006", ex));
             }
         }
@@ -153,18 +154,18 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!VerifySessionToken(sessionToken))
                 {
-                    return Mappers.Service.Response.Map(ServiceReturnResult.InvalidToken,
+                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.InvalidSessionToken,
                         new Exception($"ALTERR_AGENTSERVICE_REPLICATION_007"));
                 }
 
                 providerFactory.ReplicationClientStatusProvider.GetReplicationVmsBootStatusAsync(
                     virtualMachineIdentifiers);
 
-                return Mappers.Service.Response.Map(ServiceReturnResult.Success);
+                return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Mappers.Service.Response.Map(ServiceReturnResult.GeneralFailure,
+                return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error,
                     new Exception($"ALTERR_AGENTSERVICE_REPLICATION_008", ex));
             }
         }
@@ -237,7 +238,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!VerifySessionToken(sessionToken))
                 {
-                    return Mappers.Service.Response.Map(ServiceReturnResult.InvalidToken,
+                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.InvalidSessionToken,
                         new Exception($"ALTERR_AGENTSERVICE_447"));
                 }
 
@@ -246,11 +247,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     virtualMachines = unitOfWork.VirtualMachines.GetWithReplication(false);
                 }
 
-                return Mappers.Service.Response.Map(ServiceReturnResult.Success);
+                return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Mappers.Service.Response.Map(ServiceReturnResult.GeneralFailure,
+                return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error,
                     new Exception($"ALTERR_AGENTSERVICE_448", ex));
             }
         }
@@ -262,8 +263,8 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!VerifySessionToken(sessionToken))
                 {
-                    return Mappers.Service.Response
-                        .Map<VirtualMachineReplicationSummary>(ServiceReturnResult.InvalidToken,
+                    return Contracts.Mappers.Service.Response
+                        .Map<VirtualMachineReplicationSummary>(ServiceReturnResult.InvalidSessionToken,
                             new Exception($"ALTERR_AGENTSERVICE_447"));
                 }
 
@@ -273,12 +274,12 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     result = unitOfWork.Replication.GetVirtualMachineReplicationSummary(virtualMachineIdentifier);
                 }
 
-                return Mappers.Service.Response.MapSuccess(result);
+                return Contracts.Mappers.Service.Response.MapSuccess(result);
             }
             catch (Exception ex)
             {
-                return Mappers.Service.Response
-                    .Map<VirtualMachineReplicationSummary>(ServiceReturnResult.GeneralFailure,
+                return Contracts.Mappers.Service.Response
+                    .Map<VirtualMachineReplicationSummary>(ServiceReturnResult.Error,
                         new Exception($"ALTERR_AGENTSERVICE_448", ex));
             }
         }
@@ -292,27 +293,27 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!VerifySessionToken(sessionToken))
                 {
-                    return Mappers.Service.Response
-                        .Map<List<ReplicationHost>>(ServiceReturnResult.InvalidToken,
+                    return Contracts.Mappers.Service.Response
+                        .Map<List<ReplicationHost>>(ServiceReturnResult.InvalidSessionToken,
                             new Exception($"ALTERR_AGENTSERVICE_499"));
                 }
 
                 status = providerFactory.AgentEnvironmentProvider.GetServerLocationStatus(location);
                 List<ReplicationHost> replicationTargetHosts = null;
 
-                if (status.BackupLocationAvailablity == BackupLocationAvailablityStatus.Reachable)
+                if (status.BackupLocationAvailablity == BackupLocationAvailablityStatus.Connected)
                 {
                     replicationTargetHosts =
                         providerFactory.AgentEnvironmentProvider.GetServerReplicationHosts(location,
                             filterReplicationHosts);
                 }
 
-                return Mappers.Service.Response.MapSuccess(replicationTargetHosts);
+                return Contracts.Mappers.Service.Response.MapSuccess(replicationTargetHosts);
             }
             catch (Exception ex)
             {
-                return Mappers.Service.Response.Map<List<ReplicationHost>>(
-                    ServiceReturnResult.GeneralFailure,
+                return Contracts.Mappers.Service.Response.Map<List<ReplicationHost>>(
+                    ServiceReturnResult.Error,
                     new Exception($"ALTERR_AGENTSERVICE_500", ex));
             }
         }
@@ -324,8 +325,8 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!VerifySessionToken(sessionToken))
                 {
-                    return Mappers.Service.Response.Map<List<ReplicationHistoryChart>>(
-                        ServiceReturnResult.InvalidToken,
+                    return Contracts.Mappers.Service.Response.Map<List<ReplicationHistoryChart>>(
+                        ServiceReturnResult.InvalidSessionToken,
                         new Exception($"ALTERR_AGENTSERVICE_578"));
                 }
 
@@ -333,7 +334,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 if (onlyRecent)
                 {
                     history = providerFactory.ChartsProvider.GetChartsJobHistory(
-                            JobOperationType.ReplicationOfVirtualMachine,
+                            JobOperationType.Replication,
                             virtualMachineId,
                             DateTime.Now.AddDays(-2))
                         .OrderByDescending(x => x.TimeStartedUtc).ToList();
@@ -341,16 +342,16 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 else
                 {
                     history = providerFactory.ChartsProvider.GetChartsJobHistory(
-                            JobOperationType.ReplicationOfVirtualMachine,
+                            JobOperationType.Replication,
                             virtualMachineId)
                         .OrderByDescending(x => x.TimeStartedUtc).ToList();
                 }
-                return Mappers.Service.Response.MapSuccess(history);
+                return Contracts.Mappers.Service.Response.MapSuccess(history);
             }
             catch (Exception ex)
             {
-                return Mappers.Service.Response.Map<List<ReplicationHistoryChart>>(
-                    ServiceReturnResult.GeneralFailure,
+                return Contracts.Mappers.Service.Response.Map<List<ReplicationHistoryChart>>(
+                    ServiceReturnResult.Error,
                     new Exception($"ALTERR_AGENTSERVICE_168", ex));
             }
         }
@@ -371,17 +372,17 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!VerifySessionToken(sessionToken))
                 {
-                    return Mappers.Service.Response.Map(ServiceReturnResult.InvalidToken,
+                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.InvalidSessionToken,
                         new Exception($"ALTERR_AGENTSERVICE_344"));
                 }
                 totalRecords = this.providerFactory.ArchivedJobProvider.CountAll();
                 archivedJobs = this.providerFactory.ArchivedJobProvider.Get(archivedOperationsQueryParameters, out totalRecordsDisplay, hostTypeList);
 
-                return Mappers.Service.Response.Map(ServiceReturnResult.Success);
+                return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Mappers.Service.Response.Map(ServiceReturnResult.GeneralFailure,
+                return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error,
                     new Exception($"ALTERR_AGENTSERVICE_164", ex));
             }
         }
@@ -398,7 +399,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!VerifySessionToken(sessionToken))
                 {
-                    return Mappers.Service.Response.Map(ServiceReturnResult.InvalidToken,
+                    return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.InvalidSessionToken,
                         new Exception($"ALTERR_AGENTSERVICE_345"));
                 }
                 totalRecords = providerFactory.ErrorRepositoryProvider.CountAll();
@@ -417,7 +418,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             foreach (ErrorMessage errorMessage in virtualMachineErrorMessages)
                             {
                                 HostType type = unitOfWork.VirtualMachines.GetHostTypeBySystemId(errorMessage.VmGuid);
-                                if (type == HostType.Hyperv_Cluster)
+                                if (type == HostType.HyperVHostCluster)
                                 {
                                     errorMessage.VmName = errorMessage.VmGuid + " - " + errorMessage.VmName;
                                 }
@@ -426,11 +427,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     }
                 }
 
-                return Mappers.Service.Response.Map(ServiceReturnResult.Success);
+                return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Mappers.Service.Response.Map(ServiceReturnResult.GeneralFailure,
+                return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error,
                     new Exception($"ALTERR_AGENTSERVICE_165", ex));
             }
         }
@@ -479,12 +480,12 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                 this.logProvider.Trace(this, MethodBase.GetCurrentMethod(), "Locate Configured Virtual Machines: Completed");
 
-                return Mappers.Service.Response.Map(ServiceReturnResult.Success);
+                return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
                 this.logProvider.Trace(this, MethodBase.GetCurrentMethod(), "Failed getting VMs for restore", ex);
-                return Mappers.Service.Response.Map(ServiceReturnResult.GeneralFailure,
+                return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error,
                     new Exception($"ALTERR_AGENTSERVICE_166", ex));
             }
         }

@@ -62,6 +62,7 @@ using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using Lannoto.Vmb.SharedContracts.Data.VirtualDiskRestore;
 using MountedDriveStatus = Lannoto.Vmb.SharedContracts.Data.VirtualDiskRestore.MountedDriveStatus;
+using BackupLocationBrief = Lannoto.Contracts.Dto.BackupLocationBrief;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -73,7 +74,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
         private HashSet<HostType> supportedHostTypes = new HashSet<HostType>()
         {
             HostType.PRIMARY,
-            HostType.PROXMOX
+            HostType.Proxmox
         };
 
         private readonly Dictionary<string, IVmwareGuestHelperProvider> activeGuestAgentHelpers =
@@ -197,16 +198,16 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 Tracer.Debug("Start", this, MethodBase.GetCurrentMethod().Name);
                 var restoreDetails =
-                 providerFactory.UnconfiguredRestoreLocator.GetRestoreDetails(backupLocation, EntityIdentifier.EntityTypes.None);
+                 providerFactory.UnconfiguredRestoreLocator.GetRestoreDetails(backupLocation, EntityIdentifier.EntityTypes.Unknown);
                 // OfType silently drops restore details of other entity types, so the list can be
                 // empty even when the locator found data.
                 vmRestoreDetails = restoreDetails.OfType<VirtualMachineRestoreDetails>().ToList();
                 Tracer.Debug("Ready", this, MethodBase.GetCurrentMethod().Name);
-                return Response.Map(ServiceReturnResult.SUCCESS);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.EXCEPTION, new Exception("ALTERR_AGENTSERVICE_167", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_167", ex));
             }
         }
 
@@ -227,7 +228,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     host = configUow.Hosts.Get(hostBrief.Id, false);
                 }
                 // The cast throws InvalidCastException if the host holds another credential type.
-                // That exception is reported as EXCEPTION, and pathExists stays false.
+                // That exception is reported as Error, and pathExists stays false.
                 var userAccountCredential = (UserAccountCredential)host.Credentials;
                 // FirstOrDefault yields 0 when the host has no ports configured, and the
                 // connection attempt then fails into the catch block.
@@ -237,11 +238,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 );
                 var shell = new Lannoto.Providers.Ssh.Shell(sshSession, null);
                 pathExists = shell.DirectoryExists(hostBrief.ProxmoxFilePath, Providers.Ssh.SshCommandProfile.ReasonableSync);
-                return Response.Map(ServiceReturnResult.SUCCESS);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.EXCEPTION, new Exception("ALTERR_AGENTSERVICE_167", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_167", ex));
             }
         }
 
@@ -260,7 +261,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     Tracer.Debug("Start", this, MethodBase.GetCurrentMethod().Name);
                     try
                     {
-                        var restoreDetails = providerFactory.UnconfiguredRestoreLocator.GetRestoreDetails(kvp.Key, EntityIdentifier.EntityTypes.None);
+                        var restoreDetails = providerFactory.UnconfiguredRestoreLocator.GetRestoreDetails(kvp.Key, EntityIdentifier.EntityTypes.Unknown);
                         // Add throws on a duplicate key, but the keys come from the input
                         // dictionary, so a location repeats only if BackupLocation equality treats
                         // two distinct keys as equal.
@@ -274,11 +275,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     }
                 }
 
-                return Response.Map(ServiceReturnResult.SUCCESS);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.EXCEPTION, new Exception("ALTERR_AGENTSERVICE_560", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_560", ex));
             }
         }
 
@@ -297,7 +298,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     try
                     {
-                        var restoreDetails = providerFactory.ConfiguredRestoreLocator.GetRestoreDetails(backupLocation, EntityIdentifier.EntityTypes.None);
+                        var restoreDetails = providerFactory.ConfiguredRestoreLocator.GetRestoreDetails(backupLocation, EntityIdentifier.EntityTypes.Unknown);
                         vmRestoreDetails.Add(backupLocation, restoreDetails.OfType<VirtualMachineRestoreDetails>().ToList());
                     }
                     catch (Exception ex)
@@ -307,17 +308,17 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     }
                 }
 
-                return Response.Map(ServiceReturnResult.SUCCESS);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.EXCEPTION, new Exception("ALTERR_AGENTSERVICE_560", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_560", ex));
             }
         }
 
         /// <summary>
         /// Cast, unlike the OfType used elsewhere, throws if the locator returns any detail that is
-        /// not a VirtualMachineRestoreDetails. The call then reports EXCEPTION and vmRestoreDetails
+        /// not a VirtualMachineRestoreDetails. The call then reports Error and vmRestoreDetails
         /// stays null.
         /// </summary>
         public ServiceReturn GetRestorableVirtualMachinesFromPaths(BackupLocation backupLocation, out List<VirtualMachineRestoreDetails> vmRestoreDetails)
@@ -326,14 +327,14 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
             try
             {
-                var restoreDetails = providerFactory.UnconfiguredRestoreLocator.GetRestoreDetails(backupLocation, EntityIdentifier.EntityTypes.None);
+                var restoreDetails = providerFactory.UnconfiguredRestoreLocator.GetRestoreDetails(backupLocation, EntityIdentifier.EntityTypes.Unknown);
                 vmRestoreDetails = restoreDetails.Cast<VirtualMachineRestoreDetails>().ToList();
 
-                return Response.Map(ServiceReturnResult.SUCCESS);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.EXCEPTION, new Exception("ALTERR_AGENTSERVICE_561", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_561", ex));
             }
         }
 
@@ -344,10 +345,10 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             try
             {
                 // The session token is checked before any agent is contacted. An invalid token
-                // returns NOT_AUTHORIZED with an empty list.
+                // returns UserNotAllowed with an empty list.
                 if (!VerifySessionToken(sessionToken))
                     return Response.Map<List<MountedDriveStatus>>(
-                        ServiceReturnResult.NOT_AUTHORIZED,
+                        ServiceReturnResult.UserNotAllowed,
                         new Exception("ALTERR_AGENTSERVICE_294"));
 
                 //Get list from all connection details
@@ -355,7 +356,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // Each local backup agent is queried in parallel. The shared list is locked
                 // because List<T> is not thread-safe for concurrent AddRange. If any one agent
                 // throws, Parallel.ForEach raises an AggregateException, and the whole call
-                // returns EXCEPTION rather than partial results.
+                // returns Error rather than partial results.
                 Parallel.ForEach(connectionManager.GetAllLocalBackupAgentConnectionDetails(),
                     (connDetails) =>
                     {
@@ -369,11 +370,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         });
                     });
 
-                return new ServiceReturn<List<MountedDriveStatus>>(ServiceReturnResult.SUCCESS, null, driveStatuses);
+                return new ServiceReturn<List<MountedDriveStatus>>(ServiceReturnResult.Success, null, driveStatuses);
             }
             catch (Exception ex)
             {
-                return Response.Map<List<MountedDriveStatus>>(ServiceReturnResult.EXCEPTION,
+                return Response.Map<List<MountedDriveStatus>>(ServiceReturnResult.Error,
                     new Exception("ALTERR_AGENTSERVICE_573", ex));
             }
         }
@@ -384,9 +385,9 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             ServiceReturn serviceReturn;
             try
             {
-                // An invalid token returns NOT_AUTHORIZED without opening any connection.
+                // An invalid token returns UserNotAllowed without opening any connection.
                 if (!VerifySessionToken(sessionToken))
-                    return Response.Map(ServiceReturnResult.NOT_AUTHORIZED, new Exception("ALTERR_AGENTSERVICE_563"));
+                    return Response.Map(ServiceReturnResult.UserNotAllowed, new Exception("ALTERR_AGENTSERVICE_563"));
 
                 // The result is assigned inside the proxy callback. If OpenConnection never
                 // invokes the callback, this method returns null.
@@ -400,7 +401,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.EXCEPTION, new Exception("ALTERR_AGENTSERVICE_574", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_574", ex));
             }
         }
 

@@ -22,6 +22,9 @@ using Lannoto.Services.Agent.Interface;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
+using BackupSchedule = Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using ScheduleType = Lannoto.Vmb.SharedContracts.Data.Config.ScheduleType;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -352,11 +355,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 HostOperatingSystemType operatingSystemType = providerFactory.AgentEnvironmentProvider.GetOperatingSystem();
                 // Auto host setup applies only to these Windows Server versions; every other OS
                 // takes the final else branch.
-                if (operatingSystemType == HostOperatingSystemType.Windows2008R2 ||
-                    operatingSystemType == HostOperatingSystemType.Windows2012 ||
-                    operatingSystemType == HostOperatingSystemType.Windows2012R2 ||
-                    operatingSystemType == HostOperatingSystemType.Windows2016 ||
-                    operatingSystemType == HostOperatingSystemType.Windows2019)
+                if (operatingSystemType == HostOperatingSystemType.WindowsServer2008R2 ||
+                    operatingSystemType == HostOperatingSystemType.WindowsServer2012 ||
+                    operatingSystemType == HostOperatingSystemType.WindowsServer2012R2 ||
+                    operatingSystemType == HostOperatingSystemType.WindowsServer2016 ||
+                    operatingSystemType == HostOperatingSystemType.WindowsServer2019)
                 {
                     //get if host has already been created
                     bool alreadyCreated;
@@ -401,7 +404,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                                     //re-authenticate local host
                                     string newToken;
                                     ServiceReturn result = Authenticate(restoreLocalHost, out newToken);
-                                    if (result.ReturnResult == ServiceReturnResult.SUCCESS)
+                                    if (result.ReturnResult == ServiceReturnResult.Success)
                                     {
                                         logProvider.Trace(logProvider.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name),
                                             $"The Local Host has been reauthenticated");
@@ -458,7 +461,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             {
                                 using (IConfigUow uow = providerFactory.Config.GetConfigUow(true))
                                 {
-                                    List<BackupAgent> backupAgents = uow.BackupAgents.Get();
+                                    List<Contracts.Data.Config.BackupAgent> backupAgents = uow.BackupAgents.Get();
 
                                     // The loop stops once any backup agent reports Pending. A
                                     // database error also stops it, without sleeping, because it
@@ -532,8 +535,8 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 logProvider.Trace(logProvider.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name),
                     $"Checking if VMware hosts are managed already.");
 
-                List<BackupAgent> backupAgents = uow.BackupAgents.GetByAddress("LOCALHOST");
-                foreach (HostBase vmwareHost in uow.Hosts.GetHostDetailsOnly(HostType.VMwareHost, false, false).Where(vmware => string.IsNullOrEmpty(vmware.ManagedByBackupAgentId)))
+                List<Contracts.Data.Config.BackupAgent> backupAgents = uow.BackupAgents.GetByAddress("LOCALHOST");
+                foreach (HostBase vmwareHost in uow.Hosts.GetHostDetailsOnly(HostType.VmWare, false, false).Where(vmware => string.IsNullOrEmpty(vmware.ManagedByBackupAgentId)))
                 {
                     logProvider.Trace(logProvider.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name),
                         $"Setting Vmware host {vmwareHost.ID} managed by backup agent id.");

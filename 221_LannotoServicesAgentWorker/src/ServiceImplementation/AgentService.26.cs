@@ -10,6 +10,7 @@ using Lannoto.Base;
 using Lannoto.Base.Drives;
 using Lannoto.Base.IO;
 using Lannoto.Base.Utilities;
+using Lannoto.Base.Utilities.Registry;
 using Lannoto.Common.Core;
 using Lannoto.Contracts;
 using Lannoto.Contracts.Data.Callbacks;
@@ -35,6 +36,8 @@ using System.Net.WebSockets;
 using Microsoft.Win32;
 using Lannoto.Constants;
 using Lannoto.Contracts.Data.Licensing;
+using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails;
+using ProductPollingActionType = Lannoto.Vmb.SharedContracts.Data.Licensing.ProductPollingActionType;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -167,7 +170,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     // every write that follows, so cluster peers are never saved on their own.
                     mainHostCheck = true;
                     string token;
-                    if (Authenticate(localHyperVHost, out token).ReturnResult == ServiceReturnResult.Successful)
+                    if (Authenticate(localHyperVHost, out token).ReturnResult == ServiceReturnResult.Success)
                     {
                         hostDei.AuthenticationToken = token;
                     }
@@ -211,7 +214,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             {
                                 logProvider.Trace(logProvider.GetTypeMethodLabel(this.GetType().ToString(), MethodInfo.GetCurrentMethod().Name), "Created host " + dei.Id + " is a remote host. Adding backup agent");
 
-                                var backupAgentDei = new BackupAgent
+                                var backupAgentDei = new Contracts.Data.Config.BackupAgent
                                 {
                                     Address = dei.HostAddress,
                                     Port = Lannoto.Vmb.SharedContracts.Constants.Ports.BackupAgent.V9DefaultPort,
@@ -239,7 +242,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                                     // as an empty string.
                                     var providerToken = providerFactory.WindowsConnectionProvider.GetAuthenticationTokenFromDisk();
 
-                                    backupAgentDei = new BackupAgent
+                                    backupAgentDei = new Contracts.Data.Config.BackupAgent
                                     {
                                         Address = dei.HostAddress,
                                         Port = Lannoto.Vmb.SharedContracts.Constants.Ports.BackupAgent.V9DefaultPort,
@@ -377,7 +380,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             uow.Hosts.SetLicense(hostToBeLicensed.ID, licenseDetails.LicenseKey);
 
             // A null or empty host hardware id is sent as an empty string.
-            providerFactory.LicensingProvider.SafeActivateLicenseKeyAsync(ProductPollingActionType.Activate, downloadId, (int)hostToBeLicensed.HostType, agentProductVersion, licenseDetails.LicenseKey, hardwareId, string.IsNullOrEmpty(hostToBeLicensed.HardwareId) ? "" : hostToBeLicensed.HardwareId);
+            providerFactory.LicensingProvider.SafeActivateLicenseKeyAsync(ProductPollingActionType.Activation, downloadId, (int)hostToBeLicensed.HostType, agentProductVersion, licenseDetails.LicenseKey, hardwareId, string.IsNullOrEmpty(hostToBeLicensed.HardwareId) ? "" : hostToBeLicensed.HardwareId);
         }
 
         private void EnableNotifications()
@@ -494,7 +497,7 @@ logProvider.GetTypeMethodLabel(GetType().ToString(), MethodInfo.GetCurrentMethod
                     RegistryUtilities.SetHklmRegistryKey(@"SOFTWARE\Vellarel\VellarelBackup\AgentDetails", "agentId", hardwareId, logProvider);
                     // This activation call uses an empty licence key. It relies on downloadId, so
                     // SetDownloadId needs to run first for the id to be included.
-                    providerFactory.LicensingProvider.SafeActivateLicenseKeyAsync(ProductPollingActionType.Activate, downloadId, 3, agentProductVersion, "", hardwareId, "AHB");
+                    providerFactory.LicensingProvider.SafeActivateLicenseKeyAsync(ProductPollingActionType.Activation, downloadId, 3, agentProductVersion, "", hardwareId, "AHB");
                 }
             }
             catch (Exception ex)

@@ -60,7 +60,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                 var checkForUpdatesCatalog = manualCall;
                 List<LicenseDetails> licenses = null;
                 IEnumerable<string> hostOperatingSystemTypes = null;
-                using (var configUow = providerFactory.Config.GetConfigUow(readOnly: true)) {
+                using (var configUow = providerFactory.Config.GetConfigUow(readonlyMode: true)) {
                     var checkForUpdates = configUow.Globals.GetState(Globals.ProductUpdate_CheckForFuture);
                     // When set, the interval between catalog queries is 7 days. Otherwise it is 1
                     // day.
@@ -95,7 +95,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                                 // A result of 1 means the stored latest version is newer than this
                                 // agent.
                                 if (VersionComparing.CompareTwoClientVersions(agentProductVersion, checkForUpdateResult.LatestProductVersion) == 1) {
-                                    this.providerFactory.CallbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.UpdateReminder, checkForUpdateResult), true);
+                                    this.providerFactory.CallbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.UpdateAvailable, checkForUpdateResult), true);
                                 }
                             }
                         }
@@ -120,7 +120,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                         // means the comparison failed. On 0 the stored result is kept as is.
                         var result = VersionComparing.CompareTwoClientVersions(agentProductVersion, checkForUpdateResult.LatestProductVersion);
 
-                        using (var configUow = providerFactory.Config.GetConfigUow(readOnly: false)) {
+                        using (var configUow = providerFactory.Config.GetConfigUow(readonlyMode: false)) {
                             if (result == 1) {
                                 configUow.Globals.Set(new Global {
                                     Key = Globals.ProductUpdate_CheckResult,
@@ -128,7 +128,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                                 });
 
                                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"There is an update available. Latest Version is: {checkForUpdateResult.LatestProductVersion} while current version is: {agentProductVersion}. Adding Callback");
-                                this.providerFactory.CallbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.UpdateReminder, checkForUpdateResult), true);
+                                this.providerFactory.CallbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.UpdateAvailable, checkForUpdateResult), true);
                             } else if (result == -1) {
                                 // Clears the cached result so the non-querying path stops
                                 // replaying an outdated reminder.
@@ -164,7 +164,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                     return;
                 }
 
-                using (var configUow = this.providerFactory.Config.GetConfigUow(readOnly: false)) {
+                using (var configUow = this.providerFactory.Config.GetConfigUow(readonlyMode: false)) {
                     try {
                         var lastCheckedDate = configUow.Globals.GetDate(nameof(VmbProductUpdate.ProductUpdate_LastLicenseCheckedDate));
                         if (!lastCheckedDate.HasValue || DateTime.Now.Subtract(lastCheckedDate.Value).TotalDays >= 7) {
@@ -244,7 +244,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                     ConnectionMapper.IsLocalConnection(connection) &&
                     !connection.Password.Equals(authenticationTokenToSend)) {
                     // Fix the backup agent token first.
-                    using (var configUow = this.configProvider.GetConfigUow(readOnly: false)) {
+                    using (var configUow = this.configProvider.GetConfigUow(readonlyMode: false)) {
                         // A local connection whose stored password is empty or differs from the
                         // disk token gets the disk token written to config.
                         configUow.BackupAgents.SetAuthenticationToken(
@@ -262,7 +262,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                 // A connection with no password, or a non-local one already marked as having an
                 // invalid token, is rebuilt from the credentials saved by the installer.
                 if (string.IsNullOrWhiteSpace(connection?.Password) ||
-                    (!ConnectionMapper.IsLocalConnection(connection) && backupAgent.ConnectionStatus == BackupAgentConnectionStatus.InvalidAuthenticationToken)) {
+                    (!ConnectionMapper.IsLocalConnection(connection) && backupAgent.ConnectionStatus == BackupAgentConnectionStatus.FailedAuthentication)) {
                     // Backup agent doesn't exist in connection manager. Attempt to add it with credentials from installer
                     var hostCredentials = this.providerFactory.BackupAgentInstallerProvider.UnprotectAndDeserializeHostCredentials();
 
@@ -270,7 +270,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                     // has to be edited by hand.
                     if (!hostCredentials.Any()) {
                         this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), "Failed to Retrieve Backup Agent ID: " + backupAgent.Id + " Connection Details. Manual connection edit needed");
-                        return BackupAgentConnectionStatus.InvalidAuthenticationToken;
+                        return BackupAgentConnectionStatus.FailedAuthentication;
                     }
 
                     // Credentials are matched to this agent by connection ID.
@@ -288,9 +288,9 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                             b => { authenticateResult = b.Authenticate(connection); });
 
                         if (authenticateResult != null &&
-                            authenticateResult.ReturnResult == ServiceReturnResult.Successful &&
+                            authenticateResult.ReturnResult == ServiceReturnResult.Success &&
                             !string.IsNullOrWhiteSpace(returnbackupAgentToken)) {
-                            using (var configUow = this.providerFactory.Config.GetConfigUow(readOnly: false)) {
+                            using (var configUow = this.providerFactory.Config.GetConfigUow(readonlyMode: false)) {
                                 configUow.BackupAgents.SetAuthenticationToken(
                                     backupAgent.Id,
                                     returnbackupAgentToken);
@@ -301,7 +301,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                         }
                     } else {
                         this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), "Failed to Retrieve Backup Agent ID: " + backupAgent.Id + " Connection Details.");
-                        return BackupAgentConnectionStatus.InvalidAuthenticationToken;
+                        return BackupAgentConnectionStatus.FailedAuthentication;
                     }
                 }
 
@@ -313,15 +313,15 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
 
                 // The stored status is written only when it changes to Successful. Failures are
                 // returned to the caller, which persists them.
-                if (testConnectionTwoWayReturn.ReturnResult == ServiceReturnResult.Successful) {
-                    if (backupAgent.ConnectionStatus != BackupAgentConnectionStatus.Successful) {
-                        using (var configUow = this.providerFactory.Config.GetConfigUow(readOnly: false)) {
+                if (testConnectionTwoWayReturn.ReturnResult == ServiceReturnResult.Success) {
+                    if (backupAgent.ConnectionStatus != BackupAgentConnectionStatus.Success) {
+                        using (var configUow = this.providerFactory.Config.GetConfigUow(readonlyMode: false)) {
                             configUow.BackupAgents.SetConnectionStatus(backupAgent.Id,
-                                BackupAgentConnectionStatus.Successful);
+                                BackupAgentConnectionStatus.Success);
                             configUow.SaveChanges();
                         }
                         // This updates the caller's object so the caller can see the change.
-                        backupAgent.ConnectionStatus = BackupAgentConnectionStatus.Successful;
+                        backupAgent.ConnectionStatus = BackupAgentConnectionStatus.Success;
                     }
                     this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), "Vellarel Backup Agent Connection " + connection.ServerAddress + ":" + connection.ServerPort + " - Successful.");
                 } else {
@@ -333,10 +333,10 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
             } catch (AlreadyManagedException ex) {
                 this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(this.typeName, MethodBase.GetCurrentMethod().Name), ex);
                 // Reported as managed by another agent, not as a general failure.
-                return BackupAgentConnectionStatus.BackedUpByAnotherAgent;
+                return BackupAgentConnectionStatus.AlreadyManaged;
             } catch (Exception ex) {
                 this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(this.typeName, MethodBase.GetCurrentMethod().Name), ex);
-                return BackupAgentConnectionStatus.GeneralFailure;
+                return BackupAgentConnectionStatus.Failed;
             }
         }
 
@@ -376,7 +376,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                 }
 
                 List<Lannoto.Contracts.Data.Config.BackupAgent> backupAgents;
-                using (var configUow = this.providerFactory.Config.GetConfigUow(readOnly: true)) {
+                using (var configUow = this.providerFactory.Config.GetConfigUow(readonlyMode: true)) {
                     backupAgents = configUow.BackupAgents.Get();
                 }
 
@@ -389,7 +389,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                         // An agent saved as Successful gets a direct status check first. If that
                         // check reports a worse status, the agent falls through to the repair step
                         // in the same pass.
-                        if (backupAgent.ConnectionStatus == BackupAgentConnectionStatus.Successful) {
+                        if (backupAgent.ConnectionStatus == BackupAgentConnectionStatus.Success) {
                             this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), "Backup Agent Id " + backupAgent.Id + " has a saved successful status");
                             var testResult = this.providerFactory.WindowsConnectionProvider.TestBackupAgentConnectionStatus(backupAgent.Id);
 
@@ -402,13 +402,13 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                             UpsertBackupAgentStatus(backupAgentConnectionStatuses, backupAgent.Id, testResult);
                         }
 
-                        if (backupAgent.ConnectionStatus != BackupAgentConnectionStatus.Successful) {
+                        if (backupAgent.ConnectionStatus != BackupAgentConnectionStatus.Success) {
                             var oldStatus = backupAgent.ConnectionStatus;
                             this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), $"Backup Agent Id {backupAgent.Id} is set to {backupAgent.ConnectionStatus}. Trying to repair.");
                             var newStatus = this.TestBackupAgentConnectionTwoWay(this.backupAgentProxyHelper, backupAgent, authenticationToken);
 
                             //on success 
-                            if (newStatus == BackupAgentConnectionStatus.Successful) {
+                            if (newStatus == BackupAgentConnectionStatus.Success) {
                                 // Only agents that this pass brings to Successful are queued for a
                                 // configuration sync.
                                 updatedConnIds.Add(backupAgent.Id);
@@ -435,12 +435,12 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                         // Check if Local BE Agent - Possibility that Windows Credential manager store has been reset.
                         // Attempt to restore Authentication token from token file based on install credentials.
                         var newStatus = this.TestBackupAgentConnectionTwoWay(this.backupAgentProxyHelper, backupAgent, authenticationToken);
-                        if (newStatus == BackupAgentConnectionStatus.Successful) {
+                        if (newStatus == BackupAgentConnectionStatus.Success) {
                             this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(this.typeName, MethodBase.GetCurrentMethod().Name), "Backup Agent Failed Authentication & repaired", ex);
 
-                            if (backupAgent.ConnectionStatus != BackupAgentConnectionStatus.Successful) {
+                            if (backupAgent.ConnectionStatus != BackupAgentConnectionStatus.Success) {
                                 UpsertConnectionStatusToUpdate(connStatusToUpdate,
-                                    backupAgent.Id, BackupAgentConnectionStatus.Successful);
+                                    backupAgent.Id, BackupAgentConnectionStatus.Success);
                             }
 
                             UpsertBackupAgentStatus(
@@ -448,19 +448,19 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                                 backupAgent.Id,
                                 new BackupAgentTestConnectionResult(
                                     this.agentProductVersion,
-                                    BackupAgentConnectionStatus.Successful));
+                                    BackupAgentConnectionStatus.Success));
                         } else {
                             this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(this.typeName, MethodBase.GetCurrentMethod().Name), "Backup Agent Failed Authentication", ex);
 
                             if (backupAgent.ConnectionStatus !=
-                                BackupAgentConnectionStatus.InvalidAuthenticationToken) {
+                                BackupAgentConnectionStatus.FailedAuthentication) {
                                 UpsertConnectionStatusToUpdate(
                                     connStatusToUpdate,
                                     backupAgent.Id,
-                                    BackupAgentConnectionStatus.InvalidAuthenticationToken);
+                                    BackupAgentConnectionStatus.FailedAuthentication);
                             }
 
-                            UpsertBackupAgentStatus(backupAgentConnectionStatuses, backupAgent.Id, new BackupAgentTestConnectionResult(this.agentProductVersion, BackupAgentConnectionStatus.InvalidAuthenticationToken));
+                            UpsertBackupAgentStatus(backupAgentConnectionStatuses, backupAgent.Id, new BackupAgentTestConnectionResult(this.agentProductVersion, BackupAgentConnectionStatus.FailedAuthentication));
                         }
                     } catch (CommunicationException ex) {
                         // Any other communication error is only logged when it matches this text.
@@ -470,8 +470,8 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                         }
                     } catch (AlreadyManagedException ex) {
                         this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(this.typeName, MethodBase.GetCurrentMethod().Name), ex);
-                        UpsertConnectionStatusToUpdate(connStatusToUpdate, backupAgent.Id, BackupAgentConnectionStatus.BackedUpByAnotherAgent);
-                        UpsertBackupAgentStatus(backupAgentConnectionStatuses, backupAgent.Id, new BackupAgentTestConnectionResult(this.agentProductVersion, BackupAgentConnectionStatus.BackedUpByAnotherAgent));
+                        UpsertConnectionStatusToUpdate(connStatusToUpdate, backupAgent.Id, BackupAgentConnectionStatus.AlreadyManaged);
+                        UpsertBackupAgentStatus(backupAgentConnectionStatuses, backupAgent.Id, new BackupAgentTestConnectionResult(this.agentProductVersion, BackupAgentConnectionStatus.AlreadyManaged));
                     } catch (Exception ex) {
                         this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(this.typeName, MethodBase.GetCurrentMethod().Name), ex);
                     }
@@ -480,7 +480,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                 // All changes are written in one unit of work after the loop, so a failure on one
                 // agent does not block saving the others.
                 if (connStatusToUpdate.Count > 0) {
-                    using (var configUow = this.providerFactory.Config.GetConfigUow(readOnly: false)) {
+                    using (var configUow = this.providerFactory.Config.GetConfigUow(readonlyMode: false)) {
                         foreach (var status in connStatusToUpdate) {
                             configUow.BackupAgents.SetConnectionStatus(status.Key, status.Value);
                         }

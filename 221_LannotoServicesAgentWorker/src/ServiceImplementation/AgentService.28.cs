@@ -28,7 +28,7 @@ using Lannoto.Contracts.Data.Charts;
 using Lannoto.Contracts.Data.Replication;
 using Lannoto.Contracts.Data.Vmware;
 using Lannoto.Resources.Strings;
-using Lannoto.Providers.Config.Helpers.Schema;
+using static Lannoto.Providers.Config.Helpers.Schema;
 using Lannoto.Providers.Proxmox;
 using Lannoto.Store.Contracts;
 using Castle.Core.Internal;
@@ -38,6 +38,12 @@ using Lannoto.Contracts.Data.HostManagement;
 using Renci.SshNet;
 using Host = Lannoto.Providers.Config.Helpers.Schema.Host;
 using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
+using FailedHostConnectionReason = Lannoto.Vmb.SharedContracts.Data.HostManagement.FailedHostConnectionReason;
+using Job = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
+using JobSubOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobSubOperationType;
+using JobType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobType;
+using TriggerType = Lannoto.Vmb.SharedContracts.Data.Jobs.TriggerType;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -60,8 +66,8 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 var hostAccessibilityStatus = HostConnectionMapper.ToHostConnectionReason(backupAgentConnectionStatus.BackupAgentConnectionStatus, VersionComparing.CompareTwoClientVersions(agentProductVersion, backupAgentConnectionStatus.ProtocolVersion));
                 // A local host whose agent result is anything but Success is always reported as
                 // Unreachable, whatever the mapped reason was.
-                if (host.IsLocalHost() && hostAccessibilityStatus != HostAccessibilityStatus.Success)
-                    hostAccessibilityStatus = HostAccessibilityStatus.Unreachable;
+                if (host.IsLocalHost() && hostAccessibilityStatus != HostAccessibilityStatus.Connected)
+                    hostAccessibilityStatus = HostAccessibilityStatus.Disconnected;
                 logProvider.Trace(logProvider.GetTypeMethodLabel(typeName, MethodBase.GetCurrentMethod().Name), $"Host {host.ID} setting his status to {hostAccessibilityStatus}. Backup Agent {backupAgentConnectionStatus.BackupAgentConnectionStatus}. Version: {backupAgentConnectionStatus.ProtocolVersion}");
                 // Only the first status seen for a host id (compared case-insensitively) is kept
                 // in hostStatusPairs.
@@ -78,7 +84,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     
                 if (host.HostAccessibiltyStatus != hostAccessibilityStatus)
                 {
-                    if (hostAccessibilityStatus == HostAccessibilityStatus.Success && !host.IsLocalHost())
+                    if (hostAccessibilityStatus == HostAccessibilityStatus.Connected && !host.IsLocalHost())
                     {
                         machineName = providerFactory.GetHyperVRemoteEnvironmentProvider(logProvider).GetHostName(host);
                     }
@@ -121,7 +127,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // one.
                 var hostAccessibilityStatus = Lannoto.Vmb.SharedContracts.Data.Config.Host.MapFailedHostConnectionReasonToAccessibilityStatus(hostConnectionResponse.FailedHostConnectionReason);
                 if (!hostStatusPairs.Any(x => x.Key.ID.Equals(host.ID, StringComparison.OrdinalIgnoreCase))) hostStatusPairs.Add(host, hostAccessibilityStatus);
-                if (hostAccessibilityStatus == HostAccessibilityStatus.Success && !string.IsNullOrWhiteSpace(hostConnectionResponse.MachineName) && !string.Equals(hostConnectionResponse.MachineName, host.HostName))
+                if (hostAccessibilityStatus == HostAccessibilityStatus.Connected && !string.IsNullOrWhiteSpace(hostConnectionResponse.MachineName) && !string.Equals(hostConnectionResponse.MachineName, host.HostName))
                 {
                     if (!hostUpdates.ContainsKey(host.ID)) hostUpdates.Add(host.ID, new Dictionary<string, object>());
                     hostUpdates[host.ID].Add(Host.HostName.Name, hostConnectionResponse.MachineName);
@@ -163,9 +169,9 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             
             var hostAccessibilityStatus = backupAgentResult[host.ManagedByBackupAgentId].BackupAgentConnectionStatus == BackupAgentConnectionStatus.NotCovered
                 ? HostAccessibilityStatus.NotManagedByUserAgent
-                : HostAccessibilityStatus.Success;
+                : HostAccessibilityStatus.Connected;
 
-            if (hostAccessibilityStatus == HostAccessibilityStatus.Success) 
+            if (hostAccessibilityStatus == HostAccessibilityStatus.Connected) 
             {
                 var typeOfConnectionToTest = ConnectionsToTest.None;
                 // The management server connection is tested only when the host is flagged to use
@@ -182,7 +188,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     case FailedHostConnectionReason.FailedHostConnection:
                     case FailedHostConnectionReason.DomainInvalid:
                     case FailedHostConnectionReason.ManagementServerHostAccessibilityStatusCodeNotFound:
-                        hostAccessibilityStatus = HostAccessibilityStatus.Unreachable;
+                        hostAccessibilityStatus = HostAccessibilityStatus.Disconnected;
                         break;
                     case FailedHostConnectionReason.FailedManagementConnection:
                         hostAccessibilityStatus = HostAccessibilityStatus.ManagementServerUnreachable;
@@ -224,9 +230,9 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             
             var hostAccessibilityStatus = backupAgentResult[host.ManagedByBackupAgentId].BackupAgentConnectionStatus == BackupAgentConnectionStatus.NotCovered
                 ? HostAccessibilityStatus.NotManagedByUserAgent
-                : HostAccessibilityStatus.Success;
+                : HostAccessibilityStatus.Connected;
 
-            if (hostAccessibilityStatus == HostAccessibilityStatus.Success) 
+            if (hostAccessibilityStatus == HostAccessibilityStatus.Connected) 
             {
                 var typeOfConnectionToTest = ConnectionsToTest.None;
                 if (host.UseManagementServerConnection) typeOfConnectionToTest = ConnectionsToTest.ManagementServer;
@@ -263,14 +269,14 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     case FailedHostConnectionReason.ManagementServerHostAccessibilityStatusCodeNotFound:
                     case FailedHostConnectionReason.UnsupportedCharset:
                     case FailedHostConnectionReason.UnsupportedOperatingSystem:
-                        hostAccessibilityStatus = HostAccessibilityStatus.Unreachable;
+                        hostAccessibilityStatus = HostAccessibilityStatus.Disconnected;
                         break;
                     // semi fail
                     case FailedHostConnectionReason.FailedWmiConnection:
                         hostAccessibilityStatus = HostAccessibilityStatus.ErrorCredentials;
                         break;
                     case FailedHostConnectionReason.None:
-                        hostAccessibilityStatus = HostAccessibilityStatus.Success;
+                        hostAccessibilityStatus = HostAccessibilityStatus.Connected;
                         break;
                     default:
                         hostAccessibilityStatus = HostAccessibilityStatus.Unknown;
@@ -361,7 +367,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         var jobType = new JobType()
                         {
                             OperationType = JobOperationType.Backup,
-                            SubOperationType = JobSubOperationType.Standard,
+                            SubOperationType = JobSubOperationType.None,
                         };
 
                         tagJobs.Add(new TaggedJob<int>(new Job()

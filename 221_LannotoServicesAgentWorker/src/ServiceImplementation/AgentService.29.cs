@@ -42,6 +42,10 @@ using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using HostOperatingSystemType = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType;
+using BackupSchedule = Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule;
+using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using Globals = Lannoto.Resources.Strings.Globals;
 
 // ReSharper disable ArgumentsStyleLiteral
 
@@ -92,7 +96,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     return env.GetOperatingSystem(out _, Providers.Ssh.SshCommandProfile.ReasonableSync);
                 }
 
-                return HostOperatingSystemType.None;
+                return HostOperatingSystemType.Unknown;
             }
             catch (Exception e)
             {
@@ -148,7 +152,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         var localHostOsType = localHost.HostOperatingSystemType;
                         // The OS is only probed when the stored value is None. A failed probe
                         // returns the stored None, and that value is then written back unchanged.
-                        if (localHost.HostOperatingSystemType == HostOperatingSystemType.None)
+                        if (localHost.HostOperatingSystemType == HostOperatingSystemType.Unknown)
                         {
                             localHostOsType = GetHostOsVersion(localHost);
                         }
@@ -583,7 +587,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                         foreach (var license in licenses)
                         {
-                            license.Type = LicenseType.PerpetualLicenseKey;
+                            license.Type = LicenseType.Perpetual;
                         }
 
                         foreach (var license in licenses)

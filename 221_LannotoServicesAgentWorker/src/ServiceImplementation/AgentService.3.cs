@@ -174,7 +174,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Failure, new Exception("ALTERR_AGENTSERVICE_032", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_032", ex));
             }
         }
 
@@ -250,7 +250,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Failure, new Exception("ALTERR_AGENTSERVICE_033", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_033", ex));
             }
         }
 
@@ -276,7 +276,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Failure, new Exception("ALTERR_AGENTSERVICE_033", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_033", ex));
             }
         }
 
@@ -343,7 +343,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Failure, new Exception("ALTERR_AGENTSERVICE_034", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_034", ex));
             }
         }
 
@@ -362,7 +362,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			}
 			catch (Exception ex)
 			{
-				return Response.Map(ServiceReturnResult.Failure, new Exception("ALTERR_AGENTSERVICE_035", ex));
+				return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_035", ex));
 			}
 		}        
 
@@ -414,10 +414,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			}
 			catch(Exception ex)
 			{
-				return Response.Map(ServiceReturnResult.Failure, new Exception("ALTERR_AGENTSERVICE_036", ex));
+				return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_036", ex));
 			}
 		}
 
+#if CALLBACK_POLL_CURSOR // left out of this build: nothing calls it, and the history operations it writes through (IProviderFactory.HistoryOperations, CallbackPollCursor) are in no part
         public ServiceReturn ConfigCallbackUpdateStatusCursor(int value, CallbackPollCursor cursor)
         {
             try
@@ -427,8 +428,9 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Failure, new Exception("ALTERR_AGENTSERVICE_037", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_037", ex));
             }
         }
+#endif
     }
 }

@@ -44,6 +44,9 @@ using Lannoto.Providers.PathBuilders;
 using Exception = System.Exception;
 using IPAddress = System.Net.IPAddress;
 using VmbShared = Lannoto.Vmb.SharedContracts;
+using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails;
+using LicenseType = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseType;
+using SubscriptionStatus = Lannoto.Vmb.SharedContracts.Data.Licensing.SubscriptionStatus;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -321,7 +324,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 if (FileOp.Exists(providerFactory.ProfileFolderProvider.CmcSubAgentUpgradePath))
                 {
                     FileOp.SafeDelete(providerFactory.ProfileFolderProvider.CmcSubAgentUpgradePath);
-                    providerFactory.MspProvider.SendInstallationStatus(WelleRix.Contracts.Dto.Enums.Common.InstallationStatus.Updated);
+                    providerFactory.MspProvider.SendInstallationStatus(WelleRix.Contracts.Dto.Enums.Common.InstallationStatus.Installed);
                 }
                 HashSet<string> hyperVhosts;
                 HashSet<VmbShared.Data.Config.HostBase> proxmoxHosts;
@@ -402,7 +405,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     FileOp.SafeDelete(providerFactory.ProfileFolderProvider.CmcInstallerRolledBackPath);
                     logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodInfo.GetCurrentMethod().Name), "VM Backup Installation Updated Rolledback. Sending Rolledback instruction");
-                    providerFactory.MspProvider.SendInstallationStatus(WelleRix.Contracts.Dto.Enums.Common.InstallationStatus.RolledBack);
+                    providerFactory.MspProvider.SendInstallationStatus(WelleRix.Contracts.Dto.Enums.Common.InstallationStatus.Rolledback);
                 }
             }
             catch (Exception ex)
@@ -472,7 +475,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     try
                     {
                         var syncResult = HandleSubscriptionLicenseSync(license.LicenseKey, license.Deleted, false);
-                        if (syncResult.SubscriptionStatus == SubscriptionStatus.Suspended && syncResult.OversubscribedVMs > 0)
+                        if (syncResult.SubscriptionStatus == SubscriptionStatus.SuspendedDueToGracePeriodExceeded && syncResult.OversubscribedVMs > 0)
                         {
                             using (var configUow = providerFactory.Config.GetConfigUow(false))
                             {

@@ -41,6 +41,13 @@ using Lannoto.Services.BackupAgent.Interface;
 using Owin;
 using ServiceReturn = Lannoto.Contracts.Data.Services.ServiceReturn;
 using Microsoft.Owin.Hosting;
+using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails;
+using LicenseKeyEdition = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseKeyEdition;
+using LicenseType = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseType;
+using UserAccountCredential = Lannoto.Vmb.SharedContracts.Data.Config.UserAccountCredential;
+using HypervisorType = Lannoto.Contracts.Data.Licensing.HypervisorType;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using LicensKeyStatus = Lannoto.Contracts.Data.Licensing.LicensKeyStatus;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -193,7 +200,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     // to the server. Deactivating a license here therefore keeps it out of later
                     // checks.
                     licensesToProcess = BlackListMap(licenses.Where(x =>
-                        x.Edition != LicenseKeyEdition.eEditionNone && x.Deactivated == false));
+                        x.Edition != LicenseKeyEdition.None && x.Deactivated == false));
 
                     if (licensesToProcess.Any())
                     {
@@ -377,7 +384,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // the loop. Agents later in the list are not updated in this run, and the
                 // exception reaches the catch in CheckAllowedOsVersions.
                 if (result == null ||
-                    result.ReturnResult != ServiceReturnResult.ALTERR_NONE)
+                    result.ReturnResult != ServiceReturnResult.Success)
                 {
                     throw new Exception("ALTERR_AGENTSERVICE_375|^|" + result?.ReturnResult);
                 }

@@ -35,6 +35,9 @@ using Lannoto.Services.Agent.Interface;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using ClusterVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.ClusterVmIdentifier;
+using CannotUseLicenseKeyReason = Lannoto.Vmb.SharedContracts.Data.Licensing.CannotUseLicenseKeyReason;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using LicenseKeyEdition = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseKeyEdition;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -73,7 +76,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             out var cantUseLicenseReason).ReturnResult == ServiceReturnResult.Success && licenseResponse != null)
                     {
                         //only SerialNumber or VMB license keys (any edition) are checked against sma subscriptions
-                        if ((!licenseResponse.Spla && !licenseResponse.Spla2) && (licenseResponse.Edition == LicenseKeyEdition.Server || licenseResponse.Edition == LicenseKeyEdition.Ultimate || licenseResponse.Edition == LicenseKeyEdition.Hyperv))
+                        if ((!licenseResponse.Spla && !licenseResponse.Spla2) && (licenseResponse.Edition == LicenseKeyEdition.Server || licenseResponse.Edition == LicenseKeyEdition.Ultimate || licenseResponse.Edition == LicenseKeyEdition.IndependentHyperV))
                         {
                             // Hosts that share a licence key are grouped, so each key is sent to
                             // the subscription check only once.
@@ -220,7 +223,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                 // The callback is queued even when no key needed the subscription check, so SPLA,
                 // trial, starter and failed hosts are still reported.
-                providerFactory.CallbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.SmaStatusUpdate, response), true);
+                providerFactory.CallbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.SmaStatusCallback, response), true);
             }
             catch (Exception exc)
             {
@@ -352,11 +355,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (DiscoveryAlreadyInProgressException dalip)
             {
-                return Response.Map(ServiceReturnResult.BusinessException, new Exception("ALTERR_AGENTSERVICE_606", dalip));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_606", dalip));
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.BusinessException, new Exception("ALTERR_AGENTSERVICE_172", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_172", ex));
             }
         }
 
@@ -383,7 +386,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception e)
             {
-                return Response.Map(ServiceReturnResult.BusinessException, new Exception("ALTERR_AGENTSERVICE_443", e));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_443", e));
             }
         }
 
@@ -410,7 +413,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
         /// These statics are shared by all instances, and testEncryptionKeyRateCount must only be
         /// read or changed under testEncryptionKeyRateSyncRoot.
         /// </summary>
-        private static (DateTime LastDateChecked, int Count) testEncryptionKeyRateCount = (DateTime.Now, 0);
+        private static (DateTime validUntil, int counter) testEncryptionKeyRateCount = (DateTime.Now, 0);
         private static readonly object ConnectivityTestLock = new object();
 
         #endregion
@@ -428,7 +431,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 newSubscriptionLicenseCheckTimer.Stop();
                 // An empty key and zero VMs ask the licensing provider for any new subscription
                 // licence, not for a particular key.
-                newSubscriptionLicense = providerFactory.LicensingProvider.ValidateSubscriptionLicense(new ValidateLicenseDetails() { LicenseKey = string.Empty, VMsBackedUp = 0, HypervisorType = HypervisorType.Unknown }, ref cannotUseLicenseKeyReason);
+                newSubscriptionLicense = providerFactory.LicensingProvider.ValidateSubscriptionLicense(new ValidateLicenseDetails() { LicenseKey = string.Empty, VMsBackedUp = 0, HypervisorType = HypervisorType.Unknown }, out cannotUseLicenseKeyReason);
                 if (newSubscriptionLicense != null && !string.IsNullOrEmpty(newSubscriptionLicense.LicenseKey))
                 {
                     logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"Found new subscription license with key '{newSubscriptionLicense.LicenseKey}'");

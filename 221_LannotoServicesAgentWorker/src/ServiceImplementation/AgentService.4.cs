@@ -16,6 +16,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
+using BackupLocationParentHost = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationParentHost;
+using LocalBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupLocation;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -405,7 +407,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 // Any failure before the save leaves the unit of work unsaved, and the caller gets
                 // a generic error code with the inner exception attached.
-                return Response.Map(ServiceReturnResult.ExceptionError, new Exception("ALTERR_AGENTSERVICE_042", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_042", ex));
             }
         }
 

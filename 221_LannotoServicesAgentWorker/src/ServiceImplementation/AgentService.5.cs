@@ -10,6 +10,8 @@ using Lannoto.Contracts.Interfaces.Security;
 using Lannoto.Contracts.Mappers.Service;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using BackupSchedule = Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
+using LocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -55,7 +57,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.ServiceException, new Exception("ALTERR_AGENTSERVICE_048", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_048", ex));
             }
         }
 
@@ -100,7 +102,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.ServiceException, new Exception("ALTERR_AGENTSERVICE_049", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_049", ex));
             }
         }
 
@@ -164,7 +166,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.ServiceException, new Exception("ALTERR_AGENTSERVICE_050", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_050", ex));
             }
         }
 
@@ -183,7 +185,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.ServiceException, new Exception("ALTERR_AGENTSERVICE_051", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_051", ex));
             }
         }
 
@@ -203,7 +205,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     testEncryptionKeyRateCount.counter++;
                     if(testEncryptionKeyRateCount.counter > 15)
                     {
-                        return Response.Map(ServiceReturnResult.ServiceException, new Exception("ALTERR_AGENTSERVICE_575", new Exception("Rate limit reached.")));
+                        return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_575", new Exception("Rate limit reached.")));
                     }
 
                     if (!string.IsNullOrEmpty(key))
@@ -224,7 +226,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.ServiceException, new Exception("ALTERR_AGENTSERVICE_575", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_575", ex));
             }
         }
 
@@ -240,7 +242,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                 if (!isChallengeValid)
                 {
-                    return Response.Map(ServiceReturnResult.FailReasonUserUnauthorized, new Exception("ALTERR_AGENTSERVICE_579"));
+                    return Response.Map(ServiceReturnResult.UserNotAllowed, new Exception("ALTERR_AGENTSERVICE_579"));
                 }
 
                 bool hasValidLocalCredentials = this.securityChallengeProvider.ValidateChallenge(securityChallengeCredentials, true);
@@ -256,7 +258,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.ServiceException, new Exception("ALTERR_AGENTSERVICE_580", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_580", ex));
             }
         }
 
@@ -272,7 +274,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                     if (!isChallengeValid)
                     {
-                        return Response.Map(ServiceReturnResult.FailReasonUserUnauthorized, new Exception("ALTERR_AGENTSERVICE_579"));
+                        return Response.Map(ServiceReturnResult.UserNotAllowed, new Exception("ALTERR_AGENTSERVICE_579"));
                     }
                 }
 
@@ -280,7 +282,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch(Exception ex)
             {
-                return Response.Map(ServiceReturnResult.ServiceException, new Exception("ALTERR_AGENTSERVICE_052", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_052", ex));
             }
         }
 
@@ -323,7 +325,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.ServiceException, new Exception("ALTERR_AGENTSERVICE_052", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_052", ex));
             }
         }
 
@@ -357,7 +359,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.ServiceException, new Exception("ALTERR_AGENTSERVICE_054", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_054", ex));
             }
         }
 
@@ -375,7 +377,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.ServiceException, new Exception("ALTERR_AGENTSERVICE_055", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_055", ex));
             }
         }
     }

@@ -78,7 +78,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 // The error code identifies this call in the failure response; the inner exception
                 // carries the actual cause.
-                return Response.Map(ServiceReturnResult.Failure, new Exception("ALTERR_AGENTSERVICE_056", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_056", ex));
             }
         }
 
@@ -107,7 +107,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Failure, new Exception("ALTERR_AGENTSERVICE_057", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_057", ex));
             }
         }
 
@@ -155,7 +155,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             catch (Exception ex)
             {
                 Tracer.Error(string.Empty, ex, this, nameof(ConfigBackupScheduleExists));
-                return Response.Map(ServiceReturnResult.Failure, new Exception("ALTERR_AGENTSERVICE_058", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_058", ex));
             }
         }
 
@@ -242,7 +242,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             catch (Exception ex)
             {
                 Tracer.Error("ALTERR_AGENTSERVICE_059", ex, this, nameof(ConfigUpdateBackupSchedules));
-                return Response.Map(ServiceReturnResult.Failure, new Exception("ALTERR_AGENTSERVICE_059", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_059", ex));
             }
         }
 
@@ -265,7 +265,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Failure, new Exception("ALTERR_AGENTSERVICE_061", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_061", ex));
             }
         }
 
@@ -288,7 +288,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Failure, new Exception("ALTERR_AGENTSERVICE_069", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_069", ex));
             }
         }
 
@@ -310,7 +310,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Failure, new Exception("ALTERR_AGENTSERVICE_070", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_070", ex));
             }
         }
 
@@ -332,7 +332,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Failure, new Exception("ALTERR_AGENTSERVICE_062", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_062", ex));
             }
         }
 
@@ -354,7 +354,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Failure, new Exception("ALTERR_AGENTSERVICE_063", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_063", ex));
             }
         }
 
@@ -372,7 +372,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Failure, new Exception("ALTERR_AGENTSERVICE_064", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_064", ex));
             }
         }
 
@@ -399,7 +399,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Failure, new Exception("ALTERR_AGENTSERVICE_065", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_065", ex));
             }
         }
 
@@ -427,7 +427,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Failure, new Exception("ALTERR_AGENTSERVICE_066", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_066", ex));
             }
         }
 
@@ -460,7 +460,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Failure, new Exception("ALTERR_AGENTSERVICE_067", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_067", ex));
             }
         }
 
@@ -480,7 +480,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Failure,
+                return Response.Map(ServiceReturnResult.Error,
                     new Exception("ALTERR_AGENTSERVICE_442", ex));
             }
         }
@@ -499,7 +499,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Failure,
+                return Response.Map(ServiceReturnResult.Error,
                     new Exception("ALTERR_AGENTSERVICE_451", ex));
             }
         }
@@ -518,7 +518,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map<bool>(ServiceReturnResult.Failure,
+                return Response.Map<bool>(ServiceReturnResult.Error,
                     new Exception("ALTERR_AGENTSERVICE_051", ex));
             }
         }
@@ -544,7 +544,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Failure,
+                return Response.Map(ServiceReturnResult.Error,
                     new Exception("ALTERR_AGENTSERVICE_CONCURRENCY_453", ex));
             }
         }
@@ -570,7 +570,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Failure,
+                return Response.Map(ServiceReturnResult.Error,
                     new Exception("ALTERR_AGENTSERVICE_CONCURRENCY_455", ex));
             }
         }

@@ -48,7 +48,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                     if (!validateCredsRes)
                     {
                         logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Verification of the security challenge failed");
-                        return Lannoto.Contracts.Mappers.Service.Response.Map(ServiceReturnResult.FailedSecurityChallenge,
+                        return Lannoto.Contracts.Mappers.Service.Response.Map(ServiceReturnResult.SecurityChallengeFailed,
                             new Exception("ALTERR_AGENTSERVICE_579"), null);
                     }
                 }
@@ -107,11 +107,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                     // GFS archival and, offsite, not immutable.
                     onsiteRetention = retentions.FirstOrDefault(x => x.RetentionDays == 14
                         && x.IsPrimary
-                        && x.GfsArchivalPolicy == GfsArchivalPolicy.None);
+                        && x.GfsArchivalPolicy == GfsArchivalPolicy.Disabled);
                     offSiteRetention =
                         retentions.FirstOrDefault(x => x.RetentionDays == 14
                             && !x.IsPrimary
-                            && x.GfsArchivalPolicy == GfsArchivalPolicy.None && !x.IsImmutable);
+                            && x.GfsArchivalPolicy == GfsArchivalPolicy.Disabled && !x.IsImmutable);
                 }
 
                 var newRetentionPolicies = new List<Contracts.Data.Config.RetentionPolicy>();
@@ -191,7 +191,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
             catch (Exception ex)
             {
                 Tracer.Error("Exception", ex, this, MethodBase.GetCurrentMethod().Name);
-                return Lannoto.Contracts.Mappers.Service.Response.Map(ServiceReturnResult.InternalError,
+                return Lannoto.Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error,
                 new Exception("ALTERR_AGENTSERVICE_030", ex), null);
             }
 
@@ -379,7 +379,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
         /// <summary>
         /// Asks the remote backup agent to run a two-way connection test. Only a Connected status
         /// gives Success; a missing connection, a failed call, any other status or an exception all
-        /// give InternalError.
+        /// give Error.
         /// </summary>
         public Lannoto.Contracts.Data.Services.ServiceReturn TestBackupAgentConnection(string backupAgentId)
         {
@@ -389,7 +389,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                 if (connection == null)
                 {
                     logProvider.Trace(MethodInfo.GetCurrentMethod().Name, "Connection Details for Backup Agent Id " + backupAgentId + " is null.");
-                    return Lannoto.Contracts.Mappers.Service.Response.Map(ServiceReturnResult.InternalError);
+                    return Lannoto.Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error);
                 }
 
                 ServiceReturn<BackupAgentTestConnectionResult> response = null;
@@ -401,7 +401,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                     });
 
                 // response stays null if the proxy never runs the callback, which falls through to
-                // InternalError.
+                // Error.
                 if (response != null && response.ReturnResult == ServiceReturnResult.Success)
                 {
                     if (response.ReturnData.BackupAgentConnectionStatus == BackupAgentConnectionStatus.Connected)
@@ -419,7 +419,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, "An exception occurred while executing Local Sub Agent Restart logic", ex);
             }
 
-            return Lannoto.Contracts.Mappers.Service.Response.Map(ServiceReturnResult.InternalError);
+            return Lannoto.Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error);
         }
 
         /// <summary>
@@ -437,14 +437,14 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
 
                 if (hostConnectionResponse.FailedHostConnectionReason == FailedHostConnectionReason.AccessDenied)
                 {
-                    return new Lannoto.Contracts.Data.Services.ServiceReturn(ServiceReturnResult.ConnectionFailure);
+                    return new Lannoto.Contracts.Data.Services.ServiceReturn(ServiceReturnResult.NetworkError);
                 }
 
                 return new Lannoto.Contracts.Data.Services.ServiceReturn(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Lannoto.Contracts.Mappers.Service.Response.Map(ServiceReturnResult.InternalError,
+                return Lannoto.Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error,
                 new Exception("ALTERR_AGENTSERVICE_068", ex), null);
             }
 

@@ -43,6 +43,8 @@ using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using WelleRix.Contracts.Dto;
 using ServiceResponseMapper = Lannoto.Contracts.Mappers.Service.Response;
+using FailedHostConnectionReason = Lannoto.Vmb.SharedContracts.Data.HostManagement.FailedHostConnectionReason;
+using HostOperatingSystemType = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -66,7 +68,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     if (host.IsLocalHost() == false)
                     {
                         logProvider.Trace(MethodBase.GetCurrentMethod().Name, ex);
-                        hostConnectionResponse.FailedHostConnectionReason = FailedHostConnectionReason.SERVER_NOT_FOUND_OR_NOT_READY;
+                        hostConnectionResponse.FailedHostConnectionReason = FailedHostConnectionReason.NoResponse;
                         return new ServiceReturn(ServiceReturnResult.Success);
                     }
 
@@ -133,7 +135,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
                 
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, ex);
-                hostConnectionResponse.FailedHostConnectionReason = FailedHostConnectionReason.SERVER_NOT_FOUND_OR_NOT_READY;
+                hostConnectionResponse.FailedHostConnectionReason = FailedHostConnectionReason.NoResponse;
                 return new ServiceReturn(ServiceReturnResult.Success);
             }
         }
@@ -212,7 +214,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         configUow.SaveChanges();
                     }
 
-                    return ServiceResponseMapper.Map(ServiceReturnResult.Success, null);
+                    return ServiceResponseMapper.Map(ServiceReturnResult.Success);
                 }
 
                 return authenticationTokenResult;
@@ -260,7 +262,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     upToDate = false;
                 }
 
-                return ServiceResponseMapper.Map(ServiceReturnResult.Success, null);
+                return ServiceResponseMapper.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
@@ -323,7 +325,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     if (userIdentity == null ||
                         !providerFactory.AllowedUsersManager.IsUserAllowed(userIdentity, true, true))
                     {
-                        return ServiceResponseMapper.Map(ServiceReturnResult.Fail, null);
+                        return ServiceResponseMapper.Map(ServiceReturnResult.Fail);
                     }
                 }
 
@@ -342,7 +344,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     Password = password.ToSecureString(),
                     PersistentConnection = makeConnectionPersistent
                 };
-                return ServiceResponseMapper.Map(ServiceReturnResult.Success, null);
+                return ServiceResponseMapper.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
@@ -357,7 +359,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             try
             {
                 providerFactory.CallbackProvider.UpdateConsoleConnectionStatus(connected: false);
-                return ServiceResponseMapper.Map(ServiceReturnResult.Success, null);
+                return ServiceResponseMapper.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
@@ -381,7 +383,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         new Exception("ALTERR_AGENTSERVICE_258"));
                 }
                 agentMachineName = providerFactory.WindowsConnectionProvider.GetHostname();
-                return ServiceResponseMapper.Map(ServiceReturnResult.Success, null);
+                return ServiceResponseMapper.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
@@ -412,7 +414,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     {
                         throw new Exception("ALTERR_AGENTSERVICE_016");
                     }
-                    if (host.Credentials.CredentialType != CredentialTypes.NetworkCredential)
+                    if (host.Credentials.CredentialType != CredentialTypes.Network)
                     {
                         throw new Exception("ALTERR_AGENTSERVICE_017");
                     }
@@ -459,7 +461,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                     authenticationToken = tmpAuthenticationToken;
                 }
-                return ServiceResponseMapper.Map(ServiceReturnResult.Success, null);
+                return ServiceResponseMapper.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
@@ -492,7 +494,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                 backupLocationVerificationStatuses = providerFactory.DataVerificationDatabaseProvider.QueryBackupLocationsVerificationStatuses()
                     .ToList();
-                return ServiceResponseMapper.Map(ServiceReturnResult.Success, null);
+                return ServiceResponseMapper.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
@@ -512,7 +514,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
 
                 corruptionDetected = providerFactory.DataVerificationDatabaseProvider.CorruptionDetected();
-                return ServiceResponseMapper.Map(ServiceReturnResult.Success, null);
+                return ServiceResponseMapper.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
@@ -532,7 +534,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
 
                 providerFactory.DataVerificationDatabaseProvider.DismissAffectedVirtualMachine(virtualMachineSystemId, clusterId, version);
-                return ServiceResponseMapper.Map(ServiceReturnResult.Success, null);
+                return ServiceResponseMapper.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
@@ -575,7 +577,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     }
                 }
 
-                return ServiceResponseMapper.Map(ServiceReturnResult.Success, null);
+                return ServiceResponseMapper.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {

@@ -4,6 +4,7 @@ using System.ServiceModel;
 using Lannoto.Common.Encryption;
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.Common.Utils;
+using Lannoto.Common.Utils.Local;
 using Lannoto.Constants;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.Exceptions;
@@ -44,7 +45,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // never receives a request with an unverified token.
                 if (!this.VerifySessionToken(sessionToken))
                 {
-                    return Response.Map(ServiceReturnResult.AppErrInvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_273));
+                    return Response.Map(ServiceReturnResult.InvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_273));
                 }
 
                 // If no connected host id is passed in, handle locally
@@ -94,9 +95,9 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                // Every exception, local or remote, is wrapped and mapped to AppErrGeneralFailure,
+                // Every exception, local or remote, is wrapped and mapped to Error,
                 // so callers never see the raw exception type.
-                return Response.Map(ServiceReturnResult.AppErrGeneralFailure, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_093, ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_093, ex));
             }
         }
 
@@ -111,7 +112,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!this.VerifySessionToken(sessionToken))
                 {
-                    return Response.Map(ServiceReturnResult.AppErrInvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_274));
+                    return Response.Map(ServiceReturnResult.InvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_274));
                 }
 
                 // If no host id is passed in, handle locally
@@ -155,7 +156,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.AppErrGeneralFailure, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_094, ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_094, ex));
             }
         }
 
@@ -170,7 +171,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!this.VerifySessionToken(sessionToken))
                 {
-                    return Response.Map(ServiceReturnResult.AppErrInvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_275));
+                    return Response.Map(ServiceReturnResult.InvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_275));
                 }
 
                 // If no hostId is passed in, perform operation locally
@@ -210,7 +211,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.AppErrGeneralFailure, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_095, ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_095, ex));
             }
         }
 
@@ -228,7 +229,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!this.VerifySessionToken(sessionToken))
                 {
-                    return Response.Map(ServiceReturnResult.AppErrInvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_276));
+                    return Response.Map(ServiceReturnResult.InvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_276));
                 }
 
                 // If no hostId is passed in, perform the operation locally
@@ -272,7 +273,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.AppErrGeneralFailure, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_096, ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_096, ex));
             }
         }
 
@@ -287,7 +288,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!this.VerifySessionToken(sessionToken))
                 {
-                    return Response.Map(ServiceReturnResult.AppErrInvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_277));
+                    return Response.Map(ServiceReturnResult.InvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_277));
                 }
 
                 // If no host id is passed in, perform operation locally
@@ -326,7 +327,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.AppErrGeneralFailure, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_097, ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_097, ex));
             }
         }
 
@@ -338,7 +339,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!this.VerifySessionToken(sessionToken))
                 {
-                    return Response.Map(ServiceReturnResult.AppErrInvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_278));
+                    return Response.Map(ServiceReturnResult.InvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_278));
                 }
 
                 // If host id is not passed in, operation should be performed locally
@@ -377,7 +378,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.AppErrGeneralFailure, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_098, ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_098, ex));
             }
         }
 
@@ -390,7 +391,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!this.VerifySessionToken(sessionToken))
                 {
-                    return Response.Map(ServiceReturnResult.AppErrInvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_279));
+                    return Response.Map(ServiceReturnResult.InvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_279));
                 }
 
                 // If host id is not passed in, perform the operation locally
@@ -428,7 +429,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.AppErrGeneralFailure, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_099, ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_099, ex));
             }
         }
 
@@ -442,7 +443,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!this.VerifySessionToken(sessionToken))
                 {
-                    return Response.Map(ServiceReturnResult.AppErrInvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_280));
+                    return Response.Map(ServiceReturnResult.InvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_280));
                 }
 
                 // If host id is not passed in, cancel the operation locally
@@ -480,7 +481,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.AppErrGeneralFailure, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_100, ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_100, ex));
             }
         }
 
@@ -494,7 +495,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!this.VerifySessionToken(sessionToken))
                 {
-                    return Response.Map(ServiceReturnResult.AppErrInvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_281));
+                    return Response.Map(ServiceReturnResult.InvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_281));
                 }
 
                 // If host id is not passed in, peform operation locally
@@ -531,7 +532,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.AppErrGeneralFailure, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_101, ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_101, ex));
             }
         }
 
@@ -548,7 +549,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!this.VerifySessionToken(sessionToken))
                 {
-                    return Response.Map(ServiceReturnResult.AppErrInvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_282));
+                    return Response.Map(ServiceReturnResult.InvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_282));
                 }
 
                 // Realm id comes from the serialized restore info, not from a parameter. Malformed
@@ -565,11 +566,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     {
                         MasterEncryptionKey masterKey;
                         var result = this.ConfigGetMasterEncryptionKey(out masterKey);
-                        // Only AppErrGeneralFailure is treated as fatal here. Any other
+                        // Only Error is treated as fatal here. Any other
                         // non-success result falls through and reads masterKey.Key, so a failed
                         // lookup that returns a different code surfaces as an exception on that
                         // line instead.
-                        if (result.ReturnResult == ServiceReturnResult.AppErrGeneralFailure)
+                        if (result.ReturnResult == ServiceReturnResult.Error)
                         {
                             throw new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_373);
                         }
@@ -640,7 +641,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // Only initialize and reset trace their failures here. The other methods return
                 // the wrapped error without logging it.
                 this.Tracer.Error("Failed to initialize exchange item level restore stream", ex);
-                return Response.Map(ServiceReturnResult.AppErrGeneralFailure, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_102, ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_102, ex));
             }
         }
 
@@ -655,7 +656,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!this.VerifySessionToken(sessionToken))
                 {
-                    return Response.Map(ServiceReturnResult.AppErrInvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_283));
+                    return Response.Map(ServiceReturnResult.InvalidSessionToken, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_283));
                 }
 
                 // If no host id is passed in, perform locally
@@ -696,7 +697,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             catch (Exception ex)
             {
                 this.Tracer.Error("Failed to reset exchange item level restore", ex);
-                return Response.Map(ServiceReturnResult.AppErrGeneralFailure, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_103, ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception(AgentSvcLoc.ALTERR_AGENTSERVICE_103, ex));
             }
         }
     }

@@ -16,6 +16,14 @@ using Lannoto.Common.Utils;
 using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
 using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
 using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
+using CloudBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.CloudBackupLocation;
+using LocalBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupLocation;
+using LocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
+using NetworkBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.NetworkBackupLocation;
+using S3BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.S3BackupLocation;
+using ServerBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.ServerBackupLocation;
+using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -86,7 +94,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 // this is our agent service, no need to log the full stack up here.
                 // Let the ConfigProvider log.
-                return Response.Map(ServiceReturnResult.Exception, new Exception("ALTERR_AGENTSERVICE_004", exception));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_004", exception));
             }
         }
 
@@ -127,7 +135,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Exception, new Exception("ALTERR_AGENTSERVICE_005", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_005", ex));
             }
         }
 
@@ -176,7 +184,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     this
                 );
 
-                return Response.Map(ServiceReturnResult.Exception, new Exception("ALTERR_AGENTSERVICE_006", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_006", ex));
             }
         }
 
@@ -364,7 +372,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Exception, new Exception("ALTERR_AGENTSERVICE_007", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_007", ex));
             }
         }
 
@@ -469,7 +477,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.Exception, new Exception("ALTERR_AGENTSERVICE_008", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_008", ex));
             }
         }
     }

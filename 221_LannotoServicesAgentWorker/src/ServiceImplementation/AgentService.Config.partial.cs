@@ -26,6 +26,9 @@ using Lannoto.Vmb.SharedContracts.Data;
 using ClusterType = Lannoto.Vmb.SharedContracts.Data.HostManagement.ClusterType;
 using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
 using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using HostVmIdentifier = Lannoto.Vmb.SharedContracts.Data.Config.HostVmIdentifier;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -344,7 +347,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     // Only hosts of type Self count toward HasHosts. A null or empty result leaves
                     // it false.
-                    var hostIds = configUow.Hosts.GetHostIdsOnly(HostType.Self);
+                    var hostIds = configUow.Hosts.GetHostIdsOnly(HostType.Local);
                     if (hostIds != null && hostIds.Any())
                         shortcuts.HasHosts = true;
                     shortcuts.HasBackupLocations = configUow.BackupLocations.HasBackupLocations();

@@ -32,6 +32,9 @@ using Lannoto.Store.Contracts.Interfaces;
 using Lannoto.Vmb.SharedContracts.Data.Cdp;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
+using BackupLocationPool = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocationPool;
+using BackupSchedule = Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
 	public partial class AgentService {
@@ -387,7 +390,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
 						if (newVmStettings != null) {
 							// A machine with no summary entry is treated as non-SCVMM. It
 							// therefore receives the VSS, CDP, ISO and CBT settings.
-							if (vmDetailsSummary == null || (vmDetailsSummary != null && vmDetailsSummary.HostType != HostType.Scvmm)) {
+							if (vmDetailsSummary == null || (vmDetailsSummary != null && vmDetailsSummary.HostType != HostType.VMM)) {
 								// VSS and CDP are not available for SCVMM
 								// VSS
 								newVmStettings.SkipVss = !autoconfigSettings.VssSettingsEnabled;
@@ -435,7 +438,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
 
 			}
 			catch (Exception ex) {
-				return Lannoto.Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Failed, new Exception(Lannoto.Resources.Strings.Errors.AgentService_ConfigUpdateAutoConfiguration_Failed, ex));
+				return Lannoto.Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Error, new Exception(Lannoto.Resources.Strings.Errors.AgentService_ConfigUpdateAutoConfiguration_Failed, ex));
 			}
 
 		}

@@ -14,7 +14,7 @@ using Lannoto.Contracts.Data.Exceptions;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Enums;
 using Lannoto.Contracts.Mappers;
-using Lannoto.Providers.Config.Helpers.Schema;
+using static Lannoto.Providers.Config.Helpers.Schema;
 using Lannoto.Providers.SblStore;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Store.Contracts;
@@ -38,7 +38,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 		{
 			// ToList materialises the online hosts before the loop removes entries from the
 			// throttle.
-			foreach (var host in hostAccessibilityPairs.Where(x => x.Value == HostAccessibilityStatus.Online || x.Value == HostAccessibilityStatus.LegacyFallbackOnline).Select(x => x.Key).ToList())
+			foreach (var host in hostAccessibilityPairs.Where(x => x.Value == HostAccessibilityStatus.Connected || x.Value == HostAccessibilityStatus.LegacyFallbackOnline).Select(x => x.Key).ToList())
 			{
 				if (hostDisconnectionThrottle.ContainsKey(host.ID))
 				{
@@ -55,7 +55,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 		/// </summary>
 		private List<HostBase> GetHostsForError(Dictionary<HostBase, HostAccessibilityStatus> hostAccessibilityPairs)
 		{
-			var hostsToProcess = hostAccessibilityPairs.Where(x => x.Value != HostAccessibilityStatus.Online && x.Value != HostAccessibilityStatus.LegacyFallbackOnline).ToDictionary(x => x.Key, x => x.Value);
+			var hostsToProcess = hostAccessibilityPairs.Where(x => x.Value != HostAccessibilityStatus.Connected && x.Value != HostAccessibilityStatus.LegacyFallbackOnline).ToDictionary(x => x.Key, x => x.Value);
 			var hostIdsToOmit = providerFactory.ArchivedJobProvider.GetLatestDisconnectedHostIds();
 			// Hosts returned by GetLatestDisconnectedHostIds are skipped entirely and never enter
 			// or advance the throttle.
@@ -119,7 +119,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 					HostName = host.HostName,
 					HostLabel = host.HostLabel,
 					HostType = host.HostType,
-					JobType = new JobType { OperationType = JobOperationType.HostDisconnectionDetected },
+					JobType = new JobType { OperationType = JobOperationType.HostDisconnected },
 					OperationTime = DateTime.Now,
 					OperationResult = new BaseOperationResult { JobResult = BaseResult.Error }
 				};
@@ -132,10 +132,10 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 					JobId = jobId,
 					HostGuid = host.ID,
 					HostName = host.HostLabel,
-					OperationType = ErrorMessageOperationType.HostDisconnectionDetected
+					OperationType = ErrorMessageOperationType.HostDisconnectedError
 				};
 
-				errorMessage.AddTopLevelItem("ALTERR_AGENTSERVICE_HOSTDISCONNECTED_001", ErrorMessageOperationType.HostDisconnectionDetected);
+				errorMessage.AddTopLevelItem("ALTERR_AGENTSERVICE_HOSTDISCONNECTED_001", ErrorMessageOperationType.HostDisconnectedError);
 
 				providerFactory.ErrorRepositoryProvider.InsertErrorMessage(errorMessage);
 
@@ -301,10 +301,10 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 						// An exception for one host marks it Offline unless it is already offline,
 						// and the loop carries on with the next host.
 						logProvider.Trace(MethodBase.GetCurrentMethod().Name, "An exception occurred while testing connection for Host ID: " + host.HostAddress, ex);
-						if (host.HostAccessibiltyStatus != HostAccessibilityStatus.Offline)
+						if (host.HostAccessibiltyStatus != HostAccessibilityStatus.Disconnected)
 						{
 							if (!hostUpdates.ContainsKey(host.ID)) hostUpdates.Add(host.ID, new Dictionary<string, object>());
-							hostUpdates[host.ID].Add(Schema.Host.AccessibilityStatus.Name, HostAccessibilityStatus.Offline);
+							hostUpdates[host.ID].Add(Schema.Host.AccessibilityStatus.Name, HostAccessibilityStatus.Disconnected);
 						}
 						sblWriteOperationsPending = true;
 					}
@@ -335,7 +335,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 					}
 
 					// Call to update statistics on Portal
-					providerFactory.MspProvider.SafePortalSendInfrastructureAsync();
+					providerFactory.MspProvider.SafePortalSendInfrastructureAsync(false);
 
 					if (hostOsTypeUpdated)
 					{
@@ -346,7 +346,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
 				if (hostAccessibilityPairs.Any())
 				{
-					providerFactory.CallbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.HostConnectivity, new BackupAgentConnectionStatusCallback
+					providerFactory.CallbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.BackupAgentConnectionStatusCallback, new BackupAgentConnectionStatusCallback
 					{
 						HostAccessibilityPairs = hostAccessibilityPairs
 					}));

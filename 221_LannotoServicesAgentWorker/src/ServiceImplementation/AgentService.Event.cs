@@ -27,6 +27,8 @@ using WelleRix.Contracts.Dto.Instructions;
 using WelleRix.Contracts.Dto.InstructionResponses;
 using WelleRix.Contracts.Dto.PublicApi.Infrastructure;
 using JSON = Newtonsoft.Json.JsonConvert;
+using ErrorMessageOperationType = Lannoto.Contracts.Data.Messages.ErrorMessageOperationType;
+using ErrorMessageSeverity = Lannoto.Contracts.Data.Messages.ErrorMessageSeverity;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -43,7 +45,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
         {
             switch (e.MspEventType)
             {
-                case MspEventType.JobGroup:
+                case MspEventType.ReceivedJobGroup:
                     // Each item is handled on its own. One group that is the wrong type, or that
                     // throws, is logged and skipped, and the rest still run.
                     foreach (object content in e.MspEventContent.ToList()) //Switching to List<object> so the old object is not modified during execution. 
@@ -72,9 +74,9 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     }
                     // Reported as OK even when some job groups were ignored or failed. Per-group
                     // problems reach only the trace log.
-                    e.InstructionResponse.ResponseResult = ResponseResult.OK;
+                    e.InstructionResponse.ResponseResult = ResponseResult.Success;
                     break;
-                case MspEventType.SendInfrastructure:
+                case MspEventType.InfrastructureUpdate:
                     // The first content item must be a bool. When it is true, the portal copy of
                     // the infrastructure is reset before the send, so the send starts from an
                     // empty state on the portal side.
@@ -88,7 +90,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     }
 
                     // A failed send is logged but still answered as OK.
-                    e.InstructionResponse.ResponseResult = ResponseResult.OK;
+                    e.InstructionResponse.ResponseResult = ResponseResult.Success;
                     break;
                 case MspEventType.AssignLicenseKey:
                     {
@@ -113,7 +115,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                                 // yields, or with VerificationError if it throws.
                                 if (host == null)
                                 {
-                                    assignLicenseKeyResult = AssignLicenseKeyResult.HostIdNotFound;
+                                    assignLicenseKeyResult = AssignLicenseKeyResult.HostDoesNotExist;
                                     logProvider.Trace(MethodInfo.GetCurrentMethod().Name, $"Unable to find Host with HostId: {hostId}");
                                 }
                                 CannotUseLicenseKeyReason cannotUseLicenseKeyReason = CannotUseLicenseKeyReason.None;
@@ -122,7 +124,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                                 // VerificationError below.
                                 if (AssignLicenseKeyToHost(host, assignLicenseKeyInstruction.SignedLicenseKey, out cannotUseLicenseKeyReason).ReturnResult == ServiceReturnResult.OK && cannotUseLicenseKeyReason == CannotUseLicenseKeyReason.None)
                                 {
-                                    assignLicenseKeyResult = AssignLicenseKeyResult.Added;
+                                    assignLicenseKeyResult = AssignLicenseKeyResult.AssignedSuccessfully;
                                 }
                                 else
                                 {
@@ -132,7 +134,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                                             assignLicenseKeyResult = AssignLicenseKeyResult.NullOrWhitespace;
                                             break;
                                         case CannotUseLicenseKeyReason.InvalidKeyFormat:
-                                            assignLicenseKeyResult = AssignLicenseKeyResult.Invalid;
+                                            assignLicenseKeyResult = AssignLicenseKeyResult.InvalidKey;
                                             break;
                                         case CannotUseLicenseKeyReason.SignatureInvalid:
                                             assignLicenseKeyResult = AssignLicenseKeyResult.InvalidSignature;
@@ -150,7 +152,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                                             assignLicenseKeyResult = AssignLicenseKeyResult.LicenseNotAvailable;
                                             break;
                                         case CannotUseLicenseKeyReason.None:
-                                            assignLicenseKeyResult = AssignLicenseKeyResult.VerificationError;
+                                            assignLicenseKeyResult = AssignLicenseKeyResult.Error;
                                             break;
                                         // A reason value with no mapping throws here. The catch
                                         // then turns it into VerificationError for this host.
@@ -161,7 +163,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             }
                             catch (Exception ex)
                             {
-                                assignLicenseKeyResult = AssignLicenseKeyResult.VerificationError;
+                                assignLicenseKeyResult = AssignLicenseKeyResult.Error;
                                 logProvider.Trace(MethodInfo.GetCurrentMethod().Name, $"Failed to assign license key for Host Id: {hostId}", ex);
                             }
                             finally
@@ -175,7 +177,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         // The payload is a one-element list wrapping the response, matching the
                         // shape used by the other per-host branches.
                         e.InstructionResponse.Payload = JSON.SerializeObject(new List<AssignLicenseKeyResponse> { assignLicenseKeyResponse });
-                        e.InstructionResponse.ResponseResult = ResponseResult.OK;
+                        e.InstructionResponse.ResponseResult = ResponseResult.Success;
                         break;
                     }
                 case MspEventType.UnassignLicenseKey:
@@ -204,11 +206,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                                     logProvider.Trace(MethodInfo.GetCurrentMethod().Name, $"Unable to find Host with HostId: {hostId}");
                                 }
 
-                                unassignLicenseKeyResult = UnassignLicenseKeyFromHost(host).ReturnResult == ServiceReturnResult.OK ? UnassignLicenseKeyResult.RemovalSuccessful : UnassignLicenseKeyResult.RemovalFailed;
+                                unassignLicenseKeyResult = UnassignLicenseKeyFromHost(host).ReturnResult == ServiceReturnResult.OK ? UnassignLicenseKeyResult.UnassignedSuccessfully : UnassignLicenseKeyResult.OtherError;
                             }
                             catch (Exception ex)
                             {
-                                unassignLicenseKeyResult = UnassignLicenseKeyResult.RemovalFailed;
+                                unassignLicenseKeyResult = UnassignLicenseKeyResult.OtherError;
                                 logProvider.Trace(MethodInfo.GetCurrentMethod().Name, $"Failed to unassign license key for host id: {hostId}", ex);
                             }
                             finally
@@ -223,7 +225,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         // results were.
                         HandleSubscriptionLicense(true);
                         e.InstructionResponse.Payload = JSON.SerializeObject(new List<UnassignLicenseKeyResponse> { unassignLicenseKeyResponse });
-                        e.InstructionResponse.ResponseResult = ResponseResult.OK;
+                        e.InstructionResponse.ResponseResult = ResponseResult.Success;
                         break;
                     }
                 case MspEventType.TestHostConnection:
@@ -249,7 +251,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                                 // recorded with UnknownError.
                                 if (host == null)
                                 {
-                                    hostConnectionResponse.FailedHostConnectionReason = Vmb.SharedContracts.Data.HostManagement.FailedHostConnectionReason.UnknownError;
+                                    hostConnectionResponse.FailedHostConnectionReason = Vmb.SharedContracts.Data.HostManagement.FailedHostConnectionReason.Unknown;
                                     logProvider.Trace(MethodInfo.GetCurrentMethod().Name, $"Unable to find Host with HostId: {hostId}");
                                     continue;
                                 }
@@ -261,7 +263,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             }
                             catch (Exception ex)
                             {
-                                hostConnectionResponse.FailedHostConnectionReason = Vmb.SharedContracts.Data.HostManagement.FailedHostConnectionReason.UnknownError;
+                                hostConnectionResponse.FailedHostConnectionReason = Vmb.SharedContracts.Data.HostManagement.FailedHostConnectionReason.Unknown;
                                 logProvider.Trace(MethodInfo.GetCurrentMethod().Name, $"Failed to test host connection for Host Id: {hostId}", ex);
                             }
                             finally
@@ -280,10 +282,10 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             }
                         }
                         e.InstructionResponse.Payload = JSON.SerializeObject(new List<TestHostConnectionResponse> { testHostConnectionResponse });
-                        e.InstructionResponse.ResponseResult = ResponseResult.OK;
+                        e.InstructionResponse.ResponseResult = ResponseResult.Success;
                         break;
                     }
-                case MspEventType.UpgradeHostAgent:
+                case MspEventType.HostAgentUpgrade:
                     {
                         HostAgentUpgradeResponse hostAgentUpgradeResponse = new HostAgentUpgradeResponse();
                         HostAgentUpgradeInstruction hostAgentUpgradeInstruction = (HostAgentUpgradeInstruction)e.MspEventContent.First();
@@ -297,7 +299,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             // cancellation or by an exception.
                             HostAgentUpgradeBrief hostAgentBrief = new HostAgentUpgradeBrief
                             {
-                                Status = HostAgentUpgradeStatus.Succeeded
+                                Status = HostAgentUpgradeStatus.Successful
                             };
                             try
                             {
@@ -354,37 +356,37 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         // failed, the list passed in is empty.
                         providerFactory.BackupAgentInstallerProvider.SerializeAndProtectHostCredentials(currentHostDeis, null);
                         e.InstructionResponse.Payload = JSON.SerializeObject(new List<HostAgentUpgradeResponse> { hostAgentUpgradeResponse });
-                        e.InstructionResponse.ResponseResult = ResponseResult.OK;
+                        e.InstructionResponse.ResponseResult = ResponseResult.Success;
                         break;
                     }
-                case MspEventType.SetActiveMode:
+                case MspEventType.ActiveModeUpdate:
                     {
                         ActiveModeUpdateInstruction activeModeUpdateInstruction = (ActiveModeUpdateInstruction)e.MspEventContent.First();
                         SetMspActiveMode(activeModeUpdateInstruction.Active);
-                        e.InstructionResponse.ResponseResult = ResponseResult.OK;
+                        e.InstructionResponse.ResponseResult = ResponseResult.Success;
                     }
                     break;
-                case MspEventType.ForceDiscover:
+                case MspEventType.Rediscover:
                     // Only the keys of the Hosts dictionary are used. Any values are ignored.
                     List<string> hostsToDiscover = ((RediscoverInstruction)e.MspEventContent.First()).Hosts.Select(x => x.Key).ToList();
                     DiscoverAndInsertVirtualMachines(hostsToDiscover, out _, true, false);
-                    e.InstructionResponse.ResponseResult = ResponseResult.OK;
+                    e.InstructionResponse.ResponseResult = ResponseResult.Success;
                     break;
-                case MspEventType.ListArchivedOperation:
+                case MspEventType.OperationHistory:
                     OperationHistoryInstruction archivedOperationHistoryInstruction = (OperationHistoryInstruction)e.MspEventContent.First();
                     // totalCount is filled by Get and passed into the result, so the portal
                     // receives a count alongside the page of jobs.
                     List<ArchivedJob> archivedJobs = providerFactory.ArchivedJobProvider.Get(archivedOperationHistoryInstruction.Filters.ToOperationHistoryFilter(), out int totalCount);
                     e.InstructionResponse.Payload = JSON.SerializeObject(archivedJobs.ToOperationHistoryResult(totalCount));
-                    e.InstructionResponse.ResponseResult = ResponseResult.OK;
+                    e.InstructionResponse.ResponseResult = ResponseResult.Success;
                     break;
-                case MspEventType.ListErrorOperation:
+                case MspEventType.ErrorHistory:
                     OperationHistoryInstruction errorOperationHistoryInstruction = (OperationHistoryInstruction)e.MspEventContent.First();
                     ErrorHistoryResult errorHistoryResult = providerFactory.ErrorRepositoryProvider.Get(errorOperationHistoryInstruction.Filters);
                     e.InstructionResponse.Payload = JSON.SerializeObject(errorHistoryResult);
-                    e.InstructionResponse.ResponseResult = ResponseResult.OK;
+                    e.InstructionResponse.ResponseResult = ResponseResult.Success;
                     break;
-                case MspEventType.AbortOperation:
+                case MspEventType.AbortJob:
                     AbortJobInstruction abortJobInstruction = (AbortJobInstruction)e.MspEventContent.First();
                     ServiceReturn abortResult = AbortJob(abortJobInstruction.JobId);
                     // The payload is only a bool. Any failure detail travels separately in
@@ -396,25 +398,25 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     {
                         e.InstructionResponse.ResponseError = CmcErrorNotificationMapper.Map(abortResult.ReturnMessage, Providers.MspClient.Helpers.Utilities.ProductName);
                     }
-                    e.InstructionResponse.ResponseResult = ResponseResult.OK;
+                    e.InstructionResponse.ResponseResult = ResponseResult.Success;
                     break;
-                case MspEventType.PushUpdateOfHostAgent:
+                case MspEventType.PushUpdate:
                     PushUpdateInstruction pushUpdateInstruction = (PushUpdateInstruction)e.MspEventContent.First();
                     ServiceReturn upgradeVersionResult = UpgradeAgent(pushUpdateInstruction.Version, pushUpdateInstruction.Checksum, pushUpdateInstruction.CertificateThumbprint);
                     // As with the abort branch, success or failure is carried only by the bool
                     // payload. The response is always OK.
                     e.InstructionResponse.Payload = JSON.SerializeObject(upgradeVersionResult.ReturnResult == ServiceReturnResult.OK);
-                    e.InstructionResponse.ResponseResult = ResponseResult.OK;
+                    e.InstructionResponse.ResponseResult = ResponseResult.Success;
                     break;
-                case MspEventType.PushUpdateOfUpgrader:
+                case MspEventType.UpdateTheSoftwareUpdater:
                     PushUpdateInstruction pushUpdateInstructionForUpgrade = (PushUpdateInstruction)e.MspEventContent.First();
                     ServiceReturn upgradeUpgraderResult = UpgradeAgentUpgrader(pushUpdateInstructionForUpgrade.Version, pushUpdateInstructionForUpgrade.Checksum, pushUpdateInstructionForUpgrade.CertificateThumbprint);
                     e.InstructionResponse.Payload = JSON.SerializeObject(upgradeUpgraderResult.ReturnResult == ServiceReturnResult.OK);
-                    e.InstructionResponse.ResponseResult = ResponseResult.OK;
+                    e.InstructionResponse.ResponseResult = ResponseResult.Success;
                     break;
                 // The three trigger types share one action: the whole current activity state is
                 // read and then the backup settings are downloaded and applied.
-                case MspEventType.TriggerBackupSettings:
+                case MspEventType.BackupSettings:
                 case MspEventType.TriggerBackupPoliciesAndEnabledState:
                 case MspEventType.TriggerBackupLocationPools:
                     try
@@ -430,7 +432,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             }
                         }
                         providerFactory.MspConfigurationProvider.DownloadAndApplyBackupSettings(progressContainers);
-                        e.InstructionResponse.ResponseResult = ResponseResult.OK;
+                        e.InstructionResponse.ResponseResult = ResponseResult.Success;
                     }
                     catch (Exception ex)
                     {
@@ -440,7 +442,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     break;
                 #region BLP
 
-                case MspEventType.BackupLocationPools_AppendOrUpdateBackupLocationPoolFromMsp:
+                case MspEventType.UpsertBackupLocationPool:
                     {
                         var instruction = (BackupLocationPoolInstruction)e.MspEventContent.First();
                         var ret = UpsertBackupLocationPool(instruction, out BackupLocationPoolResponse blpr);
@@ -451,7 +453,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         {
                             e.InstructionResponse.ResponseError = ret.ReturnMessage.ToErrorNotificationBrief();
                         }
-                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.OK : ResponseResult.Failed;
+                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.Success : ResponseResult.Failed;
                     }
                     break;
                 case MspEventType.BackupLocationPools_AppendOrUpdateAgentBackupLocationPoolFromMsp:
@@ -466,7 +468,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                         // As in the pool upsert, the payload is written whatever the result was.
                         e.InstructionResponse.Payload = JSON.SerializeObject(new List<BackupSettingsResponseBrief>() { s });
-                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.OK : ResponseResult.Failed;
+                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.Success : ResponseResult.Failed;
                     }
                     break;
                 case MspEventType.BackupLocationPools_OffsiteUnmanagedBackupLocationServerPortInformationFromMsp:
@@ -479,7 +481,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         }
 
                         e.InstructionResponse.Payload = JSON.SerializeObject(list);
-                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.OK : ResponseResult.Failed;
+                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.Success : ResponseResult.Failed;
                     }
                     break;
                 case MspEventType.BackupLocationPools_OffsiteUnmanagedBackupLocationServerNewPassword:
@@ -499,10 +501,10 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         }
 
                         e.InstructionResponse.Payload = JSON.SerializeObject(requireTypeLock);
-                        e.InstructionResponse.ResponseResult = ResponseResult.OK;
+                        e.InstructionResponse.ResponseResult = ResponseResult.Success;
                     }
                     break;
-                case MspEventType.BackupLocationPools_RemoveBackupLocationPoolFromMsp:
+                case MspEventType.DeleteBackupLocationPool:
                     {
                         var instruction = (DeleteBackupLocationPoolInstruction)e.MspEventContent.First();
                         var ret = RemoveBackupLocation(instruction.PoolId);
@@ -511,10 +513,10 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         {
                             e.InstructionResponse.ResponseError = ret.ReturnMessage.ToErrorNotificationBrief();
                         }
-                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.OK : ResponseResult.Failed;
+                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.Success : ResponseResult.Failed;
                     }
                     break;
-                case MspEventType.BackupLocationPools_SetPrimaryOrDefaultFromMsp:
+                case MspEventType.SetDefaultBackupLocationPool:
                     {
                         var instruction = (SetDefaultBackupLocationPoolInstruction)e.MspEventContent.First();
                         var ret = ToggleDefaultBackupLocationPool(instruction.BackupLocationPool.Id, instruction.BackupLocationPool.IsPrimary, instruction.BackupLocationPool.IsDefault);
@@ -526,10 +528,10 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         {
                             SyncRetentionPolicies();
                         }
-                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.OK : ResponseResult.Failed;
+                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.Success : ResponseResult.Failed;
                     }
                     break;
-                case MspEventType.BackupLocationPools_SetBackupLocationPoolSubscribers:
+                case MspEventType.SetBackupLocationSubscribers:
                     {
                         var instruction = (SetBackupLocationSubscribersInstruction)e.MspEventContent.First();
                         var ret = SetBackupLocationSubscribers(instruction);
@@ -541,10 +543,10 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         {
                             SyncRetentionPolicies(instruction.Subscribers.Select(x => x.VirtualMachineDbId).ToList());
                         }
-                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.OK : ResponseResult.Failed;
+                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.Success : ResponseResult.Failed;
                     }
                     break;
-                case MspEventType.BackupLocationPools_SetBackupLocationPoolsBackupPriorities:
+                case MspEventType.SetBackupLocationPoolsBackupPriority:
                     {
                         var instruction = (SetBackupLocationPoolsBackupPriorityInstruction)e.MspEventContent.First();
                         // Maps the portal priority entries onto the config type. The enumeration
@@ -558,10 +560,10 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         {
                             e.InstructionResponse.ResponseError = ret.ReturnMessage.ToErrorNotificationBrief();
                         }
-                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.OK : ResponseResult.Failed;
+                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.Success : ResponseResult.Failed;
                     }
                     break;
-                case MspEventType.BackupLocationPools_SetMultipleOffsiteBackupLocationPoolsEnabledState:
+                case MspEventType.SetMultipleOffsiteBackupLocationPoolsEnabledState:
                     {
                         var instruction = (SetMultipleOffsiteBackupLocationPoolsEnabledStateInstruction)e.MspEventContent.First();
                         var ret = ConfigSetMultipleOffsiteCopiesEnabled(instruction.MultipleOffsiteBackupLocationPoolsEnabled);
@@ -569,13 +571,13 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         {
                             e.InstructionResponse.ResponseError = ret.ReturnMessage.ToErrorNotificationBrief();
                         }
-                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.OK : ResponseResult.Failed;
+                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.Success : ResponseResult.Failed;
                     }
                     break;
 
                 #endregion BLP
 
-                case MspEventType.NotificationServiceOverrideFromMsp:
+                case MspEventType.NotificationServiceOverride:
                     {
                         var instruction = (NotificationServiceOverrideInstruction)e.MspEventContent.First();
 
@@ -607,7 +609,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         }
 
                         // OK regardless of whether the update or create actually succeeded.
-                        e.InstructionResponse.ResponseResult = ResponseResult.OK;
+                        e.InstructionResponse.ResponseResult = ResponseResult.Success;
                     }
                     break;
                 case MspEventType.ConfiguredRestorableData:
@@ -624,7 +626,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         {
                             e.InstructionResponse.ResponseError = ret.ReturnMessage.ToErrorNotificationBrief();
                         }
-                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.OK : ResponseResult.Failed;
+                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.Success : ResponseResult.Failed;
                     }
                     break;
                 case MspEventType.UnconfiguredRestorableData:
@@ -640,11 +642,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         {
                             e.InstructionResponse.Payload = JSON.SerializeObject(new List<RestorableDataResponse>() { rdr });
                         }
-                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.OK : ResponseResult.Failed;
+                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.Success : ResponseResult.Failed;
                     }
                     break;
 
-                case MspEventType.ConfiguredPagedRestorableData:
+                case MspEventType.PagedConfiguredRestorableData:
                     {
                         var instruction = (PagedConfiguredRestorableDataInstruction)e.MspEventContent.First();
 
@@ -658,10 +660,10 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         {
                             e.InstructionResponse.ResponseError = ret.ReturnMessage.ToErrorNotificationBrief();
                         }
-                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.OK : ResponseResult.Failed;
+                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.Success : ResponseResult.Failed;
                     }
                     break;
-                case MspEventType.UnconfiguredPagedRestorableData:
+                case MspEventType.PagedUnconfiguredRestorableData:
                     {
                         var instruction = (PagedUnconfiguredRestorableDataInstruction)e.MspEventContent.First();
 
@@ -675,12 +677,12 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             e.InstructionResponse.Payload = JSON.SerializeObject(new List<PagedRestorableDataResponse>() { rdr });
                         }
 
-                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.OK : ResponseResult.Failed;
+                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.Success : ResponseResult.Failed;
                     }
                     break;
 
 
-                case MspEventType.StorePasswordForwardTask:
+                case MspEventType.SaveForwardPassword:
                     {
                         var instruction = (ForwardPasswordInstruction)e.MspEventContent.First();
                         var ret = SaveForwardPassword(instruction);
@@ -688,10 +690,10 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         {
                             e.InstructionResponse.ResponseError = ret.ReturnMessage.ToErrorNotificationBrief();
                         }
-                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.OK : ResponseResult.Failed;
+                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.Success : ResponseResult.Failed;
                     }
                     break;
-                case MspEventType.StoreOffsiteSdsUnmanagedServerIpAndPorts:
+                case MspEventType.UpdateOffsiteServerIpAndPorts:
                     {
                         var instruction = (UpdateOffsiteServerIpAndPortsInstruction)e.MspEventContent.First();
                         var ret = UpdateOffsiteServerIpAndPorts(instruction);
@@ -699,24 +701,24 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         {
                             e.InstructionResponse.ResponseError = ret.ReturnMessage.ToErrorNotificationBrief();
                         }
-                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.OK : ResponseResult.Failed;
+                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.Success : ResponseResult.Failed;
                     }
                     break;
                 case MspEventType.RefreshCmcManagedInfo:
                     {
                         // Resets the run gate for this API call before refreshing. The refresh is
                         // started but not awaited, so OK means started, not finished.
-                        providerFactory.CmcRuleProvider.ResetCanRun(ApiCallIdentifier.CmcCentralMonitoringAccounts);
+                        providerFactory.CmcRuleProvider.ResetCanRun(ApiCallIdentifier.RefreshAccountsDetailsManagedByCmc);
                         mspProvider.SafeRefreshAccountsDetailsManagedByCmcAsync();
-                        e.InstructionResponse.ResponseResult = ResponseResult.OK;
+                        e.InstructionResponse.ResponseResult = ResponseResult.Success;
                     }
                     break;
-                case MspEventType.RefreshStorageStatistics:
+                case MspEventType.SendStorageReports:
                     {
                         // The true argument is passed through unchanged. The response does not
                         // wait on any outcome from this call.
                         mspProvider.SendStorageStatistics(true);
-                        e.InstructionResponse.ResponseResult = ResponseResult.OK;
+                        e.InstructionResponse.ResponseResult = ResponseResult.Success;
                     }
                     break;
 
@@ -728,7 +730,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         {
                             e.InstructionResponse.ResponseError = ret.ReturnMessage.ToErrorNotificationBrief();
                         }
-                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.OK : ResponseResult.Failed;
+                        e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.Success : ResponseResult.Failed;
                     }
                     break;
 

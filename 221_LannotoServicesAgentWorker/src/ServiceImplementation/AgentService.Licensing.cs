@@ -15,6 +15,7 @@ using System.Timers;
 using Lannoto.Contracts.Dto;
 using CannotUseLicenseKeyReason = Lannoto.Vmb.SharedContracts.Data.Licensing.CannotUseLicenseKeyReason;
 using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails;
+using LicenseType = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseType;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -34,7 +35,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
         /// </returns>
         public ServiceReturn<LicenseDetails> GetLicenseDetailsForLicenseKey(string licenseKey, out CannotUseLicenseKeyReason failureReason)
         {
-            failureReason = CannotUseLicenseKeyReason.none;
+            failureReason = CannotUseLicenseKeyReason.None;
 
             LicenseDetails licenseDetails = null;
 
@@ -81,7 +82,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                         if (subscriptionLicenses.Any(x => x.LicenseKey.Equals(licenseKey, StringComparison.OrdinalIgnoreCase)))
                         {
-                            failureReason = CannotUseLicenseKeyReason.licenseAlreadyAdded;
+                            failureReason = CannotUseLicenseKeyReason.LicenseAlreadyInUse;
                             return Response.Map<LicenseDetails>(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_597"));
                         }
                     }
@@ -136,7 +137,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
         /// </returns>
         public ServiceReturn AddSubscriptionLicense(SubscriptionLicenseDetails subscriptionLicenseDetails, out CannotUseLicenseKeyReason failureReason)
         {
-            failureReason = CannotUseLicenseKeyReason.none;
+            failureReason = CannotUseLicenseKeyReason.None;
             try
             {
                 // The technical contact email is required; it is copied onto the stored license
@@ -153,7 +154,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     var licenses = uow.Licenses.Get().Where(x => x.Type == LicenseType.Subscription);
                     if (licenses.Any(x => x.LicenseKey.Equals(subscriptionLicenseDetails.LicenseKey, StringComparison.OrdinalIgnoreCase)))
                     {
-                        failureReason = CannotUseLicenseKeyReason.licenseAlreadyAdded;
+                        failureReason = CannotUseLicenseKeyReason.LicenseAlreadyInUse;
                         return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_597"));
                     }
 
@@ -236,7 +237,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
 
                 OnConfigurationUpdateTrigger();
-                providerFactory.MspProvider.SafePortalSendInfrastructureAsync();
+                providerFactory.MspProvider.SafePortalSendInfrastructureAsync(false);
 
                 return Response.Map(ServiceReturnResult.Success);
             }
@@ -315,7 +316,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             // Deassign the VMs from the license we are removing
                             uow.VirtualMachines.UpdateLicenseKeyIdByLicenseKey(licenseKey, null);
 
-                            var connectivityFailureReason = CannotUseLicenseKeyReason.none;
+                            var connectivityFailureReason = CannotUseLicenseKeyReason.None;
                             {
                                 try
                                 {
@@ -379,7 +380,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
 
                 OnConfigurationUpdateTrigger();
-                providerFactory.MspProvider.SafePortalSendInfrastructureAsync();
+                providerFactory.MspProvider.SafePortalSendInfrastructureAsync(false);
 
                 return Response.Map(ServiceReturnResult.Success);
             }
@@ -428,7 +429,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
 
                 OnConfigurationUpdateTrigger();
-                providerFactory.MspProvider.SafePortalSendInfrastructureAsync();
+                providerFactory.MspProvider.SafePortalSendInfrastructureAsync(false);
 
                 return Response.Map(ServiceReturnResult.Success);
             }

@@ -13,6 +13,7 @@ using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Interfaces.DataSync.Config;
 using Newtonsoft.Json;
+using ErrorMessageSeverity = Lannoto.Services.Agent.Worker.Helpers.ErrorMessageSeverity;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -306,7 +307,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 					}
 					// Archiving is always set to off with zero weekly, monthly and yearly counts
 					// here, which clears any earlier archive settings.
-					config.VirtualMachines.UpsertBackupRetentionSettings(virtualMachineDbIds, localRetention, offsiteRetention, Vmb.SharedContracts.Data.Cdp.GfsArchivalPolicy.Off, 0, 0, 0);
+					config.VirtualMachines.UpsertBackupRetentionSettings(virtualMachineDbIds, localRetention, offsiteRetention, Vmb.SharedContracts.Data.Cdp.GfsArchivalPolicy.Disabled, 0, 0, 0);
 					// Run before saving so the new retention values get a matching policy in the
 					// same save.
 					config.RetentionPolicies.CreateMissingRetentionPolicy();
@@ -319,7 +320,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 								VirtualMachineDbIds = virtualMachineDbIds,
 								RetentionDays = localRetention,
 								SecondaryRetentionDays = offsiteRetention,
-								GfsArchivalPolicy = Vmb.SharedContracts.Data.Cdp.GfsArchivalPolicy.Off
+								GfsArchivalPolicy = Vmb.SharedContracts.Data.Cdp.GfsArchivalPolicy.Disabled
 							}
 						};
 
@@ -437,15 +438,15 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 					var offsiteAssignments = CalculateOffsiteAssignments(virtualMachine, offsitePools, deletedPools, unassignVmsFromOffsitePools, vmSecondaryLocationsList, secondaryPools);
 
 					// should not have more than offsite limit
-					if (offsiteAssignments.totalCount > offasiteLimit)
+					if (offsiteAssignments.VmOffsiteLocationCount > offasiteLimit)
 					{
 						return false;
 					}
 
 					// cdp cannot have more than one secondary
-					if (offsiteAssignments.cdpCount > 1)
+					if (offsiteAssignments.VmWormImmutableOffsiteLocationCount > 1)
 					{
-						logProvider.Trace(System.Reflection.MethodBase.GetCurrentMethod().Name, $"Virtual Machine {virtualMachine.ID} is set to {offsiteAssignments.cdpCount} we only accept 1");
+						logProvider.Trace(System.Reflection.MethodBase.GetCurrentMethod().Name, $"Virtual Machine {virtualMachine.ID} is set to {offsiteAssignments.VmWormImmutableOffsiteLocationCount} we only accept 1");
 						return false;
 					}
 				}

@@ -56,7 +56,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             // ESX hosts give an Error result instead of throwing, so they do not
                             // get the wrapped ALTERR_AGENTSERVICE_083 error that the default case
                             // produces through the catch.
-                            case HostType.ESX:
+                            case HostType.ESXI:
                                 {
                                     return Response.Map(ServiceReturnResult.Error, new NotSupportedException());
                                 }
@@ -78,7 +78,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                                     backupLocationStatus = providerFactory.GetHyperVRemoteEnvironmentProvider(logProvider).GetLocationStatus(BackupLocationParentHost.CopyAsHost(((LocalBackupLocation)backupLocation).ConnectedToHost), backupLocation);
                                     break;
                                 }
-                            case HostType.ESX:
+                            case HostType.ESXI:
                                 {
                                     return Response.Map(ServiceReturnResult.Error, new NotSupportedException());
                                 }
@@ -121,7 +121,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         // and the account refresh; an Online status returns at once without
                         // touching the configuration.
                         if (backupLocationStatus.BackupLocationAvailablity == BackupLocationAvailablityStatus.Pending ||
-                            backupLocationStatus.BackupLocationAvailablity == BackupLocationAvailablityStatus.NotAccessible)
+                            backupLocationStatus.BackupLocationAvailablity == BackupLocationAvailablityStatus.NotConnected)
                         {
                             // check if the folder is placed on CMC storage server and the CMC is managed
                             bool isCMCManagedBackupLocation = false;
@@ -184,7 +184,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
         {
             try
             {
-                if (!VerifySessionToken(sessionToken)) return Response.Map<ShareDetails>(ServiceReturnResult.VersionMismatch, new Exception("ALTERR_AGENTSERVICE_314"));
+                if (!VerifySessionToken(sessionToken)) return Response.Map<ShareDetails>(ServiceReturnResult.IncompatibleVersion, new Exception("ALTERR_AGENTSERVICE_314"));
 
                 logProvider.Trace(
                     logProvider.GetTypeMethodLabel(this.GetType().FullName, MethodBase.GetCurrentMethod().Name),
@@ -341,7 +341,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             queryToken = null;
             try
             {
-                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.VersionMismatch, new Exception("ALTERR_AGENTSERVICE_264"));
+                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.IncompatibleVersion, new Exception("ALTERR_AGENTSERVICE_264"));
                 queryToken = providerFactory.ErrorRepositoryProvider.BeginErrorMessageQuery(from, to, vmGuids);
                 return Response.Map(ServiceReturnResult.Success);
             }
@@ -360,7 +360,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             isValid = false;
             try
             {
-                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.VersionMismatch, new Exception("ALTERR_AGENTSERVICE_265"));
+                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.IncompatibleVersion, new Exception("ALTERR_AGENTSERVICE_265"));
                 isValid = providerFactory.ErrorRepositoryProvider.IsQueryTokenValid(queryToken);
                 return Response.Map(ServiceReturnResult.Success);
             }
@@ -380,7 +380,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             moreErrorsAvailable = false;
             try
             {
-                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.VersionMismatch, new Exception("ALTERR_AGENTSERVICE_266"));
+                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.IncompatibleVersion, new Exception("ALTERR_AGENTSERVICE_266"));
                 errorMessages = providerFactory.ErrorRepositoryProvider.GetNextErrorMessages(queryToken, out moreErrorsAvailable, maxItems);
                 return Response.Map(ServiceReturnResult.Success);
             }
@@ -400,7 +400,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             moreErrorsAvailable = false;
             try
             {
-                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.VersionMismatch, new Exception("ALTERR_AGENTSERVICE_267"));
+                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.IncompatibleVersion, new Exception("ALTERR_AGENTSERVICE_267"));
                 errorMessages = providerFactory.ErrorRepositoryProvider.GetNewErrorMessages(queryToken, out moreErrorsAvailable, maxItems);
                 return Response.Map(ServiceReturnResult.Success);
             }
@@ -416,7 +416,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 if (!VerifySessionToken(sessionToken))
                 {
-                    return Response.Map<string>(ServiceReturnResult.VersionMismatch, new Exception("ALTERR_AGENTSERVICE_ERR_001"));
+                    return Response.Map<string>(ServiceReturnResult.IncompatibleVersion, new Exception("ALTERR_AGENTSERVICE_ERR_001"));
                 }
 
                 return Response.MapSuccess(providerFactory.ErrorRepositoryProvider.GetJobIdFromErrorId(queryToken, id));
@@ -432,7 +432,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             errorMessages = null;
             try
             {
-                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.VersionMismatch, new Exception("ALTERR_AGENTSERVICE_269"));
+                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.IncompatibleVersion, new Exception("ALTERR_AGENTSERVICE_269"));
                 errorMessages = providerFactory.ErrorRepositoryProvider.GetFullErrorMessagesForJobs(queryToken, jobIds);
                 return Response.Map(ServiceReturnResult.Success);
             }
@@ -447,7 +447,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             errorMessages = null;
             try
             {
-                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.VersionMismatch, new Exception("ALTERR_AGENTSERVICE_269"));
+                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.IncompatibleVersion, new Exception("ALTERR_AGENTSERVICE_269"));
                 errorMessages = providerFactory.ErrorRepositoryProvider.GetFullErrorMessages(queryToken, errorIds);
                 return Response.Map(ServiceReturnResult.Success);
             }
@@ -470,7 +470,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
         {
             try
             {
-                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.VersionMismatch, new Exception("ALTERR_AGENTSERVICE_429"));
+                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.IncompatibleVersion, new Exception("ALTERR_AGENTSERVICE_429"));
 
                 List<HostBase> hostsAffected;
                 using (IConfigUow configUow = providerFactory.Config.GetConfigUow(true))
@@ -517,7 +517,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // A false result from the queue is logged in the same way as an exception, and the
                 // report's completion is not raised again.
                 if (!providerFactory.CallbackProvider.AddArgumentToCallbackQueue(
-                    new CallbackArgument(CallbackArgumentType.ErrorReportCompleted, reportCompletedSerializable), true))
+                    new CallbackArgument(CallbackArgumentType.ErrorReportCompleteCallback, reportCompletedSerializable), true))
                 {
                     logProvider.Trace(logProvider.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), "Error Adding Error Report Completed Callback");
                 };
@@ -535,7 +535,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             segmentTransport = new SegmentTransport();
             try
             {
-                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.VersionMismatch, new Exception("ALTERR_AGENTSERVICE_429"));
+                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.IncompatibleVersion, new Exception("ALTERR_AGENTSERVICE_429"));
                 // Each call returns the next segment of the current report; the client keeps
                 // calling until the transport marks the end.
                 segmentTransport = errorReportManager.GetNextErrorReportBytes();
@@ -551,7 +551,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
         {
             try
             {
-                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.VersionMismatch, new Exception("ALTERR_AGENTSERVICE_429"));
+                if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.IncompatibleVersion, new Exception("ALTERR_AGENTSERVICE_429"));
                 // The session token is passed on so the manager can match the abort to the report
                 // this session started.
                 errorReportManager.AbortErrorReport(sessionToken);

@@ -62,6 +62,10 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
     using Microsoft.Owin.Hosting;
     using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
     using IProviderFactory = Lannoto.Contracts.Interfaces.IProviderFactory;
+    using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+    using LocalBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupLocation;
+    using LocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
+    using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
 
     [ErrorBehavior]
     [RpcBehavior]
@@ -234,14 +238,14 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     // One callback argument carries every stale job ID, so the UI gets a single
                     // JobNowReady notification per poll rather than one per job. This runs only
                     // when at least one stale job was found.
-                    this.providerFactory.CallbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.JobNowReady, jobsToNotifyUiOfCompletion), true);
+                    this.providerFactory.CallbackProvider.AddArgumentToCallbackQueue(new CallbackArgument(CallbackArgumentType.JobReadyCallback, jobsToNotifyUiOfCompletion), true);
                 }
 
-                return new ServiceReturn<List<ProgressContainer>>(ServiceReturnResult.Successful, null, activityContainers);
+                return new ServiceReturn<List<ProgressContainer>>(ServiceReturnResult.Success, null, activityContainers);
             }
             catch (Exception ex)
             {
-                return Response.Map<List<ProgressContainer>>(ServiceReturnResult.GeneralError, new Exception("ALTERR_AGENTSERVICE_162", ex));
+                return Response.Map<List<ProgressContainer>>(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_162", ex));
             }
         }
 
@@ -258,11 +262,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     progressContainer = uow.ActivityState.Get(jobId);
                 }
                 
-                return new ServiceReturn<ProgressContainer>(ServiceReturnResult.Successful, null, progressContainer);
+                return new ServiceReturn<ProgressContainer>(ServiceReturnResult.Success, null, progressContainer);
             }
             catch (Exception ex)
             {
-                return Response.Map<ProgressContainer>(ServiceReturnResult.GeneralError, new Exception("ALTERR_AGENTSERVICE_163", ex));
+                return Response.Map<ProgressContainer>(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_163", ex));
             }
         }
 
@@ -287,7 +291,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // Activity is forwarded only while the MSP link reports Active. A null status is
                 // treated the same as not connected.
                 if (mspStatus != null
-                    && mspStatus.ConnectionStatus == MspConnectionStatus.Active)
+                    && mspStatus.ConnectionStatus == MspConnectionStatus.Connected)
                 {
                     List<ProgressContainer> currentActivity;
                     
@@ -338,11 +342,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     callbacks.Add(Guid.NewGuid().ToString(), callbackArgument);
                 }
 
-                return Response.Map(ServiceReturnResult.Successful, null);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.GeneralError, new Exception("ALTERR_AGENTSERVICE_001", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_001", ex));
             }
 
         }
@@ -356,11 +360,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             try
             {
                 cmcInstance = providerFactory.CentralMonitoringConsoleProvider.RetrieveAgentInstance(checkBackupLocationsStatus, activityStateDatabase);
-                return Response.Map(ServiceReturnResult.Successful, null);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.GeneralError, new Exception("ALTERR_AGENTSERVICE_427", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_427", ex));
             }
         }
 
@@ -369,11 +373,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             try
             {
                 providerFactory.CentralMonitoringConsoleProvider.ResetHostReconnectionStatus(hostId);
-                return Response.Map(ServiceReturnResult.Successful, null);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.GeneralError, new Exception("ALTERR_AGENTSERVICE_436", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_436", ex));
             }
         }
 
@@ -391,11 +395,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             try
             {
                 backupSizePieCharts = this.providerFactory.ChartsProvider.QueryBackupSizePieChart(chartQuery).ToList();
-                return Response.Map(ServiceReturnResult.Successful, null);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.GeneralError, new Exception("ALTERR_AGENTSERVICE_416", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_416", ex));
             }
         }
 
@@ -409,11 +413,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                
                 trendBackupSizeCharts = this.providerFactory.ChartsProvider.QueryTrendBackupSizeChart(chartQuery).ToList();
-                return Response.Map(ServiceReturnResult.Successful, null);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.GeneralError, new Exception("ALTERR_AGENTSERVICE_418", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_418", ex));
             }
         }
 
@@ -423,11 +427,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             try
             {
                 trendBackupDurationCharts = this.providerFactory.ChartsProvider.QueryTrendBackupDurationRangeChart(chartQuery).ToList();
-                return Response.Map(ServiceReturnResult.Successful, null);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.GeneralError, new Exception("ALTERR_AGENTSERVICE_420", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_420", ex));
             }
         }
 
@@ -437,11 +441,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             try
             {
                 trendBackupTransferCharts = this.providerFactory.ChartsProvider.QueryTrendBackupTransferChart(chartQuery).ToList();
-                return Response.Map(ServiceReturnResult.Successful, null);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.GeneralError, new Exception("ALTERR_AGENTSERVICE_422", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_422", ex));
             }
         }
 
@@ -451,11 +455,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             try
             {
                 compressionCharts = this.providerFactory.ChartsProvider.QueryCompressionChart(chartQuery).ToList();
-                return Response.Map(ServiceReturnResult.Successful, null);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.GeneralError, new Exception("ALTERR_AGENTSERVICE_444", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_444", ex));
             }
         }
 
@@ -465,11 +469,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             try
             {
                 deduplicationRatioCharts = this.providerFactory.ChartsProvider.QueryDeduplicationRatioChart(chartQuery).ToList();
-                return Response.Map(ServiceReturnResult.Successful, null);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
-                return Response.Map(ServiceReturnResult.GeneralError, new Exception("ALTERR_AGENTSERVICE_550", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_550", ex));
             }
         }
 
@@ -489,14 +493,14 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     // Only PHost hosts are read here; includeRestoreHost decides whether the
                     // restore host is added to them.
-                    hosts = uow.Hosts.GetHostDetailsOnly(HostType.PHost, false, includeRestoreHost);
+                    hosts = uow.Hosts.GetHostDetailsOnly(HostType.PhysicalServer, false, includeRestoreHost);
                 }
 
                 return Response.MapSuccess(hosts);
             }
             catch (Exception ex)
             {
-                return Response.Map<IEnumerable<HostBase>>(ServiceReturnResult.GeneralError, new Exception("ALTERR_AGENTSERVICE_003", ex));
+                return Response.Map<IEnumerable<HostBase>>(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_003", ex));
             }
 
         }
@@ -530,7 +534,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     // If hosts were a lazily evaluated sequence, the loops below would not mutate
                     // the returned objects, so this relies on GetHostOnly returning a materialized
                     // collection.
-                    hosts = uow.Hosts.GetHostOnly(HostType.PHost, false, includeRestoreHost);
+                    hosts = uow.Hosts.GetHostOnly(HostType.PhysicalServer, false, includeRestoreHost);
                     
                     if (includeVirtualMachines)
                     {
@@ -597,14 +601,14 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         }
                     }
                 }
-                return Response.Map(ServiceReturnResult.Successful, null);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
 
                 // This uses the same error code as ConfigGetHostsBase, so the code alone does not
                 // tell which method failed.
-                return Response.Map(ServiceReturnResult.GeneralError, new Exception("ALTERR_AGENTSERVICE_003", ex));
+                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_003", ex));
             }
 
         }

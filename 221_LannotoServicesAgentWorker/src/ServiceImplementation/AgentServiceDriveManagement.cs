@@ -37,7 +37,7 @@ private Contracts.Data.Services.ServiceReturn UnConfiguredPagedRestorableData(
                 }
 
                 var serviceReturn = UnconfiguredRestorableData(unconfigured.BackupLocation, out var unpagedRestorableDataResponse);
-                if (serviceReturn.ReturnResult != Contracts.Data.Services.ServiceReturnResult.Okay)
+                if (serviceReturn.ReturnResult != Contracts.Data.Services.ServiceReturnResult.Success)
                 {
                     return serviceReturn;
                 }
@@ -114,12 +114,12 @@ private Contracts.Data.Services.ServiceReturn UnConfiguredPagedRestorableData(
                     }
                 }
 
-                return Contracts.Mappers.Service.Response.Map(Contracts.Data.Services.ServiceReturnResult.Okay);
+                return Contracts.Mappers.Service.Response.Map(Contracts.Data.Services.ServiceReturnResult.Success);
             }
             catch (Exception exception)
             {
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, exception);
-                return Contracts.Mappers.Service.Response.Map(Contracts.Data.Services.ServiceReturnResult.Failed, exception);
+                return Contracts.Mappers.Service.Response.Map(Contracts.Data.Services.ServiceReturnResult.Error, exception);
             }
         }
 
@@ -137,24 +137,24 @@ private Contracts.Data.Services.ServiceReturn UnConfiguredPagedRestorableData(
                 Vmb.SharedContracts.Data.Config.BackupLocation backupLocation = null;
                 Contracts.Data.LocationManagement.BackupLocationAvailablityStatus backupLocationAvailablityStatus = default;
                 bool restoreLocation = false;
-                BackupLocationHelper.VerifyBackupLocation(providerFactory, instruction, ref backupLocation, ref backupLocationAvailablityStatus, ref restoreLocation);
+                BackupLocationHelper.VerifyBackupLocation(providerFactory, instruction, out backupLocation, out backupLocationAvailablityStatus, out restoreLocation);
                 if (backupLocation.LocationType != Lannoto.Vmb.SharedContracts.Data.Config.LocationType.Other && !restoreLocation && backupLocation.LocationType != Lannoto.Vmb.SharedContracts.Data.Config.LocationType.InfinidatCloudSnapshot)
                 {
                     logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"Path: {instruction.LocationPath} does not exist - No need to scan");
-                    return Contracts.Mappers.Service.Response.Map(Contracts.Data.Services.ServiceReturnResult.Failed);
+                    return Contracts.Mappers.Service.Response.Map(Contracts.Data.Services.ServiceReturnResult.Error);
                 }
-                if (backupLocationAvailablityStatus == Lannoto.Contracts.Data.LocationManagement.BackupLocationAvailablityStatus.Available)
+                if (backupLocationAvailablityStatus == Lannoto.Contracts.Data.LocationManagement.BackupLocationAvailablityStatus.Connected)
                 {
                     //Find all virtual machines for restore
                     var restoreDetails = new List<Vmb.SharedContracts.Data.BackupData.VirtualMachineRestoreDetails>();
                     List<Vmb.SharedContracts.Data.BackupData.VirtualMachineRestoreDetails> virtualMachinesFromConfiguredLocation;
                     var virtualMachinesFromConfiguredLocationServiceReturn = GetVirtualMachinesAvailableForRestoreFromUnconfiguredLocation(backupLocation, out virtualMachinesFromConfiguredLocation);
 
-                    // When the location lookup does not return Okay, the response still succeeds,
+                    // When the location lookup does not return Success, the response still succeeds,
                     // with no machines and no datastores.
-                    if (virtualMachinesFromConfiguredLocationServiceReturn.ReturnResult == Contracts.Data.Services.ServiceReturnResult.Okay)
+                    if (virtualMachinesFromConfiguredLocationServiceReturn.ReturnResult == Contracts.Data.Services.ServiceReturnResult.Success)
                     {
-                        if (instruction.LocationType == WelleRix.Contracts.Dto.Enums.Common.BackupLocationType.Disk || instruction.LocationType == WelleRix.Contracts.Dto.Enums.Common.BackupLocationType.Network)
+                        if (instruction.LocationType == WelleRix.Contracts.Dto.Enums.Common.BackupLocationType.Local || instruction.LocationType == WelleRix.Contracts.Dto.Enums.Common.BackupLocationType.Network)
                         {
                             // For Disk and Network locations the list from the path scan replaces
                             // the one found above.
@@ -170,14 +170,14 @@ private Contracts.Data.Services.ServiceReturn UnConfiguredPagedRestorableData(
                     RestorableDataList.RestorableDataList.AddRange(Providers.MspClient.Mappers.RestoreableDataMapper.MapForRestore(restoreDetails, string.Empty));
 
                     //Get host datastore mappings
-                    if (restoreDetails.Any(a => a.HostType == Vmb.SharedContracts.Data.Config.HostType.VMwareEsxi))
+                    if (restoreDetails.Any(a => a.HostType == Vmb.SharedContracts.Data.Config.HostType.ESXI))
                     {
                         List<Vmb.SharedContracts.Data.Config.HostBase> hosts;
                         // The config unit of work is disposed before datastores are queried, so
                         // only the loaded host list is used outside it.
                         using (var configUow = providerFactory.Config.GetConfigUow(true))
                         {
-                            hosts = configUow.Hosts.GetHostDetailsOnly(Vmb.SharedContracts.Data.Config.HostType.VMwareEsxi, true, false).ToList();
+                            hosts = configUow.Hosts.GetHostDetailsOnly(Vmb.SharedContracts.Data.Config.HostType.ESXI, true, false).ToList();
                         }
 
                         Dictionary<Lannoto.Vmb.SharedContracts.Data.Config.HostBase, List<string>> dataStores;
@@ -209,16 +209,16 @@ private Contracts.Data.Services.ServiceReturn UnConfiguredPagedRestorableData(
                     response = RestorableDataList;
 
 
-                    return Contracts.Mappers.Service.Response.Map(Contracts.Data.Services.ServiceReturnResult.Okay);
+                    return Contracts.Mappers.Service.Response.Map(Contracts.Data.Services.ServiceReturnResult.Success);
                 }
 
                 // Reached when the location is not Available; response stays null.
-                return Contracts.Mappers.Service.Response.Map(Contracts.Data.Services.ServiceReturnResult.Failed);
+                return Contracts.Mappers.Service.Response.Map(Contracts.Data.Services.ServiceReturnResult.Error);
             }
             catch (Exception exception)
             {
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, exception);
-                return Contracts.Mappers.Service.Response.Map(Contracts.Data.Services.ServiceReturnResult.Failed, exception);
+                return Contracts.Mappers.Service.Response.Map(Contracts.Data.Services.ServiceReturnResult.Error, exception);
             }
         }
 

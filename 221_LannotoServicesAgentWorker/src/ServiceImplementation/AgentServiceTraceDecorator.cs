@@ -66,7 +66,6 @@ using ResetFlag = Lannoto.Vmb.SharedContracts.Data.Config.ResetFlag;
 using S3BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.S3BackupLocation;
 using ServerBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.ServerBackupLocation;
 using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
-using BackupAgent = Lannoto.Contracts.Data.Config.BackupAgent;
 using Cdp = Lannoto.Vmb.SharedContracts.Data.Cdp;
 using ReplicationSummary = Lannoto.Contracts.Data.ReplicationSummary;
 
@@ -433,7 +432,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
         }
 
-        public ServiceReturn ConfigGetBackupAgentByHost(string sessionToken, string hostId, out BackupAgent backupAgent)
+        public ServiceReturn ConfigGetBackupAgentByHost(string sessionToken, string hostId, out Lannoto.Contracts.Data.Config.BackupAgent backupAgent)
         {
             using (new ScopedTraceSource(this.tracer))
             {

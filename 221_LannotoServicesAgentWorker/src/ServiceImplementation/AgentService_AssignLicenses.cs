@@ -13,6 +13,9 @@ using Lannoto.Contracts.Dto.ProfileMigration;
 using Lannoto.Contracts.Data.Config.DatabaseMappings;
 using System.Reflection;
 using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails;
+using CannotUseLicenseKeyReason = Lannoto.Vmb.SharedContracts.Data.Licensing.CannotUseLicenseKeyReason;
+using LicenseKeyEdition = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseKeyEdition;
+using LicenseType = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseType;
 using KVP = System.Collections.Generic.KeyValuePair<string, string>;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
@@ -27,12 +30,12 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 List<KVP> associatedHosts = new List<KVP>();
                 if(virtualMachinesForAssigning == null && hostsForAssing == null)
                 {
-                    return Response.Map(ServiceReturnResult.EXCEPTION, new Exception("ALTERR_AGENTSERVICE_594"));
+                    return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_594"));
                 }
 
                 if (string.IsNullOrEmpty(licenseKey))
                 {
-                    return Response.Map(ServiceReturnResult.EXCEPTION, new Exception("ALTERR_AGENTSERVICE_594"));
+                    return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_594"));
                 }
 
                 using (var uow = providerFactory.Config.GetConfigUow(false))
@@ -40,16 +43,16 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     var license = uow.Licenses.Get(licenseKey, false);
                     if (license == null)
                     {
-                        return Response.Map(ServiceReturnResult.EXCEPTION, new Exception("ALTERR_AGENTSERVICE_594"));
+                        return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_594"));
                     }
 
                     if (license.Type == LicenseType.Subscription && virtualMachinesForAssigning == null)
                     {
-                        return Response.Map(ServiceReturnResult.EXCEPTION, new Exception("ALTERR_AGENTSERVICE_594"));
+                        return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_594"));
                     }
                     if (license.Type == LicenseType.Standalone && hostsForAssing == null)
                     {
-                        return Response.Map(ServiceReturnResult.EXCEPTION, new Exception("ALTERR_AGENTSERVICE_594"));
+                        return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_594"));
                     }
 
                     //Get all VM's for assiging - This will be used for HostType and VmTypeEnum, and later creating any non-existing VMs
@@ -94,7 +97,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             if (virtualMachinesForAssigning.Count() > availableVms)
                             {
                                 // do not assign any vm if any of the vm cannot be assigned due to user-defined-limit
-                                return Response.Map(ServiceReturnResult.EXCEPTION, new Exception("ALTERR_AGENTSERVICE_594"));
+                                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_594"));
                             }
 
                             //Get VM from database
@@ -150,13 +153,13 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             if (hostsForAssing.Count() > availableActivations)
                             {
                                 // do not assign to host if there are no available activations
-                                return Response.Map(ServiceReturnResult.EXCEPTION, new Exception("ALTERR_AGENTSERVICE_594"));
+                                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_594"));
                             }
                             //Get Host from database
                             var dbHost = uow.Hosts.GetBase(hostData.HostId, false);
                             if (dbHost == null)
                             {
-                                return Response.Map(ServiceReturnResult.EXCEPTION, new Exception("ALTERR_AGENTSERVICE_594"));
+                                return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_594"));
                             }
 
                             //Get vm list for the current host
@@ -225,7 +228,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         // Reached when the list for the license's type is empty, or the license is
                         // neither Subscription nor Standalone; the earlier null checks only
                         // guarantee the matching list is not null.
-                        return Response.Map(ServiceReturnResult.EXCEPTION, new Exception("ALTERR_AGENTSERVICE_594"));
+                        return Response.Map(ServiceReturnResult.Error, new Exception("ALTERR_AGENTSERVICE_594"));
                     }
 
                     
@@ -244,7 +247,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // Trigger notification call to backup agent to force Agent to Backup Config Sync.
                 OnConfigurationUpdateTrigger();
                 // Send offsite info here.
-                providerFactory.MspProvider.SafePortalSendInfrastructureAsync();
+                providerFactory.MspProvider.SafePortalSendInfrastructureAsync(false);
                 // Completed
                 return Response.Map(ServiceReturnResult.OK);
             }
@@ -288,7 +291,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 HypervisorType type;
                 if (hyperVFound && vmwareFound)
                 {
-                    type = HypervisorType.BothMixed;
+                    type = HypervisorType.Mixed;
                 }
                 else if (hyperVFound)
                 {
@@ -364,7 +367,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
         {
             // Initialised so the catch below can log a reason even when validation throws before
             // setting it.
-            CannotUseLicenseKeyReason reason = CannotUseLicenseKeyReason.Unknown;
+            CannotUseLicenseKeyReason reason = CannotUseLicenseKeyReason.UnknownError;
             try
             {
                 var license = providerFactory.LicensingProvider.ValidateSubscriptionLicense(new ValidateLicenseDetails()

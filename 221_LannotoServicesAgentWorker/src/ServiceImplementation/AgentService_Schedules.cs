@@ -91,7 +91,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     OnConfigurationUpdateTrigger();
                 }
 
-                return Response.Map(ServiceReturnResult.Success, null);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
@@ -189,7 +189,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         }
                     }
                 }
-                return Response.Map(ServiceReturnResult.Success, null);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
@@ -216,7 +216,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         subscriptions = rawSubscriptions.ToDictionary(rawSubscription => rawSubscription.Key, rawSubscription => uow.VirtualMachines.GetBase(rawSubscription.Value, false, false).ToList());
                     }
                 }
-                return Response.Map(ServiceReturnResult.Success, null);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
@@ -250,7 +250,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     uow.SaveChanges();
                 }
                 OnConfigurationUpdateTrigger();
-                return Response.Map(ServiceReturnResult.Success, null);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {
@@ -300,7 +300,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     success = true;
                 }
                 OnConfigurationUpdateTrigger();
-                return Response.Map(ServiceReturnResult.Success, null);
+                return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception ex)
             {

@@ -13,6 +13,8 @@ namespace Lannoto.Contracts.Dto
         [EnumMember]
         Local,
         [EnumMember]
-        Remote
+        Remote,
+        // Appended for the engine (221), which names them.
+        [EnumMember] Normal = 3
     }
 }

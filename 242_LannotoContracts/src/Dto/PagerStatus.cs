@@ -15,6 +15,10 @@ namespace Lannoto.Contracts.Dto
         [EnumMember]
         Error,
         [EnumMember]
-        Incomplete
+        Incomplete,
+        // Appended for the engine (221), which names them.
+        [EnumMember] Unset = 4,
+        [EnumMember] JustLast = 5,
+        [EnumMember] NotLast = 6
     }
 }

@@ -11,7 +11,10 @@ namespace Lannoto.Providers.Deduplication.Providers
 		{
 			All,
 			LocalAndLocalOffsite,
-			AosOffsite
+			AosOffsite,
+			// Appended for the offsite server library (264), which names them.
+			AosSpecificRealmsOrNotSelected = 3,
+			NonAosOnly = 4,
 		}
 	}
 }

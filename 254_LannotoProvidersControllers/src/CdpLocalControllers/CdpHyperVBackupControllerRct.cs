@@ -17,7 +17,7 @@ using Lannoto.Common.Tracing;
 using Lannoto.Contracts.Data.BackupData;
 using Lannoto.Contracts.Data.DataStructures;
 using Lannoto.Contracts.Data.HyperV;
-using Lannoto.Contracts.Data.HyperV.Checkpoints;
+using static Lannoto.Contracts.Data.HyperV.Checkpoints;
 using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Interfaces.DriveSharing;
 using Lannoto.Contracts.Interfaces.HyperV;
@@ -33,6 +33,9 @@ using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Vss;
 using FileAttrib = Lannoto.Base.IO.FileOp.FileAttrib;
+using BackupFile = Lannoto.Vmb.SharedContracts.Data.BackupData.BackupFile;
+using BackupHistoryConsistencyType = Lannoto.Vmb.SharedContracts.Data.BackupData.BackupHistoryConsistencyType;
+using BackupCbtStatus = Lannoto.Vmb.SharedContracts.Data.BackupData.BackupCbtStatus;
 
 namespace Lannoto.Providers.Controllers.CdpLocalControllers
 {
@@ -362,7 +365,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
             // The source file list is reset before the checkpoint is taken. Disk and config files
             // added afterwards then come only from this checkpoint.
-            BackupParameters.VersionTime = PerformProductionCheckpointWithRetries();
+            BackupParameters.VersionTime = PerformProductionCheckpoint();
             // VersionTime is in UTC, converted from the checkpoint creation time.
             BackupDescriptor.BackupTimestamp = BackupParameters.VersionTime;
 
@@ -727,7 +730,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             MethodBase methodInfo = MethodBase.GetCurrentMethod();
             Log(methodInfo, "Creating Source Descriptor for: " + backupFile.SourceFilePath);
 
-            if (backupFile.SourceFilePath.IsFileHyperVDisk())
+            if (SourceFileTypes.IsFileHyperVDisk(backupFile.SourceFilePath))
             {
                 CbtDecision2016 decision = backupTypeDecisions[backupFile.SourceFilePath];
                 // FullOnly, the FullOnly_ variants and Off pass a null range list, which means a
@@ -739,7 +742,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
                 ExtendedStoreSourceDescriptor descriptor = new ExtendedStoreSourceDescriptor(
                     backupFile, rangeList, isFileOnClusterSharedVolume, useActiveArea,
-                    path => new VhdStream(true, path, true, path.IsHyperVLegacyVHD() ? VhdStream.DiskType.Vhd : VhdStream.DiskType.VhdX));
+                    path => new VhdStream(true, path, true, path.IsHyperVLegacyVHD() ? VhdStream.DiskType.Vhd : VhdStream.DiskType.Vhdx));
 
                 long size;
                 // Only allocated-range descriptors get the active-area size. For incrementals that
@@ -801,7 +804,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 
             foreach (var x in lp)
             {
-                using (var fileStream = new CompatibleFileStream(x.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, FileAttrib.Sequential, Logger))
+                using (var fileStream = new CompatibleFileStream(x.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, FileAttrib.SequentialScan, Logger))
                 {
                     var newShortenedName = shortenedNames[x.FileName];
                     Tracer.Info("Shortened VM config ID to '" + newShortenedName + "' from '" + x.FileName + "'", this, "SaveConfigFilesSbl");

@@ -18,6 +18,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using NetworkCredential = System.Net.NetworkCredential;
 
 namespace Lannoto.Services.BackupAgent.Worker.Helpers
 {
@@ -55,7 +56,7 @@ namespace Lannoto.Services.BackupAgent.Worker.Helpers
                         customAuthProxyHelper.OpenConnection(connDetails, proxy => { result = proxy.GetConfigurationCache(backupAgentId); }, null, ServiceTimeoutType.Control, false);
                         // A missing or unsuccessful reply ends the load without touching local
                         // state.
-                        if (result == null || result.ReturnResult != ServiceResultEnum.Success)
+                        if (result == null || result.ReturnResult != ServiceReturnResult.Success)
                         {
                             return false;
                         }
@@ -166,7 +167,7 @@ namespace Lannoto.Services.BackupAgent.Worker.Helpers
 
         public static void SetStoreServiceSettings(StoreServiceConfig storeServiceConfig)
         {
-            storeServiceConfig.Address = StoreServiceProvider.Instance.ServerAddress;
+            StoreServiceProvider.Instance.ServerAddress = storeServiceConfig.Address;
         }
         #endregion
     }

@@ -73,11 +73,13 @@ using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
 using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
 using HostOperatingSystemType = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType;
 using VirtualMachineState = Lannoto.Vmb.SharedContracts.Data.HostManagement.VirtualMachineState;
+using LocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
+using FailedHostConnectionReason = Lannoto.Contracts.Data.HostManagement.FailedHostConnectionReason;
 
 namespace Lannoto.Services.BackupAgent.Worker.ServiceImplementation
 {
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple, MaxItemsInObjectGraph = 656360)]
-    public class BackupAgentService : IBackupAgentService,IBackupAgentConnectivity,  IBackupAgentConfigurationSync, IBackupAgentHostEnvironmentOperations, IBackupAgentExchangeItemLevelRestore,
+    public partial class BackupAgentService : IBackupAgentService,IBackupAgentConnectivity,  IBackupAgentConfigurationSync, IBackupAgentHostEnvironmentOperations, IBackupAgentExchangeItemLevelRestore,
         IBackupAgentErrorReport, IBackupAgentJobManagement,
         IBackupAgentItemLevelRestore, IBackupAgentRestoreOperations, IBackupAgentInstantBoot, IBackupAgentDriveManagement
     {
@@ -493,7 +495,7 @@ namespace Lannoto.Services.BackupAgent.Worker.ServiceImplementation
                 }
 
                 result.AgentId = this.windowsConnectionProvider.GetAgentId();
-                result.HostName = this.providerFactory.GetHyperVLocalHostEnvironmentProvider().GetHostName();
+                result.HostName = this.providerFactory.GetHyperVLocalHostEnvironmentProvider().GetHostName(null);
 
                 CheckManagedBy();
                 CheckAndUpdateBackupAgentId(backupAgentId);
@@ -678,7 +680,7 @@ namespace Lannoto.Services.BackupAgent.Worker.ServiceImplementation
             try
             {
                 result.AgentId = this.windowsConnectionProvider.GetAgentId();
-                result.HostName = this.providerFactory.GetHyperVLocalHostEnvironmentProvider().GetHostName();
+                result.HostName = this.providerFactory.GetHyperVLocalHostEnvironmentProvider().GetHostName(null);
 
                 CheckManagedBy();
             }
@@ -1046,7 +1048,7 @@ namespace Lannoto.Services.BackupAgent.Worker.ServiceImplementation
                 var realmId = RestoreAdditionalInformation.Deserialize(restoreAdditionalInformation).RealmId;
                 exchangeRestoreProvider =
                     new ExchangeRestoreProvider(this.authTokenManager, ExchangeRestoreProvider.EXEPATH);
-                exchangeRestoreProvider.InitializeStreamV9(realmId, customerId, clusterId, vmSystemGuid, timestamp, backupDrivePath, edbLocation, password, hostType, backupLocation, ref exchangeSessionToken);
+                exchangeRestoreProvider.InitializeStreamV9(realmId, customerId, clusterId, vmSystemGuid, timestamp, backupDrivePath, edbLocation, password, hostType, backupLocation, out exchangeSessionToken);
                 return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception exception)
@@ -1157,7 +1159,7 @@ namespace Lannoto.Services.BackupAgent.Worker.ServiceImplementation
         {
             try
             {
-                return Response.Map<bool>(providerFactory.GetHyperVLocalHostEnvironmentProvider().IsAzureStackHci());
+                return Response.MapSuccess<bool>(providerFactory.GetHyperVLocalHostEnvironmentProvider().IsAzureStackHci(null, true));
             }
             catch (Exception exception)
             {
@@ -1173,7 +1175,7 @@ namespace Lannoto.Services.BackupAgent.Worker.ServiceImplementation
 
             try
             {
-                hostName = providerFactory.GetHyperVLocalHostEnvironmentProvider().GetHostName();
+                hostName = providerFactory.GetHyperVLocalHostEnvironmentProvider().GetHostName(null);
 
                 return Response.Map(ServiceReturnResult.Success);
             }
@@ -1406,7 +1408,7 @@ namespace Lannoto.Services.BackupAgent.Worker.ServiceImplementation
 
             try
             {
-                host = providerFactory.GetHyperVLocalHostEnvironmentProvider().GetHost(hostAddress, hostPort, credential, sessionToken);
+                host = providerFactory.GetHyperVLocalHostEnvironmentProvider().GetHost(hostAddress, hostPort, credential, sessionToken, null);
 
                 return Response.Map(ServiceReturnResult.Success);
             }
@@ -1771,7 +1773,7 @@ namespace Lannoto.Services.BackupAgent.Worker.ServiceImplementation
 
             try
             {
-                if (!providerFactory.GetHyperVLocalHostEnvironmentProvider().CreateNewDirectory(host, parentPath, folderName, ref newFolderPath, ref invalidFolderName, ref folderAlreadyExists))
+                if (!providerFactory.GetHyperVLocalHostEnvironmentProvider().CreateNewDirectory(host, parentPath, folderName, out newFolderPath, out invalidFolderName, out folderAlreadyExists))
                 {
                     return Response.Map(ServiceReturnResult.CommonException, new Exception("ALTERR_SUBAGENTSERVICE_182"));
                 }
@@ -1829,7 +1831,7 @@ namespace Lannoto.Services.BackupAgent.Worker.ServiceImplementation
             }
         }
 
-        public ServiceReturn GetOsVersion(string sessionToken, HostBase host, out (string majorVersion, string minorVersion, string editionId) envInfo)
+        public ServiceReturn GetOsVersion(string sessionToken, HostBase host, out (string ProductName, string CurrentBuild, string Edition) envInfo)
         {
             envInfo = (string.Empty, string.Empty, string.Empty);
 
@@ -2228,7 +2230,7 @@ namespace Lannoto.Services.BackupAgent.Worker.ServiceImplementation
                 var realmId = RestoreAdditionalInformation.Deserialize(restoreAdditionalInformation).RealmId;
                 using (providerFactory.GetIDisposableTempFolderProvider(logProvider, "", ""))
                 {
-                    var encryption = encrypted ? EncryptionKey.Create(EncryptionAlgorithm.Strongest, password, Dedup.DedupPwdPepper) : null;
+                    var encryption = encrypted ? EncryptionKey.Create(EncryptionAlgorithm.Strongest, password, Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000) : null;
 
                     SblStoreServiceDetails sblStoreServiceDetails;
                     using (var configContext = databaseProvider.DbContext.Object)
@@ -2288,7 +2290,7 @@ namespace Lannoto.Services.BackupAgent.Worker.ServiceImplementation
                 {
                     var encryption = encrypted ? EncryptionKey.Create(
                         EncryptionAlgorithm.Strongest,
-                        password, Dedup.DedupPwdPepper) : null;
+                        password, Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper, 100000) : null;
 
                     var realmId = RestoreAdditionalInformation.Deserialize(restoreAdditionalInformation).RealmId;
                     openedVirtualDiskid = fileLevelRestoreProvider.OpenVirtualDisk(restoreFromLocation, realmId,

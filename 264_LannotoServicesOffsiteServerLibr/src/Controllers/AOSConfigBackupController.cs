@@ -12,6 +12,7 @@ using System;
 using System.Reflection;
 using BaseOperationResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult;
 using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
+using BaseProgressObject = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseProgressObject;
 
 namespace Lannoto.Services.OffsiteServer.Library.Controllers
 {
@@ -228,7 +229,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
                 // A ControllerException keeps its own error message, gains a top-level item, and
                 // reports the BaseResult it carries.
                 errorMessage.AddTopLevelItem("ALTERR_AOSCONFIGBACKUPCONTROLLER_006", default(ErrorMessageOperationType));
-                returnResult = BuildOperationResult(exc.BaseResult);
+                returnResult = BuildOperationResult((BaseResult)exc.BaseResult);
             }
             catch (OperationCanceledException)
             {

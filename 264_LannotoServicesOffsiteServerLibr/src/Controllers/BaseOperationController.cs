@@ -413,7 +413,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
             }
         }
 
-        public BaseOperationResult End(bool async)
+        public BaseOperationResult End(bool async = false)
         {
             if (async)
             {

@@ -49,6 +49,7 @@ using Lannoto.Common.Error;
 using ErrorMessage = Lannoto.Contracts.Data.Messages.ErrorMessage;
 using BaseOperationResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult;
 using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
+using BaseProgressObject = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseProgressObject;
 
 namespace Lannoto.Services.OffsiteServer.Library.Controllers
 {

@@ -29,6 +29,7 @@ using System.Threading;
 using System.Timers;
 using BaseOperationResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult;
 using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
+using BaseProgressObject = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseProgressObject;
 
 
 namespace Lannoto.Services.OffsiteServer.Library.Controllers
@@ -303,7 +304,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
                 {
                     errorMessage = cex.ErrorMessage;
                     errorMessage.AddTopLevelItem("ALTERR_BASERETENTIONCONTROLLER_006", ErrorMessageOperationType.Backup);
-                    returnResult = BuildOperationResult(cex.BaseResult);
+                    returnResult = BuildOperationResult((BaseResult)cex.BaseResult);
                 }
                 catch (OperationCanceledException ocex)
                 {
@@ -382,7 +383,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
                 // Completed flag.
                 if (retentionCleanupParameters?.CleanupLocation is ServerBackupLocation)
                 {
-                    End(deletePending: false);
+                    End(false);
                 } 
                 else
                 {

@@ -81,6 +81,10 @@ using SecondaryProgressEventArgs = Lannoto.Store.Buses.SecondaryProgressEventArg
 using VmConfigDetailsEventArgs = Lannoto.Store.Operation.Essential.Contracts.VmConfigDetailsEventArgs;
 using BlockTransferBackupEventArgs = Lannoto.Store.Operation.Essential.Contracts.Backup.BlockTransferBackupEventArgs;
 using Lannoto.Common.DataTransfer.Tubes;
+using SessionType = Lannoto.Store.Contracts.SessionType;
+using SourceFileTypes = Lannoto.Base.Utilities.SourceFileTypes.SourceFileTypes;
+using Threads = Lannoto.Common.Utils.Threads;
+using VmConfigDetails = Lannoto.Store.Operation.Essential.Contracts.VmConfigDetails;
 
 namespace Lannoto.Services.OffsiteServer.Library.Controllers
 {
@@ -1034,7 +1038,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
                     {
                         mainErrorMessage = controllException.ErrorMessage;
                         mainErrorMessage.AddTopLevelItem("ALTERR_REMOTESECONDARYBACKUPCONTROLLER_011", ErrorMessageOperationType.BackupOperation);
-                        returnResult = BuildOperationResult(controllException.BaseResult);
+                        returnResult = BuildOperationResult((BaseResult)controllException.BaseResult);
                     }
                     else
                     {
@@ -1357,7 +1361,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
                         Job.Entity,
                         "VMB9",
                         SessionType.Backup,
-                        secondaryTargetLogic.BackupDescriptor.EncKey,
+                        secondaryTargetLogic.BackupDescriptor.EncKey.ToCommon(),
                         false,
                         false,
                         null);
@@ -1383,7 +1387,12 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
 
                 var retentionContext = new InlineRetentionTargetContext
                 {
-                    RetentionSettings = offsiteCopyParameters.RetentionPolicySettings,
+                    // The inline retention context takes Lannoto.Contracts' settings (as 254's local
+                    // offsite copy fills them); the policy's days to keep are carried over.
+                    RetentionSettings = new Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.RetentionSettings
+                    {
+                        BackupDaysToKeep = offsiteCopyParameters.RetentionPolicySettings.BackupDaysToKeep
+                    },
                     BackupHistoryManager = secondaryTargetLogic.BackupHistoryManager
                 };
 

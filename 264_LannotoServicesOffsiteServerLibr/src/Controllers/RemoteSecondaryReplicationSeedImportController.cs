@@ -38,6 +38,8 @@ using DataTransferConstants = Lannoto.Contracts.Data.DataTransfer.Constants;
 using BaseOperationResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult;
 using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
 using BaseProgressObject = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseProgressObject;
+using SessionType = Lannoto.Store.Contracts.SessionType;
+using SnapshotResult = Lannoto.Vmb.SharedContracts.Data.Controllers.SnapshotResult;
 
 namespace Lannoto.Services.OffsiteServer.Library.Controllers
 {
@@ -534,7 +536,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
 					// Adds the controller's own top-level item above the error detail that came
 					// from the controller exception.
 					mainErrorMessage.AddTopLevelItem("ALTERR_REPLICATIONSEEDIMPORTCONTROLLER_005");
-					returnResult = BuildOperationResult(((ControllerException)exceptionCaught).BaseResult);
+					returnResult = BuildOperationResult((BaseResult)((ControllerException)exceptionCaught).BaseResult);
 				}
 				else
 				{
@@ -629,7 +631,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
 				  );
 
 				var entitySessionOperationDescriptor =
-				new EntitySessionOperationDescriptor(this.JobId, this.Job.StoreAuthToken, this.Job.OperationTimeUtc, this.sblSeedImportBackupLocation, this.realmId, this.Job.Entity, "VMB9", SessionType.Read, this.encryptionKey, throwIfRealmNotInitialized: false, lockShared: true, storeServiceDetails.Address);
+				new EntitySessionOperationDescriptor(this.JobId, this.Job.StoreAuthToken, this.Job.OperationTimeUtc, this.sblSeedImportBackupLocation, this.realmId, this.Job.Entity, "VMB9", SessionType.Read, this.encryptionKey, false, false, storeServiceDetails.Address);
 				using (
 					var storeQueryOperation = this.inception.CreateStoreQueryOperation(entitySessionOperationDescriptor, this.Cancellation)
 				)
@@ -665,8 +667,8 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
 						MappingDatabaseHelper.GetMappingFileName(
 							Job.Entity,
 							latestBackupHistoryEntry.VersionTimestamp,
-							restoreMapping: false,
-							sqlite: true
+							isCompressed: false,
+							isMilestone: true
 						)
 					);
 					// FileMode.Create truncates any mapping file left in the temporary folder by

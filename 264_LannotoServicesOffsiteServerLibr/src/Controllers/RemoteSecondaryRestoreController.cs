@@ -31,6 +31,9 @@ using Newtonsoft.Json;
 using JsonSerializer = Lannoto.Base.Utilities.DataSerializers.JsonSerializer;
 using BaseOperationResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult;
 using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
+using BaseProgressObject = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseProgressObject;
+using SessionType = Lannoto.Store.Contracts.SessionType;
+using SnapshotResult = Lannoto.Vmb.SharedContracts.Data.Controllers.SnapshotResult;
 
 namespace Lannoto.Services.OffsiteServer.Library.Controllers
 {
@@ -108,7 +111,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
 			}
 			catch (ControllerException ex)
 			{
-				if (Interlocked.CompareExchange(ref returnResult, BuildOperationResult(ex.BaseResult), null) == null)
+				if (Interlocked.CompareExchange(ref returnResult, BuildOperationResult((BaseResult)ex.BaseResult), null) == null)
 				{
 					message = ex.ErrorMessage;
 					message.AddTopLevelItem("ALTERR_SECONDARYOFFSITERESTORECONTROLLER_001");

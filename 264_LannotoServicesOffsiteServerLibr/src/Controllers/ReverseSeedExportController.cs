@@ -40,6 +40,9 @@ using BaseOperationResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOpe
 using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
 using RealmDetails = Lannoto.Store.Contracts.RealmDetails;
 using RealmSelector = Lannoto.Store.Contracts.RealmSelector;
+using BaseProgressObject = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseProgressObject;
+using EntityHistoryManagerFactory = Lannoto.Services.OffsiteServer.Library.Factories.EntityHistoryManagerFactory;
+using SnapshotResult = Lannoto.Vmb.SharedContracts.Data.Controllers.SnapshotResult;
 
 namespace Lannoto.Services.OffsiteServer.Library.Controllers
 {
@@ -137,7 +140,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
             }
             catch (Exception ex)
             {
-                var e = ex.Unwrap();
+                var e = WrappedException.Unwrap(ex);
 
                 Tracer.Error("MAIN EXCEPTION IN CONTROLLER", e, this, "StartDoWork");
 
@@ -148,7 +151,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
 
                     mainErrorMessage.AddTopLevelItem("ALTERR_SEEDIMPORTCONTROLLER_001");
 
-                    _returnResult = BuildOperationResult(controllerException.BaseResult);
+                    _returnResult = BuildOperationResult((BaseResult)controllerException.BaseResult);
                 }
                 else if (e is OperationCanceledException && IsAbortPending())
                 {
@@ -390,7 +393,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
                     IStoreRestoreSession restoreSession = restoreSessionProvider.Component;
                     var concurrencyConfig = _concurrencyOptionsResolver.Resolve(SessionType.Restore, _sblSourceBackupLocation);
 
-                    var secondaryBackup = new SecondaryBackup(restoreSession, _sourceRealmDetails, concurrencyConfig, _tubeControllerOptions, sourceDedupKey: null, _sourceWorkingDirectory, _telemetry);
+                    var secondaryBackup = new SecondaryBackup(restoreSession, _sourceRealmDetails, concurrencyConfig, _tubeControllerOptions, targetEncryptionKey: null, _sourceWorkingDirectory, _telemetry);
 
                     try
                     {
@@ -421,7 +424,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
                             , entityHistoryManagerFactory
                             , Cancellation
                             , Logger
-                            , targetEntityIdentifier: entity
+                            , entity: entity
                         );
 
                         Tracer.Info("Secondary target logic - Starting backup", this, "MainOffsiteBackupOperations");
@@ -441,13 +444,13 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
                             var addToBackupStats = ((OffsiteCopyPreloadedConfig)Job.PreloadedConfig)?.VirtualMachine.BackupSettings.DedupEnabled ?? true;
 
                             var backupDetails = new Store.Contracts.BackupOperationDescriptor(
-                                backupType: CdpBackupType.Stable,
-                                pointInTime: backupDescriptor.BackupTimestamp,
-                                chunked: addToBackupStats,
-                                useStragglerTubes: true,
-                                forceFullBackup: false,
+                                cdpBackupType: CdpBackupType.Stable,
+                                backupVersionTime: backupDescriptor.BackupTimestamp,
+                                deduplicationEnabled: addToBackupStats,
+                                writeDirectToMapping: true,
+                                cdpEnabledOnBackupLocationInPast: false,
                                 backupHistoryProvider: _secondaryTargetLogic.BackupHistoryManager,
-                                prevVersionTimestamp: _secondaryTargetLogic.PrevVersionTimestamp);
+                                previousBackupVersionTime: _secondaryTargetLogic.PrevVersionTimestamp);
 
                             using (var abortableSessionContext = _inception.GetAbortableSessionContext())
                             {
@@ -584,7 +587,9 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
                 Job.OperationTimeUtc,
                 SessionType.BackupLocationManagement,
                 _sblSourceBackupLocation,
-                "VMB9");
+                "VMB9",
+                null,
+                true);
 
             using (_inception.StartBackupLocationManagementSession(operation, Cancellation))
             {

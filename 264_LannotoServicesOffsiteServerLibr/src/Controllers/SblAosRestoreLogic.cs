@@ -25,6 +25,7 @@ using static Lannoto.Store.Operation.Providers.DataTransfer.MappingTransfer;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using JobClass = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
 using BackupLocation = Lannoto.Store.Contracts.Locations.BackupLocation;
+using Encoder = Lannoto.Store.Operation.Providers.DataTransfer.MappingTransfer.Encoder;
 
 namespace Lannoto.Services.OffsiteServer.Library.Controllers
 {

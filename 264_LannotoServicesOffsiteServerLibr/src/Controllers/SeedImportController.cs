@@ -45,6 +45,10 @@ using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
 using RealmDetails = Lannoto.Store.Contracts.RealmDetails;
 using RealmSelector = Lannoto.Store.Contracts.RealmSelector;
 using Lannoto.Common.DataTransfer.Tubes;
+using BackupOperationResult = Lannoto.Store.Contracts.Operations.BackupOperationResult;
+using BaseProgressObject = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseProgressObject;
+using EntityHistoryManagerFactory = Lannoto.Services.OffsiteServer.Library.Factories.EntityHistoryManagerFactory;
+using SnapshotResult = Lannoto.Vmb.SharedContracts.Data.Controllers.SnapshotResult;
 
 namespace Lannoto.Services.OffsiteServer.Library.Controllers
 {
@@ -169,7 +173,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
                     // The seed import item is added on top of the error message carried by the
                     // ControllerException, so the original details are kept beneath it.
                     mainErrorMessage.AddTopLevelItem("ALTERR_SEEDIMPORTCONTROLLER_001");
-                    _returnResult = BuildOperationResult(controllerException.BaseResult, false);
+                    _returnResult = BuildOperationResult((BaseResult)controllerException.BaseResult, false);
                 }
                 else if (nextException is OperationCanceledException && IsAbortPending())
                 {
@@ -711,7 +715,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
                 _sourceEntity,
                 "VMB9",
                 SessionType.Read,
-                _secondaryTargetLogic.BackupDescriptor.EncKey,
+                _secondaryTargetLogic.BackupDescriptor.EncKey.ToCommon(),
                 false,
                 true,
                 null);

@@ -54,9 +54,9 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
         public List<AccountBrief> GetUserAccountList()
         {
             var accountBriefList = new List<AccountBrief>();
-            using (IConfigUow uow = providerFactory.ConfigProvider.GetConfigUow(readOnly: true))
+            using (IConfigUow uow = providerFactory.ConfigProvider.GetConfigUow(readonlyMode: true))
             {
-                var userAccounts = uow.UserAccounts.Get(fetchUserAccountsLinking: true).ToList();
+                var userAccounts = uow.UserAccounts.Get().ToList();
                 foreach (var account in userAccounts)
                 {
                     BackupLocation backupLocation = uow.UserAccountLocations.GetBackupLocation(account.ID, out BackupLocation replicationBackupLocation);
@@ -74,7 +74,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
             AccountBrief accountBrief = null;
             try
             {
-                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readOnly: true))
+                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readonlyMode: true))
                 {
                     var account = uow.UserAccounts.Get(userId);
                     BackupLocation backupLocation =
@@ -99,7 +99,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
             BackupLocationBrief backupLocationBrief = null;
             try
             {
-                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readOnly: true))
+                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readonlyMode: true))
                 {
                     var account = uow.UserAccounts.Get(accountId);
                     backupLocationBrief = uow.UserAccountLocations.GetBackupLocation(account.ID).MapLocation();
@@ -120,7 +120,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
             try
             {
                 BackupLocation backupLocation;
-                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readOnly: false))
+                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readonlyMode: false))
                 {
                     backupLocation = uow.UserAccountLocations.GetBackupLocation(accountId);
 
@@ -144,7 +144,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
         {
             try
             {
-                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readOnly: false))
+                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readonlyMode: false))
                 {
                     if (deleteInActive)
                     {
@@ -211,7 +211,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
                     //remove the previous BackupLocation
                     uow.BackupLocations.Delete(replicationBackupLocation.ID);
                     uow.UserAccountLocations.ChangeReplicationBackupLocationFromUserAccount(dataAccount.ID,
-                        replicationBackupLocation: null);
+                        newReplicationBackupLocationId: null);
                 }
                 else if (account.ReplicationBackupLocation != null &&
                          string.IsNullOrEmpty(account.ReplicationBackupLocation.Id))
@@ -275,7 +275,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
         {
             try
             {
-                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readOnly: false))
+                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readonlyMode: false))
                 {
                     uow.UserAccounts.SetAllAccountsToUnmanaged();
                     uow.SaveChanges();
@@ -320,7 +320,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
             string accountId = null;
             try
             {
-                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readOnly: false))
+                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readonlyMode: false))
                 {
                     var uniqueAndActive = uow.UserAccounts.IsUsernameUniqueAndActive(account.Username);
                     var isUnique = uniqueAndActive.Key;
@@ -371,7 +371,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
                     }
                     else if (!wasActive)
                     {
-                        var existingAccount = uow.UserAccounts.GetByUsername(account.Username, fetchUserAccountsLinking: false);
+                        var existingAccount = uow.UserAccounts.GetByUsername(account.Username);
                         var existingBackupLocation = uow.UserAccountLocations.GetBackupLocation(existingAccount.ID, out var existingReplicationLocation);
                         accountId = existingAccount.ID;
 
@@ -419,12 +419,12 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
         {
             try
             {
-                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readOnly: false))
+                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readonlyMode: false))
                 {
-                    var credential = new UserAccountCredential(Constants.AttachConfigUserId, Constants.AttachConfigUser,
-                        password, type: HashType.none, subtype: 0, isValid: true);
+                    var credential = new UserAccountCredential(Lannoto.Providers.Config.Backup.TaskParams.Constants.AttachConfigUserId, Lannoto.Providers.Config.Backup.TaskParams.Constants.AttachConfigUser,
+                        password, hashtype: HashType.none, hashiterations: 0, passwordcleartext: true);
 
-                    uow.Credentials.Create(credential, serializedCredentials: "");
+                    uow.Credentials.Create(credential, salt: "");
                     uow.SaveChanges();
                     providerFactory.JobManager.UpdateWorkerDetails();
                 }
@@ -441,16 +441,16 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
         {
             try
             {
-                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readOnly: true))
+                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readonlyMode: true))
                 {
                     // check for the existance of the attach config credential
-                    if (string.IsNullOrWhiteSpace(uow.Credentials.Get(Constants.AttachConfigUserId).ID))
+                    if (string.IsNullOrWhiteSpace(uow.Credentials.Get(Lannoto.Providers.Config.Backup.TaskParams.Constants.AttachConfigUserId).ID))
                     {
                         return false;
                     }
                     else
                     {
-                        UserAccountCredential config = (UserAccountCredential)uow.Credentials.Get(Constants.AttachConfigUserId);
+                        UserAccountCredential config = (UserAccountCredential)uow.Credentials.Get(Lannoto.Providers.Config.Backup.TaskParams.Constants.AttachConfigUserId);
                         return config != null && !string.IsNullOrWhiteSpace(config.Password);
                     }
                 }
@@ -467,7 +467,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
         {
             try
             {
-                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readOnly: false))
+                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readonlyMode: false))
                 {
                     var credentials = account.MapCredentails();
                     uow.UserAccounts.ChangePassword(credentials);
@@ -486,9 +486,9 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
         public List<AccountBrief> GetUserAccountListManagedByCmc()
         {
             var accountBriefList = new List<AccountBrief>();
-            using (IConfigUow uow = providerFactory.ConfigProvider.GetConfigUow(readOnly: true))
+            using (IConfigUow uow = providerFactory.ConfigProvider.GetConfigUow(readonlyMode: true))
             {
-                var userAccounts = uow.UserAccounts.Get(onlyManagedByCmc: true, fetchUserAccountsLinking: true).ToList();
+                var userAccounts = uow.UserAccounts.Get(onlyCmcAccounts: true).ToList();
                 foreach (var account in userAccounts)
                 {
                     BackupLocation backupLocation = uow.UserAccountLocations.GetBackupLocation(account.ID);
@@ -546,7 +546,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
             }
 
             UserAccount account = null;
-            using (var uow = this.providerFactory.ConfigProvider.GetConfigUow(readOnly: true))
+            using (var uow = this.providerFactory.ConfigProvider.GetConfigUow(readonlyMode: true))
             {
                 account = uow.UserAccounts.Get(accountId);
             }
@@ -565,7 +565,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
                             else
                             {
                                 var storedPassword = accountCredential.Password;
-                                var hashedPassword = Repositories.Credentials.HashUserAccountPassword(
+                                var hashedPassword = Lannoto.Providers.OffsiteServer.Config.Repositories.Credentials.HashUserAccountPassword(
                                     new UserAccountCredential(accountCredential.ID, accountCredential.Username.Trim(),
                                         password: decryptedPassword, HashType.HashPdkdf2, 0, true), salt: "");
                                 result = storedPassword.Equals(hashedPassword);
@@ -597,7 +597,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
                     decryptedPassword = Encoding.UTF8.GetString(rsaCryptoServiceProvider.Decrypt(bytes, false));
                 }
 
-                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readOnly: false))
+                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readonlyMode: false))
                 {
                     var unmanagedAccount = uow.UserAccounts.Get(account.AccountId);
 
@@ -611,9 +611,9 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
                             {
                                 uow.UserAccounts.ChangePassword(
                                     new UserAccountCredential(accountCredential.ID, accountCredential.Username.Trim(),
-                                        decryptedPassword, type: HashType.none, subtype: 0, isValid: true));
+                                        decryptedPassword, hashtype: HashType.none, hashiterations: 0, passwordcleartext: true));
 
-                                uow.Credentials.UpdateHashType(accountCredential.ID, HashType.none, subtype: 0);
+                                uow.Credentials.UpdateHashType(accountCredential.ID, HashType.none, hashIterations: 0);
                             }
 
                             break;
@@ -642,13 +642,13 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
 
         public string GetConfigRestoredValue()
         {
-            using var uow = providerFactory.ConfigProvider.GetConfigUow(readOnly: true);
+            using var uow = providerFactory.ConfigProvider.GetConfigUow(readonlyMode: true);
             return uow.Globals.Get(Globals.ConfigRestored)?.Value;
         }
 
         public void SetConfigRestoredValue(string value)
         {
-            using var uow = providerFactory.ConfigProvider.GetConfigUow(readOnly: false);
+            using var uow = providerFactory.ConfigProvider.GetConfigUow(readonlyMode: false);
 
             var setting = new Global
             {
@@ -667,10 +667,10 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
         {
             try
             {
-                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readOnly: true))
+                using (var uow = providerFactory.ConfigProvider.GetConfigUow(readonlyMode: true))
                 {
                     return uow.BackupLocations.GetActiveOffsite(
-                            type: backupLocationBrief.LocationType == Contracts.OffsiteServer.Service.Data.Dto.Enums.
+                            locationType: backupLocationBrief.LocationType == Contracts.OffsiteServer.Service.Data.Dto.Enums.
                                 LocationType.Local
                                 ? Vmb.SharedContracts.Data.Config.LocationType.local
                                 : Vmb.SharedContracts.Data.Config.LocationType.network,

@@ -1,12 +1,47 @@
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using System;
 using System.Globalization;
+using System.Resources;
 
 namespace Lannoto.Services.OffsiteServer.Library.Helpers
 {
     public static class Utilities
     {
         public static string ProductName { get; set; }
+
+        /// <summary>
+        /// Removes one occurrence of the suffix; a null input or suffix returns the input unchanged
+        /// (as the CMC link's Utilities do).
+        /// </summary>
+        public static string TrimEnd(this string input, string suffixToRemove)
+        {
+            if (input != null && suffixToRemove != null && input.EndsWith(suffixToRemove))
+            {
+                return input.Substring(0, input.Length - suffixToRemove.Length);
+            }
+            return input;
+        }
+
+        /// <summary>
+        /// The resource text for a key, with [%PRODUCTNAME%] replaced; a missing key or a failed
+        /// lookup gives the key itself (as the CMC link's and the UI service's Utilities do).
+        /// </summary>
+        public static string GetResource(Type resourceType, string resourceKey)
+        {
+            try
+            {
+                var s = new ResourceManager(resourceType).GetString(resourceKey);
+                if (s == null)
+                {
+                    return resourceKey;
+                }
+                return s.Replace("[%PRODUCTNAME%]", ProductName ?? string.Empty);
+            }
+            catch (Exception)
+            {
+                return resourceKey;
+            }
+        }
 
         /// <summary>
         /// Returns an empty string for an unknown type, or when the object does not match its

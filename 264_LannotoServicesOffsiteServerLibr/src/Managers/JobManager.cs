@@ -20,6 +20,7 @@ using Lannoto.Store.Buses;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
+using OperationControllerStatus = Lannoto.Vmb.SharedContracts.Data.Controllers.OperationControllerStatus;
 
 namespace Lannoto.Services.OffsiteServer.Library.Managers
 {

@@ -17,6 +17,9 @@ using Lannoto.Obs.SharedContracts.Service.Data.Responses;
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
+using BaseOperationResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult;
+using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
+using OperationControllerStatus = Lannoto.Vmb.SharedContracts.Data.Controllers.OperationControllerStatus;
 
 namespace Lannoto.Services.OffsiteServer.Library.Managers
 {
@@ -133,7 +136,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers
                 // Assigned outside RunScoped because RunScoped reads
                 // activeOperationController.OperationTracer and would throw while it is still
                 // null.
-                activeOperationController = operationControllerManager.GetOperationControllerInstance(traceLogProvider, activeJob);
+                activeOperationController = operationControllerManager.GetOperationControllerInstance(traceLogProvider, activeJob, true);
             }
 
             RunScoped(() =>
@@ -355,7 +358,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers
                 {
                     Job = activeJob.ToSlim(),
                     Progress = progress,
-                    Status = status
+                    Status = (Lannoto.Contracts.Data.Controllers.OperationControllerStatus)status
                 });
 
                 return progressList;
@@ -497,7 +500,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers
                 // Guid.Parse throws on a job ID that is not a GUID. The error is traced and
                 // rethrown, so Begin fails before the controller is started.
                 var jobGuid = Guid.Parse(job.ID);
-                SblAuthTokenManager.AddToken(jobGuid: jobGuid, token: job.StoreAuthToken);
+                SblAuthTokenManager.AddToken(jobId: jobGuid, authToken: job.StoreAuthToken);
             }
             catch (Exception exception)
             {
@@ -515,7 +518,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers
             try
             {
                 var jobGuid = Guid.Parse(job.ID);
-                SblAuthTokenManager.RemoveToken(jobGuid: jobGuid, token: job.StoreAuthToken);
+                SblAuthTokenManager.RemoveToken(jobId: jobGuid, authToken: job.StoreAuthToken);
             }
             catch (Exception exception)
             {

@@ -22,6 +22,7 @@ using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters;
 using Lannoto.Vmb.SharedContracts.Data.Config;
+using OperationControllerStatus = Lannoto.Vmb.SharedContracts.Data.Controllers.OperationControllerStatus;
 
 namespace Lannoto.Services.OffsiteServer.Library.Managers {
     public class JobWorkerAOSConfigBackup : IJobWorker, IBusTransferOperationController, IInstructionOperationController {
@@ -243,12 +244,12 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers {
                 progressItems.Add(new ProgressContainer {
                     Job = activeOperationController.Job.ToSlim(),
                     Progress = progress,
-                    Status = status
+                    Status = (Lannoto.Contracts.Data.Controllers.OperationControllerStatus)status
                 });
             }
             // hide running jobs that were cancelled and are not in shadow copy
             foreach (var pc in progressItems
-                .Where(pc => pc.Status == OperationControllerStatus.Running &&
+                .Where(pc => pc.Status == Lannoto.Contracts.Data.Controllers.OperationControllerStatus.Running &&
                              pc.Progress?.CurrentSubOperationCode != "SHADOW_COPY" &&
                              pc.Job.Cancelled).ToList()) {
                 //The job is in progress still but in list lets remove it from the list of progresses

@@ -19,6 +19,9 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Timers;
 using Lannoto.Contracts.Interfaces.EventHandling;
+using BaseProgressObject = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseProgressObject;
+using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
+using OperationControllerStatus = Lannoto.Vmb.SharedContracts.Data.Controllers.OperationControllerStatus;
 
 namespace Lannoto.Services.OffsiteServer.Library.Managers
 {
@@ -267,7 +270,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers
                     {
                         Job = activeOperationController.Job.ToSlim(),
                         Progress = p,
-                        Status = poc
+                        Status = (Lannoto.Contracts.Data.Controllers.OperationControllerStatus)poc
                     });
                 }
 
@@ -295,14 +298,14 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers
                             ShowingCurrentInBytes = false,
                             Total = 0
                         },
-                        Status = OperationControllerStatus.Preparing
+                        Status = Lannoto.Contracts.Data.Controllers.OperationControllerStatus.Preparing
                     });
                 }
 
                 // Entries are selected only when their status is Preparing, their progress is null
                 // and the job is cancelled. Such entries are hidden from the UI.
                 foreach (ProgressContainer pc in ret
-                    .Where(pc => pc.Status == OperationControllerStatus.Preparing
+                    .Where(pc => pc.Status == Lannoto.Contracts.Data.Controllers.OperationControllerStatus.Preparing
                                  && pc.Progress == null
                                  && pc.Job.Cancelled)
                     .ToList())

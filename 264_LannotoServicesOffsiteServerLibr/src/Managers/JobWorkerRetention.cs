@@ -220,7 +220,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers
 
                     foreach (var erp in config.EntityRetentionPolicies.Get())
                     {
-                        var key = erp.Entity.GetRetentionKey();
+                        var key = RetentionHelper.GetRetentionKey(erp.Entity);
                         // Policies with zero or negative days are ignored. The first policy for a
                         // retention key wins, and later duplicates are dropped.
                         if (erp.RetentionDays > 0 && !entityRetentionPolicies.ContainsKey(key))

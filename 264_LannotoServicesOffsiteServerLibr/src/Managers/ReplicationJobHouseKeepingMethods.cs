@@ -153,7 +153,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers
                                     replicationJob.OperationResult.JobResult ==
                                     BaseResult.Warning
                                         ? ErrorMessageSeverity.Information
-                                        : ErrorMessageSeverity.Error, flagAsMilestone: false);
+                                        : ErrorMessageSeverity.Error);
 
                     errorMessage.HostGuid = replicationJob.HostId ?? "";
                     errorMessage.HostName = replicationJob.HostName ?? "";

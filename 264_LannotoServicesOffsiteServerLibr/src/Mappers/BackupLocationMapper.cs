@@ -21,14 +21,14 @@ namespace Lannoto.Services.OffsiteServer.Library.Mappers
         /// Returns null for null input. Location types other than Local, Network and DataStore get
         /// only Id, LocationType and Description.
         /// </summary>
-        public static Dto.BackupLocationBrief MapLocation(ConfigDto.BackupLocation backupLocation)
+        public static Dto.BackupLocationBrief MapLocation(this ConfigDto.BackupLocation backupLocation)
         {
             if (backupLocation == null) return null;
 
             var backupLocationBrief = new Dto.BackupLocationBrief
             {
                 Id = backupLocation.ID,
-                LocationType = backupLocation.LocationType,
+                LocationType = (Dto.Enums.LocationType)backupLocation.LocationType,
                 Description = Helpers.Utilities.FormatBackupLocationDescription(backupLocation)
             };
 
@@ -80,7 +80,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Mappers
         /// Reverse mapping. The input must not be null. Unknown location types give null. Local
         /// locations do not carry FreeSpace or Size back.
         /// </summary>
-        public static ConfigDto.BackupLocation MapLocation(Dto.BackupLocationBrief backupLocation)
+        public static ConfigDto.BackupLocation MapLocation(this Dto.BackupLocationBrief backupLocation)
         {
             ConfigDto.BackupLocation backupLoc = null;
             if (backupLocation.LocationType == Dto.Enums.LocationType.Local)

@@ -14,6 +14,8 @@ using Lannoto.Services.OffsiteServer.Library.Helpers;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using MapperUtilities = Lannoto.Contracts.Mappers.Helpers.Utilities;
+using JobOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType;
+using JobSubOperationType = Lannoto.Vmb.SharedContracts.Data.Jobs.JobSubOperationType;
 
 namespace Lannoto.Services.OffsiteServer.Library.Mappers {
     /// <summary>

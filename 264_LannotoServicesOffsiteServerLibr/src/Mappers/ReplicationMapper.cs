@@ -4,7 +4,7 @@ using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.OffsiteServer.Data.Config;
 using Lannoto.Contracts.OffsiteServer.Service.Data.Dto;
 using Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication;
-using ReplicationSummaryMapper = Lannoto.Contracts.Mappers.Errors.ErrorNotificationMapper;
+using ReplicationSummaryMapper = Lannoto.Services.OffsiteServer.Library.Helpers.ErrorNotificationMapper;
 
 namespace Lannoto.Services.OffsiteServer.Library.Mappers
 {
@@ -32,10 +32,10 @@ namespace Lannoto.Services.OffsiteServer.Library.Mappers
         { 
             return new ReplicationVersionDetailsBrief
             {
-                Id = Helpers.Utilities.FormatDateTime(availableVersion.VersionTimestamp.ToLocalTime(), CheckIfNotExpired:false, StringifyRecentDates:false, AddTimeZoneName: false),
+                Id = Helpers.Utilities.FormatDateTime(availableVersion.VersionTimestamp.ToLocalTime(), string.Empty),
                 ApplicationConsistent = !availableVersion.IsCrashConsistent,
                 Version = availableVersion.VersionTimestamp,
-                Label = Helpers.Utilities.FormatDateTime(availableVersion.VersionTimestamp.ToLocalTime(), CheckIfNotExpired:false, StringifyRecentDates:false, AddTimeZoneName: false),
+                Label = Helpers.Utilities.FormatDateTime(availableVersion.VersionTimestamp.ToLocalTime(), string.Empty),
             };
         }
 
@@ -73,7 +73,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Mappers
                 VirtualMachineId = summary.VirtualMachineId,
                 VirtualMachineName = summary.VirtualMachineName,
                 VirtualMachineSystemId = summary.VirtualMachineSystemId,
-                LastOperationError = summary.LastOperationError == null ? null : ReplicationSummaryMapper.Map(new System.Collections.Generic.List<Contracts.Data.Messages.ErrorMessage>() { summary.LastOperationError }, Helpers.Utilities.ProductName),
+                LastOperationError = summary.LastOperationError == null ? null : ReplicationSummaryMapper.Map(new System.Collections.Generic.List<Contracts.Data.Messages.ErrorMessage>() { summary.LastOperationError }, null),
                 ReplicationTargetHostName = replicationHosts != null ? replicationHosts.HostLabel : string.Empty,
                 ReplicationTargetHostType = replicationHosts != null ? replicationHosts.HostType : Lannoto.Vmb.SharedContracts.Data.Config.HostType.Unknown,
             };

@@ -15,7 +15,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Mappers
         /// <summary>
         /// Map useraccount from model to OSS account with replication links
         /// </summary>
-        public static AccountBrief MapAccount(UserAccount account, BackupLocation location, BackupLocation replicationLocation = null, List<AccountHostLinkEx> links = null)
+        public static AccountBrief MapAccount(this UserAccount account, BackupLocation location, BackupLocation replicationLocation = null, List<AccountHostLinkEx> links = null)
         {
            
             // The filters run lazily, and Count() below runs each one again over the links.
@@ -61,7 +61,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Mappers
             return brief;
         }
 
-        public static AccountBrief MapAccount(UserAccount account)
+        public static AccountBrief MapAccount(this UserAccount account)
         {
             // This overload leaves the replication fields at their defaults and sets no backup
             // location.
@@ -79,7 +79,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Mappers
             return brief;
         }
 
-        public static UserAccount MapAccount(AccountBrief account)
+        public static UserAccount MapAccount(this AccountBrief account)
         {
             // A granted account gets Rijndael credentials; otherwise HashType.Lannoto is used.
             // MapCredentails applies the same rule.
@@ -103,7 +103,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Mappers
             };
         }
 
-        public static UserAccountCredential MapCredentails(AccountBrief account)
+        public static UserAccountCredential MapCredentails(this AccountBrief account)
         {
 
             if (!string.IsNullOrEmpty(account.GrantedToEntityId))

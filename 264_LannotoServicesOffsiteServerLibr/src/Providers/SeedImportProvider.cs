@@ -586,7 +586,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Providers
                 string.Format("Map{0:yyyyMMdd'T'HHmmssK}.altdb.altc", timeStamp));
             Tracer.Info("Compressing mapping file for replication");
             ChannelExpress.Compress(sourceFile, destFile,
-                Constants.ChannelExpressDegreeOfParallelism,
+                Store.Foundation.Providers.Common.Constants.ChannelExpressDegreeOfParallelism,
                 Lannoto.Common.Compression.CompressionAlgorithm.Default,
                 null, new Telemetry());
 

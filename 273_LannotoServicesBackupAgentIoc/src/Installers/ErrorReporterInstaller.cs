@@ -1,4 +1,3 @@
-using Lannoto.Contracts.Data.ErrorReport.Interactions;
 using Lannoto.Contracts.Interfaces.ErrorReport;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Providers.ErrorReport;

@@ -1,5 +1,4 @@
 using Lannoto.Common.Castle;
-using Lannoto.Common.Utilities;
 using Lannoto.Contracts.Interfaces.DriveManagement;
 using Lannoto.Contracts.Interfaces.HostManagement;
 using Lannoto.Contracts.Interfaces.HyperV;

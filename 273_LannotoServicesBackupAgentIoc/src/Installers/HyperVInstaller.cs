@@ -1,5 +1,4 @@
 using Lannoto.Common.Castle;
-using Lannoto.Common.Utilities;
 using Lannoto.Contracts.Interfaces.HyperV;
 using Lannoto.Providers.HyperV.HyperVConfigParser;
 using Castle.Facilities.TypedFactory;

@@ -4,7 +4,6 @@ using Lannoto.Contracts.Interfaces.Managers;
 using Lannoto.Contracts.Interfaces.Proxy;
 using Lannoto.Providers.Deduplication.Providers;
 using Lannoto.Providers.TracingLogProvider;
-using Lannoto.Providers.TracingLogProvider.Tracers;
 using Lannoto.Services.Agent.CustomAuth.Interface;
 using Lannoto.Store.Services.Contracts;
 using Castle.MicroKernel;

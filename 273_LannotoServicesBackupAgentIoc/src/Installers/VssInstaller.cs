@@ -10,7 +10,6 @@ using Lannoto.Contracts.Interfaces.Managers;
 using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Interfaces.Proxy;
 using Lannoto.Providers.HyperV;
-using Lannoto.Providers.Log;
 using Lannoto.Providers.Vss;
 using Lannoto.Providers.Vss.Cache;
 using Lannoto.Services.Agent.CustomAuth.Interface;

@@ -76,7 +76,7 @@ namespace Lannoto.Apps.VddkManagedProcess.ServiceImpl
             // alive just by pinging.
             SetLastActivityTime();
 
-            return Response.Map(ServiceReturnResult.Ok, null);
+            return Response.Map(ServiceReturnResult.Ok);
         }
 
         public ServiceReturn<VddkConnectReturn> Connect(string serveraddress, string username, string password, string snapshotMoref, string vmMoref, bool isVCenter, bool readOnly = true, string sslThumbprint = null, string[] transportModes = null, uint port = 0)
@@ -94,7 +94,7 @@ namespace Lannoto.Apps.VddkManagedProcess.ServiceImpl
                     ConnectionId = connectionId,
                     VixErrorCode = vixErrorCode
                 };
-                var result = Response.Map<VddkConnectReturn>(ServiceReturnResult.Ok, null);
+                var result = Response.Map<VddkConnectReturn>(ServiceReturnResult.Ok);
                 result.ReturnData = retData;
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), "<<Connect");
                 return result;
@@ -104,7 +104,7 @@ namespace Lannoto.Apps.VddkManagedProcess.ServiceImpl
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), ex);
                 // Exceptions are not passed on as faults; they are logged and wrapped in the
                 // returned ServiceReturn, so callers must check the result code.
-                return Response.Map<VddkConnectReturn>(ServiceReturnResult.Exception, ex);
+                return Response.Map<VddkConnectReturn>(ServiceReturnResult.CommonException, ex);
             }
         }
 
@@ -116,7 +116,7 @@ namespace Lannoto.Apps.VddkManagedProcess.ServiceImpl
 
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), ">>Open");
                 this.vddkManaged.Open(connectionId, vmdkPath, out ulong vixErrorCode, readOnly);
-                var result = Response.Map<ulong>(ServiceReturnResult.Ok, null);
+                var result = Response.Map<ulong>(ServiceReturnResult.Ok);
                 result.ReturnData = vixErrorCode;
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), "<<Open");
                 return result;
@@ -124,7 +124,7 @@ namespace Lannoto.Apps.VddkManagedProcess.ServiceImpl
             catch (Exception ex)
             {
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), ex);
-                return Response.Map<ulong>(ServiceReturnResult.Exception, ex);
+                return Response.Map<ulong>(ServiceReturnResult.CommonException, ex);
             }
         }
 
@@ -136,7 +136,7 @@ namespace Lannoto.Apps.VddkManagedProcess.ServiceImpl
 
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), ">>Close");
                 this.vddkManaged.Close(connectionId, out ulong vixErrorCode);
-                var result = Response.Map<ulong>(ServiceReturnResult.Ok, null);
+                var result = Response.Map<ulong>(ServiceReturnResult.Ok);
                 result.ReturnData = vixErrorCode;
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), "<<Close");
                 return result;
@@ -144,7 +144,7 @@ namespace Lannoto.Apps.VddkManagedProcess.ServiceImpl
             catch (Exception ex)
             {
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), ex);
-                return Response.Map<ulong>(ServiceReturnResult.Exception, ex);
+                return Response.Map<ulong>(ServiceReturnResult.CommonException, ex);
             }
         }
 
@@ -171,14 +171,14 @@ namespace Lannoto.Apps.VddkManagedProcess.ServiceImpl
                     VixErrorCode = vixErrorCode
                 };
                
-                var result = Response.Map<VddkReadReturn>(ServiceReturnResult.Ok, null);
+                var result = Response.Map<VddkReadReturn>(ServiceReturnResult.Ok);
                 result.ReturnData = retData;
                 return result;
             }
             catch (Exception ex)
             {
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), ex);
-                return Response.Map<VddkReadReturn>(ServiceReturnResult.Exception, ex);
+                return Response.Map<VddkReadReturn>(ServiceReturnResult.CommonException, ex);
             }
         }
 
@@ -189,14 +189,14 @@ namespace Lannoto.Apps.VddkManagedProcess.ServiceImpl
                 SetLastActivityTime();
 
                 this.vddkManaged.Write(connectionId, offsetSector, lengthSectors, buffer, out ulong vixErrorCode);
-                var result = Response.Map<ulong>(ServiceReturnResult.Ok, null);
+                var result = Response.Map<ulong>(ServiceReturnResult.Ok);
                 result.ReturnData = vixErrorCode;
                 return result;
             }
             catch (Exception ex)
             {
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), ex);
-                return Response.Map<ulong>(ServiceReturnResult.Exception, ex);
+                return Response.Map<ulong>(ServiceReturnResult.CommonException, ex);
             }
         }
 
@@ -210,7 +210,7 @@ namespace Lannoto.Apps.VddkManagedProcess.ServiceImpl
 
                 var transportMode = this.vddkManaged.CurrentTransportMode(connectionId);
 
-                var result = Response.Map<string>(ServiceReturnResult.Ok, null);
+                var result = Response.Map<string>(ServiceReturnResult.Ok);
                 result.ReturnData = transportMode;
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), "<<CurrentTransportMode");
                 return result;
@@ -218,7 +218,7 @@ namespace Lannoto.Apps.VddkManagedProcess.ServiceImpl
             catch (Exception ex)
             {
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), ex);
-                return Response.Map<string>(ServiceReturnResult.Exception, ex);
+                return Response.Map<string>(ServiceReturnResult.CommonException, ex);
             }
         }
 
@@ -232,7 +232,7 @@ namespace Lannoto.Apps.VddkManagedProcess.ServiceImpl
 
                 this.vddkManaged.Disconnect(connectionId, out ulong vixErrorCode);
 
-                var result = Response.Map<ulong>(ServiceReturnResult.Ok, null);
+                var result = Response.Map<ulong>(ServiceReturnResult.Ok);
                 result.ReturnData = vixErrorCode;
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), "<<Disconnect");
                 return result;
@@ -240,7 +240,7 @@ namespace Lannoto.Apps.VddkManagedProcess.ServiceImpl
             catch (Exception ex)
             {
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), ex);
-                return Response.Map<ulong>(ServiceReturnResult.Exception, ex);
+                return Response.Map<ulong>(ServiceReturnResult.CommonException, ex);
             }
         }
 
@@ -254,14 +254,14 @@ namespace Lannoto.Apps.VddkManagedProcess.ServiceImpl
                 // Disposes the shared vddkManaged, so any call made after Terminate uses a
                 // disposed object.
                 this.vddkManaged.Dispose();
-                var result = Response.Map<ulong>(ServiceReturnResult.Ok, null);
+                var result = Response.Map<ulong>(ServiceReturnResult.Ok);
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), "<<Terminate");
                 return result;
             }
             catch (Exception ex)
             {
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), ex);
-                return Response.Map<ulong>(ServiceReturnResult.Exception, ex);
+                return Response.Map<ulong>(ServiceReturnResult.CommonException, ex);
             }
             finally
             {

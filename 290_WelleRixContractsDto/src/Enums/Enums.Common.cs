@@ -510,7 +510,13 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] ClusterSupportRequired = 7,
             [EnumMember] ConnectionIssue = 8,
             [EnumMember] Error = 9,
-            [EnumMember] HostDoesNotExist = 10
+            [EnumMember] HostDoesNotExist = 10,
+            // Appended for the engine (221), which names them.
+            [EnumMember] NullOrWhitespace = 11,
+            [EnumMember] InvalidSignature = 12,
+            [EnumMember] VerifierExpired = 13,
+            [EnumMember] VerifierIsEvaluation = 14,
+            [EnumMember] LicenseNotAvailable = 15
         }
 
         /// <summary>

@@ -129,7 +129,7 @@ namespace Lannoto.Providers.HyperCbt.Helpers
       logProvider.Trace(methodName, "Found " + evs.Count + " events");
       if (evs.Count > 0)
       {
-        foreach (var ev in evs)
+        foreach (EventRecord ev in evs)
         {
           string volPath = CsvHelper.GetCsvVolumeFromRedirectEvent(ev, logProvider);
           if (string.IsNullOrEmpty(volPath))

@@ -58,6 +58,7 @@ using Lannoto.Providers.SqliteManagement;
 using Lannoto.Providers.V6DT;
 using Lannoto.Apps.AttachConfig;
 using Lannoto.Apps.AttachConfig.Contracts;
+using IScheduleSearcher = Lannoto.Contracts.Interfaces.Scheduler.IScheduleSearcher;
 
 namespace Lannoto.Apps.AttachConfig.Factories
 {
@@ -67,7 +68,7 @@ namespace Lannoto.Apps.AttachConfig.Factories
     /// null. Lazily built providers are cached in the fields below, and this caching is not
     /// thread-safe.
     /// </summary>
-    public class ProviderFactory : IProviderFactory,IConfigRestoreProviderFactory
+    public partial class ProviderFactory : IProviderFactory,IConfigRestoreProviderFactory
     {
         /// <summary>
         /// When true, profile folders and backup paths follow the offsite server's brand layout
@@ -129,7 +130,7 @@ namespace Lannoto.Apps.AttachConfig.Factories
         /// Returns a new SqliteProvider on every call; callers never share a database instance
         /// through this method.
         /// </summary>
-        public IDatabase GetIDatabaseInstance() => new SqliteProvider();
+        public IDatabase GetIDatabaseInstance(Lannoto.Common.Tracing.Sources.ITraceSource traceSource = null) => new SqliteProvider(traceSource ?? Lannoto.Common.Tracing.Sources.DefaultSources.Main);
 
         public IDriveProvider DriveProvider =>
             driveProvider ?? (driveProvider = new DirectDriveProvider());

@@ -1,7 +1,6 @@
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Apps.AttachConfig.Contracts;
 using Lannoto.Apps.AttachConfig.Tools;
-using Lannoto.Base.IO.Paths;
 using Lannoto.Contracts.Interfaces.Logging;
 using System;
 using System.ComponentModel;

@@ -53,6 +53,11 @@ namespace Lannoto.Common.Database.Builder.Extensions
             {
                 return (T)(object)new Guid(bytes);
             }
+            if (value is byte[] text && (type.IsPrimitive || type.IsEnum))
+            {
+                // SQLite hands a number kept in a BLOB-declared column back as the bytes of its text.
+                value = System.Text.Encoding.ASCII.GetString(text);
+            }
             if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(type) && type != typeof(bool))
             {
                 return (T)System.Convert.ChangeType(value, type, CultureInfo.InvariantCulture);

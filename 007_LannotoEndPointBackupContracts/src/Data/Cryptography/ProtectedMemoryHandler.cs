@@ -62,7 +62,7 @@ namespace Lannoto.EndPointBackup.Contracts.Data.Cryptography
 			}
 			var input = ToByteArrayWithPadding(password);
 			// Encrypts the array in place; only this process can decrypt it.
-			ProtectedMemory.Protect(input, MemoryProtectionScope.SameProcess);
+			Transform(input, true);
 			return input;
 		}
 
@@ -77,8 +77,37 @@ namespace Lannoto.EndPointBackup.Contracts.Data.Cryptography
 				return null;
 			}
 
-			ProtectedMemory.Unprotect(protectedMemory, MemoryProtectionScope.SameProcess);
+			Transform(protectedMemory, false);
 			return FromByteArrayWithPadding(protectedMemory);
+		}
+
+		/// <summary>
+		/// ProtectedMemory only runs on Windows; elsewhere (Mono) the array is encrypted in place
+		/// with a key made once per process, which keeps the same-process scope.
+		/// </summary>
+		private static void Transform(byte[] data, bool protect)
+		{
+			if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+			{
+				if (protect) ProtectedMemory.Protect(data, MemoryProtectionScope.SameProcess);
+				else ProtectedMemory.Unprotect(data, MemoryProtectionScope.SameProcess);
+				return;
+			}
+			using (ICryptoTransform transform = protect ? ProcessKey.CreateEncryptor() : ProcessKey.CreateDecryptor())
+			{
+				byte[] result = transform.TransformFinalBlock(data, 0, data.Length);
+				Buffer.BlockCopy(result, 0, data, 0, data.Length);
+			}
+		}
+
+		private static readonly Aes ProcessKey = CreateProcessKey();
+
+		private static Aes CreateProcessKey()
+		{
+			Aes aes = Aes.Create();
+			aes.Mode = CipherMode.ECB;
+			aes.Padding = PaddingMode.None;
+			return aes;
 		}
 	}
 }

@@ -20,7 +20,7 @@ namespace Lannoto.Base.Utilities.Networking
         /// An empty address, ".", "localhost", this machine's name (short or qualified) or any of
         /// its own IP addresses is local.
         /// </summary>
-        public static bool IsLocalIpAddress(string host)
+        public static bool IsLocalIpAddress(this string host)
         {
             if (string.IsNullOrWhiteSpace(host) || host == "." || string.Equals(host, "localhost", StringComparison.OrdinalIgnoreCase))
                 return true;

@@ -32,8 +32,8 @@ namespace Lannoto.Base.Utilities.Registry
         }
 
         /// <summary>
-        /// Creates the key when missing and stores the value as a string; a failure is logged and
-        /// rethrown.
+        /// Creates the key when missing and stores the value as a string; a failure is logged, and
+        /// the caller goes on with the value it generated.
         /// </summary>
         public static void SetHklmRegistryKey(string keyPath, string valueName, string value, ILogProvider logProvider)
         {
@@ -47,7 +47,6 @@ namespace Lannoto.Base.Utilities.Registry
             catch (Exception ex)
             {
                 logProvider?.Trace(logProvider.GetTypeMethodLabel(typeof(RegistryUtilities).FullName, nameof(SetHklmRegistryKey)), $"Could not write {keyPath}\\{valueName}", ex);
-                throw;
             }
         }
     }

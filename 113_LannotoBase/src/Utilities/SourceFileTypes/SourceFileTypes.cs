@@ -96,7 +96,7 @@ namespace Lannoto.Base.Utilities.SourceFileTypes
         /// <summary>
         /// Same set as IsFileHyperVDisk; VMDK is excluded.
         /// </summary>
-        public static bool IsFileChangeBlockTrackable(string fileName)
+        public static bool IsFileChangeBlockTrackable(this string fileName)
         {
             var type = GetFileType(fileName);
             return type == FileType.TypeVhdx || type == FileType.TypeVhd ||
@@ -173,7 +173,7 @@ namespace Lannoto.Base.Utilities.SourceFileTypes
         /// TypeHvConfig, TypeHvRuntime and TypeVmgs count; runtime files from the older types do
         /// not.
         /// </summary>
-        public static bool IsHyperV2016OrLaterVmFile(string fileName)
+        public static bool IsHyperV2016OrLaterVmFile(this string fileName)
         {
             var type = GetFileType(fileName);
             return type == FileType.TypeHvConfig || type == FileType.TypeHvRuntime ||
@@ -188,7 +188,7 @@ namespace Lannoto.Base.Utilities.SourceFileTypes
             return IsHyperV2016OrLaterVmFile(fileName);
         }
 
-        public static bool IsHyperVLegacyVHD(string fileName)
+        public static bool IsHyperVLegacyVHD(this string fileName)
         {
             var type = GetFileType(fileName);
             return type == SourceFileTypes.FileType.TypeVhd || type == SourceFileTypes.FileType.TypeAvhd;

@@ -28,7 +28,17 @@ namespace Lannoto.Contracts.Data.BackupAgents
 
         // A port on this side is closed to the agent
         LocalPortDenied,
+        // The backup agent (259): it holds no connection to an agent yet (it was never paired).
+        NotConnected,
         // The config sync's (168) name for a managed agent that answers.
-        Connected = Success
+        Connected = Success,
+        // The backup agent's (259) names for the outcome of its connection tests.
+        Passed = Success,
+        TestFailed = Failed,
+        // Appended for the engine (221), which names them.
+        Pending = 9,
+        HostOffline = 10,
+        NotCovered = 11,
+        NotaccessedYet = 12
     }
 }

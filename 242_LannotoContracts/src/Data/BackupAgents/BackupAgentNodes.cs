@@ -10,6 +10,8 @@ namespace Lannoto.Contracts.Data.BackupAgents
         N1,
         N2,
         Obs,
-        Agent
+        Agent,
+        // Appended for the engine (221), which names them.
+        HyperVHost = 5
     }
 }

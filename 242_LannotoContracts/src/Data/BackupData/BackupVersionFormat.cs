@@ -13,6 +13,9 @@ namespace Lannoto.Contracts.Data.BackupData
         [EnumMember]
         Version7 = 1,
         [EnumMember]
-        BackupChain = 2
+        BackupChain = 2,
+        // Appended for the offsite server library (264), which names them.
+        [EnumMember] LocalTimeWithInternalTimeFormat = 3,
+        [EnumMember] UtcWithInternalTimeFormat = 4,
     }
 }

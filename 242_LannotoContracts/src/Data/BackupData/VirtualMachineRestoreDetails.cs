@@ -25,6 +25,12 @@ namespace Lannoto.Contracts.Data.BackupData
             Locked,
             Error,
             RepositoryUnavailable,
+            // The offsite server library's (264) names.
+            Restoreable = Ready,
+            IsLocked = Locked,
+            CannotRestore_NoVersions = NeverBackedUp,
+            CannotRestore_Exception = Error,
+            UsedByAnotherProduct_MightHaveRestorables = 6,
         }
 
         public enum VmDisallowRestoreReasonType
@@ -38,6 +44,8 @@ namespace Lannoto.Contracts.Data.BackupData
         {
             Version4,
             Version5,
+            // Appended for the offsite server library (264), which names them.
+            Version6 = 2,
         }
 
         public VirtualMachineRestoreDetails()

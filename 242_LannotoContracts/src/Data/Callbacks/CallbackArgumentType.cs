@@ -77,5 +77,13 @@ namespace Lannoto.Contracts.Data.Callbacks
         Reset = ResetParameters,
         JobReady = JobReadyCallback,
         Error = ErrorMessageCallback,
+        // Appended for the offsite server library (264), which names them.
+        [EnumMember] ReplicationBootStatus = 29,
+        [EnumMember] ReplicationComplete = 30,
+        [EnumMember] ReplicationTargetHostHandshakeFailed = 31,
+        // Appended for the engine (221), which names them.
+        [EnumMember] MspPortalPPConfigChanged = 32,
+        [EnumMember] MspConfiguration = 33,
+        [EnumMember] DefaultGUIValues = 34
     }
 }

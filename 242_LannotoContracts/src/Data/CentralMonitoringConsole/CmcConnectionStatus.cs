@@ -24,6 +24,9 @@ namespace Lannoto.Contracts.Data.CentralMonitoringConsole
         [EnumMember]
         OnlineNoStatus, //White Status Icon (listed under Unknown Backup Status)
         // The central monitoring provider's (207) name for Online.
-        Connected = Online
+        Connected = Online,
+        // Appended for the engine (221), which names them.
+        [EnumMember] InvalidContext = 7,
+        [EnumMember] ServerNPResult = 8
     }
 }

@@ -13,6 +13,9 @@ namespace Lannoto.Contracts.Data.Config
         /// <summary>
         /// Indicates that this repository is immutable but retention's requirements are not met.
         /// </summary>
-        AtRisk
+        AtRisk,
+        // Appended for the engine (221), which names them.
+        HasExpired = 3,
+        Immutable = 4
     }
 }

@@ -14,6 +14,10 @@ namespace Lannoto.Contracts.Data.Config
         [EnumMember]
         EventLog,
         // Appended for the MSP client (294), which names them.
-        [EnumMember] FailedBackup
+        [EnumMember] FailedBackup,
+        // Appended for the engine (221), which names them.
+        [EnumMember] BackupWarning = 3,
+        [EnumMember] Msp = 4,
+        [EnumMember] Default = 5
     }
 }

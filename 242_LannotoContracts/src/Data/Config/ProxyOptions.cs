@@ -16,5 +16,10 @@ namespace Lannoto.Contracts.Data.Config
 
         [EnumMember]
         ManualProxy,
+
+        // The backup agent's (259) names: no proxy, a proxy given by hand, the system's proxy.
+        None = NoProxy,
+        Manual = ManualProxy,
+        System = AutomaticallyDetectSettings,
     }
 }

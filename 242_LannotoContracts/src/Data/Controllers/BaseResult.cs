@@ -28,6 +28,8 @@ namespace Lannoto.Contracts.Data.Controllers
         [EnumMember]
         NotStarted,
         [EnumMember]
-        Skipped
+        Skipped,
+        // The offsite server library's (264) names.
+        [EnumMember] StoreInUnlockedDb = 10,
     }
 }

@@ -10,6 +10,16 @@ namespace Lannoto.Contracts.Data.Controllers
         Processed,
         Paused,
         // Appended for the MSP configuration provider, which skips cancelled operations.
-        Cancelled
+        Cancelled,
+        // The controllers' states (Lannoto.Vmb.SharedContracts' OperationControllerStatus, same numbers), which the offsite server's job workers (264) report in a ProgressContainer.
+        CancellationRequested = Cancelled,
+        Running = 5,
+        PausedWaitingMoreDataBlocks = 6,
+        Initialising = 7,
+        NoJobsRunning = 8,
+        Preparing = Initialising,
+        Ready = Pending,
+        Busy = Running,
+        Completed = Processed,
     }
 }

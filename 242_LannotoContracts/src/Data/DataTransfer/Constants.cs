@@ -34,6 +34,8 @@ namespace Lannoto.Contracts.Data.DataTransfer
         public static readonly TimeSpan DedupRealmDbLockTimeout = TimeSpan.FromMinutes(30);
         public static readonly TimeSpan DedupDbQueryTimeout = TimeSpan.FromMinutes(30);
         public static readonly TimeSpan DedupDbCloseTimeout = TimeSpan.FromMinutes(5);
+        // How long the offsite server's bus server (264) waits for its listening thread to end; this build's value.
+        public static readonly TimeSpan DedupBusServiceCloseTimeout = TimeSpan.FromMinutes(1);
         public static readonly TimeSpan DedupKeepAliveDeafTimeout = TimeSpan.FromMinutes(5);
         public static readonly TimeSpan DedupSecondaryBackupInitTimeout = TimeSpan.FromMinutes(30);
         public static readonly TimeSpan DedupEndSecondaryBackupTimeout = TimeSpan.FromHours(2);

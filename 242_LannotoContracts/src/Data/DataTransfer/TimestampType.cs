@@ -6,6 +6,9 @@ namespace Lannoto.Contracts.Data.DataTransfer
     public enum TimestampType
     {
         OperationTimestamp,
-        VersionTimestamp
+        VersionTimestamp,
+        // The offsite server library's (264) names.
+        OperationBased = OperationTimestamp,
+        SystemVersion = VersionTimestamp,
     }
 }

@@ -26,5 +26,7 @@ namespace Lannoto.Contracts.Data.Database
         // the table's rowid, so it also holds the text keys and ids that the configuration stores.
         [EnumMember]
         Int,
+        // The job cache's schema (248) names text columns String.
+        String = Text,
     }
 }

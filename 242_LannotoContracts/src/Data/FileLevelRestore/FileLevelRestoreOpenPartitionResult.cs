@@ -13,6 +13,8 @@ namespace Lannoto.Contracts.Data.FileLevelRestore
         NotPartitioned,
         InvalidPartitionId,
         OpenPartitionStreamFail,
-        ResilientFileSystemDetected
+        ResilientFileSystemDetected,
+        // The backup agent's (259) name for a failure to open the partition.
+        GeneralError = Fail
     };
 }

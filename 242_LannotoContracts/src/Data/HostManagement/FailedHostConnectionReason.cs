@@ -26,6 +26,10 @@ namespace Lannoto.Contracts.Data.HostManagement
         [EnumMember]
         BackupAgentDisconnected,
         [EnumMember]
-        AlreadyManaged
+        AlreadyManaged,
+        // The backup agent's (259) name for a sign-in that failed for no reason: None.
+        Authenticated = None,
+        // A host name that does not resolve, which the offsite server library (264) names.
+        [EnumMember] namenotresolved = 9,
     }
 }

@@ -38,6 +38,8 @@ namespace Lannoto.Contracts.Data.HostManagement
         [EnumMember]
         Normal,
         [EnumMember]
-        Orphan
+        Orphan,
+        // Appended for the engine (221), which names them.
+        [EnumMember] Protected = 13
     }
 }

@@ -27,6 +27,8 @@ namespace Lannoto.Contracts.Data.HostManagement
         [EnumMember]
         Infrastructure,
         [EnumMember]
-        Root
+        Root,
+        // Appended for the engine (221), which names them.
+        [EnumMember] Site = 9
     }
 }

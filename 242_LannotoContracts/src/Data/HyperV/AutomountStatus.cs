@@ -21,5 +21,7 @@ namespace Lannoto.Contracts.Data.HyperV
         On = 4,
         [EnumMember]
         Error = 5,
+        // The backup agent's (259) name for automount switched on.
+        Enabled = On,
     }
 }

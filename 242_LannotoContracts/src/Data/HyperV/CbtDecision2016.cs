@@ -10,6 +10,17 @@ namespace Lannoto.Contracts.Data.HyperV
         ScanFull,
         ScanAllocated,
         Rct,
-        None
+        None,
+        // The Hyper-V RCT backup controller's (254) decisions per disk: a full copy of the active
+        // (allocated) areas or of the whole disk, first, when the previous change id is invalid or
+        // after a failed incremental; an RCT incremental; change tracking switched off.
+        FullToActive,
+        FullOnly,
+        FullToActive_PrevChangeIdInvalid,
+        FullOnly_PrevChangeIdInvalid,
+        Incremental,
+        FullToActive_IncrementalFail,
+        FullOnly_IncrementalFail,
+        Off
     }
 }

@@ -24,6 +24,11 @@ namespace Lannoto.Contracts.Data.Installers
         [EnumMember]
         LocalTokensDirectoryNotSet,
         [EnumMember]
-        RemoteInstallerNotFound
+        RemoteInstallerNotFound,
+        // Appended for the engine (221), which names them.
+        [EnumMember] UserExistsWithDifferentPermissions = 5,
+        [EnumMember] InstallationIsAConflict = 6,
+        [EnumMember] Unknown = 7,
+        [EnumMember] NoVirtualMachine = 8
     }
 }

@@ -46,6 +46,9 @@ namespace Lannoto.Contracts.Data.InstantBoot
         Running = Booted,
         Terminating = ShuttingDown,
         AwaitingShutdown = WaitingForPowerOff,
-        MadePermanent = Live
+        MadePermanent = Live,
+        // The backup agent's (259) names: no status read yet, and a session it no longer holds.
+        Undefined = Unknown,
+        Disconnected = NotFound
     }
 }

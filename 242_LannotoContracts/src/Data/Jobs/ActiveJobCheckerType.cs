@@ -20,6 +20,13 @@ namespace Lannoto.Contracts.Data.Jobs
         [Obsolete]
         RdfOptimization,
         [EnumMember]
-        OffsiteBackup
+        OffsiteBackup,
+        // Appended for the offsite server library (264), which names them.
+        [EnumMember] Admin = 5,
+        [EnumMember] Backup = 6,
+        [EnumMember] DriveCryptoOperation = 7,
+        [EnumMember] FileLevelRestore = 8,
+        [EnumMember] Monthly = 9,
+        [EnumMember] Restore = 10,
     }
 }

@@ -53,6 +53,12 @@ namespace Lannoto.Contracts.Data.Jobs
         [EnumMember]
         ReplicationImport,
         [EnumMember]
-        AOSConfigBackup
+        AOSConfigBackup,
+        // The offsite server library's (264) names.
+        None = Unknown,
+        NotSpecified = Unknown,
+        RestoreOperation = Restore,
+        [EnumMember] FileLevelRestore = 22,
+        [EnumMember] ReplicationCryptoOperation = 23,
     }
 }

@@ -77,6 +77,38 @@ namespace Lannoto.Contracts.Data.LocationManagement
         [EnumMember]
         S3BackupConnectionVersioningDisabled = 30,
         // Appended for the MSP client (294), which names them.
-        [EnumMember] NotAvailable = 31
+        [EnumMember] NotAvailable = 31,
+        // Appended for the engine (221), which names them.
+        [EnumMember] FailedValidation = 32,
+        [EnumMember] FailedS3 = 33,
+        [EnumMember] FailedUncPath = 34,
+        [EnumMember] BackupArchiveNotExist = 35,
+        [EnumMember] SharingFailed = 36,
+        [EnumMember] FailedUnableToAccessVhd = 37,
+        [EnumMember] FailedAzureInsufficientRights = 38,
+        [EnumMember] FailedCloudLocationDoesNotExist = 39,
+        [EnumMember] FailedAzureEndpointsNotResponding = 40,
+        [EnumMember] FailedAzureHttpProxyServerMisconfigured = 41,
+        [EnumMember] FailedPublicDns = 42,
+        [EnumMember] FailedChallengeResponseError = 43,
+        [EnumMember] FailedS3NotSupported = 44,
+        [EnumMember] FailedLocationHasImmutableData = 45,
+        [EnumMember] FailedAzureStorageAccountDoesNotExist = 46,
+        [EnumMember] FailedVlanProxySettings = 47,
+        [EnumMember] FailedMspWriteNotAllowed = 48,
+        [EnumMember] FailedLocationDoesNotSupportImmutability = 49,
+        [EnumMember] Success = 50,
+        [EnumMember] FailedServerCertificateNotValid = 51,
+        [EnumMember] FailedRootFolderHasInvalidFormat = 52,
+        [EnumMember] FailedCannotReadFromBackupLocation = 53,
+        [EnumMember] FailedCannotWriteToBackupLocation = 54,
+        [EnumMember] FailedIncompatibleDataStore = 55,
+        [EnumMember] FailedObjectLockConfigurationNotFound = 56,
+        [EnumMember] FailedObjectLockConfigurationAccessDenied = 57,
+        [EnumMember] FailedObjectLockUnknown = 58,
+        [EnumMember] FailedObjectLockEnabledPropertyIsNotSet = 59,
+        [EnumMember] FailedObjectLockNotEnabled = 60,
+        [EnumMember] FailedLocationDoesNotSupportADirectoryTarget = 61,
+        [EnumMember] Pending = 62
     }
 }

@@ -14,6 +14,10 @@ namespace Lannoto.Contracts.Data.MspClient
         [DataMember]
         public string Name { get; set; }
 
+        // The entity's contact address, which the offsite server's CMC status (264) shows.
+        [DataMember]
+        public string DefaultContactEmail { get; set; }
+
         [DataMember]
         public string DisplayName { get; set; }
 

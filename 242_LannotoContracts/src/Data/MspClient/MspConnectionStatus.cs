@@ -15,6 +15,8 @@ namespace Lannoto.Contracts.Data.MspClient
         [EnumMember]
         Connected,
         // Appended for the MSP client (294), which names them.
-        [EnumMember] Deregistered
+        [EnumMember] Deregistered,
+        // The offsite server library's (264) name.
+        DISABLED = Disconnected,
     }
 }

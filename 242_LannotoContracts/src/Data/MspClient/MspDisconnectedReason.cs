@@ -42,6 +42,8 @@ namespace Lannoto.Contracts.Data.MspClient
         [EnumMember] EntityDisabled,
         [EnumMember] InvalidPassword,
         [EnumMember] AgentNotFound,
-        [EnumMember] UnknownError
+        [EnumMember] UnknownError,
+        // The offsite server library's (264) name.
+        APPLICATION_LEVEL_PROBMEM = UnknownError,
     }
 }

@@ -74,6 +74,13 @@ namespace Lannoto.Contracts.Data.MspClient
         ReceivedRefreshSplaKey = 63,
         ReceivedOperationHistoryRequest = 64,
         ReceivedErrorHistoryRequest = 65,
-        ReceivedJobGroup = 66
+        ReceivedJobGroup = 66,
+        // Appended for the engine (221), which names them.
+        TriggerBackupPoliciesAndEnabledState = 67,
+        TriggerBackupLocationPools = 68,
+        BackupLocationPools_AppendOrUpdateAgentBackupLocationPoolFromMsp = 69,
+        BackupLocationPools_OffsiteUnmanagedBackupLocationServerPortInformationFromMsp = 70,
+        BackupLocationPools_OffsiteUnmanagedBackupLocationServerNewPassword = 71,
+        RefreshCmcManagedInfo = 72
     }
 }

@@ -11,6 +11,8 @@ namespace Lannoto.Contracts.Data.Replication
         [EnumMember]
         Disable,
         [EnumMember]
-        LeaveEnabled
+        LeaveEnabled,
+        // Appended for the engine (221), which names them.
+        [EnumMember] EnforceSeed = 2
     }
 }

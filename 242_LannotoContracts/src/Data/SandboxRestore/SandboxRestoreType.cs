@@ -18,6 +18,8 @@ namespace Lannoto.Contracts.Data.SandboxRestore
         ReplicaDR,
         // Appended for the job scheduler (250): a sandbox restore that runs on its schedule.
         [EnumMember]
-        Automatic
+        Automatic,
+        // Appended for the engine (221), which names them.
+        [EnumMember] VirtualDisk = 5
     }
 }

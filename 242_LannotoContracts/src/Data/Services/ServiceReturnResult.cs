@@ -52,10 +52,34 @@ namespace Lannoto.Contracts.Data.Services
         // itself reports.
         [EnumMember]
         UserInterfaceServiceError,
+        // The backup agent (259): a failed share whose reply still carries the credentials to save.
+        [EnumMember]
+        FailWithData,
         // Succeeded, Ok and OK are other names of Success, which most service callers compare
         // against; they stand last so that they number no member after them.
         Succeeded = Success,
         Ok = Success,
         OK = Success,
+        // The backup agent's (259) and the engine's (221) names: Fail and CommonException (an
+        // exception caught while serving a call) are other names of Error, and
+        // AccessDeniedAlreadyManagedByOtherHost of AlreadyManaged.
+        Fail = Error,
+        CommonException = Error,
+        AccessDeniedAlreadyManagedByOtherHost = AlreadyManaged,
+        // The offsite server library's (264) names.
+        AuthenticationFailed = FailedAuthentication,
+        [EnumMember] PrivilegeEscalationError = 19,
+        [EnumMember] OperationFailedNonCriticalServiceError = 20,
+        // The engine (221) names these outcomes, which no member above holds.
+        [EnumMember] SecurityChallengeFailed = 21,
+        [EnumMember] DuplicateJob = 22,
+        [EnumMember] RestoreSessionExpired = 23,
+        [EnumMember] OperationTimedOut = 24,
+        [EnumMember] LimitExceeded = 25,
+        [EnumMember] Deleting = 26,
+        [EnumMember] AlreadyInitialized = 27,
+        [EnumMember] EmptyCredentialsAndPath = 28,
+        [EnumMember] ApiKeyNotValid = 29,
+        [EnumMember] FailAgentNotAvailable = 30,
     }
 }

@@ -16,6 +16,8 @@ namespace Lannoto.Contracts.Data.Services
         Extended,
         Default,
         FileCopy,
+        // The backup agent's (259) config download.
+        Control,
         // The older name of Long (217, 190).
         LongOperation = Long
     }

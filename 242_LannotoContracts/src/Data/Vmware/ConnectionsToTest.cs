@@ -16,6 +16,11 @@ namespace Lannoto.Contracts.Data.Vmware
         ManagementConsoleAndHypervisor,
         // The central monitoring provider's (207) names: the host itself, or its vCenter.
         HostToTest = HypervisorOnly,
-        VCenterToTest = ManagementConsoleOnly
+        VCenterToTest = ManagementConsoleOnly,
+        // The offsite server library's (264) names.
+        Host = HypervisorOnly,
+        ManagementServer = ManagementConsoleOnly,
+        // Appended for the engine (221), which names them.
+        [EnumMember] None = 3
     }
 }

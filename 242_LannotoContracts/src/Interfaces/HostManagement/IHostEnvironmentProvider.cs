@@ -151,7 +151,9 @@ namespace Lannoto.Contracts.Interfaces.HostManagement
 
         bool IsVmReplicaDestination(string vmId);
 
-        List<System.Diagnostics.Eventing.Reader.EventRecord> GetSystemLogEvents(string eventId, DateTime dateFrom);
+        // The records are System.Diagnostics.Eventing.Reader.EventRecord, which Mono lacks: named in
+        // the signature, it stops every implementing class from loading there.
+        System.Collections.IList GetSystemLogEvents(string eventId, DateTime dateFrom);
 
         int GetOpenPort(Vmb.SharedContracts.Data.Config.Host host, int startRange, int endRange, bool randomize);
 

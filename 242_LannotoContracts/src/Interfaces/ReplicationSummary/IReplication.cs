@@ -17,7 +17,7 @@ namespace Lannoto.Contracts.Interfaces.ReplicationSummary
         /// Keyed counts of replicated items; whether soft-deleted rows count depends on
         /// includeDeleted.
         /// </summary>
-        Dictionary<string, int> GetReplicatedCounts(bool includeDeleted);
+        Dictionary<string, int> GetReplicatedCounts(bool includeDeleted = false);
         ReplicationSummaryInfo Get(string id);
         ReplicationBootStatus Get(VirtualMachineDei vm, bool includeDeleted);
         ReplicationSummaryInfo GetByInfrastructreId(string id, bool includeDeleted);
@@ -45,7 +45,7 @@ namespace Lannoto.Contracts.Interfaces.ReplicationSummary
         bool UpsertReplicationSummary(InfrastructureSummary virtualMachineHostDetails, string aosUsername, ReplicationTargetHostSummary replicationTargetHost = null);
         bool UpdateLastOperationDetails(InfrastructureSummary virtualMachineHostDetails, ReplicationSummaryInfo summary);
         bool DeleteReplicationSummary(string virtualMachineId, string virtualMachineSystemId);
-        List<VirtualMachineReplicationSummary> GetVirtualMachineReplicationSummary(bool includeDeleted);
+        List<VirtualMachineReplicationSummary> GetVirtualMachineReplicationSummary(bool includeDeleted = false);
         VirtualMachineReplicationSummary GetVirtualMachineReplicationSummary(VirtualMachineDei vm);
         /// <summary>
         /// Records the result of a run that is still in progress, keyed by the VM database id and

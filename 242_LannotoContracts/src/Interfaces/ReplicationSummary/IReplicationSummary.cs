@@ -25,7 +25,7 @@ namespace Lannoto.Contracts.Interfaces.ReplicationSummary
         /// A read-only mode is requested for queries that must not write.
         /// </summary>
         IReplicationSummaryContext GetDbContext(bool readonlyMode);
-        IReplicationSummaryUow GetReplicationUow(bool readonlyMode);
+        IReplicationSummaryUow GetReplicationUow(bool readonlyMode = false);
         bool UpsertReplicationSetup(List<VirtualMachineHostDei> virtualMachines, ReplicationTargetHostSummary hostDetails, string aosUsername);
 
         bool UpdateInterimLastOperationDetails(string virtualMachinedbId, string replicationJobId, System.DateTime replicationTime, BaseResult replicationResult, bool isVmAttached);

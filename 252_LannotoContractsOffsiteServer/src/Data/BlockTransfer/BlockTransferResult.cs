@@ -24,6 +24,13 @@ namespace Lannoto.Contracts.OffsiteServer.Data.BlockTransfer
     [EnumMember]
     FileTransferCompleted,
     [EnumMember]
-    FileTransferCancelled
+    FileTransferCancelled,
+    // The block queue's outcomes as the offsite server library (264) names them.
+    OK = Success,
+    Failed = Error,
+    Cancelled = FileTransferCancelled,
+    Empty = FileQueueIsEmpty,
+    [EnumMember] EndOfData = 8,
+    [EnumMember] Closed = 9,
   }
 }

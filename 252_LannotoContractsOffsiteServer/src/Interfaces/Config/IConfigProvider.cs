@@ -32,7 +32,7 @@ namespace Lannoto.Contracts.OffsiteServer.Interfaces.Config
     /// One unit of work over every config repository; changes made through it are kept only after
     /// SaveChanges.
     /// </summary>
-    IConfigUow GetConfigUow(bool readonlyMode);
+    IConfigUow GetConfigUow(bool readonlyMode = false);
   }
 
 

@@ -4,6 +4,7 @@ using Lannoto.Contracts.Data.DataTransfer;
 using Lannoto.Contracts.OffsiteServer.Data.Bus;
 using Lannoto.Contracts.OffsiteServer.Interfaces;
 using Lannoto.Common.Tracing;
+using Lannoto.Common.Utils;
 using Lannoto.Base.Utilities.String;
 using System;
 using System.Net;
@@ -122,7 +123,7 @@ namespace Lannoto.Services.OffsiteServer.Library.ServicesImplementation.BusTcpSe
             Tracer.Info("Closing server", this);
             this.StopListener();
 
-            Threads.Join(this.serverThread, Constants.DedupBusServiceCloseTimeout, this);
+            Threads.Join(new[] { this.serverThread }, Contracts.Data.DataTransfer.Constants.DedupBusServiceCloseTimeout, this);
 
             Tracer.Info("Server closed", this);
         }

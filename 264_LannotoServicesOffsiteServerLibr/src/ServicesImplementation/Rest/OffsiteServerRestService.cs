@@ -55,6 +55,13 @@ using TokenPayload = Lannoto.Services.OffsiteServer.Library.JsonWebToken.TokenPa
 using SessionDetails = Lannoto.Obs.SharedContracts.Service.Data.PostArguments.SessionDetails;
 using JobDetails = Lannoto.Obs.SharedContracts.Service.Data.PostArguments.JobDetails;
 using Instruction = Lannoto.Obs.SharedContracts.Service.Data.PostArguments.Instruction;
+using BackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation;
+using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
+using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
+using LocalBackupLocation = Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupLocation;
+using LocationType = Lannoto.Vmb.SharedContracts.Data.Config.LocationType;
+using VirtualMachine = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachine;
+using Lannoto.Base.Utilities.Registry;
 
 namespace Lannoto.Services.OffsiteServer.Library.ServicesImplementation.Rest
 {
@@ -652,7 +659,7 @@ namespace Lannoto.Services.OffsiteServer.Library.ServicesImplementation.Rest
                         replicationHostDeiId = replicationHostDei.Id;
                         logProvider.Trace(methodName, "Host Created with id " + replicationHostDeiId);
 
-                        foreach (var user in configUow.UserAccounts.Get(true, onlyWithBackupLocations: true))
+                        foreach (var user in configUow.UserAccounts.Get(true).Where(u => configUow.UserAccountLocations.GetBackupLocation(u.ID) != null))
                         {
                             var backupLocation = configUow.UserAccountLocations.GetBackupLocation(user.ID);
                             if (backupLocation.LocationType == LocationType.Local)

@@ -36,6 +36,7 @@ using System.Security.Principal;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Text.RegularExpressions;
+using ErrorNotificationMapper = Lannoto.Services.OffsiteServer.Library.Helpers.ErrorNotificationMapper;
 
 
 namespace Lannoto.Services.OffsiteServer.Library.ServicesImplementation.UiRemote
@@ -197,7 +198,7 @@ namespace Lannoto.Services.OffsiteServer.Library.ServicesImplementation.UiRemote
 
                 providerFactory.GetVmwareHostEnvironmentProvider(logProvider).TestHostConnection(ReplicationHostMapper.ToHost(host),
                     host.HostType == HostType.VmwareHost && host.UseManagementServerConnection ? string.IsNullOrWhiteSpace(host.StandaloneHostLabel) ? Contracts.Data.Vmware.ConnectionsToTest.ManagementServer : Contracts.Data.Vmware.ConnectionsToTest.Host : Contracts.Data.Vmware.ConnectionsToTest.Host,
-                    ref successfulConnectionManagementServer, ref successfulConnectionHypervisor, ref failedHostConnectionReason, ref hostName);
+                    out successfulConnectionManagementServer, out successfulConnectionHypervisor, out failedHostConnectionReason, out hostName);
 
                 var connectionStatus = new HostConnectionStatus
                 {
@@ -1122,7 +1123,7 @@ namespace Lannoto.Services.OffsiteServer.Library.ServicesImplementation.UiRemote
                                 BootedVmId = replicationBootStatus.BootedVmId,
                                 BootStatus = (int)replicationBootStatus.BootStatus,
                                 LastOperationError = replicationBootStatus.LastOperationError == null ? null :
-                                ErrorNotificationMapper.Map(new List<Contracts.Data.Messages.ErrorMessage>() { replicationBootStatus.LastOperationError }, Helpers.Utilities.ProductName),
+                                Lannoto.Contracts.Mappers.Errors.ErrorNotificationMapper.Map(new List<Contracts.Data.Messages.ErrorMessage>() { replicationBootStatus.LastOperationError }, Helpers.Utilities.ProductName),
                                 ReplicationSummaryStatus = replicationBootStatus.ReplicationSummaryStatus,
                                 SourceVmName = replicationBootStatus.SourceVmName,
                                 VirtualMachineClusterId = replicationBootStatus.VirtualMachineClusterId,
@@ -1399,7 +1400,7 @@ namespace Lannoto.Services.OffsiteServer.Library.ServicesImplementation.UiRemote
 
                         hostEnvironmentProvider.TestHostConnection(host,
                             host.HostType == HostType.VmwareHost && host.UseManagementServerConnection ? string.IsNullOrWhiteSpace(host.StandaloneHostLabel) ? Contracts.Data.Vmware.ConnectionsToTest.ManagementServer : Contracts.Data.Vmware.ConnectionsToTest.Host : Contracts.Data.Vmware.ConnectionsToTest.Host,
-                            ref successfulConnectionManagementServer, ref successfulConnectionHypervisor, ref failedHostConnectionReason, ref hostName);
+                            out successfulConnectionManagementServer, out successfulConnectionHypervisor, out failedHostConnectionReason, out hostName);
 
                         if ((successfulConnectionManagementServer || successfulConnectionHypervisor) != (host.HostAccessibiltyStatus == HostAccessibilityStatus.AccessibleHost))
                         {
@@ -1501,7 +1502,7 @@ namespace Lannoto.Services.OffsiteServer.Library.ServicesImplementation.UiRemote
                 if (!VerifySessionToken())
                     return ResponseMapper.MapFail(ServiceReturnResult.PrivilegeEscalationError);
 
-                var vmsOnTemporaryDevice = providerFactory.CreateSeedRestoreLocator().GetRestoreDetails(BackupLocationMapper.MapLocation(seedLocationBrief), Lannoto.Store.Contracts.EntityIdentifier.EntityTypes.VirtualMachineReplica, null);
+                var vmsOnTemporaryDevice = providerFactory.CreateSeedRestoreLocator().GetRestoreDetails(BackupLocationMapper.MapLocation(seedLocationBrief), Lannoto.Store.Contracts.EntityIdentifier.EntityTypes.VirtualMachineReplica, null, System.Threading.CancellationToken.None);
 
                 var seeds = SeedMapper.ToVirtualMachineSeedImportDetailsBrief(vmsOnTemporaryDevice.Cast<VirtualMachineRestoreDetails>().ToList());
 
@@ -1533,7 +1534,7 @@ namespace Lannoto.Services.OffsiteServer.Library.ServicesImplementation.UiRemote
                     backupLocation = configUow.UserAccountLocations.GetBackupLocation(customerId);
                 }
 
-                var vms = providerFactory.CreateRestoreLocator(customerId, true).GetRestoreDetails(backupLocation, Lannoto.Store.Contracts.EntityIdentifier.EntityTypes.VirtualMachineReplica, null);
+                var vms = providerFactory.CreateRestoreLocator(customerId, true).GetRestoreDetails(backupLocation, Lannoto.Store.Contracts.EntityIdentifier.EntityTypes.VirtualMachineReplica, null, System.Threading.CancellationToken.None);
                 var vmsBrief = SeedMapper.ToVirtualMachineReverseSeedDetailsBrief(vms.Cast<VirtualMachineRestoreDetails>().ToList(), backupLocation);
 
                 return ResponseMapper.MapSuccess(serializer.Serialize(vmsBrief));
@@ -2051,7 +2052,7 @@ namespace Lannoto.Services.OffsiteServer.Library.ServicesImplementation.UiRemote
 
                 using (var replicationUow = providerFactory.ReplicationSummaryProvider.GetReplicationUow(false))
                 {
-                    isDeleted = replicationUow.Replication.LogicalDelete(id, allowUnprotect: true);
+                    isDeleted = replicationUow.Replication.LogicalDelete(id);
                     replicationUow.SaveChanges();
                 }
 
@@ -2181,7 +2182,7 @@ namespace Lannoto.Services.OffsiteServer.Library.ServicesImplementation.UiRemote
 
                 providerFactory.ErrorRepositoryProvider.EndErrorMessageQuery(token);
 
-                var mapper = ErrorNotificationMapper.Map(errorMessage, Helpers.Utilities.ProductName);
+                var mapper = ErrorNotificationMapper.Map(errorMessage, logProvider);
 
                 return ResponseMapper.MapSuccess(serializer.Serialize(new List<JobErrorMessageResponseBrief>() { new JobErrorMessageResponseBrief() { ErrorMessage = mapper } }));
             }

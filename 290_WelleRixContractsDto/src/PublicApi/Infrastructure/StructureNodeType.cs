@@ -132,5 +132,7 @@ namespace WelleRix.Contracts.Dto.PublicApi.Infrastructure
         /// Type defined for a site drive item.
         /// </summary>
         [EnumMember] MpmSiteDriveItem,
+        // A folder of a file system, which the offsite server library (264) names.
+        [EnumMember] FileSystemDirectory = 25,
     }
 }

@@ -11,6 +11,9 @@ namespace Lannoto.Vmb.SharedContracts.Data.DataTransfer.Dedup.Operations
         [EnumMember]
         None,
         [EnumMember]
-        WeeklyMonthlyYearlyLastBackup
+        WeeklyMonthlyYearlyLastBackup,
+        // Appended for the offsite server library (264), which names them.
+        NoArchive = None,
+        [EnumMember] FilesNotArchived = 2,
     }
 }

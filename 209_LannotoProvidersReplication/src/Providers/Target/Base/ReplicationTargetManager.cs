@@ -78,6 +78,8 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 						// written, and a file of any other length, or one that does not parse,
 						// gets a new id.
 						string text = Path.Combine(factory.ProfileFolderProvider.AosFolderParent, "Config", "ReplicationServerId.txt");
+						// The profile's Config folder is made when missing (a new profile has none yet).
+						Directory.CreateDirectory(Path.GetDirectoryName(text));
 						int num = 10;
 						Guid value = default(Guid);
 						while (num > 0)

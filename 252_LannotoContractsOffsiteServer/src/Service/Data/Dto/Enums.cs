@@ -19,8 +19,10 @@ namespace Lannoto.Contracts.OffsiteServer.Service.Data.Dto
                  // restricted to the disk/file
 
       [EnumMember]
-      Remote = 1 // Through TCP
+      Remote = 1, // Through TCP
                  // other file sharing
+      // Appended for the offsite server library (264), which names them.
+      [EnumMember] UserSupport = 2,
     }
 
 
@@ -58,7 +60,15 @@ namespace Lannoto.Contracts.OffsiteServer.Service.Data.Dto
       OsDrive = 8,
       [EnumMember]
       FailedInvalidDriveLetter = 9,
-      FailedDirectoryExists = FolderAlreadyExists
+      FailedDirectoryExists = FolderAlreadyExists,
+      // The offsite server library's (264) names.
+      Success = CreatedSuccessfully,
+      OperationSuccessful = CreatedSuccessfully,
+      Failed = Error,
+      FolderCreationFailure = Error,
+      DirectoryExists = FolderAlreadyExists,
+      ContainsIllegalCharacters = InvalidFolderName,
+      InvalidPath = InvalidFolderName,
     }
 
 
@@ -118,6 +128,9 @@ namespace Lannoto.Contracts.OffsiteServer.Service.Data.Dto
 
       [EnumMember]
       Azure = 7,
+      // The offsite server library's (264) names.
+      local = Local,
+      network = Network,
     }
 
 
@@ -143,7 +156,10 @@ namespace Lannoto.Contracts.OffsiteServer.Service.Data.Dto
       InProgress = 4,
 
       [EnumMember]
-      Postponed = 5
+      Postponed = 5,
+      // The offsite server library's (264) names.
+      Successful = Success,
+      Cancelled = Aborted,
     }
 
 

@@ -19,6 +19,11 @@ namespace Lannoto.Contracts.OffsiteServer.Service.Data.Dto
         [DataMember]
         public string HostLabel { get; set; }
 
+        // The standalone ESXi host's label behind a management server; empty tests the management
+        // server itself (as the offsite server's UI service (264) reads it).
+        [DataMember]
+        public string StandaloneHostLabel { get; set; }
+
         [DataMember]
         public HostType HostType { get; set; }
 

@@ -78,6 +78,9 @@ namespace Lannoto.Vmb.SharedContracts.Constants
             /// </summary>
             public static int V9DefaultPort = 36021;
             public static int V9DefaultPortN2 = 36022;
+            // The VMware host ports that the QA console (165) gives a restore target: HTTPS control and file copy.
+            public static int TcpControlPort443 = 443;
+            public static int TcpTransferPortFileCopy902 = 902;
         }
 
         public class Rest

@@ -29,8 +29,13 @@ namespace Lannoto.Contracts.OffsiteServer.Service.Data.PostArguments.Replication
 
     // The session failed on the server side.
     [EnumMember]
-    ServerError
+    ServerError,
 
     #endregion
+    // The offsite server library's (264) names.
+    Succeeded = Success,
+    Complete = Success,
+    Failed = Error,
+    Aborted = Abort,
   }
 }

@@ -38,6 +38,10 @@ namespace Lannoto.Contracts.OffsiteServer.Service.Data.PostArguments.Replication
     ReSyncWithOodSmallVm = 128, // as ReSyncWithOod, for a small VM
 
     [EnumMember]
-    AttachFromOodAtFailback = 256 // attach at failback (OOD); the OS type comes from the stored VM
+    AttachFromOodAtFailback = 256, // attach at failback (OOD); the OS type comes from the stored VM
+    // Appended for the offsite server library (264), which names them.
+    ManualSeed = 512,
+    OpenForBackup = 1024,
+    Update = 2048,
   }
 }

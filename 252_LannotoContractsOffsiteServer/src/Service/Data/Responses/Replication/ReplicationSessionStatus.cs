@@ -49,7 +49,16 @@ namespace Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication
     NotFound,
 
     [EnumMember]
-    Cancelled
+    Cancelled,
     #endregion
+    // The offsite server library's (264) names.
+    Successful = Success,
+    Failed = Error,
+    CompletedWithWarnings = ClosedWithWarnings,
+    NotStarted = Unknown,
+    [EnumMember] CompletedWithException = 13,
+    [EnumMember] ExceptionDuringRunningSession = 14,
+    [EnumMember] OutOfSync = 15,
+    [EnumMember] WaitingCompleteAcknowledgement = 16,
   }
 }

@@ -66,6 +66,15 @@ namespace Lannoto.Obs.SharedContracts.Service.Data.PostArguments
 		/// </summary>
 		[EnumMember]
 		GetReplicationSeedProgress = 18,
+		// The offsite server library's (264) names for the instructions the agent sends.
+		Async = AsyncResponse,
+		RestoreData = GetRestoreData,
+		Result = UpdateResult,
+		QueryInitializationState = IsBackupInitialisedState,
+		GetEntityConfig = GetConfig,
+		RetentionProgress = GetRemoteSecondaryRetentionState,
+		[EnumMember] BusinessLoadWeb = 19,
+		[EnumMember] RetrieveErrorInformation = 20,
 	}
 }
 #pragma warning restore 1591

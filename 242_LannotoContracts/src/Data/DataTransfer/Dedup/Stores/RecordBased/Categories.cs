@@ -59,6 +59,9 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased
         OldLayoutMarkerDB = 42,
         ActiveLifetimeDatabase = 43,
         // Protection database of the offsite (S3) stores; it has no object of its own in the bucket.
-        OffsiteProtectionDb = 44
+        OffsiteProtectionDb = 44,
+        // Appended for the offsite server library (264), which names them.
+        Entity = 30,
+        EntityList = 31,
     }
 }
