@@ -154,15 +154,10 @@ namespace Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService
 
         /// <summary>
         /// An approved agent receives a token naming its endpoint, which its later calls carry.
-        /// Approval is read from the stored endpoint, since it is given after the agent connected.
         /// </summary>
         public ServiceReturnResult<AgentContext> Authenticate()
         {
             var agent = CurrentAgent();
-            if (agent != null)
-            {
-                agent.EndpointInfo = ConfigProvider.GetInstance().GetEndpointInfo(agent.EndpointInfo.Id, false) ?? agent.EndpointInfo;
-            }
             return agent != null && agent.IsApproved
                 ? new ServiceReturnResult<AgentContext>(Outcome.Ok, new AgentContext { Jwt = AgentTokens().EncodeJsonWebToken(agent.EndpointInfo.Id, "agent", string.Empty, out _) })
                 : new ServiceReturnResult<AgentContext>(Outcome.Error, null);

@@ -11,6 +11,11 @@ namespace Lannoto.Services.Agent.CustomAuth.Proxy
 {
     public class AgentCustomAuthClientManager : IServiceClientManager
     {
+        // Mono's WCF has no reliable session and no message security on net.tcp: there the client
+        // runs the same contract without security (and without the user name), as the host does
+        // (AgentCustomAuthServiceManager).
+        private static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
+
         private readonly ILogProvider logProvider;
 
         public AgentCustomAuthClientManager(ILogProvider logProvider = null)
@@ -29,46 +34,46 @@ namespace Lannoto.Services.Agent.CustomAuth.Proxy
                     binding.CloseTimeout = connectionDetails.ShortTimeouts.CloseTimeout;
                     binding.SendTimeout = connectionDetails.ShortTimeouts.SendTimeout;
                     binding.ReceiveTimeout = connectionDetails.ShortTimeouts.ReceiveTimeout;
-                    binding.ReliableSession.InactivityTimeout = connectionDetails.ShortTimeouts.InactivityTimeout;
+                    if (!OnMono) binding.ReliableSession.InactivityTimeout = connectionDetails.ShortTimeouts.InactivityTimeout;
                     break;
                 case ServiceTimeoutType.Medium:
                     binding.OpenTimeout = connectionDetails.MediumTimeouts.OpenTimeout;
                     binding.CloseTimeout = connectionDetails.MediumTimeouts.CloseTimeout;
                     binding.SendTimeout = connectionDetails.MediumTimeouts.SendTimeout;
                     binding.ReceiveTimeout = connectionDetails.MediumTimeouts.ReceiveTimeout;
-                    binding.ReliableSession.InactivityTimeout = connectionDetails.MediumTimeouts.InactivityTimeout;
+                    if (!OnMono) binding.ReliableSession.InactivityTimeout = connectionDetails.MediumTimeouts.InactivityTimeout;
                     break;
                 case ServiceTimeoutType.Long:
                     binding.OpenTimeout = connectionDetails.LongTimeouts.OpenTimeout;
                     binding.CloseTimeout = connectionDetails.LongTimeouts.CloseTimeout;
                     binding.SendTimeout = connectionDetails.LongTimeouts.SendTimeout;
                     binding.ReceiveTimeout = connectionDetails.LongTimeouts.ReceiveTimeout;
-                    binding.ReliableSession.InactivityTimeout = connectionDetails.LongTimeouts.InactivityTimeout;
+                    if (!OnMono) binding.ReliableSession.InactivityTimeout = connectionDetails.LongTimeouts.InactivityTimeout;
                     break;
                 case ServiceTimeoutType.Infinite:
                     binding.OpenTimeout = connectionDetails.InfiniteTimeouts.OpenTimeout;
                     binding.CloseTimeout = connectionDetails.InfiniteTimeouts.CloseTimeout;
                     binding.SendTimeout = connectionDetails.InfiniteTimeouts.SendTimeout;
                     binding.ReceiveTimeout = connectionDetails.InfiniteTimeouts.ReceiveTimeout;
-                    binding.ReliableSession.InactivityTimeout = connectionDetails.InfiniteTimeouts.InactivityTimeout;
+                    if (!OnMono) binding.ReliableSession.InactivityTimeout = connectionDetails.InfiniteTimeouts.InactivityTimeout;
                     break;
                 case ServiceTimeoutType.Sbl:
                     binding.OpenTimeout = connectionDetails.SblTimeouts.OpenTimeout;
                     binding.CloseTimeout = connectionDetails.SblTimeouts.CloseTimeout;
                     binding.SendTimeout = connectionDetails.SblTimeouts.SendTimeout;
                     binding.ReceiveTimeout = connectionDetails.SblTimeouts.ReceiveTimeout;
-                    binding.ReliableSession.InactivityTimeout = connectionDetails.SblTimeouts.InactivityTimeout;
+                    if (!OnMono) binding.ReliableSession.InactivityTimeout = connectionDetails.SblTimeouts.InactivityTimeout;
                     break;
                 default:
                     binding.OpenTimeout = connectionDetails.CustomTimeouts.OpenTimeout;
                     binding.CloseTimeout = connectionDetails.CustomTimeouts.CloseTimeout;
                     binding.SendTimeout = connectionDetails.CustomTimeouts.SendTimeout;
                     binding.ReceiveTimeout = connectionDetails.CustomTimeouts.ReceiveTimeout;
-                    binding.ReliableSession.InactivityTimeout = connectionDetails.CustomTimeouts.InactivityTimeout;
+                    if (!OnMono) binding.ReliableSession.InactivityTimeout = connectionDetails.CustomTimeouts.InactivityTimeout;
                     break;
             }
 
-            binding.Security.Mode = SecurityMode.TransportWithMessageCredential;
+            binding.Security.Mode = OnMono ? SecurityMode.None : SecurityMode.TransportWithMessageCredential;
             binding.Security.Message.ClientCredentialType = MessageCredentialType.UserName;
             binding.MaxReceivedMessageSize = 20971520;
 

@@ -15,6 +15,12 @@ namespace Lannoto.Services.Agent.CustomAuth.Proxy
 {
     public class AgentCustomAuthServiceManager : IServiceManager
     {
+        // Mono's WCF has no reliable session and no message security on net.tcp, so it cannot carry
+        // the user name to the validator: there the service runs the same contract without
+        // security, as the client does (AgentCustomAuthClientManager), listening on the loopback
+        // address only.
+        private static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
+
         private ServiceHost serviceHost;
         private readonly IAgentCustomAuthService agentCustomAuthService;
         private readonly ILogProvider logProvider;
@@ -73,7 +79,7 @@ namespace Lannoto.Services.Agent.CustomAuth.Proxy
                 {
                     serviceHost = new ServiceHost(agentCustomAuthService, new Uri[1]
                     {
-                        new Uri("net.tcp://" + seviceListenerAddress + ":" + serviceListenerPort)
+                        new Uri("net.tcp://" + (OnMono ? "127.0.0.1" : seviceListenerAddress) + ":" + serviceListenerPort)
                     });
                 }
                 catch (Exception exception)
@@ -86,7 +92,7 @@ namespace Lannoto.Services.Agent.CustomAuth.Proxy
                 {
                     Security = 
                     {
-                        Mode = SecurityMode.TransportWithMessageCredential,
+                        Mode = OnMono ? SecurityMode.None : SecurityMode.TransportWithMessageCredential,
                         Message = 
                         {
                             ClientCredentialType = MessageCredentialType.UserName
@@ -101,7 +107,7 @@ namespace Lannoto.Services.Agent.CustomAuth.Proxy
                     ReceiveTimeout = TimeSpan.FromMinutes(60)
                 };
 
-                binding.ReliableSession.InactivityTimeout = TimeSpan.FromMinutes(60);
+                if (!OnMono) binding.ReliableSession.InactivityTimeout = TimeSpan.FromMinutes(60);
 
                 try
                 {

@@ -47,27 +47,7 @@ namespace Lannoto.Store.Services.Client
             // Every close, fault or explicit Close raises AnySortOfClose, so subscribers can be
             // told more than once for a single shutdown.
             ChannelFactory.Opening += (_sender, _args) => Tracer.Trace($"Channel Opening ({Name})");
-            ChannelFactory.Opened += (_sender, _args) =>
-            {
-                Tracer.Trace($"Channel Opened ({Name})");
-                // The inner channel exists only once the factory has opened, so its handlers are
-                // attached here.
-                InnerChannel.Closing += (__sender, __args) =>
-                {
-                    Tracer.Trace($"InnerChannel Closing ({Name})");
-                    AnySortOfClose?.Invoke(this, __args);
-                };
-                InnerChannel.Closed += (__sender, __args) =>
-                {
-                    Tracer.Debug($"InnerChannel Closed ({Name})");
-                    AnySortOfClose?.Invoke(this, __args);
-                };
-                InnerChannel.Faulted += (__sender, __args) =>
-                {
-                    Tracer.Warn($"InnerChannel Faulted ({Name})");
-                    AnySortOfClose?.Invoke(this, __args);
-                };
-            };
+            ChannelFactory.Opened += (_sender, _args) => Tracer.Trace($"Channel Opened ({Name})");
             ChannelFactory.Closing += (_sender, _args) =>
             {
                 Tracer.Trace($"Channel Closing ({Name})");
@@ -82,6 +62,31 @@ namespace Lannoto.Store.Services.Client
             {
                 Tracer.Warn($"Channel Faulted ({Name})");
                 AnySortOfClose?.Invoke(this, _args);
+            };
+        }
+
+        /// <summary>
+        /// The inner channel exists only once the factory has opened, so its handlers are attached
+        /// after the open (Mono raises the factory's Opened before its inner factory is open, and
+        /// the inner channel cannot be made there).
+        /// </summary>
+        public new void Open()
+        {
+            base.Open();
+            InnerChannel.Closing += (__sender, __args) =>
+            {
+                Tracer.Trace($"InnerChannel Closing ({Name})");
+                AnySortOfClose?.Invoke(this, __args);
+            };
+            InnerChannel.Closed += (__sender, __args) =>
+            {
+                Tracer.Debug($"InnerChannel Closed ({Name})");
+                AnySortOfClose?.Invoke(this, __args);
+            };
+            InnerChannel.Faulted += (__sender, __args) =>
+            {
+                Tracer.Warn($"InnerChannel Faulted ({Name})");
+                AnySortOfClose?.Invoke(this, __args);
             };
         }
 

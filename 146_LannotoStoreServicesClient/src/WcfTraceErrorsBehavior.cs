@@ -25,8 +25,9 @@ namespace Lannoto.Store.Services.Client
 		public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime)
 		{
 			// A new inspector per endpoint so that fault traces carry that endpoint's name.
+			// MessageInspectors is the collection that ClientMessageInspectors wraps; Mono has only it.
 			var inspector = new WcfTracingErrorMessageInspector(endpoint);
-			clientRuntime.ClientMessageInspectors.Add(inspector);
+			clientRuntime.MessageInspectors.Add(inspector);
 		}
 
 		public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)

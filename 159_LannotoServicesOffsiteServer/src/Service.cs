@@ -310,7 +310,9 @@ namespace Lannoto.Services.OffsiteServer
             CreateConfigSchema();
             CheckV8MigrateAndFix();
 
-            SblCommonHelper.SetInstallationIdIfNotExists(this.providerFactory.ConfigProvider);
+            // The store service details that the controllers hand to the store carry this installation id
+            // (as the engine's start sets it).
+            Lannoto.Providers.Deduplication.Providers.StoreServiceProvider.Instance.InstallationId = Guid.Parse(SblCommonHelper.SetInstallationIdIfNotExists(this.providerFactory.ConfigProvider));
             IComponentWrapper<IOBSConfigOptions> component = null;
             IOBSConfigOptions config = null;
             // The named mutex is machine-wide, so it serialises this section with any other

@@ -19,6 +19,11 @@ namespace Lannoto.Services.Agent.Proxy
 {
     public class AgentClientManager : IServiceClientManager
     {
+        // Mono's WCF has no reliable session and no message or certificate transport security on
+        // net.tcp: there the client runs the same contract without security, as the host does
+        // (AgentServiceManager).
+        private static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
+
         private readonly ILogProvider logProvider;
 
         public AgentClientManager(ILogProvider logProvider = null)
@@ -37,39 +42,39 @@ namespace Lannoto.Services.Agent.Proxy
                     bindingTcp.CloseTimeout = connectionDetails.ShortTimeouts.CloseTimeout;
                     bindingTcp.SendTimeout = connectionDetails.ShortTimeouts.SendTimeout;
                     bindingTcp.ReceiveTimeout = connectionDetails.ShortTimeouts.ReceiveTimeout;
-                    bindingTcp.ReliableSession.InactivityTimeout = connectionDetails.ShortTimeouts.InactivityTimeout;
+                    if (!OnMono) bindingTcp.ReliableSession.InactivityTimeout = connectionDetails.ShortTimeouts.InactivityTimeout;
                     break;
                 case ServiceTimeoutType.Medium:
                     bindingTcp.OpenTimeout = connectionDetails.MediumTimeouts.OpenTimeout;
                     bindingTcp.CloseTimeout = connectionDetails.MediumTimeouts.CloseTimeout;
                     bindingTcp.SendTimeout = connectionDetails.MediumTimeouts.SendTimeout;
                     bindingTcp.ReceiveTimeout = connectionDetails.MediumTimeouts.ReceiveTimeout;
-                    bindingTcp.ReliableSession.InactivityTimeout = connectionDetails.MediumTimeouts.InactivityTimeout;
+                    if (!OnMono) bindingTcp.ReliableSession.InactivityTimeout = connectionDetails.MediumTimeouts.InactivityTimeout;
                     break;
                 case ServiceTimeoutType.Long:
                     bindingTcp.OpenTimeout = connectionDetails.LongTimeouts.OpenTimeout;
                     bindingTcp.CloseTimeout = connectionDetails.LongTimeouts.CloseTimeout;
                     bindingTcp.SendTimeout = connectionDetails.LongTimeouts.SendTimeout;
                     bindingTcp.ReceiveTimeout = connectionDetails.LongTimeouts.ReceiveTimeout;
-                    bindingTcp.ReliableSession.InactivityTimeout = connectionDetails.LongTimeouts.InactivityTimeout;
+                    if (!OnMono) bindingTcp.ReliableSession.InactivityTimeout = connectionDetails.LongTimeouts.InactivityTimeout;
                     break;
                 case ServiceTimeoutType.Infinite:
                     bindingTcp.OpenTimeout = connectionDetails.InfiniteTimeouts.OpenTimeout;
                     bindingTcp.CloseTimeout = connectionDetails.InfiniteTimeouts.CloseTimeout;
                     bindingTcp.SendTimeout = connectionDetails.InfiniteTimeouts.SendTimeout;
                     bindingTcp.ReceiveTimeout = connectionDetails.InfiniteTimeouts.ReceiveTimeout;
-                    bindingTcp.ReliableSession.InactivityTimeout = connectionDetails.InfiniteTimeouts.InactivityTimeout;
+                    if (!OnMono) bindingTcp.ReliableSession.InactivityTimeout = connectionDetails.InfiniteTimeouts.InactivityTimeout;
                     break;
                 default:
                     bindingTcp.OpenTimeout = connectionDetails.CustomTimeouts.OpenTimeout;
                     bindingTcp.CloseTimeout = connectionDetails.CustomTimeouts.CloseTimeout;
                     bindingTcp.SendTimeout = connectionDetails.CustomTimeouts.SendTimeout;
                     bindingTcp.ReceiveTimeout = connectionDetails.CustomTimeouts.ReceiveTimeout;
-                    bindingTcp.ReliableSession.InactivityTimeout = connectionDetails.CustomTimeouts.InactivityTimeout;
+                    if (!OnMono) bindingTcp.ReliableSession.InactivityTimeout = connectionDetails.CustomTimeouts.InactivityTimeout;
                     break;
             }   
 
-            bindingTcp.Security.Mode = SecurityMode.TransportWithMessageCredential;
+            bindingTcp.Security.Mode = OnMono ? SecurityMode.None : SecurityMode.TransportWithMessageCredential;
             bindingTcp.Security.Transport.ClientCredentialType = TcpClientCredentialType.Certificate;
             bindingTcp.Security.Message.ClientCredentialType = MessageCredentialType.Windows;
             bindingTcp.MaxReceivedMessageSize = 20971520;
@@ -313,6 +318,12 @@ namespace Lannoto.Services.Agent.Proxy
 
     public class AgentServiceManager : IServiceManager
     {
+        // Mono's WCF has no reliable session and no message security on net.tcp (and its Windows
+        // transport security authenticates nobody): there the service runs the same contract
+        // without security, as the client does (AgentClientManager), listening on the loopback
+        // address only.
+        private static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
+
         public readonly IAgentService backupAgentService;
 
         private readonly ILogProvider logProvider;
@@ -365,7 +376,7 @@ namespace Lannoto.Services.Agent.Proxy
 
                 try
                 {
-                    serviceHost = new ServiceHost(backupAgentService, new Uri("net.tcp://" + seviceListenerAddress + ":" + serviceListenerPort));
+                    serviceHost = new ServiceHost(backupAgentService, new Uri("net.tcp://" + (OnMono ? "127.0.0.1" : seviceListenerAddress) + ":" + serviceListenerPort));
                 }
                 catch (Exception exc)
                 {
@@ -379,7 +390,7 @@ namespace Lannoto.Services.Agent.Proxy
                     {
                         Security =
                         {
-                            Mode = SecurityMode.TransportWithMessageCredential,
+                            Mode = OnMono ? SecurityMode.None : SecurityMode.TransportWithMessageCredential,
                             Transport = 
                             { 
                                 ClientCredentialType = TcpClientCredentialType.Windows
@@ -397,7 +408,7 @@ namespace Lannoto.Services.Agent.Proxy
                         }
                     };
                     bindingTcp.ReceiveTimeout = TimeSpan.FromMinutes(60);
-                    bindingTcp.ReliableSession.InactivityTimeout = TimeSpan.FromMinutes(60);
+                    if (!OnMono) bindingTcp.ReliableSession.InactivityTimeout = TimeSpan.FromMinutes(60);
                     serviceHost.AddServiceEndpoint(typeof(IAgentService), bindingTcp, serviceAddress);
 
                     var serviceBehaviour = new ServiceThrottlingBehavior

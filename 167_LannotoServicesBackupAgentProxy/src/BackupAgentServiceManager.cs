@@ -126,6 +126,9 @@ namespace Lannoto.Services.BackupAgent.Proxy
                     serviceHost.Credentials.ClientCertificate.Authentication.RevocationMode = X509RevocationMode.NoCheck;
 
                     serviceHost.Open();
+                    // Mono's ServiceHost.Open leaves a completed transaction scope as the thread's
+                    // ambient transaction, which the database connections opened next would enlist in.
+                    if (OnMono) System.Transactions.Transaction.Current = null;
                     openStatus = true;
                 }
                 catch (Exception ex)

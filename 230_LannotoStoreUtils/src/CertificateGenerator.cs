@@ -134,10 +134,11 @@ namespace Lannoto.Store.Utils
             var certSubject = GetSubject(certificateName);
 
             // Needs rights to the LocalMachine\My store; MaxAllowed opens with the highest access
-            // the caller has, and Add fails without write access.
+            // the caller has, and Add fails without write access. Mono opens a store read-only
+            // unless ReadWrite is asked for too (Windows then still opens with MaxAllowed).
             using (var store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
             {
-                store.Open(OpenFlags.MaxAllowed);
+                store.Open(OpenFlags.ReadWrite | OpenFlags.MaxAllowed);
 
                 // Matches on the exact subject string "CN=name". The second OrderBy replaces the
                 // first ordering, so the pick is the lowest thumbprint, not the latest expiry.

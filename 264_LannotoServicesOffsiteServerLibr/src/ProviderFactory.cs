@@ -87,6 +87,7 @@ namespace Lannoto.Services.OffsiteServer.Library
         private IReplicationJobHouseKeepingMethods replicationJobHouseKeepingMethods;
         private FreeSpaceProviderFactory freeSpaceProviderFactory;
         private IConfigBackupProvider configBackupProvider;
+        private IReplicationTargetFileTransferManager replicationTargetFileUploader;
 
         public ProviderFactory(AosTraceManager traceManager, string productVersion, IConnectionManager connectionManager, IProductBrandManager productBrandManager)
         {
@@ -205,6 +206,9 @@ namespace Lannoto.Services.OffsiteServer.Library
         public IConfigBackupProvider ConfigBackupProvider => Once(ref configBackupProvider, () =>
             new Lannoto.Providers.Config.Backup.ConfigBackupProvider(ProfileFolderProvider, BackupPathProviderV7, new Lannoto.Providers.HostManagement.WindowsServiceProvider(), GetIDatabaseInstance(DefaultSources.Main), BackupLocationPoolManager, DefaultLogger));
 
+        public IReplicationTargetFileTransferManager ReplicationTargetFileUploader => Once(ref replicationTargetFileUploader, () =>
+            new Lannoto.Providers.Replication.Providers.Target.FileTransfer.ReplicationTargetFileTransferManager(GetIPersistentTempFolderProvider, ReplicationLogger));
+
         public IOffsiteServerSettingsProvider GetOffsiteServerSettingsProvider()
         {
             return new OffsiteServerSettingsProvider(DefaultLogger, ProfileFolderProvider.ProfileFolderParent);
@@ -234,7 +238,6 @@ namespace Lannoto.Services.OffsiteServer.Library
 
         public IWindowsConnectionProvider WindowsConnectionProvider => throw new NotSupportedException();
 
-        public IReplicationTargetFileTransferManager ReplicationTargetFileUploader => throw new NotSupportedException();
 
         public IReplicationTargetAttachOperationsManager ReplicationTargetAttachOperationsManager => throw new NotSupportedException();
 

@@ -42,7 +42,10 @@ namespace BackupAgent.Tests
                 Username = BackupAgentConnectionDetails.BackupAgentUsername,
                 Password = "engine"
             };
-            new BackupAgentProxyHelper<IBackupAgentService>().OpenConnection(details, proxy => work(proxy));
+            // On its own thread: Mono's WCF client leaves a completed transaction scope on the
+            // calling thread, which the database connections of later checks would meet.
+            System.Threading.Tasks.Task.Factory.StartNew(() => new BackupAgentProxyHelper<IBackupAgentService>().OpenConnection(details, proxy => work(proxy)),
+                System.Threading.Tasks.TaskCreationOptions.LongRunning).GetAwaiter().GetResult();
         }
 
         public void Dispose()

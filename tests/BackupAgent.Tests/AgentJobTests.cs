@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using Lannoto.Contracts.Data.BackupAgents;
 using Lannoto.Contracts.Data.ConfigCache;
+using Lannoto.Contracts.Data.CredentialManagement;
 using Lannoto.Contracts.Data.Maintenance;
+using Lannoto.Contracts.Interfaces.CredentialManagement;
+using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Contracts.Interfaces.Database;
 using Lannoto.Contracts.Interfaces.Controllers;
@@ -73,13 +76,27 @@ namespace BackupAgent.Tests
                 SyncVersionGuid = Guid.NewGuid(),
                 StoreService = new StoreServiceConfig { Id = Guid.NewGuid().ToString(), Address = "127.0.0.1" }
             };
-            cache.Host.Add(new Lannoto.Contracts.Data.ConfigCache.Host { Id = "host-1", HostName = "hv1", HostType = HostType.HyperV, ClusterFk = "cluster-1", HostOperatingSystemType = HostOperatingSystemType.WindowsServer2012R2 });
+            cache.Host.Add(new Lannoto.Contracts.Data.ConfigCache.Host { Id = "host-1", ManagedByBackupAgentId = "ba-1", HostName = "hv1", HostType = HostType.HyperV, ClusterFk = "cluster-1", HostOperatingSystemType = HostOperatingSystemType.WindowsServer2012R2 });
             cache.VirtualMachine.Add(new Lannoto.Contracts.Data.ConfigCache.VirtualMachine { Id = "vm-db-1", VirtualMachineSystemId = VmId, VirtualMachineName = "vm1", HostId = "host-1" });
 
-            ServiceReturn result = null;
-            agent.Call(proxy => result = proxy.LoadConfigCache(JsonConvert.SerializeObject(cache)));
+            // The pairing record that the engine's two-way test leaves (the scheduler's sync reads
+            // which agent this node is); no engine runs here to make it.
+            var credentials = agent.Container.Resolve<IServiceCredentialManagement>();
+            var profile = agent.Container.Resolve<IProfileFolderProvider>("ProfileFolderProvider");
+            credentials.SaveBackupAgentTwoWaySessionData(profile.TokensFolderParent, profile.BackupAgentTwoWaySessionData,
+                new BackupAgentTwoWaySessionData { Address = "127.0.0.1", AuthenticationToken = "token", BackupAgentId = new Dictionary<string, string> { { "2", "ba-1" } } });
 
-            Assert.Equal(ServiceReturnResult.Success, result.ReturnResult);
+            ServiceReturn result = null;
+            try
+            {
+                agent.Call(proxy => result = proxy.LoadConfigCache(JsonConvert.SerializeObject(cache)));
+            }
+            finally
+            {
+                credentials.DeleteBackupAgentTwoWaySessionData();
+            }
+
+            Assert.True(result.ReturnResult == ServiceReturnResult.Success, JsonConvert.SerializeObject(result.ReturnMessage));
             Assert.Contains(agent.Container.Resolve<IConfigCacheDatabase>("ConfigurationDatabase").Host, h => h.Id == "host-1");
         }
 
@@ -92,7 +109,15 @@ namespace BackupAgent.Tests
             agent.Call(proxy => result = proxy.AddJob(job));
 
             Assert.Equal(ServiceReturnResult.Success, result.ReturnResult);
-            Assert.NotNull(agent.Container.Resolve<IJobCache>("JobCacheProvider").Get(job.ID));
+            // The job manager takes the job on a background task and records it in the job cache.
+            var jobCache = agent.Container.Resolve<IJobCache>("JobCacheProvider");
+            var deadline = DateTime.UtcNow.AddSeconds(20);
+            while (jobCache.Get(job.ID) == null && DateTime.UtcNow < deadline)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+
+            Assert.NotNull(jobCache.Get(job.ID));
         }
 
         [Fact]

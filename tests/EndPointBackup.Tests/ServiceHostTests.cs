@@ -9,7 +9,10 @@ using Lannoto.EndPointBackup.Contracts.Data;
 using Lannoto.EndPointBackup.Contracts.Data.Cryptography;
 using Lannoto.EndPointBackup.Contracts.Data.JsonWebToken;
 using Lannoto.EndPointBackup.Contracts.Data.Session;
+using Lannoto.EndPointBackup.Contracts.Data.Results;
 using Lannoto.EndPointBackup.Providers.Authentication;
+using Lannoto.EndPointBackup.Providers.Manager.Config;
+using Lannoto.EndPointBackup.Providers.ResultStore;
 using Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService;
 using Lannoto.EndPointBackup.Providers.Security;
 using Lannoto.EndPointBackup.Session;
@@ -75,6 +78,25 @@ namespace EndPointBackup.Tests
 
             Assert.Equal(EpmConnIssue.None, service.TestEpmConnection(new TestEpmConnInfo { ProtocolVersion = Lannoto.EndPointBackup.Common.Constants.AgentProtocolVersion }).Data.EpmConnIssue);
             Assert.Equal(EpmConnIssue.InvalidVersion, service.TestEpmConnection(new TestEpmConnInfo { ProtocolVersion = 99 }).Data.EpmConnIssue);
+        }
+
+        [Fact]
+        public void AnApprovedAgentIsServedWithItsToken()
+        {
+            ConfigProvider.GetInstance().DatabasePath = Path.Combine(Path.GetTempPath(), "ep-config-" + Guid.NewGuid() + ".db");
+            EndpointManagerService.ResultStoreProvider = new ResultStoreProvider { DatabasePath = Path.Combine(Path.GetTempPath(), "ep-results-" + Guid.NewGuid() + ".db") };
+            var service = new EndpointManagerService();
+            var agent = new EndpointDiscoveryInfo { Id = Guid.NewGuid().ToString(), EntityId = "customer-1", MachineName = "pc-1" };
+            service.Discover(agent);
+            Assert.Equal(Outcome.Error, service.Authenticate().Outcome);
+
+            // Known to the manager now: the stored endpoint comes back approved when it connects again.
+            service.Discover(agent);
+            ServiceReturnResult<AgentContext> signedIn = service.Authenticate();
+
+            Assert.Equal(Outcome.Ok, signedIn.Outcome);
+            Assert.Equal(Outcome.Ok, service.SyncOperationHistory(signedIn.Data, new List<OperationHistory>()).Outcome);
+            Assert.Equal(Outcome.Error, service.SyncOperationHistory(new AgentContext(), new List<OperationHistory>()).Outcome);
         }
 
         [Fact]

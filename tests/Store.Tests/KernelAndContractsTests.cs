@@ -80,7 +80,8 @@ namespace Store.Tests
                     // The connection ends first, so each pull thread leaves on its own before the
                     // buses are disposed.
                     client.Client.Shutdown(SocketShutdown.Both);
-                    server.Client.Shutdown(SocketShutdown.Both);
+                    // The server's bus may already have closed its end on seeing the client's.
+                    try { server.Client.Shutdown(SocketShutdown.Both); } catch (ObjectDisposedException) { }
                     Thread.Sleep(500);
                 }
             }

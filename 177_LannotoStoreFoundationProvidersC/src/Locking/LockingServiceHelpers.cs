@@ -43,6 +43,8 @@ namespace Lannoto.Store.Foundation.Providers.Common.Locking
             {
                 case SessionType.BackupLocationManagement:
                     return _backupLocationManagementLockGroupId.ToString();
+                case SessionType.RealmManagement:
+                case SessionType.Backup:
                 case SessionType.Interim:
                 case SessionType.FatMilestone:
                 case SessionType.SlimMilestone:

@@ -117,7 +117,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 }
 
 
-                serviceReturn = agentService.ConfigUpsertVirtualMachineBackupSettings(vmBackupSettingsDict);
+                serviceReturn = agentService.ConfigUpsertVirtualMachineBackupSettings(vmBackupSettingsDict, true);
                 if (serviceReturn.ReturnResult != ServiceReturnResult.Success)
                 {
                     return MapFail("ALTERR_USERINTERFACESERVICE_134", serviceReturn.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error);

@@ -998,7 +998,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         {
                             // An entry is shown only if it has a reset reason and a location.
                             // Entries the mapper turns into null are dropped as well.
-                            if (item.ResetBackupReason != ResetBackupReason.None && item.ResetLocationBase != null)
+                            if (item.ResetBackupReason != (int)Store.Contracts.ResetBackupReason.None && item.ResetLocationBase != null)
                             {
                                 var result = ResetParametersMapper.Map(item);
                                 if (result != null)

@@ -68,7 +68,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             // A parsed DeleteFrom only marks the item as date-based. The actual
                             // cutoff is taken from UtcTimeStamp, and only the latest backup
                             // version format is accepted.
-                            if (item.VersionFormat.IsLatestBackupVersionFormat())
+                            if (((BackupVersionFormat)item.VersionFormat).IsLatestBackupVersionFormat())
                             {
                                 //We expect UTC here
                                 deleteOlderThan = JsonConvert.DeserializeObject<DateTime>(item.UtcTimeStamp);
@@ -79,7 +79,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             }
                             else
                             {
-                                throw new BackupFormatNotSupportedException(item.VersionFormat);
+                                throw new BackupFormatNotSupportedException(((BackupVersionFormat)item.VersionFormat).ToString());
                             }
                         }
 
@@ -87,13 +87,13 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         {
                             VirtualMachine = VirtualMachineMapper.Map(item.VirtualMachine),
                             Host = host,
-                            ClusterId = item.VersionFormat == BackupVersionFormat.Original ? host?.ClusterId : item.ClusterId,
+                            ClusterId = (BackupVersionFormat)item.VersionFormat == BackupVersionFormat.Original ? host?.ClusterId : item.ClusterId,
                             BackupLocation = BackupLocationMapper.MapBackupLocation(item.BackupLocation),
                             DeleteOlderThan = deleteOlderThan,
                             IsPrimaryLocation = item.IsPrimary,
                             VmBackupFolderPath = item.SourcePath,
                             DeleteFolder = item.DeleteAll,
-                            VersionFormat = item.VersionFormat,
+                            VersionFormat = (BackupVersionFormat)item.VersionFormat,
                             CustomerId = item.CustomerId,
                             ShrinkDataFiles = item.ShrinkDataFiles
                         };

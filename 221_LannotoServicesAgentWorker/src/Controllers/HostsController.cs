@@ -26,7 +26,7 @@ using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Licensing;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using FailedHostConnectionReason = Lannoto.Vmb.SharedContracts.Data.HostManagement.FailedHostConnectionReason;
+using FailedHostConnectionReason = Lannoto.Contracts.Data.HostManagement.FailedHostConnectionReason;
 using ClusterType = Lannoto.Vmb.SharedContracts.Data.HostManagement.ClusterType;
 using Host = Lannoto.Vmb.SharedContracts.Data.Config.Host;
 using HostCluster = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostCluster;
@@ -123,14 +123,14 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     // failure reason is used here, and the flags and address outputs are
                     // discarded.
                     if ((agentService.TestHostConnection(host, connectionsToTest, out _, out _,
-                        out FailedHostConnectionReason failedHostConnectionReason, out _, false)).ReturnResult !=
+                        out Lannoto.Vmb.SharedContracts.Data.HostManagement.FailedHostConnectionReason testedReason, out _, false)).ReturnResult !=
                         ServiceReturnResult.Success)
                     {
                         // A failed service call leaves the credential and IP issues as they were,
                         // as in the Hyper-V branch.
                         return;
                     }
-                    SetFailedHostonnectionReason(failedHostConnectionReason, host, hostIssue, ref hasIssues);
+                    SetFailedHostonnectionReason(testedReason.ToContract(), host, hostIssue, ref hasIssues);
                     break;
             }
         }
@@ -1558,7 +1558,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 var serviceReturn = agentService.TestHostConnection(hostFinal,
                     connectionsToTest, out bool isManagementServerConnected, out bool isHostIpConnected,
-                    out failedHostConnectionReason, out string managementServerAddress, skipFullValidation);
+                    out var testedReason, out string managementServerAddress, skipFullValidation); failedHostConnectionReason = testedReason.ToContract();
 
                 bool success;
 

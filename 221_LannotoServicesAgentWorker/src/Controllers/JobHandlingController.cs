@@ -111,7 +111,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     // A fresh history query is started when the session has no token. The token is
                     // stored on the session so later calls continue the same query.
                     string tokenId;
-                    sr = this.agentService.BeginJobHistoryQuery(string.Empty, out tokenId);
+                    sr = this.agentService.BeginJobHistoryQuery(string.Empty, out tokenId, null, null, null);
                     this.sessionProvider.ArchivedJobsQueryToken = tokenId;
                 }
                 else
@@ -124,7 +124,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     if (!tokenValid)
                     {
                         string tokenId;
-                        sr = this.agentService.BeginJobHistoryQuery(string.Empty, out tokenId);
+                        sr = this.agentService.BeginJobHistoryQuery(string.Empty, out tokenId, null, null, null);
                         this.sessionProvider.ArchivedJobsQueryToken = tokenId;
                     }
                 }

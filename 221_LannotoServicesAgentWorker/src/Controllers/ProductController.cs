@@ -131,7 +131,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         Username = connectionBrief.Username,
                         Password = jwtPassword,
                         RememberSettings = true, //the password was passed in within the jwt so we can remember
-                        Type = ConnectionType.Normal
+                        Type = (int)ConnectionType.Local
                     };
                 }
             }

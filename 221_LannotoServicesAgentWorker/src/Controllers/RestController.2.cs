@@ -42,7 +42,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
 				var entitiesToDelete = new List<Host>();
 
-				ServiceReturn serviceReturn = agentService.ConfigGetHosts(out IEnumerable<Host> hosts, excludeVm: true);
+				ServiceReturn serviceReturn = agentService.ConfigGetHosts(out IEnumerable<Host> hosts, includeVirtualMachines: false);
 
 				hosts = hosts?.ToList();
 
@@ -165,7 +165,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 				{
 					// Discovery is limited to the one resolved host, and both the host list and
 					// the machine details are refreshed.
-					serviceReturn = agentService.DiscoverAndInsertVirtualMachines(new List<string> { host.ID }, out _, forceHostListRefresh: true, forceVmsDetailsRefresh: true);
+					serviceReturn = agentService.DiscoverAndInsertVirtualMachines(new List<string> { host.ID }, out _, updateVmNamesInConfig: true, isManuallyTriggered: true);
 
 					if (serviceReturn.ReturnResult == ServiceReturnResult.Success)
 					{
@@ -223,7 +223,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
 				// Passes null instead of a host list, unlike the host-specific endpoint, and
 				// forces the same refreshes.
-				ServiceReturn serviceReturn = agentService.DiscoverAndInsertVirtualMachines(null, out _, forceHostListRefresh: true, forceVmsDetailsRefresh: true);
+				ServiceReturn serviceReturn = agentService.DiscoverAndInsertVirtualMachines(null, out _, updateVmNamesInConfig: true, isManuallyTriggered: true);
 
 				if (serviceReturn.ReturnResult == ServiceReturnResult.Success)
 				{

@@ -60,7 +60,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         {
                             OperationType = brief.IsPrimary ? JobOperationType.Backup : JobOperationType.OffsiteReset
                         },
-                        HostType = brief.HostType,
+                        HostType = (Vmb.SharedContracts.Data.Config.HostType)brief.HostType,
                         TriggerType = TriggerType.Manual,
                         ScheduledTime = null,
                         OperationTime = DateTime.Now

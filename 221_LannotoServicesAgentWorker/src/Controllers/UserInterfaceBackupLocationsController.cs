@@ -273,7 +273,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 }
 
                 Tracer.Info($"Attempting to Share Backup Location: {backupLocationId}", this, "ShareBackupLocation");
-                locationResult = agentService.ShareLocation(String.Empty, localLocation);
+                locationResult = agentService.ShareLocation(String.Empty, localLocation, false, false);
 
                 // If the sharing was successfull, log the success and return a successfull result
                 if (locationResult.ReturnResult == ServiceReturnResult.Success)

@@ -312,7 +312,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 }
 
                 // Root nodes are added last because they depend on the finished list.
-                infrastructureList = InfrastructureNodeMapper.AddRoots(infrastructureList, hyperVInfrastructureId, vmWareInfrastructureId, proxmoxInfrastructureId);
+                infrastructureList = InfrastructureNodeMapper.AddRoots(infrastructureList, hyperVInfrastructureId, vmWareInfrastructureId, proxmoxInfrastructureId, false);
 
 
 
@@ -422,7 +422,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 var vmWareInfrastructureId = UiStrings.str_VmWare_Infrastructure_Id;
                 var proxmoxInfrastructureId = UiStrings.str_Proxmox_Infrastructure_Id;
                 infrastructureList = InfrastructureNodeMapper.AddRoots(infrastructureList, hyperVInfrastructureId,
-                    vmWareInfrastructureId, proxmoxInfrastructureId);
+                    vmWareInfrastructureId, proxmoxInfrastructureId, false);
 
                 return MapSuccess(JsonConvert.SerializeObject(new KeyValuePair<List<InfrastructureNodeBrief>,
                     List<SummaryHostBaseBrief>>(infrastructureList, hostListLst)));

@@ -52,6 +52,7 @@ using ServiceExtensions = Lannoto.Contracts.Mappers.Service.Response;
 using VolumeDetail = Lannoto.Contracts.Data.VSS.Repo.VolumeDetail;
 using BaseResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult;
 using LannotoUser = Lannoto.Contracts.Data.Config.LannotoUser;
+using Job = Lannoto.Vmb.SharedContracts.Data.Jobs.Job;
 
 namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
 {
@@ -757,7 +758,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
                             // Reset flags are updated before the history insert and read back at
                             // the end of this method, so the returned flags reflect this batch.
                             jobHouseKeeping.UpdateResetFlags(job.JobType.OperationType, job.OperationResult, job.OperationParameters);
-                            jobHouseKeeping.InsertJobHistory(job, ref archivedJobId);
+                            jobHouseKeeping.InsertJobHistory(job, out archivedJobId);
                             jobHouseKeeping.UpdateVmState(job.JobType.OperationType, job.OperationResult, job.VirtualMachineDbId);
                             jobHouseKeeping.SendNotifications(job);
                             try

@@ -1181,6 +1181,22 @@ namespace Lannoto.Services.Agent.Worker.Helpers
             return UiStrings.ResourceManager.GetString(reasonUiKey);
         }
 
+        /// <summary>
+        /// The disk's file name without the snapshot id its platform appends before the extension:
+        /// Hyper-V's "_{GUID}" of a checkpoint (disk_6F1...A2.avhdx) or VMware's "-000001"
+        /// (disk-000001.vmdk). Other names are returned as they are.
+        /// </summary>
+        public static string RemoveSpanshotIdFromFilename(this string fileName)
+        {
+            if (string.IsNullOrEmpty(fileName))
+            {
+                return fileName;
+            }
+
+            return System.Text.RegularExpressions.Regex.Replace(fileName,
+                @"(_\{?[0-9A-Fa-f]{8}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{12}\}?|-\d{6})(?=\.[^.\\/]+$)", string.Empty);
+        }
+
         public static string AsOrdinal(this int number)
         {
             if (number < 0)

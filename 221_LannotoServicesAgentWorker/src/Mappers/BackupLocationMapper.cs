@@ -128,7 +128,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
         /// Maps a dto backup location to a BackupLocation
         /// </summary>
         /// <param name="backupLocationBrief"></param>
-        public static BackupLocation MapBackupLocation(BackupLocationBrief backupLocationBrief)
+        public static BackupLocation MapBackupLocation(this BackupLocationBrief backupLocationBrief)
         {
             // The reverse mapping dispatches on the brief's LocationType. An unknown type gives a
             // bare BackupLocation with nothing copied.

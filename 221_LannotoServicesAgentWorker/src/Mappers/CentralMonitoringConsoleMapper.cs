@@ -46,7 +46,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
 		/// ServerAddress and Username must be non-null. LastAttemptedConnect and Exclude are not
 		/// restored.
 		/// </summary>
-		public static CmcInstanceBrief Unwrap(MinifiedCmcInstanceBrief minifiedCmcInstanceBrief)
+		public static CmcInstanceBrief Unwrap(this MinifiedCmcInstanceBrief minifiedCmcInstanceBrief)
 		{
 			CmcConnectionBrief connectionDetails = minifiedCmcInstanceBrief.ConnectionDetails;
 

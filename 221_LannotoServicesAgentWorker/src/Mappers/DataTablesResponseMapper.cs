@@ -322,7 +322,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 // severity, time, type, VM, host, details.
                 var dataArray = new List<string>()
                     {
-                        string.Format(ErrorGuidGridIconTemplate, errorMessage.Guid, ErrorMessageMapper.MapGridIcon((ErrorMessageSeverity)errorMessage.Severity)),
+                        string.Format(ErrorGuidGridIconTemplate, errorMessage.Guid, ErrorMessageMapper.MapGridIcon((Lannoto.Contracts.Data.Messages.ErrorMessageSeverity)errorMessage.Severity)),
                         errorMessage.VmGuid,
                         errorMessage.JobId,
                         errorMessage.ErrorGroupGuid,

@@ -74,7 +74,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
         }
 
         public static ExchangeExtractionProgressBrief Map(
-            ExchangeExtractionProgress exchangeExtractionProgress, bool hasErrors = false)
+            this ExchangeExtractionProgress exchangeExtractionProgress, bool hasErrors = false)
         {
             return new ExchangeExtractionProgressBrief
             {

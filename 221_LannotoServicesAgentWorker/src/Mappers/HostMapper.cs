@@ -43,7 +43,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 AutoBackupAllVms = host.AutoBackupAllVms,
                 HardwareId = host.HardwareId,
                 Version = host.Version,
-                AccessibilityStatus = host.HostAccessibiltyStatus,
+                AccessibilityStatus = (Contracts.Data.Config.HostAccessibilityStatus)host.HostAccessibiltyStatus,
                 Removed = host.Removed,
                 MaxConcurrency = host.MaxConcurrency,
                 MaxOffsiteConcurrency = host.MaxOffsiteConcurrency,
@@ -730,7 +730,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
             // status already on the target object.
             if (host.HostType == HostType.VMWare || host.HostType == HostType.Proxmox)
             {
-                host.AccessibilityStatus = HostAccessibilityStatus.Connected;
+                host.AccessibilityStatus = Contracts.Data.Config.HostAccessibilityStatus.Connected;
             }
 
             host.ClusterId = hostBrief.ClusterId;

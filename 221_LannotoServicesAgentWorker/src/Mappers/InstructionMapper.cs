@@ -28,7 +28,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
     /// </summary>
     public static class InstructionMapper
     {
-        public static DateTime MapBackupInstructionVersionTime(LannotoDto.InstantBootBrief instruction)
+        public static DateTime MapBackupInstructionVersionTime(this LannotoDto.InstantBootBrief instruction)
         {
             // The timestamp is parsed as JSON text, not as a bare date string. It must keep its
             // JSON quoting, because a plain unquoted date would not parse here. DateTime parsing

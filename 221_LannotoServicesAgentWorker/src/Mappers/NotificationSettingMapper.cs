@@ -149,9 +149,9 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                             notificationSettingsBrief.CredentialsId, 
                             notificationSettingsBrief.Username, 
                             notificationSettingsBrief.Password, 
-                            hashType: HashType.Unknown,
-                            version:0,
-                            storePassword: true);
+                            hashtype: HashType.Unknown,
+                            hashiterations:0,
+                            passwordcleartext: true);
                     }
                     notificationSetting.NotificationServers = new List<NotificationServer> {emailNotificationServer};
                     break;

@@ -10,7 +10,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
         /// Copies the login fields field for field. ForceSkipEncryptionKeyValidation is passed
         /// through unchanged.
         /// </summary>
-        public static SecurityChallengeCredentials ToSecurityChallengeCredentials(SecurityChallengeCredentialsBrief securityChallengeCredentialsBrief)
+        public static SecurityChallengeCredentials ToSecurityChallengeCredentials(this SecurityChallengeCredentialsBrief securityChallengeCredentialsBrief)
         {
             return new SecurityChallengeCredentials
             {

@@ -80,7 +80,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 BackupIsos = backupSettingsOverview.BackupIsos,
                 SkipVss = backupSettingsOverview.SkipVss,
                 TruncateLogs = backupSettingsOverview.TruncateLogs,
-                VssAgentStatus = (VssAgentStatus)(int)backupSettingsOverview.VssAgentStatus,
+                VssAgentStatus = (Contracts.Data.Config.VssAgentStatus)(int)backupSettingsOverview.VssAgentStatus,
                 CbtEnabled = backupSettingsOverview.CbtEnabled,
                 AutoEnableCbt = backupSettingsOverview.AutoEnableCbt,
                 LastAttemptedTemplateAssignmentDate = string.IsNullOrEmpty(backupSettingsOverview.LastAttemptedTemplateAssignmentDate) ? (DateTime?)null : DateTime.Parse(backupSettingsOverview.LastAttemptedTemplateAssignmentDate),
@@ -389,7 +389,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
 
                 //We should not display Application/Crash consistency for oneVersionPerDay BVs.
                 // If this is used from the Restore wizard the label will show on the second step - supported methods.
-                if (!oneBackupVersionPerDay && currentVersion.ConsistencyType == BackupHistoryConsistencyType.App)
+                if (!oneBackupVersionPerDay && currentVersion.ConsistencyType == BackupHistoryConsistencyType.ApplicationConsistent)
                 {
                     backupLabelHtmlBuilder.Append(" - <i class='fa fa-clone'></i> Application-Consistent");
                 }

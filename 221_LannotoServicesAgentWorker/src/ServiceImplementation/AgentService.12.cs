@@ -602,7 +602,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     var hostConnectionResponse = providerFactory.WindowsConnectionProvider.TestMachineConnectionStatus(host);
                     // The connection failure reason is turned into the accessibility status that
                     // replaces InstallInProgress.
-                    var connectionResult = Host.MapFailedHostConnectionReasonToAccessibilityStatus(hostConnectionResponse.FailedHostConnectionReason);
+                    var connectionResult = Host.MapFailedHostConnectionReasonToAccessibilityStatus(Lannoto.Services.Agent.Worker.Mappers.FailedHostConnectionReasonMapper.ToVmb(hostConnectionResponse.FailedHostConnectionReason));
 
                     using (var db = providerFactory.Config.GetConfigUow(false))
                     {

@@ -250,7 +250,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
             HostBase host = null;
             using (IConfigUow configUow = configProvider.GetConfigUow(true))
             {
-                IList<HostBase> suitableHosts = configUow.Hosts.GetHostDetailsOnly(job.HostType);
+                IEnumerable<HostBase> suitableHosts = configUow.Hosts.GetHostDetailsOnly(job.HostType);
                 foreach (HostBase potentialHost in suitableHosts)
                 {
                     // Every host scanned is cached in the shared dictionary, including those after

@@ -222,7 +222,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     // Type is forced to Host before the upsert, whatever the verified details
                     // carried.
                     licenseDetails.Type = LicenseType.Host;
-                    config.Licenses.Upsert(licenseDetails, true, true, host.IsAzureStackHci == true);
+                    config.Licenses.Upsert(licenseDetails, true, true, false, protectTrialEndDate: true);
                     config.VirtualMachines.UpdateLicenseKeyIdByHostId(host.ID, licenseDetails.LicenseKey);
                     config.Hosts.SetLicense(host.ID, licenseDetails.LicenseKey);
                     config.SaveChanges();
@@ -539,7 +539,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 using (var config = providerFactory.Config.GetConfigUow(false))
                 {
                     licenseDetails.Type = LicenseType.Host;
-                    config.Licenses.Upsert(licenseDetails, true);
+                    config.Licenses.Upsert(licenseDetails, true, false, false, protectTrialEndDate: true);
                     config.SaveChanges();
                 }
 

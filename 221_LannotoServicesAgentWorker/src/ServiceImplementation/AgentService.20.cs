@@ -170,7 +170,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // secondary pool, the removal list is empty and the map of pool id to VM ids
                 // (dropped ones plus ones moved off other pools) is passed instead.
                 // vmToBackupLocaitonsToRemove is always empty here.
-                if (ConfigUpsertVirtualMachinesBackupLocation(assToAddPrimaryVms, assToAddSecondaryVms, vmToBackupLocaitonsToRemove, pool.IsPrimary ? primarySubsToRemove : vmToBackupLocaitonsToRemove, pool.IsPrimary ? vmToLocationsToRemove : assToAddSubscribers).ReturnResult != ServiceReturnResult.Success)
+                if (ConfigUpsertVirtualMachinesBackupLocation(assToAddPrimaryVms, assToAddSecondaryVms, vmToBackupLocaitonsToRemove, pool.IsPrimary ? primarySubsToRemove : vmToBackupLocaitonsToRemove, pool.IsPrimary ? vmToLocationsToRemove : assToAddSubscribers, false).ReturnResult != ServiceReturnResult.Success)
                 {
                     return ServiceResponseMapper.Map(ServiceReturnResult.Error, new List<ErrorMessageItem>() { new ErrorMessageItem("POOL_Subscribers_ERROR") });
                 }

@@ -381,7 +381,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 if (!primaryPoolExists && !pool.IsCMCManaged)
                 {
                     ToggleDefaultBackupLocationPool(response.BackupLocationPool.Id,
-                        response.BackupLocationPool.IsPrimary);
+                        response.BackupLocationPool.IsPrimary, response.BackupLocationPool.IsDefault);
                 }
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, "UpsertBackupLocationPool - End");
                 if (mapChangedToManagedBackupCredentials)

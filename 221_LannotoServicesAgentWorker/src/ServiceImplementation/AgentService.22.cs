@@ -555,7 +555,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     // Otherwise the proxy is used anonymously.
                     if (!string.IsNullOrWhiteSpace(proxyData.Username) && !string.IsNullOrWhiteSpace(proxyData.Password))
                     {
-                        myPorxy.Credentials = new NetworkCredential(proxyData.Username, proxyData.Password);                        
+                        myPorxy.Credentials = new System.Net.NetworkCredential(proxyData.Username, proxyData.Password);                        
                     }
 
                     WebRequest.DefaultWebProxy = myPorxy;

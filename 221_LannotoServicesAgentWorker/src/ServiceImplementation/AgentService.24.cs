@@ -198,7 +198,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 Tracer.Debug("Start", this, MethodBase.GetCurrentMethod().Name);
                 var restoreDetails =
-                 providerFactory.UnconfiguredRestoreLocator.GetRestoreDetails(backupLocation, EntityIdentifier.EntityTypes.Unknown);
+                 providerFactory.UnconfiguredRestoreLocator.GetRestoreDetails(backupLocation, EntityIdentifier.EntityTypes.VirtualMachine, null, System.Threading.CancellationToken.None);
                 // OfType silently drops restore details of other entity types, so the list can be
                 // empty even when the locator found data.
                 vmRestoreDetails = restoreDetails.OfType<VirtualMachineRestoreDetails>().ToList();
@@ -261,7 +261,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     Tracer.Debug("Start", this, MethodBase.GetCurrentMethod().Name);
                     try
                     {
-                        var restoreDetails = providerFactory.UnconfiguredRestoreLocator.GetRestoreDetails(kvp.Key, EntityIdentifier.EntityTypes.Unknown);
+                        var restoreDetails = providerFactory.UnconfiguredRestoreLocator.GetRestoreDetails(kvp.Key, EntityIdentifier.EntityTypes.VirtualMachine, null, System.Threading.CancellationToken.None);
                         // Add throws on a duplicate key, but the keys come from the input
                         // dictionary, so a location repeats only if BackupLocation equality treats
                         // two distinct keys as equal.
@@ -298,7 +298,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     try
                     {
-                        var restoreDetails = providerFactory.ConfiguredRestoreLocator.GetRestoreDetails(backupLocation, EntityIdentifier.EntityTypes.Unknown);
+                        var restoreDetails = providerFactory.ConfiguredRestoreLocator.GetRestoreDetails(backupLocation, EntityIdentifier.EntityTypes.VirtualMachine, null, System.Threading.CancellationToken.None);
                         vmRestoreDetails.Add(backupLocation, restoreDetails.OfType<VirtualMachineRestoreDetails>().ToList());
                     }
                     catch (Exception ex)
@@ -327,7 +327,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
             try
             {
-                var restoreDetails = providerFactory.UnconfiguredRestoreLocator.GetRestoreDetails(backupLocation, EntityIdentifier.EntityTypes.Unknown);
+                var restoreDetails = providerFactory.UnconfiguredRestoreLocator.GetRestoreDetails(backupLocation, EntityIdentifier.EntityTypes.VirtualMachine, null, System.Threading.CancellationToken.None);
                 vmRestoreDetails = restoreDetails.Cast<VirtualMachineRestoreDetails>().ToList();
 
                 return Response.Map(ServiceReturnResult.Success);

@@ -125,7 +125,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // The failure reason from the direct test is mapped to a status. The name is
                 // updated only on Success, and only when a non-blank name differs from the stored
                 // one.
-                var hostAccessibilityStatus = Lannoto.Vmb.SharedContracts.Data.Config.Host.MapFailedHostConnectionReasonToAccessibilityStatus(hostConnectionResponse.FailedHostConnectionReason);
+                var hostAccessibilityStatus = Lannoto.Vmb.SharedContracts.Data.Config.Host.MapFailedHostConnectionReasonToAccessibilityStatus(Lannoto.Services.Agent.Worker.Mappers.FailedHostConnectionReasonMapper.ToVmb(hostConnectionResponse.FailedHostConnectionReason));
                 if (!hostStatusPairs.Any(x => x.Key.ID.Equals(host.ID, StringComparison.OrdinalIgnoreCase))) hostStatusPairs.Add(host, hostAccessibilityStatus);
                 if (hostAccessibilityStatus == HostAccessibilityStatus.Connected && !string.IsNullOrWhiteSpace(hostConnectionResponse.MachineName) && !string.Equals(hostConnectionResponse.MachineName, host.HostName))
                 {
@@ -178,7 +178,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // it; otherwise None is passed.
                 if (host.UseManagementServerConnection) typeOfConnectionToTest = ConnectionsToTest.ManagementServer;
 
-                providerFactory.GetVmwareHostEnvironmentProvider().TestHostConnection(host, typeOfConnectionToTest
+                providerFactory.GetVmwareHostEnvironmentProvider(logProvider).TestHostConnection(host, typeOfConnectionToTest
                     , out bool hasHostAccessConnection, out bool hasManagementServerMachineAccessConnection
                     , out var failedHostConnectionReason, out string machineName);
 

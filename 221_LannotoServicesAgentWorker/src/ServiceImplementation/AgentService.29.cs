@@ -594,7 +594,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         {
                             // The lower trial date is treated as existing only when the licence
                             // already has an HCI trial end date.
-                            unitOfWork.Licenses.Update(license, addHcsTrialDateData: true, addHciTrialDateData: true, lowerDateMustEndToday: true, lowerDateExists: license.HciTrialEndDate.HasValue);
+                            unitOfWork.Licenses.Update(license, false, false, false, protectTrialEndDate: true);
                         }
                     }
 

@@ -316,7 +316,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
         {
             // These out values from the installer are collected but never read afterwards.
             bool isInteractive = false;
-            OperationCancelledReason? opCancelledreason = null;
+            OperationCancelledReason opCancelledreason;
             try
             {
                 // The upgrade marker file is deleted before the Updated status is sent. A failed
@@ -428,7 +428,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     // The Credentials object is dereferenced without a null check, so Get must
                     // return an object even for an unknown ID; only its ID is tested.
-                    Credentials credentials = configUow.Credentials.Get(id);
+                    var credentials = configUow.Credentials.Get(id);
                     if (credentials.ID != null)
                     {
                         return;

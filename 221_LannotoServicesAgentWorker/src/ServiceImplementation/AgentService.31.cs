@@ -45,9 +45,9 @@ using LicenseDetails = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails
 using LicenseKeyEdition = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseKeyEdition;
 using LicenseType = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseType;
 using UserAccountCredential = Lannoto.Vmb.SharedContracts.Data.Config.UserAccountCredential;
-using HypervisorType = Lannoto.Contracts.Data.Licensing.HypervisorType;
+using HypervisorType = Lannoto.PortalModels.SubscriptionApi.TypeClasses.HypervisorType;
 using HostType = Lannoto.Vmb.SharedContracts.Data.Config.HostType;
-using LicensKeyStatus = Lannoto.Contracts.Data.Licensing.LicensKeyStatus;
+using LicensKeyStatus = WelleRix.Contracts.Dto.Enums.Common.LicensKeyStatus;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
@@ -231,7 +231,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                                     {
                                         logProvider.Trace(methodName, $"License Blacklist Check: Blocking license {license.LicenseKey}.");
                                         license.Deactivated = true;
-                                        configUow.Licenses.Update(license);
+                                        configUow.Licenses.Update(license, false, false, false, protectTrialEndDate: true);
                                     }
                                 }
                             }

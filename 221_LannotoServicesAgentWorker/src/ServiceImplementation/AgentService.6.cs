@@ -52,7 +52,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         var rawSubscriptions = uow.BackupSchedules.GetBackupScheduleSubscriptions(rawBackupSchedules.ToList());
                         subscriptions =
                             rawSubscriptions.ToDictionary(rawSubscription => rawSubscription.Key,
-                                rawSubscription => uow.VirtualMachines.GetBase(rawSubscription.Value, enabledOnly: false).ToList());
+                                rawSubscription => uow.VirtualMachines.GetBase(rawSubscription.Value).ToList());
 
                         // Keys are matched by ID, not by reference, because the dictionary keys
                         // come from the subscription query and may be different instances from the
@@ -124,7 +124,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 using (var uow = providerFactory.Config.GetConfigUow(true))
                 {
-                    foreach (var i in uow.BackupSchedules.Get())
+                    foreach (var i in uow.BackupSchedules.Get(false))
                     {
                         // Day lists are sorted before comparison, so the same days given in a
                         // different order still count as equal. For example, days {3,1} match
@@ -213,7 +213,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                     //get vms that were overriden
                     vms = uow.VirtualMachines
-                        .GetBase(vmsIdsThatWereOverridden, enabledOnly: false)
+                        .GetBase(vmsIdsThatWereOverridden)
                         .ToList();
 
                     //if user updated a backup schedule and some vm's are overriden but the settings that were overriden were reverted, this method will remove the un-needed overrides

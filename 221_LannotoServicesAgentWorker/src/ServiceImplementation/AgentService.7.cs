@@ -435,7 +435,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
             {
                 hostConnectionResponse = providerFactory.WindowsConnectionProvider.AuthenticateConnectionToHost(machineIpAddressOrName, userName, password, domain);
 
-                if (hostConnectionResponse.FailedHostConnectionReason == FailedHostConnectionReason.AccessDenied)
+                if (hostConnectionResponse.FailedHostConnectionReason.ToVmb() == FailedHostConnectionReason.AccessDenied)
                 {
                     return new Lannoto.Contracts.Data.Services.ServiceReturn(ServiceReturnResult.NetworkError);
                 }

@@ -68,7 +68,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     if (host.IsLocalHost() == false)
                     {
                         logProvider.Trace(MethodBase.GetCurrentMethod().Name, ex);
-                        hostConnectionResponse.FailedHostConnectionReason = FailedHostConnectionReason.NoResponse;
+                        hostConnectionResponse.FailedHostConnectionReason = Lannoto.Contracts.Data.HostManagement.FailedHostConnectionReason.NoResponse;
                         return new ServiceReturn(ServiceReturnResult.Success);
                     }
 
@@ -135,7 +135,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
                 
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, ex);
-                hostConnectionResponse.FailedHostConnectionReason = FailedHostConnectionReason.NoResponse;
+                hostConnectionResponse.FailedHostConnectionReason = Lannoto.Contracts.Data.HostManagement.FailedHostConnectionReason.NoResponse;
                 return new ServiceReturn(ServiceReturnResult.Success);
             }
         }
@@ -280,7 +280,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
         {
             var key = Encoding.ASCII.GetBytes("KEY_PLACEHOLDER_");
 
-            IDataSerializer jsonSerializer = new Base.Utilities.DataSerializers.JsonSerializer();
+            var jsonSerializer = new Base.Utilities.DataSerializers.JsonSerializer();
 
             var filePath = providerFactory.ProfileFolderProvider.ConsoleInstanceDetailsStoragePath;
 

@@ -182,7 +182,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
 				var vmsList = new List<VirtualMachineSummary>();
 				// Fetches every machine summary without data. This gives the VirtualMachineId
 				// values that the schedule, retention and settings steps use.
-				vmsList = providerFactory.VirtualMachineSummaryProvider.Get(withData: false).ToList();
+				vmsList = providerFactory.VirtualMachineSummaryProvider.Get().ToList();
 
 				// existing vm Ids only if present, to continue and check/apply to potential, new vms existing on the host already
 				List<string> uncofiguredVmsIds = new List<string>();
@@ -427,7 +427,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
 						}
 					}
 					if (newSettings.Any()) {
-						ConfigUpsertVirtualMachineBackupSettings(newSettings);
+						ConfigUpsertVirtualMachineBackupSettings(newSettings, true);
 					}
 				}
 					// Runs only after every step succeeds. An exception skips both the trigger and

@@ -25,6 +25,7 @@ using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using WelleRix.Contracts.Dto.AgentApi.Connector;
+using Schema = Lannoto.Providers.Config.Helpers.Schema;
 
 namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {

@@ -251,7 +251,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                                 // recorded with UnknownError.
                                 if (host == null)
                                 {
-                                    hostConnectionResponse.FailedHostConnectionReason = Vmb.SharedContracts.Data.HostManagement.FailedHostConnectionReason.Unknown;
+                                    hostConnectionResponse.FailedHostConnectionReason = Lannoto.Contracts.Data.HostManagement.FailedHostConnectionReason.Unknown;
                                     logProvider.Trace(MethodInfo.GetCurrentMethod().Name, $"Unable to find Host with HostId: {hostId}");
                                     continue;
                                 }
@@ -263,7 +263,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             }
                             catch (Exception ex)
                             {
-                                hostConnectionResponse.FailedHostConnectionReason = Vmb.SharedContracts.Data.HostManagement.FailedHostConnectionReason.Unknown;
+                                hostConnectionResponse.FailedHostConnectionReason = Lannoto.Contracts.Data.HostManagement.FailedHostConnectionReason.Unknown;
                                 logProvider.Trace(MethodInfo.GetCurrentMethod().Name, $"Failed to test host connection for Host Id: {hostId}", ex);
                             }
                             finally
@@ -526,7 +526,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         }
                         else if (!instruction.BackupLocationPool.IsPrimary)
                         {
-                            SyncRetentionPolicies();
+                            SyncRetentionPolicies(null);
                         }
                         e.InstructionResponse.ResponseResult = ret.ReturnResult == ServiceReturnResult.OK ? ResponseResult.Success : ResponseResult.Failed;
                     }
@@ -584,8 +584,8 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         NotificationSetting notificationSettingMsp = null;
                         NotificationSetting notificationSettingDef = null;
 
-                        ConfigGetNotificationSettings(NotificationType.Msp, out notificationSettingMsp);
-                        ConfigGetNotificationSettings(NotificationType.Default, out notificationSettingDef);
+                        ConfigGetNotificationSettings((int)NotificationType.Msp, out notificationSettingMsp);
+                        ConfigGetNotificationSettings((int)NotificationType.Default, out notificationSettingDef);
 
                         // An existing MSP setting is always updated, whether the override is being
                         // turned on or off.

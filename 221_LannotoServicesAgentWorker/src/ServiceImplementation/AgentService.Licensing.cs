@@ -232,7 +232,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // leaves the configuration untouched.
                 using (var uow = providerFactory.Config.GetConfigUow())
                 {
-                    uow.Licenses.Create(licenseDetails);
+                    uow.Licenses.Create(licenseDetails, protectTrialEndDate: true);
                     uow.SaveChanges();
                 }
 
@@ -262,7 +262,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     var license = uow.Licenses.Get(licenseKey);
 
                     license.ResetLicenseUsageAllowedAfter = resetLicenseUsageAllowedAfterDateUtc;
-                    uow.Licenses.Update(license);
+                    uow.Licenses.Update(license, false, false, false, protectTrialEndDate: true);
                     uow.SaveChanges();
                 }
 
@@ -359,7 +359,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                                         // we'll simulate a deletion using the deleted flag.
 
                                         license.Deleted = true;
-                                        uow.Licenses.Update(license);
+                                        uow.Licenses.Update(license, false, false, false, protectTrialEndDate: true);
                                     }
                                     else
                                     {
@@ -422,7 +422,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                     foreach (var license in modifiedLicenses)
                     {
-                        uow.Licenses.Update(license, true);
+                        uow.Licenses.Update(license, true, false, false, protectTrialEndDate: true);
                     }
 
                     uow.SaveChanges();
@@ -452,7 +452,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     var license = uow.Licenses.Get(licenseKey);
 
                     license.AutoRenewOn = autoRenewStatus;
-                    uow.Licenses.Update(license);
+                    uow.Licenses.Update(license, false, false, false, protectTrialEndDate: true);
                     uow.SaveChanges();
                 }
 

@@ -538,7 +538,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 if (!VerifySessionToken(sessionToken)) return Response.Map(ServiceReturnResult.IncompatibleVersion, new Exception("ALTERR_AGENTSERVICE_429"));
                 // Each call returns the next segment of the current report; the client keeps
                 // calling until the transport marks the end.
-                segmentTransport = errorReportManager.GetNextErrorReportBytes();
+                segmentTransport = (SegmentTransport)errorReportManager.GetNextErrorReportBytes();
                 return Response.Map(ServiceReturnResult.Success);
             }
             catch (Exception exc)

@@ -314,7 +314,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     // All follow-up behaviours are turned off so this update only stores what the
                     // licensing service returned and does not start another sync.
-                    uow.Licenses.Update(license, syncLicensingData: false, setSyncStatusToSuccess: false, autoAssignSpareHosts: false, enableSpareHost: false);
+                    uow.Licenses.Update(license, false, false, false, protectTrialEndDate: true);
                     // Read back inside the same unit of work before saving, so it reflects the
                     // staged update.
                     syncedLicense = uow.Licenses.Get(licenseKey, licenseIsCurrentlyMarkedAsDeleted);

@@ -1,3 +1,4 @@
+using Lannoto.Common.Tracing.Sources;
 using Lannoto.Contracts;
 using Lannoto.Contracts.Data.Services;
 using Lannoto.Contracts.Interfaces;

@@ -13,8 +13,6 @@ namespace Lannoto.Contracts.Dto
         [EnumMember]
         Local,
         [EnumMember]
-        Remote,
-        // Appended for the engine (221), which names them.
-        [EnumMember] Normal = 3
+        Remote
     }
 }

@@ -146,9 +146,7 @@ namespace Lannoto.Providers.History.Cache.Jobs
         private List<Job> Select(string where, object value)
         {
             var jobs = new List<Job>();
-            // A read/write context: a read-only connection cannot enlist in the job manager's ambient
-            // transaction.
-            using (var context = this.database.GetContext(this.connectionStringDetails))
+            using (var context = this.database.GetContext(this.connectionStringDetails, true))
             using (var command = context.CreateCommand())
             {
                 command.CommandText = $"SELECT {Schema.ArchivedJob.RawJob.Name} FROM {Schema.ArchivedJob.TableName} WHERE {where} ORDER BY rowid";

@@ -1872,7 +1872,9 @@ namespace WelleRix.Contracts.Dto.Enums
             [EnumMember] Active = 1,
             [EnumMember] Refunded = 2,
             [EnumMember] Invalid = 3,
-            [EnumMember] IgnoreSmaCheck = 4
+            [EnumMember] IgnoreSmaCheck = 4,
+            // Appended for the engine (221), which names them.
+            [EnumMember] Blacklist = 5
         }
 
         [Serializable, DataContract]

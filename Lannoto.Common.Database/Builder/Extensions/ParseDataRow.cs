@@ -35,6 +35,11 @@ namespace Lannoto.Common.Database.Builder.Extensions
                 return default(T);
             }
             Type type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+            if (value is byte[] text && (type.IsPrimitive || type.IsEnum))
+            {
+                // SQLite hands a number kept in a BLOB-declared column back as the bytes of its text.
+                value = long.Parse(System.Text.Encoding.ASCII.GetString(text), CultureInfo.InvariantCulture);
+            }
             if (type.IsInstanceOfType(value))
             {
                 return (T)value;
@@ -52,11 +57,6 @@ namespace Lannoto.Common.Database.Builder.Extensions
             if (type == typeof(Guid) && value is byte[] bytes)
             {
                 return (T)(object)new Guid(bytes);
-            }
-            if (value is byte[] text && (type.IsPrimitive || type.IsEnum))
-            {
-                // SQLite hands a number kept in a BLOB-declared column back as the bytes of its text.
-                value = System.Text.Encoding.ASCII.GetString(text);
             }
             if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(type) && type != typeof(bool))
             {

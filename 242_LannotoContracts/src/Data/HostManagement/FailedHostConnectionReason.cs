@@ -31,5 +31,13 @@ namespace Lannoto.Contracts.Data.HostManagement
         Authenticated = None,
         // A host name that does not resolve, which the offsite server library (264) names.
         [EnumMember] namenotresolved = 9,
+        // Appended for the engine (221), which names them.
+        [EnumMember] SoftwareNotStarted = 10,
+        [EnumMember] Banned = 11,
+        [EnumMember] Unused = 12,
+        [EnumMember] InvalidSsoCredentials = 13,
+        [EnumMember] VmwareLoginFailed = 14,
+        [EnumMember] UnknownVmwareStatusCode = 15,
+        [EnumMember] VmwareNotStarted = 16
     }
 }

@@ -1,0 +1,165 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.ServiceModel.Description;
+using System.ServiceModel.Web;
+using Lannoto.Base.Utilities.DataSerializers;
+using Lannoto.Contracts.Data.MspClient;
+using Lannoto.Contracts.OffsiteServer.Service.Data.Connection;
+using Lannoto.Contracts.OffsiteServer.Service.Data.Dto;
+using Lannoto.Contracts.OffsiteServer.Service.Interfaces;
+using Lannoto.Providers.HostManagement;
+using Lannoto.Providers.OffsiteServer.Client.ProxyHelpers;
+using Lannoto.Providers.ProfileMigration;
+using Lannoto.Services.OffsiteServer;
+using Lannoto.Services.OffsiteServer.Library.Helpers;
+using Lannoto.Services.OffsiteServer.Library.Managers;
+using Lannoto.Vmb.SharedContracts.Data.Jobs;
+using Xunit;
+using RemoteUiService = Lannoto.Services.OffsiteServer.Library.ServicesImplementation.UiRemote.OffsiteServerUiService;
+
+namespace OffsiteServer.Tests
+{
+    /// <summary>
+    /// The offsite server's jobs through its classes as the service program (159) joins them.
+    /// </summary>
+    public class OffsiteServerJobTests : IClassFixture<OffsiteServerFixture>
+    {
+        private readonly OffsiteServerFixture fixture;
+
+        public OffsiteServerJobTests(OffsiteServerFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
+        [Fact]
+        public void AccountIsCreatedInTheServersConfigurationAndListed()
+        {
+            var helper = fixture.Factory.AosServiceHelper;
+            var username = "customer" + Guid.NewGuid().ToString("N").Substring(0, 6);
+
+            var id = helper.CreateAccount(new AccountBrief { Username = username, Password = "Passw0rd!", DisplayName = "Customer" });
+
+            Assert.False(string.IsNullOrEmpty(id));
+            var listed = helper.GetUserAccountList().Single(a => a.Id == id);
+            Assert.Equal(username, listed.Username);
+            Assert.True(helper.VerifyAccountPassword(id, "Passw0rd!"));
+            Assert.False(helper.VerifyAccountPassword(id, "wrong"));
+            // A second account of the same name is refused.
+            Assert.ThrowsAny<Exception>(() => helper.CreateAccount(new AccountBrief { Username = username, Password = "x", DisplayName = "Again" }));
+        }
+
+        [Theory]
+        [InlineData(JobOperationType.OffsiteBackup, "RemoteSecondaryBackupController")]
+        [InlineData(JobOperationType.SecondaryRemoteRestore, "RemoteSecondaryRestoreController")]
+        [InlineData(JobOperationType.RetentionCleanup, "RemoteRetentionCleanupController")]
+        [InlineData(JobOperationType.SeedImport, "SeedImportController")]
+        public void JobsTheAgentStartsAreServedByTheirControllers(JobOperationType operation, string controller)
+        {
+            var job = new Job { ID = Guid.NewGuid().ToString(), JobType = new JobType { OperationType = operation } };
+
+            var instance = fixture.Factory.OperationControllerManager.GetOperationControllerInstance(fixture.Factory.DefaultLogger, job, true);
+
+            Assert.Equal(controller, instance.GetType().Name);
+        }
+
+        [Fact]
+        public void AJobTypeTheServerDoesNotServeIsRefused()
+        {
+            var job = new Job { ID = Guid.NewGuid().ToString(), JobType = new JobType { OperationType = JobOperationType.InstantBoot } };
+
+            Assert.Throws<NotSupportedException>(() => fixture.Factory.OperationControllerManager.GetOperationControllerInstance(fixture.Factory.DefaultLogger, job, true));
+        }
+
+        [Fact]
+        public void UiServiceAnswersTheServersStatusOverItsChannel()
+        {
+            var port = FreePort();
+            var profileMigration = new ProfileMigrationProvider(fixture.Factory.ProfileFolderProvider, new WindowsServiceProvider());
+            var service = new RemoteUiService(fixture.Factory, profileMigration, null);
+            ServiceHost host = null;
+            OnOwnThread(() => host = UiServiceFactory.BuildService(service, fixture.Factory, "OffsiteServerUiService", IPAddress.Loopback, port));
+            try
+            {
+                SimpleResponse status = null;
+                OnOwnThread(() => new OffsiteServerUiProxyHelper<IOffsiteServerUiService>().OpenConnection(
+                    new UiConnectionDetails { ServerAddress = "127.0.0.1", ServerPort = port },
+                    proxy => status = proxy.GetOffsiteProductPreReq()));
+
+                Assert.True(status.Success);
+                Assert.Contains("\"V9ConfigDatabaseConfigured\": true", status.Data);
+                Assert.Contains("\"IsOBSConnectedToCMC\": false", status.Data);
+
+                // Calls that need a signed-in session are refused without one.
+                SimpleResponse accounts = null;
+                OnOwnThread(() => new OffsiteServerUiProxyHelper<IOffsiteServerUiService>().OpenConnection(
+                    new UiConnectionDetails { ServerAddress = "127.0.0.1", ServerPort = port },
+                    proxy => accounts = proxy.GetAccounts()));
+                Assert.False(accounts.Success);
+            }
+            finally
+            {
+                host.Abort();
+            }
+        }
+
+        [Fact]
+        public void CentralConsoleLinkIsNeverEstablished()
+        {
+            var cmc = fixture.Factory.AosCmcManager;
+
+            var status = cmc.GetCmcStatus();
+
+            Assert.Equal(MspConnectionStatus.Disconnected, status.ConnectionStatus);
+            Assert.Equal(MspDisconnectedReason.NotRegistered, status.DisconnectedReason);
+            Assert.False(cmc.IsLinkedToCmc());
+            Assert.ThrowsAny<Exception>(() => cmc.Register("key", "user", "password", "127.0.0.1", null));
+        }
+
+        [Fact]
+        public void UiContractHoldsEveryPartOnceWithDistinctRoutes()
+        {
+            var contract = ContractDescription.GetContract(typeof(IOffsiteServerUiService));
+            var names = contract.Operations.Select(o => o.Name).ToList();
+
+            Assert.Equal(names.Count, names.Distinct().Count());
+            Assert.Contains("RegisterToCmc", names);
+            Assert.Contains("GetReplicationHosts", names);
+            Assert.Contains("ReplicationSummary", names);
+            var routes = contract.Operations.Select(o =>
+            {
+                var invoke = o.Behaviors.Find<WebInvokeAttribute>();
+                return invoke.Method + " " + invoke.UriTemplate;
+            }).ToList();
+            Assert.Equal(routes.Count, routes.Distinct().Count());
+        }
+
+        // Mono's WCF leaves transaction scopes on the threads that open hosts and call services,
+        // which later SQLite connections on those threads would meet: they run on a thread of their own.
+        private static void OnOwnThread(Action action)
+        {
+            Exception error = null;
+            var thread = new System.Threading.Thread(() =>
+            {
+                try { action(); } catch (Exception e) { error = e; }
+            });
+            thread.Start();
+            thread.Join();
+            if (error != null)
+            {
+                throw new Exception("Failed on its own thread", error);
+            }
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+}
