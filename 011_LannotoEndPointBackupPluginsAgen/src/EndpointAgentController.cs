@@ -328,7 +328,8 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.Main
             };
             var security = binding.Security;
             security.Mode = SecurityMode.Transport;
-            security.Transport.SslProtocols = System.Security.Authentication.SslProtocols.Tls12;
+            // Not implemented by Mono's net.tcp transport security (see the manager's MainPlugin).
+            if (Type.GetType("Mono.Runtime") == null) security.Transport.SslProtocols = System.Security.Authentication.SslProtocols.Tls12;
             security.Transport.ClientCredentialType = TcpClientCredentialType.Certificate;
             #endregion
 
@@ -410,6 +411,10 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.Main
                     {
                         managerConnection = duplexChannelFactory.CreateChannel();
                         ServiceReturnResult<int> discoverResult = managerConnection.Discover(GetEndpointDiscoveryDetails());
+                        // Mono's net.tcp channel (its transaction flow element) leaves an active
+                        // ambient transaction on the thread that opens it, in which later SQLite
+                        // connections on this thread would enlist. No transaction is meant here.
+                        System.Transactions.Transaction.Current = null;
                         if (discoverResult.Outcome == Outcome.Error)
                         {
                             switch (discoverResult.Data)

@@ -147,6 +147,8 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.Main
             if (isServerOsSupported) {
                 if (licensePass) {
                     StartManagerWcfServer();
+                    // As on the licence event and the restart: commands to agents go through its queue.
+                    EndpointManagerService.Start();
                 }
                 else {
                     Tracer.Info("Failed to start service because license is not valid", this);
@@ -177,6 +179,11 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.Main
             var serviceAddress = "net.pipe://localhost/LannotoEndPointBackupManager/CoreService";
             uiServiceHost.AddServiceEndpoint(typeof(ICoreServiceManager), LocalWcf.Binding(binding), LocalWcf.Address(serviceAddress));
             uiServiceHost.Open();
+            // Mono's ServiceHost.Open (the net.tcp transaction flow element) leaves an active
+            // ambient transaction on the calling thread; this thread's later config database
+            // connections would enlist in it and lock out one another ("database is locked").
+            // No transaction is meant here.
+            System.Transactions.Transaction.Current = null;
         }
 
         private void StartManagerWcfServer(bool forceRecreateCert = false) {
@@ -227,7 +234,9 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.Main
             // certificate, and that certificate is checked by the validator above. TLS is limited
             // to version 1.2.
             netTcpSecurity.Mode = SecurityMode.Transport;
-            netTcpSecurity.Transport.SslProtocols = SslProtocols.Tls12;
+            // Mono's net.tcp transport security does not implement SslProtocols (it throws), and
+            // does not secure the channel: see the README's notes on running under Mono.
+            if (Type.GetType("Mono.Runtime") == null) netTcpSecurity.Transport.SslProtocols = SslProtocols.Tls12;
             netTcpSecurity.Transport.ClientCredentialType = TcpClientCredentialType.Certificate;
 
             var url = "net.tcp://localhost:%PORT%/LannotoEndPointBackupManager/ManagerService";
@@ -246,6 +255,7 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.Main
             agentServiceHost.Description.Behaviors.Add(throttleBehaviors);
 
             agentServiceHost.Open();
+            System.Transactions.Transaction.Current = null; // as after uiServiceHost.Open
         }
 
         private void InitializeCmcClientProvider()

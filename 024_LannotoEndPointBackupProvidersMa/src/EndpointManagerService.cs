@@ -132,16 +132,15 @@ namespace Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService
                 connectedAgents.AddOrUpdate(endpointInfo.Id, agent, (id, old) => agent);
                 Logger.Info($"Discovered endpoint {endpointInfo.Id}");
 
-                if (endpointInfo.IsApproved)
+                // An unapproved endpoint is sent its identity (GenerateEndpointSettings' unapproved
+                // settings), so that it connects again under the same id.
+                LoadedEpSettingsProvidersHandler.AddSettingsChangeForEndpoint(endpointInfo, new SettingsChange
                 {
-                    LoadedEpSettingsProvidersHandler.AddSettingsChangeForEndpoint(endpointInfo, new SettingsChange
-                    {
-                        ChangeType = ChangeType.GenerateSettings,
-                        EndpointInfo = endpointInfo,
-                        PushEndpointSettings = true,
-                        GenerateEntityTokens = true
-                    });
-                }
+                    ChangeType = ChangeType.GenerateSettings,
+                    EndpointInfo = endpointInfo,
+                    PushEndpointSettings = true,
+                    GenerateEntityTokens = true
+                });
 
                 return new ServiceReturnResult<int>(Outcome.Ok, DiscoveryResult.Success);
             }

@@ -177,7 +177,10 @@ namespace Lannoto.Common.ThinDB
                     var connectionStringBuilder = new SQLiteConnectionStringBuilder
                     {
                         DataSource = Path,
-                        ForeignKeys = true
+                        ForeignKeys = true,
+                        // Under Mono a transaction scope that WCF leaves on the thread would take the
+                        // connection in and roll its writes back: connections do not enlist there.
+                        Enlist = Type.GetType("Mono.Runtime") == null
                     };
                     // Subclasses can add settings here; they could also overwrite DataSource or
                     // ForeignKeys set above.

@@ -546,8 +546,10 @@ namespace Lannoto.Store.Foundation.Providers.Common {
                                    FileAccess.ReadWrite, FileShare.None)) {
                             srcStream.CopyTo(destinationLocalFile);
                             destinationLocalFile.Position = 0;
+                            // The destination is the caller's stream: it stays open (callers rewind and
+                            // read it, and the retry below rewinds it).
                             remoteFileChecksum = ChannelExpress.Decompress(destinationLocalFile, destination,
-                                Constants.ChannelExpressDegreeOfParallelism, filePathOnLocal, CompressionAlgorithm.GZip, encryptionKey);
+                                Constants.ChannelExpressDegreeOfParallelism, filePathOnLocal, CompressionAlgorithm.GZip, encryptionKey, leaveDestinationOpen: true);
                         }
                     }
                 }
@@ -568,7 +570,7 @@ namespace Lannoto.Store.Foundation.Providers.Common {
                                FileAccess.ReadWrite, FileShare.None)) {
                         srcStream.CopyTo(destinationLocalFile);
                         destinationLocalFile.Position = 0;
-                        remoteFileChecksum = ChannelExpress.Decompress(destinationLocalFile, destination, Constants.ChannelExpressDegreeOfParallelism, filePathOnLocal, CompressionAlgorithm.GZip, encryptionKey);
+                        remoteFileChecksum = ChannelExpress.Decompress(destinationLocalFile, destination, Constants.ChannelExpressDegreeOfParallelism, filePathOnLocal, CompressionAlgorithm.GZip, encryptionKey, leaveDestinationOpen: true);
                     }
                 }
             } finally {

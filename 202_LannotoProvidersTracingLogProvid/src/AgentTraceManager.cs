@@ -20,6 +20,9 @@ namespace Lannoto.Providers.TracingLogProvider
       VmSummary,
       Config,
       ConfigBackup,
+      // The engine program's (289) own logs: the GCC log and the copy log.
+      GCC,
+      Copy,
       // Names the factory (196) uses for varieties above: the same sources and log files.
       Default = Worker,
       Summary = VmSummary,

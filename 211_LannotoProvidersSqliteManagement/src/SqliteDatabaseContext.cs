@@ -118,6 +118,8 @@ namespace Lannoto.Providers.SqliteManagement
             // ParseViaFramework parses the connection string with the framework parser rather than
             // the provider's own.
             var oConn = new SQLiteConnection(this.connectionString) { ParseViaFramework = true };
+            // A column declared Int holds text keys too: it is read as text, not cut to a number.
+            oConn.AddTypeMapping("Int", DbType.String, false);
             if (!string.IsNullOrEmpty(this.connectionStringDetails.Password))
             {
                 // SetPassword must run before Open for the connection to use the password.

@@ -38,6 +38,7 @@ namespace Lannoto.Providers.SqliteManagement
         {
             string connectionString = SqliteProviderHelpers.GetSqliteConnectionString(connectionStringDetails, readonlyMode);
             var oConn = new SQLiteConnection(connectionString) { ParseViaFramework = true };
+            oConn.AddTypeMapping("Int", DbType.String, false);
             if (!string.IsNullOrEmpty(connectionStringDetails.Password))
             {
                 oConn.SetPassword(connectionStringDetails.Password);

@@ -19,6 +19,9 @@ namespace Lannoto.Services.Agent.Worker
         public void Configuration(IAppBuilder app)
         {
             var config = new System.Web.Http.HttpConfiguration();
+            // The controllers are this assembly's: scanning every loaded assembly reaches types whose
+            // fields name Windows-only types (EventLogQueryParameters' PathType), which Mono can't load.
+            config.Services.Replace(typeof(System.Web.Http.Dispatcher.IAssembliesResolver), new ControllerAssemblyResolver());
             config.MapHttpAttributeRoutes();
             config.Routes.MapHttpRoute("DefaultApi", "api/{controller}/{id}",
                                        new { id = RouteParameter.Optional });
@@ -40,6 +43,11 @@ namespace Lannoto.Services.Agent.Worker
         public void Dispose()
         {
             container.Dispose();
+        }
+
+        private sealed class ControllerAssemblyResolver : System.Web.Http.Dispatcher.IAssembliesResolver
+        {
+            public System.Collections.Generic.ICollection<System.Reflection.Assembly> GetAssemblies() => new[] { typeof(WebServerConfiguration).Assembly };
         }
     }
 }

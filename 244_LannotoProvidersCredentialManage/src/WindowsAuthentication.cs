@@ -1,4 +1,5 @@
 using Lannoto.Contracts.Interfaces.Logging;
+using Lannoto.EndPointBackup.Providers.Authentication;
 using System;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -51,6 +52,11 @@ namespace Lannoto.Providers.CredentialManagement
         /// </summary>
         public static WindowsIdentity LogonUser(ILogProvider logProvider, string username, string domain, string password)
         {
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                // No Windows logon under Mono: the machine's administrators are checked through PAM.
+                return PamLogon.IsAdministrator(username, password) ? new WindowsIdentity(username) : null;
+            }
             IntPtr token = IntPtr.Zero;
             // Uses a network logon with the default provider. The token is written through the ref
             // parameter only on success.

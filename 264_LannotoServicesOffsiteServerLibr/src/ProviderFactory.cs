@@ -87,6 +87,7 @@ namespace Lannoto.Services.OffsiteServer.Library
         private IReplicationJobHouseKeepingMethods replicationJobHouseKeepingMethods;
         private FreeSpaceProviderFactory freeSpaceProviderFactory;
         private IConfigBackupProvider configBackupProvider;
+        private IAgentEnvironmentProvider agentEnvironmentProvider;
         private IReplicationTargetFileTransferManager replicationTargetFileUploader;
 
         public ProviderFactory(AosTraceManager traceManager, string productVersion, IConnectionManager connectionManager, IProductBrandManager productBrandManager)
@@ -209,6 +210,9 @@ namespace Lannoto.Services.OffsiteServer.Library
         public IReplicationTargetFileTransferManager ReplicationTargetFileUploader => Once(ref replicationTargetFileUploader, () =>
             new Lannoto.Providers.Replication.Providers.Target.FileTransfer.ReplicationTargetFileTransferManager(GetIPersistentTempFolderProvider, ReplicationLogger));
 
+        public IAgentEnvironmentProvider AgentEnvironmentProvider => Once(ref agentEnvironmentProvider, () =>
+            new Lannoto.Providers.HostManagement.AgentEnvironmentProvider(DriveProvider, new Lannoto.Providers.HostManagement.SmbProvider(), ProfileFolderProvider, BackupLocationPoolManager, DefaultLogger));
+
         public IOffsiteServerSettingsProvider GetOffsiteServerSettingsProvider()
         {
             return new OffsiteServerSettingsProvider(DefaultLogger, ProfileFolderProvider.ProfileFolderParent);
@@ -234,7 +238,6 @@ namespace Lannoto.Services.OffsiteServer.Library
             return new BackupStartFromScratchProvider(() => GetIDisposableTempFolderProvider(), GetIBackupHistoryManagerInstanceSbl, operationDescriptor, cancellationToken);
         }
 
-        public IAgentEnvironmentProvider AgentEnvironmentProvider => throw new NotSupportedException();
 
         public IWindowsConnectionProvider WindowsConnectionProvider => throw new NotSupportedException();
 

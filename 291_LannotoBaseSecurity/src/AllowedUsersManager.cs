@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -25,6 +26,12 @@ namespace Lannoto.Base.Security
         public bool IsUserAllowed(WindowsIdentity identity, bool alwaysAllowAdministrators = false, bool useCache = false)
         {
             if (alwaysAllowAdministrators && new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator))
+            {
+                return true;
+            }
+
+            // Under Mono the administrators are also the members of sudo, wheel or admin (as PamLogon admits them).
+            if (alwaysAllowAdministrators && Type.GetType("Mono.Runtime") != null && new[] { "sudo", "wheel", "admin" }.Any(new WindowsPrincipal(identity).IsInRole))
             {
                 return true;
             }

@@ -18,12 +18,17 @@ namespace BackupAgent.Tests
         [Fact]
         public void ConfigTimerRetriesFailedDownloadsSoonerThanItRepeatsGoodOnes()
         {
-            var failedRuns = 0;
-            using (new SlidingTimer(_ => { Interlocked.Increment(ref failedRuns); return false; }, 0, 1, 60))
+            var failedRuns = new System.Collections.Concurrent.ConcurrentQueue<DateTime>();
+            using (new SlidingTimer(_ => { failedRuns.Enqueue(DateTime.UtcNow); return false; }, 0, 1, 60))
             {
-                // A failure is retried after 1 s, then 2 s: three runs within 3.5 s.
-                Thread.Sleep(3500);
+                // A failure is retried after 1 s, then after 2 s: the wait doubles.
+                var deadline = DateTime.UtcNow.AddSeconds(30);
+                while (failedRuns.Count < 3 && DateTime.UtcNow < deadline)
+                {
+                    Thread.Sleep(100);
+                }
             }
+            var runs = failedRuns.ToArray();
 
             var goodRuns = 0;
             using (new SlidingTimer(_ => { Interlocked.Increment(ref goodRuns); return true; }, 0, 1, 60))
@@ -32,7 +37,9 @@ namespace BackupAgent.Tests
                 Thread.Sleep(2500);
             }
 
-            Assert.Equal(3, failedRuns);
+            Assert.True(runs.Length >= 3, "a failed download was not retried");
+            Assert.True(runs[1] - runs[0] >= TimeSpan.FromSeconds(0.9));
+            Assert.True(runs[2] - runs[1] >= TimeSpan.FromSeconds(1.9));
             Assert.Equal(1, goodRuns);
         }
 

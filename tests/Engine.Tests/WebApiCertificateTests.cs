@@ -46,7 +46,19 @@ namespace Engine.Tests
                 };
                 using (var client = new HttpClient(handler))
                 {
-                    Assert.Equal("engine", await client.GetStringAsync($"https://127.0.0.1:{port}/"));
+                    // Mono's listener now and then resets the first TLS handshake on a new port.
+                    for (int attempt = 1; ; attempt++)
+                    {
+                        try
+                        {
+                            Assert.Equal("engine", await client.GetStringAsync($"https://127.0.0.1:{port}/"));
+                            break;
+                        }
+                        catch (HttpRequestException) when (attempt < 3)
+                        {
+                            await Task.Delay(200);
+                        }
+                    }
                 }
                 await serve;
                 Assert.Equal("CN=" + CertificateGenerator.GetDnsName(CertificateGenerator.Names.InternalWebApiCommunication), served.Subject);

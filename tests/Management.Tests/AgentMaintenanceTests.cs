@@ -25,7 +25,12 @@ namespace Management.Tests
 
         public void Dispose()
         {
-            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            // A state save of the provider may still be finishing when the test ends.
+            for (var attempt = 0; attempt < 10 && Directory.Exists(folder); attempt++)
+            {
+                try { Directory.Delete(folder, true); }
+                catch (IOException) { System.Threading.Thread.Sleep(100); }
+            }
         }
 
         [Fact]

@@ -44,11 +44,19 @@ namespace OffsiteServer.Tests
         public void Dispose()
         {
             traceManager.Dispose();
+            try
+            {
+                Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), CompanyInterceptor.Company), true);
+            }
+            catch (IOException)
+            {
+                // A worker may still hold a database open; the profile of this run stays behind.
+            }
         }
 
         private sealed class CompanyInterceptor : IInterceptor
         {
-            private static readonly string Company = "OffsiteServerTests-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            internal static readonly string Company = "OffsiteServerTests-" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
             public void Intercept(IInvocation invocation)
             {

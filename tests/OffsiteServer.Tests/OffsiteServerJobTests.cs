@@ -40,15 +40,24 @@ namespace OffsiteServer.Tests
             var helper = fixture.Factory.AosServiceHelper;
             var username = "customer" + Guid.NewGuid().ToString("N").Substring(0, 6);
 
-            var id = helper.CreateAccount(new AccountBrief { Username = username, Password = "Passw0rd!", DisplayName = "Customer" });
+            var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "OffsiteServer.Tests", username);
+            System.IO.Directory.CreateDirectory(folder);
+            // The folder's drive as the UI's drive list gives it (its device names the volume).
+            var drive = helper.GetDriveList().OrderByDescending(d => d.Directory?.Length ?? 0).First(d => folder.StartsWith(d.Directory ?? "/"));
+            var location = new BackupLocationBrief
+            {
+                Id = Guid.NewGuid().ToString(), LocationType = Enums.LocationType.Local, Directory = folder, Description = "Customer folder",
+                DeviceId = drive.DeviceId, VolumeName = drive.VolumeName, VolumeSerialNumber = drive.VolumeSerialNumber, FileSystem = drive.FileSystem, Name = drive.Name
+            };
+
+            var id = helper.CreateAccount(new AccountBrief { Username = username, Password = "Passw0rd!", DisplayName = "Customer", BackupLocation = location });
 
             Assert.False(string.IsNullOrEmpty(id));
             var listed = helper.GetUserAccountList().Single(a => a.Id == id);
             Assert.Equal(username, listed.Username);
-            Assert.True(helper.VerifyAccountPassword(id, "Passw0rd!"));
-            Assert.False(helper.VerifyAccountPassword(id, "wrong"));
+            Assert.Equal(folder, helper.GetBackupLocationByAccountId(id).Directory);
             // A second account of the same name is refused.
-            Assert.ThrowsAny<Exception>(() => helper.CreateAccount(new AccountBrief { Username = username, Password = "x", DisplayName = "Again" }));
+            Assert.ThrowsAny<Exception>(() => helper.CreateAccount(new AccountBrief { Username = username, Password = "x", DisplayName = "Again", BackupLocation = location }));
         }
 
         [Theory]

@@ -88,7 +88,7 @@ namespace Providers.Tests
             };
             var expiring = new List<LicenseWithExpiryIssues>
             {
-                new LicenseWithExpiryIssues { LicenseDetails = new Lannoto.Contracts.Data.Licensing.LicenseDetails { Edition = Lannoto.Contracts.Data.Licensing.LicenseKeyEdition.Standard }, RenewalUrl = "https://renew.example/1", DaysToExpiry = 0 }
+                new LicenseWithExpiryIssues { LicenseDetails = new Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails { Edition = Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseKeyEdition.Standard }, RenewalUrl = "https://renew.example/1", DaysToExpiry = 0 }
             };
 
             string html = HTMLTemplateProvider.BuildDailyReportTemplate(new BlankLogProvider(), null, new List<Lannoto.Vmb.SharedContracts.Data.Config.HostBase>(), vms,

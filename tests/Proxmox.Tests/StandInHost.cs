@@ -30,7 +30,7 @@ namespace Proxmox.Tests
   ""packages"": {{ ""libhse-vmb-pveplugin"": ""2.1.0.0"" }},
   ""bridges"": {{ ""vmbr0"": ""bc:24:11:00:00:01"" }},
   ""storages"": [
-    {{ ""storage"": ""local"", ""type"": ""dir"", ""content"": ""images,iso"", ""path"": ""/var/lib/vz"", ""size"": 1073741824 }},
+    {{ ""storage"": ""local"", ""type"": ""dir"", ""content"": ""images,iso"", ""path"": ""/var/lib/vz"", ""size"": 68719476736 }},
     {{ ""storage"": ""dorvilin-vmb-store"", ""type"": ""dorvilin-vmb"", ""content"": ""backup"", ""path"": ""/var/lib/dorvilin-vmb/store"", ""size"": 1073741824 }}
   ]
 }}");

@@ -109,6 +109,13 @@ namespace Lannoto.Common.Database.SqliteManagement.Helpers
 			//always add version
 			rawConnectionString.Append("Version=3;");
 
+			// Mono's WCF leaves a transaction scope on the threads that open a service host or make a
+			// call, and the product opens none of its own: under Mono connections do not enlist in it.
+			if (Type.GetType("Mono.Runtime") != null)
+			{
+				rawConnectionString.Append("Enlist=False;");
+			}
+
 			return rawConnectionString.ToString();
 		}
 	}

@@ -145,7 +145,10 @@ namespace Lannoto.Contracts.Data.Messages
         // The Hyper-V RCT backup controller's (254) name for errors while backing up a file.
         FileBackup = BackupError,
         // Appended for the engine (221), which names them.
-        ResetSquareCrescentEula = 71
+        ResetSquareCrescentEula = 71,
+        // Errors of no job: the host connection and the licence (the engine's error grid shows no VM name for them).
+        HostConnectivity = 72,
+        Licensing = 73
     }
     #endregion enums
 

@@ -231,7 +231,22 @@ namespace Lannoto.Store.Foundation.Providers.IOC
 					.ImplementedBy<FolderDataVerificationManager>()
 					.ExtendedProperties(Property.ForKey(typeof(StorageMedium)).Eq(StorageMedium.Folder))
 					.DependsOn(Dependency.OnComponent(typeof(ILocalFolderProvider), "HealthMonitorLocalFolder"))
-					.Named(string.Format("HealthMonitor-{0}", StorageMedium.Folder))
+					.Named(string.Format("HealthMonitor-{0}", StorageMedium.Folder)),
+
+			// ITestConnection: the location and the session's root folder from the basket, as the
+			// cloud locations' connection tests take them.
+				Component
+					.For<ITestConnection>()
+					.ImplementedBy<FolderTestConnection>()
+					.LifestyleScoped()
+					.DynamicParameters((IKernel kernel, Arguments args) =>
+					{
+						var basket = kernel.Resolve<IBasket>();
+						args[typeof(BackupLocation)] = basket.GetItem<BackupLocation>();
+						args[typeof(TestConnectionPathProvider)] = new TestConnectionPathProvider((LocationOperationDescriptor)basket.GetItem<SessionContext>().SessionDescriptor);
+						return k => k.ReleaseComponent(basket);
+					})
+					.ExtendedProperties(Property.ForKey(typeof(StorageMedium)).Eq(StorageMedium.Folder))
 				);
 		}
 	}

@@ -110,6 +110,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.IOC
             container.Kernel.AddHandlerSelector(new StorageHandlerSelector<IDataVerificationManager>(container));
             container.Kernel.AddHandlerSelector(new StorageHandlerSelector<IFailedBackupRecoveryManager>(container));
             container.Kernel.AddHandlerSelector(new StorageHandlerSelector<IDedupRebuildProvider>(container));
+            container.Kernel.AddHandlerSelector(new StorageHandlerSelector<ITestConnection>(container));
         }
 
         /// <summary>

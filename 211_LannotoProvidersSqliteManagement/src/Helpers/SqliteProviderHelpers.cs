@@ -94,6 +94,13 @@ namespace Lannoto.Providers.SqliteManagement.Helpers
 				Password = connectionStringDetails.Password,
 				ForeignKeys = connectionStringDetails.ForeignKeySupport,
 				ReadOnly = isReadOnly,
+				// The product opens no transaction scope of its own, but Mono's WCF leaves one on the
+				// threads that open a service host or make a call; a connection enlisted in it locks
+				// its database against the next one, so under Mono connections do not enlist.
+				Enlist = Type.GetType("Mono.Runtime") == null,
+				// Columns declared Int (the configuration's keys, ids and texts) are read as stored,
+				// as text (see AddTypeMapping where the connections are made).
+				Flags = SQLiteConnectionFlags.Default | SQLiteConnectionFlags.UseConnectionTypes,
 			};
 			return sqlite.ConnectionString;
 		}

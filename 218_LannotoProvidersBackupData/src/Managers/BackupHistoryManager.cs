@@ -684,10 +684,10 @@ namespace Lannoto.Providers.BackupData.Managers
                     Tracer.Info("Retrieved Backup Data to perform Verification", this, nameof(SetBackupData));
                     bool verificationResult = false;
 
-                    // The lookup uses version time even though the parameter is called
-                    // operationTimestamp. A missing entry makes GetHistoryEntry throw, and that
-                    // surfaces as error 002, not 001.
-                    BackupHistory historyEntry = GetHistoryEntry(operationTimestamp.Value, TimestampType.VersionTimestamp);
+                    // Every caller passes the job's operation time, so the entry is found by its
+                    // operation timestamp (its version time is the snapshot's or host's). A missing
+                    // entry makes GetHistoryEntry throw, and that surfaces as error 002, not 001.
+                    BackupHistory historyEntry = GetHistoryEntry(operationTimestamp.Value, TimestampType.OperationTimestamp);
                     if (historyEntry.BackupResult == result)
                     {
                         verificationResult = true;
@@ -985,8 +985,8 @@ namespace Lannoto.Providers.BackupData.Managers
                     if (includeBackupFiles)
                     {
                         // Files are matched by the entry's operation timestamp against the files'
-                        // version time.
-                        historyEntry.Files = backupFilesManager.QueryExact(historyEntry.OperationTimestamp, TimestampType.VersionTimestamp).ToList();
+                        // operation timestamp (both are the job's operation time).
+                        historyEntry.Files = backupFilesManager.QueryExact(historyEntry.OperationTimestamp, TimestampType.OperationTimestamp).ToList();
                     }
                     backupHistoryList.Add(historyEntry);
                 }

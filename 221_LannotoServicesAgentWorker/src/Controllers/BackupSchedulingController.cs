@@ -164,7 +164,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                schedules.ElementAt(i).ID = ids.ElementAt(i);
             }
 
-            return MapSuccess(JsonConvert.SerializeObject(this.backupScheduleMapper.Map(schedules)));
+            return MapSuccess(JsonConvert.SerializeObject(this.backupScheduleMapper.Map(schedules, null)));
          }
          catch (Exception ex)
          {

@@ -63,7 +63,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     if (createDirectoryOperationResult.ReturnMessage != null &&
                         createDirectoryOperationResult.ReturnMessage.Items.Any())
                     {
-                        errorMessage = ErrorMessageMapper.Map(createDirectoryOperationResult.ReturnMessage.Items.First())?.ErrorText;
+                        errorMessage = ErrorMessageMapper.Map(createDirectoryOperationResult.ReturnMessage.Items.First(), Utilities.ProductName)?.ErrorText;
                     }
                     else
                     {

@@ -149,7 +149,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 List<LicenseDetails> licenseDetails = this.agentService.GetLicenses(false);
                 foreach (var license in licenseDetails)
                 {
-                    licenses.Add(LicenseMapper.Map(license));
+                    licenses.Add(LicenseMapper.Map(license, license.CannotUseLicenseKeyReason));
                 }
 
                 return MapSuccess(JsonConvert.SerializeObject(licenses));
@@ -455,7 +455,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // partial result.
                 IEnumerable<VirtualMachineBase> virtualMachines = new List<VirtualMachineBase>();
 
-                var allHosts = this.agentService.ConfigGetHostDetailsOnly(string.Empty);
+                var allHosts = this.agentService.ConfigGetHostsBase();
                 if (allHosts.ReturnResult != ServiceReturnResult.Success || allHosts.ReturnData == null)
                 {
                     Tracer.Info("Failed to get host details", this, nameof(GetLicenseOverview));

@@ -101,7 +101,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     return BadRequest();
                 }
 
-                if (agentService.DiscoveryInProgress)
+                if ((agentService as Lannoto.Services.Agent.Worker.ServiceImplementation.AgentService)?.DiscoveryInProgress == true)
                 {
                     return BadRequest(UiExceptions.ALTERR_USERINTERFACESERVICE_547);
                 }

@@ -196,13 +196,13 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 var vmwareRoot = UiStrings.str_VmWare_Infrastructure_Id;
                 var proxmoxRoot = UiStrings.str_Proxmox_Infrastructure_Id;
 
-                var hostsServiceReturn = new ServiceReturn<List<Vmb.SharedContracts.Data.Config.HostBase>>();
+                var hostsServiceReturn = new ServiceReturn<IEnumerable<Vmb.SharedContracts.Data.Config.HostBase>>();
 
                 var virtualMachineReplicationSummaryList = agentService.GetVirtualMachineReplicationSummaryWithUnconfigured();
                 completeInfrastructureSummaryList = agentService.GetInfrastructureSummary();
                 var hostClusterList = agentService.ConfigGetClustersByType(Vmb.SharedContracts.Data.HostManagement.ClusterType.StandaloneHost);
                 agentService.GetRelicationVirtualMachineBackupSettings(string.Empty, out virtualMachineCompleteList);
-                hostsServiceReturn = agentService.ConfigGetHostDetailsOnly(string.Empty);
+                hostsServiceReturn = agentService.ConfigGetHostsBase();
 
                 foreach (var virtualMachineReplicationSummary in virtualMachineReplicationSummaryList)
                 {

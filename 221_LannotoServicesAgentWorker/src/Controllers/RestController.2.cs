@@ -411,7 +411,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 				var virtualMachineDetailsFound = false;
 
 				// The UUID comparison ignores case. The list is materialised before the loop.
-				foreach (var virtualMachineSummary in agentService.GetVirtualMachineSummary(null).Where(vm => vm.VirtualMachineUuid.Equals(hypervisorVirtualMachineUuid, StringComparison.OrdinalIgnoreCase)).ToList())
+				foreach (var virtualMachineSummary in agentService.GetVirtualMachineSummary(null).Where(vm => vm.VirtualMachineSystemId.Equals(hypervisorVirtualMachineUuid, StringComparison.OrdinalIgnoreCase)).ToList())
 				{
 					// The first unconfigured match ends the loop. Configured matches already added
 					// are still returned, and later ones are skipped.

@@ -54,7 +54,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 var includeBackupSchedulesBool = Utilities.ConvertUriStringToBoolean(includeBackupSchedules);
                 var includeSandboxRestoreSchedulesBool = Utilities.ConvertUriStringToBoolean(includeSandboxRestoreSchedules);
-                var backupSchedules = new List<BackupSchedule>();
+                var backupSchedules = new List<Lannoto.Contracts.Dto.Rest.BackupSchedule>();
 
                 ServiceReturn result = null;
 
@@ -76,14 +76,14 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     result = (ServiceReturn)this.agentService.ConfigGetSchedules(sessionToken, false,
                        Lannoto.Vmb.SharedContracts.Data.Jobs.JobOperationType.BackupSource,
                        out sources,
-                        out _);
+                        out _, false);
                 }
 
                 // When both lists are requested, this call overwrites result, so only the sandbox
                 // restore call's status decides between success and ALTERR_REST_039.
                 if (includeSandboxRestoreSchedulesBool)
                 {
-                    result = this.agentService.ConfigGetSandboxRestoreSettings(sessionToken, out restoreSettings, out _);
+                    result = this.agentService.ConfigGetSandboxRestoreSettings(sessionToken, out restoreSettings, out _, false);
                 }
 
                 // Backup schedules are added first, then sandbox restore schedules, all in one

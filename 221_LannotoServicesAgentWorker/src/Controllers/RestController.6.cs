@@ -303,7 +303,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         return response;
                     }
 
-                    VirtualMachine vm = resp.VirtualMachines?.FirstOrDefault(x => x.HypervisorVirtualMachineUuid == restoreOperationData.HypervisorVirtualMachineUuid);
+                    Lannoto.Contracts.Dto.Rest.VirtualMachine vm = resp.VirtualMachines?.FirstOrDefault(x => x.HypervisorVirtualMachineUuid == restoreOperationData.HypervisorVirtualMachineUuid);
 
                     if (vm == null)
                     {

@@ -506,9 +506,9 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             VirtualMachineSystemId = vm.VirtualMachineSystemId
                         }
                     };
-                    archivedJobQueryParameters.JobType = new JobType()
+                    archivedJobQueryParameters.JobType = new Lannoto.Contracts.Data.Jobs.JobType()
                     {
-                        OperationType = jobOperationType
+                        OperationType = Lannoto.Services.Agent.Worker.Mappers.JobOperationTypeMapper.ToContract(jobOperationType)
                     };
                     // A filter of 1 returns only successes and 2 only failures. Any other value
                     // sets no result filter, so all results come back.

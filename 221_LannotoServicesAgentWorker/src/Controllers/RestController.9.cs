@@ -79,7 +79,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     vm = virtualMachines.First();
 
                     archivedJobQueryParams.HostVmIdentifiers = new List<HostVmIdentifier>() { new HostVmIdentifier() { HostId = vm.HostId, VirtualMachineSystemId = vm.VirtualMachineSystemId } };
-                    archivedJobQueryParams.JobType = new JobType() {OperationType = jobOperationType };
+                    archivedJobQueryParams.JobType = new Lannoto.Contracts.Data.Jobs.JobType() {OperationType = Lannoto.Services.Agent.Worker.Mappers.JobOperationTypeMapper.ToContract(jobOperationType) };
                     // Only 1 and 2 narrow the results, to Success and CompletedWithExceptions
                     // respectively. Any other filter value leaves ResultTypes unset, so the query
                     // is not filtered by result.

@@ -52,7 +52,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     var location = configuredBackupLocations.SingleOrDefault(x => x.Id.Equals(item.Key.ID));
                     foreach (var vm in item.Value)
                     {
-                        var vmBrief = Mappers.VirtualMachineMapper.MapForRestore(vm, location);
+                        var vmBrief = Mappers.VirtualMachineMapper.MapForRestore(vm, location, false, false, false);
                         vmBrief.UnconfiguredSource = true;
 
                         bool containsBrief = vmBriefs.TryGetValue(vmBrief, out var existingBrief);
@@ -150,7 +150,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         foreach (var vm in item.Value)
                         {
                             var key = vm.ClusterId + vm.VirtualMachineSystemId;
-                            var vmBrief = Mappers.VirtualMachineMapper.MapForRestore(vm, location);
+                            var vmBrief = Mappers.VirtualMachineMapper.MapForRestore(vm, location, false, false, false);
                             vmBrief.UnconfiguredSource = true;
                             if (vmBriefs.ContainsKey(key))
                             {

@@ -45,7 +45,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 SandboxRestoreSettingBrief briefSetting = null;
                 // The out dictionary is replaced by the service; the empty instance above only
                 // satisfies the declaration.
-                var serviceReturn = agentService.ConfigGetSandboxRestoreSettingSchedule(string.Empty, id, out setting, out vmsMappedToSetting);
+                var serviceReturn = agentService.ConfigGetSandboxRestoreSettingSchedule(string.Empty, id, out setting, out vmsMappedToSetting, true);
 
                 if (serviceReturn.ReturnResult == Contracts.Data.Services.ServiceReturnResult.Success)
                 {
@@ -140,7 +140,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 // Maps the stored setting back to a brief so the response carries the new setting
                 // id and backup schedule id.
-                return MapSuccess(JsonConvert.SerializeObject(SandboxRestoreSettingMapper.Map(sandboxRestoreSettings.First())));
+                return MapSuccess(JsonConvert.SerializeObject(SandboxRestoreSettingMapper.Map(sandboxRestoreSettings.First(), null)));
             }
             catch (Exception ex)
             {

@@ -140,7 +140,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // returned.
                 if (serviceReturn.ReturnResult == ServiceReturnResult.Success)
                 {
-                    agentService.ConfigGetBackupLocationPools(out IEnumerable<Vmb.SharedContracts.Data.Config.BackupLocationPool> primaryLocationPools, isOnPremBundle: true);
+                    agentService.ConfigGetBackupLocationPools(out IEnumerable<Vmb.SharedContracts.Data.Config.BackupLocationPool> primaryLocationPools);
 
                     //Get all available on-prem location Ids
                     HashSet<string> primaryLocationIds = primaryLocationPools.SelectMany(s => s.BackupLocations.Select(sub => sub.ID)).ToHashSet();
@@ -204,7 +204,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 if (serviceReturn.ReturnResult == ServiceReturnResult.Success)
                 {
                     //Passing true as we dont want to get CloudDrive Pools
-                    agentService.ConfigGetBackupLocationPools(out backupLocationPools, isOnPremBundle: true);
+                    agentService.ConfigGetBackupLocationPools(out backupLocationPools);
 
                     //Get all available on-prem location Ids
                     HashSet<string> availableLocationIds = backupLocationPools.SelectMany(s => s.BackupLocations.Select(sub => sub.ID)).ToHashSet();
@@ -272,8 +272,8 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 ServiceReturn serviceReturn = null;
 
                 // Both pool lists are read before the flags, and neither call's result is checked.
-                agentService.ConfigGetBackupLocationPools(out cloudDriveLocationPools, isOnPremBundle: true);
-                agentService.ConfigGetBackupLocationPools(out onPremBackupLocationPools, isOnPremBundle: false, excludeOnPremBundle: true);
+                agentService.ConfigGetBackupLocationPools(out cloudDriveLocationPools);
+                agentService.ConfigGetBackupLocationPools(out onPremBackupLocationPools);
                 var vmList = agentService.GetVirtualMachineSummaryView();
                 // A failure reading flags skips the scan and returns failure 515. An exception
                 // also returns 515.

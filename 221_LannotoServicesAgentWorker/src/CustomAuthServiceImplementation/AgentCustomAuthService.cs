@@ -78,6 +78,8 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
         private readonly IConnectionManager connectionManager;
         private readonly IMaintenanceScheduler maintenanceScheduler;
         private readonly IConfigBackupFileTransmitter configBackupFileTransmitter;
+        private readonly Lannoto.Contracts.Interfaces.Maintenance.IAgentMaintenanceProvider maintenanceProvider;
+        private readonly Lannoto.Contracts.Interfaces.DataTransfer.Dedup.IDedupProvider dedupProvider;
 
         #region Volume Bitmap Store
 
@@ -119,7 +121,9 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             IVolumeBitmapStore volumeBitmapStore,
             ISnapshotQueue snapshotQueue,
             IMaintenanceScheduler maintenanceScheduler,
-            IConfigBackupFileTransmitter configBackupFileTransmitter)
+            IConfigBackupFileTransmitter configBackupFileTransmitter,
+            Lannoto.Contracts.Interfaces.Maintenance.IAgentMaintenanceProvider maintenanceProvider,
+            Lannoto.Contracts.Interfaces.DataTransfer.Dedup.IDedupProvider dedupProvider)
         {
             if (logProvider == null)
             {
@@ -173,6 +177,8 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
             this.snapshotQueue = snapshotQueue;
             this.maintenanceScheduler = maintenanceScheduler;
             this.configBackupFileTransmitter = configBackupFileTransmitter;
+            this.maintenanceProvider = maintenanceProvider;
+            this.dedupProvider = dedupProvider;
         }
 
         #endregion
@@ -1101,6 +1107,77 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
                 return ServiceExtensions.Map(ServiceReturnResult.Error, e);
             }
         }
+        #endregion
+        #region IAgentCustomAuthService
+
+        // A job's dedup token is handed to the dedup service (through its admin channel) before
+        // the job runs and taken back after it, as the offsite server's job worker does.
+        public ServiceReturn DedupServiceAddJobToken(string jobId, string authToken)
+        {
+            return DedupServiceJobToken(jobId, authToken, true);
+        }
+
+        public ServiceReturn DedupServiceRemoveJobToken(string jobId, string authToken)
+        {
+            return DedupServiceJobToken(jobId, authToken, false);
+        }
+
+        private ServiceReturn DedupServiceJobToken(string jobId, string authToken, bool add)
+        {
+            try
+            {
+                var dedupServiceDetails = dedupProvider.GetDedupServiceDetails(providerFactory.ProfileFolderProvider, logProvider);
+                var configurationProvider = dedupProvider.CreateConfigurationProvider(providerFactory.ProfileFolderProvider, logProvider);
+                var dedupServiceAdmin = dedupProvider.CreateDedupServiceAdmin(dedupServiceDetails, configurationProvider, logProvider);
+                dedupServiceAdmin.Start();
+                try
+                {
+                    if (add) dedupServiceAdmin.AddAuthToken(jobId, authToken);
+                    else dedupServiceAdmin.RemoveAuthToken(jobId, authToken);
+                }
+                finally
+                {
+                    dedupServiceAdmin.Stop();
+                }
+                return ServiceExtensions.Map(ServiceReturnResult.Success);
+            }
+            catch (Exception e)
+            {
+                Tracer.Error($"Error while {(add ? "adding" : "removing")} dedup service auth token for job {jobId}", e, this);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, e);
+            }
+        }
+
+        public ServiceReturn UpdateBackupAgentMaintenanceStatus(string backupAgentId, Lannoto.Contracts.Data.Maintenance.MaintenanceStatus maintenanceStatus)
+        {
+            try
+            {
+                maintenanceProvider.UpdateBackupAgentMaintenanceStatus(backupAgentId, maintenanceStatus);
+                return ServiceExtensions.Map(ServiceReturnResult.Success);
+            }
+            catch (Exception e)
+            {
+                Tracer.Error($"Error while updating the maintenance status of backup agent {backupAgentId}", e, this);
+                return ServiceExtensions.Map(ServiceReturnResult.Error, e);
+            }
+        }
+
+        // The stage of the engine's maintenance routine: None (Idle) when no routine is running.
+        public ServiceReturn<Lannoto.Contracts.Data.Maintenance.MaintenanceStatus> GetAgentMaintenanceRoutineStatus(string backupAgentId)
+        {
+            try
+            {
+                var routine = maintenanceProvider.RetrieveMaintenanceRoutine();
+                var status = routine == null ? Lannoto.Contracts.Data.Maintenance.MaintenanceStatus.None : maintenanceProvider.RetrieveLowestMaintenanceStatus(routine.Id);
+                return ServiceExtensions.MapSuccess(status);
+            }
+            catch (Exception e)
+            {
+                Tracer.Error($"Error while reading the maintenance routine status for backup agent {backupAgentId}", e, this);
+                return ServiceExtensions.Map<Lannoto.Contracts.Data.Maintenance.MaintenanceStatus>(ServiceReturnResult.Error, e);
+            }
+        }
+
         #endregion
         #region IAgentCustomAuthVolumeBitmapStore
 

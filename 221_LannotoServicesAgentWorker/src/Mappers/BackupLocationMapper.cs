@@ -281,7 +281,8 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                     backupLocationStatusBrief.ImmutableNotSupported = false;
                     break;
                 // Statuses without a case, including ones added later, leave ConnectionSuccess at
-                // its default and no failure reason.
+                // its default and no failure reason. The status check reports a reachable location as Connected.
+                case BackupLocationAvailablityStatus.Connected:
                 case BackupLocationAvailablityStatus.Success:
                     backupLocationStatusBrief.ConnectionSuccess = true;
                     break;
@@ -408,6 +409,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                     dto.ConnectionSuccess = false;
                     dto.ConnectionFailedReason = UiExceptions.ALTERR_USERINTERFACESERVICE_298;
                     break;
+                case BackupLocationAvailablityStatus.Connected:
                 case BackupLocationAvailablityStatus.Success:
                     dto.ConnectionSuccess = true;
                     break;

@@ -109,7 +109,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 var resultIcon = string.Format(GridIconTemplate, JobMapper.MapGridIcon(archivedJob.OperationResult) + (errorMessage != null ? " toggle-job-error" : ""), resultText);
 
                 var detailsText = GetArchivedJobDetailsText(archivedJob);
-                var translatedErrorText = errorMessage != null ? ErrorMessageMapper.TranslateErrorCode(errorMessage, close: true) : string.Empty;
+                var translatedErrorText = errorMessage != null ? ErrorMessageMapper.TranslateErrorCode(errorMessage, Utilities.ProductName) : string.Empty;
 
                 // The line break separates the description from the error block only when both are
                 // present.
@@ -329,7 +329,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                         errorMessage.Severity.ToString(System.Globalization.CultureInfo.InvariantCulture),
                         errorMessage.ErrorTime,
                         Lannoto.Contracts.Mappers.Helpers.Utilities.FormatErrorJobOperationTypeReadable((ErrorMessageOperationType)errorMessage.OperationType),
-                        errorMessage.OperationType == (int) Vmb.SharedContracts.Data.Errors.ErrorMessageOperationType.HostConnectivity || errorMessage.OperationType == (int) Vmb.SharedContracts.Data.Errors.ErrorMessageOperationType.Licensing || string.IsNullOrWhiteSpace(errorMessage.VmName) ? "" : "<div class='clip text-bold'><i class='fa fa-desktop text-primary'></i> " + HttpUtility.HtmlEncode(errorMessage.VmName)+"</div>",
+                        errorMessage.OperationType == (int) ErrorMessageOperationType.HostConnectivity || errorMessage.OperationType == (int) ErrorMessageOperationType.Licensing || string.IsNullOrWhiteSpace(errorMessage.VmName) ? "" : "<div class='clip text-bold'><i class='fa fa-desktop text-primary'></i> " + HttpUtility.HtmlEncode(errorMessage.VmName)+"</div>",
                         HttpUtility.HtmlEncode(errorMessage.HostName),
                         detailsText,
                     };

@@ -1,5 +1,6 @@
 namespace Lannoto.Services.Agent.Worker.Mappers
 {
+    using System.Linq;
     using Lannoto.Contracts.Data.Config;
     using Lannoto.Contracts.Dto;
     using Lannoto.Services.Agent.Worker.Helpers;
@@ -18,10 +19,9 @@ namespace Lannoto.Services.Agent.Worker.Mappers
             retentionPolicyBrief.RetentionDays = retentionPolicy.RetentionDays;
             retentionPolicyBrief.RetentionLabel = retentionPolicy.RetentionDays.FormatRetentionLabel();
             // The label is expected to read "<number> <unit>". Duration takes the text before the
-            // first space and Extension the text after it. A label with no space makes index [1]
-            // throw IndexOutOfRangeException.
+            // first space and Extension the text after it (none for a label with no space).
             retentionPolicyBrief.RetentionDuration = retentionPolicy.RetentionDays.FormatRetentionLabel().Split(' ')[0];
-            retentionPolicyBrief.RetentionExtension = retentionPolicy.RetentionDays.FormatRetentionLabel().Split(' ')[1];
+            retentionPolicyBrief.RetentionExtension = retentionPolicy.RetentionDays.FormatRetentionLabel().Split(' ').ElementAtOrDefault(1);
             retentionPolicyBrief.GfsArchivalPolicy = (int)retentionPolicy.GfsArchivalPolicy;
             retentionPolicyBrief.GfsArchiveWeekly = retentionPolicy.GfsArchiveWeekly;
             retentionPolicyBrief.GfsArchiveMonthly = retentionPolicy.GfsArchiveMonthly;

@@ -204,7 +204,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
 					backupAgentProxyHelper.OpenConnection( connection , serviceProxy =>
 					{
-						serviceReturn = ((IBackupAgentExchangeItemLevelRestore)serviceProxy).ExchangeItemLevelResotreGetCurrentMailboxCount( sessionToken , exchangeSessionToken , out subAgentCurrentMailboxCount );
+						serviceReturn = ((IBackupAgentExchangeItemLevelRestore)serviceProxy).ExchangeItemLevelRestoreGetCurrentMailboxCount( sessionToken , exchangeSessionToken , out subAgentCurrentMailboxCount );
 					} );
 					if ( serviceReturn.ReturnResult != ServiceReturnResult.OK ) throw new Exception( "ALTERR_AGENTSERVICE_432"
 						+ "|^|" + serviceReturn.ReturnResult.ToString() );

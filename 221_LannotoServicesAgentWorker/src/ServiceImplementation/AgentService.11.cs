@@ -164,19 +164,17 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                                                                         new Renci.SshNet.PasswordConnectionInfo(host.HostAddress, host.HostPorts.FirstOrDefault(), userAccountCredsToUseAsSsh.Username, userAccountCredsToUseAsSsh.Password),
                                                                         OperaHelper.ProxmoxOptions))
                         {
-                            // Passing the ManagementConsoleHost-only test skips SBL package
-                            // validation; a host that already has an ID and a managing backup
-                            // agent, or any call with skipFullValidation, is treated as an upgrade
-                            // or change of an existing server rather than a fresh add.
+                            // Passing the ManagementConsoleHost-only test skips the plugin (SBL
+                            // package) check; None tests the host directly (as AgentService.28).
                             proxmoxManager.TestHostConnection(host,
                                                               sblInstallationStoreId,
-                                                              skipSblPackageValidation: connectionsToTest == ConnectionsToTest.ManagementConsoleOnly,
-                                                              isUpgradeOrAlterExistingServer: !(host.ID == null || string.IsNullOrEmpty(host.ManagedByBackupAgentId)) || skipFullValidation,
-                                                              successfulConnectionManagementConsole: ref successfulConnectionManagementConsole,
-                                                              successfulConnectionHypervisor: ref successfulConnectionHypervisor,
-                                                              failureReason: ref failureReason,
-                                                              hostName: ref hostName,
-                                                              sshCommandProfile: SshCommandProfile.ReasonableSync);
+                                                              connectionsToTest == ConnectionsToTest.None,
+                                                              connectionsToTest != ConnectionsToTest.ManagementConsoleOnly,
+                                                              out successfulConnectionManagementConsole,
+                                                              out successfulConnectionHypervisor,
+                                                              out failureReason,
+                                                              out hostName,
+                                                              SshCommandProfile.ReasonableSync);
                         }
                         break;                      
                     default:

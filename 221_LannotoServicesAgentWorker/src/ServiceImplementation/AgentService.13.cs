@@ -750,7 +750,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 							sessionToken2)
 							.Select(vd => new VirtualDiskInfo()
 							{
-								Path = vd
+								VirtualDiskPath = vd
 							}));
 					}
 				}
@@ -768,11 +768,18 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 											delegate (BackupAgent.Interface.IBackupAgentService svc)
 											{
 												resultX
-													= svc.ItemLevelRestoreListVirtualDisks(out backupAgentVirtualDisks,
+													= svc.ItemLevelRestoreListVirtualDisksV7(sessionToken,
+													restoreFromLocation,
+													restoreAdditionalInformation,
 													path,
 													timestamp,
 													password,
-													encrypted);
+													encrypted,
+													out backupAgentVirtualDisks,
+													hostType,
+													customerId,
+													clusterId,
+													vmSystemId);
 											},
 											null,
 											ServiceTimeoutType.Infinite);

@@ -211,7 +211,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     if (string.IsNullOrWhiteSpace(connectedHostId))
                     {
                         var partitionArray = providerFactory.ItemLevelRestoreProvider.ListValidPartitions(virtualDiskId);
-                        partitions.AddRange(partitionArray.Select(partition => new PartitionInfo { PartitionNo = partition }));
+                        partitions.AddRange(partitionArray.Select(partition => new PartitionInfo { PartitionId = partition }));
                     }
                     else
                     {

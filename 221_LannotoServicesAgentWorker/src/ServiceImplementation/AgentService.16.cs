@@ -352,7 +352,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         var licenseAssignments = new LicenseAssignments()
                         {
                             LicenseId = licenseDetails.LicenseId,
-                            Type      = licenseDetails.Type,
+                            Type      = Lannoto.Services.Agent.Worker.Mappers.LicenseTypeMapper.ToContract(licenseDetails.Type),
                         };
 
                         switch (licenseDetails.Type)

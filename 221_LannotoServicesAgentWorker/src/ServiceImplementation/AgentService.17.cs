@@ -74,7 +74,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         }
 
                         var hosts = configProvider.Hosts.GetByClusterId(hostDetails.ClusterId, false);
-                        var hostDbEntry = hosts.Where(x => (hostDetails.IsStandAlone && x.Type == HostType.HyperVStandaloneHost) || x.Name.Equals(hostDetails.HostName, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
+                        var hostDbEntry = hosts.Where(x => x.ID == hostDetails.HostId).FirstOrDefault();
                         if (hostDbEntry == null)
                         {
                             return Response.Map(ServiceReturnResult.Error, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_599));
@@ -111,7 +111,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         else if (virtualMachineDetails != null)
                         {
                             var vms = configProvider.VirtualMachines.GetByClusterId(virtualMachineDetails.VirtualMachineClusterId, false);
-                            var vm = vms.Where(x => x.Name.Equals(virtualMachineDetails.VirtualMachineName, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
+                            var vm = vms.Where(x => x.VirtualMachineSystemId == virtualMachineDetails.VirtualMachineSystemId).FirstOrDefault();
                             if (vm == null)
                             {
                                 return Response.Map(ServiceReturnResult.Error, new Exception(LannotoAppErrors.AgentServiceConstants.ALTERR_AGENTSERVICE_599));

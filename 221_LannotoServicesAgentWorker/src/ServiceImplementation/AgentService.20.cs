@@ -253,17 +253,16 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 ServiceReturn result = ConfigGetResetFlags(out IEnumerable<ResetFlag> resetFlags);
                 if (result.ReturnResult == ServiceReturnResult.Success)
                 {
-                    // The set holds every long-term retention location of secondary pools, so each
+                    // The set holds every location of the secondary pools (the pools name no separate long-term retention locations), so each
                     // flag's location can be looked up in constant time.
                     ConfigGetBackupLocationPools(out IEnumerable<BackupLocationPool> secondaryBlp, true, false);
-                    var secondaryBpl = secondaryBlp.SelectMany(b => b.LtrLocations).ToHashSet();
+                    var secondaryBpl = secondaryBlp.SelectMany(b => b.BackupLocations.Select(l => l.ID)).ToHashSet();
 
                     foreach (var vm in vmSummaries)
                     {
-                        // Only reset flags whose IncrementalSequence is within the VM's
-                        // incremental count apply. For example, with IncrementalCount 5, flags at
-                        // sequences 3 and 5 count but a flag at 6 does not.
-                        foreach (var flg in resetFlags.Where(x => x.IncrementalSequence <= vm.BackupSettingsSummary.IncrementalCount))
+                        // Every reset flag counts: the stored flags carry no incremental
+                        // sequence to narrow them to the VM's current chain.
+                        foreach (var flg in resetFlags)
                         {
                             // A flag on a secondary long-term retention location is tolerated
                             // unless the VM uses encryption. A flag on any other location always

@@ -89,7 +89,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             new Dictionary<string, List<PagedRestorableData>>();
 
         private Dictionary<string, List<string>> cachedDataStore = new Dictionary<string, List<string>>();
-        private List<BackupLocationBrief> cachedBackupLocations = new List<BackupLocationBrief>();
+        private List<WelleRix.Contracts.Dto.PublicApi.BackupLocation.BackupLocationBrief> cachedBackupLocations = new List<WelleRix.Contracts.Dto.PublicApi.BackupLocation.BackupLocationBrief>();
         private readonly string agentProductVersion = "";
         private object newSubscriptionLicenseCheckLocker = new object();
 
@@ -424,7 +424,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 Enabled = false,
                 Interval = TimeSpan.FromSeconds(60).TotalMilliseconds
             };
-            newSubscriptionLicenseCheckTimer.Elapsed += NewSubscriptionLicenseCheckTimerElapsed;
+            newSubscriptionLicenseCheckTimer.Elapsed += Timer_newSubscriptionLicenseCheckTimer;
 
             using (var configUow = providerFactory.Config.GetConfigUow(false))
             {
@@ -443,6 +443,9 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 configUow.SaveChanges();
             }
         }
+
+        // Every stored licence is validated against this build (no licence is exempt).
+        private static bool ShouldValidateLicense(Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails license) => true;
 
         /// <summary>
         /// An agent id is generated once and then reused. It is written only when the stored id is

@@ -36,7 +36,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 // The infrastructure is sent only when the MSP provider is initialised and its
                 // mode is above None.
-                if (providerFactory.MspProvider.ActiveMode > MspActiveMode.None)
+                if (providerFactory.MspProvider.ActiveMode > 0)
                     providerFactory.MspProvider.PortalSendInfrastructure(false);
             }
         }

@@ -274,18 +274,18 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                     }
 
                     // Credentials are matched to this agent by connection ID.
-                    var hostCredential = hostCredentials.FirstOrDefault(a => a.BackupAgentConnectionId == backupAgent.Id);
+                    var hostCredential = hostCredentials.FirstOrDefault(a => a.Id == backupAgent.Id);
                     if (hostCredential != null) {
                         connection = this.connectionManager.BuildConnectionDetails(
                             hostCredential.HostAddress,
                             new Lannoto.Vmb.SharedContracts.Data.Config.NetworkCredential(String.Empty, hostCredential.Username, hostCredential.Password,
                                 hostCredential.Domain),
                             string.Empty);
-                        AuthenticateResult authenticateResult = null;
+                        ServiceReturn authenticateResult = null;
 
                         proxyHelper.OpenConnection(
                             connection,
-                            b => { authenticateResult = b.Authenticate(connection); });
+                            b => { authenticateResult = b.Authenticate(hostCredential.Username, hostCredential.Password, hostCredential.Domain, out returnbackupAgentToken); });
 
                         if (authenticateResult != null &&
                             authenticateResult.ReturnResult == ServiceReturnResult.Success &&
@@ -305,11 +305,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                     }
                 }
 
-                BackupAgentTestConnectionResult testConnectionTwoWayReturn = null;
+                ServiceReturn<BackupAgentConnectionStatus> testConnectionTwoWayReturn = null;
                 var agentId = this.providerFactory.WindowsConnectionProvider.GetAgentId();
                 proxyHelper.OpenConnection(
                     connection,
-                    c => { testConnectionTwoWayReturn = c.TestConnectionTwoWay(connection, agentId); });
+                    c => { testConnectionTwoWayReturn = c.TestConnection2Way(connection.Password, backupAgent.Id, agentId); });
 
                 // The stored status is written only when it changes to Successful. Failures are
                 // returned to the caller, which persists them.

@@ -258,7 +258,8 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     out bool hasHostAccessConnection, 
                     out bool hasManagementServerMachineAccessConnection,
                     out var failedHostConnectionReason,
-                    out string machineName);
+                    out string machineName,
+                    Lannoto.Providers.Ssh.SshCommandProfile.ReasonableSync);
 
                 switch (failedHostConnectionReason)
                 {

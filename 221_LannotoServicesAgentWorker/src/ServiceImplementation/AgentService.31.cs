@@ -88,7 +88,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                                                                             && x.ExpiringSubscriptionNotificationSent))
                     {
                         subscription.ExpiringSubscriptionNotificationSent = false;
-                        configUow.Licenses.Update(subscription, false, false, true, subscription.HciTrialEndDate != null);
+                        configUow.Licenses.Update(subscription, false, false, true, protectTrialEndDate: true);
                     }
 
                     configUow.SaveChanges();
@@ -155,7 +155,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     foreach (var license in licensesWithExpiryIssues.Select(x => x.LicenseDetails))
                     {
-                        configUow.Licenses.Update(license, false, false, true, license.HciTrialEndDate != null);
+                        configUow.Licenses.Update(license, false, false, true, protectTrialEndDate: true);
                     }
 
                     configUow.SaveChanges();

@@ -468,7 +468,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 using (var uow = providerFactory.Config.GetConfigUow())
                 {
-                    return uow.Hosts.Where(x => NeedsUpgrade(x)).ToArray();
+                    return uow.Hosts.GetBase().Where(x => NeedsUpgrade(x)).ToArray();
                 }
             }
         }

@@ -166,24 +166,12 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                 {
                     // The results of these toggle calls are kept in serviceReturn but not used;
                     // the method still returns Success.
-                    serviceReturn = ConfigToggleDefaultBackupLocationPool(id: backupDefaultLocPool.ID,
-                        dedupEnabled: true,
-                        isDefault: false,
-                        resetUnconfiguredVms: true,
-                        includeVmIds: null,
-                        overrideRestrictedBackups: true,
-                        checkDedupSize: false);
+                    serviceReturn = ConfigToggleDefaultBackupLocationPool(backupDefaultLocPool.ID, true, false);
                 }
 
                 if (offsiteDefaultLocPool != null)
                 {
-                    serviceReturn = ConfigToggleDefaultBackupLocationPool(id: offsiteDefaultLocPool.ID,
-                        dedupEnabled: false,
-                        isDefault: false,
-                        resetUnconfiguredVms: true,
-                        includeVmIds: null,
-                        overrideRestrictedBackups: true,
-                        checkDedupSize: false);
+                    serviceReturn = ConfigToggleDefaultBackupLocationPool(offsiteDefaultLocPool.ID, false, false);
                 }
                 return Lannoto.Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Success);
 
@@ -246,10 +234,10 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                     // The same offsite list is passed as both the pools to set and the settings,
                     // with nothing to reset, so only the newly found machines are touched.
                     providerFactory.VirtualMachineSummaryProvider.SetVirtualMachinesOffsiteBackupLocationPool(
-                            vmOffsiteLocPools: offsiteVmbSettings,
-                            vmIdListToResetPool: new List<string>(),
-                            locationPools: new List<BackupLocationPool>(),
-                            vmbSettings: offsiteVmbSettings);
+                            offsiteVmbSettings,
+                            new List<string>(),
+                            new List<BackupLocationPool>(),
+                            offsiteVmbSettings);
                 }
             }
             if (autoConfigSettings.SelectedDefaultScheduleIds.Count > 0 && virtualMachines.Count > 0 && vmIds.Count > 0)

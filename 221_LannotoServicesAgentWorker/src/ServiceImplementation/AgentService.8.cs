@@ -88,7 +88,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"ExceptionType: {ex.GetType().Name} does not require restart");
                         }
 
-                        if (ex.InnerException?.InnerException != null && ex.InnerException.InnerException.Message.Equals(ExceptionMessage.IncorrectLannotoUsernameOrPassword, StringComparison.OrdinalIgnoreCase))
+                        if (ex.InnerException?.InnerException != null && ex.InnerException.InnerException.Message.Equals(Lannoto.Services.BackupAgent.Proxy.ProxyException.IncorrectLannotoUsernameOrPassword, StringComparison.OrdinalIgnoreCase))
                         {
                             logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Connection failed due to incorrect token authentication - Do not restart");
                             restartSubAgent = false;
@@ -249,7 +249,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                 backupAgentProxyHelper.OpenConnection(connectionDetails, (connection) =>
                 {
-                    subAgentVersion = connection.GetAgentVersion(out res, out _);
+                    res = connection.GetProtocolVersion(out subAgentVersion);
                 });
 
                 if (res.ReturnResult != ServiceReturnResult.Success)
@@ -446,7 +446,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                     backupAgentProxyHelper.OpenConnection(bec, proxy =>
                     {
-                        res = proxy.AuthenticateUserWithCredentials(credentials, out tmpAuthenticationToken);
+                        res = proxy.Authenticate(credentials.Username, credentials.Password, credentials.Domain, out tmpAuthenticationToken);
                     });
 
                     if (res.ReturnResult != ServiceReturnResult.Success)

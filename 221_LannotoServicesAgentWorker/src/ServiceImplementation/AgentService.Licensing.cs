@@ -116,7 +116,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     }
                 }
 
-                return Response.Map(licenseDetails);
+                return Response.MapSuccess(licenseDetails);
             }
             catch (Exception)
             {

@@ -294,7 +294,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     if (virtualMachinesToSync.Any())
                     {
                         var backupSchedules = uow.BackupSchedules.GetBackupScheduleSubscriptions();
-                        providerFactory.VirtualMachineSummaryProvider.UpdateAllScheduleTimes(virtualMachinesToSync, backupSchedules, updateConfig: true);
+                        providerFactory.VirtualMachineSummaryProvider.UpdateAllScheduleTimes(virtualMachinesToSync, backupSchedules);
                     }
                     // Set only when every step inside the unit of work succeeded. On an exception
                     // the out value stays false, even though SaveChanges may already have run.

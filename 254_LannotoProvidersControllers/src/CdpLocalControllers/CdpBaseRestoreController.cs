@@ -255,7 +255,9 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 			// The realm session is opened with the key derived in InitEncKey, so
 			// InitialiseParameters must run first. SblEncKey may be null here when no password was
 			// supplied.
-			RealmSessionOperationDescriptor realmOperationsDescriptor = new RealmSessionOperationDescriptor(JobId, Job.StoreAuthToken, Job.OperationTimeUtc, Store.Contracts.SessionType.Restore, SblBackupLocation, SblRealmId, Entity.EntityType, "VMB9", SblEncKey, false, false, null);
+			// The realm session is a realm management session (Inception refuses any other type for it);
+			// the restore itself runs in the entity session of type Restore.
+			RealmSessionOperationDescriptor realmOperationsDescriptor = new RealmSessionOperationDescriptor(JobId, Job.StoreAuthToken, Job.OperationTimeUtc, Store.Contracts.SessionType.RealmManagement, SblBackupLocation, SblRealmId, Entity.EntityType, "VMB9", SblEncKey, false, false, null);
 			// The session gets the controller's cancellation token, so an abort can stop the
 			// session as well as the restore steps.
 			RealmSessionWrapper = inception.StartRealmManagementSession(realmOperationsDescriptor, cancellationTokenSource.Token);

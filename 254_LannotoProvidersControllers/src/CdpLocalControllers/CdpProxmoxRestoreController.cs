@@ -137,8 +137,9 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         // write stage moves the overall bar about 90 GB of its 100 GB share.
                         foreach (var restoreFile in RestoreFileList.Where(file => file.Key != FileAndFolderNames.ConfigPath))
                         {
+                            // The opera reports each disk's upload as (Restore, the name RestoreDevice is given).
                             var restoreProgressActivity =
-                                new ProxmoxActivity(ProxmoxActivity.Operations.RestoreDevice, restoreFile.SourceFilePath);
+                                new ProxmoxActivity(ProxmoxActivity.Operations.Restore, restoreFile.BackupFileName);
                             fileSizes.Add(new CompositeProgressTracker<ProxmoxActivity>.ContributionInfo(
                                 restoreProgressActivity, restoreFile.OriginalDiskCapacity, 9));
 

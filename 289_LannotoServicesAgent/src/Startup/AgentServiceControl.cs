@@ -91,7 +91,7 @@ namespace Lannoto.Services.Agent.Startup
 					// in the agent trace source.
 					this.agentTraceManager = new AgentTraceManager(profileFolderProvider);
 
-					using (new ScopedTraceSource(this.agentTraceManager.GetTraceSource(AgentTraceManager.Variety.Agent)))
+					using (new ScopedTraceSource(this.agentTraceManager.GetTraceSource(AgentTraceManager.Variety.Worker)))
 					{
 						Lannoto.Common.Tracing.Tracer.Banner("Agent", this, Common.Tracing.TraceLevel.Info, "Start");
 						Lannoto.Common.Tracing.Tracer.TraceSystemInfo(this, "Start");
@@ -112,8 +112,8 @@ namespace Lannoto.Services.Agent.Startup
 						this.agentService.Start(hostControl);
 
 						// The GC monitor is only created once the agent has started; if startup
-						// throws first it stays null.
-						this.gcMonitorProvider = new GCMonitorProvider();
+						// throws first it stays null. Mono has no full-GC notifications, so there it stays null too.
+						if (Type.GetType("Mono.Runtime") == null) this.gcMonitorProvider = new GCMonitorProvider();
 					}
 				});
 				startupThread.Start();
@@ -130,7 +130,7 @@ namespace Lannoto.Services.Agent.Startup
         {
 			// Opened before stopping so shutdown is traced into the agent source; it stays null if
 			// startup never reached tracing.
-			var scopedTraceSource = this.agentTraceManager == null ? null : new ScopedTraceSource(this.agentTraceManager.GetTraceSource(AgentTraceManager.Variety.Agent));
+			var scopedTraceSource = this.agentTraceManager == null ? null : new ScopedTraceSource(this.agentTraceManager.GetTraceSource(AgentTraceManager.Variety.Worker));
 
 			try
             {
@@ -258,8 +258,8 @@ namespace Lannoto.Services.Agent.Startup
         /// </summary>
         private static ServiceControl ConstructAgent(IProductBrandManager productBrandManager, IProfileFolderProvider profileFolderProvider, AgentTraceManager traceManager)
         {
-	        var logProvider = traceManager.GetLogProvider(AgentTraceManager.Variety.Agent);
-			var agentTraceSource = traceManager.GetTraceSource(AgentTraceManager.Variety.Agent);
+	        var logProvider = traceManager.GetLogProvider(AgentTraceManager.Variety.Worker);
+			var agentTraceSource = traceManager.GetTraceSource(AgentTraceManager.Variety.Worker);
 
 			// Called only to make the GCC log provider exist; the result is not kept.
 			traceManager.GetLogProvider(AgentTraceManager.Variety.GCC);
@@ -373,7 +373,9 @@ namespace Lannoto.Services.Agent.Startup
             var agentCustomAuthServiceManager = new AgentCustomAuthServiceManager(
                 new AgentCustomAuthService(logProvider, configSync, providerFactory, vssHandler, activityStateDatabaseProvider
                                     , jobHouseKeeping, backupAgentProxyHelper, connectionManager, volumeBitmapStore, snapshotQueue
-                                    , maintenanceScheduler, configBackupFileTransmitter),
+                                    , maintenanceScheduler, configBackupFileTransmitter
+                                    , new Lannoto.Providers.Maintenance.AgentMaintenanceProvider(logProvider, profileFolderProvider, backupAgentProxyHelper, connectionManager)
+                                    , DedupProvider.Instance),
                 logProvider, providerFactory.ProfileFolderProvider, serviceCredentialManagement, "LannotoAgentCustomAuthService",
                 "0.0.0.0", (36023).ToString());
 

@@ -13,6 +13,9 @@ namespace Lannoto.Contracts.Data.Licensing
         [EnumMember]
         Perpetual,
         [EnumMember]
-        Subscription
+        Subscription,
+        // Appended for the engine (221): the licence assignments it lists are per host or per virtual machine.
+        [EnumMember] Host = 3,
+        [EnumMember] VirtualMachine = 4
     }
 }

@@ -7,7 +7,7 @@ namespace Lannoto.Contracts.Data.Licensing
 	/// </summary>
 	public class LicenseWithExpiryIssues
 	{
-		public LicenseDetails LicenseDetails { get; set; }
+		public Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails LicenseDetails { get; set; }
 
 		public string RenewalUrl { get; set; }
 

@@ -251,6 +251,8 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 					var builder = new SQLiteConnectionStringBuilder
 					{
 						DataSource = Path,
+						// As in ThinDB: under Mono connections do not enlist in WCF's leftover transaction scope.
+						Enlist = Type.GetType("Mono.Runtime") == null,
 					};
 					BuildConnectionString(builder);
 
