@@ -57,7 +57,7 @@ namespace Lannoto.EndPointBackup.Manager.UnitTests.WCFTunnels
 
         private ServiceHost StartWcfService()
         {
-            Uri pipeUri = new Uri("net.pipe://localhost/LannotoEndPointBackupManager");
+            Uri pipeUri = new Uri(LocalWcf.Address("net.pipe://localhost/LannotoEndPointBackupManager"));
 
             // The host is created from the type, so WCF builds the service instances itself; the
             // provider they use is therefore set through a static property before the host opens.
@@ -72,7 +72,7 @@ namespace Lannoto.EndPointBackup.Manager.UnitTests.WCFTunnels
             // This address must match the one in CreateNetPipesAgentService, or the client finds
             // no endpoint.
             string pipeUriAgentService = "net.pipe://localhost/LannotoEndPointBackupManager/TestCoreService";
-            serviceHost.AddServiceEndpoint(typeof(ICoreServiceManager), new NetNamedPipeBinding(), pipeUriAgentService);
+            serviceHost.AddServiceEndpoint(typeof(ICoreServiceManager), LocalWcf.Binding(new NetNamedPipeBinding()), LocalWcf.Address(pipeUriAgentService));
             // Opening takes the pipe name, so a second host on this base address fails until the
             // first is closed.
             serviceHost.Open();

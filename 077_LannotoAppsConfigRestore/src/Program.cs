@@ -24,6 +24,10 @@ namespace Lannoto.Apps.ConfigRestore
 
 		private static string GetVolumeInfo(string driveLetter)
 		{
+			// Mono has no kernel32: the drive's serial as the engine lists it (245's mount device number).
+			if (Type.GetType("Mono.Runtime") != null)
+				return Lannoto.Base.Drives.LocalDrives.GetSingleDrive(driveLetter)?.VolumeSerialNumber ?? "";
+
 			// Only the first character is used, so any root such as "D:\" queries the whole
 			// volume; a UNC root would yield a meaningless drive path.
 			var str = driveLetter.Substring(0, 1) + ":\\";
@@ -109,9 +113,12 @@ namespace Lannoto.Apps.ConfigRestore
 			// drive's volume.
 			var backupLocationPath = Path.GetPathRoot(new System.IO.FileInfo(backupLocationAsString).FullName);
 			Console.WriteLine(backupLocationPath);
+			// The location's path is DeviceId\Directory (its ToString), as the engine stores it:
+			// the volume ("D:", "/" here) and the folder below it.
 			return new LocalBackupLocation
 			{
-				Directory = backupLocationAsString,
+				DeviceId = backupLocationPath.TrimEnd('\\'),
+				Directory = new System.IO.FileInfo(backupLocationAsString).FullName.Substring(backupLocationPath.Length),
 				VolumeSerialNumber = GetVolumeInfo(backupLocationPath)
 			};
 		}

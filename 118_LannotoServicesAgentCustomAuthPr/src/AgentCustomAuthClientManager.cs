@@ -5,6 +5,7 @@ using Lannoto.Contracts.Interfaces.Proxy;
 using System;
 using System.Reflection;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 
 namespace Lannoto.Services.Agent.CustomAuth.Proxy
@@ -82,7 +83,11 @@ namespace Lannoto.Services.Agent.CustomAuth.Proxy
 
             var uri = new Uri("net.tcp://" + connectionDetails.ServerAddress + ":" + connectionDetails.ServerPort + "/" + connectionDetails.ServerWcfChannelName);
             var endpoint = new EndpointAddress(uri, CertificateGenerator.CreateDnsIdentity(CertificateGenerator.Names.BackupAgent));
-            var factory = new ChannelFactory<T>(binding, endpoint);
+            // Mono's net.tcp always adds a transaction flow element, whose factory leaves a completed
+            // TransactionScope on the thread that closes it (see BackupAgentClientManager).
+            Binding factoryBinding = binding;
+            if (OnMono) { var custom = new CustomBinding(binding); custom.Elements.Remove<TransactionFlowBindingElement>(); factoryBinding = custom; }
+            var factory = new ChannelFactory<T>(factoryBinding, endpoint);
 
             // Fixes 'InvalidOperationException' in MaxItemsInObjectGraph when passing very large amounts of data over WCF
             foreach (var operation in factory.Endpoint.Contract.Operations)

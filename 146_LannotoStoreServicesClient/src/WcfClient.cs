@@ -17,6 +17,15 @@ namespace Lannoto.Store.Services.Client
 
         protected ITraceSource Tracer = TraceContext.Current.Source;
 
+        static WcfClient()
+        {
+            // Mono's WCF finds the configured endpoint's contract type by its name: Type.GetType, then
+            // GetTypes() of every loaded assembly, which throws on an assembly naming a type Mono lacks
+            // (EventRecord, in the engine). So under Mono the name of T resolves to T's assembly first.
+            if (Type.GetType("Mono.Runtime") != null)
+                AppDomain.CurrentDomain.TypeResolve += (_, args) => args.Name == typeof(T).FullName ? typeof(T).Assembly : null;
+        }
+
         public WcfClient(string endpointConfigurationName) : base(endpointConfigurationName)
         {
             // Hooks lifecycle events before Open, so the Opened handler can attach to the inner

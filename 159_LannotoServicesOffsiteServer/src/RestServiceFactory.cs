@@ -48,10 +48,17 @@ namespace Lannoto.Services.OffsiteServer
             // 2097152 is 2 × 1024 × 1024, a 2 MB limit on byte or other array content.
             binding.ReaderQuotas.MaxArrayLength = 2097152;
 
-            serviceHost.AddServiceEndpoint(typeof(IOffsiteServerService), binding, handlerClassAddress);
+            // Mono's WCF has no message security: there (on the loopback address, see Service) the
+            // channel runs without security and the client's user name and password come in
+            // message headers, checked per request by the same validator (UserNameHeaderBehavior).
+            var onMono = Type.GetType("Mono.Runtime") != null;
+            if (onMono) binding.Security.Mode = System.ServiceModel.SecurityMode.None;
+
+            var endpoint = serviceHost.AddServiceEndpoint(typeof(IOffsiteServerService), binding, handlerClassAddress);
 
             serviceHost.Credentials.UserNameAuthentication.UserNamePasswordValidationMode = System.ServiceModel.Security.UserNamePasswordValidationMode.Custom;
             serviceHost.Credentials.UserNameAuthentication.CustomUserNamePasswordValidator = new ControlChannelCredentialValidator(providerFactory);
+            if (onMono) endpoint.Behaviors.Add(new UserNameHeaderBehavior(serviceHost.Credentials.UserNameAuthentication.CustomUserNamePasswordValidator));
             // Custom mode leaves the thread principal to authorization policies instead of Windows
             // or role providers.
             serviceHost.Authorization.PrincipalPermissionMode = PrincipalPermissionMode.Custom;

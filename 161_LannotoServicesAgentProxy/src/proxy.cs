@@ -84,7 +84,11 @@ namespace Lannoto.Services.Agent.Proxy
             var wcfChannelAddress = new Uri("net.tcp://" + connectionDetails.ServerAddress + ":" +
                                         connectionDetails.ServerPort + "/" + connectionDetails.ServerWcfChannelName);
 
-            var tcpFactory = new ChannelFactory<T>(bindingTcp,
+            // Mono's net.tcp always adds a transaction flow element, whose factory leaves a completed
+            // TransactionScope on the thread that closes it (as in 167's client); nothing flows transactions.
+            Binding binding = bindingTcp;
+            if (OnMono) { var custom = new CustomBinding(bindingTcp); custom.Elements.Remove<TransactionFlowBindingElement>(); binding = custom; }
+            var tcpFactory = new ChannelFactory<T>(binding,
                 new EndpointAddress(wcfChannelAddress, CertificateGenerator.CreateDnsIdentity(CertificateGenerator.Names.LannotoServerCert)));
 
             foreach (var op in tcpFactory.Endpoint.Contract.Operations)

@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 
 using Lannoto.Contracts.Data.Logging;
@@ -97,7 +98,12 @@ namespace Lannoto.Services.BackupAgent.Proxy
                     "net.tcp://" + connectionDetails.ServerAddress + ":" + connectionDetails.ServerPort + "/" +
                      connectionDetails.ServerWcfChannelName);
             var endpoint = new EndpointAddress(address, Base.Security.CertificateGenerator.CreateDnsIdentity(Base.Security.CertificateGenerator.Names.BackupAgent));
-            var tcpFactory = new ChannelFactory<T>(net, endpoint);
+            // Mono's net.tcp always adds a transaction flow element, whose factory leaves a completed
+            // TransactionScope on the thread that closes it (Transaction.Current then throws there, and
+            // SQLite reads it on every open); nothing here flows transactions, so Mono goes without it.
+            Binding binding = net;
+            if (OnMono) { var custom = new CustomBinding(net); custom.Elements.Remove<TransactionFlowBindingElement>(); binding = custom; }
+            var tcpFactory = new ChannelFactory<T>(binding, endpoint);
 
             foreach (OperationDescription op in tcpFactory.Endpoint.Contract.Operations)
             {

@@ -463,8 +463,8 @@ namespace Lannoto.Providers.Controllers
 				bool mainError = false;
 				foreach (ErrorMessage error in errors)
 				{
-					// Scanning stops at the first Critical error, so any Error entries after it
-					// are neither recorded nor shown by the warning icon. Warnings are ignored.
+					// Scanning stops at the first Critical error (Critical names Error, the
+					// severity the checks stop at), which blocks the operation. Warnings are ignored.
 					if (error.Severity == ErrorMessageSeverity.Critical)
 					{
 						mainErrorMessage = error;

@@ -203,6 +203,12 @@ namespace Lannoto.Providers.Security
                 return false;
             }
 
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                // No Windows logon under Mono: the machine's administrators are checked through PAM.
+                return Lannoto.EndPointBackup.Providers.Authentication.PamLogon.IsAdministrator(username, password);
+            }
+
             IntPtr userHandle = LogonUser(domain, username, password);
             if (userHandle == IntPtr.Zero)
             {

@@ -418,6 +418,7 @@ namespace Lannoto.Management.Job.Handler
                 case JobOperationType.AGENT_VM_NAME_RESET_REGISTRY_CHANGE:
                 case JobOperationType.CREATE_NEW_CLUSTER:
                 case JobOperationType.ADD_BARE_METAL_RECOVERY_TEMPLATE_TEST:
+                case JobOperationType.BackupLocationOptimization:
                     //There is no host involved
                     return Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.Unknown;
                 default:

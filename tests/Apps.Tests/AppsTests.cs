@@ -119,10 +119,13 @@ namespace Apps.Tests
         public void ConfigBackupsOfAFolderLocationAreListedOldestFirst()
         {
             var factory = new ProviderFactory();
-            // A prepared folder location: the volume it is on and the folder on it.
-            var location = new LocalBackupLocation { DeviceId = Temp.NewFolder(), Directory = "Backups" };
-            var folder = Path.Combine(factory.BackupPathProviderV7.GetBackupFolderPath(location, true, false), "ConfigBackup");
+            // The location as the user types it at the prompt (the engine's folder layout under it).
+            var typed = Path.Combine(Temp.NewFolder(), "Backups");
+            var folder = Path.Combine(typed, "VMB9", "ConfigBackup");
             Directory.CreateDirectory(folder);
+            Console.SetIn(new StringReader(typed + Environment.NewLine));
+            var location = (BackupLocation)typeof(ProviderFactory).Assembly.GetType("Lannoto.Apps.ConfigRestore.Program")
+                .GetMethod("GetBackupLocation", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
             File.WriteAllText(Path.Combine(folder, "VellarelConfigBackup_2026_12_13_09_30_00.bak"), "");
             File.WriteAllText(Path.Combine(folder, "VellarelConfigBackup_2026_11_02_17_05_10.bak"), "");
             File.WriteAllText(Path.Combine(folder, "notes.txt"), "");
@@ -130,6 +133,27 @@ namespace Apps.Tests
             var versions = ((IProviderFactory)factory).ConfigBackupProvider.GetAvailableConfigBackupVersions(location);
 
             Assert.Equal(new[] { new DateTime(2026, 11, 2, 17, 5, 10), new DateTime(2026, 12, 13, 9, 30, 0) }, versions);
+        }
+
+        [Fact]
+        public void TheRestoreDecryptsTheArchiveTheBackupEncrypted()
+        {
+            var folder = Temp.NewFolder();
+            var zip = Path.Combine(folder, "VellarelConfigBackup_2026_12_13_09_30_00.zip");
+            var content = Guid.NewGuid().ToByteArray();
+            File.WriteAllBytes(zip, content);
+            var log = new Lannoto.Providers.Logging.LogProvider(Path.Combine(folder, "test.log"));
+            Lannoto.Contracts.Interfaces.ConfigBackup.IConfigBackupTaskParams backup = new Lannoto.Providers.Config.Backup.TaskParams.ConfigBackupParameters { ZipFullFile = zip };
+            new Lannoto.Providers.Config.Backup.BackupTasks.EncryptZipFileBackupTask().Run(ref backup, log);
+            new Lannoto.Providers.Config.Backup.BackupTasks.RenameZipFileBackupTask().Run(ref backup, log);
+
+            Lannoto.Contracts.Interfaces.ConfigBackup.IConfigBackupTaskParams restore = new Lannoto.Providers.Config.Backup.TaskParams.ConfigRestoreParameters
+            {
+                BakFullFileToRestore = ((Lannoto.Providers.Config.Backup.TaskParams.ConfigBackupParameters)backup).BakFullFileName
+            };
+            new Lannoto.Providers.Config.Backup.RestoreTasks.DecryptBackupTask().Run(ref restore, log);
+
+            Assert.Equal(content, File.ReadAllBytes(((Lannoto.Providers.Config.Backup.TaskParams.ConfigRestoreParameters)restore).DecryptedZipFile));
         }
     }
 

@@ -42,8 +42,8 @@ namespace BackupAgent.Tests
                 Username = BackupAgentConnectionDetails.BackupAgentUsername,
                 Password = "engine"
             };
-            // On its own thread: Mono's WCF client leaves a completed transaction scope on the
-            // calling thread, which the database connections of later checks would meet.
+            // On its own thread, as the engine calls from its own (167's client under Mono no longer
+            // leaves a transaction scope on the calling thread; see BackupAgentClientManager).
             System.Threading.Tasks.Task.Factory.StartNew(() => new BackupAgentProxyHelper<IBackupAgentService>().OpenConnection(details, proxy => work(proxy)),
                 System.Threading.Tasks.TaskCreationOptions.LongRunning).GetAwaiter().GetResult();
         }

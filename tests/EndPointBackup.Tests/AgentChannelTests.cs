@@ -35,7 +35,7 @@ namespace EndPointBackup.Tests
 
         public AgentChannelTests(RegisteredAgent registered) => this.registered = registered;
 
-        [Fact(Skip = "Hangs in a fresh clone under Mono's duplex net.tcp channel; run by hand (see README, endpoint hosts).")]
+        [Fact]
         public void AnAgentRegistersOverTheManagerChannelAndIsApproved()
         {
             Assert.False(registered.LicensePassed);
@@ -45,7 +45,7 @@ namespace EndPointBackup.Tests
             Assert.True(Assert.Single(EndpointManagerService.ListConnectedEndpoints()).IsApproved);
         }
 
-        [Fact(Skip = "Hangs in a fresh clone under Mono's duplex net.tcp channel; run by hand (see README, endpoint hosts).")]
+        [Fact]
         public void TheAgentReceivesItsPolicyAndItsBackupStopsAtTheAgentsLicenceCheck()
         {
             var endpoint = EndpointManagerEngine.GetEndpointInfo(registered.EndpointId);
@@ -66,7 +66,7 @@ namespace EndPointBackup.Tests
             Assert.Contains("FailedToStartBackupLicenseError", backup.DbErrorText);
         }
 
-        [Fact(Skip = "Hangs in a fresh clone under Mono's duplex net.tcp channel; run by hand (see README, endpoint hosts).")]
+        [Fact]
         public void ARestoreTheManagerStartsStopsAtTheAgentsLicenceCheck()
         {
             EndpointManagerService.StartRestore(new RestoreDetails
@@ -126,6 +126,13 @@ namespace EndPointBackup.Tests
                 ApprovedOnFirstConnection = connected.IsApproved;
                 SpinWait.SpinUntil(() => ConfigProvider.GetInstance().GetCurrentConfig().Id == EndpointId, TimeSpan.FromSeconds(20));
                 EndpointManagerEngine.ApproveEndpoint(EndpointId, null, null, connected.EndpointInfo.EntityId);
+                // Mono's net.tcp listener can lose a connection that it accepts while it still closes
+                // another (its accept reads the remote address of every channel it holds), and the agent
+                // then waits for the manager's answer for ever: the first channel is let go, and seen
+                // closed by the manager, before the agent connects again.
+                ((ICommunicationObject)typeof(EndpointAgentController).GetField("duplexChannelFactory", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(agent)).Abort();
+                var agents = (System.Collections.IDictionary)typeof(EndpointManagerService).GetField("connectedAgents", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+                SpinWait.SpinUntil(() => agents.Values.Cast<ConnectedAgent>().All(a => a.IsChannelClosed()), TimeSpan.FromSeconds(20));
                 agent.ConnectToEndpointManager(false, true);
             }
 
@@ -141,6 +148,9 @@ namespace EndPointBackup.Tests
                 EndpointManagerService.Stop();
                 JobScheduler.Instance.AbortAllJobsWithType(false, null);
                 Lannoto.EndPointBackup.Providers.Manager.Config.ConfigProvider.GetInstance().Dispose();
+                // The process's one result store (static) lives in this profile: let go with it.
+                foreach (var field in new[] { "instance", "database", "resultsProvider" })
+                    typeof(ResultStoreProvider).GetField(field, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
                 try { Directory.Delete(Paths.GetBaseDir(), true); } catch (IOException) { }
                 typeof(Paths).GetProperty(nameof(Paths.CurrentProfileName)).SetValue(null, string.Empty);
             }

@@ -9,13 +9,18 @@ using Lannoto.Base.Utilities.DataSerializers;
 using Lannoto.Contracts.Data.MspClient;
 using Lannoto.Contracts.OffsiteServer.Service.Data.Connection;
 using Lannoto.Contracts.OffsiteServer.Service.Data.Dto;
+using Lannoto.Contracts.OffsiteServer.Service;
 using Lannoto.Contracts.OffsiteServer.Service.Interfaces;
+using Lannoto.Obs.SharedContracts.Service.Data.PostArguments;
+using Lannoto.Obs.SharedContracts.Service.Data.Responses;
+using Lannoto.Providers.OffsiteServer.Client.ClientProxies;
 using Lannoto.Providers.HostManagement;
 using Lannoto.Providers.OffsiteServer.Client.ProxyHelpers;
 using Lannoto.Providers.ProfileMigration;
 using Lannoto.Services.OffsiteServer;
 using Lannoto.Services.OffsiteServer.Library.Helpers;
 using Lannoto.Services.OffsiteServer.Library.Managers;
+using Lannoto.Services.OffsiteServer.Library.ServicesImplementation.Rest;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Xunit;
 using RemoteUiService = Lannoto.Services.OffsiteServer.Library.ServicesImplementation.UiRemote.OffsiteServerUiService;
@@ -115,6 +120,78 @@ namespace OffsiteServer.Tests
         }
 
         [Fact]
+        public void AnAccountStartsASessionOnTheControlChannelWithItsOwnPassword()
+        {
+            var username = "customer" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            CreateAccount(username, "Passw0rd!");
+            var port = FreePort();
+            ServiceHost host = null;
+            OnOwnThread(() => host = RestServiceFactory.BuildService(new OffsiteServerRestService(fixture.Factory, 36000), fixture.Factory, "OffsiteServerRestService", IPAddress.Loopback, port));
+            try
+            {
+                var sessions = new SessionsProxy(new ProxyClientConfig(), null);
+                Lannoto.Obs.SharedContracts.Service.Data.Connection.ControlConnectionDetails Connection(string password) =>
+                    new Lannoto.Obs.SharedContracts.Service.Data.Connection.ControlConnectionDetails { ServerAddress = "127.0.0.1", ServerPort = port, UserName = username, Password = password };
+                SessionDetails Session(string password) =>
+                    new SessionDetails(Lannoto.Obs.SharedContracts.Service.Data.PostArguments.SessionType.BackupSession, username, password, ServiceVersions.Current.Vmb);
+
+                // The account's own password starts a session; calls in it go with the session's token.
+                var connection = Connection("Passw0rd!");
+                SessionResponse started = null;
+                OnOwnThread(() => started = sessions.StartSession(connection, Session("Passw0rd!")));
+                Assert.Null(started.ErrorCode);
+                Assert.False(string.IsNullOrEmpty(started.SessionId));
+                BaseResponse refused = null;
+                OnOwnThread(() => refused = sessions.EndSession(connection, started.SessionId));
+                Assert.Equal("ALTERR_AOSSERVICE_015", refused.ErrorCode);
+                connection.SetAuthenticatedDetails(started.Jwt);
+                BaseResponse ended = null;
+                OnOwnThread(() => ended = sessions.EndSession(connection, started.SessionId));
+                Assert.Null(ended.ErrorCode);
+
+                // A wrong password, or a token of an ended session, is refused by the server's validator.
+                Assert.ThrowsAny<Exception>(() => OnOwnThread(() => { sessions.StartSession(Connection("wrong"), Session("wrong")); }));
+                Assert.ThrowsAny<Exception>(() => OnOwnThread(() => { sessions.EndSession(connection, started.SessionId); }));
+            }
+            finally
+            {
+                host.Abort();
+            }
+        }
+
+        [Fact]
+        public void TheAgentsOffsiteClientStartsASessionAndCallsInItWithItsToken()
+        {
+            var username = "agent" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            CreateAccount(username, "Passw0rd!");
+            var port = FreePort();
+            ServiceHost host = null;
+            OnOwnThread(() => host = RestServiceFactory.BuildService(new OffsiteServerRestService(fixture.Factory, 36000), fixture.Factory, "OffsiteServerRestService", IPAddress.Loopback, port));
+            try
+            {
+                // 067's offsite copy, restore and retention open their session through 107's connection,
+                // whose client comes from the program's configuration (App.config): it runs in a domain
+                // of its own, as the test host has read another configuration before.
+                var domain = AppDomain.CreateDomain("agent", null, new AppDomainSetup
+                {
+                    ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
+                    ConfigurationFile = typeof(OffsiteServerJobTests).Assembly.Location + ".config"
+                });
+                domain.SetData("port", port);
+                domain.SetData("username", username);
+                OnOwnThread(() => domain.DoCallBack(AgentSession));
+                var result = (string)domain.GetData("result");
+                AppDomain.Unload(domain);
+
+                Assert.Equal("session started, installation id answered", result);
+            }
+            finally
+            {
+                host.Abort();
+            }
+        }
+
+        [Fact]
         public void CentralConsoleLinkIsNeverEstablished()
         {
             var cmc = fixture.Factory.AosCmcManager;
@@ -143,6 +220,32 @@ namespace OffsiteServer.Tests
                 return invoke.Method + " " + invoke.UriTemplate;
             }).ToList();
             Assert.Equal(routes.Count, routes.Distinct().Count());
+        }
+
+        private static void AgentSession()
+        {
+            var domain = AppDomain.CurrentDomain;
+            var username = (string)domain.GetData("username");
+            var connection = new Lannoto.Store.AosV7.Wcf.AosWcfConnection();
+            var details = new Lannoto.Obs.SharedContracts.Service.Data.Connection.ControlConnectionDetails { ServerAddress = "127.0.0.1", ServerPort = (int)domain.GetData("port"), UserName = username, Password = "Passw0rd!" };
+            var started = connection.StartSession(details, new SessionDetails(Lannoto.Obs.SharedContracts.Service.Data.PostArguments.SessionType.BackupSession, username, "Passw0rd!", ServiceVersions.Current.Vmb));
+            var installation = connection.GetInstallationId(started.SessionId);
+            connection.EndSession(started.SessionId);
+            domain.SetData("result", !string.IsNullOrEmpty(started.SessionId) && installation.ErrorCode == null ? "session started, installation id answered" : "refused");
+        }
+
+        // An account with a folder location, as the UI service creates one.
+        private void CreateAccount(string username, string password)
+        {
+            var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "OffsiteServer.Tests", username);
+            System.IO.Directory.CreateDirectory(folder);
+            var helper = fixture.Factory.AosServiceHelper;
+            var drive = helper.GetDriveList().OrderByDescending(d => d.Directory?.Length ?? 0).First(d => folder.StartsWith(d.Directory ?? "/"));
+            helper.CreateAccount(new AccountBrief
+            {
+                Username = username, Password = password, DisplayName = "Customer",
+                BackupLocation = new BackupLocationBrief { Id = Guid.NewGuid().ToString(), LocationType = Enums.LocationType.Local, Directory = folder, DeviceId = drive.DeviceId }
+            });
         }
 
         // Mono's WCF leaves transaction scopes on the threads that open hosts and call services,

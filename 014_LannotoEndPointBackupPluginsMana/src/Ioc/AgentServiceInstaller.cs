@@ -12,6 +12,7 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.Ioc
         public void Install(IWindsorContainer container, IConfigurationStore store)
         {
             container.Register(Component.For<ICoreServiceManager>().Instance(CoreServiceClient.GetInstance(new Signaler(null), null, null)).LifeStyle.Singleton);
+            container.Register(Component.For<ISignalerManager>().ImplementedBy<Signaler>().LifeStyle.Singleton);
         }
     }
 }

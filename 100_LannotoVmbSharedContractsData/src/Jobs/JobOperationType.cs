@@ -169,7 +169,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Jobs
         [EnumMember] LannotoSelfBackup = 82,
         // A primary backup, and a restore from an offsite location.
         BackupToDisk = Backup,
-        [EnumMember] OptimizeOffsite = 84,
+        // The engine's manual RDF shrink (221), a backup location optimization.
+        OptimizeOffsite = BackupLocationOptimization,
         OffsiteRestore = SecondaryRemoteRestore,
         // The upper-case name some callers (168, 281) give a backup.
         BACKUP = Backup,

@@ -310,7 +310,9 @@ namespace Lannoto.Contracts.Data.Messages
         Info,
         Warning,
         Error,
-        Critical,
+        // The first commit's enum ends at Error, the severity the licence and other pre-operation
+        // checks set ("critical message, stop"); the controllers read it under this name.
+        Critical = Error,
         // The job handler's (281) upper-case name.
         ERROR = Error,
         // The offsite server library's (264) names.

@@ -159,7 +159,7 @@ namespace Lannoto.Contracts.Mappers.Host
                        HostAddress = host.HostAddress,
                        HostLabel = host.HostLabel,
                        HostName = host.HostName,
-                       HostPorts = host.HostPorts.ToList(),
+                       HostPorts = host.HostPorts?.ToList(),
                        HostType = host.HostType,
                        LicenseKeyFk = host.LicenseKeyId,
                        MaxConcurrency = host.MaxConcurrency,

@@ -54,10 +54,12 @@ namespace Lannoto.Common.Utils.AltEnvironment
         }
         public string Build {
             get {
-                // Null marks not yet read; a missing value caches as an empty string.
+                // Null marks not yet read; a missing value (Mono off Windows) takes the build of
+                // Environment.OSVersion instead.
                 if (_build == null)
                 {
                     _build = RegistryHelper.GetRegistryCurrentVersion<string>("CurrentBuild");
+                    if (string.IsNullOrEmpty(_build)) _build = System.Environment.OSVersion.Version.Build.ToString();
                 }
                 return _build;
             }

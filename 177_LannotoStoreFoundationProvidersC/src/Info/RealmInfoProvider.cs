@@ -380,7 +380,9 @@ namespace Lannoto.Store.Foundation.Providers.Common.Info
 
         private IEnumerable<FileMetadata> ListLifespans(EntityIdentifier entity)
         {
-            var lifespanFileMetadata = new FileMetadata(FileCategory.Entity, new EntityPayload(entity));
+            // Listed in the folder the lifespan is written to (FileCategory.Lifespan: the entity's own
+            // folder); FileCategory.Entity names the folder of the entities' details files.
+            var lifespanFileMetadata = new FileMetadata(FileCategory.Lifespan, new EntityPayload(entity));
             var path = GetDirectory(lifespanFileMetadata) + "Lifespan";
 
             return _backupLocationManager.ListFiles(path)

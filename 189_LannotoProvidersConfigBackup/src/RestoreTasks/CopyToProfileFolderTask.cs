@@ -237,6 +237,7 @@ namespace Lannoto.Providers.Config.Backup.RestoreTasks
                 var tokenFiles = Directory.GetFiles(backupTokenFolder);
                 log.Trace(this, MethodInfo.GetCurrentMethod(), "Tokens folder: " + backupTokenFolder);
                 log.Trace(this, MethodInfo.GetCurrentMethod(), "Tokens found: " + tokenFiles.Length);
+                FolderOp.Create(destinationTokenFolder);
 
                 foreach (var tokenFile in tokenFiles)
                 {

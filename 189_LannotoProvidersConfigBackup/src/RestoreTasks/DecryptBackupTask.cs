@@ -46,9 +46,9 @@ namespace Lannoto.Providers.Config.Backup.RestoreTasks
             {
                 // The key is built from a fixed passphrase and pepper with 100000 iterations, so
                 // backups need no user input here; these values must match the ones used when the
-                // backup was written.
+                // backup was written (EncryptZipFileBackupTask's hidden password).
                 EncryptionKey key = EncryptionKey.Create(EncryptionAlgorithm.Aes256,
-                   "CONFIG_BACKUP_PASSPHRASE",
+                   "<CONFIG_BACKUP_PASSWORD>",
                    Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper,
                    100000);
 

@@ -43,13 +43,20 @@ namespace Lannoto.Store.Operation.Providers.IOC
            )
            );
 
-            // The offsite copy operation gets its scope and basket the same way.
+            // The offsite copy operation gets its scope and basket the same way, but it reads the
+            // source realm through the entity session it is resolved in: its basket starts from that
+            // session's (WormBasket(parent)) and gets the restore descriptor of the version to copy.
             container.Register(Component.For<ISecondaryBackupOperation>().LifestyleTransient().ImplementedBy<SecondaryBackupOperation>()
                .DynamicParameters((kernel, args) =>
                {
+                   var parent = kernel.Resolve<IBasket>();
+                   kernel.ReleaseComponent(parent);
                    var scope = container.BeginScope();
-                   var basket = kernel.Resolve<IBasket>();
+                   var basket = kernel.Resolve<IBasket>(new Castle.MicroKernel.Arguments { { "parent", parent } });
                    basket.SetItem(args[typeof(IAosConnection)] as IAosConnection);
+                   var descriptor = (SecondaryBackupOpDescriptor)args[typeof(SecondaryBackupOpDescriptor)];
+                   basket.SetItem(new Lannoto.Store.Contracts.RestoreOperationDescriptor(descriptor.JobId, descriptor.ServiceAuthToken, descriptor.OperationStartTimeUtc,
+                       descriptor.Entity, descriptor.CustomFileEntry.VersionTimestamp));
 
                    return delegate
                    {

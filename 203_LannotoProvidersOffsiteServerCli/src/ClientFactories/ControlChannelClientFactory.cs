@@ -77,6 +77,13 @@ namespace Lannoto.Providers.OffsiteServer.Client.ClientFactories
 
             tcpFactory.Credentials.UserName.UserName = connectionManager.UserName;
             tcpFactory.Credentials.UserName.Password = connectionManager.Password;
+            // Mono's WCF has no message security: there the user name and password travel in
+            // message headers on a channel without security (the server listens on loopback only).
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                netTcpBindnig.Security.Mode = SecurityMode.None;
+                tcpFactory.Endpoint.Behaviors.Add(new UserNameHeaderBehavior());
+            }
 
             //client certificate, so service can validate caller
             tcpFactory.Credentials.ClientCertificate.Certificate =

@@ -86,6 +86,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                     var connInfo = new Renci.SshNet.PasswordConnectionInfo(
                         host.HostAddress,
+                        host.HostPorts.FirstOrDefault(),
                         sshCredentials.Username,
                         sshCredentials.Password);
 

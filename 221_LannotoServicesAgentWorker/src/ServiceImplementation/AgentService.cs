@@ -69,7 +69,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
     [ErrorBehavior]
     [RpcBehavior]
-    [ServiceBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, TransactionIsolationLevel = System.Transactions.IsolationLevel.Serializable)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple, TransactionIsolationLevel = System.Transactions.IsolationLevel.Serializable)]
     public partial class AgentService : Interface.IAgentService,
         Interface.IAgentConnectivity,
         Interface.IAgentConfiguration,
@@ -491,9 +491,9 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // The argument true passed to GetConfigUow is used the same way in ConfigGetHosts.
                 using (var uow = providerFactory.Config.GetConfigUow(true))
                 {
-                    // Only PHost hosts are read here; includeRestoreHost decides whether the
-                    // restore host is added to them.
-                    hosts = uow.Hosts.GetHostDetailsOnly(HostType.PhysicalServer, false, includeRestoreHost);
+                    // The hosts of every type are read here (the callers filter by platform);
+                    // includeRestoreHost decides whether the restore host is added to them.
+                    hosts = uow.Hosts.GetHostDetailsOnly(HostType.Unknown, false, includeRestoreHost);
                 }
 
                 return Response.MapSuccess(hosts);
@@ -534,7 +534,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     // If hosts were a lazily evaluated sequence, the loops below would not mutate
                     // the returned objects, so this relies on GetHostOnly returning a materialized
                     // collection.
-                    hosts = uow.Hosts.GetHostOnly(HostType.PhysicalServer, false, includeRestoreHost);
+                    hosts = uow.Hosts.GetHostOnly(HostType.Unknown, false, includeRestoreHost);
                     
                     if (includeVirtualMachines)
                     {

@@ -78,7 +78,7 @@ namespace Lannoto.Providers.Config.Repositories
 			// A NULL offsite concurrency defaults to 1.
 			host.MaxOffsiteConcurrency = record[Schema.Host.MaxOffsiteConcurrency.Name] == DBNull.Value ? 1 : Convert.ToInt32(database.ParseDataRowMember<int>(record[Schema.Host.MaxOffsiteConcurrency.Name]));
 			host.ManagedByBackupAgentId = database.ParseDataRowMember<string>(record[Schema.Host.ManagedByBackupAgentFk.Name]);
-			host.HostOperatingSystemType = record[Schema.Host.HostOperatingSystem.Name] == DBNull.Value ? HostOperatingSystemType.Unknown : database.ParseDataRowMember<HostOperatingSystemType>(record[Schema.Host.HostOperatingSystem.Name]);
+			host.HostOperatingSystemType = record[Schema.Host.HostOperatingSystem.Name] == DBNull.Value ? HostOperatingSystemType.Unknown : database.ParseDataRowMember<HostOperatingSystemType>(record[Schema.Host.HostOperatingSystem.Name], true);
 			host.RestoreOnly = database.ParseDataRowMember<bool>(record[Schema.Host.RestoreOnly.Name]);
 			int? isAzureStackHci = database.ParseDataRowMember<int?>(record[Schema.Host.IsAzureStackHci.Name]);
 			// NULL reads as false, and only the stored value 1 reads as true.
@@ -226,7 +226,7 @@ namespace Lannoto.Providers.Config.Repositories
 				{
 					while (reader.Read())
 					{
-						return reader[Schema.Host.HostOperatingSystem.Name] == DBNull.Value ? HostOperatingSystemType.Unknown : database.ParseDataRowMember<HostOperatingSystemType>(reader[Schema.Host.HostOperatingSystem.Name]);
+						return reader[Schema.Host.HostOperatingSystem.Name] == DBNull.Value ? HostOperatingSystemType.Unknown : database.ParseDataRowMember<HostOperatingSystemType>(reader[Schema.Host.HostOperatingSystem.Name], true);
 					}
 				}
 			}

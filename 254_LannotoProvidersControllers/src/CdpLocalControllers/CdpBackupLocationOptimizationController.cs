@@ -327,7 +327,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 JobId,
                 Job.StoreAuthToken,
                 Job.OperationTimeUtc,
-                SessionType.Maintenance,
+                SessionType.BackupLocationManagement,
                 _sblBackupLocation,
                 _operationParameters.RootFolderName,
                 null,

@@ -551,6 +551,12 @@ namespace Lannoto.Services.BackupAgent.Worker.ServiceImplementation
                 {
                     address = endpointProperty.Address;
                 }
+                else
+                {
+                    // Mono's net.tcp gives no remote endpoint; there the service listens on the loopback
+                    // address only (BackupAgentServiceManager), so the caller is on this machine.
+                    address = OperationContext.Current.IncomingMessageHeaders.To.Host;
+                }
 
                 CheckManagedBy();
                 var connectionDetails = new AgentCustomAuthConnectionDetails

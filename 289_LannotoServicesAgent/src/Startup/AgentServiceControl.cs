@@ -47,6 +47,7 @@ using Lannoto.Services.Agent.Worker;
 using Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation;
 using Lannoto.Services.Agent.Worker.ServiceImplementation;
 using Lannoto.Services.Agent.CustomAuth.Proxy;
+using Lannoto.Services.Agent.Proxy;
 using Lannoto.Services.BackupAgent.Interface;
 using Lannoto.Services.BackupAgent.Proxy;
 using Topshelf;
@@ -64,6 +65,7 @@ namespace Lannoto.Services.Agent.Startup
 		private AgentTraceManager agentTraceManager;
 		private SblTraceManager sblTraceManager;
 		private GCMonitorProvider gcMonitorProvider;
+		private AgentServiceManager agentServiceManager;
 
         public bool Start(HostControl hostControl)
         {
@@ -110,6 +112,7 @@ namespace Lannoto.Services.Agent.Startup
 
 						this.agentService = ConstructAgent(productBrandManager, profileFolderProvider, agentTraceManager);
 						this.agentService.Start(hostControl);
+						this.agentServiceManager.BuildService();
 
 						// The GC monitor is only created once the agent has started; if startup
 						// throws first it stays null. Mono has no full-GC notifications, so there it stays null too.
@@ -137,6 +140,7 @@ namespace Lannoto.Services.Agent.Startup
                 // Null when the startup thread has not finished yet, in which case only the
                 // cleanup below runs.
                 this.agentService?.Stop(hostControl);
+                this.agentServiceManager?.UnloadService();
 
                 // Cleanup inception
                 SblStoreHelper.ReleaseInception();
@@ -256,7 +260,7 @@ namespace Lannoto.Services.Agent.Startup
         /// Wires every provider together; the order matters because later objects take earlier ones
         /// as dependencies.
         /// </summary>
-        private static ServiceControl ConstructAgent(IProductBrandManager productBrandManager, IProfileFolderProvider profileFolderProvider, AgentTraceManager traceManager)
+        private ServiceControl ConstructAgent(IProductBrandManager productBrandManager, IProfileFolderProvider profileFolderProvider, AgentTraceManager traceManager)
         {
 	        var logProvider = traceManager.GetLogProvider(AgentTraceManager.Variety.Worker);
 			var agentTraceSource = traceManager.GetTraceSource(AgentTraceManager.Variety.Worker);
@@ -368,6 +372,9 @@ namespace Lannoto.Services.Agent.Startup
             var agentService = new AgentService(providerFactory, logProvider, backupAgentProxyHelper, configSync, connectionManager, vssRepo, activityStateDatabaseProvider
                                             , maintenanceScheduler, snapshotQueue
                                             , jobHouseKeeping, securityChallengeProvider, overrideProvider, eventLogProvider, profileMigrationProvider);
+
+            // The management console's IAgentService on net.tcp port 36014 (V9ManagementConsolePort).
+            this.agentServiceManager = new AgentServiceManager(agentService, logProvider, "LannotoAgentService", "0.0.0.0", (36014).ToString());
 
             // The custom-auth endpoint listens on all interfaces, port 36023.
             var agentCustomAuthServiceManager = new AgentCustomAuthServiceManager(

@@ -19,7 +19,7 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.WebServer.Controllers
     {
         private readonly ICoreServiceManager coreServiceManager;
         private readonly ILogger logger;
-        private readonly ISignalerAgent signaler;
+        private readonly ISignalerManager signaler;
         private readonly ISessionProvider sessionProvider;
         private readonly IPublicRequestData publicRequestData;
 
@@ -27,7 +27,7 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.WebServer.Controllers
         /// The dependencies are stored as given, without null checks.
         /// </summary>
         public LicenseController(ICoreServiceManager coreServiceManager, ILogger logger, 
-            ISignalerAgent signaler, ISessionProvider sessionProvider, IPublicRequestData publicRequestData)
+            ISignalerManager signaler, ISessionProvider sessionProvider, IPublicRequestData publicRequestData)
         {
             this.coreServiceManager = coreServiceManager;
             this.logger = logger;

@@ -36,6 +36,10 @@ namespace Lannoto.Store.AosV7.Wcf
 			client = AosClient.Create(connDetails.ServerAddress, connDetails.ServerPort, connDetails.UserName, connDetails.Password);
 			var response = Checked(client.Channel.StartSession(sessionDetails));
 			checkServerVersion?.Invoke(response.ProductProtocolVersion);
+			// Calls in the session go with its token (the server authorizes them by it), as the other
+			// control-channel clients do (ControlConnectionDetails.SetAuthenticatedDetails).
+			client.Close();
+			client = AosClient.Create(connDetails.ServerAddress, connDetails.ServerPort, ControlConnectionDetails.LannotoAosControlUsername, response.Jwt);
 			return response;
 		}
 

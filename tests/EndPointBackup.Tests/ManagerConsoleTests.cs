@@ -1,0 +1,87 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.ServiceModel;
+using Castle.Windsor;
+using Castle.Windsor.Installer;
+using Lannoto.Common.Tracing.Sources;
+using Lannoto.EndPointBackup.Contracts.Data;
+using Lannoto.EndPointBackup.Plugins.Manager.Ioc;
+using Lannoto.EndPointBackup.Plugins.Manager.WebServer;
+using Lannoto.EndPointBackup.Plugins.Manager.WebServer.Controllers;
+using Lannoto.EndPointBackup.Providers.Manager.Config;
+using Lannoto.EndPointBackup.Providers.Manager.CoreService;
+using Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService;
+using Lannoto.EndPointBackup.Providers.Manager.UIFunctions;
+using Xunit;
+using ManagerPlugin = Lannoto.EndPointBackup.Plugins.Manager.Main.MainPlugin;
+
+// The manager's tests share its static config (ConfigProvider, Paths' profile): one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace EndPointBackup.Tests
+{
+    /// <summary>
+    /// The manager's console jobs behind its Web API: the licence page and the lists of customers
+    /// and their backup locations, through the manager's own classes on a config database of the test.
+    /// </summary>
+    public class ManagerConsoleTests : IDisposable
+    {
+        private readonly UiFunctionsProviderManager ui;
+
+        public ManagerConsoleTests()
+        {
+            ConfigProvider.GetInstance().Dispose();
+            ConfigProvider.GetInstance().DatabasePath = Path.Combine(Path.GetTempPath(), "ep-config-" + Guid.NewGuid() + ".db");
+            ui = new UiFunctionsProviderManager(null, null, new TraceSource(string.Empty, false), null);
+        }
+
+        public void Dispose() => ConfigProvider.GetInstance().Dispose();
+
+        [Fact]
+        public void TheLicencePageIsBuiltAndAKeyAppliedIsRefused()
+        {
+            // The manager's core service, which the console's container connects to (MainPlugin.Start).
+            var manager = new ManagerPlugin();
+            typeof(ManagerPlugin).GetMethod("StartUiWcfServer", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(manager, null);
+            try
+            {
+                // As WebServerConfiguration builds the console's container and Web API builds a controller.
+                using (var container = new WindsorContainer().Install(FromAssembly.Containing<WebServerConfiguration>()))
+                using (var scope = new CastleDependencyResolver(container.Kernel).BeginScope())
+                {
+                    Assert.IsType<LicenseController>(scope.GetService(typeof(LicenseController)));
+                }
+            }
+            finally
+            {
+                ((ServiceHost)typeof(ManagerPlugin).GetField("uiServiceHost", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(manager)).Abort();
+            }
+
+            // A key as the CMC's set-licence-key instruction applies it.
+            ui.ActivateAndCheckKey("AAAA-BBBB-CCCC-DDDD");
+
+            Assert.Null(ui.RetrieveLicenseInformation()?.LicenseKey);
+            Assert.False(EndpointManagerEngine.LicenseCheck(false, false));
+        }
+
+        [Fact]
+        public void CustomersAndTheirLocationsAreListedFromTheManagersOwnConfig()
+        {
+            CoreServiceProviderManager.UiFunctionsProvider = ui;
+            var service = new CoreServiceProviderManager();
+            service.UpdateCustomerEncryptionKey("customer-1", "Customer 1", "customer-password-1");
+            string locationId = service.AddBackupLocation(new AzureBackupLocation
+            {
+                EntityId = "customer-1",
+                Name = "Location 1",
+                ConnectionString = "DefaultEndpointsProtocol=http;AccountName=account1;AccountKey=a2V5;BlobEndpoint=http://127.0.0.1:10000/account1;"
+            }).Data;
+
+            Assert.Equal("Customer 1", Assert.Single(service.ListCustomers().Data).Name);
+            AzureBackupLocation location = Assert.Single(service.ListBackupLocations("customer-1").Data);
+            Assert.Equal(locationId, location.Id);
+            Assert.Equal("Location 1", location.Name);
+        }
+    }
+}
