@@ -772,7 +772,14 @@ namespace Lannoto.WindowsAgent.Providers.SblStore
             this.realmId = realmId;
             var tempFolder = Path.Combine(LocalRoot, StoreConstants.OffsiteCopyWorkingFolder, jobId.ToString());
             Directory.CreateDirectory(tempFolder);
-            var descriptor = new SecondaryBackupOpDescriptor(jobId, null, DateTime.UtcNow, entity, resultEntry, isPrimaryBackupEncrypted,
+            // The server is sent the version's file entry as its contract knows it (the agent's
+            // result entry is a type of the agent's own).
+            var fileEntry = new PhysicalMachineFileEntry
+            {
+                ECHash = resultEntry.ECHash, MachineName = resultEntry.MachineName,
+                MachineRequiresUefi = resultEntry.MachineRequiresUefi, VersionTimestamp = resultEntry.VersionTimestamp
+            };
+            var descriptor = new SecondaryBackupOpDescriptor(jobId, null, DateTime.UtcNow, entity, fileEntry, isPrimaryBackupEncrypted,
                 encryptionKey, ToServerLocation(aosServerDetails), tempFolder, null, realmId, GetBackupLocation(), ServiceVersions.Current.Vmb,
                 resetCorruptionDetail, resetPermissionGranted, false, resetCorruptionDetail != null);
             using (inception.StartEntitySession(EntityDescriptor(jobId, SessionType.Restore), cancellationToken))

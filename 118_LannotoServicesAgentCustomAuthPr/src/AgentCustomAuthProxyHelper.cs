@@ -13,6 +13,8 @@ namespace Lannoto.Services.Agent.CustomAuth.Proxy
 {
     public class AgentCustomAuthProxyHelper<T> : IProxyHelper<T>
     {
+        private static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
+
         private readonly IServiceClientManager clientManager;
         private readonly IServiceCredentialManagement serviceCredentialManagement;
         private readonly IConnectionManager connectionManager;
@@ -50,7 +52,24 @@ namespace Lannoto.Services.Agent.CustomAuth.Proxy
 
                 proxy = (IClientChannel)channelFactory.CreateChannel();
 
-                proxy.Open();
+                if (!OnMono)
+                {
+                    proxy.Open();
+                }
+                else
+                {
+                    // Mono's net.tcp client waits for the service's answer to its preamble without the
+                    // open timeout, and Mono's listener can miss a client that connects just as it
+                    // starts its next accept (that client then waits until another one connects): under
+                    // Mono the binding's open timeout is kept here.
+                    var openTimeout = channelFactory.Endpoint.Binding.OpenTimeout;
+                    var opening = proxy.BeginOpen(null, null);
+                    if (openTimeout < TimeSpan.FromMilliseconds(int.MaxValue) && !opening.AsyncWaitHandle.WaitOne(openTimeout))
+                    {
+                        throw new TimeoutException(string.Format("Opening {0} did not finish within {1}.", channelFactory.Endpoint.Address.Uri, openTimeout));
+                    }
+                    proxy.EndOpen(opening);
+                }
                 doWork.Invoke((T)proxy);
                 proxy.Close();
             }

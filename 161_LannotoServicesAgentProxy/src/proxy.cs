@@ -428,6 +428,10 @@ namespace Lannoto.Services.Agent.Proxy
                     serviceHost.Credentials.ClientCertificate.Authentication.RevocationMode = X509RevocationMode.NoCheck;
 
                     serviceHost.Open();
+                    // Mono's ServiceHost.Open leaves a transaction scope as the thread's ambient
+                    // transaction (as in 167's service manager); the database connections opened next
+                    // on this thread would read it once it is complete.
+                    if (OnMono) System.Transactions.Transaction.Current = null;
                     seviceClosedCorrectly = true;
                 }
                 catch (Exception exc)

@@ -24,8 +24,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Controllers
         [EnumMember] Partial = 7,
         [EnumMember] Undefined = 8,
         // Appended for the offsite server library (264), which names them.
-        NoSnapshot = 9,
-        NotApplicable = 10,
-        NotSelected = 11,
+        [EnumMember] NoSnapshot = 9,
+        [EnumMember] NotApplicable = 10,
+        [EnumMember] NotSelected = 11,
     }
 }

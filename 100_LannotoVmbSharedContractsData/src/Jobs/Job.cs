@@ -130,12 +130,11 @@ namespace Lannoto.Vmb.SharedContracts.Data.Jobs
     public EntityIdentifier Entity { get; set; }
 
     /// <summary>
-    /// Direct cast: throws InvalidCastException if Entity holds another EntityIdentifier subtype,
-    /// and returns null when Entity is null.
+    /// Null when Entity is null or another EntityIdentifier subtype (a physical machine's job).
     /// </summary>
     public VirtualMachineIdentifier VirtualMachine
     {
-      get => (VirtualMachineIdentifier)Entity;
+      get => Entity as VirtualMachineIdentifier;
       set => Entity = value;
     }
 

@@ -41,8 +41,8 @@ public class ConcurrencyConfigResolverOptions : BaseOptions, IConcurrencyOptions
             locations: [StorageMedium.S3, StorageMedium.Azure]),
 
         new ConcurrencyConfig(
-            // default config for all other cases
-            degreeOfParallelism: Math.Min(Environment.ProcessorCount, 4))
+            // default config for all other cases (no operations or mediums named: matches every one)
+            Math.Min(Environment.ProcessorCount, 4), Math.Min(Environment.ProcessorCount, 4) * 3 / 2, null, null)
     ];
 
     public IConcurrencyConfig Resolve(SessionType operationType, BackupLocation location)

@@ -8,7 +8,9 @@ using Lannoto.Store.Contracts;
 
 namespace Lannoto.Obs.SharedContracts.Data.SecondaryTargetParameters
 {
+	// The entry in LatestCustomFileEntry travels as the server's contract knows it.
 	[DataContract]
+	[KnownType(typeof(PhysicalMachineFileEntry))]
 	public class SecondaryTargetBackupParameters : BaseSecondaryTargetParameters
 	{
 		[DataMember]
