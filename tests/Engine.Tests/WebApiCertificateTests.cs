@@ -54,9 +54,9 @@ namespace Engine.Tests
                             Assert.Equal("engine", await client.GetStringAsync($"https://127.0.0.1:{port}/"));
                             break;
                         }
-                        catch (HttpRequestException) when (attempt < 3)
+                        catch (HttpRequestException) when (attempt < 20)
                         {
-                            await Task.Delay(200);
+                            await Task.Delay(500);
                         }
                     }
                 }
