@@ -53,7 +53,7 @@ namespace Engine.Tests
         /// <summary>GET when body is null, else POST of the JSON body; the engine's answer.</summary>
         public JObject Call(string path, string body = null)
         {
-            // Mono's listener now and then resets the TLS handshakes on a port for some seconds.
+            // Mono's listener now and then resets the first TLS handshake on a port.
             for (int attempt = 1; ; attempt++)
             {
                 try
@@ -63,9 +63,9 @@ namespace Engine.Tests
                         : client.PostAsync(path, new StringContent(body, Encoding.UTF8, "application/json")).Result;
                     return JObject.Parse(response.Content.ReadAsStringAsync().Result);
                 }
-                catch (AggregateException) when (attempt < 20)
+                catch (AggregateException) when (attempt < 3)
                 {
-                    Task.Delay(500).Wait();
+                    Task.Delay(200).Wait();
                 }
             }
         }

@@ -54,9 +54,9 @@ namespace Engine.Tests
                             Assert.Equal("engine", await client.GetStringAsync($"https://127.0.0.1:{port}/"));
                             break;
                         }
-                        catch (HttpRequestException) when (attempt < 20)
+                        catch (HttpRequestException) when (attempt < 3)
                         {
-                            await Task.Delay(500);
+                            await Task.Delay(200);
                         }
                     }
                 }
