@@ -151,11 +151,14 @@ namespace Lannoto.Store.AosV7
             serverBackupLocation.ClearPassword();
             var servBackupLocation = Mappers.ToAosV7ServerBackupLocation(serverBackupLocation);
 
-            // The target realm reuses the source partition and entity type but is identified by the
-            // target key's check value. Normalise runs before the selector is embedded in the job.
+            // The target realm reuses the source partition, entity type, compression and block sizes but
+            // is identified by the target key's check value. Normalise runs before the selector is embedded in the job.
             var partialTargetRealmSelector = new RealmSelector
             {
                 EntityType = sourceRealm.EntityType,
+                Compression = sourceRealm.Compression,
+                MinBlockSize = sourceRealm.MinBlockSize,
+                MaxBlockSize = sourceRealm.MaxBlockSize,
                 EncryptionAlgo = EncryptionAlgorithm.Aes256,
                 KeyCheckValue = backupDescriptor.TargetEncryptionKey.GenerateKeyCheckValue(),
                 EncodedPartition = sourceRealm.EncodedPartition

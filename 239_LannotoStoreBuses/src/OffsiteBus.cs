@@ -26,11 +26,11 @@ namespace Lannoto.Store.Buses
             TransferMappingDb,
             AbortBus,
             End,
-            EndSecondaryTransfer,
+            EndSecondaryTransfer = End,
             ErrorReport,
             AbortBackup,
             // The offsite server library's (264) names.
-            StartBackupSucceeded = 9,
+            StartBackupSucceeded = StartBackup,
             VmConfig = TransferVmConfig,
             TransferMappingData = TransferMappingDb,
             Error = ErrorReport,

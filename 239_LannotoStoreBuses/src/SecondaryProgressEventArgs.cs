@@ -88,6 +88,7 @@ namespace Lannoto.Store.Buses
             switch (this.Operation)
             {
                 case OperationType.BlockTransfer:
+                case OperationType.Primary:
                 {
                     if (this.IsOperationComplete)
                     {
@@ -102,12 +103,14 @@ namespace Lannoto.Store.Buses
                     break;
                 }
                 case OperationType.CheckingChanges:
+                case OperationType.Reader:
                 {
                     currentProgressObject.AllowAbort = !this.IsError && !this.IsOperationComplete;
                     currentProgressObject.CurrentSubOperationCode = "CHECKINGCHANGEDDATA";
                     break;
                 }
                 case OperationType.InlineRetention:
+                case OperationType.Retention:
                 {
                     currentProgressObject.AllowAbort = false;
                     currentProgressObject.CurrentSubOperationCode = "INLINERETENTION";
@@ -115,6 +118,7 @@ namespace Lannoto.Store.Buses
                 }
                 case OperationType.SanityCheck:
                 case OperationType.OperationComplete:
+                case OperationType.All:
                 {
                     currentProgressObject.AllowAbort = false;
                     currentProgressObject.CurrentSubOperationCode = "COMPLETING";

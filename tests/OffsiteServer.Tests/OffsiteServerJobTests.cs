@@ -21,6 +21,7 @@ using Lannoto.Services.OffsiteServer;
 using Lannoto.Services.OffsiteServer.Library.Helpers;
 using Lannoto.Services.OffsiteServer.Library.Managers;
 using Lannoto.Services.OffsiteServer.Library.ServicesImplementation.Rest;
+using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Xunit;
 using RemoteUiService = Lannoto.Services.OffsiteServer.Library.ServicesImplementation.UiRemote.OffsiteServerUiService;
@@ -85,6 +86,130 @@ namespace OffsiteServer.Tests
             var job = new Job { ID = Guid.NewGuid().ToString(), JobType = new JobType { OperationType = JobOperationType.InstantBoot } };
 
             Assert.Throws<NotSupportedException>(() => fixture.Factory.OperationControllerManager.GetOperationControllerInstance(fixture.Factory.DefaultLogger, job, true));
+        }
+
+        [Fact]
+        public void SeedImportOfARealmTheSeedFolderDoesNotHoldFailsTheJob()
+        {
+            // The job as the UI service's seed/import enqueues it, on folders of the drive that holds them.
+            var root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "OffsiteServer.Tests", "seed-" + Guid.NewGuid().ToString("N"));
+            var drive = fixture.Factory.AosServiceHelper.GetDriveList().OrderByDescending(d => d.Directory?.Length ?? 0).First(d => root.StartsWith(d.Directory ?? "/"));
+            Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupLocation Folder(string name) => new Lannoto.Vmb.SharedContracts.Data.Config.LocalBackupLocation
+            {
+                ID = Guid.NewGuid().ToString(), DeviceId = drive.DeviceId, VolumeSerialNumber = drive.VolumeSerialNumber, Directory = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(root, name)).FullName
+            };
+            var job = new Job
+            {
+                ID = Guid.NewGuid().ToString(), VmName = "web01", VirtualMachineSystemId = "100", HostId = "host-pve", ClusterId = "cluster-pve",
+                JobType = new JobType { OperationType = JobOperationType.SeededImport }, StoreAuthToken = Guid.NewGuid().ToString(), CustomerId = Guid.NewGuid().ToString(),
+                OperationParameters = new Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters.OffsiteCopyParameters { TargetBackupLocation = Folder("account"), SeedBackupLocation = Folder("seed"), RealmId = Guid.NewGuid() }
+            };
+            var controller = fixture.Factory.OperationControllerManager.GetOperationControllerInstance(fixture.Factory.DefaultLogger, job, true);
+
+            ((Lannoto.Services.OffsiteServer.Library.Controllers.BaseOperationController)controller).Start(false);
+
+            Assert.Equal(Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult.Failure, job.OperationResult.JobResult);
+            var items = controller.GetErrors().SelectMany(e => e.Items).ToList();
+            Assert.Contains(items, i => i.ErrorCode == "ALTERR_SEEDIMPORTCONTROLLER_003");
+            // The seed's realm is looked up in the seed folder and is not there; nothing reaches the account.
+            Assert.Contains(items, i => i.ErrorCode.Contains("Realm.altj"));
+            Assert.Empty(System.IO.Directory.EnumerateFileSystemEntries(System.IO.Path.Combine(root, "account")));
+        }
+
+        [Fact(Skip = "Under the Mono test host MoreLinq's ValueTuple does not bind (the store's lifespan setup in the backup sessions, as Proxmox.Tests' controller runs); passes under plain Mono.")]
+        public void SeedTheAgentWroteToDiskIsImportedIntoTheAccountsLocation()
+        {
+            var root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "OffsiteServer.Tests", "seed-" + Guid.NewGuid().ToString("N"));
+            var drive = fixture.Factory.AosServiceHelper.GetDriveList().OrderByDescending(d => d.Directory?.Length ?? 0).First(d => root.StartsWith(d.Directory ?? "/"));
+            LocalBackupLocation Folder(string name) => new LocalBackupLocation
+            {
+                ID = Guid.NewGuid().ToString(), BackupLocationPoolId = "pool-1", DeviceId = drive.DeviceId, VolumeSerialNumber = drive.VolumeSerialNumber,
+                Directory = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(root, name)).FullName
+            };
+            using (new StoreService.StoreServiceHost(36910))
+            using (var host = new Proxmox.Tests.StandInHost())
+            using (var agent = new Castle.Windsor.WindsorContainer())
+            {
+                // The agent backs up VM 100 of the stand-in Proxmox host and writes its seed to disk (an
+                // offsite copy job with SeedToDisk); both run their controllers' steps behind the licence check.
+                Lannoto.Services.BackupAgent.Interface.Helpers.BackupAgentStartupHelper.BackupAgentServiceName = "1";
+                agent.AddFacility<Castle.Facilities.TypedFactory.TypedFactoryFacility>();
+                agent.Install(Castle.Windsor.Installer.FromAssembly.Named("Lannoto.Services.BackupAgent"));
+                var manager = agent.Resolve<Lannoto.Contracts.Interfaces.Controllers.IOperationControllerManager>("OperationControllerManager");
+                var settings = host.Settings;
+                settings.ID = "host-pve"; settings.HostName = "pve1"; settings.HostType = HostType.Proxmox; settings.ClusterId = "cluster-pve"; settings.HostOperatingSystemType = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.Linux;
+                var vm = new VirtualMachine { ID = "vm-db-100", HostId = settings.ID, VirtualMachineSystemId = "100", VirtualMachineName = "web01", BackupSettings = new VirtualMachineBackupSettings { CbtEnabled = true, DedupEnabled = true } };
+                var pool = new BackupLocationPool { ID = "pool-1", IsPrimary = true, BackupLocations = new System.Collections.Generic.List<BackupLocation> { Folder("primary") } };
+                var store = new SblStoreServiceDetails(host.InstallationId) { Address = "127.0.0.1" };
+                Job AgentJob(JobOperationType type, object parameters, Lannoto.Vmb.SharedContracts.Data.Jobs.PreloadedConfig.BasePreloadedConfig config) => new Job
+                {
+                    ID = Guid.NewGuid().ToString(), HostId = settings.ID, HostName = "pve1", HostLabel = "pve1", HostType = HostType.Proxmox, HostOperatingSystem = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.Linux,
+                    VirtualMachineDbId = vm.ID, VirtualMachineSystemId = "100", VmName = "web01", ClusterId = settings.ClusterId, JobType = new JobType { OperationType = type },
+                    TriggerType = TriggerType.Manual, OperationTime = DateTime.Now, OperationParameters = (Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters.BaseOperationParameters)parameters, PreloadedConfig = config
+                };
+                var backup = manager.GetOperationControllerInstance(AgentJob(JobOperationType.Backup, new Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters.BackupParameters { RetentionPolicySettings = new Lannoto.Vmb.SharedContracts.Data.DataTransfer.Dedup.Operations.RetentionSettings() },
+                    new Lannoto.Vmb.SharedContracts.Data.Jobs.PreloadedConfig.BackupPreloadedConfig { HostMachine = settings, VirtualMachine = vm, PrimaryRepositoryPool = pool, SblStoreServiceDetails = store, LicenseDetails = new Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails() }));
+                Call(backup, "StartActiveTime");
+                Member(backup, "TemporaryFolderProvider", ((Lannoto.Contracts.Interfaces.IProviderFactory)Member(backup, "ProviderFactory")).GetIDisposableTempFolderProvider((Lannoto.Contracts.Interfaces.Logging.ILogProvider)Member(backup, "Logger")));
+                foreach (var step in new[] { "InitialiseParameters", "InitialiseBackup", "PreAllowedOperationCalls", "PreBackupOperations", "PlatformSpecificPreBackupCalls", "PrepareBackupData", "MainBackupOperations", "AdditionalOperations", "PostBackupOperations" })
+                    Call(backup, step);
+                var backupResult = Call(backup, "BuildOperationResult", Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult.Success, false);
+                foreach (var step in new[] { "PlatformSpecificReleaseOperations", "FinaliseBackupData", "FinaliseReplication", "PlatformSpecificFollowUpOperations", "FollowUpOperations", "FollowUpOperationsCdp" })
+                    Call(backup, step, step.StartsWith("Finalise") ? new[] { backupResult, null } : new[] { backupResult });
+
+                var seed = manager.GetOperationControllerInstance(AgentJob(JobOperationType.OffsiteBackup, new Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters.OffsiteCopyParameters { SeedToDisk = true, OffsiteLocationOverride = Folder("seed") },
+                    new Lannoto.Vmb.SharedContracts.Data.Jobs.PreloadedConfig.OffsiteCopyPreloadedConfig { HostMachine = settings, VirtualMachine = vm, PrimaryRepositoryPool = pool, StoreServiceDetails = store, EncryptionKey = "Seed-Key-1", SecondaryRepositoryPools = new System.Collections.Generic.List<BackupLocationPool>() }));
+                Call(seed, "StartActiveTime");
+                var temp = ((Lannoto.Contracts.Interfaces.IProviderFactory)Member(seed, "ProviderFactory")).GetIDisposableTempFolderProvider((Lannoto.Contracts.Interfaces.Logging.ILogProvider)Member(seed, "Logger"), "DataTransferTemp", "");
+                Member(seed, "temporaryFolderProvider", temp);
+                Member(seed, "sourceWorkingDirectory", System.IO.Directory.CreateDirectory(System.IO.Path.Combine(temp.FolderPath, "Source")).FullName);
+                Member(seed, "targetWorkingDirectory", System.IO.Directory.CreateDirectory(System.IO.Path.Combine(temp.FolderPath, "Target")).FullName);
+                foreach (var step in new[] { "InitialiseParameters", "InitialiseLocations", "PreOffsiteBackupOperations", "MainOffsiteBackupOperations", "PostOffsiteBackupOperations" })
+                    Call(seed, step);
+                Call(seed, "SaveBackupData", Call(seed, "BuildOperationResult", Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult.Success, false), null);
+                ((IDisposable)Member(seed, "secondaryTargetLogic")).Dispose();
+
+                // The SeededImport job as the UI service's seed/import enqueues it for the seed's realm.
+                var realmId = Guid.ParseExact(System.IO.Path.GetFileName(System.IO.Directory.GetDirectories(System.IO.Path.Combine(root, "seed", "VMB9")).Single(d => System.IO.File.Exists(System.IO.Path.Combine(d, "Realm.altj")))), "N");
+                var job = new Job
+                {
+                    ID = Guid.NewGuid().ToString(), VmName = "web01", VirtualMachineSystemId = "100", HostId = "host-pve", ClusterId = "cluster-pve",
+                    JobType = new JobType { OperationType = JobOperationType.SeededImport }, StoreAuthToken = Guid.NewGuid().ToString(), CustomerId = Guid.NewGuid().ToString(),
+                    OperationParameters = new Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters.OffsiteCopyParameters { TargetBackupLocation = Folder("account"), SeedBackupLocation = Folder("seed"), RealmId = realmId }
+                };
+                var controller = fixture.Factory.OperationControllerManager.GetOperationControllerInstance(fixture.Factory.DefaultLogger, job, true);
+                ((Lannoto.Services.OffsiteServer.Library.Controllers.BaseOperationController)controller).Start(false);
+
+                Assert.Equal(Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult.Success, job.OperationResult.JobResult);
+                // The VM's version is in the account's location, under the customer's entity.
+                Assert.Single(System.IO.Directory.GetFiles(System.IO.Path.Combine(root, "account", "VMB9"), "LastSuccessful*.altj", System.IO.SearchOption.AllDirectories),
+                    f => f.Contains(job.CustomerId + "_cluster-pve_100"));
+            }
+        }
+
+        private static object Member(object target, string name, object value = null)
+        {
+            const System.Reflection.BindingFlags Any = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly;
+            for (var type = target.GetType(); type != null; type = type.BaseType)
+            {
+                if (type.GetField(name, Any) is System.Reflection.FieldInfo field) { if (value != null) field.SetValue(target, value); return field.GetValue(target); }
+                if (type.GetProperty(name, Any) is System.Reflection.PropertyInfo property) { if (value != null) property.SetValue(target, value); return property.GetValue(target); }
+            }
+            throw new MissingMemberException(target.GetType().Name, name);
+        }
+
+        private static object Call(object target, string name, params object[] args)
+        {
+            for (var type = target.GetType(); type != null; type = type.BaseType)
+            {
+                var method = type.GetMethod(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly);
+                if (method != null)
+                {
+                    try { return method.Invoke(target, args); }
+                    catch (System.Reflection.TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+                }
+            }
+            throw new MissingMethodException(target.GetType().Name, name);
         }
 
         [Fact]
@@ -192,6 +317,29 @@ namespace OffsiteServer.Tests
         }
 
         [Fact]
+        public void RetentionJobRunsOnAnAccountsFolderLocation()
+        {
+            var username = "retention" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var folder = CreateAccount(username, "Passw0rd!");
+            BackupLocation location;
+            using (var uow = fixture.Factory.ConfigProvider.GetConfigUow(true))
+            {
+                location = uow.UserAccountLocations.GetBackupLocation(uow.UserAccounts.GetByUsername(username).ID);
+            }
+
+            // The worker schedules the active accounts' locations; a priority run (as after the free
+            // space wizard) starts its cleanup job at once, which lists the location's realms in the store.
+            new JobWorkerRetention(fixture.Factory).StartPriorityRetentionCleanup(location);
+
+            var listed = System.IO.Path.Combine(folder, "TestConnection", "VMB9");
+            for (var i = 0; i < 120 && !System.IO.Directory.Exists(listed); i++)
+            {
+                System.Threading.Thread.Sleep(500);
+            }
+            Assert.True(System.IO.Directory.Exists(listed));
+        }
+
+        [Fact]
         public void CentralConsoleLinkIsNeverEstablished()
         {
             var cmc = fixture.Factory.AosCmcManager;
@@ -235,7 +383,7 @@ namespace OffsiteServer.Tests
         }
 
         // An account with a folder location, as the UI service creates one.
-        private void CreateAccount(string username, string password)
+        private string CreateAccount(string username, string password)
         {
             var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "OffsiteServer.Tests", username);
             System.IO.Directory.CreateDirectory(folder);
@@ -244,8 +392,9 @@ namespace OffsiteServer.Tests
             helper.CreateAccount(new AccountBrief
             {
                 Username = username, Password = password, DisplayName = "Customer",
-                BackupLocation = new BackupLocationBrief { Id = Guid.NewGuid().ToString(), LocationType = Enums.LocationType.Local, Directory = folder, DeviceId = drive.DeviceId }
+                BackupLocation = new BackupLocationBrief { Id = Guid.NewGuid().ToString(), LocationType = Enums.LocationType.Local, Directory = folder, DeviceId = drive.DeviceId, VolumeSerialNumber = drive.VolumeSerialNumber }
             });
+            return folder;
         }
 
         // Mono's WCF leaves transaction scopes on the threads that open hosts and call services,

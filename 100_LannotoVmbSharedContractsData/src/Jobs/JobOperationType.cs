@@ -118,8 +118,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Jobs
         DeactivatedAzureTest = 53,
         [EnumMember]
         FailoverGeneralChecks = 54,
-        [EnumMember]
-        RemoteBackup = 55,
+        // The secondary target logic's (254) name for the offsite copy, whose target it writes as a seed.
+        RemoteBackup = OffsiteBackup,
         [EnumMember]
         ReplicateFromPrimary = 56,
         [EnumMember]

@@ -256,7 +256,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                 join.AddSubJoinClause(Helpers.Schema.UserAccountLocations.TableName,
                     Helpers.Schema.UserAccountLocations.ReplicationBackupLocationId.Name,
                     Contracts.Data.Database.Enums.Comparison.Equals, Helpers.Schema.BackupLocation.TableName,
-                    Helpers.Schema.BackupLocation.BackupLocationId.Name);
+                    Helpers.Schema.BackupLocation.BackupLocationId.Name, Contracts.Data.Database.Enums.ComparisonMode.SqliteDefault, false);
                 queryBuilder.AddJoin(join);
                 queryBuilder.AddJoin(Contracts.Data.Database.Enums.JoinType.LeftJoin, Helpers.Schema.UserAccount.TableName,
                     Helpers.Schema.UserAccount.UserAccountId.Name, Contracts.Data.Database.Enums.Comparison.Equals,

@@ -1,5 +1,6 @@
 using System;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Security;
 using Lannoto.Base.Security;
@@ -83,6 +84,9 @@ namespace Lannoto.Providers.OffsiteServer.Client.ClientFactories
             {
                 netTcpBindnig.Security.Mode = SecurityMode.None;
                 tcpFactory.Endpoint.Behaviors.Add(new UserNameHeaderBehavior());
+                // Mono's net.tcp always adds a transaction flow element, whose factory leaves a completed
+                // TransactionScope on the calling thread (as in 167's client); nothing flows transactions.
+                var custom = new CustomBinding(netTcpBindnig); custom.Elements.Remove<TransactionFlowBindingElement>(); tcpFactory.Endpoint.Binding = custom;
             }
 
             //client certificate, so service can validate caller

@@ -25,7 +25,7 @@ namespace Lannoto.Providers.Deduplication.Contracts
 
         /// <summary>
         /// The source size is read from the file when none is given (negative). Without change
-        /// ranges the type is Unsupported. Change ranges without a previous timestamp are rejected
+        /// ranges the type is None. Change ranges without a previous timestamp are rejected
         /// unless they are active areas, because a first backup has nothing to diff against.
         /// </summary>
         internal ExtendedStoreSourceDescriptor(
@@ -40,7 +40,7 @@ namespace Lannoto.Providers.Deduplication.Contracts
             : base(
                 originalPath ?? sourcePath,
                 sourceSize >= 0 ? sourceSize : new FileInfo(sourcePath).Length,
-                changeRanges == null ? ChangeRangeTypes.Unsupported :
+                changeRanges == null ? ChangeRangeTypes.None :
                     activeAreas ? ChangeRangeTypes.ActiveAreas : ChangeRangeTypes.Full,
                 changeRanges,
                 sourcePath

@@ -41,7 +41,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
                 block.SharedBlock.AddPiggyBackedBlock_NotThreadSafe(block);
             }
             // Put it in the database (either as regular or incomplete block)
-            else if (!block.IsBlank && block.SharedBlock.ActiveState == Lannoto.Common.DataTransfer.Core.BlockShared.ActionStatus.PendingTransfer)
+            else if (!block.IsBlank && block.NeedsTreatment)
             {
                 this.sessionSecondaryContext.InsertIntoIncompleteBlocksDb(block);
                 block.SharedBlock.SavedToDb = true;

@@ -618,6 +618,7 @@ public class SecondaryBackup : Operation
             switch (args.Operation)
             {
                 case ProgressEventArgs.OperationType.Backup:
+                case ProgressEventArgs.OperationType.Primary:
                     // When the server sends the completed signal for sending
                     // blocks, this channel should be signalled that there
                     // are no more blocks coming.
@@ -639,6 +640,7 @@ public class SecondaryBackup : Operation
                     break;
 
                 case ProgressEventArgs.OperationType.BackupFinish:
+                case ProgressEventArgs.OperationType.All:
                     if (args.IsOperationComplete)
                     {
                         Tracer.Info("Signaling backup complete", this);
@@ -657,6 +659,8 @@ public class SecondaryBackup : Operation
                 case ProgressEventArgs.OperationType.Validate:
                 case ProgressEventArgs.OperationType.BackupWrite:
                 case ProgressEventArgs.OperationType.CentralizedBackup:
+                case ProgressEventArgs.OperationType.Reader:
+                case ProgressEventArgs.OperationType.Retention:
                     if (!isSoftAbort)
                     {
                         this.FireProgressEvent();

@@ -23,6 +23,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
             location.TargetLocation = Store.Contracts.Partition.TargetLocations.SecondaryLocal;
             partialTargetRealmSelector.Partition = location;
 
+            offsiteCopyParameters.LatestBackupHistory = latestBackupHistoryEntry;
             secondaryTargetLogic = new SecondaryTargetLogicProvider(
                 TargetBackupLocation,
                 Job,
@@ -92,7 +93,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                 Tracer.Info("Uploading to the local secondary target", this, "LocalOffsite");
                 if (UploadVm(backupDescriptor, secondaryBackup, targetBackupProvider, abortableSession))
                 {
-                    updatedBackupHistoryEntry = secondaryTargetLogic.UpdateBackupHistory();
+                    updatedBackupHistoryEntry = secondaryTargetLogic.UpdateBackupHistory(targetBackupProvider.StatsAllFiles.Values);
                 }
             }
             finally

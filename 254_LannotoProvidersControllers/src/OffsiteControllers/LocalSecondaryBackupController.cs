@@ -507,6 +507,8 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
 
             partialTargetRealmSelector = new RealmSelector()
             {
+                InstallationId = targetInstallationId,
+                EntityType = minMax.EntityType,
                 Compression = minMax.Compression,
                 EncryptionAlgo = encKeyTargetBackupLocation.AlgorithmId,
                 KeyCheckValue = encKeyTargetBackupLocation.GenerateKeyCheckValue(),
@@ -791,7 +793,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
             Tracer.Info("BackupDescriptor", backupDescriptor, this, "MainOffsiteBackupOperations");
 
             var entityOpenSession = SecondaryControllerHelpers.CreateEntitySession(Job, backupDescriptor.EncKey.ToCommon(), sblSourceBackupLocation, realmId, inception, offsiteCopyPreloadedConfig.StoreServiceDetails.Address,
-                SessionType.Local, cancellationTokenSource.Token, null);
+                SessionType.Restore, cancellationTokenSource.Token, null);
 
             using (entityOpenSession)
             {

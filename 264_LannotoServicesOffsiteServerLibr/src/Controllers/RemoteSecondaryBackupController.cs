@@ -27,6 +27,7 @@ using Lannoto.Contracts.Data.BackupData;
 using Lannoto.Contracts.Data.DataTransfer;
 using Lannoto.Contracts.Data.Logging;
 using Lannoto.Contracts.Data.Messages;
+using Lannoto.Contracts.Helpers;
 using Lannoto.Contracts.Interfaces.Controllers;
 using Lannoto.Contracts.Interfaces.Controllers.Helpers;
 using Lannoto.Contracts.Interfaces.EventHandling;
@@ -524,6 +525,17 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
             Tracer.Info("Saving retention policy");
 
             var retentionSettings = offsiteCopyParameters.RetentionPolicySettings;
+            if (retentionSettings == null)
+            {
+                // The agent sets its entity's retention with its own call (UpsertEntityRetentionPolicies);
+                // that stored policy stands, found by the entity's retention key as the retention jobs read it.
+                using (var configUow = ProviderFactory.ConfigProvider.GetConfigUow(true))
+                {
+                    var stored = configUow.EntityRetentionPolicies.Get().First(p => RetentionHelper.GetRetentionKey(p.Entity) == RetentionHelper.GetRetentionKey(Job.Entity));
+                    offsiteCopyParameters.RetentionPolicySettings = new RetentionSettings { BackupDaysToKeep = stored.RetentionDays, Archive = new Archive() };
+                }
+                return;
+            }
             if (retentionSettings.Archive.ArchiveType != ArchiveType.NoArchive)
             {
                 throw new NotSupportedException(nameof(retentionSettings.Archive.ArchiveType));
@@ -1367,7 +1379,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
                         null);
 
                     var backupOperationDescriptor = new BackupOperationDescriptor(
-                        CdpBackupType.SinglePass,
+                        secondaryTargetLogic.BackupDescriptor.CdpBackupType,
                         secondaryTargetLogic.VersionTimestamp,
                         offsiteCopyParameters.DedupEnabled.GetValueOrDefault(),
                         true,

@@ -682,11 +682,11 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
                     Logger,
                     JobOperationType.VMOffsiteBackup)
                 {
-                    CdpBackupType = CdpBackupType.Sync
+                    CdpBackupType = CdpBackupType.Milestone
                 };
 
             var backupOperationDescriptor = new BackupOperationDescriptor(
-                CdpBackupType.Sync,
+                CdpBackupType.Milestone,
                 backupDescriptor.BackupTimestamp,
                 _seedImportParameters.DedupEnabled.Value,
                 true,
@@ -714,7 +714,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
                 _seedImportParameters.RealmId,
                 _sourceEntity,
                 "VMB9",
-                SessionType.Read,
+                SessionType.Restore,
                 _secondaryTargetLogic.BackupDescriptor.EncKey.ToCommon(),
                 false,
                 true,

@@ -625,7 +625,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers
                 var status = jobInfoItem.OperationController.GetOperationStatus();
                 jobInfoItem.Dispose();
 
-                if (status != Vmb.SharedContracts.Data.Controllers.OperationControllerStatus.Completed)
+                if (status != Vmb.SharedContracts.Data.Controllers.OperationControllerStatus.Ready)
                 {
                     var errorMessages = new List<ErrorMessage>();
                     if (controllerErrors != null && controllerErrors.Count > 0)

@@ -38,6 +38,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers
                     return new ReverseSeedExportController(job, providerFactory, logProvider);
 
                 case JobOperationType.RemoteRetentionCleanup:
+                case JobOperationType.ScheduledRetentionCleanup:
                     return new RemoteRetentionCleanupController(job, providerFactory, logProvider);
 
                 case JobOperationType.RemoteSecondaryReplicationSeedImport:

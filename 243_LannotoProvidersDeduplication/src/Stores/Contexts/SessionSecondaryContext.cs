@@ -625,11 +625,11 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
             where T : Database
         {
             // The database is created only when the file is missing. T must have a public
-            // constructor taking the path, because Activator calls it reflectively.
+            // constructor taking the path and a logger, because Activator calls it reflectively.
             if (!File.Exists(dbPath))
             {
                 var type = typeof(T);
-                using (var db = (Database)Activator.CreateInstance(type, dbPath))
+                using (var db = (Database)Activator.CreateInstance(type, dbPath, Lannoto.Contracts.Interfaces.Logging.BlankLogProvider.Instance))
                 {
                     db.Open(FileMode.OpenOrCreate);
                 }

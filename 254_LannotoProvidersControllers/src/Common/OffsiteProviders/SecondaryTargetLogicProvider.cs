@@ -312,9 +312,7 @@ namespace Lannoto.Providers.Controllers.Common.OffsiteProviders
 
         private LocationOperationDescriptor GetLocationOperationDescriptor()
         {
-            // The descriptor carries SessionType.Restore even though it is used for the backup
-            // flow.
-            return new LocationOperationDescriptor(Guid.Parse(job.ID), job.StoreAuthToken, job.OperationTimeUtc, SessionType.Restore,
+            return new LocationOperationDescriptor(Guid.Parse(job.ID), job.StoreAuthToken, job.OperationTimeUtc, SessionType.BackupLocationManagement,
                BackupLocationMapper.ToSblBackupLocation(targetBackupLocation), "VMB9", encryptionKey, false, false, storeServiceDetails.Address);
         }
        
@@ -365,7 +363,7 @@ namespace Lannoto.Providers.Controllers.Common.OffsiteProviders
             // 1.
             BackupDescriptor = new BackupDescriptor(targetBackupLocation, RealmId, EntityHistoryManager.VersionTimestamp, entity, TargetWorkingDirectory, encryptionKey.ToDedup(), logger, JobOperationType.Backup)
             {
-                CdpBackupType = CdpBackupType.Normal
+                CdpBackupType = CdpBackupType.Milestone
             };
             Tracer.Info("Backup Descriptor", BackupDescriptor, this, nameof(SelectRealm));
         }

@@ -102,6 +102,8 @@ namespace Lannoto.Providers.Controllers.Common.SecondaryOperationHelpers
             {
                 case SessionType.UploadBackup:
                 case SessionType.DownloadBackup:
+                case SessionType.Backup:
+                case SessionType.Restore:
                     return false;
                 case SessionType.VaultBackup:
                     return true;

@@ -1502,7 +1502,7 @@ namespace Lannoto.Services.OffsiteServer.Library.ServicesImplementation.UiRemote
                 if (!VerifySessionToken())
                     return ResponseMapper.MapFail(ServiceReturnResult.PrivilegeEscalationError);
 
-                var vmsOnTemporaryDevice = providerFactory.CreateSeedRestoreLocator().GetRestoreDetails(BackupLocationMapper.MapLocation(seedLocationBrief), Lannoto.Store.Contracts.EntityIdentifier.EntityTypes.VirtualMachineReplica, null, System.Threading.CancellationToken.None);
+                var vmsOnTemporaryDevice = providerFactory.CreateSeedRestoreLocator().GetRestoreDetails(BackupLocationMapper.MapLocation(seedLocationBrief), Lannoto.Store.Contracts.EntityIdentifier.EntityTypes.VirtualMachine, null, System.Threading.CancellationToken.None);
 
                 var seeds = SeedMapper.ToVirtualMachineSeedImportDetailsBrief(vmsOnTemporaryDevice.Cast<VirtualMachineRestoreDetails>().ToList());
 
