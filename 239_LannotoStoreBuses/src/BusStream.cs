@@ -64,13 +64,6 @@ namespace Lannoto.Store.Buses
         public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
         public override void SetLength(long value) => throw new NotSupportedException();
 
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing)
-                channel.Dispose();
-            base.Dispose(disposing);
-        }
-
         private sealed class Channel : Bus
         {
             private readonly int maxPayloadLength;

@@ -1534,7 +1534,7 @@ namespace Lannoto.Services.OffsiteServer.Library.ServicesImplementation.UiRemote
                     backupLocation = configUow.UserAccountLocations.GetBackupLocation(customerId);
                 }
 
-                var vms = providerFactory.CreateRestoreLocator(customerId, true).GetRestoreDetails(backupLocation, Lannoto.Store.Contracts.EntityIdentifier.EntityTypes.VirtualMachineReplica, null, System.Threading.CancellationToken.None);
+                var vms = providerFactory.CreateRestoreLocator(customerId, true).GetRestoreDetails(backupLocation, Lannoto.Store.Contracts.EntityIdentifier.EntityTypes.VirtualMachine, null, System.Threading.CancellationToken.None);
                 var vmsBrief = SeedMapper.ToVirtualMachineReverseSeedDetailsBrief(vms.Cast<VirtualMachineRestoreDetails>().ToList(), backupLocation);
 
                 return ResponseMapper.MapSuccess(serializer.Serialize(vmsBrief));
