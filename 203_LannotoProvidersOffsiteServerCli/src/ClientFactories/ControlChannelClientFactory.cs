@@ -86,7 +86,9 @@ namespace Lannoto.Providers.OffsiteServer.Client.ClientFactories
                 tcpFactory.Endpoint.Behaviors.Add(new UserNameHeaderBehavior());
                 // Mono's net.tcp always adds a transaction flow element, whose factory leaves a completed
                 // TransactionScope on the calling thread (as in 167's client); nothing flows transactions.
-                var custom = new CustomBinding(netTcpBindnig); custom.Elements.Remove<TransactionFlowBindingElement>(); tcpFactory.Endpoint.Binding = custom;
+                var custom = new CustomBinding(netTcpBindnig);
+                custom.Elements.Remove<TransactionFlowBindingElement>();
+                tcpFactory.Endpoint.Binding = custom;
             }
 
             //client certificate, so service can validate caller
