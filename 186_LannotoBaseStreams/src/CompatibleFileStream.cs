@@ -1,6 +1,7 @@
 using System.IO;
 using Lannoto.Base.IO;
 using Lannoto.Contracts.Interfaces.Logging;
+using Microsoft.Win32.SafeHandles;
 
 namespace Lannoto.Base.Streams
 {
@@ -23,9 +24,28 @@ namespace Lannoto.Base.Streams
     }
 
     public CompatibleFileStream(string path, FileMode mode, FileAccess access, FileShare share, FileOp.FileAttrib attributes, ILogProvider logger = null)
-      : base(FileOp.Open(path, mode, access, share, attributes), access, DefaultBufferSize)
+      : this(FileOp.OpenStream(path, mode, access, share, attributes), access)
     {
       logger?.Trace(GetType().Name, $"Opened {path} [{mode}, {access}, share {share}]");
+    }
+
+    private readonly FileStream opened;
+
+    private CompatibleFileStream(FileStream opened, FileAccess access)
+      : base(new SafeFileHandle(opened.SafeFileHandle.DangerousGetHandle(), false), access, DefaultBufferSize)
+    {
+      this.opened = opened;
+    }
+
+    // Mono's FileStream leaves open a handle it was given, so the stream that opened the file
+    // closes it here (and releases its sharing); this stream only borrows the handle.
+    protected override void Dispose(bool disposing)
+    {
+      base.Dispose(disposing);
+      if (disposing)
+      {
+        opened.Dispose();
+      }
     }
   }
 }

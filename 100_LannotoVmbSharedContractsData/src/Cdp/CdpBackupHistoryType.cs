@@ -19,14 +19,6 @@ namespace Lannoto.Vmb.SharedContracts.Data.Cdp
         [EnumMember]
         Manual,
         [EnumMember]
-        LastMilestone,
-        [EnumMember]
-        WriteFilter,
-        [EnumMember]
-        WriteFilterMilestone,
-        [EnumMember]
-        Interim,
-        [EnumMember]
         Interims,
         [EnumMember]
         Milestone,
@@ -38,14 +30,6 @@ namespace Lannoto.Vmb.SharedContracts.Data.Cdp
         Immediate,
         [EnumMember]
         StartMilestone,
-        [EnumMember]
-        BackupCycleEnded,
-        [EnumMember]
-        UserInterim,
-        [EnumMember]
-        UserContinuousInterim,
-        [EnumMember]
-        UserContinuousManual,
         [EnumMember]
         MilestoneSendToCloud,
         [EnumMember]
@@ -87,5 +71,9 @@ namespace Lannoto.Vmb.SharedContracts.Data.Cdp
         [EnumMember] ConsolidatedHistoryBackup = 36,
         [EnumMember] HistoryBackup = 37,
         [EnumMember] PointInTimeConsolidatedHistoryBackup = 38,
+        // Other names of this version's kinds, which the retention policies and milestone
+        // providers (243, 254) read: the same values, not kinds of their own.
+        LastMilestone = CdpMilestone, WriteFilter = Scheduled, WriteFilterMilestone = Manual, Interim = CdpInterim,
+        BackupCycleEnded = CdpMilestone, UserInterim = CdpInterim, UserContinuousInterim = Scheduled, UserContinuousManual = Manual,
     }
 }

@@ -115,7 +115,11 @@ namespace Lannoto.Store.Foundation.Contracts.FileDetails
         MetadataProvider = Lifespan,
         EntityLifespan = Lifespan,
         LIFESPAN = Lifespan,
+        // The entity's block index that the inline retention reads (a lifespan database).
+        BlockIndex = Lifespan,
         SoloLinkForEntity = LinkSolo,
+        // An entity's per-version file in a data folder, as the inline retention names it.
+        Version = LinkSolo,
         IntegrityLog = IntegrityCheck,
         IntegrityFile = IntegrityCheck,
         EntityCustom = CustomFile,
@@ -150,11 +154,9 @@ namespace Lannoto.Store.Foundation.Contracts.FileDetails
         MergedRdf = LinkMerged,
         [EnumMember] LinkMerging = 102,
         [EnumMember] VersionInfo = 103,
-        Version = VersionInfo,
         [EnumMember] PPFInfo = 104,
         [EnumMember] ChainRdf = 105,
         [EnumMember] Index = 106,
-        BlockIndex = Index,
         [EnumMember] RemovedIndex = 107,
         // A version's mapping file (Map_M_ milestone, Map_I_ interim) and the entity's details
         // file (named after the entity in its E folder), as the realm info and sessions name them.
@@ -165,11 +167,12 @@ namespace Lannoto.Store.Foundation.Contracts.FileDetails
         [EnumMember] EntityVersion = 110,
         Entity = EntityDetails,
         EntityMarker = EntityDetails,
-        [EnumMember] BackupDescriptor = 112,
         [EnumMember] BackupVolumeCatalog = 113,
         [EnumMember] OEMConfigFile = 114,
         // The entity's config file that backup sessions save by cfg id and restores read back.
         ConfigFile = VmConfig,
+        // The same config file as the store deletes it with a version and uploads it as the client gives it.
+        BackupDescriptor = VmConfig,
         [EnumMember] CloudPayloadFooter = 115,
         [EnumMember] InterimChunk = 116,
         [EnumMember] PendingInterims = 117,

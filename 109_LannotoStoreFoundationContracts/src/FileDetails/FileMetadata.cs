@@ -228,7 +228,9 @@ namespace Lannoto.Store.Foundation.Contracts.FileDetails
                 properties[reader.ReadString()] = reader.ReadString();
             }
 
-            return EntityIdentifier.CreateFromProperties(properties);
+            var entity = EntityIdentifier.CreateFromProperties(properties);
+            entity.SetProperties(properties);
+            return entity;
         }
     }
 }

@@ -65,7 +65,9 @@ namespace Lannoto.Providers.Proxmox.Opera
                 throw new ProxmoxException(ProxmoxException.Codes.VmMovedToAnotherNode);
             }
 
-            _backupVersionTimeUtc = DateTime.UtcNow;
+            // The store names version files to the second, so the version is taken to the second.
+            var now = DateTime.UtcNow;
+            _backupVersionTimeUtc = now.AddTicks(-(now.Ticks % TimeSpan.TicksPerSecond));
         }
     }
 }

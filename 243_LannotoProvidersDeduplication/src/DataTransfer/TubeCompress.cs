@@ -66,6 +66,9 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
             this.memStreamPool.ReleaseItem(ms);
           }
           break;
+        case CompressionAlgorithm.None:
+          // Left as it is (the config files of a secondary copy are only encrypted).
+          break;
         default:
           throw new System.NotSupportedException("Unsupported compression algorithm: " + this.algorithm);
       }

@@ -83,8 +83,10 @@ namespace Lannoto.Providers.Deduplication.Providers
             }
 
             // GFS builds on cutoff: the hourly and daily windows are kept in both modes, and GFS
-            // adds weekly, monthly and yearly versions on top.
-            if (_policySettings.Archive.ArchiveType == ArchiveType.Cutoff ||
+            // adds weekly, monthly and yearly versions on top. No archive (None, as the secondary and
+            // stale-entity retention settings carry it) keeps the same windows as cutoff.
+            if (_policySettings.Archive.ArchiveType == ArchiveType.None ||
+                _policySettings.Archive.ArchiveType == ArchiveType.Cutoff ||
                 _policySettings.Archive.ArchiveType == ArchiveType.GFS)
             {
                 Tracer.Info($"Performing cutoff policy, archive type: {_policySettings.Archive.ArchiveType}", this, "ApplyPolicy");

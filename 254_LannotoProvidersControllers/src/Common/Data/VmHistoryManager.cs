@@ -531,6 +531,8 @@ namespace Lannoto.Providers.Controllers.Common.Data
                 if (returnResult != null)
                 {
                     this.newBackupHistoryEntry.BackupResult = returnResult.JobResult;
+                    // The ended copy takes the kind of the version it copied in place of InProgress.
+                    this.newBackupHistoryEntry.CdpBackupHistoryType = this.sourceBackupHistoryEntry.CdpBackupHistoryType;
                     this.newBackupHistoryEntry.ActiveDuration = TimeSpan.FromSeconds(returnResult.ActiveDuration);
                     this.newBackupHistoryEntry.TotalDuration = TimeSpan.FromSeconds(returnResult.TotalDuration);
                     // A missing end time is stored as the minimum UTC value rather than null.
