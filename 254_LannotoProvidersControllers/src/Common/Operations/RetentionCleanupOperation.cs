@@ -108,7 +108,7 @@ namespace Lannoto.Providers.Controllers.Common.Operations
                 : null;
 
             var locationOperationDescriptor = new LocationOperationDescriptor(_jobId, _job.StoreAuthToken,
-                _job.OperationTimeUtc, SessionType.ForgetBackup, _sblBackupLocation, _rootFolderName,
+                _job.OperationTimeUtc, SessionType.BackupLocationManagement, _sblBackupLocation, _rootFolderName,
                 encryptionKey, allowSignatureVerificationBypass: false,
                 storeServiceIpOverride: _storeServiceDetails.Address);
 
