@@ -38,10 +38,13 @@ namespace Lannoto.Store.Ground.Providers.SFS
             switch (sfsParams.Reason)
             {
                 case ResetBackupReason.DeleteRoot:
+                // The retention cleanup's check of the location (no realm) and of each realm.
+                case ResetBackupReason.VasRemoteSFS:
                     CheckRootSFS(sfsParams);
                     break;
 
                 case ResetBackupReason.DeleteRealm:
+                case ResetBackupReason.SuspectedTimeJump:
                     CheckRealmSFS(sfsParams);
                     break;
 
