@@ -27,7 +27,6 @@ namespace Lannoto.Store.Contracts
 		DownloadBackup,
 		VaultBackup,
 		DeleteShortTerm,
-		ForgetBackup,
 		ConnectRealm,
 		Local,
 		StaleBackup,
