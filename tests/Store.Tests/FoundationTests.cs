@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using Lannoto.Common.DataTransfer.Core;
 using Lannoto.Store.Contracts;
+using Lannoto.Store.Contracts.Blocks;
 using Lannoto.Store.Databases;
 using Lannoto.Store.Foundation.Contracts;
 using Lannoto.Store.Foundation.Contracts.FileDetails;
@@ -35,6 +37,23 @@ namespace Store.Tests
                 var file = Assert.Single(db.GetSourceFiles());
                 Assert.Equal("disk0.vhdx", file.Filename);
                 Assert.Equal(4096, file.Size);
+            }
+        }
+
+        [Fact]
+        public void RetentionPurgeRemovesAndReturnsTheBlocksNoEntityReferences()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "linkmaster-" + Guid.NewGuid() + ".db");
+            byte[] checksum = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
+            var block = new BlockShared { PlaintextChecksum = checksum, Location = new PPFBlockLocation(1, checksum, new ImmutableBlockAddress("v1")) };
+            using (var db = new LinkMaster(path))
+            {
+                db.Open(FileMode.CreateNew);
+                db.PPFId = 1;
+                db.InsertUnlinkedBlocks(new[] { block });
+
+                Assert.Equal(checksum, Assert.Single(db.RemoveUnreferencedBlocks(null).ToList()).PlaintextChecksum);
+                Assert.Equal(0, db.GetNumberOfBlocks());
             }
         }
 
