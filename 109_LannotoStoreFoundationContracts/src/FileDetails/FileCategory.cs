@@ -101,7 +101,7 @@ namespace Lannoto.Store.Foundation.Contracts.FileDetails
         LegacyBlacklistDatabase = LegacyBlackBlockListDb,
         LegacyBlacklistDbFile = LegacyBlackBlockListDb,
         BLDB = BlackBlockListDb,
-        BlackList = BlackBlockListDb,
+        BlackList = LegacyBlackBlockListDb,
         BlacklistDatabase = BlackBlockListDb,
         BlacklistDb = BlackBlockListDb,
         BlacklistDbFile = BlackBlockListDb,

@@ -19,6 +19,7 @@ using Lannoto.Store.Foundation.Providers.Common.BRR;
 using Lannoto.Store.Foundation.Providers.Common.DedupRebuild;
 using Lannoto.Store.Foundation.Providers.Common.DeleteEntity;
 using Lannoto.Store.Foundation.Providers.Common.Extensions;
+using Lannoto.Store.Foundation.Providers.Common.FileCleanup;
 using Lannoto.Store.Foundation.Providers.Common.Info;
 using Lannoto.Store.Foundation.Providers.Common.Integrity;
 using Lannoto.Store.Foundation.Providers.Common.IO;
@@ -89,7 +90,9 @@ namespace Lannoto.Store.Foundation.Providers.Common.IOC
                         return k => k.ReleaseComponent(basket);
                     }),
                 Component.For<ISmartStreamFactory>().ImplementedBy<SmartStreamFactory>().LifestyleScoped(),
-                Component.For<IDeleteEntityProvider>().ImplementedBy<DeleteEntityProvider>().LifestyleScoped(),
+                Component.For<IDeleteEntityProvider>().ImplementedBy<DeleteEntityProvider>().LifestyleScoped()
+                    .DynamicParameters(AddSessionContext),
+                Component.For<IRealmCleanupProvider>().ImplementedBy<RealmCleanupProvider>().LifestyleScoped(),
                 Component.For<IInstallationManager>().ImplementedBy<InstallationManager>().LifestyleScoped(),
                 Component.For<IBackupHistoryProvider>().ImplementedBy<NaiveBackupHistoryProvider>().LifestyleScoped(),
                 Component.For<IObjectLifetimeProvider>().ImplementedBy<DefaultObjectLifetimeProvider>().LifestyleScoped(),

@@ -319,8 +319,9 @@ namespace Lannoto.Store.Foundation.Providers.Common.Info
 
         public IEnumerable<FileMetadata> ListEntityFiles(EntityIdentifier entity)
         {
-            var metadata = new FileMetadata(FileCategory.Entity, new EntityPayload(entity));
-            // The listing groups objects and is recursive over the entity's whole directory.
+            // The entity's own folder (FileCategory.Entity names the folder of all entities' details
+            // files). The listing groups objects and is recursive over the entity's whole directory.
+            var metadata = new FileMetadata(FileCategory.Lifespan, new EntityPayload(entity));
             var path = GetDirectory(metadata);
 
             return _backupLocationManager.ListObjectInfoGroups(path, listRecursively: true)

@@ -50,6 +50,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Locking
                 case SessionType.SlimMilestone:
                 case SessionType.Retention:
                 case SessionType.Maintenance:
+                case SessionType.DeleteEntity:
                 case SessionType.Restore:
                     // Realm session types must carry a RealmSessionOperationDescriptor, or this
                     // cast throws.

@@ -358,7 +358,7 @@ namespace Lannoto.Providers.Controllers.Common.Operations
             Tracer.Info($"Performing retention cleanup on realm {realmDetails.RealmId}");
             var warnIcon = false;
             var instanceDescriptor = new MaintenanceSessionOperationDescriptor(_jobId, _job.StoreAuthToken,
-                _job.OperationTimeUtc, _sblBackupLocation, realmDetails.RealmId, EntityIdentifier.EntityTypes.Unknown,
+                _job.OperationTimeUtc, _sblBackupLocation, realmDetails.RealmId, realmDetails.EntityType,
                 _retentionCleanupParameters.RootFolderName,
                 GetEncryptionKey(realmDetails.KeyCheckValue),
                 allowSignatureVerificationBypass: false,
