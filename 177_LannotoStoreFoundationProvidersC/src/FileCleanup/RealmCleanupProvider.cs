@@ -1,7 +1,5 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
-using Lannoto.Common.Tracing;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.OptionSupport;
 using Lannoto.Store.Foundation.Contracts;
@@ -23,14 +21,17 @@ namespace Lannoto.Store.Foundation.Providers.Common.FileCleanup
         private readonly IRealmInfoProvider _realmInfoProvider;
         private readonly IRetentionCleanupOptions _retentionCleanupOptions;
         private readonly IObjectRetentionPolicy _objectRetentionPolicy;
+        private readonly IBackupOptions _backupOptions;
 
         public RealmCleanupProvider(IStore store, IRealmInfoProvider realmInfoProvider,
-            IRetentionCleanupOptions retentionCleanupOptions, IObjectRetentionPolicy objectRetentionPolicy)
+            IRetentionCleanupOptions retentionCleanupOptions, IObjectRetentionPolicy objectRetentionPolicy,
+            IBackupOptions backupOptions)
         {
             _store = store;
             _realmInfoProvider = realmInfoProvider;
             _retentionCleanupOptions = retentionCleanupOptions;
             _objectRetentionPolicy = objectRetentionPolicy;
+            _backupOptions = backupOptions;
         }
 
         public void CleanupFiles()
@@ -80,24 +81,12 @@ namespace Lannoto.Store.Foundation.Providers.Common.FileCleanup
         }
 
         /// <summary>
-        /// A file that fails is traced and makes the result false; the others are still deleted.
+        /// Every store of a location is a BaseStore, whose DeleteFiles goes on past a file that
+        /// fails and reports false.
         /// </summary>
-        private bool DeleteFiles(IEnumerable<FileMetadata> files)
+        private bool DeleteFiles(IList<FileMetadata> files)
         {
-            bool result = true;
-            foreach (var file in files)
-            {
-                try
-                {
-                    result &= _store.DeleteFile(file);
-                }
-                catch (Exception ex)
-                {
-                    Tracer.Warn($"Failed to delete {file.Category} file", ex, this);
-                    result = false;
-                }
-            }
-            return result;
+            return ((BaseStore)_store).DeleteFiles(files, _backupOptions.FileLockShortTimeout);
         }
     }
 }
