@@ -26,9 +26,6 @@ namespace Lannoto.Store.Contracts
             EndPointMachine,
             // Realm-level sessions that belong to no single entity.
             Unknown,
-            // Appended for the offsite server library (264), which names them.
-            Drive = 4,
-            VirtualMachineReplica = 5,
             // Appended for the job handler (281): every entity type of a realm (value chosen in
             // this build).
             All = 255,

@@ -24,11 +24,11 @@ namespace Lannoto.Services.OffsiteServer.Library.Factories
         }
 
         /// <summary>
-        /// Any entity type other than Drive throws NotSupportedException.
+        /// Any entity type other than PhysicalMachine (the drive backups) throws NotSupportedException.
         /// </summary>
         public ICustomFileEntryManager GetCustomFileEntryManager(EntityIdentifier entity, string tempFolder)
         {
-            if(entity.EntityType == EntityIdentifier.EntityTypes.Drive)
+            if(entity.EntityType == EntityIdentifier.EntityTypes.PhysicalMachine)
             {
 
                 // Each drive's custom entries are stored in a payload file named "Results.altdb".

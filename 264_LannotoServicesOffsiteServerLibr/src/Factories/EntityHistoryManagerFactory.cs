@@ -47,7 +47,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Factories
                         (Lannoto.Store.Contracts.IStoreQueryOperation operation, EntityIdentifier entity, string ecHash, string backupLocationHash, CancellationToken cancellationToken) => 
                             providerFactory.GetIBackupHistoryManagerInstanceSbl(operation, entity, ecHash, backupLocationHash, cancellationToken)
                         );
-                case EntityIdentifier.EntityTypes.Drive:
+                case EntityIdentifier.EntityTypes.PhysicalMachine:
                     // Each drive job gets a fresh CustomFileEntryManagerFactory that shares this
                     // factory's provider and logger.
                     return new EntityHistoryManager(job, ecHash, logger, new CustomFileEntryManagerFactory(providerFactory, logger));
