@@ -36,6 +36,7 @@ namespace Lannoto.Store.Contracts
 		ReadRealm = 28,
 		SecondaryRestore = 29,
 		BackupInformation = 30,
-		EntityBackup = 31,
+		// 264 opens the entity session of an offsite restore as a backup session.
+		EntityBackup = Backup,
 	}
 }

@@ -6,6 +6,7 @@ using System.Threading;
 using Castle.DynamicProxy;
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.Contracts.Data.Database.Enums;
+using Lannoto.Contracts.Data.DataTransfer;
 using Lannoto.Contracts.Interfaces.BackupData;
 using Lannoto.Providers.BackupData.Managers;
 using Lannoto.Providers.SqliteManagement;
@@ -165,6 +166,35 @@ namespace HostProviders.Tests
                 Assert.Equal(new[] { T4, T3.AddMinutes(1), T1 }, manager.GetAllSuccessfulMilestones(entity, Order.Descending).ToArray());
                 // The first counted entry's whole size and each later one's change: 100 + 7.
                 Assert.Equal(107, manager.GetTotalProtectedVmDataSize());
+            }
+            finally
+            {
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void AFileWithoutAPreviousVersionReadsBackWithoutOne()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "bdata-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                var entity = new VirtualMachineIdentifier("vm", "cluster", "customer");
+                var manager = new BackupHistoryManager(new SqliteProvider(DefaultSources.Main), FakeStore(), entity, folder, "BackupData.altdb", CancellationToken.None);
+                manager.GetOrCreateBackupData(CancellationToken.None);
+                var first = Row(T1, BaseResult.Success, CdpBackupHistoryType.Scheduled, original: 100, delta: 100);
+                first.Files = new List<BackupFile> { new BackupFile { ID = "f1", Key = "scsi0", SourceFilePath = "scsi0", OperationTimestamp = T1, VersionTimestamp = T1 } };
+                var second = Row(T2, BaseResult.Success, CdpBackupHistoryType.Scheduled, original: 100, delta: 5);
+                second.Files = new List<BackupFile> { new BackupFile { ID = "f2", Key = "scsi0", SourceFilePath = "scsi0", OperationTimestamp = T2, VersionTimestamp = T2, PreviousTimestamp = T1 } };
+                manager.AddHistoryEntry(first);
+                manager.AddHistoryEntry(second);
+
+                // The offsite server's restore refuses a file whose previous version is not UTC.
+                Assert.Null(Assert.Single(manager.GetHistoryEntry(T1, TimestampType.VersionTimestamp).Files).PreviousTimestamp);
+                var previous = Assert.Single(manager.GetHistoryEntry(T2, TimestampType.VersionTimestamp).Files).PreviousTimestamp;
+                Assert.Equal(T1, previous);
+                Assert.Equal(DateTimeKind.Utc, previous.Value.Kind);
             }
             finally
             {

@@ -599,7 +599,7 @@ namespace Lannoto.Providers.BackupData.DatabaseTableMappings
                 DirectoryIdentifier = databaseProvider.ParseDataRowMember<string>(record, Field_DirectoryIdentifier),
                 OperationTimestamp = databaseProvider.ParseDataRowMember<DateTime>(record, Field_OperationTimestamp),
                 VersionTimestamp = databaseProvider.ParseDataRowMember<DateTime>(record, Field_VersionTimestamp),
-                PreviousTimestamp = databaseProvider.ParseDataRowMember<DateTime>(record, Field_PreviousTimestamp),
+                PreviousTimestamp = databaseProvider.ParseDataRowMember<DateTime?>(record, Field_PreviousTimestamp),
                 Updated = databaseProvider.ParseDataRowMember<bool>(record, Field_Updated),
                 OriginalSize = databaseProvider.ParseDataRowMember<long>(record, Field_OriginalSize),
                 DeltaSize = databaseProvider.ParseDataRowMember<long>(record, Field_DeltaSize),

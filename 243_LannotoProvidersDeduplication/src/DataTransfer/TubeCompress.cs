@@ -67,7 +67,9 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
           }
           break;
         case CompressionAlgorithm.None:
-          // Left as it is (the config files of a secondary copy are only encrypted).
+          // Stored uncompressed in a QuickLZ frame (the config files of a secondary copy are only
+          // encrypted): the readers of these containers, 243's and 158's, take QuickLZ frames only.
+          block.Payload = QuickLz.Store(block.Payload);
           break;
         default:
           throw new System.NotSupportedException("Unsupported compression algorithm: " + this.algorithm);

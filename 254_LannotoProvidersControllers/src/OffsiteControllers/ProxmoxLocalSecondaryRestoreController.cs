@@ -131,7 +131,8 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                 var compositeActivities = new List<CompositeProgressTracker<ProxmoxActivity>.ContributionInfo>();
                 foreach (var file in restoredFiles)
                 {
-                    var activity = new ProxmoxActivity(ProxmoxActivity.Operations.RestoreUploadData, file.SourceFilePath);
+                    // The opera reports each disk's upload as (Restore, the name CreateRestoreStream is given).
+                    var activity = new ProxmoxActivity(ProxmoxActivity.Operations.Restore, file.BackupFileName);
                     // Each disk contributes twice, weighted by its capacity. Data copy counts 9
                     // parts and zeroing counts 1, so a 100 GB disk shows 90% once its data is
                     // written and 100% after zeroing.

@@ -299,7 +299,11 @@ namespace Lannoto.Common.Compression.QuickLz
                 && b == source[src + 1] && b == source[src + 2];
         }
 
-        private static byte[] Store(byte[] source)
+        /// <summary>
+        /// Frames source uncompressed behind the header, as Compress does with data that would not
+        /// shrink; Decompress reads it back.
+        /// </summary>
+        public static byte[] Store(byte[] source)
         {
             byte[] destination = new byte[HeaderLength + source.Length];
             WriteHeader(destination, false, destination.Length, source.Length);

@@ -1,18 +1,20 @@
 using System.IO;
+using System.Runtime.Serialization.Json;
 using System.Text;
-using Newtonsoft.Json;
 
 namespace Lannoto.Base.Utilities.DataSerializers
 {
     /// <summary>
-    /// Reads and writes objects as JSON text, in memory or in a file (settings, overrides,
-    /// licence details). Callers check a file exists before reading it.
+    /// Reads and writes objects as data-contract JSON text, in memory or in a file (settings,
+    /// overrides, licence details, job instruction payloads). The offsite clients read the payloads
+    /// with the data-contract JSON reader, so dates and durations keep its formats. Callers check a
+    /// file exists before reading it.
     /// </summary>
     public class JsonSerializer
     {
         public string Serialize(object value)
         {
-            return JsonConvert.SerializeObject(value, Formatting.Indented);
+            return Serialize(value, true);
         }
 
         /// <summary>
@@ -20,12 +22,26 @@ namespace Lannoto.Base.Utilities.DataSerializers
         /// </summary>
         public string Serialize(object value, bool indented)
         {
-            return JsonConvert.SerializeObject(value, indented ? Formatting.Indented : Formatting.None);
+            using (var stream = new MemoryStream())
+            {
+                using (var writer = JsonReaderWriterFactory.CreateJsonWriter(stream, Encoding.UTF8, false, indented))
+                {
+                    new DataContractJsonSerializer(value.GetType()).WriteObject(writer, value);
+                }
+                return Encoding.UTF8.GetString(stream.ToArray());
+            }
         }
 
         public T Deserialize<T>(string json)
         {
-            return JsonConvert.DeserializeObject<T>(json);
+            if (string.IsNullOrWhiteSpace(json))
+            {
+                return default(T);
+            }
+            using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(json)))
+            {
+                return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(stream);
+            }
         }
 
         /// <summary>

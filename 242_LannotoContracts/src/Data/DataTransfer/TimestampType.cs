@@ -7,8 +7,9 @@ namespace Lannoto.Contracts.Data.DataTransfer
     {
         OperationTimestamp,
         VersionTimestamp,
-        // The offsite server library's (264) names.
-        OperationBased = OperationTimestamp,
+        // The offsite server library's (264) names. Its restore looks the entry up by the same
+        // time that its store session restores, the version's.
+        OperationBased = VersionTimestamp,
         SystemVersion = VersionTimestamp,
     }
 }

@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Lannoto.Common.Utils.Serialization;
+using Lannoto.Obs.SharedContracts.Service.Data.Responses;
+using Lannoto.Providers.Deduplication.Utils;
+using Lannoto.Vmb.SharedContracts.Data.BackupData;
+using Xunit;
+using CommonCompression = Lannoto.Common.Compression.CompressionAlgorithm;
+using CommonKey = Lannoto.Common.Encryption.EncryptionKey;
+using DedupKey = Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.EncryptionKey;
+
+namespace OffsiteServer.Tests
+{
+    /// <summary>
+    /// What an offsite restore of a copied VM rests on: the server's answers and the copy's config
+    /// files are read by the restoring agent's client (225, 192).
+    /// </summary>
+    public class OffsiteRestoreTests
+    {
+        private static readonly DateTime Version = new DateTime(2026, 12, 14, 3, 24, 4, DateTimeKind.Utc);
+
+        [Fact]
+        public void RestoreDataTheServerSendsIsReadByTheAgentsClient()
+        {
+            var sent = new RestoreData
+            {
+                BackupHistory = new BackupHistory(Version.AddSeconds(9), Version) { ActiveDuration = TimeSpan.FromSeconds(42), EndTime = Version.AddMinutes(1) },
+                RestoreFileList = new List<BackupFile> { new BackupFile { Key = "scsi0", BackupFileName = "scsi0", VersionTimestamp = Version, PreviousTimestamp = Version.AddDays(-1) } }
+            };
+
+            // As 264's restore controller answers the instruction and 225's connection reads it.
+            var read = JsonSerializerHelper.DeserializeFromString<RestoreData>(new Lannoto.Base.Utilities.DataSerializers.JsonSerializer().Serialize(sent));
+
+            Assert.Equal(Version, read.BackupHistory.VersionTimestamp);
+            Assert.Equal(TimeSpan.FromSeconds(42), read.BackupHistory.ActiveDuration);
+            Assert.Equal(Version.AddDays(-1), Assert.Single(read.RestoreFileList).PreviousTimestamp);
+        }
+
+        [Fact]
+        public void AConfigFileTheCopySendsIsReadByTheOffsiteRestore()
+        {
+            var config = Encoding.ASCII.GetBytes("boot: order=scsi0;net0\ncores: 2\nname: web01\nscsi0: local:100/vm-100-disk-0.raw,size=1M\n");
+            var pepper = Lannoto.Contracts.Data.DataTransfer.Constants.DedupPwdPepper;
+            var folder = Path.Combine(Path.GetTempPath(), "cfg-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                // 243's secondary copy: compression disabled, only the target key's encryption.
+                var source = Path.Combine(folder, "PMX");
+                File.WriteAllBytes(source, config);
+                var sentPath = Path.Combine(folder, "PMX.compressed");
+                ChannelExpress.Compress(source, sentPath, 1, CommonCompression.Disabled.ToDedup(),
+                    DedupKey.Create(Lannoto.Contracts.Data.DataTransfer.Dedup.EncryptionAlgorithm.Aes256, "Offsite-Key-1", pepper, 100000));
+
+                // 192's secondary restore downloads it as the server stores it and untreats it.
+                var restored = new MemoryStream();
+                Lannoto.Common.DataTransfer.Tubes.ChannelExpress.Decompress(new MemoryStream(File.ReadAllBytes(sentPath)), restored, 1, null,
+                    CommonCompression.QuickLZLevel1, CommonKey.Create(Lannoto.Common.Encryption.EncryptionAlgorithm.Aes256, "Offsite-Key-1", pepper, 100000),
+                    null, true, true);
+
+                Assert.Equal(config, restored.ToArray());
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+    }
+}
