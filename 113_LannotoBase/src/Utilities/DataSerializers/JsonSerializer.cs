@@ -22,6 +22,10 @@ namespace Lannoto.Base.Utilities.DataSerializers
         /// </summary>
         public string Serialize(object value, bool indented)
         {
+            if (value == null)
+            {
+                return "null";
+            }
             using (var stream = new MemoryStream())
             {
                 using (var writer = JsonReaderWriterFactory.CreateJsonWriter(stream, Encoding.UTF8, false, indented))
