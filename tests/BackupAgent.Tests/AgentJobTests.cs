@@ -188,13 +188,15 @@ namespace BackupAgent.Tests
             Assert.Equal(ServiceReturnResult.Success, result.ReturnResult);
             // The job manager takes the job on a background task and records it in the job cache.
             var jobCache = agent.Container.Resolve<IJobCache>("JobCacheProvider");
+            // A job that ends at once leaves the cache again, so the first sighting counts.
             var deadline = DateTime.UtcNow.AddSeconds(20);
-            while (jobCache.Get(job.ID) == null && DateTime.UtcNow < deadline)
+            var recorded = false;
+            while (!(recorded = jobCache.Get(job.ID) != null) && DateTime.UtcNow < deadline)
             {
                 System.Threading.Thread.Sleep(100);
             }
 
-            Assert.NotNull(jobCache.Get(job.ID));
+            Assert.True(recorded);
         }
 
         [Fact]

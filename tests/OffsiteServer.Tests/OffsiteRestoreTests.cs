@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using Lannoto.Common.Utils.Serialization;
 using Lannoto.Obs.SharedContracts.Service.Data.Responses;
+using Lannoto.Providers.Deduplication.Operations;
 using Lannoto.Providers.Deduplication.Utils;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Xunit;
@@ -15,8 +16,9 @@ using DedupKey = Lannoto.Contracts.Data.DataTransfer.Dedup.Operations.Encryption
 namespace OffsiteServer.Tests
 {
     /// <summary>
-    /// What an offsite restore of a copied VM rests on: the server's answers and the copy's config
-    /// files are read by the restoring agent's client (225, 192).
+    /// What an offsite copy of a VM and its restore rest on: the copy's config files reach the
+    /// target, and the server's answers and those files are read by the restoring agent's client
+    /// (225, 192).
     /// </summary>
     public class OffsiteRestoreTests
     {
@@ -66,6 +68,61 @@ namespace OffsiteServer.Tests
             finally
             {
                 Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void AConfigFileOfAnEncryptedSourceIsHandedToTheTargetWithTheMd5OfItsBytes()
+        {
+            // A seed import copies a source whose data is already encrypted: 243's secondary copy
+            // downloads each config file as it is stored and hands it on; the target providers take
+            // only an MD5 checksum.
+            var stored = Encoding.ASCII.GetBytes("stored config file bytes");
+            var folder = Path.Combine(Path.GetTempPath(), "cfg-" + Guid.NewGuid().ToString("N"));
+            var proxies = new Castle.DynamicProxy.ProxyGenerator();
+            var session = (Lannoto.Store.Contracts.IStoreRestoreSession)proxies.CreateInterfaceProxyWithoutTarget(typeof(Lannoto.Store.Contracts.IStoreRestoreSession), new Answer(call =>
+            {
+                if (call.Method.Name == "GetAllCfgIdsForEntityVersion") return new[] { "PMX" };
+                if (call.Method.Name == "TransferVmConfigFile") ((Stream)call.Arguments[0]).Write(stored, 0, stored.Length);
+                return null;
+            }));
+            var copyConfigFiles = typeof(SecondaryBackup).GetMethod("CopyVmConfigFiles", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            var handedOn = new List<byte[]>();
+            var target = proxies.CreateInterfaceProxyWithoutTarget(copyConfigFiles.GetParameters()[1].ParameterType, new Answer(call =>
+            {
+                if (call.Method.Name == "TransferVmConfig") handedOn.Add(((Lannoto.Store.Operation.Essential.Contracts.VmConfigDetails)call.Arguments[0]).PlaintextChecksum);
+                return null;
+            }));
+            try
+            {
+                var copy = new SecondaryBackup(session, new Lannoto.Store.Contracts.RealmSelector(), (Lannoto.Store.Contracts.OptionSupport.IConcurrencyConfig)proxies.CreateInterfaceProxyWithoutTarget(typeof(Lannoto.Store.Contracts.OptionSupport.IConcurrencyConfig), new Answer(call => null)),
+                    (Lannoto.Contracts.Interfaces.OptionSupport.ITubeControllerOptions)proxies.CreateInterfaceProxyWithoutTarget(typeof(Lannoto.Contracts.Interfaces.OptionSupport.ITubeControllerOptions), new Answer(call => null)), null, folder, new Lannoto.Common.DataTransfer.Tubes.Telemetry());
+                var descriptor = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(copyConfigFiles.GetParameters()[0].ParameterType);
+
+                copyConfigFiles.Invoke(copy, new[] { descriptor, target });
+
+                Assert.Equal(System.Security.Cryptography.MD5.Create().ComputeHash(stored), Assert.Single(handedOn));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        private sealed class Answer : Castle.DynamicProxy.IInterceptor
+        {
+            private readonly Func<Castle.DynamicProxy.IInvocation, object> answer;
+
+            public Answer(Func<Castle.DynamicProxy.IInvocation, object> answer)
+            {
+                this.answer = answer;
+            }
+
+            public void Intercept(Castle.DynamicProxy.IInvocation invocation)
+            {
+                var value = answer(invocation);
+                var type = invocation.Method.ReturnType;
+                invocation.ReturnValue = value ?? (type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null);
             }
         }
     }

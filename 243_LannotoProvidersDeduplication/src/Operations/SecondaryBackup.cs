@@ -306,14 +306,16 @@ public class SecondaryBackup : Operation
                 byte[] sourcePlaintextHash;
                 // CreateNew causes a failure if a file from an earlier run is still in the temp
                 // folder, rather than overwriting it.
-                using (var dataStream = new CompatibleFileStream(tempCfgPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, FileOp.FileAttrib.Temporary))
+                using (var dataStream = new CompatibleFileStream(tempCfgPath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, FileOp.FileAttrib.Temporary))
                 {
                     this.storeRestoreSession.TransferVmConfigFile(dataStream, id, isBackupAlreadyEncrypted ? null : backupDescriptor.EncKey.ToCommon(), isBackupAlreadyEncrypted);
                     dataStream.Position = 0;
-                    // This computes a SHA1 over the downloaded file. For a re-encrypted file, the
-                    // hash is later replaced by the one Compress returns.
-                    using var hash = HashAlgorithmHelpers.CreateHashAlgorithm(HashAlgorithmType.SHA1);
+                    // This computes an MD5 over the downloaded file, the checksum the target
+                    // providers take. For a re-encrypted file, the hash is later replaced by the
+                    // one Compress returns.
+                    using var hash = HashAlgorithmHelpers.CreateHashAlgorithm(HashAlgorithmType.MD5);
                     using var hashingStream = new HashComputingStream(dataStream, hash);
+                    hashingStream.CopyTo(Stream.Null);
                     sourcePlaintextHash = hashingStream.Hash;
                 }
 
