@@ -116,7 +116,7 @@ namespace OffsiteServer.Tests
             Assert.Empty(System.IO.Directory.EnumerateFileSystemEntries(System.IO.Path.Combine(root, "account")));
         }
 
-        [Fact(Skip = "Under the Mono test host MoreLinq's ValueTuple does not bind (the store's lifespan setup in the backup sessions, as Proxmox.Tests' controller runs); passes under plain Mono.")]
+        [Fact, Trait("Host", "PlainMono")]
         public void SeedTheAgentWroteToDiskIsImportedIntoTheAccountsLocation()
         {
             var root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "OffsiteServer.Tests", "seed-" + Guid.NewGuid().ToString("N"));

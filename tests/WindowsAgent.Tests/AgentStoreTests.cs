@@ -23,9 +23,9 @@ namespace WindowsAgent.Tests
     /// that the agent's backup and restore disk controllers call it, with the agent's own data
     /// transfer between the disk stream and the store.
     /// Sessions run disconnected (dummy locks, no dedup service, no operation service). The round
-    /// trip passes under plain Mono, but is skipped under dotnet test: there the store's MoreLinq
-    /// Choose calls fail to bind, as the test host's own System.ValueTuple and netstandard are
-    /// shared into the test domain and do not unify with mscorlib's ValueTuple.
+    /// trip runs under plain Mono (.ci/run, xunit's console runner, trait Host=PlainMono): under
+    /// dotnet test the store's MoreLinq Choose calls fail to bind, as the test host's own
+    /// System.ValueTuple and netstandard are shared into the test domain.
     /// </summary>
     public class AgentStoreTests : IDisposable
     {
@@ -35,7 +35,7 @@ namespace WindowsAgent.Tests
         private readonly string root = Path.Combine(Path.GetTempPath(), "agent-store-" + Guid.NewGuid().ToString("N"));
         private readonly ITraceSource logger = new TraceSource(string.Empty, false);
 
-        [Fact(Skip = "Under the Mono test host MoreLinq's ValueTuple does not bind; the round trip passes under plain Mono.")]
+        [Fact, Trait("Host", "PlainMono")]
         public void DiskBackedUpToAFolderComesBackByteForByte()
         {
             var disk = PatternedDisk();
