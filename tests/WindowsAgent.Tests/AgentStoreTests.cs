@@ -41,10 +41,92 @@ namespace WindowsAgent.Tests
             var disk = PatternedDisk();
             var location = new FolderLocation { Path = Path.Combine(root, "location"), LocationType = LocationType.Local };
             var entity = new PhysicalMachineIdentifier("agent-test-pc", null);
+            var (realmId, version) = BackUp(location, entity, disk);
+
+            // Restore on an agent with no local copies, in RestoreDiskController's order.
+            var restorePaths = new AgentFolders(Path.Combine(root, "other-agent"));
+            var restoreStore = new SblStoreProvider(location, restorePaths, new PathTimeStamps(), logger);
+            var restoreTransfer = new DataTransferProvider(restoreStore, logger, restorePaths);
+            restoreStore.Init(entity);
+            Assert.Equal(realmId, restoreStore.FindRealmId(null, false));
+            restoreStore.BackupResultsOperations = restoreStore.InitResultFile(realmId, out var resultsDownloaded, CancellationToken.None, entity);
+            Assert.True(resultsDownloaded);
+            Assert.Equal(new[] { version }, restoreStore.GetAllVersions(realmId));
+            var toRestore = restoreStore.BackupResultsOperations.GetResult(version);
+            restoreStore.StartRestoreSession(Guid.NewGuid(), realmId, toRestore.VersionTimestamp, CancellationToken.None);
+            var sourceFile = restoreStore.MappingOperations.GetSourceFileForDisk(toRestore.DiskResults.Single().DiskMetadata);
+            Assert.Equal(disk.Length, sourceFile.Size);
+            var localMetadataFile = restoreStore.GetMetadataFilePath(realmId, DiskIdentifier, toRestore.VersionTimestamp);
+            Assert.True(restoreStore.DownloadMetadataFile(DiskIdentifier, localMetadataFile, null, CancellationToken.None));
+            var details = restoreStore.MetadataOperations.GetDiskRestoreDetails(localMetadataFile);
+            var restored = new byte[sourceFile.Size];
+            using (var virtualDisk = new MemoryStream(restored, true))
+            {
+                restoreTransfer.RestoreTransferDisk(DiskIdentifier, DiskMetadata, null,
+                    restoreStore.MappingOperations.GetTotalTransferSize(DiskMetadata), version, virtualDisk,
+                    details.VolumeDetails.ToList<VolumeDetails>(), new List<string>());
+            }
+            restoreStore.EndRestoreSession(true);
+
+            Assert.Empty(restoreTransfer.GetFailedBlocks());
+            Assert.True(disk.SequenceEqual(restored), "The restored disk differs from the one backed up.");
+        }
+
+        [Fact, Trait("Host", "PlainMono")]
+        public void EntityPurgedFromARealmLeavesNoVersionThere()
+        {
+            var location = new FolderLocation { Path = Path.Combine(root, "location"), LocationType = LocationType.Local };
+            var entity = new PhysicalMachineIdentifier("agent-test-pc", null);
+            var (realmId, _) = BackUp(location, entity, PatternedDisk());
+            var store = new SblStoreProvider(location, new AgentFolders(Path.Combine(root, "manager")), new PathTimeStamps(), logger);
+            store.Init(entity);
+
+            // As the endpoint manager purges an endpoint's data from each of its realms.
+            store.DeleteEntity(Guid.NewGuid(), entity, realmId, CancellationToken.None);
+
+            var other = new SblStoreProvider(location, new AgentFolders(Path.Combine(root, "other-agent")), new PathTimeStamps(), logger);
+            other.Init(entity);
+            Assert.Equal(realmId, other.FindRealmId(null, false));
+            Assert.Empty(other.GetAllVersions(realmId));
+        }
+
+        [Fact]
+        public void RealmChosenOnAFolderIsFoundAgainByAnotherAgent()
+        {
+            var location = new FolderLocation { Path = Path.Combine(root, "location"), LocationType = LocationType.Local };
+            var entity = new PhysicalMachineIdentifier("agent-test-pc", null);
+            var store = new SblStoreProvider(location, new AgentFolders(Path.Combine(root, "agent")), new PathTimeStamps(), logger);
+            store.Init(true, true, entity);
+
+            var realmId = store.FindRealmId(null, true);
+
+            var other = new SblStoreProvider(location, new AgentFolders(Path.Combine(root, "other-agent")), new PathTimeStamps(), logger);
+            other.Init(entity);
+            Assert.Equal(realmId, other.FindRealmId(null, false));
+            Assert.NotEqual(Guid.Empty, realmId);
+            Assert.True(File.Exists(Path.Combine(root, "location", "LannotoWindowsAgentStore", realmId.ToString("N"), "Realm.altj")));
+        }
+
+        [Fact]
+        public void NoRealmIsMadeWhereTheAgentMayNotCreateOne()
+        {
+            var location = new FolderLocation { Path = Path.Combine(root, "location"), LocationType = LocationType.Local };
+            var store = new SblStoreProvider(location, new AgentFolders(Path.Combine(root, "agent")), new PathTimeStamps(), logger);
+            store.Init(new PhysicalMachineIdentifier("agent-test-pc", null));
+
+            Assert.Throws<RealmSelectionException>(() => store.FindRealmId(null, false));
+            Assert.False(Directory.Exists(Path.Combine(root, "location", "LannotoWindowsAgentStore", "RM"))
+                && Directory.EnumerateFiles(Path.Combine(root, "location", "LannotoWindowsAgentStore", "RM")).Any());
+        }
+
+        /// <summary>
+        /// Backup, in BackupController's order; returns the realm and the version.
+        /// </summary>
+        private (Guid, DateTime) BackUp(FolderLocation location, PhysicalMachineIdentifier entity, byte[] disk)
+        {
             var version = DateTime.UtcNow;
             version = version.AddTicks(-(version.Ticks % TimeSpan.TicksPerSecond));
 
-            // Backup, in BackupController's order.
             var paths = new AgentFolders(Path.Combine(root, "agent"));
             var store = new SblStoreProvider(location, paths, new PathTimeStamps(), logger);
             var transfer = new DataTransferProvider(store, logger, paths);
@@ -94,63 +176,7 @@ namespace WindowsAgent.Tests
             result.Result = ResultType.Success;
             store.BackupResultsOperations.WriteResult(result);
             Assert.True(store.EndBackupSession(jobId, realmId, 0, true, null, CancellationToken.None, out _));
-
-            // Restore on an agent with no local copies, in RestoreDiskController's order.
-            var restorePaths = new AgentFolders(Path.Combine(root, "other-agent"));
-            var restoreStore = new SblStoreProvider(location, restorePaths, new PathTimeStamps(), logger);
-            var restoreTransfer = new DataTransferProvider(restoreStore, logger, restorePaths);
-            restoreStore.Init(entity);
-            Assert.Equal(realmId, restoreStore.FindRealmId(null, false));
-            restoreStore.BackupResultsOperations = restoreStore.InitResultFile(realmId, out var resultsDownloaded, CancellationToken.None, entity);
-            Assert.True(resultsDownloaded);
-            Assert.Equal(new[] { version }, restoreStore.GetAllVersions(realmId));
-            var toRestore = restoreStore.BackupResultsOperations.GetResult(version);
-            restoreStore.StartRestoreSession(Guid.NewGuid(), realmId, toRestore.VersionTimestamp, CancellationToken.None);
-            var sourceFile = restoreStore.MappingOperations.GetSourceFileForDisk(toRestore.DiskResults.Single().DiskMetadata);
-            Assert.Equal(disk.Length, sourceFile.Size);
-            var localMetadataFile = restoreStore.GetMetadataFilePath(realmId, DiskIdentifier, toRestore.VersionTimestamp);
-            Assert.True(restoreStore.DownloadMetadataFile(DiskIdentifier, localMetadataFile, null, CancellationToken.None));
-            var details = restoreStore.MetadataOperations.GetDiskRestoreDetails(localMetadataFile);
-            var restored = new byte[sourceFile.Size];
-            using (var virtualDisk = new MemoryStream(restored, true))
-            {
-                restoreTransfer.RestoreTransferDisk(DiskIdentifier, DiskMetadata, null,
-                    restoreStore.MappingOperations.GetTotalTransferSize(DiskMetadata), version, virtualDisk,
-                    details.VolumeDetails.ToList<VolumeDetails>(), new List<string>());
-            }
-            restoreStore.EndRestoreSession(true);
-
-            Assert.Empty(restoreTransfer.GetFailedBlocks());
-            Assert.True(disk.SequenceEqual(restored), "The restored disk differs from the one backed up.");
-        }
-
-        [Fact]
-        public void RealmChosenOnAFolderIsFoundAgainByAnotherAgent()
-        {
-            var location = new FolderLocation { Path = Path.Combine(root, "location"), LocationType = LocationType.Local };
-            var entity = new PhysicalMachineIdentifier("agent-test-pc", null);
-            var store = new SblStoreProvider(location, new AgentFolders(Path.Combine(root, "agent")), new PathTimeStamps(), logger);
-            store.Init(true, true, entity);
-
-            var realmId = store.FindRealmId(null, true);
-
-            var other = new SblStoreProvider(location, new AgentFolders(Path.Combine(root, "other-agent")), new PathTimeStamps(), logger);
-            other.Init(entity);
-            Assert.Equal(realmId, other.FindRealmId(null, false));
-            Assert.NotEqual(Guid.Empty, realmId);
-            Assert.True(File.Exists(Path.Combine(root, "location", "LannotoWindowsAgentStore", realmId.ToString("N"), "Realm.altj")));
-        }
-
-        [Fact]
-        public void NoRealmIsMadeWhereTheAgentMayNotCreateOne()
-        {
-            var location = new FolderLocation { Path = Path.Combine(root, "location"), LocationType = LocationType.Local };
-            var store = new SblStoreProvider(location, new AgentFolders(Path.Combine(root, "agent")), new PathTimeStamps(), logger);
-            store.Init(new PhysicalMachineIdentifier("agent-test-pc", null));
-
-            Assert.Throws<RealmSelectionException>(() => store.FindRealmId(null, false));
-            Assert.False(Directory.Exists(Path.Combine(root, "location", "LannotoWindowsAgentStore", "RM"))
-                && Directory.EnumerateFiles(Path.Combine(root, "location", "LannotoWindowsAgentStore", "RM")).Any());
+            return (realmId, version);
         }
 
         public void Dispose()

@@ -101,13 +101,15 @@ namespace Lannoto.Store.Foundation.Providers.Common.DeleteEntity
         }
 
         /// <summary>
-        /// Central service sessions send an operation heartbeat after each lock; remote sessions do
-        /// nothing. Any other session type throws here, before any deletion.
+        /// Entity delete sessions (the type their callers open) and central service sessions send an
+        /// operation heartbeat after each lock; remote sessions do nothing. Any other session type
+        /// throws here, before any deletion.
         /// </summary>
         private Action GetLinkSoloActionAfterLocking()
         {
             switch (_sessionContext.SessionDescriptor.SessionType)
             {
+                case SessionType.DeleteEntity:
                 case SessionType.CentralService:
                     return () => { _operationService.HeartBeat(); };
                 case SessionType.Remote:
