@@ -116,7 +116,7 @@ namespace OffsiteServer.Tests
             Assert.Empty(System.IO.Directory.EnumerateFileSystemEntries(System.IO.Path.Combine(root, "account")));
         }
 
-        [Fact, Trait("Host", "PlainMono")]
+        [PlainMonoFact, Trait("Host", "PlainMono")]
         public void SeedTheAgentWroteToDiskIsImportedIntoTheAccountsLocation()
         {
             var root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "OffsiteServer.Tests", "seed-" + Guid.NewGuid().ToString("N"));

@@ -35,7 +35,7 @@ namespace WindowsAgent.Tests
         private readonly string root = Path.Combine(Path.GetTempPath(), "agent-store-" + Guid.NewGuid().ToString("N"));
         private readonly ITraceSource logger = new TraceSource(string.Empty, false);
 
-        [Fact, Trait("Host", "PlainMono")]
+        [PlainMonoFact, Trait("Host", "PlainMono")]
         public void DiskBackedUpToAFolderComesBackByteForByte()
         {
             var disk = PatternedDisk();
@@ -72,7 +72,7 @@ namespace WindowsAgent.Tests
             Assert.True(disk.SequenceEqual(restored), "The restored disk differs from the one backed up.");
         }
 
-        [Fact, Trait("Host", "PlainMono")]
+        [PlainMonoFact, Trait("Host", "PlainMono")]
         public void EntityPurgedFromARealmLeavesNoVersionThere()
         {
             var location = new FolderLocation { Path = Path.Combine(root, "location"), LocationType = LocationType.Local };
