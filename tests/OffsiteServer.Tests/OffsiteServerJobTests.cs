@@ -289,11 +289,15 @@ namespace OffsiteServer.Tests
         {
             var username = "agent" + Guid.NewGuid().ToString("N").Substring(0, 6);
             CreateAccount(username, "Passw0rd!");
-            var port = FreePort();
-            ServiceHost host = null;
-            OnOwnThread(() => host = RestServiceFactory.BuildService(new OffsiteServerRestService(fixture.Factory, 36000), fixture.Factory, "OffsiteServerRestService", IPAddress.Loopback, port));
-            try
+            // Mono's net.tcp listener at times stops taking connections (its accept callback no longer
+            // comes), which leaves the client waiting for the answer to its preamble: the host is then
+            // aborted, which resets the waiting connection, and the session is tried on a new host.
+            string result = null;
+            for (var attempt = 0; attempt < 3 && result == null; attempt++)
             {
+                var port = FreePort();
+                ServiceHost host = null;
+                OnOwnThread(() => host = RestServiceFactory.BuildService(new OffsiteServerRestService(fixture.Factory, 36000), fixture.Factory, "OffsiteServerRestService", IPAddress.Loopback, port));
                 // 067's offsite copy, restore and retention open their session through 107's connection,
                 // whose client comes from the program's configuration (App.config): it runs in a domain
                 // of its own, as the test host has read another configuration before.
@@ -302,18 +306,25 @@ namespace OffsiteServer.Tests
                     ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
                     ConfigurationFile = typeof(OffsiteServerJobTests).Assembly.Location + ".config"
                 });
-                domain.SetData("port", port);
-                domain.SetData("username", username);
-                OnOwnThread(() => domain.DoCallBack(AgentSession));
-                var result = (string)domain.GetData("result");
-                AppDomain.Unload(domain);
+                var stuck = false;
+                try
+                {
+                    domain.SetData("port", port);
+                    domain.SetData("username", username);
+                    OnOwnThread(() => domain.DoCallBack(AgentSession), () => { stuck = true; host.Abort(); });
+                    result = (string)domain.GetData("result");
+                }
+                catch (Exception) when (stuck)
+                {
+                }
+                finally
+                {
+                    host.Abort();
+                    AppDomain.Unload(domain);
+                }
+            }
 
-                Assert.Equal("session started, installation id answered", result);
-            }
-            finally
-            {
-                host.Abort();
-            }
+            Assert.Equal("session started, installation id answered", result);
         }
 
         [Fact]
@@ -399,7 +410,7 @@ namespace OffsiteServer.Tests
 
         // Mono's WCF leaves transaction scopes on the threads that open hosts and call services,
         // which later SQLite connections on those threads would meet: they run on a thread of their own.
-        private static void OnOwnThread(Action action)
+        private static void OnOwnThread(Action action, Action whileWaiting = null)
         {
             Exception error = null;
             var thread = new System.Threading.Thread(() =>
@@ -407,7 +418,10 @@ namespace OffsiteServer.Tests
                 try { action(); } catch (Exception e) { error = e; }
             });
             thread.Start();
-            thread.Join();
+            while (!thread.Join(TimeSpan.FromSeconds(60)))
+            {
+                whileWaiting?.Invoke();
+            }
             if (error != null)
             {
                 throw new Exception("Failed on its own thread", error);
