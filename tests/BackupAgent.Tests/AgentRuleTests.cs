@@ -18,9 +18,6 @@ namespace BackupAgent.Tests
         [Fact]
         public void ConfigTimerRetriesFailedDownloadsSoonerThanItRepeatsGoodOnes()
         {
-            // The timer runs on the thread pool, which the assembly's other tests keep busy.
-            ThreadPool.GetMinThreads(out var workers, out var ports);
-            ThreadPool.SetMinThreads(Math.Max(workers, 64), ports);
             var failedRuns = new System.Collections.Concurrent.ConcurrentQueue<DateTime>();
             using (new SlidingTimer(_ => { failedRuns.Enqueue(DateTime.UtcNow); return false; }, 0, 1, 60))
             {

@@ -1,81 +1,63 @@
 using System;
+using System.Threading;
 
 namespace Lannoto.Base.Utilities.Timer
 {
     /// <summary>
-    /// Runs a callback again and again on one timer, never two runs at once: the first run comes
-    /// after the due time; after a run that succeeds (the callback returns true) the next one waits
-    /// the maximum interval, after a failed run (false or an exception) the wait slides up from the
-    /// minimum interval, doubling with each failure in a row, to the maximum. All times in seconds.
-    /// Disposing stops the runs.
+    /// Runs a callback again and again on a thread of its own, never two runs at once: the first run
+    /// comes after the due time; after a run that succeeds (the callback returns true) the next one
+    /// waits the maximum interval, after a failed run (false or an exception) the wait slides up from
+    /// the minimum interval, doubling with each failure in a row, to the maximum. All times in
+    /// seconds. Disposing stops the runs. (The runs do not wait for a free thread pool thread, which
+    /// a busy service may not have for a long time.)
     /// </summary>
     public class SlidingTimer : IDisposable
     {
         private readonly Func<object, bool> callback;
         private readonly TimeSpan minimumInterval;
         private readonly TimeSpan maximumInterval;
-        private readonly System.Threading.Timer timer;
-        private readonly object sync = new object();
-        private TimeSpan failureInterval;
-        private bool disposed;
+        private readonly ManualResetEvent stopped = new ManualResetEvent(false);
 
         public SlidingTimer(Func<object, bool> callback, int dueTimeSeconds, int minimumIntervalSeconds, int maximumIntervalSeconds)
         {
             this.callback = callback ?? throw new ArgumentNullException(nameof(callback));
             minimumInterval = TimeSpan.FromSeconds(minimumIntervalSeconds);
             maximumInterval = TimeSpan.FromSeconds(maximumIntervalSeconds);
-            failureInterval = minimumInterval;
-            timer = new System.Threading.Timer(Run, null, TimeSpan.FromSeconds(dueTimeSeconds), System.Threading.Timeout.InfiniteTimeSpan);
+            new Thread(() => Run(TimeSpan.FromSeconds(dueTimeSeconds))) { IsBackground = true, Name = nameof(SlidingTimer) }.Start();
         }
 
-        private void Run(object state)
+        private void Run(TimeSpan wait)
         {
-            bool succeeded;
-            try
+            var failureInterval = minimumInterval;
+            while (!stopped.WaitOne(wait))
             {
-                succeeded = callback(state);
-            }
-            catch (Exception)
-            {
-                succeeded = false;
-            }
-
-            lock (sync)
-            {
-                if (disposed)
+                bool succeeded;
+                try
                 {
-                    return;
+                    succeeded = callback(null);
+                }
+                catch (Exception)
+                {
+                    succeeded = false;
                 }
 
-                TimeSpan next;
                 if (succeeded)
                 {
                     failureInterval = minimumInterval;
-                    next = maximumInterval;
+                    wait = maximumInterval;
                 }
                 else
                 {
-                    next = failureInterval;
+                    wait = failureInterval;
                     var doubled = TimeSpan.FromTicks(failureInterval.Ticks * 2);
                     failureInterval = doubled > maximumInterval ? maximumInterval : doubled;
                 }
-
-                timer.Change(next, System.Threading.Timeout.InfiniteTimeSpan);
             }
         }
 
         public void Dispose()
         {
-            lock (sync)
-            {
-                if (disposed)
-                {
-                    return;
-                }
-
-                disposed = true;
-                timer.Dispose();
-            }
+            stopped.Set();
         }
     }
 }
