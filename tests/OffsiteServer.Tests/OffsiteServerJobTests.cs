@@ -215,12 +215,9 @@ namespace OffsiteServer.Tests
         [Fact]
         public void UiServiceAnswersTheServersStatusOverItsChannel()
         {
-            var port = FreePort();
             var profileMigration = new ProfileMigrationProvider(fixture.Factory.ProfileFolderProvider, new WindowsServiceProvider());
             var service = new RemoteUiService(fixture.Factory, profileMigration, null);
-            ServiceHost host = null;
-            OnOwnThread(() => host = UiServiceFactory.BuildService(service, fixture.Factory, "OffsiteServerUiService", IPAddress.Loopback, port));
-            try
+            OnNewHost(port => UiServiceFactory.BuildService(service, fixture.Factory, "OffsiteServerUiService", IPAddress.Loopback, port), port =>
             {
                 SimpleResponse status = null;
                 OnOwnThread(() => new OffsiteServerUiProxyHelper<IOffsiteServerUiService>().OpenConnection(
@@ -237,11 +234,7 @@ namespace OffsiteServer.Tests
                     new UiConnectionDetails { ServerAddress = "127.0.0.1", ServerPort = port },
                     proxy => accounts = proxy.GetAccounts()));
                 Assert.False(accounts.Success);
-            }
-            finally
-            {
-                host.Abort();
-            }
+            });
         }
 
         [Fact]
@@ -249,10 +242,7 @@ namespace OffsiteServer.Tests
         {
             var username = "customer" + Guid.NewGuid().ToString("N").Substring(0, 6);
             CreateAccount(username, "Passw0rd!");
-            var port = FreePort();
-            ServiceHost host = null;
-            OnOwnThread(() => host = RestServiceFactory.BuildService(new OffsiteServerRestService(fixture.Factory, 36000), fixture.Factory, "OffsiteServerRestService", IPAddress.Loopback, port));
-            try
+            OnNewHost(RestHost, port =>
             {
                 var sessions = new SessionsProxy(new ProxyClientConfig(), null);
                 Lannoto.Obs.SharedContracts.Service.Data.Connection.ControlConnectionDetails Connection(string password) =>
@@ -277,11 +267,7 @@ namespace OffsiteServer.Tests
                 // A wrong password, or a token of an ended session, is refused by the server's validator.
                 Assert.ThrowsAny<Exception>(() => OnOwnThread(() => { sessions.StartSession(Connection("wrong"), Session("wrong")); }));
                 Assert.ThrowsAny<Exception>(() => OnOwnThread(() => { sessions.EndSession(connection, started.SessionId); }));
-            }
-            finally
-            {
-                host.Abort();
-            }
+            });
         }
 
         [Fact]
@@ -289,15 +275,9 @@ namespace OffsiteServer.Tests
         {
             var username = "agent" + Guid.NewGuid().ToString("N").Substring(0, 6);
             CreateAccount(username, "Passw0rd!");
-            // Mono's net.tcp listener at times stops taking connections (its accept callback no longer
-            // comes), which leaves the client waiting for the answer to its preamble: the host is then
-            // aborted, which resets the waiting connection, and the session is tried on a new host.
             string result = null;
-            for (var attempt = 0; attempt < 3 && result == null; attempt++)
+            OnNewHost(RestHost, port =>
             {
-                var port = FreePort();
-                ServiceHost host = null;
-                OnOwnThread(() => host = RestServiceFactory.BuildService(new OffsiteServerRestService(fixture.Factory, 36000), fixture.Factory, "OffsiteServerRestService", IPAddress.Loopback, port));
                 // 067's offsite copy, restore and retention open their session through 107's connection,
                 // whose client comes from the program's configuration (App.config): it runs in a domain
                 // of its own, as the test host has read another configuration before.
@@ -306,23 +286,18 @@ namespace OffsiteServer.Tests
                     ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
                     ConfigurationFile = typeof(OffsiteServerJobTests).Assembly.Location + ".config"
                 });
-                var stuck = false;
                 try
                 {
                     domain.SetData("port", port);
                     domain.SetData("username", username);
-                    OnOwnThread(() => domain.DoCallBack(AgentSession), () => { stuck = true; host.Abort(); });
+                    OnOwnThread(() => domain.DoCallBack(AgentSession));
                     result = (string)domain.GetData("result");
-                }
-                catch (Exception) when (stuck)
-                {
                 }
                 finally
                 {
-                    host.Abort();
                     AppDomain.Unload(domain);
                 }
-            }
+            });
 
             Assert.Equal("session started, installation id answered", result);
         }
@@ -406,6 +381,35 @@ namespace OffsiteServer.Tests
                 BackupLocation = new BackupLocationBrief { Id = Guid.NewGuid().ToString(), LocationType = Enums.LocationType.Local, Directory = folder, DeviceId = drive.DeviceId, VolumeSerialNumber = drive.VolumeSerialNumber }
             });
             return folder;
+        }
+
+        private ServiceHost RestHost(int port) =>
+            RestServiceFactory.BuildService(new OffsiteServerRestService(fixture.Factory, 36000), fixture.Factory, "OffsiteServerRestService", IPAddress.Loopback, port);
+
+        // Mono's net.tcp listener at times stops taking connections (its accept callback no longer
+        // comes), which leaves a client waiting for the answer to its preamble without end: the host
+        // is then aborted, which resets the waiting connection, and the calls are made on a new host.
+        private static void OnNewHost(Func<int, ServiceHost> open, Action<int> calls)
+        {
+            for (var attempt = 1; ; attempt++)
+            {
+                var port = FreePort();
+                ServiceHost host = null;
+                OnOwnThread(() => host = open(port));
+                var stuck = false;
+                try
+                {
+                    OnOwnThread(() => calls(port), () => { stuck = true; host.Abort(); });
+                    return;
+                }
+                catch (Exception) when (stuck && attempt < 3)
+                {
+                }
+                finally
+                {
+                    host.Abort();
+                }
+            }
         }
 
         // Mono's WCF leaves transaction scopes on the threads that open hosts and call services,
