@@ -7,6 +7,9 @@ using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Services.Agent.Worker;
 using Lannoto.Vmb.SharedContracts.Data.Config;
+using Lannoto.Vmb.SharedContracts.Data.Controllers;
+using Lannoto.Vmb.SharedContracts.Data.Jobs;
+using Lannoto.Vmb.SharedContracts.Data.Jobs.OperationRetrospective;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -109,6 +112,36 @@ namespace Engine.Tests
             var table = engine.Data("Reporting/GetArchivedOperations", new JObject { ["options"] = options, ["includeVmWare"] = true, ["includeHyperV"] = true, ["includeProxmox"] = true }.ToString());
             Assert.Equal("1", (string)table["sEcho"]);
             Assert.IsType<JArray>(table["aaData"]);
+        }
+
+        [Fact]
+        public void CompressionChartOfAUtcDateRangeHoldsTheLocationsReplicationInIt()
+        {
+            // The chart sums the successful replications whose start is the latest backup's of
+            // their location and machine (the history's SourceBackupLocationTimeStartedView).
+            var history = ((Lannoto.Services.Agent.Worker.ServiceImplementation.AgentService)WebServerConfiguration.container.Resolve<IAgentService>()).ProviderFactory.ArchivedJobProvider;
+            var location = new LocalBackupLocation { ID = Guid.NewGuid().ToString() };
+            string jobId = Guid.NewGuid().ToString();
+            var started = new DateTime(2026, 3, 10, 12, 0, 0, DateTimeKind.Utc);
+            foreach (var type in new[] { JobOperationType.Backup, JobOperationType.Replication })
+            {
+                history.InsertComplete(new Job
+                {
+                    ID = jobId, JobType = new JobType { OperationType = type }, VirtualMachineSystemId = "engine-tests-vm",
+                    OperationResult = new BaseOperationResult { JobResult = BaseResult.Success, TimeStarted = started, TimeEnded = started.AddMinutes(5) },
+                    OperationRetrospective = new BackupRetrospective { BackedUpToLocation = location }
+                });
+            }
+            string Range(string from, string to) => new JObject { ["DateFrom"] = from, ["DateTo"] = to, ["BackupLocationIds"] = new JArray(location.ID) }.ToString();
+            try
+            {
+                Assert.Single(engine.Data("Dashboard/PlotCompression", Range("2026-03-10T00:00:00Z", "2026-03-11T00:00:00Z")));
+                Assert.Empty(engine.Data("Dashboard/PlotCompression", Range("2026-03-11T00:00:00Z", "2026-03-12T00:00:00Z")));
+            }
+            finally
+            {
+                history.DeleteByJobId(jobId);
+            }
         }
 
         [Fact]

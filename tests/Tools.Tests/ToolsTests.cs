@@ -85,6 +85,18 @@ namespace Tools.Tests
         }
 
         [Fact]
+        public void ManagerUpgradeReadsTheInstalledProductVersionOfThisBuild()
+        {
+            // 010 compares the version it is asked for with the installed setup program's
+            // ProductVersion, which this build writes.
+            var installed = FileVersionInfo.GetVersionInfo(typeof(Lannoto.EndPointBackup.Manager.Upgrade.Upgrade).Assembly.Location).ProductVersion;
+
+            Lannoto.EndPointBackup.Manager.Upgrade.Upgrade.IsVersionOneGreaterOrEqualToVersionTwo("99.0.0", installed, out bool newer);
+
+            Assert.True(newer, installed);
+        }
+
+        [Fact]
         public void UpgradeAcceptsOnlyTheDownloadWhoseChecksumMatchesExactly()
         {
             var arguments = new Arguments(new[] { "9.1.2", "0x00", "AB" });

@@ -165,11 +165,11 @@ namespace Lannoto.Providers.History.Charts
 
                 if (chartQuery.DateFrom != null)
                 {
-                    queryBuilder.AddWhere(field: ArchivedJob.TimeStarted.Name, @operator: Comparison.GreaterOrEquals, compareValue: chartQuery.DateFrom.Value, caseSensitivity: ComparisonMode.SqliteDefault);
+                    queryBuilder.AddWhere(field: ArchivedJob.TimeStarted.FullName, @operator: Comparison.GreaterOrEquals, compareValue: chartQuery.DateFrom.Value, caseSensitivity: ComparisonMode.SqliteDefault);
                 }
                 if (chartQuery.DateTo != null)
                 {
-                    queryBuilder.AddWhere(field: ArchivedJob.TimeStarted.Name, @operator: Comparison.LessOrEquals, compareValue: chartQuery.DateTo.Value, caseSensitivity: ComparisonMode.SqliteDefault);
+                    queryBuilder.AddWhere(field: ArchivedJob.TimeStarted.FullName, @operator: Comparison.LessOrEquals, compareValue: chartQuery.DateTo.Value, caseSensitivity: ComparisonMode.SqliteDefault);
                 }
                 if (chartQuery.BackupLocationIds != null && chartQuery.BackupLocationIds.Any())
                 {
