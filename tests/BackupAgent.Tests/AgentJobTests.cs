@@ -230,9 +230,7 @@ namespace BackupAgent.Tests
 
             var jobCache = agent.Container.Resolve<IJobCache>("JobCacheProvider");
             Job ended = null;
-            // Opened on its own thread: Mono's ServiceHost.Open leaves a transaction scope on the opening thread.
-            using (System.Threading.Tasks.Task.Factory.StartNew(() => new StoreService.StoreServiceHost(36910),
-                System.Threading.Tasks.TaskCreationOptions.LongRunning).Result)
+            // The engine's custom-auth host sets up its store server, which hosts the store services.
             using (new EngineCustomAuthHost(agent.Container, cache))
             {
                 try

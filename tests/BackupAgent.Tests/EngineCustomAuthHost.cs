@@ -18,7 +18,8 @@ namespace BackupAgent.Tests
     /// The engine's end of the pairing: 221's custom-auth service, hosted by 118's service manager
     /// on port 36023 as the engine's service control hosts it, where the agent calls back. Its
     /// configuration sync answers with the given cache, its store server keeps the jobs' store
-    /// tokens; the engine's other parts answer nothing.
+    /// tokens and hosts the store services (on the ports of the tests' App.config); the engine's
+    /// other parts answer nothing.
     /// </summary>
     internal sealed class EngineCustomAuthHost : IDisposable
     {
@@ -36,7 +37,8 @@ namespace BackupAgent.Tests
                 : p.ParameterType == typeof(IConfigSync) ? configSync
                 : Generator.CreateInterfaceProxyWithoutTarget(p.ParameterType, new Answering(m => null))).ToArray());
             var profile = agentContainer.Resolve<IProfileFolderProvider>("ProfileFolderProvider");
-            // The engine's store server (it keeps the jobs' store tokens), as the engine's service control starts it.
+            // The engine's store server (it keeps the jobs' store tokens and hosts the store services), as
+            // the engine's service control starts it.
             Lannoto.Providers.SblStore.SblServerHelper.InitializeInception(profile);
             manager = new AgentCustomAuthServiceManager(service, log, profile,
                 agentContainer.Resolve<IServiceCredentialManagement>(), "LannotoAgentCustomAuthService", "0.0.0.0", "36023");

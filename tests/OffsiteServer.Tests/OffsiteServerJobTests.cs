@@ -126,7 +126,6 @@ namespace OffsiteServer.Tests
                 ID = Guid.NewGuid().ToString(), BackupLocationPoolId = "pool-1", DeviceId = drive.DeviceId, VolumeSerialNumber = drive.VolumeSerialNumber,
                 Directory = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(root, name)).FullName
             };
-            using (new StoreService.StoreServiceHost(36910))
             using (var host = new Proxmox.Tests.StandInHost())
             using (var agent = new Castle.Windsor.WindsorContainer())
             {
@@ -141,12 +140,19 @@ namespace OffsiteServer.Tests
                 var vm = new VirtualMachine { ID = "vm-db-100", HostId = settings.ID, VirtualMachineSystemId = "100", VirtualMachineName = "web01", BackupSettings = new VirtualMachineBackupSettings { CbtEnabled = true, DedupEnabled = true } };
                 var pool = new BackupLocationPool { ID = "pool-1", IsPrimary = true, BackupLocations = new System.Collections.Generic.List<BackupLocation> { Folder("primary") } };
                 var store = new SblStoreServiceDetails(host.InstallationId) { Address = "127.0.0.1" };
-                Job AgentJob(JobOperationType type, object parameters, Lannoto.Vmb.SharedContracts.Data.Jobs.PreloadedConfig.BasePreloadedConfig config) => new Job
+                // The agent's jobs reach the store services in this process, the offsite server's, whose
+                // store server has their tokens registered, as an engine registers its agents' jobs' tokens.
+                Job AgentJob(JobOperationType type, object parameters, Lannoto.Vmb.SharedContracts.Data.Jobs.PreloadedConfig.BasePreloadedConfig config)
                 {
-                    ID = Guid.NewGuid().ToString(), HostId = settings.ID, HostName = "pve1", HostLabel = "pve1", HostType = HostType.Proxmox, HostOperatingSystem = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.Linux,
-                    VirtualMachineDbId = vm.ID, VirtualMachineSystemId = "100", VmName = "web01", ClusterId = settings.ClusterId, JobType = new JobType { OperationType = type },
-                    TriggerType = TriggerType.Manual, OperationTime = DateTime.Now, OperationParameters = (Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters.BaseOperationParameters)parameters, PreloadedConfig = config
-                };
+                    var agentJob = new Job
+                    {
+                        ID = Guid.NewGuid().ToString(), HostId = settings.ID, HostName = "pve1", HostLabel = "pve1", HostType = HostType.Proxmox, HostOperatingSystem = Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.Linux,
+                        VirtualMachineDbId = vm.ID, VirtualMachineSystemId = "100", VmName = "web01", ClusterId = settings.ClusterId, JobType = new JobType { OperationType = type },
+                        TriggerType = TriggerType.Manual, OperationTime = DateTime.Now, OperationParameters = (Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters.BaseOperationParameters)parameters, PreloadedConfig = config
+                    };
+                    Lannoto.Providers.SblStore.SblAuthTokenManager.AddToken(Guid.Parse(agentJob.ID), agentJob.StoreAuthToken);
+                    return agentJob;
+                }
                 var backup = manager.GetOperationControllerInstance(AgentJob(JobOperationType.Backup, new Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters.BackupParameters { RetentionPolicySettings = new Lannoto.Vmb.SharedContracts.Data.DataTransfer.Dedup.Operations.RetentionSettings() },
                     new Lannoto.Vmb.SharedContracts.Data.Jobs.PreloadedConfig.BackupPreloadedConfig { HostMachine = settings, VirtualMachine = vm, PrimaryRepositoryPool = pool, SblStoreServiceDetails = store, LicenseDetails = new Lannoto.Vmb.SharedContracts.Data.Licensing.LicenseDetails() }));
                 Call(backup, "StartActiveTime");
