@@ -55,7 +55,7 @@ namespace Lannoto.Store.Services.Server.Wcf
 					throw new InvalidStateException("Term already started");
 				}
 
-				authenticator.Authenticate(authDetails);
+				Authenticate(authDetails);
 
 				var termData = StartCore(authDetails, startTermParams, out var operationId);
 				var termKey = termManager.StartTerm(operationId, authDetails.JobId, termData, out _);
@@ -70,7 +70,7 @@ namespace Lannoto.Store.Services.Server.Wcf
 		{
 			Execute(() =>
 			{
-				authenticator.Authenticate(authDetails);
+				Authenticate(authDetails);
 
 				// Only the job that started the term takes it back.
 				if (!termManager.TryGetTermInfo(token, out var termInfo) || termInfo.JobId != authDetails.JobId)
@@ -122,6 +122,19 @@ namespace Lannoto.Store.Services.Server.Wcf
 		protected void Call(Action<TTermData> call, [CallerMemberName] string memberName = null)
 		{
 			Execute(() => call(GetTermInfo().TermData), memberName);
+		}
+
+		/// <summary>
+		/// A term that carries a token must carry the one registered for its job. The store's
+		/// location and realm management sessions of the restore listings carry none (218's
+		/// RestoreLocator opens them with a null token) and are not authenticated.
+		/// </summary>
+		private void Authenticate(ServiceAuthDetails authDetails)
+		{
+			if (authDetails.AuthToken != null)
+			{
+				authenticator.Authenticate(authDetails);
+			}
 		}
 
 		private TermInfo<TTermData> GetTermInfo()
