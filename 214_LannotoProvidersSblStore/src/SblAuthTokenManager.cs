@@ -83,6 +83,7 @@ namespace Lannoto.Providers.SblStore
                 case JobOperationType.Export:
                 case JobOperationType.DeleteBackup:
                 case JobOperationType.Verification:
+                case JobOperationType.SeededImport:
                     return true;
                 default:
                     return false;

@@ -183,8 +183,7 @@ namespace OffsiteServer.Tests
                     JobType = new JobType { OperationType = JobOperationType.SeededImport }, StoreAuthToken = Guid.NewGuid().ToString(), CustomerId = Guid.NewGuid().ToString(),
                     OperationParameters = new Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters.OffsiteCopyParameters { TargetBackupLocation = Folder("account"), SeedBackupLocation = Folder("seed"), RealmId = realmId }
                 };
-                // Its store token registered with the server's store server (the server's job worker registers
-                // tokens only for the job types SblAuthTokenManager lists, which seeded imports are not).
+                // Its store token registered with the server's store server, as the server's job worker registers it.
                 Lannoto.Providers.SblStore.SblAuthTokenManager.AddToken(Guid.Parse(job.ID), job.StoreAuthToken);
                 var controller = fixture.Factory.OperationControllerManager.GetOperationControllerInstance(fixture.Factory.DefaultLogger, job, true);
                 ((Lannoto.Services.OffsiteServer.Library.Controllers.BaseOperationController)controller).Start(false);
