@@ -276,8 +276,10 @@ namespace Owin
                     int separator = pair.IndexOf('=');
                     if (separator > 0)
                     {
+                        // Values are unescaped, as OWIN's request cookies are (the console's JWT
+                        // cookie is sent URL-encoded).
                         string name = pair.Substring(0, separator).Trim();
-                        cookies[name] = new Cookie(name, pair.Substring(separator + 1).Trim());
+                        cookies[name] = new Cookie(name, Uri.UnescapeDataString(pair.Substring(separator + 1).Trim()));
                     }
                 }
             }
