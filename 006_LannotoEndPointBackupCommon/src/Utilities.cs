@@ -347,9 +347,11 @@ namespace Lannoto.EndPointBackup.Common
         static extern int WNetAddConnection2(NetResource netResource, string password, string username, int flags);
 
         /// <summary>
-        /// A value from the program's App.config appSettings; null when absent.
+        /// A value from the program's App.config appSettings, as SetConfigValue saved it (Mono's
+        /// ConfigurationManager.AppSettings keeps the values of the program's start: its
+        /// RefreshSection does nothing); null when absent.
         /// </summary>
-        public static string GetConfigValue(string key) => ConfigurationManager.AppSettings[key];
+        public static string GetConfigValue(string key) => ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings[key]?.Value;
 
         /// <summary>
         /// Writes an appSettings value into the program's App.config. False when it cannot be saved.

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Reflection;
 using System.ServiceModel;
@@ -82,6 +84,31 @@ namespace EndPointBackup.Tests
             AzureBackupLocation location = Assert.Single(service.ListBackupLocations("customer-1").Data);
             Assert.Equal(locationId, location.Id);
             Assert.Equal("Location 1", location.Name);
+        }
+
+        [Fact]
+        public void AllowedIpsSavedAreReadBackAndRestartTheAgentsChannel()
+        {
+            bool? certificateRecreated = null;
+            ui.restartServiceEvent = (sender, recreateCertificate) => certificateRecreated = recreateCertificate;
+            CoreServiceProviderManager.UiFunctionsProvider = ui;
+            var service = new CoreServiceProviderManager();
+            // The program's config file, into which the list is saved.
+            string configFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).FilePath;
+            string config = File.ReadAllText(configFile);
+            try
+            {
+                Assert.Empty(service.GetAllowedIpsToSSL().Data);
+
+                Assert.True(service.AddAllowedIpsToSSL(new List<string> { "127.0.0.1", " 10.0.0.5 ", "127.0.0.1" }).Data);
+
+                Assert.Equal(new[] { "127.0.0.1", "10.0.0.5" }, service.GetAllowedIpsToSSL().Data);
+                Assert.True(certificateRecreated);
+            }
+            finally
+            {
+                File.WriteAllText(configFile, config);
+            }
         }
     }
 }
