@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.ServiceModel;
@@ -6,6 +7,10 @@ using Castle.Windsor;
 using Castle.Windsor.Installer;
 using Lannoto.Common.Tracing.Sources;
 using Lannoto.EndPointBackup.Contracts.Data;
+using Lannoto.EndPointBackup.Contracts.Data.Api;
+using Lannoto.EndPointBackup.Contracts.Data.Cloud;
+using Lannoto.EndPointBackup.Contracts.Data.Licensing;
+using Lannoto.EndPointBackup.Contracts.Interfaces;
 using Lannoto.EndPointBackup.Plugins.Manager.Ioc;
 using Lannoto.EndPointBackup.Plugins.Manager.WebServer;
 using Lannoto.EndPointBackup.Plugins.Manager.WebServer.Controllers;
@@ -23,7 +28,8 @@ namespace EndPointBackup.Tests
 {
     /// <summary>
     /// The manager's console jobs behind its Web API: the licence page and the lists of customers
-    /// and their backup locations, through the manager's own classes on a config database of the test.
+    /// and their backup locations, through the manager's own classes on a config database of the test,
+    /// and the status callbacks its core service sends the console over the local channel.
     /// </summary>
     public class ManagerConsoleTests : IDisposable
     {
@@ -63,6 +69,42 @@ namespace EndPointBackup.Tests
 
             Assert.Null(ui.RetrieveLicenseInformation()?.LicenseKey);
             Assert.False(EndpointManagerEngine.LicenseCheck(false, false));
+        }
+
+        [Fact]
+        public void AStatusCallbackReachesTheConsoleAndTheChannelAnswersAfterIt()
+        {
+            var manager = new ManagerPlugin();
+            typeof(ManagerPlugin).GetMethod("StartUiWcfServer", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(manager, null);
+            CoreServiceProviderManager.UiFunctionsProvider = ui;
+            try
+            {
+                // The console's side of the channel, as its container connects it with its signaler.
+                var signaler = new CountsSignaler();
+                ICoreServiceManager console = new CoreServiceClient(signaler).CoreServiceConnectionInstance;
+
+                CoreServiceProviderManager.SendEndpointCountsToAllClients(new EndpointCounts { Total = 1 });
+                Assert.Empty(console.ListCustomers().Data);
+                CoreServiceProviderManager.SendEndpointCountsToAllClients(new EndpointCounts { Total = 2 });
+
+                Assert.Equal(new[] { 1, 2 }, signaler.Totals);
+            }
+            finally
+            {
+                ((ServiceHost)typeof(ManagerPlugin).GetField("uiServiceHost", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(manager)).Abort();
+            }
+        }
+
+        private class CountsSignaler : ISignalerManager
+        {
+            public List<int> Totals { get; } = new List<int>();
+            public void OnEndpointCounts(EndpointCounts endpointCounts) => Totals.Add(endpointCounts.Total);
+            public void OnLicenseUpdate(LicenseInformation license) { }
+            public void OnSessionUpdate(UserSessionBrief userSession) { }
+            public void OnStartFromScratch(SfsEventArgs sfsEventArgs) { }
+            public void OnActivity(string endpointId, JobProgress jobProgress) { }
+            public void OnNotification(NotificationDetailsBrief notificationDetails) { }
+            public void OnCmcConnectionStateUpdate(CmcConnectionState cmcConnectionState) { }
         }
 
         [Fact]
