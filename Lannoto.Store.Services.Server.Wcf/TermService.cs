@@ -125,9 +125,10 @@ namespace Lannoto.Store.Services.Server.Wcf
 		}
 
 		/// <summary>
-		/// A term that carries a token must carry the one registered for its job. The store's
-		/// location and realm management sessions of the restore listings carry none (218's
-		/// RestoreLocator opens them with a null token) and are not authenticated.
+		/// A term that carries a token must carry the one registered for its job. The job workers
+		/// give a token only to the job types SblAuthTokenManager lists, and the restore listings'
+		/// location and realm sessions carry none (218's RestoreLocator opens them with a null
+		/// token): such terms are not authenticated.
 		/// </summary>
 		private void Authenticate(ServiceAuthDetails authDetails)
 		{
