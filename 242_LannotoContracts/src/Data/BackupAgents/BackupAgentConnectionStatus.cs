@@ -39,6 +39,7 @@ namespace Lannoto.Contracts.Data.BackupAgents
         Pending = 9,
         HostOffline = 10,
         NotCovered = 11,
-        NotaccessedYet = 12
+        // The engine's name for an agent record never reached yet: its status is still the default.
+        NotaccessedYet = Unknown
     }
 }
