@@ -86,6 +86,8 @@ namespace Lannoto.Providers.DriveManagement
 				case LocationType.BackupAgentDisk:
 				case LocationType.Tape:
 				case LocationType.SingleDisk:
+				case LocationType.S3:
+				case LocationType.Cloud:
 					return new DummyBackupLocationPreparer();
 				default:
 					throw new ArgumentException("ALTERR_LOCATIONPROVIDER_006");
