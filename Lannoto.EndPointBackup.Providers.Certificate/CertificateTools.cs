@@ -8,6 +8,7 @@ using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
@@ -53,7 +54,7 @@ namespace Lannoto.EndPointBackup.Providers.Certificate
         {
             using (var store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
             {
-                store.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly);
+                store.Open(OpenFlags.ReadOnly);
                 return store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, "CN=" + name, false).Cast<X509Certificate2>()
                     .Where(c => c.HasPrivateKey && c.NotBefore <= DateTime.Now && c.NotAfter > DateTime.Now)
                     .OrderByDescending(c => c.NotAfter)
@@ -78,7 +79,17 @@ namespace Lannoto.EndPointBackup.Providers.Certificate
             var random = new SecureRandom();
             var keyGenerator = new RsaKeyPairGenerator();
             keyGenerator.Init(new KeyGenerationParameters(random, 2048));
-            AsymmetricCipherKeyPair keys = keyGenerator.GenerateKeyPair();
+            // Mono's https listener resets every handshake with a key whose private exponent is a byte
+            // shorter than the modulus, or whose CRT exponents or coefficient are a byte shorter than
+            // a prime, so such a key is drawn again (as 291's CertificateGenerator does).
+            AsymmetricCipherKeyPair keys;
+            RsaPrivateCrtKeyParameters key;
+            do
+            {
+                keys = keyGenerator.GenerateKeyPair();
+                key = (RsaPrivateCrtKeyParameters)keys.Private;
+            }
+            while (key.Exponent.BitLength <= 2040 || key.DP.BitLength <= 1016 || key.DQ.BitLength <= 1016 || key.QInv.BitLength <= 1016);
 
             var subject = new X509Name("CN=" + name);
             var generator = new X509V3CertificateGenerator();

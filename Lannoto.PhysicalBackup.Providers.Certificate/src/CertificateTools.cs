@@ -46,7 +46,17 @@ namespace Lannoto.PhysicalBackup.Providers.Certificate
             var random = new SecureRandom();
             var keyGenerator = new RsaKeyPairGenerator();
             keyGenerator.Init(new KeyGenerationParameters(random, 2048));
-            AsymmetricCipherKeyPair keys = keyGenerator.GenerateKeyPair();
+            // Mono's https listener resets every handshake with a key whose private exponent is a byte
+            // shorter than the modulus, or whose CRT exponents or coefficient are a byte shorter than
+            // a prime, so such a key is drawn again (as 291's CertificateGenerator does).
+            AsymmetricCipherKeyPair keys;
+            RsaPrivateCrtKeyParameters key;
+            do
+            {
+                keys = keyGenerator.GenerateKeyPair();
+                key = (RsaPrivateCrtKeyParameters)keys.Private;
+            }
+            while (key.Exponent.BitLength <= 2040 || key.DP.BitLength <= 1016 || key.DQ.BitLength <= 1016 || key.QInv.BitLength <= 1016);
 
             var name = new X509Name("CN=" + subjectName);
             var generator = new X509V3CertificateGenerator();
