@@ -192,9 +192,10 @@ namespace Lannoto.Store.Foundation.Providers.Azure.IOC {
                     .DynamicParameters((kernel, args) => {
                         var basket = kernel.Resolve<IBasket>();
                         // Connection tests take the BackupLocation placed straight in the basket
-                        // rather than one taken from a session, so they can run before a session
-                        // exists.
+                        // rather than one taken from a session, and the test folder under the
+                        // session's root folder.
                         args[typeof(Lannoto.Store.Contracts.Locations.BackupLocation)] = basket.GetItem<Lannoto.Store.Contracts.Locations.BackupLocation>();
+                        args[typeof(TestConnectionPathProvider)] = new TestConnectionPathProvider((LocationOperationDescriptor)basket.GetItem<SessionContext>().SessionDescriptor);
                         return k => k.ReleaseComponent(basket);
                     })
                     .ExtendedProperties(Property.ForKey<BackupLocationType>().Eq(BackupLocationType.Azure)),
@@ -204,6 +205,7 @@ namespace Lannoto.Store.Foundation.Providers.Azure.IOC {
                     .DynamicParameters((kernel, args) => {
                         var basket = kernel.Resolve<IBasket>();
                         args[typeof(Lannoto.Store.Contracts.Locations.BackupLocation)] = basket.GetItem<Lannoto.Store.Contracts.Locations.BackupLocation>();
+                        args[typeof(TestConnectionPathProvider)] = new TestConnectionPathProvider((LocationOperationDescriptor)basket.GetItem<SessionContext>().SessionDescriptor);
                         return k => k.ReleaseComponent(basket);
                     })
                     .ExtendedProperties(Property.ForKey<BackupLocationType>().Eq(BackupLocationType.AzureImmutable)),
