@@ -30,10 +30,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         ReplicationMirror,
         [EnumMember]
         WelleRixStorage,
+        // The Azure blob location (CloudBackupLocation) under the name its readers use.
+        AzureBlobStorage = Cloud,
         [EnumMember]
-        AzureBlobStorage,
-        [EnumMember]
-        Aos,
+        Aos = 12,
         [EnumMember]
         AosPure,
         [EnumMember]

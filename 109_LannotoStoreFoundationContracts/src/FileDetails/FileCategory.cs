@@ -173,7 +173,8 @@ namespace Lannoto.Store.Foundation.Contracts.FileDetails
         ConfigFile = VmConfig,
         // The same config file as the store deletes it with a version and uploads it as the client gives it.
         BackupDescriptor = VmConfig,
-        [EnumMember] CloudPayloadFooter = 115,
+        // A cloud location's PPF metadata as its block manager (177) puts and fetches it.
+        CloudPayloadFooter = PPFMetadata,
         [EnumMember] InterimChunk = 116,
         [EnumMember] PendingInterims = 117,
         [EnumMember] Metadata = 118,

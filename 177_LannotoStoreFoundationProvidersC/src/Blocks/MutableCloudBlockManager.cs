@@ -568,7 +568,8 @@ namespace Lannoto.Store.Foundation.Providers.Common.Blocks
                     ms.Position = 0;
 
                     var fileSite = new FileSite(new FileMetadata(FileCategory.CloudPayloadFooter, new IdPayload(PPFId)));
-                    _store.PutFile(fileSite, ms, CancellationToken.None);
+                    // Kept uncompressed at the location (PM_<time>.bin), as the path parser reads it.
+                    _store.PutFile(fileSite, ms, CancellationToken.None, suppressCompression: true);
                 }
             }
             catch (Exception ex)
@@ -614,7 +615,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Blocks
                 Tracer.Info($"Downloading PPF {PPFId} metadata", this);
                 using (var ms = new MemoryStream())
                 {
-                    _store.FetchFile(ms, new FileSite(new FileMetadata(FileCategory.CloudPayloadFooter, new IdPayload(PPFId))), CancellationToken.None);
+                    _store.FetchFile(ms, new FileSite(new FileMetadata(FileCategory.CloudPayloadFooter, new IdPayload(PPFId))), CancellationToken.None, suppressDecompress: true);
                     ms.Position = 0;
 
                     var ppfMetadata = CloudPPFMetadataSerializer.Deserialize(ms);

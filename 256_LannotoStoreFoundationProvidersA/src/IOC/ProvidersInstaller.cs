@@ -225,7 +225,11 @@ namespace Lannoto.Store.Foundation.Providers.Azure.IOC {
                     .DynamicParameters((kernel, args) => {
                         var basket = kernel.Resolve<IBasket>();
                         var context = basket.GetItem<SessionContext>();
-                        args[typeof(LocationOperationDescriptor)] = context.SessionDescriptor;
+                        // The manager takes the session context, its entity session and the
+                        // backup's descriptor, as the folder location's recovery manager does.
+                        args[typeof(SessionContext)] = context;
+                        args[typeof(EntitySessionOperationDescriptor)] = context.SessionDescriptor;
+                        args[typeof(BackupOperationDescriptor)] = basket.GetItem<BackupOperationDescriptor>();
 
                         return k => k.ReleaseComponent(basket);
                     })

@@ -5,12 +5,13 @@ using System.Security.Cryptography;
 namespace Lannoto.Store.Kernel.Utilities
 {
     /// <summary>
-    /// Creates the hash algorithm a <see cref="HashAlgorithmType"/> names (SHA-256 by default) and
-    /// computes hashes with it.
+    /// Creates the hash algorithm a <see cref="HashAlgorithmType"/> names and computes hashes with
+    /// it. Without a type the algorithm is MD5, the checksum a store upload (PPFStatisticsManager's)
+    /// hands the location, and a hash is SHA-256.
     /// </summary>
     public static class HashAlgorithmHelpers
     {
-        public static HashAlgorithm CreateHashAlgorithm(HashAlgorithmType type = HashAlgorithmType.SHA256)
+        public static HashAlgorithm CreateHashAlgorithm(HashAlgorithmType type = HashAlgorithmType.MD5)
         {
             switch (type)
             {
