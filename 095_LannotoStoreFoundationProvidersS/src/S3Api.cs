@@ -613,6 +613,10 @@ namespace Lannoto.Store.Foundation.Providers.S3
                 MD5Digest = Convert.ToBase64String(putObjectRequest.PayloadHash),
                 AutoCloseStream = autoCloseStream,
                 AutoResetStreamPosition = true,
+                // The payload goes as one signed body with its Content-MD5: S3-compatible stores
+                // that do not decode aws-chunked bodies (s3rver) would keep the chunk framing as
+                // the object's data.
+                UseChunkEncoding = false,
             };
             
             if (putObjectRequest.KeepUntil != null)

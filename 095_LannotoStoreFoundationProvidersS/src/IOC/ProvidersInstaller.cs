@@ -261,6 +261,7 @@ namespace Lannoto.Store.Foundation.Providers.S3.IOC
                                                 {
                                                   IBasket basket = kernel.Resolve<IBasket>();
                                                   args[typeof( BackupLocation )] = basket.GetItem<BackupLocation>();
+                                                  args[typeof( TestConnectionPathProvider )] = new TestConnectionPathProvider( ( LocationOperationDescriptor )basket.GetItem<SessionContext>().SessionDescriptor );
                                                   return k => k.ReleaseComponent( basket );
                                                 } )
                             .ExtendedProperties(
@@ -310,12 +311,24 @@ namespace Lannoto.Store.Foundation.Providers.S3.IOC
                             .LifestyleScoped()
                             .DynamicParameters( ( k, a ) =>
                                                 {
+                                                  // The session and the backup it recovers, as the folder location's
+                                                  // manager takes them.
+                                                  IBasket basket = k.Resolve<IBasket>();
+                                                  SessionContext sessionContext = basket.GetItem<SessionContext>();
+                                                  a[typeof( SessionContext )] = sessionContext;
+                                                  a[typeof( EntitySessionOperationDescriptor )] =
+                                                    ( EntitySessionOperationDescriptor )sessionContext.SessionDescriptor;
+                                                  a[typeof( BackupOperationDescriptor )] = basket.GetItem<BackupOperationDescriptor>();
                                                   // No type of this generation holds the stream mutation the older code scoped into
                                                   // the basket (a write-once basket here), and the location managers take none, so
                                                   // the manager is resolved without it.
                                                   IBackupLocationManager viaManager =
                                                     k.Resolve<IBackupLocationManager>();
-                                                  return ki => ki.ReleaseComponent( viaManager ); // when using a non-immutable manager, this delayed release is necessary to avoid disposal before the recovery took place
+                                                  return ki =>
+                                                         {
+                                                           ki.ReleaseComponent( viaManager ); // when using a non-immutable manager, this delayed release is necessary to avoid disposal before the recovery took place
+                                                           ki.ReleaseComponent( basket );
+                                                         };
                                                 } )
                             .ExtendedProperties( Property.ForKey<StorageMedium>()
                                                          .Eq( StorageMedium.S3 ) ),

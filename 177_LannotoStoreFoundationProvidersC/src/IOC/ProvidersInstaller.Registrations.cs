@@ -7,7 +7,9 @@ using Lannoto.Store.Contracts;
 using Lannoto.Store.Foundation.Contracts;
 using Lannoto.Store.Foundation.Contracts.Backup;
 using Lannoto.Store.Foundation.Contracts.BackupLocationManagement;
+using Lannoto.Store.Foundation.Contracts.BackupLocationManagement.Api;
 using Lannoto.Store.Foundation.Contracts.DeleteEntity;
+using Lannoto.Store.Foundation.Contracts.HealthMonitor;
 using Lannoto.Store.Foundation.Contracts.Integrity;
 using Lannoto.Store.Foundation.Contracts.IO;
 using Lannoto.Store.Foundation.Contracts.LifespanRecovery;
@@ -114,6 +116,8 @@ namespace Lannoto.Store.Foundation.Providers.Common.IOC
             container.Kernel.AddHandlerSelector(new StorageHandlerSelector<IFailedBackupRecoveryManager>(container));
             container.Kernel.AddHandlerSelector(new StorageHandlerSelector<IDedupRebuildProvider>(container));
             container.Kernel.AddHandlerSelector(new StorageHandlerSelector<ITestConnection>(container));
+            container.Kernel.AddHandlerSelector(new StorageHandlerSelector<IBackupLocationApi>(container));
+            container.Kernel.AddHandlerSelector(new StorageHandlerSelector<IHealthMonitor>(container));
         }
 
         /// <summary>
