@@ -143,6 +143,8 @@ namespace Lannoto.Store.Foundation.Contracts.FileDetails
         HealthContinuationMonitor = HealthMonitorContinuationInfo,
         PartitionMarker = PPFMetadata,
         CloudPPFMetadata = PPFMetadata,
+        // The cloud block manager's name for it (PM_<timestamp>.bin, stored uncompressed).
+        CloudPayloadFooter = PPFMetadata,
         Misc = EntityMiscFile,
         MiscFile = EntityMiscFile,
 
@@ -173,7 +175,6 @@ namespace Lannoto.Store.Foundation.Contracts.FileDetails
         ConfigFile = VmConfig,
         // The same config file as the store deletes it with a version and uploads it as the client gives it.
         BackupDescriptor = VmConfig,
-        [EnumMember] CloudPayloadFooter = 115,
         [EnumMember] InterimChunk = 116,
         [EnumMember] PendingInterims = 117,
         [EnumMember] Metadata = 118,

@@ -568,7 +568,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Blocks
                     ms.Position = 0;
 
                     var fileSite = new FileSite(new FileMetadata(FileCategory.CloudPayloadFooter, new IdPayload(PPFId)));
-                    _store.PutFile(fileSite, ms, CancellationToken.None);
+                    _store.PutFile(fileSite, ms, CancellationToken.None, true);
                 }
             }
             catch (Exception ex)
@@ -614,7 +614,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Blocks
                 Tracer.Info($"Downloading PPF {PPFId} metadata", this);
                 using (var ms = new MemoryStream())
                 {
-                    _store.FetchFile(ms, new FileSite(new FileMetadata(FileCategory.CloudPayloadFooter, new IdPayload(PPFId))), CancellationToken.None);
+                    _store.FetchFile(ms, new FileSite(new FileMetadata(FileCategory.CloudPayloadFooter, new IdPayload(PPFId))), CancellationToken.None, true);
                     ms.Position = 0;
 
                     var ppfMetadata = CloudPPFMetadataSerializer.Deserialize(ms);

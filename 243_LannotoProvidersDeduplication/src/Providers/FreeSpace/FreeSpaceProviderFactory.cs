@@ -15,7 +15,7 @@ namespace Lannoto.Providers.Deduplication.Providers.FreeSpace
         }
 
         /// <summary>
-        /// Only Local, Network, WelleRixStorage and AzureBlobStorage are supported.
+        /// Only Local, Network and the cloud types (WelleRixStorage, AzureBlobStorage, Cloud, S3) are supported.
         /// </summary>
         public IFreeSpaceProvider GetFreeSpaceProvider(BackupLocation backupLocation)
         {
@@ -28,6 +28,8 @@ namespace Lannoto.Providers.Deduplication.Providers.FreeSpace
                     return new FolderFreeSpaceProvider(this.driveProvider, backupLocation);
                 case LocationType.WelleRixStorage:
                 case LocationType.AzureBlobStorage:
+                case LocationType.Cloud:
+                case LocationType.S3:
                     // Cloud locations report no limit, so they never fail a free-space check.
                     return new CloudFreeSpaceProvider();
                 default:
