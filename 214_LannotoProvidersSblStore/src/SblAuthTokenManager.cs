@@ -84,6 +84,8 @@ namespace Lannoto.Providers.SblStore
                 case JobOperationType.DeleteBackup:
                 case JobOperationType.Verification:
                 case JobOperationType.SeededImport:
+                case JobOperationType.OffsiteBackup:
+                case JobOperationType.RetentionCleanup:
                     return true;
                 default:
                     return false;

@@ -419,6 +419,7 @@ namespace Lannoto.Management.Job.Handler
                 case JobOperationType.CREATE_NEW_CLUSTER:
                 case JobOperationType.ADD_BARE_METAL_RECOVERY_TEMPLATE_TEST:
                 case JobOperationType.BackupLocationOptimization:
+                case JobOperationType.RetentionCleanup:
                     //There is no host involved
                     return Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.Unknown;
                 default:
