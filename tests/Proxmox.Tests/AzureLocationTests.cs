@@ -27,7 +27,8 @@ namespace Proxmox.Tests
     /// and 254's RetentionCleanupController run over it. The copy runs behind its licence check, as
     /// the backup does: DoWork's steps in order, all but AllowOperation.
     /// </summary>
-    public class AzureLocationTests : IClassFixture<AgentContainer>
+    [Collection(nameof(AgentContainer))]
+    public class AzureLocationTests
     {
         private const string ConnectionString = "DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;AccountKey=Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==;BlobEndpoint=http://127.0.0.1:10000/devstoreaccount1;";
         private const string EncryptionPassword = "azure-location-tests";

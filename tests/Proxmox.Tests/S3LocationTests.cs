@@ -26,7 +26,8 @@ namespace Proxmox.Tests
     /// listed and kept by the retention cleanup there. The backup and the copy run their DoWork steps
     /// but the licence check (AllowOperation); the retention cleanup has none and runs whole.
     /// </summary>
-    public class S3LocationTests : IClassFixture<AgentContainer>, IDisposable
+    [Collection(nameof(AgentContainer))]
+    public class S3LocationTests : IDisposable
     {
         private readonly AgentContainer agent;
         private readonly string folder = Path.Combine(Path.GetTempPath(), "pve-s3-location-" + Guid.NewGuid().ToString("N"));
