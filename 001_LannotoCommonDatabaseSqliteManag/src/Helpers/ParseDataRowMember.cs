@@ -13,7 +13,7 @@ namespace Lannoto.Common.Database.SqliteManagement.Helpers
 				return default(T);
 
 			// if the value is null we'll return the default
-			if (row[member] == null)
+			if (row[member] == null || row[member] == DBNull.Value)
 				return default(T);
 			
 			// check if we are trying to parse a bool
