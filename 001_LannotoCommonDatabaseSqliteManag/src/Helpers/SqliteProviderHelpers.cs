@@ -12,7 +12,7 @@ namespace Lannoto.Common.Database.SqliteManagement.Helpers
 		public static void CreateDatabase(string dataSource)
 		{
 			// create the folder if it doesn't exists yet
-			if (!Directory.Exists(Path.GetDirectoryName(dataSource)))
+			if (!string.IsNullOrEmpty(Path.GetDirectoryName(dataSource)) && !Directory.Exists(Path.GetDirectoryName(dataSource)))
 			{
 				Directory.CreateDirectory(Path.GetDirectoryName(dataSource));
 			}
