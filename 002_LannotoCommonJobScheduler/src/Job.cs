@@ -76,22 +76,28 @@ namespace Lannoto.Common.JobScheduler
 		public void Start()
 		{
 			JobCompleted = false;
-			object completed = this.DoWork();
-			JobCompleted = true;
-			this.Completed(completed);
-			JobScheduler.Instance.JobFinished(JobId);
-			// A fresh id is issued only after the scheduler has been told the old one finished, so
-			// every run gets its own id.
-			JobId = Guid.NewGuid();
-			CancelSource.Dispose();
-
-			// The disposed source cannot be used again, so repeating jobs need a new one before
-			// their next run.
-			if (!RunOnce)
+			try
 			{
-				CancelSource = new CancellationTokenSource();
-				CancelToken = CancelSource.Token;
+				object completed = this.DoWork();
+				JobCompleted = true;
+				this.Completed(completed);
+			}
+			finally
+			{
+				JobScheduler.Instance.JobFinished(JobId);
+				// A fresh id is issued only after the scheduler has been told the old one finished, so
+				// every run gets its own id.
+				JobId = Guid.NewGuid();
+				CancelSource.Dispose();
 
+				// The disposed source cannot be used again, so repeating jobs need a new one before
+				// their next run.
+				if (!RunOnce)
+				{
+					CancelSource = new CancellationTokenSource();
+					CancelToken = CancelSource.Token;
+
+				}
 			}
 
 
