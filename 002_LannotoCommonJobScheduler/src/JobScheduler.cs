@@ -305,18 +305,23 @@ namespace Lannoto.Common.JobScheduler
         private bool AbortRunningJobById(Guid jobId, bool isAsync = true)
         {
             LogInfo(string.Format("Abort job with id: {0}", jobId), this);
+            Job jobToCancel;
             lock (LockCommonVariables)
             {
-                var jobToCancel = RunningJobThreadDict.Where(x => x.Key.JobId == jobId).FirstOrDefault().Key;
+                jobToCancel = RunningJobThreadDict.Where(x => x.Key.JobId == jobId).FirstOrDefault().Key;
                 if (jobToCancel != null)
                 {
                     jobToCancel.AbortJob();
                     LogInfo(string.Format("Abort job called on job {0}", jobId), this);
-
-                    return CheckJobAborted(jobId, isAsync);
                 }
-
-                LogInfo(string.Format("Could not find running job with id {0}, unable to abort.", jobId), this);
+                else
+                {
+                    LogInfo(string.Format("Could not find running job with id {0}, unable to abort.", jobId), this);
+                }
+            }
+            if (jobToCancel != null)
+            {
+                return CheckJobAborted(jobId, isAsync);
             }
             return false;
         }
@@ -393,13 +398,16 @@ namespace Lannoto.Common.JobScheduler
         private static void DoTimerEvent()
         {
             LogInfo("Fired scheduler timer.", null);
-            if (MainThread.IsBusy == false)
+            lock (LockCommonVariables)
             {
-                MainThread.RunWorkerAsync();
-            }
-            else
-            {
-                LogInfo("Main scheduler busy, skipped execute.", null);
+                if (MainThread.IsBusy == false)
+                {
+                    MainThread.RunWorkerAsync();
+                }
+                else
+                {
+                    LogInfo("Main scheduler busy, skipped execute.", null);
+                }
             }
         }
 
@@ -435,13 +443,13 @@ namespace Lannoto.Common.JobScheduler
                             if (job is JobTask)
                             {
                                 job.Start();
-                                RunningJobThreadDict.Add(job, null);
+                                RunningJobThreadDict[job] = null;
                             }
                             else
                             {
                                 var jobThread = new Thread(() => job.Start());
                                 jobThread.Start();
-                                RunningJobThreadDict.Add(job, jobThread);
+                                RunningJobThreadDict[job] = jobThread;
                             }
                         }
                         // LastRun is stamped after starting, so the next due time counts from the
@@ -508,6 +516,10 @@ namespace Lannoto.Common.JobScheduler
             LogInfo("***************************** STARTING COMPLETED THREAD *****************************", this);
             LogInfo(" ", this);
             //Start timer at the correct time
+            if (e.Error != null)
+            {
+                LogInfo(string.Format("Main scheduler pass failed: {0}", e.Error), this);
+            }
 
             lock (LockCommonVariables)
             {
@@ -716,7 +728,7 @@ namespace Lannoto.Common.JobScheduler
             {
                 // Matching is by simple type name, so types with the same name in different
                 // namespaces block each other.
-                var runningJobs = RunningJobThreadDict.Where(pair => pair.Key.GetType().Name == job.GetType().Name).Select(pair => pair.Key).ToList();
+                var runningJobs = RunningJobThreadDict.Where(pair => pair.Key.GetType().Name == job.GetType().Name && !pair.Key.JobCompleted).Select(pair => pair.Key).ToList();
                 if (runningJobs != null)
                 {
                     LogInfo(string.Format("Running threads count: {0} ", runningJobs.Count()), this);
@@ -840,8 +852,9 @@ namespace Lannoto.Common.JobScheduler
                     LogInfo(string.Format("Check if job {0} aborted.", jobId), this);
                     lock (LockCommonVariables)
                     {
-                        // The lookup relies on the job staying in the dictionary while waiting.
-                        if (RunningJobThreadDict.Where(x => x.Key.JobId == jobId).FirstOrDefault().Key.JobCompleted)
+                        // A job no longer in the dictionary has a finished thread, so it counts as done.
+                        var waitedJob = RunningJobThreadDict.Where(x => x.Key.JobId == jobId).FirstOrDefault().Key;
+                        if (waitedJob == null || waitedJob.JobCompleted)
                         {
                             isCancelled = true;
                         }
