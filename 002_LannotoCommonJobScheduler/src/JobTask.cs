@@ -18,6 +18,7 @@ namespace Lannoto.Common.JobScheduler
                 // A linked source cancels when either the caller's token or this job's own source
                 // is cancelled.
                 CancelSource = CancellationTokenSource.CreateLinkedTokenSource(cancelToken.Value);
+                CancelToken = CancelSource.Token;
             }
             else
             {
@@ -28,7 +29,7 @@ namespace Lannoto.Common.JobScheduler
             AllowConcurrentJobs = allowConcurrentJobs;
             // JobTask is always run-once and is started by the scheduler without its own thread.
             RunOnce = true;
-            task = new Task(null);
+            task = new Task(() => { });
         }
 
         /// <summary>
