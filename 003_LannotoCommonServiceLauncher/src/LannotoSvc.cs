@@ -507,15 +507,22 @@ namespace Lannoto.Common.ServiceLauncher
             public static void LogWindowsEvent(string message, EventLogEntryType type)
             {
                 string eventSourceName = Assembly.GetExecutingAssembly().GetName().Name;
-                if (!EventLog.SourceExists(eventSourceName))
+                try
                 {
-                    EventLog.CreateEventSource(eventSourceName, "Application");
-                }
+                    if (!EventLog.SourceExists(eventSourceName))
+                    {
+                        EventLog.CreateEventSource(eventSourceName, "Application");
+                    }
 
-                using (EventLog eventLog = new EventLog("Application"))
+                    using (EventLog eventLog = new EventLog("Application"))
+                    {
+                        eventLog.Source = eventSourceName;
+                        eventLog.WriteEntry(message, type);
+                    }
+                }
+                catch (Exception ex)
                 {
-                    eventLog.Source = eventSourceName;
-                    eventLog.WriteEntry(message, type);
+                    Logger?.Warn($"Windows event log unavailable: {message} ({ex.Message})", category);
                 }
             }
         }
