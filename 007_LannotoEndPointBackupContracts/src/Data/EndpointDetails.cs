@@ -11,11 +11,17 @@ namespace Lannoto.EndPointBackup.Contracts.Data
 	public class EndpointDetails
 	{
 		[IgnoreDataMember]
-		private readonly LannotoProtectedMemory agentPassword;
+		private LannotoProtectedMemory agentPassword;
 		[IgnoreDataMember]
 		private Dictionary<RealmResource, LannotoProtectedMemory> protectedSasTokens;
 
 		public EndpointDetails()
+		{
+			agentPassword = new LannotoProtectedMemory();
+		}
+
+		[OnDeserializing]
+		private void InitializeOnDeserializing(StreamingContext context)
 		{
 			agentPassword = new LannotoProtectedMemory();
 		}
