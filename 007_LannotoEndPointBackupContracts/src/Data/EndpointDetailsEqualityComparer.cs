@@ -26,10 +26,11 @@ namespace Lannoto.EndPointBackup.Contracts.Data
 			{
 				return false;
 			}
-			// SasTokens must be non-null on both sides here. Tokens are compared per key, whatever
-			// the order.
-			return x.SasTokens.Keys.Count == y.SasTokens.Keys.Count &&
-				   x.SasTokens.Keys.All(k => y.SasTokens.ContainsKey(k) && Equals(y.SasTokens[k], x.SasTokens[k])) &&
+			// SasTokens may be null; two null token sets count as equal. Tokens are compared per key,
+			// whatever the order.
+			return (ReferenceEquals(x.SasTokens, y.SasTokens) ||
+				    x.SasTokens != null && y.SasTokens != null && x.SasTokens.Keys.Count == y.SasTokens.Keys.Count &&
+				    x.SasTokens.Keys.All(k => y.SasTokens.ContainsKey(k) && Equals(y.SasTokens[k], x.SasTokens[k]))) &&
 				   x.AccessKey == y.AccessKey && x.GroupLabel == y.GroupLabel && x.BackupPolicy == y.BackupPolicy &&
 				   x.AgentPassword == y.AgentPassword && x.EndpointManagerAddress == y.EndpointManagerAddress;
 		}
