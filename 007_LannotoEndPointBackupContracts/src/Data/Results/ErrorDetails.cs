@@ -7,7 +7,7 @@ using System.Runtime.Serialization;
 namespace Lannoto.EndPointBackup.Contracts.Data.Results
 {
     /// <summary>
-    /// Error code and message. Message has no setter, so it stays null unless it is set through
+    /// Error code and message. Message is set through its setter or through
     /// serialization.
     /// </summary>
     [DataContract]
@@ -22,7 +22,7 @@ namespace Lannoto.EndPointBackup.Contracts.Data.Results
         public string ErrorCode { get; set; }
 
         [DataMember]
-        public string Message { get; }
+        public string Message { get; set; }
 
 
         /// <summary>
