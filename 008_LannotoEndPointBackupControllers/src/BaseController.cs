@@ -126,6 +126,7 @@ namespace Lannoto.EndPointBackup.Controllers
                     }
                 }
 
+                resultEntry.Result = ResultType.err_Error;
                 log.Error((methodFullName), ex, this, null);
             }
             finally
