@@ -199,7 +199,15 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.Main
             Task.Run(
                 () =>
                 {
-                    Authenticate();
+                    try
+                    {
+                        Authenticate();
+                    }
+                    catch (Exception e)
+                    {
+                        Tracer.Warn("Failed to authenticate this agent with the Endpoint Manager.", e, this);
+                        ConnectToEndpointManagerAsync();
+                    }
                 });
         }
 
@@ -334,17 +342,17 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.Main
             #endregion
 
             EndpointAddress endpointAddress = new EndpointAddress("net.tcp://" + endpointManagerAddress + "/LannotoEndPointBackupManager/ManagerService");
-            duplexChannelFactory =
+            var channelFactory =
                 new DuplexChannelFactory<IEndpointManagerService>(context, binding, endpointAddress);
 
 
-            var authentication = duplexChannelFactory.Credentials.ServiceCertificate.Authentication;
+            var authentication = channelFactory.Credentials.ServiceCertificate.Authentication;
             authentication.RevocationMode = X509RevocationMode.NoCheck;
             authentication.CertificateValidationMode = System.ServiceModel.Security.X509CertificateValidationMode.None;
 
             try
             {
-                duplexChannelFactory.Credentials.ClientCertificate.SetCertificate(
+                channelFactory.Credentials.ClientCertificate.SetCertificate(
                     StoreLocation.LocalMachine, StoreName.My,
                     X509FindType.FindByIssuerName,
                     "lannoto-epb-agent");
@@ -355,7 +363,7 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.Main
                 throw;
             }
 
-            return duplexChannelFactory;
+            return channelFactory;
         }
 
         public FailureReason ConnectToEndpointManager(bool isRegistering, bool isManualConnect = false)
@@ -651,7 +659,14 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.Main
 
         private void HandleConnectAttempt(Object objectState)
         {
-            ConnectToEndpointManager(false);
+            try
+            {
+                ConnectToEndpointManager(false);
+            }
+            catch (Exception e)
+            {
+                Tracer.Warn("Failed to connect to endpoint manager " + e.Message, this);
+            }
         }
 
         public void SetEndpointManagerAddress(string endpointManagerAddress)
