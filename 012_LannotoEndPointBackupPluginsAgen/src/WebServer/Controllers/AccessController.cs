@@ -239,12 +239,12 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.WebServer.Controllers
                 }
 
                 // When the lookup fails, the OS is still reported as a supported Windows 10, but
-                // the TLS flag is read from the failed result's Data.
+                // the TLS flag is read from the failed result's Data when it is present.
                 return this.Ok(new OsSupportedBrief
                                {
                                    CurrentOs = "Microsoft Windows 10",
                                    OsSupported = true,
-                                   IsTls12Supported = getLocalOsResult.Data.IsTls12Supported
+                                   IsTls12Supported = getLocalOsResult.Data != null ? getLocalOsResult.Data.IsTls12Supported : false
                                });
             }
             catch (Exception e)
