@@ -107,6 +107,11 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.WebServer.Controllers
                     directoryBrief.Path.Replace('^', '\\').TrimEnd('\\'),
                     directoryBrief.FolderName);
 
+                if (createFolderResult.Outcome != Outcome.SUCCESS)
+                {
+                    return InternalServerError();
+                }
+
                 return Ok(createFolderResult.Data);
             }
             catch (Exception e)
