@@ -39,8 +39,9 @@ namespace Owin
     public static class CorsExtensions
     {
         /// <summary>
-        /// Adds the allow headers the policy grants to a request that carries an Origin, and
-        /// answers its preflight (OPTIONS with Access-Control-Request-Method) itself.
+        /// Adds the allow headers the policy grants to a request whose Origin it allows (any, or
+        /// one of its Origins), and answers its preflight (OPTIONS with
+        /// Access-Control-Request-Method) itself.
         /// </summary>
         public static IAppBuilder UseCors(this IAppBuilder builder, CorsOptions options)
         {
@@ -48,13 +49,13 @@ namespace Owin
             {
                 var requestHeaders = (IDictionary<string, string[]>)env["owin.RequestHeaders"];
                 CorsPolicy policy = options.PolicyProvider?.PolicyResolver == null ? null : await options.PolicyProvider.PolicyResolver(env);
-                if (policy == null || !policy.AllowAnyOrigin || !requestHeaders.TryGetValue("Origin", out string[] origin))
+                if (policy == null || !requestHeaders.TryGetValue("Origin", out string[] origin) || !(policy.AllowAnyOrigin || policy.Origins.Contains(origin[0])))
                 {
                     await next(env);
                     return;
                 }
                 var headers = (IDictionary<string, string[]>)env["owin.ResponseHeaders"];
-                headers["Access-Control-Allow-Origin"] = policy.SupportsCredentials ? origin : new[] { "*" };
+                headers["Access-Control-Allow-Origin"] = policy.SupportsCredentials || !policy.AllowAnyOrigin ? origin : new[] { "*" };
                 if (policy.SupportsCredentials)
                 {
                     headers["Access-Control-Allow-Credentials"] = new[] { "true" };
