@@ -36,6 +36,7 @@ namespace Lannoto.EndPointBackup.Providers.Agent.UIFunctions.JobTypes
 		public BackupJob(EventHandler<JobProgress> updateProgressEvent, string timeToRun) : base(false, timeToRun, new TimeSpan(1, 0, 0, 0), updateProgressEvent, JobOperationTypes.Backup)
 		{
 			backupType = BackupType.Schedule;
+			backupSchedule = new TimeSpan(1, 0, 0, 0);
 		}
 		/// <summary>
 		/// Recurring schedule. Unless the override file exists, the first run is pushed to a random
