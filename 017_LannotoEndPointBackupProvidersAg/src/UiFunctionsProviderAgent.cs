@@ -662,7 +662,7 @@ namespace Lannoto.EndPointBackup.Providers.Agent.UIFunctions
         {
             lock (this.stoppedBackupLock)
             {
-                if (this.lastStoppedBackupTime == DateTime.MinValue)
+                if (this.lastStoppedBackupTime != DateTime.MinValue && DateTime.UtcNow <= this.lastStoppedBackupTime.AddHours(1))
                 {
                     this.log.Info("Clearing backup jobs", this);
                     JobScheduler.Instance.ClearScheduledJobs(typeof(BackupJob));
@@ -869,7 +869,7 @@ namespace Lannoto.EndPointBackup.Providers.Agent.UIFunctions
                 return true;
             }
 
-            if (oldEndpointSettings.AreSasTokensEqual(newEndpointSettings.Tokens))
+            if (!oldEndpointSettings.AreSasTokensEqual(newEndpointSettings.Tokens))
             {
                 unavailableReason = UnavailableReason.NewDestinationLocation;  
                 return true;
