@@ -82,6 +82,7 @@ namespace Lannoto.EndPointBackup.Providers.CmcClient.Sockets
             if (forceDisconnect)
             {
                 logger.Info("Skipping reconnect because of forced disconnect", this);
+                CmcConnectedState.CmcConnectionStatus = CmcConnectionStatus.ReConnecting;
                 return;
             }
 
@@ -116,6 +117,8 @@ namespace Lannoto.EndPointBackup.Providers.CmcClient.Sockets
         {
             var outcome = false;
             forceDisconnect = true;
+            timer.Change(Timeout.Infinite, Timeout.Infinite);
+            CmcConnectedState.NextAttemptedReConnect = default(DateTime);
 
             logger.Info("Attempting to disconnect from socket", this);
             try
