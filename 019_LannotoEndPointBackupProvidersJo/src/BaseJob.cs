@@ -26,6 +26,7 @@ namespace Lannoto.EndPointBackup.Providers.JobTypes
     {
         protected ITraceSource log;
         protected Timer heartbeatTimer;
+        private readonly object heartbeatLock = new object();
         protected ResultEntry resultEntry;
         protected JobOperationTypes operationType;
         protected JobProgress latestProgressUpdate;
@@ -105,8 +106,8 @@ namespace Lannoto.EndPointBackup.Providers.JobTypes
                 ServiceTracing.RemoveTracerFromDictionary(JobId.ToString());
             }
 
-            // The timer is stopped before the log is disposed so that a pending heartbeat is less
-            // likely to log through a disposed source.
+            // The timer is stopped before the log is disposed; StopHeartbeatTimer waits for a
+            // running heartbeat, so none logs through a disposed source.
             StopHeartbeatTimer();
 
             if (log != null)
@@ -221,8 +222,11 @@ namespace Lannoto.EndPointBackup.Providers.JobTypes
 
         private void StopHeartbeatTimer()
         {
-            heartbeatTimer?.Dispose();
-            heartbeatTimer = null;
+            lock (heartbeatLock)
+            {
+                heartbeatTimer?.Dispose();
+                heartbeatTimer = null;
+            }
         }
 
         /// <summary>
@@ -233,7 +237,13 @@ namespace Lannoto.EndPointBackup.Providers.JobTypes
         {
             // no point in stopping the timer for this one if it's running - 
             // by the time we finish, the timer will be enabled again anyway.
-            SendHeartbeatProgress();
+            lock (heartbeatLock)
+            {
+                if (heartbeatTimer != null)
+                {
+                    SendHeartbeatProgress();
+                }
+            }
         }
 
         private void SendHeartbeatProgress()
