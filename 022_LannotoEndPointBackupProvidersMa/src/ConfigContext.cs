@@ -21,6 +21,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
         private readonly IDatabase database;
         private readonly IDbConnection connection;
         private readonly LinkedList<ConfigUow> uows;
+        private readonly object uowsLock = new object();
         private readonly IRepositoryProvider<IConfigUow> repositoryProvider;
 
         public ConfigContext(IDatabase database, ConnectionStringDetails connectionStringDetails) {
@@ -32,8 +33,8 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
         }        
 
         public IConfigUow CreateUnitOfWork(bool readOnly = true) {
-            // Stored on the context, not per unit, so CreateCommand follows whichever unit was
-            // created most recently.
+            // Stored on the context for reference; CreateCommand looks for an open writing unit
+            // instead.
             this.readOnly = readOnly;
             repositoryProvider.DbContext = this;
             repositoryProvider.Database = database;
@@ -46,15 +47,25 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
             }
             // Both callbacks are RemoveTransaction, so either outcome unlinks the unit and, for
             // writers, releases the lock.
-            var newlyCreatedUow = new ConfigUow(
-                repositoryProvider,
-                connection,
-                RemoveTransaction,
-                RemoveTransaction,
-                readOnly
-            );
+            ConfigUow newlyCreatedUow;
+            try {
+                newlyCreatedUow = new ConfigUow(
+                    repositoryProvider,
+                    connection,
+                    RemoveTransaction,
+                    RemoveTransaction,
+                    readOnly
+                );
+            } catch {
+                if (!readOnly) {
+                    Monitor.Exit(uows);
+                }
+                throw;
+            }
 
-            uows.AddLast(newlyCreatedUow);
+            lock (uowsLock) {
+                uows.AddLast(newlyCreatedUow);
+            }
 
             return newlyCreatedUow;
         }
@@ -64,10 +75,15 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
 
             // NOTE: Assumption is that other uows would have a transaction started by the time this cmd is being
             // used so adding a transaction if needed would be okay for NonQuery commands.
-            if (uows.Count > 0 && !readOnly) {
-                // Commands join the oldest open unit's transaction, so nested writers share one
+            lock (uowsLock) {
+                // Commands join the oldest open writing unit's transaction, so nested writers share one
                 // transaction.
-                cmd.Transaction = uows.First.Value.Transaction;
+                foreach (var uow in uows) {
+                    if (!uow.ReadOnly) {
+                        cmd.Transaction = uow.Transaction;
+                        break;
+                    }
+                }
             }
 
             return cmd;
@@ -75,13 +91,17 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
 
         private void RemoveTransaction(ConfigUow obj) {
             if (!obj.ReadOnly) {
-                uows.Remove(obj);
+                lock (uowsLock) {
+                    uows.Remove(obj);
+                }
 
                 // Exit must run on the thread that entered. Otherwise Monitor throws
                 // SynchronizationLockException.
                 Monitor.Exit(uows);
             } else {
-                uows.Remove(obj);
+                lock (uowsLock) {
+                    uows.Remove(obj);
+                }
             }
         }
 
