@@ -82,8 +82,8 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config
                     }
 
                     // Setup and upgrade failures are only logged as warnings. The connection is
-                    // assigned before the schema is set up, so a failure after that point still
-                    // leaves a connection in place and later calls will not retry Open.
+                    // assigned before the schema is set up, so a failure after that point clears
+                    // it again and later calls retry Open.
                     try
                     {
                         Logger.Info($"Opening config database {DatabasePath}", this);
@@ -106,6 +106,8 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config
                     catch (Exception ex)
                     {
                         Logger.Warn($"Failed to open config database connection", ex, this);
+                        connection = null;
+                        database = null;
                     }
                 }
             }
