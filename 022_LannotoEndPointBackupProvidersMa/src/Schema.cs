@@ -625,23 +625,23 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config {
 
             /// <summary>
             /// Reading KeyColumnName from the outer class runs Schema's static constructor first,
-            /// so the value is already set. The result is "CmcSettingsKey", with no dot.
+            /// so the value is already set. The result is "CmcSettings.Key".
             /// </summary>
             public static FieldProperty Key = new FieldProperty {
                 Name = "Key",
-                FullName = TableName + KeyColumnName,
+                FullName = TableName + "." + KeyColumnName,
                 PrimaryKey = true,
                 FieldType = DataType.Text,
                 NotNull = true,
             };
 
             /// <summary>
-            /// Value also builds its FullName from KeyColumnName, so it equals Key's FullName:
-            /// "CmcSettingsKey".
+            /// Value builds its FullName from ValueColumnName:
+            /// "CmcSettings.Value".
             /// </summary>
             public static FieldProperty Value = new FieldProperty {
                 Name = "Value",
-                FullName = TableName + KeyColumnName,
+                FullName = TableName + "." + ValueColumnName,
                 PrimaryKey = false,
                 FieldType = DataType.Text,
                 NotNull = false,
