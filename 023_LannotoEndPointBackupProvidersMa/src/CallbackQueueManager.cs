@@ -101,9 +101,9 @@ namespace Lannoto.EndPointBackup.Providers.Manager.CoreService
             if(objectToQueue.GetType() == typeof(JobProgress))
             {
                 JobProgress job = objectToQueue as JobProgress;
-                // Done and Running keep the job (added or replaced by id); any other status
+                // Running keeps the job (added or replaced by id); any other status
                 // removes it, and removing an unknown id does nothing.
-                if(job.JobStatus != JobStatus.Done && job.JobStatus != JobStatus.Running)
+                if(job.JobStatus != JobStatus.Running)
                 {
                     logger.Info($"Removing job {job.Id} from running jobs...", this);
                     RunningJobs.TryRemove(job.Id, out JobProgress stoppedJob);
