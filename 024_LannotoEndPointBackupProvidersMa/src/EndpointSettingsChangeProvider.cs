@@ -569,6 +569,8 @@ namespace Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService
             // Stop is reissued every 15 minutes while deletion runs. Disposing the timer at the
             // end of the using block ends the repeats.
             TimeSpan timeSpan = TimeSpan.FromMinutes(15);
+            try
+            {
             using (var timer = new Timer((_) =>
             {
                 EndpointManagerService.StopEndpointBackups(endpointInfo);
@@ -611,8 +613,12 @@ namespace Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService
                     }
                 }
             }
-            //Start endpoint backup after delete is finished
-            EndpointManagerService.ContinueEndpointBackups(endpointInfo);
+            }
+            finally
+            {
+                //Start endpoint backup after delete is finished
+                EndpointManagerService.ContinueEndpointBackups(endpointInfo);
+            }
 
             Logger.Info($"Will re-perform realm selection for entity");
             // The endpoint is read again from config so that the queued change carries current
