@@ -460,16 +460,16 @@ namespace Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService
 
                     Tracer.Info("A restore is already taking place for the realm", caller);
 
-                    // Each successful add must be matched by one RestoreFinishedForRealm call. The
-                    // policy is deleted only when the count reaches zero.
-                    existingRealmRestorer.NumRestores++;
-                    Tracer.Info($"Incremented number of restores to {existingRealmRestorer.NumRestores}", this);
-
                     var provider = GetBackupLocationStore(backupLocation);
 
                     DateTime utcNow = DateTime.UtcNow;
                     IDictionary<RealmResource, string> tokens = provider.GenerateSasTokens(realmId,existingRealmRestorer.Endpoint, restoreAccessPolicyName, Constants.SasPolicyTime,
                         false);
+
+                    // Each successful add must be matched by one RestoreFinishedForRealm call. The
+                    // policy is deleted only when the count reaches zero.
+                    existingRealmRestorer.NumRestores++;
+                    Tracer.Info($"Incremented number of restores to {existingRealmRestorer.NumRestores}", this);
 
                     // New tokens are generated under the existing policy, so its last-extended
                     // time moves forward and the next timer pass treats it as fresh.
@@ -674,7 +674,13 @@ namespace Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService
             {
                 DateTime expireWithinTime = GetExpireWithinTime();
 
-                if (restoreRealms.Any())
+                List<KeyValuePair<Guid, RealmRestoringEndpoint>> realms;
+                lock (restoreRealms)
+                {
+                    realms = restoreRealms.ToList();
+                }
+
+                if (realms.Any())
                 {
                     Dictionary<string, IStore> cachedProviders = new Dictionary<string, IStore>();
 
@@ -682,7 +688,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService
                     // ExtendRestoreAccessPolicy takes the restoreRealms lock only around the time
                     // update. An exception ends the whole pass and leaves the remaining realms for
                     // the next timer event.
-                    foreach (var realm in restoreRealms)
+                    foreach (var realm in realms)
                     {
                         // This uses the same cutoff as endpoints: restores whose tokens would
                         // lapse within 4 hours are renewed.
