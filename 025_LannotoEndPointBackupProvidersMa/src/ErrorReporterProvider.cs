@@ -517,7 +517,16 @@ namespace Lannoto.EndPointBackup.Providers.Manager.ErrorReporter
                 KeyVault.KeyVaultDbProvider keyVaultDbProvider = new KeyVault.KeyVaultDbProvider(newVaultPath);
                 // If sanitising fails, the copied vault is deleted so that its keys never go into
                 // the zip.
-                if (!keyVaultDbProvider.SanitiseEncryptionKeysForErrorProvider())
+                bool sanitised = false;
+                try
+                {
+                    sanitised = keyVaultDbProvider.SanitiseEncryptionKeysForErrorProvider();
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error("Could not sanitise vault copy", ex, this);
+                }
+                if (!sanitised)
                 {
                     keyVaultDbProvider.Dispose();
                     Common.Utilities.DeleteFile(newVaultPath);
@@ -685,7 +694,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.ErrorReporter
                                     {
                                         using (var versionsPrmsClientKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\\CurrentControlSet\\Control\\SecurityProviders\\SCHANNEL\\Protocols\\" + subKeyName + @"\Client"))
                                         {
-                                            if (versionsPrmsClientKey != null)
+                                            if (versionsPrmsClientKey != null && versionsPrmsClientKey.GetValue("Enabled") != null)
                                             {
                                                 // Reads "Enabled" as a 32-bit int, formats it as hex
                                                 // and parses that as a 64-bit value, so a negative
@@ -709,7 +718,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.ErrorReporter
 
                                         using (var versionsPrmsServerKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\\CurrentControlSet\\Control\\SecurityProviders\\SCHANNEL\\Protocols\\" + subKeyName + @"\Server"))
                                         {
-                                            if (versionsPrmsServerKey != null)
+                                            if (versionsPrmsServerKey != null && versionsPrmsServerKey.GetValue("Enabled") != null)
                                             {
                                                 var calcedVersion =
                                                     Convert.ToInt64(
