@@ -16,8 +16,8 @@ namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault
         private readonly LinkedList<KeyVaultUow> uows;
         private readonly IRepositoryProvider<IKeyVaultUow> repositoryProvider;
         /// <summary>
-        /// Holds the mode of the most recent CreateUnitOfWork call, shared by all open units of
-        /// work; CreateCommand reads it to decide whether to attach a transaction.
+        /// Cleared once a writing unit of work has been created; CreateCommand reads it to decide
+        /// whether to look for the open writing unit of work and attach its transaction.
         /// </summary>
         private bool readOnly = true;
 
@@ -36,7 +36,10 @@ namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault
 
         public IKeyVaultUow CreateUnitOfWork(bool readOnly = true)
         {
-            this.readOnly = readOnly;
+            if (!readOnly)
+            {
+                this.readOnly = false;
+            }
             this.repositoryProvider.DbContext = this;
             this.repositoryProvider.Database = this.database;
             // this is intentional since we have to lock before we run the transaction
@@ -47,7 +50,19 @@ namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault
                 // on the same thread, since Monitor ownership is per thread.
                 System.Threading.Monitor.Enter(this.uows);
             }
-            var uow = new KeyVaultUow(repositoryProvider, connection, RemoveTransaction, RemoveTransaction, readOnly:readOnly);
+            KeyVaultUow uow;
+            try
+            {
+                uow = new KeyVaultUow(repositoryProvider, connection, RemoveTransaction, RemoveTransaction, readOnly:readOnly);
+            }
+            catch
+            {
+                if (!readOnly)
+                {
+                    System.Threading.Monitor.Exit(this.uows);
+                }
+                throw;
+            }
             this.uows.AddLast(uow);
 
             return uow;
@@ -58,12 +73,28 @@ namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault
             var dbCommand = this.connection.CreateCommand();
             if(this.uows.Count > 0 && !this.readOnly)
             {
-                // The transaction always comes from the oldest open unit of work, not from the one
-                // that asked for the command.
-                dbCommand.Transaction = this.uows.First.Value.Transaction;
+                // The transaction comes from the open writing unit of work.
+                var writer = FindWriter();
+                if (writer != null)
+                {
+                    dbCommand.Transaction = writer.Transaction;
+                }
             }
 
             return dbCommand;
+        }
+
+        private KeyVaultUow FindWriter()
+        {
+            for (var node = this.uows.Last; node != null; node = node.Previous)
+            {
+                if (!node.Value.ReadOnly)
+                {
+                    return node.Value;
+                }
+            }
+
+            return null;
         }
 
         /// <summary>
