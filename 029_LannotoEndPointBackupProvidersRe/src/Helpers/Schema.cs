@@ -50,11 +50,11 @@ namespace Lannoto.EndPointBackup.Providers.ResultStore.Helpers
             public static FieldProperty RestorePath = new FieldProperty { Name = "RestorePath", FullName = TableName + ".RestorePath", PrimaryKey = false, FieldType = DataType.Text, NotNull = false };
 
             /// <summary>
-            /// The stored Name is "IsDeleted" while FullName ends in ".UnvailableReason". Code that
-            /// builds SQL from Name and code that builds it from FullName refer to different column
-            /// names.
+            /// The stored Name is "IsDeleted" and FullName ends in ".IsDeleted". Code that
+            /// builds SQL from Name and code that builds it from FullName refer to the same column
+            /// name.
             /// </summary>
-            public static FieldProperty UnvailableReason = new FieldProperty { Name = "IsDeleted", FullName = TableName + ".UnvailableReason", PrimaryKey = false, FieldType = DataType.Integer, NotNull = true };
+            public static FieldProperty UnvailableReason = new FieldProperty { Name = "IsDeleted", FullName = TableName + ".IsDeleted", PrimaryKey = false, FieldType = DataType.Integer, NotNull = true };
             public static FieldProperty KCV = new FieldProperty { Name = "KCV", FullName = TableName + ".KCV", PrimaryKey = false, FieldType = DataType.Text, NotNull = true };
             public static FieldProperty EndpointId = new FieldProperty { Name = "EndpointId", FullName = TableName + ".EndpointId", PrimaryKey = false, FieldType = DataType.Text, NotNull = true };
             public static FieldProperty EntityId = new FieldProperty { Name = "EntityId", FullName = TableName + ".EntityId", PrimaryKey = false, FieldType = DataType.Text, NotNull = true };
