@@ -651,11 +651,12 @@ namespace Lannoto.EndPointBackup.Providers.ResultStore {
                 {
                     using (var context = resultsProvider.DbContext)
                     {
-                        // The sync flags are updated without calling SaveChanges. Failures are
+                        // The sync flags are updated and saved together. Failures are
                         // logged and not passed on.
-                        using (var uow = context.CreateUnitOfWork(readOnly: true))
+                        using (var uow = context.CreateUnitOfWork(readOnly: false))
                         {
                             uow.Results.UpdateSyncedResults(operationHistoryList);
+                            uow.SaveChanges();
                         }
                     }
                 }
@@ -678,9 +679,10 @@ namespace Lannoto.EndPointBackup.Providers.ResultStore {
                 {
                     using (var context = resultsProvider.DbContext)
                     {
-                        using (var uow = context.CreateUnitOfWork(readOnly: true))
+                        using (var uow = context.CreateUnitOfWork(readOnly: false))
                         {
                             uow.Results.UpdateUsageSyncedResults(operationHistoryList);
+                            uow.SaveChanges();
                         }
                     }
                 }
