@@ -21,13 +21,12 @@ namespace Lannoto.EndPointBackup.Providers.ResultStore
 
         /// <summary>
         /// Open units of work in creation order. CreateCommand takes its transaction from the first
-        /// one.
+        /// writable one.
         /// </summary>
         private readonly LinkedList<ResultsUow> uows = new LinkedList<ResultsUow>();
 
         /// <summary>
-        /// Holds the mode of the most recently created unit of work and is shared by every command
-        /// this context makes.
+        /// Holds the mode of the most recently created unit of work.
         /// </summary>
         private bool readOnly = true;
 
@@ -70,11 +69,15 @@ namespace Lannoto.EndPointBackup.Providers.ResultStore
         public IDbCommand CreateCommand()
         {
             IDbCommand cmd = connection.CreateCommand();
-            // Commands join a transaction only while writing. Read-only commands run with no
-            // transaction.
-            if (uows.Count > 0 && !readOnly)
+            // Commands join the transaction of the first open writable unit of work. With only
+            // read-only units of work open, commands run with no transaction.
+            for (LinkedListNode<ResultsUow> node = uows.First; node != null; node = node.Next)
             {
-                cmd.Transaction = uows.First.Value.Transaction;
+                if (!node.Value.ReadOnly)
+                {
+                    cmd.Transaction = node.Value.Transaction;
+                    break;
+                }
             }
             return cmd;
         }
