@@ -129,7 +129,7 @@ namespace Lannoto.EndPointBackup.Providers.ResultStore
 
             // Reached after a commit or an earlier dispose, so the rolledBack callback fires at
             // most once per transaction.
-            if (transaction == null)
+            if (transaction == null && !readOnly)
             {
                 return;
             }
