@@ -71,7 +71,7 @@ namespace Lannoto.EndPointBackup.Providers.StorageHistory.Repositories
                 queryObj.Updates = new Dictionary<Lannoto.Contracts.Data.Database.FieldProperty, object>
                 {
                     { Schema.StorageEntry.Timestamp, timestamp.ToUniversalTime().ToBinary() },
-                    { Schema.StorageEntry.LocationId, locationId },
+                    { Schema.StorageEntry.LocationId, locationId.ToString() },
                     { Schema.StorageEntry.OriginalSize, originalSize },
                     { Schema.StorageEntry.ActualSize, actualSize }
                 };
