@@ -68,13 +68,13 @@ namespace Lannoto.EndPointBackup.Providers.StorageHistory
 
         /// <summary>
         /// An uncommitted write unit is rolled back here. For a read-only unit, transaction is
-        /// always null, so the early return means rolledBack is never reached.
+        /// always null, so it skips the early return and only rolledBack is called.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
             if (!disposing)
                 return;
-            if (transaction == null)
+            if (transaction == null && !ReadOnly)
             {
                 return;
             }
