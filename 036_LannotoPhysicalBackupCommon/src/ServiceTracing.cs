@@ -137,9 +137,12 @@ namespace Lannoto.PhysicalBackup.Common
                                 {
                                     // Reuses the observer of the tracer whose JobId equals this
                                     // tag, so every tracer of the job writes into one file.
-                                    textObserver = tracerObservers.Where(x => x.Key == trace).FirstOrDefault().Value;
-                                    tracer.Properties.Add(jobIdKey, jobId);
-
+                                    var sharedObserver = tracerObservers.Where(x => x.Key == trace).FirstOrDefault().Value;
+                                    textObserver.Dispose();
+                                    textObserver = sharedObserver;
+                                    logPath = (string)trace.Properties[ServiceTracing.tracerPathKey];
+                                    tracer.Properties[jobIdKey] = jobId;
+                                    break;
                                 }
                             }
                         }
