@@ -25,9 +25,10 @@ namespace Lannoto.PhysicalBackup.Contracts.Data.Api.Restore
 
                 case RestoreType.VHD:
                     // For VHD, a Server location is enough; otherwise drives must be valid.
-                    // BackupLocation is not null-checked.
-                    return BackupLocation.LocationType == LocationType.Server
-                        || (RestoreDrives != null && RestoreDrives.IsValid());
+                    // BackupLocation must be supplied.
+                    return BackupLocation != null
+                        && (BackupLocation.LocationType == LocationType.Server
+                            || (RestoreDrives != null && RestoreDrives.IsValid()));
 
                 default:
                     return false;
