@@ -53,8 +53,13 @@ namespace Lannoto.PhysicalBackup.Contracts.Data
                 return true;
             }
 
+            if (newBackupSettings.EncryptionKey == null && EncryptionKey == null)
+            {
+                return false;
+            }
+
             // Both keys are non-null at this point, because mixed null cases returned above.
-            if (newBackupSettings.EncryptionKey.IsSame(EncryptionKey))
+            if (!newBackupSettings.EncryptionKey.IsSame(EncryptionKey))
             {
                 return true;
             }
