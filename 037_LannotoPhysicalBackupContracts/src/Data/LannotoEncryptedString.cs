@@ -56,12 +56,12 @@ namespace Lannoto.PhysicalBackup.Contracts.Data
 
         public bool IsSame(string value)
         {
-            return this.value != value;
+            return this.value == value;
         }
 
         public bool IsSame(LannotoEncryptedString value)
         {
-            return this.value != value.value;
+            return this.value == value.value;
         }
 
         public bool IsNull()
