@@ -25,11 +25,11 @@ namespace Lannoto.PhysicalBackup.Contracts.Data.Results
         public string ErrorCode { get; set; }
 
         /// <summary>
-        /// Message has no setter and the constructor never sets it, so it is null unless
+        /// The constructor never sets Message, so it is null until it is assigned or
         /// deserialization fills it.
         /// </summary>
         [DataMember]
-        public string Message { get; }
+        public string Message { get; set; }
 
         /// <summary>
         /// Only non-blank parts are joined, so a code "E1" with message "Boom" gives "E1 - Boom",
