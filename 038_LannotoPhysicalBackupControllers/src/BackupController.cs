@@ -205,8 +205,8 @@ namespace Lannoto.PhysicalBackup.Controllers
             // Once either the run's value or the current config has encryption on, this reason
             // becomes EncryptionEnabled; a differing key also gives it even when encryption is off
             // in both.
-            currentEncryptPrimaryBackupsState |= backupSettings.EncryptPrimaryBackups;
-            if (currentEncryptPrimaryBackupsState || (currentEncryptionKey != backupSettings.EncryptionKey))
+            bool encryptPrimaryBackupsState = currentEncryptPrimaryBackupsState | backupSettings.EncryptPrimaryBackups;
+            if (encryptPrimaryBackupsState || (currentEncryptionKey != backupSettings.EncryptionKey))
             {
                 return UnavailableReason.EncrpytionKeyChanged;
             }
@@ -381,8 +381,8 @@ namespace Lannoto.PhysicalBackup.Controllers
                         break;
                     }
 
-                    // The volume holding the backup location is excluded; the loop then stops, so
-                    // volumes after it on the disk are not checked for spanning or drive type.
+                    // The volume holding the backup location is excluded; the loop then goes on, so
+                    // volumes after it on the disk are still checked.
                     if (null != volume.LogicalDrive &&
                         backupLocationDetailsConfig.LocationType == WindowsAgent.Contracts.Data.LocationType.Local &&
                         volume.LogicalDrive.VolumeSerialNumber == backupLocationDetailsConfig.VolumeId)
@@ -390,7 +390,7 @@ namespace Lannoto.PhysicalBackup.Controllers
                         string fullVolumeName = volume.VolumeName;
                         tempExcludedVolumes.Add(fullVolumeName);
                         log.Warn($"Volume {volume.LogicalDrive.Name} ({fullVolumeName}) contains the configured backup location and will be skipped for this backup.", this);
-                        break;
+                        continue;
                     }
                 }
                 if (!isDiskSupported)
