@@ -65,9 +65,6 @@ namespace Lannoto.PhysicalBackup.Mappers
                 if (error != null)
                 {
                     errorDetail.Add(error);
-                    // The same detail object is added a second time, so the list holds two
-                    // references to one instance.
-                    errorDetail.Add(error);
                 }
 
                 return new OperationResultBrief()
