@@ -138,9 +138,10 @@ namespace Lannoto.PhysicalBackup.Plugins.WebServer.Controllers
 
                 var operationResult = this.agentService.SaveBackupSettings(appSettings);
 
-                // Only TargetNotFound is turned into an error; every other outcome from the save,
-                // including failures, still returns Ok.
+                // TargetNotFound is reported as NO_LOCATION; any other outcome that is not a
+                // success is reported as a server error.
                 if (operationResult.Outcome == Contracts.Data.Results.Outcome.TargetNotFound) return BadRequest("NO_LOCATION");
+                if (operationResult.Outcome != Contracts.Data.Results.Outcome.Successful) return InternalServerError();
 
                 // The session refresh runs in the background so the response is not delayed; the
                 // task is not awaited, and its errors are only logged inside GetUpdatedSession.
