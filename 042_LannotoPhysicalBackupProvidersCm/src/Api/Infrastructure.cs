@@ -214,7 +214,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Api
                     logger.Info($"Failed to sync data. ResyncAll: {resyncAll}", this);
 
                     // Retry with a full resync in case the sync failed but ResyncAll is false
-                    if (!resyncAll && !SyncData(physicalServerSummary, resyncAll: true))
+                    if (resyncAll || !SyncData(physicalServerSummary, resyncAll: true))
                     {
                         logger.Info($"Failed to sync data. ResyncAll: {resyncAll}", this);
                         // Set resync all in local settings file to true
