@@ -265,8 +265,8 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Common
         }
 
         /// <summary>
-        /// The unregistering flag is set before the registration check, but it is cleared only
-        /// inside the finally block. When the machine is not registered, the flag stays true.
+        /// The unregistering flag is set before the registration check and is cleared inside the
+        /// finally block, or in the else branch when the machine is not registered.
         /// </summary>
         public bool Unregister()
         {
@@ -327,6 +327,7 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Common
             else
             {
                 logger.Info("Not currently registered, skipping the call.", this);
+                CmcClientProvider.IsUnRegistering = false;
             }
 
             return result;
