@@ -189,6 +189,7 @@ namespace Lannoto.PhysicalBackup.Providers.Config
 			lock (_lock)
 			{
 				_configFile = configFile;
+				_configJson = SaveSettings();
 				if (saveToDisk)
 				{
 					SaveSettingsToDisk();
