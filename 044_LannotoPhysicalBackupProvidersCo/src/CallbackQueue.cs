@@ -89,7 +89,7 @@ namespace Lannoto.PhysicalBackup.Providers.CoreService
         public void QueueObject(object objectToQueue)
         {
             // Once Close has run, Add would throw, so late updates are logged and dropped instead.
-            if (callbackQueue.IsCompleted)
+            if (callbackQueue.IsAddingCompleted)
             {
                 logger.Warn($"Call backup queue is closed. Discarding update {objectToQueue.GetType().ToString()}...", this);
                 return;
