@@ -94,6 +94,10 @@ namespace Lannoto.PhysicalBackup.Providers.ErrorReporter
             // A null argument is treated as a report with no email and no AutoUpload, which means
             // a non-UI run that does not upload.
             errorReportDetails = errorReportDetails ?? new ErrorReportDetails();
+            lock (abortLock)
+            {
+                abortErrorReport = false;
+            }
             try
             {
                 // The heartbeat repeats the last progress update every 15 seconds while long steps
@@ -185,6 +189,10 @@ namespace Lannoto.PhysicalBackup.Providers.ErrorReporter
         {
             return new TaskFactory<ErrorReportToolOutcome>().StartNew(() =>
             {
+                lock (abortLock)
+                {
+                    abortErrorReport = false;
+                }
                 return this.UploadErrorReport(errorReportDetails);
             });
         }
