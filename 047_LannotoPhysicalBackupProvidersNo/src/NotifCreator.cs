@@ -100,7 +100,7 @@ namespace Lannoto.PhysicalBackup.Providers.Notifications
         {
             try
             {
-                // Names run from emailNotif1 to emailNotif99, e.g. emailNotif42.altj.
+                // Names are emailNotif followed by a unique id, so pending files are never overwritten.
                 var path = this.GetProcessedNotifFileName();
 
                 // The ".altj" extension must match the watcher's filter; writing this file is what
@@ -129,8 +129,7 @@ namespace Lannoto.PhysicalBackup.Providers.Notifications
 
         private string GetProcessedNotifFileName()
         {
-            Random random = new Random();
-            return "emailNotif" + random.Next(1, 100);            
+            return "emailNotif" + Guid.NewGuid().ToString("N");
         }
         #endregion
 
