@@ -83,9 +83,9 @@ namespace Lannoto.PhysicalBackup.Providers.Notifications
             var useTLS = SecureSocketOptions.None;
             if (mailboxSettings.UseSSL)
             {
-                // StartTlsWhenAvailable upgrades only if the server offers STARTTLS, otherwise the
-                // session continues unencrypted; without UseSSL no TLS is attempted.
-                useTLS = SecureSocketOptions.StartTlsWhenAvailable;
+                // StartTls requires the server to offer STARTTLS, otherwise the connection fails;
+                // without UseSSL no TLS is attempted.
+                useTLS = SecureSocketOptions.StartTls;
             }
 
             using (var client = new SmtpClient())
