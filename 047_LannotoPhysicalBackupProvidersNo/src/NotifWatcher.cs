@@ -95,8 +95,8 @@ namespace Lannoto.PhysicalBackup.Providers.Notifications
             var directory = new DirectoryInfo(Paths.GetEmailNotifDir());
             foreach (FileInfo file in directory.EnumerateFiles())
             {
-                // Only UnauthorizedAccessException is handled per file; any other exception from
-                // reading ends the loop.
+                // UnauthorizedAccessException and a file that does not parse are handled per file;
+                // any other exception from reading ends the loop.
                 try
                 {
                     if (file.Extension != ".altj")
@@ -105,19 +105,28 @@ namespace Lannoto.PhysicalBackup.Providers.Notifications
                     }
 
                     var fileName = file.FullName;
-                    // The whole file text becomes HtmlData; ServerName, OperationResult and
-                    // OperationType stay null.
-                    var processedNotif = new ProcessedNotification
+                    // The file is parsed the same way as files picked up by the watcher.
+                    var deserializationSettings = new JsonSerializerSettings
                     {
-                        FilePath = fileName,
-                        HtmlData =  File.ReadAllText(fileName)
+                        NullValueHandling = NullValueHandling.Ignore,
+                        MissingMemberHandling = MissingMemberHandling.Ignore
                     };
+                    var processedNotif = JsonConvert.DeserializeObject<ProcessedNotification>(File.ReadAllText(fileName), deserializationSettings);
+                    if (processedNotif == null)
+                    {
+                        continue;
+                    }
+                    processedNotif.FilePath = fileName;
 
                     notifSender.Add(processedNotif);
                 }
                 catch (UnauthorizedAccessException e)
                 {
                     log.Error("Failed to send pending notifications.", e, this);                        
+                }
+                catch (JsonException e)
+                {
+                    log.Error("Failed to send pending notifications.", e, this);
                 }
             }
         }
