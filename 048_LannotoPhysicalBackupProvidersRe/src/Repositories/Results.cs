@@ -799,8 +799,8 @@ namespace Lannoto.PhysicalBackup.Providers.ResultStore.Repositories
                 queryBuilder.BuildCommand();
                 command.ExecuteNonQuery();
 
-                // Every call adds new mapping rows, even when they already exist, so updating the
-                // same job twice links the same volume twice.
+                // Mapping rows are added only for volumes not yet linked to this job, so updating
+                // the same job twice does not link the same volume twice.
                 foreach (var operatingVolume in backupResultEntry.OperatingVolumes)
                 {
                     var volumeId = GetVolumeIdByName(operatingVolume.VolumeName);
@@ -808,7 +808,10 @@ namespace Lannoto.PhysicalBackup.Providers.ResultStore.Repositories
                     {
                         volumeId = InsertOperatingVolume(operatingVolume.VolumeName, operatingVolume.VolumeLetter);
                     }
-                    InsertMappingResultToOpertaingVolume(backupResultEntry.JobId.ToString(), volumeId);
+                    if (!MappingExists(backupResultEntry.JobId.ToString(), volumeId))
+                    {
+                        InsertMappingResultToOpertaingVolume(backupResultEntry.JobId.ToString(), volumeId);
+                    }
                 }
 
                 // This returns true whether or not a row matched the job id, since the affected
@@ -860,7 +863,10 @@ namespace Lannoto.PhysicalBackup.Providers.ResultStore.Repositories
                     {
                         volumeId = InsertOperatingVolume(operatingVolume.VolumeName, operatingVolume.VolumeLetter);
                     }
-                    InsertMappingResultToOpertaingVolume(restoreResultEntry.JobId.ToString(), volumeId);
+                    if (!MappingExists(restoreResultEntry.JobId.ToString(), volumeId))
+                    {
+                        InsertMappingResultToOpertaingVolume(restoreResultEntry.JobId.ToString(), volumeId);
+                    }
                 }
 
                 result = true;
@@ -1277,6 +1283,24 @@ namespace Lannoto.PhysicalBackup.Providers.ResultStore.Repositories
                 };
                 queryBuilder.BuildCommand();
                 command.ExecuteNonQuery();
+            }
+        }
+
+        private bool MappingExists(string jobId, string operatingVolumeId)
+        {
+            using (var command = context.CreateCommand())
+            {
+                var queryBuilder = database.GetCommandBuilder(command);
+                queryBuilder.SelectCount();
+                queryBuilder.QueryType = QueryType.Select;
+                queryBuilder.SelectFromTable(Schema.ResultToOperatingVolume.TableName);
+                queryBuilder.AddWhere(Schema.ResultToOperatingVolume.JobId.Name, Comparison.Equals, jobId, ComparisonMode.ColumnToValue);
+                queryBuilder.AddWhere(Schema.ResultToOperatingVolume.OperatingVolumeId.Name, Comparison.Equals, operatingVolumeId, ComparisonMode.ColumnToValue);
+                queryBuilder.BuildCommand();
+                using (var reader = command.ExecuteReader())
+                {
+                    return reader.Read() && reader.GetInt32(0) > 0;
+                }
             }
         }
 
