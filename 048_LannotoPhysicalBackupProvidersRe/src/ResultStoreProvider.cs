@@ -120,18 +120,18 @@ namespace Lannoto.PhysicalBackup.Providers.ResultStore
                         // The database and results provider are created only when missing, so a
                         // reopen after Dispose, which only clears the connection, keeps the
                         // existing results provider and its original connection details.
-                        if (null == database)
-                        {
-                            database = new SqliteProvider();
-                        }
+                        var openedDatabase = database ?? new SqliteProvider();
                         if (null == resultsProvider)
                         {
-                            resultsProvider = new ResultsProvider(database, connection);
+                            resultsProvider = new ResultsProvider(openedDatabase, connection);
                         }
 
                         // Upgrades run inside the lock during the first open, so no other caller
                         // can use the store while its layout is changing.
                         CheckForDatabaseUpgrades();
+
+                        // The shared database is published only once the store is fully ready.
+                        database = openedDatabase;
                     }
                     catch (Exception ex)
                     {
@@ -171,10 +171,12 @@ namespace Lannoto.PhysicalBackup.Providers.ResultStore
                 // above runs nothing.
                 if (latestVsesion == 0)
                 {
-                    //Upgrade to v1
-                    PerformDatabaseUpdateV1();
-                    //Upgrade to v2
-                    PerformDatabaseUpdateV2();
+                    //Upgrade to v1, then to v2 only if v1 succeeded
+                    if (PerformDatabaseUpdateV1())
+                    {
+                        //Upgrade to v2
+                        PerformDatabaseUpdateV2();
+                    }
                 }
                 else if (latestVsesion == 1)
                 {
@@ -597,11 +599,12 @@ namespace Lannoto.PhysicalBackup.Providers.ResultStore
             {
                 using (var dbcontext = resultsProvider.DbContext)
                 {
-                    // This update opens its unit of work with true and never calls SaveChanges,
-                    // unlike the other writes. Any failure is only logged.
-                    using (var uow = dbcontext.CreateUnitOfWork(true))
+                    // Like the other writes, this update runs in a writable unit of work and is
+                    // saved. Any failure is only logged.
+                    using (var uow = dbcontext.CreateUnitOfWork(false))
                     {
                         uow.Results.UpdateResultsSyncedWithCmc(operationHistoryList);
+                        uow.SaveChanges();
                     }
                 }
             }
@@ -888,8 +891,8 @@ namespace Lannoto.PhysicalBackup.Providers.ResultStore
         /// <returns></returns>
         private List<int> GetDatabaseVersion()
         {
-            // Calling Open from here during OpenConnection does not recurse, because the static
-            // database has already been assigned by the time the upgrade check asks for the
+            // Calling Open from here during OpenConnection does not recurse, because the
+            // connection has already been set by the time the upgrade check asks for the
             // version.
             if (null == database)
             {
