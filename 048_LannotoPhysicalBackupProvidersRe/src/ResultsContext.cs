@@ -65,11 +65,15 @@ namespace Lannoto.PhysicalBackup.Providers.ResultStore
         public IDbCommand CreateCommand()
         {
             var command = connection.CreateCommand();
-            // Commands join the transaction of the oldest tracked unit. The readOnly flag reflects
+            // Commands join the transaction of the oldest tracked writable unit. The readOnly flag reflects
             // only the most recent CreateUnitOfWork call.
-            if (this.uows.Count > 0 && !this.readOnly)
+            foreach (var uow in this.uows)
             {
-                command.Transaction = this.uows.First.Value.Transaction;
+                if (!uow.ReadOnly)
+                {
+                    command.Transaction = uow.Transaction;
+                    break;
+                }
             }
             return command;
         }
