@@ -197,23 +197,26 @@ namespace Lannoto.PhysicalBackup.Providers.StorageHistory
 
                     try
                     {
-                        this.connection = new ConnectionStringDetails()
+                        ConnectionStringDetails details = new ConnectionStringDetails()
                         {
                             DataSource = this.DatabasePath,
                         };
 
-                        if (this.database == null)
+                        SqliteProvider provider = this.database;
+                        if (provider == null)
                         {
-                            this.database = new SqliteProvider();
+                            provider = new SqliteProvider();
                         }
 
                         // Creates the tables described by the nested classes of Schema.
-                        DataDefinitionBuilder.SetupSchema(this.database, this.connection, typeof(Schema));
+                        DataDefinitionBuilder.SetupSchema(provider, details, typeof(Schema));
+                        this.connection = details;
+                        this.database = provider;
                     }
                     catch (Exception e)
                     {
-                        // Failures are only logged. If the connection details were set before the
-                        // error, later calls skip Open and reuse them.
+                        // Failures are only logged. The fields are set only after the schema is
+                        // created, so a later call runs Open again.
                         this.Logger.Warn($"Failed to open storage history database connection. {e}", this, System.Reflection.MethodBase.GetCurrentMethod().Name);
                     }
                 }
