@@ -141,7 +141,7 @@ namespace Lannoto.PhysicalBackup.Providers.StorageHistory
 
             // After SaveChanges the field is null, so disposing a committed writer does nothing
             // more; its lock was already released by the commit callback.
-            if (this.transaction == null)
+            if (this.transaction == null && !this.ReadOnly)
             {
                 return;
             }
@@ -157,8 +157,8 @@ namespace Lannoto.PhysicalBackup.Providers.StorageHistory
             }
             else
             {
-                // A read-only unit of work never has a transaction, so with the null check above
-                // this branch is not reached and it stays in the context's list.
+                // A read-only unit of work never has a transaction, so the callback only removes
+                // it from the context's list.
                 this.rolledBack(this);
             }
         }
