@@ -473,7 +473,7 @@ namespace Lannoto.Contracts.Data.Config
                 Description = this.Description,
                 BackupLocationPoolId = this.BackupLocationPoolId,
                 Priority = this.Priority,
-                Credential = this.Credential == null ? null : new UserAccountCredential(this.Credential.ID, this.Credential.Username, this.Credential.Password),
+                Credential = CloneCredential(this.Credential),
                 ControlPortV6 = this.ControlPortV6,
                 DataPortV6 = this.DataPortV6,
                 ControlPortV7 = this.ControlPortV7,
@@ -487,6 +487,16 @@ namespace Lannoto.Contracts.Data.Config
                 SeedingThreshold = this.SeedingThreshold,
                 LocationType = this.LocationType
             };
+        }
+
+        private static UserAccountCredential CloneCredential(UserAccountCredential c)
+        {
+            if (c == null)
+                return null;
+            var network = c as NetworkCredential;
+            if (network != null)
+                return new NetworkCredential(c.ID, c.Username, c.Password, network.Domain) { HashType = c.HashType, HashIterations = c.HashIterations, PasswordIsClearText = c.PasswordIsClearText };
+            return new UserAccountCredential(c.ID, c.Username, c.Password, c.HashType, c.HashIterations, c.PasswordIsClearText);
         }
     }
 
