@@ -243,7 +243,8 @@ namespace Lannoto.Contracts.Data.Config
         }
 
         /// <summary>
-        /// The clone copies ID, label, priority type and CMC flag, plus the locations below.
+        /// The clone copies ID, label, priority type, primary/default/CMC flags and offsite server
+        /// id, plus the locations below.
         /// </summary>
         public object Clone()
         {
@@ -252,7 +253,10 @@ namespace Lannoto.Contracts.Data.Config
                 ID = ID,
                 PoolLabel = PoolLabel,
                 PriorityType = PriorityType,
-                IsCMCManaged = IsCMCManaged
+                IsPrimary = IsPrimary,
+                IsDefault = IsDefault,
+                IsCMCManaged = IsCMCManaged,
+                OffsiteServerId = OffsiteServerId
             };
             // Each location is cloned through its own subclass. Plain BackupLocation instances
             // match none of the branches and are not added.
