@@ -294,8 +294,8 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Operations
         string qmString = encoded.Substring(valueStart, qm2 + 1 - valueStart).Trim();
 
         // An escaped quote is not the end of the value, so extend to the next quote until the
-        // string stops ending in \".
-        while (qmString.EndsWith("\\\""))
+        // closing quote is no longer escaped.
+        while (EndsWithEscapedQuote(qmString))
         {
           int qm = encoded.IndexOf('"', qm2 + 1);
           if (qm < 0)
@@ -328,6 +328,17 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Operations
       }
 
       return partition;
+    }
+
+    private static bool EndsWithEscapedQuote(string value)
+    {
+      int backslashes = 0;
+      for (int i = value.Length - 2; i >= 0 && value[i] == '\\'; i--)
+      {
+        backslashes++;
+      }
+
+      return backslashes % 2 == 1;
     }
   }
 }
