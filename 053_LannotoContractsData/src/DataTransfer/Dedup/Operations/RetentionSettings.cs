@@ -18,10 +18,10 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Operations
     [DataMember] public TimeSpan CdpDurationToKeep;
 
     /// <summary>
-    /// Days since 1900-01-01, computed when the instance is created. It stands in for "keep
+    /// Days since 1900-01-01, computed when the type is first used. It stands in for "keep
     /// everything" when BackupDaysToKeep is 0.
     /// </summary>
-    private readonly int _maxDays = DateTime.UtcNow.Subtract(new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc)).Days;
+    private static readonly int _maxDays = DateTime.UtcNow.Subtract(new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc)).Days;
 
     private int _cdpHoursToKeep = 0;
     private int _backupDaysToKeep = 0;
