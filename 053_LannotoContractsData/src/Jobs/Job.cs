@@ -189,17 +189,16 @@ namespace Lannoto.Contracts.Data.Jobs
 		}
 
 		/// <summary>
-		/// Not an ordering: equal IDs give 1 and all others -1, so sorting jobs with this gives no
-		/// meaningful order.
+		/// Orders jobs by ordinal comparison of their IDs; equal IDs give 0.
 		/// </summary>
 		public int CompareTo(Job other)
 		{
 			if (ID == other.ID)
 			{
-				return 1;
+				return 0;
 			}
 
-			return -1;
+			return string.CompareOrdinal(ID, other.ID);
 		}
 
 		/// <summary>
