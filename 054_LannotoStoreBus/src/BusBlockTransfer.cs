@@ -25,7 +25,7 @@ namespace Lannoto.Store.Bus {
 
 		public void PushBlock(BlockWithPayload block) {
 			try {
-				if (block.CompressedChecksum == null)
+				if (block.CompressedChecksum == null && System.Diagnostics.Debugger.IsAttached)
 					System.Diagnostics.Debugger.Break();
 				TxFrame f = new TxFrame(block.Payload, MaxPayloadLength);
 				if(enc == null) {
