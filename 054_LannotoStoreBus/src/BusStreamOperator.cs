@@ -214,6 +214,13 @@ namespace Lannoto.Store.Bus
 
                     try
                     {
+                        Tracer.Info($"{this.name} - got new stream", this, "Reconnect");
+                        // Unsent frames from the old connection are dropped. The resync request
+                        // then makes the peer report what it still needs, and the sequencer
+                        // resends those frames.
+                        this.txFrames.Clear();
+                        this.Sequencer?.Resync(newStream);
+
                         lock (this.disposelock)
                         {
                             if (this.disposed == false)
@@ -229,12 +236,6 @@ namespace Lannoto.Store.Bus
                             }
                         }
 
-                        Tracer.Info($"{this.name} - got new stream", this, "Reconnect");
-                        // Unsent frames from the old connection are dropped. The resync request
-                        // then makes the peer report what it still needs, and the sequencer
-                        // resends those frames.
-                        this.txFrames.Clear();
-                        this.Sequencer?.Resync(this.innerStream);
                         Tracer.Info($"{this.name} - reconnect successful", this, "Reconnect");
                         return false;
                     }
@@ -245,6 +246,7 @@ namespace Lannoto.Store.Bus
                             ex,
                             this,
                             "Reconnect");
+                        newStream.Dispose();
                     }
                 }
             }
