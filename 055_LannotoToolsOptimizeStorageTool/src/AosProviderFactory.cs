@@ -92,7 +92,7 @@ namespace Lannoto.Tools.OptimizeStorageTool
         /// <summary>
         /// Returns AOS logger for logging Backup or DataTransfer jobs
         /// </summary>
-        public ILogProvider DefaultLogger { get; }
+        public ILogProvider DefaultLogger => defaultLogger;
 
         /// <summary>
         /// Returns AOS logger for logging Replication jobs
@@ -102,12 +102,12 @@ namespace Lannoto.Tools.OptimizeStorageTool
         /// <summary>
         /// Returns AOS logger for logging UI service Operations on Masters
         /// </summary>        
-        public ILogProvider LocalUiServiceLogger { get; }
+        public ILogProvider LocalUiServiceLogger => localUiServiceLogger;
 
         /// <summary>
         /// Returns AOS logger for logging UI service Operations on Slaves
         /// </summary>        
-        public ILogProvider RemoteUiServiceLogger { get; }
+        public ILogProvider RemoteUiServiceLogger => remoteUiServiceLogger;
 
         /// <summary>
         /// Gets the provider for migrating errors to sqlite db
