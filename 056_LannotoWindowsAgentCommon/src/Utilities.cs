@@ -525,6 +525,8 @@ namespace Lannoto.WindowsAgent.Common
 			// ends, hi points at it. Example: with keys 0, 1000 and 5000 and a target of 1200, hi
 			// ends at index 1, so the area at 1000 is returned. The keys must be area start
 			// offsets, which SortedList keeps in ascending order.
+			if (hi < 0)
+				return default(KeyValuePair<long, DiskAreaDetails>);
 			return new KeyValuePair<long, DiskAreaDetails>(diskLayout.Keys[hi], diskLayout.Values[hi]);
 		}
 	}
