@@ -587,7 +587,7 @@ namespace Lannoto.WindowsAgent.Providers.Cbt
 
         public override int GetHashCode()
         {
-            return Ds.ObjectHash.CombineHashCodes(this.Offset.GetHashCode(), this.Data.GetHashCode());
+            return Ds.ObjectHash.CombineHashCodes(this.Offset.GetHashCode(), this.Length.GetHashCode());
         }
     }
 
