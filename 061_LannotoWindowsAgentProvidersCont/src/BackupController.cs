@@ -423,12 +423,13 @@ namespace Lannoto.WindowsAgent.Providers.Controller
 
                                         // Find the change closest to our failed range but with a lower value
                                         var lowerNeighbourKey = cbtChanges.Keys.LastOrDefault(offset => offset < failedRange.Key);
-                                        // LastOrDefault and FirstOrDefault return 0 when no key
-                                        // lies below or above the failed range. For example, with
-                                        // changes {1000:500} and a failed range 1100/64, the lower
-                                        // neighbour is 1000 (top 1500) and the upper neighbour is
-                                        // 0.
-                                        var upperNeighbourKey = cbtChanges.Keys.FirstOrDefault(offset => offset > failedRange.Key);
+                                        // LastOrDefault returns 0 when no key lies below the
+                                        // failed range. When no key lies above it, the upper
+                                        // neighbour is the top of the failed range. For example,
+                                        // with changes {1000:500} and a failed range 1100/64, the
+                                        // lower neighbour is 1000 (top 1500) and the upper
+                                        // neighbour is 1164.
+                                        var upperNeighbourKey = cbtChanges.Keys.Where(offset => offset > failedRange.Key).DefaultIfEmpty(failedRange.Key + failedRange.Value).First();
 
                                         var bottomOfFailedRange = failedRange.Key;
                                         var topOfFailedRange = failedRange.Key + failedRange.Value;
@@ -1354,6 +1355,8 @@ namespace Lannoto.WindowsAgent.Providers.Controller
                         return false;
                     }
                 }
+
+                return true;
             }
 
             return false;
