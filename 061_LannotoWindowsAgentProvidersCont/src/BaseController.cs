@@ -76,8 +76,8 @@ namespace Lannoto.WindowsAgent.Providers.Controller
             this.dataTransferProvider = dataTransferProvider;
 
 
-            // An empty id is replaced by a new one for this.jobId, but resultEntry below still
-            // receives the id as passed, so both can differ.
+            // An empty id is replaced by a new one for this.jobId, and resultEntry below
+            // receives the same id.
             this.jobId = (jobId == Guid.Empty) ? Guid.NewGuid() : jobId;
 
             this.Logger = logger;
@@ -88,7 +88,7 @@ namespace Lannoto.WindowsAgent.Providers.Controller
             {
                 this.resultEntry = new ResultEntry()
                 {
-                    JobId = jobId,
+                    JobId = this.jobId,
                     Result = ResultType.Unknown
                 };
             }
