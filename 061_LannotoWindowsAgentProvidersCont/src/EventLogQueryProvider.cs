@@ -205,21 +205,23 @@ namespace Lannoto.WindowsAgent.Providers.Controller
 
             var eventLogQuery = new EventLogQuery(constraints.LogPath, constraints.PathType, xPathQuery);
 
-            var reader = new EventLogReader(eventLogQuery);
-            var record = reader.ReadEvent();
-            while (record != null)
+            using (var reader = new EventLogReader(eventLogQuery))
             {
-                // SingleOrDefault throws if a record matches more than one filter, so filters must
-                // not overlap. A record that matches none is skipped and not counted.
-                var filter = MatchFiltersToEventRecord(constraints.EventFilters, record).SingleOrDefault();
-                if (filter != null)
+                var record = reader.ReadEvent();
+                while (record != null)
                 {
-                    // Safe only because GetLogEvents seeded a key for every grouping.
-                    ++hitCounts[filter.Grouping];
-                    yield return record;
-                }
+                    // SingleOrDefault throws if a record matches more than one filter, so filters must
+                    // not overlap. A record that matches none is skipped and not counted.
+                    var filter = MatchFiltersToEventRecord(constraints.EventFilters, record).SingleOrDefault();
+                    if (filter != null)
+                    {
+                        // Safe only because GetLogEvents seeded a key for every grouping.
+                        ++hitCounts[filter.Grouping];
+                        yield return record;
+                    }
 
-                record = reader.ReadEvent();
+                    record = reader.ReadEvent();
+                }
             }
         }
     }
