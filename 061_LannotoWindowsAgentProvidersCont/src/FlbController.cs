@@ -450,7 +450,7 @@ namespace Lannoto.WindowsAgent.Providers.Controller
                                         totalFilesMatchingFilters += fileInfo.FilesMatchingFilters;
                                         totalSpecialFiles += fileInfo.IncludedSpecialFiles;
                                         totalCompOrEncFilesSkipped += fileInfo.SkippedEncryptedOrCompressedFiles;
-                                        totalSkippedFiles = totalSkippedFiles + (int)(totalSparseFilesSkipped + totalCompOrEncFilesSkipped);
+                                        totalSkippedFiles += (int)(fileInfo.SkippedSparseFiles + fileInfo.SkippedEncryptedOrCompressedFiles);
                                     }
                                 }
 
@@ -758,7 +758,7 @@ namespace Lannoto.WindowsAgent.Providers.Controller
                             }
                             ntfsParserProvider.Dispose();
                         }
-                        catch (Exception ex)
+                        catch (Exception ex) when (totalSkippedFiles <= Constants.CorruptFileThreshold)
                         {
                             Logger.Warn($"Failed to lookup file name corresponding to block {failedBlock}.", ex, this);
                             var extendedErr = new ErrorInfo("CannotReadFromSource", typeof(WindowsAgentStrings), failedBlock.ToString());
@@ -1402,7 +1402,7 @@ namespace Lannoto.WindowsAgent.Providers.Controller
                         // If no key is lower, LastOrDefault gives 0. The ContainsKey check then
                         // skips the split unless a change really starts at offset 0.
                         var previousFailedRange = changes.Keys.LastOrDefault(offset => offset < failedRange.Key);
-                        var nextFailedRange = changes.Keys.FirstOrDefault(offset => offset > failedRange.Key);
+                        var nextFailedRange = changes.Keys.Where(offset => offset > failedRange.Key).DefaultIfEmpty(failedEnd).First();
 
                         if (!changes.ContainsKey(previousFailedRange))
                         {
@@ -2168,7 +2168,7 @@ namespace Lannoto.WindowsAgent.Providers.Controller
                             var folderPathItems = backupFlr.Directory.Replace(
                                 "%" + variableMatch.Value + "%", "").Split('\\');
                             // So the actual profile being mapped to
-                            var shellFolderName = folderPathItems[1];
+                            var shellFolderName = folderPathItems.Length > 1 ? folderPathItems[1] : string.Empty;
                             // Translate from user folder name to OS understandable shell name (that can be read from
                             // user registry to get users own mapping)
                             var userSid = localUserProfiles[folder];
@@ -2212,7 +2212,7 @@ namespace Lannoto.WindowsAgent.Providers.Controller
                             {
                                 // Exclusions are rebased onto the expanded directory by cutting
                                 // off the original prefix.
-                                backupFlrExcludedSubDirectory.Directory = backupFlrExcludedSubDirectory.Directory.Replace(backupFlr.Directory, "");
+                                backupFlrExcludedSubDirectory.Directory = backupFlrExcludedSubDirectory.Directory.Replace(backupFlr.Directory, "").TrimStart('\\');
                                 var excludedDirectory = new ExcludedDirectoryInfo
                                 {
                                     Directory = Path.Combine(updatedFlrBackupInfo.Directory, backupFlrExcludedSubDirectory.Directory),
@@ -2308,6 +2308,8 @@ namespace Lannoto.WindowsAgent.Providers.Controller
                         return false;
                     }
                 }
+
+                return true;
             }
 
             return false;
