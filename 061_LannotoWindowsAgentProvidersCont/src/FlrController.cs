@@ -155,6 +155,7 @@ namespace Lannoto.WindowsAgent.Providers.Controller
             var numberOfDownloadedCatalogues = 0;
             foreach (var fileCatalogueInfo in this.customFileInfo.FileCatalogues)
             {
+                index++;
                 var volume = fileCatalogueInfo.VolumeInfo;
                 var volumeName = OsHelpers.NormaliseFileName(volume.VolumeName);
                 var localFilePath = this.storeProvider.GetCatalogueFilePath(volumeName, this.restoreParameters.VersionTimestamp);
@@ -176,10 +177,10 @@ namespace Lannoto.WindowsAgent.Providers.Controller
                     numberOfDownloadedCatalogues++;
                 }
                 fileCatalogueInfo.LocalFilePath = localFilePath;
-                // Keys start at 1, not 0, and are given only to catalogues that downloaded, so a
-                // skipped volume leaves no gap. A UniqueFileId whose FileCatalogueIndex is 0
+                // Keys start at 1, not 0, and follow each catalogue's position, so a skipped
+                // volume leaves a gap. A UniqueFileId whose FileCatalogueIndex is 0
                 // therefore never matches by index and has to be matched by volume name.
-                this.fileCatalogueList[++index] = fileCatalogueInfo;
+                this.fileCatalogueList[index] = fileCatalogueInfo;
             }
             // If every catalogue was skipped, nothing could be restored, so the job fails instead
             // of ending with warnings only.
