@@ -72,19 +72,21 @@ namespace Lannoto.WindowsAgent.Providers.Controller
 
             try
             {
-                // Invoke errors are logged and swallowed, so the caller cannot tell the command
-                // failed.
+                // Invoke errors are logged and then passed on to the caller.
                 var psOutput = psInstance.Invoke();
                 LogPsOutput(psOutput, log, caller);
             }
             catch (Exception e)
             {
                 log.Error("", e, caller, nameof(RunPsCommand));
+                throw;
             }
-
-            // The commands are cleared even after a failure so the reused session starts empty for
-            // the next call.
-            psInstance.Commands.Clear();
+            finally
+            {
+                // The commands are cleared even after a failure so the reused session starts empty for
+                // the next call.
+                psInstance.Commands.Clear();
+            }
         }
 
         public static void RunShellCommand(PowerShell psInstance,
@@ -94,7 +96,7 @@ namespace Lannoto.WindowsAgent.Providers.Controller
         {
             log.Info("Running shell command: " + command, caller, nameof(RunShellCommand));
 
-            // The text runs as a script. Unlike RunPsCommand, exceptions here reach the caller and
+            // The text runs as a script. Unlike RunPsCommand, exceptions here are not logged and
             // the commands are not cleared when one is thrown.
             psInstance.AddScript(command);
             var psOutput = psInstance.Invoke();
