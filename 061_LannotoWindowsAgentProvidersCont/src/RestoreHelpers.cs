@@ -341,27 +341,40 @@ namespace Lannoto.WindowsAgent.Providers.Controller
                     {"Index", "1"}
                 }, logger, this);
 
-                    // Single quotes are doubled because the hive path is embedded in a
-                    // single-quoted PowerShell string.
-                    var systemHivePath = (mountDirPath + @"\Windows\System32\Config\SYSTEM").Replace("'", "''");
-                    PowerShellHelpers.RunShellCommand(powershell, @"reg load HKLM\OFFLINE '" + systemHivePath + "'", logger, this);
-                    PowerShellHelpers.RunShellCommand(powershell, @"reg add HKLM\OFFLINE\ControlSet001\services\intelide /v Start /t REG_DWORD /d 0 /f", logger, this);
-                    PowerShellHelpers.RunShellCommand(powershell, @"reg add HKLM\OFFLINE\ControlSet001\services\pciide /v Start /t REG_DWORD /d 3 /f", logger, this);
-                    PowerShellHelpers.RunPsCommand(powershell, "Rename-Item", new Dictionary<string, string>()
+                    try
+                    {
+                        // Single quotes are doubled because the hive path is embedded in a
+                        // single-quoted PowerShell string.
+                        var systemHivePath = (mountDirPath + @"\Windows\System32\Config\SYSTEM").Replace("'", "''");
+                        PowerShellHelpers.RunShellCommand(powershell, @"reg load HKLM\OFFLINE '" + systemHivePath + "'", logger, this);
+                        try
+                        {
+                            PowerShellHelpers.RunShellCommand(powershell, @"reg add HKLM\OFFLINE\ControlSet001\services\intelide /v Start /t REG_DWORD /d 0 /f", logger, this);
+                            PowerShellHelpers.RunShellCommand(powershell, @"reg add HKLM\OFFLINE\ControlSet001\services\pciide /v Start /t REG_DWORD /d 3 /f", logger, this);
+                            PowerShellHelpers.RunPsCommand(powershell, "Rename-Item", new Dictionary<string, string>()
                 {
                     {@"Path", mountDirPath+@"\Windows\bootstat.dat"},
                     {"NewName", @"bootstat_.dat"}
                 }, logger, this);
-
-                    // The hive has to be unloaded before dismounting, or the hive file stays in
-                    // use and the image cannot be saved.
-                    PowerShellHelpers.RunShellCommand(powershell, @"reg unload HKLM\OFFLINE", logger, this);
-
-                    PowerShellHelpers.RunPsCommand(powershell, "Dismount-WindowsImage", new Dictionary<string, string>()
+                        }
+                        finally
+                        {
+                            // The hive has to be unloaded before dismounting, or the hive file stays in
+                            // use and the image cannot be saved. A failed shell command leaves its
+                            // script in the session, so the session is emptied first.
+                            powershell.Commands.Clear();
+                            PowerShellHelpers.RunShellCommand(powershell, @"reg unload HKLM\OFFLINE", logger, this);
+                        }
+                    }
+                    finally
+                    {
+                        powershell.Commands.Clear();
+                        PowerShellHelpers.RunPsCommand(powershell, "Dismount-WindowsImage", new Dictionary<string, string>()
                 {
                     {"Path", mountDirPath},
                     {"Save", ""}
                 }, logger, this);
+                    }
                 }
             }
             catch (Exception ex)
