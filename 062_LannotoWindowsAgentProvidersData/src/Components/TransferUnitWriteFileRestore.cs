@@ -98,7 +98,7 @@ namespace Lannoto.WindowsAgent.Providers.DataTransfer.Components
                             break;
                         }
 
-                        if (cachedBlock.IsZero)
+                        if (cachedBlock.IsZero || cachedBlock.Payload == null)
                         {
                             outputStream.Position += cachedBlock.PlaintextLength;
                             totalZeroBytesWritten += cachedBlock.PlaintextLength;
