@@ -123,7 +123,7 @@ namespace Lannoto.WindowsAgent.Providers.DataTransfer.Components
                             break;
                         }
 
-                        if (extraBlock.IsZero)
+                        if (extraBlock.IsZero || extraBlock.Payload == null)
                         {
                             outputStream.Position += extraBlock.PlaintextLength;
                             totalZeroBytesWritten += extraBlock.PlaintextLength;
