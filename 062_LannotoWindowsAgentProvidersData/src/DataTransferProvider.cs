@@ -45,7 +45,14 @@ namespace Lannoto.WindowsAgent.Providers.DataTransfer
         /// </summary>
         public void StopTransfer()
         {
-            this.cancelTokenSource?.Cancel();
+            try
+            {
+                this.cancelTokenSource?.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+                // The transfer has already finished and released its token source.
+            }
         }
 
         /// <summary>
