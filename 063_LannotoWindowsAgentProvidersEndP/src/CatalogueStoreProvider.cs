@@ -224,6 +224,7 @@ namespace Lannoto.WindowsAgent.Providers.EndPointCatalogue
                 catch (Exception ex)
                 {
                     log.Warn($"Failed to open connection. {ex}", this, nameof(OpenConnection));
+                    connection = null;
                     // Rethrown after logging; the callers' outer catch turns it into a false or
                     // null result.
                     throw;
