@@ -88,8 +88,8 @@ namespace Lannoto.WindowsAgent.Providers.EndPointCatalogue
         {
             if (!disposing) return;
             // After SaveChanges the callback has already run, so it is skipped here; a read-only
-            // unit of work always has a null field and also returns here.
-            if (transaction == null) return;
+            // unit of work always has a null field and goes on to release its hold below.
+            if (transaction == null && !readOnly) return;
             if (!readOnly)
             {
                 transaction.Rollback();
