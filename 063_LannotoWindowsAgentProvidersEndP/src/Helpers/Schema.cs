@@ -114,7 +114,7 @@ namespace Lannoto.WindowsAgent.Providers.EndPointCatalogue.Helpers
             public static FieldProperty VolumeId = new FieldProperty{
                 Name = nameof(VolumeId),
                 FullName = TableName + "." + nameof(VolumeId),
-                FieldType = DataType.Date,
+                FieldType = DataType.Number,
                 NotNull = true
             };
 
@@ -161,7 +161,7 @@ namespace Lannoto.WindowsAgent.Providers.EndPointCatalogue.Helpers
                 Name = nameof(Id),
                 FullName = TableName + "." + nameof(Id),
                 PrimaryKey = true,
-                FieldType = DataType.Date,
+                FieldType = DataType.Integer,
                 NotNull = true,
                 AutoIncrement = true
             };
