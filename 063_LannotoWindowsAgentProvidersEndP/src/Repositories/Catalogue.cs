@@ -101,8 +101,8 @@ namespace Lannoto.WindowsAgent.Providers.EndPointCatalogue.Repositories
         }
 
         /// <summary>
-        /// When uniqueId is null or empty there is no filter and every file entry is returned. Each
-        /// matching directory that is not the root is expanded to all of its nested contents.
+        /// When uniqueId is null or empty there is no filter and every file entry is returned. With a
+        /// filter, each matching directory that is not the root is expanded to all of its nested contents.
         /// </summary>
         public List<FileInfoNtfs> GetAllFileInfoRecords(List<VolumeInfo> volumeInfoList, List<string> uniqueId)
         {
@@ -131,7 +131,7 @@ namespace Lannoto.WindowsAgent.Providers.EndPointCatalogue.Repositories
                         // its subtree then carry a null VolumeInfo.
                         VolumeInfo volumeInfo = volumeInfoList.Find(x => x.Id == tempFileInfo.VolumeId);
                         tempFileInfo.VolumeInfo = volumeInfo;
-                        if (tempFileInfo.IsDirectory() && !tempFileInfo.IsRoot())
+                        if (uniqueId != null && uniqueId.Count > 0 && tempFileInfo.IsDirectory() && !tempFileInfo.IsRoot())
                         {
                             // The subtree is collected before the folder itself is added, so
                             // descendants come before their folder in the list. The root is
@@ -293,8 +293,8 @@ namespace Lannoto.WindowsAgent.Providers.EndPointCatalogue.Repositories
 
         /// <summary>
         /// Adds every descendant of the given reference number to dict, searching depth first, and
-        /// returns the same list. The search matches on ParentFileReference alone, with no volume
-        /// condition. Each entry found is tagged with the supplied volumeInfo.
+        /// returns the same list. The search matches on ParentFileReference, narrowed to the volume
+        /// of volumeInfo when one is given. Each entry found is tagged with the supplied volumeInfo.
         /// </summary>
         public List<FileInfoNtfs> GetAllFilesInFolder(List<FileInfoNtfs> dict, ulong fileReferenceNumber, VolumeInfo volumeInfo)
         {
@@ -305,6 +305,10 @@ namespace Lannoto.WindowsAgent.Providers.EndPointCatalogue.Repositories
                 builder.QueryType = QueryType.SELECT;
                 builder.SelectFromTable(FileInfoCatalogueSchema.TableName);
                 builder.AddWhere(FileInfoCatalogueSchema.ParentFileReference.Name, Comparison.Equal, fileReferenceNumber);
+                if (volumeInfo != null)
+                {
+                    builder.AddWhere(FileInfoCatalogueSchema.VolumeId.Name, Comparison.Equal, volumeInfo.Id);
+                }
 
                 builder.BuildCommand();
                 using (var reader = cmd.ExecuteReader())
