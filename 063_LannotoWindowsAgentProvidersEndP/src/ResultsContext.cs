@@ -23,6 +23,7 @@ namespace Lannoto.WindowsAgent.Providers.EndPointCatalogue
         private readonly IDbConnection connection;
         private readonly IDatabase database;
         private readonly LinkedList<CatalogueUow> uows = new LinkedList<CatalogueUow>();
+        private readonly object listLock = new object();
         private readonly IRepositoryProvider<ICatalogueStoreUow> repositoryProvider;
         private bool readOnly = true;
 
@@ -51,8 +52,8 @@ namespace Lannoto.WindowsAgent.Providers.EndPointCatalogue
         /// <returns>The unit of work.</returns>
         public ICatalogueStoreUow CreateUnitOfWork(bool isReadOnly = true)
         {
-            // The flag is per context, not per unit of work, so the last call decides whether
-            // CreateCommand attaches a transaction.
+            // The flag records the last call; CreateCommand attaches the transaction of an open
+            // writable unit of work, if any.
             readOnly = isReadOnly;
             repositoryProvider.DbContext = this;
             repositoryProvider.Database = database;
@@ -63,7 +64,8 @@ namespace Lannoto.WindowsAgent.Providers.EndPointCatalogue
             // The same callback serves both rollback and commit, since either way the unit of work
             // must leave the list and, if writable, release the monitor.
             var unitOfWork = new CatalogueUow(repositoryProvider, connection, RemoveTransaction, RemoveTransaction, readOnly);
-            uows.AddLast(unitOfWork);
+            lock (listLock)
+                uows.AddLast(unitOfWork);
             return unitOfWork;
         }
 
@@ -74,11 +76,17 @@ namespace Lannoto.WindowsAgent.Providers.EndPointCatalogue
         public IDbCommand CreateCommand()
         {
             var command = connection.CreateCommand();
-            // Commands join the transaction of the oldest unit of work; a read-only one has a null
-            // transaction.
-            if (uows.Count > 0 && !readOnly)
+            // Commands join the transaction of the oldest writable unit of work, if any.
+            lock (listLock)
             {
-                command.Transaction = uows.First.Value.Transaction;
+                foreach (var uow in uows)
+                {
+                    if (!uow.ReadOnly)
+                    {
+                        command.Transaction = uow.Transaction;
+                        break;
+                    }
+                }
             }
             return command;
         }
@@ -89,11 +97,13 @@ namespace Lannoto.WindowsAgent.Providers.EndPointCatalogue
             // entered the monitor; exiting otherwise throws SynchronizationLockException.
             if (!obj.ReadOnly)
             {
-                _ = uows.Remove(obj);
+                lock (listLock)
+                    _ = uows.Remove(obj);
                 Monitor.Exit(uows);
             }
             else
-                _ = uows.Remove(obj);
+                lock (listLock)
+                    _ = uows.Remove(obj);
         }
 
 
