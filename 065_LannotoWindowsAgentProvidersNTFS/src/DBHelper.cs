@@ -366,8 +366,12 @@ namespace Lannoto.WindowsAgent.Providers.NTFSParser
                     LoadNtfsDataClusters((NtfsParserHelper.NtfsIndex*)index, version, log, inputStream, pool);
                 }
 
-                // A supported version returns here without the stream error check below; callers
-                // must query IsError themselves.
+                // A supported version runs the stream error check here before returning.
+                if(inputStream.IsError())
+                {
+                    log?.AddError("Failed to read input stream, last win32 error: " + inputStream.GetLastWin32Error());
+                }
+
                 return index;
             }
             else

@@ -1615,7 +1615,9 @@ namespace Lannoto.WindowsAgent.Providers.NTFSParser
                     dataClusters = DBHelper.LoadDataClusters(null, inputStreamHelper, loadPool, out dataClusterVolumeName, out dataClusterAllocationLimit);
                     LogDataClusterResults();
 
-                    if (dataClusters->ErrorCount != 0)
+                    // A truncated or unreadable file leaves the stream in error, and the index
+                    // read from it is not used.
+                    if (dataClusters->ErrorCount != 0 || inputStreamHelper.IsError())
                     {
                         return false;
                     }
