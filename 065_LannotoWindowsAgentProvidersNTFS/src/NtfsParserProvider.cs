@@ -148,7 +148,7 @@ namespace Lannoto.WindowsAgent.Providers.NTFSParser
                     // An entry with no Directory holds the volume-wide rule. Only the first such
                     // entry, and only its first excluded item, supply the global wildcards, and
                     // that list is shared by reference.
-                    if (String.IsNullOrEmpty(flrBackupInfo.Directory) && flrBackupInfo.ExcludedSubDirectories.Count > 0)
+                    if (String.IsNullOrEmpty(flrBackupInfo.Directory) && flrBackupInfo.ExcludedSubDirectories != null && flrBackupInfo.ExcludedSubDirectories.Count > 0)
                     {
                         ExcludedDirectoryInfo globalRuleForLastBackup = flrBackupInfo.ExcludedSubDirectories[0];
                         globalExcludedFileExtList = globalRuleForLastBackup.ExcludedFileWildcards;
@@ -592,7 +592,7 @@ namespace Lannoto.WindowsAgent.Providers.NTFSParser
                 foreach (KeyValuePair<long, long> part in dataParts)
                 {
                     long end = part.Key + part.Value;
-                    if (blockPosition >= part.Key && blockPosition <= end)
+                    if (blockPosition >= part.Key && blockPosition < end)
                     {
                         return true;
                     }
@@ -1596,8 +1596,9 @@ namespace Lannoto.WindowsAgent.Providers.NTFSParser
                     // The stream is closed on both paths, including after a failed save.
                     outputStreamHelper.Close();
                 }
+                return true;
             }
-            return true;
+            return false;
         }
 
         /// <summary>
@@ -1641,6 +1642,10 @@ namespace Lannoto.WindowsAgent.Providers.NTFSParser
                         loadPool.Empty();
                     }
                 }
+            }
+            else
+            {
+                return false;
             }
 
             this.volumeStartOffset = volumeStartOffset;
