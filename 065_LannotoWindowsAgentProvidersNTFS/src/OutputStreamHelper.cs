@@ -218,7 +218,7 @@ namespace Lannoto.WindowsAgent.Providers.NTFSParser
                 else
                     c = (uint)toWrite;
                 
-                UnsafeNativeMethods.RtlMoveMemory((IntPtr)_bufPointer, (IntPtr)p, c);
+                UnsafeNativeMethods.RtlMoveMemory((IntPtr)_bufPointer, (IntPtr)p, (UIntPtr)c);
 
                 _bufPointer += c;
                 _bufAvail -= c;
@@ -317,7 +317,7 @@ namespace Lannoto.WindowsAgent.Providers.NTFSParser
             /// No SetLastError, so a copy leaves _lastWin32Error alone.
             /// </summary>
             [DllImport("kernel32.dll")]
-            internal static extern void RtlMoveMemory(IntPtr Destination, IntPtr Source, UInt64 Length);
+            internal static extern void RtlMoveMemory(IntPtr Destination, IntPtr Source, UIntPtr Length);
         }
     }
 }
