@@ -46,6 +46,7 @@ namespace Lannoto.WindowsAgent.Providers.Vss
             // still share the static native session.
             lock (this)
             {
+                bool sessionOpen = false;
                 try
                 {
                     logger.Info("Initialising", this, "TakeSnapshot");
@@ -57,6 +58,8 @@ namespace Lannoto.WindowsAgent.Providers.Vss
                     {
                         throw new ShadowCopyException("CannotInitialiseShadowCopy", typeof(WindowsAgentStrings));
                     }
+
+                    sessionOpen = true;
 
                     if (!Directory.Exists(folderPaths.VssLogsFolder))
                     {
@@ -99,6 +102,7 @@ namespace Lannoto.WindowsAgent.Providers.Vss
                     // a failure flag before throwing.
                     if (guid == System.Guid.Empty)
                     {
+                        sessionOpen = false;
                         var ret = Session.Cleanup(false);
                         if (ret != 0)
                             logger.Warn("Cleanup failed with error code: " + ret, this, "TakeSnapshot");
@@ -148,8 +152,9 @@ namespace Lannoto.WindowsAgent.Providers.Vss
 
                     logger.Info("Process completed, will call cleanup", this, "TakeSnapshot");
 
-                    // This cleanup only runs on success. On the error paths after MakeShadow, the
-                    // session is not cleaned up here.
+                    // This cleanup only runs on success. On the error paths after initialise, the
+                    // session is cleaned up in the finally block below.
+                    sessionOpen = false;
                     ret2 = Session.Cleanup(true);
                     if (ret2 != 0)
                         logger.Warn("Cleanup failed with error code: " + ret2, this, "TakeSnapshot");
@@ -165,6 +170,15 @@ namespace Lannoto.WindowsAgent.Providers.Vss
                 catch (Exception ex)
                 {
                     throw new ShadowCopyException("ShadowCopyFailed", typeof(WindowsAgentStrings), ex);
+                }
+                finally
+                {
+                    if (sessionOpen)
+                    {
+                        var ret3 = Session.Cleanup(false);
+                        if (ret3 != 0)
+                            logger.Warn("Cleanup failed with error code: " + ret3, this, "TakeSnapshot");
+                    }
                 }
             }
         }
