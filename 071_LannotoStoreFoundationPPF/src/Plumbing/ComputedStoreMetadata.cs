@@ -56,7 +56,7 @@ namespace Lannoto.Store.Foundation.PPF.Plumbing
 
         /// <summary>
         /// Closes the mask over dependencies: the optimisation set pulls in the max frames to free,
-        /// which in turn pulls in the free frame count.
+        /// which in turn pulls in the free and used frame counts.
         /// </summary>
         private static ComputeValues ResolveDependencies(ComputeValues val)
         {
@@ -65,7 +65,7 @@ namespace Lannoto.Store.Foundation.PPF.Plumbing
                 result |= ComputeValues.MaxNumberOfFramesToFree;
             }
             if ((result & ComputeValues.MaxNumberOfFramesToFree) != 0) {
-                result |= ComputeValues.NumberOfFreeFrames;
+                result |= ComputeValues.NumberOfFreeFrames | ComputeValues.NumberOfUsedFrames;
             }
             return result;
         }
