@@ -107,7 +107,7 @@ namespace Lannoto.Store.Foundation.PPF.Plumbing
             // The two runs must cover exactly the group's page count. The first run is never
             // empty. Any second run must start at a valid page number strictly above the end of
             // the first run.
-            if (Quantity0 < 1 || (Quantity0 + Quantity1) != pageGroupCount || (Quantity1 > 0 && (!PageStore.IsPageNumberValidAndNotEmpty(PageNumber1) || PageNumber1 <= PageNumber + Quantity0))) {
+            if (Quantity0 < 1 || (Quantity0 + Quantity1) != pageGroupCount || (Quantity1 > 0 && (!PageStore.IsPageNumberValidAndNotEmpty(PageNumber1) || PageNumber1 < PageNumber + Quantity0))) {
                 throw new PPFFormatException(PPFFormatErrorReason.PageGroupError, $"Invalid page number sequence: ({PageNumber}:{Quantity0}), ({PageNumber1}:{Quantity1}), {pageGroupCount}");
             }
         }
