@@ -483,7 +483,7 @@ namespace Lannoto.Store.Foundation.PPF.Plumbing
                 throw new InvalidOperationException("PayloadSize is not known");
             }
 
-            if (PayloadSizeLimit >= _payloadSize && PayloadSizeLoaded != _payloadSize)
+            if (AreAllPagesLoaded && PayloadSizeLimit >= _payloadSize && PayloadSizeLoaded != _payloadSize)
             {
                 throw new PPFFormatException(PPFFormatErrorReason.UnexpectedPayloadSize, $"PayloadSize is {_payloadSize} but {PayloadSizeLoaded} bytes were loaded");
             }
