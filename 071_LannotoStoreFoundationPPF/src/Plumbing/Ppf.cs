@@ -218,6 +218,7 @@ namespace Lannoto.Store.Foundation.PPF.Plumbing
             catch
             {
                 _metadata = null;
+                throw;
             }
             finally
             {
