@@ -464,7 +464,7 @@ namespace Lannoto.Apps.ExchangeRestore
                 {
                     // Aborts a pending initialisation worker so its state does not survive the
                     // reset.
-                    if (t != null)
+                    if (t != null && t != Thread.CurrentThread)
                         t.Abort();
                     t = null;
                 }
@@ -1154,13 +1154,19 @@ namespace Lannoto.Apps.ExchangeRestore
                     subfoldernodecount = n.node.SubCount;
                     subfolderparentid = n.node.ItemID.Id;
                     subfoldercanceled = false;
-                    // The subnode request is issued while holding subfolderlock. Because the
-                    // completion handler needs the same lock, it can only signal after this Wait
-                    // has begun.
-                    RequestTreeSubNodes(nodeID, exchangeSessionToken);
+                }
+
+                // The subnode request is issued without holding subfolderlock. The completion
+                // handler clears subfolderloading, so a reply that arrives before the wait is
+                // still seen.
+                RequestTreeSubNodes(nodeID, exchangeSessionToken);
+
+                lock (subfolderlock)
+                {
                     // This wait has no timeout. It ends only when the last expected node arrives
                     // or a Reset cancels it.
-                    Monitor.Wait(subfolderlock);
+                    while (subfolderloading && !subfoldercanceled)
+                        Monitor.Wait(subfolderlock);
                     if (subfoldercanceled)
                         return null;
                     c1 = subfoldernodelist.OrderBy(x => x.Name).ToList();
