@@ -347,7 +347,7 @@ namespace Lannoto.Extensions.ExchangeRestoreService
             {
                 lock (openlock)
                 {
-                    if (t != null)
+                    if (t != null && t != Thread.CurrentThread)
                         t.Abort();
                     t = null;
                 }
@@ -869,8 +869,19 @@ namespace Lannoto.Extensions.ExchangeRestoreService
                     subfoldernodecount = cnode.node.SubCount;
                     subfolderparentid = cnode.node.ItemID.Id;
                     subfoldercanceled = false;
-                    RequestTreeSubNodes(nodeID, exchangeSessionToken);
-                    Monitor.Wait(subfolderlock);
+                }
+                RequestTreeSubNodes(nodeID, exchangeSessionToken);
+                lock (subfolderlock)
+                {
+                    while (subfolderloading && !subfoldercanceled)
+                    {
+                        if (!Monitor.Wait(subfolderlock, 60000))
+                        {
+                            subfolderloading = false;
+                            subfoldercanceled = true;
+                            return null;
+                        }
+                    }
                     if (subfoldercanceled)
                         return null;
                     outNodes = subfoldernodelist.OrderBy(x => x.Name).ToList();
