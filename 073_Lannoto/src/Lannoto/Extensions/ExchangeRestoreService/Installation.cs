@@ -343,7 +343,7 @@ namespace Lannoto.Extensions.ExchangeRestoreService
                     UserResourcesValidate(product, true);
                 }
 
-                LoadDocument("esr.xml", true, product);
+                LoadDocument(UserResourceFile(product), true, product);
                 XmlDocUser = _XmlDoc;
             }
             catch (Exception ex)
