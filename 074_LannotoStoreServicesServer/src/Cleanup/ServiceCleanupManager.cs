@@ -70,7 +70,14 @@ namespace Lannoto.Store.Services.Server.Cleanup
                 // wait for the next one.
                 foreach (var cleanupAction in _cleanupActions)
                 {
-                    cleanupAction();
+                    try
+                    {
+                        cleanupAction();
+                    }
+                    catch (Exception ex)
+                    {
+                        Tracer.Info($"Service cleanup action failed: {ex}");
+                    }
                 }
             }
         }
