@@ -86,19 +86,28 @@ namespace Lannoto.Store.Services.Server.Config
         private WeakReference<Dictionary<Guid, BackupLocation>> cachedBackupLocations = new WeakReference<Dictionary<Guid, BackupLocation>>(null);
         public IEnumerable<BackupLocation> GetBackupLocations()
         {
-            return this.BackupLocations.Values;
+            lock (this.configDatabaseMonitor)
+            {
+                return new List<BackupLocation>(this.BackupLocations.Values);
+            }
         }
 
         public BackupLocation GetBackupLocation(Guid storeId)
         {
             // Throws KeyNotFoundException for an unknown Id. Use TryGetBackupLocation when the Id
             // may be absent.
-            return this.BackupLocations[storeId];
+            lock (this.configDatabaseMonitor)
+            {
+                return this.BackupLocations[storeId];
+            }
         }
 
         public bool TryGetBackupLocation(Guid storeId, out BackupLocation backupLocation)
         {
-            return this.BackupLocations.TryGetValue(storeId, out backupLocation);
+            lock (this.configDatabaseMonitor)
+            {
+                return this.BackupLocations.TryGetValue(storeId, out backupLocation);
+            }
         }
 
         Dictionary<Guid, BackupLocation> BackupLocations
