@@ -44,8 +44,13 @@ namespace Lannoto.Store.Services.Server.Config.Wrappers
                     return false;
                 }
 
+                if (x.SasTokens == null || y.SasTokens == null)
+                {
+                    return x.SasTokens == y.SasTokens;
+                }
+
                 // The key sets are checked both ways because a one-sided Except would miss keys
-                // that appear only in y. Equals reads SasTokens without a null check.
+                // that appear only in y. Both SasTokens are non-null from here on.
                 if (x.SasTokens.Keys.Except(y.SasTokens.Keys).Any())
                 {
                     return false;
