@@ -300,16 +300,25 @@ namespace Lannoto.Store.Services.Server.Deduplication
 					// One scan of the hash database per batch: a record is deleted only when it
 					// belongs to the session's RDF and its offset falls inside some freed
 					// interval.
-					hashDb.DeleteWhere(record =>
+					try
 					{
-						if (HashDB.RdfIdFromRecord(record) != untrackByFsRdfId) return false;
+						hashDb.DeleteWhere(record =>
+						{
+							if (HashDB.RdfIdFromRecord(record) != untrackByFsRdfId) return false;
 
-						var (rdfOffset, _) = HashDB.RdfOffsetAndSanityCheckedFromRecord(record);
-						// The batch is searched by bisection, so intervals must arrive sorted by
-						// Offset and non-overlapping across all arrays in the batch; otherwise
-						// matching records may be kept.
-						return AnyIntervalContainsOffset(intervalBatch, rdfOffset);
-					});
+							var (rdfOffset, _) = HashDB.RdfOffsetAndSanityCheckedFromRecord(record);
+							// The batch is searched by bisection, so intervals must arrive sorted by
+							// Offset and non-overlapping across all arrays in the batch; otherwise
+							// matching records may be kept.
+							return AnyIntervalContainsOffset(intervalBatch, rdfOffset);
+						});
+					}
+					catch (Exception e)
+					{
+						this.Tracer.Fatal("Untrack by free space failed, RealmIdGuid: " + this.realmId, e, this, nameof(UntrackByFsTask));
+						this.hashDb?.Reset();
+						this.deduplicationManager.SetRebuildRequired(this.deduplicationManager.GetRealmMappingThreadSafe(this.realmId, true));
+					}
 
 					intervalBatch.Clear();
 				}
