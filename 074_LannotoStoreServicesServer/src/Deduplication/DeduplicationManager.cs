@@ -885,6 +885,7 @@ namespace Lannoto.Store.Services.Server.Deduplication
             using (new ScopedTraceSource(ServiceTracer))
             {
                 RealmTrackedBlocksDetails realmDetails = GetRealmDetailsThreadSafe(realmId, true);
+                bool lastTerm;
 
                 lock (realmDetails)
                 {
@@ -893,16 +894,26 @@ namespace Lannoto.Store.Services.Server.Deduplication
                     // a matching Start takes the count below zero and never reaches zero again.
                     realmDetails.UntrackingTermCount--;
                     Tracer.Debug($"Stop untrack blocks for realm {realmId} (count={realmDetails.UntrackingTermCount})");
-                    if (realmDetails.UntrackingTermCount == 0)
+                    lastTerm = realmDetails.UntrackingTermCount == 0;
+                }
+                if (lastTerm)
+                {
+                    SaveRealmData(realmDetails);
+                    lock (realmDetails)
                     {
-                        SaveRealmData(realmDetails);
-                        SetUntracking(realmDetails, false);
+                        lastTerm = realmDetails.UntrackingTermCount == 0;
+                        if (lastTerm)
+                            SetUntracking(realmDetails, false, false);
                     }
+                    // Saved after the realm lock is released, because the periodic save pass
+                    // takes the file lock before the realm lock.
+                    if (lastTerm)
+                        SaveAllRealmDetails();
                 }
             }
         }
 
-        private void SetUntracking(RealmTrackedBlocksDetails realmDetails, bool untracking)
+        private void SetUntracking(RealmTrackedBlocksDetails realmDetails, bool untracking, bool save = true)
         {
             // The state must be NotRequired when untracking starts and Untracking when it stops;
             // any other state throws DedupServiceException and the counter is left as it was
@@ -915,9 +926,11 @@ namespace Lannoto.Store.Services.Server.Deduplication
                     throw new DedupServiceException("InvalidState");
                 ChangeRealmDetailsRebuildState(realmDetails, newState, oldState);
             }
-            // Called while the caller still holds the realm lock, so the new state reaches disk
-            // before another thread on this realm can act on it.
-            SaveAllRealmDetails();
+            // StartUntracking calls this while it still holds the realm lock, so the new state
+            // reaches disk before another thread on this realm can act on it. StopUntracking
+            // passes save as false and saves after it has released the realm lock.
+            if (save)
+                SaveAllRealmDetails();
         }
 
         #endregion
