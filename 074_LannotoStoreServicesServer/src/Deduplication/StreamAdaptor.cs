@@ -80,14 +80,17 @@ namespace Lannoto.Store.Services.Server.Deduplication
         }
         /// <summary>
         /// Setting finished makes a blocked Write throw, which lets the writer thread end so Join
-        /// can return. Join returns at once if the thread never started.
+        /// can return. Join is skipped if the thread never started.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
             if (disposing)
             {
                 finished = true;
-                t?.Join();
+                if (threadStarted)
+                {
+                    t?.Join();
+                }
             }
         }
 
@@ -205,7 +208,7 @@ namespace Lannoto.Store.Services.Server.Deduplication
             {
                 throw new ArgumentNullException("buffer");
             }
-            if (offset < 0 || offset >= buffer.Length)
+            if (offset < 0 || offset > buffer.Length)
             {
                 throw new ArgumentOutOfRangeException("offset");
             }
