@@ -92,6 +92,7 @@ namespace Lannoto.Store.Services.Server.Traces
         public static void Initialize()
         {
             // Setup file tracing while still in unknown config folder
+            TracesFolder = ResolvedInitialTracesFolder;
             SetupTracer(ResolvedInitialTracesFolder, InitialDisposables);
         }
 
