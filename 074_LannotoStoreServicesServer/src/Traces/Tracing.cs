@@ -14,7 +14,7 @@ namespace Lannoto.Store.Services.Server.Traces
 			var displayName = assembly.GetName().ToString();
 			// Location can be empty for assemblies loaded from memory; the version lookup would
 			// then fail.
-			if (assembly.Location != null)
+			if (!string.IsNullOrEmpty(assembly.Location))
 			{
 				var versionInfo = FileVersionInfo.GetVersionInfo(assembly.Location);
 				displayName += $" (ProductVersion {versionInfo.ProductVersion})";
