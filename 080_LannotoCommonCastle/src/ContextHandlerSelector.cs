@@ -49,7 +49,13 @@ namespace Lannoto.Common.Castle
 
 		public bool HasOpinionAbout(string key, Type service)
 		{
-			return service == typeof(TService) && ResolveContext(out _);
+			if (service != typeof(TService) || !ResolveContext(out TContext context))
+			{
+				return false;
+			}
+
+			container.Release(context);
+			return true;
 		}
 
 
