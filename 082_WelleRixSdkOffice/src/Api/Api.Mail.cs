@@ -147,12 +147,12 @@ namespace WelleRix.Sdk.Office.Api
                     toMailboxWebResult = roeClient.GetBaseRoeClient().ProcessRequest(HttpMethodType.Post, OfficeApiCallIdentifier.ReportMailboxRestoreResult, toMailboxRestoreResult, new Dictionary<string, string>());
                 }
 
-                // When both kinds of result were sent, only the file-destination response decides
-                // the returned outcome, so a failed mailbox-destination post is not reported if
-                // the file post returned. When neither list received items, for example because
-                // every payload was of another destination type, both responses are null and that
-                // null is what gets mapped.
-                return toFileWebResult != null ? CloudReturnResultMapper.ToCloudReturnResult(toFileWebResult) : CloudReturnResultMapper.ToCloudReturnResult(toMailboxWebResult);
+                // When both kinds of result were sent, the file-destination response decides the
+                // returned outcome unless the mailbox-destination post returned a non-success
+                // status, in which case that response is returned. When neither list received
+                // items, for example because every payload was of another destination type, both
+                // responses are null and that null is what gets mapped.
+                return toFileWebResult != null && (toMailboxWebResult == null || ((int)toMailboxWebResult.StatusCode >= 200 && (int)toMailboxWebResult.StatusCode < 300)) ? CloudReturnResultMapper.ToCloudReturnResult(toFileWebResult) : CloudReturnResultMapper.ToCloudReturnResult(toMailboxWebResult);
             }
             catch (Exception e)
             {
