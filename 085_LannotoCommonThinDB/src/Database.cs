@@ -170,7 +170,8 @@ namespace Lannoto.Common.ThinDB
                 if ((mode == FileMode.CreateNew) || (mode == FileMode.OpenOrCreate))
                 {
                     // The parent folder must exist before SQLite can create the file there.
-                    Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path));
+                    var directory = System.IO.Path.GetDirectoryName(Path);
+                    if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
                 }
                 try
                 {
@@ -198,6 +199,8 @@ namespace Lannoto.Common.ThinDB
                 {
                     // On any failure after the connection is created, it is discarded so that a
                     // later Open starts again instead of returning early.
+                    ResetCommandCache();
+                    _schemaVersion = null;
                     DbConnection?.Dispose();
                     DbConnection = null;
                     throw;
