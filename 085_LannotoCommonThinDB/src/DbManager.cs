@@ -105,20 +105,31 @@ namespace Lannoto.Common.ThinDB
                if (db == null)
                   return;
 
-               action?.Invoke(db);
-               // Disposed on the worker thread, after the caller's final action, so it is the last
-               // queued operation.
-               db.Dispose();
+               try
+               {
+                  action?.Invoke(db);
+               }
+               finally
+               {
+                  // Disposed on the worker thread, after the caller's final action, so it is the last
+                  // queued operation.
+                  db.Dispose();
+               }
             }, deadline);
-
-            // Closing the queue lets the worker finish the disposal above before the join, and any
-            // error the worker closed the queue with is rethrown here.
-            dbThread.Stop(deadline);
          }
          finally
          {
-            dbThread = null;
-            Database = null;
+            try
+            {
+               // Closing the queue lets the worker finish the disposal above before the join, and any
+               // error the worker closed the queue with is rethrown here.
+               dbThread.Stop(deadline);
+            }
+            finally
+            {
+               dbThread = null;
+               Database = null;
+            }
          }
       }
 
