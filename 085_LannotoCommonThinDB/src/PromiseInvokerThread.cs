@@ -187,8 +187,12 @@ namespace Lannoto.Common.ThinDB
          });
 
          // The caller promise is disarmed, all that is left is the error and return arguments.
+         var task = promise.Task;
          promise.Task = (arg, caller) =>
          {
+            // A queued copy of a promise passed in again runs here without a caller; run the work.
+            if (caller == null)
+               return task(arg, caller);
             // Caller here is the queued copy, whose context holds the worker's outcome.
             if (caller.Context.Error != null)
                throw caller.Context.Error;
