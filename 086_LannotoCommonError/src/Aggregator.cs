@@ -29,8 +29,9 @@ namespace Lannoto.Common.Error
 		/// <param name="exceptions">Handled or unhandled exceptions.</param>
 		public void Add(params Exception[] exceptions)
 		{
-			// Only a null array or an empty call is skipped; null elements inside a non-empty
-			// array are still stored and later thrown.
+			// A null array or an empty call is skipped, and null elements are dropped.
+			if (exceptions != null)
+				exceptions = exceptions.Where(e => e != null).ToArray();
 			if (exceptions != null && exceptions.Length > 0)
 			{
 				// The first batch seeds the list, later batches append in call order, and
