@@ -263,10 +263,9 @@ namespace Lannoto.Providers.ControllersV7.Helpers
                         // InitialiseBackupFiles.
                         if (isHyperV)
                         {
-                            // The range is inclusive of Windows2012R2 and exclusive of
-                            // Windows2016. Every other Hyper-V host measures size through the VSS
-                            // path.
-                            if (osHost >= HostOperatingSystemType.Windows2012R2 && osHost < HostOperatingSystemType.Windows2016)
+                            // Windows2016 and newer hosts read the size from the disk header.
+                            // Every other Hyper-V host measures size through the VSS path.
+                            if (osHost >= HostOperatingSystemType.Windows2016)
                             {
                                 if (SourceFileTypes.IsFileHyperVDisk(backupFile.VssFilePath))
                                 {
@@ -486,11 +485,11 @@ namespace Lannoto.Providers.ControllersV7.Helpers
             // Estimate the size we need
             foreach (string backupFile in backupFiles)
             {
-                // Any treatment other than plaintext counts each file at half its size, with
-                // integer division rounding down. For example, two 40 GB files under a
-                // non-plaintext treatment need 5 + 20 + 20 = 45 GB free. Under plaintext they need
+                // A compressed treatment counts each file at half its size, with integer
+                // division rounding down. For example, two 40 GB files under a compressed
+                // treatment need 5 + 20 + 20 = 45 GB free. Uncompressed they need
                 // 85 GB.
-                if (Treatment.IsPlaintext(backupTreatment))
+                if (!Treatment.IsCompressed(backupTreatment))
                 {
                     sizeRequired += FileOp.GetFileSize(backupFile, true);
                 }
