@@ -696,7 +696,7 @@ namespace Lannoto.Providers.ControllersV7.LocalControllers
             if (this.Job.HostType == HostType.Vmware)
             {
                 // for vmware backups if the current backup is bigger than the last one, ensure we actually take a full backup
-                var listOfPotentialVmwareFulls = this.NewBackupHistoryEntry.Files.Where(backupFile => backupFile.OriginalDiskCapacity < backupFile.PreviousVersionFileSize)
+                var listOfPotentialVmwareFulls = this.NewBackupHistoryEntry.Files.Where(backupFile => backupFile.OriginalDiskCapacity > backupFile.PreviousVersionFileSize)
                                                                                  .Where(backupFile => backupFile.FullBackupReason == FullBackupReason.NotNeeded);
                 foreach (var backupFile in listOfPotentialVmwareFulls)
                 {
