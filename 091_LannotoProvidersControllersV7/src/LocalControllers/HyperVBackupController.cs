@@ -200,9 +200,8 @@ namespace Lannoto.Providers.ControllersV7.LocalControllers
                 cbtCoreProvider = null;
             }
 
-            // When providers failed to load, they stay null. With CBT disabled, the first two
-            // checks are passed over, so the later branches must not touch them. The else branch
-            // does dereference the changeset provider when stealth mode is on.
+            // When providers failed to load, they stay null. The null check also applies in
+            // stealth mode, because the else branch dereferences the changeset provider then.
             var backupFiles = this.NewBackupHistoryEntry.Files.Where(file => file.Modified && !file.Excluded);
             foreach (var backupFile in backupFiles)
             {
@@ -210,7 +209,7 @@ namespace Lannoto.Providers.ControllersV7.LocalControllers
 
                 // This check runs before the FaultedState check below, which would otherwise
                 // dereference a null provider.
-                if (this.VirtualMachine.BackupSettings.CbtEnabled &&
+                if ((this.VirtualMachine.BackupSettings.CbtEnabled || CbtStealthMode.Enabled) &&
                     (cbtCoreProvider == null || cbtChangesetProvider == null))
                 {
                     // this has to be set somewhere. setting it here seems correct.
@@ -1029,9 +1028,9 @@ namespace Lannoto.Providers.ControllersV7.LocalControllers
                 this.GetAndUpdateXmlFileIsoFiles(mainXmlFile, skippedIsos);
             }
 
-            // Additional exclusions are applied only when ExcludedVirtualDiskList is non-empty,
-            // because they are handled inside GetAndUpdateXmlFileExclusions.
-            if (this.VirtualMachine.BackupSettings.ExcludedVirtualDiskList.Count > 0)
+            // Exclusions are applied when ExcludedVirtualDiskList or the additional exclusions are
+            // non-empty, because both are handled inside GetAndUpdateXmlFileExclusions.
+            if (this.VirtualMachine.BackupSettings.ExcludedVirtualDiskList.Count > 0 || this.BackupParameters.AdditionalExclusions.Any())
             {
                 this.Log(methodName, "Exclusions not zero", null);
                 foreach (var @file in filesToProcess)
