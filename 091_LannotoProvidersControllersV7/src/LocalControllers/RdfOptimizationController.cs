@@ -100,8 +100,8 @@ namespace Lannoto.Providers.ControllersV7.LocalControllers
 				Log(MethodBase.GetCurrentMethod().Name, "PreloadedConfig cast to RdfOptimizationPreloadedConfig");
 			}
 
-			// Overrides are applied here, which is after DoWork has already started the timeout
-			// timer.
+			// Overrides are applied here again. DoWork has already applied them before starting
+			// the timeout timer.
 			LoadOverridesParamaters();
 
 			if (Job.OperationParameters == null)
@@ -308,6 +308,7 @@ namespace Lannoto.Providers.ControllersV7.LocalControllers
 				Logger.StartRegion(Logger.GetTypeMethodLabel(GetType().ToString(), methodName), "Rdf Optimization Controller");
 
 				//start timer
+				LoadOverridesParamaters();
 				StartCancelOperationTimer(rdfOperationTimeout);
 
 				// A job cancelled before it starts goes through the same cancellation handling as
