@@ -539,6 +539,7 @@ namespace Lannoto.Providers.ControllersV7.LocalControllers
                             var status =
                                 jsonSerializer.Deserialize<RemoteSecondaryRetentionStateReturn>(
                                     instructionResponse.InstructionResponseJsonPayload);
+                            retryAttempts = 0;
 
                             if (status.Completed == false)
                             {
