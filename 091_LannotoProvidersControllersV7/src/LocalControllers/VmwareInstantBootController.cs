@@ -176,7 +176,7 @@ namespace Lannoto.Providers.ControllersV7.LocalControllers
                         // Disk keys must be integers because the instant boot session tracks
                         // attached streams by that number; a non-numeric key stops the whole job
                         // rather than skipping the disk.
-                        if (!int.TryParse(backupFilename, out diskKey))
+                        if (!int.TryParse(restoreFile.Key, out diskKey))
                         {
                             this.L("MainRestoreOperations", "could not parse disk key");
                             throw new Exception("ALTERR_INSTANTBOOT_VMW_017");
