@@ -615,6 +615,9 @@ namespace Lannoto.Providers.ControllersV7.OffsiteControllers
 
         private void PerformSpecificFinaliseRestoreOperations(BaseOperationResult returnResult)
         {
+            if (OffsiteRestoreParameters?.RestoreFromLocation == null)
+                return;
+
             switch (OffsiteRestoreParameters.RestoreFromLocation.LocationType)
             {
                 case LocationType.Primary:
