@@ -485,7 +485,7 @@ namespace Lannoto.Providers.ControllersV7.OffsiteControllers {
             using (var memoryStream = new MemoryStream()) {
                 AzureProvider.DownloadConfigFile(SessionId, OffsiteRestoreParameters.VersionTime, "", memoryStream);
                 memoryStream.Position = 0;
-                RestoreData.ConfigFile = memoryStream.GetBuffer();
+                RestoreData.ConfigFile = memoryStream.ToArray();
             }
 
             var filePath = Paths.Combine(DownloadedFilesPath, "BackupData.dat");
@@ -555,9 +555,12 @@ namespace Lannoto.Providers.ControllersV7.OffsiteControllers {
                 List<BlockSource> blocks = MappingDbManager.InvokeAndWait(x => x.ReadAllWithLength(sourceFile.Id, sourceFile.Size).ToArray()).ToList();
                 if (blocks.Count() > IdealThreadCount)
                 {
-                    foreach (var listOfBlocks in blocks.SplitList(blocks.Count() / IdealThreadCount))
+                    lock (BlocksProcessingThreads)
                     {
-                        BlocksProcessingThreads.Add(StartThreadToProcessBlocks(listOfBlocks));
+                        foreach (var listOfBlocks in blocks.SplitList(blocks.Count() / IdealThreadCount))
+                        {
+                            BlocksProcessingThreads.Add(StartThreadToProcessBlocks(listOfBlocks));
+                        }
                     }
                 }
                 else
@@ -621,7 +624,7 @@ namespace Lannoto.Providers.ControllersV7.OffsiteControllers {
                         using (var stream = new MemoryStream())
                         {
                             AzureProvider.DownloadBlock(SessionId, $"{parts.Item1},{parts.Item2}", stream);
-                            fileBytes = stream.GetBuffer();
+                            fileBytes = stream.ToArray();
                         }
 
                         var ivBytes = new byte[64];
@@ -665,12 +668,15 @@ namespace Lannoto.Providers.ControllersV7.OffsiteControllers {
             }
             finally
             {
+               lock (BlocksProcessingThreads)
+               {
                if ((Interlocked.Increment(ref CompletedThreads) - 1 == (BlocksProcessingThreads.Count - 1)) || !BlocksProcessingThreads.Any())
                 {
                     Logger.Trace(this, MethodBase.GetCurrentMethod(), "All threads ready - Closing queue");
                     WriteQueue.Close();    
                     Logger.Trace(this, MethodBase.GetCurrentMethod(), "Queue closed");
                 }
+               }
             }
         }
 
