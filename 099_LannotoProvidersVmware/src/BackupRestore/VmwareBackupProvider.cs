@@ -857,8 +857,8 @@ namespace Lannoto.Providers.Vmware.BackupRestore
         }
 
         /// <summary>
-        /// Removes a ".vmdk" suffix, then keeps the text from the first backslash on, including the
-        /// backslash. The match against uuid is exact and case-sensitive, unlike GetBackupStream.
+        /// Removes a ".vmdk" suffix, then keeps the text after the first backslash, if there is
+        /// one. The match against uuid is exact and case-sensitive, unlike GetBackupStream.
         /// </summary>
         private static VirtualDisk RetrieveVirtualDiskFromConfig(VirtualMachineConfigInfo config, string virtualDiskKey)
         {
@@ -867,7 +867,7 @@ namespace Lannoto.Providers.Vmware.BackupRestore
                 : virtualDiskKey;
 
             virtualDiskKey = virtualDiskKey.IndexOf("\\", StringComparison.Ordinal) >= 0
-                                 ? virtualDiskKey.Substring(virtualDiskKey.IndexOf("\\", StringComparison.Ordinal))
+                                 ? virtualDiskKey.Substring(virtualDiskKey.IndexOf("\\", StringComparison.Ordinal) + 1)
                                  : virtualDiskKey;
 
             return config.hardware.device.OfType<VirtualDisk>().FirstOrDefault(x =>
@@ -1549,11 +1549,12 @@ namespace Lannoto.Providers.Vmware.BackupRestore
                         throw new Exception("ALTERR_VMWAREBACKUPPROVIDER_033");
                     }
 
-                    // A reply with no changed areas ends the sequence at once, even if startOffset
-                    // has not yet reached capacity.
+                    // A reply with no changed areas moves on to the next range until startOffset
+                    // reaches capacity.
                     if (changes.changedArea == null)
                     {
-                        yield break;
+                        startOffset = changes.startOffset + changes.length;
+                        continue;
                     }
 
                     foreach (var area in changes.changedArea)
