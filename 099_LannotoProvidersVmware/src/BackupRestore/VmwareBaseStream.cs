@@ -29,6 +29,7 @@ namespace Lannoto.Providers.Vmware.BackupRestore
         protected readonly byte[] _tempBuffer = new byte[16777216];
         protected bool _sanTransportTried;
         protected string _filename;
+        private bool _readOnly;
 
         static VmwareBaseStream()
         {
@@ -84,6 +85,7 @@ namespace Lannoto.Providers.Vmware.BackupRestore
             try
             {
                 Log(methodBase, "Connecting to VDDK");
+                _readOnly = readOnly;
 
                 // The transport list depends on _sanTransportTried, which is set either by
                 // ForceNbdTransportIfSpecialCharExists or after a failed read or write.
@@ -254,7 +256,7 @@ namespace Lannoto.Providers.Vmware.BackupRestore
                 long tempCount = (count + startSectorOffset);
                 // The temp buffer holds 16777216 bytes, so one pass is capped at that size and the
                 // outer loop reads the rest in further passes.
-                if (tempCount + startSectorOffset > 16777216)
+                if (tempCount > 16777216)
                     tempCount = 16777216; // edge read
 
                 // Position minus startSectorOffset is the sector-aligned start, so endSector is
@@ -333,7 +335,7 @@ namespace Lannoto.Providers.Vmware.BackupRestore
 
                         try
                         {
-                            Connect(false);
+                            Connect(_readOnly);
                         }
                         catch (Exception)
                         {
@@ -414,6 +416,13 @@ namespace Lannoto.Providers.Vmware.BackupRestore
             // (1024 bytes).
             ulong offsetSector = (ulong)(Position / 512);
 
+            byte[] data = buffer;
+            if (offset != 0)
+            {
+                data = new byte[lengthSectors * 512];
+                Buffer.BlockCopy(buffer, offset, data, 0, data.Length);
+            }
+
             MethodBase methodBase = MethodBase.GetCurrentMethod();
 
             while (true)
@@ -422,12 +431,11 @@ namespace Lannoto.Providers.Vmware.BackupRestore
                 {
                     try
                     {
-                        // The data is taken from the start of buffer; the offset argument is not
-                        // used here.
+                        // The data is taken from buffer starting at the offset argument.
                         _vddkManagedInstance.Write(_vddkConnectiondId,
                                        offsetSector,
                                        (ulong)lengthSectors,
-                                       buffer,
+                                       data,
                                        out _errorCode);
                     }
                     catch (VddkException vddkEx)
