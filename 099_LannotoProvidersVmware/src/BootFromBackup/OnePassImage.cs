@@ -24,9 +24,18 @@ namespace Lannoto.Providers.Vmware.BootFromBackup
                 long offset = sectorIndex * BytesPerSector;
                 stream.Seek(offset, SeekOrigin.Begin);
                 byte[] data = new byte[BytesPerSector * sectorCount];
-                // The Read result is ignored; bytes past the end of the stream stay zero in the
-                // returned buffer.
-                stream.Read(data, 0, BytesPerSector * sectorCount);
+                // Reading continues until the buffer is full or the stream ends; bytes past the end
+                // of the stream stay zero in the returned buffer.
+                int total = 0;
+                while (total < data.Length)
+                {
+                    int read = stream.Read(data, total, data.Length - total);
+                    if (read <= 0)
+                    {
+                        break;
+                    }
+                    total += read;
+                }
 
                 return data;
             }
@@ -52,6 +61,7 @@ namespace Lannoto.Providers.Vmware.BootFromBackup
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
