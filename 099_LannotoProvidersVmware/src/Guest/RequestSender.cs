@@ -236,10 +236,9 @@ namespace Lannoto.Providers.Vmware.Guest
             {
                 Log(methodName, $"Request succeeded");
                 // Skips the eight characters of "SUCCESS\n", so a reply of "SUCCESS\n<xml>" yields
-                // "<xml>". A reply that is exactly "SUCCESS" with no newline makes Substring throw
-                // ArgumentOutOfRangeException, because the start index of 8 is past the end of the
-                // 7-character string.
-                metadata = resultString.Substring("SUCCESS\n".Length);
+                // "<xml>". A reply that is exactly "SUCCESS" with no newline yields empty
+                // metadata.
+                metadata = resultString.Length >= "SUCCESS\n".Length ? resultString.Substring("SUCCESS\n".Length) : "";
                 return BaseResult.Success;
             }
 
