@@ -651,9 +651,9 @@ namespace Lannoto.Providers.Vmware.Guest
                     }
                     else
                     {
-                        // When quiescing fails without throwing, doCrashConsistent stays false, so
-                        // no crash-consistent snapshot is attempted and Result keeps its Failed
-                        // value.
+                        // When quiescing fails without throwing, a crash-consistent snapshot is
+                        // attempted as the last resort.
+                        doCrashConsistent = true;
                         Log(xyz, null, string.Format("Fallback quiesced snapshot failed with reason = {0}", reason.ToString()));
                         operationDetails.VmwareToolsError = new Exception(TranslatePrepareSnapshotMessage(reason));
                     }
@@ -680,7 +680,7 @@ namespace Lannoto.Providers.Vmware.Guest
                 }
                 catch (Exception ex)
                 {
-                    // Only an exception during the VMware Tools attempt escalates to a
+                    // An exception during the VMware Tools attempt also escalates to a
                     // crash-consistent snapshot.
                     doCrashConsistent = true;
                     operationDetails.VmwareToolsError = new Exception("ALTERR_VMWAREGUESTHELPER_006", ex);
