@@ -106,7 +106,7 @@ namespace Lannoto.Providers.Vmware.Guest
             try
             {
                 // Check communications channel is operational
-                if ( vmwareGuestHelperProvider.CheckServiceStatus( out Exception ex ) == VssAgentStatus.Operational )
+                if ( vmwareGuestHelperProvider.CheckServiceStatus( out Exception ex ) == VssAgentStatus.NotApplicable )
                 {
                     throw ex;
                 }
