@@ -589,7 +589,7 @@ namespace Lannoto.Providers.Vmware.Helpers
                     busNumber = scsiKey,
                     controllerKey = 100,
                     controllerKeySpecified = true,
-                    device = new[] { 2001 },
+                    device = diskList.Values.Where(d => GetScsiKey(d.Item3) == scsiKey).Select(d => d.Item3).ToArray(),
                     deviceInfo = new Description
                     {
                         label = $"SCSI controller {scsiKey}",
