@@ -674,10 +674,9 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                         obj.network = ((ManagedObjectReference[])t.val)?.Select(x => GetOrCreate(x)).Cast<Network>().ToArray();
                         break;
                     case "resourcePool":
-                        // The root resource pool is constructed directly here rather than taken
-                        // from the cache. It is therefore a separate instance from any cached pool
-                        // with the same reference.
-                        obj.resourcePool = ManagedObject.Construct<ResourcePool>((ManagedObjectReference)t.val, s);
+                        // The root resource pool is resolved through the shared cache, so it is the
+                        // same instance as any cached pool with the same reference.
+                        obj.resourcePool = (ResourcePool)GetOrCreate((ManagedObjectReference)t.val);
                         break;
                     case "summary":
                         obj.summary = (ComputeResourceSummary)t.val;
@@ -809,6 +808,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                         break;
                     case "StoragePod":
                         FolderUpdated_listener((Folder)e, o.propSet);
+                        StoragePodUpdated_listener((StoragePod)e, o.propSet);
                         break;
 
                     case "HostSystem":
@@ -820,6 +820,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                         break;
                     case "DistributedVirtualPortgroup":
                         NetworkUpdated_listener((Network)e, o.propSet);
+                        DistributedVirtualPortgroupUpdated_listener((DistributedVirtualPortgroup)e, o.propSet);
                         break;
                     case "OpaqueNetwork":
                         NetworkUpdated_listener((Network)e, o.propSet);
@@ -830,6 +831,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                         break;
                     case "VirtualApp":
                         ResourcePoolUpdated_listener((ResourcePool)e, o.propSet);
+                        VirtualAppUpdated_listener((VirtualApp)e, o.propSet);
                         break;
 
                     case "VirtualMachine":
