@@ -164,11 +164,16 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                 };
                 vmSnapshots.Add(currentSnapshot);
 
-                // Traverse the sub snapshots, descending through the last child of each level
-                var executingSnapShot = rootSnapshot;
-                while (executingSnapShot.childSnapshotList != null &&
-                       executingSnapShot.childSnapshotList.Any())
+                // Traverse the sub snapshots, visiting every child of each level
+                var pendingSnapshots = new[] { rootSnapshot }.ToList();
+                for (var pendingIndex = 0; pendingIndex < pendingSnapshots.Count; pendingIndex++)
                 {
+                    var executingSnapShot = pendingSnapshots[pendingIndex];
+                    if (executingSnapShot.childSnapshotList == null)
+                    {
+                        continue;
+                    }
+
                     foreach (var childSnapShot in executingSnapShot.childSnapshotList)
                     {
                         // The disk list comes from each snapshot's own configuration, so it
@@ -196,7 +201,7 @@ namespace Lannoto.Providers.Vmware.HostEnvironment
                         };
 
                         vmSnapshots.Add(subSnapshot);
-                        executingSnapShot = childSnapShot;
+                        pendingSnapshots.Add(childSnapShot);
                     }
                 }
             }
