@@ -243,6 +243,7 @@ namespace Vim25Api
     [System.Serializable]
     public class HostInternetScsiHba : HostHostBusAdapter
     {
+        public HostInternetScsiHbaNetworkBindingSupportType networkBindingSupport { get; set; }
         public bool networkBindingSupportSpecified { get; set; }
         public string iScsiName { get; set; }
         public HostInternetScsiHbaStaticTarget[] configuredStaticTarget { get; set; }

@@ -100,4 +100,11 @@ namespace Vim25Api
         remove,
         edit,
     }
+
+    public enum HostInternetScsiHbaNetworkBindingSupportType
+    {
+        notsupported,
+        optional,
+        required,
+    }
 }

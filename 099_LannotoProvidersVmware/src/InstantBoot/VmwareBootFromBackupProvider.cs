@@ -141,7 +141,7 @@ namespace Lannoto.Providers.Vmware.InstantBoot
             {
 
                 // This read is not under the vSphere lock, unlike the other calls here. It is the
-                // call WaitUntilPoweredOff makes while ShutdownVm holds the lock.
+                // call WaitUntilPoweredOff makes while ShutdownVm waits for power-off.
                 var props = vsphereSession.ServiceContent.propertyCollector;
                 var request = new Vim25Api.RetrievePropertiesExRequest( props,
                     new[]
@@ -933,7 +933,7 @@ namespace Lannoto.Providers.Vmware.InstantBoot
 
             // If the adapter supports port binding, the local address chosen is one on the same
             // subnet as a bound vmknic. Otherwise the first local address is used.
-            if (iscsiAdapter.networkBindingSupportSpecified)
+            if (iscsiAdapter.networkBindingSupportSpecified && iscsiAdapter.networkBindingSupport != Vim25Api.HostInternetScsiHbaNetworkBindingSupportType.notsupported)
             {
                 var iscsiPortInfo = QueryBoundVnics(hostConfigManager, iscsiAdapter.device);
                 L(s, "Number of Bounded Vnics found: " + iscsiPortInfo.Length);
@@ -1168,20 +1168,18 @@ namespace Lannoto.Providers.Vmware.InstantBoot
         {
             try
             {
-                // The vSphere lock stays held for the whole wait for power-off, so the keepalive
-                // timer and any other vSphere call here wait until it ends.
+                // The vSphere lock is held only for the shutdown request, so the keepalive
+                // timer and other vSphere calls here can run during the wait for power-off.
                 lock ( vsphereSync )
-                {
                     vsphereSession.VimService.ShutdownGuest( RestoreVirtualMachineMor );
 
-                    L("ShutdownVirtualMachine", "Waiting for vm shutdown");
+                L("ShutdownVirtualMachine", "Waiting for vm shutdown");
 
-                    WaitUntilPoweredOff();
+                WaitUntilPoweredOff();
 
-                    L("ShutdownVirtualMachine", "VM Shutdown successful");
+                L("ShutdownVirtualMachine", "VM Shutdown successful");
 
-                    return true;
-                }
+                return true;
             }
             catch (SoapException se)
             {
