@@ -1140,7 +1140,7 @@ namespace Lannoto.Providers.Vmware.InstantBoot
             // When the adapter supports network port binding, the advertised address is the local
             // address that shares a subnet with a bound vmkernel port. Otherwise the first local
             // IPv4 address is used.
-            if (iscsiAdapter.networkBindingSupportSpecified)
+            if (iscsiAdapter.networkBindingSupportSpecified && iscsiAdapter.networkBindingSupport != HostInternetScsiHbaNetworkBindingSupportType.notsupported)
             {
                 var iscsiPortInfo = QueryBoundVnics(hostConfigManager, iscsiAdapter.device);
                 L(s, "Number of Bounded Vnics found: " + iscsiPortInfo.Length);
@@ -1647,19 +1647,27 @@ namespace Lannoto.Providers.Vmware.InstantBoot
         /// </summary>
         public bool ShutdownVm()
         {
-            // The lock is held for the whole shutdown wait, so other locked vSphere calls and the
-            // keepalive wait until it ends.
+            // The lock is held only for the shutdown request, so other locked vSphere calls and
+            // the keepalive can run during the wait.
             try
             {
                 lock (vsphereSync)
                 {
                     vsphereSession.VimService.ShutdownGuest(RestoreVirtualMachineMor);
-
-                    L("ShutdownVirtualMachine", "Waiting for vm shutdown");
-                    WaitUntilPoweredOff(null);
-                    L("ShutdownVirtualMachine", "VM Shutdown successful");
-                    return true;
                 }
+
+                L("ShutdownVirtualMachine", "Waiting for vm shutdown");
+                var deadline = DateTime.UtcNow + TimeSpan.FromMinutes(5);
+                while (GetVmPowerState() != VirtualMachinePowerState.poweredOff)
+                {
+                    if (DateTime.UtcNow >= deadline)
+                    {
+                        L("ShutdownVirtualMachine", "VM shutdown did not complete within the timeout period");
+                        return false;
+                    }
+                }
+                L("ShutdownVirtualMachine", "VM Shutdown successful");
+                return true;
             }
             catch (System.Web.Services.Protocols.SoapException e)
             {
