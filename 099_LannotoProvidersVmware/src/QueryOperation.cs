@@ -120,9 +120,12 @@ namespace Lannoto.Providers.Vmware
 
                 // Root snapshots are added before any of their children, so each parent comes
                 // ahead of the snapshots below it in the returned list.
-                vim.VirtualMachineSnapshotTree curTree = tree;
-                while (curTree.childSnapshotList != null && curTree.childSnapshotList.Any())
+                var pending = new Queue<vim.VirtualMachineSnapshotTree>();
+                pending.Enqueue(tree);
+                while (pending.Count > 0)
                 {
+                    vim.VirtualMachineSnapshotTree curTree = pending.Dequeue();
+                    if (curTree.childSnapshotList == null) continue;
                     foreach (vim.VirtualMachineSnapshotTree childTree in curTree.childSnapshotList)
                     {
                         cfgInfo =
@@ -150,7 +153,7 @@ namespace Lannoto.Providers.Vmware
                             Drives = diskCfgInfo
                         };
                         snapshots.Add(snap);
-                        curTree = childTree;
+                        pending.Enqueue(childTree);
                     }
                 }
             }
