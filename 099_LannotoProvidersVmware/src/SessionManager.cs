@@ -61,6 +61,10 @@ namespace Lannoto.Providers.Vmware
                     connectStep = ConnectStep.SsoLogin;
                     this.AuthenticationToken = Providers.Vmware.SSO.AcquireHokTokenByUserCredential.AcquireHoKTokenByUserCredential.GetToken(this.SsoUrl, username, password, ssoCertificatePath, ssoCertificatePrivateKeyPassword, ssoUseDefaultCertificate, logProvider);
                     Tracer.Info(@"Authentication Token retrieved from SSO Server, Connection to vSphere", this, ".ctor");
+                    // Release the plain channel so LoginByToken can build its own.
+                    this.VimFactory?.Close();
+                    this.VimFactory = null;
+                    this.VimService = null;
                     LoginByToken(this.AuthenticationToken);
                 }
                 else
