@@ -312,7 +312,6 @@ namespace Lannoto.Providers.Vmware.VDDK
                     catch (Exception ex)
                     {
                         request.ex = ex;
-                        throw;
                     }
                     finally
                     {
