@@ -62,9 +62,9 @@ namespace Lannoto.Providers.Vmware
 
             // Creating the provider logs into the host. This class owns the session until
             // ReleaseBackup disposes it.
-            this.session = new SessionManager(host.HostAddress, username, password, logProvider);
+            this.session = new SessionManager(host.HostAddress, username, password, this.logProvider);
 
-            this.backupOperation = new BackupOperation(logProvider, session, virtualMachine.VirtualMachineSystemId);
+            this.backupOperation = new BackupOperation(this.logProvider, session, virtualMachine.VirtualMachineSystemId);
         }
 
         public bool PrepareBackup(string tempFolderPath, out bool vssSuccess, out NotSupportedReason notSupportedReason, out IEnumerable<string> vssDocuments)
