@@ -430,7 +430,7 @@ namespace Lannoto.Providers.Vmware
 
                     this.VmwareGetVssMetadata(out backupComponentsDocument, out writerMetadata, out fallbackError);
                     
-                    if (fallbackError != null)
+                    if (fallbackError == null)
                     {
                         operationDetails.Result = VmwareCheckMetadata(backupComponentsDocument, writerMetadata);
                     }
