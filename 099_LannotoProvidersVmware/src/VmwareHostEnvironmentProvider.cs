@@ -61,11 +61,15 @@ namespace Lannoto.Providers.Vmware
 
                 successfulConnection = true;
             }
+            catch (Exception ex)
+            {
+                Log("Connection test failed", MethodBase.GetCurrentMethod().Name, ex);
+            }
             finally
             {
                 // The finally block runs on every exit, so any failure inside the try is reported
-                // as TimedOut whatever its real cause. The exception is not caught, so it still
-                // reaches the caller.
+                // as TimedOut whatever its real cause. The exception is logged and does not
+                // reach the caller.
                 if (!successfulConnection)
                     failureReason = FailedHostConnectionReason.TimedOut;
             }
