@@ -90,7 +90,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
                 SecondaryDays = new List<DayOfWeek>(SecondaryDays),
                 SecondaryMonthly = SecondaryMonthly,
                 StartTime = StartTime,
-                SubscriberCount = SubscriberCount
+                SubscriberCount = SubscriberCount,
+                IsDefault = IsDefault
             };
         }
     }
