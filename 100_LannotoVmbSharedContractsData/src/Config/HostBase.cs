@@ -230,8 +230,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         {
             // If no value has been set, the per-type default is used. For example, an unset
             // Proxmox host returns 1 and an unset VmWare host returns 4. A HostType missing from
-            // the table throws KeyNotFoundException.
-            get => _maxConcurrency ?? DefaultMaxConcurrency[HostType];
+            // the table uses the Unknown entry.
+            get => _maxConcurrency ?? (DefaultMaxConcurrency.TryGetValue(HostType, out var defaultConcurrency) ? defaultConcurrency : DefaultMaxConcurrency[HostType.Unknown]);
             set => _maxConcurrency = value;
         }
 
@@ -255,8 +255,8 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         }
 
         /// <summary>
-        /// Default concurrency per host type. Every HostType used with MaxConcurrency or
-        /// GetDefaultConcurrency needs an entry here.
+        /// Default concurrency per host type. MaxConcurrency and GetDefaultConcurrency use the
+        /// Unknown entry for a missing type.
         /// </summary>
         [IgnoreDataMember]
         private static readonly Dictionary<HostType, int> DefaultMaxConcurrency = new Dictionary<HostType, int>
@@ -265,11 +265,11 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
         };
 
         /// <summary>
-        /// Throws KeyNotFoundException for a type that is not in the table.
+        /// A type that is not in the table gets the Unknown entry.
         /// </summary>
         public static int GetDefaultConcurrency(HostType type)
         {
-            return DefaultMaxConcurrency[type];
+            return DefaultMaxConcurrency.TryGetValue(type, out var defaultConcurrency) ? defaultConcurrency : DefaultMaxConcurrency[HostType.Unknown];
         }
     }
 }
