@@ -51,10 +51,11 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
 
         public override int GetHashCode()
         {
-            // HashCode.Combine hashes the strings case-sensitively, so ids that differ only in
-            // case can compare equal but get different hash codes; hashed collections may then
-            // keep both.
-            return HashCode.Combine(this.ClusterId, this.VirtualMachineSystemId);
+            // The strings are hashed case-insensitively, so ids that differ only in case, which
+            // compare equal, also get the same hash code.
+            return HashCode.Combine(
+                this.ClusterId == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(this.ClusterId),
+                this.VirtualMachineSystemId == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(this.VirtualMachineSystemId));
         }
 
         public override string ToString()
