@@ -279,6 +279,7 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
                 VssAgentStatus = VssAgentStatus,
                 RetentionDays = RetentionDays,
                 SecondaryRetentionDays = SecondaryRetentionDays,
+                SecondaryRetentionIsImmutable = SecondaryRetentionIsImmutable,
                 ExcludedVirtualDiskList = new List<string>(ExcludedVirtualDiskList),
                 CbtEnabled = CbtEnabled,
                 AutoEnableCbt = AutoEnableCbt,
