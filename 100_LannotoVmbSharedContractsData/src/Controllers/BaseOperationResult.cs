@@ -65,10 +65,10 @@ namespace Lannoto.Vmb.SharedContracts.Data.Controllers
         [DataMember]
         public bool HasWarnings
         {
-            // True when the flag is set or any brief is a warning. Throws if
-            // TopLevelErrorMessageBriefs is null, which deserialization can produce.
-            get =>  (_hasWarnings || TopLevelErrorMessageBriefs.Where(x =>
-                         x.Severity == ErrorMessageSeverity.Warning).Any());
+            // True when the flag is set or any brief is a warning. A null
+            // TopLevelErrorMessageBriefs, which deserialization can produce, counts as no briefs.
+            get =>  (_hasWarnings || TopLevelErrorMessageBriefs?.Where(x =>
+                         x.Severity == ErrorMessageSeverity.Warning).Any() == true);
             // The setter stores only the explicit flag; reading may still return true because of
             // warning briefs.
             set => _hasWarnings = value;
