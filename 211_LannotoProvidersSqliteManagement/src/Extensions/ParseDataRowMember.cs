@@ -13,7 +13,7 @@ namespace Lannoto.Providers.SqliteManagement.Extensions
 			{
 				return default(T);
 			}
-			if (row[member] == null)
+			if (row[member] == null || row[member] == DBNull.Value)
 			{
 				return default(T);
 			}
