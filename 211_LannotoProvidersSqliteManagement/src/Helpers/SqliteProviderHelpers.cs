@@ -16,7 +16,7 @@ namespace Lannoto.Providers.SqliteManagement.Helpers
         /// </summary>
         public static void CreateDatabase(string dataSource)
         {
-            if (!FolderOp.Exists(Paths.GetDirectoryName(dataSource)))
+            if (!string.IsNullOrEmpty(Paths.GetDirectoryName(dataSource)) && !FolderOp.Exists(Paths.GetDirectoryName(dataSource)))
             {
                 FolderOp.Create(Paths.GetDirectoryName(dataSource));
             }
