@@ -8,6 +8,8 @@ using Newtonsoft.Json.Serialization;
 using Owin;
 using System;
 using System.Configuration;
+using System.Threading.Tasks;
+using System.Web.Cors;
 using System.Net.Http.Headers;
 using System.Web.Http;
 
@@ -58,7 +60,20 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.WebServer
             };
 
             app.UseFileServer(optionsForWebPages);
-            app.UseCors(Microsoft.Owin.Cors.CorsOptions.AllowAll);
+            // Cross-origin access to the hub is limited to the origins listed in the "corsOrigins" setting.
+            var corsPolicy = new CorsPolicy { AllowAnyHeader = true, AllowAnyMethod = true, SupportsCredentials = true };
+            var corsOrigins = ConfigurationManager.AppSettings["corsOrigins"];
+            if (!string.IsNullOrEmpty(corsOrigins))
+            {
+                foreach (var origin in corsOrigins.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    corsPolicy.Origins.Add(origin.Trim());
+                }
+            }
+            app.UseCors(new Microsoft.Owin.Cors.CorsOptions
+            {
+                PolicyProvider = new Microsoft.Owin.Cors.CorsPolicyProvider { PolicyResolver = request => Task.FromResult(corsPolicy) }
+            });
             app.MapSignalR();
         }
 
