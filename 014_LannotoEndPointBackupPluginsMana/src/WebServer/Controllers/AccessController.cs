@@ -165,13 +165,12 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.WebServer.Controllers
                 else
                 {
                     // When the lookup does not succeed, the reply reports "Microsoft Windows 10"
-                    // as supported. Data is still read here, so a null Data throws and ends up as
-                    // InternalServerError.
+                    // as supported. The TLS flag is read from Data when it is present.
                     return Ok(new OsSupportedBrief()
                     {
                         CurrentOs = "Microsoft Windows 10",
                         OsSupported = true,
-                        IsTls12Supported = resultOsVersionInfo.Data.IsTls12Supported
+                        IsTls12Supported = resultOsVersionInfo.Data != null ? resultOsVersionInfo.Data.IsTls12Supported : false
                     });
                 }
             }
