@@ -174,7 +174,7 @@ namespace Lannoto.PhysicalBackup.Plugins.WebServer.Controllers
                 }
                 else
                 {
-                    return Ok(new OsSupportedBrief { CurrentOs = "Microsoft Windows 10", OsSupported = true, IsTls12Supported = results.Data.IsTls12Supported });
+                    return Ok(new OsSupportedBrief { CurrentOs = "Microsoft Windows 10", OsSupported = true, IsTls12Supported = results.Data != null ? results.Data.IsTls12Supported : false });
                 }
             }
             catch (Exception ex)
