@@ -604,7 +604,7 @@ namespace Lannoto.EndPointBackup.Providers.Agent.ErrorReporter
                                                 "SYSTEM\\\\CurrentControlSet\\\\Control\\\\SecurityProviders\\\\SCHANNEL\\\\Protocols\\\\" +
                                                 folderName + "\\Client"))
                                         {
-                                            if (clientKey != null)
+                                            if (clientKey != null && clientKey.GetValue("Enabled") != null)
                                             {
                                                 long ClientVersion =
                                                     Convert.ToInt64(
@@ -624,7 +624,7 @@ namespace Lannoto.EndPointBackup.Providers.Agent.ErrorReporter
                                                 "SYSTEM\\\\CurrentControlSet\\\\Control\\\\SecurityProviders\\\\SCHANNEL\\\\Protocols\\\\" +
                                                 folderName + "\\Server"))
                                         {
-                                            if (serverKey != null)
+                                            if (serverKey != null && serverKey.GetValue("Enabled") != null)
                                             {
                                                 long ServerVersion =
                                                     Convert.ToInt64(
