@@ -63,9 +63,9 @@ namespace Lannoto.EndPointBackup.Providers.Manager.Config
             if (!disposing)
                 return;
 
-            // A read-only instance also has a null field, so this returns before the else branch
-            // can run.
-            if (transaction == null)
+            // A committed writer has a null field and nothing left to do; a read-only instance
+            // goes on to the else branch, which removes it from the context's list.
+            if (transaction == null && !ReadOnly)
                 return;
 
             if (!ReadOnly)
