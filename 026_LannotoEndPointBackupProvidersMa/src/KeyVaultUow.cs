@@ -79,7 +79,7 @@ namespace Lannoto.EndPointBackup.Providers.Manager.KeyVault
 				return;
 			}
 
-			if (transaction == null)
+			if (transaction == null && !readOnly)
 			{
 				return;
 			}
