@@ -54,17 +54,21 @@ namespace Lannoto.EndPointBackup.Providers.StorageHistory
         }
 
         /// <summary>
-        /// Writes join the transaction of the oldest open unit; in read-only mode commands run
-        /// without one.
+        /// Commands join the transaction of the oldest open write unit; with only read-only units
+        /// open they run without one.
         /// </summary>
         public IDbCommand CreateCommand()
         {
             var command = connection.CreateCommand();
 
-            // readOnly reflects the most recently created unit, not necessarily the first one in
-            // the list.
-            if (uows.Count > 0 && !readOnly)
-                command.Transaction = uows.First.Value.Transaction;
+            foreach (var uow in uows)
+            {
+                if (!uow.ReadOnly)
+                {
+                    command.Transaction = uow.Transaction;
+                    break;
+                }
+            }
 
             return command;
         }
