@@ -74,8 +74,7 @@ namespace Lannoto.PhysicalBackup.Providers.StorageHistory
         /// <returns>The <see cref="IStorageHistoryUow"/>.</returns>
         public IStorageHistoryUow CreateUnitOfWork(bool readOnly = true)
         {
-            // Stored on the context, so it always reflects the most recently created unit of work;
-            // CreateCommand reads it to decide whether commands join a transaction.
+            // Stored on the context, so it always reflects the most recently created unit of work.
             this.readOnly = readOnly;
 
             // The provider is shared by every unit of work of this context, so it must point at
@@ -113,12 +112,16 @@ namespace Lannoto.PhysicalBackup.Providers.StorageHistory
         {
             IDbCommand command = this.connection.CreateCommand();
 
-            // Commands are attached to the transaction of the first unit of work in the list.
-            // Read-only units of work have no transaction, so nothing is attached when the latest
-            // one was read-only.
-            if (this.uows.Count > 0 && !this.readOnly)
+            // Commands are attached to the transaction of the first writable unit of work in the
+            // list. Read-only units of work have no transaction, so nothing is attached when only
+            // read-only ones are open.
+            foreach (var uow in this.uows)
             {
-                command.Transaction = this.uows.First.Value.Transaction;
+                if (!uow.ReadOnly)
+                {
+                    command.Transaction = uow.Transaction;
+                    break;
+                }
             }
 
             return command;
