@@ -46,8 +46,8 @@ namespace Lannoto.EndPointBackup.Providers.StorageHistory
         }
 
         /// <summary>
-        /// Runs once, while connection is null. If schema setup throws, the warning is logged and
-        /// connection stays set, so later calls do not retry.
+        /// Runs while connection is null. If schema setup throws, the warning is logged and the
+        /// fields stay unset, so a later call runs Open again.
         /// </summary>
         private void Open()
         {
@@ -61,10 +61,12 @@ namespace Lannoto.EndPointBackup.Providers.StorageHistory
 
                     try
                     {
-                        connection = new ConnectionStringDetails { DataSource = DatabasePath };
-                        if (database == null) database = new SqliteProvider();
+                        var details = new ConnectionStringDetails { DataSource = DatabasePath };
+                        var provider = database ?? new SqliteProvider();
 
-                        DataDefinitionBuilder.SetupSchema(database, connection, typeof(Schema));
+                        DataDefinitionBuilder.SetupSchema(provider, details, typeof(Schema));
+                        connection = details;
+                        database = provider;
                     }
                     catch (Exception exc)
                     {
