@@ -147,6 +147,7 @@ namespace Lannoto.PhysicalBackup.Controllers
                     else
                         resultEntry.DbErrorText = e.Message;
                 }
+                resultEntry.Result = ResultType.Failed;
                 log.Error(methodName, e, this);
             }
             finally
