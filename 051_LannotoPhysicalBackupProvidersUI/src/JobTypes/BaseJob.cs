@@ -14,6 +14,7 @@ namespace Lannoto.PhysicalBackup.Providers.UiFunctions.JobTypes
     {
         protected ITraceSource log;
         protected Timer heartbeatTimer;
+        private readonly object heartbeatLock = new object();
         protected ResultEntry resultEntry;
         protected JobOperationTypes operationType;
         private JobProgress latestProgressUpdate;
@@ -268,13 +269,22 @@ namespace Lannoto.PhysicalBackup.Providers.UiFunctions.JobTypes
 
         private void StopHeartbeatTimer()
         {
-            heartbeatTimer?.Dispose();
-            heartbeatTimer = null;
+            lock (heartbeatLock)
+            {
+                heartbeatTimer?.Dispose();
+                heartbeatTimer = null;
+            }
         }
 
         private void SendHeartbeat(object stateInfo)
         {
-            SendHeartbeatProgress();
+            lock (heartbeatLock)
+            {
+                if (heartbeatTimer != null)
+                {
+                    SendHeartbeatProgress();
+                }
+            }
         }
 
         private void SendHeartbeatProgress()
