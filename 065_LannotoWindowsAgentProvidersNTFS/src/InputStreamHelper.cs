@@ -192,7 +192,7 @@ namespace Lannoto.WindowsAgent.Providers.NTFSParser
                     else
                         currentBytes = (uint)inBytes;
 
-                    UnsafeNativeMethods.RtlMoveMemory((IntPtr)moveBuf, (IntPtr)_bufPointer, currentBytes);
+                    UnsafeNativeMethods.RtlMoveMemory((IntPtr)moveBuf, (IntPtr)_bufPointer, (UIntPtr)currentBytes);
 
                     inBytes -= currentBytes;
                     moveBuf += currentBytes;
@@ -294,7 +294,7 @@ namespace Lannoto.WindowsAgent.Providers.NTFSParser
             internal unsafe static extern uint ReadFile(MySafeFileHandle hFile, byte* lpBuffer, uint nNumberOfBytesToRead, out uint lpNumberOfBytesRead, NativeOverlapped* lpOverlapped);
 
             [DllImport("kernel32.dll")]
-            internal static extern void RtlMoveMemory(IntPtr Destination, IntPtr Source, ulong Length);
+            internal static extern void RtlMoveMemory(IntPtr Destination, IntPtr Source, UIntPtr Length);
         }
     }
 }
