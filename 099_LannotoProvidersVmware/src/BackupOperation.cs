@@ -536,8 +536,8 @@ namespace Lannoto.Providers.Vmware
                     do
                     {
                         // Each call covers only part of the disk. The loop continues from
-                        // startOffset + length until DiskCapacity is reached or no area list is
-                        // returned.
+                        // startOffset + length until DiskCapacity is reached, also past a reply
+                        // with no area list.
                         DiskChangeInfo changes = this.session.VimService.QueryChangedDiskAreas(
                             this.VirtualMachineMor,
                             this.VMSnapshotMor,
@@ -555,7 +555,8 @@ namespace Lannoto.Providers.Vmware
 
                         if (changes.changedArea == null)
                         {
-                            break;
+                            startPosition = changes.startOffset + changes.length;
+                            continue;
                         }
 
                         for (int changedAreaCount = 0; changedAreaCount < changes.changedArea.Length; changedAreaCount++)
@@ -613,7 +614,8 @@ namespace Lannoto.Providers.Vmware
 
                         if (changes.changedArea == null)
                         {
-                            break;
+                            startPosition = changes.startOffset + changes.length;
+                            continue;
                         }
 
                         for (int changedAreaCount = 0; changedAreaCount < changes.changedArea.Length; changedAreaCount++)
@@ -700,7 +702,8 @@ namespace Lannoto.Providers.Vmware
 
                         if (changes.changedArea == null)
                         {
-                            break;
+                            startPosition = changes.startOffset + changes.length;
+                            continue;
                         }
 
                         for (int i = 0; i < changes.changedArea.Length; i++)
@@ -754,7 +757,8 @@ namespace Lannoto.Providers.Vmware
 
                         if (changes.changedArea == null)
                         {
-                            break;
+                            startPosition = changes.startOffset + changes.length;
+                            continue;
                         }
 
                         for (int i = 0; i < changes.changedArea.Length; i++)
