@@ -196,12 +196,12 @@ namespace Lannoto.Vmb.SharedContracts.Data.Jobs
     public DateTime OperationTimeUtc { get => OperationTime.ToUniversalTime(); }
 
     /// <summary>
-    /// This is not an ordering: it returns 1 for equal IDs and -1 otherwise, and it throws when
-    /// other is null. Do not rely on it for sorting.
+    /// Orders jobs by ordinal comparison of their IDs; equal IDs give 0. It throws when other is
+    /// null.
     /// </summary>
     public int CompareTo(Job other)
     {
-      return ID == other.ID ? 1 : -1;
+      return string.CompareOrdinal(ID, other.ID);
     }
 
     /// <summary>
