@@ -137,14 +137,13 @@ namespace Lannoto.Contracts.Data.Jobs {
         }
 
         /// <summary>
-        /// This is not an ordering. Equal IDs give 1 and anything else gives -1, never 0, so
-        /// sorting by it gives no stable order. A null other throws.
+        /// Orders jobs by ordinal comparison of their IDs; equal IDs give 0. A null other throws.
         /// </summary>
         public int CompareTo(Job other) {
             if (ID == other.ID)
-                return 1;
+                return 0;
 
-            return -1;
+            return string.CompareOrdinal(ID, other.ID);
         }
 
         /// <summary>
