@@ -455,10 +455,10 @@ namespace Lannoto.Store.Contracts
                             int endStringValueIndex = decoded.IndexOf('"', startValueIndex + 1);
                             string valueString = decoded.Substring(startValueIndex, endStringValueIndex + 1 - startValueIndex).Trim();
 
-                            // A closing quote preceded by a backslash is escaped content, so keep
-                            // extending to the next quote. For example "a\"b" first stops after
-                            // a\".
-                            while (valueString.EndsWith("\\\""))
+                            // A closing quote preceded by an odd number of backslashes is escaped
+                            // content, so keep extending to the next quote. For example "a\"b"
+                            // first stops after a\".
+                            while (EndsWithEscapedQuote(valueString))
                             {
                                 // We are at the end of a quoted string but it was not terminated -
                                 // find the terminator or stop at the end of the string and let the error detection catch it.
@@ -507,6 +507,17 @@ namespace Lannoto.Store.Contracts
             }
 
             return decodedPartition;
+        }
+
+        private static bool EndsWithEscapedQuote(string value)
+        {
+            int backslashes = 0;
+            for (int i = value.Length - 2; i >= 0 && value[i] == '\\'; i--)
+            {
+                backslashes++;
+            }
+
+            return backslashes % 2 == 1;
         }
     }
 }
