@@ -363,8 +363,9 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Operations
                             var valueEnd = partitionToDecode.IndexOf('"', valueStart + 1);
                             var valueString = partitionToDecode.Substring(valueStart, valueEnd + 1 - valueStart).Trim();
 
-                            //It might be an escaped " "value\"" and not the closing delimiter
-                            while (valueString.EndsWith("\\\""))
+                            //It might be an escaped " "value\"" and not the closing delimiter; an
+                            //even run of backslashes before it is escaped backslashes, not an escape
+                            while (EndsWithEscapedQuote(valueString))
                             {
                                 var tempValueEnd = partitionToDecode.IndexOf('"', valueEnd + 1);
                                 if (tempValueEnd < 0)
@@ -410,6 +411,17 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Operations
         public override string ToString()
         {
             return Encode();
+        }
+
+        private static bool EndsWithEscapedQuote(string value)
+        {
+            int backslashes = 0;
+            for (int i = value.Length - 2; i >= 0 && value[i] == '\\'; i--)
+            {
+                backslashes++;
+            }
+
+            return backslashes % 2 == 1;
         }
     }
 }
