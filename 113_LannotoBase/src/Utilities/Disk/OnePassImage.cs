@@ -55,7 +55,8 @@ namespace Lannoto.Base.Utilities.Disk
         }
 
         /// <summary>
-        /// Writes go to the stream; on a read-only image they are refused.
+        /// Writes go to the stream; on a read-only image they are refused. A failed write is traced
+        /// and rethrown, so the caller does not take it for written.
         /// </summary>
         public override void WriteSectors(long sectorIndex, byte[] data)
         {
@@ -76,6 +77,7 @@ namespace Lannoto.Base.Utilities.Disk
             catch (Exception ex)
             {
                 logger?.Trace(this, MethodBase.GetCurrentMethod(), $"Failed to write {data.Length} bytes at sector {sectorIndex} of {Path}", ex);
+                throw;
             }
         }
 
