@@ -69,7 +69,7 @@ namespace Lannoto.Tools.OptimizeStorageTool
             Console.WriteLine(dllAssembly.GetName().Name + " v" + dllAssembly.GetName().Version);
             // Location can be empty for assemblies loaded from memory, in which case
             // GetVersionInfo would have no file to read.
-            if (exeAssembly.Location != null)
+            if (!string.IsNullOrEmpty(exeAssembly.Location))
             {
                 Console.WriteLine(FileVersionInfo.GetVersionInfo(exeAssembly.Location).LegalCopyright);
             }
