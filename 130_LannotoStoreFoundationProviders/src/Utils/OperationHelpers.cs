@@ -16,7 +16,7 @@ namespace Lannoto.Store.Foundation.Providers.Utils
 
 			// Location can be empty for assemblies loaded from memory, and in that case
 			// GetVersionInfo would fail.
-			if (assembly.Location != null)
+			if (!string.IsNullOrEmpty(assembly.Location))
 			{
 				var fileVersionInfo = FileVersionInfo.GetVersionInfo(assembly.Location);
 				Tracer.Info("Version:    " + fileVersionInfo.ProductVersion);
