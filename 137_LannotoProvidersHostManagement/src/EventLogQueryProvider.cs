@@ -54,7 +54,7 @@ namespace Lannoto.Providers.HostManagement
         {
             var xPath = BuildXPath(constraints);
             var query = new EventLogQuery(constraints.LogPath, constraints.PathType, xPath);
-            var reader = new EventLogReader(query);
+            using var reader = new EventLogReader(query);
 
             for (var eventRecord = reader.ReadEvent(); eventRecord != null; eventRecord = reader.ReadEvent())
             {
