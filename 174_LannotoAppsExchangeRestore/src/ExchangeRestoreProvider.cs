@@ -421,7 +421,7 @@ namespace Lannoto.Apps.ExchangeRestore
                 {
                     // Aborting the init worker stops it from continuing to fill buffers after they
                     // are cleared below.
-                    if (t != null)
+                    if (t != null && t != Thread.CurrentThread)
                         t.Abort();
                     t = null;
                 }
@@ -1152,13 +1152,18 @@ namespace Lannoto.Apps.ExchangeRestore
                     subfoldernodecount = node.node.SubCount;
                     subfolderparentid = node.node.ItemID.Id;
                     subfoldercanceled = false;
+                }
 
-                    // The request is issued while holding subfolderlock. Monitor.Wait releases it
-                    // so OnOnGetItemsCnt can collect children and pulse. There is no timeout, so
-                    // only completion or the PulseAll in Reset ends the wait.
-                    RequestTreeSubNodes(nodeID, exchangeSessionToken);
+                // The request is issued without holding subfolderlock, because OnOnGetItemsCnt
+                // holds rootlock while it takes subfolderlock. It clears subfolderloading, so a
+                // reply that arrives before the wait is still seen. There is no timeout, so only
+                // completion or the PulseAll in Reset ends the wait.
+                RequestTreeSubNodes(nodeID, exchangeSessionToken);
 
-                    Monitor.Wait(subfolderlock);
+                lock (subfolderlock)
+                {
+                    while (subfolderloading && !subfoldercanceled)
+                        Monitor.Wait(subfolderlock);
                     if (subfoldercanceled)
                         return null;
 
