@@ -290,7 +290,7 @@ namespace Lannoto.Apps.ExchangeRestore
                     UserResourcesValidate(product, true);
 
                 // now load user file
-                LoadDocument("esr.xml", true, product);
+                LoadDocument(UserResourceFile(product), true, product);
                 XmlDocUser = _XmlDoc;
             }
             catch (System.Exception ex)
