@@ -181,7 +181,7 @@ namespace Lannoto.Base.Streams
     {
       if (buffer == null)
         throw new ArgumentNullException(nameof(buffer));
-      if (offset < 0 || offset >= buffer.Length)
+      if (offset < 0 || offset > buffer.Length)
         throw new ArgumentOutOfRangeException(nameof(offset));
       if (count < 0)
         throw new ArgumentOutOfRangeException(nameof(count));
