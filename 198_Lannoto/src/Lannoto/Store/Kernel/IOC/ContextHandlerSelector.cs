@@ -39,8 +39,14 @@ namespace Lannoto.Store.Kernel.IOC
         public bool HasOpinionAbout(string key, Type service)
         {
             // Only claims TService, and only while a TContext can be resolved; otherwise Windsor
-            // applies its own selection.
-            return service == typeof(TService) && this.ResolveContext(out var _);
+            // applies its own selection. The context resolved for the check is released again.
+            if (service != typeof(TService) || !this.ResolveContext(out TContext context))
+            {
+                return false;
+            }
+
+            this.container.Release(context);
+            return true;
         }
 
         public IHandler SelectHandler(string key, Type service, IHandler[] handlers)
