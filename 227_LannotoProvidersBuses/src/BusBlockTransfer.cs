@@ -31,7 +31,7 @@ namespace Lannoto.Providers.Buses
         {
             try
             {
-                if(block.CompressedChecksum == null)
+                if(block.CompressedChecksum == null && System.Diagnostics.Debugger.IsAttached)
                 { 
                     System.Diagnostics.Debugger.Break();
                 }
