@@ -31,7 +31,7 @@ namespace Lannoto.Store.Buses
         {
             try
             {
-                if (block.CompressedChecksum == null)
+                if (block.CompressedChecksum == null && System.Diagnostics.Debugger.IsAttached)
                     System.Diagnostics.Debugger.Break();
                 // Headers are prepended, so the last one added is the first one read by PullBlock.
                 var frame = new TxFrame(block.Payload, MaxPayloadLength);
