@@ -154,6 +154,11 @@ namespace Lannoto.Providers.Buses
 					}
 					try
 					{
+						Logger.Trace(nameof(BusStreamOperator), name + " - got new stream");
+						// Queued frames are discarded because the peer's resync request decides
+						// what gets resent from the unacknowledged list.
+						txFrames.Clear();
+						Sequencer?.Resync(newStream);
 						lock (disposeLock)
 						{
 							if (!IsDisposed)
@@ -167,19 +172,15 @@ namespace Lannoto.Providers.Buses
 								return true;
 							}
 						}
-						Logger.Trace(nameof(BusStreamOperator), name + " - got new stream");
-						// Queued frames are discarded because the peer's resync request decides
-						// what gets resent from the unacknowledged list.
-						txFrames.Clear();
-						Sequencer?.Resync(innerStream);
 						Logger.Trace(nameof(BusStreamOperator), name + " - reconnect successful");
 						return false;
 					}
 					catch (Exception ex)
 					{
-						// If the resync write fails, the loop disposes this stream and asks the
+						// If the resync write fails, this stream is disposed and the loop asks the
 						// callback for another.
 						Logger.Trace(nameof(BusStreamOperator), name + " - an error occurred during resync request - retrying reconnect", ex);
+						newStream.Dispose();
 					}
 				}
 			}
