@@ -270,6 +270,14 @@ namespace Lannoto.Store.Buses
 
                     try
                     {
+                        Tracer.Info($"{this.name} - got new stream", this);
+
+                        // Queued frames belong to the old connection. The sequencer resends
+                        // whatever the peer has not acknowledged, so dropping them here loses no
+                        // data.
+                        this.txFrames.Clear();
+                        this.Sequencer?.Resync(newStream);
+
                         // Dispose may have run while the callback was blocking. The new stream is
                         // only published if the bus is still alive, and otherwise it is closed
                         // here so it does not leak.
@@ -287,22 +295,15 @@ namespace Lannoto.Store.Buses
                             }
                         }
 
-                        Tracer.Info($"{this.name} - got new stream", this);
-
-                        // Queued frames belong to the old connection. The sequencer resends
-                        // whatever the peer has not acknowledged, so dropping them here loses no
-                        // data.
-                        this.txFrames.Clear();
-                        this.Sequencer?.Resync(this.innerStream);
-
                         Tracer.Info($"{this.name} - reconnect successful", this);
                         return false;
                     }
                     catch (Exception ex2)
                     {
-                        // A failed resync loops back, disposes the stream just obtained and asks
+                        // A failed resync disposes the stream just obtained and loops back to ask
                         // the callback for another one.
                         Tracer.Error($"{this.name} - an error occurred during resync request - retrying reconnect", ex2, this);
+                        newStream.Dispose();
                     }
                 }
 
