@@ -62,8 +62,8 @@ namespace Lannoto.Contracts.Data.Config
         }
 
         /// <summary>
-        /// IsPrimary, IsDefault, SubscriberCount, Subscribers and OffsiteServerId are not copied,
-        /// so the clone takes the constructor defaults for them.
+        /// SubscriberCount and Subscribers are not copied, so the clone takes the constructor
+        /// defaults for them.
         /// </summary>
         public object Clone()
         {
@@ -72,7 +72,10 @@ namespace Lannoto.Contracts.Data.Config
                 ID = ID,
                 PoolLabel = PoolLabel,
                 PriorityType = PriorityType,
+                IsPrimary = IsPrimary,
+                IsDefault = IsDefault,
                 IsCMCManaged = IsCMCManaged,
+                OffsiteServerId = OffsiteServerId,
                 BackupPriority = BackupPriority
             };
             // Only local, network and server locations are cloned. Any other subtype, such as a
