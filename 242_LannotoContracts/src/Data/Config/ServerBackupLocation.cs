@@ -186,7 +186,7 @@ namespace Lannoto.Contracts.Data.Config
             return new ServerBackupLocation
             {
                 ID = ID, Description = Description, BackupLocationPoolId = BackupLocationPoolId, Priority = Priority,
-                Credential = Credential == null ? null : new UserAccountCredential(Credential.ID, Credential.Username, Credential.Password),
+                Credential = CloneCredential(Credential),
                 ControlPortV6 = ControlPortV6, DataPortV6 = DataPortV6, ControlPortV7 = ControlPortV7, DataPortV7 = DataPortV7,
                 ControlPort = ControlPort,
                 DataPort = DataPort, FileTransferControlPort = FileTransferControlPort,
@@ -194,6 +194,16 @@ namespace Lannoto.Contracts.Data.Config
                 ServerAddress = ServerAddress, ServerType = ServerType, SeedingThreshold = SeedingThreshold,
                 LocationType = LocationType
             };
+        }
+
+        private static UserAccountCredential CloneCredential(UserAccountCredential c)
+        {
+            if (c == null)
+                return null;
+            var network = c as NetworkCredential;
+            if (network != null)
+                return new NetworkCredential(c.ID, c.Username, c.Password, network.Domain) { HashType = c.HashType, HashIterations = c.HashIterations, PasswordIsClearText = c.PasswordIsClearText };
+            return new UserAccountCredential(c.ID, c.Username, c.Password, c.HashType, c.HashIterations, c.PasswordIsClearText);
         }
     }
 }
