@@ -66,17 +66,28 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
                              // yet run its factory. In that case the action is skipped.
                              if (db != null)
                              {
-                                 action?.Invoke(db);
-                                 db.Dispose();
+                                 try
+                                 {
+                                     action?.Invoke(db);
+                                 }
+                                 finally
+                                 {
+                                     db.Dispose();
+                                 }
                              }
                          }, deadline);
-
-                        dbThread.Stop(deadline);
                     }
                     finally
                     {
-                        dbThread = null;
-                        Database = default;
+                        try
+                        {
+                            dbThread.Stop(deadline);
+                        }
+                        finally
+                        {
+                            dbThread = null;
+                            Database = default;
+                        }
                     }
             }
         }
