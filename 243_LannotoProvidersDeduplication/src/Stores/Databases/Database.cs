@@ -243,7 +243,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 					throw new FileNotFoundException("File not found: " + Path);
 				if (mode == FileMode.CreateNew && FileOp.Exists(Path))
 					throw new IOException("File already exists: " + Path);
-				if (mode == FileMode.CreateNew || mode == FileMode.OpenOrCreate)
+				if ((mode == FileMode.CreateNew || mode == FileMode.OpenOrCreate) && !string.IsNullOrEmpty(Paths.GetDirectoryName(Path)))
 					FolderOp.Create(Paths.GetDirectoryName(Path)); // create in case it doesn't exist
 
 				try
@@ -268,6 +268,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 				{
 					// If any step after the connection was created fails, the connection is
 					// disposed and cleared, so a later Open call starts again from scratch.
+					ResetCommandCache();
 					if (DbConnection != null)
 						DbConnection.Dispose();
 					DbConnection = null;
