@@ -105,7 +105,11 @@ namespace Lannoto.Providers.Deduplication.Utils
             });
 
             // Override promise so we can override usercode dependent signals
+            var task = promise.Task;
             promise.Task = (arg, log, caller) => {
+                // A queued copy of a promise passed in again runs here without a caller; run the work.
+                if (caller == null)
+                    return task(arg, log, caller);
                 if (caller.Context.Error != null)
                     throw caller.Context.Error;
                 return caller.Context.Result;
