@@ -431,7 +431,7 @@ namespace Lannoto.Providers.Controllers.Helpers
             long total = baseHistoryFileOverhead;
             foreach (string file in backupFiles)
             {
-                if (Treatment.IsPlaintext(backupTreatment))
+                if (!Treatment.IsCompressed(backupTreatment))
                 {
                     total += FileOp.GetFileSize(file, true);
                 }
