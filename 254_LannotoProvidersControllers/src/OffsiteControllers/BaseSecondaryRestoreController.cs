@@ -471,6 +471,9 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
 
         private void PerformSpecificFinaliseRestoreOperations(BaseOperationResult returnResult)
         {
+            if (OffsiteRestoreParameters?.RestoreFromLocation == null)
+                return;
+
             switch (OffsiteRestoreParameters.RestoreFromLocation.LocationType)
             {
                 case LocationType.RemoteServer:
