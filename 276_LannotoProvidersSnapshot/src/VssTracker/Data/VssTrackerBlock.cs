@@ -128,9 +128,7 @@ namespace Lannoto.Providers.Snapshot.VssTracker.Data
 
         public override int GetHashCode()
         {
-            // The array's reference hash is used, so equal blocks holding different arrays can
-            // hash differently.
-            return ObjectHash.CombineHashCodes(this.Offset.GetHashCode(), this.Data.GetHashCode());
+            return ObjectHash.CombineHashCodes(this.Offset.GetHashCode(), this.Length.GetHashCode());
         }
     }
 }
