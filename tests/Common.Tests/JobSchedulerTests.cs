@@ -38,5 +38,30 @@ namespace Common.Tests
             Assert.True(job.Done.Wait(TimeSpan.FromSeconds(20)));
             Assert.Equal("done", job.Result);
         }
+
+        private sealed class SignallingTask : JobTask
+        {
+            public readonly ManualResetEventSlim Done = new ManualResetEventSlim();
+
+            public SignallingTask() : base(false, null)
+            {
+                task = new System.Threading.Tasks.Task(() => Done.Set());
+            }
+        }
+
+        [Fact]
+        public void JobTasksOfOneTypeRunOneAfterAnother()
+        {
+            var scheduler = JobScheduler.Instance;
+            scheduler.Init(new TraceSource("JobSchedulerTests", register: false));
+
+            var first = new SignallingTask();
+            scheduler.AddJob(first);
+            Assert.True(first.Done.Wait(TimeSpan.FromSeconds(20)));
+
+            var second = new SignallingTask();
+            scheduler.AddJob(second);
+            Assert.True(second.Done.Wait(TimeSpan.FromSeconds(20)));
+        }
     }
 }

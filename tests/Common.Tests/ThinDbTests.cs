@@ -65,5 +65,24 @@ namespace Common.Tests
             Assert.Equal("x", manager.InvokeAndWait(db => db["a"], deadline));
             manager.Stop(deadline);
         }
+
+        [Fact]
+        public void CreatesADatabaseGivenOnlyAFileName()
+        {
+            string name = "thindb-" + Guid.NewGuid() + ".db";
+            try
+            {
+                using (var db = new SettingsDb(name))
+                {
+                    db.Open(FileMode.CreateNew);
+                    db["retention"] = "30 days";
+                    Assert.Equal("30 days", db["retention"]);
+                }
+            }
+            finally
+            {
+                File.Delete(name);
+            }
+        }
     }
 }

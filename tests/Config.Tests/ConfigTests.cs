@@ -98,6 +98,19 @@ namespace Config.Tests
             Assert.Equal("web02", new VirtualMachinesRead(cache).Get("vm-1").VirtualMachineName);
             Assert.Equal("pool-1", new BackupLocationPoolsRead(cache).Get("pool-1").ID);
         }
+
+        [Fact]
+        public void VirtualMachineReadBackKeepsItsImmutableOffsiteRetention()
+        {
+            var cache = new ConfigCacheDatabase();
+            var sync = Sync("web01");
+            sync.VirtualMachine[0].BackupSettings.SecondaryRetentionIsImmutable = true;
+            new ConfigurationDatabaseLoader(cache).Load(sync);
+
+            var vm = new VirtualMachinesRead(cache).Get("vm-1");
+
+            Assert.True(vm.BackupSettings.SecondaryRetentionIsImmutable);
+        }
     }
 
     /// <summary>The configuration backup (189): the archive's checksum travels with it and is verified at the destination.</summary>

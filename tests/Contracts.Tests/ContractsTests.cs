@@ -6,6 +6,9 @@ using Lannoto.Common.Database.SqliteManagement;
 using Lannoto.Contracts.Data.Database;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Xunit;
+using System.Collections.Generic;
+using Lannoto.Contracts.Data.Config;
+using Lannoto.Contracts.Data.Jobs;
 
 namespace Contracts.Tests
 {
@@ -51,6 +54,45 @@ namespace Contracts.Tests
             Assert.Equal("{0:\"c1\",1:\"v\\\"1\"}", partition.Encode());
             Assert.Equal(BlockSizeParameters.DefaultSizes, BlockSizeParameters.Decode(BlockSizeParameters.DefaultSizes.ByteEncoding));
             Assert.Equal(BlockSizeParameters.DefaultSizes, BlockSizeParameters.Decode((string)null));
+        }
+
+        [Fact]
+        public void PartitionValueEndingInABackslashDecodesBeforeTheNextComponent()
+        {
+            var partition = new Partition { ClusterId = "c1\\", VmId = "v1" };
+            var decoded = Partition.Decode(partition.Encode());
+            Assert.Equal("c1\\", decoded.ClusterId);
+            Assert.Equal("v1", decoded.VmId);
+        }
+
+        [Fact]
+        public void ClonedPoolAndServerLocationKeepRoleFlagsAndCredentialForm()
+        {
+            var pool = new BackupLocationPool { ID = "p1", IsPrimary = false, IsDefault = true, OffsiteServerId = "s1" };
+            pool.BackupLocations.Add(new ServerBackupLocation
+            {
+                ServerAddress = "aos1",
+                Credential = new UserAccountCredential("c1", "user", "hashed", HashType.Sha384Managed, 1000, false),
+            });
+
+            var copy = (BackupLocationPool)pool.Clone();
+
+            Assert.False(copy.IsPrimary);
+            Assert.True(copy.IsDefault);
+            Assert.Equal("s1", copy.OffsiteServerId);
+            var credential = ((ServerBackupLocation)Assert.Single(copy.BackupLocations)).Credential;
+            Assert.Equal(HashType.Sha384Managed, credential.HashType);
+            Assert.Equal(1000, credential.HashIterations);
+            Assert.False(credential.PasswordIsClearText);
+        }
+
+        [Fact]
+        public void JobsKeyedBySortedListAreFoundAgain()
+        {
+            var job = new Job { ID = "b" };
+            var errors = new SortedList<Job, int> { { new Job { ID = "a" }, 0 }, { job, 1 } };
+            Assert.True(errors.ContainsKey(job));
+            Assert.Equal(0, job.CompareTo(new Job { ID = "b" }));
         }
     }
 }

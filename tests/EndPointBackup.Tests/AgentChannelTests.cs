@@ -160,3 +160,44 @@ namespace EndPointBackup.Tests
         }
     }
 }
+
+namespace EndPointBackup.Tests
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Reflection;
+    using System.Threading;
+    using Lannoto.Common.JobScheduler;
+    using Lannoto.Common.Tracing.Sources;
+    using Lannoto.EndPointBackup.Providers.Agent.UIFunctions;
+    using Lannoto.EndPointBackup.Providers.Agent.UIFunctions.JobTypes;
+    using Xunit;
+
+    public class AgentStopBackupsTests
+    {
+        [Fact]
+        public void AStopBackupsInstructionClearsTheScheduledBackups()
+        {
+            JobScheduler.Instance.Init(new TraceSource(string.Empty, false));
+            var ui = new UiFunctionsProviderAgent(null, null, new TraceSource(string.Empty, false));
+            var scheduled = (List<Job>)typeof(JobScheduler).GetField("RunOnceAndScheduledJobsList", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            // A daily schedule: its first run is minutes away, so it does not start during the test.
+            JobScheduler.Instance.AddJob(new BackupJob(null, TimeSpan.FromDays(1)));
+            try
+            {
+                Assert.Contains(scheduled.ToArray(), job => job is BackupJob);
+
+                ui.StopBackups();
+
+                Assert.True(SpinWait.SpinUntil(() => !scheduled.ToArray().Any(job => job is BackupJob), TimeSpan.FromSeconds(10)));
+                Assert.True(ui.AreBackupsStopped());
+            }
+            finally
+            {
+                ((Timer)typeof(UiFunctionsProviderAgent).GetField("stoppedBackupTimer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ui))?.Dispose();
+                JobScheduler.Instance.ClearScheduledJobs(typeof(BackupJob));
+            }
+        }
+    }
+}

@@ -78,3 +78,38 @@ namespace EndPointBackup.Tests
         }
     }
 }
+
+namespace EndPointBackup.Tests
+{
+    using System.IO;
+    using System.Runtime.Serialization;
+    using Lannoto.EndPointBackup.Contracts.Data;
+    using Xunit;
+
+    public class EndpointDetailsTests
+    {
+        [Fact]
+        public void EndpointDetailsKeepTheirPasswordThroughTheDataContractSerializer()
+        {
+            var details = new EndpointDetails { AccessKey = "key-1", AgentPassword = "secret-1" };
+            var serializer = new DataContractSerializer(typeof(EndpointDetails));
+            using (var stream = new MemoryStream())
+            {
+                serializer.WriteObject(stream, details);
+                stream.Position = 0;
+                var copy = (EndpointDetails)serializer.ReadObject(stream);
+
+                Assert.Equal("secret-1", copy.AgentPassword);
+            }
+        }
+
+        [Fact]
+        public void EndpointDetailsWithoutTokensCompareByTheirFields()
+        {
+            var saved = new EndpointDetails { AccessKey = "key-1", AgentPassword = "secret-1" };
+
+            Assert.True(EndpointDetailsEqualityComparer.Instance.Equals(saved, new EndpointDetails { AccessKey = "key-1", AgentPassword = "secret-1" }));
+            Assert.False(EndpointDetailsEqualityComparer.Instance.Equals(saved, new EndpointDetails { AccessKey = "key-2", AgentPassword = "secret-1" }));
+        }
+    }
+}

@@ -21,6 +21,11 @@ using Lannoto.EndPointBackup.Providers.Manager.EndPointManagerService;
 using Lannoto.EndPointBackup.Providers.Manager.UIFunctions;
 using Xunit;
 using ManagerPlugin = Lannoto.EndPointBackup.Plugins.Manager.Main.MainPlugin;
+using System.Web.Http.Results;
+using Castle.DynamicProxy;
+using Lannoto.EndPointBackup.Contracts.Data.Api.BackupLocation;
+using Lannoto.EndPointBackup.Contracts.Data.Results;
+using WelleRix.Contracts.Dto.Enums.Common;
 
 // The manager's tests share its static config (ConfigProvider, Paths' profile): one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -150,6 +155,26 @@ namespace EndPointBackup.Tests
             {
                 File.WriteAllText(configFile, config);
             }
+        }
+
+        [Fact]
+        public void AFolderTheCoreServiceFailsToCreateIsAnsweredWithAServerError()
+        {
+            var proxies = new ProxyGenerator();
+            var core = proxies.CreateInterfaceProxyWithoutTarget<ICoreServiceManager>(new Answer(
+                new ServiceReturnResult<CreateNewFolderResult>(Outcome.Failed, default(CreateNewFolderResult))));
+            var controller = new BackupLocationController(core, proxies.CreateInterfaceProxyWithoutTarget<ILogger>(new Answer(null)));
+
+            var result = controller.CreateDirectory(new CreateDirectoryBrief { Path = "C:^Backups^", FolderName = "New" });
+
+            Assert.IsType<InternalServerErrorResult>(result);
+        }
+
+        private sealed class Answer : IInterceptor
+        {
+            private readonly object value;
+            public Answer(object value) => this.value = value;
+            public void Intercept(IInvocation invocation) => invocation.ReturnValue = value;
         }
     }
 }

@@ -6,6 +6,8 @@ using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.HostManagement;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
 using Xunit;
+using System.IO;
+using System.Runtime.Serialization;
 
 namespace Management.Tests
 {
@@ -84,6 +86,20 @@ namespace Management.Tests
             Assert.Equal(4, provider.GetHostMaxConcurrency(container, null));
             container.HostOperatingSystem = HostOperatingSystemType.Container;
             Assert.Equal(1, provider.GetHostMaxConcurrency(container, null));
+        }
+
+        [Fact]
+        public void PhysicalServerHostWithoutALimitTravelsWithTheDefaultLimit()
+        {
+            var host = new HostBase { ID = "host-1", HostType = HostType.PhysicalServer };
+            var serializer = new DataContractSerializer(typeof(HostBase));
+
+            using (var stream = new MemoryStream())
+            {
+                serializer.WriteObject(stream, host);
+                stream.Position = 0;
+                Assert.Equal(4, ((HostBase)serializer.ReadObject(stream)).MaxConcurrency);
+            }
         }
     }
 }

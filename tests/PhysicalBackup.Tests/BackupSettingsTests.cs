@@ -34,5 +34,22 @@ namespace PhysicalBackup.Tests
             Assert.Throws<DriveNotFoundException>(() => config.UpdateBackupSettings(folder));
             Assert.Same(stored, config.GetBackupSettings());
         }
+
+        [Fact]
+        public void SettingsLoadedAgainAfterAnUpdateReplaceIt()
+        {
+            var provider = ConfigProvider.GetInstance();
+            provider.UpdateSettings(new ConfigFile(), false);
+            string saved = provider.SaveSettings();
+            provider.LoadSettings(saved);
+            int days = provider.GetCurrentConfig().GetBackupSettings().RetentionDays;
+
+            var changed = provider.GetCurrentConfig();
+            changed.GetBackupSettings().RetentionDays = days + 1;
+            provider.UpdateSettings(changed, false);
+            provider.LoadSettings(saved);
+
+            Assert.Equal(days, provider.GetCurrentConfig().GetBackupSettings().RetentionDays);
+        }
     }
 }

@@ -87,3 +87,22 @@ namespace PhysicalBackup.Tests
         }
     }
 }
+
+namespace PhysicalBackup.Tests
+{
+    using System;
+    using Lannoto.PhysicalBackup.Mappers;
+    using Lannoto.WindowsAgent.Providers.Common.Contracts.Data;
+    using Xunit;
+
+    public class ReportingMapperTests
+    {
+        [Fact]
+        public void ARestoreErrorIsListedOnce()
+        {
+            var brief = new RestoreResultEntry { JobId = Guid.NewGuid(), Result = ResultType.Failed, DbErrorText = "Restore target is full" }.ToOperationResultBrief();
+
+            Assert.Equal("Restore target is full", Assert.Single(brief.ErrorDetails).Title);
+        }
+    }
+}

@@ -110,3 +110,32 @@ namespace Store.Tests
         }
     }
 }
+
+namespace Store.Tests
+{
+    using Lannoto.Store.Services.Server.Deduplication;
+    using Xunit;
+
+    public class StreamAdaptorTests
+    {
+        [Fact]
+        public void StreamAdaptorPassesDataAfterAnEmptyWriteAndDisposesUnread()
+        {
+            using (var adaptor = new StreamAdaptor(10))
+            {
+                adaptor.SetWriteMethod(() =>
+                {
+                    adaptor.Write(new byte[0], 0, 0);
+                    adaptor.Write(new byte[] { 1, 2, 3 }, 0, 3);
+                });
+                var buffer = new byte[3];
+                Assert.Equal(3, adaptor.Read(buffer, 0, 3));
+                Assert.Equal(new byte[] { 1, 2, 3 }, buffer);
+            }
+
+            var unread = new StreamAdaptor(10);
+            unread.SetWriteMethod(() => { });
+            unread.Dispose();
+        }
+    }
+}
