@@ -18,14 +18,23 @@ namespace Lannoto.Vmb.SharedContracts.Data.DataTransfer.Dedup.Stores.RecordBased
     public abstract class EntityIdentifier : IPayload, IPropertyProvider, IRenderableAsProperties
     {
         /// <summary>
-        /// Not serialized; each subclass constructor supplies it, so a deserialized instance still
-        /// carries the right type.
+        /// Not serialized; each subclass constructor supplies it, and it is restored from the
+        /// concrete type on deserialization, so a deserialized instance still carries the right type.
         /// </summary>
         [IgnoreDataMember]
-        public EntityTypes EntityType { get; }
+        public EntityTypes EntityType { get; private set; }
         protected EntityIdentifier(EntityTypes entityType)
         {
             EntityType = entityType;
+        }
+
+        [OnDeserializing]
+        private void RestoreEntityType(StreamingContext context)
+        {
+            if (this is VirtualMachineIdentifier)
+                EntityType = EntityTypes.VirtualMachine;
+            else if (this is PhysicalMachineIdentifier)
+                EntityType = EntityTypes.PhysicalMachine;
         }
 
         public override string ToString()
