@@ -14,11 +14,13 @@ namespace Lannoto.Vmb.SharedContracts.Data.Jobs.OperationParameters
         /// <summary>
         /// The target backup location for this restore operation (primarily used in OSR)
         /// </summary>
+        [DataMember]
         public BackupLocation TargetBackupLocation { get; set; }
 
         /// <summary>
         /// Setting this field indicates to another service to setup partially the access to remote backup location for OSR
         /// </summary>
+        [DataMember]
         public Guid RealmId { get; set; }
 
         /// <summary>
