@@ -40,8 +40,8 @@ namespace Lannoto.Providers.ErrorReport
         private IHostErrorReportInterceptorManager hostInterceptorManager;
 
         /// <summary>
-        /// These fields are static, so every instance shares one job state; a new instance resets
-        /// _hosts and clears the abort flag for all instances.
+        /// These fields are static, so every instance shares one job state; the abort flag and the
+        /// completed details are cleared when a report starts.
         /// </summary>
         private static volatile List<HostBase> _hosts;
         private static volatile IReportDetails reportCompletedDetails;
@@ -87,10 +87,9 @@ namespace Lannoto.Providers.ErrorReport
             this.errorReportProvider = errorReportProvider;
             this.connectionManager = connectionManager;
 
-            // Constructing a manager clears a previous abort, so one left over from an earlier
-            // report does not cancel the next.
-            _hosts = new List<HostBase>();
-            aborted = false;
+            // Constructing a manager keeps the shared job state; a previous abort is cleared when
+            // the next report starts.
+            _hosts = _hosts ?? new List<HostBase>();
 
             InitialiseInterceptorManager();
         }
@@ -121,6 +120,8 @@ namespace Lannoto.Providers.ErrorReport
         {
             try
             {
+                aborted = false;
+                reportCompletedDetails = null;
                 AsyncOperation async = AsyncOperationManager.CreateOperation(null);
                 GenerateReportDelegate del = GenerateErrorReportAsync;
                 // Generation runs on a thread-pool thread through BeginInvoke, so this call
@@ -813,8 +814,14 @@ namespace Lannoto.Providers.ErrorReport
 
             // The cast assumes the concrete ReportDetails type; if reportCompletedDetails was
             // never set, for example after an early return on abort with no abort details yet,
-            // null is passed.
-            OnReportCompleted(new ReportCompletedEventArgs((ReportDetails) reportCompletedDetails));
+            // Aborted details are passed.
+            ReportDetails completedDetails = (ReportDetails) reportCompletedDetails;
+            if (completedDetails == null && aborted)
+            {
+                completedDetails = new ReportDetails();
+                completedDetails.Status = ReportStatus.Aborted;
+            }
+            OnReportCompleted(new ReportCompletedEventArgs(completedDetails));
         }
 
         protected void OnReportCompleted(ReportCompletedEventArgs e)
