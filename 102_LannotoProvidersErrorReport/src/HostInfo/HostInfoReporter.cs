@@ -40,7 +40,7 @@ namespace Lannoto.Providers.ErrorReport.HostInfo
 				var startInfo = new ProcessStartInfo
 				{
 					FileName = Globals.TroubleshooterProgramName,
-					Arguments = _profileFolderProvider.ProfileFolderParent,
+					Arguments = "\"" + _profileFolderProvider.ProfileFolderParent + "\"",
 					WorkingDirectory = Environment.CurrentDirectory,
 					CreateNoWindow = true,
 					UseShellExecute = false
