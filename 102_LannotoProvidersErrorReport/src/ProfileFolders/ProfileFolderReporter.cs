@@ -98,6 +98,11 @@ namespace Lannoto.Providers.ErrorReport.ProfileFolders
 					{
 						cmd.ExecuteNonQuery();
 					}
+
+					using (var vacuumCmd = new SQLiteCommand("VACUUM", conn))
+					{
+						vacuumCmd.ExecuteNonQuery();
+					}
 				}
 
 				logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Profile Folder Reporter - Protected Data Stripped Successfully.");
