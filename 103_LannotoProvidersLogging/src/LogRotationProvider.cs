@@ -130,8 +130,9 @@ namespace Lannoto.Providers.Logging
             }
 
             // The file must hold a timestamp in the "u" format, for example "2020-01-31
-            // 12:00:00Z"; any other content makes ParseExact throw.
-            lastTime = DateTime.ParseExact(File.ReadAllText(combinePath), "u", CultureInfo.InvariantCulture);
+            // 12:00:00Z"; any other content is treated as MinValue, so the size is measured again.
+            if (!DateTime.TryParseExact(File.ReadAllText(combinePath), "u", CultureInfo.InvariantCulture, DateTimeStyles.None, out lastTime))
+                lastTime = DateTime.MinValue;
         }
 
         private void SaveLastFolderSizeCalculationTime(string filePath)
@@ -352,9 +353,9 @@ namespace Lannoto.Providers.Logging
         private List<string> CompressFolder(string path, ZipOutputStream zipStream, int folderOffset)
         {
             var filesToCleanUp = new List<string>();
-            // Only *.log files are zipped, including those in subfolders, so .altcom files moved
-            // into the archive are never zipped or deleted.
-            var files = Directory.GetFiles(path, "*.log");
+            // *.log and *.altcom files are zipped, including those in subfolders, so every file
+            // moved into the archive is zipped and then deleted.
+            var files = Directory.GetFiles(path, "*.log").Concat(Directory.GetFiles(path, "*.altcom")).ToArray();
 
             foreach (var file in files)
             {
