@@ -138,6 +138,10 @@ namespace Lannoto.Store.Databases
         private int DeleteBlocks(MappingDatabase mappingDb)
         {
             var mappedFiles = mappingDb.GetSourceFiles().ToList();
+            if (mappedFiles.Count == 0)
+            {
+                return 0;
+            }
             string mappingDbAlias = "MAPPING";
             int deletedRows;
             using (IReleasable attachedMapping = AttachDatabase(mappingDb.Path, mappingDbAlias))
@@ -147,8 +151,7 @@ namespace Lannoto.Store.Databases
 
                 bool isFirst = true;
                 // Builds one EXISTS clause per source file, joined by OR, so a row goes if any
-                // file maps it. With no source files the statement ends after "EXISTS " and is
-                // invalid SQL.
+                // file maps it. With no source files nothing is deleted and no statement is run.
                 foreach (var file in mappedFiles)
                 {
                     if (!isFirst)
