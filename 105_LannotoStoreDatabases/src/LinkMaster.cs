@@ -147,6 +147,11 @@ namespace Lannoto.Store.Databases
                 counter++;
             }
 
+            if (counter == 0)
+            {
+                return;
+            }
+
             // All rows go in as a single multi-row INSERT, so the batch succeeds or fails as a
             // whole.
             using (var command = CreateCommand(insterSqlBuilder.ToString(), insertParameters))
