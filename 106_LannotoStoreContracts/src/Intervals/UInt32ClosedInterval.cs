@@ -51,6 +51,13 @@ namespace Lannoto.Store.Contracts.Intervals
         /// </summary>
         public ulong Length => ((ulong)right - left) + 1;
 
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            left = uint.MinValue;
+            right = uint.MaxValue;
+        }
+
         /// <summary>
         /// The bounds may be given in either order; (5, 2) becomes [2..5]. With no arguments the
         /// interval covers every uint.
