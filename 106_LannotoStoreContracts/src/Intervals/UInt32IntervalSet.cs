@@ -357,10 +357,9 @@ namespace Lannoto.Store.Contracts.Intervals
                 }
                 else if (intervalIndex < intervalSet._intervals.Count)
                 {
-                    current++;
-
-                    if (current <= intervalSet._intervals[intervalIndex].Right)
+                    if (current < intervalSet._intervals[intervalIndex].Right)
                     {
+                        current++;
                         return true;
                     }
 
@@ -482,7 +481,7 @@ namespace Lannoto.Store.Contracts.Intervals
             foreach (var interval in _intervals)
             {
                 if (lowerBound < interval.Left)
-                    yield return new UInt32ClosedInterval(lowerBound, interval.Left - 1);
+                    yield return new UInt32ClosedInterval(lowerBound, Math.Min(interval.Left - 1, upperBound));
 
                 if (interval.Right >= upperBound)
                     yield break;
