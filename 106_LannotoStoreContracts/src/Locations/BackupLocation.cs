@@ -70,13 +70,18 @@ namespace Lannoto.Store.Contracts.Locations
 
         public virtual void RenderTo(IDictionary<string, object> props)
         {
-            props.Add(nameof(BackupLocationType), BackupLocationType);
-            props.Add(nameof(RestoreType), RestoreType);
-            props.Add(nameof(Name), Name);
+            props[nameof(BackupLocationType)] = BackupLocationType;
+            props[nameof(RestoreType)] = RestoreType;
+            props[nameof(Name)] = Name;
 
-            // Pool properties are written into the same dictionary, so a pool's own keys collide
-            // with Add and throw.
-            BackupLocationPool?.RenderTo(props);
+            // Pool properties are written into their own nested dictionary, so a pool's keys stay
+            // apart from this location's keys.
+            if (BackupLocationPool != null)
+            {
+                var poolProps = new Dictionary<string, object>();
+                BackupLocationPool.RenderTo(poolProps);
+                props[nameof(BackupLocationPool)] = poolProps;
+            }
         }
 
         #region Equality
