@@ -53,11 +53,11 @@ namespace Lannoto.Store.Contracts.Locations
 
             public int GetHashCode(FolderBackupLocation obj)
             {
-                // A null Path makes OrdinalIgnoreCase GetHashCode throw ArgumentNullException,
-                // even though Equals accepts null paths.
+                // OrdinalIgnoreCase GetHashCode throws ArgumentNullException on null,
+                // so a null Path hashes to zero, as Equals accepts null paths.
                 return
                     BackupLocation.DeepComparer.Instance.GetHashCode(obj) ^
-                    PathComparer.GetHashCode(obj.Path);
+                    (obj.Path == null ? 0 : PathComparer.GetHashCode(obj.Path));
             }
         }
     }
