@@ -153,9 +153,12 @@ namespace Lannoto.Contracts.Data.Messages
                 }
 
                 // Stores the resource type as "FullName, AssemblyName" so the key can be resolved
-                // against that resource type later; this dereferences ErrorInfo even when the
-                // argument check above found it null.
-                errorObjectTypeFullName = lannotoExc.ErrorInfo.ResourceType.FullName + ", " + System.Reflection.Assembly.GetAssembly(lannotoExc.ErrorInfo.ResourceType).GetName().Name;
+                // against that resource type later; left null when ErrorInfo or its resource type
+                // is missing.
+                if (lannotoExc.ErrorInfo?.ResourceType != null)
+                {
+                    errorObjectTypeFullName = lannotoExc.ErrorInfo.ResourceType.FullName + ", " + System.Reflection.Assembly.GetAssembly(lannotoExc.ErrorInfo.ResourceType).GetName().Name;
+                }
             } else if (CanExceptionBeDisplayed(ex)) {
                 // Raw messages are flagged as system errors so ContainsLannotoErrors ignores them.
                 showExceptionMessage = true;
