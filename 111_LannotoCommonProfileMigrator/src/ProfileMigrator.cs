@@ -279,9 +279,9 @@ namespace Lannoto.Common.ProfileMigrator
                                 continue;
                             }
 
-                            // FileMode.Open with default sharing needs the file not to be open for
-                            // writing elsewhere.
-                            using (var sourceStream = File.Open(sourceFilePath, FileMode.Open))
+                            // Opened for reading only and shared, so read-only files and files
+                            // open elsewhere can still be copied.
+                            using (var sourceStream = File.Open(sourceFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                             {
                                 var targetFilePath = Path.Combine(targetPath, relativePath);
                                 // Intermediate folders are created per file; File.Create then
