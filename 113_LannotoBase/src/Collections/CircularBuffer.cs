@@ -27,7 +27,8 @@ namespace Lannoto.Base.Collections
 			{
 				// Each Read may return fewer bytes than asked.
 				Size += stream.Read(internalBuffer, offset + Size, capacity - Size - offset);
-				Size += stream.Read(internalBuffer, 0, offset);
+				if (offset + Size == capacity)
+					Size += stream.Read(internalBuffer, 0, offset);
 			}
 			else
 			{
