@@ -36,6 +36,7 @@ namespace Lannoto.Base.IO {
                 if (setOwner) {
                     fileSecurity.SetOwner(idRef);
                 }
+                System.IO.File.SetAccessControl(fileName, fileSecurity);
             } catch (Exception ex) {
                 // The message carries an error key and the file name joined by the "|^|"
                 // separator.
@@ -70,6 +71,7 @@ namespace Lannoto.Base.IO {
 
                 fileSecurity.SetAccessRuleProtection(true, true);
                 fileSecurity.SetOwner(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null).Translate(typeof(NTAccount)));
+                System.IO.File.SetAccessControl(fileName, fileSecurity);
             } catch (Exception ex) {
                 throw new Exception("ALTERR_BASE_FILEOP_429|^|" + fileName, ex);
             }
@@ -89,6 +91,7 @@ namespace Lannoto.Base.IO {
                 }
 
                 fileSecurity.SetAccessRuleProtection(true, true);
+                System.IO.File.SetAccessControl(fileName, fileSecurity);
             } catch (Exception ex) {
                 throw new Exception("ALTERR_BASE_FILEOP_430|^|" + fileName, ex);
             }
