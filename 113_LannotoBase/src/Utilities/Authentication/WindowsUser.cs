@@ -38,13 +38,19 @@ namespace Lannoto.Base.Utilities.Authentication {
                 // The user must be saved before it can be added to a group.
                 user.Save();
 
-                // Group names are looked up by identity on the local machine.
-                GroupPrincipal group = GroupPrincipal.FindByIdentity(principalContext, isAdministrator ? "Administrators" : "Users");
-                // If you're running this on a machine with no admin privileges,
-                // this will silently result in a nonadmin user
-                if (group != null) {
-                    group.Members.Add(user);
-                    group.Save();
+                try {
+                    // Group names are looked up by identity on the local machine.
+                    GroupPrincipal group = GroupPrincipal.FindByIdentity(principalContext, isAdministrator ? "Administrators" : "Users");
+                    // If you're running this on a machine with no admin privileges,
+                    // this will silently result in a nonadmin user
+                    if (group != null) {
+                        group.Members.Add(user);
+                        group.Save();
+                    }
+                } catch {
+                    // Remove the saved account so that a false result means no account was left behind.
+                    user.Delete();
+                    throw;
                 }
 
                 return true;
