@@ -108,9 +108,6 @@ namespace Lannoto.Base.Utilities.Threading
             {
                 try
                 {
-                    // The progress handler is unsubscribed before the work runs, so reports from
-                    // this generic task are not delivered.
-                    this.BackgroundWorker.ProgressChanged -= this.ProgressChanged;      
                     backgroundTaskResult.Result = this.Worker(this);
                     // Dispose is reached only when the work succeeds; a throwing worker leaves it
                     // undisposed.
