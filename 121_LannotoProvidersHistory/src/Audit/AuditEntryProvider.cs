@@ -46,8 +46,8 @@ namespace Lannoto.Providers.History.Audit {
       this.database = database;
       this.logProvider = logProvider ?? new BlankLogProvider();
 
-      // Each tick writes at most one entry, so the queue drains at about one entry per second; ten
-      // queued entries take roughly ten seconds to reach the table.
+      // Each tick writes every entry queued at that time, so entries reach the table within about
+      // a second of being queued.
       monitorQueue.Interval = 1000; // 1 second
       monitorQueue.Enabled = false;
       monitorQueue.Elapsed += (MonitorQueueElapsed);
@@ -122,17 +122,24 @@ namespace Lannoto.Providers.History.Audit {
 
 
     /// <summary>
-    /// Runs on a timer thread; an exception from Insert here does not reach any caller, and the
-    /// entry it removed is not put back.
+    /// Runs on a timer thread; when Insert throws here, the entry it removed is put back at the
+    /// front and the rest wait for a later tick.
     /// </summary>
     private void MonitorQueueElapsed(object sender, ElapsedEventArgs e) {
       AuditEntry auditEntry;
 
-      var dequeueResult = Dequeue(out auditEntry);
-      if (dequeueResult != DequeueResult.Dequeued) { return; }
-
-      logProvider.Trace(typeName, string.Format("Dequeued Audit Entry with ID {0}", auditEntry.AuditId));
-      Insert(auditEntry);
+      while (Dequeue(out auditEntry) == DequeueResult.Dequeued) {
+        logProvider.Trace(typeName, string.Format("Dequeued Audit Entry with ID {0}", auditEntry.AuditId));
+        try {
+          Insert(auditEntry);
+        } catch (Exception ex) {
+          lock (queue) {
+            queue.Insert(0, auditEntry);
+          }
+          logProvider.Trace(typeName, string.Format("Audit Entry with ID {0} not written, requeued: {1}", auditEntry.AuditId, ex.Message));
+          return;
+        }
+      }
     }
 
     /// <summary>
