@@ -115,6 +115,12 @@ namespace Lannoto.Providers.History.Audit
                 }
             }
 
+            // Newer pages are read oldest first; return them newest first like older pages.
+            if (getNewerItems)
+            {
+                auditEntries.Reverse();
+            }
+
             // If we reached the maximum amount then there is more to expect
             moreErrorsAvailable = max >= maxItems;
             return auditEntries;
@@ -163,8 +169,9 @@ namespace Lannoto.Providers.History.Audit
                 query.AddWhere(Schema.AuditEntry.SessionType.Name, Comparison.In, string.Join(",", AuditEntryQueryParameters.AuditSessionTypes.Select(x => Convert.ToInt32(x).ToString(CultureInfo.InvariantCulture)).ToArray()));
             }
 
-            // Results are sorted newest first, so a limited page holds the highest matching ids.
-            query.AddOrderBy(Schema.AuditEntry.RowId.FullName, Sorting.Descending);
+            // Older pages are sorted newest first and newer pages oldest first, so a limited page
+            // holds the matching ids nearest the bound already seen.
+            query.AddOrderBy(Schema.AuditEntry.RowId.FullName, getNewerItems ? Sorting.Ascending : Sorting.Descending);
             query.LimitRecords = maxItems;
 
             return query.BuildQuery();
