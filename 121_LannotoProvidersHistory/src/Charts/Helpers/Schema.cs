@@ -269,13 +269,13 @@ namespace Lannoto.Providers.History.Charts.Helpers
             };
 
             /// <summary>
-            /// Name and FullName carry different column words here. Code that builds SQL from one
-            /// of them gets a different column than code using the other.
+            /// Name and FullName carry the same column word here. Code that builds SQL from one
+            /// of them gets the same column as code using the other.
             /// </summary>
             public static FieldProperty ProtectedDataSize = new FieldProperty
             {
                 Name = "ProtectedDataSize",
-                FullName = string.Format("{0}.{1}", TableName, "OriginalProtectedDataSizeData"),
+                FullName = string.Format("{0}.{1}", TableName, "ProtectedDataSize"),
                 FieldType = DataType.Text
             };
 
