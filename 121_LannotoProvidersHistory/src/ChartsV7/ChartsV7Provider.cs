@@ -633,6 +633,7 @@ namespace Lannoto.Providers.History.ChartsV7
 
                 string queryString = query.BuildQuery();
                 DataTable dt = dbContext.ExecuteQuery(queryString);
+                var handledDates = new HashSet<DateTime>();
                 foreach (DataRow row in dt.Rows)
                 {
                     var dateCurrent = database.ParseDataRowMember<string>(row, "DateStarted");
@@ -647,7 +648,7 @@ namespace Lannoto.Providers.History.ChartsV7
                     // Each day is handled once, on its first row. The row for the other operation
                     // type on the same day is then skipped, because both were already read through
                     // the filters.
-                    if (results.All(x => x.Date != dateDate))
+                    if (handledDates.Add(dateDate))
                     {
                         var durationSegmentsBackup = new List<KeyValuePair<int, int>>();
                         var durationSegmentsBackupCopy = new List<KeyValuePair<int, int>>();
@@ -682,10 +683,10 @@ namespace Lannoto.Providers.History.ChartsV7
                                         chartEndHour = i - 1 < 0 ? 0 : i - 1;
                                     }
                                 }
-                                // A window is recorded only when both bounds are above zero. The
+                                // A window is recorded only when both bounds are set. The
                                 // trackers are then reset to -1, so a later run of active hours
                                 // starts a new window.
-                                if (chartStartHour > 0 && chartEndHour > 0)
+                                if (chartStartHour >= 0 && chartEndHour >= 0)
                                 {
                                     if (chartStartHour > 23)
                                     {
@@ -725,7 +726,7 @@ namespace Lannoto.Providers.History.ChartsV7
                                     }
                                 }
 
-                                if (chartStartHourCopy > 0 && chartEndHourCopy > 0)
+                                if (chartStartHourCopy >= 0 && chartEndHourCopy >= 0)
                                 {
                                     if (chartStartHourCopy > 23)
                                     {
