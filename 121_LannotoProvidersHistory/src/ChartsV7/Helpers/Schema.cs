@@ -565,14 +565,14 @@ namespace Lannoto.Providers.History.ChartsV7.Helpers
                 NotNull = true
             };
             /// <summary>
-            /// Name and FullName use different column text here. Code that builds queries from Name
+            /// Name and FullName use the same column text here. Code that builds queries from Name
             /// will refer to "ProtectedDataSize", while code that uses FullName will refer to
-            /// "ProtectedVmDataSize.OriginalProtectedDataSizeData".
+            /// "ProtectedVmDataSize.ProtectedDataSize".
             /// </summary>
             public static FieldProperty ProtectedDataSize = new FieldProperty
             {
                 Name = "ProtectedDataSize",
-                FullName = string.Format("{0}.{1}", TableName, "OriginalProtectedDataSizeData"),
+                FullName = string.Format("{0}.{1}", TableName, "ProtectedDataSize"),
                 FieldType = DataType.Integer,
                 NotNull = false
             };
