@@ -92,7 +92,7 @@ namespace Lannoto.Providers.History.DataVerification.Helpers
             public static FieldProperty ScanStartDate = new FieldProperty
             {
                 Name = "ScanStartDate",
-                FullName = string.Format("{0}.{1}", TableName, "ScanStaScanStartDatertTime"),
+                FullName = string.Format("{0}.{1}", TableName, "ScanStartDate"),
                 FieldType = DataType.Integer
             };
 
@@ -255,14 +255,14 @@ namespace Lannoto.Providers.History.DataVerification.Helpers
             {
                 Name = "VirtualMachineName",
                 FullName = string.Format("{0}.{1}", TableName, "VirtualMachineName"),
-                FieldType = DataType.Integer
+                FieldType = DataType.Text
             };
 
             public static FieldProperty HostName = new FieldProperty
             {
                 Name = "HostName",
                 FullName = string.Format("{0}.{1}", TableName, "HostName"),
-                FieldType = DataType.Integer
+                FieldType = DataType.Text
             };
 
             /// <summary>
