@@ -207,6 +207,12 @@ namespace Lannoto.Providers.History.Errors
                 /* If we received as many records as we asked from the database, then there 
                  * may be more errors in the result set for the next fetch */
                 moreErrorsAvailable = !(rowCounter < maxItems);
+
+                // Newer pages are read oldest first; the result is still given newest first.
+                if (getNewerItems)
+                {
+                    result.Reverse();
+                }
             }
 
             return result;
@@ -335,6 +341,10 @@ namespace Lannoto.Providers.History.Errors
                         string errorCode = this.databaseProvider
                             .ParseDataRowMember<string>(item, Schema.ErrorMessageItems.ErrorCode.Name,
                                 false);
+                        if (String.IsNullOrEmpty(errorCode))
+                        {
+                            continue;
+                        }
                         string[] parameters = this.databaseProvider
                             .ParseDataRowMember<string>(item, Schema.ErrorMessageItems.Parameters.Name,
                                 false).Split(new[] {"|"}, StringSplitOptions.RemoveEmptyEntries);
@@ -468,6 +478,10 @@ namespace Lannoto.Providers.History.Errors
                         string errorCode = this.databaseProvider
                             .ParseDataRowMember<string>(item, Schema.ErrorMessageItems.ErrorCode.Name,
                                 false);
+                        if (String.IsNullOrEmpty(errorCode))
+                        {
+                            continue;
+                        }
                         string[] parameters = this.databaseProvider
                             .ParseDataRowMember<string>(item, Schema.ErrorMessageItems.Parameters.Name,
                                 false).Split(new[] {"|"}, StringSplitOptions.RemoveEmptyEntries);
@@ -525,8 +539,16 @@ namespace Lannoto.Providers.History.Errors
                     ComparisonMode.SqliteDefault);
             }
             
-            // Rows are returned newest first, and LimitRecords caps the page at maxItems.
-            builder.AddOrderBy(Schema.ErrorMessages.RowId.Name, Sorting.Descending);
+            // Older pages are read newest first and newer pages oldest first, so a capped newer
+            // page leaves no gap. LimitRecords caps the page at maxItems.
+            if (getNewerItems)
+            {
+                builder.AddOrderBy(Schema.ErrorMessages.RowId.Name);
+            }
+            else
+            {
+                builder.AddOrderBy(Schema.ErrorMessages.RowId.Name, Sorting.Descending);
+            }
 
             builder.LimitRecords = maxItems;
 
