@@ -43,8 +43,8 @@ namespace Lannoto.Providers.History.SandboxRestore.Helpers
                 { Schema.SuccessfulSandboxRestore.RestoreToUnconfiguredHostAddress.Name, successfulSandboxRestore.RestoreToUnconfiguredHostAddress },
                 { Schema.SuccessfulSandboxRestore.RestoreToUnconfiguredHostAuthToken.Name, successfulSandboxRestore.RestoreToUnconfiguredHostAuthToken },
                 { Schema.SuccessfulSandboxRestore.Deleted.Name, successfulSandboxRestore.Deleted },
-                { Schema.SuccessfulSandboxRestore.DeleteAt.Name, successfulSandboxRestore.DeleteAt.ToString("yyyy-MM-dd HH-mm-ss") },
-                { Schema.SuccessfulSandboxRestore.SandboxRestoreTime.Name, successfulSandboxRestore.SandboxRestoreTime.ToString("yyyy-MM-dd HH-mm-ss") },
+                { Schema.SuccessfulSandboxRestore.DeleteAt.Name, successfulSandboxRestore.DeleteAt.ToString("yyyy-MM-dd HH-mm-ss", CultureInfo.InvariantCulture) },
+                { Schema.SuccessfulSandboxRestore.SandboxRestoreTime.Name, successfulSandboxRestore.SandboxRestoreTime.ToString("yyyy-MM-dd HH-mm-ss", CultureInfo.InvariantCulture) },
                 { Schema.SuccessfulSandboxRestore.RestoredVirtualMachineSystemId.Name, successfulSandboxRestore.RestoredVirtualMachineSystemId },
                 { Schema.SuccessfulSandboxRestore.RestoredVirtualMachineName.Name, successfulSandboxRestore.RestoredVirtualMachineName }
             };
