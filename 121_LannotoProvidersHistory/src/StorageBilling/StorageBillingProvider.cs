@@ -555,18 +555,18 @@ namespace Lannoto.Providers.History.StorageBilling
 
                         // A VM with no existing row is skipped. Retention only updates sizes and
                         // never inserts.
-                        if (pool.Rows.Count != 0)
+                        foreach (DataRow row in pool.Rows)
                         {
                             logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Record found - this is an update.");
 
                             // Update VM size values
-                            var protectedVmDataRecord = Map.MapProtectedVmDataSizeRecord(pool.Rows[0], this.database);
+                            var protectedVmDataRecord = Map.MapProtectedVmDataSizeRecord(row, this.database);
                             protectedVmDataRecord.ProtectedDataSize = protectedVmDataSize;
                             protectedVmDataRecord.LastUpdatedTicks = lastUpdatedTicks;
 
-                            // The WHERE clauses match the lookup above, so the update covers the
-                            // same set of rows. Only the size and ticks change; the other values
-                            // are copied from the first row found.
+                            // The WHERE clauses match the lookup above plus this row's operation
+                            // type. Only the size and ticks change; the other values are copied
+                            // from the row being updated.
                             IQueryBuilder updateQB = database.GetQueryBuilder();
                             updateQB.SelectFromTable(Helpers.Schema.ProtectedVmDataSize.TableName);
                             updateQB.QueryType = QueryType.Update;
@@ -592,6 +592,7 @@ namespace Lannoto.Providers.History.StorageBilling
                             }
                             updateQB.AddWhere(Helpers.Schema.ProtectedVmDataSize.ClusterId.Name, Comparison.Equals, clusterId);
                             updateQB.AddWhere(Helpers.Schema.ProtectedVmDataSize.VirtualMachineSystemId.Name, Comparison.Equals, virtualMachineSystemId);
+                            updateQB.AddWhere(Helpers.Schema.ProtectedVmDataSize.OperationType.Name, Comparison.Equals, protectedVmDataRecord.OperationType);
 
                             context.ExecuteNonQuery(updateQB.BuildQuery(nameof(UpdateProtectedVmDataSizeAfterRetention)));
                             logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Updated record.");
@@ -642,13 +643,12 @@ namespace Lannoto.Providers.History.StorageBilling
                             }
                             DataTable pool = context.ExecuteQuery(qb.BuildQuery(nameof(SetUnConfiguredVms)));
 
-                            // Only the first matching row is read. The update below then writes
-                            // its values to every row that matches the same filter, which can
-                            // overwrite other rows' values such as record date and size.
-                            if (pool.Rows.Count != 0)
+                            // Each matching row is read and written back with its own values,
+                            // keyed also by that row's cluster and operation type.
+                            foreach (DataRow row in pool.Rows)
                             {
                                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Update record vmId " + vmInfo.VmId + " backup location pool " + vmInfo.BackupLocationPoolId + ".");
-                                var protectedVmDataRecord = Map.MapProtectedVmDataSizeRecord(pool.Rows[0], this.database);
+                                var protectedVmDataRecord = Map.MapProtectedVmDataSizeRecord(row, this.database);
                                 protectedVmDataRecord.IsConfigured = false;
 
                                 IQueryBuilder updateQB = database.GetQueryBuilder();
@@ -669,6 +669,8 @@ namespace Lannoto.Providers.History.StorageBilling
                                     protectedVmDataRecord.LocationPath);
 
                                 updateQB.AddWhere(Helpers.Schema.ProtectedVmDataSize.VirtualMachineSystemId.Name, Comparison.Equals, vmInfo.VmId);
+                                updateQB.AddWhere(Helpers.Schema.ProtectedVmDataSize.ClusterId.Name, Comparison.Equals, protectedVmDataRecord.ClusterId);
+                                updateQB.AddWhere(Helpers.Schema.ProtectedVmDataSize.OperationType.Name, Comparison.Equals, protectedVmDataRecord.OperationType);
                                 updateQB.AddWhere(Helpers.Schema.ProtectedVmDataSize.BackupLocationPoolId.Name, Comparison.Equals, vmInfo.BackupLocationPoolId);
                                 if (vmInfo.IsDriveRotation)
                                 {
