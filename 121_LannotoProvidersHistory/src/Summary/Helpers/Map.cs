@@ -723,8 +723,8 @@ namespace Lannoto.Providers.History.Summary.Helpers
 
                                 if (isImmutable)
                                 {
-                                    updateInstructions.Add(Schema.ConfiguredVirtualMachine.ImmutableExpiryDate.Name,
-                                        archivedJob.ImmutableExpiryDate);
+                                    updateInstructions[Schema.ConfiguredVirtualMachine.ImmutableExpiryDate.Name] =
+                                        archivedJob.ImmutableExpiryDate;
                                 }
                             }
 
