@@ -191,9 +191,10 @@ namespace Lannoto.Providers.History.Summary
                     queryBuilder.QueryType = QueryType.Update;
                     queryBuilder.SelectFromTable(Schema.ConfiguredVirtualMachine.TableName);
 
-                    // OperationResult is used without a null check here, unlike the check near the
-                    // top of the method, so a null result throws at this point.
-                    if (archivedJob.OperationResult.JobResult == Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult.Skipped)
+                    // OperationResult is checked for null here, as near the top of the method, so a
+                    // null result takes the full mapping below.
+                    if (archivedJob.OperationResult != null &&
+                        archivedJob.OperationResult.JobResult == Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult.Skipped)
                     {
                         // A skipped job writes only the in-progress values with the refreshed
                         // times; the full result mapping is used for every other outcome.
