@@ -259,8 +259,8 @@ namespace Lannoto.Providers.History.Summary
                 queryBuilder = this.database.GetQueryBuilder();
                 queryBuilder.QueryType = QueryType.Delete;
                 queryBuilder.SelectFromTable(Schema.UnconfiguredVirtualMachine.TableName);
-                queryBuilder.AddWhere(Schema.UnconfiguredVirtualMachine.ClusterId.Name, Comparison.Like, clusterVmIdentifier.ClusterId);
-                queryBuilder.AddWhere(Schema.UnconfiguredVirtualMachine.VirtualMachineSystemId.Name, Comparison.Like, clusterVmIdentifier.VirtualMachineSystemId);
+                queryBuilder.AddWhere(Schema.UnconfiguredVirtualMachine.ClusterId.Name, Comparison.Equals, clusterVmIdentifier.ClusterId);
+                queryBuilder.AddWhere(Schema.UnconfiguredVirtualMachine.VirtualMachineSystemId.Name, Comparison.Equals, clusterVmIdentifier.VirtualMachineSystemId);
                 context.ExecuteNonQuery(queryBuilder.BuildQuery());
 
                 logProvider.Trace(
@@ -273,8 +273,8 @@ namespace Lannoto.Providers.History.Summary
                 queryBuilder = this.database.GetQueryBuilder();
                 queryBuilder.QueryType = QueryType.Delete;
                 queryBuilder.SelectFromTable(Schema.ConfiguredVirtualMachine.TableName);
-                queryBuilder.AddWhere(Schema.ConfiguredVirtualMachine.ClusterId.Name, Comparison.Like, clusterVmIdentifier.ClusterId);
-                queryBuilder.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineSystemId.Name, Comparison.Like, clusterVmIdentifier.VirtualMachineSystemId);
+                queryBuilder.AddWhere(Schema.ConfiguredVirtualMachine.ClusterId.Name, Comparison.Equals, clusterVmIdentifier.ClusterId);
+                queryBuilder.AddWhere(Schema.ConfiguredVirtualMachine.VirtualMachineSystemId.Name, Comparison.Equals, clusterVmIdentifier.VirtualMachineSystemId);
                 context.ExecuteNonQuery(queryBuilder.BuildQuery());
 
                 logProvider.Trace(
