@@ -371,9 +371,12 @@ namespace Lannoto.Providers.History.Summary
                 {
                     // New promise rows start with DateTime.MaxValue for both the next backup time
                     // and the offsite copy time.
-                    var query = GetInsertQuerySchedulePromise(insertNewVms, DateTime.MaxValue, DateTime.MaxValue);
+                    foreach (var newVm in insertNewVms)
+                    {
+                        var query = GetInsertQuerySchedulePromise(new[] { newVm }, DateTime.MaxValue, DateTime.MaxValue);
 
-                    context.ExecuteNonQuery(query.BuildQuery());
+                        context.ExecuteNonQuery(query.BuildQuery());
+                    }
                     context.Commit();
                 }
             }
