@@ -67,8 +67,9 @@ namespace Lannoto.Providers.OptionSupport
         }
 
         /// <summary>
-        /// Unlike its neighbours, this property has no DataMember.
+        /// Like its neighbours, this property is a DataMember.
         /// </summary>
+        [DataMember]
         public TimeSpan EndSessionTimeout
         {
             get; set;
