@@ -329,12 +329,9 @@ namespace Lannoto.Providers.MspClient.Configuration
                             backupSchedulesToUpdate.Add(matchedBackupSchedule.Value);
                         }
 
-                        // A second matched schedule for the same machine is appended only when an
-                        // equal schedule already has subscriptions; otherwise Add is called for a
-                        // machine id that may already be a key, which throws and sends the machine
-                        // to the FailedToApply path.
-                        if (backupSchedulesForSubscription.ContainsKey(virtualMachine.ID) &&
-                            backupScheduleSubscriptions.Keys.Any(x => BackupSettingTemplateMapper.SchedulesEqual(x, matchedBackupSchedule.Value)))
+                        // A second matched schedule for the same machine is appended to the list
+                        // already staged for that machine id.
+                        if (backupSchedulesForSubscription.ContainsKey(virtualMachine.ID))
                         {
                             backupSchedulesForSubscription[virtualMachine.ID].Add(matchedBackupSchedule.Key);
                         }
@@ -701,6 +698,10 @@ namespace Lannoto.Providers.MspClient.Configuration
                         // decides between bulk subscription and matching an existing schedule by
                         // looking up template schedule ids in this collection.
                         backupSchedulesToCreate = MapSchedulesToCreate();
+                    }
+                    else
+                    {
+                        backupSchedulesToCreate = null;
                     }
 
                     // These staging collections are shared with the helper methods and are filled
