@@ -166,6 +166,7 @@ namespace Lannoto.Contracts.Mappers.BackupLocation
                 Description = location.Description,
                 Priority = location.Priority,
 
+                Size = location.Size,
                 UncPath = location.UncPath,
                 Credential = Credential.CredentialMapper.ToNetworkCredential(location.Credential)
             };
