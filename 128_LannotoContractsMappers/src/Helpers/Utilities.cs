@@ -441,9 +441,9 @@ namespace Lannoto.Contracts.Mappers.Helpers
 
             if (appendCode)
             {
-                // The message is used as a format string here, so a stray brace left in it after
-                // parameter substitution will throw.
-                message = string.Format(message + " ({0})", errorCode);
+                // The code is appended as plain text, so any brace left in the message is kept as
+                // it is.
+                message = $"{message} ({errorCode})";
             }
             
             return message;
