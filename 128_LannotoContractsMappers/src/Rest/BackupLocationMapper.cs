@@ -192,12 +192,13 @@ namespace Lannoto.Contracts.Mappers.Rest
                     break;
 
                 case AczHypervisor.LocationType.Cloud:
-                    // Only the cloud type is copied; the container name sent back by the other
-                    // mapper is not read here.
+                    // The cloud type and the container name sent back by the other mapper are
+                    // both copied.
                     backupLocationResult = new AczHypervisor.CloudBackupLocation()
                     {
                         ID = backupLocation.BackupLocationId,
                         CloudType = backupLocation.CloudType,
+                        ContainerName = backupLocation.ContainerName,
                     };
 
                     var reb = backupLocation as Dto.Rest.BackupLocationWithCredentails;
