@@ -48,13 +48,13 @@ namespace Lannoto.Contracts.Mappers.Rest
         public static Data.Rest.VmBackupSettingsData MapBackupSettings(Vmb.SharedContracts.Data.Config.VirtualMachineBackupSettings vmBackupSettings)
         {
             // ApplicationConsistent and ExcludeIsos are stored inverted, as SkipVss and
-            // FailOnIsos; keep the negation when mapping back.
+            // BackupIsos; keep the negation when mapping back.
             return new Data.Rest.VmBackupSettingsData
             {
                 EnableCbt = vmBackupSettings.CbtEnabled,
                 ApplicationConsistent = !vmBackupSettings.SkipVss,
                 BackupLocationRetentionPolicyInDays = vmBackupSettings.RetentionDays,
-                ExcludeIsos = !vmBackupSettings.FailOnIsos,
+                ExcludeIsos = !vmBackupSettings.BackupIsos,
                 OffsiteLocationRetentionPolicyInDays = vmBackupSettings.SecondaryRetentionDays,
                 ReverseDelta = vmBackupSettings.ReverseDeltaResetCount,
                 UseCompression = vmBackupSettings.UseCompression,
