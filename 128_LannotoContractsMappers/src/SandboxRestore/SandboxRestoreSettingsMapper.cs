@@ -54,8 +54,9 @@ namespace Lannoto.Contracts.Mappers.SandboxRestore
                 sandboxRestoreSetting.RestoreToUnconfiguredHostSsoCertificatePrivateKeyPassword;
             sandboxRestoreSettingNew.RestoreToUnconfiguredHostSsoUseDefaultCertificate =
                 sandboxRestoreSetting.RestoreToUnconfiguredHostSsoUseDefaultCertificate;
-            // RestoreToUnconfiguredHostLabel is copied only in the reverse direction, so it is
-            // lost when mapping this way.
+            // RestoreToUnconfiguredHostLabel is copied in both directions.
+            sandboxRestoreSettingNew.RestoreToUnconfiguredHostLabel =
+                sandboxRestoreSetting.RestoreToUnconfiguredHostLabel;
             sandboxRestoreSettingNew.RestoreToLocation = sandboxRestoreSetting.RestoreToLocation;
             return sandboxRestoreSettingNew;
         }
