@@ -252,9 +252,9 @@ namespace Lannoto.Store.Foundation.Providers
         public void UploadEmptyFile(string path, long size, bool overwrite = false)
         {
             var absolutePath = ToAbsolutePath(path);
-            // Without overwrite an existing file makes creation fail; with overwrite the file must
-            // already exist, since Truncate does not create it.
-            var fileMode = overwrite ? FileMode.Truncate : FileMode.CreateNew;
+            // Without overwrite an existing file makes creation fail; with overwrite the file is
+            // created or replaced.
+            var fileMode = overwrite ? FileMode.Create : FileMode.CreateNew;
             Tracer.Debug($"Uploading empty file {absolutePath}",
                          new Dictionary<string, object> { ["File mode"] = fileMode, ["Length"] = StringUtils.FormatBytesNicely(size) }, this);
             CreateDirectoryIfNotExists(Path.GetDirectoryName(absolutePath));
