@@ -74,11 +74,19 @@ namespace Lannoto.Store.Foundation.Contracts
                         var nextVersionSite = new FileSite { FileInfo = fileMetaData, TemporaryFileLocationPath = nextInterimPath };
 
                         Tracer.Info("Fetching interim to: " + nextInterimPath);
-                        using (FileStream fs = new FileStream(nextInterimPath, FileMode.Create, FileAccess.Write, FileShare.None))
+                        try
                         {
-                            store.FetchFile(fs, nextVersionSite, cancellationToken);
+                            using (FileStream fs = new FileStream(nextInterimPath, FileMode.Create, FileAccess.Write, FileShare.None))
+                            {
+                                store.FetchFile(fs, nextVersionSite, cancellationToken);
 
-                            fs.Close();
+                                fs.Close();
+                            }
+                        }
+                        catch
+                        {
+                            File.Delete(nextInterimPath);
+                            throw;
                         }
                     }
 
@@ -118,7 +126,11 @@ namespace Lannoto.Store.Foundation.Contracts
                 Tracer.Info("Renaming mapping file\r\n" +
                             $"\tFrom: {mappingPath}\r\n" +
                             $"\t  To: {reNamePath}");
-                // File.Move throws if the target already exists.
+                // An existing target is replaced, since File.Move throws if it exists.
+                if (File.Exists(reNamePath))
+                {
+                    File.Delete(reNamePath);
+                }
                 File.Move(mappingPath, reNamePath);
             }
 
@@ -267,7 +279,7 @@ namespace Lannoto.Store.Foundation.Contracts
             // The existing file is returned as is and is not checked against the remote chain.
             if (!File.Exists(mappingPath))
             {
-                FetchMappingDatabase(store, mergeInterimsSuppressCheckValidBoundaries, localPathProvider, entity, version, cancellationToken);
+                mappingPath = FetchMappingDatabase(store, mergeInterimsSuppressCheckValidBoundaries, localPathProvider, entity, version, cancellationToken);
             }
             else
             {
