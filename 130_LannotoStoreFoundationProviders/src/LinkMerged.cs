@@ -110,9 +110,9 @@ namespace Lannoto.Store.Foundation.Providers
                             // PayloadSize starts at 0 because the compressed size is unknown until
                             // compression finishes. The header is rewritten below.
                             var linkSoloHeader = new LinkSoloMergedHeader() { PayloadSize = 0, LinkSoloBackupVersion = linkSoloVersion };
+                            var linkMergedHeaderOffset = linkMergedBufferStream.Position;
                             try
                             {
-                                var linkMergedHeaderOffset = linkMergedBufferStream.Position;
 
                                 linkSoloHeader.Write(linkMergedBufferStream);
 
@@ -143,6 +143,17 @@ namespace Lannoto.Store.Foundation.Providers
                             catch (Exception ex)
                             {
                                 Tracer.Fatal("Cannot write to LinkMerged", ex, this, nameof(AddLinkSolo));
+                                try
+                                {
+                                    linkMergedBufferStream.Seek(linkMergedHeaderOffset, SeekOrigin.Begin);
+                                    new EndOfFileMergedHeader().Write(linkMergedBufferStream);
+                                    linkMergedBufferStream.Flush();
+                                    linkMergedStream.SetLength(linkMergedBufferStream.Position);
+                                }
+                                catch (Exception restoreEx)
+                                {
+                                    Tracer.Warn("Failed to restore LinkMerged end of file marker", restoreEx, this, nameof(AddLinkSolo));
+                                }
                                 throw new StoreFoundationException($"{nameof(StoreFoundationException.CannotWriteToLinkMerged)}", ex);
                             }
                         }
@@ -201,6 +212,8 @@ namespace Lannoto.Store.Foundation.Providers
                             Directory.CreateDirectory(soloPathDirectory);
                         }
 
+                        try
+                        {
                         using (var tempLinkSoloStream = new FileStream(tempLinkSoloLocation, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                         {
                             using (var tempLinkSoloBufferedStream = new WriteBufferedStream(tempLinkSoloStream, LinkSoloDataBufferSize, false))
@@ -230,6 +243,15 @@ namespace Lannoto.Store.Foundation.Providers
                                                   ConfigurationProvider.CompressionAlgorithm,
                                                   null,
                                                   null);
+                        }
+                        catch
+                        {
+                            if (File.Exists(tempLinkSoloLocation))
+                            {
+                                File.Delete(tempLinkSoloLocation);
+                            }
+                            throw;
+                        }
                         // A missing temporary file after decompression is treated as failure.
                         // Otherwise it is deleted.
                         if (File.Exists(tempLinkSoloLocation))
@@ -300,7 +322,7 @@ namespace Lannoto.Store.Foundation.Providers
                         Tracer.Info($"{this.linkMergingPath} exists, appending to it", this, nameof(LockAndRename));
                         using (FileStream linkMerged = new FileStream(this.linkMergedPath, FileMode.Open, FileAccess.Read, FileShare.None))
                         {
-                            using (FileStream linkmerging = new FileStream(this.linkMergingPath, FileMode.Open, FileAccess.Write, FileShare.None))
+                            using (FileStream linkmerging = new FileStream(this.linkMergingPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
                             {
                                 if (!this.CheckEndOfFileMarker(linkMerged))
                                 {
