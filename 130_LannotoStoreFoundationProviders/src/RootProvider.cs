@@ -218,9 +218,9 @@ namespace Lannoto.Store.Foundation.Providers
                     Tracer.Info("Tracking file: " + realmFolderPaths.TrackingFilePath, this, methodName: nameof(OnRealmOpened));
                     // We bypass IDatbase because it is not available yet and is also dependent on ThinDb
                     var tf = new TrackingFile(realmFolderPaths.TrackingFilePath, realmFolderPaths.FileLockerPathProvider, configurationProvider.FileLockLongTimeout);
-                    // Opening with FileMode.Open under the tracking lock; the lock is released
-                    // immediately since only the check is needed.
-                    using (var locker = tf.LockAndOpen(FileMode.Open, FileAccess.Read))
+                    // Opening with FileMode.OpenOrCreate under the tracking lock creates an empty
+                    // tracking file; the lock is released immediately afterwards.
+                    using (var locker = tf.LockAndOpen(FileMode.OpenOrCreate, FileAccess.ReadWrite))
                     {
                         locker.Release();
                     }
