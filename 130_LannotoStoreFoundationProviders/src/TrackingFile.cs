@@ -182,7 +182,7 @@ namespace Lannoto.Store.Foundation.Providers
 
         /// <summary>
         /// Returns interim records after the milestone, up to and including mergeUptoVersion, in
-        /// timestamp order. The query is lazy and runs over the cached list when enumerated.
+        /// timestamp order. The result is a snapshot of the cached list taken under the lock.
         /// </summary>
         public IEnumerable<FileMetadata> GetEntityInterimsFollowingMilestone(EntityTimestampPayload milestonePayload, DateTime? mergeUptoVersion = null)
         {
@@ -192,12 +192,13 @@ namespace Lannoto.Store.Foundation.Providers
                 throw new ArgumentException("Expected UTC", nameof(mergeUptoVersion));
             if (mergeUptoVersion == null)
                 mergeUptoVersion = DateTime.SpecifyKind(DateTime.MaxValue, DateTimeKind.Utc);
+            lock (this)
             return ReadAll().Where(rec =>
                                       (rec.Category == FileCategory.Interim || rec.Category == FileCategory.InterimChunk) &&
                                       ((EntityTimestampPayload)rec.Payload).Timestamp > milestonePayload.Timestamp &&
                                       ((EntityTimestampPayload)rec.Payload).Timestamp <= mergeUptoVersion &&
                                       Object.Equals(((EntityTimestampPayload)rec.Payload).Entity, milestonePayload.Entity))
-                            .OrderBy(payload => ((EntityTimestampPayload)payload.Payload).Timestamp);
+                            .OrderBy(payload => ((EntityTimestampPayload)payload.Payload).Timestamp).ToList();
         }
 
         public FileMetadata FindTrackedFreeSpaceDb(int id)
@@ -723,9 +724,9 @@ namespace Lannoto.Store.Foundation.Providers
                         .Where(id => id >= startId)
                         .ToArray();
                     // Ids are scanned upward from fileId, skipping ids already tracked. The loop
-                    // stops at maxFileId, so maxFileId itself may be returned even if tracked. The
-                    // check below is only reached when fileId started above maxFileId.
-                    while (fileId < maxFileId && allTrackedFreeSpaceDbIDs.Contains(fileId))
+                    // stops past maxFileId, so a tracked maxFileId is never returned. The check
+                    // below raises the limit error when no free id up to maxFileId remains.
+                    while (fileId <= maxFileId && allTrackedFreeSpaceDbIDs.Contains(fileId))
                         fileId++;
                     if (fileId > maxFileId)
                         throw new InvalidOperationException($"FreeSpaceDB limit reached (start {startId}, limit {maxFileId}");
