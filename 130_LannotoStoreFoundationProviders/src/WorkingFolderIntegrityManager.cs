@@ -183,7 +183,7 @@ namespace Lannoto.Store.Foundation.Providers
 				localFileSite = new FileSite {TemporaryFileLocationPath = this.LocalRealmPathProvider.GetFilePath(fileMetadata), FileInfo = fileMetadata, FileState = FileState.BackupLocation};
 			}
 			else
-				Tracer.Info(String.Format("Loaded {0} file site from working folder. Backup location checksum : ", fileMetadata.Category) + BitConverter.ToString(localFileSite.BackupLocationFileChecksum), this);
+				Tracer.Info(String.Format("Loaded {0} file site from working folder. Backup location checksum : ", fileMetadata.Category) + (localFileSite.BackupLocationFileChecksum == null ? "null" : BitConverter.ToString(localFileSite.BackupLocationFileChecksum)), this);
 
 			// Fetch file
 			var downloaded = _store.FetchFile(localFileSite, _sessionContext.UserAbortCancellation, false);
