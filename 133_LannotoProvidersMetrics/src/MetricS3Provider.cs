@@ -72,8 +72,8 @@ namespace Lannoto.Providers.Metrics
                 }
                 catch (Exception e)
                 {
-                    // A faulted task is not cleared, so later calls return null again without
-                    // starting a new scan.
+                    // A faulted task is cleared, so a later populate call can start a new scan.
+                    _s3Task = null;
                     Tracer.Info($"Failed to get S3 details", e);
                 }
 
