@@ -90,7 +90,7 @@ namespace Lannoto.Providers.Metrics
                 {
                     Type             = host.HostType.ToString(),
                     Version          = host.HostOperatingSystemType.ToString(),
-                    HostConfigured   = hostConfiguredCount[host.Id],
+                    HostConfigured   = hostConfiguredCount.ContainsKey(host.Id) ? hostConfiguredCount[host.Id] : 0,
                 };
                 
                 metricHostDetails.Add(metricHostDetail);
