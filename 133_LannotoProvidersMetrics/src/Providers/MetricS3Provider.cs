@@ -20,7 +20,7 @@ namespace Lannoto.Providers.Metrics.Providers
     {
         private readonly IConfig _configProvider;
         /// <summary>
-        /// Holds at most one pending task. It is cleared only after a successful read, so a task
+        /// Holds at most one pending task. It is cleared after a successful or failed read, so a task
         /// that timed out is waited on again at the next report.
         /// </summary>
         private Task<List<MetricS3LocationDetail>> _s3Task;
@@ -61,8 +61,8 @@ namespace Lannoto.Providers.Metrics.Providers
                     if (_s3Task != null && _s3Task.Wait(Timeout))
                     {
                         var s3Locations = _s3Task.Result;
-                        // A task that faulted is not cleared here. Its exception is rethrown and
-                        // logged on every later report, so no new collection starts.
+                        // A task that faulted is cleared in the catch block, so a new collection
+                        // can start.
                         _s3Task = null;
                         return s3Locations;
                     }
@@ -70,6 +70,7 @@ namespace Lannoto.Providers.Metrics.Providers
                 catch (Exception e) 
                 {
                     Tracer.Info("Failed to get S3 details", e, this);
+                    _s3Task = null;
                 }
 
                 return null;
