@@ -5,13 +5,16 @@ using Lannoto.Services.UserInterface.Interface.Dto;
 namespace Lannoto.Services.UserInterface.Interface.Dto
 {
 	/// <summary>
-	/// Carries no EnumMember attributes, unlike the enums in InstructionStatus.
+	/// Carries EnumMember attributes, like the enums in InstructionStatus.
 	/// </summary>
 	[DataContract]
 	public enum FileBriefStatus
 	{
+		[EnumMember]
 		Successful,
+		[EnumMember]
 		Skipped,
+		[EnumMember]
 		Error,
 	}
 }
