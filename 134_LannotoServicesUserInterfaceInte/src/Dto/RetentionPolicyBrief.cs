@@ -57,6 +57,7 @@ namespace Lannoto.Services.UserInterface.Interface.Dto
 		public string BackupLocationVolumeName { get; set; }
 		[DataMember]
 		public string BackupLocationTypeLabel { get; set; }
+		[DataMember]
 		public string BackupLocationPoolId { get; set; }
 	}
 }
