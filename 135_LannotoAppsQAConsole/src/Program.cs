@@ -578,6 +578,8 @@ namespace Lannoto.Apps.QA.Console
                             // When the call failed, ReturnData is null and the previous progress
                             // is kept.
                             if (progressStatus.ReturnData != null) progress = progressStatus.ReturnData;
+                            if (progressStatus.ReturnResult != ServiceReturnResult.Success)
+                                res = new ServiceReturn(progressStatus.ReturnResult, new ErrorMessage());
                             if (res.ReturnResult == ServiceReturnResult.Success && progress.Status != OperationControllerStatus.Unknown &&
                                 progress.Status != OperationControllerStatus.Disabling && progress.Status == OperationControllerStatus.Completed)
                             {
@@ -951,6 +953,8 @@ namespace Lannoto.Apps.QA.Console
                         else
                         {
                             if (progressStatus.ReturnData != null) progress = progressStatus.ReturnData;
+                            if (progressStatus.ReturnResult != ServiceReturnResult.Success)
+                                res = new ServiceReturn(progressStatus.ReturnResult, new ErrorMessage());
                             if (res.ReturnResult == ServiceReturnResult.Success &&
                                 progress.Status != OperationControllerStatus.Unknown &&
                                 progress.Status != OperationControllerStatus.Disabling &&
