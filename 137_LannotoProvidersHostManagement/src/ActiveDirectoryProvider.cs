@@ -45,8 +45,16 @@ namespace Lannoto.Providers.HostManagement
                     Thread.Sleep(2000);
                     // SetPassword runs on the already committed object, because the directory only
                     // accepts a password for an entry that exists.
-                    aduser.Invoke("SetPassword", password);
-                    aduser.CommitChanges();
+                    try
+                    {
+                        aduser.Invoke("SetPassword", password);
+                        aduser.CommitChanges();
+                    }
+                    catch
+                    {
+                        entry.Children.Remove(aduser);
+                        throw;
+                    }
                     Thread.Sleep(2000);
                     // Clear UF_PASSWD_NOTREQD once the password is set, so that a password is
                     // required from now on while the account stays normal with a non-expiring
@@ -103,11 +111,11 @@ namespace Lannoto.Providers.HostManagement
             var dInfo = new DirectoryInfo(fileName);
             DirectorySecurity dSecurity = dInfo.GetAccessControl();
             // Two rules are added, one inherited by subfolders and one by files, so that together
-            // the user has full control over the whole tree.
-            dSecurity.AddAccessRule(new FileSystemAccessRule(userName, FileSystemRights.FullControl, 
-                InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
-            dSecurity.AddAccessRule(new FileSystemAccessRule(userName, FileSystemRights.FullControl, 
-                InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+            // the given rule applies to the user over the whole tree.
+            dSecurity.AddAccessRule(new FileSystemAccessRule(userName, rights, 
+                InheritanceFlags.ContainerInherit, PropagationFlags.None, controlType));
+            dSecurity.AddAccessRule(new FileSystemAccessRule(userName, rights, 
+                InheritanceFlags.ObjectInherit, PropagationFlags.None, controlType));
             dInfo.SetAccessControl(dSecurity);
         }
 
