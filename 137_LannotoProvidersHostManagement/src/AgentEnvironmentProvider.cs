@@ -266,7 +266,7 @@ namespace Lannoto.Providers.HostManagement
                 return null;
             }
 
-            return serverReplicationHosts.Where(w => w.HostType == filterReplicationHosts.Value).ToList();
+            return serverReplicationHosts.Where(w => !filterReplicationHosts.HasValue || w.HostType == filterReplicationHosts.Value).ToList();
         }
 
         private ReplicationGetHostDetailsResponse FullTestServerLocationConnectionAos(ServerBackupLocation serverLocation)
@@ -533,7 +533,7 @@ namespace Lannoto.Providers.HostManagement
                 Tracer.Warn("Test connection failed", backupLocation, ex, this);
                 backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.S3BackupConnectionVersioningDisabled;
             }
-            catch (Exception ex) when (ex.AllErrorInfos().All(ei => ei.Key.Equals("BackblazeObjectlockingEnabled")) && canDoPartialValidation)
+            catch (Exception ex) when (ex.AllErrorInfos().Any() && ex.AllErrorInfos().All(ei => ei.Key.Equals("BackblazeObjectlockingEnabled")) && canDoPartialValidation)
             {
                 Tracer.Warn("Test connection failed with canDoPartialValidation flag. Exempting failure.", backupLocation, ex, this);
                 backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.Connected;
@@ -563,7 +563,7 @@ namespace Lannoto.Providers.HostManagement
                 Tracer.Warn("Test connection failed", backupLocation, ex, this);
                 backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.BucketLifecycleNotDefault;
             }
-            catch (Exception ex) when (ex.AllErrorInfos().All(ei => ei.Key.Equals("S3BucketLifecycleNotLastVersionOnly")) && canDoPartialValidation)
+            catch (Exception ex) when (ex.AllErrorInfos().Any() && ex.AllErrorInfos().All(ei => ei.Key.Equals("S3BucketLifecycleNotLastVersionOnly")) && canDoPartialValidation)
             {
                 Tracer.Warn("Test connection failed with canDoPartialValidation flag. Exempting failure.", backupLocation, ex, this);
                 backupLocationStatus.BackupLocationAvailablity = BackupLocationAvailablityStatus.Connected;
@@ -659,7 +659,7 @@ namespace Lannoto.Providers.HostManagement
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"Location: {location} is shared");
                 foreach (KeyValuePair<string, string> shareName in smbProvider.GetShareNames())
                 {
-                    if (location.SharedAsPath.Contains(shareName.Key))
+                    if (string.Equals(location.SharedAsPath.Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(1), shareName.Key, StringComparison.OrdinalIgnoreCase))
                     {
                         smbProvider.DeleteShare(shareName.Key);
                         logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Share found as: " + shareName.Key + " and deleted successfully");
