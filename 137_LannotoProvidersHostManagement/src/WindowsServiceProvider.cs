@@ -35,7 +35,12 @@ namespace Lannoto.Providers.HostManagement
                 {
                     // StartService returns as soon as the request is accepted; the fixed ten
                     // second pause gives the service time to come up, since no status is polled.
-                    service.InvokeMethod("StartService", null);
+                    // 10 means the service is already running.
+                    uint startResult = Convert.ToUInt32(service.InvokeMethod("StartService", null));
+                    if (startResult != 0 && startResult != 10)
+                    {
+                        throw new Exception(string.Format("StartService for {0} returned {1}", serviceName, startResult));
+                    }
                     Thread.Sleep(10000);
                 }
             }
@@ -56,8 +61,12 @@ namespace Lannoto.Providers.HostManagement
                 if (service["Name"].ToString().Equals(serviceName, StringComparison.OrdinalIgnoreCase))
                 {
                     // As with starting, the ten second pause stands in for waiting on the Stopped
-                    // state.
-                    service.InvokeMethod("StopService", null);
+                    // state. 6 means the service is not running.
+                    uint stopResult = Convert.ToUInt32(service.InvokeMethod("StopService", null));
+                    if (stopResult != 0 && stopResult != 6)
+                    {
+                        throw new Exception(string.Format("StopService for {0} returned {1}", serviceName, stopResult));
+                    }
                     Thread.Sleep(10000);
                 }
             }
