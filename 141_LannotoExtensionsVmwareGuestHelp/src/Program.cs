@@ -240,7 +240,16 @@ namespace Lannoto.Extensions.VmwareGuestHelper
                 byte[] response;
                 // The handler runs while EventLock is held. A slow method delays every later
                 // request.
-                response = (byte[])method.Invoke(requestHandler, new object[] { });
+                try
+                {
+                    response = (byte[])method.Invoke(requestHandler, new object[] { });
+                }
+                catch (Exception ex)
+                {
+                    Log(nameof(FileEventHandler), "Requested method threw an exception", ex);
+                    Respond("ERROR\nREQUESTED METHOD FAILED");
+                    return;
+                }
                 Respond(response);
                 Log(nameof(FileEventHandler), "Finished executing requested method");
             }
