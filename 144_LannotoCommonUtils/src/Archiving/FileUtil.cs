@@ -33,6 +33,7 @@ namespace Lannoto.Common.Utils.Archiving
 
             // Update mode needs a readable, writable, seekable stream. The archive leaves the
             // stream open, and the outer using closes it.
+            var zipped = new List<FileDetail>();
             using (var zipStream = new FileStream(zipPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
             using (var archive = new ZipArchive(zipStream, ZipArchiveMode.Update, true))
             {
@@ -49,14 +50,26 @@ namespace Lannoto.Common.Utils.Archiving
                         entry.LastWriteTime = fileDetail.LastWriteTimeUtc;
 
                         fileDetail.ZipPath = zipPath;
-                        // The original is deleted only after its entry is written. An IOException
-                        // skips just this file, which then stays on disk.
-                        fileDetail.Delete();
+                        // The original is deleted only after the archive is disposed and its entries
+                        // are written. An IOException skips just this file, which then stays on disk.
+                        zipped.Add(fileDetail);
                     }
                     catch (IOException exception)
                     {
                         Tracer.Warn($"Failed to zip file {fileDetail}", exception);
                     }
+                }
+            }
+
+            foreach (var fileDetail in zipped)
+            {
+                try
+                {
+                    fileDetail.Delete();
+                }
+                catch (IOException exception)
+                {
+                    Tracer.Warn($"Failed to delete file {fileDetail}", exception);
                 }
             }
 
