@@ -53,6 +53,11 @@ namespace Lannoto.Common.Utils.IO
 
         private void ExpandIfNeeded(int writeCount)
         {
+            if (!canSeek)
+            {
+                return;
+            }
+
             long requestedLength = Position + writeCount;
 
             // Expands once the write would end within expandMargin of the end. Example: length
