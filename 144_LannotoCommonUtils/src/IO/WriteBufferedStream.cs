@@ -95,6 +95,7 @@ namespace Lannoto.Common.Utils.IO
             // changes, not afterwards past the new end.
             Flush();
             base.SetLength(value);
+            innerStreamPosition = -1;
         }
 
         public override long Position
