@@ -102,7 +102,7 @@ namespace Lannoto.Common.Utils.IO
                     newPosition = position + offset;
                     break;
                 case SeekOrigin.End:
-                    newPosition = Length - offset;
+                    newPosition = Length + offset;
                     break;
                 default:
                     throw new ArgumentException("Invalid origin " + origin.ToString(), nameof(origin));
