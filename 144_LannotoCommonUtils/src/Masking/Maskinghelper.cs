@@ -139,8 +139,8 @@ namespace Lannoto.Common.Utils.Masking
 
                     for (int i = 0; i < splits.Length - 1; i++)
                     {
-                        // XOR output can hold control or other unprintable characters.
-                        restBuilder.Append(XorCrypt(splits[i], string.Format("{0}fl0w3r", i)) + ":");
+                        // Each group is replaced with asterisks of the same length.
+                        restBuilder.Append(MaskExceptFirstCharacters(splits[i]) + ":");
                     }
                     maskedString = string.Format("{0}{1}", restBuilder, splits[splits.Length - 1]);
                 }
@@ -150,14 +150,16 @@ namespace Lannoto.Common.Utils.Masking
                     // Handling local machine collon port string - note that a "localhost" should already be covered
                     var splits = ipAddress.Split(':');
                     // With one colon, an IPv4 address with a port is expected. The first two
-                    // octets are XORed with fixed keys and the last two are kept.
+                    // octets are replaced with asterisks and the last two are kept.
                     var octets = splits[0].Split('.');
                     if (octets.Length == 4)
                     {
                         // uint.Parse throws on non-numeric octets, and the catch turns that into
                         // the fully masked form.
+                        uint.Parse(octets[0]);
+                        uint.Parse(octets[1]);
                         maskedString = string.Format("{0}.{1}.{2}.{3}:{4}",
-                            XorCrypt(uint.Parse(octets[0]), 291), XorCrypt(uint.Parse(octets[1]), 61438), octets[2], octets[3], splits[1]);
+                            "***", "***", octets[2], octets[3], splits[1]);
                     }
                     // Unparsable IP formats
                     else
@@ -170,7 +172,9 @@ namespace Lannoto.Common.Utils.Masking
                     var octets = ipAddress.Split('.');
                     if (octets.Length == 4)
                     {
-                        maskedString = string.Format("{0}.{1}.{2}.{3}", XorCrypt(uint.Parse(octets[0]), 291), XorCrypt(uint.Parse(octets[1]), 61438), octets[2], octets[3]);
+                        uint.Parse(octets[0]);
+                        uint.Parse(octets[1]);
+                        maskedString = string.Format("{0}.{1}.{2}.{3}", "***", "***", octets[2], octets[3]);
                     }
 
                     // Unparsable IP formats
