@@ -110,7 +110,7 @@ namespace Lannoto.Common.Utils.Progressing
 			if ( !HasUpperBound )
 			{
 				if ( !IsOpen )
-					return _activity.ToString();
+					return _activity?.ToString() ?? String.Empty;
 				return FormattableString.Invariant( $"{Current,15:N0}" );
 			}
 				
@@ -125,7 +125,7 @@ namespace Lannoto.Common.Utils.Progressing
 			if ( !HasUpperBound )
 			{
 				if ( !IsOpen )
-					return _activity.ToString();
+					return _activity?.ToString() ?? String.Empty;
 				return Lannoto.Common.Core.ByteQuantityFormatter.ApplyTabular( $"{Current,12}" );
 			}
 
