@@ -35,7 +35,7 @@ namespace Lannoto.Common.Utils.Progressing
             { ReportInterval = traceInterval };
             // Setting this reports immediately, so the first report fixes the start time if none
             // was given.
-            CurrentProgress = 0;
+            CurrentProgress = previousProgress;
         }
 
         public ProgressTracer(
