@@ -77,7 +77,7 @@ namespace Lannoto.Common.Utils.Progressing
             }
 
             // Before completion the duration runs to the supplied now.
-            var end = EndTime < Constants.MaxValueUtc ? EndTime : now;
+            var end = EndTime < Constants.MaxValueUtc ? EndTime : now.ToUniversalTime();
             if (StartTime > Constants.MinValueUtc)
             {
                 var duration = end - StartTime;
