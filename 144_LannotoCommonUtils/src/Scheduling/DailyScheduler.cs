@@ -41,7 +41,7 @@ namespace Lannoto.Common.Utils.Scheduling
                 due += TimeSpan.FromDays(1);
             }
 
-            dueTimeSpan = due - now;
+            dueTimeSpan = due.ToUniversalTime() - now.ToUniversalTime();
             period = TimeSpan.Zero;
 
             return true;
