@@ -209,6 +209,7 @@ namespace Lannoto.Store.Services.Client.IOC
             catch (Exception ex)
             {
                 Tracer.Warn("Failed to close client ", ex, this);
+                client.Abort();
             }
 
             ((IDisposable)client).Dispose();
