@@ -56,9 +56,9 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
             infrastructure.HostType = database.ParseDataRowMember<HostType>(record[Schema.Infrastructure.HostType.Name], true);
             // When the stored column is DBNull, the operating system type falls back to Windows,
             // so rows without a value still get a defined OS type.
-            if (record[Schema.Infrastructure.HostType.Name] != DBNull.Value)
+            if (record[Schema.Infrastructure.HostOperatingSystemType.Name] != DBNull.Value)
             {
-                infrastructure.HostOperatingSystemType = database.ParseDataRowMember<Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType>(record[Schema.Infrastructure.HostType.Name], true);
+                infrastructure.HostOperatingSystemType = database.ParseDataRowMember<Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType>(record[Schema.Infrastructure.HostOperatingSystemType.Name], true);
             }
             else
             {
