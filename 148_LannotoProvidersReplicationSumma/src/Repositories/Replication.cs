@@ -195,13 +195,12 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
         {
           while( reader.Read() )
           {
-            // A NULL key parses to null here, and Dictionary throws on a null key in ContainsKey
-            // and Add.
+            // A null key is left out, since Dictionary takes no null key.
             var replicationTargetHostIdFk = this.database.ParseDataRowMember<string>( reader[ Schema.ReplicationSummary.ReplicationTargetHostIdFk.Name ], false );
             var count = this.database.ParseDataRowMember<int>( reader[ "Sum" ], false );
             // Guards against a repeated key so Add never throws; with the group by above only the
             // first row for a key is kept.
-            if( !replicatedCounts.ContainsKey( replicationTargetHostIdFk ) )
+            if( replicationTargetHostIdFk != null && !replicatedCounts.ContainsKey( replicationTargetHostIdFk ) )
             {
               replicatedCounts.Add( replicationTargetHostIdFk, count );
             }
@@ -443,7 +442,7 @@ namespace Lannoto.Providers.ReplicationSummary.Repositories
         { Schema.ReplicationSummary.ReplicationTargetHostIdFk.Name, summary.ReplicationTargetHostId },
         { Schema.ReplicationSummary.ReplicationAosAccountId.Name, summary.ReplicationAosAccountId },
         { Schema.ReplicationSummary.ReplicationAosUsername.Name, summary.ReplicationAosUsername },
-        { Schema.ReplicationSummary.LastSuccessfulReplicationTime.Name, summary.LastReplicationTime?.ToUniversalTime() }
+        { Schema.ReplicationSummary.LastSuccessfulReplicationTime.Name, summary.LastSuccessfulReplicationTime?.ToUniversalTime() }
       };
     }
 
