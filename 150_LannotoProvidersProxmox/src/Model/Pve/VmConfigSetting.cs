@@ -196,8 +196,8 @@ namespace Lannoto.Providers.Proxmox.Model.Pve
         public string File
         {
             // Throws KeyNotFoundException when the entry has no default-key value.
-            get => Attributes[DefaultKey];
-            set => SetAttribute(DefaultKey, value);
+            get => Attributes[_defaultKey];
+            set => SetAttribute(_defaultKey, value);
         }
 
         public string Name => _name;
