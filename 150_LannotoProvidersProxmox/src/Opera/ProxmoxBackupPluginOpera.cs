@@ -411,7 +411,8 @@ namespace Lannoto.Providers.Proxmox.Opera {
         void PopulateHostVmBackupState(HostVmBackupState? vmBackupState, string volumeName, string stateName, Dictionary<string, object?> volDetails) {
           if (vmBackupState != null) {
             _ = vmBackupState.Volumes.TryGetValue(volumeName, out var volInfo);
-            _ = vmBackupState.BitmapActions.TryGetValue(volumeName, out var bitmapAction);
+            string? bitmapAction = null;
+            _ = vmBackupState.BitmapActions?.TryGetValue(volumeName, out bitmapAction);
             volDetails.Add(stateName, FormatActionAndSize(bitmapAction, volInfo?.Size));
           }
         }
