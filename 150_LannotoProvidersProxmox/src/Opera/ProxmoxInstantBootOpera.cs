@@ -334,8 +334,9 @@ public class ProxmoxInstantBootOpera : ProxmoxBaseRestoreOpera, IProxmoxBootFrom
       Ssh.ExecuteCommand($"iscsiadm -m discovery -t sendtargets -p {_serverIpPort}", SshCommandProfile.ReasonableSync);
       DateTime informationTime = DateTime.UtcNow;
       var      delay           = TimeSpan.FromSeconds(30);
-      // Retries login with no limit and no pause until the output reports success for this exact
-      // target and portal.
+      var      deadline        = new Deadline(WaitingTimeout);
+      // Retries login once a second until the output reports success for this exact target and
+      // portal; times out after WaitingTimeout.
       while (!loginsucc)
       {
          string result = Ssh
@@ -348,6 +349,14 @@ public class ProxmoxInstantBootOpera : ProxmoxBaseRestoreOpera, IProxmoxBootFrom
          if (currentTime - informationTime >= delay)
          {
             informationTime = currentTime;
+         }
+         if (!loginsucc)
+         {
+            deadline.SleepAtMost(TimeSpan.FromSeconds(1));
+            if (deadline.Expired)
+            {
+               throw new TimeoutException("Iscsi target login failed");
+            }
          }
       }
    }
