@@ -201,7 +201,7 @@ namespace Lannoto.Providers.Proxmox.Opera
 				}
 			}
 
-			Tracer.Debug($"Adjusting extents due to disk resize of {VolumeName} from {oldDiskSize} to {BackupInfo.Size}", this);
+			Tracer.Debug($"Adjusting extents due to disk resize of {VolumeName} from {oldDiskSize} to {BackupInfo?.Size}", this);
 			int i;
 			for (i = combo.Count - 1; i >= 0 && combo[i].NextOffset > oldDiskSize; i--)
 			{
