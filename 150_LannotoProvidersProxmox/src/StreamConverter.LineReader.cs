@@ -52,11 +52,11 @@ public sealed class LineReader : StreamHolder<ControlledStream>
         if (_skipLF && ch == LF)
         {
             start = 1;
-            ch = ReadByte(cancellation);
+            ch = ReadByte(cancellation, timeout);
         }
         if (ch == -1) return null;
         while (ch != -1 && ch != CR && ch != LF)
-            ch = ReadByte(cancellation);
+            ch = ReadByte(cancellation, timeout);
         _skipLF = ch == CR;
         var count = _bufferPos - start - (ch == -1 ? 0 : 1);
         return Encoder.GetString(_buffer, start, count);
