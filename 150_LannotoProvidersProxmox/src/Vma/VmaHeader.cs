@@ -99,8 +99,8 @@ public sealed class VmaHeader : IRenderableAsProperties, IBlobBuffer
     }
 
     public (string name, string data) GetVmConfig(int index) => (
-        GetBlobAt(ConfigNames[index]).DecodeUTF8(),
-        GetBlobAt(ConfigData[index]).DecodeUTF8());
+        GetBlobAt(ConfigNames[index])?.DecodeUTF8(),
+        GetBlobAt(ConfigData[index])?.DecodeUTF8());
 
     public IDictionary<int, VmaDeviceInfoHeader> Devices
     {
