@@ -249,7 +249,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
                                 freeSpaceAlerts.Add(currentPhysicalServerFreeSpaceAlert);
                             }
                             else if (percentage <= 10 && (lastSentPhysicalServerFreeSpaceAlert == null || lastPercentage > 10) ||
-                                (physicalServerFreeSpaceAlert.FreeDriveSpace < 5368709120 &&
+                                (percentage > 5 && physicalServerFreeSpaceAlert.FreeDriveSpace < 5368709120 &&
                                     (lastSentPhysicalServerFreeSpaceAlert == null ||
                                      lastSentPhysicalServerFreeSpaceAlert.FreeDriveSpace > 5368709120)))
                             {
@@ -258,7 +258,7 @@ namespace WelleRix.Sdk.PhysicalServer.Api
                             }
                             else if (lastSentPhysicalServerFreeSpaceAlert != null &&
                                      ((percentage > 10 && lastPercentage <= 10) ||
-                                      (lastSentPhysicalServerFreeSpaceAlert.FreeDriveSpace < 5368709120 &&
+                                      (percentage > 5 && lastSentPhysicalServerFreeSpaceAlert.FreeDriveSpace < 5368709120 &&
                                        physicalServerFreeSpaceAlert.FreeDriveSpace > 5368709120)))
                             {
                                 currentPhysicalServerFreeSpaceAlert.AlertState = AlertState.Ok;
