@@ -100,7 +100,7 @@ namespace WelleRix.Sdk.PhysicalServer
             fileFolderManagerProvider = new FileFolderManagerProvider(cmcSdkSettings.WorkingFolder, consumerType);
             logProvider = new LogProvider(fileFolderManagerProvider.PhysicalServerLogFile);
             // Retention keeps logs for 86400000 ms (one day), 50000000 bytes and a count of 4.
-            loggingRetentionProvider = new LoggingRetentionProvider(logProvider, fileFolderManagerProvider.BaasLogFile, 86400000, 50000000, 4);
+            loggingRetentionProvider = new LoggingRetentionProvider(logProvider, fileFolderManagerProvider.PhysicalServerLogFile, 86400000, 50000000, 4);
 
             communicationSecurityProvider = new CommunicationSecurityProvider(cmcSdkSettings, logProvider);
             // TLS 1.2 and certificate validation are switched on before any client that talks to
