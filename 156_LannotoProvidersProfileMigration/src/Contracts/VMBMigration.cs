@@ -194,6 +194,7 @@ namespace Lannoto.Providers.ProfileMigration.Contracts
             catch (IOException ex)
             {
                 Tracer.Trace("An error occurred while copying/deleting Config Database", ex, this);
+                throw;
             }
             catch (Exception ex)
             {
