@@ -166,6 +166,9 @@ namespace Lannoto.Providers.ProfileMigration.Helpers
             configContext.CreateTableIfNotExists(Schema.ResetFlag.TableName, Schema.ResetFlag.Fields);
 
             builder.UpdateTables(configContext);
+
+            // Without Commit the created and altered tables are not kept.
+            configContext.Commit();
         }
 
         public static void UpdateAosConfigDatabaseTables (string databasePath)
