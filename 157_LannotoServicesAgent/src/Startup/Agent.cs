@@ -54,8 +54,8 @@ namespace Lannoto.Services.Agent.Startup
         /// <param name="hostControl">The host control.</param>
         public bool Start([NotNull] HostControl hostControl)
         {
-            // A failure from the worker is logged instead of rethrown, so Topshelf still sees a
-            // successful start and the process stays up.
+            // A failure from the worker is logged and rethrown, so the start fails: on the startup
+            // thread of AgentServiceControl, which ignores the result, it ends the process.
             try
             {
                 this.agentWorker.Start();
@@ -63,9 +63,10 @@ namespace Lannoto.Services.Agent.Startup
             catch (Exception ex)
             {
                 this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name), ex);
+                throw;
             }
 
-            // Always returns true, even when the worker failed to start.
+            // Returns true only when the worker started.
             return true;
         }
 
