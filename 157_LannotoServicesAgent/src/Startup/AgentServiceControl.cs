@@ -94,6 +94,16 @@ namespace Lannoto.Services.Agent.Startup
         private Thread startupThread;
 
         /// <summary>
+        /// Guards the agent assignment against a concurrent stop.
+        /// </summary>
+        private readonly object startStopLock = new object();
+
+        /// <summary>
+        /// Set when a stop arrives; the startup thread then does not start the agent.
+        /// </summary>
+        private bool stopRequested;
+
+        /// <summary>
         /// Action to be done when the service starts.
         /// </summary>
         /// <param name="hostControl">The host machine that runs the agent as well as exposes information used by the agent.</param>
@@ -104,6 +114,11 @@ namespace Lannoto.Services.Agent.Startup
             // control manager does not time out while the graph is built.
             try
             {
+                lock (this.startStopLock)
+                {
+                    this.stopRequested = false;
+                }
+
                 // Start is idempotent once an agent exists. A second call before the startup
                 // thread assigns the field would still launch another thread.
                 if (null != this.agentService)
@@ -115,8 +130,17 @@ namespace Lannoto.Services.Agent.Startup
                 // caught by this try block and goes to the unhandled-exception handler.
                 this.startupThread = new Thread(() =>
                 {
-                    this.agentService = ConstructAgent();
-                    this.agentService.Start(hostControl);
+                    var agent = ConstructAgent();
+                    lock (this.startStopLock)
+                    {
+                        if (this.stopRequested)
+                        {
+                            return;
+                        }
+
+                        this.agentService = agent;
+                        this.agentService.Start(hostControl);
+                    }
                 });
 
                 this.startupThread.Start();
@@ -139,8 +163,12 @@ namespace Lannoto.Services.Agent.Startup
             try
             {
                 // Null until the startup thread has finished constructing the agent. A stop that
-                // arrives earlier does nothing, and the thread keeps running.
-                this.agentService?.Stop(hostControl);
+                // arrives earlier is recorded so the thread does not start the agent.
+                lock (this.startStopLock)
+                {
+                    this.stopRequested = true;
+                    this.agentService?.Stop(hostControl);
+                }
             }
             catch (Exception)
             {
