@@ -93,7 +93,7 @@ namespace Lannoto.Common.DataTransfer.Tubes
                 if (stream.ReadFull(block.EncryptionIV, 0, block.EncryptionIV.Length) != block.EncryptionIV.Length)
                         throw new DataTransferException("ExpressReadEncryptionIvLengthError");
 
-                block.PlaintextLength = stream.Read(block.Payload, 0, block.Payload.Length);
+                block.PlaintextLength = stream.ReadFull(block.Payload, 0, block.Payload.Length);
                 if (block.PlaintextLength != block.Payload.Length)
                         throw new DataTransferException("ExpressReadPayloadLengthError");
                 streamOffset += block.PlaintextLength;
