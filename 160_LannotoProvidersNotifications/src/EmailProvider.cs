@@ -102,6 +102,7 @@ namespace Lannoto.Providers.Notifications
                     // before Send, which blocks.
                     sending = false;
                     smtp.Send(mail);
+                    mail.Dispose();
                 }
 
                 return true;
