@@ -110,7 +110,7 @@ namespace Lannoto.Providers.Notifications
                 DateTime downloaded = DateTime.MinValue;
                 // An empty or malformed string fails the parse, and TryParseExact then leaves
                 // DateTime.MinValue, so callers see MinValue rather than an exception.
-                DateTime.TryParseExact(this.timeStampAsString, "yyyy-MM-dd HH-mm-ss", (IFormatProvider)null, DateTimeStyles.AssumeUniversal, out downloaded);
+                DateTime.TryParseExact(this.timeStampAsString, "yyyy-MM-dd HH-mm-ss", (IFormatProvider)null, DateTimeStyles.AssumeLocal, out downloaded);
                 return downloaded;
             }
             // Time parts are separated by hyphens, not colons, so the same exact pattern must be
