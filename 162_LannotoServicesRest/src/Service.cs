@@ -57,7 +57,16 @@ namespace Lannoto.Services.Rest
 					{
 						// A timeout after 20 seconds is not treated as an error; setup still runs,
 						// only without ownership of the mutex.
-						acquired = mutex.WaitOne(TimeSpan.FromSeconds(20));
+						try
+						{
+							acquired = mutex.WaitOne(TimeSpan.FromSeconds(20));
+						}
+						catch (AbandonedMutexException)
+						{
+							// An abandoned mutex is still owned by this thread, so it has to be
+							// released below.
+							acquired = true;
+						}
 						CertificateGenerator.ConfigureCertificate(36015.ToString(), CertificateGenerator.Names.RestServiceSSLCertificate);
 
 						serviceHost = RestServiceFactory.BuildService(new RestService(providerFactory));
@@ -81,8 +90,10 @@ namespace Lannoto.Services.Rest
 					}
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				Tracer.Info("Service start failed: " + ex, this);
+				throw;
 			}
 		}
 
