@@ -17,6 +17,7 @@ namespace Lannoto.Store.Tubes
         readonly private ITubeSink<TItem> tubeSink;
         readonly private Task[] tasks;
         private int activeTasks;
+        private int startedTasks;
 
         public Pump(TubeSession session, IList<ITubeSource<TItem>> tubeSources, ITubeSink<TItem> tubeSink) : base(session)
         {
@@ -29,6 +30,7 @@ namespace Lannoto.Store.Tubes
 
             this.tubeSink = tubeSink;
             tasks = new Task[tubeSources.Count];
+            activeTasks = tasks.Length;
             for (int i = 0; i < tasks.Length; i++)
             {
                 // Copied into a local so each lambda captures its own source rather than the
@@ -84,7 +86,7 @@ namespace Lannoto.Store.Tubes
             var taskId = -1;
             try
             {
-                taskId = Interlocked.Increment(ref activeTasks);
+                taskId = Interlocked.Increment(ref startedTasks);
                 Tracer.Debug($"Start task {taskId} (id={Task.CurrentId})", TraceCaller, "Worker");
                 // Spins until the session leaves Prepare; cancellation ends the wait by throwing.
                 while (Session.State == TubeSession.Status.Prepare)
