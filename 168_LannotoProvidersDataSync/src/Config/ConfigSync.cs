@@ -123,15 +123,15 @@ namespace Lannoto.Providers.Data.Sync.Config
         //Splitting this method out to make it easier to noit copy db and test if needed
         public IConfigCacheDatabase GetConfigCacheDatabaseFromConfigDatabase(List<string> hostIds)
         {
-            // Copies only when no sync copy exists yet; if one is already present it belongs to a
-            // running SyncConfiguration, so it is reused and left for that caller to delete.
-            var copiedDb = CopyDb(true);
-
             var configCacheDatabase = new ConfigCacheDatabase();
             configCacheDatabase.SyncVersionGuid = SyncVersionGuid;
             // Requires currentStoreService to have been loaded; callers run DedupConfigChanged
             // first for this reason.
             configCacheDatabase.StoreService = currentStoreService.ToStoreServiceConfig();
+
+            // Copies only when no sync copy exists yet; if one is already present it belongs to a
+            // running SyncConfiguration, so it is reused and left for that caller to delete.
+            var copiedDb = CopyDb(true);
 
             using (var uow = configProviderSync.GetConfigUow(readonlyMode: true))
             {
@@ -237,9 +237,12 @@ namespace Lannoto.Providers.Data.Sync.Config
                                     {
                                         var hostFk = uow.Hosts.GetHostDetailsOnly(virtualMachine.HostId).ToHost();
                                         configCacheDatabase.Host.Add(hostFk);
-                                        var clusterFk = uow.Clusters.Get(hostFk.ClusterFk);
-                                        configCacheDatabase.Cluster.Add(clusterFk.ToCluster());
-                                        clusters.Add(clusterFk.ID);
+                                        if (!clusters.Contains(hostFk.ClusterFk))
+                                        {
+                                            var clusterFk = uow.Clusters.Get(hostFk.ClusterFk);
+                                            configCacheDatabase.Cluster.Add(clusterFk.ToCluster());
+                                            clusters.Add(clusterFk.ID);
+                                        }
                                         hosts.Add(virtualMachine.HostId);
                                     }
                                 }
@@ -572,10 +575,11 @@ namespace Lannoto.Providers.Data.Sync.Config
             // The flag lets a caller that arrives while another sync holds the lock return at once
             // instead of queuing a second full sync; the waiting sync clears it on entry and sends
             // the latest state anyway.
-            if (syncQueued)
+            if (syncQueued && !populateProxyData)
                 return true;
 
-            syncQueued = true;
+            if (!populateProxyData)
+                syncQueued = true;
             lock (SyncLock)
             {
                 syncQueued = false;
