@@ -204,10 +204,10 @@ namespace Lannoto.Providers.Data.Sync.Job.History
                         }
                     }
                 }
-                else
+                else if (!saveCache)
                 {
-                    // Runs when the send succeeded or caching is turned off. Either way the
-                    // messages are removed from the cache by Guid, so they are not sent again.
+                    // Runs only when the send succeeded. The messages are removed from the cache by
+                    // Guid, so they are not sent again.
                     errorRepositoryProvider.Delete(errorMessages.Select(s => s.Guid).ToList());
                 }
             });
