@@ -227,8 +227,9 @@ namespace eswrapper {
 						if (arrItems.Items != null) {
 							itemsCnt += arrItems.Items.Length;
 						}
-						// The count returns after the first successful response message.
-						return itemsCnt;
+						// The count returns once a page comes back with fewer items than requested.
+						if (arrItems.Items == null || arrItems.Items.Length < stepItemsCnt)
+							return itemsCnt;
 					}
 					else
 						throw new EswException(findItemResponseMessage.MessageText);
@@ -1189,8 +1190,8 @@ namespace eswrapper {
 			path.FieldURI = UnindexedFieldURIType.itemDateTimeCreated;
 			FieldURIOrConstantType constant = new FieldURIOrConstantType();
 			constant.Item = new ConstantValueType();
-			(constant.Item as ConstantValueType).Value = item.DateTimeCreated.ToString("yyyy-MM-ddTHH:mm:ssZ");
-			IsGreaterThanType greaterThan = new IsGreaterThanType();
+			(constant.Item as ConstantValueType).Value = item.DateTimeCreated.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
+			IsGreaterThanOrEqualToType greaterThan = new IsGreaterThanOrEqualToType();
 			greaterThan.Item = path;
 			greaterThan.FieldURIOrConstant = constant;
 			restriction.Item = greaterThan;

@@ -125,12 +125,12 @@ namespace eswrapper.ExchangeWebServices
     public class RestrictionType
     {
         [XmlElement("Contains", typeof(ContainsExpressionType))]
-        [XmlElement("IsGreaterThan", typeof(IsGreaterThanType))]
+        [XmlElement("IsGreaterThanOrEqualTo", typeof(IsGreaterThanOrEqualToType))]
         public SearchExpressionType Item;
     }
 
     [XmlInclude(typeof(ContainsExpressionType))]
-    [XmlInclude(typeof(IsGreaterThanType))]
+    [XmlInclude(typeof(IsGreaterThanOrEqualToType))]
     [XmlType(Namespace = Ns.Types)]
     public abstract class SearchExpressionType { }
 
@@ -147,7 +147,7 @@ namespace eswrapper.ExchangeWebServices
         [XmlIgnore] public bool ContainmentComparisonSpecified;
     }
 
-    [XmlInclude(typeof(IsGreaterThanType))]
+    [XmlInclude(typeof(IsGreaterThanOrEqualToType))]
     [XmlType(Namespace = Ns.Types)]
     public abstract class TwoOperandExpressionType : SearchExpressionType
     {
@@ -158,7 +158,7 @@ namespace eswrapper.ExchangeWebServices
     }
 
     [XmlType(Namespace = Ns.Types)]
-    public class IsGreaterThanType : TwoOperandExpressionType { }
+    public class IsGreaterThanOrEqualToType : TwoOperandExpressionType { }
 
     [XmlType(Namespace = Ns.Types)]
     public class FieldURIOrConstantType
