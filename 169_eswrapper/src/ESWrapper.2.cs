@@ -437,8 +437,12 @@ namespace eswrapper
                 // Subfolder counts are corrected before the entities are stored, so idTable keeps
                 // the updated values.
                 eswman.UpdateSubFoldersCnt(ref entInfos);
-                foreach (var entInfo in entInfos) {
-                    AddObjectToIdTable(entInfo);
+                lock (csIdTableLock) {
+                    lock (csIdCount) {
+                        foreach (var entInfo in entInfos) {
+                            AddObjectToIdTable(entInfo);
+                        }
+                    }
                 }
 
                 return subNodes;
@@ -525,7 +529,7 @@ namespace eswrapper
                         tmpii.Description.RootId = obj.RootId;
                         tmpii.Description.Alias = GetAliasByType(item.ItemClass);
                         tmpii.Data = FillDataItemInfo(item, eswman);
-                        tmpii.Name = item.Subject.Length == 0 ? "No subject" : item.Subject;
+                        tmpii.Name = String.IsNullOrEmpty(item.Subject) ? "No subject" : item.Subject;
 
                         // When OnGetItem has a subscriber, every item goes only to the callback
                         // and the returned list stays empty. The QueryState the callback returns
@@ -822,7 +826,7 @@ namespace eswrapper
                 itemInfo.Description.RootId = objFolder.RootId;
                 itemInfo.Description.Alias = GetAliasByType(rtnType.ItemClass);
                 itemInfo.Data = FillDataItemInfo(rtnType, eswman);
-                itemInfo.Name = rtnType.Subject.Length == 0 ? "No subject" : rtnType.Subject;
+                itemInfo.Name = String.IsNullOrEmpty(rtnType.Subject) ? "No subject" : rtnType.Subject;
                 return itemInfo;
             }
             catch (EswException Eswe)
