@@ -321,6 +321,7 @@ namespace eswrapper
 
               string guid = result.Substring(from, to - from);
               FileAttachmentType att;
+              error = to;
 
               if (attList.TryGetValue(guid, out att))
               {
@@ -329,8 +330,7 @@ namespace eswrapper
                       if (SaveAttachment(att, tempPath))
                       {
 
-                          // Only images whose attachment saved are rewritten; the search position
-                          // advances only then.
+                          // Only images whose attachment saved are rewritten.
                           result = result.Remove(start, from - start);
                           result = result.Insert(start, newLink);
                           error = result.IndexOf("\">", start);
