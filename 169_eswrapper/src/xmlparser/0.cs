@@ -221,42 +221,42 @@ namespace eswrapper.xmlparser
             #region DateTimeCreated
             if (TryToGetNodeValue(ref val, "DateTimeCreated", commonProps))
                 extended.Add(CreateExtendedProperty(0x3007, MapiPropertyTypeType.SystemTime,
-                    DateTime.Parse(val, new CultureInfo("de-DE", false)).ToString("yyyy-MM-ddTHH:mm:ssZ")));
+                    DateTime.Parse(val, new CultureInfo("de-DE", false), DateTimeStyles.AdjustToUniversal).ToString("yyyy-MM-ddTHH:mm:ssZ")));
            #endregion
            #region DateTimeSent
            if (TryToGetNodeValue(ref val, "DateTimeSent", commonProps))
                extended.Add(CreateExtendedProperty(0x0039, MapiPropertyTypeType.SystemTime,
-                   DateTime.Parse(val, new CultureInfo("de-DE", false)).ToString("yyyy-MM-ddTHH:mm:ssZ")));
+                   DateTime.Parse(val, new CultureInfo("de-DE", false), DateTimeStyles.AdjustToUniversal).ToString("yyyy-MM-ddTHH:mm:ssZ")));
            #endregion
            #region DateTimeReceived
            if (TryToGetNodeValue(ref val, "DateTimeReceived", commonProps))
                extended.Add(CreateExtendedProperty(0x0E06, MapiPropertyTypeType.SystemTime,
-                   DateTime.Parse(val, new CultureInfo("de-DE", false)).ToString("yyyy-MM-ddTHH:mm:ssZ")));
+                   DateTime.Parse(val, new CultureInfo("de-DE", false), DateTimeStyles.AdjustToUniversal).ToString("yyyy-MM-ddTHH:mm:ssZ")));
            #endregion
            #region DateTimeDelivery
            if (TryToGetNodeValue(ref val, "DateTimeDelivery", commonProps))
                extended.Add(CreateExtendedProperty(0x0010, MapiPropertyTypeType.SystemTime,
-                   DateTime.Parse(val, new CultureInfo("de-DE", false)).ToString("yyyy-MM-ddTHH:mm:ssZ")));
+                   DateTime.Parse(val, new CultureInfo("de-DE", false), DateTimeStyles.AdjustToUniversal).ToString("yyyy-MM-ddTHH:mm:ssZ")));
            #endregion
            #region DateTimeReport
            if (TryToGetNodeValue(ref val, "DateTimeReport", commonProps))
                extended.Add(CreateExtendedProperty(0x0032, MapiPropertyTypeType.SystemTime,
-                   DateTime.Parse(val, new CultureInfo("de-DE", false)).ToString("yyyy-MM-ddTHH:mm:ssZ")));
+                   DateTime.Parse(val, new CultureInfo("de-DE", false), DateTimeStyles.AdjustToUniversal).ToString("yyyy-MM-ddTHH:mm:ssZ")));
            #endregion
            #region DateTimeProviderSubmit
            if (TryToGetNodeValue(ref val, "DateTimeProviderSubmit", commonProps))
                extended.Add(CreateExtendedProperty(0x0048, MapiPropertyTypeType.SystemTime,
-                   DateTime.Parse(val, new CultureInfo("de-DE", false)).ToString("yyyy-MM-ddTHH:mm:ssZ")));
+                   DateTime.Parse(val, new CultureInfo("de-DE", false), DateTimeStyles.AdjustToUniversal).ToString("yyyy-MM-ddTHH:mm:ssZ")));
            #endregion
            #region DateTimeOriginalSubmit
            if (TryToGetNodeValue(ref val, "DateTimeOriginalSubmit", commonProps))
                extended.Add(CreateExtendedProperty(0x004e, MapiPropertyTypeType.SystemTime,
-                   DateTime.Parse(val, new CultureInfo("de-DE", false)).ToString("yyyy-MM-ddTHH:mm:ssZ")));
+                   DateTime.Parse(val, new CultureInfo("de-DE", false), DateTimeStyles.AdjustToUniversal).ToString("yyyy-MM-ddTHH:mm:ssZ")));
            #endregion
            #region DateTimeOriginalDelivery
            if (TryToGetNodeValue(ref val, "DateTimeOriginalDelivery", commonProps))
                extended.Add(CreateExtendedProperty(0x0055, MapiPropertyTypeType.SystemTime,
-                   DateTime.Parse(val, new CultureInfo("de-DE", false)).ToString("yyyy-MM-ddTHH:mm:ssZ")));
+                   DateTime.Parse(val, new CultureInfo("de-DE", false), DateTimeStyles.AdjustToUniversal).ToString("yyyy-MM-ddTHH:mm:ssZ")));
            #endregion
            #region IconIdx
            if (TryToGetNodeValue(ref val, "IconIdx", commonProps))
@@ -414,21 +414,24 @@ namespace eswrapper.xmlparser
             }
             #endregion
             #region DateTimeCreated
+            if (item.DateTimeCreatedSpecified)
             {
                 XmlNode node = item_node.AppendChild(m_XmlDoc.CreateElement("DateTimeCreated"));
-                node.InnerText = item.DateTimeCreated.ToString();
+                node.InnerText = item.DateTimeCreated.ToString(new CultureInfo("de-DE", false));
             }
             #endregion
             #region DateTimeReceived
+            if (item.DateTimeReceivedSpecified)
             {
                 XmlNode node = item_node.AppendChild(m_XmlDoc.CreateElement("DateTimeReceived"));
-                node.InnerText = item.DateTimeReceived.ToString();
+                node.InnerText = item.DateTimeReceived.ToString(new CultureInfo("de-DE", false));
             }
             #endregion
             #region DateTimeSent
+            if (item.DateTimeSentSpecified)
             {
                 XmlNode node = item_node.AppendChild(m_XmlDoc.CreateElement("DateTimeSent"));
-                node.InnerText = item.DateTimeSent.ToString();
+                node.InnerText = item.DateTimeSent.ToString(new CultureInfo("de-DE", false));
             }
             #endregion
             #region importance
@@ -456,7 +459,7 @@ namespace eswrapper.xmlparser
             if (item.ReminderDueBySpecified)
             {
                 XmlNode node = item_node.AppendChild(m_XmlDoc.CreateElement("ReminderDueBy"));
-                node.InnerText = item.ReminderDueBy.ToString();
+                node.InnerText = item.ReminderDueBy.ToString(new CultureInfo("de-DE", false));
             }
             #endregion
             #region sensetivity
