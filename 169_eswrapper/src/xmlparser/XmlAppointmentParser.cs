@@ -194,14 +194,14 @@ namespace eswrapper.xmlparser
             if (CI.StartSpecified)
             {
                 XmlNode start = appNode.AppendChild(m_XmlDoc.CreateElement("Start"));
-                // Start and End use DateTime.ToString with the current culture, which need not
-                // match the German format read by GetProperties.
-                start.InnerText = CI.Start.ToString();
+                // Start and End are written with the German culture, the format read by
+                // GetProperties.
+                start.InnerText = CI.Start.ToString(new CultureInfo("de-DE", false));
             }
             if (CI.EndSpecified)
             {
                 XmlNode end = appNode.AppendChild(m_XmlDoc.CreateElement("End"));
-                end.InnerText = CI.End.ToString();
+                end.InnerText = CI.End.ToString(new CultureInfo("de-DE", false));
             }
             if (CI.IsAllDayEventSpecified)
             {
