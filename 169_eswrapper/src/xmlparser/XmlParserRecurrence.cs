@@ -294,14 +294,15 @@ namespace eswrapper.xmlparser
 			XmlNode node = null;
 
 			node = xmlrange.AppendChild(m_XmlDoc.CreateElement("StartDate"));
-			// Written with the current culture's default format, while CreateRecurrenceRange
-			// parses with de-DE rules.
-			node.InnerText = range.StartDate.ToString();
+			// Written with de-DE rules, the same rules CreateRecurrenceRange parses with.
+			node.InnerText = range.StartDate.ToString(new CultureInfo("de-DE", false));
 
 			// A no-end range writes only StartDate and no end element.
 			if (range is NumberedRecurrenceRangeType)
 			{
 				NumberedRecurrenceRangeType numrange = range as NumberedRecurrenceRangeType;
+				node = xmlrange.AppendChild(m_XmlDoc.CreateElement("EndType"));
+				node.InnerText = EndType.Occurrences.ToString();
 				node = xmlrange.AppendChild(m_XmlDoc.CreateElement("NumberOfOccurrences"));
 				node.InnerText = numrange.NumberOfOccurrences.ToString();
 			}
@@ -309,8 +310,10 @@ namespace eswrapper.xmlparser
 			{
 				EndDateRecurrenceRangeType enddaterange = range as EndDateRecurrenceRangeType;
 
+				node = xmlrange.AppendChild(m_XmlDoc.CreateElement("EndType"));
+				node.InnerText = EndType.EndBy.ToString();
 				node = xmlrange.AppendChild(m_XmlDoc.CreateElement("EndDate"));
-				node.InnerText = enddaterange.EndDate.ToString();
+				node.InnerText = enddaterange.EndDate.ToString(new CultureInfo("de-DE", false));
 			}
 
 			return xmlrange;
@@ -545,8 +548,8 @@ namespace eswrapper.xmlparser
 						var relpat = new RelativeYearlyRecurrencePatternType();
 						relpat.Month = month;
 						// The relative yearly pattern takes the DayOfWeek text as read, not the
-						// parsed day value, so a missing node leaves it null.
-						relpat.DaysOfWeek = dayoftype;
+						// parsed day value, and takes the Days text when DayOfWeek is missing.
+						relpat.DaysOfWeek = dayoftype != null ? dayoftype : days;
 						relpat.DayOfWeekIndex = dayweek;
 						return relpat;
 					}
