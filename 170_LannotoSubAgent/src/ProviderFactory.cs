@@ -773,7 +773,7 @@ namespace Lannoto.SubAgent
 
         public IVmwareRestoreProvider GetVmwareRestoreProvider(ILogProvider logProvider, Host host, string vmName, MemoryStream virtualMachineConfig, bool isNicDisabled, string datastoreName = null, List<string> includedDisks = null)
         {
-            return new VmwareRestoreProvider(logProvider, host, vmName, virtualMachineConfig, isNicDisabled, datastoreName);
+            return new VmwareRestoreProvider(logProvider, host, vmName, virtualMachineConfig, isNicDisabled, datastoreName, includedDisks);
         }
 
         public IVmwareConfigurationProvider GetVmwareConfigurationProvider()
@@ -918,7 +918,7 @@ namespace Lannoto.SubAgent
 
         IDatabaseConversionProvider IProviderFactory.GetDatabaseConversionTool(string path)
         {
-            return new DatabaseConversionProvider(this.pathTimestampProvider);
+            return new DatabaseConversionProvider(this.PathTimestampProvider);
         }
 
         public ISnapshotJobManager SnapshotJobManager
