@@ -159,8 +159,11 @@ namespace Lannoto.SubAgent
                 defaultLogger.Trace("Start", "Exception while enabling log rotation: " + e.Message);
                 defaultLogger.Trace("Start", e);
                 // If the failure came from reading LogRotationProvider, logRotation is still null
-                // here and this call throws out of Start, so the endpoint below is never built.
-                logRotation.Disable();
+                // here, so it is only disabled when it was obtained.
+                if (logRotation != null)
+                {
+                    logRotation.Disable();
+                }
             }
 
             try
