@@ -43,6 +43,8 @@ namespace Lannoto.SubAgent.ServiceImplementation
                 // Each call replaces the provider held by the whole service instance. Calls that
                 // come later use whichever provider was created last, and each passes its own
                 // exchange session token.
+                if (ExchangeRestoreProvider != null)
+                    ExchangeRestoreProvider.Dispose();
                 ExchangeRestoreProvider = new Lannoto.Providers.Exchange.ExchangeRestoreProvider(Lannoto.Providers.Exchange.ExchangeRestoreProvider.EXEPATH);
         
                 // The exchange session token used by every later item-level call comes back
