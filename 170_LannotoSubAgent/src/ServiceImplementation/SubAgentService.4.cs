@@ -428,6 +428,20 @@ namespace Lannoto.SubAgent.ServiceImplementation
                 }
                 
 
+                // We need to put a placeholder into the controllers list, to indicate that a job is already queued
+                lock (this.controllers)
+                {
+                    if (this.controllers.ContainsKey(jobGroup.ID))
+                    {
+                        return Response.Map(SubAgentServiceReturnResult.Failure, new Exception("ALTERR_SUBAGENTSERVICE_170" + "|^|" + jobGroup.ID)); //a controller with id=X already exists
+                    }
+                    // The null value is a placeholder meaning "queued, not yet started". The
+                    // duplicate check in StartGroupOperation sees the key and rejects a second
+                    // start with the same ID. AbortGroupOperation treats the null value as "no
+                    // controller" and returns a failure.
+                    this.controllers.Add(jobGroup.ID, null);
+                }
+
                 lock (this.jobGroupsRemoteQueue)
                 {
                     // The group is only queued here. StartGroupOperationController creates and
@@ -435,17 +449,6 @@ namespace Lannoto.SubAgent.ServiceImplementation
                     this.jobGroupsRemoteQueue.Add(jobGroupRemote);
                 }
                 this.Log(System.Reflection.MethodBase.GetCurrentMethod().Name, String.Format("Job enqueued"));
-               
-
-                // We need to put a placeholder into the controllers list, to indicate that a job is already queued
-                lock (this.controllers)
-                {
-                    // The null value is a placeholder meaning "queued, not yet started". The
-                    // duplicate check in StartGroupOperation sees the key and rejects a second
-                    // start with the same ID. AbortGroupOperation treats the null value as "no
-                    // controller" and returns a failure.
-                    this.controllers.Add(jobGroup.ID, null);
-                }
 
                 // And add a null polling timestamp in the polling timestamps list
                 this.Log(System.Reflection.MethodBase.GetCurrentMethod().Name, String.Format("Adding JobGroup: {0} to controllers list", jobGroup.ID));
