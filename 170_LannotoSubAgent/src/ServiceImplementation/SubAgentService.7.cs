@@ -134,6 +134,7 @@ namespace Lannoto.SubAgent.ServiceImplementation
                 // Removals are collected here and applied after the dictionary enumeration ends,
                 // because removing inside the foreach would throw.
                 var timedOutJobs = new List<string>();
+                lock (controllers)
                 lock (lastPollTimestamps)
                 {
                     foreach (var lastPollTimestamp in lastPollTimestamps)
@@ -398,10 +399,12 @@ namespace Lannoto.SubAgent.ServiceImplementation
                             SortedList<Job, OperationControllerStatus> jobListWithStatus = controller.Value.GetJobListWithStatus();
                             foreach (KeyValuePair<Job, OperationControllerStatus> job in jobListWithStatus)
                             {
-                                // Add throws on a duplicate machine id across or within running
-                                // controllers. The exception propagates to HandleQueue's catch,
-                                // and nothing is dequeued on that tick.
-                                jobStatuses.Add(job.Key.VirtualMachineSystemId, job.Value);
+                                // A machine id listed more than once keeps an unfinished status
+                                // over a Finished one, so unfinished work still blocks it.
+                                if (!jobStatuses.ContainsKey(job.Key.VirtualMachineSystemId) || jobStatuses[job.Key.VirtualMachineSystemId] == OperationControllerStatus.Finished)
+                                {
+                                    jobStatuses[job.Key.VirtualMachineSystemId] = job.Value;
+                                }
                             }
                         }
 
