@@ -21,8 +21,15 @@ namespace Lannoto.RestService.Interface.POST
         /// </summary>
         public VmBackupSettingsUpdateData()
         {
-            // This default is set only by the constructor. An update request that omits a member
-            // deserializes it as 0 days.
+            // This default is set by the constructor and again before deserialization, so an
+            // update request that omits a member keeps the default.
+            this.BackupLocationRetentionPolicyInDays = DefaultRetentionDays;
+            this.OffsiteLocationRetentionPolicyInDays = DefaultSecondaryRetentionDays;
+        }
+
+        [OnDeserializing]
+        private void SetDefaultsOnDeserializing(StreamingContext context)
+        {
             this.BackupLocationRetentionPolicyInDays = DefaultRetentionDays;
             this.OffsiteLocationRetentionPolicyInDays = DefaultSecondaryRetentionDays;
         }
