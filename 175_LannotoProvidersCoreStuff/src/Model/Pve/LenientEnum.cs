@@ -197,9 +197,15 @@ public class LenientEnumConverter : JsonConverterFactory
 
 		public override void Write(Utf8JsonWriter writer, LenientEnum<T> value, JsonSerializerOptions options)
 		{
-			// Uses Value, so a value holding only an unknown literal throws
-			// InvalidOperationException, and the literal is not written.
-			_enumConverter.Write(writer, value.Value, options);
+			// Writes the parsed member when there is one; otherwise the captured literal as a
+			// string, or null when there is no text at all.
+			T? parsed = value.OptionalValue;
+			if (parsed.HasValue)
+				_enumConverter.Write(writer, parsed.Value, options);
+			else if (value.TextValue != null)
+				writer.WriteStringValue(value.TextValue);
+			else
+				writer.WriteNullValue();
 		}
 	}
 
