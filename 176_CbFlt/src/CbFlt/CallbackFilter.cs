@@ -212,9 +212,13 @@ namespace CbFlt
         /// </summary>
         private unsafe void DisposeManaged()
         {
+            // A second Dispose finds the head already freed and does nothing.
+            if (mListHead == null)
+                return;
             this.DisposeUnmanaged();
             // Frees the head only, via the HGlobal pair; it must not be touched afterwards.
             PlatformInvoke.delete(mListHead);
+            mListHead = null;
         }
 
         /// <summary>
@@ -498,7 +502,7 @@ namespace CbFlt
             {
                 IntPtr pMask = Marshal.StringToHGlobalUni(Mask);
                 char* cMask = (char*)pMask;
-                IntPtr pEaName = Marshal.StringToHGlobalUni(EaName);
+                IntPtr pEaName = Marshal.StringToHGlobalAnsi(EaName);
                 sbyte* cEaName = (sbyte*)pEaName;
                 int Result = 0;
                 // The cache path stores the rule without the EA name, so EaName only takes effect
@@ -573,7 +577,7 @@ namespace CbFlt
             {
                 IntPtr pMask = Marshal.StringToHGlobalUni(Mask);
                 char* cMask = (char*)pMask;
-                IntPtr pEaName = Marshal.StringToHGlobalUni(EaName);
+                IntPtr pEaName = Marshal.StringToHGlobalAnsi(EaName);
                 sbyte* cEaName = (sbyte*)pEaName;
                 int Result = 0;
                 // Unlike AddFilterCallbackRule, the cache path here keeps cEaName with the rule.
@@ -711,7 +715,7 @@ namespace CbFlt
             {
                 IntPtr pMask = Marshal.StringToHGlobalUni(Mask);
                 char* cMask = (char*)pMask;
-                IntPtr pEaName = Marshal.StringToHGlobalUni(EaName);
+                IntPtr pEaName = Marshal.StringToHGlobalAnsi(EaName);
                 sbyte* cEaName = (sbyte*)pEaName;
                 int Result = 0;
                 // The cache path drops EaName, so it takes effect only when added while active.
@@ -771,7 +775,7 @@ namespace CbFlt
             {
                 IntPtr pMask = Marshal.StringToHGlobalUni(Mask);
                 char* cMask = (char*)pMask;
-                IntPtr pEaName = Marshal.StringToHGlobalUni(EaName);
+                IntPtr pEaName = Marshal.StringToHGlobalAnsi(EaName);
                 sbyte* cEaName = (sbyte*)pEaName;
                 int Result = 0;
                 if (mFilterActive == false)
