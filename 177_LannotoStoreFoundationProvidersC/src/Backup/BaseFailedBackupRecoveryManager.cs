@@ -97,7 +97,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.Backup
 			{
 				mappingDb.Open(FileMode.Open);
 
-				foreach (var sourceFile in mappingDb.GetSourceFiles())
+				foreach (var sourceFile in mappingDb.GetSourceFiles().ToList())
 				{
 					// Only blocks whose first use is the failed version are unlinked; blocks
 					// shared with earlier versions keep their links.
