@@ -20,7 +20,7 @@ namespace Lannoto.Store.Foundation.Providers.Common.BackupLocationManagement
             // other exceptions still reach the caller.
             try
             {
-                return backupLocationManager.TryConsolidateFile(path, false);
+                return backupLocationManager.TryConsolidateFile(path, fileSecured);
             }
             catch (StoreFileOperationNotAllowedException ex) when (ex.Reason == OpertionNotAllowedReason.InvalidRetentionPeriodSet)
             {
