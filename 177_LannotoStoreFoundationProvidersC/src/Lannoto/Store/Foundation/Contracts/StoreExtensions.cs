@@ -75,8 +75,8 @@ namespace Lannoto.Store.Foundation.Contracts
                     Tracer.Info("Merging interim: " + minfoPayload, typeof(StoreExtensions));
 
                     string tempInterimPath = localPathProvider.GetFilePath(minfo);
-                    // A file that is already there is reused as it is. A partial file left behind
-                    // by an earlier failed fetch would also be reused and opened here.
+                    // A file that is already there is reused as it is. A partial file from a fetch
+                    // that fails is deleted so that it is not reused here.
                     if (File.Exists(tempInterimPath))
                     {
                         Tracer.Info("Interim already downloaded: " + tempInterimPath, typeof(StoreExtensions));
@@ -91,11 +91,19 @@ namespace Lannoto.Store.Foundation.Contracts
 
 
                         Tracer.Info("Fetching interim to: " + tempInterimPath, typeof(StoreExtensions));
-                        using (FileStream fsDestination =
-                            new FileStream(tempInterimPath, FileMode.Create, FileAccess.Write, FileShare.None))
+                        try
                         {
-                            store.FetchFile(fsDestination, interimFileDataForReceive, cancellationToken);
-                            fsDestination.Close();
+                            using (FileStream fsDestination =
+                                new FileStream(tempInterimPath, FileMode.Create, FileAccess.Write, FileShare.None))
+                            {
+                                store.FetchFile(fsDestination, interimFileDataForReceive, cancellationToken);
+                                fsDestination.Close();
+                            }
+                        }
+                        catch
+                        {
+                            File.Delete(tempInterimPath);
+                            throw;
                         }
                     }
 
@@ -136,14 +144,18 @@ namespace Lannoto.Store.Foundation.Contracts
             // rename with the new version in the filename
             FileMetadata updatedMilestone = new FileMetadata(FileCategory.Milestone, newestTimestampPayload);
             string newMilestonePath = localPathProvider.GetFilePath(updatedMilestone);
-            // The compare ignores case to match file systems that ignore case. File.Move throws if
-            // the target already exists.
+            // The compare ignores case to match file systems that ignore case. A target that
+            // already exists is replaced by the merged file.
             if (!string.Equals(milestonePath, newMilestonePath, StringComparison.OrdinalIgnoreCase))
             {
                 Tracer.Info($"Renaming mapping file\r\n" +
                             $"\tFrom: {milestonePath}\r\n" +
                             $"\t  To: {newMilestonePath}",
                             typeof(StoreExtensions));
+                if (File.Exists(newMilestonePath))
+                {
+                    File.Delete(newMilestonePath);
+                }
                 File.Move(milestonePath, newMilestonePath);
             }
 
@@ -234,11 +246,19 @@ namespace Lannoto.Store.Foundation.Contracts
 
 
                         Tracer.Info("Fetching interim to: " + tempInterimPath, typeof(StoreExtensions));
-                        using (FileStream fsDestination =
-                            new FileStream(tempInterimPath, FileMode.Create, FileAccess.Write, FileShare.None))
+                        try
                         {
-                            store.FetchFile(fsDestination, interimFileDataForReceive, cancellationToken);
-                            fsDestination.Close();
+                            using (FileStream fsDestination =
+                                new FileStream(tempInterimPath, FileMode.Create, FileAccess.Write, FileShare.None))
+                            {
+                                store.FetchFile(fsDestination, interimFileDataForReceive, cancellationToken);
+                                fsDestination.Close();
+                            }
+                        }
+                        catch
+                        {
+                            File.Delete(tempInterimPath);
+                            throw;
                         }
                     }
 
@@ -343,7 +363,7 @@ namespace Lannoto.Store.Foundation.Contracts
             string mappingPath = localPathProvider.GetMappingDbPath(entity, version);
             if (!File.Exists(mappingPath))
             {
-                store.FetchMappingDatabase(mergeInterimsSuppressCheckValidBoundaries, localPathProvider, entity, version, cancellationToken);
+                mappingPath = store.FetchMappingDatabase(mergeInterimsSuppressCheckValidBoundaries, localPathProvider, entity, version, cancellationToken);
             }
             else
             {
