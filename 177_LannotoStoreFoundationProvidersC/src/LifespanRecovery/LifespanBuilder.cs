@@ -37,8 +37,8 @@ namespace Lannoto.Store.Foundation.Providers.Common.LifespanRecovery
             localRealmPathProvider = realmPathProvider;
             lifespanLocalPath = localRealmPathProvider.GetFilePath(lifespanMetadata);
 
-            // The lifespan database is created fresh, so a leftover file from an earlier run makes
-            // this fail.
+            // The lifespan database is created fresh, so a leftover file from an earlier run is
+            // removed first.
             InitLifespanDb();
 
             var rebuildCount = 0;
@@ -189,6 +189,11 @@ namespace Lannoto.Store.Foundation.Providers.Common.LifespanRecovery
         private void InitLifespanDb()
         {
             Tracer.Info("Initializing lifespan", this);
+
+            if (File.Exists(lifespanLocalPath))
+            {
+                File.Delete(lifespanLocalPath);
+            }
 
             using (var lifespanDb = new LifespanDatabase(lifespanLocalPath))
             {
