@@ -87,7 +87,7 @@ namespace Lannoto.UI.Service.Interface.Dto
 
             set
             {
-                if (!UseManagementServerConnection)
+                if (!UseManagementServerConnection && !deserializing)
                 {
                     HypervisorSsoAddress = value;
                 }
@@ -169,7 +169,7 @@ namespace Lannoto.UI.Service.Interface.Dto
 
             set
             {
-                if (!UseManagementServerConnection)
+                if (!UseManagementServerConnection && !deserializing)
                 {
                     HypervisorPassword = value;
                 }
@@ -294,6 +294,20 @@ namespace Lannoto.UI.Service.Interface.Dto
             License = new LicenseDetailsBrief();
             HypervisorPorts = new List<int>();
             ManagementServerPorts = new List<int>();
+        }
+
+        private bool deserializing;
+
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            deserializing = true;
+        }
+
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext context)
+        {
+            deserializing = false;
         }
     }
 }
