@@ -1204,6 +1204,11 @@ namespace Lannoto.Providers.VssRepo.Repositories
             // Child rows are removed before the parent row. The lists come from the grouped Get,
             // so they hold ids that have already had repeats removed.
             var snapshot = this.Get(snapshotRequestId);
+            if (snapshot == null)
+            {
+                return;
+            }
+
             if (snapshot.JobIds != null && snapshot.JobIds.Count > 0)
             {
                 RemoveJobs(snapshotRequestId, snapshot.JobIds);
