@@ -58,11 +58,14 @@ namespace Lannoto.Providers.FileLevelRestore.AsyncOperations
                 catch (Exception ex)
                 {
                     this.Logger.Trace(MethodBase.GetCurrentMethod().Name, "An exception occured while asyncronously listing the files in: " + this.path, ex);
-                    // On failure the flags are set without the lock; Results stay empty and
+                    // On failure the flags are set under the lock; Results stay empty and
                     // ErrorMessage carries the exception.
-                    this.IsComplete = true;
-                    this.ErrorMessage = new ErrorMessage();
-                    this.ErrorMessage.BuildFromException(DateTime.Now, ex);
+                    lock (this.StatusLock)
+                    {
+                        this.ErrorMessage = new ErrorMessage();
+                        this.ErrorMessage.BuildFromException(DateTime.Now, ex);
+                        this.IsComplete = true;
+                    }
                 }
             };
 
