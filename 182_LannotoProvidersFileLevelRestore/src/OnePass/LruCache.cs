@@ -48,6 +48,14 @@ namespace Lannoto.Providers.FileLevelRestore.OnePass
 
             set
             {
+                LinkedListNode<LruCacheItem<TK, TV>> existingNode;
+
+                if (this.cacheMap.TryGetValue(key, out existingNode))
+                {
+                    this.lruList.Remove(existingNode);
+                    this.cacheMap.Remove(key);
+                }
+
                 // One entry, the least recent, is evicted when full, so Count never exceeds
                 // capacity after a set.
                 if (this.cacheMap.Count >= this.capacity)
@@ -59,8 +67,8 @@ namespace Lannoto.Providers.FileLevelRestore.OnePass
 
                 var nodetoAdd = new LinkedListNode<LruCacheItem<TK, TV>>(new LruCacheItem<TK, TV>(key, value));
                 this.lruList.AddLast(nodetoAdd);
-                // Add throws ArgumentException if the key is already cached, after an eviction may
-                // already have run.
+                // Any earlier entry for the key was removed above, so Add never finds it already
+                // cached.
                 this.cacheMap.Add(key, nodetoAdd);
             }
         }
