@@ -684,7 +684,7 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks {
                 }
                 result = operation;
             }
-            return result.Progress();
+            return result == null ? null : result.Progress();
         }
         /// <summary>
         /// Aborts the operation if it is unfinished, disposes it, and only then clears the flag.
@@ -699,6 +699,9 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks {
                     return;
                 }
                 result = operation;
+                if (result == null) {
+                    return;
+                }
                 operation = null;
             }
             // The operation field is already nulled under the lock, so Skip or Dispose cannot
@@ -765,14 +768,22 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks {
             operation = new ExtractRulesetOperation(logger, partitions, ruleset, dest);
             // A UNC destination is registered with the backup location pool, using the given
             // credentials, before the operation runs. The credential and location ids are fresh
-            // GUIDs on every call. A null dest throws here, after the flag is already set.
-            if (dest.StartsWith(@"\\")) {
-                IBackupLocationPoolManager poolManager = providerFactory.BackupLocationPoolManager;
-                NetworkBackupLocation backup = new NetworkBackupLocation();
-                backup.ID = Guid.NewGuid().ToString();
-                backup.Credential = new NetworkCredential(Guid.NewGuid().ToString(), username, password, domain);
-                backup.UncPath = dest;
-                poolManager.PrepareBackupLocation(backup);
+            // GUIDs on every call. A null dest throws here, and the flag is then cleared.
+            try {
+                if (dest.StartsWith(@"\\")) {
+                    IBackupLocationPoolManager poolManager = providerFactory.BackupLocationPoolManager;
+                    NetworkBackupLocation backup = new NetworkBackupLocation();
+                    backup.ID = Guid.NewGuid().ToString();
+                    backup.Credential = new NetworkCredential(Guid.NewGuid().ToString(), username, password, domain);
+                    backup.UncPath = dest;
+                    poolManager.PrepareBackupLocation(backup);
+                }
+            } catch {
+                lock (this.operationLock) {
+                    operation = null;
+                    operationRunning = false;
+                }
+                throw;
             }
             operation.Run();
             Log("Leaving", System.Reflection.MethodInfo.GetCurrentMethod().Name);
@@ -856,7 +867,7 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks {
             Log("Entered", System.Reflection.MethodInfo.GetCurrentMethod().Name);
 
             lock (this.operationLock) {
-                if (this.operationRunning) {
+                if (this.operationRunning && operation != null) {
                     operation.SkipThis();
                     Log("Leaving with true",
                                 System.Reflection.MethodInfo.GetCurrentMethod().Name);
