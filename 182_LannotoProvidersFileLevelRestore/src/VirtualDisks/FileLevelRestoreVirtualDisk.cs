@@ -468,6 +468,11 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks
             {
                 Tracer.Error($"Could not open disk: {platformFilePath}", ex);
                 //dispose of objects that we own
+                foreach (var ownedStream in streams)
+                {
+                    ownedStream.Dispose();
+                }
+                streams.Clear();
                 if (sessionStarted)
                 {
                     try
@@ -501,6 +506,8 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks
                 {
                     temporaryFolderProvider.Dispose();
                 }
+                _restoreComponentWrapper?.Dispose();
+                _sessionWrapper?.Dispose();
                 throw;
             }
 
