@@ -365,6 +365,21 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks
                 // On failure the session is ended and the temporary folder removed. This happens
                 // even when lockvm is set, because a failed constructor leaves no object to
                 // release them later.
+                foreach (var imageFile in vhdImageFiles)
+                {
+                    imageFile.Dispose();
+                }
+                vhdImageFiles.Clear();
+                foreach (var imageFile in vhdxImageFiles)
+                {
+                    imageFile.Dispose();
+                }
+                vhdxImageFiles.Clear();
+                foreach (Stream stream in streams)
+                {
+                    stream.Dispose();
+                }
+                streams.Clear();
                 flrSessionManager?.EndRestoreSession();
                 temporaryFolderProvider?.Dispose();
                 Log($"Could not open vhd at: {platformFilePath}", System.Reflection.MethodBase.GetCurrentMethod().Name, e);
