@@ -1295,11 +1295,11 @@ namespace Lannoto.Agent
                     //Forge IDatabase instance
                     IDatabase database = GetIDatabaseInstance();
 
-                    // Gets the agent environment and config fields directly, so it receives
-                    // whatever they hold when the charts provider is first created.
+                    // Gets the agent environment and config through their properties, so both are
+                    // created first if they do not exist yet.
                     this.chartsProvider =
                         new ChartsProvider(this, database, this.jobSqliteConnectionObject,
-                            this.summarySqliteConnectionObject, this.agentEnvironmentProvider, this.config,
+                            this.summarySqliteConnectionObject, this.AgentEnvironmentProvider, this.Config,
                             this.DefaultLogger);
                 }
                 return this.chartsProvider;
