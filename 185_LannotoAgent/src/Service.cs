@@ -167,8 +167,8 @@ namespace Lannoto.Agent
                                                           };
 
                 // Logging the failure below and turning rotation back off both depend on this
-                // assignment; if reading the provider throws, the Disable call in the handler
-                // meets a null field.
+                // assignment; if reading the provider throws, the field stays null and the
+                // handler skips the Disable call.
                 this.logRotation = factory.LogRotationProvider;
 
                 this.logRotation.Enable(
@@ -185,7 +185,10 @@ namespace Lannoto.Agent
                 logger.Trace("Start", "Exception while enabling log rotation: " + ex.Message);
                 logger.Trace("Start", ex);
 
-                this.logRotation.Disable();
+                if (this.logRotation != null)
+                {
+                    this.logRotation.Disable();
+                }
             }
 
             try
