@@ -316,7 +316,7 @@ namespace Lannoto.Agent.ServiceImplementation
             {
                 var group = new JobGroup
                 {
-                    ID = string.Format("SCH_{0}", DateTime.Now.ToString("yyyyMMddhhmmss")),
+                    ID = string.Format("SCH_{0}", DateTime.Now.ToString("yyyyMMddHHmmss")),
                     JobList = e.Jobs.ToList()
                 };
 
