@@ -558,8 +558,9 @@ namespace Lannoto.Agent.ServiceImplementation
                                     // standalone and no cluster record is passed. Otherwise every
                                     // host in the list is tied to one Hyper-V cluster under the
                                     // detected cluster name.
-                                    hostsAdded = unitOfWork.Hosts.Create(hostsToAdd, cluster == null, true,
-                                        cluster != null
+                                    bool inCluster = cluster != null && !string.IsNullOrEmpty(cluster.ClusterName) && cluster.Hosts.Any();
+                                    hostsAdded = unitOfWork.Hosts.Create(hostsToAdd, !inCluster, true,
+                                        inCluster
                                             ? new HostClusterDei
                                               {
                                                   ClusterName = cluster.ClusterName,
