@@ -213,7 +213,7 @@ namespace Lannoto.Agent.ServiceImplementation
 
                             var subAgentHost = local.ConnectedToHost;
                             // These are assigned only inside the delegate. If the connection fails
-                            // before the call runs, res stays null and the check below throws.
+                            // before the call runs, res stays null and blank entries are added below.
                             List<RetentionResults> subAgentRetentionResults = null;
                             Dictionary<HostVmBackupLocationIdentifier, long> subAgentSpacesFreed = null;
                             SubAgentServiceReturn res = null;
@@ -248,7 +248,7 @@ namespace Lannoto.Agent.ServiceImplementation
 
                             // A failed sub-agent call still adds a null result and a zero entry,
                             // so the outputs stay aligned with the input parameters.
-                            if (res.ReturnResult == SubAgentServiceReturnResult.Successful)
+                            if (res != null && res.ReturnResult == SubAgentServiceReturnResult.Successful)
                             {
                                 // The sub agent handles one folder per call, so only its first
                                 // result and its first freed-space entry are used.
@@ -300,7 +300,7 @@ namespace Lannoto.Agent.ServiceImplementation
                             // Only a successful whole-folder delete on the sub agent marks
                             // retentionHasRun; partial retention on a sub agent never triggers the
                             // config reset below.
-                            if (res.ReturnResult == SubAgentServiceReturnResult.Successful && currentRetentionParameter.DeleteFolder)
+                            if (res != null && res.ReturnResult == SubAgentServiceReturnResult.Successful && currentRetentionParameter.DeleteFolder)
                             {
                                 //When the folder is deleted the whole  folder is wiped
                                 retentionHasRun = true;
@@ -324,6 +324,7 @@ namespace Lannoto.Agent.ServiceImplementation
 
                         ServerBackupLocation offsiteBackupLocation = (ServerBackupLocation)currentRetentionParameter.BackupLocation;
                         logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Retention will be performed on the ServerBackupLocation at: {0}", offsiteBackupLocation.ServerAddress);
+                        int retentionResultsCountBefore = retentionResults.Count;
                         try
                         {
                             //Get size before
@@ -353,12 +354,12 @@ namespace Lannoto.Agent.ServiceImplementation
                             }
                             else
                             {
-                                this.providerFactory.BackupServerProvider.PerformRetention(
+                                retentionResults.Add(this.providerFactory.BackupServerProvider.PerformRetention(
                                         offsiteBackupLocation,
                                         currentRetentionParameter.Host, //where it the retention will be run
                                         currentRetentionParameter.VirtualMachine,
                                         currentRetentionParameter.VmBackupFolderPath, //where the archive chains are
-                                        currentRetentionParameter.DeleteOlderThan); //Delete stuff older than.
+                                        currentRetentionParameter.DeleteOlderThan)); //Delete stuff older than.
 
                                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Manual retention on the offsite backup server completed");
                                 //Get size after
@@ -396,6 +397,14 @@ namespace Lannoto.Agent.ServiceImplementation
                                 ? "Delete folder call was unsuccessful"
                                 : "Perform Retention call was unsuccessful",
                                 ex);
+                            if (retentionResults.Count == retentionResultsCountBefore)
+                            {
+                                retentionResults.Add(null);
+                            }
+                            if (spacesFreedForRetention == null && !spacesFreed.ContainsKey(hostVmBackupLocationIdentifier))
+                            {
+                                spacesFreed.Add(hostVmBackupLocationIdentifier, 0);
+                            }
                         }
                         #endregion
                     }
@@ -483,7 +492,7 @@ namespace Lannoto.Agent.ServiceImplementation
                     catch (Exception e)
                     {
                         logProvider.Trace(MethodBase.GetCurrentMethod().Name,
-                            string.Format("Could not update DBs for ClusterID: {0} and VmSysId: {1}", currentRetentionParameter.ClusterId, currentRetentionParameter.VirtualMachine.VirtualMachineSystemId), e);
+                            string.Format("Could not update DBs for ClusterID: {0} and VmSysId: {1}", currentRetentionParameter.ClusterId, currentRetentionParameter.VirtualMachine != null ? currentRetentionParameter.VirtualMachine.VirtualMachineSystemId : null), e);
                     }
                 }
 
