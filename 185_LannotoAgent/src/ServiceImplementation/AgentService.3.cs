@@ -112,7 +112,6 @@ namespace Lannoto.Agent.ServiceImplementation
                 using (IConfigContext contextProvider = configProvider.DbContext)
                 using (IConfigUow unitOfWork = contextProvider.CreateUnitOfWork(force:false))
                 {
-                    unitOfWork.SaveChanges();
 
                     // Each machine's settings are upserted one at a time through a single-item id
                     // list, so each machine can receive its own settings object.
@@ -123,6 +122,7 @@ namespace Lannoto.Agent.ServiceImplementation
                                 backupSettings.Key
                             }, backupSettings.Value);
                     }
+                    unitOfWork.SaveChanges();
                 }
                 return Response.Map(AgentServiceReturnResult.Success, null);
             }
@@ -245,6 +245,10 @@ namespace Lannoto.Agent.ServiceImplementation
                                 ClusterId = vmIdentifier.ClusterId,
                                 VirtualMachineSystemId = vmIdentifier.VirtualMachineSystemId
                             }, includeDeleted:false);
+                        if (vm == null)
+                        {
+                            continue;
+                        }
 
                         // A flag is written for every location of the machine's primary pool, with
                         // the primary marker set to true and the given resetRequired value. A
