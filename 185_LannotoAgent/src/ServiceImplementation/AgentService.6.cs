@@ -379,6 +379,12 @@ namespace Lannoto.Agent.ServiceImplementation
             upToDate = true;
             try
             {
+                if (!VerifySessionToken(sessionToken))
+                {
+                    return Response.Map(AgentServiceReturnResult.ERROR_AUTHENTICATION,
+                            new Exception("ALTERR_AGENTSERVICE_072"));
+                }
+
                 var subAgentVersion = string.Empty;
 
                 SubAgentServiceConnectionDetails connectionDetails = new SubAgentServiceConnectionDetails
@@ -446,6 +452,12 @@ namespace Lannoto.Agent.ServiceImplementation
             var subAgentAuthenticated = false;
             try
             {
+                if (!VerifySessionToken(sessionToken))
+                {
+                    return Response.Map(AgentServiceReturnResult.ERROR_AUTHENTICATION,
+                            new Exception("ALTERR_AGENTSERVICE_073"));
+                }
+
                 SubAgentServiceConnectionDetails connectionDetails = new SubAgentServiceConnectionDetails
                 {
                     ServerAddress = host.HostAddress,
