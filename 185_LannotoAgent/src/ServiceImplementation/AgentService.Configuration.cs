@@ -137,7 +137,7 @@ namespace Lannoto.Agent.ServiceImplementation
                             {
                                 // Only the first match is reported. If nothing matches, the out
                                 // value stays the empty string set at the top of the method.
-                                sandboxRestoreSettingId = sandboxRestoreSetting.ID;
+                                sandboxRestoreSettingId = restoreSetting.ID;
                                 break;
                             }
                         }
