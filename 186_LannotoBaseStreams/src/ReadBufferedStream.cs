@@ -44,7 +44,7 @@ namespace Lannoto.Base.Streams
           newpos = this.position + offset;
           break;
         case SeekOrigin.End:
-          newpos = this.Length - offset;
+          newpos = this.Length + offset;
           break;
         default:
           throw new ArgumentException("Invalid origin " + origin.ToString(), paramName: nameof(origin));
