@@ -317,7 +317,7 @@ namespace Lannoto.Base.Streams
                 try
                 {
                     //Open Disk
-                    CheckError(OpenDisk(path, vhdx, readOnly, ref disk, true));
+                    CheckError(OpenDisk(path, vhdx, readOnly, ref disk, full));
                     //MountDelay
                     Thread.Sleep(this.mountDelay); // Give time for device to mount
                 }
