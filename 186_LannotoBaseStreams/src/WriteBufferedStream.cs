@@ -43,7 +43,7 @@ namespace Lannoto.Base.Streams
           newpos = this.position + offset;
           break;
         case SeekOrigin.End:
-          newpos = this.Length - offset;
+          newpos = this.Length + offset;
           break;
         default:
           throw new ArgumentException("Invalid origin " + origin.ToString(), paramName: nameof(origin));
@@ -207,7 +207,9 @@ namespace Lannoto.Base.Streams
     {
       // Completes synchronously, and the byte count is carried in AsyncState for EndRead.
       var numRead = Read(data: data, offset: offset, count: count);
-      return new AsyncResult(completedSynchronously: true, state: numRead, isWrite: true) { AsyncWaitHandle = new ManualResetEvent(initialState: true) };
+      var result = new AsyncResult(completedSynchronously: true, state: numRead, isWrite: true) { AsyncWaitHandle = new ManualResetEvent(initialState: true) };
+      callback?.Invoke(result);
+      return result;
     }
     public override int EndRead(IAsyncResult asyncResult)
     {
@@ -219,7 +221,9 @@ namespace Lannoto.Base.Streams
     public override IAsyncResult BeginWrite(byte[] data, int offset, int count, AsyncCallback callback, object state)
     {
       Write(data: data, offset: offset, count: count);
-      return new AsyncResult(completedSynchronously: true, isWrite: true) { AsyncWaitHandle = new ManualResetEvent(initialState: true) };
+      var result = new AsyncResult(completedSynchronously: true, state: state, isWrite: true) { AsyncWaitHandle = new ManualResetEvent(initialState: true) };
+      callback?.Invoke(result);
+      return result;
     }
     public override void EndWrite(IAsyncResult asyncResult)
     {
