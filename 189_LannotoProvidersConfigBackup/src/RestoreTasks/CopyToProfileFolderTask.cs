@@ -136,7 +136,7 @@ namespace Lannoto.Providers.Config.Backup.RestoreTasks
 
         /// <summary>
         /// The password rule is strict in both directions: an .enc file without a password cancels
-        /// the restore, and a password given when no .enc file exists also cancels it.
+        /// the restore, and a password given when no protected file has an .enc file also cancels it.
         /// </summary>
         private void DecryptAndProtectFile(IConfigFile file, ConfigRestoreParameters parms, ILogProvider log)
         {
@@ -161,13 +161,26 @@ namespace Lannoto.Providers.Config.Backup.RestoreTasks
             }
             else
             {
-                if (!string.IsNullOrEmpty(parms.AttachConfigRestorePassword))
+                if (!string.IsNullOrEmpty(parms.AttachConfigRestorePassword) && !AnyProtectedBackupExists(parms))
                 {
                     throw new OperationCanceledException("OBS Attach Config Password was provided in the wizard but not needed as no CP files were backed up.");
                 }
 
                 log.Trace(this, MethodInfo.GetCurrentMethod(), "CP backup file " + encryptFilePath + " not found. This is normal if OBS its not registered.");
             }
+        }
+
+        private bool AnyProtectedBackupExists(ConfigRestoreParameters parms)
+        {
+            foreach (var config in parms.SourceFiles)
+            {
+                if (config.Protected && File.Exists(Paths.Combine(parms.NewUnzipFolder, Paths.GetFileName(config.FileName)) + ".enc"))
+                {
+                    return true;
+                }
+            }
+
+            return false;
         }
 
         /// <summary>
