@@ -876,9 +876,9 @@ namespace Lannoto.Services.UserInterface.Worker.Helpers
                     }
                 }
 
-                // Primary items come before offsite ones. Times are then ordered as text built
-                // from hour and minutes without padding, so 10:00 gives "100" and 9:05 gives "95".
-                schedulePreviewDayBrief.SchedulePreviewDayItemBriefs = schedulePreviewDayBrief.SchedulePreviewDayItemBriefs.OrderBy(brief => brief.IsSecondary).ThenBy(brief => brief.Hour.ToString(CultureInfo.InvariantCulture) + brief.Minutes.ToString(CultureInfo.InvariantCulture)).ThenBy(brief => brief.VirtualMachineBrief.VirtualMachineName).ToList();
+                // Primary items come before offsite ones. Times are then ordered by hour and then
+                // by minutes, so 9:05 comes before 10:00.
+                schedulePreviewDayBrief.SchedulePreviewDayItemBriefs = schedulePreviewDayBrief.SchedulePreviewDayItemBriefs.OrderBy(brief => brief.IsSecondary).ThenBy(brief => brief.Hour).ThenBy(brief => brief.Minutes).ThenBy(brief => brief.VirtualMachineBrief.VirtualMachineName).ToList();
             }
 
             return result;
