@@ -33,7 +33,7 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
             // The selected-hosts value doubles as a flag list: an "Include_Old" entry turns on old
             // records and is filtered out of the host lists. Each option name must be present, or
             // First throws.
-            aoqParameters.IncludeOldRecords = optionItems.First(x => x.Name == SelectedHosts).Value.Split(',').Any(s => s == IncludeOldRecordsString);
+            aoqParameters.IncludeOldRecords = optionItems.First(x => x.Name == SelectedHosts).Value?.Split(',').Any(s => s == IncludeOldRecordsString) == true;
             aoqParameters.SSelectedHosts =
                 string.IsNullOrEmpty(optionItems.First(x => x.Name == SelectedHosts).Value)
                     ? new List<string>()
