@@ -144,7 +144,7 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
                 //Job Details Popover
                 string jobDetailsHtml = string.IsNullOrEmpty(jobDetailsText) ? 
                     string.Empty : 
-                    string.Format(JobDetailsTemplate, archivedJob.ID, jobDetailsText, @"Operation Details");
+                    string.Format(JobDetailsTemplate.Replace("data-content='{1}'", "data-content='{3}'"), archivedJob.ID, jobDetailsText, @"Operation Details", WebUtility.HtmlEncode(jobDetailsText));
 
                 // Column order is fixed by the grid on the client. The numbered comments mark cell
                 // positions, and reordering them shifts every cell after that point.
