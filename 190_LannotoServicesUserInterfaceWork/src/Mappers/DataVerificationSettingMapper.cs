@@ -25,8 +25,8 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
                 CorruptionDetected = verificationStatus.CorruptionDetected,
                 ScanPercentage = verificationStatus.ScanPercentage ?? 0,
                 ScanCompleted = verificationStatus.ScanCompleted,
-                ScanStartDate = Utilities.FormatDateTime(verificationStatus.ScanEndDate?.ToLocalTime(), string.Empty, false, true),
-                ScanStartDateFormatted = Utilities.FormatDateTime(verificationStatus.ScanEndDate?.ToLocalTime(), string.Empty, false, false),
+                ScanStartDate = Utilities.FormatDateTime(verificationStatus.ScanStartDate?.ToLocalTime(), string.Empty, false, true),
+                ScanStartDateFormatted = Utilities.FormatDateTime(verificationStatus.ScanStartDate?.ToLocalTime(), string.Empty, false, false),
                 ScanEndDate = Utilities.FormatDateTime(verificationStatus.ScanEndDate?.ToLocalTime(), string.Empty, false, true),
                 ScanEndDateFormatted = Utilities.FormatDateTime(verificationStatus.ScanEndDate?.ToLocalTime(), string.Empty, false, false),
                 ScanInProgress = false,
@@ -36,6 +36,7 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
             
             // VMs are merged by the pair of system id and cluster id. Each one keeps a single
             // entry holding the newest corrupted version.
+            var latestVersionTimes = new Dictionary<object, DateTime>();
             foreach (var virtualMachine in verificationStatus.AffectedVirtualMachines)
             {
                 //If we don't have this VM, add it
@@ -45,6 +46,7 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
 
                 if (vmResult == null)
                 {
+                    latestVersionTimes[Tuple.Create(virtualMachine.VirtualMachineSystemId, virtualMachine.ClusterId)] = virtualMachine.VersionTime;
                     result.AffectedVirtualMachines.Add(new AffectedVirtualMachineBrief()
                     {
                         BackupLocationId = virtualMachine.BackupLocationId,
@@ -59,12 +61,12 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
                 }
                 else
                 {
-                    // The stored text is parsed with the current culture and compared against the
-                    // raw VersionTime, which is not converted to local time. So the outcome
-                    // depends on the culture and the format matching, and on how the value's Kind
-                    // differs from local time.
-                    if (virtualMachine.VersionTime != DateTime.MinValue && (string.IsNullOrEmpty(vmResult.LatestCorruptedVersion) || DateTime.Parse(vmResult.LatestCorruptedVersion) < virtualMachine.VersionTime))
+                    // The newest raw VersionTime seen for this VM is kept and compared against
+                    // the raw VersionTime of the current entry.
+                    var versionKey = Tuple.Create(virtualMachine.VirtualMachineSystemId, virtualMachine.ClusterId);
+                    if (virtualMachine.VersionTime != DateTime.MinValue && latestVersionTimes[versionKey] < virtualMachine.VersionTime)
                     {
+                        latestVersionTimes[versionKey] = virtualMachine.VersionTime;
                         vmResult.LatestCorruptedVersion = Utilities.FormatDateTime(virtualMachine.VersionTime.ToLocalTime(), string.Empty, false, false);
                         vmResult.LatestCorruptedVersionDate = Utilities.FormatDateTime(virtualMachine.VersionTime.ToLocalTime(), string.Empty, false, true);
                     }
