@@ -41,7 +41,7 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
             {
                 id = $"{summaryVirtualMachineBrief.VirtualMachineSystemId}_{summaryVirtualMachineBrief.ClusterId}",
                 parent = string.IsNullOrEmpty(parentId) ? "#" : parentId,
-                text = $"<span class='text-semibold'>{summaryVirtualMachineBrief.VirtualMachineName}</span>",
+                text = $"<span class='text-semibold'>{System.Net.WebUtility.HtmlEncode(summaryVirtualMachineBrief.VirtualMachineName)}</span>",
                 originalText = summaryVirtualMachineBrief.VirtualMachineName,
                 nodeType = (int)NodeType.Vm,
                 platform = platform,
