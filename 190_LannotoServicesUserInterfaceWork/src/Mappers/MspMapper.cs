@@ -38,7 +38,7 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
             if (mspStatus.MspDetails.RequestedEntityDetails != null && mspStatus.MspDetails.RequestedEntityDetails.Id == mspStatus.SelectedEndUserId)
                 selectedUser = mspStatus.MspDetails.RequestedEntityDetails;
             else
-                selectedUser = mspStatus.MspDetails.ChildEntitiesDetails.FirstOrDefault(x => x.Id.Equals(mspStatus.SelectedEndUserId));
+                selectedUser = mspStatus.MspDetails.ChildEntitiesDetails?.FirstOrDefault(x => x.Id.Equals(mspStatus.SelectedEndUserId));
             if (selectedUser == null)
                 return new MspStatusBrief
                 {
@@ -66,7 +66,7 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
                 DisplayName = selectedMspAccount.DisplayName ?? customerName,
                 Id = selectedMspAccount.Id ?? selectedUser.Id,
                 // MSP account name
-                Name = selectedMspAccount.DisplayName ?? customerName,
+                Name = selectedMspAccount.Name ?? customerName,
                 EntityTypeCode = selectedMspAccount.EntityTypeCode ?? selectedUser.EntityTypeCode,
                 CustomerName = customerName,
                 CustomerId = selectedUser.Id,
