@@ -27,7 +27,8 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
 					HostLabel = x.HostLabel,
 					MountedDiskId = x.MountedDiskId,
 					PlatformFilename = x.PlatformFilename,
-					VirtualMachineName = x.VirtualMachineName
+					VirtualMachineName = x.VirtualMachineName,
+					HostId = x.HostID
 				})
 				.ToList() ?? new List<MountedDriveStatusBrief>();
 		}
