@@ -314,7 +314,7 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
 
                 // The consistency note is omitted in one-per-day mode, where each row stands for a
                 // day rather than a single version.
-                if (!oneBackupVersionPerDay && version.ConsistencyType == BackupHistoryConsistencyType.Crash)
+                if (!oneBackupVersionPerDay && version.ConsistencyType == BackupHistoryConsistencyType.Application)
                 {
                     labelBuilder.Append(" - <i class='fa fa-clone'></i> Application-Consistent");
                 }
@@ -501,7 +501,7 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
 
                 labelBuilder.Append(" <span class='text-sm'>" + locationInfo + "</span> ");
 
-                if (!oneBackupVersionPerDay && version.ConsistencyType == BackupHistoryConsistencyType.Crash)
+                if (!oneBackupVersionPerDay && version.ConsistencyType == BackupHistoryConsistencyType.Application)
                 {
                     labelBuilder.Append(" - <i class='fa fa-clone'></i> Application-Consistent");
                 }
