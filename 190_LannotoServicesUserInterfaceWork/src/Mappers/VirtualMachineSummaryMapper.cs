@@ -233,14 +233,14 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
             summary.GfsArchiveMonthly = virtualMachineSummary.BackupSettingsSummary != null ? virtualMachineSummary.BackupSettingsSummary.GfsArchiveMonthly : RetentionPolicies.ArchiveMonthly;
             summary.GfsArchiveYearly = virtualMachineSummary.BackupSettingsSummary != null ? virtualMachineSummary.BackupSettingsSummary.GfsArchiveYearly : RetentionPolicies.ArchiveYearly;
 
-            // CdpEnabled is a nullable bool here. A missing settings summary gives false, but a
-            // present summary with a null flag gives true.
-            summary.CdpEnabled = virtualMachineSummary.BackupSettingsSummary != null && (virtualMachineSummary.BackupSettingsSummary.CdpEnabled ?? true);
-            // This test is true when the settings summary is null or CdpEnabled is exactly false.
-            // A null CdpEnabled therefore counts as enabled and gets a frequency string, which
-            // matches the "?? true" on the line above. MapVmBackupSettings reads a null CdpEnabled
-            // as false instead.
-            summary.CdpVerboseString = virtualMachineSummary.BackupSettingsSummary is not {CdpEnabled: not false}
+            // CdpEnabled is a nullable bool here. A missing settings summary or a present summary
+            // with a null flag gives false.
+            summary.CdpEnabled = virtualMachineSummary.BackupSettingsSummary != null && (virtualMachineSummary.BackupSettingsSummary.CdpEnabled ?? false);
+            // This test is true when the settings summary is null or CdpEnabled is not true.
+            // A null CdpEnabled therefore counts as disabled and gets "Not Set", which
+            // matches the "?? false" on the line above. MapVmBackupSettings also reads a null
+            // CdpEnabled as false.
+            summary.CdpVerboseString = virtualMachineSummary.BackupSettingsSummary is not {CdpEnabled: true}
                                            ? "Not Set"
                                            : Contracts.Mappers.VirtualMachine.VirtualMachineStateMapper.ToCdpVerboseString(virtualMachineSummary.BackupSettingsSummary.CdpFrequency);
 
