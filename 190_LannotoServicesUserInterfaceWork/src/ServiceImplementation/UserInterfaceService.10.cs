@@ -145,7 +145,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
         }
 
         /// <summary>
-        /// Passes the enabled flag to the agent, and on completion returns the literal string
+        /// Passes the enabled flag to the agent, and on success returns the literal string
         /// "true" as the success payload.
         /// </summary>
         public SimpleResponse SetDataVerificationSettings(DataVerificationSettingBrief dataVerificationSettingBrief)
@@ -155,6 +155,10 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                 ServiceReturn callResult = null;
 
                 this.proxy.OpenConnection(Session.Instance.AgentServiceConnectionDetails, serviceProxy => { callResult = serviceProxy.ConfigDataSetDataVerificationSettings(Session.Instance.SessionToken, dataVerificationSettingBrief.DataVerificationSettingEnabled); });
+                if (callResult.ReturnResult != ServiceReturnResult.NoErrors)
+                {
+                    return ResponseMapper.MapFail("ALTERR_USERINTERFACESERVICE_439", callResult.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, "", logProvider, MethodBase.GetCurrentMethod().Name, callResult);
+                }
                 return ResponseMapper.MapSuccess("true");
             }
             catch (Exception ex)
