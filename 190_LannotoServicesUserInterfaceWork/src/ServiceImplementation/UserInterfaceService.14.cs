@@ -76,12 +76,10 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                         var instanceDirParts = directoryPath.Split('\\').Where(x => x.Equals(string.Empty) == false).ToArray();
                         var itemPathParts = getResults.Result[i].Split('\\').Where(x => x.Equals(string.Empty) == false).ToArray();
                         var sb = new StringBuilder(directoryPath);
-                        // Appending starts at the last segment of the requested directory, not
-                        // after it. With directoryPath "C:\Data\" (two parts) and an item
-                        // "C:\Data\Logs", j starts at 1 and appends "Data\" then "Logs\", so the
-                        // result is "C:\Data\Data\Logs\". An empty directoryPath gives a start
-                        // index of -1, and itemPathParts[-1] throws, which the outer catch turns
-                        // into an empty list.
+                        // The requested directory starts with the partition number, which the
+                        // item paths lack. With directoryPath "2\\Users\" (two parts) and an
+                        // item "\Users\Public", j starts at 1 and appends "Public\", so the
+                        // result is "2\\Users\Public\".
                         for (var j = instanceDirParts.Length - 1; j < itemPathParts.Length; j++)
                         {
                             sb.Append(itemPathParts[j]);
@@ -373,11 +371,12 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                                 HostIssue.Handle(host, HostIssueType.UnreachableHost, logProvider, HostIssueFlag.Remove);
                                 hasIssues = true;
                                 break;
-                            // Both issues are recorded here, but unlike the single-reason cases
-                            // hasIssues is not set.
+                            // Both issues are recorded here, and as in the single-reason cases
+                            // hasIssues is set.
                             case FailedHostConnectionReason.AuthenticationErrorAndHostOffline:
                                 HostIssue.Handle(host, HostIssueType.InvalidCredentialsDefined, logProvider, HostIssueFlag.Remove);
                                 HostIssue.Handle(host, HostIssueType.UnreachableHost, logProvider, HostIssueFlag.Remove);
+                                hasIssues = true;
                                 break;
                         }
                         break;
