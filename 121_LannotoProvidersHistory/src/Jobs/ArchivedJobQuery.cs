@@ -140,6 +140,12 @@ namespace Lannoto.Providers.History.Jobs
                 }
             }
 
+            // Newer pages are read oldest first; return them newest first like older pages.
+            if (getNewerItems)
+            {
+                archivedJobList.Reverse();
+            }
+
             // If there max items exceed number of items then assume that all max items
             // were query and get more query must be called.
             moreErrorsAvailable = recordsReturned >= maxItems;
@@ -308,9 +314,9 @@ namespace Lannoto.Providers.History.Jobs
 
             #endregion
 
-            // Descending RowId order together with the limit makes each page hold the highest row
-            // ids that pass the boundary condition.
-            queryBuilder.AddOrderBy(DBSchema.RowId.FullName, Sorting.Descending);
+            // Older pages are sorted newest first and newer pages oldest first, so with the limit
+            // each page holds the row ids nearest the boundary already seen.
+            queryBuilder.AddOrderBy(DBSchema.RowId.FullName, getNewerItems ? Sorting.Ascending : Sorting.Descending);
             queryBuilder.LimitRecords = maxItems;
 
             string query = queryBuilder.BuildQuery(nameof(this.BuildQuery));
