@@ -163,14 +163,10 @@ namespace Lannoto.Providers.History.StorageBilling.Helpers
             FieldType = DataType.Date,
             NotNull = true
          };
-         /// <summary>
-         /// Name and FullName differ for this column, so anything that builds the qualified name
-         /// from Name will not match FullName.
-         /// </summary>
          public static FieldProperty ProtectedDataSize = new FieldProperty
          {
             Name = "ProtectedDataSize",
-            FullName = $"{TableName}.OriginalProtectedDataSizeData",
+            FullName = $"{TableName}.ProtectedDataSize",
             FieldType = DataType.Integer
          };
          public static FieldProperty DedupEnabled = new FieldProperty
