@@ -536,6 +536,8 @@ namespace Lannoto.Apps.QA.Console {
                             // When the call failed, ReturnData is null and the previous progress
                             // is kept.
                             if (getActivityRes.ReturnData != null) progressContainer = getActivityRes.ReturnData;
+                            if (getActivityRes.ReturnResult != ServiceReturnResult.Success)
+                                res = new ServiceReturn(getActivityRes.ReturnResult, new ErrorMessage(), null, null);
                             if (res.ReturnResult == ServiceReturnResult.Success &&
                                 progressContainer.Status != OperationControllerStatus.Pending &&
                                 progressContainer.Status != OperationControllerStatus.Pending && progressContainer.Status == OperationControllerStatus.Processed)
@@ -872,6 +874,8 @@ namespace Lannoto.Apps.QA.Console {
                         else
                         {
                             if (getActivityRes.ReturnData != null) progressContainer = getActivityRes.ReturnData;
+                            if (getActivityRes.ReturnResult != ServiceReturnResult.Success)
+                                res = new ServiceReturn(getActivityRes.ReturnResult, new ErrorMessage(), null, null);
                             if (res.ReturnResult == ServiceReturnResult.Success &&
                                 progressContainer.Status != OperationControllerStatus.Pending &&
                                 progressContainer.Status != OperationControllerStatus.Pending && progressContainer.Status == OperationControllerStatus.Processed)
