@@ -192,7 +192,7 @@ namespace Lannoto.Store.Contracts
         {
             get
             {
-                if (!components.TryGetValue(Component.DedupSet, out string value))
+                if (!components.TryGetValue(Component.DedupSet, out string value) || value == null)
                 {
                     return null;
                 }
@@ -447,7 +447,7 @@ namespace Lannoto.Store.Contracts
                             {
                                 throw new InvalidCastException("Incorrect null value found: " + nullValueString);
                             }
-                            nextPartIndex = nextComponentIndex + 1;
+                            nextPartIndex = nextComponentIndex;
                         }
                         else
                         {
