@@ -132,6 +132,10 @@ namespace Lannoto.ErrorReporter
                                         {
                                             scmd.ExecuteNonQuery();
                                         }
+                                        using (SQLiteCommand scmd = new SQLiteCommand("VACUUM", con))
+                                        {
+                                            scmd.ExecuteNonQuery();
+                                        }
                                     }
                                     using (FileStream compressFile = File.OpenRead(newPath))
                                     {
