@@ -92,7 +92,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                             && sandboxRestoreSettingToCheck.RestoreToUnconfiguredHostAddress == sandboxRestoreSetting.RestoreToUnconfiguredHostAddress
                             && sandboxRestoreSettingToCheck.RestoreToUnconfiguredHostName == sandboxRestoreSetting.RestoreToUnconfiguredHostName)
                         {
-                            sandboxRestoreSettingId = sandboxRestoreSetting.ID;
+                            sandboxRestoreSettingId = sandboxRestoreSettingToCheck.ID;
                             break;
                         }
                     }
