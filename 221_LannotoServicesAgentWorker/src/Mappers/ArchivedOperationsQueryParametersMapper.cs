@@ -29,7 +29,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers {
             queryParameters.IncludeUnspecifiedHostRecords = true;
             // "Include_Old" travels as a pseudo-host inside the selected hosts list, so it is read
             // as a flag here and filtered out of the host lists below.
-            queryParameters.IncludeOldRecords = optionItems.First(x => x.Name == SelectedHosts).Value.Split(',').Any(s => s == IncludeOldRecordsString);
+            queryParameters.IncludeOldRecords = optionItems.First(x => x.Name == SelectedHosts).Value?.Split(',').Any(s => s == IncludeOldRecordsString) == true;
             queryParameters.SSelectedHosts = string.IsNullOrEmpty(optionItems.First(x => x.Name == SelectedHosts).Value)
                 ? new List<String>()
                 : optionItems.First(x => x.Name == SelectedHosts).Value.Split(',').Where(s => s != IncludeOldRecordsString).ToList();
