@@ -121,7 +121,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 detailsText += string.IsNullOrEmpty(translatedErrorText) ? string.Empty : string.Format("<strong>Error:</strong> <br/>{0}", translatedErrorText);
 
                 // No details link is rendered when there is neither a description nor an error.
-                var statusInfoWithDetails = string.IsNullOrEmpty(detailsText) ? string.Empty : string.Format(JobDetailsTemplate, archivedJob.ID, detailsText, "Operation Details");
+                var statusInfoWithDetails = string.IsNullOrEmpty(detailsText) ? string.Empty : string.Format(JobDetailsTemplate.Replace("data-content='{1}'", "data-content='{3}'"), archivedJob.ID, detailsText, "Operation Details", HttpUtility.HtmlEncode(detailsText));
 
                 // Column order here is the grid contract: four id columns, then icon, time, type,
                 // host, VM, duration, outcome, purge label, error and details.
