@@ -14,8 +14,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
         public static BackupLocationVerificationStatusBrief Map
         (BackupLocationVerificationStatus verificationStatus, bool jobFailed)
         {
-            // Both the start and end fields are filled from ScanEndDate, so the two always hold
-            // the same value; a null date is passed on to FormatDateTime as null.
+            // A null date is passed on to FormatDateTime as null.
             var scanResults = new BackupLocationVerificationStatusBrief()
             {
                 CurrentJobId = verificationStatus.CurrentJobId,
@@ -24,8 +23,8 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 ScanPercentage = verificationStatus.ScanPercentage ?? 0,
                 CorruptionDetected = verificationStatus.CorruptionDetected,
                 ScanCompleted = verificationStatus.ScanCompleted,
-                ScanStartDate = Utilities.FormatDateTime(verificationStatus.ScanEndDate?.ToLocalTime()),
-                ScanStartDateFormatted = Utilities.FormatDateTime(verificationStatus.ScanEndDate?.ToLocalTime(), isUtc: false, showFullDateTime: false),
+                ScanStartDate = Utilities.FormatDateTime(verificationStatus.ScanStartDate?.ToLocalTime()),
+                ScanStartDateFormatted = Utilities.FormatDateTime(verificationStatus.ScanStartDate?.ToLocalTime(), isUtc: false, showFullDateTime: false),
                 ScanEndDate = Utilities.FormatDateTime(verificationStatus.ScanEndDate?.ToLocalTime()),
                 ScanEndDateFormatted = Utilities.FormatDateTime(verificationStatus.ScanEndDate?.ToLocalTime(), isUtc: false, showFullDateTime: false),
                 ScanInProgress = false,
@@ -35,6 +34,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
 
             // Source entries can repeat the same VM; they are merged by system id and cluster id
             // so each VM appears once.
+            var latestVersionTimes = new System.Collections.Generic.Dictionary<AffectedVirtualMachineBrief, DateTime>();
             foreach (var virtualMachine in verificationStatus.AffectedVirtualMachines)
             {
                 // Equals is called on the stored values, so a null VirtualMachineSystemId or
@@ -43,7 +43,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                                                         x.ClusterId.Equals(virtualMachine.ClusterId));
                 if (existingScanResultVm == null)
                 {
-                    scanResults.AffectedVirtualMachines.Add(new AffectedVirtualMachineBrief()
+                    existingScanResultVm = new AffectedVirtualMachineBrief()
                     {
                         BackupLocationId = virtualMachine.BackupLocationId,
                         ClusterId = virtualMachine.ClusterId,
@@ -54,11 +54,13 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                         LatestCorruptedVersion = virtualMachine.VersionTime == DateTime.MinValue ? string.Empty
                                                  : Utilities.FormatDateTime(virtualMachine.VersionTime.ToLocalTime(), isUtc: false, showFullDateTime: false),
                         LatestCorruptedVersionDate = Utilities.FormatDateTime(virtualMachine.VersionTime.ToLocalTime(), isUtc: false, showFullDateTime: true)
-                    });
+                    };
+                    scanResults.AffectedVirtualMachines.Add(existingScanResultVm);
+                    latestVersionTimes[existingScanResultVm] = virtualMachine.VersionTime;
                 }
-                else if (virtualMachine.VersionTime != DateTime.MinValue &&
-                         (string.IsNullOrEmpty(existingScanResultVm.LatestCorruptedVersion) || DateTime.Parse(existingScanResultVm.LatestCorruptedVersion) < virtualMachine.VersionTime))
+                else if (virtualMachine.VersionTime != DateTime.MinValue && latestVersionTimes[existingScanResultVm] < virtualMachine.VersionTime)
                 {
+                    latestVersionTimes[existingScanResultVm] = virtualMachine.VersionTime;
                     existingScanResultVm.LatestCorruptedVersion = Utilities.FormatDateTime(virtualMachine.VersionTime.ToLocalTime(), isUtc: false, showFullDateTime: false);
                     existingScanResultVm.LatestCorruptedVersionDate = Utilities.FormatDateTime(virtualMachine.VersionTime.ToLocalTime(), isUtc: false, showFullDateTime: true);
                 }
