@@ -51,7 +51,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
             else
             {
                 selectedEndUser = mspStatus.MspDetails.ChildEntitiesDetails
-                    .FirstOrDefault(x => x.Id.Equals(mspStatus.SelectedEndUserId));
+                    ?.FirstOrDefault(x => x.Id.Equals(mspStatus.SelectedEndUserId));
             }
 
             // A selected id found nowhere gives the same connection-only result as missing
@@ -92,7 +92,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 DisconnectedReason = (int)mspStatus.DisconnectedReason,
                 DisplayName = parentEntity.DisplayName ?? customerName,
                 Id = parentEntity.Id ?? selectedEndUser.Id,
-                Name = parentEntity.DisplayName ?? customerName,
+                Name = parentEntity.Name ?? customerName,
                 EntityTypeCode = parentEntity.EntityTypeCode ?? selectedEndUser.EntityTypeCode,
                 CustomerName = customerName,
                 CustomerId = selectedEndUser.Id,
