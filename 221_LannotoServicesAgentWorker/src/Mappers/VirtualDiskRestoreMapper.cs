@@ -33,13 +33,13 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 HostLabel = x.HostLabel,
                 MountedDiskId = x.MountedDiskId,
                 PlatformFilename = x.PlatformFilename,
-                VirtualMachineName = x.VirtualMachineName
+                VirtualMachineName = x.VirtualMachineName,
+                HostId = x.HostID
             }).ToList();
         }
 
         /// <summary>
         /// A null input gives an empty list. DriveLetters is passed through as-is and may be null.
-        /// Unlike ToBrief, this also sets HostID.
         /// </summary>
         public static List<MountedDriveStatus> FromBrief(List<MountedDriveStatusBrief> mountedDriveStatusBriefs)
         {
