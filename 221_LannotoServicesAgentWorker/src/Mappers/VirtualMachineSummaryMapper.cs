@@ -86,8 +86,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
       backupSettingsBrief.CmcConfigurationTemplateVersionGuid = virtualMachineSummary.BackupSettingsSummary.CmcConfigurationTemplateVersionGuid;
       backupSettingsBrief.LastAttemptedTemplateAssignmentDate = Utilities.FormatDateTime(virtualMachineSummary.BackupSettingsSummary.LastAttemptedTemplateAssignmentDate);
       backupSettingsBrief.DataVerificationEnabled = virtualMachineSummary.BackupSettingsSummary.DataVerificationEnabled;
-      // A missing CDP flag counts as disabled here. The brief built by MapVirtualMachine treats a
-      // missing flag as enabled.
+      // A missing CDP flag counts as disabled here, as in the brief built by MapVirtualMachine.
       backupSettingsBrief.CdpEnabled = virtualMachineSummary.BackupSettingsSummary.CdpEnabled.GetValueOrDefault();
       backupSettingsBrief.CdpFrequency = virtualMachineSummary.BackupSettingsSummary.CdpFrequency;
       backupSettingsBrief.CdpAppConsistency = virtualMachineSummary.BackupSettingsSummary.CdpAppConsistency;
@@ -220,13 +219,12 @@ namespace Lannoto.Services.Agent.Worker.Mappers
       summaryVirtualMachineBrief.GfsArchiveWeekly = virtualMachineSummary.BackupSettingsSummary != null ? virtualMachineSummary.BackupSettingsSummary.GfsArchiveWeekly : RetentionPolicies.ArchiveWeekly;
       summaryVirtualMachineBrief.GfsArchiveMonthly = virtualMachineSummary.BackupSettingsSummary != null ? virtualMachineSummary.BackupSettingsSummary.GfsArchiveMonthly : RetentionPolicies.ArchiveMonthly;
       summaryVirtualMachineBrief.GfsArchiveYearly = virtualMachineSummary.BackupSettingsSummary != null ? virtualMachineSummary.BackupSettingsSummary.GfsArchiveYearly : RetentionPolicies.ArchiveYearly;
-      // A stored null CDP flag counts as enabled here. Only missing settings or an explicit false
-      // disable it.
-      summaryVirtualMachineBrief.CdpEnabled = virtualMachineSummary.BackupSettingsSummary != null && virtualMachineSummary.BackupSettingsSummary.CdpEnabled.GetValueOrDefault(true);
+      // Missing settings or a stored null CDP flag count as disabled, as in the backup settings brief.
+      summaryVirtualMachineBrief.CdpEnabled = virtualMachineSummary.BackupSettingsSummary != null && virtualMachineSummary.BackupSettingsSummary.CdpEnabled.GetValueOrDefault();
       string verboseString;
       // This uses the same test as CdpEnabled above, so the text is "Not Set" exactly when
       // CdpEnabled is false.
-      if (virtualMachineSummary.BackupSettingsSummary == null || !virtualMachineSummary.BackupSettingsSummary.CdpEnabled.GetValueOrDefault(true))
+      if (virtualMachineSummary.BackupSettingsSummary == null || !virtualMachineSummary.BackupSettingsSummary.CdpEnabled.GetValueOrDefault())
         verboseString = "Not Set";
       else
         verboseString = VirtualMachineStateMapper.ToCdpVerboseString(virtualMachineSummary.BackupSettingsSummary.CdpFrequency);
