@@ -319,6 +319,10 @@ namespace Lannoto.SubAgent.ServiceImplementation
                 // The service runs as one shared instance, so every caller shares this field. Each
                 // Initialize call replaces it with a new provider for the given database, and all
                 // later Exchange calls from any client go to the provider created last.
+                if (ExchangeRestoreProvider != null)
+                {
+                    ExchangeRestoreProvider.Dispose();
+                }
                 ExchangeRestoreProvider = new Providers.Exchange.ExchangeRestoreProvider(Providers.Exchange.ExchangeRestoreProvider.EXEPATH);
 
                 // The provider is assigned before Initialize runs. If Initialize throws, the field
