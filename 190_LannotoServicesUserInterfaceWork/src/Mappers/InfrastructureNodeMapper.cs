@@ -20,8 +20,8 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
                 id = summary.Id,
                 parent = string.IsNullOrEmpty(summary.ParentId) ? "#" : summary.ParentId,
                 text = summary.NodeType == NodeType.vCenter
-                    ? $"vCenter ({summary.Label})"
-                    : summary.Label,
+                    ? $"vCenter ({System.Net.WebUtility.HtmlEncode(summary.Label)})"
+                    : System.Net.WebUtility.HtmlEncode(summary.Label),
                 originalText = summary.Label,
                 nodeType = (int)summary.NodeType,
                 platform = (int)summary.Platform,
