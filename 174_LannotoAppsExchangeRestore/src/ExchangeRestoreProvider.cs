@@ -1040,8 +1040,8 @@ namespace Lannoto.Apps.ExchangeRestore
                 {
                     lock (cachelock)
                     {
-                        // Nodes whose parent is not cached are dropped. Each node is also added to
-                        // cacheDict exactly once, because duplicate ids would throw on Add.
+                        // Nodes whose parent is not cached are dropped. A node already cached, from
+                        // an earlier request for the same folder, is not added again.
                         if (cacheDict.ContainsKey(node.ItemID.ParentId))
                         {
                             var parent = cacheDict[node.ItemID.ParentId];
@@ -1050,8 +1050,11 @@ namespace Lannoto.Apps.ExchangeRestore
                             if (parent.children == null)
                                 parent.children = new List<CacheTreeNode>();
 
-                            parent.children.Add(cached);
-                            cacheDict.Add(node.ItemID.Id, cached);
+                            if (!cacheDict.ContainsKey(node.ItemID.Id))
+                            {
+                                parent.children.Add(cached);
+                                cacheDict.Add(node.ItemID.Id, cached);
+                            }
 
                             // The root's parent is the root itself. So this branch covers children
                             // of the root and children of root-level folders, and both go to the
@@ -1160,8 +1163,20 @@ namespace Lannoto.Apps.ExchangeRestore
                 // completion or the PulseAll in Reset ends the wait.
                 RequestTreeSubNodes(nodeID, exchangeSessionToken);
 
+                // RequestTreeSubNodes returns without a request when there is no root, so no reply
+                // would end the wait.
+                bool rootgone;
+                lock (rootlock)
+                    rootgone = root == null;
+
                 lock (subfolderlock)
                 {
+                    if (rootgone)
+                    {
+                        subfolderloading = false;
+                        return null;
+                    }
+
                     while (subfolderloading && !subfoldercanceled)
                         Monitor.Wait(subfolderlock);
                     if (subfoldercanceled)
