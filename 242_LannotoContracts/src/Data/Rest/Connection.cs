@@ -440,6 +440,13 @@ namespace Lannoto.Contracts.Data.Rest
             this.SecurityChallengeCredentials = new SecurityChallengeCredentials();
         }
 
+        [OnDeserializing]
+        private void SetDefaultsOnDeserializing(StreamingContext context)
+        {
+            BackupLocationRetentionPolicyInDays = DefaultRetentionDays;
+            OffsiteLocationRetentionPolicyInDays = DefaultSecondaryRetentionDays;
+        }
+
         [DataMember]
         public int BackupLocationRetentionPolicyInDays { get; set; }
 
