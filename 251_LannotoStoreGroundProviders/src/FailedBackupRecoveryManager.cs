@@ -67,7 +67,7 @@ namespace Lannoto.Store.Ground.Providers
             using (var failedMappingDatabase = new MappingDatabase(failedVersionMappingDatabasePath))
             {
                 failedMappingDatabase.Open();
-                foreach (var sourceFile in failedMappingDatabase.GetSourceFiles())
+                foreach (var sourceFile in failedMappingDatabase.GetSourceFiles().ToList())
                 {
                     // Only the blocks this failed version used first are unlinked, so blocks first
                     // written by earlier versions stay linked.
@@ -93,7 +93,7 @@ namespace Lannoto.Store.Ground.Providers
                 Tracer.Info("Removing blocks from last successful mapping from lifespan", this);
                 
                 // Remove all blocks from the last successful mapping from lifespan, so we're starting fresh
-                foreach (var sourceFile in lastSuccessfulMapping.GetSourceFiles())
+                foreach (var sourceFile in lastSuccessfulMapping.GetSourceFiles().ToList())
                 {
                     var blockInfoSources = lastSuccessfulMapping.ReadAllNonBlank(sourceFile.Id);
                     this.lifespanManager.RemoveBlocksFromLifespan(blockInfoSources, cancellationToken);
