@@ -191,10 +191,18 @@ namespace Lannoto.Store.Foundation.Contracts
                             Tracer.Info("Fetching interim to: " + interimPath);
                             var site = new FileSite { FileInfo = new FileMetadata(FileCategory.InterimMetadataProvider, interimMetaPayload) };
 
-                            using (FileStream fs = new FileStream(interimPath, FileMode.Create, FileAccess.Write, FileShare.None))
+                            try
                             {
-                                store.FetchFile(fs, site, cancellationToken);
-                                fs.Close();
+                                using (FileStream fs = new FileStream(interimPath, FileMode.Create, FileAccess.Write, FileShare.None))
+                                {
+                                    store.FetchFile(fs, site, cancellationToken);
+                                    fs.Close();
+                                }
+                            }
+                            catch
+                            {
+                                File.Delete(interimPath);
+                                throw;
                             }
                         }
 
