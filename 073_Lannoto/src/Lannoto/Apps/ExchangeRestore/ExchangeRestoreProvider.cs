@@ -1059,9 +1059,12 @@ namespace Lannoto.Apps.ExchangeRestore
                                 parent.children = new List<ExchangeRestoreProvider.CacheTreeNode>();
                             }
 
-                            parent.children.Add(child);
+                            if (!cacheDict.ContainsKey(n.ItemID.Id))
+                            {
+                                parent.children.Add(child);
 
-                            cacheDict.Add(n.ItemID.Id, child);
+                                cacheDict.Add(n.ItemID.Id, child);
+                            }
 
                             // Nodes two levels below the root are streamed to the tree buffer.
                             // Deeper nodes only answer an outstanding GetSubfolders request.
@@ -1161,8 +1164,20 @@ namespace Lannoto.Apps.ExchangeRestore
                 // still seen.
                 RequestTreeSubNodes(nodeID, exchangeSessionToken);
 
+                // Without a root the request returns without asking, so no reply would end the
+                // wait.
+                bool rootgone;
+                lock (rootlock)
+                    rootgone = root == null;
+
                 lock (subfolderlock)
                 {
+                    if (rootgone)
+                    {
+                        subfolderloading = false;
+                        return null;
+                    }
+
                     // This wait has no timeout. It ends only when the last expected node arrives
                     // or a Reset cancels it.
                     while (subfolderloading && !subfoldercanceled)
