@@ -804,8 +804,11 @@ namespace Lannoto.Extensions.ExchangeRestoreService
                             cnode.node = node;
                             if (parent.children == null)
                                 parent.children = new List<CacheTreeNode>();
-                            parent.children.Add(cnode);
-                            cacheDict.Add(node.ItemID.Id, cnode);
+                            if (!cacheDict.ContainsKey(node.ItemID.Id))
+                            {
+                                parent.children.Add(cnode);
+                                cacheDict.Add(node.ItemID.Id, cnode);
+                            }
 
                             if (parent.parent.node.ItemID.Id == root.ItemID.Id)
                                 lock (pqlock)
