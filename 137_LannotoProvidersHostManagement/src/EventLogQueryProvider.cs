@@ -58,13 +58,17 @@ namespace Lannoto.Providers.HostManagement
 
             for (var eventRecord = reader.ReadEvent(); eventRecord != null; eventRecord = reader.ReadEvent())
             {
-                // The XPath match is checked again in code to find which filter matched; if two or
-                // more filters match one record, SingleOrDefault throws.
-                var matchedFilter = MatchFiltersToEventRecord(constraints.EventFilters, eventRecord).SingleOrDefault();
-                if (matchedFilter == null)
+                // The XPath match is checked again in code to find which filters matched; a record
+                // counts once for each distinct grouping among its matching filters.
+                var matchedGroupings = MatchFiltersToEventRecord(constraints.EventFilters, eventRecord).Select(f => f.Grouping).Distinct().ToList();
+                if (matchedGroupings.Count == 0)
+                {
+                    eventRecord.Dispose();
                     continue;
+                }
 
-                hitCounts[matchedFilter.Grouping]++;
+                foreach (var grouping in matchedGroupings)
+                    hitCounts[grouping]++;
                 yield return eventRecord;
             }
         }
