@@ -237,7 +237,18 @@ namespace Lannoto.Extensions.VmwareGuestHelper
                     }
 
                     Log("FileEventHandler", "Invoking requested method");
-                    Respond((byte[])method.Invoke(MiniProviderFactory.RequestHandler(logger, folderPath), new object[0])!);
+                    byte[] response;
+                    try
+                    {
+                        response = (byte[])method.Invoke(MiniProviderFactory.RequestHandler(logger, folderPath), new object[0])!;
+                    }
+                    catch (Exception ex)
+                    {
+                        Log("FileEventHandler", "Requested method threw an exception", ex);
+                        Respond("ERROR\nREQUESTED METHOD FAILED");
+                        return;
+                    }
+                    Respond(response);
                     Log("FileEventHandler", "Finished executing requested method");
                 }
             }
