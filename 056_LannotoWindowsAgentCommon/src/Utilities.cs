@@ -279,13 +279,12 @@ namespace Lannoto.WindowsAgent.Common
 				{
 					string[] ipSplited = ipAddress.Split(':');
 					var sbMask = new StringBuilder();
-					// Every group but the last is XOR-ed with a key built from its index, so two
-					// equal groups in different positions mask differently. The last group is left
-					// as it is.
+					// Every group but the last is replaced with asterisks of the same length. The
+					// last group is left as it is.
 					for (int i = 0; i < ipSplited.Length - 1; i++)
 					{
 						string quartet = ipSplited[i];
-						sbMask.Append(XorCrypt(quartet, string.Format("{0}fl0w3r", i)) + ":");
+						sbMask.Append(new string('*', quartet.Length) + ":");
 					}
 					ret = $@"{sbMask}{ipSplited[ipSplited.Length - 1]}";
 				}
@@ -295,10 +294,12 @@ namespace Lannoto.WindowsAgent.Common
 					var splittedIP = parts[0].Split('.');
 					if (splittedIP.Length == 4)
 					{
-						// Only the first two octets are XOR-ed; the last two and the port stay
+						// Only the first two octets are hidden; the last two and the port stay
 						// readable. A non-numeric octet makes uint.Parse throw, and the method
 						// then returns "***".
-						ret = $@"{XorCrypt(uint.Parse(splittedIP[0]), 0x123)}.{XorCrypt(uint.Parse(splittedIP[1]), 0xEFFE)}.{splittedIP[2]}.{splittedIP[3]} : {parts[1]}";
+						uint.Parse(splittedIP[0]);
+						uint.Parse(splittedIP[1]);
+						ret = $@"***.***.{splittedIP[2]}.{splittedIP[3]} : {parts[1]}";
 					}
 					else
 					{
@@ -313,7 +314,9 @@ namespace Lannoto.WindowsAgent.Common
 					var splittedIP = ipAddress.Split('.');
 					if (splittedIP.Length == 4)
 					{
-						ret = $@"{XorCrypt(uint.Parse(splittedIP[0]), 0x123)}.{XorCrypt(uint.Parse(splittedIP[1]), 0xEFFE)}.{splittedIP[2]}.{splittedIP[3]}";
+						uint.Parse(splittedIP[0]);
+						uint.Parse(splittedIP[1]);
+						ret = $@"***.***.{splittedIP[2]}.{splittedIP[3]}";
 					}
 					else
 					{
