@@ -210,14 +210,21 @@ namespace Lannoto.WindowsAgent.Providers.Controller
                 var record = reader.ReadEvent();
                 while (record != null)
                 {
-                    // SingleOrDefault throws if a record matches more than one filter, so filters must
-                    // not overlap. A record that matches none is skipped and not counted.
-                    var filter = MatchFiltersToEventRecord(constraints.EventFilters, record).SingleOrDefault();
-                    if (filter != null)
+                    // A record counts once for each distinct grouping among its matching filters. A
+                    // record that matches none is skipped, not counted and disposed.
+                    var groupings = MatchFiltersToEventRecord(constraints.EventFilters, record).Select(f => f.Grouping).Distinct().ToList();
+                    if (groupings.Count != 0)
                     {
                         // Safe only because GetLogEvents seeded a key for every grouping.
-                        ++hitCounts[filter.Grouping];
+                        foreach (var grouping in groupings)
+                        {
+                            ++hitCounts[grouping];
+                        }
                         yield return record;
+                    }
+                    else
+                    {
+                        record.Dispose();
                     }
 
                     record = reader.ReadEvent();
