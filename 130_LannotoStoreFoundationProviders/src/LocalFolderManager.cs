@@ -358,7 +358,7 @@ namespace Lannoto.Store.Foundation.Providers
 				}
 				else
 				{
-					Tracer.Info("FileSite, backup location checksum : " + BitConverter.ToString(lifespanFileSite.BackupLocationFileChecksum), this);
+					Tracer.Info("FileSite, backup location checksum : " + (lifespanFileSite.BackupLocationFileChecksum == null ? "null" : BitConverter.ToString(lifespanFileSite.BackupLocationFileChecksum)), this);
 				}
 
 				DownloadLifespan(lifespanFileSite, previousBackupVersion, updateLifespan, cdpBackupType, currentBackupVersion, cancellationToken);
