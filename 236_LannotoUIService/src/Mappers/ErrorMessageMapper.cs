@@ -226,9 +226,9 @@ namespace Lannoto.UI.Service.Mappers
 
             if (appendCode)
             {
-                // The text is concatenated into the format string, so braces in already-formatted
-                // text or in the unformatted resource make this Format throw.
-                errorText = string.Format(errorText + " ({0})", errorCode);
+                // The code is appended as plain text, so any brace left in the text is kept as it
+                // is.
+                errorText = $"{errorText} ({errorCode})";
             }
 
             return errorText;
