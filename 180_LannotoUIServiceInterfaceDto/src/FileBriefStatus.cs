@@ -9,8 +9,11 @@ namespace Lannoto.UI.Service.Interface.Dto
 	[DataContract]
 	public enum FileBriefStatus {
 
+        [EnumMember]
         Successful,
+        [EnumMember]
         Skipped,
+        [EnumMember]
         Error
     }
 
