@@ -8,8 +8,11 @@ namespace Lannoto.Contracts.Dto
     [DataContract]
     public enum FileBriefStatus
     {
+        [EnumMember]
         Successful,
+        [EnumMember]
         Skipped,
+        [EnumMember]
         Error
     }
 }
