@@ -71,10 +71,7 @@ namespace Lannoto.Contracts.Dto
         [DataMember]
         public string BackupLocationTypeLabel { get; set; }
 
-        /// <summary>
-        /// BackupLocationPoolId has no [DataMember], so it is never serialized and a receiver
-        /// always sees null.
-        /// </summary>
+        [DataMember]
         public string BackupLocationPoolId { get; set; }
 
         /// <summary>
