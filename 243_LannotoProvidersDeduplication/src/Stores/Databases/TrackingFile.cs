@@ -248,7 +248,8 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 
 		public IEnumerable<int> GetAllFreeSpaceIDs()
 		{
-			return ReadAll().Where(x => x.Category == Categories.FreeSpaceDb).Select(x => ((IdPayload) x.Payload).Id);
+			lock (this)
+				return ReadAll().Where(x => x.Category == Categories.FreeSpaceDb).Select(x => ((IdPayload) x.Payload).Id).ToList();
 		}
 
 		public void TrackNewLifetimeDb(string customerId, string clusterId, string vmId, TimeSpan? lockTimeout = null)
