@@ -199,14 +199,14 @@ namespace WelleRix.Sdk.Baas.Api
                             accountsFreeSpaceAlerts.Add(currentState);
                         }
                         else if ((currentStatePercent <= 10 && (lastState == null || lastStatePercent > 10)) || //Reporting less than 10%
-                                 (alertBrief.FreeDriveSpace < 5368709120L && (lastState == null || lastState.FreeDriveSpace > 5368709120L))) //Reporting less than 5GB
+                                 (currentStatePercent > 5 && alertBrief.FreeDriveSpace < 5368709120L && (lastState == null || lastState.FreeDriveSpace > 5368709120L))) //Reporting less than 5GB
                         {
                             currentState.AlertState = AlertState.Warn;
                             accountsFreeSpaceAlerts.Add(currentState);
                         }
                         else if (lastState != null &&
                                  ((currentStatePercent > 10 && lastStatePercent <= 10) || //Reporting more than 10%
-                                  (alertBrief.FreeDriveSpace > 5368709120L && lastState.FreeDriveSpace < 5368709120L))) //Reporting more than 5GB
+                                  (currentStatePercent > 5 && alertBrief.FreeDriveSpace > 5368709120L && lastState.FreeDriveSpace < 5368709120L))) //Reporting more than 5GB
                         {
                             currentState.AlertState = AlertState.Ok;
                             accountsFreeSpaceAlerts.Add(currentState);
