@@ -124,9 +124,7 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
           throw new Lannoto.Contracts.Deduplication.DedupException(Lannoto.Contracts.Deduplication.DedupException.Codes.E47_MISSING_ENCRYTPION_HEADER);
         }
 
-        // A single Read may return fewer bytes than asked on some streams, which is reported as a
-        // read failure.
-        block.PlaintextLength = this.stream.Read(block.Payload, 0, block.Payload.Length);
+        block.PlaintextLength = this.stream.ReadFull(block.Payload, 0, block.Payload.Length);
         if (block.PlaintextLength != block.Payload.Length)
         {
           throw new Lannoto.Contracts.Deduplication.DedupException(Lannoto.Contracts.Deduplication.DedupException.Codes.E48_MDF_RESTORE_BLOCK_OFFSET_READ_FAILURE);
