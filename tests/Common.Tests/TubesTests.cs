@@ -44,6 +44,27 @@ namespace Common.Tests
             }
         }
 
+        /// <summary>A stream that, like a network stream, gives at most 1000 bytes a read.</summary>
+        private sealed class ShortReadStream : MemoryStream
+        {
+            public ShortReadStream(byte[] data) : base(data, false) { }
+
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, System.Math.Min(count, 1000));
+        }
+
+        [Fact]
+        public void ExpressChannelRestoresFromAStreamThatGivesShortReads()
+        {
+            byte[] data = SampleData();
+            var stored = new MemoryStream();
+            ChannelExpress.Compress(new MemoryStream(data), stored, 1, "backup", CompressionAlgorithm.None, null, null, false, true);
+
+            var restored = new MemoryStream();
+            ChannelExpress.Decompress(new ShortReadStream(stored.ToArray()), restored, 1, "backup", CompressionAlgorithm.None, null, null, false, true);
+
+            Assert.Equal(data, restored.ToArray());
+        }
+
         [Fact]
         public void CorruptedStoredDataFailsItsChecksum()
         {

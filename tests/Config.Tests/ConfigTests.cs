@@ -224,6 +224,30 @@ namespace Config.Tests
         }
     }
 
+    /// <summary>The history provider's audit trail (121): entries written since a query began are paged in.</summary>
+    public class AuditTrailTests
+    {
+        [Fact]
+        public void NewerEntriesArePagedInWithoutGaps()
+        {
+            var details = new ConnectionStringDetails { DataSource = Path.Combine(Temp.NewFolder(), "Audit.dat") };
+            var audit = new Lannoto.Providers.History.Audit.AuditEntryProvider(new SqliteProvider(DefaultSources.Main), details);
+            audit.End();
+            audit.Insert(new Lannoto.Contracts.Data.Audit.AuditEntry { AuditId = "a1", MethodName = "Login" });
+            var query = audit.BeginQuery();
+            Assert.Single(audit.GetNext(query, out _));
+            foreach (var id in new[] { "a2", "a3", "a4" })
+            {
+                audit.Insert(new Lannoto.Contracts.Data.Audit.AuditEntry { AuditId = id, MethodName = "Login" });
+            }
+
+            var firstPage = audit.GetNew(query, out _, 2);
+            var secondPage = audit.GetNew(query, out _, 2);
+
+            Assert.Equal(new[] { "a3", "a2", "a4" }, firstPage.Concat(secondPage).Select(e => e.AuditId).ToArray());
+        }
+    }
+
     /// <summary>The activity cache (271) and the processor (151) that keeps the managing agent's copy of it.</summary>
     public class ActivityTests
     {

@@ -75,5 +75,26 @@ namespace HostProviders.Tests
             Assert.Equal(LzfuTests.HelloRtf, Encoding.ASCII.GetString(rtf));
             Assert.Contains(task.ExtendedProperty, p => p.ExtendedFieldURI.PropertyTag == "3615" && (string)p.Item == "true");
         }
+
+        [Fact]
+        public void RestoredTaskKeepsItsNumberedRecurrenceRange()
+        {
+            var task = new TaskType
+            {
+                ItemClass = "IPM.Task",
+                Subject = "Weekly report",
+                Recurrence = new TaskRecurrenceType
+                {
+                    Item = new WeeklyRecurrencePatternType { Interval = 1, DaysOfWeek = "Monday" },
+                    Item1 = new NumberedRecurrenceRangeType { StartDate = new DateTime(2024, 4, 1), NumberOfOccurrences = 5 }
+                }
+            };
+
+            var item = new XmlItemParser(new XmlCreator().CreateXml(task, null)).GetItem();
+
+            var range = Assert.IsType<NumberedRecurrenceRangeType>(Assert.IsType<TaskType>(item).Recurrence.Item1);
+            Assert.Equal(5, range.NumberOfOccurrences);
+            Assert.Equal(new DateTime(2024, 4, 1), range.StartDate);
+        }
     }
 }

@@ -2,11 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Text;
 using Lannoto.Common.Utils.Serialization;
 using Lannoto.Obs.SharedContracts.Service.Data.Responses;
 using Lannoto.Providers.Deduplication.Operations;
 using Lannoto.Providers.Deduplication.Utils;
+using Lannoto.Providers.OptionSupport;
 using Lannoto.Vmb.SharedContracts.Data.BackupData;
 using Xunit;
 using CommonCompression = Lannoto.Common.Compression.CompressionAlgorithm;
@@ -124,6 +126,17 @@ namespace OffsiteServer.Tests
                 var type = invocation.Method.ReturnType;
                 invocation.ReturnValue = value ?? (type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null);
             }
+        }
+
+        [Fact]
+        public void AnEndSessionTimeoutSetForReplicationIsKeptWhenTheOptionsAreSavedAndRead()
+        {
+            var serializer = new DataContractSerializer(typeof(ReplicationControllerOptions));
+            var stream = new MemoryStream();
+            serializer.WriteObject(stream, new ReplicationControllerOptions { EndSessionTimeout = TimeSpan.FromMinutes(90) });
+            stream.Position = 0;
+
+            Assert.Equal(TimeSpan.FromMinutes(90), ((ReplicationControllerOptions)serializer.ReadObject(stream)).EndSessionTimeout);
         }
     }
 }

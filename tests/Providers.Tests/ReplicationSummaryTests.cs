@@ -85,5 +85,14 @@ namespace Providers.Tests
             Assert.False(provider.InsertOperationDetailsAOS(job, "acme", "account-1", null, HostOperatingSystemType.WindowsServer2019, false));
             Assert.Empty(provider.GetVirtualMachineReplicationSummary());
         }
+
+        [Fact]
+        public void TheHostOperatingSystemTypeIsReadBackAsStored()
+        {
+            var provider = NewProvider();
+            provider.InsertOperationDetailsAOS(Job(BaseResult.Success), "acme", "account-1", null, HostOperatingSystemType.WindowsServer2019, false);
+
+            Assert.Equal(HostOperatingSystemType.WindowsServer2019, Assert.Single(provider.GetReplicationInfrastructureSummary()).HostOperatingSystemType);
+        }
     }
 }

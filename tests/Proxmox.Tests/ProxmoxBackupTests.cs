@@ -112,6 +112,24 @@ namespace Proxmox.Tests
         }
 
         [Fact]
+        public void BackupAfterTheDiskGrewReadsTheWholeGrownDisk()
+        {
+            using var host = new StandInHost();
+            var first = BackUp(host, null);
+            using (var disk = new FileStream(host.DiskOf(100, 0), FileMode.Append))
+            {
+                disk.Write(Enumerable.Repeat((byte)5, 65536).ToArray(), 0, 65536);
+            }
+            string conf = Path.Combine(host.Folder, "fs/etc/pve/qemu-server/100.conf");
+            File.WriteAllText(conf, File.ReadAllText(conf).Replace("size=1048576", "size=1114112"));
+            byte[] grown = File.ReadAllBytes(host.DiskOf(100, 0));
+
+            var second = BackUp(host, first);
+
+            Assert.Equal(grown, second.Disk);
+        }
+
+        [Fact]
         public void HostManagedByAnotherInstallationRefusesTheBackup()
         {
             using var host = new StandInHost();

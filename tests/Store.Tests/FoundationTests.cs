@@ -4,10 +4,12 @@ using System.Linq;
 using Lannoto.Common.DataTransfer.Core;
 using Lannoto.Store.Contracts;
 using Lannoto.Store.Contracts.Blocks;
+using Lannoto.Store.Contracts.Locations;
 using Lannoto.Store.Databases;
 using Lannoto.Store.Foundation.Contracts;
 using Lannoto.Store.Foundation.Contracts.FileDetails;
 using Lannoto.Store.Foundation.Contracts.FilePayloads;
+using Lannoto.Store.Foundation.Contracts.IO;
 using Lannoto.Store.Foundation.Providers;
 using Lannoto.Store.Foundation.Providers.Common.Paths;
 using Xunit;
@@ -69,6 +71,27 @@ namespace Store.Tests
             var paths = new RealmFolderPathProvider(realm, UncompressedFilenameProvider.Instance);
             Assert.Equal(PathHelpers.Combine(realm, "M", "E", PathHelpers.GetEntityName(vm), "Lifespan.altdb"),
                 paths.GetFilePath(new FileMetadata(FileCategory.Lifespan, new EntityPayload(vm))));
+        }
+
+        [Fact]
+        public void UploadEmptyFileWithOverwriteCreatesAFileThatIsNotThereYet()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            var manager = new FolderBackupLocationManager(new PlainStreams(), new DriveBackupLocation { Path = folder }, folder);
+
+            manager.UploadEmptyFile("appendix.bin", 4096, true);
+
+            Assert.Equal(4096, new FileInfo(Path.Combine(folder, "appendix.bin")).Length);
+            Directory.Delete(folder, true);
+        }
+
+        private class PlainStreams : ISmartStreamFactory
+        {
+            public Stream SmartCreateSafeFileStream(string path, FileMode fileMode, FileAccess fileAccess, FileShare fileShare, object caller = null, string memberName = null) =>
+                new FileStream(path, fileMode, fileAccess, fileShare);
+
+            public Stream SmartCreateFileStream(string path, FileMode fileMode, FileAccess fileAccess, FileShare fileShare, FileOptions fileOptions, long expandIncrement, long expandMargin, object caller = null, string memberName = null) =>
+                new FileStream(path, fileMode, fileAccess, fileShare);
         }
     }
 }

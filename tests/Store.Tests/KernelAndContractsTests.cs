@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization;
 using System.Threading;
 using Lannoto.Common.Core;
 using Lannoto.Store.Bus;
 using Lannoto.Store.Contracts;
+using Lannoto.Store.Contracts.Intervals;
 using Lannoto.Store.Kernel;
 using Xunit;
 
@@ -49,6 +51,48 @@ namespace Store.Tests
             Assert.Equal("ClusterId=c\\\\2;CustomerId=cust;EntityType=VirtualMachine;MachineId=m\\;1\\=x", encoded);
             Assert.Equal(id, EntityIdentifier.DecodeFromProperties<VirtualMachineIdentifier>(encoded));
             Assert.NotEqual(id, new VirtualMachineIdentifier("m;1=x", "c\\2", "other"));
+        }
+
+        [Fact]
+        public void PartitionWithANullDedupSetDecodesTheComponentsAfterIt()
+        {
+            var partition = new Partition { CustomerId = "cust" };
+            partition.AddOrReplaceComponent(Partition.Component.DedupSet, (string)null);
+
+            var decoded = Partition.Decode(partition.Encode());
+
+            Assert.Null(decoded.DedupSet);
+            Assert.Equal("cust", decoded.CustomerId);
+        }
+
+        [Fact]
+        public void IntervalSetEnumerationEndsAtTheLastUInt32()
+        {
+            var set = new UInt32IntervalSet(new UInt32ClosedInterval(uint.MaxValue - 1, uint.MaxValue));
+            var seen = new List<uint>();
+            using (var enumerator = set.GetMutableEnumerator())
+            {
+                while (seen.Count < 3 && enumerator.MoveNext())
+                {
+                    seen.Add(enumerator.Current);
+                }
+            }
+
+            Assert.Equal(new[] { uint.MaxValue - 1, uint.MaxValue }, seen);
+        }
+
+        [Fact]
+        public void ClosedIntervalRoundTripsThroughTheDataContractSerializer()
+        {
+            var serializer = new DataContractSerializer(typeof(UInt32ClosedInterval));
+            var stream = new MemoryStream();
+            serializer.WriteObject(stream, new UInt32ClosedInterval(5, 10));
+            stream.Position = 0;
+
+            var read = (UInt32ClosedInterval)serializer.ReadObject(stream);
+
+            Assert.Equal(5u, read.Left);
+            Assert.Equal(10u, read.Right);
         }
 
         [Fact]
