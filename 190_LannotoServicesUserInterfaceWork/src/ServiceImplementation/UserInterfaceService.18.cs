@@ -167,11 +167,11 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                         (existingHosts.Count == 0 ||
                          existingHosts.Values.All(_ => _.Address != hostBrief.HostAddress)))
                     {
-                        // A successful connection whose failure reason is anything other than
-                        // AddingDirectHostToMsServer is still reported as a failure here. Reasons
-                        // without a case leave the message empty.
+                        // A successful connection that still carries a failure reason is
+                        // reported as a failure here. Reasons without a case leave the message
+                        // empty.
                         if (hostConnectionResponse.FailedHostConnectionReason !=
-                            FailedHostConnectionReason.AddingDirectHostToMsServer)
+                            FailedHostConnectionReason.None)
                         {
                             string message = "";
                             switch (hostConnectionResponse.FailedHostConnectionReason)
