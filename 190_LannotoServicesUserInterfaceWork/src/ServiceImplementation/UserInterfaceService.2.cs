@@ -72,7 +72,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                                 // summarised under this pool as an offsite member.
                                 if (virtualMachine.OffsiteLocationPoolSummaries == null || !virtualMachine.OffsiteLocationPoolSummaries.Any(x => x.OffsiteLocationPoolId == backupLocationPoolBrief.Id))
                                 {
-                                    if (!virtualMachine.MarkedForUnassignment && !virtualMachine.MarkedForDeletion && !createVms.Any(x => x.VirtualMachineId == virtualMachine.VirtualMachineId))
+                                    if (!virtualMachine.MarkedForUnassignment && !virtualMachine.MarkedForDeletion && !createVms.Any(x => x.Name == virtualMachine.Name && x.HostId == virtualMachine.HostId))
                                     {
                                         //create virtual machine
                                         virtualMachine.VirtualMachineId = Guid.NewGuid().ToString();
@@ -94,7 +94,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                                 }
                             }
                             
-                            if (createVms.All(x => x.VirtualMachineId != virtualMachine.VirtualMachineId) && virtualMachine.MarkedForPrimaryUnassignment && !backupLocationPoolBriefs.Any(x => x.Id == backupLocationPoolBrief.Id) && unassignPrimaryIds.All(x => x != virtualMachine.VirtualMachineId))
+                            if (createVms.All(x => x.VirtualMachineId != virtualMachine.VirtualMachineId) && virtualMachine.MarkedForPrimaryUnassignment && backupLocationPoolBrief.IsPrimary && unassignPrimaryIds.All(x => x != virtualMachine.VirtualMachineId))
                             {
                                 unassignPrimaryIds.Add(virtualMachine.VirtualMachineId);
                             }
@@ -194,8 +194,8 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                     }
                     else
                     {
-                        // credResult is set only when the credential call itself fails. It is the
-                        // signal read after the connection closes.
+                        // credResult is set only when the credential call itself fails. It is read,
+                        // with the check flag, after the connection closes.
                         credResult = credRetObj;
                         return;
                     }
@@ -247,11 +247,10 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                     }
                 }, null, ServiceTimeoutType.Long, allowWhenNotActivated: false);
 
-                // This branch handles only a failed credential call, since credResult stays null
-                // otherwise.
-                if (credResult != null)
+                // This branch handles a failed credential call or a host that failed the check.
+                if (credResult != null || !credentialChecksSuccessful)
                 {
-                    if (credResult.ReturnResult != LannotoServiceResults.SUCCESS || !credentialChecksSuccessful)
+                    if (credResult?.ReturnResult != LannotoServiceResults.SUCCESS || !credentialChecksSuccessful)
                     {
                         logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Upsert Failed because the Security check failed");
                         return ResponseMapper.MapFail("ALTERR_USERINTERFACESERVICE_532", LannotoServiceResults.SECURITY_FAILURE, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, string.Empty, logProvider, MethodBase.GetCurrentMethod().Name);
