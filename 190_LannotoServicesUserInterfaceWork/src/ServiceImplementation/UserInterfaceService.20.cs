@@ -167,6 +167,12 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                     }
                 }
 
+                if (existsResult != null && existsResult.ReturnResult != ServiceReturnResult.Success)
+                {
+                    return ResponseMapper.MapFail("ALTERR_USERINTERFACESERVICE_049", existsResult.ReturnResult,
+                        ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, null, logProvider: logProvider, method: MethodBase.GetCurrentMethod().Name, serviceReturn: existsResult);
+                }
+
                 if (clusterError)
                 {
                     return ResponseMapper.MapFail("ALTERR_USERINTERFACESERVICE_049", clusterResult.ReturnResult,
