@@ -349,12 +349,9 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
               var hasDiskSeed = batch.Value.Any(b =>
               b.ChainStorage.ChainStorageLocations.Any(cl => cl.BaseFileSeeding != null));
 
-              if (!hasDiskSeed)
-                continue;
-
               // The staging root is wiped and recreated only once per call, and only when some
               // batch has a seed. Batches with no seed never touch the disk.
-              if (!seedFolderCreated)
+              if (hasDiskSeed && !seedFolderCreated)
               {
                 if (seedFolder.Exists)
                   seedFolder.Delete(true);
@@ -368,10 +365,11 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
               var seedSubFolderForBatch = Path.Combine(seedFolder.FullName, batch.Key.ToString());
               var seedSubFolderInfoForBatch = new DirectoryInfo(seedSubFolderForBatch);
 
-              if (seedSubFolderInfoForBatch.Exists)
+              if (hasDiskSeed && seedSubFolderInfoForBatch.Exists)
                 seedSubFolderInfoForBatch.Delete(true);
 
-              seedSubFolderInfoForBatch.Create();
+              if (hasDiskSeed)
+                seedSubFolderInfoForBatch.Create();
 
               foreach (var b in batch.Value)
               {
@@ -445,6 +443,10 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 
                 if (hasErrors)
                   break;
+              }
+
+              if (hasErrors)
+                break;
 
                 var clusterVmIdentifier = batch.Value.Select(s => s.ClusterVmIdentifier).ToList();
 
@@ -467,24 +469,21 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                     Session.Reset();
                 } while (instructionResult.ReturnResult == ServiceReturnResult.HigherVersion);
 
-                // A failure other than UserInterfaceError sets oneOrMoreRequestsFailed and stops
-                // sending this batch. A UserInterfaceError sets hasErrors and moves on to the next
-                // instruction in the batch, and the outer check then stops after the batch ends.
+                // A failure other than UserInterfaceError sets oneOrMoreRequestsFailed and moves
+                // on to the next batch. A UserInterfaceError sets hasErrors, and the check below
+                // then stops the remaining batches.
                 if (instructionResult.ReturnResult == ServiceReturnResult.Success)
                   continue;
 
-                //if one request failed then just set the flag to refelect that and break out
+                //if one request failed then just set the flag to refelect that and move on to the next batch
                 if (instructionResult.ReturnResult != ServiceReturnResult.UserInterfaceError)
                 {
                   oneOrMoreRequestsFailed = true;
-                  break;
+                  continue;
                 }
 
                 //if it was a user interface error then set the flag and final result will denote the issue raised
                 hasErrors = true;
-
-                //but we still want to move on and submit the remaining instructions
-              }
 
               if (hasErrors)
                 break;
