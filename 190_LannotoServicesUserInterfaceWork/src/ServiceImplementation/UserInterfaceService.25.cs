@@ -121,7 +121,15 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 
                     summaryResult = serviceProxy.GetVirtualMachinesReplicationInformation(Session.Instance.SessionToken);
                     infrastructureResult = serviceProxy.GetInfrastructureSummary(Session.Instance.SessionToken);
+                    if (infrastructureResult.ReturnResult == ServiceReturnResult.Success)
+                    {
+                        summaryInfrastructure = ((ServiceReturn<List<InfrastructureSummary>>)infrastructureResult).ReturnData ?? summaryInfrastructure;
+                    }
                     vmAdvanvedSettignsResult = serviceProxy.GetVirtualMachinesBackupAdvancedSettings(Session.Instance.SessionToken);
+                    if (vmAdvanvedSettignsResult.ReturnResult == ServiceReturnResult.Success)
+                    {
+                        vmBackupAdvancedSettings = ((ServiceReturn<List<VirtualMachine>>)vmAdvanvedSettignsResult).ReturnData ?? vmBackupAdvancedSettings;
+                    }
                     hostsDetailResult = serviceProxy.GetHosts(Session.Instance.SessionToken, string.Empty, HostStatus.Active, true, true);
                 });
 
@@ -202,7 +210,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                             InfrastructureSummary host = new InfrastructureSummary
                             {
                                 Id = orphan.HostId,
-                                ClusterId = orphan.ClusterId,
+                                ClusterId = cluster.ID,
                                 HostId = orphan.HostId,
                                 Configured = true,
                                 Label = orphan.HostLabel,
