@@ -97,9 +97,9 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                         jobWithParametersDictionaryEntry.Value.PreloadedConfig = null;
 
                         resetParameterList.Add(new ResetParametersMapper().Map(parameterBrief, jobWithParametersDictionaryEntry.Value, retryJobWithParametersDictionaryEntry.Value));
-                        // The retry job is added even when it is null, so jobList can hold null
-                        // entries that are then sent to AddJobList.
-                        jobList.Add(retryJobWithParametersDictionaryEntry.Value);
+                        // The retry job is added back, or the reset job when there is none, so
+                        // jobList holds no null entries.
+                        jobList.Add(retryJobWithParametersDictionaryEntry.Value ?? jobWithParametersDictionaryEntry.Value);
                         // Entries leave the session as soon as they are mapped, before the agent
                         // call. If a later call fails, they are gone from the session and a repeat
                         // call skips these jobs.
