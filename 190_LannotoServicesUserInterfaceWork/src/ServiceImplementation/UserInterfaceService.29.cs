@@ -83,6 +83,19 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                 // response below is returned.
                 if (resetFlagsResult.ReturnResult == ServiceReturnResult.Success)
                 {
+                    resetFlagList = resetFlagsResult.ReturnData ?? resetFlagList;
+                    if (configuredPrimaryLocationsResult.ReturnResult == ServiceReturnResult.Success)
+                    {
+                        configuredPrimaryLocationPools = configuredPrimaryLocationsResult.ReturnData ?? configuredPrimaryLocationPools;
+                    }
+                    if (configuredOffsiteLocationsResult.ReturnResult == ServiceReturnResult.Success)
+                    {
+                        configuredOffsiteLocationPools = configuredOffsiteLocationsResult.ReturnData ?? configuredOffsiteLocationPools;
+                    }
+                    if (currentSummaryResult.ReturnResult == ServiceReturnResult.Success)
+                    {
+                        currentSummaryView = currentSummaryResult.ReturnData ?? currentSummaryView;
+                    }
 
                     // Only pools that are both scanned and enabled are examined.
                     var configuredPoolBriefList = backupLocationPoolBriefs.Where(x => x.Scanned && x.Enabled ).ToList();
@@ -91,10 +104,10 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                     {
                         foreach (var virtualMachine in backupLocationPool.VirtualMachines)
                         {
-                            // The two checks are independent. Some activity must have a parent
-                            // progress id, and some activity's group id must equal this machine's
+                            // Both checks apply to the same activity. It must have a parent
+                            // progress id, and its group id must equal this machine's
                             // system id.
-                            if (activityResult.ReturnData != null && activityResult.ReturnData.Any(x => !string.IsNullOrEmpty(x.ParentProgressId)) && activityResult.ReturnData.Any(x => virtualMachine.VirtualMachineSystemId.Equals(x.GroupId)))
+                            if (activityResult.ReturnData != null && activityResult.ReturnData.Any(x => !string.IsNullOrEmpty(x.ParentProgressId) && virtualMachine.VirtualMachineSystemId.Equals(x.GroupId)))
                             {
                                 // Deduplicated by Id. The same machine can appear in several
                                 // pools.
@@ -122,8 +135,8 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 
                                 // This branch runs only when the primary pool id is missing or
                                 // differs from this pool, and at least one offsite summary entry
-                                // is null.
-                                if (LocationPoolChanged && !virtualMachine.OffsiteLocationPoolSummaries.All(poolSummary => poolSummary != null))
+                                // is present.
+                                if (LocationPoolChanged && !virtualMachine.OffsiteLocationPoolSummaries.All(poolSummary => poolSummary == null))
                                 {
                                     //get all of this system's reset flags (that are out of date|have not already granted permission to reset)
                                     var relatedResetFlags = resetFlagList.Where(flag => !flag.ResetPermissionGranted && flag.VirtualMachineSystemId == virtualMachine.VirtualMachineSystemId).ToList();
@@ -301,6 +314,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 
                 if (vmsResult.ReturnResult == ServiceReturnResult.Success)
                 {
+                    summaryList = vmsResult.ReturnData ?? summaryList;
                     foreach (var virtualMachineSummary in summaryList)
                     {
                         // A host is added only the first time its ParentHostId is seen. Later
