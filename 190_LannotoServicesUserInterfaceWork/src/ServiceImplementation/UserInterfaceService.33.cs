@@ -997,7 +997,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                             continue;
                         }
 
-                        var currentJob = jobs.FirstOrDefault(x => x?.ID == verification.Status.CurrentJobId && verification.Status.LocationInfo == x.BackupLocationId && x.OperationResult.DentryInfo.VerificationType == location.VerificationType);
+                        var currentJob = jobs.FirstOrDefault(x => x != null && x.ID == verification.Status.CurrentJobId && verification.Status.LocationInfo == x.BackupLocationId && x.OperationResult.DentryInfo.VerificationType == location.VerificationType);
                         var maintenanceBrief = Mappers.MaintenanceMapper.ProtobufMap(
                             verification.Status,
                             verification.Status.VerificationStatusType(),
@@ -1031,7 +1031,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                     // verification type. This keeps a job from another location with the same id
                     // from being picked.
                     var archivedJob = jobs.FirstOrDefault(x =>
-                        (x?.ID == lastVerification?.PreviousJobId || x?.ID == lastVerification?.CurrentJobId) &&
+                        x != null && (x.ID == lastVerification?.PreviousJobId || x.ID == lastVerification?.CurrentJobId) &&
                         x.BackupLocationId == lastVerification.LocationInfo && x.OperationResult.DentryInfo.VerificationType== lastVerification.VerificationType);
                     var brief = Mappers.MaintenanceMapper.ProtobufMap(
                         lastVerification,
@@ -1227,7 +1227,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                 }
             }
 
-            return DataVerificationStatusType.Success;
+            return jobResult == Contracts.Data.Jobs.JobResult.Failure ? DataVerificationStatusType.Failure : DataVerificationStatusType.Success;
         }
 
         /// <summary>
