@@ -206,8 +206,8 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                 }
 
                 // The timestamp arrives as a JSON string and is deserialised into a DateTime here.
-                // A malformed value throws inside the wrapper and ends in FatalError. The returned
-                // exchangeSessionToken is not kept by this method.
+                // A malformed value throws inside the wrapper and ends in FatalError. On success the
+                // returned exchangeSessionToken is kept in the session for later calls.
                 initializeStreamResult =
                     serviceProxy.ExchangeItemLevelRestoreInitializeStreamV7(Session.Instance.SessionToken,
                         Session.Instance.FlrConnectedToHost, exchangeStreamBrief.SerializedBackupVersionExtraInfo,
@@ -215,6 +215,11 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                         JsonConvert.DeserializeObject<DateTime>(exchangeStreamBrief.UtcTimestamp),
                         exchangeStreamBrief.EdbLocation, exchangeStreamBrief.Encrypted, exchangeStreamBrief.Password,
                         exchangeStreamBrief.HostType == HostType.HyperV, backupLocationBrief.MapBackupLocation(), clusterId, out exchangeSessionToken);
+
+                if (initializeStreamResult != null && initializeStreamResult.ReturnResult == ServiceReturnResult.Success)
+                {
+                    Session.Instance.ExchangeSessionToken = exchangeSessionToken;
+                }
             });
 
             return initializeStreamResult == null
@@ -506,8 +511,8 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 
             // Only the id is rewritten. The path keeps the raw DirectoryFullPath, so callers must
             // use path, not id, to call the agent again. If the agent call failed and gave no
-            // list, retirveddirectories is null and Select throws here.
-            directories = retirveddirectories.Select(info => new TreeviewNode()
+            // list, retirveddirectories is null and directories is returned as null.
+            directories = retirveddirectories?.Select(info => new TreeviewNode()
             {
                 id = rgx.Replace(info.DirectoryFullPath, "XXALTAROXX").Replace(" ", "XXSPACEXX"),
                 type = "folder",
@@ -533,6 +538,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
             ClientMethodInvokeWrapper(serviceProxy =>
             {
                 Host host = hostBrief == null ? null : HostMapper.MapHost(hostBrief);
+                hostResult = new ServiceReturn((ReturnResult)ServiceReturnResult.Success);
 
                 if (hostResult.ReturnResult == ServiceReturnResult.Success)
                 {
@@ -553,7 +559,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
             drives = connectedDrives;
 
             // If there is any error in host retreival or drive listing
-            return (drivesError || hostError) ? new ServiceReturn((ReturnResult)ServiceReturnResult.FatalError, drivesResult == null ? null : drivesResult.ReturnMessage) :
+            return (drivesError || hostError || drivesResult == null) ? new ServiceReturn((ReturnResult)ServiceReturnResult.FatalError, drivesResult == null ? null : drivesResult.ReturnMessage) :
                 new ServiceReturn((ReturnResult)ServiceReturnResult.Success, (ReturnMessage)drivesResult.ReturnMessage);
         }
 
