@@ -45,12 +45,11 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                 {
                     foreach (var store in dataStore.Value)
                     {
-                        // The map is keyed by host id alone, so this pair check only skips an
-                        // exact repeat. A second, different store for the same host id still
-                        // reaches Add, which throws ArgumentException on the duplicate key.
-                        if (!datastores.Any(x => x.Key == dataStore.Key.ID && x.Value == store))
+                        // The map is keyed by store, with the host id as the value, so every
+                        // distinct store of a host is listed once.
+                        if (!datastores.ContainsKey(store))
                         {
-                            datastores.Add(dataStore.Key.ID, store);
+                            datastores.Add(store, dataStore.Key.ID);
                         }
                     }
                 }
@@ -176,9 +175,9 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                 throw new ArgumentNullException(nameof(instructions));
             }
 
-            // This callback runs once per host proxy. The same instruction list is reset and
-            // re-evaluated for each one, so an instruction can flip back to Configured when a
-            // later host is checked.
+            // This callback runs once per host proxy. An instruction already matched by an
+            // earlier host's summary is only re-evaluated by a host whose summary also holds it.
+            var matchedInstructions = new HashSet<InstructionBrief>();
             this.SeekMultipleHosts(SeekOptions.None, null, serviceProxy =>
             {
                 var result = ((IAgentVirtualMachineSummary)serviceProxy).GetVirtualMachineSummary(Session.Instance.SessionToken, clusterVmIdentifiers, out IEnumerable<VirtualMachineSummary> enumerableSummary);
@@ -191,15 +190,28 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                 {
                     foreach (var instruction in instructions)
                     {
-                        // Every instruction starts as Configured for this host, and the checks
-                        // below can only clear it.
-                        instruction.Configured = true;
-                        var isBackup = instruction.Action == HealthCheckActionType.Backup;
-
                         var virtualMachineSystemId = instruction.VirtualMachineSystemId;
                         // An instruction matches a summary only on both ClusterId and
-                        // VirtualMachineSystemId. With no match, the VM counts as not backed up.
+                        // VirtualMachineSystemId. With no match here or on an earlier host, the
+                        // VM counts as not backed up.
                         var summaryVm = vmsInHostSummary.FirstOrDefault(x => x.ClusterId == instruction.ClusterId && x.VirtualMachineSystemId == virtualMachineSystemId);
+
+                        if (summaryVm == null)
+                        {
+                            if (matchedInstructions.Contains(instruction))
+                            {
+                                continue;
+                            }
+                        }
+                        else
+                        {
+                            matchedInstructions.Add(instruction);
+                        }
+
+                        // Every instruction evaluated here starts as Configured for this host,
+                        // and the checks below can only clear it.
+                        instruction.Configured = true;
+                        var isBackup = instruction.Action == HealthCheckActionType.Backup;
 
                         if (summaryVm == null)
                         {
