@@ -111,7 +111,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                 // ServiceGeneralError. Example: configured Attention plus unconfigured Success
                 // gives Success.
                 return new ServiceReturn<List<VirtualMachineRestoreDetailsBrief>>(virtualMachineRestoreDetailsBrief,
-                    configuredResult?.ReturnResult == null ? (ServiceReturnResult)Enum.Parse(typeof(ServiceReturnResult), unconfiguredResult.ReturnResult.ToString()) :(
+                    configuredResult?.ReturnResult == null ? (unconfiguredResult?.ReturnResult == null ? ServiceReturnResult.UnknownError : (ServiceReturnResult)Enum.Parse(typeof(ServiceReturnResult), unconfiguredResult.ReturnResult.ToString())) :(
                     unconfiguredResult?.ReturnResult == null ? (ServiceReturnResult)Enum.Parse(typeof(ServiceReturnResult), configuredResult.ReturnResult.ToString()) :
                     (!configuredResult.ReturnResult.HasValue || !unconfiguredResult.ReturnResult.HasValue) ? ServiceReturnResult.UnknownError :
                     (((ServiceReturnResult)configuredResult.ReturnResult == ServiceReturnResult.Success ||
@@ -196,9 +196,13 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                         IEnumerable<string> sandboxRestoreSettingsId, backupScheduleIds;
                         result = serviceProxy.ConfigCreateSandboxRestoreSettings(Session.Instance.SessionToken, mappedSanboxRestoreSettings, out sandboxRestoreSettingsId, out backupScheduleIds);
                     }
+                    else if (existsResult.ReturnResult != ServiceReturnResult.Success)
+                    {
+                        result = existsResult;
+                    }
                 });
 
-                return new ServiceResult((ServiceReturnResult)Enum.Parse(typeof(ServiceReturnResult), result.ReturnResult.ToString()));
+                return new ServiceResult(result == null ? ServiceReturnResult.ServiceGeneralError : (ServiceReturnResult)Enum.Parse(typeof(ServiceReturnResult), result.ReturnResult.ToString()));
             });
         }
 
@@ -224,9 +228,13 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                             result = serviceProxy.ConfigUpdateSandboxRestoreSettings(Session.Instance.SessionToken, new List<SandboxRestoreSetting>() { SandboxRestoreSettingMapper.Map(sandboxRestoreSettingBrief) }, out updatedSandboxRestoreSetting);
                         }
                     }
+                    else
+                    {
+                        result = existsResult;
+                    }
                 });
 
-                return new ServiceResult((ServiceReturnResult)Enum.Parse(typeof(ServiceReturnResult), result.ReturnResult.ToString()));
+                return new ServiceResult(result == null ? ServiceReturnResult.ServiceGeneralError : (ServiceReturnResult)Enum.Parse(typeof(ServiceReturnResult), result.ReturnResult.ToString()));
             });
         }
 
@@ -531,9 +539,9 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                     var hostType = cluster.Platform == HostType.SmbV3 ? NodeType.SmbCluster : NodeType.HypervCluster;
 
                     // Adds the cluster node only once per cluster. Each existing entry's NodeType
-                    // is checked against what that entry's own Platform implies, so a second
+                    // is checked against what the cluster's Platform implies, so a second
                     // orphan on the same cluster finds the node added for the first.
-                    if (!summaryInfrastructureList.Any(x => (x.ClusterId == orphan.ClusterId && x.NodeType == (x.Platform == HostType.SmbV3 ? NodeType.SmbCluster : NodeType.HypervCluster))))
+                    if (!summaryInfrastructureList.Any(x => (x.ClusterId == orphan.ClusterId && x.NodeType == hostType)))
                     {
                         // The node keeps Platform HyperVHost with the cluster node type and an
                         // empty Label. No HostId is set, because the node stands for the whole
