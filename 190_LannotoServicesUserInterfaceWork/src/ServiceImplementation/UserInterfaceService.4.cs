@@ -50,10 +50,10 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                     {
                         // The label lookup runs on the same connection before the create. A
                         // non-empty returned ID means another schedule already uses this label,
-                        // but the create has still been sent by the time that ID is checked below.
+                        // and the create is then not sent.
                         existingScheduleId = serviceProxy.DoesBackupScheduleLabelExists(backupScheduleItemBrief.Label, out existsResult);
 
-                        if (existsResult.ReturnResult == ServiceReturnResult.Success)
+                        if (existsResult.ReturnResult == ServiceReturnResult.Success && string.IsNullOrEmpty(existingScheduleId))
                         {
                             result = serviceProxy.CreateBackupSchedule(mappedBackupSchedules, out scheduleIds);
                         }
@@ -105,16 +105,16 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                     serviceProxy =>
                     {
                         // The label lookup and the update share one connection; the update is only
-                        // sent when the lookup itself succeeded.
+                        // sent when the lookup succeeded and the label is free or already this schedule's.
                         existingScheduleId = serviceProxy.DoesBackupScheduleLabelExists(backupScheduleItemBrief.Label, out existsResult);
 
-                        if (existsResult.ReturnResult == ServiceReturnResult.Success)
+                        if (existsResult.ReturnResult == ServiceReturnResult.Success && (string.IsNullOrEmpty(existingScheduleId) || existingScheduleId == backupScheduleItemBrief.Id))
                         {
                             result = serviceProxy.UpdateBackupSchedule(BackupScheduleMapper.Map(backupScheduleItemBrief));
                         }
                     });
 
-                if (existsResult.ReturnResult != ServiceReturnResult.Success || result.ReturnResult != ServiceReturnResult.Success)
+                if (existsResult.ReturnResult != ServiceReturnResult.Success || (result != null && result.ReturnResult != ServiceReturnResult.Success))
                 {
                     return ResponseMapper.MapFail("ALTERR_USERINTERFACESERVICE_145", result.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, string.Empty, logProvider, MethodBase.GetCurrentMethod().Name, result);
                 }
@@ -312,6 +312,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                                 }
                             }
                             createResult = serviceProxy.DatabaseCreateVirtualMachines(createVms);
+                            createError = createResult.ReturnResult != ServiceReturnResult.Success;
                         }
                         catch (Exception ex)
                         {
@@ -324,6 +325,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                         {
                             // Update all existing schedules
                             updateResult = serviceProxy.UpdateListOfSchedules(unassignScheduleIds);
+                            updateError = updateResult.ReturnResult != ServiceReturnResult.Success;
                         }
                         catch (Exception ex)
                         {
@@ -341,7 +343,12 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                         try
                         {
                             // Update all existing schedules
-                            updateResult = serviceProxy.UpdateScheduleAssignment(schedules);
+                            ServiceReturn assignmentResult = serviceProxy.UpdateScheduleAssignment(schedules);
+                            if (updateResult == null || updateResult.ReturnResult == ServiceReturnResult.Success)
+                            {
+                                updateResult = assignmentResult;
+                            }
+                            updateError = updateError || assignmentResult.ReturnResult != ServiceReturnResult.Success;
                         }
                         catch (Exception ex)
                         {
