@@ -71,6 +71,13 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                 // Lock here before we create a dupe too
                 lock (Helpers.Session.Instance.CmcInstances)
                 {
+                    if (Helpers.Session.Instance.CmcInstances.Any(x => new Helpers.CmcEqualityComparer().Equals(x, minifiedCmcInstanceBrief)))
+                    {
+                        return Mappers.ResponseMapper.MapFail(
+                            "ALTERR_USERINTERFACESERVICE_329",
+                            ServiceReturnResult.Failure);
+                    }
+
                     Helpers.Session.Instance.CmcInstances.Add(cmcInstance);
                     try
                     {
