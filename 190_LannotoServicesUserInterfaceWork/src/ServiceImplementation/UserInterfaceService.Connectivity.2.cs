@@ -246,6 +246,13 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                 HostIssue.DiscoveryInProgress(hostIds, false);
             });
 
+            ValidateCall(result, string.Empty, Session.Instance.SessionToken, false);
+
+            if (errorList != null)
+            {
+                errors.AddRange(errorList.Keys);
+            }
+
             return errors;
         }
 
@@ -393,7 +400,8 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 
         public HostBrief HostConnectionCheck(Dto.HostBrief hostBrief, bool checkExistence)
         {
-            bool agentAlreadyInstalled;
+            bool agentAlreadyInstalled = false;
+            bool isWindows10 = false;
             HostIssue.TriggerOperation(() =>
             {
                 HostConnectionResponse hostConnectionResponse = null;
@@ -422,11 +430,11 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 
                     if (isWindows10Action.ReturnResult == ServiceReturnResult.Fail)
                     {
-                        agentAlreadyInstalled = false;
+                        isWindows10 = false;
                     }
                     else
                     {
-                        agentAlreadyInstalled = isWindows10Action.ReturnData;
+                        isWindows10 = (bool)isWindows10Action.ReturnData;
                     }
                 }
             }, false);
