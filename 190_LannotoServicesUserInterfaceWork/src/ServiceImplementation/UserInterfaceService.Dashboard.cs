@@ -124,6 +124,10 @@ public partial class UserInterfaceService
         {
             return poolUpdateResult;
         }
+        if (existsResult != null && existsResult.ReturnResult != ServiceReturnResult.Success)
+        {
+            return existsResult;
+        }
 
         return serviceReturn;
     }
@@ -214,6 +218,22 @@ public partial class UserInterfaceService
             // assignment failure.
             serviceProxy.SyncRetentionPolicies(Session.Instance.SessionToken, vmsToProcess.Select(vm => vm.VirtualMachineId).ToList());
         });
+        if (serviceReturn.ReturnResult != ServiceReturnResult.Success)
+        {
+            return serviceReturn;
+        }
+        if (credResult != null && credResult.ReturnResult != ServiceReturnResult.Success)
+        {
+            return credResult;
+        }
+        if (createError && createResult != null)
+        {
+            return createResult;
+        }
+        if (updateError)
+        {
+            return updateResult;
+        }
         return serviceReturn;
     }
 
