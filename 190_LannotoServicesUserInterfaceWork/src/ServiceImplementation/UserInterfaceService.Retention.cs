@@ -109,12 +109,20 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
             // list is still sent.
             AgentProxyUsing((serviceProxy) =>
             {
-                // Assigning freedSpaces here replaces only the local parameter. The dictionary the
-                // caller passed in is not filled by this call.
+                // The agent's freed space results are copied into the dictionary the caller
+                // passed in.
                 performRetentionResult = serviceProxy.PerformRetention(Session.Instance.SessionToken,
                     retentionParameters,
                     SecurityChallengeCredentialsMapper.ToSecurityChallengeCredentials(deleteBackupVersionsRequestBrief.SecurityChallengeCredentials),
-                    out freedSpaces);
+                    out var agentFreedSpaces);
+
+                if (freedSpaces != null && agentFreedSpaces != null)
+                {
+                    foreach (var freedSpace in agentFreedSpaces)
+                    {
+                        freedSpaces[freedSpace.Key] = freedSpace.Value;
+                    }
+                }
             });
 
             return performRetentionResult;
