@@ -132,10 +132,11 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 
                 foreach (var virtualMachine in virtualMachineBriefs)
                 {
-                    // Finds every non-unassigned or unassigned policy in the request whose machine
+                    // Finds every policy not marked for unassignment in the request whose machine
                     // list contains this machine's id, ignoring case; briefs without an id never
                     // match.
                     var retentionPolicies = updateRetentionPoliciesRequestBrief.RetentionPolicyBriefs.Where(x =>
+                        !x.MarkedForUnassignment &&
                         x.VirtualMachines.Any(y =>
                             !string.IsNullOrWhiteSpace(y.VirtualMachineId) &&
                             y.VirtualMachineId.Equals(virtualMachine.VirtualMachineId,
