@@ -214,7 +214,10 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 
             // When every batch was accepted but some instructions were skipped, the result becomes
             // ACTION_HAS_ERRORS. Otherwise it takes the last failing batch result, or success.
-            result.SetReturnResult((finalResult.ReturnResult == ServiceReturnResult.SUCCEEDED) && hasErrors ? ServiceReturnResult.ACTION_HAS_ERRORS : finalResult.ReturnResult);
+            if (result.ReturnResult == ServiceReturnResult.SUCCEEDED)
+            {
+                result.SetReturnResult((finalResult.ReturnResult == ServiceReturnResult.SUCCEEDED) && hasErrors ? ServiceReturnResult.ACTION_HAS_ERRORS : finalResult.ReturnResult);
+            }
 
             // The strict-host-restore message takes priority over the generic partial-failure
             // message.
