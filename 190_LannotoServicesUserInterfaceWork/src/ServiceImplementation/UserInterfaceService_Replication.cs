@@ -107,6 +107,11 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 						ReplicationMapper.ToReplicationTargetHostSummary(replication), (Lannoto.Vmb.SharedContracts.Data.Cdp.CdpMaxFrequency)replication.CdpFrequency, replication.BackupSettingsReplicationTargetHostId);
 				});
 
+				if (schedulesResult == null || schedulesResult.ReturnResult != Contracts.Data.Services.ServiceReturnResult.Successful)
+				{
+					return ResponseMapper.MapFail("ALTERR_UI_REPLICATION_001");
+				}
+
 				return ResponseMapper.MapSuccess(string.Empty);
 			}
 			catch (Exception ex)
@@ -139,6 +144,11 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 						replicationInfo.DisableReplicationCdpOption == Contracts.Data.Replication.DisableReplicationCdpOption.Disable);
 				});
 
+				if (schedulesResult == null || schedulesResult.ReturnResult != Contracts.Data.Services.ServiceReturnResult.Successful)
+				{
+					return ResponseMapper.MapFail("ALTERR_UI_REPLICATION_002");
+				}
+
 				return ResponseMapper.MapSuccess(string.Empty);
 			}
 			catch (Exception ex)
@@ -166,6 +176,11 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 					schedulesResult = serviceProxy.PauseReplication(Session.Instance.SessionToken, vmIdentifier, true);
 				});
 
+				if (schedulesResult == null || schedulesResult.ReturnResult != Contracts.Data.Services.ServiceReturnResult.Successful)
+				{
+					return ResponseMapper.MapFail("ALTERR_UI_REPLICATION_003");
+				}
+
 				return ResponseMapper.MapSuccess(string.Empty);
 			}
 			catch (Exception ex)
@@ -191,6 +206,11 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 					// The same agent call as PauseReplication, with false, resumes replication.
 					schedulesResult = serviceProxy.PauseReplication(Session.Instance.SessionToken, vmIdentifier, false);
 				});
+
+				if (schedulesResult == null || schedulesResult.ReturnResult != Contracts.Data.Services.ServiceReturnResult.Successful)
+				{
+					return ResponseMapper.MapFail("ALTERR_UI_REPLICATION_004");
+				}
 
 				return ResponseMapper.MapSuccess(string.Empty);
 			}
