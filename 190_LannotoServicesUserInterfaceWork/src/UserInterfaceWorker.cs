@@ -63,6 +63,7 @@ namespace Lannoto.Services.UserInterface.Worker
                             // An abandoned mutex means its previous owner exited without releasing
                             // it; the wait still grants ownership, so it must be released below.
                             hasHandle = true; 
+                            this.userInterfaceServiceManager.BuildService();
                         }
                     }
                     finally
