@@ -141,10 +141,9 @@ namespace Lannoto.Providers.ControllersV5
             }
             catch (Exception ex)
             {
-                // A failed EndInvoke reports the error, and then the parameterless call below
-                // still runs. Both paths reach the next stage, so jobs can start even after
-                // pre-processing threw.
+                // A failed EndInvoke reports the error, and the job chain is not started.
                 PreProcessingReady(ex);
+                return;
             }
 
             PreProcessingReady();
@@ -355,9 +354,10 @@ namespace Lannoto.Providers.ControllersV5
             }
             catch (Exception ex)
             {
-                // As with pre-processing, an error here is followed by the parameterless call, so
-                // ReadyEvent can still be raised with FINISHED_OK after the error is logged.
+                // As with pre-processing, an error here is logged and the status is not set to
+                // FINISHED_OK.
                 PostProcessingReady(ex);
+                return;
             }
 
             PostProcessingReady();
