@@ -141,11 +141,11 @@ namespace Lannoto.Providers.ControllersV5
         //Helper method to update the list to the latest
         private void UpdateJobProgressList(SortedList<string, BaseProgressObject> newList)
         {
-            // The dictionary is swapped for a new one on every poll, so a job the agent no longer
+            // The list is cleared and refilled on every poll, so a job the agent no longer
             // reports disappears from progress. Readers copy it while holding this lock.
             lock (jobProgressObjects)
             {
-                jobProgressObjects = new SortedList<Job, BaseProgressObject>();
+                jobProgressObjects.Clear();
 
                 foreach (KeyValuePair<string, BaseProgressObject> currentItem in newList)
                 {
@@ -241,7 +241,7 @@ namespace Lannoto.Providers.ControllersV5
 
                 // The snapshot is rebuilt from the agent's list, so a job the agent omits is
                 // dropped from GetJobListWithStatus until it is reported again.
-                jobOperationControllerStatus = new SortedList<Job, OperationControllerStatus>();
+                jobOperationControllerStatus.Clear();
 
                 foreach (KeyValuePair<string, OperationControllerStatus> currentItem in newJobStatus)
                 {
