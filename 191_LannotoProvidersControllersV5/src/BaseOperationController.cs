@@ -701,9 +701,14 @@ namespace Lannoto.Providers.ControllersV5
 
         public BaseOperationResult GetResults()
         {
-            lock (Job.OperationResult)
+            BaseOperationResult operationResult = Job.OperationResult;
+            if (operationResult == null)
             {
-                return Job.OperationResult.Clone();
+                return null;
+            }
+            lock (operationResult)
+            {
+                return operationResult.Clone();
             }
         }
 
