@@ -187,8 +187,9 @@ namespace Lannoto.Providers.ControllersV5.Helpers
 
 		private bool PerformActions(List<ErrorMessage> errorMessageList)
 		{
-			// The list field is never cleared, so each AllowOperation call on the same instance
-			// adds another full set of checks. This makes the checks from earlier calls run again.
+			// The list field is cleared first, so each AllowOperation call on the same instance
+			// runs only the checks for its own job.
+			actionsRequired.Clear();
 			PopulateActions();
 			foreach (Func<ErrorMessage> func in actionsRequired)
 			{
@@ -220,6 +221,9 @@ namespace Lannoto.Providers.ControllersV5.Helpers
 				primaryBackupLocation = pPrimaryBackupLocation;
 				secondaryBackupLocation = pSecondaryBackupLocation;
 				vmBackupFolderPath = pVmBackupFolderPath;
+				osType = HostOperatingSystemType.NotSet;
+				gotBackupData = false;
+				this.lastSuccessForTimezone = DateTime.MinValue;
 				// The out parameters must be assigned before any return path. This sets the
 				// default that is returned whenever the checks stop early.
 				lastSuccessForTimezone = DateTime.MinValue;
@@ -241,8 +245,7 @@ namespace Lannoto.Providers.ControllersV5.Helpers
 								hyperVHostEnvironmentProvider = providerFactory.GetHyperVRemoteEnvironmentProvider(logProvider);
 							}
 							// The OS type is only worked out for Hyper-V hosts. For VMware hosts,
-							// osType keeps the value from the previous call on this instance, or
-							// NotSet if there was none. The Server 2016 branches in later checks
+							// osType stays NotSet. The Server 2016 branches in later checks
 							// depend on this value.
 							osType = hyperVHostEnvironmentProvider.GetOperatingSystem(host);
 							break;
