@@ -229,6 +229,10 @@ namespace Lannoto.Providers.ControllersV5.Helpers
                 FileAndFolderNames.OverrideDisableDeltaRollover)))
             {
                 Log(methodName, "-- DISABLE DELTA OVERRIDE FILE EXISTS --");
+                backupFile.SequenceNumber = SourceFileTypes.IsFileDeltaType(backupFile.SourceFilePath)
+                    ? backupHistoryManager.GetFileSequenceNumber(previousSuccessfulBackupEntry,
+                        backupFile.SourceFilePath)
+                    : 1;
                 return false;
             }
 
