@@ -65,6 +65,7 @@ namespace Lannoto.Providers.ControllersV5.Helpers
                 throw new Exception(message);
             }
 
+            v7ModeAllowFullDelete = false;
             return Initiate(latestBackupHistoryEntry =>
             {
                 var oneDay = new TimeSpan(numberOfDays, 0, 0, 0);
@@ -421,7 +422,7 @@ namespace Lannoto.Providers.ControllersV5.Helpers
 
                     foreach (var filesOfSourceFile in backupHistoryManager.BackupFilesManager
                                                             .QueryOlderThanOrEqualTo(fileCutoffDate.Value)
-                                                            .Where(f => f.SourceFilePath.Equals(sourceFilePath, StringComparison.OrdinalIgnoreCase))
+                                                            .Where(f => f.SourceFilePath.Equals(sourceFilePath, StringComparison.OrdinalIgnoreCase) && !f.Maintained && !f.Excluded)
                                                             .OrderBy(f => f.VersionTimestamp)
                                                             .ToList())
                     {
