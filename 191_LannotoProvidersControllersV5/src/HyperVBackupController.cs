@@ -140,10 +140,10 @@ namespace Lannoto.Providers.ControllersV5
                 {
                     Log(method, "Processing: " + backupFile.SourceFilePath, null);
 
-                    // Provider availability and faults are checked only when CBT is enabled. In
-                    // stealth-only mode these checks are skipped and the providers are
-                    // dereferenced further down.
-                    if (VirtualMachine.BackupSettings.CbtEnabled)
+                    // Provider availability is checked when CBT or stealth mode is enabled, since
+                    // the providers are dereferenced further down. Faults are checked only when
+                    // CBT is enabled.
+                    if (VirtualMachine.BackupSettings.CbtEnabled || CbtStealthMode.Enabled)
                     {
                         if (cbtCoreProvider == null || cbtChangesetProvider == null)
                         {
