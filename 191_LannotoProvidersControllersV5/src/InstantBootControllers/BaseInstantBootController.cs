@@ -394,7 +394,7 @@ namespace Lannoto.Providers.ControllersV5.InstantBootControllers
                 try
                 {
                     //Assoicate restored virtual machine details with instant boot session
-                    if (InstantBootParams != null)
+                    if (InstantBootParams != null && Job.OperationRetrospective is InstantBootRetrospective)
                     {
                         ProviderFactory.InstantBootSessionProvider.SetRestoredVirtualMachineDetails(
                             InstantBootParams.InstantBootSessionId, 
