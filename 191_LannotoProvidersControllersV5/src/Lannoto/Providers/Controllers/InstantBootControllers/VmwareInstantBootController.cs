@@ -286,7 +286,7 @@ namespace Lannoto.Providers.Controllers.InstantBootControllers
 
                     L("MainRestoreOperations", "starting merge");
                     var ibstream = ProviderFactory.InstantBootSessionProvider.MergeVm(InstantBootParams.InstantBootSessionId, diskKey) as DifferencingStream;
-                    if (ibstream == Stream.Null)
+                    if (ibstream == null)
                     {
                         L("MainRestoreOperations", "could not start merge");
                         throw new Exception("ALTERR_INSTANTBOOT_VMW_018");
