@@ -240,6 +240,7 @@ namespace Lannoto.Providers.ControllersV5.LocalControllers
                 {
                     case OperationResult.Success:
                     case OperationResult.FrozenSuccess:
+                    case OperationResult.SuccessCrashConsistent:
                         BackupParameters.SnapshotResult = SnapshotResult.Success;
                         BackupParameters.SnapshotMetadata = guestOperationDetails.BackupComponentsDocument;
                         BackupParameters.VersionTime = vmwareBackupProvider.GetSnapshotCreateTime();
