@@ -405,7 +405,7 @@ namespace Lannoto.Providers.ControllersV5 {
 
       if (vssMetadata != "") {
         bcd = vssMetadata.Substring(0, vssMetadata.IndexOf("||LANNOTO||", StringComparison.Ordinal));
-        wmd = vssMetadata.Substring(vssMetadata.IndexOf("||LANNOTO||", StringComparison.Ordinal) + 10);
+        wmd = vssMetadata.Substring(vssMetadata.IndexOf("||LANNOTO||", StringComparison.Ordinal) + "||LANNOTO||".Length);
       }
 
       Log(methodName, "Passing BCD as: ", null);
