@@ -252,8 +252,11 @@ namespace Lannoto.Store.Operation.Providers.DataTransfer
                     block.PlaintextLength = encodedLength;
                     // The checksum length is fixed at 16 bytes and must match what the encoder
                     // writes.
-                    block.SharedBlock.PlaintextChecksum = new byte[16];
-                    reader.Read(block.SharedBlock.PlaintextChecksum, 0, 16);
+                    block.SharedBlock.PlaintextChecksum = reader.ReadBytes(16);
+                    if (block.SharedBlock.PlaintextChecksum.Length != 16)
+                    {
+                        throw new EndOfStreamException();
+                    }
                 }
                 else if (encodedLength < 0)
                 {
