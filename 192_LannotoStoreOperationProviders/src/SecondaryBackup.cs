@@ -274,10 +274,14 @@ namespace Lannoto.Store.Operation.Providers
 
                 WaitForAllConfigFilesToBeSent();
             }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
             catch (Exception e)
             {
-                // Every failure, including cancellation and timeout, reaches the caller as
-                // OperationException; an OperationCanceledException will not match the cancel
+                // Every other failure, including timeout, reaches the caller as
+                // OperationException; cancellation passes through to the cancel
                 // handler in CopyEntity.
                 throw new OperationException("SecondaryTransferConfigFailed", e);
             }
