@@ -327,7 +327,7 @@ namespace Lannoto.Extensions.CbtDeploy
                     // Deletion matches on path together with the given flag values. A rule that
                     // was added with different flags may not match.
                     var retVal = Filter.DeleteFilterRule(filePath, CbFltAccessFlags.cbFltAccessFull,
-                                                         CbFltCallbackFlags.cbFltCallbackNothing);
+                                                         CbFlt.CbFltCallbackFlags.cbFltCallbackFlagNotifyPostOperation | CbFlt.CbFltCallbackFlags.cbFltCallbackFlagNotifyPostMDLWriteOperation | CbFlt.CbFltCallbackFlags.cbFltCallbackFlagNotifyPreSetInformationOperation | CbFlt.CbFltCallbackFlags.cbFltCallbackFlagNotifyPreSetEndOfFileOperation);
                     Logger.Trace("CBFilterWrapper::DeleteRule", "Rule deleted: " + filePath);
                     return retVal;
                 }
