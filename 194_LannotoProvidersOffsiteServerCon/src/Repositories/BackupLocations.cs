@@ -413,11 +413,12 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                     baseValues.Add(Helpers.Schema.BackupLocation.Directory.Name, localBackupLocation.Directory);
                     baseValues.Add(Helpers.Schema.BackupLocation.Size.Name, localBackupLocation.Size);
                     baseValues.Add(Helpers.Schema.BackupLocation.LastUsedDeviceId.Name, localBackupLocation.LastUsedDeviceId);
+                    baseValues.Add(Helpers.Schema.BackupLocation.CredentialFk.Name, localBackupLocation.SharedAsCredentials?.ID);
                     break;
                 case LocationType.Network:
                     var networkBackupLocation = (NetworkBackupLocation)backupLocation;
                     baseValues.Add(Helpers.Schema.BackupLocation.UncPath.Name, networkBackupLocation.UncPath);
-                    baseValues.Add(Helpers.Schema.BackupLocation.CredentialFk.Name, networkBackupLocation.Credential.ID);
+                    baseValues.Add(Helpers.Schema.BackupLocation.CredentialFk.Name, networkBackupLocation.Credential?.ID);
                     break;
                 case LocationType.Server:
                     var serverBackupLocation = (ServerBackupLocation)backupLocation;
@@ -473,15 +474,27 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                     if (localBackupLocation != null && localBackupLocation.SharedAsCredentials != null && !string.IsNullOrEmpty(localBackupLocation.SharedAsCredentials.ToString()))
                     {
                         if (string.IsNullOrEmpty(localBackupLocation.SharedAsCredentials.ID))
+                        {
                             localBackupLocation.SharedAsCredentials.ID = Guid.NewGuid().ToString();
-                        credentialRepository.Update(localBackupLocation.SharedAsCredentials);
+                            credentialRepository.Create(localBackupLocation.SharedAsCredentials);
+                        }
+                        else
+                            credentialRepository.Update(localBackupLocation.SharedAsCredentials);
                     }
                     break;
                 case LocationType.Server:
                     Context.Tracer.Debug("Backup location to be updated is a Server Backup Location", this);
                     var serverBackupLocation = backupLocation as ServerBackupLocation;
                     if (serverBackupLocation != null  && serverBackupLocation.Credential != null && !string.IsNullOrEmpty(serverBackupLocation.Credential.ToString()))
-                        credentialRepository.Update(serverBackupLocation.Credential);
+                    {
+                        if (string.IsNullOrEmpty(serverBackupLocation.Credential.ID))
+                        {
+                            serverBackupLocation.Credential.ID = Guid.NewGuid().ToString();
+                            credentialRepository.Create(serverBackupLocation.Credential);
+                        }
+                        else
+                            credentialRepository.Update(serverBackupLocation.Credential);
+                    }
                     break;
                 case LocationType.Network:
                     Context.Tracer.Debug("Backup location to be updated is a Network Backup Location", this);
