@@ -159,14 +159,13 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
         }
 
         /// <summary>
-        /// Chooses insert or update through Get, so a key whose value is empty is treated as
-        /// absent. That leads to an insert, not an update, for an existing key.
+        /// Chooses insert or update by whether a row with the key exists, whatever its stored
+        /// value.
         /// </summary>
         public void Set(GlobalModel value)
         {
             var updateSetting = false;
-            var existingValue = this.Get(value.Key);
-            if (existingValue != null)
+            if (this.KeyExists(value.Key))
             {
                 updateSetting = true;
             }
@@ -235,8 +234,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             var setting = new GlobalModel() { Key = name, Value = state.ToString() };
 
             var updateSetting = false;
-            var existingState = this.Get(setting.Key);
-            if (existingState != null)
+            if (this.KeyExists(setting.Key))
             {
                 updateSetting = true;
             }
@@ -293,8 +291,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             var setting = new GlobalModel() { Key = name, Value = date.ToString("yyyy-MM-dd HH-mm-ss") };
 
             var updateSetting = false;
-            var existingState = this.Get(setting.Key);
-            if (existingState != null)
+            if (this.KeyExists(setting.Key))
             {
                 updateSetting = true;
             }
@@ -383,6 +380,20 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                 this.Context.Tracer.Debug(string.Format("Failed ot delete Global: {0} - Command Failed", name), this, "Delete");
 
                 throw new Exception("ALTERR_CONFIGREPOS_042|^|" + name);
+            }
+        }
+
+        private bool KeyExists(string name)
+        {
+            using (var command = this.Context.CreateCommand())
+            {
+                command.CommandText = $"SELECT {Global.Key.Name} FROM {Global.TableName} WHERE {Global.Key.Name} = @key";
+                var parameter = command.CreateParameter();
+                parameter.ParameterName = "@key";
+                parameter.Value = name;
+                command.Parameters.Add(parameter);
+                var result = command.ExecuteScalar();
+                return result != null && !(result is DBNull);
             }
         }
 
