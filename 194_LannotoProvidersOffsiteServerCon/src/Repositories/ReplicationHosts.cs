@@ -181,9 +181,9 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
                 using (var cmd = Context.CreateCommand())
                 {
                     cmd.CommandText = queryCluster;
-                    // The result is true if any host in the cluster was changed, not only the host
-                    // passed in.
-                    return cmd.ExecuteNonQuery() > 0;
+                    // Points every host in the cluster at the shared cluster credential; the host's
+                    // own fields are written below.
+                    cmd.ExecuteNonQuery();
                 }
             }
 
@@ -527,7 +527,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 
             // The host's credential row is deleted before the host row, so a credential is never
             // left pointing at nothing from this host.
-            if (!string.IsNullOrWhiteSpace(host.CredentialFk) && host.Credential != null)
+            if (!string.IsNullOrWhiteSpace(host.CredentialFk) && host.Credential != null && !host.UseManagementServerConnection)
             {
                 var credentialsRepo = (ICredentials)RepositoryProvider.GetRepository<ICredentials>();
                 credentialsRepo.Delete(host.Credential.ID);
