@@ -234,7 +234,10 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.SelectFromTable(Schema.UserAccount.TableName);
             queryBuilder.AddJoin(JoinType.InnerJoin,Schema.Credential.TableName,Schema.Credential.CredentialId.Name,Comparison.Equals,Schema.UserAccount.TableName,Schema.UserAccount.CredentialId.Name);
             queryBuilder.AddWhere(Schema.UserAccount.UserAccountId.Name, Comparison.Equals, accountId);
-            queryBuilder.AddWhere(Schema.UserAccount.Active.Name, Comparison.Equals, activeOnly);
+            if (activeOnly)
+            {
+                queryBuilder.AddWhere(Schema.UserAccount.Active.Name, Comparison.Equals, true);
+            }
             var getUserAccountSql = queryBuilder.BuildQuery("Get");
             using (IDbCommand command = Context.CreateCommand())
             {
@@ -275,7 +278,10 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.SelectFromTable(Schema.UserAccount.TableName);
             queryBuilder.AddJoin(JoinType.InnerJoin,Schema.Credential.TableName, Schema.Credential.CredentialId.Name, Comparison.Equals, Schema.UserAccount.TableName, Schema.UserAccount.CredentialId.Name);
             queryBuilder.AddWhere(Schema.Credential.Username.Name, Comparison.Equals, username);
-            queryBuilder.AddWhere(Schema.UserAccount.Active.Name, Comparison.Equals, activeOnly);
+            if (activeOnly)
+            {
+                queryBuilder.AddWhere(Schema.UserAccount.Active.Name, Comparison.Equals, true);
+            }
             var getUserAccountSql = queryBuilder.BuildQuery("GetByUsername");
             using (IDbCommand command = Context.CreateCommand())
             {
@@ -372,7 +378,10 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.UserAccount.TableName);
-            queryBuilder.AddWhere(Schema.UserAccount.Active.Name, Comparison.Equals,activeOnly);
+            if (activeOnly)
+            {
+                queryBuilder.AddWhere(Schema.UserAccount.Active.Name, Comparison.Equals, true);
+            }
 
             if (onlyCmcAccounts)
             {
