@@ -80,10 +80,11 @@ namespace Lannoto.Store.Kernel {
                 this
             );
 
-            // NotBuffered hands each batch to a worker as soon as it is taken, instead of holding
+            // NoBuffering hands each batch to a worker as soon as it is taken, instead of holding
             // batches back in chunks.
-            this.batchQueue
-                .GetConsumingEnumerable(this.abortableSessionContext.AnyCancellation)
+            Partitioner.Create(
+                    this.batchQueue.GetConsumingEnumerable(this.abortableSessionContext.AnyCancellation),
+                    EnumerablePartitionerOptions.NoBuffering)
                 .AsParallel()
                 .WithMergeOptions(ParallelMergeOptions.NotBuffered)
                 .WithDegreeOfParallelism(this.degreeOfParallelism)
