@@ -234,12 +234,11 @@ namespace Lannoto.Store.Kernel {
         }
 
         /// <summary>
-        /// The wrapper is a view over the live list, not a copy; the lock does not cover
-        /// enumeration.
+        /// The enumerator runs over a copy taken under the lock, not over the live list.
         /// </summary>
         public IEnumerator<(TKey key, TItem item)> GetEnumerator() {
             lock (this._monitor) {   // giving a read-only snapshot of the collection
-                return this._items.AsReadOnly().GetEnumerator();
+                return new List<(TKey key, TItem item)>(this._items).AsReadOnly().GetEnumerator();
             }
         }
         IEnumerator IEnumerable.GetEnumerator() => this.GetEnumerator();
