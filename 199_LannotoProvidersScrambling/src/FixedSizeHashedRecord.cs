@@ -57,7 +57,7 @@ namespace Lannoto.Providers.Scrambling
             InnerRecord.ReadFrom(ref reader);
             using (var hasher = _hasherFactory())
             {
-                var hashedData = reader.Buffer.Slice(offset, reader.Position).ToArray();
+                var hashedData = reader.Buffer.Slice(offset, reader.Position - offset).ToArray();
                 var actualHash = hasher.ComputeHash(hashedData);
                 var hash = reader.ReadMemory(HashSize);
                 // Fails with a FormatException when the stored hash differs from the recomputed
@@ -75,7 +75,7 @@ namespace Lannoto.Providers.Scrambling
             InnerRecord.WriteTo(ref writer);
             using (var hasher = _hasherFactory())
             {
-                var hash = hasher.ComputeHash(writer.Buffer.Slice(offset, writer.Position).ToArray());
+                var hash = hasher.ComputeHash(writer.Buffer.Slice(offset, writer.Position - offset).ToArray());
                 writer.Write(hash);
             }
         }
