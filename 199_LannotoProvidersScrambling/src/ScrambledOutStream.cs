@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using Lannoto.Common.Utils;
 
@@ -124,14 +125,17 @@ namespace Lannoto.Providers.Scrambling
         /// </summary>
         protected override void Dispose(bool disposing)
         {
+            Exception flushError = null;
             if (disposing)
             {
                 try
                 {
                     _stream?.Dispose();
                 }
-                catch (Exception)
-                { }
+                catch (Exception ex)
+                {
+                    flushError = ex;
+                }
 
                 _stream = null;
                 try
@@ -158,6 +162,9 @@ namespace Lannoto.Providers.Scrambling
             }
             catch (Exception)
             { }
+
+            if (flushError != null)
+                ExceptionDispatchInfo.Capture(flushError).Throw();
         }
     }
 }
