@@ -54,12 +54,12 @@ namespace Lannoto.Providers.OffsiteServer.Client.ProxyHelpers
                 if (commEx.InnerException is FaultException)
                 {
                     var fEx = commEx.InnerException as FaultException;
-                    if (fEx.Code.SubCode.Name.Equals("FailedAuthentication", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(fEx.Code.SubCode?.Name, "FailedAuthentication", StringComparison.OrdinalIgnoreCase))
                     {
                         throw new AuthenticationException("ALTERR_AGENTPROXY_001", commEx);
                     }
 
-                    if (fEx.Code.SubCode.Name.Equals("InvalidSecurity", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(fEx.Code.SubCode?.Name, "InvalidSecurity", StringComparison.OrdinalIgnoreCase))
                     {
                         throw new MessageSecurityException("ALTERR_AGENTPROXY_002", commEx);
                     }
