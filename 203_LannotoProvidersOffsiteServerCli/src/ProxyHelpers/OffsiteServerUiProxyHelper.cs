@@ -64,12 +64,12 @@ namespace Lannoto.Providers.OffsiteServer.Client.ProxyHelpers
                 if (commEx.InnerException is FaultException)
                 {
                     var fEx = commEx.InnerException as FaultException;
-                    if (fEx.Code.SubCode.Name.Equals("FailedAuthentication", StringComparison.OrdinalIgnoreCase))
+                    if (fEx.Code.SubCode != null && fEx.Code.SubCode.Name.Equals("FailedAuthentication", StringComparison.OrdinalIgnoreCase))
                     {
                         throw new AuthenticationException("ALTERR_AGENTPROXY_001", commEx);
                     }
 
-                    if (fEx.Code.SubCode.Name.Equals("InvalidSecurity", StringComparison.OrdinalIgnoreCase))
+                    if (fEx.Code.SubCode != null && fEx.Code.SubCode.Name.Equals("InvalidSecurity", StringComparison.OrdinalIgnoreCase))
                     {
                         throw new MessageSecurityException("ALTERR_AGENTPROXY_002", commEx);
                     }
