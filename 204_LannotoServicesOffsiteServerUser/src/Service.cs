@@ -38,7 +38,15 @@ namespace Lannoto.Services.OffsiteServer.UserInterface
                     try
                     {
                         //lets wait for the other services to be initialized.
-                        hasmutex = startupMutex.WaitOne(new TimeSpan(0, 0, 0, 20));
+                        try
+                        {
+                            hasmutex = startupMutex.WaitOne(new TimeSpan(0, 0, 0, 20));
+                        }
+                        catch (AbandonedMutexException)
+                        {
+                            // The previous owner crashed; the mutex is now ours and startup continues.
+                            hasmutex = true;
+                        }
                         // This exact key spelling must match the entry in the config file.
                         var ident = ConfigurationManager.AppSettings.Get("serviceThumbrpint");
                         CertificateGenerator.ConfigureCertificate(36002.ToString(), CertificateGenerator.Names.Client, ident);
