@@ -87,7 +87,7 @@ namespace WelleRix.Sdk.Provider.Retention
                         var strDatetimeCurrent = datetimeCurrent.ToString("yyyy-MM-dd HH-mm-ss");
                         var baseName = Path.GetFileNameWithoutExtension(filePath);
 
-                        var archiveFilePath = fileDirectory + @"\" + baseName + @"_" + strDatetimeCurrent + ".log";
+                        var archiveFilePath = Path.Combine(fileRow.DirectoryName, baseName + @"_" + strDatetimeCurrent + ".log");
 
                         if (!File.Exists(archiveFilePath))
                         {
