@@ -39,8 +39,8 @@ namespace Lannoto.Providers.CentralMonitoringConsole
         /// <summary>
         /// Maps a host ID to the number of successive failed connection tests of a Windows remote
         /// agent. Keys use the default dictionary comparer and so are case-sensitive. This differs
-        /// from the case-insensitive host ID matching used for jobs below. A count is never lowered
-        /// by a later successful test; only ResetHostReconnectionStatus removes it. All access goes
+        /// from the case-insensitive host ID matching used for jobs below. A later successful test
+        /// removes the count, as does ResetHostReconnectionStatus. All access goes
         /// through a lock on this dictionary.
         /// </summary>
         private Dictionary<string, int> successiveFailureHosts;
@@ -266,8 +266,9 @@ namespace Lannoto.Providers.CentralMonitoringConsole
                                     {
                                         // Only exceptions from a Windows remote agent test add to
                                         // the failure count. A test that returns normally, even
-                                        // with a failure reason, leaves the count as it is.
+                                        // with a failure reason, clears the count.
                                         connectionResponse = this.providerFactory.WindowsConnectionProvider.TestMachineConnectionStatus(host);
+                                        this.successiveFailureHosts.Remove(host.ID);
 
                                         logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name),
                                             "Call to Sub Agent succeeded");
@@ -411,10 +412,10 @@ namespace Lannoto.Providers.CentralMonitoringConsole
                     // the host.
                     if (!hostAlreadyBackupChecked)
                     {
-                        // TrueForAll on an empty list returns true. A host with no
-                        // backup-configured VMs therefore reports Success unless a stale check
-                        // matches.
-                        if (configuredVms.Where(x => !String.IsNullOrEmpty(x.BackupLocationsSummary.PrimaryBackupLocationPoolId)).ToList().TrueForAll(
+                        // TrueForAll on an empty list returns true, so at least one
+                        // backup-configured VM is required; otherwise the status stays
+                        // NotConfigured.
+                        if (configuredVms.Any(x => !String.IsNullOrEmpty(x.BackupLocationsSummary.PrimaryBackupLocationPoolId)) && configuredVms.Where(x => !String.IsNullOrEmpty(x.BackupLocationsSummary.PrimaryBackupLocationPoolId)).ToList().TrueForAll(
                             x => x.LastBackupResult == BaseResult.Success))
                         {
                             // Staleness is judged on local time. Example: a last success 49 hours
@@ -506,9 +507,9 @@ namespace Lannoto.Providers.CentralMonitoringConsole
 
                     if (!hostAlreadyOffsiteCopyChecked)
                     {
-                        // An empty set of offsite-configured VMs also passes TrueForAll, so hosts
-                        // without offsite copies report Success rather than NotConfigured.
-                        if (configuredVms.Where(x => x.BackupLocationsSummary.SecondaryBackupLocationPoolIds != null && x.BackupLocationsSummary.SecondaryBackupLocationPoolIds.Any()).ToList().TrueForAll(
+                        // An empty set of offsite-configured VMs also passes TrueForAll, so at
+                        // least one such VM is required; otherwise the status stays NotConfigured.
+                        if (configuredVms.Any(x => x.BackupLocationsSummary.SecondaryBackupLocationPoolIds != null && x.BackupLocationsSummary.SecondaryBackupLocationPoolIds.Any()) && configuredVms.Where(x => x.BackupLocationsSummary.SecondaryBackupLocationPoolIds != null && x.BackupLocationsSummary.SecondaryBackupLocationPoolIds.Any()).ToList().TrueForAll(
                             x => x.LastOffsiteCopyResult == BaseResult.Success))
                         {
                             if (configuredVms.Any(x => x.BackupLocationsSummary.SecondaryBackupLocationPoolIds != null && x.BackupLocationsSummary.SecondaryBackupLocationPoolIds.Any() &&
