@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Reflection;
@@ -401,10 +402,12 @@ namespace WelleRix.Sdk.Base.Roe
 
                         if (sleepUntilValues != null && sleepUntilValues.Any())
                         {
-                            // Parsed with the current culture and then forced to UTC, so a value
-                            // carrying a zone offset is converted to local time first and then
-                            // mislabelled as UTC.
-                            var sleepUntilUtcTime = Convert.ToDateTime(sleepUntilValues[0]);
+                            // Parsed with the invariant culture and adjusted to UTC; a value without
+                            // a zone is taken as UTC, and an unparsable value is ignored.
+                            if (!DateTime.TryParse(sleepUntilValues[0], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var sleepUntilUtcTime))
+                            {
+                                break;
+                            }
                             sleepUntilUtcTime = DateTime.SpecifyKind(sleepUntilUtcTime, DateTimeKind.Utc);
 
                             // Ignore to min ROE header time (Errors)
