@@ -155,18 +155,25 @@ namespace WelleRix.Sdk.Base.Socket
                 }
                 catch (Exception ex)
                 {
+                    if (((BackgroundWorker)sender).CancellationPending)
+                    {
+                        break;
+                    }
+
                     _logProvider.Trace(ex, MethodBase.GetCurrentMethod().Name, "Failed to Process Listener Response");
+
+                    _manualResetEvent.Set();
 
                     // Any read, parse or handler failure ends the listener and fires OnDisconnect
                     // via Disconnect.
                     Disconnect();
 
-                    break;
+                    return;
                 }
 
                 // Cancellation is checked only between batches, so a blocked Read keeps the loop
                 // alive until data arrives or the stream is closed.
-                if (e.Cancel)
+                if (((BackgroundWorker)sender).CancellationPending)
                 {
                     // Stop reading data when cancellation is invoked.
                     break;
@@ -176,8 +183,8 @@ namespace WelleRix.Sdk.Base.Socket
                 Thread.Sleep(10);
             }
 
-            // Signals on every exit path of the loop, whether it ended by cancellation or by
-            // error.
+            // Reached when the loop ends by cancellation; the error path signals before its
+            // Disconnect, which waits on this event, and returns.
             _manualResetEvent.Set();
         }
 
@@ -348,6 +355,7 @@ namespace WelleRix.Sdk.Base.Socket
 
             // RunWorkerAsync throws if the worker is still busy, which Connect turns into a failed
             // result.
+            _manualResetEvent.Reset();
             _instructionListener.RunWorkerAsync();
         }
 
@@ -360,8 +368,14 @@ namespace WelleRix.Sdk.Base.Socket
 
             _instructionListener.CancelAsync();
 
-            // Bounded wait; the event is never reset in the shown code, so after the first stop
-            // this returns at once.
+            // Closing the stream unblocks a pending Read so the listener can end.
+            lock (_streamWriteLock)
+            {
+                _socketOpened = false;
+                _sslStream?.Close();
+            }
+
+            // Bounded wait; the event is reset each time the listener starts.
             _manualResetEvent.WaitOne(5000);
         }
 
