@@ -58,14 +58,13 @@ namespace Lannoto.Providers.Replication.Data
         public override int GetHashCode()
         {
             var hashCode = 875128963;
-            hashCode += base.GetHashCode();
             hashCode = hashCode * -1521134295 + Version.GetHashCode();
             hashCode = hashCode * -1521134295 + Milestone.GetHashCode();
             hashCode = hashCode * -1521134295 + CrashConsistent.GetHashCode();
             hashCode = hashCode * -1521134295 + FullyCommitted.GetHashCode();
             hashCode = hashCode * -1521134295 + Locked.GetHashCode();
             hashCode = hashCode * -1521134295 + Deleted.GetHashCode();
-            hashCode = hashCode * -1521134295 + ConfigurationVersion.GetHashCode();
+            hashCode = hashCode * -1521134295 + StringComparer.OrdinalIgnoreCase.GetHashCode(ConfigurationVersion);
             return hashCode;
         }
 
