@@ -57,7 +57,7 @@ namespace Lannoto.Providers.Replication.Helpers
                 {
                     // A Recovery lookup has no meaning without a target host, so it fails with an
                     // error code instead of guessing a host.
-                    if (replicationHostId == null)
+                    if (replicationHostId == null || accountHostLinkData == null)
                     {
                         logProvider.TraceDebug($"Could not retrieve account host link details of host type {hostType}");
                         throw new Exception("ALTERR_AOSSERVICE_030");
