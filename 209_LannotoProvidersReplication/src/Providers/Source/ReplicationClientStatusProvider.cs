@@ -96,6 +96,8 @@ namespace Lannoto.Providers.Replication.Providers.Source
 
                 }
 
+                retBootStates.AddRange(GetAllAsError(virtualMachineIdentifiers.Where(v => !virtualMachineDetailsGroupedByLocation.Values.Any(l => l.Contains(v))).ToList()));
+
                 return retBootStates;
             }
             catch (Exception exception)
@@ -117,6 +119,10 @@ namespace Lannoto.Providers.Replication.Providers.Source
             foreach (var repLocation in byReplicationLocation)
             {
                 var replicationRepositoryPool = repLocation.First().ReplicationRepositoryPool;
+                if (replicationRepositoryPool is null)
+                {
+                    continue;
+                }
                 List<T> locationVms = new List<T>();
                 foreach(var vm in repLocation)
                 {
@@ -173,6 +179,11 @@ namespace Lannoto.Providers.Replication.Providers.Source
             foreach (var repLocation in byReplicationLocation)
             {
                 var replicationRepositoryPool = repLocation.First().ReplicationRepositoryPool;
+                if (replicationRepositoryPool is null)
+                {
+                    logProvider.TraceWarning(this, MethodBase.GetCurrentMethod(), "Empty replication location pool detected skipping send");
+                    continue;
+                }
                 Dictionary<ClusterVmIdentifier,ReplicationSummaryStatus> locationVms = new Dictionary<ClusterVmIdentifier, ReplicationSummaryStatus>();
                 var pausedVms = repLocation.Where(s => s.BackupSettings.ReplicationEnabled.HasValue
                                                         && s.BackupSettings.ReplicationEnabled.Value
