@@ -311,6 +311,21 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
             }
             catch
             {
+                if (lockHeld)
+                {
+                    try
+                    {
+                        db.ReleaseLock(mode);
+                    }
+                    catch (Exception e)
+                    {
+                        logger.Trace(this, currentMethod, "An error occurred while releasing db lock", e);
+                    }
+
+                    lockHeld = false;
+                    dbConnections.Dispose();
+                }
+
                 if (tempFolder != null)
                 {
                     this.tempFolder.Dispose();
