@@ -259,10 +259,10 @@ namespace Lannoto.Providers.Replication.Providers.Target.Delta
                         token.ThrowIfCancellationRequested();
 
                         // Blocks starting at or past the limit hold nothing to save from the main
-                        // file, so the loop stops at the first one. This relies on blocks being
-                        // stored in ascending offset order.
+                        // file, so the loop skips each one. Blocks may be stored in any offset
+                        // order.
                         if (blk.Item1 >= limit)
-                            break;
+                            continue;
 
                         // Clips a block that crosses the limit, for example offset 900, length 200
                         // with limit 1000 saves only 100 bytes.
