@@ -522,7 +522,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Delta
                     // changed.
                     db.WaitForAddLockClear(ReplicationControllerOptions.WaitLockTimeout, token);
                     var attachFolderPath = Path.Combine(Paths.UserDataPath, AttachFolder);
-                    if (attachFolderPath != string.Empty)
+                    if (!string.IsNullOrEmpty(AttachFolder))
                     {
                         if (FolderOp.Exists(attachFolderPath))
                         {
