@@ -86,7 +86,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Delta.VirtualDiskParent
         private static string RelativePath(string vhdPath, string parentPath)
         {
             var p = new Uri(parentPath);
-            var q = new Uri(vhdPath).MakeRelativeUri(p).ToString();
+            var q = Uri.UnescapeDataString(new Uri(vhdPath).MakeRelativeUri(p).ToString());
             if (q.StartsWith("file:", StringComparison.OrdinalIgnoreCase) ||
                 q.Equals(p.ToString(), StringComparison.OrdinalIgnoreCase) ||
                 q.Replace('/', '\\').Equals(parentPath, StringComparison.OrdinalIgnoreCase))
