@@ -1102,7 +1102,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Vmware
                 // version is dropped, leaving the VM outside replication.
                 if (db.DetachType == "makelive")
                 {
-                    remoteVm.RemoveAllSnapshots();
+                    remoteVm?.RemoveAllSnapshots();
                     PerformTransaction(
                         () =>
                         {
@@ -1333,7 +1333,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Vmware
 
             // Afterwards the VM sits on the newest committed version, or root, with a new
             // "current".
-            nextVer = Versions.LastOrDefault(x => x.FullyCommitted);
+            nextVer = Versions.LastOrDefault(x => x.FullyCommitted && !x.Deleted);
             VirtualMachineSnapshot snapshot;
             if (nextVer.Version == default(DateTime))
             {
@@ -1407,7 +1407,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Vmware
             if (lastver == default(ReplicationVersion))
             {
                 remotevmuuid = null;
-                remoteVm.Destroy();
+                remoteVm?.Destroy();
                 remoteVm = null;
                 computeResource = null;
                 resourcePool = null;
@@ -1926,7 +1926,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Vmware
                                     var vs = session.SearchDistributedVirtualSwitchByUUID(switchuuid);
                                     if (vs == null)
                                     {
-                                        logProvider.TraceWarning(null, method, $"Virtual Switch could not be found with uuid {switchuuid} , removing nic");
+                                        logProvider?.TraceWarning(null, method, $"Virtual Switch could not be found with uuid {switchuuid} , removing nic");
                                         // A missing switch or portgroup drops the NIC rather than
                                         // failing the whole VM.
                                         continue;
@@ -1935,7 +1935,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Vmware
                                     var portgroup = Array.Find(vs.portgroup, x => x.key == portgroupKey);
                                     if (portgroup == null)
                                     {
-                                        logProvider.TraceWarning(null, method, $"Portgroup not found: {portgroupKey}, removing nic");
+                                        logProvider?.TraceWarning(null, method, $"Portgroup not found: {portgroupKey}, removing nic");
                                         continue;
                                     }
 
