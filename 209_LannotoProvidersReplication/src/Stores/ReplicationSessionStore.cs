@@ -166,7 +166,7 @@ namespace Lannoto.Providers.Replication.Stores
 			{
 				if (disposed)
 				{
-					throw new ObjectDisposedException(nameof(ReplicationSessionStore<K, V>));
+					return;
 				}
 
 				logger.Trace(method.Name, "cleanup timer fired");
@@ -548,8 +548,8 @@ namespace Lannoto.Providers.Replication.Stores
 				{
 					return;
 				}
-				// The flag is set first so that timer callbacks or calls waiting on the lock see
-				// it and throw instead of using the cleared collections.
+				// The flag is set first so that timer callbacks (which return) or calls waiting on
+				// the lock (which throw) see it instead of using the cleared collections.
 				disposed = true;
 				logger.Trace(method.Name, "disposing timer");
 				// Sessions disposed here don't raise ItemOnDisposing or ItemOnDisposed, unlike the
