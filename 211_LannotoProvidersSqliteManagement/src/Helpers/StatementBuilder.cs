@@ -35,7 +35,7 @@ namespace Lannoto.Providers.SqliteManagement.Helpers
 		}
 
 		/// <summary>
-		/// Key fields go into one table-level clause, so several of them form a composite key, e.g.
+		/// Key fields without AUTOINCREMENT go into one table-level clause, so several of them form a composite key, e.g.
 		/// "PRIMARY KEY (A,B)".
 		/// </summary>
 		public static string CreateTableIfNotExists(string tableName, IEnumerable<FieldProperty> fields)
@@ -47,8 +47,8 @@ namespace Lannoto.Providers.SqliteManagement.Helpers
 			{
 				var statement = $"[{field.Name}] {field.FieldType} ";
 
-				if (field.PrimaryKey) { primaryKeys.Add(field.Name); }
-				if (field.AutoIncrement) { statement += "AUTOINCREMENT "; }
+				if (field.PrimaryKey && !field.AutoIncrement) { primaryKeys.Add(field.Name); }
+				if (field.AutoIncrement) { statement += field.PrimaryKey ? "PRIMARY KEY AUTOINCREMENT " : "AUTOINCREMENT "; }
 				statement += field.NotNull ? ("NOT NULL") : ("NULL");
 				statement += " ";
 
