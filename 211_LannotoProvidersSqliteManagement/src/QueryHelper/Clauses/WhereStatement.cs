@@ -48,6 +48,10 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper.Clauses
 				this.Add(new List<WhereClause>());
 				LevelOperators.Add(levelLogicOperator);
 			}
+			else if (level > 1)
+			{
+				LevelOperators[level - 2] = levelLogicOperator;
+			}
 		}
 
 		/// <summary>
@@ -112,7 +116,8 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper.Clauses
 
         /// <summary>
         /// With useCommandObject, usedDbCommand must not be null. Every value becomes a parameter
-        /// added to it, and only the parameter name goes into the SQL.
+        /// added to it, and the parameter name goes into the SQL, except that null values and
+        /// string arrays are written into the SQL directly.
         /// </summary>
         public string BuildWhereStatement(bool useCommandObject, ref DbCommand usedDbCommand)
         {
@@ -138,7 +143,7 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper.Clauses
                         usedDbCommand.Parameters.Add(queryParameter);
 
                         // Wrapping the name in SqlLiteral makes FormatSqlValue emit it unquoted.
-                        part1 += CreateComparisonClause(item.FieldName, item.ComparisonOperator, new SqlLiteral(parameterName), item.CaseSensitivity);
+                        part1 += CreateComparisonClause(item.FieldName, item.ComparisonOperator, item.Value == null || item.Value == DBNull.Value || item.ComparisonOperator == Comparison.InCaseSensitivity || item.ComparisonOperator == Comparison.NotInCaseSensitivity ? item.Value : new SqlLiteral(parameterName), item.CaseSensitivity);
                     }
                     else
                     {
@@ -167,7 +172,7 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper.Clauses
                             queryParameter.Value = subClause.Value;
                             usedDbCommand.Parameters.Add(queryParameter);
 
-                            part1 += CreateComparisonClause(subClause.FieldName, subClause.ComparisonOperator, new SqlLiteral(parameterName), subClause.CaseSensitivity);
+                            part1 += CreateComparisonClause(subClause.FieldName, subClause.ComparisonOperator, subClause.Value == null || subClause.Value == DBNull.Value || subClause.ComparisonOperator == Comparison.InCaseSensitivity || subClause.ComparisonOperator == Comparison.NotInCaseSensitivity ? subClause.Value : new SqlLiteral(parameterName), subClause.CaseSensitivity);
                         }
                         else
                         {
@@ -212,7 +217,7 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper.Clauses
                 {
                     result += " " + levelItemString + " ";
                 }
-                result += this.LevelOperators.Count > i ? " " + Enum.GetName(typeof(LogicOperator), this.LevelOperators[i]).ToUpper() : " OR";
+                result += this.LevelOperators.Count > i ? (this.LevelOperators[i] == LogicOperator.AndNot ? " AND NOT" : " " + Enum.GetName(typeof(LogicOperator), this.LevelOperators[i]).ToUpper()) : " OR";
             }
             // Removes the operator added after the last level.
             if (result.EndsWith("OR", StringComparison.CurrentCultureIgnoreCase))
@@ -450,9 +455,8 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper.Clauses
                         result = ((SqlLiteral) someValue).Value;
                         break;
                     default:
-                        // Other values use their own ToString, which for numbers follows the
-                        // current culture.
-                        result = someValue.ToString();
+                        // Other values are formatted with the invariant culture.
+                        result = Convert.ToString(someValue, System.Globalization.CultureInfo.InvariantCulture);
                         break;
                 }
             }
@@ -502,6 +506,7 @@ namespace Lannoto.Providers.SqliteManagement.QueryHelper.Clauses
                     wStatement[levelNumber - 1].Add(wClause);
                 }
             }
+            wStatement.LevelOperators.AddRange(statement.LevelOperators);
             return wStatement;
         }
 
