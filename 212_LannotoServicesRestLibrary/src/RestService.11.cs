@@ -517,10 +517,11 @@ namespace Lannoto.Services.Rest.Library
 
             ServiceReturn result = serviceProxy.ServiceInstance.ConfigGetVirtualMachine(sessionToken, new List<string> { lannotoVirtualMachineRef }, out List<VirtualMachine> virtualMachines);
 
-            // An unknown machine or a failed lookup returns silently, with no fault and no change.
+            // An unknown machine or a failed lookup throws a fault, and nothing is changed.
             if (result.ReturnResult != ServiceReturnResult.NoError || !virtualMachines.Any())
             {
-                return;
+                this.CheckIfServiceReturnIsErrorAndThrowTalkativeFault(result, $"Failed getting VM: {lannotoVirtualMachineRef}");
+                throw new TalkativeFaultException(ServiceReturnResult.UnknownError);
             }
 
             var resolvedVm = virtualMachines.FirstOrDefault();
