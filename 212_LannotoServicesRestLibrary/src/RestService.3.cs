@@ -463,7 +463,7 @@ namespace Lannoto.Services.Rest.Library
                     // failed create leaves foundInDiscovery false, which leads to ALTERR_REST_094.
                     if (!foundInLannotoConfig)
                     {
-                        result = serviceProxy.ConfigCreateVm(sessionToken, hypervisorVirtualMachineUuidSearchVm);
+                        result = serviceProxy.ConfigCreateVm(sessionToken, hypervisorVirtualMachineUuidSearchVm, out addedVirtualMachines);
                         if (result.ReturnResult == ServiceReturnResult.Success)
                         {
                             result = serviceProxy.ConfigGetManageableVmDetails(sessionToken, hypervisorVirtualMachineUuidSearchVm, out vmSummary);
