@@ -601,7 +601,7 @@ namespace Lannoto.Services.Rest.Library
                     }
                 }, null, ServiceTimeoutType.Normal, false);
 
-                if (existsResult.ReturnResult != ServiceReturnResult.Ok ||
+                if ((existsResult != null && existsResult.ReturnResult != ServiceReturnResult.Ok) ||
                     (result != null && result.ReturnResult != ServiceReturnResult.Ok))
                 {
                     simpleResponse.MapFail("ALTERR_REST_169", result.ReturnResult);
