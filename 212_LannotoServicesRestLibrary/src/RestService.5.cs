@@ -195,22 +195,19 @@ namespace Lannoto.Services.Rest.Library
                                 }
                                 else
                                 {
-                                    // This sets the flag to false, the same as its initial value,
-                                    // so AddJobList below still runs with whatever jobs were
-                                    // collected.
-                                    oneOrMoreJobsCouldNotBeAdded = false;
+                                    // This marks the batch as incomplete, so AddJobList below
+                                    // does not run.
+                                    oneOrMoreJobsCouldNotBeAdded = true;
                                 }
                             }
                         }
                         else
                         {
-                            oneOrMoreJobsCouldNotBeAdded = false;
+                            oneOrMoreJobsCouldNotBeAdded = true;
                         }
                     }
 
-                    // The condition is always true as written, so AddJobList runs even when some
-                    // machines were skipped, and the skipped machines are not reported in the
-                    // response.
+                    // AddJobList runs only when no machine was skipped by a failed lookup.
                     if (!oneOrMoreJobsCouldNotBeAdded)
                     {
                         result = serviceProxy.AddJobList(sessionToken, jobList);
@@ -338,7 +335,7 @@ namespace Lannoto.Services.Rest.Library
                         bl = new LocalBackupLocation
                         {
                             DeviceId = driveInfo.DeviceId,
-                            Directory = seedToDiskData.Path.Replace(driveInfo.DeviceId + "\\", string.Empty),
+                            Directory = seedToDiskData.Path.Substring(driveInfo.DeviceId.Length).StartsWith("\\") ? seedToDiskData.Path.Substring(driveInfo.DeviceId.Length + 1) : seedToDiskData.Path,
                             FileSystem = driveInfo.FileSystem,
                             DriveTypeId = driveInfo.DriveTypeId,
                             Size = string.IsNullOrEmpty(driveInfo.Size)
