@@ -122,10 +122,10 @@ namespace Lannoto.Services.Rest.Library
                             {
                                 fromHostId = vmd.LannotoHostId;
                                 var realmSelector = vmd.RealmSelectors.FirstOrDefault();
-                                int v = vmd.Versions.IndexOf(restoreOperationData.RestoreBackupVersion);
-                                // RealmIds is read at the position the version has in Versions, so
-                                // RealmIds and Versions are expected to be parallel lists. If the
-                                // version is not in Versions, IndexOf returns -1 and ElementAt
+                                int v = vmd.VersionsUtc.IndexOf(restoreOperationData.RestoreBackupVersion);
+                                // RealmIds is read at the position the version has in VersionsUtc, so
+                                // RealmIds and VersionsUtc are expected to be parallel lists. If the
+                                // version is not in VersionsUtc, IndexOf returns -1 and ElementAt
                                 // throws, which the catch below maps to ALTERR_REST_046.
                                 realmId = vmd.RealmIds.ElementAt(v);
                                 versionFound = true;
