@@ -136,7 +136,7 @@ using Lannoto.Services.Rest.Library.Helpers;
                             if (version==null)
                                 continue;
 
-                            var index = backupStorageIdentifier.Versions.IndexOf(restoreOperationData.RestoreBackupVersion);
+                            var index = backupStorageIdentifier.VersionsUtc.IndexOf(restoreOperationData.RestoreBackupVersion);
                             realmId = backupStorageIdentifier.RealmIds.ElementAt(index);
 
 
@@ -446,10 +446,7 @@ using Lannoto.Services.Rest.Library.Helpers;
 
                         var mrp = new MaintenanceRestoreOperationParameters
                         {
-                            CutoffDateTime = freeSpaceWizardOperationData.CutOff != null ? DateTime.ParseExact(
-                                freeSpaceWizardOperationData.CutOff,
-                                "yyyy-MM-dd-HH-mm-ss",
-                                System.Globalization.CultureInfo.InvariantCulture) : DateTime.MinValue,
+                            CutoffDateTime = versionTime,
                             ClusterId = freeSpaceWizardOperationData.ClusterId,
                             ChallengeCredential = credential,
                             BackupLocationId = freeSpaceWizardOperationData.BackupLocationId,
