@@ -343,6 +343,12 @@ namespace Lannoto.Services.Rest.Library
                 var queryParams = new ArchivedJobQueryParameters();
                 proxy.OpenConnection(serviceConnectionDetails, delegate (IAgentService serviceProxy)
                 {
+                    result = serviceProxy.ConfigGetVirtualMachine(sessionToken, new List<string>() { lannotoVirtualMachineRef }, out List<VirtualMachine> virtualMachines);
+                    if (result.ReturnResult != ServiceReturnResult.OK || virtualMachines == null || !virtualMachines.Any())
+                    {
+                        return;
+                    }
+                    resolvedVirtualMachine = virtualMachines.First();
                     // filter of 0 is the `All` option, not specific success or failed so retrieve both success and failed
                     if(filterInteger == 0)
                     {
@@ -422,6 +428,10 @@ namespace Lannoto.Services.Rest.Library
                                     // offsite job id. FirstOrDefault yields null when nothing
                                     // matches.
                                     var latestJobScheduleHistory = jobScheduleHistories.Where(x => x.LastBackupJobId == loopedBackupOperationDetails.OperationId || x.LastOffsiteCopyJobId == loopedBackupOperationDetails.OperationId).FirstOrDefault();
+                                    if (latestJobScheduleHistory == null)
+                                    {
+                                        continue;
+                                    }
                                     Job job = null;
                                     // The scan runs from the end, so when several configs match,
                                     // the last one in JobConfigList wins.
@@ -523,6 +533,12 @@ namespace Lannoto.Services.Rest.Library
                 var queryParams = new ArchivedJobQueryParameters();
                 proxy.OpenConnection(serviceConnectionDetails, delegate (IAgentService serviceProxy)
                 {
+                    result = serviceProxy.ConfigGetVirtualMachine(sessionToken, new List<string>() { lannotoVirtualMachineRef }, out List<VirtualMachine> virtualMachines);
+                    if (result.ReturnResult != ServiceReturnResult.OK || virtualMachines == null || !virtualMachines.Any())
+                    {
+                        return;
+                    }
+                    resolvedVirtualMachine = virtualMachines.First();
                     // filter of 0 is the `All` option, not specific success or failed so retrieve both success and failed
                     if (filterInteger == 0)
                     {
