@@ -454,10 +454,12 @@ namespace Lannoto.Services.Rest.Library
 						var ccConfig = IoCFactory.Get<ICloudCompanionConfig>();
 						var conn = ccConfig.GetConnectionDetails();
 						var isClCloudManaged = conn != null && conn.IsCloudManaged();
+						deleted = hostsToDelete.Any();
 						foreach (var host in hostsToDelete)
 						{
-							deleted = configWriter.DeleteEntity(host);
-							if (deleted && isClCloudManaged)
+							var hostDeleted = configWriter.DeleteEntity(host);
+							deleted &= hostDeleted;
+							if (hostDeleted && isClCloudManaged)
 							{
 								var replicator = IoCFactory.Get<IReplicator>();
 								result = replicator.SyncHost(host.ID, false, SyncOperation.Delete);
@@ -465,6 +467,7 @@ namespace Lannoto.Services.Rest.Library
 								if (result.ReturnResult != ServiceReturnResult.Success)
 								{
 									Tracer.Error("Error in deleting host on Cloud.");
+									deleted = false;
 									break;
 								}
 							}
@@ -506,6 +509,7 @@ namespace Lannoto.Services.Rest.Library
 			try
 			{
 				var connection = GetConnectionFromSessionToken(sessionToken);
+				var updated = false;
 				proxy.OpenConnection(connection, agent =>
 				{
 					List<VirtualMachine> virtualMachines;
@@ -513,16 +517,27 @@ namespace Lannoto.Services.Rest.Library
 					if (result.ReturnResult != ServiceReturnResult.Success || virtualMachines.Any() == false)
 					{
 						ResponseMapper.MapFail(response, "ALTERR_REST_184");
+						return;
 					}
 
 					var virtualMachine = virtualMachines.FirstOrDefault();
 
 					// Update the Backup Settings
 					virtualMachine.BackupSettings.CbtEnabled = Convert.ToBoolean(cbtEnabled);
-					agent.ConfigUpsertVirtualMachineBackupSettings(sessionToken, new Dictionary<string, Contracts.Data.Config.DatabaseMappings.VirtualMachineBackupSettingsDei> { { virtualMachine.ID, VirtualMachineMapper.MapBackupSettingsToDei(virtualMachine.BackupSettings) } });
+					result = agent.ConfigUpsertVirtualMachineBackupSettings(sessionToken, new Dictionary<string, Contracts.Data.Config.DatabaseMappings.VirtualMachineBackupSettingsDei> { { virtualMachine.ID, VirtualMachineMapper.MapBackupSettingsToDei(virtualMachine.BackupSettings) } });
+					if (result.ReturnResult != ServiceReturnResult.Success)
+					{
+						ResponseMapper.MapFail(response, "ALTERR_REST_185", result.ReturnResult);
+						return;
+					}
+
+					updated = true;
 				});
 
-				ResponseMapper.MapSuccess(response);
+				if (updated)
+				{
+					ResponseMapper.MapSuccess(response);
+				}
 			}
 			catch (AuthenticationException ex)
 			{
