@@ -55,7 +55,10 @@ namespace Lannoto.Providers.SblStore.Utilities
             var serviceUrl = new StringBuilder();
             var prefix = GetPrefix(host);
             serviceUrl.Append(prefix);
-            serviceUrl.Append(region.Value);
+            if (prefix == SecureServiceUrlPrefix)
+            {
+                serviceUrl.Append(region.Value);
+            }
             var baseUrl = GetBaseUrl(host);
             serviceUrl.Append(baseUrl);
             // The null coalesce keeps the output free of literal text when no suffix is set.
