@@ -806,6 +806,9 @@ namespace Lannoto.Providers.Exchange
         {
             lock (globallock)
             {
+                if (exchangeSessionToken != _exchangeSessionToken)
+                    throw new Exception("ALTERR_EXCHANGEPROVIDER_013");
+
                 IExchangeRestoreProvider provider = null;
                 bool restarted = false;
 
