@@ -1284,6 +1284,7 @@ namespace Lannoto.Providers.InstantBoot
                     Success = false,
                     ClusterId = clusterId,
                     VirtualMachineSystemId = virtualMachineSystemId,
+                    ErrorMessage = errorMessage
                 };
             }
         }
