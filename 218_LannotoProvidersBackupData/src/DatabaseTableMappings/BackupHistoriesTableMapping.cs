@@ -439,19 +439,19 @@ namespace Lannoto.Providers.BackupData.DatabaseTableMappings
             queryBuilder.Updates.Add(Field_ClusterName, history.ClusterName);
             queryBuilder.Updates.Add(Field_HostID, history.HostID);
             queryBuilder.Updates.Add(Field_HostName, history.HostName);
-            queryBuilder.Inserts.Add(Field_HostType, history.HostType);
+            queryBuilder.Updates.Add(Field_HostType, history.HostType);
             queryBuilder.Updates.Add(Field_VirtualMachineID, history.VirtualMachineID);
             queryBuilder.Updates.Add(Field_VirtualMachineName, history.VirtualMachineName);
             queryBuilder.Updates.Add(Field_Verification, history.Verification);
             queryBuilder.Updates.Add(Field_GuestOsRestoreExtraInfo, history.GuestOsRestoreExtraInfo);
             queryBuilder.Updates.Add(Field_ErrorCode, history.ErrorMessageEncoded);
 
-            queryBuilder.Inserts.Add(Field_Extra1, history.ProductVersion);
-            queryBuilder.Inserts.Add(Field_Extra2, history.Extra2Internal);
-            queryBuilder.Inserts.Add(Field_Extra3, history.VirtualMachineHardwareVersion);
-            queryBuilder.Inserts.Add(Field_Extra4, history.BackupVersionFormat);
-            queryBuilder.Inserts.Add(Field_Extra5, history.TimezoneId);
-            queryBuilder.Inserts.Add(Field_Extra6, history.TimezoneOffset);
+            queryBuilder.Updates.Add(Field_Extra1, history.ProductVersion);
+            queryBuilder.Updates.Add(Field_Extra2, history.Extra2Internal);
+            queryBuilder.Updates.Add(Field_Extra3, history.VirtualMachineHardwareVersion);
+            queryBuilder.Updates.Add(Field_Extra4, history.BackupVersionFormat);
+            queryBuilder.Updates.Add(Field_Extra5, history.TimezoneId);
+            queryBuilder.Updates.Add(Field_Extra6, history.TimezoneOffset);
             queryBuilder.Updates.Add(Field_Extra7, history.ReferencePointId);
             queryBuilder.Updates.Add(Field_Extra8, history.CdpBackupHistoryType);
             queryBuilder.Updates.Add(Field_Extra9, history.ConsistencyType);
