@@ -100,9 +100,9 @@ namespace Lannoto.Providers.BackupData.DatabaseTableMappings
             var queryBuilder = databaseProvider.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Update;
             queryBuilder.SelectFromTable(TableName);
-            // The key goes into the update set, not a WHERE clause; the row is chosen only by
-            // whatever the query builder does with these updates, since no AddWhere is called
-            // here.
+            // The key goes into the update set and into a WHERE clause, so only the version row
+            // is updated.
+            queryBuilder.AddWhere(Key.Name, Comparison.Equals, DatabaseVersionKey, ComparisonMode.SqliteDefault, LogicOperator.And);
             queryBuilder.Updates.Add(Key.Name, DatabaseVersionKey);
             queryBuilder.Updates.Add(Value.Name, version.ToString(CultureInfo.InvariantCulture));
             queryBuilder.Updates.Add(LastUpdated.Name, DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture));
