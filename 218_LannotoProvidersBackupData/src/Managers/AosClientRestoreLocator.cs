@@ -76,7 +76,7 @@ namespace Lannoto.Providers.BackupData.Managers
 
                     var restoreDetailsRequest = new RestoreDetailsRequest
                                                 {
-                                                    EntityType = default(EntityIdentifier.EntityTypes), OnlyForEntities = onlyForEntities, ConfiguredEntitiesOnly = configuredEntitiesOnly
+                                                    EntityType = entityType, OnlyForEntities = onlyForEntities, ConfiguredEntitiesOnly = configuredEntitiesOnly
                                                 };
                     var restoreDetailsResponse = proxy.RestoreableOperationsProxy.GetRestoreDetails(connectionDetails, restoreDetailsRequest, sessionResponse.SessionId);
                     restoreDetailsResponse.ThrowIfError();
