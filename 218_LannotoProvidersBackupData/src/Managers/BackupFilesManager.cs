@@ -189,7 +189,7 @@ namespace Lannoto.Providers.BackupData.Managers
         public string ConstructAbsoluteRepositoryPath(BackupFile backupFile, string baseRepositoryPath, string filename = "")
         {
             var directoryIdentifier = Paths.Combine(baseRepositoryPath, backupFile.DirectoryIdentifier);
-            var optFilename = string.IsNullOrEmpty(filename) ? ToString() : filename;
+            var optFilename = string.IsNullOrEmpty(filename) ? backupFile.BackupFileName : filename;
             return Paths.Combine(directoryIdentifier, optFilename);
         }
 
