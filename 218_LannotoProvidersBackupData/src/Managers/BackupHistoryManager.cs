@@ -303,6 +303,7 @@ namespace Lannoto.Providers.BackupData.Managers
             catch (Exception e)
             {
                 Tracer.Error("Failed to create BackupData - will delete any created files.", e, this, nameof(CreateDatabaseInBackupDirectory));
+                DeleteBackupDataFromTemp();
                 throw;
             }
         }
