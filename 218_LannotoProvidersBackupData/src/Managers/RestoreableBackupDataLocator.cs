@@ -181,6 +181,8 @@ namespace Lannoto.Providers.BackupData.Managers
                     v7Failed = true;
                     exceptionToThrow = new Exception("ALTERR_RESTORABLEBACKUPDATALOCATOR_007");
                 }
+
+                proxy.Sessions.EndSession(controlData, sessionResponse.SessionId).ThrowIfError(logProvider);
                 if (versionsResponse.RestoreDetails != null && versionsResponse.RestoreDetails.Any())
                 {
                     restoreOptions.AddRange(versionsResponse.RestoreDetails);
