@@ -108,6 +108,8 @@ namespace Lannoto.Services.Agent.Worker
                     catch (AbandonedMutexException)
                     {
                         haveLock = true;
+                        agentCustomAuthServiceManager.BuildService();
+                        Tracer.Trace($"Started Agent WCF Services", this);
                     }
                     finally
                     {
