@@ -150,6 +150,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             }
         }
 
+        [JsonWebToken]
         [HttpGet]
         [Route("AutoConfigurationGetConfigValues")]
         public IHttpActionResult AutoConfigurationGetConfig()
