@@ -299,7 +299,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     {
                         if (string.IsNullOrEmpty(virtualMachine.VirtualMachineId) && !virtualMachine.MarkedForPrimaryUnassignment)
                         {
-                            if (!virtualMachine.OffsiteLocationPoolSummaries.Any(offsiteSummary => offsiteSummary.OffsiteLocationPoolId.Equals(backupLocationPoolBrief.Id, StringComparison.OrdinalIgnoreCase) && offsiteSummary.MarkedForOffsiteUnassignment)
+                            if (!(virtualMachine.OffsiteLocationPoolSummaries?.Any(offsiteSummary => offsiteSummary.OffsiteLocationPoolId.Equals(backupLocationPoolBrief.Id, StringComparison.OrdinalIgnoreCase) && offsiteSummary.MarkedForOffsiteUnassignment) ?? false)
                                 && !virtualMachine.MarkedForUnassignment
                                 && !virtualMachine.MarkedForDeletion
                                 && !addedVMs.Any(x => x.VirtualMachineSystemId == virtualMachine.VirtualMachineSystemId && x.HostId == virtualMachine.HostId))
