@@ -117,7 +117,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // and come back as callbacks instead. They are appended so the console still sees
                 // them once. If the stream call failed, ActivityStreamResult has null Jobs and the
                 // completed jobs are not added.
-                if (heartbeatResult.ActivityStreamResult != null && jobCallbacks.Any()) //If the progress stream is null, the job is now a callback (as it is complete), so we need to add it here.
+                if (heartbeatResult.ActivityStreamResult != null && heartbeatResult.ActivityStreamResult.Jobs != null && jobCallbacks.Any()) //If the progress stream is null, the job is now a callback (as it is complete), so we need to add it here.
                 {
                     heartbeatResult.ActivityStreamResult.Jobs.AddRange(jobCallbacks);
                 }
