@@ -225,9 +225,17 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             try
             {
                 bool snapshotExists = false;
-                // The ServiceReturn of this call is not read; only the out value reaches the
-                // response.
-                this.agentService.SnapshotExists(string.Empty, hostId, virtualMachineSystemId, out snapshotExists);
+                // A failed ServiceReturn from this call is reported as an error; otherwise only the
+                // out value reaches the response.
+                ServiceReturn result = this.agentService.SnapshotExists(string.Empty, hostId, virtualMachineSystemId, out snapshotExists);
+                if (result.ReturnResult != ServiceReturnResult.Success)
+                {
+                    return this.MapFail(
+                        "ALTERR_USERINTERFACESERVICE_183",
+                        result.ReturnResult,
+                        ErrorDisplayType.PageAlert,
+                        ErrorMessageSeverity.Error);
+                }
 
                 return this.MapSuccess(JsonConvert.SerializeObject(snapshotExists));
             }
