@@ -1475,7 +1475,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     // re-testing a saved host still passes.
                     if (!checkExistence ||
                         serviceReturnExist.ReturnResult == ServiceReturnResult.Success &&
-                        (hostsReturn.Count == 0 || hostsReturn.Values.All(x => x.ID != hostBrief.Id)))
+                        (hostsReturn.Count == 0 || hostsReturn.Values.All(x => x.ID == hostBrief.Id)))
                     {
                         if (hostConnectionResponse.FailedHostConnectionReason != FailedHostConnectionReason.None)
                         {
