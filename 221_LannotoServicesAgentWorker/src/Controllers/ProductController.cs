@@ -259,6 +259,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
         }
 
         //----------------------------------------------------------
+        [JsonWebToken(true)]
         [HttpPost]
         [Route("SetDiagnosticsGlobals")]
         public IHttpActionResult SetDiagnosticsGlobals(DiagnosticGlobalsBrief diagnosticGlobalsBrief)
