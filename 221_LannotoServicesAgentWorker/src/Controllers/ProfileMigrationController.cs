@@ -123,15 +123,19 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         //lets admit we're authenticated now, lets unconfigure the v8 vm
                         if(!response.d.Success) throw new Exception("Failed Authentication");
                         
+                        foreach (var vm in vms)
+                        {
                         response = JsonConvert.DeserializeObject<ResponseRoot>(
                             ApiCalls(
-                                $"https://127.0.0.1:35112/UserInterfaceService/service/deleteVirtualMachine?clusterId={vms[0].ClusterId}&virtualMachineSystemId={vms[0].VirtualMachineSystemId}"
+                                $"https://127.0.0.1:35112/UserInterfaceService/service/deleteVirtualMachine?clusterId={vm.ClusterId}&virtualMachineSystemId={vm.VirtualMachineSystemId}"
                                 , null)
                         );
                         if (!response.d.Success)
                         {
                             Tracer.Info("Failed to Unconfigure VMs doing a fallback: "+ response.d.ErrorCode, this);
                             migrationHelper.RestartService();
+                            break;
+                        }
                         }
                     }
                     catch (Exception ex)
