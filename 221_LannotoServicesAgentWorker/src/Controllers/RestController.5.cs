@@ -435,8 +435,8 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 var failedToGetVMsHostsOrCreateJobs = false;
 
-                // Machines that cannot be found or whose host cannot be read are skipped, so the
-                // batch may run for only some of the requested machines.
+                // Machines that cannot be found are skipped. A failed machine or host lookup fails
+                // the whole batch, so no job is submitted.
                 foreach (var lannotoVirtualMachineRef in batchOperationData.LannotoVirtualMachineRefs)
                 {
                     List<VirtualMachine> vms;
@@ -482,13 +482,13 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             }
                             else
                             {
-                                failedToGetVMsHostsOrCreateJobs = false;
+                                failedToGetVMsHostsOrCreateJobs = true;
                             }
                         }
                     }
                     else
                     {
-                        failedToGetVMsHostsOrCreateJobs = false;
+                        failedToGetVMsHostsOrCreateJobs = true;
                     }
                 }
 
@@ -617,7 +617,9 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         location = new LocalBackupLocation
                         {
                             DeviceId = logicalDrive.DeviceId,
-                            Directory = seedToDiskData.Path.Replace(logicalDrive.DeviceId + "\\", string.Empty),
+                            Directory = seedToDiskData.Path.StartsWith(logicalDrive.DeviceId + "\\", StringComparison.OrdinalIgnoreCase)
+                                ? seedToDiskData.Path.Substring(logicalDrive.DeviceId.Length + 1)
+                                : seedToDiskData.Path.Replace(logicalDrive.DeviceId + "\\", string.Empty),
                             FileSystem = logicalDrive.FileSystem,
                             DriveTypeId = logicalDrive.DriveTypeId,
                             Size = !string.IsNullOrEmpty(logicalDrive.Size) ? Convert.ToInt64(logicalDrive.Size) : 0,
