@@ -114,7 +114,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         {
                             if (vmRestoreDetails.VersionsUtc?.FirstOrDefault(x => x == restoreOperationData.RestoreBackupVersion) != null)
                             {
-                                var versionIndex = vmRestoreDetails.Versions.IndexOf(restoreOperationData.RestoreBackupVersion);
+                                var versionIndex = vmRestoreDetails.VersionsUtc.IndexOf(restoreOperationData.RestoreBackupVersion);
                                 realmId = vmRestoreDetails.RealmIds.ElementAt(versionIndex);
                                 var selectors = vmRestoreDetails.RealmSelectors.FirstOrDefault();
                                 restoreToHostId = vmRestoreDetails.LannotoHostId;
