@@ -568,6 +568,10 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             isFailStep = true;
                         }
                     }
+                    else
+                    {
+                        isFailStep = true;
+                    }
                 }
                 // vm is null only when the machine lookup failed or returned nothing. The code
                 // then reflects that lookup's result.
