@@ -47,7 +47,7 @@ namespace Lannoto.Services.Rest.Library.Interface
             BodyStyle = WebMessageBodyStyle.Bare)]
         BaseResponse EndSession(string sessionToken);
         /// <summary>
-        /// This template carries no session token, so the operation is reachable without one.
+        /// This template carries no session token; the caller is checked through its session cookie.
         /// </summary>
         [OperationContract, WebInvoke(
             UriTemplate = "sessions/end",

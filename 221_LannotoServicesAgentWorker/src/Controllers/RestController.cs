@@ -176,6 +176,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 		
 		[Route("sessions/end")]
 		[HttpPost]
+		[JsonWebToken(true)]
 		[ResponseType(typeof(ClosedSessionsResponse))]
 		public ClosedSessionsResponse EndAllOpenSessions()
 		{
