@@ -103,7 +103,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         {
                             if (configuredBackupLocations.Any(x => x.BackupLocationPoolId ==
                                 (vm.PrimaryBackupLocationId != null ? vm.PrimaryBackupLocationId : string.Empty) ||
-                                vm.SecondaryBackupLocationsIds.Any(offsitePool => offsitePool == x.BackupLocationPoolId)))
+                                (vm.SecondaryBackupLocationsIds != null && vm.SecondaryBackupLocationsIds.Any(offsitePool => offsitePool == x.BackupLocationPoolId))))
                             {
                                 vmBriefs.Add(Mappers.VirtualMachineMapper.MapForRestore(vm, host));
                             }
