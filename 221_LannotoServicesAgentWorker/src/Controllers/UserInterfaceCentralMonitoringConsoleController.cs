@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Xml.Serialization;
 using Lannoto.Common.Tracing;
 using Lannoto.Contracts;
@@ -26,6 +27,8 @@ namespace Lannoto.Services.Agent.Worker.Controllers
         private readonly IProfileFolderProvider profileFolderProvider;
         private readonly IAgentService agentService;
         private readonly ISessionProvider sessionProvider;
+        // Controllers are created per request, so consecutive failures are counted here.
+        private static readonly Dictionary<ICmcInstance, int> communicationErrorCounts = new Dictionary<ICmcInstance, int>(new CmcEqualityComparer());
 
         public UserInterfaceCentralMonitoringConsoleController(
             IProfileFolderProvider profileFolderProvider, IAgentService agentService, ISessionProvider sessionProvider)
@@ -113,7 +116,11 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 }
                 if(failFetchConnection)
                 {
-                    oldCmc.CommunicationErrorCount++;
+                    lock (communicationErrorCounts)
+                    {
+                        communicationErrorCounts.TryGetValue(instance, out var errorCount);
+                        communicationErrorCounts[instance] = oldCmc.CommunicationErrorCount = errorCount + 1;
+                    }
                     instance.CommunicationErrorCount = oldCmc.CommunicationErrorCount;
                     if(oldCmc.CommunicationErrorCount >= 5)
                     {
@@ -123,6 +130,10 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 }
                 else
                 {
+                    lock (communicationErrorCounts)
+                    {
+                        communicationErrorCounts.Remove(instance);
+                    }
                     oldCmc.CommunicationErrorCount = 0;
                     instance.CommunicationErrorCount = 0;
                     oldCmc.Exclude = false;
