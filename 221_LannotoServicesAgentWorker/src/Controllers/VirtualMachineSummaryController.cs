@@ -210,8 +210,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                                             : clusterSummary.ClusterType == ClusterType.VmWare ? vmWareInfrastructureId
                                             : proxmoxInfrastructureId,
                                         LastUpdated = DateTime.Now,
-                                        NodeType = clusterSummary.ClusterType == ClusterType.HyperV ||
-                                                   clusterSummary.ClusterType == ClusterType.HyperVforLinux
+                                        NodeType = clusterSummary.ClusterType != ClusterType.VmWare
                                             ? Contracts.Data.HostManagement.NodeType.Cluster
                                             : Contracts.Data.HostManagement.NodeType.Infrastructure,
                                         Platform = clusterSummary.ClusterType == ClusterType.HyperV ? Vmb.SharedContracts.Data.Config.HostType.HyperV
@@ -399,11 +398,10 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                                     {
                                         // it's a host for guests add it to the cluster
                                         var cluster = summaryInfrastructure.FirstOrDefault(x => x.Id.Equals(item.ParentId, StringComparison.OrdinalIgnoreCase));
-                                        // Unlike GetInfrastructureTree, a VMware guest whose host
-                                        // sits under a Cluster node is attached to that cluster's
-                                        // parent, not to the cluster itself.
+                                        // As in GetInfrastructureTree, a VMware guest whose host
+                                        // sits under a Cluster node is attached to that cluster.
                                         if (cluster != null && cluster.NodeType == Contracts.Data.HostManagement.NodeType.Cluster)
-                                            parentId = cluster.ParentId;
+                                            parentId = cluster.Id;
                                     }
                                 }
                                 else if (target != null)
