@@ -103,10 +103,13 @@ namespace Lannoto.Services.Agent.Worker.Helpers
         /// </summary>
         public List<string> GetHostIdsWithDisconnectionIssues()
         {
-            return sessionProvider.HostDiscrepancies
-                .Where(w => w.Value.SwitchedOff() || w.Value.IncompatibleVersion())
-                .Select(s => s.Key)
-                .ToList();
+            lock (sessionProvider.HostDiscrepancies)
+            {
+                return sessionProvider.HostDiscrepancies
+                    .Where(w => w.Value.SwitchedOff() || w.Value.IncompatibleVersion())
+                    .Select(s => s.Key)
+                    .ToList();
+            }
         }
 
         /// <summary>
