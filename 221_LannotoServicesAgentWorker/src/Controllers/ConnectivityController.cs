@@ -62,6 +62,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             this.profileFolderProvider = profileFolderProvider;
             this.errorReportProvider = errorReportProvider;
             this.sessionProvider = sessionProvider;
+            TransferCompletedHandler += ((SessionProvider)sessionProvider).ErrorReportTransferCompleted;
             HostIssue = hostIssue;
         }
 

@@ -33,7 +33,7 @@ namespace Lannoto.Services.Agent.Worker.Helpers
             errorReportProvider.UploadCompletedHandler += ErrorReportUploadCompleted;
         }
 
-        private void ErrorReportTransferCompleted(object sender, TransferCompletedEventArgs e)
+        internal void ErrorReportTransferCompleted(object sender, TransferCompletedEventArgs e)
         {
             try
             {
