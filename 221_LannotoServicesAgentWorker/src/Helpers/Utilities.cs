@@ -203,6 +203,10 @@ namespace Lannoto.Services.Agent.Worker.Helpers
                         {
                             result = networkBackupLocation.UncPath.Substring(0, targetIndex);
                         }
+                        else
+                        {
+                            result = networkBackupLocation.UncPath;
+                        }
                     }
 
                     break;
