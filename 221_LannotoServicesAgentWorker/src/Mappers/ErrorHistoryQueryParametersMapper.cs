@@ -42,7 +42,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
             queryParameters.IncludeUnspecifiedHostRecords = true;
             // The old-records flag travels as a pseudo host inside the selected-hosts value. For
             // example, "h1,Include_Old" sets the flag and leaves SSelectedHosts as ["h1"].
-            queryParameters.IncludeOldRecords = optionItems.First((x) => x.Name == SelectedHosts).Value.Split(',').Any(s => s == IncludeOldRecordsString);
+            queryParameters.IncludeOldRecords = optionItems.First((x) => x.Name == SelectedHosts).Value?.Split(',').Any(s => s == IncludeOldRecordsString) == true;
             // An empty value gives an empty list rather than [""], which Split would otherwise
             // produce.
             queryParameters.SSelectedHosts = string.IsNullOrEmpty(optionItems.First((x) => x.Name == SelectedHosts).Value) ? new List<string>() : optionItems.First((x) => x.Name == SelectedHosts).Value.Split(',').Where(s => s != IncludeOldRecordsString).ToList();
