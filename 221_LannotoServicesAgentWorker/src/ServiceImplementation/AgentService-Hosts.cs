@@ -424,8 +424,8 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     {
                         // The local agent is always kept. Any other agent that no host manages is
                         // deleted, which also covers agents left by older deletes.
-                        // ManagedByBackupAgentId is assumed non-null on every host here.
-                        if (!backupAgent.Address.Equals("LOCALHOST", StringComparison.OrdinalIgnoreCase) && !backupAgent.Address.Equals("127.0.0.1", StringComparison.OrdinalIgnoreCase) && !hosts.Any(x => x.ManagedByBackupAgentId.Equals(backupAgent.Id, StringComparison.OrdinalIgnoreCase)))
+                        // Hosts without ManagedByBackupAgentId match no agent here.
+                        if (!backupAgent.Address.Equals("LOCALHOST", StringComparison.OrdinalIgnoreCase) && !backupAgent.Address.Equals("127.0.0.1", StringComparison.OrdinalIgnoreCase) && !hosts.Any(x => string.Equals(x.ManagedByBackupAgentId, backupAgent.Id, StringComparison.OrdinalIgnoreCase)))
                         {
                             uow.BackupAgents.Delete(backupAgent.Id);
                         }
