@@ -207,6 +207,12 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                         }
 
                         HostBase host = GetHostForId(hosts, hostId);
+                        if (host == null)
+                        {
+                            logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Host not found for job " + job.ID);
+                            success = false;
+                            continue;
+                        }
                         job.TargetBackupAgent = host.ManagedByBackupAgentId;
                         backupAgentConnectionDetails = connectionManager.GetConnectionByManagedByBackupAgentId(host.ManagedByBackupAgentId);
                     }
