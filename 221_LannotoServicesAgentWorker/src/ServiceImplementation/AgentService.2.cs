@@ -371,7 +371,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                     using (var c = providerFactory.Config.GetConfigUow(false))
                     {
-                        List<string> vmIds = new List<string>();
+                        List<string> vmIds = new List<string>(retentionPolicyUpdate.VirtualMachineDbIds);
                         List<VirtualMachineBase> vmListBeforeChange = c.VirtualMachines.GetBase(vmIds);
 
                         // The before and after snapshots are taken in the same unit of work,
