@@ -414,7 +414,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation {
                                 updatedConnIds.Add(backupAgent.Id);
                             }
 
-                            if (oldStatus != backupAgent.ConnectionStatus) {
+                            if (oldStatus != newStatus) {
                                 UpsertConnectionStatusToUpdate(connStatusToUpdate, backupAgent.Id, newStatus);
                                 this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), $"Backup Agent Id {backupAgent.Id} is has changed to {newStatus}.");
                             }
