@@ -431,7 +431,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     var credentials = configUow.Credentials.Get(id);
                     if (credentials.ID != null)
                     {
-                        return;
+                        continue;
                     }
 
                     configUow.NotificationSettings.UpdateNotificationServerCredentialsFk(id);
