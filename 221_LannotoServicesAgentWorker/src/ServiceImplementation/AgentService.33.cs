@@ -1003,7 +1003,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 		            ConfigurationManager.Configuration.BackupAgent = backupAgent;
 		            return serviceReturn2;
 	            }
-	            return serviceReturn;
+	            return serviceReturn2;
             }
             catch (AgentVersionMismatchException)
             {
