@@ -95,7 +95,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 					// Collects every non-unassigned brief that lists this machine by id, compared
 					// case-insensitively. Machines with a blank id never match here, so their
 					// values come only from the machine itself.
-					var backupSetting = updateRetentionPoliciesRequestBrief.RetentionPolicyBriefs.Where(x => x.VirtualMachines.Any(y => !string.IsNullOrWhiteSpace(y.VirtualMachineId) && y.VirtualMachineId.Equals(virtualMachine.VirtualMachineId, StringComparison.OrdinalIgnoreCase))).ToList();
+					var backupSetting = updateRetentionPoliciesRequestBrief.RetentionPolicyBriefs.Where(x => !x.MarkedForUnassignment && x.VirtualMachines.Any(y => !string.IsNullOrWhiteSpace(y.VirtualMachineId) && y.VirtualMachineId.Equals(virtualMachine.VirtualMachineId, StringComparison.OrdinalIgnoreCase))).ToList();
 
 					var primaryPolicy = backupSetting.Where(x => x.IsPrimary).FirstOrDefault();
 					var secondaryPolicy = backupSetting.Where(x => !x.IsPrimary).FirstOrDefault();
