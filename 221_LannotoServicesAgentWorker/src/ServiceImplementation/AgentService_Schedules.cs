@@ -134,10 +134,10 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             virtualMachineSummaries = virtualMachineSummaries.Where(o => !Regex.IsMatch(o.VirtualMachineName, instantBootPattern)).ToList();
             if (autoConfigSettings.ExcludeSpecificNamesEnabled && !string.IsNullOrEmpty(autoConfigSettings.ExcludeNames) && virtualMachineSummaries.Count > 0)
             {
-                var excludeNames = autoConfigSettings.ExcludeNames.Split(',').Select(name => name.Trim()).ToList();
+                var excludeNames = autoConfigSettings.ExcludeNames.Split(',').Select(name => name.Trim()).Where(name => name.Length > 0).ToList();
                 // Matching is a case-insensitive substring test, so an exclusion "web" also drops
                 // "Webserver01". An entry that is empty after trimming (for example from "a,,b" or
-                // a trailing comma) matches every name and drops all remaining machines.
+                // a trailing comma) is ignored.
                 virtualMachineSummaries = virtualMachineSummaries.Where(vm => !excludeNames.Any(exclusion =>
                     vm.VirtualMachineName.IndexOf(exclusion, StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
             }
