@@ -39,6 +39,8 @@ namespace Lannoto.Apps.OverrideMigrator.Contracts
 
         private readonly List<string> matched = new();
 
+        private bool blockTimeoutFromOverride;
+
 
         public OptionsMapper(IOptions option, IProfileFolderProvider profileFolderProvider)
         {
@@ -86,8 +88,11 @@ namespace Lannoto.Apps.OverrideMigrator.Contracts
                     // The old file is renamed with a .bkp suffix so the retention list is read
                     // only once across runs.
                     Base.IO.FileOp.SafeMove(retentionPath, retentionPath + ".bkp", true);
-                    // Add throws if the saved option file already contained RunRetentionLocations.
-                    mappedOptions.Add("RunRetentionLocations", lines);
+                    // A RunRetentionLocations value from the saved option file is kept.
+                    if (!mappedOptions.ContainsKey("RunRetentionLocations"))
+                    {
+                        mappedOptions.Add("RunRetentionLocations", lines);
+                    }
                 }
             }
         }
@@ -150,12 +155,12 @@ namespace Lannoto.Apps.OverrideMigrator.Contracts
             // instead of "MaxFailedConnectionAttempts".
             optionKey = optionItem.Key;
             // Both old timeouts merge into BlockTimeout. Whichever arrives second finds the key
-            // already mapped, so neither value is migrated. Any BlockTimeout loaded from the saved
-            // file is also dropped, and neither old name is reported in matched.
+            // already mapped, so neither value is migrated, and neither old name is reported in
+            // matched. A BlockTimeout loaded from the saved file is kept.
             if (optionItem.Key == "DedupRestoreBlockTimeout" || optionItem.Key == "DedupSecondaryBlockTimeout")
             {
                 optionKey = "BlockTimeout";
-                if (this.mappedOptions.ContainsKey(optionKey))
+                if (this.blockTimeoutFromOverride && this.mappedOptions.ContainsKey(optionKey))
                 {
                     Tracer.Warn("DedupRestoreBlockTimeout and DedupSecondaryBlockTimeout are both set. Skipping both option as it has been merged into a single option. Requires manual migration", optionItem);
 
@@ -165,6 +170,7 @@ namespace Lannoto.Apps.OverrideMigrator.Contracts
                     optionKey = null;
                     return false;
                 }
+                this.blockTimeoutFromOverride = !this.mappedOptions.ContainsKey(optionKey);
             }
             else if (optionItem.Key == "RetentionTime")
             {
