@@ -118,7 +118,7 @@ namespace Lannoto.Apps.OverrideMigrator
 			}
 			// Collects every top-level key from all loaded files; keys never reported as matched
 			// are warned about as unmigrated.
-			this.overridedOptionKeys = this.overridedOptions.Values.Properties().Select(p => p.Name).ToList();
+			this.overridedOptionKeys = this.overridedOptions.Values.Where(o => o != null).Properties().Select(p => p.Name).ToList();
 		}
 
 		private void MainOperation()
