@@ -75,7 +75,7 @@ namespace Lannoto.Store.AosV7
 
         private bool CompareExchanged(ConnectorState sourceState, ConnectorState targetState)
         {
-            return CompareExchange(targetState, sourceState) == sourceState;
+            return CompareExchange(sourceState, targetState) == sourceState;
         }
 
         private ConnectorState Exchange(ConnectorState targetState)
