@@ -113,7 +113,7 @@ namespace Lannoto.Providers.Buses
 					Monitor.Wait(reconnectlock);
 					return false;
 				}
-				if (prevStream == null) return true; // requested disposal from Pull or Push methods
+				if (prevStream == null) return IsDisposed || innerStream == null; // stream was dropped by disposal or an earlier reconnect
 				// Another thread already swapped the stream after this failure.
 				if (innerStream != prevStream) return false; // already replaced
 				reconnecting = true;
