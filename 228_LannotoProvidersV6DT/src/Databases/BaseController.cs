@@ -182,8 +182,9 @@ namespace Lannoto.Providers.V6DT.Databases
                 }
                 catch (Exception e)
                 {
-                    // A commit failure is only logged, so callers never see it.
+                    // A commit failure is logged and then passed on to the caller.
                     DbLog(MethodBase.GetCurrentMethod().Name, "Cannot commit transaction", e);
+                    throw;
                 }
             }
         }
@@ -255,15 +256,20 @@ namespace Lannoto.Providers.V6DT.Databases
             // extent run.
             if (disposing)
             {
-                CommitWriteTransaction();
-
                 try
                 {
-                    DbConnection.Dispose();
+                    CommitWriteTransaction();
                 }
-                catch (Exception e)
+                finally
                 {
-                    DbLog(MethodBase.GetCurrentMethod().Name, "Cannot dispose DB connection", e);
+                    try
+                    {
+                        DbConnection.Dispose();
+                    }
+                    catch (Exception e)
+                    {
+                        DbLog(MethodBase.GetCurrentMethod().Name, "Cannot dispose DB connection", e);
+                    }
                 }
             }
 
