@@ -1,4 +1,5 @@
 using Lannoto.Contracts.Interfaces.Logging;
+using System.Collections.Generic;
 using System.Data.SQLite;
 
 namespace Lannoto.Providers.V6DT.Databases
@@ -28,9 +29,20 @@ namespace Lannoto.Providers.V6DT.Databases
                 using (SQLiteCommand cmd = new SQLiteCommand(dbConn))
                 {
                     cmd.CommandText = "PRAGMA integrity_check";
-                    // The result rows of the check are not read. Only an exception from opening
-                    // the file or running the statement reaches the caller.
-                    cmd.ExecuteNonQuery();
+                    // The result rows of the check are read; any row other than "ok" is reported
+                    // to the caller as an exception, as are errors from opening the file or running the statement.
+                    List<string> problems = new List<string>();
+                    using (SQLiteDataReader reader = cmd.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            string row = reader.IsDBNull(0) ? string.Empty : reader.GetValue(0).ToString();
+                            if (!string.Equals(row, "ok", System.StringComparison.OrdinalIgnoreCase))
+                                problems.Add(row);
+                        }
+                    }
+                    if (problems.Count > 0)
+                        throw new SQLiteException(SQLiteErrorCode.Corrupt, string.Join("; ", problems));
                 }
             }
         }
