@@ -350,6 +350,7 @@ namespace Lannoto.Providers.V6DT.Databases {
 			// never returns.
 			if (!seqReader.Read()) {
 				// Done, no more rows to read
+				EndGetAllEntries();
 				return new RestoreLookup(0, 0, 0, 0, "", "", "");
 			}
 
