@@ -37,6 +37,8 @@ namespace Lannoto.Providers.V6DT.Databases
             //Steps
             //Copy to working DB intermediate endpoint
             string temporaryDb = workingDb + Guid.NewGuid();
+            try
+            {
             logger.Trace(label, "Copying: " + backupDb + " to " + temporaryDb);
             FileOp.SafeCopy(backupDb, temporaryDb, true, true); logger.Trace(label, "Done.");
 
@@ -73,6 +75,14 @@ namespace Lannoto.Providers.V6DT.Databases
                     logger.Trace(label, "Decompressed to: " + workingDb);
                     //Verify the decompress step
                     processorHash.VerifyDb(backupDb, workingDb, false);
+                }
+            }
+            }
+            finally
+            {
+                if (FileOp.Exists(temporaryDb))
+                {
+                    FileOp.SafeDelete(temporaryDb);
                 }
             }
             logger.Trace(label, "Exiting GetDatabase");
@@ -124,6 +134,7 @@ namespace Lannoto.Providers.V6DT.Databases
 
             bool lock_flag = false;
             bool lock_removed = false;
+            string tempDb = null;
             try
             {
                 #region Verify sqlite DB
@@ -150,7 +161,7 @@ namespace Lannoto.Providers.V6DT.Databases
                     processorHash.UpdateDb(backupDb, workingDb, false);
 
                     //Compress the working DB to a temporary fast DB
-                    string tempDb = workingDb + Guid.NewGuid();
+                    tempDb = workingDb + Guid.NewGuid();
                     var processor = new ExpressTransferProvider();
                     logger.Trace(label, "Copying: " + workingDb + " to " + tempDb);
                     //TREAT20! Back to Standard..
@@ -240,6 +251,17 @@ namespace Lannoto.Providers.V6DT.Databases
                         logger.Trace(label, "Additional exception when moving " + backupDb, moveIssue);
                     }
                 }
+                try
+                {
+                    if (tempDb != null && FileOp.Exists(tempDb))
+                    {
+                        FileOp.SafeDelete(tempDb);
+                    }
+                }
+                catch (Exception deleteIssue)
+                {
+                    logger.Trace(label, "Additional exception when deleting " + tempDb, deleteIssue);
+                }
                 logger.Trace(label, "Exiting PutDatabase");
             }
         }
@@ -290,6 +312,8 @@ namespace Lannoto.Providers.V6DT.Databases
 
             // 3. Transfer the file from the server to a temp folder
             string intermediateLocalLocation = workingDb + Guid.NewGuid();
+            try
+            {
             logger.Trace(label, "Downloading to: " + intermediateLocalLocation);
             RemoteFileTransferClient.DownloadFile(options.WanConnectionDetails.ServerAddress, options.ServerBackupLocation.FileTransferControlPort, "WanFileTransferControlV5",
                 options.ServerBackupLocation.FileTransferDataPort, "WanFileTransferDataV5",
@@ -334,6 +358,15 @@ namespace Lannoto.Providers.V6DT.Databases
             }
             #endregion
 
+            }
+            finally
+            {
+                if (FileOp.Exists(intermediateLocalLocation))
+                {
+                    FileOp.SafeDelete(intermediateLocalLocation);
+                }
+            }
+
             logger.Trace(label, "Exiting GetOffsiteDatabase");
         }
 
@@ -360,6 +393,8 @@ namespace Lannoto.Providers.V6DT.Databases
             string hashPlaintext = skipVerification ? "" : Verification.GetHashForFile(workingDb);
             logger.Trace(label, "Calculated plaintext hash for: " + remotePath + " (" + workingDb + ") as " + hashPlaintext);
 
+            try
+            {
             if (compress)
             {
                 tempDb = workingDb + Guid.NewGuid();
@@ -390,6 +425,15 @@ namespace Lannoto.Providers.V6DT.Databases
             if (response.ReturnResult != RemoteReturnResult.Success)
             {
                 throw new Exception("ALTERR_DATATRANSFER_013|^|" + response.ReturnResult + "|^|" + response.ReturnCode);
+            }
+
+            }
+            finally
+            {
+                if (!string.IsNullOrEmpty(tempDb) && FileOp.Exists(tempDb))
+                {
+                    FileOp.SafeDelete(tempDb);
+                }
             }
 
             logger.Trace(label, "Exiting PutOffsiteDatabase");
