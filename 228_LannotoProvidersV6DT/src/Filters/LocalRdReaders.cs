@@ -216,6 +216,8 @@ namespace Lannoto.Providers.V6DT.Filters
           throw new Exception( "ALTERR_DATA_FILTER_047|^|" + offset );
         }
 
+        currentOffset = offset;
+
         base.Resume( offset );
       }
 
@@ -1073,13 +1075,14 @@ namespace Lannoto.Providers.V6DT.Filters
               }
 
               currentOffset = entry.OrigOffset;
-              // The new run is set before the end-of-stream check, so an entry beyond the end is
-              // left as pending; the final flush after the loop then reads it.
+              // The new run is set before the end-of-stream check, so an entry beyond the end
+              // clears the pending run before leaving the loop.
               sequentialBytes = entry.OrigLength;
 
               // Guard: if reading zeros causes a change past the end of file, stop the loop.
               if( entry.OrigOffset >= maximumSize )
               {
+                sequentialBytes = 0;
                 FilterTrace( "DoWork", "Breaking loop because original offset of " + entry.OrigOffset + " is greater or equal to max size of " + maximumSize );
                 break;
               }
@@ -1207,7 +1210,14 @@ namespace Lannoto.Providers.V6DT.Filters
         foreach( var entry in deltaDatabase.LoopDelta() )
         {
           // Read in bytes
-          stream.Read( WorkingBuffer = new byte[entry.TreatedLength], 0, entry.TreatedLength );
+          int read = stream.Read( WorkingBuffer = new byte[entry.TreatedLength], 0, entry.TreatedLength );
+
+          Enforce.Condition( read == entry.TreatedLength,
+            "ALTERR_DATA_FILTER_138|^|" + PipeDescriptor.FilesToOpen.Source +
+            "|^|Bytes read = " + read +
+            ", expected length = " + entry.TreatedLength +
+            ", original offset = " + entry.OrigOffset +
+            ", treated offset = " + entry.TreatedOffset );
 
           int lengthInPrefix = BitConverter.ToInt32( WorkingBuffer, 0 );
           // Each dump block is its prefix length plus a 12-byte header. Example: a prefix of 500
