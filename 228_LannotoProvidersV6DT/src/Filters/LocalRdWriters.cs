@@ -139,7 +139,7 @@ namespace Lannoto.Providers.V6DT.Filters
                             // are read, so the recorded sizes match what was written.
                             pagingStream.EndTransaction(false);
 
-                            if (ProcessDescriptor.WcfOptions.ServerSide)
+                            if (ProcessDescriptor.WcfOptions != null && ProcessDescriptor.WcfOptions.ServerSide)
                             {
                                 // For treated output, the plaintext size is the logical paging
                                 // length and the treated size is the physical file size. These
@@ -163,7 +163,7 @@ namespace Lannoto.Providers.V6DT.Filters
                         FilterTrace(methodName, "Setting end of file...", null);
                         FileOp.SetEndOfFile(Stream.GetStreamHandle());
 
-                        if (ProcessDescriptor.WcfOptions.ServerSide)
+                        if (ProcessDescriptor.WcfOptions != null && ProcessDescriptor.WcfOptions.ServerSide)
                         {
                             // A plain file has the same plaintext and treated size.
                             ProcessDescriptor.FileSizes.Offsite.LatestSizeUpdatedPlaintext =
@@ -350,7 +350,7 @@ namespace Lannoto.Providers.V6DT.Filters
                 // Server-side runs record sizes under Offsite and client runs under Primary. The
                 // plaintext size is the sum of the packets' plaintext lengths and the treated size
                 // is the bytes written.
-                if (ProcessDescriptor.WcfOptions.ServerSide)
+                if (ProcessDescriptor.WcfOptions != null && ProcessDescriptor.WcfOptions.ServerSide)
                 {
                     ProcessDescriptor.FileSizes.Offsite.DeltaFileSizePlaintext =
                         theoreticalTotalBytesWritten;
@@ -606,6 +606,9 @@ namespace Lannoto.Providers.V6DT.Filters
 
                         if (pagingStream != null)
                         {
+                            // End the transaction.
+                            pagingStream.EndTransaction(false);
+
                             if (ProcessDescriptor.WcfOptions != null && ProcessDescriptor.WcfOptions.ServerSide)
                             {
                                 ProcessDescriptor.FileSizes.Offsite.LatestSizeUpdatedPlaintext =
@@ -620,9 +623,6 @@ namespace Lannoto.Providers.V6DT.Filters
                                 ProcessDescriptor.FileSizes.Primary.LatestSizeUpdatedTreated =
                                     FileOp.GetFileSize(pagingStream.GetStreamHandle());
                             }
-
-                            // End the transaction.
-                            pagingStream.EndTransaction(false);
                         }
                     }
                     else
