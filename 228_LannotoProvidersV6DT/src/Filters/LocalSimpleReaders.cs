@@ -184,6 +184,13 @@ namespace Lannoto.Providers.V6DT.Filters
                     throw new Exception("ALTERR_DATA_FILTER_651|^|" + ProcessDescriptor.Files.SourceFile);
                 }
 
+                if (bytesRead == 0)
+                {
+                    FilterTrace("DoWork", "Breaking loop: Reached end of file at: " + realTotalBytesRead);
+                    BreakLoop = true;
+                    return 0;
+                }
+
                 // The payload size excludes the header. The theoretical size only feeds progress.
                 int totalExpectedSize = BitConverter.ToInt32(headerBytes, 0);
                 int theoreticalSize = BitConverter.ToInt32(headerBytes, 4);
