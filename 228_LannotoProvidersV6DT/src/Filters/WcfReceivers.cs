@@ -260,7 +260,7 @@ namespace Lannoto.Providers.V6DT.Filters
                         queueClosed = true;
                         break;
                     case RemoteDataTransferDequeueResult.Error:
-                        break;
+                        goto default;
                     default:
                         if (string.IsNullOrEmpty(errorMessage))
                         {
