@@ -680,7 +680,7 @@ namespace Lannoto.Providers.V6DT.Paging
                         // Only pages with more than one free chunk are worth repacking, the most
                         // fragmented first, at most pages of them per call.
                         using (var ins = new SQLiteCommand("select offset from page where freechunks > 1 order by freechunks desc limit " + pages.ToString(), db))
-                        using (var firstPage = new SQLiteCommand("select offset from chunk where optimizing=0 and length=" + pageSize.ToString() + " order by offset limit 1", db))
+                        using (var firstPage = new SQLiteCommand("select offset from chunk where free=1 and optimizing=0 and length=" + pageSize.ToString() + " order by offset limit 1", db))
                         using (var deletePage = new SQLiteCommand("delete from page where offset=@A;delete from block where page=@A;delete from chunk where page = @A;", db))
                         using (var insertPage = new SQLiteCommand("delete from block where page=@A;delete from chunk where page = @A;insert into chunk(offset,length,page,free,optimizing) values (@A," + pageSize.ToString() + ",@A,1,1);update page set freechunks=1 where offset=@A", db))
                         using (var blocks = new SQLiteCommand("select offset,length,originaloffset,originallength from block where page=@A order by length", db))
@@ -898,7 +898,7 @@ namespace Lannoto.Providers.V6DT.Paging
         /// </summary>
         public long GetWaste()
         {
-            using (SQLiteCommand command = new SQLiteCommand("select sum(length) from chunk where free=1", db))
+            using (SQLiteCommand command = new SQLiteCommand("select coalesce(sum(length),0) from chunk where free=1", db))
                 return (long)command.ExecuteScalar();
         }
 
