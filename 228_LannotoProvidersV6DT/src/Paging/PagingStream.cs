@@ -771,9 +771,10 @@ namespace Lannoto.Providers.V6DT.Paging
             if (config.ReadOnly)
                 throw new InvalidOperationException("File opened in read only mode");
 
-            // Only the database and the in-memory length are rolled back; data already written to
-            // the file stays.
+            // Only the database, the in-memory length and pending cached blocks are rolled back;
+            // data already written to the file stays.
             db.RollbackTransaction();
+            normalCachedBlocks.Clear();
 
             if (oldOriginalLength != -1)
             {
