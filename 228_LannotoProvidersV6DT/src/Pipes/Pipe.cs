@@ -343,7 +343,7 @@ namespace Lannoto.Providers.V6DT.Pipes
                         PipeTrace(methodName, "Drained");
                     }
                 }
-                else
+                if (filterError != null || failed)
                 {
                     //
                     // ERROR - FORCE QUEUES CLOSED
