@@ -96,12 +96,11 @@ namespace Lannoto.Providers.V6DT
 
             foreach (var pipeDescriptor in processDescriptor.PipeDescriptors)
             {
-                // ReadReset is set only when the OS major version is at least 6 and the minor
-                // version is at least 2 (both tested separately), the source is flagged
+                // ReadReset is set only when the OS version is at least 6.2, the source is flagged
                 // SourceIsCsv, and the pipe reads the source file or shadow directly. Stream-fed
                 // pipes never get it.
                 pipeDescriptor.StreamOptions.ReadReset =
-                    Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 2 &&
+                    Environment.OSVersion.Version >= new Version(6, 2) &&
                     processDescriptor.Details.SourceIsCsv && (pipeDescriptor.PipeType == PipeProperties.PipeType.LocalRdBackupFullFromShadow ||
                     pipeDescriptor.PipeType == PipeProperties.PipeType.LocalRdBackupIncrementalScanFile ||
                     pipeDescriptor.PipeType == PipeProperties.PipeType.LocalRdBackupIncrementalAbsorbFile ||
