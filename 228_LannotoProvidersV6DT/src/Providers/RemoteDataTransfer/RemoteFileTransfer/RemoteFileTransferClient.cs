@@ -28,7 +28,7 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer.RemoteFileTransfer
         long fileLength;
         string guid;
         byte[] guidbytes;
-        int remainingblocks;
+        volatile int remainingblocks;
         volatile bool error;
         private object downloadCounterLock = new object();
         Semaphore s;
@@ -78,6 +78,7 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer.RemoteFileTransfer
                     finally
                     {
                         rftc.CloseFile();
+                        rftc._rtc.CloseAndDispose();
                     }
                     if (FileOp.Exists(path))
                     {
@@ -546,7 +547,10 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer.RemoteFileTransfer
                 return false;
             }
             lock (downloadCounterLock)
+            {
                 downloadCounter--;
+                lastReceived = Environment.TickCount;
+            }
             s.Release();
             return true;
         }
