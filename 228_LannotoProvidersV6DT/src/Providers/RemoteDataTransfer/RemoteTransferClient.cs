@@ -201,6 +201,7 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer
 						{
 							logProvider.Trace(MethodBase.GetCurrentMethod().Name, ex);
 						}
+						resourceLock.Release();
 						return;
 					}
 
@@ -327,6 +328,7 @@ namespace Lannoto.Providers.V6DT.Providers.RemoteDataTransfer
 						if (AddChecksum(out error) == false)
 						{
 							logProvider.Trace(MethodBase.GetCurrentMethod().Name, "StreamingUploadThread " + token + " - Checksum error - " + error);
+							resourceLock.Release();
 							return new StreamingUploadThreadReturnType(token, -1, error, dataToStream);
 						}
 					}
