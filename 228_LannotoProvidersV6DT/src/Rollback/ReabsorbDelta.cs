@@ -553,6 +553,7 @@ namespace Lannoto.Providers.V6DT.Rollback
                         Log(messageBase, "Writer is not successful");
 
                         abortThreads = true;
+                        dataQueue.Close();
 
                         int loopCheck = 0;
                         while (readThread.IsAlive)
