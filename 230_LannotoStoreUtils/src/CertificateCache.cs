@@ -47,8 +47,16 @@ namespace Lannoto.Store.Utils
                     {
                         Tracer.Info($"Acquiring mutex ({(createdNew ? "new" : "existing")})", this);
                         // WaitOne can throw AbandonedMutexException when another process died
-                        // holding the mutex; that exception escapes from here.
-                        bool acquiredMutex = continuousBackupMutex.WaitOne();
+                        // holding the mutex; the mutex is then owned by this thread all the same.
+                        bool acquiredMutex;
+                        try
+                        {
+                            acquiredMutex = continuousBackupMutex.WaitOne();
+                        }
+                        catch (AbandonedMutexException)
+                        {
+                            acquiredMutex = true;
+                        }
                         try
                         {
                             cert = CertificateGenerator.GetOrGenerateCertificate(name);
