@@ -25,7 +25,7 @@ namespace Lannoto.Providers.SqliteManagement.Extensions
 			// Other types go through the value's string form, e.g. long 5 becomes "5" and then int
 			// 5.
 			var typeConv = TypeDescriptor.GetConverter(typeof(T));
-			return (T)typeConv.ConvertFromInvariantString(row[member].ToString());
+			return (T)typeConv.ConvertFromInvariantString(Convert.ToString(row[member], System.Globalization.CultureInfo.InvariantCulture));
 		}
 	}
 }
