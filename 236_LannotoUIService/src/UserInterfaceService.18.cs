@@ -248,10 +248,9 @@ namespace Lannoto.UI.Service
                         // preloaded config have been cleared, so it cannot read those three
                         // fields.
                         id.resetParameterList.Add(new ResetParametersMapper().Map(parameterBrief, job.Value, retryJob.Value));
-                        // Adds retryJob.Value even when no retry job exists for this ResetId, so
-                        // the job group can carry null entries; only the removal below is guarded
-                        // by the null check.
-                        id.jobGroup.JobList.Add(retryJob.Value);
+                        // Adds retryJob.Value, or job.Value when no retry job exists for this
+                        // ResetId, so the job group carries no null entries.
+                        id.jobGroup.JobList.Add(retryJob.Value ?? job.Value);
                         // Removing the job from the session only after it has been mapped means a
                         // second call with the same ResetId finds nothing and adds no duplicate,
                         // even if the agent calls below fail.
