@@ -103,6 +103,7 @@ namespace Lannoto.Services.BackupAgent.Worker
                         // An abandoned mutex is still acquired by this thread, so it must be
                         // released in the finally block like a normal acquisition.
                         isAcquired = true;
+                        backupAgentServiceManager.BuildService();
                     }
                     finally
                     {
