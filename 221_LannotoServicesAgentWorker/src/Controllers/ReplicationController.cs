@@ -46,11 +46,17 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         Mappers.VirtualMachineMapper.ToVirtualMachineHostDei(vm));
                 }
 
-                agentService.SetupReplication(
+                var result = agentService.SetupReplication(
                     vmdeis,
                     replication.ReplicationPoolId,
                     Mappers.ReplicationMapper.ToReplicationTargetHostSummary(replication),
                     (Vmb.SharedContracts.Data.Cdp.CdpMaxFrequency)replication.CdpFrequency, replication.BackupSettingsReplicationTargetHostId);
+
+                if (result.ReturnResult != ServiceReturnResult.Success)
+                {
+                    return MapFail("ALTERR_UI_REPLICATION_001", result.ReturnResult,
+                        ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, string.Empty);
+                }
 
                 return MapSuccess(string.Empty);
             }
@@ -80,7 +86,13 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 // Seeding is forced only for the EnforceSeed option; every other option passes
                 // false.
-                agentService.DisableReplication(string.Empty, vmdeis, replicationInfo.DisableReplicationCdpOption == Contracts.Data.Replication.DisableReplicationCdpOption.EnforceSeed);
+                var result = agentService.DisableReplication(string.Empty, vmdeis, replicationInfo.DisableReplicationCdpOption == Contracts.Data.Replication.DisableReplicationCdpOption.EnforceSeed);
+
+                if (result.ReturnResult != ServiceReturnResult.Success)
+                {
+                    return MapFail("ALTERR_UI_REPLICATION_002", result.ReturnResult,
+                        ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, string.Empty);
+                }
 
                 return MapSuccess(string.Empty);
             }
@@ -108,7 +120,13 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 // Pause and continue share one agent call. The flag is true here to pause and
                 // false in ContinueReplication.
-                agentService.PauseReplication(string.Empty, vmdeis, true);
+                var result = agentService.PauseReplication(string.Empty, vmdeis, true);
+
+                if (result.ReturnResult != ServiceReturnResult.Success)
+                {
+                    return MapFail("ALTERR_UI_REPLICATION_003", result.ReturnResult,
+                        ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, string.Empty);
+                }
 
                 return MapSuccess(string.Empty);
             }
@@ -134,7 +152,13 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         Mappers.VirtualMachineMapper.ToVirtualMachineDei(vm));
                 }
 
-                agentService.PauseReplication(string.Empty, vmdeis, false);
+                var result = agentService.PauseReplication(string.Empty, vmdeis, false);
+
+                if (result.ReturnResult != ServiceReturnResult.Success)
+                {
+                    return MapFail("ALTERR_UI_REPLICATION_004", result.ReturnResult,
+                        ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, string.Empty);
+                }
 
                 return MapSuccess(string.Empty);
             }
