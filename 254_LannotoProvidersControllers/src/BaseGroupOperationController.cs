@@ -158,6 +158,7 @@ namespace Lannoto.Providers.Controllers
             }
             catch(Exception ex) {
                 PreProcessingReady(ex);
+                return;
             }
 
             PreProcessingReady((Exception)null);
@@ -371,6 +372,7 @@ namespace Lannoto.Providers.Controllers
             }
             catch(Exception ex) {
                 PostProcessingReady(ex);
+                return;
             }
 
             PostProcessingReady((Exception)null);
