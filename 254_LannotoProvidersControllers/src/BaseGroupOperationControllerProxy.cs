@@ -168,9 +168,9 @@ namespace Lannoto.Providers.Controllers
         {
             lock (jobProgressObjects)
             {
-                // Replaced on every successful poll. Progress for jobs missing from the latest
-                // snapshot disappears, and the "GROUP" entry is never kept for any job.
-                jobProgressObjects = new SortedList<Job, BaseProgressObject>();
+                // Cleared and refilled on every successful poll. Progress for jobs missing from the
+                // latest snapshot disappears, and the "GROUP" entry is never kept for any job.
+                jobProgressObjects.Clear();
 
                 foreach (KeyValuePair<string, BaseProgressObject> newObject in newList)
                 {
@@ -259,9 +259,9 @@ namespace Lannoto.Providers.Controllers
                     }
                 }
 
-                // The field is replaced while the lock on the old instance is still held. A thread
-                // that locks the new instance concurrently gets no exclusion from this one.
-                jobOperationControllerStatus = new SortedList<Job, OperationControllerStatus>();
+                // The list is cleared and refilled under its own lock, so readers never see it half
+                // filled.
+                jobOperationControllerStatus.Clear();
 
                 foreach (KeyValuePair<string, OperationControllerStatus> newObject in newJobStatus)
                 {
