@@ -213,9 +213,14 @@ namespace Lannoto.Providers.Controllers
 		}
 		public BaseOperationResult GetResults()
 		{
-			lock (this.Job.OperationResult)
+			BaseOperationResult operationResult = this.Job.OperationResult;
+			if (operationResult == null)
 			{
-				return this.Job.OperationResult.Clone();
+				return null;
+			}
+			lock (operationResult)
+			{
+				return operationResult.Clone();
 			}
 		}
 		public List<ErrorMessage> GetErrors()
