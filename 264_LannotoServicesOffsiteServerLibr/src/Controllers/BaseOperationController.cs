@@ -726,11 +726,15 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
 
         public BaseOperationResult GetResults()
         {
-            // Throws if OperationResult is null, for example after End when EndDoWork returned
-            // null.
-            lock (Job.OperationResult)
+            // OperationResult is null, for example, after End when EndDoWork returned null.
+            BaseOperationResult operationResult = Job.OperationResult;
+            if (operationResult == null)
             {
-                return Job.OperationResult.Clone();
+                return null;
+            }
+            lock (operationResult)
+            {
+                return operationResult.Clone();
             }
         }
 
