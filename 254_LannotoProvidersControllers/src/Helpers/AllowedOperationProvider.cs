@@ -194,6 +194,7 @@ namespace Lannoto.Providers.Controllers.Helpers
         /// </summary>
         private bool PerformActions(List<ErrorMessage> errorMessageList)
         {
+            actionsRequired.Clear();
             PopulateActions();
             foreach (Func<ErrorMessage> action in actionsRequired)
             {
@@ -224,6 +225,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                 secondaryBackupLocation = pSecondaryBackupLocation;
                 this.storeQueryOperation = storeQueryOperation;
                 VirtualMachineIdentifier = vmEntity;
+                this.lastSuccessForTimezone = DateTime.MinValue;
                 lastSuccessForTimezone = DateTime.MinValue;
                 errorMessageList = new List<ErrorMessage>();
                 try
