@@ -216,6 +216,9 @@ namespace Lannoto.Providers.Controllers.V6Helpers
             if (FileOp.Exists(Paths.Combine(profileFolderProvider.OverrideFolderParent, FileAndFolderNames.OverrideDisableDeltaRollover)))
             {
                 Log(typemethod, "-- DISABLE DELTA OVERRIDE FILE EXISTS --");
+                backupFile.SequenceNumber = SourceFileTypes.IsFileDeltaType(backupFile.SourceFilePath)
+                    ? backupHistoryManager.GetFileSequenceNumber(previousSuccessfulBackupEntry, backupFile.SourceFilePath)
+                    : 1;
                 return false;
             }
 
