@@ -414,11 +414,12 @@ namespace Lannoto.Providers.Controllers.Helpers
                 if (cutoffTime.HasValue)
                 {
                     logger.Trace(MethodBase.GetCurrentMethod().Name, $"Cutoff time for file {sourceFilePath} is {cutoffTime}: ");
-                    // This removes every stored version of the path up to the per-path cutoff,
-                    // oldest first, including versions from entries outside the loop above.
+                    // This removes every stored version of the path up to the per-path cutoff that
+                    // is neither maintained nor excluded, oldest first, including versions from
+                    // entries outside the loop above.
                     var existingFiles = backupHistoryManager.BackupFilesManager
                         .QueryOlderThanOrEqualTo(cutoffTime.Value)
-                        .Where(f => f.SourceFilePath.Equals(sourceFilePath, StringComparison.OrdinalIgnoreCase))
+                        .Where(f => f.SourceFilePath.Equals(sourceFilePath, StringComparison.OrdinalIgnoreCase) && !f.Maintained && !f.Excluded)
                         .OrderBy(f => f.VersionTimestamp)
                         .ToList();
 
