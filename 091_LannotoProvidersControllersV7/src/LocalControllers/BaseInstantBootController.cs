@@ -570,11 +570,9 @@ namespace Lannoto.Providers.ControllersV7.LocalControllers {
 						EncKey = null;
 					}
 
-					if (InstantBootParams != null) {
-						// This cast assumes InitialiseParameters reached the point where the
-						// retrospective was assigned. InstantBootParams is set before that point,
-						// so a throw in between would make this line throw inside the cleanup
-						// block.
+					if (InstantBootParams != null && Job.OperationRetrospective is InstantBootRetrospective) {
+						// Skipped when InitialiseParameters threw before the retrospective was
+						// assigned; InstantBootParams is set before that point.
 						ProviderFactory.InstantBootSessionProvider.SetRestoredVirtualMachineDetails(InstantBootParams.InstantBootSessionId, ((InstantBootRetrospective)Job.OperationRetrospective).RestoredVirtualMachineSystemId, InstantBootParams.NewRestoreVmName);
 						Log(thisMethodName, "Restored VM Details set in Instant Boot Session");
 					}
