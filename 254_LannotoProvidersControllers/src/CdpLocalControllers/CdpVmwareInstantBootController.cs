@@ -226,7 +226,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     DifferencingStream diff = InstantBootSessionProvider.MergeVm(InstantBootParams.InstantBootSessionId, diskKey, null, null) as DifferencingStream;
                     // MergeVm must return a DifferencingStream to poll; otherwise the job fails
                     // with error 018.
-                    if (diff == Stream.Null)
+                    if (diff == null)
                     {
                         Tracer.Error("Could not start merge", this, "MainRestoreOperations");
                         throw new Exception("ALTERR_INSTANTBOOT_VMW_018");
