@@ -362,9 +362,8 @@ namespace Lannoto.Providers.ControllersV5.InstantBootControllers
                     }
 
                     // MergeVm's result is cast with "as", so a provider returning a stream of
-                    // another type yields null here, not Stream.Null, and the loop below would
-                    // then fail on the first MergeState read.
-                    if (stream == Stream.Null)
+                    // another type yields null here, not Stream.Null.
+                    if (stream == null)
                     {
                         L("MainRestoreOperations", "stream was null");
                         throw new Exception("ALTERR_INSTANTBOOT_HYPERV_014");
