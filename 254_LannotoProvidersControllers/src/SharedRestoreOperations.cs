@@ -567,11 +567,9 @@ namespace Lannoto.Providers.Controllers
             if (vssMetadata != "")
             {
                 bcdString = vssMetadata.Substring(0, vssMetadata.IndexOf("||LANNOTO||", StringComparison.Ordinal));
-                // Metadata is BCD data, then the "||LANNOTO||" separator, then WMI data; the
-                // offset is 10 while the separator is 11 characters, so the WMI part keeps the
-                // last '|'.
+                // Metadata is BCD data, then the "||LANNOTO||" separator, then WMI data.
                 wmiString = vssMetadata.Substring(vssMetadata.IndexOf("||LANNOTO||", StringComparison.Ordinal) +
-                                                  10);
+                                                  "||LANNOTO||".Length);
             }
 
             Log(methodName, "Passing BCD as: ");
