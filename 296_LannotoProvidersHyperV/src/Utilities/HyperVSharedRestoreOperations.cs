@@ -464,9 +464,7 @@ namespace Lannoto.Providers.HyperV.Utilities
                 // before goes out as BCD and the part after as WMD. A non-empty string without the
                 // marker makes IndexOf return -1 and Substring throw.
                 bcd = vssMetadata.Substring(0, vssMetadata.IndexOf("||LANNOTO||", StringComparison.Ordinal));
-                // Adds only 10 to the marker position although the marker is 11 characters long,
-                // so WMD starts with the marker's last '|'.
-                wmd = vssMetadata.Substring(vssMetadata.IndexOf("||LANNOTO||", StringComparison.Ordinal) + 10);
+                wmd = vssMetadata.Substring(vssMetadata.IndexOf("||LANNOTO||", StringComparison.Ordinal) + "||LANNOTO||".Length);
             }
 
             Log(methodName, "Passing BCD as: ");
