@@ -405,7 +405,7 @@ namespace Lannoto.Providers.Vss
                     bcd = vssMetadata.Substring(0, vssMetadata.IndexOf("||LANNOTO||", StringComparison.Ordinal));
                     // The trailing part after the marker is kept so it can be re-appended
                     // unchanged at the end.
-                    lannotoMeta = vssMetadata.Substring(vssMetadata.IndexOf("||LANNOTO||", StringComparison.Ordinal) + 10);
+                    lannotoMeta = vssMetadata.Substring(vssMetadata.IndexOf("||LANNOTO||", StringComparison.Ordinal) + "||LANNOTO||".Length);
                 }
                 else
                 {
@@ -557,7 +557,7 @@ namespace Lannoto.Providers.Vss
                 {
                     bcd = vssMetadata.Substring(0, vssMetadata.IndexOf("||LANNOTO||", StringComparison.Ordinal));
                     // Everything after the marker is carried over into newVssMetadata unchanged.
-                    lannotoMeta = vssMetadata.Substring(vssMetadata.IndexOf("||LANNOTO||", StringComparison.Ordinal) + 10);
+                    lannotoMeta = vssMetadata.Substring(vssMetadata.IndexOf("||LANNOTO||", StringComparison.Ordinal) + "||LANNOTO||".Length);
                 }
                 else
                 {
