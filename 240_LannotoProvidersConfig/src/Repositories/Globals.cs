@@ -88,8 +88,8 @@ namespace Lannoto.Providers.Config.Repositories
 					}
 				}
 			}
-			// A row whose value is null or empty is reported as absent, so the Set overloads treat
-			// such a key as new and try an INSERT for it.
+			// A row whose value is null or empty is reported as absent; the Set overloads look for
+			// the key in the whole list, so they update such a row.
 			if (!string.IsNullOrEmpty(global.Value))
 			{
 				return global;
@@ -176,7 +176,7 @@ namespace Lannoto.Providers.Config.Repositories
 		{
 			// Chooses UPDATE or INSERT from a separate read; nothing here holds a lock between
 			// that read and the write.
-			bool exists = this.Get(value.Key) != null;
+			bool exists = this.Get().Exists(x => x.Key == value.Key);
 			var builder = this.database.GetQueryBuilder();
 			builder.QueryType = (exists ? QueryType.Update : QueryType.Insert);
 			builder.SelectFromTable(Schema.Global.TableName);
@@ -221,7 +221,7 @@ namespace Lannoto.Providers.Config.Repositories
 								   Key = name,
 								   Value = state.ToString()
 							   };
-			bool exists = this.Get(global.Key) != null;
+			bool exists = this.Get().Exists(x => x.Key == global.Key);
 			var builder = this.database.GetQueryBuilder();
 			builder.QueryType = (exists ? QueryType.Update : QueryType.Insert);
 			builder.SelectFromTable(Schema.Global.TableName);
@@ -262,7 +262,7 @@ namespace Lannoto.Providers.Config.Repositories
 								   Key = name,
 								   Value = date.ToString("yyyy-MM-dd HH-mm-ss")
 							   };
-			bool exists = this.Get(global.Key) != null;
+			bool exists = this.Get().Exists(x => x.Key == global.Key);
 			var builder = this.database.GetQueryBuilder();
 			builder.QueryType = (exists ? QueryType.Update : QueryType.Insert);
 			builder.SelectFromTable(Schema.Global.TableName);
