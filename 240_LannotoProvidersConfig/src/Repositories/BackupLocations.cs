@@ -780,15 +780,16 @@ namespace Lannoto.Providers.Config.Repositories
                     {
                         if (localBackupLocation.SharedAsCredentials != null && !string.IsNullOrEmpty(localBackupLocation.SharedAsCredentials.ToString()))
                         {
-                            // Only the Local case assigns a missing credential ID before updating.
-                            // For other types the credential is passed to Update with whatever ID
-                            // it has.
+                            // A credential without an ID is new, so it is created with a new ID.
                             if (string.IsNullOrEmpty(localBackupLocation.SharedAsCredentials.ID))
                             {
                                 localBackupLocation.SharedAsCredentials.ID = Guid.NewGuid().ToString();
+                                credentialRepository.Create(localBackupLocation.SharedAsCredentials);
                             }
-
-                            credentialRepository.Update(localBackupLocation.SharedAsCredentials);
+                            else
+                            {
+                                credentialRepository.Update(localBackupLocation.SharedAsCredentials);
+                            }
                         }
                     }
                     break;
@@ -810,7 +811,15 @@ namespace Lannoto.Providers.Config.Repositories
                     {
                         if (serverBackupLocation.Credential != null && !string.IsNullOrEmpty(serverBackupLocation.Credential.ToString()))
                         {
-                            credentialRepository.Update(serverBackupLocation.Credential);
+                            if (string.IsNullOrEmpty(serverBackupLocation.Credential.ID))
+                            {
+                                serverBackupLocation.Credential.ID = Guid.NewGuid().ToString();
+                                credentialRepository.Create(serverBackupLocation.Credential);
+                            }
+                            else
+                            {
+                                credentialRepository.Update(serverBackupLocation.Credential);
+                            }
                         }
                     }
                     break;
@@ -1477,7 +1486,7 @@ namespace Lannoto.Providers.Config.Repositories
                     {
                         var networkBackupLocation = backupLocation as NetworkBackupLocation;
                         values.Add(BackupLocation.UncPath.Name, networkBackupLocation.UncPath);
-                        values.Add(BackupLocation.CredentialFk.Name, networkBackupLocation.Credential.ID);
+                        values.Add(BackupLocation.CredentialFk.Name, networkBackupLocation.Credential?.ID);
                         break;
                     }
                 case LocationType.Server:
