@@ -67,8 +67,7 @@ namespace Lannoto.Store.Foundation.Providers.Azure
             using var q = new BlockingCollection<BlockInfo>(config.BufferDegreeOfParallelism);
             // LongRunning gives the consumer its own thread. GetConsumingEnumerable ends only
             // after CompleteAdding has been called and the queue has drained.
-            using var enumerator = new Task(() => q
-                .GetConsumingEnumerable()
+            using var enumerator = new Task(() => Partitioner.Create(q.GetConsumingEnumerable(), EnumerablePartitionerOptions.NoBuffering)
                 .AsParallel()
                 .WithMergeOptions(ParallelMergeOptions.NotBuffered)
                 .WithDegreeOfParallelism(config.DegreeOfParallelism)
