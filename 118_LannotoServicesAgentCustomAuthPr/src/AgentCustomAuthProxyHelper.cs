@@ -104,7 +104,7 @@ namespace Lannoto.Services.Agent.CustomAuth.Proxy
                         throw new AuthenticationException("ALTERR_BACKUPAGENTPROXY_001", ce);
                     }
 
-                    if (fex.Code.SubCode.Name.Equals("InvalidSecurity", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(fex.Code.SubCode?.Name, "InvalidSecurity", StringComparison.OrdinalIgnoreCase))
                     {
                         throw new MessageSecurityException("ALTERR_BACKUPAGENTPROXY_002", ce);
                     }
