@@ -284,11 +284,11 @@ namespace Lannoto.Services.Agent.Proxy
                 if (faultException != null)
                 {
                     var fe = faultException;
-                    if (fe.Code.SubCode.Name.Equals("FailedAuthentication", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(fe.Code.SubCode?.Name, "FailedAuthentication", StringComparison.OrdinalIgnoreCase))
                     {
                         throw new AuthenticationException("ALTERR_BACKUPAGENTPROXY_001", comExc);
                     }
-                    if (fe.Code.SubCode.Name.Equals("InvalidSecurity", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(fe.Code.SubCode?.Name, "InvalidSecurity", StringComparison.OrdinalIgnoreCase))
                     {
                         throw new MessageSecurityException("ALTERR_BACKUPAGENTPROXY_002", comExc);
                     }
