@@ -76,7 +76,7 @@ namespace Lannoto.Services.BackupAgent.Proxy
                         throw new AuthenticationException("VELVOLOR_BACKUPAGENTPROXY_001", ex);
                     }
 
-                    if (fe.Code.SubCode.Name.Equals("InvalidSecurity", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(fe.Code.SubCode?.Name, "InvalidSecurity", StringComparison.OrdinalIgnoreCase))
                     {
                         throw new MessageSecurityException("VELVOLOR_BACKUPAGENTPROXY_002", ex);
                     }
