@@ -40,11 +40,11 @@ namespace Lannoto.Agent.Proxy
                 {
                     var faultEx = commEx.InnerException as FaultException;
 
-                    if (faultEx.Code.SubCode.Name.Equals("FailedAuthentication", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(faultEx.Code.SubCode?.Name, "FailedAuthentication", StringComparison.OrdinalIgnoreCase))
                     {
                         throw new AuthenticationException("ALTERR_AGENTPROXY_001", commEx);
                     }
-                    else if (faultEx.Code.SubCode.Name.Equals("InvalidSecurity", StringComparison.OrdinalIgnoreCase))
+                    else if (string.Equals(faultEx.Code.SubCode?.Name, "InvalidSecurity", StringComparison.OrdinalIgnoreCase))
                     {
                         throw new MessageSecurityException("ALTERR_AGENTPROXY_002", commEx);
                     }
