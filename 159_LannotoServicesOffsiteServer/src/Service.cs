@@ -325,7 +325,15 @@ namespace Lannoto.Services.OffsiteServer
                     // Waits at most 20 seconds. On timeout hasHandle stays false and
                     // initialisation continues without the mutex, and nothing is released
                     // afterwards.
-                    hasHandle = mutex.WaitOne(new TimeSpan(0, 0, 0, 20));
+                    try
+                    {
+                        hasHandle = mutex.WaitOne(new TimeSpan(0, 0, 0, 20));
+                    }
+                    catch (System.Threading.AbandonedMutexException)
+                    {
+                        // The previous owner crashed; the mutex is now ours and startup continues.
+                        hasHandle = true;
+                    }
                     SblServerHelper.InitializeInception(this.providerFactory.ProfileFolderProvider);
                     SblStoreHelper.InitializeInception(this.providerFactory.ProfileFolderProvider, true, true);
                     
