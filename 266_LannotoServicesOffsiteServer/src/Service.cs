@@ -248,7 +248,15 @@ namespace Lannoto.Services.OffsiteServer
 				{
 					// After 20 s the setup goes ahead even if the mutex was not obtained.
 					// obtainedMutex stays false, so the finally block does not try to release it.
-					obtainedMutex = singleProgramInstanceMutex.WaitOne(new TimeSpan(0, 0, 0, 20));
+					try
+					{
+						obtainedMutex = singleProgramInstanceMutex.WaitOne(new TimeSpan(0, 0, 0, 20));
+					}
+					catch (AbandonedMutexException)
+					{
+						// The previous owner crashed; the mutex is now ours and startup continues.
+						obtainedMutex = true;
+					}
 
 					try
 					{
