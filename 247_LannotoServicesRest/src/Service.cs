@@ -62,19 +62,19 @@ namespace Lannoto.Services.Rest
                         {
                             // Wait for exclusive startup access
                             mtxAcquired = mtx.WaitOne(new System.TimeSpan(0, 0, 0, 20));
-                            
-                            // Create the rest certificate
-                            CertificateGenerator.ConfigureCertificate("35113", CertificateGenerator.Names.LannotoREST);
-                            // Load the rest service
-                            this.serviceHost = RestServiceFactory.BuildService(new RestService());
                         }
                         catch (AbandonedMutexException)
                         {
                             // An abandoned mutex is still owned by this thread and must be
-                            // released, but the startup steps after the wait are skipped.
+                            // released; the startup steps below still run.
                             mtxAcquired = true;
 
                         }
+
+                        // Create the rest certificate
+                        CertificateGenerator.ConfigureCertificate("35113", CertificateGenerator.Names.LannotoREST);
+                        // Load the rest service
+                        this.serviceHost = RestServiceFactory.BuildService(new RestService());
                     }
                     finally
                     {
