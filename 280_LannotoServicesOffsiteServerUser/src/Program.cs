@@ -84,19 +84,19 @@ namespace Lannoto.Services.OffsiteServer.UserInterface
                             // Waits up to 20 seconds; on timeout hasHandle stays false and
                             // start-up carries on without the lock, so it is never released.
                             hasHandle = startupSync.WaitOne(new TimeSpan(0,0,0,20));
-                            // The certificate is configured before the host is built, so the
-                            // endpoint on port 35118 opens with it in place.
-                            CertificateGenerator.ConfigureCertificate(portNumber:"35118",CertificateGenerator.Names.OffsiteServerUiService);
-                            this.uiServiceHost = Lannoto.Services.OffsiteServer.UserInterface.UiServiceFactory.BuildService(
-                                new OffsiteServerUiService(currentUiServiceFilePathVersion: fileversion,
-                                    logprovider: logProvider, communicationSecurityProvider: communicationSecurityProvider));
                         }
                         catch (AbandonedMutexException)
                         {
                             // An abandoned mutex is still acquired by this thread, so it must be
-                            // released below.
+                            // released below; start-up goes on.
                             hasHandle = true;
                         }
+                        // The certificate is configured before the host is built, so the
+                        // endpoint on port 35118 opens with it in place.
+                        CertificateGenerator.ConfigureCertificate(portNumber:"35118",CertificateGenerator.Names.OffsiteServerUiService);
+                        this.uiServiceHost = Lannoto.Services.OffsiteServer.UserInterface.UiServiceFactory.BuildService(
+                            new OffsiteServerUiService(currentUiServiceFilePathVersion: fileversion,
+                                logprovider: logProvider, communicationSecurityProvider: communicationSecurityProvider));
                     }
                     finally
                     {
