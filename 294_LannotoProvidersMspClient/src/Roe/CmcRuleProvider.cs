@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Reflection;
@@ -481,10 +482,9 @@ namespace Lannoto.Providers.MspClient.Roe
 
 					if (values != null && values.Any())
 					{
-						// Parsed with the current culture and then marked as UTC without
-						// conversion, so the header is assumed to already be UTC; a malformed
-						// value throws.
-						sleepUntil = Convert.ToDateTime(values[0]);
+						// Parsed with the invariant culture and adjusted to UTC; a value without
+						// a zone is taken as UTC, and an unparsable value leaves MinValue.
+						DateTime.TryParse(values[0], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out sleepUntil);
 						sleepUntil = DateTime.SpecifyKind(sleepUntil, DateTimeKind.Utc);
 					}
 				}
