@@ -141,7 +141,7 @@ namespace WelleRix.Sdk.Provider.Retention
         private List<FileInfo> RetrieveRetainedFiles(string filePath)
         {
             _logProvider.Info("Started the retrieving of retained files procedure." , nameof(RetrieveRetainedFiles));
-            var fileDirectory = Path.GetDirectoryName(filePath);
+            var fileDirectory = new FileInfo(filePath).DirectoryName;
             // The prefix comes from the constructor's path while callers pass a path in, so both
             // must share one base name for archives to be found.
             var wildCardValue = _retentionFileName + "_*";
