@@ -21,7 +21,7 @@ namespace Lannoto.Common.Database.SqliteManagement.Helpers
 				return (T)(object)((long)row[member] > 0); // this is how we'll determine the value of bool
 
 			// in any other case we'll convert the value
-			return (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(row[member].ToString());
+			return (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(Convert.ToString(row[member], System.Globalization.CultureInfo.InvariantCulture));
 		}
 	}
 }
