@@ -78,7 +78,6 @@ namespace Lannoto.Providers.Replication.Data
         public override int GetHashCode()
         {
             var hashCode = -565509477;
-            hashCode += base.GetHashCode();
             hashCode = hashCode * -1521134295 + FileId.GetHashCode();
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Identifier);
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(FileSourcePath);
