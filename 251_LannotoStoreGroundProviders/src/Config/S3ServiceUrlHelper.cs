@@ -77,7 +77,11 @@ namespace Lannoto.Vmb.SharedContracts.Data.Config
 			var prefix = GetPrefix(s3LocationType);
 			stringBuilder.Append(prefix);
 
-			stringBuilder.Append(region);
+			// The local endpoint has its own address, so no region goes before it.
+			if (prefix != "http://")
+			{
+				stringBuilder.Append(region);
+			}
 
 			var baseUrl = GetBaseUrl(s3LocationType);
 			stringBuilder.Append(baseUrl);
