@@ -125,7 +125,12 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 				// Convert.ToBoolean accepts only "true" or "false", in any case. Any other value
 				// throws FormatException, which surfaces as ALTERR_REST_185.
 				virtualMachineBase.BackupSettings.CbtEnabled = Convert.ToBoolean(cbtEnabled);
-				agentService.ConfigUpsertVirtualMachineBackupSettings(new Dictionary<string, Contracts.Data.Config.DatabaseMappings.VirtualMachineBackupSettingsDei> { { virtualMachineBase.ID, VirtualMachineMapper.MapBackupSettingsToDei(virtualMachineBase.BackupSettings) } }, true);
+				var serviceReturn = agentService.ConfigUpsertVirtualMachineBackupSettings(new Dictionary<string, Contracts.Data.Config.DatabaseMappings.VirtualMachineBackupSettingsDei> { { virtualMachineBase.ID, VirtualMachineMapper.MapBackupSettingsToDei(virtualMachineBase.BackupSettings) } }, true);
+				if (serviceReturn.ReturnResult != ServiceReturnResult.Success)
+				{
+					ResponseMapper.MapFail(baseResponse, "ALTERR_REST_185", serviceReturn.ReturnResult);
+					return baseResponse;
+				}
 
 				ResponseMapper.MapSuccess(baseResponse);
 			}
