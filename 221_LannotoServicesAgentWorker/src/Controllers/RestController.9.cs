@@ -134,6 +134,10 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             errored = true;
                         }
                     }
+                    else
+                    {
+                        errored = true;
+                    }
                 }
 
                 // vm stays null when the lookup failed or returned no machine. In that case
