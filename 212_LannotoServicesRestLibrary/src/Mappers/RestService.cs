@@ -335,6 +335,10 @@ namespace Lannoto.Services.Rest.Library
                             failed = true;
                         }
                     }
+                    else
+                    {
+                        failed = true;
+                    }
                 }
             });
 
