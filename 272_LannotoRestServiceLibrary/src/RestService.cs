@@ -1972,7 +1972,9 @@ namespace Lannoto.RestService.Library
 						backupLocation = new LocalBackupLocation
 						{
 							DeviceId = logicalDrive.DeviceId, //root path
-							Directory = seedToDiskData.Path.Replace(logicalDrive.DeviceId + "\\", string.Empty), //the directory on the drive, if no remaining path will remain if they just want to seed to root
+							Directory = seedToDiskData.Path.StartsWith(logicalDrive.DeviceId + "\\", StringComparison.OrdinalIgnoreCase)
+								? seedToDiskData.Path.Substring(logicalDrive.DeviceId.Length + 1)
+								: seedToDiskData.Path.Replace(logicalDrive.DeviceId + "\\", string.Empty), //the directory on the drive, if no remaining path will remain if they just want to seed to root
 							FileSystem = logicalDrive.FileSystem,
 							DriveTypeId = logicalDrive.DriveTypeId,
 							Size = !string.IsNullOrEmpty(logicalDrive.Size) ? Convert.ToInt64(logicalDrive.Size) : 0,
@@ -3444,6 +3446,10 @@ namespace Lannoto.RestService.Library
 								failed = true;
 							}
 						}
+						else
+						{
+							failed = true;
+						}
 					}
 				}, null, AgentServiceClientManager.AgentServiceTimeoutType.Small);
 
@@ -3599,6 +3605,10 @@ namespace Lannoto.RestService.Library
 							{
 								failed = true;
 							}
+						}
+						else
+						{
+							failed = true;
 						}
 					}
 				}, null, AgentServiceClientManager.AgentServiceTimeoutType.Small);
