@@ -89,7 +89,9 @@ namespace Lannoto.Providers.MspClient.Helpers
                     }
 
                     // the local location list will give me the path and letter but here we display the letter with a slash
-                    localBackupLocation.Directory = backupLocationBrief.LocationPath.Replace(localBackupLocation.DeviceId + "\\", string.Empty);
+                    localBackupLocation.Directory = backupLocationBrief.LocationPath.StartsWith(localBackupLocation.DeviceId + "\\", StringComparison.OrdinalIgnoreCase)
+                        ? backupLocationBrief.LocationPath.Substring(localBackupLocation.DeviceId.Length + 1)
+                        : backupLocationBrief.LocationPath.Replace(localBackupLocation.DeviceId + "\\", string.Empty);
                     var backupLocationStatus = new BackupLocationStatus();
                     if (localBackupLocation.ConnectedToHost != null)
                     {
