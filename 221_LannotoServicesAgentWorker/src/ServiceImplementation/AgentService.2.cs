@@ -166,7 +166,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         {
                             if (!backupAgent.Address.Equals("LOCALHOST", StringComparison.OrdinalIgnoreCase) &&
                                 !backupAgent.Address.Equals("127.0.0.1", StringComparison.OrdinalIgnoreCase) &&
-                                !hosts.Any(x => x.ManagedByBackupAgentId.Equals(backupAgent.Id, StringComparison.OrdinalIgnoreCase)))
+                                !hosts.Any(x => string.Equals(x.ManagedByBackupAgentId, backupAgent.Id, StringComparison.OrdinalIgnoreCase)))
                             {
                                 c.BackupAgents.Delete(backupAgent.Id);
                             }
