@@ -540,8 +540,7 @@ namespace Lannoto.Services.UserInterface.Worker.Helpers
                     {
                         // This finds the position of the fourth backslash. For
                         // "\\server\share\folder" the name becomes "\\server\share". With fewer
-                        // backslashes, index is null, the comparison is false, and the result
-                        // stays empty.
+                        // backslashes, index is null and the whole path is the name.
                         int? index = networkBackupLocation.UncPath.Select((c, i) => new { c, i })
                                             .Where(x => x.c == '\\')
                                             .Skip(3)
@@ -549,6 +548,10 @@ namespace Lannoto.Services.UserInterface.Worker.Helpers
                         if (index > -1)
                         {
                             result = networkBackupLocation.UncPath.Substring(0, index.Value);
+                        }
+                        else
+                        {
+                            result = networkBackupLocation.UncPath;
                         }
                     }
                     break;
