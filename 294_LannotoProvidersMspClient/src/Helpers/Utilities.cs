@@ -48,12 +48,16 @@ namespace Lannoto.Providers.MspClient.Helpers
                     {
                         // Finds the fourth backslash, so \\server\share\folder gives
                         // \\server\share. A path such as \\server\share, which has only three
-                        // backslashes, gives an empty name.
+                        // backslashes, is the name as it stands.
                         var shareChar = networkBackupLocation.UncPath.Select((c, i) => new {c, i}).Where(x => x.c == '\\').Skip(3).FirstOrDefault();
                         var index = shareChar?.i ?? -1;
                         if (index > -1)
                         {
                             returnedString = networkBackupLocation.UncPath.Substring(0, index);
+                        }
+                        else
+                        {
+                            returnedString = networkBackupLocation.UncPath;
                         }
                     }
                     break;
