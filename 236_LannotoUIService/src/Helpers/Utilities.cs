@@ -443,12 +443,16 @@ namespace Lannoto.UI.Service.Helpers
                     {
                         // Finds the fourth backslash, so the name keeps only the server and share.
                         // For example, \\srv\share\dir gives \\srv\share. A path with fewer than
-                        // four backslashes gives an empty name.
+                        // four backslashes is the name as it stands.
                         var nthSlash = networkLocation.UncPath.Select((c, i) => new {c, i}).Where(x => x.c == @"\"[0]).Skip(3).FirstOrDefault();
                         var n = nthSlash != null ? nthSlash.i : -1;
                         if (n > -1)
                         {
                             locationName = networkLocation.UncPath.Substring(0, n);
+                        }
+                        else
+                        {
+                            locationName = networkLocation.UncPath;
                         }
                     }
                     break;
