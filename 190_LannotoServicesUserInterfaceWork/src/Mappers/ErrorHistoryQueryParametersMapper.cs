@@ -41,7 +41,7 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
             // "Include_Old" is a marker token mixed into the selected-hosts list, not a host. For
             // example, "h1,Include_Old" sets IncludeOldRecords to true and leaves SSelectedHosts
             // as ["h1"].
-            queryParameters.IncludeOldRecords = optionItems.First(x => x.Name == SelectedHosts).Value.Split(',').Any(s => s == IncludeOldRecordsString);
+            queryParameters.IncludeOldRecords = optionItems.First(x => x.Name == SelectedHosts).Value?.Split(',').Any(s => s == IncludeOldRecordsString) == true;
             // Remove the magic value
             queryParameters.SSelectedHosts = string.IsNullOrEmpty(optionItems.First(x => x.Name == SelectedHosts).Value) ? new System.Collections.Generic.List<string>() : optionItems.First(x => x.Name == SelectedHosts).Value.Split(',').Where(s => s != IncludeOldRecordsString).ToList();
             // Remove the magic value
