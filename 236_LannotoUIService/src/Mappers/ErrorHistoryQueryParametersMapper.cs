@@ -41,9 +41,8 @@ namespace Lannoto.UI.Service.Mappers
             queryParameters.IncludeUnspecifiedHostRecords = true;
 
             //special treatments
-            var selectedHosts = optionItems.First(x => x.Name == SelectedHosts).Value.Split(',');
+            var selectedHosts = optionItems.First(x => x.Name == SelectedHosts).Value?.Split(',') ?? new string[0];
 
-            // A null selectedHosts value throws here, before the null check on the next statement.
             queryParameters.IncludeOldRecords = selectedHosts.Any(s => s == IncludeOldRecordsString);
 
             // An empty string would split into one empty entry, so it is mapped to an empty list
