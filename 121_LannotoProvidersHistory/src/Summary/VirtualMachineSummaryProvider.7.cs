@@ -148,9 +148,9 @@ namespace Lannoto.Providers.History.Summary
             {
                 if (virtualMachines.Count > 0)
                 {
-                    // Entries are comma-separated and trimmed. Each one matches as a
-                    // case-insensitive substring, so "test" removes "MyTest01" as well as "test".
-                    List<string> excludeNames = autoConfigSettings.ExcludeNames.Split(',').Select(name => name.Trim()).ToList();
+                    // Entries are comma-separated and trimmed, and empty ones are ignored. Each one matches
+                    // as a case-insensitive substring, so "test" removes "MyTest01" as well as "test".
+                    List<string> excludeNames = autoConfigSettings.ExcludeNames.Split(',').Select(name => name.Trim()).Where(name => name.Length > 0).ToList();
                     virtualMachines = virtualMachines.Where(vm => !excludeNames.Any(exclusion => vm.VirtualMachineName.IndexOf(exclusion, StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
                 }
             }
