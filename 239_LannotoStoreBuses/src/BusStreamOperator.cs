@@ -196,11 +196,11 @@ namespace Lannoto.Store.Buses
                     return false;
                 }
 
-                // The failure happened before any stream was taken, so there is nothing to replace
-                // and the caller stops.
+                // No stream was taken: the caller stops only if the bus was disposed or an earlier
+                // reconnect gave up; after a finished reconnect it retries on the new stream.
                 if (prevStream == null)
                 {
-                    return true;
+                    return this.IsDisposed || this.innerStream == null;
                 }
 
                 // Another thread has already replaced the failed stream. Returning false makes the
