@@ -154,10 +154,10 @@ namespace Lannoto.Store.Bus
                     return false;
                 }
 
-                // A null stream means the failure came after an earlier reconnect had already
-                // given up.
+                // A null stream means an earlier reconnect dropped it: the caller stops if that
+                // reconnect gave up, and retries on the new stream if it succeeded.
                 if (prevStream == null)
-                    return true;
+                    return this.disposed || this.innerStream == null;
 
                 // Another thread has already replaced this stream, so there is nothing to
                 // reconnect.
