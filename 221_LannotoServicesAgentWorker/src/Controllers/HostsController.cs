@@ -822,7 +822,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             // Ending discovery for the host stops any in-progress marker from
                             // lingering for a deleted host.
                             hostIssue.DiscoveryFinished(new List<string> { hostId });
-                            if (sessionProvider.HostDiscrepancies.ContainsKey(hostId))
+                            lock (sessionProvider.HostDiscrepancies)
                             {
                                 sessionProvider.HostDiscrepancies.Remove(hostId);
                             }
@@ -875,7 +875,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     serviceReturnUpdate.ReturnResult == ServiceReturnResult.Success)
                 {
                     hostIssue.DiscoveryFinished(new List<string> { hostId });
-                    if (sessionProvider.HostDiscrepancies.ContainsKey(hostId))
+                    lock (sessionProvider.HostDiscrepancies)
                     {
                         sessionProvider.HostDiscrepancies.Remove(hostId);
                     }
