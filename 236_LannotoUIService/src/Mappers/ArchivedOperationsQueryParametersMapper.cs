@@ -45,7 +45,7 @@ namespace Lannoto.UI.Service.Mappers
             // The "Include_Old" marker travels inside the selected hosts list; it sets
             // IncludeOldRecords and is filtered out of both host lists, e.g. "h1,Include_Old"
             // gives hosts [h1] with old records on.
-            string[] options = optionItems.First(x => x.Name == SelectedHosts).Value.Split(',');
+            string[] options = optionItems.First(x => x.Name == SelectedHosts).Value?.Split(',') ?? new string[0];
             queryParameters.IncludeOldRecords = options.Any(s => s == IncludeOldRecordsString);
             // An empty value gives an empty list rather than a single empty host name.
             queryParameters.SSelectedHosts = !string.IsNullOrEmpty(optionItems.First(x => x.Name == SelectedHosts).Value) 
