@@ -1,8 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
 using System.Reflection;
 using Lannoto.Contracts.Data.Config.DatabaseMappings;
+using Lannoto.Contracts.Data.HostManagement;
+using Lannoto.Contracts.Dto;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Services.Agent.Worker;
@@ -145,6 +150,18 @@ namespace Engine.Tests
         }
 
         [Fact]
+        public void AutoConfigurationValuesAreRefusedWithoutASession()
+        {
+            Assert.True((bool)engine.Call("autoconfig/AutoConfigurationGetConfigValues")["Success"]);
+
+            var handler = new HttpClientHandler { ServerCertificateCustomValidationCallback = (m, c, ch, e) => true, UseCookies = false };
+            using (var anonymous = new HttpClient(handler) { BaseAddress = new Uri("https://127.0.0.1:36110/api/") })
+            {
+                Assert.Equal(HttpStatusCode.Unauthorized, anonymous.GetAsync("autoconfig/AutoConfigurationGetConfigValues").Result.StatusCode);
+            }
+        }
+
+        [Fact]
         public void LicenceKeyIsRefused()
         {
             Assert.Equal(4, (int)engine.Data("Licensing/GetLicenseOverview")["SummarySeverity"]);
@@ -172,6 +189,18 @@ namespace Engine.Tests
 
             Assert.False((bool)answer["Success"]);
             Assert.Equal("ALTERR_REST_003", (string)answer["ErrorCode"]);
+        }
+
+        [Fact]
+        public void AutoConfigurationExclusionWithATrailingCommaKeepsTheOtherMachines()
+        {
+            object service = WebServerConfiguration.container.Resolve<IAgentService>();
+            var machines = new List<VirtualMachineSummary> { new VirtualMachineSummary { VirtualMachineName = "web01" }, new VirtualMachineSummary { VirtualMachineName = "db01" } };
+            var settings = new AutoConfigurationSettingsBrief { ExcludeSpecificNamesEnabled = true, ExcludeNames = "web," };
+
+            var kept = (List<VirtualMachineSummary>)service.GetType().GetMethod("FilterOutAutoConfigVms", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { machines, settings });
+
+            Assert.Equal(new[] { "db01" }, kept.Select(m => m.VirtualMachineName));
         }
 
         [Fact]

@@ -203,6 +203,35 @@ namespace HostProviders.Tests
             }
         }
 
+        [Fact]
+        public void AnUpdatedEntryReadsBackWithItsNewHostTypeVersionAndTimezone()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "bdata-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                var entity = new VirtualMachineIdentifier("vm", "cluster", "customer");
+                var manager = new BackupHistoryManager(new SqliteProvider(DefaultSources.Main), FakeStore(), entity, folder, "BackupData.altdb", CancellationToken.None);
+                manager.GetOrCreateBackupData(CancellationToken.None);
+                var entry = Row(T1, BaseResult.Success, CdpBackupHistoryType.Scheduled, original: 100, delta: 100);
+                manager.AddHistoryEntry(entry);
+
+                entry.HostType = HostType.Nutanix;
+                entry.ProductVersion = "9.1.0.0";
+                entry.TimezoneId = "W. Europe Standard Time";
+                manager.UpdateHistoryEntry(entry);
+
+                var stored = manager.GetHistoryEntry(T1, TimestampType.VersionTimestamp);
+                Assert.Equal(HostType.Nutanix, stored.HostType);
+                Assert.Equal("9.1.0.0", stored.ProductVersion);
+                Assert.Equal("W. Europe Standard Time", stored.TimezoneId);
+            }
+            finally
+            {
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, true);
+            }
+        }
+
         private static BackupHistory Row(DateTime time, BaseResult result, CdpBackupHistoryType type, long original, long delta)
         {
             return new BackupHistory(time, time)

@@ -334,6 +334,31 @@ namespace OffsiteServer.Tests
         }
 
         [Fact]
+        public void AccountsListedWithoutTheActiveOnlyFilterIncludeActiveOnes()
+        {
+            var username = "listed" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            CreateAccount(username, "Passw0rd!");
+            using (var uow = fixture.Factory.ConfigProvider.GetConfigUow(true))
+            {
+                var id = uow.UserAccounts.GetByUsername(username).ID;
+                Assert.Contains(uow.UserAccounts.Get(true, false, false), a => a.ID == id);
+                Assert.Equal(id, uow.UserAccounts.Get(id, false)?.ID);
+            }
+        }
+
+        [Fact]
+        public void AGlobalWhoseValueIsEmptyIsUpdatedBySet()
+        {
+            var key = "global" + Guid.NewGuid().ToString("N");
+            using (var uow = fixture.Factory.ConfigProvider.GetConfigUow())
+            {
+                uow.Globals.Set(new Lannoto.Contracts.Data.Config.Global { Key = key, Value = "" });
+                uow.Globals.Set(new Lannoto.Contracts.Data.Config.Global { Key = key, Value = "set" });
+                Assert.Equal("set", uow.Globals.Get(key).Value);
+            }
+        }
+
+        [Fact]
         public void CentralConsoleLinkIsNeverEstablished()
         {
             var cmc = fixture.Factory.AosCmcManager;

@@ -21,6 +21,14 @@ namespace Store.Tests
         }
 
         [Fact]
+        public void ALocalS3LocationWithARegionGetsTheLocalEndpoint()
+        {
+            var location = new Lannoto.Vmb.SharedContracts.Data.Config.S3BackupLocation { S3Type = S3BackupLocationType.MinIO, Region = "local" };
+
+            Assert.Equal("http://127.0.0.1:9000", S3ServiceUrlHelper.Build(location));
+        }
+
+        [Fact]
         public void ConfigurationKeepsAtLeastTwoTimestampedFilesAndFillsDefaults()
         {
             Assert.Throws<ArgumentException>(() => new ConfigurationProvider { MaxNumberOfTimestampedFilesToKeep = 1 }.Resolve());

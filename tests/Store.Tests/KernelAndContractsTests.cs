@@ -43,6 +43,24 @@ namespace Store.Tests
         }
 
         [Fact]
+        public void BlockingSortedCollectionEnumeratesASnapshotWhileItemsAreAdded()
+        {
+            var collection = new BlockingSortedCollection<int, string>(10);
+            collection.ForceAdd(1, "a");
+            collection.ForceAdd(2, "b");
+
+            var seen = new List<string>();
+            foreach (var (key, item) in collection)
+            {
+                seen.Add(item);
+                if (key == 1) collection.ForceAdd(3, "c");
+            }
+
+            Assert.Equal(new[] { "a", "b" }, seen);
+            Assert.Equal(3, collection.Count);
+        }
+
+        [Fact]
         public void EntityIdentifierRoundTripsThroughEscapedProperties()
         {
             var id = new VirtualMachineIdentifier("m;1=x", "c\\2", "cust");

@@ -172,6 +172,32 @@ namespace Tools.Tests
         }
 
         [Fact]
+        public void OverrideMigratorStillMigratesWhenAnotherLegacyFileIsEmpty()
+        {
+            var brand = new ProductBrandManager("") { CompanyName = "LannotoToolsTests", ProfileFolderName = Guid.NewGuid().ToString("N") };
+            var folders = new ProfileFolderProvider(brand);
+            var overrides = folders.OverrideFolderParent;
+            var options = Path.Combine(folders.ProfileFolderParent, "Options");
+            Directory.CreateDirectory(overrides);
+            Directory.CreateDirectory(options);
+            try
+            {
+                File.WriteAllText(Path.Combine(overrides, "DedupOverride.txt"), "{\"DedupSelectRealmTimeout\":\"00:10:00\"}");
+                File.WriteAllText(Path.Combine(options, "TubeOptions.altj"), "");
+
+                var migratorType = Type.GetType("Lannoto.Apps.OverrideMigrator.OverrideMigrator, Lannoto.Apps.OverrideMigrator", true);
+                migratorType.GetMethod("StartMigrationProcess").Invoke(Activator.CreateInstance(migratorType, brand), null);
+
+                var backup = JObject.Parse(File.ReadAllText(Path.Combine(options, "BackupControllerOptions.altj")));
+                Assert.Equal("00:10:00", (string)backup["SelectRealmTimeout"]);
+            }
+            finally
+            {
+                Directory.Delete(Path.GetDirectoryName(folders.ProfileFolderParent), true);
+            }
+        }
+
+        [Fact]
         public void StorageClassesOfACloudLocationKeepTheirMedium()
         {
             Assert.Equal(StorageMedium.S3, BackupLocationType.S3StandardIA.GetStorageMedium());
