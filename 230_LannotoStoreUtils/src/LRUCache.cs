@@ -33,7 +33,7 @@ namespace Lannoto.Store.Utils
 
         public TValue GetOrAdd(int key)
         {
-            if (key != _mruKey)
+            if (key != _mruKey || key == -1)
             {
                 // Eviction happens before the factory runs. If the factory throws, the evicted
                 // entry is gone and nothing new is added.
