@@ -536,7 +536,7 @@ namespace Lannoto.Providers.Deduplication.S3
 
                 // The same request object is mutated between pages, so it must not be shared
                 // between concurrent enumerations.
-                request.ContinuationToken = response.ContinuationToken;
+                request.ContinuationToken = response.NextContinuationToken;
 
             } while (request.ContinuationToken != null);
         }
@@ -573,7 +573,7 @@ namespace Lannoto.Providers.Deduplication.S3
                     yield return prefixItem;
                 }
 
-                request.ContinuationToken = response.ContinuationToken;
+                request.ContinuationToken = response.NextContinuationToken;
 
             } while (request.ContinuationToken != null);
         }
@@ -737,9 +737,8 @@ namespace Lannoto.Providers.Deduplication.S3
                 {
                 }
 
-                // ListObjects is lazy, so this call issues no list request unless the result is
-                // enumerated.
-                ListObjects("");
+                // ListObjects is lazy, so the result is enumerated to issue the list request.
+                ListObjects("").Any();
                 DeleteObject(key);
             }
             catch (AmazonUnmarshallingException ex) when (ex.StatusCode == HttpStatusCode.OK)
