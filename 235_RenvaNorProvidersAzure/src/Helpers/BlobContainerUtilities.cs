@@ -293,14 +293,14 @@ namespace RenvaNor.Providers.Azure.Helpers
         }
         
         /// <summary>
-        /// Does nothing if the container does not exist; deletes top-level listed items in
-        /// parallel, at most 32 at a time.
+        /// Does nothing if the container does not exist; deletes all listed blobs, nested ones
+        /// included, in parallel, at most 32 at a time.
         /// </summary>
         public static void DeleteAllBlobs(this CloudBlobContainer container)
         {
             if (container.Exists())
             {
-                var blobs = container.ListBlobs();
+                var blobs = container.ListBlobs(null, true);
                 Parallel.ForEach(blobs, new ParallelOptions() {MaxDegreeOfParallelism = 32}, blob =>
                 {
                     ((CloudBlob) blob).Delete();
