@@ -19,8 +19,8 @@ namespace RenvaNor.Providers.Azure.Helpers
     {
         /// <summary>
         /// This equals Timeout.InfiniteTimeSpan, which is minus one millisecond. Being the only
-        /// negative value allowed, it would compare as less than any elapsed time, so no retry
-        /// would pass the deadline check.
+        /// negative value allowed, it would compare as less than any elapsed time, so the deadline
+        /// checks treat it separately.
         /// </summary>
         private readonly TimeSpan InfiniteTimeSpan = new TimeSpan(0, 0, 0, 0, -1);
 
@@ -105,7 +105,7 @@ namespace RenvaNor.Providers.Azure.Helpers
                     // A retry requires time left, plus either a storage exception that is a
                     // timeout, a cancellation or a listed error code, or an exception flagged with
                     // FlagExceptionToBeRetried.
-                    var shouldRetry = now < Deadline && (((storageException != null)
+                    var shouldRetry = (Deadline == this.InfiniteTimeSpan || now < Deadline) && (((storageException != null)
                                       && (isEligibleForRetry
                                           || retryErrorCodes.Contains(storageException.GetErrorCode())))
                                           || ShouldExceptionToBeRetried(e));
@@ -142,7 +142,7 @@ namespace RenvaNor.Providers.Azure.Helpers
                             MaxBackoff);
 
                         // Instead of sleeping past the deadline, the last error is rethrown now.
-                        if (now + delay < Deadline)
+                        if (Deadline == this.InfiniteTimeSpan || now + delay < Deadline)
                         {
                             logProvider.TraceDebug($"Will retry operation after {delay}");
                             Thread.Sleep(delay);
@@ -171,8 +171,8 @@ namespace RenvaNor.Providers.Azure.Helpers
             }
             switch (ex.GetHttpStatusCode())
             {
-                // A status of 0 means no HTTP response was received. It counts as retryable only
-                // when caused by a cancellation.
+                // The storage client records a cancelled request as 306 (Unused). It counts as
+                // retryable only when caused by a cancellation.
                 case HttpStatusCode.Unused:
                     return ex.All().OfType<OperationCanceledException>().Any();
 
