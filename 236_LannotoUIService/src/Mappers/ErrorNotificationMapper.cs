@@ -126,7 +126,7 @@ namespace Lannoto.UI.Service.Mappers
         }
 
         /// <summary>
-        /// System errors carry raw text in ErrorCode, so it is shown as is rather than looked up;
+        /// System errors carry raw text in ErrorCode, so it is shown HTML-encoded rather than looked up;
         /// the tag lookups still use that text as a key.
         /// </summary>
         private static ErrorNotificationItemBrief Map(ErrorMessageItem errorMessageItem, ILogProvider logProvider)
@@ -139,7 +139,7 @@ namespace Lannoto.UI.Service.Mappers
                 HasSolution = ReadErrorNotificationItemTag(errorMessageItem.ErrorCode, "_SOL"),
                 ErrorText =
                     errorMessageItem.SystemError
-                        ? errorMessageItem.ErrorCode
+                        ? WebUtility.HtmlEncode(errorMessageItem.ErrorCode)
                         : GetErrorNotificationTextByCode(errorMessageItem.ErrorCode, errorMessageItem.ErrorParameters, logProvider),
                 SystemError = errorMessageItem.SystemError
             };
