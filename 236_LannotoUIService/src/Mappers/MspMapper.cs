@@ -52,8 +52,9 @@ namespace Lannoto.UI.Service.Mappers
             }
             else
             {
-                selectedEnduserEntityDetails =
-                    mspStatus.MspDetails.ChildEntitiesDetails.FirstOrDefault(
+                selectedEnduserEntityDetails = mspStatus.MspDetails.ChildEntitiesDetails == null
+                    ? null
+                    : mspStatus.MspDetails.ChildEntitiesDetails.FirstOrDefault(
                         x => x.Id.Equals(mspStatus.SelectedEndUserId));
             }
 
@@ -105,7 +106,7 @@ namespace Lannoto.UI.Service.Mappers
         /// </summary>
         public static MspTestConnectionBrief MapTestConnection(MspStatus mspStatus)
         {
-            if (mspStatus.MspDetails == null)
+            if (mspStatus.MspDetails == null || mspStatus.MspDetails.RequestedEntityDetails == null)
             {
                 return new MspTestConnectionBrief
                 {
