@@ -41,7 +41,7 @@ namespace Lannoto.UI.Service.Mappers
             {
                 Success = false,
                 Data = data,
-                ReturnResultCode = (int)AgentServiceReturnResult.GenericServiceFailure,
+                ReturnResultCode = (int)agentServiceReturnResult,
                 ErrorCode = errorCode,
                 ErrorMessage = string.IsNullOrEmpty(returnErrorMessage) ? errorCode : returnErrorMessage,
                 HasAction = false,
