@@ -152,7 +152,7 @@ namespace Lannoto.UI.Service.Mappers
                     if (!string.IsNullOrEmpty(backupLocation.ConnectedToHost.HostLabel) || !string.IsNullOrEmpty(backupLocation.ConnectedToHost.HostName))
                     {
                         backupVersionBrief.Id += $" connected to {(string.IsNullOrEmpty(backupLocation.ConnectedToHost.HostLabel) ? backupLocation.ConnectedToHost.HostName : backupLocation.ConnectedToHost.HostLabel)}";
-                        secondaryLocationText = $" connected to <i class='fa fa-server'></i> {(string.IsNullOrEmpty(backupLocation.ConnectedToHost.HostLabel) ? backupLocation.ConnectedToHost.HostName : backupLocation.ConnectedToHost.HostLabel)}";
+                        secondaryLocationText = $" connected to <i class='fa fa-server'></i> {System.Net.WebUtility.HtmlEncode(string.IsNullOrEmpty(backupLocation.ConnectedToHost.HostLabel) ? backupLocation.ConnectedToHost.HostName : backupLocation.ConnectedToHost.HostLabel)}";
                     }
                 }
 
@@ -178,8 +178,8 @@ namespace Lannoto.UI.Service.Mappers
                         break;
                 }
 
-                // Location description and host text are inserted into the HTML without encoding.
-                var locationText = $" on <i class='fa {locationIcon}'></i> {backupLocation.Description} {secondaryLocationText}";
+                // Location description and host text are HTML-encoded before insertion.
+                var locationText = $" on <i class='fa {locationIcon}'></i> {System.Net.WebUtility.HtmlEncode(backupLocation.Description)} {secondaryLocationText}";
                 sb.Append($" <span class='text-sm'>{locationText}</span></div>");
                 backupVersionBrief.Label = sb.ToString();
 
