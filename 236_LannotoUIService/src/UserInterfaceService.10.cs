@@ -437,9 +437,10 @@ namespace Lannoto.UI.Service
                                        null,
                                        AgentServiceClientManager.AgentServiceTimeoutType.Normal
                                        );
-                // An ObjectNotExists check result also lands here, since it differs from Success;
-                // result is then whatever the upsert returned.
-                if (existsResult.ReturnResult != AgentServiceReturnResult.Success ||
+                // An ObjectNotExists check result lands here only when the upsert that followed
+                // did not succeed; result is then whatever the upsert returned.
+                if ((existsResult.ReturnResult != AgentServiceReturnResult.Success &&
+                     existsResult.ReturnResult != AgentServiceReturnResult.ObjectNotExists) ||
                      (result != null && result.ReturnResult != AgentServiceReturnResult.Success))
                 {
                     return
