@@ -37,12 +37,12 @@ namespace Lannoto.UI.Service
                     updatedSandboxRestoreSetting = serviceProxy.SandboxRestoreSettingUpdate(Session.Instance.SessionToken, SandboxRestoreSettingMapper.Map(sandboxRestoreSettingBrief));
                 }, null);
 
-                if (existsResult.ReturnResult != AgentServiceReturnResult.OK
-                    || result.ReturnResult != AgentServiceReturnResult.OK)
+                if (existsResult == null || existsResult.ReturnResult != AgentServiceReturnResult.OK
+                    || result == null || result.ReturnResult != AgentServiceReturnResult.OK)
                 {
                     if (!updatedSandboxRestoreSetting)
                     {
-                        return ResponseMapper.MapFail("ALTERR_USERINTERFACESERVICE_162", result.ReturnResult, ErrorDisplayType.PageAlert,
+                        return ResponseMapper.MapFail("ALTERR_USERINTERFACESERVICE_162", result == null ? AgentServiceReturnResult.ERROR : result.ReturnResult, ErrorDisplayType.PageAlert,
                             ErrorMessageSeverity.Error, string.Empty, logProvider, MethodBase.GetCurrentMethod().Name, result);
                     }
                 }
@@ -83,7 +83,7 @@ namespace Lannoto.UI.Service
                     deletedSandboxRestoreSettings = serviceProxy.SandboxRestoreSettingsDelete(Session.Instance.SessionToken, SandboxRestoreSettingMapper.Map(sandboxRestoreSettingBrief));
                 }, null);
 
-                return result.ReturnResult != AgentServiceReturnResult.OK ?
+                return result != null && result.ReturnResult != AgentServiceReturnResult.OK ?
                     ResponseMapper.MapFail("ALTERR_USERINTERFACESERVICE_165", result.ReturnResult, ErrorDisplayType.PageAlert, 
                         ErrorMessageSeverity.Error, string.Empty, logProvider, MethodBase.GetCurrentMethod().Name, result) : 
                     ResponseMapper.MapSuccess(deletedSandboxRestoreSettings.ToString());
