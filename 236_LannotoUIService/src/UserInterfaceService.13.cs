@@ -189,8 +189,8 @@ namespace Lannoto.UI.Service
         }
         /// <summary>
         /// Shared by create and update. The save is keyed by the pool's own id. In one connection
-        /// it asks whether any of the pool's locations already belongs to a pool, then saves the
-        /// pool.
+        /// it asks whether any of the pool's locations already belongs to another pool, and saves
+        /// the pool only when none does.
         /// </summary>
         private SimpleResponse HandleBackupLocationPool(BackupLocationPoolBrief backupLocationPool)
         {
@@ -207,16 +207,23 @@ namespace Lannoto.UI.Service
                                                                                 backupLocationPool.BackupLocations.Select(
                                                                                         BackupLocationMapper.MapBackupLocationBrief),
                                                                                 out existingBackupLocationpoolId);
+                                            if (existsResult != null && ((existsResult.ReturnResult != AgentServiceReturnResult.OK) ||
+                                                                         (!string.IsNullOrEmpty(existingBackupLocationpoolId) &&
+                                                                          existingBackupLocationpoolId != backupLocationPool.Id)))
+                                            {
+                                                return;
+                                            }
                                             var newBackupLocationPool = BackupLocationMapper.MapBackupLocationPoolBrief(backupLocationPool);
                                             poolUpdateResult = serviceProxy.ConfigSaveBackupLocationPool(
                                                 Session.Instance.SessionToken,
                                                 newBackupLocationPool, ref updatedPoolList);
                                         });
-                // A non-empty existing pool id fails the request. This also happens when the
+                // An existing pool id other than the pool's own fails the request. This also happens when the
                 // lookup itself fails, and this check takes precedence over the save result. A
                 // null existsResult skips the check.
                 if (existsResult != null && ((existsResult.ReturnResult != AgentServiceReturnResult.OK) ||
-                                             !string.IsNullOrEmpty(existingBackupLocationpoolId)))
+                                             (!string.IsNullOrEmpty(existingBackupLocationpoolId) &&
+                                              existingBackupLocationpoolId != backupLocationPool.Id)))
                 {
                     return ResponseMapper.MapFail("ALTERR_USERINTERFACESERVICE_193", existsResult.ReturnResult, ErrorDisplayType.PageAlert,
                         ErrorMessageSeverity.Error, logProvider: logProvider,
