@@ -169,6 +169,7 @@ namespace Lannoto.UI.Service
             {
                 var newFolderPath = "";
                 var directoryError = "";
+                var directoryFailed = false;
 
                 proxy.OpenConnection(
                     Session.Instance.AgentServiceConnectionDetails,
@@ -180,16 +181,16 @@ namespace Lannoto.UI.Service
                         // Create was not successfull
                         if (result.ReturnResult != AgentServiceReturnResult.Success)
                         {
-                            // Failure is detected only through a non-empty error message. A failed
-                            // result with an empty message falls through to success with whatever
-                            // newFolderPath holds.
+                            // Failure is recorded by a flag, so a failed result with an empty
+                            // message is still reported as a failure.
+                            directoryFailed = true;
                             directoryError = result.CustomExceptionErrorMessage;
                         }
                     },
                     timeoutType: AgentServiceClientManager.AgentServiceTimeoutType.Drive);
 
                 // Hit the end of the agent connection without creating the directory for some reason
-                if (!string.IsNullOrEmpty(directoryError))
+                if (directoryFailed)
                 {
                     // The agent's message is serialised to JSON and passed as the response's extra
                     // data.
