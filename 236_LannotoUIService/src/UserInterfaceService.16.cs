@@ -35,9 +35,9 @@ namespace Lannoto.UI.Service
             try
             {
                 // A repeat request for the directory that is already cached is served from the
-                // session pager, with no agent round trip. Only a new path triggers a fresh
-                // listing.
-                if (Session.Instance.FileLevelRestorePager.SamePath(directoryPath))
+                // session pager, with no agent round trip. Only a new path, or a request for the
+                // raw list, triggers a fresh listing.
+                if (Session.Instance.FileLevelRestorePager.SamePath(directoryPath) && !(page == -1 && amount == 0))
                 {
                     FileLevelRestorePagerResult result = Session.Instance.FileLevelRestorePager.GetPage(page, amount);
                     return ResponseMapper.MapSuccess(new JsonSerializer().Serialize(result));
