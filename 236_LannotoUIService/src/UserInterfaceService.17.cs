@@ -67,6 +67,7 @@ namespace Lannoto.UI.Service
 
 				if (retrievePreviewItemsResult.ReturnResult == AgentServiceReturnResult.NoError)
 				{
+					exchangePreviewList = retrievePreviewItemsResult.Result;
 					resultDto.StartItemNumber = startCount + 1;
 					resultDto.EndItemNumber = ((page - 1) * amount) + exchangePreviewList.Count; ;
 
@@ -132,6 +133,7 @@ namespace Lannoto.UI.Service
 				if (subFolderResult.ReturnResult != AgentServiceReturnResult.NoError)
 					return list;
 
+				exchangeTreeNodes = subFolderResult.Result;
 				foreach (var node in exchangeTreeNodes)
 				{
 					// The cache keeps the first node seen for each id. Later folder listings add
@@ -226,6 +228,8 @@ namespace Lannoto.UI.Service
 				{
 					return ResponseMapper.MapFail("ALTERR_USERINTERFACESERVICE_255", extractResult.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, logProvider: logProvider, caller: System.Reflection.MethodBase.GetCurrentMethod().Name, serviceResult: extractResult);
 				}
+
+				success = extractResult.Result;
 
 				// The extracting flag is set only after the agent accepted the extraction. A
 				// failed request leaves it unchanged.
@@ -350,6 +354,9 @@ namespace Lannoto.UI.Service
 					return ResponseMapper.MapFail("ALTERR_USERINTERFACESERVICE_266", disposeResult.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, logProvider: logProvider, caller: System.Reflection.MethodBase.GetCurrentMethod().Name, serviceResult: disposeResult);
 				}
 
+				resetSuccess = resetResult.Result;
+				disposeSuccess = disposeResult.Result;
+
 				// Session state is cleared only after both agent calls report NoError, so a
 				// failure leaves the cache and initialized flag as they were.
 				Session.Instance.ExchangeInitialized = false;
@@ -389,6 +396,7 @@ namespace Lannoto.UI.Service
 					return ResponseMapper.MapFail("ALTERR_USERINTERFACESERVICE_258", getFullEmailResult.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, logProvider: logProvider, caller: System.Reflection.MethodBase.GetCurrentMethod().Name, serviceResult: getFullEmailResult);
 				}
 
+				exchangeEmail = getFullEmailResult.Result;
 				return ResponseMapper.MapSuccess(new JsonSerializer().Serialize(ExchangeItemLevelRestoreMapper.Map(exchangeEmail)));
 			}
 			catch (Exception ex)
@@ -452,6 +460,8 @@ namespace Lannoto.UI.Service
 
 				if (result.ReturnResult == AgentServiceReturnResult.NoError)
 				{
+					notificationSetting = result.Result;
+
 					// When no stored setting is present a default is built. The Global type turns
 					// on all four notify flags, while other types keep the type's default values.
 					if (notificationSetting == null)
