@@ -163,7 +163,7 @@ namespace Lannoto.UI.Service
                         ImageSet fileSet = null;
                         VersionDetails versionDetails = null;
 
-                        retrieveAgentInstancesConnectionResult = proxy.GetService<Agent.Interface.IAgentCentralMonitoringConsole>().RetrieveAgentInstances(
+                        retrieveAgentInstancesConnectionResult = serviceProxy.GetService<Agent.Interface.IAgentCentralMonitoringConsole>().RetrieveAgentInstances(
                                out backupAgents,
                                out licenseInfo,
                                out imageSet,
