@@ -43,6 +43,7 @@ namespace Lannoto.UI.Service
         private readonly IProviderFactory providerFactory;
         private readonly ILogProvider logProvider;
         private readonly ProxyHelper<IAgentService> proxy;
+        private static readonly object cmcSessionLock = new object();
         
         public SimpleResponse RetrieveAgentInstances()
         {
@@ -52,7 +53,7 @@ namespace Lannoto.UI.Service
                 var cmcInstancesSummaryBriefResult = new List<CmcInstanceSummaryBrief>();
 
                 List<CmcInstanceBrief> cmcInstances;
-                lock (Session.Instance.CmcInstances)
+                lock (cmcSessionLock)
                 {
                     // An empty session list is treated like a missing one and triggers a reload
                     // from the saved file.
@@ -107,17 +108,20 @@ namespace Lannoto.UI.Service
 
                 // CML is not null
 
-                // The linq will work only when CmcInstanceBrief is ICmcInstance type
-                var cast = new List<ICmcInstance>(cmcInstances.Cast<ICmcInstance>());
-                // Instances not yet in the polled set are appended to it, so the Except below only
-                // finds instances absent from both.
-                var polledCast = Session.Instance.PolledCmcInstances.Concat(new List<ICmcInstance>(cmcInstances.Where(x => !Session.Instance.PolledCmcInstances.Contains(x)).Cast<ICmcInstance>()));
-
-                // Once every saved instance appears in the polled set, the set is cleared so the
-                // next round starts over.
-                if (!cast.Except(polledCast, new CmcEqualityComparer()).Any())
+                lock (cmcSessionLock)
                 {
-                    Session.Instance.PolledCmcInstances.Clear();
+                    // The linq will work only when CmcInstanceBrief is ICmcInstance type
+                    var cast = new List<ICmcInstance>(cmcInstances.Cast<ICmcInstance>());
+                    // Instances not yet in the polled set are appended to it, so the Except below only
+                    // finds instances absent from both.
+                    var polledCast = Session.Instance.PolledCmcInstances.Concat(new List<ICmcInstance>(cmcInstances.Where(x => !Session.Instance.PolledCmcInstances.Contains(x)).Cast<ICmcInstance>()));
+
+                    // Once every saved instance appears in the polled set, the set is cleared so the
+                    // next round starts over.
+                    if (!cast.Except(polledCast, new CmcEqualityComparer()).Any())
+                    {
+                        Session.Instance.PolledCmcInstances.Clear();
+                    }
                 }
 
                 // This loop walks the session list rather than the clone, so changes to
@@ -249,7 +253,10 @@ namespace Lannoto.UI.Service
                         // shows the error status.
                         cmcInstancesSummaryBriefResult.Add(retrievalFailed ? CentralMonitoringConsoleMapper.MapError(cmcInstance, cmcInstanceDetails) : CentralMonitoringConsoleMapper.Map(cmcInstance, cmcInstanceDetails));
                         updatedEntries++;
-                        Session.Instance.PolledCmcInstances.Add(cmcInstance);
+                        lock (cmcSessionLock)
+                        {
+                            Session.Instance.PolledCmcInstances.Add(cmcInstance);
+                        }
                         // At most five instances are polled per call. The rest are picked up on
                         // later calls because the polled set and the one-minute backoff carry
                         // over.
@@ -277,7 +284,7 @@ namespace Lannoto.UI.Service
             {
                 // Both session lists are replaced under the same lock that polling uses, so a
                 // concurrent poll sees either the old state or the new one.
-                lock (Session.Instance.CmcInstances)
+                lock (cmcSessionLock)
                 {
                     // Reset session Cml
                     Session.Instance.CmcInstances = new List<CmcInstanceBrief>();
