@@ -175,15 +175,17 @@ namespace Lannoto.UI.Service
             {
                 HostId = hostId
             };
+            AgentServiceReturn deleteResult = null;
 
             var exceptionResult = Proxy(ret, (serviceProxy, request) =>
             {
-                // This deletes a single host by id. The method returns true whenever the call does
-                // not throw.
-                return serviceProxy.ConfigDeleteHosts(Session.Instance.SessionToken, new[] { request.HostId });
+                // This deletes a single host by id. The method returns true only when the agent
+                // reports success.
+                deleteResult = serviceProxy.ConfigDeleteHosts(Session.Instance.SessionToken, new[] { request.HostId });
+                return deleteResult;
             }, () => { throw new AgentException(); });
 
-            return true;
+            return deleteResult != null && deleteResult.ReturnResult == AgentServiceReturnResult.Success;
         }
 
         public bool RemoveVirtualMachine(string clusterId, string virtualMachineSystemId)
@@ -202,9 +204,8 @@ namespace Lannoto.UI.Service
                 }, ref success);
             }, () => { throw new AgentException();});
 
-            // The agent's delete result and success flag are not checked. True is returned
-            // whenever no exception escapes.
-            return true;
+            // True is returned only when the agent reports success and sets the success flag.
+            return delete != null && delete.ReturnResult == AgentServiceReturnResult.Success && success;
         }
 
         public ArchivedOperations GetArchived(int pageNumber, int pageSize, string filter, string orderBy, string orderDir)
@@ -545,8 +546,21 @@ namespace Lannoto.UI.Service
                 }
             }, () => { throw new AgentException(); });
 
-            // The return value is mapped back from the local object. It does not depend on whether
-            // the create call ran or succeeded.
+            if (result == null || result.ReturnResult != AgentServiceReturnResult.Success)
+            {
+                throw new ActionResultException
+                {
+                    Code = ActionResultType.ScheduleExists.ToActionResultType(),
+                    ActionResult = new ActionResult
+                    {
+                        ActionResultType = ActionResultType.ScheduleExists.ToActionResultType(),
+                        UserContent = ActionResultType.ScheduleExists.ToStringWithCode()
+                    }
+                };
+            }
+
+            // The return value is mapped back from the local object once the create call has
+            // succeeded.
             return Mappers.SandboxRestoreSettingMapper.Map(sandboxRestoreSetting);
         }
 
@@ -584,8 +598,20 @@ namespace Lannoto.UI.Service
 
             }, () => { throw new AgentException(); });
 
-            // The returned brief is rebuilt from the input. It does not depend on whether the
-            // update ran.
+            if (result == null || result.ReturnResult != AgentServiceReturnResult.Success)
+            {
+                throw new ActionResultException
+                {
+                    Code = ActionResultType.ScheduleExists.ToActionResultType(),
+                    ActionResult = new ActionResult
+                    {
+                        ActionResultType = ActionResultType.ScheduleExists.ToActionResultType(),
+                        UserContent = ActionResultType.ScheduleExists.ToStringWithCode()
+                    }
+                };
+            }
+
+            // The returned brief is rebuilt from the input once the update has succeeded.
             return Mappers.SandboxRestoreSettingMapper.Map(sandboxRestoreSettingBrief);
         }
 
@@ -606,8 +632,8 @@ namespace Lannoto.UI.Service
                 );
             }, () => { throw new AgentException(); });
 
-            // True is returned whenever no exception escapes. The deleted flag is not consulted.
-            return true;
+            // True is returned only when the agent reports success and sets the deleted flag.
+            return result != null && result.ReturnResult == AgentServiceReturnResult.Success && deletedSandboxRestoreSettings;
         }
 
         public GetRetentionPoliciesResult GetRetentionPolicies()
