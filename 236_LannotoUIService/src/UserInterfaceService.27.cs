@@ -442,7 +442,10 @@ namespace Lannoto.UI.Service
                 daysToRun = selectedJob.DaysInJob.IsDay;
             }
 
-            selectedJob.DaysInJob = new DaysToRun();
+            if (daysToRun == null && selectedJob.DaysInJob != null)
+            {
+                daysToRun = selectedJob.DaysInJob.IsDay;
+            }
 
             if (daysToRun == null)
             {
@@ -490,7 +493,7 @@ namespace Lannoto.UI.Service
                     DateTime dateSourceDeprecatedIn;
                     bool dateParsedFine = DateTime.TryParse(fsBrief.DeleteFrom, out dateSourceDeprecatedIn);
 
-                    bool dateDeleteAllSet = (!dateParsedFine && fsBrief.DeleteFrom.Equals("DeleteAll", StringComparison.OrdinalIgnoreCase));
+                    bool dateDeleteAllSet = (!dateParsedFine && string.Equals(fsBrief.DeleteFrom, "DeleteAll", StringComparison.OrdinalIgnoreCase));
 
                     // If all is false and there is no date than there is no job to run i.e. don't run it
                     if ((dateSourceDeprecatedIn != default(DateTime)) || dateDeleteAllSet)
