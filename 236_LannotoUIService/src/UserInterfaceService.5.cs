@@ -307,9 +307,9 @@ namespace Lannoto.UI.Service
                 // will indicate the user that this is not a fresh install thus indicating an existing environment.
                 // Using this check will ensure that we don't mark QuickSetup as not being completed in a running environment. When
                 // the data is lost and a user reinstalls Lannoto Backup we don't want to lose the QuickSetup state.
-                if (response.All(x => x.State == DashboardShortcutState.NotCreated))
+                if (response.All(x => x.State != DashboardShortcutState.NotCreated))
                 {
-                    // Every shortcut is NotCreated while quick setup is still incomplete. The
+                    // No shortcut is left NotCreated while quick setup is still incomplete. The
                     // agent is told that quick setup is complete, and the client gets false, the
                     // same reply as the already-completed case above.
                     this.proxy.OpenConnection(
