@@ -386,11 +386,11 @@ namespace Lannoto.UI.Service
                     existsResult = serviceProxy.ConfigHostExists(Session.Instance.SessionToken, hostNames.ToList(), out existingHosts);
                 });
 
-            // On an agent failure, existingHosts may be null and the failure branch would then
-            // throw while reading its Keys.
-            return (existsResult.ReturnResult == AgentServiceReturnResult.Success) && (existingHosts.Count == 0)
+            // On an agent failure, existingHosts may be null; the failure branch then reports an
+            // empty list of host ids.
+            return (existsResult.ReturnResult == AgentServiceReturnResult.Success) && (existingHosts?.Count == 0)
                 ? ResponseMapper.MapSuccess(new JsonSerializer().Serialize(true))
-                : ResponseMapper.MapFail("ALTERR_USERINTERFACESERVICE_043", existsResult.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, new JsonSerializer().Serialize(existingHosts.Keys.ToList()), logProvider, MethodBase.GetCurrentMethod().Name, existsResult);
+                : ResponseMapper.MapFail("ALTERR_USERINTERFACESERVICE_043", existsResult.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, new JsonSerializer().Serialize(existingHosts?.Keys.ToList() ?? new List<int>()), logProvider, MethodBase.GetCurrentMethod().Name, existsResult);
         }
 
         #endregion
