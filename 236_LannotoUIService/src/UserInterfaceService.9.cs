@@ -67,6 +67,15 @@ namespace Lannoto.UI.Service
                     outputHostBriefs = HostMapper.MapCluster(cluster, credential);
 
                     //Set hosts that already exist
+                    proxy.OpenConnection(Session.Instance.AgentServiceConnectionDetails, serviceProxy =>
+                    {
+                        IEnumerable<Host> configuredHosts;
+                        existsResult = serviceProxy.ConfigGetHosts(Session.Instance.SessionToken, out configuredHosts);
+                        if (existsResult.ReturnResult == AgentServiceReturnResult.Success)
+                        {
+                            existingHosts = configuredHosts.Select((h, i) => new { h, i }).ToDictionary(x => x.i, x => x.h);
+                        }
+                    });
 
                     if (existsResult.ReturnResult == AgentServiceReturnResult.Success && existingHosts.Count > 0)
                     {
