@@ -206,6 +206,7 @@ namespace Lannoto.UI.Service
 
                     //this list collects the vm nodes, they are added after all infrastructure nodes
                     List<InfrastructureNodeBrief> vmList = new List<InfrastructureNodeBrief>();
+                    HashSet<SummaryVirtualMachineBrief> plottedChildren = new HashSet<SummaryVirtualMachineBrief>();
 
                     //add summary infrastructure to our infrastructure collection
                     foreach (InfrastructureSummary summary in summaryInfrastructureList)
@@ -230,13 +231,12 @@ namespace Lannoto.UI.Service
                             //generate vm nodes for source items
                             List<SummaryVirtualMachineBrief> sourceChildren = children.Where(x => x.LannotoInfo == UiStrings.str_Local || x.LannotoInfo == UiStrings.str_Any).ToList();
 
-                            // This inner pass runs once per infrastructure node, so every
-                            // qualifying VM is mapped again for each node in
-                            // summaryInfrastructureList. With 3 nodes and 2 source VMs, vmList
-                            // receives 6 entries.
+                            // This inner pass runs once per infrastructure node, but each
+                            // qualifying VM is mapped only the first time it is seen, so vmList
+                            // holds one entry per source VM.
                             foreach (SummaryVirtualMachineBrief child in sourceChildren)
                             {
-                                if (!configuredOnly || !string.IsNullOrEmpty(child.VirtualMachineId))
+                                if ((!configuredOnly || !string.IsNullOrEmpty(child.VirtualMachineId)) && plottedChildren.Add(child))
                                 {
 
                                     //here we are trying to determine the node parent of the vm
@@ -273,8 +273,8 @@ namespace Lannoto.UI.Service
                                         id = hostOfVmInfrastructure.Id;
                                     }
 
-                                    //map the node
-                                    vmList.Add(InfrastructureNodeMapper.Map(child, id, (int)summary.Platform));
+                                    //map the node; mapped once, it takes the platform of its own host node
+                                    vmList.Add(InfrastructureNodeMapper.Map(child, id, (int)(hostOfVmInfrastructure != null ? hostOfVmInfrastructure.Platform : summary.Platform)));
                                 }
                             }
                         }
