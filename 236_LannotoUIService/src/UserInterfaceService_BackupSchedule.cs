@@ -235,7 +235,7 @@ namespace Lannoto.UI.Service
                 {
                     // Validation check
                     existsResult = service.BackupScheduleExists(Session.Instance.SessionToken, backupScheduleItemBrief.Name, out existingScheduleId);
-                    if (existsResult.ReturnResult == AgentServiceReturnResult.AgentSuccess)
+                    if (existsResult.ReturnResult == AgentServiceReturnResult.AgentSuccess && string.IsNullOrEmpty(existingScheduleId))
                     {
                         result = service.CreateBackupSchedules(Session.Instance.SessionToken, mappedBackupSchedules, out scheduleIds);
                     }
@@ -252,8 +252,8 @@ namespace Lannoto.UI.Service
                 }
 
                 // A non-empty id means another schedule already has this name. The create call has
-                // still run by this point, because the name check only gates on the call
-                // succeeding and not on the id it returns.
+                // not run in that case, because the name check gates on the call succeeding
+                // and on no id being returned.
                 if (!string.IsNullOrEmpty(existingScheduleId))
                 {
                     return Mappers.ResponseMapper.MapFail("ALTERR_USERINTERFACESERVICE_143", AgentServiceReturnResult.AgentGeneralError, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, existingScheduleId, logProvider, MethodBase.GetCurrentMethod().Name, result);
@@ -298,22 +298,22 @@ namespace Lannoto.UI.Service
                 {
                     // Validation check
                     existsResult = service.BackupScheduleExists(Session.Instance.SessionToken, backupScheduleItemBrief.Name, out existingScheduleId);
-                    if (existsResult.ReturnResult == AgentServiceReturnResult.AgentSuccess)
+                    if (existsResult.ReturnResult == AgentServiceReturnResult.AgentSuccess && (string.IsNullOrEmpty(existingScheduleId) || existingScheduleId == backupScheduleItemBrief.Id))
                     {
                         result = service.UpdateBackupSchedule(Session.Instance.SessionToken, Mappers.BackupScheduleMapper.Map(backupScheduleItemBrief));
                     }
                 });
 
-                // result is null when the existence check fails, so this condition throws in that
+                // result is null when the existence check fails, so the return below throws in that
                 // case and the catch returns code 147.
-                if (existsResult.ReturnResult != AgentServiceReturnResult.AgentSuccess || result.ReturnResult != AgentServiceReturnResult.AgentSuccess)
+                if (existsResult.ReturnResult != AgentServiceReturnResult.AgentSuccess || result != null && result.ReturnResult != AgentServiceReturnResult.AgentSuccess)
                 {
                     return Mappers.ResponseMapper.MapFail("ALTERR_USERINTERFACESERVICE_145", result.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, string.Empty, logProvider, MethodBase.GetCurrentMethod().Name, result);
                 }
 
                 // A name match is a conflict only when it belongs to a different schedule. Keeping
                 // a schedule's own name, so the found id equals its Id, is allowed. The update
-                // call has still run by this point.
+                // call has not run on a conflict.
                 if (!string.IsNullOrEmpty(existingScheduleId) && existingScheduleId != backupScheduleItemBrief.Id)
                 {
                     return Mappers.ResponseMapper.MapFail("ALTERR_USERINTERFACESERVICE_146", AgentServiceReturnResult.AgentGeneralError, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, existingScheduleId, logProvider, MethodBase.GetCurrentMethod().Name, result);
