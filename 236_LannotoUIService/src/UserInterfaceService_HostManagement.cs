@@ -65,7 +65,7 @@ namespace Lannoto.UI.Service
                     hostCluster.Id = hostBriefs.First().Cluster.Id;
                     hostCluster.ClusterAddress = hostBriefs.First().Cluster.ClusterAddress;
                     hostCluster.ClusterPorts = hostBriefs.First().Cluster.ClusterPorts;
-                    hostCluster.ClusterType = Contracts.Data.HostManagement.ClusterType.HyperV;
+                    hostCluster.ClusterType = Contracts.Data.HostManagement.ClusterType.VMware;
                     hostCluster.CredentialsId = hostBriefs.First().Cluster.CredentialsId;
                     hostCluster.Domain = hostBriefs.First().Cluster.Domain;
                     hostCluster.Username = hostBriefs.First().Cluster.Username;
