@@ -431,10 +431,10 @@ namespace Lannoto.UI.Service
                 this.logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Downloading Merged Report From Agent.");
                 ErrorReportSegmentTransport segmentTransport = null;
 
-                // Append mode keeps bytes already in a leftover .partial file of the same name, so
-                // a download after an earlier incomplete one continues past its end rather than
-                // starting from an empty file.
-                using (var fileStream = new System.IO.FileStream(partPath, System.IO.FileMode.Append))
+                // Create mode truncates a leftover .partial file of the same name, so a download
+                // after an earlier incomplete one starts from an empty file rather than
+                // continuing past its end.
+                using (var fileStream = new System.IO.FileStream(partPath, System.IO.FileMode.Create))
                 {
                     OpenConnectionDelegate<Lannoto.Agent.Interface.IAgentService> openConnectionDelegate = null;
                     AgentServiceReturn agentServiceReturn = null;
