@@ -65,9 +65,10 @@ namespace DiskExtractorTool
                     var vmb = (VirtualMachineIdentifier)b;
 
                     // A virtual machine matches only when the VM id, the cluster id and the
-                    // customer id all agree. A null and an empty value do not compare equal here.
+                    // customer id all agree. A null and an empty cluster id compare equal, but for
+                    // the other ids a null and an empty value do not.
                     if (!String.Equals(vma.VmId, vmb.VmId, StringComparison.OrdinalIgnoreCase)) return false;
-                    if (!String.Equals(vma.ClusterId, vmb.ClusterId, StringComparison.OrdinalIgnoreCase)) return false;
+                    if (!String.Equals(vma.ClusterId ?? String.Empty, vmb.ClusterId ?? String.Empty, StringComparison.OrdinalIgnoreCase)) return false;
                     if (!String.Equals(vma.CustomerId, vmb.CustomerId, StringComparison.OrdinalIgnoreCase)) return false;
                     break;
                 case EntityIdentifier.EntityTypes.PhysicalMachine:
