@@ -85,7 +85,8 @@ namespace Lannoto.Store.Buses
             // Queues are null when ConnectBuses never ran.
             foreach (var busqueue in busRxQueues ?? new BlockingQueueV2<RxFrame>[0])
                 busqueue.Close(FirstException);
-            muxPullThread.Abort();
+            if (Thread.CurrentThread != muxPullThread)
+                muxPullThread.Abort();
             base.DisposeCore();
         }
 
