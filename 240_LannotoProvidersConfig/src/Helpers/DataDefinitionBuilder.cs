@@ -1143,7 +1143,7 @@ namespace Lannoto.Providers.Config.Helpers
 
             // Ids to update are collected first and written only after the reader closes.
             var toUpdate = new Dictionary<string, BackupAgentNodes>();
-            using (DbDataReader reader = dbContext.ExecuteReader($"SELECT {Schema.BackupAgent.BackupAgentId.Name}, {Schema.BackupAgent.HostOsType.Name} FROM {Schema.BackupAgent.TableName} WHERE {Schema.BackupAgent.Node} IS NULL"))
+            using (DbDataReader reader = dbContext.ExecuteReader($"SELECT {Schema.BackupAgent.BackupAgentId.Name}, {Schema.BackupAgent.HostOsType.Name} FROM {Schema.BackupAgent.TableName} WHERE {Schema.BackupAgent.Node.Name} IS NULL"))
             {
                 while (reader.Read())
                 {
