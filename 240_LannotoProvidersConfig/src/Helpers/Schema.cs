@@ -1249,7 +1249,9 @@ namespace Lannoto.Providers.Config.Helpers
                 PrimaryJobSubOperationType,
                 ScheduleHostType,
                 Cmc,
-                IsDefault
+                IsDefault,
+                SecondaryJobOperationType,
+                SecondaryJobSubOperationType
             };
         }
 
