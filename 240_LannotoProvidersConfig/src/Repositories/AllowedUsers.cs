@@ -438,7 +438,7 @@ namespace Lannoto.Providers.Config.Repositories
       }
 
       /// <summary>
-      /// The credential is deleted before the allowed-user row that refers to it, so a failure
+      /// A credential no other allowed user shares is deleted before the allowed-user row that refers to it, so a failure
       /// between the two steps leaves the row pointing at a credential that has been removed.
       /// </summary>
       public void Delete(AllowedUser allowedUser)
@@ -448,7 +448,7 @@ namespace Lannoto.Providers.Config.Repositories
          {
             case CredentialTypes.Local:
                var userAccountCredential = allowedUser.Credentials as UserAccountCredential;
-               if (userAccountCredential != null)
+               if (userAccountCredential != null && !IsCredentialShared(userAccountCredential.ID, allowedUser.ID))
                {
                   credential.Delete(userAccountCredential.ID);
                }
@@ -457,7 +457,7 @@ namespace Lannoto.Providers.Config.Repositories
 		      
             case CredentialTypes.Network:
                var networkCredential = allowedUser.Credentials as NetworkCredential;
-               if (networkCredential != null)
+               if (networkCredential != null && !IsCredentialShared(networkCredential.ID, allowedUser.ID))
                {
                   credential.Delete(networkCredential.ID);
                }
@@ -493,6 +493,22 @@ namespace Lannoto.Providers.Config.Repositories
          return true;
       }
 
+
+      /// <summary>
+      /// True when an allowed user other than the given one refers to the credential.
+      /// </summary>
+      private bool IsCredentialShared(string credentialId, string allowedUserId)
+      {
+         foreach (var user in GetByCredentials(credentialId))
+         {
+            if (user.ID != allowedUserId)
+            {
+               return true;
+            }
+         }
+
+         return false;
+      }
 
       /// <summary>
       /// Column values shared by insert and update, keyed by column name. Credentials must not be
