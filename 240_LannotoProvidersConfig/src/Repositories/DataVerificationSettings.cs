@@ -147,6 +147,10 @@ namespace Lannoto.Providers.Config.Repositories
             {
                 this.Context.Log(MethodBase.GetCurrentMethod().Name, "Data Verification Setting must be updated");
                 isUpdate = true;
+                if (string.IsNullOrEmpty(dataVerificationSetting.ID))
+                {
+                    dataVerificationSetting.ID = currentValue.ID;
+                }
             }
 
             var builder = this.database.GetQueryBuilder();
