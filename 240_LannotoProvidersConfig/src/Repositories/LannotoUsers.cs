@@ -491,8 +491,8 @@ namespace Lannoto.Providers.Config.Repositories
 
         /// <summary>
         /// Column values shared by insert and update. LastUsed must be written in the exact format
-        /// that Map parses. The ToString call uses the current culture, so the output may differ
-        /// from the invariant culture used when reading.
+        /// that Map parses. The ToString call uses the invariant culture, the same culture used
+        /// when reading.
         /// </summary>
         private static Dictionary<string, dynamic> MapLannotoUserValues(LannotoUserEntity lannotoUser)
         {
@@ -501,7 +501,7 @@ namespace Lannoto.Providers.Config.Repositories
                 {LannotoUser.LannotoUserId.Name, lannotoUser.ID},
                 {LannotoUser.HostIdOrLocalhost.Name, lannotoUser.HostIdOrLocalhost},
                 {LannotoUser.CredentialFk.Name, lannotoUser.Credentials.ID},
-                {LannotoUser.LastUsed.Name, lannotoUser.LastUsed.ToString("yyyy-MM-dd HH-mm-ss")}
+                {LannotoUser.LastUsed.Name, lannotoUser.LastUsed.ToString("yyyy-MM-dd HH-mm-ss", System.Globalization.CultureInfo.InvariantCulture)}
             };
         }
 
