@@ -1090,6 +1090,14 @@ namespace Lannoto.Providers.Config.Repositories
             queryBuilder.QueryType = QueryType.Select;
             queryBuilder.SelectAllColumns();
             queryBuilder.SelectFromTable(Schema.NotificationServer.TableName);
+            queryBuilder.AddJoin(
+                JoinType.LeftJoin,
+                Schema.Credential.TableName,
+                Schema.Credential.CredentialId.Name,
+                Comparison.Equals,
+                Schema.NotificationServer.TableName,
+                Schema.NotificationServer.CredentialFk.Name,
+                ComparisonMode.SqliteDefault);
             queryBuilder.AddWhere(
                 Schema.NotificationServer.NotificationServerType.Name,
                 Comparison.Equals,
