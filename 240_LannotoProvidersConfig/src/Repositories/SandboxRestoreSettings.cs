@@ -329,7 +329,7 @@ namespace Lannoto.Providers.Config.Repositories
                         // in. The list holds the same reference, so those later assignments still
                         // show up.
                         configList.Add(setting);
-                        setting.Label = Utilities.FormatScheduleLabel(scheduleType, startTime, setting.PrimaryDays.Select(s => (DayOfWeek)Convert.ToInt32(s)), setting.SecondaryDays.Select(s => (DayOfWeek)Convert.ToInt32(s)), setting.DayOfMonth, setting.SecondaryMonthly, out var primaryLabel, out var secondaryLabel);
+                        setting.Label = Utilities.FormatScheduleLabel(scheduleType, startTime, (setting.PrimaryDays ?? Enumerable.Empty<string>()).Select(s => (DayOfWeek)Convert.ToInt32(s)), (setting.SecondaryDays ?? Enumerable.Empty<string>()).Select(s => (DayOfWeek)Convert.ToInt32(s)), setting.DayOfMonth, setting.SecondaryMonthly, out var primaryLabel, out var secondaryLabel);
                         setting.PrimaryLabel = primaryLabel;
                         setting.SecondaryLabel = secondaryLabel;
 
