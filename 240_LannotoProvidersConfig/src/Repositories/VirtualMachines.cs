@@ -153,9 +153,10 @@ namespace Lannoto.Providers.Config.Repositories
 
         private void MapBackupSetting(IDataRecord record, VirtualMachineBase virtualMachine)
         {
-            // Skipped when the settings have no ID, leaving the existing BackupSettings object
-            // untouched.
-            if (virtualMachine.BackupSettings != null && !string.IsNullOrEmpty(virtualMachine.BackupSettings.ID))
+            // Skipped when the settings have no ID or the machine has no settings row, leaving
+            // the existing BackupSettings object untouched.
+            if (virtualMachine.BackupSettings != null && !string.IsNullOrEmpty(virtualMachine.BackupSettings.ID)
+                && record[Schema.VirtualMachineBackupSetting.VmDatabaseId.Name] != DBNull.Value)
             {
                 var defaultValues = new VirtualMachineBackupSettings {};
                 // A NULL or non-latest format is rejected with BackupFormatNotSupportedException
