@@ -192,7 +192,10 @@ namespace Lannoto.Providers.Config.Repositories
 
             // The protected entry is removed first; if deleting the credential row then fails, the
             // row is left referencing a missing entry.
-            protectedDataRepository.Delete(protectedData.ID);
+            if (protectedDataId != null)
+            {
+                protectedDataRepository.Delete(protectedData.ID);
+            }
 
             var queryBuilder = database.GetQueryBuilder();
             queryBuilder.QueryType = QueryType.Delete;
@@ -239,9 +242,8 @@ namespace Lannoto.Providers.Config.Repositories
             using (var cmd = Context.CreateCommand())
             {
                 cmd.CommandText = cmdText;
-                // ExecuteScalar returns null when no row matches, so calling ToString on it
-                // throws; callers must only use this for machines that have a credential row.
-                encryptionKeyProtected = cmd.ExecuteScalar().ToString();
+                // ExecuteScalar returns null when no row matches, in which case null is returned.
+                encryptionKeyProtected = cmd.ExecuteScalar()?.ToString();
             }
 
             return encryptionKeyProtected;
