@@ -57,9 +57,9 @@ namespace Lannoto.Contracts.Data.CBT
             {
                 lock (this.storeLock)
                 {
-                    // This returns the live key collection, not a copy, so reading it after the
-                    // lock is released is not covered by the lock.
-                    return this.store.Keys;
+                    // This returns a read-only copy of the keys taken under the lock, so reading it
+                    // after the lock is released does not touch the store.
+                    return new List<TK>(this.store.Keys).AsReadOnly();
                 }
             }
         }
@@ -100,9 +100,9 @@ namespace Lannoto.Contracts.Data.CBT
             {
                 lock (this.storeLock)
                 {
-                    // This is the live value collection, so the lock only covers getting the
-                    // reference, not later enumeration.
-                    return this.store.Values;
+                    // This is a read-only copy of the values taken under the lock, so later
+                    // enumeration does not touch the store.
+                    return new List<TV>(this.store.Values).AsReadOnly();
                 }
             }
         }
