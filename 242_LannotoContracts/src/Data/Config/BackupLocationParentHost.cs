@@ -95,7 +95,7 @@ namespace Lannoto.Contracts.Data.Config
 
         /// <summary>
         /// Copies the host with fresh credential objects of the same two supported types.
-        /// HostAddress is not set in the copy, so it comes back null. HostPorts must be non-null,
+        /// HostAddress is copied as is. HostPorts must be non-null,
         /// as in CopyAsHost.
         /// </summary>
         public object Clone()
@@ -123,6 +123,7 @@ namespace Lannoto.Contracts.Data.Config
             return new BackupLocationParentHost()
             {
                 ID = ID,
+                HostAddress = HostAddress,
                 HostName = HostName,
                 HostType = HostType,
                 HostLabel = HostLabel,
