@@ -56,7 +56,7 @@ namespace Lannoto.Contracts.Data.Config
 
 
         /// <summary>
-        /// Password is left out of the dump, while both tokens are included. Any failure returns a
+        /// Password is left out of the dump, while both tokens are masked. Any failure returns a
         /// message instead of throwing.
         /// </summary>
         public override string ToString()
@@ -65,8 +65,8 @@ namespace Lannoto.Contracts.Data.Config
 
             try
             {
-                s += "SessionToken = " + SessionToken + "\r\n";
-                s += "AuthToken = " + AuthToken + "\r\n";
+                s += "SessionToken = " + (string.IsNullOrEmpty(SessionToken) ? "" : "****") + "\r\n";
+                s += "AuthToken = " + (string.IsNullOrEmpty(AuthToken) ? "" : "****") + "\r\n";
                 s += "UserAccountId = " + UserAccountId + "\r\n";
                 s += "ServerAddress = " + ServerAddress + "\r\n";
                 s += "ServerPort = " + ServerPort + "\r\n";
