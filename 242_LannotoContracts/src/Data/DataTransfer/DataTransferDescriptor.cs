@@ -210,7 +210,7 @@ namespace Lannoto.Contracts.Data.DataTransfer
                PreviousTimestampBackupPrimary = previousTimestampBackup != DateTime.MinValue ? previousTimestampBackup : default(DateTime?),
                PreviousTimestampFilePrimary = previousTimestampFile != DateTime.MinValue ? previousTimestampFile : default(DateTime?),
                PreviousTimestampBackupOffsite = (wcfOptions != null && wcfOptions.ServerSide && previousTimestampBackup != DateTime.MinValue) ? previousTimestampBackup : default(DateTime?),
-               PreviousTimestampFileOffsite = (wcfOptions != null && wcfOptions.ServerSide && previousTimestampBackup != DateTime.MinValue) ? previousTimestampBackup : default(DateTime?),
+               PreviousTimestampFileOffsite = (wcfOptions != null && wcfOptions.ServerSide && previousTimestampFile != DateTime.MinValue) ? previousTimestampFile : default(DateTime?),
                RetentionTimestampDtRestore = retentionTimestamp != DateTime.MinValue ? retentionTimestamp : default(DateTime?),
             },
 
