@@ -108,12 +108,12 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Stores {
     /// </summary>
     public override string ToString() {
       // BitConverter.ToString throws on a null checksum, which the parameterless constructor and
-      // the conversion from BlockDedup can leave.
+      // the conversion from BlockDedup can leave, so a null checksum is described as "null".
       return string.Format(
         "Id: {0}; Offset: {1}; Checksum: {2}; Good Id: {3}; Good Offset: {4}",
         RawDataFileId,
         RawDataFileOffset,
-        BitConverter.ToString(PlaintextChecksum),
+        PlaintextChecksum == null ? "null" : BitConverter.ToString(PlaintextChecksum),
         GoodRawDataFileId,
         GoodRawDataFileOffset
       );
