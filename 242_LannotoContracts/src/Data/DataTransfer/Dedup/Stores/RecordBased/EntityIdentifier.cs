@@ -24,12 +24,18 @@ namespace Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.RecordBased {
         }
 
         /// <summary>
-        /// Not a data member: the subclass constructor fixes it, so a deserialized object still
-        /// carries the right type.
+        /// Not a data member: the subclass constructor fixes it, and deserialization restores it
+        /// from the runtime type.
         /// </summary>
         [IgnoreDataMember]
         public EntityTypes EntityType {
             get;
+            private set;
+        }
+
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context) {
+            EntityType = this is PhysicalMachineIdentifier ? EntityTypes.PhysicalMachine : EntityTypes.VirtualMachine;
         }
 
         protected EntityIdentifier(EntityTypes entityType) {
