@@ -326,9 +326,9 @@ namespace Lannoto.Contracts.Data.Notifications
             FirstBackup = (Boolean)info.GetValue("FirstBackup", typeof(Boolean));
             TreeViewChanged = (Boolean)info.GetValue("TreeViewChanged", typeof(Boolean));
             ManualBackup = (Boolean)info.GetValue("ManualBackup", typeof(Boolean));
-            // This reads the key "ST", but GetObjectData writes postponedFrom under the key
-            // "postponedFrom".
-            postponedFrom = (string)info.GetValue("ST", typeof(string));
+            // This reads the key "postponedFrom", the key GetObjectData writes postponedFrom
+            // under.
+            postponedFrom = (string)info.GetValue("postponedFrom", typeof(string));
             Label = (string)info.GetValue("Label", typeof(string));
             ModuleName = (string)info.GetValue("ModuleName", typeof(string));
             ECHash = (string)info.GetValue("ECHash", typeof(string));
