@@ -59,11 +59,11 @@ namespace Lannoto.Contracts.Data.VSS
         }
 
         /// <summary>
-        /// The copy refers to the same Bits array. SizeInBytes is not passed, so a compressed copy
-        /// gets -1.
+        /// The copy refers to the same Bits array. SizeInBytes is passed, so a compressed copy
+        /// keeps the original's size.
         /// </summary>
         public VolumeBitmap(VolumeBitmap otherBitmap)
-            : this(otherBitmap.Format,otherBitmap.Bits,otherBitmap.BytesPerBit,otherBitmap.CompressionAlgo, otherBitmap.BitmapHash) { }
+            : this(otherBitmap.Format,otherBitmap.Bits,otherBitmap.BytesPerBit,otherBitmap.CompressionAlgo, otherBitmap.BitmapHash, otherBitmap.SizeInBytes) { }
 
         /// <summary>
         /// An uncompressed bitmap is valid only when the lengths match, e.g. 2048 Bits bytes with
