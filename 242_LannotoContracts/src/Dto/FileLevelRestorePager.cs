@@ -12,6 +12,7 @@ namespace Lannoto.Contracts.Dto
     {
         private string _path;
         private List<FileListItemBrief> _fileList;
+        private readonly object _sync = new object();
 
         public FileLevelRestorePager()
         {
@@ -29,7 +30,7 @@ namespace Lannoto.Contracts.Dto
         /// </summary>
         public void ReplaceFiles(string path, List<FileListItemBrief> fileList)
         {
-            lock (_fileList)
+            lock (_sync)
             {
                 if (SamePath(path))
                 {
@@ -46,7 +47,7 @@ namespace Lannoto.Contracts.Dto
         /// </summary>
         public void SortInnerList(Action<List<FileListItemBrief>> action, bool isAscending)
         {
-            lock (_fileList)
+            lock (_sync)
             {
                 action(_fileList);
                 if (!isAscending)
@@ -62,7 +63,7 @@ namespace Lannoto.Contracts.Dto
         /// </summary>
         public FileLevelRestorePagerResult GetPage(int page, int amount)
         {
-            lock (_fileList)
+            lock (_sync)
             {
                 var result = new FileLevelRestorePagerResult();
                 // Page 0 is read as the first page.
