@@ -35,10 +35,10 @@ namespace Lannoto.Contracts.Dto
 		public string BackupLocationPoolId { get; set; }
 		/// <summary>
 		/// Computed from BackupLocationPoolId, so null, empty or whitespace all mean there is no
-		/// backup location. It has no setter, so it cannot be assigned directly.
+		/// backup location. It has no public setter, so it cannot be assigned directly.
 		/// </summary>
 		[DataMemberAttribute]
-		public bool HasBackupLocation { get { return !string.IsNullOrWhiteSpace(BackupLocationPoolId); } }
+		public bool HasBackupLocation { get { return !string.IsNullOrWhiteSpace(BackupLocationPoolId); } private set { } }
 		[DataMemberAttribute]
 		public string[] OffsiteLocationPoolId { get; set; }
 		/// <summary>
@@ -46,7 +46,7 @@ namespace Lannoto.Contracts.Dto
 		/// empty array both count as no offsite location.
 		/// </summary>
 		[DataMemberAttribute]
-		public bool HasOffsiteLocation { get { return OffsiteLocationPoolId != null && OffsiteLocationPoolId.Any(); } }
+		public bool HasOffsiteLocation { get { return OffsiteLocationPoolId != null && OffsiteLocationPoolId.Any(); } private set { } }
 		[DataMemberAttribute]
 		public bool FilteredOut { get; set; }
 		[DataMemberAttribute]
