@@ -22,11 +22,11 @@ namespace Lannoto.Contracts.Helpers
         }
 
         /// <summary>
-        /// Accepts both string and SecureString target types.
+        /// Accepts SecureString target types.
         /// </summary>
         public override bool CanConvert(Type objectType)
         {
-            return objectType == typeof(String) || objectType == typeof(SecureString);
+            return objectType == typeof(SecureString);
         }
     }
 }
