@@ -93,8 +93,8 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 
       if (this.cbtRanges != null)
       {
-        // The array is sized to all entries but filled only with valid ones, so invalid entries
-        // leave null slots at the end.
+        // The array is sized to all entries but filled only with valid ones, then trimmed to the
+        // filled count.
         this.ranges = new Range[this.cbtRanges.Count];
         var i = 0;
         foreach (var kv in this.cbtRanges)
@@ -106,6 +106,8 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
             this.ranges[i++] = new Range(kv.Key, kv.Key + kv.Value - 1);
           }
         }
+
+        Array.Resize(ref this.ranges, i);
       }
     }
 
