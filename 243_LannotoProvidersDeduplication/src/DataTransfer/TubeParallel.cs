@@ -65,16 +65,18 @@ namespace Lannoto.Providers.Deduplication.DataTransfer
 			cachedMetricProcess = cachedMetricProcess ??
 				new Telemetry.Metric(Telemetry.Purposes.Process, Name, TelemetryFilename, ConcurrencyLevel);
 
+			int started = 0;
+			Interlocked.Add(ref _activeThreads, _threads.Length);
 			foreach (var thread in _threads)
 			{
 				try
 				{
-					Interlocked.Increment(ref _activeThreads);
 					thread.Start();
+					started++;
 				}
 				catch (Exception)
 				{
-					Interlocked.Decrement(ref _activeThreads);
+					Interlocked.Add(ref _activeThreads, -(_threads.Length - started));
 					throw;
 				}
 			}
