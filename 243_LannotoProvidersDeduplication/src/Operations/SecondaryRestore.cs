@@ -436,9 +436,12 @@ namespace Lannoto.Providers.Deduplication.Operations
         {
             lock (channellock)
             {
-                // Each server progress event overwrites serverException, so an event without an
-                // error clears an earlier one.
-                serverException = secondaryProgressEventArgs.Error;
+                // A server progress event that carries an error records it in serverException; an
+                // event without an error keeps an earlier one.
+                if (secondaryProgressEventArgs.Error != null)
+                {
+                    serverException = secondaryProgressEventArgs.Error;
+                }
                 lock (channellock)
                 {
                     channel?.PutError(secondaryProgressEventArgs.Error);
