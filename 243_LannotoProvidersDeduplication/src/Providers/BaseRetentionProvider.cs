@@ -88,12 +88,12 @@ namespace Lannoto.Providers.Deduplication.Providers
             {
                 storageBillingVmDetailsList = new List<StorageBillingVmDetails>();
 
-                logger.Trace(this, System.Reflection.MethodBase.GetCurrentMethod(), "creating retention db");
+                this.logger.Trace(this, System.Reflection.MethodBase.GetCurrentMethod(), "creating retention db");
                 CreateRetentionDb();
             }
             catch (Exception ex)
             {
-                logger.Trace(this, System.Reflection.MethodBase.GetCurrentMethod(),
+                this.logger.Trace(this, System.Reflection.MethodBase.GetCurrentMethod(),
                     "an error occurred while instantiating retention provider", ex);
                 // The caller never receives this instance, so the connection and the service are
                 // released here before rethrowing.
@@ -459,9 +459,9 @@ namespace Lannoto.Providers.Deduplication.Providers
                 "Select FirstUsed from BlockLifetime where FirstUsed >= " + cutoff.Ticks.ToString(CultureInfo.InvariantCulture) + " order by FirstUsed asc LIMIT 1", conn))
             {
                 object firstUsedToUpdate = getFirstUsed.ExecuteScalar();
-                // With no FirstUsed at or after the cutoff, the query yields no row, so 0 is
-                // returned.
-                return firstUsedToUpdate == DBNull.Value ? 0 : firstUsedToUpdate == null ? 0 : (long)firstUsedToUpdate;
+                // With no FirstUsed at or after the cutoff, the query yields no row, so the
+                // cutoff itself is returned.
+                return firstUsedToUpdate == DBNull.Value ? cutoff.Ticks : firstUsedToUpdate == null ? cutoff.Ticks : (long)firstUsedToUpdate;
             }
         }
 
