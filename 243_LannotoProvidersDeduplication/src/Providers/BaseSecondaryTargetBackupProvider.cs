@@ -160,11 +160,11 @@ namespace Lannoto.Providers.Deduplication.Providers
       Bridge channelSecondaryTargetBackupWriterInstance = this.channelWriter;
       if (channelSecondaryTargetBackupWriterInstance == null)
         throw new InvalidOperationException("Secondary Backup Channel is closed");
-      // The decrement happens before the block is queued so that exactly one caller sees zero and
-      // sends the end marker; queuing the block first keeps that null marker behind the final
-      // block.
-      long value = Interlocked.Decrement(ref this.SessionSecondaryContext.TotalIncompleteChecksums);
+      // The block is queued before the decrement so that the one caller that sees zero sends the
+      // end marker only after every block has been queued; this keeps that null marker behind the
+      // final block.
       channelSecondaryTargetBackupWriterInstance.PutBlock(this.SessionSecondaryContext.GetSingleBlockSourceForChecksum(blockPlusPayload));
+      long value = Interlocked.Decrement(ref this.SessionSecondaryContext.TotalIncompleteChecksums);
       if (value != 0L)
         return;
       // A null block is the end-of-stream marker for the writer channel, sent once after the last
@@ -266,13 +266,20 @@ namespace Lannoto.Providers.Deduplication.Providers
       try
       {
         Bridge channelSecondaryTargetBackupWriterInstance;
+        Thread writerThread = this.RunWriterChannelThread;
         // Polls every 100 ms until the writer thread has published an open bridge, because the two
-        // threads are started back to back and requests must not outrun the writer.
+        // threads are started back to back and requests must not outrun the writer. If the writer
+        // thread has ended without an open bridge, polling stops.
         do
         {
           channelSecondaryTargetBackupWriterInstance = this.channelWriter;
           if (channelSecondaryTargetBackupWriterInstance == null || !channelSecondaryTargetBackupWriterInstance.IsOpen)
           {
+            if (writerThread != null && !writerThread.IsAlive)
+            {
+              this.Logger.Trace(this, System.Reflection.MethodInfo.GetCurrentMethod(), "RunWriterChannelThreadMethod has ended, no payloads requested");
+              return;
+            }
             this.Logger.Trace(this, System.Reflection.MethodInfo.GetCurrentMethod(), "Waiting for RunWriterChannelThreadMethod to start");
             Thread.Sleep(100);
           }
