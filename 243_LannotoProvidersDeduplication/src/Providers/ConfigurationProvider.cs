@@ -169,7 +169,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 					}
 					// Reading this property moves the file aside to ".bkp", so each override is
 					// returned once and later reads return null until a new file appears. RenderTo
-					// reads it too, so rendering also consumes the file.
+					// reads the file directly and leaves it in place.
 					FileOp.SafeMove(textOverridePath, textOverridePath + ".bkp", false);
 					return overrideLines;
 				}
@@ -401,8 +401,31 @@ namespace Lannoto.Providers.Deduplication.Providers
 		#region IRenderable Members
 
 		/// <summary>
-		/// Writes one line per setting for diagnostics. It reads OverrideRunRetention, which moves
-		/// the retention override file aside if present.
+		/// Returns the retention override lines joined for display, or null when there is no such
+		/// file. The file is left in place.
+		/// </summary>
+		private string RetentionOverrideText()
+		{
+			string textOverridePath = Paths.Combine(
+				this.profileFolderProvider.OverrideFolderParent,
+				FileAndFolderNames.RetentionOverride);
+			if (!FileOp.Exists(textOverridePath))
+			{
+				return null;
+			}
+			try
+			{
+				return string.Join(", ", File.ReadAllLines(textOverridePath));
+			}
+			catch
+			{
+				return string.Empty;
+			}
+		}
+
+		/// <summary>
+		/// Writes one line per setting for diagnostics. It reads the retention override file, if
+		/// present, without moving it aside.
 		/// </summary>
 		public void RenderTo(IndentedTextWriter writer)
 		{
@@ -433,7 +456,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 			writer.WriteLine("\tDedupMaxBlockSize:                               " + this.DedupMaxBlockSize.ToString());
 			writer.WriteLine("\tCompressionAlgorithm:                            " + this.CompressionAlgorithm.ToString());
 			writer.WriteLine("\tSkipInlineRetention:                             " + this.SkipInlineRetention.ToString());
-			writer.WriteLine("\tOverrideRunRetention:                            " + this.OverrideRunRetention?.ToString());
+			writer.WriteLine("\tOverrideRunRetention:                            " + this.RetentionOverrideText());
 			writer.WriteLine("\tV7MigrateTimeout:                                " + this.V7MigrateTimeout.ToString());
 			writer.WriteLine("\tMergeVhdWaitTimeout:                             " + this.MergeVhdWaitTimeoutDefault.ToString());
 			writer.WriteLine("\tMergeVhdWaitTimeoutCdp:                          " + this.MergeVhdWaitTimeoutCdp.ToString());
