@@ -236,6 +236,9 @@ namespace Lannoto.Providers.Deduplication.Providers
                     else
                     {
                         Log(MethodInfo.GetCurrentMethod().Name, "Read thread IO Exception", ex);
+                        Disconnect();
+                        started = false;
+                        listeningForData = false;
                     }
                 }
                 catch (Exception ex)
@@ -329,6 +332,9 @@ namespace Lannoto.Providers.Deduplication.Providers
                 else
                 {
                     Log(MethodInfo.GetCurrentMethod().Name, "Socket Writer IO Exception", ex);
+                    Disconnect();
+                    started = false;
+                    listeningForData = false;
                 }
             }
             catch (Exception ex)
