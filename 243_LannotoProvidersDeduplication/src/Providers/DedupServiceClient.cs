@@ -144,7 +144,19 @@ namespace Lannoto.Providers.Deduplication.Providers
                 // One Deadline covers both enqueueing and waiting, so the total time stays within
                 // DedupClientLookupBlockTimeout.
                 var timeout = new Deadline(configurationProvider.DedupClientLookupBlockTimeout);
-                TransmissionsQueue.Enqueue(transmission, timeout);
+                try
+                {
+                    TransmissionsQueue.Enqueue(transmission, timeout);
+                }
+                catch
+                {
+                    lock (PendingLookups)
+                    {
+                        PendingLookups.Remove(checksum);
+                        pendingLookup.AutoResetEvent.Close();
+                    }
+                    throw;
+                }
 
                 bool autoEventNoTimeout = pendingLookup.AutoResetEvent.WaitOne(timeout);
 
