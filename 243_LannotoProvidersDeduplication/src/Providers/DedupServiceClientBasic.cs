@@ -151,6 +151,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                     // holds at most 16 transmissions.
                     PendingHandshake = new PendingHandshake { AutoResetEvent = new AutoResetEvent(false) };
                     TransmissionsQueue = new BlockingQueueV2<MessageTransmission>(16);
+                    disconnecting = false;
 
                     // Try and connect using the saved IP.
                     // This is the IP that has succeeded for us previously.
@@ -396,12 +397,11 @@ namespace Lannoto.Providers.Deduplication.Providers
                     };
                     // The enqueue is bounded at 1000 ms, so a full queue fails the save instead of
                     // blocking.
-                    TransmissionsQueue.Enqueue(transmission, 1000);
-
                     // The error code is set before waiting so that a wake-up caused by Disconnect
                     // rather than a reply still throws. A real SaveDataResponse overwrites it, and
                     // an empty message from the service means success.
                     saveDataErrorMessage = "ALTERR_DEDUPSERVICECLIENT_032";
+                    TransmissionsQueue.Enqueue(transmission, 1000);
 
                     if (!saveDataResetEvent.WaitOne(configurationProvider.DedupClientUnloadHashDb))
                     {
@@ -667,12 +667,11 @@ namespace Lannoto.Providers.Deduplication.Providers
                             RdfId = rdfId
                         }
                     };
-                    TransmissionsQueue.Enqueue(transmission, 1000);
-
                     // The code is set before waiting so that a wake-up from anything other than a
                     // ClearRealmDataResponse still fails. The response handler replaces it with
                     // the service's message, which is empty on success.
                     rebuildRealmErrorMessage = "ALTERR_DEDUPSERVICECLIENT_036";
+                    TransmissionsQueue.Enqueue(transmission, 1000);
 
                     if (!RebuildRealmResetEvent.WaitOne(configurationProvider.DedupClientUnloadHashDb))
                     {
@@ -884,6 +883,7 @@ namespace Lannoto.Providers.Deduplication.Providers
             if (!pendingTransmission.ResetEvent.WaitOne(deadline))
             {
                 Log(MethodBase.GetCurrentMethod(), "Failed to send message to kill list service");
+                RemovePendingTransmission(ref pendingGuid);
                 throw new Exception("ALTERR_KILLLISTSERVICECLIENT_002");
             }
 
