@@ -277,9 +277,9 @@ namespace Lannoto.Providers.Deduplication.Providers
             {
                 FolderOp.Create(profileFolderProvider.DedupServiceFolderParent);
             }
-            // The mapping path is created as a folder and then passed to the serializer as the
-            // target.
-            FolderOp.Create(profileFolderProvider.DedupServiceRealmsMappingPath);
+            // The folder containing the mapping path is created and the path is then passed to the
+            // serializer as the target.
+            FolderOp.Create(System.IO.Path.GetDirectoryName(profileFolderProvider.DedupServiceRealmsMappingPath));
             jsonSerializer.SerializeToDisk(realmMappingFile, profileFolderProvider.DedupServiceRealmsMappingPath);
             logProvider.Trace(this, MethodInfo.GetCurrentMethod(), "Realm Mapping File Saved");
         }
@@ -292,18 +292,20 @@ namespace Lannoto.Providers.Deduplication.Providers
                 {
                     FolderOp.Create(profileFolderProvider.DedupServiceFolderParent);
                 }
-                // The existing database file is deleted before it is rewritten, so a failed write
-                // leaves no file on disk.
+                // The database is written to a temporary file first, and the existing file is only
+                // replaced once that write has succeeded.
+                string tempHashDbPath = HashDbPath + ".tmp";
+                hashDb.WriteToFile(tempHashDbPath, CompressionAlgorithm.None);
                 if (FileOp.Exists(HashDbPath))
                 {
                     FileOp.SafeDelete(HashDbPath);
                 }
-
-                hashDb.WriteToFile(HashDbPath, CompressionAlgorithm.None);
+                System.IO.File.Move(tempHashDbPath, HashDbPath);
             }
             catch (Exception e)
             {
                 logProvider.Trace(this, MethodInfo.GetCurrentMethod(), "Failed to save Checksum DB", e);
+                throw;
             }
         }
 
