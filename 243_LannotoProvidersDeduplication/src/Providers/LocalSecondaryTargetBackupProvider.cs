@@ -561,13 +561,20 @@ namespace Lannoto.Providers.Deduplication.Providers
             {
                 Bridge localWriter;
                 // The writer is created on the other thread, so this polls every 100 ms until it
-                // exists and is open. Requests raised before that point would produce blocks that
-                // TransferBlock rejects because the channel is closed.
+                // exists and is open, or stops if the writer thread has ended or abort was called.
+                // Requests raised before that point would produce blocks that TransferBlock
+                // rejects because the channel is closed.
                 do
                 {
                     localWriter = this.channelWriter;
                     if (localWriter == null || !localWriter.IsOpen)
                     {
+                        var writerThread = this.RunWriterChannelThread;
+                        if (this.SessionSecondaryContext.AbortCalled || writerThread == null || !writerThread.IsAlive)
+                        {
+                            Tracer.Info("Writer channel not available, no payloads requested", this, nameof(RequestPayloadsThreadMethod));
+                            return;
+                        }
                         Tracer.Info($"Waiting for RunWriterChannelThreadMethod to start", this, nameof(RequestPayloadsThreadMethod));
                         Thread.Sleep(100);
                     }
