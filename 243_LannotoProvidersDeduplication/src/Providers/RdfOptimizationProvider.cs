@@ -111,11 +111,12 @@ namespace Lannoto.Providers.Deduplication.Providers
 			if (controlEvents == null)
 				throw new ArgumentNullException("controlEvents");
 
+			this.logger = logger ?? new BlankLogProvider();
+			logger = this.logger;
 			freeLeakedBlocks = config.ReclaimLeakedAreas;
 			logger.Trace(this, MethodBase.GetCurrentMethod(), String.Format("freeleakedBlocks: {0}", freeLeakedBlocks));
 
 			this.dedupService = dedupService;
-			this.logger = logger ?? new BlankLogProvider();
 
 			repo = new RepositoryProvider(backupLocation, config, tempFolder, logger, rootFolderName);
 
@@ -1315,7 +1316,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 
 				long processed = 0;
 				logger.Trace(this, MethodBase.GetCurrentMethod(), "reclaiming the space for all blocks in the fsdb");
-				using (SQLiteCommand cmd = new SQLiteCommand("select `offset`, `length` from `blocks` order by `offset`", optimizationDb))
+				using (SQLiteCommand cmd = new SQLiteCommand("select `offset`, `length` from `blocks` where `length` is not NULL order by `offset`", optimizationDb))
 				using (SQLiteDataReader reader = cmd.ExecuteReader(CommandBehavior.SingleResult))
 				{
 					while (reader.Read())
