@@ -210,11 +210,10 @@ namespace Lannoto.Providers.Deduplication.Providers
             {
                if (!(ex is ObjectDisposedException))
                {
-                  // The error is also pushed back to the server. If the push fails, ServerProgress
-                  // calls SignalError again on this thread, which can re-enter because the lock is
-                  // reentrant.
-                  this.ServerProgress(
-                     new SecondaryProgressEventArgs(SecondaryProgressEventArgs.OperationType.Error, ex));
+                  // The error is also pushed back to the server. If the push fails, the failure is
+                  // ignored here.
+                  this.bus.ProgressEvents.PushEvent(ToBusProgress(
+                     new SecondaryProgressEventArgs(SecondaryProgressEventArgs.OperationType.Error, ex)));
                }
             }
             catch
