@@ -38,6 +38,7 @@ namespace Lannoto.Providers.Deduplication.Providers
         private readonly IBackupControllerOptions backupControllerOptions;
         private readonly IOBSCommonOptions obsCommonOptions;
         private readonly ConnectionHelper _connectionHelper;
+        private bool ended;
 
         private Thread progressThread;
         private Thread transferredVmConfigThread;
@@ -504,12 +505,13 @@ namespace Lannoto.Providers.Deduplication.Providers
 
         public void End()
         {
-            if (_connectionHelper.Ending)
+            if (ended)
             {
                 Tracer.Trace("Already ended", this);
                 return;
             }
 
+            ended = true;
             Tracer.Info("Ending", this);
 
             _connectionHelper.Ending = true;
