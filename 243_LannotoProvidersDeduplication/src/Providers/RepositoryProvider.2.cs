@@ -91,8 +91,10 @@ namespace Lannoto.Providers.Deduplication.Providers {
 				}
 			} catch (DedupException exDedup) when (exDedup.ErrorCode == DedupException.Codes.FailedOperationOnFile)
 			{
+				try { File.Delete(realmDbTempPath); } catch { }
 				throw;
 			} catch (Exception exc) {
+				try { File.Delete(realmDbTempPath); } catch { }
 				throw new DedupException(DedupException.Codes.FailedOperationOnFile, exc,
 										RepoPathProvider.RealmDbPath);
 			}
