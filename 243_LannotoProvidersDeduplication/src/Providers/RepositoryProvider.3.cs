@@ -133,6 +133,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 				string tempRawDataFileUncompressedName = Paths.Combine(this.TempFolder, RealmPathProvider.GetFreeSpaceDbUncompressedFilename(rawDataFileId));
 				FileLocker writeLocker = this.CreateFileLocker(this.SelectedRealmPathProvider.GetFreeSpaceDbPath(rawDataFileId), true);
 				writeLocker.SuppressErrorLogging = true;
+				string rdfPath = null;
 				try
 				{
 					writeLocker.LockAllowSharedRead(Lannoto.Contracts.Data.DataTransfer.Constants.DedupFreeSpaceReleaseTimeout, FileAccess.ReadWrite);
@@ -153,6 +154,7 @@ namespace Lannoto.Providers.Deduplication.Providers
 								throw new DedupException((DedupException.Codes)1, new string[] { path });
 							}
 							rdbFile.CreateNew();
+							rdfPath = rdbFile.Path;
 						}
 						catch (LannotoException)
 						{
@@ -208,6 +210,10 @@ namespace Lannoto.Providers.Deduplication.Providers
 					if (writeLocker != null)
 					{
 						writeLocker.Dispose();
+					}
+					if (rdfPath != null)
+					{
+						FileOp.SafeDelete(rdfPath);
 					}
 					throw;
 				}
