@@ -126,7 +126,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                 //database may have been sparse before?
                 if (lastFSID > 0 && firstFreeID == 0 && fsid - lastFSID > 1)
                 {
-                    firstFreeID = fsid;
+                    firstFreeID = lastFSID + 1;
                 }
                 lastFSID = fsid;
                 // Each file is probed with a zero timeout, so a file busy in another process is
