@@ -50,7 +50,7 @@ namespace Lannoto.Providers.Deduplication.Providers
         {
             if (location.IsLannotoShared() && !(string.IsNullOrEmpty(rootFolderName)))
             {
-                logger.Trace(this, MethodBase.GetCurrentMethod(), $@"Ignoring root folder name '{rootFolderName}' for Lannoto shared path '{location}'");
+                Logger.Trace(this, MethodBase.GetCurrentMethod(), $@"Ignoring root folder name '{rootFolderName}' for Lannoto shared path '{location}'");
                 rootFolderName = string.Empty;
             }
 
