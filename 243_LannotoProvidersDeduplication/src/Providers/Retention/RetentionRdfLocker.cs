@@ -60,17 +60,25 @@ namespace Lannoto.Providers.Deduplication.Providers.Retention
             this.logger = logger;
 
             // The free-space lock and download come before the raw data file is opened; if either
-            // step throws, the constructor fails and nothing is returned for the caller to
-            // dispose.
-            DownloadFreeSpace();
+            // step throws, whatever was already taken is released before the exception is passed
+            // on.
+            try
+            {
+                DownloadFreeSpace();
 
-            InitialiseRawDataFile();
+                InitialiseRawDataFile();
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         private void DownloadFreeSpace()
         {
             string freespaceDbUncompressedFilename = RealmPathProvider.GetFreeSpaceDbUncompressedFilename(this.rawDataFileId);
-            this.tempFreeSpacePath = Path.Combine(this.tempFolder, freespaceDbUncompressedFilename);
+            string tempPath = Path.Combine(this.tempFolder, freespaceDbUncompressedFilename);
             string freespaceDbPath = this.repoProvider.SelectedRealmPathProvider.GetFreeSpaceDbPath(this.rawDataFileId);
 
             this.logger.Trace(this, MethodInfo.GetCurrentMethod(), "Locking FreeSpace: " + freespaceDbPath);
@@ -79,6 +87,7 @@ namespace Lannoto.Providers.Deduplication.Providers.Retention
             // The lock is taken before the download so that the copy fetched next cannot change
             // under us until it is uploaded again.
             this.freeSpaceLocker.LockAllowSharedRead((Deadline)LockTimeout, FileAccess.ReadWrite);
+            this.tempFreeSpacePath = tempPath;
 
             // CreateNew throws if the temp file already exists, so a leftover copy from an earlier
             // run stops this locker from starting.
@@ -132,6 +141,11 @@ namespace Lannoto.Providers.Deduplication.Providers.Retention
             {
                 freespaceDb.Dispose();
                 freespaceDb = null;
+            }
+
+            if (tempFreeSpacePath != null && FileOp.Exists(tempFreeSpacePath))
+            {
+                FileOp.SafeDelete(tempFreeSpacePath);
             }
 
             if (freeSpaceLocker != null)
