@@ -486,7 +486,7 @@ namespace Lannoto.Providers.Deduplication.Providers
                     logger.Trace(this, MethodBase.GetCurrentMethod(), "lifetime processed");
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is OperationCanceledException))
             {
                 logger.Trace(this, MethodBase.GetCurrentMethod(), "An error occurred while compiling list of unused blocks", ex);
                 throw new Exception("ALTERR_RETENTIONV7_004", ex);
