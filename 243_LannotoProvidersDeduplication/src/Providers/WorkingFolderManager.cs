@@ -80,7 +80,8 @@ namespace Lannoto.Providers.Deduplication.Providers
                 else
                 {
                     //check if matched pre
-                    ValidateMatchingParameters(this.customerId, this.clusterId, this.vmId);
+                    BackupDescriptor backupDescriptor = repoBackupContext.BackupDescriptor;
+                    ValidateMatchingParameters(backupDescriptor.CustomerId, backupDescriptor.ClusterId, backupDescriptor.VmId);
                 }
                 this.repoBackupContext = repoBackupContext;
             }
