@@ -59,15 +59,18 @@ namespace Lannoto.Providers.Deduplication.Service
         /// </summary>
         public ushort GetCheckSum()
         {
-            var bytes = new byte[DedupServiceId.Length + JobId.Length + AuthenticationToken.Length +
+            var dedupServiceId = DedupServiceId ?? string.Empty;
+            var jobId = JobId ?? string.Empty;
+            var authenticationToken = AuthenticationToken ?? string.Empty;
+            var bytes = new byte[dedupServiceId.Length + jobId.Length + authenticationToken.Length +
                                  ((RealmIdBytes == null) ? 0 : RealmIdBytes.Length)];
-            System.Text.UTF8Encoding.UTF8.GetBytes(DedupServiceId, 0, DedupServiceId.Length, bytes, 0);
-            System.Text.UTF8Encoding.UTF8.GetBytes(JobId, 0, JobId.Length, bytes, DedupServiceId.Length);
-            System.Text.UTF8Encoding.UTF8.GetBytes(AuthenticationToken, 0, AuthenticationToken.Length,
-                bytes, DedupServiceId.Length + JobId.Length);
+            System.Text.UTF8Encoding.UTF8.GetBytes(dedupServiceId, 0, dedupServiceId.Length, bytes, 0);
+            System.Text.UTF8Encoding.UTF8.GetBytes(jobId, 0, jobId.Length, bytes, dedupServiceId.Length);
+            System.Text.UTF8Encoding.UTF8.GetBytes(authenticationToken, 0, authenticationToken.Length,
+                bytes, dedupServiceId.Length + jobId.Length);
             if (RealmIdBytes != null)
             {
-                var offSetValue = DedupServiceId.Length + JobId.Length + AuthenticationToken.Length;
+                var offSetValue = dedupServiceId.Length + jobId.Length + authenticationToken.Length;
                 Buffer.BlockCopy(RealmIdBytes, 0, bytes,
                     offSetValue, RealmIdBytes.Length);
             }
