@@ -27,8 +27,7 @@ namespace Lannoto.Providers.Deduplication.Service
 
         public ushort GetCheckSum()
         {
-            var bytes = new byte[ErrorMessage.Length];
-            UTF8Encoding.UTF8.GetBytes(ErrorMessage, 0, ErrorMessage.Length, bytes, 0);
+            var bytes = UTF8Encoding.UTF8.GetBytes(ErrorMessage);
             return MessageTransmission.GetHash(bytes);
         }
     }
