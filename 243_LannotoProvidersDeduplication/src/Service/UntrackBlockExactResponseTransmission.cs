@@ -28,7 +28,7 @@ namespace Lannoto.Providers.Deduplication.Service
 
         public ushort GetCheckSum()
         {
-            var bytes = new byte[ErrorMessage.Length];
+            var bytes = new byte[UTF8Encoding.UTF8.GetByteCount(ErrorMessage)];
             UTF8Encoding.UTF8.GetBytes(ErrorMessage, 0, ErrorMessage.Length, bytes, 0);
             return MessageTransmission.GetHash(bytes);
         }
