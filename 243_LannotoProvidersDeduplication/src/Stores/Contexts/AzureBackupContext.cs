@@ -245,7 +245,17 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
                     // CreateNew fails if the path appeared since the existence check above.
                     using (var stream = new FileStream(lifetimeDbPath, FileMode.CreateNew))
                     {
-                        FetchTrackedLifetimeDatabase(stream);
+                        try
+                        {
+                            FetchTrackedLifetimeDatabase(stream);
+                        }
+                        catch
+                        {
+                            stream.Close();
+                            FileOp.SafeDelete(lifetimeDbPath, true);
+                            throw;
+                        }
+
                         stream.Close();
                     }
                 }
