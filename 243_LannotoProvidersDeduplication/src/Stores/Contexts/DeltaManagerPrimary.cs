@@ -39,6 +39,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
             // Blocks can arrive out of order from parallel workers; the heap lets the worker pull
             // them out by source offset.
             this.heap = new BlockingHeap<BlockInfo>(ConcurrencyConfig.Default.BufferDegreeOfParallelism);
+            this.heapIsClosed = false;
             this.thread = Threads.Create(this.FindDeltas, this.GetType().Name);
             this.thread.Start(sourceDescriptor);
         }
