@@ -84,26 +84,29 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
         
         private void FindDeltas()
         {
+            BlockingQueueV2<BlockInfo> queue = this.queue;
             IMappingDatabase prevMappingFile;
             try
             {
                 Tracer.Info("Get previous mapping DB", this, nameof(this.FindDeltas));
-                // Without a previous mapping database there is nothing to compare. The queue stays
-                // open, so TrackDelta keeps enqueuing until Stop closes it.
+                // Without a previous mapping database there is nothing to compare, so the queue
+                // is closed and TrackDelta does not block on it.
                 prevMappingFile = this.secondaryContext.GetPreviousMappingFile();
             }
             catch (Exception err)
             {
                 Tracer.Info("Failed to get previous mapping DB", err, this, nameof(this.FindDeltas));
+                queue.Close();
                 return;
             }
 
             BlockInfo cur = null;
 
-            // The previous file list is loaded once and searched by name for every current file.
-            SourceFile[] prevFiles = prevMappingFile.GetSourceFiles().ToArray();
+            SourceFile[] prevFiles;
             try
             {
+                // The previous file list is loaded once and searched by name for every current file.
+                prevFiles = prevMappingFile.GetSourceFiles().ToArray();
                 Tracer.Info("Discovering changes from previous version", prevFiles, this, nameof(this.FindDeltas));
 
                 if (!this.DequeueNextBlock(out cur))
@@ -222,7 +225,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
                 Tracer.Error("Aborting delta calculation", err, this, nameof(this.FindDeltas));
                 if (cur is not null) Tracer.Error("Offending block", cur, this, nameof(this.FindDeltas));
                 // Closing with the error lets producers blocked in Enqueue notice the abort.
-                this.queue.Close(err);
+                queue.Close(err);
                 return;
             }
             finally
@@ -231,7 +234,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
 
                 // Runs on every exit so TrackDelta never blocks waiting on a worker that has
                 // ended.
-                this.queue.Close();
+                queue.Close();
             }
         }
 
@@ -252,7 +255,15 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
                 return;
             }
 
-            queue.Enqueue(block, this.TubeControllerOptions.GetBlockTimeout);
+            try
+            {
+                queue.Enqueue(block, this.TubeControllerOptions.GetBlockTimeout);
+            }
+            catch (ObjectDisposedException) when (queue.Error == null)
+            {
+                // The worker ended without an error and closed the queue; the block is not compared.
+                Tracer.Info("Skipping tracking block as the DeltaManager worker has ended", this, nameof(TrackDelta));
+            }
         }
     }
 }
