@@ -1532,8 +1532,14 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases {
                     if (Conv.ToUInt16(buffer, bufferoffset + recordKeyLength) == 0) {
                         // Freeing an overflow block moves another block and rewrites links in
                         // other buckets, so the exclusive lock is required.
-                        EscalateOperationLockToExclusiveLock();
-                        doOperationRelease = false;
+                        if (doOperationRelease) {
+                            bool waited = EscalateOperationLockToExclusiveLock();
+                            doOperationRelease = false;
+                            if (waited) {
+                                lh.GetBlock(firstaddr, out chunk, out chunkoffset);
+                                continue;
+                            }
+                        }
                         Buffer.BlockCopy(endofchainvaluebytes, 0, chunk, chunkoffset, 8);
                         chunk[chunkoffset + blockHeaderLength - 1] = CRC8(chunk, chunkoffset, blockHeaderLength - 1);
                         FreeOVBlocks(new List<long> { ovaddr });
@@ -1594,8 +1600,14 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases {
                     if (ovaddr == endofchainvalue) break;
                     ov.GetBlock(ovaddr, out byte[] buffer, out int bufferoffset);
                     if (Conv.ToUInt16(buffer, bufferoffset + recordKeyLength) == 0) {
-                        EscalateOperationLockToExclusiveLock();
-                        doOperationRelease = false;
+                        if (doOperationRelease) {
+                            bool waited = EscalateOperationLockToExclusiveLock();
+                            doOperationRelease = false;
+                            if (waited) {
+                                lh.GetBlock(firstaddr, out chunk, out chunkoffset);
+                                continue;
+                            }
+                        }
                         Buffer.BlockCopy(endofchainvaluebytes, 0, chunk, chunkoffset, 8);
                         chunk[chunkoffset + blockHeaderLength - 1] = CRC8(chunk, chunkoffset, blockHeaderLength - 1);
                         FreeOVBlocks(new List<long> { ovaddr });
