@@ -421,8 +421,8 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 					if (sQLiteCommand2 == null)
 					{
 						// Only non-blank rows (RawDataFileId not 0) are updated. A checksum pair
-						// that has no match in LIFETIME sets both columns to NULL.
-						sQLiteCommand2 = new SQLiteCommand($"with blocks(checksum1, checksum2, id, offset) as (select PlainChecksum1, PlainChecksum2, RawDataFileId, RawDataFileOffset from LIFETIME.BlockLifetime) update interimmap{num} set RawDataFileId = (select id from blocks where checksum1 = PlaintextChecksum1 and checksum2 = PlaintextChecksum2), RawDataFileOffset = (select offset from blocks where checksum1 = PlaintextChecksum1 and checksum2 = PlaintextChecksum2) where RawDataFileId != 0");
+						// that has no match in LIFETIME keeps its current location.
+						sQLiteCommand2 = new SQLiteCommand($"with blocks(checksum1, checksum2, id, offset) as (select PlainChecksum1, PlainChecksum2, RawDataFileId, RawDataFileOffset from LIFETIME.BlockLifetime) update interimmap{num} set RawDataFileId = (select id from blocks where checksum1 = PlaintextChecksum1 and checksum2 = PlaintextChecksum2), RawDataFileOffset = (select offset from blocks where checksum1 = PlaintextChecksum1 and checksum2 = PlaintextChecksum2) where RawDataFileId != 0 and exists (select 1 from blocks where checksum1 = PlaintextChecksum1 and checksum2 = PlaintextChecksum2)");
 						CacheCommand($"interimmap{num}partial", sQLiteCommand2);
 					}
 					sQLiteCommand2.ExecuteNonQuery();
