@@ -213,18 +213,19 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
                 if (partition == null)
                     partition = new Partition().Encode();
 
-                // The key check value is not part of the WHERE clause, so realms differing only in
-                // key are not told apart here and the first row read is returned.
+                // The key check value is part of the WHERE clause, so realms differing only in
+                // key are told apart here.
                 using (var reader = PrepareSql("SELECT RealmId, KeyCheckValue " +
                         "FROM Realm " +
                         "WHERE DedupServiceId = @D " +
                         "AND CompressionType = @C " +
                         "AND EncryptionType = @E " +
+                        "AND KeyCheckValue = @K " +
                         "AND Partition = @P",
                     new SqlParameter("@D", DbType.String, dedupServiceId),
                     new SqlParameter("@C", DbType.Int16, (ushort)compression),
                     new SqlParameter("@E", DbType.Int16, (ushort)encAlgo),
-                    new SqlParameter("@K", DbType.String, encAlgo == EncryptionAlgorithm.None ? 0L : encKcv),
+                    new SqlParameter("@K", DbType.Int64, encAlgo == EncryptionAlgorithm.None ? 0L : encKcv),
                     new SqlParameter("@P", DbType.String, partition)
                 ).ExecuteReader())
                 {
