@@ -39,7 +39,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
         /// </summary>
         public int MergeLifetimeBlocks(string lifetimeDbPath, DateTime cutoff, long rdfOffset=0)
         {
-            if (cutoff.Kind != DateTimeKind.Utc)
+            if (cutoff.Kind != DateTimeKind.Utc && cutoff != DateTime.MinValue)
             {
                 throw new ArgumentException("Cutoff expected to be UTC", nameof(cutoff));
             }
