@@ -1018,7 +1018,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 					throw new NotSupportedException();
 				}
 
-				var records = TrackingFile.ReadAll();
+				var records = UpdateAndReadAll();
 				((VersionInfoPayload) records.First().Payload).Version = TrackingFileFormatVersion;
 
 				RewriteTrackingFile(records);
