@@ -69,7 +69,7 @@ namespace Lannoto.Providers.Deduplication.Utils
         /// <summary>
         /// The total treated length of the treated blocks + the size of a header for each treated block
         /// </summary>
-        public long WrittenToRawDataFile => treatedTreatedLength + TreatedBlocks.N * 4 * 16; //64 bytes of header per block
+        public long WrittenToRawDataFile => treatedTreatedLength + (long)TreatedBlocks.N * 4 * 16; //64 bytes of header per block
 
         /// <summary>
         /// aggregated value of uncompressed block sizes of <see cref="TreatedBlocks"/>
