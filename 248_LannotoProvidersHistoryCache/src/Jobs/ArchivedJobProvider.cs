@@ -161,8 +161,8 @@ namespace Lannoto.Providers.History.Cache.Jobs
             }
 
             var archivedJob = Map.ArchivedJob(job);
-            // The freshly generated ID is also used as the key for removing and re-adding file
-            // rows below.
+            // The freshly generated ID is replaced below by the ID of the existing archive row,
+            // which keys the removal and re-adding of file rows.
             archivedJob.ID = Guid.NewGuid().ToString();
             archivedJob.Deleted = false;
             archivedJob.ClusterId = job.ClusterId;
@@ -281,6 +281,21 @@ namespace Lannoto.Providers.History.Cache.Jobs
             using (var context = this.database.GetContext(this.connectionStringDetails, useTransaction: false))
             {
                 var qb = this.database.GetQueryBuilder();
+                qb.QueryType = QueryType.Select;
+                qb.SelectAllColumns();
+                qb.SelectFromTable(Schema.ArchivedJob.TableName);
+                qb.AddWhere(
+                    name: Schema.ArchivedJob.JobId.Name,
+                    comparison: Comparison.EqualTo,
+                    value: archivedJob.JobId,
+                    comparisonMode: ComparisonMode.UseAnd);
+                var existingRows = context.ExecuteQuery(qb.BuildQuery()).Rows;
+                if (existingRows.Count > 0)
+                {
+                    archivedJob.ID = Map.ArchivedJob(existingRows[0], this.database).ID;
+                }
+
+                qb = this.database.GetQueryBuilder();
                 qb.QueryType = QueryType.Update;
                 qb.SelectFromTable(Schema.ArchivedJob.TableName);
                 qb.Updates = Map.ArchivedJobValues(
@@ -369,10 +384,12 @@ namespace Lannoto.Providers.History.Cache.Jobs
             var archivedJob = Map.ArchivedJob(job);
             archivedJob.ClusterId = job.ClusterId;
 
-            // if job does not have operation result, create the base class so we can add TimeStarted
+            // if job does not have operation result, create a result object so we can add TimeStarted
             if (archivedJob.OperationResult == null)
             {
-                archivedJob.OperationResult = new BaseOperationResult();
+                archivedJob.OperationResult = archivedJob.JobType.OperationType == JobOperationType.Backup && archivedJob.JobType.SubOperationType == JobSubOperationType.Replication
+                    ? new BackupOperationResult()
+                    : new BaseOperationResult();
             }
 
             if (archivedJob.OperationResult.JobResult == BaseResult.ResultValueUnknown
@@ -429,6 +446,7 @@ namespace Lannoto.Providers.History.Cache.Jobs
                 // check if job entry already exists (replacement replication job)
                 var qb = this.database.GetQueryBuilder();
                 qb.QueryType = QueryType.Select;
+                qb.SelectAllColumns();
                 qb.SelectFromTable(Schema.ArchivedJob.TableName);
                 qb.AddWhere(
                     name: Schema.ArchivedJob.JobId.Name,
@@ -438,7 +456,12 @@ namespace Lannoto.Providers.History.Cache.Jobs
                 // The existing row is found by JobId, not by the archive ID. A job that already
                 // has an archive row is updated in place, and only a job with no row gets
                 // inserted.
-                var insertNeeded = context.ExecuteQuery(qb.BuildQuery()).Rows.Count == 0;
+                var existingRows = context.ExecuteQuery(qb.BuildQuery()).Rows;
+                var insertNeeded = existingRows.Count == 0;
+                if (!insertNeeded)
+                {
+                    archivedJob.ID = Map.ArchivedJob(existingRows[0], this.database).ID;
+                }
 
                 // create query (insert or update)
                 qb = this.database.GetQueryBuilder();
