@@ -501,6 +501,7 @@ namespace Lannoto.Management.Scheduler.Handler
             // copy jobs a VM can get share one trigger call and are ordered by pool priority.
             foreach (var keyedJobs in groupByKeys)
             {
+                var triggeredStates = new List<VirtualMachineState>();
                 try
                 {
                     var trueJobs = new List<TaggedJob<int>>();
@@ -522,6 +523,7 @@ namespace Lannoto.Management.Scheduler.Handler
                             if (item != null && item.CurrentStatus == VirtualMachineStateCurrentStatus.Idle)
                             {
                                 item.CurrentStatus = VirtualMachineStateCurrentStatus.Triggered;
+                                triggeredStates.Add(item);
                             }
 
                             trueJobs.Add(keyedJob);
@@ -544,6 +546,11 @@ namespace Lannoto.Management.Scheduler.Handler
                     logProvider.Trace(this, System.Reflection.MethodBase.GetCurrentMethod(),
                         "Failed to trigger Jobs with ID " + string.Join(",",
                             keyedJobs.Select(x => x.Job.ID)), ex);
+
+                    foreach (var triggeredState in triggeredStates)
+                    {
+                        triggeredState.CurrentStatus = VirtualMachineStateCurrentStatus.Idle;
+                    }
                 }
             }
         }
