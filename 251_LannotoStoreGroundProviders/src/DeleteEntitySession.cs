@@ -25,9 +25,13 @@ namespace Lannoto.Store.Ground.Providers
 		{
 		    try
 		    {
-		        // Purge runs first, so if it throws, the service session is not disposed but is
-		        // still dropped from the field.
+		        // Purge runs first; the service session is disposed afterwards even if it throws.
 		        _localFolderProvider.PurgeTempFolder();
+		    }
+            catch
+            { }
+		    try
+		    {
 		        _operationServiceSession?.Dispose();
 		    }
             catch
