@@ -73,12 +73,16 @@ namespace Lannoto.Store.Ground.Providers
             while (the_last >= 0 && mappingFileDetails[the_last].Version > version)
                 the_last--;
             // Truncates to the entries at or before the requested version; if none remain, the
-            // length becomes zero and the version check below fails on an index error.
+            // length becomes zero and the milestone check below fails.
             Array.Resize(ref mappingFileDetails, the_last + 1);
             // Walks back to the newest milestone at or before the requested version. If no
-            // milestone exists, the_last ends at -1 and Skip keeps every entry.
+            // milestone exists, the_last ends at -1 and an exception is thrown.
             while (the_last >= 0 && !mappingFileDetails[the_last].IsMilestone)
                 the_last--;
+            if (the_last < 0)
+            {
+                throw new Exception("Could not find milestone mapping file at or before requested version");
+            }
             // Keeps the milestone plus the interims after it. For example, with [M1, I1, M2, I2,
             // I3] and version I3, the result is [M2, I2, I3].
             mappingFileDetails = mappingFileDetails.Skip(the_last).ToArray();
