@@ -155,7 +155,7 @@ namespace Lannoto.Store.Ground.Providers.Retention
 
                 // A cancellation, whether from the time limit or from user abort, is not counted
                 // as a warning; other failures are.
-                if (e is OperationCanceledException)
+                if (e is OperationCanceledException || (e as AggregateException)?.InnerException is OperationCanceledException)
                 {
                     // we're aborted by user
                 }
