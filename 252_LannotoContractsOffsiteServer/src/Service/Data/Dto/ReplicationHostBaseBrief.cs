@@ -60,7 +60,7 @@ namespace Lannoto.Contracts.OffsiteServer.Service.Data.Dto
         /// </summary>
         [DataMember]
         public bool IsLocalHost {
-            get => HostAddress.Equals("localhost", System.StringComparison.OrdinalIgnoreCase);
+            get => string.Equals(HostAddress, "localhost", System.StringComparison.OrdinalIgnoreCase);
             set => this.isLocalHost = value;
         }
     }
