@@ -6,6 +6,7 @@ namespace Lannoto.Contracts.OffsiteServer.Service.Data.Dto
     /// <summary>
     /// List of available versions for a replicated VM.
     /// </summary>
+    [DataContract]
     public class ReplicationVersionsBrief
     {
         [DataMember(Name = "versions")]
