@@ -151,7 +151,7 @@ namespace Lannoto.Contracts.OffsiteServer.Service
 
                 // Try to find expected version for the given product
                 var expectedVersion = expectedVersions
-                                          .FirstOrDefault(v => string.Equals(v.Product, actualVersion.Product, StringComparison.OrdinalIgnoreCase))
+                                          .FirstOrDefault(v => string.Equals(v.Product, MakeMandatory(actualVersion).Product, StringComparison.OrdinalIgnoreCase))
                                       ?? expectedVersions.First();
 
                 throw new Exception(string.Format(
