@@ -102,7 +102,10 @@ namespace Lannoto.Providers.Controllers
 			// This check comes after the logger is set up, so the constructor failure can still be
 			// traced.
 			this.ProviderFactory = providerFactory ?? throw new ArgumentNullException(nameof(providerFactory));
-			ControllerTraceManager.TraceOperationInfo(this.opTracer, this.Job, this);
+			if (this.opTracer != null)
+			{
+				ControllerTraceManager.TraceOperationInfo(this.opTracer, this.Job, this);
+			}
 
 			// The timer starts at construction, not at Start, so time spent waiting before Start
 			// counts against the limit.
@@ -655,7 +658,7 @@ namespace Lannoto.Providers.Controllers
 		{
 			if (this.AbortPending)
 			{
-				this.opTracer.Info("Operation has been aborted", this, nameof(CheckControllerAbort));
+				this.opTracer?.Info("Operation has been aborted", this, nameof(CheckControllerAbort));
 				// This assumes the subclass has set ProgressObject, otherwise it throws
 				// NullReferenceException.
 				this.ProgressObject.CurrentSubOperationCode = "ABORTING";
@@ -684,7 +687,7 @@ namespace Lannoto.Providers.Controllers
 			{
 				if (this.Job.OperationParameters.MaxDurationTimestamp != null)
 				{
-					this.opTracer.Info($"MaxDurationTimestamp: {this.Job.OperationParameters.MaxDurationTimestamp.Value}", this, nameof(this.StartSelfAbortTimer));
+					this.opTracer?.Info($"MaxDurationTimestamp: {this.Job.OperationParameters.MaxDurationTimestamp.Value}", this, nameof(this.StartSelfAbortTimer));
 					if (this.Job.OperationParameters.MaxDurationTimestamp.Value.Kind != DateTimeKind.Utc)
 					{
 						throw new ArgumentException("MaxDurationTimestampis not UTC");
@@ -695,16 +698,16 @@ namespace Lannoto.Providers.Controllers
 					// minutes. A non-UTC timestamp throws before this point, and the catch below
 					// only logs it, so such a job runs with no time limit.
 					TimeSpan allowedDuration = this.Job.OperationParameters.MaxDurationTimestamp.Value.AddMinutes(10) - DateTime.UtcNow;
-					this.opTracer.Info($"Calculated AllowedDuration: {allowedDuration}", this, nameof(this.StartSelfAbortTimer));
+					this.opTracer?.Info($"Calculated AllowedDuration: {allowedDuration}", this, nameof(this.StartSelfAbortTimer));
 
 					// If the deadline plus grace has already passed, the job is aborted at once
 					// and no timer is created. Start still runs DoWork, and the work is expected
 					// to see AbortPending and stop.
 					if (allowedDuration.TotalMilliseconds <= 0)
 					{
-						this.opTracer.Info("Controller allowed time already elapsed", this, nameof(this.StartSelfAbortTimer));
+						this.opTracer?.Info("Controller allowed time already elapsed", this, nameof(this.StartSelfAbortTimer));
 						this.Abort();
-						this.opTracer.Info("Controller self aborted", this, nameof(this.StartSelfAbortTimer));
+						this.opTracer?.Info("Controller self aborted", this, nameof(this.StartSelfAbortTimer));
 						return;
 					}
 
@@ -716,7 +719,7 @@ namespace Lannoto.Providers.Controllers
 			}
 			catch (Exception ex)
 			{
-				this.opTracer.Warn("Error while starting self abort timer", ex, this, nameof(this.StartSelfAbortTimer));
+				this.opTracer?.Warn("Error while starting self abort timer", ex, this, nameof(this.StartSelfAbortTimer));
 			}
 		}
 		private void SafeStopSelfAbortTimer()
@@ -757,13 +760,13 @@ namespace Lannoto.Providers.Controllers
 		{
 			try
 			{
-				this.opTracer.Info("Self aborting controller", this, nameof(this.SelfAbortTimerElapsedEvent));
+				this.opTracer?.Info("Self aborting controller", this, nameof(this.SelfAbortTimerElapsedEvent));
 				this.Abort();
-				this.opTracer.Info("Controller self aborted", this, nameof(this.SelfAbortTimerElapsedEvent));
+				this.opTracer?.Info("Controller self aborted", this, nameof(this.SelfAbortTimerElapsedEvent));
 			}
 			catch (Exception ex)
 			{
-				this.opTracer.Warn("Unable to abort controller", ex, this, nameof(this.SelfAbortTimerElapsedEvent));
+				this.opTracer?.Warn("Unable to abort controller", ex, this, nameof(this.SelfAbortTimerElapsedEvent));
 			}
 		}
 	}
