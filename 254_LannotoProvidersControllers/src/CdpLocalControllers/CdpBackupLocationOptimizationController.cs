@@ -247,7 +247,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 {
                     OptimizeRealmPPFs(realmDetails);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is OperationCanceledException && IsAbortPending()))
                 {
                     Tracer.Warn($"Error while optimizing PPFs for realm {realmDetails.RealmId}", ex, this);
                     WarningIcon = true;
