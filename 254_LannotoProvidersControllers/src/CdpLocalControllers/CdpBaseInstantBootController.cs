@@ -606,12 +606,12 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     // set the restored vm details in the Instant Boot Session table.
                     // This is to ensure that even while the agent is closed,
                     // we will have the restored VM details ready .
-                    if (InstantBootParams != null)
+                    InstantBootRetrospective instantBootRetrospective = Job.OperationRetrospective as InstantBootRetrospective;
+                    if (InstantBootParams != null && instantBootRetrospective != null)
                     {
-                        // The cast assumes OperationRetrospective was set in InitialiseParameters.
-                        // That holds whenever InstantBootParams is not null, because both are
-                        // assigned in the same method.
-                        InstantBootSessionProvider.SetRestoredVirtualMachineDetails(InstantBootParams.InstantBootSessionId, ((InstantBootRetrospective)Job.OperationRetrospective).RestoredVirtualMachineSystemId, InstantBootParams.NewRestoreVmName);
+                        // OperationRetrospective is set in InitialiseParameters after the parameter
+                        // checks, so it may be missing when setup failed before that point.
+                        InstantBootSessionProvider.SetRestoredVirtualMachineDetails(InstantBootParams.InstantBootSessionId, instantBootRetrospective.RestoredVirtualMachineSystemId, InstantBootParams.NewRestoreVmName);
                         Tracer.Info("Restored VM Details set in Instant Boot Session", this, "DoWork");
                     }
 
