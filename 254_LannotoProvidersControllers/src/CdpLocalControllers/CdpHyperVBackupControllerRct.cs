@@ -745,9 +745,9 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     path => new VhdStream(true, path, true, path.IsHyperVLegacyVHD() ? VhdStream.DiskType.Vhd : VhdStream.DiskType.Vhdx));
 
                 long size;
-                // Only allocated-range descriptors get the active-area size. For incrementals that
+                // Only descriptors that are not of allocated-range type get the active-area size. For incrementals that
                 // size comes from the extra pass that was kept apart in HandleCbtLogic.
-                if (descriptor.ChangeRangeType == ChangeRangeTypes.Allocated && RctActiveAreasSizes.TryGetValue(backupFile.SourceFilePath, out size))
+                if (descriptor.ChangeRangeType != ChangeRangeTypes.Allocated && RctActiveAreasSizes.TryGetValue(backupFile.SourceFilePath, out size))
                 {
                     descriptor.FreeSpaceExtraValue = size;
                 }
