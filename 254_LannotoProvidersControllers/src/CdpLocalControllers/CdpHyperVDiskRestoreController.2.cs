@@ -11,6 +11,7 @@ using Lannoto.Contracts.Data.EncryptionKey;
 using Lannoto.Contracts.Data.Jobs;
 using Lannoto.Contracts.Data.Jobs.FilterTypes;
 using Lannoto.Contracts.Data.Jobs.OperationParameters;
+using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Data.ProgressData;
 using Lannoto.Contracts.Data.ResourceObject;
 using Lannoto.Contracts.Data.RestoreSet;
@@ -524,6 +525,13 @@ namespace Lannoto.Providers.Controllers.CDPLocalControllers
             {
                 // This runs once, before any merge, and only when at least one merge is pending.
                 this.sharedDiskRestoreOperations.PostDiskRestoreMethods(this.newGuid, this.restoredFileList, this.diskPathSubstitutionList, out exception);
+
+                // A parent-lookup failure is only a warning; the shared operations skip that disk.
+                if (exception != null)
+                {
+                    this.AddErrorMessage(exception, ErrorMessageOperationType.RestoreError, ErrorMessageSeverity.Warning);
+                    this.WarningIcon = true;
+                }
 
                 foreach (DiskTree disk in disksMergeFifoOrder)
                 {
