@@ -8,6 +8,7 @@ using Lannoto.Base.Utilities.SourceFileTypes;
 using Lannoto.Contracts.Data;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
+using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Interfaces.DataTransfer.Dedup;
 using Lannoto.Contracts.Interfaces.DriveSharing;
 using Lannoto.Contracts.Interfaces.Logging;
@@ -376,9 +377,14 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             if (rootTrees.Count > 0)
             {
                 Exception exception;
-                // The exception output is not examined, so merging goes ahead even if these
-                // post-restore steps reported a failure.
+                // A parent-lookup failure reported by these post-restore steps is recorded as a
+                // warning; merging goes ahead, as the shared operations skip such a disk.
                 this.sharedDiskRestoreOperations.PostDiskRestoreMethods(this.newGuid, this.restoredFileList, this.diskPathSubstitutionList, out exception);
+                if (exception != null)
+                {
+                    this.AddErrorMessage(exception, ErrorMessageOperationType.RestoreError, ErrorMessageSeverity.Warning);
+                    this.WarningIcon = true;
+                }
                 // Roots are merged in the order MergingOrderList returns, each child into its
                 // parent.
                 foreach (var root in rootTrees)
