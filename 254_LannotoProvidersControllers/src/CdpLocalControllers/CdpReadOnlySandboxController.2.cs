@@ -444,7 +444,7 @@ namespace Lannoto.Providers.Controllers.CDPLocalControllers
                     // Targets are keyed by the file's Key and the source path it was backed up
                     // from. The config entry is left out here, so only disk data is read.
                     targets.Add(new TargetDescriptor(file.SourceFilePath,
-                        (backupFilename) => new MemoryStream(), file.Key));
+                        (backupFilename) => Stream.Null, file.Key));
                     // Total is rebuilt from the full disk capacity rather than from the backed-up
                     // size. Progress therefore counts every byte of each disk. For example, two
                     // disks of 100 GB and 50 GB give a total of 150 GB.
@@ -475,8 +475,8 @@ namespace Lannoto.Providers.Controllers.CDPLocalControllers
                     ProgressObject.AllowAbort = true;
                     ProgressObject.ShowMarquee = true;
                     SetProgressObject(ProgressObject, false);
-                    // Every target's stream factory returns a fresh MemoryStream, so each disk is
-                    // read in full into memory and the bytes are then dropped. This confirms the
+                    // Every target's stream factory returns Stream.Null, so each disk is read in
+                    // full and the bytes are dropped as they are written. This confirms the
                     // data can be restored without writing anything to disk. The last two
                     // arguments set the corruption tolerance and the data verification used during
                     // the read.
