@@ -516,10 +516,11 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 				var lastDisks = BackupHistoryManager.GetLatestHistoryEntries(1, true).FirstOrDefault()?.Files;
 				if (lastDisks != null){
 					foreach (var vmdk in vmdks){
-						// FirstOrDefault returns null when the earlier backup has no file for this
-						// UUID, and reading OriginalDiskCapacity then throws; the caller's catch
-						// marks all disks NotAvailable.
-						var formerDiskCapacity = lastDisks.FirstOrDefault(disk => disk.BackupFileName.Contains(vmdk.Uuid)).OriginalDiskCapacity;
+						// A disk with no file in the earlier backup was added since then, so it has
+						// no former capacity to compare and is skipped.
+						var formerDisk = lastDisks.FirstOrDefault(disk => disk.BackupFileName.Contains(vmdk.Uuid));
+						if (formerDisk == null) continue;
+						var formerDiskCapacity = formerDisk.OriginalDiskCapacity;
 						// On ESXi 8.0.2 any change in disk capacity since the last backup, growth
 						// or shrink, forces a CBT reset.
 						if (vmdk.DiskCapacity != formerDiskCapacity){
