@@ -228,7 +228,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 ActiveDuration = (long)(ActiveTime.TotalSeconds),
                 JobResult = result,
                 TotalDuration = (long)(endTime.Subtract(Job.OperationTime).TotalSeconds),
-                BackupLocation = retentionCleanupParameters.CleanupLocation,
+                BackupLocation = retentionCleanupParameters?.CleanupLocation,
                 AffectedEntities = affectedEntities,
                 FilesProcessedCount = 0,
                 OriginalSizeProcessed = 0,
