@@ -186,6 +186,7 @@ namespace Lannoto.Providers.Controllers.Common.Data
                         ProcessSetBackupData(default, false, uploadDb: uploadDb);
                     }
                     logger.Trace(this, MethodInfo.GetCurrentMethod(), $"Backup custom file could not be updated", ex);
+                    throw;
                 }
             }
             finally
