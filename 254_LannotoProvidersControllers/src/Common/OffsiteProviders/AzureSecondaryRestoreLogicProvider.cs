@@ -112,10 +112,9 @@ namespace Lannoto.Providers.Controllers.Common.OffsiteProviders
                 {
                     AzureProvider.DownloadConfigFile(AzureSessionId, OffsiteRestoreParameters.VersionTime, "VMW",
                         configStream);
-                    // GetBuffer returns the whole internal buffer, which can be longer than the
-                    // bytes written, so VmConfig may end in unused bytes.
+                    // ToArray copies only the bytes written, so VmConfig holds exactly the config.
                     configStream.Position = 0;
-                    VmConfig = configStream.GetBuffer();
+                    VmConfig = configStream.ToArray();
                 }
 
                 Logger.Trace(this, MethodBase.GetCurrentMethod(), "Config stream set");
