@@ -93,6 +93,10 @@ namespace Lannoto.Providers.Controllers.Common.OffsiteProviders
 
                 initialized = true;
             }
+            else if (heartbeat == null)
+            {
+                StartConsistentServiceHeartbeat();
+            }
 
             // The lock is taken on every call, even when initialisation already ran. Each
             // StartBackup must be paired with EndBackup, which releases the lock.
@@ -238,6 +242,7 @@ namespace Lannoto.Providers.Controllers.Common.OffsiteProviders
                 // end-of-backup upload is running.
                 heartbeat?.Stop();
                 heartbeat?.Dispose();
+                heartbeat = null;
 
                 base.EndBackup(returnResult, mainErrorMessage, UploadBackupDataToS3);
             }
