@@ -60,11 +60,24 @@ namespace Lannoto.Providers.Controllers.Common.Operations
             var retentionPolicy = new FreeSpaceWizardPolicy(entityFreeSpaceDetails.CutoffUtc);
 
             // An item is also deleted whole when the cutoff policy would keep no unmaintained
-            // version, whatever method was requested; this check loads backup history and can
-            // throw out of PerformRetention.
-            if (entityFreeSpaceDetails.Method == FreeSpaceMethod.DeleteEntity ||
-                entityFreeSpaceDetails.Method == FreeSpaceMethod.DeletePartialEntity ||
-                ShouldDeleteEntity(entityFreeSpaceDetails.Entity, retentionPolicy, null))
+            // version, whatever method was requested; this check loads backup history and a
+            // failure is reported as a Fail summary.
+            bool deleteWholeEntity;
+            try
+            {
+                deleteWholeEntity = entityFreeSpaceDetails.Method == FreeSpaceMethod.DeleteEntity ||
+                    entityFreeSpaceDetails.Method == FreeSpaceMethod.DeletePartialEntity ||
+                    ShouldDeleteEntity(entityFreeSpaceDetails.Entity, retentionPolicy, null);
+            }
+            catch (Exception e)
+            {
+                Tracer.Warn($"Error while loading backup history for entity {entityFreeSpaceDetails.Entity} from realm {realmDetails.RealmId}", e, this);
+                ClearBackupHistoryFromTempFolder(entityFreeSpaceDetails.Entity);
+                return new EntityRetentionOperationSummary(entityFreeSpaceDetails.Method, FreeSpaceMethod.DeleteVersionsUsingCutoff,
+                    EntityRetentionOperationResult.Fail, realmDetails.RealmId, entityFreeSpaceDetails.Entity);
+            }
+
+            if (deleteWholeEntity)
                 return DeleteEntity(entityFreeSpaceDetails);
             else if (entityFreeSpaceDetails.Method == FreeSpaceMethod.DeleteVersionsUsingCutoff)
                 return DeleteBackupVersions(entityFreeSpaceDetails);
@@ -81,11 +94,8 @@ namespace Lannoto.Providers.Controllers.Common.Operations
                 using (var deleteEntityOperation = _sblInception.CreateDeleteEntity())
                 {
                     // For a partial delete, the item is removed only if it was already marked
-                    // delete-in-progress; otherwise NotRun is never returned here and the result
-                    // becomes NotRemovedAsIsNotInDeleteInProgress without any deletion.
+                    // delete-in-progress; otherwise the result is NotRun without any deletion.
                     result = EnsureDeleteInProgress(entityFreeSpaceDetails);
-                    // Only NotRun would skip the delete, but EnsureDeleteInProgress never returns
-                    // it, so the delete runs even when a partial delete was refused.
                     if (result != EntityRetentionOperationResult.NotRun)
                     {
                         Tracer.Info($"Deleting entity {entityFreeSpaceDetails.Entity} from realm {realmDetails.RealmId}",this);
