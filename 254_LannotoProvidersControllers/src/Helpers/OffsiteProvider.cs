@@ -313,10 +313,10 @@ namespace Lannoto.Providers.Controllers.Helpers
 		/// <param name="cutoffDate">The cutoff date.</param>
 		public void PerformRetention(ConnectionDetail connectionDetails, Host host, VirtualMachineRestoreDetails virtualMachine, DateTime cutoffDate)
 		{
-			// Retention passes the host name in the name slot, whereas DeleteFolder and
-			// GetFolderSize pass the virtual machine name there. Both timestamps are MinValue, so
+			// Retention passes the virtual machine name in the name slot, as DeleteFolder and
+			// GetFolderSize do. Both timestamps are MinValue, so
 			// only cutoffDate limits what is kept.
-			SessionVm sessionVm = new SessionVm(virtualMachine.VirtualMachineSystemId, virtualMachine.HostName, DateTime.MinValue, DateTime.MinValue);
+			SessionVm sessionVm = new SessionVm(virtualMachine.VirtualMachineSystemId, virtualMachine.VirtualMachineName, DateTime.MinValue, DateTime.MinValue);
 
 			RemoteReturn result = this.wanRetentionProxy.PerformRetention(connectionDetails, host.ClusterId, sessionVm, cutoffDate);
 			  
