@@ -32,8 +32,8 @@ namespace Lannoto.Providers.Controllers.Helpers
         private readonly IBackupHistoryManager backupHistoryManager;
         private readonly IPathTimestampProvider timestampProvider;
         /// <summary>
-        /// Instance state set only by the date-based overload and never reset, so a later day-based
-        /// call on the same instance still sees the last value passed in.
+        /// Instance state set by both overloads: the date-based one stores the value passed in,
+        /// and the day-based one clears it before running.
         /// </summary>
         private bool v7ModeAllowFullDelete = false;
         private const string TrashedFileExtension = "trash";
@@ -66,6 +66,8 @@ namespace Lannoto.Providers.Controllers.Helpers
             {
                 logger = new BlankLogProvider();
             }
+
+            v7ModeAllowFullDelete = false;
 
             // Zero or negative days would put the cutoff at or after the latest version timestamp,
             // which MaintainPeriodFiles rejects anyway; failing here gives a clearer message
@@ -513,6 +515,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                     // sorted oldest first.
                     var olderFiles = backupHistoryManager.BackupFilesManager.QueryOlderThanOrEqualTo(fileCutoffTimestamp.Value, TimestampType.VersionTimestamp)
                         .Where(f => f.SourceFilePath.Equals(sourceFilePath, StringComparison.OrdinalIgnoreCase))
+                        .Where(f => f.Maintained == false)
                         .OrderBy(f => f.VersionTimestamp)
                         .ToList();
 
@@ -530,7 +533,7 @@ namespace Lannoto.Providers.Controllers.Helpers
 
         private bool PerformFileDeletion(string fileLocation)
         {
-            logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Deleting file: " + fileLocation));
+            logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Deleting file: {0}", fileLocation));
             
             try
             {
@@ -553,7 +556,7 @@ namespace Lannoto.Providers.Controllers.Helpers
             // harmless.
             string fileLocation = backupHistoryManager.BackupFilesManager.ConstructAbsoluteRepositoryPath(backupFile, absoluteBaseRepositoryPath, backupFile.ToString());
 
-            logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("DELETING backup file: " + fileLocation));
+            logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("DELETING backup file: {0}", fileLocation));
             string fileLocationDir = Paths.GetDirectoryName(fileLocation);
             string fileName = Paths.GetFileName(fileLocation);
 
@@ -566,7 +569,7 @@ namespace Lannoto.Providers.Controllers.Helpers
             // A name without one cannot be tied to a version, so it is left alone.
             if (timestampProvider.ExtractTimestamp(fileName) == DateTime.MinValue)
             {
-                logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Safety do not delete - this file does not have a timestamp. file: " + Paths.Combine(fileLocationDir, fileName)));
+                logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Safety do not delete - this file does not have a timestamp. file: {0}", Paths.Combine(fileLocationDir, fileName)));
                 return false;
             }
 
@@ -576,7 +579,7 @@ namespace Lannoto.Providers.Controllers.Helpers
             // "disk-<timestamp>". It is used to tell whether this is the only copy on disk.
             string filePattern = fileNameWithoutTimestamp + "-*";
 
-            logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Searching for file pattern: " + filePattern + " in: " + fileLocationDir));
+            logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Searching for file pattern: {0} in: {1}", filePattern, fileLocationDir));
             try
             {
                 var filePatternFiles = FolderSearch.GetFilePattern(fileLocationDir, filePattern).ToList();
@@ -596,7 +599,7 @@ namespace Lannoto.Providers.Controllers.Helpers
 
             if (singleFileExists && !v7ModeAllowFullDelete) {
 
-                logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Trashing file: " + fileLocation));
+                logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Trashing file: {0}", fileLocation));
                 return TrashBackupFile(backupFile, fileLocation, fileNameWithoutTimestamp);
             }
             // Helper files are touched only after the main file is gone, so a failed delete never
@@ -617,7 +620,7 @@ namespace Lannoto.Providers.Controllers.Helpers
 
                     if (FileOp.Exists(pagingFilePath))
                     {
-                        logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Found helper file to delete: " + pagingFilePath));
+                        logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Found helper file to delete: {0}", pagingFilePath));
 
                         // Failures here are logged and ignored. The method still reports success
                         // for the backup file itself.
@@ -644,7 +647,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                 try
                 {
                     FolderOp.Create(trashLocation);
-                    logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Created trash folder: " + trashLocation));
+                    logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Created trash folder: {0}", trashLocation));
                 }
                 catch (Exception createFolderException)
                 {
@@ -655,10 +658,10 @@ namespace Lannoto.Providers.Controllers.Helpers
             }
             else
             {
-                logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Trash folder exists: " + trashLocation));
+                logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Trash folder exists: {0}", trashLocation));
             }
 
-            logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Trashing backup file: " + Paths.Combine(trashLocation, destinationFileName)));
+            logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Trashing backup file: {0}", Paths.Combine(trashLocation, destinationFileName)));
 
             try
             {
@@ -693,7 +696,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                     {
                         foundHelperFile = true;
 
-                        logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Found helper file to trash: " + pagingFilePath));
+                        logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Found helper file to trash: {0}", pagingFilePath));
 
                         // The suffix is written as a literal here. It has to stay equal to
                         // TrashedFileExtension so that all trashed files share one form.
@@ -701,7 +704,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                         try
                         {
                             FileOp.SafeMove(pagingFilePath, destinationPagingFileName, true);
-                            logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Trashed file: " + destinationPagingFileName));
+                            logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Trashed file: {0}", destinationPagingFileName));
                         }
                         catch (Exception e)
                         {
@@ -729,7 +732,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                                 try
                                 {
                                     FolderOp.Create(archiveFolder);
-                                    logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Created archive folder: " + archiveFolder));
+                                    logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Created archive folder: {0}", archiveFolder));
                                 }
                                 catch (Exception createFolderException)
                                 {
@@ -738,12 +741,12 @@ namespace Lannoto.Providers.Controllers.Helpers
                             }
                             else
                             {
-                                logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Archive folder exists: " + archiveFolder));
+                                logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Archive folder exists: {0}", archiveFolder));
                             }
 
                             foundHelperFile = true;
 
-                            logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Found helper file to archvie: " + v6ExtFilePath));
+                            logger.Trace(MethodInfo.GetCurrentMethod().Name, string.Format("Found helper file to archvie: {0}", v6ExtFilePath));
 
                             // The timestamp comes from the backup file's version timestamp, not
                             // from the helper's own name, so the archived copy is tied to the
