@@ -589,7 +589,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
 
                     InitialiseParameters();
 
-                    if (!AllowOperation(OffsiteRestoreParameters.RestoreToHost, null, null, ServerBackupLocation, null, out mainException))
+                    if (!AllowOperation(OffsiteRestoreParameters.RestoreToHost, null, null, OffsiteRestoreParameters.RestoreFromLocation as ServerBackupLocation, null, out mainException))
                     {
                         returnValue = BuildOperationResult(BaseResult.Failed);
                     }
