@@ -478,7 +478,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
         {
             Tracer.Info("Started PreOffsiteBackupOperations", this, "PreOffsiteBackupOperations");
 
-            if (latestBackupHistoryEntry.ECHash != string.Empty)
+            if (!string.IsNullOrEmpty(latestBackupHistoryEntry.ECHash))
             {
                 if (!latestBackupHistoryEntry.ECHash.Equals(encKeyTargetBackupLocation.GenerateKeyCheckValue().ToString(), StringComparison.OrdinalIgnoreCase))
                 {
