@@ -323,9 +323,8 @@ namespace Lannoto.Providers.Controllers.V6Helpers
             VirtualMachineRestoreDetails virtualMachine,
             DateTime cutoffDate)
         {
-            // Here the second argument is the host name, while the other folder calls pass the vm
-            // name.
-            var vm = new SessionVm(virtualMachine.VirtualMachineSystemId, virtualMachine.HostName, DateTime.MinValue, DateTime.MinValue);
+            // Here the second argument is the vm name, as in the other folder calls.
+            var vm = new SessionVm(virtualMachine.VirtualMachineSystemId, virtualMachine.VirtualMachineName, DateTime.MinValue, DateTime.MinValue);
 
             var retentionReturn = wanRetentionProxy.PerformRetention(
                 connectionDetails, host.ClusterId, vm, cutoffDate);
