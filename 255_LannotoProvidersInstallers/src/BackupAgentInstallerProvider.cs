@@ -269,7 +269,7 @@ namespace Lannoto.Providers.Installers
 
             // The directory is taken from the executing assembly's CodeBase URI and not from the
             // entry assembly's location as in the install method.
-            var tokensDir = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).AbsolutePath);
+            var tokensDir = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
             if (string.IsNullOrEmpty(tokensDir))
             {
                 cancelled = true;
@@ -752,7 +752,10 @@ namespace Lannoto.Providers.Installers
 
                 try
                 {
-                    File.Delete(remoteMsiPath);
+                    if (isUsingLocalUninstaller)
+                    {
+                        File.Delete(remoteMsiPath);
+                    }
                 }
                 catch (Exception deleteException)
                 {
