@@ -104,14 +104,21 @@ namespace Lannoto.Store.Foundation.Providers.Azure
 
             // Blank blocks are filtered out before they reach the queue, so UnlinkBlock never sees
             // them and they are missing from every counter.
-            foreach (var block in blocks.Where(x => !x.IsBlank))
+            try
             {
-                q.Add(block);
+                foreach (var block in blocks.Where(x => !x.IsBlank))
+                {
+                    q.Add(block);
+                }
             }
-
-            // Without CompleteAdding, the consuming enumerable never finishes and the wait below
-            // hangs forever.
-            q.CompleteAdding();
+            finally
+            {
+                // Without CompleteAdding, the consuming enumerable never finishes and the wait below
+                // hangs forever.
+                q.CompleteAdding();
+                // Lets the consumer finish before the task is disposed, without rethrowing here.
+                Task.WhenAny(enumerator).Wait();
+            }
 
             // Waits for the consumer task on this thread. Every per-block exception is caught
             // inside ForAll, so the wait itself only fails if the parallel query fails.
