@@ -15,9 +15,10 @@ namespace Lannoto.Store.Foundation.Providers.Azure
             var cloudStorageAccount = CloudStorageAccount.Parse(backupLocation.ConnectionString);
             var blobClient = cloudStorageAccount.CreateCloudBlobClient();
             var channel = blobClient.GetContainerReference("lannoto-connection-testing");
-            // The result is true only when this call created the container; if it already exists
-            // the result is false, though the account was reached.
-            return channel.CreateIfNotExistsAsync().Result; 
+            // The call throws when the account cannot be reached; a container that already exists
+            // still means the account was reached.
+            channel.CreateIfNotExistsAsync().Wait();
+            return true;
         }
     }
 }
