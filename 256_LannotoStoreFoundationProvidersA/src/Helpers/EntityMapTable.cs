@@ -68,7 +68,9 @@ namespace Lannoto.Store.Foundation.Providers.Azure.Helpers
             }
 
             //otherwise, get the most recently added index
-            var row = GetBitIndexEntity(emTable, realm, null);
+            var latestQuery = new LannotoTableStorage.TableQuery<BitIndexEntity>().Where(AzureCommon.PartitionKeyMatchFilter(realm.ToString()));
+            latestQuery.TakeCount = 1;
+            var row = AzureCommon.ExecuteQuery(emTable, latestQuery).FirstOrDefault();
 
             //generate a new index
             ulong newIndex = 0;
