@@ -148,7 +148,7 @@ namespace Lannoto.Store.Foundation.Providers.Azure.Helpers
                     // storage error whose code is in retryErrorCodes, or an exception flagged with
                     // FlagExceptionToBeRetried.
                     var shouldBeRetried =
-                        stopWatch < Deadline && (
+                        (Deadline == Timeout.InfiniteTimeSpan || stopWatch < Deadline) && (
                             ((ex != null || tableEx != null)
                             && (retryable
                                 || (retryErrorCodes.Contains(ex.GetErrorCode()) || retryErrorCodes.Contains(tableEx.GetErrorCode()))
@@ -179,7 +179,7 @@ namespace Lannoto.Store.Foundation.Providers.Azure.Helpers
                             ScaleFactor, CommonRatio, JitterPercent, MinBackoff, MaxBackoff);
                         // If the delay would overrun the deadline, fail now instead of sleeping
                         // and then giving up.
-                        if (stopWatch + interval < Deadline)
+                        if (Deadline == Timeout.InfiniteTimeSpan || stopWatch + interval < Deadline)
                         {
                             Tracer.Trace(TraceLevel.Transition, $"Will retry operation after {interval}",
                                 context, this);
