@@ -231,13 +231,13 @@ namespace Lannoto.Store.Foundation.Providers.Azure.SasTokens
 		{
 			Tracer.Info($"Deleting access policies for realm {realmId}", this, nameof(DeleteRealmAccessPolicies));
 			var realmSession = new AzureRealmSession(azureSession, realmId, azureCommon);
-			// As with extending, a missing policy on an earlier resource stops deletion of the
-			// later ones.
+			// Unlike extending, a missing policy on an earlier resource does not stop deletion of
+			// the later ones; the result is true only if all three were removed.
 			bool result = DeleteAccessPolicy(realmSession.DataContainer, accessPolicyName);
 			Tracer.Info("Extended access policy for the data container " + realmSession.DataContainer.Name, this, nameof(DeleteRealmAccessPolicies));
-			result = result && DeleteAccessPolicy(realmSession.EntityMapTable, accessPolicyName);
+			result = DeleteAccessPolicy(realmSession.EntityMapTable, accessPolicyName) && result;
 			Tracer.Info("Extended access policy for the table " + realmSession.EntityMapTable.Name, this, nameof(DeleteRealmAccessPolicies));
-			result = result && DeleteAccessPolicy(realmSession.FilesTable, accessPolicyName);
+			result = DeleteAccessPolicy(realmSession.FilesTable, accessPolicyName) && result;
 			Tracer.Info("Extended access policy for the table " + realmSession.FilesTable.Name, this, nameof(DeleteRealmAccessPolicies));
 			return result;
 		}
