@@ -16,10 +16,10 @@ namespace Lannoto.Contracts.Deduplication
         public int Compare(BlockInfo x, BlockInfo y)
         {
             if (x != null)
-                return CompareTo(x, y);
+                return y == null ? 1 : CompareTo(x, y);
 
             if(y != null)
-                return -CompareTo(null, y);
+                return -1;
 
             return 0;
         }
