@@ -334,10 +334,13 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
 
             optionsManager = new OptionsManager(SblStoreHelper.GetInception());
 
-            // This uses opTracer even when the try block above failed and left it null.
-            ControllerTraceManager.TraceOperationInfo(opTracer, Job, this);
-            opTracer.Info(
-                $"Installation ID: {providerFactory.StoreServiceProvider.GetStoreServiceDetails().InstallationId}");
+            // This is skipped when the try block above failed and left opTracer null.
+            if (opTracer != null)
+            {
+                ControllerTraceManager.TraceOperationInfo(opTracer, Job, this);
+                opTracer.Info(
+                    $"Installation ID: {providerFactory.StoreServiceProvider.GetStoreServiceDetails().InstallationId}");
+            }
         }
 
         public bool CanStartNow()
@@ -435,16 +438,17 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
                 }
                 catch (Exception ex)
                 {
-                    // In sync mode an exception is logged and turned into an Error result, and
-                    // EndDoWorkCompleted is skipped, so the status stays Busy and ReadyEvent does
-                    // not fire.
+                    // In sync mode an exception is logged and turned into an Error result, which is
+                    // still completed, so cleanup and ReadyEvent happen.
                     Logger.TraceWarning(this, MethodBase.GetCurrentMethod(), "EndDoWorkCompleted Failed", ex);
-                    return new BaseOperationResult()
+                    var result = new BaseOperationResult()
                     {
                         JobResult = BaseResult.Error,
                         TimeStarted = DateTime.Now,
                         TimeEnded = DateTime.Now
                     };
+                    EndDoWorkCompleted(result, ex);
+                    return result;
                 }
             }
         }
