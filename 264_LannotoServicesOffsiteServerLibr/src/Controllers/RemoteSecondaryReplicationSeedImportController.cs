@@ -276,7 +276,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
 			// this entity, so a later realm replaces the choice only when its backup is strictly
 			// newer. On a tie the first realm found wins. realmId and RestoreFileList are updated
 			// together here so they always describe the same chosen backup.
-			if (latestBackupHistoryEntry == null || (latestHistoryEntry != null && latestBackupHistoryEntry != null && latestBackupHistoryEntry.VersionTimestamp.CompareTo(latestHistoryEntry.VersionTimestamp) < 0))
+			if (latestHistoryEntry != null && (latestBackupHistoryEntry == null || latestBackupHistoryEntry.VersionTimestamp.CompareTo(latestHistoryEntry.VersionTimestamp) < 0))
 			{
 				Tracer.Info("Setting as latest available", this, nameof(GetLatestBackupEntry));
 				latestBackupHistoryEntry = latestHistoryEntry;
@@ -288,12 +288,13 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
 			// removed once the entry and its file list have been taken.
 			backupHistoryProvider.DeleteBackupDataFromTemp();
 
-			// This method runs once per realm that holds the entity, so this throws only when no
-			// realm checked so far has given a successful backup.
+			// This method runs once per realm that holds the entity, so this returns when no
+			// realm checked so far has given a successful backup; the caller reports the error
+			// after every realm has been checked.
 			if (latestBackupHistoryEntry == null)
 			{
-				Tracer.Error("Cannot perform seed import since there aren't any recorded successful backups in the backup history", this, nameof(GetLatestBackupEntry));
-				throw new Exception("ALTERR_REPLICATIONSEEDIMPORTCONTROLLER_002");
+				Tracer.Info("No recorded successful backups found so far in the backup history", this, nameof(GetLatestBackupEntry));
+				return;
 			}
 
 			Tracer.Info("Checking encryption key hash", this, nameof(GetLatestBackupEntry));
