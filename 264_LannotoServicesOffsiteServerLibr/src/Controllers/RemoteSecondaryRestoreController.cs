@@ -411,7 +411,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
 
 			Tracer.Info($"Processing instruction {instruction.InstructionType}", this);
 
-			if (WaitForState(s => s == State.Connected || s == State.NotConnected, obsCommonOptions.SecondaryMainOperationInitTimeout) != State.Connected)
+			if (WaitForState(s => s == State.Connected || s == State.Finished, obsCommonOptions.SecondaryMainOperationInitTimeout) != State.Connected)
 			{
 				throw new InvalidOperationException("Initialization failed");
 			}
