@@ -441,7 +441,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Controllers
                             // Dedup-enabled controls whether the backup is chunked; when the
                             // preloaded config is missing or is not OffsiteCopyPreloadedConfig,
                             // this defaults to true.
-                            var addToBackupStats = ((OffsiteCopyPreloadedConfig)Job.PreloadedConfig)?.VirtualMachine.BackupSettings.DedupEnabled ?? true;
+                            var addToBackupStats = (Job.PreloadedConfig as OffsiteCopyPreloadedConfig)?.VirtualMachine?.BackupSettings.DedupEnabled ?? true;
 
                             var backupDetails = new Store.Contracts.BackupOperationDescriptor(
                                 cdpBackupType: CdpBackupType.Stable,
