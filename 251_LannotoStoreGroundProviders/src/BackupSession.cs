@@ -37,14 +37,20 @@ namespace Lannoto.Store.Ground.Providers
 
 				if (_operationServiceSession != null)
 				{
-					// The temp folder is purged only after a successful operation, so files from a
-					// failed run stay on disk.
-					if (_sessionContext.OperationStatus == GroundLayerOperationStatus.Success)
+					try
 					{
-						_localFolderProvider.PurgeTempFolder();
+						// The temp folder is purged only after a successful operation, so files from a
+						// failed run stay on disk.
+						if (_sessionContext.OperationStatus == GroundLayerOperationStatus.Success)
+						{
+							_localFolderProvider.PurgeTempFolder();
+						}
 					}
-
-					_operationServiceSession.Dispose();
+					finally
+					{
+						// Disposed even when the purge throws, before the field is cleared.
+						_operationServiceSession.Dispose();
+					}
 				}
 			}
 			catch (Exception ex)
