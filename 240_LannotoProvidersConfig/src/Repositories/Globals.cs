@@ -346,7 +346,7 @@ namespace Lannoto.Providers.Config.Repositories
 			return new Dictionary<string, object>
 			{
 				{Schema.Global.Key.Name, name},
-				{Schema.Global.Value.Name,date.ToString("yyyy-MM-dd HH-mm-ss")}
+				{Schema.Global.Value.Name,date.ToString("yyyy-MM-dd HH-mm-ss", CultureInfo.InvariantCulture)}
 			};
 		}
 	}
