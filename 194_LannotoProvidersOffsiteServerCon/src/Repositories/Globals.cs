@@ -416,16 +416,14 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
         }
 
         /// <summary>
-        /// The date is written without a culture argument, while GetDate parses with the invariant
-        /// culture; the custom pattern uses digits, so only the calendar of the current culture
-        /// could change the result.
+        /// The date is written with the invariant culture, the same culture GetDate parses with.
         /// </summary>
         private static Dictionary<string, object> MapGlobalDateValues(string name, DateTime date)
         {
             return new Dictionary<string, object>
                        {
                            { Global.Key.Name, name },
-                           { Global.Value.Name, date.ToString("yyyy-MM-dd HH-mm-ss") }
+                           { Global.Value.Name, date.ToString("yyyy-MM-dd HH-mm-ss", CultureInfo.InvariantCulture) }
                        };
         }
     }
