@@ -19,6 +19,8 @@ namespace Lannoto.UI.Service.Interface.Dto
 
         private List<FileListItemBrief> _fileList;
 
+        private readonly object _sync = new object();
+
         public bool SamePath(string path)
         {
             return this._path == path;
@@ -30,9 +32,7 @@ namespace Lannoto.UI.Service.Interface.Dto
         /// </summary>
         public void ReplaceFiles(string path, List<FileListItemBrief> fileList)
         {
-            // The lock is taken on the list that is being swapped out, so a caller that arrives
-            // after the swap locks a different object than one still running.
-            lock (this._fileList)
+            lock (this._sync)
             {
                 if (this.SamePath(path))
                 {
@@ -52,7 +52,7 @@ namespace Lannoto.UI.Service.Interface.Dto
         /// </summary>
         public void SortInnerList(Action<List<FileListItemBrief>> action, bool isAscending)
         {
-            lock (this._fileList)
+            lock (this._sync)
             {
                 action(this._fileList);
 
@@ -70,7 +70,7 @@ namespace Lannoto.UI.Service.Interface.Dto
         /// </summary>
         public FileLevelRestorePagerResult GetPage(int page, int amount)
         {
-            lock (this._fileList)
+            lock (this._sync)
             {
                 var result = new FileLevelRestorePagerResult();
 
