@@ -74,7 +74,7 @@ namespace Lannoto.Store.Contracts
 
         public override string ToString()
         {
-            return $"Id: {PPFId}; BlockAddress: {BlockAddress}; Checksum: {BitConverter.ToString(PlaintextChecksum)}; Good Id: {GoodPPFId}; Good Offset: {GoodBlockAddress}";
+            return $"Id: {PPFId}; BlockAddress: {BlockAddress}; Checksum: {(PlaintextChecksum == null ? "null" : BitConverter.ToString(PlaintextChecksum))}; Good Id: {GoodPPFId}; Good Offset: {GoodBlockAddress}";
         }
 
         public void RenderTo(IDictionary<string, object> props)
