@@ -187,10 +187,12 @@ namespace Lannoto.Contracts.Data.Config
             {
                 ID = ID, Description = Description, BackupLocationPoolId = BackupLocationPoolId, Priority = Priority,
                 Credential = CloneCredential(Credential),
+                AosVersion = AosVersion,
                 ControlPortV6 = ControlPortV6, DataPortV6 = DataPortV6, ControlPortV7 = ControlPortV7, DataPortV7 = DataPortV7,
                 ControlPort = ControlPort,
                 DataPort = DataPort, FileTransferControlPort = FileTransferControlPort,
-                FileTransferDataPort = FileTransferDataPort,
+                FileTransferDataPort = FileTransferDataPort, ReplicationDataPort = ReplicationDataPort,
+                RealmFolderPath = RealmFolderPath,
                 ServerAddress = ServerAddress, ServerType = ServerType, SeedingThreshold = SeedingThreshold,
                 LocationType = LocationType
             };
