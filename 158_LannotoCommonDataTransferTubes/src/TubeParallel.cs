@@ -80,21 +80,23 @@ namespace Lannoto.Common.DataTransfer.Tubes
             this.cachedMetricFetch = this.cachedMetricFetch ?? new Telemetry.Metric(Telemetry.Purposes.Fetch, Name, this.TelemetryFilename, this.ConcurrencyLevel);
             this.cachedMetricProcess = this.cachedMetricProcess ?? new Telemetry.Metric(Telemetry.Purposes.Process, Name, this.TelemetryFilename, this.ConcurrencyLevel);
 
+            // The count is raised for all threads before any Start so that a thread that finishes
+            // quickly cannot reach zero and send the final null while other threads are still
+            // unstarted.
+            var started = 0;
+            Interlocked.Add(ref this.activeThreads, this.threads.Length);
             foreach (var thread in this.threads)
             {
                 try
                 {
-                    // The count is raised before Start so that a thread that finishes quickly
-                    // cannot reach zero and send the final null while other threads are still
-                    // unstarted.
-                    Interlocked.Increment(ref this.activeThreads);
                     thread.Start(TraceContext.Current.Source);
+                    started++;
                 }
                 catch
                 {
-                    // This undoes the count only for the thread that failed to start. Threads
-                    // already started keep running.
-                    Interlocked.Decrement(ref this.activeThreads);
+                    // This undoes the count for the thread that failed to start and those not yet
+                    // started. Threads already started keep running.
+                    Interlocked.Add(ref this.activeThreads, -(this.threads.Length - started));
                     throw;
                 }
             }
