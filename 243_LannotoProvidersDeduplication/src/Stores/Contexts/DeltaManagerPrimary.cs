@@ -66,6 +66,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
 
         private void FindDeltas(object arg)
         {
+            BlockingHeap<BlockInfo> heap = this.heap;
             IMappingDatabase prevMappingFile = null;
             try
             {
@@ -76,7 +77,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
             {
                 Tracer.Warn("Failed to open previous mapping DB", err, this, nameof(this.FindDeltas));
                 // Closing with the error ends the delta search for this file.
-                this.heap.Close(err);
+                heap.Close(err);
                 return;
             }
 
@@ -97,7 +98,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
                     {
                         // Waits for the block that starts exactly at offsetForClosure; on timeout
                         // or a closed heap the comparison stops quietly.
-                        if (!this.heap.Remove(
+                        if (!heap.Remove(
                             out BlockInfo cur,
                             this.sessionBackupContext.TubeControllerOptions.PerBlockTimeout,
                             b => b.OffsetInSource == offsetForClosure))
@@ -143,7 +144,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
             catch (Exception err)
             {
                 Tracer.Warn("Aborting delta calculation", err, this, nameof(this.FindDeltas));
-                this.heap.Close(err);
+                heap.Close(err);
                 return;
             }
             finally
@@ -152,7 +153,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
 
                 // Runs on every exit, including after the error close above, so producers stop
                 // waiting for this worker.
-                this.heap.Close(null);
+                heap.Close(null);
             }
         }
 
