@@ -744,9 +744,8 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 			command.Parameters[1].Value = DateTime.UtcNow.Ticks;
 			command.Parameters[2].Value = key;
 			command.Parameters[3].Value = oldValue;
-			// A null value counts as success even when no row changed, because SQL "value = NULL"
-			// never matches and the update count alone can't be trusted for nulls.
-			return command.ExecuteNonQuery() == 1 || value == null;
+			// Success means exactly one row matched the key and the old value and was updated.
+			return command.ExecuteNonQuery() == 1;
 		}
 
 		public bool KvpCompareExchange(string key, string value, string oldValue)
