@@ -434,7 +434,17 @@ namespace Lannoto.Providers.Deduplication.Stores.Contexts
                     this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "Copying Lifetime DB to: " + lifetimeDbPath);
                     using (FileStream fsOut = new FileStream(lifetimeDbPath, FileMode.CreateNew))
                     {
-                        this.FetchTrackedLifetimeDatabase(fsOut);
+                        try
+                        {
+                            this.FetchTrackedLifetimeDatabase(fsOut);
+                        }
+                        catch
+                        {
+                            fsOut.Close();
+                            FileOp.SafeDelete(lifetimeDbPath, true);
+                            throw;
+                        }
+
                         fsOut.Close();
                     }
                 }
