@@ -243,7 +243,17 @@ namespace Lannoto.Providers.Deduplication.S3
                     // refreshes previousLifetimeChecksum.
                     using (var exitStream = new FileStream(lifetimeDbPath, FileMode.CreateNew))
                     {
-                        FetchTrackedLifetimeDatabase(exitStream);
+                        try
+                        {
+                            FetchTrackedLifetimeDatabase(exitStream);
+                        }
+                        catch
+                        {
+                            exitStream.Close();
+                            FileOp.SafeDelete(lifetimeDbPath, true);
+                            throw;
+                        }
+
                         exitStream.Close();
                     }
                 }
