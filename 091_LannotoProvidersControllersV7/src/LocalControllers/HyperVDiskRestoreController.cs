@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Lannoto.Base.Errors;
 using Lannoto.Base.IO;
 using Lannoto.Base.Streams;
 using Lannoto.Contracts;
@@ -18,6 +19,7 @@ using Lannoto.Contracts.Data.DataTransfer.Dedup.Stores;
 using Lannoto.Contracts.Data.HostManagement;
 using Lannoto.Contracts.Data.Jobs;
 using Lannoto.Contracts.Data.Jobs.OperationParameters;
+using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Data.Reporting;
 using Lannoto.Contracts.Data.TestOperations;
 using Lannoto.Contracts.Exceptions.Alteration;
@@ -424,6 +426,14 @@ namespace Lannoto.Providers.ControllersV7.LocalControllers
             {
                 // This runs once, before any merge, and only when the merge order is not empty.
                 sharedDiskRestoreOperations.PostDiskRestoreMethods(newGuid, restoredFileList, diskPathSubstitutionList, out exception);
+                if (exception != null)
+                {
+                    // A parent-lookup failure comes back as a warning; that disk is skipped and the merges still run.
+                    ErrorMessage msg = ErrorMessageHandler.BuildFromException(DateTime.Now, exception, Job.ID, ErrorMessageOperationType.Restore, ErrorMessageSeverity.Fatal, false);
+                    msg.Severity = ErrorMessageSeverity.Warning;
+                    WarningIcon = true;
+                    AddErrorMessage(msg);
+                }
                 foreach (var diskTree in mergingDiskTreeList)
                 {
                     Log(MethodBase.GetCurrentMethod().Name, $"Merging disk with child id: {diskTree.Id} with it's parent id: {diskTree.ParentId}", null);
