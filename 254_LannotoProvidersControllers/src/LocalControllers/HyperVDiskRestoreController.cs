@@ -6,6 +6,7 @@ using Lannoto.Contracts.Data.BackupData;
 using Lannoto.Contracts.Data.Controllers;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Lannoto.Contracts.Data.Jobs;
+using Lannoto.Contracts.Data.Messages;
 using Lannoto.Contracts.Interfaces;
 using Lannoto.Contracts.Interfaces.PathBuilders;
 using Lannoto.Contracts.Interfaces.VSS;
@@ -374,8 +375,13 @@ namespace Lannoto.Providers.Controllers.LocalControllers
                 return;
             }
 
-            // Post-restore steps run before merging; any exception they return is discarded.
-            sharedDiskRestoreOperations.PostDiskRestoreMethods(newGuid, restoredFileList, diskPathSubstitutionList, out Exception _);
+            // Post-restore steps run before merging; a parent-lookup failure they return is a warning.
+            sharedDiskRestoreOperations.PostDiskRestoreMethods(newGuid, restoredFileList, diskPathSubstitutionList, out Exception postDiskRestoreWarning);
+            if (postDiskRestoreWarning != null)
+            {
+                AddErrorMessage(postDiskRestoreWarning, ErrorMessageOperationType.RestoreError, ErrorMessageSeverity.Warning);
+                WarningIcon = true;
+            }
 
             foreach (var item in sortedList)
             {
