@@ -239,9 +239,9 @@ namespace Lannoto.Providers.ControllersV5.Helpers
 		/// </summary>
 		public void PerformRetention(ConnectionDetail connectionDetails, Host host, VirtualMachineRestoreDetails virtualMachine, DateTime cutoffDate)
 		{
-			// The VM is identified by system id together with the host name; neither timestamp is
+			// The VM is identified by system id together with the vm name; neither timestamp is
 			// used, so both are set to MinValue.
-			var sessionVm = new SessionVm(virtualMachine.VirtualMachineSystemId, virtualMachine.HostName, DateTime.MinValue, DateTime.MinValue);
+			var sessionVm = new SessionVm(virtualMachine.VirtualMachineSystemId, virtualMachine.VirtualMachineName, DateTime.MinValue, DateTime.MinValue);
 
 			var remoteReturn = wanRetentionProxy.PerformRetention(connectionDetails, host.ClusterId, sessionVm, cutoffDate);
 			if (remoteReturn.ReturnResult != RemoteReturnResult.Success)
