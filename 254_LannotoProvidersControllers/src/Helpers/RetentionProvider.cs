@@ -441,7 +441,7 @@ namespace Lannoto.Providers.Controllers.Helpers
         /// <returns></returns>
         private bool PerformFileDeletion(string fileLocation)
         {
-            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Deleting file: " + fileLocation));
+            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Deleting file: {0}", fileLocation));
 
             try
             {
@@ -472,7 +472,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                                                                                     absoluteBaseRepositoryPath,
                                                                                     backupFile.ToString());
 
-            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("DELETING backup file: " + fileLocation));
+            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("DELETING backup file: {0}", fileLocation));
 
             var fileFolder = Paths.GetDirectoryName(fileLocation);
             var fileName = Paths.GetFileName(fileLocation);
@@ -488,7 +488,7 @@ namespace Lannoto.Providers.Controllers.Helpers
             // provider's value for no timestamp.
             if (this.timestampProvider.ExtractTimestamp(fileName) == DateTime.MinValue)
             {
-                logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Safety do not delete - this file does not have a timestamp. file: " + Paths.Combine(fileFolder, fileName)));
+                logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Safety do not delete - this file does not have a timestamp. file: {0}", Paths.Combine(fileFolder, fileName)));
                 return false; //no timestamps
             }
 
@@ -501,7 +501,7 @@ namespace Lannoto.Providers.Controllers.Helpers
             // every timestamped copy in the same folder.
             var searchPathWc = searchPathRx + "-*"; //matches everything with any timestamp
 
-            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Searching for file pattern: " + searchPathWc + " in: " + fileFolder));
+            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Searching for file pattern: {0} in: {1}", searchPathWc, fileFolder));
 
             try
             {
@@ -519,7 +519,7 @@ namespace Lannoto.Providers.Controllers.Helpers
 
             if (careful)
             {
-                logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Trashing file: " + fileLocation));
+                logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Trashing file: {0}", fileLocation));
                 return TrashBackupFile(backupFile, fileLocation, searchPathRx);
             }
 
@@ -543,7 +543,7 @@ namespace Lannoto.Providers.Controllers.Helpers
 
                     if (FileOp.Exists(helperFilePath))
                     {
-                        logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Found helper file to delete: " + helperFilePath));
+                        logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Found helper file to delete: {0}", helperFilePath));
                         // Its result is ignored, so a helper that cannot be deleted does not
                         // change the return value.
                         this.PerformFileDeletion(helperFilePath);
@@ -579,7 +579,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                     // If creation fails, the move below still runs and reports failure through its
                     // own catch.
                     FolderOp.Create(trashFolderLocation);
-                    logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Created trash folder: " + trashFolderLocation));
+                    logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Created trash folder: {0}", trashFolderLocation));
                 }
                 catch (Exception e)
                 {
@@ -588,10 +588,10 @@ namespace Lannoto.Providers.Controllers.Helpers
             }
             else
             {
-                logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Trash folder exists: " + trashFolderLocation));
+                logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Trash folder exists: {0}", trashFolderLocation));
             }
 
-            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Trashing backup file: " + Paths.Combine(trashFolderLocation, fileInTrashFolderFilename)));
+            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Trashing backup file: {0}", Paths.Combine(trashFolderLocation, fileInTrashFolderFilename)));
 
             try
             {
@@ -624,12 +624,12 @@ namespace Lannoto.Providers.Controllers.Helpers
                     {
                         foundHelperFileWithTimestamp = true; //We don't need to wory about looking for the files without the timestamp, because we found one with a timestamp.
 
-                        logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Found helper file to trash: " + helperFilePath));
+                        logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Found helper file to trash: {0}", helperFilePath));
                         var safeFileName = Paths.Combine(trashFolderLocation, helperFileName + ".trash");
                         try
                         {
                             FileOp.SafeMove(helperFilePath, safeFileName, true);
-                            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Trashed file: " + safeFileName));
+                            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Trashed file: {0}", safeFileName));
                         }
                         catch (Exception e)
                         {
@@ -655,7 +655,7 @@ namespace Lannoto.Providers.Controllers.Helpers
                                 try
                                 {
                                     FolderOp.Create(archiveFolderLocation);
-                                    logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Created archive folder: " + archiveFolderLocation));
+                                    logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Created archive folder: {0}", archiveFolderLocation));
                                 }
                                 catch (Exception e)
                                 {
@@ -664,12 +664,12 @@ namespace Lannoto.Providers.Controllers.Helpers
                             }
                             else
                             {
-                                logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Archive folder exists: " + archiveFolderLocation));
+                                logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Archive folder exists: {0}", archiveFolderLocation));
                             }
 
                             foundHelperFileWithTimestamp = true;
 
-                            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Found helper file to archvie: " + helperFilePath));
+                            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Found helper file to archvie: {0}", helperFilePath));
                             // The file's version timestamp is added to the name, so archived
                             // helpers from different versions do not overwrite one another.
                             var archivedFileName = BackupFileTypes.StandardExtension(helperFileName + this.timestampProvider.GetDateTimeExtension(backupFile.VersionTimestamp));
