@@ -442,7 +442,7 @@ namespace Lannoto.Providers.ControllersV5.Helpers
         /// </summary>
         private bool PerformFileDeletion(string fileLocation)
         {
-            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Deleting file: " + fileLocation));
+            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Deleting file: {0}", fileLocation));
             try
             {
                 FileOp.SafeDelete(fileLocation);
@@ -467,7 +467,7 @@ namespace Lannoto.Providers.ControllersV5.Helpers
         {            
             var backupfileLocation = backupHistoryManager.BackupFilesManager.ConstructAbsoluteRepositoryPath(backupFile, absoluteBaseRepositoryPath, backupFile.ToString());
 
-            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("DELETING backup file: " + backupfileLocation));
+            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("DELETING backup file: {0}", backupfileLocation));
 
             var directory = Paths.GetDirectoryName(backupfileLocation);
             var originalfileNameWithoutTimestamp = Paths.GetFileName(backupfileLocation);
@@ -479,7 +479,7 @@ namespace Lannoto.Providers.ControllersV5.Helpers
             // a stripped base name to build its pattern.
             if (timestampProvider.ExtractTimestamp(originalfileNameWithoutTimestamp) == DateTime.MinValue)
             {
-                logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Safety do not delete - this file does not have a timestamp. file: " + Paths.Combine(directory, originalfileNameWithoutTimestamp)));
+                logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Safety do not delete - this file does not have a timestamp. file: {0}", Paths.Combine(directory, originalfileNameWithoutTimestamp)));
                 return false;
             }
 
@@ -489,7 +489,7 @@ namespace Lannoto.Providers.ControllersV5.Helpers
             // Matches every timestamped copy, "name-*", in the same folder. A count of one or less
             // means this is the last copy on disk.
             var searchStr = originalFileNameWithoutTimestamp + "-*";
-            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Searching for file pattern: " + searchStr + " in: " + directory));
+            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Searching for file pattern: {0} in: {1}", searchStr, directory));
 
             try
             {
@@ -505,7 +505,7 @@ namespace Lannoto.Providers.ControllersV5.Helpers
 
             if (isLast && !v7ModeAllowFullDelete)
             {
-                logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Trashing file: " + backupfileLocation));
+                logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Trashing file: {0}", backupfileLocation));
                 return TrashBackupFile(backupFile, backupfileLocation, originalFileNameWithoutTimestamp);
             }
             else
@@ -522,7 +522,7 @@ namespace Lannoto.Providers.ControllersV5.Helpers
                         var pagingFileLocation = Paths.Combine(directory, pagingFile);
                         if (FileOp.Exists(pagingFileLocation))
                         {
-                            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Found helper file to delete: " + pagingFileLocation));
+                            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Found helper file to delete: {0}", pagingFileLocation));
                             
                             PerformFileDeletion(pagingFileLocation);
                         }
@@ -556,7 +556,7 @@ namespace Lannoto.Providers.ControllersV5.Helpers
                 try
                 {
                     FolderOp.Create(trashedFilesDirectory);
-                    logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Created trash folder: " + trashedFilesDirectory));
+                    logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Created trash folder: {0}", trashedFilesDirectory));
                 }
                 catch (Exception ex)
                 {
@@ -565,10 +565,10 @@ namespace Lannoto.Providers.ControllersV5.Helpers
             }
             else
             {
-                logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Trash folder exists: " + trashedFilesDirectory));
+                logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Trash folder exists: {0}", trashedFilesDirectory));
             }
 
-            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Trashing backup file: " + Paths.Combine(trashedFilesDirectory, trashedFileString)));
+            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Trashing backup file: {0}", Paths.Combine(trashedFilesDirectory, trashedFileString)));
 
             try
             {
@@ -601,13 +601,13 @@ namespace Lannoto.Providers.ControllersV5.Helpers
                     if (FileOp.Exists(pagingFileLocation))
                     {
                         found = true;
-                        logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Found helper file to trash: " + pagingFileLocation));
+                        logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Found helper file to trash: {0}", pagingFileLocation));
 
                         var trashedPagingFile = Paths.Combine(trashedFilesDirectory, pagingFile + ".trash"); //Trashed files need to be like this so they are recoverable.  They cannotbe like file.avhdx.w3425415
                         try
                         {
                             FileOp.SafeMove(pagingFileLocation, trashedPagingFile, true);
-                            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Trashed file: " + trashedPagingFile));
+                            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Trashed file: {0}", trashedPagingFile));
                         }
                         catch (Exception ex)
                         {
@@ -636,7 +636,7 @@ namespace Lannoto.Providers.ControllersV5.Helpers
                                 try
                                 {
                                     FolderOp.Create(archivedFilesDirectory);
-                                    logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Created archive folder: " + archivedFilesDirectory));
+                                    logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Created archive folder: {0}", archivedFilesDirectory));
                                 }
                                 catch (Exception ex)
                                 {
@@ -645,12 +645,12 @@ namespace Lannoto.Providers.ControllersV5.Helpers
                             }
                             else
                             {
-                                logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Archive folder exists: " + archivedFilesDirectory));
+                                logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Archive folder exists: {0}", archivedFilesDirectory));
                             }
 
 
                             found = true;
-                            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Found helper file to archvie: " + pagingFileWithoutTLocation));
+                            logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Found helper file to archvie: {0}", pagingFileWithoutTLocation));
                             var archiveNameForFileWithoutT = backupFile.VersionTimestamp;
                             var archivedNameWithoutTimestamp = BackupFileTypes.StandardExtension(pagingFileWithoutT + timestampProvider.GetDateTimeExtension(archiveNameForFileWithoutT));
 
