@@ -592,7 +592,7 @@ namespace Lannoto.Providers.Controllers.V6OffsiteControllers
 
                 // When the operation is not allowed, no session is opened, so
                 // FinaliseRestoreSession has nothing to close.
-                if (!AllowOperation(this.OffsiteRestoreParameters.RestoreToHost, null, null, this.ServerBackupLocation, null, out errorMessage))
+                if (!AllowOperation(this.OffsiteRestoreParameters.RestoreToHost, null, null, this.OffsiteRestoreParameters.RestoreFromLocation as ServerBackupLocation, null, out errorMessage))
                 {
                     returnResult = BuildOperationResult(BaseResult.Failed);
                 }
