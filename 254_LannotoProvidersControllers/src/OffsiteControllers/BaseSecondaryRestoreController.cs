@@ -342,7 +342,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
                 // Setup
                 TemporaryFolderProvider = ProviderFactory.GetIDisposableTempFolderProvider(Logger);
                 InitialiseParameters();
-                if (!AllowOperation(OffsiteRestoreParameters.RestoreToHost, null, null, ServerBackupLocation, null, out errorMessage))
+                if (!AllowOperation(OffsiteRestoreParameters.RestoreToHost, null, null, OffsiteRestoreParameters.RestoreFromLocation as ServerBackupLocation, null, out errorMessage))
                 {
                     returnResult = BuildOperationResult(BaseResult.Exception);
                 }
