@@ -294,7 +294,7 @@ namespace Lannoto.Providers.ControllersV7.OffsiteControllers {
                 TemporaryFolderProvider = ProviderFactory.GetIDisposableTempFolderProvider(Logger);
                 InitialiseParameters();
 
-                if (!AllowOperation(OffsiteRestoreParameters.RestoreToHost, null, null, ServerBackupLocation, null, ref mainErrorMessage))
+                if (!AllowOperation(OffsiteRestoreParameters.RestoreToHost, null, null, OffsiteRestoreParameters.RestoreFromLocation as ServerBackupLocation, null, ref mainErrorMessage))
                     operationResult = BuildOperationResult(BaseResult.SkippedDueToOtherOperationsInProgress);
                 else {
                     PreOffsiteRestoreOperations();
