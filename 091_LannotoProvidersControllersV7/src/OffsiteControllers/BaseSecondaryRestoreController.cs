@@ -371,7 +371,7 @@ namespace Lannoto.Providers.ControllersV7.OffsiteControllers
                 
                 InitialiseParameters();
 
-                if (!AllowOperation(OffsiteRestoreParameters.RestoreToHost, null, null, ServerBackupLocation, null, ref errorMessage))
+                if (!AllowOperation(OffsiteRestoreParameters.RestoreToHost, null, null, OffsiteRestoreParameters.RestoreFromLocation as ServerBackupLocation, null, ref errorMessage))
                 {
                     controllerResult = BuildOperationResult(BaseResult.Failure, false);
                 }
