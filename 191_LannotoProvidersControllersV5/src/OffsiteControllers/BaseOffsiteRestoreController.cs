@@ -655,7 +655,7 @@ namespace Lannoto.Providers.ControllersV5.OffsiteControllers
                 // If the operation is not allowed, the result is Fail and no session is opened.
                 // FinaliseRestoreSession then does nothing, because the session flag is still
                 // false.
-                if (this.AllowOperation(OffsiteRestoreParameters.RestoreToHost, null, null, ServerBackupLocation, null, out errorMessage) == false)
+                if (this.AllowOperation(OffsiteRestoreParameters.RestoreToHost, null, null, OffsiteRestoreParameters.RestoreFromLocation as ServerBackupLocation, null, out errorMessage) == false)
                 {
                     returnResult = BuildOperationResult(BaseResult.Fail);
                 }
