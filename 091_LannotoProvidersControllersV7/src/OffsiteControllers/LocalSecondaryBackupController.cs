@@ -703,7 +703,7 @@ namespace Lannoto.Providers.ControllersV7.OffsiteControllers
             this.backupHistoryManager.GetBackupData(true);
             this.gotBackupData = true;
 
-            if (this.latestBackupHistoryEntry.ECHash != string.Empty)
+            if (!string.IsNullOrEmpty(this.latestBackupHistoryEntry.ECHash))
             {
                 if (!this.latestBackupHistoryEntry.ECHash.Equals(
                         this.encKeyBackupLocation.GenerateKeyCheckValue().ToString(),
