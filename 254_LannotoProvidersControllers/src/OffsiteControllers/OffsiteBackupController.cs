@@ -1909,7 +1909,7 @@ namespace Lannoto.Providers.Controllers.OffsiteControllers
             // An empty hash on the local backup means it was not encrypted, so there is nothing to
             // compare. Any other hash must match the current key, or the local backup has to be
             // taken again first.
-            if (latestBackupHistoryEntry.ECHash != string.Empty)
+            if (!string.IsNullOrEmpty(latestBackupHistoryEntry.ECHash))
             {
                 // compare against the last local backup
                 if (!latestBackupHistoryEntry.ECHash.
