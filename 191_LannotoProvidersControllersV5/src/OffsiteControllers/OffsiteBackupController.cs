@@ -1976,7 +1976,7 @@ namespace Lannoto.Providers.ControllersV5.OffsiteControllers
             // An empty ECHash means the local backup was not encrypted, so there is nothing to
             // compare. A non-empty hash that differs means the local backup used another key, and
             // the local backup must be retaken.
-            if (latestBackupHistoryEntry.ECHash != String.Empty)
+            if (!String.IsNullOrEmpty(latestBackupHistoryEntry.ECHash))
             {
                 if (!latestBackupHistoryEntry.ECHash.Equals(localEcHash, StringComparison.OrdinalIgnoreCase))
                 {
