@@ -225,6 +225,8 @@ namespace Lannoto.Providers.Controllers.Helpers
                 secondaryBackupLocation = pSecondaryBackupLocation;
                 this.storeQueryOperation = storeQueryOperation;
                 VirtualMachineIdentifier = vmEntity;
+                backupHistoryManager = null;
+                triedDownloadBackupdata = false;
                 this.lastSuccessForTimezone = DateTime.MinValue;
                 lastSuccessForTimezone = DateTime.MinValue;
                 errorMessageList = new List<ErrorMessage>();
@@ -281,8 +283,10 @@ namespace Lannoto.Providers.Controllers.Helpers
                         }
 
                         // Runs only after every queued check has finished without an Errored
-                        // message. The out list is replaced by the one IsOsSupported builds.
-                        if (!IsOsSupported(pJob.ID, hypervConfigVersion, out errorMessageList))
+                        // message. Messages IsOsSupported builds are added to the out list.
+                        bool osSupported = IsOsSupported(pJob.ID, hypervConfigVersion, out List<ErrorMessage> osErrorMessageList);
+                        errorMessageList.AddRange(osErrorMessageList);
+                        if (!osSupported)
                         {
                             Log(MethodInfo.GetCurrentMethod(), "Finished checks with issues");
                             return;
@@ -1033,7 +1037,7 @@ namespace Lannoto.Providers.Controllers.Helpers
         }
 
         /// <summary>
-        /// Loads the backup data at most once per instance. Only a missing store file is treated as
+        /// Loads the backup data at most once per AllowOperation call. Only a missing store file is treated as
         /// normal; it leaves the manager null and sets the flag so later checks do not retry. Any
         /// other exception goes to the calling check.
         /// </summary>
