@@ -159,7 +159,7 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
 
         /// <summary>
         /// Each flag and content value is a separate resource lookup of the code plus a suffix.
-        /// System errors show the raw code as their text and skip the parameter formatting.
+        /// System errors show the raw code, HTML-encoded, as their text and skip the parameter formatting.
         /// </summary>
         private static ErrorNotificationItemBrief Map(ErrorMessageItem errorMessageItem, ILogProvider logProvider)
         {
@@ -169,7 +169,7 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
                 TechnicalSupport = ReadErrorNotificationItemTag(errorMessageItem.ErrorCode, "_TS"),
                 HasKnowledgebaseUrl = ReadErrorNotificationItemTag(errorMessageItem.ErrorCode, "_URL"),
                 HasSolution = ReadErrorNotificationItemTag(errorMessageItem.ErrorCode, "_SOL"),
-                ErrorText = errorMessageItem.SystemError ? errorMessageItem.ErrorCode : GetErrorNotificationTextByCode(errorMessageItem.ErrorCode, errorMessageItem.ErrorParameters, logProvider),
+                ErrorText = errorMessageItem.SystemError ? WebUtility.HtmlEncode(errorMessageItem.ErrorCode) : GetErrorNotificationTextByCode(errorMessageItem.ErrorCode, errorMessageItem.ErrorParameters, logProvider),
                 SystemError = errorMessageItem.SystemError
             };
 
