@@ -80,7 +80,7 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
         /// </summary>
         public static MspTestConnectionBrief MapTestConnection(MspStatus mspStatus)
         {
-            if (mspStatus.MspDetails == null)
+            if (mspStatus.MspDetails == null || mspStatus.MspDetails.RequestedEntityDetails == null)
                 return new MspTestConnectionBrief
                 {
                     ConnectionStatus = (int)mspStatus.ConnectionStatus,
@@ -94,7 +94,7 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
             string mspName = string.Empty;
             List<KeyValuePair<string, string>> childrenIdsAndNames = new List<KeyValuePair<string, string>>();
             bool noChildren = false;
-            // RequestedEntityDetails must be set here, because it is read without a null check.
+            // RequestedEntityDetails is set here; a null one returned only the connection state above.
             if (mspStatus.MspDetails.RequestedEntityDetails.EntityTypeCode == "USR")
             { //especified user
                 isCustomer = true;
