@@ -106,7 +106,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
         /// </summary>
         public static Contracts.Dto.MspTestConnectionBrief MapTestConnection(Contracts.Data.MspClient.MspStatus mspStatus)
         {
-            if (mspStatus.MspDetails == null)
+            if (mspStatus.MspDetails == null || mspStatus.MspDetails.RequestedEntityDetails == null)
             {
                 return new MspTestConnectionBrief
                 {
@@ -123,7 +123,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
             var childrenList = new List<KeyValuePair<string, string>>();
             var noChildren = false;
 
-            // Assumes RequestedEntityDetails is present whenever MspDetails is.
+            // RequestedEntityDetails is present here; a null one returned only the connection state above.
             if (mspStatus.MspDetails.RequestedEntityDetails.EntityTypeCode == "USR")
             {
                 isCustomer = true;
