@@ -171,14 +171,14 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 
         /// <summary>
         /// Lists files in directoryPath with paging. The agent is queried only when the pager holds
-        /// a different path; repeat calls for the same path are served from the cached list.
+        /// a different path or the raw list (page -1, amount 0) is asked for; repeat paged calls for the same path are served from the cached list.
         /// virtualDiskId is not part of that check.
         /// </summary>
         public SimpleResponse GetFileList(string virtualDiskId, string directoryPath, int page, int amount)
         {
             try
             {
-                if (!Session.Instance.FileLevelRestorePager.SamePath(directoryPath))
+                if (!Session.Instance.FileLevelRestorePager.SamePath(directoryPath) || (page == -1 && amount == 0))
                 {
                     bool listDirectoriesAsync = false;
                     ServiceBasicResult listDirectoriesAsyncResult = null;
