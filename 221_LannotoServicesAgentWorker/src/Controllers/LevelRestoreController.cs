@@ -735,8 +735,8 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             string path = directoryPath;
 
             // The full listing is fetched from the back end only when the path differs from the
-            // one the pager holds. Otherwise the cached, possibly re-sorted, list is paged.
-            if (!sessionProvider.FileLevelRestorePager.SamePath(directoryPath))
+            // one the pager holds, or when the raw list is asked for. Otherwise the cached, possibly re-sorted, list is paged.
+            if (!sessionProvider.FileLevelRestorePager.SamePath(directoryPath) || (page == -1 && amount == 0))
             {
                 bool returnFetchAsyncSuccess = false;
                 List<FileListItemBrief> allFileItems = new List<FileListItemBrief>();
