@@ -35,7 +35,7 @@ namespace Lannoto.UI.Service
             try
             {
                 CmcInstanceBrief cmcInstanceBrief;
-                lock (Session.Instance.CmcInstances)
+                lock (cmcSessionLock)
                 {
                     cmcInstanceBrief =
                         Session.Instance.CmcInstances
@@ -96,7 +96,7 @@ namespace Lannoto.UI.Service
                 // The lock is released before the remote connection test so other requests are not
                 // held up by the network. The entry is found again by reference when it is
                 // replaced below.
-                lock (Session.Instance.CmcInstances)
+                lock (cmcSessionLock)
                 {
                     cmcInstanceBrief =
                         Session.Instance.CmcInstances
@@ -192,7 +192,7 @@ namespace Lannoto.UI.Service
 		        
 		        // The remove, add and save all happen under one lock, so other requests never see
 		        // the list with the old entry gone and the new one missing.
-		        lock (Session.Instance.CmcInstances)
+		        lock (cmcSessionLock)
 		        {
 		            // Remove existing instance
                     Session.Instance.CmcInstances.Remove(cmcInstanceBrief);
@@ -246,7 +246,7 @@ namespace Lannoto.UI.Service
 		    try
 		    {
 		        CmcInstanceBrief cmcInstanceBrief;
-		        lock (Session.Instance.CmcInstances)
+		        lock (cmcSessionLock)
 		        {
 		            // This lookup matches on Label alone, unlike the other operations, which use
 		            // CmcEqualityComparer. If two saved instances share a label, SingleOrDefault
@@ -384,7 +384,7 @@ namespace Lannoto.UI.Service
                 CmcInstanceBrief cmcInstanceBrief;
                 // The lock covers only the lookup. The remote call runs outside it, so a slow host
                 // does not block other requests to the session list.
-                lock (Session.Instance.CmcInstances)
+                lock (cmcSessionLock)
                 {
                     cmcInstanceBrief =
                         Session.Instance.CmcInstances
