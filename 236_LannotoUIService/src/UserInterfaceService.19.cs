@@ -347,7 +347,7 @@ namespace Lannoto.UI.Service
                 CmcInstanceBrief newInstanceBrief;
                 // Only the duplicate check is locked. Another add of the same address can still
                 // pass this check before either one reaches the add below.
-                lock (Session.Instance.CmcInstances)
+                lock (cmcSessionLock)
                 {
                     // Duplicates are matched on server address alone, with an exact,
                     // case-sensitive string comparison. SingleOrDefault throws if the list already
@@ -411,7 +411,7 @@ namespace Lannoto.UI.Service
 
                 // The add, the save and any rollback all happen under one lock, so the in-memory
                 // list and the protected file are updated together.
-                lock (Session.Instance.CmcInstances)
+                lock (cmcSessionLock)
                 {
                     Session.Instance.CmcInstances.Add(ahbInstanceBrief);
                     bool removeFromSessionList = false;
