@@ -16,6 +16,8 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 {
     public partial class UserInterfaceService
     {
+        private static readonly object cmcSessionLock = new object();
+
         #region Public Functions
         /// <summary>
         /// Returns the next page of at most five console instances, remembering in the session
@@ -31,7 +33,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                 var returnInstances = new List<CmcInstanceSummaryBrief>();
                 List<CmcInstanceBrief> sessionInstances;
 
-                lock (Lannoto.Services.UserInterface.Worker.Helpers.Session.Instance.CmcInstances)
+                lock (cmcSessionLock)
                 {
                     // An empty or missing session list is taken to mean the service or session was
                     // recycled, so the list is rebuilt from the encrypted file.
@@ -80,34 +82,37 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                     return ResponseMapper.MapSuccess(JsonConvert.SerializeObject(returnInstances));
                 }
 
-                var input = new List<ICmcInstance>(sessionInstances);
-                // Instances already returned and instances marked Exclude both count as done for
-                // the wrap-around test below. Excluded instances are still not filtered out of the
-                // page loop itself.
-                var returningButUnPolled = Lannoto.Services.UserInterface.Worker.Helpers.Session.Instance.PolledCmcInstances.Concat(
-                    new List<ICmcInstance>(
-                        sessionInstances.Where(x => x.Exclude)));
-
-                // When no instance is left outside that set, a full cycle is finished. Clearing
-                // the polled list makes this call start again from the top instead of returning an
-                // empty page.
-                if (!input.Except(returningButUnPolled, new CmcEqualityComparer()).Any())
+                lock (cmcSessionLock)
                 {
-                    Lannoto.Services.UserInterface.Worker.Helpers.Session.Instance.PolledCmcInstances.Clear();
-                }
+                    var input = new List<ICmcInstance>(sessionInstances);
+                    // Instances already returned and instances marked Exclude both count as done for
+                    // the wrap-around test below. Excluded instances are still not filtered out of the
+                    // page loop itself.
+                    var returningButUnPolled = Lannoto.Services.UserInterface.Worker.Helpers.Session.Instance.PolledCmcInstances.Concat(
+                        new List<ICmcInstance>(
+                            sessionInstances.Where(x => x.Exclude)));
 
-                // Walks the live sorted list and skips anything the comparer matches in the polled
-                // list. Each returned instance is recorded as polled, so the next call continues
-                // after it.
-                foreach (var cmcInstance in Lannoto.Services.UserInterface.Worker.Helpers.Session.Instance.CmcInstances.Where(instance => !Lannoto.Services.UserInterface.Worker.Helpers.Session.Instance.PolledCmcInstances.Any(x => new CmcEqualityComparer().Equals(x, instance))))
-                {
-                    returnInstances.Add(CentralMonitoringConsoleMapper.MapBrief(cmcInstance));
-                    count++;
-                    Lannoto.Services.UserInterface.Worker.Helpers.Session.Instance.PolledCmcInstances.Add(cmcInstance);
-                    // The page size is fixed at five.
-                    if (count >= 5)
+                    // When no instance is left outside that set, a full cycle is finished. Clearing
+                    // the polled list makes this call start again from the top instead of returning an
+                    // empty page.
+                    if (!input.Except(returningButUnPolled, new CmcEqualityComparer()).Any())
                     {
-                        break;
+                        Lannoto.Services.UserInterface.Worker.Helpers.Session.Instance.PolledCmcInstances.Clear();
+                    }
+
+                    // Walks the live sorted list and skips anything the comparer matches in the polled
+                    // list. Each returned instance is recorded as polled, so the next call continues
+                    // after it.
+                    foreach (var cmcInstance in Lannoto.Services.UserInterface.Worker.Helpers.Session.Instance.CmcInstances.Where(instance => !Lannoto.Services.UserInterface.Worker.Helpers.Session.Instance.PolledCmcInstances.Any(x => new CmcEqualityComparer().Equals(x, instance))))
+                    {
+                        returnInstances.Add(CentralMonitoringConsoleMapper.MapBrief(cmcInstance));
+                        count++;
+                        Lannoto.Services.UserInterface.Worker.Helpers.Session.Instance.PolledCmcInstances.Add(cmcInstance);
+                        // The page size is fixed at five.
+                        if (count >= 5)
+                        {
+                            break;
+                        }
                     }
                 }
 
@@ -130,7 +135,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
         {
             try
             {
-                lock (Lannoto.Services.UserInterface.Worker.Helpers.Session.Instance.CmcInstances)
+                lock (cmcSessionLock)
                 {
                     Lannoto.Services.UserInterface.Worker.Helpers.Session.Instance.CmcInstances = new List<CmcInstanceBrief>();
                     Lannoto.Services.UserInterface.Worker.Helpers.Session.Instance.PolledCmcInstances = new List<ICmcInstance>();
