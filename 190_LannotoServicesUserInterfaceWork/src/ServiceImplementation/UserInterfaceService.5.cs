@@ -42,9 +42,9 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                 // Check for pre-existing record
                 CmcInstanceBrief oldCmcInstanceBrief;
 
-                // Every method here locks on the list object itself, so all reads and edits of
+                // Every method here takes the one CMC session lock, so all reads and edits of
                 // CmcInstances are serialized with one another.
-                lock (Helpers.Session.Instance.CmcInstances)
+                lock (cmcSessionLock)
                 {
                     // SingleOrDefault throws if more than one stored entry matches. The outer
                     // catch then returns 331.
@@ -69,7 +69,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                 var cmcInstanceSummaryBrief = CentralMonitoringConsoleMapper.MapBrief(cmcInstance);
 
                 // Lock here before we create a dupe too
-                lock (Helpers.Session.Instance.CmcInstances)
+                lock (cmcSessionLock)
                 {
                     if (Helpers.Session.Instance.CmcInstances.Any(x => new Helpers.CmcEqualityComparer().Equals(x, minifiedCmcInstanceBrief)))
                     {
@@ -120,7 +120,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
             try
             {
                 CmcInstanceBrief existingInstance;
-                lock (Helpers.Session.Instance.CmcInstances)
+                lock (cmcSessionLock)
                 {
                     existingInstance = Helpers.Session.Instance.CmcInstances.SingleOrDefault(x => new Helpers.CmcEqualityComparer().Equals(x, minifiedCmcInstanceBrief));
                     if (existingInstance == null)
@@ -174,7 +174,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                 CmcInstanceBrief existingCmcInstanceBrief;
                 CmcInstanceBrief existingNewCmcInstanceBrief;
 
-                lock (Helpers.Session.Instance.CmcInstances)
+                lock (cmcSessionLock)
                 {
                     // The old details must identify a stored entry. Otherwise 332 is returned and
                     // nothing changes.
@@ -228,7 +228,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                 var cmcInstanceSummaryBrief = CentralMonitoringConsoleMapper.MapBrief(cmcInstance);
 
                 // Lock here before we create a dupe too
-                lock (Helpers.Session.Instance.CmcInstances)
+                lock (cmcSessionLock)
                 {
                     // The old entry is swapped for the rebuilt one under the same lock, so no
                     // other call sees the list with both entries or with neither.
@@ -274,7 +274,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
             try
             {
                 CmcInstanceBrief existingCmcInstanceBrief;
-                lock (Helpers.Session.Instance.CmcInstances)
+                lock (cmcSessionLock)
                 {
                     // An entry that is not stored cannot be refreshed, and 332 is returned without
                     // connecting.
@@ -400,7 +400,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
             try
             {
                 CmcInstanceBrief existingCmcInstanceBrief;
-                lock (Helpers.Session.Instance.CmcInstances)
+                lock (cmcSessionLock)
                 {
                     // The host reset is only sent for an entry that is already stored. Otherwise
                     // 332 is returned.
