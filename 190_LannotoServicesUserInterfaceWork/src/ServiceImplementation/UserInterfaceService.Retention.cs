@@ -51,9 +51,8 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                     // equals "DeleteAll", ignoring case. Any other text skips the brief.
                     bool parsedDate = DateTime.TryParse(vmFreeSpaceBrief.DeleteFrom, out var deleteFromDate);
 
-                    // A null DeleteFrom throws here, because TryParse fails and Equals is then
-                    // called on null.
-                    bool deleteAll = !parsedDate && vmFreeSpaceBrief.DeleteFrom.Equals("DeleteAll", StringComparison.OrdinalIgnoreCase);
+                    // A null DeleteFrom is neither a date nor "DeleteAll", so the brief is skipped.
+                    bool deleteAll = !parsedDate && string.Equals(vmFreeSpaceBrief.DeleteFrom, "DeleteAll", StringComparison.OrdinalIgnoreCase);
 
                     // A parsed date equal to DateTime.MinValue is treated the same as an
                     // unparseable one.
