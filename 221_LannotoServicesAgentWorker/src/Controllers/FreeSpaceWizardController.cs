@@ -59,7 +59,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     // DeleteFrom must be a parseable date or the literal "DeleteAll", compared
                     // without regard to case. Any other value gives neither a date nor delete-all,
                     // and the item is skipped without any error.
-                    var isDeleteAll = !DateTime.TryParse(item.DeleteFrom, out deleteOlderThan) && item.DeleteFrom.Equals("DeleteAll", StringComparison.OrdinalIgnoreCase);
+                    var isDeleteAll = !DateTime.TryParse(item.DeleteFrom, out deleteOlderThan) && string.Equals(item.DeleteFrom, "DeleteAll", StringComparison.OrdinalIgnoreCase);
 
                     if (deleteOlderThan != default(DateTime) || isDeleteAll)
                     {
