@@ -30,11 +30,11 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                 // the connection callback has run.
                 existsResult = serviceProxy.ConfigHostExists(Session.Instance.SessionToken, hostNames.ToList(), out existingHosts);
             });
-            if (existsResult.ReturnResult == ServiceReturnResult.OK && existingHosts.Count == 0)
+            if (existsResult.ReturnResult == ServiceReturnResult.OK && existingHosts?.Count == 0)
             {
                 return ResponseMapper.MapSuccess(JsonConvert.SerializeObject(true));
             }
-            return ResponseMapper.MapFail("ALTERR_USERINTERFACESERVICE_043", existsResult.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, JsonConvert.SerializeObject(existingHosts.Keys.ToList()), this.logProvider, MethodBase.GetCurrentMethod().Name, existsResult);
+            return ResponseMapper.MapFail("ALTERR_USERINTERFACESERVICE_043", existsResult.ReturnResult, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, JsonConvert.SerializeObject(existingHosts?.Keys.ToList() ?? new List<int>()), this.logProvider, MethodBase.GetCurrentMethod().Name, existsResult);
         }
 
         /// <summary>
