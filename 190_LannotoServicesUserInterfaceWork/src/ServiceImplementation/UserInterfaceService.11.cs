@@ -79,10 +79,10 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 				// Begin transfer here
 				ReportSegmentTransport segmentTransport = null;
 
-				// The partial file is opened in append mode, so bytes left by an earlier
-				// interrupted transfer with the same report name stay at its start and new
-				// segments are added after them.
-				using (var stream = new FileStream(partPath, FileMode.Append))
+				// The partial file is opened in create mode, so bytes left by an earlier
+				// interrupted transfer with the same report name are dropped and the new
+				// segments start an empty file.
+				using (var stream = new FileStream(partPath, FileMode.Create))
 				{
 					ServiceReturn agentServiceReturn = null;
                     proxy.OpenConnection(Session.Instance.AgentServiceConnectionDetails, agentService =>
