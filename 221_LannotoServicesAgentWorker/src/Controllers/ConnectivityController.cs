@@ -1600,9 +1600,9 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 Tracer.Info("Downloading Merged Report From Agent.", this);
                 SegmentTransport segment = null;
-                // FileMode.Append adds to any partial file left from an earlier attempt with the
+                // FileMode.Create empties any partial file left from an earlier attempt with the
                 // same name.
-                using (var writer = new FileStream(segmentLocation, FileMode.Append))
+                using (var writer = new FileStream(segmentLocation, FileMode.Create))
                 {
                     var getNextSegmentReturn = agentService.GetNextErrorReportBytes(string.Empty, out segment);
                     // Segments are written while the agent keeps returning Transferring. The loop
