@@ -67,9 +67,8 @@ namespace Lannoto.UI.Service.Mappers
                     // lookups, so they never have a link, solution or support flag.
                     if (errorItem.SystemError)
                     {
-                        // string.Format with no arguments still parses braces, so a code
-                        // containing { or } throws a FormatException here.
-                        errorText = string.Format(errorItem.ErrorCode);
+                        // The code is used as-is, so braces in it are kept literally.
+                        errorText = errorItem.ErrorCode;
                     }
                     else
                     {
@@ -82,7 +81,7 @@ namespace Lannoto.UI.Service.Mappers
                     // Falls back to the raw code when no text was produced.
                     if (errorText == "")
                     {
-                        errorText = string.Format(errorItem.ErrorCode);
+                        errorText = errorItem.ErrorCode;
                     }
 
                     brief.ErrorMessageItems.Add(new ErrorMessageItemBrief
