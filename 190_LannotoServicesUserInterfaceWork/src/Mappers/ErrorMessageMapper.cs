@@ -76,7 +76,7 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
                     // In this loop, system-error items are never added to ErrorMessageItems.
                     if (errorMessageItem.SystemError)
                     {
-                        fallbackMessage = string.Format(errorMessageItem.ErrorCode);
+                        fallbackMessage = errorMessageItem.ErrorCode;
                     }
                     else if (errorMessageItemBrief != null)
                     {
@@ -84,7 +84,7 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
                     }
                     else if (string.IsNullOrEmpty(fallbackMessage))
                     {
-                        fallbackMessage = string.Format(errorMessageItem.ErrorCode);
+                        fallbackMessage = errorMessageItem.ErrorCode;
                         errorMessageBrief.ErrorMessageItems.Add(new ErrorMessageItemBrief
                         {
                             Show = true,
