@@ -248,6 +248,24 @@ namespace Config.Tests
         }
     }
 
+    /// <summary>The history provider's job archive (121): a finished job is written over its own row.</summary>
+    public class JobArchiveTests
+    {
+        [Fact]
+        public void AnUpdatedJobKeepsTheArchiveIdItWasInsertedWith()
+        {
+            var details = new ConnectionStringDetails { DataSource = Path.Combine(Temp.NewFolder(), "JobHistory.dat") };
+            var history = new Lannoto.Providers.History.Jobs.ArchivedJobProvider(new SqliteProvider(DefaultSources.Main), details);
+            var job = new Job { ID = Guid.NewGuid().ToString(), JobType = new JobType { OperationType = JobOperationType.Restore } };
+
+            var archiveId = history.Insert(job);
+            job.OperationResult = new Lannoto.Vmb.SharedContracts.Data.Controllers.BaseOperationResult { JobResult = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseResult.Success };
+
+            Assert.Equal(archiveId, history.Update(job));
+            Assert.Equal(archiveId, history.GetByJobId(job.ID).ID);
+        }
+    }
+
     /// <summary>The activity cache (271) and the processor (151) that keeps the managing agent's copy of it.</summary>
     public class ActivityTests
     {

@@ -66,7 +66,7 @@ namespace Lannoto.Contracts.Mappers.Errors
                     // through the fallback below when nothing else made it into the list.
                     if (errorMessageItem.SystemError)
                     {
-                        itemErrorMessage = string.Format(errorMessageItem.ErrorCode);
+                        itemErrorMessage = errorMessageItem.ErrorCode;
                     }
                     else if (errorMessageItemBrief != null)
                     {
@@ -74,7 +74,7 @@ namespace Lannoto.Contracts.Mappers.Errors
                     }
                     else if (string.IsNullOrEmpty(itemErrorMessage))
                     {
-                        itemErrorMessage = string.Format(errorMessageItem.ErrorCode);
+                        itemErrorMessage = errorMessageItem.ErrorCode;
                         errorMessageBrief.ErrorMessageItems.Add(new ErrorMessageItemBrief
                         {
                             Show = true,
