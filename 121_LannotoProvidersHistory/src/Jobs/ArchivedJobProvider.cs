@@ -753,8 +753,8 @@ namespace Lannoto.Providers.History.Jobs
         }
 
         /// <summary>
-        /// Writes the final state of a job over the row that has the same JobId. A new archive id
-        /// is generated for the row on every call, and that id is the one returned.
+        /// Writes the final state of a job over the row that has the same JobId. The row keeps its
+        /// archive id, and that id is the one returned.
         /// </summary>
         public string Update(Job job)
         {
@@ -947,7 +947,18 @@ namespace Lannoto.Providers.History.Jobs
 
             using (var dbContext = database.GetContext(connectionStringDetails))
             {
+                // An existing row keeps its archive id, which keys its file rows below.
                 var query = database.GetQueryBuilder();
+                query.QueryType = QueryType.Select;
+                query.SelectFromTable(Schema.ArchivedJob.TableName);
+                query.AddWhere(Schema.ArchivedJob.JobId, Comparison.Equals, archivedJob.JobId);
+                var existingRows = dbContext.ExecuteQuery(query.BuildQuery("Update")).Rows;
+                if (existingRows.Count > 0)
+                {
+                    archivedJob.ID = database.ParseDataRowMember<string>(existingRows[0], Schema.ArchivedJob.ArchivedJobId.Name, false);
+                }
+
+                query = database.GetQueryBuilder();
                 query.QueryType = QueryType.Update;
                 query.SelectFromTable(Schema.ArchivedJob.TableName);
                 query.Updates = Map.ArchivedJobValues(archivedJob, backupLocation, host, destinationBackupLocation, destinationHost, restoredAsVirtualMachine, userId, username, realmId);
@@ -1098,7 +1109,12 @@ namespace Lannoto.Providers.History.Jobs
                 query.QueryType = QueryType.Select;
                 query.SelectFromTable(Schema.ArchivedJob.TableName);
                 query.AddWhere(Schema.ArchivedJob.JobId, Comparison.Equals, archivedJob.JobId);
-                bool isInsert = dbContext.ExecuteQuery(query.BuildQuery("UpsertJobAsSkipped")).Rows.Count == 0;
+                var existingRows = dbContext.ExecuteQuery(query.BuildQuery("UpsertJobAsSkipped")).Rows;
+                bool isInsert = existingRows.Count == 0;
+                if (!isInsert)
+                {
+                    archivedJob.ID = database.ParseDataRowMember<string>(existingRows[0], Schema.ArchivedJob.ArchivedJobId.Name, false);
+                }
 
                 query = database.GetQueryBuilder();
 
