@@ -43,8 +43,8 @@ namespace Lannoto.Services.Rest
         }
 
         /// <summary>
-        /// Every failure, including certificate setup and host opening, is swallowed, so a failed
-        /// start leaves serviceHost null without reporting an error.
+        /// Failures in certificate setup and host opening are rethrown, so a failed start is
+        /// reported instead of leaving serviceHost null silently.
         /// </summary>
         public void Start(string[] args)
         {
@@ -93,6 +93,7 @@ namespace Lannoto.Services.Rest
             }
             catch (System.Exception)
             {
+                throw;
             }
         }
 
