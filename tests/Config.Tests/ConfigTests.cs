@@ -398,4 +398,30 @@ namespace Config.Tests
             Assert.Null(new Override<int?>(new BlankLogProvider(), Path.Combine(folder, "none.txt")).GetValue());
         }
     }
+
+    /// <summary>The configuration repositories (240) over a real database file.</summary>
+    public class ConfigRepositoryTests
+    {
+        [Fact]
+        public void DeletingGuestCredentialsOfAMachineThatHasNoneDeletesNothing()
+        {
+            var database = new SqliteProvider(DefaultSources.Main);
+            var config = new ConnectionStringDetails { DataSource = Path.Combine(Temp.NewFolder(), "ConfigData.dat") };
+            using (var context = database.GetContext(config, false))
+            {
+                context.CreateTableIfNotExists(ConfigSchema.VmwareGuestCredential.TableName, new List<FieldProperty>
+                {
+                    ConfigSchema.VmwareGuestCredential.VirtualMachineDbId,
+                    ConfigSchema.VmwareGuestCredential.Username,
+                    ConfigSchema.VmwareGuestCredential.PasswordFk
+                });
+                context.Commit();
+            }
+
+            using (var uow = new Lannoto.Providers.Config.ConfigUow(database, config, false))
+            {
+                Assert.Null(Record.Exception(() => uow.VmwareGuestCredentials.Delete("vm-1")));
+            }
+        }
+    }
 }

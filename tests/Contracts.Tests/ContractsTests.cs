@@ -94,6 +94,28 @@ namespace Contracts.Tests
             Assert.True(errors.ContainsKey(job));
             Assert.Equal(0, job.CompareTo(new Job { ID = "b" }));
         }
+
+        [Fact]
+        public void ClonedV6ServerLocationKeepsItsVersionPortsAndRealmFolder()
+        {
+            var location = new ServerBackupLocation { AosVersion = AosVersion.Version6, ControlPortV6 = 40001, DataPortV6 = 40002, ReplicationDataPort = 40003, RealmFolderPath = "realm" };
+
+            var copy = (ServerBackupLocation)location.Clone();
+
+            Assert.Equal(AosVersion.Version6, copy.AosVersion);
+            Assert.Equal(40001, copy.ControlPort);
+            Assert.Equal(40002, copy.DataPort);
+            Assert.Equal(40003, copy.ReplicationDataPort.Value);
+            Assert.Equal("realm", copy.RealmFolderPath);
+        }
+
+        [Fact]
+        public void BlockWithoutChecksumDescribesItself()
+        {
+            var block = new Lannoto.Contracts.Data.DataTransfer.Dedup.Stores.BlockBlack { RawDataFileId = 3, RawDataFileOffset = 4096 };
+
+            Assert.Contains("Checksum: null", block.ToString());
+        }
     }
 }
 

@@ -129,6 +129,19 @@ namespace OffsiteServer.Tests
         }
 
         [Fact]
+        public void AServerErrorOnARestoreIsKeptWhenALaterProgressEventCarriesNone()
+        {
+            // 243's secondary restore hears the server's progress: an error, then a plain progress.
+            var restore = new SecondaryRestore(null);
+            var onProgress = typeof(SecondaryRestore).GetMethod("RestoreOnProgress", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            var error = new InvalidOperationException("server failed");
+            onProgress.Invoke(restore, new object[] { null, new Lannoto.Store.Buses.SecondaryProgressEventArgs(Lannoto.Store.Buses.SecondaryProgressEventArgs.OperationType.Error, error) });
+            onProgress.Invoke(restore, new object[] { null, new Lannoto.Store.Buses.SecondaryProgressEventArgs(Lannoto.Store.Buses.SecondaryProgressEventArgs.OperationType.Restore, 5, 10) });
+
+            Assert.Same(error, typeof(SecondaryRestore).GetField("serverException", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(restore));
+        }
+
+        [Fact]
         public void AnEndSessionTimeoutSetForReplicationIsKeptWhenTheOptionsAreSavedAndRead()
         {
             var serializer = new DataContractSerializer(typeof(ReplicationControllerOptions));
