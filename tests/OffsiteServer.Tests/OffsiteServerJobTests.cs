@@ -419,9 +419,9 @@ namespace OffsiteServer.Tests
         private ServiceHost RestHost(int port) =>
             RestServiceFactory.BuildService(new OffsiteServerRestService(fixture.Factory, 36000), fixture.Factory, "OffsiteServerRestService", IPAddress.Loopback, port);
 
-        // Mono's net.tcp listener at times stops taking connections (its accept callback no longer
-        // comes), which leaves a client waiting for the answer to its preamble without end: the host
-        // is then aborted, which resets the waiting connection, and the calls are made on a new host.
+        // Mono's net.tcp listener at times stops taking connections, or takes one and never serves it,
+        // which leaves a client waiting for the answer to its preamble without end: the host is then
+        // aborted, the waiting call with it (OnOwnThread), and the calls are made on a new host.
         private static void OnNewHost(Func<int, ServiceHost> open, Action<int> calls)
         {
             for (var attempt = 1; ; attempt++)
@@ -447,6 +447,8 @@ namespace OffsiteServer.Tests
 
         // Mono's WCF leaves transaction scopes on the threads that open hosts and call services,
         // which later SQLite connections on those threads would meet: they run on a thread of their own.
+        // Without whileWaiting, a thread still running after 60 s is aborted (a call that waits on a
+        // connection the host never serves does not end of itself).
         private static void OnOwnThread(Action action, Action whileWaiting = null)
         {
             Exception error = null;
@@ -457,7 +459,14 @@ namespace OffsiteServer.Tests
             thread.Start();
             while (!thread.Join(TimeSpan.FromSeconds(60)))
             {
-                whileWaiting?.Invoke();
+                if (whileWaiting == null)
+                {
+                    thread.Abort();
+                }
+                else
+                {
+                    whileWaiting();
+                }
             }
             if (error != null)
             {
