@@ -395,7 +395,10 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
                             account.ReplicationBackupLocation.Id = existingReplicationLocation.ID;
                         }
 
-                        this.UpdateAccount(uow, account, updatePassword: true);
+                        if (!this.UpdateAccount(uow, account, updatePassword: true))
+                        {
+                            throw new Exception("Failed to reactivate the username: " + account.Username + " with id: " + accountId + ".");
+                        }
                     }
                     else
                     {
