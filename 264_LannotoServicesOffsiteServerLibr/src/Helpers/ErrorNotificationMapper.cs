@@ -352,6 +352,10 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
             // Utilities.GetResource is compared with its key elsewhere to detect a missing entry,
             // so a missing code here probably shows the code itself as the text.
             var result = Utilities.GetResource(typeof(Exceptions), errorCode);
+            if (result == errorCode)
+            {
+                result = WebUtility.HtmlEncode(result);
+            }
             var errorText = result;
 
             // Without parameters the resource text is used as is, so literal braces in it are left
