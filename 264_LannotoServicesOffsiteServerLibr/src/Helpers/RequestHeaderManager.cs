@@ -7,7 +7,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
     public static class RequestHeaderManager
     {
         /// <summary>
-        /// Copies the Authorization header into the connection details, removing a lowercase bearer
+        /// Copies the Authorization header into the connection details, removing a bearer
         /// prefix. A null connectionDetails is not checked and fails on assignment.
         /// </summary>
         public static void SetSessionToken(WebOperationContext webOperationContext,
@@ -24,9 +24,9 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
 
             connectionDetails.SessionToken = headers["Authorization"];
             
-            // The match is case-sensitive, so a "Bearer " prefix is kept as it stands.
-            if(connectionDetails.SessionToken.StartsWith("bearer "))
-                connectionDetails.SessionToken = connectionDetails.SessionToken.Replace("bearer", string.Empty).Trim();
+            // The match ignores letter case, so a "Bearer " prefix is removed as well.
+            if(connectionDetails.SessionToken.StartsWith("bearer ", StringComparison.OrdinalIgnoreCase))
+                connectionDetails.SessionToken = connectionDetails.SessionToken.Substring("bearer ".Length).Trim();
         }
     }
 }
