@@ -342,8 +342,8 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
                         logProvider.Trace(MethodBase.GetCurrentMethod().Name, "ClusterID could not be resolved from the Backup Drive file", ex);
                     }
 
-                    // The last segment of the realm base path is used as the VM id.
-                    details.VirtualMachineSystemId = Path.GetFileName(details.SourcePath);
+                    // The last segment of the VM folder path is used as the VM id.
+                    details.VirtualMachineSystemId = Path.GetFileName(virtualMachineDirectory);
                     details.HostName = UiStrings.str_UnknownHost;
                 }
                 else
