@@ -26,11 +26,10 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers.V7Migrate {
 		private readonly bool tempLocation;
 		private readonly string tempLocationFolder;
 		public V7MigrateCredentialsHelper(ILogProvider logProvider, string credentialsDbPath, bool workInTempLocation = true) {
-			// This line runs before logger is assigned, so the constructor throws
-			// NullReferenceException here. Assignment must come before any logging call.
+			// Assignment must come before any logging call.
+			logger = logProvider;
 			logger.Trace(this, MethodBase.GetCurrentMethod(),
 				"Starting helper from " + credentialsDbPath);
-			logger = logProvider;
 			tempLocation = workInTempLocation;
 			
 			if (tempLocation) {
@@ -70,10 +69,15 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers.V7Migrate {
 			// constructor fails and no Dispose runs, so the temporary folder remains.
 			FileIsUnProtected = true;
 
-			var builder = new SQLiteConnectionStringBuilder { DataSource = credentialsPath };
-			CredentialsDbConn = new SQLiteConnection(builder.ConnectionString);
-			CredentialsDbConn.ParseViaFramework = true;
-			CredentialsDbConn.Open();
+			try {
+				var builder = new SQLiteConnectionStringBuilder { DataSource = credentialsPath };
+				CredentialsDbConn = new SQLiteConnection(builder.ConnectionString);
+				CredentialsDbConn.ParseViaFramework = true;
+				CredentialsDbConn.Open();
+			} catch {
+				Dispose();
+				throw;
+			}
 
 			logger.Trace(this, MethodBase.GetCurrentMethod(),
 				"Opening DB " + credentialsPath);
