@@ -250,7 +250,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers.V7Migrate
                     logger.Trace(nameof(V7MigrateHelper) + "." + nameof(IsV7MigrateRequired), $"No V7 backup history found");
                     // Step 2 : get v6 backup history
                     MigrateCheckResult result = GetV6BackupHistory(logger, providerFactory, clusterId, vmId);
-                    if (null == result)
+                    if (null == result || null == result.V6LastHistory)
                     {
                         logger.Trace(nameof(V7MigrateHelper) + "." + nameof(IsV7MigrateRequired), $"No v6 backup history found");
                         return null;
@@ -633,7 +633,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers.V7Migrate
         /// <summary>
         /// Converts each V6 repository linked to a non-localuser user into a V7 location, keyed by
         /// V6 repository id. A repository shared by several users appears in several rows, and
-        /// Dictionary.Add throws on the duplicate key.
+        /// only its first row is converted.
         /// </summary>
         private static Dictionary<string, BackupLocation> Getv6BackupLocations(ILogProvider logger, SQLiteConnection connConfig, SQLiteConnection connCredentials)
         {
@@ -670,6 +670,8 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers.V7Migrate
                     {
                         // repository id columns
                         string repoId = dataReader.GetString(0);
+                        if (v6BackupsLocations.ContainsKey(repoId))
+                            continue;
 
                         // V7 do not support a locations name and quota, but we need it for error reporting - name is last part of path, quota is not something we use in v6
                         string repoName = SafeGetValue<string>(dataReader.GetValue(1));
@@ -828,6 +830,8 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers.V7Migrate
                     while (dataReader.Read())
                     {
                         string userID = dataReader.GetString(0);
+                        if (users.Any(a => a.ID == userID))
+                            continue;
                         string userDisplayName = dataReader.GetString(1);
                         int userQuota;
                         // GetString throws on a NULL quota; a non-numeric quota leaves zero.
