@@ -47,7 +47,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers
                 {
                     // Each message is cloned before it is filled in, so the caller's instances are
                     // never changed. Null entries are skipped.
-                    foreach (ErrorMessage errorMessage in errorMessages.Select(errorMessage => errorMessage.Clone()))
+                    foreach (ErrorMessage errorMessage in errorMessages.Select(errorMessage => errorMessage?.Clone()))
                     {
                         if (errorMessage != null)
                         {
