@@ -336,9 +336,10 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers {
                     }
                 }
                 // Clearing the controller lets later ticks start a new backup and makes status and
-                // progress report Ready. This line is skipped if anything above it throws.
+                // progress report Ready. If anything above it throws, the catch below clears it.
                 activeOperationController = null;
             } catch (Exception ex) {
+                activeOperationController = null;
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), $"Failed to handle Job Ready event for Job ID: {e.Job.ID} with ERROR: {ex}");
             }
         }
