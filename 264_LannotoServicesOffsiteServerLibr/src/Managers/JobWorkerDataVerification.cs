@@ -396,6 +396,10 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers
             catch (Exception ex)
             {
                 providerFactory.JobWorkerSyncManager.Deactivate(null, ActiveJobCheckerType.DataVerification);
+                jobStartedSubscription?.Dispose();
+                jobReadySubscription?.Dispose();
+                messageSubscription?.Dispose();
+                activeOperationController = null;
                 logProvider.Trace(MethodBase.GetCurrentMethod().Name, $"Something went wrong while processing data verification job for location: {backupLocationDataVerificationDetails.BackupLocation.ID}", ex);
             }
         }
@@ -689,9 +693,9 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers
         /// </summary>
         public void UpdateWorkerDetails()
         {
-            lock (backupLocationDataVerificationDetailsList)
+            lock (lockObject)
             {
-                lock (lockObject)
+                lock (backupLocationDataVerificationDetailsList)
                 {
                     logProvider.Trace(typeName, MethodBase.GetCurrentMethod(), "Updating worker details");
 
