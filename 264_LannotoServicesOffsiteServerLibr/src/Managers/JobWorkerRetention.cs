@@ -547,7 +547,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers
 
                     lock (jobsLock)
                     {
-                        foreach (var pendingJob in pendingJobs)
+                        foreach (var pendingJob in pendingJobs.ToList())
                         {
                             if (pendingJob.LocationSchedule.BackupLocation.ID == locationID)
                             {
