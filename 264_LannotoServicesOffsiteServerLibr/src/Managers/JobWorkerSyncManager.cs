@@ -162,7 +162,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers
                         logProvider.Trace(this, MethodInfo.GetCurrentMethod(), "Deactivating JobId: " + job.ID + "...");
                         if (activatedEntities.Contains(EntityEncodeJob(job), StringComparer.OrdinalIgnoreCase))
                         {
-                            activatedEntities.Remove(EntityEncodeJob(job));
+                            activatedEntities.RemoveAll(e => string.Equals(e, EntityEncodeJob(job), StringComparison.OrdinalIgnoreCase));
                             logProvider.Trace(this, MethodInfo.GetCurrentMethod(), "Deactivated EntityId: " + EntityEncodeJob(job));
                             logProvider.Trace(this, MethodInfo.GetCurrentMethod(), "Deactivated JobId: " + job.ID);
                         }
@@ -178,7 +178,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers
                             // Decremented only when the entity was found, so a repeated or
                             // unmatched deactivation leaves the counter unchanged.
                             jobGroupsRunning--;
-                            activatedEntities.Remove(EntityEncodeJob(job));
+                            activatedEntities.RemoveAll(e => string.Equals(e, EntityEncodeJob(job), StringComparison.OrdinalIgnoreCase));
                             logProvider.Trace(this, MethodInfo.GetCurrentMethod(), "Deactivated EntityId: " + EntityEncodeJob(job));
                             logProvider.Trace(this, MethodInfo.GetCurrentMethod(), "Deactivated JobId: " + job.ID);
                         }
