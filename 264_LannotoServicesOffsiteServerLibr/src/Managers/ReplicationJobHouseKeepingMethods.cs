@@ -142,8 +142,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers
         private void HandleReplicationErrors(bool isMilestone, Exception errorException, ref Vmb.SharedContracts.Data.Jobs.Job replicationJob)
         {
             try {
-                if ((replicationJob.OperationResult.JobResult == BaseResult.Warning ||
-                     replicationJob.OperationResult.JobResult == BaseResult.Failed) &&
+                if (replicationJob.OperationResult.JobResult != BaseResult.Failed &&
                     (replicationJob.OperationResult.JobResult != BaseResult.Warning ||
                      IsErrorMessageIgnored(errorException)))
                     return;
