@@ -172,9 +172,9 @@ namespace Lannoto.Services.OffsiteServer.Library.Mappers {
                         operationInfo = AosUiStrings.ResourceManager.GetString("str_No_Changes", culture) + strForDuration;
                     } else {
                         var strShould = AosUiStrings.ResourceManager.GetString("str_Backed_Up", culture);
-                        // Strips only the outer parentheses, giving " 5 min" from " (5 min)"; the
-                        // leading space stays.
-                        var strForDurationInConjunction = strForDuration.TrimStart('(').TrimEnd(')');
+                        // Strips the leading space and the outer parentheses, giving "5 min" from
+                        // " (5 min)".
+                        var strForDurationInConjunction = strForDuration.TrimStart(' ', '(').TrimEnd(')');
                         var savings = Utilities.FormatBytesReadable(record.OperationResult.OriginalSizeProcessed, culture);
                         var treatedSize = Utilities.FormatBytesReadable(record.OperationResult.TreatedSizeProcessed, culture);
                         // Share of data not transferred: original 200 and treated 50 give (200 -
