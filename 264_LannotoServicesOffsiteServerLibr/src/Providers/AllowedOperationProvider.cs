@@ -51,11 +51,12 @@ namespace Lannoto.Services.OffsiteServer.Library.Providers
     }
 
     /// <summary>
-    /// Checks are added only when the caller is the controller. The list is never cleared, so each
-    /// call appends again and earlier checks run again.
+    /// Checks are added only when the caller is the controller. The list is cleared on each call, so
+    /// only the current job's checks run.
     /// </summary>
     private void PopulateActions()
     {
+      this.actionsRequired.Clear();
       if (isController == false)
       {
         return;
@@ -111,6 +112,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Providers
         job = pJob;
         // Assigned up front because out parameters must be set before the catch path returns.
         pLastSuccessForTimeZone = DateTime.MinValue;
+        this.lastSuccessForTimezone = DateTime.MinValue;
 
         pErrorMessageList = new List<ErrorMessage>();
         try
