@@ -100,6 +100,10 @@ namespace Lannoto.Services.OffsiteServer.Library.ServicesImplementation.UiLocal
 
             // result is assigned inside the OpenConnection callback, so it is read here only after
             // OpenConnection has returned.
+            if (!result.Success)
+            {
+                return result;
+            }
             var sessionInfo = serializer.Deserialize<SessionBrief>(result.Data);
             // The version is compared ignoring case. A mismatch returns a generic fail, whatever
             // the server itself answered.
