@@ -152,13 +152,22 @@ namespace Lannoto.Connection.Management
             }
 
             // On a miss, reloads configuration once and tries again, so agents added after
-            // construction can be found. This second lookup runs outside the reader lock.
+            // construction can be found. This second lookup runs under the reader lock.
             if (!string.IsNullOrEmpty(id))
             {
                 Load();
-                if (backupAgents.ContainsKey(id))
+                try
                 {
-                    return backupAgents[id];
+                    Rwlock.AcquireReaderLock(Timeout.Infinite);
+
+                    if (backupAgents.ContainsKey(id))
+                    {
+                        return backupAgents[id];
+                    }
+                }
+                finally
+                {
+                    Rwlock.ReleaseReaderLock();
                 }
             }
 
