@@ -662,7 +662,7 @@ namespace Lannoto.Providers.Maintenance
 
                 // A blank or different routine id gives false, not an error, so a caller holding
                 // an old routine id never sees stale agents.
-                if (string.IsNullOrWhiteSpace(maintenanceRoutineId) || !this.agentMaintenanceState.MaintenanceRoutine.Id.Equals(maintenanceRoutineId, StringComparison.OrdinalIgnoreCase))
+                if (string.IsNullOrWhiteSpace(maintenanceRoutineId) || this.agentMaintenanceState.MaintenanceRoutine == null || !this.agentMaintenanceState.MaintenanceRoutine.Id.Equals(maintenanceRoutineId, StringComparison.OrdinalIgnoreCase))
                 {
                     this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), "One or more Parameters are Invalid");
                     return false;
@@ -736,6 +736,8 @@ namespace Lannoto.Providers.Maintenance
         /// <returns>Returns the Lowest Maintenance Status</returns>
         public MaintenanceStatus RetrieveLowestMaintenanceStatus(string maintenanceRoutineId)
         {
+            lock (syncRoot)
+            {
             try
             {
                 // An empty set reports Idle. Otherwise the minimum starts at Completed, so only
@@ -795,6 +797,7 @@ namespace Lannoto.Providers.Maintenance
             {
                 this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), "Failed to Retrieve the Lowest Maintenance Status", ex);
                 throw;
+            }
             }
         }
 
@@ -1168,8 +1171,13 @@ namespace Lannoto.Providers.Maintenance
                         return;
                     }
 
-                    // Only the status is set here. LastStatusChange keeps its earlier value, so
-                    // the TTL checks still count from that time.
+                    // LastStatusChange is updated only on a real change, so the TTL checks count
+                    // from the time the agent entered its current status.
+                    if (agentMaintenanceState.BackupAgentMaintenanceSetting[backupAgentId].MaintenanceStatus != maintenanceStatus)
+                    {
+                        agentMaintenanceState.BackupAgentMaintenanceSetting[backupAgentId].LastStatusChange = DateTime.UtcNow;
+                    }
+
                     agentMaintenanceState.BackupAgentMaintenanceSetting[backupAgentId].MaintenanceStatus = maintenanceStatus;
 
                     this.logProvider.Trace(this.logProvider.GetTypeMethodLabel(this.GetType().ToString(), MethodBase.GetCurrentMethod().Name), "Updated MaintenanceStatus for BackupAgentId: " + backupAgentId);
