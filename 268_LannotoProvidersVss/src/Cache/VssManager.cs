@@ -395,11 +395,13 @@ namespace Lannoto.Providers.Vss.Cache
             string vssEnableProviders = Paths.Combine(profileFolderProvider.OverrideFolderParent, FileAndFolderNames.VssEnableProviders);
             string vssOverrideProviders = Paths.Combine(profileFolderProvider.OverrideFolderParent, FileAndFolderNames.VssOverrideProviders);
 
-            // This provider is created outside a try block, so it is not released here.
+            // This provider is released in the finally block below.
             IVssBackupProvider vssBackupProvider = vssBackupProviderFactory.CreateVssBackupProvider(logProvider, vssLogPath, vssOverrideWriters, vssEnableProviders, vssOverrideProviders);
 
             logProvider.Trace(this, MethodBase.GetCurrentMethod(), "VssBackupProvider Created");
 
+            try
+            {
             foreach (Guid snapshotId in snapshotIds)
             {
                 try
@@ -419,6 +421,13 @@ namespace Lannoto.Providers.Vss.Cache
                 {
                     logProvider.Trace(this, MethodBase.GetCurrentMethod(), string.Format("An error occurred while Deleting Snapshot ID: {0}", snapshotId), e);
                 }
+            }
+            }
+            finally
+            {
+                logProvider.Trace(this, MethodBase.GetCurrentMethod(), "Releasing VssBackupProvider");
+                vssBackupProviderFactory.Release(vssBackupProvider);
+                logProvider.Trace(this, MethodBase.GetCurrentMethod(), "VssBackupProvider Released");
             }
         }
 
@@ -465,7 +474,7 @@ namespace Lannoto.Providers.Vss.Cache
                 throw new Exception("ALTERR_VSSMANAGER_001"); // Multiple snapshot sets detected for the same request
             }
 
-            DeleteShadowCopy(coordinatedVssHandler, snapshotRequest.SnapshotRequestId, snapshotIds, snapshotSets.First());
+            DeleteShadowCopy(coordinatedVssHandler, snapshotRequest.SnapshotRequestId, snapshotIds, snapshotSets.FirstOrDefault());
         }
         
         public void DeleteSnapshotRequests(string snapshotRequestId) => this.coordinatedVssHandler.DeleteSnapshotRequest(snapshotRequestId);
@@ -1103,13 +1112,13 @@ namespace Lannoto.Providers.Vss.Cache
 
                             try
                             {
-                                // The last snapshot is removed by deleting the whole set
+                                // The last snapshot is removed by deleting the whole set, or on its own when no set is known
 
                                 if (snapshotId == snapshotIds.Distinct().Last())
                                 {
                                     // Delete Set
 
-                                    bool vssResult = vssBackupProvider.DeleteShadowSet(snapshotSetId);
+                                    bool vssResult = snapshotSetId != Guid.Empty ? vssBackupProvider.DeleteShadowSet(snapshotSetId) : vssBackupProvider.DeleteShadow(snapshotId);
 
                                     result = true;
 
