@@ -12,9 +12,10 @@ namespace Lannoto.Providers.Vss
         /// Because no CharSet is given, strings are marshaled as ANSI and the runtime binds to
         /// CreateSymbolicLinkA, so each path must be representable in the system code page. dwFlags
         /// follows the Win32 contract: 0 links a file and 1 links a directory. The bool return is
-        /// marshaled as a 4-byte Win32 BOOL, where false means the link was not created.
+        /// marshaled as a 1-byte Win32 BOOLEAN, where false means the link was not created.
         /// </summary>
         [DllImport("kernel32.dll")]
+        [return: MarshalAs(UnmanagedType.I1)]
         internal static extern bool CreateSymbolicLink(string lpSymlinkFileName, string lpTargetFileName, int dwFlags);
 
         /// <summary>
