@@ -74,9 +74,12 @@ namespace Lannoto.Providers.Vss
                         var snapshot =
                             snapshotJobs.Single(x => x.Value.Exists(list => list.Item1.Equals(jobId)));
 
-                        // Throws if the job id appears twice in the snapshot's list, for the same
-                        // reason.
-                        snapshot.Value.Single(job => job.Item1.Equals(jobId)).Item2 = true;
+                        // Marks every entry for this job id in the snapshot's list, including any
+                        // registered twice.
+                        foreach (var entry in snapshot.Value.Where(job => job.Item1.Equals(jobId)))
+                        {
+                            entry.Item2 = true;
+                        }
 
                         // Removing the snapshot here means a later completion for one of its jobs
                         // finds nothing and fails.
