@@ -61,7 +61,16 @@ namespace Lannoto.Providers.Vss
                 // The mutex is held after this method returns and is released only by Terminate,
                 // so every call must be paired with Terminate. WaitOne blocks with no timeout
                 // while another restore holds it.
-                HelperMethods.VssMutex.WaitOne();
+                try
+                {
+                    HelperMethods.VssMutex.WaitOne();
+                }
+                catch (AbandonedMutexException)
+                {
+                    // Ownership is still granted to this thread when the previous holder exited
+                    // without releasing it.
+                    Log(methodName, "Mutex was abandoned by its previous holder; ownership acquired");
+                }
                 // Terminate reads this flag so that it releases only a mutex this instance
                 // acquired.
                 mutexActive = true;
