@@ -59,15 +59,15 @@ namespace Lannoto.Providers.PathBuilders
         /// <returns></returns>
         public List<string> GetInactiveBackupFolderPaths(IDriveProvider driveProvider, BackupLocation backupLocation, Host host, List<VirtualMachine> activeVirtualMachines) {
             // Every direct subfolder of the host folder is listed and kept unless its name matches
-            // an active machine ID.
+            // an active machine system ID.
             var hostBackupFolderPath = GetBackupFolderPath(backupLocation, host);
 
-            // Matching compares the folder name to virtualMachine.ID, not VirtualMachineSystemId,
-            // which GetBackupFolderPath uses to name the folder. With an empty active list, every
+            // Matching compares the folder name to VirtualMachineSystemId, which
+            // GetBackupFolderPath uses to name the folder. With an empty active list, every
             // subfolder is returned.
             return driveProvider.ListDirectory(hostBackupFolderPath, true).Select((directory) => (new {
                 directory,
-                found = activeVirtualMachines.Any((virtualMachine) => (virtualMachine.ID.Equals(directory.DirectoryName, StringComparison.OrdinalIgnoreCase)))
+                found = activeVirtualMachines.Any((virtualMachine) => (virtualMachine.VirtualMachineSystemId.Equals(directory.DirectoryName, StringComparison.OrdinalIgnoreCase)))
             })).Where((ad) => (!ad.found)).Select((ad) => (ad.directory.DirectoryFullPath)).ToList();
         }
 
@@ -158,8 +158,8 @@ namespace Lannoto.Providers.PathBuilders
                 }
             }
 
-            // appendAgentFolder does not change the result: both branches append when append is
-            // true.
+            // When appendAgentFolder is true the root folder is appended if append is true;
+            // otherwise the location is returned without it.
             if (appendAgentFolder)
             {
                 if (append)
@@ -176,7 +176,7 @@ namespace Lannoto.Providers.PathBuilders
 
             if (append)
             {
-                return Paths.CombineMultiple(locationString, RootFolderName);
+                return locationString;
             }
 
             return locationString;
