@@ -225,7 +225,7 @@ namespace Lannoto.Providers.PathBuilders
 
             if (startsWithBackupsFolder)
             {
-                return Paths.CombineMultiple(backupLocationString, backupFolder);
+                return backupLocationString;
             }
             return backupLocationString;
         }
