@@ -91,9 +91,9 @@ namespace Lannoto.Providers.PathBuilders
                 }
                 for (var i = 0; i < skipLatest; i++)
                 {
-                    // At least skipLatest folders always remain after this loop, e.g. 5 folders
+                    // The skipLatest newest folders are always excluded by this loop, e.g. 5 folders
                     // with skipLatest 3 leave 2 candidates, the oldest ones.
-                    if (folders.Count <= skipLatest)
+                    if (folders.Count == 0)
                     {
                         break;
                     }
