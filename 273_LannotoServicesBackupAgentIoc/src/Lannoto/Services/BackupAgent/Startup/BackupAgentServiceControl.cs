@@ -115,8 +115,8 @@ namespace Lannoto.Services.BackupAgent.Startup
 
                             ServiceControl controlNew = container.Resolve<ServiceControl>("BackupAgent");
                             controlNew.Start(hostControl);
-                            // Assigned only after Start returns, so Stop before this point skips
-                            // stopping the agent but still disposes the container.
+                            // Assigned only after Start returns; Stop waits for this thread to
+                            // finish before stopping the agent and disposing the container.
                             backupAgentService = controlNew;
                         }
                         catch (Exception ex)
@@ -146,6 +146,7 @@ namespace Lannoto.Services.BackupAgent.Startup
         {
             try
             {
+                startupThread?.Join();
                 backupAgentService?.Stop(hostControl);
                 backupAgentService = null;
                 Lannoto.Providers.SblStore.SblStoreHelper.ReleaseInception();
