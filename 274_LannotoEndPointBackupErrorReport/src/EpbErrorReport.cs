@@ -102,6 +102,13 @@ namespace Lannoto.EndPointBackup.ErrorReportingTool
 			this.progressBar_Summary.Style = ProgressBarStyle.Blocks;
 			this.progressBar_Summary.Value = this.progressBar_Summary.Minimum;
 
+			if (e.Error != null)
+			{
+				MessageBox.Show("Tool failed to run.", LannotoMessageBoxTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+				this.DisableEnableButtons();
+				return;
+			}
+
 			switch ((ErrorReportToolOutcome)e.Result)
 			{
 				case ErrorReportToolOutcome.Success:
