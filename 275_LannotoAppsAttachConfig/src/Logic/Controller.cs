@@ -428,7 +428,14 @@ namespace Lannoto.Apps.AttachConfig.Logic
                 case Stage.Final:
                     process = null;
                     // Start the backup and offsite services for both products if available.
-                    RENTEVANConfigRestoreProvider.StartServices();
+                    if (Settings.SuppressStopAndStartServices)
+                    {
+                        Logger.Trace(this, MethodBase.GetCurrentMethod(), "Skipping StartServices");
+                    }
+                    else
+                    {
+                        RENTEVANConfigRestoreProvider.StartServices();
+                    }
                     break;
                 default:
                     process = null;
