@@ -138,7 +138,7 @@ namespace Lannoto.Apps.AttachConfig.Logic
         /// Counts hosts that are not local and sit in a different cluster from the first local
         /// host. For example, with local host A in cluster 1 and other hosts B (cluster 1) and C
         /// (cluster 2), the result is 1. If the list has non-local hosts but no local host,
-        /// localHost is null and the loop throws.
+        /// every non-local host is counted.
         /// </summary>
         private int GetNonLocalHostsCount(List<HostBase> hosts)
         {
@@ -150,7 +150,7 @@ namespace Lannoto.Apps.AttachConfig.Logic
                 foreach (var host in hostsThatNeedMapping)
                 {
                     // Non-local hosts in the local host's own cluster are not counted.
-                    if (localHost.ClusterId != host.ClusterId)
+                    if (localHost == null || localHost.ClusterId != host.ClusterId)
                     {
                         count++;
                     }
