@@ -179,7 +179,7 @@ namespace Lannoto.Providers.Snapshot.Store
 		/// <summary>
 		/// Stores one volume snapshot's bitmap file and database record. Calls with the same
 		/// SystemId are collapsed: the first caller does the work, and later callers wait up to
-		/// MaxUploadTime for it and then check that both the file and the record exist.
+		/// MaxUploadTime for it and then check that the record, and for a delta its file, exist.
 		/// </summary>
 		public void StoreBitmap(VolumeSnapshotDetail volumeSnaphot)
 		{
@@ -232,8 +232,8 @@ namespace Lannoto.Providers.Snapshot.Store
 				{
 					database.Open(FileMode.Open);
 
-					// If the file and record already exist, nothing is written, so storing the
-					// same snapshot again has no effect.
+					// If the record (and a delta's file) already exist, nothing is written, so
+					// storing the same snapshot again has no effect.
 					if (!this.CheckVolumeDetailsExist(volumeSnaphot, database))
 					{
 						this.logger.Trace(this, MethodBase.GetCurrentMethod(), "Inserting volume snapshot: " + volumeSnaphot.SystemId);
@@ -390,12 +390,12 @@ namespace Lannoto.Providers.Snapshot.Store
 		}
 
 		/// <summary>
-		/// Both the bitmap file and the database record must be present. A record without its file
-		/// counts as missing.
+		/// The database record must be present, and for a delta snapshot the bitmap file too. A
+		/// delta record without its file counts as missing.
 		/// </summary>
 		private bool CheckVolumeDetailsExist(VolumeSnapshotDetail volumeSnaphot, BitmapDatabase database)
 		{
-			if (!FileOp.Exists(this.GetBitmapPath(volumeSnaphot)))
+			if (volumeSnaphot.PreviousVolumeSnapshot != null && !FileOp.Exists(this.GetBitmapPath(volumeSnaphot)))
 			{
 				return false;
 			}
@@ -414,9 +414,9 @@ namespace Lannoto.Providers.Snapshot.Store
 
 			if (FileOp.Exists(bitmapPath))
 			{
-				this.logger.Trace(this, MethodBase.GetCurrentMethod(), "File " + bitmapPath + " already exists");
+				this.logger.Trace(this, MethodBase.GetCurrentMethod(), "File " + bitmapPath + " already exists without a database record, replacing it");
 
-				throw new Exception("ALTERR_VOLUMEBITMAPSTORE_008|^|" + bitmapPath);
+				FileOp.SafeDeleteEx(bitmapPath, 60000);
 			}
 
 			this.logger.Trace(this, MethodBase.GetCurrentMethod(), "Saving " + bitmapPath);
