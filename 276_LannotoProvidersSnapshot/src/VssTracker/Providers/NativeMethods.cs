@@ -640,7 +640,7 @@ namespace Lannoto.Providers.Snapshot.VssTracker.Providers
                             }
 
                             // length will be fixed by next extent
-                            uncommittedExtent.VirtualLength = cuEndOffset - cuStartOffset;
+                            uncommittedExtent.VirtualLength = cuEndOffset - uncommittedExtent.VirtualOffset;
                         }
 
                     } while (extentsEnumerator.MoveNext());
