@@ -516,11 +516,11 @@ namespace Lannoto.Providers.Snapshot.VssTracker.Providers
 
 			foreach (var range in FileChanges(file))
 			{
-				if (range.Length > 0)
+				if (range.Length > 0 && range.Offset < fileLength)
 				{
 					// Uses the last byte inside the range, not the end, so a range ending on a
 					// piece boundary does not set the next bit.
-					Int64 length = range.Length - 1;
+					Int64 length = Math.Min(range.Length, fileLength - range.Offset) - 1;
 					Int64 firstBlock = range.Offset >> shift;
 					Int64 lastBlock = (range.Offset + length) >> shift;
 					Int32 wordIndex1 = (Int32)(firstBlock >> 6), wordIndex2 = (Int32)(lastBlock >> 6);
