@@ -6,9 +6,10 @@ using Lannoto.Contracts.Data.Jobs.OperationParameters;
 namespace Lannoto.Contracts.OffsiteServer.Data.SecondaryTargetParameters
 {
     /// <summary>
-    /// This type has no DataContract attribute, unlike its siblings, so its DataMember attributes
-    /// are handled in a different way.
+    /// This type carries a DataContract attribute, like its siblings, so its DataMember attributes
+    /// are serialized with the base type's members.
     /// </summary>
+    [DataContract]
     public class SecondaryTargetRetentionParameters : BaseSecondaryTargetParameters
     {
         [DataMember]
