@@ -102,6 +102,7 @@ namespace Lannoto.Management.Job.Handler
             // Stops only the periodic dispatch. Workers keep their jobs, and ProcessNext still
             // runs each time AddJobs adds a job.
             workerMonitor?.Dispose();
+            workerMonitor = null;
         }
 
         /// <summary>
