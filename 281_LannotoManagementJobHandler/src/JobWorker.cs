@@ -216,6 +216,11 @@ namespace Lannoto.Management.Job.Handler
 
             lock (lockObject)
             {
+                if (activeJob != null)
+                {
+                    return;
+                }
+
                 // Returns null when the queue is empty or the concurrency provider refuses the
                 // head job, leaving the queue unchanged.
                 var job = Dequeue(out var dequeueResult, out var _);// Dequeue a job from the queue
@@ -345,9 +350,16 @@ namespace Lannoto.Management.Job.Handler
             {
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), $"Job with ID {jobEvent.Job.ID} is ready.");
                 RemoveStoreAuthToken(jobEvent.Job);
-                // An exception here skips ClearActiveOperationState and ProcessNext, leaving
-                // activeJob set.
-                BackupAgentJobHouseKeeping.MarkJobAsCompleted(activeJob, jobScheduler, logProvider, jobArchivedSync, jobManagerParent);
+                // A failure here is logged so the active state is still cleared and the queue
+                // keeps moving.
+                try
+                {
+                    BackupAgentJobHouseKeeping.MarkJobAsCompleted(activeJob, jobScheduler, logProvider, jobArchivedSync, jobManagerParent);
+                }
+                catch (Exception completeException)
+                {
+                    logProvider.Trace(this, MethodBase.GetCurrentMethod(), $"Failed to mark Job ID: {jobEvent.Job.ID} as completed with Error: {completeException}");
+                }
                 ClearActiveOperationState();
                 jobManagerParent.ProcessNext();
             }
