@@ -602,7 +602,7 @@ namespace Lannoto.Extensions.VmwareGuestHelper
                 metadata += VssApi.Requester.GetWriterMetadata();
 
                 Log(methodName, "Returning success");
-                return Encoding.ASCII.GetBytes("SUCCESS\n" + metadata);
+                return Encoding.UTF8.GetBytes("SUCCESS\n" + metadata);
             }
             catch (Exception ex)
             {
