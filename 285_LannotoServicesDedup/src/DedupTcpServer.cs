@@ -2644,7 +2644,16 @@ namespace Lannoto.Services.Dedup
                             throw;
                         }
 
-                        CheckMappingDatesBeforeLoading(realmGuid);
+                        try
+                        {
+                            CheckMappingDatesBeforeLoading(realmGuid);
+                        }
+                        catch (Exception e)
+                        {
+                            logProvider.Trace(this, MethodBase.GetCurrentMethod(),
+                                $"Hash DB {realmGuid} mapping dates invalid. Rebuild Required.", e);
+                            rebuildRequired = true;
+                        }
 
                         var dbPath = RealmChecksumDbPath(realmGuid);
                         if (FileOp.Exists(dbPath))
