@@ -25,6 +25,8 @@ namespace Lannoto.Services.Dedup
 
         private static readonly CancellationTokenSource globalCancel;
 
+        private static readonly ManualResetEvent stopped = new ManualResetEvent(false);
+
         /// <summary>
         /// Runs on a thread the console creates; returning true marks the signal handled, so the
         /// process is not ended before Main calls Stop.
@@ -33,6 +35,7 @@ namespace Lannoto.Services.Dedup
         {
             globalCancel.Cancel();
             //Stay alive waiting for the main loop to die
+            stopped.WaitOne();
             return true;
         }
 
@@ -66,6 +69,7 @@ namespace Lannoto.Services.Dedup
                 }
                 Console.WriteLine("Terminating...");
                 s.Stop();
+                stopped.Set();
             }
             else
             {
