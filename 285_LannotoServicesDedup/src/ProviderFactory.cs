@@ -136,6 +136,7 @@ namespace Lannoto.Services.Dedup
             if (logger != null)
             {
                 _defaultLogger = logger;
+                DefaultLogger = logger;
             }
         }
 
