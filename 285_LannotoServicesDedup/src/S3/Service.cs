@@ -89,10 +89,13 @@ namespace Lannoto.Services.Dedup.S3
 			{
 				// A null result means someone still holds the lock, so the lock was removed from
 				// the map while in use. A non-null result means the purge lock is now held, and
-				// that path never releases it here.
-				if (lockData.AcquirePurgeLock() == null)
+				// it is released at once.
+				if (lockData.AcquirePurgeLock() != null)
 				{
 					lockData.ReleasePurgeLock();
+				}
+				else
+				{
 					logger.Trace(this, MethodBase.GetCurrentMethod(), "===== WARNING =====   An acquired lock was deleted: " + lockData.Key);
 				}
 			}
