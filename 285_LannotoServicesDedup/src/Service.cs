@@ -132,6 +132,20 @@ namespace Lannoto.Services.Dedup
 
         private void StartCallback(IAsyncResult ar)
         {
+            try
+            {
+                ((Action)ar.AsyncState).EndInvoke(ar);
+            }
+            catch (Exception exception)
+            {
+                try
+                {
+                    EventLog.WriteEntry("Service failed to start: " + exception, EventLogEntryType.Error);
+                }
+                // ReSharper disable once EmptyGeneralCatchClause
+                catch { }
+                Stop();
+            }
         }
 
         #region Consistent Service Host
