@@ -166,7 +166,7 @@ namespace Lannoto.Base.Utilities.Wcf
                         logger.Trace(null, System.Reflection.MethodInfo.GetCurrentMethod(), $"TestConnection not accepted");
                     }
                 }
-                catch (CommunicationException ce)
+                catch (Exception ce) when (ce is CommunicationException || ce is TimeoutException)
                 {
                     logger.TraceWarning(null, System.Reflection.MethodInfo.GetCurrentMethod(), $"TestConnection failed", ce);
 
