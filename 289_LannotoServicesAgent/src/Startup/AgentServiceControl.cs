@@ -131,13 +131,16 @@ namespace Lannoto.Services.Agent.Startup
 
         public bool Stop(HostControl hostControl)
         {
+			// Let a build still in progress finish so it is stopped and traced like a finished one.
+			this.startupThread?.Join();
+
 			// Opened before stopping so shutdown is traced into the agent source; it stays null if
 			// startup never reached tracing.
 			var scopedTraceSource = this.agentTraceManager == null ? null : new ScopedTraceSource(this.agentTraceManager.GetTraceSource(AgentTraceManager.Variety.Worker));
 
 			try
             {
-                // Null when the startup thread has not finished yet, in which case only the
+                // Null when startup never built the agent, in which case only the
                 // cleanup below runs.
                 this.agentService?.Stop(hostControl);
                 this.agentServiceManager?.UnloadService();
