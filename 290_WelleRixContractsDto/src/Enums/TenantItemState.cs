@@ -12,9 +12,9 @@ namespace WelleRix.Contracts.Dto.Enums
 		/// <summary>
 		/// Values are implicit by position; Unknown is 0, the default.
 		/// </summary>
-		Unknown,
-		Exists,
-		NoItem,
-		NotDiscovered
+		[EnumMember] Unknown,
+		[EnumMember] Exists,
+		[EnumMember] NoItem,
+		[EnumMember] NotDiscovered
 	}
 }
