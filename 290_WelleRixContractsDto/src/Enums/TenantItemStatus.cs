@@ -12,10 +12,15 @@ namespace WelleRix.Contracts.Dto.Enums
 		/// <summary>
 		/// Values are pinned explicitly from 0 to 4.
 		/// </summary>
+		[EnumMember]
 		Unknown = 0,
+		[EnumMember]
 		NotBackedUp = 1,
+		[EnumMember]
 		Failed = 2,
+		[EnumMember]
 		Successful = 3,
+		[EnumMember]
 		WithWarnings = 4
 	}
 }
