@@ -24,14 +24,16 @@ namespace WelleRix.Contracts.Dto.History
         public bool Remote { get; set; }
 
         /// <summary>
-        /// This never returns 0, equal pairs give 1 and all others -1, so sorting is not consistent
-        /// and the other argument must not be null.
+        /// Orders by operation type, then sub operation type; a null argument sorts first.
         /// </summary>
         public int CompareTo(JobType other)
         {
-            if (OperationType == other.OperationType && SubOperationType == other.SubOperationType)
+            if (other == null)
                 return 1;
-            return -1;
+            int result = OperationType.CompareTo(other.OperationType);
+            if (result != 0)
+                return result;
+            return SubOperationType.CompareTo(other.SubOperationType);
         }
     }
 }
