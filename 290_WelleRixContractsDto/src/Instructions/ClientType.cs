@@ -47,10 +47,10 @@ namespace WelleRix.Contracts.Dto.Instructions
 		[EnumMember]
 		AOS,
 
-		[DataMember]
+		[EnumMember]
 		PhysicalServerAgent = 8,
 
-		[DataMember]
+		[EnumMember]
 		EndpointManager = 9,
 	}
 }
