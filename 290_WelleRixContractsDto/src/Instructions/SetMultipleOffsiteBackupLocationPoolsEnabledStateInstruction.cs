@@ -7,7 +7,7 @@ namespace WelleRix.Contracts.Dto.Instructions
 	public class SetMultipleOffsiteBackupLocationPoolsEnabledStateInstruction : BaseInstruction
 	{
 		/// <summary>
-		/// There is no parameterless constructor, and the property below is get-only, so it can be
+		/// There is no parameterless constructor, and the property below has a private setter, so it can be
 		/// set only through this constructor.
 		/// </summary>
 		public SetMultipleOffsiteBackupLocationPoolsEnabledStateInstruction (bool multipleOffsiteBackupLocationPoolsEnabled)
@@ -17,10 +17,10 @@ namespace WelleRix.Contracts.Dto.Instructions
 		}
 
 		/// <summary>
-		/// A get-only auto-property has no setter for DataContractSerializer to fill when it reads
+		/// The private setter lets DataContractSerializer fill the property when it reads
 		/// the message.
 		/// </summary>
 		[DataMember]
-		public bool MultipleOffsiteBackupLocationPoolsEnabled { get; }
+		public bool MultipleOffsiteBackupLocationPoolsEnabled { get; private set; }
 	}
 }
