@@ -22,9 +22,9 @@ namespace WelleRix.Contracts.Dto.Instructions
 		}
 
 		/// <summary>
-		/// Get-only, so DataContractSerializer cannot set it when reading the message.
+		/// Private setter, so DataContractSerializer can set it when reading the message.
 		/// </summary>
 		[DataMember]
-		public List<VirtualMachineIdentifier> VirtualMachineIdentifiers { get; }
+		public List<VirtualMachineIdentifier> VirtualMachineIdentifiers { get; private set; }
 	}
 }
