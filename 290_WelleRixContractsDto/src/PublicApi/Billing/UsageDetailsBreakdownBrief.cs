@@ -28,7 +28,7 @@ namespace WelleRix.Contracts.Dto.PublicApi.Billing
         /// is not used to set it.
         /// </summary>
         [DataMember]
-        public int Total => Vms.Count;
+        public int Total { get => Vms.Count; private set { } }
         
         [DataMember]
         public List<UsageDetailsBreakdownVm> Vms { get; set; }
