@@ -1,9 +1,12 @@
+using System.Runtime.Serialization;
+
 namespace WelleRix.Contracts.Dto.PublicApi.Office.Mail
 {
     /// <summary>
-    /// There is no DataContract attribute here, so the serializer's default rules apply. The only
+    /// The DataContract attribute here sets the serializer's rules, so no parameterless constructor is needed. The only
     /// constructor requires both values.
     /// </summary>
+    [DataContract]
     public class MailMetadataAttachmentBrief
     {
         public MailMetadataAttachmentBrief(string name, string hash)
@@ -14,10 +17,12 @@ namespace WelleRix.Contracts.Dto.PublicApi.Office.Mail
 
 
 
+        [DataMember]
         public string Name { get; set; }
 
 
 
+        [DataMember]
         public string Hash { get; set; }
     }
 }
