@@ -325,7 +325,11 @@ namespace Lannoto.Base.Security
                 throw new CryptographicUnexpectedOperationException("ALTERR_PKCMANAGER_003");
             }
 
-            var dataHash = PkcSigner.ComputeHash(data);
+            byte[] dataHash;
+            lock (PkcSigner)
+            {
+                dataHash = PkcSigner.ComputeHash(data);
+            }
             var signatureOID = CryptoConfig.MapNameToOID(SigningAlgorithm);
             var hashSignature = key.SignHash(dataHash, signatureOID);
             return hashSignature;
@@ -402,7 +406,11 @@ namespace Lannoto.Base.Security
         /// <returns>true if the signature matches the data</returns>
         public static bool VerifyHash(RSACryptoServiceProvider key, byte[] data, byte[] signature)
         {
-            var dataHash = PkcSigner.ComputeHash(data);
+            byte[] dataHash;
+            lock (PkcSigner)
+            {
+                dataHash = PkcSigner.ComputeHash(data);
+            }
             var signatureOID = CryptoConfig.MapNameToOID(SigningAlgorithm);
             var status = key.VerifyHash(dataHash, signatureOID, signature);
             return status;
