@@ -569,13 +569,12 @@ namespace Lannoto.Providers.HyperCbt
                             this.Log(MethodBase.GetCurrentMethod().Name,
                                 "Loaded IDs list with count = " + kv.Value.ChangeSets.Count);
 
-                            // This returns from the whole method, not just this drive. Later
-                            // drives of the same VM are then neither cleaned nor reset. The
-                            // finally block still logs the changesets.
+                            // A drive with no changesets is skipped. Later drives of the same VM
+                            // are still cleaned and reset.
                             if (kv.Value.ChangeSets.Count == 0)
                             {
                                 this.Log(MethodBase.GetCurrentMethod().Name, "Found zero changesets");
-                                return;
+                                continue;
                             }
 
                             foreach (CbtChangeSetInfo changeSet in kv.Value.ChangeSets)
