@@ -130,12 +130,11 @@ namespace Lannoto.Providers.MspClient.Helpers
             // An empty evaluation list counts as all successful here.
             if (evaluationList.All(x => EvaluateByOffsiteLocationSet(x.FirstOffsiteBackupLocationPoolId, () => x.LastOffsiteCopyResult == BaseResult.Success) && EvaluateByOffsiteLocationSet(x.SecondOffsiteBackupLocationPoolId, () => x.LastSecondOffsiteCopyResult == BaseResult.Success)))
             {
-                // && binds tighter than ||, so the second copy's 48-hour test applies even to VMs
-                // without secondary pool ids.
+                // Both copies' 48-hour tests apply only to VMs with secondary pool ids.
                 if (hostConfiguredVms.Any(x =>
                     x.BackupLocationsSummary.SecondaryBackupLocationPoolIds != null && x.BackupLocationsSummary.SecondaryBackupLocationPoolIds.Any() &&
-                    (x.LastOffsiteCopyTime != null && DateTime.Now.Subtract(x.LastOffsiteCopyTime.Value).TotalHours > 48) ||
-                    (x.LastSecondOffsiteCopyTime != null && DateTime.Now.Subtract(x.LastSecondOffsiteCopyTime.Value).TotalHours > 48)))
+                    ((x.LastOffsiteCopyTime != null && DateTime.Now.Subtract(x.LastOffsiteCopyTime.Value).TotalHours > 48) ||
+                    (x.LastSecondOffsiteCopyTime != null && DateTime.Now.Subtract(x.LastSecondOffsiteCopyTime.Value).TotalHours > 48))))
                 {
                     offsiteStatus = OffsiteCopyStatus.LongTimeSinceLastOffsiteCopy;
                 }
@@ -146,27 +145,26 @@ namespace Lannoto.Providers.MspClient.Helpers
             }
             else
             {
-                // With an unset slot, EvaluateByOffsiteLocationSet returns true, so any VM with
-                // secondary pools but one slot id missing matches NeverRun. Later matches
-                // overwrite this one, as in GetBackupStatus.
+                // Only a slot whose id is set and that has no recorded copy location matches
+                // NeverRun. Later matches overwrite this one, as in GetBackupStatus.
                 if (hostConfiguredVms.Any(x =>
                     x.BackupLocationsSummary.SecondaryBackupLocationPoolIds != null && x.BackupLocationsSummary.SecondaryBackupLocationPoolIds.Any() &&
-                    (EvaluateByOffsiteLocationSet(x.FirstOffsiteBackupLocationPoolId, () => string.IsNullOrEmpty(x.LastOffsiteCopyLocation)) ||
-                     EvaluateByOffsiteLocationSet(x.SecondOffsiteBackupLocationPoolId, () => string.IsNullOrEmpty(x.LastSecondOffsiteCopyLocation)))))
+                    ((!string.IsNullOrEmpty(x.FirstOffsiteBackupLocationPoolId) && string.IsNullOrEmpty(x.LastOffsiteCopyLocation)) ||
+                     (!string.IsNullOrEmpty(x.SecondOffsiteBackupLocationPoolId) && string.IsNullOrEmpty(x.LastSecondOffsiteCopyLocation)))))
                 {
                     offsiteStatus = OffsiteCopyStatus.NeverRun;
                 }
 
                 if (hostConfiguredVms.Any(x =>
                     x.BackupLocationsSummary.SecondaryBackupLocationPoolIds != null && x.BackupLocationsSummary.SecondaryBackupLocationPoolIds.Any() &&
-                    (EvaluateByOffsiteLocationSet(x.FirstOffsiteBackupLocationPoolId, () => x.LastOffsiteHasWarnings) || EvaluateByOffsiteLocationSet(x.SecondOffsiteBackupLocationPoolId, () => x.LastSecondOffsiteHasWarnings))))
+                    ((!string.IsNullOrEmpty(x.FirstOffsiteBackupLocationPoolId) && x.LastOffsiteHasWarnings) || (!string.IsNullOrEmpty(x.SecondOffsiteBackupLocationPoolId) && x.LastSecondOffsiteHasWarnings))))
                 {
                     offsiteStatus = OffsiteCopyStatus.Warnings;
                 }
 
                 if (hostConfiguredVms.Any(x =>
                     x.BackupLocationsSummary.SecondaryBackupLocationPoolIds != null && x.BackupLocationsSummary.SecondaryBackupLocationPoolIds.Any() &&
-                    (EvaluateByOffsiteLocationSet(x.FirstOffsiteBackupLocationPoolId, () => x.LastOffsiteCopyResult == BaseResult.Warning) || EvaluateByOffsiteLocationSet(x.SecondOffsiteBackupLocationPoolId, () => x.LastSecondOffsiteCopyResult == BaseResult.Warning))))
+                    ((!string.IsNullOrEmpty(x.FirstOffsiteBackupLocationPoolId) && x.LastOffsiteCopyResult == BaseResult.Warning) || (!string.IsNullOrEmpty(x.SecondOffsiteBackupLocationPoolId) && x.LastSecondOffsiteCopyResult == BaseResult.Warning))))
                 {
                     offsiteStatus = OffsiteCopyStatus.LastOffsiteCopyFailed;
                 }
