@@ -24,7 +24,9 @@ namespace Lannoto.Installers.Upgrade
             }
 
             // Revocation is checked online for every certificate but the root, waiting up to one
-            // minute for lists.
+            // minute for lists. An untrusted root or a revoked certificate fails the chain; an
+            // expired signer (a timestamped file stays valid after that) or revocation lists that
+            // cannot be fetched do not.
             var chain = new X509Chain
             {
                 ChainPolicy =
@@ -32,7 +34,9 @@ namespace Lannoto.Installers.Upgrade
                     RevocationFlag = X509RevocationFlag.ExcludeRoot,
                     RevocationMode = X509RevocationMode.Online,
                     UrlRetrievalTimeout = new TimeSpan(0, 1, 0),
-                    VerificationFlags = X509VerificationFlags.AllFlags
+                    VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid | X509VerificationFlags.IgnoreCtlNotTimeValid |
+                        X509VerificationFlags.IgnoreEndRevocationUnknown | X509VerificationFlags.IgnoreCtlSignerRevocationUnknown |
+                        X509VerificationFlags.IgnoreCertificateAuthorityRevocationUnknown | X509VerificationFlags.IgnoreRootRevocationUnknown
                 }
             };
 
