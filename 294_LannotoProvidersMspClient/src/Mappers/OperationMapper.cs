@@ -563,12 +563,14 @@ namespace Lannoto.Providers.MspClient.Mappers
         }
 
         /// <summary>
-        /// Scheduled is not listed, so scheduled jobs are reported as Undefined here, unlike
+        /// Unlisted trigger types are reported as Undefined here, unlike
         /// ToCmcTriggerType.
         /// </summary>
         public static WelleRix.Contracts.Dto.Enums.Common.TriggerType ToTriggerType(this Lannoto.Vmb.SharedContracts.Data.Jobs.TriggerType triggerType)
         {
             switch (triggerType) {
+                case Vmb.SharedContracts.Data.Jobs.TriggerType.Scheduled:
+                    return WelleRix.Contracts.Dto.Enums.Common.TriggerType.Scheduled;
                 case Vmb.SharedContracts.Data.Jobs.TriggerType.VmAssociation:
                     return WelleRix.Contracts.Dto.Enums.Common.TriggerType.VmAssociation;
                 case Vmb.SharedContracts.Data.Jobs.TriggerType.Manual:
