@@ -82,9 +82,8 @@ namespace Lannoto.Providers.MspClient
                         for (int i = 0; i < batchOperation.Count; i++)
                         {
                             // A failed batch is logged and skipped, so later batches still go out.
-                            // Its items stay queued and persisted for the next tick. Because this
-                            // catch also takes WebException, the 401 handler below is not reached
-                            // by a batch's HTTP failure.
+                            // Its items stay queued and persisted for the next tick. A batch that
+                            // fails with 401 is passed on to the handler below instead.
                             try
                             {
                                 ApiKeyPair operationApiKeyPair;
@@ -105,6 +104,10 @@ namespace Lannoto.Providers.MspClient
                                 // The queue is saved after each batch rather than once at the end,
                                 // so a crash midway does not resend batches that already went out.
                                 this.jsonSerializer.SerializeToDisk(queuedOperationHistories, this.providerFactory.ProfileFolderProvider.MspOperationHistoryQueuePath);
+                            }
+                            catch (WebException wexp) when (wexp.Response is HttpWebResponse && ((HttpWebResponse)wexp.Response).StatusCode == HttpStatusCode.Unauthorized)
+                            {
+                                throw;
                             }
                             catch (Exception exception)
                             {
