@@ -76,6 +76,7 @@ namespace Lannoto.Providers.MspClient.Roe
 					};
 
 					uow.Globals.Set(global);
+					_regionIdCache = DefaultRegion;
 				}
 
 				uow.SaveChanges();
