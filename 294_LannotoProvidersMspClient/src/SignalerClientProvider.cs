@@ -839,7 +839,7 @@ namespace Lannoto.Providers.MspClient
                     {
                         var finalName = Paths.Combine(
                             providerFactory.ProfileFolderProvider.MspFolderInstructions,
-                            instructionFile + ".json");
+                            instructionFile);
                         var instructionDatum =
                             jsonSerializer.DeserializeFromDisk<InstructionBrief>(finalName);
                         var instructionNumber =
