@@ -33,6 +33,9 @@ namespace Lannoto.Apps.AttachConfig.UI {
         }
 
         private void btnProceed_Click(object sender, EventArgs e) {
+            if (ddlInstallations.SelectedValue == null) {
+                return;
+            }
             // The suffix is stripped so the model receives the bare installation name.
             controller.Model.SelectedInstallation = ddlInstallations.SelectedValue.ToString().Replace(aosExclusiveBackupFlag, "");
             controller.SetStage( Stage.PopulateRENTEVANConfigBackupVersion);
