@@ -810,6 +810,7 @@ namespace Lannoto.Providers.HyperV
                         if (!found)
                         {
                             Tracer.Trace("Parent not found. Chain should be complete", this, "OpenStream");
+                            break;
                         }
                     }
                     Tracer.Trace("opening chain as vhdx and attaching to disk connection", this, "OpenStream");
@@ -895,6 +896,7 @@ namespace Lannoto.Providers.HyperV
                         if (!found)
                         {
                             Tracer.Trace("Parent not found. Chain should be complete", this, "OpenStream");
+                            break;
                         }
                     }
                     Tracer.Trace("Opening virtual disk chain as vhd and attaching it to disk connection", this, "OpenStream");
