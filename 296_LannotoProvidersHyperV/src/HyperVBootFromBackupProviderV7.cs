@@ -991,7 +991,7 @@ namespace Lannoto.Providers.HyperV
 						// opened (prevPath), so prevPath has to move to each parent as the walk
 						// goes on.
 						var restoredParentPathFromMetaData = disks[disks.Count - 1].Information.DynamicParentLocators
-							.Select(x => x.StartsWith(".\\") || x.StartsWith(".\\") ? Path.GetFullPath(Path.Combine(Path.GetDirectoryName(prevPath), x)).ToLowerInvariant() : Path.GetFullPath(x).ToLowerInvariant())
+							.Select(x => x.StartsWith(".\\") || x.StartsWith("..\\") ? Path.GetFullPath(Path.Combine(Path.GetDirectoryName(prevPath), x)).ToLowerInvariant() : Path.GetFullPath(x).ToLowerInvariant())
 							.Where(x => x.EndsWith(".avhd", StringComparison.OrdinalIgnoreCase) || x.EndsWith(".vhd", StringComparison.OrdinalIgnoreCase));
 
 						foreach (var restoredParentPath in restoredParentPathFromMetaData)
