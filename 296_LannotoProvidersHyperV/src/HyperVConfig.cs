@@ -391,7 +391,8 @@ namespace Lannoto.Providers.HyperV
 
         /// <summary>
         /// Setters write to the parsed document only. The cached fields behind the getters keep
-        /// their old values, and nothing reaches disk until saveConfig.
+        /// their old values, and nothing reaches disk until saveConfig, except snapshot configs,
+        /// which setSnapshot saves itself.
         /// </summary>
         void setGuid(string NewValue)
         {
@@ -474,6 +475,7 @@ namespace Lannoto.Providers.HyperV
             if (tmpSnapshot.Guid != _guid) //don't modify the "inner" snapshot
             {
                 tmpSnapshot.Drives = NewSnapshot.Drives;
+                tmpSnapshot.saveConfig();
             }
             tmpSnapshot = null;
         }
