@@ -403,6 +403,7 @@ namespace Lannoto.Providers.HyperV.HyperVConfigParser
             if (tmpSnapHvc.Guid != _guid)
             {
                 tmpSnapHvc.Drives = NewSnapshot.Drives;
+                tmpSnapHvc.saveConfig();
             }
             tmpSnapHvc = null;
         }
