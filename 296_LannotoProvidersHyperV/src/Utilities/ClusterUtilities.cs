@@ -213,8 +213,8 @@ namespace Lannoto.Providers.HyperV.Utilities
                             string name = queryObj["Name"].ToString(); // System id
 
                             // Skips the host's own instance, whose Name equals the node name; for
-                            // the "" single-node case the host instance is not filtered out.
-                            if (!nodeName.Equals(name, StringComparison.OrdinalIgnoreCase))
+                            // the "" single-node case the local machine name is compared instead.
+                            if (!(nodeName == "" ? Environment.MachineName : nodeName).Equals(name, StringComparison.OrdinalIgnoreCase))
                             {
                                 Log(logger, "GetClusterVMs - elementName: " + elementName, System.Reflection.MethodBase.GetCurrentMethod().Name);
                                 Log(logger, "GetClusterVMs - name: " + name, System.Reflection.MethodBase.GetCurrentMethod().Name);
@@ -404,8 +404,8 @@ namespace Lannoto.Providers.HyperV.Utilities
                                     Log(logger, $"Added New Node: {node}", System.Reflection.MethodBase.GetCurrentMethod().Name);
                                 }
                                 // Cast
-                                string[] ipAdressesv4 = (string[])singleManagementObject["IPv4Addresses"];
-                                string[] ipAdressesv6 = (string[])singleManagementObject["IPv6Addresses"];
+                                string[] ipAdressesv4 = (string[])singleManagementObject["IPv4Addresses"] ?? new string[0];
+                                string[] ipAdressesv6 = (string[])singleManagementObject["IPv6Addresses"] ?? new string[0];
                                 addressList.AddRange(ipAdressesv4);
                                 foreach (var address in ipAdressesv4)
                                 {
