@@ -169,10 +169,11 @@ namespace Lannoto.Providers.HyperV.Utilities
                                     }
                                     else if (errorCode == ReturnCode.Started)
                                     {
-                                        // After a started job, true is returned even when
-                                        // JobCompleted is false. The failure is only logged.
-                                        logger.Trace(MethodBase.GetCurrentMethod().Name, Utility.JobCompleted(result, scope) ? string.Format("VM '{0}' was deleted asyncronously", targetComputer["ElementName"]) : string.Format("Failed to delete VM '{0}'", vmName));
-                                        return true;
+                                        // After a started job, the result of JobCompleted is
+                                        // returned and logged.
+                                        bool deleted = Utility.JobCompleted(result, scope);
+                                        logger.Trace(MethodBase.GetCurrentMethod().Name, deleted ? string.Format("VM '{0}' was deleted asyncronously", targetComputer["ElementName"]) : string.Format("Failed to delete VM '{0}'", vmName));
+                                        return deleted;
                                     }
                                     else
                                     {
