@@ -823,6 +823,17 @@ namespace Lannoto.Providers.HyperV.Utilities
         }
 
         /// <summary>
+        ///     Returns the current settings data of the vm with the given id
+        /// </summary>
+        private static ManagementObject GetVmSettingData(string vmId, ManagementScope scope)
+        {
+            using (var vm = GetTargetComputerById(vmId, scope))
+            using (var settings = vm.GetRelated("Msvm_VirtualSystemSettingData",
+                "Msvm_SettingsDefineState", null, null, null, null, false, null))
+                return settings.Cast<ManagementObject>().FirstOrDefault();
+        }
+
+        /// <summary>
         ///     Returns the snapshot with the specified VMId and SnapshotId
         /// </summary>
         /// <param name="vmId">The id of the virtual machine</param>
@@ -1059,7 +1070,7 @@ namespace Lannoto.Providers.HyperV.Utilities
             Log(method, $"Snapshot Id quoted as: {snapshotId}");
             // An empty snapshotId reads the disks of the VM itself, otherwise those of the given
             // snapshot. A null result fails on GetRelated and throws to the caller.
-            var checkPoint = string.IsNullOrEmpty(snapshotId) ? GetTargetComputerById(vmId, scope) : GetSnapshot(vmId, snapshotId);
+            var checkPoint = string.IsNullOrEmpty(snapshotId) ? GetVmSettingData(vmId, scope) : GetSnapshot(vmId, snapshotId);
             Log(method, "Got snapshot");
             using (var vhds = checkPoint
                 .GetRelated("Msvm_StorageAllocationSettingData", "Msvm_VirtualSystemSettingDataComponent", null,
@@ -1129,7 +1140,7 @@ namespace Lannoto.Providers.HyperV.Utilities
             var vhdPaths = new Dictionary<string, List<string>>();
             Log(method, "Getting VHD paths for VM: " + vmId);
             Log(method, $"Snapshot Id quoted as: {snapshotId}");
-            var checkPoint = string.IsNullOrEmpty(snapshotId) ? GetTargetComputerById(vmId, scope) : GetSnapshot(vmId, snapshotId);
+            var checkPoint = string.IsNullOrEmpty(snapshotId) ? GetVmSettingData(vmId, scope) : GetSnapshot(vmId, snapshotId);
             Log(method, "Got snapshot");
             using (var vhds = checkPoint
                 .GetRelated("Msvm_StorageAllocationSettingData", "Msvm_VirtualSystemSettingDataComponent", null,
