@@ -180,7 +180,7 @@ namespace Lannoto.Providers.HyperV.Utilities
                                                 logger.Trace(MethodBase.GetCurrentMethod().Name, jobResult == 0
                                                                                                           ? string.Format("VM '{0}' was deleted asyncronously", vm["ElementName"])
                                                                                                           : string.Format("Failed to delete VM '{0}', error code = {1}", vmName, jobResult));
-                                                return true;
+                                                return jobResult == 0;
 
                                             default:
                                                 logger.Trace(MethodBase.GetCurrentMethod().Name, string.Format("Deletion of VM: '{0}' failed with error {1}", vmName, outParams["ReturnValue"]));
