@@ -871,10 +871,10 @@ namespace Lannoto.Providers.HyperV
                     {
                         Tracer.Trace("Searching for parent", this, "OpenStream");
                         bool found = false;
-                        // Parent locators starting with .\ are resolved against the folder of the
+                        // Parent locators starting with .\ or ..\ are resolved against the folder of the
                         // current child. All others are taken as full paths. Only .avhd and .vhd
                         // targets are kept.
-                        foreach (string item in list[list.Count - 1].Information.DynamicParentLocators.Select(x => x.StartsWith(".\\") || x.StartsWith(".\\")
+                        foreach (string item in list[list.Count - 1].Information.DynamicParentLocators.Select(x => x.StartsWith(".\\") || x.StartsWith("..\\")
                             ? Path.GetFullPath(Path.Combine(Path.GetDirectoryName(prevPath), x)).ToLowerInvariant() : Path.GetFullPath(x).ToLowerInvariant())
                             .Where(x => x.EndsWith(".avhd", StringComparison.OrdinalIgnoreCase) || x.EndsWith(".vhd", StringComparison.OrdinalIgnoreCase)))
                         {
