@@ -166,7 +166,7 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks
                         Log("Entered while loop", System.Reflection.MethodBase.GetCurrentMethod().Name);
                         bool parentFound = false;
                         foreach (var dynamicParentLocatorPath in vhdImageFiles[vhdImageFiles.Count - 1].Information.DynamicParentLocators.Select(x =>
-                        (x.StartsWith(@".\") || x.StartsWith(".\\"))
+                        (x.StartsWith(@".\") || x.StartsWith(@"..\"))
                         ? Path.GetFullPath(Path.Combine(Path.GetDirectoryName(chainBackupFiles[chainBackupFiles.Count - 1].PlatformFilePath), x)).ToLowerInvariant()
                         : Path.GetFullPath(x).ToLowerInvariant())
                         .Where(x => x.EndsWith(".avhd", StringComparison.OrdinalIgnoreCase)
