@@ -957,7 +957,7 @@ namespace Lannoto.Providers.Vss.Cache
                                 throw new Exception("ALTERR_VSSMANAGER_002"); // Provider returned multiple snapshot sets
                             }
 
-                            DeleteShadowCopyFromOs(snapshotResult.SnapshotRequestId, volumeDetails.Select(x => new Guid(x.SnapshotId)).ToList(), snapshotSets.First());
+                            DeleteShadowCopyFromOs(snapshotResult.SnapshotRequestId, volumeDetails.Select(x => new Guid(x.SnapshotId)).ToList(), snapshotSets.FirstOrDefault());
                         }
                         catch (Exception ex)
                         {
