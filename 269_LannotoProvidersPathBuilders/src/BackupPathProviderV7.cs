@@ -110,15 +110,16 @@ namespace Lannoto.Providers.PathBuilders
             // The host folder is resolved with the same VMB9 rule as backups, so the listing
             // covers exactly the folders GetBackupFolderPath hands out.
             var hostBackupFolder = GetBackupFolderPath(backupLocation, host);
-            // A subfolder counts as inactive when its name matches no active machine's ID,
-            // ignoring case. With an empty active list, every subfolder is returned.
+            // A subfolder counts as inactive when its name matches no active machine's
+            // VirtualMachineSystemId (the folder name GetBackupFolderPath uses), ignoring case.
+            // With an empty active list, every subfolder is returned.
             return driveProvider.ListDirectory(hostBackupFolder, true)
                 .Select(directory => new
                 {
                     directory,
                     found = activeVirtualMachines.Any(
                         virtualMachine =>
-                            virtualMachine.ID.Equals(directory.DirectoryName, StringComparison.OrdinalIgnoreCase))
+                            virtualMachine.VirtualMachineSystemId.Equals(directory.DirectoryName, StringComparison.OrdinalIgnoreCase))
                 })
                 .Where(q => !q.found)
                 .Select(q => q.directory.DirectoryFullPath)
