@@ -60,8 +60,8 @@ namespace Lannoto.Services.BackupAgent.Startup
         {
             try
             {
-                // If the startup thread has not finished resolving the service yet, this does
-                // nothing, and the worker can still start afterwards.
+                // Waits for the startup thread, so a worker it is still starting is stopped too.
+                startupThread?.Join();
                 backupAgentService?.Stop(hostControl);
             }
             catch (Exception)
