@@ -436,7 +436,14 @@ namespace Lannoto.Apps.AttachConfig.Logic
                     // Run exits after this because IsReady becomes true.
                     action = null;
                     //On Final stage automatically call of restart services on RENTEVAN operation
-                    RENTEVANConfigRestoreProvider.StartServices();
+                    if (Settings.SuppressStopAndStartServices)
+                    {
+                        Logger.Trace(this, MethodBase.GetCurrentMethod(), "Skipping StartServices");
+                    }
+                    else
+                    {
+                        RENTEVANConfigRestoreProvider.StartServices();
+                    }
                     break;
                 default: action = null; break;
             }
