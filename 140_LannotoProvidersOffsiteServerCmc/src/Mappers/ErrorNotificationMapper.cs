@@ -330,6 +330,10 @@ namespace Lannoto.Providers.OffsiteServer.CmcLink.Mappers
         public static string GetErrorNotificationTextByCode(string errorCode, List<string> errorParameters, ILogProvider logProvider)
         {
             var errorCodeResult = Helpers.Utilities.GetResource(typeof(Exceptions), errorCode);
+            if (errorCodeResult == errorCode)
+            {
+                errorCodeResult = WebUtility.HtmlEncode(errorCodeResult);
+            }
             var result = errorCodeResult;
             if (errorParameters.Any())
             {
