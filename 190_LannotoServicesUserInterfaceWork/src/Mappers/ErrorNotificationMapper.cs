@@ -401,6 +401,10 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
         public static string GetErrorNotificationTextByCode(string errorCode, List<string> errorParameters, ILogProvider logProvider)
         {
             var value = Utilities.GetResource(typeof(Exceptions), errorCode);
+            if (value == errorCode)
+            {
+                value = WebUtility.HtmlEncode(value);
+            }
 
             var returnValue = value;
 
