@@ -252,8 +252,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
             {
                 FolderOp.Create(tempPath);
 
-                // SourcePath is set before the status checks, because the locked-database branch
-                // searches it for the host and cluster detail files.
+                // SourcePath is set before the status checks.
                 details.SourcePath = repoProvider.SelectedRealmPathProvider.RealmBasePath;
 
                 IBackupHistoryManager historyManager = providerFactory.GetIBackupHistoryManagerInstance(virtualMachineDirectory, tempPath, providerFactory.BackupPathProvider.BackupDataDbFileName, logProvider);
@@ -320,7 +319,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
                         details.HostId = Path.GetFileNameWithoutExtension(
                             Path.GetFileNameWithoutExtension(
                                 Paths.GetFileName(
-                                    FolderSearch.GetFilePattern(details.SourcePath, "*")
+                                    FolderSearch.GetFilePattern(virtualMachineDirectory, "*")
                                         .FirstOrDefault(x => x.EndsWith(".details_host.dat")))));
                     }
                     catch (Exception ex)
@@ -334,7 +333,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers
                             Path.GetFileNameWithoutExtension(
                                 Paths.GetFileName(
                                     FolderSearch
-                                        .GetFilePattern(details.SourcePath, "*")
+                                        .GetFilePattern(virtualMachineDirectory, "*")
                                         .FirstOrDefault(x => x.EndsWith(".details_cluster.dat")))));
                     }
                     catch (Exception ex)
