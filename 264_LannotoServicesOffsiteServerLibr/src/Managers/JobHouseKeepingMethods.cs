@@ -253,8 +253,9 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers
         {
             logProvider ??= new BlankLogProvider();
 
-            // errorMessages must not be null. There is no guard, and Select would throw.
-            foreach (ErrorMessage errorMessage in errorMessages.Select(errorMessage => errorMessage.Clone()))
+            // errorMessages must not be null. There is no guard, and Select would throw. Null
+            // entries are skipped.
+            foreach (ErrorMessage errorMessage in errorMessages.Where(errorMessage => errorMessage != null).Select(errorMessage => errorMessage.Clone()))
             {
                 // The first RefreshCbt message ends the whole method, not just that iteration, so
                 // the messages after it are not saved.
