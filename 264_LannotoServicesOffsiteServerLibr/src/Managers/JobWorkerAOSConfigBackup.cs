@@ -138,6 +138,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers {
         }
 
         private void ProcessAOSConfigBackup(BackupLocation backupLocation) {
+            bool controllerAssigned = false;
             try {
                 // A fresh config backup is taken for every distinct location, not once per pass.
                 // With three distinct locations the config is backed up three times.
@@ -169,12 +170,20 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers {
 
                 // Create and start operation controller
                 activeOperationController = providerFactory.OperationControllerManager.GetOperationControllerInstance(logProvider, job, false, "");
+                controllerAssigned = true;
                 this.jobStartedSubscription = ((BaseEventTrigger)activeOperationController.StartedEvent).Triggered.Subscribe(Controller_JobStartedEvent);
                 this.jobReadySubscription = ((BaseEventTrigger)activeOperationController.ReadyEvent).Triggered.Subscribe(Controller_JobReadyEvent);
                 this.messageSubscription = ((BaseEventTrigger)activeOperationController.MessageEvent).Triggered.Subscribe(Controller_MessageEvent);
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), "Instruct the Operation Controller for OBS Config Job with ID " + job.ID + " to Start");
                 activeOperationController.Start();
             } catch (Exception ex) {
+                // A controller that failed to start is released, so later ticks are not blocked.
+                if (controllerAssigned) {
+                    this.jobStartedSubscription?.Dispose();
+                    this.jobReadySubscription?.Dispose();
+                    this.messageSubscription?.Dispose();
+                    activeOperationController = null;
+                }
                 // Log the exception so we know that someting wwent wrong though we need to manage rather than letting an exception being thrown back.
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), "Something went wrong while processing OBS Config job for location: " + backupLocation.ID, ex);
             }
