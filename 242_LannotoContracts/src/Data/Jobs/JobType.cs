@@ -30,14 +30,18 @@ namespace Lannoto.Contracts.Data.Jobs {
         }
 
         /// <summary>
-        /// This is not an ordering. A match on OperationType and SubOperationType gives 1,
-        /// otherwise -1, never 0. Remote is ignored, and a null other throws.
+        /// Orders by operation type, then sub operation type; Remote is ignored and a null other
+        /// sorts first.
         /// </summary>
         public int CompareTo(JobType other) {
-            if (OperationType == other.OperationType && SubOperationType == other.SubOperationType)
+            if (other == null)
                 return 1;
 
-            return -1;
+            int result = OperationType.CompareTo(other.OperationType);
+            if (result != 0)
+                return result;
+
+            return SubOperationType.CompareTo(other.SubOperationType);
         }
     }
 
