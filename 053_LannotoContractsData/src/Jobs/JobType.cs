@@ -52,17 +52,23 @@ namespace Lannoto.Contracts.Data.Jobs
 		}
 
 		/// <summary>
-		/// Equality check only: matching operation and sub-operation give 1, else -1; Remote is
-		/// ignored.
+		/// Orders by operation type, then sub operation type; Remote is ignored and a null other
+		/// sorts first.
 		/// </summary>
 		public int CompareTo(JobType other)
 		{
-			if (OperationType == other.OperationType && SubOperationType == other.SubOperationType)
+			if (other == null)
 			{
 				return 1;
 			}
 
-			return -1;
+			int result = OperationType.CompareTo(other.OperationType);
+			if (result != 0)
+			{
+				return result;
+			}
+
+			return SubOperationType.CompareTo(other.SubOperationType);
 		}
 	}
 }
