@@ -196,6 +196,10 @@ namespace Lannoto.Providers.MspClient
                                 }
                                 this.jsonSerializer.SerializeToDisk(freeSpaceAlertsQueue, this.providerFactory.ProfileFolderProvider.MspFreeSpaceAlertQueuePath);
                             }
+                            catch (WebException wexp) when (wexp.Response is HttpWebResponse && ((HttpWebResponse)wexp.Response).StatusCode == HttpStatusCode.Unauthorized)
+                            {
+                                throw;
+                            }
                             catch (Exception exception)
                             {
                                 this.Log(MethodBase.GetCurrentMethod().Name, $"Free Space Batch No: {i} could not be sent", exception);
@@ -276,6 +280,10 @@ namespace Lannoto.Providers.MspClient
                                 }
                                 this.jsonSerializer.SerializeToDisk(queuedAgentSyncErrors, this.providerFactory.ProfileFolderProvider.MspSyncErrorsQueuePath);
                             }
+                            catch (WebException wexp) when (wexp.Response is HttpWebResponse && ((HttpWebResponse)wexp.Response).StatusCode == HttpStatusCode.Unauthorized)
+                            {
+                                throw;
+                            }
                             catch (Exception exception)
                             {
                                 this.Log(MethodBase.GetCurrentMethod().Name, $"Error Sync Batch No: {i} could not be sent", exception);
@@ -354,6 +362,10 @@ namespace Lannoto.Providers.MspClient
                                     queuedSplaUsages.Remove(client);
                                 }
                                 this.jsonSerializer.SerializeToDisk(queuedSplaUsages, this.providerFactory.ProfileFolderProvider.MspSplaUsagePath);
+                            }
+                            catch (WebException wexp) when (wexp.Response is HttpWebResponse && ((HttpWebResponse)wexp.Response).StatusCode == HttpStatusCode.Unauthorized)
+                            {
+                                throw;
                             }
                             catch (Exception exception)
                             {
