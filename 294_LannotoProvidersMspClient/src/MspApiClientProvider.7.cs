@@ -108,9 +108,8 @@ namespace Lannoto.Providers.MspClient
                         // batch size of 50, a queue of 120 records goes out as 50, 50 and 20.
                         for (int i = 0; i < sendBatches.Count; i++)
                         {
-                            // This catch takes every exception, including WebException, so a
-                            // failed batch is only logged. It stays queued and never reaches the
-                            // Unauthorized handling below.
+                            // A failed batch is only logged and stays queued. A 401 is passed on
+                            // to the Unauthorized handling below.
                             try
                             {
                                 var headerValues = new Dictionary<string, string>()
@@ -133,6 +132,10 @@ namespace Lannoto.Providers.MspClient
                                 // resends only the batches that were not removed.
                                 jsonSerializer.SerializeToDisk(queuedStorageStatistics,
                                     providerFactory.ProfileFolderProvider.MspStorageStatisticsQueuePath);
+                            }
+                            catch (WebException wex) when (wex.Response is HttpWebResponse && ((HttpWebResponse) wex.Response).StatusCode == HttpStatusCode.Unauthorized)
+                            {
+                                throw;
                             }
                             catch (Exception ex1)
                             {
