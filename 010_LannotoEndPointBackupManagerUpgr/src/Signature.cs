@@ -20,7 +20,9 @@ namespace Lannoto.EndPointBackup.Manager.Upgrade
 			}
 
 			// Revocation is checked online for every certificate except the root, with up to one
-			// minute to fetch revocation data.
+			// minute to fetch revocation data. An untrusted root or a revoked certificate fails the
+			// chain; an expired signer (a timestamped file stays valid after that) or revocation
+			// data that cannot be fetched do not.
 			X509Chain chain = new X509Chain
 			{
 				ChainPolicy =
@@ -28,7 +30,9 @@ namespace Lannoto.EndPointBackup.Manager.Upgrade
 					RevocationFlag = X509RevocationFlag.ExcludeRoot,
 					RevocationMode = X509RevocationMode.Online,
 					UrlRetrievalTimeout = new TimeSpan(0, 1, 0),
-					VerificationFlags = X509VerificationFlags.AllFlags
+					VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid | X509VerificationFlags.IgnoreCtlNotTimeValid |
+						X509VerificationFlags.IgnoreEndRevocationUnknown | X509VerificationFlags.IgnoreCtlSignerRevocationUnknown |
+						X509VerificationFlags.IgnoreCertificateAuthorityRevocationUnknown | X509VerificationFlags.IgnoreRootRevocationUnknown
 				}
 			};
 

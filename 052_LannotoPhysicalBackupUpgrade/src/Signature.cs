@@ -30,12 +30,15 @@ namespace Lannoto.PhysicalBackup.Upgrade
                         RevocationFlag = X509RevocationFlag.ExcludeRoot,
                         RevocationMode = X509RevocationMode.Online,
                         UrlRetrievalTimeout = new TimeSpan(0, 1, 0),
-                        VerificationFlags = X509VerificationFlags.AllFlags
+                        VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid | X509VerificationFlags.IgnoreCtlNotTimeValid |
+                            X509VerificationFlags.IgnoreEndRevocationUnknown | X509VerificationFlags.IgnoreCtlSignerRevocationUnknown |
+                            X509VerificationFlags.IgnoreCertificateAuthorityRevocationUnknown | X509VerificationFlags.IgnoreRootRevocationUnknown
                     }
             };
 
-            // AllFlags disables chain verification checks, so Build can succeed for chains that
-            // would otherwise be rejected.
+            // An untrusted root or a revoked certificate fails the chain; an expired signer (a
+            // timestamped file stays valid after that) or revocation lists that cannot be fetched
+            // do not.
             var chainIsValid = chain.Build(certificate);
             // A null thumbprint throws here rather than returning false.
             return chainIsValid && thumbprint.Equals(certificate.Thumbprint, StringComparison.InvariantCultureIgnoreCase);

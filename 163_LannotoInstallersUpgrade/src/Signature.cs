@@ -8,8 +8,9 @@ namespace Lannoto.Installers.Upgrade
         /// <summary>
         /// Returns false if the file has no Authenticode signature or the chain fails to build.
         /// Revocation is checked online for every certificate except the root, waiting up to one
-        /// minute. AllFlags makes chain building ignore every verification error flag, so the final
-        /// result rests mainly on the thumbprint comparison.
+        /// minute. An untrusted root or a revoked certificate fails the chain; an expired signer (a
+        /// timestamped file stays valid after that) or revocation lists that cannot be fetched do
+        /// not. The thumbprint must match as well.
         /// </summary>
         public static bool IsValid(string signedFilePath, string thumbprint)
         {
@@ -31,7 +32,9 @@ namespace Lannoto.Installers.Upgrade
                     RevocationFlag = X509RevocationFlag.ExcludeRoot,
                     RevocationMode = X509RevocationMode.Online,
                     UrlRetrievalTimeout = new TimeSpan(0, 1, 0),
-                    VerificationFlags = X509VerificationFlags.AllFlags
+                    VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid | X509VerificationFlags.IgnoreCtlNotTimeValid |
+                        X509VerificationFlags.IgnoreEndRevocationUnknown | X509VerificationFlags.IgnoreCtlSignerRevocationUnknown |
+                        X509VerificationFlags.IgnoreCertificateAuthorityRevocationUnknown | X509VerificationFlags.IgnoreRootRevocationUnknown
                 }
             };
 
