@@ -118,8 +118,8 @@ namespace Lannoto.Services.OffsiteServer.UserInterface
             }
             catch (Exception e)
             {
-                // Every start-up error ends here and is only logged, so the service still reports
-                // started with no host open.
+                // Every start-up error ends here and is logged; the host stays unset, so the
+                // service reports a failed start.
                 logProvider.Trace(this, MethodInfo.GetCurrentMethod(),
                     $"Cannot initialize OffsiteServerUiService", e);
             }
@@ -128,8 +128,8 @@ namespace Lannoto.Services.OffsiteServer.UserInterface
         public bool Start(HostControl hostControl)
         {
             this.Start();
-            // Always reports success to Topshelf, even when the host failed to open.
-            return true;
+            // Reports success to Topshelf only when the host was built and opened.
+            return this.uiServiceHost != null;
         }
 
         public bool Stop(HostControl hostControl)
