@@ -141,9 +141,9 @@ namespace Lannoto.Extensions.VmwareGuestHelper
                     Log("FileEventHandler", "Deleting request file");
 
                     // Retries until the delete succeeds. The counter starts at 20 and the loop
-                    // throws once it goes below 1, so at most 22 attempts are made, with a 500 ms
-                    // pause after each failure. The exception leaves the handler without any
-                    // response being written.
+                    // gives up once it goes below 1, so at most 22 attempts are made, with a 500 ms
+                    // pause after each failure. Giving up writes an error response and leaves the
+                    // handler.
                     var retryCount = 20;
                     while (true)
                     {
@@ -158,7 +158,12 @@ namespace Lannoto.Extensions.VmwareGuestHelper
                             Thread.Sleep(500);
                         }
 
-                        if (retryCount-- < 1) throw new Exception("Cannot delete request file:" + e.FullPath);
+                        if (retryCount-- < 1)
+                        {
+                            Log("FileEventHandler", "Cannot delete request file:" + e.FullPath);
+                            Respond("ERROR\nCANNOT DELETE REQUEST FILE");
+                            return;
+                        }
                     }
 
                     Log("FileEventHandler", "Deleted request file");
