@@ -161,8 +161,14 @@ namespace Lannoto.Extensions.VmwareGuestHelper
                         Log(nameof(FileEventHandler), "Cannot delete file: ", q);
                         Thread.Sleep(500);
                     }
-                    // Reached only after the 21st failure, when retries has dropped to -1.
-                    if (retries < 0) throw new Exception("Cannot delete request file:" + e.FullPath);
+                    // Reached only after the 21st failure, when retries has dropped to -1; the
+                    // error is answered instead of thrown on the watcher's thread.
+                    if (retries < 0)
+                    {
+                        Log(nameof(FileEventHandler), "Cannot delete request file:" + e.FullPath);
+                        Respond("ERROR\nCANNOT DELETE REQUEST FILE");
+                        return;
+                    }
                 }
                 Log(nameof(FileEventHandler), "Deleted request file");
 
