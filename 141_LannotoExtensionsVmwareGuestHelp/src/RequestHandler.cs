@@ -695,7 +695,7 @@ namespace Lannoto.Extensions.VmwareGuestHelper
                 beDoc += VssApi.Requester.GetWriterMetadata();
 
                 Log(method, $"Returning success");
-                return Encoding.ASCII.GetBytes("SUCCESS" + "\n" + beDoc);
+                return Encoding.UTF8.GetBytes("SUCCESS" + "\n" + beDoc);
             }
             catch (Exception e)
             {
