@@ -24,8 +24,7 @@ namespace Lannoto.Services.OffsiteServer.UserInterface
         /// </summary>
         private static void Main()
         {
-            // Trace everything at every level, since start failures are only logged and never stop
-            // the service.
+            // Trace everything at every level, so the cause of a failed start is in the trace.
             Common.Tracing.Sources.DefaultSources.Main.Threshold = TraceLevel.All;
             Common.Tracing.Sources.DefaultSources.MetaTrace.Threshold = TraceLevel.All;
             var folderProvider = new ProfileFolderProvider(new Lannoto.Providers.PathBuilders.OffsiteServerProductBrandManager(), null);

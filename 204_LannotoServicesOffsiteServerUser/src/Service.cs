@@ -22,8 +22,8 @@ namespace Lannoto.Services.OffsiteServer.UserInterface
         }
 
         /// <summary>
-        /// Always returns true, so a failed start never stops the service; the fault only shows in
-        /// the trace log.
+        /// Returns false when the host was not built and opened, so a failed start is reported to
+        /// Topshelf as well as traced.
         /// </summary>
         public bool Start(HostControl hostControl)
         {
@@ -74,11 +74,11 @@ namespace Lannoto.Services.OffsiteServer.UserInterface
             }
             catch(Exception ex)
             {
-                // Logged instead of rethrown so the service keeps running; uiServiceHost stays
-                // null.
+                // Logged instead of rethrown; uiServiceHost stays null, so the start is reported
+                // as failed.
                 Tracer.Fatal($"Cannot initialize {nameof (OffsiteServerUiService)}", ex, this);
             }
-            return true;
+            return this.uiServiceHost != null;
         }
 
         public bool Stop(HostControl hostControl)
