@@ -24,6 +24,7 @@ namespace Lannoto.Services.Rest
 		/// </summary>
 		private static EventHandler _handler;
 		private static readonly CancellationTokenSource globalCancel = new CancellationTokenSource();
+		private static readonly ManualResetEvent stopped = new ManualResetEvent(false);
 
 		[DllImport("Kernel32")]
 		private static extern bool SetConsoleCtrlHandler(EventHandler handler, bool add);
@@ -31,8 +32,9 @@ namespace Lannoto.Services.Rest
 		private static bool ExitHandler(CtrlType type)
 		{
 			globalCancel.Cancel();
-			// Returning true marks the signal as handled, so the process keeps running and Main
-			// can stop the service in order.
+			// Waits for Main to stop the service, since the process ends once a close, logoff or
+			// shutdown handler returns; returning true marks the signal as handled.
+			stopped.WaitOne();
 			return true;
 		}
 
@@ -59,6 +61,7 @@ namespace Lannoto.Services.Rest
 				while (!globalCancel.Token.WaitHandle.WaitOne()) ;
 				Console.WriteLine("Terminating...");
 				serv.Stop();
+				stopped.Set();
 
 			}
 			else

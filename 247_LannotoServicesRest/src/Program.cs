@@ -35,12 +35,16 @@ namespace Lannoto.Services.Rest
 
         static readonly CancellationTokenSource globalCancel = new CancellationTokenSource();
 
+        static readonly ManualResetEvent stopped = new ManualResetEvent(false);
+
         /// <summary>
-        /// Signals Main to stop the service; returning true marks the console event as handled.
+        /// Signals Main to stop the service and waits until it has, since the process ends once a
+        /// close, logoff or shutdown handler returns; returning true marks the event as handled.
         /// </summary>
         private static bool ExitHandler(CtrlType type)
         {
             globalCancel.Cancel();
+            stopped.WaitOne();
             return true;
         }
 
@@ -83,6 +87,7 @@ namespace Lannoto.Services.Rest
                 Console.WriteLine("Terminating...");
 
                 service.Stop();
+                stopped.Set();
             }
             else
             {
