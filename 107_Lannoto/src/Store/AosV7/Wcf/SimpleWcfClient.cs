@@ -182,7 +182,7 @@ namespace Lannoto.Store.AosV7.Wcf
 
 					Tracer.Info("TestConnection not accepted");
 				}
-				catch (CommunicationException e)
+				catch (Exception e) when (e is CommunicationException || e is TimeoutException)
 				{
 					Tracer.Warn("TestConnection failed", e);
 					if (firstException == null)
