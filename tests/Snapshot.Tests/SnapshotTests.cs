@@ -144,6 +144,27 @@ namespace Snapshot.Tests
                 Assert.Equal(VolumeBitmap.CompressionAlgorithm.QuickLZ, stored.Bitmap.CompressionAlgo);
             }
         }
+
+        [Fact]
+        public void AFullVolumeSnapshotStoredAgainIsLeftAsItIs()
+        {
+            var basePath = Path.Combine(Path.GetTempPath(), "bitmapstore-" + Guid.NewGuid());
+            var overrides = new Lannoto.Contracts.Data.Overrides.OverrideSettings
+            {
+                VolumeBitmapStoreOverrides = Stub.Of<Lannoto.Contracts.Interfaces.Overrides.IOverride<Lannoto.Contracts.Data.CBT.VolumeBitmapStoreOverrides>>((m, a) => null)
+            };
+            using (var store = new Lannoto.Providers.Snapshot.Store.VolumeBitmapStore(basePath, Stub.Of<Lannoto.Contracts.Interfaces.Overrides.IOverrideProvider>((m, a) => overrides),
+                new Lannoto.Providers.Snapshot.Ioc.Simple.VolumeBitmapPathProviderFactory(), new BlankLogProvider()))
+            {
+                var full = new VolumeSnapshotDetail
+                {
+                    SystemId = "full", Volume = new Lannoto.Contracts.Data.VSS.VolumeDetail { SystemId = "volume", ClusterLabel = "" },
+                    SetSnapshot = new SetSnapshotDetail { SystemId = "set-1", Timestamp = DateTime.UtcNow }
+                };
+                store.StoreBitmap(full);
+                store.StoreBitmap(full);
+            }
+        }
     }
 
     /// <summary>

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Lannoto.Common.Tracing.Sources;
+using Lannoto.Contracts.Interfaces.Config;
+using Lannoto.Contracts.Interfaces.Logging;
 using Lannoto.Contracts.Data.Database;
 using Lannoto.Contracts.Data.VSS.Repo;
 using Lannoto.Providers.SqliteManagement;
@@ -99,6 +101,27 @@ namespace Snapshot.Tests
             using (var uow = repo.GetVssUow(true))
             {
                 Assert.False(uow.SnapshotRequests.Exists("request"));
+            }
+        }
+
+        [Fact]
+        public void AReadyCrashConsistentSnapshotWithNoMachineListIsSaved()
+        {
+            var repo = NewRepo();
+            var queue = new Lannoto.Providers.Snapshot.SnapshotQueue.SnapshotQueue(Stub.Of<IConfig>((m, a) => null), repo, null, new BlankLogProvider());
+            var item = queue.TakeCrashConsistentSnapshot("group", "job-3", "cluster", "host", HostOperatingSystemType.WindowsServer2012R2,
+                null, new List<string> { "A" }, false, true);
+            using (var uow = repo.GetVssUow(false))
+            {
+                uow.SnapshotRequests.Insert(Request(item.SnapshotId, "A"));
+                uow.SaveChanges();
+            }
+
+            queue.SnapshotReady(item, "{}", Guid.NewGuid().ToString(), new List<VolumeDetail>(), true);
+
+            using (var uow = repo.GetVssUow(true))
+            {
+                Assert.Contains("job-3", uow.SnapshotRequests.Get(item.SnapshotId).JobIds);
             }
         }
     }
