@@ -335,6 +335,10 @@ namespace Lannoto.UI.Service.Mappers
         public static string GetErrorNotificationTextByCode(string errorCode, List<string> errorParameters, ILogProvider logProvider)
         {
             var errorMessageText = Utilities.GetResource(typeof(Exceptions), errorCode);
+            if (errorMessageText == errorCode)
+            {
+                errorMessageText = WebUtility.HtmlEncode(errorMessageText);
+            }
 
             var errorMessageFormatted = errorMessageText;
 
