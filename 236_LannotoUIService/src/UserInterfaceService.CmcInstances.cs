@@ -164,7 +164,7 @@ namespace Lannoto.UI.Service
                                     proxy.OpenConnection(connectionDetails,
                                         delegate(IAgentService agent)
                                         {
-                                            RetrieveAgentNamesResult result2 = agent.RetrieveAgentNames();
+                                            RetrieveAgentNamesResult agentNames = agent.RetrieveAgentNames();
 
                                             retrieveAgentInstanceResult = agent.RetrieveAgentInstance();
 
@@ -180,7 +180,7 @@ namespace Lannoto.UI.Service
                                                 return;
                                             }
                                             cmcInstanceDetails.ConnectionStatus = CmcConnectionStatus.Success;
-                                            cmcInstanceDetails.AgentNames = result2;
+                                            cmcInstanceDetails.AgentNames = agentNames;
                                             cmcInstanceDetails.AgentStatus = retrieveAgentInstanceResult.AgentInstance.AgentStatus;
                                             cmcInstanceDetails.LicenseStatus = status;
                                             cmcInstanceDetails.BackupBackoffTime = backOffTimeResult;

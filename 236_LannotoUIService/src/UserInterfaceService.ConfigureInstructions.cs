@@ -49,14 +49,14 @@ namespace Lannoto.UI.Service
             ExecuteAgentService(serviceProxy =>
             {
                 IEnumerable<VirtualMachineSummary> summaries;
-                AgentServiceReturn result1 = serviceProxy.GetVirtualMachineSummary(Session.Instance.SessionToken,
+                AgentServiceReturn summaryResult = serviceProxy.GetVirtualMachineSummary(Session.Instance.SessionToken,
                                                                                    clusterVmIdentifiers,
                                                                                    out summaries);
 
                 // If the summary call fails, every instruction stays unchanged from the caller.
                 // The host checks below then act on whatever Configured values the instructions
                 // already carry.
-                if (result1.ReturnResult == AgentServiceReturnResult.Ok)
+                if (summaryResult.ReturnResult == AgentServiceReturnResult.Ok)
                 {
                     foreach (var instruction in instructions)
                     {

@@ -84,23 +84,23 @@ namespace Lannoto.UI.Service
                 // has arrived yet; null tells the caller to keep polling.
                 if (cb.Value == null)
                 { return null; }
-                var result2 = (Lannoto.Contracts.Data.ErrorReport.ReportCompletedSerializable)cb.Value.Argument;
+                var reportCompleted = (Lannoto.Contracts.Data.ErrorReport.ReportCompletedSerializable)cb.Value.Argument;
 
                 // While the report is still being transferred there is nothing to show, so the
                 // caller keeps polling.
-                if (result2.ReportDetails.Status == Contracts.Data.ErrorReport.ReportStatus.TransferInProgress)
+                if (reportCompleted.ReportDetails.Status == Contracts.Data.ErrorReport.ReportStatus.TransferInProgress)
                 { return null; }
 
                 // The details are kept in the session so the remote transfer started below can
                 // find the report.
-                Session.Instance.AgentErrorReportDetails = result2.ReportDetails;
+                Session.Instance.AgentErrorReportDetails = reportCompleted.ReportDetails;
 
                 // When the agent runs on this machine its report path is directly usable, so no
                 // transfer is needed.
                 if (NetworkingUtilities.IsLocalIpAddress(Session.Instance.Connection.ServerAddress))
                 {
                     //Agent is located locally to the user. The report is already on this machine.
-                    var reportDetails = result2.ReportDetails;
+                    var reportDetails = reportCompleted.ReportDetails;
                     string directoryName = null;
                     if (!string.IsNullOrEmpty(reportDetails.Directory))
                     { directoryName = Paths.GetDirectoryName(reportDetails.Directory); }

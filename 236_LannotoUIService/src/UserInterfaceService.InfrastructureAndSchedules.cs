@@ -55,14 +55,14 @@ namespace Lannoto.UI.Service
             });
 
             // Only VMs on the requested host that also have a non-empty host label are returned.
-            var ret2 = result.SummaryVirtualMachines.Where(
+            var hostVirtualMachines = result.SummaryVirtualMachines.Where(
                     x => x.HostId == targetHostId
                     && !string.IsNullOrEmpty(x.HostLabel)
                     )
                 .ToList()
             ;
 
-            return ret2;
+            return hostVirtualMachines;
         }
 
         [ConnectionScope]
@@ -117,18 +117,18 @@ namespace Lannoto.UI.Service
 
             var targetHostId = addResult.NewHostId;
 
-            var ret2 = result.SummaryVirtualMachines.Where(
+            var hostVirtualMachines = result.SummaryVirtualMachines.Where(
                     x => x.HostId == targetHostId
                 )
                 .ToList()
             ;
 
-            var ret3 = HostGetMapper.MapForVirtualMachine(result, targetHostId, result.ConfiguredVirtualMachines);
+            var hostSummary = HostGetMapper.MapForVirtualMachine(result, targetHostId, result.ConfiguredVirtualMachines);
             // This keeps only the host whose Id matches the new host id and then appends a brief
             // built from the given name. Index 0 is the pre-existing match when one survives;
             // otherwise it is the appended brief.
-            ret3.SummaryHosts.RemoveAll(x => x.Id != addResult.NewHostId);
-            ret3.SummaryHosts.Add(new SummaryHostBrief
+            hostSummary.SummaryHosts.RemoveAll(x => x.Id != addResult.NewHostId);
+            hostSummary.SummaryHosts.Add(new SummaryHostBrief
             {
                 Id = addResult.NewHostId,
                 Label = name,
@@ -137,7 +137,7 @@ namespace Lannoto.UI.Service
                 WarningStatus = InfrastructureWarningStatus.None.ToString(),
             });
 
-            return ret3.SummaryHosts[0];
+            return hostSummary.SummaryHosts[0];
         }
 
         public SummaryHosts GetCluster(string clusterId, bool configuredOnly, string workingClusterId = null)

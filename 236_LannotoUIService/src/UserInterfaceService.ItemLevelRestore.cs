@@ -136,8 +136,8 @@ namespace Lannoto.UI.Service
                 // The pager now holds this directory, so the next call with the same path takes
                 // the cached branch above.
                 Session.Instance.FileLevelRestorePager.ReplaceFiles(directoryPath, files);
-                FileLevelRestorePagerResult result2 = Session.Instance.FileLevelRestorePager.GetPage(page, amount);
-                return ResponseMapper.MapSuccess(new JsonSerializer().Serialize(result2));
+                FileLevelRestorePagerResult pageResult = Session.Instance.FileLevelRestorePager.GetPage(page, amount);
+                return ResponseMapper.MapSuccess(new JsonSerializer().Serialize(pageResult));
             }
             catch (Exception ex)
             {

@@ -399,8 +399,8 @@ namespace Lannoto.UI.Service.Mappers
                                 var newErrotParameters = errorParameters.GetRange((corresponsingLabelStartIndex + 1), corresponsingLabelLength);
                               // Recursive: a child's parameters may themselves contain further
                               // child codes.
-                              var errorMessageText2 =  GetErrorNotificationTextByCode (errorParameter, newErrotParameters, logProvider); //Get the text of the child error message.
-                                bindings.Add(errorMessageText2);
+                              var childErrorMessageText =  GetErrorNotificationTextByCode (errorParameter, newErrotParameters, logProvider); //Get the text of the child error message.
+                                bindings.Add(childErrorMessageText);
                                 processedErrorParameterIndex++;
                             }
                         }
