@@ -21,31 +21,31 @@ namespace Lannoto.Providers.BackupData.Helpers
 
         public void CopyAndLockSourceFile(string sourceFileLocation, string destinationFileLocation, bool lockAfterTransfer = true)
         {
-            string text = this.GetLockedFilePath(sourceFileLocation);
+            string lockedFilePath = this.GetLockedFilePath(sourceFileLocation);
             if (!FileOp.Exists(sourceFileLocation))
             {
-                string text2 = $"The source file could not be found at {sourceFileLocation}";
+                string message = $"The source file could not be found at {sourceFileLocation}";
                 // Checks run in order, so the most specific cause is reported. A .locked file
                 // means it is locked. An existing folder means the file is unavailable. Otherwise
                 // it is simply not found.
-                if (FileOp.Exists(text))
+                if (FileOp.Exists(lockedFilePath))
                 {
-                    text2 = $"The source file is locked: {sourceFileLocation}";
+                    message = $"The source file is locked: {sourceFileLocation}";
                 }
                 else if (FolderOp.Exists(Paths.GetDirectoryName(sourceFileLocation)))
                 {
-                    text2 = $"The source file is currently unavailable: {sourceFileLocation}";
+                    message = $"The source file is currently unavailable: {sourceFileLocation}";
                 }
-                this._logger.Trace(MethodBase.GetCurrentMethod().Name, text2);
-                throw new FileNotFoundException(text2);
+                this._logger.Trace(MethodBase.GetCurrentMethod().Name, message);
+                throw new FileNotFoundException(message);
             }
             // Both the file and its .locked twin exist. The copy is refused rather than guessing
             // which one is current.
-            if (FileOp.Exists(text))
+            if (FileOp.Exists(lockedFilePath))
             {
-                string text3 = $"The source file is currently locked: {text}";
-                this._logger.Trace(MethodBase.GetCurrentMethod().Name, text3);
-                throw new IOException(text3);
+                string message = $"The source file is currently locked: {lockedFilePath}";
+                this._logger.Trace(MethodBase.GetCurrentMethod().Name, message);
+                throw new IOException(message);
             }
             try
             {
@@ -66,7 +66,7 @@ namespace Lannoto.Providers.BackupData.Helpers
             // locked with no working copy.
             if (lockAfterTransfer)
             {
-                FileOp.SafeMove(sourceFileLocation, text, true, true);
+                FileOp.SafeMove(sourceFileLocation, lockedFilePath, true, true);
             }
         }
 
@@ -76,10 +76,10 @@ namespace Lannoto.Providers.BackupData.Helpers
         /// </summary>
         public void CopySourceLockedFile(string sourceFileLocation, string destinationFileLocation)
         {
-            string text = this.GetLockedFilePath(sourceFileLocation);
-            bool flag = FileOp.Exists(sourceFileLocation);
-            bool flag2 = FileOp.Exists(text);
-            if (!flag && !flag2)
+            string lockedFilePath = this.GetLockedFilePath(sourceFileLocation);
+            bool sourceFileExists = FileOp.Exists(sourceFileLocation);
+            bool lockedFileExists = FileOp.Exists(lockedFilePath);
+            if (!sourceFileExists && !lockedFileExists)
             {
                 this._logger.Trace(MethodBase.GetCurrentMethod().Name, "The source file could not be found at " + sourceFileLocation);
                 this._logger.Trace(MethodBase.GetCurrentMethod().Name, "The source locked file could not be found at: " + sourceFileLocation);
@@ -87,7 +87,7 @@ namespace Lannoto.Providers.BackupData.Helpers
                 {
                     this._logger.Trace(MethodBase.GetCurrentMethod().Name, "The source folder is currently unavailable: " + sourceFileLocation);
                 }
-                throw new FileNotFoundException("Could not find " + sourceFileLocation + " or " + text);
+                throw new FileNotFoundException("Could not find " + sourceFileLocation + " or " + lockedFilePath);
             }
             try
             {
@@ -101,15 +101,15 @@ namespace Lannoto.Providers.BackupData.Helpers
             {
                 this._logger.Trace(MethodBase.GetCurrentMethod().Name, "Unable to create directory", exception);
             }
-            if (flag)
+            if (sourceFileExists)
             {
                 this._logger.Trace(MethodBase.GetCurrentMethod().Name, "Copying original file: " + sourceFileLocation);
                 FileOp.SafeCopy(sourceFileLocation, destinationFileLocation, true);
             }
             else
             {
-                this._logger.Trace(MethodBase.GetCurrentMethod().Name, "Copying locked file: " + text);
-                FileOp.SafeCopy(text, destinationFileLocation, true);
+                this._logger.Trace(MethodBase.GetCurrentMethod().Name, "Copying locked file: " + lockedFilePath);
+                FileOp.SafeCopy(lockedFilePath, destinationFileLocation, true);
             }
         }
 
@@ -121,16 +121,16 @@ namespace Lannoto.Providers.BackupData.Helpers
         {
             if (!FileOp.Exists(sourceFileLocation))
             {
-                string text = $"The source file could not be found at {sourceFileLocation}";
-                this._logger.Trace(MethodBase.GetCurrentMethod().Name, text);
-                throw new FileNotFoundException(text);
+                string message = $"The source file could not be found at {sourceFileLocation}";
+                this._logger.Trace(MethodBase.GetCurrentMethod().Name, message);
+                throw new FileNotFoundException(message);
             }
             string lockedFilePath = this.GetLockedFilePath(destinationFileLocation);
             if (!FileOp.Exists(lockedFilePath))
             {
-                string text2 = $"Could not find the locked file: {lockedFilePath}";
-                this._logger.Trace(MethodBase.GetCurrentMethod().Name, text2);
-                throw new FileNotFoundException(text2);
+                string message = $"Could not find the locked file: {lockedFilePath}";
+                this._logger.Trace(MethodBase.GetCurrentMethod().Name, message);
+                throw new FileNotFoundException(message);
             }
             try
             {
@@ -173,9 +173,9 @@ namespace Lannoto.Providers.BackupData.Helpers
             string lockedFilePath = this.GetLockedFilePath(fileLocation);
             if (!FileOp.Exists(lockedFilePath))
             {
-                string text = $"No locked version of the file could be found at {lockedFilePath}";
-                this._logger.Trace(MethodBase.GetCurrentMethod().Name, text);
-                throw new FileNotFoundException(text);
+                string message = $"No locked version of the file could be found at {lockedFilePath}";
+                this._logger.Trace(MethodBase.GetCurrentMethod().Name, message);
+                throw new FileNotFoundException(message);
             }
             FileOp.SafeMove(lockedFilePath, fileLocation, true);
         }

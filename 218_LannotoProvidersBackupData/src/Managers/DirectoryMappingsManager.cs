@@ -157,21 +157,21 @@ namespace Lannoto.Providers.BackupData.Managers
 
         public string GetUniqueDirectoryIdentifier()
         {
-            int num = 0;
+            int pathNumber = 0;
             // Tries Path0, Path1 and so on, and returns the first one that resolves to no name. An
-            // identifier whose name is an empty string also counts as free. Once num passes 1000
+            // identifier whose name is an empty string also counts as free. Once pathNumber passes 1000
             // it throws, so at most Path0 to Path1000 are checked.
-            for (string text = "Path" + num; !string.IsNullOrEmpty(ResolveDirectoryName(text)); text = "Path" + num)
+            for (string directoryIdentifier = "Path" + pathNumber; !string.IsNullOrEmpty(ResolveDirectoryName(directoryIdentifier)); directoryIdentifier = "Path" + pathNumber)
             {
-                num++;
-                if (num > 1000)
+                pathNumber++;
+                if (pathNumber > 1000)
                 {
                     logger.Trace(MethodBase.GetCurrentMethod().Name, "GetUniqueDirectoryIdentifier - cannot generate unique directory identifier");
                     throw new Exception("GetUniqueDirectoryIdentifier - cannot generate unique directory identifier");
                 }
             }
-            logger.Trace(MethodBase.GetCurrentMethod().Name, "GetUniqueDirectoryIdentifier - New Unique Identifier: Path" + num);
-            return "Path" + num;
+            logger.Trace(MethodBase.GetCurrentMethod().Name, "GetUniqueDirectoryIdentifier - New Unique Identifier: Path" + pathNumber);
+            return "Path" + pathNumber;
         }
 
         /// <summary>
@@ -180,26 +180,26 @@ namespace Lannoto.Providers.BackupData.Managers
         /// </summary>
         public string GetUniqueDirectoryIdentifier(Dictionary<string, string> folderMappingsCache)
         {
-            int num = 0;
-            string text = "Path" + num;
+            int pathNumber = 0;
+            string directoryIdentifier = "Path" + pathNumber;
             if (folderMappingsCache == null)
             {
                 folderMappingsCache = new Dictionary<string, string>();
             }
             // Each step runs a database query, so the cost grows with the number of Path
             // identifiers already used.
-            while (!string.IsNullOrEmpty(ResolveDirectoryName(text)) || folderMappingsCache.ContainsValue(text))
+            while (!string.IsNullOrEmpty(ResolveDirectoryName(directoryIdentifier)) || folderMappingsCache.ContainsValue(directoryIdentifier))
             {
-                num++;
-                text = "Path" + num;
-                if (num > 1000)
+                pathNumber++;
+                directoryIdentifier = "Path" + pathNumber;
+                if (pathNumber > 1000)
                 {
                     logger.Trace(MethodBase.GetCurrentMethod().Name, "GetUniqueDirectoryIdentifier - cannot generate unique directory identifier");
                     throw new Exception("GetUniqueDirectoryIdentifier - cannot generate unique directory identifier");
                 }
             }
-            logger.Trace(MethodBase.GetCurrentMethod().Name, "GetUniqueDirectoryIdentifier - New Unique Identifier: Path" + num);
-            return "Path" + num;
+            logger.Trace(MethodBase.GetCurrentMethod().Name, "GetUniqueDirectoryIdentifier - New Unique Identifier: Path" + pathNumber);
+            return "Path" + pathNumber;
         }
 
         public string ResolveDirectoryName(string directoryIdentifier)

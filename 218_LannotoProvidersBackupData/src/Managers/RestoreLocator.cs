@@ -265,8 +265,8 @@ namespace Lannoto.Providers.BackupData.Managers
                         {
                             foreach (var item in entry.Value)
                             {
-                                var item1 = this.CreateEntityRestoreDetails(location, entry.Key, item, provider.Component, obtainEntityRestoreDetails, cancellation);
-                                entityRestoreDetails.Add(item1);
+                                var entityDetails = this.CreateEntityRestoreDetails(location, entry.Key, item, provider.Component, obtainEntityRestoreDetails, cancellation);
+                                entityRestoreDetails.Add(entityDetails);
                             }
                         }
                     }

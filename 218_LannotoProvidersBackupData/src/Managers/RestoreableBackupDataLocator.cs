@@ -173,8 +173,8 @@ namespace Lannoto.Providers.BackupData.Managers
 
                 controlData.SetAuthentictedDetails(sessionResponse.Jwt);
 
-                RestoreableVersionsDetails params1 = new RestoreableVersionsDetails(configuredVmsToInclude);
-                RestoreableVersionsResponse versionsResponse = proxy.RestoreableOperationsProxy.GetRestoreableVersions(controlData, params1, sessionResponse.SessionId);
+                RestoreableVersionsDetails versionsDetails = new RestoreableVersionsDetails(configuredVmsToInclude);
+                RestoreableVersionsResponse versionsResponse = proxy.RestoreableOperationsProxy.GetRestoreableVersions(controlData, versionsDetails, sessionResponse.SessionId);
                 if (!versionsResponse.Success)
                 {
                     logProvider.Trace(this, MethodBase.GetCurrentMethod(), "V7 Get Versions failed");
@@ -444,8 +444,8 @@ namespace Lannoto.Providers.BackupData.Managers
 
                 controlData.SetAuthentictedDetails(sessionResponse.Jwt);
 
-                RestoreableVersionsDetails params1 = new RestoreableVersionsDetails();
-                RestoreableVersionsResponse versionsResponse = proxy.RestoreableOperationsProxy.GetRestoreableVersions(controlData, params1, sessionResponse.SessionId);
+                RestoreableVersionsDetails versionsDetails = new RestoreableVersionsDetails();
+                RestoreableVersionsResponse versionsResponse = proxy.RestoreableOperationsProxy.GetRestoreableVersions(controlData, versionsDetails, sessionResponse.SessionId);
                 if (!versionsResponse.Success)
                 {
                     logProvider.Trace(this, MethodBase.GetCurrentMethod(), "V7 Get Versions failed");
@@ -709,9 +709,9 @@ namespace Lannoto.Providers.BackupData.Managers
                         }
                         continue;
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        logProvider.Trace(this, MethodBase.GetCurrentMethod(), "Failed to process " + (version == 0 ? "V6" : "V7") + " configured scan", ex2);
+                        logProvider.Trace(this, MethodBase.GetCurrentMethod(), "Failed to process " + (version == 0 ? "V6" : "V7") + " configured scan", ex);
                         continue;
                     }
                     finally
@@ -1056,9 +1056,9 @@ namespace Lannoto.Providers.BackupData.Managers
                     }
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Error Processing 2: " + virtualMachineDirectory, ex2);
+                logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Error Processing 2: " + virtualMachineDirectory, ex);
                 virtualMachineRestoreDetails.RestoreStatus = VirtualMachineRestoreDetails.VirtualMachineRestoreStatus.Error;
             }
             finally
@@ -1071,9 +1071,9 @@ namespace Lannoto.Providers.BackupData.Managers
                         FolderOp.Delete(tempBackupDirectory, null);
                     }
                 }
-                catch (Exception ex4)
+                catch (Exception ex)
                 {
-                    logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Failed to delete Temporary Directory: ", ex4);
+                    logProvider.Trace(MethodBase.GetCurrentMethod().Name, "Failed to delete Temporary Directory: ", ex);
                 }
             }
             return virtualMachineRestoreDetails;
@@ -1529,8 +1529,8 @@ namespace Lannoto.Providers.BackupData.Managers
 
                 controlData.SetAuthentictedDetails(sessionResponse.Jwt);
 
-                RestoreableVersionsDetails params1 = new RestoreableVersionsDetails();
-                RestoreableVersionsResponse versionsResponse = proxy.RestoreableOperationsProxy.GetRestoreableVersions(controlData, params1, sessionResponse.SessionId);
+                RestoreableVersionsDetails versionsDetails = new RestoreableVersionsDetails();
+                RestoreableVersionsResponse versionsResponse = proxy.RestoreableOperationsProxy.GetRestoreableVersions(controlData, versionsDetails, sessionResponse.SessionId);
                 if (!versionsResponse.Success)
                 {
                     logProvider.Trace(this, MethodBase.GetCurrentMethod(), "V7 Get Versions failed");
