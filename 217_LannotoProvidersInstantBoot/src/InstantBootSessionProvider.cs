@@ -109,9 +109,9 @@ namespace Lannoto.Providers.InstantBoot
                         _providerFactory.WindowsServiceProvider.StartService("MSiSCSI", 300000);
                     }
                 }
-                catch (Exception ex3)
+                catch (Exception ex)
                 {
-                    Tracer.Error("iSCSI initiator could not be started", ex3, this, "StartSession");
+                    Tracer.Error("iSCSI initiator could not be started", ex, this, "StartSession");
                     throw new Exception("ALTERR_INSTANTBOOTSESSIONPROVIDER_015");
                 }
             }
