@@ -902,8 +902,8 @@ namespace Lannoto.RestService.Library
 
 			try
 			{
-				AgentServiceReturn result1 = null;
-				AgentServiceReturn result2 = null;
+				AgentServiceReturn schedulesResult = null;
+				AgentServiceReturn sandboxSettingsResult = null;
 
 				//get the connection for the session information
 				var agentServiceConnectionDetails = GetConnectionFromSessionToken(sessionToken);
@@ -917,15 +917,15 @@ namespace Lannoto.RestService.Library
 				//get the backup and sandbox restore schedules of the vm
 				proxy.OpenConnection(agentServiceConnectionDetails, serviceProxy =>
 				{
-					result1 = serviceProxy.ConfigGetVirtualMachineSchedules(sessionToken,
+					schedulesResult = serviceProxy.ConfigGetVirtualMachineSchedules(sessionToken,
 						lannotoVirtualMachineRef, ref configBackupSchedules);
 
-					result2 = serviceProxy.ConfigGetVirtualMachineSandboxRestoreSettings(sessionToken,
+					sandboxSettingsResult = serviceProxy.ConfigGetVirtualMachineSandboxRestoreSettings(sessionToken,
 						lannotoVirtualMachineRef, ref configSandboxSchedules);
 
 				}, null, AgentServiceClientManager.AgentServiceTimeoutType.Small);
 
-				if (result1.ReturnResult == AgentServiceReturnResult.SUCCESS && result2.ReturnResult == AgentServiceReturnResult.SUCCESS)
+				if (schedulesResult.ReturnResult == AgentServiceReturnResult.SUCCESS && sandboxSettingsResult.ReturnResult == AgentServiceReturnResult.SUCCESS)
 				{
 					foreach (var backupSchedule in configBackupSchedules)
 					{
@@ -1054,8 +1054,8 @@ namespace Lannoto.RestService.Library
 
 			try
 			{
-				AgentServiceReturn result1 = null;
-				AgentServiceReturn result2 = null;
+				AgentServiceReturn vmResult = null;
+				AgentServiceReturn retentionResult = null;
 
 				if (vmBackupSettingsUpdateData.BackupLocationRetentionPolicyInDays < 0 ||
 					vmBackupSettingsUpdateData.OffsiteLocationRetentionPolicyInDays < 0)
@@ -1072,10 +1072,10 @@ namespace Lannoto.RestService.Library
                 proxy.OpenConnection(agentServiceConnectionDetails, serviceProxy =>
 				{
 					List <VirtualMachine> virtualMachines;
-					result1 = serviceProxy.ConfigGetVirtualMachine(sessionToken,
+					vmResult = serviceProxy.ConfigGetVirtualMachine(sessionToken,
 						new List<string> { lannotoVirtualMachineRef }, out virtualMachines);
 
-					if (result1.ReturnResult == AgentServiceReturnResult.SUCCESS && virtualMachines.Any())
+					if (vmResult.ReturnResult == AgentServiceReturnResult.SUCCESS && virtualMachines.Any())
 					{
 						resolvedVm = virtualMachines.FirstOrDefault();
 					}
@@ -1088,12 +1088,12 @@ namespace Lannoto.RestService.Library
 					return response;
 				}
                 
-				if (result1.ReturnResult == AgentServiceReturnResult.SUCCESS)
+				if (vmResult.ReturnResult == AgentServiceReturnResult.SUCCESS)
 				{
 					//UPDATE THE BACKUP RETENTION POLICY
 					proxy.OpenConnection(agentServiceConnectionDetails, serviceProxy =>
 					{
-						result2 = serviceProxy.ConfigUpsertVirtualMachineBackupRetentionSettings(sessionToken,
+						retentionResult = serviceProxy.ConfigUpsertVirtualMachineBackupRetentionSettings(sessionToken,
 							new List<string> { lannotoVirtualMachineRef },
 							vmBackupSettingsUpdateData.BackupLocationRetentionPolicyInDays,
 							vmBackupSettingsUpdateData.OffsiteLocationRetentionPolicyInDays);
@@ -1101,7 +1101,7 @@ namespace Lannoto.RestService.Library
 					}, null, AgentServiceClientManager.AgentServiceTimeoutType.Small);
 
 					//return the result
-					if (result2.ReturnResult == AgentServiceReturnResult.SUCCESS)
+					if (retentionResult.ReturnResult == AgentServiceReturnResult.SUCCESS)
 					{
 						ResponseMapper.MapSuccess(response);
 						return response;
