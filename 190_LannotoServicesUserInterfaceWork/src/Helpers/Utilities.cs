@@ -695,17 +695,17 @@ namespace Lannoto.Services.UserInterface.Worker.Helpers
                     continue;
                 }
 
-                int index2 = index + 1;
+                int nextIndex = index + 1;
 
                 // Entries that are already past are dropped here. Weekly generation can return
                 // earlier days of the current week.
                 if (backupTime.Time > DateTime.Now)
                 {
-                    if (index2 < nextBackups.Count())
+                    if (nextIndex < nextBackups.Count())
                     {
                         // A primary time gets the offsite note when the next entry in sorted order
                         // is an offsite copy.
-                        if (nextBackups[index2].Secondary)
+                        if (nextBackups[nextIndex].Secondary)
                         {
                             result.Add(string.Format("{0} ({1})", backupTime.Label, Lannoto.Resources.Strings.UiStrings.str_Copy_Backup_to_Offsite_location));
                         }

@@ -73,27 +73,27 @@ public partial class UserInterfaceService
     public ServiceReturn DeleteBackupRetention(RetentionPolicyBrief brief, IEnumerable<SummaryVirtualMachineBrief> allAssociatedVms)
     {
         bool hasVms = allAssociatedVms.Any(x => x.RetentionDays == brief.RetentionDays && (x.RetentionDays == 0 || (x.GfsArchivalPolicy == brief.GfsArchivalPolicy && x.GfsArchiveWeekly == brief.GfsArchiveWeekly && x.GfsArchiveMonthly == brief.GfsArchiveMonthly && x.GfsArchiveYearly == brief.GfsArchiveYearly || brief.GfsArchivalPolicy == 0 && brief.GfsArchiveWeekly == 0 && brief.GfsArchiveMonthly == 0 && brief.GfsArchiveYearly == 0))) || allAssociatedVms.Any(x => x.SecondaryRetentionDays == brief.RetentionDays && x.SecondaryRetentionIsImmutable == brief.IsImmutable && (!x.SecondaryRetentionIsImmutable || string.Equals(x.FirstOffsiteLocationPoolId, brief.BackupLocationPoolId) || string.Equals(x.SecondOffsiteLocationPoolId, brief.BackupLocationPoolId)));
-        ServiceReturn serviceReturn2 = null;
+        ServiceReturn deleteReturn = null;
 
         ServiceReturn serviceReturn = ServiceExecute(delegate (IAgentService serviceProxy)
         {
             // IsPrimary must be set, or .Value throws.
-            serviceReturn2 = serviceProxy.ConfigDeleteRetentionPolicyMsg(Session.Instance.SessionToken, brief.IsPrimary.Value, brief.IsImmutable, brief.BackupLocationPoolId, brief.RetentionDays, brief.GfsArchivalPolicy, brief.GfsArchiveWeekly, brief.GfsArchiveMonthly, brief.GfsArchiveYearly);
+            deleteReturn = serviceProxy.ConfigDeleteRetentionPolicyMsg(Session.Instance.SessionToken, brief.IsPrimary.Value, brief.IsImmutable, brief.BackupLocationPoolId, brief.RetentionDays, brief.GfsArchivalPolicy, brief.GfsArchiveWeekly, brief.GfsArchiveMonthly, brief.GfsArchiveYearly);
 
             // The delete-and-sync call runs only when the first delete succeeded and no VM still
             // uses the policy. Its result replaces the first one.
-            if (serviceReturn2.ReturnResult == ServiceReturnResult.Success && !hasVms)
+            if (deleteReturn.ReturnResult == ServiceReturnResult.Success && !hasVms)
             {
-                serviceReturn2 = serviceProxy.ConfigRetentionPolicyDeleteAndSyncRemoteRep(Session.Instance.SessionToken, brief.IsPrimary.Value, brief.BackupLocationPoolId, brief.RetentionDays, brief.GfsArchivalPolicy, brief.GfsArchiveWeekly, brief.GfsArchiveMonthly, brief.GfsArchiveYearly);
+                deleteReturn = serviceProxy.ConfigRetentionPolicyDeleteAndSyncRemoteRep(Session.Instance.SessionToken, brief.IsPrimary.Value, brief.BackupLocationPoolId, brief.RetentionDays, brief.GfsArchivalPolicy, brief.GfsArchiveWeekly, brief.GfsArchiveMonthly, brief.GfsArchiveYearly);
             }
         });
 
-        // A null serviceReturn2 means the delegate produced no result, so the wrapper's result is
+        // A null deleteReturn means the delegate produced no result, so the wrapper's result is
         // returned.
-        if (serviceReturn.ReturnResult != ServiceReturnResult.Success || serviceReturn2 == null)
+        if (serviceReturn.ReturnResult != ServiceReturnResult.Success || deleteReturn == null)
         {
             return serviceReturn;
         }
-        return serviceReturn2;
+        return deleteReturn;
     }
 }

@@ -78,15 +78,15 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                             // compared case-insensitively through ToLower. Only the first match is
                             // marked; if two configured hosts hit the same brief, the second one
                             // overwrites the flags and credentials set by the first.
-                            var hostBrief1 = hostBriefs.FirstOrDefault(i => i.Name.ToLower() == existingHost.Value.Name.ToLower() || i.HypervisorAddress.ToLower() == existingHost.Value.HostAddress.ToLower());
-                            if (hostBrief1 != null)
+                            var matchingHostBrief = hostBriefs.FirstOrDefault(i => i.Name.ToLower() == existingHost.Value.Name.ToLower() || i.HypervisorAddress.ToLower() == existingHost.Value.HostAddress.ToLower());
+                            if (matchingHostBrief != null)
                             {
                                 // A host that is already configured gets the credentials typed for
                                 // this detection, not the ones stored with it.
-                                hostBrief1.HypervisorDomain = credentials.Domain;
-                                hostBrief1.HypervisorUsername = credentials.Username;
-                                hostBrief1.HypervisorPassword = credentials.Password;
-                                hostBrief1.AlreadyExists = true;
+                                matchingHostBrief.HypervisorDomain = credentials.Domain;
+                                matchingHostBrief.HypervisorUsername = credentials.Username;
+                                matchingHostBrief.HypervisorPassword = credentials.Password;
+                                matchingHostBrief.AlreadyExists = true;
                                 // Hosts configured without a cluster keep whatever
                                 // IsEsxiStandalone the mapper gave them.
                                 if (existingHost.Value.Cluster != null)
@@ -109,7 +109,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                                     // type is Unclustered counts as standalone. The override file
                                     // turns this off. If reading the override throws, the flag
                                     // stays false and the host is still judged standalone.
-                                    hostBrief1.IsEsxiStandalone = !esxiStandaloneOverride && existingHost.Value.HostType == HostType.ESXi && existingHost.Value.Cluster.ClusterType == ClusterType.Unclustered;
+                                    matchingHostBrief.IsEsxiStandalone = !esxiStandaloneOverride && existingHost.Value.HostType == HostType.ESXi && existingHost.Value.Cluster.ClusterType == ClusterType.Unclustered;
                                 }
                             }
                         }

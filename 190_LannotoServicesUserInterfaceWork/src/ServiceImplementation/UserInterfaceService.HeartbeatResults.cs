@@ -110,13 +110,13 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                 // always fills the out parameter, even when the call fails.
                 if (fileLevelRestoreResult.ErrorMessage != null)
                 {
-                    ServiceReturn serviceReturn3 =
+                    ServiceReturn resultErrorReturn =
                         new ServiceReturn(ServiceReturnResult.Error, fileLevelRestoreResult.ErrorMessage);
                     return new FileLevelRestoreHeartbeatResult
                     {
                         SimpleResponse = ResponseMapper.MapFail("ALTERR_USERINTERFACESERVICE_016",
                             ServiceReturnResult.Error, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, "",
-                            logProvider, MethodBase.GetCurrentMethod().Name, serviceReturn3),
+                            logProvider, MethodBase.GetCurrentMethod().Name, resultErrorReturn),
                         HeartbeatResult = null
                     };
                 }
@@ -157,10 +157,10 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                 int progress = (int)((double)fileLevelRestoreResult.CurrentProgress /
                                      (double)fileLevelRestoreResult.MaxProgress * 100);
                 List<ProcessedFileBrief> processedFileBriefs = new List<ProcessedFileBrief>();
-                foreach (string str2 in fileLevelRestoreResult.Result)
+                foreach (string resultEntry in fileLevelRestoreResult.Result)
                 {
-                    string FilePath = string.Copy(str2);
-                    string ErrorMessage2 = string.Empty;
+                    string FilePath = string.Copy(resultEntry);
+                    string fileErrorMessage = string.Empty;
                     
                     // A returned entry is either a bare path or "path|error". Only the first two
                     // pieces are kept, so a message that itself contains '|' loses everything
@@ -170,12 +170,12 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                     {
                         var splittedStrings = FilePath.Split('|');
                         FilePath = splittedStrings[0];
-                        ErrorMessage2 = splittedStrings[1];
+                        fileErrorMessage = splittedStrings[1];
                     }
 
                     // Status codes sent to the console: 0 is extracted, 1 is skipped by the user's
                     // choice, 2 is failed. The running totals below rely on these exact numbers.
-                    if (ErrorMessage2 == string.Empty)
+                    if (fileErrorMessage == string.Empty)
                     {
                         processedFileBriefs.Add(new ProcessedFileBrief()
                         {
@@ -184,7 +184,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                             Status = 0
                         });
                     }
-                    else if (ErrorMessage2 == "SkippedFileException")
+                    else if (fileErrorMessage == "SkippedFileException")
                     {
                         var processedFileBrief = new ProcessedFileBrief
                         {
@@ -203,7 +203,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                         {
                             FilePath = FilePath,
                             Progress = progress,
-                            ErrorMessage = ErrorMessage2,
+                            ErrorMessage = fileErrorMessage,
                             Status = 2
                         };
                         processedFileBriefs.Add(processedFileBrief);

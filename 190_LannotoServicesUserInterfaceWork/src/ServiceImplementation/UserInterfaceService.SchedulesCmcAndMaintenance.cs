@@ -779,7 +779,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
         {
             List<Interface.Dto.SummaryVirtualMachineBrief> summaryList = new List<Interface.Dto.SummaryVirtualMachineBrief>();
             DataEntityInfoRequestResult details = null;
-            List<DataEntityInfoRequestResult> details2 = null;
+            List<DataEntityInfoRequestResult> detailsByName = null;
             this.Try(Type.GetType($"{this.GetType().Namespace}.{this.GetType().Name}"), serviceProxy =>
             {
                 if (serviceProxy is IAgentConfiguration agentConfiguration)
@@ -796,8 +796,8 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                     }
                     else
                     {
-                        agentConfiguration.ConfigGetVirtualMachinesByName(Session.Instance.SessionToken, guestid, out details2);
-                        foreach (var detail in details2)
+                        agentConfiguration.ConfigGetVirtualMachinesByName(Session.Instance.SessionToken, guestid, out detailsByName);
+                        foreach (var detail in detailsByName)
                         {
                             summaryList.Add(new SummaryVirtualMachineBrief(detail.HostId, detail.VirtualMachineSystemId));
 

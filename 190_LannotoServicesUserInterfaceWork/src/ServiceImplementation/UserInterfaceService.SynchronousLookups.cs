@@ -285,17 +285,17 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
         var summaryHostList = new List<SummaryHostBrief>();
 
         // Get a list of all VMs per retention policy and populate in the brief. This data is used to populate the grid and also the dropdowns on relevant pages.
-        IEnumerable<VirtualMachineSummary> summaryList1 = new List<VirtualMachineSummary>();
+        IEnumerable<VirtualMachineSummary> vmSummaries = new List<VirtualMachineSummary>();
         ServiceReturn vmsResult = null;
         this.proxy.OpenConnection(
           Session.Instance.AgentServiceConnectionDetails,
-          service => vmsResult = service.RetrieveAllBackedUpVirtualMachines(out summaryList1));
+          service => vmsResult = service.RetrieveAllBackedUpVirtualMachines(out vmSummaries));
 
         // Hosts and VMs are gathered only when this retrieval succeeds. Otherwise summaryList
         // stays empty and every policy gets no VMs.
         if (vmsResult.ReturnResult == ServiceReturnResult.Success)
         {
-          foreach (VirtualMachineSummary virtualMachineSummary in summaryList1)
+          foreach (VirtualMachineSummary virtualMachineSummary in vmSummaries)
           {
             // Each distinct HostId yields one host entry. For example, VMs on hosts A, A and B
             // give two hosts, each mapped from the first VM seen on it.
@@ -314,7 +314,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
           {
             // The id is copied into a local so each Where closure filters on this host's id.
             string hostId = host.Id;
-            summaryList.AddRange(summaryList1.Where(i => i.HostId == hostId).Select(model => VirtualMachineSummaryMapper.MapVirtualMachine(model)));
+            summaryList.AddRange(vmSummaries.Where(i => i.HostId == hostId).Select(model => VirtualMachineSummaryMapper.MapVirtualMachine(model)));
           }
         }
 
