@@ -1091,8 +1091,8 @@ namespace Lannoto.SubAgent
                             // is not properly unloaded: https://msdn.microsoft.com/en-us/library/windows/desktop/ms681388.aspx
                             System.Threading.Thread.Sleep(2000);
 
-                            string cbtFailureReason2;
-                            if (CbtDriverInstaller.IsInstalled(out cbtFailureReason2, cbtLog))
+                            string reinstallFailureReason;
+                            if (CbtDriverInstaller.IsInstalled(out reinstallFailureReason, cbtLog))
                             {
                                 // Throwing sends control to the catch below. The old instances are
                                 // returned and the cache is left alone, so a failed reinstall
@@ -1107,7 +1107,7 @@ namespace Lannoto.SubAgent
 
                             CbtDriverInstaller.InstallIfRequired(ProfileFolderProvider.OverrideFolderParent, cbtLog);
 
-                            if (!CbtDriverInstaller.IsInstalled(out cbtFailureReason2, cbtLog))
+                            if (!CbtDriverInstaller.IsInstalled(out reinstallFailureReason, cbtLog))
                             {
                                 throw new Exception("Did not manage to reinstall driver");
                             }

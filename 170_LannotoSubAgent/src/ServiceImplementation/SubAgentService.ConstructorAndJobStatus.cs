@@ -220,8 +220,8 @@ namespace Lannoto.SubAgent.ServiceImplementation
                     // list rather than using the sorted index, and the lock is held only for this
                     // read. The controller can therefore be removed from the list after this point
                     // while it is still being used below.
-                    controller = controllers.Where(controller1 => controller1.Key.Equals(jobGroupId))
-                        .Select(controller1 => controller1.Value)
+                    controller = controllers.Where(pair => pair.Key.Equals(jobGroupId))
+                        .Select(pair => pair.Value)
                         .FirstOrDefault();
                 }
 
@@ -334,8 +334,8 @@ namespace Lannoto.SubAgent.ServiceImplementation
                 IGroupOperationController controller;
                 lock (controllers)
                 {
-                    controller = controllers.Where(controller1 => controller1.Key.Equals(jobGroupId))
-                        .Select(controller1 => controller1.Value)
+                    controller = controllers.Where(pair => pair.Key.Equals(jobGroupId))
+                        .Select(pair => pair.Value)
                         .FirstOrDefault();
                 }
                 // When no active controller exists, the method always returns Success with
@@ -422,8 +422,8 @@ namespace Lannoto.SubAgent.ServiceImplementation
                 IGroupOperationController controller;
                 lock (controllers)
                 {
-                    controller = controllers.Where(controller1 => controller1.Key.Equals(jobGroupId))
-                        .Select(controller1 => controller1.Value)
+                    controller = controllers.Where(pair => pair.Key.Equals(jobGroupId))
+                        .Select(pair => pair.Value)
                         .FirstOrDefault();
                 }
                 // Unlike the status call, results and errors are read only from active
@@ -467,8 +467,8 @@ namespace Lannoto.SubAgent.ServiceImplementation
                     IGroupOperationController controller;
                     lock (controllers)
                     {
-                        controller = controllers.Where(controller1 => controller1.Key.Equals(jobGroupId))
-                            .Select(controller1 => controller1.Value)
+                        controller = controllers.Where(pair => pair.Key.Equals(jobGroupId))
+                            .Select(pair => pair.Value)
                             .FirstOrDefault();
                     }
                     if (controller == null)
