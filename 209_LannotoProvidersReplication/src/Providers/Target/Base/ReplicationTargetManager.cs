@@ -68,8 +68,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 			// passed by later callers is ignored once an instance exists.
 			if (instance == null)
 			{
-				object obj = instanceLock;
-				lock (obj)
+				lock (instanceLock)
 				{
 					if (instance == null)
 					{
@@ -77,34 +76,34 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 						// FileShare.None keeps other processes out while the id is read or
 						// written, and a file of any other length, or one that does not parse,
 						// gets a new id.
-						string text = Path.Combine(factory.ProfileFolderProvider.AosFolderParent, "Config", "ReplicationServerId.txt");
+						string serverIdFilePath = Path.Combine(factory.ProfileFolderProvider.AosFolderParent, "Config", "ReplicationServerId.txt");
 						// The profile's Config folder is made when missing (a new profile has none yet).
-						Directory.CreateDirectory(Path.GetDirectoryName(text));
-						int num = 10;
-						Guid value = default(Guid);
-						while (num > 0)
+						Directory.CreateDirectory(Path.GetDirectoryName(serverIdFilePath));
+						int attemptsLeft = 10;
+						Guid serverId = default(Guid);
+						while (attemptsLeft > 0)
 						{
 							try
 							{
-								using (CompatibleFileStream compatibleFileStream = new CompatibleFileStream(text, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+								using (CompatibleFileStream compatibleFileStream = new CompatibleFileStream(serverIdFilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
 								{
-									bool flag = true;
+									bool needsNewId = true;
 									if (compatibleFileStream.Length == 32L)
 									{
-										byte[] array = new byte[32];
+										byte[] buffer = new byte[32];
 										compatibleFileStream.Seek(0L, SeekOrigin.Begin);
-										if (Lannoto.Base.Streams.StreamExtension.ReadFull(compatibleFileStream, array, 0, 32) == 32)
+										if (Lannoto.Base.Streams.StreamExtension.ReadFull(compatibleFileStream, buffer, 0, 32) == 32)
 										{
 											string s = null;
 											try
 											{
-												s = Encoding.UTF8.GetString(array, 0, 32);
+												s = Encoding.UTF8.GetString(buffer, 0, 32);
 												// Format "N" is 32 hex digits with no hyphens, so
 												// exactly 32 UTF-8 bytes must parse. Anything else
 												// leaves the flag set and the id is regenerated.
-												if (s != null && Guid.TryParseExact(s, "N", out value))
+												if (s != null && Guid.TryParseExact(s, "N", out serverId))
 												{
-													flag = false;
+													needsNewId = false;
 												}
 											}
 											catch
@@ -112,12 +111,12 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 											}
 										}
 									}
-									if (flag)
+									if (needsNewId)
 									{
-										value = Guid.NewGuid();
-										factory.ReplicationLogger.Trace(null, MethodBase.GetCurrentMethod(), string.Format("New Replication Server Id Created: {0}", value));
-										string value2 = value.ToString("N");
-										byte[] bytes = Encoding.UTF8.GetBytes(value2);
+										serverId = Guid.NewGuid();
+										factory.ReplicationLogger.Trace(null, MethodBase.GetCurrentMethod(), string.Format("New Replication Server Id Created: {0}", serverId));
+										string serverIdText = serverId.ToString("N");
+										byte[] bytes = Encoding.UTF8.GetBytes(serverIdText);
 										compatibleFileStream.Seek(0L, SeekOrigin.Begin);
 										// Setting the length to 32 after the write cuts off any
 										// longer old contents, so the next start reads back
@@ -136,16 +135,16 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 								// process can delay startup by about a minute. The last failure is
 								// rethrown and no instance is created, so the next call tries
 								// again.
-								if (0 >= --num)
+								if (0 >= --attemptsLeft)
 								{
 									throw;
 								}
 							}
 							Thread.Sleep(6000);
 						}
-						factory.ReplicationLogger.Trace(null, MethodBase.GetCurrentMethod(), string.Format("Using Replication Server Id: {0}", value));
+						factory.ReplicationLogger.Trace(null, MethodBase.GetCurrentMethod(), string.Format("Using Replication Server Id: {0}", serverId));
 						factory.ReplicationLogger.Trace(null, MethodBase.GetCurrentMethod(), string.Format("Using Replication Instance Id: {0}", InstanceId));
-						instance = new ReplicationTargetManager(factory, value);
+						instance = new ReplicationTargetManager(factory, serverId);
 					}
 				}
 			}
@@ -549,7 +548,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
 							// Reading NeedsRollback here makes any repository error appear before
 							// the session is registered. The provider is then disposed so it holds
 							// no resources, and the error is rethrown.
-							bool flag3 = replicationTargetProvider.NeedsRollback;
+							bool needsRollback = replicationTargetProvider.NeedsRollback;
 						}
 						catch (Exception ex)
 						{
