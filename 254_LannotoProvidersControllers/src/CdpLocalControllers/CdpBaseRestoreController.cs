@@ -355,8 +355,8 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 				}
 				catch (Exception ex)
 				{
-					Exception ex2 = Lannoto.Base.Errors.WrappedException.Unwrap(ex);
-					Tracer.Info("MAIN EXCEPTION IN CONTROLLER", ex2, this, "DoWork");
+					Exception unwrappedException = Lannoto.Base.Errors.WrappedException.Unwrap(ex);
+					Tracer.Info("MAIN EXCEPTION IN CONTROLLER", unwrappedException, this, "DoWork");
 					// An abort overrides the error type: any exception is reported as a cancelled
 					// result with a warning.
 					if (IsAbortPending())
@@ -366,18 +366,18 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 					}
 					else
 					{
-						ControllerException ex3 = ex2 as ControllerException;
-						if (ex3 != null)
+						ControllerException controllerException = unwrappedException as ControllerException;
+						if (controllerException != null)
 						{
-							errorMessage = ex3.ErrorMessage;
+							errorMessage = controllerException.ErrorMessage;
 							// A controller exception keeps its own message and result, with this
 							// code added as the top-level item.
 							errorMessage.AddTopLevelItem("ALTERR_BASERESTORECONTROLLER_006", ErrorMessageOperationType.Default, null);
-							baseOperationResult = BuildOperationResult((BaseResult)ex3.BaseResult, false);
+							baseOperationResult = BuildOperationResult((BaseResult)controllerException.BaseResult, false);
 						}
 						else
 						{
-							errorMessage = Lannoto.Base.Errors.ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASERESTORECONTROLLER_008", ex2), Job.ID, RestoreErrorMessageOperationType, ErrorMessageSeverity.Error, false);
+							errorMessage = Lannoto.Base.Errors.ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASERESTORECONTROLLER_008", unwrappedException), Job.ID, RestoreErrorMessageOperationType, ErrorMessageSeverity.Error, false);
 							baseOperationResult = BuildOperationResult(BaseResult.Failed, false);
 						}
 					}
@@ -413,16 +413,16 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 						// failure or cancellation it is kept on disk.
 						if (TemporaryFolderProvider != null && baseOperationResult != null && baseOperationResult.JobResult == BaseResult.Success)
 						{
-							((IDisposable)TemporaryFolderProvider).Dispose();
+							TemporaryFolderProvider.Dispose();
 						}
 						ProgressObject.CurrentSubOperationCode = "COMPLETED";
 						SetProgressObject(ProgressObject, false);
 					}
-					catch (Exception ex4)
+					catch (Exception ex)
 					{
-						Tracer.Error((baseOperationResult != null && baseOperationResult.JobResult == BaseResult.Success) ? "MAIN EXCEPTION: Adding error message encountered in finally block:" : "ADDITIONAL EXCEPTION: Adding error message encountered in finally block:", ex4, this, "DoWork");
-						ErrorMessage item = Lannoto.Base.Errors.ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASERESTORECONTROLLER_009", ex4), Job.ID, RestoreErrorMessageOperationType, ErrorMessageSeverity.Error, false);
-						AddErrorMessage(item);
+						Tracer.Error((baseOperationResult != null && baseOperationResult.JobResult == BaseResult.Success) ? "MAIN EXCEPTION: Adding error message encountered in finally block:" : "ADDITIONAL EXCEPTION: Adding error message encountered in finally block:", ex, this, "DoWork");
+						ErrorMessage cleanupErrorMessage = Lannoto.Base.Errors.ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASERESTORECONTROLLER_009", ex), Job.ID, RestoreErrorMessageOperationType, ErrorMessageSeverity.Error, false);
+						AddErrorMessage(cleanupErrorMessage);
 						// A cleanup failure only turns a success into a failure. A result that is
 						// already failed or cancelled is kept, so the first error stays the
 						// reported cause.
@@ -522,7 +522,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 		{
 			string name = System.Reflection.MethodBase.GetCurrentMethod().Name;
 			logProvider.Trace(name, "Updating local locations with shared details and saving them to config");
-			List<LocalBackupLocation> list = new List<LocalBackupLocation>();
+			List<LocalBackupLocation> locationsToSave = new List<LocalBackupLocation>();
 			RestoreParameters restoreParameters = (RestoreParameters)job.OperationParameters;
 			foreach (LocalBackupLocation localBackupLocation in updatedBackupLocations)
 			{
@@ -531,12 +531,12 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
 				if (restoreParameters.RestoreFromLocation != null && restoreParameters.RestoreFromLocation.ID.Equals(localBackupLocation.ID, StringComparison.OrdinalIgnoreCase))
 				{
 					restoreParameters.RestoreFromLocation = localBackupLocation;
-					list.Add(localBackupLocation);
+					locationsToSave.Add(localBackupLocation);
 				}
 			}
 			using (IConfigUow configUow = config.GetConfigUow(false))
 			{
-				configUow.BackupLocations.SetSharingDetails(list);
+				configUow.BackupLocations.SetSharingDetails(locationsToSave);
 				configUow.SaveChanges();
 			}
 		}

@@ -75,9 +75,9 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
             // This comparison is made before MainRestorePath is rewritten. Two paths that started
             // out equal therefore stay identical, and the location check runs only once for that
             // shared path.
-            bool flag = base.InstantBootParams.MainRestorePath.Equals(base.InstantBootParams.VhdRestorePath, StringComparison.OrdinalIgnoreCase);
+            bool vhdPathIsMainPath = base.InstantBootParams.MainRestorePath.Equals(base.InstantBootParams.VhdRestorePath, StringComparison.OrdinalIgnoreCase);
             base.InstantBootParams.MainRestorePath = RestoreProvider.CheckRestoreLocation(base.InstantBootParams.MainRestorePath, base.InstantBootParams.NewRestoreVmName);
-            base.InstantBootParams.VhdRestorePath = (flag ? base.InstantBootParams.MainRestorePath : RestoreProvider.CheckRestoreLocation(base.InstantBootParams.VhdRestorePath, base.InstantBootParams.NewRestoreVmName));
+            base.InstantBootParams.VhdRestorePath = (vhdPathIsMainPath ? base.InstantBootParams.MainRestorePath : RestoreProvider.CheckRestoreLocation(base.InstantBootParams.VhdRestorePath, base.InstantBootParams.NewRestoreVmName));
             List<string> destinationFilePaths = RestoreFileList.Select((BackupFile backupFile) => backupFile.SourceFilePath).ToList();
             RestoreProvider.CheckForRestoreLocationChildOfOriginalLocation(destinationFilePaths, base.InstantBootParams.MainRestorePath, base.InstantBootParams.VhdRestorePath);
             string vssLogPath = ProviderFactory.GetVssLogPath("RESTORE");
@@ -115,7 +115,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 }
             }
             CheckControllerAbort();
-            bool flag = false;
+            bool restoreSucceeded = false;
             try
             {
                 Tracer.Info("Instantiating instant boot provider of Session ID: " + base.InstantBootParams.InstantBootSessionId, this, "MainRestoreOperations");
@@ -135,7 +135,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 // UTC.
                 base.InstantBootParams.VersionTime = DateTime.SpecifyKind(base.InstantBootParams.VersionTime, DateTimeKind.Utc);
                 D2D.Operations.RestoreDescriptor restoreDescriptor = new D2D.Operations.RestoreDescriptor(base.InstantBootParams.VersionTime, Job.CustomerId, Job.ClusterId, Job.VirtualMachineSystemId, TemporaryFolderProvider.FolderPath, EncKey.ToDedup(), base.Logger);
-                List<Lannoto.Providers.Deduplication.Contracts.TargetDescriptor> list = new List<Lannoto.Providers.Deduplication.Contracts.TargetDescriptor>();
+                List<Lannoto.Providers.Deduplication.Contracts.TargetDescriptor> targetDescriptors = new List<Lannoto.Providers.Deduplication.Contracts.TargetDescriptor>();
                 ProgressObject.Current = 0L;
                 ProgressObject.Total = 0L;
                 ProgressObject.ShowMarquee = true;
@@ -143,16 +143,16 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 bool hyperV2016RestoreTarget = base.BackupHistoryEntry.HostOperatingSystem == global::Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.WindowsServer2016 || base.BackupHistoryEntry.HostOperatingSystem == global::Lannoto.Vmb.SharedContracts.Data.HostManagement.HostOperatingSystemType.WindowsServer2016;
                 if (hyperV2016RestoreTarget)
                 {
-                    int num = RestoreFileList.Count((BackupFile x) => SourceFileTypes.IsHyperV2016OrLaterVmFile(x.PlatformFilePath));
+                    int vmFileCount = RestoreFileList.Count((BackupFile x) => SourceFileTypes.IsHyperV2016OrLaterVmFile(x.PlatformFilePath));
                     // A 2016-or-later backup must hold between one and three VM files. A count of
                     // zero or four fails here, and the count is put into the error code after the
                     // "|^|" separator.
-                    if (num < 1 || num > 3)
+                    if (vmFileCount < 1 || vmFileCount > 3)
                     {
-                        throw new Exception(string.Format("{0}|^|{1}", "ALTERR_HYPERVRESTORECONTROLLER_004", num));
+                        throw new Exception(string.Format("{0}|^|{1}", "ALTERR_HYPERVRESTORECONTROLLER_004", vmFileCount));
                     }
                 }
-                Dictionary<string, string> dictionary = new Dictionary<string, string>();
+                Dictionary<string, string> destinationFiles = new Dictionary<string, string>();
                 foreach (BackupFile restoreFile in RestoreFileList)
                 {
                     CheckControllerAbort();
@@ -165,16 +165,16 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         int sectorSize = restoreFile.VHDSectorSize;
                         // sectorSize is copied into a local before the lambda captures it. The
                         // lambda runs later, when the store opens the destination.
-                        list.Add(new Lannoto.Providers.Deduplication.Contracts.TargetDescriptor(restoreFile.SourceFilePath, destFile, restoreFile.FinalSize, (string path) => SharedRestoreOperations2016.Get2016Stream(path, restoreFile.FinalSize, restoreFile.VHDBlockSize, sectorSize, base.Logger, "")));
-                        dictionary.Add(restoreFile.SourceFilePath, destFile);
+                        targetDescriptors.Add(new Lannoto.Providers.Deduplication.Contracts.TargetDescriptor(restoreFile.SourceFilePath, destFile, restoreFile.FinalSize, (string path) => SharedRestoreOperations2016.Get2016Stream(path, restoreFile.FinalSize, restoreFile.VHDBlockSize, sectorSize, base.Logger, "")));
+                        destinationFiles.Add(restoreFile.SourceFilePath, destFile);
                     }
                     else
                     {
-                        list.Add(new Lannoto.Providers.Deduplication.Contracts.TargetDescriptor(restoreFile.PlatformFilePath, destFile, restoreFile.FinalSize));
-                        dictionary.Add(restoreFile.PlatformFilePath, destFile);
+                        targetDescriptors.Add(new Lannoto.Providers.Deduplication.Contracts.TargetDescriptor(restoreFile.PlatformFilePath, destFile, restoreFile.FinalSize));
+                        destinationFiles.Add(restoreFile.PlatformFilePath, destFile);
                     }
                 }
-                List<string> list2 = list.Select((Lannoto.Providers.Deduplication.Contracts.TargetDescriptor x) => x.DestinationPath).ToList();
+                List<string> restoreDestinationFiles = targetDescriptors.Select((Lannoto.Providers.Deduplication.Contracts.TargetDescriptor x) => x.DestinationPath).ToList();
                 PrimaryRestore primaryRestore = new PrimaryRestore();
                 primaryRestore.Progress = base.ProgressObject;
                 primaryRestore.ProgressEvent += OnProgressEvent;
@@ -193,7 +193,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                             // Corruption is counted in restoreContext, up to
                             // MaximumCorruptedBlocks, and reported through AddCorruptionWarning.
                             // Queue-depth mismatches are ignored only for targets older than 2016.
-                            primaryRestore.RestoreVm(ConcurrencyOptionsResolver.Resolve(global::Lannoto.Store.Contracts.SessionType.Restore, base.BackupLocation), TubeControllerOptions, restoreDescriptor, list.ToArray(), restoredFileList, controlEvents, wrapper.Component, base.BackupLocation, base.InstantBootParams.SandboxRestore, false, restoreContext, restoreSessionStarted: false);
+                            primaryRestore.RestoreVm(ConcurrencyOptionsResolver.Resolve(global::Lannoto.Store.Contracts.SessionType.Restore, base.BackupLocation), TubeControllerOptions, restoreDescriptor, targetDescriptors.ToArray(), restoredFileList, controlEvents, wrapper.Component, base.BackupLocation, base.InstantBootParams.SandboxRestore, false, restoreContext, restoreSessionStarted: false);
                         }
                     }
                 }
@@ -219,7 +219,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     // Each live boot disk name must be a key in the dictionary, meaning a source
                     // path for 2016 disks and a platform path otherwise. If it is not,
                     // KeyNotFoundException is thrown.
-                    base.InstantBootSessionProvider.AttachRestoreStream(base.InstantBootParams.InstantBootSessionId, null, null, dictionary[vmRestoreDisks[i]], RestoreFileList, dictionary, substitutions);
+                    base.InstantBootSessionProvider.AttachRestoreStream(base.InstantBootParams.InstantBootSessionId, null, null, destinationFiles[vmRestoreDisks[i]], RestoreFileList, destinationFiles, substitutions);
                 }
                 Tracer.Info("Starting merge", this, "MainRestoreOperations");
                 ProgressObject.CurrentSubOperationCode = "MERGING";
@@ -232,8 +232,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 ProgressObject.FileCurrent = 0;
                 ProgressObject.AllowAbort = true;
                 ProgressObject.ShowingCurrentInBytes = false;
-                string[] array = vmRestoreDisks;
-                foreach (string text in array)
+                foreach (string vmRestoreDisk in vmRestoreDisks)
                 {
                     ProgressObject.FileCurrent++;
                     Tracer.Info($"Merging file {ProgressObject.FileCurrent} of {ProgressObject.FileTotal}", this, "MainRestoreOperations");
@@ -242,7 +241,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     DifferencingStream differencingStream;
                     try
                     {
-                        differencingStream = (base.InstantBootSessionProvider.MergeVm(base.InstantBootParams.InstantBootSessionId, null, dictionary[text], text) as DifferencingStream);
+                        differencingStream = (base.InstantBootSessionProvider.MergeVm(base.InstantBootParams.InstantBootSessionId, null, destinationFiles[vmRestoreDisk], vmRestoreDisk) as DifferencingStream);
                     }
                     catch (Exception ex2)
                     {
@@ -257,7 +256,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     Tracer.Info("Merge successfully started. Monitoring progress", this, "MainRestoreOperations");
                     MergeProcessState mergeState;
                     // The merge state is polled once a second, and abort is checked before every
-                    // poll. An abort throws OperationCanceledException, which leaves flag false so
+                    // poll. An abort throws OperationCanceledException, which leaves restoreSucceeded false so
                     // the cleanup below runs.
                     do
                     {
@@ -273,7 +272,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                         mergeState = differencingStream.MergeState;
                         // MergeProgress is expected to return a fraction from 0 to 1, which is
                         // multiplied by the 1,000,000 scale.
-                        ProgressObject.Current = (long)((double)differencingStream.MergeProgress() * 1000000.0);
+                        ProgressObject.Current = (long)(differencingStream.MergeProgress() * 1000000.0);
                         SetProgressObject(ProgressObject);
                         Thread.Sleep(1000);
                     }
@@ -291,10 +290,10 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     }
                     Tracer.Info("Virtual disk was merged successfully", this, "MainRestoreOperations");
                 }
-                ((InstantBootRetrospective)base.Job.OperationRetrospective).RestoreDestinationFiles = list2;
+                ((InstantBootRetrospective)base.Job.OperationRetrospective).RestoreDestinationFiles = restoreDestinationFiles;
                 // This is set only after every disk has merged. Any earlier exception leaves it
                 // false and triggers removal of the VM and the restored files.
-                flag = true;
+                restoreSucceeded = true;
             }
             finally
             {
@@ -306,7 +305,7 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 {
                     ((InstantBootRetrospective)base.Job.OperationRetrospective).RestoredVirtualMachineSystemId = newGuid;
                 }
-                if (!flag)
+                if (!restoreSucceeded)
                 {
                     // Each cleanup step catches and logs its own exceptions, so a cleanup failure
                     // never hides the original exception that is still propagating.
@@ -332,12 +331,12 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                     Tracer.Info("Restore Failure, deleting Files", this, "MainRestoreOperations");
                     // Only files the restore recorded in restoredFileList are deleted. Files that
                     // were never written are left untouched.
-                    foreach (string item in restoredFileList)
+                    foreach (string restoredFile in restoredFileList)
                     {
-                        Tracer.Info("Deleting: " + item, this, "MainRestoreOperations");
+                        Tracer.Info("Deleting: " + restoredFile, this, "MainRestoreOperations");
                         try
                         {
-                            FileOp.SafeDelete(item);
+                            FileOp.SafeDelete(restoredFile);
                         }
                         catch (Exception ex4)
                         {
@@ -348,9 +347,9 @@ namespace Lannoto.Providers.Controllers.CdpLocalControllers
                 else
                 {
                     Tracer.Info("RestoreDirectory Success", this, "MainRestoreOperations");
-                    foreach (string item2 in restoredFileList)
+                    foreach (string restoredFile in restoredFileList)
                     {
-                        Tracer.Info("Copied File: " + item2, this, "MainRestoreOperations");
+                        Tracer.Info("Copied File: " + restoredFile, this, "MainRestoreOperations");
                     }
                 }
             }
