@@ -723,8 +723,8 @@ namespace Lannoto.Providers.Controllers
                 do {
                     original = handler;
 
-                    EventHandler<JobEventArgs> value2 = (EventHandler<JobEventArgs>)Delegate.Combine(original, value);
-                    handler = Interlocked.CompareExchange(ref jobReadyEvent, value2, original);
+                    EventHandler<JobEventArgs> updated = (EventHandler<JobEventArgs>)Delegate.Combine(original, value);
+                    handler = Interlocked.CompareExchange(ref jobReadyEvent, updated, original);
                 }
                 while(handler != original);
             }
@@ -735,8 +735,8 @@ namespace Lannoto.Providers.Controllers
                 do {
                     original = handler;
 
-                    EventHandler<JobEventArgs> value2 = (EventHandler<JobEventArgs>)Delegate.Remove(original, value);
-                    handler = Interlocked.CompareExchange(ref jobReadyEvent, value2, original);
+                    EventHandler<JobEventArgs> updated = (EventHandler<JobEventArgs>)Delegate.Remove(original, value);
+                    handler = Interlocked.CompareExchange(ref jobReadyEvent, updated, original);
                 }
                 while(handler != original);
             }
@@ -751,8 +751,8 @@ namespace Lannoto.Providers.Controllers
                 do {
                     original = handler;
 
-                    EventHandler<JobEventArgs> value2 = (EventHandler<JobEventArgs>)Delegate.Combine(original, value);
-                    handler = Interlocked.CompareExchange(ref jobStartedEvent, value2, original);
+                    EventHandler<JobEventArgs> updated = (EventHandler<JobEventArgs>)Delegate.Combine(original, value);
+                    handler = Interlocked.CompareExchange(ref jobStartedEvent, updated, original);
                 }
                 while(handler != original);
             }
@@ -763,8 +763,8 @@ namespace Lannoto.Providers.Controllers
                 do {
                     original = handler;
 
-                    EventHandler<JobEventArgs> value2 = (EventHandler<JobEventArgs>)Delegate.Remove(original, value);
-                    handler = Interlocked.CompareExchange(ref jobStartedEvent, value2, original);
+                    EventHandler<JobEventArgs> updated = (EventHandler<JobEventArgs>)Delegate.Remove(original, value);
+                    handler = Interlocked.CompareExchange(ref jobStartedEvent, updated, original);
                 }
                 while(handler != original);
             }
@@ -779,8 +779,8 @@ namespace Lannoto.Providers.Controllers
                 do {
                     original = handler;
 
-                    EventHandler<JobGroupEventArgs> value2 = (EventHandler<JobGroupEventArgs>)Delegate.Combine(original, value);
-                    handler = Interlocked.CompareExchange(ref readyEvent, value2, original);
+                    EventHandler<JobGroupEventArgs> updated = (EventHandler<JobGroupEventArgs>)Delegate.Combine(original, value);
+                    handler = Interlocked.CompareExchange(ref readyEvent, updated, original);
                 }
                 while(handler != original);
             }
@@ -791,8 +791,8 @@ namespace Lannoto.Providers.Controllers
                 do {
                     original = handler;
 
-                    EventHandler<JobGroupEventArgs> value2 = (EventHandler<JobGroupEventArgs>)Delegate.Remove(original, value);
-                    handler = Interlocked.CompareExchange(ref readyEvent, value2, original);
+                    EventHandler<JobGroupEventArgs> updated = (EventHandler<JobGroupEventArgs>)Delegate.Remove(original, value);
+                    handler = Interlocked.CompareExchange(ref readyEvent, updated, original);
                 }
                 while(handler != original);
             }
@@ -807,8 +807,8 @@ namespace Lannoto.Providers.Controllers
                 do {
                     original = handler;
 
-                    EventHandler<ErrorMessageEventArgs> value2 = (EventHandler<ErrorMessageEventArgs>) Delegate.Combine(original, value);
-                    handler = Interlocked.CompareExchange(ref messageEvent, value2, original);
+                    EventHandler<ErrorMessageEventArgs> updated = (EventHandler<ErrorMessageEventArgs>) Delegate.Combine(original, value);
+                    handler = Interlocked.CompareExchange(ref messageEvent, updated, original);
                 }
                 while(handler != original);
             }
@@ -819,8 +819,8 @@ namespace Lannoto.Providers.Controllers
                 do {
                     original = handler;
 
-                    EventHandler<ErrorMessageEventArgs> value2 = (EventHandler<ErrorMessageEventArgs>) Delegate.Remove(original, value);
-                    handler                 = Interlocked.CompareExchange(ref messageEvent, value2, original);
+                    EventHandler<ErrorMessageEventArgs> updated = (EventHandler<ErrorMessageEventArgs>) Delegate.Remove(original, value);
+                    handler                 = Interlocked.CompareExchange(ref messageEvent, updated, original);
                 }
                 while(handler != original);
             }

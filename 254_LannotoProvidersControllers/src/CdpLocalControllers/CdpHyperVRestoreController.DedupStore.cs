@@ -88,9 +88,9 @@ namespace Lannoto.Providers.Controllers.CDPLocalControllers
             // Compare the two paths before CheckRestoreLocation rewrites MainRestorePath. If they
             // started out equal, the VHD path reuses the checked main path, so both stay the same
             // folder and the location check is not run a second time.
-            bool flag = base.RestoreParameters.MainRestorePath.Equals(base.RestoreParameters.VhdRestorePath, StringComparison.OrdinalIgnoreCase);
+            bool vhdPathIsMainPath = base.RestoreParameters.MainRestorePath.Equals(base.RestoreParameters.VhdRestorePath, StringComparison.OrdinalIgnoreCase);
             base.RestoreParameters.MainRestorePath = RestoreProvider.CheckRestoreLocation(base.RestoreParameters.MainRestorePath, base.RestoreParameters.NewRestoreVmName);
-            base.RestoreParameters.VhdRestorePath = ((!flag) ? RestoreProvider.CheckRestoreLocation(base.RestoreParameters.VhdRestorePath, base.RestoreParameters.NewRestoreVmName) : base.RestoreParameters.MainRestorePath);
+            base.RestoreParameters.VhdRestorePath = ((!vhdPathIsMainPath) ? RestoreProvider.CheckRestoreLocation(base.RestoreParameters.VhdRestorePath, base.RestoreParameters.NewRestoreVmName) : base.RestoreParameters.MainRestorePath);
             List<string> restoreFilesPaths = base.RestoreFileList.Select((BackupFile backupFile) => backupFile.SourceFilePath).ToList();
             RestoreProvider.CheckForRestoreLocationChildOfOriginalLocation(restoreFilesPaths, base.RestoreParameters.MainRestorePath, base.RestoreParameters.VhdRestorePath);
             string vssLogPath = base.ProviderFactory.GetVssLogPath("RESTORE");
@@ -105,15 +105,15 @@ namespace Lannoto.Providers.Controllers.CDPLocalControllers
             // The required space is the sum of OriginalSize over files that are not excluded. For
             // example, two included files of 40 GB and 10 GB plus one excluded file give 50 GB, no
             // matter how large the excluded file is.
-            long num = 0L;
+            long totalFreeSpaceRequired = 0L;
             foreach (BackupFile item in base.RestoreFileList.Where(delegate (BackupFile file)
             {
                 return !file.Excluded;
             }))
             {
-                num += item.OriginalSize;
+                totalFreeSpaceRequired += item.OriginalSize;
             }
-            RestoreProvider.CheckFreeSpace(base.ProviderFactory.DriveProvider, vssRestoreProvider, base.RestoreParameters.MainRestorePath, base.RestoreParameters.VhdRestorePath, num);
+            RestoreProvider.CheckFreeSpace(base.ProviderFactory.DriveProvider, vssRestoreProvider, base.RestoreParameters.MainRestorePath, base.RestoreParameters.VhdRestorePath, totalFreeSpaceRequired);
         }
 
         protected override void MainRestoreOperations()
@@ -135,7 +135,7 @@ namespace Lannoto.Providers.Controllers.CDPLocalControllers
                 }
             }
             CheckControllerAbort();
-            bool flag = false;
+            bool restoreSucceeded = false;
             try
             {
                 Log(currentMethod, "Starting to process file list...");
@@ -144,11 +144,11 @@ namespace Lannoto.Providers.Controllers.CDPLocalControllers
                 SetProgressObject(ProgressObject);
                 // Configuration files go first in the restore order, ahead of disks and other
                 // files, so they are written before the data files that follow.
-                List<BackupFile> list = RestoreFileList.Where((BackupFile backupFile) => SourceFileTypes.IsConfigFile(backupFile.SourceFilePath)).ToList();
-                list.AddRange(RestoreFileList.Where((BackupFile backupFile) => !SourceFileTypes.IsConfigFile(backupFile.SourceFilePath)));
-                RestoreFileList = list;
+                List<BackupFile> orderedFiles = RestoreFileList.Where((BackupFile backupFile) => SourceFileTypes.IsConfigFile(backupFile.SourceFilePath)).ToList();
+                orderedFiles.AddRange(RestoreFileList.Where((BackupFile backupFile) => !SourceFileTypes.IsConfigFile(backupFile.SourceFilePath)));
+                RestoreFileList = orderedFiles;
                 RestoreDescriptor descriptor = new RestoreDescriptor(base.RestoreParameters.VersionTime, CustomerId, Job.ClusterId, Job.VirtualMachineSystemId, TemporaryFolderProvider.FolderPath, EncKey, Logger);
-                List<Lannoto.Providers.Deduplication.Contracts.TargetDescriptor> list2 = new List<Lannoto.Providers.Deduplication.Contracts.TargetDescriptor>();
+                List<Lannoto.Providers.Deduplication.Contracts.TargetDescriptor> targetDescriptors = new List<Lannoto.Providers.Deduplication.Contracts.TargetDescriptor>();
                 ProgressObject.Current = 0L;
                 ProgressObject.Total = 0L;
                 ProgressObject.ShowMarquee = true;
@@ -158,10 +158,10 @@ namespace Lannoto.Providers.Controllers.CDPLocalControllers
                     // A 2016/2019 backup must contain between one and three Hyper-V 2016-or-later
                     // VM files. A count of 0 or 4 aborts the restore and puts the count in the
                     // error code.
-                    int num = base.RestoreFileList.Count((BackupFile x) => SourceFileTypes.IsHyperV2016OrLaterVmFile(x.PlatformFilePath));
-                    if (num < 1 || num > 3)
+                    int vmFileCount = base.RestoreFileList.Count((BackupFile x) => SourceFileTypes.IsHyperV2016OrLaterVmFile(x.PlatformFilePath));
+                    if (vmFileCount < 1 || vmFileCount > 3)
                     {
-                        throw new Exception("ALTERR_HYPERVRESTORECONTROLLER_004|^|" + num);
+                        throw new Exception("ALTERR_HYPERVRESTORECONTROLLER_004|^|" + vmFileCount);
                     }
                 }
                 foreach (BackupFile restoreFile in base.RestoreFileList)
@@ -185,16 +185,16 @@ namespace Lannoto.Providers.Controllers.CDPLocalControllers
                         // Copy the sector size into a local so the lambda captures the value read
                         // here.
                         int sectorSize = restoreFile.VHDSectorSize;
-                        list2.Add(new Lannoto.Providers.Deduplication.Contracts.TargetDescriptor(restoreFile.SourceFilePath, destFile, restoreFile.FinalSize, (string path) => SharedRestoreOperations2016.Get2016Stream(path, restoreFile.FinalSize, restoreFile.VHDBlockSize, sectorSize, ConfigurationProvider, Logger, restoreFile.VHDIdentifier)));
+                        targetDescriptors.Add(new Lannoto.Providers.Deduplication.Contracts.TargetDescriptor(restoreFile.SourceFilePath, destFile, restoreFile.FinalSize, (string path) => SharedRestoreOperations2016.Get2016Stream(path, restoreFile.FinalSize, restoreFile.VHDBlockSize, sectorSize, ConfigurationProvider, Logger, restoreFile.VHDIdentifier)));
                     }
                     else
                     {
-                        list2.Add(new Lannoto.Providers.Deduplication.Contracts.TargetDescriptor(restoreFile.PlatformFilePath, destFile, restoreFile.FinalSize));
+                        targetDescriptors.Add(new Lannoto.Providers.Deduplication.Contracts.TargetDescriptor(restoreFile.PlatformFilePath, destFile, restoreFile.FinalSize));
                     }
                 }
                 // Destination paths are captured before the restore runs. They are recorded in the
                 // retrospective only when the restore succeeds.
-                List<string> restoreDestinationFiles = list2.Select((Lannoto.Providers.Deduplication.Contracts.TargetDescriptor x) => x.DestinationPath).ToList();
+                List<string> restoreDestinationFiles = targetDescriptors.Select((Lannoto.Providers.Deduplication.Contracts.TargetDescriptor x) => x.DestinationPath).ToList();
                 PrimaryRestore primaryRestore = new PrimaryRestore();
                 primaryRestore.Progress = ProgressObject;
                 primaryRestore.ProgressEvent += OnProgressEvent;
@@ -211,7 +211,7 @@ namespace Lannoto.Providers.Controllers.CDPLocalControllers
                     // The second-to-last flag is true only for hosts older than 2016/2019.
                     // RestoreVm adds every file it writes to restoredFileList, and the failure
                     // cleanup deletes from that list.
-                    primaryRestore.RestoreVm(RepoProvider, descriptor, list2.ToArray(), restoredFileList, ControlEvents, base.RestoreParameters.SandboxRestore, dryRun: false, RestoreContext, base.ProviderFactory.GetDataVerificationProvider(null, ConfigurationProvider, descriptor.SessionFolder, Logger), BackupHistoryEntry.HostOperatingSystem != HostOperatingSystemType.WindowsServer2016 && BackupHistoryEntry.HostOperatingSystem != HostOperatingSystemType.WindowsServer2019, true);
+                    primaryRestore.RestoreVm(RepoProvider, descriptor, targetDescriptors.ToArray(), restoredFileList, ControlEvents, base.RestoreParameters.SandboxRestore, dryRun: false, RestoreContext, base.ProviderFactory.GetDataVerificationProvider(null, ConfigurationProvider, descriptor.SessionFolder, Logger), BackupHistoryEntry.HostOperatingSystem != HostOperatingSystemType.WindowsServer2016 && BackupHistoryEntry.HostOperatingSystem != HostOperatingSystemType.WindowsServer2019, true);
                 }
                 finally
                 {
@@ -231,11 +231,11 @@ namespace Lannoto.Providers.Controllers.CDPLocalControllers
                 // This is set only after the transfer and the retrospective update both finish.
                 // Any exception or abort before this point leaves it false, and the finally block
                 // then deletes the partial files.
-                flag = true;
+                restoreSucceeded = true;
             }
             finally
             {
-                if (flag)
+                if (restoreSucceeded)
                 {
                     Log(currentMethod, "RestoreDirectory Success");
                     foreach (string restoredFile in restoredFileList)
@@ -246,15 +246,15 @@ namespace Lannoto.Providers.Controllers.CDPLocalControllers
                 else
                 {
                     Log(currentMethod, "Restore Failure, deleting Files");
-                    foreach (string restoredFile2 in restoredFileList)
+                    foreach (string restoredFile in restoredFileList)
                     {
-                        Log(currentMethod, "Deleting: " + restoredFile2);
+                        Log(currentMethod, "Deleting: " + restoredFile);
                         // Each delete is wrapped on its own, so one failure is logged and the rest
                         // of the files are still removed. The original exception keeps
                         // propagating.
                         try
                         {
-                            FileOp.SafeDelete(restoredFile2);
+                            FileOp.SafeDelete(restoredFile);
                         }
                         catch (Exception ex2)
                         {
