@@ -664,7 +664,7 @@ namespace Lannoto.Services.Rest.Library
 
         /// <summary>
         /// Assigns a new license to the host. The older form of the contract's AssignLicense
-        /// (RestService.10.cs), which nothing calls; named apart so that both halves compile.
+        /// (RestService.StatusLicensesAndHelpers.cs), which nothing calls; named apart so that both halves compile.
         /// </summary>
         /// <returns></returns>
         public BaseResponse AssignLicenseToHost(string sessionToken, LicenseData licenseData)
