@@ -808,7 +808,7 @@ namespace Lannoto.EndPointBackup.Providers.ResultStore {
         {
             // Stays false if the query fails, so a database error reads the same as "no primary
             // backup available".
-            bool flag = false;
+            bool primaryBackupAvailable = false;
             if (database == null)
             {
                 Open();
@@ -821,7 +821,7 @@ namespace Lannoto.EndPointBackup.Providers.ResultStore {
                     {
                         using (var uow = context.CreateUnitOfWork(readOnly: true)) 
                         {
-                            flag = uow.Results.IsPrimaryBackupAvailable(realmId);
+                            primaryBackupAvailable = uow.Results.IsPrimaryBackupAvailable(realmId);
                         }
                     }
                 }
@@ -830,7 +830,7 @@ namespace Lannoto.EndPointBackup.Providers.ResultStore {
             {
                 Logger.Error("Error in IsPrimaryBackupAvailable", ex, this);
             }
-            return flag;
+            return primaryBackupAvailable;
         }
 
         private List<int> GetDatabaseVersion()

@@ -82,14 +82,13 @@ namespace Lannoto.PhysicalBackup.Providers.Config
 					return true;
 				}
 				ConfigFile configFile = new ConfigFile();
-				JsonSerializerSettings val = new JsonSerializerSettings();
-				val.NullValueHandling = NullValueHandling.Ignore;
-				val.MissingMemberHandling = MissingMemberHandling.Ignore;
-				val.Converters.Add(new EncryptedStringConverter());
-				val.Converters.Add(new EncryptedLicenseInformationConverter());
-				val.Converters.Add(new EncryptedCmcSettingConverter());
-				JsonSerializerSettings val2 = val;
-				configFile = JsonConvert.DeserializeObject<ConfigFile>(jsonData, val2);
+				JsonSerializerSettings serializerSettings = new JsonSerializerSettings();
+				serializerSettings.NullValueHandling = NullValueHandling.Ignore;
+				serializerSettings.MissingMemberHandling = MissingMemberHandling.Ignore;
+				serializerSettings.Converters.Add(new EncryptedStringConverter());
+				serializerSettings.Converters.Add(new EncryptedLicenseInformationConverter());
+				serializerSettings.Converters.Add(new EncryptedCmcSettingConverter());
+				configFile = JsonConvert.DeserializeObject<ConfigFile>(jsonData, serializerSettings);
 				// The default time is only added when automatic backups are on and the list exists
 				// but is empty.
 				configFile.backupSettings = AddDefaultBackupSchedule(configFile.backupSettings);

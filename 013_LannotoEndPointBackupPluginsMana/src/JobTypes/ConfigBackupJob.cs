@@ -25,7 +25,7 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.Main.JobTypes
 
             // This is never reassigned, so Completed always receives false, whether the backup
             // succeeded or not.
-            object obj = false;
+            object jobResult = false;
 
             try
             {
@@ -39,7 +39,7 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.Main.JobTypes
                 log.Error("Failed to trigger full config backup.", ex);
             }
 
-            return obj;
+            return jobResult;
         }
 
         public override void Completed(object resultObj)

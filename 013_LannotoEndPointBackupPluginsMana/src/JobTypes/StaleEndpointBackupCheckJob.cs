@@ -23,7 +23,7 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.Main.JobTypes
         {
             log.Info("Checking for stale endpoint backups...");
 
-            object obj = false;
+            object jobResult = false;
 
             try
             {
@@ -31,9 +31,9 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.Main.JobTypes
 
                 // The check result is also the job result. If starting the sync throws afterwards,
                 // Completed still receives true.
-                obj = ConfigProvider.GetInstance().IsAnyEndpointBackupStale();
+                jobResult = ConfigProvider.GetInstance().IsAnyEndpointBackupStale();
 
-                if ((bool)obj)
+                if ((bool)jobResult)
                 {
                     log.Info("Stale endpoint backups detected. Calling SyncData...");
                     
@@ -47,7 +47,7 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.Main.JobTypes
                 log.Error("Stale endpoint backup check failed.", ex);
             }
 
-            return obj;
+            return jobResult;
         }
 
         public override void Completed(object resultObj)
