@@ -239,9 +239,9 @@ namespace Lannoto.WindowsAgent.Providers.NTFSParser
             public DirectoryList FindDirectoryAndSubdirectories(ulong parentFileReferenceNumber,
                 bool includeSubdirectories)
             {
-                ulong[] array = new ulong[1];
-                array[0] = parentFileReferenceNumber;
-                return FindDirectoryAndSubdirectories(array, includeSubdirectories);
+                ulong[] parentFileReferenceNumbers = new ulong[1];
+                parentFileReferenceNumbers[0] = parentFileReferenceNumber;
+                return FindDirectoryAndSubdirectories(parentFileReferenceNumbers, includeSubdirectories);
             }
 
             /// <summary>

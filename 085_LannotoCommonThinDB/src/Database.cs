@@ -550,15 +550,15 @@ namespace Lannoto.Common.ThinDB
                 {
                     var val = this[SchemaVersionKey];
                     if (val == null) return null;
-                    uint num;
+                    uint schemaVersion;
                     // NumberStyles.None accepts plain digits only, so a sign, spaces or separators
                     // mark the value as corrupt.
-                    if (!uint.TryParse(val, NumberStyles.None, CultureInfo.InvariantCulture, out num))
+                    if (!uint.TryParse(val, NumberStyles.None, CultureInfo.InvariantCulture, out schemaVersion))
                     {
                         Tracer.Error("Schema version is invalid: " + val, this);
                         throw new DatabaseException("DatabaseVersionNumberIsCorrupt");
                     }
-                    _schemaVersion = num;
+                    _schemaVersion = schemaVersion;
                 }
                 return _schemaVersion;
             }

@@ -17,16 +17,16 @@ namespace Lannoto.Contracts.Data.DataStructures
             {
                 return 0;
             }
-            int num = 0;
+            int combined = 0;
             foreach (int hash in hashes)
             {
-                num += hash;
-                num += num << 10;
-                num ^= num >> 6;
+                combined += hash;
+                combined += combined << 10;
+                combined ^= combined >> 6;
             }
-            num += num << 3;
-            num ^= num >> 11;
-            return num + (num << 15);
+            combined += combined << 3;
+            combined ^= combined >> 11;
+            return combined + (combined << 15);
         }
     }
 }
