@@ -71,7 +71,7 @@ namespace Lannoto.Services.Agent.CustomAuth.Proxy
 
         public void BuildService()
         {
-            bool flag = false;
+            bool opened = false;
             try
             {
                 logProvider.Trace(logProvider.GetTypeMethodLabel(typeof(AgentCustomAuthServiceManager).FullName, MethodBase.GetCurrentMethod().Name), "Attempting to Host WCF Service");
@@ -128,15 +128,15 @@ namespace Lannoto.Services.Agent.CustomAuth.Proxy
                     serviceHost.Credentials.ClientCertificate.Authentication.RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck;
 
                     serviceHost.Open();
-                    flag = true;
+                    opened = true;
                 }
-                catch (Exception exception2)
+                catch (Exception exception)
                 {
-                    logProvider.Trace(logProvider.GetTypeMethodLabel(typeof(AgentCustomAuthServiceManager).FullName, MethodBase.GetCurrentMethod().Name), exception2);
+                    logProvider.Trace(logProvider.GetTypeMethodLabel(typeof(AgentCustomAuthServiceManager).FullName, MethodBase.GetCurrentMethod().Name), exception);
                 }
                 finally
                 {
-                    if (!flag)
+                    if (!opened)
                     {
                         serviceHost.Abort();
                     }
@@ -148,27 +148,27 @@ namespace Lannoto.Services.Agent.CustomAuth.Proxy
                     return;
                 }
                 logProvider.Trace(logProvider.GetTypeMethodLabel(typeof(AgentCustomAuthServiceManager).FullName, MethodBase.GetCurrentMethod().Name), "WCF Service Host Failed");
-                bool flag2 = false;
+                bool closed = false;
                 try
                 {
                     serviceHost.Close();
-                    flag2 = true;
+                    closed = true;
                 }
-                catch (Exception exception3)
+                catch (Exception exception)
                 {
-                    logProvider.Trace(logProvider.GetTypeMethodLabel(typeof(AgentCustomAuthServiceManager).FullName, MethodBase.GetCurrentMethod().Name), exception3);
+                    logProvider.Trace(logProvider.GetTypeMethodLabel(typeof(AgentCustomAuthServiceManager).FullName, MethodBase.GetCurrentMethod().Name), exception);
                 }
                 finally
                 {
-                    if (!flag2)
+                    if (!closed)
                     {
                         serviceHost.Abort();
                     }
                 }
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                logProvider.Trace(logProvider.GetTypeMethodLabel(typeof(AgentCustomAuthServiceManager).FullName, MethodBase.GetCurrentMethod().Name), exception4);
+                logProvider.Trace(logProvider.GetTypeMethodLabel(typeof(AgentCustomAuthServiceManager).FullName, MethodBase.GetCurrentMethod().Name), exception);
             }
         }
 

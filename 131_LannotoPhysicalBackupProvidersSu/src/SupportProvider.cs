@@ -309,10 +309,10 @@ namespace Lannoto.PhysicalBackup.Providers.Support
 
                     using (StreamReader sr = new StreamReader(responseStream))
                     {
-                        var data2 = JsonConvert.DeserializeObject<SupportInfoResponse>(sr.ReadToEnd());
+                        var supportInfo = JsonConvert.DeserializeObject<SupportInfoResponse>(sr.ReadToEnd());
                         sr.Close();
 
-                        return data2;
+                        return supportInfo;
                     }
                 }
             }

@@ -143,10 +143,10 @@ namespace Lannoto.Providers.Notifications
             // Host status
             if (hostIssues != null && hostIssues.Any())
             {
-                string text;
+                string hostsText;
                 // The host warning block always comes before any operation rows.
-                sb.AppendLine(BuildDisconnetedHostTemplate(logger, errorProvider, hostIssues, productName, out text, notificationPath));
-                sbText.AppendLine(text + System.Environment.NewLine);
+                sb.AppendLine(BuildDisconnetedHostTemplate(logger, errorProvider, hostIssues, productName, out hostsText, notificationPath));
+                sbText.AppendLine(hostsText + System.Environment.NewLine);
             }
 
             // Event Log rows
@@ -157,9 +157,9 @@ namespace Lannoto.Providers.Notifications
                     RestoreNotification notification = (RestoreNotification)result;
                     try
                     {
-                        string text;
-                        sb.AppendLine(BuildRowTemplate(logger, errorProvider, notification, productName, out text, notificationPath));
-                        sbText.AppendLine(text + System.Environment.NewLine);
+                        string rowText;
+                        sb.AppendLine(BuildRowTemplate(logger, errorProvider, notification, productName, out rowText, notificationPath));
+                        sbText.AppendLine(rowText + System.Environment.NewLine);
                     }
                     catch (Exception ex)
                     {
@@ -177,15 +177,15 @@ namespace Lannoto.Providers.Notifications
                         // label, including null, uses the backup row.
                         if (!string.IsNullOrEmpty(notification.Label) && notification.Label == "WAN")
                         {
-                            string text;
-                            sb.AppendLine(BuildWanRowTemplate(logger, errorProvider, notification, productName, out text, notificationPath));
-                            sbText.AppendLine(text + System.Environment.NewLine);
+                            string rowText;
+                            sb.AppendLine(BuildWanRowTemplate(logger, errorProvider, notification, productName, out rowText, notificationPath));
+                            sbText.AppendLine(rowText + System.Environment.NewLine);
                         }
                         else
                         {
-                            string text;
-                            sb.AppendLine(BuildRowTemplate(logger, errorProvider, notification, productName, out text, notificationPath));
-                            sbText.AppendLine(text + System.Environment.NewLine);
+                            string rowText;
+                            sb.AppendLine(BuildRowTemplate(logger, errorProvider, notification, productName, out rowText, notificationPath));
+                            sbText.AppendLine(rowText + System.Environment.NewLine);
                         }
                     }
                     catch (Exception ex)
@@ -272,16 +272,16 @@ namespace Lannoto.Providers.Notifications
             {
                 try
                 {
-                    string text;
+                    string rowText;
                     if (!string.IsNullOrEmpty(result.Label) && result.Label == "WAN")
                     {
-                        sb1.AppendLine(BuildWanRowTemplate(logger, errorProvider, result, productName, out text, notificationPath));
-                        sbText.AppendLine(text + System.Environment.NewLine);
+                        sb1.AppendLine(BuildWanRowTemplate(logger, errorProvider, result, productName, out rowText, notificationPath));
+                        sbText.AppendLine(rowText + System.Environment.NewLine);
                     }
                     else
                     {
-                        sb1.AppendLine(BuildRowTemplate(logger, errorProvider, result, productName, out text, notificationPath));
-                        sbText.AppendLine(text + System.Environment.NewLine);
+                        sb1.AppendLine(BuildRowTemplate(logger, errorProvider, result, productName, out rowText, notificationPath));
+                        sbText.AppendLine(rowText + System.Environment.NewLine);
                     }
                 }
                 catch (Exception ex)
@@ -300,9 +300,9 @@ namespace Lannoto.Providers.Notifications
             {
                 try
                 {
-                    string text;
-                    sb1.AppendLine(BuildRowTemplate(logger, errorProvider, result, productName, out text, notificationPath));
-                    sbText.AppendLine(text + System.Environment.NewLine);
+                    string rowText;
+                    sb1.AppendLine(BuildRowTemplate(logger, errorProvider, result, productName, out rowText, notificationPath));
+                    sbText.AppendLine(rowText + System.Environment.NewLine);
                 }
                 catch (Exception ex)
                 {
