@@ -505,16 +505,16 @@ namespace Lannoto.Apps.ExchangeRestore
         /// </summary>
         private static ObjId ConvertToObjId(ExchangeItemID id)
         {
-            var obj = new ObjId();
-            obj.Id = ulong.Parse(id.Id.Substring(0, 16), NumberStyles.HexNumber);
-            obj.RootId = ulong.Parse(id.Id.Substring(16, 16), NumberStyles.HexNumber);
-            obj.SubId = ulong.Parse(id.Id.Substring(32, 16), NumberStyles.HexNumber);
-            obj.Type = uint.Parse(id.Types.Substring(0, 8), NumberStyles.HexNumber);
-            obj.Parent.Id = ulong.Parse(id.ParentId.Substring(0, 16), NumberStyles.HexNumber);
-            obj.Parent.RootId = ulong.Parse(id.ParentId.Substring(16, 16), NumberStyles.HexNumber);
-            obj.Parent.SubId = ulong.Parse(id.ParentId.Substring(32, 16), NumberStyles.HexNumber);
-            obj.Parent.Type = uint.Parse(id.Types.Substring(8, 8), NumberStyles.HexNumber);
-            return obj;
+            var objId = new ObjId();
+            objId.Id = ulong.Parse(id.Id.Substring(0, 16), NumberStyles.HexNumber);
+            objId.RootId = ulong.Parse(id.Id.Substring(16, 16), NumberStyles.HexNumber);
+            objId.SubId = ulong.Parse(id.Id.Substring(32, 16), NumberStyles.HexNumber);
+            objId.Type = uint.Parse(id.Types.Substring(0, 8), NumberStyles.HexNumber);
+            objId.Parent.Id = ulong.Parse(id.ParentId.Substring(0, 16), NumberStyles.HexNumber);
+            objId.Parent.RootId = ulong.Parse(id.ParentId.Substring(16, 16), NumberStyles.HexNumber);
+            objId.Parent.SubId = ulong.Parse(id.ParentId.Substring(32, 16), NumberStyles.HexNumber);
+            objId.Parent.Type = uint.Parse(id.Types.Substring(8, 8), NumberStyles.HexNumber);
+            return objId;
         }
 
         /// <summary>
@@ -1867,18 +1867,18 @@ namespace Lannoto.Apps.ExchangeRestore
                 {
                     if (!string.IsNullOrEmpty(sr))
                     {
-                        var array = sr.Split('|');
+                        var parts = sr.Split('|');
                         var stringColor = new StringColor();
-                        if (array[0].StartsWith("##"))
+                        if (parts[0].StartsWith("##"))
                         {
                             // A "##" key prefix is removed along with one more character, 3 in
                             // total.
-                            array[0] = array[0].Substring(3);
+                            parts[0] = parts[0].Substring(3);
                         }
-                        var resstr = Inst.Resource("App/Resources/DllStrings/" + Inst.CurrentProduct + "/" + array[0], "");
+                        var resstr = Inst.Resource("App/Resources/DllStrings/" + Inst.CurrentProduct + "/" + parts[0], "");
                         if (string.IsNullOrEmpty(resstr))
                             continue;
-                        if (array.Length == 1)
+                        if (parts.Length == 1)
                         {
                             stringColor.Text = resstr;
                             result.Add(stringColor);
@@ -1887,9 +1887,9 @@ namespace Lannoto.Apps.ExchangeRestore
                         {
                             try
                             {
-                                var array2 = new string[array.Length - 1];
-                                Array.Copy(array, 1, array2, 0, array2.Length);
-                                stringColor.Text = String.Format(resstr, array2);
+                                var formatArgs = new string[parts.Length - 1];
+                                Array.Copy(parts, 1, formatArgs, 0, formatArgs.Length);
+                                stringColor.Text = String.Format(resstr, formatArgs);
                                 result.Add(stringColor);
                             }
                             catch (Exception)

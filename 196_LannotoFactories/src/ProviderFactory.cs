@@ -356,12 +356,12 @@ namespace Lannoto.Factories
 				// The name is the timestamp extension without its first character, then the first
 				// 8 characters of a new GUID, then "_" + suffix + ".log". The first 8 GUID
 				// characters are hex digits.
-				string text = Paths.Combine(Paths.Combine(ProfileFolderProvider.LogFolderParent, FileAndFolderNames.VssDllLogFolder), PathTimestampProvider.GetDateTimeExtension(DateTime.Now).Substring(1) + Guid.NewGuid().ToString().Substring(0, 8) + "_" + suffix + ".log");
+				string logFilePath = Paths.Combine(Paths.Combine(ProfileFolderProvider.LogFolderParent, FileAndFolderNames.VssDllLogFolder), PathTimestampProvider.GetDateTimeExtension(DateTime.Now).Substring(1) + Guid.NewGuid().ToString().Substring(0, 8) + "_" + suffix + ".log");
 				// Existing names are retried with a fresh GUID until a free name is found. The
 				// loop has no other exit.
-				if (!FileOp.Exists(text))
+				if (!FileOp.Exists(logFilePath))
 				{
-					return text;
+					return logFilePath;
 				}
 			}
 		}

@@ -47,9 +47,9 @@ namespace Lannoto.Providers.Buses
                 {
                     return null;
                 }
-                byte[] array = new byte[rxFrame.Stream.Length - rxFrame.Stream.Position];
-                rxFrame.Stream.Read(array, 0, array.Length);
-                return array;
+                byte[] bytes = new byte[rxFrame.Stream.Length - rxFrame.Stream.Position];
+                rxFrame.Stream.Read(bytes, 0, bytes.Length);
+                return bytes;
             }
             catch (Exception ex)
             {

@@ -86,10 +86,10 @@ namespace Lannoto.Providers.Buses
                     RxFrame rxFrame = Pull();
                     // The leading index picks the target queue. An index outside the connected
                     // range throws, which disposes the mux.
-                    int num = Compact.ReadInt32(rxFrame.Stream);
+                    int queueIndex = Compact.ReadInt32(rxFrame.Stream);
                     // A full queue for a slow channel blocks this thread, which stalls every other
                     // channel.
-                    this.busRxQueues[num].Enqueue(rxFrame, Deadline.Infinite);
+                    this.busRxQueues[queueIndex].Enqueue(rxFrame, Deadline.Infinite);
                 }
             }
             catch (Exception ex)
@@ -111,8 +111,7 @@ namespace Lannoto.Providers.Buses
                 // throw that failure.
                 if (this.busRxQueues != null)
                 {
-                    BlockingQueueV2<RxFrame>[] array = this.busRxQueues;
-                    foreach (BlockingQueueV2<RxFrame> blockingQueue in array)
+                    foreach (BlockingQueueV2<RxFrame> blockingQueue in this.busRxQueues)
                     {
                         blockingQueue.Close(ExposedException);
                     }

@@ -33,7 +33,7 @@ namespace Lannoto.Base.Drives
                     (object[]) null);
                 // Attempt budget. Five attempts with a 5000 ms wait after each failed retryable
                 // one give at most four waits, about 20 seconds in total.
-                int num = 5;
+                int attemptsLeft = 5;
                 while (true)
                 {
                     // The credential is cast to UserAccountCredential here and below, so any other
@@ -41,17 +41,17 @@ namespace Lannoto.Base.Drives
                     log.Trace(label, "Attempting to authenticate to: " + netLocation.UncPath + " on domain: " +
                                      netLocation.Credential.Domain + " with user: " +
                                      ((UserAccountCredential) netLocation.Credential).Username);
-                    int num2;
-                    num2 = StatelessUncConnection.NetUseWithCredentials(netLocation.UncPath,
+                    int connectResult;
+                    connectResult = StatelessUncConnection.NetUseWithCredentials(netLocation.UncPath,
                         ((UserAccountCredential) netLocation.Credential).Username, netLocation.Credential.Domain,
                         ((UserAccountCredential) netLocation.Credential).Password);
-                    log.Trace(label, "Result = " + num2);
+                    log.Trace(label, "Result = " + connectResult);
 
-                    num--;
+                    attemptsLeft--;
                     // This check runs before the switch, so once the budget is spent any non-zero
                     // result throws, even a normally retryable code. A zero result on the last
                     // attempt still returns normally.
-                    if (num2 != 0 && num < 1)
+                    if (connectResult != 0 && attemptsLeft < 1)
                     {
                         log.Trace(label, "Too many retries, giving up");
                         // The message is a coded error with fields separated by "|^|". The Win32
@@ -59,9 +59,9 @@ namespace Lannoto.Base.Drives
                         throw new Exception("ALTERR_HARD_DRIVE_027|^|" + netLocation.UncPath + "|^|" +
                                                      netLocation.Credential.Domain + "|^|" +
                                                      ((UserAccountCredential) netLocation.Credential).Username,
-                            new Exception(Win32Error.NormalizeException(new Win32Exception(num2))));
+                            new Exception(Win32Error.NormalizeException(new Win32Exception(connectResult))));
                     }
-                    switch (num2)
+                    switch (connectResult)
                     {
                         case 0:
                             log.Trace(label, "Authenticated");
@@ -72,12 +72,12 @@ namespace Lannoto.Base.Drives
                         default:
                             // Only code 1219 is retried after deleting existing connections to the
                             // path. Any other non-zero code fails at once, without waiting.
-                            if (num2 != 1219)
+                            if (connectResult != 1219)
                             {
                                 throw new Exception("ALTERR_HARD_DRIVE_027|^|" + netLocation.UncPath + "|^|" +
                                                              netLocation.Credential.Domain + "|^|" +
                                                              ((UserAccountCredential) netLocation.Credential).Username,
-                                    new Exception(Win32Error.NormalizeException(new Win32Exception(num2))));
+                                    new Exception(Win32Error.NormalizeException(new Win32Exception(connectResult))));
                             }
                             log.Trace(label, "Attempting to delete any existing connections");
                             StatelessUncConnection.NetUseDelete(netLocation.UncPath);
