@@ -46,19 +46,19 @@ namespace Lannoto.Apps.LaunchPad
 			try
 			{
 				string directoryName = Path.GetDirectoryName(Application.ExecutablePath);
-				string text = "ManagementTools";
-				string text2 = "ManagementTools.Offsite";
-				string text3 = Path.Combine(directoryName, text, "ManagementConsole.exe");
-				string text4 = Path.Combine(directoryName, text2, "OffsiteServer.ManagementConsole.exe");
+				string managementToolsFolder = "ManagementTools";
+				string offsiteToolsFolder = "ManagementTools.Offsite";
+				string managementConsolePath = Path.Combine(directoryName, managementToolsFolder, "ManagementConsole.exe");
+				string offsiteConsolePath = Path.Combine(directoryName, offsiteToolsFolder, "OffsiteServer.ManagementConsole.exe");
 				// Migration takes priority over opening either console; when the migrator is
 				// started the launcher exits without opening a console, so the user is not given
 				// two windows at once.
-				if (CheckForV8ProfileMigration(text3, text4))
+				if (CheckForV8ProfileMigration(managementConsolePath, offsiteConsolePath))
 				{
 					Application.Exit();
 					return;
 				}
-				else if (File.Exists(text3))
+				else if (File.Exists(managementConsolePath))
 				{
 					// The Server Core check only runs on 2008 R2; on later servers the console is
 					// started without looking for Explorer.exe.
@@ -68,12 +68,12 @@ namespace Lannoto.Apps.LaunchPad
 					}
 					else
 					{
-						Process.Start(text3);
+						Process.Start(managementConsolePath);
 					}
 				}
-				else if (File.Exists(text4))
+				else if (File.Exists(offsiteConsolePath))
 				{
-					Process.Start(text4);
+					Process.Start(offsiteConsolePath);
 				}
 				else
 				{
@@ -127,7 +127,7 @@ namespace Lannoto.Apps.LaunchPad
 				}
 				// Migration runs once: a profile that is unsupported or already migrated falls
 				// through to a normal console launch.
-				if ((object)profileMigrationSupport != null && profileMigrationSupport.IsV8ProfileSupported && !profileMigrationSupport.ProfileAlreadyMigrated)
+				if (profileMigrationSupport != null && profileMigrationSupport.IsV8ProfileSupported && !profileMigrationSupport.ProfileAlreadyMigrated)
 				{
 					Tracer.Debug($"Launching {executableToMigrateProfile} migration from V8 profile", typeof(FrmLauncher), "CheckForV8ProfileMigration");
 					profileMigrationProvider.LaunchProfileMigratorExe(executableToMigrateProfile, false);

@@ -379,12 +379,12 @@ namespace Lannoto.Apps.AttachConfig.Logic
             {
                 using (var uow = dbContext.CreateUnitOfWork(true))
                 {
-                    ReplicationHost[] array;
+                    ReplicationHost[] hosts;
                     // A failed read is logged and ends the sequence empty instead of throwing, so
                     // callers cannot tell a read failure from a configuration that has no hosts.
                     try
                     {
-                        array = uow.ReplicationHosts.Get().ToArray();
+                        hosts = uow.ReplicationHosts.Get().ToArray();
                     }
                     catch (Exception ex)
                     {
@@ -395,9 +395,9 @@ namespace Lannoto.Apps.AttachConfig.Logic
                         yield break;
                     }
 
-                    this.Logger.Trace(this, methodBase, $"AOS Configuration contains {array.Length} hosts");
+                    this.Logger.Trace(this, methodBase, $"AOS Configuration contains {hosts.Length} hosts");
 
-                    foreach (var host in array)
+                    foreach (var host in hosts)
                     {
                         var hostAddress = host.HostAddress;
                         var isLocalhost = false;
@@ -444,14 +444,14 @@ namespace Lannoto.Apps.AttachConfig.Logic
             {
                 using (var uow = dbContext.CreateUnitOfWork(true))
                 {
-                    var array = uow.Hosts.Get(HostType.T6XOrLater).ToArray();
+                    var hosts = uow.Hosts.Get(HostType.T6XOrLater).ToArray();
 
                     this.Logger.Trace(
                         this,
                         methodBase,
-                        $"Configuration contains {array.Length} hosts");
+                        $"Configuration contains {hosts.Length} hosts");
 
-                    foreach (var host in array)
+                    foreach (var host in hosts)
                     {
                         var isLocalhost = host.IsLocalHost();
                         var isLocalIpAddress = isLocalhost && NetworkingUtilities.IsLocalIpAddress(host.HostLabel);

@@ -46,31 +46,31 @@ namespace Lannoto.Contracts.OffsiteServer.Data.BlockTransfer
 
     public override string ToString()
     {
-      string text = "--- BlockTransferConnectionDetails ---\r\n\r\n";
+      string description = "--- BlockTransferConnectionDetails ---\r\n\r\n";
       // A formatting failure returns a short message instead of throwing, so diagnostic logging
       // cannot break the caller.
       try
       {
-        text = text + "ServerAddress = " + ServerAddress + "\r\n";
-        text = text + "Port = " + Port + "\r\n";
-        text = text + "WcfChannelName = " + WcfChannelName + "\r\n";
-        text = text + "Threads = " + Threads + "\r\n";
-        text = text + "BlockSize = " + BlockSize + "\r\n";
-        text = text + "MaxBufferSize = " + MaxBufferSize + "\r\n";
-        text = text + "MaxReceivedMessageSize = " + MaxReceivedMessageSize + "\r\n";
-        text = text + "ConnectionBufferSize = " + ConnectionBufferSize + "\r\n";
-        text = text + "MaxOutputDelay = " + MaxOutputDelay + "\r\n";
-        text = text + "OpenTimeout = " + OpenTimeout + "\r\n";
-        text = text + "CloseTimeout = " + CloseTimeout + "\r\n";
-        text = text + "SendTimeout = " + SendTimeout + "\r\n";
-        text = text + "ReceiveTimeout = " + ReceiveTimeout + "\r\n";
+        description = description + "ServerAddress = " + ServerAddress + "\r\n";
+        description = description + "Port = " + Port + "\r\n";
+        description = description + "WcfChannelName = " + WcfChannelName + "\r\n";
+        description = description + "Threads = " + Threads + "\r\n";
+        description = description + "BlockSize = " + BlockSize + "\r\n";
+        description = description + "MaxBufferSize = " + MaxBufferSize + "\r\n";
+        description = description + "MaxReceivedMessageSize = " + MaxReceivedMessageSize + "\r\n";
+        description = description + "ConnectionBufferSize = " + ConnectionBufferSize + "\r\n";
+        description = description + "MaxOutputDelay = " + MaxOutputDelay + "\r\n";
+        description = description + "OpenTimeout = " + OpenTimeout + "\r\n";
+        description = description + "CloseTimeout = " + CloseTimeout + "\r\n";
+        description = description + "SendTimeout = " + SendTimeout + "\r\n";
+        description = description + "ReceiveTimeout = " + ReceiveTimeout + "\r\n";
       }
       catch (Exception ex)
       {
         return "\r\nCannot convert BlockTransferConnectionDetails to string: " + ex.Message;
       }
 
-      return text + "\r\n\r\n";
+      return description + "\r\n\r\n";
     }
   }
 }
