@@ -1196,7 +1196,7 @@ namespace Lannoto.Providers.Controllers.LocalControllers
 						//If we unsure we haven't got backup data
 						//If we have build a valid object but gotBackupData = false;
 						//PreviousCdpData can be overwritten to null
-						//Ref:Ticket 6470; Only reset the lock if we have a valid object.
+						//Only reset the lock if we have a valid object.
 						//To clarify NewBackupHistoryEntry = null, BackupHistoryManager= valid => Unlock();
 						//NewBackupHistoryEntry = null, BackupHistoryManager= null => exception is thrown
 						ProcessSetBackupData(false);

@@ -131,7 +131,7 @@ namespace Lannoto.Providers.Controllers.V6LocalControllers
                         ProgressObject.ShowingCurrentInBytes = false;
                         SetProgressObject(ProgressObject, false);
 
-                        // getting the restore stream requires a vmware reservation call so need to tell vmware the time too.. #691550#
+                        // getting the restore stream requires a vmware reservation call so need to tell vmware the time too..
                         Log(MethodBase.GetCurrentMethod().Name, "Obtaining restore stream", null);
                         using (Stream stream = provider.GetRestoreStream(backupFile.Key, Job.HostOperatingSystem))
                         {
