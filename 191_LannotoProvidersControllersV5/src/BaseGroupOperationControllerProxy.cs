@@ -477,7 +477,7 @@ namespace Lannoto.Providers.ControllersV5
                 Logger.Trace(MethodBase.GetCurrentMethod().Name, String.Format("Start polling for progress"));
                 while (!remoteOperationCompleted)
                 {
-                    //CW-10079 - Timeout the proxy operation too if it never comes back...
+                    //Timeout the proxy operation too if it never comes back...
                     int maximumNumberOfFailuresPossibleDeterminedByTimeout = Constants.PollTimeoutInMilliseconds / 30000;
                     // There are two stop rules: too many failures in a row, or too long since the
                     // last successful poll. The second rule only applies once at least one poll
@@ -543,7 +543,6 @@ namespace Lannoto.Providers.ControllersV5
 
                                 try
                                 {
-                                    //CW-12318
                                     //If the proxy side of things has completed and set whatever it needs to set to finish the operation
                                     //But the Operation Controller doesn't finish it stalls, and we can't know if the service finished or not
                                     //So we kill it manually "just in case"...
@@ -883,7 +882,7 @@ namespace Lannoto.Providers.ControllersV5
             }
         }
 
-        //CW-16663: This adds a spot for "global" errors encountered by the proxy
+        //This adds a spot for "global" errors encountered by the proxy
         //additionally if there are more used by the other proxies this is a good place to merge it
         public List<ErrorMessage> GetGlobalGroupErrors()
         {
@@ -1091,7 +1090,6 @@ namespace Lannoto.Providers.ControllersV5
         {
             try
             {
-                //CW-17274
                 Logger.Trace(MethodBase.GetCurrentMethod().Name, "Deleting temporary restore share");
 
                 RestoreParameters restoreParams = (RestoreParameters) job.OperationParameters;

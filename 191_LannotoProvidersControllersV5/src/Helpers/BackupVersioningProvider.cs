@@ -23,10 +23,10 @@ namespace Lannoto.Providers.ControllersV5.Helpers
     /// <param name="job">The job to examine.</param>
     public static BackupVersionFormat GetLastBackupVersionFormat(IConfig configProvider, Job job)
     {
-      //CAS-22656-18810 Default the version to the current to ensure that backups are not scheduled if an unexpected exception happens while doing the query.
+      //Default the version to the current to ensure that backups are not scheduled if an unexpected exception happens while doing the query.
       var response = BackupVersionFormat.Desired_VHDX_AVHDX;
 
-      //CAS-23650-19316: Make sure no field is null or else odd errors cascade. 
+      //Make sure no field is null or else odd errors cascade. 
       var resetFlags = new List<ResetFlag>();
 
       // Only virtual machine backups are checked; every other operation type keeps the native
