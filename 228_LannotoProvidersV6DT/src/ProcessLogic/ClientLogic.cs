@@ -794,7 +794,7 @@ namespace Lannoto.Providers.V6DT.ProcessLogic
                     ExchangeDescriptors();
 
                     // We need to find out whether an extents file exists first.
-                    // VKOP-966: We don't have a dump
+                    // We don't have a dump
                     if (!String.IsNullOrEmpty(ProcessDescriptor.FileNames.Offsite.Helper.ExtentsDb))
                     {
                         ProcessTrace(functionName, "Getting extents database");
