@@ -169,7 +169,7 @@ namespace Lannoto.Providers.Replication.Providers.Target.Base
             // Only a file that was actually opened gets the read-only attribute.
             if (SetReadOnly && ReplicationFilePath != null)
             {
-                // PRP-1681 We reapply the Read Only chmod bit when we close the 
+                // We reapply the Read Only chmod bit when we close the 
                 // last opened stream. 
                 NativeMethods.SetReadonlyFileAttribute(ReplicationFilePath);
             }
