@@ -17,7 +17,7 @@ namespace Lannoto.Services.Rest.Library
 {
     public partial class RestService : IRestService
     {
-        private sealed partial class aj
+        private sealed partial class AddDiscoveredVirtualMachineContext
         {
             /// <summary>
             /// Looks up the hypervisor VM in the agent's summaries. If exactly one match exists and
@@ -29,15 +29,15 @@ namespace Lannoto.Services.Rest.Library
             internal void AddDiscoveredVirtualMachine(IAgentService serviceProxy)
             {
                 IAgentService agentService = serviceProxy;
-                string sessionToken = fh.sessionToken;
+                string sessionToken = request.sessionToken;
                 List<ClusterVmIdentifier> clusterVmIdentifiers;
                 // With a cluster reference, the summary query is narrowed to that cluster and VM.
                 // Without one, an empty identifier list is sent and the results are filtered
                 // locally by system ID only.
-                if (!String.IsNullOrEmpty(fh.lannotoHypervisorRef))
+                if (!String.IsNullOrEmpty(request.lannotoHypervisorRef))
                 {
                     clusterVmIdentifiers = new List<ClusterVmIdentifier>();
-                    clusterVmIdentifiers.Add(new ClusterVmIdentifier() { ClusterId = fh.lannotoHypervisorRef, VirtualMachineSystemId = fh.hypervisorVirtualMachineUuid });
+                    clusterVmIdentifiers.Add(new ClusterVmIdentifier() { ClusterId = request.lannotoHypervisorRef, VirtualMachineSystemId = request.hypervisorVirtualMachineUuid });
                 }
                 else
                 {
@@ -50,35 +50,35 @@ namespace Lannoto.Services.Rest.Library
                 {
                     List<VirtualMachineSummary> matches;
                     Func<VirtualMachineSummary, bool> newFilter;
-                    if (String.IsNullOrEmpty(fh.lannotoHypervisorRef))
+                    if (String.IsNullOrEmpty(request.lannotoHypervisorRef))
                     {
                         List<VirtualMachineSummary> summaryList = summaries.ToList();
-                        Func<VirtualMachineSummary, bool> systemIdFilter = fh.fd;
+                        Func<VirtualMachineSummary, bool> systemIdFilter = request.cachedSystemIdFilter;
                         if (systemIdFilter == null)
                         {
-                            // The filter delegate is cached on fh, so later calls reuse it. It
-                            // captures fh, so it always reads the current field values. It throws
+                            // The filter delegate is cached on request, so later calls reuse it. It
+                            // captures request, so it always reads the current field values. It throws
                             // if a summary's VirtualMachineSystemId is null.
-                            fh.fd = newFilter = (VirtualMachineSummary vm) => vm.VirtualMachineSystemId.Equals(fh.hypervisorVirtualMachineUuid, StringComparison.OrdinalIgnoreCase);
+                            request.cachedSystemIdFilter = newFilter = (VirtualMachineSummary vm) => vm.VirtualMachineSystemId.Equals(request.hypervisorVirtualMachineUuid, StringComparison.OrdinalIgnoreCase);
                             systemIdFilter = newFilter;
                         }
 
                         matches = summaryList.Where<VirtualMachineSummary>(systemIdFilter).ToList();
                         if (matches.Count > 1)
                         {
-                            Tracer.Warn(String.Format("VmSystemId: {0} is not unique in VmSummary", (object)fh.hypervisorVirtualMachineUuid), (object)fh.fc, "AddVirtualMachineToLannotoConfiguration");
+                            Tracer.Warn(String.Format("VmSystemId: {0} is not unique in VmSummary", request.hypervisorVirtualMachineUuid), (object)request.restService, "AddVirtualMachineToLannotoConfiguration");
                             multipleFoundInSummary = true;
                         }
                     }
                     else
                     {
                         List<VirtualMachineSummary> summaryList = summaries.ToList();
-                        Func<VirtualMachineSummary, bool> clusterFilter = fh.fe;
+                        Func<VirtualMachineSummary, bool> clusterFilter = request.cachedClusterFilter;
                         if (clusterFilter == null)
                         {
                             // Both the system ID and the cluster ID must match, ignoring case. A
                             // summary with a null ClusterId makes this throw.
-                            fh.fe = newFilter = (VirtualMachineSummary vm) => vm.VirtualMachineSystemId.Equals(fh.hypervisorVirtualMachineUuid, StringComparison.OrdinalIgnoreCase) && vm.ClusterId.Equals(fh.lannotoHypervisorRef, StringComparison.OrdinalIgnoreCase);
+                            request.cachedClusterFilter = newFilter = (VirtualMachineSummary vm) => vm.VirtualMachineSystemId.Equals(request.hypervisorVirtualMachineUuid, StringComparison.OrdinalIgnoreCase) && vm.ClusterId.Equals(request.lannotoHypervisorRef, StringComparison.OrdinalIgnoreCase);
 
                             clusterFilter = newFilter;
                         }
@@ -86,7 +86,7 @@ namespace Lannoto.Services.Rest.Library
                         matches = summaryList.Where<VirtualMachineSummary>(clusterFilter).ToList();
                         if (matches.Count > 1)
                         {
-                            Tracer.Warn(String.Format("VmSystemId: {0} is not unique in the Cluster", (object)fh.hypervisorVirtualMachineUuid), (object)fh.fc, "AddVirtualMachineToLannotoConfiguration");
+                            Tracer.Warn(String.Format("VmSystemId: {0} is not unique in the Cluster", request.hypervisorVirtualMachineUuid), (object)request.restService, "AddVirtualMachineToLannotoConfiguration");
                             multipleFoundInCluster = true;
                         }
                     }
@@ -116,7 +116,7 @@ namespace Lannoto.Services.Rest.Library
                                 };
 
                                 IEnumerable<KeyValuePair<string, HostVmIdentifier>> createdVirtualMachines;
-                                result = ((IAgentConfiguration)serviceProxy).ConfigCreateVirtualMachines(fh.sessionToken, new List<VirtualMachineDei>
+                                result = ((IAgentConfiguration)serviceProxy).ConfigCreateVirtualMachines(request.sessionToken, new List<VirtualMachineDei>
                                 {
                                     virtualMachine
                                 }, true, out createdVirtualMachines);
@@ -330,18 +330,18 @@ namespace Lannoto.Services.Rest.Library
             internal void GetSchedules(IAgentService serviceProxy)
             {
                 // The VM mapping output dictionaries are required by the calls but are discarded.
-                Dictionary<BackupSchedule, List<VirtualMachineBase>> dictionary = null;
+                Dictionary<BackupSchedule, List<VirtualMachineBase>> scheduleVirtualMachines = null;
                 if (includeBackupSchedulesBoolean)
                 {
-                    result = ((IAgentConfiguration)serviceProxy).ConfigGetSchedules(sessionToken, false, JobOperationType.Backup, out configBackupSchedules, out dictionary, false);
+                    result = ((IAgentConfiguration)serviceProxy).ConfigGetSchedules(sessionToken, false, JobOperationType.Backup, out configBackupSchedules, out scheduleVirtualMachines, false);
                 }
 
-                Dictionary<Lannoto.Contracts.Data.Config.SandboxRestoreSetting, List<VirtualMachineBase>> dictionary2 = null;
+                Dictionary<Lannoto.Contracts.Data.Config.SandboxRestoreSetting, List<VirtualMachineBase>> sandboxSettingVirtualMachines = null;
                 if (includeSandboxRestoreSchedulesBoolean)
                 {
                     // When both schedule types are requested, result holds only the sandbox call's
                     // outcome, and a failure of the backup schedule call is overwritten.
-                    result = ((IAgentConfiguration)serviceProxy).ConfigGetSandboxRestoreSettings(sessionToken, out configSandboxSchedules, out dictionary2, false);
+                    result = ((IAgentConfiguration)serviceProxy).ConfigGetSandboxRestoreSettings(sessionToken, out configSandboxSchedules, out sandboxSettingVirtualMachines, false);
                 }
             }
         }

@@ -252,7 +252,7 @@ namespace Lannoto.Services.Rest.Library
                         {
                             // This list is passed by ref to each path lookup, so each loop pass
                             // works on whatever the agent leaves in it for that call.
-                            List<VirtualMachineRestoreDetails> result2 = null;
+                            List<VirtualMachineRestoreDetails> pathVersions = null;
                             foreach (VirtualMachineRestoreDetails restoreableVersion in resultVirtualMachineVersions)
                             {
                                 // Versions are matched against the cluster and system ids passed
@@ -267,10 +267,10 @@ namespace Lannoto.Services.Rest.Library
 
                                 // Each matching version is resolved again from its SourcePath, one
                                 // path per call, and only what that call returns is added.
-                                ServiceReturn returned = serviceProxy.ServiceInstance.GetRestorableVirtualMachinesFromPaths(sessionToken, location, new List<string> { restoreableVersion.SourcePath }, ref result2);
-                                if ((returned.ReturnResult == ServiceReturnResult.NoError) && result2.Any())
+                                ServiceReturn returned = serviceProxy.ServiceInstance.GetRestorableVirtualMachinesFromPaths(sessionToken, location, new List<string> { restoreableVersion.SourcePath }, ref pathVersions);
+                                if ((returned.ReturnResult == ServiceReturnResult.NoError) && pathVersions.Any())
                                 {
-                                    restoreableVersions.AddRange(result2);
+                                    restoreableVersions.AddRange(pathVersions);
                                 }
                             }
                         }

@@ -135,8 +135,8 @@ namespace Lannoto.Services.Rest.Library
         /// <returns>A BaseResponse : MessageCode including success or failure</returns>
         public BaseResponse SetVirtualMachineSettings(string sessionToken, string lannotoVirtualMachineRef, VmBackupSettingsUpdateData vmBackupSettingsUpdateData)
         {
-            ServiceReturn<bool> result1 = null;
-            ServiceReturn result2 = null;
+            ServiceReturn<bool> existsResult = null;
+            ServiceReturn upsertResult = null;
             BaseResponse response = new BaseResponse();
 
             try
@@ -154,26 +154,26 @@ namespace Lannoto.Services.Rest.Library
 
                 proxy.OpenConnection(agentConnectionDetails, serviceProxy =>
                 {
-                    result1 = serviceProxy.ConfigVirtualMachineExists(
+                    existsResult = serviceProxy.ConfigVirtualMachineExists(
                         sessionToken: sessionToken,
                         lannotoVirtualMachineRef: lannotoVirtualMachineRef);
                 });
 
                 //update settings only if the vm exists in config
-                if (result1.ReturnResult != ServiceReturnResult.Success || !result1.ReturnData)
+                if (existsResult.ReturnResult != ServiceReturnResult.Success || !existsResult.ReturnData)
                 {
                     ResponseMapper.MapFail(response, ErrorCodeConstants.ALTERR_REST_083, null);
                     return response;
                 }
 
-                if (result1.ReturnResult == ServiceReturnResult.Success)
+                if (existsResult.ReturnResult == ServiceReturnResult.Success)
                 {
                     proxy.OpenConnection(agentConnectionDetails, serviceProxy =>
                     {
                         // Both retention values and the security challenge credentials are sent in
                         // one upsert for a single-item ref list. The offsite value applies to the
                         // VM's secondary locations.
-                        result2 = serviceProxy.ConfigUpsertVirtualMachineBackupRetentionSettings(
+                        upsertResult = serviceProxy.ConfigUpsertVirtualMachineBackupRetentionSettings(
                             sessionToken: sessionToken,
                             vmRefs: new List<string> { lannotoVirtualMachineRef },
                             backupLocationRetentionPolicyInDays: vmBackupSettingsUpdateData.BackupLocationRetentionPolicyInDays,
@@ -181,7 +181,7 @@ namespace Lannoto.Services.Rest.Library
                             securityChallengeCredentials: SecurityChallengeCredentialsMapper.ToSecurityChallengeCredentials(vmBackupSettingsUpdateData.SecurityChallengeCredentials));
                     });
 
-                    if (result2.ReturnResult == ServiceReturnResult.Success)
+                    if (upsertResult.ReturnResult == ServiceReturnResult.Success)
                     {
                         ResponseMapper.MapSuccess(response);
                         return response;
@@ -191,7 +191,7 @@ namespace Lannoto.Services.Rest.Library
                 // Reached only when the upsert did not succeed. OutdatedData gets its own code,
                 // ALTERR_REST_167, so the caller can reload and retry. Any other failure falls
                 // through to ALTERR_REST_026.
-                if (result2.ReturnResult == ServiceReturnResult.OutdatedData)
+                if (upsertResult.ReturnResult == ServiceReturnResult.OutdatedData)
                 {
                     ResponseMapper.MapFail(response, ErrorCodeConstants.ALTERR_REST_167, null);
                     return response;

@@ -508,8 +508,8 @@ namespace Lannoto.Services.Rest.Library
             SchedulesResponse response = new SchedulesResponse();
             try
             {
-                SysServiceReturn result1 = null;
-                SysServiceReturn result2 = null;
+                SysServiceReturn schedulesResult = null;
+                SysServiceReturn sandboxSettingsResult = null;
                 AgentConnectionDetails agentServiceConnectionDetails = GetConnectionFromSessionToken(sessionToken);
                 List<Lannoto.Contracts.Dto.Rest.BackupSchedule> schedules = new List<Lannoto.Contracts.Dto.Rest.BackupSchedule>();
                 List<Vmb.SharedContracts.Data.Config.BackupSchedule> configBackupSchedules = new List<Vmb.SharedContracts.Data.Config.BackupSchedule>();
@@ -519,17 +519,17 @@ namespace Lannoto.Services.Rest.Library
                     {
                         // Both reads happen inside the same connection, and both are filtered to
                         // the single requested VM reference.
-                        result1 = serviceProxy.ConfigGetBackupSchedule(sessionToken,
+                        schedulesResult = serviceProxy.ConfigGetBackupSchedule(sessionToken,
                         new List<string>() { lannotoVirtualMachineRef }, out configBackupSchedules);
 
-                        result2 = serviceProxy.ConfigGetSandboxRestoreSettingsForVirtualMachines(sessionToken,
+                        sandboxSettingsResult = serviceProxy.ConfigGetSandboxRestoreSettingsForVirtualMachines(sessionToken,
                         new List<string>() { lannotoVirtualMachineRef }, out configSandboxSchedules);
 
                     });
 
                 // Both service calls must succeed. If either fails, no schedules are returned and
                 // the caller gets REST_020 with no ReturnResult detail.
-                if (result1.ReturnResult == ServiceReturnResult.Success && result2.ReturnResult == ServiceReturnResult.Success)
+                if (schedulesResult.ReturnResult == ServiceReturnResult.Success && sandboxSettingsResult.ReturnResult == ServiceReturnResult.Success)
                 {
                     foreach (Vmb.SharedContracts.Data.Config.BackupSchedule backupSchedule in configBackupSchedules)
                     {

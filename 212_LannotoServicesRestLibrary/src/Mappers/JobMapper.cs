@@ -27,7 +27,7 @@ namespace Lannoto.Services.Rest.Library.Mappers
         /// </summary>
         public static OperationBackupDetails MapBackup(ArchivedJob archivedJob, string productName, ILogProvider logProvider)
         {
-            OperationBackupDetails obj = new OperationBackupDetails
+            OperationBackupDetails details = new OperationBackupDetails
             {
                 CompressionRatio = archivedJob.OperationResult.OriginalSizeProcessed > 0 ? (int)(archivedJob.OperationResult.TreatedSizeProcessed * 100 / archivedJob.OperationResult.OriginalSizeProcessed) : 0,
                 LastTransferSizeCompressed = archivedJob.OperationResult.TreatedSizeProcessed,
@@ -42,28 +42,28 @@ namespace Lannoto.Services.Rest.Library.Mappers
             switch (archivedJob.JobType.OperationType)
             {
                 case JobOperationType.Backup:
-                    MapLocalBackup(archivedJob, obj);
+                    MapLocalBackup(archivedJob, details);
                     break;
                 case JobOperationType.OffsiteBackup:
-                    MapOffsiteBackup(archivedJob, obj);
+                    MapOffsiteBackup(archivedJob, details);
                     break;
             }
 
             // The timestamp uses a fixed, culture-independent format such as 2024-01-31-13-05-09,
             // so API output is the same on every server locale.
-            obj.DateTime = archivedJob.OperationTime.ToString("yyyy-MM-dd-HH-mm-ss", CultureInfo.InvariantCulture);
-            obj.Duration = archivedJob.OperationResult.TotalDuration;
-            obj.Result = archivedJob.OperationResult.JobResult.ToString();
+            details.DateTime = archivedJob.OperationTime.ToString("yyyy-MM-dd-HH-mm-ss", CultureInfo.InvariantCulture);
+            details.Duration = archivedJob.OperationResult.TotalDuration;
+            details.Result = archivedJob.OperationResult.JobResult.ToString();
 
             // Only the first brief is used; the loop exits straight away. Codes with the ALTERR_
             // prefix are turned into readable text, and other codes are passed on unchanged.
             foreach (ErrorMessageBrief ebm in archivedJob.OperationResult.TopLevelErrorMessageBriefs)
             {
-                obj.Error = ebm.ErrorCode.StartsWith("ALTERR_") ? Utilities.GetErrorMessageTextByCode(ebm.ErrorCode, ebm.ErrorParameters, productName, logProvider, true) : ebm.ErrorCode;
+                details.Error = ebm.ErrorCode.StartsWith("ALTERR_") ? Utilities.GetErrorMessageTextByCode(ebm.ErrorCode, ebm.ErrorParameters, productName, logProvider, true) : ebm.ErrorCode;
                 break;
             }
 
-            return obj;
+            return details;
         }
 
         /// <summary>
@@ -72,7 +72,7 @@ namespace Lannoto.Services.Rest.Library.Mappers
         /// </summary>
         public static OperationRestoreDetails MapRestore(ArchivedJob archivedJob, string productName, ILogProvider logProvider)
         {
-            OperationRestoreDetails obj = new OperationRestoreDetails
+            OperationRestoreDetails details = new OperationRestoreDetails
             {
                 RestoreAsName = archivedJob.DestinationVmName,
                 Location = archivedJob.SourceBackupLocationDetails,
@@ -83,11 +83,11 @@ namespace Lannoto.Services.Rest.Library.Mappers
 
             foreach (ErrorMessageBrief ebm in archivedJob.OperationResult.TopLevelErrorMessageBriefs)
             {
-                obj.Error = ebm.ErrorCode.StartsWith("ALTERR_") ? Utilities.GetErrorMessageTextByCode(ebm.ErrorCode, ebm.ErrorParameters, productName, logProvider, true) : ebm.ErrorCode;
+                details.Error = ebm.ErrorCode.StartsWith("ALTERR_") ? Utilities.GetErrorMessageTextByCode(ebm.ErrorCode, ebm.ErrorParameters, productName, logProvider, true) : ebm.ErrorCode;
                 break;
             }
 
-            return obj;
+            return details;
         }
 
         /// <summary>
@@ -122,7 +122,7 @@ namespace Lannoto.Services.Rest.Library.Mappers
                 }
             }
 
-            OperationHistoryDetails obj = new OperationHistoryDetails()
+            OperationHistoryDetails details = new OperationHistoryDetails()
             {
                 Location = archivedJob.SourceBackupLocationDetails,
                 OperationTime = archivedJob.OperationTime.ToString("yyyy-MM-dd-HH-mm-ss", CultureInfo.InvariantCulture),
@@ -139,11 +139,11 @@ namespace Lannoto.Services.Rest.Library.Mappers
 
             foreach (ErrorMessageBrief ebm in archivedJob.OperationResult.TopLevelErrorMessageBriefs)
             {
-                obj.Error = ebm.ErrorCode.StartsWith("ALTERR_") ? Utilities.GetErrorMessageTextByCode(ebm.ErrorCode, ebm.ErrorParameters, productName, logProvider, true) : ebm.ErrorCode;
+                details.Error = ebm.ErrorCode.StartsWith("ALTERR_") ? Utilities.GetErrorMessageTextByCode(ebm.ErrorCode, ebm.ErrorParameters, productName, logProvider, true) : ebm.ErrorCode;
                 break;
             }
 
-            return obj;
+            return details;
         }
 
         public static void MapLocalBackup(ArchivedJob archivedJob, OperationBackupDetails backupDetails)

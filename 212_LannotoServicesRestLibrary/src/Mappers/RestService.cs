@@ -370,11 +370,11 @@ namespace Lannoto.Services.Rest.Library
                 TryAndReturnAtLeastOneReportRegardlessOfTypeAndDateFilters = true,
             };
 
-            short num;
+            short parsedFilter;
             // The filter is clamped to 0..255 before the byte cast so that it cannot wrap. "300"
             // becomes 255 and "-5" becomes 0. Unparsable text becomes 0.
             byte filterInteger = !string.IsNullOrEmpty(filter)
-                ? (byte) (short.TryParse(filter, out num) ? Math.Max(0, Math.Min((int) byte.MaxValue, (int) num)) : 0)
+                ? (byte) (short.TryParse(filter, out parsedFilter) ? Math.Max(0, Math.Min((int) byte.MaxValue, (int) parsedFilter)) : 0)
                 : (byte) 0;
             // validate backup location history filter - consider out of bound values to be all backups
             queryParams.BackupLocationHistoryFilter = filterInteger < System.Enum.GetValues(typeof (ArchivedJobFilterOptions)).Length ? (ArchivedJobFilterOptions) filterInteger : ArchivedJobFilterOptions.All;
