@@ -470,18 +470,18 @@ namespace Lannoto.Providers.ControllersV7.LocalControllers
                 // ControllerException takes priority and keeps its own BaseResult, cancellation is
                 // reported as a warning with the cancelled result, and anything else becomes a
                 // critical failure.
-                OperationCanceledException ex1 = ex as OperationCanceledException;
+                OperationCanceledException canceledException = ex as OperationCanceledException;
 
-                ControllerException ex2 = ex as ControllerException;
-                if (ex2 != null)
+                ControllerException controllerException = ex as ControllerException;
+                if (controllerException != null)
                 {
-                    errorMessage = ex2.ErrorMessage;
+                    errorMessage = controllerException.ErrorMessage;
                     // The controller's own error message is kept, and a restore-level item is
                     // added on top of it.
                     errorMessage.AddTopLevelItem("ALTERR_BASERESTORECONTROLLER_006", ErrorMessageOperationType.Local, null);
-                    result = BuildOperationResult(ex2.BaseResult);
+                    result = BuildOperationResult(controllerException.BaseResult);
                 }
-                else if (ex1 != null)
+                else if (canceledException != null)
                 {
                     errorMessage = ErrorMessageHandler.BuildFromException(DateTime.Now, new Exception("ALTERR_BASERESTORECONTROLLER_007"), Job.ID, RestoreErrorMessageOperationType, ErrorMessageSeverity.Warning, true);
                     result = BuildOperationResult(BaseResult.OperationCancelled, true);

@@ -103,9 +103,9 @@ namespace Lannoto.Providers.ControllersV7.LocalControllers
       // The parameters must be exactly DataVerificationParameters; a subclass fails the type check
       // below.
       if (this.Job.OperationParameters == null)
-        throw new ArgumentNullException(((object)this.Job).GetType().ToString(), "BaseOperationParameters are not not set to an instance");
+        throw new ArgumentNullException(this.Job.GetType().ToString(), "BaseOperationParameters are not not set to an instance");
 
-      if (((object)this.Job.OperationParameters).GetType() != typeof (DataVerificationParameters))
+      if (this.Job.OperationParameters.GetType() != typeof (DataVerificationParameters))
         throw new InvalidCastException("BaseOperationParameters are not of type DataVerificationParameters");
 
       this.DataVerificationParameters = this.Job.OperationParameters as DataVerificationParameters;

@@ -1705,12 +1705,12 @@ namespace Lannoto.Providers.ControllersV7.OffsiteControllers
 
                 this.StopAzureSessionTimer();
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
                 ErrorMessage temp =
                     ErrorMessageHandler.BuildFromException(
                         DateTime.Now,
-                        new Exception("ALTERR_OFFSITEBACKUPCONTROLLER_039", ex4),
+                        new Exception("ALTERR_OFFSITEBACKUPCONTROLLER_039", ex),
                         this.Job.ID,
                         ErrorMessageOperationType.Backup,
                         ErrorMessageSeverity.Error);
