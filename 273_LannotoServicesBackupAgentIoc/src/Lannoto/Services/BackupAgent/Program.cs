@@ -124,14 +124,14 @@ namespace Lannoto.Services.BackupAgent
                     {
                         throw new ArgumentException("Invalid value: " + arg, "n");
                     }
-                    string text = n.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    string serviceName = n.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     if (BackupAgentStartupHelper.BackupAgentServiceName == null)
                     {
-                        BackupAgentStartupHelper.BackupAgentServiceName = text;
+                        BackupAgentStartupHelper.BackupAgentServiceName = serviceName;
                     }
-                    else if (BackupAgentStartupHelper.BackupAgentServiceName != text)
+                    else if (BackupAgentStartupHelper.BackupAgentServiceName != serviceName)
                     {
-                        throw new InvalidOperationException("Different service names specified: '" + BackupAgentStartupHelper.BackupAgentServiceName + "' and '" + text + "'.");
+                        throw new InvalidOperationException("Different service names specified: '" + BackupAgentStartupHelper.BackupAgentServiceName + "' and '" + serviceName + "'.");
                     }
                 });
                 // Applies the command line now so that the service name is set before the
