@@ -395,11 +395,11 @@ namespace Lannoto.Providers.Controllers.InstantBootControllers
         [System.Diagnostics.DebuggerStepThrough]
         private void L(string methodName, string message, params object[] parameters)
         {
-            string text = "VMW_INSTANTBOOT_CONTROLLER: " + methodName + ": " + (string.Format(message, parameters));
+            string logMessage = "VMW_INSTANTBOOT_CONTROLLER: " + methodName + ": " + (string.Format(message, parameters));
             if (Logger != null)
             {
                 Logger.Trace("Lannoto.Providers.Controllers.InstantBootControllers.VmwareInstantBootController",
-                    text);
+                    logMessage);
             }
         }
 
@@ -409,11 +409,11 @@ namespace Lannoto.Providers.Controllers.InstantBootControllers
         [System.Diagnostics.DebuggerStepThrough]
         private void L(string methodName, Exception ex, string message, params object[] parameters)
         {
-            string text = "VMW_INSTANTBOOT_CONTROLLER: " + methodName + ": " + (string.Format(message, parameters));
+            string logMessage = "VMW_INSTANTBOOT_CONTROLLER: " + methodName + ": " + (string.Format(message, parameters));
             if (Logger != null)
             {
                 Logger.Trace("Lannoto.Providers.Controllers.InstantBootControllers.VmwareInstantBootController",
-                    text, ex);
+                    logMessage, ex);
             }
         }
         #endregion
