@@ -90,20 +90,20 @@ namespace Lannoto.Providers.Controllers.Common.OffsiteProviders
     /// <summary>Complete the required initialisation tasks.</summary>
     protected void Initialise()
     {
-      this.Logger.Trace((object) this, MethodBase.GetCurrentMethod(), "Initialising");
+      this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "Initialising");
       // Must run before PrepareBackupData, which hands this folder to the history manager as its
       // working directory.
       this.TargetWorkingDirectory = Paths.Combine(this.TemporaryFolderProvider.FolderPath, "Target");
       if (!FolderOp.Exists(this.TargetWorkingDirectory))
       {
         FolderOp.Create(this.TargetWorkingDirectory);
-        this.Logger.Trace((object) this, MethodBase.GetCurrentMethod(), "Created target temp folder at " + this.TargetWorkingDirectory);
+        this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "Created target temp folder at " + this.TargetWorkingDirectory);
       }
       this.DedupConfigProvider = this.dedupProvider.CreateConfigurationProvider(this.profileFolderProvider, this.Logger);
       // The cast throws if the job carries any other kind of operation parameters, so this
       // provider only serves offsite restore jobs.
       this.OffsiteRestoreParameters = (OffsiteRestoreParameters) this.job.OperationParameters;
-      this.Logger.Trace((object) this, MethodBase.GetCurrentMethod(), "Initialise completed");
+      this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "Initialise completed");
     }
 
     /// <summary>
@@ -112,17 +112,17 @@ namespace Lannoto.Providers.Controllers.Common.OffsiteProviders
     /// </summary>
     protected void PrepareBackupData(RepositoryProvider repoProvider)
     {
-      this.Logger.Trace((object) this, MethodBase.GetCurrentMethod(), "Getting backup history manager");
+      this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "Getting backup history manager");
       this.entityHistoryManager = this.entityHistoryManagerFactory.GetEntityHistoryManager(this.job, (BackupHistory) null, repoProvider);
       this.entityHistoryManager.PrepareBackupData(this.VmBackupFolder, false, this.TargetWorkingDirectory);
       // Set straight after preparation so that a failure while selecting the version still leads
       // EndRestore to unlock.
       this.gotBackupData = true;
-      this.Logger.Trace((object) this, MethodBase.GetCurrentMethod(), "Got backup data");
+      this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "Got backup data");
       // Selects the entry by operation timestamp for the requested version time; the result is
       // dereferenced below without a null check.
       this.CustomHistoryEntry = this.entityHistoryManager.GetHistoryEntry(this.OffsiteRestoreParameters.VersionTime, TimestampType.OperationTimestamp, true);
-      this.Logger.Trace((object) this, MethodBase.GetCurrentMethod(), "History entry retrieved");
+      this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "History entry retrieved");
       // SpecifyKind only relabels the kind without shifting the value, so a stored 10:00
       // Unspecified becomes 10:00 UTC and later comparisons are not offset by local time.
       this.CustomHistoryEntry.VersionTimestamp = DateTime.SpecifyKind(this.CustomHistoryEntry.VersionTimestamp, DateTimeKind.Utc);
@@ -145,23 +145,23 @@ namespace Lannoto.Providers.Controllers.Common.OffsiteProviders
           restoreFile.VersionTimestamp = DateTime.SpecifyKind(restoreFile.VersionTimestamp, DateTimeKind.Utc);
           restoreFile.OperationTimestamp = DateTime.SpecifyKind(restoreFile.OperationTimestamp, DateTimeKind.Utc);
         }
-        this.Logger.Trace((object) this, MethodBase.GetCurrentMethod(), "Restore file list retrieved");
+        this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "Restore file list retrieved");
       }
-      this.Logger.Trace((object) this, MethodBase.GetCurrentMethod(), "Backup data prepared");
+      this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "Backup data prepared");
     }
 
     /// <summary>End the restore operation. Call this method at the end of a restore process</summary>
     public virtual void EndRestore()
     {
-      this.Logger.Trace((object) this, MethodBase.GetCurrentMethod(), "Finalising Offsite Restore");
+      this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "Finalising Offsite Restore");
       // Safe to call when StartRestore failed early: without a history manager or prepared data
       // there is nothing to unlock.
       if (this.entityHistoryManager != null && this.gotBackupData)
       {
         this.entityHistoryManager.Unlock();
-        this.Logger.Trace((object) this, MethodBase.GetCurrentMethod(), "Backup data unlocked");
+        this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "Backup data unlocked");
       }
-      this.Logger.Trace((object) this, MethodBase.GetCurrentMethod(), "End Offsite Restore Completed");
+      this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "End Offsite Restore Completed");
     }
 
     /// <summary>Start the restore operation.</summary>

@@ -36,7 +36,7 @@ namespace Lannoto.Providers.Controllers.Common.OffsiteProviders
     public S3SecondaryRestoreLogicProvider(Job job, IDedupProvider dedupProvider, IProfileFolderProvider profileFolderProvider, IBackupPathProviderV7 backupPathProviderV7, IEntityHistoryManagerFactory entityHistoryManagerFactory, IDisposableTemporaryFolderProvider temporaryFolderProvider, ILogProvider logger, S3Api s3Api, Action<Exception> abort, IConfigurationProvider configurationProvider)
       : base(job, dedupProvider, profileFolderProvider, backupPathProviderV7, entityHistoryManagerFactory, temporaryFolderProvider, logger)
     {
-      logger.Trace((object) this, MethodBase.GetCurrentMethod(), "Constructing S3SecondaryRestoreLogicProvider");
+      logger.Trace(this, MethodBase.GetCurrentMethod(), "Constructing S3SecondaryRestoreLogicProvider");
       this.vmIdentifier = new VirtualMachineIdentifier(job.CustomerId, job.ClusterId, job.VirtualMachineSystemId);
       this.s3Api = s3Api;
       this.configProvider = configurationProvider;
@@ -66,7 +66,7 @@ namespace Lannoto.Providers.Controllers.Common.OffsiteProviders
       // unchanged.
       if (this.job.HostType != HostType.VMware)
         return;
-      this.Logger.Trace((object) this, MethodBase.GetCurrentMethod(), "Retrieving config stream from file");
+      this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "Retrieving config stream from file");
       CfgIdPayload payload = new CfgIdPayload(this.job.CustomerId, this.job.ClusterId, this.job.VirtualMachineSystemId, "VMW", this.OffsiteRestoreParameters.VersionTime);
       Record param = new Record(Categories.BackupConfig, (IPayload) payload);
       using (MemoryStream output = new MemoryStream())
@@ -77,13 +77,13 @@ namespace Lannoto.Providers.Controllers.Common.OffsiteProviders
         output.Position = 0L;
         this.VmConfig = output.ToArray();
       }
-      this.Logger.Trace((object) this, MethodBase.GetCurrentMethod(), "Config stream set");
+      this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "Config stream set");
     }
 
     /// <summary>Download the backup data from S3.</summary>
     private void DownloadBackupData()
     {
-      this.Logger.Trace((object) this, MethodBase.GetCurrentMethod(), "Download Backup data");
+      this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "Download Backup data");
       Record param = new Record(Categories.BackupData, (IPayload) new EntityPayload((EntityIdentifier) this.vmIdentifier));
       // Missing backup data ends the restore with an error code instead of an empty download.
       if (this.s3Api.IsTracked(param, this.configProvider.DedupFileLockShortTimeout))
@@ -95,7 +95,7 @@ namespace Lannoto.Providers.Controllers.Common.OffsiteProviders
       }
       else
       {
-        this.Logger.Trace((object) this, MethodBase.GetCurrentMethod(), "S3 BackupData not found. Unable to restore");
+        this.Logger.Trace(this, MethodBase.GetCurrentMethod(), "S3 BackupData not found. Unable to restore");
         throw new Exception("ALTERR_S3RESTORELOGIC_001");
       }
     }
@@ -108,16 +108,16 @@ namespace Lannoto.Providers.Controllers.Common.OffsiteProviders
       MethodBase currentMethod = MethodBase.GetCurrentMethod();
       try
       {
-        this.Logger.Trace((object) this, currentMethod, "Starting S3 Backup Location Test");
+        this.Logger.Trace(this, currentMethod, "Starting S3 Backup Location Test");
         this.s3Api.TestConnection();
       }
       catch (Exception ex)
       {
-        this.Logger.Trace((object) this, currentMethod, "S3 connection test failed: ", ex);
+        this.Logger.Trace(this, currentMethod, "S3 connection test failed: ", ex);
         // The original failure is kept as the inner exception under a fixed error code.
         throw new Exception("ALTERR_S3RESTORELOGIC_002", ex);
       }
-      this.Logger.Trace((object) this, currentMethod, "S3 Backup Location Test Success");
+      this.Logger.Trace(this, currentMethod, "S3 Backup Location Test Success");
     }
   }
 }
