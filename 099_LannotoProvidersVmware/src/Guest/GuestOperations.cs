@@ -567,7 +567,7 @@ namespace Lannoto.Providers.Vmware.Guest
                 Log(methodBase, "Request has been processed");
                 Log(methodBase, "Retrieving response");
                 string guestFile = null;
-                byte[] result2;
+                byte[] responseData;
                 try
                 {
                     guestFile = Path.Combine(serviceDropFolder, "response");
@@ -582,7 +582,7 @@ namespace Lannoto.Providers.Vmware.Guest
                         {
                             try
                             {
-                                result2 = client.DownloadData(url); ;
+                                responseData = client.DownloadData(url); ;
                             }
                             catch (Exception ex)
                             {
@@ -609,7 +609,7 @@ namespace Lannoto.Providers.Vmware.Guest
                     try { session.VimService.MoveFileInGuest(guestFileManager, VirtualMachineMor, guestAuth, Path.Combine(serviceDropFolder, "responseavailable"), Path.Combine(serviceDropFolder, "responseavailable" + ".deleted"), true); } catch { }
                 }
                 Log(methodBase, "Response retrieved successfully");
-                return result2;
+                return responseData;
             }
             catch (Exception ex)
             {
@@ -752,7 +752,7 @@ namespace Lannoto.Providers.Vmware.Guest
                 Log(methodBase, "Request has been processed");
                 Log(methodBase, "Retrieving response");
                 string guestFile = null;
-                byte[] result2;
+                byte[] responseData;
                 try
                 {
                     guestFile = Path.Combine(guestPath, "response");
@@ -767,7 +767,7 @@ namespace Lannoto.Providers.Vmware.Guest
                         {
                             try
                             {
-                                result2 = client.DownloadData(url); ;
+                                responseData = client.DownloadData(url); ;
                             }
                             catch (Exception ex)
                             {
@@ -794,7 +794,7 @@ namespace Lannoto.Providers.Vmware.Guest
                     try { session.VimService.MoveFileInGuest(guestFileManager, VirtualMachineMor, guestAuth, Path.Combine(guestPath, "responseavailable"), Path.Combine(guestPath, "responseavailable" + ".deleted"), true); } catch { }
                 }
                 Log(methodBase, "Response retrieved successfully");
-                return result2;
+                return responseData;
             }
             catch (Exception ex)
             {

@@ -485,13 +485,13 @@ namespace Lannoto.Providers.Vmware.Helpers
 
                         foreach (var dshMount in dshMounts)
                         {
-                            var hostName2 = DataAccessHelper.GetProperty(session, dshMount.key, "HostSystem", "summary.config.name")
+                            var mountedHostName = DataAccessHelper.GetProperty(session, dshMount.key, "HostSystem", "summary.config.name")
                                 .ToString();
 
                             // Host names are compared ignoring case, unlike the VM name lookup.
-                            if (hostName2.Equals(hostName, StringComparison.OrdinalIgnoreCase))
+                            if (mountedHostName.Equals(hostName, StringComparison.OrdinalIgnoreCase))
                             {
-                                Log(logProvider, $"Host {hostName2} found. Returning", MethodInfo.GetCurrentMethod().Name);
+                                Log(logProvider, $"Host {mountedHostName} found. Returning", MethodInfo.GetCurrentMethod().Name);
                                 return dcMor;
                             }
                         }

@@ -102,7 +102,7 @@ namespace Lannoto.Providers.Vmware.Helpers
                                 if (prop.val is int)
                                 {
                                     var propProgress = (int)prop.val;
-                                    performedProgress = (int)propProgress;
+                                    performedProgress = propProgress;
                                 }
                             }
                         }

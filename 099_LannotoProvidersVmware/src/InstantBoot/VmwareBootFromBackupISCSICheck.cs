@@ -170,8 +170,8 @@ namespace Lannoto.Providers.Vmware.InstantBoot {
 			if (!NetworkInterface.GetIsNetworkAvailable()) {
 				return null;
 			}
-			var host2 = Dns.GetHostEntry(Dns.GetHostName());
-			var local_address = host2.AddressList.FirstOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetwork);
+			var hostEntry = Dns.GetHostEntry(Dns.GetHostName());
+			var local_address = hostEntry.AddressList.FirstOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetwork);
 			// This throws a NullReferenceException when the machine has no IPv4 address.
 			return local_address.ToString();
 		}

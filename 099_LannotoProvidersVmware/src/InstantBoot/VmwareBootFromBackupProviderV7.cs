@@ -126,14 +126,14 @@ namespace Lannoto.Providers.Vmware.InstantBoot
                 var props = new PropertySpec[1] { new PropertySpec() { type = "VirtualMachine", pathSet = new string[] { "runtime.powerState" } } };
                 var specs = new PropertyFilterSpec[1] { new PropertyFilterSpec() { objectSet = props.Select(x => new ObjectSpec() { obj = RestoreVirtualMachineMor }).ToArray(), propSet = props } };
                 var request = new RetrievePropertiesExRequest(_service_propCol, specs, new RetrieveOptions());
-                var props2 = vsphereSession.VimService.RetrievePropertiesEx(request).returnval;
-                if (props2 == null)
+                var retrieveResult = vsphereSession.VimService.RetrievePropertiesEx(request).returnval;
+                if (retrieveResult == null)
                 {
                     throw new Exception("Could not load vm power state");
                 }
                 // The first power-state value in the result is returned. If there is none, the
                 // method throws code 002, which the catch turns into 003.
-                foreach (var powerState in props2.objects.Where(oc => oc.propSet != null).SelectMany(oc => oc.propSet, (oc, dp) => new { oc, dp }).Where(a => a.dp.val is VirtualMachinePowerState).Select(a => a.dp))
+                foreach (var powerState in retrieveResult.objects.Where(oc => oc.propSet != null).SelectMany(oc => oc.propSet, (oc, dp) => new { oc, dp }).Where(a => a.dp.val is VirtualMachinePowerState).Select(a => a.dp))
                 {
                     return (VirtualMachinePowerState)powerState.val;
                 }
@@ -340,12 +340,12 @@ namespace Lannoto.Providers.Vmware.InstantBoot
                     var props = new PropertySpec[1] { new PropertySpec() { type = "HostSystem", pathSet = new string[] { "configManager.storageSystem" } } };
                     var specs = new PropertyFilterSpec[1] { new PropertyFilterSpec() { objectSet = props.Select(x => new ObjectSpec() { obj = hostMO }).ToArray(), propSet = props } };
                     var request = new RetrievePropertiesExRequest(_service_propCol, specs, new RetrieveOptions());
-                    var props2 = vsphereSession.VimService.RetrievePropertiesEx(request).returnval;
-                    if (props2 == null)
+                    var retrieveResult = vsphereSession.VimService.RetrievePropertiesEx(request).returnval;
+                    if (retrieveResult == null)
                     {
                         throw new Exception("Could not load config");
                     }
-                    return props2.objects.Where(oc => oc.propSet != null).SelectMany(oc => oc.propSet, (oc, dp) => new { oc, dp }).Where(a => a.dp.val is ManagedObjectReference).Select(a => a.dp).Select(dp => (ManagedObjectReference)dp.val).FirstOrDefault();
+                    return retrieveResult.objects.Where(oc => oc.propSet != null).SelectMany(oc => oc.propSet, (oc, dp) => new { oc, dp }).Where(a => a.dp.val is ManagedObjectReference).Select(a => a.dp).Select(dp => (ManagedObjectReference)dp.val).FirstOrDefault();
                 }
             }
             catch (Exception e)
@@ -366,12 +366,12 @@ namespace Lannoto.Providers.Vmware.InstantBoot
                     var props = new PropertySpec[1] { new PropertySpec() { type = "HostSystem", pathSet = new string[] { "config.storageDevice" } } };
                     var specs = new PropertyFilterSpec[1] { new PropertyFilterSpec() { objectSet = props.Select(x => new ObjectSpec() { obj = hostMO }).ToArray(), propSet = props } };
                     var request = new RetrievePropertiesExRequest(_service_propCol, specs, new RetrieveOptions());
-                    var props2 = vsphereSession.VimService.RetrievePropertiesEx(request).returnval;
-                    if (props2 == null)
+                    var retrieveResult = vsphereSession.VimService.RetrievePropertiesEx(request).returnval;
+                    if (retrieveResult == null)
                     {
                         throw new Exception("Could not load config");
                     }
-                    return props2.objects.Where(oc => oc.propSet != null).SelectMany(oc => oc.propSet, (oc, dp) => new { oc, dp }).Where(a => a.dp.val is HostStorageDeviceInfo).Select(a => a.dp).Select(dp => (HostStorageDeviceInfo)dp.val).FirstOrDefault();
+                    return retrieveResult.objects.Where(oc => oc.propSet != null).SelectMany(oc => oc.propSet, (oc, dp) => new { oc, dp }).Where(a => a.dp.val is HostStorageDeviceInfo).Select(a => a.dp).Select(dp => (HostStorageDeviceInfo)dp.val).FirstOrDefault();
                 }
             }
             catch (Exception e)
@@ -392,12 +392,12 @@ namespace Lannoto.Providers.Vmware.InstantBoot
                     var props = new PropertySpec[1] { new PropertySpec() { type = "HostSystem", pathSet = new string[] { "configManager" } } };
                     var specs = new PropertyFilterSpec[1] { new PropertyFilterSpec() { objectSet = props.Select(x => new ObjectSpec() { obj = hostMO }).ToArray(), propSet = props } };
                     var request = new RetrievePropertiesExRequest(_service_propCol, specs, new RetrieveOptions());
-                    var props2 = vsphereSession.VimService.RetrievePropertiesEx(request).returnval;
-                    if (props2 == null)
+                    var retrieveResult = vsphereSession.VimService.RetrievePropertiesEx(request).returnval;
+                    if (retrieveResult == null)
                     {
                         throw new Exception("Could not load config");
                     }
-                    return props2.objects.Where(oc => oc.propSet != null).SelectMany(oc => oc.propSet, (oc, dp) => new { oc, dp }).Where(a => a.dp.val is HostConfigManager).Select(a => a.dp).Select(dp => (HostConfigManager)dp.val).FirstOrDefault();
+                    return retrieveResult.objects.Where(oc => oc.propSet != null).SelectMany(oc => oc.propSet, (oc, dp) => new { oc, dp }).Where(a => a.dp.val is HostConfigManager).Select(a => a.dp).Select(dp => (HostConfigManager)dp.val).FirstOrDefault();
                 }
             }
             catch (Exception e)
