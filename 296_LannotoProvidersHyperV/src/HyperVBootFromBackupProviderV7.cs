@@ -412,7 +412,7 @@ namespace Lannoto.Providers.HyperV
 					}
 
 					L("Start", "Attaching disk to boot vm config");
-					Collection<PSObject> results2 = null;
+					Collection<PSObject> attachResults = null;
 					try
 					{
 						powerShell.Commands.Clear();
@@ -427,14 +427,14 @@ namespace Lannoto.Providers.HyperV
 						// the drive it replaces.
 						powerShell.AddParameter("DiskNumber", disknumber);
 
-						results2 = powerShell.Invoke();
+						attachResults = powerShell.Invoke();
 					}
 					catch (Exception ex)
 					{
 						L("Start", ex, "Powershell exception");
 						throw new Exception("ALTERR_INSTANTBOOT_HYPERV_032", ex);
 					}
-					if (results2.Count != 1)
+					if (attachResults.Count != 1)
 					{
 						throw new Exception("ALTERR_INSTANTBOOT_HYPERV_053");
 					}
@@ -1385,9 +1385,9 @@ namespace Lannoto.Providers.HyperV
 					powerShell.Invoke(new object[] { powerShellVM });
 				}
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
-				L("Dispose", ex3, "Powershell Exception");
+				L("Dispose", ex, "Powershell Exception");
 			}
 
 			try
@@ -1403,9 +1403,9 @@ namespace Lannoto.Providers.HyperV
 					powerShell.Invoke(new object[] { powerShellVM });
 				}
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
-				L("Dispose", ex3, "Powershell Exception");
+				L("Dispose", ex, "Powershell Exception");
 			}
 
 			if (iSCSIManager != null)

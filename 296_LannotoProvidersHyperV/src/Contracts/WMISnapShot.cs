@@ -34,10 +34,10 @@ namespace Lannoto.Providers.HyperV.Contracts
                     // ...Msvm_VirtualSystemSettingData.InstanceID="Microsoft:ABC" yields
                     // Microsoft:ABC.
                     var separator = "Msvm_VirtualSystemSettingData.InstanceID=";
-                    var betweenstart = Parent.IndexOf(separator) + separator.Length;
-                    var betweenstop = Parent.IndexOf('"', betweenstart) + 1;
-                    var betweenstop2 = Parent.IndexOf('"', betweenstop);
-                    var guidValue = Parent.Substring(betweenstop, betweenstop2 - betweenstop);
+                    var keyEnd = Parent.IndexOf(separator) + separator.Length;
+                    var valueStart = Parent.IndexOf('"', keyEnd) + 1;
+                    var valueEnd = Parent.IndexOf('"', valueStart);
+                    var guidValue = Parent.Substring(valueStart, valueEnd - valueStart);
                     _ParentNodeGuid = guidValue;
                 }
                 

@@ -275,9 +275,9 @@ namespace Lannoto.Providers.HyperV.Utilities
                     }
                 }
 
-                ManagementObjectSearcher searcher2 = new ManagementObjectSearcher(@"root\MSCluster", "select * from MSCluster_Resource");
+                ManagementObjectSearcher resourceSearcher = new ManagementObjectSearcher(@"root\MSCluster", "select * from MSCluster_Resource");
 
-                foreach (ManagementObject resourceObj in searcher2.Get())
+                foreach (ManagementObject resourceObj in resourceSearcher.Get())
                 {
                     try
                     {
@@ -320,10 +320,10 @@ namespace Lannoto.Providers.HyperV.Utilities
         /// </summary>
         private static string GetClusterNodeOfTargetVirtualMachineSystemIdFor2012(ILogProvider logger, string targetVirtualMachineSystemId)
         {
-            var searcher2 = new ManagementObjectSearcher(@"root\MSCluster", "select * from MSCluster_Resource");
+            var resourceSearcher = new ManagementObjectSearcher(@"root\MSCluster", "select * from MSCluster_Resource");
             try
             {
-                foreach (ManagementObject resourceObject in searcher2.Get())
+                foreach (ManagementObject resourceObject in resourceSearcher.Get())
                 {
                     try
                     {

@@ -65,8 +65,8 @@ namespace Lannoto.Providers.HyperV.Utilities
                     searchPaths.Add(new KeyValuePair<string, string>("W2ku", locators["W2ku"]));
                 // The parent id and timestamp the child expects are kept, so the parent actually
                 // opened can be checked against them.
-                Guid? timestamp2 = timestamp;
-                uint? uniqueID2 = uniqueId;
+                Guid? expectedTimestamp = timestamp;
+                uint? expectedUniqueId = uniqueId;
                 bool found = false;
                 foreach (KeyValuePair<string, string> path in searchPaths)
                 {
@@ -77,7 +77,7 @@ namespace Lannoto.Providers.HyperV.Utilities
                         string nextPath = path.Key == "W2ru" ? Path.GetFullPath(Path.Combine(Path.GetDirectoryName(vhdPath), path.Value)) : path.Value;
                         if (!visitedPaths.Add(nextPath))
                             throw new Exception("differencing vhd parent chain is circular");
-                        result = MergeActiveAreas(result, GetAllocatedAreas(nextPath, out locators, timestamp2, uniqueID2, out timestamp, out uniqueId, log));
+                        result = MergeActiveAreas(result, GetAllocatedAreas(nextPath, out locators, expectedTimestamp, expectedUniqueId, out timestamp, out uniqueId, log));
                         vhdPath = nextPath;
                         found = true;
                         break;

@@ -267,14 +267,14 @@ namespace Lannoto.Providers.HyperV.Utilities
             try
             {
                 var mos = new ManagementObjectSearcher(WmiNamespace.GetVirtualizationNamespace(), "select * from Msvm_ComputerSystem WHERE Name='" + EscapeWqlValue(moduleName) + "'");
-                foreach (ManagementObject mo1 in mos.Get())
+                foreach (ManagementObject moItem in mos.Get())
                 {
                     try
                     {
                         // The cast throws if the property is null or not a UInt16 array. The inner
                         // catch logs that and moves on to the next matching object, so the method
                         // falls through to false.
-                        var operationalStatus = (UInt16[])(mo1["OperationalStatus"]);
+                        var operationalStatus = (UInt16[])(moItem["OperationalStatus"]);
                         if (operationalStatus.Length > 1)
                         {
                             // Only the second element of OperationalStatus is tested, so arrays of
@@ -292,9 +292,9 @@ namespace Lannoto.Providers.HyperV.Utilities
                     }
                 }
             }
-            catch (Exception exc1)
+            catch (Exception exc)
             {
-                logger.Trace(MethodBase.GetCurrentMethod().Name, "Error getting Merge status: " + exc1.Message, exc1);
+                logger.Trace(MethodBase.GetCurrentMethod().Name, "Error getting Merge status: " + exc.Message, exc);
             }
             return false;
         }
@@ -325,9 +325,9 @@ namespace Lannoto.Providers.HyperV.Utilities
                     }
                 }
             }
-            catch (Exception exc1)
+            catch (Exception exc)
             {
-                logger.Trace(MethodBase.GetCurrentMethod().Name, "Error getting Replication mode: " + exc1.Message, exc1);
+                logger.Trace(MethodBase.GetCurrentMethod().Name, "Error getting Replication mode: " + exc.Message, exc);
             }
             return false;
         }
