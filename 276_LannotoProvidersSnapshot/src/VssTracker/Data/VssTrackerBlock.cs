@@ -46,47 +46,47 @@ namespace Lannoto.Providers.Snapshot.VssTracker.Data
                 throw new ArgumentException("parameter length is invalid");
             }
 
-            fixed (byte* chars1 = a1, chars2 = a2)
+            fixed (byte* p1 = a1, p2 = a2)
             {
-                byte* ptr = chars1;
-                byte* ptr2 = chars2;
+                byte* d1 = p1;
+                byte* d2 = p2;
                 int i = 0;
 
                 while (i < length / 8)
                 {
-                    if (*((long*) ptr) != *((long*) ptr2))
+                    if (*((long*) d1) != *((long*) d2))
                     {
                         return false;
                     }
 
                     i++;
-                    ptr += 8;
-                    ptr2 += 8;
+                    d1 += 8;
+                    d2 += 8;
                 }
 
                 if ((length & 4) != 0)
                 {
-                    if (*((int*) ptr) != *((int*) ptr2))
+                    if (*((int*) d1) != *((int*) d2))
                     {
                         return false;
                     }
 
-                    ptr += 4;
-                    ptr2 += 4;
+                    d1 += 4;
+                    d2 += 4;
                 }
 
                 if ((length & 2) != 0)
                 {
-                    if (*((short*) ptr) != *((short*) ptr2))
+                    if (*((short*) d1) != *((short*) d2))
                     {
                         return false;
                     }
 
-                    ptr += 2;
-                    ptr2 += 2;
+                    d1 += 2;
+                    d2 += 2;
                 }
 
-                if ((length & 1) != 0 && *ptr != *ptr2)
+                if ((length & 1) != 0 && *d1 != *d2)
                 {
                     return false;
                 }

@@ -187,20 +187,20 @@ namespace Lannoto.Providers.Snapshot.VssTracker.Providers
 		/// </summary>
 		private static IEnumerable<VssTrackerRange> FindDeallocatedAreas(SafeFileHandle a, SafeFileHandle b)
 		{
-			using (var enumerator1 = new AllocatedRangesEnumerable(a).GetEnumerator())
-			using (var enumerator2 = new AllocatedRangesEnumerable(b).GetEnumerator())
+			using (var rangesA = new AllocatedRangesEnumerable(a).GetEnumerator())
+			using (var rangesB = new AllocatedRangesEnumerable(b).GetEnumerator())
 			{
 				VssTrackerRange rangeA = new VssTrackerRange();
-				if (enumerator2.MoveNext())
+				if (rangesB.MoveNext())
 				{
-					VssTrackerRange rangeB = enumerator2.Current;
+					VssTrackerRange rangeB = rangesB.Current;
 					while (true)
 					{
 						if (rangeA.Length == 0)
 						{
-							if (!enumerator1.MoveNext())
+							if (!rangesA.MoveNext())
 								yield break;
-							rangeA = enumerator1.Current;
+							rangeA = rangesA.Current;
 						}
 
 						if (rangeA.Offset < rangeB.Offset)
@@ -226,9 +226,9 @@ namespace Lannoto.Providers.Snapshot.VssTracker.Providers
 						}
 						else if (rangeA.Offset >= (rangeB.Offset + rangeB.Length))
 						{
-							if (!enumerator2.MoveNext())
+							if (!rangesB.MoveNext())
 								break;
-							rangeB = enumerator2.Current;
+							rangeB = rangesB.Current;
 						}
 						else
 						{
@@ -242,8 +242,8 @@ namespace Lannoto.Providers.Snapshot.VssTracker.Providers
 				// of it is yielded.
 				if (rangeA.Length != 0)
 					yield return rangeA;
-				while (enumerator1.MoveNext())
-					yield return enumerator1.Current;
+				while (rangesA.MoveNext())
+					yield return rangesA.Current;
 			}
 		}
 
@@ -577,36 +577,36 @@ namespace Lannoto.Providers.Snapshot.VssTracker.Providers
 						b1 = e1.Current;
 					}
 
-					VssTrackerMappingBlock b = default(VssTrackerMappingBlock);
+					VssTrackerMappingBlock b2 = default(VssTrackerMappingBlock);
 					if (pos2 <= pos1)
 					{
 						if (!e2.MoveNext())
 							break;
-						b = e2.Current;
-						pos2 = pos2 + b.PlaintextLength;
+						b2 = e2.Current;
+						pos2 = pos2 + b2.PlaintextLength;
 					}
 					if (b1.PlaintextLength == 0)
 					{
 						continue;
 					}
 					pos1 += b1.PlaintextLength;
-					if (b.PlaintextLength == 0)
+					if (b2.PlaintextLength == 0)
 					{
 						continue;
 					}
-					if (b1.PlaintextLength != b.PlaintextLength)
+					if (b1.PlaintextLength != b2.PlaintextLength)
 					{
 						continue;
 					}
-					if (b1.IsZero != b.IsZero)
+					if (b1.IsZero != b2.IsZero)
 					{
 						continue;
 					}
-					if (b1.IsInactive != b.IsInactive)
+					if (b1.IsInactive != b2.IsInactive)
 					{
 						continue;
 					}
-					if (!b1.IsBlank && !NativeMethods.ArrayEquals(b1.PlaintextChecksum, b.PlaintextChecksum, 16))
+					if (!b1.IsBlank && !NativeMethods.ArrayEquals(b1.PlaintextChecksum, b2.PlaintextChecksum, 16))
 					{
 						continue;
 					}
@@ -633,19 +633,19 @@ namespace Lannoto.Providers.Snapshot.VssTracker.Providers
 		private static IEnumerable<VssTrackerRange> AreasToTest(IEnumerable<VssTrackerMappingBlock> db1, IEnumerable<VssTrackerMappingBlock> db2,
 			long maxsize, IEnumerable<VssTrackerRange> cbt)
 		{
-			using (var rang1 = MappingDifferences(db1, db2, maxsize).GetEnumerator())
+			using (var mismatches = MappingDifferences(db1, db2, maxsize).GetEnumerator())
 			{
-				if (!rang1.MoveNext())
+				if (!mismatches.MoveNext())
 				{
 					yield break;
 				}
 
-				var r = rang1.Current;
-				using (var e2 = cbt.GetEnumerator())
+				var r = mismatches.Current;
+				using (var changes = cbt.GetEnumerator())
 				{
-					while (e2.MoveNext())
+					while (changes.MoveNext())
 					{
-						VssTrackerRange changed = e2.Current;
+						VssTrackerRange changed = changes.Current;
 						Int64 stop = changed.Offset + changed.Length;
 						Int64 r1stop = r.Offset + r.Length;
 						// Clips r around the current changed range. The part before it is yielded,
@@ -658,11 +658,11 @@ namespace Lannoto.Providers.Snapshot.VssTracker.Providers
 								if (r1stop <= changed.Offset)
 								{
 									yield return r;
-									if (!rang1.MoveNext())
+									if (!mismatches.MoveNext())
 									{
 										yield break;
 									}
-									r = rang1.Current;
+									r = mismatches.Current;
 									r1stop = r.Offset + r.Length;
 									continue;
 								}
@@ -673,9 +673,9 @@ namespace Lannoto.Providers.Snapshot.VssTracker.Providers
 							{
 								r = new VssTrackerRange(stop, r1stop - stop);
 							}
-							else if (rang1.MoveNext())
+							else if (mismatches.MoveNext())
 							{
-								r = rang1.Current;
+								r = mismatches.Current;
 							}
 							else
 							{
@@ -686,9 +686,9 @@ namespace Lannoto.Providers.Snapshot.VssTracker.Providers
 					}
 				}
 				yield return r;
-				while (rang1.MoveNext())
+				while (mismatches.MoveNext())
 				{
-					yield return rang1.Current;
+					yield return mismatches.Current;
 				}
 			}
 		}
