@@ -81,25 +81,25 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 
 		public override long InsertFile(string originalFilename, long sourceSize, long? sourceFileId = null)
 		{
-			long num = base.InsertFile(originalFilename, sourceSize, sourceFileId);
+			long fileId = base.InsertFile(originalFilename, sourceSize, sourceFileId);
 			try
 			{
 				// Each source file gets its own table, named after the id returned by the base
 				// insert. OffsetInSource is the primary key, so two blocks at one offset are
 				// rejected.
-				int num2 = PrepareSql(string.Format("CREATE TABLE interimmap{0} (", num) + "OffsetInSource INTEGER NOT NULL, " + "PlaintextLength INTEGER NOT NULL, " + "PlaintextChecksum1 INTEGER NOT NULL, " + "PlaintextChecksum2 INTEGER NOT NULL, " + "RawDataFileId INTEGER NOT NULL, RawDataFileOffset INTEGER NOT NULL, PRIMARY KEY (OffsetInSource))").ExecuteNonQuery();
+				int rowsAffected = PrepareSql(string.Format("CREATE TABLE interimmap{0} (", fileId) + "OffsetInSource INTEGER NOT NULL, " + "PlaintextLength INTEGER NOT NULL, " + "PlaintextChecksum1 INTEGER NOT NULL, " + "PlaintextChecksum2 INTEGER NOT NULL, " + "RawDataFileId INTEGER NOT NULL, RawDataFileOffset INTEGER NOT NULL, PRIMARY KEY (OffsetInSource))").ExecuteNonQuery();
 				ResetCommandCache();
 				// The count returned for CREATE TABLE is checked against 1. Any other value aborts
 				// before the index is created.
-				if (num2 != 1)
+				if (rowsAffected != 1)
 				{
-					throw new InvalidOperationException($"CREATE TABLE returned {num2} instead of 1");
+					throw new InvalidOperationException($"CREATE TABLE returned {rowsAffected} instead of 1");
 				}
 				// Version 2 of the schema adds this index. UpgradeSchema creates the same index
 				// for tables made under version 1.
-				PrepareSql($"CREATE INDEX interimmap{num}_PT1_IDX ON interimmap{num} (PlaintextChecksum1)").ExecuteNonQuery();
+				PrepareSql($"CREATE INDEX interimmap{fileId}_PT1_IDX ON interimmap{fileId} (PlaintextChecksum1)").ExecuteNonQuery();
 				ResetCommandCache();
-				return num;
+				return fileId;
 			}
 			catch (Exception ex)
 			{
@@ -112,13 +112,13 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 			try
 			{
 				Logger.Trace(this, MethodBase.GetCurrentMethod(), "Deleting interimmap " + sourceFileId);
-				int num = PrepareSql($"DROP TABLE interimmap{sourceFileId}").ExecuteNonQuery();
+				int rowsAffected = PrepareSql($"DROP TABLE interimmap{sourceFileId}").ExecuteNonQuery();
 				ResetCommandCache();
 				// DROP TABLE reports no affected rows. A non-zero count is treated as failure, and
 				// the base file record is then left in place.
-				if (num != 0)
+				if (rowsAffected != 0)
 				{
-					throw new InvalidOperationException($"DROP TABLE affected {num} rows instead of 0");
+					throw new InvalidOperationException($"DROP TABLE affected {rowsAffected} rows instead of 0");
 				}
 			}
 			catch (Exception innerException)
@@ -134,26 +134,26 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 		{
 			try
 			{
-				LannotoTuple<long, long> lannotoTuple;
-				long num;
+				LannotoTuple<long, long> splitChecksum;
+				long rawDataFileOffset;
 				if (block.IsBlank)
 				{
 					// Blank blocks have no stored data. The checksum slot stores a marker for zero
 					// or inactive, and the raw offset column stores the length.
 					// ConstructBlockSource uses RawDataFileId 0 to recognise them and resets the
 					// offset to -1.
-					lannotoTuple = (block.IsZero ? ZeroBlockChecksum : InactiveBlockChecksum);
-					num = block.PlaintextLength;
+					splitChecksum = (block.IsZero ? ZeroBlockChecksum : InactiveBlockChecksum);
+					rawDataFileOffset = block.PlaintextLength;
 				}
 				else
 				{
-					lannotoTuple = LannotoConverter.SplitChecksum(block.PlaintextChecksum);
-					num = block.SharedBlock.RawDataFileOffset;
+					splitChecksum = LannotoConverter.SplitChecksum(block.PlaintextChecksum);
+					rawDataFileOffset = block.SharedBlock.RawDataFileOffset;
 				}
-				int num2 = PrepareSql(string.Format("INSERT INTO interimmap{0} (OffsetInSource, PlaintextLength, PlaintextChecksum1, PlaintextChecksum2, RawDataFileId, RawDataFileOffset) ", fileId) + "VALUES (@O, @L, @P, @Q, @RI, @RO)", (SQLiteParameter)new Database.SqlParameter("@O", DbType.Int64, block.OffsetInSource), (SQLiteParameter)new Database.SqlParameter("@L", DbType.Int64, block.PlaintextLength), (SQLiteParameter)new Database.SqlParameter("@P", DbType.Int64, lannotoTuple.Item1), (SQLiteParameter)new Database.SqlParameter("@Q", DbType.Int64, lannotoTuple.Item2), (SQLiteParameter)new Database.SqlParameter("@RI", DbType.Int64, block.SharedBlock.RawDataFileId), (SQLiteParameter)new Database.SqlParameter("@RO", DbType.Int64, num)).ExecuteNonQuery();
-				if (num2 != 1)
+				int rowsAffected = PrepareSql(string.Format("INSERT INTO interimmap{0} (OffsetInSource, PlaintextLength, PlaintextChecksum1, PlaintextChecksum2, RawDataFileId, RawDataFileOffset) ", fileId) + "VALUES (@O, @L, @P, @Q, @RI, @RO)", new Database.SqlParameter("@O", DbType.Int64, block.OffsetInSource), new Database.SqlParameter("@L", DbType.Int64, block.PlaintextLength), new Database.SqlParameter("@P", DbType.Int64, splitChecksum.Item1), new Database.SqlParameter("@Q", DbType.Int64, splitChecksum.Item2), new Database.SqlParameter("@RI", DbType.Int64, block.SharedBlock.RawDataFileId), new Database.SqlParameter("@RO", DbType.Int64, rawDataFileOffset)).ExecuteNonQuery();
+				if (rowsAffected != 1)
 				{
-					throw new InvalidOperationException($"INSERT affected {num2} rows instead of 1");
+					throw new InvalidOperationException($"INSERT affected {rowsAffected} rows instead of 1");
 				}
 			}
 			catch (Exception ex)
@@ -164,9 +164,9 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 
 		internal IEnumerable<BlockSource> ReadAll(long fileId)
 		{
-			SQLiteCommand command2 = PrepareSql(string.Format("SELECT OffsetInSource, " + "PlaintextChecksum1, " + "PlaintextChecksum2, " + "RawDataFileId, " + "RawDataFileOffset, " + "PlaintextLength " + "FROM interimmap{0} ORDER BY OffsetInSource", fileId));
+			SQLiteCommand command = PrepareSql(string.Format("SELECT OffsetInSource, " + "PlaintextChecksum1, " + "PlaintextChecksum2, " + "RawDataFileId, " + "RawDataFileOffset, " + "PlaintextLength " + "FROM interimmap{0} ORDER BY OffsetInSource", fileId));
 
-			using (SQLiteDataReader reader = command2.ExecuteReader())
+			using (SQLiteDataReader reader = command.ExecuteReader())
 			{
 				while (reader.Read())
 				{
@@ -235,10 +235,10 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 		{
 			try
 			{
-				SQLiteCommand sQLiteCommand = PrepareSql(string.Format("SELECT OffsetInSource, " + "PlaintextChecksum1, " + "PlaintextChecksum2, " + "RawDataFileId, " + "RawDataFileOffset, " + "PlaintextLength " + "FROM interimmap{0} " + "Where OffsetInSource=@offset", fileId));
-				sQLiteCommand.Parameters.Add((SQLiteParameter)new Database.SqlParameter("@offset", DbType.Int64, offsetInSource));
+				SQLiteCommand command = PrepareSql(string.Format("SELECT OffsetInSource, " + "PlaintextChecksum1, " + "PlaintextChecksum2, " + "RawDataFileId, " + "RawDataFileOffset, " + "PlaintextLength " + "FROM interimmap{0} " + "Where OffsetInSource=@offset", fileId));
+				command.Parameters.Add((SQLiteParameter)new Database.SqlParameter("@offset", DbType.Int64, offsetInSource));
 				BlockSource blockSource = null;
-				using (SQLiteDataReader reader = sQLiteCommand.ExecuteReader())
+				using (SQLiteDataReader reader = command.ExecuteReader())
 				{
 					if (reader.HasRows)
 					{
@@ -251,9 +251,9 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 
 				if (blockSource == null)
 				{
-					string text = $"Unable to find block for file ID {fileId} and offset {offsetInSource}";
-					Logger.Trace(this, MethodBase.GetCurrentMethod(), text);
-					throw new InvalidOperationException(text);
+					string message = $"Unable to find block for file ID {fileId} and offset {offsetInSource}";
+					Logger.Trace(this, MethodBase.GetCurrentMethod(), message);
+					throw new InvalidOperationException(message);
 				}
 
 				return blockSource;
@@ -321,29 +321,29 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 
 		protected override bool VerifyDataConstraints()
 		{
-			List<int> list = new List<int>();
-			using (SQLiteCommand sQLiteCommand = new SQLiteCommand("select Id from file", DbConnection))
+			List<int> fileIds = new List<int>();
+			using (SQLiteCommand command = new SQLiteCommand("select Id from file", DbConnection))
 			{
-				using (SQLiteDataReader sQLiteDataReader = sQLiteCommand.ExecuteReader())
+				using (SQLiteDataReader reader = command.ExecuteReader())
 				{
-					while (sQLiteDataReader.Read())
+					while (reader.Read())
 					{
-						list.Add(sQLiteDataReader.GetInt32(0));
+						fileIds.Add(reader.GetInt32(0));
 					}
 				}
 			}
 
-			foreach (int item in list)
+			foreach (int fileId in fileIds)
 			{
 				try
 				{
 					// A probe of each table's expected columns. Any failure, such as a missing
 					// table or column, marks the database as not matching the schema.
-					using (SQLiteCommand sQLiteCommand = new SQLiteCommand("select `OffsetInSource`, `PlaintextChecksum1`, `PlaintextChecksum2`, `RawDataFileId`, `RawDataFileOffset` from `interimmap" + item.ToString(CultureInfo.InvariantCulture) + "` limit 1", DbConnection))
+					using (SQLiteCommand command = new SQLiteCommand("select `OffsetInSource`, `PlaintextChecksum1`, `PlaintextChecksum2`, `RawDataFileId`, `RawDataFileOffset` from `interimmap" + fileId.ToString(CultureInfo.InvariantCulture) + "` limit 1", DbConnection))
 					{
-						using (SQLiteDataReader sQLiteDataReader2 = sQLiteCommand.ExecuteReader())
+						using (SQLiteDataReader reader = command.ExecuteReader())
 						{
-							while (sQLiteDataReader2.Read())
+							while (reader.Read())
 							{
 							}
 						}
@@ -364,10 +364,9 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 			if (previousVersion == 1)
 			{
 				Logger.Trace(this, MethodBase.GetCurrentMethod(), "Upgrading schema from version 1 to 2");
-				SourceFile[] array = GetSourceFiles().ToArray();
-				Logger.Trace(this, MethodBase.GetCurrentMethod(), string.Format("{0} indexes need to be added", array.Length));
-				SourceFile[] array2 = array;
-				foreach (SourceFile sourceFile in array2)
+				SourceFile[] sourceFiles = GetSourceFiles().ToArray();
+				Logger.Trace(this, MethodBase.GetCurrentMethod(), string.Format("{0} indexes need to be added", sourceFiles.Length));
+				foreach (SourceFile sourceFile in sourceFiles)
 				{
 					Logger.Trace(this, MethodBase.GetCurrentMethod(), $"Adding index: {sourceFile}");
 					PrepareSql(string.Format("CREATE INDEX interimmap{0}_PT1_IDX ON interimmap{1} (PlaintextChecksum1)", sourceFile.Id, sourceFile.Id)).ExecuteNonQuery();
@@ -396,42 +395,42 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 			// New DB. Go through each interim DB and update the locations of blocks contained in the lifetime DB
 			int[] interimFileIds = GetSourceFiles().Select(x => (int)x.Id).ToArray();
 			// ATTACH cannot run inside a transaction, so it is executed before BeginTransaction.
-			SQLiteCommand sQLiteCommand = GetCachedCommand("attachlifetime");
-			if (sQLiteCommand == null)
+			SQLiteCommand attachCommand = GetCachedCommand("attachlifetime");
+			if (attachCommand == null)
 			{
-				sQLiteCommand = new SQLiteCommand("ATTACH ? as LIFETIME");
-				sQLiteCommand.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
-				CacheCommand("attachlifetime", sQLiteCommand);
+				attachCommand = new SQLiteCommand("ATTACH ? as LIFETIME");
+				attachCommand.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
+				CacheCommand("attachlifetime", attachCommand);
 			}
-			((SQLiteParameter)sQLiteCommand.Parameters[0]).Value = lifetimePath;
-			sQLiteCommand.ExecuteNonQuery();
+			attachCommand.Parameters[0].Value = lifetimePath;
+			attachCommand.ExecuteNonQuery();
 			ResetCommandCache();
 
-			bool flag = false;
+			bool transactionStarted = false;
 			bool commit = false;
 			try
 			{
 				// All tables are updated in one transaction, so any failure rolls back every table
 				// together.
 				BeginTransaction();
-				flag = true;
-				foreach (int num in interimFileIds)
+				transactionStarted = true;
+				foreach (int fileId in interimFileIds)
 				{
-					SQLiteCommand sQLiteCommand2 = GetCachedCommand($"interimmap{num}partial");
-					if (sQLiteCommand2 == null)
+					SQLiteCommand updateCommand = GetCachedCommand($"interimmap{fileId}partial");
+					if (updateCommand == null)
 					{
 						// Only non-blank rows (RawDataFileId not 0) are updated. A checksum pair
 						// that has no match in LIFETIME keeps its current location.
-						sQLiteCommand2 = new SQLiteCommand($"with blocks(checksum1, checksum2, id, offset) as (select PlainChecksum1, PlainChecksum2, RawDataFileId, RawDataFileOffset from LIFETIME.BlockLifetime) update interimmap{num} set RawDataFileId = (select id from blocks where checksum1 = PlaintextChecksum1 and checksum2 = PlaintextChecksum2), RawDataFileOffset = (select offset from blocks where checksum1 = PlaintextChecksum1 and checksum2 = PlaintextChecksum2) where RawDataFileId != 0 and exists (select 1 from blocks where checksum1 = PlaintextChecksum1 and checksum2 = PlaintextChecksum2)");
-						CacheCommand($"interimmap{num}partial", sQLiteCommand2);
+						updateCommand = new SQLiteCommand($"with blocks(checksum1, checksum2, id, offset) as (select PlainChecksum1, PlainChecksum2, RawDataFileId, RawDataFileOffset from LIFETIME.BlockLifetime) update interimmap{fileId} set RawDataFileId = (select id from blocks where checksum1 = PlaintextChecksum1 and checksum2 = PlaintextChecksum2), RawDataFileOffset = (select offset from blocks where checksum1 = PlaintextChecksum1 and checksum2 = PlaintextChecksum2) where RawDataFileId != 0 and exists (select 1 from blocks where checksum1 = PlaintextChecksum1 and checksum2 = PlaintextChecksum2)");
+						CacheCommand($"interimmap{fileId}partial", updateCommand);
 					}
-					sQLiteCommand2.ExecuteNonQuery();
+					updateCommand.ExecuteNonQuery();
 				}
 				commit = true;
 			}
 			finally
 			{
-				if (flag)
+				if (transactionStarted)
 				{
 					if (commit)
 					{
@@ -442,15 +441,15 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 						RollbackTransaction();
 					}
 				}
-				SQLiteCommand sQLiteCommand3 = GetCachedCommand("detachlifetime");
-				if (sQLiteCommand3 == null)
+				SQLiteCommand detachCommand = GetCachedCommand("detachlifetime");
+				if (detachCommand == null)
 				{
-					sQLiteCommand3 = new SQLiteCommand("DETACH LIFETIME");
-					sQLiteCommand3.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
-					CacheCommand("detachlifetime", sQLiteCommand3);
+					detachCommand = new SQLiteCommand("DETACH LIFETIME");
+					detachCommand.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
+					CacheCommand("detachlifetime", detachCommand);
 				}
-				((SQLiteParameter)sQLiteCommand3.Parameters[0]).Value = lifetimePath;
-				sQLiteCommand3.ExecuteNonQuery();
+				detachCommand.Parameters[0].Value = lifetimePath;
+				detachCommand.ExecuteNonQuery();
 				ResetCommandCache();
 			}
 		}
