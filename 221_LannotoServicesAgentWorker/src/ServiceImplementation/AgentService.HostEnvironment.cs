@@ -165,7 +165,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                                                                         OperaHelper.ProxmoxOptions))
                         {
                             // Passing the ManagementConsoleHost-only test skips the plugin (SBL
-                            // package) check; None tests the host directly (as AgentService.28).
+                            // package) check; None tests the host directly (as AgentService.HostConnectivity).
                             proxmoxManager.TestHostConnection(host,
                                                               sblInstallationStoreId,
                                                               connectionsToTest == ConnectionsToTest.None,
