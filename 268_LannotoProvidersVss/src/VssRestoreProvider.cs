@@ -371,14 +371,14 @@ namespace Lannoto.Providers.Vss
 
                     var found = false;
 
-                    foreach (var obj in query.Get())
+                    foreach (var volume in query.Get())
                     {
-                        var id = obj["DeviceID"];
+                        var id = volume["DeviceID"];
                         Log(methodName, "Comparing " + id);
 
                         if (id.ToString() == clusterRoot)
                         {
-                            var free = obj["FreeSpace"];
+                            var free = volume["FreeSpace"];
                             // FreeSpace can be null for some volumes, and the ToString call then
                             // throws; the catch below turns that into -1.
                             freeSpace = long.Parse(free.ToString());

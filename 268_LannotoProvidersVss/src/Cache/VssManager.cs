@@ -646,9 +646,9 @@ namespace Lannoto.Providers.Vss.Cache
             // Crash-consistent matching is per host on Win2008 or when the data is not on a CSV.
             // For CSV data on newer hosts the host is passed as null, so a snapshot taken from any
             // host in the cluster can be reused.
-            string hostId2 = hostOsType == HostOperatingSystemType.Win2008 || !isCsv ? hostId : null;
+            string matchHostId = hostOsType == HostOperatingSystemType.Win2008 || !isCsv ? hostId : null;
 
-            matchingSnapshotRequest = vssHandler.GetMatchingCrashConsistentSnapshotRequest(clusterId, hostId2, jobId, volumes, snapshotNewerThan, cbtEnabled);
+            matchingSnapshotRequest = vssHandler.GetMatchingCrashConsistentSnapshotRequest(clusterId, matchHostId, jobId, volumes, snapshotNewerThan, cbtEnabled);
 
             if (matchingSnapshotRequest == null)
             {
