@@ -1230,13 +1230,13 @@ namespace Lannoto.Services.Dedup
                     }
                 }
 
-                var messageTransmission2 = new MessageTransmission
+                var replyTransmission = new MessageTransmission
                 {
                     MessageType = MessageType.LookupBlockReceive,
                     MessagePayload = new LookupBlockReceiveTransmission {BlockDedup = block}
                 };
 
-                messageTransmission2.Send(memoryStreamBinaryWriter);
+                replyTransmission.Send(memoryStreamBinaryWriter);
             }
             catch (Exception e)
             {
@@ -1271,13 +1271,13 @@ namespace Lannoto.Services.Dedup
                 errorMsg = "ALTERR_DEDUPTCPSERVER_112";
             }
 
-            var messageTransmission2 = new MessageTransmission
+            var replyTransmission = new MessageTransmission
             {
                 MessageType = MessageType.UntrackExactResponse,
                 MessagePayload = new UntrackBlockExactResponseTransmission() { ErrorMessage = errorMsg }
             };
 
-            messageTransmission2.Send(memoryStreamBinaryWriter);
+            replyTransmission.Send(memoryStreamBinaryWriter);
         }
 
         /// <summary>
@@ -1398,7 +1398,7 @@ namespace Lannoto.Services.Dedup
                 }
             }
 
-            var messageTransmission2 = new MessageTransmission
+            var replyTransmission = new MessageTransmission
             {
                 MessageType = MessageType.CheckRealmRebuildStatusResponse,
                 MessagePayload = new CheckRealmRebuildStatusReceive
@@ -1408,7 +1408,7 @@ namespace Lannoto.Services.Dedup
                 }
             };
 
-            messageTransmission2.Send(memoryStreamBinaryWriter);
+            replyTransmission.Send(memoryStreamBinaryWriter);
         }
 
         /// <summary>
@@ -1467,13 +1467,13 @@ namespace Lannoto.Services.Dedup
                 errorMsg = "ALTERR_DEDUPTCPSERVER_111";
             }
 
-            var messageTransmission2 = new MessageTransmission
+            var replyTransmission = new MessageTransmission
             {
                 MessageType = MessageType.UnloadHashDbResponse,
                 MessagePayload = new UnloadHashDbResponse { ErrorMessage = errorMsg }
             };
 
-            messageTransmission2.Send(memoryStreamBinaryWriter);
+            replyTransmission.Send(memoryStreamBinaryWriter);
             logProvider.Trace(this, MethodBase.GetCurrentMethod(), $"Finished unload {state.RealmIdGuid}");
         }
 
@@ -1500,13 +1500,13 @@ namespace Lannoto.Services.Dedup
                 errorMsg = "ALTERR_DEDUPTCPSERVER_115";
             }
 
-            var messageTransmission2 = new MessageTransmission
+            var replyTransmission = new MessageTransmission
             {
                 MessageType = MessageType.SaveDataResponse,
                 MessagePayload = new SaveDbResponse() { ErrorMessage = errorMsg }
             };
 
-            messageTransmission2.Send(memoryStreamBinaryWriter);
+            replyTransmission.Send(memoryStreamBinaryWriter);
             logProvider.Trace(this, MethodBase.GetCurrentMethod(), $"Finished save {state.RealmIdGuid}");
         }
 
@@ -1548,13 +1548,13 @@ namespace Lannoto.Services.Dedup
                 errorMsg = "ALTERR_DEDUPTCPSERVER_117";
             }
 
-            var messageTransmission2 = new MessageTransmission
+            var replyTransmission = new MessageTransmission
             {
                 MessageType = MessageType.ClearRealmDataResponse,
                 MessagePayload = new ClearRealmDataResponse() { ErrorMessage = errorMsg }
             };
 
-            messageTransmission2.Send(memoryStreamBinaryWriter);
+            replyTransmission.Send(memoryStreamBinaryWriter);
             logProvider.Trace(this, MethodBase.GetCurrentMethod(), $"Finished save {state.RealmIdGuid}");
         }
 
@@ -1562,7 +1562,7 @@ namespace Lannoto.Services.Dedup
         {
             var ping = (PingTransmission) messageTransmission;
 
-            var messageTransmission2 = new MessageTransmission
+            var replyTransmission = new MessageTransmission
             {
                 MessageType = MessageType.Pong,
                 MessagePayload = new PongTransmission
@@ -1570,7 +1570,7 @@ namespace Lannoto.Services.Dedup
                 }
             };
 
-            messageTransmission2.Send(memoryStreamBinaryWriter);
+            replyTransmission.Send(memoryStreamBinaryWriter);
         }
 
         private void GetSequenceNumberReply(SocketState state, ITransmission messageTransmission, BinaryWriter memoryStreamBinaryWriter)
@@ -1602,7 +1602,7 @@ namespace Lannoto.Services.Dedup
             // 130 and no sequence numbers.
             if (sequenceNo != null)
             {
-                var messageTransmission2 = new MessageTransmission
+                var replyTransmission = new MessageTransmission
                 {
                     MessageType = MessageType.GetSequenceNoResponse,
                     MessagePayload = new GetSequenceNoResponse
@@ -1613,13 +1613,13 @@ namespace Lannoto.Services.Dedup
                     }
                 };
 
-                messageTransmission2.Send(memoryStreamBinaryWriter);
+                replyTransmission.Send(memoryStreamBinaryWriter);
 
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), $"Finished get sequence no {state.RealmIdGuid} : CurrentSequenceNo {sequenceNo.CurrentStartSequenceNo} : PreviousSequenceNo {sequenceNo.PreviousStartSequenceNo}");
             }
             else
             {
-                var messageTransmission2 = new MessageTransmission
+                var replyTransmission = new MessageTransmission
                 {
                     MessageType = MessageType.GetSequenceNoResponse,
                     MessagePayload = new GetSequenceNoResponse
@@ -1628,7 +1628,7 @@ namespace Lannoto.Services.Dedup
                     }
                 };
 
-                messageTransmission2.Send(memoryStreamBinaryWriter);
+                replyTransmission.Send(memoryStreamBinaryWriter);
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), $"Finished get sequence no {state.RealmIdGuid} with ERROR");
             }
         }
@@ -1656,7 +1656,7 @@ namespace Lannoto.Services.Dedup
                 errorMsg = "ALTERR_DEDUPTCPSERVER_128";
             }
 
-            var messageTransmission2 = new MessageTransmission
+            var replyTransmission = new MessageTransmission
             {
                 MessageType = MessageType.KillListSizeExceededResponse,
                 MessagePayload = new KillListSizeExceededResponse
@@ -1666,7 +1666,7 @@ namespace Lannoto.Services.Dedup
                 }
             };
 
-            messageTransmission2.Send(memoryStreamBinaryWriter);
+            replyTransmission.Send(memoryStreamBinaryWriter);
             logProvider.Trace(this, MethodBase.GetCurrentMethod(), $"Finished kill list size exceeded {state.RealmIdGuid} : {cappingExceeded}");
         }
 
@@ -1692,13 +1692,13 @@ namespace Lannoto.Services.Dedup
                 errorMsg = "ALTERR_DEDUPTCPSERVER_131";
             }
 
-            var messageTransmission2 = new MessageTransmission
+            var replyTransmission = new MessageTransmission
             {
                 MessageType = MessageType.SaveKillListResponse,
                 MessagePayload = new SaveKillListResponse { ErrorMessage = errorMsg }
             };
 
-            messageTransmission2.Send(memoryStreamBinaryWriter);
+            replyTransmission.Send(memoryStreamBinaryWriter);
         }
 
         private void PutFullListReply(SocketState state, ITransmission messageTransmission, BinaryWriter memoryStreamBinaryWriter)
@@ -1719,13 +1719,13 @@ namespace Lannoto.Services.Dedup
                 errorMsg = "ALTERR_DEDUPTCPSERVER_121";
             }
 
-            var messageTransmission2 = new MessageTransmission
+            var replyTransmission = new MessageTransmission
             {
                 MessageType = MessageType.PutFullListResponse,
                 MessagePayload = new PutFullListResponse { ErrorMessage = errorMsg }
             };
 
-            messageTransmission2.Send(memoryStreamBinaryWriter);
+            replyTransmission.Send(memoryStreamBinaryWriter);
         }
 
         private void RemoveKillBlocksReply(SocketState state, ITransmission messageTransmission, BinaryWriter memoryStreamBinaryWriter)
@@ -1746,13 +1746,13 @@ namespace Lannoto.Services.Dedup
                 errorMsg = "ALTERR_DEDUPTCPSERVER_123";
             }
 
-            var messageTransmission2 = new MessageTransmission
+            var replyTransmission = new MessageTransmission
             {
                 MessageType = MessageType.RemoveKillBlocksResponse,
                 MessagePayload = new RemoveKillBlocksResponse { ErrorMessage = errorMsg }
             };
 
-            messageTransmission2.Send(memoryStreamBinaryWriter);
+            replyTransmission.Send(memoryStreamBinaryWriter);
         }
 
         /// <summary>
@@ -1779,7 +1779,7 @@ namespace Lannoto.Services.Dedup
                 errorMsg = "ALTERR_DEDUPTCPSERVER_122";
             }
 
-            var messageTransmission2 = new MessageTransmission
+            var replyTransmission = new MessageTransmission
             {
                 MessageType = MessageType.GetBlocksResponse,
                 MessagePayload = new GetBlocksResponse
@@ -1790,7 +1790,7 @@ namespace Lannoto.Services.Dedup
                 }
             };
 
-            messageTransmission2.Send(memoryStreamBinaryWriter);
+            replyTransmission.Send(memoryStreamBinaryWriter);
         }
 
         /// <summary>
@@ -1826,7 +1826,7 @@ namespace Lannoto.Services.Dedup
                 errorMsg = "ALTERR_DEDUPTCPSERVER_124";
             }
 
-            var messageTransmission2 = new MessageTransmission
+            var replyTransmission = new MessageTransmission
             {
                 MessageType = MessageType.DeleteAndMoveKillBlocksResponse,
                 MessagePayload = new DeleteAndMoveKillBlocksResponse
@@ -1838,7 +1838,7 @@ namespace Lannoto.Services.Dedup
                 }
             };
 
-            messageTransmission2.Send(memoryStreamBinaryWriter);
+            replyTransmission.Send(memoryStreamBinaryWriter);
             logProvider.Trace(this, MethodBase.GetCurrentMethod(), $"Finished delete and move kill blocks {state.RealmIdGuid} : {movedBlocks}");
         }
 
@@ -1861,13 +1861,13 @@ namespace Lannoto.Services.Dedup
                 errorMsg = "ALTERR_DEDUPTCPSERVER_125";
             }
 
-            var messageTransmission2 = new MessageTransmission
+            var replyTransmission = new MessageTransmission
             {
                 MessageType = MessageType.UpdateVmSequenceNumberResponse,
                 MessagePayload = new UpdateVmSequenceNumberResponse { ErrorMessage = errorMsg }
             };
 
-            messageTransmission2.Send(memoryStreamBinaryWriter);
+            replyTransmission.Send(memoryStreamBinaryWriter);
         }
 
         /// <summary>
@@ -1893,7 +1893,7 @@ namespace Lannoto.Services.Dedup
                 errorMsg = "ALTERR_DEDUPTCPSERVER_127";
             }
 
-            var messageTransmission2 = new MessageTransmission
+            var replyTransmission = new MessageTransmission
             {
                 MessageType = MessageType.GetBlocksToKillForRdfResponse,
                 MessagePayload = new GetBlocksToKillForRdfResponse
@@ -1904,7 +1904,7 @@ namespace Lannoto.Services.Dedup
                 }
             };
 
-            messageTransmission2.Send(memoryStreamBinaryWriter);
+            replyTransmission.Send(memoryStreamBinaryWriter);
         }
 
         private void RemoveVmSequenceNoReply(SocketState state, ITransmission messageTransmission, BinaryWriter memoryStreamBinaryWriter)
@@ -1925,13 +1925,13 @@ namespace Lannoto.Services.Dedup
                 errorMsg = "ALTERR_DEDUPTCPSERVER_129";
             }
 
-            var messageTransmission2 = new MessageTransmission
+            var replyTransmission = new MessageTransmission
             {
                 MessageType = MessageType.RemoveVmSequenceNoResponse,
                 MessagePayload = new RemoveVmSequenceNumberResponse { ErrorMessage = errorMsg }
             };
 
-            messageTransmission2.Send(memoryStreamBinaryWriter);
+            replyTransmission.Send(memoryStreamBinaryWriter);
         }
 
         private void GetActiveVmsReply(SocketState state, ITransmission messageTransmission, BinaryWriter memoryStreamBinaryWriter)
@@ -1962,7 +1962,7 @@ namespace Lannoto.Services.Dedup
                 errorMsg = "ALTERR_DEDUPTCPSERVER_126";
             }
 
-            var messageTransmission2 = new MessageTransmission
+            var replyTransmission = new MessageTransmission
             {
                 MessageType = MessageType.GetActiveVmsResponse,
                 MessagePayload = new GetActiveVmsResponse
@@ -1972,7 +1972,7 @@ namespace Lannoto.Services.Dedup
                 }
             };
 
-            messageTransmission2.Send(memoryStreamBinaryWriter);
+            replyTransmission.Send(memoryStreamBinaryWriter);
             logProvider.Trace(this, MethodBase.GetCurrentMethod(), $"Finished get get active Vms {state.RealmIdGuid}");
         }
 
