@@ -188,11 +188,11 @@ namespace Lannoto.Providers.HyperCbt
                 // Only changesets in the Closed state contribute. Open, Deleted or other
                 // changesets are skipped, so an open snapshot's pending changes are never
                 // returned.
-                foreach (CbtChangeSetInfo changesetPath in driveObject.ChangeSets)
+                foreach (CbtChangeSetInfo changeset in driveObject.ChangeSets)
                 {
-                    string changesetID = changesetPath.Id;
-                    string changesetPath3 = changesetPath.FullPath;
-                    CbtChangeSetInfo.State status = changesetPath.Status;
+                    string changesetID = changeset.Id;
+                    string changesetPath = changeset.FullPath;
+                    CbtChangeSetInfo.State status = changeset.Status;
 
                     this.Log("GetChangeSetForDrive_YieldPair", "Checking changeset: " + changesetID);
 
@@ -200,17 +200,17 @@ namespace Lannoto.Providers.HyperCbt
                     if (status != CbtChangeSetInfo.State.Closed)
                     {
                         this.Log("GetChangeSetForDrive_YieldPair",
-                            "Changeset cannot be opened because its status is " + status + "(" + changesetPath3 + "\\" + changesetID + ")");
+                            "Changeset cannot be opened because its status is " + status + "(" + changesetPath + "\\" + changesetID + ")");
                         continue;
                     }
 
                     // since changeset is closed, get list of cbt files
                     string searchPattern = changesetID + ".*.cbt";
-                    var changesetCbtFiles = new List<string>(FolderSearch.GetFilePattern(changesetPath3, searchPattern));
+                    var changesetCbtFiles = new List<string>(FolderSearch.GetFilePattern(changesetPath, searchPattern));
 
                     this.Log("GetChangeSetForDrive_YieldPair",
                         "ChangeSet " +
-                        changesetPath3 +
+                        changesetPath +
                         "\\" +
                         changesetID + ", total cbt files: " + changesetCbtFiles.Count);
 
@@ -348,11 +348,11 @@ namespace Lannoto.Providers.HyperCbt
                 }
 
                 long highestOffset = 0;
-                foreach (CbtChangeSetInfo changesetPath in driveObject.ChangeSets)
+                foreach (CbtChangeSetInfo changeset in driveObject.ChangeSets)
                 {
-                    string changesetID = changesetPath.Id;
-                    string changesetPath3 = changesetPath.FullPath;
-                    CbtChangeSetInfo.State status = changesetPath.Status;
+                    string changesetID = changeset.Id;
+                    string changesetPath = changeset.FullPath;
+                    CbtChangeSetInfo.State status = changeset.Status;
 
                     this.Log(methodName, "Checking changeset: " + changesetID);
 
@@ -360,17 +360,17 @@ namespace Lannoto.Providers.HyperCbt
                     if (status != CbtChangeSetInfo.State.Closed)
                     {
                         this.Log(methodName,
-                            "Changeset cannot be opened because its status is " + status + "(" + changesetPath3 + "\\" + changesetID + ")");
+                            "Changeset cannot be opened because its status is " + status + "(" + changesetPath + "\\" + changesetID + ")");
                         continue;
                     }
 
                     // since changeset is closed, get list of cbt files
                     string searchPattern = changesetID + ".*.cbt";
-                    var changesetCbtFiles = new List<string>(FolderSearch.GetFilePattern(changesetPath3, searchPattern));
+                    var changesetCbtFiles = new List<string>(FolderSearch.GetFilePattern(changesetPath, searchPattern));
 
                     this.Log(methodName,
                         "ChangeSet " +
-                        changesetPath3 +
+                        changesetPath +
                         "\\" +
                         changesetID + ", total cbt files: " + changesetCbtFiles.Count);
 
@@ -658,9 +658,9 @@ namespace Lannoto.Providers.HyperCbt
                             // First() throws when the VM/drive pair is not in driveIndex. That
                             // lands in the catch block and faults the provider. The match needs
                             // the stored DrivePath and VmId to be lower-case.
-                            CbtDriveInfo driveObject = (from kv1 in driveIndex
-                                                        where kv1.Value.DrivePath == drvPath.ToLower() && kv1.Value.VmId == vmId
-                                                        select kv1.Value).First();
+                            CbtDriveInfo driveObject = (from indexEntry in driveIndex
+                                                        where indexEntry.Value.DrivePath == drvPath.ToLower() && indexEntry.Value.VmId == vmId
+                                                        select indexEntry.Value).First();
 
                             Log(methodName, " Drive Id: " + driveObject.Id +
                                 "; Vm Id: " + driveObject.VmId +
