@@ -287,11 +287,11 @@ namespace Lannoto.Providers.Deduplication.Providers
         while (channelSecondaryTargetBackupWriterInstance == null || !channelSecondaryTargetBackupWriterInstance.IsOpen);
         // RequestPayloads only raises request events; the blocks themselves come back through
         // TransferBlock, which counts down and ends the channel.
-        long num = this.RequestPayloads();
-        this.Logger.Trace(this, System.Reflection.MethodInfo.GetCurrentMethod(), string.Format("{0} payloads were requested", (object) num));
+        long requestedCount = this.RequestPayloads();
+        this.Logger.Trace(this, System.Reflection.MethodInfo.GetCurrentMethod(), string.Format("{0} payloads were requested", (object) requestedCount));
         // When nothing was requested, TransferBlock will never be called to send the end marker,
         // so this thread has to send it or the writer would wait forever.
-        if (num != 0L)
+        if (requestedCount != 0L)
           return;
         this.Logger.Trace(this, System.Reflection.MethodInfo.GetCurrentMethod(), "Signalling RunWriterChannelThreadMethod to end");
         channelSecondaryTargetBackupWriterInstance.PutBlock((BlockSource) null);
@@ -414,14 +414,14 @@ namespace Lannoto.Providers.Deduplication.Providers
 
     private long RequestPayloads()
     {
-      long num = 0;
+      long requestedCount = 0;
       using (IncompleteBlocksDatabase incompleteBlocksDatabase = new IncompleteBlocksDatabase(this.SessionSecondaryContext.IncompleteBlocksDbPath, this.Logger))
       {
         incompleteBlocksDatabase.Open(FileMode.Open);
         foreach (BlockSource blockSource in incompleteBlocksDatabase.ReadAllUniqueFileChecksums())
         {
           this.RaiseBlockRequestEvent(new BlockTransferBackupEventArgs(blockSource.SourceFileId, blockSource.OffsetInSource));
-          ++num;
+          ++requestedCount;
           // The abort flag is checked after each request is raised, so one more request can go out
           // after an abort; the error is put on the bridge to stop the writer, and a failure doing
           // so still ends the loop.
@@ -441,7 +441,7 @@ namespace Lannoto.Providers.Deduplication.Providers
           }
         }
       }
-      return num;
+      return requestedCount;
     }
 
     internal abstract Bridge GetChannelSecondaryTargetBackupWriterInstance();
@@ -456,8 +456,8 @@ namespace Lannoto.Providers.Deduplication.Providers
         return;
       // Converts GB to bytes in long arithmetic so no int overflow occurs; for example 2 GB gives
       // 2 * 1024 * 1024 * 1024 = 2147483648 bytes.
-      long num = (long) seedingThresholdInGb * 1024L;
-      long seedingThresholdInBytes = num * 1024L * 1024L;
+      long seedingThresholdInMb = (long) seedingThresholdInGb * 1024L;
+      long seedingThresholdInBytes = seedingThresholdInMb * 1024L * 1024L;
       this.Logger.Trace(this, System.Reflection.MethodInfo.GetCurrentMethod(), "Seeding threshold in bytes = " + seedingThresholdInBytes.ToString());
       long totalPayloadBytesRequired = (long) this.SessionSecondaryContext.TotalPayloadBytesRequired;
       this.Logger.Trace(this, System.Reflection.MethodInfo.GetCurrentMethod(), "Size Required: " + totalPayloadBytesRequired.ToString());

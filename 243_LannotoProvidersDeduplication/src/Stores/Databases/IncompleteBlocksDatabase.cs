@@ -31,20 +31,20 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 			{
 				// The checksum is stored as two 64-bit columns because SQLite integers hold at
 				// most 64 bits.
-				LannotoTuple<long, long> lannotoTuple = LannotoConverter.SplitChecksum(block.SharedBlock.PlaintextChecksum);
-				int num = PrepareSql("INSERT INTO FileChecksums (PlaintextChecksum1, PlaintextChecksum2, OffsetInSource, SourceFileID, PlainTextLength) VALUES (@P, @Q, @O, @S, @L)", new SQLiteParameter[]
+				LannotoTuple<long, long> splitChecksum = LannotoConverter.SplitChecksum(block.SharedBlock.PlaintextChecksum);
+				int rowsAffected = PrepareSql("INSERT INTO FileChecksums (PlaintextChecksum1, PlaintextChecksum2, OffsetInSource, SourceFileID, PlainTextLength) VALUES (@P, @Q, @O, @S, @L)", new SQLiteParameter[]
 				{
-					new Database.SqlParameter("@P", DbType.Int64, lannotoTuple.Item1),
-					new Database.SqlParameter("@Q", DbType.Int64, lannotoTuple.Item2),
+					new Database.SqlParameter("@P", DbType.Int64, splitChecksum.Item1),
+					new Database.SqlParameter("@Q", DbType.Int64, splitChecksum.Item2),
 					new Database.SqlParameter("@O", DbType.Int64, block.OffsetInSource),
 					new Database.SqlParameter("@S", DbType.Int64, block.SourceFileId),
 					new Database.SqlParameter("@L", DbType.Int64, block.PlaintextLength)
 				}).ExecuteNonQuery();
 				// Any row count other than one is raised as an error, so a silent no-op insert
 				// cannot pass unnoticed.
-				if (num != 1)
+				if (rowsAffected != 1)
 				{
-					throw new InvalidOperationException($"INSERT affected {num} rows instead of 1");
+					throw new InvalidOperationException($"INSERT affected {rowsAffected} rows instead of 1");
 				}
 			}
 			catch (Exception)
@@ -59,10 +59,10 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 		public long GetUniqueFileChecksumsCount()
 		{
 			// Counts distinct checksums, not rows: one checksum seen at three offsets counts once.
-			object obj = PrepareSql("SELECT Count(*) FROM (            Select Distinct PlainTextChecksum1, PlainTextChecksum2            FROM FileChecksums       ) UniqueSums;").ExecuteScalar();
-			if (obj != null && obj != DBNull.Value)
+			object count = PrepareSql("SELECT Count(*) FROM (            Select Distinct PlainTextChecksum1, PlainTextChecksum2            FROM FileChecksums       ) UniqueSums;").ExecuteScalar();
+			if (count != null && count != DBNull.Value)
 			{
-				return (long)obj;
+				return (long)count;
 			}
 			// Returns -1 if the scalar comes back empty, so callers can tell it apart from a real
 			// zero.
@@ -98,25 +98,25 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 		[NotNull]
 		public IList<BlockInfo> ReadBlocksForChecksum([NotNull] byte[] checksum)
 		{
-			LannotoTuple<long, long> lannotoTuple = LannotoConverter.SplitChecksum(checksum);
+			LannotoTuple<long, long> splitChecksum = LannotoConverter.SplitChecksum(checksum);
 			using (SQLiteDataReader sqliteDataReader = PrepareSql("SELECT PlaintextChecksum1, PlaintextChecksum2, OffsetInSource, SourceFileID, PlainTextLength FROM FileChecksums where PlaintextChecksum1 = @P and PlaintextChecksum2 = @Q", new SQLiteParameter[]
 			{
-				new Database.SqlParameter("@P", DbType.Int64, lannotoTuple.Item1),
-				new Database.SqlParameter("@Q", DbType.Int64, lannotoTuple.Item2)
+				new Database.SqlParameter("@P", DbType.Int64, splitChecksum.Item1),
+				new Database.SqlParameter("@Q", DbType.Int64, splitChecksum.Item2)
 			}).ExecuteReader())
 			{
 				// With no matching rows, an empty list is returned instead of null.
 				if (sqliteDataReader.HasRows)
 				{
-					IList<BlockInfo> list = new List<BlockInfo>();
+					IList<BlockInfo> blocks = new List<BlockInfo>();
 					while (sqliteDataReader.Read())
 					{
 						// Column 4 is the length and column 3 the file ID, matching the parameter
 						// order of the helper.
-						BlockInfo item = this.ConstructIncompleteBlockSource(sqliteDataReader.GetInt64(0), sqliteDataReader.GetInt64(1), sqliteDataReader.GetInt64(2), sqliteDataReader.GetInt32(4), sqliteDataReader.GetInt32(3));
-						list.Add(item);
+						BlockInfo block = this.ConstructIncompleteBlockSource(sqliteDataReader.GetInt64(0), sqliteDataReader.GetInt64(1), sqliteDataReader.GetInt64(2), sqliteDataReader.GetInt32(4), sqliteDataReader.GetInt32(3));
+						blocks.Add(block);
 					}
-					return list;
+					return blocks;
 				}
 			}
 			return new List<BlockInfo>(0);
@@ -140,11 +140,11 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
 		{
 			// Sums each distinct checksum and length pair once, so repeated blocks do not inflate
 			// the total.
-			object obj = PrepareSql("SELECT Sum(PlainTextLength) FROM (   SELECT Distinct [PlaintextChecksum1]                  ,[PlaintextChecksum2]                  ,[PlainTextLength]   FROM [FileChecksums] ) ").ExecuteScalar();
+			object totalSize = PrepareSql("SELECT Sum(PlainTextLength) FROM (   SELECT Distinct [PlaintextChecksum1]                  ,[PlaintextChecksum2]                  ,[PlainTextLength]   FROM [FileChecksums] ) ").ExecuteScalar();
 			// SUM over an empty table gives NULL, which maps to 0.
-			if (obj != DBNull.Value)
+			if (totalSize != DBNull.Value)
 			{
-				return Convert.ToUInt64(obj);
+				return Convert.ToUInt64(totalSize);
 			}
 			return 0UL;
 		}
