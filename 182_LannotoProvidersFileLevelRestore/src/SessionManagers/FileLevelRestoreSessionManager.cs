@@ -256,13 +256,13 @@ namespace Lannoto.Providers.FileLevelRestore.SessionManagers
 
                     // Every backup file whose source path matches is added. If two entries share
                     // the same source path, both appear in the list.
-                    foreach (var item2 in backupFilesList)
+                    foreach (var backupFile in backupFilesList)
                     {
-                        Tracer.Info("Compare to: " + item2.SourceFilePath);
-                        if (originalPath.Equals(item2.SourceFilePath, StringComparison.OrdinalIgnoreCase))
+                        Tracer.Info("Compare to: " + backupFile.SourceFilePath);
+                        if (originalPath.Equals(backupFile.SourceFilePath, StringComparison.OrdinalIgnoreCase))
                         {
-                            Tracer.Info($"MATCH: {item2.SourceFilePath}");
-                            activeDrivesList.Add(item2);
+                            Tracer.Info($"MATCH: {backupFile.SourceFilePath}");
+                            activeDrivesList.Add(backupFile);
                         }
                     }
                 }

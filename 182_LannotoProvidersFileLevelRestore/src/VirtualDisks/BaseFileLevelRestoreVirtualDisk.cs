@@ -615,12 +615,12 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks {
             // from a single file system. A malformed entry or a mixed prefix rejects the whole
             // batch. An empty array leaves partitionId at -1 and is rejected below.
             for (int i = 0; i < filenames.Length; i++) {
-                int partitionId2;
+                int filePartitionId;
                 string shortenedFilename;
 
-                SplitPath(filenames[i], out partitionId2, out shortenedFilename);
+                SplitPath(filenames[i], out filePartitionId, out shortenedFilename);
 
-                if (partitionId2 == -1) {
+                if (filePartitionId == -1) {
                     lock (this.operationLock) {
                         this.operationRunning = false;
                     }
@@ -628,10 +628,10 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks {
                 }
 
                 if (partitionId == -1) {
-                    partitionId = partitionId2;
+                    partitionId = filePartitionId;
                 }
 
-                if (partitionId2 != partitionId) {
+                if (filePartitionId != partitionId) {
                     lock (this.operationLock) {
                         this.operationRunning = false;
                     }
@@ -719,7 +719,7 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks {
         public bool ExtractDirectory(string path, string destinationPath) {
             Log("Entered", System.Reflection.MethodInfo.GetCurrentMethod().Name);
             int partitionId;
-            string path2;
+            string shortenedPath;
             lock (this.operationLock) {
                 if (this.operationRunning) {
                     return false;
@@ -727,7 +727,7 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks {
 
                 this.operationRunning = true;
             }
-            SplitPath(path, out partitionId, out path2);
+            SplitPath(path, out partitionId, out shortenedPath);
 
             if (partitionId != -1) {
                 FileLevelRestoreFileSystem fileLevelRestoreFileSystem = null;
@@ -740,7 +740,7 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks {
                 if (fileLevelRestoreFileSystem != null) {
                     // Only on this path does the flag stay set for the running operation. Every
                     // other path falls through to the reset below.
-                    operation = new ExtractDirectoryOperation(logger, fileLevelRestoreFileSystem, path2, destinationPath);
+                    operation = new ExtractDirectoryOperation(logger, fileLevelRestoreFileSystem, shortenedPath, destinationPath);
                     operation.Run();
                     Log("Leaving", System.Reflection.MethodInfo.GetCurrentMethod().Name);
                     return true;

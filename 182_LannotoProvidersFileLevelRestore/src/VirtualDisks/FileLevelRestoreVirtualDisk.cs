@@ -278,10 +278,10 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks
                                             var processedPath = item.PlatformFilePath;
                                             var processedTimestamp = DateTime.SpecifyKind(item.VersionTimestamp, DateTimeKind.Utc);
                                             Tracer.Debug($"Adding OnePassStream to streams with params identifier={identifier}, processedPath={processedPath}, processedTimestamp={processedTimestamp}");
-                                            var sourceFile2 = sourceFiles.FirstOrDefault(x =>
+                                            var parentSourceFile = sourceFiles.FirstOrDefault(x =>
                                                 string.Equals(x.Filename, processedPath, StringComparison.OrdinalIgnoreCase));
 
-                                            var onePassStream = new OnePassStream(StoreRestoreSession, sourceFile2, _encryptionKey);
+                                            var onePassStream = new OnePassStream(StoreRestoreSession, parentSourceFile, _encryptionKey);
                                             found = true;
 
                                             streams.Add(onePassStream);
@@ -322,10 +322,10 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks
                                     Tracer.Debug($"Setting timestamp to last in activeDriveList with value: {version}");
                                     version = timestampOfActiveDisk;
 
-                                    var sourceFile2 = sourceFiles.FirstOrDefault(x =>
+                                    var activeSourceFile = sourceFiles.FirstOrDefault(x =>
                                         string.Equals(x.Filename, platformFilePath, StringComparison.OrdinalIgnoreCase));
 
-                                    onePassStreamInit = new OnePassStream(StoreRestoreSession, sourceFile2, _encryptionKey);
+                                    onePassStreamInit = new OnePassStream(StoreRestoreSession, activeSourceFile, _encryptionKey);
 
                                     Stream cleanStream;
                                     try
@@ -353,7 +353,7 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks
                                     while (vhdxImageFiles[vhdxImageFiles.Count - 1].NeedsParent)
                                     {
                                         Tracer.Debug("ImageFile needs parent - Entered while loop");
-                                        bool found1 = false;
+                                        bool found = false;
                                         // Only the two path keys are used. Sorting them by key in
                                         // descending order puts "relative_path" before
                                         // "absolute_win32_path", so the relative locator is tried
@@ -377,17 +377,17 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks
                                                 var processedTimestamp = DateTime.SpecifyKind(item.VersionTimestamp, DateTimeKind.Utc);
                                                 Tracer.Debug($"Adding OnePassStream to streams with params identifier={identifier}, processedPath={processedPath}, processedTimestamp={processedTimestamp}");
 
-                                                var sourceFile3 = sourceFiles.FirstOrDefault(x =>
+                                                var parentSourceFile = sourceFiles.FirstOrDefault(x =>
                                                     string.Equals(x.Filename, processedPath, StringComparison.OrdinalIgnoreCase));
 
                                                 // This field is reused for each parent, so the catch
                                                 // around the clean step disposes only the stream
                                                 // that has not yet been added.
-                                                onePassStreamInit = new OnePassStream(StoreRestoreSession, sourceFile3, _encryptionKey);
-                                                Stream cleanStreamThree;
+                                                onePassStreamInit = new OnePassStream(StoreRestoreSession, parentSourceFile, _encryptionKey);
+                                                Stream parentCleanStream;
                                                 try
                                                 {
-                                                    cleanStreamThree = providerFactory.VhdxUtils.GetCleanVHDXStream(onePassStreamInit, logger);
+                                                    parentCleanStream = providerFactory.VhdxUtils.GetCleanVHDXStream(onePassStreamInit, logger);
                                                 }
                                                 catch
                                                 {
@@ -395,8 +395,8 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks
                                                     throw;
                                                 }
 
-                                                found1 = true;
-                                                streams.Add(cleanStreamThree);
+                                                found = true;
+                                                streams.Add(parentCleanStream);
 
                                                 var vhdxFile = new DiscUtils.Vhdx.DiskImageFile(streams.Last(), Ownership.None);
 
@@ -406,7 +406,7 @@ namespace Lannoto.Providers.FileLevelRestore.VirtualDisks
                                                 break;
                                             }
                                         }
-                                        if (!found1)
+                                        if (!found)
                                         {
                                             Tracer.Debug("Could not locate parent. Exit while loop");
                                             break;
