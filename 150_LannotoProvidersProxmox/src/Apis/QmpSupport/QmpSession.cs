@@ -67,24 +67,24 @@ namespace Lannoto.Providers.Proxmox.Apis.QmpSupport
                 // If the remote command itself failed (for example socat could not connect), that
                 // error is captured and reported together with the parse or protocol error that
                 // surfaced first.
-                System.Runtime.ExceptionServices.ExceptionDispatchInfo ssshEx = null;
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo sshEx = null;
                 try
                 {
                     _cmd.Outcome?.ThrowIfUnsuccessful();
                 }
-                catch (Exception ex2)
+                catch (Exception outcomeEx)
                 {
-                    ssshEx = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex2);
+                    sshEx = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(outcomeEx);
                 }
                 Dispose();
-                if (ssshEx == null)
+                if (sshEx == null)
                 {
                     // No remote failure was recorded, so the original exception is rethrown with
                     // its stack intact.
                     throw;
                 }
 
-                throw new AggregateException(ssshEx.SourceException, ex);
+                throw new AggregateException(sshEx.SourceException, ex);
             }
         }
 
