@@ -132,9 +132,9 @@ namespace Lannoto.Store.Foundation.Providers.S3
                 }
 
                 using (var httpWebResponse = (HttpWebResponse) connection.GetResponse())
-                using (var tmp = new StreamReader(httpWebResponse.GetResponseStream()))
+                using (var reader = new StreamReader(httpWebResponse.GetResponseStream()))
                 {
-                    return tmp.ReadToEnd();
+                    return reader.ReadToEnd();
                 }
             }
             catch (WebException ex)

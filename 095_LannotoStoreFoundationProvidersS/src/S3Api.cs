@@ -164,9 +164,9 @@ namespace Lannoto.Store.Foundation.Providers.S3
 
                 EnsureSuccessStatusCode(response);
 
-                foreach (string obj in response.S3Objects.Select(obj => obj.Key))
+                foreach (string key in response.S3Objects.Select(obj => obj.Key))
                 {
-                    yield return obj;
+                    yield return key;
                 }
                 
                 request.ContinuationToken = response.NextContinuationToken;

@@ -15,10 +15,10 @@ namespace Lannoto.Store.Foundation.Providers.S3.Tracing
 		{
 			base.PopulateExtraFields(ex, exceptionFields);
 			// The cast assumes this renderer is only called for AmazonS3Exception.
-			var ex2 = (AmazonS3Exception)ex;
-			exceptionFields["AmazonId2"] = ex2.AmazonId2;
-			exceptionFields["AmazonCloudFrontId"] = ex2.AmazonCloudFrontId;
-			exceptionFields["ResponseBody"] = ex2.ResponseBody;
+			var s3Exception = (AmazonS3Exception)ex;
+			exceptionFields["AmazonId2"] = s3Exception.AmazonId2;
+			exceptionFields["AmazonCloudFrontId"] = s3Exception.AmazonCloudFrontId;
+			exceptionFields["ResponseBody"] = s3Exception.ResponseBody;
 		}
 
 		public void Render(AmazonS3Exception ex, IndentedTextWriter writer) => base.Render(ex, writer);

@@ -20,12 +20,12 @@ namespace Lannoto.Store.Foundation.Providers.S3.Tracing
 		protected override void PopulateExtraFields(Exception ex, IDictionary<string, object> exceptionFields)
 		{
 			base.PopulateExtraFields(ex, exceptionFields);
-			var ex2 = (AmazonServiceException)ex;
-			exceptionFields["ErrorType"] = ex2.ErrorType;
-			exceptionFields["ErrorCode"] = ex2.ErrorCode;
-			exceptionFields["RequestId"] = ex2.RequestId;
-			exceptionFields["StatusCode"] = ex2.StatusCode;
-			exceptionFields["Retryable"] = ex2.Retryable;
+			var serviceException = (AmazonServiceException)ex;
+			exceptionFields["ErrorType"] = serviceException.ErrorType;
+			exceptionFields["ErrorCode"] = serviceException.ErrorCode;
+			exceptionFields["RequestId"] = serviceException.RequestId;
+			exceptionFields["StatusCode"] = serviceException.StatusCode;
+			exceptionFields["Retryable"] = serviceException.Retryable;
 		}
 
 		public void Render(AmazonServiceException ex, IndentedTextWriter writer) => base.Render(ex, writer);

@@ -16,10 +16,10 @@ namespace Lannoto.Store.Foundation.Providers.S3.Tracing
 		protected override void PopulateExtraFields(Exception ex, IDictionary<string, object> exceptionFields)
 		{
 			base.PopulateExtraFields(ex, exceptionFields);
-			var ex2 = (HttpErrorResponseException)ex;
+			var httpException = (HttpErrorResponseException)ex;
 			// The response object is stored as it is, and how it is printed is left to its own
 			// renderer.
-			exceptionFields["Response"] = ex2.Response;
+			exceptionFields["Response"] = httpException.Response;
 		}
 
 		public void Render(HttpErrorResponseException ex, IndentedTextWriter writer) => base.Render(ex, writer);

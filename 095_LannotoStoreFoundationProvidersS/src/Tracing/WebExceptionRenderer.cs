@@ -16,10 +16,10 @@ namespace Lannoto.Store.Foundation.Providers.S3.Tracing
 		protected override void PopulateExtraFields(Exception ex, IDictionary<string, object> exceptionFields)
 		{
 			base.PopulateExtraFields(ex, exceptionFields);
-			var ex2 = (WebException)ex;
-			exceptionFields["Status"] = ex2.Status;
+			var webException = (WebException)ex;
+			exceptionFields["Status"] = webException.Status;
 			// Response can be null, for example when no reply arrived.
-			exceptionFields["Response"] = ex2.Response;
+			exceptionFields["Response"] = webException.Response;
 		}
 
 		public void Render(WebException ex, IndentedTextWriter writer) => base.Render(ex, writer);
