@@ -264,7 +264,7 @@ public class BackupAgents : Repository<BackupAgent>, IBackupAgents
             build.SelectFromTable(Schema.BackupAgent.TableName);
             build.Updates = MapBackupAgentValues(backupAgent);
             build.AddWhere(Schema.BackupAgent.BackupAgentId.Name, Comparison.Equals, backupAgent.Id);
-            bool flag;
+            bool succeeded;
             string query = build.BuildQuery("Update");
             using (IDbCommand command = this.Context.CreateCommand())
             {
@@ -272,9 +272,9 @@ public class BackupAgents : Repository<BackupAgent>, IBackupAgents
                 int inserted;
                 // ExecuteNonQuery returns the affected row count, so this does not raise when zero
                 // rows match the id.
-                flag = int.TryParse(command.ExecuteNonQuery().ToString(CultureInfo.InvariantCulture), out inserted);
+                succeeded = int.TryParse(command.ExecuteNonQuery().ToString(CultureInfo.InvariantCulture), out inserted);
             }
-            if (!flag)
+            if (!succeeded)
             {
                 throw new System.Exception("ALTERR_BACKUPAGENTS_001");
             }
@@ -372,15 +372,15 @@ public class BackupAgents : Repository<BackupAgent>, IBackupAgents
             build.SelectFromTable(Schema.BackupAgent.TableName);
             build.Updates = MapAuthenticationTokenValues(protectedData.ID);
             build.AddWhere(Schema.BackupAgent.BackupAgentId.Name, Comparison.Equals, backupAgentId);
-            bool flag;
+            bool succeeded;
             string query = build.BuildQuery("SetAuthenticationToken");
             using (IDbCommand command = this.Context.CreateCommand())
             {
                 command.CommandText = query;
                 int inserted;
-                flag = int.TryParse(command.ExecuteNonQuery().ToString(CultureInfo.InvariantCulture), out inserted);
+                succeeded = int.TryParse(command.ExecuteNonQuery().ToString(CultureInfo.InvariantCulture), out inserted);
             }
-            if (!flag)
+            if (!succeeded)
             {
                 this.Context.Tracer.Debug("Authentication Token for Backup Agent Id: " + backupAgentId + " could not be set - Command Failed", this, "SetAuthenticationToken");
                 throw new System.Exception("ALTERR_CONFIG_BACKUPAGENTS_002|^|" + backupAgentId);
@@ -409,15 +409,15 @@ public class BackupAgents : Repository<BackupAgent>, IBackupAgents
             build.SelectFromTable(Schema.BackupAgent.TableName);
             build.Updates = new Dictionary<string, object>() { { Schema.BackupAgent.RunsOnHostFk.Name, hostId } };
             build.AddWhere(Schema.BackupAgent.BackupAgentId.Name, Comparison.Equals, backupAgentId);
-            bool flag;
+            bool succeeded;
             string query = build.BuildQuery("SetRunsOnHostId");
             using (IDbCommand command = this.Context.CreateCommand())
             {
                 command.CommandText = query;
                 int inserted;
-                flag = int.TryParse(command.ExecuteNonQuery().ToString(CultureInfo.InvariantCulture), out inserted);
+                succeeded = int.TryParse(command.ExecuteNonQuery().ToString(CultureInfo.InvariantCulture), out inserted);
             }
-            if (!flag)
+            if (!succeeded)
             {
                 this.Context.Tracer.Debug("Runs on Host ID ID for Backup Agent ID: " + backupAgentId + " could not be set - Command Failed", this, "SetRunsOnHostId");
                 throw new System.Exception("ALTERR_CONFIGREPOS_097|^|" + backupAgentId);
@@ -440,15 +440,15 @@ public class BackupAgents : Repository<BackupAgent>, IBackupAgents
             build.SelectFromTable(Schema.BackupAgent.TableName);
             build.Updates = new Dictionary<string, object>() { { Schema.BackupAgent.ConnectionStatus.Name, backupAgentConnectionStatus } };
             build.AddWhere(Schema.BackupAgent.BackupAgentId.Name, Comparison.Equals, backupAgentId);
-            bool flag;
+            bool succeeded;
             string query = build.BuildQuery("SetConnectionStatus");
             using (IDbCommand command = this.Context.CreateCommand())
             {
                 command.CommandText = query;
                 int inserted;
-                flag = int.TryParse(command.ExecuteNonQuery().ToString(CultureInfo.InvariantCulture), out inserted);
+                succeeded = int.TryParse(command.ExecuteNonQuery().ToString(CultureInfo.InvariantCulture), out inserted);
             }
-            if (!flag)
+            if (!succeeded)
             {
                 this.Context.Tracer.Debug("BackupAgentConnectionStatus for Backup Agent ID: " + backupAgentId + " could not be set - Command Failed", this, "SetConnectionStatus");
                 throw new System.Exception("ALTERR_CONFIGREPOS_097|^|" + backupAgentId);

@@ -39,7 +39,7 @@ namespace Lannoto.Providers.Config.Repositories
 
 		public List<Contracts.Data.Config.Global> Get()
 		{
-			List<Contracts.Data.Config.Global> list = new List<Contracts.Data.Config.Global>();
+			List<Contracts.Data.Config.Global> globals = new List<Contracts.Data.Config.Global>();
 
 			var builder = this.database.GetQueryBuilder();
 			builder.QueryType = QueryType.Select;
@@ -55,11 +55,11 @@ namespace Lannoto.Providers.Config.Repositories
 					{
 						Contracts.Data.Config.Global global = new Contracts.Data.Config.Global();
 						this.Map(reader, global);
-						list.Add(global);
+						globals.Add(global);
 					}
 				}
 			}
-			return list;
+			return globals;
 		}
 
 		/// <summary>
@@ -192,7 +192,7 @@ namespace Lannoto.Providers.Config.Repositories
 				builder.AddWhere(Schema.Global.Key.Name, Comparison.Equals, value.Key, ComparisonMode.SqliteDefault);
 			}
 			string query = builder.BuildQuery("Set");
-			bool num;
+			bool succeeded;
 			using (IDbCommand command = this.Context.CreateCommand())
 			{
 				command.CommandText = query;
@@ -200,10 +200,10 @@ namespace Lannoto.Providers.Config.Repositories
 				// this reports success whether zero or more rows were affected; failures surface
 				// only as exceptions from the command itself.
 				var res = command.ExecuteNonQuery().ToString(CultureInfo.InvariantCulture);
-				int num2;
-				num = int.TryParse(res, out num2);
+				int rowsAffected;
+				succeeded = int.TryParse(res, out rowsAffected);
 			}
-			if (num)
+			if (succeeded)
 			{
 				this.Context.Tracer.Debug(string.Format("Global Key: {0} has been set to: {1}", value.Key, value.Value), this, "Set");
 				return;
@@ -237,15 +237,15 @@ namespace Lannoto.Providers.Config.Repositories
 				builder.AddWhere(Schema.Global.Key.Name, Comparison.Equals, name, ComparisonMode.SqliteDefault);
 			}
 			string query = builder.BuildQuery("Set");
-			bool num;
+			bool succeeded;
 			using (IDbCommand command = this.Context.CreateCommand())
 			{
 				command.CommandText = query;
 				var res = command.ExecuteNonQuery().ToString(CultureInfo.InvariantCulture);
-				int num2;
-				num = int.TryParse(res, out num2);
+				int rowsAffected;
+				succeeded = int.TryParse(res, out rowsAffected);
 			}
-			if (num)
+			if (succeeded)
 			{
 				this.Context.Tracer.Debug(string.Format("Global: {0} has been set to: {1}", name, state), this, "Set");
 				return;
@@ -278,15 +278,15 @@ namespace Lannoto.Providers.Config.Repositories
 				builder.AddWhere(Schema.Global.Key.Name, Comparison.Equals, name, ComparisonMode.SqliteDefault);
 			}
 			string query = builder.BuildQuery("Set");
-			bool num;
+			bool succeeded;
 			using (IDbCommand command = this.Context.CreateCommand())
 			{
 				command.CommandText = query;
 				var res = command.ExecuteNonQuery().ToString(CultureInfo.InvariantCulture);
-				int num2;
-				num = int.TryParse(res, out num2);
+				int rowsAffected;
+				succeeded = int.TryParse(res, out rowsAffected);
 			}
-			if (num)
+			if (succeeded)
 			{
 				this.Context.Tracer.Debug(string.Format("Global: {0} has been set to: {1}", name, date), this, "Set");
 				return;
@@ -305,17 +305,17 @@ namespace Lannoto.Providers.Config.Repositories
 			builder.SelectFromTable(Schema.Global.TableName);
 			builder.AddWhere(Schema.Global.Key.Name, Comparison.Equals, name, ComparisonMode.SqliteDefault);
 			string query = builder.BuildQuery("Delete");
-			bool num;
+			bool succeeded;
 			using (IDbCommand command = this.Context.CreateCommand())
 			{
 				command.CommandText = query;
 				// Deleting a key that does not exist affects zero rows and is still traced as
 				// deleted.
 				var res = command.ExecuteNonQuery().ToString(CultureInfo.InvariantCulture);
-				int num2;
-				num = int.TryParse(res, out num2);
+				int rowsAffected;
+				succeeded = int.TryParse(res, out rowsAffected);
 			}
-			if (num)
+			if (succeeded)
 			{
 				this.Context.Tracer.Debug(string.Format("Global: {0} has been deleted", name), this, "Delete");
 				return;
