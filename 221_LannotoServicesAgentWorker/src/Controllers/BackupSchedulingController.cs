@@ -299,7 +299,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         {
                            scheduleIdToUnassignVmIdMap.Add(backupScheduleItemBrief.Id, new List<string>());
                         }
-                        KeyValuePair<string, List<string>> pair = scheduleIdToUnassignVmIdMap.Single(pair2 => pair2.Key == backupScheduleItemBrief.Id);
+                        KeyValuePair<string, List<string>> pair = scheduleIdToUnassignVmIdMap.Single(entry => entry.Key == backupScheduleItemBrief.Id);
                         if (pair.Value.All(x => x != virtualMachine.VirtualMachineId))
                         {
                            pair.Value.Add(virtualMachine.VirtualMachineId);
@@ -315,9 +315,9 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                            // then shares one generated id, and it is stubbed only once, as checked
                            // at line 299.
                            virtualMachine.VirtualMachineId = Guid.NewGuid().ToString();
-                           foreach (BackupScheduleItemBrief backupScheduleItemBrief2 in backupScheduleItemBriefs)
+                           foreach (BackupScheduleItemBrief requestScheduleItemBrief in backupScheduleItemBriefs)
                            {
-                              foreach (SummaryVirtualMachineBrief brief in backupScheduleItemBrief2.VirtualMachines.Where(brief => brief.VirtualMachineSystemId == virtualMachine.VirtualMachineSystemId && brief.HostId == virtualMachine.HostId))
+                              foreach (SummaryVirtualMachineBrief brief in requestScheduleItemBrief.VirtualMachines.Where(brief => brief.VirtualMachineSystemId == virtualMachine.VirtualMachineSystemId && brief.HostId == virtualMachine.HostId))
                               {
                                  brief.VirtualMachineId = virtualMachine.VirtualMachineId;
                               }

@@ -1670,7 +1670,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             // EndInvoke collects the delegate's return value. TransferErrorReport catches its own
             // exceptions, so a result is expected here.
             var result = ((TransferErrorReportDelegate)ar.AsyncState).EndInvoke(ar);
-            OnTransferCompleted(new TransferCompletedEventArgs((bool)result.Outcome, (string)result.Path));
+            OnTransferCompleted(new TransferCompletedEventArgs(result.Outcome, result.Path));
         }
 
         /// <summary>

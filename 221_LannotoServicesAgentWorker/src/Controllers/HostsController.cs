@@ -692,7 +692,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             try
             {
                 ServiceReturn serviceReturn = new ServiceReturn();
-                ServiceReturn serviceReturn2 = new ServiceReturn();
+                ServiceReturn saveResult = new ServiceReturn();
 
                 bool localHostbool = false;
                 bool licenseBool = false;
@@ -723,7 +723,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             // On this path, licenseBool is the flag returned by the update. On the
                             // create path it means that at least one host was inserted. The final
                             // check requires it to be true either way.
-                            serviceReturn2 = agentService.ConfigUpdateHosts(string.Empty, new List<HostDei>() { HostMapper.Map(existingHostBrief, null) }, out licenseBool);
+                            saveResult = agentService.ConfigUpdateHosts(string.Empty, new List<HostDei>() { HostMapper.Map(existingHostBrief, null) }, out licenseBool);
 
 
                             agentService.GenerateAndAssignTrialKey(HostMapper.MapHost(existingHostBrief), out _);
@@ -737,7 +737,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     {
                         // The created host is not standalone, and no cluster is inserted, because
                         // the cluster is expected to exist already.
-                        serviceReturn2 = agentService.ConfigCreateHosts(string.Empty, new List<HostDei>() { HostMapper.Map(hostBrief, null) }, false, false, out var insertedHosts);
+                        saveResult = agentService.ConfigCreateHosts(string.Empty, new List<HostDei>() { HostMapper.Map(hostBrief, null) }, false, false, out var insertedHosts);
                         // Materialized once so that Any, First and the loop below do not enumerate
                         // the result again.
                         var hostDeis = insertedHosts as IList<HostDei> ?? insertedHosts.ToList();
@@ -750,7 +750,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                             newHostID = hostDeis.First().Id;
                         }
 
-                        if (serviceReturn2.ReturnResult == ServiceReturnResult.Success)
+                        if (saveResult.ReturnResult == ServiceReturnResult.Success)
                         {
                             foreach (var hostDei in hostDeis)
                             {
@@ -774,7 +774,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
                 // Failure of the lookup, failure of the write, or a false licenseBool all give the
                 // same error 349.
-                if (serviceReturn.ReturnResult != ServiceReturnResult.Success || serviceReturn2.ReturnResult != ServiceReturnResult.Success || !licenseBool)
+                if (serviceReturn.ReturnResult != ServiceReturnResult.Success || saveResult.ReturnResult != ServiceReturnResult.Success || !licenseBool)
                 {
 
                     return MapFail(nameof(UiExceptions.ALTERR_USERINTERFACESERVICE_349), ServiceReturnResult.Error,

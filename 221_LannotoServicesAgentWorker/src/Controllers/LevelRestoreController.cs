@@ -1062,13 +1062,13 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // Zero-based index of the first item on the page, with page 0 treated as page 1.
                 // For example, amount 50 and page 3 give 100, and the StartItemNumber shown is
                 // 101.
-                int startingLayer1 = amount * (page - 1);
+                int startIndex = amount * (page - 1);
 
-                exchangePagerResult.StartItemNumber = startingLayer1 + 1;
+                exchangePagerResult.StartItemNumber = startIndex + 1;
 
                 // A page that starts past the folder's item count is answered without calling the
                 // back end, as the last page with no emails.
-                if (startingLayer1 > folderSubCount)
+                if (startIndex > folderSubCount)
                 {
                     exchangePagerResult.PagerStatus = PagerStatus.Unset;
                     exchangePagerResult.LastPage = page;
@@ -1078,22 +1078,22 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 }
 
                 serviceReturn = agentService.ExchangeItemLevelRestoreRetrievePreviewItems(string.Empty,
-                    sessionProvider.FlrConnectedToHostId, startingLayer1, amount, out exchangePreviews, sessionProvider.ExchangeSessionToken);
+                    sessionProvider.FlrConnectedToHostId, startIndex, amount, out exchangePreviews, sessionProvider.ExchangeSessionToken);
 
                 if (serviceReturn.ReturnResult == ServiceReturnResult.Success)
                 {
-                    exchangePagerResult.StartItemNumber = startingLayer1 + 1;
+                    exchangePagerResult.StartItemNumber = startIndex + 1;
                     // Last item number on this page. For example, page 3, amount 50 and 20
                     // previews give 120.
                     exchangePagerResult.EndItemNumber = ((page - 1) * amount) + exchangePreviews.Count;
 
                     // and if the start is inside int hte last page, then we show it
-                    if (startingLayer1 <= folderSubCount && exchangePagerResult.EndItemNumber >= folderSubCount)
+                    if (startIndex <= folderSubCount && exchangePagerResult.EndItemNumber >= folderSubCount)
                     {
                         exchangePagerResult.PagerStatus = PagerStatus.Unset;
                         exchangePagerResult.LastPage = page;
                     }
-                    else if (amount > (exchangePagerResult.EndItemNumber - startingLayer1))
+                    else if (amount > (exchangePagerResult.EndItemNumber - startIndex))
                     {
                         exchangePagerResult.PagerStatus = PagerStatus.JustLast;
                     }

@@ -79,7 +79,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     vmsWithCdpResult = agentService.GetVirtualMachineWithCdpCount(string.Empty);
                     try
                     {
-                        profileMigrationSupport = ((IAgentProfileMigration)this.agentService).GetV8ProfileMigrationStatus();
+                        profileMigrationSupport = this.agentService.GetV8ProfileMigrationStatus();
                         if (profileMigrationSupport.ReturnData.HasV8Running && profileMigrationSupport.ReturnData.ShowMigration)
                         {
                             sessionProvider.V8ConfiguredVirtualMachines = profileMigrationProvider.GetConflictedVirtualMachines();

@@ -48,7 +48,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             {
                 ServiceReturn<List<ReplicationHistoryChart>> returnResult = new ServiceReturn<List<ReplicationHistoryChart>>();
                 ServiceReturn returnValue = new ServiceReturn();
-                returnResult = ((IAgentReports)this.agentService).GetReplicationHistory(string.Empty, virtualMachineId, onlyRecent);
+                returnResult = this.agentService.GetReplicationHistory(string.Empty, virtualMachineId, onlyRecent);
                 returnValue.ReturnResult = returnResult.ReturnResult;
                 // The result code is copied into a separate ServiceReturn only to compare it. On
                 // failure the whole service result, not just its data, is serialized into the
@@ -109,12 +109,12 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                     if (IncludeProxmox)
                         hostTypes.Add(HostType.Proxmox);
 
-                    serviceResult = ((IAgentReports)this.agentService).GetArchivedOperations(string.Empty, queryParams, out archivedJobsList, out numberOfArchived, out totalNumberArchived, hostTypes);
+                    serviceResult = this.agentService.GetArchivedOperations(string.Empty, queryParams, out archivedJobsList, out numberOfArchived, out totalNumberArchived, hostTypes);
                 }
                 else
                 {
                     // Get archived operations
-                    serviceResult = ((IAgentReports)this.agentService).GetArchivedOperations(string.Empty, queryParams, out archivedJobsList, out numberOfArchived, out totalNumberArchived, null);
+                    serviceResult = this.agentService.GetArchivedOperations(string.Empty, queryParams, out archivedJobsList, out numberOfArchived, out totalNumberArchived, null);
                 }
 
 
@@ -158,7 +158,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 IEnumerable<ErrorMessage> errorHistoryList = new List<ErrorMessage>();
 
                 // Get error history
-                ServiceReturn serviceResult = ((IAgentReports)this.agentService).GetErrorHistory(string.Empty, errorsQueryParams, out errorHistoryList, out numberOfErrors, out totalNumberErrors);
+                ServiceReturn serviceResult = this.agentService.GetErrorHistory(string.Empty, errorsQueryParams, out errorHistoryList, out numberOfErrors, out totalNumberErrors);
                 if (serviceResult.ReturnResult == ServiceReturnResult.Success)
                 {
                     // Unlike GetArchivedOperations, the counts are used exactly as the service

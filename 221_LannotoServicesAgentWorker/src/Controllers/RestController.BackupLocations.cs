@@ -377,7 +377,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 // The flags are converted from URI text here because the route binds them as
                 // strings.
                 bool includeOnsiteBackuplocations = Utilities.ConvertUriStringToBoolean(includeBackupLocations);
-                bool includeOffsiteLocations2 = Utilities.ConvertUriStringToBoolean(includeOffsiteLocations);
+                bool includeOffsiteBackupLocations = Utilities.ConvertUriStringToBoolean(includeOffsiteLocations);
 
                 IEnumerable<BackupLocationPool> getBackupLocationPoolsRequest = new List<BackupLocationPool>();
                 // All pools are fetched in one call and split locally by IsPrimary.
@@ -400,7 +400,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                         }
                     }
 
-                    if (includeOffsiteLocations2)
+                    if (includeOffsiteBackupLocations)
                     {
                         foreach (BackupLocationPool offsiteBackupLocationPool in getBackupLocationPoolsRequest.Where(x => !x.IsPrimary).ToList())
                         {
@@ -616,9 +616,9 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 {
                     // A separate result variable is used here, but both lookups must succeed. A
                     // null location or a null pool also counts as failure.
-                    ServiceReturn serviceReturn2 = agentService.ConfigGetBackupLocationPool(backupLocation.BackupLocationPoolId, out BackupLocationPool backupLocationPool, false);
+                    ServiceReturn poolResult = agentService.ConfigGetBackupLocationPool(backupLocation.BackupLocationPoolId, out BackupLocationPool backupLocationPool, false);
 
-                    if (serviceReturn2.ReturnResult == ServiceReturnResult.Success && backupLocationPool != null)
+                    if (poolResult.ReturnResult == ServiceReturnResult.Success && backupLocationPool != null)
                     {
                         if (agentService.ConfigDeleteBackupLocationPools(new List<string> { backupLocationPool.ID }).ReturnResult == ServiceReturnResult.Success)
                         {

@@ -182,8 +182,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
             var allVms = agentService.GetVirtualMachine();
             foreach (var policy in allPolicies)
             {
-                var policyRefreference = policy;
-                this.MapVmsToPolicy(allVms, policyRefreference, policy);
+                this.MapVmsToPolicy(allVms, policy, policy);
             }
         }
 

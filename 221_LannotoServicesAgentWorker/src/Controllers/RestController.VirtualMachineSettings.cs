@@ -55,10 +55,10 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 				List<Lannoto.Contracts.Dto.Rest.BackupSchedule> backupSchedules = new List<Lannoto.Contracts.Dto.Rest.BackupSchedule>();
 				IEnumerable<Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule> schedules;
 				IEnumerable<Lannoto.Contracts.Data.Config.SandboxRestoreSetting> sandboxRestoreSettings;
-				ServiceReturn configResult = ((IAgentConfiguration)this.agentService).ConfigGetVirtualMachineSchedules(sessionToken, lannotoVirtualMachineRef, out schedules);
-				ServiceReturn configResult2 = ((IAgentConfiguration)this.agentService).ConfigGetVirtualMachineSandboxRestoreSettings(sessionToken, lannotoVirtualMachineRef, out sandboxRestoreSettings);
+				ServiceReturn configResult = this.agentService.ConfigGetVirtualMachineSchedules(sessionToken, lannotoVirtualMachineRef, out schedules);
+				ServiceReturn sandboxRestoreSettingsResult = this.agentService.ConfigGetVirtualMachineSandboxRestoreSettings(sessionToken, lannotoVirtualMachineRef, out sandboxRestoreSettings);
 
-				if (configResult.ReturnResult == ServiceReturnResult.OK && configResult2.ReturnResult == ServiceReturnResult.OK)
+				if (configResult.ReturnResult == ServiceReturnResult.OK && sandboxRestoreSettingsResult.ReturnResult == ServiceReturnResult.OK)
 				{
 					foreach (Lannoto.Vmb.SharedContracts.Data.Config.BackupSchedule schedule in schedules)
 					{
@@ -127,7 +127,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
 				List<Lannoto.Contracts.Dto.Rest.BackupLocation> backupLocationsList = new List<Lannoto.Contracts.Dto.Rest.BackupLocation>();
 				List<VirtualMachine> vms = new List<VirtualMachine>();
-				ServiceReturn configResult = ((IAgentConfiguration)this.agentService).ConfigGetVirtualMachine(sessionToken, new List<string>() { lannotoVirtualMachineRef }, out vms);
+				ServiceReturn configResult = this.agentService.ConfigGetVirtualMachine(sessionToken, new List<string>() { lannotoVirtualMachineRef }, out vms);
 
 				if (configResult.ReturnResult == ServiceReturnResult.OK && vms != null)
 				{
@@ -216,7 +216,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 				}
 
 				bool securityChallengeCredentialsValidated;
-				((IAgentConfiguration)this.agentService).ConfigPreVerifySecurityChallengeCredentials(string.Empty, SecurityChallengeCredentialsMapper.ToSecurityChallengeCredentials(vmBackupSettingsUpdateData.SecurityChallengeCredentials), out securityChallengeCredentialsValidated);
+				this.agentService.ConfigPreVerifySecurityChallengeCredentials(string.Empty, SecurityChallengeCredentialsMapper.ToSecurityChallengeCredentials(vmBackupSettingsUpdateData.SecurityChallengeCredentials), out securityChallengeCredentialsValidated);
 
 				if (!securityChallengeCredentialsValidated)
 				{
@@ -226,7 +226,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 				}
 
 				// Validate VM Exists
-				configResult = ((IAgentConfiguration)this.agentService).ConfigVirtualMachineExists(sessionToken, lannotoVirtualMachineRef);
+				configResult = this.agentService.ConfigVirtualMachineExists(sessionToken, lannotoVirtualMachineRef);
 
 				if (configResult.ReturnResult != ServiceReturnResult.OK || !configResult.ReturnData)
 				{
@@ -236,7 +236,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 				}
 
 				// Validated, Update Settings
-				if (configResult.ReturnResult == ServiceReturnResult.OK && ((IAgentConfiguration)this.agentService).ConfigUpsertVirtualMachineBackupRetentionSettings(sessionToken, lannotoVirtualMachineRef, vmBackupSettingsUpdateData.BackupLocationRetentionPolicyInDays, vmBackupSettingsUpdateData.OffsiteLocationRetentionPolicyInDays).ReturnResult == ServiceReturnResult.OK)
+				if (configResult.ReturnResult == ServiceReturnResult.OK && this.agentService.ConfigUpsertVirtualMachineBackupRetentionSettings(sessionToken, lannotoVirtualMachineRef, vmBackupSettingsUpdateData.BackupLocationRetentionPolicyInDays, vmBackupSettingsUpdateData.OffsiteLocationRetentionPolicyInDays).ReturnResult == ServiceReturnResult.OK)
 				{
 					ResponseMapper.MapSuccess(response);
 
@@ -289,7 +289,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
 				bool isEnabled = Utilities.ConvertUriStringToBoolean(enabled);
 
-				var result = ((IAgentConfiguration)this.agentService).ConfigUpdateApplicationConsistent(sessionToken, lannotoVirtualMachineRefs, isEnabled);
+				var result = this.agentService.ConfigUpdateApplicationConsistent(sessionToken, lannotoVirtualMachineRefs, isEnabled);
 
 				if (result.ReturnResult == ServiceReturnResult.OK)
 				{
@@ -341,7 +341,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 
 				List<VirtualMachine> vms = null;
 
-				ServiceReturn serviceReturn = ((IAgentConfiguration)this.agentService).ConfigGetVirtualMachine(sessionToken, new List<string>() { lannotoVirtualMachineRef }, out vms);
+				ServiceReturn serviceReturn = this.agentService.ConfigGetVirtualMachine(sessionToken, new List<string>() { lannotoVirtualMachineRef }, out vms);
 
 				var vm = vms?.FirstOrDefault();
 
@@ -351,7 +351,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 					VirtualMachineBackupSettingsDei dei = VirtualMachineMapper.MapBackupSettingsToDei(vm.BackupSettings);
 					dei.SkipVss = !isEnabled;
 
-					configResult = ((IAgentConfiguration)this.agentService).ConfigUpsertVirtualMachineBackupSettings(new Dictionary<string, VirtualMachineBackupSettingsDei> { { lannotoVirtualMachineRef, dei } }, true);
+					configResult = this.agentService.ConfigUpsertVirtualMachineBackupSettings(new Dictionary<string, VirtualMachineBackupSettingsDei> { { lannotoVirtualMachineRef, dei } }, true);
 				}
 
 				if (vm == null)
@@ -412,7 +412,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 				bool multipleVmsFound = false;
 				bool multipleVmsFoundInCluster = false;
 
-				IEnumerable<VirtualMachineSummary> summaries = ((IAgentVirtualMachineSummary)this.agentService).GetVirtualMachineSummary(string.IsNullOrEmpty(lannotoHypervisorRef) 
+				IEnumerable<VirtualMachineSummary> summaries = this.agentService.GetVirtualMachineSummary(string.IsNullOrEmpty(lannotoHypervisorRef) 
 																												? null 
 																												: new List<ClusterVmIdentifier> 
 																												{ 
@@ -477,7 +477,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
 								};
 
 								// Send it
-								var configResult = ((IAgentConfiguration)this.agentService).ConfigCreateVirtualMachines(new List<VirtualMachineDei> { virtualMachine }, true, out var newVMs);
+								var configResult = this.agentService.ConfigCreateVirtualMachines(new List<VirtualMachineDei> { virtualMachine }, true, out var newVMs);
 
 								if (configResult.ReturnResult == ServiceReturnResult.OK)
 								{

@@ -968,7 +968,7 @@ namespace Lannoto.Services.Agent.Worker.CustomAuthServiceImplementation
                     {
                         logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().FullName, MethodBase.GetCurrentMethod().Name, null), $"Backup location is located On this Machine. Sending to Local Backup Agent");
                         LannotoUser lastUserAccount = providerFactory.LannotoUsersProvider.GetLast(string.Empty);
-                        // do not allow normal creds for <6.0 system - PROD-25481
+                        // do not allow normal creds for <6.0 system
                         if (lastUserAccount != null && lastUserAccount.Credentials == null)
                         {
                             lastUserAccount = null;

@@ -408,10 +408,10 @@ namespace Lannoto.Services.Agent.Worker.Helpers
                 var backupSchedules = GetNextBackups(tempScheduleList,
                   new DateTime(startDate.Value.Year, startDate.Value.Month, 1), true);
 
-                var tempScheduleList2 = new List<BackupSchedule>();
+                var tempOffsiteScheduleList = new List<BackupSchedule>();
 
-                tempScheduleList2.Add(schedule);
-                var offsiteCopySchedules = GetNextOffsiteCopies(tempScheduleList2,
+                tempOffsiteScheduleList.Add(schedule);
+                var offsiteCopySchedules = GetNextOffsiteCopies(tempOffsiteScheduleList,
                   new DateTime(startDate.Value.Year, startDate.Value.Month, 1), true);
                 foreach (var sc in backupSchedules)
                 {
@@ -1210,31 +1210,31 @@ namespace Lannoto.Services.Agent.Worker.Helpers
 
             // The "n0" format adds group separators, so 1001 becomes "1,001st" in cultures that
             // use commas.
-            var number1 = number.ToString("n0");
-            var num = number % 100;
+            var ordinal = number.ToString("n0");
+            var lastTwoDigits = number % 100;
             // 11, 12 and 13, including 111 to 113, take "th" despite their last digit.
-            if (num == 11 || num == 12 || num == 13)
+            if (lastTwoDigits == 11 || lastTwoDigits == 12 || lastTwoDigits == 13)
             {
-                return number1 + "th";
+                return ordinal + "th";
             }
 
             switch (number % 10)
             {
                 case 1:
-                    number1 += "st";
+                    ordinal += "st";
                     break;
                 case 2:
-                    number1 += "nd";
+                    ordinal += "nd";
                     break;
                 case 3:
-                    number1 += "rd";
+                    ordinal += "rd";
                     break;
                 default:
-                    number1 += "th";
+                    ordinal += "th";
                     break;
             }
 
-            return number1;
+            return ordinal;
         }
     }
 }

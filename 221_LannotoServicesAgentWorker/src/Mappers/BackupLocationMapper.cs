@@ -286,17 +286,14 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 case BackupLocationAvailablityStatus.Success:
                     backupLocationStatusBrief.ConnectionSuccess = true;
                     break;
-                //BA-6609
                 case BackupLocationAvailablityStatus.FailedServerCertificateNotValid:
                     backupLocationStatusBrief.ConnectionSuccess = false;
                     backupLocationStatusBrief.ConnectionFailedReason = UiExceptions.ALTERR_USERINTERFACESERVICE_535;
                     break;
-                //BA-6777
                 case BackupLocationAvailablityStatus.FailedRootFolderHasInvalidFormat:
                     backupLocationStatusBrief.ConnectionSuccess = false;
                     backupLocationStatusBrief.ConnectionFailedReason = UiExceptions.ALTERR_USERINTERFACESERVICE_536;
                     break;
-                //BA-6824
                 case BackupLocationAvailablityStatus.FailedCannotReadFromBackupLocation:
                     backupLocationStatusBrief.ConnectionSuccess = false;
                     backupLocationStatusBrief.ConnectionFailedReason = UiExceptions.ALTERR_USERINTERFACESERVICE_537;
@@ -305,17 +302,14 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                     backupLocationStatusBrief.ConnectionSuccess = false;
                     backupLocationStatusBrief.ConnectionFailedReason = UiExceptions.ALTERR_USERINTERFACESERVICE_538;
                     break;
-                //BA-7281
                 case BackupLocationAvailablityStatus.FailedIncompatibleDataStore:
                     backupLocationStatusBrief.ConnectionSuccess = false;
                     backupLocationStatusBrief.ConnectionFailedReason = UiExceptions.ALTERR_USERINTERFACESERVICE_539;
                     break;
-                //BA7220
                 case BackupLocationAvailablityStatus.FailedObjectLockConfigurationNotFound:
                     backupLocationStatusBrief.ConnectionSuccess = false;
                     backupLocationStatusBrief.ConnectionFailedReason = UiExceptions.ALTERR_USERINTERFACESERVICE_540;
                     break;
-                //BA7343
                 case BackupLocationAvailablityStatus.FailedObjectLockConfigurationAccessDenied:
                     backupLocationStatusBrief.ConnectionSuccess = false;
                     backupLocationStatusBrief.ConnectionFailedReason = UiExceptions.ALTERR_USERINTERFACESERVICE_541;

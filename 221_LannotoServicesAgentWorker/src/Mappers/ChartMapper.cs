@@ -217,13 +217,13 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                         // built from the range.
                         if (ganttChartCategoryBriefs.All(x => !x.Category.Equals(categoryDayOneLabel, StringComparison.OrdinalIgnoreCase)))
                         {
-                            var ganttChartCategoryBrief1 = new GanttChartCategoryBrief
+                            var ganttChartCategoryBriefDayOne = new GanttChartCategoryBrief
                             {
                                 Category = categoryDayOneLabel,
                                 Segments = new List<GanttChartSegmentBrief>() { ganttChartSegmentBriefDayOne }
                             };
 
-                            ganttChartCategoryBriefs.Add(ganttChartCategoryBrief1);
+                            ganttChartCategoryBriefs.Add(ganttChartCategoryBriefDayOne);
                         }
                         else
                         {
@@ -246,13 +246,13 @@ namespace Lannoto.Services.Agent.Worker.Mappers
 
                         if (ganttChartCategoryBriefs.All(x => !x.Category.Equals(categoryDayTwoLabel, StringComparison.OrdinalIgnoreCase)))
                         {
-                            var ganttChartCategoryBrief2 = new GanttChartCategoryBrief
+                            var ganttChartCategoryBriefDayTwo = new GanttChartCategoryBrief
                             {
                                 Category = categoryDayTwoLabel,
                                 Segments = new List<GanttChartSegmentBrief>() { ganttChartSegmentBriefDayTwo }
                             };
 
-                            ganttChartCategoryBriefs.Add(ganttChartCategoryBrief2);
+                            ganttChartCategoryBriefs.Add(ganttChartCategoryBriefDayTwo);
                         }
                         else
                         {

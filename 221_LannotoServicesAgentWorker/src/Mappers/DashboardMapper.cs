@@ -18,13 +18,13 @@ namespace Lannoto.Services.Agent.Worker.Mappers
         public static DashboardShortcutContainerBrief Map(DashboardShortcuts dashboardShortcuts, bool quickSetupCompleted, int whatsNewBannerDismissedVersion)
         {
             var dashboardShortcutContainerBrief = new DashboardShortcutContainerBrief();
-            var dashboardShortcuts1 = new List<DashboardShortcutBrief>();
+            var shortcutBriefs = new List<DashboardShortcutBrief>();
 
             // Once quick setup is completed the container still goes out, but with an empty
             // shortcut list instead of the three steps.
             if (!quickSetupCompleted)
             {
-                dashboardShortcuts1 = new List<DashboardShortcutBrief>()
+                shortcutBriefs = new List<DashboardShortcutBrief>()
                 {
                     new DashboardShortcutBrief()
                     {
@@ -73,7 +73,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
             // These values are copied through whether or not the steps were built.
             dashboardShortcutContainerBrief.WhatsNewBannerDismissedVersion = whatsNewBannerDismissedVersion;
             dashboardShortcutContainerBrief.QuickSetupCompleted = quickSetupCompleted;
-            dashboardShortcutContainerBrief.DashboardShortcuts =  dashboardShortcuts1;
+            dashboardShortcutContainerBrief.DashboardShortcuts =  shortcutBriefs;
             return dashboardShortcutContainerBrief;
         }
     }

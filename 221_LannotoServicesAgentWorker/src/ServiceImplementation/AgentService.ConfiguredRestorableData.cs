@@ -317,11 +317,10 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 //Get all datastores and locations
                 var restorableData = new List<RestorableData>();
-                var configuredVms = virtualMachines;
                 var datastores = new Dictionary<string, List<string>>();
                 var backupLocations = new List<BackupLocationBrief>();
 
-                var selectedVirtualMachines = configuredVms.Select(virtualMachine => new ClusterVmIdentifier
+                var selectedVirtualMachines = virtualMachines.Select(virtualMachine => new ClusterVmIdentifier
                 {
                     ClusterId = virtualMachine.ClusterId,
                     VirtualMachineSystemId = virtualMachine.VirtualMachineSystemId

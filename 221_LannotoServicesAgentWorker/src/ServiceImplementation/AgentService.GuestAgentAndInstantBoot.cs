@@ -30,7 +30,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 {
 	public partial class AgentService : IAgentService
 	{
-		#region vsi-core-496
+		#region Guest Agent
 
 		public ServiceReturn InstallGuestAgent(List<VssAgentInstallParameters> installInstructions)
         {
@@ -241,7 +241,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 		}
 		#endregion
 
-		#region vsi-core-653
+		#region Agent Upgrade
 
 		public ServiceReturn UpgradeAgent(string version, string checksum, string thumbprint)
         {
@@ -403,7 +403,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
 		#endregion
 
-		#region vsi-core-459
+		#region Instant Boot
 
 		/// <summary>
 		/// Starts an instant boot session
@@ -577,7 +577,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
 		#endregion
 
-		#region vsi-core-459
+		#region Instant Boot Callbacks
 
 		/// <summary>
 		/// Handles the Instant Boot Call Back
@@ -637,7 +637,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 		}
 		#endregion
 
-		#region vsi-core-213
+		#region Item Level Restore
 
 		#region Items
 
@@ -676,7 +676,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			// branch replaces it with the backup agent's list.
 			virtualDisks = new List<VirtualDiskInfo>();
 
-			ServiceAuthDetails sessionToken2Object = null;
+			ServiceAuthDetails registeredLocalToken = null;
 
 			try
 			{
@@ -724,11 +724,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 				{
 					// A temporary token is registered only for this local listing and is always
 					// removed in the finally block, whatever the outcome.
-					var sessionToken2 = new ServiceAuthDetails(Guid.NewGuid(), Guid.NewGuid().ToString());
+					var localToken = new ServiceAuthDetails(Guid.NewGuid(), Guid.NewGuid().ToString());
 
-					SblAuthTokenManager.Instance.AddToken(sessionToken2);
+					SblAuthTokenManager.Instance.AddToken(localToken);
 
-					sessionToken2Object = sessionToken2;
+					registeredLocalToken = localToken;
 
 					providerFactory.BackupLocationPoolManager.PrepareBackupLocation(restoreFromLocation);
 
@@ -747,7 +747,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 							timestamp,
 							encryptionKey,
 							hostType,
-							sessionToken2)
+							localToken)
 							.Select(vd => new VirtualDiskInfo()
 							{
 								VirtualDiskPath = vd
@@ -805,11 +805,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 			{
 				// Only the local branch creates a token, so only that branch has one to remove. A
 				// failure while removing it is logged and does not change the returned result.
-				if (null != sessionToken2Object)
+				if (null != registeredLocalToken)
 				{
 					try
 					{
-						SblAuthTokenManager.Instance.RemoveToken(sessionToken2Object);
+						SblAuthTokenManager.Instance.RemoveToken(registeredLocalToken);
 					}
 					catch (Exception eIgnore)
 					{

@@ -102,11 +102,11 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                         // Proxmox hosts must carry a UserAccountCredential. Any other credential
                         // type makes this cast throw, and the catch below reports it as the 545
                         // error.
-                        var credential1 = (UserAccountCredential)host.Credentials;
+                        var proxmoxCredential = (UserAccountCredential)host.Credentials;
                         // The SSH connection uses the first configured port. With no ports
                         // configured, FirstOrDefault gives the element type's default value. The
                         // using block closes the SSH session once the identifier has been read.
-                        using (var eo = new EnvironmentOpera(new Renci.SshNet.PasswordConnectionInfo(host.HostAddress, host.HostPorts.FirstOrDefault(), credential1.Username, credential1.Password), OperaHelper.ProxmoxOptions, null))
+                        using (var eo = new EnvironmentOpera(new Renci.SshNet.PasswordConnectionInfo(host.HostAddress, host.HostPorts.FirstOrDefault(), proxmoxCredential.Username, proxmoxCredential.Password), OperaHelper.ProxmoxOptions, null))
                         {
                             hostExternalIdentifier = eo.GetHostExternalIdentifier(host);
                         }
@@ -446,9 +446,9 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     // was given.
                     providerFactory.MspProvider.SafePortalSendInfrastructureAsync(false);
                 }
-                catch (Exception ex3)
+                catch (Exception ex)
                 {
-                    logProvider.Trace(MethodInfo.GetCurrentMethod().Name, $"Failed to update Host to InstallInProgress", ex3);
+                    logProvider.Trace(MethodInfo.GetCurrentMethod().Name, $"Failed to update Host to InstallInProgress", ex);
                 }
 
                 return
@@ -569,9 +569,9 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodInfo.GetCurrentMethod().Name), $"Failed to send install completed to the Management Console.  Could be that no console is connected, or that the Callback Queue is full");
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodInfo.GetCurrentMethod().Name), $"Failed to send install completed to the Management Console", ex2);
+                logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodInfo.GetCurrentMethod().Name), $"Failed to send install completed to the Management Console", ex);
             }
 
             //Test the Host Conncetion
@@ -624,9 +624,9 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodInfo.GetCurrentMethod().Name), $"Failed to install Backup Agent");
                 }
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodInfo.GetCurrentMethod().Name), $"Failed to update Host Status after installation is ready", ex3);
+                logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodInfo.GetCurrentMethod().Name), $"Failed to update Host Status after installation is ready", ex);
             }
         }
 

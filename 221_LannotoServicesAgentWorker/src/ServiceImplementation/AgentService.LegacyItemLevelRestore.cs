@@ -100,21 +100,21 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 // rather than as a failed listing.
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                string str = _MachineStrings.GetString("STR_ERROR_LIST_VIRTUAL_DISKS_FULL");
+                string errorMessage = _MachineStrings.GetString("STR_ERROR_LIST_VIRTUAL_DISKS_FULL");
                 string resourceName = "STR_ERROR_LIST_VIRTUAL_DISKS_FULL";
                 // Contract faults are rethrown unchanged so the caller keeps the original fault;
                 // only other exceptions go through the service-exception path below.
-                if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+                if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
                 {
                     throw;
                 }
-                ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
+                ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
                 // RethrowServiceException receives an error ServiceReturn built from the exception
                 // message; the bare throw after it rethrows the original exception if that call
                 // returns.
-                RethrowServiceException(ex2, serviceReturn);
+                RethrowServiceException(ex, serviceReturn);
                 throw;
             }
         }
@@ -139,31 +139,31 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
 	                res = serviceProxy.ItemLevelRestoreOpenVirtualDiskV7(sessionToken, restoreFromLocation, restoreAdditionalInformation, path, timestamp, password, directory, encrypted, out backupAgentOpenedVirtualDiskId, hostType, customerId, clusterId, vmSystemId);
                 }, "ItemLevelRestoreOpenVirtualDisk");
-                ServiceReturn<string> serviceReturn2 = default(ServiceReturn<string>);
+                ServiceReturn<string> result = default(ServiceReturn<string>);
                 // SetError copies the agent's status and error details into the typed result.
-                serviceReturn2.SetError(res);
+                result.SetError(res);
                 // The disk id is attached only on success, so an error result never carries a disk
                 // id.
-                if (serviceReturn2.ReturnStatus == ReturnStatus.Success)
+                if (result.ReturnStatus == ReturnStatus.Success)
                 {
-                    serviceReturn2.ReturnedValue = backupAgentOpenedVirtualDiskId;
+                    result.ReturnedValue = backupAgentOpenedVirtualDiskId;
                 }
-                return serviceReturn2;
+                return result;
             }
             catch (ProxyCommunicationFailureException)
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_RESTORE_OPEN_VHD_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_RESTORE_OPEN_VHD_FULL");
 	            string resourceName = "STR_ERROR_RESTORE_OPEN_VHD_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn);
+	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, serviceReturn);
 	            throw;
             }
         }
@@ -188,16 +188,16 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_RESTORE_CLOSE_VHD_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_RESTORE_CLOSE_VHD_FULL");
 	            string resourceName = "STR_ERROR_RESTORE_CLOSE_VHD_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn);
+	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, serviceReturn);
 	            throw;
             }
         }
@@ -222,16 +222,16 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_RESTORE_LIST_PARTITIONS_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_RESTORE_LIST_PARTITIONS_FULL");
 	            string resourceName = "STR_ERROR_RESTORE_LIST_PARTITIONS_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn);
+	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, serviceReturn);
 	            throw;
             }
         }
@@ -256,16 +256,16 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_RESTORE_OPEN_PARTITIONS_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_RESTORE_OPEN_PARTITIONS_FULL");
 	            string resourceName = "STR_ERROR_RESTORE_OPEN_PARTITIONS_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn);
+	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, serviceReturn);
 	            throw;
             }
         }
@@ -290,16 +290,16 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_RESTORE_CLOSE_PARTITIONS_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_RESTORE_CLOSE_PARTITIONS_FULL");
 	            string resourceName = "STR_ERROR_RESTORE_CLOSE_PARTITIONS_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn);
+	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, serviceReturn);
 	            throw;
             }
         }
@@ -318,26 +318,26 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
 	                res = serviceProxy.ItemLevelRestoreListFilesAsync(sessionToken, virtualDiskId, directoryPath, out backupAgentSuccess);
                 }, "ItemLevelRestoreListFilesAsync");
-                ServiceReturn<FileLevelRestoreDirectoryResult> serviceReturn2 = default(ServiceReturn<FileLevelRestoreDirectoryResult>);
+                ServiceReturn<FileLevelRestoreDirectoryResult> result = default(ServiceReturn<FileLevelRestoreDirectoryResult>);
                 // Only the status and error details are copied; the typed wrapper carries no
                 // directory result.
-                serviceReturn2.SetError(res);
-                return serviceReturn2;
+                result.SetError(res);
+                return result;
             }
             catch (ProxyCommunicationFailureException)
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_RESTORE_LIST_FILES_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_RESTORE_LIST_FILES_FULL");
 	            string resourceName = "STR_ERROR_RESTORE_LIST_FILES_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn);
+	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, serviceReturn);
 	            throw;
             }
         }
@@ -355,24 +355,24 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
 	                res = serviceProxy.ItemLevelRestoreListDirectoriesAsync(sessionToken, virtualDiskId, directoryPath, out backupAgentSuccess);
                 }, "ItemLevelRestoreListDirectoriesAsync");
-                ServiceReturn<FileLevelRestoreDirectoryResult> serviceReturn2 = default(ServiceReturn<FileLevelRestoreDirectoryResult>);
-                serviceReturn2.SetError(res);
-                return serviceReturn2;
+                ServiceReturn<FileLevelRestoreDirectoryResult> result = default(ServiceReturn<FileLevelRestoreDirectoryResult>);
+                result.SetError(res);
+                return result;
             }
             catch (ProxyCommunicationFailureException)
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_RESTORE_LIST_DIRS_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_RESTORE_LIST_DIRS_FULL");
 	            string resourceName = "STR_ERROR_RESTORE_LIST_DIRS_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn);
+	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, serviceReturn);
 	            throw;
             }
         }
@@ -396,16 +396,16 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_RESTORE_END_OPERATION_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_RESTORE_END_OPERATION_FULL");
 	            string resourceName = "STR_ERROR_RESTORE_END_OPERATION_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn);
+	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, serviceReturn);
 	            throw;
             }
         }
@@ -430,16 +430,16 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_RESTORE_GET_ILR_RESULTS_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_RESTORE_GET_ILR_RESULTS_FULL");
 	            string resourceName = "STR_ERROR_RESTORE_GET_ILR_RESULTS_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn);
+	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, serviceReturn);
 	            throw;
             }
         }
@@ -464,24 +464,24 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
 	            // Unlike the other item-level calls, this message comes from the return strings
 	            // rather than the machine strings.
-	            string str = _ReturnStrings.GetString("STR_ERROR_RESTORE_EXTRACT_RULESET_FAILED");
+	            string errorMessage = _ReturnStrings.GetString("STR_ERROR_RESTORE_EXTRACT_RULESET_FAILED");
 	            string resourceName = "STR_ERROR_RESTORE_EXTRACT_RULESET_FAILED";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn);
+	            ServiceReturn serviceReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, serviceReturn);
 	            throw;
             }
         }
         #endregion
 
-        #region Exchange level restore (EXRESTO_01)
+        #region Exchange level restore
 
         /// <summary>
         /// Mail-item calls below relay to the backup agent's Exchange item-level restore interface,
@@ -500,34 +500,32 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     serviceReturn = serviceProxy.ExchangeItemLevelRestoreRequestPreviewItems(sessionToken, n, out subAgentSuccess, exchangeSessionToken);
                 });
-                ServiceReturn<List<BackupAgentInfo>> serviceReturn2 = default(ServiceReturn<List<BackupAgentInfo>>);
+                ServiceReturn<List<BackupAgentInfo>> result = default(ServiceReturn<List<BackupAgentInfo>>);
                 // The agent's status and error details are copied into the typed result; the value
                 // starts as null for error results.
-                serviceReturn2.SetError(serviceReturn);
-                serviceReturn2.ReturnedValue = null;
+                result.SetError(serviceReturn);
+                result.ReturnedValue = null;
                 // On success the returned value is a new, empty list.
-                if (serviceReturn2.ReturnStatus == ReturnStatus.Success)
+                if (result.ReturnStatus == ReturnStatus.Success)
                 {
-                    List<BackupAgentInfo> list = new List<BackupAgentInfo>();
-                    List<BackupAgentInfo> list2 = list;
-                    serviceReturn2.ReturnedValue = list2;
+                    result.ReturnedValue = new List<BackupAgentInfo>();
                 }
-                return serviceReturn2;
+                return result;
             }
             catch (ProxyCommunicationFailureException)
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_REQUEST_PREVIEW_ITEMS_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_REQUEST_PREVIEW_ITEMS_FULL");
 	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_REQUEST_PREVIEW_ITEMS_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn3);
+	            ServiceReturn errorReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, errorReturn);
 	            throw;
             }
         }
@@ -546,31 +544,29 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     serviceReturn = serviceProxy.ExchangeItemLevelRestoreRequestTreeSubNodes(sessionToken, nodeId, out subAgentSuccess, exchangeSessionToken);
                 });
-                ServiceReturn<List<BackupAgentInfo>> serviceReturn2 = default(ServiceReturn<List<BackupAgentInfo>>);
-                serviceReturn2.SetError(serviceReturn);
-                serviceReturn2.ReturnedValue = null;
-                if (serviceReturn2.ReturnStatus == ReturnStatus.Success)
+                ServiceReturn<List<BackupAgentInfo>> result = default(ServiceReturn<List<BackupAgentInfo>>);
+                result.SetError(serviceReturn);
+                result.ReturnedValue = null;
+                if (result.ReturnStatus == ReturnStatus.Success)
                 {
-                    List<BackupAgentInfo> list = new List<BackupAgentInfo>();
-                    List<BackupAgentInfo> list2 = list;
-                    serviceReturn2.ReturnedValue = list2;
+                    result.ReturnedValue = new List<BackupAgentInfo>();
                 }
-                return serviceReturn2;
+                return result;
             }
             catch (ProxyCommunicationFailureException)
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_REQUEST_TREE_SUBNODES_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_REQUEST_TREE_SUBNODES_FULL");
 	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_REQUEST_TREE_SUBNODES_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn3);
+	            ServiceReturn errorReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, errorReturn);
 	            throw;
             }
         }
@@ -590,31 +586,29 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     serviceReturn = serviceProxy.ExchangeItemLevelRestoreRetrieveTreeNodes(sessionToken, max, lastAcknowledgement, out subAgentNewAcknowledgement, out subAgentExchangeTreeNodeList, exchangeSessionToken);
                 });
-                ServiceReturn<List<BackupAgentInfo>> serviceReturn2 = default(ServiceReturn<List<BackupAgentInfo>>);
-                serviceReturn2.SetError(serviceReturn);
-                serviceReturn2.ReturnedValue = null;
-                if (serviceReturn2.ReturnStatus == ReturnStatus.Success)
+                ServiceReturn<List<BackupAgentInfo>> result = default(ServiceReturn<List<BackupAgentInfo>>);
+                result.SetError(serviceReturn);
+                result.ReturnedValue = null;
+                if (result.ReturnStatus == ReturnStatus.Success)
                 {
-                    List<BackupAgentInfo> list = new List<BackupAgentInfo>();
-                    List<BackupAgentInfo> list2 = list;
-                    serviceReturn2.ReturnedValue = list2;
+                    result.ReturnedValue = new List<BackupAgentInfo>();
                 }
-                return serviceReturn2;
+                return result;
             }
             catch (ProxyCommunicationFailureException)
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_RETRIEVE_TREE_NODES_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_RETRIEVE_TREE_NODES_FULL");
 	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_RETRIEVE_TREE_NODES_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn3);
+	            ServiceReturn errorReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, errorReturn);
 	            throw;
             }
         }
@@ -633,25 +627,25 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     serviceReturn = serviceProxy.ExchangeItemLevelRestoreExtract(sessionToken, path, out subAgentSuccess, exchangeSessionToken);
                 });
-                ServiceReturn<BackupAgentInfo> serviceReturn2 = default(ServiceReturn<BackupAgentInfo>);
-                serviceReturn2.SetError(serviceReturn);
-                serviceReturn2.ReturnedValue = null;
-                return serviceReturn2;
+                ServiceReturn<BackupAgentInfo> result = default(ServiceReturn<BackupAgentInfo>);
+                result.SetError(serviceReturn);
+                result.ReturnedValue = null;
+                return result;
             }
             catch (ProxyCommunicationFailureException)
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_EXTRACT_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_EXTRACT_FULL");
 	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_EXTRACT_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn3);
+	            ServiceReturn errorReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, errorReturn);
 	            throw;
             }
         }
@@ -670,25 +664,25 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     serviceReturn = serviceProxy.ExchangeItemLevelRestoreGetFullEmail(sessionToken, e, out subAgentExchangeEmail, exchangeSessionToken);
                 });
-                ServiceReturn<BackupAgentInfo> serviceReturn2 = default(ServiceReturn<BackupAgentInfo>);
-                serviceReturn2.SetError(serviceReturn);
-                serviceReturn2.ReturnedValue = null;
-                return serviceReturn2;
+                ServiceReturn<BackupAgentInfo> result = default(ServiceReturn<BackupAgentInfo>);
+                result.SetError(serviceReturn);
+                result.ReturnedValue = null;
+                return result;
             }
             catch (ProxyCommunicationFailureException)
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_FULL_EMAIL_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_FULL_EMAIL_FULL");
 	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_FULL_EMAIL_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn3);
+	            ServiceReturn errorReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, errorReturn);
 	            throw;
             }
         }
@@ -707,25 +701,25 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     serviceReturn = serviceProxy.ExchangeItemLevelRestoreGetExtractionProgress(sessionToken, out subAgentExchangeExtractionProgress, exchangeSessionToken);
                 });
-                ServiceReturn<BackupAgentInfo> serviceReturn2 = default(ServiceReturn<BackupAgentInfo>);
-                serviceReturn2.SetError(serviceReturn);
-                serviceReturn2.ReturnedValue = null;
-                return serviceReturn2;
+                ServiceReturn<BackupAgentInfo> result = default(ServiceReturn<BackupAgentInfo>);
+                result.SetError(serviceReturn);
+                result.ReturnedValue = null;
+                return result;
             }
             catch (ProxyCommunicationFailureException)
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_GET_EXTRACTION_PROGRESS_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_GET_EXTRACTION_PROGRESS_FULL");
 	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_GET_EXTRACTION_PROGRESS_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn3);
+	            ServiceReturn errorReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, errorReturn);
 	            throw;
             }
         }
@@ -744,25 +738,25 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     serviceReturn = serviceProxy.ExchangeItemLevelRestoreCancelExtraction(sessionToken, out subAgentSuccess, exchangeSessionToken);
                 });
-                ServiceReturn<BackupAgentInfo> serviceReturn2 = default(ServiceReturn<BackupAgentInfo>);
-                serviceReturn2.SetError(serviceReturn);
-                serviceReturn2.ReturnedValue = null;
-                return serviceReturn2;
+                ServiceReturn<BackupAgentInfo> result = default(ServiceReturn<BackupAgentInfo>);
+                result.SetError(serviceReturn);
+                result.ReturnedValue = null;
+                return result;
             }
             catch (ProxyCommunicationFailureException)
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_CANCEL_EXTRACTION_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_CANCEL_EXTRACTION_FULL");
 	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_CANCEL_EXTRACTION_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn3);
+	            ServiceReturn errorReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, errorReturn);
 	            throw;
             }
         }
@@ -792,29 +786,28 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     serviceReturn = serviceProxy.ExchangeItemLevelRestoreInitializeStreamV7(sessionToken, restoreAdditionalInformation, vmSystemGuid, backupDrivePath, timestamp, edbLocation, encrypted, password, hostType, backupLocation, customerId, clusterId, out token);
                 });
-                ServiceReturn<BackupAgentInfo> serviceReturn2 = default(ServiceReturn<BackupAgentInfo>);
-                serviceReturn2.SetError(serviceReturn);
-                ServiceReturn<BackupAgentInfo> serviceReturn3 = serviceReturn2;
+                ServiceReturn<BackupAgentInfo> result = default(ServiceReturn<BackupAgentInfo>);
+                result.SetError(serviceReturn);
                 // The token is copied onto the result whatever the status, so on failure callers
                 // can see Guid.Empty.
-                serviceReturn3.ExchangeBackupToken = token;
-                serviceReturn3.ReturnedValue = null;
-                return serviceReturn3;
+                result.ExchangeBackupToken = token;
+                result.ReturnedValue = null;
+                return result;
             }
             catch (ProxyCommunicationFailureException)
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_INITIALIZE_STREAM_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_INITIALIZE_STREAM_FULL");
 	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_INITIALIZE_STREAM_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn4 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn4);
+	            ServiceReturn errorReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, errorReturn);
 	            throw;
             }
         }
@@ -834,25 +827,25 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     serviceReturn = serviceProxy.ExchangeItemLevelRestoreReset(sessionToken, out subAgentSuccess);
                 });
-                ServiceReturn<BackupAgentInfo> serviceReturn2 = default(ServiceReturn<BackupAgentInfo>);
-                serviceReturn2.SetError(serviceReturn);
-                serviceReturn2.ReturnedValue = null;
-                return serviceReturn2;
+                ServiceReturn<BackupAgentInfo> result = default(ServiceReturn<BackupAgentInfo>);
+                result.SetError(serviceReturn);
+                result.ReturnedValue = null;
+                return result;
             }
             catch (ProxyCommunicationFailureException)
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_RESET_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_RESET_FULL");
 	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_RESET_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn3);
+	            ServiceReturn errorReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, errorReturn);
 	            throw;
             }
         }
@@ -871,25 +864,25 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     serviceReturn = serviceProxy.ExchangeItemLevelRestoreDispose(sessionToken, out subAgentSuccess);
                 });
-                ServiceReturn<BackupAgentInfo> serviceReturn2 = default(ServiceReturn<BackupAgentInfo>);
-                serviceReturn2.SetError(serviceReturn);
-                serviceReturn2.ReturnedValue = null;
-                return serviceReturn2;
+                ServiceReturn<BackupAgentInfo> result = default(ServiceReturn<BackupAgentInfo>);
+                result.SetError(serviceReturn);
+                result.ReturnedValue = null;
+                return result;
             }
             catch (ProxyCommunicationFailureException)
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_DISPOSE_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_DISPOSE_FULL");
 	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_DISPOSE_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn3);
+	            ServiceReturn errorReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, errorReturn);
 	            throw;
             }
         }
@@ -908,25 +901,25 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 {
                     serviceReturn = serviceProxy.GetExchangeSubfolders(sessionToken, nodeId, exchangeSessionToken, out subAgentExchangeTreeNodeList);
                 });
-                ServiceReturn<BackupAgentInfo> serviceReturn2 = default(ServiceReturn<BackupAgentInfo>);
-                serviceReturn2.SetError(serviceReturn);
-                serviceReturn2.ReturnedValue = null;
-                return serviceReturn2;
+                ServiceReturn<BackupAgentInfo> result = default(ServiceReturn<BackupAgentInfo>);
+                result.SetError(serviceReturn);
+                result.ReturnedValue = null;
+                return result;
             }
             catch (ProxyCommunicationFailureException)
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_GET_CHILDREN_FOR_NODE_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_GET_CHILDREN_FOR_NODE_FULL");
 	            string resourceName = "STR_ERROR_GET_CHILDREN_FOR_NODE_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn3);
+	            ServiceReturn errorReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, errorReturn);
 	            throw;
             }
         }
@@ -951,16 +944,16 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             {
                 throw new AgentUnavailableException(GetBackupAgentEndpointConfiguration().Machine, AgentNames.BackupAgentFullName, _ReturnStrings.GetString("STR_BACKUP_AGENT_UNAVAILABLE"));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_GET_CURRENT_MAILBOX_COUNT_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_GET_CURRENT_MAILBOX_COUNT_FULL");
 	            string resourceName = "STR_ERROR_EXCHANGE_ITEM_LEVEL_RESTORE_GET_CURRENT_MAILBOX_COUNT_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex2, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn2 = ServiceReturn.CreateInstance(ex2.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex2, serviceReturn2);
+	            ServiceReturn errorReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, errorReturn);
 	            throw;
             }
         }
@@ -981,18 +974,18 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 	            // The backup agent configuration is read before the call so the token can be
 	            // written back to it.
 	            Contracts.Data.Config.BackupAgent backupAgent = ConfigurationManager.Configuration.BackupAgent;
-	            ServiceReturn<BackupAgentTestConnectionResult> serviceReturn2 = default(ServiceReturn<BackupAgentTestConnectionResult>);
+	            ServiceReturn<BackupAgentTestConnectionResult> testResult = default(ServiceReturn<BackupAgentTestConnectionResult>);
 	            CallSubAgentService<IBackupAgentConnectivity>(delegate (IBackupAgentService proxy)
 	            {
-		            serviceReturn2 = proxy.TestConnection();
+		            testResult = proxy.TestConnection();
 	            }, "TestConnection");
-	            if (serviceReturn2.ReturnStatus == ReturnStatus.Success)
+	            if (testResult.ReturnStatus == ReturnStatus.Success)
 	            {
 		            // A non-zero result stores the returned token; a null value or a zero result
 		            // clears it to an empty string.
-		            if (serviceReturn2.ReturnedValue != null && serviceReturn2.ReturnedValue.BackupAgentTestConnectionResult != 0)
+		            if (testResult.ReturnedValue != null && testResult.ReturnedValue.BackupAgentTestConnectionResult != 0)
 		            {
-			            backupAgent.AuthenticationToken = serviceReturn2.ReturnedValue.AuthenticationToken;
+			            backupAgent.AuthenticationToken = testResult.ReturnedValue.AuthenticationToken;
 		            }
 		            else
 		            {
@@ -1001,9 +994,9 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 		            // Assigning the section back to the configuration is what stores the changed
 		            // token.
 		            ConfigurationManager.Configuration.BackupAgent = backupAgent;
-		            return serviceReturn2;
+		            return testResult;
 	            }
-	            return serviceReturn2;
+	            return testResult;
             }
             catch (AgentVersionMismatchException)
             {
@@ -1016,14 +1009,14 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
             }
             catch (Exception ex)
             {
-	            string str = _MachineStrings.GetString("STR_ERROR_BACKUP_AGNET_TEST_CONNECTION_FULL");
+	            string errorMessage = _MachineStrings.GetString("STR_ERROR_BACKUP_AGNET_TEST_CONNECTION_FULL");
 	            string resourceName = "STR_ERROR_BACKUP_AGNET_TEST_CONNECTION_FULL";
-	            if (ErrorContractExceptionHelper.HandleContractException(ex, str, resourceName))
+	            if (ErrorContractExceptionHelper.HandleContractException(ex, errorMessage, resourceName))
 	            {
 		            throw;
 	            }
-	            ServiceReturn serviceReturn3 = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
-	            RethrowServiceException(ex, serviceReturn3);
+	            ServiceReturn errorReturn = ServiceReturn.CreateInstance(ex.Message, ReturnStatus.Error);
+	            RethrowServiceException(ex, errorReturn);
 	            throw;
             }
         }

@@ -178,8 +178,8 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                 // The pool id is changed first. Per the comment below, later steps save through
                 // the same context and would otherwise be overwritten.
-                var bchangePool1 = uow.BackupLocationPools.ChangePoolIdAndSetDefaultFalse(location.CurrentPoolId, location.AccountId, location.OffsiteServerId);
-                if (!bchangePool1)
+                var bchangePool = uow.BackupLocationPools.ChangePoolIdAndSetDefaultFalse(location.CurrentPoolId, location.AccountId, location.OffsiteServerId);
+                if (!bchangePool)
                 {
                     return Lannoto.Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Fail, new List<ErrorMessageItem>() { new ErrorMessageItem("SET_MANAGED_BY_CMC_FAILED_001", false) });
                 }
@@ -242,7 +242,7 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
 
                 // Task update pool ID in backuploactions has to complete first since changes on the following tasks are saved to context 
                 // If user has two offsite servers and change the primary it will get overwritten 
-                if (bchangePool1 && bchangeLocation && bchangeVMs)
+                if (bchangePool && bchangeLocation && bchangeVMs)
                 {
                     // Ports are stored as strings, so they are converted here.
                     uow.BackupLocations.SetOffsiteServerIPandPorts(location.AccountId, location.ServerAddress, location.DataPort.ToString(), location.ControlPort.ToString());
@@ -321,12 +321,12 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
         try
         {
             var pool = BackupLocationMapper.MapBackupLocationPool(providerFactory, instruction.BackupLocationPool);
-            var response1 = ConfigBackupLocationPoolExists(pool, out var exitingType);
+            var existsResult = ConfigBackupLocationPoolExists(pool, out var exitingType);
             // The upsert goes ahead when the existence check gives no result, or when it succeeds
             // and either finds no existing pool type or the incoming pool is CMC managed.
             // Centrally managed pools may therefore overwrite an existing entry, while any other
             // existing pool returns ALREADY_EXISTS.
-            if (response1 == null || (response1.ReturnResult == ServiceReturnResult.Success && (string.IsNullOrEmpty(exitingType) || pool.IsCMCManaged)))
+            if (existsResult == null || (existsResult.ReturnResult == ServiceReturnResult.Success && (string.IsNullOrEmpty(exitingType) || pool.IsCMCManaged)))
             {
                 ConfigGetBackupLocationPools(out var poolsInDb);
                 // This is true when any stored pool has the same IsPrimary value as the incoming
@@ -366,8 +366,8 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                     pool
                 };
                 // Pools are upserted through the list-based config call, here with a single entry.
-                var response2 = ConfigUpsertBackupLocationPools(pools, out var poolsAdded);
-                if (response2.ReturnResult != ServiceReturnResult.Success)
+                var upsertResult = ConfigUpsertBackupLocationPools(pools, out var poolsAdded);
+                if (upsertResult.ReturnResult != ServiceReturnResult.Success)
                 {
                     logProvider.Trace(MethodBase.GetCurrentMethod().Name, "UpsertBackupLocationPool - Failed");
                     return Lannoto.Contracts.Mappers.Service.Response.Map(ServiceReturnResult.Fail,
