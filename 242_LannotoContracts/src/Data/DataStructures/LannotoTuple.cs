@@ -178,16 +178,16 @@ namespace Lannoto.Contracts.Data.DataStructures
             }
             // One-at-a-time mixing: add, shift left by 10, XOR with shift right by 6 for each
             // value, then a final avalanche. Integer overflow wraps because the code is unchecked.
-            int num = 0;
+            int hash = 0;
             for (int i = 0; i < hashes.Length; i++)
             {
-                num += hashes[i];
-                num += num << 10;
-                num ^= num >> 6;
+                hash += hashes[i];
+                hash += hash << 10;
+                hash ^= hash >> 6;
             }
-            num += num << 3;
-            num ^= num >> 11;
-            return num + (num << 15);
+            hash += hash << 3;
+            hash ^= hash >> 11;
+            return hash + (hash << 15);
         }
     }
 }
