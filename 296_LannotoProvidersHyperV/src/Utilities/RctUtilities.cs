@@ -77,7 +77,7 @@ namespace Lannoto.Providers.HyperV.Utilities
             var returnCode = -1;
             // 0x1000 (4096) means the method started an asynchronous job. In that case the job is
             // awaited, and a non-zero job result is thrown with its code.
-            if ((uint)outParams["ReturnValue"] == 0x1000)
+            if ((uint)outParams["ReturnValue"] == ReturnCode.Started)
             {
                 // Async Processing is required - Wait for job completion
                 returnCode = WmiBase.WaitForJobCompletion(outParams, scope);
@@ -91,7 +91,7 @@ namespace Lannoto.Providers.HyperV.Utilities
             // returnCode is still -1 only when no job was started. So this check catches a
             // synchronous non-zero return value, and a finished async job (returnCode 0) never
             // reaches the throw.
-            if ((uint)outParams["ReturnValue"] != 0x0 && returnCode != 0)
+            if ((uint)outParams["ReturnValue"] != ReturnCode.Completed && returnCode != 0)
             {
                 var errVal = (uint)outParams["ReturnValue"];
                 throw new RctWmiException("WMI job failed to start: error " + errVal, errVal);
