@@ -76,7 +76,7 @@ namespace Lannoto.Providers.History.Summary
 
         public bool DiscoverLiveVirtualMachines(List<string> hostIds, out SortedList<string, ErrorMessage> hostErrors, bool updateVmNamesInConfig = true, bool updateMsp = true)
         {
-            // This check runs outside discoveryLock2. A null hostIds means "all hosts", so it
+            // This check runs outside hostBeingDiscoveredLock. A null hostIds means "all hosts", so it
             // conflicts with any discovery already running, while a list conflicts only when it
             // shares an ID with the hosts being discovered.
             if ((hostIds != null && hostIds.Count > 0 && hostIds.Intersect(this.hostBeingDiscovered).Any()) || ((hostIds == null) && (hostBeingDiscovered.Count > 0)))
@@ -85,7 +85,7 @@ namespace Lannoto.Providers.History.Summary
                 throw new DiscoveryAlreadyInProgressException(); // Some hosts being discovered match the hosts we're about to discover 
             }
             hostErrors = new SortedList<string, ErrorMessage>();
-            lock (this.discoveryLock2)
+            lock (this.hostBeingDiscoveredLock)
             {
                 // Make sure the hosts we're about to discover are not already being discovered
                 if (hostIds != null && hostIds.Count > 0)
@@ -115,7 +115,7 @@ namespace Lannoto.Providers.History.Summary
                 lock (this.discoveryLock)
                 {
                     Dictionary<string, List<HostBase>> remainingHostsForDiscoveryGroupedByCluster;
-                    lock (this.discoveryLock2)
+                    lock (this.hostBeingDiscoveredLock)
                     {
                         using (IConfigUow uow = this.config.GetConfigUow(true))
                         {
@@ -217,7 +217,7 @@ namespace Lannoto.Providers.History.Summary
             }
             finally
             {
-                lock (this.discoveryLock2)
+                lock (this.hostBeingDiscoveredLock)
                 {
                     // Clears every host, including those added by other callers, so the busy set
                     // is empty after any run, whether it succeeded or failed.
@@ -309,7 +309,7 @@ namespace Lannoto.Providers.History.Summary
         {
             get
             {
-                lock (this.discoveryLock2)
+                lock (this.hostBeingDiscoveredLock)
                 {
                     return this.hostBeingDiscovered.Count > 0;
                 }

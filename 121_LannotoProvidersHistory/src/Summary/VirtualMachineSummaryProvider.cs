@@ -33,7 +33,7 @@ namespace Lannoto.Providers.History.Summary
     {
         public IProfileMigrationProvider ProfileMigrationProvider;
         private readonly object discoveryLock = new object();
-        private readonly object discoveryLock2 = new object();
+        private readonly object hostBeingDiscoveredLock = new object();
         private readonly List<DiscoveryResult> inProgressDiscoveries = new List<DiscoveryResult>();
         private readonly string typeName;
         /// <summary>
