@@ -201,24 +201,24 @@ namespace Lannoto.Store.Foundation.Contracts
 
                 // A lifespan with no recorded version cannot be lined up with any chain of
                 // interims, so it is rejected rather than guessed.
-                DateTime? lastBackupVersion0 = lifespanDatabase.LastBackupVersionUtc;
-                if (!lastBackupVersion0.HasValue)
+                DateTime? lifespanBackupVersion = lifespanDatabase.LastBackupVersionUtc;
+                if (!lifespanBackupVersion.HasValue)
                 {
                     throw new NotSupportedException("Lifespan DB does not have backup time");
                 }
 
-                if (lastBackupVersion0.Value != mappingDb.GetBackupVersion())
+                if (lifespanBackupVersion.Value != mappingDb.GetBackupVersion())
                 {
                     throw new InvalidOperationException(
-                        $"Lifespan date {lastBackupVersion0.Value} does not match mapping date {mappingDb.GetBackupVersion()}");
+                        $"Lifespan date {lifespanBackupVersion.Value} does not match mapping date {mappingDb.GetBackupVersion()}");
                 }
 
-                Tracer.Info("LastBackupVersionUtc: " + lastBackupVersion0.Value.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ssK"), typeof(StoreExtensions));
+                Tracer.Info("LastBackupVersionUtc: " + lifespanBackupVersion.Value.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ssK"), typeof(StoreExtensions));
 
                 IEnumerable<EntityTimestampPayload> interimsFollowing =
-                    store.GetSortedInterimsForVersion(entity, lastBackupVersion0.Value, mergeUntil);
+                    store.GetSortedInterimsForVersion(entity, lifespanBackupVersion.Value, mergeUntil);
 
-                DateTime prevVersion = lastBackupVersion0.Value;
+                DateTime prevVersion = lifespanBackupVersion.Value;
                 uint interimsMerged = 0;
                 foreach (EntityTimestampPayload minfoPayload in interimsFollowing)
                 {
