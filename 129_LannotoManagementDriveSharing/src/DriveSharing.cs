@@ -568,7 +568,7 @@ namespace Lannoto.Management.DriveSharing
 
                 this.UpdateUncPathIfRequired(hostOperatingSystemType, networkLocationUnderTest);
 
-                //DEVS-1068: Impossible to get status until net use is cleared
+                //Impossible to get status until net use is cleared
                 Tracer.Info("Clearing net use before testing share", this, nameof(ShareLocation));
                 // Existing net use connections to the same server with other credentials can make
                 // the test connection fail. They are dropped before the test, and dropped again

@@ -28,7 +28,7 @@ namespace Lannoto.Base.Streams
     public DateTime LockObtainedTime { get; private set; }
     public Params LastLockParams { get; private set; }
 
-    public static TimeSpan DefaultMinRetryInterval = TimeSpan.FromSeconds(2); // See AH-21758
+    public static TimeSpan DefaultMinRetryInterval = TimeSpan.FromSeconds(2);
     public static TimeSpan DefaultMaxRetryInterval = TimeSpan.FromSeconds(5);
     public TimeSpan MinRetryInterval = DefaultMinRetryInterval;
     public TimeSpan MaxRetryInterval = DefaultMaxRetryInterval;
@@ -58,7 +58,7 @@ namespace Lannoto.Base.Streams
     }
 
     /// <summary>
-    /// AH-21758 Calculate retry interval using the entire range defined by MinRetryInterval and
+    /// Calculate retry interval using the entire range defined by MinRetryInterval and
     /// MaxRetryInterval to avoid pathological cases of too short intervals.
     /// </summary>
     private TimeSpan GetRetryInterval()

@@ -16,7 +16,6 @@ namespace Lannoto.Providers.Installers
 
         /// <summary>
         /// Removes older binaries driver files form INSTALLDIR folder VDDK6 driver is installed. 
-        /// See VMB-10491.
         /// </summary>
         /// <param name="logger"></param>
         public static void RemoveVddk5FileFromHomeFolder(ILogProvider logger)

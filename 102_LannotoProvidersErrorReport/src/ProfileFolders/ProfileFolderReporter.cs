@@ -89,7 +89,7 @@ namespace Lannoto.Providers.ErrorReport.ProfileFolders
 
 				using (var conn = new SQLiteConnection(sqliteConnectionString.ConnectionString))
 				{
-					// SD-3136 - In .NET Framework 4.8.1 this only works with ParseViaFramework enabled
+					// In .NET Framework 4.8.1 this only works with ParseViaFramework enabled
 					conn.ParseViaFramework = true;
 
 					conn.Open();

@@ -94,7 +94,7 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
                 }
             }
 
-            // because of RS-2072, where source dedup error code wasn't being translated properly, now the only item added is the top level item
+            // because the source dedup error code wasn't being translated properly, now the only item added is the top level item
             // so since there were no errors, it should be added into error items here
             if (errorMessage.Items.Any() && !errorMessageBrief.ErrorMessageItems.Any())
             {

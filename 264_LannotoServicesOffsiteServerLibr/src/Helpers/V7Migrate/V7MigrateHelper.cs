@@ -231,7 +231,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers.V7Migrate
             }
         }
 
-        #region V6/V7 Migrate details check. CENTO-6724
+        #region V6/V7 Migrate details check.
         /// <summary>
         /// Migration is considered only for Version2 backups, and only when there is no successful
         /// V7 history, a V6 history exists, and no migration-succeeded marker is present. Every
@@ -296,7 +296,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers.V7Migrate
         }
         #endregion
 
-        #region Create Succeeded File to signify we have already done the migration succeesfully #CENTO-6785
+        #region Create Succeeded File to signify we have already done the migration succeesfully
         /// <summary>
         /// Writes an empty marker file next to the V6 backup. The file's presence, not its content,
         /// records success, and an existing file is left untouched.
@@ -551,7 +551,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers.V7Migrate
         }
         #endregion
 
-        #region V6 Migration #CENTO-6719
+        #region V6 Migration
         /// <summary>
         /// Returns V6 configuration only when both the config and credentials databases exist and
         /// at least one location, account or link was read; otherwise null, which the caller treats
@@ -983,7 +983,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Helpers.V7Migrate
 
         #endregion
 
-        #region Save data onto V7 #CENTO-6720
+        #region Save data onto V7
         /// <summary>
         /// Copies V6 locations, accounts and links into the V7 config once, guarded by a global
         /// flag. The flag is set even when no V6 data exists, and on failure the flag and a warning
