@@ -295,7 +295,6 @@ namespace Lannoto.Providers.HyperV.Utilities
                 using (var inParams = imageService.GetMethodParameters("CreateSnapshot"))
                 using (var vm = GetTargetComputerById(vmId, scope))
                 {
-                    //Error handling introduced as part of (OPS-3055)
                     if (vm == null)
                         throw new Exception($"The virtual machine \"{vmId}\" could not be found.");
 
@@ -352,7 +351,7 @@ namespace Lannoto.Providers.HyperV.Utilities
 
                             Log(method, "Parameters analysed");
 
-                            //V9.3 circumvent issue with renaming checkpoints with symbols, did OPS-1195 to track the issue logged with Microsoft.
+                            //Circumvents a Hyper-V issue, logged with Microsoft, with renaming checkpoints that contain symbols.
                             var tempName = LannotoStrings.FileAndFolderNames.HyperVCheckpointName + ":-";
                             // The checkpoint is renamed in a second step, by putting this prefix
                             // in front of its current name.
