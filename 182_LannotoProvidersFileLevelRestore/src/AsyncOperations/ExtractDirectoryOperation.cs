@@ -111,7 +111,7 @@ namespace Lannoto.Providers.FileLevelRestore.AsyncOperations
         /// </summary>
         private void CalculateDirectorySize(string path)
         {
-            //GLOBAL-24965: Add on the file size when transfrring a directory.
+            //Add on the file size when transferring a directory.
             try
             {
                 foreach (string folder in FileSystem.ListDirectories(path))
