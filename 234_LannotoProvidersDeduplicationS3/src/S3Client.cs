@@ -206,27 +206,27 @@ namespace Lannoto.Providers.Deduplication.S3
                 }
             }
 
-            var text = new StringBuilder();
-            text.AppendLine("S3 Exception");
-            text.AppendLine($"\tStatusCode: {ex.StatusCode}");
-            text.AppendLine("\tErrorCode: " + ex.ErrorCode);
-            text.AppendLine("\tMessage: " + ex.Message);
-            text.AppendLine("\tRequestId: " + ex.RequestId);
+            var report = new StringBuilder();
+            report.AppendLine("S3 Exception");
+            report.AppendLine($"\tStatusCode: {ex.StatusCode}");
+            report.AppendLine("\tErrorCode: " + ex.ErrorCode);
+            report.AppendLine("\tMessage: " + ex.Message);
+            report.AppendLine("\tRequestId: " + ex.RequestId);
             if (ex.AmazonId2 != null)
             {
-                text.AppendLine("\tAmazonId2: " + ex.AmazonId2);
+                report.AppendLine("\tAmazonId2: " + ex.AmazonId2);
             }
 
             if (ex.Data != null && ex.Data.Count > 0)
             {
-                text.AppendLine($"\tData:");
+                report.AppendLine($"\tData:");
                 foreach (var key in ex.Data.Keys)
                 {
-                    text.AppendLine($"\t\t{key} : {ex.Data[key]}");
+                    report.AppendLine($"\t\t{key} : {ex.Data[key]}");
                 }
             }
 
-            logger.Trace(this, MethodBase.GetCurrentMethod(), text.ToString());
+            logger.Trace(this, MethodBase.GetCurrentMethod(), report.ToString());
         }
 
         /// <summary>
