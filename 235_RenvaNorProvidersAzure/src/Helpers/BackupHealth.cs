@@ -167,16 +167,16 @@ namespace RenvaNor.Providers.Azure.Helpers
                     if (fileChecksum.Filename == "Lifetime.altdb.altc")
                     {
                         // restore the lifetime database with its old copy since it has same checksum as that in files table.
-                        CloudBlockBlob lifetimeBackup2 = sessionInfo.Info.GetBlockBlobReference("Lifetime.altdb.altc.old");
+                        CloudBlockBlob lifetimeCopyBlob = sessionInfo.Info.GetBlockBlobReference("Lifetime.altdb.altc.old");
                         // Same rule as for BackupData.dat: the .old copy must exist and match the
                         // recorded checksum before it is copied over.
-                        if (!lifetimeBackup2.Exists() || lifetimeBackup2.Properties.ContentMD5 != fileChecksum.Checksum)
+                        if (!lifetimeCopyBlob.Exists() || lifetimeCopyBlob.Properties.ContentMD5 != fileChecksum.Checksum)
                         {
                             throw new CloudException(Exceptions.LifetimeDatabaseCorrupted);
                         }
                         // Waits for the copy request to be accepted before moving on to the next
                         // file.
-                        temp.StartCopyAsync(lifetimeBackup2).Wait();
+                        temp.StartCopyAsync(lifetimeCopyBlob).Wait();
                     }
 
                     // for mapping databases
