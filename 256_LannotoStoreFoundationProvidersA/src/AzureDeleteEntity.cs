@@ -67,7 +67,7 @@ namespace Lannoto.Store.Foundation.Providers.Azure
             using var q = new BlockingCollection<BlockInfo>(config.BufferDegreeOfParallelism);
             // LongRunning gives the consumer its own thread. GetConsumingEnumerable ends only
             // after CompleteAdding has been called and the queue has drained.
-            using var enumerator = new Task(() => Partitioner.Create(q.GetConsumingEnumerable(), EnumerablePartitionerOptions.NoBuffering)
+            using var consumerTask = new Task(() => Partitioner.Create(q.GetConsumingEnumerable(), EnumerablePartitionerOptions.NoBuffering)
                 .AsParallel()
                 .WithMergeOptions(ParallelMergeOptions.NotBuffered)
                 .WithDegreeOfParallelism(config.DegreeOfParallelism)
@@ -100,7 +100,7 @@ namespace Lannoto.Store.Foundation.Providers.Azure
                     }
                 }), TaskCreationOptions.LongRunning);
 
-            enumerator.Start();
+            consumerTask.Start();
 
             // Blank blocks are filtered out before they reach the queue, so UnlinkBlock never sees
             // them and they are missing from every counter.
@@ -117,12 +117,12 @@ namespace Lannoto.Store.Foundation.Providers.Azure
                 // hangs forever.
                 q.CompleteAdding();
                 // Lets the consumer finish before the task is disposed, without rethrowing here.
-                Task.WhenAny(enumerator).Wait();
+                Task.WhenAny(consumerTask).Wait();
             }
 
             // Waits for the consumer task on this thread. Every per-block exception is caught
             // inside ForAll, so the wait itself only fails if the parallel query fails.
-            enumerator.GetAwaiter().GetResult();
+            consumerTask.GetAwaiter().GetResult();
 
             Tracer.Info("Summary", new Dictionary<string, object> { { "Unlinked", numUnlinked }, { "BlockNotFound", numBlockNotFound }, { "BlockDeleted", numBlockDeleted }, { "Failed", numFailed } }, typeof(AzureDeleteEntity), memberName);
             if(numFailed > 0)
@@ -231,9 +231,9 @@ namespace Lannoto.Store.Foundation.Providers.Azure
                     Tracer.Info("Attempting to unlink blocks from lifespan", this, "UnlinkAndDeleteBlocks");
                     this.UnlinkLifepanBlocks(entity, this.azureStore, linkSoloManager, localPathProvider, cancellationToken);
                 }
-                catch (Exception exception2)
+                catch (Exception exception)
                 {
-                    Tracer.Warn("Failed to unlink blocks from lifespan", exception2, this, "UnlinkAndDeleteBlocks");
+                    Tracer.Warn("Failed to unlink blocks from lifespan", exception, this, "UnlinkAndDeleteBlocks");
                 }
                 // This is reached even if both passes failed. The size is whatever the manager
                 // accumulated.
