@@ -110,7 +110,7 @@ namespace Lannoto.Services.Rest.Library
 
         #endregion
 
-        #region UC 2.4. Remove a hypervisor
+        #region Remove a hypervisor
         /// <summary>
         /// Low-level removal of virtual machines from Lannoto environment.  This
         /// is the remove part of full removal of hypervisor
@@ -239,7 +239,7 @@ namespace Lannoto.Services.Rest.Library
         }
         #endregion
 
-        #region UC 6.2. View list of virtual machines
+        #region View list of virtual machines
         public VirtualMachinesResponse GetAllVirtualMachines(string sessionToken)
         {
             // Delegates with configuredOnly set to "false" in the lower-case string form that the
@@ -249,7 +249,7 @@ namespace Lannoto.Services.Rest.Library
 
         #endregion
 
-        #region UC 6.2. View list of configured virtual machines
+        #region View list of configured virtual machines
         public VirtualMachinesResponse GetVirtualMachines(string sessionToken, string configuredOnly)
         {
             VirtualMachinesResponse response = new VirtualMachinesResponse();
@@ -307,7 +307,7 @@ namespace Lannoto.Services.Rest.Library
         }
         #endregion
 
-        #region UC 6.2. Identify Lannoto virtual machine ID from hypervisor's virtual machine UUID.
+        #region Identify Lannoto virtual machine ID from hypervisor's virtual machine UUID.
         public VirtualMachineIdentificationDetailsResponse GetLannotoVirtualMachineRefFromHypervisorVirtualMachineUuid(
             string sessionToken, string hypervisorVirtualMachineUuid)
         {
@@ -388,7 +388,7 @@ namespace Lannoto.Services.Rest.Library
         }
         #endregion
 
-        #region UC 6.2. Identify hypervisor's virtual machine UUID from Lannoto's virtual machine ID.
+        #region Identify hypervisor's virtual machine UUID from Lannoto's virtual machine ID.
         public VirtualMachineIdentificationDetailsResponse GetHypervisorVirtualMachineUuidFromLannotoVirtualMachineRef(
             string sessionToken, string lannotoVirtualMachineRef)
         {
@@ -447,7 +447,7 @@ namespace Lannoto.Services.Rest.Library
         }
         #endregion
 
-        #region UC 12.1. View list of backup schedules
+        #region View list of backup schedules
         public VirtualMachineSettingsResponse GetVirtualMachineSettings(string sessionToken, string lannotoVirtualMachineRef)
         {
             VirtualMachineSettingsResponse response = new VirtualMachineSettingsResponse();
@@ -502,7 +502,7 @@ namespace Lannoto.Services.Rest.Library
 
         #endregion
 
-        #region UC 12.1. View list of backup schedules
+        #region View list of backup schedules
         public SchedulesResponse GetVirtualMachineSchedules(string sessionToken, string lannotoVirtualMachineRef)
         {
             SchedulesResponse response = new SchedulesResponse();
