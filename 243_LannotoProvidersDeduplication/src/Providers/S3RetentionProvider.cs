@@ -60,7 +60,7 @@ namespace Lannoto.Providers.Deduplication.Providers
         /// </summary>
         private bool sessionStarted;
         private readonly Timer
-            sessionKeepaliveTimer; //keepalive for consistent service WC-710 prevent session timeout 
+            sessionKeepaliveTimer; //keepalive for consistent service to prevent session timeout 
         private bool keepAliveInProgress;
 
         public S3RetentionProvider(Dictionary<string

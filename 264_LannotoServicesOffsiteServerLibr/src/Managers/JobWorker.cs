@@ -469,7 +469,7 @@ namespace Lannoto.Services.OffsiteServer.Library.Managers
                     tracer.Error("Token could not be removed", ex, this);
                 }
 
-                //see also Bug #71 - only send result once all data has been transferred
+                //only send result once all data has been transferred
                 //await the finish of the bus transfer operation here as .Dispose won't get called
                 // EndBusTransfer() and MarkJobAsCompleted MUST be in this sequence!!!! important
                 EndBusTransfer();

@@ -507,7 +507,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases
         {
             // Look for all matching blocks with RawDataFileId != 0.
             // 
-            // 2013-11-12 (AWS-655 testing) - The RawDataFileId part caused a major regression in query time for blocks
+            // 2013-11-12 - The RawDataFileId part caused a major regression in query time for blocks
             // with ids=0. It appears that the query planner said, "hey, I can get all those rows where id != 0 by
             // looking at the OffsetInSource index and running the predicate on the observed rows" when the plainChecksums
             // column is not indexed, but it said, "no can do, I'm gonna have to filter on id first and then run the predicate"
