@@ -16,7 +16,6 @@ using static Lannoto.Providers.V6DT.ProcessLogic.LocalLogic;
 using static Lannoto.Providers.V6DT.ProcessLogic.ServerLogic;
 using Lannoto.Resources.Strings;
 using System;
-using static Lannoto.Providers.V6DT.Filters.LocalChecksumCalculators;
 using Lannoto.Providers.V6DT.Pipes;
 
 

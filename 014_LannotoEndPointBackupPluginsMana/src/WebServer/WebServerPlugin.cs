@@ -9,8 +9,6 @@ using System.Linq;
 using System.Reactive.Linq;
 using Microsoft.Owin.Hosting;
 using Lannoto.Common.Tracing.Sources;
-using Lannoto.Common.Tracing;
-using Lannoto.EndPointBackup.Common;
 
 namespace Lannoto.EndPointBackup.Plugins.Manager.WebServer
 {

@@ -23,8 +23,6 @@ using BackupLocationPool = Lannoto.Providers.Config.Helpers.Schema.BackupLocatio
 using VirtualMachineOffsiteLocationPool = Lannoto.Providers.Config.Helpers.Schema.VirtualMachineOffsiteLocationPool;
 using ImmutableBackupLocationAtRisk = Lannoto.Contracts.Data.Config.ImmutableBackupLocationAtRisk;
 using System.Data.SQLite;
-using System.Globalization;
-using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace Lannoto.Providers.Config.Repositories
