@@ -1888,7 +1888,7 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases {
 
             for (long pos = 0; pos < maxPos; pos++) {
                 ovBlocksToRemove.Clear();
-                int num = 0;
+                int keptCount = 0;
                 lh.GetBlock(pos << blocklog2, out byte[] curBlock, out int curBlockOffset);
                 while (true) {
                     long ovaddr = Conv.ToInt64(curBlock, curBlockOffset);
@@ -1915,14 +1915,14 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases {
                             }
                         }
                         if (!remove) {
-                            if (num == sorted.Length) {
+                            if (keptCount == sorted.Length) {
                                 Array.Resize(ref pagebuf, pagebuf.Length * 2);
                                 Array.Resize(ref sorted, sorted.Length * 2);
                                 comparer.List = pagebuf;
                             }
-                            Buffer.BlockCopy(curBlock, offset, pagebuf, num * recordLength, recordLength);
-                            sorted[num] = num;
-                            num++;
+                            Buffer.BlockCopy(curBlock, offset, pagebuf, keptCount * recordLength, recordLength);
+                            sorted[keptCount] = keptCount;
+                            keptCount++;
                         } else pruneCount++;
                         offset += recordLength;
                     }
@@ -1931,14 +1931,14 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases {
                 }
                 // Survivors are written back sorted because lookups use binary search within each
                 // block.
-                Array.Sort(sorted, 0, num, comparer);
+                Array.Sort(sorted, 0, keptCount, comparer);
                 int tmpnum = 0;
                 lh.GetBlock(pos << blocklog2, out curBlock, out curBlockOffset);
                 long nxtOVBlock = Conv.ToInt64(curBlock, curBlockOffset);
                 while (true) {
                     // Blocks are filled to 69 records in chain order, so only the last block used
                     // can be partly full.
-                    int insnum = num <= recordsperblock ? num : recordsperblock;
+                    int insnum = keptCount <= recordsperblock ? keptCount : recordsperblock;
                     int offset = curBlockOffset + blockHeaderLength;
                     for (int i = 0; i < insnum; i++) {
                         Buffer.BlockCopy(pagebuf, sorted[tmpnum] * recordLength, curBlock, offset, recordLength);
@@ -1947,8 +1947,8 @@ namespace Lannoto.Providers.Deduplication.Stores.Databases {
                     }
                     Buffer.BlockCopy(Conv.GetBytes((ushort)insnum), 0, curBlock, curBlockOffset + recordKeyLength, 2);
                     curBlock[curBlockOffset + blockHeaderLength - 1] = CRC8(curBlock, curBlockOffset, blockHeaderLength - 1);
-                    num -= insnum;
-                    if (num == 0 || nxtOVBlock == endofchainvalue) break;
+                    keptCount -= insnum;
+                    if (keptCount == 0 || nxtOVBlock == endofchainvalue) break;
                     ov.GetBlock(nxtOVBlock, out curBlock, out curBlockOffset);
                     nxtOVBlock = Conv.ToInt64(curBlock, curBlockOffset);
                 }
