@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 
 namespace Lannoto.EndPointBackup.Manager.Upgrade
@@ -10,6 +11,13 @@ namespace Lannoto.EndPointBackup.Manager.Upgrade
 			X509Certificate2 certificate;
 			try
 			{
+				// False when the file's Authenticode signature does not verify against its contents;
+				// where wintrust.dll does not exist this throws, reported as invalid like an unsigned file.
+				if (!NativeMethods.VerifyFile(signedFilePath))
+				{
+					return false;
+				}
+
 				// Throws for an unsigned file, which is reported as invalid rather than passed on.
 				var cert = X509Certificate.CreateFromSignedFile(signedFilePath);
 				certificate = new X509Certificate2(cert);
@@ -43,6 +51,65 @@ namespace Lannoto.EndPointBackup.Manager.Upgrade
 
 			// Thumbprints are compared ignoring case, so upper or lower case hex input both match.
 			return thumbprint.Equals(certificate.Thumbprint, StringComparison.InvariantCultureIgnoreCase);
+		}
+
+		private static class NativeMethods
+		{
+			// WINTRUST_ACTION_GENERIC_VERIFY_V2
+			private static Guid genericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+			[StructLayout(LayoutKind.Sequential)]
+			private struct WinTrustFileInfo
+			{
+				public uint cbStruct;
+				public IntPtr pcwszFilePath;
+				public IntPtr hFile;
+				public IntPtr pgKnownSubject;
+			}
+
+			[StructLayout(LayoutKind.Sequential)]
+			private struct WinTrustData
+			{
+				public uint cbStruct;
+				public IntPtr pPolicyCallbackData;
+				public IntPtr pSIPClientData;
+				public uint dwUIChoice;
+				public uint fdwRevocationChecks;
+				public uint dwUnionChoice;
+				public IntPtr pFile;
+				public uint dwStateAction;
+				public IntPtr hWVTStateData;
+				public IntPtr pwszURLReference;
+				public uint dwProvFlags;
+				public uint dwUIContext;
+				public IntPtr pSignatureSettings;
+			}
+
+			[DllImport("wintrust.dll")]
+			private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid pgActionID, ref WinTrustData pWVTData);
+
+			/// <summary>
+			/// True only when the file's Authenticode signature verifies against the file's contents
+			/// (zero from WinVerifyTrust). Revocation is left to the chain check in IsValid. Throws
+			/// DllNotFoundException where wintrust.dll does not exist (off Windows).
+			/// </summary>
+			public static unsafe bool VerifyFile(string filePath)
+			{
+				fixed (char* path = filePath)
+				{
+					var file = new WinTrustFileInfo { cbStruct = (uint)sizeof(WinTrustFileInfo), pcwszFilePath = (IntPtr)path };
+					var data = new WinTrustData
+					{
+						cbStruct = (uint)sizeof(WinTrustData),
+						dwUIChoice = 2, // WTD_UI_NONE
+						fdwRevocationChecks = 0, // WTD_REVOKE_NONE
+						dwUnionChoice = 1, // WTD_CHOICE_FILE
+						pFile = (IntPtr)(&file)
+					};
+
+					return WinVerifyTrust(IntPtr.Zero, ref genericVerifyV2, ref data) == 0;
+				}
+			}
 		}
 	}
 }
