@@ -63,6 +63,6 @@ namespace Lannoto.Services.Agent.Interface
         /// of their children. The UNC credentials are for dest and are sent as plain text.
         /// </summary>
         [OperationContract]
-        ServiceReturn ItemLevelRestoreExtractRuleset(string connectedHostId, string virtualDiskId, SortedList<string, bool> ruleset, string dest, string uncDomain, string uncUsername, string uncPassword, out bool success);
+        ServiceReturn ItemLevelRestoreExtractRuleset(string sessionToken, string connectedHostId, string virtualDiskId, SortedList<string, bool> ruleset, string dest, string uncDomain, string uncUsername, string uncPassword, out bool success);
     }
 }

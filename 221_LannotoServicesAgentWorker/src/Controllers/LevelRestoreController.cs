@@ -426,7 +426,7 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 ExtractRuleset extractRuleset = ItemLevelRestoreMapper.Map(extractRulesetBrief);
                 ServiceReturn serviceReturn = null;
 
-                serviceReturn = agentService.ItemLevelRestoreExtractRuleset(
+                serviceReturn = agentService.ItemLevelRestoreExtractRuleset(string.Empty,
                         sessionProvider.FlrConnectedToHostId, extractRuleset.VirtualDiskId, extractRuleset.Ruleset,
                         extractRuleset.Destination, extractRuleset.Domain, extractRuleset.Username, extractRuleset.Password, out overwrite);
 

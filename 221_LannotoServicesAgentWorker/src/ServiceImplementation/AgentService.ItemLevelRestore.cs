@@ -527,11 +527,16 @@ namespace Lannoto.Services.Agent.Worker.ServiceImplementation
                 }
             }
 
-            public ServiceReturn ItemLevelRestoreExtractRuleset(string connectedHostId, string virtualDiskId, SortedList<string, bool> ruleset, string dest, string uncDomain, string uncUsername, string uncPassword, out bool success)
+            public ServiceReturn ItemLevelRestoreExtractRuleset(string sessionToken, string connectedHostId, string virtualDiskId, SortedList<string, bool> ruleset, string dest, string uncDomain, string uncUsername, string uncPassword, out bool success)
             {
                 success = false;
                 try
                 {
+                    if (!VerifySessionToken(sessionToken))
+                    {
+                        return Contracts.Mappers.Service.Response.Map(ServiceReturnResult.InvalidSessionToken, new Exception("ALTERR_AGENTSERVICE_321"));
+                    }
+
                     if (string.IsNullOrWhiteSpace(connectedHostId))
                     {
                         success = providerFactory.ItemLevelRestoreProvider.ExtractRuleset(virtualDiskId, ruleset, dest, uncDomain, uncUsername, uncPassword);
