@@ -89,6 +89,32 @@ namespace OffsiteServer.Tests
         }
 
         [Fact]
+        public void TheMappingDownloadServesTheSessionsMappingFileAndNoFileOutsideItsFolder()
+        {
+            var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "OffsiteServer.Tests", "mapping-" + Guid.NewGuid().ToString("N"));
+            var mapping = System.IO.Path.Combine(System.IO.Directory.CreateDirectory(System.IO.Path.Combine(folder, "session")).FullName, "web01.map");
+            var other = System.IO.Path.Combine(folder, "Config.db");
+            System.IO.File.WriteAllBytes(mapping, new byte[] { 1, 2, 3 });
+            System.IO.File.WriteAllBytes(other, new byte[] { 4, 5, 6 });
+            // The replication target answers as it does once the session's mapping file is built.
+            var target = (Lannoto.Providers.Replication.Contracts.IReplicationTarget)new Castle.DynamicProxy.ProxyGenerator().CreateInterfaceProxyWithoutTarget(
+                typeof(Lannoto.Providers.Replication.Contracts.IReplicationTarget), new LatestMappingPath(mapping));
+            var service = new Lannoto.Services.OffsiteServer.Library.ServicesImplementation.Replication.ReplicationDataService(target, fixture.Factory.ReplicationTargetFileUploader, s => { }, fixture.Factory.ReplicationLogger);
+            var replicationSessionId = Guid.NewGuid();
+
+            // As the replication source asks for the latest mapping path, then downloads what it names.
+            var path = service.GetLatestMappingPath("session-1", replicationSessionId).MappingPath;
+            var refused = service.StartMappingFileDownload("session-1", replicationSessionId, other, 0);
+            var started = service.StartMappingFileDownload("session-1", replicationSessionId, path, 0);
+
+            Assert.Equal("ALTERR_REPLICATIONSERVICE_005", refused.ErrorCode);
+            Assert.Null(started.ErrorCode);
+            Assert.Equal(new byte[] { 1, 2, 3 }, service.DownloadMappingFileChunk("session-1", started.FileTransferGuid, 0, 3).Data);
+            service.EndDownloadMappingFile("session-1", started.FileTransferGuid);
+            System.IO.Directory.Delete(folder, true);
+        }
+
+        [Fact]
         public void SeedImportOfARealmTheSeedFolderDoesNotHoldFailsTheJob()
         {
             // The job as the UI service's seed/import enqueues it, on folders of the drive that holds them.
@@ -471,6 +497,21 @@ namespace OffsiteServer.Tests
             if (error != null)
             {
                 throw new Exception("Failed on its own thread", error);
+            }
+        }
+
+        private sealed class LatestMappingPath : Castle.DynamicProxy.IInterceptor
+        {
+            private readonly string path;
+
+            public LatestMappingPath(string path)
+            {
+                this.path = path;
+            }
+
+            public void Intercept(Castle.DynamicProxy.IInvocation invocation)
+            {
+                invocation.ReturnValue = new Lannoto.Contracts.OffsiteServer.Service.Data.Responses.Replication.ReplicationGetLatestMappingPathResponse(path, 0);
             }
         }
 

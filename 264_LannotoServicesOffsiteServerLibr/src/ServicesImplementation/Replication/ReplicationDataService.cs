@@ -8,6 +8,8 @@ using Lannoto.Contracts.OffsiteServer.Service.Interfaces.Replication;
 using Lannoto.Obs.SharedContracts.Service.Data.Responses;
 using Lannoto.Providers.Replication.Contracts;
 using System;
+using System.Collections.Concurrent;
+using System.IO;
 using System.Reflection;
 using System.ServiceModel;
 
@@ -24,6 +26,7 @@ namespace Lannoto.Services.OffsiteServer.Library.ServicesImplementation.Replicat
         private readonly IReplicationTarget replicationTarget;
         private readonly Action<string> authorizeCheck;
         private readonly ILogProvider logProvider;
+        private readonly ConcurrentDictionary<Guid, string> latestMappingPaths = new ConcurrentDictionary<Guid, string>();
 
         /// <summary>
         /// Initializes a new instance of the <see cref="ReplicationDataService"/> class.
@@ -174,7 +177,13 @@ namespace Lannoto.Services.OffsiteServer.Library.ServicesImplementation.Replicat
             try
             {
                 this.authorizeCheck(sessionId);
-                return this.replicationTarget.GetLatestMappingPath(replicationSessionId);
+                ReplicationGetLatestMappingPathResponse response = this.replicationTarget.GetLatestMappingPath(replicationSessionId);
+                if (response.MappingPath != null)
+                {
+                    this.latestMappingPaths[replicationSessionId] = response.MappingPath;
+                }
+
+                return response;
             }
             catch (Exception ex)
             {
@@ -188,7 +197,7 @@ namespace Lannoto.Services.OffsiteServer.Library.ServicesImplementation.Replicat
         /// </summary>
         /// <param name="sessionId">The session id.</param>
         /// <param name="replicationSessionId">The replication session ID.</param>
-        /// <param name="mappingPath">The mapping file path.</param>
+        /// <param name="mappingPath">The mapping file path; it must lie in the folder of the mapping path that GetLatestMappingPath last gave for this replication session.</param>
         /// <param name="mappingCrc">CRC of the mapping file.</param>
         /// <returns>
         /// Response details
@@ -201,6 +210,17 @@ namespace Lannoto.Services.OffsiteServer.Library.ServicesImplementation.Replicat
                 if (mappingPath == null)
                 {
                     throw new ArgumentNullException("mappingPath");
+                }
+
+                // Only a file in the session's mapping folder is served, compared as full paths
+                // with a trailing separator so that ".." or a sibling folder does not pass.
+                string latestMappingPath;
+                if (!this.latestMappingPaths.TryGetValue(replicationSessionId, out latestMappingPath)
+                    || !Path.GetFullPath(mappingPath).StartsWith(
+                        Path.GetDirectoryName(Path.GetFullPath(latestMappingPath)).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar,
+                        StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new ArgumentException("the mapping path is outside the session's mapping folder", "mappingPath");
                 }
 
                 long sizeOfMappingFile = Lannoto.Base.IO.FileOp.GetFileSize(mappingPath, true);
