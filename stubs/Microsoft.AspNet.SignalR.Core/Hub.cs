@@ -37,23 +37,27 @@ namespace Microsoft.AspNet.SignalR
     public interface IRequest
     {
         INameValueCollection Headers { get; }
+        IDictionary<string, Cookie> Cookies { get; }
     }
 
     public class HubCallerContext
     {
-        public HubCallerContext(IRequest request, IDictionary<string, Cookie> requestCookies)
+        /// <summary>
+        /// The stand-in's hubs address no single connection, so the connection id is not kept.
+        /// </summary>
+        public HubCallerContext(IRequest request, string connectionId)
         {
             Request = request;
-            RequestCookies = requestCookies;
         }
 
         public IRequest Request { get; }
-        public IDictionary<string, Cookie> RequestCookies { get; }
+        public IDictionary<string, Cookie> RequestCookies => Request.Cookies;
     }
 
     /// <summary>
-    /// A hub instance serves one call: a client connecting (OnConnected, which may refuse it by
-    /// throwing) or invoking one of its public methods.
+    /// A hub instance serves one call: a client connecting (OnConnected; as in SignalR, throwing
+    /// there does not refuse the connection, the hub's IAuthorizeHubConnection attributes do) or
+    /// invoking one of its public methods.
     /// </summary>
     public abstract class Hub : IDisposable
     {
@@ -152,6 +156,21 @@ namespace Microsoft.AspNet.SignalR.Hubs
         public string HubName { get; }
     }
 
+    /// <summary>
+    /// Implemented by an attribute on a hub: a false answer refuses the caller (401) before it is
+    /// connected or calls a hub method.
+    /// </summary>
+    public interface IAuthorizeHubConnection
+    {
+        bool AuthorizeHubConnection(HubDescriptor hubDescriptor, IRequest request);
+    }
+
+    public class HubDescriptor
+    {
+        public string Name { get; set; }
+        public Type HubType { get; set; }
+    }
+
     public interface IClientProxy
     {
         Task Invoke(string method, params object[] args);
@@ -171,8 +190,9 @@ namespace Owin
     {
         /// <summary>
         /// Serves the hubs under /signalr: "GET /signalr/connect?hub=NAME" opens an event stream
-        /// (after the hub's OnConnected accepts the caller) and "POST /signalr/send?hub=NAME" with
-        /// {"M": method, "A": [arguments]} calls a hub method.
+        /// (after the hub's IAuthorizeHubConnection attributes accept the caller, then runs
+        /// OnConnected) and "POST /signalr/send?hub=NAME" with {"M": method, "A": [arguments]} calls
+        /// a hub method (after those attributes and the hub's OnConnected accept the caller).
         /// </summary>
         public static IAppBuilder MapSignalR(this IAppBuilder builder)
         {
@@ -192,8 +212,16 @@ namespace Owin
                     return;
                 }
 
+                var request = new OwinRequest(env);
+                var descriptor = new HubDescriptor { Name = HubConnections.HubName(hubType), HubType = hubType };
+                if (!hubType.GetCustomAttributes(true).OfType<IAuthorizeHubConnection>().All(a => a.AuthorizeHubConnection(descriptor, request)))
+                {
+                    env["owin.ResponseStatusCode"] = 401;
+                    return;
+                }
+
                 var hub = (Hub)Activator.CreateInstance(hubType);
-                hub.Context = new HubCallerContext(new OwinRequest(env), Cookies(env));
+                hub.Context = new HubCallerContext(request, null);
                 try
                 {
                     await hub.OnConnected();
@@ -211,10 +239,15 @@ namespace Owin
                         return;
                     }
                 }
-                catch (Exception)
+                catch (Exception) when (send)
                 {
                     env["owin.ResponseStatusCode"] = 403;
                     return;
+                }
+                catch (Exception)
+                {
+                    // As in SignalR, a hub that throws in OnConnected faults only that call: the
+                    // connection is still made and receives the hub's broadcasts.
                 }
                 finally
                 {
@@ -293,9 +326,12 @@ namespace Owin
             public OwinRequest(IDictionary<string, object> env)
             {
                 headers = (IDictionary<string, string[]>)env["owin.RequestHeaders"];
+                Cookies = OwinExtensions.Cookies(env);
             }
 
             public INameValueCollection Headers => this;
+
+            public IDictionary<string, Cookie> Cookies { get; }
 
             public IEnumerable<string> GetValues(string key) => headers.TryGetValue(key, out string[] values) ? values : null;
         }
