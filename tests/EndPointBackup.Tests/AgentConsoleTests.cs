@@ -61,5 +61,24 @@ namespace EndPointBackup.Tests
                 ((ServiceHost)typeof(AgentPlugin).GetField("serviceHost", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Abort();
             }
         }
+
+        [Fact]
+        public async Task AConsoleWithoutTheJwtCookieReceivesNoEventsFromTheSignalerHub()
+        {
+            using (WebApp.Start<WebServerConfiguration>("http://127.0.0.1:35596"))
+            using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) })
+            {
+                HttpResponseMessage stream = await client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:35596/signalr/connect?hub=Signaler"), HttpCompletionOption.ResponseHeadersRead);
+
+                new Signaler(null).OnEpmConnectionStateUpdate(new EpmConnectionState { EpmConnectionStatus = EpmConnectionStatus.Connected });
+                var events = new StreamReader(await stream.Content.ReadAsStreamAsync());
+                string line;
+                while ((line = await events.ReadLineAsync()) != null && !line.StartsWith("data:"))
+                {
+                }
+
+                Assert.Null(line);
+            }
+        }
     }
 }

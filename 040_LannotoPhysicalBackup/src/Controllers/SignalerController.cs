@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.Threading.Tasks;
 using Lannoto.PhysicalBackup.Contracts.Interfaces.JsonWebToken;
+using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Hubs;
 using Lannoto.PhysicalBackup.Contracts.Interfaces.Security;
 using Lannoto.PhysicalBackup.Providers.Security;
@@ -14,6 +15,7 @@ namespace Lannoto.PhysicalBackup.Controllers
     /// not change the client contract.
     /// </summary>
     [HubName("Signaler")]
+    [SignalerController.AuthorizeConnection]
     public class SignalerController : Microsoft.AspNet.SignalR.Hub
     {
         private ITokenProvider tokenProvider;
@@ -29,8 +31,9 @@ namespace Lannoto.PhysicalBackup.Controllers
         }
         public override Task OnConnected()
         {
-            // Throwing from OnConnected refuses the connection; the token is read only from the
-            // "JWT" cookie.
+            // Throwing here does not refuse the connection; AuthorizeConnection runs these checks
+            // before the connection is made and refuses a caller that fails them. The token is read
+            // only from the "JWT" cookie.
             if (!this.Context.RequestCookies.ContainsKey("JWT"))
             {
                 throw new Exception("Failed to authenticate user.");
@@ -70,6 +73,27 @@ namespace Lannoto.PhysicalBackup.Controllers
         /// </summary>
         public void Heartbeat(string message)
         {
+        }
+
+        /// <summary>
+        /// Hub authorization, which SignalR runs before the connection is made: a caller that fails
+        /// OnConnected's checks is refused (401) and so never receives the hub's broadcasts.
+        /// </summary>
+        [AttributeUsage(AttributeTargets.Class)]
+        private sealed class AuthorizeConnectionAttribute : Attribute, IAuthorizeHubConnection
+        {
+            public bool AuthorizeHubConnection(HubDescriptor hubDescriptor, IRequest request)
+            {
+                try
+                {
+                    new SignalerController { Context = new HubCallerContext(request, null) }.OnConnected();
+                    return true;
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            }
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Lannoto.EndPointBackup.Contracts.Interfaces.JsonWebToken;
 using Lannoto.EndPointBackup.JsonWebToken;
 using Lannoto.EndPointBackup.Providers.Security;
+using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Hubs;
 
 namespace Lannoto.EndPointBackup.Plugins.Agent.WebServer.Controllers
@@ -14,6 +15,7 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.WebServer.Controllers
     /// match) but does not look up the server-side session.
     /// </summary>
     [HubName("Signaler")]
+    [SignalerController.AuthorizeConnection]
     public class SignalerController : Microsoft.AspNet.SignalR.Hub
     {
         private readonly ITokenProvider tokenProvider;
@@ -29,7 +31,8 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.WebServer.Controllers
         
         public override Task OnConnected()
         {
-            // Throwing in OnConnected rejects the connection before the base handler runs.
+            // Throwing here does not refuse the connection; AuthorizeConnection runs these checks
+            // before the connection is made and refuses a caller that fails them.
             if (!this.Context.RequestCookies.ContainsKey("JWT"))
             {
                 throw new Exception("Failed to authenticate user.");
@@ -99,6 +102,27 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.WebServer.Controllers
         public void Heartbeat(string message)
         {
 
+        }
+
+        /// <summary>
+        /// Hub authorization, which SignalR runs before the connection is made: a caller that fails
+        /// OnConnected's checks is refused (401) and so never receives the hub's broadcasts.
+        /// </summary>
+        [AttributeUsage(AttributeTargets.Class)]
+        private sealed class AuthorizeConnectionAttribute : Attribute, IAuthorizeHubConnection
+        {
+            public bool AuthorizeHubConnection(HubDescriptor hubDescriptor, IRequest request)
+            {
+                try
+                {
+                    new SignalerController { Context = new HubCallerContext(request, null) }.OnConnected();
+                    return true;
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            }
         }
 
 
