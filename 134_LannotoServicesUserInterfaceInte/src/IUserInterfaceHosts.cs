@@ -283,7 +283,7 @@ namespace Lannoto.Services.UserInterface.Interface
         /// <param name="password">The new password to apply to all cluster nodes.</param>
         /// <returns>A response containing a boolean flag indicating whether any node credentials are required</returns>
         [OperationContract]
-        [WebGet(ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.WrappedRequest)]
+        [WebInvoke(Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.WrappedRequest)]
         SimpleResponse ProcessClusterNodesCredentials(string domain, string username, string password);
 
         /// <summary>

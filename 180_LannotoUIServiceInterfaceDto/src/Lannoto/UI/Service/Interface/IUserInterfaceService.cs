@@ -240,10 +240,10 @@ namespace Lannoto.UI.Service.Interface
         SimpleResponse RequireClusterNodesCredentials();
 
         /// <summary>
-        /// These three values are read from the query string of a GET, so they are carried in the
-        /// request URL.
+        /// These three values are read from a wrapped JSON body, for example
+        /// {"domain":"x","username":"y","password":"z"}, so they stay out of the request URL.
         /// </summary>
-        [OperationContract, WebGet(ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.WrappedRequest)]
+        [OperationContract, WebInvoke(Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.WrappedRequest)]
         SimpleResponse ProcessClusterNodesCredentials(string domain, string username, string password);
 
         [OperationContract, WebInvoke(Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
