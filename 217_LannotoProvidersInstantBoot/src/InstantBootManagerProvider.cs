@@ -113,9 +113,9 @@ namespace Lannoto.Providers.InstantBoot
             this.connectionManager = connectionManager;
             this.logProvider = logProvider;
             backupAgentProxyHelper = new BackupAgentProxyHelper<IBackupAgentService>(logProvider);
-            // LocalMachine scope lets any account on this machine unprotect the open-ports file,
-            // not only the account that wrote it.
-            protectedDataFileProtector = new ProtectedDataFileProtector(jsonSerializer, entropyKey, System.Security.Cryptography.DataProtectionScope.LocalMachine);
+            // CurrentUser scope: only the service account that writes the open-ports file (with
+            // host passwords in it) can unprotect it.
+            protectedDataFileProtector = new ProtectedDataFileProtector(jsonSerializer, entropyKey, System.Security.Cryptography.DataProtectionScope.CurrentUser);
 
             //Make sure backup folder exists
             if (!FolderOp.Exists(providerFactory.ProfileFolderProvider.InstantBootFolderParent))
