@@ -111,15 +111,15 @@ namespace Lannoto.EndPointBackup.Providers.Security
         /// <summary>
         /// The IV and key come from the same derivation stream in order: the first BlockSize/8
         /// bytes (16) form the IV, and the next KeySize/8 bytes form the key. Swapping the two
-        /// reads changes both values. This uses the default iteration count of Rfc2898DeriveBytes,
-        /// not the constant.
+        /// reads changes both values. The derivation runs Constants.EncryptionPasswordIterations
+        /// rounds of HMAC-SHA256.
         /// </summary>
         public ISymmetricParameters AesGenerateSymmetricParameters(string encryptionKey, bool randomSalt = false)
         {
             try
             {
                 var saltBytes = randomSalt ? SaltHelper.GenerateRandomSaltBytes() : SaltHelper.DefaultSalt;
-                using (var derivedPasswordBytes = new Rfc2898DeriveBytes(encryptionKey, saltBytes))
+                using (var derivedPasswordBytes = new Rfc2898DeriveBytes(encryptionKey, saltBytes, Constants.EncryptionPasswordIterations, HashAlgorithmName.SHA256))
                 {
                     using (var algorithm = new AesCryptoServiceProvider())
                     {
