@@ -80,5 +80,21 @@ namespace EndPointBackup.Tests
                 Assert.Null(line);
             }
         }
+
+        [Fact]
+        public async Task AnApiPreflightFromAConfiguredOriginIsAnsweredWithTheCorsHeaders()
+        {
+            using (WebApp.Start<WebServerConfiguration>("http://127.0.0.1:35597"))
+            using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) })
+            {
+                var preflight = new HttpRequestMessage(HttpMethod.Options, "http://127.0.0.1:35597/api/access/signin");
+                preflight.Headers.Add("Origin", "http://console.test");
+                preflight.Headers.Add("Access-Control-Request-Method", "POST");
+
+                HttpResponseMessage response = await client.SendAsync(preflight);
+                Assert.Equal(200, (int)response.StatusCode);
+                Assert.Equal("http://console.test", Assert.Single(response.Headers.GetValues("Access-Control-Allow-Origin")));
+            }
+        }
     }
 }

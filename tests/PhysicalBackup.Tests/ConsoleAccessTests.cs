@@ -1,13 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Http;
+using System.Threading.Tasks;
 using Lannoto.PhysicalBackup;
 using Lannoto.PhysicalBackup.Contracts.Data;
 using Lannoto.PhysicalBackup.Contracts.Data.JsonWebToken;
 using Lannoto.PhysicalBackup.Contracts.Data.Session;
+using Lannoto.PhysicalBackup.Plugins.WebServer;
 using Lannoto.PhysicalBackup.Providers.Authentication;
 using Lannoto.PhysicalBackup.Providers.Security;
 using Lannoto.PhysicalBackup.Session;
+using Microsoft.Owin.Hosting;
 using Xunit;
 
 namespace PhysicalBackup.Tests
@@ -37,6 +41,22 @@ namespace PhysicalBackup.Tests
         public void SignInRefusesAnAccountOutsideTheAdministrators()
         {
             Assert.Null(AuthProvider.GetInstance().AuthenticateUser(new LoginCredentials { Username = "nobody", Password = new LannotoEncryptedString("any") }));
+        }
+
+        [Fact]
+        public async Task AnApiPreflightFromAnotherOriginIsAnsweredWithTheCorsHeaders()
+        {
+            using (WebApp.Start<WebServerConfiguration>("http://127.0.0.1:35598"))
+            using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) })
+            {
+                var preflight = new HttpRequestMessage(HttpMethod.Options, "http://127.0.0.1:35598/api/job/start/restore");
+                preflight.Headers.Add("Origin", "http://console.test");
+                preflight.Headers.Add("Access-Control-Request-Method", "POST");
+
+                HttpResponseMessage response = await client.SendAsync(preflight);
+                Assert.Equal(200, (int)response.StatusCode);
+                Assert.Equal("*", Assert.Single(response.Headers.GetValues("Access-Control-Allow-Origin")));
+            }
         }
     }
 }

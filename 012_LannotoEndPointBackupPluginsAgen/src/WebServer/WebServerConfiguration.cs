@@ -42,6 +42,21 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.WebServer
             // core-service channel.
             this.container.Install(Castle.Windsor.Installer.FromAssembly.This());
             config.DependencyResolver = new CastleDependencyResolver(this.container.Kernel);
+            // Cross-origin access to the API, the files and the hub is limited to the origins listed in the
+            // "corsOrigins" setting; CORS runs first, as Web API and the file server end the pipeline.
+            var corsPolicy = new CorsPolicy { AllowAnyHeader = true, AllowAnyMethod = true, SupportsCredentials = true };
+            var corsOrigins = ConfigurationManager.AppSettings["corsOrigins"];
+            if (!string.IsNullOrEmpty(corsOrigins))
+            {
+                foreach (var origin in corsOrigins.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    corsPolicy.Origins.Add(origin.Trim());
+                }
+            }
+            app.UseCors(new Microsoft.Owin.Cors.CorsOptions
+            {
+                PolicyProvider = new Microsoft.Owin.Cors.CorsPolicyProvider { PolicyResolver = request => Task.FromResult(corsPolicy) }
+            });
             // Web API comes before static files, so api routes take precedence over files of the
             // same path.
             app.UseWebApi(config);
@@ -60,20 +75,6 @@ namespace Lannoto.EndPointBackup.Plugins.Agent.WebServer
             };
 
             app.UseFileServer(optionsForWebPages);
-            // Cross-origin access to the hub is limited to the origins listed in the "corsOrigins" setting.
-            var corsPolicy = new CorsPolicy { AllowAnyHeader = true, AllowAnyMethod = true, SupportsCredentials = true };
-            var corsOrigins = ConfigurationManager.AppSettings["corsOrigins"];
-            if (!string.IsNullOrEmpty(corsOrigins))
-            {
-                foreach (var origin in corsOrigins.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
-                {
-                    corsPolicy.Origins.Add(origin.Trim());
-                }
-            }
-            app.UseCors(new Microsoft.Owin.Cors.CorsOptions
-            {
-                PolicyProvider = new Microsoft.Owin.Cors.CorsPolicyProvider { PolicyResolver = request => Task.FromResult(corsPolicy) }
-            });
             app.MapSignalR();
         }
 

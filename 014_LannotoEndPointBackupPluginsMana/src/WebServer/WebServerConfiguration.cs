@@ -40,6 +40,21 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.WebServer
 			container.Install(FromAssembly.This());
 
 			config.DependencyResolver = new CastleDependencyResolver(container.Kernel);
+			// Cross-origin access to the API, the files and the hub is limited to the origins listed in the
+			// "corsOrigins" setting; CORS runs first, as Web API and the file server end the pipeline.
+			var corsPolicy = new CorsPolicy { AllowAnyHeader = true, AllowAnyMethod = true, SupportsCredentials = true };
+			var corsOrigins = ConfigurationManager.AppSettings["corsOrigins"];
+			if (!string.IsNullOrEmpty(corsOrigins))
+			{
+				foreach (var origin in corsOrigins.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+				{
+					corsPolicy.Origins.Add(origin.Trim());
+				}
+			}
+			app.UseCors(new CorsOptions
+			{
+				PolicyProvider = new CorsPolicyProvider { PolicyResolver = request => Task.FromResult(corsPolicy) }
+			});
 			app.UseWebApi(config);
 
 			// Serve the static website.
@@ -57,20 +72,6 @@ namespace Lannoto.EndPointBackup.Plugins.Manager.WebServer
 			};
 			app.UseFileServer(fileServerOptions);
 
-			// Cross-origin access to the hub is limited to the origins listed in the "corsOrigins" setting.
-			var corsPolicy = new CorsPolicy { AllowAnyHeader = true, AllowAnyMethod = true, SupportsCredentials = true };
-			var corsOrigins = ConfigurationManager.AppSettings["corsOrigins"];
-			if (!string.IsNullOrEmpty(corsOrigins))
-			{
-				foreach (var origin in corsOrigins.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
-				{
-					corsPolicy.Origins.Add(origin.Trim());
-				}
-			}
-			app.UseCors(new CorsOptions
-			{
-				PolicyProvider = new CorsPolicyProvider { PolicyResolver = request => Task.FromResult(corsPolicy) }
-			});
 			app.MapSignalR();
 		}
 

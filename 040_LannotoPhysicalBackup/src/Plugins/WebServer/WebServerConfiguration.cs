@@ -22,7 +22,7 @@ namespace Lannoto.PhysicalBackup.Plugins.WebServer
         private WindsorContainer container;
 
         /// <summary>
-        /// OWIN startup: registers Web API, static files, CORS and SignalR in that order, and
+        /// OWIN startup: registers CORS, Web API, static files and SignalR in that order, and
         /// requests pass through the middleware in the same order.
         /// </summary>
         public void Configuration(IAppBuilder app)
@@ -59,6 +59,22 @@ namespace Lannoto.PhysicalBackup.Plugins.WebServer
             container.Install(Castle.Windsor.Installer.FromAssembly.This());
             webAPIConfiguration.DependencyResolver = new CastleDependencyResolver(container.Kernel);
 
+            // CORS runs before Web API and the file server, which end the pipeline for the
+            // requests they answer.
+            app.UseCors(new CorsOptions
+            {
+                PolicyProvider = new CorsPolicyProvider
+                {
+                    PolicyResolver = context => Task.FromResult(new CorsPolicy
+                    {
+                        AllowAnyHeader = true,
+                        AllowAnyMethod = true,
+                        AllowAnyOrigin = true,
+                        SupportsCredentials = false
+                    })
+                }
+            });
+
             app.UseWebApi(webAPIConfiguration);
 
             #region Map static files
@@ -88,21 +104,6 @@ namespace Lannoto.PhysicalBackup.Plugins.WebServer
             app.UseFileServer(staticFileOptions);
 
             #endregion
-
-            // CORS
-            app.UseCors(new CorsOptions
-            {
-                PolicyProvider = new CorsPolicyProvider
-                {
-                    PolicyResolver = context => Task.FromResult(new CorsPolicy
-                    {
-                        AllowAnyHeader = true,
-                        AllowAnyMethod = true,
-                        AllowAnyOrigin = true,
-                        SupportsCredentials = false
-                    })
-                }
-            });
 
             // map the default url for signalR hub
             app.MapSignalR();
