@@ -90,8 +90,8 @@ namespace Lannoto.PhysicalBackup.Plugins.WebServer.Controllers
                     // We need to call this to get the Password
                     var backupSettings = this.agentService.GetBackupSettings().Data;
                     // The offsite server location is converted to the general location type; any
-                    // other type uses the primary backup location as stored.
-                    if (restoreDetailsBrief.BackupLocation.LocationType == Contracts.Data.Api.LocationType.Server)
+                    // other type, or no location at all, uses the primary backup location as stored.
+                    if (restoreDetailsBrief.BackupLocation?.LocationType == Contracts.Data.Api.LocationType.Server)
                     {
                         var offsiteServerLocation = backupSettings.AosSettings.AosLocationDetails;
                         restoreDetails.BackupLocation = offsiteServerLocation.ToLocationDetails();
