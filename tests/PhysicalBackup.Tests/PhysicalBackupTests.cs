@@ -58,6 +58,22 @@ namespace PhysicalBackup.Tests
             Assert.Equal(JobOperationTypes.Backup | JobOperationTypes.OffsiteCopy, operations.ToJobOperationType());
             Assert.Equal(JobOperationTypes.All, ((List<ErrorMessageOperationType>)null).ToJobOperationType());
         }
+
+        [Fact]
+        public void ACloudDiskRestoreKeepsItsDisksAndTargetLocation()
+        {
+            var details = new WelleRix.Contracts.Dto.PhysicalServerSdk.PhysicalServerRestoreDetails
+            {
+                BackupVersion = new WelleRix.Contracts.Dto.PhysicalServerSdk.PhysicalServerBackupVersion { RealmId = Guid.NewGuid().ToString(), Version = DateTime.UtcNow },
+                PhysicalServerRestoreType = PhysicalServerRestoreType.VHD,
+                TargetBackupLocation = new WelleRix.Contracts.Dto.PhysicalServerSdk.PhysicalServerBackupLocation { BackupLocationType = BackupLocationType.Local, Path = @"D:\restore" },
+                RestorableDisks = new List<WelleRix.Contracts.Dto.PhysicalServerSdk.PhysicalServerRestorableDisk> { new WelleRix.Contracts.Dto.PhysicalServerSdk.PhysicalServerRestorableDisk { VolumeName = "C:" } }
+            };
+
+            RestoreDetails restore = details.ToRestoreDetails();
+            Assert.Equal("C:", Assert.Single(restore.RestoreDrives.RestoreDrives));
+            Assert.Equal(@"D:\restore", restore.RestoreDrives.Location.Path);
+        }
     }
 }
 

@@ -48,9 +48,9 @@ namespace Lannoto.PhysicalBackup.Providers.CmcClient.Mappers
                     ToVirtualMachineSettings(physicalServerRestoreDetails.VirtualMachineRestoreDetails, bLocationDetails)
             };
 
-            // Disk restores drop the drive list that was built above; the drive list is kept only
-            // for VM and All restores.
-            if (retVal.RestoreType == BRestoreType.VHD)
+            // VM restores drop the drive list that was built above, so every disk is restored into
+            // the new VM; disk restores keep it for their drives and target location.
+            if (retVal.RestoreType == BRestoreType.VirtualMachine)
             {
                 retVal.RestoreDrives = null;
             }
