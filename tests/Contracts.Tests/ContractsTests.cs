@@ -96,6 +96,15 @@ namespace Contracts.Tests
         }
 
         [Fact]
+        public void ClusterVmIdentifiersAreEqualToThemselvesAndSortByClusterThenVm()
+        {
+            var vm = new ClusterVmIdentifier { ClusterId = "c1", VirtualMachineSystemId = "vm2" };
+            var sorted = new SortedSet<ClusterVmIdentifier> { vm, new ClusterVmIdentifier { ClusterId = "c1", VirtualMachineSystemId = "vm1" }, new ClusterVmIdentifier { ClusterId = "C1", VirtualMachineSystemId = "VM2" } };
+            Assert.Equal(0, vm.CompareTo(vm));
+            Assert.Equal(new[] { "c1-vm1", "c1-vm2" }, sorted.Select(s => s.ToString()));
+        }
+
+        [Fact]
         public void ClonedV6ServerLocationKeepsItsVersionPortsAndRealmFolder()
         {
             var location = new ServerBackupLocation { AosVersion = AosVersion.Version6, ControlPortV6 = 40001, DataPortV6 = 40002, ReplicationDataPort = 40003, RealmFolderPath = "realm" };

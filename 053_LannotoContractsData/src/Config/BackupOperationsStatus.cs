@@ -76,12 +76,12 @@ namespace Lannoto.Contracts.Data.Config
         public string VirtualMachineSystemId { get; set; }
 
         /// <summary>
-        /// The result is 1 when both ids match ignoring case and -1 otherwise; it never returns 0,
-        /// so callers must treat 1 as "same" rather than use it for ordering.
+        /// Orders by cluster id, then by VM id, ignoring case; 0 when both ids match.
         /// </summary>
         public int CompareTo(ClusterVmIdentifier other)
         {
-            return string.Equals(ClusterId, other.ClusterId, StringComparison.OrdinalIgnoreCase) && string.Equals(VirtualMachineSystemId, other.VirtualMachineSystemId, StringComparison.OrdinalIgnoreCase) ? 1 : -1;
+            int result = string.Compare(ClusterId, other.ClusterId, StringComparison.OrdinalIgnoreCase);
+            return result != 0 ? result : string.Compare(VirtualMachineSystemId, other.VirtualMachineSystemId, StringComparison.OrdinalIgnoreCase);
         }
 
         public override string ToString()

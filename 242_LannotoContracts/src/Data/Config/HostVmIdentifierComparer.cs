@@ -70,17 +70,13 @@ namespace Lannoto.Contracts.Data.Config
         public string VirtualMachineSystemId { get; set; }
 
         /// <summary>
-        /// Returns 1 when the ids match and -1 otherwise, so it fits only an equality check and
-        /// cannot order items. Null ids compare equal to each other.
+        /// Orders by cluster id, then by VM id, ignoring case; 0 when both ids match. Null ids
+        /// compare equal to each other.
         /// </summary>
         public int CompareTo(ClusterVmIdentifier other)
         {
-            if (string.Equals(ClusterId, other.ClusterId, System.StringComparison.OrdinalIgnoreCase)
-                && string.Equals(VirtualMachineSystemId, other.VirtualMachineSystemId, System.StringComparison.OrdinalIgnoreCase))
-            {
-                return 1;
-            }
-            return -1;
+            int result = string.Compare(ClusterId, other.ClusterId, System.StringComparison.OrdinalIgnoreCase);
+            return result != 0 ? result : string.Compare(VirtualMachineSystemId, other.VirtualMachineSystemId, System.StringComparison.OrdinalIgnoreCase);
         }
 
         public override string ToString()
