@@ -169,14 +169,15 @@ namespace Lannoto.Store.Bus
                         Monitor.Wait(this.acklock);
                     }
 
+                    // The header is added under acklock before the frame is queued, so a resync on
+                    // the pull thread only ever resends frames that carry their sequence number.
+                    frame.AddHeader(Compact.GetCompactBytes(this.lastSent));
+
                     //if disposed - the queued frames are to be discarded, don't queue more, especially not if aknowledgement is waiting forever for more events
                     if(!this.disposed)
                         this.unacknowledged.AddLast(new KeyValuePair<long, TxFrame>(this.lastSent, frame));
                 }
 
-                // The header is added after the frame is queued. Frames resent by a resync
-                // therefore already carry their sequence number.
-                frame.AddHeader(Compact.GetCompactBytes(this.lastSent));
                 this.Push(frame);
             }
         }

@@ -129,12 +129,13 @@ namespace Lannoto.Providers.Buses
 						System.Threading.Monitor.Wait(acklock);
 					}
 
+					// The sequence header is added last, so it comes first on the wire, and under
+					// acklock before queueing, so a resync never resends a frame without it.
+					frame.AddHeader(Compact.GetCompactBytes(lastSent));
 					// After disposal the frame is no longer tracked, but it is still pushed.
 					if (!IsDisposed)
 						unacknowledged.AddLast(new KeyValuePair<long, TxFrame>(lastSent, frame));
 				}
-				// The sequence header is added last, so it comes first on the wire.
-				frame.AddHeader(Compact.GetCompactBytes(lastSent));
 				Push(frame);
 			}
 		}

@@ -109,12 +109,12 @@ namespace Lannoto.Store.Buses
                     // the list and wakes them.
                     while (unacknowledged.Count >= MaximumUnacknowledged)
                         Monitor.Wait(acklock);
+                    // Numbered under acklock before being stored, so a resend pushes the frame with
+                    // the same sequence header.
+                    frame.AddHeader(Compact.GetBytes(lastSent));
                     if (!IsDisposed)
                         unacknowledged.AddLast(new KeyValuePair<long, TxFrame>(lastSent, frame));
                 }
-                // Numbered after being stored, so a resend pushes the frame with the same sequence
-                // header.
-                frame.AddHeader(Compact.GetBytes(lastSent));
                 this.Push(frame);
             }
         }
