@@ -426,9 +426,10 @@ namespace Lannoto.UI.Service.Interface
         SimpleResponse GetMasterEncryptionKey();
 
         /// <summary>
-        /// The key is passed as a query string value on a GET, so it forms part of the request URL.
+        /// The key is read from a wrapped JSON body, for example {"key":"x"}, so it stays out of the
+        /// request URL.
         /// </summary>
-        [OperationContract, WebGet(ResponseFormat = WebMessageFormat.Json)]
+        [OperationContract, WebInvoke(Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.WrappedRequest)]
         SimpleResponse SetMasterEncryptionKey(string key);
 
         [OperationContract, WebInvoke(Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.WrappedRequest)]
@@ -438,9 +439,10 @@ namespace Lannoto.UI.Service.Interface
         SimpleResponse GetRestoreInfoFromBackupLocation(BackupLocationBrief backupLocationBrief, List<VirtualMachineRestoreDetailsBrief> selectedVirtualMachines);
 
         /// <summary>
-        /// All three strings are read from the query string by name.
+        /// All three strings are read by name from a wrapped JSON body, so the key stays out of the
+        /// request URL.
         /// </summary>
-        [OperationContract, WebGet(ResponseFormat = WebMessageFormat.Json)]
+        [OperationContract, WebInvoke(Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.WrappedRequest)]
         SimpleResponse ValidateDecryptionKey(string virtualMachineSystemId, string decryptionKey, string ecHash);
 
         /// <summary>
