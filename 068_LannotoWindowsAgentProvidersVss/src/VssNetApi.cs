@@ -470,10 +470,11 @@ namespace Lannoto.WindowsAgent.Providers.Vss
             public static extern IntPtr GetSource(int position);
 
             /// <summary>
-            /// A native entry point declared to return IEnumerable of string.
+            /// Returns the snapshot ids as a SAFEARRAY of strings.
             /// </summary>
             [DllImport("VssCppInterop.dll", EntryPoint = "ListSnapshotIds")]
-            public static extern IEnumerable<string> ListSnapshotIds();
+            [return: MarshalAs(UnmanagedType.SafeArray)]
+            public static extern string[] ListSnapshotIds();
             #endregion
 
             #region VM Methods

@@ -502,9 +502,11 @@ namespace Lannoto.Providers.Vss
         public static extern long GetSnapshotTimestamp(int position);
 
         [DllImport("altagent.dll")]
+        [return: MarshalAs(UnmanagedType.SafeArray)]
         public static extern string[] ListSnapshotVolumes();
 
         [DllImport("altagent.dll")]
+        [return: MarshalAs(UnmanagedType.SafeArray)]
         public static extern string[] ListSnapshotIds();
 
         [DllImport("altagent.dll")]

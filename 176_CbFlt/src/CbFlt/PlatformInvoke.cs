@@ -391,7 +391,7 @@ namespace CbFlt
         
         [DllImport(cbfltdll, SetLastError = true)]
         [SuppressUnmanagedCodeSecurity]
-        public static extern uint CbFltGetInstanceContext();
+        public static extern void* CbFltGetInstanceContext();
 
         /// <summary>
         /// WaitForCallCompletion is 1 or 0.

@@ -318,17 +318,16 @@ namespace CbFlt
     public delegate void CbFltPostGetFileSizesEventC(
                   IntPtr FileAccessInfo,
                   string FileName,
-                  Int64 FileEnd,
-                  Int64 FileAllocationSize);
+                  ref Int64 FileEnd,
+                  ref Int64 FileAllocationSize);
     /// <summary>
-    /// The sizes come in by value. Changing the parameters inside the delegate does not reach the
-    /// caller.
+    /// The sizes come in by ref, so a handler can change what the caller reports.
     /// </summary>
     public delegate void CbFltGetFileSizesEventN(
                    CbFltFileAccessInfoClass FileAccessInfo,
                    string FileName,
-                   Int64 FileEnd,
-                   Int64 FileAllocationSize);
+                   ref Int64 FileEnd,
+                   ref Int64 FileAllocationSize);
 
     // security methods are simply passed along for extra protection - ie you can simulate a correct windows
     // directory by returning view only permissions to that directory etc.
