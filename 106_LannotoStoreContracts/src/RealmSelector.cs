@@ -162,10 +162,10 @@ namespace Lannoto.Store.Contracts
             this.InstallationId = realmSelector.InstallationId;
             this.Compression = realmSelector.Compression;
             this.EncryptionAlgo = realmSelector.EncryptionAlgo;
-            // Goes through the property setter, so copying a selector that holds both a key group
-            // ID and a key check value throws.
-            this.KeyCheckValue = realmSelector.KeyCheckValue;
+            // Set after EncodedPartition and through the property setter, so copying a selector
+            // that holds both a key group ID and a key check value throws.
             this.EncodedPartition = realmSelector.EncodedPartition;
+            this.KeyCheckValue = realmSelector.KeyCheckValue;
             this.EntityType = realmSelector.EntityType;
             this.MinBlockSize = realmSelector.MinBlockSize;
             this.MaxBlockSize = realmSelector.MaxBlockSize;
@@ -196,10 +196,9 @@ namespace Lannoto.Store.Contracts
             this.Compression = compressionAlgorithm;
             this.EntityType = entityType;
             this.InstallationId = installationId;
-            // Set before EncodedPartition, so the key group check here always sees an empty
-            // partition.
-            this.KeyCheckValue = keyCheckValue;
+            // Set after EncodedPartition, so the key group check sees the given partition.
             this.EncodedPartition = partitionIdentifier;
+            this.KeyCheckValue = keyCheckValue;
             this.MinBlockSize = minBlockSize;
             this.MaxBlockSize = maxBlockSize;
 

@@ -71,8 +71,8 @@ namespace Lannoto.Store.Foundation.Providers.Common
         {
             // The database file has to be fetched or created locally before Start opens it with
             // FileMode.Open, which fails if the file is missing. The last argument is true only
-            // for one-time backups.
-            LocalFolder.FetchOrCreateLifespanDatabase(cdpBackupType, previousBackupVersion, cancellationToken, null, cdpBackupType == CdpBackupType.OneTime);
+            // for pinned backup versions.
+            LocalFolder.FetchOrCreateLifespanDatabase(cdpBackupType, previousBackupVersion, cancellationToken, null, cdpBackupType == CdpBackupType.PinnedBackupVersion);
             LocalFolder.NullifyLifespanBackupLocationChecksum();
             
             // The init delegate leaves an open transaction. Later writes join it until a commit in

@@ -15,7 +15,7 @@ namespace Lannoto.Store.Foundation.PPF.Exceptions
         /// Applies the specified action, handling known exceptions.
         /// </summary>
         /// <param name="action">The action to be applied.</param>
-        /// <param name="failOnLogicErrors">if set to <c>true</c> treats logic errors (like PPFBlockException) as detected corruptions.</param>
+        /// <param name="failOnLogicErrors">if set to <c>true</c> lets logic errors (like PPFBlockException) propagate; if <c>false</c> treats them as detected corruptions.</param>
         /// <param name="detail">The detail data for debug logging.</param>
         /// <param name="caller">The caller of action for debug logging.</param>
         /// <returns>A value indicating whether the action completed without errors.</returns>

@@ -215,11 +215,10 @@ namespace Lannoto.Store.Services.Server.Config
                     {
                         throw new InvalidOperationException(string.Format("Pool {0} is nested in pool {1}", wrapper.Id, wrapper.PoolId));
                     }
-                    // BackupLocationType is set to NetworkFolder here, not Pool.
                     BackupLocationPool thisPool = new BackupLocationPool
                     {
                         Id = locationId,
-                        BackupLocationType = BackupLocationType.Network,
+                        BackupLocationType = BackupLocationType.DriveRotation,
                         Name = wrapper.Name,
                         BackupLocationPool = pool
                     };

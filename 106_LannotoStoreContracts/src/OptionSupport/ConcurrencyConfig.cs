@@ -10,14 +10,15 @@ namespace Lannoto.Store.Contracts.OptionSupport
     [DataContract]
     public class ConcurrencyConfig : IConcurrencyConfig, IOptions, IRenderableAsProperties
     {
+        // Declared before Default, so it is assigned when Default is built.
+        private static readonly SessionType[] DefaultOperations = new SessionType[] { SessionType.Backup, SessionType.Restore };
+
         /// <summary>
         /// Uses all StorageMedium values and leaves S3Types null, so the default config applies to
         /// every location and S3 type.
         /// </summary>
         [IgnoreDataMember]
         public static readonly IConcurrencyConfig Default = new ConcurrencyConfig(4, (StorageMedium[])Enum.GetValues(typeof(StorageMedium)));
-
-        private static readonly SessionType[] DefaultOperations = new SessionType[] { SessionType.Backup, SessionType.Restore };
 
         [IgnoreDataMember]
         public SessionType[] Operations;

@@ -44,6 +44,11 @@ namespace Lannoto.Store.Foundation.Providers.Common.BackupLocationManagement
         {
             var path = _rootPathProvider.GetInstallationDetailsFilePath(installationDetails.Id);
             Tracer.Info($"Verifying installation details {path}", this);
+            //To prevent tampering we need to consolidate here before we read it
+            //We need to read here otherwise we can get very confusing results where we return stale and/or tampered data
+            if (!_backupLocationManager.EnsureConsolidateFile(path, fileSecured: false))
+                throw new StoreFileNotFoundException("Could not consolidate installation details file " + path);
+
             using (var stream = _backupLocationManager.DownloadFile(path, fileSecured: false))
             {
                 var downloadedInstallationDetails = Deserialize(stream);
@@ -61,11 +66,6 @@ namespace Lannoto.Store.Foundation.Providers.Common.BackupLocationManagement
                     Tracer.Error(message, this);
                     throw new StoreFoundationException("InstallationDetailsUnsupportedTargetLocation", message);
                 }
-
-                //To prevent tampering we need to consolidate here before we read it
-                //We need to read here otherwise we can get very confusing results where we return stale and/or tampered data
-                if (!_backupLocationManager.EnsureConsolidateFile(path, fileSecured: false))
-                    throw new StoreFileNotFoundException("Could not consolidate installation details file " + path);
             }
         }
 

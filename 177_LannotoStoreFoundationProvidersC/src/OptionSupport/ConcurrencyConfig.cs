@@ -26,18 +26,19 @@ namespace Lannoto.Store.Foundation.Providers.Common.OptionSupport
         [IgnoreDataMember]
         public S3BackupLocationType[] S3Types;
 
+        // Declared before Default, so it is assigned when Default is built.
+        private static readonly SessionType[] DefaultOperations =
+        {
+            SessionType.FatMilestone,
+            SessionType.Interim
+        };
+
         /// <summary>
         /// The default applies to every StorageMedium value, with the default operations list and
         /// no S3 type filter.
         /// </summary>
         [IgnoreDataMember]
         public static readonly IConcurrencyConfig Default = new ConcurrencyConfig(DefaultDegreeOfParallelism, ((StorageMedium[])(typeof(StorageMedium)).GetEnumValues()));
-
-        private static readonly SessionType[] DefaultOperations =
-        {
-            SessionType.FatMilestone,
-            SessionType.Interim
-        };
 
         private const int DefaultDegreeOfParallelism = 4;
 
