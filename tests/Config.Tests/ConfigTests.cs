@@ -39,6 +39,7 @@ using CacheVirtualMachine = Lannoto.Contracts.Data.ConfigCache.VirtualMachine;
 using OperationControllerStatus = Lannoto.Contracts.Data.Controllers.OperationControllerStatus;
 using BaseProgressObject = Lannoto.Vmb.SharedContracts.Data.Controllers.BaseProgressObject;
 using VirtualMachineBackupSettings = Lannoto.Vmb.SharedContracts.Data.Config.VirtualMachineBackupSettings;
+using VmbConfig = Lannoto.Vmb.SharedContracts.Data.Config;
 
 namespace Config.Tests
 {
@@ -263,6 +264,90 @@ namespace Config.Tests
 
             Assert.Equal(archiveId, history.Update(job));
             Assert.Equal(archiveId, history.GetByJobId(job.ID).ID);
+        }
+    }
+
+    /// <summary>The history provider's data verification store (121): a scan result saved for its backup location.</summary>
+    public class DataVerificationTests
+    {
+        private static Lannoto.Providers.History.DataVerification.DataVerificationDatabaseProvider Provider()
+        {
+            var details = new ConnectionStringDetails { DataSource = Path.Combine(Temp.NewFolder(), "DataVerification.dat") };
+            return new Lannoto.Providers.History.DataVerification.DataVerificationDatabaseProvider(new SqliteProvider(DefaultSources.Main), details, new Lannoto.Providers.Callbacks.CallbackProvider());
+        }
+
+        private static Job Cleanup(DateTime started, params Lannoto.Store.Contracts.AffectedEntity[] affected)
+        {
+            var result = new Lannoto.Vmb.SharedContracts.Data.Jobs.OperationResults.RetentionCleanupOperationResult
+            {
+                BackupLocation = new Lannoto.Vmb.SharedContracts.Data.Config.BackupLocation { ID = "1", Description = "Local" },
+                TimeStarted = started,
+                TimeEnded = started.AddHours(1),
+                AffectedEntities = affected.ToList()
+            };
+            return new Job { ID = Guid.NewGuid().ToString(), JobType = new JobType { OperationType = JobOperationType.RetentionCleanup }, OperationResult = result };
+        }
+
+        [Fact]
+        public void AVirtualMachineReportedAfterAPhysicalMachineIsStored()
+        {
+            var provider = Provider();
+            var range = (DateTime.UtcNow.AddDays(-1), DateTime.UtcNow);
+            provider.UpsertBackupLocationVerificationStatus(Cleanup(DateTime.UtcNow,
+                new Lannoto.Store.Contracts.AffectedEntity(new Lannoto.Store.Contracts.PhysicalMachineIdentifier("pm1", "customer"), range) { EntityName = "pm one" },
+                new Lannoto.Store.Contracts.AffectedEntity(new Lannoto.Store.Contracts.VirtualMachineIdentifier("vm1", "cluster1"), range) { EntityName = "vm one" }));
+
+            Assert.True(provider.CorruptionDetected());
+        }
+    }
+
+    /// <summary>The history provider's sandbox restore record (121): a restore is saved with its files.</summary>
+    public class SandboxRestoreHistoryTests
+    {
+        [Fact]
+        public void AnUpdateRewritesOnlyTheChangedFile()
+        {
+            var details = new ConnectionStringDetails { DataSource = Path.Combine(Temp.NewFolder(), "SandboxRestore.dat") };
+            var history = new Lannoto.Providers.History.SandboxRestore.SuccessfulSandboxRestoreProvider(new SqliteProvider(DefaultSources.Main), details, new BlankLogProvider());
+            var restore = new Lannoto.Contracts.Data.Config.SuccessfulSandboxRestore { RestoredVirtualMachineName = "vm one" };
+            restore.Files.Add(new Lannoto.Contracts.Data.Config.SuccessfulSandboxRestoreFile { FilePath = @"C:\vm\a.vhdx" });
+            restore.Files.Add(new Lannoto.Contracts.Data.Config.SuccessfulSandboxRestoreFile { FilePath = @"C:\vm\b.vhdx" });
+            history.Insert(restore);
+
+            restore.Files[0].FilePath = @"C:\vm\c.vhdx";
+            history.Update(restore);
+
+            Assert.Equal(new[] { @"C:\vm\b.vhdx", @"C:\vm\c.vhdx" }, history.Get(restore.ID).Files.Select(f => f.FilePath).OrderBy(f => f));
+        }
+    }
+
+    /// <summary>The history provider's virtual machine summary (121): machines asked for by cluster and system id.</summary>
+    public class VirtualMachineSummaryTests
+    {
+        [Fact]
+        public void AMachineOnARemovedHostIsLeftOutOfASelection()
+        {
+            var database = new SqliteProvider(DefaultSources.Main);
+            var folder = Temp.NewFolder();
+            var configDetails = new ConnectionStringDetails { DataSource = Path.Combine(folder, "ConfigData.dat") };
+            var config = new Lannoto.Providers.Config.ConfigProvider(database, new Lannoto.Providers.Config.Helpers.DataDefinitionBuilder(database, configDetails), configDetails);
+            config.CreateConfigSchema();
+            var summary = new Lannoto.Providers.History.Summary.VirtualMachineSummaryProvider(database, new ConnectionStringDetails { DataSource = Path.Combine(folder, "Summary.dat") }, config,
+                new Lannoto.Providers.History.Jobs.ArchivedJobProvider(database, new ConnectionStringDetails { DataSource = Path.Combine(folder, "JobHistory.dat") }),
+                new Lannoto.Management.Scheduler.Handler.ScheduleSearcher(new BlankLogProvider()), null, null, null);
+            summary.CreateVirtualMachineOnFirstConfigure(new Dictionary<VmbConfig.IHost, List<VmbConfig.IVirtualMachineDiscoveryIdentifier>>
+            {
+                { new VmbConfig.HostBase { ID = "host1", ClusterId = "cluster1" }, new List<VmbConfig.IVirtualMachineDiscoveryIdentifier> { new VmbConfig.VirtualMachineDiscoveryIdentifier { ID = "vm1", VirtualMachineSystemId = "sys1" } } },
+                { new VmbConfig.HostBase { ID = "host2", ClusterId = "cluster1", Removed = true }, new List<VmbConfig.IVirtualMachineDiscoveryIdentifier> { new VmbConfig.VirtualMachineDiscoveryIdentifier { ID = "vm2", VirtualMachineSystemId = "sys2" } } }
+            });
+
+            var found = summary.Get(new List<VmbConfig.ClusterVmIdentifier>
+            {
+                new VmbConfig.ClusterVmIdentifier { ClusterId = "cluster1", VirtualMachineSystemId = "sys1" },
+                new VmbConfig.ClusterVmIdentifier { ClusterId = "cluster1", VirtualMachineSystemId = "sys2" }
+            });
+
+            Assert.Equal(new[] { "vm1" }, found.Select(s => s.VirtualMachineId));
         }
     }
 

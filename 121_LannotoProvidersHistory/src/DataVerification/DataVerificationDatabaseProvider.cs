@@ -495,7 +495,7 @@ namespace Lannoto.Providers.History.DataVerification
                 {
                     // The last argument is true for new rows and for rows that have no
                     // ScanStartDate yet. Otherwise it is false, so an existing ScanStartDate is
-                    // passed false on later upserts.
+                    // kept on later upserts.
                     BackupLocationVerificationStatus existingBackupLocation = Map.BackupLocationVerificationStatus(result.Rows[0], database);
                     queryBuilder.QueryType = QueryType.Update;
                     queryBuilder.Updates = Map.BackupLocationVerificationStatusValues(jobId, backupLocation, baseResult, !existingBackupLocation.ScanStartDate.HasValue);
@@ -519,7 +519,11 @@ namespace Lannoto.Providers.History.DataVerification
             using IDatabaseContext context = database.GetContext(connectionStringDetails, false);
             foreach (AffectedEntity affectedEntity in affectedEntities)
             {
-                VirtualMachineIdentifier affectedVmIdentifier = affectedEntity.Entity as VirtualMachineIdentifier;
+                // Entities that are not VirtualMachineIdentifier are skipped, as in ProcessVerificationResults.
+                if (affectedEntity.Entity is not VirtualMachineIdentifier affectedVmIdentifier)
+                {
+                    continue;
+                }
 
                 logProvider.Trace(this, MethodBase.GetCurrentMethod(), $"Upserting affected VM ID {affectedVmIdentifier.MachineId} with Cluster ID {affectedVmIdentifier.ClusterId}");
 

@@ -201,14 +201,15 @@ namespace Lannoto.Providers.History.SandboxRestore
                 queryBuilder.AddWhere(Schema.SuccessfulSandboxRestore.SuccessfulSandboxRestoreId.Name, Comparison.Equals, successfulSandboxRestore.ID, ComparisonMode.SqliteDefault, LogicOperator.And);
                 databaseContext.ExecuteNonQuery(queryBuilder.BuildQuery("Update"));
 
-                // Each file gets its own query built against the files table with the parent's ID
-                // as the foreign key value.
+                // Each file gets its own query built against the files table, matched on the file's
+                // ID, with the parent's ID as the foreign key value.
                 foreach (var successfulSandboxRestoreFile in successfulSandboxRestore.Files)
                 {
                     queryBuilder = database.GetQueryBuilder();
                     queryBuilder.QueryType = QueryType.Update;
                     queryBuilder.SelectFromTable(Schema.SuccessfulSandboxRestoreFiles.TableName);
-                    queryBuilder.Inserts = Map.SuccessfulSandboxRestoreFileValues(successfulSandboxRestoreFile, successfulSandboxRestore.ID);
+                    queryBuilder.Updates = Map.SuccessfulSandboxRestoreFileValues(successfulSandboxRestoreFile, successfulSandboxRestore.ID);
+                    queryBuilder.AddWhere(Schema.SuccessfulSandboxRestoreFiles.SuccessfulSandboxRestoreFileId.Name, Comparison.Equals, successfulSandboxRestoreFile.ID, ComparisonMode.SqliteDefault, LogicOperator.And);
                     databaseContext.ExecuteNonQuery(queryBuilder.BuildQuery("Update"));
                 }
 

@@ -200,7 +200,9 @@ namespace Lannoto.Providers.History.Summary
                     {
                         WhereClause whereClause = new WhereClause(ConfiguredVirtualMachine.HostRemoved.Name, Comparison.Equals, null);
                         whereClause.AddClause(LogicOperator.Or, ConfiguredVirtualMachine.HostRemoved.Name, Comparison.NotEquals, 1);
-                        queryBuilder.AddWhere(whereClause);
+                        // On its own level, ANDed with the level of OR'd identifiers below.
+                        queryBuilder.AddWhereLevel(2, LogicOperator.And);
+                        queryBuilder.AddWhere(whereClause, 2);
                     }
 
                     foreach (ClusterVmIdentifier clusterVmIdentifier in chunk)

@@ -59,9 +59,9 @@ namespace Lannoto.Providers.History.DataVerification.Helpers {
         }
 
         /// <summary>
-        /// Builds the full column set saved for a location's scan result. CurrentJobId and
-        /// PreviousJobId both take jobId. A null TimeEnded or TimeStarted stays null rather than
-        /// converting.
+        /// Builds the column set saved for a location's scan result; the start columns are left
+        /// out unless updateStartDate is true. CurrentJobId and PreviousJobId both take jobId. A
+        /// null TimeEnded or TimeStarted stays null rather than converting.
         /// </summary>
         public static Dictionary<string, object> BackupLocationVerificationStatusValues(string jobId, BackupLocation backupLocation, BaseOperationResult baseResult, bool updateStartDate) {
             Dictionary<string, object> data = new Dictionary<string, object> {
@@ -87,12 +87,6 @@ namespace Lannoto.Providers.History.DataVerification.Helpers {
                 data.Add(Schema.BackupLocation.ScanStartDate.Name, baseResult.TimeStarted?.ToUniversalTime());
                 data.Add(Schema.BackupLocation.ScanStartDateTz.Name, TimeZoneInfo.Local.Id);
                 data.Add(Schema.BackupLocation.ScanStartDateOffset.Name, Convert.ToInt16(TimeZoneInfo.Local.BaseUtcOffset.TotalMinutes));
-            } else {
-                // When the start date is not being updated, these three columns are still written,
-                // as explicit nulls, so callers get the same key set either way.
-                data.Add(Schema.BackupLocation.ScanStartDate.Name, null);
-                data.Add(Schema.BackupLocation.ScanStartDateTz.Name, null);
-                data.Add(Schema.BackupLocation.ScanStartDateOffset.Name, null);
             }
 
             return data;
