@@ -84,9 +84,9 @@ namespace WelleRix.Sdk.Office.Api
                                                 .ProcessRequest(Contracts.Data.Http.HttpMethodType.Post, OfficeApiCallIdentifier.ReportInPlaceArchiveMailboxRestoreResult, restoreInPlace, new Dictionary<string, string>());
                 }
 
-                // When both kinds were sent, only the zip response is returned, so a failed
-                // in-place send can be hidden by a successful zip send.
-                return zipResponse != null ? CloudReturnResultMapper.ToCloudReturnResult(zipResponse) : CloudReturnResultMapper.ToCloudReturnResult(restoreResultResponse);
+                // When both kinds were sent, the zip response is returned unless the in-place send
+                // returned a non-success status, in which case that response is returned.
+                return zipResponse != null && (restoreResultResponse == null || ((int)restoreResultResponse.StatusCode >= 200 && (int)restoreResultResponse.StatusCode < 300)) ? CloudReturnResultMapper.ToCloudReturnResult(zipResponse) : CloudReturnResultMapper.ToCloudReturnResult(restoreResultResponse);
             }
             catch (Exception ex)
             {

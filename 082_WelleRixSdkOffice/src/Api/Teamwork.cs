@@ -121,11 +121,12 @@ namespace WelleRix.Sdk.Office.Api
                 }
 
 
-                // When export results are present, this call's result is returned and the method
-                // exits here.
+                // Export results are sent first and their result is kept, so the teamwork results
+                // below are still sent.
+                CloudReturnResult exportResult = null;
                 if (RstsToExport.Any())
                 {
-                    return
+                    exportResult =
                         roeClient
                         .GetBaseRoeClient()
                         .ProcessRequest(HttpMethodType.Post, OfficeApiCallIdentifier.ReportTeamworkRestoreToZipResult, RstsToExport)
@@ -135,15 +136,20 @@ namespace WelleRix.Sdk.Office.Api
 
                 if (RstsToTeamwork.Any())
                 {
-                    return
+                    CloudReturnResult teamworkResult =
                         roeClient
                         .GetBaseRoeClient()
                         .ProcessRequest(HttpMethodType.Post, OfficeApiCallIdentifier.ReportTeamworkRestoreToTeamResult, RstsToTeamwork)
                         .ToCloudReturnResult();
+                    // When both were sent, a failed teamwork send is returned over the export result.
+                    if (exportResult == null || teamworkResult.Outcome != Outcome.Successful)
+                    {
+                        return teamworkResult;
+                    }
                 }
 
-                // Reached only when no result had a recognised destination type.
-                return new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful);
+                // OK is returned only when no result had a recognised destination type.
+                return exportResult ?? new CloudReturnResult(HttpStatusCode.OK, Outcome.Successful);
             }
             catch (Exception ex)
             {

@@ -76,6 +76,7 @@ namespace WelleRix.Sdk.Baas.Api
         /// Static, so the guard covers every Setting instance in the process, not only this one.
         /// </summary>
         private static volatile bool syncDataInProgress = false;
+        private static readonly object syncDataLock = new object();
         /// <summary>
         /// Reports accounts either as the whole infrastructure (resyncAll) or as only the
         /// difference from the last saved state. A call made while another sync is running gets
@@ -89,14 +90,18 @@ namespace WelleRix.Sdk.Baas.Api
             bool ownsSync = false;
             try
             {
-                if (syncDataInProgress)
+                // Checked and set under one lock, so two calls at once cannot both pass the check.
+                lock (syncDataLock)
                 {
-                    logProvider.Info("SyncData is already in progress, rejecting request", nameof(SyncData));
-                    return new CloudReturnResult(HttpStatusCode.Conflict, Outcome.Failed, null);
-                }
+                    if (syncDataInProgress)
+                    {
+                        logProvider.Info("SyncData is already in progress, rejecting request", nameof(SyncData));
+                        return new CloudReturnResult(HttpStatusCode.Conflict, Outcome.Failed, null);
+                    }
 
-                syncDataInProgress = true;
-                ownsSync = true;
+                    syncDataInProgress = true;
+                    ownsSync = true;
+                }
                 logProvider.Info("SyncData started", "SyncData");
                 BaasInfrastructure baasInfrastructure = baasDeltaProvider.GetInfrastructure(baasAccounts);
                 List<DatabaseInstructionCollection> deltaBatches = new List<DatabaseInstructionCollection>();
