@@ -100,37 +100,34 @@ namespace Lannoto.Management.DriveSharing
         {
             IServiceConnectionDetails connectionDetails = connectionManager.GetDefaultConnectionDetails(HostOperatingSystemType.Windows);
             // Sharing happens only when the requester cannot reach the drive directly. An already
-            // set SharedAsPath is reused without a reachability check.
+            // set SharedAsPath is reused only while the share still answers.
             if (this.RequiresSharing(hostType, hostId, hostAddress, localLocation))
             {
-                if (string.IsNullOrEmpty(localLocation.SharedAsPath))
+                // The share is created again only when the recorded share no longer answers.
+                // The call goes through the agent service, which creates the account, share
+                // and ACL on the agent machine.
+                if (!IsLocalBackupLocationShared(hostOperatingSystemType, localLocation, connectionDetails.ServerAddress))
                 {
-                    // The share is created again only when the recorded share no longer answers.
-                    // The call goes through the agent service, which creates the account, share
-                    // and ACL on the agent machine.
-                    if (!IsLocalBackupLocationShared(hostOperatingSystemType, localLocation, connectionDetails.ServerAddress))
+                    // Cached net use sessions to the agent can block the new credentials, so
+                    // they are dropped first.
+                    NetUserClear();
+                    ServiceReturn<ShareDetails> shareReturn = null;
+                    agentCustomAuthProxyHelper.OpenConnection(connectionDetails, proxy =>
                     {
-                        // Cached net use sessions to the agent can block the new credentials, so
-                        // they are dropped first.
-                        NetUserClear();
-                        ServiceReturn<ShareDetails> shareReturn = null;
-                        agentCustomAuthProxyHelper.OpenConnection(connectionDetails, proxy =>
-                        {
-                            // Restore shares point at the location itself, while backup shares
-                            // include the root folder. shareReturn stays null if the callback
-                            // never ran, which is treated as failure.
-                            shareReturn = proxy.ShareLocation(localLocation, isPrimary, isRestore, !isRestore);
-                        });
+                        // Restore shares point at the location itself, while backup shares
+                        // include the root folder. shareReturn stays null if the callback
+                        // never ran, which is treated as failure.
+                        shareReturn = proxy.ShareLocation(localLocation, isPrimary, isRestore, !isRestore);
+                    });
 
-                        if (shareReturn == null ||
-                            shareReturn.ReturnResult != ServiceReturnResult.Success)
-                        {
-                            throw new Exception("Share location was not successful");
-                        }
-
-                        localLocation.SharedAsPath = shareReturn.ReturnData.SharedAsPath;
-                        localLocation.SharedAsCredentials = shareReturn.ReturnData.SharedAsCredentials;
+                    if (shareReturn == null ||
+                        shareReturn.ReturnResult != ServiceReturnResult.Success)
+                    {
+                        throw new Exception("Share location was not successful");
                     }
+
+                    localLocation.SharedAsPath = shareReturn.ReturnData.SharedAsPath;
+                    localLocation.SharedAsCredentials = shareReturn.ReturnData.SharedAsCredentials;
                 }
 
                 // The caller receives the network view of the shared location, not the local one.

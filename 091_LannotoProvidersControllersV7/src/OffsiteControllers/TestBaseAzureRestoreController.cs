@@ -633,7 +633,16 @@ namespace Lannoto.Providers.ControllersV7.OffsiteControllers {
                         System.Buffer.BlockCopy(fileBytes, 0, ivBytes, 0, 64);
                         System.Buffer.BlockCopy(fileBytes, 64, payloadBytes, 0, fileBytes.Length - 64);
 
-                        bs1.Payload = payloadBytes;
+                        // The header carries the block's 4-byte IV, which replaces the start of the key's IV.
+                        using (var algorithm = EncKeyBackupLocation.CreateAlgorithm())
+                        {
+                            var initializationVector = algorithm.IV;
+                            System.Buffer.BlockCopy(ivBytes, Lannoto.Contracts.Deduplication.Utils.RDFUtilities.HeaderIVOffset, initializationVector, 0, 4);
+                            using (var decryptor = algorithm.CreateDecryptor(algorithm.Key, initializationVector))
+                            {
+                                bs1.Payload = decryptor.TransformFinalBlock(payloadBytes, 0, payloadBytes.Length);
+                            }
+                        }
 
                         var stmPlaintextBlock = QuickLZ.decompress(bs1.Payload);
 
