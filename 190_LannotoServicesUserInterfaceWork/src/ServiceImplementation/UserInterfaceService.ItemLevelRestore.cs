@@ -15,7 +15,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
 {
     public partial class UserInterfaceService
     {
-        public ServiceReturn FlrOpenVirtualDisk(OpenVirtualDiskBrief openVirtualDiskBrief)
+        public ServiceReturn FlrOpenVirtualDisk(OpenVirtualDiskBrief openVirtualDiskBrief, out string openedVirtualDiskId)
         {
             var virtualMachineSystemId = openVirtualDiskBrief.VirtualMachineSystemId;
             var customerId = openVirtualDiskBrief.CustomerId;
@@ -25,7 +25,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
             ServiceReturn openVirtualDiskResult = null;
 
             var openVirtualDisk = openVirtualDiskBrief.OpenVirtualDisk;
-            string openedVirtualDiskId = null;
+            string openedDiskId = null;
 
             // Only the latest backup format can be opened. Any other format throws inside the
             // proxy callback, so nothing is sent to the service and the result stays null unless
@@ -46,7 +46,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                         openVirtualDisk.Password,
                         openVirtualDisk.Directory,
                         openVirtualDisk.Encrypted,
-                        out openedVirtualDiskId,
+                        out openedDiskId,
                         openVirtualDisk.HostType,
                         customerId,
                         clusterId,
@@ -58,6 +58,7 @@ namespace Lannoto.Services.UserInterface.Worker.ServiceImplementation
                 }
             });
 
+            openedVirtualDiskId = openedDiskId;
             return openVirtualDiskResult;
         }
 
