@@ -7,6 +7,10 @@ using Lannoto.Contracts.Data.Database;
 using Lannoto.Contracts.Data.DataTransfer.Dedup.Operations;
 using Xunit;
 using System.Collections.Generic;
+using System.Runtime.Serialization;
+using Lannoto.Contracts.Data.Jobs.OperationRetrospective;
+using Lannoto.Contracts.Data.LocationManagement;
+using Lannoto.Contracts.Data.MspClient;
 using Lannoto.Contracts.Data.Config;
 using Lannoto.Contracts.Data.Jobs;
 
@@ -84,6 +88,47 @@ namespace Contracts.Tests
             Assert.Equal(HashType.Sha384Managed, credential.HashType);
             Assert.Equal(1000, credential.HashIterations);
             Assert.False(credential.PasswordIsClearText);
+        }
+
+        [Fact]
+        public void ClonedPoolKeepsCloudAndS3LocationsWithTheirCredentialForm()
+        {
+            var pool = new BackupLocationPool { ID = "p1" };
+            pool.BackupLocations.Add(new CloudBackupLocation { ID = "c", Credential = new UserAccountCredential("c1", "acct", "hashed", HashType.Sha384Managed, 1000, false) });
+            pool.BackupLocations.Add(new S3BackupLocation { ID = "s", BucketName = "b", Credential = new S3AccountCredential("c2", "key", "secret", HashType.Sha384Managed, 1000, false) });
+
+            var copy = (BackupLocationPool)pool.Clone();
+
+            var cloud = Assert.IsType<CloudBackupLocation>(copy.BackupLocations[0]).Credential;
+            Assert.Equal(HashType.Sha384Managed, cloud.HashType);
+            Assert.Equal(1000, cloud.HashIterations);
+            Assert.False(cloud.PasswordIsClearText);
+            var s3 = Assert.IsType<S3BackupLocation>(copy.BackupLocations[1]);
+            Assert.Equal("b", s3.BucketName);
+            Assert.Equal(HashType.Sha384Managed, s3.Credential.HashType);
+            Assert.Equal(1000, s3.Credential.HashIterations);
+            Assert.False(s3.Credential.AccessKeyIsClearText);
+        }
+
+        [Fact]
+        public void SubtypesTravelThroughTheirBaseContracts()
+        {
+            T RoundTrip<T>(T value)
+            {
+                var serializer = new DataContractSerializer(typeof(T));
+                using (var stream = new MemoryStream())
+                {
+                    serializer.WriteObject(stream, value);
+                    stream.Position = 0;
+                    return (T)serializer.ReadObject(stream);
+                }
+            }
+
+            var job = RoundTrip(new Job { ID = "j1", OperationRetrospective = new DedupRebuildRetrospective() });
+            Assert.IsType<DedupRebuildRetrospective>(job.OperationRetrospective);
+            Assert.IsType<S3LocationStatus>(RoundTrip<BackupLocationStatus>(new S3LocationStatus()));
+            Assert.IsType<CloudLocationStatus>(RoundTrip<BackupLocationStatus>(new CloudLocationStatus()));
+            Assert.Equal("a1", Assert.IsType<HeartbeatDatum>(RoundTrip<BaseTransmissionDatum>(new HeartbeatDatum { ClientId = "a1" })).ClientId);
         }
 
         [Fact]

@@ -82,11 +82,10 @@ namespace Lannoto.Services.UserInterface.Interface.Dto
         public bool HasError { get; set; }
 
         /// <summary>
-        /// Declared as bool, so it carries only a flag and no message text; HasError and this can
-        /// be set independently.
+        /// The error text; HasError and this can be set independently.
         /// </summary>
         [DataMember]
-        public bool ErrorMessage { get; set; }
+        public string ErrorMessage { get; set; }
 
         [DataMember]
         public bool Ignore { get; set; }

@@ -56,7 +56,7 @@ namespace Lannoto.Contracts.Dto
         [DataMember]
         public bool HasError { get; set; }
         [DataMember]
-        public bool ErrorMessage { get; set; }
+        public string ErrorMessage { get; set; }
         [DataMember]
         public bool Ignore { get; set; }
     }

@@ -78,8 +78,8 @@ namespace Lannoto.Contracts.Data.Config
                 OffsiteServerId = OffsiteServerId,
                 BackupPriority = BackupPriority
             };
-            // Only local, network and server locations are cloned. Any other subtype, such as a
-            // cloud location, is dropped from the copy. BackupLocations must not be null here.
+            // Local, network, server, cloud and S3 locations are cloned. Any other subtype is
+            // dropped from the copy. BackupLocations must not be null here.
             foreach (var backupLocation in BackupLocations)
             {
                 if (backupLocation is LocalBackupLocation)
@@ -97,6 +97,16 @@ namespace Lannoto.Contracts.Data.Config
 
                     pool.BackupLocations.Add((BackupLocation)((backupLocation as ServerBackupLocation).Clone() as
                         ServerBackupLocation));
+                }
+                else if (backupLocation is CloudBackupLocation)
+                {
+                    pool.BackupLocations.Add((BackupLocation)((backupLocation as CloudBackupLocation).Clone() as
+                        CloudBackupLocation));
+                }
+                else if (backupLocation is S3BackupLocation)
+                {
+                    pool.BackupLocations.Add((BackupLocation)((backupLocation as S3BackupLocation).Clone() as
+                        S3BackupLocation));
                 }
             }
 

@@ -50,15 +50,15 @@ namespace Lannoto.Contracts.Data.Config
         /// <returns>The new copy of this type.</returns>
         public object Clone()
         {
-            // Credential must be non-null here; the copy is rebuilt with HashType.NoHash, 0 and
-            // true.
+            // Credential must be non-null here; the copy keeps its hash settings and clear-text
+            // flag.
             return new CloudBackupLocation
             {
                 ID = ID,
                 Description = Description,
                 BackupLocationPoolId = BackupLocationPoolId,
                 Priority = Priority,
-                Credential = new UserAccountCredential(Credential.ID, Credential.Username, Credential.Password, HashType.NoHash, 0, true),
+                Credential = new UserAccountCredential(Credential.ID, Credential.Username, Credential.Password, Credential.HashType, Credential.HashIterations, Credential.PasswordIsClearText),
                 LocationType = LocationType,
                 CloudType = CloudType
             };

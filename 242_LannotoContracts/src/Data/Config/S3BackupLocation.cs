@@ -36,8 +36,8 @@ namespace Lannoto.Contracts.Data.Config
         }
 
         /// <summary>
-        /// Hides the base Clone; copies the credential but drops its hash settings and clear-text
-        /// flag, which revert to constructor defaults, and throws if Credential is null.
+        /// Hides the base Clone; copies the credential with its hash settings and clear-text flag,
+        /// and throws if Credential is null.
         /// </summary>
         public object Clone()
         {
@@ -47,7 +47,7 @@ namespace Lannoto.Contracts.Data.Config
                 Description = Description,
                 BackupLocationPoolId = BackupLocationPoolId,
                 Priority = Priority,
-                Credential = new S3AccountCredential(Credential.ID, Credential.AccessKey, Credential.SecretAccessKey),
+                Credential = new S3AccountCredential(Credential.ID, Credential.AccessKey, Credential.SecretAccessKey, Credential.HashType, Credential.HashIterations, Credential.AccessKeyIsClearText),
                 LocationType = LocationType,
                 Region = Region,
                 BucketName = BucketName,

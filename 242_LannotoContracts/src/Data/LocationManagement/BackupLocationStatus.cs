@@ -13,6 +13,8 @@ namespace Lannoto.Contracts.Data.LocationManagement
 	[KnownType(typeof(LocalLocationStatus))]
 	[KnownType(typeof(NetworkLocationStatus))]
 	[KnownType(typeof(ServerLocationStatus))]
+	[KnownType(typeof(S3LocationStatus))]
+	[KnownType(typeof(CloudLocationStatus))]
 	public class BackupLocationStatus
 	{
 		[DataMember]

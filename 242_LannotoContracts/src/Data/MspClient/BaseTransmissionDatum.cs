@@ -11,6 +11,7 @@ namespace Lannoto.Contracts.Data.MspClient
     [KnownType(typeof(HandshakeDatum))]
     [KnownType(typeof(AcknowledgeInstructionDatum))]
     [KnownType(typeof(ActivityDatum))]
+    [KnownType(typeof(HeartbeatDatum))]
     public class BaseTransmissionDatum
     {
         public BaseTransmissionDatum()

@@ -18,6 +18,7 @@ namespace Lannoto.Contracts.Data.Jobs.OperationRetrospective {
     [KnownType(typeof(RdfOptimizationRetrospective))]
     [KnownType(typeof(ConfigBackupRetrospective))]
     [KnownType(typeof(AOSConfigBackupRetrospective))]
+    [KnownType(typeof(DedupRebuildRetrospective))]
     public class BaseOperationRetrospective {
     }
 }
