@@ -74,6 +74,29 @@ namespace OffsiteServer.Tests
         }
 
         [Fact]
+        public void ThePlaintextHashACopyWritesInItsFooterIsReadBack()
+        {
+            // The repository (243's RepositoryProvider) compares a file's ".old" copy with its lock
+            // checksum through the hash in the copy's footer.
+            var folder = Path.Combine(Path.GetTempPath(), "cfg-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                var source = Path.Combine(folder, "PMX");
+                File.WriteAllBytes(source, Encoding.ASCII.GetBytes("cores: 2\nname: web01\n"));
+                var sentPath = Path.Combine(folder, "PMX.compressed");
+
+                var hash = ChannelExpress.Compress(source, sentPath, 1, CommonCompression.Disabled.ToDedup());
+
+                Assert.Equal(hash, ChannelExpress.ReadPlaintextHash(sentPath));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
         public void AConfigFileOfAnEncryptedSourceIsHandedToTheTargetWithTheMd5OfItsBytes()
         {
             // A seed import copies a source whose data is already encrypted: 243's secondary copy

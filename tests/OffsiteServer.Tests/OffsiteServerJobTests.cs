@@ -385,6 +385,29 @@ namespace OffsiteServer.Tests
         }
 
         [Fact]
+        public void AHostLinkWithoutABackupLocationIsListedForItsAccount()
+        {
+            using (var uow = fixture.Factory.ConfigProvider.GetConfigUow())
+            {
+                var host = new ReplicationHostDei { HostType = HostType.HyperV, HostAddress = "10.0.0.9", HostLabel = "replica", Cluster = new ClusterDei() };
+                uow.ReplicationHosts.Create(host);
+                var accountId = Guid.NewGuid().ToString();
+                uow.AccountHostLinks.Link(accountId, host.Id, true);
+
+                Assert.Equal(host.Id, Assert.Single(uow.AccountHostLinks.GetByAccountId(accountId)).ReplicatonHostId);
+                Assert.Contains(uow.AccountHostLinks.Get(), link => link.AccountId == accountId);
+            }
+        }
+
+        [Fact]
+        public void DedupKeepAliveCheckIntervalHasADefaultWithoutAnOverrideFile()
+        {
+            var configuration = new Lannoto.Providers.Deduplication.Providers.ConfigurationProvider(fixture.Factory.ProfileFolderProvider, fixture.Factory.DefaultLogger);
+
+            Assert.Equal(TimeSpan.FromMinutes(1), configuration.DedupCheckKeepAliveInterval);
+        }
+
+        [Fact]
         public void CentralConsoleLinkIsNeverEstablished()
         {
             var cmc = fixture.Factory.AosCmcManager;

@@ -104,8 +104,8 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 			builder.QueryType = QueryType.Insert;
 			builder.SelectFromTable(AccountHostLink.TableName);
 
-			// No backup location column is written here, so such rows are dropped by the inner
-			// joins in Get and GetByAccountId.
+			// No backup location column is written here; Get and GetByAccountId list such rows
+			// with no BackupLocation.
 			builder.Inserts = new Dictionary<string, object>
 			{
 				{ AccountHostLink.Id.Name, Guid.NewGuid().ToString() },
@@ -181,9 +181,9 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 			builder.SelectFromTable(AccountHostLink.TableName);
 			builder.SelectAllColumns();
 
-			// Inner joins keep only links whose backup location and host both exist; other links
-			// are silently left out.
-			builder.AddJoin(JoinType.InnerJoin,
+			// The left join keeps links that have no backup location; the inner join keeps only
+			// links whose host exists.
+			builder.AddJoin(JoinType.LeftJoin,
 				BackupLocation.TableName,
 				BackupLocation.BackupLocationId.Name,
 				Comparison.Equals,
@@ -214,7 +214,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 						MapHost(reader, link);
 						// The location type decides which concrete location class is built from
 						// the same row.
-						var locationType = this.database.ParseDataRowMember<Contracts.OffsiteServer.Service.Data.Dto.Enums.LocationType>(reader[BackupLocation.LocationType.Name], true);
+						var locationType = reader[BackupLocation.LocationType.Name] is DBNull ? Contracts.OffsiteServer.Service.Data.Dto.Enums.LocationType.Unknown : this.database.ParseDataRowMember<Contracts.OffsiteServer.Service.Data.Dto.Enums.LocationType>(reader[BackupLocation.LocationType.Name], true);
 
 						// A location type other than Local or DataStore leaves link.BackupLocation
 						// unset but still adds the link.
@@ -255,7 +255,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 			builder.SelectFromTable(AccountHostLink.TableName);
 			builder.SelectAllColumns();
 
-			builder.AddJoin(JoinType.InnerJoin,
+			builder.AddJoin(JoinType.LeftJoin,
 				BackupLocation.TableName,
 				BackupLocation.BackupLocationId.Name,
 				Comparison.Equals,
@@ -282,7 +282,7 @@ namespace Lannoto.Providers.OffsiteServer.Config.Repositories
 						AccountHostLinkEx link = new AccountHostLinkEx();
 						Map(reader, link);
 						MapHost(reader, link);
-						var locationType = this.database.ParseDataRowMember<Contracts.OffsiteServer.Service.Data.Dto.Enums.LocationType>(reader[BackupLocation.LocationType.Name], true);
+						var locationType = reader[BackupLocation.LocationType.Name] is DBNull ? Contracts.OffsiteServer.Service.Data.Dto.Enums.LocationType.Unknown : this.database.ParseDataRowMember<Contracts.OffsiteServer.Service.Data.Dto.Enums.LocationType>(reader[BackupLocation.LocationType.Name], true);
 
 						switch (locationType)
 						{

@@ -803,6 +803,8 @@ namespace Lannoto.Providers.Deduplication.Providers
 				CheckValid(ref this.BufferDegreeOfParallelism, "BufferDegreeOfParallelism", this.DegreeOfParallelism * 3 / 2, 256);
 				CheckValid(ref this.DedupPerBlockTimeout, "DedupPerBlockTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.DedupPerBlockTimeout);
 				CheckValid(ref this.DedupGetBlockTimeout, "DedupGetBlockTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.DedupGetBlockTimeout);
+				// As the store's own check keep-alive interval (OBSCommonOptions.CheckKeepAliveInterval).
+				CheckValid(ref this.DedupCheckKeepAliveInterval, "DedupCheckKeepAliveInterval", TimeSpan.FromMinutes(1));
 				CheckValid(ref this.DedupConsecutiveFailedConnectionAttemptsDelay, "DedupConsecutiveFailedConnectionAttemptsDelay", Lannoto.Contracts.Data.DataTransfer.Constants.DedupConsecutiveFailedConnectionAttemptsDelay);
 				CheckValid(ref this.DedupConsecutiveFailedConnectionAttemptsTimeout, "DedupConsecutiveFailedConnectionAttemptsTimeout", Lannoto.Contracts.Data.DataTransfer.Constants.DedupConsecutiveFailedConnectionAttemptsTimeout);
 				CheckValid(ref this.DedupMaxConsecutiveFailedAosConnectionAttempts, "DedupMaxConsecutiveFailedAosConnectionAttempts", 10, Int32.MaxValue);

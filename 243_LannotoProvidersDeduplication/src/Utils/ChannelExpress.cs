@@ -26,7 +26,8 @@ namespace Lannoto.Providers.Deduplication.Utils
         /// </summary>
         public static readonly byte[] FooterSpecialLength = BitConverter.GetBytes(0x7FFFFFFF);
         /// <summary>
-        /// Footer marker, nine bytes long, expected at footer offset 12, so it spans bytes 12..20.
+        /// Footer marker, nine bytes long; its first 8 bytes stand at footer offset 12 (bytes 12..19),
+        /// as the plaintext hash written at offset 20 covers the ninth.
         /// </summary>
         public static readonly byte[] FixedMarker = System.Text.Encoding.UTF8.GetBytes("|LANNOTO|");
 
@@ -295,15 +296,15 @@ namespace Lannoto.Providers.Deduplication.Utils
                     throw new DedupException(DedupException.Codes.UnknownChunkFooterType);
 
             // Additionally add another check: We want somewhat higher
-            // confidence that this is one of our footers
-            for (int i = 0; i < FixedMarker.Length; i++)
+            // confidence that this is one of our footers (the marker's first 8 bytes, as written)
+            for (int i = 0; i < 8; i++)
                 if (FixedMarker[i] != footer[i + 12])
                     throw new DedupException(DedupException.Codes.UnknownChunkFooterType);
         }
 
         /// <summary>
-        /// Plaintext hash is bytes 20..35, right after the marker; the caller must pass a footer of
-        /// at least 36 bytes.
+        /// Plaintext hash is bytes 20..35, right after the marker's first 8 bytes; the caller must
+        /// pass a footer of at least 36 bytes.
         /// </summary>
         public static byte[] ReadPlaintextHash(byte[] footer)
         {

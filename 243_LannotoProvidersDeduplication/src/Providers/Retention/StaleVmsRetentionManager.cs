@@ -332,7 +332,10 @@ namespace Lannoto.Providers.Deduplication.Providers.Retention
 
         private bool GetRetentionVmDetails(VirtualMachineIdentifier vmDetails, out RetentionVmDetails realmVmDetail)
         {
-            IList<RetentionVmDetails> allVmDetails = this.realmVmsCollection.GetVmDetails(vmDetails.CustomerId, vmDetails.ClusterId, vmDetails.VmId);
+            // Without a realm collection the VM is known in the selected realm only, as in GetVmsToProcess.
+            IList<RetentionVmDetails> allVmDetails = this.realmVmsCollection == null
+                ? new List<RetentionVmDetails> { new RetentionVmDetails(new Stores.RecordBased.VmIdPayload(vmDetails.CustomerId, vmDetails.ClusterId, vmDetails.VmId), this.repoProvider.SelectedRealmId, this.repoProvider.SelectedRealmPathProvider.GetVmFolder(vmDetails.CustomerId, vmDetails.ClusterId, vmDetails.VmId)) }
+                : this.realmVmsCollection.GetVmDetails(vmDetails.CustomerId, vmDetails.ClusterId, vmDetails.VmId);
 
             if (allVmDetails == null)
             {
