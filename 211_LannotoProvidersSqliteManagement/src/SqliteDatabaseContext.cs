@@ -368,7 +368,9 @@ namespace Lannoto.Providers.SqliteManagement
         /// </summary>
         ~SqliteDatabaseContext()
         {
-            // The finalizer may run on another thread than the one that took the lock.
+            // The finalizer runs on another thread than the one that took the lock, which cannot exit
+            // it: only the connection is released here.
+            this.resolvedLock = null;
             this.Dispose();
         }
 

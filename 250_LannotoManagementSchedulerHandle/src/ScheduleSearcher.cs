@@ -153,19 +153,18 @@ namespace Lannoto.Management.Scheduler.Handler
                                     if ((i == 0 && schedule.DayOfMonth == dateToCheck.Day && schedule.StartTime > DateTime.Now.TimeOfDay) || (i > 0 && schedule.DayOfMonth == dateToCheck.Day))
                                     {
                                         // Days 29 to 31 do not exist in every month;
-                                        // FixDayAccordingToMonth adjusts the stored day to the
+                                        // FixDayAccordingToMonth gives the day clamped to the
                                         // current month.
                                         if (schedule.DayOfMonth > 28)
                                         {
                                             logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name, null), "Day of month is greater than 28. Calling FixDayAccordingToMonth");
-                                            // This writes the clamped day back onto the shared
-                                            // BackupSchedule, so later calls and the other search
-                                            // methods see the changed DayOfMonth. The clamp uses
+                                            // The clamped day is kept in a local, so the shared
+                                            // BackupSchedule keeps its DayOfMonth. The clamp uses
                                             // the current month, not the month of dateToCheck. It
                                             // runs only after the day has already matched, so it
                                             // has no effect on whether this date matches.
-                                            schedule.DayOfMonth = DateTime.Now.FixDayAccordingToMonth(schedule.DayOfMonth);
-                                            logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name, null), $"FixDayAccordingToMonth returned with day set to {schedule.DayOfMonth}");
+                                            int dayOfMonth = DateTime.Now.FixDayAccordingToMonth(schedule.DayOfMonth);
+                                            logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name, null), $"FixDayAccordingToMonth returned with day set to {dayOfMonth}");
                                         }
 
                                         if (isFirstSchedule)
@@ -381,10 +380,10 @@ namespace Lannoto.Management.Scheduler.Handler
                                         if (schedule.DayOfMonth > 28)
                                         {
                                             logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name, null), "Day of month is greater than 28. Calling FixDayAccordingToMonth");
-                                            // Like the forward search, this writes the clamped day
-                                            // back to the shared schedule object.
-                                            schedule.DayOfMonth = DateTime.Now.FixDayAccordingToMonth(schedule.DayOfMonth);
-                                            logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name, null), $"FixDayAccordingToMonth returned with day set to {schedule.DayOfMonth}");
+                                            // Like the forward search, this keeps the clamped day
+                                            // in a local and leaves the shared schedule object as it is.
+                                            int dayOfMonth = DateTime.Now.FixDayAccordingToMonth(schedule.DayOfMonth);
+                                            logProvider.Trace(logProvider.GetTypeMethodLabel(GetType().ToString(), MethodBase.GetCurrentMethod().Name, null), $"FixDayAccordingToMonth returned with day set to {dayOfMonth}");
                                         }
 
                                         if (isFirstSchedule)
@@ -578,8 +577,9 @@ namespace Lannoto.Management.Scheduler.Handler
                                     {
                                         if (schedule.DayOfMonth > 28)
                                         {
-                                            // This changes the caller's schedule object in place.
-                                            schedule.DayOfMonth = DateTime.Now.FixDayAccordingToMonth(schedule.DayOfMonth);
+                                            // The clamped day is kept in a local; the caller's
+                                            // schedule object is left as it is.
+                                            int dayOfMonth = DateTime.Now.FixDayAccordingToMonth(schedule.DayOfMonth);
                                         }
 
                                         if (isFirstSchedule)

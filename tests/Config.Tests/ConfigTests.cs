@@ -112,6 +112,21 @@ namespace Config.Tests
 
             Assert.True(vm.BackupSettings.SecondaryRetentionIsImmutable);
         }
+
+        [Fact]
+        public void SchedulesAreAllReadUnlessOnlyEnabledOnesAreAsked()
+        {
+            var cache = new ConfigCacheDatabase();
+            var sync = Sync("web01");
+            sync.BackupSchedule.Add(new Lannoto.Contracts.Data.ConfigCache.BackupSchedule { Id = "on", Enabled = true, VirtualMachineDbIds = new List<string>() });
+            sync.BackupSchedule.Add(new Lannoto.Contracts.Data.ConfigCache.BackupSchedule { Id = "off", Enabled = false, VirtualMachineDbIds = new List<string>() });
+            new ConfigurationDatabaseLoader(cache).Load(sync);
+
+            var schedules = new BackupSchedulesRead(cache);
+
+            Assert.Equal(new[] { "on", "off" }, schedules.Get(false).Select(s => s.ID));
+            Assert.Equal(new[] { "on" }, schedules.Get(true).Select(s => s.ID));
+        }
     }
 
     /// <summary>The configuration backup (189): the archive's checksum travels with it and is verified at the destination.</summary>
@@ -507,6 +522,42 @@ namespace Config.Tests
             {
                 Assert.Null(Record.Exception(() => uow.VmwareGuestCredentials.Delete("vm-1")));
             }
+        }
+
+        [Fact]
+        public void AnUpdatedBackupAgentKeepsItsTokenProtectedAndReadable()
+        {
+            var database = new SqliteProvider(DefaultSources.Main);
+            var config = new ConnectionStringDetails { DataSource = Path.Combine(Temp.NewFolder(), "ConfigData.dat") };
+            new Lannoto.Providers.Config.ConfigProvider(database, new Lannoto.Providers.Config.Helpers.DataDefinitionBuilder(database, config), config).CreateConfigSchema();
+
+            using (var uow = new Lannoto.Providers.Config.ConfigUow(database, config, false))
+            {
+                var id = uow.BackupAgents.Create(new Lannoto.Contracts.Data.Config.BackupAgent { Address = "hv01", Port = 36021, AuthenticationToken = "token-1" }).Id;
+                var agent = uow.BackupAgents.Get(id);
+                agent.Address = "hv02";
+                uow.BackupAgents.Update(agent);
+                agent.AuthenticationToken = "token-2";
+                uow.BackupAgents.Update(agent);
+
+                Assert.Equal("hv02", uow.BackupAgents.Get(id).Address);
+                Assert.Equal("token-2", uow.BackupAgents.Get(id).AuthenticationToken);
+                Assert.Equal(new[] { "token-2" }, uow.ProtectedDatas.Get().Select(p => p.Value));
+            }
+        }
+
+        [Fact]
+        public void AContextLeftUndisposedByAnotherThreadIsFinalizedWithoutError()
+        {
+            var config = new ConnectionStringDetails { DataSource = Path.Combine(Temp.NewFolder(), "ConfigData.dat") };
+            IDatabaseContext context = null;
+            var thread = new Thread(() => context = new SqliteProvider(DefaultSources.Main).GetContext(config, false));
+            thread.Start();
+            thread.Join();
+
+            var finalizer = context.GetType().GetMethod("Finalize", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+
+            Assert.Null(Record.Exception(() => finalizer.Invoke(context, null)));
         }
     }
 }

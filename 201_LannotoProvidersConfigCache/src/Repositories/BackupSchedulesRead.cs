@@ -30,13 +30,13 @@ namespace Lannoto.Providers.Config.Cache.Repositories
         }
 
         /// <summary>
-        /// Filters on equality, so false returns only the disabled schedules, not every schedule.
+        /// True returns only the enabled schedules and false returns every schedule.
         /// The query is deferred and is evaluated against the cache on each enumeration.
         /// </summary>
         public IEnumerable<BackupSchedule> Get(bool enabledOnly)
         {
             return configCacheDatabase.BackupSchedule
-                .Where(w=>w.Enabled == enabledOnly)
+                .Where(w => !enabledOnly || w.Enabled)
                 .Select(s => BackupScheduleMapper.ToBackupSchedule(s));
         }
 

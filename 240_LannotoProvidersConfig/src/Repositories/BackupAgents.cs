@@ -253,9 +253,10 @@ public class BackupAgents : Repository<BackupAgent>, IBackupAgents
         }
 
         /// <summary>
-        /// Rewrites every mapped column of the row with this id, including the token column and
-        /// HostOsType. The entity must carry all current values, or the stored ones are
-        /// overwritten.
+        /// Rewrites every mapped column of the row with this id, including HostOsType. The entity
+        /// must carry all current values, or the stored ones are overwritten. A non-empty token is
+        /// stored as Create stores it, through SetAuthenticationToken, and the token column keeps
+        /// its protected-data id; an empty token clears the column.
         /// </summary>
         public void Update(BackupAgent backupAgent)
         {
@@ -263,6 +264,7 @@ public class BackupAgents : Repository<BackupAgent>, IBackupAgents
             build.QueryType = QueryType.Update;
             build.SelectFromTable(Schema.BackupAgent.TableName);
             build.Updates = MapBackupAgentValues(backupAgent);
+            if (!string.IsNullOrEmpty(backupAgent.AuthenticationToken)) build.Updates[Schema.BackupAgent.AuthenticationToken.Name] = GetAuthenticationTokenProtected(backupAgent.Id);
             build.AddWhere(Schema.BackupAgent.BackupAgentId.Name, Comparison.Equals, backupAgent.Id);
             bool succeeded;
             string query = build.BuildQuery("Update");
@@ -278,6 +280,7 @@ public class BackupAgents : Repository<BackupAgent>, IBackupAgents
             {
                 throw new System.Exception("ALTERR_BACKUPAGENTS_001");
             }
+            if (!string.IsNullOrEmpty(backupAgent.AuthenticationToken)) SetAuthenticationToken(backupAgent.Id, backupAgent.AuthenticationToken);
         }
 
         /// <summary>
