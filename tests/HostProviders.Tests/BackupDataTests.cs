@@ -90,11 +90,32 @@ namespace HostProviders.Tests
             Assert.Equal(RestoreStatus.Ready, details.RestoreStatus);
             Assert.Equal(new[] { T1, T4 }, details.Versions);
             Assert.Equal(new[] { T1, T4 }, details.VersionDetails.Select(v => v.Version));
-            // The identity comes from the oldest entry.
-            Assert.Equal("first name", details.VirtualMachineName);
+            // The identity comes from the latest entry.
+            Assert.Equal("later name", details.VirtualMachineName);
             var args = Assert.Single(asked);
             Assert.Equal(BaseResult.Success, args[1]);
             Assert.Equal(Sorting.Ascending, args[4]);
+        }
+
+        [Fact]
+        public void AVirtualMachineRenamedMovedOrReKeyedSinceItsFirstBackupIsReportedAsItIsNow()
+        {
+            var first = Entry(T1, "old name");
+            first.HostName = "old host";
+            first.ClusterName = "old cluster";
+            first.ECHash = "old hash";
+            var latest = Entry(T2, "new name");
+            latest.HostName = "new host";
+            latest.ClusterName = "new cluster";
+            latest.ECHash = "new hash";
+
+            var details = Obtain(call => call.Method.Name == "GetLatestHistoryEntries" ? new[] { first, latest } : null);
+
+            Assert.Equal(new[] { T1, T2 }, details.Versions);
+            Assert.Equal("new name", details.VirtualMachineName);
+            Assert.Equal("new host", details.HostName);
+            Assert.Equal("new cluster", details.ClusterName);
+            Assert.Equal("new hash", details.EcHash);
         }
 
         [Fact]

@@ -56,18 +56,18 @@ namespace Lannoto.Providers.BackupData.Managers
 
             if (versions.Any())
             {
-                // VM, host and cluster identity comes from the oldest entry, versions[0].
+                // VM, host and cluster identity comes from the latest entry, the last one.
                 restoreDetails.RestoreStatus = VirtualMachineRestoreDetails.VirtualMachineRestoreStatus.Ready;
-                restoreDetails.EcHash = versions[0].ECHash;
+                restoreDetails.EcHash = versions.Last().ECHash;
 
-                restoreDetails.VirtualMachineName = versions[0].VirtualMachineName;
-                restoreDetails.VirtualMachineSystemId = versions[0].VirtualMachineID;
-                restoreDetails.ClusterId = versions[0].ClusterID;
-                restoreDetails.ClusterName = versions[0].ClusterName;
-                restoreDetails.HostId = versions[0].HostID;
-                restoreDetails.HostName = versions[0].HostName;
-                restoreDetails.HostType = versions[0].HostType;
-                restoreDetails.VirtualMachineHardwareVersion = versions[0].VirtualMachineHardwareVersion;
+                restoreDetails.VirtualMachineName = versions.Last().VirtualMachineName;
+                restoreDetails.VirtualMachineSystemId = versions.Last().VirtualMachineID;
+                restoreDetails.ClusterId = versions.Last().ClusterID;
+                restoreDetails.ClusterName = versions.Last().ClusterName;
+                restoreDetails.HostId = versions.Last().HostID;
+                restoreDetails.HostName = versions.Last().HostName;
+                restoreDetails.HostType = versions.Last().HostType;
+                restoreDetails.VirtualMachineHardwareVersion = versions.Last().VirtualMachineHardwareVersion;
 
                 foreach (var v in versions)
                 {

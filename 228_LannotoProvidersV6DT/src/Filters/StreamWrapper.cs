@@ -49,8 +49,9 @@ namespace Lannoto.Providers.V6DT.Filters
                 ? processDescriptor.FileNames.Primary.Main.PrimaryNoTs
                 : processDescriptor.FileNames.Offsite.Main.OffsiteNoTs;
 
-            // fileName is only built when a version timestamp is set.
-            if (processDescriptor.Timestamps.VersionTimestamp.HasValue)
+            // fileName is built from this wrapper's own version timestamp, as the filters name
+            // their delta files; the descriptor's version timestamp plays no part in it.
+            if (timeStamp != null)
             {
                 fileName = Lannoto.Contracts.Data.DataTransfer.BackupFileTypes.Delta_DataFile(fileToOpen +
                                                                        processDescriptor.TimestampProvider
