@@ -243,9 +243,8 @@ namespace Lannoto.Services.Rest.Library
                 {
                     var vmCount = 0;
 
-                    // The guests are fetched once per host, and the count sums guests across every
-                    // key of the dictionary. Because of this, each host receives the same total,
-                    // not only its own VMs.
+                    // The guests are fetched once per host, and the count is the size of this
+                    // host's own entry, keyed by host id; a host with no entry counts 0.
                     proxy.OpenConnection(connection, new OpenConnectionDelegate<IAgentService>((IAgentService serviceProxy) =>
                     {
                         Dictionary<string, List<Lannoto.Vmb.SharedContracts.Data.Config.LannotoGuest>> lannotoGuests;
@@ -254,9 +253,9 @@ namespace Lannoto.Services.Rest.Library
                         // overwritten, but it is not checked again after the loop.
                         if (result.ReturnResult != Contracts.Data.Services.ServiceReturnResult.Ok) return;
 
-                        foreach (var x in lannotoGuests.Values)
+                        if (lannotoGuests.TryGetValue(configHostLocal.ID, out var hostGuests))
                         {
-                            vmCount += x.Count;
+                            vmCount = hostGuests.Count;
                         }
                     }), null, ServiceTimeoutType.Short);
 

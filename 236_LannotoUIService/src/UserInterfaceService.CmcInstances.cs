@@ -351,6 +351,9 @@ namespace Lannoto.UI.Service
                     return ResponseMapper.MapFail("ALTERR_USERINTERFACESERVICE_341", AgentServiceReturnResult.UnhandledException, ErrorDisplayType.PageAlert, ErrorMessageSeverity.Error, "", logProvider, MethodBase.GetCurrentMethod().Name, configGetClustersByTypeResult);
                 }
 
+                virtualMachineSummaries = getVirtualMachineBySummaryResult.VirtualMachineSummaries;
+                hostClusters = configGetClustersByTypeResult.HostClusters;
+
                 // Create summary host enteries
                 foreach (VirtualMachineSummary virtualMachineSummary in virtualMachineSummaries)
                 {

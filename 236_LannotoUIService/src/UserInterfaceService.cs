@@ -213,19 +213,17 @@ namespace Lannoto.UI.Service
                 var waitSevenDaysState = false;
                 var checkForUpdateDetails = new CheckForUpdateDetails();
 
-                // All three agent calls share one connection and run in this order. Both settings
-                // are written before UpdateCheck runs, and UpdateCheck is passed the same two
+                // All three agent calls share one connection and run in this order. Both stored
+                // settings are read before UpdateCheck runs, and UpdateCheck is passed the same two
                 // values. The results are copied out of the callback, so they are checked only
                 // after the connection call returns.
                 this.proxy.OpenConnection(Session.Instance.AgentServiceConnectionDetails, serviceProxy =>
                 {
-                    bool restartRequired;
+                    checkForFutureResult = serviceProxy.ConfigGetGlobalState(Session.Instance.SessionToken,
+                        "ProductUpdate_CheckForFuture", ref checkForFutureState);
 
-                    checkForFutureResult = serviceProxy.ConfigSetGlobalState(Session.Instance.SessionToken,
-                        "ProductUpdate_CheckForFuture", checkForFutureState, out restartRequired);
-
-                    waitSevenDaysResult = serviceProxy.ConfigSetGlobalState(Session.Instance.SessionToken,
-                        "ProductUpdate_WaitSevenDays", waitSevenDaysState, out restartRequired);
+                    waitSevenDaysResult = serviceProxy.ConfigGetGlobalState(Session.Instance.SessionToken,
+                        "ProductUpdate_WaitSevenDays", ref waitSevenDaysState);
 
                     checkForUpdateResult = serviceProxy.UpdateCheck(Session.Instance.SessionToken,
                         checkForFutureState, waitSevenDaysState, false, out checkForUpdateDetails);

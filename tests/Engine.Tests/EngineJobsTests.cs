@@ -11,6 +11,7 @@ using Lannoto.Contracts.Dto;
 using Lannoto.Contracts.Interfaces.Config;
 using Lannoto.Services.Agent.Interface;
 using Lannoto.Services.Agent.Worker;
+using Lannoto.Store.Contracts;
 using Lannoto.Vmb.SharedContracts.Data.Config;
 using Lannoto.Vmb.SharedContracts.Data.Controllers;
 using Lannoto.Vmb.SharedContracts.Data.Jobs;
@@ -229,6 +230,67 @@ namespace Engine.Tests
                     uow.Clusters.Delete(clusterId);
                     uow.SaveChanges();
                 }
+            }
+        }
+
+        [Fact]
+        public void AMachineWithResetFlagsMovingToAnotherPrimaryPoolIsListedForReset()
+        {
+            var summaries = ((Lannoto.Services.Agent.Worker.ServiceImplementation.AgentService)WebServerConfiguration.container.Resolve<IAgentService>()).ProviderFactory.VirtualMachineSummaryProvider;
+            var config = WebServerConfiguration.container.Resolve<IConfig>();
+            var host = new HostBase { ID = Guid.NewGuid().ToString(), ClusterId = Guid.NewGuid().ToString(), HostName = "engine-tests-hv", HostType = HostType.HyperV };
+            var vm = new VirtualMachineDiscoveryIdentifier { ID = Guid.NewGuid().ToString(), HostId = host.ID, VirtualMachineSystemId = Guid.NewGuid().ToString(), VirtualMachineName = "engine-tests-vm" };
+            string locationId = Guid.NewGuid().ToString();
+            summaries.CreateVirtualMachineOnFirstConfigure(new Dictionary<IHost, List<IVirtualMachineDiscoveryIdentifier>> { [host] = new List<IVirtualMachineDiscoveryIdentifier> { vm } }, false);
+            using (var uow = config.GetConfigUow(false))
+            {
+                uow.ResetFlags.Upsert(new ResetFlag { ClusterId = host.ClusterId, VirtualMachineSystemId = vm.VirtualMachineSystemId, BackupLocationId = locationId, ResetRequiredReason = ResetBackupReason.BlockSizeMismatch });
+                uow.SaveChanges();
+            }
+            try
+            {
+                var machine = new JObject { ["ClusterId"] = host.ClusterId, ["VirtualMachineSystemId"] = vm.VirtualMachineSystemId, ["VirtualMachineName"] = vm.VirtualMachineName,
+                    ["OffsiteLocationPoolSummaries"] = new JArray(new JObject { ["OffsiteLocationPoolId"] = Guid.NewGuid().ToString() }) };
+                var pools = new JArray(new JObject { ["Id"] = Guid.NewGuid().ToString(), ["IsPrimary"] = true, ["VirtualMachines"] = new JArray(machine) });
+
+                var answer = engine.Data("StartFromScratch/GetResetFlagsForChangeInPrimaryLocation", pools.ToString());
+
+                Assert.Equal(vm.VirtualMachineSystemId, (string)Assert.Single(answer["Value"])["VirtualMachineSystemId"]);
+                var flag = Assert.Single(answer["Key"]);
+                Assert.Equal(vm.VirtualMachineName, (string)flag["VirtualMachineName"]);
+                Assert.False(string.IsNullOrEmpty((string)flag["ResetReason"]));
+            }
+            finally
+            {
+                using (var uow = config.GetConfigUow(false))
+                {
+                    uow.ResetFlags.Delete(locationId);
+                    uow.SaveChanges();
+                }
+                summaries.DeleteVirtualMachine(new ClusterVmIdentifier { ClusterId = host.ClusterId, VirtualMachineSystemId = vm.VirtualMachineSystemId }, false);
+            }
+        }
+
+        [Fact]
+        public void ASandboxRestoreToAnUnconfiguredHyperVHostKeepsItsDomainCredentials()
+        {
+            var brief = new JObject
+            {
+                ["SandboxRestoreType"] = "TestRestore", ["ScheduleType"] = "ByWeekDay", ["StartTime"] = "04:45:00", ["PrimaryDays"] = new JArray("2"), ["SecondaryDays"] = new JArray(),
+                ["HostType"] = (int)HostType.HyperV, ["AutoDelayDays"] = 3, ["RestoreToUnconfiguredHostAddress"] = "engine-tests-hv-" + Guid.NewGuid().ToString("N"),
+                ["RestoreToUnconfiguredHostName"] = "engine-tests-hv", ["RestoreToUnconfiguredDomain"] = "CORP", ["RestoreToUnconfiguredUsername"] = "backup", ["RestoreToUnconfiguredPassword"] = "secret"
+            };
+            string id = (string)engine.Data("SandboxRestore/CreateSandboxRestoreSetting", brief.ToString())["Id"];
+            var saved = engine.Data("SandboxRestore/GetSandboxRestoreSetting/" + id);
+            try
+            {
+                Assert.Equal("CORP", (string)saved["RestoreToUnconfiguredDomain"]);
+                Assert.Equal("backup", (string)saved["RestoreToUnconfiguredUsername"]);
+                Assert.Equal("secret", (string)saved["RestoreToUnconfiguredPassword"]);
+            }
+            finally
+            {
+                engine.Data("SandboxRestore/DeleteSandboxRestoreSetting", saved.ToString());
             }
         }
     }

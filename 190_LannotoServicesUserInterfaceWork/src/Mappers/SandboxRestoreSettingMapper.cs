@@ -22,8 +22,8 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
         /// SandboxRestoreType, ScheduleType and StartTime are parsed from strings. Enum.Parse is
         /// case-sensitive here and throws on unknown names, and TimeSpan.Parse throws on bad times.
         /// PrimaryDays and SecondaryDays must not be null. Credentials for an unconfigured host are
-        /// only built when HostType is Esx, and are then stored as plaintext. Ebr selects the
-        /// file-restore job, and any other type selects the USBR validation job.
+        /// a plaintext user account when HostType is Esx, and network credentials otherwise. Ebr
+        /// selects the file-restore job, and any other type selects the USBR validation job.
         /// </summary>
         public static Config.SandboxRestoreSetting Map(SandboxRestoreSettingBrief sandboxRestoreSettingBrief)
         {
@@ -41,7 +41,7 @@ namespace Lannoto.Services.UserInterface.Worker.Mappers
                 RestoreToUnconfiguredHostAuthToken = sandboxRestoreSettingBrief.RestoreToUnconfiguredHostAuthToken,
                 RestoreToUnconfiguredHostLabel = sandboxRestoreSettingBrief.RestoreToUnconfiguredHostLabel,
                 RestoreToUnconfiguredHostName = sandboxRestoreSettingBrief.RestoreToUnconfiguredHostName,
-                RestoreToUnconfiguredHostCredentials = sandboxRestoreSettingBrief.HostType == (int)HostType.Esx ? new UserAccountCredential(sandboxRestoreSettingBrief.RestoreToUnconfiguredCredentialsId, sandboxRestoreSettingBrief.RestoreToUnconfiguredUsername, sandboxRestoreSettingBrief.RestoreToUnconfiguredPassword, HashType.Plaintext, 0, true) : null,
+                RestoreToUnconfiguredHostCredentials = sandboxRestoreSettingBrief.HostType == (int)HostType.Esx ? new UserAccountCredential(sandboxRestoreSettingBrief.RestoreToUnconfiguredCredentialsId, sandboxRestoreSettingBrief.RestoreToUnconfiguredUsername, sandboxRestoreSettingBrief.RestoreToUnconfiguredPassword, HashType.Plaintext, 0, true) : new NetworkCredential(sandboxRestoreSettingBrief.RestoreToUnconfiguredCredentialsId, sandboxRestoreSettingBrief.RestoreToUnconfiguredUsername, sandboxRestoreSettingBrief.RestoreToUnconfiguredPassword, sandboxRestoreSettingBrief.RestoreToUnconfiguredDomain),
                 RestoreToUnconfiguredHostPorts = sandboxRestoreSettingBrief.RestoreToUnconfiguredPorts,
                 RestoreToUnconfiguredHostSsoAddress = sandboxRestoreSettingBrief.RestoreToUnconfiguredSsoAddress,
                 RestoreToLocation = sandboxRestoreSettingBrief.RestoreToLocation,

@@ -280,6 +280,9 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                 serviceReturn = agentService.ConfigGetResetFlags(out resetFlags);
                 if (serviceReturn.ReturnResult == ServiceReturnResult.Success)
                 {
+                    //Get all available on-prem location Ids
+                    HashSet<string> primaryLocationIds = onPremBackupLocationPools.SelectMany(s => s.BackupLocations.Select(sub => sub.ID)).ToHashSet();
+
                     foreach (var newLocationToUse in backupLocationPoolBriefs.Where(x => x.IsPrimary))
                     {
                         foreach (var virtualMachine in newLocationToUse.VirtualMachines)
@@ -296,7 +299,25 @@ namespace Lannoto.Services.Agent.Worker.Controllers
                                     //Make sure we are not about to unassign the vm from off-site
                                     if (!virtualMachine.OffsiteLocationPoolSummaries.All(x => x.MarkedForOffsiteUnassignment))
                                     {
-                                        resetFlags.Where(x => x.ClusterId == virtualMachine.ClusterId && x.VirtualMachineSystemId == virtualMachine.VirtualMachineSystemId).ToList().Any();
+                                        // A VM with reset flags is listed once, with one brief per flag.
+                                        var vmResetFlags = resetFlags.Where(x => x.ClusterId == virtualMachine.ClusterId && x.VirtualMachineSystemId == virtualMachine.VirtualMachineSystemId).ToList();
+                                        if (vmResetFlags.Any())
+                                        {
+                                            vmsToBeReset.Add(virtualMachine);
+                                            foreach (var resetFlag in vmResetFlags)
+                                            {
+                                                ResetFlagBrief resetFlagBrief = ResetFlagMapper.Map(resetFlag, primaryLocationIds);
+                                                resetFlagBrief.ClusterId = virtualMachine.ClusterId;
+                                                resetFlagBrief.HostId = virtualMachine.HostId;
+                                                resetFlagBrief.HostType = virtualMachine.HostType;
+                                                resetFlagBrief.HostDescription = virtualMachine.HostLabel;
+                                                resetFlagBrief.HostAddress = virtualMachine.HostName;
+                                                resetFlagBrief.VirtualMachineSystemId = virtualMachine.VirtualMachineSystemId;
+                                                resetFlagBrief.VirtualMachineId = virtualMachine.VirtualMachineId;
+                                                resetFlagBrief.VirtualMachineName = virtualMachine.VirtualMachineName;
+                                                resetFlagBriefs.Add(resetFlagBrief);
+                                            }
+                                        }
                                     }
                                 }
                             }

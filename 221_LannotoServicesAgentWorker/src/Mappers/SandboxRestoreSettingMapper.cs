@@ -20,8 +20,8 @@ namespace Lannoto.Services.Agent.Worker.Mappers
     {
         /// <summary>
         /// Builds an internal setting and its backup schedule from the console brief.
-        /// Unconfigured-host credentials are created only when HostType is VirtualizationServer;
-        /// otherwise they are null.
+        /// Unconfigured-host credentials are a user account when HostType is VirtualizationServer;
+        /// otherwise they are network credentials with the brief's domain.
         /// </summary>
         public static SandboxRestoreSetting Map(SandboxRestoreSettingBrief sandboxRestoreSettingBrief)
         {
@@ -44,7 +44,7 @@ namespace Lannoto.Services.Agent.Worker.Mappers
                 RestoreToUnconfiguredHostName = sandboxRestoreSettingBrief.RestoreToUnconfiguredHostName,
                 RestoreToUnconfiguredHostCredentials = sandboxRestoreSettingBrief.HostType == (int)HostType.VirtualizationServer
                     ? new UserAccountCredential(sandboxRestoreSettingBrief.RestoreToUnconfiguredCredentialsId, sandboxRestoreSettingBrief.RestoreToUnconfiguredUsername, sandboxRestoreSettingBrief.RestoreToUnconfiguredPassword, HashType.NoHash, 0, true)
-                    : null,
+                    : new NetworkCredential(sandboxRestoreSettingBrief.RestoreToUnconfiguredCredentialsId, sandboxRestoreSettingBrief.RestoreToUnconfiguredUsername, sandboxRestoreSettingBrief.RestoreToUnconfiguredPassword, sandboxRestoreSettingBrief.RestoreToUnconfiguredDomain),
                 RestoreToUnconfiguredHostPorts = sandboxRestoreSettingBrief.RestoreToUnconfiguredPorts,
                 RestoreToUnconfiguredHostSsoAddress = sandboxRestoreSettingBrief.RestoreToUnconfiguredSsoAddress,
                 RestoreToLocation = sandboxRestoreSettingBrief.RestoreToLocation,

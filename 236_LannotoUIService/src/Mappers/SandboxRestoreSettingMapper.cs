@@ -37,7 +37,7 @@ namespace Lannoto.UI.Service.Mappers
                        RestoreToUnconfiguredHostAuthToken = sandboxRestoreSettingBrief.RestoreToUnconfiguredHostAuthToken,
                        RestoreToUnconfiguredHostLabel = sandboxRestoreSettingBrief.RestoreToUnconfiguredHostLabel,
                        RestoreToUnconfiguredHostName = sandboxRestoreSettingBrief.RestoreToUnconfiguredHostName,
-                       RestoreToUnconfiguredHostCredentials = sandboxRestoreSettingBrief.HostType == (int)HostType.Esx ? new UserAccountCredential(sandboxRestoreSettingBrief.RestoreToUnconfiguredCredentialsId, sandboxRestoreSettingBrief.RestoreToUnconfiguredUsername, sandboxRestoreSettingBrief.RestoreToUnconfiguredPassword) : null,
+                       RestoreToUnconfiguredHostCredentials = sandboxRestoreSettingBrief.HostType == (int)HostType.Esx ? new UserAccountCredential(sandboxRestoreSettingBrief.RestoreToUnconfiguredCredentialsId, sandboxRestoreSettingBrief.RestoreToUnconfiguredUsername, sandboxRestoreSettingBrief.RestoreToUnconfiguredPassword) : new NetworkCredential(sandboxRestoreSettingBrief.RestoreToUnconfiguredCredentialsId, sandboxRestoreSettingBrief.RestoreToUnconfiguredUsername, sandboxRestoreSettingBrief.RestoreToUnconfiguredPassword, sandboxRestoreSettingBrief.RestoreToUnconfiguredDomain),
                        RestoreToUnconfiguredHostPorts = sandboxRestoreSettingBrief.RestoreToUnconfiguredPorts,
                        RestoreToUnconfiguredHostSsoAddress = sandboxRestoreSettingBrief.RestoreToUnconfiguredSsoAddress,
                        RestoreToLocation = sandboxRestoreSettingBrief.RestoreToLocation,
